@@ -1,0 +1,7 @@
+namespace Zalrafen.RemoteShape
+{
+	/// <summary>
+	/// Zusammenfassung für ShapeEventArgs.
+	/// </summary>
+    public delegate void ShapeEventHandler(object sender, Shape shape);
+}

@@ -1,0 +1,14 @@
+namespace Zalrafen.Designer
+{
+  internal enum ProjectBrowserResult
+  {
+    /// <summary>
+    /// Cancel is zero, so an unset result reads as Cancel.
+    /// </summary>
+    Cancel,
+
+    Open,
+
+    New,
+  }
+}

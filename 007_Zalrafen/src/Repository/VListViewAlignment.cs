@@ -1,0 +1,8 @@
+namespace Zalrafen.Repository
+{
+	public enum VListViewAlignment
+	{
+		TopRight,
+		TopDown
+	}
+}

@@ -1,0 +1,11 @@
+namespace Zalrafen.Repository
+{
+	public enum VListViewBorder
+	{
+		None,
+		HBraces,
+		VBraces,
+		Corners,
+		Solid
+	}
+}

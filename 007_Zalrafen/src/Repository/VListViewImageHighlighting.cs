@@ -1,0 +1,11 @@
+namespace Zalrafen.Repository
+{
+	public enum VListViewImageHighlighting
+	{
+		None,
+		BlurPopup,
+		Surrounding,
+		Shadow,
+		Disabled
+	}
+}

@@ -1,0 +1,4 @@
+namespace Zalrafen.Repository
+{
+	public delegate void VListViewItemEventHandler(VListViewItemCollection items,VListViewItem item);
+}

@@ -1,0 +1,4 @@
+namespace Zalrafen.Repository
+{
+	public delegate void VTreeNodeHandler(VTreeNodeCollection nodes,VTreeNode node,int index);
+}

@@ -1,0 +1,44 @@
+using Zalrafen.Kernel.Gfx;
+
+#region Pg
+using Zalrafen.Kernel.Engine;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Nouns;
+#endregion
+
+namespace Zalrafen.Kernel.Particles
+{
+    /// <summary>
+    /// The force shape that pushes particles as a plane. Only the mode is set here; the other force
+    /// parameters are not touched.
+    /// </summary>
+    [MetaData]
+    public class PgForceShapePlane : PgForceShape
+    {
+        #region Class Definitions and Constructor
+
+        public override string StaticName
+        {
+            get { return DN; }
+        }
+        public override string DisplayName
+        {
+            get { return DN; }
+        }
+
+        public PgForceShapePlane(IGroupProperty groupProperty, PropertyGroupPreset preset)
+            : base(groupProperty, preset)
+        {
+            // empty
+        }
+        #endregion
+
+        /// <summary>
+        /// Runs for each parameter update and only selects plane mode.
+        /// </summary>
+        public override unsafe void UpdatePara(ParaAnimForce* para)
+        {
+            para->Mode = ParaAnimForceMode.PLANE;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Reflection;
+
+
+using System.Drawing.Design;
+using Zalrafen.Kernel.Layers;
+using Zalrafen.Kernel.Release;
+using Zalrafen.Testing;
+using System.Xml.Serialization;
+using Zalrafen.Kernel.Gfx;
+
+namespace Zalrafen.Kernel.Sys
+{
+    /// <summary>
+    /// Values start at 1, so 0 is never a valid group.
+    /// </summary>
+    public enum RecodringNamedFilterGroup : int
+    {
+        EffectNode = 1,
+    }
+}

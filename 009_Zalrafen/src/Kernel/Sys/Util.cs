@@ -1,0 +1,3 @@
+namespace Zalrafen.Kernel.Sys
+{
+}

@@ -1,0 +1,145 @@
+using System;
+using System.Drawing;
+using System.ComponentModel;
+using System.Windows.Forms;
+
+namespace Zalrafen.Nodes.Design
+{
+	/// <summary>
+	/// Creator form for FloatArrays
+	/// </summary>
+	public class FloatArrayCreatorForm : System.Windows.Forms.Form
+	{
+		/// <summary>
+		/// Limited to the NumericUpDown range, which is 0 to 100 by default; setting a value
+		/// outside it throws ArgumentOutOfRangeException.
+		/// </summary>
+		public int Number 
+		{ 
+			get
+			{ 
+				// Read this after ShowDialog returns OK. Enter and Esc map to the Ok and Cancel
+				// buttons.
+				return (int)this.NUM.Value;
+			}
+			set 
+			{ 
+				this.NUM.Value = value;
+			}
+		}
+
+
+		private System.Windows.Forms.NumericUpDown NUM;
+		private System.Windows.Forms.Label L1;
+		private System.Windows.Forms.Button BOK;
+		private System.Windows.Forms.Button BCANCEL;
+		/// <summary>
+		/// Required designer variable.
+		/// </summary>
+		private System.ComponentModel.Container components = null;
+
+		public FloatArrayCreatorForm()
+		{
+			//
+			// Required for Windows Form Designer support
+			//
+			InitializeComponent();
+		}
+
+		/// <summary>
+		/// Clean up any resources being used.
+		/// </summary>
+		protected override void Dispose( bool disposing )
+		{
+			// components stays null unless designer components are added, hence the check.
+			if( disposing )
+			{
+				if(components != null)
+				{
+					components.Dispose();
+				}
+			}
+			base.Dispose( disposing );
+		}
+
+
+		#region Windows Form Designer generated code
+		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{
+			this.NUM = new System.Windows.Forms.NumericUpDown();
+			this.L1 = new System.Windows.Forms.Label();
+			this.BOK = new System.Windows.Forms.Button();
+			this.BCANCEL = new System.Windows.Forms.Button();
+			((System.ComponentModel.ISupportInitialize)(this.NUM)).BeginInit();
+			this.SuspendLayout();
+			// 
+			// NUM
+			// 
+			this.NUM.Location = new System.Drawing.Point(72, 24);
+			this.NUM.Name = "NUM";
+			this.NUM.Size = new System.Drawing.Size(80, 20);
+			this.NUM.TabIndex = 0;
+			this.NUM.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+			this.NUM.Value = new decimal(new int[] {
+																		   16,
+																		   0,
+																		   0,
+																		   0});
+			// 
+			// L1
+			// 
+			this.L1.Location = new System.Drawing.Point(0, 0);
+			this.L1.Name = "L1";
+			this.L1.Size = new System.Drawing.Size(224, 23);
+			this.L1.TabIndex = 1;
+			this.L1.Text = "Please enter number of array elements";
+			this.L1.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+			// 
+			// BOK
+			// 
+			this.BOK.DialogResult = System.Windows.Forms.DialogResult.OK;
+			this.BOK.FlatStyle = System.Windows.Forms.FlatStyle.System;
+			this.BOK.Location = new System.Drawing.Point(112, 56);
+			this.BOK.Name = "BOK";
+			this.BOK.TabIndex = 2;
+			this.BOK.Text = "Ok";
+			// 
+			// BCANCEL
+			// 
+			this.BCANCEL.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+			this.BCANCEL.FlatStyle = System.Windows.Forms.FlatStyle.System;
+			this.BCANCEL.Location = new System.Drawing.Point(32, 56);
+			this.BCANCEL.Name = "BCANCEL";
+			this.BCANCEL.TabIndex = 3;
+			this.BCANCEL.Text = "Cancel";
+			// 
+			// FloatArrayCreatorForm
+			// 
+			this.AcceptButton = this.BOK;
+			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
+			this.CancelButton = this.BCANCEL;
+			this.ClientSize = new System.Drawing.Size(224, 88);
+			this.ControlBox = false;
+			this.Controls.Add(this.BCANCEL);
+			this.Controls.Add(this.BOK);
+			this.Controls.Add(this.L1);
+			this.Controls.Add(this.NUM);
+			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+			this.Name = "FloatArrayCreatorForm";
+			this.ShowInTaskbar = false;
+			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+			this.Text = "Create new Float Array";
+			((System.ComponentModel.ISupportInitialize)(this.NUM)).EndInit();
+			this.ResumeLayout(false);
+
+		}
+		#endregion
+
+
+
+	}
+}
