@@ -87,9 +87,15 @@ namespace Zalrafen.License
             // GetVersionEx reads the size field to tell which structure layout it was given, so
             // the size must be set before the call.
             ver.OSVersionInfoSize = Marshal.SizeOf(ver);
-            // If the call fails, every field keeps its default, and os keeps its zero value.
-            if (!GetVersionEx(ref ver))
-                return;
+            // If the call fails, every field keeps its default, and os keeps its zero value. Where
+            // kernel32 has no GetVersionEx (Mono on Linux), the call fails the same way.
+            try
+            {
+                if (!GetVersionEx(ref ver))
+                    return;
+            }
+            catch (DllNotFoundException) { return; }
+            catch (EntryPointNotFoundException) { return; }
             // A product type of 1 marks a workstation. Any other value counts as a server edition.
             server = !(ver.wProductType == 1);
 
