@@ -65,11 +65,9 @@ namespace Desaware.MachineLicense
 
         public ClientLicense(string applicationName, string password, string publicKey)
         {
-            ApplicationName = applicationName;
             CustomData = new StringDictionary();
         }
 
-        public string ApplicationName { get; private set; }
         public string[] LicenseServers { get; set; }
         public ISystemIdentifier[] AdditionalSystemIdentifiers { get; set; }
         public string LicenseFilePath { get; set; }

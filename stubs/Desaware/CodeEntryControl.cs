@@ -9,11 +9,9 @@ namespace Desaware.MachineLicense
     {
         public CodeEntryEventArgs(bool cancelled, bool isValid)
         {
-            Cancelled = cancelled;
             IsValid = isValid;
         }
 
-        public bool Cancelled { get; private set; }
         public bool IsValid { get; private set; }
     }
 
