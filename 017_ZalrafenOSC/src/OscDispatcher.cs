@@ -29,7 +29,21 @@ namespace Zalrafen.OSC
 
 
 		private ArrayList				readers = new ArrayList ();
-		private SortedList				cache = new SortedList ();
+		private SortedList				cache = new SortedList (new ArrivalOrder ());
+
+		// ----------------------------------------------------------
+		/// <summary>
+		/// Orders the cache by key; equal keys count as later, so they keep their arrival order
+		/// instead of being refused by SortedList.Add.
+		/// </summary>
+		private class ArrivalOrder : IComparer
+		{
+			public int Compare (object x, object y)
+			{
+				int c = ((ulong) x).CompareTo ((ulong) y);
+				return ((c != 0) ? c : -1);
+			}
+		}
 
 		// ----------------------------------------------------------
 		public OscDispatcher (bool enableCache)

@@ -307,6 +307,9 @@ namespace Zalrafen.OSC
 					}
 				}
 
+				if (addr == null)
+					return (null);
+
 				string key = string.Format ("{0}:{1}", addr, m.destPort);
 
 				MUdpWriter writer = (MUdpWriter) writers[key];
