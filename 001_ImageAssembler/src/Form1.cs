@@ -16,8 +16,8 @@ namespace ImageAssembler
 		/// SmallSize hides the viewer column, which starts at x 328. LargeSize shows the viewer and
 		/// the Zoom box.
 		/// </summary>
-		private static Size SmallSize = new Size(322, 270);
-		private static Size LargeSize = new Size(552, 270);
+		private Size SmallSize = new Size(322, 270);
+		private Size LargeSize = new Size(552, 270);
 
 		private System.Windows.Forms.DomainUpDown editWidth;
 		private System.Windows.Forms.DomainUpDown editHeight;
@@ -467,6 +467,11 @@ namespace ImageAssembler
 
             cbFilter.Items.AddRange(Enum.GetNames(typeof(Atalasoft.Imaging.ImageProcessing.ResampleMethod)));
             cbFilter.SelectedItem = Atalasoft.Imaging.ImageProcessing.ResampleMethod.Default.ToString();
+
+			// The two sizes are the designer's. AutoScaleBaseSize has scaled the controls and
+			// ClientSize (still SmallSize) to the font, so the sizes take the same scale.
+			LargeSize = new Size(LargeSize.Width * ClientSize.Width / SmallSize.Width, ClientSize.Height);
+			SmallSize = ClientSize;
 
 			// resize window to small size
 			ClientSize = SmallSize;

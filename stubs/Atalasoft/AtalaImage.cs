@@ -1,0 +1,102 @@
+// Stand-in for Atalasoft DotImage's AtalaImage (assembly Atalasoft.dotImage), which no registry
+// serves: an image held in a System.Drawing Bitmap of the matching pixel format. Members the
+// project calls only.
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+
+namespace Atalasoft.Imaging
+{
+	public class AtalaImage : IDisposable
+	{
+		private Bitmap bitmap;
+		private PixelFormat pixelFormat;
+
+		/// <summary>A new image of the given size and format, black (transparent with alpha).</summary>
+		public AtalaImage(int width, int height, PixelFormat pixelFormat)
+		{
+			this.pixelFormat = pixelFormat;
+			bitmap = new Bitmap(width, height, ToGdi(pixelFormat));
+			using (Graphics g = Graphics.FromImage(bitmap))
+				g.Clear(pixelFormat == PixelFormat.Pixel32bppBgra ? Color.Transparent : Color.Black);
+		}
+
+		/// <summary>Loads a file that System.Drawing decodes, in the nearest format this stand-in holds.</summary>
+		public AtalaImage(string fileName)
+		{
+			using (Bitmap loaded = new Bitmap(fileName))
+			{
+				if (loaded.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb)
+					pixelFormat = PixelFormat.Pixel24bppBgr;
+				else if (loaded.PixelFormat == System.Drawing.Imaging.PixelFormat.Format32bppRgb)
+					pixelFormat = PixelFormat.Pixel32bppBgr;
+				else if (Image.IsAlphaPixelFormat(loaded.PixelFormat) || (loaded.Flags & (int)ImageFlags.HasAlpha) != 0)
+					pixelFormat = PixelFormat.Pixel32bppBgra;
+				else
+					pixelFormat = PixelFormat.Pixel24bppBgr;
+				bitmap = Convert(loaded, pixelFormat);
+			}
+		}
+
+		internal AtalaImage(Bitmap bitmap, PixelFormat pixelFormat)
+		{
+			this.bitmap = bitmap;
+			this.pixelFormat = pixelFormat;
+		}
+
+		public int Width { get { return bitmap.Width; } }
+		public int Height { get { return bitmap.Height; } }
+		public PixelFormat PixelFormat { get { return pixelFormat; } }
+
+		internal Bitmap Bitmap { get { return bitmap; } }
+
+		public void Save(string fileName, Codec.ImageEncoder encoder, ProgressEventHandler progress)
+		{
+			using (FileStream stream = new FileStream(fileName, FileMode.Create, FileAccess.Write))
+				encoder.Save(stream, this, progress);
+		}
+
+		public void Dispose()
+		{
+			bitmap.Dispose();
+		}
+
+		internal static System.Drawing.Imaging.PixelFormat ToGdi(PixelFormat pixelFormat)
+		{
+			switch (pixelFormat)
+			{
+				case PixelFormat.Pixel24bppBgr: return System.Drawing.Imaging.PixelFormat.Format24bppRgb;
+				case PixelFormat.Pixel32bppBgr: return System.Drawing.Imaging.PixelFormat.Format32bppRgb;
+				case PixelFormat.Pixel32bppBgra: return System.Drawing.Imaging.PixelFormat.Format32bppArgb;
+				default: throw new NotSupportedException("Pixel format " + pixelFormat);
+			}
+		}
+
+		/// <summary>A copy of the image in the given format: a pixel format change.</summary>
+		internal static Bitmap Convert(Image source, PixelFormat pixelFormat)
+		{
+			Bitmap result = new Bitmap(source.Width, source.Height, ToGdi(pixelFormat));
+			using (Graphics g = Graphics.FromImage(result))
+			{
+				g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+				g.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height),
+					0, 0, source.Width, source.Height, GraphicsUnit.Pixel);
+			}
+			return result;
+		}
+	}
+
+	public enum PixelFormat
+	{
+		Pixel24bppBgr,
+		Pixel32bppBgr,
+		Pixel32bppBgra,
+	}
+
+	public delegate void ProgressEventHandler(object sender, ProgressEventArgs e);
+
+	public class ProgressEventArgs : EventArgs
+	{
+	}
+}
