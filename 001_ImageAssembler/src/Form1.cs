@@ -446,9 +446,9 @@ namespace ImageAssembler
 			for (int i = 0; i < decoders.Length; i++)
 			{
 				if (filters[0] == null)
-					filters[0] = "All Image files|" + decoders[i].FilenameExtension;
+					filters[0] = "All Image files|" + decoders[i].FilenameExtension.ToLower();
 				else
-					filters[0] += ";" + decoders[i].FilenameExtension;
+					filters[0] += ";" + decoders[i].FilenameExtension.ToLower();
 
 				filters[i+1] = string.Format("{0} files ({1})|{1}", 
 					decoders[i].FormatDescription,

@@ -5,6 +5,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace Atalasoft.Imaging
 {
@@ -18,8 +19,11 @@ namespace Atalasoft.Imaging
 		{
 			this.pixelFormat = pixelFormat;
 			bitmap = new Bitmap(width, height, ToGdi(pixelFormat));
-			using (Graphics g = Graphics.FromImage(bitmap))
-				g.Clear(pixelFormat == PixelFormat.Pixel32bppBgra ? Color.Transparent : Color.Black);
+			int[] pixels = new int[width * height];
+			if (pixelFormat != PixelFormat.Pixel32bppBgra)
+				for (int i = 0; i < pixels.Length; i++)
+					pixels[i] = unchecked((int)0xFF000000);
+			SetPixels(bitmap, new Rectangle(0, 0, width, height), pixels);
 		}
 
 		/// <summary>Loads a file that System.Drawing decodes, in the nearest format this stand-in holds.</summary>
@@ -27,9 +31,7 @@ namespace Atalasoft.Imaging
 		{
 			using (Bitmap loaded = new Bitmap(fileName))
 			{
-				if (loaded.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb)
-					pixelFormat = PixelFormat.Pixel24bppBgr;
-				else if (loaded.PixelFormat == System.Drawing.Imaging.PixelFormat.Format32bppRgb)
+				if (loaded.PixelFormat == System.Drawing.Imaging.PixelFormat.Format32bppRgb)
 					pixelFormat = PixelFormat.Pixel32bppBgr;
 				else if (Image.IsAlphaPixelFormat(loaded.PixelFormat) || (loaded.Flags & (int)ImageFlags.HasAlpha) != 0)
 					pixelFormat = PixelFormat.Pixel32bppBgra;
@@ -74,16 +76,32 @@ namespace Atalasoft.Imaging
 		}
 
 		/// <summary>A copy of the image in the given format: a pixel format change.</summary>
-		internal static Bitmap Convert(Image source, PixelFormat pixelFormat)
+		internal static Bitmap Convert(Bitmap source, PixelFormat pixelFormat)
 		{
+			Rectangle all = new Rectangle(0, 0, source.Width, source.Height);
 			Bitmap result = new Bitmap(source.Width, source.Height, ToGdi(pixelFormat));
-			using (Graphics g = Graphics.FromImage(result))
-			{
-				g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-				g.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height),
-					0, 0, source.Width, source.Height, GraphicsUnit.Pixel);
-			}
+			SetPixels(result, all, GetPixels(source, all));
 			return result;
+		}
+
+		/// <summary>The pixels of an area as ARGB values, row by row; System.Drawing converts from the bitmap's format.</summary>
+		internal static int[] GetPixels(Bitmap bitmap, Rectangle area)
+		{
+			int[] pixels = new int[area.Width * area.Height];
+			BitmapData data = bitmap.LockBits(area, ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+			for (int y = 0; y < area.Height; y++)
+				Marshal.Copy(data.Scan0 + y * data.Stride, pixels, y * area.Width, area.Width);
+			bitmap.UnlockBits(data);
+			return pixels;
+		}
+
+		/// <summary>Writes ARGB values into an area; System.Drawing converts them to the bitmap's format.</summary>
+		internal static void SetPixels(Bitmap bitmap, Rectangle area, int[] pixels)
+		{
+			BitmapData data = bitmap.LockBits(area, ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+			for (int y = 0; y < area.Height; y++)
+				Marshal.Copy(pixels, y * area.Width, data.Scan0 + y * data.Stride, area.Width);
+			bitmap.UnlockBits(data);
 		}
 	}
 

@@ -1,9 +1,9 @@
 // Stand-in for Atalasoft DotImage's image commands (assembly Atalasoft.dotImage), which no
-// registry serves: resample and overlay done for real with System.Drawing. Members the project
-// calls only.
+// registry serves: resample and overlay computed for real on the pixels of System.Drawing
+// bitmaps (libgdiplus ignores the interpolation mode, so scaling is done here). Members the
+// project calls only.
+using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 
 namespace Atalasoft.Imaging.ImageProcessing
 {
@@ -35,34 +35,105 @@ namespace Atalasoft.Imaging.ImageProcessing
 
 		public override AtalaImage ApplyToImage(AtalaImage image)
 		{
-			Bitmap result = new Bitmap(size.Width, size.Height, AtalaImage.ToGdi(image.PixelFormat));
-			using (Graphics g = Graphics.FromImage(result))
-			using (ImageAttributes attributes = new ImageAttributes())
-			{
-				// Mirrored edges keep the border pixels from blending with the outside.
-				attributes.SetWrapMode(WrapMode.TileFlipXY);
-				g.CompositingMode = CompositingMode.SourceCopy;
-				g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-				g.InterpolationMode = ToGdi(method);
-				g.DrawImage(image.Bitmap, new Rectangle(Point.Empty, size),
-					0, 0, image.Width, image.Height, GraphicsUnit.Pixel, attributes);
-			}
-			return new AtalaImage(result, image.PixelFormat);
+			int sw = image.Width, sh = image.Height, dw = size.Width, dh = size.Height;
+			int[] source = AtalaImage.GetPixels(image.Bitmap, new Rectangle(0, 0, sw, sh));
+			int[][] xIndex, yIndex;
+			float[][] xWeight, yWeight;
+			Weights(sw, dw, out xIndex, out xWeight);
+			Weights(sh, dh, out yIndex, out yWeight);
+
+			// Rows first, into premultiplied A, R, G, B sums; then columns.
+			float[] rows = new float[dw * sh * 4];
+			for (int y = 0; y < sh; y++)
+				for (int x = 0; x < dw; x++)
+				{
+					int o = (y * dw + x) * 4;
+					for (int k = 0; k < xIndex[x].Length; k++)
+					{
+						int p = source[y * sw + xIndex[x][k]];
+						float a = (p >> 24) & 255, w = xWeight[x][k] * a / 255f;
+						rows[o] += xWeight[x][k] * a;
+						rows[o + 1] += w * ((p >> 16) & 255);
+						rows[o + 2] += w * ((p >> 8) & 255);
+						rows[o + 3] += w * (p & 255);
+					}
+				}
+
+			int[] result = new int[dw * dh];
+			float[] sum = new float[4];
+			for (int y = 0; y < dh; y++)
+				for (int x = 0; x < dw; x++)
+				{
+					Array.Clear(sum, 0, 4);
+					for (int k = 0; k < yIndex[y].Length; k++)
+						for (int c = 0; c < 4; c++)
+							sum[c] += yWeight[y][k] * rows[(yIndex[y][k] * dw + x) * 4 + c];
+					if (sum[0] <= 0)
+						continue;
+					result[y * dw + x] = (Clamp(sum[0]) << 24) | (Clamp(sum[1] * 255 / sum[0]) << 16)
+						| (Clamp(sum[2] * 255 / sum[0]) << 8) | Clamp(sum[3] * 255 / sum[0]);
+				}
+
+			AtalaImage resampled = new AtalaImage(new Bitmap(dw, dh, AtalaImage.ToGdi(image.PixelFormat)), image.PixelFormat);
+			AtalaImage.SetPixels(resampled.Bitmap, new Rectangle(0, 0, dw, dh), result);
+			return resampled;
 		}
 
-		private static InterpolationMode ToGdi(ResampleMethod method)
+		/// <summary>For each target pixel, the source pixels it takes (clamped at the edges) and their weights.</summary>
+		private void Weights(int sourceLength, int targetLength, out int[][] index, out float[][] weight)
 		{
-			switch (method)
+			float ratio = (float)sourceLength / targetLength;
+			// Shrinking widens the filter so that every source pixel counts.
+			float scale = Math.Max(ratio, 1f);
+			float support = method == ResampleMethod.BiLinear ? scale : 2 * scale;
+			index = new int[targetLength][];
+			weight = new float[targetLength][];
+			for (int i = 0; i < targetLength; i++)
 			{
-				case ResampleMethod.NearestNeighbor: return InterpolationMode.NearestNeighbor;
-				case ResampleMethod.BiLinear: return InterpolationMode.Bilinear;
-				case ResampleMethod.BiCubic: return InterpolationMode.Bicubic;
-				default: return InterpolationMode.HighQualityBicubic;
+				float center = (i + 0.5f) * ratio;
+				if (method == ResampleMethod.NearestNeighbor)
+				{
+					index[i] = new int[] { Math.Min((int)center, sourceLength - 1) };
+					weight[i] = new float[] { 1 };
+					continue;
+				}
+				int first = (int)Math.Floor(center - 0.5f - support), last = (int)Math.Ceiling(center - 0.5f + support);
+				index[i] = new int[last - first + 1];
+				weight[i] = new float[last - first + 1];
+				float total = 0;
+				for (int j = first; j <= last; j++)
+				{
+					float w = Kernel((j + 0.5f - center) / scale);
+					index[i][j - first] = Math.Min(Math.Max(j, 0), sourceLength - 1);
+					weight[i][j - first] = w;
+					total += w;
+				}
+				for (int k = 0; k < weight[i].Length; k++)
+					weight[i][k] /= total;
 			}
+		}
+
+		/// <summary>BiLinear: the triangle; BiCubic and Default: the cubic convolution kernel (a = -0.5).</summary>
+		private float Kernel(float x)
+		{
+			x = Math.Abs(x);
+			if (method == ResampleMethod.BiLinear)
+				return Math.Max(0, 1 - x);
+			if (x < 1)
+				return (1.5f * x - 2.5f) * x * x + 1;
+			if (x < 2)
+				return ((-0.5f * x + 2.5f) * x - 4) * x + 2;
+			return 0;
+		}
+
+		private static int Clamp(float value)
+		{
+			return value <= 0 ? 0 : value >= 255 ? 255 : (int)(value + 0.5f);
 		}
 	}
 
-	/// <summary>Draws an image onto another at a position, in place, converting its pixel format.</summary>
+	/// <summary>Draws an image onto another at a position, in place, blending by the overlay's
+	/// alpha and converting to the target's pixel format.</summary>
 	public class OverlayCommand : ImageCommand
 	{
 		private AtalaImage overlay;
@@ -76,12 +147,28 @@ namespace Atalasoft.Imaging.ImageProcessing
 
 		public override AtalaImage ApplyToImage(AtalaImage image)
 		{
-			using (Graphics g = Graphics.FromImage(image.Bitmap))
+			Rectangle area = Rectangle.Intersect(new Rectangle(position, new Size(overlay.Width, overlay.Height)),
+				new Rectangle(0, 0, image.Width, image.Height));
+			if (area.Width <= 0 || area.Height <= 0)
+				return image;
+
+			int[] top = AtalaImage.GetPixels(overlay.Bitmap, new Rectangle(area.X - position.X, area.Y - position.Y, area.Width, area.Height));
+			int[] target = AtalaImage.GetPixels(image.Bitmap, area);
+			for (int i = 0; i < target.Length; i++)
 			{
-				g.InterpolationMode = InterpolationMode.NearestNeighbor;
-				g.DrawImage(overlay.Bitmap, new Rectangle(position, new Size(overlay.Width, overlay.Height)),
-					0, 0, overlay.Width, overlay.Height, GraphicsUnit.Pixel);
+				int s = top[i], d = target[i];
+				int sa = (s >> 24) & 255, da = ((d >> 24) & 255) * (255 - sa) / 255, a = sa + da;
+				if (sa == 255 || a == 0)
+				{
+					target[i] = sa == 255 ? s : 0;
+					continue;
+				}
+				int r = (((s >> 16) & 255) * sa + ((d >> 16) & 255) * da) / a;
+				int g = (((s >> 8) & 255) * sa + ((d >> 8) & 255) * da) / a;
+				int b = ((s & 255) * sa + (d & 255) * da) / a;
+				target[i] = (a << 24) | (r << 16) | (g << 8) | b;
 			}
+			AtalaImage.SetPixels(image.Bitmap, area, target);
 			return image;
 		}
 	}

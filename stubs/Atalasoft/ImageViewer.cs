@@ -29,8 +29,8 @@ namespace Atalasoft.Imaging.WinControls
 
 		public ImageViewer()
 		{
-			SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint
-				| ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+			// No OptimizedDoubleBuffer: under Mono a double-buffered ScrollableControl shows nothing.
+			SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw, true);
 			AutoScroll = true;
 		}
 
