@@ -88,9 +88,9 @@ namespace Atalasoft.Imaging
 		internal static int[] GetPixels(Bitmap bitmap, Rectangle area)
 		{
 			int[] pixels = new int[area.Width * area.Height];
-			BitmapData data = bitmap.LockBits(area, ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+			BitmapData data = LockAll(bitmap, ImageLockMode.ReadOnly);
 			for (int y = 0; y < area.Height; y++)
-				Marshal.Copy(data.Scan0 + y * data.Stride, pixels, y * area.Width, area.Width);
+				Marshal.Copy(data.Scan0 + (area.Y + y) * data.Stride + area.X * 4, pixels, y * area.Width, area.Width);
 			bitmap.UnlockBits(data);
 			return pixels;
 		}
@@ -98,10 +98,17 @@ namespace Atalasoft.Imaging
 		/// <summary>Writes ARGB values into an area; System.Drawing converts them to the bitmap's format.</summary>
 		internal static void SetPixels(Bitmap bitmap, Rectangle area, int[] pixels)
 		{
-			BitmapData data = bitmap.LockBits(area, ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+			BitmapData data = LockAll(bitmap, ImageLockMode.ReadWrite);
 			for (int y = 0; y < area.Height; y++)
-				Marshal.Copy(pixels, y * area.Width, data.Scan0 + y * data.Stride, area.Width);
+				Marshal.Copy(pixels, y * area.Width, data.Scan0 + (area.Y + y) * data.Stride + area.X * 4, area.Width);
 			bitmap.UnlockBits(data);
+		}
+
+		// The whole bitmap: libgdiplus ignores the area's position when the bitmap is already 32bppArgb.
+		private static BitmapData LockAll(Bitmap bitmap, ImageLockMode mode)
+		{
+			return bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), mode,
+				System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 		}
 	}
 

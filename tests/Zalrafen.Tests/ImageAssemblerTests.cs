@@ -91,7 +91,7 @@ namespace Zalrafen.Tests
         }
 
         [Fact]
-        public void ChangedColumnsRecountRowsAndLeaveSpareCellsBlank()
+        public void ChangedColumnsRecountRowsAndSpareCellsStayBlankInAnAlphaSheet()
         {
             form.FileNames = new[] {
                 MakeImage("1.png", 10, 10, Color.Red, Color.Red),
@@ -107,6 +107,7 @@ namespace Zalrafen.Tests
             Assert.Equal("0", Field<Label>("editFrameReduce").Text);
 
             Field<NumericUpDown>("editFrameWidth").Value = 2;
+            Field<ComboBox>("cbFormat").SelectedItem = "Pixel32bppBgra";
             using (Bitmap sheet = RunAndSave())
             {
                 AssertColor(Color.Red, sheet, 128, 128);
