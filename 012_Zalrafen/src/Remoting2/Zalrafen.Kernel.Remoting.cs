@@ -101,7 +101,10 @@ public enum DataPool
 	Data = 8,
 	Geometries = 9,
 	Fonts = 12,
-	Sounds = 18
+	Sounds = 18,
+
+	// The name RemoteScene (013) uses for the pool of the scenes a machine offers.
+	ExportedScenes = Scenes
 }
 
 public enum ExternalType : byte
@@ -127,6 +130,13 @@ public enum ExternalType : byte
 	AssetURI    = 0x05,
 	Color       = 0x06,
 	Enumeration = 0x07,
+
+	// The names RemoteScene (013) uses for the masks and kinds above.
+	TypeMask = MajorTypeMask,
+	MinorMask = MinorTypeMask,
+	PropertyWrite = Property,
+	PropertyRead = PropertyReadOnly,
+	Callback = Event,
 }
 
 [System.Serializable] public enum ZalrafenMode
@@ -588,7 +598,10 @@ namespace Zalrafen.Remoting2 {
 {
 	None = 0,
 	Low = 1,
-	High = 2
+	High = 2,
+
+	// The name RemoteScene (013) uses for the finest filter.
+	Best = High
 }
 
 public interface IRemoteScene
@@ -670,7 +683,12 @@ namespace Zalrafen.Remoting2 {
 	/// of (status &amp; ErrorMask) means failure.
 	/// </summary>
 	Disposed = 0x80000000 | 0x00010000,
-	LoadFailed = 0x80000000 | 0x00020000
+	LoadFailed = 0x80000000 | 0x00020000,
+
+	// The names the Presenter (020) uses: load progress, loaded bit, and loaded and validated.
+	PIPELINE_PROGRESS = ProgressMask,
+	LOADED = Loaded,
+	PIPELINE_DONE = Ready
 
 }
 
