@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using Syncfusion.Windows.Forms;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Drawing;
 
 namespace Zalrafen.RemoteShape
 {

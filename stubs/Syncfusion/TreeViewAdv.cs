@@ -136,9 +136,9 @@ namespace Syncfusion.Windows.Forms.Tools
 		public TreeNodeAdv Node { get; private set; }
 	}
 
-	public class TreeViewAdvBeforeEditEventArgs : CancelEventArgs
+	public class TreeNodeAdvBeforeEditEventArgs : CancelEventArgs
 	{
-		public TreeViewAdvBeforeEditEventArgs(TreeNodeAdv node) { Node = node; }
+		public TreeNodeAdvBeforeEditEventArgs(TreeNodeAdv node) { Node = node; }
 		public TreeNodeAdv Node { get; private set; }
 	}
 
@@ -150,7 +150,7 @@ namespace Syncfusion.Windows.Forms.Tools
 	}
 
 	public delegate void TreeViewAdvCancelableNodeEventHandler(object sender, TreeViewAdvCancelableNodeEventArgs e);
-	public delegate void TreeViewAdvBeforeEditEventHandler(object sender, TreeViewAdvBeforeEditEventArgs e);
+	public delegate void TreeViewAdvBeforeEditEventHandler(object sender, TreeNodeAdvBeforeEditEventArgs e);
 	public delegate void TreeNodeAdvEditEventHandler(object sender, TreeNodeAdvEditEventArgs e);
 
 	public class TreeViewAdv : TreeView, ISupportInitialize
@@ -215,7 +215,7 @@ namespace Syncfusion.Windows.Forms.Tools
 			TreeNodeAdv node = e.Node as TreeNodeAdv;
 			if (node == null || BeforeEdit == null)
 				return;
-			var args = new TreeViewAdvBeforeEditEventArgs(node);
+			var args = new TreeNodeAdvBeforeEditEventArgs(node);
 			BeforeEdit(this, args);
 			e.CancelEdit = args.Cancel;
 		}
