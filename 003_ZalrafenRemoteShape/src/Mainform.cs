@@ -387,7 +387,8 @@ namespace Zalrafen.RemoteShape
 
             // The previous document's toolbar items are removed before the new ones are merged, so
             // items never pile up across tab switches.
-            ToolStripManager.RevertMerge(tools);
+            // Mono throws where nothing is merged yet, where .NET returns false.
+            try { ToolStripManager.RevertMerge(tools); } catch (ArgumentNullException) { }
             if (newDoc != null)
             {
                 ToolStripManager.Merge(newDoc.Tools, tools);

@@ -373,7 +373,9 @@ namespace Zalrafen.RemoteShape
         public void SaveServers()
         {
             if (loading) return;
-            // Overwrites the file with the current list rather than appending.
+            // The folder is made on first save, since nothing else creates it. The file is
+            // overwritten with the current list rather than appended to.
+            Directory.CreateDirectory(Path.GetDirectoryName(RSIniPath));
             StreamWriter sw = new StreamWriter(RSIniPath, false);
             foreach (Server s in tree.Nodes)
             {

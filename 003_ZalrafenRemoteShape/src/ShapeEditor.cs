@@ -235,6 +235,10 @@ namespace Zalrafen.RemoteShape
 		SCROLLINFO hScroll;
 		SCROLLINFO vScroll;
 
+		// The window's own scroll bars are Win32's; where User32 is missing (Mono on Linux) the
+		// view is panned with the mouse alone.
+		static readonly bool win32ScrollBars = Environment.OSVersion.Platform == PlatformID.Win32NT;
+
 		void InitScrollBars ()
 		{
 			hScroll = new SCROLLINFO ();
@@ -273,14 +277,14 @@ namespace Zalrafen.RemoteShape
 			hScroll.nMax  = tree.Right - 1 + padding;
 			hScroll.nPos  = -panPosition.X +  padding;
 			hScroll.nPage = view.Width;
-			SetScrollInfo (Handle, SB_HORZ, ref hScroll, true);
+			if (win32ScrollBars) SetScrollInfo (Handle, SB_HORZ, ref hScroll, true);
 
 			vScroll.fMask = SIF_ALL;
 			vScroll.nMin  = tree.Top;
 			vScroll.nMax  = tree.Bottom - 1 + padding;
 			vScroll.nPos  = -panPosition.Y + padding;
 			vScroll.nPage = view.Height;
-			SetScrollInfo (Handle, SB_VERT, ref vScroll, true);
+			if (win32ScrollBars) SetScrollInfo (Handle, SB_VERT, ref vScroll, true);
 
 		}
 
