@@ -1622,6 +1622,10 @@ namespace Zalrafen.RemoteShape
 		private void popup_BeforePopup(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			((PopupControlContainer)sender).BackColor = SystemColors.Window;
+			// The edge's values change live while the popup is open, so the undo snapshot is
+			// taken before it opens.
+			if (document != null)
+				document.SaveUndo();
 		}
 
 		private void popup_CloseUp(object sender, Syncfusion.Windows.Forms.PopupClosedEventArgs e)

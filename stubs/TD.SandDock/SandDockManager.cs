@@ -1,6 +1,6 @@
 // Stand-in for TD.SandDock's SandDockManager, DockControl and TabbedDocument, which no registry
 // serves: the manager puts a TabControl into its DockSystemContainer, each opened TabbedDocument
-// is a tab page hosting its control, and a tab closes from its context menu. Only the members the
+// is a tab page hosting its control, and a right click on a tab offers to close it. Only the members the
 // project calls.
 using System;
 using System.Collections.Generic;
@@ -39,9 +39,7 @@ namespace TD.SandDock
 				dockSystemContainer = value;
 				tabs = new TabControl { Dock = DockStyle.Fill, Visible = false };
 				tabs.SelectedIndexChanged += delegate { OnActiveTabbedDocumentChanged(); };
-				var close = new ContextMenuStrip();
-				close.Items.Add("Close", null, delegate { if (ActiveTabbedDocument != null) ActiveTabbedDocument.Close(); });
-				tabs.ContextMenuStrip = close;
+				tabs.MouseUp += tabs_MouseUp;
 				value.Controls.Add(tabs);
 				// Front of the z-order, so the documents fill the room the docked controls leave.
 				tabs.BringToFront();
@@ -62,6 +60,21 @@ namespace TD.SandDock
 		}
 
 		public DockControl[] GetDockControls() { return dockControls.ToArray(); }
+
+		/// <summary>A right click on a tab offers to close it.</summary>
+		void tabs_MouseUp(object sender, MouseEventArgs e)
+		{
+			if (e.Button != MouseButtons.Right)
+				return;
+			for (int i = 0; i < tabs.TabCount; i++)
+				if (tabs.GetTabRect(i).Contains(e.Location))
+				{
+					DockControl control = tabs.TabPages[i].Controls[0] as DockControl;
+					var menu = new ContextMenuStrip();
+					menu.Items.Add("Close", null, delegate { control.Close(); });
+					menu.Show(tabs, e.Location);
+				}
+		}
 
 		void ApplyRenderer()
 		{
