@@ -1793,4 +1793,76 @@ namespace Zalrafen.Kernel.Engine
         None = 0,
         Progressive = 1,
     }
+
+    public enum TexRimMode
+    {
+        None = 0,
+        Rim = 1,
+        RimNormalCamera = 2,
+        RimNormalStatic = 3,
+        RimReflectionCamera = 4,
+        RimReflectionStatic = 5,
+        RimNormalWorld = 6,
+        RimReflectionWorld = 7,
+    }
+
+    public enum RecordingReplayMode
+    {
+        None = 0,
+        ForceLightState = 1,
+        RenderToTexture = 2,
+        TextureOnly = 3,
+        RenderShadow = 4,
+        RenderShadowSpot = 5,
+        Custom = 6,
+        ApplyEffects = 7,
+        RenderTarget = 8,
+    }
+
+    [Flags]
+    public enum FlushFlags
+    {
+        None = 0,
+        Textures = 1 << 0,
+        RenderStates = 1 << 1,
+        State = 1 << 2,
+        Constants = 1 << 3,
+        PixelProperties = 1 << 4,
+        All = 1 << 5,
+    }
+
+    [Flags]
+    public enum MatrixFlags
+    {
+        None = 0,
+        SegmentOrcs = 1 << 0,
+        WorldToPixelCoords = 1 << 1,
+    }
+
+    public enum IppMode
+    {
+        None = 0,
+        Copy = 1,
+        Texture = 2,
+    }
+
+    public enum IppOutputSizeMode
+    {
+        None = 0,
+        FullOutputLayer = 1,
+        Viewport = 2,
+    }
+
+    public enum WebMapRenderResult
+    {
+        None = 0,
+        Incomplete = 1,
+    }
+
+    public enum HatchGenStretchMode
+    {
+        None = 0,
+        LocalStretch = 1,
+        NoStretch = 2,
+    }
 }

@@ -95,6 +95,7 @@ namespace Zalrafen.Kernel.Engine
         public static implicit operator Vector4(Slim.Vector4 v) { return new Vector4(v.X, v.Y, v.Z, v.W); }
         public static implicit operator Slim.Vector4(Vector4 v) { return new Slim.Vector4(v.x, v.y, v.z, v.w); }
         public static implicit operator Vector4(Slim.Color4 c) { return new Vector4(c.Red, c.Green, c.Blue, c.Alpha); }
+        public static implicit operator Vector4(System.Drawing.Color c) { return new Vector4(c.R / 255f, c.G / 255f, c.B / 255f, c.A / 255f); }
         public static Vector4 operator -(Vector4 v) { return new Vector4(-v.x, -v.y, -v.z, -v.w); }
         public override string ToString() { return string.Format("{0} {1} {2} {3}", x, y, z, w); }
     }
@@ -378,6 +379,8 @@ namespace Zalrafen.Kernel.Engine
         public int x0, y0, x1, y1;
 
         public Rect(int x0, int y0, int x1, int y1) { this.x0 = x0; this.y0 = y0; this.x1 = x1; this.y1 = y1; }
+
+        public Rect(System.Drawing.Rectangle r) : this(r.Left, r.Top, r.Right, r.Bottom) { }
 
         public static Rect FromSize(int x, int y, int sizeX, int sizeY) { return new Rect(x, y, x + sizeX, y + sizeY); }
         public static Rect FromSize(float x, float y, float sizeX, float sizeY) { return FromSize((int)x, (int)y, (int)sizeX, (int)sizeY); }

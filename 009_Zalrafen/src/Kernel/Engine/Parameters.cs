@@ -1,0 +1,404 @@
+// The engine's parameter blocks: what the kernel's code fills and hands to EngineApi, and what it reads back.
+// Plain sequential structs, as the renderer takes them.
+using System;
+using System.Runtime.InteropServices;
+
+namespace Zalrafen.Kernel.Engine
+{
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct CreateTexturePara : IEquatable<CreateTexturePara>
+    {
+        public CreateTextureFlag Flags;
+        public int SizeX, SizeY;
+        public PixelFormat Format;
+        public int Mipmaps;
+        public GammaEnum Gamma;
+        public UploadTextureFlag UploadFlags;
+        public byte MsType, MsQuality;
+        public uint SourcePitch;
+        public PixelFormat DestFormat;
+        public int DestMipmaps;
+        public byte Unpremultiplied;
+        /// <summary>Filled by the renderer: the device objects behind the texture (zero in the stand-in).</summary>
+        public IntPtr ComSurface, ComTexture;
+
+        public CreateTexturePara(CreateTextureFlag flags, int sizeX, int sizeY, PixelFormat format, int mipmaps = 1) : this()
+        {
+            Flags = flags; SizeX = sizeX; SizeY = sizeY; Format = format; Mipmaps = mipmaps;
+        }
+
+        public bool Equals(CreateTexturePara o)
+        {
+            return Flags == o.Flags && SizeX == o.SizeX && SizeY == o.SizeY && Format == o.Format && Mipmaps == o.Mipmaps
+                && Gamma == o.Gamma && MsType == o.MsType && MsQuality == o.MsQuality;
+        }
+
+        public override bool Equals(object obj) { return obj is CreateTexturePara && Equals((CreateTexturePara)obj); }
+        public override int GetHashCode() { return SizeX ^ (SizeY << 12) ^ ((int)Format << 24) ^ (int)Flags; }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct CreateTextureExPara
+    {
+        public CreateTextureExFlags Flags;
+        public uint SizeX, SizeY;
+        public uint SourcePitch;
+        public PixelFormat Format;
+        public PixelFormat DestFormat;
+        public int Mipmaps, DestMipmaps;
+        public GammaEnum Gamma;
+        public UploadTextureFlag UploadFlags;
+        public byte MsType, MsQuality;
+        public float HeightmapAmount;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct GeometryPara
+    {
+        public GeometryParaFlags Flags;
+        public BufferUpdatePattern UpdatePattern;
+        public Topology Topology;
+        public VertexFormat VertexFormat;
+        public IndexFormat IndexFormat;
+        public int VertexCount, IndexCount, SubsetCount;
+        public int SubsetIndexCount, SubsetVertexCount;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct GeometrySubset
+    {
+        public int IndexFirst, IndexCount, VertexFirst, VertexCount;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct SamplerPara
+    {
+        public TexAddress AddressU, AddressV, AddressW;
+        public TexFilter MinFilter, MaxFilter, MipFilter;
+        public byte MaxAnisotropy, MaxMipLevel, Srgb;
+        public uint BorderColor;
+        public float MipmapLodBias;
+
+        /// <summary>Wrap addressing, linear filters, no mipmaps.</summary>
+        public void Init()
+        {
+            this = default(SamplerPara);
+            AddressU = AddressV = AddressW = TexAddress.Wrap;
+            MinFilter = MaxFilter = TexFilter.Linear;
+            MipFilter = TexFilter.None;
+            MaxAnisotropy = 1;
+        }
+    }
+
+    /// <summary>One stage of the fixed-function (legacy) texture pipeline: sampler and combiner.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct LegacyTexturePara
+    {
+        public TexAddress AddressU, AddressV, AddressW;
+        public TexFilter MinFilter, MaxFilter, MipFilter;
+        public byte MaxAnisotropy, MaxMipLevel, Srgb;
+        public uint BorderColor;
+        public float MipmapLodBias;
+        public LegacyTextureOp ColorOp, AlphaOp;
+        public LegacyTextureArg ColorArg1, ColorArg2, ColorArgX, AlphaArg1, AlphaArg2, AlphaArgX, ResultArg;
+        public LegacyTexUvSource CoordIndex;
+        public LegacyTexTransformFlags Transform;
+    }
+
+    /// <summary>One stage of the texture pipeline: where its coordinates come from and how each channel combines.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct TexturePara
+    {
+        public TexType Type;
+        public TexUvSource UvSource;
+        public TexUvTransform UvTransform;
+        public TexRimMode RimMode;
+        public TexExtra Extra;
+        public byte JitterEnable;
+        public TexFlipbookFlags Flipbook;
+        public TexRoughness Roughness;
+        public TexPreparation ColorPrep, GreenPrep, BluePrep, AlphaPrep;
+        public TexOperation ColorOp, GreenOp, BlueOp, AlphaOp;
+        public TexTarget ColorTarget, GreenTarget, BlueTarget, AlphaTarget;
+        public TexMask ColorMask, GreenMask, BlueMask, AlphaMask;
+    }
+
+    /// <summary>A render target: colour and depth textures and the viewport on them.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct TargetPara
+    {
+        public TextureHandle ColorBuffer0, ColorBuffer1, ColorBuffer2, ColorBuffer3;
+        public TextureHandle DepthBuffer;
+        public Rect Viewport;
+        public TargetFlag Flags;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct StencilPara
+    {
+        public byte Enable, TwoSidedEnable, Ref, Mask, WriteMask;
+        public StencilOp Fail, ZFail, Pass;
+        public CompareFunc Func;
+        public StencilOp CcwFail, CcwZFail, CcwPass;
+        public CompareFunc CcwFunc;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct MaterialPara
+    {
+        public Vector3 Diffuse, Specular, Ambient, Emissive, Base;
+        public float Power, Alpha;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct LightPara
+    {
+        public LightType Type;
+        public float Intensity;
+        public Vector4 Ambient, Diffuse, Specular;
+        public Vector3 Position, Direction;
+        public float Range, Falloff, Attn0, Attn1, Attn2, Theta, Phi;
+        public ShadowHandle ShadowObject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct FogPara
+    {
+        public LegacyFogEnable enable;
+        public LegacyFogMode legacyMode;
+        public uint color;
+        public float near, far, density, thickness;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct ThickLinePara
+    {
+        public float Width, MinWidth, MaxWidth, UvScale0, UvScale1, UvOffset0, UvOffset1;
+    }
+
+    /// <summary>Shader constants the kernel's code hands to a custom shader.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct CustomShaderPara
+    {
+        public IntPtr VShader;
+        public int VFloatCount, VIntCount, VBoolCount;
+        public uint VBoolData;
+        public IntPtr PShader;
+        public int PFloatCount, PIntCount, PBoolCount;
+        public uint PBoolData;
+    }
+
+    /// <summary>Extra shader constants kept beside a GfxState (saved and restored around a draw).</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct ExtraShaderPara
+    {
+        public IntPtr Data;
+        public int First, Count;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct MultiDrawBatch
+    {
+        public GeometryHandle GeometryHandle;
+        public int FirstSubset, FirstInstance, Count;
+        public int Texture;
+    }
+
+    /// <summary>Many draws of instanced geometry in one call.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct MultiDrawPara
+    {
+        public int BatchCount;
+        public GeometryHandle InstanceGeometry;
+        public int TextureSlot;
+        public VertexFormat Format;
+
+        public unsafe void DrawMulti(MultiDrawBatch[] batches, int subset)
+        {
+            EngineApi.DrawMulti(ref this, batches, subset);
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct AnimRigEvalPara
+    {
+        public int Slice;
+        public float Time, Amount;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct sAnimRigSlice
+    {
+        public float minT, maxT;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct DeviceCaps
+    {
+        public uint MaxVertexIndex;
+        public int MaxTextureSize;
+        public int MaxAnisotropy;
+        public RenderApi Api;
+        /// <summary>Bit n set: PixelFormat n can be used as a texture.</summary>
+        public ulong TextureFormats;
+
+        public bool CanTexture(PixelFormat format)
+        {
+            return (int)format < 64 && (TextureFormats & (1UL << (int)format)) != 0;
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public partial struct AdapterInfo
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string Name;
+        public int Left, Top, Right, Bottom;
+        public int Monitor;
+    }
+
+    /// <summary>What a recording of draws (an effect layer's content) renders into.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct BeginRecordingPara
+    {
+        public ulong OldColorTarget, OldDepthTarget, NewColorTarget, NewDepthTarget;
+        public ReplayFilter Filter;
+        public int Flags;
+    }
+
+    /// <summary>Extra camera data of a replay: mirrors, overridden view and projection.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct RecordingReplayExtra
+    {
+        public Matrix44A MirrorMatrix;
+        public Matrix44A OverrideWs2Cs;
+        public Matrix44 OverrideCs2Ss;
+        public int Flags;
+    }
+
+    /// <summary>A replay of the recorded scene into a target (mirrors, cubemaps, shadows, effect layers).</summary>
+    public partial class RecordingReplay
+    {
+        public RecordingReplayMode Mode;
+        public ReplayFilter Filter;
+        public TargetPara Target;
+        public RecordingReplayExtra Extra;
+        public Matrix44A Matrix = Matrix44A.Identity;
+        public IntPtr IppEngine;
+        public long ClusterClock;
+        public TextureHandle Texture;
+        public int TargetSize;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct ShadowPara
+    {
+        public int Size;
+        public float Bias, SlopeBias, Softness, Range;
+        public Matrix44A Ws2Ls;
+        public Matrix44 Ls2Ss;
+        public int Flags;
+    }
+
+    /// <summary>A web map draw: the world window (map units) shown in the node's window, and how tiles load.</summary>
+    public partial struct WebMapPara
+    {
+        public DRect World, Window;
+        public WebMapSource Source;
+        public WebMapFlags Flags;
+        public float Detail, FadeRange;
+        public int FadeFrames;
+        public WebMapUploadBehavior Upload;
+        public float GuardBand, GuardBandZ;
+        public string StyleSheet, BingKey;
+        public bool Flush;
+        public int TextureSlot;
+        public VertexFormat Format;
+    }
+
+    /// <summary>How a hatch texture is generated from a stroke image.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct HatchGenPara
+    {
+        public int Steps, SizeXY, InputStrokes, Mipmaps, InvertInput, InvertOutput;
+        public HatchGenFlipPattern FlipPattern;
+        public float MaxFill;
+        public uint RandomSeed;
+        public float WidthAvg, WidthRnd, HeightAvg, HeightRnd;
+        public HatchGenStretchMode StretchMode;
+        public int StrokeImageSizeXY, StrokeImageBytesPerPixel;
+    }
+
+    /// <summary>What an NDI or Spout receiver reports: connection, metadata (UTF-8 strings) and memory.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct ReceiverStats
+    {
+        public int Connected, OnProgram, OnPreview;
+        public IntPtr ConnMetaData, FrameMetaData, WebControlURL;
+        public long CPUMemory, GPUMemory;
+    }
+
+    // Vertex layouts the kernel fills: P position, N normal, T texture coordinates, B tangent (with its sign
+    // in w), C colour 0xAARRGGBB.
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct VertexP
+    {
+        public float x, y, z;
+        public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct VertexPT
+    {
+        public float x, y, z, u, v;
+        public void Set(float x, float y, float z, float u, float v) { this.x = x; this.y = y; this.z = z; this.u = u; this.v = v; }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct VertexPC
+    {
+        public float x, y, z;
+        public uint c;
+        public void Set(float x, float y, float z, uint c) { this.x = x; this.y = y; this.z = z; this.c = c; }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct VertexPN
+    {
+        public float x, y, z, nx, ny, nz;
+        public void Set(float x, float y, float z, float nx, float ny, float nz) { this.x = x; this.y = y; this.z = z; this.nx = nx; this.ny = ny; this.nz = nz; }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct VertexPNT
+    {
+        public float x, y, z, nx, ny, nz, u, v;
+        public void Set(float x, float y, float z, float nx, float ny, float nz, float u, float v)
+        {
+            this.x = x; this.y = y; this.z = z; this.nx = nx; this.ny = ny; this.nz = nz; this.u = u; this.v = v;
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct VertexPNBT
+    {
+        public float x, y, z, nx, ny, nz, u, v, bx, by, bz, bw;
+        public void Set(float x, float y, float z, float nx, float ny, float nz, float u, float v, float bx, float by, float bz, float bw)
+        {
+            this.x = x; this.y = y; this.z = z; this.nx = nx; this.ny = ny; this.nz = nz; this.u = u; this.v = v;
+            this.bx = bx; this.by = by; this.bz = bz; this.bw = bw;
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct VertexPNBCT
+    {
+        public float x, y, z, nx, ny, nz;
+        public uint c;
+        public float u, v;
+        public void Set(float x, float y, float z, float nx, float ny, float nz, uint c, float u, float v)
+        {
+            this.x = x; this.y = y; this.z = z; this.nx = nx; this.ny = ny; this.nz = nz; this.c = c; this.u = u; this.v = v;
+        }
+    }
+}
