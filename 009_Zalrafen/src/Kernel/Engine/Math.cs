@@ -72,6 +72,7 @@ namespace Zalrafen.Kernel.Engine
 
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public Vector4(ref Vector4 v) { this = v; }
+        public Vector4(ref Vector40 v) { x = v.x; y = v.y; z = v.z; w = 0; }
         public Vector4(ref Vector3 v, float w) { x = v.x; y = v.y; z = v.z; this.w = w; }
 
         public float X { get { return x; } set { x = value; } }
@@ -295,6 +296,16 @@ namespace Zalrafen.Kernel.Engine
             r.i = m.j;
             r.j = m.i;
             return r;
+        }
+
+        /// <summary>The affine part of a full matrix; its fourth column is dropped.</summary>
+        public static implicit operator Matrix44A(Matrix44 m)
+        {
+            return new Matrix44A
+            {
+                i = new Vector40(m.i.x, m.i.y, m.i.z), j = new Vector40(m.j.x, m.j.y, m.j.z),
+                k = new Vector40(m.k.x, m.k.y, m.k.z), l = new Vector41(m.l.x, m.l.y, m.l.z)
+            };
         }
 
         public float M11 { get { return i.x; } set { i.x = value; } }

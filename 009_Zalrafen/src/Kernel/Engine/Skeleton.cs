@@ -1,7 +1,6 @@
 namespace Zalrafen.Kernel.Engine
 {
     public partial struct vRectangleF { }
-    public partial class GfxState { }
     public partial class IppState { }
     public partial class IppEngine { }
 }
