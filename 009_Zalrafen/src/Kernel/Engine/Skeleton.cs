@@ -1,8 +1,6 @@
 namespace Zalrafen.Kernel.Engine
 {
     public partial struct vRectangleF { }
-    public partial class IppState { }
-    public partial class IppEngine { }
 }
 namespace Zalrafen.Kernel.Engine.Particles { internal static class _Ns { } }
 namespace Zalrafen.Kernel.Engine.Rendering { internal static class _Ns { } }
