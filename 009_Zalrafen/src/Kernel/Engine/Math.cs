@@ -42,6 +42,14 @@ namespace Zalrafen.Kernel.Engine
         public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
         public float Length() { return (float)Math.Sqrt(x * x + y * y + z * z); }
+        public float LengthSquared { get { return x * x + y * y + z * z; } }
+
+        /// <summary>The vector scaled to length 1 (this one stays as it is); a zero vector stays zero.</summary>
+        public Vector3 Normalize()
+        {
+            float l = Length();
+            return l > 0 ? new Vector3(x / l, y / l, z / l) : this;
+        }
 
         /// <summary>A colour 0xRRGGBB as r, g, b in 0..1.</summary>
         public static Vector3 MakeColor(uint rgb)
@@ -63,6 +71,7 @@ namespace Zalrafen.Kernel.Engine
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static Vector3 operator *(Vector3 a, float s) { return new Vector3(a.x * s, a.y * s, a.z * s); }
+        public static Vector3 operator -(Vector3 a) { return new Vector3(-a.x, -a.y, -a.z); }
         public override string ToString() { return string.Format("{0} {1} {2}", x, y, z); }
     }
 
@@ -501,6 +510,80 @@ namespace Zalrafen.Kernel.Engine
 
         /// <summary>A four-character code, first byte lowest.</summary>
         public static uint FourCC(byte a, byte b, byte c, byte d) { return (uint)(a | (b << 8) | (c << 16) | (d << 24)); }
+
+        /// <summary>The points' mean and covariance.</summary>
+        public struct Covariance
+        {
+            public Vector3 Mean;
+            public Matrix33 Matrix;
+        }
+
+        public static Covariance MakeCovarianceMatrix(System.Collections.Generic.IList<Vector3> points)
+        {
+            Covariance c = new Covariance();
+            int n = points.Count;
+            if (n == 0) return c;
+            foreach (Vector3 p in points) c.Mean = c.Mean + p;
+            c.Mean = c.Mean * (1f / n);
+            float xx = 0, xy = 0, xz = 0, yy = 0, yz = 0, zz = 0;
+            foreach (Vector3 p in points)
+            {
+                Vector3 d = p - c.Mean;
+                xx += d.x * d.x; xy += d.x * d.y; xz += d.x * d.z; yy += d.y * d.y; yz += d.y * d.z; zz += d.z * d.z;
+            }
+            float s = 1f / n;
+            c.Matrix.i = new Vector3(xx * s, xy * s, xz * s);
+            c.Matrix.j = new Vector3(xy * s, yy * s, yz * s);
+            c.Matrix.k = new Vector3(xz * s, yz * s, zz * s);
+            return c;
+        }
+
+        /// <summary>Fits a plane to points given by their covariance: center is their mean, the rows of axes
+        /// are the eigenvectors by falling eigenvalue, so axes.k is the plane's normal (Jacobi rotations).</summary>
+        public static void FitPlaneToCovarianceMatrix(ref Covariance cov, ref Vector3 center, ref Matrix33 axes)
+        {
+            double[,] a =
+            {
+                { cov.Matrix.i.x, cov.Matrix.i.y, cov.Matrix.i.z },
+                { cov.Matrix.j.x, cov.Matrix.j.y, cov.Matrix.j.z },
+                { cov.Matrix.k.x, cov.Matrix.k.y, cov.Matrix.k.z },
+            };
+            double[,] v = { { 1, 0, 0 }, { 0, 1, 0 }, { 0, 0, 1 } };
+            for (int sweep = 0; sweep < 50; sweep++)
+            {
+                double off = Math.Abs(a[0, 1]) + Math.Abs(a[0, 2]) + Math.Abs(a[1, 2]);
+                if (off < 1e-12) break;
+                for (int p = 0; p < 2; p++)
+                    for (int q = p + 1; q < 3; q++)
+                    {
+                        if (Math.Abs(a[p, q]) < 1e-15) continue;
+                        double theta = (a[q, q] - a[p, p]) / (2 * a[p, q]);
+                        double tt = Math.Sign(theta == 0 ? 1 : theta) / (Math.Abs(theta) + Math.Sqrt(theta * theta + 1));
+                        double c = 1 / Math.Sqrt(tt * tt + 1), sn = tt * c;
+                        for (int k = 0; k < 3; k++)
+                        {
+                            double akp = a[k, p], akq = a[k, q];
+                            a[k, p] = c * akp - sn * akq; a[k, q] = sn * akp + c * akq;
+                        }
+                        for (int k = 0; k < 3; k++)
+                        {
+                            double apk = a[p, k], aqk = a[q, k];
+                            a[p, k] = c * apk - sn * aqk; a[q, k] = sn * apk + c * aqk;
+                        }
+                        for (int k = 0; k < 3; k++)
+                        {
+                            double vkp = v[k, p], vkq = v[k, q];
+                            v[k, p] = c * vkp - sn * vkq; v[k, q] = sn * vkp + c * vkq;
+                        }
+                    }
+            }
+            int[] order = { 0, 1, 2 };
+            Array.Sort(new[] { -a[0, 0], -a[1, 1], -a[2, 2] }, order);
+            Vector3[] rows = new Vector3[3];
+            for (int r = 0; r < 3; r++) rows[r] = new Vector3((float)v[0, order[r]], (float)v[1, order[r]], (float)v[2, order[r]]);
+            axes.i = rows[0]; axes.j = rows[1]; axes.k = rows[2];
+            center = cov.Mean;
+        }
 
         internal static byte ToByte(float v) { return (byte)(Saturate(v) * 255f + 0.5f); }
     }
