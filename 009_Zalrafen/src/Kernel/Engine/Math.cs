@@ -186,6 +186,7 @@ namespace Zalrafen.Kernel.Engine
 
         public static Matrix44 Mul(ref Matrix44 a, ref Matrix44A b) { Matrix44 bb = b; return Mul(ref a, ref bb); }
         public static Matrix44 Mul(ref Matrix44A a, ref Matrix44 b) { Matrix44 aa = a; return Mul(ref aa, ref b); }
+        public static Matrix44 Mul(ref Matrix44A a, ref Matrix44A b) { Matrix44 aa = a, bb = b; return Mul(ref aa, ref bb); }
 
         public Matrix44 Invert()
         {
@@ -239,6 +240,14 @@ namespace Zalrafen.Kernel.Engine
         {
             i = new Vector40(1, 0, 0), j = new Vector40(0, 1, 0), k = new Vector40(0, 0, 1), l = new Vector41(0, 0, 0)
         };
+
+        /// <summary>The 2D scale and translation as a placement in the xy plane.</summary>
+        public Matrix44A(ref Matrix33ST st)
+        {
+            i = new Vector40(st.s.x, 0, 0); j = new Vector40(0, st.s.y, 0); k = new Vector40(0, 0, 1); l = new Vector41(st.t.x, st.t.y, 0);
+        }
+
+        public Matrix44A(ref Matrix44 m) { this = m; }
 
         /// <summary>Takes the affine part of a SlimDX matrix; the fourth column is dropped.</summary>
         public static Matrix44A FromSlim(ref Slim.Matrix m)
@@ -400,6 +409,8 @@ namespace Zalrafen.Kernel.Engine
 
         public Rect(int x0, int y0, int x1, int y1) { this.x0 = x0; this.y0 = y0; this.x1 = x1; this.y1 = y1; }
 
+        public Rect(float x0, float y0, float x1, float y1) : this((int)x0, (int)y0, (int)x1, (int)y1) { }
+
         public Rect(System.Drawing.Rectangle r) : this(r.Left, r.Top, r.Right, r.Bottom) { }
 
         public static Rect FromSize(int x, int y, int sizeX, int sizeY) { return new Rect(x, y, x + sizeX, y + sizeY); }
@@ -434,6 +445,7 @@ namespace Zalrafen.Kernel.Engine
         public float x0, y0, x1, y1;
 
         public FRect(float x0, float y0, float x1, float y1) { this.x0 = x0; this.y0 = y0; this.x1 = x1; this.y1 = y1; }
+        public FRect(ref Rect r) { x0 = r.x0; y0 = r.y0; x1 = r.x1; y1 = r.y1; }
 
         public static FRect FromSize(float x, float y, float sizeX, float sizeY) { return new FRect(x, y, x + sizeX, y + sizeY); }
 
