@@ -44,6 +44,9 @@ namespace Zalrafen.Kernel.Engine
         public float Length() { return (float)Math.Sqrt(x * x + y * y + z * z); }
         public float LengthSquared { get { return x * x + y * y + z * z; } }
 
+        /// <summary>The distance of the point v from the origin.</summary>
+        public static float Dist(ref Vector3 v) { return v.Length(); }
+
         /// <summary>The vector scaled to length 1 (this one stays as it is); a zero vector stays zero.</summary>
         public Vector3 Normalize()
         {
@@ -93,6 +96,9 @@ namespace Zalrafen.Kernel.Engine
 
         public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public void Set(ref Vector3 v, float w) { x = v.x; y = v.y; z = v.z; this.w = w; }
+
+        /// <summary>The 4D dot product of a position (w 1) and a direction (w 0).</summary>
+        public static float Dot(ref Vector41 p, ref Vector40 d) { return p.x * d.x + p.y * d.y + p.z * d.z; }
 
         /// <summary>The colour as 0xAARRGGBB, each channel clamped to 0..1.</summary>
         public uint GetColor()
