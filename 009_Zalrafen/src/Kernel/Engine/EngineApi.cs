@@ -108,7 +108,8 @@ namespace Zalrafen.Kernel.Engine
         /// <summary>Multisampling the renderer uses for a G-buffer spec: samples from its AA bits, quality 0.</summary>
         public static void GetMultisampling(IppGBufferSpec spec, PixelFormat format, out int samples, out int quality)
         {
-            samples = (spec & IppGBufferSpec.DepthMS8) != 0 ? 8 : (spec & IppGBufferSpec.DepthMS4) != 0 ? 4 : (spec & IppGBufferSpec.DepthMS2) != 0 ? 2 : 1;
+            IppGBufferSpec aa = spec & IppGBufferSpec.AASampleMask;
+            samples = aa == IppGBufferSpec.DepthMS8 ? 8 : aa == IppGBufferSpec.DepthMS4 ? 4 : aa == IppGBufferSpec.DepthMS2 ? 2 : 1;
             quality = 0;
         }
 
