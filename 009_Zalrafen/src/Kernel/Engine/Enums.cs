@@ -1154,31 +1154,17 @@ namespace Zalrafen.Kernel.Engine
     public enum RenderRequirements
     {
         None = 0,
-        Noaa = 1 << 0,
-        NoaaX2 = 1 << 1,
-        NoaaX4 = 1 << 2,
-        NoaaX8 = 1 << 3,
-        Fxaa = 1 << 4,
-        NormalBufferMask = 1 << 5,
-        Image = 1 << 6,
-        HdrBuffer = 1 << 7,
-        HighDeferredDepthComponentView = 1 << 8,
-        HighDeferredDepthBuffer = 1 << 9,
-        SupersampleMask = 1 << 10,
-        SupersampleOff = 1 << 11,
-        SupersampleX2 = 1 << 12,
-        SupersampleX4 = 1 << 13,
-        SupersampleX8 = 1 << 14,
-        CustomResolve = 1 << 15,
-        HdrLighting = 1 << 16,
-        HDR16 = 1 << 17,
-        Alpha = 1 << 18,
-        FrustumCull = 1 << 19,
-        Depth16 = 1 << 20,
-        Clipping = 1 << 21,
-        HDR = 1 << 22,
-        DisableSrgb = 1 << 23,
-        RequireHdr = 1 << 24,
+
+        // antialiasing of the layer (one value of the low bits)
+        Noaa = 1, NoaaX2 = 2, NoaaX4 = 3, NoaaX8 = 4, Fxaa = 5,
+
+        // supersampling (one value of SupersampleMask)
+        SupersampleOff = 0, SupersampleX2 = 1 << 4, SupersampleX4 = 2 << 4, SupersampleX8 = 3 << 4,
+        SupersampleMask = 3 << 4,
+
+        NormalBufferMask = 1 << 8, Image = 1 << 9, HdrBuffer = 1 << 10, HighDeferredDepthComponentView = 1 << 11,
+        HighDeferredDepthBuffer = 1 << 12, CustomResolve = 1 << 13, HdrLighting = 1 << 14, HDR16 = 1 << 15, Alpha = 1 << 16,
+        FrustumCull = 1 << 17, Depth16 = 1 << 18, Clipping = 1 << 19, HDR = 1 << 20, DisableSrgb = 1 << 21, RequireHdr = 1 << 22,
     }
 
     [Flags]
@@ -1503,18 +1489,12 @@ namespace Zalrafen.Kernel.Engine
     public enum ThickLineFlags2
     {
         None = 0,
-        PERel = 1 << 0,
-        PEAbs = 1 << 1,
-        SERel = 1 << 2,
-        SEAbs = 1 << 3,
-        UnscaledPerspectiveLines = 1 << 4,
-        PerspectiveLines = 1 << 5,
-        UnperspectiveLines = 1 << 6,
-        UVAbs0 = 1 << 7,
-        UVAbs1 = 1 << 8,
-        PerspectiveUnscaled = 1 << 9,
-        PerspectiveMask = 1 << 10,
-        UnPerspective = 1 << 11,
+        PERel = 1 << 0, PEAbs = 1 << 1, SERel = 1 << 2, SEAbs = 1 << 3, UVAbs0 = 1 << 4, UVAbs1 = 1 << 5,
+
+        // how lines scale with distance (one value of PerspectiveMask)
+        PerspectiveLines = 1 << 6, UnscaledPerspectiveLines = 2 << 6, UnperspectiveLines = 3 << 6,
+        PerspectiveUnscaled = UnscaledPerspectiveLines, UnPerspective = UnperspectiveLines,
+        PerspectiveMask = 3 << 6,
     }
 
     [Flags]
