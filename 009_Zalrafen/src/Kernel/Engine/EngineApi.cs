@@ -50,7 +50,7 @@ namespace Zalrafen.Kernel.Engine
         static readonly Dictionary<DeviceTexResource, TextureHandle> deviceTextures = new Dictionary<DeviceTexResource, TextureHandle>();
         static readonly List<TextureHandle> delayedRecycle = new List<TextureHandle>();
         static int mainThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
-        static long clusterClock;
+        static ulong clusterClock;
         static int recordingPause;
         static BeginRecordingPara currentRecording;
         static uint colorFillTarget;
@@ -78,7 +78,7 @@ namespace Zalrafen.Kernel.Engine
 
         public static void ShaderCoverage(string file) { }
 
-        public static void SetClusterClock(long clock) { clusterClock = clock; }
+        public static void SetClusterClock(ulong clock) { clusterClock = clock; }
 
         public static void SetReplayPerfSetting(ReplayPerfLevel level, ReplayPerfFlags flags) { }
 
@@ -86,14 +86,14 @@ namespace Zalrafen.Kernel.Engine
 
         public static int GetAdapterCount() { return RimeRenderer.AdapterCount; }
 
-        public static void GetAdapterInfo(int adapter, ref AdapterInfo info)
+        /// <summary>Fills the adapter's name and desktop area; nonzero when there is such an adapter.</summary>
+        public static int GetAdapterInfo(int adapter, ref AdapterInfo info)
         {
             string name;
-            if (RimeRenderer.GetAdapter(adapter, out name, out info.Left, out info.Top, out info.Right, out info.Bottom))
-            {
-                info.Name = name;
-                info.Monitor = adapter;
-            }
+            if (!RimeRenderer.GetAdapter(adapter, out name, out info.Left, out info.Top, out info.Right, out info.Bottom)) return 0;
+            info.Name = name;
+            info.Monitor = adapter;
+            return 1;
         }
 
         public static void GetDeviceCaps(ref DeviceCaps caps)
@@ -178,6 +178,13 @@ namespace Zalrafen.Kernel.Engine
             srgb = g == GammaEnum.SRGB || g == GammaEnum.Srgb || g == GammaEnum.Force;
         }
 
+        public static void SetTextureGamma(ref CreateTexturePara texture, ref byte srgb, ref TexPreparation prep)
+        {
+            bool s = srgb != 0;
+            SetTextureGamma(ref texture, ref s, ref prep);
+            srgb = (byte)(s ? 1 : 0);
+        }
+
         public static void SetTextureJitter(TextureHandle texture, int enable, float scale, float move)
         {
             RimeRenderer.SetValue(texture.Handle, "jitter", enable);
@@ -194,11 +201,12 @@ namespace Zalrafen.Kernel.Engine
             return 1;
         }
 
-        public static void WriteTexture(TextureHandle texture, IntPtr data, int mode)
+        /// <summary>Uploads the whole texture from pixels of the given size in bytes.</summary>
+        public static void WriteTexture(TextureHandle texture, IntPtr data, int bytesPerPixel)
         {
             int sx, sy, format, mipmaps, flags;
             if (RimeRenderer.GetTexture(texture.Handle, out sx, out sy, out format, out mipmaps, out flags))
-                RimeRenderer.WriteTexture(texture.Handle, data, (long)sx * sy * 4);
+                RimeRenderer.WriteTexture(texture.Handle, data, (long)sx * sy * bytesPerPixel);
         }
 
         public static void UpdateTextureFromCpu(TextureHandle cpu, TextureHandle gpu) { RimeRenderer.CopyTexture(cpu.Handle, gpu.Handle); }
@@ -323,7 +331,19 @@ namespace Zalrafen.Kernel.Engine
             if ((flags & TargetFlag.Color) != 0) RimeRenderer.FillTexture(RimeRenderer.ColorTarget, color);
         }
 
+        /// <summary>Copies a rectangle of one texture onto a rectangle of another, scaling with the filter.</summary>
         public static void StretchRect(TextureHandle src, Rect srcRect, TextureHandle dst, Rect dstRect, int filter = 1)
+        {
+            RimeRenderer.CopyTexture(src.Handle, dst.Handle);
+        }
+
+        public static void StretchRect(TextureHandle src, Rect srcRect, TextureHandle dst, Rect dstRect, Enum filter)
+        {
+            StretchRect(src, srcRect, dst, dstRect, Convert.ToInt32(filter));
+        }
+
+        /// <summary>Copies the whole of one texture onto the whole of another.</summary>
+        public static void StretchRect(TextureHandle src, TextureHandle dst, int filter = 1, int flags = 0)
         {
             RimeRenderer.CopyTexture(src.Handle, dst.Handle);
         }

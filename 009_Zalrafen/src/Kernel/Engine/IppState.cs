@@ -308,7 +308,7 @@ namespace Zalrafen.Kernel.Engine
         readonly List<IppState> states = new List<IppState>();
         readonly List<CamOverride> cams = new List<CamOverride>();
         int sizeX, sizeY;
-        long clock;
+        ulong clock;
 
         public IList<IppState> States { get { return states.AsReadOnly(); } }
 
@@ -325,7 +325,7 @@ namespace Zalrafen.Kernel.Engine
             cams.Add(new CamOverride { Ws2Cs = ws2cs, Cs2Ss = cs2ss, Margin = margin });
         }
 
-        public void PrepareExecute(int sizeX, int sizeY, bool measure, long clock)
+        public void PrepareExecute(int sizeX, int sizeY, bool measure, ulong clock)
         {
             this.sizeX = sizeX; this.sizeY = sizeY; this.clock = clock;
             if (measure)

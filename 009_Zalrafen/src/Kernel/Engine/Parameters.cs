@@ -285,7 +285,7 @@ namespace Zalrafen.Kernel.Engine
         public RecordingReplayExtra Extra;
         public Matrix44A Matrix = Matrix44A.Identity;
         public IntPtr IppEngine;
-        public long ClusterClock;
+        public ulong ClusterClock;
         public TextureHandle Texture;
         public int TargetSize;
     }
