@@ -198,15 +198,17 @@ namespace Zalrafen.Kernel.Engine
         public void HeadSsaoDepthPack(params object[] a) { Head("HeadSsaoDepthPack", a); }
         public void HeadSsaoFilter(params object[] a) { Head("HeadSsaoFilter", a); }
 
-        public void HeadDebugPos<T>(IppState source, int depthIndex, ref T cs2ss, float scale) { Head("HeadDebugPos", source, depthIndex, cs2ss, scale); }
+        // Steps that take a block by reference keep a copy of it with their other arguments.
 
-        public void HeadSsaoSample<T>(IppState s0, IppState source, object colorTex, object noise, int samples, int steps, int refine, bool dither,
-            float radius, float maxDepth, float bias, float biasMin, ref T cs2ss)
+        public void HeadDebugPos<T>(object source, object depthIndex, ref T cs2ss, params object[] more) { Head("HeadDebugPos", source, depthIndex, cs2ss, more); }
+
+        public void HeadSsaoSample<T>(object s0, object source, object colorTex, object noise, object samples, object steps, object refine, object dither,
+            object radius, object maxDepth, object bias, object biasMin, ref T cs2ss)
         {
             Head("HeadSsaoSample", s0, source, colorTex, noise, samples, steps, refine, dither, radius, maxDepth, bias, biasMin, cs2ss);
         }
 
-        public void HeadMatrix33<T>(object foreground, object background, object mix, object tint, float pw, float ph, ref T matrix)
+        public void HeadMatrix33<T>(object foreground, object background, object mix, object tint, object pw, object ph, ref T matrix)
         {
             Head("HeadMatrix33", foreground, background, mix, tint, pw, ph, matrix);
         }
@@ -258,27 +260,25 @@ namespace Zalrafen.Kernel.Engine
         public void TailUvNoise(params object[] a) { Add("TailUvNoise", a); }
         public void TailUvPolar(params object[] a) { Add("TailUvPolar", a); }
 
-        public void TailUvMatrix<T>(int tail, ref T matrix) { Add("TailUvMatrix", tail, matrix); }
+        public void TailUvMatrix<T>(object tail, ref T matrix) { Add("TailUvMatrix", tail, matrix); }
 
-        public void TailColorDiffKey(int tail, ref TailColorDiffKeyPara para, object mode) { Add("TailColorDiffKey", tail, para, mode); }
+        public void TailColorDiffKey(object tail, ref TailColorDiffKeyPara para, object mode) { Add("TailColorDiffKey", tail, para, mode); }
 
-        public void TailDropshadowCorrection<T>(int tail, float gamma, ref T target) { Add("TailDropshadowCorrection", tail, gamma, target); }
+        public void TailDropshadowCorrection<T>(object tail, object gamma, ref T target) { Add("TailDropshadowCorrection", tail, gamma, target); }
 
-        public void TailLiftGain<A, B, C, D>(int tail, ref A gamma, ref B offset, ref C lift, ref D gain, bool hdr)
+        public void TailLiftGain<A, B, C, D>(object tail, ref A gamma, ref B offset, ref C lift, ref D gain, params object[] more)
         {
-            Add("TailLiftGain", tail, gamma, offset, lift, gain, hdr);
+            Add("TailLiftGain", tail, gamma, offset, lift, gain, more);
         }
 
-        public void TailBlendTransBorder<T>(int tail, IppState source, IppBlendMode mode, float opacity, ref T matrix, IppSamplerType sampler,
-            bool premultiplied = false, bool gammaNextPass = false)
+        public void TailBlendTransBorder<T>(object tail, object source, object mode, object opacity, ref T matrix, params object[] more)
         {
-            Add("TailBlendTransBorder", tail, source, mode, opacity, matrix, sampler, premultiplied, gammaNextPass);
+            Add("TailBlendTransBorder", tail, source, mode, opacity, matrix, more);
         }
 
-        public void TailBlendShaderBorder<T>(int tail, IppState source, IppBlendMode mode, float opacity, ref T matrix, object sourceRect,
-            float scaleX, float scaleY, IppSamplerType sampler, bool premultiplied, bool gammaNextPass)
+        public void TailBlendShaderBorder<T>(object tail, object source, object mode, object opacity, ref T matrix, params object[] more)
         {
-            Add("TailBlendShaderBorder", tail, source, mode, opacity, matrix, sourceRect, scaleX, scaleY, sampler, premultiplied, gammaNextPass);
+            Add("TailBlendShaderBorder", tail, source, mode, opacity, matrix, more);
         }
 
         // ---- masks ----
@@ -286,10 +286,9 @@ namespace Zalrafen.Kernel.Engine
         public void MaskInvert(params object[] a) { Add("MaskInvert", a); }
         public void MaskVignette(params object[] a) { Add("MaskVignette", a); }
 
-        public void MaskTexture<T>(int tail, IppState groupHead, IppState texture, ref T matrix, float mix, float gain, float offset,
-            IppSamplerType sampler, params object[] more)
+        public void MaskTexture<T>(object tail, object groupHead, object texture, ref T matrix, params object[] more)
         {
-            Add("MaskTexture", tail, groupHead, texture, matrix, mix, gain, offset, sampler, more);
+            Add("MaskTexture", tail, groupHead, texture, matrix, more);
         }
     }
 
