@@ -178,7 +178,8 @@ namespace Zalrafen.Kernel.Engine
             foreach (var f in typeof(GfxState).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
             {
                 if (f.IsInitOnly || f.Name == "self") continue;
-                f.SetValue(this, f.GetValue(o));
+                object v = f.GetValue(o);
+                f.SetValue(this, v is byte[] ? ((byte[])v).Clone() : v);
             }
             self = keep;
         }
