@@ -1,0 +1,205 @@
+// Stand-in for SlimDX.DirectInput (input devices): a plain stand-in that lets callers run. Enumeration finds no
+// input devices; the system keyboard and mouse can be opened but report no input (empty states, no
+// notifications); opening a game controller by its instance fails as it would for a device that is not attached.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace SlimDX.DirectInput
+{
+    public enum DeviceClass { All = 0, Device = 1, Pointer = 2, Keyboard = 3, GameController = 4 }
+    public enum DeviceType { Device = 17, Mouse = 18, Keyboard = 19, Joystick = 20, Gamepad = 21, Driving = 22, Flight = 23, FirstPerson = 24, ControlDevice = 25, ScreenPointer = 26, Remote = 27, Supplemental = 28 }
+    [Flags] public enum DeviceEnumerationFlags { AllDevices = 0, AttachedOnly = 1, ForceFeedback = 0x100, IncludeAliases = 0x10000, IncludePhantoms = 0x20000, IncludeHidden = 0x40000 }
+    [Flags] public enum CooperativeLevel { Exclusive = 1, Nonexclusive = 2, Foreground = 4, Background = 8, NoWinKey = 16 }
+    [Flags] public enum ObjectDeviceType { All = 0, RelativeAxis = 1, AbsoluteAxis = 2, Axis = 3, PushButton = 4, ToggleButton = 8, Button = 12, PointOfViewController = 16, Collection = 64, NoData = 128, ForceFeedbackActuator = 0x1000000, ForceFeedbackEffectTrigger = 0x2000000 }
+
+    public enum Key
+    {
+        D0, D1, D2, D3, D4, D5, D6, D7, D8, D9, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        AbntC1, AbntC2, Apostrophe, Applications, AT, AX, Backspace, Backslash, Calculator, CapsLock, Colon, Comma, Convert, Delete, DownArrow, End, Equals, Escape,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15, Grave, Home, Insert, Kana, Kanji, LeftBracket, LeftControl, LeftArrow, LeftAlt, LeftShift,
+        LeftWindowsKey, Mail, MediaSelect, MediaStop, Minus, Mute, MyComputer, NextTrack, NoConvert, NumberLock, NumberPad0, NumberPad1, NumberPad2, NumberPad3,
+        NumberPad4, NumberPad5, NumberPad6, NumberPad7, NumberPad8, NumberPad9, NumberPadComma, NumberPadEnter, NumberPadEquals, NumberPadMinus, NumberPadPeriod,
+        NumberPadPlus, NumberPadSlash, NumberPadStar, Oem102, PageDown, PageUp, Pause, Period, PlayPause, Power, PreviousTrack, RightBracket, RightControl, Return,
+        RightArrow, RightAlt, RightShift, RightWindowsKey, ScrollLock, Semicolon, Slash, Sleep, Space, Stop, PrintScreen, Tab, Underline, Unlabeled, UpArrow,
+        VolumeDown, VolumeUp, Wake, WebBack, WebFavorites, WebForward, WebHome, WebRefresh, WebSearch, WebStop, Yen, Unknown
+    }
+
+    public class DirectInputException : SlimDXException
+    {
+        public DirectInputException() { }
+        public DirectInputException(string message) : base(message) { }
+        public DirectInputException(Result result) : base(result) { }
+    }
+
+    public class DeviceInstance
+    {
+        public Guid InstanceGuid { get; set; }
+        public Guid ProductGuid { get; set; }
+        public Guid ForceFeedbackDriverGuid { get; set; }
+        public string InstanceName { get; set; }
+        public string ProductName { get; set; }
+        public DeviceType Type { get; set; }
+        public int Subtype { get; set; }
+        public bool HumanInterfaceDevice { get; set; }
+        public short UsagePage { get; set; }
+        public short Usage { get; set; }
+    }
+
+    public class DeviceObjectInstance
+    {
+        public Guid ObjectTypeGuid { get; set; }
+        public int Offset { get; set; }
+        public ObjectDeviceType ObjectType { get; set; }
+        public string Name { get; set; }
+        public int Usage { get; set; }
+        public int UsagePage { get; set; }
+    }
+
+    public class ObjectProperties
+    {
+        public int LowerRange { get; private set; }
+        public int UpperRange { get; private set; }
+        public int DeadZone { get; set; }
+        public int Saturation { get; set; }
+        public int Granularity => 1;
+        public void SetRange(int lowerRange, int upperRange) { LowerRange = lowerRange; UpperRange = upperRange; }
+    }
+
+    public class DeviceProperties
+    {
+        public int BufferSize { get; set; }
+        public bool AutoCenter { get; set; }
+        public int AxisMode { get; set; }
+        public int DeadZone { get; set; }
+        public int Saturation { get; set; }
+        public int ForceFeedbackGain { get; set; }
+        public string ProductName { get; set; }
+        public string InstanceName { get; set; }
+        public void SetRange(int lowerRange, int upperRange) { }
+    }
+
+    public class Capabilities
+    {
+        public int AxesCount { get; set; }
+        public int ButtonCount { get; set; }
+        public int PovCount { get; set; }
+        public DeviceType Type { get; set; }
+        public bool IsAttached { get; set; } = true;
+    }
+
+    public class DirectInput : ComObject
+    {
+        public DirectInput() { }
+        public IList<DeviceInstance> GetDevices() => new List<DeviceInstance>();
+        public IList<DeviceInstance> GetDevices(DeviceClass deviceClass, DeviceEnumerationFlags flags) => new List<DeviceInstance>();
+        public IList<DeviceInstance> GetDevices(DeviceType deviceType, DeviceEnumerationFlags flags) => new List<DeviceInstance>();
+        public bool IsDeviceAttached(Guid device) => false;
+        public Result RunControlPanel() => Result.Ok;
+        public Result RunControlPanel(Control parent) => Result.Ok;
+    }
+
+    public static class SystemGuid
+    {
+        public static readonly Guid Keyboard = new Guid("6F1D2B61-D5A0-11CF-BFC7-444553540000");
+        public static readonly Guid Mouse = new Guid("6F1D2B60-D5A0-11CF-BFC7-444553540000");
+    }
+
+    /// <summary>An opened device: accepts its setup calls and reports an empty state.</summary>
+    public abstract class Device : ComObject
+    {
+        readonly Dictionary<int, ObjectProperties> objectProperties = new Dictionary<int, ObjectProperties>();
+        protected Device(DirectInput directInput, Guid subsystem, DeviceType type, string name)
+        {
+            Information = new DeviceInstance { InstanceGuid = subsystem, ProductGuid = subsystem, InstanceName = name, ProductName = name, Type = type };
+            Capabilities = new Capabilities { Type = type };
+        }
+        public DeviceInstance Information { get; }
+        public Capabilities Capabilities { get; }
+        public DeviceProperties Properties { get; } = new DeviceProperties();
+        public bool Acquired { get; private set; }
+        public Result SetCooperativeLevel(Control control, CooperativeLevel flags) => Result.Ok;
+        public Result SetCooperativeLevel(IntPtr handle, CooperativeLevel flags) => Result.Ok;
+        public Result SetNotification(WaitHandle eventHandle) => Result.Ok;
+        public Result SetDataFormat<T>() where T : struct => Result.Ok;
+        public Result Acquire() { Acquired = true; return Result.Ok; }
+        public Result Unacquire() { Acquired = false; return Result.Ok; }
+        public Result Poll() => Result.Ok;
+        public Result RunControlPanel() => Result.Ok;
+        public IList<DeviceObjectInstance> GetObjects() => new List<DeviceObjectInstance>();
+        public IList<DeviceObjectInstance> GetObjects(ObjectDeviceType objectType) => new List<DeviceObjectInstance>();
+        public ObjectProperties GetObjectPropertiesById(int objectId)
+        {
+            if (!objectProperties.TryGetValue(objectId, out var p)) objectProperties[objectId] = p = new ObjectProperties();
+            return p;
+        }
+        public ObjectProperties GetObjectPropertiesByName(string name) => GetObjectPropertiesById(name?.GetHashCode() ?? 0);
+    }
+
+    public class Keyboard : Device
+    {
+        public Keyboard(DirectInput directInput) : base(directInput, SystemGuid.Keyboard, DeviceType.Keyboard, "Keyboard") { }
+        public KeyboardState GetCurrentState() => new KeyboardState();
+        public Result GetCurrentState(ref KeyboardState state) { state = new KeyboardState(); return Result.Ok; }
+        public IList<KeyboardState> GetBufferedData() => new List<KeyboardState>();
+    }
+
+    public class Mouse : Device
+    {
+        public Mouse(DirectInput directInput) : base(directInput, SystemGuid.Mouse, DeviceType.Mouse, "Mouse") { }
+        public MouseState GetCurrentState() => new MouseState();
+        public Result GetCurrentState(ref MouseState state) { state = new MouseState(); return Result.Ok; }
+        public IList<MouseState> GetBufferedData() => new List<MouseState>();
+    }
+
+    public class Joystick : Device
+    {
+        public Joystick(DirectInput directInput, Guid device) : base(directInput, device, DeviceType.Gamepad, "Joystick")
+        {
+            if (!directInput.IsDeviceAttached(device)) throw new DirectInputException("The game controller is not attached.");
+        }
+        public JoystickState GetCurrentState() => new JoystickState();
+        public Result GetCurrentState(ref JoystickState state) { state = new JoystickState(); return Result.Ok; }
+        public IList<JoystickState> GetBufferedData() => new List<JoystickState>();
+    }
+
+    public class KeyboardState
+    {
+        readonly HashSet<Key> pressed = new HashSet<Key>();
+        public KeyboardState() { }
+        public IList<Key> AllKeys => (Key[])Enum.GetValues(typeof(Key));
+        public IList<Key> PressedKeys => new List<Key>(pressed);
+        public IList<Key> ReleasedKeys { get { var r = new List<Key>(AllKeys); r.RemoveAll(pressed.Contains); return r; } }
+        public bool IsPressed(Key key) => pressed.Contains(key);
+        public bool IsReleased(Key key) => !pressed.Contains(key);
+    }
+
+    public class MouseState
+    {
+        readonly bool[] buttons = new bool[8];
+        public int X { get; set; }
+        public int Y { get; set; }
+        public int Z { get; set; }
+        public bool[] GetButtons() => (bool[])buttons.Clone();
+        public bool IsPressed(int button) => buttons[button];
+        public bool IsReleased(int button) => !buttons[button];
+    }
+
+    public class JoystickState
+    {
+        readonly bool[] buttons = new bool[128];
+        readonly int[] pov = { -1, -1, -1, -1 };
+        public int X { get; set; }
+        public int Y { get; set; }
+        public int Z { get; set; }
+        public int RotationX { get; set; }
+        public int RotationY { get; set; }
+        public int RotationZ { get; set; }
+        public int[] GetSliders() => new int[2];
+        public int[] GetPointOfViewControllers() => (int[])pov.Clone();
+        public bool[] GetButtons() => (bool[])buttons.Clone();
+        public bool IsPressed(int button) => buttons[button];
+        public bool IsReleased(int button) => !buttons[button];
+    }
+}

@@ -1,0 +1,219 @@
+// Stand-in for SlimDX.DirectSound (the sound device): a plain stand-in that lets callers run. Enumeration finds
+// the primary sound driver and one output device, and no capture devices; buffers hold the bytes written to
+// them, and a playing buffer's position advances with the clock at the format's byte rate; nothing is heard.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Windows.Forms;
+using SlimDX.Multimedia;
+
+namespace SlimDX.DirectSound
+{
+    public enum CooperativeLevel { Normal = 1, Priority = 2, Exclusive = 3, WritePrimary = 4 }
+    [Flags] public enum BufferFlags { None = 0, PrimaryBuffer = 1, Static = 2, LocateInHardware = 4, LocateInSoftware = 8, Control3D = 0x10, ControlFrequency = 0x20, ControlPan = 0x40, ControlVolume = 0x80, ControlPositionNotify = 0x100, ControlEffects = 0x200, StickyFocus = 0x4000, GlobalFocus = 0x8000, GetCurrentPosition2 = 0x10000, Mute3DAtMaxDistance = 0x20000, Defer = 0x40000 }
+    [Flags] public enum LockFlags { None = 0, FromWriteCursor = 1, EntireBuffer = 2 }
+    [Flags] public enum PlayFlags { None = 0, Looping = 1, LocateInHardware = 2, LocateInSoftware = 4, TerminateByTime = 8, TerminateByDistance = 16, TerminateByPriority = 32 }
+    [Flags] public enum SoundStatus { None = 0, Playing = 1, BufferLost = 2, Looping = 4, LocatedInHardware = 8, LocatedInSoftware = 16, Terminated = 32 }
+    public enum Mode3D { Normal = 0, HeadRelative = 1, Disable = 2 }
+
+    public class DirectSoundException : SlimDXException
+    {
+        public DirectSoundException(string message) : base(message) { }
+    }
+
+    public class DeviceInformation
+    {
+        public Guid DriverGuid { get; set; }
+        public string Description { get; set; }
+        public string ModuleName { get; set; }
+    }
+
+    public class DeviceCollection : List<DeviceInformation> { }
+
+    public class Capabilities
+    {
+        public bool Certified => true;
+        public bool EmulatedDriver => false;
+        public int MaxHardwareMixingAllBuffers => 0;
+        public int FreeHardwareMemoryBytes => 0;
+        public int TotalHardwareMemoryBytes => 0;
+        public int MinSecondarySampleRate => 100;
+        public int MaxSecondarySampleRate => 200000;
+    }
+
+    public class BufferCapabilities
+    {
+        public BufferFlags Flags { get; set; }
+        public int BufferSize { get; set; }
+        public bool ControlEffects => (Flags & BufferFlags.ControlEffects) != 0;
+        public bool Control3D => (Flags & BufferFlags.Control3D) != 0;
+        public bool ControlVolume => (Flags & BufferFlags.ControlVolume) != 0;
+        public bool ControlPan => (Flags & BufferFlags.ControlPan) != 0;
+    }
+
+    public class SoundBufferDescription
+    {
+        public int SizeInBytes { get; set; }
+        public BufferFlags Flags { get; set; }
+        public WaveFormat Format { get; set; }
+        public Guid AlgorithmFor3D { get; set; }
+    }
+
+    public class DirectSound : ComObject
+    {
+        public DirectSound() : this(Guid.Empty) { }
+        public DirectSound(Guid device) { Device = device; }
+        public Guid Device { get; }
+        public Capabilities Capabilities { get; } = new Capabilities();
+        public Result SetCooperativeLevel(IntPtr windowHandle, CooperativeLevel cooperativeLevel) => Result.Ok;
+        public Result SetCooperativeLevel(Control control, CooperativeLevel cooperativeLevel) => Result.Ok;
+        public Result Compact() => Result.Ok;
+        public static DeviceCollection GetDevices() => new DeviceCollection
+        {
+            new DeviceInformation { DriverGuid = Guid.Empty, Description = "Primary Sound Driver", ModuleName = "" },
+            new DeviceInformation { DriverGuid = new Guid("b9a47a5e-6d12-4b7c-9f39-1f6b3c0e2a01"), Description = "Stand-in audio output", ModuleName = "standin.sys" },
+        };
+    }
+
+    public class DirectSoundCapture : ComObject
+    {
+        public DirectSoundCapture() { }
+        public DirectSoundCapture(Guid device) { }
+        public static DeviceCollection GetDevices() => new DeviceCollection();
+    }
+
+    public abstract class SoundBuffer : ComObject
+    {
+        byte[] data;
+        readonly Stopwatch clock = new Stopwatch();
+        int startPosition;
+        bool looping;
+
+        protected SoundBuffer(DirectSound device, SoundBufferDescription description)
+        {
+            Device = device;
+            Format = description.Format ?? new WaveFormat();
+            data = new byte[Math.Max(0, description.SizeInBytes)];
+            Capabilities = new BufferCapabilities { Flags = description.Flags, BufferSize = data.Length };
+        }
+
+        public DirectSound Device { get; }
+        public WaveFormat Format { get; private set; }
+        public BufferCapabilities Capabilities { get; }
+        public int Volume { get; set; }
+        public int Pan { get; set; }
+        public int Frequency { get; set; }
+
+        int Position
+        {
+            get
+            {
+                if (!clock.IsRunning || data.Length == 0) return startPosition;
+                long bytes = (long)(clock.Elapsed.TotalSeconds * Math.Max(1, Format.AverageBytesPerSecond));
+                long p = startPosition + bytes - bytes % Math.Max(1, (int)Format.BlockAlignment);
+                if (looping) return (int)(p % data.Length);
+                if (p >= data.Length) { clock.Reset(); startPosition = 0; return 0; }
+                return (int)p;
+            }
+        }
+        public int CurrentPlayPosition { get => Position; set { startPosition = value; if (clock.IsRunning) clock.Restart(); } }
+        public int CurrentWritePosition => Position;
+        public SoundStatus Status
+        {
+            get
+            {
+                int unused = Position;
+                return clock.IsRunning ? SoundStatus.Playing | (looping ? SoundStatus.Looping : 0) | SoundStatus.LocatedInSoftware : SoundStatus.None;
+            }
+        }
+
+        public Result Play(int priority, PlayFlags flags)
+        {
+            looping = (flags & PlayFlags.Looping) != 0;
+            clock.Restart();
+            return Result.Ok;
+        }
+        public Result Stop()
+        {
+            startPosition = Position;
+            clock.Reset();
+            return Result.Ok;
+        }
+        public Result Restore() => Result.Ok;
+        public Result SetFormat(WaveFormat format) { Format = format; return Result.Ok; }
+
+        public Result Write<T>(T[] source, int bufferOffset, LockFlags flags) where T : struct => Write(source, 0, source.Length, bufferOffset, flags);
+        public Result Write<T>(T[] source, int startIndex, int count, int bufferOffset, LockFlags flags) where T : struct
+        {
+            int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
+            if ((flags & LockFlags.EntireBuffer) != 0) bufferOffset = 0;
+            if ((flags & LockFlags.FromWriteCursor) != 0) bufferOffset = CurrentWritePosition;
+            var bytes = new byte[count * size];
+            var h = System.Runtime.InteropServices.GCHandle.Alloc(source, System.Runtime.InteropServices.GCHandleType.Pinned);
+            try { System.Runtime.InteropServices.Marshal.Copy(h.AddrOfPinnedObject() + startIndex * size, bytes, 0, bytes.Length); }
+            finally { h.Free(); }
+            for (int i = 0; i < bytes.Length && data.Length > 0; i++) data[(bufferOffset + i) % data.Length] = bytes[i];
+            return Result.Ok;
+        }
+        public Result Read<T>(T[] destination, int bufferOffset, LockFlags flags) where T : struct => Read(destination, 0, destination.Length, bufferOffset, flags);
+        public Result Read<T>(T[] destination, int startIndex, int count, int bufferOffset, LockFlags flags) where T : struct
+        {
+            int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
+            if ((flags & LockFlags.EntireBuffer) != 0) bufferOffset = 0;
+            var bytes = new byte[count * size];
+            for (int i = 0; i < bytes.Length && data.Length > 0; i++) bytes[i] = data[(bufferOffset + i) % data.Length];
+            var h = System.Runtime.InteropServices.GCHandle.Alloc(destination, System.Runtime.InteropServices.GCHandleType.Pinned);
+            try { System.Runtime.InteropServices.Marshal.Copy(bytes, 0, h.AddrOfPinnedObject() + startIndex * size, bytes.Length); }
+            finally { h.Free(); }
+            return Result.Ok;
+        }
+    }
+
+    public class SecondarySoundBuffer : SoundBuffer
+    {
+        public SecondarySoundBuffer(DirectSound device, SoundBufferDescription description) : base(device, description) { }
+        public Result SetNotificationPositions(NotificationPosition[] positions) => Result.Ok;
+    }
+
+    public class PrimarySoundBuffer : SoundBuffer
+    {
+        public PrimarySoundBuffer(DirectSound device, SoundBufferDescription description) : base(device, description) { }
+    }
+
+    public struct NotificationPosition
+    {
+        public int Offset { get; set; }
+        public System.Threading.WaitHandle Event { get; set; }
+    }
+
+    /// <summary>The 3D parameters of a buffer, kept as set.</summary>
+    public class SoundBuffer3D : ComObject
+    {
+        public SoundBuffer3D(SoundBuffer buffer) { Buffer = buffer; }
+        public SoundBuffer Buffer { get; }
+        public Vector3 Position { get; set; }
+        public Vector3 Velocity { get; set; }
+        public float MinDistance { get; set; } = 1;
+        public float MaxDistance { get; set; } = 1e9f;
+        public Mode3D Mode { get; set; }
+        public int InsideConeAngle { get; set; } = 360;
+        public int OutsideConeAngle { get; set; } = 360;
+        public int ConeOutsideVolume { get; set; }
+        public Vector3 ConeOrientation { get; set; } = new Vector3(0, 0, 1);
+    }
+
+    /// <summary>The listener's 3D parameters, kept as set.</summary>
+    public class SoundListener3D : ComObject
+    {
+        public SoundListener3D(PrimarySoundBuffer buffer) { }
+        public Vector3 Position { get; set; }
+        public Vector3 Velocity { get; set; }
+        public Vector3 FrontOrientation { get; set; } = new Vector3(0, 0, 1);
+        public Vector3 TopOrientation { get; set; } = new Vector3(0, 1, 0);
+        public float DistanceFactor { get; set; } = 1;
+        public float DopplerFactor { get; set; } = 1;
+        public float RolloffFactor { get; set; } = 1;
+        public bool Deferred { get; set; }
+        public Result CommitDeferredSettings() => Result.Ok;
+    }
+}
