@@ -181,21 +181,3 @@ namespace SlimDX
         public static System.Collections.ObjectModel.ReadOnlyCollection<ComObject> Objects => new System.Collections.ObjectModel.ReadOnlyCollection<ComObject>(new ComObject[0]);
     }
 }
-
-namespace SlimDX
-{
-    /// <summary>A float rectangle (left, top, width, height).</summary>
-    [Serializable, StructLayout(LayoutKind.Sequential, Pack = 4)]
-    public struct RectangleF
-    {
-        public RectangleF(float x, float y, float width, float height) { X = x; Y = y; Width = width; Height = height; }
-        public float X { get; set; }
-        public float Y { get; set; }
-        public float Width { get; set; }
-        public float Height { get; set; }
-        public float Left => X;
-        public float Top => Y;
-        public float Right => X + Width;
-        public float Bottom => Y + Height;
-    }
-}
