@@ -117,6 +117,21 @@ namespace Microsoft.DirectX.Direct3D
         public Version PixelShaderVersion => new Version(3, 0);
         public DeviceType DeviceType { get; set; }
         public int AdapterOrdinal { get; set; }
+        public DriverCaps DriverCaps => new DriverCaps();
+        public TextureCaps TextureCaps => new TextureCaps();
+    }
+
+    public struct DriverCaps
+    {
+        public bool CanAutoGenerateMipMap => true;
+        public bool SupportsDynamicTextures => true;
+    }
+
+    public struct TextureCaps
+    {
+        public bool SupportsSquareOnly => false;
+        public bool SupportsPower2 => false;
+        public bool SupportsNonPower2Conditional => false;
     }
 
     public struct DisplayMode
