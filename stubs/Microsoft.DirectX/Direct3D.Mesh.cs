@@ -147,6 +147,25 @@ namespace Microsoft.DirectX.Direct3D
         public void Dispose() { if (Disposed) return; VertexBuffer.Dispose(); IndexBuffer.Dispose(); Disposed = true; }
     }
 
+    /// <summary>Screen-space line drawing: accepts its calls and keeps its settings; draws nothing.</summary>
+    public class Line : IDisposable
+    {
+        public Line(Device device) { Device = device; }
+        public Device Device { get; }
+        public float Width { get; set; } = 1;
+        public bool Antialias { get; set; }
+        public int Pattern { get; set; } = -1;
+        public float PatternScale { get; set; } = 1;
+        public bool GlLines { get; set; }
+        public bool Drawing { get; private set; }
+        public void Begin() { Drawing = true; }
+        public void Draw(Vector2[] vertexList, System.Drawing.Color color) { }
+        public void Draw(Vector2[] vertexList, int color) { }
+        public void DrawTransform(Vector3[] vertexList, Matrix transform, System.Drawing.Color color) { }
+        public void End() { Drawing = false; }
+        public void Dispose() { }
+    }
+
     /// <summary>The fixed vertex layouts.</summary>
     public static class CustomVertex
     {

@@ -294,6 +294,17 @@ namespace SlimDX.Direct3D9
         }
     }
 
+    /// <summary>A skinned mesh's subset and the bones that influence it.</summary>
+    public class BoneCombination
+    {
+        public int AttributeId { get; set; }
+        public int FaceStart { get; set; }
+        public int FaceCount { get; set; }
+        public int VertexStart { get; set; }
+        public int VertexCount { get; set; }
+        public int[] BoneIds { get; set; }
+    }
+
     public class EffectDefault { public string ParameterName { get; set; } public DataStream Value { get; set; } }
     public class EffectInstance
     {
