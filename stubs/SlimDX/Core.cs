@@ -154,7 +154,7 @@ namespace SlimDX
     {
         public bool Disposed { get; private set; }
         public object Tag { get; set; }
-        public IntPtr ComPointer => IntPtr.Zero;
+        public IntPtr ComPointer { get; protected internal set; }
         public string CreationSource => string.Empty;
         public event EventHandler Disposing;
         public void Dispose()
@@ -166,6 +166,15 @@ namespace SlimDX
             GC.SuppressFinalize(this);
         }
         protected virtual void Dispose(bool disposing) { }
+    }
+
+    /// <summary>Thrown when shader or effect source does not compile.</summary>
+    [Serializable]
+    public class CompilationException : Exception
+    {
+        public CompilationException() { }
+        public CompilationException(string message) : base(message) { }
+        public CompilationException(string message, Exception inner) : base(message, inner) { }
     }
 
     public static class Configuration

@@ -269,6 +269,8 @@ namespace SlimDX.Direct3D9
             }
             return t;
         }
+        /// <summary>Wraps a texture that native code made; the stand-in's wrapper has one 1x1 level and keeps the pointer.</summary>
+        public static Texture FromPointer(IntPtr pointer) => new Texture(null, 1, 1, 1, Usage.None, Format.A8R8G8B8, Pool.Default) { ComPointer = pointer };
         public static Result ComputeNormalMap(Texture texture, Texture sourceTexture, int flags, int channel, float amplitude) => Result.Ok;
     }
 
@@ -289,6 +291,8 @@ namespace SlimDX.Direct3D9
         public SurfaceDescription GetLevelDescription(int level) => faces[0, level].Description;
         public DataRectangle LockRectangle(CubeMapFace face, int level, LockFlags flags) => faces[(int)face, level].LockRectangle(flags);
         public Result UnlockRectangle(CubeMapFace face, int level) => faces[(int)face, level].UnlockRectangle();
+        /// <summary>Wraps a cube texture that native code made; the stand-in's wrapper has 1x1 faces and keeps the pointer.</summary>
+        public static CubeTexture FromPointer(IntPtr pointer) => new CubeTexture(null, 1, 1, Usage.None, Format.A8R8G8B8, Pool.Default) { ComPointer = pointer };
         public static CubeTexture FromFile(Device device, string fileName)
         {
             using (var bmp = new Bitmap(fileName))

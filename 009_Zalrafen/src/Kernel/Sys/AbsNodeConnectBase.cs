@@ -3,7 +3,6 @@ using SV2    = SlimDX.Vector2;
 using SV3    = SlimDX.Vector3;
 using SV4    = SlimDX.Vector4;
 using SC     = SlimDX.Color4;
-using SR     = SlimDX.RectangleF;
 
 using VDevice       = Zalrafen.Kernel.Gfx.VDevice;
 using VRenderer     = Zalrafen.Kernel.Gfx.VRenderer;
