@@ -3,13 +3,8 @@
 namespace SlimDX.Direct3D11
 {
     public enum MapMode { Read = 1, Write = 2, ReadWrite = 3, WriteDiscard = 4, WriteNoOverwrite = 5 }
-    public enum DriverType { Unknown = 0, Hardware = 1, Reference = 2, Null = 3, Software = 4, Warp = 5 }
 
-    public class Device : ComObject
-    {
-        public Device(DriverType driverType) { DriverType = driverType; }
-        public DriverType DriverType { get; }
-    }
+    public class Device : ComObject { }
 }
 
 namespace SlimDX.Direct2D
