@@ -10,6 +10,7 @@ namespace Microsoft.DirectX.Direct3D
     public class Mesh : IDisposable
     {
         readonly VertexElement[] declaration;
+        readonly int stride;
         int[] attributes;
 
         public Mesh(int numFaces, int numVertices, MeshFlags options, VertexElement[] declaration, Device device)
@@ -17,9 +18,9 @@ namespace Microsoft.DirectX.Direct3D
             Device = device; Options = options; NumberFaces = numFaces; NumberVertices = numVertices;
             this.declaration = declaration.TakeWhile(e => e.Stream != 255).ToArray();
             VertexFormat = FormatOf(this.declaration);
-            NumberBytesPerVertex = this.declaration.Length == 0 ? 0 : this.declaration.Max(e => e.Offset + Size(e.DeclarationType));
+            stride = this.declaration.Length == 0 ? 0 : this.declaration.Max(e => e.Offset + Size(e.DeclarationType));
             bool use32 = (options & MeshFlags.Use32Bit) != 0;
-            VertexBuffer = new VertexBuffer(device, numVertices * NumberBytesPerVertex, Usage.None, VertexFormat, Pool.SystemMemory);
+            VertexBuffer = new VertexBuffer(device, numVertices * stride, Usage.None, VertexFormat, Pool.SystemMemory);
             IndexBuffer = new IndexBuffer(use32 ? typeof(int) : typeof(short), numFaces * 3, device, Usage.None, Pool.SystemMemory);
             attributes = new int[numFaces];
         }
@@ -30,7 +31,6 @@ namespace Microsoft.DirectX.Direct3D
         public MeshFlags Options { get; }
         public int NumberFaces { get; }
         public int NumberVertices { get; }
-        public int NumberBytesPerVertex { get; }
         public VertexFormats VertexFormat { get; }
         public VertexElement[] Declaration => declaration.Concat(new[] { VertexElement.VertexDeclarationEnd }).ToArray();
         public VertexBuffer VertexBuffer { get; }
@@ -40,8 +40,6 @@ namespace Microsoft.DirectX.Direct3D
         public int[] LockAttributeBufferArray(LockFlags flags) => (int[])attributes.Clone();
         public void UnlockAttributeBuffer(int[] dataAttribute) { if (dataAttribute != null) Array.Copy(dataAttribute, attributes, Math.Min(dataAttribute.Length, attributes.Length)); }
         public void UnlockAttributeBuffer() { }
-        public void SetVertexBufferData(object data, LockFlags flags) => VertexBuffer.SetData(data, 0, flags);
-        public void SetIndexBufferData(object data, LockFlags flags) => IndexBuffer.SetData(data, 0, flags);
         public void DrawSubset(int attributeID) { }
 
         int Index(int i) => IndexBuffer.SixteenBit ? (ushort)BitConverter.ToInt16(IndexBuffer.Bytes, i * 2) : BitConverter.ToInt32(IndexBuffer.Bytes, i * 4);
@@ -56,7 +54,7 @@ namespace Microsoft.DirectX.Direct3D
                     var s = this.declaration.FirstOrDefault(e => e.DeclarationUsage == d.DeclarationUsage && e.UsageIndex == d.UsageIndex && e.DeclarationType != DeclarationType.Unused);
                     int size = Math.Min(Size(s.DeclarationType), Size(d.DeclarationType));
                     if (size == 0 || (s.DeclarationUsage != d.DeclarationUsage)) continue;
-                    Buffer.BlockCopy(VertexBuffer.Bytes, v * NumberBytesPerVertex + s.Offset, m.VertexBuffer.Bytes, v * m.NumberBytesPerVertex + d.Offset, size);
+                    Buffer.BlockCopy(VertexBuffer.Bytes, v * stride + s.Offset, m.VertexBuffer.Bytes, v * m.stride + d.Offset, size);
                 }
             int isz = IndexBuffer.SixteenBit ? 2 : 4;
             if (m.IndexBuffer.SixteenBit == IndexBuffer.SixteenBit) Buffer.BlockCopy(IndexBuffer.Bytes, 0, m.IndexBuffer.Bytes, 0, NumberFaces * 3 * isz);
@@ -74,7 +72,7 @@ namespace Microsoft.DirectX.Direct3D
             var tan = tangentIndex >= 0 ? E(DeclarationUsage.Tangent, tangentIndex) : null;
             var bin = binormIndex >= 0 ? E(DeclarationUsage.BiNormal, binormIndex) : null;
             if (pos == null || uv == null || (tan == null && bin == null)) return;
-            byte[] vb = VertexBuffer.Bytes; int stride = NumberBytesPerVertex;
+            byte[] vb = VertexBuffer.Bytes;
             float F(int v, VertexElement e, int k) => BitConverter.ToSingle(vb, v * stride + e.Offset + k * 4);
             Vector3 P(int v) => new Vector3(F(v, pos.Value, 0), F(v, pos.Value, 1), F(v, pos.Value, 2));
             var ts = new Vector3[NumberVertices]; var bs = new Vector3[NumberVertices];
@@ -153,16 +151,10 @@ namespace Microsoft.DirectX.Direct3D
         public Line(Device device) { Device = device; }
         public Device Device { get; }
         public float Width { get; set; } = 1;
-        public bool Antialias { get; set; }
-        public int Pattern { get; set; } = -1;
-        public float PatternScale { get; set; } = 1;
-        public bool GlLines { get; set; }
-        public bool Drawing { get; private set; }
-        public void Begin() { Drawing = true; }
+        public void Begin() { }
         public void Draw(Vector2[] vertexList, System.Drawing.Color color) { }
         public void Draw(Vector2[] vertexList, int color) { }
-        public void DrawTransform(Vector3[] vertexList, Matrix transform, System.Drawing.Color color) { }
-        public void End() { Drawing = false; }
+        public void End() { }
         public void Dispose() { }
     }
 

@@ -19,7 +19,6 @@ namespace Microsoft.DirectX.Direct3D
         public virtual ResourceType Type => ResourceType.Surface;
         public event EventHandler Disposing;
         public void Dispose() { if (Disposed) return; Disposing?.Invoke(this, EventArgs.Empty); Disposed = true; }
-        public void PreLoad() { }
     }
 
     static class Pixels
@@ -67,12 +66,6 @@ namespace Microsoft.DirectX.Direct3D
         }
         public void UnlockRectangle() { locked?.Dispose(); locked = null; }
 
-        public Graphics GetGraphics() { gdi = ToBitmap(); return gdiGraphics = Graphics.FromImage(gdi); }
-        public void ReleaseGraphics()
-        {
-            if (gdi == null) return;
-            gdiGraphics.Dispose(); FromBitmap(gdi); gdi.Dispose(); gdi = null; gdiGraphics = null;
-        }
         Bitmap gdi; Graphics gdiGraphics;
 
         internal void Fill(int argb)
@@ -131,9 +124,6 @@ namespace Microsoft.DirectX.Direct3D
     {
         protected BaseTexture(Device device) : base(device) { }
         public abstract int LevelCount { get; }
-        public int LevelOfDetail { get; set; }
-        public TextureFilter AutoGenerateFilterType { get; set; } = TextureFilter.Linear;
-        public void GenerateMipSubLevels() { }
         internal static int Levels(int levels, int w, int h)
         {
             if (levels > 0) return levels;
@@ -159,12 +149,10 @@ namespace Microsoft.DirectX.Direct3D
         public override int LevelCount => levels.Length;
         public override ResourceType Type => ResourceType.Texture;
         public Surface GetSurfaceLevel(int level) => levels[level];
-        public SurfaceDescription GetLevelDescription(int level) => levels[level].Description;
         public GraphicsStream LockRectangle(int level, LockFlags flags, out int pitch) => levels[level].LockRectangle(flags, out pitch);
         public GraphicsStream LockRectangle(int level, LockFlags flags) => levels[level].LockRectangle(flags, out int _);
         public GraphicsStream LockRectangle(int level, Rectangle rect, LockFlags flags, out int pitch) => levels[level].LockRectangle(rect, flags, out pitch);
         public void UnlockRectangle(int level) => levels[level].UnlockRectangle();
-        public void AddDirtyRectangle() { }
         public static Texture FromBitmap(Device device, Bitmap image, Usage usage, Pool pool) => new Texture(device, image, usage, pool);
         public static Texture FromStream(Device device, Stream data, Usage usage, Pool pool) => new Texture(device, data, usage, pool);
     }
@@ -181,7 +169,6 @@ namespace Microsoft.DirectX.Direct3D
         public override int LevelCount => faces.GetLength(1);
         public override ResourceType Type => ResourceType.CubeTexture;
         public Surface GetCubeMapSurface(CubeMapFace face, int level) => faces[(int)face, level];
-        public SurfaceDescription GetLevelDescription(int level) => faces[0, level].Description;
         public GraphicsStream LockRectangle(CubeMapFace face, int level, LockFlags flags, out int pitch) => faces[(int)face, level].LockRectangle(flags, out pitch);
         public void UnlockRectangle(CubeMapFace face, int level) => faces[(int)face, level].UnlockRectangle();
     }
@@ -197,7 +184,6 @@ namespace Microsoft.DirectX.Direct3D
             finally { if (stream.CanSeek) stream.Position = p; }
         }
         public static ImageInformation ImageInformationFromStream(Stream stream, int readBytes) => ImageInformationFromStream(stream);
-        public static ImageInformation ImageInformationFromFile(string srcFile) { using (var b = new Bitmap(srcFile)) return Info(b); }
         public static Texture FromStream(Device device, Stream stream) => FromStream(device, stream, 0, 0, 1, Usage.None, Format.A8R8G8B8, Pool.Managed, Filter.None, Filter.None, 0);
         public static Texture FromStream(Device device, Stream stream, Usage usage, Pool pool) => FromStream(device, stream, 0, 0, 1, usage, Format.A8R8G8B8, pool, Filter.None, Filter.None, 0);
         public static Texture FromStream(Device device, Stream stream, int width, int height, int mipLevels, Usage usage, Format format, Pool pool, Filter filter, Filter mipFilter, int colorKey)
@@ -379,7 +365,6 @@ namespace Microsoft.DirectX.Direct3D
         public static GraphicsStream FromString(string sourceData, Macro[] defines, ShaderFlags flags, out string compilationErrors) { compilationErrors = string.Empty; return Bytes(sourceData); }
         public static GraphicsStream FromString(string sourceData, Macro[] defines, ShaderFlags flags) => Bytes(sourceData);
         public static GraphicsStream FromFile(string file, Macro[] defines, ShaderFlags flags) => Bytes(File.ReadAllText(file));
-        public static ConstantTable GetShaderConstantTable(GraphicsStream shaderData) => new ConstantTable();
     }
 
     public class EffectHandle
@@ -402,8 +387,6 @@ namespace Microsoft.DirectX.Direct3D
             return new EffectHandle(full);
         }
         public EffectHandle GetConstant(EffectHandle constant, int index) => GetConstant(constant, "[" + index + "]");
-        public int GetSamplerIndex(EffectHandle sampler) => registers.TryGetValue(sampler.Name, out int r) ? r : 0;
-        public void SetDefaults(Device device) { }
         public void SetValue(Device device, EffectHandle effectHandle, object value) { if (effectHandle != null) values[effectHandle.Name] = value; }
         public void SetValue(Device device, EffectHandle effectHandle, Matrix value) => SetValue(device, effectHandle, (object)value);
         public void SetValue(Device device, EffectHandle effectHandle, Vector4 value) => SetValue(device, effectHandle, (object)value);

@@ -54,18 +54,13 @@ namespace Microsoft.DirectX.Direct3D
         public ColorValue DiffuseColor { get; set; }
         public ColorValue AmbientColor { get; set; }
         public ColorValue SpecularColor { get; set; }
-        public ColorValue EmissiveColor { get; set; }
         public Color Diffuse { get => DiffuseColor.ToColor(); set => DiffuseColor = ColorValue.FromColor(value); }
         public Color Ambient { get => AmbientColor.ToColor(); set => AmbientColor = ColorValue.FromColor(value); }
         public Color Specular { get => SpecularColor.ToColor(); set => SpecularColor = ColorValue.FromColor(value); }
-        public Color Emissive { get => EmissiveColor.ToColor(); set => EmissiveColor = ColorValue.FromColor(value); }
-        public float SpecularSharpness { get; set; }
     }
 
     public struct ExtendedMaterial
     {
-        public Material Material3D { get; set; }
-        public string TextureFilename { get; set; }
     }
 
     /// <summary>A light slot of the device; Update stores the parameters, Enabled switches it.</summary>
@@ -102,17 +97,8 @@ namespace Microsoft.DirectX.Direct3D
     {
         public int MaxTextureWidth => 8192;
         public int MaxTextureHeight => 8192;
-        public int MaxActiveLights => 8;
-        public int MaxSimultaneousTextures => 8;
-        public int MaxTextureBlendStages => 8;
-        public int MaxUserClipPlanes => 6;
-        public int MaxStreams => 16;
-        public int MaxPrimitiveCount => 0xFFFFF;
         public int MaxVertexIndex => 0xFFFFFF;
         public int MaxAnisotropy => 16;
-        public int MaxVertexShaderConst => 256;
-        public int NumberSimultaneousRts => 4;
-        public float MaxPointSize => 8192;
         public Version VertexShaderVersion => new Version(3, 0);
         public Version PixelShaderVersion => new Version(3, 0);
         public DeviceType DeviceType { get; set; }
@@ -130,8 +116,6 @@ namespace Microsoft.DirectX.Direct3D
     public struct TextureCaps
     {
         public bool SupportsSquareOnly => false;
-        public bool SupportsPower2 => false;
-        public bool SupportsNonPower2Conditional => false;
     }
 
     public struct DisplayMode
@@ -169,7 +153,6 @@ namespace Microsoft.DirectX.Direct3D
                 return new DisplayMode { Width = b.Width, Height = b.Height, RefreshRate = 60, Format = Format.X8R8G8B8 };
             }
         }
-        public IList<DisplayMode> SupportedDisplayModes => new List<DisplayMode> { CurrentDisplayMode };
     }
 
     public class AdapterListCollection : IEnumerable<AdapterInformation>
@@ -187,11 +170,6 @@ namespace Microsoft.DirectX.Direct3D
     {
         public static AdapterListCollection Adapters { get; } = new AdapterListCollection();
         public static Caps GetDeviceCaps(int adapter, DeviceType deviceType) => new Caps { AdapterOrdinal = adapter, DeviceType = deviceType };
-        public static bool CheckDeviceFormat(int adapter, DeviceType deviceType, Format adapterFormat, Usage usage, ResourceType resourceType, Format checkFormat) => true;
-        public static bool CheckDeviceFormat(int adapter, DeviceType deviceType, Format adapterFormat, Usage usage, ResourceType resourceType, DepthFormat checkFormat) => true;
-        public static bool CheckDeviceType(int adapter, DeviceType deviceType, Format displayFormat, Format backBufferFormat, bool windowed) => true;
-        public static bool CheckDepthStencilMatch(int adapter, DeviceType deviceType, Format adapterFormat, Format renderTargetFormat, DepthFormat depthStencilFormat) => true;
-        public static bool CheckDeviceMultiSampleType(int adapter, DeviceType deviceType, Format surfaceFormat, bool windowed, MultiSampleType multiSampleType) => multiSampleType == MultiSampleType.None;
     }
 
     public class PresentParameters
@@ -200,8 +178,6 @@ namespace Microsoft.DirectX.Direct3D
         public int BackBufferHeight { get; set; }
         public Format BackBufferFormat { get; set; }
         public int BackBufferCount { get; set; } = 1;
-        public MultiSampleType MultiSample { get; set; }
-        public int MultiSampleQuality { get; set; }
         public SwapEffect SwapEffect { get; set; } = SwapEffect.Discard;
         public IntPtr DeviceWindowHandle { get; set; }
         public Control DeviceWindow { get; set; }
@@ -209,7 +185,6 @@ namespace Microsoft.DirectX.Direct3D
         public bool EnableAutoDepthStencil { get; set; }
         public DepthFormat AutoDepthStencilFormat { get; set; }
         public PresentFlag PresentFlag { get; set; }
-        public int FullScreenRefreshRateInHz { get; set; }
         public PresentInterval PresentationInterval { get; set; }
         public PresentParameters Clone() => (PresentParameters)MemberwiseClone();
     }
@@ -220,9 +195,6 @@ namespace Microsoft.DirectX.Direct3D
         internal readonly Dictionary<string, object> Values = new Dictionary<string, object>();
         T Get<T>(string name, T def) => Values.TryGetValue(name, out var v) ? (T)v : def;
         void Set(string name, object value) => Values[name] = value;
-        public bool ZBufferEnable { get => Get(nameof(ZBufferEnable), true); set => Set(nameof(ZBufferEnable), value); }
-        public bool ZBufferWriteEnable { get => Get(nameof(ZBufferWriteEnable), true); set => Set(nameof(ZBufferWriteEnable), value); }
-        public Compare ZBufferFunction { get => Get(nameof(ZBufferFunction), Compare.LessEqual); set => Set(nameof(ZBufferFunction), value); }
         public FillMode FillMode { get => Get(nameof(FillMode), FillMode.Solid); set => Set(nameof(FillMode), value); }
         public ShadeMode ShadeMode { get => Get(nameof(ShadeMode), ShadeMode.Gouraud); set => Set(nameof(ShadeMode), value); }
         public Cull CullMode { get => Get(nameof(CullMode), Cull.CounterClockwise); set => Set(nameof(CullMode), value); }
@@ -231,27 +203,15 @@ namespace Microsoft.DirectX.Direct3D
         public bool NormalizeNormals { get => Get(nameof(NormalizeNormals), false); set => Set(nameof(NormalizeNormals), value); }
         public int Ambient { get => Get(nameof(Ambient), 0); set => Set(nameof(Ambient), value); }
         public Color AmbientColor { get => Color.FromArgb(Ambient); set => Ambient = value.ToArgb(); }
-        public bool AlphaBlendEnable { get => Get(nameof(AlphaBlendEnable), false); set => Set(nameof(AlphaBlendEnable), value); }
-        public Blend SourceBlend { get => Get(nameof(SourceBlend), Blend.One); set => Set(nameof(SourceBlend), value); }
-        public Blend DestinationBlend { get => Get(nameof(DestinationBlend), Blend.Zero); set => Set(nameof(DestinationBlend), value); }
         public BlendOperation BlendOperation { get => Get(nameof(BlendOperation), BlendOperation.Add); set => Set(nameof(BlendOperation), value); }
-        public bool SeparateAlphaBlendEnabled { get => Get(nameof(SeparateAlphaBlendEnabled), false); set => Set(nameof(SeparateAlphaBlendEnabled), value); }
-        public Blend AlphaSourceBlend { get => Get(nameof(AlphaSourceBlend), Blend.One); set => Set(nameof(AlphaSourceBlend), value); }
-        public Blend AlphaDestinationBlend { get => Get(nameof(AlphaDestinationBlend), Blend.Zero); set => Set(nameof(AlphaDestinationBlend), value); }
-        public BlendOperation AlphaBlendOperation { get => Get(nameof(AlphaBlendOperation), BlendOperation.Add); set => Set(nameof(AlphaBlendOperation), value); }
         public bool AlphaTestEnable { get => Get(nameof(AlphaTestEnable), false); set => Set(nameof(AlphaTestEnable), value); }
         public Compare AlphaFunction { get => Get(nameof(AlphaFunction), Compare.Always); set => Set(nameof(AlphaFunction), value); }
-        public int ReferenceAlpha { get => Get(nameof(ReferenceAlpha), 0); set => Set(nameof(ReferenceAlpha), value); }
         public bool StencilEnable { get => Get(nameof(StencilEnable), false); set => Set(nameof(StencilEnable), value); }
-        public Compare StencilFunction { get => Get(nameof(StencilFunction), Compare.Always); set => Set(nameof(StencilFunction), value); }
         public StencilOperation StencilPass { get => Get(nameof(StencilPass), StencilOperation.Keep); set => Set(nameof(StencilPass), value); }
         public StencilOperation StencilFail { get => Get(nameof(StencilFail), StencilOperation.Keep); set => Set(nameof(StencilFail), value); }
-        public StencilOperation StencilZBufferFail { get => Get(nameof(StencilZBufferFail), StencilOperation.Keep); set => Set(nameof(StencilZBufferFail), value); }
-        public int ReferenceStencil { get => Get(nameof(ReferenceStencil), 0); set => Set(nameof(ReferenceStencil), value); }
         public int StencilMask { get => Get(nameof(StencilMask), -1); set => Set(nameof(StencilMask), value); }
         public int StencilWriteMask { get => Get(nameof(StencilWriteMask), -1); set => Set(nameof(StencilWriteMask), value); }
         public ColorWriteEnable ColorWriteEnable { get => Get(nameof(ColorWriteEnable), ColorWriteEnable.All); set => Set(nameof(ColorWriteEnable), value); }
-        public int TextureFactor { get => Get(nameof(TextureFactor), -1); set => Set(nameof(TextureFactor), value); }
         public bool FogEnable { get => Get(nameof(FogEnable), false); set => Set(nameof(FogEnable), value); }
         public Color FogColor { get => Get(nameof(FogColor), Color.Black); set => Set(nameof(FogColor), value); }
         public float FogStart { get => Get(nameof(FogStart), 0f); set => Set(nameof(FogStart), value); }
@@ -260,20 +220,11 @@ namespace Microsoft.DirectX.Direct3D
         public FogMode FogTableMode { get => Get(nameof(FogTableMode), FogMode.None); set => Set(nameof(FogTableMode), value); }
         public FogMode FogVertexMode { get => Get(nameof(FogVertexMode), FogMode.None); set => Set(nameof(FogVertexMode), value); }
         public bool RangeFogEnable { get => Get(nameof(RangeFogEnable), false); set => Set(nameof(RangeFogEnable), value); }
-        public bool ColorVertex { get => Get(nameof(ColorVertex), true); set => Set(nameof(ColorVertex), value); }
-        public ColorSource DiffuseMaterialSource { get => Get(nameof(DiffuseMaterialSource), ColorSource.Color1); set => Set(nameof(DiffuseMaterialSource), value); }
-        public ColorSource AmbientMaterialSource { get => Get(nameof(AmbientMaterialSource), ColorSource.Material); set => Set(nameof(AmbientMaterialSource), value); }
-        public ColorSource SpecularMaterialSource { get => Get(nameof(SpecularMaterialSource), ColorSource.Color2); set => Set(nameof(SpecularMaterialSource), value); }
-        public ColorSource EmissiveMaterialSource { get => Get(nameof(EmissiveMaterialSource), ColorSource.Material); set => Set(nameof(EmissiveMaterialSource), value); }
         public bool PointSpriteEnable { get => Get(nameof(PointSpriteEnable), false); set => Set(nameof(PointSpriteEnable), value); }
         public bool PointScaleEnable { get => Get(nameof(PointScaleEnable), false); set => Set(nameof(PointScaleEnable), value); }
         public float PointSize { get => Get(nameof(PointSize), 1f); set => Set(nameof(PointSize), value); }
-        public bool MultiSampleAntiAlias { get => Get(nameof(MultiSampleAntiAlias), true); set => Set(nameof(MultiSampleAntiAlias), value); }
-        public bool ScissorTestEnable { get => Get(nameof(ScissorTestEnable), false); set => Set(nameof(ScissorTestEnable), value); }
         public bool DitherEnable { get => Get(nameof(DitherEnable), false); set => Set(nameof(DitherEnable), value); }
         public float DepthBias { get => Get(nameof(DepthBias), 0f); set => Set(nameof(DepthBias), value); }
-        public float SlopeScaleDepthBias { get => Get(nameof(SlopeScaleDepthBias), 0f); set => Set(nameof(SlopeScaleDepthBias), value); }
-        public int ClipPlanes { get => Get(nameof(ClipPlanes), 0); set => Set(nameof(ClipPlanes), value); }
         public bool Clipping { get => Get(nameof(Clipping), true); set => Set(nameof(Clipping), value); }
     }
 
@@ -288,7 +239,6 @@ namespace Microsoft.DirectX.Direct3D
         public TextureFilter MipFilter { get; set; } = TextureFilter.None;
         public Color BorderColor { get; set; }
         public int MaxAnisotropy { get; set; } = 1;
-        public float MipMapLevelOfDetailBias { get; set; }
         public int MaxMipLevel { get; set; }
     }
 
@@ -296,14 +246,7 @@ namespace Microsoft.DirectX.Direct3D
     public class TextureState
     {
         public TextureOperation ColorOperation { get; set; } = TextureOperation.Disable;
-        public TextureArgument ColorArgument0 { get; set; } = TextureArgument.Current;
-        public TextureArgument ColorArgument1 { get; set; } = TextureArgument.TextureColor;
-        public TextureArgument ColorArgument2 { get; set; } = TextureArgument.Current;
         public TextureOperation AlphaOperation { get; set; } = TextureOperation.Disable;
-        public TextureArgument AlphaArgument0 { get; set; } = TextureArgument.Current;
-        public TextureArgument AlphaArgument1 { get; set; } = TextureArgument.TextureColor;
-        public TextureArgument AlphaArgument2 { get; set; } = TextureArgument.Current;
-        public TextureArgument ResultArgument { get; set; } = TextureArgument.Current;
         public int TextureCoordinateIndex { get; set; }
         public TextureTransform TextureTransform { get; set; } = TextureTransform.Disable;
         public int ConstantColor { get; set; }
@@ -321,13 +264,11 @@ namespace Microsoft.DirectX.Direct3D
         readonly Dictionary<int, Matrix> m = new Dictionary<int, Matrix>();
         Matrix Get(int i) => m.TryGetValue(i, out var v) ? v : Matrix.Identity;
         public Matrix World { get => Get(256); set => m[256] = value; }
-        public Matrix World1 { get => Get(257); set => m[257] = value; }
         public Matrix View { get => Get(2); set => m[2] = value; }
         public Matrix Projection { get => Get(3); set => m[3] = value; }
         public Matrix Texture0 { get => Get(16); set => m[16] = value; }
         public Matrix Texture1 { get => Get(17); set => m[17] = value; }
         public Matrix Texture2 { get => Get(18); set => m[18] = value; }
-        public Matrix Texture3 { get => Get(19); set => m[19] = value; }
     }
 
     public class Device : IDisposable
@@ -354,20 +295,16 @@ namespace Microsoft.DirectX.Direct3D
         public LightsCollection Lights { get; } = new LightsCollection();
         public Material Material { get; set; }
         public Viewport Viewport { get; set; }
-        public Rectangle ScissorRectangle { get; set; }
         public VertexFormats VertexFormat { get; set; }
         public VertexDeclaration VertexDeclaration { get; set; }
         public VertexShader VertexShader { get; set; }
         public PixelShader PixelShader { get; set; }
         public IndexBuffer Indices { get; set; }
-        public Surface DepthStencilSurface { get; set; }
         public bool SoftwareVertexProcessing { get; set; }
-        public int AvailableTextureMemory => 512 * 1024 * 1024;
         public bool Disposed { get; private set; }
 
         public event EventHandler DeviceLost;
         public event EventHandler DeviceReset;
-        public event EventHandler DeviceResizing;
         public event EventHandler Disposing;
 
         public void Reset(params PresentParameters[] presentationParameters)
@@ -377,15 +314,10 @@ namespace Microsoft.DirectX.Direct3D
             int w = Math.Max(1, pp.BackBufferWidth), h = Math.Max(1, pp.BackBufferHeight);
             backBuffer = new Surface(this, w, h, pp.BackBufferFormat == Format.Unknown ? Format.X8R8G8B8 : pp.BackBufferFormat, Usage.RenderTarget, Pool.Default);
             renderTargets.Clear(); renderTargets[0] = backBuffer;
-            DepthStencilSurface = pp.EnableAutoDepthStencil ? new Surface(this, w, h, Format.D24S8, Usage.DepthStencil, Pool.Default) : null;
             Viewport = new Viewport { Width = w, Height = h, MaxZ = 1 };
             DeviceReset?.Invoke(this, EventArgs.Empty);
         }
-        public bool CheckCooperativeLevel() => true;
-        public bool CheckCooperativeLevel(out int result) { result = 0; return true; }
         public void TestCooperativeLevel() { }
-        public void BeginScene() { }
-        public void EndScene() { }
         public void Present() { }
         public void Present(Control overrideWindow) { }
         public void Present(Rectangle sourceRectangle, Rectangle destRectangle, Control overrideWindow) { }
@@ -400,25 +332,19 @@ namespace Microsoft.DirectX.Direct3D
 
         public void SetTexture(int stage, BaseTexture texture) { textures[stage] = texture; }
         public BaseTexture GetTexture(int stage) => textures.TryGetValue(stage, out var t) ? t : null;
-        public void SetRenderTarget(int index, Surface target) { if (target == null) renderTargets.Remove(index); else renderTargets[index] = target; }
         public Surface GetRenderTarget(int index) => renderTargets.TryGetValue(index, out var s) ? s : null;
-        public Surface GetBackBuffer(int swapChain, int backBuffer, BackBufferType type) => this.backBuffer;
         public Surface CreateOffscreenPlainSurface(int width, int height, Format format, Pool pool) => new Surface(this, width, height, format, Usage.None, pool);
         public Surface CreateRenderTarget(int width, int height, Format format, MultiSampleType multiSample, int quality, bool lockable) => new Surface(this, width, height, format, Usage.RenderTarget, Pool.Default);
         public Surface CreateDepthStencilSurface(int width, int height, DepthFormat format, MultiSampleType multiSample, int quality, bool discard) => new Surface(this, width, height, Format.D24S8, Usage.DepthStencil, Pool.Default);
         public void GetRenderTargetData(Surface renderTarget, Surface destSurface) => destSurface.CopyFrom(renderTarget, null, null);
-        public void GetFrontBufferData(int swapChain, Surface buffer) => buffer.CopyFrom(backBuffer, null, null);
         public void UpdateSurface(Surface sourceSurface, Surface destinationSurface) => destinationSurface.CopyFrom(sourceSurface, null, null);
         public void UpdateSurface(Surface sourceSurface, Rectangle sourceRect, Surface destinationSurface, Point destPoint) => destinationSurface.CopyFrom(sourceSurface, sourceRect, new Rectangle(destPoint, sourceRect.Size));
         public void StretchRectangle(Surface sourceSurface, Rectangle sourceRectangle, Surface destSurface, Rectangle destRectangle, TextureFilter filter) => destSurface.CopyFrom(sourceSurface, sourceRectangle, destRectangle);
 
         public void SetStreamSource(int streamNumber, VertexBuffer streamData, int offsetInBytes) { }
         public void SetStreamSource(int streamNumber, VertexBuffer streamData, int offsetInBytes, int stride) { }
-        public void SetStreamSourceFrequency(int streamNumber, int divider) { }
         public void DrawPrimitives(PrimitiveType primitiveType, int startVertex, int primitiveCount) { }
         public void DrawIndexedPrimitives(PrimitiveType primitiveType, int baseVertex, int minVertexIndex, int numVertices, int startIndex, int primCount) { }
-        public void DrawUserPrimitives(PrimitiveType primitiveType, int primitiveCount, object vertexStreamZeroData) { }
-        public void DrawIndexedUserPrimitives(PrimitiveType primitiveType, int minVertexIndex, int numVertexIndices, int primitiveCount, object indexData, bool sixteenBitIndices, object vertexStreamZeroData) { }
 
         static void Store(float[] store, int start, float[] data) => Array.Copy(data, 0, store, start * 4, Math.Min(data.Length, store.Length - start * 4));
         public void SetVertexShaderConstant(int startRegister, float[] constantData) => Store(vsConstants, startRegister, constantData);
@@ -429,12 +355,7 @@ namespace Microsoft.DirectX.Direct3D
         public void SetPixelShaderConstant(int startRegister, Matrix constantData) => Store(psConstants, startRegister, constantData.ToArray());
         public void SetPixelShaderConstant(int startRegister, Vector4 constantData) => Store(psConstants, startRegister, new[] { constantData.X, constantData.Y, constantData.Z, constantData.W });
         public void SetPixelShaderConstant(int startRegister, Vector4[] constantData) { for (int i = 0; i < constantData.Length; i++) SetPixelShaderConstant(startRegister + i, constantData[i]); }
-        public float[] GetVertexShaderSingleConstant(int startRegister, int count) { var r = new float[count * 4]; Array.Copy(vsConstants, startRegister * 4, r, 0, r.Length); return r; }
-        public float[] GetPixelShaderSingleConstant(int startRegister, int count) { var r = new float[count * 4]; Array.Copy(psConstants, startRegister * 4, r, 0, r.Length); return r; }
 
-        public void SetCursorPosition(int x, int y, bool immediateUpdate) { }
-        public bool ShowCursor(bool show) => false;
-        public void EvictManagedResources() { }
 
         public void Dispose()
         {
@@ -444,7 +365,6 @@ namespace Microsoft.DirectX.Direct3D
         }
     }
 
-    public enum BackBufferType { Mono = 0, Left = 1, Right = 2 }
 
     public struct SurfaceDescription
     {
@@ -453,7 +373,6 @@ namespace Microsoft.DirectX.Direct3D
         public Usage Usage { get; set; }
         public Pool Pool { get; set; }
         public MultiSampleType MultiSampleType { get; set; }
-        public int MultiSampleQuality { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
     }

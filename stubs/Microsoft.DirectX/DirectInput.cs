@@ -11,7 +11,6 @@ namespace Microsoft.DirectX.DirectInput
     public enum DeviceClass { All = 0, Other = 1, Pointer = 2, Keyboard = 3, GameControl = 4 }
     public enum EnumDevicesFlags { AllDevices = 0, AttachedOnly = 1, ForceFeeback = 256, IncludeAliases = 0x10000, IncludePhantoms = 0x20000, IncludeHidden = 0x40000 }
     [Flags] public enum CooperativeLevelFlags { Exclusive = 1, NonExclusive = 2, Foreground = 4, Background = 8, NoWindowsKey = 16 }
-    public enum DeviceDataFormat { Keyboard, Mouse, Joystick }
 
     public enum Key
     {
@@ -34,9 +33,7 @@ namespace Microsoft.DirectX.DirectInput
     public class DeviceInstance
     {
         public Guid InstanceGuid { get; set; }
-        public Guid ProductGuid { get; set; }
         public string InstanceName { get; set; }
-        public string ProductName { get; set; }
         public int DeviceType { get; set; }
     }
 
@@ -55,7 +52,6 @@ namespace Microsoft.DirectX.DirectInput
     {
         public static DeviceList Devices => new DeviceList();
         public static DeviceList GetDevices(DeviceClass deviceClass, EnumDevicesFlags flags) => new DeviceList();
-        public static bool GetDeviceAttached(Guid deviceGuid) => false;
     }
 
     public static class SystemGuid
@@ -75,7 +71,6 @@ namespace Microsoft.DirectX.DirectInput
         public int X { get; set; }
         public int Y { get; set; }
         public int Z { get; set; }
-        public byte[] GetMouseButtons() => new byte[8];
     }
 
     public struct JoystickState
@@ -84,46 +79,27 @@ namespace Microsoft.DirectX.DirectInput
         public int Y { get; set; }
         public int Z { get; set; }
         public int Rx { get; set; }
-        public int Ry { get; set; }
-        public int Rz { get; set; }
         public byte[] GetButtons() => new byte[128];
-        public int[] GetSlider() => new int[2];
-        public int[] GetPointOfView() => new[] { -1, -1, -1, -1 };
     }
 
-    public class InputRange { public InputRange(int min, int max) { Min = min; Max = max; } public int Min { get; } public int Max { get; } }
 
-    public class DeviceProperties
-    {
-        public int BufferSize { get; set; }
-        public bool AutoCenter { get; set; }
-        public int AxisModeAbsolute { get; set; }
-        public void SetRange(ParameterHow how, int obj, InputRange range) { }
-    }
-    public enum ParameterHow { Device = 0, Offset = 1, Id = 2 }
 
     /// <summary>An opened device: accepts its setup calls and reports empty states.</summary>
     public class Device : IDisposable
     {
         public Device(Guid deviceGuid)
         {
-            if (deviceGuid != SystemGuid.Keyboard && deviceGuid != SystemGuid.Mouse && !Manager.GetDeviceAttached(deviceGuid))
+            if (deviceGuid != SystemGuid.Keyboard && deviceGuid != SystemGuid.Mouse) // enumeration finds no other device
                 throw new InputException("The input device is not attached.");
-            DeviceInformation = new DeviceInstance { InstanceGuid = deviceGuid, ProductGuid = deviceGuid, InstanceName = deviceGuid == SystemGuid.Mouse ? "Mouse" : "Keyboard", ProductName = "" };
+            DeviceInformation = new DeviceInstance { InstanceGuid = deviceGuid, InstanceName = deviceGuid == SystemGuid.Mouse ? "Mouse" : "Keyboard" };
         }
         public DeviceInstance DeviceInformation { get; }
-        public DeviceProperties Properties { get; } = new DeviceProperties();
         public bool Disposed { get; private set; }
         public void SetCooperativeLevel(Control control, CooperativeLevelFlags flags) { }
         public void SetCooperativeLevel(IntPtr hwnd, CooperativeLevelFlags flags) { }
-        public void SetDataFormat(DeviceDataFormat format) { }
-        public void SetEventNotification(System.Threading.WaitHandle deviceEvent) { }
         public void Acquire() { }
         public void Unacquire() { }
         public void Poll() { }
-        public KeyboardState GetCurrentKeyboardState() => new KeyboardState();
-        public JoystickState CurrentJoystickState => new JoystickState();
-        public MouseState CurrentMouseState => new MouseState();
         public void Dispose() { Disposed = true; }
     }
 }

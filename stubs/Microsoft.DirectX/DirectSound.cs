@@ -52,14 +52,11 @@ namespace Microsoft.DirectX.DirectSound
         public CaptureDevicesCollection() { Items.Clear(); }
     }
 
-    public class Caps { public bool Certified => true; public bool EmulatedDriver => false; }
 
     public class Device : IDisposable
     {
         public Device() : this(Guid.Empty) { }
-        public Device(Guid guidDev) { DeviceGuid = guidDev; }
-        public Guid DeviceGuid { get; }
-        public Caps Caps { get; } = new Caps();
+        public Device(Guid guidDev) { }
         public bool Disposed { get; private set; }
         public void SetCooperativeLevel(Control owner, CooperativeLevel level) { }
         public void SetCooperativeLevel(IntPtr owner, CooperativeLevel level) { }
@@ -71,28 +68,22 @@ namespace Microsoft.DirectX.DirectSound
         public BufferDescription() { }
         public BufferDescription(WaveFormat format) { Format = format; }
         public BufferDescriptionFlags Flags { get; set; }
-        public int BufferBytes { get; set; }
         public WaveFormat Format { get; set; }
+        internal int BufferBytes { get; set; }
         public Guid Guid3DAlgorithm { get; set; }
         bool Has(BufferDescriptionFlags f) => (Flags & f) != 0;
         void Put(BufferDescriptionFlags f, bool on) => Flags = on ? Flags | f : Flags & ~f;
         public bool Control3D { get => Has(BufferDescriptionFlags.Control3D); set => Put(BufferDescriptionFlags.Control3D, value); }
         public bool ControlVolume { get => Has(BufferDescriptionFlags.ControlVolume); set => Put(BufferDescriptionFlags.ControlVolume, value); }
         public bool ControlPan { get => Has(BufferDescriptionFlags.ControlPan); set => Put(BufferDescriptionFlags.ControlPan, value); }
-        public bool ControlFrequency { get => Has(BufferDescriptionFlags.ControlFrequency); set => Put(BufferDescriptionFlags.ControlFrequency, value); }
         public bool ControlEffects { get => Has(BufferDescriptionFlags.ControlEffects); set => Put(BufferDescriptionFlags.ControlEffects, value); }
         public bool GlobalFocus { get => Has(BufferDescriptionFlags.GlobalFocus); set => Put(BufferDescriptionFlags.GlobalFocus, value); }
-        public bool StickyFocus { get => Has(BufferDescriptionFlags.StickyFocus); set => Put(BufferDescriptionFlags.StickyFocus, value); }
-        public bool CanGetCurrentPosition { get => Has(BufferDescriptionFlags.CanGetCurrentPosition); set => Put(BufferDescriptionFlags.CanGetCurrentPosition, value); }
-        public bool PrimaryBuffer { get => Has(BufferDescriptionFlags.PrimaryBuffer); set => Put(BufferDescriptionFlags.PrimaryBuffer, value); }
-        public bool LocateInSoftware { get => Has(BufferDescriptionFlags.LocateInSoftware); set => Put(BufferDescriptionFlags.LocateInSoftware, value); }
     }
 
     public class BufferCaps
     {
-        internal BufferCaps(BufferDescriptionFlags flags, int bytes) { Flags = flags; BufferBytes = bytes; }
+        internal BufferCaps(BufferDescriptionFlags flags) { Flags = flags; }
         public BufferDescriptionFlags Flags { get; }
-        public int BufferBytes { get; }
         public bool Control3D => (Flags & BufferDescriptionFlags.Control3D) != 0;
         public bool ControlEffects => (Flags & BufferDescriptionFlags.ControlEffects) != 0;
         public bool ControlVolume => (Flags & BufferDescriptionFlags.ControlVolume) != 0;
@@ -104,8 +95,6 @@ namespace Microsoft.DirectX.DirectSound
         internal BufferStatus(bool playing, bool looping) { Playing = playing; Looping = looping; }
         public bool Playing { get; }
         public bool Looping { get; }
-        public bool BufferLost => false;
-        public bool Terminated => false;
     }
 
     public class Buffer : IDisposable
@@ -119,7 +108,7 @@ namespace Microsoft.DirectX.DirectSound
         {
             Format = desc.Format;
             data = new byte[Math.Max(0, desc.BufferBytes)];
-            Caps = new BufferCaps(desc.Flags, data.Length);
+            Caps = new BufferCaps(desc.Flags);
         }
         public WaveFormat Format { get; protected set; }
         public BufferCaps Caps { get; protected set; }
@@ -131,7 +120,7 @@ namespace Microsoft.DirectX.DirectSound
         protected void SetData(byte[] bytes, BufferDescription desc)
         {
             data = bytes;
-            Caps = new BufferCaps(desc.Flags, data.Length);
+            Caps = new BufferCaps(desc.Flags);
         }
         int Position
         {
@@ -146,7 +135,6 @@ namespace Microsoft.DirectX.DirectSound
             }
         }
         public int PlayPosition => Position;
-        public int WritePosition => Position;
         public BufferStatus Status { get { int p = Position; return new BufferStatus(clock.IsRunning, clock.IsRunning && looping); } }
         public void SetCurrentPosition(int newPosition) { start = Math.Max(0, Math.Min(newPosition, data.Length)); if (clock.IsRunning) clock.Restart(); }
         public void Play(int priority, BufferPlayFlags flags) { looping = (flags & BufferPlayFlags.Looping) != 0; clock.Restart(); }
@@ -170,7 +158,7 @@ namespace Microsoft.DirectX.DirectSound
         void Put(int at, byte[] bytes, LockFlag flags)
         {
             if ((flags & LockFlag.EntireBuffer) != 0) at = 0;
-            if ((flags & LockFlag.FromWriteCursor) != 0) at = WritePosition;
+            if ((flags & LockFlag.FromWriteCursor) != 0) at = PlayPosition;
             for (int i = 0; i < bytes.Length && data.Length > 0; i++) data[(at + i) % data.Length] = bytes[i];
         }
         public Array Read(int bufferStartingLocation, Type returnedDataType, LockFlag flags, params int[] ranks)
@@ -241,26 +229,13 @@ namespace Microsoft.DirectX.DirectSound
         public float MinDistance { get => s.MinDistance; set => s.MinDistance = value; }
         public float MaxDistance { get => s.MaxDistance; set => s.MaxDistance = value; }
         public Mode3D Mode { get => s.Mode; set => s.Mode = value; }
-        public Angles ConeAngles { get => new Angles(s.InsideConeAngle, s.OutsideConeAngle); set { s.InsideConeAngle = value.Inside; s.OutsideConeAngle = value.Outside; } }
         public Vector3 ConeOrientation { get => s.ConeOrientation; set => s.ConeOrientation = value; }
         public int ConeOutsideVolume { get => s.ConeOutsideVolume; set => s.ConeOutsideVolume = value; }
         public bool Deferred { get; set; }
         public void Dispose() { }
     }
 
-    public struct Angles
-    {
-        public Angles(int inside, int outside) { Inside = inside; Outside = outside; }
-        public int Inside { get; set; }
-        public int Outside { get; set; }
-    }
 
-    public struct Listener3DOrientation
-    {
-        public Listener3DOrientation(Vector3 front, Vector3 top) { Front = front; Top = top; }
-        public Vector3 Front { get; set; }
-        public Vector3 Top { get; set; }
-    }
 
     public struct Listener3DSettings
     {
@@ -270,23 +245,19 @@ namespace Microsoft.DirectX.DirectSound
         public Vector3 OrientTop { get; set; }
         public float DistanceFactor { get; set; }
         public float DopplerFactor { get; set; }
-        public float RolloffFactor { get; set; }
     }
 
     /// <summary>The listener's 3D parameters, kept as set.</summary>
     public class Listener3D : IDisposable
     {
-        Listener3DSettings s = new Listener3DSettings { OrientFront = new Vector3(0, 0, 1), OrientTop = new Vector3(0, 1, 0), DistanceFactor = 1, DopplerFactor = 1, RolloffFactor = 1 };
+        Listener3DSettings s = new Listener3DSettings { OrientFront = new Vector3(0, 0, 1), OrientTop = new Vector3(0, 1, 0), DistanceFactor = 1, DopplerFactor = 1 };
         public Listener3D(Buffer lpDSBuffer) { }
         public Listener3DSettings AllParameters { get => s; set => s = value; }
         public Vector3 Position { get => s.Position; set => s.Position = value; }
         public Vector3 Velocity { get => s.Velocity; set => s.Velocity = value; }
-        public Listener3DOrientation Orientation { get => new Listener3DOrientation(s.OrientFront, s.OrientTop); set { s.OrientFront = value.Front; s.OrientTop = value.Top; } }
         public float DistanceFactor { get => s.DistanceFactor; set => s.DistanceFactor = value; }
         public float DopplerFactor { get => s.DopplerFactor; set => s.DopplerFactor = value; }
-        public float RolloffFactor { get => s.RolloffFactor; set => s.RolloffFactor = value; }
         public bool Deferred { get; set; }
-        public void CommitDeferredSettings() { }
         public void Dispose() { }
     }
 }

@@ -9,7 +9,6 @@ namespace Microsoft.DirectX
     public partial struct Vector2
     {
         public static Vector2 Empty => new Vector2(0, 0);
-        public float LengthSq() => LengthSquared();
         public void Add(Vector2 v) { this = this + v; }
         public void Subtract(Vector2 v) { this = this - v; }
         public void Scale(float s) { this = this * s; }
@@ -19,9 +18,7 @@ namespace Microsoft.DirectX
     public partial struct Vector3
     {
         public static Vector3 Empty => new Vector3(0, 0, 0);
-        public float LengthSq() => LengthSquared();
         public static float Length(Vector3 v) => v.Length();
-        public static float LengthSq(Vector3 v) => v.LengthSquared();
         public static Vector3 Scale(Vector3 v, float s) => v * s;
         public void Add(Vector3 v) { this = this + v; }
         public void Subtract(Vector3 v) { this = this - v; }
@@ -43,7 +40,6 @@ namespace Microsoft.DirectX
     public partial struct Vector4
     {
         public static Vector4 Empty => new Vector4(0, 0, 0, 0);
-        public float LengthSq() => LengthSquared();
     }
 
     public partial struct Matrix
@@ -63,7 +59,6 @@ namespace Microsoft.DirectX
     public partial struct Quaternion
     {
         public static Quaternion Zero => new Quaternion(0, 0, 0, 0);
-        public float LengthSq() => LengthSquared();
     }
 
     /// <summary>The plane A·x + B·y + C·z + D = 0.</summary>
