@@ -1,5 +1,5 @@
-// Stand-in for managed DirectX's Mesh and CustomVertex: a mesh holds its vertex, index and attribute data in
-// memory; cloning into another declaration and computing tangents are done for real; DrawSubset draws nothing.
+// Stand-in for managed DirectX's Mesh, Line and CustomVertex: a mesh holds its vertex, index and attribute data in
+// memory; cloning into another declaration and computing tangents are done for real; DrawSubset and Line draw nothing.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for managed DirectX's Direct3D resources: surfaces, textures, vertex and index buffers and meshes hold
+// Stand-in for managed DirectX's Direct3D resources: surfaces, textures, vertex and index buffers hold
 // their bytes in memory (Lock hands them out, Unlock keeps what was written); images load and save through
 // System.Drawing; shaders keep what they were made from.
 using System;

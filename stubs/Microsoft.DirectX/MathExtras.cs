@@ -1,4 +1,4 @@
-// Stand-in for managed DirectX's own forms of the math calls (Empty, LengthSq, in-place instance methods, the
+// Stand-in for managed DirectX's own forms of the math calls (Empty, in-place instance methods, the
 // viewport forms of Project/Unproject), Plane (A, B, C, D) and Geometry's bound probes: computed for real.
 using System;
 using System.Globalization;

@@ -1,5 +1,5 @@
 // Stand-in for SlimDX's core types: DataStream (a stream over a pinned byte array, so that locked resources
-// hand out their own bytes), DataRectangle, DataBox, Result, SlimDXException, ComObject and Configuration.
+// hand out their own bytes), DataRectangle, Result, SlimDXException, CompilationException, ComObject and Configuration.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
