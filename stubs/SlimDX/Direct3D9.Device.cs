@@ -1,0 +1,143 @@
+// Stand-in for SlimDX.Direct3D9.Device (the renderer): accepts calls and keeps the state that callers read back
+// (viewport, transforms, bound resources and shaders, shader constants); draws nothing.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+
+namespace SlimDX.Direct3D9
+{
+    public struct CreationParameters
+    {
+        public int AdapterOrdinal { get; set; }
+        public DeviceType DeviceType { get; set; }
+        public IntPtr Window { get; set; }
+        public CreateFlags BehaviorFlags { get; set; }
+    }
+
+    public class Device : ComObject
+    {
+        readonly Dictionary<TransformState, Matrix> transforms = new Dictionary<TransformState, Matrix>();
+        readonly Dictionary<int, BaseTexture> textures = new Dictionary<int, BaseTexture>();
+        readonly Dictionary<int, Surface> renderTargets = new Dictionary<int, Surface>();
+        readonly Dictionary<int, Light> lights = new Dictionary<int, Light>();
+        readonly Dictionary<int, Plane> clipPlanes = new Dictionary<int, Plane>();
+        readonly float[] vsConstantsF = new float[256 * 4], psConstantsF = new float[224 * 4];
+        readonly (VertexBuffer, int, int)[] streams = new (VertexBuffer, int, int)[16];
+        PresentParameters presentParameters;
+        Surface backBuffer;
+
+        public Device(Direct3D direct3D, int adapter, DeviceType deviceType, IntPtr controlHandle, CreateFlags createFlags, params PresentParameters[] presentParameters)
+        {
+            Direct3D = direct3D;
+            CreationParameters = new CreationParameters { AdapterOrdinal = adapter, DeviceType = deviceType, Window = controlHandle, BehaviorFlags = createFlags };
+            Reset(presentParameters);
+        }
+
+        public Direct3D Direct3D { get; }
+        public CreationParameters CreationParameters { get; }
+        public Capabilities Capabilities => new Capabilities { AdapterOrdinal = CreationParameters.AdapterOrdinal, DeviceType = CreationParameters.DeviceType };
+        public Viewport Viewport { get; set; }
+        public Material Material { get; set; }
+        public VertexFormat VertexFormat { get; set; }
+        public VertexDeclaration VertexDeclaration { get; set; }
+        public VertexShader VertexShader { get; set; }
+        public PixelShader PixelShader { get; set; }
+        public IndexBuffer Indices { get; set; }
+        public bool SoftwareVertexProcessing { get; set; }
+
+        public Result Reset(params PresentParameters[] presentParameters)
+        {
+            PresentParameters pp = presentParameters != null && presentParameters.Length > 0 && presentParameters[0] != null ? presentParameters[0] : new PresentParameters();
+            this.presentParameters = pp.Clone();
+            int w = pp.BackBufferWidth, h = pp.BackBufferHeight;
+            if ((w <= 0 || h <= 0) && pp.DeviceWindowHandle == IntPtr.Zero && CreationParameters.Window != IntPtr.Zero)
+            {
+                try { var c = System.Windows.Forms.Control.FromHandle(CreationParameters.Window); if (c != null) { w = c.ClientSize.Width; h = c.ClientSize.Height; } } catch { }
+            }
+            w = Math.Max(1, w); h = Math.Max(1, h);
+            Format f = pp.BackBufferFormat == Format.Unknown ? Format.X8R8G8B8 : pp.BackBufferFormat;
+            backBuffer = new Surface(this, w, h, f, Usage.RenderTarget, Pool.Default);
+            renderTargets.Clear();
+            renderTargets[0] = backBuffer;
+            Viewport = new Viewport(0, 0, w, h, 0, 1);
+            return Result.Ok;
+        }
+        public Result TestCooperativeLevel() => Result.Ok;
+        public PresentParameters PresentParameters => presentParameters.Clone();
+
+        public Result Present() => Result.Ok;
+        public Result Present(Rectangle sourceRectangle, Rectangle destinationRectangle) => Result.Ok;
+        public Result Present(Rectangle sourceRectangle, Rectangle destinationRectangle, IntPtr windowOverride) => Result.Ok;
+
+        /// <summary>Fills the current render target with the clear colour.</summary>
+        public Result Clear(ClearFlags flags, Color4 color, float zdepth, int stencil)
+        {
+            if ((flags & ClearFlags.Target) != 0 && renderTargets.TryGetValue(0, out Surface rt)) rt.Fill(color.ToArgb());
+            return Result.Ok;
+        }
+        public Result Clear(ClearFlags flags, int color, float zdepth, int stencil) => Clear(flags, new Color4(color), zdepth, stencil);
+        public Result Clear(ClearFlags flags, Color4 color, float zdepth, int stencil, Rectangle[] rectangles) => Clear(flags, color, zdepth, stencil);
+        public Result ColorFill(Surface destSurface, Color4 color) { destSurface.Fill(color.ToArgb()); return Result.Ok; }
+        public Result ColorFill(Surface destSurface, Rectangle destRectangle, Color4 color) { destSurface.Fill(color.ToArgb(), destRectangle); return Result.Ok; }
+
+
+
+
+        public Result SetTransform(TransformState state, Matrix value) { transforms[state] = value; return Result.Ok; }
+        public Result SetTransform(TransformState state, ref Matrix value) => SetTransform(state, value);
+        public Result SetTransform(int index, Matrix value) => SetTransform((TransformState)(256 + index), value);
+        public Matrix GetTransform(TransformState state) => transforms.TryGetValue(state, out Matrix m) ? m : Matrix.Identity;
+
+        public Result SetTexture(int sampler, BaseTexture texture) { textures[sampler] = texture; return Result.Ok; }
+        public BaseTexture GetTexture(int sampler) => textures.TryGetValue(sampler, out BaseTexture t) ? t : null;
+        public Surface GetRenderTarget(int index) => renderTargets.TryGetValue(index, out Surface s) ? s : null;
+
+        public Result SetLight(int index, Light light) { lights[index] = light; return Result.Ok; }
+        public Result SetLight(int index, ref Light light) => SetLight(index, light);
+        public Light GetLight(int index) => lights.TryGetValue(index, out Light l) ? l : default(Light);
+        public Result SetClipPlane(int index, Plane plane) { clipPlanes[index] = plane; return Result.Ok; }
+
+        public Result SetStreamSource(int stream, VertexBuffer streamData, int offsetInBytes, int stride) { streams[stream] = (streamData, offsetInBytes, stride); return Result.Ok; }
+
+        static Result SetConstants(float[] store, int start, float[] data)
+        {
+            Array.Copy(data, 0, store, start * 4, Math.Min(data.Length, store.Length - start * 4));
+            return Result.Ok;
+        }
+        static float[] Floats(Matrix m) => m.ToArray();
+        static float[] Floats(Vector4 v) => new[] { v.X, v.Y, v.Z, v.W };
+        public Result SetVertexShaderConstant(int startRegister, float[] data) => SetConstants(vsConstantsF, startRegister, data);
+        public Result SetVertexShaderConstant(int startRegister, Matrix data) => SetConstants(vsConstantsF, startRegister, Floats(data));
+        public Result SetVertexShaderConstant(int startRegister, Vector4 data) => SetConstants(vsConstantsF, startRegister, Floats(data));
+        public Result SetVertexShaderConstant(int startRegister, Vector4[] data) { for (int i = 0; i < data.Length; i++) SetVertexShaderConstant(startRegister + i, data[i]); return Result.Ok; }
+        public Result SetVertexShaderConstant(int startRegister, Matrix[] data) { for (int i = 0; i < data.Length; i++) SetVertexShaderConstant(startRegister + i * 4, data[i]); return Result.Ok; }
+        public Result SetVertexShaderConstant(int startRegister, int[] data) => Result.Ok;
+        public Result SetVertexShaderConstant(int startRegister, bool[] data) => Result.Ok;
+        public Result SetPixelShaderConstant(int startRegister, float[] data) => SetConstants(psConstantsF, startRegister, data);
+        public Result SetPixelShaderConstant(int startRegister, Matrix data) => SetConstants(psConstantsF, startRegister, Floats(data));
+        public Result SetPixelShaderConstant(int startRegister, Vector4 data) => SetConstants(psConstantsF, startRegister, Floats(data));
+        public Result SetPixelShaderConstant(int startRegister, Vector4[] data) { for (int i = 0; i < data.Length; i++) SetPixelShaderConstant(startRegister + i, data[i]); return Result.Ok; }
+        public Result SetPixelShaderConstant(int startRegister, Color4 data) => SetPixelShaderConstant(startRegister, new Vector4(data.Red, data.Green, data.Blue, data.Alpha));
+        public Result SetPixelShaderConstant(int startRegister, int[] data) => Result.Ok;
+        public Result SetPixelShaderConstant(int startRegister, bool[] data) => Result.Ok;
+
+        public Result DrawPrimitives(PrimitiveType primitiveType, int startIndex, int primitiveCount) => Result.Ok;
+        public Result DrawIndexedPrimitives(PrimitiveType primitiveType, int baseVertexIndex, int minimumVertexIndex, int numVertices, int startIndex, int primitiveCount) => Result.Ok;
+
+        /// <summary>Copies a render target's bytes into a system-memory surface of the same size.</summary>
+        public Result GetRenderTargetData(Surface renderTarget, Surface destinationSurface) { destinationSurface.CopyFrom(renderTarget, null, null); return Result.Ok; }
+        public Result UpdateSurface(Surface source, Surface destination) { destination.CopyFrom(source, null, null); return Result.Ok; }
+        public Result UpdateSurface(Surface source, Rectangle sourceRectangle, Surface destination, Point destinationPoint)
+        { destination.CopyFrom(source, sourceRectangle, new Rectangle(destinationPoint, sourceRectangle.Size)); return Result.Ok; }
+        public Result UpdateTexture(BaseTexture source, BaseTexture destination) => Result.Ok;
+        public Result StretchRectangle(Surface source, Surface destination, TextureFilter filter) { destination.CopyFrom(source, null, null); return Result.Ok; }
+        public Result StretchRectangle(Surface source, Rectangle sourceRectangle, Surface destination, Rectangle destinationRectangle, TextureFilter filter)
+        { destination.CopyFrom(source, sourceRectangle, destinationRectangle); return Result.Ok; }
+
+        public DisplayMode GetDisplayMode(int swapChain) => new DisplayMode { Width = backBuffer.Description.Width, Height = backBuffer.Description.Height, RefreshRate = 60, Format = backBuffer.Description.Format };
+    }
+
+
+
+
+}
