@@ -1,4 +1,4 @@
-// Stand-in for managed DirectX's own forms of the math calls (Empty, in-place instance methods, the
+// Stand-in for managed DirectX's own forms of the math calls (Empty, LengthSq, in-place instance methods, the
 // viewport forms of Project/Unproject), Plane (A, B, C, D) and Geometry's bound probes: computed for real.
 using System;
 using System.Globalization;
@@ -9,6 +9,7 @@ namespace Microsoft.DirectX
     public partial struct Vector2
     {
         public static Vector2 Empty => new Vector2(0, 0);
+        public float LengthSq() => LengthSquared();
         public void Add(Vector2 v) { this = this + v; }
         public void Subtract(Vector2 v) { this = this - v; }
         public void Scale(float s) { this = this * s; }
@@ -18,7 +19,9 @@ namespace Microsoft.DirectX
     public partial struct Vector3
     {
         public static Vector3 Empty => new Vector3(0, 0, 0);
+        public float LengthSq() => LengthSquared();
         public static float Length(Vector3 v) => v.Length();
+        public static float LengthSq(Vector3 v) => v.LengthSquared();
         public static Vector3 Scale(Vector3 v, float s) => v * s;
         public void Add(Vector3 v) { this = this + v; }
         public void Subtract(Vector3 v) { this = this - v; }
@@ -40,11 +43,14 @@ namespace Microsoft.DirectX
     public partial struct Vector4
     {
         public static Vector4 Empty => new Vector4(0, 0, 0, 0);
+        public float LengthSq() => LengthSquared();
     }
 
     public partial struct Matrix
     {
         public static Matrix Zero => new Matrix();
+        public float Determinant => DeterminantOf(this);
+        static float DeterminantOf(Matrix m) => m.ComputeDeterminant();
         public void Multiply(Matrix m) { this = Multiply(this, m); }
         public void Translate(float x, float y, float z) { this = Translation(x, y, z); }
         public void Translate(Vector3 v) { this = Translation(v); }
@@ -53,12 +59,17 @@ namespace Microsoft.DirectX
         public void RotateX(float angle) { this = RotationX(angle); }
         public void RotateY(float angle) { this = RotationY(angle); }
         public void RotateZ(float angle) { this = RotationZ(angle); }
+        public void RotateAxis(Vector3 axis, float angle) { this = RotationAxis(axis, angle); }
+        public void RotateYawPitchRoll(float yaw, float pitch, float roll) { this = RotationYawPitchRoll(yaw, pitch, roll); }
+        public void RotateQuaternion(Quaternion q) { this = RotationQuaternion(q); }
         public void Transpose(Matrix m) { this = TransposeMatrix(m); }
     }
 
     public partial struct Quaternion
     {
         public static Quaternion Zero => new Quaternion(0, 0, 0, 0);
+        public float LengthSq() => LengthSquared();
+        public static void ToAxisAngle(Quaternion q, ref Vector3 axis, ref float angle) { axis = q.Axis; angle = q.Angle; }
     }
 
     /// <summary>The plane A·x + B·y + C·z + D = 0.</summary>
@@ -72,6 +83,21 @@ namespace Microsoft.DirectX
         public static Plane Normalize(Plane p) { p.Normalize(); return p; }
         public float Dot(Vector4 v) => A * v.X + B * v.Y + C * v.Z + D * v.W;
         public float Dot(Vector3 v) => A * v.X + B * v.Y + C * v.Z + D;
+        public static float DotCoordinate(Plane p, Vector3 v) => p.Dot(v);
+        public static float DotNormal(Plane p, Vector3 v) => p.A * v.X + p.B * v.Y + p.C * v.Z;
+        public static Plane FromPointNormal(Vector3 point, Vector3 normal) => new Plane(normal.X, normal.Y, normal.Z, -Vector3.Dot(normal, point));
+        public static Plane FromPoints(Vector3 p1, Vector3 p2, Vector3 p3)
+        {
+            Vector3 n = Vector3.Normalize(Vector3.Cross(p2 - p1, p3 - p1));
+            return FromPointNormal(p1, n);
+        }
+        public static Vector3 IntersectLine(Plane p, Vector3 v1, Vector3 v2)
+        {
+            Vector3 d = v2 - v1;
+            float den = DotNormal(p, d);
+            if (den == 0) return Vector3.Empty;
+            return v1 + d * (-p.Dot(v1) / den);
+        }
         /// <summary>Transforms by m (planes transform by the inverse transpose).</summary>
         public static Plane Transform(Plane p, Matrix m)
         {
@@ -107,6 +133,23 @@ namespace Microsoft.DirectX
             if (c > 0 && b > 0) return false;
             return b * b - a * c >= 0 && a != 0;
         }
+        public static float ComputeBoundingSphere(Vector3[] points, out Vector3 center)
+        {
+            center = Vector3.Empty;
+            if (points.Length == 0) return 0;
+            foreach (var p in points) center += p;
+            center /= points.Length;
+            float r = 0;
+            foreach (var p in points) r = Math.Max(r, Vector3.Distance(center, p));
+            return r;
+        }
+        public static void ComputeBoundingBox(Vector3[] points, out Vector3 min, out Vector3 max)
+        {
+            min = new Vector3(float.MaxValue); max = new Vector3(float.MinValue);
+            foreach (var p in points) { min = Vector3.Minimize(min, p); max = Vector3.Maximize(max, p); }
+        }
+        public static float DegreeToRadian(float degree) => (float)(degree * Math.PI / 180.0);
+        public static float RadianToDegree(float radian) => (float)(radian * 180.0 / Math.PI);
     }
 
     public class DirectXException : Exception

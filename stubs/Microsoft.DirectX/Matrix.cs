@@ -43,6 +43,14 @@ namespace Microsoft.DirectX
 
         public void Invert() { this = Invert(this); }
 
+        float ComputeDeterminant()
+        {
+            float a = M33 * M44 - M34 * M43, b = M32 * M44 - M34 * M42, c = M32 * M43 - M33 * M42;
+            float d = M31 * M44 - M34 * M41, e = M31 * M43 - M33 * M41, f = M31 * M42 - M32 * M41;
+            return M11 * (M22 * a - M23 * b + M24 * c) - M12 * (M21 * a - M23 * d + M24 * e)
+                 + M13 * (M21 * b - M22 * d + M24 * f) - M14 * (M21 * c - M22 * e + M23 * f);
+        }
+
         /// <summary>Splits into scale, rotation and translation (scale, then rotate, then translate).</summary>
         public bool Decompose(out Vector3 scale, out Quaternion rotation, out Vector3 translation)
         {
@@ -181,6 +189,8 @@ namespace Microsoft.DirectX
             float ys = (float)(1.0 / Math.Tan(fov * 0.5)), xs = ys / aspect;
             return PerspectiveOffCenterRH(-znear / xs, znear / xs, -znear / ys, znear / ys, znear, zfar);
         }
+        public static Matrix PerspectiveLH(float width, float height, float znear, float zfar) => PerspectiveOffCenterLH(-width / 2, width / 2, -height / 2, height / 2, znear, zfar);
+        public static Matrix PerspectiveRH(float width, float height, float znear, float zfar) => PerspectiveOffCenterRH(-width / 2, width / 2, -height / 2, height / 2, znear, zfar);
         public static Matrix PerspectiveOffCenterLH(float left, float right, float bottom, float top, float znear, float zfar)
         {
             Matrix m = new Matrix();
@@ -226,6 +236,48 @@ namespace Microsoft.DirectX
             m = Multiply(m, Translation(scalingCenter - rotationCenter));
             m = Multiply(m, RotationQuaternion(rotation));
             m = Multiply(m, Translation(rotationCenter + translation));
+            return m;
+        }
+        public static Matrix Transformation2D(Vector2 scalingCenter, float scalingRotation, Vector2 scaling, Vector2 rotationCenter, float rotation, Vector2 translation)
+        {
+            Matrix sr = RotationZ(scalingRotation);
+            Matrix m = Translation(-scalingCenter.X, -scalingCenter.Y, 0);
+            m = Multiply(m, TransposeMatrix(sr));
+            m = Multiply(m, Scaling(scaling.X, scaling.Y, 1));
+            m = Multiply(m, sr);
+            m = Multiply(m, Translation(scalingCenter.X - rotationCenter.X, scalingCenter.Y - rotationCenter.Y, 0));
+            m = Multiply(m, RotationZ(rotation));
+            m = Multiply(m, Translation(rotationCenter.X + translation.X, rotationCenter.Y + translation.Y, 0));
+            return m;
+        }
+        public static Matrix AffineTransformation(float scaling, Vector3 rotationCenter, Quaternion rotation, Vector3 translation)
+        {
+            Matrix m = Scaling(scaling, scaling, scaling);
+            m = Multiply(m, Translation(-rotationCenter));
+            m = Multiply(m, RotationQuaternion(rotation));
+            return Multiply(m, Translation(rotationCenter + translation));
+        }
+        public static Matrix Billboard(Vector3 objectPosition, Vector3 cameraPosition, Vector3 cameraUpVector, Vector3 cameraForwardVector)
+        {
+            Vector3 z = objectPosition - cameraPosition;
+            float l = z.Length();
+            z = l < 1e-6f ? -cameraForwardVector : z / l;
+            Vector3 x = Vector3.Normalize(Vector3.Cross(cameraUpVector, z));
+            Vector3 y = Vector3.Cross(z, x);
+            Matrix m = Identity;
+            m.M11 = x.X; m.M12 = x.Y; m.M13 = x.Z; m.M21 = y.X; m.M22 = y.Y; m.M23 = y.Z;
+            m.M31 = z.X; m.M32 = z.Y; m.M33 = z.Z; m.M41 = objectPosition.X; m.M42 = objectPosition.Y; m.M43 = objectPosition.Z;
+            return m;
+        }
+        public static Matrix Reflect(Plane plane)
+        {
+            plane.Normalize();
+            float a = plane.A, b = plane.B, c = plane.C, d = plane.D;
+            Matrix m = Identity;
+            m.M11 = 1 - 2 * a * a; m.M12 = -2 * a * b; m.M13 = -2 * a * c;
+            m.M21 = -2 * a * b; m.M22 = 1 - 2 * b * b; m.M23 = -2 * b * c;
+            m.M31 = -2 * a * c; m.M32 = -2 * b * c; m.M33 = 1 - 2 * c * c;
+            m.M41 = -2 * a * d; m.M42 = -2 * b * d; m.M43 = -2 * c * d;
             return m;
         }
 

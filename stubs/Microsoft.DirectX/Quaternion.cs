@@ -31,6 +31,7 @@ namespace Microsoft.DirectX
         public float Length() => (float)Math.Sqrt(LengthSquared());
         public float LengthSquared() => X * X + Y * Y + Z * Z + W * W;
         public void Normalize() { float l = Length(); if (l != 0) { X /= l; Y /= l; Z /= l; W /= l; } }
+        public void Conjugate() { X = -X; Y = -Y; Z = -Z; }
         public void Invert() { this = Invert(this); }
 
         public static Quaternion Add(Quaternion a, Quaternion b) => new Quaternion(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
@@ -47,6 +48,7 @@ namespace Microsoft.DirectX
             b.W * a.W - b.X * a.X - b.Y * a.Y - b.Z * a.Z);
         public static void Multiply(ref Quaternion a, ref Quaternion b, out Quaternion r) { r = Multiply(a, b); }
 
+        public static Quaternion Conjugate(Quaternion q) => new Quaternion(-q.X, -q.Y, -q.Z, q.W);
         public static Quaternion Invert(Quaternion q)
         {
             float l = q.LengthSquared();

@@ -16,8 +16,9 @@ namespace SlimDX
         public Color3(Color color) { Red = color.R / 255f; Green = color.G / 255f; Blue = color.B / 255f; }
 
         public int ToArgb() => new Color4(this).ToArgb();
+        public Vector3 ToVector3() => new Vector3(Red, Green, Blue);
 
-        public static explicit operator Vector3(Color3 c) => new Vector3(c.Red, c.Green, c.Blue);
+        public static explicit operator Vector3(Color3 c) => c.ToVector3();
         public static explicit operator Color3(Vector3 v) => new Color3(v);
         public static bool operator ==(Color3 a, Color3 b) => a.Red == b.Red && a.Green == b.Green && a.Blue == b.Blue;
         public static bool operator !=(Color3 a, Color3 b) => !(a == b);
@@ -45,6 +46,8 @@ namespace SlimDX
         public int ToArgb() => (Byte(Alpha) << 24) | (Byte(Red) << 16) | (Byte(Green) << 8) | Byte(Blue);
         public Color ToColor() => Color.FromArgb(ToArgb());
         public Color3 ToColor3() => new Color3(Red, Green, Blue);
+        public Vector3 ToVector3() => new Vector3(Red, Green, Blue);
+        public Vector4 ToVector4() => new Vector4(Red, Green, Blue, Alpha);
 
         public static Color4 Add(Color4 a, Color4 b) => new Color4(a.Alpha + b.Alpha, a.Red + b.Red, a.Green + b.Green, a.Blue + b.Blue);
         public static Color4 Subtract(Color4 a, Color4 b) => new Color4(a.Alpha - b.Alpha, a.Red - b.Red, a.Green - b.Green, a.Blue - b.Blue);
@@ -65,8 +68,8 @@ namespace SlimDX
         public static explicit operator int(Color4 c) => c.ToArgb();
         public static explicit operator Color(Color4 c) => c.ToColor();
         public static explicit operator Color3(Color4 c) => c.ToColor3();
-        public static explicit operator Vector3(Color4 c) => new Vector3(c.Red, c.Green, c.Blue);
-        public static explicit operator Vector4(Color4 c) => new Vector4(c.Red, c.Green, c.Blue, c.Alpha);
+        public static explicit operator Vector3(Color4 c) => c.ToVector3();
+        public static explicit operator Vector4(Color4 c) => c.ToVector4();
         public static implicit operator Color4(Color c) => new Color4(c);
         public static implicit operator Color4(Color3 c) => new Color4(c);
         public static explicit operator Color4(int argb) => new Color4(argb);

@@ -87,6 +87,12 @@ namespace SlimDX
             position += size;
             return v;
         }
+        public T[] ReadRange<T>(int count) where T : struct
+        {
+            var r = new T[count];
+            for (int i = 0; i < count; i++) r[i] = Read<T>();
+            return r;
+        }
 
         protected override void Dispose(bool disposing)
         {
@@ -104,6 +110,13 @@ namespace SlimDX
     }
 
     /// <summary>A locked 3D region: its bytes, row pitch and slice pitch.</summary>
+    public class DataBox
+    {
+        public DataBox(int rowPitch, int slicePitch, DataStream data) { RowPitch = rowPitch; SlicePitch = slicePitch; Data = data; }
+        public int RowPitch { get; set; }
+        public int SlicePitch { get; set; }
+        public DataStream Data { get; set; }
+    }
 
     /// <summary>An HRESULT; the stand-in's calls do their job and report Ok.</summary>
     [Serializable]
@@ -113,6 +126,7 @@ namespace SlimDX
         public int Code { get; }
         public string Name => Code >= 0 ? "S_OK" : "E_FAIL";
         public string Description => Code >= 0 ? "The operation completed successfully." : "The operation failed.";
+        public bool IsSuccess => Code >= 0;
         public bool IsFailure => Code < 0;
         public static Result Ok => new Result(0);
         public static Result Fail => new Result(unchecked((int)0x80004005));
@@ -130,7 +144,9 @@ namespace SlimDX
     {
         public SlimDXException() { }
         public SlimDXException(string message) : base(message) { }
+        public SlimDXException(Result result) : base(result.Description) { ResultCode = result; }
         public SlimDXException(string message, Exception inner) : base(message, inner) { }
+        public Result ResultCode { get; }
     }
 
     /// <summary>Base of the stand-in's device objects: a name, a tag and Dispose.</summary>
@@ -139,6 +155,7 @@ namespace SlimDX
         public bool Disposed { get; private set; }
         public object Tag { get; set; }
         public IntPtr ComPointer { get; protected internal set; }
+        public string CreationSource => string.Empty;
         public event EventHandler Disposing;
         public void Dispose()
         {
@@ -163,6 +180,13 @@ namespace SlimDX
     public static class Configuration
     {
         public static bool ThrowOnError { get; set; } = true;
+        public static bool EnableObjectTracking { get; set; }
+        public static bool DetectDoubleDispose { get; set; }
     }
 
+    public static class ObjectTable
+    {
+        public static string ReportLeaks() => string.Empty;
+        public static System.Collections.ObjectModel.ReadOnlyCollection<ComObject> Objects => new System.Collections.ObjectModel.ReadOnlyCollection<ComObject>(new ComObject[0]);
+    }
 }

@@ -3,8 +3,16 @@
 namespace SlimDX.Direct3D11
 {
     public enum MapMode { Read = 1, Write = 2, ReadWrite = 3, WriteDiscard = 4, WriteNoOverwrite = 5 }
+    public enum DriverType { Unknown = 0, Hardware = 1, Reference = 2, Null = 3, Software = 4, Warp = 5 }
+    [System.Flags] public enum DeviceCreationFlags { None = 0, SingleThreaded = 1, Debug = 2, SwitchToRef = 4, PreventThreadingOptimizations = 8, BgraSupport = 32 }
 
-    public class Device : ComObject { }
+    public class Device : ComObject
+    {
+        public Device(DriverType driverType) : this(driverType, DeviceCreationFlags.None) { }
+        public Device(DriverType driverType, DeviceCreationFlags flags) { DriverType = driverType; CreationFlags = flags; }
+        public DriverType DriverType { get; }
+        public DeviceCreationFlags CreationFlags { get; }
+    }
 }
 
 namespace SlimDX.Direct2D

@@ -117,7 +117,7 @@ namespace SlimDX.Direct3D9
         public Result SetPixelShaderConstant(int startRegister, Matrix data) => SetConstants(psConstantsF, startRegister, Floats(data));
         public Result SetPixelShaderConstant(int startRegister, Vector4 data) => SetConstants(psConstantsF, startRegister, Floats(data));
         public Result SetPixelShaderConstant(int startRegister, Vector4[] data) { for (int i = 0; i < data.Length; i++) SetPixelShaderConstant(startRegister + i, data[i]); return Result.Ok; }
-        public Result SetPixelShaderConstant(int startRegister, Color4 data) => SetPixelShaderConstant(startRegister, new Vector4(data.Red, data.Green, data.Blue, data.Alpha));
+        public Result SetPixelShaderConstant(int startRegister, Color4 data) => SetPixelShaderConstant(startRegister, data.ToVector4());
         public Result SetPixelShaderConstant(int startRegister, int[] data) => Result.Ok;
         public Result SetPixelShaderConstant(int startRegister, bool[] data) => Result.Ok;
 

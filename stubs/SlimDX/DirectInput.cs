@@ -30,39 +30,63 @@ namespace SlimDX.DirectInput
     {
         public DirectInputException() { }
         public DirectInputException(string message) : base(message) { }
+        public DirectInputException(Result result) : base(result) { }
     }
 
     public class DeviceInstance
     {
         public Guid InstanceGuid { get; set; }
+        public Guid ProductGuid { get; set; }
+        public Guid ForceFeedbackDriverGuid { get; set; }
         public string InstanceName { get; set; }
+        public string ProductName { get; set; }
         public DeviceType Type { get; set; }
+        public int Subtype { get; set; }
+        public bool HumanInterfaceDevice { get; set; }
+        public short UsagePage { get; set; }
+        public short Usage { get; set; }
     }
 
     public class DeviceObjectInstance
     {
+        public Guid ObjectTypeGuid { get; set; }
         public int Offset { get; set; }
         public ObjectDeviceType ObjectType { get; set; }
         public string Name { get; set; }
+        public int Usage { get; set; }
+        public int UsagePage { get; set; }
     }
 
     public class ObjectProperties
     {
         public int LowerRange { get; private set; }
         public int UpperRange { get; private set; }
+        public int DeadZone { get; set; }
+        public int Saturation { get; set; }
+        public int Granularity => 1;
         public void SetRange(int lowerRange, int upperRange) { LowerRange = lowerRange; UpperRange = upperRange; }
     }
 
     public class DeviceProperties
     {
         public int BufferSize { get; set; }
+        public bool AutoCenter { get; set; }
+        public int AxisMode { get; set; }
+        public int DeadZone { get; set; }
+        public int Saturation { get; set; }
+        public int ForceFeedbackGain { get; set; }
+        public string ProductName { get; set; }
         public string InstanceName { get; set; }
         public void SetRange(int lowerRange, int upperRange) { }
     }
 
     public class Capabilities
     {
+        public int AxesCount { get; set; }
+        public int ButtonCount { get; set; }
+        public int PovCount { get; set; }
         public DeviceType Type { get; set; }
+        public bool IsAttached { get; set; } = true;
     }
 
     public class DirectInput : ComObject
@@ -71,6 +95,9 @@ namespace SlimDX.DirectInput
         public IList<DeviceInstance> GetDevices() => new List<DeviceInstance>();
         public IList<DeviceInstance> GetDevices(DeviceClass deviceClass, DeviceEnumerationFlags flags) => new List<DeviceInstance>();
         public IList<DeviceInstance> GetDevices(DeviceType deviceType, DeviceEnumerationFlags flags) => new List<DeviceInstance>();
+        public bool IsDeviceAttached(Guid device) => false;
+        public Result RunControlPanel() => Result.Ok;
+        public Result RunControlPanel(Control parent) => Result.Ok;
     }
 
     public static class SystemGuid
@@ -85,18 +112,21 @@ namespace SlimDX.DirectInput
         readonly Dictionary<int, ObjectProperties> objectProperties = new Dictionary<int, ObjectProperties>();
         protected Device(DirectInput directInput, Guid subsystem, DeviceType type, string name)
         {
-            Information = new DeviceInstance { InstanceGuid = subsystem, InstanceName = name, Type = type };
+            Information = new DeviceInstance { InstanceGuid = subsystem, ProductGuid = subsystem, InstanceName = name, ProductName = name, Type = type };
             Capabilities = new Capabilities { Type = type };
         }
         public DeviceInstance Information { get; }
         public Capabilities Capabilities { get; }
         public DeviceProperties Properties { get; } = new DeviceProperties();
+        public bool Acquired { get; private set; }
         public Result SetCooperativeLevel(Control control, CooperativeLevel flags) => Result.Ok;
         public Result SetCooperativeLevel(IntPtr handle, CooperativeLevel flags) => Result.Ok;
         public Result SetNotification(WaitHandle eventHandle) => Result.Ok;
-        public Result Acquire() => Result.Ok;
-        public Result Unacquire() => Result.Ok;
+        public Result SetDataFormat<T>() where T : struct => Result.Ok;
+        public Result Acquire() { Acquired = true; return Result.Ok; }
+        public Result Unacquire() { Acquired = false; return Result.Ok; }
         public Result Poll() => Result.Ok;
+        public Result RunControlPanel() => Result.Ok;
         public IList<DeviceObjectInstance> GetObjects() => new List<DeviceObjectInstance>();
         public IList<DeviceObjectInstance> GetObjects(ObjectDeviceType objectType) => new List<DeviceObjectInstance>();
         public ObjectProperties GetObjectPropertiesById(int objectId)
@@ -104,6 +134,7 @@ namespace SlimDX.DirectInput
             if (!objectProperties.TryGetValue(objectId, out var p)) objectProperties[objectId] = p = new ObjectProperties();
             return p;
         }
+        public ObjectProperties GetObjectPropertiesByName(string name) => GetObjectPropertiesById(name?.GetHashCode() ?? 0);
     }
 
     public class Keyboard : Device
@@ -111,6 +142,7 @@ namespace SlimDX.DirectInput
         public Keyboard(DirectInput directInput) : base(directInput, SystemGuid.Keyboard, DeviceType.Keyboard, "Keyboard") { }
         public KeyboardState GetCurrentState() => new KeyboardState();
         public Result GetCurrentState(ref KeyboardState state) { state = new KeyboardState(); return Result.Ok; }
+        public IList<KeyboardState> GetBufferedData() => new List<KeyboardState>();
     }
 
     public class Mouse : Device
@@ -118,16 +150,18 @@ namespace SlimDX.DirectInput
         public Mouse(DirectInput directInput) : base(directInput, SystemGuid.Mouse, DeviceType.Mouse, "Mouse") { }
         public MouseState GetCurrentState() => new MouseState();
         public Result GetCurrentState(ref MouseState state) { state = new MouseState(); return Result.Ok; }
+        public IList<MouseState> GetBufferedData() => new List<MouseState>();
     }
 
     public class Joystick : Device
     {
         public Joystick(DirectInput directInput, Guid device) : base(directInput, device, DeviceType.Gamepad, "Joystick")
         {
-            throw new DirectInputException("The game controller is not attached."); // enumeration finds none
+            if (!directInput.IsDeviceAttached(device)) throw new DirectInputException("The game controller is not attached.");
         }
         public JoystickState GetCurrentState() => new JoystickState();
         public Result GetCurrentState(ref JoystickState state) { state = new JoystickState(); return Result.Ok; }
+        public IList<JoystickState> GetBufferedData() => new List<JoystickState>();
     }
 
     public class KeyboardState
@@ -136,7 +170,9 @@ namespace SlimDX.DirectInput
         public KeyboardState() { }
         public IList<Key> AllKeys => (Key[])Enum.GetValues(typeof(Key));
         public IList<Key> PressedKeys => new List<Key>(pressed);
+        public IList<Key> ReleasedKeys { get { var r = new List<Key>(AllKeys); r.RemoveAll(pressed.Contains); return r; } }
         public bool IsPressed(Key key) => pressed.Contains(key);
+        public bool IsReleased(Key key) => !pressed.Contains(key);
     }
 
     public class MouseState
@@ -147,6 +183,7 @@ namespace SlimDX.DirectInput
         public int Z { get; set; }
         public bool[] GetButtons() => (bool[])buttons.Clone();
         public bool IsPressed(int button) => buttons[button];
+        public bool IsReleased(int button) => !buttons[button];
     }
 
     public class JoystickState
@@ -159,7 +196,10 @@ namespace SlimDX.DirectInput
         public int RotationX { get; set; }
         public int RotationY { get; set; }
         public int RotationZ { get; set; }
+        public int[] GetSliders() => new int[2];
+        public int[] GetPointOfViewControllers() => (int[])pov.Clone();
         public bool[] GetButtons() => (bool[])buttons.Clone();
         public bool IsPressed(int button) => buttons[button];
+        public bool IsReleased(int button) => !buttons[button];
     }
 }

@@ -32,6 +32,13 @@ namespace SlimDX.DirectSound
 
     public class Capabilities
     {
+        public bool Certified => true;
+        public bool EmulatedDriver => false;
+        public int MaxHardwareMixingAllBuffers => 0;
+        public int FreeHardwareMemoryBytes => 0;
+        public int TotalHardwareMemoryBytes => 0;
+        public int MinSecondarySampleRate => 100;
+        public int MaxSecondarySampleRate => 200000;
     }
 
     public class BufferCapabilities
@@ -60,6 +67,7 @@ namespace SlimDX.DirectSound
         public Capabilities Capabilities { get; } = new Capabilities();
         public Result SetCooperativeLevel(IntPtr windowHandle, CooperativeLevel cooperativeLevel) => Result.Ok;
         public Result SetCooperativeLevel(Control control, CooperativeLevel cooperativeLevel) => Result.Ok;
+        public Result Compact() => Result.Ok;
         public static DeviceCollection GetDevices() => new DeviceCollection
         {
             new DeviceInformation { DriverGuid = Guid.Empty, Description = "Primary Sound Driver", ModuleName = "" },
@@ -164,6 +172,7 @@ namespace SlimDX.DirectSound
     public class SecondarySoundBuffer : SoundBuffer
     {
         public SecondarySoundBuffer(DirectSound device, SoundBufferDescription description) : base(device, description) { }
+        public Result SetNotificationPositions(NotificationPosition[] positions) => Result.Ok;
     }
 
     public class PrimarySoundBuffer : SoundBuffer
@@ -171,6 +180,11 @@ namespace SlimDX.DirectSound
         public PrimarySoundBuffer(DirectSound device, SoundBufferDescription description) : base(device, description) { }
     }
 
+    public struct NotificationPosition
+    {
+        public int Offset { get; set; }
+        public System.Threading.WaitHandle Event { get; set; }
+    }
 
     /// <summary>The 3D parameters of a buffer, kept as set.</summary>
     public class SoundBuffer3D : ComObject
@@ -198,6 +212,8 @@ namespace SlimDX.DirectSound
         public Vector3 TopOrientation { get; set; } = new Vector3(0, 1, 0);
         public float DistanceFactor { get; set; } = 1;
         public float DopplerFactor { get; set; } = 1;
+        public float RolloffFactor { get; set; } = 1;
         public bool Deferred { get; set; }
+        public Result CommitDeferredSettings() => Result.Ok;
     }
 }

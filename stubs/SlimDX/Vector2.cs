@@ -16,6 +16,7 @@ namespace SlimDX
         public static readonly int SizeInBytes = 8;
         public static Vector2 Zero => new Vector2(0, 0);
         public static Vector2 One => new Vector2(1, 1);
+        public static Vector2 UnitX => new Vector2(1, 0);
         public static Vector2 UnitY => new Vector2(0, 1);
 
         public float this[int index]

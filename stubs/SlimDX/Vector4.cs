@@ -18,6 +18,10 @@ namespace SlimDX
         public static readonly int SizeInBytes = 16;
         public static Vector4 Zero => new Vector4(0, 0, 0, 0);
         public static Vector4 One => new Vector4(1, 1, 1, 1);
+        public static Vector4 UnitX => new Vector4(1, 0, 0, 0);
+        public static Vector4 UnitY => new Vector4(0, 1, 0, 0);
+        public static Vector4 UnitZ => new Vector4(0, 0, 1, 0);
+        public static Vector4 UnitW => new Vector4(0, 0, 0, 1);
 
         public float this[int index]
         {
