@@ -39,7 +39,19 @@ namespace SlimDX.Direct3D9
         public IndexBuffer IndexBuffer { get; }
         internal bool Use32Bit => (CreationOptions & MeshFlags.Use32Bit) != 0;
 
+        public DataStream LockVertexBuffer(LockFlags flags) => VertexBuffer.Lock(0, 0, flags);
+        public Result UnlockVertexBuffer() => VertexBuffer.Unlock();
+        public DataStream LockIndexBuffer(LockFlags flags) => IndexBuffer.Lock(0, 0, flags);
+        public Result UnlockIndexBuffer() => IndexBuffer.Unlock();
 
+        public VertexElement[] GetDeclaration()
+        {
+            var list = new List<VertexElement>();
+            foreach (var c in FvfLayout.Of(VertexFormat))
+                list.Add(new VertexElement(0, (short)c.Offset, c.Type, DeclarationMethod.Default, c.Usage, (byte)c.UsageIndex));
+            list.Add(VertexElement.VertexDeclarationEnd);
+            return list.ToArray();
+        }
 
         internal int Index(int i) => Use32Bit ? BitConverter.ToInt32(IndexBuffer.Bytes, i * 4) : BitConverter.ToUInt16(IndexBuffer.Bytes, i * 2);
         internal void SetIndex(int i, int v)
@@ -106,8 +118,12 @@ namespace SlimDX.Direct3D9
         }
         public Result UnlockAttributeBuffer(int[] data) { Array.Copy(data, Attributes, Math.Min(data.Length, Attributes.Length)); return UnlockAttributeBuffer(); }
 
+        public AttributeRange[] GetAttributeTable() => (AttributeRange[])attributeTable.Clone();
+        public Result SetAttributeTable(AttributeRange[] table) { attributeTable = (AttributeRange[])table.Clone(); return Result.Ok; }
         public ExtendedMaterial[] GetMaterials() => (ExtendedMaterial[])materials.Clone();
         public void SetMaterials(ExtendedMaterial[] value) { materials = (ExtendedMaterial[])(value ?? new ExtendedMaterial[0]).Clone(); }
+        public EffectInstance[] GetEffects() => new EffectInstance[0];
+        public void SetEffects(EffectInstance[] effects) { }
 
         public Result OptimizeInPlace(MeshOptimizeFlags flags) => OptimizeInPlace(flags, out int[] _, out int[] _);
         public Result OptimizeInPlace(MeshOptimizeFlags flags, out int[] faceRemap, out int[] vertexRemap)
@@ -289,8 +305,11 @@ namespace SlimDX.Direct3D9
         public int[] BoneIds { get; set; }
     }
 
+    public class EffectDefault { public string ParameterName { get; set; } public DataStream Value { get; set; } }
     public class EffectInstance
     {
+        public string EffectFileName { get; set; }
+        public EffectDefault[] Defaults { get; set; }
     }
 
     public class MeshData
@@ -298,7 +317,11 @@ namespace SlimDX.Direct3D9
         public MeshData() { }
         public MeshData(Mesh mesh) { Mesh = mesh; }
         public Mesh Mesh { get; set; }
+        public PatchMesh PatchMesh { get; set; }
+        public MeshDataType Type => Mesh != null ? MeshDataType.Mesh : MeshDataType.PatchMesh;
     }
+    public enum MeshDataType { Mesh = 1, ProgressiveMesh = 2, PatchMesh = 3 }
+    public class PatchMesh : ComObject { }
 
     /// <summary>Bones and their offset matrices.</summary>
     public class SkinInfo : ComObject
@@ -310,6 +333,9 @@ namespace SlimDX.Direct3D9
         }
         public int BoneCount => bones.Count;
         public Matrix GetBoneOffsetMatrix(int bone) => bones[bone].offset;
+        public Result SetBoneOffsetMatrix(int bone, Matrix m) { bones[bone] = (bones[bone].name, m); return Result.Ok; }
+        public string GetBoneName(int bone) => bones[bone].name;
+        public Result SetBoneName(int bone, string name) { bones[bone] = (name, bones[bone].offset); return Result.Ok; }
     }
 
     public class MeshContainer : IDisposable
@@ -320,9 +346,13 @@ namespace SlimDX.Direct3D9
         public string Name { get; set; }
         public MeshData MeshData { get; set; }
         public SkinInfo SkinInfo { get; set; }
+        public MeshContainer NextMeshContainer { get; set; }
         public ExtendedMaterial[] GetMaterials() => materials;
         public void SetMaterials(ExtendedMaterial[] value) { materials = value ?? new ExtendedMaterial[0]; }
+        public int[] GetAdjacency() => adjacency;
         public void SetAdjacency(int[] value) { adjacency = value ?? new int[0]; }
+        public EffectInstance[] GetEffects() => effects;
+        public void SetEffects(EffectInstance[] value) { effects = value ?? new EffectInstance[0]; }
         public void Dispose() { MeshData?.Mesh?.Dispose(); SkinInfo?.Dispose(); }
     }
 
@@ -336,13 +366,27 @@ namespace SlimDX.Direct3D9
         public Frame FirstChild { get; set; }
         public bool ContainsMesh => MeshContainer != null;
 
+        public Frame FindChild(string name)
+        {
+            if (Name == name) return this;
+            return Sibling?.FindChild(name) ?? FirstChild?.FindChild(name);
+        }
+        public void AppendChild(Frame child) { if (FirstChild == null) FirstChild = child; else { Frame f = FirstChild; while (f.Sibling != null) f = f.Sibling; f.Sibling = child; } }
 
         /// <summary>Reading .x files needs D3DX, which the stand-in does not have.</summary>
-        public static Frame LoadHierarchyFromX(Device device, string fileName, MeshFlags options, IAllocateHierarchy allocator, object userDataLoader, out AnimationController animationController)
+        public static Frame LoadHierarchyFromX(Device device, string fileName, MeshFlags options, IAllocateHierarchy allocator, ILoadUserData userDataLoader, out AnimationController animationController)
         {
             animationController = null;
             if (!File.Exists(fileName)) throw new FileNotFoundException("Mesh file not found.", fileName);
             throw new SlimDXException("Loading .x hierarchies is not available in the SlimDX stand-in.");
+        }
+        public static void DestroyHierarchy(Frame root, IAllocateHierarchy allocator)
+        {
+            if (root == null) return;
+            DestroyHierarchy(root.FirstChild, allocator);
+            DestroyHierarchy(root.Sibling, allocator);
+            if (root.MeshContainer != null) allocator.DestroyMeshContainer(root.MeshContainer);
+            allocator.DestroyFrame(root);
         }
         public virtual void Dispose() { }
     }
@@ -355,10 +399,20 @@ namespace SlimDX.Direct3D9
         void DestroyMeshContainer(MeshContainer container);
     }
 
+    public interface ILoadUserData
+    {
+        void LoadFrameData(Frame frame, object data);
+        void LoadMeshData(MeshContainer meshContainer, object data);
+        void LoadTopLevelData(object data);
+    }
 
     /// <summary>Keyframe animation sets are not loaded by the stand-in; time only advances.</summary>
     public class AnimationController : ComObject
     {
         public double Time { get; private set; }
+        public int AnimationSetCount => 0;
+        public int MaxAnimationSets => 0;
+        public Result AdvanceTime(double time, object callbackHandler) { Time += time; return Result.Ok; }
+        public Result ResetTime() { Time = 0; return Result.Ok; }
     }
 }

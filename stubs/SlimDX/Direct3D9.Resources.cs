@@ -16,6 +16,7 @@ namespace SlimDX.Direct3D9
         public Device Device { get; }
         public int Priority { get; set; }
         public virtual ResourceType ResourceType => ResourceType.Surface;
+        public void PreLoad() { }
     }
 
     public class Surface : Resource
@@ -184,6 +185,9 @@ namespace SlimDX.Direct3D9
     {
         protected BaseTexture(Device device) : base(device) { }
         public abstract int LevelCount { get; }
+        public int LevelOfDetail { get; set; }
+        public TextureFilter AutoMipGenerationFilter { get; set; } = TextureFilter.Linear;
+        public void GenerateMipSublevels() { }
         public static Result ToFile(BaseTexture texture, string fileName, ImageFileFormat format)
         {
             if (texture is Texture t) return Surface.ToFile(t.GetSurfaceLevel(0), fileName, format);
@@ -222,9 +226,12 @@ namespace SlimDX.Direct3D9
         public override ResourceType ResourceType => ResourceType.Texture;
 
         public Surface GetSurfaceLevel(int level) => levels[level];
+        public SurfaceDescription GetLevelDescription(int level) => levels[level].Description;
         public DataRectangle LockRectangle(int level, LockFlags flags) => levels[level].LockRectangle(flags);
         public DataRectangle LockRectangle(int level, Rectangle rect, LockFlags flags) => levels[level].LockRectangle(rect, flags);
         public Result UnlockRectangle(int level) => levels[level].UnlockRectangle();
+        public Result AddDirtyRectangle() => Result.Ok;
+        public Result AddDirtyRectangle(Rectangle rect) => Result.Ok;
 
         /// <summary>Loads an image System.Drawing can read into an A8R8G8B8 texture (of the image's size unless given).</summary>
         public static Texture FromFile(Device device, string fileName) => FromFile(device, fileName, 0, 0, 1, Usage.None, Format.A8R8G8B8, Pool.Managed, Filter.Default, Filter.Default, 0);
@@ -247,6 +254,8 @@ namespace SlimDX.Direct3D9
         {
             using (var bmp = new Bitmap(stream)) return FromBitmap(device, bmp, width, height, numLevels, usage, format, pool);
         }
+        public static Texture FromMemory(Device device, byte[] memory) => FromStream(device, new MemoryStream(memory));
+        public static Texture FromMemory(Device device, byte[] memory, Usage usage, Pool pool) => FromStream(device, new MemoryStream(memory), usage, pool);
         static Texture FromBitmap(Device device, Bitmap bmp, int width, int height, int numLevels, Usage usage, Format format, Pool pool)
         {
             if (width <= 0) width = bmp.Width;
@@ -262,6 +271,7 @@ namespace SlimDX.Direct3D9
         }
         /// <summary>Wraps a texture that native code made; the stand-in's wrapper has one 1x1 level and keeps the pointer.</summary>
         public static Texture FromPointer(IntPtr pointer) => new Texture(null, 1, 1, 1, Usage.None, Format.A8R8G8B8, Pool.Default) { ComPointer = pointer };
+        public static Result ComputeNormalMap(Texture texture, Texture sourceTexture, int flags, int channel, float amplitude) => Result.Ok;
     }
 
     public class CubeTexture : BaseTexture
@@ -278,6 +288,7 @@ namespace SlimDX.Direct3D9
         public override int LevelCount => faces.GetLength(1);
         public override ResourceType ResourceType => ResourceType.CubeTexture;
         public Surface GetCubeMapSurface(CubeMapFace face, int level) => faces[(int)face, level];
+        public SurfaceDescription GetLevelDescription(int level) => faces[0, level].Description;
         public DataRectangle LockRectangle(CubeMapFace face, int level, LockFlags flags) => faces[(int)face, level].LockRectangle(flags);
         public Result UnlockRectangle(CubeMapFace face, int level) => faces[(int)face, level].UnlockRectangle();
         /// <summary>Wraps a cube texture that native code made; the stand-in's wrapper has 1x1 faces and keeps the pointer.</summary>
@@ -293,7 +304,24 @@ namespace SlimDX.Direct3D9
         }
     }
 
+    public struct VertexBufferDescription
+    {
+        public Format Format { get; set; }
+        public ResourceType Type { get; set; }
+        public Usage Usage { get; set; }
+        public Pool Pool { get; set; }
+        public int SizeInBytes { get; set; }
+        public VertexFormat FVF { get; set; }
+    }
 
+    public struct IndexBufferDescription
+    {
+        public Format Format { get; set; }
+        public ResourceType Type { get; set; }
+        public Usage Usage { get; set; }
+        public Pool Pool { get; set; }
+        public int SizeInBytes { get; set; }
+    }
 
     /// <summary>Common part of vertex and index buffers: the bytes and Lock/Unlock.</summary>
     public abstract class BufferResource : Resource
@@ -314,7 +342,9 @@ namespace SlimDX.Direct3D9
     {
         public VertexBuffer(Device device, int sizeInBytes, Usage usage, VertexFormat format, Pool pool) : base(device, sizeInBytes)
         {
+            Description = new VertexBufferDescription { SizeInBytes = sizeInBytes, Usage = usage, FVF = format, Pool = pool, Format = Format.VertexData, Type = ResourceType.VertexBuffer };
         }
+        public VertexBufferDescription Description { get; }
         public override ResourceType ResourceType => ResourceType.VertexBuffer;
     }
 
@@ -322,9 +352,9 @@ namespace SlimDX.Direct3D9
     {
         public IndexBuffer(Device device, int sizeInBytes, Usage usage, Pool pool, bool sixteenBit) : base(device, sizeInBytes)
         {
-            SixteenBit = sixteenBit;
+            Description = new IndexBufferDescription { SizeInBytes = sizeInBytes, Usage = usage, Pool = pool, Format = sixteenBit ? Format.Index16 : Format.Index32, Type = ResourceType.IndexBuffer };
         }
-        internal bool SixteenBit { get; }
+        public IndexBufferDescription Description { get; }
         public override ResourceType ResourceType => ResourceType.IndexBuffer;
     }
 
@@ -352,6 +382,12 @@ namespace SlimDX.Direct3D9
             => Compile(shaderSource, functionName, profile, flags);
         public static ShaderBytecode Compile(string shaderSource, Macro[] defines, Include includeFile, string functionName, string profile, ShaderFlags flags, out string compilationErrors)
         { compilationErrors = string.Empty; return Compile(shaderSource, functionName, profile, flags); }
+        public static ShaderBytecode CompileFromFile(string fileName, string functionName, string profile, ShaderFlags flags) => Compile(File.ReadAllText(fileName), functionName, profile, flags);
+        public static ShaderBytecode CompileFromFile(string fileName, Macro[] defines, Include includeFile, string functionName, string profile, ShaderFlags flags)
+            => CompileFromFile(fileName, functionName, profile, flags);
+        public static ShaderBytecode CompileFromFile(string fileName, Macro[] defines, Include includeFile, string functionName, string profile, ShaderFlags flags, out string compilationErrors)
+        { compilationErrors = string.Empty; return CompileFromFile(fileName, functionName, profile, flags); }
+        public static ShaderBytecode Assemble(string source, Macro[] defines, Include includeFile, ShaderFlags flags) => Compile(source, null, null, flags);
     }
 
     public struct Macro
@@ -361,8 +397,12 @@ namespace SlimDX.Direct3D9
         public string Definition { get; set; }
     }
 
-    /// <summary>Resolves #include files; callers pass none.</summary>
-    public interface Include { }
+    public enum IncludeType { Local, System }
+    public interface Include
+    {
+        void Open(IncludeType type, string fileName, Stream parentStream, out Stream stream);
+        void Close(Stream stream);
+    }
 
     public class VertexShader : ComObject
     {
@@ -386,17 +426,50 @@ namespace SlimDX.Direct3D9
         public override string ToString() => Name;
     }
 
+    public struct ConstantDescription
+    {
+        public string Name { get; set; }
+        public RegisterSet RegisterSet { get; set; }
+        public int RegisterIndex { get; set; }
+        public int RegisterCount { get; set; }
+        public ParameterClass Class { get; set; }
+        public ParameterType Type { get; set; }
+        public int Rows { get; set; }
+        public int Columns { get; set; }
+        public int Elements { get; set; }
+        public int StructMembers { get; set; }
+        public int Bytes { get; set; }
+    }
 
-    /// <summary>A shader's constants by name; values set are kept.</summary>
+    /// <summary>A shader's constants by name; the stand-in gives each name it is asked for its own register.</summary>
     public class ConstantTable : ComObject
     {
+        readonly Dictionary<string, ConstantDescription> constants = new Dictionary<string, ConstantDescription>();
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public ConstantTable(ShaderBytecode function) { Function = function; }
+        public ConstantTable(Device device, ShaderBytecode function) : this(function) { }
         public ShaderBytecode Function { get; }
-        public EffectHandle GetConstant(EffectHandle handle, string name) => new EffectHandle(handle == null ? name : handle.Name + "." + name);
-        public EffectHandle GetConstant(EffectHandle handle, int index) => GetConstant(handle, "[" + index + "]");
+        public EffectHandle GetConstant(EffectHandle handle, int index) => GetConstantByName(handle, "[" + index + "]");
+        public EffectHandle GetConstant(EffectHandle handle, string name) => GetConstantByName(handle, name);
+        public EffectHandle GetConstantByName(EffectHandle handle, string name)
+        {
+            string full = handle == null ? name : handle.Name + "." + name;
+            if (!constants.ContainsKey(full))
+                constants[full] = new ConstantDescription { Name = name, RegisterSet = RegisterSet.Float4, RegisterIndex = constants.Count, RegisterCount = 1, Class = ParameterClass.Vector, Type = ParameterType.Float, Rows = 1, Columns = 4, Elements = 1, Bytes = 16 };
+            return new EffectHandle(full);
+        }
+        public EffectHandle GetConstantElement(EffectHandle handle, int index) => GetConstant(handle, index);
+        public ConstantDescription GetConstantDescription(EffectHandle handle) => constants.TryGetValue(handle.Name, out var d) ? d : new ConstantDescription { Name = handle.Name };
+        public int GetSamplerIndex(EffectHandle handle) => GetConstantDescription(handle).RegisterIndex;
+        public Result SetDefaults(Device device) => Result.Ok;
         public Result SetValue<T>(Device device, EffectHandle parameter, T value) where T : struct { values[parameter.Name] = value; return Result.Ok; }
         public Result SetValue<T>(Device device, EffectHandle parameter, T[] value) where T : struct { values[parameter.Name] = value.Clone(); return Result.Ok; }
+        public Result SetValue(Device device, EffectHandle parameter, Matrix value) { values[parameter.Name] = value; return Result.Ok; }
+        public Result SetValue(Device device, EffectHandle parameter, Vector4 value) { values[parameter.Name] = value; return Result.Ok; }
+        public Result SetValue(Device device, EffectHandle parameter, float value) { values[parameter.Name] = value; return Result.Ok; }
+        public Result SetValue(Device device, EffectHandle parameter, bool value) { values[parameter.Name] = value; return Result.Ok; }
+        public Result SetValue(Device device, EffectHandle parameter, int value) { values[parameter.Name] = value; return Result.Ok; }
+        public Result SetValue(Device device, EffectHandle parameter, float[] value) { values[parameter.Name] = value.Clone(); return Result.Ok; }
         public object GetValue(EffectHandle parameter) => values.TryGetValue(parameter.Name, out var v) ? v : null;
     }
 }

@@ -13,7 +13,20 @@ namespace SlimDX.Direct3D9
         readonly List<AdapterInformation> adapters = new List<AdapterInformation> { new AdapterInformation(0) };
         public Direct3D() { }
         public IList<AdapterInformation> Adapters => adapters;
+        public int AdapterCount => adapters.Count;
+        public bool CheckWhql { get; set; }
         public Capabilities GetDeviceCaps(int adapter, DeviceType deviceType) => new Capabilities { AdapterOrdinal = adapter, DeviceType = deviceType };
+        public DisplayMode GetAdapterDisplayMode(int adapter) => adapters[adapter].CurrentDisplayMode;
+        public AdapterDetails GetAdapterIdentifier(int adapter) => adapters[adapter].Details;
+        public IntPtr GetAdapterMonitor(int adapter) => IntPtr.Zero;
+        public int GetAdapterModeCount(int adapter, Format format) => 1;
+        public DisplayMode EnumerateAdapterModes(int adapter, Format format, int mode) => adapters[adapter].CurrentDisplayMode;
+        public bool CheckDeviceType(int adapter, DeviceType deviceType, Format adapterFormat, Format backBufferFormat, bool windowed) => true;
+        public bool CheckDeviceFormat(int adapter, DeviceType deviceType, Format adapterFormat, Usage usage, ResourceType resourceType, Format checkFormat) => true;
+        public bool CheckDepthStencilMatch(int adapter, DeviceType deviceType, Format adapterFormat, Format renderTargetFormat, Format depthStencilFormat) => true;
+        public bool CheckDeviceMultisampleType(int adapter, DeviceType deviceType, Format surfaceFormat, bool windowed, MultisampleType multisampleType) => multisampleType == MultisampleType.None;
+        public bool CheckDeviceMultisampleType(int adapter, DeviceType deviceType, Format surfaceFormat, bool windowed, MultisampleType multisampleType, out int qualityLevels)
+        { qualityLevels = 1; return multisampleType == MultisampleType.None; }
     }
 
     public class AdapterInformation
@@ -29,8 +42,14 @@ namespace SlimDX.Direct3D9
                 return new DisplayMode { Width = b.Width, Height = b.Height, RefreshRate = 60, Format = Format.X8R8G8B8 };
             }
         }
+        public IntPtr Monitor => IntPtr.Zero;
+        public DisplayModeCollection GetDisplayModes(Format format) => new DisplayModeCollection { CurrentDisplayMode };
+        public Capabilities GetCaps(DeviceType type) => new Capabilities { AdapterOrdinal = Adapter, DeviceType = type };
+        public bool SupportsR2VB => false;
+        public bool SupportsInstancing => true;
     }
 
+    public class DisplayModeCollection : List<DisplayMode> { }
 
     public class AdapterDetails
     {
@@ -65,10 +84,35 @@ namespace SlimDX.Direct3D9
         public DeviceType DeviceType { get; set; }
         public int MaxTextureWidth { get; set; } = 8192;
         public int MaxTextureHeight { get; set; } = 8192;
+        public int MaxVolumeExtent { get; set; } = 2048;
+        public int MaxTextureRepeat { get; set; } = 8192;
+        public int MaxTextureAspectRatio { get; set; } = 8192;
         public int MaxAnisotropy { get; set; } = 16;
+        public int MaxActiveLights { get; set; } = 8;
+        public int MaxUserClipPlanes { get; set; } = 6;
+        public int MaxVertexBlendMatrices { get; set; } = 4;
+        public int MaxVertexBlendMatrixIndex { get; set; } = 255;
+        public float MaxPointSize { get; set; } = 8192;
+        public int MaxPrimitiveCount { get; set; } = 0xFFFFF;
         public int MaxVertexIndex { get; set; } = 0xFFFFFF;
+        public int MaxStreams { get; set; } = 16;
+        public int MaxStreamStride { get; set; } = 255;
+        public int MaxSimultaneousTextures { get; set; } = 8;
+        public int MaxTextureBlendStages { get; set; } = 8;
+        public int SimultaneousRTCount { get; set; } = 4;
+        public int MaxVertexShaderConst { get; set; } = 256;
         public Version VertexShaderVersion { get; set; } = new Version(3, 0);
         public Version PixelShaderVersion { get; set; } = new Version(3, 0);
+        public float PixelShader1xMaxValue { get; set; } = float.MaxValue;
+        public int MaxVertexShader30InstructionSlots { get; set; } = 32768;
+        public int MaxPixelShader30InstructionSlots { get; set; } = 32768;
+        public int NumberOfAdaptersInGroup { get; set; } = 1;
+        public int MasterAdapterOrdinal { get; set; }
+        public int AdapterOrdinalInGroup { get; set; }
+        public float GuardBandLeft { get; set; } = -1e8f;
+        public float GuardBandTop { get; set; } = -1e8f;
+        public float GuardBandRight { get; set; } = 1e8f;
+        public float GuardBandBottom { get; set; } = 1e8f;
     }
 
     public class PresentParameters
@@ -77,12 +121,15 @@ namespace SlimDX.Direct3D9
         public int BackBufferHeight { get; set; }
         public Format BackBufferFormat { get; set; }
         public int BackBufferCount { get; set; } = 1;
+        public MultisampleType Multisample { get; set; }
         public int MultisampleQuality { get; set; }
         public SwapEffect SwapEffect { get; set; } = SwapEffect.Discard;
         public IntPtr DeviceWindowHandle { get; set; }
         public bool Windowed { get; set; } = true;
         public bool EnableAutoDepthStencil { get; set; }
         public Format AutoDepthStencilFormat { get; set; }
+        public PresentFlags PresentFlags { get; set; }
+        public int FullScreenRefreshRateInHertz { get; set; }
         public PresentInterval PresentationInterval { get; set; }
         public PresentParameters Clone() => (PresentParameters)MemberwiseClone();
     }
