@@ -33,6 +33,9 @@ namespace SlimDX
 
         public bool IsIdentity => this == Identity;
 
+        public Vector4 get_Columns(int col) => new Vector4(this[0, col], this[1, col], this[2, col], this[3, col]);
+        public void set_Columns(int col, Vector4 v) { this[0, col] = v.X; this[1, col] = v.Y; this[2, col] = v.Z; this[3, col] = v.W; }
+
 
         public float[] ToArray() => new[] { M11, M12, M13, M14, M21, M22, M23, M24, M31, M32, M33, M34, M41, M42, M43, M44 };
         static Matrix FromArray(float[] a) => new Matrix
