@@ -345,7 +345,7 @@ namespace Zalrafen.Kernel.CEF
 
             RenderHandler.OnCursorChange += (s, e) =>
             {
-                Cursor = e.Type;
+                Cursor = (CursorType)e.Type;
             };
 
             SetJSEvent("updateOutputs");
