@@ -14,7 +14,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Nodes.Material.Effects;
 using Zalrafen.ImageProc;
 using System.Collections.Concurrent;
-using Svg.ExtCss;
 using System.ComponentModel;
 using Zalrafen.Kernel.Sys;
 

@@ -874,6 +874,10 @@ namespace Zalrafen.Kernel.Gfx
             {
             }
 
+            public void DrawImage(Image image, RectangleF destRect, RectangleF srcRect, GraphicsUnit graphicsUnit, float opacity)
+            {
+            }
+
             public void DrawImageUnscaled(Image image, System.Drawing.Point location)
             {
             }
@@ -901,11 +905,11 @@ namespace Zalrafen.Kernel.Gfx
                 return doc;
             }
 
-            public void RotateTransform(float fAngle, MatrixOrder order = MatrixOrder.Append)
+            public void RotateTransform(float fAngle, System.Drawing.Drawing2D.MatrixOrder order = System.Drawing.Drawing2D.MatrixOrder.Append)
             {
             }
 
-            public void ScaleTransform(float sx, float sy, MatrixOrder order = MatrixOrder.Append)
+            public void ScaleTransform(float sx, float sy, System.Drawing.Drawing2D.MatrixOrder order = System.Drawing.Drawing2D.MatrixOrder.Append)
             {
             }
 
@@ -917,7 +921,7 @@ namespace Zalrafen.Kernel.Gfx
             {
             }
 
-            public void TranslateTransform(float dx, float dy, MatrixOrder order = MatrixOrder.Append)
+            public void TranslateTransform(float dx, float dy, System.Drawing.Drawing2D.MatrixOrder order = System.Drawing.Drawing2D.MatrixOrder.Append)
             {
             }
         }

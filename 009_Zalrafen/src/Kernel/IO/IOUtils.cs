@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace Zalrafen.Kernel.IO
