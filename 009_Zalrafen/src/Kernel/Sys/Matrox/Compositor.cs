@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Collections;
-using MvInternal;
+using static Zalrafen.Kernel.Sys.Matrox.MvInternal;
 
 namespace Zalrafen.Kernel.Sys.Matrox
 {

@@ -1,6 +1,6 @@
 using System;
 using C = System;
-using Zalrafen.Kernel.Sys.Matrox.MvInternal;
+using static Zalrafen.Kernel.Sys.Matrox.MvInternal;
 
 namespace Zalrafen.Kernel.Sys.Matrox
 {
