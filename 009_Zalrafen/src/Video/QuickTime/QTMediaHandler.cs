@@ -13,7 +13,7 @@ namespace Zalrafen.Video.QuickTime
             int hasIt;
             var res = QT.MediaHasCharacteristic(component, characteristicFourCC, out hasIt);
             // Any error is treated as not having the characteristic.
-            if (res != QT.OSErr.noErr) return false;
+            if (res != QT.OSErr.None) return false;
             return (hasIt != 0);
         }
 
@@ -33,7 +33,7 @@ namespace Zalrafen.Video.QuickTime
 
                 // The public info is a 4-byte fixed-point value; on error the result is 0.
                 var res = QT.MediaGetPublicInfo(component, kMHInfoEncodedFrameRate, ref rate, 4);
-                if (res != QT.OSErr.noErr) return 0;
+                if (res != QT.OSErr.None) return 0;
 
                 // Converts from 16.16 fixed point, e.g. 0x001E0000 gives 30.0.
                 return QT.Fix2X(rate);
