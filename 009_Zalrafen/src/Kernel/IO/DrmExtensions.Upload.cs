@@ -82,7 +82,7 @@ namespace Zalrafen.Kernel.IO
                     {
                         // The offset tells the zip reader that the memory stream begins partway
                         // into the remote file.
-                        zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(MemoryStream, offset);
+                        zip = ZipWindowStream.OpenZip(MemoryStream, offset);
                         break;
                     }
                     catch (System.IO.IOException ex)
