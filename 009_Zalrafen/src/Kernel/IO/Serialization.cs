@@ -52,6 +52,29 @@ namespace Zalrafen.Kernel.IO
 		VeryLast = 70000,
 	}
 
+	/// <summary>Product releases, as given to versioned writes.</summary>
+	public enum Zalrafen6
+	{
+		V6_00 = 600,
+		V6_01 = 601,
+		V6_02 = 602,
+		V6_03 = 603,
+		V6_04 = 604,
+		V6_05 = 605,
+		V6_06 = 606,
+		V6_07 = 607,
+	}
+
+	/// <summary>Older product releases, as given to versioned writes.</summary>
+	public enum Zalrafen2008
+	{
+		R5_13 = 513,
+		R5_15 = 515,
+		R5_16 = 516,
+		R5_20 = 520,
+		R5_25 = 525,
+	}
+
 	/// <summary>A ranked deserialization callback; it gets the state given with it.</summary>
 	public delegate void DeserializationCallback(object state);
 
@@ -67,6 +90,12 @@ namespace Zalrafen.Kernel.IO
 		event EventHandler Finished;
 
 		void WriteVersion(byte version);
+		/// <summary>
+		/// Writes a version that the release <paramref name="since"/> introduced for <paramref name="feature"/>;
+		/// returns the version written. <paramref name="critical"/>: older releases can't read the data without it.
+		/// </summary>
+		short WriteVersion(byte version, Zalrafen6 since, string feature, bool critical = true);
+		short WriteVersion(byte version, Zalrafen2008 since, string feature, bool critical = true);
 		/// <summary>Fills up to <paramref name="size"/> bytes, the first of them the version.</summary>
 		void WritePadding(byte version, int size);
 		void WriteNull();
@@ -92,8 +121,6 @@ namespace Zalrafen.Kernel.IO
 		void Write(DateTime value);
 		void Write(TimeSpan value);
 		void Write(System.Drawing.Color value);
-
-		bool TryGetLateData<T>(object owner, string key, out T value);
 	}
 
 	/// <summary>

@@ -1,0 +1,469 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Reflection;
+using System.Runtime.Serialization;
+using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.IO;
+
+namespace Zalrafen.Kernel.CModel
+{
+	/// <summary>What a member is used for when an animation or data channel drives it.</summary>
+	public enum MemberUsage
+	{
+		None,
+		Animation,
+		AnimationData,
+		SceneData,
+		ProjectData,
+	}
+
+	/// <summary>
+	/// Common part of events and methods: the owner component, the group it invalidates, the
+	/// names shown in the designer.
+	/// </summary>
+	public abstract class VEventMethodBase : IVSerializable, IDeserializationCallback, IDisposableEx
+	{
+		protected BGroup bGroup;
+		protected IVComponent owner;
+		private bool favored, hidden, isDisposed;
+
+		protected VEventMethodBase() { }
+
+		protected VEventMethodBase(BGroup bGroup, IVComponent owner, bool favored)
+		{
+			this.bGroup = bGroup;
+			this.owner = owner;
+			this.favored = favored;
+		}
+
+		public IVComponent Owner { get { return owner; } }
+		public BGroup BGroup { get { return bGroup; } }
+
+		public void SetBGroup(BGroup bGroup) { this.bGroup = bGroup; }
+
+		public abstract string Name { get; set; }
+		public abstract string Category { get; set; }
+		public abstract string Description { get; set; }
+		public virtual string TabName { get { return "*"; } }
+		public virtual void SetTabName(string value) { }
+		public virtual Image Image { get { return null; } set { } }
+
+		public bool Favored { get { return favored; } set { favored = value; } }
+		public bool Hidden { get { return hidden; } set { hidden = value; } }
+
+		public MemberUsage AnimationChannel { get; set; }
+		public VInterfaceMemberStatus InterfaceMemberStatus { get; set; }
+
+		public override string ToString()
+		{
+			return (owner != null ? owner.Name + "." : "") + Name;
+		}
+
+		void IVSerializable.Serialize(ISerializer serializer, StreamingContext context) { Serialize(serializer, context); }
+		void IVSerializable.Deserialize(IDeserializer deserializer, StreamingContext context) { Deserialize(deserializer, context); }
+		void IDeserializationCallback.OnDeserialization(object sender) { OnDeserialization(sender); }
+
+		protected virtual void Serialize(ISerializer serializer, StreamingContext context)
+		{
+			serializer.WriteVersion(1);
+			serializer.Write(owner);
+			serializer.Write((int)bGroup);
+			serializer.Write(favored);
+			serializer.Write(hidden);
+		}
+
+		protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			deserializer.ReadVersion(1);
+			owner = (IVComponent)deserializer.ReadObject();
+			bGroup = (BGroup)deserializer.ReadInt32();
+			favored = deserializer.ReadBoolean();
+			hidden = deserializer.ReadBoolean();
+		}
+
+		protected virtual void OnDeserialization(object sender) { }
+
+		public bool IsDisposed { get { return isDisposed; } }
+		public event EventHandler Disposed;
+
+		public void Dispose()
+		{
+			if (isDisposed) return;
+			isDisposed = true;
+			OnDispose();
+			Disposed?.Invoke(this, EventArgs.Empty);
+		}
+
+		protected virtual void OnDispose() { }
+	}
+
+	/// <summary>
+	/// An output event of a component. Firing it calls the methods bound to it (through
+	/// <see cref="VEventBinding"/>s in the owner's Targets).
+	/// </summary>
+	public abstract class VEvent : VEventMethodBase
+	{
+		protected VEvent() { }
+
+		protected VEvent(BGroup bGroup, IVComponent owner) : base(bGroup, owner, false)
+		{
+			(owner as VComponent)?.AddEvent(this);
+		}
+
+		/// <summary>
+		/// Fires the event: through the render item of the owner's site when it queues events,
+		/// at once otherwise.
+		/// </summary>
+		public void EnqueueFire(EventArgs e)
+		{
+			EnqueueFire(e, 0);
+		}
+
+		public void EnqueueFire(EventArgs e, int delay)
+		{
+			var ri = owner?.Site as IRenderItem;
+			if (ri != null)
+				ri.EnqueueFire(this, e, delay);
+			else
+				Fire(owner, e);
+		}
+
+		/// <summary>Calls every method bound to this event now.</summary>
+		public void Fire(object sender, EventArgs e)
+		{
+			Fire(sender, e, owner?.Site as IRenderItem, null);
+		}
+
+		internal void Fire(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler methodCalled)
+		{
+			var targets = owner?.Targets;
+			if (targets == null || IsDisposed) return;
+			foreach (VBinding b in targets.ToArray())
+			{
+				var eb = b as VEventBinding;
+				if (eb != null && eb.Event == this && !eb.IsDisposed)
+					eb.Method.Invoke(sender, e, renderItem, methodCalled);
+			}
+		}
+
+		/// <summary>Binds this event to <paramref name="method"/>.</summary>
+		public VEventBinding BindTo(VMethod method)
+		{
+			return new VEventBinding(this, method);
+		}
+
+		protected override void OnDispose()
+		{
+			var targets = owner?.Targets;
+			if (targets != null)
+				foreach (VBinding b in targets.ToArray())
+					if (b is VEventBinding && ((VEventBinding)b).Event == this) b.Dispose();
+			(owner as VComponent)?.RemoveEvent(this);
+		}
+
+		protected override void OnDeserialization(object sender)
+		{
+			(owner as VComponent)?.AddEvent(this);
+		}
+	}
+
+	/// <summary>
+	/// An input method of a component, called when an event bound to it fires.
+	/// </summary>
+	public abstract class VMethod : VEventMethodBase
+	{
+		protected VMethod() { }
+
+		protected VMethod(BGroup bGroup, IVComponent owner, bool favored = false) : base(bGroup, owner, favored)
+		{
+			(owner as VComponent)?.AddMethod(this);
+		}
+
+		/// <summary>Calls the method now.</summary>
+		public void Invoke(object sender, EventArgs e)
+		{
+			Invoke(sender, e, owner?.Site as IRenderItem, null);
+		}
+
+		internal abstract void Invoke(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler MethodCalled);
+
+		/// <summary>Tells <paramref name="MethodCalled"/> and invalidates the method's group.</summary>
+		protected void OnMethodCalled(IRenderItem renderItem, EventArgs e, MethodCalledEventHandler MethodCalled)
+		{
+			MethodCalled?.Invoke(renderItem, this, e);
+			if (owner != null && bGroup != BGroup.None)
+				owner.Invalidate(bGroup);
+		}
+
+		protected override void OnDispose()
+		{
+			var sources = owner?.Sources;
+			if (sources != null)
+				foreach (VBinding b in sources.ToArray())
+					if (b is VEventBinding && ((VEventBinding)b).Method == this) b.Dispose();
+			(owner as VComponent)?.RemoveMethod(this);
+		}
+
+		protected override void OnDeserialization(object sender)
+		{
+			(owner as VComponent)?.AddMethod(this);
+		}
+	}
+
+	/// <summary>
+	/// A method that calls the owner's own method <c>void M(object sender, EventArgs e)</c>, named
+	/// at construction.
+	/// </summary>
+	public class VStaticMethod : VMethod
+	{
+		private string name, methodName, category, description, tabName = "*";
+		private bool immediate;
+		private MethodInfo methodInfo;
+
+		public VStaticMethod() { }
+
+		public VStaticMethod(BGroup bGroup, IVComponent owner, [Localizable(false)] string name, [Localizable(false)] string methodName, bool immediate = false)
+			: base(bGroup, owner)
+		{
+			this.name = name;
+			this.methodName = methodName;
+			this.immediate = immediate;
+			this.category = CategoryAttribute.Default.Category;
+			this.description = DescriptionAttribute.Default.Description;
+			var mi = Target;
+			if (mi != null)
+			{
+				var cat = (CategoryAttribute)Attribute.GetCustomAttribute(mi, typeof(CategoryAttribute));
+				if (cat != null) category = cat.Category;
+				var desc = (DescriptionAttribute)Attribute.GetCustomAttribute(mi, typeof(DescriptionAttribute));
+				if (desc != null) description = desc.Description;
+			}
+		}
+
+		public override string Name { get { return name; } set { } }
+		public override string Category { get { return category; } set { } }
+		public override string Description { get { return description; } set { } }
+		public override string TabName { get { return tabName; } }
+		public string MethodName { get { return methodName; } }
+
+		/// <summary>Whether the method runs at the call, not queued to the next validation.</summary>
+		public bool Immediate { get { return immediate; } }
+
+		private MethodInfo Target
+		{
+			get
+			{
+				if (methodInfo == null && owner != null && methodName != null)
+				{
+					for (Type t = owner.GetType(); t != null && methodInfo == null; t = t.BaseType)
+						methodInfo = t.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+							null, new[] { typeof(object), typeof(EventArgs) }, null);
+				}
+				return methodInfo;
+			}
+		}
+
+		internal override void Invoke(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler MethodCalled)
+		{
+			OnMethodCalled(renderItem, e, MethodCalled);
+			var mi = Target;
+			if (mi == null) throw new MissingMethodException(owner?.GetType().FullName, methodName);
+			try
+			{
+				mi.Invoke(owner, new object[] { sender, e ?? EventArgs.Empty });
+			}
+			catch (TargetInvocationException ex)
+			{
+				throw ex.InnerException ?? ex;
+			}
+		}
+
+		protected override void Serialize(ISerializer serializer, StreamingContext context)
+		{
+			base.Serialize(serializer, context);
+			serializer.WriteVersion(1);
+			serializer.Write(name);
+			serializer.Write(methodName);
+			serializer.Write(category);
+			serializer.Write(description);
+			serializer.Write(tabName);
+			serializer.Write(immediate);
+		}
+
+		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			base.Deserialize(deserializer, context);
+			deserializer.ReadVersion(1);
+			name = deserializer.ReadString();
+			methodName = deserializer.ReadString();
+			category = deserializer.ReadString();
+			description = deserializer.ReadString();
+			tabName = deserializer.ReadString() ?? "*";
+			immediate = deserializer.ReadBoolean();
+			methodInfo = null;
+		}
+	}
+
+	/// <summary>A method whose name and category are set at run time; calling it raises <see cref="Called"/>.</summary>
+	public class VDynamicMethod : VMethod
+	{
+		private string name, category, description, tabName = "*";
+
+		/// <summary>Raised when the method is called.</summary>
+		public event EventHandler Called;
+
+		public VDynamicMethod() { }
+
+		public VDynamicMethod(BGroup bGroup, IVComponent owner) : base(bGroup, owner)
+		{
+		}
+
+		public override string Name { get { return name; } set { name = value; } }
+		public override string Category { get { return category; } set { category = value; } }
+		public override string Description { get { return description; } set { description = value; } }
+		public override string TabName { get { return tabName; } }
+		public override void SetTabName(string value) { tabName = value ?? "*"; }
+
+		/// <summary>Any value the owner keeps with the method.</summary>
+		public object Tag { get; set; }
+
+		internal override void Invoke(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler MethodCalled)
+		{
+			OnMethodCalled(renderItem, e, MethodCalled);
+			Called?.Invoke(this, e ?? EventArgs.Empty);
+		}
+
+		protected override void Serialize(ISerializer serializer, StreamingContext context)
+		{
+			base.Serialize(serializer, context);
+			serializer.WriteVersion(1);
+			serializer.Write(name);
+			serializer.Write(category);
+			serializer.Write(description);
+			serializer.Write(tabName);
+		}
+
+		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			base.Deserialize(deserializer, context);
+			deserializer.ReadVersion(1);
+			name = deserializer.ReadString();
+			category = deserializer.ReadString();
+			description = deserializer.ReadString();
+			tabName = deserializer.ReadString() ?? "*";
+		}
+	}
+
+	/// <summary>An event whose name and category are set at run time.</summary>
+	public class VDynamicEvent : VEvent
+	{
+		private string name, category, description, tabName = "*";
+
+		public VDynamicEvent() { }
+
+		public VDynamicEvent(BGroup bGroup, IVComponent owner) : base(bGroup, owner)
+		{
+		}
+
+		public override string Name { get { return name; } set { name = value; } }
+		public override string Category { get { return category; } set { category = value; } }
+		public override string Description { get { return description; } set { description = value; } }
+		public override string TabName { get { return tabName; } }
+		public override void SetTabName(string value) { tabName = value ?? "*"; }
+
+		public object Tag { get; set; }
+
+		protected override void Serialize(ISerializer serializer, StreamingContext context)
+		{
+			base.Serialize(serializer, context);
+			serializer.WriteVersion(1);
+			serializer.Write(name);
+			serializer.Write(category);
+			serializer.Write(description);
+			serializer.Write(tabName);
+		}
+
+		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			base.Deserialize(deserializer, context);
+			deserializer.ReadVersion(1);
+			name = deserializer.ReadString();
+			category = deserializer.ReadString();
+			description = deserializer.ReadString();
+			tabName = deserializer.ReadString() ?? "*";
+		}
+	}
+
+	/// <summary>
+	/// Binds an event (source) to a method (target): firing the event calls the method.
+	/// </summary>
+	public class VEventBinding : VBinding
+	{
+		private VEvent vEvent;
+		private VMethod vMethod;
+
+		public VEventBinding(VEvent vEvent, VMethod vMethod) : base(vEvent.Owner, vMethod.Owner)
+		{
+			if (vEvent.Owner == vMethod.Owner) throw new VBindException("Can't bind within same component");
+			this.vEvent = vEvent;
+			this.vMethod = vMethod;
+			sourceC.Targets.InternalAdd(this);
+			targetC.Sources.InternalAdd(this);
+		}
+
+		public VEvent Event { get { return vEvent; } }
+		public VMethod Method { get { return vMethod; } }
+
+		public override VBindableAttribute SourceB { get { return VBindableAttribute.SourceOnly; } }
+		public override BGroup SourceGroup { get { return vEvent.BGroup; } }
+		public override BGroup SourceGroupJustified { get { return vEvent.BGroup; } }
+		public override IVComponent SourceProxyC { get { return sourceC; } }
+		public override MemberUsage SourceAnimationChannel { get { return vEvent.AnimationChannel; } }
+		public override IMember SourceMember { get { return vEvent as IMember; } }
+		public override IMember SourceProxyMember { get { return vEvent as IMember; } }
+		public override string SourceLabel { get { return vEvent.ToString(); } }
+		public override string TargetLabel { get { return vMethod.ToString(); } }
+
+		public override VBindableAttribute TargetB { get { return VBindableAttribute.Default; } }
+		public override BGroup TargetGroup { get { return vMethod.BGroup; } }
+		public override BGroup TargetGroupJustified { get { return vMethod.BGroup; } }
+		public override IVComponent TargetProxyC { get { return targetC; } }
+		public override MemberUsage TargetAnimationChannel { get { return vMethod.AnimationChannel; } }
+		public override IMember TargetMember { get { return vMethod as IMember; } }
+
+		public override void Dispose(bool keepChannel)
+		{
+			Dispose();
+		}
+
+		public override void Dispose()
+		{
+			if (IsDisposed) return;
+			(sourceC as VComponent)?.Targets?.InternalRemove(this);
+			(targetC as VComponent)?.Sources?.InternalRemove(this);
+			base.Dispose();
+		}
+
+		protected override void Serialize(ISerializer serializer, StreamingContext context)
+		{
+			base.Serialize(serializer, context);
+			serializer.WriteVersion(1);
+			serializer.Write(vEvent);
+			serializer.Write(vMethod);
+		}
+
+		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			base.Deserialize(deserializer, context);
+			deserializer.ReadVersion(1);
+			vEvent = (VEvent)deserializer.ReadObject();
+			vMethod = (VMethod)deserializer.ReadObject();
+		}
+
+		public override string ToString()
+		{
+			return string.Format("{0} to {1}", SourceLabel, TargetLabel);
+		}
+	}
+}

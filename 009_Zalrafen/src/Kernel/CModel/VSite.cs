@@ -1,0 +1,440 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.Serialization;
+using Zalrafen.Kernel.IO;
+
+namespace Zalrafen.Kernel.CModel
+{
+	/// <summary>
+	/// A component that holds other components (a content or linkable container).
+	/// </summary>
+	public interface IVContainer : IVComponent
+	{
+		VComponentList Components { get; }
+		IVContainerRoot Root { get; }
+		bool IsInterfaceContainer { get; set; }
+		bool CanChangeInterfaceState { get; }
+		bool ContainerAbsBlocked { get; }
+		Substance Durability { get; }
+		IVComponent IconExposer { get; set; }
+		bool CanDropContent(InterfaceDecl decl, bool isLinkable);
+	}
+
+	/// <summary>
+	/// The linkable root inside a linkable container, where the container's children hang.
+	/// </summary>
+	public interface IVContainerRoot : IVComponent
+	{
+		bool CanSelect { get; }
+		IVComponent[] ForcedTreeSelection { get; }
+	}
+
+	public delegate void VComponentListEventHandler(VComponentList list, VComponent item);
+
+	/// <summary>
+	/// The components of a container or site. An owning list disposes its components with itself.
+	/// </summary>
+	public sealed class VComponentList : IList<VComponent>, IList, IVSerializable, IDisposable
+	{
+		private List<VComponent> items = new List<VComponent>();
+		private bool owning;
+		private int updateCount;
+		private bool modifiedInUpdate;
+
+		public event VComponentListEventHandler ItemAdded;
+		public event VComponentListEventHandler ItemRemoved;
+		public event EventHandler CollectionModified;
+
+		public VComponentList() : this(false) { }
+
+		public VComponentList(bool owning)
+		{
+			this.owning = owning;
+		}
+
+		public bool Owning { get { return owning; } }
+
+		public int Count { get { return items.Count; } }
+		public int Length { get { return items.Count; } }
+
+		public VComponent this[int index]
+		{
+			get { return items[index]; }
+			set
+			{
+				VComponent old = items[index];
+				items[index] = value;
+				if (old != null) OnRemoved(old);
+				if (value != null) OnAdded(value);
+			}
+		}
+
+		public VComponent this[string name]
+		{
+			get
+			{
+				foreach (var c in items)
+					if (c.Name == name) return c;
+				return null;
+			}
+		}
+
+		public void Add(VComponent item)
+		{
+			if (item == null) throw new ArgumentNullException("item");
+			if (items.Contains(item)) return;
+			items.Add(item);
+			OnAdded(item);
+		}
+
+		public void AddRange(IEnumerable<VComponent> range)
+		{
+			BeginUpdate();
+			try
+			{
+				foreach (var c in range) Add(c);
+			}
+			finally { EndUpdate(); }
+		}
+
+		public void Insert(int index, VComponent item)
+		{
+			if (item == null) throw new ArgumentNullException("item");
+			if (items.Contains(item)) return;
+			items.Insert(index, item);
+			OnAdded(item);
+		}
+
+		public bool Remove(VComponent item)
+		{
+			if (!items.Remove(item)) return false;
+			OnRemoved(item);
+			return true;
+		}
+
+		public void RemoveAt(int index)
+		{
+			VComponent item = items[index];
+			items.RemoveAt(index);
+			OnRemoved(item);
+		}
+
+		public void Clear()
+		{
+			BeginUpdate();
+			try
+			{
+				for (int i = items.Count - 1; i >= 0; i--) RemoveAt(i);
+			}
+			finally { EndUpdate(); }
+		}
+
+		public bool Contains(VComponent item) { return items.Contains(item); }
+		public int IndexOf(VComponent item) { return items.IndexOf(item); }
+		public void CopyTo(VComponent[] array, int arrayIndex) { items.CopyTo(array, arrayIndex); }
+		public VComponent[] ToArray() { return items.ToArray(); }
+		public IEnumerator<VComponent> GetEnumerator() { return items.GetEnumerator(); }
+		IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
+		public bool IsReadOnly { get { return false; } }
+
+		/// <summary>Holds CollectionModified back until the matching EndUpdate.</summary>
+		public void BeginUpdate() { updateCount++; }
+
+		public void EndUpdate()
+		{
+			if (updateCount > 0 && --updateCount == 0 && modifiedInUpdate)
+			{
+				modifiedInUpdate = false;
+				CollectionModified?.Invoke(this, EventArgs.Empty);
+			}
+		}
+
+		private void OnAdded(VComponent item)
+		{
+			ItemAdded?.Invoke(this, item);
+			OnModified();
+		}
+
+		private void OnRemoved(VComponent item)
+		{
+			ItemRemoved?.Invoke(this, item);
+			OnModified();
+		}
+
+		private void OnModified()
+		{
+			if (updateCount > 0) modifiedInUpdate = true;
+			else CollectionModified?.Invoke(this, EventArgs.Empty);
+		}
+
+		#region IList
+		object IList.this[int index] { get { return items[index]; } set { this[index] = (VComponent)value; } }
+		int IList.Add(object value) { Add((VComponent)value); return items.IndexOf((VComponent)value); }
+		bool IList.Contains(object value) { return items.Contains(value as VComponent); }
+		int IList.IndexOf(object value) { return items.IndexOf(value as VComponent); }
+		void IList.Insert(int index, object value) { Insert(index, (VComponent)value); }
+		void IList.Remove(object value) { Remove(value as VComponent); }
+		bool IList.IsFixedSize { get { return false; } }
+		void ICollection.CopyTo(Array array, int index) { ((ICollection)items).CopyTo(array, index); }
+		bool ICollection.IsSynchronized { get { return false; } }
+		object ICollection.SyncRoot { get { return this; } }
+		#endregion
+
+		void IVSerializable.Serialize(ISerializer serializer, StreamingContext context)
+		{
+			serializer.WriteVersion(1);
+			serializer.Write(owning);
+			serializer.Write(items.ToArray());
+		}
+
+		void IVSerializable.Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			deserializer.ReadVersion(1);
+			owning = deserializer.ReadBoolean();
+			items = new List<VComponent>((VComponent[])deserializer.ReadObject() ?? new VComponent[0]);
+		}
+
+		public void Dispose()
+		{
+			if (owning)
+				foreach (var c in items.ToArray())
+					c.Dispose();
+			items.Clear();
+		}
+	}
+
+	/// <summary>
+	/// The registry of the components of one scene or project: every component is created on a
+	/// site. It counts changes (BeginUpdate/EndUpdate, BeginUpdateLinks/EndUpdateLinks), marks the
+	/// document as needing a save, and knows the render pipe it is shown in.
+	/// </summary>
+	public class VSite : IVSerializable, IDeserializationCallback, IDisposableEx
+	{
+		private VComponentList components = new VComponentList(false);
+		private WatchManager watchManager;
+		private string name;
+		private bool needSave;
+		private int updateCount, linkUpdateCount;
+		private bool modifiedInUpdate, linksModifiedInUpdate;
+		private int? pipeIndex;
+		private bool isDisposed, isDisposing;
+
+		/// <summary>Raised when a component of the site changed (after the outermost EndUpdate).</summary>
+		public event EventHandler ModelModified;
+		/// <summary>Raised when links between the components changed.</summary>
+		public event EventHandler LinksChanged;
+		public event EventHandler NeedSaveChanged;
+		public event EventHandler Disposed;
+
+		public VSite()
+		{
+			watchManager = new WatchManager(this);
+		}
+
+		public virtual string Name
+		{
+			get { return name; }
+			set { name = value; }
+		}
+
+		/// <summary>All components created on this site.</summary>
+		public VComponentList Components { get { return components; } }
+
+		public WatchManager WatchManager { get { return watchManager; } }
+
+		/// <summary>A read-only site (a referenced module) can't be edited.</summary>
+		public bool ReadOnly { get; set; }
+
+		public int TriggerRankMethod { get; set; }
+		public int TriggerRankEvent { get; set; }
+		public int PendingExpressionsForCompile { get; set; }
+		public bool SubstanceWarningShown { get; set; }
+
+		/// <summary>The render pipe that shows this site, if any.</summary>
+		public int? PipeIndex
+		{
+			get { return pipeIndex; }
+			set
+			{
+				if (pipeIndex == value) return;
+				pipeIndex = value;
+				foreach (var c in components.ToArray())
+					(c as IPipeIndexDependant)?.PipeIndexChanged(value);
+			}
+		}
+
+		/// <summary>The pipe index, 0 when there is none.</summary>
+		public int PipeIndexPositive { get { return pipeIndex.HasValue && pipeIndex.Value > 0 ? pipeIndex.Value : 0; } }
+
+		internal void Add(VComponent component)
+		{
+			if (isDisposing) return;
+			components.Add(component);
+			Modified(component);
+		}
+
+		internal void Remove(VComponent component)
+		{
+			components.Remove(component);
+			if (!isDisposing) Modified(component);
+		}
+
+		/// <summary>A component of the site was invalidated.</summary>
+		internal virtual void ComponentInvalidated(VComponent component)
+		{
+		}
+
+		#region Change tracking
+
+		public virtual bool NeedSave
+		{
+			get { return needSave; }
+			set
+			{
+				if (isDisposing || needSave == value) return;
+				needSave = value;
+				OnNeedSaveChanged();
+			}
+		}
+
+		protected virtual void OnNeedSaveChanged()
+		{
+			NeedSaveChanged?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>True between BeginUpdate and the matching EndUpdate.</summary>
+		public bool Updating { get { return updateCount > 0; } }
+
+		public void BeginUpdate()
+		{
+			updateCount++;
+		}
+
+		public void EndUpdate()
+		{
+			if (updateCount == 0) throw new InvalidOperationException("EndUpdate without BeginUpdate");
+			if (--updateCount == 0 && modifiedInUpdate)
+			{
+				modifiedInUpdate = false;
+				Update();
+			}
+		}
+
+		public void BeginUpdateLinks()
+		{
+			linkUpdateCount++;
+		}
+
+		public void EndUpdateLinks()
+		{
+			if (linkUpdateCount == 0) throw new InvalidOperationException("EndUpdateLinks without BeginUpdateLinks");
+			if (--linkUpdateCount == 0 && linksModifiedInUpdate)
+			{
+				linksModifiedInUpdate = false;
+				LinksModified();
+			}
+		}
+
+		/// <summary><paramref name="component"/> changed: the site needs a save and its model an update.</summary>
+		public void Modified(object component)
+		{
+			if (isDisposing) return;
+			NeedSave = true;
+			Update();
+		}
+
+		/// <summary>The model changed; listeners are told now, or at the outermost EndUpdate.</summary>
+		public void Update()
+		{
+			if (isDisposing) return;
+			if (updateCount > 0)
+			{
+				modifiedInUpdate = true;
+				return;
+			}
+			ModelModified?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>Links changed: the model is invalid; told now, or at the outermost EndUpdateLinks.</summary>
+		public void LinksModified()
+		{
+			if (isDisposing) return;
+			if (linkUpdateCount > 0)
+			{
+				linksModifiedInUpdate = true;
+				return;
+			}
+			InvalidateModel();
+			LinksChanged?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>The structure of the scene changed and has to be scanned again.</summary>
+		public virtual void InvalidateModel()
+		{
+		}
+
+		#endregion
+
+		#region Serialization
+
+		void IVSerializable.Serialize(ISerializer serializer, StreamingContext context) { Serialize(serializer, context); }
+		void IVSerializable.Deserialize(IDeserializer deserializer, StreamingContext context) { Deserialize(deserializer, context); }
+		void IDeserializationCallback.OnDeserialization(object sender) { OnDeserialization(sender); }
+
+		protected virtual void Serialize(ISerializer serializer, StreamingContext context)
+		{
+			serializer.WriteVersion(1);
+			serializer.Write(name);
+			serializer.Write(components);
+			serializer.Write(watchManager);
+		}
+
+		protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			deserializer.ReadVersion(1);
+			name = deserializer.ReadString();
+			components = (VComponentList)deserializer.ReadObject();
+			watchManager = (WatchManager)deserializer.ReadObject();
+		}
+
+		protected virtual void OnDeserialization(object sender)
+		{
+		}
+
+		#endregion
+
+		#region Dispose
+
+		public bool IsDisposed { get { return isDisposed; } }
+		public bool IsDisposing { get { return isDisposing; } }
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		/// <summary>Disposes every component of the site.</summary>
+		protected virtual void Dispose(bool disposing)
+		{
+			if (isDisposed || !disposing) return;
+			isDisposing = true;
+			try
+			{
+				foreach (var c in components.ToArray())
+					c.Dispose();
+				components.Clear();
+			}
+			finally
+			{
+				isDisposing = false;
+				isDisposed = true;
+			}
+			Disposed?.Invoke(this, EventArgs.Empty);
+		}
+
+		#endregion
+	}
+}
