@@ -29,7 +29,8 @@ namespace Zalrafen.Kernel.CModel
 	}
 
 	/// <summary>
-	/// A component whose outputs are generated values (animations, generators, expressions).
+	/// Marks a component that generates values by itself (timers, oscillators, inputs): the module
+	/// invalidates its per-frame group (BGroup.Z) every frame.
 	/// </summary>
 	public interface IValueGenerator
 	{
@@ -40,7 +41,7 @@ namespace Zalrafen.Kernel.CModel
 	/// <see cref="Mask"/>, and whether its values exclude each other.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
-	public class GroupFlagsAttribute : Attribute
+	public partial class GroupFlagsAttribute : Attribute
 	{
 		public int Mask { get; }
 		public bool Exclusive { get; }

@@ -122,6 +122,8 @@ namespace Zalrafen.Kernel.CModel
 
 		public void EnqueueFire(EventArgs e, int delay)
 		{
+			if (this is VDynamicEvent)
+				(owner as VComponent)?.EnqueuedUnnamedEvent(this, e, delay);
 			var ri = owner?.Site as IRenderItem;
 			if (ri != null)
 				ri.EnqueueFire(this, e, delay);
@@ -305,13 +307,10 @@ namespace Zalrafen.Kernel.CModel
 		}
 	}
 
-	/// <summary>A method whose name and category are set at run time; calling it raises <see cref="Called"/>.</summary>
+	/// <summary>A method whose name and category are set at run time; the owner handles its calls (InvokeUnnamedMethod).</summary>
 	public class VDynamicMethod : VMethod
 	{
 		private string name, category, description, tabName = "*";
-
-		/// <summary>Raised when the method is called.</summary>
-		public event EventHandler Called;
 
 		public VDynamicMethod() { }
 
@@ -331,7 +330,7 @@ namespace Zalrafen.Kernel.CModel
 		internal override void Invoke(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler MethodCalled)
 		{
 			OnMethodCalled(renderItem, e, MethodCalled);
-			Called?.Invoke(this, e ?? EventArgs.Empty);
+			(owner as VComponent)?.InvokeUnnamedMethod(this, sender, e ?? EventArgs.Empty);
 		}
 
 		protected override void Serialize(ISerializer serializer, StreamingContext context)

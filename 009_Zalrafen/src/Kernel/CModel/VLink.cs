@@ -126,7 +126,7 @@ namespace Zalrafen.Kernel.CModel
 	/// A list of links. As an output of a linkable it holds the links to its children; as the
 	/// referer list of a linkable (its <c>Links</c>) it holds the links from its parents.
 	/// </summary>
-	public sealed class VLinkList : ILinkList, IVSerializable
+	public class VLinkList : ILinkList, IVSerializable, IDeserializationCallback
 	{
 		private List<VLink> links = new List<VLink>();
 		private VLinkable owner;
@@ -145,7 +145,7 @@ namespace Zalrafen.Kernel.CModel
 		}
 
 		public VLinkable Owner { get { return owner; } }
-		public string Name { get { return name; } set { name = value; } }
+		public virtual string Name { get { return name; } set { name = value; } }
 		public object DesignTag { get; set; }
 		public bool IsEmpty { get { return links.Count == 0; } }
 		public bool Collapsed { get { return collapsed; } set { collapsed = value; } }
@@ -162,7 +162,7 @@ namespace Zalrafen.Kernel.CModel
 		public Image Image { get; set; }
 		public VLinkable Proxy { get; set; }
 
-		public VLink this[int index]
+		public virtual VLink this[int index]
 		{
 			get { return links[index]; }
 			set
@@ -199,8 +199,7 @@ namespace Zalrafen.Kernel.CModel
 			if (target == owner || IsAncestor(target, owner)) throw new InvalidOperationException("circular link");
 
 			var link = new VLink(this, target);
-			if (index < 0 || index > links.Count) links.Add(link);
-			else links.Insert(index, link);
+			Insert(index < 0 || index > links.Count ? links.Count : index, link);
 			target.AddReferer(link);
 			OnModified();
 			owner.Site?.LinksModified();
@@ -226,16 +225,29 @@ namespace Zalrafen.Kernel.CModel
 			return false;
 		}
 
+		/// <summary>Puts <paramref name="link"/> at <paramref name="index"/> of the list.</summary>
+		protected internal virtual void Insert(int index, VLink link)
+		{
+			links.Insert(index, link);
+			OnModified();
+		}
+
+		protected internal virtual void RemoveAt(int index)
+		{
+			links.RemoveAt(index);
+			OnModified();
+		}
+
 		internal void Add(VLink link)
 		{
-			links.Add(link);
-			OnModified();
+			Insert(links.Count, link);
 		}
 
 		internal bool Remove(VLink link)
 		{
-			if (!links.Remove(link)) return false;
-			OnModified();
+			int i = links.IndexOf(link);
+			if (i < 0) return false;
+			RemoveAt(i);
 			return true;
 		}
 
@@ -298,7 +310,11 @@ namespace Zalrafen.Kernel.CModel
 		public IEnumerator GetEnumerator() { return links.ToArray().GetEnumerator(); }
 		#endregion
 
-		void IVSerializable.Serialize(ISerializer serializer, StreamingContext context)
+		void IVSerializable.Serialize(ISerializer serializer, StreamingContext context) { Serialize(serializer, context); }
+		void IVSerializable.Deserialize(IDeserializer deserializer, StreamingContext context) { Deserialize(deserializer, context); }
+		void IDeserializationCallback.OnDeserialization(object sender) { OnDeserialization(sender); }
+
+		protected virtual void Serialize(ISerializer serializer, StreamingContext context)
 		{
 			serializer.WriteVersion(1);
 			serializer.Write(owner);
@@ -308,7 +324,7 @@ namespace Zalrafen.Kernel.CModel
 			serializer.Write(blocked);
 		}
 
-		void IVSerializable.Deserialize(IDeserializer deserializer, StreamingContext context)
+		protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
 		{
 			deserializer.ReadVersion(1);
 			owner = (VLinkable)deserializer.ReadObject();
@@ -316,6 +332,10 @@ namespace Zalrafen.Kernel.CModel
 			links = new List<VLink>((VLink[])deserializer.ReadObject() ?? new VLink[0]);
 			collapsed = deserializer.ReadBoolean();
 			blocked = deserializer.ReadBoolean();
+		}
+
+		protected virtual void OnDeserialization(object sender)
+		{
 		}
 
 		public bool IsDisposed { get { return isDisposed; } }

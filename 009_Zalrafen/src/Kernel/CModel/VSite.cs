@@ -13,7 +13,6 @@ namespace Zalrafen.Kernel.CModel
 	public interface IVContainer : IVComponent
 	{
 		VComponentList Components { get; }
-		IVContainerRoot Root { get; }
 		bool IsInterfaceContainer { get; set; }
 		bool CanChangeInterfaceState { get; }
 		bool ContainerAbsBlocked { get; }
@@ -210,7 +209,7 @@ namespace Zalrafen.Kernel.CModel
 	/// site. It counts changes (BeginUpdate/EndUpdate, BeginUpdateLinks/EndUpdateLinks), marks the
 	/// document as needing a save, and knows the render pipe it is shown in.
 	/// </summary>
-	public class VSite : IVSerializable, IDeserializationCallback, IDisposableEx
+	public class VSite : IVSerializable, IDeserializationCallback, IFinalDeserializationCallback, IDisposableEx
 	{
 		private VComponentList components = new VComponentList(false);
 		private WatchManager watchManager;
@@ -382,6 +381,7 @@ namespace Zalrafen.Kernel.CModel
 		void IVSerializable.Serialize(ISerializer serializer, StreamingContext context) { Serialize(serializer, context); }
 		void IVSerializable.Deserialize(IDeserializer deserializer, StreamingContext context) { Deserialize(deserializer, context); }
 		void IDeserializationCallback.OnDeserialization(object sender) { OnDeserialization(sender); }
+		void IFinalDeserializationCallback.OnDeserialization(object sender, StreamingContext context) { OnFinalDeserialization(sender, context); }
 
 		protected virtual void Serialize(ISerializer serializer, StreamingContext context)
 		{
@@ -400,6 +400,11 @@ namespace Zalrafen.Kernel.CModel
 		}
 
 		protected virtual void OnDeserialization(object sender)
+		{
+		}
+
+		/// <summary>Runs after every deserialization callback.</summary>
+		protected virtual void OnFinalDeserialization(object sender, StreamingContext context)
 		{
 		}
 

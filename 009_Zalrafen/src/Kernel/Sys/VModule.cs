@@ -123,6 +123,26 @@ namespace Zalrafen.Kernel.Sys
 
 		#endregion
 
+		/// <summary>Finds again which kinds of sources feed each component.</summary>
+		public void CalcSourceTypes()
+		{
+			var all = Components.ToArray();
+			foreach (VComponent c in all) c.SourceTypeAll = VSourceType.None;
+			// Source types flow along the bindings; repeat until nothing changes.
+			for (int pass = 0; pass <= all.Length; pass++)
+			{
+				bool changed = false;
+				foreach (VComponent c in all)
+				{
+					var before = new VSourceType[all.Length];
+					for (int i = 0; i < all.Length; i++) before[i] = all[i].SourceTypeAll;
+					c.CalcSourceType();
+					for (int i = 0; i < all.Length && !changed; i++) changed = before[i] != all[i].SourceTypeAll;
+				}
+				if (!changed) break;
+			}
+		}
+
 		#region Phases
 
 		/// <summary>Starts a frame.</summary>
@@ -131,9 +151,15 @@ namespace Zalrafen.Kernel.Sys
 			this.renderer = renderer;
 		}
 
-		/// <summary>Runs the queued events and methods.</summary>
+		/// <summary>
+		/// Invalidates the per-frame group (Z) of every value generator, then runs the queued
+		/// events and methods.
+		/// </summary>
 		public virtual void Phase_GenerateValues(VRenderer renderer, VDevice device)
 		{
+			foreach (VComponent c in Components.ToArray())
+				if (c is IValueGenerator && !c.IsDisposed)
+					c.Invalidate(BGroup.Z);
 			ProcessQueue();
 		}
 

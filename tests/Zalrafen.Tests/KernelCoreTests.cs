@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization;
+using Xunit;
+using Zalrafen.ImageProc;
+using Zalrafen.Kernel.IO;
+using Zalrafen.Kernel.Sys.Broadcast;
+
+namespace Zalrafen.Tests
+{
+	/// <summary>The kernel core: the object graph format of VBinaryFormatter.</summary>
+	public class KernelCoreTests
+	{
+		private static byte[] Write(object graph)
+		{
+			var ms = new MemoryStream();
+			new VBinaryFormatter("Test").Serialize(ms, graph);
+			return ms.ToArray();
+		}
+
+		private static object Read(byte[] data)
+		{
+			return new VBinaryFormatter("Test").Deserialize(new MemoryStream(data));
+		}
+
+		[Fact]
+		public void GraphRoundTripKeepsValuesAndSharedReferences()
+		{
+			var shared = new object[] { "text", null, new Uri("zalrafen://project/a.png"), Guid.Empty };
+			var cycle = new object[2];
+			cycle[0] = cycle;
+			var graph = new object[]
+			{
+				new ColorPickerPoint { X = 3, Y = -7 },
+				new GenlockSource("Black burst", 2),
+				shared, shared, cycle, 1.5f, (byte)9, DateTimeKind.Utc,
+			};
+
+			var back = (object[])Read(Write(graph));
+
+			var p = (ColorPickerPoint)back[0];
+			Assert.Equal(3, p.X);
+			Assert.Equal(-7, p.Y);
+			var g = (GenlockSource)back[1];
+			Assert.Equal("Black burst", g.Name);
+			Assert.Equal(2, g.Value);
+			var s = (object[])back[2];
+			Assert.Same(s, back[3]);
+			Assert.Equal("text", s[0]);
+			Assert.Null(s[1]);
+			Assert.Equal(new Uri("zalrafen://project/a.png"), s[2]);
+			var c = (object[])back[4];
+			Assert.Same(c, c[0]);
+			Assert.Equal(1.5f, back[5]);
+			Assert.Equal((byte)9, back[6]);
+			Assert.Equal(DateTimeKind.Utc, back[7]);
+		}
+
+		[Fact]
+		public void TruncatedStreamFailsAsSerializationError()
+		{
+			byte[] data = Write(new object[] { new ColorPickerPoint { X = 1, Y = 2 }, "after" });
+			for (int cut = 1; cut < data.Length; cut += 7)
+			{
+				var part = new byte[data.Length - cut];
+				Array.Copy(data, part, part.Length);
+				Assert.Throws<SerializationException>(() => Read(part));
+			}
+		}
+
+		[Fact]
+		public void StreamThatIsNoVbinIsRefused()
+		{
+			var ex = Assert.Throws<SerializationException>(() => Read(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }));
+			Assert.Contains("VBIN", ex.Message);
+		}
+	}
+}
