@@ -34,6 +34,8 @@ namespace Zalrafen.Tests
 				new ColorPickerPoint { X = 3, Y = -7 },
 				new GenlockSource("Black burst", 2),
 				shared, shared, cycle, 1.5f, (byte)9, DateTimeKind.Utc,
+				new System.Collections.Generic.List<object> { shared, 'x' },
+				new System.Collections.Generic.Dictionary<string, int> { { "a", 1 }, { "b", 2 } },
 			};
 
 			var back = (object[])Read(Write(graph));
@@ -54,6 +56,26 @@ namespace Zalrafen.Tests
 			Assert.Equal(1.5f, back[5]);
 			Assert.Equal((byte)9, back[6]);
 			Assert.Equal(DateTimeKind.Utc, back[7]);
+			var list = (System.Collections.Generic.List<object>)back[8];
+			Assert.Same(s, list[0]);
+			Assert.Equal('x', list[1]);
+			var dict = (System.Collections.Generic.Dictionary<string, int>)back[9];
+			Assert.Equal(2, dict["b"]);
+		}
+
+		[Fact]
+		public void VbinDomReadsTheStreamAndWritesItBackUnchanged()
+		{
+			byte[] data = Write(new object[] { new ColorPickerPoint { X = 3, Y = 4 }, "s", null, new Uri("a/b", UriKind.Relative),
+				'c', Guid.NewGuid(), DateTimeKind.Local, new System.Collections.Generic.List<string> { "q" } });
+
+			// The kernel's VBIN document model (internal) reads a stream item by item and writes it again.
+			var docType = typeof(VBinaryFormatter).Assembly.GetType("Zalrafen.Kernel.CModel.VBINDOM.VBinDocument");
+			var doc = docType.GetMethod("FromStream").Invoke(null, new object[] { new MemoryStream(data), false });
+			var again = new MemoryStream();
+			docType.GetMethod("ToStream").Invoke(doc, new object[] { again });
+
+			Assert.Equal(data, again.ToArray());
 		}
 
 		[Fact]

@@ -28,7 +28,7 @@ namespace Zalrafen.Kernel.IO
 			Body, EndBody, Table, EndTable,
 			AssemblyRef, AssemblyRefV2, AssemblyFlat,
 			TypeRef, TypeRefV2, TypeFlat,
-			StringRef, StringRefV2, StringNext, String, StringFlat,
+			StringRef, StringRefV2, StringNext, String,
 			ObjectNull, ObjectWT, ObjectWTPre, ObjectWPre, ObjectWTI, ObjectWTIPre, ObjectFlatPre, ObjectWTP, ObjectWTC,
 			ObjectStdWP, ObjectStdWPre, ObjectStdWTPre, ObjectStdP, ObjectStdC, ObjectStdL,
 			Array, ArrayPre, ArrayR, ArrayPrimitive, ArrayPrimitivePre, ArrayPWTPre, ArrayPWTPre_noData,
@@ -40,6 +40,8 @@ namespace Zalrafen.Kernel.IO
 			UID, UID_UID__Begin, UID_UID__End,
 			UriNull, UriFlat, UriWPre, UriRPre,
 			Color, Matrix, Version, RawData,
+			/// <summary>A flat (not shared) uri.</summary>
+			StringFlat = UriFlat,
 		}
 
 		public const int MAGIC = 0x4E494256; // 'VBIN'
@@ -244,9 +246,9 @@ namespace Zalrafen.Kernel.IO
 
 			public void WriteStruct<T>(T value) where T : struct
 			{
+				// Struct, its type, its fields (raw), then the end marks.
 				Tag(Tags.Struct);
 				WriteType(typeof(T));
-				Tag(Tags.Struct_Fields__Begin);
 				int size = Marshal.SizeOf(typeof(T));
 				var buf = new byte[size];
 				var h = GCHandle.Alloc(buf, GCHandleType.Pinned);
@@ -255,13 +257,14 @@ namespace Zalrafen.Kernel.IO
 				Tag(Tags.RawData);
 				bw.Write(size);
 				bw.Write(buf);
+				Tag(Tags.Struct_Fields__Begin);
 				Tag(Tags.Struct_Fields__End);
 			}
 
 			public void Write(bool value) { Tag(Tags.TypeBool); bw.Write(value); }
 			public void Write(byte value) { Tag(Tags.TypeByte); bw.Write(value); }
 			public void Write(sbyte value) { Tag(Tags.TypeSByte); bw.Write(value); }
-			public void Write(char value) { Tag(Tags.TypeChar); bw.Write((ushort)value); }
+			public void Write(char value) { Tag(Tags.TypeChar); bw.Write(value); }
 			public void Write(short value) { Tag(Tags.TypeInt16); bw.Write(value); }
 			public void Write(ushort value) { Tag(Tags.TypeUInt16); bw.Write(value); }
 			public void Write(int value) { Tag(Tags.TypeInt32); bw.Write(value); }
@@ -350,14 +353,30 @@ namespace Zalrafen.Kernel.IO
 
 				if (t.IsSerializable)
 				{
-					// Other serializable objects (lists, images, ...) go through the framework's formatter.
+					// Other serializable objects (lists, dictionaries, ...): their serialization
+					// info, as name/value pairs.
 					Tag(Tags.ObjectStdWPre);
 					bw.Write(id);
-					var ms = new MemoryStream();
-					new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter(null, Context).Serialize(ms, value);
-					Tag(Tags.RawData);
-					bw.Write((int)ms.Length);
-					bw.Write(ms.GetBuffer(), 0, (int)ms.Length);
+					WriteType(t);
+					var info = new SerializationInfo(t, new FormatterConverter());
+					var iser = value as ISerializable;
+					if (iser != null)
+						iser.GetObjectData(info, Context);
+					else
+					{
+						var members = FormatterServices.GetSerializableMembers(t, Context);
+						var data = FormatterServices.GetObjectData(value, members);
+						for (int i = 0; i < members.Length; i++)
+							info.AddValue(members[i].DeclaringType.FullName + "+" + members[i].Name, data[i]);
+					}
+					foreach (SerializationEntry e in info)
+					{
+						Tag(Tags.ObjectStdP);
+						Write(e.Name);
+						Write(e.Value);
+					}
+					Tag(Tags.ObjectStdC);
+					Tag(Tags.ObjectStdL);
 					return;
 				}
 				throw new SerializationException(string.Format("type {0} is not serializable", t.FullName));
@@ -545,12 +564,12 @@ namespace Zalrafen.Kernel.IO
 				Expect(Tags.Struct);
 				Type t = ReadType();
 				if (t != typeof(T)) throw new SerializationException(string.Format("struct {0} expected, found {1}", typeof(T), t));
-				Expect(Tags.Struct_Fields__Begin);
 				Expect(Tags.RawData);
 				int size = br.ReadInt32();
 				if (size != Marshal.SizeOf(typeof(T))) throw new SerializationException(string.Format("struct {0} has {1} bytes, not {2}", t, Marshal.SizeOf(typeof(T)), size));
 				var buf = br.ReadBytes(size);
 				if (buf.Length < size) throw new EndOfStreamException();
+				Expect(Tags.Struct_Fields__Begin);
 				Expect(Tags.Struct_Fields__End);
 				var h = GCHandle.Alloc(buf, GCHandleType.Pinned);
 				try { return (T)Marshal.PtrToStructure(h.AddrOfPinnedObject(), typeof(T)); }
@@ -572,7 +591,7 @@ namespace Zalrafen.Kernel.IO
 					case Tags.TypeBool: return br.ReadBoolean();
 					case Tags.TypeByte: return br.ReadByte();
 					case Tags.TypeSByte: return br.ReadSByte();
-					case Tags.TypeChar: return (char)br.ReadUInt16();
+					case Tags.TypeChar: return br.ReadChar();
 					case Tags.TypeInt16: return br.ReadInt16();
 					case Tags.TypeInt32: return br.ReadInt32();
 					case Tags.TypeInt64: return br.ReadInt64();
@@ -692,20 +711,55 @@ namespace Zalrafen.Kernel.IO
 							return o;
 						}
 					case Tags.ObjectStdWPre:
-						{
-							uint id = br.ReadUInt32();
-							Expect(Tags.RawData);
-							int len = br.ReadInt32();
-							var buf = br.ReadBytes(len);
-							if (buf.Length < len) throw new EndOfStreamException();
-							object o = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter(null, Context).Deserialize(new MemoryStream(buf));
-							objects[id] = o;
-							return o;
-						}
+						return ReadStdObject();
 				}
 				if (t >= Tags.TypeBool && t <= Tags.TypeMatrix || t == Tags.TypeDateTime || t == Tags.TypeTimeSpan)
 					return ReadValue(t);
 				throw new SerializationException(string.Format("object expected at byte {0}, found {1}", br.BaseStream.Position - 1, t));
+			}
+
+			/// <summary>A serializable object written as its serialization info (name/value pairs).</summary>
+			private object ReadStdObject()
+			{
+				uint id = br.ReadUInt32();
+				Type ot = ReadType();
+				if (ot == null || !ot.IsSerializable) throw new SerializationException(string.Format("type {0} is not serializable", ot));
+				bool custom = typeof(ISerializable).IsAssignableFrom(ot);
+				object o = null;
+				if (!custom)
+				{
+					o = FormatterServices.GetUninitializedObject(ot);
+					if (!ot.IsValueType) objects[id] = o;
+				}
+				var info = new SerializationInfo(ot, new FormatterConverter());
+				for (Tags t = ReadTag(); t != Tags.ObjectStdC; t = ReadTag())
+				{
+					if (t != Tags.ObjectStdP)
+						throw new SerializationException(string.Format("ObjectStdP expected at byte {0}, found {1}", br.BaseStream.Position - 1, t));
+					string name = ReadString();
+					object v = ReadObject();
+					info.AddValue(name, v, v != null ? v.GetType() : typeof(object));
+				}
+				Expect(Tags.ObjectStdL);
+				if (custom)
+				{
+					var ctor = ot.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
+						new[] { typeof(SerializationInfo), typeof(StreamingContext) }, null);
+					if (ctor == null) throw new SerializationException(string.Format("type {0} has no deserialization constructor", ot));
+					o = FormatterServices.GetUninitializedObject(ot);
+					ctor.Invoke(o, new object[] { info, Context });
+					if (!ot.IsValueType) objects[id] = o;
+				}
+				else
+				{
+					var members = FormatterServices.GetSerializableMembers(ot, Context);
+					var data = new object[members.Length];
+					for (int i = 0; i < members.Length; i++)
+						data[i] = info.GetValue(members[i].DeclaringType.FullName + "+" + members[i].Name, ((FieldInfo)members[i]).FieldType);
+					o = FormatterServices.PopulateObjectMembers(o, members, data);
+				}
+				completed.Add(o);
+				return o;
 			}
 
 			public void AddLateData<T>(object owner, string key, T value)

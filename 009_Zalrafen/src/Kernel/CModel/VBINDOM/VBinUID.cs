@@ -18,7 +18,7 @@ namespace Zalrafen.Kernel.CModel.VBINDOM
 			return $"UID ({(HasChildren ? children.Count : 0)} children)";
 		}
 
-		static VBinUID Read(VBinItem parent, Tags tag, IO.BinReader bin)
+		static VBinUID Read(VBinItem parent, Tags tag, BinReader bin)
 		{
 			if (tag == Tags.UID)
 			{
@@ -29,7 +29,7 @@ namespace Zalrafen.Kernel.CModel.VBINDOM
 			throw new Exception($"unknown tag {tag}");
 		}
 
-		public override void Write(IO.BinWriter bin)
+		public override void Write(BinWriter bin)
 		{
 			bin.Write(Tags.UID);
 			// The markers delimit the children, so ReadItems on the reading side stops at the end
