@@ -8,6 +8,15 @@ using System.Runtime.Serialization;
 
 namespace Zalrafen.Kernel.IO
 {
+	/// <summary>The object a formatter is about to write.</summary>
+	public class SerializationEventArgs : EventArgs
+	{
+		public object Object { get; }
+		public SerializationEventArgs(object obj) { Object = obj; }
+	}
+
+	public delegate void SerializationEventHandler(object sender, SerializationEventArgs e);
+
 	/// <summary>
 	/// Writes an object graph of <see cref="IVSerializable"/> objects to a versioned binary stream
 	/// and reads it back. Each object is written once; later writes of the same object write a
@@ -64,6 +73,12 @@ namespace Zalrafen.Kernel.IO
 		/// <summary>The release a stream is written for; data newer than it is reported in <see cref="Downgrades"/>.</summary>
 		public Version TargetVersion { get; set; }
 
+		/// <summary>Raised for each object before it is written; a handler may stop the write by throwing.</summary>
+		public event SerializationEventHandler SerializingObject;
+
+		/// <summary>The version of the assembly that wrote the stream read last.</summary>
+		public Version LastDeserializedAssemblyVersion { get; private set; }
+
 		/// <summary>The features written in versions that <see cref="TargetVersion"/> can't read.</summary>
 		public List<string> Downgrades { get; } = new List<string>();
 
@@ -89,6 +104,10 @@ namespace Zalrafen.Kernel.IO
 			catch (EndOfStreamException ex)
 			{
 				throw new SerializationException(string.Format("{0}: the stream ends unexpectedly at byte {1}", name ?? "VBIN", ms.Position), ex);
+			}
+			finally
+			{
+				LastDeserializedAssemblyVersion = r.DeserializedAssemblyVersion();
 			}
 		}
 
@@ -324,6 +343,7 @@ namespace Zalrafen.Kernel.IO
 					bw.Write(id);
 					return;
 				}
+				owner.SerializingObject?.Invoke(owner, new SerializationEventArgs(value));
 				id = (uint)(objects.Count + 1);
 				if (!t.IsValueType) objects[value] = id;
 

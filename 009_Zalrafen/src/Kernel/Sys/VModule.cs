@@ -123,6 +123,24 @@ namespace Zalrafen.Kernel.Sys
 
 		#endregion
 
+		/// <summary>Whether <paramref name="o"/> counts as a node of a scene (containers and roots don't).</summary>
+		public static bool IsCountedNode(object o)
+		{
+			return o is VComponent && !(o is IDoNotCount);
+		}
+
+		/// <summary>The number of nodes of the module, as the licence counts them.</summary>
+		public int Flow_LLNCount
+		{
+			get
+			{
+				int n = 0;
+				foreach (VComponent c in Components)
+					if (IsCountedNode(c)) n++;
+				return n;
+			}
+		}
+
 		/// <summary>Finds again which kinds of sources feed each component.</summary>
 		public void CalcSourceTypes()
 		{
