@@ -54,6 +54,22 @@ namespace Zalrafen.Kernel.CModel
 			return r;
 		}
 
+		/// <summary>
+		/// A copy in which the attributes that equal <paramref name="property"/>'s own are unset
+		/// again, so that they follow the property.
+		/// </summary>
+		public ExposeAttributes InheritFrom(VProperty property)
+		{
+			ExposeAttributes r = this;
+			var pd = property?.PropertyDescriptor;
+			if (pd == null) return r;
+			if (r.Use_Name && r.Name == pd.Name) { r.Use_Name = false; r.Name = null; }
+			if (r.Use_Category && r.Category == pd.Category) { r.Use_Category = false; r.Category = null; }
+			if (r.Use_Description && r.Description == pd.Description) { r.Use_Description = false; r.Description = null; }
+			if (r.Use_TabName && r.TabName == pd.TabName) { r.Use_TabName = false; r.TabName = null; }
+			return r;
+		}
+
 		/// <summary>The attributes that stand for the values set here.</summary>
 		public IEnumerable<Attribute> CreateAttributes()
 		{

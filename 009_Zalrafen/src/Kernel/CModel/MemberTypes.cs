@@ -77,19 +77,6 @@ namespace Zalrafen.Kernel.CModel
 		ConstMax,
 	}
 
-	/// <summary>What is carried over when a property group is replaced by another.</summary>
-	[Flags]
-	public enum MigrationData
-	{
-		None = 0,
-		Values = 1,
-		Expressions = 2,
-		BindingsIn = 4,
-		BindingsOut = 8,
-		Exposings = 16,
-		All = Values | Expressions | BindingsIn | BindingsOut | Exposings,
-	}
-
 	/// <summary>Why a node must not be optimized away.</summary>
 	public enum OptimzationBanReason
 	{
@@ -108,13 +95,6 @@ namespace Zalrafen.Kernel.CModel
 	/// <summary>Marks components that are not counted as nodes of a scene (containers, roots).</summary>
 	public interface IDoNotCount
 	{
-	}
-
-	/// <summary>Category of a bindable property, method or node in the designer.</summary>
-	[AttributeUsage(AttributeTargets.All)]
-	public class VCategoryAttribute : CategoryAttribute
-	{
-		public VCategoryAttribute(string category) : base(category) { }
 	}
 
 	/// <summary>

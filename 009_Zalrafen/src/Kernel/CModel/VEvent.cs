@@ -96,6 +96,14 @@ namespace Zalrafen.Kernel.CModel
 		}
 
 		protected virtual void OnDispose() { }
+
+		/// <summary>A copy of <paramref name="bindings"/>, safe against changes while it is walked.</summary>
+		protected static VBinding[] Snapshot(VBindingCollection bindings)
+		{
+			var a = new VBinding[bindings.Count];
+			bindings.CopyTo(a, 0);
+			return a;
+		}
 	}
 
 	/// <summary>
@@ -141,7 +149,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			var targets = owner?.Targets;
 			if (targets == null || IsDisposed) return;
-			foreach (VBinding b in targets.ToArray())
+			foreach (VBinding b in Snapshot(targets))
 			{
 				var eb = b as VEventBinding;
 				if (eb != null && eb.Event == this && !eb.IsDisposed)
@@ -159,7 +167,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			var targets = owner?.Targets;
 			if (targets != null)
-				foreach (VBinding b in targets.ToArray())
+				foreach (VBinding b in Snapshot(targets))
 					if (b is VEventBinding && ((VEventBinding)b).Event == this) b.Dispose();
 			(owner as VComponent)?.RemoveEvent(this);
 		}
@@ -202,7 +210,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			var sources = owner?.Sources;
 			if (sources != null)
-				foreach (VBinding b in sources.ToArray())
+				foreach (VBinding b in Snapshot(sources))
 					if (b is VEventBinding && ((VEventBinding)b).Method == this) b.Dispose();
 			(owner as VComponent)?.RemoveMethod(this);
 		}
