@@ -125,6 +125,15 @@ namespace Zalrafen.Kernel.Gfx
 			set { device = value; }
 		}
 
+		/// <summary>The layouts (render setups) the frames are rendered into.</summary>
+		public RenderLayoutManager RenderLayoutManager { get; set; }
+
+		/// <summary>The render item (scene) shown now.</summary>
+		public IRenderItem CurrentRenderItem { get; private set; }
+
+		/// <summary>Shows the alpha channel instead of the colours.</summary>
+		public bool ShowAlpha { get; set; }
+
 		/// <summary>The progress of the current load or validation, if any.</summary>
 		public ProgressItem Progress { get; set; }
 
@@ -160,6 +169,12 @@ namespace Zalrafen.Kernel.Gfx
 		/// </summary>
 		public void Render(IRenderItem item, VRenderContext context)
 		{
+			if (item != CurrentRenderItem)
+			{
+				CurrentRenderItem?.Deactivated(this);
+				CurrentRenderItem = item;
+				item?.Activated(this);
+			}
 			FrameValid = false;
 			if (item != null)
 			{
