@@ -22,7 +22,7 @@ namespace Zalrafen.Kernel.CModel
 	/// Common part of events and methods: the owner component, the group it invalidates, the
 	/// names shown in the designer.
 	/// </summary>
-	public abstract class VEventMethodBase : IVSerializable, IDeserializationCallback, IDisposableEx
+	public abstract class VEventMethodBase : IMember, IVSerializable, IDeserializationCallback, IDisposableEx
 	{
 		protected BGroup bGroup;
 		protected IVComponent owner;
@@ -55,6 +55,94 @@ namespace Zalrafen.Kernel.CModel
 		public MemberUsage AnimationChannel { get; set; }
 		public VInterfaceMemberStatus InterfaceMemberStatus { get; set; }
 
+		#region IMember
+
+		/// <summary>The exposure of this member on its owner's container, if exposed.</summary>
+		protected IInterfaceMember exposing;
+
+		/// <summary>The binding this member takes part in (the first one), if any.</summary>
+		public VBinding Binding { get { return FindBinding(); } }
+
+		protected abstract VBinding FindBinding();
+
+		/// <summary>Creates the exposure of this member on <paramref name="container"/>.</summary>
+		protected abstract IInterfaceMember CreateExposure(IVComponent container);
+
+		public bool IsBound { get { return FindBinding() != null; } }
+		public bool HasEffectlessValue { get { return false; } }
+		public bool IsExposed { get { return exposing != null; } }
+		public bool IsExposedInterface { get { return exposing != null && exposing.InterfaceMemberStatus == VInterfaceMemberStatus.Connected; } }
+		public IInterfaceMember FillingInterface { get { return IsExposedInterface ? exposing : null; } }
+		public IInterfaceMember Exposing { get { return exposing; } }
+
+		public VInterfaceMemberType GetPotentialInterfaceMemberType(IVContainer forContainer)
+		{
+			return this is VEvent ? VInterfaceMemberType.Event : VInterfaceMemberType.Method;
+		}
+
+		public Type PotentialInterfaceMemberSubType { get { return null; } }
+
+		/// <summary>
+		/// Exposes the member on its owner's container (or fills <paramref name="useInterface"/>);
+		/// returns the exposure.
+		/// </summary>
+		public IInterfaceMember Expose(IInterfaceMember useInterface)
+		{
+			if (useInterface != null)
+			{
+				useInterface.Connect(this, false);
+				return useInterface;
+			}
+			if (exposing != null) return exposing;
+			var container = owner?.Parent;
+			if (container == null) return null;
+			exposing = CreateExposure(container);
+			container.Site?.Modified(container);
+			return exposing;
+		}
+
+		/// <summary>Exposes the member level by level up to <paramref name="toLevel"/>.</summary>
+		public IInterfaceMember ExposeAdvanced(IVContainer toLevel)
+		{
+			IMember cur = this;
+			IInterfaceMember last = null;
+			while (cur != null && cur.Owner != toLevel && cur.Owner?.Parent != null)
+			{
+				last = cur.Expose(null);
+				cur = last;
+			}
+			return last;
+		}
+
+		/// <summary>Removes the exposure (and the exposures of the exposure, upwards).</summary>
+		public void Unexpose(bool leaveInterface)
+		{
+			var e = exposing;
+			if (e == null) return;
+			exposing = null;
+			if (leaveInterface && e.InterfaceMemberStatus == VInterfaceMemberStatus.Connected)
+			{
+				e.Disconnect();
+				return;
+			}
+			e.Unexpose(leaveInterface);
+			e.Dispose();
+		}
+
+		internal void ClearExposing(IInterfaceMember e)
+		{
+			if (exposing == e) exposing = null;
+		}
+
+		public virtual IMember BaseMember { get { return null; } }
+		public virtual IMember RealMember { get { return null; } }
+		public void CorrectExposingHop() { }
+		public bool IsWatched { get; set; }
+		public virtual MemberExtractionType CanExtract { get { return MemberExtractionType.None; } }
+		public virtual MemberExtraction Extraction { get { return null; } }
+
+		#endregion
+
 		public override string ToString()
 		{
 			return (owner != null ? owner.Name + "." : "") + Name;
@@ -71,6 +159,8 @@ namespace Zalrafen.Kernel.CModel
 			serializer.Write((int)bGroup);
 			serializer.Write(favored);
 			serializer.Write(hidden);
+			serializer.Write(exposing);
+			serializer.Write((int)InterfaceMemberStatus);
 		}
 
 		protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
@@ -80,6 +170,8 @@ namespace Zalrafen.Kernel.CModel
 			bGroup = (BGroup)deserializer.ReadInt32();
 			favored = deserializer.ReadBoolean();
 			hidden = deserializer.ReadBoolean();
+			exposing = (IInterfaceMember)deserializer.ReadObject();
+			InterfaceMemberStatus = (VInterfaceMemberStatus)deserializer.ReadInt32();
 		}
 
 		protected virtual void OnDeserialization(object sender) { }
@@ -145,7 +237,7 @@ namespace Zalrafen.Kernel.CModel
 			Fire(sender, e, owner?.Site as IRenderItem, null);
 		}
 
-		internal void Fire(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler methodCalled)
+		internal virtual void Fire(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler methodCalled)
 		{
 			var targets = owner?.Targets;
 			if (targets == null || IsDisposed) return;
@@ -155,6 +247,22 @@ namespace Zalrafen.Kernel.CModel
 				if (eb != null && eb.Event == this && !eb.IsDisposed)
 					eb.Method.Invoke(sender, e, renderItem, methodCalled);
 			}
+			// The exposure on the container fires with it.
+			(exposing as VExposedEvent)?.Fire(sender, e, renderItem, methodCalled);
+		}
+
+		protected override VBinding FindBinding()
+		{
+			var targets = owner?.Targets;
+			if (targets == null) return null;
+			foreach (VBinding b in targets)
+				if (b is VEventBinding && ((VEventBinding)b).Event == this) return b;
+			return null;
+		}
+
+		protected override IInterfaceMember CreateExposure(IVComponent container)
+		{
+			return new VExposedEvent(container, this);
 		}
 
 		/// <summary>Binds this event to <paramref name="method"/>.</summary>
@@ -197,6 +305,20 @@ namespace Zalrafen.Kernel.CModel
 		}
 
 		internal abstract void Invoke(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler MethodCalled);
+
+		protected override VBinding FindBinding()
+		{
+			var sources = owner?.Sources;
+			if (sources == null) return null;
+			foreach (VBinding b in sources)
+				if (b is VEventBinding && ((VEventBinding)b).Method == this) return b;
+			return null;
+		}
+
+		protected override IInterfaceMember CreateExposure(IVComponent container)
+		{
+			return new VExposedMethod(container, this);
+		}
 
 		/// <summary>Tells <paramref name="MethodCalled"/> and invalidates the method's group.</summary>
 		protected void OnMethodCalled(IRenderItem renderItem, EventArgs e, MethodCalledEventHandler MethodCalled)
@@ -399,6 +521,219 @@ namespace Zalrafen.Kernel.CModel
 			category = deserializer.ReadString();
 			description = deserializer.ReadString();
 			tabName = deserializer.ReadString() ?? "*";
+		}
+	}
+
+	/// <summary>
+	/// An event of a container that stands for an event of a component inside it (its exposure):
+	/// it fires when the inner event fires, and as an interface member it can be connected to a
+	/// port of the scene that references the container's module.
+	/// </summary>
+	public class VExposedEvent : VEvent, IInterfaceMember
+	{
+		private VEvent baseEvent;
+		private string name, category, description, tabName;
+
+		public VExposedEvent() { }
+
+		public VExposedEvent(IVComponent container, VEvent baseEvent) : base(baseEvent.BGroup, container)
+		{
+			this.baseEvent = baseEvent;
+		}
+
+		/// <summary>The inner event this one stands for.</summary>
+		public VEvent BaseEvent { get { return baseEvent; } }
+
+		/// <summary>The port event of the referencing scene that this event is connected to.</summary>
+		public VPortInterfaceEvent ConnectedPortProxy { get; set; }
+
+		public override string Name { get { return name ?? baseEvent?.Name; } set { name = value; } }
+		public override string Category { get { return category ?? baseEvent?.Category; } set { category = value; } }
+		public override string Description { get { return description ?? baseEvent?.Description; } set { description = value; } }
+		public override string TabName { get { return tabName ?? baseEvent?.TabName ?? "*"; } }
+		public override void SetTabName(string value) { tabName = value; }
+
+		public override IMember BaseMember { get { return baseEvent; } }
+		public override IMember RealMember { get { return (baseEvent as VExposedEvent)?.RealMember ?? baseEvent; } }
+
+		internal override void Fire(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler methodCalled)
+		{
+			base.Fire(sender, e, renderItem, methodCalled);
+			ConnectedPortProxy?.InnerEventFired(e, renderItem, null);
+		}
+
+		public VInterfaceMemberType InterfaceMemberType { get { return VInterfaceMemberType.Event; } }
+		public Type InterfaceMemberSubType { get { return null; } }
+		public bool IsFixedInterface { get { return false; } }
+		public IMember ConnectedTo { get { return baseEvent; } }
+
+		/// <summary>Makes the exposure an interface member of its (interface) container.</summary>
+		public bool MakeInterface()
+		{
+			if (InterfaceMemberStatus != VInterfaceMemberStatus.No) return false;
+			var c = owner as IVContainer;
+			if (c == null || !c.IsInterfaceContainer) return false;
+			InterfaceMemberStatus = VInterfaceMemberStatus.Connected;
+			return true;
+		}
+
+		public void UnmakeInterface()
+		{
+			InterfaceMemberStatus = VInterfaceMemberStatus.No;
+		}
+
+		public bool Connect(IMember inner, bool justTest)
+		{
+			var ev = inner as VEvent;
+			if (ev == null || InterfaceMemberStatus == VInterfaceMemberStatus.Connected) return false;
+			if (justTest) return true;
+			baseEvent = ev;
+			InterfaceMemberStatus = VInterfaceMemberStatus.Connected;
+			return true;
+		}
+
+		public void Disconnect()
+		{
+			if (InterfaceMemberStatus != VInterfaceMemberStatus.Connected) return;
+			InterfaceMemberStatus = VInterfaceMemberStatus.Disconnected;
+		}
+
+		protected override void OnDispose()
+		{
+			baseEvent?.ClearExposing(this);
+			base.OnDispose();
+		}
+
+		protected override void Serialize(ISerializer serializer, StreamingContext context)
+		{
+			base.Serialize(serializer, context);
+			serializer.WriteVersion(1);
+			serializer.Write(baseEvent);
+			serializer.Write(name);
+			serializer.Write(category);
+			serializer.Write(description);
+			serializer.Write(tabName);
+		}
+
+		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			base.Deserialize(deserializer, context);
+			deserializer.ReadVersion(1);
+			baseEvent = (VEvent)deserializer.ReadObject();
+			name = deserializer.ReadString();
+			category = deserializer.ReadString();
+			description = deserializer.ReadString();
+			tabName = deserializer.ReadString();
+		}
+	}
+
+	/// <summary>
+	/// A method of a container that stands for a method of a component inside it (its exposure):
+	/// calling it calls the inner method.
+	/// </summary>
+	public class VExposedMethod : VMethod, IInterfaceMember
+	{
+		private VMethod baseMethod;
+		private string name, category, description, tabName;
+
+		public VExposedMethod() { }
+
+		public VExposedMethod(IVComponent container, VMethod baseMethod) : base(baseMethod.BGroup, container, baseMethod.Favored)
+		{
+			this.baseMethod = baseMethod;
+		}
+
+		/// <summary>The inner method this one stands for.</summary>
+		public VMethod BaseMethod { get { return baseMethod; } }
+
+		/// <summary>The port method of the referencing scene that this method is connected to.</summary>
+		public VPortInterfaceMethod ConnectedPortProxy { get; set; }
+
+		/// <summary>
+		/// Points the exposure at another inner method: at <paramref name="via"/> (an exposure one
+		/// level down) when given, else at <paramref name="real"/>.
+		/// </summary>
+		public void SetRealMethod(VExposedMethod via, VMethod real)
+		{
+			baseMethod = via != null ? via : real;
+		}
+
+		public override string Name { get { return name ?? baseMethod?.Name; } set { name = value; } }
+		public override string Category { get { return category ?? baseMethod?.Category; } set { category = value; } }
+		public override string Description { get { return description ?? baseMethod?.Description; } set { description = value; } }
+		public override string TabName { get { return tabName ?? baseMethod?.TabName ?? "*"; } }
+		public override void SetTabName(string value) { tabName = value; }
+
+		public override IMember BaseMember { get { return baseMethod; } }
+		public override IMember RealMember { get { return (baseMethod as VExposedMethod)?.RealMember ?? baseMethod; } }
+
+		internal override void Invoke(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler MethodCalled)
+		{
+			MethodCalled?.Invoke(renderItem, this, e);
+			baseMethod?.Invoke(sender, e, renderItem, MethodCalled);
+		}
+
+		public VInterfaceMemberType InterfaceMemberType { get { return VInterfaceMemberType.Method; } }
+		public Type InterfaceMemberSubType { get { return null; } }
+		public bool IsFixedInterface { get { return false; } }
+		public IMember ConnectedTo { get { return baseMethod; } }
+
+		public bool MakeInterface()
+		{
+			if (InterfaceMemberStatus != VInterfaceMemberStatus.No) return false;
+			var c = owner as IVContainer;
+			if (c == null || !c.IsInterfaceContainer) return false;
+			InterfaceMemberStatus = VInterfaceMemberStatus.Connected;
+			return true;
+		}
+
+		public void UnmakeInterface()
+		{
+			InterfaceMemberStatus = VInterfaceMemberStatus.No;
+		}
+
+		public bool Connect(IMember inner, bool justTest)
+		{
+			var m = inner as VMethod;
+			if (m == null || InterfaceMemberStatus == VInterfaceMemberStatus.Connected) return false;
+			if (justTest) return true;
+			baseMethod = m;
+			InterfaceMemberStatus = VInterfaceMemberStatus.Connected;
+			return true;
+		}
+
+		public void Disconnect()
+		{
+			if (InterfaceMemberStatus != VInterfaceMemberStatus.Connected) return;
+			InterfaceMemberStatus = VInterfaceMemberStatus.Disconnected;
+		}
+
+		protected override void OnDispose()
+		{
+			baseMethod?.ClearExposing(this);
+			base.OnDispose();
+		}
+
+		protected override void Serialize(ISerializer serializer, StreamingContext context)
+		{
+			base.Serialize(serializer, context);
+			serializer.WriteVersion(1);
+			serializer.Write(baseMethod);
+			serializer.Write(name);
+			serializer.Write(category);
+			serializer.Write(description);
+			serializer.Write(tabName);
+		}
+
+		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			base.Deserialize(deserializer, context);
+			deserializer.ReadVersion(1);
+			baseMethod = (VMethod)deserializer.ReadObject();
+			name = deserializer.ReadString();
+			category = deserializer.ReadString();
+			description = deserializer.ReadString();
+			tabName = deserializer.ReadString();
 		}
 	}
 
