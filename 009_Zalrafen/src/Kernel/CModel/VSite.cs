@@ -238,6 +238,9 @@ namespace Zalrafen.Kernel.CModel
 			set { name = value; }
 		}
 
+		/// <summary>The designer's state of the document (saved with it).</summary>
+		public object DesignTag { get; set; }
+
 		/// <summary>All components created on this site.</summary>
 		public VComponentList Components { get { return components; } }
 
@@ -387,6 +390,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			serializer.WriteVersion(1);
 			serializer.Write(name);
+			serializer.Write(DesignTag is IVSerializable ? DesignTag : null);
 			serializer.Write(components);
 			serializer.Write(watchManager);
 		}
@@ -395,6 +399,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			deserializer.ReadVersion(1);
 			name = deserializer.ReadString();
+			DesignTag = deserializer.ReadObject();
 			components = (VComponentList)deserializer.ReadObject();
 			watchManager = (WatchManager)deserializer.ReadObject();
 		}
