@@ -78,6 +78,53 @@ namespace Zalrafen.Tests
 			Assert.Equal(data, again.ToArray());
 		}
 
+		/// <summary>Records what the deserializer lets it do, in order.</summary>
+		private sealed class Recorder : IVSerializable, IDeserializationCallback, IFinalDeserializationCallback
+		{
+			public System.Collections.Generic.List<string> Log = new System.Collections.Generic.List<string>();
+			public Recorder Other;
+
+			void IVSerializable.Serialize(ISerializer serializer, StreamingContext context)
+			{
+				serializer.WriteVersion(1);
+				serializer.Write(Other);
+			}
+
+			void IVSerializable.Deserialize(IDeserializer deserializer, StreamingContext context)
+			{
+				deserializer.ReadVersion(1);
+				Other = (Recorder)deserializer.ReadObject();
+				Log = new System.Collections.Generic.List<string>();
+				deserializer.AddLateData(this, "late", 42);
+				deserializer.AddDeserializationCallback(DeserializationCallbackRank.Last, o => Log.Add("Last " + o), "x");
+				deserializer.AddDeserializationCallback(DeserializationCallbackRank.OnResolvingLinksAndBindings, o => Log.Add("Links"));
+				deserializer.AddDeserializationCallback(DeserializationCallbackRank.Normal + 1, o => Log.Add("Normal+1"));
+			}
+
+			void IDeserializationCallback.OnDeserialization(object sender)
+			{
+				int late;
+				Log.Add(((IDeserializer)sender).TryGetLateData(this, "late", out late) ? "callback " + late : "callback");
+			}
+
+			void IFinalDeserializationCallback.OnDeserialization(object sender, StreamingContext context)
+			{
+				Log.Add("final");
+			}
+		}
+
+		[Fact]
+		public void CallbacksRunAfterTheGraphInRankOrder()
+		{
+			var a = new Recorder();
+			a.Other = new Recorder { Other = a };
+
+			var back = (Recorder)Read(Write(a));
+
+			Assert.Same(back, back.Other.Other);
+			Assert.Equal(new[] { "callback 42", "Links", "Normal+1", "Last x", "final" }, back.Log);
+		}
+
 		[Fact]
 		public void TruncatedStreamFailsAsSerializationError()
 		{
