@@ -1,0 +1,175 @@
+// The managed side of the renderer's particle engine: an engine holds streams, a stream holds modules, and
+// each module has a parameter block that the kernel's particle nodes write through a pointer. The renderer
+// (the stand-in Zalrafen.Kernel.Native.RimeParticles, stubs/Rime) owns the blocks and the simulation; it
+// is handed primitives and pointers only.
+using System;
+using System.Text;
+using Zalrafen.Kernel.Engine;
+using Zalrafen.Kernel.Native;
+
+namespace Zalrafen.Kernel.Particles
+{
+    /// <summary>A particle engine: its streams are simulated, sorted and drawn together.</summary>
+    public sealed class ParticleEngine
+    {
+        uint handle;
+        Vector4 sortPlane;
+        Vector41 sortEye, touchPos;
+        Vector40 touchDir;
+        bool touchPressed;
+        float touchMaxZ, touchRange;
+
+        public ParticleEngine() { handle = RimeParticles.CreateEngine(); }
+
+        public uint Handle { get { return handle; } }
+
+        /// <summary>A new stream of up to maxParticles particles.</summary>
+        public ParticleStream AddStream(int maxParticles) { return new ParticleStream(RimeParticles.AddStream(handle, maxParticles)); }
+
+        /// <summary>Called once all streams and modules are added, before the first Update.</summary>
+        public void Prepare() { }
+
+        /// <summary>Steps the simulation by the given time, in as many steps.</summary>
+        public void Update(float seconds, int steps) { RimeParticles.Step(handle, steps); }
+
+        /// <summary>Simulates the ticks elapsed up to the cluster clock.</summary>
+        public void Compute(ulong clusterClock, int ticks, float funcTime) { RimeParticles.Step(handle, ticks); }
+
+        public void Render(GfxState state, int absNodeId) { RimeParticles.Render(handle); }
+
+        public void Reset() { RimeParticles.Reset(handle); }
+
+        /// <summary>Frees the engine with its streams and parameter blocks.</summary>
+        public void Exit()
+        {
+            RimeParticles.Destroy(handle);
+            handle = 0;
+        }
+
+        public void SetSortPlane(ref Vector4 plane, ref Vector41 eye) { sortPlane = plane; sortEye = eye; }
+
+        /// <summary>The touch ray that touch modules react to; a NaN eye z clears it.</summary>
+        public void SetTouchRay(ref Vector41 pos, ref Vector40 dir, bool pressed, float maxZ, float range = 0)
+        {
+            touchPos = pos; touchDir = dir; touchPressed = pressed; touchMaxZ = maxZ; touchRange = range;
+        }
+
+        /// <summary>One line per stream: its size and its modules.</summary>
+        public string DebugString()
+        {
+            StringBuilder sb = new StringBuilder();
+            uint[] streams = RimeParticles.GetChildren(handle);
+            for (int n = 0; n < streams.Length; n++)
+            {
+                sb.Append("Stream ").Append(n).Append(": ").Append(RimeParticles.GetStreamSize(streams[n])).Append(" particles;");
+                foreach (uint m in RimeParticles.GetChildren(streams[n]))
+                    sb.Append(' ').Append((ModuleName)RimeParticles.GetModuleId(m));
+                sb.AppendLine();
+            }
+            return sb.ToString();
+        }
+    }
+
+    /// <summary>A stream of particles and the modules that emit, animate and draw them, in order.</summary>
+    public sealed unsafe class ParticleStream
+    {
+        readonly uint handle;
+
+        internal ParticleStream(uint handle) { this.handle = handle; }
+
+        /// <summary>The module names, as ParticleStream.ModuleName.</summary>
+        public static class ModuleName
+        {
+            public const Particles.ModuleName AnimPathForward = Particles.ModuleName.AnimPathForward;
+            public const Particles.ModuleName AnimSpeedForward = Particles.ModuleName.AnimSpeedForward;
+        }
+
+        public bool Computing { get; private set; } = true;
+
+        public void DisableComputation(bool disable) { Computing = !disable; }
+
+        /// <summary>Adds a module; para receives its parameter block, which lives as long as the engine.</summary>
+        public ParticleModule AddModule(Particles.ModuleName name, out IntPtr para)
+        {
+            uint h = RimeParticles.AddModule(handle, (int)name, ParaSize(name), out para);
+            return h != 0 ? new ParticleModule(h, name) : null;
+        }
+
+        /// <summary>The size of the parameter block of each module.</summary>
+        static int ParaSize(Particles.ModuleName name)
+        {
+            switch (name)
+            {
+                case Particles.ModuleName.PKSYS_MODID_EMITSPLINE: return sizeof(ParaWriteExtruder);
+                case Particles.ModuleName.PKSYS_MODID_EMITDATA: return sizeof(ParaEmitData);
+                case Particles.ModuleName.PKSYS_MODID_EMITSPLINE2: return sizeof(ParaEmitSplinePath);
+                case Particles.ModuleName.ANIMACCELERATE: return sizeof(ParaAnimAccelerate);
+                case Particles.ModuleName.ANIMREMAP: return sizeof(ParaAnimRemap);
+                case Particles.ModuleName.ANIMMATH: return sizeof(ParaAnimMath);
+                case Particles.ModuleName.AnimData: return sizeof(ParaAnimData);
+                case Particles.ModuleName.AnimAnimation: return sizeof(ParaAnimAnimation);
+                case Particles.ModuleName.AnimConstColor: return sizeof(ParaAnimConstColor);
+                case Particles.ModuleName.AnimCurl: return sizeof(ParaAnimCurl);
+                case Particles.ModuleName.GravityAnim: return sizeof(ParaAnimDirGravity);
+                case Particles.ModuleName.Forces: return sizeof(ParaAnimForce);
+                case Particles.ModuleName.AnimGradient: return sizeof(ParaAnimGradient);
+                case Particles.ModuleName.AnimPathForward: return sizeof(ParaAnimPathForward);
+                case Particles.ModuleName.AnimSpeedForward: return sizeof(ParaAnimSpeedForward);
+                case Particles.ModuleName.AnimRotate: return sizeof(ParaAnimRotate);
+                case Particles.ModuleName.AnimSwizzle: return sizeof(ParaAnimSwizzle);
+                case Particles.ModuleName.AnimTexture: return sizeof(ParaAnimTexture);
+                case Particles.ModuleName.Emit: return sizeof(ParaEmitSource);
+                case Particles.ModuleName.MeshEmitter: return sizeof(ParaWriteMeshEmitters);
+                case Particles.ModuleName.Lines: return sizeof(ParaWriteLines);
+                case Particles.ModuleName.ChunkGeometry: return sizeof(ParaWriteChunk);
+                case Particles.ModuleName.Sprite: return sizeof(ParaWriteSprite);
+                case Particles.ModuleName.Repeater: return sizeof(ParaRepeater);
+                case Particles.ModuleName.WriteSimulateCC: return sizeof(ParaWriteSimulateCC);
+                case Particles.ModuleName.Zalrafen_AnimWobble: return sizeof(ParaAnimWobble);
+                case Particles.ModuleName.Zalrafen_AnimNoise: return sizeof(ParaAnimNoise);
+                default: throw new ArgumentOutOfRangeException("name", name, null);
+            }
+        }
+    }
+
+    public static class ParticleStreamExtensions
+    {
+        /// <summary>AddModule with the parameter block's pointer passed by reference.</summary>
+        public static ParticleModule AddModule(this ParticleStream stream, ModuleName name, ref IntPtr para)
+        {
+            return stream.AddModule(name, out para);
+        }
+    }
+
+    /// <summary>A module in a stream.</summary>
+    public sealed class ParticleModule
+    {
+        readonly uint handle;
+        readonly ModuleName name;
+
+        internal ParticleModule(uint handle, ModuleName name) { this.handle = handle; this.name = name; }
+
+        /// <summary>The module's error, or null when it has none.</summary>
+        public string GetError() { return handle != 0 && RimeRenderer.IsAlive(handle) ? null : "Module " + name + " is gone"; }
+
+        /// <summary>What the engine made of the module: the stand-in simulates nothing.</summary>
+        public void GetInfo(ref ModuleInfo info) { info.Simulation = Base.ParticleSimulateType.None; }
+
+        /// <summary>Data the module reads besides its parameter block (emitter points, arrays); the engine keeps a copy.</summary>
+        public void SetExtraData(int bytes, IntPtr data) { RimeParticles.SetExtraData(handle, data, bytes); }
+
+        /// <summary>The geometry the module draws, as the engine holds it.</summary>
+        public uint GetMeshHandle() { return RimeParticles.GetMesh(handle); }
+    }
+}
+
+namespace Zalrafen.Kernel.Particles.Base
+{
+    /// <summary>Where a stream's particles are simulated.</summary>
+    public enum ParticleSimulateType
+    {
+        None = 0,
+        CPU = 1,
+        GPU = 2,
+    }
+}
