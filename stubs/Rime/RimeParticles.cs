@@ -2,8 +2,8 @@
 // Zalrafen.Kernel.Particles.ParticleEngine. The real one simulates and draws particles on the GPU; this
 // plain stand-in simulates and draws nothing. It hands out handles for engines, streams and modules, gives
 // each module a zeroed parameter block of the size the caller asks for (kept until the engine is
-// destroyed, so the caller may write through the pointer), keeps extra data and mesh handles that callers
-// set, and counts the steps and frames it is asked for. Primitives and pointers only.
+// destroyed, so the caller may write through the pointer), and lists an engine's streams and a stream's
+// modules. Primitives and pointers only.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -17,14 +17,9 @@ namespace Zalrafen.Kernel.Native
 
         sealed class Part
         {
-            public uint Owner;
             public int Id, Count;
             public IntPtr Para;
-            public int ParaBytes;
-            public byte[] Extra;
-            public uint Mesh;
             public readonly List<uint> Children = new List<uint>();
-            public long Steps, Frames, Resets;
         }
 
         static readonly object sync = new object();
@@ -41,7 +36,7 @@ namespace Zalrafen.Kernel.Native
             uint h = RimeRenderer.Create(kind);
             lock (sync)
             {
-                parts[h] = new Part { Owner = owner, Id = id, Count = count };
+                parts[h] = new Part { Id = id, Count = count };
                 Part o;
                 if (owner != 0 && parts.TryGetValue(owner, out o)) o.Children.Add(h);
             }
@@ -67,12 +62,9 @@ namespace Zalrafen.Kernel.Native
             {
                 m.Para = para = Marshal.AllocHGlobal(paraBytes);
                 Marshal.Copy(new byte[paraBytes], 0, para, paraBytes);
-                m.ParaBytes = paraBytes;
             }
             return h;
         }
-
-        public static IntPtr GetPara(uint module) { Part m = Get(module); return m != null ? m.Para : IntPtr.Zero; }
 
         public static int GetModuleId(uint module) { Part m = Get(module); return m != null ? m.Id : -1; }
 
@@ -84,36 +76,6 @@ namespace Zalrafen.Kernel.Native
             Part p = Get(h);
             if (p == null) return new uint[0];
             lock (sync) return p.Children.ToArray();
-        }
-
-        /// <summary>Keeps a copy of the data a module reads besides its parameter block.</summary>
-        public static void SetExtraData(uint module, IntPtr data, int bytes)
-        {
-            Part m = Get(module);
-            if (m == null) return;
-            byte[] b = new byte[Math.Max(0, bytes)];
-            if (bytes > 0 && data != IntPtr.Zero) Marshal.Copy(data, b, 0, bytes);
-            m.Extra = b;
-        }
-
-        public static int GetExtraDataSize(uint module) { Part m = Get(module); return m != null && m.Extra != null ? m.Extra.Length : 0; }
-
-        public static void SetMesh(uint module, uint mesh) { Part m = Get(module); if (m != null) m.Mesh = mesh; }
-
-        public static uint GetMesh(uint module) { Part m = Get(module); return m != null ? m.Mesh : 0; }
-
-        /// <summary>Counts simulation steps; nothing is simulated.</summary>
-        public static void Step(uint engine, int steps) { Part e = Get(engine); if (e != null && steps > 0) e.Steps += steps; }
-
-        /// <summary>Counts rendered frames; nothing is drawn.</summary>
-        public static void Render(uint engine) { Part e = Get(engine); if (e != null) e.Frames++; }
-
-        public static void Reset(uint engine) { Part e = Get(engine); if (e != null) e.Resets++; }
-
-        public static void GetCounters(uint engine, out long steps, out long frames, out long resets)
-        {
-            Part e = Get(engine);
-            steps = e != null ? e.Steps : 0; frames = e != null ? e.Frames : 0; resets = e != null ? e.Resets : 0;
         }
 
         /// <summary>Destroys an engine, stream or module with all it holds, and frees the parameter blocks.</summary>

@@ -511,10 +511,10 @@ namespace Zalrafen.Kernel.Engine
     {
         public const float Pi = (float)Math.PI;
 
-        public static float Clamp(float v, float min, float max) { return v < min ? min : (v > max ? max : v); }
-        public static int Clamp(int v, int min, int max) { return v < min ? min : (v > max ? max : v); }
+        public static float Clamp(this float v, float min, float max) { return v < min ? min : (v > max ? max : v); }
+        public static int Clamp(this int v, int min, int max) { return v < min ? min : (v > max ? max : v); }
         public static double Clamp(double v, double min, double max) { return v < min ? min : (v > max ? max : v); }
-        public static float Saturate(float v) { return Clamp(v, 0f, 1f); }
+        public static float Saturate(this float v) { return Clamp(v, 0f, 1f); }
         public static float Lerp(float a, float b, float t) { return a + (b - a) * t; }
         public static float Pow(float a, float b) { return (float)Math.Pow(a, b); }
         public static float Sqrt(float a) { return (float)Math.Sqrt(a); }

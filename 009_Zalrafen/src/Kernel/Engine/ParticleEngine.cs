@@ -9,19 +9,13 @@ using Zalrafen.Kernel.Native;
 
 namespace Zalrafen.Kernel.Particles
 {
-    /// <summary>A particle engine: its streams are simulated, sorted and drawn together.</summary>
+    /// <summary>A particle engine: its streams are simulated, sorted and drawn together (by the renderer; the
+    /// stand-in simulates and draws nothing, so the calls that drive it only accept what they are given).</summary>
     public sealed class ParticleEngine
     {
         uint handle;
-        Vector4 sortPlane;
-        Vector41 sortEye, touchPos;
-        Vector40 touchDir;
-        bool touchPressed;
-        float touchMaxZ, touchRange;
 
         public ParticleEngine() { handle = RimeParticles.CreateEngine(); }
-
-        public uint Handle { get { return handle; } }
 
         /// <summary>A new stream of up to maxParticles particles.</summary>
         public ParticleStream AddStream(int maxParticles) { return new ParticleStream(RimeParticles.AddStream(handle, maxParticles)); }
@@ -30,14 +24,15 @@ namespace Zalrafen.Kernel.Particles
         public void Prepare() { }
 
         /// <summary>Steps the simulation by the given time, in as many steps.</summary>
-        public void Update(float seconds, int steps) { RimeParticles.Step(handle, steps); }
+        public void Update(float seconds, int steps) { }
 
         /// <summary>Simulates the ticks elapsed up to the cluster clock.</summary>
-        public void Compute(ulong clusterClock, int ticks, float funcTime) { RimeParticles.Step(handle, ticks); }
+        public void Compute(ulong clusterClock, int ticks, float funcTime) { }
 
-        public void Render(GfxState state, int absNodeId) { RimeParticles.Render(handle); }
+        public void Render(GfxState state, int absNodeId) { }
 
-        public void Reset() { RimeParticles.Reset(handle); }
+        /// <summary>Starts the simulation over.</summary>
+        public void Reset() { }
 
         /// <summary>Frees the engine with its streams and parameter blocks.</summary>
         public void Exit()
@@ -46,13 +41,11 @@ namespace Zalrafen.Kernel.Particles
             handle = 0;
         }
 
-        public void SetSortPlane(ref Vector4 plane, ref Vector41 eye) { sortPlane = plane; sortEye = eye; }
+        /// <summary>The plane (through the eye, along the view) that sorting measures depth from.</summary>
+        public void SetSortPlane(ref Vector4 plane, ref Vector41 eye) { }
 
         /// <summary>The touch ray that touch modules react to; a NaN eye z clears it.</summary>
-        public void SetTouchRay(ref Vector41 pos, ref Vector40 dir, bool pressed, float maxZ, float range = 0)
-        {
-            touchPos = pos; touchDir = dir; touchPressed = pressed; touchMaxZ = maxZ; touchRange = range;
-        }
+        public void SetTouchRay(ref Vector41 pos, ref Vector40 dir, bool pressed, float maxZ, float range = 0) { }
 
         /// <summary>One line per stream: its size and its modules.</summary>
         public string DebugString()
@@ -84,9 +77,8 @@ namespace Zalrafen.Kernel.Particles
             public const Particles.ModuleName AnimSpeedForward = Particles.ModuleName.AnimSpeedForward;
         }
 
-        public bool Computing { get; private set; } = true;
-
-        public void DisableComputation(bool disable) { Computing = !disable; }
+        /// <summary>Keeps the stream's particles as they are, without simulating them.</summary>
+        public void DisableComputation(bool disable) { RimeRenderer.SetValue(handle, "disableComputation", disable ? 1 : 0); }
 
         /// <summary>Adds a module; para receives its parameter block, which lives as long as the engine.</summary>
         public ParticleModule AddModule(Particles.ModuleName name, out IntPtr para)
@@ -155,11 +147,9 @@ namespace Zalrafen.Kernel.Particles
         /// <summary>What the engine made of the module: the stand-in simulates nothing.</summary>
         public void GetInfo(ref ModuleInfo info) { info.Simulation = Base.ParticleSimulateType.None; }
 
-        /// <summary>Data the module reads besides its parameter block (emitter points, arrays); the engine keeps a copy.</summary>
-        public void SetExtraData(int bytes, IntPtr data) { RimeParticles.SetExtraData(handle, data, bytes); }
-
-        /// <summary>The geometry the module draws, as the engine holds it.</summary>
-        public uint GetMeshHandle() { return RimeParticles.GetMesh(handle); }
+        /// <summary>Data the module reads besides its parameter block (emitter points, arrays), for the renderer
+        /// to copy; the stand-in draws nothing with it.</summary>
+        public void SetExtraData(int bytes, IntPtr data) { }
     }
 }
 
