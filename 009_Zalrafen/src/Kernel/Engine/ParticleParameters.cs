@@ -246,8 +246,8 @@ namespace Zalrafen.Kernel.Particles
     /// <summary>The sprite attributes an emitter sets, with the bits of the same attributes in ParaEmitDataAttr.</summary>
     public enum ParaEmitAttr
     {
-        Rotation = ParaEmitDataAttr.SpriteRotation,
-        Animation = ParaEmitDataAttr.SpriteAnimation,
+        Rotation = (int)ParaEmitDataAttr.SpriteRotation,
+        Animation = (int)ParaEmitDataAttr.SpriteAnimation,
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -262,7 +262,7 @@ namespace Zalrafen.Kernel.Particles
     [Flags]
     public enum ParaEmitSplinePathAttr
     {
-        DefaultAttributeFlags = ParaEmitDataAttr.DefaultAttributeFlags,
+        DefaultAttributeFlags = (int)ParaEmitDataAttr.DefaultAttributeFlags,
     }
 
     [StructLayout(LayoutKind.Sequential)]
