@@ -35,7 +35,10 @@ namespace Zalrafen.Kernel.CModel
 	public interface IValueGenerator
 	{
 	}
+}
 
+namespace Zalrafen.Kernel
+{
 	/// <summary>
 	/// Marks the flags of an enum that form one group inside a larger flags enum: the group's
 	/// <see cref="Mask"/>, and whether its values exclude each other.
