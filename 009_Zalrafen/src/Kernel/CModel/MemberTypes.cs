@@ -97,6 +97,24 @@ namespace Zalrafen.Kernel.CModel
 	{
 	}
 
+	/// <summary>How the property editor shows a value between a minimum and a maximum.</summary>
+	public enum MinMaxDisplayMode
+	{
+		Unset = -1,
+		None = 0,
+		Bar,
+		Line,
+		Stripe,
+		Numeric,
+		Slider,
+		Spinner,
+		Text,
+		OneZeroOne,
+	}
+}
+
+namespace Zalrafen.Kernel
+{
 	/// <summary>
 	/// Lists a class (and what derives from it) in the object browser, under a category and a name.
 	/// </summary>
@@ -113,20 +131,5 @@ namespace Zalrafen.Kernel.CModel
 			Category = category;
 			Name = name;
 		}
-	}
-
-	/// <summary>How the property editor shows a value between a minimum and a maximum.</summary>
-	public enum MinMaxDisplayMode
-	{
-		Unset = -1,
-		None = 0,
-		Bar,
-		Line,
-		Stripe,
-		Numeric,
-		Slider,
-		Spinner,
-		Text,
-		OneZeroOne,
 	}
 }
