@@ -9,20 +9,6 @@ using Zalrafen.Kernel.IO;
 
 namespace Zalrafen.Repository
 {
-	public enum RepToolboxCategory
-	{
-		NotAvailable = -1,
-		None = 0,
-		Input,
-		Video,
-		Image,
-		Model3D,
-		Audio,
-		Text,
-		Script,
-		Other
-	}
-
 	/// <summary>
 	/// Catalogue node: a folder or data entry whose on-disk location is derived from its own and
 	/// its ancestors' encoded names.

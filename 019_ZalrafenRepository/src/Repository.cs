@@ -24,7 +24,8 @@ namespace Zalrafen.Repository
   {
     None = 0,
     Folder,
-    Data
+    Data,
+    Root
   }
 
   public enum RepToolboxCategory : short
