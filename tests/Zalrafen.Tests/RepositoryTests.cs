@@ -45,7 +45,7 @@ namespace Zalrafen.Tests
         {
             string repDir;
             Repo r = Create(out repDir);
-            RepItem folder = r.AddFolder(r.Root, "Logos & Bugs", null, null, null);
+            RepItem folder = r.AddFolder(r.Root, "Logos & Bugs", null, null, new System.Drawing.Bitmap(64, 48));
             RepItem item = AddData(r, folder, "Lower third", new byte[] { 1, 2, 3 }, "news", "sport");
 
             Assert.True(File.Exists(Path.Combine(repDir, "Repository.vzr")));
@@ -64,6 +64,7 @@ namespace Zalrafen.Tests
             Assert.Equal("a hint", i2.Hint);
             Assert.Equal(RepToolboxCategory.Geometry, i2.Category);
             Assert.Equal(RepToolboxCategory.NotAvailable, f2.Category);
+            Assert.Equal(new System.Drawing.Size(32, 32), f2.Image.Size);
             Assert.Equal(new[] { "news", "sport" }, i2.KeyWords);
             Assert.Equal(new byte[] { 1, 2, 3 }, Read(back, i2));
             Assert.Equal(new[] { i2 }, back.GetAllSceneItems());
