@@ -155,6 +155,7 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 		public ArrayList SeparatorIndices { get { return separatorIndices; } }
 
 		public VisualStyle Style { get; set; }
+		public Office2007Theme Office2007Theme { get; set; }
 		public bool ShowTooltips { get; set; }
 
 		public event EventHandler BeforePopup;
