@@ -91,7 +91,7 @@ namespace TD.SandDock
 	public class TabControl : System.Windows.Forms.TabControl
 	{
 		readonly TabPageCollection pages;
-		RendererBase renderer;
+		ITabControlRenderer renderer;
 
 		public TabControl()
 		{
@@ -111,7 +111,7 @@ namespace TD.SandDock
 		public TD.SandDock.Rendering.BorderStyle BorderStyle { get; set; }
 		public Padding LayoutPadding { get; set; }
 
-		public RendererBase Renderer
+		public ITabControlRenderer Renderer
 		{
 			get { return renderer; }
 			set
