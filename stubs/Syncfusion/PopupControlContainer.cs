@@ -19,14 +19,98 @@ namespace Syncfusion.Windows.Forms
 
 	public delegate void PopupClosedEventHandler(object sender, PopupClosedEventArgs e);
 
-	public class PopupControlContainer : Panel, IMessageFilter
+	/// <summary>A popup child that can be told to close.</summary>
+	public interface IPopupChild
+	{
+		void HidePopup(PopupCloseType closeType);
+	}
+
+	/// <summary>The frameless window a PopupControlContainer shows in.</summary>
+	public class PopupHost : Form
+	{
+		public PopupHost()
+		{
+			FormBorderStyle = FormBorderStyle.None;
+			ShowInTaskbar = false;
+			StartPosition = FormStartPosition.Manual;
+		}
+
+		public PopupControlContainer PopupControlContainer { get; internal set; }
+		public bool NeedShadow { get; set; }
+		public Color OverlapBorderColor { get; set; }
+
+		/// <summary>Closes the popup; derived hosts may first take their content apart.</summary>
+		public virtual void HidePopup()
+		{
+			if (PopupControlContainer != null)
+				PopupControlContainer.ClosePopup(PopupCloseType.Done);
+		}
+	}
+
+	public class PopupControlContainer : Panel, IMessageFilter, IPopupChild
 	{
 		Form popup;
 		Control homeParent;
 		Point homeLocation;
+		PopupHost popupHost;
+
+		public PopupControlContainer() { }
+		public PopupControlContainer(IContainer container) : this() { if (container != null) container.Add(this); }
 
 		public event CancelEventHandler BeforePopup;
 		public event PopupClosedEventHandler CloseUp;
+		public event EventHandler Popup;
+
+		/// <summary>The control the popup belongs to.</summary>
+		public Control ParentControl { get; set; }
+		/// <summary>Whether the popup leaves the focus where it was; kept as set.</summary>
+		public bool FakeFocus { get; set; }
+
+		/// <summary>The window the popup shows in; made on first use.</summary>
+		public PopupHost PopupHost
+		{
+			get { return popupHost; }
+			set
+			{
+				if (popupHost != null)
+					popupHost.Deactivate -= popupHost_Deactivate;
+				popupHost = value;
+				if (value != null)
+				{
+					value.PopupControlContainer = this;
+					value.Deactivate += popupHost_Deactivate;
+				}
+			}
+		}
+
+		void popupHost_Deactivate(object sender, EventArgs e)
+		{
+			if (popup != null)
+				Close(PopupCloseType.Deactivated);
+		}
+
+		public void EnsurePopupHost()
+		{
+			if (popupHost == null)
+				PopupHost = CreatePopupHost();
+		}
+
+		protected virtual PopupHost CreatePopupHost() { return new PopupHost(); }
+
+		/// <summary>Whether the popup may close now; derived containers may refuse.</summary>
+		protected virtual bool CanCloseUp(PopupCloseType closeType) { return true; }
+
+		public void HidePopup(PopupCloseType closeType)
+		{
+			if (popup == null)
+				return;
+			if (closeType == PopupCloseType.Done && popupHost != null)
+				popupHost.HidePopup();
+			else
+				Close(closeType);
+		}
+
+		internal void ClosePopup(PopupCloseType closeType) { Close(closeType); }
 
 		public bool IsShowing() { return popup != null; }
 
@@ -43,27 +127,26 @@ namespace Syncfusion.Windows.Forms
 			homeParent = Parent;
 			homeLocation = Location;
 			Form owner = homeParent != null ? homeParent.FindForm() : null;
-			popup = new Form
-			{
-				FormBorderStyle = FormBorderStyle.None,
-				ShowInTaskbar = false,
-				StartPosition = FormStartPosition.Manual,
-				Location = location,
-				ClientSize = Size,
-			};
+			EnsurePopupHost();
+			popup = popupHost;
+			popup.Location = location;
+			// A container that fills its host takes the size the caller gave the host.
+			if (Dock != DockStyle.Fill)
+				popup.ClientSize = Size;
 			if (homeParent != null)
 				homeParent.Controls.Remove(this);
 			Location = Point.Empty;
 			Visible = true;
 			popup.Controls.Add(this);
-			popup.Deactivate += delegate { Close(PopupCloseType.Deactivated); };
 			Application.AddMessageFilter(this);
 			popup.Show(owner);
+			if (Popup != null)
+				Popup(this, EventArgs.Empty);
 		}
 
 		public void HidePopup()
 		{
-			Close(PopupCloseType.Done);
+			HidePopup(PopupCloseType.Done);
 		}
 
 		/// <summary>A mouse press outside the popup closes it, as losing the focus does.</summary>
@@ -82,7 +165,7 @@ namespace Syncfusion.Windows.Forms
 		void Close(PopupCloseType closeType)
 		{
 			Form form = popup;
-			if (form == null)
+			if (form == null || !CanCloseUp(closeType))
 				return;
 			popup = null;
 			Application.RemoveMessageFilter(this);
@@ -93,8 +176,7 @@ namespace Syncfusion.Windows.Forms
 				homeParent.Controls.Add(this);
 				Location = homeLocation;
 			}
-			form.Close();
-			form.Dispose();
+			form.Hide();
 			if (CloseUp != null)
 				CloseUp(this, new PopupClosedEventArgs(closeType));
 		}

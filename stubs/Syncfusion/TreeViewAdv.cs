@@ -14,6 +14,9 @@ namespace Syncfusion.Windows.Forms.Tools
 	{
 		public bool EnsureDefaultOptionedChild { get; set; }
 		public bool ThemesEnabled { get; set; }
+		public bool ShowCheckBox { get; set; }
+		public bool ShowOptionButton { get; set; }
+		public bool ShowPlusMinus { get; set; }
 	}
 
 	public class StyleNamePair
@@ -83,6 +86,51 @@ namespace Syncfusion.Windows.Forms.Tools
 			return list.Contains(node);
 		}
 
+		public int IndexOf(TreeNodeAdv node) { return list.IndexOf(node); }
+
+		public void AddRange(TreeNodeAdv[] nodes)
+		{
+			foreach (TreeNodeAdv node in nodes)
+				Add(node);
+		}
+
+		public void Insert(int index, TreeNodeAdv node)
+		{
+			RemovePlaceholder();
+			list.Insert(index, node);
+			view.Insert(index, node);
+			node.ShowPlaceholder();
+			OnChanged(CollectionChangeAction.Add, node);
+		}
+
+		public void Clear()
+		{
+			foreach (TreeNodeAdv node in GetEnumerableCopy())
+				Remove(node);
+			view.Clear();
+		}
+
+		/// <summary>Sorts the nodes by their text.</summary>
+		public void Sort()
+		{
+			list.Sort(new TextComparer());
+			TreeView tree = list.Count > 0 ? ((TreeNodeAdv)list[0]).TreeView : null;
+			if (tree != null)
+				tree.BeginUpdate();
+			view.Clear();
+			foreach (TreeNodeAdv node in list)
+				view.Add(node);
+			if (tree != null)
+				tree.EndUpdate();
+		}
+
+		ArrayList GetEnumerableCopy() { return (ArrayList)list.Clone(); }
+
+		class TextComparer : IComparer
+		{
+			public int Compare(object x, object y) { return string.Compare(((TreeNode)x).Text, ((TreeNode)y).Text, StringComparison.CurrentCulture); }
+		}
+
 		public IEnumerator GetEnumerator()
 		{
 			return ((ArrayList)list.Clone()).GetEnumerator();
@@ -114,6 +162,25 @@ namespace Syncfusion.Windows.Forms.Tools
 		}
 
 		public new TreeNodeAdvCollection Nodes { get { return nodes; } }
+
+		public new TreeNodeAdv Parent { get { return base.Parent as TreeNodeAdv; } }
+
+		public Font Font
+		{
+			get { return NodeFont ?? (TreeView != null ? TreeView.Font : null); }
+			set { NodeFont = value; }
+		}
+
+		/// <summary>Set once the node was expanded for the first time.</summary>
+		public bool ExpandedOnce { get; set; }
+
+		public CheckState CheckState
+		{
+			get { return Checked ? CheckState.Checked : CheckState.Unchecked; }
+			set { Checked = value != CheckState.Unchecked; }
+		}
+
+		public void BringIntoView() { EnsureVisible(); }
 
 		public Color TextColor
 		{
@@ -179,6 +246,134 @@ namespace Syncfusion.Windows.Forms.Tools
 		public bool LoadOnDemand { get; set; }
 		public bool ThemesEnabled { get; set; }
 
+		readonly SelectedNodesCollection selectedNodes = new SelectedNodesCollection();
+		TreeNodeAdv editNode;
+		bool ownerDrawNodes, ownerDrawNodesBackground;
+
+		public bool ShowCheckBoxes { get { return CheckBoxes; } set { CheckBoxes = value; } }
+		public SelectedNodesCollection SelectedNodes { get { return selectedNodes; } }
+		public TreeSelectionMode SelectionMode { get; set; }
+		public Color SelectedNodeForeColor { get; set; }
+		public Syncfusion.Drawing.BrushInfo SelectedNodeBackground { get; set; }
+		public Color InactiveSelectedNodeForeColor { get; set; }
+		public Syncfusion.Drawing.BrushInfo InactiveSelectedNodeBackground { get; set; }
+		public int GutterSpace { get; set; }
+		public bool Office2007ScrollBars { get; set; }
+		public Syncfusion.Windows.Forms.Office2007ColorScheme Office2007ScrollBarsColorScheme { get; set; }
+		public System.Drawing.Drawing2D.DashStyle LineStyle { get; set; }
+		public bool IgnoreThemeBackground { get; set; }
+		public Syncfusion.Windows.Forms.AccelerateScrollingBehavior AccelerateScrolling { get; set; }
+		public bool TransparentControls { get; set; }
+		public bool KeepDottedSelection { get; set; }
+		public bool DragOnText { get; set; }
+		/// <summary>Images shown left of the nodes; the stand-in shows them as the node images.</summary>
+		public ImageList LeftImageList { get { return ImageList; } set { ImageList = value; } }
+
+		/// <summary>With this set, BeforeNodePaint and AfterNodePaint draw the nodes.</summary>
+		public bool OwnerDrawNodes
+		{
+			get { return ownerDrawNodes; }
+			set { ownerDrawNodes = value; UpdateDrawMode(); }
+		}
+
+		/// <summary>With this set, NodeBackgroundPaint paints the rows.</summary>
+		public bool OwnerDrawNodesBackground
+		{
+			get { return ownerDrawNodesBackground; }
+			set { ownerDrawNodesBackground = value; UpdateDrawMode(); }
+		}
+
+		public event TreeNodeAdvPaintEventHandler BeforeNodePaint;
+		public event TreeNodeAdvPaintEventHandler AfterNodePaint;
+		public event TreeNodeAdvPaintBackgroundEventHandler NodeBackgroundPaint;
+		public event TreeNodeAdvCancelableEditEventHandler NodeEditorValidating;
+		public new event TreeViewAdvBeforeCheckEventHandler BeforeCheck;
+		public new event TreeNodeAdvEventHandler AfterCheck;
+
+		public TreeNodeAdv GetNodeAtPoint(Point point) { return GetNodeAt(point) as TreeNodeAdv; }
+
+		/// <summary>Ends the label edit of the node being edited, keeping or dropping the new text.</summary>
+		public virtual void EndEdit(bool cancel)
+		{
+			TreeNodeAdv node = editNode;
+			editNode = null;
+			if (node != null && node.IsEditing)
+				node.EndEdit(cancel);
+		}
+
+		protected virtual void OnBeforeEdit(TreeNodeAdvBeforeEditEventArgs e)
+		{
+			editNode = e.Node;
+			if (BeforeEdit != null)
+				BeforeEdit(this, e);
+		}
+
+		protected override void OnBeforeCheck(TreeViewCancelEventArgs e)
+		{
+			base.OnBeforeCheck(e);
+			TreeNodeAdv node = e.Node as TreeNodeAdv;
+			if (node == null || BeforeCheck == null)
+				return;
+			var args = new TreeNodeAdvBeforeCheckEventArgs(node, node.Checked ? CheckState.Unchecked : CheckState.Checked);
+			BeforeCheck(this, args);
+			e.Cancel = args.Cancel;
+		}
+
+		protected override void OnAfterCheck(TreeViewEventArgs e)
+		{
+			base.OnAfterCheck(e);
+			TreeNodeAdv node = e.Node as TreeNodeAdv;
+			if (node != null && AfterCheck != null)
+				AfterCheck(this, new TreeNodeAdvEventArgs(node));
+		}
+
+		protected override void OnAfterExpand(TreeViewEventArgs e)
+		{
+			base.OnAfterExpand(e);
+			TreeNodeAdv node = e.Node as TreeNodeAdv;
+			if (node != null)
+				node.ExpandedOnce = true;
+		}
+
+		void UpdateDrawMode()
+		{
+			DrawMode = ownerDrawNodes || ownerDrawNodesBackground ? TreeViewDrawMode.OwnerDrawText : TreeViewDrawMode.Normal;
+		}
+
+		/// <summary>Paints a node: background by NodeBackgroundPaint, text by BeforeNodePaint, or the default look.</summary>
+		protected override void OnDrawNode(DrawTreeNodeEventArgs e)
+		{
+			base.OnDrawNode(e);
+			TreeNodeAdv node = e.Node as TreeNodeAdv;
+			if (node == null || e.Bounds.IsEmpty)
+			{
+				e.DrawDefault = true;
+				return;
+			}
+			bool selected = (e.State & TreeNodeStates.Selected) != 0 || selectedNodes.Contains(node);
+			var row = new Rectangle(e.Bounds.X, e.Bounds.Y, ClientSize.Width - e.Bounds.X, e.Bounds.Height);
+			var bg = new TreeNodeAdvPaintBackgroundEventArgs(node, e.Graphics, row, selected);
+			if (ownerDrawNodesBackground && NodeBackgroundPaint != null)
+				NodeBackgroundPaint(this, bg);
+			if (!bg.Handled)
+			{
+				Syncfusion.Drawing.BrushInfo fill = selected ? (Focused ? SelectedNodeBackground : InactiveSelectedNodeBackground) : null;
+				if (fill != null)
+					Syncfusion.Drawing.BrushPaint.FillRectangle(e.Graphics, e.Bounds, fill);
+				else
+					using (var b = new SolidBrush(selected ? SystemColors.Highlight : BackColor))
+						e.Graphics.FillRectangle(b, e.Bounds);
+			}
+			Color selectedFore = SelectedNodeForeColor.IsEmpty ? SystemColors.HighlightText : SelectedNodeForeColor;
+			var paint = new TreeNodeAdvPaintEventArgs(node, e.Graphics, e.Bounds, selected, node.ForeColor.IsEmpty ? ForeColor : node.ForeColor, selectedFore);
+			if (ownerDrawNodes && BeforeNodePaint != null)
+				BeforeNodePaint(this, paint);
+			if (!paint.Handled && !(ownerDrawNodes && BeforeNodePaint != null))
+				TextRenderer.DrawText(e.Graphics, node.Text, node.Font ?? Font, e.Bounds, selected ? paint.DefaultSelectedForeColor : paint.DefaultForeColor, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+			if (ownerDrawNodes && AfterNodePaint != null)
+				AfterNodePaint(this, paint);
+		}
+
 		public new event EventHandler AfterSelect;
 		public new event TreeViewAdvCancelableNodeEventHandler BeforeExpand;
 		public event TreeViewAdvBeforeEditEventHandler BeforeEdit;
@@ -187,6 +382,17 @@ namespace Syncfusion.Windows.Forms.Tools
 		protected override void OnAfterSelect(TreeViewEventArgs e)
 		{
 			base.OnAfterSelect(e);
+			TreeNodeAdv selected = e.Node as TreeNodeAdv;
+			bool multi = SelectionMode != TreeSelectionMode.Single && (ModifierKeys & Keys.Control) != 0;
+			if (!multi)
+				selectedNodes.Clear();
+			if (selected != null)
+			{
+				if (multi && selectedNodes.Contains(selected))
+					selectedNodes.Remove(selected);
+				else
+					selectedNodes.Add(selected);
+			}
 			if (AfterSelect != null)
 				AfterSelect(this, EventArgs.Empty);
 		}
@@ -213,10 +419,10 @@ namespace Syncfusion.Windows.Forms.Tools
 		{
 			base.OnBeforeLabelEdit(e);
 			TreeNodeAdv node = e.Node as TreeNodeAdv;
-			if (node == null || BeforeEdit == null)
+			if (node == null)
 				return;
 			var args = new TreeNodeAdvBeforeEditEventArgs(node);
-			BeforeEdit(this, args);
+			OnBeforeEdit(args);
 			e.CancelEdit = args.Cancel;
 		}
 
@@ -225,8 +431,21 @@ namespace Syncfusion.Windows.Forms.Tools
 			base.OnAfterLabelEdit(e);
 			TreeNodeAdv node = e.Node as TreeNodeAdv;
 			// A null label means the edit was left unchanged.
+			editNode = null;
 			if (node == null || e.CancelEdit || e.Label == null)
 				return;
+			if (NodeEditorValidating != null)
+			{
+				var validating = new TreeNodeAdvCancelableEditEventArgs(node, e.Label);
+				NodeEditorValidating(this, validating);
+				if (validating.Cancel)
+				{
+					e.CancelEdit = true;
+					if (validating.ContinueEditing)
+						BeginInvoke((MethodInvoker)node.BeginEdit);
+					return;
+				}
+			}
 			node.Text = e.Label;
 			if (NodeEditorValidated != null)
 				NodeEditorValidated(this, new TreeNodeAdvEditEventArgs(node, e.Label));
@@ -234,5 +453,20 @@ namespace Syncfusion.Windows.Forms.Tools
 
 		public void BeginInit() { BeginUpdate(); }
 		public void EndInit() { EndUpdate(); }
+	}
+
+	/// <summary>The selected nodes of a tree; more than one with a multiple SelectionMode and Ctrl held.</summary>
+	public class SelectedNodesCollection : IEnumerable
+	{
+		readonly ArrayList list = new ArrayList();
+
+		public int Count { get { return list.Count; } }
+		public TreeNodeAdv this[int index] { get { return (TreeNodeAdv)list[index]; } }
+		public bool Contains(TreeNodeAdv node) { return list.Contains(node); }
+		public void Add(TreeNodeAdv node) { if (!list.Contains(node)) list.Add(node); }
+		public void Remove(TreeNodeAdv node) { list.Remove(node); }
+		public void Clear() { list.Clear(); }
+		public TreeNodeAdv[] ToArray() { return (TreeNodeAdv[])list.ToArray(typeof(TreeNodeAdv)); }
+		public IEnumerator GetEnumerator() { return ((ArrayList)list.Clone()).GetEnumerator(); }
 	}
 }

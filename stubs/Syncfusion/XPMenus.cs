@@ -303,7 +303,7 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 
 		public ParentBarItem ParentBarItem { get; set; }
 		public bool SynchronousPopup { get; set; }
-		public bool IsShowing { get { return strip != null && strip.Visible; } }
+		public bool IsShowing() { return strip != null && strip.Visible; }
 
 		public event EventHandler BeforePopup;
 

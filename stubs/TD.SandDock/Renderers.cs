@@ -1,6 +1,7 @@
 // Stand-in for TD.SandDock's renderers, which no registry serves: they hold the colours of a scheme;
 // the manager stand-in paints its document area with Background.
 using System.Drawing;
+using System.Drawing.Drawing2D;
 
 namespace TD.SandDock.Rendering
 {
@@ -18,6 +19,27 @@ namespace TD.SandDock.Rendering
 
 	public class Office2007Renderer : RendererBase
 	{
+		public Office2007Renderer() : this(Office2007ColorScheme.Blue) { }
+
+		/// <summary>Document tab colours: a vertical blend from the light tone to the scheme's background.</summary>
+		public ColorBlend DocumentNormalTabBackground { get { return Blend(Color.White, Background); } }
+		public ColorBlend DocumentHotTabBackground { get { return Blend(Color.FromArgb(255, 244, 204), Color.FromArgb(255, 214, 154)); } }
+		public ColorBlend DocumentSelectedTabBackground { get { return Blend(Color.White, ControlPaintLight(Background)); } }
+		public Color DocumentNormalTabInnerBorder { get { return Color.White; } }
+		public Color DocumentNormalTabOuterBorder { get { return ControlPaintDark(Background); } }
+		public Color DocumentHotTabInnerBorder { get { return Color.FromArgb(255, 250, 230); } }
+		public Color DocumentHotTabOuterBorder { get { return Color.FromArgb(219, 179, 112); } }
+		public Color DocumentSelectedTabInnerBorder { get { return Color.White; } }
+		public Color DocumentSelectedTabOuterBorder { get { return ControlPaintDark(Background); } }
+
+		static ColorBlend Blend(Color top, Color bottom)
+		{
+			return new ColorBlend(2) { Colors = new[] { top, bottom }, Positions = new[] { 0f, 1f } };
+		}
+
+		static Color ControlPaintLight(Color c) { return System.Windows.Forms.ControlPaint.Light(c); }
+		static Color ControlPaintDark(Color c) { return System.Windows.Forms.ControlPaint.Dark(c); }
+
 		public Office2007Renderer(Office2007ColorScheme colorScheme)
 		{
 			switch (colorScheme)
@@ -33,6 +55,13 @@ namespace TD.SandDock.Rendering
 
 	public class WhidbeyRenderer : RendererBase
 	{
+		public WhidbeyRenderer() : this(WindowsColorScheme.OrangeBlue) { }
+
+		Color documentStrip1 = SystemColors.ControlLight, documentStrip2 = SystemColors.Control;
+
+		public Color DocumentStripBackgroundColor1 { get { return documentStrip1; } set { documentStrip1 = value; } }
+		public Color DocumentStripBackgroundColor2 { get { return documentStrip2; } set { documentStrip2 = value; } }
+
 		public WhidbeyRenderer(WindowsColorScheme colorScheme)
 		{
 			Background = SystemColors.Control;

@@ -47,6 +47,85 @@ namespace TD.SandDock
 			}
 		}
 
+		public bool SelectTabsOnDrag { get; set; }
+		public bool AllowMiddleButtonClosure { get; set; }
+		public bool AllowKeyboardNavigation { get; set; }
+		public bool EnableEmptyEnvironment { get; set; }
+		public DocumentOverflowMode DocumentOverflow { get; set; }
+
+		public event DockControlEventHandler DockControlActivated;
+		public event DockControlEventHandler DockControlRemoved;
+		public event DockControlClosingEventHandler DockControlClosing;
+		public event ResolveDockControlEventHandler ResolveDockControl;
+		public event ShowControlContextMenuEventHandler ShowControlContextMenu;
+
+		internal void OnDockControlActivated(DockControl control)
+		{
+			if (DockControlActivated != null)
+				DockControlActivated(this, new DockControlEventArgs(control));
+		}
+
+		internal void OnDockControlClosing(DockControlClosingEventArgs e)
+		{
+			if (DockControlClosing != null)
+				DockControlClosing(this, e);
+		}
+
+		internal void OnDockControlRemoved(DockControl control)
+		{
+			if (DockControlRemoved != null)
+				DockControlRemoved(this, new DockControlEventArgs(control));
+		}
+
+		internal void OnShowControlContextMenu(DockControl control, Point position)
+		{
+			if (ShowControlContextMenu != null)
+				ShowControlContextMenu(this, new ShowControlContextMenuEventArgs(control, position, 0));
+		}
+
+		/// <summary>The dock controls by Guid and whether each is open, as XML.</summary>
+		public string GetLayout()
+		{
+			var doc = new System.Xml.XmlDocument();
+			System.Xml.XmlElement root = doc.CreateElement("Layout");
+			doc.AppendChild(root);
+			foreach (DockControl c in dockControls)
+			{
+				System.Xml.XmlElement e = doc.CreateElement("Window");
+				e.SetAttribute("Guid", c.Guid.ToString());
+				e.SetAttribute("Open", c.IsOpen ? "true" : "false");
+				e.SetAttribute("Collapsed", c.Collapsed ? "true" : "false");
+				root.AppendChild(e);
+			}
+			return doc.OuterXml;
+		}
+
+		/// <summary>Opens and closes the dock controls as a GetLayout text says; an unknown Guid is asked for through ResolveDockControl.</summary>
+		public void SetLayout(string layout)
+		{
+			var doc = new System.Xml.XmlDocument();
+			doc.LoadXml(layout);
+			foreach (System.Xml.XmlElement e in doc.SelectNodes("/Layout/Window"))
+			{
+				var guid = new Guid(e.GetAttribute("Guid"));
+				DockControl c = dockControls.Find(d => d.Guid == guid);
+				if (c == null && ResolveDockControl != null)
+				{
+					var args = new ResolveDockControlEventArgs(guid);
+					ResolveDockControl(this, args);
+					c = args.DockControl;
+				}
+				if (c == null)
+					continue;
+				c.Guid = guid;
+				if (e.GetAttribute("Open") == "true")
+					c.Open();
+				else if (c.IsOpen)
+					c.Close();
+				c.Collapsed = e.GetAttribute("Collapsed") == "true";
+			}
+		}
+
 		public event EventHandler ActiveTabbedDocumentChanged;
 
 		public DockControl ActiveTabbedDocument
@@ -128,8 +207,20 @@ namespace TD.SandDock
 	public class DockControl : UserControl
 	{
 		protected readonly SandDockManager manager;
+		SandDockManager assignedManager;
+		Form floatingForm;
+		bool collapsed;
 
-		protected DockControl(SandDockManager manager, Control control, string text)
+		/// <summary>A dock control that the designer places into a container's layout system.</summary>
+		protected DockControl()
+		{
+			Guid = Guid.NewGuid();
+			AllowClose = true;
+			FloatingSize = new Size(250, 400);
+			DockingRules = new DockingRules();
+		}
+
+		protected DockControl(SandDockManager manager, Control control, string text) : this()
 		{
 			this.manager = manager;
 			Text = text;
@@ -147,19 +238,210 @@ namespace TD.SandDock
 		}
 
 		public event EventHandler Closed;
+		public event DockControlClosingEventHandler Closing;
 
-		public void Open() { manager.Open(this); }
+		public SandDockManager Manager
+		{
+			get { return manager ?? assignedManager; }
+			set
+			{
+				assignedManager = value;
+				if (value != null)
+					value.Register(this);
+			}
+		}
+
+		public new TD.SandDock.Rendering.BorderStyle BorderStyle { get; set; }
+		public Guid Guid { get; set; }
+		public Image TabImage { get; set; }
+		public bool AllowClose { get; set; }
+		public bool AllowFloat { get; set; }
+		public bool ShowOptions { get; set; }
+		public Size FloatingSize { get; set; }
+		public DockingRules DockingRules { get; set; }
+		public DockControlCloseAction CloseAction { get; set; }
+
+		/// <summary>The group of the container's layout that shows this control, if any.</summary>
+		public ControlLayoutSystem LayoutSystem { get; internal set; }
+
+		public bool IsOpen
+		{
+			get
+			{
+				if (floatingForm != null)
+					return true;
+				if (LayoutSystem != null)
+					return LayoutSystem.IsShown(this);
+				return Parent is TabPage && Parent.Parent != null;
+			}
+		}
+
+		public DockSituation DockSituation
+		{
+			get
+			{
+				if (floatingForm != null)
+					return DockSituation.Floating;
+				if (!IsOpen)
+					return DockSituation.None;
+				return LayoutSystem != null && !(LayoutSystem is DocumentLayoutSystem) ? DockSituation.Docked : DockSituation.Document;
+			}
+		}
+
+		/// <summary>A collapsed (auto-hidden) docked control leaves its container hidden.</summary>
+		public bool Collapsed
+		{
+			get { return collapsed; }
+			set
+			{
+				collapsed = value;
+				if (LayoutSystem != null)
+				{
+					LayoutSystem.Collapsed = value;
+					if (LayoutSystem.DockContainer != null)
+						LayoutSystem.DockContainer.UpdateVisibility();
+				}
+			}
+		}
+
+		public void Open()
+		{
+			if (floatingForm != null)
+			{
+				floatingForm.Activate();
+				return;
+			}
+			if (LayoutSystem != null)
+			{
+				LayoutSystem.ShowPage(this);
+				Activate();
+				return;
+			}
+			Manager.Open(this);
+		}
+
+		/// <summary>Opens the control in the group of another one.</summary>
+		public void OpenWith(DockControl other)
+		{
+			if (other != null && other.LayoutSystem != null)
+			{
+				if (!other.LayoutSystem.Controls.Contains(this))
+					other.LayoutSystem.Controls.Add(this);
+				LayoutSystem = other.LayoutSystem;
+			}
+			Open();
+		}
+
+		/// <summary>Shows the control in a tool window of its own.</summary>
+		public void OpenFloating()
+		{
+			if (floatingForm != null)
+				return;
+			if (LayoutSystem != null)
+				LayoutSystem.HidePage(this);
+			var form = new Form
+			{
+				Text = Text,
+				FormBorderStyle = FormBorderStyle.SizableToolWindow,
+				ShowInTaskbar = false,
+				ClientSize = FloatingSize,
+				StartPosition = FormStartPosition.CenterParent,
+			};
+			if (Parent != null)
+				Parent.Controls.Remove(this);
+			Dock = DockStyle.Fill;
+			form.Controls.Add(this);
+			Visible = true;
+			form.FormClosing += delegate(object sender, FormClosingEventArgs e)
+			{
+				if (e.CloseReason != CloseReason.UserClosing)
+					return;
+				e.Cancel = true;
+				OpenDocked();
+			};
+			floatingForm = form;
+			form.Show(Manager != null ? Manager.OwnerForm : null);
+		}
+
+		/// <summary>Puts a floating control back into its group.</summary>
+		public void OpenDocked()
+		{
+			Form form = floatingForm;
+			if (form == null)
+			{
+				Open();
+				return;
+			}
+			floatingForm = null;
+			FloatingSize = form.ClientSize;
+			form.Controls.Remove(this);
+			form.Hide();
+			form.Dispose();
+			Open();
+		}
+
+		/// <summary>The stand-in keeps a single document group, so the control just stays open in it.</summary>
+		public void Split(DockSide side) { Open(); }
+
+		public new void Activate()
+		{
+			if (LayoutSystem != null)
+				LayoutSystem.ShowPage(this);
+			Focus();
+			if (Manager != null)
+				Manager.OnDockControlActivated(this);
+		}
+
+		/// <summary>A control on a page of its group stays visible; the page decides whether it shows.</summary>
+		protected override void SetVisibleCore(bool value)
+		{
+			base.SetVisibleCore(value || (LayoutSystem != null && Parent is TabPage));
+		}
+
+		protected override void OnEnter(EventArgs e)
+		{
+			base.OnEnter(e);
+			if (Manager != null)
+				Manager.OnDockControlActivated(this);
+		}
+
+		protected virtual void OnClosing(DockControlClosingEventArgs e)
+		{
+			if (Closing != null)
+				Closing(this, e);
+			if (!e.Cancel && Manager != null)
+				Manager.OnDockControlClosing(e);
+		}
 
 		public void Close()
 		{
-			manager.Close(this);
+			var args = new DockControlClosingEventArgs(this, false);
+			OnClosing(args);
+			if (args.Cancel)
+				return;
+			if (floatingForm != null)
+				OpenDocked();
+			if (LayoutSystem != null)
+				LayoutSystem.HidePage(this);
+			else
+				Manager.Close(this);
 			if (Closed != null)
 				Closed(this, EventArgs.Empty);
+			if (CloseAction == DockControlCloseAction.Dispose && Manager != null)
+				Manager.OnDockControlRemoved(this);
 		}
 	}
 
 	public class TabbedDocument : DockControl
 	{
-		public TabbedDocument(SandDockManager manager, Control control, string text) : base(manager, control, text) { }
+		public TabbedDocument() { CloseAction = DockControlCloseAction.Dispose; }
+		public TabbedDocument(SandDockManager manager, Control control, string text) : base(manager, control, text) { CloseAction = DockControlCloseAction.Dispose; }
+	}
+
+	/// <summary>A tool window: docked in a container's layout, or opened as a tab when made in code.</summary>
+	public class DockableWindow : DockControl
+	{
+		public DockableWindow() { }
+		public DockableWindow(SandDockManager manager, Control control, string text) : base(manager, control, text) { }
 	}
 }
