@@ -272,7 +272,7 @@ namespace TD.SandDock
 					return true;
 				if (LayoutSystem != null)
 					return LayoutSystem.IsShown(this);
-				return Parent is TabPage && Parent.Parent != null;
+				return Parent is System.Windows.Forms.TabPage && Parent.Parent != null;
 			}
 		}
 
@@ -395,7 +395,7 @@ namespace TD.SandDock
 		/// <summary>A control on a page of its group stays visible; the page decides whether it shows.</summary>
 		protected override void SetVisibleCore(bool value)
 		{
-			base.SetVisibleCore(value || (LayoutSystem != null && Parent is TabPage));
+			base.SetVisibleCore(value || (LayoutSystem != null && Parent is System.Windows.Forms.TabPage));
 		}
 
 		protected override void OnEnter(EventArgs e)
