@@ -145,13 +145,13 @@ namespace Zalrafen.Kernel.CModel
 				// A VProperty-kind match accepts the binding without checking the property types
 				// in either direction.
 				if (pbt.InputVPropertyType != null
-					&& VPropertyBinding.ExamineMethodByVProperty(b1.SourceP.GetType(), pbt.InputVPropertyType) != VPropertyBinding.ConnectionType.None)
+					&& VPropertyBinding.ExamineMethodByVProperty(b1.SourceP.GetType(), pbt.InputVPropertyType) != VPropertyBindMethod.None)
 					return true;
 
-				if (VPropertyBinding.ExamineMethod(b1.SourceP.PropertyDescriptor.PropertyType, inputType) == VPropertyBinding.ConnectionType.None)
+				if (VPropertyBinding.ExamineMethod(b1.SourceP.PropertyDescriptor.PropertyType, inputType) == VPropertyBindMethod.None)
 					return false;
 
-				if (VPropertyBinding.ExamineMethod(outputType, b1.TargetP.PropertyDescriptor.PropertyType) == VPropertyBinding.ConnectionType.None)
+				if (VPropertyBinding.ExamineMethod(outputType, b1.TargetP.PropertyDescriptor.PropertyType) == VPropertyBindMethod.None)
 					return false;
 
 				return true;

@@ -298,6 +298,12 @@ namespace Zalrafen.Kernel.CModel
 			(owner as VComponent)?.AddMethod(this);
 		}
 
+		/// <summary>Binds <paramref name="ev"/> to this method.</summary>
+		public VEventBinding BindTo(VEvent ev)
+		{
+			return ev.BindTo(this);
+		}
+
 		/// <summary>Calls the method now.</summary>
 		public void Invoke(object sender, EventArgs e)
 		{

@@ -36,6 +36,26 @@ namespace Zalrafen.Kernel.CModel
             get { return Name; }
         }
 
+        /// <summary>Bindings take values from this node.</summary>
+        public bool HasAnyTargetBindings
+        {
+            get { return Targets != null && Targets.Count > 0; }
+        }
+
+        /// <summary>A property of this node is exposed up to the scene's interface.</summary>
+        public bool HasAnyOutputsExposedToSceneLevel
+        {
+            get
+            {
+                foreach (System.ComponentModel.PropertyDescriptor pd in Properties)
+                {
+                    VProperty vp = (pd as VPropertyDescriptor)?.VProperty;
+                    if (vp != null && vp.IsExposed && vp.IsExposedToSceneLevel) return true;
+                }
+                return false;
+            }
+        }
+
         #region Blocking
 
         /// <summary>

@@ -406,7 +406,7 @@ namespace Zalrafen.Kernel.CModel
             return VInterfaceMemberType.None;
 
          // Check Binding Son
-         if (vpd.Bindable.Support == VBindingSupport.None)
+         if (vpd.Bindable.Support == VBindableSupport.None)
             return VInterfaceMemberType.None;
 
          // Source Only = Input
@@ -1588,7 +1588,7 @@ namespace Zalrafen.Kernel.CModel
          if (exposing == null)
          {
             var pd = PropertyDescriptor;
-            if (pd != null && pd.Bindable.Support != VBindingSupport.None)
+            if (pd != null && pd.Bindable.Support != VBindableSupport.None)
             {
                if (useInterface != null)
                {

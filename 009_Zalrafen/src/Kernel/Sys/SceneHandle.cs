@@ -1867,7 +1867,7 @@ namespace Zalrafen.Kernel.Sys
                   else if (values[i] != null && !values[i].GetType().IsSerializable)
                   {
                     CModel.VConversionInfo info = CModel.VConvert.CanConvert(values[i], typeof(string));
-                    if (info != null && info.Conversion != CModel.VTypeKind.Unknown)
+                    if (info != null && info.Conversion != CModel.VConversion.Unknown)
                       values[i] = CModel.VConvert.ChangeType(values[i], typeof(string), System.Globalization.CultureInfo.InvariantCulture);
                     else
                       values[i] = null;
