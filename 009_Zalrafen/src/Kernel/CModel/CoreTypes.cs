@@ -35,6 +35,19 @@ namespace Zalrafen.Kernel.CModel
 	public interface IValueGenerator
 	{
 	}
+
+	/// <summary>
+	/// How far a container is locked against editing (saved as a byte). Level0, the default, leaves
+	/// it open; Level2 can't be unlocked; Zero and Level5 are shown with a hint to act on it.
+	/// </summary>
+	public enum Substance : byte
+	{
+		Level0 = 0,
+		Level1 = 1,
+		Level2 = 2,
+		Level5 = 5,
+		Zero = 6,
+	}
 }
 
 namespace Zalrafen.Kernel

@@ -815,6 +815,9 @@ namespace Zalrafen.Kernel.CModel
 		MaskSource = a | b | c | d | e | f | g | h | i | j | k | l | z 
 			| blocked | ifc | pg,
 
+		/// <summary>Both interface groups: the input's (IFC) and the output's (ifc).</summary>
+		IO = IFC | ifc,
+
 	}
 
 	[Flags]

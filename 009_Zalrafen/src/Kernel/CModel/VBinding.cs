@@ -529,7 +529,7 @@ namespace Zalrafen.Kernel.CModel
 
                             // Bindings touching the wrapper directly are kept only when they are
                             // themselves directly selected.
-                            if (!(sourceIdx | targetIdx) || selected == Base.SelectionMode.Direct)
+                            if (!(sourceIdx | targetIdx) || selected == SelectionMode.Direct)
                             {
                                 if (wrapper != null && sourceIdx == false && targetIdx == false)
                                 {

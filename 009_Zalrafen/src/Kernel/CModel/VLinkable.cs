@@ -319,7 +319,7 @@ namespace Zalrafen.Kernel.CModel
             context.Push(node);
 
             // Create Rev Node
-            if (node.RevNode == null && tree.BBValidationType != Sys.BBValidationType.Never)
+            if (node.RevNode == null && tree.BBValidationType != Sys.AbsBBValidationType.None)
             {
                 node.RevNode = new Sys.RevNode(this, depth, context, node);
                 tree.AddRevNode(node.RevNode);

@@ -21,6 +21,13 @@ namespace Zalrafen.Kernel.CModel
 		bool CanDropContent(InterfaceDecl decl, bool isLinkable);
 	}
 
+	/// <summary>A container that is a node of the scene tree: its children hang below its <see cref="Root"/>.</summary>
+	public interface IVLinkableContainer : IVContainer
+	{
+		IVContainerRoot Root { get; }
+		void SetDurability(Substance s);
+	}
+
 	/// <summary>
 	/// The linkable root inside a linkable container, where the container's children hang.
 	/// </summary>

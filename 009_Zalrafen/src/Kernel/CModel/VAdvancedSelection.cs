@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+
+namespace Zalrafen.Kernel.CModel
+{
+	/// <summary>What a selection takes in besides the links added to it.</summary>
+	[Flags]
+	public enum SelectionType : uint
+	{
+		None = 0,
+		Selectable = 0x01,
+		Editable = 0x02,
+		Detectable = 0x04,
+		/// <summary>The subtrees below the selected links belong to the selection.</summary>
+		WithChildren = 0x08,
+		/// <summary>The nodes bound into the selected ones are kept with them.</summary>
+		WithSources = 0x10,
+		AnyLinkableWithConnection = 0x20,
+		UseCurrentLinks = 0x40,
+		UseMouseOverComponent = 0x80,
+		All = 0xffffffff,
+	}
+
+	/// <summary>How far a node or binding lies in a selection.</summary>
+	public enum SelectionMode
+	{
+		None,
+		/// <summary>A selected node, or a binding between selected nodes.</summary>
+		Direct,
+		/// <summary>Below a selected node (with <see cref="SelectionType.WithChildren"/>).</summary>
+		Indirect,
+	}
+
+	/// <summary>
+	/// Selected nodes of a scene tree, each given by the link that leads to it, for the tree
+	/// operations of <see cref="VLinkManager"/>.
+	/// </summary>
+	public class VAdvancedSelection
+	{
+		private readonly List<VLink> links = new List<VLink>();
+
+		public VAdvancedSelection() : this(SelectionType.None, uint.MaxValue) { }
+
+		public VAdvancedSelection(SelectionType type, uint maxCount)
+		{
+			Type = type;
+			MaxCount = maxCount;
+		}
+
+		public SelectionType Type { get; }
+		public uint MaxCount { get; }
+
+		public VLink[] Links { get { return links.ToArray(); } }
+		public int Length { get { return links.Count; } }
+
+		/// <summary>The container the selected nodes lie in.</summary>
+		public IVContainer Container
+		{
+			get { return links.Count > 0 ? links[0].Target.Parent : null; }
+		}
+
+		/// <summary>Adds the node that <paramref name="link"/> leads to; false when it is in already or the selection is full.</summary>
+		public bool Add(VLink link)
+		{
+			if (link == null || link.Target == null || links.Contains(link) || links.Count >= MaxCount) return false;
+			links.Add(link);
+			return true;
+		}
+
+		public bool Remove(VLink link)
+		{
+			return links.Remove(link);
+		}
+
+		public void Clear()
+		{
+			links.Clear();
+		}
+
+		public SelectionMode IsSelected(IVComponent component)
+		{
+			if (component == null) return SelectionMode.None;
+			foreach (VLink l in links)
+				if (l.Target == component) return SelectionMode.Direct;
+			if ((Type & SelectionType.WithChildren) != 0 && component is VLinkable)
+			{
+				var seen = new HashSet<VLinkable>();
+				var todo = new Stack<VLinkable>();
+				todo.Push((VLinkable)component);
+				while (todo.Count > 0)
+				{
+					var cur = todo.Pop();
+					if (!seen.Add(cur)) continue;
+					foreach (VLink up in cur.Links)
+					{
+						if (up.Source == null) continue;
+						foreach (VLink l in links)
+							if (l.Target == up.Source) return SelectionMode.Indirect;
+						todo.Push(up.Source);
+					}
+				}
+			}
+			return SelectionMode.None;
+		}
+
+		/// <summary>A binding is selected directly when both its ends are in the selection.</summary>
+		public SelectionMode IsSelected(VBinding binding)
+		{
+			if (binding == null) return SelectionMode.None;
+			return IsSelected(binding.SourceC) != SelectionMode.None && IsSelected(binding.TargetC) != SelectionMode.None
+				? SelectionMode.Direct : SelectionMode.None;
+		}
+	}
+
+	/// <summary>The streaming context's state while a selection is written: what belongs to the copy.</summary>
+	public class SelectionContext
+	{
+		public SelectionContext(VAdvancedSelection selection) : this(selection, false, null) { }
+
+		public SelectionContext(VAdvancedSelection selection, bool contentOnly, IVComponent contentProvider)
+		{
+			Selection = selection;
+			ContentOnly = contentOnly;
+			ContentProvider = contentProvider;
+		}
+
+		public VAdvancedSelection Selection { get; }
+		/// <summary>Only the content below <see cref="ContentProvider"/> is written.</summary>
+		public bool ContentOnly { get; }
+		public IVComponent ContentProvider { get; }
+	}
+}
