@@ -1,0 +1,178 @@
+using System;
+using SlimDX;
+
+namespace Zalrafen.Kernel.Input
+{
+	/// <summary>
+	/// How a touch finds what it touches: off, a flat 2D hit on the display, rays from the view
+	/// or a controller, bounding volumes or exact geometry, planes, ranges.
+	/// </summary>
+	public enum TouchMethodEnum
+	{
+		Off = 0,
+		off = Off,
+		Disabled,
+		Managed,
+		FlatDisplay,
+		Hover,
+		NearPlane,
+		ViewRay,
+		ViewRayRange,
+		Ray,
+		RayGently,
+		Range,
+		Parabola,
+		Boing,
+		Raytrace,
+		RaytraceMax,
+		OBB,
+		ObjectExact,
+		ObjectNearVicinity,
+		BoundingVolumeNone,
+		BoundingVolumeRayPath,
+		PlaneBeginZ,
+		PlaneEntireZ,
+		Mouse3D,
+		Mouse3D_Local,
+		Mouse3D_Model,
+		vrController,
+		vrDirect,
+		vrShared
+	}
+
+	/// <summary>
+	/// One touch point over its life, from its first to its last event. Touches are compared by
+	/// identity; a copy is made with <see cref="Clone"/>.
+	/// </summary>
+	public abstract class Touch : ICloneable
+	{
+		public enum TouchType
+		{
+			Undefined,
+			Touch,
+			Mouse,
+			Cursor,
+			Marker,
+			Controller,
+			VRController,
+			VR,
+			R3D,
+			Ext,
+			Virtual,
+			PhysicalPad,
+			Double,
+			MainTouch,
+			NoMapping,
+			Debug,
+			Down,
+			Move,
+			Up
+		}
+
+		/// <summary> Unique while the touch lives, e.g. "2:17" (device ID and the device's own touch ID). </summary>
+		public string ID { get; set; }
+		public TouchType Type { get; set; }
+		public int TouchGroups { get; set; }
+		public float Pressure { get; set; }
+		public bool ExternalSource { get; set; }
+
+		protected Touch(string id, TouchType type, int touchGroups)
+		{
+			ID = id;
+			Type = type;
+			TouchGroups = touchGroups;
+		}
+
+		public virtual void CopyFrom(Touch other)
+		{
+			ID = other.ID;
+			Type = other.Type;
+			TouchGroups = other.TouchGroups;
+			Pressure = other.Pressure;
+			ExternalSource = other.ExternalSource;
+		}
+
+		public abstract object Clone();
+
+		public override string ToString()
+		{
+			return string.Format("{0} {1}", Type, ID);
+		}
+	}
+
+	/// <summary> A touch on the screen plane: X, Y in render window pixels, Z, its angle. </summary>
+	public class Touch2D : Touch
+	{
+		public float X { get; set; }
+		public float Y { get; set; }
+		public float Z { get; set; }
+		public float Angle { get; set; }
+
+		public Vector2 Pos { get { return new Vector2(X, Y); } }
+
+		public Touch2D(string id, TouchType type, int touchGroups, float x, float y)
+			: base(id, type, touchGroups)
+		{
+			X = x;
+			Y = y;
+		}
+
+		public override void CopyFrom(Touch other)
+		{
+			base.CopyFrom(other);
+			var t = other as Touch2D;
+			if(t != null)
+			{
+				X = t.X;
+				Y = t.Y;
+				Z = t.Z;
+				Angle = t.Angle;
+			}
+		}
+
+		public override object Clone()
+		{
+			var t = (Touch2D)MemberwiseClone();
+			return t;
+		}
+	}
+}
+
+namespace Zalrafen.Kernel.Input
+{
+	/// <summary> The touch of a tracked controller: its pose and how its ray finds objects. </summary>
+	public class TouchVR : Touch2D
+	{
+		public TouchMethodEnum IntersectMode { get; set; }
+		public float Range { get; set; }
+		public float Gravity { get; set; }
+		public SlimDX.Matrix TouchMatrix { get; set; }
+		public uint ButtonsPressed { get; set; }
+		public uint TriggerButtonMask { get; set; }
+		public float PadX { get; set; }
+		public float PadY { get; set; }
+
+		public TouchVR(string id, TouchType type, int touchGroups)
+			: base(id, type, touchGroups, 0, 0)
+		{
+			TouchMatrix = SlimDX.Matrix.Identity;
+		}
+
+		public override void CopyFrom(Touch other)
+		{
+			base.CopyFrom(other);
+			var t = other as TouchVR;
+			if(t != null)
+			{
+				IntersectMode = t.IntersectMode;
+				Range = t.Range;
+				Gravity = t.Gravity;
+				TouchMatrix = t.TouchMatrix;
+				ButtonsPressed = t.ButtonsPressed;
+				TriggerButtonMask = t.TriggerButtonMask;
+				PadX = t.PadX;
+				PadY = t.PadY;
+			}
+		}
+	}
+}
