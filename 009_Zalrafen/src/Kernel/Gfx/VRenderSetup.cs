@@ -16,7 +16,7 @@ using Zalrafen.Kernel.Gfx.Tesselation;
 using static Zalrafen.Kernel.Sys.AltonaLite;
 using System.ComponentModel;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.Input.DeviceMultiTouch;
+using static Zalrafen.Kernel.Input.DeviceMultiTouch;
 using Zalrafen.Kernel.Input;
 using System.Runtime.InteropServices;
 using Zalrafen.Kernel.Sys.ProjectConfig;

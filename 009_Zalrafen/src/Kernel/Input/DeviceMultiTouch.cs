@@ -69,16 +69,17 @@ namespace Zalrafen.Kernel.Input
 		/// One change of a touch, handed to the gestures. It holds the touch and, for the gestures
 		/// that move it, its own copy of the position and the ray.
 		/// </summary>
-		public struct TouchEventEntry
+		public class TouchEventEntry
 		{
 			private bool disabled;
 
-			public Touch Touch { get; private set; }
+			public Touch2D Touch { get; private set; }
 			public TouchState State { get; private set; }
 
 			/// <summary> Normalized render setup position, 0..1. </summary>
 			public float X { get; set; }
 			public float Y { get; set; }
+			public float Z { get; set; }
 			public float Pressure { get; set; }
 			public float Angle { get; set; }
 			public int TouchGroups { get; set; }
@@ -98,9 +99,9 @@ namespace Zalrafen.Kernel.Input
 			public Vector2 ScreenPosition { get; set; }
 			public Vector3 WorldPosition { get; set; }
 
-			public TouchEventEntry(Touch touch, TouchState state) : this()
+			public TouchEventEntry(Touch touch, TouchState state)
 			{
-				Touch = touch;
+				Touch = touch as Touch2D;
 				State = state;
 				TouchMatrix = Matrix.Identity;
 				if(touch != null)
@@ -113,6 +114,7 @@ namespace Zalrafen.Kernel.Input
 					{
 						X = t2d.X;
 						Y = t2d.Y;
+						Z = t2d.Z;
 						Angle = t2d.Angle;
 					}
 					var tvr = touch as TouchVR;
@@ -131,13 +133,31 @@ namespace Zalrafen.Kernel.Input
 			}
 
 			/// <summary> The event of <paramref name="other"/> for another touch (the cluster clone of a machine touch). </summary>
-			public TouchEventEntry(Touch touch, TouchEventEntry other) : this()
+			public TouchEventEntry(Touch touch, TouchEventEntry other)
 			{
-				this = other;
-				Touch = touch;
+				Touch = touch as Touch2D;
+				State = other.State;
+				disabled = other.disabled;
+				X = other.X;
+				Y = other.Y;
+				Z = other.Z;
+				Pressure = other.Pressure;
+				Angle = other.Angle;
+				TouchGroups = other.TouchGroups;
+				ExternalSource = other.ExternalSource;
+				IntersectMode = other.IntersectMode;
+				Range = other.Range;
+				Gravity = other.Gravity;
+				TouchMatrix = other.TouchMatrix;
+				ButtonsPressed = other.ButtonsPressed;
+				TriggerButtonMask = other.TriggerButtonMask;
+				PadX = other.PadX;
+				PadY = other.PadY;
+				ScreenPosition = other.ScreenPosition;
+				WorldPosition = other.WorldPosition;
 			}
 
-			public Touch.TouchType Type { get { return Touch != null ? Touch.Type : Touch.TouchType.Undefined; } }
+			public Touch.TouchType Type { get { return Touch != null ? Touch.Type : Zalrafen.Kernel.Input.Touch.TouchType.Undefined; } }
 
 			public bool IsEmpty { get { return Touch == null; } }
 
@@ -146,24 +166,40 @@ namespace Zalrafen.Kernel.Input
 
 			public Vector3 ControllerPosition { get { return new Vector3(TouchMatrix.M41, TouchMatrix.M42, TouchMatrix.M43); } }
 
-			/// <summary> Whether the touch hits along its ray, rather than where the controller is. </summary>
-			public bool IsRayIntersection
+			/// <summary> Whether the touch hits what the controller itself is in, rather than along a ray. </summary>
+			public bool IsVolumeIntersection
 			{
 				get
 				{
 					switch(IntersectMode)
 					{
-						case TouchMethodEnum.Off:
-						case TouchMethodEnum.Disabled:
+						case TouchMethodEnum.OBB:
 						case TouchMethodEnum.Mouse3D:
 						case TouchMethodEnum.Mouse3D_Local:
 						case TouchMethodEnum.Mouse3D_Model:
 						case TouchMethodEnum.vrDirect:
-							return false;
-						default:
 							return true;
+						default:
+							return false;
 					}
 				}
+			}
+
+			/// <summary> Whether the touch hits along its ray, rather than where the controller is. </summary>
+			public bool IsRayIntersection
+			{
+				get { return IntersectMode != TouchMethodEnum.Off && IntersectMode != TouchMethodEnum.Hover && !IsVolumeIntersection; }
+			}
+
+			/// <summary>
+			/// Makes the entry a straight ray of the given pose (row 4 origin, row 3 direction) that
+			/// ends after <paramref name="length"/>, e.g. one piece of a parabola.
+			/// </summary>
+			public void MakeLimitedRay(ref Matrix pose, float length)
+			{
+				TouchMatrix = pose;
+				Range = length;
+				IntersectMode = TouchMethodEnum.Range;
 			}
 
 			public void SetNewPosition(Vector2 pos)
@@ -192,6 +228,8 @@ namespace Zalrafen.Kernel.Input
 		private readonly Dictionary<string, Touch2D> alive = new Dictionary<string, Touch2D>();
 
 		public List<TouchEventEntry> TouchEvents { get; private set; }
+		/// <summary> The touches that are down, by their complex ID. </summary>
+		public Dictionary<string, Touch2D> ActiveTouches { get { return alive; } }
 		public List<RawTouchEvent> RawTouchEvents { get; private set; }
 
 		public bool CollectDiagnosticsRawEvents { get; set; }

@@ -9,35 +9,40 @@ namespace Zalrafen.Kernel.Input
 	/// </summary>
 	public enum TouchMethodEnum
 	{
+		/// <summary> The touch hits nothing. </summary>
 		Off = 0,
 		off = Off,
-		Disabled,
-		Managed,
-		FlatDisplay,
-		Hover,
-		NearPlane,
-		ViewRay,
-		ViewRayRange,
-		Ray,
-		RayGently,
-		Range,
-		Parabola,
-		Boing,
-		Raytrace,
-		RaytraceMax,
-		OBB,
-		ObjectExact,
-		ObjectNearVicinity,
-		BoundingVolumeNone,
-		BoundingVolumeRayPath,
-		PlaneBeginZ,
-		PlaneEntireZ,
-		Mouse3D,
-		Mouse3D_Local,
-		Mouse3D_Model,
-		vrController,
-		vrDirect,
-		vrShared
+		Disabled = Off,
+		BoundingVolumeNone = Off,
+		/// <summary> An endless ray. </summary>
+		Ray = 1,
+		Raytrace = Ray,
+		ObjectExact = Ray,
+		ViewRay = Ray,
+		PlaneEntireZ = Ray,
+		/// <summary> A ray that ends after the touch's range. </summary>
+		Range = 2,
+		RaytraceMax = Range,
+		ObjectNearVicinity = Range,
+		ViewRayRange = Range,
+		PlaneBeginZ = Range,
+		/// <summary> A thrown arc: the range is its length, the gravity its drop. </summary>
+		Parabola = 3,
+		Boing = Parabola,
+		BoundingVolumeRayPath = Parabola,
+		/// <summary> The touch's point on the screen (near plane). </summary>
+		NearPlane = 4,
+		FlatDisplay = NearPlane,
+		RayGently = 5,
+		Hover = 6,
+		Managed = 7,
+		OBB = 8,
+		Mouse3D = 9,
+		Mouse3D_Local = 10,
+		Mouse3D_Model = 11,
+		vrController = 12,
+		vrDirect = 13,
+		vrShared = 14
 	}
 
 	/// <summary>
@@ -75,6 +80,8 @@ namespace Zalrafen.Kernel.Input
 		public int TouchGroups { get; set; }
 		public float Pressure { get; set; }
 		public bool ExternalSource { get; set; }
+		/// <summary> Made from another input, e.g. the mouse acting as a touch. </summary>
+		public bool Emulated { get; set; }
 
 		protected Touch(string id, TouchType type, int touchGroups)
 		{
@@ -90,6 +97,7 @@ namespace Zalrafen.Kernel.Input
 			TouchGroups = other.TouchGroups;
 			Pressure = other.Pressure;
 			ExternalSource = other.ExternalSource;
+			Emulated = other.Emulated;
 		}
 
 		public abstract object Clone();
