@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing.Design;
 using System.ComponentModel;
-using SR = global::SR;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;

@@ -14,7 +14,6 @@ using Zalrafen.Kernel;
 using Zalrafen.Designer.Shared;
 
 
-using SR = global::SR;
 using System.IO;
 using Atalasoft.Imaging;
 using Zalrafen.Kernel.Nodes.Material;

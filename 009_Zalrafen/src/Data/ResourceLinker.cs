@@ -8,7 +8,7 @@ using System.Runtime.Serialization;
 
 namespace Zalrafen.Data
 {
-    using Properties = Zalrafen.Kernel.SR;
+    using Properties = global::SR;
 
     /// <summary>
     /// Component that keeps a list of resource URIs reported to the URI loader; it is excluded from

@@ -1,4 +1,3 @@
-using SR = global::SR;
 using System;
 using System.Runtime.Serialization;
 using System.ComponentModel;

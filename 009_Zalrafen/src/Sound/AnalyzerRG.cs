@@ -5,7 +5,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.ImageProc.EHandle;
-using SR = global::SR;
 
 using Zalrafen.Kernel.CModel;
 

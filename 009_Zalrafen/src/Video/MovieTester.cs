@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using SR = global::SR;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Video;

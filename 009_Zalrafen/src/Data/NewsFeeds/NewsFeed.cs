@@ -14,7 +14,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 
-using SR = global::SR; 
 
 namespace Zalrafen.Data.NewsFeeds
 {

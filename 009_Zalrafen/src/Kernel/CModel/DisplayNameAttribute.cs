@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using SR = global::SR;
 
 namespace Zalrafen.Kernel.CModel
 {

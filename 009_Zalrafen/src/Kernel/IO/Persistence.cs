@@ -16,7 +16,6 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO.VZipChecksum;
 using Zalrafen.Kernel.Runtime;
 
-using SR = global::SR;
 using Zalrafen.Remoting4;
 using Atalasoft.Imaging.Codec;
 
