@@ -7,7 +7,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using System.Xml.Serialization;
 using Zalrafen.Utils;
 using Bezier = Zalrafen.Utils.VBezier;

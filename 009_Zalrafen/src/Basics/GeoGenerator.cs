@@ -2,7 +2,7 @@ using System;
 using SlimDX;
 
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 
 using Zalrafen.Kernel.Gfx;
 

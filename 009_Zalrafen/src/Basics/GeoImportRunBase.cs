@@ -17,7 +17,6 @@ namespace Zalrafen.Basics
     using static Axis;
     using static Zalrafen.Kernel.CModel.Site.UndoRedoEventArgs;
 
-    using BitmapEx = Zalrafen.Utilities.Image.BitmapEx;
 
     /// <summary>
     /// Base for one geometry import run: creates or updates scene nodes tagged with the run guid,

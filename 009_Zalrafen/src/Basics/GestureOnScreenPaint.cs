@@ -9,7 +9,7 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Math2;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Input;
 using Color = System.Drawing.Color;
 using Math = System.Math;

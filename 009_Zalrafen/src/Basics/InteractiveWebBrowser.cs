@@ -19,7 +19,7 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CEF;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Remoting4.SceneModel;
 using Zalrafen.Kernel.CModel;

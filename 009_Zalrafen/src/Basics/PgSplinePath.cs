@@ -12,7 +12,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Basics;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Sys;
 
 using D2 = System.Drawing;

@@ -8,7 +8,7 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.ImageProc;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 
 namespace Zalrafen.Basics
 {

@@ -4,7 +4,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Tools.Serialization;
 using Zalrafen.Geometry;
 using Zalrafen.Kernel.Sync;
-using Zalrafen.Utilities.Common.Gauges;
 
 namespace Zalrafen.Basics
 {

@@ -11,7 +11,6 @@ using Zalrafen.Kernel.Gfx.Net;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.MathHelpers;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Utilities.Math;
 using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics

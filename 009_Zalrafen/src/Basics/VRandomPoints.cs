@@ -7,7 +7,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.Tools.RandomMurMur;

@@ -8,7 +8,7 @@ using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Workspace;
 using Syncfusion.XlsIO;
 using System.Drawing.Design;

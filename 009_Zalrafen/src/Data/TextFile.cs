@@ -9,7 +9,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 
 namespace Zalrafen.Data
 {

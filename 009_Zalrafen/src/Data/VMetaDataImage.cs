@@ -19,7 +19,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Atalasoft.Imaging.Codec;
 using Atalasoft.Imaging.Metadata;
 using Zalrafen.Kernel.Sys;

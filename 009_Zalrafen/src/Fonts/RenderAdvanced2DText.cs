@@ -17,7 +17,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 
 using Zalrafen.OSC;
 using Zalrafen.License;

@@ -7,7 +7,7 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Model;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 namespace Zalrafen.Fonts
 {
 	/// <summary>

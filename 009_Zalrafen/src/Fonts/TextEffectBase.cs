@@ -14,7 +14,7 @@ namespace Zalrafen.Fonts
   using Zalrafen.Kernel.IO;
   using Zalrafen.Kernel.Math3d;
   using Zalrafen.Kernel.MetaData;
-  using Zalrafen.Kernel.Tools.PerfMon;
+  using static Zalrafen.Kernel.Tools.PerfMon;
   using Zalrafen.Kernel.TypeConversation;
   
   [PropertyBindingTransformer(typeof(VResText), typeof(VResourceProperty), "TextSource", "TextResult")]

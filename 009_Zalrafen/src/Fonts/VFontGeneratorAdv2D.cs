@@ -597,7 +597,7 @@ namespace Zalrafen.Fonts
 					break;
 			}
 			
-			string folder = IOConstants.FONTS;
+			string folder = Zalrafen.Kernel.IO.IOConstants.FONTS;
 			folder = Path.Combine(folder, vTypeface.ToString("f"));
 			// The invariant-culture "0.000" keeps the folder name the same on every locale; 1.5
 			// becomes "V1.500". Versions that differ only past the third decimal share a folder,
@@ -625,7 +625,7 @@ namespace Zalrafen.Fonts
 					break;
 			}
 
-			string folder = IOConstants.FONTS;
+			string folder = Zalrafen.Kernel.IO.IOConstants.FONTS;
 			folder = Path.Combine(folder, vTypeface.ToString("f"));
 			folder = Path.Combine(folder, string.Format("V{0}", glyphTypefaceVersion.ToString("0.000", CultureInfo.InvariantCulture)));
 			folder = Path.Combine(folder, "Adv2D");

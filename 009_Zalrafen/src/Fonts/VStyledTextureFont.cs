@@ -714,7 +714,7 @@ namespace Zalrafen.Fonts
             int texSize, bool A8, bool needPow2,
             double glyphTypefaceVersion)
         {
-            string folder = IOConstants.FONTS;
+            string folder = Zalrafen.Kernel.IO.IOConstants.FONTS;
 
             folder = System.IO.Path.Combine(folder, vTypeface.ToString("f", null));
             // Invariant culture keeps the folder name the same on every locale.

@@ -7,7 +7,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using SlimDX;
 
 namespace Zalrafen.Fonts

@@ -17,7 +17,7 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Video;
 using Zalrafen.Video.ClipEngine;
 using MD = Zalrafen.Kernel.MetaData.Nodes;

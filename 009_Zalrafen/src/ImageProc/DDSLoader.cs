@@ -8,7 +8,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using BGroup = Zalrafen.Kernel.CModel.BGroup;
 
 namespace Zalrafen.ImageProc

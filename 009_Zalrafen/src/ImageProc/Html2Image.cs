@@ -8,7 +8,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using BGroup = Zalrafen.Kernel.CModel.BGroup;
 using VDevice = Zalrafen.Kernel.Gfx.VDevice;
 using VRenderer = Zalrafen.Kernel.Gfx.VRenderer;

@@ -12,7 +12,7 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Nodes.Material;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Video;
 using Zalrafen.Video.ClipEngine.FFAPI;
 using Engine = Zalrafen.Kernel.Engine;

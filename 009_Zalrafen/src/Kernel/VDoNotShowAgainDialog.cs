@@ -16,7 +16,7 @@ namespace Zalrafen.Kernel
         [System.ComponentModel.Localizable(false)]
         private static void InitializeIgnoreSet()
         {
-            string ignoreFilePath = System.IO.Path.Combine(Zalrafen.Utilities.IOConstants.DESIGNER_USER, IgnoreFile);
+            string ignoreFilePath = System.IO.Path.Combine(Zalrafen.Kernel.IO.IOConstants.DESIGNER_USER, IgnoreFile);
             if (System.IO.File.Exists(ignoreFilePath))
             {
                 string[] lines = System.IO.File.ReadAllLines(ignoreFilePath);
@@ -60,7 +60,7 @@ namespace Zalrafen.Kernel
                     entry = entry.Replace("\n", char.ToString('\u001E'));
                     // Appends rather than rewriting, so the file only grows; duplicates are kept
                     // out by the Contains check in DoNotShowMessageAgain.
-                    using (System.IO.StreamWriter w = System.IO.File.AppendText(System.IO.Path.Combine(Zalrafen.Utilities.IOConstants.DESIGNER_USER, IgnoreFile)))
+                    using (System.IO.StreamWriter w = System.IO.File.AppendText(System.IO.Path.Combine(Zalrafen.Kernel.IO.IOConstants.DESIGNER_USER, IgnoreFile)))
                     {
                         w.WriteLine(entry);
                     }

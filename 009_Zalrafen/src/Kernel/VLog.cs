@@ -14,7 +14,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
 using System.Xml;
 using Tasks = System.Threading.Tasks;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.WindowsAPICodePack.Dialogs;

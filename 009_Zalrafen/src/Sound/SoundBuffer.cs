@@ -6,7 +6,7 @@ namespace Zalrafen.Sound
 	using Zalrafen.Kernel;
 	using Zalrafen.Kernel.CModel;
 	using Zalrafen.Kernel.Gfx;
-	using Zalrafen.Kernel.Tools.PerfMon;
+	using static Zalrafen.Kernel.Tools.PerfMon;
 	using Zalrafen.Kernel.IO;
 	using Zalrafen.Designer.Shared;
 	using Zalrafen.Kernel.Sys;

@@ -12,7 +12,7 @@ namespace Zalrafen.Video {
 	using Zalrafen.Kernel.Sys;
 	using System.Runtime.Serialization;
 	using Zalrafen.Kernel.Input;
-	using Zalrafen.Kernel.Tools.PerfMon;
+	using static Zalrafen.Kernel.Tools.PerfMon;
 	using ClipEngine;
 	using ClipEngine.FFAPI;
 	using Zalrafen.Kernel.Animation;

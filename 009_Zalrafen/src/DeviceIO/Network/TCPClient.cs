@@ -12,7 +12,7 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Diagnostics.PerfMon;
 using Token = Zalrafen.Kernel.Tools.PerfMon.Token;
 using System.Web;

@@ -308,7 +308,7 @@ namespace Zalrafen.Kernel.CEF
 
       AdBlock = new AdBlocker();
 
-      var blocklistpath = Path.Combine(Zalrafen.Utilities.IOConstants.WEBCACHE, "BlockLists");
+      var blocklistpath = Path.Combine(Zalrafen.Kernel.IO.IOConstants.WEBCACHE, "BlockLists");
 
       try
       {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Zalrafen.Utilities.Extensions;
 
 namespace Zalrafen.Kernel.CModel
 {

@@ -10,7 +10,7 @@ namespace Zalrafen.Kernel.Gfx
 	using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.Sys;
 	using Zalrafen.License;
-    using Zalrafen.Kernel.Tools.PerfMon;
+    using static Zalrafen.Kernel.Tools.PerfMon;
 
     /// <summary>
     /// Caches generated resources keyed by their parameter-set structs. The tables hold only weak

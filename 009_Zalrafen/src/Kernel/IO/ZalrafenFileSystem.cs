@@ -15,7 +15,6 @@ using Image = System.Drawing.Image;
 
 using System.Diagnostics;
 
-using Zalrafen.Utilities.Image;
 using Zalrafen.Fonts;
 using System.Reflection;
 using Zalrafen.Utilities;

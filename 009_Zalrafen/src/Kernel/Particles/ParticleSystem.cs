@@ -30,7 +30,7 @@ using EngineGfxState = Zalrafen.Kernel.Engine.GfxState;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Basics;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Input;
 
 namespace Zalrafen.Kernel.Particles

@@ -10,7 +10,6 @@ using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Engine;
 using D11 = Zalrafen.Kernel.Gfx.Direct3D11;
 using INPUT = Zalrafen.Kernel.Input;
-using Tuple = Zalrafen.Utilities.Tuple;
 
 namespace Zalrafen.Kernel.Sys
 {

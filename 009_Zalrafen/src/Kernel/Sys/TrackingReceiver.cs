@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Windows.Forms;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Config.MachineConfigFile;
 
 namespace Zalrafen.Kernel.Sys

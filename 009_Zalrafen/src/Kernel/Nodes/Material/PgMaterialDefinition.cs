@@ -11,7 +11,7 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Nodes.Support;
 using Zalrafen.Kernel.Nodes.Userface;
 using Zalrafen.Kernel.Reflection;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Scene.Model;
 using Zalrafen.Kernel.Primitives;
 using Zalrafen.Kernel.Nodes.Layout;
