@@ -128,5 +128,13 @@ namespace Zalrafen.Kernel.CModel
 		/// <summary>Only the content below <see cref="ContentProvider"/> is written.</summary>
 		public bool ContentOnly { get; }
 		public IVComponent ContentProvider { get; }
+
+		/// <summary>The tags of the bindings to scene, project or main animation data written with the selection.</summary>
+		public List<string> DataBindings { get; } = new List<string>();
+
+		public void AddDataBinding(string tag)
+		{
+			DataBindings.Add(tag);
+		}
 	}
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using Zalrafen.Kernel.Animation.PropertyChannel;
+using static Zalrafen.Kernel.Animation.PropertyChannel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Tools.Native;
 using SlimDX;

@@ -9,7 +9,7 @@ namespace Zalrafen.Kernel.CModel
 	using System.Globalization;
 	using System.Runtime.Serialization;
 	using Zalrafen.Kernel.IO;
-	using Zalrafen.Kernel.Animation.PropertyChannel;
+	using static Zalrafen.Kernel.Animation.PropertyChannel;
 
 	[Localizable(false)]
 	[JuicyObject(typeof(VBinding), "Members", "Bindings")]

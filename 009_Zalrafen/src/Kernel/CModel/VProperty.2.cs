@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using System.ComponentModel;
 
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Animation.PropertyChannel;
+using static Zalrafen.Kernel.Animation.PropertyChannel;
 
 namespace Zalrafen.Kernel.CModel
 {
@@ -244,7 +244,7 @@ namespace Zalrafen.Kernel.CModel
 
 		protected override VProperty DeserializeExposing(IDeserializer deserializer, StreamingContext context)
 		{
-			return (VProperty)deserializer.ReadObject(this.GetType());
+			return (VProperty)deserializer.ReadObject();
 		}
 	}
 }

@@ -50,6 +50,22 @@ namespace Zalrafen.Kernel.Sys
 
 		public VRenderer Renderer { get { return renderer; } }
 
+		/// <summary>The scene's data (the animation holding the scene's data channels), if it has one.</summary>
+		public Zalrafen.Kernel.Animation.Animation SceneData { get { return FindAnimation(true); } }
+
+		/// <summary>The scene's main animation, if it has one.</summary>
+		public Zalrafen.Kernel.Animation.Animation MainAnimation { get { return FindAnimation(false); } }
+
+		private Zalrafen.Kernel.Animation.Animation FindAnimation(bool sceneData)
+		{
+			foreach (VComponent c in Components)
+			{
+				var a = c as Zalrafen.Kernel.Animation.Animation;
+				if (a != null && (sceneData ? a.IsSceneData : a.IsMainAnimation)) return a;
+			}
+			return null;
+		}
+
 		public virtual ValidationHelper ValidationHelper
 		{
 			get
