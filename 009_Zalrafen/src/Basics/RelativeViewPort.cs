@@ -9,6 +9,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.CModel;
+using DisplayNameAttribute = Zalrafen.Kernel.CModel.DisplayNameAttribute;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Layers;
 using MachineManager = Zalrafen.Kernel.Sys.MachineManager;

@@ -13,6 +13,7 @@ namespace Zalrafen.Text
     using Zalrafen.Kernel;
 	using Zalrafen.Kernel.Cache;
     using Zalrafen.Kernel.CModel;
+    using DisplayNameAttribute = Zalrafen.Kernel.CModel.DisplayNameAttribute;
     using Zalrafen.Kernel.Gfx;
 	using Zalrafen.Kernel.IO;
 	using Zalrafen.Kernel.Sys;

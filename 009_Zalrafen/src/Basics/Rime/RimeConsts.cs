@@ -3,21 +3,6 @@ using System;
 
 namespace Zalrafen.Basics.Rime
 {
-	#region Attributes
-	internal class OptionNameAttribute : Attribute
-	{
-		/// <summary>
-		/// Set only by the constructor.
-		/// </summary>
-		public string OptionName { get; private set; }
-
-		public OptionNameAttribute(string optionName)
-		{
-			this.OptionName = optionName;
-		}
-	}
-	#endregion
-
 	#region Classes
 
 	internal class Candidate

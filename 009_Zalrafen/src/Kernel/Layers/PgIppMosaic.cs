@@ -5,6 +5,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.CModel;
+using DisplayNameAttribute = Zalrafen.Kernel.CModel.DisplayNameAttribute;
 
 ////////////////////////////////////////////////////////////
 

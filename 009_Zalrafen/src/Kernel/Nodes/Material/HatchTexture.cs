@@ -1,5 +1,6 @@
 using System;
 using Zalrafen.Kernel.CModel;
+using DisplayNameAttribute = Zalrafen.Kernel.CModel.DisplayNameAttribute;
 using Zalrafen.Kernel.Gfx;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.IO;

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.CModel;
+using DisplayNameAttribute = Zalrafen.Kernel.CModel.DisplayNameAttribute;
 using Zalrafen.Kernel.Sys;
 using Color = System.Drawing.Color;
 
