@@ -19,6 +19,8 @@ using Zalrafen.Kernel.Shared;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.OSC;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Kernel.Gfx
 {

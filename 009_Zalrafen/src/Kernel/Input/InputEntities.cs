@@ -38,6 +38,16 @@ namespace Zalrafen.Kernel.Input
 			}
 		}
 
+		/// <summary>
+		/// A key stroke (down and up) as if typed on the control. The keyboard is hardware: a
+		/// hardware emit is queued the same way.
+		/// </summary>
+		public void EmitKeyStroke(int keyCode, bool hardwareEmit)
+		{
+			Queue(new EventAtomInt(DeviceType, DeviceID, KeyboardKeys.KeyDown.ToString(), TouchGroups, keyCode));
+			Queue(new EventAtomInt(DeviceType, DeviceID, KeyboardKeys.KeyUp.ToString(), TouchGroups, keyCode));
+		}
+
 		private void OnKeyDown(object sender, KeyEventArgs e)
 		{
 			Queue(new EventAtomInt(DeviceType, DeviceID, KeyboardKeys.KeyDown.ToString(), TouchGroups, (int)e.KeyData));
@@ -274,6 +284,13 @@ namespace Zalrafen.Kernel.Input
 		{
 			DeviceType = DeviceTypes.Keyboard;
 			TouchGroups = touchGroups;
+		}
+
+		/// <summary> A key stroke (down and up) as if it came from the keyboard. </summary>
+		public void EmitKeyStroke(int key)
+		{
+			Queue(new EventAtomInt(DeviceType, DeviceID, KeyboardKeys.KeyDown.ToString(), TouchGroups, key));
+			Queue(new EventAtomInt(DeviceType, DeviceID, KeyboardKeys.KeyUp.ToString(), TouchGroups, key));
 		}
 	}
 
