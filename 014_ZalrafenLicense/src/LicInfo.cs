@@ -277,6 +277,47 @@ namespace Zalrafen.License
         }
 
         /// <summary>
+        /// True for an educational licence (the EduPro edition, which no licence of this version
+        /// grants).
+        /// </summary>
+        public static bool IsEDU
+        {
+            get { return (edition & LicEdition.EduPro) != 0; }
+        }
+
+        /// <summary>
+        /// True for a not-for-resale licence. No licence of this version carries that mark.
+        /// </summary>
+        public static bool IsNFR
+        {
+            get { return false; }
+        }
+
+        /// <summary>
+        /// True for an OEM licence: the project runtime (Presenter OEM).
+        /// </summary>
+        public static bool IsOEM
+        {
+            get { return application == LicApplication.RuntimeProject; }
+        }
+
+        /// <summary>
+        /// The holder of the licence: the company, else the name the licence carries.
+        /// </summary>
+        public static string Licensee
+        {
+            get { return LicencedCompany ?? LicencedName; }
+        }
+
+        /// <summary>
+        /// The serial of the dongle that holds the licence, or null when no dongle licence holds.
+        /// </summary>
+        public static object LockObject
+        {
+            get { return dongleSerial >= 0 ? (object)dongleSerial : null; }
+        }
+
+        /// <summary>
         /// Matching ignores case. The last recognised switch wins, and unknown or null entries are
         /// ignored. -ple and -trial both request _Professional_PLE.
         /// </summary>

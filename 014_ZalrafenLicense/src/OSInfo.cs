@@ -70,6 +70,10 @@ namespace Zalrafen.License
         /// </summary>
         public bool ProcessIs64 { get { return process64; } }
         /// <summary>
+        /// Number of logical processors of the machine
+        /// </summary>
+        public int NumberOfCPUCores { get { return Environment.ProcessorCount; } }
+        /// <summary>
         /// True if it is a server edition
         /// </summary>
         public bool IsServer { get { return server; } }
