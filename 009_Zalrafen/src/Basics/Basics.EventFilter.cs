@@ -10,6 +10,7 @@ using Zalrafen.Kernel.MetaData;
 
 namespace Zalrafen.Basics
 {
+    using Nodes = Zalrafen.Kernel.MetaData.Nodes;
     [MetaData]
     [EventBindingTransformer("Invoke", "Fired")]
     public class EventFilter : VComponent

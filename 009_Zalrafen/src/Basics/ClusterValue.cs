@@ -15,6 +15,7 @@ using CModel = Zalrafen.Kernel.CModel;
 
 namespace Zalrafen.Basics
 {
+    using Nodes = Zalrafen.Kernel.MetaData.Nodes;
     #region --- VClusterValue ----------------------------
 
     [MetaData]

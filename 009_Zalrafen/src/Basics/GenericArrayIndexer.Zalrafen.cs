@@ -14,6 +14,7 @@ using Zalrafen.Kernel.Shared.IO;
 
 namespace Zalrafen.Basics
 {
+	using Nodes = Zalrafen.Kernel.MetaData.Nodes;
 /// <summary>Generates properties to index into an array and output the current value.</summary>
 [Creator("Zalrafen.Designer.Wizards.ArrayIndexCreator, Zalrafen.Designer", "Zalrafen.Designer.Shared.IComponentCreator, Zalrafen.Designer", typeof(float))]
 [CustomVerbs("Zalrafen.Designer.Wizards.ArraysCV, Zalrafen.Designer", typeof(ICustomVerbs))]

@@ -15,6 +15,7 @@ using Zalrafen.Designer.Shared;
 
 namespace Zalrafen.Basics
 {
+	using Nodes = Zalrafen.Kernel.MetaData.Nodes;
 	[MetaData]
     public class InputDxMouse : InputMouse, IInputEventReceiver, IManagedCategories, IValueGenerator
 	{

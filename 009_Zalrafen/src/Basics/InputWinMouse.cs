@@ -11,6 +11,7 @@ using Zalrafen.Kernel.MetaData;
 
 namespace Zalrafen.Basics
 {
+    using Nodes = Zalrafen.Kernel.MetaData.Nodes;
     [MetaData]
     public class InputWinMouse : InputMouse, IInputEventReceiver, IManagedCategories
     {

@@ -24,6 +24,7 @@ using System.CodeDom.Compiler;
 
 namespace Zalrafen.Basics
 {
+	using Nodes = Zalrafen.Kernel.MetaData.Nodes;
 	#region Script
 	/// <summary>
 	/// Script Component.

@@ -22,6 +22,7 @@ using Zalrafen.Utilities;
 
 namespace Zalrafen.Basics
 {
+    using Nodes = Zalrafen.Kernel.MetaData.Nodes;
     [MetaData]
     [CustomVerbs("Zalrafen.Designer.Wizards.WebMapCV, Zalrafen.Designer", typeof(Zalrafen.Kernel.CModel.ICustomVerbs))]
     public class WebMap : GestureBase, IDisposable, IInputEventReceiver, IBBSumBlocker

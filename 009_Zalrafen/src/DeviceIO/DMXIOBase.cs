@@ -18,6 +18,7 @@ using System.Runtime.CompilerServices;
 
 namespace Zalrafen.DeviceIO
 {
+    using Nodes = Zalrafen.Kernel.MetaData.Nodes;
     [Zalrafen.Kernel.MetaData]
     public class DMXIOBase : VComponent, ICustomModel3, ICustomModel, ICustomModelOrdered
     {

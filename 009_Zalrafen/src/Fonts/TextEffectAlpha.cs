@@ -30,6 +30,7 @@ using System.Runtime.CompilerServices;
 
 namespace Zalrafen.Fonts
 {
+    using Nodes = Zalrafen.Kernel.MetaData.Nodes;
     /// <summary>
     /// Fades the characters of a text between AlphaStart and AlphaEnd one after another. Characters
     /// already reached take alphaHi, characters not yet reached take alphaLow, and a ramp of Range

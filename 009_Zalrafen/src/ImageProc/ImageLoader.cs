@@ -21,6 +21,7 @@ using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace Zalrafen.ImageProc
 {
+	using Nodes = Zalrafen.Kernel.MetaData.Nodes;
 	[MetaData]
 	public class ImageLoader : ImageProvider, IDynamicIcon, IUriLoader
 	{

@@ -19,6 +19,7 @@ using System.Web;
 
 namespace Zalrafen.DeviceIO.Network
 {
+	using Nodes = Zalrafen.Kernel.MetaData.Nodes;
 	/// <summary>
 	/// Node that turns each user-defined "Send&lt;name&gt;" method into a text message sent over
 	/// TCP. Each method is paired with an "Out&lt;name&gt;" string property that holds the message

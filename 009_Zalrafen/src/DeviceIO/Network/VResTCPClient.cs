@@ -10,6 +10,7 @@ using Zalrafen.Kernel.MetaData;
 
 namespace Zalrafen.DeviceIO.Network
 {
+    using Nodes = Zalrafen.Kernel.MetaData.Nodes;
     //! TCP Client Resource, handling the TCP connection
     public class VResTcpClient : VResource
 	{
