@@ -10,7 +10,7 @@ using Zalrafen.Kernel.MetaData;
 
 namespace Zalrafen.Basics
 {
-    [MetaData]
+    [Zalrafen.Kernel.MetaData]
     [EventBindingTransformer("Invoke", "Fired")]
     public class EventFilter : VComponent
     {

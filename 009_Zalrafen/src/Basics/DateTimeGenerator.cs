@@ -16,7 +16,7 @@ namespace Zalrafen.Basics
 	///<summary>
 	/// Provides the current date and time
 	///</summary>
-	[MetaData] public class DateTimeGenerator : VComponent, IValueGenerator, IManagedCategories
+	[Zalrafen.Kernel.MetaData] public class DateTimeGenerator : VComponent, IValueGenerator, IManagedCategories
 	{
 		#region Public Properties
 

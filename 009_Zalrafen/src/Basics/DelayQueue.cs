@@ -14,7 +14,7 @@ namespace Zalrafen.Basics
 	///<summary>
 	/// Generate a value by queueing input values for a given amount of frames / roundtrips
 	///</summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	[PropertyBindingTransformer(typeof(float), typeof(VSingle), "Input", "Value")]
     [Small]
 	public class DelayQueue : VComponent, IValueGenerator

@@ -15,7 +15,7 @@ namespace Zalrafen.Basics
     /// <summary>
     /// A Directional/Infinite Light has has no position, but a direction
     /// </summary>
-    [MetaData]
+    [Zalrafen.Kernel.MetaData]
     public class DirectionalLight : LightsBase, IManagedCategories
     {
         #region Setup
@@ -217,7 +217,7 @@ namespace Zalrafen.Basics
         /// <summary>
         /// Alias component whose new instances start with the shadow map preset selected.
         /// </summary>
-        [MetaData]
+        [Zalrafen.Kernel.MetaData]
         class DirectionalLightShd : VComponentAlias<DirectionalLight>
         {
             protected override void OnInstanceCreated(DirectionalLight c)

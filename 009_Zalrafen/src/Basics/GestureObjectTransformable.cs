@@ -20,7 +20,7 @@ using Quaternion = SlimDX.Quaternion;
 namespace Zalrafen.Basics
 {
     [CustomVerbs("Zalrafen.Designer.Wizards.GestureBehaviorCV, Zalrafen.Designer", typeof(ICustomVerbs))]
-    [MetaData]
+    [Zalrafen.Kernel.MetaData]
     public abstract partial class GestureObjectTransformable : GestureTouchButton, IAbsBoundingBox, ILocalTransformation
     {
         #region Member Variables

@@ -13,7 +13,7 @@ namespace Zalrafen.Basics
 	/// Groups lights; Inherit decides whether lights inside the group also receive the lights
 	/// around it.
 	/// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class LightGroup : VSingleLinkable
 	{
 		protected VBoolean _Inherit;

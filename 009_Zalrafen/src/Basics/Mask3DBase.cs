@@ -3,7 +3,7 @@ using Zalrafen.Kernel.Engine;
 
 namespace Zalrafen.Basics
 {
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public abstract class Mask3DBase : VLinkable
 	{
 		/// <summary>

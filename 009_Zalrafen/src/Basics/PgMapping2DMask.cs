@@ -9,7 +9,7 @@ using Zalrafen.Kernel.IO;
 
 namespace Zalrafen.Basics
 {
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public partial class PgMapping2DMask : DeferrablePropertyGroup
 	{
 		internal static readonly IEnumerable<PropertyGroupPreset> PRESETS = new PropertyGroupPreset[] {

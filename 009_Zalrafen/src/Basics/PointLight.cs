@@ -16,7 +16,7 @@ namespace Zalrafen.Basics
 	/// <summary>
 	/// A Point Light
 	/// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class PointLight : LightsBase, IManagedCategories
 	{
 		#region Setup
@@ -283,7 +283,7 @@ namespace Zalrafen.Basics
 		#endregion
 
 
-		[MetaData]
+		[Zalrafen.Kernel.MetaData]
 		class PointLightShd : VComponentAlias<PointLight>
 		{
 		protected override void OnInstanceCreated(PointLight c)

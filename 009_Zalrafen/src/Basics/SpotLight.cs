@@ -17,7 +17,7 @@ namespace Zalrafen.Basics
 	/// A Spot light
 	/// A Spot Light has a position and a direction
 	/// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class SpotLight : PointLight
 	{
 		/// <summary>
@@ -235,7 +235,7 @@ namespace Zalrafen.Basics
         float innerConeAngle;
         float outerConeAngle;
 
-        [MetaData]
+        [Zalrafen.Kernel.MetaData]
         class SpotLightShd : VComponentAlias<SpotLight>
         {
             protected override void OnInstanceCreated(SpotLight c)

@@ -10,7 +10,7 @@ namespace Zalrafen.Basics
     /// <summary>
     /// This component provides some basic analysis on float[] arrays.
     /// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class VFloatArrayAnalysis : VComponent
 	{
         #region Member

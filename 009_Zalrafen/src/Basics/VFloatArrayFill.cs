@@ -10,7 +10,7 @@ namespace Zalrafen.Basics
     /// <summary>
     /// This component fills an array to a given size.
     /// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
     [PropertyBindingTransformer(typeof(float[]), typeof(VArray<float>), "Input", "Output")]
 	public class VFloatArrayFill : VComponent
 	{

@@ -9,7 +9,7 @@ namespace Zalrafen.Basics
     /// <summary>
     /// This component adds a constant offset to a float array.
     /// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
     [PropertyBindingTransformer(typeof(float[]), typeof(VArray<float>), "Input", "Output")]
     public class VFloatArrayOffset : VComponent
 	{

@@ -14,7 +14,7 @@ namespace Zalrafen.Basics
 	/// Groups its output link lists and draws the branches hanging off them back to front by the
 	/// screen depth of each branch's bounding box centre.
 	/// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public abstract class ZSortBase : VLinkable, ISingleLinkable, IBoundingBoxDependant, ILocalTransformation, IDoNotCount
 	{
         AbsTree lastAbsTreeSwitcher;
@@ -326,7 +326,7 @@ namespace Zalrafen.Basics
 
 	[CreatorAttribute("Zalrafen.Designer.Wizards.ZSortCreator, Zalrafen.Designer", "Zalrafen.Designer.Shared.IComponentCreator, Zalrafen.Designer")]
 	[CustomVerbs("Zalrafen.Designer.Wizards.ZSortCV, Zalrafen.Designer", typeof(CModel.ICustomVerbs))]
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
     public class ZSort : ZSortBase
     {
 

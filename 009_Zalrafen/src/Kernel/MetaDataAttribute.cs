@@ -13,5 +13,20 @@ namespace Zalrafen.Kernel
     {
       this.Key = key;
     }
+
+    /// <summary>
+    /// The class that holds the texts of the entry (its resources).
+    /// </summary>
+    public Type ResourceType { get; private set; }
+
+    public MetaDataAttribute(Type resourceType)
+    {
+      this.ResourceType = resourceType;
+    }
+
+    public MetaDataAttribute(Type resourceType, string key) : this(key)
+    {
+      this.ResourceType = resourceType;
+    }
   }
 }

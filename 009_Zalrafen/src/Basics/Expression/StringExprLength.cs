@@ -5,7 +5,7 @@ using Zalrafen.Kernel.IO;
 
 namespace Zalrafen.Basics.Expression
 {
-	[MetaData()]
+	[Zalrafen.Kernel.MetaData()]
 	public class StringExprLength : StringExpressionBase
 	{
 		protected VInt32 _Length;

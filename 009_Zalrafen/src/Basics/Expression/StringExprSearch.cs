@@ -9,7 +9,7 @@ using System.Runtime.Serialization;
 
 namespace Zalrafen.Basics.Expression
 {
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class StringExprSearch : StringExpressionBase
 	{
 		protected VString _Search;

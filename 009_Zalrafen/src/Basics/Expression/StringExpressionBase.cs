@@ -14,7 +14,7 @@ namespace Zalrafen.Basics.Expression
 	/// </summary>
 	[Small]
 	[PropertyBindingTransformer(typeof(string), typeof(VString), "Input", "Output")]
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public abstract class StringExpressionBase : VComponent
 	{
 		protected VString _Input;

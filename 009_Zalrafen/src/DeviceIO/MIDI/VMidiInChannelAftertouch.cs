@@ -11,7 +11,7 @@ namespace Zalrafen.DeviceIO.MIDI
 	/// <summary>
 	/// MidiIn Node for channel aftertouch messages
 	/// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class VMidiInChannelAftertouch : VMidiIn, IValueGenerator
 	{
 		#region fields		

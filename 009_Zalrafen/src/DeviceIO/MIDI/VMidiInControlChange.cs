@@ -11,7 +11,7 @@ namespace Zalrafen.DeviceIO.MIDI
 	/// <summary>
 	/// MidiIn Node for control change messages
 	/// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class VMidiInControlChange : VMidiIn, IValueGenerator
 	{
 		#region fields

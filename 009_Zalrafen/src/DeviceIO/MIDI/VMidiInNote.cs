@@ -11,7 +11,7 @@ namespace Zalrafen.DeviceIO.MIDI
 	/// <summary>
 	/// MidiIn Node for note on and note off messages
 	/// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class VMidiInNote : VMidiIn, IValueGenerator
 	{
 		/// <summary>

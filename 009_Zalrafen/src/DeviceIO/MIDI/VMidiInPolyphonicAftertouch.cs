@@ -11,7 +11,7 @@ namespace Zalrafen.DeviceIO.MIDI
 	/// <summary>
 	/// MidiIn Node for polyphonic aftertouch messages
 	/// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class VMidiInPolyphonicAftertouch : VMidiIn, IValueGenerator
 	{
 		#region fields

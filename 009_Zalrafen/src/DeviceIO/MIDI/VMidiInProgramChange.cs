@@ -11,7 +11,7 @@ namespace Zalrafen.DeviceIO.MIDI
 	/// <summary>
 	/// MidiIn Node for program change messages
 	/// </summary>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class VMidiInProgramChange : VMidiIn, IValueGenerator
 	{
 		#region fields

@@ -7,7 +7,7 @@ using VLink   = Zalrafen.Kernel.CModel.VLink;
 
 namespace Zalrafen.Kernel.Layers
 {
-    [MetaData.MetaData]
+    [MetaData]
     public abstract class LayerLayout : CModel.DeferrablePropertyGroup
     {
         public LayerLayout(CModel.IGroupProperty groupProperty, CModel.PropertyGroupPreset preset) : base(groupProperty, preset)

@@ -11,7 +11,7 @@ namespace Zalrafen.Kernel.Layers
     /// Full-size layout with no members of its own. It inherits the base DoLayout, which does
     /// nothing, so the layer keeps its rectangles.
     /// </summary>
-    [MetaData.MetaData]
+    [MetaData]
     public class LayerLayoutDefault : LayerLayout
     {
         public override string  StaticName   { get { return DN;  } }

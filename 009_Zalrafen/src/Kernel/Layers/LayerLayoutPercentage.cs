@@ -9,7 +9,7 @@ using Zalrafen.Kernel.Gfx;
 
 namespace Zalrafen.Kernel.Layers
 {
-    [MetaData.MetaData]
+    [MetaData]
     public class LayerLayoutPercentage : LayerLayoutOnScreen
     {
         public override string StaticName   { get { return DN;  } }

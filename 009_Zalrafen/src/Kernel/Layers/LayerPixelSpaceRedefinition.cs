@@ -6,7 +6,7 @@ namespace Zalrafen.Kernel.Layers
     /// Lets a layer declare its own pixel size. The defaults are 1920 by 1080, and both values can
     /// range from 0 upward in steps of 1.
     /// </summary>
-    [MetaData.MetaData]
+    [MetaData]
     public class LayerPixelSpaceRedefinition : LayerPixelSpace
     {
         public override string StaticName { get { return DN; } }

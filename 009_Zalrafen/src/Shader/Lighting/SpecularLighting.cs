@@ -28,7 +28,7 @@ namespace Zalrafen.Shader.Lighting
 	/// [Description of group Lighting/Functions]
 	/// </para>
 	/// </remarks>
-	[MetaData]
+	[Zalrafen.Kernel.MetaData]
 	public class SpecularLighting : ShaderBaseSingleLinkable
 	{
 		protected override BGroup InputGroups { get { return base.InputGroups | BGroup.A; } }

@@ -9,7 +9,7 @@ namespace Zalrafen.Kernel.Nodes.Material
     /// Common surface for alpha blocks: raw editable values plus the values last accepted by
     /// Validate.
     /// </summary>
-    [MetaData.MetaData]
+    [MetaData]
     public abstract class PgAlphaBase : PgRenderOptionElement
     {
         #region ctor

@@ -7,7 +7,7 @@ namespace Zalrafen.Kernel.Nodes.Material
 	/// <summary>
 	/// Shared base for the solid and wireframe drawing blocks; adds nothing itself.
 	/// </summary>
-	[MetaData.MetaData]
+	[MetaData]
 	public abstract class PgDrawingBase : PgRenderOptionElement
 	{
 		#region ctor

@@ -8,7 +8,7 @@ using System;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {
-	[MetaData.MetaData]
+	[MetaData]
 	public class PgDrawingSolid : PgDrawingBase
 	{
 		#region Enumerations

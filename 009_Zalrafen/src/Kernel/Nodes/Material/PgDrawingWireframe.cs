@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {
-	[MetaData.MetaData]
+	[MetaData]
 	public class PgDrawingWireframe : PgDrawingBase
 	{
 		public enum WireframeCulling

@@ -7,7 +7,7 @@ namespace Zalrafen.Kernel.Nodes.Material
     /// <summary>
     /// Block that points a node at a shared material definition instead of defining one itself.
     /// </summary>
-    [MetaData.MetaData]
+    [MetaData]
     public class PgMaterialDefinitionProperty : PgMaterialDefinitionSource, Basics.IReferencePG
     {
         [OrdinaryProperty(Category = "Material", BGroup = BGroup.A)]

@@ -10,7 +10,7 @@ namespace Zalrafen.Kernel.Nodes.Material
     /// Base for option blocks that change render state before a node draws and must undo it
     /// afterwards.
     /// </summary>
-    [MetaData.MetaData]
+    [MetaData]
     public abstract class PgRenderOptionElement : PgMaterialOption
     {
         #region ctor
