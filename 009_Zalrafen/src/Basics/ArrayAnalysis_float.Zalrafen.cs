@@ -5,8 +5,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Shared;
-using Zalrafen.Kernel.Shared.IO;
 
 #pragma warning disable 1591  // no documentation warnings...
 

@@ -11,7 +11,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Shared;
 using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Basics

@@ -4,7 +4,6 @@ namespace Zalrafen.Basics
     using Zalrafen.Kernel.Animation;
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.Gfx;
-    using Zalrafen.Kernel.Shared.GFX;
     using Zalrafen.Kernel.Sys;
     using SlimDX;
     using System;

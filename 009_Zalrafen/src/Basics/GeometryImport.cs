@@ -1,5 +1,4 @@
 using SlimDX;
-using Zalrafen.Kernel.Shared.GFX;
 using Zalrafen.Kernel.Sys;
 using System;
 using System.Text;
@@ -16,7 +15,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Reporting;
 using Zalrafen.Kernel.IO;
 using System.Collections.Generic;
-using Zalrafen.Kernel.Shared.IO;
 using System.ComponentModel.Design;
 
 namespace Zalrafen.Basics

@@ -6,7 +6,6 @@ namespace Zalrafen.Basics
 	using System.Collections.Generic;
 	using System.Text;
 	using Zalrafen.Kernel.Engine;
-	using Zalrafen.Kernel.Shared;
 	using Zalrafen.Video;
 	using System.Threading;
 	using Zalrafen.Kernel.Layers;

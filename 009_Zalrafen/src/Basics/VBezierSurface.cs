@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Shared;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;

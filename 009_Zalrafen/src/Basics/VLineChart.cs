@@ -14,7 +14,6 @@ namespace Zalrafen.Basics
     using Zalrafen.Kernel.Geometry;
     using Zalrafen.Kernel.Gfx;
     using Zalrafen.Kernel.IO;
-    using Zalrafen.Kernel.Shared.Import;
     using Zalrafen.Kernel.Tools;
 
     using SlimDX;

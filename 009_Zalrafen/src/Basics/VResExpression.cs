@@ -6,7 +6,6 @@ using System.Reflection;
 
 using Zalrafen.Kernel.Adapters.Base;
 using Zalrafen.Kernel.PSets;
-using Zalrafen.Kernel.Shared;
 
 
 

@@ -9,7 +9,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.ComponentModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Net;
-using Zalrafen.Kernel.Shared;
 using System.Runtime.Serialization;
 
 #pragma warning disable 162 // unreachable

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Shared;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Config;
 

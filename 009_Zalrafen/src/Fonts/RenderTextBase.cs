@@ -15,7 +15,6 @@ using Zalrafen.Kernel.Game;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Shared;
 using Zalrafen.Kernel.Sys;
 
 using Vector2 = SlimDX.Vector2;

@@ -37,6 +37,19 @@ namespace Zalrafen.Fonts
 			return new VFontPropertiesRef(name, properties == null ? null : properties.Clone());
 		}
 
+		/// <summary>
+		/// The properties' element (its name tells the kind of preset) with the preset name as
+		/// its Name attribute; VFontPresets reads it back.
+		/// </summary>
+		internal System.Xml.XmlNode ToXML(System.Xml.XmlDocument doc)
+		{
+			var node = properties.ToXML(doc);
+			var an = doc.CreateAttribute("Name");
+			an.Value = name;
+			node.Attributes.Append(an);
+			return node;
+		}
+
 		public override string ToString()
 		{
 			if (HasName) return name;

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 
-using Zalrafen.Kernel.Shared.Algorithms;
-using Zalrafen.Kernel.Shared.Exceptions.Base;
 using Zalrafen.Kernel.Event;
 using Zalrafen.Kernel.IO;
 

@@ -3,7 +3,6 @@ using System.Runtime.Serialization;
 using System.ComponentModel;
 using System.ComponentModel.Design;
 
-using Zalrafen.Kernel.Shared.Serialization;
 using Zalrafen.Kernel.Wrapper;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Threading;

@@ -12,7 +12,7 @@ namespace Zalrafen.Kernel.CModel
 	/// A controller interface whose properties may also bind as a type to a source declared as
 	/// object.
 	/// </summary>
-	public interface ISwitchableControllerInterface
+	public interface ISwitchableControllerInterface : IControllerInterface
 	{
 	}
 }

@@ -3,7 +3,6 @@ using System.Text;
 using System.Globalization;
 using Zalrafen.Utilities;
 using System.ComponentModel;
-using Zalrafen.Kernel.Shared;
 
 namespace Zalrafen.Kernel.CModel
 {

@@ -15,7 +15,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.Shared;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.OSC;

@@ -7,7 +7,6 @@ using Zalrafen.Kernel.IO;
 namespace Zalrafen.Kernel.Gfx
 {
     using Zalrafen.Utilities;
-    using Zalrafen.Kernel.Shared;
 
     [Description("Path")]
     public class VResSplinePath : VResource

@@ -1,5 +1,4 @@
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Shared.Input;
 using SlimDX;
 using SlimDX.Direct3D11;
 using Zalrafen.Kernel.Gfx.Meshes;

@@ -14,7 +14,7 @@ namespace Zalrafen.Kernel.IO
 	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Class | AttributeTargets.Struct)]    
 	public sealed class DataPoolAttribute : Attribute
 	{
-		DataPool dataPool;
+		DataPoolEx dataPool;
 		DataPoolFlags flags;
 		
 		#region Properties
@@ -22,7 +22,7 @@ namespace Zalrafen.Kernel.IO
 		/// <summary>
 		/// Gets the data pool to which an item is assigned.
 		/// </summary>		
-		public DataPool DataPool {
+		public DataPoolEx DataPool {
 			get { return this.dataPool; } 
 		}
 	
@@ -35,13 +35,23 @@ namespace Zalrafen.Kernel.IO
 		}
 	
 
+		/// <summary>
+		/// All pools an item may come from, when it names several; else null.
+		/// </summary>
+		public DataPoolEx[] DataPools { get; private set; }
+
+		/// <summary>
+		/// File extensions (without dot) the item accepts in its pool; null for the pool's own.
+		/// </summary>
+		public string[] DataPoolExtensions { get; set; }
+
 		#endregion // Properties
 
 
 		/// <summary>
 		/// Creates a new <see cref="DataPoolAttribute"/>.
 		/// </summary>
-		public DataPoolAttribute(DataPool dataPool) {
+		public DataPoolAttribute(DataPoolEx dataPool) {
 			this.dataPool = dataPool;
 			// Omitting the flags means DataPoolFlags.None.
 			this.flags = DataPoolFlags.None;
@@ -50,8 +60,18 @@ namespace Zalrafen.Kernel.IO
 		/// <summary>
 		/// Creates a new <see cref="DataPoolAttribute"/>.
 		/// </summary>
-		public DataPoolAttribute(DataPool dataPool, DataPoolFlags flags) {
+		public DataPoolAttribute(DataPoolEx dataPool, DataPoolFlags flags) {
 			this.dataPool = dataPool;
+			this.flags = flags;
+		}
+
+		/// <summary>
+		/// Creates a new <see cref="DataPoolAttribute"/> for several pools; the first is its
+		/// <see cref="DataPool"/>.
+		/// </summary>
+		public DataPoolAttribute(DataPoolEx[] dataPools, DataPoolFlags flags) {
+			this.DataPools = dataPools;
+			this.dataPool = dataPools != null && dataPools.Length > 0 ? dataPools[0] : DataPoolEx.None;
 			this.flags = flags;
 		}
 	}

@@ -21,7 +21,6 @@ using Zalrafen.Utilities;
 using Color = System.Drawing.Color;
 using Zalrafen.Kernel.IO.AssetHandler;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Shared;
 
 #endregion Usings
 

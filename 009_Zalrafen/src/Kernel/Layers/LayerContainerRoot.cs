@@ -2,7 +2,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Shared.Info;
 
 namespace Zalrafen.Kernel.Layers {
     [MetaData]

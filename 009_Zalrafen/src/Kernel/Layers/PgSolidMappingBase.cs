@@ -1,7 +1,6 @@
 using System.Runtime.Serialization;
 
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Shared;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 

@@ -5,7 +5,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Engine;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Shared;
 
 namespace Zalrafen.Kernel.Layers {
     /// <summary>

@@ -11,7 +11,6 @@ using Zalrafen.Kernel.Sound;
 using Zalrafen.Kernel.Data.Table;
 using Zalrafen.Kernel.IO.Media;
 using Zalrafen.Kernel.Materials;
-using Zalrafen.Kernel.Shared.Helper;
 using Zalrafen.Kernel.Flex;
 using Zalrafen.Kernel.PostProcessing;
 using System.Numerics;

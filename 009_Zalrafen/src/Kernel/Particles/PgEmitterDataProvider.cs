@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.ComponentModel;
 
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Shared;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Components;

@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 using System.ComponentModel;
 
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Shared;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Components;

@@ -5,7 +5,6 @@ using Zalrafen.Kernel.BF;
 using res = SR;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Modeler;
-using Zalrafen.Kernel.Shared;
 
 namespace Zalrafen.Kernel.Sys
 {

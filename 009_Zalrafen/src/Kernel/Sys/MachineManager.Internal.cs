@@ -29,7 +29,6 @@ using Zalrafen.License.Flow;
 using Zalrafen.Basics;
 using Zalrafen.Config.Basics;
 using Zalrafen.Kernel.Children;
-using Zalrafen.Kernel.Shared;
 using Zalrafen.Remoting4.Framework.HiRes;
 using Zalrafen.Twitter;
 using Atalasoft.Shared;

@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 using SlimDX;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Engine; using Zalrafen.Kernel.Gfx; using Zalrafen.Kernel.IO; using Zalrafen.Kernel.Shared; using Zalrafen.Kernel.Sys;
+using Zalrafen.Kernel.Engine; using Zalrafen.Kernel.Gfx; using Zalrafen.Kernel.IO; using Zalrafen.Kernel.Sys;
 using Vector4 = Zalrafen.Kernel.Engine.Vector4;
 
 namespace Zalrafen.Shader.Metal

@@ -8,7 +8,6 @@ namespace Zalrafen.Kernel.Nodes.Material {
 	using Zalrafen.Kernel.CModel;
 	using Zalrafen.Kernel.IO;
 	using Zalrafen.Kernel.Gfx;
-	using Zalrafen.Kernel.Shared;
 	
 	using Draw = System.Drawing;
 

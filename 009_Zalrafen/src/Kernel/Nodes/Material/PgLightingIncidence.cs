@@ -6,7 +6,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Shared;
 using System.Xml.Serialization;
 using Zalrafen.Kernel.Tool;
 
