@@ -240,7 +240,7 @@ namespace Zalrafen.Data
 
 
             public MemoryPools ResourceMemoryPool { get { return MemoryPools.System; } }
-            public PerfMon.Token PerformanceToken { get { return VResourceManager.VResXMLToken; } }
+            public Token PerformanceToken { get { return VResourceManager.VResXMLToken; } }
 
         }
 

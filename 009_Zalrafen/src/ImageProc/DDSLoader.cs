@@ -370,7 +370,7 @@ namespace Zalrafen.ImageProc
 
 			#region IVResourceGenerator Members
 
-			public PerfMon.Token PerformanceToken
+			public Token PerformanceToken
 			{
 				get { return VResourceManager.VResTextureToken; }
 			}

@@ -41,6 +41,25 @@ namespace Zalrafen.Kernel.Tools
 			public IDisposable MeasureCpuAndGpu => new Measurement(this);
 			public IDisposable MeasureCpuAndGpuImportant => new Measurement(this);
 
+			[ThreadStatic] static long enteredAt;
+
+			/// <summary>
+			/// Starts a measurement on this thread that LeaveCpu ends (for sections that do not
+			/// fit a using block).
+			/// </summary>
+			public void EnterCpu()
+			{
+				enteredAt = Stopwatch.GetTimestamp();
+			}
+
+			public void LeaveCpu()
+			{
+				if (enteredAt == 0) return;
+				System.Threading.Interlocked.Add(ref ticks, Stopwatch.GetTimestamp() - enteredAt);
+				System.Threading.Interlocked.Increment(ref count);
+				enteredAt = 0;
+			}
+
 			/// <summary>Time measured in the current frame, in milliseconds.</summary>
 			public double Milliseconds => ticks * 1000.0 / Stopwatch.Frequency;
 		}
