@@ -134,9 +134,14 @@ namespace Zalrafen.Kernel.Tools
 			}
 		}
 
-		public static bool ShowWatches => (viewOptions & VRenderFlags.StatsWatches) != VRenderFlags.None;
-		public static bool ShowConsoleLog => (viewOptions & VRenderFlags.StatsUser) != VRenderFlags.None;
-		public static bool ShowFrameLog => (viewOptions & VRenderFlags.StatsUser) != VRenderFlags.None;
+		static bool ShowsPage(VRenderFlags page) =>
+			(viewOptions & VRenderFlags.ShowStats) != VRenderFlags.None && (viewOptions & page) != VRenderFlags.None;
+
+		/// <summary>The watches page is shown.</summary>
+		public static bool ShowWatches => ShowsPage(VRenderFlags.StatsWatches);
+		/// <summary>The user page (console and frame log of the log nodes) is shown.</summary>
+		public static bool ShowConsoleLog => ShowsPage(VRenderFlags.StatsUser);
+		public static bool ShowFrameLog => ShowsPage(VRenderFlags.StatsUser);
 
 		public static void Init()
 		{
