@@ -41,6 +41,25 @@ namespace Zalrafen.Kernel.Tools
 			public IDisposable MeasureCpuAndGpu => new Measurement(this);
 			public IDisposable MeasureCpuAndGpuImportant => new Measurement(this);
 
+			[ThreadStatic] static long enteredAt;
+
+			/// <summary>
+			/// Starts a measurement on this thread that LeaveCpu ends (for sections that do not
+			/// fit a using block).
+			/// </summary>
+			public void EnterCpu()
+			{
+				enteredAt = Stopwatch.GetTimestamp();
+			}
+
+			public void LeaveCpu()
+			{
+				if (enteredAt == 0) return;
+				System.Threading.Interlocked.Add(ref ticks, Stopwatch.GetTimestamp() - enteredAt);
+				System.Threading.Interlocked.Increment(ref count);
+				enteredAt = 0;
+			}
+
 			/// <summary>Time measured in the current frame, in milliseconds.</summary>
 			public double Milliseconds => ticks * 1000.0 / Stopwatch.Frequency;
 		}
@@ -115,9 +134,14 @@ namespace Zalrafen.Kernel.Tools
 			}
 		}
 
-		public static bool ShowWatches => (viewOptions & VRenderFlags.StatsWatches) != VRenderFlags.None;
-		public static bool ShowConsoleLog => (viewOptions & VRenderFlags.StatsUser) != VRenderFlags.None;
-		public static bool ShowFrameLog => (viewOptions & VRenderFlags.StatsUser) != VRenderFlags.None;
+		static bool ShowsPage(VRenderFlags page) =>
+			(viewOptions & VRenderFlags.ShowStats) != VRenderFlags.None && (viewOptions & page) != VRenderFlags.None;
+
+		/// <summary>The watches page is shown.</summary>
+		public static bool ShowWatches => ShowsPage(VRenderFlags.StatsWatches);
+		/// <summary>The user page (console and frame log of the log nodes) is shown.</summary>
+		public static bool ShowConsoleLog => ShowsPage(VRenderFlags.StatsUser);
+		public static bool ShowFrameLog => ShowsPage(VRenderFlags.StatsUser);
 
 		public static void Init()
 		{
