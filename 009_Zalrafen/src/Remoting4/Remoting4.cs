@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
 
 namespace Zalrafen.Remoting4
 {
@@ -20,6 +24,7 @@ namespace Zalrafen.Remoting4
         public static readonly IID Invalid = new IID(-1);
 
         public bool IsPipe => value >= 0 && value < SceneBase;
+        public bool IsInvalid => value < 0;
 
         public static explicit operator int(IID iid) => iid.value;
         public static explicit operator IID(int value) => new IID(value);
@@ -119,6 +124,87 @@ namespace Zalrafen.Remoting4
     public enum LogLevel { None, Error, Warning, Info, Debug }
 
     public enum PipeMode { NONE, DIRECT_X, DIRECT_X_SHARED, SHARED_SURFACE, RENDER_TO_DISK }
+
+    /// <summary>An object that can describe itself as metadata (a scene: its scene model).</summary>
+    public interface IMetadata
+    {
+        bool WriteMetaData(Stream strm);
+    }
+
+    /// <summary>
+    /// Metadata appended to a file (a scene archive): the metadata bytes, their length as 8 bytes
+    /// little-endian, then the 4 bytes "ZMD1".
+    /// </summary>
+    public static class Metadata
+    {
+        static readonly byte[] Magic = Encoding.ASCII.GetBytes("ZMD1");
+
+        /// <summary>Appends obj's metadata at the stream's position; size gets the bytes written.</summary>
+        public static void WriteMetadata(IMetadata obj, Stream strm, ref long size)
+        {
+            var ms = new MemoryStream();
+            if (obj == null || !obj.WriteMetaData(ms)) return;
+            ms.WriteTo(strm);
+            strm.Write(BitConverter.GetBytes(ms.Length), 0, 8);
+            strm.Write(Magic, 0, Magic.Length);
+            size = ms.Length + 12;
+        }
+
+        /// <summary>The metadata at the end of a seekable stream, or null if it has none.</summary>
+        public static Stream GetMetadataStream(Stream strm)
+        {
+            if (strm == null || !strm.CanSeek || strm.Length < 12) return null;
+            var tail = new byte[12];
+            strm.Seek(-12, SeekOrigin.End);
+            if (strm.Read(tail, 0, 12) != 12 || Encoding.ASCII.GetString(tail, 8, 4) != "ZMD1") return null;
+            long len = BitConverter.ToInt64(tail, 0);
+            if (len < 0 || len > strm.Length - 12) return null;
+            var data = new byte[len];
+            strm.Seek(-12 - len, SeekOrigin.End);
+            int read = 0, n;
+            while (read < len && (n = strm.Read(data, read, (int)len - read)) > 0) read += n;
+            return read == len ? new MemoryStream(data, false) : null;
+        }
+    }
+
+    /// <summary>Arrays as comma separated values in invariant culture; a value holding ',' or '"' is quoted, '"' doubled.</summary>
+    public static class ArrayCsvTypeConverter<T>
+    {
+        public static string ToInvariantString(T[] values)
+        {
+            if (values == null) return null;
+            var conv = TypeDescriptor.GetConverter(typeof(T));
+            return string.Join(",", values.Select(v =>
+            {
+                var s = conv.ConvertToInvariantString(v) ?? "";
+                return s.IndexOfAny(new[] { ',', '"' }) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
+            }));
+        }
+
+        public static T[] FromInvariantString(string csv)
+        {
+            if (csv == null) return null;
+            var conv = TypeDescriptor.GetConverter(typeof(T));
+            var items = new List<T>();
+            var sb = new StringBuilder();
+            bool quoted = false, any = csv.Length > 0;
+            for (int i = 0; i < csv.Length; i++)
+            {
+                char c = csv[i];
+                if (quoted)
+                {
+                    if (c == '"' && i + 1 < csv.Length && csv[i + 1] == '"') { sb.Append('"'); i++; }
+                    else if (c == '"') quoted = false;
+                    else sb.Append(c);
+                }
+                else if (c == '"') quoted = true;
+                else if (c == ',') { items.Add((T)conv.ConvertFromInvariantString(sb.ToString())); sb.Clear(); }
+                else sb.Append(c);
+            }
+            if (any) items.Add((T)conv.ConvertFromInvariantString(sb.ToString()));
+            return items.ToArray();
+        }
+    }
 
     public static class Cluster
     {

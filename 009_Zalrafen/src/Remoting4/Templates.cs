@@ -288,15 +288,44 @@ namespace Zalrafen.Remoting4.Templates
         public void SetDataModel(string name, DataModel dataModel) => dataModels[name] = dataModel;
     }
 
+    /// <summary>One step of a take: what it did and how long it plays, in seconds.</summary>
+    public class TakeStep
+    {
+        public TakeStep(string message, float duration, bool isError = false) { Message = message; Duration = duration; IsError = isError; }
+        public string Message { get; }
+        public float Duration { get; }
+        public bool IsError { get; }
+    }
+
+    /// <summary>The record of one take (cue, take or release of templates): its steps and errors.</summary>
+    public class TakeInfo
+    {
+        readonly List<TakeStep> steps = new List<TakeStep>();
+
+        public TakeInfo() : this(Guid.NewGuid()) { }
+        public TakeInfo(Guid id) { ID = id; }
+
+        public Guid ID { get; }
+        /// <summary>Free for the caller, e.g. who waits for the take to finish.</summary>
+        public object Tag { get; set; }
+        public int Count { get { lock (steps) return steps.Count; } }
+        public TakeStep this[int index] { get { lock (steps) return steps[index]; } }
+
+        public void Add(TakeStep step) { lock (steps) steps.Add(step); }
+
+        public bool HasErrors { get { lock (steps) return steps.Any(s => s.IsError); } }
+        public string AllErrors { get { lock (steps) return string.Join(Environment.NewLine, steps.Where(s => s.IsError).Select(s => s.Message)); } }
+    }
+
     /// <summary>Kind of host status: no state known, resting on a state, or moving along a connection.</summary>
     public enum HostStatusKind { Unknown, State, Transition }
 
     [Serializable]
     public struct HostStatus : IEquatable<HostStatus>
     {
-        HostStatus(HostStatusKind kind, int state, int connection, State.StateType stateType)
+        HostStatus(HostStatusKind kind, int state, int transition, State.StateType stateType)
         {
-            Kind = kind; State = state; Connection = connection; StateType = stateType;
+            Kind = kind; State = state; Transition = transition; StateType = stateType;
         }
 
         public static readonly HostStatus UNKNOWN = new HostStatus(HostStatusKind.Unknown, 0, 0, SceneModel.State.StateType.Unknown);
@@ -308,13 +337,14 @@ namespace Zalrafen.Remoting4.Templates
         public bool IsState => Kind == HostStatusKind.State;
         public bool IsTransition => Kind == HostStatusKind.Transition;
         public int State { get; }
-        public int Connection { get; }
+        /// <summary>The signed connection of a transition; 0 otherwise.</summary>
+        public int Transition { get; }
         public State.StateType StateType { get; }
 
-        public bool Equals(HostStatus o) => Kind == o.Kind && State == o.State && Connection == o.Connection && StateType == o.StateType;
+        public bool Equals(HostStatus o) => Kind == o.Kind && State == o.State && Transition == o.Transition && StateType == o.StateType;
         public override bool Equals(object obj) => obj is HostStatus && Equals((HostStatus)obj);
-        public override int GetHashCode() => ((int)Kind * 397 ^ State) * 397 ^ Connection;
-        public override string ToString() => IsState ? "STATE " + State : IsTransition ? "TRANSITION " + Connection + " " + State : "UNKNOWN";
+        public override int GetHashCode() => ((int)Kind * 397 ^ State) * 397 ^ Transition;
+        public override string ToString() => IsState ? "STATE " + State : IsTransition ? "TRANSITION " + Transition + " " + State : "UNKNOWN";
     }
 
     /// <summary>Finds the way between states of an animation model along its routable connections.</summary>

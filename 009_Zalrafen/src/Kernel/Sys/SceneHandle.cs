@@ -588,7 +588,7 @@ namespace Zalrafen.Kernel.Sys
       }
       if (doSend)
       {
-        var info = Zalrafen.Remoting4.SceneModel.DataItemHelper.GetDataItemTag(trigger);
+        var info = DataItemHelper.GetDataItemTag(trigger);
         
         var name           = info.LegacyExternalPath;
         // Names and args go into two parallel lists under the same lock, so their indices always
@@ -609,7 +609,7 @@ namespace Zalrafen.Kernel.Sys
         portOrdinal = port.Ordinal;
       }
 
-      CModel.Remoting4Server.Notify_IID_DataItem(IID, Zalrafen.Remoting4.SceneModel.DataItemHelper.GetDataItemTag(trigger).ASyncAddress, 
+      CModel.Remoting4Server.Notify_IID_DataItem(IID, DataItemHelper.GetDataItemTag(trigger).ASyncAddress, 
                                                    (e is CModel.VEventArgsInt32 ? (object)((CModel.VEventArgsInt32)e).Arg : null), 
                                                    clusterFrameCounter, iid, portOrdinal);
     }
@@ -1858,7 +1858,7 @@ namespace Zalrafen.Kernel.Sys
             {
               try
               {
-                values[i] = Remoting4.SceneModel.DataItemHelper.GetValueRemoting((Remoting4.SceneModel.Property)item);
+                values[i] = DataItemHelper.GetValueRemoting((Remoting4.SceneModel.Property)item);
                 // Legacy clients receive URIs as absolute strings. Values that are not
                 // serializable are converted to strings, or nulled when no conversion exists, so
                 // they can cross the remoting boundary.
@@ -1891,7 +1891,7 @@ namespace Zalrafen.Kernel.Sys
             {
               try
               {
-                values[i] = Remoting4.SceneModel.DataItemHelper.GetValueRemoting((Remoting4.SceneModel.Property)item);
+                values[i] = DataItemHelper.GetValueRemoting((Remoting4.SceneModel.Property)item);
               }
               catch (Exception e)
               {
@@ -1908,7 +1908,7 @@ namespace Zalrafen.Kernel.Sys
                   var prop = kvp.Value.DataItem as Zalrafen.Remoting4.SceneModel.Property;
                   if (prop != null && prop.Mode.HasFlag(Zalrafen.Remoting4.SceneModel.DataMode.Read) && !kvp.Value.IsTemplateData)
                   {
-                    kvp.Value.SetValue(Zalrafen.Remoting4.SceneModel.DataItemHelper.GetValueRemoting(prop));
+                    kvp.Value.SetValue(DataItemHelper.GetValueRemoting(prop));
                   }
                 }
                 values[i] = (data.ToString(Remoting4.Templates.DataFormat.Exchange));
@@ -1954,7 +1954,7 @@ namespace Zalrafen.Kernel.Sys
                 {
                   try
                   {
-                    Remoting4.SceneModel.DataItemHelper.SetValueRemoting((Remoting4.SceneModel.Property)item, values[i]);
+                    DataItemHelper.SetValueRemoting((Remoting4.SceneModel.Property)item, values[i]);
                   }
                   catch (Exception e)
                   {
@@ -1969,14 +1969,14 @@ namespace Zalrafen.Kernel.Sys
                     // values go through the AnimCmdBatch converter, and null stays null.
                     if (string.Equals("P", values[i] as string, StringComparison.InvariantCultureIgnoreCase))
                     {
-                      Remoting4.SceneModel.DataItemHelper.SetAnimationRemoting((Remoting4.SceneModel.Animation)item, "P");
+                      DataItemHelper.SetAnimationRemoting((Remoting4.SceneModel.Animation)item, "P");
                     }
                     else
                     {
                       Remoting4.AnimCmdBatch animation = null;
                       if (values[i] != null)
                         animation = (Remoting4.AnimCmdBatch)CModel.VTypeDescriptor.GetConverter(typeof(Remoting4.AnimCmdBatch)).ConvertFrom(values[i]);
-                      Remoting4.SceneModel.DataItemHelper.SetAnimationRemoting((Remoting4.SceneModel.Animation)item, animation);
+                      DataItemHelper.SetAnimationRemoting((Remoting4.SceneModel.Animation)item, animation);
                     }
                   }
                   catch (Exception e)
@@ -2004,9 +2004,9 @@ namespace Zalrafen.Kernel.Sys
             {
               // A method runs with no argument unless a matching int argument exists.
               if (args == null || args.Length <= i || !(args[i] is int))
-                Remoting4.SceneModel.DataItemHelper.InvokeRemoting((Remoting4.SceneModel.Trigger)item, null);
+                DataItemHelper.InvokeRemoting((Remoting4.SceneModel.Trigger)item, null);
               else
-                Remoting4.SceneModel.DataItemHelper.InvokeRemoting((Remoting4.SceneModel.Trigger)item, args[i]);
+                DataItemHelper.InvokeRemoting((Remoting4.SceneModel.Trigger)item, args[i]);
             }
             else
             {
@@ -2030,7 +2030,7 @@ namespace Zalrafen.Kernel.Sys
                 {
                   try
                   {
-                    Remoting4.SceneModel.DataItemHelper.SetValueRemoting((Remoting4.SceneModel.Property)item, values[i]);
+                    DataItemHelper.SetValueRemoting((Remoting4.SceneModel.Property)item, values[i]);
                   }
                   catch (Exception e)
                   {
@@ -2041,7 +2041,7 @@ namespace Zalrafen.Kernel.Sys
                 {
                   try
                   {
-                    Remoting4.SceneModel.DataItemHelper.InvokeRemoting((Remoting4.SceneModel.Trigger)item, values[i]);
+                    DataItemHelper.InvokeRemoting((Remoting4.SceneModel.Trigger)item, values[i]);
                   }
                   catch (Exception e)
                   {
@@ -2054,14 +2054,14 @@ namespace Zalrafen.Kernel.Sys
                   {
                     if (string.Equals("P", values[i] as string, StringComparison.InvariantCultureIgnoreCase))
                     {
-                      Remoting4.SceneModel.DataItemHelper.SetAnimationRemoting((Remoting4.SceneModel.Animation)item, "P");
+                      DataItemHelper.SetAnimationRemoting((Remoting4.SceneModel.Animation)item, "P");
                     }
                     else
                     {
                       Remoting4.AnimCmdBatch animation = null;
                       if (values[i] != null)
                         animation = (Remoting4.AnimCmdBatch)CModel.VTypeDescriptor.GetConverter(typeof(Remoting4.AnimCmdBatch)).ConvertFrom(values[i]);
-                      Remoting4.SceneModel.DataItemHelper.SetAnimationRemoting((Remoting4.SceneModel.Animation)item, animation);
+                      DataItemHelper.SetAnimationRemoting((Remoting4.SceneModel.Animation)item, animation);
                     }
                   }
                   catch (Exception e)
