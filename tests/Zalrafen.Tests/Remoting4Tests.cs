@@ -104,5 +104,38 @@ namespace Zalrafen.Tests
             Assert.Equal(5, values["Count"]);
             Assert.Equal("Hello", values["G.Title"]);
         }
+            class Md : IMetadata
+        {
+            public bool WriteMetaData(Stream strm) { strm.Write(new byte[] { 1, 2, 3 }, 0, 3); return true; }
+        }
+
+        // Scene files get their scene model appended after the archive; the loader finds it at the end.
+        [Fact]
+        public void MetadataAppendedToAFileIsFoundAgain()
+        {
+            var ms = new MemoryStream();
+            ms.Write(new byte[] { 9, 9, 9, 9, 9 }, 0, 5);
+            ms.Position = ms.Length;
+            long size = 0;
+            Metadata.WriteMetadata(new Md(), ms, ref size);
+            Assert.Equal(ms.Length - 5, size);
+            Assert.Equal(new byte[] { 1, 2, 3 }, ((MemoryStream)Metadata.GetMetadataStream(ms)).ToArray());
+            Assert.Null(Metadata.GetMetadataStream(new MemoryStream(new byte[20])));
+        }
+
+        // VScene refuses a scene model whose data item names are invalid or repeated.
+        [Fact]
+        public void ValidationReportsBadAndRepeatedNames()
+        {
+            var sm = new Zalrafen.Remoting4.SceneModel.SceneModel { DataModel = new DataModel() };
+            var g = new Group { Name = "G" };
+            g.Items.Add(new Integer { Name = "class" });
+            sm.DataModel.Items.Add(g);
+            sm.DataModel.Items.Add(new Float { Name = "G" });
+            var v = new Validation(sm, this);
+            Assert.True(v.HasErrors);
+            Assert.Equal(new object[] { g.Items[0], sm.DataModel.Items[1] }, v.Select(r => r.Tag).OrderBy(o => o is Float));
+            Assert.False(new Validation(new Zalrafen.Remoting4.SceneModel.SceneModel { DataModel = new DataModel() }, this).HasErrors);
+        }
     }
 }

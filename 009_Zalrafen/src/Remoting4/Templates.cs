@@ -142,6 +142,7 @@ namespace Zalrafen.Remoting4.Templates
     {
         readonly DataStorage storage;
 
+        public TemplateData() : this(null, null) { }
         public TemplateData(DataModel dataModel) : this(dataModel, null) { }
         public TemplateData(Template template) : this(template?.DataModel, template) { }
 
