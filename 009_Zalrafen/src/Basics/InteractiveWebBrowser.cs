@@ -22,6 +22,7 @@ using Zalrafen.Kernel.CEF;
 using Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Remoting4.SceneModel;
+using String = System.String;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Designer.Shared;
 

@@ -6,6 +6,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Remoting4.SceneModel;
+using String = System.String;
 using DataAttributes = Zalrafen.Remoting4.SceneModel.DataAttributes;
 using System.ComponentModel;
 using System.Runtime.Serialization;

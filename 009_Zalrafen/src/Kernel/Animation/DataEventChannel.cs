@@ -9,6 +9,8 @@ using System.ComponentModel;
 using System.Drawing;
 
 using Zalrafen.Remoting4.SceneModel;
+using Color = System.Drawing.Color;
+using Enum = System.Enum;
 
 namespace Zalrafen.Kernel.Animation
 {

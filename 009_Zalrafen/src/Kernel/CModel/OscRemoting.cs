@@ -7,6 +7,8 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.OSC;
 using Zalrafen.Remoting4.SceneModel;
+using String = System.String;
+using Boolean = System.Boolean;
 using System.Collections.Generic;
 using System.Globalization;
 

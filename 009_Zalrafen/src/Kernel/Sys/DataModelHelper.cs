@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Remoting4.SceneModel;
+using String = System.String;
 
 namespace Zalrafen.Kernel.Sys
 {

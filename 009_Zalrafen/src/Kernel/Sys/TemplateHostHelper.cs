@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Remoting4.SceneModel;
+using String = System.String;
 using Zalrafen.Remoting4.Templates;
 
 namespace Zalrafen.Kernel.Sys
