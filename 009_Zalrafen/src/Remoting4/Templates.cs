@@ -39,6 +39,8 @@ namespace Zalrafen.Remoting4.Templates
 
     public interface ITemplateDataElement
     {
+        /// <summary>The template the data is for; null for data made from a bare data model.</summary>
+        Template Template { get; }
         IDataStorage GetDataStorage();
     }
 
@@ -155,7 +157,7 @@ namespace Zalrafen.Remoting4.Templates
 
         public DataModel DataModel { get; }
         public Template Template { get; }
-        public string Namespace => Template?.ID;
+        public string Namespace => Template?.AbsoluteUri?.AbsoluteUri ?? Template?.ID;
 
         public ITemplateDataElement this[int index]
         {
@@ -255,6 +257,8 @@ namespace Zalrafen.Remoting4.Templates
         public static readonly Uri TEMPLATE_BASE = new Uri("template://templates/");
 
         public string ID { get; set; }
+        /// <summary>Uri of the template below TEMPLATE_BASE; names the template in its data.</summary>
+        public Uri AbsoluteUri { get; set; }
         public string Name { get; set; }
         public string Category { get; set; }
         public string ChannelIds { get; set; }
@@ -280,6 +284,7 @@ namespace Zalrafen.Remoting4.Templates
 
         /// <summary>Path of the host from the root, ending in '/'.</summary>
         public string Fullpath { get; }
+        public Uri AbsoluteUri { get; set; }
         public List<TemplateHost> Hosts { get; } = new List<TemplateHost>();
         public List<Template> Templates { get; } = new List<Template>();
         public HostStatus Status { get; set; }
