@@ -6,9 +6,6 @@ using Runtime = System.Runtime.Serialization;
 
 using Zalrafen.Kernel.Animation;
 using I = Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.CModel.Data;
-using Zalrafen.Kernel.Remoting.V4;
-using WSE = Zalrafen.Kernel.Remoting.V4.WS.Events;
 using System.Collections.Concurrent;
 
 

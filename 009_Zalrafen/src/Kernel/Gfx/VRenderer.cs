@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using Zalrafen.Kernel.IO;
+using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Kernel.Gfx
 {
