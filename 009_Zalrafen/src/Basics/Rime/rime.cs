@@ -43,20 +43,6 @@ namespace Zalrafen.Basics.Rime
 
 namespace Zalrafen.Data
 {
-    namespace NewsFeeds
-    {
-        /// <summary>
-        /// None is 0, so an unset feed type is explicitly "none".
-        /// </summary>
-        public enum FeedType
-        {
-            None   = 0,
-            RDF_0_9= 1,
-            RDF_1_0= 2,
-            RSS    = 3,
-        }
-    }
-
     /// <summary>
     /// OnRequestOnly is first, so it is the default execution mode.
     /// </summary>

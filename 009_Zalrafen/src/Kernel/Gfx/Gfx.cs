@@ -1009,20 +1009,6 @@ namespace Zalrafen.Kernel.Layers
   }
 }
 
-namespace Zalrafen.Kernel.MetaData
-{
-  public enum MetaDataType
-  {
-    Root,
-    Class,
-  }
-
-  public interface IApplyResources
-  {
-    void ApplyResources();
-  }
-}
-
 namespace Zalrafen.Kernel.Gfx.Gradients
 {
   public enum GradientOp
