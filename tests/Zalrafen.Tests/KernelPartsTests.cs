@@ -1,0 +1,89 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using Xunit;
+
+namespace Zalrafen.Tests
+{
+    /// <summary>
+    /// Kernel parts that need little of the core: the OpenType tables read from a Debian font.
+    /// </summary>
+    public class KernelPartsTests
+    {
+        const string DejaVuSans = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+        static readonly Assembly Kernel = typeof(Zalrafen.Utilities.BinaryReaderExtensions).Assembly;
+
+        /// <summary>
+        /// The bytes of one table, found in the font's table directory (tag, checksum, offset,
+        /// length per 16-byte record after the 12-byte header).
+        /// </summary>
+        static byte[] FontTable(string path, string tag)
+        {
+            byte[] font = File.ReadAllBytes(path);
+            Func<int, int> u32 = o => font[o] << 24 | font[o + 1] << 16 | font[o + 2] << 8 | font[o + 3];
+            int count = font[4] << 8 | font[5];
+            for (int i = 0; i < count; i++)
+            {
+                int rec = 12 + 16 * i;
+                if (Encoding.ASCII.GetString(font, rec, 4) == tag)
+                    return font.Skip(u32(rec + 8)).Take(u32(rec + 12)).ToArray();
+            }
+            throw new InvalidDataException(tag);
+        }
+
+        /// <summary>
+        /// The table readers open a DirectWrite FontFace in their constructor, which Linux lacks;
+        /// the parser runs on an instance made without it, as ParseTable() hands it the table bytes.
+        /// </summary>
+        static object ParseFontTable(string type, string tag)
+        {
+            Type t = Kernel.GetType("Zalrafen.Fonts." + type, true);
+            object table = FormatterServices.GetUninitializedObject(t);
+            MethodInfo parse = t.GetMethod("ParseTable", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(BinaryReader) }, null);
+            using (var reader = new BinaryReader(new MemoryStream(FontTable(DejaVuSans, tag))))
+                Assert.True((bool)parse.Invoke(table, new object[] { reader }));
+            return table;
+        }
+
+        static object Field(object o, string name)
+        {
+            return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
+        }
+
+        [Fact]
+        public void FontTables_GiveAscentAndDescentOfDejaVuSans()
+        {
+            object hhea = ParseFontTable("HheaTable", "hhea");
+            Assert.Equal((short)1901, Field(hhea, "Ascender"));
+            Assert.Equal((short)-483, Field(hhea, "Descender"));
+
+            object os2 = ParseFontTable("OS2Table", "OS/2");
+            Assert.Equal((short)1556, Field(os2, "TypoAscender"));
+            Assert.Equal((short)-492, Field(os2, "TypoDescender"));
+            Assert.Equal((ushort)1901, Field(os2, "WinAscent"));
+            Assert.Equal((ushort)483, Field(os2, "WinDescent"));
+        }
+
+        [Fact]
+        public void GSubTable_ReadsLookupsAndCoveredGlyphsPerScript()
+        {
+            object gsub = ParseFontTable("GSubTable", "GSUB");
+            var lookups = (IList)Field(gsub, "lookups");
+            Assert.Equal(40, lookups.Count);
+            var chained = (IList)Field(lookups[1], "subTables");
+            Assert.Equal("ChainContextSubst", chained[0].GetType().Name);
+
+            MethodInfo covered = gsub.GetType().GetMethod("GetCoveredGlyphs", BindingFlags.Instance | BindingFlags.NonPublic);
+            var latin = (List<ushort>)covered.Invoke(gsub, new object[] { new[] { "latn" } });
+            // 'f' (glyph 73) starts the fi ligature (glyph 5042).
+            Assert.Contains((ushort)73, latin);
+            Assert.Contains((ushort)5042, latin);
+            Assert.Empty((List<ushort>)covered.Invoke(gsub, new object[] { new[] { "zzzz" } }));
+        }
+    }
+}
