@@ -118,7 +118,7 @@ namespace Zalrafen.ImageProc.FNG
         /// A <see cref="FNG2D" />, the same one passed to this generator
         /// throughout constructions or state setting.
         ///</value>
-        public FNG BaseGenerator {
+        public FNG2D BaseGenerator {
             get {
                 return baseGen;
             }

@@ -323,16 +323,6 @@ namespace Zalrafen.Kernel.CModel
 
 	#endregion
 
-	public interface IManagedCategories
-	{
-		bool CanSort { get; }
-
-		[Localizable(false)]
-		string[] GetSortedCats();
-		[Localizable(false)]
-		string[] GetDefaultCollapsed();
-	}
-
 	public interface IOrdinarySerialization
 	{
 		bool HandleUnknownDeserializedObject(IDeserializer deserializer, string name, object obj);
