@@ -7,11 +7,13 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 using Xunit;
+using Zalrafen.ImageProc.FNG;
 
 namespace Zalrafen.Tests
 {
     /// <summary>
-    /// Kernel parts that need little of the core: the OpenType tables read from a Debian font.
+    /// Kernel parts that need little of the core: the noise generators, the OpenType tables read
+    /// from a Debian font, the news feed reader.
     /// </summary>
     public class KernelPartsTests
     {
@@ -84,6 +86,29 @@ namespace Zalrafen.Tests
             Assert.Contains((ushort)73, latin);
             Assert.Contains((ushort)5042, latin);
             Assert.Empty((List<ushort>)covered.Invoke(gsub, new object[] { new[] { "zzzz" } }));
+        }
+    
+        static float[,] Noise(NoiseType type, int seed)
+        {
+            var p = new AllParams { NoiseType = type, StateSeed = seed, ImageWidth = 24, ImageHeight = 16, Seamless = true, NoiseWashAmount = 0.3f };
+            var data = new NoiseData { AllParams = p };
+            data.Generate();
+            Assert.True(data.MinValue < data.MaxValue);
+            return data.NoiseVals;
+        }
+
+        [Theory]
+        [InlineData(NoiseType.SmoothNoise)]
+        [InlineData(NoiseType.FBM)]
+        [InlineData(NoiseType.Turbulence)]
+        [InlineData(NoiseType.Hetero)]
+        [InlineData(NoiseType.Ridged)]
+        public void NoiseData_SameSeedSameGrid_OtherSeedOtherGrid(NoiseType type)
+        {
+            float[,] a = Noise(type, 7);
+            Assert.Equal(24 * 16, a.Length);
+            Assert.Equal(a.Cast<float>(), Noise(type, 7).Cast<float>());
+            Assert.NotEqual(a.Cast<float>(), Noise(type, 8).Cast<float>());
         }
     }
 }
