@@ -7,7 +7,6 @@ using SlimDX.DirectWrite;
 using SlimDX.Direct2D;
 
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Debug;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using D2D1 = SlimDX.Direct2D;

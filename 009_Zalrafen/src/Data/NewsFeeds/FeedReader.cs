@@ -3,7 +3,6 @@ using System.IO;
 using System.Xml.Serialization;
 using System.Xml;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Controller;
 using Zalrafen.Kernel.IO;
 
 namespace Zalrafen.Data.NewsFeeds
