@@ -110,13 +110,6 @@ namespace Zalrafen.Kernel.CModel
 	{
 	}
 
-	/// <summary>Category of a bindable property, method or node in the designer.</summary>
-	[AttributeUsage(AttributeTargets.All)]
-	public class VCategoryAttribute : CategoryAttribute
-	{
-		public VCategoryAttribute(string category) : base(category) { }
-	}
-
 	/// <summary>
 	/// Lists a class (and what derives from it) in the object browser, under a category and a name.
 	/// </summary>
