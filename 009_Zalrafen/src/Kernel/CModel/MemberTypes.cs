@@ -77,19 +77,6 @@ namespace Zalrafen.Kernel.CModel
 		ConstMax,
 	}
 
-	/// <summary>What is carried over when a property group is replaced by another.</summary>
-	[Flags]
-	public enum MigrationData
-	{
-		None = 0,
-		Values = 1,
-		Expressions = 2,
-		BindingsIn = 4,
-		BindingsOut = 8,
-		Exposings = 16,
-		All = Values | Expressions | BindingsIn | BindingsOut | Exposings,
-	}
-
 	/// <summary>Why a node must not be optimized away.</summary>
 	public enum OptimzationBanReason
 	{
