@@ -12,13 +12,14 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Diagnostics.PerfMon;
 using Token = Zalrafen.Kernel.Tools.PerfMon.Token;
 using System.Web;
 
 namespace Zalrafen.DeviceIO.Network
 {
+	using Nodes = Zalrafen.Kernel.MetaData.Nodes;
 	/// <summary>
 	/// Node that turns each user-defined "Send&lt;name&gt;" method into a text message sent over
 	/// TCP. Each method is paired with an "Out&lt;name&gt;" string property that holds the message
