@@ -11,7 +11,7 @@ using Zalrafen.Kernel.MetaData;
 namespace Zalrafen.Basics
 {
     using Nodes = Zalrafen.Kernel.MetaData.Nodes;
-    [MetaData]
+    [Zalrafen.Kernel.MetaData]
     [EventBindingTransformer("Invoke", "Fired")]
     public class EventFilter : VComponent
     {
