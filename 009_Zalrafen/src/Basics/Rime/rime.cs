@@ -11,20 +11,6 @@ using Zalrafen.Kernel.CModel;
 
 namespace Zalrafen.Data
 {
-    namespace NewsFeeds
-    {
-        /// <summary>
-        /// None is 0, so an unset feed type is explicitly "none".
-        /// </summary>
-        public enum FeedType
-        {
-            None   = 0,
-            RDF_0_9= 1,
-            RDF_1_0= 2,
-            RSS    = 3,
-        }
-    }
-
     /// <summary>
     /// OnRequestOnly is first, so it is the default execution mode.
     /// </summary>
@@ -437,18 +423,6 @@ namespace Zalrafen.DeviceIO
 
 namespace Zalrafen.Fonts
 {
-    /// <summary>
-    /// GlyphSetCount and Ranges are independent public fields, and nothing here keeps the count
-    /// equal to Ranges.Length. Ranges can also be null in a default struct.
-    /// </summary>
-    public struct VGlyphSet
-    {
-        #region GlyphSetCount
-        public int GlyphSetCount;
-        public SharpDX.DirectWrite.UnicodeRange[] Ranges;
-        #endregion
-    }
-
     /// <summary>
     /// None is 0.
     /// </summary>
@@ -918,97 +892,6 @@ namespace Zalrafen.ImageProc.Substance
         MipmapForceOn       = 0x020,//    DXT_FLAG_MIPMAP_FORCE_ON
         [GroupFlags(0x30,true, DisplayName = "Force off")]
         MipmapForceOff      = 0x030,//    DXT_FLAG_MIPMAP_FORCE_OFF
-    }
-}
-
-namespace Zalrafen.ImageProc.FNG
-{
-    /// <summary>
-    /// SmoothNoise is first, so it is the default.
-    /// </summary>
-    public enum NoiseType
-    {
-        SmoothNoise,    // Smooth noise   (no turbulence)
-        FBM,            // Fractal brownian motion noise  
-        Turbulence,     // Fractal turbulence noise (only bipolar noise)
-        Hetero,         // Fractal noise based on exponential filter
-        Ridged          // Fractal noise based on spectral noise (mountain range)
-    }
-
-    /// <summary>
-    /// These names index the tunable parameters of a generator's state.
-    /// </summary>
-    public enum FNGStateParameter { Octaves, Lacunarity, Persistence, Offset, Gain }
-
-    /// <summary>
-    /// Base interface giving access to the generator's state.
-    /// </summary>
-    public interface FNG {
-        FNGState State { get; set; }
-    }
-    /// <summary>
-    /// One-dimensional generator.
-    /// </summary>
-    public interface FNG1D :  FNG 
-    {
-        float Next(float x);
-        
-        /// <summary>
-        /// Takes the coordinates as an array, so one signature serves any dimension.
-        /// </summary>
-        float Next(float[] v);
-    }
-    public interface FNG2D :  FNG1D, FNG
-    {
-        /// <summary>
-        /// Each dimension adds one overload of Next.
-        /// </summary>
-        float Next(float x, float y);
-    }
-    /// <summary>
-    /// Three-dimensional generator that also inherits the lower-dimensional overloads.
-    /// </summary>
-    public interface FNG3D :  FNG2D, FNG1D, FNG
-    {
-        float Next(float x, float y, float z);
-    }
-
-    /// <summary>
-    /// A generator that combines two others, both exposed as read-only.
-    /// </summary>
-    public interface DualFNG : FNG
-    {
-        /// <summary>
-        /// The two generators combined by this one.
-        /// </summary>
-        FNG FirstGenerator { get; }
-        FNG SecondGenerator { get; } 
-    }
-
-    /// <summary>
-    /// Linear is first, so it is the default.
-    /// </summary>
-    public enum ColorInterpolation
-    {
-        /// <summary>Do a linear interpolation in RGBA color space.</summary>
-        Linear,
-
-        /// <summary>Uses a smooth step formula for a smoother interpolation</summary> 
-        SmoothStep,
-        
-        /// <summary>Does not generate a smooth gradient, but a flat pattern.</summary> 
-        Constant,
-    }
-
-    /// <summary>
-    /// Produces a color between from and to.
-    /// </summary>
-    public interface IColorInterpolator
-    {
-        /// <summary>
-        /// t is the blend factor between the from and to colors.
-        /// </summary>
-        System.Drawing.Color Interpolate(System.Drawing.Color from, System.Drawing.Color to, float t);
     }
 }
 
