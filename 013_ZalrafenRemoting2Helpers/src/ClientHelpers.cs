@@ -123,7 +123,7 @@ namespace Zalrafen.Remoting2.Scheduling
 	/// <summary>
 	/// Class holding all scheduled commands.
 	/// </summary>
-	public class Scheduler
+	public class Scheduler : IDisposable
 	{
         ulong maxLatency = 0L;
         Queue<ScheduledCommand> immediateCommands = new Queue<ScheduledCommand>();
@@ -219,6 +219,7 @@ namespace Zalrafen.Remoting2.Scheduling
                 }
                 else
                 {
+                    if (latency > 0) cmd.NotifyLateExecution(latency);
                     activeAsyncResult = cmd.Execute(time, schedulerCallbacks);
                     if (activeAsyncResult != null)
                     {
@@ -253,10 +254,13 @@ namespace Zalrafen.Remoting2.Scheduling
 
             lock (cmd)
             {
-                if (++nextCmdID == 0) nextCmdID++;
+                AssignCmdID(cmd, out cmdID);
 
-                cmdID = nextCmdID;
-                cmd.SetCmdID(nextCmdID);
+                if (recording && !cmd.Immediate)
+                {
+                    lock (recordedCommands) recordedCommands.Add(cmd);
+                    if (!previewRecorded) return cmd;
+                }
 
                 if (cmd.Immediate)
                 {
@@ -264,8 +268,9 @@ namespace Zalrafen.Remoting2.Scheduling
                     {
                         immediateCommands.Enqueue(cmd);
 
-                        // If the main thread is inserting, execute directly
-                        if (isMainThread)
+                        // If the main thread is inserting, execute directly; a command for the
+                        // next frame waits for the next Process call.
+                        if (isMainThread && cmd.Time != ScheduledCommand.NEXTFRAME)
                         {
                             Process(0);
                             if (cmd.Exception != null) throw cmd.Exception;
@@ -305,6 +310,74 @@ namespace Zalrafen.Remoting2.Scheduling
 
         uint nextCmdID = 0;
 
+        /// <summary>
+        /// Gives the command the next ID without queueing it (for commands held back until a
+        /// transaction ends).
+        /// </summary>
+        public void AssignCmdID(ScheduledCommand cmd, out uint cmdID)
+        {
+            lock (this)
+            {
+                if (++nextCmdID == 0) nextCmdID++;
+                cmdID = nextCmdID;
+            }
+            cmd.SetCmdID(cmdID);
+        }
+
+        /// <summary>
+        /// True while a threaded command started by Process has not completed.
+        /// </summary>
+        public bool IsAsyncRunning()
+        {
+            var r = activeAsyncResult;
+            return r != null && !r.IsCompleted;
+        }
+
+        #region command recording (render to disk)
+
+        // While recording, every timed command is kept; with preview on it also runs as usual.
+        // Playback puts the kept commands back into the schedule at their times.
+        readonly List<ScheduledCommand> recordedCommands = new List<ScheduledCommand>();
+        bool recording = false;
+        bool previewRecorded = true;
+
+        public void StartCommandRecording() { recording = true; }
+        public void StopCommandRecording() { recording = false; }
+        public void ClearRecordedCommands() { lock (recordedCommands) recordedCommands.Clear(); }
+        public void PreviewRecordedCommands(bool enabled) { previewRecorded = enabled; }
+
+        public void StartCommandPlayback()
+        {
+            ScheduledCommand[] cmds;
+            lock (recordedCommands) cmds = recordedCommands.ToArray();
+            lock (scheduledCommands)
+            {
+                foreach (var cmd in cmds)
+                {
+                    int i = scheduledCommands.FindLastIndex(c => c.Time <= cmd.Time);
+                    scheduledCommands.Insert(i + 1, cmd);
+                }
+            }
+        }
+
+        public void StopCommandPlayback()
+        {
+            lock (recordedCommands)
+                lock (scheduledCommands)
+                    scheduledCommands.RemoveAll(c => recordedCommands.Contains(c));
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Drops every queued and recorded command.
+        /// </summary>
+        public void Dispose()
+        {
+            lock (immediateCommands) immediateCommands.Clear();
+            lock (scheduledCommands) scheduledCommands.Clear();
+            ClearRecordedCommands();
+        }
     }
  
 
@@ -315,6 +388,8 @@ namespace Zalrafen.Remoting2.Scheduling
 	{
         public const ulong IMMEDIATE = 0L;
         public const ulong IMMEDIATE_BLOCKING = ulong.MaxValue;
+        /// <summary>Executed with the next frame's commands, never directly by the inserting thread.</summary>
+        public const ulong NEXTFRAME = ulong.MaxValue - 1;
 
         public uint CmdID { get { return cmdID; } }
         uint cmdID = 0;
@@ -324,7 +399,7 @@ namespace Zalrafen.Remoting2.Scheduling
         }
 
 		public ulong Time { get { return time; } }
-		public bool Immediate { get { return (time == 0L) || (time == IMMEDIATE_BLOCKING); }}
+		public bool Immediate { get { return (time == 0L) || (time == IMMEDIATE_BLOCKING) || (time == NEXTFRAME); }}
 		public bool Blocking { get { return (time == IMMEDIATE_BLOCKING); } }
 		public bool ExecuteThreaded { get { return executeThreaded; } }
 
@@ -380,6 +455,11 @@ namespace Zalrafen.Remoting2.Scheduling
 				return null;
 			}
 		}
+
+		/// <summary>Called by the scheduler before a command runs <paramref name="latency"/> frames after its time.</summary>
+		public virtual void NotifyLateExecution(ulong latency) {}
+		/// <summary>Called when a held-back command is dropped because its transaction was cancelled.</summary>
+		public virtual void NotifyCancelled(ulong time) {}
 
 		protected virtual void ExecuteCommand(ulong time, ISchedulerCallbacks schedulerCallbacks) {}
 		protected virtual IAsyncResult ExecuteCommandThreaded(ulong time, ISchedulerCallbacks schedulerCallbacks) { return null; }

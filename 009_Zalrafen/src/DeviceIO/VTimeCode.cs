@@ -1,6 +1,6 @@
 using System;
 using Zalrafen.Kernel;
-using Zalrafen.Config.MachineConfigFile.CTiming;
+using static Zalrafen.Config.MachineConfigFile.CTiming;
 using System.Globalization;
 using System.ComponentModel;
 using Zalrafen.Kernel.CModel;
