@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using static ClipEngine.FFAPI;
+using static Zalrafen.Video.ClipEngine.FFAPI;
 
 namespace Zalrafen.Video
 {

@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using ClipEngine;
+using static Zalrafen.Video.ClipEngine;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Diag;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Sound;
-using static ClipEngine.FFAPI;
+using static Zalrafen.Video.ClipEngine.FFAPI;
 
 namespace Zalrafen.Video
 {

@@ -30,15 +30,15 @@ using Zalrafen.Kernel.Lua.Interface.Meta;
 
 
 using Zalrafen.Kernel.Rendering.TextureSharing;
-using ClipEngine;
+using static Zalrafen.Video.ClipEngine;
 
 
 using System.Diagnostics.Contracts;
 using Zalrafen.Kernel.Capability;
 using Zalrafen.Kernel.Sound;
 using Zalrafen.Kernel.Engine.Interfaces;
-using FFAPI = ClipEngine.FFAPI;
-using static ClipEngine.FFAPI;
+using FFAPI = Zalrafen.Video.ClipEngine.FFAPI;
+using static Zalrafen.Video.ClipEngine.FFAPI;
 using Zalrafen.Kernel.Rendering.Texture;
 
 namespace Zalrafen.Video
