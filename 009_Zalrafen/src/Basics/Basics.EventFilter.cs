@@ -10,7 +10,8 @@ using Zalrafen.Kernel.MetaData;
 
 namespace Zalrafen.Basics
 {
-    [MetaData]
+    using Nodes = Zalrafen.Kernel.MetaData.Nodes;
+    [Zalrafen.Kernel.MetaData]
     [EventBindingTransformer("Invoke", "Fired")]
     public class EventFilter : VComponent
     {

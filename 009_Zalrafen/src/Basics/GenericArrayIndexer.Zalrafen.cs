@@ -7,13 +7,12 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Shared;
-using Zalrafen.Kernel.Shared.IO;
 
 #pragma warning disable 1591  // no documentation warnings...
 
 namespace Zalrafen.Basics
 {
+	using Nodes = Zalrafen.Kernel.MetaData.Nodes;
 /// <summary>Generates properties to index into an array and output the current value.</summary>
 [Creator("Zalrafen.Designer.Wizards.ArrayIndexCreator, Zalrafen.Designer", "Zalrafen.Designer.Shared.IComponentCreator, Zalrafen.Designer", typeof(float))]
 [CustomVerbs("Zalrafen.Designer.Wizards.ArraysCV, Zalrafen.Designer", typeof(ICustomVerbs))]

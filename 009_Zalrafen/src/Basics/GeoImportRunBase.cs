@@ -4,7 +4,6 @@ namespace Zalrafen.Basics
     using Zalrafen.Kernel.Animation;
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.Gfx;
-    using Zalrafen.Kernel.Shared.GFX;
     using Zalrafen.Kernel.Sys;
     using SlimDX;
     using System;
@@ -17,7 +16,6 @@ namespace Zalrafen.Basics
     using static Axis;
     using static Zalrafen.Kernel.CModel.Site.UndoRedoEventArgs;
 
-    using BitmapEx = Zalrafen.Utilities.Image.BitmapEx;
 
     /// <summary>
     /// Base for one geometry import run: creates or updates scene nodes tagged with the run guid,

@@ -8,7 +8,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Tools.PerfMon;
+using static Zalrafen.Kernel.Tools.PerfMon;
 
 namespace Zalrafen.Data
 {
@@ -240,7 +240,7 @@ namespace Zalrafen.Data
 
 
             public MemoryPools ResourceMemoryPool { get { return MemoryPools.System; } }
-            public PerfMon.Token PerformanceToken { get { return VResourceManager.VResXMLToken; } }
+            public Token PerformanceToken { get { return VResourceManager.VResXMLToken; } }
 
         }
 

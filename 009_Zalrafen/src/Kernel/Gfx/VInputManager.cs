@@ -15,10 +15,11 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.Shared;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.OSC;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Kernel.Gfx
 {

@@ -15,14 +15,12 @@ using Image = System.Drawing.Image;
 
 using System.Diagnostics;
 
-using Zalrafen.Utilities.Image;
 using Zalrafen.Fonts;
 using System.Reflection;
 using Zalrafen.Utilities;
 using Color = System.Drawing.Color;
 using Zalrafen.Kernel.IO.AssetHandler;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Shared;
 
 #endregion Usings
 
