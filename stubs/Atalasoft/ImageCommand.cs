@@ -1,7 +1,7 @@
 // Stand-in for Atalasoft DotImage's image commands (assembly Atalasoft.dotImage), which no
-// registry serves: resample and overlay computed for real on the pixels of System.Drawing
-// bitmaps (libgdiplus ignores the interpolation mode, so scaling is done here). Members the
-// project calls only.
+// registry serves: resample, overlay, crop, canvas size and pixel-format change computed for real
+// on the pixels of System.Drawing bitmaps (libgdiplus ignores the interpolation mode, so scaling
+// is done here). Members the project calls only.
 using System;
 using System.Drawing;
 
@@ -11,14 +11,49 @@ namespace Atalasoft.Imaging.ImageProcessing
 	{
 		/// <summary>Applies the command; returns the result (a new image, or the same one when done in place).</summary>
 		public abstract AtalaImage ApplyToImage(AtalaImage image);
+
+		/// <summary>Applies the command; the result tells whether it is the source image itself.</summary>
+		public ImageResults Apply(AtalaImage image)
+		{
+			AtalaImage result = ApplyToImage(image);
+			return new ImageResults(result, result == image);
+		}
+
+		/// <summary>Whether the command changes the source image instead of making a new one.</summary>
+		public virtual bool InPlaceProcessing { get { return false; } }
+
+		/// <summary>Told of the progress; the commands here finish without reporting any.</summary>
+		public ProgressEventHandler Progress { get; set; }
 	}
 
+	public class ImageResults
+	{
+		public ImageResults(AtalaImage image, bool isImageSourceImage)
+		{
+			Image = image;
+			IsImageSourceImage = isImageSourceImage;
+		}
+
+		public AtalaImage Image { get; }
+		public bool IsImageSourceImage { get; }
+	}
+
+	/// <summary>The filters: nearest neighbour; linear (the triangle); cubic (Mitchell-Netravali's family).</summary>
 	public enum ResampleMethod
 	{
-		Default,
-		NearestNeighbor,
-		BiLinear,
-		BiCubic,
+		Default = 0,
+		NearestNeighbor = 1,
+		BiLinear = 2,
+		BiCubic = 3,
+		LinearInterpolation = 4,
+		Bicubic = 5,
+		HighQualityBicubic = 6,
+		CubicMitchell = 7,
+		BSpline = 8,
+		BSpline5 = 9,
+		Subpixel = 10,
+		Resample = 11,
+		BilinearInterpolation = 13,
 	}
 
 	/// <summary>Scales an image to a new size; the result keeps the source's pixel format.</summary>
@@ -36,7 +71,7 @@ namespace Atalasoft.Imaging.ImageProcessing
 		public override AtalaImage ApplyToImage(AtalaImage image)
 		{
 			int sw = image.Width, sh = image.Height, dw = size.Width, dh = size.Height;
-			int[] source = AtalaImage.GetPixels(image.Bitmap, new Rectangle(0, 0, sw, sh));
+			int[] source = image.GetPixels(new Rectangle(0, 0, sw, sh));
 			int[][] xIndex, yIndex;
 			float[][] xWeight, yWeight;
 			Weights(sw, dw, out xIndex, out xWeight);
@@ -74,9 +109,7 @@ namespace Atalasoft.Imaging.ImageProcessing
 						| (Clamp(sum[2] * 255 / sum[0]) << 8) | Clamp(sum[3] * 255 / sum[0]);
 				}
 
-			AtalaImage resampled = new AtalaImage(new Bitmap(dw, dh, AtalaImage.ToGdi(image.PixelFormat)), image.PixelFormat);
-			AtalaImage.SetPixels(resampled.Bitmap, new Rectangle(0, 0, dw, dh), result);
-			return resampled;
+			return new AtalaImage(dw, dh, image.PixelFormat, result);
 		}
 
 		/// <summary>For each target pixel, the source pixels it takes (clamped at the edges) and their weights.</summary>
@@ -85,7 +118,7 @@ namespace Atalasoft.Imaging.ImageProcessing
 			float ratio = (float)sourceLength / targetLength;
 			// Shrinking widens the filter so that every source pixel counts.
 			float scale = Math.Max(ratio, 1f);
-			float support = method == ResampleMethod.BiLinear ? scale : 2 * scale;
+			float support = Linear ? scale : 2 * scale;
 			index = new int[targetLength][];
 			weight = new float[targetLength][];
 			for (int i = 0; i < targetLength; i++)
@@ -113,16 +146,35 @@ namespace Atalasoft.Imaging.ImageProcessing
 			}
 		}
 
-		/// <summary>BiLinear: the triangle; BiCubic and Default: the cubic convolution kernel (a = -0.5).</summary>
+		private bool Linear
+		{
+			get
+			{
+				return method == ResampleMethod.BiLinear || method == ResampleMethod.LinearInterpolation || method == ResampleMethod.BilinearInterpolation
+					|| method == ResampleMethod.Subpixel || method == ResampleMethod.Resample;
+			}
+		}
+
+		/// <summary>Linear ones: the triangle; cubic ones: Mitchell-Netravali's (B, C) kernel, with
+		/// B = 0, C = 0.5 (cubic convolution) for Default and the bicubics, 1/3, 1/3 for Mitchell and
+		/// 1, 0 for the B-splines.</summary>
 		private float Kernel(float x)
 		{
 			x = Math.Abs(x);
-			if (method == ResampleMethod.BiLinear)
+			if (Linear)
 				return Math.Max(0, 1 - x);
+			float b = 0, c = 0.5f;
+			if (method == ResampleMethod.CubicMitchell)
+				b = c = 1 / 3f;
+			else if (method == ResampleMethod.BSpline || method == ResampleMethod.BSpline5)
+			{
+				b = 1;
+				c = 0;
+			}
 			if (x < 1)
-				return (1.5f * x - 2.5f) * x * x + 1;
+				return ((12 - 9 * b - 6 * c) * x * x * x + (-18 + 12 * b + 6 * c) * x * x + (6 - 2 * b)) / 6;
 			if (x < 2)
-				return ((-0.5f * x + 2.5f) * x - 4) * x + 2;
+				return ((-b - 6 * c) * x * x * x + (6 * b + 30 * c) * x * x + (-12 * b - 48 * c) * x + (8 * b + 24 * c)) / 6;
 			return 0;
 		}
 
@@ -152,8 +204,8 @@ namespace Atalasoft.Imaging.ImageProcessing
 			if (area.Width <= 0 || area.Height <= 0)
 				return image;
 
-			int[] top = AtalaImage.GetPixels(overlay.Bitmap, new Rectangle(area.X - position.X, area.Y - position.Y, area.Width, area.Height));
-			int[] target = AtalaImage.GetPixels(image.Bitmap, area);
+			int[] top = overlay.GetPixels(new Rectangle(area.X - position.X, area.Y - position.Y, area.Width, area.Height));
+			int[] target = image.GetPixels(area);
 			for (int i = 0; i < target.Length; i++)
 			{
 				int s = top[i], d = target[i];
@@ -168,8 +220,78 @@ namespace Atalasoft.Imaging.ImageProcessing
 				int b = ((s & 255) * sa + (d & 255) * da) / a;
 				target[i] = (a << 24) | (r << 16) | (g << 8) | b;
 			}
-			AtalaImage.SetPixels(image.Bitmap, area, target);
+			image.SetPixels(area, target);
 			return image;
+		}
+
+		public override bool InPlaceProcessing { get { return true; } }
+	}
+
+	/// <summary>A copy of the image in another pixel format.</summary>
+	public class ChangePixelFormatCommand : ImageCommand
+	{
+		private PixelFormat pixelFormat;
+
+		public ChangePixelFormatCommand(PixelFormat pixelFormat)
+		{
+			this.pixelFormat = pixelFormat;
+		}
+
+		public override AtalaImage ApplyToImage(AtalaImage image)
+		{
+			return image.GetChangedPixelFormat(pixelFormat);
+		}
+	}
+
+	/// <summary>The part of the image inside a rectangle, clipped to the image.</summary>
+	public class CropCommand : ImageCommand
+	{
+		private Rectangle area;
+
+		public CropCommand(Rectangle area)
+		{
+			this.area = area;
+		}
+
+		public override AtalaImage ApplyToImage(AtalaImage image)
+		{
+			Rectangle part = Rectangle.Intersect(area, new Rectangle(0, 0, image.Width, image.Height));
+			if (part.Width <= 0 || part.Height <= 0)
+				throw new ArgumentException("The crop rectangle lies outside the image.");
+			return new AtalaImage(part.Width, part.Height, image.PixelFormat, image.GetPixels(part));
+		}
+	}
+}
+
+namespace Atalasoft.Imaging.ImageProcessing.Transforms
+{
+	/// <summary>The image placed at a position on a canvas of a new size, filled with a colour.</summary>
+	public class ResizeCanvasCommand : ImageCommand
+	{
+		private Size size;
+		private Point position;
+		private Color fill;
+
+		public ResizeCanvasCommand(Size size, Point position, Color fill)
+		{
+			this.size = size;
+			this.position = position;
+			this.fill = fill;
+		}
+
+		public override AtalaImage ApplyToImage(AtalaImage image)
+		{
+			int[] pixels = new int[size.Width * size.Height];
+			for (int i = 0; i < pixels.Length; i++)
+				pixels[i] = fill.ToArgb();
+			Rectangle area = Rectangle.Intersect(new Rectangle(position, image.Size), new Rectangle(Point.Empty, size));
+			if (area.Width > 0 && area.Height > 0)
+			{
+				int[] source = image.GetPixels(new Rectangle(area.X - position.X, area.Y - position.Y, area.Width, area.Height));
+				for (int y = 0; y < area.Height; y++)
+					Array.Copy(source, y * area.Width, pixels, (area.Y + y) * size.Width + area.X, area.Width);
+			}
+			return new AtalaImage(size.Width, size.Height, image.PixelFormat, pixels);
 		}
 	}
 }
