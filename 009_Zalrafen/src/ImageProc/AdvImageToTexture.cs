@@ -108,7 +108,7 @@ namespace Zalrafen.ImageProc{
 		[VCategory("Texture")]
 		[DefaultValue(null)]
 		[Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-		[Zalrafen.Kernel.IO.DataPool(Zalrafen.Kernel.IO.DataPoolEx.DataPools, Zalrafen.Kernel.IO.DataPoolFlags.PreferReferenced)]
+		[Zalrafen.Kernel.IO.DataPool(Zalrafen.Kernel.IO.DataPool.DataPools, Zalrafen.Kernel.IO.DataPoolFlags.PreferReferenced)]
 		[Sort(1, 0)]
 		public Uri File {
 			get { return _File.Value; }

@@ -6,9 +6,10 @@ namespace Zalrafen.Kernel.IO
 	/// The data pools of a project (the folders its resources are sorted into) and the kinds a
 	/// member's <see cref="DataPoolAttribute"/> asks for. The numbers of the pools the remoting
 	/// interface knows match its DataPool enum (Scenes 2, Images 4, ..., Sounds 18); the other
-	/// names that stand for the same pool share its number.
+	/// names that stand for the same pool share its number. The kernel's files call it DataPool
+	/// and DataPoolEx alike (one type: DataPoolEx is a project-wide alias, see GlobalUsings.cs).
 	/// </summary>
-	public enum DataPoolEx
+	public enum DataPool
 	{
 		None = 0,
 		DataPools = 1,
@@ -48,6 +49,15 @@ namespace Zalrafen.Kernel.IO
 		Images_Vectors,
 		XMLFILE2,
 		VZWorldRig,
+		Project,
+		ScenesBundle,
+		Scripts,
+		ImportAssets,
+		Pages,
+		DESIGN,
+		Storage,
+		Pfx,
+		External,
 
 		SCENE = Scenes,
 		Image = Images,
@@ -57,6 +67,11 @@ namespace Zalrafen.Kernel.IO
 		SoundFile = Sound,
 		Geometry = Geometries,
 		Geo = Geometries,
+		Models = Geometries,
+		Videos = Movies,
+		Sounds = Sound,
+		Projects = Project,
+		ZalrafenMovieClips = ZalrafenMovies,
 	}
 
 	/// <summary>
