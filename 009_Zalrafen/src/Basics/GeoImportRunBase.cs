@@ -653,7 +653,7 @@ namespace Zalrafen.Basics
             // colon, so the path always stays under the subdirectory. Example: "C:\tex\..\a.png"
             // becomes "tex/a.png" with the platform separator.
             name = System.IO.Path.Combine(para.SubDirectory, GetRelativeTexturePath(name)); // first of all - is it relative ?
-            return Kernel.IO.ZalrafenProjectSchemeManager.GetUri(Kernel.IO.DataPoolEx.Content, name);
+            return Kernel.IO.ZalrafenProjectSchemeManager.GetUri(DataPoolEx.Content, name);
         }
 
         private static string GetRelativeTexturePath(string name)

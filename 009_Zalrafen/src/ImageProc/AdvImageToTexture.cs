@@ -108,7 +108,7 @@ namespace Zalrafen.ImageProc{
 		[VCategory("Texture")]
 		[DefaultValue(null)]
 		[Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-		[Zalrafen.Kernel.IO.DataPool(Zalrafen.Kernel.IO.DataPool.DataPools, Zalrafen.Kernel.IO.DataPoolFlags.PreferReferenced)]
+		[Zalrafen.Kernel.IO.DataPool(DataPoolEx.DataPools, Zalrafen.Kernel.IO.DataPoolFlags.PreferReferenced)]
 		[Sort(1, 0)]
 		public Uri File {
 			get { return _File.Value; }
@@ -898,7 +898,7 @@ namespace Zalrafen.ImageProc{
 								if (uri.IsFile || UriEx.IsZalrafen(uri) || UriEx.IsAsset(uri) || UriEx.IsInternal(uri)) {
 									Uri imgBaseUri = null;
 									switch (Zalrafen.Kernel.IO.DataPoolManager.GetDataPool(uri)) {
-										case Zalrafen.Kernel.IO.DataPool.DataPools:
+										case DataPool.DataPools:
 											string firstFile;
 											imgBaseUri = ImageSequenceTexture.IMGSEQ.GetWildcard(uri, manager.Renderer.UriManager, out firstFile, out numImages);
 											if (imgBaseUri != null && firstFile != null) {

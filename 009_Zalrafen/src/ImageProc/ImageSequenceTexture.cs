@@ -53,7 +53,7 @@ namespace Zalrafen.ImageProc
         [VCategory("Sequence")]
         [DefaultValue(null)]
         [Sort(1, 0)]
-        [IO.DataPool((IO.DataPool)4)]
+        [IO.DataPool((DataPoolEx)4)]
         [Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
         public Uri File
         {

@@ -264,7 +264,7 @@ namespace Zalrafen.Video
 		[VCategory("Cue")]
 		[DefaultValue(null)]
 		[Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-		[DataPool(Zalrafen.Kernel.IO.DataPoolEx.Image)]
+		[DataPool(DataPoolEx.Image)]
 		[Sort(1,0)]
 		public Uri Cue
 		{
@@ -319,7 +319,7 @@ namespace Zalrafen.Video
 		[VBindable,
 		VCategory("Movie"),
 		Zalrafen.Kernel.CModel.Sort(1,0),
-		DataPool(Zalrafen.Kernel.IO.DataPoolEx.Image),
+		DataPool(DataPoolEx.Image),
 		Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor)),
 		DefaultValueAttribute(null)	]
 		public System.Uri File

@@ -91,8 +91,16 @@ namespace Zalrafen.Remoting2 {
 	}
 }
 
+/// <summary>
+/// The data pools of a project (the folders its resources are sorted into). The kernel names this
+/// one enum DataPool and DataPoolEx as well (Zalrafen.Kernel's GlobalUsings.cs): the remoting
+/// interface, the kernel's file system and its DataPoolAttribute pass the same values. Names that
+/// stand for the same pool share its number.
+/// </summary>
 public enum DataPool
 {
+	None = 0,
+	DataPools = 1,
 	Scenes = 2,
 	Images = 4,
 	Textures = 5,
@@ -103,8 +111,58 @@ public enum DataPool
 	Fonts = 12,
 	Sounds = 18,
 
+	// Pools of the kernel's project folders and of its resource attributes.
+	Static = 20,
+	Static2,
+	Dynamic,
+	Dynamic2,
+	File,
+	FileAccessRead,
+	Files,
+	Misc,
+	Snapshot,
+	User,
+	Workspace,
+	Repository,
+	Persistent,
+	PreProcessed,
+	Placeholder,
+	Output2,
+	VideoMonitor,
+	ZalrafenMovies,
+	Animation,
+	Content,
+	Intern,
+	Local,
+	DataPoolOnly,
+	Images_Vectors,
+	XMLFILE2,
+	VZWorldRig,
+	Project,
+	ScenesBundle,
+	Scripts,
+	ImportAssets,
+	Pages,
+	DESIGN,
+	Storage,
+	Pfx,
+	External,
+
 	// The name RemoteScene (013) uses for the pool of the scenes a machine offers.
-	ExportedScenes = Scenes
+	ExportedScenes = Scenes,
+	SCENE = Scenes,
+	Image = Images,
+	Bitmap = Images,
+	Video = Movies,
+	AudioFiles = Audio,
+	SoundFile = Sounds,
+	Geometry = Geometries,
+	Geo = Geometries,
+	Models = Geometries,
+	Videos = Movies,
+	Projects = Project,
+	ZalrafenMovieClips = ZalrafenMovies,
+	Sound = Sounds
 }
 
 public enum ExternalType : byte

@@ -143,7 +143,7 @@ namespace Zalrafen.Kernel.IO
         /// Items are concatenated in manager registration order. A manager returning null, which is
         /// the base default, contributes nothing.
         /// </summary>
-        public ZalrafenUri[] GetDataPoolItems(Zalrafen.Kernel.IO.DataPool dataPool) 
+        public ZalrafenUri[] GetDataPoolItems(DataPool dataPool) 
         {
             ArrayList l = new ArrayList();
             foreach (SchemeManager manager in this.managers)

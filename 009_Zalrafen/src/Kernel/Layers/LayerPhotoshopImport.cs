@@ -459,7 +459,7 @@ namespace Zalrafen.Kernel.Layers
                 // The GUID text never contains "../"; the replacement only keeps the path inside
                 // the sub directory.
                 var path = Path.Combine(this.para.SubDirectory, lyrGuid.Replace("../", ""));
-                return ZalrafenProjectSchemeManager.GetUri(Zalrafen.Kernel.IO.DataPool.PreProcessed, path + ".vzt");
+                return ZalrafenProjectSchemeManager.GetUri(DataPoolEx.PreProcessed, path + ".vzt");
             }
 
             #region impl.

@@ -42,7 +42,7 @@ namespace Zalrafen.Kernel.Sys
 
 		[VBindable, VCategory("Scene"), SortAttribute(0, 0)]
 		[Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-		[DataPool(IO.DataPoolEx.SCENE)]
+		[DataPool(DataPoolEx.SCENE)]
 		[DefaultValue(null)]
 		public Uri Scene
 		{
@@ -51,7 +51,7 @@ namespace Zalrafen.Kernel.Sys
 		}
 		[VBindable, VCategory("Data")]
 		[Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-		[DataPool(IO.DataPoolEx.XMLFILE2)]
+		[DataPool(DataPoolEx.XMLFILE2)]
 		[DefaultValue(null)]
 		public Uri XML
 		{
