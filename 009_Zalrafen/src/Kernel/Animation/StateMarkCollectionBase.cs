@@ -2,7 +2,6 @@ using System;
 
 namespace Zalrafen.Kernel.Animation
 {
-	using Zalrafen.Kernel.State;
 	using Zalrafen.Kernel.IO;
 	using System.Collections;
 	using System.ComponentModel;
