@@ -10,7 +10,7 @@ namespace Zalrafen.Kernel.Animation
 	/// <summary>
 	/// This collection is optimized for speed, not for memory.
 	/// </summary>
-	public sealed class StateCollection : IList, IVSerializable, IDeserializationCallback
+	public sealed class StateCollection : IList, IEnumerable<State>, IVSerializable, IDeserializationCallback
 	{
 		State[] states;
 		int stateCount;
@@ -523,14 +523,19 @@ namespace Zalrafen.Kernel.Animation
 		#region Enumerator
 
 		[System.Diagnostics.DebuggerStepThrough]
-		public System.Collections.IEnumerator GetEnumerator()
+		public IEnumerator<State> GetEnumerator()
 		{
 			return new StateCollectionEnumerator(this);
 		}
 
+		IEnumerator IEnumerable.GetEnumerator()
+		{
+			return GetEnumerator();
+		}
+
 		[System.Diagnostics.DebuggerStepThrough]
 		[System.ComponentModel.Localizable(false)]
-		private class StateCollectionEnumerator : IEnumerator
+		private class StateCollectionEnumerator : IEnumerator<State>
 		{
 			StateCollection collection;
 			/// <summary>
@@ -551,7 +556,13 @@ namespace Zalrafen.Kernel.Animation
 				pos = -1;
 			}
 
-			public object Current 
+			object IEnumerator.Current { get { return Current; } }
+
+			public void Dispose()
+			{
+			}
+
+			public State Current 
 			{ 
 				get 
 				{

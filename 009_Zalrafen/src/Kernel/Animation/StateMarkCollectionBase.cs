@@ -4,6 +4,7 @@ namespace Zalrafen.Kernel.Animation
 {
 	using Zalrafen.Kernel.IO;
 	using System.Collections;
+	using System.Collections.Generic;
 	using System.ComponentModel;
 	using System.Runtime.Serialization;
 	using System.Runtime.CompilerServices;
@@ -11,7 +12,7 @@ namespace Zalrafen.Kernel.Animation
 	using CM = System.ComponentModel;
 
 	#region StateMarkCollectionBase
-	public class StateMarkCollectionBase : IList, IVSerializable, IDeserializationCallback
+	public class StateMarkCollectionBase : IList, IEnumerable<StateMark>, IVSerializable, IDeserializationCallback
 	{
 		protected StateMark[] stateMarks     = null;
 		protected int         stateMarkCount = 0;
@@ -259,13 +260,18 @@ namespace Zalrafen.Kernel.Animation
 
 		#region IEnumerable Members
 
-		public IEnumerator GetEnumerator()
+		public IEnumerator<StateMark> GetEnumerator()
 		{
 			return new StateMarkCollectionEnumerator(this);
 		}
 
+		IEnumerator IEnumerable.GetEnumerator()
+		{
+			return GetEnumerator();
+		}
+
 		[Localizable(false)]
-		private class StateMarkCollectionEnumerator : IEnumerator
+		private class StateMarkCollectionEnumerator : IEnumerator<StateMark>
 		{
 			private StateMarkCollectionBase collection;
 			private int generation;
@@ -284,7 +290,13 @@ namespace Zalrafen.Kernel.Animation
 				this.pos = -1;
 			}
 
-			public object Current
+			object IEnumerator.Current { get { return Current; } }
+
+			public void Dispose()
+			{
+			}
+
+			public StateMark Current
 			{
 				get
 				{

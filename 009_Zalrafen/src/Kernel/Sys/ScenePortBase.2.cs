@@ -8,6 +8,7 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Remoting2;
 using Zalrafen.Remoting4;
 using Zalrafen.Remoting4.SceneModel;
+using State = Zalrafen.Remoting4.SceneModel.State;
 using Zalrafen.Remoting4.Templates;
 using Zalrafen.Remoting4.Templates.Internal;
 

@@ -8,6 +8,7 @@ using System.Text;
 using Zalrafen.Kernel;
 using Zalrafen.Remoting4.AutomationModel;
 using Zalrafen.Remoting4.SceneModel;
+using State = Zalrafen.Remoting4.SceneModel.State;
 using Zalrafen.Remoting4.Templates;
 using Zalrafen.Remoting4.Timeline;
 
