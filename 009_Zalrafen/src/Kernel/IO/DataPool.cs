@@ -1,0 +1,67 @@
+namespace Zalrafen.Kernel.IO
+{
+	/// <summary>
+	/// The data pools a zalrafen: address names as its host (zalrafen://Images/...). The numbers
+	/// of the pools the remoting interface knows match its DataPool enum (Scenes 2, Images 4, ...,
+	/// Sounds 18). The designer's tree shows one node per value below 19 except Internal and Web.
+	/// Each name has its own value, so ToString() gives back the name a caller used.
+	/// </summary>
+	public enum DataPool
+	{
+		None = 0,
+		Project = 1,
+		Scenes = 2,
+		Script = 3,
+		Images = 4,
+		Textures = 5,
+		Audio = 6,
+		Movies = 7,
+		Data = 8,
+		Geometries = 9,
+		Misc = 10,
+		Internal = 11,
+		Fonts = 12,
+		Web = 13,
+		Server = 14,
+		Presets = 15,
+		Shaders = 16,
+		Repository = 17,
+		Sounds = 18,
+
+		All = 19,
+		Archive,
+		AssetTexture,
+		AssetVolume,
+		CameraTrack,
+		ContentData,
+		DESIGN,
+		DataPools,
+		Director,
+		Font,
+		Geometry,
+		Image,
+		Images2D,
+		InternalDDS,
+		InternalMesh,
+		InternalTexture,
+		Mesh,
+		MeshBasics,
+		Meshes,
+		Model,
+		Models,
+		Movie,
+		Package,
+		PresentationFile,
+		Preview,
+		Profile,
+		Repositories,
+		Scene,
+		Storage,
+		Text,
+		Texture,
+		Texture2D,
+		Windows,
+		Zalrafen,
+		ZalrafenMovieClips,
+	}
+}
