@@ -3,7 +3,7 @@ using System.IO;
 using System.Globalization;
 
 using Zalrafen.Kernel.Remoting;
-using Zalrafen.Kernel.Remoting.Tools;
+//using Zalrafen.Kernel.Remoting.Tools;
 
 namespace Zalrafen.Kernel.IO
 {

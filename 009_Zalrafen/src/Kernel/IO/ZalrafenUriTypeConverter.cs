@@ -46,7 +46,7 @@ namespace Zalrafen.Kernel.IO
 						DataPoolAttribute attr = context.PropertyDescriptor.Attributes[typeof(DataPoolAttribute)] as DataPoolAttribute;
 						if (attr == null) throw e;
 
-						return ZalrafenUri.FromDataPool(attr.DataPool, s);
+						return ZalrafenUri.FromDataPool(UriEx.ToDataPool(attr.DataPool), s);
 					}
 				}
 				else
