@@ -30,7 +30,7 @@ namespace Zalrafen.Kernel.CModel
 	/// Remoting Support for Zalrafen Kernel (which are handed to the Engine as well)
 	/// </summary>
 	[SuppressMessage("Microsoft.Design", "CA1063:ImplementIDisposableCorrectly")]
-	public sealed class VCommonRemoting : MarshalByRefObject, ISolbeDoremote, IDisposable, INotifyCultureChanged
+	public sealed partial class VCommonRemoting : MarshalByRefObject, ISolbeDoremote, IDisposable, INotifyCultureChanged
 	{
 		#region Static Stuff
 		#region Initialization / Releasing
