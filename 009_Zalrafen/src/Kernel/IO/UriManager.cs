@@ -6,7 +6,7 @@ namespace Zalrafen.Kernel.IO
 	using System.IO;
 
 	using Zalrafen.Kernel.Remoting;
-	using Zalrafen.Kernel.Remoting.Tools;
+	//using Zalrafen.Kernel.Remoting.Tools;
 
 	/// <summary>
 	/// Routes each call to the SchemeManager registered for the URI's scheme. Relative URIs go to
