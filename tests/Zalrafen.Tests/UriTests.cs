@@ -1,0 +1,39 @@
+using System;
+using Xunit;
+using Zalrafen.Kernel.IO;
+
+namespace Zalrafen.Tests
+{
+	public class UriTests
+	{
+		[Fact]
+		public void FromDataPool_GivesZalrafenAddressOfThePool()
+		{
+			Uri a = UriEx.FromDataPool(DataPoolEx.Fonts, "Arial.ttf");
+			Uri b = UriEx.FromDataPool(DataPool.Fonts, "Arial.ttf");
+			Assert.True(UriEx.IsZalrafen(a));
+			Assert.Equal("Fonts", a.Host, ignoreCase: true);
+			Assert.True(UriEx.RealEquals(a, b));
+			DataPool pool;
+			Assert.True(((ZalrafenUri)a).TryGetDataPool(out pool));
+			Assert.Equal(DataPool.Fonts, pool);
+		}
+
+		[Fact]
+		public void SystemFontUri_DecodesFamilyAndStyle()
+		{
+			Uri u = ZalrafenUri.MakeSystemFont("Arial", System.Drawing.FontStyle.Bold);
+			Assert.True(UriEx.IsSystemFont(u));
+			Assert.Equal("Arial", UriEx.SystemFontFamilyName(u));
+			Assert.Equal(System.Drawing.FontStyle.Bold, UriEx.SystemFontStyle(u));
+		}
+
+		[Fact]
+		public void UriCreateCoerced_TakesUrisAndRejectsJunkQuietly()
+		{
+			Assert.True(UriEx.IsInternal("internal://Images/checker.png".UriCreateCoerced(false)));
+			Assert.Null("::no uri::".UriCreateCoerced(false));
+			Assert.False(UriEx.RealEquals(UriEx.FromString("http://a.example/x#1"), UriEx.FromString("http://a.example/x#2")));
+		}
+	}
+}
