@@ -23,8 +23,15 @@ lst = (lo & lt) | {e for e in lo - lt if not exists("MERGE_HEAD", e)} | {e for e
 rest = ro
 if rb == ro: rest = rt
 elif rb != rt and rt != ro:
-    print("both sides changed outside the list; theirs vs base:")
-    sys.stdout.writelines(difflib.unified_diff(rb.splitlines(True), rt.splitlines(True)))
+    import tempfile
+    fs = []
+    for s in (ro, rb, rt):
+        f = tempfile.NamedTemporaryFile("w", suffix=".csproj", delete=False); f.write(s); f.close(); fs.append(f.name)
+    if subprocess.run(["git", "merge-file", "-q", *fs]).returncode == 0:
+        rest = open(fs[0]).read()
+    else:
+        print("both sides changed outside the list; theirs vs base:")
+        sys.stdout.writelines(difflib.unified_diff(rb.splitlines(True), rt.splitlines(True)))
 body = "".join(f'\n    <Compile Remove="{e}" />' for e in sorted(lst))
 open(path, "w").write(rest.replace("@@LIST@@", LABEL + body + "\n  </ItemGroup>"))
 print(f"{path}: ours {len(lo)}, theirs {len(lt)}, merged {len(lst)}")
