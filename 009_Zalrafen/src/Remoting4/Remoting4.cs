@@ -87,7 +87,7 @@ namespace Zalrafen.Remoting4
 
     public enum MachineMode
     {
-        Standalone, Designer, Editor, Player, Project, Preview, Render, Master, Slave, Client, Adapter,
+        Standalone, Designer, Design = Designer, Editor, Player, Project, Preview, Render, Master, Slave, Client, Adapter,
         BatchRenderer, Battle, DesktopVirtual, EngineClient, VPR
     }
 

@@ -9,14 +9,10 @@ using System.Runtime.InteropServices;
 using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Documents;
 using System.Windows.Threading;
-using Zalrafen.Kernel.Css;
 using Zalrafen.Kernel.Remoting4;
-using Zalrafen.Kernel.Runtime.Renderer;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Network.HTTP;
-using Zalrafen.Plugin;
 using Zalrafen.Remoting4;
 using Zalrafen.Remoting4.Internal;
 

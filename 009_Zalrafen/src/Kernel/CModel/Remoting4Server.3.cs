@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Zalrafen.Kernel.Gui;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -13,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Zalrafen;
-using Zalrafen.IO;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
@@ -22,7 +20,6 @@ using Zalrafen.Kernel.Tools;
 using Zalrafen.Remoting2;
 using Zalrafen.Remoting2.Scheduling;
 using Zalrafen.Remoting4;
-using Zalrafen.Security;
 using Zalrafen.Testing;
 using Zalrafen.Utilities;
 

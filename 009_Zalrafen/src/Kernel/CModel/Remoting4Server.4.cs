@@ -22,17 +22,13 @@ using Zalrafen.Remoting2;
 using Zalrafen.Remoting4;
 using Zalrafen.Remoting4.Internal;
 
-using Zalrafen.Kernel.Base;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.OSC;
 
-using Vector = Zalrafen.Kernel.Vector;
 
 
 #region Aliases
 using IID = Zalrafen.Remoting4.IID;
-using MTID = Zalrafen.Remoting2.MTIdentifier;
-using RC = Zalrafen.Remoting4.RemoteCall;
 #endregion
 
 using Newtonsoft.Json;
@@ -43,14 +39,11 @@ using Zalrafen.Kernel.Tools;
 using Zalrafen.Utilities;
 
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Sys.Components;
-using Zalrafen.Kernel.Tree.Base;
 using Zalrafen.Kernel.Sys.Properties;
 
 using Atalasoft.Imaging.ImageProcessing;
 using Atalasoft.Imaging.Codec;
 
-using Zalrafen.Kernel.Mtc;
 
 namespace Zalrafen.Kernel.CModel
 {

@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 using System.IO;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.CData;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.MachineService;
 using Zalrafen.Network;

@@ -79,7 +79,7 @@ namespace Zalrafen.Kernel.CModel
             /// Logs the error together with its unwrapped exception chain when an exception is
             /// given; the reply itself carries only the code, message and details.
             /// </summary>
-            public ErrorResponse(int requestID, Zalrafen.Remoting4.ServerErrorCode errorCode, string message, string details, Exception ex)
+            public ErrorResponse(int requestID, Zalrafen.Remoting4.ServerErrorCode errorCode, string message = null, string details = null, Exception ex = null)
                 : base(requestID)
             {
                 this.errorCode = errorCode;

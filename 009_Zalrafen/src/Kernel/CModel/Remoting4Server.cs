@@ -570,7 +570,7 @@ namespace Zalrafen.Kernel.CModel
 			internal bool WebSocket_Mode
 			{ get { return reqContext == null && wsSession != null; } }
 
-			Response ValidateProtocolVersion(int requestID, int commandVersion)
+			Response ValidateProtocolVersion(int requestID, int commandVersion = 1)
 			{
 				// A command is rejected only when it needs a newer protocol than the session's
 				// negotiated version. Older commands pass, and a null result means no error.

@@ -1,6 +1,5 @@
 using Zalrafen.Basics;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Controlling;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using static Zalrafen.Kernel.Global;

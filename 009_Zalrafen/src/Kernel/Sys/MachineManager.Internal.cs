@@ -11,30 +11,17 @@ using System.Linq.Expressions;
 using Zalrafen.Config;
 using Zalrafen.Config.Shaping;
 using Zalrafen.Core;
-using Zalrafen.Kernel.Adapters;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Extern.Nvidia;
-using Zalrafen.Kernel.Fabrics;
-using Zalrafen.Kernel.Feeds;
-using Zalrafen.Kernel.FontLib;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Gfx.Shaping;
 using Zalrafen.Kernel.GPIO;
-using Zalrafen.Kernel.Padding;
-using Zalrafen.Kernel.Remote;
-using Zalrafen.Kernel.Testing;
 using Zalrafen.Remoting4;
 using Zalrafen.Video;
 using Zalrafen.License.Flow;
 using Zalrafen.Basics;
 using Zalrafen.Config.Basics;
-using Zalrafen.Kernel.Children;
-using Zalrafen.Remoting4.Framework.HiRes;
-using Zalrafen.Twitter;
 using Atalasoft.Shared;
 using System.Linq;
-using Zalrafen.Kernel.Render2Disk;
-using Zalrafen.Kernel.Scripts;
 using System.IO;
 using L = Zalrafen.License.Flow.LicDetail;
 
@@ -123,7 +110,7 @@ namespace Zalrafen.Kernel.Sys
 			}
 
 			// Make sure we reset and also set the codec just to be 100% sure it is stored
-			r2dCodec = fileFormat;
+			r2dCodec = (VideoPipe.RenderToDiskFileFormat)fileFormat;
 
 			// The render-setup override is reapplied only when the stream or the pipe output
 			// actually changed.

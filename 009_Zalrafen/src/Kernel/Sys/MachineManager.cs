@@ -2,12 +2,10 @@ namespace Zalrafen.Kernel.Sys
 {
     using System;
     using System.Drawing;
-    using Services.Impl;
     using Gfx;
     using Remoting4;
     using System.Windows.Threading;
     using RenderSetup;
-    using AltonaLite;
 
     /// <summary>
     /// DispatcherObject ties each instance to the dispatcher of the thread that created it.

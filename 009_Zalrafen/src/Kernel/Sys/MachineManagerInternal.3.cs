@@ -8,7 +8,6 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Engine;
-using D11 = Zalrafen.Kernel.Gfx.Direct3D11;
 using INPUT = Zalrafen.Kernel.Input;
 
 namespace Zalrafen.Kernel.Sys

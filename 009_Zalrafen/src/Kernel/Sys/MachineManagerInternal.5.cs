@@ -13,10 +13,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Kernel.Cameras;
-using Zalrafen.Kernel.Assets;
-using Zalrafen.Kernel.Media;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Composition.Scene;
 using Zalrafen.Kernel.Engine;
 
 using Zalrafen.Config;

@@ -10,7 +10,7 @@ namespace Zalrafen.Kernel.Sys
 {
 	using Remoting2;
 	using CModel.VCommonRemoting2.Renderer;
-	using Zalrafen.Video.VideoPipe;
+	using static Zalrafen.Video.VideoPipe;
 	using Zalrafen.Kernel.CModel.VCommonRemoting2;
 
 	public class PlayoutConfig2 : IVSerializable

@@ -10,9 +10,7 @@ using System.Xml.Schema;
 using Zalrafen.Kernel.Gfx;
 using System.Xml.Linq;
 using System.Xml;
-using Zalrafen.Kernel.Config;
 using System.Runtime.Serialization;
-using System.Windows.Media.Media3D;
 using System.Windows.Markup;
 using Zalrafen.Fonts;
 

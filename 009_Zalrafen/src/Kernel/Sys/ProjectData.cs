@@ -6,7 +6,6 @@ using Microsoft.Win32;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Host;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;

@@ -7,14 +7,12 @@ using Microsoft.Win32;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Host;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Native;
 using Zalrafen.Native.Events;
 using Zalrafen.Native.Monitor;
 using Zalrafen.Remoting2;
 using Zalrafen.Utilities;
-using Zalrafen.Kernel.View;
 using Zalrafen.Video;
 
 namespace Zalrafen.Kernel.Sys

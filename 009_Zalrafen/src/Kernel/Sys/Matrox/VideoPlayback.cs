@@ -1,5 +1,4 @@
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Profiles;
 
 namespace Zalrafen.Kernel.Sys.Matrox
 {
