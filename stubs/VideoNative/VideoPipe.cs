@@ -63,7 +63,7 @@ namespace Zalrafen.Video
         }
         public class ValueHolder<T> { public T Value; }
         public class RateHolder { public Rate Rate; }
-        public struct InputEvent { public InputEventType Type; public int ID; public float X, Y; }
+        public struct InputEvent { public InputEventType Type; public uint ID; public float X, Y; }
         public struct TrackingData
         {
             public Zalrafen.Kernel.Engine.Matrix44 Ws2Cs0, Ws2Cs1, Cs2Ss0, Cs2Ss1;
@@ -73,7 +73,19 @@ namespace Zalrafen.Video
         }
         public class PcFormatInfo { public int SizeX = 1920, SizeY = 1080; }
         public class PcFieldsInfo { public bool Interlaced; }
-        public struct StreamCounter { public StreamLicenseInfo AccumulatedFlags; public int Count; }
+        /// <summary>Created streams by kind, for the licence details.</summary>
+        public struct StreamCounter
+        {
+            public StreamLicenseInfo AccumulatedFlags;
+            public int OutSdi, OutSdi3GOnly, OutNdi, OutSharedSurface, OutNullDevice, OutVio, OutEncStream, OutHighendIp, OutDirectX, InVio;
+            /// <summary>All counted streams, and the number of kinds in use.</summary>
+            public void Summarize(out int streams, out int kinds)
+            {
+                var all = new[] { OutSdi, OutSdi3GOnly, OutNdi, OutSharedSurface, OutNullDevice, OutVio, OutEncStream, OutHighendIp, OutDirectX, InVio };
+                streams = all.Sum();
+                kinds = all.Count(n => n > 0);
+            }
+        }
         public enum StreamState { Stopped = 0, Running, Error }
         public class AudioDelayInfo : IDisposable
         {
@@ -287,7 +299,11 @@ namespace Zalrafen.Video
         public StreamCounter? GetCounterForCreatedStreams()
         {
             var c = new StreamCounter();
-            foreach (var s in Streams.Where(s => s.Created)) c.Count++;
+            foreach (var s in Streams.Where(s => s.Created))
+            {
+                if (s.IsOutputSharedSurface) c.OutSharedSurface++;
+                else if (s.IsOutputDirectX) c.OutDirectX++;
+            }
             return c;
         }
 

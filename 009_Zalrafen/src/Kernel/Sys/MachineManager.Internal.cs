@@ -34,7 +34,7 @@ namespace Zalrafen.Kernel.Sys
 
 		internal int InitializeR2DStream(int width, int height, int rateNum, int rateDen, bool interlaced,
 										Zalrafen.Video.VideoPipe.RgbBufferFormat rgbFmt,
-										Zalrafen.Video.VideoPipe.RenderToDiskFileFormat fileFormat,
+										PlayoutImageFormat fileFormat,
 										Zalrafen.Video.VideoPipe.StreamInfo.AlphaOutputEnum alphaOutput, bool desginerLocal)
 		{
 			// Check thread

@@ -6,6 +6,7 @@ namespace Zalrafen.Kernel.Sys
     using Remoting4;
     using System.Windows.Threading;
     using RenderSetup;
+    using static AltonaLite;
 
     /// <summary>
     /// DispatcherObject ties each instance to the dispatcher of the thread that created it.
