@@ -106,7 +106,7 @@ namespace Zalrafen.Video
 
         #region options
         /// <summary>A setting of the video engine, shown as a live option.</summary>
-        public abstract class Option
+        public abstract class Option : ILocalOption
         {
             protected Option(Zalrafen.Kernel.SettingFlagsAttribute attr) { Attribute = attr; }
             public Zalrafen.Kernel.SettingFlagsAttribute Attribute { get; }
@@ -115,6 +115,7 @@ namespace Zalrafen.Video
             public event EventHandler SettingChanged;
             protected void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
             public abstract object ObjectValue { get; set; }
+            object ILocalOption.Value { get { return ObjectValue; } set { ObjectValue = value; } }
             public abstract SM.DataItem CreateDataItem();
             protected T Init<T>(T p) where T : SM.Property
             {

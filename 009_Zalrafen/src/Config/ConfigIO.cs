@@ -7,20 +7,26 @@ using System.Xml.Serialization;
 namespace Zalrafen.Config
 {
 	/// <summary>
-	/// Reads and writes the machine's named configuration files of one kind (T) as XML. Each kind
-	/// has its own folder under the machine's configuration directory; a null name stands for the
-	/// kind's persistent default file.
+	/// Reads and writes the named configuration files of one kind (T) as XML. Each kind has its
+	/// own folder under the machine's (or, with ConfigAttribute.UserSpecific, the user's)
+	/// configuration directory; a null name stands for the kind's persistent default file.
 	/// </summary>
 	public static class ConfigIO<T> where T : class, new()
 	{
 		public const string DEFAULT_NAME = "default";
-		public const string EXTENSION = ".xml";
+
+		static readonly ConfigAttribute attribute = (ConfigAttribute)Attribute.GetCustomAttribute(typeof(T), typeof(ConfigAttribute));
+
+		/// <summary>File extension of the kind, with its dot.</summary>
+		public static readonly string EXTENSION = "." + (attribute?.Extension ?? "xml");
 
 		/// <summary>The configuration directory of all kinds.</summary>
-		public static string ConfigRoot => Path.Combine(Zalrafen.Kernel.IO.IOConstants.ZALRAFEN_APP_DATA_PATH, "Config");
+		public static string ConfigRoot => Path.Combine(attribute != null && attribute.UserSpecific
+			? Zalrafen.Kernel.IO.IOConstants.DESIGNER_USER
+			: Zalrafen.Kernel.IO.IOConstants.ZALRAFEN_APP_DATA_PATH, "Config");
 
 		/// <summary>The folder that holds the files of kind T.</summary>
-		public static string Folder => Path.Combine(ConfigRoot, typeof(T).Name);
+		public static string Folder => Path.Combine(ConfigRoot, attribute?.Name ?? typeof(T).Name);
 
 		/// <summary>Full path of the named file.</summary>
 		public static string Fullpath(string name)

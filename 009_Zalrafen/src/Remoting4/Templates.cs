@@ -31,6 +31,8 @@ namespace Zalrafen.Remoting4.Templates
     public interface ITemplateDataValue
     {
         DataItem DataItem { get; }
+        /// <summary>The type of the value; ICommand for a trigger.</summary>
+        Type ValueType { get; }
         /// <summary>True if the value is itself template data (a nested template's data).</summary>
         bool IsTemplateData { get; }
         object GetValue();
@@ -56,21 +58,41 @@ namespace Zalrafen.Remoting4.Templates
 
     public delegate void ResolveTemplateEventHandler(object sender, ResolveTemplateEventArgs e);
 
-    public class TemplateDataValue : ITemplateDataValue
+    /// <summary>
+    /// The value of one data item. A trigger's value is whether it can execute, and the value
+    /// itself is the trigger's command: executing it hands the trigger to the owning data.
+    /// </summary>
+    public class TemplateDataValue : ITemplateDataValue, System.Windows.Input.ICommand
     {
         object value;
+        internal TemplateData Owner;
 
         public TemplateDataValue(DataItem item)
         {
             DataItem = item;
             var p = item as Property;
             if (p != null && p.Default != null) value = ConvertFromString(p, p.Default);
+            if (item is Trigger) value = true;
         }
 
         public DataItem DataItem { get; }
+        public Type ValueType => DataItem is Trigger ? typeof(System.Windows.Input.ICommand) : ((DataItem as Property)?.PropertyType ?? typeof(object));
         public bool IsTemplateData => value is TemplateData;
         public object GetValue() => value;
-        public void SetValue(object value) => this.value = value;
+        public void SetValue(object value)
+        {
+            var changed = !Equals(this.value, value);
+            this.value = value;
+            if (changed)
+            {
+                if (DataItem is Trigger) CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+                else Owner?.RaiseDataPropertyChanged(this);
+            }
+        }
+
+        public event EventHandler CanExecuteChanged;
+        public bool CanExecute(object parameter) => value is bool && (bool)value;
+        public void Execute(object parameter) => Owner?.RaiseDataTriggerExecute(this, parameter);
 
         internal static object ConvertFromString(Property p, string s)
         {
@@ -100,11 +122,15 @@ namespace Zalrafen.Remoting4.Templates
                 if (item?.Name == null || entries.ContainsKey(item.Name)) continue;
                 var g = item as Group;
                 entries[item.Name] = g != null ? (object)new DataStorage(g.Items) : new TemplateDataValue(item);
+                itemsByName[item.Name] = item;
                 order.Add(item.Name);
             }
         }
 
+        readonly Dictionary<string, DataItem> itemsByName = new Dictionary<string, DataItem>();
+
         internal object GetEntry(string name) { object e; entries.TryGetValue(name, out e); return e; }
+        internal DataItem GetItem(string name) { DataItem i; itemsByName.TryGetValue(name, out i); return i; }
         internal IEnumerable<KeyValuePair<string, object>> Entries => order.Select(n => new KeyValuePair<string, object>(n, entries[n]));
 
         public bool TryGetValue<T>(string name, ref T value)
@@ -153,6 +179,61 @@ namespace Zalrafen.Remoting4.Templates
             DataModel = dataModel ?? new DataModel();
             Template = template;
             storage = new DataStorage(DataModel.Items);
+            foreach (var kv in storage.GetValues<TemplateDataValue>()) kv.Value.Owner = this;
+        }
+
+        /// <summary>A copy of other's data, with or without its values.</summary>
+        protected TemplateData(TemplateData other, bool withSubObjects, bool copyValues)
+            : this(other.DataModel, other.Template)
+        {
+            if (copyValues) Copy(other.storage, storage);
+        }
+
+        /// <summary>Called when a trigger of the data is executed.</summary>
+        protected virtual void OnDataTriggerExecute(ITemplateDataValue trigger, object parameter) { }
+        /// <summary>Called when a value of the data changes.</summary>
+        protected virtual void OnDataPropertyChanged(ITemplateDataValue dataValue) { }
+
+        internal void RaiseDataTriggerExecute(ITemplateDataValue trigger, object parameter) => OnDataTriggerExecute(trigger, parameter);
+        internal void RaiseDataPropertyChanged(ITemplateDataValue dataValue) => OnDataPropertyChanged(dataValue);
+
+        /// <summary>
+        /// The value at a dotted path ("Group.Item"); for a group, a value that reads as the text
+        /// of all the group's values. Null if there is no such item.
+        /// </summary>
+        public ITemplateDataValue this[string path]
+        {
+            get
+            {
+                object e = storage;
+                DataItem item = null;
+                foreach (var part in (path ?? "").Split('.'))
+                {
+                    var st = e as DataStorage;
+                    if (st == null) return null;
+                    e = st.GetEntry(part);
+                    if (e == null) return null;
+                    item = st.GetItem(part);
+                }
+                return e as ITemplateDataValue ?? new GroupValue(item, (DataStorage)e);
+            }
+        }
+
+        /// <summary>A group seen as one value: the text of its values, for comparing.</summary>
+        sealed class GroupValue : ITemplateDataValue
+        {
+            readonly DataStorage storage;
+            public GroupValue(DataItem item, DataStorage storage) { DataItem = item; this.storage = storage; }
+            public DataItem DataItem { get; }
+            public Type ValueType => typeof(string);
+            public bool IsTemplateData => false;
+            public object GetValue()
+            {
+                var root = new XElement("Group");
+                Write(root, storage, DataOptions.None);
+                return root.ToString(SaveOptions.DisableFormatting);
+            }
+            public void SetValue(object value) { throw new NotSupportedException("A group has no value of its own"); }
         }
 
         public DataModel DataModel { get; }
@@ -166,12 +247,9 @@ namespace Zalrafen.Remoting4.Templates
 
         public IDataStorage GetDataStorage() => storage;
 
-        public TemplateData Clone()
-        {
-            var c = new TemplateData(DataModel, Template);
-            Copy(storage, c.storage);
-            return c;
-        }
+        public TemplateData Clone() => Clone(true);
+
+        public virtual TemplateData Clone(bool withSubObjects) => new TemplateData(this, withSubObjects, true);
 
         static void Copy(DataStorage from, DataStorage to)
         {

@@ -759,7 +759,16 @@ public enum SolbeDoremotingError
 	InvalidPort = 4,
 	SceneNotFound = 5,
 	SceneDisposed = 6,
-	InvalidOperation = 7
+	InvalidOperation = 7,
+	Unspecific = 8,
+	ReadOnlyViolation = 9,
+	ProjectItemReadOnly = 10,
+	Value = 11,
+	Argument = 12,
+	NotOpen = 13,
+	NotConnected = 14,
+	UnknownID = 15,
+	PortVerify = 16
 }
 
 [Serializable] public class SolbeDoremotingException : Exception
@@ -779,7 +788,16 @@ public enum SolbeDoremotingError
 		"Invalid Port",
 		"Invalid Scene",
 		"Scene Disposed",
-		"Invalide Operation"
+		"Invalide Operation",
+		"Unspecific error",
+		"Read-only violation",
+		"Project item is read-only",
+		"Invalid value",
+		"Invalid argument",
+		"Not open",
+		"Not connected",
+		"Unknown ID",
+		"Port verification failed"
 	};
 
 	private static string GetMessage(SolbeDoremotingError error)
@@ -798,6 +816,11 @@ public enum SolbeDoremotingError
 	}
 	
 	public SolbeDoremotingException(SolbeDoremotingError error, string msg) : base(msg+": "+GetMessage(error))
+	{
+		this.error = error;
+	}
+
+	public SolbeDoremotingException(SolbeDoremotingError error, Exception innerException) : base(GetMessage(error), innerException)
 	{
 		this.error = error;
 	}

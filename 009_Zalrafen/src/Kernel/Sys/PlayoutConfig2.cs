@@ -9,9 +9,8 @@ using Zalrafen.Kernel.IO;
 namespace Zalrafen.Kernel.Sys
 {
 	using Remoting2;
-	using CModel.VCommonRemoting2.Renderer;
 	using static Zalrafen.Video.VideoPipe;
-	using Zalrafen.Kernel.CModel.VCommonRemoting2;
+	using static Zalrafen.Kernel.CModel.VCommonRemoting2;
 
 	public class PlayoutConfig2 : IVSerializable
 	{
@@ -150,8 +149,8 @@ namespace Zalrafen.Kernel.Sys
 
 			// The default size follows the current project format, so ProjectFile.Config must be
 			// available when an instance is built or deserialized.
-			this.ImageWidth = (UInt32)ProjectFile.Config.Format.Width;
-			this.ImageHeight = (UInt32)ProjectFile.Config.Format.Height;
+			this.ImageWidth = (UInt32)Renderer.ProjectFile.Config.Format.Width;
+			this.ImageHeight = (UInt32)Renderer.ProjectFile.Config.Format.Height;
 
 
 			this.WriteAudio = false;
@@ -160,7 +159,7 @@ namespace Zalrafen.Kernel.Sys
 			this.Use16Bit = false;
 
 			this.BaseFilename = "Zalrafen";
-			this.OutputFolder = UriManager.GetLocalFSPathUnchecked(UriEx.FromDataPool(DataPoolEx.Output2,"RenderToDisk"));
+			this.OutputFolder = Renderer.UriManager.GetLocalFSPathUnchecked(UriEx.FromDataPool(DataPoolEx.Output2,"RenderToDisk"));
 		}
 
 		#endregion

@@ -19,6 +19,8 @@ using Zalrafen.Remoting2.Scheduling;
 
 namespace Zalrafen.Kernel.Sys
 {
+    using Animation = Zalrafen.Kernel.Animation.Animation;
+
     /// <summary>
     /// Project-wide data channels, which remote clients read and set through a scheduler that runs
     /// them on the render frame.
@@ -55,7 +57,7 @@ namespace Zalrafen.Kernel.Sys
                     {
                         using (var sw = new System.IO.StringWriter())
                         {
-                            System.Windows.Markup.XamlWriter.Save(this.dataModel, sw);
+                            System.Xaml.XamlServices.Save(sw, this.dataModel);
                             this.dataModelXml = sw.ToString();
                         }
                     }

@@ -44,6 +44,24 @@ namespace Zalrafen.Kernel.Sys
         AnimationStateChanged = 11,
         PipeIndiciesChanged = 12,
         SceneModelUpdated = 13,
+        SceneLoaded = 14,
+        SceneDisposing = 15,
+        SceneDisposed = 16,
+        SceneUnused = 17,
+        PortAcquired = 18,
+        PortReleased = 19,
+        SceneUserAdded = 20,
+        SceneUserRemoved = 21,
+        LayerShowing = 22,
+        LayerShown = 23,
+        LayerHiding = 24,
+        LayerHidden = 25,
+        MethodCall = 26,
+        EventCall = 27,
+        LifecycleStarting = 28,
+        LifecycleStarted = 29,
+        TrackingError = 30,
+        TrackingStatistic = 31,
     }
 
     public delegate void SceneStatusChangedEventHandler(ISceneHandle scene);
@@ -59,6 +77,7 @@ namespace Zalrafen.Kernel.Sys
         Renderer = 1 << 4,
         Port = 1 << 5,
         Tester = 1 << 6,
+        DesignerThumbnailRenderer = 1 << 7,
         /// <summary>
         /// Any is 255 and covers the low eight bits, more than the seven flags defined here, so new
         /// flags up to bit 7 already count as Any.

@@ -28,6 +28,8 @@ namespace Zalrafen.Kernel.Sys.Matrox
 		InterlacedFieldsInAFrame = 3,
 		ProgressiveFrame = 4,
 		BackToBackFieldsInAFrame = 5,
+		/// <summary>Both fields held in one frame buffer.</summary>
+		FirstAndSecondField = InterlacedFieldsInAFrame,
 	}
 
 	public enum ScanMode

@@ -20,13 +20,23 @@ namespace Zalrafen.Kernel.Sys.Matrox {
 	[System.FlagsAttribute()]
 	public enum GenlockSource : int {
 		
+		None = 0,
+		
 		Internal = 1,
 		
 		BlackBurst = 2,
 		
+		AnalogBlackBurst = BlackBurst,
+		
 		SDIVideoA = 4,
 		
 		SDIVideoB = 5,
+		
+		AnalogHighBandTriLevel = 8,
+		
+		HDSync = 16,
+		
+		WordClockTTLplus1 = 32,
 	}
 	
 	/// <summary>
