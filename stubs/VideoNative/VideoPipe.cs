@@ -222,6 +222,7 @@ namespace Zalrafen.Video
             public bool IsOutputNull { get; set; }
             public bool IsOutputR2D => Master.Vendor == VendorIdEnum.VirtualDeviceR2D;
             public bool DirectX_FrameLock { get; set; }
+            public bool DirectX_VirtualFullscreen { get; set; }
             public Zalrafen.Config.AVConfigFile.CMultisampling Multisampling { get; set; }
             public bool IsTracking => false;
             public bool IsHmd => false;
@@ -280,6 +281,11 @@ namespace Zalrafen.Video
         public StreamInfo TrackingStream { get; private set; }
         public Rate GlobalRate { get; private set; } = new Rate(50, 1);
         public int FrameRateMultiplier => 1;
+        /// <summary>Speakers of the audio output; stereo without an audio board.</summary>
+        public int AudioSpeakers => 2;
+        /// <summary>No live video output device.</summary>
+        public string LiveVideoDevice => null;
+        public int LiveVideoOutput => 0;
         public int ActivePipes => Math.Max(1, VideoOutputStreams.Count);
         public event EventHandler SettingChanged;
 
@@ -361,11 +367,17 @@ namespace Zalrafen.Video
             public static int OpenVrGetTrackingVendor() => (int)TrackingVendorEnum.Unknown;
             public static void AudioSyncPoint() { }
         }
-        /// <summary>No writer: render-to-disk never starts.</summary>
-        public static int StartR2D(int handle, string path, long start, long frames, long frameStart, bool keepAlpha, bool writeAudio, Zalrafen.Kernel.Sys.PlayoutImageFormat format, bool overwrite, uint flags) => -1;
-        public static void StopR2D(int handle) { }
+        static readonly HashSet<int> runningR2D = new HashSet<int>();
+        /// <summary>Marks the stream's writer running; there is no encoder, so no file is written.</summary>
+        public static int StartR2D(int handle, string path, long start, long frames, long frameStart, bool keepAlpha, bool writeAudio, Zalrafen.Kernel.Sys.PlayoutImageFormat format, bool overwrite, uint flags)
+        {
+            lock (runningR2D) runningR2D.Add(handle);
+            return 0;
+        }
+        public static void StopR2D(int handle) { lock (runningR2D) runningR2D.Remove(handle); }
+        public static bool IsR2DRunning(int handle) { lock (runningR2D) return runningR2D.Contains(handle); }
         public static bool GetR2DStatistic(int handle, ref Tuple<long, float, float, float> stats) { stats = Tuple.Create(0L, 0f, 0f, 0f); return false; }
-        public static bool CheckRenderToDiskError(int handle) => true;
+        public static bool CheckRenderToDiskError(int handle) => false;
         public static float DecibelToLinear(float db) => (float)Math.Pow(10.0, db / 20.0);
         /// <summary>The 2x2 stereo matrix for a volume and a balance (-1 left … 1 right).</summary>
         public static void CalcAudioMatrix(float volume, float balance, AudioMatrixFlags flags, out float v00, out float v01, out float v10, out float v11)

@@ -11,6 +11,7 @@ namespace Zalrafen.Config
 	[XmlRoot("MachineConfig")]
 	public partial class MachineConfigFile
 	{
+		public CTiming Timing { get; set; } = new CTiming();
 		public CCulture Culture { get; set; } = new CCulture();
 		public CInteraction Interaction { get; set; } = new CInteraction();
 		public CRemoting Remoting { get; set; } = new CRemoting();
@@ -38,6 +39,12 @@ namespace Zalrafen.Config
 			Port("OSC out", Remoting.OSC.Enabled && Remoting.OSC.OutEnabled, Remoting.OSC.OutPort);
 			Port("Input broadcast", Interaction.Network.BroadcastInputStreamEnabled, Interaction.Network.BroadcastPort);
 			return issues;
+		}
+
+		public partial class CTiming
+		{
+			/// <summary>Machines of a group run on the shared cluster clock.</summary>
+			public bool EnableClusterClock { get; set; }
 		}
 
 		public class CCulture

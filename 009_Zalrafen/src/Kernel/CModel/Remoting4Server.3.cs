@@ -20,7 +20,6 @@ using Zalrafen.Kernel.Tools;
 using Zalrafen.Remoting2;
 using Zalrafen.Remoting2.Scheduling;
 using Zalrafen.Remoting4;
-using Zalrafen.Testing;
 using Zalrafen.Utilities;
 
 using Timer = System.Timers.Timer;

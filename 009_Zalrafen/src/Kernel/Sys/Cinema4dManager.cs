@@ -1386,6 +1386,9 @@ namespace Zalrafen.Kernel.Sys
         }
         #endregion process splines
 
+        /// <summary>The raw module through which Cinema 4D sends geometry, textures and animations.</summary>
+        internal static IRawModule CreateRawModule() => new Cinema4dRawModule();
+
         private partial class Cinema4dRawModule : IRawModule
         {
             byte[] emptyArray = new byte[0];

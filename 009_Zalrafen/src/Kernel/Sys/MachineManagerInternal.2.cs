@@ -10,10 +10,8 @@ using Zalrafen.RenderSetup;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Utilities;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Testing;
 using Zalrafen.Remoting4;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Web;
 using Zalrafen.License.Flow;
 
 using D3D9 = SlimDX.Direct3D9;
@@ -122,7 +120,7 @@ namespace Zalrafen.Kernel.Sys
         {
             get
             {
-                return Zalrafen.Kernel.Runlevel.Device | Zalrafen.Kernel.Runlevel.Resource;
+                return Runlevel.Device | Runlevel.Resource;
             }
         }
 
@@ -238,13 +236,13 @@ namespace Zalrafen.Kernel.Sys
 
                 Comp.PerfMon.Exit();
 
-                Zalrafen.Kernel.Runlevels.SetRunlevel(Zalrafen.Kernel.Runlevel.Initial);
+                Runlevels.SetRunlevel(Runlevel.Initial);
 
                 if (altonaLite != null)
                     altonaLite.Dispose();
                 altonaLite = null;
 
-                Zalrafen.Kernel.Runlevels.UnRegister(this);
+                Runlevels.UnRegister(this);
             }
 
             base.Dispose(disposing);
@@ -636,7 +634,7 @@ namespace Zalrafen.Kernel.Sys
             }
         }
 
-        private void SetRSOverride(string value, bool doNotKeepLayoutScene, bool fullPath = false)
+        private void SetRSOverride(string value, bool doNotKeepLayoutScene = false, bool fullPath = false)
         {            
             string preValue = rsOverride;
 

@@ -22,7 +22,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.License.Flow;
 using Zalrafen.RenderSetup;
-using Zalrafen.Testing;
 using Zalrafen.Text;
 using Zalrafen.Utilities;
 using Zalrafen.Video;
