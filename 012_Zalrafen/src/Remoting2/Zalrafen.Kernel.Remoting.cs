@@ -743,6 +743,17 @@ namespace Zalrafen.Remoting2 {
 	Disposed = 0x80000000 | 0x00010000,
 	LoadFailed = 0x80000000 | 0x00020000,
 
+	// The names the kernel's scene handling (009 Kernel/Sys) uses: the deserialized (loaded) and
+	// the validated bit, the validation progress in the low byte, a scene being loaded or released,
+	// and the error states.
+	Deserialized = Loaded,
+	ValidateDone = 0x200,
+	ValidateStepMask = ProgressMask,
+	Busy = 0x400,
+	Error = 0x80000000,
+	ErrorLoad = LoadFailed,
+	DeserializeFailed = 0x80000000 | 0x00040000,
+
 	// The names the Presenter (020) uses: load progress, loaded bit, and loaded and validated.
 	PIPELINE_PROGRESS = ProgressMask,
 	LOADED = Loaded,
@@ -759,7 +770,18 @@ public enum SolbeDoremotingError
 	InvalidPort = 4,
 	SceneNotFound = 5,
 	SceneDisposed = 6,
-	InvalidOperation = 7
+	InvalidOperation = 7,
+	// Used by the kernel's scene handling (009 Kernel/Sys).
+	UnsupportedBySceneObject = 8,
+	SceneDeleted = 9,
+	UnexpectedException = 10,
+	Unknown = 11,
+	NotFound = 12,
+	NullReference = 13,
+	InvalidScene = 14,
+	LoadFailed = 15,
+	InternalException = 16,
+	InstanceMissing = 17
 }
 
 [Serializable] public class SolbeDoremotingException : Exception
@@ -779,7 +801,17 @@ public enum SolbeDoremotingError
 		"Invalid Port",
 		"Invalid Scene",
 		"Scene Disposed",
-		"Invalide Operation"
+		"Invalide Operation",
+		"Not supported by the scene object",
+		"Scene deleted",
+		"Unexpected exception",
+		"Unknown",
+		"Not found",
+		"Null reference",
+		"Invalid Scene",
+		"Load failed",
+		"Internal exception",
+		"Instance missing"
 	};
 
 	private static string GetMessage(SolbeDoremotingError error)
@@ -798,6 +830,11 @@ public enum SolbeDoremotingError
 	}
 	
 	public SolbeDoremotingException(SolbeDoremotingError error, string msg) : base(msg+": "+GetMessage(error))
+	{
+		this.error = error;
+	}
+
+	public SolbeDoremotingException(SolbeDoremotingError error, Exception inner) : base(GetMessage(error), inner)
 	{
 		this.error = error;
 	}

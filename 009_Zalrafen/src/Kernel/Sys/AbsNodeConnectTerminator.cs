@@ -10,6 +10,7 @@ using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Sys;
 using Viewport = Zalrafen.Kernel.Engine.Viewport;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Kernel.Sys
 {

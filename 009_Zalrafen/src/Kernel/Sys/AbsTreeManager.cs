@@ -2,10 +2,6 @@ using System.Collections.Generic;
 using System;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Math;
-using Zalrafen.Kernel.Mesh;
-using Zalrafen.Kernel.Shapes;
-using Zalrafen.Kernel.Shapes.Generators;
 
 namespace Zalrafen.Kernel.Sys {
     //

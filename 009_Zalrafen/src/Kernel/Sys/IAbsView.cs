@@ -3,6 +3,7 @@ namespace Zalrafen.Kernel.Sys
   using SlimDX;
   using Zalrafen.Kernel.Gfx;
   using Zalrafen.Kernel.Engine;
+  using Vector3 = SlimDX.Vector3;
 
   public interface IAbsView : IAbsBaseExt
   {

@@ -5,6 +5,7 @@ using SlimDX;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Kernel.Sys
 {

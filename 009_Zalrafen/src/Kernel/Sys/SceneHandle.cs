@@ -698,7 +698,7 @@ namespace Zalrafen.Kernel.Sys
         var ports = scene.ScenePorts;
         // Each port's scheduler gets the same frame time, which keeps nested scenes in step with
         // this one.
-        for (int i=0, n=ports.Count; i<n; i++) (ports[i] as CModel.IScenePort).Scheduler.Process((long)time);
+        for (int i=0, n=ports.Count; i<n; i++) (ports[i] as IScenePort).Scheduler.Process((long)time);
       }
 
       base.ProcessScheduledCommands(time);
@@ -1450,10 +1450,10 @@ namespace Zalrafen.Kernel.Sys
       protected override void ExecuteCommand(ulong time, ISchedulerCallbacks schedulerCallbacks)
       {
         THIS.CheckInstance();
-        CModel.IScenePort spo = null; 
+        IScenePort spo = null; 
         try 
         { 
-          spo = (CModel.IScenePort)THIS.Scene.ScenePorts[port]; 
+          spo = (IScenePort)THIS.Scene.ScenePorts[port]; 
         }
         catch
         { 
@@ -1494,7 +1494,7 @@ namespace Zalrafen.Kernel.Sys
         THIS.CheckInstance();
         try
         {
-          var porto = (CModel.IScenePort)THIS.Scene.ScenePorts[port];
+          var porto = (IScenePort)THIS.Scene.ScenePorts[port];
           // The port is only touched when the state really changes, so repeated requests are
           // cheap.
           if (active != porto.Active)
@@ -1784,10 +1784,10 @@ namespace Zalrafen.Kernel.Sys
           // this scene in legacy mode.
           if (this.template != null)
           {
-            CModel.IScenePort sp = null; 
+            IScenePort sp = null; 
             try 
             {
-              sp = (CModel.IScenePort)THIS.Scene.ScenePorts[port];
+              sp = (IScenePort)THIS.Scene.ScenePorts[port];
             }
             catch 
             { 

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
+using Zalrafen.Kernel.Layers;
 
 namespace Zalrafen.Kernel.Sys
 {
@@ -12,10 +15,10 @@ namespace Zalrafen.Kernel.Sys
 	/// top), the queue of fired events and called methods, and the phases a frame runs through
 	/// (reset, generate values, validate, render).
 	/// </summary>
-	public class VModule : VSite, IRenderItem
+	public class VModule : VSite, IRenderItem, IInputEventReceiver
 	{
 		private VModuleMainContainer mainContainer;
-		private ValidationHelper validationHelper;
+		protected ValidationHelper validationHelper;
 		private bool isActivated;
 
 		private struct QueuedCall
@@ -37,6 +40,7 @@ namespace Zalrafen.Kernel.Sys
 
 		public VModule()
 		{
+			HookComponents();
 			mainContainer = new VModuleMainContainer(this, "Main");
 		}
 
@@ -177,6 +181,285 @@ namespace Zalrafen.Kernel.Sys
 			}
 		}
 
+		#region Component lists
+
+		[NonSerialized]
+		private VComponentList scenePorts = new VComponentList(false);
+		[NonSerialized]
+		private VComponentList uriLoaders = new VComponentList(false);
+		[NonSerialized]
+		private VComponentList hookedComponents;
+
+		/// <summary>The scene ports of the module, in the order of their ordinals.</summary>
+		public VComponentList ScenePorts { get { return scenePorts; } }
+
+		/// <summary>The components that load files (IUriLoader).</summary>
+		public VComponentList UriLoaders { get { return uriLoaders; } }
+
+		/// <summary>Keeps ScenePorts and UriLoaders in step with the components of the site.</summary>
+		private void HookComponents()
+		{
+			if (hookedComponents == Components) return;
+			if (hookedComponents != null)
+			{
+				hookedComponents.ItemAdded -= Components_ItemAdded;
+				hookedComponents.ItemRemoved -= Components_ItemRemoved;
+			}
+			hookedComponents = Components;
+			if (hookedComponents == null) return;
+			hookedComponents.ItemAdded += Components_ItemAdded;
+			hookedComponents.ItemRemoved += Components_ItemRemoved;
+			foreach (VComponent c in hookedComponents.ToArray())
+				Components_ItemAdded(hookedComponents, c);
+		}
+
+		private void Components_ItemAdded(VComponentList list, VComponent item)
+		{
+			if (item is IScenePort && !scenePorts.Contains(item)) scenePorts.Add(item);
+			if (item is IUriLoader && !uriLoaders.Contains(item)) uriLoaders.Add(item);
+		}
+
+		private void Components_ItemRemoved(VComponentList list, VComponent item)
+		{
+			scenePorts.Remove(item);
+			uriLoaders.Remove(item);
+		}
+
+		/// <summary>Raised when the externalized (published) members of the module changed.</summary>
+		public event EventHandler ExternalsModified;
+
+		public void OnExternalsModified()
+		{
+			ExternalsModified?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>Whether the module runs in the designer.</summary>
+		public bool DesignMode { get { return VRenderer.DesignMode; } }
+
+		/// <summary>Whether a component of the module depends on bounding boxes.</summary>
+		public bool BBDependantExists
+		{
+			get
+			{
+				foreach (VComponent c in Components)
+					if (c is IBoundingBoxDependant && !c.IsDisposed) return true;
+				return false;
+			}
+		}
+
+		/// <summary>The bounding box validations the components of the module need.</summary>
+		public AbsBBValidationType BBDependantType
+		{
+			get
+			{
+				AbsBBValidationType t = AbsBBValidationType.None;
+				foreach (VComponent c in Components)
+				{
+					var d = c as IBoundingBoxDependant;
+					if (d != null && !c.IsDisposed) t |= d.GetBBValidationType();
+				}
+				return t;
+			}
+		}
+
+		/// <summary>The context under which IUriLoader.GetURIs is asked for the files to optimize.</summary>
+		public static readonly object OptimizationContext = new object();
+
+		/// <summary>The file of <paramref name="uri"/> to optimize, bound or not; null without one.</summary>
+		public static Uri[] OptimizeUriLoader(VUri uri)
+		{
+			if (uri == null || uri.Value == null) return null;
+			return new Uri[] { uri.Value };
+		}
+
+		#endregion
+
+		#region Abs trees
+
+		[NonSerialized]
+		private AbsTreeManager absTreeManager;
+		[NonSerialized]
+		private AbsTree absTree;
+		[NonSerialized]
+		private AbsRootNode absRootNode;
+		[NonSerialized]
+		private uint generation;
+		[NonSerialized]
+		internal bool moduleValidated;
+
+		/// <summary>The pool of abs trees of this module, one for each place that shows it.</summary>
+		public AbsTreeManager AbsTreeManager
+		{
+			get
+			{
+				if (absTreeManager == null && !IsDisposed && !IsDisposing)
+					absTreeManager = new AbsTreeManager(this);
+				return absTreeManager;
+			}
+		}
+
+		/// <summary>The root of the module's own tree (a layout scene renders it itself); null without one.</summary>
+		public AbsRootNode AbsRootNode { get { return absRootNode; } }
+
+		/// <summary>The module's own tree; null without one.</summary>
+		public AbsTree AbsTree { get { return absTree; } }
+
+		/// <summary>The 3D layer a scene port extends its parent's hierarchy into, while connected so.</summary>
+		public Layer3D TreeExtensionPoint { get; set; }
+
+		/// <summary>Set while validating when the structure the trees were scanned from changed.</summary>
+		public bool RebuildAbsTreeDueValidation { get; set; }
+
+		/// <summary>Counts the changes of the module's structure.</summary>
+		public uint Generation { get { return generation; } }
+
+		/// <summary>Builds the module's own tree, whose root sets up the render pipe (layout scenes).</summary>
+		public void CreateLayoutSceneAbsTree()
+		{
+			if (absRootNode == null) absRootNode = new AbsRootNode();
+			if (absTree == null) absTree = new AbsTree(this, absRootNode);
+			else absTree.RecreateAbsTree(this, absRootNode, absTree.BBValidationType);
+			if (isActivated) absTree.ActivateRenderSetup(PipeIndex);
+		}
+
+		/// <summary>
+		/// Takes a free tree of the pool as the module's own tree; with <paramref name="validate"/>
+		/// it is validated at once.
+		/// </summary>
+		public void TransfereAbsTreeFromManager(bool validate)
+		{
+			AbsTreeManager m = AbsTreeManager;
+			if (m == null) return;
+			if (absTree != null && isActivated) absTree.DeactivateRenderSetup();
+			absTree = m.GetTreeForTransfere(DesignMode ? AbsBBValidationType.All : AbsBBValidationType.Runtime);
+			absRootNode = absTree.RootNode as AbsRootNode;
+			if (validate && renderer != null) absTree.ValidateAbs(renderer, renderer.Device);
+		}
+
+		/// <summary>The number of items a validation of the module goes through.</summary>
+		public int GetNumberOfValidationItems()
+		{
+			return Components.Count;
+		}
+
+		/// <summary>The structure changed: the trees are scanned again.</summary>
+		public override void InvalidateModel()
+		{
+			base.InvalidateModel();
+			if (IsDisposing || IsDisposed) return;
+			RebuildAbsTrees();
+		}
+
+		private void RebuildAbsTrees()
+		{
+			generation++;
+			if (absTreeManager != null) absTreeManager.NotifyModuleChanged();
+			if (absTree != null && absRootNode != null) absTree.RecreateAbsTree(this, absRootNode, absTree.BBValidationType);
+		}
+
+		#endregion
+
+		#region Performance log
+
+		private class PerfEntry
+		{
+			public long Ticks;
+			public long RenderTicks;
+			public int Count;
+		}
+
+		[NonSerialized]
+		private Dictionary<object, PerfEntry> perfLog;
+		[NonSerialized]
+		private Stopwatch perfWatch;
+		[NonSerialized]
+		private int perfFramesToLog, perfFramesLogged;
+		[NonSerialized]
+		private bool perfLogEnabled;
+
+		/// <summary>Prepares the log for <paramref name="framesToLog"/> frames (used in auto mode).</summary>
+		public void PerfLogInitialize(int framesToLog)
+		{
+			perfFramesToLog = framesToLog;
+			perfFramesLogged = 0;
+			perfLog = new Dictionary<object, PerfEntry>();
+			perfWatch = new Stopwatch();
+		}
+
+		public void PerfLogEnable()
+		{
+			if (perfLog == null) PerfLogInitialize(60);
+			perfLogEnabled = true;
+		}
+
+		public void PerfLogDisable()
+		{
+			perfLogEnabled = false;
+		}
+
+		public void PerfLogReset()
+		{
+			if (perfLog != null) perfLog.Clear();
+			perfFramesLogged = 0;
+		}
+
+		/// <summary>In auto mode the log runs for the initialized number of frames, then stops.</summary>
+		public bool PerfLogAutoMode { get; set; }
+
+		/// <summary>The time logged for <paramref name="o"/> in milliseconds (validation and render).</summary>
+		public double PerfLogGetMilliseconds(object o)
+		{
+			PerfEntry e;
+			if (perfLog == null || o == null || !perfLog.TryGetValue(o, out e)) return 0;
+			return (e.Ticks + e.RenderTicks) * 1000.0 / Stopwatch.Frequency;
+		}
+
+		public void PerfMeasureStart(VRenderer renderer)
+		{
+			if (!perfLogEnabled && !PerfLogAutoMode) return;
+			if (perfWatch == null) PerfLogInitialize(60);
+			perfWatch.Restart();
+		}
+
+		/// <summary>Charges the time since PerfMeasureStart to <paramref name="o"/>, as rendering or validation.</summary>
+		public void PerfMeasureStopH(object o, bool render)
+		{
+			if (perfWatch == null || !perfWatch.IsRunning) return;
+			perfWatch.Stop();
+			if (o == null) return;
+			PerfEntry e;
+			if (!perfLog.TryGetValue(o, out e)) perfLog[o] = e = new PerfEntry();
+			if (render) e.RenderTicks += perfWatch.ElapsedTicks; else e.Ticks += perfWatch.ElapsedTicks;
+			e.Count++;
+		}
+
+		private void PerfLogFrameDone()
+		{
+			if (!PerfLogAutoMode || perfFramesToLog <= 0) return;
+			if (++perfFramesLogged >= perfFramesToLog)
+			{
+				PerfLogAutoMode = false;
+				perfLogEnabled = false;
+			}
+		}
+
+		#endregion
+
+		#region Input
+
+		/// <summary>Hands the input event to the components of the module until one takes it.</summary>
+		public virtual bool OnInputEvent(VRenderer renderer, VDevice device, EventAtom atom)
+		{
+			foreach (VComponent c in Components.ToArray())
+			{
+				var r = c as IInputEventReceiver;
+				if (r != null && !c.IsDisposed && r.OnInputEvent(renderer, device, atom)) return true;
+			}
+			return false;
+		}
+
+		#endregion
+
 		#region Phases
 
 		/// <summary>Starts a frame.</summary>
@@ -219,10 +502,20 @@ namespace Zalrafen.Kernel.Sys
 				}
 				if (!any) break;
 			}
+			moduleValidated = true;
+			if (RebuildAbsTreeDueValidation)
+			{
+				RebuildAbsTreeDueValidation = false;
+				RebuildAbsTrees();
+			}
+			if (absTree != null) absTree.ValidateAbs(renderer, device);
 		}
 
+		/// <summary>Renders the module's own tree, if it has one.</summary>
 		public virtual void Phase_Render(VRenderer renderer, VDevice device, VRenderContext context)
 		{
+			if (absRootNode != null) absRootNode.Render(renderer, device, context);
+			PerfLogFrameDone();
 		}
 
 		#endregion
@@ -234,15 +527,31 @@ namespace Zalrafen.Kernel.Sys
 		public virtual void RendererAttached(VRenderer renderer) { this.renderer = renderer; }
 		public virtual void RendererDetached(VRenderer renderer) { if (this.renderer == renderer) this.renderer = null; }
 		public virtual void Activated(VRenderer renderer) { Activated(renderer, 0); }
-		public virtual void Activated(VRenderer renderer, int delay) { isActivated = true; }
-		public virtual void Deactivated(VRenderer renderer) { isActivated = false; }
+		public virtual void Activated(VRenderer renderer, int delay)
+		{
+			isActivated = true;
+			if (absTree != null) absTree.ActivateRenderSetup(PipeIndex);
+		}
+		public virtual void Deactivated(VRenderer renderer)
+		{
+			isActivated = false;
+			if (absTree != null && absRootNode != null) absTree.DeactivateRenderSetup();
+		}
 		public virtual void DeviceCreated(VRenderer renderer, VDevice device) { }
 		public virtual void DeviceDestroying(VRenderer renderer, VDevice device) { }
 		public virtual void DeviceLost(VRenderer renderer, VDevice device) { }
 		public virtual void DeviceReset(VRenderer renderer, VDevice device) { Invalidate(); }
 		public virtual void SetSelectedComponents(IVComponent[] components) { }
 		public virtual VLink[] DirectSelectedLinks { set { } }
-		public virtual void PipeIndexChanged(int? newPipeIndex) { PipeIndex = newPipeIndex; }
+		public virtual void PipeIndexChanged(int? newPipeIndex)
+		{
+			PipeIndex = newPipeIndex;
+			if (isActivated && absTree != null && absRootNode != null)
+			{
+				absTree.DeactivateRenderSetup();
+				absTree.ActivateRenderSetup(newPipeIndex);
+			}
+		}
 		public virtual void Connected() { }
 		public virtual void Disconnected() { }
 
@@ -260,16 +569,40 @@ namespace Zalrafen.Kernel.Sys
 		protected override void Serialize(ISerializer serializer, StreamingContext context)
 		{
 			base.Serialize(serializer, context);
-			serializer.WriteVersion(1);
+			serializer.WriteVersion(2);
 			serializer.Write(mainContainer);
+			serializer.Write(scenePorts);
 		}
 
 		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
 		{
 			base.Deserialize(deserializer, context);
-			deserializer.ReadVersion(1);
+			int version = Convert.ToInt32(deserializer.ReadVersion(2));
 			mainContainer = (VModuleMainContainer)deserializer.ReadObject();
 			queue = new List<QueuedCall>();
+			scenePorts = version >= 2 ? (VComponentList)deserializer.ReadObject() : new VComponentList(false);
+			uriLoaders = new VComponentList(false);
+			hookedComponents = null;
+		}
+
+		/// <summary>The component lists are complete now: ScenePorts and UriLoaders follow them again.</summary>
+		protected override void OnFinalDeserialization(object sender, StreamingContext context)
+		{
+			base.OnFinalDeserialization(sender, context);
+			HookComponents();
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				if (absTree != null && isActivated && absRootNode != null) absTree.DeactivateRenderSetup();
+				if (absTreeManager != null) absTreeManager.Dispose();
+				absTreeManager = null;
+				absTree = null;
+				absRootNode = null;
+			}
+			base.Dispose(disposing);
 		}
 
 		#endregion

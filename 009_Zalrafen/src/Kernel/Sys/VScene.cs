@@ -666,6 +666,41 @@ namespace Zalrafen.Kernel.Sys
             }
         }
 
+        /// <summary>Raised when the scene's components changed (the site's model was modified).</summary>
+        public event EventHandler SiteModified
+        {
+            add { ModelModified += value; }
+            remove { ModelModified -= value; }
+        }
+
+        private readonly object internalValidationLock = new object();
+
+        /// <summary>Serializes the validations of this scene.</summary>
+        internal object InternalValidationLock { get { return internalValidationLock; } }
+
+        /// <summary>The files the scene's components load, for publishing or packing.</summary>
+        public UriCollection GetUriCollection(UriManager uriManager, object context)
+        {
+            return new UriCollection(uriManager, UriLoaders, context);
+        }
+
+        /// <summary>
+        /// The components below <paramref name="container"/> whose class is marked legacy in the
+        /// meta data, also those inside nested containers unless <paramref name="onlyDirectChildren"/>.
+        /// </summary>
+        public IEnumerable<VComponent> GetLegacyComponents(IVContainer container, bool onlyDirectChildren)
+        {
+            if (container == null) yield break;
+            foreach (VComponent c in container.Components.ToArray())
+            {
+                Zalrafen.Kernel.MetaData.MetaDataItem.LegacyClass lc;
+                if (Zalrafen.Kernel.MetaData.MetaDataManager.TryGetLegacy(c, out lc)) yield return c;
+                IVContainer inner = c as IVContainer;
+                if (!onlyDirectChildren && inner != null)
+                    foreach (VComponent n in GetLegacyComponents(inner, false)) yield return n;
+            }
+        }
+
         internal VComponent GetNodeByGUID(Guid guid)
         {
             // Components are scanned linearly, and the first whose ID matches wins.

@@ -1,0 +1,63 @@
+// The render setup flags: which parts of the projection, view and viewport an abs node may set,
+// and how the renderer applies its setup. The scene tree (IAbsView, IAbsProjection, IAbsRenderSetup)
+// and the render setup code name it in Zalrafen.Kernel.Gfx.
+using System;
+
+namespace Zalrafen.Kernel.Gfx
+{
+	[Flags]
+	public enum RenderSetupManipulator : long
+	{
+		None = 0,
+		Ignore = 1L << 0,
+		AllOff = 1L << 1,
+		Transformation = 1L << 2,
+		ZFunction = 1L << 3,
+		Texture = 1L << 4,
+		AlwaysUnmanipulated = 1L << 5,
+		Valid = 1L << 6,
+		Scene = 1L << 7,
+		BaseProjection = 1L << 8,
+		ProjectionMach = 1L << 9,
+		BaseView = 1L << 10,
+		ProjectionModifiers = 1L << 11,
+		Layout = 1L << 12,
+		Viewport = 1L << 13,
+		Managed = 1L << 14,
+		InViewportCluster = 1L << 15,
+		ApplyVirtualColor = 1L << 16,
+		FrustumCulling = 1L << 17,
+		Projection = 1L << 18,
+		View = 1L << 19,
+		CommitOnlySetup = 1L << 20,
+		DoNotCommit = 1L << 21,
+		FirstPass = 1L << 22,
+		ProjectionMatrix = 1L << 23,
+		ViewMatrix = 1L << 24,
+		ViewCamera = 1L << 25,
+		Use = 1L << 26,
+		UseInRenderGuiViewport = 1L << 27,
+		ForceRenderSetup = 1L << 28,
+		UseNothing = 1L << 29,
+		UseOwnRenderSetup = 1L << 30,
+		InProvidedFullscreenRenderSetup = 1L << 31,
+		InProvidedRenderSetup = 1L << 32,
+		Default = 1L << 33,
+		Ortho = 1L << 34,
+		AllowProjection = 1L << 35,
+		NULL = 1L << 36,
+		Rotate = 1L << 37,
+		PipeMode = 1L << 38,
+		SubViewport = 1L << 39,
+		ExceptPipeMode = 1L << 40,
+		ExcludeSetup = 1L << 41,
+		PrimaryProjection = 1L << 42,
+		INTERN = 1L << 43,
+		RenderSetupForced = 1L << 44,
+		UseCache = 1L << 45,
+		WithoutAll = 1L << 46,
+		UseSceneProjection = 1L << 47,
+		Fake = 1L << 48,
+		NoRenderSetup = 1L << 49,
+	}
+}
