@@ -1275,6 +1275,17 @@ namespace Zalrafen.Kernel.Sys
         this.AsyncHandler = asyncHandler;
       }
 
+      /// <summary>A threaded command marks its scene busy while it works on it.</summary>
+      protected void BeginExecuting()
+      {
+        lock (THIS) THIS.SceneStatus = THIS.SceneStatus | SceneStatus.Busy;
+      }
+
+      protected void EndExecuting()
+      {
+        lock (THIS) THIS.SceneStatus = THIS.SceneStatus & ~SceneStatus.Busy;
+      }
+
       public override void NotifyLateExecution(ulong latency)
       {
         if (VLog.IsDebugLevel)
