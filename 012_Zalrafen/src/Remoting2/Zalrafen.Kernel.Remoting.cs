@@ -195,6 +195,16 @@ public enum ExternalType : byte
 	PropertyWrite = Property,
 	PropertyRead = PropertyReadOnly,
 	Callback = Event,
+
+	// The names the kernel's SceneHandle (009) uses: a writable item is a Value, a read-only one an
+	// Expression; Generic is a property of any other value type.
+	Value = Property,
+	Expression = PropertyReadOnly,
+	Int = Integer,
+	Bool = Boolean,
+	URL = AssetURI,
+	Enum = Enumeration,
+	Generic = 0x08,
 }
 
 [System.Serializable] public enum ZalrafenMode

@@ -754,6 +754,34 @@ namespace Zalrafen.Kernel.Sys
         public IAbsRenderSetup RenderSetup;
         public IAbsCamera Camera;
 
+        /// <summary>
+        /// The world matrix of this node if it provides the world, else that of the node that
+        /// provides it (the node a scan peeks from its world stack is the provider itself).
+        /// </summary>
+        public SlimDX.Matrix WorldMatrix
+        {
+            get { IAbsWorld w = this as IAbsWorld; return (w ?? World).WorldMatrix; }
+        }
+
+        /// <summary>The view matrix this node provides, or that of its view provider.</summary>
+        public SlimDX.Matrix ViewMatrix
+        {
+            get { IAbsView v = this as IAbsView; return (v ?? View).ViewMatrix; }
+        }
+
+        /// <summary>The viewport this node provides, or that of its viewport provider.</summary>
+        public Zalrafen.Kernel.Engine.Viewport ViewportD3D
+        {
+            get { IAbsViewport v = this as IAbsViewport; return (v ?? Viewport).ViewportD3D; }
+        }
+
+        /// <summary>The projection this node (or its projection provider) sets, without a device.</summary>
+        public SlimDX.Matrix GetProjectionMatrix()
+        {
+            IAbsProjection p = this as IAbsProjection;
+            return (p ?? Projection).GetProjectionMatrix(null, RenderSetupManipulator.None, null);
+        }
+
 
 
         AbsNodeList _DepWorld;

@@ -8,7 +8,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Xml;
 
 namespace Zalrafen.Kernel.Sys
 {

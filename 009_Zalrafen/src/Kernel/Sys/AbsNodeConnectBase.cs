@@ -6,10 +6,7 @@ using SC     = SlimDX.Color4;
 
 using VDevice       = Zalrafen.Kernel.Gfx.VDevice;
 using VRenderer     = Zalrafen.Kernel.Gfx.VRenderer;
-using GO            = Zalrafen.Kernel.Gfx.VRenderContext.Overrides;
 using VRC           = Zalrafen.Kernel.Gfx.VRenderContext;
-using VC            = Zalrafen.Kernel.Gfx.VC;
-using VA            = Zalrafen.Kernel.Gfx.VA;
 
 namespace Zalrafen.Kernel.Sys {
 	/// <summary>

@@ -5,8 +5,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Trns;
-using Zalrafen.Kernel.Cms;
 
 using Microsoft.Win32;
 

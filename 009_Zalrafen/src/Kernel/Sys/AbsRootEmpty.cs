@@ -8,12 +8,9 @@ using SC     = SlimDX.Color4;
 
 using VDevice       = Zalrafen.Kernel.Gfx.VDevice;
 using VRenderer     = Zalrafen.Kernel.Gfx.VRenderer;
-using GO            = Zalrafen.Kernel.Gfx.VRenderContext.Overrides;
 using VRC           = Zalrafen.Kernel.Gfx.VRenderContext;
-using VC            = Zalrafen.Kernel.Gfx.VC;
-using VA            = Zalrafen.Kernel.Gfx.VA;
 
-using VModule       = Zalrafen.Kernel.CModel.VModule;
+using VModule       = Zalrafen.Kernel.Sys.VModule;
 
 
 namespace Zalrafen.Kernel.Sys

@@ -8,7 +8,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Input;
-using Zalrafen.Kernel.MaterialX;
 
 using System.Runtime.CompilerServices;
 using System.Drawing.Design;

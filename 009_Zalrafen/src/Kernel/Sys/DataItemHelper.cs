@@ -6,7 +6,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Assets;
 using HashSet = System.Collections.Generic.HashSet<object>;
 
 namespace Zalrafen.Kernel.Sys

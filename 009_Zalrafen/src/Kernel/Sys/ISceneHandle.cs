@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zalrafen.Remoting;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Remoting2.Common;
 using System.IO;
@@ -8,8 +7,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.CModel.Xml;
-using Zalrafen.Kernel.Reflection;
 
 namespace Zalrafen.Kernel.Sys
 {

@@ -7,7 +7,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using System.Xml.Serialization;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.CModel.Xml;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Layers;
 
@@ -17,7 +16,6 @@ using Zalrafen.Kernel.Layers;
 
 
 
-using Zalrafen.Kernel.Reflection;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.License;
 using Zalrafen.Kernel.Tools;

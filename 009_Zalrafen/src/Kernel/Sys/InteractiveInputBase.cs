@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
 
-using Zalrafen.Remoting;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Profiling;
 using Zalrafen.Kernel.Gfx;

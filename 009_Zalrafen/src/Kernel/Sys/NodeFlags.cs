@@ -6,16 +6,13 @@ using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Gfx.Shader;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.Layers.Skybox;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Reflection;
 
 
 using System.Xml.Serialization;
 
-using Zalrafen.Kernel.CModel.Xml;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Engine;
 

@@ -1,10 +1,8 @@
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Reflection;
 
 
 using System.Drawing.Design;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.Release;
 using Zalrafen.Testing;
 using System.Xml.Serialization;
 using Zalrafen.Kernel.Gfx;

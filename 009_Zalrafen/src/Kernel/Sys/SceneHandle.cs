@@ -9,7 +9,6 @@ using Zalrafen.Remoting4.SceneModel;
 using Zalrafen.Kernel.Templates;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Remoting4.Templates;
-using Zalrafen.Remoting4.Properties;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Animation;
 using System.Threading;
@@ -369,7 +368,7 @@ namespace Zalrafen.Kernel.Sys
           portSceneID = null;
           if (port is Kernel.CModel.IVComponent)
           {
-            var sc = ((Kernel.CModel.IVComponent)port).Site as Kernel.CModel.VScene;
+            var sc = ((Kernel.CModel.IVComponent)port).Site as VScene;
             if (sc != null && sc.SceneHandle != null)
             {
               portOrdinal = port.Ordinal;
@@ -1897,7 +1896,7 @@ namespace Zalrafen.Kernel.Sys
           else
           {
             Zalrafen.Remoting4.SceneModel.DataItem item;
-            Zalrafen.Remoting4.SceneModel.DataModelHelper dataModelHelper;
+            DataModelHelper dataModelHelper;
             if (Scene.SceneModelHelper.TryResolve(properties[i], out item) && item is Zalrafen.Remoting4.SceneModel.Property)
             {
               try

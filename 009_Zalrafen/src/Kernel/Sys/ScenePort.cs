@@ -13,6 +13,8 @@ using Zalrafen.Kernel.Animation;
 
 
 namespace Zalrafen.Kernel.Sys {
+  // Nodes: the kernel's node resource strings, not the namespace Zalrafen.Kernel.Nodes.
+  using Nodes = Zalrafen.Kernel.MetaData.Nodes;
     [CustomVerbs("Zalrafen.Designer.Wizards.ScenePortCV, Zalrafen.Designer", typeof(ICustomVerbs))]
     [Zalrafen.Kernel.MetaDataAttribute]
     public class ScenePort : ScenePortBase, IUriLoader, IManagedCategories {

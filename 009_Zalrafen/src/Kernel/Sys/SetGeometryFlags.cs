@@ -1,6 +1,5 @@
 using System;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Reflection;
 
 namespace Zalrafen.Kernel.Sys
 {

@@ -5,8 +5,6 @@ using System.Runtime.Serialization;
 using System.IO.Compression;
 
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.CMethod;
-using Zalrafen.Kernel.ToolIf.Sys;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using System.Drawing.Design;

@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Input;
-using Zalrafen.Kernel.Toolbox;
 using Zalrafen.Kernel.CModel;
 
 namespace Zalrafen.Kernel.Sys

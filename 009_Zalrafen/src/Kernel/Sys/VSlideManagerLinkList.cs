@@ -8,6 +8,8 @@ using Zalrafen.Kernel.MetaData;
 
 namespace Zalrafen.Kernel.Sys
 {
+  // Nodes: the kernel's node resource strings, not the namespace Zalrafen.Kernel.Nodes.
+  using Nodes = Zalrafen.Kernel.MetaData.Nodes;
   /// <summary>
   /// Link list for one slide position in a SlideManager; it holds at most one link, and its target
   /// must be an ISlideManagerSlide.

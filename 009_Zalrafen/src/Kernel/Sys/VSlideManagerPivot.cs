@@ -11,6 +11,8 @@ using System.Text;
 
 namespace Zalrafen.Kernel.Sys
 {
+  // Nodes: the kernel's node resource strings, not the namespace Zalrafen.Kernel.Nodes.
+  using Nodes = Zalrafen.Kernel.MetaData.Nodes;
   /// <summary>
   /// Pivot that collects the slides assigned to it and scans them as children of its own node in
   /// the abs tree.

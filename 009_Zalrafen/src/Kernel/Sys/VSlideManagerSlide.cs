@@ -14,6 +14,8 @@ using System.Text;
 
 namespace Zalrafen.Kernel.Sys
 {
+  // Nodes: the kernel's node resource strings, not the namespace Zalrafen.Kernel.Nodes.
+  using Nodes = Zalrafen.Kernel.MetaData.Nodes;
   using Animation = Zalrafen.Kernel.Animation.Animation;
 
   /// <summary>

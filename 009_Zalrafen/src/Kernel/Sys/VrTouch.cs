@@ -1,12 +1,9 @@
 using System.Collections.Generic;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Frm6;
 using System.Runtime.InteropServices;
-using Zalrafen.CLR;
 using System.Xml.Linq;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Log;
 using res = SR;
 using Zalrafen.Kernel.Engine;
 using SlimDX;
