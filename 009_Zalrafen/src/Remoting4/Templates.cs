@@ -295,9 +295,9 @@ namespace Zalrafen.Remoting4.Templates
     }
 
     /// <summary>One step of a take: what it did and how long it plays, in seconds.</summary>
-    public class TakeStep
+    public struct TakeDetails
     {
-        public TakeStep(string message, float duration, bool isError = false) { Message = message; Duration = duration; IsError = isError; }
+        public TakeDetails(string message, float duration, bool isError = false) { Message = message; Duration = duration; IsError = isError; }
         public string Message { get; }
         public float Duration { get; }
         public bool IsError { get; }
@@ -306,7 +306,7 @@ namespace Zalrafen.Remoting4.Templates
     /// <summary>The record of one take (cue, take or release of templates): its steps and errors.</summary>
     public class TakeInfo
     {
-        readonly List<TakeStep> steps = new List<TakeStep>();
+        readonly List<TakeDetails> steps = new List<TakeDetails>();
 
         public TakeInfo() : this(Guid.NewGuid()) { }
         public TakeInfo(Guid id) { ID = id; }
@@ -315,9 +315,9 @@ namespace Zalrafen.Remoting4.Templates
         /// <summary>Free for the caller, e.g. who waits for the take to finish.</summary>
         public object Tag { get; set; }
         public int Count { get { lock (steps) return steps.Count; } }
-        public TakeStep this[int index] { get { lock (steps) return steps[index]; } }
+        public TakeDetails this[int index] { get { lock (steps) return steps[index]; } }
 
-        public void Add(TakeStep step) { lock (steps) steps.Add(step); }
+        public void Add(TakeDetails step) { lock (steps) steps.Add(step); }
 
         public bool HasErrors { get { lock (steps) return steps.Any(s => s.IsError); } }
         public string AllErrors { get { lock (steps) return string.Join(Environment.NewLine, steps.Where(s => s.IsError).Select(s => s.Message)); } }

@@ -15,6 +15,7 @@ using Zalrafen.Kernel.Animation;
 namespace Zalrafen.Kernel.Sys {
   // Nodes: the kernel's node resource strings, not the namespace Zalrafen.Kernel.Nodes.
   using Nodes = Zalrafen.Kernel.MetaData.Nodes;
+  using RenderToDiskState = Zalrafen.Kernel.Gfx.VRender2DiskState;
     [CustomVerbs("Zalrafen.Designer.Wizards.ScenePortCV, Zalrafen.Designer", typeof(ICustomVerbs))]
     [Zalrafen.Kernel.MetaDataAttribute]
     public class ScenePort : ScenePortBase, IUriLoader, IManagedCategories {

@@ -693,7 +693,7 @@ namespace Zalrafen.Kernel.Sys
     /// A null connectNode connects every node; otherwise only that node is connected. The module is
     /// activated in the renderer only when at least one connection exists.
     /// </summary>
-    internal virtual bool ActivateModule(VRenderer renderer, AbsNodeConnect connectNode)
+    internal virtual bool ActivateModule(VRenderer renderer, AbsNodeConnect connectNode = null)
     {
       if (this.module == null) 
         return false;
@@ -1073,7 +1073,7 @@ namespace Zalrafen.Kernel.Sys
 
           // Calls to methods whose connection has since been removed are dropped without notice.
           if (meth.ConnectedTo != null)
-            moduleRI.EnqueueCall(meth.ConnectedTo, this, args, 0);
+            moduleRI.EnqueueCall((VMethod)meth.ConnectedTo, this, args, 0);
         }
       }
     }
@@ -1466,7 +1466,7 @@ namespace Zalrafen.Kernel.Sys
         {
           VPortInterfaceEvent vpie = boundEvent as VPortInterfaceEvent;
           if (vpie != null && vpie.InterfaceMemberStatus == VInterfaceMemberStatus.Connected)
-            moduleEvents.Remove(vpie.ConnectedTo);
+            moduleEvents.Remove(vpie.ConnectedTo as VEvent);
         }
       }
 
@@ -1491,8 +1491,8 @@ namespace Zalrafen.Kernel.Sys
           VPortInterfaceMethod vpim = MethodCandid as VPortInterfaceMethod;
           if (vpim != null && vpim.InterfaceMemberStatus == VInterfaceMemberStatus.Connected)
           {
-            if (RestMethods.Contains(vpim.ConnectedTo))
-              RestMethods.Remove(vpim.ConnectedTo);
+            if (RestMethods.Contains(vpim.ConnectedTo as VMethod))
+              RestMethods.Remove(vpim.ConnectedTo as VMethod);
           }
         }
       }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Zalrafen.Basics.Axis;
+using static Zalrafen.Basics.Axis;
 using Zalrafen.Kernel.Engine;
 
 namespace Zalrafen.Kernel.Sys
