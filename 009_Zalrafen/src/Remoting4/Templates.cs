@@ -261,7 +261,7 @@ namespace Zalrafen.Remoting4.Templates
         public Uri AbsoluteUri { get; set; }
         public string Name { get; set; }
         public string Category { get; set; }
-        public string ChannelIds { get; set; }
+        public int[] ChannelIds { get; set; }
         public string Description { get; set; }
         public ReadOnlyCollection<string> Keywords { get; set; }
         public DataModel DataModel { get; set; }
@@ -280,13 +280,13 @@ namespace Zalrafen.Remoting4.Templates
     {
         readonly Dictionary<string, DataModel> dataModels = new Dictionary<string, DataModel>();
 
-        public TemplateHost(string fullpath) { Fullpath = fullpath; }
+        public TemplateHost(string fullpath) { Fullpath = fullpath; Templates.Owner = this; }
 
         /// <summary>Path of the host from the root, ending in '/'.</summary>
         public string Fullpath { get; }
         public Uri AbsoluteUri { get; set; }
-        public List<TemplateHost> Hosts { get; } = new List<TemplateHost>();
-        public List<Template> Templates { get; } = new List<Template>();
+        public HostCollection Hosts { get; } = new HostCollection();
+        public TemplateCollection Templates { get; } = new TemplateCollection();
         public HostStatus Status { get; set; }
 
         public IEnumerable<string> DataModelNames => dataModels.Keys;
