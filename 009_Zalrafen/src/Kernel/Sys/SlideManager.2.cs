@@ -305,7 +305,7 @@ namespace Zalrafen.Kernel.Sys
 			// copy can rebind by name to whatever manager it is linked to later.
 			if (ss != null)
 			{
-				if (null != slideManager && ss.Selection.IsSelected(slideManager) != VSelectionState.No)
+				if (null != slideManager && ss.Selection.IsSelected(slideManager) != SelectionMode.None)
 				{
 					serializer.Write(pivot);
 					serializer.Write(state);

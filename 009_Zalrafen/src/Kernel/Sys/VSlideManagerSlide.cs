@@ -338,7 +338,7 @@ namespace Zalrafen.Kernel.Sys
       // manager.
       if (sctx != null)
       {
-        if (slideManager != null && sctx.Selection.IsSelected(slideManager) != VSelect.None)
+        if (slideManager != null && sctx.Selection.IsSelected(slideManager) != SelectionMode.None)
         {
           serializer.Write(pivot);
           serializer.Write(state);
