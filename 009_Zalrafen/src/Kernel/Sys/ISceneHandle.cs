@@ -134,5 +134,7 @@ namespace Zalrafen.Kernel.Sys
         Program = 1,
         Preview = 2,
         Active = 4,
+        /// <summary>The pipe may show a preview (set from the sign of its index).</summary>
+        Previewable = 8,
     }
 }

@@ -3,7 +3,6 @@ using System.IO;
 using Atalasoft.Imaging;
 using Zalrafen.Config;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.CModel.VCommonRemoting2.Renderer;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Remoting2;
 using Zalrafen.Kernel.Sys;
@@ -103,7 +102,7 @@ namespace Zalrafen.Kernel.Sys
 
 		public override IRemoteScene GetLocalSceneObject()
 		{
-            return RenderLayoutManager.GetCurrentLayoutScene(channelIndex) as Zalrafen.Remoting2.IRemoteScene;
+            return Zalrafen.Kernel.CModel.VCommonRemoting2.Renderer.RenderLayoutManager.GetCurrentLayoutScene(channelIndex) as Zalrafen.Remoting2.IRemoteScene;
         }
 
 		/// <summary>

@@ -15,6 +15,8 @@ namespace Zalrafen.Kernel.Sys
     public enum TextureUsage
     {
         NONE = 0,
+        /// <summary>The usage of a texture that no imported material tags: none in particular.</summary>
+        Standard = NONE,
         DIFFUSE = 1,
         EMISSIVE = 2,
         SPECULAR = 3,

@@ -47,6 +47,21 @@ namespace Zalrafen.Kernel.Sys
     public const uint OcuTriggerMask = 0x20000;
     public const uint OcuGripMask    = 0x40000;
 
+    /// <summary>The button that triggers a touch, as its bit in the trigger mask.</summary>
+    public enum ButtonType : uint
+    {
+      Simulator = VrTouch.Simulator,
+      GripButton = GripMask,
+      TouchpadTouch = TrackpadMask,
+      Trigger = TriggerMask,
+    }
+
+    /// <summary>Tracked device ids: the head-mounted display is device 0.</summary>
+    public enum Device
+    {
+      Hmd = 0,
+    }
+
     public int id;
     public TrackedDeviceInfo info;
 
