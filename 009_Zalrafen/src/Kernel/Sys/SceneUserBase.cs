@@ -1835,6 +1835,15 @@ namespace Zalrafen.Kernel.Sys
       }
     }
 
+    /// <summary>The files of a data pool of the project, as paths relative to the pool ('/' between folders).</summary>
+    string[] IRemoteScene.GetFiles(DataPool pool)
+    {
+      var files = new List<string>();
+      foreach (ZalrafenUri uri in VCommonRemoting2.UriManager.GetDataPoolItems(pool))
+        files.Add(Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
+      return files.ToArray();
+    }
+
     ulong IRemoteScene.Now
     {
       get
