@@ -322,7 +322,7 @@ namespace Zalrafen.Kernel.Sys
         // Reading the ports under their SyncRoot keeps the bounds check and the indexing
         // consistent while ports are added or removed. An out-of-range index gives null rather
         // than throwing.
-        lock (scene.ScenePorts.SyncRoot)
+        lock (((System.Collections.ICollection)scene.ScenePorts).SyncRoot)
         {
           if ((portIndex < 0) || (portIndex >= scene.ScenePorts.Count))
             return null;
@@ -339,7 +339,7 @@ namespace Zalrafen.Kernel.Sys
         if (!SceneValid)
           return null;
 
-        lock (scene.ScenePorts.SyncRoot)
+        lock (((System.Collections.ICollection)scene.ScenePorts).SyncRoot)
         {
           foreach (IScenePort port in scene.ScenePorts)
           {
