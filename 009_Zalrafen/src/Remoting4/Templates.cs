@@ -339,7 +339,7 @@ namespace Zalrafen.Remoting4.Templates
         public Uri AbsoluteUri { get; set; }
         public string Name { get; set; }
         public string Category { get; set; }
-        public string ChannelIds { get; set; }
+        public int[] ChannelIds { get; set; }
         public string Description { get; set; }
         public ReadOnlyCollection<string> Keywords { get; set; }
         public DataModel DataModel { get; set; }
@@ -358,13 +358,13 @@ namespace Zalrafen.Remoting4.Templates
     {
         readonly Dictionary<string, DataModel> dataModels = new Dictionary<string, DataModel>();
 
-        public TemplateHost(string fullpath) { Fullpath = fullpath; }
+        public TemplateHost(string fullpath) { Fullpath = fullpath; Templates.Owner = this; }
 
         /// <summary>Path of the host from the root, ending in '/'.</summary>
         public string Fullpath { get; }
         public Uri AbsoluteUri { get; set; }
-        public List<TemplateHost> Hosts { get; } = new List<TemplateHost>();
-        public List<Template> Templates { get; } = new List<Template>();
+        public HostCollection Hosts { get; } = new HostCollection();
+        public TemplateCollection Templates { get; } = new TemplateCollection();
         public HostStatus Status { get; set; }
 
         public IEnumerable<string> DataModelNames => dataModels.Keys;
@@ -373,9 +373,9 @@ namespace Zalrafen.Remoting4.Templates
     }
 
     /// <summary>One step of a take: what it did and how long it plays, in seconds.</summary>
-    public class TakeStep
+    public struct TakeDetails
     {
-        public TakeStep(string message, float duration, bool isError = false) { Message = message; Duration = duration; IsError = isError; }
+        public TakeDetails(string message, float duration, bool isError = false) { Message = message; Duration = duration; IsError = isError; }
         public string Message { get; }
         public float Duration { get; }
         public bool IsError { get; }
@@ -384,7 +384,7 @@ namespace Zalrafen.Remoting4.Templates
     /// <summary>The record of one take (cue, take or release of templates): its steps and errors.</summary>
     public class TakeInfo
     {
-        readonly List<TakeStep> steps = new List<TakeStep>();
+        readonly List<TakeDetails> steps = new List<TakeDetails>();
 
         public TakeInfo() : this(Guid.NewGuid()) { }
         public TakeInfo(Guid id) { ID = id; }
@@ -393,9 +393,9 @@ namespace Zalrafen.Remoting4.Templates
         /// <summary>Free for the caller, e.g. who waits for the take to finish.</summary>
         public object Tag { get; set; }
         public int Count { get { lock (steps) return steps.Count; } }
-        public TakeStep this[int index] { get { lock (steps) return steps[index]; } }
+        public TakeDetails this[int index] { get { lock (steps) return steps[index]; } }
 
-        public void Add(TakeStep step) { lock (steps) steps.Add(step); }
+        public void Add(TakeDetails step) { lock (steps) steps.Add(step); }
 
         public bool HasErrors { get { lock (steps) return steps.Any(s => s.IsError); } }
         public string AllErrors { get { lock (steps) return string.Join(Environment.NewLine, steps.Where(s => s.IsError).Select(s => s.Message)); } }

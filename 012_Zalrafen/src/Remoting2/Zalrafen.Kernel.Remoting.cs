@@ -195,6 +195,16 @@ public enum ExternalType : byte
 	PropertyWrite = Property,
 	PropertyRead = PropertyReadOnly,
 	Callback = Event,
+
+	// The names the kernel's SceneHandle (009) uses: a writable item is a Value, a read-only one an
+	// Expression; Generic is a property of any other value type.
+	Value = Property,
+	Expression = PropertyReadOnly,
+	Int = Integer,
+	Bool = Boolean,
+	URL = AssetURI,
+	Enum = Enumeration,
+	Generic = 0x08,
 }
 
 [System.Serializable] public enum ZalrafenMode
@@ -743,6 +753,17 @@ namespace Zalrafen.Remoting2 {
 	Disposed = 0x80000000 | 0x00010000,
 	LoadFailed = 0x80000000 | 0x00020000,
 
+	// The names the kernel's scene handling (009 Kernel/Sys) uses: the deserialized (loaded) and
+	// the validated bit, the validation progress in the low byte, a scene being loaded or released,
+	// and the error states.
+	Deserialized = Loaded,
+	ValidateDone = 0x200,
+	ValidateStepMask = ProgressMask,
+	Busy = 0x400,
+	Error = 0x80000000,
+	ErrorLoad = LoadFailed,
+	DeserializeFailed = 0x80000000 | 0x00040000,
+
 	// The names the Presenter (020) uses: load progress, loaded bit, and loaded and validated.
 	PIPELINE_PROGRESS = ProgressMask,
 	LOADED = Loaded,
@@ -768,7 +789,18 @@ public enum SolbeDoremotingError
 	NotOpen = 13,
 	NotConnected = 14,
 	UnknownID = 15,
-	PortVerify = 16
+	PortVerify = 16,
+	// Used by the kernel's scene handling (009 Kernel/Sys).
+	UnsupportedBySceneObject = 17,
+	SceneDeleted = 18,
+	UnexpectedException = 19,
+	Unknown = 20,
+	NotFound = 21,
+	NullReference = 22,
+	InvalidScene = 23,
+	LoadFailed = 24,
+	InternalException = 25,
+	InstanceMissing = 26
 }
 
 [Serializable] public class SolbeDoremotingException : Exception
@@ -797,7 +829,17 @@ public enum SolbeDoremotingError
 		"Not open",
 		"Not connected",
 		"Unknown ID",
-		"Port verification failed"
+		"Port verification failed",
+		"Not supported by the scene object",
+		"Scene deleted",
+		"Unexpected exception",
+		"Unknown",
+		"Not found",
+		"Null reference",
+		"Invalid Scene",
+		"Load failed",
+		"Internal exception",
+		"Instance missing"
 	};
 
 	private static string GetMessage(SolbeDoremotingError error)
@@ -820,7 +862,8 @@ public enum SolbeDoremotingError
 		this.error = error;
 	}
 
-	public SolbeDoremotingException(SolbeDoremotingError error, Exception innerException) : base(GetMessage(error), innerException)
+	public SolbeDoremotingException(SolbeDoremotingError error, Exception innerException) : base(GetMessage(error), innerException),
+	public SolbeDoremotingException(SolbeDoremotingError error, Exception inner) : base(GetMessage(error), inner)
 	{
 		this.error = error;
 	}

@@ -9,7 +9,6 @@ using Zalrafen.Remoting4.SceneModel;
 using Zalrafen.Kernel.Templates;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Remoting4.Templates;
-using Zalrafen.Remoting4.Properties;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Animation;
 using System.Threading;
@@ -323,7 +322,7 @@ namespace Zalrafen.Kernel.Sys
         // Reading the ports under their SyncRoot keeps the bounds check and the indexing
         // consistent while ports are added or removed. An out-of-range index gives null rather
         // than throwing.
-        lock (scene.ScenePorts.SyncRoot)
+        lock (((System.Collections.ICollection)scene.ScenePorts).SyncRoot)
         {
           if ((portIndex < 0) || (portIndex >= scene.ScenePorts.Count))
             return null;
@@ -340,7 +339,7 @@ namespace Zalrafen.Kernel.Sys
         if (!SceneValid)
           return null;
 
-        lock (scene.ScenePorts.SyncRoot)
+        lock (((System.Collections.ICollection)scene.ScenePorts).SyncRoot)
         {
           foreach (IScenePort port in scene.ScenePorts)
           {
@@ -369,7 +368,7 @@ namespace Zalrafen.Kernel.Sys
           portSceneID = null;
           if (port is Kernel.CModel.IVComponent)
           {
-            var sc = ((Kernel.CModel.IVComponent)port).Site as Kernel.CModel.VScene;
+            var sc = ((Kernel.CModel.IVComponent)port).Site as VScene;
             if (sc != null && sc.SceneHandle != null)
             {
               portOrdinal = port.Ordinal;
@@ -698,7 +697,7 @@ namespace Zalrafen.Kernel.Sys
         var ports = scene.ScenePorts;
         // Each port's scheduler gets the same frame time, which keeps nested scenes in step with
         // this one.
-        for (int i=0, n=ports.Count; i<n; i++) (ports[i] as CModel.IScenePort).Scheduler.Process((long)time);
+        for (int i=0, n=ports.Count; i<n; i++) (ports[i] as IScenePort).Scheduler.Process((long)time);
       }
 
       base.ProcessScheduledCommands(time);
@@ -1275,6 +1274,17 @@ namespace Zalrafen.Kernel.Sys
         this.AsyncHandler = asyncHandler;
       }
 
+      /// <summary>A threaded command marks its scene busy while it works on it.</summary>
+      protected void BeginExecuting()
+      {
+        lock (THIS) THIS.SceneStatus = THIS.SceneStatus | SceneStatus.Busy;
+      }
+
+      protected void EndExecuting()
+      {
+        lock (THIS) THIS.SceneStatus = THIS.SceneStatus & ~SceneStatus.Busy;
+      }
+
       public override void NotifyLateExecution(ulong latency)
       {
         if (VLog.IsDebugLevel)
@@ -1450,10 +1460,10 @@ namespace Zalrafen.Kernel.Sys
       protected override void ExecuteCommand(ulong time, ISchedulerCallbacks schedulerCallbacks)
       {
         THIS.CheckInstance();
-        CModel.IScenePort spo = null; 
+        IScenePort spo = null; 
         try 
         { 
-          spo = (CModel.IScenePort)THIS.Scene.ScenePorts[port]; 
+          spo = (IScenePort)THIS.Scene.ScenePorts[port]; 
         }
         catch
         { 
@@ -1494,7 +1504,7 @@ namespace Zalrafen.Kernel.Sys
         THIS.CheckInstance();
         try
         {
-          var porto = (CModel.IScenePort)THIS.Scene.ScenePorts[port];
+          var porto = (IScenePort)THIS.Scene.ScenePorts[port];
           // The port is only touched when the state really changes, so repeated requests are
           // cheap.
           if (active != porto.Active)
@@ -1784,10 +1794,10 @@ namespace Zalrafen.Kernel.Sys
           // this scene in legacy mode.
           if (this.template != null)
           {
-            CModel.IScenePort sp = null; 
+            IScenePort sp = null; 
             try 
             {
-              sp = (CModel.IScenePort)THIS.Scene.ScenePorts[port];
+              sp = (IScenePort)THIS.Scene.ScenePorts[port];
             }
             catch 
             { 
@@ -1886,7 +1896,7 @@ namespace Zalrafen.Kernel.Sys
           else
           {
             Zalrafen.Remoting4.SceneModel.DataItem item;
-            Zalrafen.Remoting4.SceneModel.DataModelHelper dataModelHelper;
+            DataModelHelper dataModelHelper;
             if (Scene.SceneModelHelper.TryResolve(properties[i], out item) && item is Zalrafen.Remoting4.SceneModel.Property)
             {
               try

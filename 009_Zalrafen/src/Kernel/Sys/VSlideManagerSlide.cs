@@ -14,6 +14,8 @@ using System.Text;
 
 namespace Zalrafen.Kernel.Sys
 {
+  // Nodes: the kernel's node resource strings, not the namespace Zalrafen.Kernel.Nodes.
+  using Nodes = Zalrafen.Kernel.MetaData.Nodes;
   using Animation = Zalrafen.Kernel.Animation.Animation;
 
   /// <summary>
@@ -336,7 +338,7 @@ namespace Zalrafen.Kernel.Sys
       // manager.
       if (sctx != null)
       {
-        if (slideManager != null && sctx.Selection.IsSelected(slideManager) != VSelect.None)
+        if (slideManager != null && sctx.Selection.IsSelected(slideManager) != SelectionMode.None)
         {
           serializer.Write(pivot);
           serializer.Write(state);

@@ -1,12 +1,9 @@
 using System.Collections.Generic;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Frm6;
 using System.Runtime.InteropServices;
-using Zalrafen.CLR;
 using System.Xml.Linq;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Log;
 using res = SR;
 using Zalrafen.Kernel.Engine;
 using SlimDX;
@@ -49,6 +46,21 @@ namespace Zalrafen.Kernel.Sys
     public const uint OcuJoystickMask= 0x10000;
     public const uint OcuTriggerMask = 0x20000;
     public const uint OcuGripMask    = 0x40000;
+
+    /// <summary>The button that triggers a touch, as its bit in the trigger mask.</summary>
+    public enum ButtonType : uint
+    {
+      Simulator = VrTouch.Simulator,
+      GripButton = GripMask,
+      TouchpadTouch = TrackpadMask,
+      Trigger = TriggerMask,
+    }
+
+    /// <summary>Tracked device ids: the head-mounted display is device 0.</summary>
+    public enum Device
+    {
+      Hmd = 0,
+    }
 
     public int id;
     public TrackedDeviceInfo info;
