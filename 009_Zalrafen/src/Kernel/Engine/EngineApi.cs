@@ -354,6 +354,9 @@ namespace Zalrafen.Kernel.Engine
 
         public static void DoColorFill(Rect rect, uint argb) { RimeRenderer.Draw(colorFillTarget); }
 
+        /// <summary>Draws a line of text at a pixel position of the current colour target.</summary>
+        public static void DrawText(string text, int x, int y, uint argb) { RimeRenderer.Draw(RimeRenderer.ColorTarget); }
+
         public static void EndColorFill() { colorFillTarget = 0; }
 
         // ---- recordings, replays, shadows ----

@@ -194,6 +194,7 @@ namespace Zalrafen.Kernel.Gfx
   public enum VRender2DiskState
   {
     None = 0,
+    Off = None,
     Recording = 1 << 0,
     Playback = 1 << 1,
     RemoteRenderToDisk = 1 << 4,

@@ -6,11 +6,8 @@ using Zalrafen.Kernel;
 using SlimDX;
 using System.Drawing;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.AssemblyFactory;
-using Zalrafen.Testing;
 using Zalrafen.Kernel.Gfx;
 using System.Diagnostics.CodeAnalysis;
-using Zalrafen.Kernel.Diagnostics.Logging;
 
 namespace Zalrafen.Kernel.Gfx
 {
@@ -33,7 +30,7 @@ namespace Zalrafen.Kernel.Gfx
 
     public static void Update()
     {
-      EngineApi.GetDeviceCaps(out caps2);
+      EngineApi.GetDeviceCaps(ref caps2);
     }
 
     /// <summary>

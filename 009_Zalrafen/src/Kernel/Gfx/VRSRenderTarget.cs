@@ -2,6 +2,8 @@ using System;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Engine;
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
+using Vector2 = SlimDX.Vector2;
 
 namespace Zalrafen.Kernel.Gfx
 {

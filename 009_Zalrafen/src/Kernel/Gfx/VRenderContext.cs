@@ -7,6 +7,7 @@ using Zalrafen.Kernel.Gfx.Playout;
 using System.ComponentModel;
 using Zalrafen.Kernel.Sys;
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
 using Zalrafen.License;
 
 namespace Zalrafen.Kernel.Gfx

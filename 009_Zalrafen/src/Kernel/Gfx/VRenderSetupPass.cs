@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
 using Zalrafen.Kernel.Engine;
 
 namespace Zalrafen.Kernel.Gfx

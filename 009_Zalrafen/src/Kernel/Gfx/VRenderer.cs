@@ -1,8 +1,14 @@
 using System;
 using System.Diagnostics;
+using System.Collections.Generic;
+using System.IO;
 using System.Threading;
+using System.Windows.Forms;
+using Zalrafen.Designer.Shared;
+using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
+using Zalrafen.Kernel.Tools;
 
 namespace Zalrafen.Kernel.Gfx
 {
@@ -176,8 +182,11 @@ namespace Zalrafen.Kernel.Gfx
 				CurrentRenderItem = item;
 				item?.Activated(this);
 			}
+			lastContext = context;
+			if (device != null) device.renderContext = context;
+			RunBeforeFrame();
 			FrameValid = false;
-			if (item != null)
+			if (item != null && (!commandRecording || updateDuringCommandRecording))
 			{
 				item.Phase_Reset(this, device);
 				item.Phase_GenerateValues(this, device);
@@ -188,6 +197,225 @@ namespace Zalrafen.Kernel.Gfx
 			clusterClock.Advance();
 			FrameValid = true;
 		}
+
+		/// <summary>Renders one more frame of the render item shown now, in the context of the last frame.</summary>
+		public void Render()
+		{
+			Render(CurrentRenderItem, lastContext ?? new VRenderContext());
+		}
+
+		/// <summary>The scenes the channels (pipes) show, by pipe index; the first is the render item rendered.</summary>
+		public IRenderItem[] CurrentRenderItems { get; private set; } = new IRenderItem[0];
+
+		public void SetCurrentRenderItems(IRenderItem[] items)
+		{
+			CurrentRenderItems = items ?? new IRenderItem[0];
+			IRenderItem first = CurrentRenderItems.Length > 0 ? CurrentRenderItems[0] : null;
+			if (first != CurrentRenderItem)
+			{
+				CurrentRenderItem?.Deactivated(this);
+				CurrentRenderItem = first;
+				first?.Activated(this);
+			}
+		}
+
+		#region Render state of the nodes
+
+		/// <summary>Takes keyboard, mouse, touch and other devices' input, records and plays it back.</summary>
+		public VInputManager InputManager { get; set; }
+
+		/// <summary>The control the frames are shown in.</summary>
+		public Control CurrentRenderControl { get; set; }
+
+		/// <summary>Renders fullscreen.</summary>
+		public bool FullScreen { get; set; }
+
+		/// <summary>The application's window is minimized (nothing is shown).</summary>
+		public bool ApplicationMinimized { get; set; }
+
+		/// <summary>Asks the loaders to report progress while the scene validates.</summary>
+		public bool NeedProgressOnValidation { get; set; }
+
+		/// <summary>Leaves out the warnings of frames that stall.</summary>
+		public static bool NoStallWarnings { get; set; }
+
+		/// <summary>The thumbnail (scene template) whose area the render setup shades.</summary>
+		public IThumbnail ThumbnailObject { get; set; }
+
+		/// <summary>The root of the 3D layer rendered now.</summary>
+		public Zalrafen.Kernel.Layers.Layer3DRoot Layer3DRoot { get; set; }
+
+		/// <summary>The hatch texture the hatch shaders below a hatch texture node use.</summary>
+		internal Zalrafen.Kernel.Nodes.Material.HatchTexture.HatchTextureRES CurrentHatchTexture { get; set; }
+
+		/// <summary>Low level nodes counted in the frame (licence limit).</summary>
+		public int Flow_LLNCount { get; set; }
+
+		/// <summary>The node the editor renders a view of (render point); null when none.</summary>
+		public AbsNodeBase CurrentRenderPoint { get; set; }
+
+		/// <summary>The layer node of the render point.</summary>
+		public AbsNodeBase CurrentRenderPointLayer { get; set; }
+
+		/// <summary>The bounds of the render point in the world.</summary>
+		public SlimDX.BoundingBox? CurrentRenderPointBBox { get; set; }
+
+		/// <summary>Moves the render point's bounds to the origin and into the free flight camera's model.</summary>
+		public SlimDX.Matrix CurrentRenderPointWorldMatrix = SlimDX.Matrix.Identity;
+
+		/// <summary>The render point's bounds were found this frame for the first time.</summary>
+		public bool CurrentRenderPointChanged { get; set; }
+
+		public bool RenderPointActive { get { return CurrentRenderPoint != null; } }
+
+		/// <summary>The editor's free flight camera, and whether its horizon grid shows.</summary>
+		public FreeFlightCamera FreeFlightCamera { get; } = new FreeFlightCamera();
+
+		public bool ShowHorizonGrid { get; set; }
+
+		/// <summary>Moves the free flight camera by the frame's input; a new render point is flown to.</summary>
+		public void UpdateFreeFlightCamera()
+		{
+			FreeFlightCamera.OnFrame(this, CurrentRenderPointChanged ? CurrentRenderPointBBox : null);
+		}
+
+		/// <summary>An exception nothing handled: it is logged.</summary>
+		public static void UnhandledException(object sender, UnhandledExceptionEventArgs e)
+		{
+			Exception ex = e.ExceptionObject as Exception;
+			VLog.Error("Renderer", ex != null ? ex.Message : Convert.ToString(e.ExceptionObject), ex, VPopup.Always);
+		}
+
+		#endregion
+
+		#region Render to disk
+
+		private VRenderContext lastContext;
+		private int savedRateNum, savedRateDen;
+		private bool commandRecording, updateDuringCommandRecording = true, schedulerPlayback;
+		private ulong commandRecordingStart, playbackStart;
+		private readonly List<KeyValuePair<ulong, Action>> recordedCommands = new List<KeyValuePair<ulong, Action>>();
+		private readonly Queue<Action> mainThreadActions = new Queue<Action>();
+
+		/// <summary>What render to disk does now: recording, playback, remote render to disk.</summary>
+		public VRender2DiskState RenderToDiskState { get; private set; }
+
+		/// <summary>Starts recording the user's input (when <paramref name="captureUserInteraction"/>); gives the frame it starts at.</summary>
+		public ulong StartRenderToDiskInputRecording(bool captureUserInteraction)
+		{
+			if (captureUserInteraction && InputManager != null) InputManager.StartInputRecording(this);
+			RenderToDiskState |= VRender2DiskState.Recording;
+			return ClusterFrameCounter;
+		}
+
+		/// <summary>Stops recording the input; gives the frame it stops at.</summary>
+		public ulong StopRenderToDiskInputRecording()
+		{
+			if ((RenderToDiskState & VRender2DiskState.Recording) != 0 && InputManager != null) InputManager.StopInputRecording();
+			RenderToDiskState &= ~VRender2DiskState.Recording;
+			return ClusterFrameCounter;
+		}
+
+		public bool SaveInputRecords(Uri uri) { return InputManager != null && InputManager.SaveInputRecordings(UriManager, uri); }
+		public bool SaveInputRecords(Stream stream) { return InputManager != null && InputManager.SaveInputRecordings(stream); }
+		public bool LoadInputRecords(Uri uri) { return InputManager != null && InputManager.LoadInputRecordings(UriManager, uri) != null; }
+		public bool LoadInputRecords(Stream stream) { return InputManager != null && InputManager.LoadInputRecordings(stream) != null; }
+
+		/// <summary>
+		/// Prepares playback to disk: the clock runs at rateNum/rateDen frames per second from now on, the recorded
+		/// commands play from <paramref name="prepareStart"/>.
+		/// </summary>
+		public bool InitRendererForPlayback(ulong prepareStart, int rateNum, int rateDen, bool timelineR2D)
+		{
+			if ((RenderToDiskState & VRender2DiskState.Playback) != 0) return false;
+			clusterClock.GetRate(out savedRateNum, out savedRateDen);
+			clusterClock.SetRate(rateNum, rateDen);
+			playbackStart = prepareStart;
+			RenderToDiskState |= VRender2DiskState.Playback | (timelineR2D ? VRender2DiskState.TimelineR2D : 0);
+			return true;
+		}
+
+		/// <summary>Ends playback to disk: the clock's rate is put back.</summary>
+		public void RestoreRendererFromPlayback()
+		{
+			if ((RenderToDiskState & VRender2DiskState.Playback) == 0) return;
+			clusterClock.SetRate(savedRateNum, savedRateDen);
+			RenderToDiskState &= ~(VRender2DiskState.Playback | VRender2DiskState.TimelineR2D);
+		}
+
+		public bool StartInputManagerPlayback(VProgressEventHandler progressHandler)
+		{
+			return InputManager != null && InputManager.StartPlaybackInputRecords(progressHandler);
+		}
+
+		public void StopInputManagerPlayback() { InputManager?.StopPlaybackInputRecords(); }
+
+		/// <summary>Plays the recorded commands back, each at its frame after the playback's start.</summary>
+		public void StartSchedulerPlayback() { schedulerPlayback = true; }
+
+		public void StopSchedulerPlayback() { schedulerPlayback = false; }
+
+		/// <summary>Remote render to disk: a remote client drives recording and playout.</summary>
+		public void InitRemoteRenderToDisk() { RenderToDiskState |= VRender2DiskState.RemoteRenderToDisk; }
+
+		public void DeinitRemoteRenderToDisk()
+		{
+			StopRenderToDiskCommandRecording();
+			RenderToDiskState &= ~VRender2DiskState.RemoteRenderToDisk;
+		}
+
+		/// <summary>Records the commands (<see cref="RecordCommand"/>) from frame <paramref name="when"/> on.</summary>
+		public void StartRenderToDiskCommandRecording(ulong when)
+		{
+			recordedCommands.Clear();
+			commandRecordingStart = when;
+			commandRecording = true;
+		}
+
+		public void StopRenderToDiskCommandRecording() { commandRecording = false; }
+
+		public void ClearRecordedCommands() { recordedCommands.Clear(); }
+
+		/// <summary>Whether the scene keeps rendering while commands are recorded.</summary>
+		public void RendererDuringCommandRecording(bool enableUpdate) { updateDuringCommandRecording = enableUpdate; }
+
+		/// <summary>Runs a command on the scene now and, while commands are recorded, keeps it for playback.</summary>
+		public void RecordCommand(Action command)
+		{
+			if (command == null) return;
+			if (commandRecording && ClusterFrameCounter >= commandRecordingStart)
+				lock (recordedCommands) recordedCommands.Add(new KeyValuePair<ulong, Action>(ClusterFrameCounter - commandRecordingStart, command));
+			command();
+		}
+
+		/// <summary>Renders the playout to disk on the renderer's thread, before its next frame.</summary>
+		public void ScheduleRenderToDiskPlayout(PlayoutConfig2 config)
+		{
+			lock (mainThreadActions) mainThreadActions.Enqueue(() => RenderToDisk.GetSingletonForTimelineR2D().RenderRecordingToDisk(null, config));
+		}
+
+		void RunBeforeFrame()
+		{
+			while (true)
+			{
+				Action a;
+				lock (mainThreadActions)
+				{
+					if (mainThreadActions.Count == 0) break;
+					a = mainThreadActions.Dequeue();
+				}
+				a();
+			}
+			if (schedulerPlayback && ClusterFrameCounter >= playbackStart)
+			{
+				ulong frame = ClusterFrameCounter - playbackStart;
+				lock (recordedCommands)
+					foreach (var c in recordedCommands)
+						if (c.Key == frame) c.Value();
+			}
+		}
+
+		#endregion
 
 		protected void OnDeviceLost() { DeviceLost?.Invoke(this, EventArgs.Empty); }
 		protected void OnDeviceReset() { DeviceReset?.Invoke(this, EventArgs.Empty); }

@@ -3,6 +3,7 @@ using System.Drawing;
 
 using Zalrafen.Kernel.Engine;
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
 using Zalrafen.Basics;
 
 namespace Zalrafen.Kernel.Gfx

@@ -1,5 +1,6 @@
 using System;
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
 using System.Drawing;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Config;

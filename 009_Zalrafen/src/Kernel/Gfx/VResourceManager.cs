@@ -573,7 +573,7 @@ namespace Zalrafen.Kernel.Gfx
 										// rendering to disk.
 										if (total > 15.0 && 
 											MachineManager.Local.Mode != Zalrafen.Remoting4.MachineMode.BatchRenderer &&
-											MachineManager.LocalInternal.Renderer.RenderToDiskState == VRenderer.RenderToDiskResult.Off)
+											MachineManager.LocalInternal.Renderer.RenderToDiskState == VRender2DiskState.Off)
 										{
 											VLog.Warning(creator, string.Format("Resource {0} took {1:0}ms to create and may caused rendering stalls",
 												parameterSet is IResourcePSName ? ((IResourcePSName)parameterSet).GetResourcePSName() : parameterSet.ToString(),
