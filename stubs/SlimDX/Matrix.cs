@@ -146,6 +146,7 @@ namespace SlimDX
         public static Matrix RotationX(float a) { float c = (float)Math.Cos(a), s = (float)Math.Sin(a); Matrix m = Identity; m.M22 = c; m.M23 = s; m.M32 = -s; m.M33 = c; return m; }
         public static Matrix RotationY(float a) { float c = (float)Math.Cos(a), s = (float)Math.Sin(a); Matrix m = Identity; m.M11 = c; m.M13 = -s; m.M31 = s; m.M33 = c; return m; }
         public static Matrix RotationZ(float a) { float c = (float)Math.Cos(a), s = (float)Math.Sin(a); Matrix m = Identity; m.M11 = c; m.M12 = s; m.M21 = -s; m.M22 = c; return m; }
+        public static void RotationZ(float a, out Matrix r) { r = RotationZ(a); }
         public static Matrix RotationAxis(Vector3 axis, float angle)
         {
             axis.Normalize();

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
+using ShaderFlags = SlimDX.Direct3D9.ShaderFlags;
 
 namespace Zalrafen.Kernel.Effect11Wrapper
 {

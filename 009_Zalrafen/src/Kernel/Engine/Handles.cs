@@ -95,6 +95,9 @@ namespace Zalrafen.Kernel.Engine
 
         public void Draw(VertexFormat format = VertexFormat.None, int subset = -1, int instances = 0) { EngineApi.Draw(this, format); }
 
+        /// <summary>Draws with a depth bias (gizmos drawn over the scene).</summary>
+        public void Draw(VertexFormat format, int subset, float depthBias) { EngineApi.Draw(this, format); }
+
         /// <summary>The box around the positions (the first three floats of each vertex) of a subset, or of all
         /// vertices for -1. False when there are none.</summary>
         public bool CalcBoundingBox(int subset, out Vector3 min, out Vector3 max)

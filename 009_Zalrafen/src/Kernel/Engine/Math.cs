@@ -122,6 +122,7 @@ namespace Zalrafen.Kernel.Engine
         public float x, y, z;
 
         public Vector40(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector40(ref Vector3 v) { x = v.x; y = v.y; z = v.z; }
 
         public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
@@ -150,6 +151,7 @@ namespace Zalrafen.Kernel.Engine
         public float x, y, z;
 
         public Vector41(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector41(ref Vector3 v) { x = v.x; y = v.y; z = v.z; }
 
         public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     }

@@ -35,6 +35,58 @@ namespace Zalrafen.Kernel.Engine
 
         public override bool Equals(object obj) { return obj is CreateTexturePara && Equals((CreateTexturePara)obj); }
         public override int GetHashCode() { return SizeX ^ (SizeY << 12) ^ ((int)Format << 24) ^ (int)Flags; }
+
+        /// <summary>Bytes one pixel of a format takes (4 for the formats not named).</summary>
+        public static int BytesPerPixel(PixelFormat f)
+        {
+            switch (f)
+            {
+                case PixelFormat.A: case PixelFormat.A8: case PixelFormat.Alpha: case PixelFormat.PAlpha: case PixelFormat.Alpha8:
+                case PixelFormat.Color8: case PixelFormat.Integer8:
+                    return 1;
+                case PixelFormat.A8L8: case PixelFormat.SA8L8: case PixelFormat.R16F: case PixelFormat.Format16bppArgb1555:
+                    return 2;
+                case PixelFormat.Pixel24bppBgr: case PixelFormat.Format24bppRgb:
+                    return 3;
+                case PixelFormat.Pixel48bppBgr: case PixelFormat.Format48bppRgb: case PixelFormat.Bpp161616:
+                    return 6;
+                case PixelFormat.Pixel64bppBgra: case PixelFormat.Format64bppArgb: case PixelFormat.Format64bppPArgb: case PixelFormat.Bpp64:
+                case PixelFormat.Integer16: case PixelFormat.Argb16: case PixelFormat.R16G16B16A16F: case PixelFormat.Pixel_64_f_RGBA:
+                case PixelFormat.A16B16G16R16F: case PixelFormat.A16B16G16R16_F: case PixelFormat.D3DFMT_A16B16G16R16F:
+                case PixelFormat.Short4_SNorm: case PixelFormat.Short4_UNorm: case PixelFormat.G32R32F:
+                    return 8;
+                case PixelFormat.R32G32B32F:
+                    return 12;
+                case PixelFormat.ARGBF: case PixelFormat.RGBA128Float: case PixelFormat.Argb32: case PixelFormat.A32B32G32R32F:
+                case PixelFormat.A32B32G32R32_F: case PixelFormat.D3DFMT_A32B32G32R32F:
+                    return 16;
+                default:
+                    return 4;
+            }
+        }
+
+        /// <summary>Bytes of all mip levels (a full chain when Mipmaps is 0), times the multisamples.</summary>
+        long MemoryUsage
+        {
+            get
+            {
+                long level = (long)Math.Max(1, SizeX) * Math.Max(1, SizeY) * BytesPerPixel(Format);
+                long total = level;
+                int levels = Mipmaps > 0 ? Mipmaps : int.MaxValue;
+                for (int sx = SizeX, sy = SizeY, n = 1; n < levels && (sx > 1 || sy > 1); n++)
+                {
+                    sx = Math.Max(1, sx / 2); sy = Math.Max(1, sy / 2);
+                    total += (long)sx * sy * BytesPerPixel(Format);
+                }
+                return total * Math.Max(1, (int)MsType);
+            }
+        }
+
+        /// <summary>Bytes the texture takes on the graphics card (none for a texture the CPU reads).</summary>
+        public long GpuMemoryUsage { get { return (Flags & CreateTextureFlag.CPURead) != 0 ? 0 : MemoryUsage; } }
+
+        /// <summary>Bytes of the copy the CPU keeps (managed and CPU-readable textures).</summary>
+        public long CpuMemoryUsage { get { return MemoryUsage; } }
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -344,6 +396,7 @@ namespace Zalrafen.Kernel.Engine
     public partial struct VertexP
     {
         public float x, y, z;
+        public VertexP(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     }
 

@@ -1,5 +1,5 @@
 using System;
-using Zalrafen.Basics.Axis;
+using static Zalrafen.Basics.Axis;
 
 namespace Zalrafen.Kernel.Gfx
 {

@@ -170,6 +170,45 @@ namespace Zalrafen.Kernel.Gfx
 			Initialized = true;
 		}
 
+		/// <summary>The device configuration the renderer was initialized with.</summary>
+		public DevCfg DeviceConfig { get; private set; }
+
+		/// <summary>
+		/// (Re)initializes the renderer: design or player mode, the device configuration (null keeps the one
+		/// there is), fullscreen; with <paramref name="resetDevice"/> the device is reset, without
+		/// <paramref name="keepLayoutScene"/> the scenes shown are let go. False when the device could not be made.
+		/// </summary>
+		public bool Initialize(bool designMode, DevCfg deviceConfig, bool fullScreen, bool resetDevice, bool exclusive, bool keepLayoutScene)
+		{
+			try
+			{
+				DesignMode = designMode;
+				if (deviceConfig != null) DeviceConfig = deviceConfig;
+				FullScreen = fullScreen;
+				if (device == null)
+					device = new VDevice(this, null);
+				else if (resetDevice)
+				{
+					device.OnDeviceLost();
+					OnDeviceLost();
+					device.OnDeviceReset();
+					OnDeviceReset();
+				}
+				device.CreateParams.Fullscreen = fullScreen;
+				device.CreateParams.ExclusiveFullscreen = fullScreen && exclusive;
+				if (CurrentRenderControl != null) device.RenderWindowSize = CurrentRenderControl.ClientSize;
+				if (!keepLayoutScene) SetCurrentRenderItems(null);
+				Initialized = true;
+				return true;
+			}
+			catch (Exception e)
+			{
+				VLog.Error("Renderer", "The renderer could not be initialized.", e, VPopup.Always);
+				Initialized = false;
+				return false;
+			}
+		}
+
 		/// <summary>
 		/// Renders one frame of <paramref name="item"/>: reset, generate values, validate, render;
 		/// then the clocks advance.

@@ -25,11 +25,11 @@ namespace Zalrafen.Kernel.Gfx
         private const float ORTHOGONAL_ANGLE_THRESHOLD = 0.0872f; // Math::Cos(85.0f/360.0f*2.0f*PI)    // 5degree
 
         // Scene's geometry.
-        private GeometryHandle outerRingGeo = null;
-        private GeometryHandle centerRingGeo = null;
-        private GeometryHandle axisXHighlightGeo = null;
-        private GeometryHandle axisYHighlightGeo = null;
-        private GeometryHandle axisZHighlightGeo = null;
+        private GeometryHandle outerRingGeo = GeometryHandle.Null;
+        private GeometryHandle centerRingGeo = GeometryHandle.Null;
+        private GeometryHandle axisXHighlightGeo = GeometryHandle.Null;
+        private GeometryHandle axisYHighlightGeo = GeometryHandle.Null;
+        private GeometryHandle axisZHighlightGeo = GeometryHandle.Null;
 
         /// <summary>
         /// All three highlight line geometries write into these two fields. Whichever one is

@@ -40,6 +40,29 @@ namespace Zalrafen.Kernel.Gfx
 		protected MaterialPara centerMaterial;
 		protected MaterialPara inactiveMaterial;
 
+		/// <summary>The handles' materials: the axes red, green and blue, the centre yellow, an inactive handle half transparent grey.</summary>
+		protected void GenerateMaterials()
+		{
+			xAxisMaterial = MakeMaterial(1f, 0f, 0f, 1f);
+			yAxisMaterial = MakeMaterial(0f, 1f, 0f, 1f);
+			zAxisMaterial = MakeMaterial(0f, 0f, 1f, 1f);
+			centerMaterial = MakeMaterial(1f, 1f, 0f, 1f);
+			inactiveMaterial = MakeMaterial(0.5f, 0.5f, 0.5f, 0.5f);
+		}
+
+		static MaterialPara MakeMaterial(float r, float g, float b, float alpha)
+		{
+			MaterialPara m = new MaterialPara();
+			m.Diffuse = new Engine.Vector3(r, g, b);
+			m.Ambient = new Engine.Vector3(r * 0.3f, g * 0.3f, b * 0.3f);
+			m.Emissive = new Engine.Vector3(r * 0.5f, g * 0.5f, b * 0.5f);
+			m.Base = m.Diffuse;
+			m.Alpha = alpha;
+			return m;
+		}
+
+		protected static float DegToRad(float degrees) { return degrees * (float)Math.PI / 180f; }
+
 		protected SelectionType activeSelection = SelectionType.None;
 		protected Point lastMousePosition;
 

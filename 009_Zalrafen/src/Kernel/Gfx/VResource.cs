@@ -430,7 +430,7 @@ namespace Zalrafen.Kernel.Gfx
             }
         }
 
-        public virtual System.Drawing.Bitmap GetIcon(Zalrafen.Kernel.VRenderer renderer)
+        public virtual System.Drawing.Bitmap GetIcon(VRenderer renderer)
         {
             if (!infoCreationDone)
             {
@@ -448,7 +448,7 @@ namespace Zalrafen.Kernel.Gfx
             return icon;
         }
 
-        protected virtual System.Drawing.Bitmap CreateIcon(Zalrafen.Kernel.VRenderer renderer)
+        protected virtual System.Drawing.Bitmap CreateIcon(VRenderer renderer)
         {
             return null;
         }
@@ -646,6 +646,8 @@ namespace Zalrafen.Kernel.Gfx
             para = p;
             handle = Zalrafen.Kernel.Engine.EngineApi.CreateTexture(ref para, data, size);
         }
+
+        public VTexture(ref Zalrafen.Kernel.Engine.CreateTexturePara p) : this(ref p, IntPtr.Zero, 0) { }
 
         public VTexture(ref Zalrafen.Kernel.Engine.CreateTextureExPara p, IntPtr data, Int64 size)
         {

@@ -25,6 +25,7 @@ namespace Zalrafen.Kernel.Gfx.Gradients
 		{
 			RGBA = 0,
 			A = 1,
+			Gray = 2,
 		};
 
 		#endregion
