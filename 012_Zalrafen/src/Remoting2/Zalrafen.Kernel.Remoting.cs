@@ -746,7 +746,10 @@ namespace Zalrafen.Remoting2 {
 	// The names the Presenter (020) uses: load progress, loaded bit, and loaded and validated.
 	PIPELINE_PROGRESS = ProgressMask,
 	LOADED = Loaded,
-	PIPELINE_DONE = Ready
+	PIPELINE_DONE = Ready,
+
+	/// <summary>A scene made in memory (not loaded from a file) that is ready and still written to.</summary>
+	Writing = Ready | 0x400
 
 }
 
@@ -759,7 +762,8 @@ public enum SolbeDoremotingError
 	InvalidPort = 4,
 	SceneNotFound = 5,
 	SceneDisposed = 6,
-	InvalidOperation = 7
+	InvalidOperation = 7,
+	R2D = 8
 }
 
 [Serializable] public class SolbeDoremotingException : Exception
@@ -779,7 +783,8 @@ public enum SolbeDoremotingError
 		"Invalid Port",
 		"Invalid Scene",
 		"Scene Disposed",
-		"Invalide Operation"
+		"Invalide Operation",
+		"Render to disk"
 	};
 
 	private static string GetMessage(SolbeDoremotingError error)

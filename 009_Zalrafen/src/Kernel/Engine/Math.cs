@@ -31,6 +31,7 @@ namespace Zalrafen.Kernel.Engine
         public float x, y, z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector3(ref Slim.Color4 c) { x = c.Red; y = c.Green; z = c.Blue; }
 
         public float X { get { return x; } set { x = value; } }
         public float Y { get { return y; } set { y = value; } }
@@ -506,6 +507,13 @@ namespace Zalrafen.Kernel.Engine
         public override int GetHashCode() { return X ^ (Y << 8) ^ (Width << 16) ^ (Height << 24); }
         public static bool operator ==(Viewport a, Viewport b) { return a.Equals(b); }
         public static bool operator !=(Viewport a, Viewport b) { return !a.Equals(b); }
+    }
+
+    /// <summary>The engine's math constants.</summary>
+    public static class Constants
+    {
+        public const float Pi = (float)Math.PI;
+        public const float Pi2 = (float)(2 * Math.PI);
     }
 
     /// <summary>The engine's fixed math helpers.</summary>

@@ -83,10 +83,10 @@ namespace Zalrafen.Kernel.Engine
         }
 
         /// <summary>Bytes the texture takes on the graphics card (none for a texture the CPU reads).</summary>
-        public long GpuMemoryUsage { get { return (Flags & CreateTextureFlag.CPURead) != 0 ? 0 : MemoryUsage; } }
+        public uint GpuMemoryUsage { get { return (Flags & CreateTextureFlag.CPURead) != 0 ? 0 : (uint)Math.Min(uint.MaxValue, MemoryUsage); } }
 
         /// <summary>Bytes of the copy the CPU keeps (managed and CPU-readable textures).</summary>
-        public long CpuMemoryUsage { get { return MemoryUsage; } }
+        public uint CpuMemoryUsage { get { return (uint)Math.Min(uint.MaxValue, MemoryUsage); } }
     }
 
     [StructLayout(LayoutKind.Sequential)]

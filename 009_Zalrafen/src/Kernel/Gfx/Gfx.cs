@@ -170,6 +170,7 @@ namespace Zalrafen.Kernel.Gfx
   public enum VStructUsage
   {
     Empty,
+    None = Empty,
     Default,
     Custom,
   }

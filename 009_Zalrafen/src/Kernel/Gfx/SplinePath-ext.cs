@@ -365,6 +365,28 @@ namespace Zalrafen.Kernel.Gfx
                 };
             }
 
+            /// <summary>The Bezier control points of the span's position (tanL is the negated derivative at b).</summary>
+            internal static void BezierControls(in Point a, in Point b, out double[] p0, out double[] p1, out double[] p2, out double[] p3)
+            {
+                p0 = new[] { a.pos.x.value, a.pos.y.value, a.pos.z.value };
+                p3 = new[] { b.pos.x.value, b.pos.y.value, b.pos.z.value };
+                p1 = new[] { p0[0] + a.pos.x.tanR / 3, p0[1] + a.pos.y.tanR / 3, p0[2] + a.pos.z.tanR / 3 };
+                p2 = new[] { p3[0] + b.pos.x.tanL / 3, p3[1] + b.pos.y.tanL / 3, p3[2] + b.pos.z.tanL / 3 };
+            }
+
+            /// <summary>An upper bound of the span's length: the length of its Bezier control polygon.</summary>
+            public static double SegmentLengthUpperBound(in Point a, in Point b)
+            {
+                BezierControls(a, b, out double[] p0, out double[] p1, out double[] p2, out double[] p3);
+                return Dist(p0, p1) + Dist(p1, p2) + Dist(p2, p3);
+            }
+
+            static double Dist(double[] a, double[] b)
+            {
+                double dx = a[0] - b[0], dy = a[1] - b[1], dz = a[2] - b[2];
+                return Math.Sqrt(dx * dx + dy * dy + dz * dz);
+            }
+
             public Point ScaleTangents(double l, double r)
             {
                 return new Point {
@@ -681,7 +703,7 @@ namespace Zalrafen.Kernel.Gfx
                         // The sum is divided by the step count because the steps are 1/30 in t.
                         list.Add(arcLength / steps);
 
-                        float deriv = p0.EvalDerivative(p1, ((float)ai / steps)).Length;
+                        float deriv = p0.EvalDerivative(p1, ((float)ai / steps)).Length();
 
                         arcLength += deriv;
                     }
@@ -830,6 +852,26 @@ namespace Zalrafen.Kernel.Gfx
             internal struct ErrorLimit
             {
                 public double MaxErrSq;
+            }
+
+            /// <summary>
+            /// Whether the span from a to b bends further from its chord than the limit allows: the
+            /// span's Bezier control points (a + tanR / 3, b + tanL / 3) are measured against the chord.
+            /// </summary>
+            static bool ExceedsError(ref Point a, ref Point b, ref ErrorLimit e)
+            {
+                Point.BezierControls(a, b, out double[] p0, out double[] p1, out double[] p2, out double[] p3);
+                return DistSqToLine(p1, p0, p3) > e.MaxErrSq || DistSqToLine(p2, p0, p3) > e.MaxErrSq;
+            }
+
+            static double DistSqToLine(double[] p, double[] a, double[] b)
+            {
+                double[] ab = { b[0] - a[0], b[1] - a[1], b[2] - a[2] };
+                double[] ap = { p[0] - a[0], p[1] - a[1], p[2] - a[2] };
+                double len2 = ab[0] * ab[0] + ab[1] * ab[1] + ab[2] * ab[2];
+                double t = len2 > 0 ? Math.Max(0, Math.Min(1, (ap[0] * ab[0] + ap[1] * ab[1] + ap[2] * ab[2]) / len2)) : 0;
+                double dx = ap[0] - ab[0] * t, dy = ap[1] - ab[1] * t, dz = ap[2] - ab[2] * t;
+                return dx * dx + dy * dy + dz * dz;
             }
         }
 

@@ -89,7 +89,7 @@ namespace Zalrafen.Kernel.Gfx
                     string path = uriManager.GetLocalFSPath(file, out size, out timestp, true);
                     file = new Uri(path);
                 }
-                if (file.IsFile || file.IsZalrafen() || file.IsAsset())
+                if (file.IsFile || UriEx.IsZalrafen(file) || UriEx.IsAsset(file))
                 {
                     string baseName = System.IO.Path.GetFileName(file.LocalPath);
 

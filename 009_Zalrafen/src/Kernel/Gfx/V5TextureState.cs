@@ -24,6 +24,15 @@ namespace Zalrafen.Kernel.Gfx
 		public float FlipbookSpeed;
 		public float FlipbookOffset;
 
+		/// <summary>Every field the same (by ref, as the texture stage compares its last and next state each frame).</summary>
+		public static bool FastEquals(ref V5TextureState a, ref V5TextureState b)
+		{
+			return a.ConstColor == b.ConstColor && a.ColorF.x == b.ColorF.x && a.ColorF.y == b.ColorF.y && a.ColorF.z == b.ColorF.z
+				&& a.Opacity == b.Opacity && a.TriplanarPower == b.TriplanarPower && a.MaxRoughness == b.MaxRoughness
+				&& a.ScaleRoughness == b.ScaleRoughness && a.ShaderMipmapLodBias == b.ShaderMipmapLodBias
+				&& a.FlipbookSpeed == b.FlipbookSpeed && a.FlipbookOffset == b.FlipbookOffset && a.t.Equals(b.t);
+		}
+
 		#region Constructors
 
 		/// <summary>

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Collections;
 using System.Collections.Generic;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Gfx.Meshes;
 using Zalrafen.Kernel.Input;
 
 namespace Zalrafen.Kernel.Gfx

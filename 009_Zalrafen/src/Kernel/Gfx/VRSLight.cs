@@ -141,6 +141,40 @@ namespace Zalrafen.Kernel.Gfx
         return false;
       }
 
+      static Zalrafen.Kernel.Engine.Vector3 Rgb(Zalrafen.Kernel.Engine.Vector4 c)
+      {
+        return new Zalrafen.Kernel.Engine.Vector3(c.x, c.y, c.z);
+      }
+
+      /// <summary>The light's colours and, for directional and spot lights, its direction; false when it is off.</summary>
+      public bool GetTopLightColorAndDir(ref Zalrafen.Kernel.Engine.Vector3 diffuse, ref Zalrafen.Kernel.Engine.Vector3 ambient, ref Zalrafen.Kernel.Engine.Vector3 specular, ref Zalrafen.Kernel.Engine.Vector3 dir)
+      {
+        Zalrafen.Kernel.Engine.LightPara thisLight = (Zalrafen.Kernel.Engine.LightPara)stack.Peek();
+        if (thisLight.Type == LightType.None) return false;
+        diffuse = Rgb(thisLight.Diffuse);
+        ambient = Rgb(thisLight.Ambient);
+        specular = Rgb(thisLight.Specular);
+        GetTopLightDir(ref dir);
+        return true;
+      }
+
+      /// <summary>The light's colours, its position and its attenuation (constant, linear, quadratic, range).</summary>
+      public bool GetTopLightColorPosAndAtt(ref Zalrafen.Kernel.Engine.Vector3 diffuse, ref Zalrafen.Kernel.Engine.Vector3 ambient, ref Zalrafen.Kernel.Engine.Vector3 specular, ref Zalrafen.Kernel.Engine.Vector3 pos, ref Zalrafen.Kernel.Engine.Vector4 att)
+      {
+        Zalrafen.Kernel.Engine.LightPara thisLight = (Zalrafen.Kernel.Engine.LightPara)stack.Peek();
+        if (thisLight.Type == LightType.None) return false;
+        diffuse = Rgb(thisLight.Diffuse);
+        ambient = Rgb(thisLight.Ambient);
+        specular = Rgb(thisLight.Specular);
+        GetTopLightPos(ref pos);
+        att = new Zalrafen.Kernel.Engine.Vector4(thisLight.Attn0, thisLight.Attn1, thisLight.Attn2, thisLight.Range);
+        return true;
+      }
+
+      public Zalrafen.Kernel.Engine.Vector3 GetTopLightAmbientColor() { return Rgb(((Zalrafen.Kernel.Engine.LightPara)stack.Peek()).Ambient); }
+      public Zalrafen.Kernel.Engine.Vector3 GetTopLightDiffuseColor() { return Rgb(((Zalrafen.Kernel.Engine.LightPara)stack.Peek()).Diffuse); }
+      public Zalrafen.Kernel.Engine.Vector3 GetTopLightSpecularColor() { return Rgb(((Zalrafen.Kernel.Engine.LightPara)stack.Peek()).Specular); }
+
       public void Setup()
       {
         base.Setup(VRSLight.VRSLightIndex.OFF);

@@ -1,7 +1,6 @@
 using System;
 
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Gfx.Obj3D;
 
 using SlimDX;
 
@@ -417,6 +416,16 @@ namespace Zalrafen.Kernel.Gfx
                     this.Mapping = Mapping;
                     // The extended state starts as TwoD, which selects the legacy path in Apply2.
                     this.Texture5State = new V5TextureState(Zalrafen.Kernel.Engine.TexType.TwoD);
+                }
+
+                /// <summary>A stage of the engine's own texture model (not TwoD: Apply2 takes the extended path).</summary>
+                public State(VTexture Texture, V5TextureState Texture5State, VSamplerState SamplerState, SlimDX.Matrix Mapping)
+                {
+                    this.Texture = Texture;
+                    this.TextureState = default(VTextureState);
+                    this.Texture5State = Texture5State;
+                    this.SamplerState = SamplerState;
+                    this.Mapping = Mapping;
                 }
 
             }

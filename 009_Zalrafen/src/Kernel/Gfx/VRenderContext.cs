@@ -3,7 +3,6 @@ using System.Drawing;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Video;
 using System.Collections;
-using Zalrafen.Kernel.Gfx.Playout;
 using System.ComponentModel;
 using Zalrafen.Kernel.Sys;
 using SlimDX;

@@ -15,6 +15,12 @@ namespace Zalrafen.Kernel.Gfx
 		/// Assigned VTexture object of this resource.
 		/// </summary>
 		protected VTexture texture;
+
+		/// <summary>OK while the resource holds a valid texture.</summary>
+		public VResourceError Error
+		{
+			get { return new VResourceError(texture != null && texture.IsValid ? VResourceError.Errors.OK : VResourceError.Errors.NoDeviceObject); }
+		}
 		/// <summary>
 		/// Assigned name of the texture.
 		/// </summary>

@@ -1,7 +1,6 @@
 using Zalrafen.Kernel.IO;
 using SlimDX;
 using SlimDX.Direct3D11;
-using Zalrafen.Kernel.Gfx.Meshes;
 using D3D = SlimDX.Direct3D11.Device;
 
 namespace Zalrafen.Kernel.Gfx
