@@ -97,6 +97,7 @@ namespace Zalrafen.Kernel.Engine
 
         public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public void Set(ref Vector3 v, float w) { x = v.x; y = v.y; z = v.z; this.w = w; }
+        public void Set(ref Slim.Color4 c) { x = c.Red; y = c.Green; z = c.Blue; w = c.Alpha; }
 
         /// <summary>The 4D dot product of a position (w 1) and a direction (w 0).</summary>
         public static float Dot(ref Vector41 p, ref Vector40 d) { return p.x * d.x + p.y * d.y + p.z * d.z; }
@@ -523,6 +524,7 @@ namespace Zalrafen.Kernel.Engine
 
         public static float Clamp(this float v, float min, float max) { return v < min ? min : (v > max ? max : v); }
         public static int Clamp(this int v, int min, int max) { return v < min ? min : (v > max ? max : v); }
+        public static uint Clamp(this uint v, uint min, uint max) { return v < min ? min : (v > max ? max : v); }
         public static double Clamp(double v, double min, double max) { return v < min ? min : (v > max ? max : v); }
         public static float Saturate(this float v) { return Clamp(v, 0f, 1f); }
         public static float Lerp(float a, float b, float t) { return a + (b - a) * t; }

@@ -183,6 +183,14 @@ namespace Zalrafen.Kernel.Engine
         public TextureHandle DepthBuffer;
         public Rect Viewport;
         public TargetFlag Flags;
+
+        /// <summary>A target of one colour buffer (and a depth buffer), its viewport sizeX x sizeY from (x, y).</summary>
+        public TargetPara(int sizeX, int sizeY, int x, int y, TextureHandle color, TextureHandle depth) : this()
+        {
+            ColorBuffer0 = color;
+            DepthBuffer = depth;
+            Viewport = new Rect(x, y, x + sizeX, y + sizeY);
+        }
     }
 
     [StructLayout(LayoutKind.Sequential)]

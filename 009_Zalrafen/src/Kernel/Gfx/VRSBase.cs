@@ -74,7 +74,7 @@ namespace Zalrafen.Kernel.Gfx
 		/// Apply changes to VRS
 		/// </summary>
 		/// <param name="force">if true, force changes to be applied, otherwise only if they represent a different state than current</param>
-		public void Apply( bool force )
+		public void Apply( bool force = false )
 		{
 			// Subclasses that set alwaysApply are applied on every call, even when nothing
 			// changed.

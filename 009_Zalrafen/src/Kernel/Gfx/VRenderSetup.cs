@@ -19,7 +19,7 @@ using Zalrafen.Kernel.Layers;
 using static Zalrafen.Kernel.Input.DeviceMultiTouch;
 using Zalrafen.Kernel.Input;
 using System.Runtime.InteropServices;
-using Zalrafen.Kernel.Sys.ProjectConfig;
+using static Zalrafen.Kernel.Sys.ProjectConfig;
 using Zalrafen.License;
 using Zalrafen.License.Flow;
 using System.Linq;
@@ -1614,7 +1614,8 @@ namespace Zalrafen.Kernel.Gfx
 
 				if (testPattern != null)
 				{
-					m.Dispose(ref testPattern);
+					testPattern.Dispose();
+					testPattern = null;
 				}
 
 				if (shapingDevice != null)

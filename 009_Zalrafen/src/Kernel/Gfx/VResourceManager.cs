@@ -356,7 +356,7 @@ namespace Zalrafen.Kernel.Gfx
             }
         }
 
-        internal void UpdateGPUDefaultMemoryValue(long memSize, bool subtract)
+        internal void UpdateGPUDefaultMemoryValue(long memSize, bool subtract = false)
         {
             if (!subtract)
                 GPUmemoryUseDefault += memSize;
