@@ -440,6 +440,10 @@ namespace Zalrafen.Kernel.Engine
         public bool IsEmpty() { return !IsPositive; }
 
         public void Move(int dx, int dy) { x0 += dx; x1 += dx; y0 += dy; y1 += dy; }
+        public float CenterX { get { return (x0 + x1) * 0.5f; } }
+        public float CenterY { get { return (y0 + y1) * 0.5f; } }
+        /// <summary>Scales the corners about the origin (rounded to pixels).</summary>
+        public void Scale(float sx, float sy) { x0 = (int)Math.Round(x0 * sx); x1 = (int)Math.Round(x1 * sx); y0 = (int)Math.Round(y0 * sy); y1 = (int)Math.Round(y1 * sy); }
         public void Extend(int margin) { x0 -= margin; y0 -= margin; x1 += margin; y1 += margin; }
         public void Inflate(int dx, int dy) { x0 -= dx; y0 -= dy; x1 += dx; y1 += dy; }
 
@@ -470,6 +474,10 @@ namespace Zalrafen.Kernel.Engine
 
         public void Move(float dx, float dy) { x0 += dx; x1 += dx; y0 += dy; y1 += dy; }
         public void Scale(float sx, float sy) { x0 *= sx; x1 *= sx; y0 *= sy; y1 *= sy; }
+        public float CenterX { get { return (x0 + x1) * 0.5f; } }
+        public float CenterY { get { return (y0 + y1) * 0.5f; } }
+        /// <summary>Whether the point lies in the rectangle (edges included).</summary>
+        public bool Hit(float x, float y) { return x >= x0 && x <= x1 && y >= y0 && y <= y1; }
         public void Extend(float margin) { x0 -= margin; y0 -= margin; x1 += margin; y1 += margin; }
         public void Extend(FRect margin) { x0 -= margin.x0; y0 -= margin.y0; x1 += margin.x1; y1 += margin.y1; }
 
@@ -501,6 +509,7 @@ namespace Zalrafen.Kernel.Engine
         public Viewport(int x, int y, int width, int height) { X = x; Y = y; Width = width; Height = height; MinZ = 0; MaxZ = 1; }
 
         public int SizeX { get { return Width; } }
+        public System.Drawing.Rectangle AsRectangle() { return new System.Drawing.Rectangle(X, Y, Width, Height); }
         public int SizeY { get { return Height; } }
 
         public bool Equals(Viewport o) { return X == o.X && Y == o.Y && Width == o.Width && Height == o.Height && MinZ == o.MinZ && MaxZ == o.MaxZ; }

@@ -159,7 +159,7 @@ namespace Zalrafen.Kernel.Gfx
     {
       // While a shader is applied the device is left alone and last is not updated, so last still
       // matches what was written.
-      if( vrs.ShaderApplied != ShaderApply.None )
+      if( vrs.ShaderApplied != ShaderType.None )
       {
         applyNeeded = true;
         return;

@@ -26,7 +26,7 @@ using System.Linq;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Utilities;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Video.VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 using Point = System.Windows.Point;
 using Vector2 = SlimDX.Vector2;
 using Vector4 = Zalrafen.Kernel.Engine.Vector4;

@@ -30,7 +30,7 @@ namespace Zalrafen.Kernel.Gfx
 
             // The generated scene is marked internal and given the Writing status, so it is not
             // treated like a scene loaded from a file.
-            var handle = sceneUser.IngestScene(scene, layoutIdentity);
+            var handle = sceneUser.IngestScene(scene, layoutIdentity, null);
             ((SceneHandle)handle).IsInternalScene = true;
             ((SceneHandle)handle).SceneStatus = Zalrafen.Remoting2.SceneStatus.Writing;
 
