@@ -46,6 +46,15 @@ namespace SlimDX
 
         public void Invert() { this = Invert(this); }
 
+        /// <summary>The four rows (M11..M14, M21..M24, M31..M34, M41..M44).</summary>
+        public Vector4[] Rows
+        {
+            get
+            {
+                return new[] { new Vector4(M11, M12, M13, M14), new Vector4(M21, M22, M23, M24), new Vector4(M31, M32, M33, M34), new Vector4(M41, M42, M43, M44) };
+            }
+        }
+
         public float Determinant()
         {
             float a = M33 * M44 - M34 * M43, b = M32 * M44 - M34 * M42, c = M32 * M43 - M33 * M42;
@@ -78,6 +87,7 @@ namespace SlimDX
         public static Matrix Divide(Matrix a, Matrix b) { float[] x = a.ToArray(), y = b.ToArray(); for (int i = 0; i < 16; i++) x[i] /= y[i]; return FromArray(x); }
         public static Matrix Negate(Matrix a) => Multiply(a, -1f);
         public static Matrix Lerp(Matrix a, Matrix b, float t) => Add(a, Multiply(Subtract(b, a), t));
+        public static void Lerp(ref Matrix a, ref Matrix b, float t, out Matrix r) { r = Lerp(a, b, t); }
 
         public static Matrix Multiply(Matrix a, Matrix b)
         {
@@ -145,6 +155,8 @@ namespace SlimDX
         public static void Scaling(ref Vector3 v, out Matrix r) { r = Scaling(v); }
         public static Matrix RotationX(float a) { float c = (float)Math.Cos(a), s = (float)Math.Sin(a); Matrix m = Identity; m.M22 = c; m.M23 = s; m.M32 = -s; m.M33 = c; return m; }
         public static Matrix RotationY(float a) { float c = (float)Math.Cos(a), s = (float)Math.Sin(a); Matrix m = Identity; m.M11 = c; m.M13 = -s; m.M31 = s; m.M33 = c; return m; }
+        public static void RotationY(float a, out Matrix r) { r = RotationY(a); }
+        public static void RotationX(float a, out Matrix r) { r = RotationX(a); }
         public static Matrix RotationZ(float a) { float c = (float)Math.Cos(a), s = (float)Math.Sin(a); Matrix m = Identity; m.M11 = c; m.M12 = s; m.M21 = -s; m.M22 = c; return m; }
         public static void RotationZ(float a, out Matrix r) { r = RotationZ(a); }
         public static Matrix RotationAxis(Vector3 axis, float angle)

@@ -83,6 +83,30 @@ namespace Zalrafen.Kernel.Engine
         /// <summary>Finishes a load; -1 keeps the counts given to BeginLoad.</summary>
         public void EndLoad(int vertexCount = -1, int indexCount = -1, int subsetCount = -1) { EngineApi.EndLoadGeometry(this); }
 
+        /// <summary>Finishes a load and, when <paramref name="bounds"/> is given, writes the vertices' box there (minimum, maximum).</summary>
+        public void EndLoad(int vertexCount, int indexCount, int subsetCount, Vector3* bounds)
+        {
+            EngineApi.EndLoadGeometry(this);
+            if (bounds == null) return;
+            int vc, ic, sc;
+            IntPtr v, i, s;
+            int stride = RimeRenderer.GetGeometryStride(Handle);
+            if (!RimeRenderer.GetGeometry(Handle, out vc, out ic, out sc, out v, out i, out s) || vc <= 0 || stride < 12 || v == IntPtr.Zero)
+            {
+                bounds[0] = bounds[1] = new Vector3(0, 0, 0);
+                return;
+            }
+            Vector3 min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), max = new Vector3(float.MinValue, float.MinValue, float.MinValue);
+            for (int n = 0; n < vc; n++)
+            {
+                float* p = (float*)((byte*)v + (long)n * stride);
+                min = new Vector3(Math.Min(min.x, p[0]), Math.Min(min.y, p[1]), Math.Min(min.z, p[2]));
+                max = new Vector3(Math.Max(max.x, p[0]), Math.Max(max.y, p[1]), Math.Max(max.z, p[2]));
+            }
+            bounds[0] = min;
+            bounds[1] = max;
+        }
+
         public void CancelLoad() { EngineApi.EndLoadGeometry(this); }
 
         public void GetPara(ref GeometryPara para)
@@ -200,6 +224,12 @@ namespace Zalrafen.Kernel.Engine
         public BeginRecordingPara Para;
 
         public RecordingHandleWrapper(uint handle) { Handle = handle; }
+
+        /// <summary>The index of the layer's scene among the recordings of the frame (the IPP passes name it).</summary>
+        public int UserSceneId;
+
+        /// <summary>Gives the recording back to the engine (at the end of the frame).</summary>
+        public void Recycle() { RimeRenderer.Destroy(Handle); }
 
         public void Begin() { EngineApi.BeginRecording(Handle, ref Para); }
 

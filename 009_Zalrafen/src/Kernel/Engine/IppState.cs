@@ -20,6 +20,45 @@ namespace Zalrafen.Kernel.Engine
             public float DSScale, DS0, DS1, DSBalance, DSShift;
             public float CropX0, CropY0, CropX1, CropY1;
             public Vector3 mati, matj, matk, DSColor;
+            public float ChromaThreshold, ChromaSustain;
+
+            /// <summary>The balance (0..100) between the blue and the red key weight: 50 weighs both 1.</summary>
+            public void SetKeyBalance(float balance)
+            {
+                KeyBalanceB = Math.Min(1, 2 * balance / 100.0f);
+                KeyBalanceR = Math.Min(1, 2 * (1 - balance / 100.0f));
+            }
+
+            /// <summary>
+            /// The colour matrix of the key: RGB to YUV, turned by <paramref name="hue"/> (radians) about the luma
+            /// axis, back to RGB, its rows ordered by the screen colour (0 green, 1 blue, 2 red); the despill colour
+            /// takes 1 off the screen's channel. Also the despill balance and the chroma threshold and sustain.
+            /// </summary>
+            public void SetHue(float hue, int screenColor, float balance, float chroma, float chromaSustain)
+            {
+                Matrix33 rgb2yuv = default(Matrix33), rot = default(Matrix33), yuv2rgb = default(Matrix33);
+                rgb2yuv.i = new Vector3(0.615f, 0.2126f, -0.09991f);
+                rgb2yuv.j = new Vector3(-0.55861f, 0.7152f, -0.33609f);
+                rgb2yuv.k = new Vector3(-0.05639f, 0.0722f, 0.436f);
+                float sin = (float)Math.Sin(hue), cos = (float)Math.Cos(hue);
+                rot.i = new Vector3(1, 0, 0);
+                rot.j = new Vector3(0, cos, -sin);
+                rot.k = new Vector3(0, sin, cos);
+                yuv2rgb.i = new Vector3(1.28033f, -0.38059f, 0);
+                yuv2rgb.j = new Vector3(1.00f, 1.00f, 1.00f);
+                yuv2rgb.k = new Vector3(0, -0.21482f, 2.12798f);
+                Matrix33 m = Matrix33.Mul(ref rgb2yuv, ref rot);
+                m = Matrix33.Mul(ref m, ref yuv2rgb);
+                switch (screenColor)
+                {
+                    case 1: mati = m.j; matj = m.k; matk = m.i; DSColor = new Vector3(0, 0, -1); break;
+                    case 2: mati = m.k; matj = m.i; matk = m.j; DSColor = new Vector3(-1, 0, 0); break;
+                    default: mati = m.i; matj = m.j; matk = m.k; DSColor = new Vector3(0, -1, 0); break;
+                }
+                DSBalance = balance;
+                ChromaThreshold = chroma;
+                ChromaSustain = chromaSustain;
+            }
         }
 
         [StructLayout(LayoutKind.Sequential)]
@@ -311,6 +350,19 @@ namespace Zalrafen.Kernel.Engine
 
         public IList<IppState> States { get { return states.AsReadOnly(); } }
 
+        uint engineHandle;
+
+        /// <summary>The engine object replays of the post processing refer to (made on first use).</summary>
+        public IntPtr Engine
+        {
+            get
+            {
+                if (engineHandle == 0 || !Zalrafen.Kernel.Native.RimeRenderer.IsAlive(engineHandle))
+                    engineHandle = Zalrafen.Kernel.Native.RimeRenderer.Create((int)EngineApi.ObjectKind.Recording);
+                return (IntPtr)engineHandle;
+            }
+        }
+
         public void Reset()
         {
             states.Clear();
@@ -344,7 +396,12 @@ namespace Zalrafen.Kernel.Engine
             extra.OverrideCs2Ss = cams[index].Cs2Ss;
         }
 
-        public void Destroy() { Reset(); }
+        public void Destroy()
+        {
+            Reset();
+            if (engineHandle != 0) Zalrafen.Kernel.Native.RimeRenderer.Destroy(engineHandle);
+            engineHandle = 0;
+        }
 
         public static string GetLog()
         {

@@ -154,6 +154,8 @@ namespace Zalrafen.Kernel.Engine
 
         public Vector41(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector41(ref Vector3 v) { x = v.x; y = v.y; z = v.z; }
+        /// <summary>Sets the position; w, the fourth column of an affine row, is always 1.</summary>
+        public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; }
 
         public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     }
@@ -245,6 +247,15 @@ namespace Zalrafen.Kernel.Engine
     {
         public Vector40 i, j, k;
         public Vector41 l;
+
+        /// <summary>The determinant of the 3x3 part (negative: the matrix mirrors).</summary>
+        public float Determinant
+        {
+            get
+            {
+                return i.x * (j.y * k.z - j.z * k.y) - i.y * (j.x * k.z - j.z * k.x) + i.z * (j.x * k.y - j.y * k.x);
+            }
+        }
 
         public static readonly Matrix44A Identity = new Matrix44A
         {

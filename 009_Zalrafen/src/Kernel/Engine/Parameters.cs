@@ -219,6 +219,8 @@ namespace Zalrafen.Kernel.Engine
         public Vector3 Position, Direction;
         public float Range, Falloff, Attn0, Attn1, Attn2, Theta, Phi;
         public ShadowHandle ShadowObject;
+        /// <summary>The light's shadow map: flags and size (0: none).</summary>
+        public int ShadowFlags, ShadowSize;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -234,6 +236,10 @@ namespace Zalrafen.Kernel.Engine
     public partial struct ThickLinePara
     {
         public float Width, MinWidth, MaxWidth, UvScale0, UvScale1, UvOffset0, UvOffset1;
+        /// <summary>Dash length: absolute, relative to the line, and in line widths; the length of the caps.</summary>
+        public float LengthAbs, LengthRel, LengthFromWidth, CapLength;
+        /// <summary>Scale of the two texture coordinates along the line.</summary>
+        public float Uv0Scale, Uv1Scale;
     }
 
     /// <summary>Shader constants the kernel's code hands to a custom shader.</summary>
@@ -324,6 +330,9 @@ namespace Zalrafen.Kernel.Engine
         public ulong OldColorTarget, OldDepthTarget, NewColorTarget, NewDepthTarget;
         public ReplayFilter Filter;
         public int Flags;
+        /// <summary>The G-buffer channels the recording renders and what it requires (HDR, ...).</summary>
+        public IppGBufferSpec GBuffer;
+        public RenderRequirements Requirements;
     }
 
     /// <summary>Extra camera data of a replay: mirrors, overridden view and projection.</summary>
@@ -355,9 +364,18 @@ namespace Zalrafen.Kernel.Engine
     {
         public int Size;
         public float Bias, SlopeBias, Softness, Range;
-        public Matrix44A Ws2Ls;
+        public Matrix44 Ws2Ls;
         public Matrix44 Ls2Ss;
         public int Flags;
+        /// <summary>The light the shadow belongs to, which of the scene's replays it takes, and its map: size as a power of two, texture.</summary>
+        public LightType LightType;
+        public ReplayFilter Filter;
+        public int TextureSize;
+        public TextureHandle Texture;
+        /// <summary>World to light space of the light's direction (for the cube map of point lights).</summary>
+        public Matrix44 Ws2LsDir;
+        /// <summary>Render the map once (not every frame), automatically when it is new, and the trigger of the next render.</summary>
+        public int RenderOnce, RenderOnceAuto, RenderOnceTrigger;
     }
 
     /// <summary>A web map draw: the world window (map units) shown in the node's window, and how tiles load.</summary>
@@ -387,6 +405,8 @@ namespace Zalrafen.Kernel.Engine
         public float WidthAvg, WidthRnd, HeightAvg, HeightRnd;
         public HatchGenStretchMode StretchMode;
         public int StrokeImageSizeXY, StrokeImageBytesPerPixel;
+        /// <summary>Filled by the generator: the two hatch textures (engine handles).</summary>
+        public uint ResultTexture0, ResultTexture1;
     }
 
     /// <summary>What an NDI or Spout receiver reports: connection, metadata (UTF-8 strings) and memory.</summary>
@@ -454,12 +474,16 @@ namespace Zalrafen.Kernel.Engine
     [StructLayout(LayoutKind.Sequential)]
     public partial struct VertexPNBCT
     {
-        public float x, y, z, nx, ny, nz;
-        public uint c;
-        public float u, v;
-        public void Set(float x, float y, float z, float nx, float ny, float nz, uint c, float u, float v)
+        /// <summary>Position, normal, colour, texture coordinate, tangent and the sign of the binormal.</summary>
+        public float px, py, pz, nx, ny, nz;
+        public uint c0;
+        public float u0, v0;
+        public float tx, ty, tz, bs;
+
+        public void Set(float px, float py, float pz, float nx, float ny, float nz, uint c0, float u0, float v0, float tx, float ty, float tz, float bs)
         {
-            this.x = x; this.y = y; this.z = z; this.nx = nx; this.ny = ny; this.nz = nz; this.c = c; this.u = u; this.v = v;
+            this.px = px; this.py = py; this.pz = pz; this.nx = nx; this.ny = ny; this.nz = nz; this.c0 = c0;
+            this.u0 = u0; this.v0 = v0; this.tx = tx; this.ty = ty; this.tz = tz; this.bs = bs;
         }
     }
 }

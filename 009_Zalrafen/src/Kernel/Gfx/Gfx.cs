@@ -351,6 +351,10 @@ namespace Zalrafen.Kernel.Gfx
   {
     Relative = 0,
     Absolute = 1,
+    /// <summary>Relative to the parent (as Relative).</summary>
+    Local = Relative,
+    /// <summary>Relative to the root (as Absolute).</summary>
+    ToRoot = Absolute,
   }
 
   /// <summary>
@@ -465,6 +469,10 @@ namespace Zalrafen.Kernel.Gfx
     /// </summary>
     [Browsable(false)]
     All = Top | Bottom | OuterHull | InnerHull | Cover | BevelRound,
+
+    /// <summary>The number of subsets (index ranges) a cylinder's geometry can have: one per flag above.</summary>
+    [Browsable(false)]
+    PossibleRanges = 6,
   }
 
   [Editor(typeof(FlagsAttribute), typeof(Attribute))]
@@ -754,6 +762,8 @@ namespace Zalrafen.Kernel.Sys
     RenderSetup = 1 << 11,
     Camera = 1 << 12,
     Recording = 1 << 13,
+    /// <summary>The node's transformation to the base changed (its world matrix is rebuilt).</summary>
+    T2b = 1 << 14,
 
     BlockingAndAlpha = Blocking | Alpha,
 
@@ -785,6 +795,7 @@ namespace Zalrafen.Kernel.Sys
     Line = 0x02,
     Rect = 0x04,
     Box = 0x08,
+    Sphere = 0x10,
   }
 
   /// <summary>

@@ -18,6 +18,7 @@ namespace Zalrafen.Kernel.Gfx
 
       Sphere,
       EndlessCylinder,
+      Hemisphere,
 
       Max
     }
@@ -108,7 +109,7 @@ namespace Zalrafen.Kernel.Gfx
       }
     }
 
-    public void Render(ObjectId id, ref Matrix44A m, uint color)
+    public void Render(ObjectId id, ref Matrix44A m, uint color = 0xFFFFFFFF)
     {
       // Uses the flag from the latest BeginFrame, so calls made before it follow the previous
       // frame's setting.
@@ -329,6 +330,42 @@ namespace Zalrafen.Kernel.Gfx
       geo.EndLoad();
 
       Geos[(int)ObjectId.EndlessCylinder] = geo;
+
+      // Hemisphere: the equator ring (radius 0.5, in XZ) and two upper half circles (in XY and YZ);
+      // 64 + 2 * 33 vertices, 128 + 2 * 64 indices.
+      para.VertexCount = 64 + 2 * 33;
+      para.IndexCount = 2 * 64 + 2 * 2 * 32;
+      geo = EngineApi.CreateGeometry();
+
+      VertexP* hpv;
+      ushort* hpi;
+      geo.BeginLoad(ref para, (void**)&hpv, (void**)&hpi);
+      for (int i = 0; i < 64; i++)
+      {
+        var a = i / 64.0f * Constants.Pi2;
+        hpv[i].Set(Misc.Cos(a) * 0.5f, 0, Misc.Sin(a) * 0.5f);
+        hpi[i * 2 + 0] = (ushort)i;
+        hpi[i * 2 + 1] = (ushort)((i + 1) % 64);
+      }
+      for (int h = 0; h < 2; h++)
+      {
+        for (int i = 0; i <= 32; i++)
+        {
+          var a = i / 32.0f * Constants.Pi;
+          var c = Misc.Cos(a) * 0.5f;
+          var y = Misc.Sin(a) * 0.5f;
+          if (h == 0) hpv[64 + i].Set(c, y, 0);
+          else hpv[64 + 33 + i].Set(0, y, c);
+          if (i < 32)
+          {
+            hpi[128 + h * 64 + i * 2 + 0] = (ushort)(64 + h * 33 + i);
+            hpi[128 + h * 64 + i * 2 + 1] = (ushort)(64 + h * 33 + i + 1);
+          }
+        }
+      }
+      geo.EndLoad();
+
+      Geos[(int)ObjectId.Hemisphere] = geo;
     }
 
     public void ExitResource()
