@@ -74,6 +74,12 @@ namespace Zalrafen.Kernel.Engine
             return ok;
         }
 
+        /// <summary>As the out form: the buffers are written where the pointers point (null: not wanted).</summary>
+        public bool TryBeginLoad(ref GeometryPara para, void** vertices, void** indices = null, GeometrySubset** subsets = null)
+        {
+            return EngineApi.BeginLoadGeometry(this, ref para, vertices, indices, subsets) != 0;
+        }
+
         public void BeginLoad(ref GeometryPara para, void** vertices, void** indices = null, GeometrySubset** subsets = null)
         {
             if (EngineApi.BeginLoadGeometry(this, ref para, vertices, indices, subsets) == 0)

@@ -267,8 +267,8 @@ namespace Zalrafen.Config.Shaping
 
 		DateTime lastEditorContact = DateTime.MinValue;
 
-		/// <summary>The shape editor reports in (at least every 2 seconds while it is connected).</summary>
-		public void EditorContact() { lastEditorContact = DateTime.UtcNow; }
+		/// <summary>The shape editor reported in (each of its messages; at least every 2 seconds while it is connected).</summary>
+		public void ShapeEditorWatchdog() { lastEditorContact = DateTime.UtcNow; }
 
 		/// <summary>The shape editor is connected: it reported within the last 2 seconds.</summary>
 		public bool ShapeEditorConnection { get; private set; }
@@ -279,8 +279,66 @@ namespace Zalrafen.Config.Shaping
 			ShapeEditorConnection = (DateTime.UtcNow - lastEditorContact).TotalSeconds < 2;
 		}
 
+		/// <summary>The document wants the whole shaping sent (it is new or was cleared).</summary>
+		public bool ForceTotalUpdate { get; private set; } = true;
+
+		/// <summary>
+		/// Takes an update of the shaping from the cluster's shape editor. A total update (first byte 1) holds
+		/// the switches and every output with its groups; a partial one (0) only the switches and is ignored
+		/// while a total one is due. Returns whether a total update is (still) needed.
+		/// </summary>
+		public bool ClusterUpdate(System.IO.BinaryReader reader, bool needTotalUpdate)
+		{
+			bool total = reader.ReadByte() == 1;
+			if (!total && (needTotalUpdate || ForceTotalUpdate)) return true;
+
+			WarpEnable = reader.ReadBoolean();
+			MaskEnable = reader.ReadBoolean();
+			EdgeEnable = reader.ReadBoolean();
+			SoloEnable = reader.ReadBoolean();
+			GuiHud = reader.ReadBoolean();
+			WhiteBackground = reader.ReadBoolean();
+			TestPattern.Enable = reader.ReadBoolean();
+			TestPattern.Pattern = reader.ReadInt32();
+			if (!total) return false;
+
+			Outputs.Clear();
+			int outputs = reader.ReadInt32();
+			for (int o = 0; o < outputs; o++)
+			{
+				wOutput output = new wOutput { GUID = new Guid(reader.ReadBytes(16)) };
+				output.Pos = new Rect(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32());
+				output.EnableProjectorGui = reader.ReadBoolean();
+				int groups = reader.ReadInt32();
+				for (int g = 0; g < groups; g++)
+				{
+					float[] m = new float[16];
+					for (int n = 0; n < 16; n++) m[n] = reader.ReadSingle();
+					output.WarpGroups.Add(new wGroup
+					{
+						Output = output,
+						CamProjection = new Matrix
+						{
+							M11 = m[0], M12 = m[1], M13 = m[2], M14 = m[3], M21 = m[4], M22 = m[5], M23 = m[6], M24 = m[7],
+							M31 = m[8], M32 = m[9], M33 = m[10], M34 = m[11], M41 = m[12], M42 = m[13], M43 = m[14], M44 = m[15],
+						},
+						Brightness = reader.ReadSingle(),
+					});
+				}
+				Outputs.Add(output);
+			}
+			CurrentOutput = null;
+			CurrentLayer = null;
+			ForceTotalUpdate = false;
+			return false;
+		}
+
 		/// <summary>The document is no longer shown: the device's textures go.</summary>
-		public void Clear() { ResetDX(); }
+		public void Clear()
+		{
+			ResetDX();
+			ForceTotalUpdate = true;
+		}
 
 		public void ResetDX() { Device?.ResetDX(); }
 	}
