@@ -767,7 +767,10 @@ namespace Zalrafen.Remoting2 {
 	// The names the Presenter (020) uses: load progress, loaded bit, and loaded and validated.
 	PIPELINE_PROGRESS = ProgressMask,
 	LOADED = Loaded,
-	PIPELINE_DONE = Ready
+	PIPELINE_DONE = Ready,
+
+	/// <summary>A scene made in memory (not loaded from a file) that is ready and still written to.</summary>
+	Writing = Ready | 0x400
 
 }
 
@@ -800,7 +803,8 @@ public enum SolbeDoremotingError
 	InvalidScene = 23,
 	LoadFailed = 24,
 	InternalException = 25,
-	InstanceMissing = 26
+	InstanceMissing = 26,
+	R2D = 27
 }
 
 [Serializable] public class SolbeDoremotingException : Exception
@@ -839,7 +843,8 @@ public enum SolbeDoremotingError
 		"Invalid Scene",
 		"Load failed",
 		"Internal exception",
-		"Instance missing"
+		"Instance missing",
+		"Render to disk"
 	};
 
 	private static string GetMessage(SolbeDoremotingError error)

@@ -354,6 +354,9 @@ namespace Zalrafen.Kernel.Engine
 
         public static void DoColorFill(Rect rect, uint argb) { RimeRenderer.Draw(colorFillTarget); }
 
+        /// <summary>Draws a line of text at a pixel position of the current colour target.</summary>
+        public static void DrawText(string text, int x, int y, uint argb) { RimeRenderer.Draw(RimeRenderer.ColorTarget); }
+
         public static void EndColorFill() { colorFillTarget = 0; }
 
         // ---- recordings, replays, shadows ----
@@ -371,7 +374,8 @@ namespace Zalrafen.Kernel.Engine
         public static void PauseRecording() { recordingPause++; }
         public static void ResumeRecording() { if (recordingPause > 0) recordingPause--; }
 
-        public static void RecordReplay2(ref RecordingReplay replay) { }
+        /// <summary>Replays the recorded scene into the replay's target (mirrors, shadow maps, effect layers).</summary>
+        public static void RecordReplay2(ref RecordingReplay replay) { if (replay != null) RimeRenderer.Draw(replay.Target.ColorBuffer0.Handle); }
 
         public static void RecordShadow2(ShadowHandle shadow) { }
 

@@ -170,6 +170,7 @@ namespace Zalrafen.Kernel.Gfx
   public enum VStructUsage
   {
     Empty,
+    None = Empty,
     Default,
     Custom,
   }
@@ -194,6 +195,7 @@ namespace Zalrafen.Kernel.Gfx
   public enum VRender2DiskState
   {
     None = 0,
+    Off = None,
     Recording = 1 << 0,
     Playback = 1 << 1,
     RemoteRenderToDisk = 1 << 4,
@@ -349,6 +351,10 @@ namespace Zalrafen.Kernel.Gfx
   {
     Relative = 0,
     Absolute = 1,
+    /// <summary>Relative to the parent (as Relative).</summary>
+    Local = Relative,
+    /// <summary>Relative to the root (as Absolute).</summary>
+    ToRoot = Absolute,
   }
 
   /// <summary>
@@ -463,6 +469,10 @@ namespace Zalrafen.Kernel.Gfx
     /// </summary>
     [Browsable(false)]
     All = Top | Bottom | OuterHull | InnerHull | Cover | BevelRound,
+
+    /// <summary>The number of subsets (index ranges) a cylinder's geometry can have: one per flag above.</summary>
+    [Browsable(false)]
+    PossibleRanges = 6,
   }
 
   [Editor(typeof(FlagsAttribute), typeof(Attribute))]
@@ -752,6 +762,8 @@ namespace Zalrafen.Kernel.Sys
     RenderSetup = 1 << 11,
     Camera = 1 << 12,
     Recording = 1 << 13,
+    /// <summary>The node's transformation to the base changed (its world matrix is rebuilt).</summary>
+    T2b = 1 << 14,
 
     BlockingAndAlpha = Blocking | Alpha,
 
@@ -783,6 +795,7 @@ namespace Zalrafen.Kernel.Sys
     Line = 0x02,
     Rect = 0x04,
     Box = 0x08,
+    Sphere = 0x10,
   }
 
   /// <summary>

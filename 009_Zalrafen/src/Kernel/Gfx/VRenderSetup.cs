@@ -19,14 +19,14 @@ using Zalrafen.Kernel.Layers;
 using static Zalrafen.Kernel.Input.DeviceMultiTouch;
 using Zalrafen.Kernel.Input;
 using System.Runtime.InteropServices;
-using Zalrafen.Kernel.Sys.ProjectConfig;
+using static Zalrafen.Kernel.Sys.ProjectConfig;
 using Zalrafen.License;
 using Zalrafen.License.Flow;
 using System.Linq;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Utilities;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Video.VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 using Point = System.Windows.Point;
 using Vector2 = SlimDX.Vector2;
 using Vector4 = Zalrafen.Kernel.Engine.Vector4;
@@ -1614,7 +1614,8 @@ namespace Zalrafen.Kernel.Gfx
 
 				if (testPattern != null)
 				{
-					m.Dispose(ref testPattern);
+					testPattern.Dispose();
+					testPattern = null;
 				}
 
 				if (shapingDevice != null)
