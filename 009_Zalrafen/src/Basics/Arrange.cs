@@ -1237,7 +1237,7 @@ namespace Zalrafen.Basics
 						// layout
 						controller.RenderActive(renderer, device, context);
 					}
-					else if (controller.Sorting != ActiveListSorting.Unsorted)
+					else if (controller.Sorting != ArrangeSorting.None)
 					{
 						// sorting, so we need to work with the sorted active list
 						controller.RenderActive(renderer, device, context);

@@ -5,7 +5,6 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Gfx.GfxState;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.IO;
 

@@ -6,15 +6,12 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 
-using SP = Zalrafen.Kernel.CModel.ScopePart;
-using SPD = Zalrafen.Kernel.CModel.SharedPropertyDefinition;
 using G = Zalrafen.Kernel.Gfx;
 using System.Xml.XPath;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.Input;
 using System.ComponentModel;
 using System.Windows.Forms;
-using Zalrafen.Kernel.Gfx.Editor;
 
 
 

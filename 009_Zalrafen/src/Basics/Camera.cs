@@ -12,6 +12,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Engine;
 using System.ComponentModel;
 using Zalrafen.Kernel.Layers;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {

@@ -3,13 +3,10 @@ using System;
 using Zalrafen.Kernel;
 
 
-using Zalrafen.Kernel.Remoting4;
 
 
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Logging;
-using Zalrafen.Kernel.Prs;
 
 namespace Zalrafen.Basics
 {

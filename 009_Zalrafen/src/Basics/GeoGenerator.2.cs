@@ -4,6 +4,8 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.IO;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {
@@ -14,7 +16,6 @@ namespace Zalrafen.Basics
 		public partial class RoundedRectangleRG : IResourceGenerator
 		{
 
-			public static readonly RoundedRectangleRG SINGLETON = new RoundedRectangleRG();
 
 			static unsafe void FillVertexAndIndexBuffer(VertexPNBT* vertices, uint* indices, RoundedRectanglePS paramSet, out Vector3 bbc1, out Vector3 bbc2)
 			{

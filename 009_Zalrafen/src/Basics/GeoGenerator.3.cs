@@ -5,9 +5,10 @@ using Zalrafen.Kernel.Gfx;
 using SlimDX;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.CModel;
-using VMath=Zalrafen.Kernel.Gfx.VMath;
+using VMath=Zalrafen.Kernel.Tools.VMath;
 
 using System.Diagnostics;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {

@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
-using PM = Zalrafen.Kernel.Gfx.PrimType;
 
 using SlimDX;
 
-using Zalrafen.Kernel.Core;
-using Zalrafen.Kernel.Core.PropertyHandling;
 
 using Zalrafen.Kernel.Gfx;
 

@@ -9,6 +9,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Annotations;
 using Zalrafen.Kernel;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {

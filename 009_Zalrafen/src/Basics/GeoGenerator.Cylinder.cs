@@ -9,8 +9,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Tools;
 using static Zalrafen.Kernel.Tools.PerfMon;
 using System.Xml.Serialization;
-using Zalrafen.Utils;
-using Bezier = Zalrafen.Utils.VBezier;
 
 namespace Zalrafen.Basics
 {

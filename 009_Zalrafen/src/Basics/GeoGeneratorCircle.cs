@@ -8,6 +8,8 @@ using Zalrafen.Kernel.Tools;
 
 using SlimDX;
 using PS = Zalrafen.Basics.GeoGenerator.CirclePS;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {

@@ -5,6 +5,7 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.CModel;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {
@@ -14,7 +15,6 @@ namespace Zalrafen.Basics
 
 		public partial class TorusRG : IResourceGenerator
 		{
-			public static readonly TorusRG SINGLETON = new TorusRG();
 
 			/// <summary>
 			/// Writes (segments+1)*(rings+1) vertices, so the buffer must hold that many; the extra

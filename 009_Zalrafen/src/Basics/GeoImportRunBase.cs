@@ -14,7 +14,6 @@ namespace Zalrafen.Basics
     using System.Linq;
     using System.Runtime.InteropServices;
     using static Axis;
-    using static Zalrafen.Kernel.CModel.Site.UndoRedoEventArgs;
 
 
     /// <summary>
@@ -23,6 +22,10 @@ namespace Zalrafen.Basics
     /// </summary>
     internal class GeoImportRunBase : ImportRunBase<GeoImportPara>, IDisposable
     {
+        /// <summary>Custom tags an imported node carries: the run that made it, its source node and its index in the source.</summary>
+        protected const int ATTRIB_IMPORTRUN = 2;
+        protected const int ATTRIB_NODEGUID = 3;
+        protected const int ATTRIB_IMPORTINDEX = 4;
 
         #region Animation handling
 

@@ -11,7 +11,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.UIEditors;
 using Matrix = SlimDX.Matrix;
 using Vector4 = Zalrafen.Kernel.Engine.Vector4;
 
@@ -96,7 +95,7 @@ namespace Zalrafen.Basics
         #region Alias classes
 
         [MetaData("Zalrafen.Basics.GeoRenderer+Alias")]
-        public class Alias<PG> : VComponentAlias<GeoRenderer>, IAlias
+        public class Alias<PG> : VComponentAlias<GeoRenderer>, IComponentAlias
             where PG : PgGeometryBase
         {
             protected override void OnInstanceCreated(GeoRenderer geo)

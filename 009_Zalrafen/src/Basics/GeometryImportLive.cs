@@ -12,7 +12,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Nodes;
 using Zalrafen.Kernel.Nodes.Material;
-using Zalrafen.Kernel.Nodes.Text;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Input;
 using System.Drawing;

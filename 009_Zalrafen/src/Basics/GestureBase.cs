@@ -14,19 +14,14 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Physics;
-using Zalrafen.Kernel.Scripting;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
+using Vector4 = SlimDX.Vector4;
 
 namespace Zalrafen.Basics
 {
-  public enum GestureMappingType
-  {
-    Excluder,
-    ObjectSpace,
-  }
-
   /// <summary>
   /// Base for touch gestures: tracks which touches are inside and which are pressed, fires enter,
   /// begin, end and leave events, and runs a scheduled reset during validation.
@@ -195,7 +190,7 @@ namespace Zalrafen.Basics
       _BehaviorApply = new VBoolean(BGroup.A | BGroup.Z, this, true);
       _ResetOnLoad = new VBoolean(BGroup.A, this, true);
       _ControlEnabled = new VBoolean(BGroup.A | BGroup.B | BGroup.Z, this, true);
-      _TouchGroupFilter = new VInt32(BGroup.A | BGroup.Z, this, (int)TouchGroup.TouchGroup1);
+      _TouchGroupFilter = new VInt32(BGroup.A | BGroup.Z, this, (int)TouchGroup.Default);
       _Reset = new VStaticMethod(BGroup.A | BGroup.B | BGroup.Z, this, "Reset", "ResetInvoke");
       _TouchEnter = new VStaticEvent(BGroup.b, this, "TouchEnter", "Control", SR.Touch_descr_TouchEnter, "*");
       _TouchBegin = new VStaticEvent(BGroup.b, this, "TouchBegin", "Control", SR.Touch_descr_TouchBegin, "*");
@@ -255,7 +250,7 @@ namespace Zalrafen.Basics
       // flag is left so subclasses can choose another default.
       if (ver < 4)
       {
-        _TouchGroupFilter = new VInt32(BGroup.A | BGroup.Z, this, (int)TouchGroup.TouchGroup1);
+        _TouchGroupFilter = new VInt32(BGroup.A | BGroup.Z, this, (int)TouchGroup.Default);
         deserializer.AddLateData(this, "TG", true);
       }
       else

@@ -9,8 +9,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Physics;
-using Zalrafen.Kernel.Scripting;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using Debug = System.Diagnostics.Debug;
@@ -31,7 +29,7 @@ namespace Zalrafen.Basics
       _ResetOnLoad.Hidden = true;
       _Reset.Hidden = true;
       // The excluder defaults to all touch groups, unlike the base default of TouchGroup1.
-      _TouchGroupFilter.SetValue((int)TouchGroup.AllTouchGroups);
+      _TouchGroupFilter.SetValue((int)TouchGroup.ALL);
       _TouchBegin.Hidden = true;
       _TouchEnd.Hidden = true;
       _TouchEnter.Hidden = true;
@@ -53,7 +51,7 @@ namespace Zalrafen.Basics
       // in place of the base default.
       deserializer.TryGetLateData(this, "TG", out dummy);
       if (dummy)
-        _TouchGroupFilter.SetValue((int)TouchGroup.AllTouchGroups);
+        _TouchGroupFilter.SetValue((int)TouchGroup.ALL);
     }
 
     protected override void OnDeserialization(object sender)

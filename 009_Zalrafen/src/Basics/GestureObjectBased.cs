@@ -10,9 +10,7 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Scripting;
 using Zalrafen.Kernel.Sys;
-using Mesh = Zalrafen.Kernel.Gfx.Mesh;
 
 
 namespace Zalrafen.Basics

@@ -7,7 +7,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Math2;
 using Zalrafen.Kernel.Sys;
 using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Input;

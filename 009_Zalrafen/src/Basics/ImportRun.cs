@@ -9,7 +9,6 @@ namespace Zalrafen.Basics
 	using Kernel.CModel;
 	using Kernel.IO;
 	using Kernel.Gfx;
-	using Kernel.Gfx.Graphics;
 	using Kernel.Layers;
 
 	internal class GeoImportPara

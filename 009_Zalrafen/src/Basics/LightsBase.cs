@@ -14,6 +14,7 @@ using DefaultValueAttribute = System.ComponentModel.DefaultValueAttribute;
 using LocalizableAttribute = System.ComponentModel.LocalizableAttribute;
 using Matrix = SlimDX.Matrix;
 using Vector3 = SlimDX.Vector3;
+using MetaData = Zalrafen.Kernel.MetaData;
 
 namespace Zalrafen.Basics
 {

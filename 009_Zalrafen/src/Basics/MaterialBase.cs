@@ -1,7 +1,6 @@
 using SlimDX;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.ModelRenderer;
 
 namespace Zalrafen.Basics
 {

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Nodes.Texture;
 using Zalrafen.Kernel.Nodes.Material;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Nodes;
@@ -11,7 +10,7 @@ using Zalrafen.Designer.Shared;
 
 using System.Runtime.Serialization;
 
-using Zalrafen.Kernel.Tools.RandomMurMur;
+using static Zalrafen.Kernel.Tools.RandomMurMur;
 
 namespace Zalrafen.Basics
 {

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Math;
 
 
 namespace Zalrafen.Basics {

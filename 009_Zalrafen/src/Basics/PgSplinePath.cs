@@ -5,18 +5,14 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 
-using Zalrafen.Kernel.Tools.Mathematics;
-using Zalrafen.Kernel.Structs;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Basics;
 using Zalrafen.Kernel;
 using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Sys;
 
 using D2 = System.Drawing;
-using D3 = Zalrafen.Kernel.Tools.Mathematics;
 
 namespace Zalrafen.Basics
 {

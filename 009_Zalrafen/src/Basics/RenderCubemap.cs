@@ -8,7 +8,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
-using TextureFilter = Zalrafen.Kernel.Gfx.TextureFilter;
 using PixelFormat = Zalrafen.Kernel.Engine.PixelFormat;
 
 namespace Zalrafen.Basics

@@ -1,7 +1,6 @@
 using System.Runtime.Serialization;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.DirectX9.Tools;
 using Zalrafen.Kernel.IO;
 
 namespace Zalrafen.Basics

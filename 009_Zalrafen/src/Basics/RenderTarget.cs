@@ -10,6 +10,7 @@ using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Tools;
 using SlimDX;
 using System.Runtime.Serialization;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {

@@ -15,10 +15,8 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.UI;
 using Zalrafen.Kernel.Script;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.UI.Sys;
 using System.IO;
 using System.CodeDom.Compiler;
 

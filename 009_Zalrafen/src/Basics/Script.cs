@@ -14,8 +14,6 @@ using Zalrafen.Kernel.MetaData;
 using Zalrafen.Kernel.Script;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.UI;
-using Zalrafen.Kernel.UI.Sys;
 using Zalrafen.Utilities;
 
 namespace Zalrafen.Basics

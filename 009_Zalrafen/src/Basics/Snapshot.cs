@@ -9,6 +9,7 @@ using Zalrafen.ImageProc;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.MetaData;
 using static Zalrafen.Kernel.Tools.PerfMon;
+using MetaData = Zalrafen.Kernel.MetaData;
 
 namespace Zalrafen.Basics
 {

@@ -8,7 +8,8 @@ using Zalrafen.Kernel.Engine;
 using System.Runtime.Serialization;
 using System.ComponentModel;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Tools.RandomMurMur;
+using static Zalrafen.Kernel.Tools.RandomMurMur;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {

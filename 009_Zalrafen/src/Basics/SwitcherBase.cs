@@ -12,7 +12,6 @@ using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Mem;
 using Zalrafen.Kernel.Remoting;
 
 using Zalrafen.Kernel.CModel;

@@ -4,10 +4,7 @@ namespace Zalrafen.Basics
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.Gfx;
     using Zalrafen.Kernel.IO;
-    using Zalrafen.Kernel.Parameter;
-    using Zalrafen.Kernel.Shader;
     using Zalrafen.Kernel.Sys;
-    using Zalrafen.Kernel.Sys.Text;
     using SlimDX;
     using System.ComponentModel;
     using System.Runtime.Serialization;
@@ -401,7 +398,7 @@ namespace Zalrafen.Basics
                     // Thorough mode asks the linked node for its minimum box, but only when the
                     // node has a DepBB; without one it falls back to the node's cached
                     // object-oriented box, so Thorough is a request, not a guarantee.
-                    if ((_CalculationMode.Value & (int)BoundingBoxModes.Thorough) != 0 && absNodes.Nodes[0].RevNode.DepBB != null)
+                    if ((_CalculationMode.Value & (int)BoundingBoxModes.MinimalBox) != 0 && absNodes.Nodes[0].RevNode.DepBB != null)
                         absNodes.Nodes[0].RevNode.GetMinimumOOBB(ref bb);
                     else
                         bb = absNodes.Nodes[0].RevNode.objectOrientedBB;
@@ -409,7 +406,7 @@ namespace Zalrafen.Basics
                     // The world transform is applied after the box is chosen, so both the thorough
                     // and the cached box can end up in world space. An unconnected node is left in
                     // its local space even in Transformed mode.
-                    if ((_CalculationMode.Value & (int)BoundingBoxModes.Transformed) != 0)
+                    if ((_CalculationMode.Value & (int)BoundingBoxModes.Absolute) != 0)
                         if (absNodes.Nodes[0].IsConnected())
                             bb.Transform(((IAbsWorld)absNodes.Nodes[0]).WorldMatrix);
 
@@ -525,7 +522,7 @@ namespace Zalrafen.Basics
                     if ((this.InvalidGroups & AbsGroup.InactiveWorld) != 0) {
                         this.InvalidateWorld();
 
-                        if ((bbox._CalculationMode.Value & (int)BoundingBoxModes.Transformed) != 0)
+                        if ((bbox._CalculationMode.Value & (int)BoundingBoxModes.Absolute) != 0)
                             RevNode.Invalidate(AbsBBValidationType.Runtime, false);
                     }
 

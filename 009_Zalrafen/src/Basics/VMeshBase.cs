@@ -12,7 +12,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Input;
 
 using SlimDX;
-using Zalrafen.Kernel.CXL;
 
 namespace Zalrafen.Basics
 {
@@ -583,9 +582,9 @@ namespace Zalrafen.Basics
                 return (true);
             }
 
-            public Zalrafen.Kernel.Sys.GestureMappingType GetGestureMappingType()
+            public Zalrafen.Basics.GestureMappingType GetGestureMappingType()
             {
-                return Zalrafen.Kernel.Sys.GestureMappingType.None;
+                return Zalrafen.Basics.GestureMappingType.None;
             }
 
             public bool HasBoundTouch(Zalrafen.Kernel.Input.Touch touch)
@@ -599,7 +598,7 @@ namespace Zalrafen.Basics
                 return;
             }
 
-            public bool CanHandleTouchType(Zalrafen.Kernel.Input.Touch.TouchType type, Zalrafen.Kernel.Sys.TouchGroup touchGroup, Zalrafen.Kernel.Input.TouchMethodEnum touchMethod)
+            public bool CanHandleTouchType(Zalrafen.Kernel.Input.Touch.TouchType type, Zalrafen.Basics.TouchGroup touchGroup, Zalrafen.Kernel.Input.TouchMethodEnum touchMethod)
             {
                 return (true);
             }

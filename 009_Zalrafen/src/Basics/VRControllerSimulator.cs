@@ -10,6 +10,7 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.Input;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {
@@ -90,8 +91,8 @@ namespace Zalrafen.Basics
 		protected VInt32 _TouchGroups;
 		[Sort(20, 0)]
 		[VCategory("Touch")]
-		[System.ComponentModel.DefaultValue(TouchGroup.All)]
-		[MinMax((int)TouchGroup.None, (int)TouchGroup.All)]
+		[System.ComponentModel.DefaultValue(TouchGroup.ALL)]
+		[MinMax((int)TouchGroup.None, (int)TouchGroup.ALL)]
 		public TouchGroup TouchGroups
 		{
 			get { return (TouchGroup)_TouchGroups.Value; }
@@ -167,7 +168,7 @@ namespace Zalrafen.Basics
 		{
 			_Id = new VInt32( BGroup.A, this, 0);
 			_TouchMethod = new VInt32(BGroup.A, this, (int)TouchMethodEnum.OBB);
-			_TouchGroups = new VInt32(BGroup.A, this, (int)TouchGroup.All);
+			_TouchGroups = new VInt32(BGroup.A, this, (int)TouchGroup.ALL);
 			_TouchTrigger = new VBoolean(BGroup.A, this, false);
 			_TouchRange = new VSingle(BGroup.A, this, 2.0f);
 			_TouchGravity = new VSingle(BGroup.A, this, 0.1f);

@@ -171,6 +171,14 @@ namespace Zalrafen.Basics
 	}
 
 	/// <summary>
+	/// Sharing of a render target: targets with the same id of zero or more share one texture
+	/// </summary>
+	public enum VRenderTargetShareID
+	{
+		NoSharing = -1,
+	}
+
+	/// <summary>
 	/// Sizes of a render target
 	/// </summary>
 	public enum VRenderTargetSize

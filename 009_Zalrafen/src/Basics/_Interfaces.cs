@@ -8,7 +8,6 @@ using System.Collections;
 using SlimDX;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Attributes;
 
 namespace Zalrafen.Basics
 {

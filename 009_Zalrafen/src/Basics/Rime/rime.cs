@@ -1178,7 +1178,17 @@ namespace Zalrafen.Kernel
         [InheritValue]
         Inherit,
         Yes,
-        No
+        No,
+
+        /// <summary>
+        /// Other names of Inherit: the state is left as it is.
+        /// </summary>
+        [System.ComponentModel.Browsable(false), System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        Unspecified = Inherit,
+        [System.ComponentModel.Browsable(false), System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        Unchanged = Inherit,
+        [System.ComponentModel.Browsable(false), System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        None = Inherit,
     }
 
     /// <summary>
@@ -1188,7 +1198,19 @@ namespace Zalrafen.Kernel
     {
       Never,
       DesignOnly,
-      Always
+      Always,
+      /// <summary>
+      /// Shown when the message's level is shown at all, in design and at play-out alike.
+      /// </summary>
+      Normal,
+      /// <summary>
+      /// Like Normal, for a message that is to pop up once only.
+      /// </summary>
+      Once,
+      /// <summary>
+      /// Another name of Never.
+      /// </summary>
+      No = Never,
     }
 
     /// <summary>
@@ -1454,7 +1476,13 @@ namespace Zalrafen.Kernel.Animation
         /// <summary>
         /// Stops scratching the animation
         /// </summary>
-        ScratchOff
+        ScratchOff,
+
+        /// <summary>
+        /// Another name of Play: the animation plays forward.
+        /// </summary>
+        [System.ComponentModel.Browsable(false), System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        Forward = Play,
     }
 
     /// <summary>
@@ -1497,6 +1525,11 @@ namespace Zalrafen.Kernel.Animation
         /// is the complex logic state engine.
         /// </summary>
         ComplexLogic = 120,
+
+        /// <summary>
+        /// A complex logic animation with more than one slice.
+        /// </summary>
+        ComplexLogicMultiSlice = 130,
     }
 
     /// <summary>

@@ -7,6 +7,9 @@ namespace Zalrafen.Kernel.Tools
 {
     public static class VMath
     {
+        public const double Pi = Math.PI;
+        public const double Pi_2 = Math.PI / 2;
+        public const double TwoPI = Math.PI * 2;
 
         /// <summary>
         /// Clamps the value into the range from min to max inclusive; throws when max is less than
