@@ -1285,6 +1285,9 @@ namespace Zalrafen.Basics
             });
             base.OnNameChanged();
         }
+        /// <summary>Raised after the camera has been moved to another parent.</summary>
+        public event EventHandler ParentChanged;
+
         protected override void OnParentChanged()
         {
             GetRoot3D(root3D =>
@@ -1292,6 +1295,7 @@ namespace Zalrafen.Basics
                 root3D?.Camera.Invalidate(BGroup.A);
             });
             base.OnParentChanged();
+            ParentChanged?.Invoke(this, EventArgs.Empty);
         }
 
 

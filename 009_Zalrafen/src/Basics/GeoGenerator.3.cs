@@ -9,6 +9,7 @@ using VMath=Zalrafen.Kernel.Tools.VMath;
 
 using System.Diagnostics;
 using Vector3 = SlimDX.Vector3;
+using Zalrafen.Kernel;
 
 namespace Zalrafen.Basics
 {

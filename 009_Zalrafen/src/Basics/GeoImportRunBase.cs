@@ -497,7 +497,7 @@ namespace Zalrafen.Basics
                     }
                     // extra epsilon for rotation
 
-                    foreach (var slice in anim.Slices)
+                    foreach (Zalrafen.Kernel.Animation.Slice slice in anim.Slices)
                     {
                         var kfc = slice.GetKeyFrameCollection(channel);
 
@@ -514,7 +514,7 @@ namespace Zalrafen.Basics
                         {
                             double v = 0;
                             bool first = true;
-                            foreach (var s in anim.Slices)
+                            foreach (Zalrafen.Kernel.Animation.Slice s in anim.Slices)
                             {
                                 var c = s.GetKeyFrameCollection(channel.Item1);
                                 // A group is only removable when every channel has exactly one

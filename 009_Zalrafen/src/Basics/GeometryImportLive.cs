@@ -202,7 +202,7 @@ namespace Zalrafen.Basics
 
                         // The editors depend on the tags to remove backlins
                         // so make sure that we remove the tags even if the geometry is not registered
-                        foreach (var property in component.Properties)
+                        foreach (PropertyDescriptor property in component.Properties)
                         {
                             // Properties are also matched by texture usage, because material
                             // stages get tag 5 but no run Guid.

@@ -676,7 +676,7 @@ namespace Zalrafen.Basics
                             // Phi is clamped just below pi because tan(ang/2) grows without bound
                             // as ang nears pi. For example, Phi = pi/2 gives znear = 1 / tan(pi/4)
                             // = 1.
-                            float ang = Math.Min(MathAll.PI * 0.999f, l.Phi);
+                            float ang = Math.Min(Misc.Pi * 0.999f, l.Phi);
                             float znear = 1f / Misc.Tan(ang * 0.5f);
 
                             RecReplay.Extra.Shader = ShaderVariant.Shadow;

@@ -261,7 +261,7 @@ namespace Zalrafen.Basics
                 return false;
             }
 
-            internal Layers.LayoutEngine _layoutEngine = new Layers.LayoutEngine();
+            internal Zalrafen.Kernel.Layers.LayoutEngine _layoutEngine = new Zalrafen.Kernel.Layers.LayoutEngine();
 
             /// <summary>
             /// Undoes Setup in reverse order; it runs only under the same first-pass and

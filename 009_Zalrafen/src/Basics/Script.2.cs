@@ -393,6 +393,21 @@ namespace Zalrafen.Basics
 			return groups;
 		}
 
+		/// <summary>
+		/// Clears a pending z (the script's output group), so that z is invalid after the user's
+		/// validation only when the script set an output during it.
+		/// </summary>
+		internal void __Remove_z_FromInvalideGroups()
+		{
+			invalidGroups &= ~BGroup.z;
+		}
+
+		/// <summary>Whether z (the script's output group) is invalid.</summary>
+		internal bool __Is_z_Invalid()
+		{
+			return (invalidGroups & BGroup.z) != 0;
+		}
+
         #region Instance
 
         ScriptResource script = null;

@@ -10,6 +10,7 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.MetaData;
 using static Zalrafen.Kernel.Tools.PerfMon;
 using MetaData = Zalrafen.Kernel.MetaData;
+using Zalrafen.Designer.Shared;
 
 namespace Zalrafen.Basics
 {
@@ -158,7 +159,7 @@ namespace Zalrafen.Basics
         void OnBeforeDevicePresent( object sender, EventArgs e )
         {
             int pipeIndex = 0;
-            if ( Site.PipeIndexPositive.HasValue ) pipeIndex = Site.PipeIndexPositive.Value;
+            pipeIndex = Site.PipeIndexPositive;
 
             // A new counter value turns each capture into a new parameter set, e.g. counter 3
             // gives PS(guid, 3, pipe).

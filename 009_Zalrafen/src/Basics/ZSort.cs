@@ -325,7 +325,7 @@ namespace Zalrafen.Basics
 	}
 
 	[CreatorAttribute("Zalrafen.Designer.Wizards.ZSortCreator, Zalrafen.Designer", "Zalrafen.Designer.Shared.IComponentCreator, Zalrafen.Designer")]
-	[CustomVerbs("Zalrafen.Designer.Wizards.ZSortCV, Zalrafen.Designer", typeof(CModel.ICustomVerbs))]
+	[CustomVerbs("Zalrafen.Designer.Wizards.ZSortCV, Zalrafen.Designer", typeof(Zalrafen.Kernel.CModel.ICustomVerbs))]
 	[Zalrafen.Kernel.MetaData]
     public class ZSort : ZSortBase
     {

@@ -1,0 +1,50 @@
+using System;
+using Zalrafen.Kernel.Engine;
+
+namespace Zalrafen.Kernel.Gfx
+{
+    /// <summary>
+    /// Copies what a device has rendered for one output pipe, taken while the frame's target is still
+    /// bound (before the device presents it).
+    /// </summary>
+    public sealed class SnapshotContext : IDisposable
+    {
+        public SnapshotContext(VDevice device, int pipeIndex)
+        {
+            PipeIndex = pipeIndex;
+        }
+
+        /// <summary>The output pipe the snapshot is taken of.</summary>
+        public int PipeIndex { get; private set; }
+
+        /// <summary>
+        /// The current colour target, viewport-sized, as a new texture that the caller disposes;
+        /// with mipmaps a mip chain is generated for it.
+        /// </summary>
+        public VTexture Snapshot(bool mipmaps)
+        {
+            Rect viewport = new Rect();
+            EngineApi.GetViewport(ref viewport);
+
+            CreateTexturePara para = new CreateTexturePara();
+            para.Flags = CreateTextureFlag.RenderTargetColor;
+            para.SizeX = Math.Max(1, viewport.x1 - viewport.x0);
+            para.SizeY = Math.Max(1, viewport.y1 - viewport.y0);
+            para.Format = PixelFormat.A8R8G8B8;
+            para.Mipmaps = 1;
+            if (mipmaps)
+            {
+                para.Mipmaps = 0;
+                para.Flags |= CreateTextureFlag.GenerateMipMap;
+            }
+
+            VTexture texture = new VTexture(ref para, IntPtr.Zero, 0);
+            EngineApi.CopyTarget(texture.Handle);
+            return texture;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
