@@ -65,7 +65,7 @@ namespace Zalrafen.Basics
             {
                 // The current mesh is passed in so the shape can reuse or update it rather than
                 // build from nothing.
-                var geo = Geometry.Value.GetGeometry(renderer, device, GeoResource.Value);
+                var geo = Geometry.Value.GetGeometry(renderer, device, GeoResource.Resource);
                 GeoResource.SetValue(geo);
                 // Marks the output group dirty so nodes reading GeoResource revalidate after the
                 // mesh is replaced.

@@ -68,7 +68,7 @@ namespace Zalrafen.Basics {
 
 		internal override VResMesh GetGeometry (VRenderer renderer, VDevice device, VResGeometry oldGeometry)
 		{
-			return Geometry.Value;
+			return Geometry.Resource;
 		}
 
         public override System.Drawing.Image GetImage(IClassIconProvider classIconProvider, VRenderer renderer)

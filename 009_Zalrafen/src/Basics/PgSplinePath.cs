@@ -505,7 +505,7 @@ namespace Zalrafen.Basics
                 Path.Validate(renderer, device);
                 // The chosen group's result is exposed through PathResource. Passing the current
                 // value lets the manager reuse or release it.
-                var res = Path.Value.GetPath(renderer, device, PathResource.Value);
+                var res = Path.Value.GetPath(renderer, device, PathResource.Resource);
                 PathResource.SetValue(res);
                 groups |= BGroup.a;
             }

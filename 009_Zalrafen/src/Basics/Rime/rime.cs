@@ -965,19 +965,6 @@ namespace Zalrafen.Kernel
     }
 
     /// <summary>
-    /// Reset restores the whole configuration; IConfiguration2 adds the per-property version.
-    /// </summary>
-    public interface IConfiguration
-    {
-        /// <summary>
-        /// Copies the state of another configuration into this one.
-        /// </summary>
-        void CopyFrom(IConfiguration config);
-        void Reset();
-        IConfiguration Clone();
-    }
-
-    /// <summary>
     /// Adds per-property operations to the configuration.
     /// </summary>
     public interface IConfiguration2 : IConfiguration
@@ -995,7 +982,7 @@ namespace Zalrafen.Kernel
     /// <summary>
     /// Bridge from the kernel to the hosting editor.
     /// </summary>
-    public interface IGlobalBridge
+    public interface IGlobalBridge : System.Windows.Forms.IWin32Window
     {
         /// <summary>
         /// Both refresh calls take defer = false by default, so omitting it refreshes at once.
@@ -1747,27 +1734,6 @@ namespace Zalrafen.Kernel.Animation
     /// <param name="sender"></param>
     /// <param name="de">Contains the number of milliseconds the animation would need to run from the first to the last keyframes</param>
     public delegate void DurationEventHandler(object sender, DurationEventArgs de);
-
-    /// <summary>
-    /// Defines the type how a IGraphController tells a Animation to reset and play or pause or keep it alone.
-    /// </summary>
-    public enum GCKFType
-    {
-        /// <summary>
-        /// Stops the animtions connected to the graph and resets them to their origin
-        /// </summary>
-        Stop,
-
-        /// <summary>
-        /// Starts the animations, stopped by GCKFType.Stop or GCKFType.Pause  (Restart)
-        /// </summary>
-        Play,
-
-        /// <summary>
-        /// Stops the animations connected to the graph but does not reset them to their origin (Pause)
-        /// </summary>
-        Pause
-    }
 
     /// <summary>
     /// Passes the channel that changed along with the sender.
