@@ -1165,17 +1165,7 @@ namespace Zalrafen.Kernel
         [InheritValue]
         Inherit,
         Yes,
-        No,
-
-        /// <summary>
-        /// Other names of Inherit: the state is left as it is.
-        /// </summary>
-        [System.ComponentModel.Browsable(false), System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        Unspecified = Inherit,
-        [System.ComponentModel.Browsable(false), System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        Unchanged = Inherit,
-        [System.ComponentModel.Browsable(false), System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        None = Inherit,
+        No
     }
 
     /// <summary>
@@ -1463,13 +1453,7 @@ namespace Zalrafen.Kernel.Animation
         /// <summary>
         /// Stops scratching the animation
         /// </summary>
-        ScratchOff,
-
-        /// <summary>
-        /// Another name of Play: the animation plays forward.
-        /// </summary>
-        [System.ComponentModel.Browsable(false), System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        Forward = Play,
+        ScratchOff
     }
 
     /// <summary>
