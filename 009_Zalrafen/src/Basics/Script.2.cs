@@ -15,10 +15,8 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.UI;
 using Zalrafen.Kernel.Script;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.UI.Sys;
 using System.IO;
 using System.CodeDom.Compiler;
 
@@ -393,6 +391,21 @@ namespace Zalrafen.Basics
 			}
 
 			return groups;
+		}
+
+		/// <summary>
+		/// Clears a pending z (the script's output group), so that z is invalid after the user's
+		/// validation only when the script set an output during it.
+		/// </summary>
+		internal void __Remove_z_FromInvalideGroups()
+		{
+			invalidGroups &= ~BGroup.z;
+		}
+
+		/// <summary>Whether z (the script's output group) is invalid.</summary>
+		internal bool __Is_z_Invalid()
+		{
+			return (invalidGroups & BGroup.z) != 0;
 		}
 
         #region Instance
