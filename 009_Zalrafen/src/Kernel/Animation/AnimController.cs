@@ -2,7 +2,6 @@ using System;
 using Zalrafen.Kernel.CModel;
 using System.ComponentModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Anim;
 using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 
@@ -80,7 +79,7 @@ namespace Zalrafen.Kernel.Animation
             // always written. When copying a selection, it is written only if it is part of the
             // selection, otherwise a null takes its place.
             SelectionContext ctx = context.Context as SelectionContext;
-            if (ctx == null || ctx.Selection.IsSelected(animation as VComponent) != SelectionFlags.None)
+            if (ctx == null || ctx.Selection.IsSelected(animation as VComponent) != SelectionMode.None)
                 serializer.Write(animation);
             else
                 serializer.WriteNull();

@@ -151,7 +151,7 @@ namespace Zalrafen.Kernel.Animation
         }
         public override void CalcSourceType()
         {
-            sourceTypeAll |= SourceType;
+            SourceTypeAll |= SourceType;
 
             if (Targets.Count > 0)
             {
@@ -1001,7 +1001,7 @@ namespace Zalrafen.Kernel.Animation
         protected override void Serialize(ISerializer serializer, StreamingContext context)
         {
             SelectionContext selCtx = context.Context as SelectionContext;
-            bool isSelected = selCtx != null && Parent == selCtx.Selection.Container && selCtx.Selection.IsSelected(this);
+            bool isSelected = selCtx != null && Parent == selCtx.Selection.Container && selCtx.Selection.IsSelected(this) != SelectionMode.None;
             channels.FixupSerialisation(isSelected ? selCtx.Selection : null);
 
             base.Serialize(serializer, context);
@@ -1253,7 +1253,7 @@ namespace Zalrafen.Kernel.Animation
                             }
                         }
 
-                        foreach (var channel in this.Channels)
+                        foreach (ChannelBase channel in this.Channels)
                         {
                             if (channel is IDataChannel)
                             {

@@ -5,7 +5,6 @@ using System.Runtime.Serialization;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.BoxModel;
 using System.ComponentModel;
 
 namespace Zalrafen.Kernel.Animation
@@ -81,7 +80,7 @@ namespace Zalrafen.Kernel.Animation
 
 					if (pd != null)
 					{
-						VScenePortUsage connection = pd.Connection;
+						VProperty connection = pd.Connection;
 						if (connection != null)
 						{
 							RestoreReferences(connection.RealProp.Owner);
@@ -215,7 +214,7 @@ namespace Zalrafen.Kernel.Animation
 			// not itself selected is written as null.
 			if (sc != null && this.controlledAnimation != null && ((VComponent)this.controlledAnimation).Parent == sc.Selection.Container)
 			{
-				if (sc.Selection.IsSelected((VComponent)this.controlledAnimation) != SelectionState.Selected)
+				if (sc.Selection.IsSelected((VComponent)this.controlledAnimation) == SelectionMode.None)
 				{
 					serializer.WriteNull();
 					return;

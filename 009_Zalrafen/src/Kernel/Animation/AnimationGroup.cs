@@ -1,7 +1,6 @@
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Anim;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System;
@@ -111,7 +110,7 @@ namespace Zalrafen.Kernel.Animation
                 // container is always written, so references from outside the copy stay intact.
                 if (ctx == null || controlledAnimation == null ||
                     ((VComponent)controlledAnimation).Parent != ctx.Selection.Container ||
-                    ctx.Selection.IsSelected(controlledAnimation as VComponent) != SelectionFlags.None)
+                    ctx.Selection.IsSelected(controlledAnimation as VComponent) != SelectionMode.None)
                     serializer.Write(controlledAnimation);
                 else
                     serializer.WriteNull();

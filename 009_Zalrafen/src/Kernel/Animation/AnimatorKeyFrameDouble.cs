@@ -1,6 +1,5 @@
 using System;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Helper;
 using Zalrafen.Kernel.Tools;
 using System.Runtime.Serialization;
 using System.ComponentModel;

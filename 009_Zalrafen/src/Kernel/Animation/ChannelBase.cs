@@ -5,7 +5,6 @@ using System.Security.Permissions;
 
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Commands;
 
 namespace Zalrafen.Kernel.Animation
 {

@@ -39,7 +39,7 @@ namespace Zalrafen.Kernel.Animation
             var atts = default(VBinding[]);
             var sources = default(VBinding[]);
 
-            foreach (var c in this)
+            foreach (ChannelBase c in this)
             {
                 // With no selection, every channel is saved.
                 if (null == selection)

@@ -1,7 +1,6 @@
 using System;
 
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.IRendererInternals;
 
 namespace Zalrafen.Kernel.Animation
 {

@@ -7,12 +7,10 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Remoting4.SceneModel;
 using String = System.String;
-using DataAttributes = Zalrafen.Remoting4.SceneModel.DataAttributes;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Diagnostics;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Attributes;
 #endregion
 
 
@@ -205,7 +203,7 @@ namespace Zalrafen.Kernel.Animation
       if ((this.channel != null) && (this.channel.needSerialisation))
         this.needSerialization = true;
 
-      if ((this.nameObject is VComponent) && (selection.IsSelected((VComponent)this.nameObject) != SelectionStatus.NotSelected))
+      if ((this.nameObject is VComponent) && (selection.IsSelected((VComponent)this.nameObject) != SelectionMode.None))
         this.needSerializationNameObject = true;
 
       for (int i = 0; i < this.nodeCount; ++i)

@@ -626,7 +626,7 @@ namespace Zalrafen.Kernel.Animation
             // that second case a pasted copy would otherwise refer to an object outside the copy.
             if (_value.Disconnected != null
                 || (
-                    scontext != null && this.channel.ControlledAnimation != null && ((VComponent)channel.ControlledAnimation).Parent == scontext.Selection.Container && !scontext.Selection.IsSelected((VComponent)channel.ControlledAnimation)))
+                    scontext != null && this.channel.ControlledAnimation != null && ((VComponent)channel.ControlledAnimation).Parent == scontext.Selection.Container && scontext.Selection.IsSelected((VComponent)channel.ControlledAnimation) == SelectionMode.None))
             {
                 serializer.Write(_value.Disconnected != null ? _value.Disconnected : GetDisconnected());
                 return;

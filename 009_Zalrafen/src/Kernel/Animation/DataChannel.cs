@@ -129,7 +129,7 @@ namespace Zalrafen.Kernel.Animation
 			if (selCon != null 
 				&& controlledAnimation != null 
 				&& ((VComponent)controlledAnimation).Parent == selCon.Selection.Container 
-				&& selCon.Selection.IsSelected((VComponent)controlledAnimation) == Selected.None)
+				&& selCon.Selection.IsSelected((VComponent)controlledAnimation) == SelectionMode.None)
 			{
 				serializer.WriteNull();
 			}

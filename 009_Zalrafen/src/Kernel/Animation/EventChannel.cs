@@ -213,7 +213,7 @@ namespace Zalrafen.Kernel.Animation
                     VMethod m_atChannelOwnerLevel = m;
                     // Walks the method's Exposing chain up to the level whose owner has the same
                     // parent as the new event's owner. Binding happens there.
-                    for (; m_atChannelOwnerLevel.Owner.Parent != ev.Owner.Parent; m_atChannelOwnerLevel = m_atChannelOwnerLevel.Exposing) ;
+                    for (; m_atChannelOwnerLevel.Owner.Parent != ev.Owner.Parent; m_atChannelOwnerLevel = (VMethod)m_atChannelOwnerLevel.Exposing) ;
                     // Both the original member and the exposed member are marked done, so a method
                     // reached through two paths is bound only once.
                     done[m_atChannelOwnerLevel] = null;
@@ -228,7 +228,7 @@ namespace Zalrafen.Kernel.Animation
                     done[e] = null;
                     VMethod m = ((EventChannel)toChannel).Method;
                     VEvent e_atChannelOwnerLevel = e;
-                    for (; e_atChannelOwnerLevel.Owner.Parent != m.Owner.Parent; e_atChannelOwnerLevel = e_atChannelOwnerLevel.Exposing) ;
+                    for (; e_atChannelOwnerLevel.Owner.Parent != m.Owner.Parent; e_atChannelOwnerLevel = (VEvent)e_atChannelOwnerLevel.Exposing) ;
                     done[e_atChannelOwnerLevel] = null;
                     m.BindTo(e_atChannelOwnerLevel);
                 }

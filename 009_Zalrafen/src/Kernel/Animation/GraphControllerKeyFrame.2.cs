@@ -1,12 +1,9 @@
 using System;
 
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Values;
-using Zalrafen.Kernel.Scene;
 #if USE_M3DOC
 using Zalrafen.Kernel.MXML;
 #else
-using Zalrafen.Kernel.MXML3;
 #endif
 using Zalrafen.Kernel.IO;
 using Zalrafen.Utilities;

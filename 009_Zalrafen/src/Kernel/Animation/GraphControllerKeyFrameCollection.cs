@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 
-using Zalrafen.Kernel.Event;
 using Zalrafen.Kernel.IO;
 
 namespace Zalrafen.Kernel.Animation

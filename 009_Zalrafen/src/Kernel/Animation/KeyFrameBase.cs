@@ -124,9 +124,9 @@ namespace Zalrafen.Kernel.Animation
 			this.glue = glue;
 			// Only the glue bits are replaced, so First and Last stay as Setup left them.
 			if (this.glue != null)
-				flags = (flags & ~KeyFrameFlags.GlueFlags) | this.glue.GetKeyFrameFlags(this);
+				flags = (flags & ~KeyFrameFlags.GlueMask) | this.glue.GetKeyFrameFlags(this);
 			else
-				flags &= ~KeyFrameFlags.GlueFlags;
+				flags &= ~KeyFrameFlags.GlueMask;
 		}
 
 		/// <summary>
@@ -247,7 +247,7 @@ namespace Zalrafen.Kernel.Animation
 
 			// Here FindIndex found a keyframe at exactly this position. Only a glued keyframe may
 			// share a position.
-			if (rel == KeyFrameIndexRelation.Same) // Same Index
+			if (rel == KeyFrameIndexRelation.Exact) // Same Index
 			{
 				if (glue == null) return false; // No glue -> keyframes cannot be at same position
 
@@ -312,17 +312,17 @@ namespace Zalrafen.Kernel.Animation
 				return true;
 
 			// OK if the left on index 0 and left of right
-			if ( moveLeft && relLeft == KeyFrameIndexRelation.Before && relRight == KeyFrameIndexRelation.Same 
+			if ( moveLeft && relLeft == KeyFrameIndexRelation.Before && relRight == KeyFrameIndexRelation.Exact 
 				&& leftIndex +1 == rightIndex)
 				return true;
 
 			// ok if right is behind one kf from left
-			if ( !moveLeft && relLeft == KeyFrameIndexRelation.Same && relRight == KeyFrameIndexRelation.Before &&
+			if ( !moveLeft && relLeft == KeyFrameIndexRelation.Exact && relRight == KeyFrameIndexRelation.Before &&
 				leftIndex + 2 == rightIndex)
 				return true;
 
 			// ok if right after left OR border kf
-			if ( !moveLeft && relLeft == KeyFrameIndexRelation.Same && relRight == KeyFrameIndexRelation.After &&
+			if ( !moveLeft && relLeft == KeyFrameIndexRelation.Exact && relRight == KeyFrameIndexRelation.After &&
 				leftIndex + 1 == rightIndex)
 				return true;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.ComponentModel;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Data;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;

@@ -34,7 +34,7 @@ namespace Zalrafen.Kernel.Animation
         {
             // Slice and SliceName are in input group A, so any change to them triggers
             // revalidation of that group.
-            _Slice = new VObject(BGroup.A, this, typeof(Slice));
+            _Slice = new VObject(BGroup.A, this, typeof(Slice), null);
             _SliceName = new VString(BGroup.A, this, "");
 
             // Calls the virtual method from the constructor, so a subclass override runs before
@@ -52,7 +52,7 @@ namespace Zalrafen.Kernel.Animation
             SelectionContext ctx = context.Context as SelectionContext;
             // When copying a selection, the slice is written only if its animation is selected. A
             // null slice is written as null.
-            if (ctx == null || (slice != null && ctx.Selection.IsSelected(slice.Animation as VComponent) != SelectionFlags.None))
+            if (ctx == null || (slice != null && ctx.Selection.IsSelected(slice.Animation as VComponent) != SelectionMode.None))
                 serializer.Write(slice);
             else
                 serializer.WriteNull();
@@ -67,7 +67,7 @@ namespace Zalrafen.Kernel.Animation
             slice = (ISlice)deserializer.ReadObject();
 
             // to make sure the editor selects the right one
-            _Slice = new VObject(BGroup.A, this, typeof(object));
+            _Slice = new VObject(BGroup.A, this, typeof(object), null);
 
             if (slice != null)
             {

@@ -6,8 +6,6 @@ using System.Runtime.InteropServices;
 
 
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Helper;
-using Zalrafen.Kernel.States;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Tools;
 

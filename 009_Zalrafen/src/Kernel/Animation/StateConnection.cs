@@ -64,7 +64,7 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 	}
 
 	[VCategory("Routing")]
-	[DefaultValue(Animation.RoutingDirection.Forward)]
+	[DefaultValue(RoutingDirection.Forward)]
 	[Visual(VisualFlag.ForceRebuild | VisualFlag.RemotingCheck)]
 	public RoutingDirection RoutingDirection
 	{
@@ -206,7 +206,7 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 
 	[Browsable(true)]
 	[VCategory("Rules")]
-	[VExpandable(expandedExpand: true, childrenExpand: true)]
+	[VExpandable(true, true)]
 	[Visual(VisualFlag.Repaint)]
 	public StateConnectionRule RulesBegin
 	{
@@ -238,7 +238,7 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 
 	[Browsable(true)]
 	[VCategory("Rules")]
-	[VExpandable(expandedExpand: true, childrenExpand: true)]
+	[VExpandable(true, true)]
 	[Visual(VisualFlag.Repaint)]
 	public StateConnectionRule RulesEnd
 	{
@@ -269,7 +269,7 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 	{
 		get
 		{
-			StateMark timeMarkRight = mark1.TimeMarkRight;
+			TimeMark timeMarkRight = mark1.TimeMarkRight;
 			if (timeMarkRight == null)
 			{
 				return null;
@@ -302,7 +302,7 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 		{
 			if (rulesBegin == null)
 			{
-				rulesBegin = new StateConnectionMethodRule(this, atEnd: false);
+				rulesBegin = new StateConnectionMethodRule(this, isRule2: false);
 			}
 			rulesBegin.ApplyMethodToRule(method);
 		}
@@ -310,7 +310,7 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 		{
 			if (rulesEnd == null)
 			{
-				rulesEnd = new StateConnectionMethodRule(this, atEnd: true);
+				rulesEnd = new StateConnectionMethodRule(this, isRule2: true);
 			}
 			rulesEnd.ApplyMethodToRule(method);
 		}
@@ -391,7 +391,7 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 		}
 		if (!found)
 		{
-			StateConnectionMethodRule stateConnectionMethodRule = new StateConnectionMethodRule(this, atEnd: false);
+			StateConnectionMethodRule stateConnectionMethodRule = new StateConnectionMethodRule(this, isRule2: false);
 			stateConnectionMethodRule.Method = mark1.Slice.Animation.GetStateMachineCommandMethod(StateMachineCommand.Next);
 			rulesBegin = stateConnectionMethodRule;
 		}
@@ -412,7 +412,7 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 		}
 		if (!found)
 		{
-			StateConnectionMethodRule stateConnectionMethodRule2 = new StateConnectionMethodRule(this, atEnd: true);
+			StateConnectionMethodRule stateConnectionMethodRule2 = new StateConnectionMethodRule(this, isRule2: true);
 			stateConnectionMethodRule2.Method = mark2.Slice.Animation.GetStateMachineCommandMethod(StateMachineCommand.Prev);
 			rulesEnd = stateConnectionMethodRule2;
 		}

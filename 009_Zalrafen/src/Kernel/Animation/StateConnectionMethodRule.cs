@@ -206,7 +206,7 @@ namespace Zalrafen.Kernel.Animation
                             turnAround = sm.lastTime;
 
                         //Actually execute the rule
-                        sm.StartPlaying(connection, isRule2 ? SMDirection.RevTo1 : SMDirection.To2, speed, null, turnAround);
+                        sm.StartPlaying(connection, isRule2 ? SMDirection.Backward : SMDirection.Forward, speed, null, turnAround);
                     }
                     // Returns 1 when the rule matches even in testOnly mode, so a caller can learn
                     // whether the rule would fire without starting playback.

@@ -3,9 +3,7 @@ using System.Runtime.Serialization;
 using System.ComponentModel;
 using System.ComponentModel.Design;
 
-using Zalrafen.Kernel.Wrapper;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Threading;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel;
 

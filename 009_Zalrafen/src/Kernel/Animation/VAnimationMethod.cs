@@ -1,5 +1,5 @@
 using Zalrafen.Designer.Shared;
-using Zalrafen.Designer.Shared.UIStyle;
+using IconManager = Zalrafen.Designer.Shared.UIStyle.IconManager;
 
 using System.Drawing;
 using System.Runtime.Serialization;

@@ -5,17 +5,13 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.Serialization;
-using Zalrafen.Kernel.Dialog;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.CModel.Status;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Basics;
 using Zalrafen.Remoting4;
-using Zalrafen.Kernel.Graph3D;
-using Zalrafen.AssetManagement.Client;
 
 namespace Zalrafen.Kernel.Layers {
   [JuicyObjectAttribute(typeof(BaseLayer), "Nodes", "Layers")]
@@ -1383,7 +1379,7 @@ namespace Zalrafen.Kernel.Layers {
       if (!noFX)
         _Effects.Value.CreateIPP(ippBuilder, layout, prepare);
 
-      _Blending.Value.CreateIPP(ippBuilder, layout, prepare, null);
+      _Blending.Value.CreateIPP(ippBuilder, layout, prepare, passState, passMat);
     }
   }
 }

@@ -6,11 +6,9 @@ using System.Runtime.Serialization;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Net;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Scene;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Remoting4;
 

@@ -6,7 +6,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Tuples;
 using Zalrafen.Kernel.Sys;
 using System.ComponentModel;
 using System.Collections.Generic;
@@ -16,13 +15,10 @@ using Zalrafen.Kernel.Tools;
 
 using Zalrafen.Config;
 using Zalrafen.Basics;
-using Zalrafen.Basics.Camera;
+using static Zalrafen.Basics.Camera;
 
-using Zalrafen.Kernel.Core.ACEShared;
 using Atalasoft.dotImage.WinForms;
-using Zalrafen.Kernel.Helpers;
 using Atalasoft.dotImage.Lib;
-using Zalrafen.Kernel.ModuleLanguage.Helpers;
 using static Zalrafen.Kernel.Layers.Layer3D;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.OSC;
@@ -31,9 +27,6 @@ using static Zalrafen.Kernel.Sys.AbsTree;
 using static Zalrafen.Kernel.Gfx.VSceneImporter.ImportResult;
 using static Zalrafen.Kernel.Gfx.VScene;
 using static Zalrafen.Kernel.Sys.AvConfigMachineInfo;
-using Zalrafen.Kernel.Support;
-using Zalrafen.Kernel.Helper;
-using Zalrafen.Kernel.Gfx.X360;
 
 namespace Zalrafen.Kernel.Layers {
 	[MetaDataAttribute()]

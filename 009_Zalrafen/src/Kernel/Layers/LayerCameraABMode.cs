@@ -12,8 +12,6 @@ using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
 using CameraList = System.Collections.Generic.List<string>;
-using Zalrafen.Kernel.Sys.Attributes;
-using Zalrafen.CModel;
 using Zalrafen.Basics;
 
 namespace Zalrafen.Kernel.Layers
@@ -36,7 +34,7 @@ namespace Zalrafen.Kernel.Layers
         {
             get
             {
-                return LayerCameraABMode.DN;
+                return DN;
             }
         }
 

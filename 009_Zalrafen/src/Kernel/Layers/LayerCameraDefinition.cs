@@ -1,14 +1,11 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Serialization;
-using System.Windows.Media.Media3D;
 using Zalrafen.Basics;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Props;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Utilities.Attributes;
 
 namespace Zalrafen.Kernel.Layers
 {

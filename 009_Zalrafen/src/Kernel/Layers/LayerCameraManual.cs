@@ -6,10 +6,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Basics;
-using Zalrafen.Basics.DocUI;
-using Zalrafen.Basics.Camera;
-using Zalrafen.Video.VideoPipe;
-using Zalrafen.Basics.Visual.Color;
+using static Zalrafen.Basics.Camera;
 
 namespace Zalrafen.Kernel.Layers
 {

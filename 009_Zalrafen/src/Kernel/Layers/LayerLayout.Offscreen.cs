@@ -7,7 +7,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Mixing;
 using Zalrafen.Kernel.MetaData;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;

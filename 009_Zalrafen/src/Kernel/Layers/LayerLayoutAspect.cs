@@ -7,7 +7,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Layers.Def;
 
 namespace Zalrafen.Kernel.Layers
 {

@@ -9,7 +9,6 @@ using Zalrafen.Kernel.Sys;
 using System.Runtime.Remoting.Lifetime;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Layers.BaseTypes;
 
 
 namespace Zalrafen.Kernel.Layers

@@ -17,7 +17,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Mediang;
 using Zalrafen.Kernel.Nodes.Material;
 using Zalrafen.Kernel.Sys;
 

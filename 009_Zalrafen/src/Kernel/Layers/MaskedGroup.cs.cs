@@ -3,9 +3,7 @@
 using System;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.Layers.Ipp.Layout.Cluster;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Consts;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using System.Drawing;

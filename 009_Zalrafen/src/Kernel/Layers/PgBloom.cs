@@ -1,11 +1,7 @@
 using System;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Scene.RMI;
 
-using Zalrafen.Kernel.Scene;
-using Zalrafen.Kernel.Scene.Detail;
-using Zalrafen.Kernel.Scene.Properties;
 
 namespace Zalrafen.Kernel.Layers
 {

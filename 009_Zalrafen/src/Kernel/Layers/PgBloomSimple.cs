@@ -3,7 +3,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.IO;
 
 using Zalrafen.Kernel.Input;
-using Zalrafen.Kernel.Profiling;
 using System.Drawing;
 using Profile = Zalrafen.Kernel.Profiling.KProf;
 using Zalrafen.Kernel.Gfx;
@@ -74,7 +73,7 @@ namespace Zalrafen.Kernel.Layers
             set { _Diameter.SetValue(value); }
         }
 
-        [Sort(12, 5), DefaultValue(IppBuilder.DiameterUnitEnum.percent)]
+        [Sort(12, 5), DefaultValue(IppBuilder.DiameterUnitEnum.InPercent)]
         public IppBuilder.DiameterUnitEnum DiameterUnit
         {
             get { return (IppBuilder.DiameterUnitEnum)_DiameterUnit.Value; }
@@ -144,7 +143,7 @@ namespace Zalrafen.Kernel.Layers
             // Initial values here must match the DefaultValue attributes on the properties.
             _Amount = new VSingle(BGroup.A, Component, 100f);
             _Diameter = new VSingle(BGroup.A, Component, 5f);
-            _DiameterUnit = new VInt32(BGroup.A, Component, (int)IppBuilder.DiameterUnitEnum.percent);
+            _DiameterUnit = new VInt32(BGroup.A, Component, (int)IppBuilder.DiameterUnitEnum.InPercent);
             _Aspect = new VSingle(BGroup.A, Component, 0f);
             _Gain = new VSingle(BGroup.A, Component, 1f);
             _DownsamplingQuality = new VSingle(BGroup.A, Component, 20.0f);

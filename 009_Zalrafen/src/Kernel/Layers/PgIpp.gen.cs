@@ -13,7 +13,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Remoting;
-using Zalrafen.Kernel.RTTI;
 namespace Zalrafen.Kernel.Layers
 {
     /// <summary>
@@ -188,7 +187,7 @@ namespace Zalrafen.Kernel.Layers
         }
         #endregion ------------- Members -------------
 
-        public override string StaticName { get { return PgIppPosterizeRGB.DN; } }
+        public override string StaticName { get { return DN; } }
         public override string DisplayName { get { return ""; } }
         public override EffectFlag EffectFlags { get { return EffectFlag.None; } }
 
@@ -547,7 +546,7 @@ namespace Zalrafen.Kernel.Layers
         }
         #endregion ------------- Members -------------
 
-        public override string StaticName { get { return PgIppPosterizeHSV.DN; } }
+        public override string StaticName { get { return DN; } }
         public override string DisplayName { get { return ""; } }
         public override EffectFlag EffectFlags { get { return EffectFlag.None; } }
 
@@ -829,7 +828,7 @@ namespace Zalrafen.Kernel.Layers
         }
         #endregion ------------- Members -------------
 
-        public override string StaticName { get { return PgIppEdgeDetect.DN; } }
+        public override string StaticName { get { return DN; } }
         public override string DisplayName { get { return ""; } }
         /// <summary>
         /// Among these three effects, only this one returns NeedMargin.

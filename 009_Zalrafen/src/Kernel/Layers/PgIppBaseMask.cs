@@ -1,11 +1,9 @@
 #region Using directives
 
-using Zalrafen.Kernel.Consts;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Vector3 = Zalrafen.Kernel.Engine.Vector3;
 using Vector4 = Zalrafen.Kernel.Engine.Vector4;
-using Zalrafen.Kernel.Layers.Ipp.Layout.Cluster;
 using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 using System;

@@ -40,7 +40,7 @@ namespace Zalrafen.Kernel.Layers
         /// <summary>
         /// "#.###" drops trailing zeros: 5 shows "5%", and 2.5 in pixels shows "2.5 px".
         /// </summary>
-        public override string DisplayName { get { return String.Format("{0:#.###}{1}", Diameter, (DiameterUnit == IppBuilder.DiameterUnitEnum.Percent) ? "%" : " px"); } }
+        public override string DisplayName { get { return String.Format("{0:#.###}{1}", Diameter, (DiameterUnit == IppBuilder.DiameterUnitEnum.InPercent) ? "%" : " px"); } }
 
         #endregion
 
@@ -73,7 +73,7 @@ namespace Zalrafen.Kernel.Layers
         }
 
         [Sort(12, 5)]
-        [DefaultValue(IppBuilder.DiameterUnitEnum.Percent)]
+        [DefaultValue(IppBuilder.DiameterUnitEnum.InPercent)]
         public IppBuilder.DiameterUnitEnum DiameterUnit {
             get { return (IppBuilder.DiameterUnitEnum) _DiameterUnit.Value; }
             set { _DiameterUnit.SetValue((int) value); }
@@ -122,7 +122,7 @@ namespace Zalrafen.Kernel.Layers
             _Amount = new VSingle(BGroup.A, Component, 100f);
 
             _Diameter = new VSingle(BGroup.A, Component, 5f);
-            _DiameterUnit = new VInt32(BGroup.A, Component, (int) IppBuilder.DiameterUnitEnum.Percent);
+            _DiameterUnit = new VInt32(BGroup.A, Component, (int) IppBuilder.DiameterUnitEnum.InPercent);
             _Aspect = new VSingle(BGroup.A, Component, 0f);
             _Gain = new VSingle(BGroup.A, Component, 1.0f);
             _DownsamplingQuality = new VSingle(BGroup.A, Component, 20f);

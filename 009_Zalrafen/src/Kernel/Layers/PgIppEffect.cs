@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using Zalrafen.Basics;
-using Zalrafen.Engine;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.IO;

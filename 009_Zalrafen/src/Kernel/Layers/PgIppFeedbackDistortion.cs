@@ -6,12 +6,8 @@ namespace Zalrafen.Kernel.Layers
 
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.Gfx;
-    using Zalrafen.Kernel.Gfx.Animation;
     using Zalrafen.Kernel.IO;
-    using Zalrafen.Kernel.Nodes.Effects;
     using Zalrafen.Kernel.Nodes.Material;
-    using Zalrafen.Kernel.Nodes.Media;
-    using Zalrafen.Kernel.Nodes.Shapes;
 
     using Float = System.Single;
         

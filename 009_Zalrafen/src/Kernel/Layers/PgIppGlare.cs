@@ -55,7 +55,7 @@ namespace Zalrafen.Kernel.Layers
 
 
         public override string StaticName { get { return DN; } }
-        public override string DisplayName { get { return String.Format("{0:#.###}{1}", Diameter, (DiameterUnit == IppBuilder.DiameterUnitEnum.Percent) ? "%" : " px"); } }
+        public override string DisplayName { get { return String.Format("{0:#.###}{1}", Diameter, (DiameterUnit == IppBuilder.DiameterUnitEnum.InPercent) ? "%" : " px"); } }
 
         #endregion
 

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
-using Zalrafen.Engine;
 using Zalrafen.Basics;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Exceptions;
 using System.Drawing;
 using Zalrafen.Kernel.Engine;
 

@@ -12,7 +12,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.CModel;
 using CM = Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Remoting.Format;
 using System.Runtime.Serialization;
 
 namespace Zalrafen.Kernel.Layers

@@ -7,8 +7,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.LayoutSupport;
-using Zalrafen.Kernel.Utilities;
 using static Zalrafen.Kernel.Engine.Misc;
 
 

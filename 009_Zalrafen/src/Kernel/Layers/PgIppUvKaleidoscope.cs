@@ -7,7 +7,6 @@ namespace Zalrafen.Kernel.Layers
     using Zalrafen.Kernel.Engine;
     using Zalrafen.Kernel.Engine.ShPixel;
     using Zalrafen.Kernel.IO;
-    using Zalrafen.Kernel.Renderer.Engine;
    
     /// <summary>
     /// Generated snippet class PgIppUvKaleidoscope

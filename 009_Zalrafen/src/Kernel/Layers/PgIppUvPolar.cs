@@ -23,7 +23,7 @@ protected Zalrafen.Kernel.CModel.VBoolean _AspectStretch;
 protected Zalrafen.Kernel.CModel.VSingle _Aspect;
         
 
-		public override String StaticName             { get { return PgIppUvPolar.DN; } }
+		public override String StaticName             { get { return DN; } }
 		public override String DisplayName             { get { return "";} }
 		public override EffectFlag EffectFlags { get { return EffectFlag.BreaksWithMargin | EffectFlag.NoCluster; } }
 

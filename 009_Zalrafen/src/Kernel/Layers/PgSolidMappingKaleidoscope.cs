@@ -1,11 +1,8 @@
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Diag;
 using System.ComponentModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Layers.GUIComponents;
-using Zalrafen.Kernel.VMath;
 using Zalrafen.Kernel.Engine;
 
 namespace Zalrafen.Kernel.Layers

@@ -294,7 +294,7 @@ namespace Zalrafen.Kernel.Layers
         internal override void CreateMappingIPP(IppBuilder ippBuilder, LayoutEngine layout)
         {
             // Polar is special, because it also div/mod-ulos the texture coordinates.
-            float mul = Engine.Misc.Pow(MathF.Sqrt2, Aspect);
+            float mul = Engine.Misc.Pow((float)System.Math.Sqrt(2.0), Aspect);
             // mul is sqrt(2) raised to Aspect, and it is split inversely between the axes. Aspect
             // 2 gives xaspect 2 and yaspect 0.5. Aspect 0 leaves both at 1.
             float xaspect = 1f * mul;

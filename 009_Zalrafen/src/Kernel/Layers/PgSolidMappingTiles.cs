@@ -187,7 +187,7 @@ namespace Zalrafen.Kernel.Layers
             float c = Engine.Misc.Cos(Rotate / 360.0f * (float) Math.PI * 2.0f);
             // Aspect is an exponent of sqrt(2). Aspect 2 gives a = 2, which doubles x and halves
             // y. Aspect 0 gives a = 1.
-            float a = Engine.Misc.Pow(MathF.Sqrt2, Aspect);
+            float a = Engine.Misc.Pow((float)System.Math.Sqrt(2.0), Aspect);
             // The display aspect is split as a square root across both axes, so the x:y ratio of
             // the matrix changes by h² = displayAspectWithPixel.
             float h = Engine.Misc.Sqrt(layout.displayAspectWithPixel);

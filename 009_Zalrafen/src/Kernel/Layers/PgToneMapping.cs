@@ -3,13 +3,11 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Serialization;
 using System.Drawing.Design;
-using System.Windows.Media.Media3D;
 
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Utilities.Attributes;
 
 namespace Zalrafen.Kernel.Layers
 {

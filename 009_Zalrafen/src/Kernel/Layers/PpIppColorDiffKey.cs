@@ -8,7 +8,6 @@ using System.ComponentModel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Scripting;
 using System.Linq;
 using Zalrafen.Kernel.Engine;
 

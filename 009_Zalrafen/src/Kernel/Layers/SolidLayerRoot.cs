@@ -4,16 +4,11 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Collections;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Nodes;
-using Zalrafen.Kernel.Nodes.Cameras;
-using Zalrafen.Kernel.Nodes.Lights;
 using Zalrafen.Kernel.Nodes.Material;
-using Zalrafen.Kernel.Nodes.Scene;
-using Zalrafen.Kernel.Nodes.Utilities;
 using Zalrafen.Kernel.Properties;
 using Zalrafen.Kernel.Sys;
 

@@ -1,11 +1,8 @@
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Diag;
 using System.ComponentModel;
 using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
-using Zalrafen.Kernel.Layers.GUIComponents;
-using Zalrafen.Kernel.Remoting4;
 
 namespace Zalrafen.Kernel.Layers
 {

@@ -6,11 +6,7 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Nodes;
-using Zalrafen.Kernel.Nodes.Cameras;
-using Zalrafen.Kernel.Nodes.Lights;
 using Zalrafen.Kernel.Nodes.Material;
-using Zalrafen.Kernel.Nodes.Scene;
-using Zalrafen.Kernel.Nodes.Utilities;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Remoting4;
 

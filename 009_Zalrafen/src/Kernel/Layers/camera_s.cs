@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.Serialization;
-using Zalrafen.Engine;
 using Zalrafen.Basics;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
