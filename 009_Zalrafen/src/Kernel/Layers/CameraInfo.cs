@@ -82,7 +82,7 @@ namespace Zalrafen.Kernel.Layers
                 if (viewDirty)
                 {
                     Vector3 vx = new Vector3(view.M31, view.M32, view.M33);
-                    lenX = 1f / vx.Length;
+                    lenX = 1f / vx.Length();
                     // A tolerance of 1e-4 stops tiny float drift from switching to the patched
                     // matrices.
                     if (lenX < 0.9999f || lenX > 1.0001f)
@@ -128,7 +128,7 @@ namespace Zalrafen.Kernel.Layers
                         if (lenX == 0)
                         {
                             Vector3 vx = new Vector3(view.M31, view.M32, view.M33);
-                            lenX = 1f / vx.Length;
+                            lenX = 1f / vx.Length();
                         }
 
                         outProj = proj;

@@ -8,18 +8,6 @@ using Zalrafen.Basics;
 namespace Zalrafen.Kernel.Layers
 {
     /// <summary>
-    /// Bits passed to the update callback. The bits can be combined.
-    /// </summary>
-    [Flags]
-    enum CameraResolverFlags
-    {
-        None = 0,
-        RefChanged = 1,
-        ViewChanged = 2,
-        ProjChanged = 4,
-    }
-
-    /// <summary>
     /// Keeps a VString camera reference resolved to a Camera node, or, when prefixed with "@", to
     /// an on-screen 3D layer. It follows renames, reparenting and disposal, and reports changes
     /// through updateAction. Dispose must be called to unhook the static scene event.

@@ -703,7 +703,7 @@ namespace Zalrafen.Kernel.Layers
 
             // The SSAO path runs depth pack, sample and blur, then an optional upsample, then the
             // colour tail.
-            var pack = bld.NewHead(IppSampleMode.SsaoDepthPack, false, false);
+            bld.NewHead(IppSampleMode.SsaoDepthPack, false, false);
             bld.Current.GBuffer = depth;
 
             // In half resolution, 1920x1080 is packed at 960x540, and the upsample head below

@@ -1074,7 +1074,7 @@ namespace Zalrafen.Kernel.Layers {
 				isTracking = true;
 				// Each tracking sample invalidates view and projection, so the abs node is set up
 				// again with the new matrices.
-				if (MachineManager.LocalInternal.GetTrackingData(out Matrix44 newExt, out Matrix44 newProj, out CameraInfo.Distortion distortion, out float[] distortionMap))
+				if (MachineManager.LocalInternal.GetTrackingData(out Matrix44 newExt, out Matrix44 newProj, out CameraInfo.Distortion distortion, out float[] distortionMap, 0))
 				{
 					// REFRESH THE ABS TO TRIGGER A SETUP WITH THE NEW VIEW AND PROJ
 					link.AbsNodes.Invalidate(AbsGroup.View | AbsGroup.Projection);
@@ -1192,6 +1192,17 @@ namespace Zalrafen.Kernel.Layers {
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Adds the post-process passes of the root's 3D effects to a layer's image processing:
+		/// bloom, then the lens flare, then anti-aliasing.
+		/// </summary>
+		internal void Add3dEffects(IppBuilder bld, LayoutEngine layout, Action prepare)
+		{
+			Bloom?.Add3dEffects(bld, layout, prepare);
+			ImageBasedLensFlare?.Add3dEffects(bld, layout, prepare);
+			AntiAliasing?.Add3dEffects(bld, layout, prepare);
+		}
 
         #region IValueGenerator
         public Image GetImage(IClassIconProvider classIconProvider, VRenderer renderer)

@@ -1,7 +1,6 @@
 using System.Windows.Media;
 using System.Runtime.Serialization;
 using System.ComponentModel;
-using Interop3D;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;

@@ -258,18 +258,18 @@ namespace Zalrafen.Kernel.Layers
         // Members that versions below 3 wrote but this class no longer keeps. They must still be
         // read to advance the stream, and are disposed later in OnDeserialization.
         List<IMember> lateRemove = new List<IMember>();
-        lateRemove.Add(deserializer.ReadObject());
-        lateRemove.Add(deserializer.ReadObject());
+        lateRemove.Add((IMember)deserializer.ReadObject());
+        lateRemove.Add((IMember)deserializer.ReadObject());
         // Version 1 wrote two extra members, one before and one after the texture.
-        if (version < 2) lateRemove.Add(deserializer.ReadObject());
+        if (version < 2) lateRemove.Add((IMember)deserializer.ReadObject());
         _Texture = (VResourceProperty) deserializer.ReadObject();
-        if (version < 2) lateRemove.Add(deserializer.ReadObject());
-        lateRemove.Add(deserializer.ReadObject());
-        lateRemove.Add(deserializer.ReadObject());
-        lateRemove.Add(deserializer.ReadObject());
-        lateRemove.Add(deserializer.ReadObject());
-        lateRemove.Add(deserializer.ReadObject());
-        lateRemove.Add(deserializer.ReadObject());
+        if (version < 2) lateRemove.Add((IMember)deserializer.ReadObject());
+        lateRemove.Add((IMember)deserializer.ReadObject());
+        lateRemove.Add((IMember)deserializer.ReadObject());
+        lateRemove.Add((IMember)deserializer.ReadObject());
+        lateRemove.Add((IMember)deserializer.ReadObject());
+        lateRemove.Add((IMember)deserializer.ReadObject());
+        lateRemove.Add((IMember)deserializer.ReadObject());
         _TextureWidth = (VInt32) deserializer.ReadObject();
         _TextureHeight = (VInt32) deserializer.ReadObject();
         // Size, RenderMode and Options are not in this data; OnDeserialization recreates them with

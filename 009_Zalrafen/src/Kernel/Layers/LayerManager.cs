@@ -1216,18 +1216,7 @@ namespace Zalrafen.Kernel.Layers
   }
 
 
-  /// <summary>
-  /// These are flag values, so CanDrop can return several possible zones at once.
-  /// </summary>
-  [Flags, TrueObfuscate]
-  public enum LayerDropZone
-  {
-    None = 0,
-    Before = 1,
-    After = 2,
-    AsFirstChild = 4,
-    AsChild = 8,
-  }
+
 
 
 

@@ -244,7 +244,7 @@ namespace Zalrafen.Kernel.Layers
 					
 					var texinfo = EngineApi.GetTextureChannels(texture.Handle.GetInfo().Format);
 					// Two-channel formats get the RG flag in addition to the user's flags.
-					if(texinfo.HasFlag(TextureChannels.IsRg))
+					if(texinfo == 2)
 					{
 						flags |= TailUvBumpFlags.RG;
 					}
