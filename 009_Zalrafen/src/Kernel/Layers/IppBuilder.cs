@@ -557,7 +557,7 @@ namespace Zalrafen.Kernel.Layers
 		/// the render size. For example, with Diameter 64, Aspect 0, pixel aspect 1 and quality 2:
 		/// rx = 32, so one 4x step runs and rx falls to 8.
 		/// </summary>
-		public bool Downsample(DiameterUnitEnum DiameterUnit, float Diameter, float Aspect, float DownsamplingQuality, LayoutEngine layout, out float diax, out float diay, out int sx, out int sy, float amount, bool gray = false, bool highprec = false)
+		public bool Downsample(DiameterUnitEnum DiameterUnit, float Diameter, float Aspect, float DownsamplingQuality, LayoutEngine layout, out float diax, out float diay, out int sx, out int sy, float amount = 1f, bool gray = false, bool highprec = false)
 		{
 			float par = (float)Misc.Pow(1.4142135f, Aspect) / (float)Misc.Sqrt(layout.pixelAspect);
 

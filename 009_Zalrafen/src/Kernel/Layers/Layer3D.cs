@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 
 namespace Zalrafen.Kernel.Layers
@@ -38,6 +39,8 @@ namespace Zalrafen.Kernel.Layers
 
         public enum ContentTypes
 		{
+			/// <summary>Keeps the current engine.</summary>
+			Default = -1,
 			Advanced = 0,
 			HDR,
 		}
@@ -58,7 +61,7 @@ namespace Zalrafen.Kernel.Layers
         {
             // Exposes the root's "CameraCamera" property as "Camera" in the "3D" group. Every
             // descriptor with that name is exposed.
-            foreach (var descriptor in ((CModel.IVComponent)this.Root).Properties)
+            foreach (var descriptor in ((CModel.IVComponent)this.Root).Properties.OfType<CModel.VPropertyDescriptor>())
             {   
                 if (descriptor.Name == "CameraCamera")
                 {

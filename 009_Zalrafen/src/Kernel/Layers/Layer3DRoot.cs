@@ -6,6 +6,7 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
+using Vector3 = SlimDX.Vector3;
 using Zalrafen.Kernel.Sys;
 using System.ComponentModel;
 using System.Collections.Generic;
@@ -24,9 +25,7 @@ using Zalrafen.Kernel.Layers;
 using Zalrafen.OSC;
 using Zalrafen.Remoting4;
 using static Zalrafen.Kernel.Sys.AbsTree;
-using static Zalrafen.Kernel.Gfx.VSceneImporter.ImportResult;
-using static Zalrafen.Kernel.Gfx.VScene;
-using static Zalrafen.Kernel.Sys.AvConfigMachineInfo;
+using static Zalrafen.Kernel.Sys.VScene;
 
 namespace Zalrafen.Kernel.Layers {
 	[MetaDataAttribute()]
@@ -337,7 +336,7 @@ namespace Zalrafen.Kernel.Layers {
 		{
 			// These renames keep the camera sub-properties exposed under the "3D" category with
 			// their older short names.
-			foreach (var desc in Properties)
+			foreach (var desc in Properties.OfType<VPropertyDescriptor>())
 			{
 				// This is just to update the Camera properties in VConfig from Camera to 3d and to work. 
 				// There might be a better way to do this, but, this is at least a backwards compatible way to do it.

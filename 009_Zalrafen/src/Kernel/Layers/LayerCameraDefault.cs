@@ -10,6 +10,7 @@ using Zalrafen.Basics;
 using SlimDX;
 using System.Collections.Generic;
 using Zalrafen.Kernel.Engine;
+using Vector2 = Zalrafen.Kernel.Engine.Vector2;
 using Zalrafen.License.Flow;
 
 namespace Zalrafen.Kernel.Layers {

@@ -114,7 +114,7 @@ namespace Zalrafen.Kernel.Layers
     {
       if (!CanAddLayerType(mmc, layerType))
         return null;
-      return AddLayerInternal(mmc, new LayerTypeDescriptor() { LayerType = layerType }, null, addIntern: addIntern, addHead: addHead);
+      return AddLayerInternal(mmc, new LayerTypeDescriptor(null) { LayerType = layerType }, null, addIntern: addIntern, addHead: addHead);
     }
     public static BaseLayer AddLayer(VModuleMainContainer mmc, LayerTypeDescriptor layerDesc, BaseLayer selected = null, bool? addIntern = null, bool addHead = false)
     {
@@ -136,7 +136,7 @@ namespace Zalrafen.Kernel.Layers
     /// </summary>
     private static BaseLayer AddLayerInternal(VModuleMainContainer mmc, LayerTypeDescriptor layerDesc, BaseLayer selected, bool? addIntern, bool addHead = false)
     {
-      var item = layerDesc.CreateLayer(mmc.Site);
+      var item = layerDesc.CreateLayer(mmc.Site, null);
       return AddLayerInternal(mmc, item, selected, addIntern, addHead: addHead);
     }
     private static BaseLayer AddLayerInternal(VModuleMainContainer mmc, BaseLayer newLayer, BaseLayer selected, bool? addIntern, bool addHead = false)
@@ -582,9 +582,9 @@ namespace Zalrafen.Kernel.Layers
           return true;
 
         UnselectAll(baseLayer, false);
-        foreach (var l in baseLayer.Links[0].LinkList)
+        foreach (VLink l in baseLayer.Links[0].LinkList)
         {
-          var bl = l.target as BaseLayer;
+          var bl = l.Target as BaseLayer;
           if (bl != null)
             bl.Selected = true;
         }
@@ -698,7 +698,7 @@ namespace Zalrafen.Kernel.Layers
         return LayerDropZone.None;
       }
 
-      if (!selectedLayers.DirectLinks.All(link => link.target is BaseLayer))
+      if (!selectedLayers.DirectLinks.All(link => link.Target is BaseLayer))
       {
         return LayerDropZone.None;
       }
@@ -871,7 +871,7 @@ namespace Zalrafen.Kernel.Layers
       if (dz == LayerDropZone.None)
         return null;
 
-      BaseLayer newLayer = (ca != null) ? (BaseLayer)ca.CreateInstance(mmc.Site) : (BaseLayer)Activator.CreateInstance(layerType, mmc.Site, null);
+      BaseLayer newLayer = (ca != null) ? (BaseLayer)ca.CreateInstance(mmc.Site, null) : (BaseLayer)Activator.CreateInstance(layerType, mmc.Site, null);
 
       mmc.Components.Add(newLayer);
       CreateDefaultName(newLayer);
@@ -972,7 +972,7 @@ namespace Zalrafen.Kernel.Layers
           {
             VLog.Info(SR.Layer_Module, SR.E21011 + scene.ToString(), VPopup.Never);
 
-            Layer3D rootLayer = new Layer3D(mmc.Site);
+            Layer3D rootLayer = new Layer3D(mmc.Site, null);
             
             // !THIS! sets the Parent (register=true)
             AddLayerInternal(mmc, rootLayer, null, null);
@@ -1054,7 +1054,7 @@ namespace Zalrafen.Kernel.Layers
                         // The existing root layer goes under the new container root, and every
                         // other top-level item becomes a child of that root layer's node, so the
                         // old scene content ends up inside one layer.
-                        foreach (var l in ll)
+                        foreach (VLink l in ll)
                         {
                           if (l.Target == rootLayer)
                             newRoot.LinkLists[0].LinkTo(rootLayer);
@@ -1064,7 +1064,7 @@ namespace Zalrafen.Kernel.Layers
                         // The targets were relinked in the loop above, so disposing these links
                         // now removes only the old root's references; disposing inside the first
                         // loop would change the list while it is being enumerated.
-                        foreach (var l in ll) l.Dispose();
+                        foreach (VLink l in ll) l.Dispose();
 
                         ((IDisposable)oldRoot).Dispose();
 

@@ -47,7 +47,7 @@ namespace Zalrafen.Kernel.Layers
 			deserializer.ReadVersion(1);
 		}
 
-		public void MaskVignette(int stage, IppState before, IppBuilder bld, Ipp.Layout.Cluster.LayoutEngine layout, bool BuildDirectionBorder, float Radius, float Fuzz, float Gamma, float CenterX, float CenterY, float StraightX, float StraightY, bool AspectStretch, float Aspect, Matrix33ST? groupHeadMat)
+		public void MaskVignette(int stage, IppState before, IppBuilder bld, LayoutEngine layout, bool BuildDirectionBorder, float Radius, float Fuzz, float Gamma, float CenterX, float CenterY, float StraightX, float StraightY, bool AspectStretch, float Aspect, Matrix33ST? groupHeadMat)
 		{
 			Vector4 base_transform = new Vector4();
 			Vector4 mask = new Vector4();

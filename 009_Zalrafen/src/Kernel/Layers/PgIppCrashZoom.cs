@@ -332,7 +332,7 @@ namespace Zalrafen.Kernel.Layers
 
             // New instances start from the noise preset. Deserialize replaces the whole property,
             // so a saved texture choice wins.
-            _Texture.SelectPreset(Nodes.Material.PgTextureLoader.PRESET_Noise);
+            _Texture.SelectPreset<Nodes.Material.PgTextureLoader>(Nodes.Material.PgTextureLoader.PRESET_Noise);
         }
 
         protected override void Serialize(Zalrafen.Kernel.IO.ISerializer serializer, StreamingContext context)

@@ -75,7 +75,7 @@ namespace Zalrafen.Kernel.Layers
 			if (!setNull)
 				return _Texture.SelectPreset<T>(null);
 			else
-				return _Texture.SelectPreset(null, null, Serialization.MetaData.MigrationData.None) as T;
+				return _Texture.SelectPreset(null, null, MigrationData.None) as T;
 		}
 
 		[Sort(11, 1)]

@@ -192,7 +192,7 @@ namespace Zalrafen.Kernel.Layers
 			{
 				// Derived values are cached here only when group A is flagged. CreateIPPInternal
 				// reads these cached fields, not the properties.
-				float a = Clamp(Amount / 100f, 0, 1);
+				float a = (Amount / 100f).Clamp(0f, 1f);
 				// Offsets are percentages of texture size scaled by the weight, so OffsetRX 10 at
 				// full amount gives 0.1.
 				this.offsetRX = OffsetRX / 100f * a;

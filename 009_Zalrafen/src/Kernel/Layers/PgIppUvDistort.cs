@@ -206,7 +206,7 @@ namespace Zalrafen.Kernel.Layers
 		{
 			// Amount as a 0..1 weight. Every user term below is multiplied by it, so 50% applies
 			// half of each offset, tilt, barrel and radial value.
-			float a = Clamp( Amount / 100f, 0, 1 );
+			float a = ( Amount / 100f ).Clamp( 0f, 1f );
 
 
             // Aspect works in powers of two and sx*sy stays 1. Aspect 1 at full amount gives
