@@ -606,7 +606,7 @@ namespace Zalrafen.Kernel.Layers {
         deserializer.AddDeserializationCallback(DeserializationCallbackRank.Normal + 9999, (o) => {
           _Effects = new VGroupProperty<PgIppMaskedGroup>(this, BGroup.A);
           _Effects.SelectPreset<PgIppMaskedGroup>(null);
-          _imported_FX.MoveAllTo(_Effects.Value.FXProperty);
+          _imported_FX.MoveAllTo(_Effects.Value.FXProperty, false);
           _imported_FX.Dispose();
           __RefreshProperties();
         }, null);

@@ -412,7 +412,7 @@ namespace Zalrafen.Kernel.Layers
 		/// tail, so the new tail is moved down to slot 1 and the tails between are shifted up.
 		/// Returns -1 when notail is set.
 		/// </summary>
-		public int NewUvTail(IppProcessType tail, int rsx, int rsy, Matrix33ST margin, bool notail = false, IppSamplerType sampler = IppSamplerType.Linear, bool discontinuity = false, bool fullSource = false, bool offscreenClusterAdjust = false)
+		public int NewUvTail(IppProcessType tail, int rsx, int rsy, Matrix33ST margin, bool notail = false, IppSamplerType sampler = IppSamplerType.Linear, bool discontinuity = false, bool fullSource = false, bool offscreenClusterAdjust = false, bool doClamp = true)
 		{
 			UvDiscontinuity |= discontinuity;
 
@@ -424,7 +424,7 @@ namespace Zalrafen.Kernel.Layers
 				// Captured before NewHead because NewHead can chain a new state, and NewState
 				// clears UvDiscontinuity.
 				bool discont = UvDiscontinuity;
-				NewHead(IppSampleMode.DistortClamp);
+				NewHead(doClamp ? IppSampleMode.DistortClamp : IppSampleMode.Distort);
 
 				if (margin.IsIdentity)
 				{

@@ -1,8 +1,6 @@
 using CModel = Zalrafen.Kernel.CModel;
 using Bgroup = Zalrafen.Kernel.CModel.BGroup;
 using VSingle = Zalrafen.Kernel.CModel.VSingle;
-using VPoint  = Zalrafen.Kernel.CModel.VPoint;
-using VBool   = Zalrafen.Kernel.CModel.VBool;
 using VLink   = Zalrafen.Kernel.CModel.VLink;
 
 namespace Zalrafen.Kernel.Layers

@@ -255,7 +255,7 @@ namespace Zalrafen.Kernel.Layers
             }
 
             // Issues are logged only after a successful run; an exception skips this.
-            ImportIssue.CopyToLog(importRun.Issues, this);
+            ImportIssue.CopyToLog(importRun.Issues, this, true);
 
             VRenderer renderer = MachineManager.LocalInternal.Renderer;
             if (renderer != null) renderer.NeedProgressOnValidation = true;
@@ -555,8 +555,8 @@ namespace Zalrafen.Kernel.Layers
                                                     // document layer GUID; IsImportedElement and
                                                     // FindImportedNodesByGuid use them to find this
                                                     // layer on later runs.
-                                                    group[2] = importRunGuid;
-                                                    group[3] = layerGuid;
+                                                    ((ICustomTags)group)[2] = importRunGuid;
+                                                    ((ICustomTags)group)[3] = layerGuid;
                                                     groups.Add(group);
                                                 }
 
@@ -621,8 +621,8 @@ namespace Zalrafen.Kernel.Layers
                                     if (solids.Count == 0 && para.CreateNewLayers)
                                     {
                                         var solid = new SolidLayer(this.para.ImportLayer.Site, layer.layerRecord.name);
-                                        solid[2] = importRunGuid;
-                                        solid[3] = layerGuid;
+                                        ((ICustomTags)solid)[2] = importRunGuid;
+                                        ((ICustomTags)solid)[3] = layerGuid;
                                         solids.Add(solid);
                                     }
 
@@ -790,8 +790,8 @@ namespace Zalrafen.Kernel.Layers
                                         var msk = GetOrCreate<PgIppMask, PgIppBaseMask>(currentLayer.Blending.M, mask => mask != null, true);
                                         // Mask is created/updated within a layer that has been import within a different import run
                                         // => update ownership of Mask to current import run
-                                        msk[2] = importRunGuid;
-                                        msk[3] = layerGuid;
+                                        ((ICustomTags)msk)[2] = importRunGuid;
+                                        ((ICustomTags)msk)[3] = layerGuid;
                                         var pgl = msk.SetPresetTexture<PgTextureLoader>(false);
                                         pgl.File = tmpUri;
 
@@ -947,7 +947,7 @@ namespace Zalrafen.Kernel.Layers
                         }
                         else
                         {
-                            Debug.Assert(layers == null);
+                            System.Diagnostics.Debug.Assert(layers == null);
                             layers = top;
                         }
                     }

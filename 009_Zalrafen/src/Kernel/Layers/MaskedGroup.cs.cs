@@ -235,7 +235,7 @@ namespace Zalrafen.Kernel.Layers
 
 		public override Image GetImage(IClassIconProvider classIconProvider, VRenderer renderer)
 		{
-			return classIconProvider.GetClassIcon(typeof(Zalrafen.Basics.Group));
+			return classIconProvider.GetClassIcon(typeof(LayerGroup));
 		}
 
 		#region IPP

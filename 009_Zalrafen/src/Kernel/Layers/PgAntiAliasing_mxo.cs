@@ -2,7 +2,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Input;
-using Profile = Zalrafen.Kernel.Profiling.KProf;
 using Zalrafen.Kernel.Gfx;
 using System;
 using Zalrafen.Kernel.Engine.Rendering;

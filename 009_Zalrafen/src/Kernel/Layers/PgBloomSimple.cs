@@ -4,7 +4,6 @@ using Zalrafen.Kernel.IO;
 
 using Zalrafen.Kernel.Input;
 using System.Drawing;
-using Profile = Zalrafen.Kernel.Profiling.KProf;
 using Zalrafen.Kernel.Gfx;
 using System;
 using Zalrafen.Kernel.Engine.Rendering;
