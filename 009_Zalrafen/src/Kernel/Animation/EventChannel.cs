@@ -88,6 +88,17 @@ namespace Zalrafen.Kernel.Animation
             channel.Invoke(this, e, renderItem, MethodCalled);
         }
 
+        /// <summary>
+        /// Queues a call of this method on the module of its animation: it runs in the module's next
+        /// GenerateValues phase, after <paramref name="delay"/> frames.
+        /// </summary>
+        public void EnqueueCall(object sender, EventArgs e, int delay)
+        {
+            var module = channel.Animation.Site as VModule;
+            if (module != null)
+                module.EnqueueCall(this, sender, e, delay);
+        }
+
     }
 
     /// <summary>

@@ -19,6 +19,9 @@ namespace Zalrafen.Kernel.Layers {
   [CustomVerbs("Zalrafen.Designer.Wizards.BaseImportedNodeCV, Zalrafen.Designer", typeof(ICustomVerbs))]
   public abstract class BaseLayer : VLinkable, IGlobalComponent, IBBSumBlocker, ILayoutEngine {
 
+    /// <summary>The root component of a container layer (the node tree of a 3D or solid layer); null for other layers.</summary>
+    public IVContainerRoot LayerRoot { get { return (this as IVContainer)?.Root; } }
+
     public enum LayoutModes {
       Default = 0,
       Percentage = 1,

@@ -155,6 +155,9 @@ namespace Zalrafen.Kernel.Layers
 
         public struct Distortion
         {
+            /// <summary>No lens distortion: every parameter 0 and the model Off.</summary>
+            public static readonly Distortion Off = new Distortion();
+
             public float SensorSizeX;
             public float SensorSizeY;
             public float CenterX;

@@ -112,7 +112,8 @@ namespace Zalrafen.Kernel.Layers {
 			AdvancedLegacyFalloff,
 			AdvancedLinearFalloff,
 			Hdr,
-			Pbr
+			Pbr,
+			StandardLegacyFalloff
 		}
 
 
