@@ -20,7 +20,7 @@ namespace Zalrafen.Kernel.Layers {
   public abstract class BaseLayer : VLinkable, IGlobalComponent, IBBSumBlocker, ILayoutEngine {
 
     /// <summary>The root component of a container layer (the node tree of a 3D or solid layer); null for other layers.</summary>
-    public IVContainerRoot LayerRoot { get { return (this as IVContainer)?.Root; } }
+    public IVContainerRoot LayerRoot { get { return (this as IVLinkableContainer)?.Root; } }
 
     public enum LayoutModes {
       Default = 0,
@@ -116,12 +116,12 @@ namespace Zalrafen.Kernel.Layers {
       _Blending = new VGroupProperty<LayerBlending>(this, BGroup.BLOCKED);
       _Effects = new VGroupProperty<PgIppMaskedGroup>(this, BGroup.A);
 
-      _LayerWidth = new VSingle(BGroup.b, this);
-      _LayerHeight = new VSingle(BGroup.b, this);
-      _ProjectWidth = new VSingle(BGroup.b, this);
-      _ProjectHeight = new VSingle(BGroup.b, this);
-      _DeviceWidth = new VSingle(BGroup.b, this);
-      _DeviceHeight = new VSingle(BGroup.b, this);
+      _LayerWidth = new VSingle(BGroup.b, this, 0f);
+      _LayerHeight = new VSingle(BGroup.b, this, 0f);
+      _ProjectWidth = new VSingle(BGroup.b, this, 0f);
+      _ProjectHeight = new VSingle(BGroup.b, this, 0f);
+      _DeviceWidth = new VSingle(BGroup.b, this, 0f);
+      _DeviceHeight = new VSingle(BGroup.b, this, 0f);
 
       _Layout.SelectPreset<LayerLayoutDefault>(null);
       _Blending.SelectPreset<LayerBlending>(null);
@@ -632,8 +632,8 @@ namespace Zalrafen.Kernel.Layers {
         } else {
           var oldWidth = (VInt32)deserializer.ReadObject();
           var oldHeight = (VInt32)deserializer.ReadObject();
-          _ProjectWidth = new VSingle(BGroup.b, this);
-          _ProjectHeight = new VSingle(BGroup.b, this);
+          _ProjectWidth = new VSingle(BGroup.b, this, 0f);
+          _ProjectHeight = new VSingle(BGroup.b, this, 0f);
           // Version 3 stored the project size as integers; they are copied into the float
           // properties only after deserialization completes, and the old objects are then
           // disposed.
@@ -649,22 +649,22 @@ namespace Zalrafen.Kernel.Layers {
       // Files older than version 5 (or 4) do not contain these outputs, so fresh ones are created
       // to keep every size property non-null for LayoutCallback.
       if (_ProjectWidth == null) {
-        _ProjectWidth = new VSingle(BGroup.b, this);
+        _ProjectWidth = new VSingle(BGroup.b, this, 0f);
       }
       if (_ProjectHeight == null) {
-        _ProjectHeight = new VSingle(BGroup.b, this);
+        _ProjectHeight = new VSingle(BGroup.b, this, 0f);
       }
       if (_LayerWidth == null) {
-        _LayerWidth = new VSingle(BGroup.b, this);
+        _LayerWidth = new VSingle(BGroup.b, this, 0f);
       }
       if (_LayerHeight == null) {
-        _LayerHeight = new VSingle(BGroup.b, this);
+        _LayerHeight = new VSingle(BGroup.b, this, 0f);
       }
       if (_DeviceWidth == null) {
-        _DeviceWidth = new VSingle(BGroup.b, this);
+        _DeviceWidth = new VSingle(BGroup.b, this, 0f);
       }
       if (_DeviceHeight == null) {
-        _DeviceHeight = new VSingle(BGroup.b, this);
+        _DeviceHeight = new VSingle(BGroup.b, this, 0f);
       }
     }
 

@@ -144,7 +144,7 @@ namespace Zalrafen.Kernel.Layers
                 if (ref3d != null) currentLayer3d = ref3d.GetResolvedLayer3D();
                 if (currentLayer3d != null)
                 {
-                    var lroot = (currentLayer3d.Root as VLinkable);
+                    var lroot = ((currentLayer3d as IVLinkableContainer)?.Root as VLinkable);
                     var cameras = LayerCameraDefault.GetAllCameraNodes(lroot);
                     foreach (var item in cameras)
                     {

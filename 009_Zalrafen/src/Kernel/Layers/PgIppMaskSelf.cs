@@ -45,11 +45,11 @@ namespace Zalrafen.Kernel.Layers
         [Sort(11, 1), DefaultValue(100.0f)]
         [MinMax(0.0f, 100.0f, 0.1f)]
         [Percentage]
-        public float Opacity { get { return _Opacity; } set { _Opacity.SetValue(value); } }
+        public float Opacity { get { return _Opacity.Value; } set { _Opacity.SetValue(value); } }
 
         
         [Sort(12, 1), DefaultValue(false)]
-        public bool ShowEffect { get { return _ShowEffect; } set { _ShowEffect.SetValue(value); } }
+        public bool ShowEffect { get { return _ShowEffect.Value; } set { _ShowEffect.SetValue(value); } }
 
         #endregion
 

@@ -46,50 +46,50 @@ namespace Zalrafen.Kernel.Layers
         [Sort(10, 1), DefaultValue(100.0f)]
         [MinMax(0.0f, 100.0f, 0.1f)]
         [Percentage]
-        public float Amount { get { return _Amount; } set { _Amount.SetValue(value); } }
+        public float Amount { get { return _Amount.Value; } set { _Amount.SetValue(value); } }
 
 
         [Sort(11, 1), DefaultValue(true)]
-        public bool Invert { get { return _Invert; } set { _Invert.SetValue(value); } }
+        public bool Invert { get { return _Invert.Value; } set { _Invert.SetValue(value); } }
 
         [Sort(12, 2), DefaultValue(0.75f)]
         [MinMax(0f, Single.MaxValue, 0.002f)]
-        public float Radius { get { return _Radius; } set { _Radius.SetValue(value); } }
+        public float Radius { get { return _Radius.Value; } set { _Radius.SetValue(value); } }
 
         [Sort(13, 2), DefaultValue(0.25f)]
         [MinMax(0f, Single.MaxValue, 0.002f)]
-        public float Fuzz { get { return _Fuzz; } set { _Fuzz.SetValue(value); } }
+        public float Fuzz { get { return _Fuzz.Value; } set { _Fuzz.SetValue(value); } }
 
         [Sort(14, 2), DefaultValue(1.5f)]
         [MinMax(0f, Single.MaxValue, 0.002f)]
-        public float Gamma { get { return _Gamma; } set { _Gamma.SetValue(value); } }
+        public float Gamma { get { return _Gamma.Value; } set { _Gamma.SetValue(value); } }
 
         [Sort(21, 3), DefaultValue(0f)]
         [MinMax(Single.MinValue, Single.MaxValue, 0.1f)]
         [Percentage]
-        public float CenterX { get { return _CenterX; } set { _CenterX.SetValue(value); } }
+        public float CenterX { get { return _CenterX.Value; } set { _CenterX.SetValue(value); } }
 
         [Sort(22, 3), DefaultValue(0f)]
         [MinMax(Single.MinValue, Single.MaxValue, 0.1f)]
         [Percentage]
-        public float CenterY { get { return _CenterY; } set { _CenterY.SetValue(value); } }
+        public float CenterY { get { return _CenterY.Value; } set { _CenterY.SetValue(value); } }
 
         [Sort(23, 3), DefaultValue(0f)]
         [MinMax(Single.MinValue, Single.MaxValue, 0.1f)]
         [Percentage]
-        public float StraightX { get { return _StraightX; } set { _StraightX.SetValue(value); } }
+        public float StraightX { get { return _StraightX.Value; } set { _StraightX.SetValue(value); } }
 
         [Sort(24, 3), DefaultValue(0f)]
         [MinMax(Single.MinValue, Single.MaxValue, 0.1f)]
         [Percentage]
-        public float StraightY { get { return _StraightY; } set { _StraightY.SetValue(value); } }
+        public float StraightY { get { return _StraightY.Value; } set { _StraightY.SetValue(value); } }
 
         [Sort(31, 4), DefaultValue(true)]
-        public bool AspectStretch { get { return _AspectStretch; } set { _AspectStretch.SetValue(value); } }
+        public bool AspectStretch { get { return _AspectStretch.Value; } set { _AspectStretch.SetValue(value); } }
 
         [Sort(32, 4), DefaultValue(0f)]
         [MinMax(Single.MinValue, Single.MaxValue, 0.01f)]
-        public float Aspect { get { return _Aspect; } set { _Aspect.SetValue(value); } }
+        public float Aspect { get { return _Aspect.Value; } set { _Aspect.SetValue(value); } }
 
         
         #endregion
