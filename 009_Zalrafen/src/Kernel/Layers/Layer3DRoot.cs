@@ -1185,7 +1185,8 @@ namespace Zalrafen.Kernel.Layers {
 					var preInv = TeleportTracker.TrackerValue.Item1;
 					var postInv = TeleportTracker.TrackerValue.Item2;
 					var w = Matrix44A.FromSlim(TeleportTracker.TrackerWorld);
-					return Matrix44A.Mul(Matrix44A.Mul(w, postInv), preInv);
+					var wPost = Matrix44A.Mul(ref w, ref postInv);
+					return Matrix44A.Mul(ref wPost, ref preInv);
 				}
 				return Matrix44A.Identity;
 			}

@@ -223,7 +223,7 @@ namespace Zalrafen.Kernel.Layers {
 			float clipNear;
 			float clipFar;
 
-			Camera.DecomposeProjectionMatrix(result, 
+			Zalrafen.Basics.Camera.DecomposeProjectionMatrix(result, 
 				out isOrtho, out shouldScaleByViewport, 
 				out distance, out fieldOfView, 
 				out screenWidthOff, out screenWidthOn, out screenHeightOff, out screenHeightOn, 

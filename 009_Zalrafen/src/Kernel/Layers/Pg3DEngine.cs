@@ -10,7 +10,7 @@ namespace Zalrafen.Kernel.Layers
   /// Base for the 3D engine modes. By default it asks for no render requirements, adds no 3D
   /// effects and no dither, so subclasses override only what they change.
   /// </summary>
-  [MetaData.PropertyGroup(typeof(Pg3DEngine_DN), IsContainer = true, Category = "(Hidden)", Index = 40)]
+  [MetaDataAttribute]
   public abstract class Pg3DEngine : PropertyGroup
   {
     #region Ctor

@@ -7,7 +7,7 @@ namespace Zalrafen.Kernel.Layers
 
   #region Property group
 
-  [MetaData.PropertyGroup(typeof(PgAdvanced3D_DN), IsContainer = true)]
+  [MetaDataAttribute]
   public class PgAdvanced3D : Pg3DEngine
   {
     #region StaticMembers

@@ -10,7 +10,7 @@ namespace Zalrafen.Kernel.Layers
   /// Simple lens-flare layer. Percentage values are stored as the user enters them and turned into
   /// fractions by Validate, so 100 becomes 1.0.
   /// </summary>
-  [MetaData.PropertyGroup(typeof(PgIblfSimple_DN), IsContainer = true, Category = "(Layer)", Index = 100)]
+  [MetaDataAttribute]
   public class PgIblfSimple : PgIblf
   {
     /// <summary>

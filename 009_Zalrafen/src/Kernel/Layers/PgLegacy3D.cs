@@ -9,7 +9,7 @@ namespace Zalrafen.Kernel.Layers
   /// Legacy engine mode. It keeps every base default: no render requirements, no 3D effects, no
   /// dither, and no presets.
   /// </summary>
-  [MetaData.PropertyGroup(typeof(PgLegacy3D_DN), IsContainer = true)]
+  [MetaDataAttribute]
   public class PgLegacy3D : Pg3DEngine
   {
     #region StaticMembers
