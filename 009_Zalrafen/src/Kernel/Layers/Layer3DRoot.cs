@@ -6,7 +6,7 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Tuples;
+using Vector3 = SlimDX.Vector3;
 using Zalrafen.Kernel.Sys;
 using System.ComponentModel;
 using System.Collections.Generic;
@@ -16,24 +16,16 @@ using Zalrafen.Kernel.Tools;
 
 using Zalrafen.Config;
 using Zalrafen.Basics;
-using Zalrafen.Basics.Camera;
+using static Zalrafen.Basics.Camera;
 
-using Zalrafen.Kernel.Core.ACEShared;
 using Atalasoft.dotImage.WinForms;
-using Zalrafen.Kernel.Helpers;
 using Atalasoft.dotImage.Lib;
-using Zalrafen.Kernel.ModuleLanguage.Helpers;
 using static Zalrafen.Kernel.Layers.Layer3D;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.OSC;
 using Zalrafen.Remoting4;
 using static Zalrafen.Kernel.Sys.AbsTree;
-using static Zalrafen.Kernel.Gfx.VSceneImporter.ImportResult;
-using static Zalrafen.Kernel.Gfx.VScene;
-using static Zalrafen.Kernel.Sys.AvConfigMachineInfo;
-using Zalrafen.Kernel.Support;
-using Zalrafen.Kernel.Helper;
-using Zalrafen.Kernel.Gfx.X360;
+using static Zalrafen.Kernel.Sys.VScene;
 
 namespace Zalrafen.Kernel.Layers {
 	[MetaDataAttribute()]
@@ -120,7 +112,8 @@ namespace Zalrafen.Kernel.Layers {
 			AdvancedLegacyFalloff,
 			AdvancedLinearFalloff,
 			Hdr,
-			Pbr
+			Pbr,
+			StandardLegacyFalloff
 		}
 
 
@@ -344,7 +337,7 @@ namespace Zalrafen.Kernel.Layers {
 		{
 			// These renames keep the camera sub-properties exposed under the "3D" category with
 			// their older short names.
-			foreach (var desc in Properties)
+			foreach (var desc in Properties.OfType<VPropertyDescriptor>())
 			{
 				// This is just to update the Camera properties in VConfig from Camera to 3d and to work. 
 				// There might be a better way to do this, but, this is at least a backwards compatible way to do it.
@@ -1081,7 +1074,7 @@ namespace Zalrafen.Kernel.Layers {
 				isTracking = true;
 				// Each tracking sample invalidates view and projection, so the abs node is set up
 				// again with the new matrices.
-				if (MachineManager.LocalInternal.GetTrackingData(out Matrix44 newExt, out Matrix44 newProj, out CameraInfo.Distortion distortion, out float[] distortionMap))
+				if (MachineManager.LocalInternal.GetTrackingData(out Matrix44 newExt, out Matrix44 newProj, out CameraInfo.Distortion distortion, out float[] distortionMap, 0))
 				{
 					// REFRESH THE ABS TO TRIGGER A SETUP WITH THE NEW VIEW AND PROJ
 					link.AbsNodes.Invalidate(AbsGroup.View | AbsGroup.Projection);
@@ -1192,13 +1185,25 @@ namespace Zalrafen.Kernel.Layers {
 					var preInv = TeleportTracker.TrackerValue.Item1;
 					var postInv = TeleportTracker.TrackerValue.Item2;
 					var w = Matrix44A.FromSlim(TeleportTracker.TrackerWorld);
-					return Matrix44A.Mul(Matrix44A.Mul(w, postInv), preInv);
+					var wPost = Matrix44A.Mul(ref w, ref postInv);
+					return Matrix44A.Mul(ref wPost, ref preInv);
 				}
 				return Matrix44A.Identity;
 			}
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Adds the post-process passes of the root's 3D effects to a layer's image processing:
+		/// bloom, then the lens flare, then anti-aliasing.
+		/// </summary>
+		internal void Add3dEffects(IppBuilder bld, LayoutEngine layout, Action prepare)
+		{
+			Bloom?.Add3dEffects(bld, layout, prepare);
+			ImageBasedLensFlare?.Add3dEffects(bld, layout, prepare);
+			AntiAliasing?.Add3dEffects(bld, layout, prepare);
+		}
 
         #region IValueGenerator
         public Image GetImage(IClassIconProvider classIconProvider, VRenderer renderer)

@@ -1,15 +1,11 @@
 using System.Windows.Media;
 using System.Runtime.Serialization;
 using System.ComponentModel;
-using Interop3D;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Basics;
-using Zalrafen.Basics.DocUI;
-using Zalrafen.Basics.Camera;
-using Zalrafen.Video.VideoPipe;
-using Zalrafen.Basics.Visual.Color;
+using static Zalrafen.Basics.Camera;
 
 namespace Zalrafen.Kernel.Layers
 {

@@ -3,9 +3,7 @@
 using System;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.Layers.Ipp.Layout.Cluster;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Consts;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using System.Drawing;
@@ -237,7 +235,7 @@ namespace Zalrafen.Kernel.Layers
 
 		public override Image GetImage(IClassIconProvider classIconProvider, VRenderer renderer)
 		{
-			return classIconProvider.GetClassIcon(typeof(Zalrafen.Basics.Group));
+			return classIconProvider.GetClassIcon(typeof(LayerGroup));
 		}
 
 		#region IPP
