@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Linq.Expressions;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.JsonSelection;
+using static Zalrafen.Kernel.JsonSelection;
 
 namespace Zalrafen.Kernel.CModel
 {

@@ -17,7 +17,7 @@ using Zalrafen.Kernel.CModel.Properties;
 using Zalrafen.Kernel.CModel.Refactoring;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.JsonSelection;
+using static Zalrafen.Kernel.JsonSelection;
 
 namespace Zalrafen.Kernel.CModel
 {

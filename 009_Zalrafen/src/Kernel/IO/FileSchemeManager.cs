@@ -52,12 +52,12 @@ namespace Zalrafen.Kernel.IO
 		}
 
 		protected override string GetLocalFSPathCore (Uri uri, 
-            out long offset, out long length, bool keepFileExtension, bool isDirectory)
+            out long offset, out long length, KeepFilename keepFilename, bool isDirectory)
 		{
             string localPath = this.MakeAbsolute(uri);
             offset = 0;
 
-            // offset is always 0 and length covers the whole file. keepFileExtension has no effect
+            // offset is always 0 and length covers the whole file. keepFilename has no effect
             // here.
             if (isDirectory)
             {
@@ -73,13 +73,18 @@ namespace Zalrafen.Kernel.IO
 			return localPath;
 		}
 
+		internal override string GetLocalFSPathUnchecked(Uri uri)
+		{
+			return this.MakeAbsolute(uri);
+		}
+
 		protected override Stream GetReadStreamCore(Uri uri)
 		{
             // Sharing ReadWrite lets readers open files that another stream is still writing.
             return File.Open(this.MakeAbsolute(uri), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 		}
 
-		protected override Uri[] GetEntriesCore(ZalrafenUri pattern)
+		protected override Uri[] GetEntriesCore(Uri pattern)
         {
             string path = this.MakeAbsolute(pattern);
             // Only the last segment may hold wildcards, and it is passed to Directory.GetFiles.

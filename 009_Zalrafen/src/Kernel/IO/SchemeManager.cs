@@ -84,9 +84,31 @@ namespace Zalrafen.Kernel.IO
                 
 		public string GetLocalFSPath(Uri uri, out long offset, out long length, bool keepFileExtension, bool isDirectory)
 		{
+            return this.GetLocalFSPath(uri, out offset, out length, keepFileExtension ? KeepFilename.Extension : KeepFilename.No, isDirectory);
+        }
+
+		public string GetLocalFSPath(Uri uri, out long offset, out long length, KeepFilename keepFilename, bool isDirectory)
+		{
             if (!this.CanManage(uri))
                 throw new IOException(String.Format("unable to handle scheme of {0}", uri));
-            return this.GetLocalFSPathCore(uri, out offset, out length, keepFileExtension, isDirectory);
+            return this.GetLocalFSPathCore(uri, out offset, out length, keepFilename, isDirectory);
+        }
+
+        /// <summary>
+        /// The local path of the address without checking that the file exists (for example an
+        /// output folder that is still to be made). The base resolves it as GetLocalFSPath does.
+        /// </summary>
+        internal virtual string GetLocalFSPathUnchecked(Uri uri)
+        {
+            long offset, length;
+            return this.GetLocalFSPathCore(uri, out offset, out length, KeepFilename.No, false);
+        }
+
+		public void Delete(Uri uri)
+		{
+            if (!this.CanManage(uri))
+                throw new IOException(String.Format("unable to handle scheme of {0}", uri));
+            this.DeleteCore(uri);
         }
 
 		public Stream GetReadStream (Uri uri)
@@ -128,12 +150,17 @@ namespace Zalrafen.Kernel.IO
         /// This call takes no URI and so has no scheme check. Callers must accept null, which the
         /// base returns.
         /// </summary>
-        public ZalrafenUri[] GetDataPoolItems(DataPool dataPool)
+        public Uri[] GetDataPoolItems(DataPool dataPool)
         {
             return GetDataPoolItemsCore(dataPool);
         }
 
-        public Uri[] GetEntries(ZalrafenUri pattern)
+        public Uri[] GetDataPoolFolderItems(string relFolderPath, DataPool dataPool)
+        {
+            return GetDataPoolFolderItemsCore(relFolderPath, dataPool);
+        }
+
+        public Uri[] GetEntries(Uri pattern)
         {
             if (!this.CanManage(pattern))
                 throw new IOException(String.Format("unable to handle scheme of {0}", pattern));
@@ -146,19 +173,50 @@ namespace Zalrafen.Kernel.IO
         protected abstract bool ExistsCore(Uri uri);
         protected abstract Stream GetReadStreamCore(Uri uri);
         protected abstract Stream GetWriteStreamCore(Uri uri);
-        protected abstract string GetLocalFSPathCore(Uri uri, out long offset, out long length, bool keepFileExtension, bool isDirectory);
+        protected abstract string GetLocalFSPathCore(Uri uri, out long offset, out long length, KeepFilename keepFilename, bool isDirectory);
         protected abstract void WatchCore(Uri uri, IWatchNotify notify, object stateObject);
         protected abstract void UnwatchCore(Uri uri, IWatchNotify notify, object stateObject);
         protected abstract long GetSizeCore(Uri uri, bool queryExtern);
-        protected abstract Uri [] GetEntriesCore(ZalrafenUri pattern);
+        protected abstract Uri [] GetEntriesCore(Uri pattern);
 
         public abstract void PurgeWatches();
 
         #endregion
 
-        protected virtual ZalrafenUri[] GetDataPoolItemsCore(DataPool dataPool)
+        protected virtual Uri[] GetDataPoolItemsCore(DataPool dataPool)
         {
             return null;
+        }
+
+        /// <summary>The items of one folder of a pool; null (nothing) in the base.</summary>
+        protected virtual Uri[] GetDataPoolFolderItemsCore(string relFolderPath, DataPool dataPool)
+        {
+            return null;
+        }
+
+        /// <summary>Whether the address names a query rather than a file; false in the base.</summary>
+        protected virtual bool IsQueryCore(Uri uri)
+        {
+            return false;
+        }
+
+        /// <summary>The media items matching the pattern; the base lists its entries.</summary>
+        protected virtual Uri[] GetItemsCore(Uri pattern)
+        {
+            return this.GetEntriesCore(pattern);
+        }
+
+        /// <summary>The queries matching the pattern; none in the base.</summary>
+        protected virtual Uri[] GetQueriesCore(Uri pattern)
+        {
+            return new Uri[0];
+        }
+
+        /// <summary>The base deletes the file at the address's local path.</summary>
+        protected virtual void DeleteCore(Uri uri)
+        {
+            long offset, length;
+            File.Delete(this.GetLocalFSPathCore(uri, out offset, out length, KeepFilename.No, false));
         }
 
         public event EventHandler Disposed;

@@ -16,7 +16,7 @@ namespace System
 		const string UnsavedScheme = "unsaved";
 
 		/// <summary>The uri as a ZalrafenUri (itself if it is one), or null.</summary>
-		static ZalrafenUri AsZalrafen(Uri uri)
+		internal static ZalrafenUri AsZalrafen(Uri uri)
 		{
 			if (uri == null) return null;
 			var z = uri as ZalrafenUri;

@@ -27,13 +27,43 @@ namespace Zalrafen.Kernel.IO
 			this.projectFile = projectFile;            
 		}
 	    
+		/// <summary>
+		/// A test run (UserStartupOptions) sets this for the whole process.
+		/// </summary>
+		public static bool TestingMode { get; set; }
+
+		/// <summary>
+		/// The manager deletes the file. The base resolves the path as a file, which also reads its
+		/// length: with the file manager, a missing file throws before File.Delete runs, even
+		/// though File.Delete alone would ignore it.
+		/// </summary>
 		public void DeleteFile(Uri uri)
 		{			
-            long offset, length;
-            // The path is resolved as a file, which also reads its length. With the file manager,
-            // a missing file throws here before File.Delete runs, even though File.Delete alone
-            // would ignore it.
-            File.Delete(GetLocalFSPath(uri, out offset, out length));
+            SchemeManager manager = this.managers[uri];
+            if (manager == null)
+                throw new IOException(String.Format("unable to handle scheme of {0}", uri));
+            manager.Delete(uri);
+		}
+
+		/// <summary>The path's %xx escapes decoded; '+' stays (unlike a query's UrlDecode).</summary>
+		public static string UrlPathDecode(string path)
+		{
+			return path == null ? null : Uri.UnescapeDataString(path);
+		}
+
+		/// <summary>The addresses that the components (IUriLoader) load.</summary>
+		public UriCollection CreateUriCollection(Zalrafen.Kernel.CModel.VComponentList components, object context)
+		{
+			return new UriCollection(this, components, context);
+		}
+
+		/// <summary>The local path of the address, whether or not the file exists yet.</summary>
+		public string GetLocalFSPathUnchecked(Uri uri)
+		{
+            SchemeManager manager = this.managers[uri];
+            if (manager == null)
+                throw new IOException(String.Format("unable to handle scheme of {0}", uri));
+            return manager.GetLocalFSPathUnchecked(uri);
 		}
 
 		public bool Exists (Uri uri)
@@ -48,6 +78,11 @@ namespace Zalrafen.Kernel.IO
 		/// queryExtern is passed through unchanged. The file manager ignores it and returns -1 on
 		/// IOException.
 		/// </summary>
+		public long GetSize(Uri uri)
+		{
+			return this.GetSize(uri, false);
+		}
+
 		public long GetSize(Uri uri, bool queryExtern)
 		{
             SchemeManager manager = this.managers[uri];
@@ -84,10 +119,15 @@ namespace Zalrafen.Kernel.IO
 		/// </summary>
 		public string GetLocalFSPath(Uri uri, out long offset, out long length, bool keepFileExtension, bool isDirectory)
 		{
+            return this.GetLocalFSPath(uri, out offset, out length, keepFileExtension ? KeepFilename.Extension : KeepFilename.No, isDirectory);
+		}
+
+		public string GetLocalFSPath(Uri uri, out long offset, out long length, KeepFilename keepFilename, bool isDirectory)
+		{
             SchemeManager manager = this.managers[uri];
             if (manager == null)
                 throw new IOException(String.Format("unable to handle scheme of {0}", uri));
-            return manager.GetLocalFSPath(uri, out offset, out length, keepFileExtension, isDirectory);
+            return manager.GetLocalFSPath(uri, out offset, out length, keepFilename, isDirectory);
 		}
 
 		public Stream GetReadStream (Uri uri)
@@ -106,7 +146,7 @@ namespace Zalrafen.Kernel.IO
             return manager.GetWriteStream(uri);
         }
 
-        public Uri[] GetEntries(ZalrafenUri pattern)
+        public Uri[] GetEntries(Uri pattern)
         {
             SchemeManager manager = this.managers[pattern];
             if (manager == null)
@@ -143,7 +183,7 @@ namespace Zalrafen.Kernel.IO
         /// Items are concatenated in manager registration order. A manager returning null, which is
         /// the base default, contributes nothing.
         /// </summary>
-        public ZalrafenUri[] GetDataPoolItems(DataPool dataPool) 
+        public Uri[] GetDataPoolItems(DataPool dataPool) 
         {
             ArrayList l = new ArrayList();
             foreach (SchemeManager manager in this.managers)
@@ -152,7 +192,7 @@ namespace Zalrafen.Kernel.IO
                 if (items != null)
                     l.AddRange(items);
             }
-            return (ZalrafenUri[])l.ToArray(typeof (ZalrafenUri));
+            return (Uri[])l.ToArray(typeof (Uri));
         }
 
         #region Watchdog

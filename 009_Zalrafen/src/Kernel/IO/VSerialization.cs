@@ -42,6 +42,8 @@ namespace Zalrafen.Kernel.IO
 
 		public ZalrafenUri ZalrafenUri{get{return uri;}}
 
+		public ZalrafenUri Uri{get{return uri;}}
+
 		public int RefCount{get{return refCount;} set { refCount = value; }}
 
 		public bool Selected{get{return selected;} set { selected = value; }}
@@ -306,7 +308,7 @@ namespace Zalrafen.Kernel.IO
 
 
 
-		public void Remove(ZalrafenUri uri)
+		public void Remove(Uri uri)
 
 		{
 
@@ -487,9 +489,11 @@ namespace Zalrafen.Kernel.IO
 
 
 
-		public void Add(ZalrafenUri uri)
+		public void Add(Uri address)
 
 		{
+
+			ZalrafenUri uri = UriEx.AsZalrafen(address);
 
 			if (uri == null)
 
@@ -548,7 +552,7 @@ namespace Zalrafen.Kernel.IO
 
 
 
-		public void AddRange(ZalrafenUri[] uris)
+		public void AddRange(Uri[] uris)
 
 		{
 
@@ -606,7 +610,7 @@ namespace Zalrafen.Kernel.IO
 
 
 
-		public bool Contains(ZalrafenUri uri)
+		public bool Contains(Uri uri)
 
 		{
 
@@ -616,7 +620,19 @@ namespace Zalrafen.Kernel.IO
 
 
 
-		public int IndexOf(ZalrafenUri uri)
+		public int IndexOf(Uri uri)
+
+		{
+
+			return IndexOf(uri, true);
+
+		}
+
+		/// <summary>
+		/// With ignoreFragment the addresses compare as Uri.Equals does (without the fragment);
+		/// without it the fragment must match too (UriEx.RealEquals).
+		/// </summary>
+		public int IndexOf(Uri uri, bool ignoreFragment)
 
 		{
 
@@ -634,7 +650,7 @@ namespace Zalrafen.Kernel.IO
 
 				UriCollectionEntry space = (UriCollectionEntry) uriList[i];
 
-				if (space.ZalrafenUri.Equals(uri))
+				if (ignoreFragment ? space.ZalrafenUri.Equals(uri) : UriEx.RealEquals(space.ZalrafenUri, uri))
 
 					return i;
 
@@ -739,7 +755,7 @@ namespace Zalrafen.Kernel.IO
 
 				{
 
-					ZalrafenUri[] uris = ((Zalrafen.Kernel.CModel.IUriLoader) component).GetURIs(uriManager, context);
+					Uri[] uris = ((Zalrafen.Kernel.CModel.IUriLoader) component).GetURIs(uriManager, context);
 
 					if (uris != null)
 
@@ -751,7 +767,7 @@ namespace Zalrafen.Kernel.IO
 
 						{
 
-							ZalrafenUri uri = uris[u_i];
+							ZalrafenUri uri = UriEx.AsZalrafen(uris[u_i]);
 
 							if (uri != null)
 

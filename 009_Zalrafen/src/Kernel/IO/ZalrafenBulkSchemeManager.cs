@@ -43,7 +43,7 @@ namespace Zalrafen.Kernel.IO
 			throw new NotImplementedException("GetLocalFSPathCore");
 		}
 
-		protected override Uri[] GetEntriesCore(ZalrafenUri pattern)
+		protected override Uri[] GetEntriesCore(Uri pattern)
 		{
 			throw new System.NotImplementedException("directory browsing for ZalrafenBulk not implemented yet");
 		}

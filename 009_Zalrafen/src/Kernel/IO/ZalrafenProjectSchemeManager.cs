@@ -157,7 +157,15 @@ namespace Zalrafen.Kernel.IO
 			return result;
 		}
 
-		protected override string GetLocalFSPathCore(Uri uri, out long offset, out long length, bool keepFileExtension, bool isDirectory)
+		internal override string GetLocalFSPathUnchecked(Uri uri)
+		{
+			DataPool pool = (DataPool)Enum.Parse(typeof(DataPool), uri.Host, true);
+			string relPath = HttpUtility.UrlDecode(uri.AbsolutePath);
+			while ((relPath.Length > 0) && (relPath[0] == '/')) relPath = relPath.Substring(1);
+			return GetPoolFilePath(pool, relPath);
+		}
+
+		protected override string GetLocalFSPathCore(Uri uri, out long offset, out long length, KeepFilename keepFilename, bool isDirectory)
 		{
 			DataPool pool = (DataPool)Enum.Parse(typeof(DataPool), uri.Host, true);
 			string relPath = HttpUtility.UrlDecode(uri.AbsolutePath);
@@ -170,7 +178,7 @@ namespace Zalrafen.Kernel.IO
 			return path;
 		}
 
-		protected override System.Uri[] GetEntriesCore(ZalrafenUri pattern)
+		protected override System.Uri[] GetEntriesCore(Uri pattern)
 		{
 			DataPool pool = (DataPool) Enum.Parse(typeof(DataPool), pattern.Host, true);
 			string relPath = HttpUtility.UrlDecode(pattern.AbsolutePath);
@@ -251,7 +259,7 @@ namespace Zalrafen.Kernel.IO
 		}
 		#endregion
 
-		protected override ZalrafenUri[] GetDataPoolItemsCore(DataPool dataPool)
+		protected override Uri[] GetDataPoolItemsCore(DataPool dataPool)
 		{
 			string filter = "*.*";
 			if (dataPool == DataPool.Scenes)
