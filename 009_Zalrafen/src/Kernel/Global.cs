@@ -1,4 +1,3 @@
-using Zalrafen.Kernel.Blocks;
 
 namespace Zalrafen.Kernel
 {

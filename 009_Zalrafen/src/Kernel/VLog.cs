@@ -24,7 +24,6 @@ using System.Linq;
 using Zalrafen.Utilities;
 using Zalrafen.Network.Configuration;
 using Zalrafen.Kernel.IO;
-using Zalrafen.CModel;
 using Zalrafen.Kernel.Engine;
 using System.Threading.Tasks;
 using Zalrafen.Kernel.CModel;
@@ -559,6 +558,58 @@ namespace Zalrafen.Kernel
 		/// <param name="message">Message</param>
 		public static void Info(string module, string message) { Info(module, message, VPopup.Never); }
 
+		/// <summary>A warning without a popup.</summary>
+		public static void Warning(string module, string message) { Warning(module, message, VPopup.Never); }
+
+		/// <summary>A warning without a popup.</summary>
+		public static void Warn(string module, string message) { Warning(module, message, VPopup.Never); }
+
+		/// <summary>An error without a popup.</summary>
+		public static void Error(string module, string message) { Error(module, message, VPopup.Never); }
+
+		/// <summary>The parts of the kernel whose assertions are logged.</summary>
+		public enum DebugChannel
+		{
+			Resources,
+		}
+
+		/// <summary>Logs a debug message on the channel when the condition does not hold.</summary>
+		public static void Assert(DebugChannel channel, bool condition, string message)
+		{
+			if (!condition)
+				Debug(channel.ToString(), "Assertion failed: " + message);
+		}
+
+		/// <summary>
+		/// Measures a block (using): its duration is logged as a debug message of the module when
+		/// the returned object is disposed.
+		/// </summary>
+		public static IDisposable Time(string module, [CallerMemberName] string what = null)
+		{
+			return new TimeMeasure(module, what);
+		}
+
+		private sealed class TimeMeasure : IDisposable
+		{
+			readonly string module, what;
+			readonly System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+
+			public TimeMeasure(string module, string what)
+			{
+				this.module = module;
+				this.what = what;
+			}
+
+			public void Dispose()
+			{
+				if (watch.IsRunning)
+				{
+					watch.Stop();
+					Debug(module, string.Format("{0} took {1} ms", what, watch.ElapsedMilliseconds));
+				}
+			}
+		}
+
 		/// <summary>
 		/// informational message, the user is unlikely to care about this, it is more indented for us
 		/// </summary>
@@ -812,6 +863,11 @@ namespace Zalrafen.Kernel
 		/// Both the attribute and the explicit lock take the type-level monitor, the same one
 		/// VisualLog uses. So a view cannot receive live items while the replay is still running.
 		/// </summary>
+		/// <summary>Sets the WinForms view; the WPF view stays.</summary>
+		public static void SetLogView(VLogView customLogView) {
+			SetLogView(customLogView, logViewWPF);
+		}
+
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static void SetLogView(VLogView customLogView, VLogViewWPF customLogViewWPF) {
 			lock (typeof(VLog)) {
@@ -1378,7 +1434,7 @@ namespace Zalrafen.Kernel
 			try {
 				var wc = new WebClient();
 
-				var ver = LicInfo.GetProductString(typeof(VLog), false, true);
+				var ver = LicInfo.GetProductString(typeof(VLog), false);
 				string comp = Names.CompanyName;
 				string prod = VRenderer.DesignMode ? Names.ProductDS : Names.ProductRT;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.LifeCycle;
 
 
 namespace Zalrafen.Kernel.CModel

@@ -6,7 +6,6 @@ using System.ComponentModel.Design;
 using System.ComponentModel.Design.Serialization;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Remoting4;
 using Zalrafen.Config;
 
 namespace Zalrafen.Kernel.CModel

@@ -1,11 +1,8 @@
 using System;
 using Zalrafen.Kernel.MetaData;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Structs;
 using Zalrafen.Kernel.Gfx;
-using IG = Zalrafen.Kernel.CModel.Text.IGraphicsT;
 using System.Runtime.Serialization;
-using Zalrafen.Kernel.Networking;
 using System.ComponentModel;
 
 namespace Zalrafen.Kernel.CModel

@@ -808,6 +808,11 @@ namespace Zalrafen.Kernel.CModel
 		/// <summary>Both interface groups: the input's (IFC) and the output's (ifc).</summary>
 		IO = IFC | ifc,
 
+		/// <summary>The group of an input property made at run time (OSC, substance inputs).</summary>
+		Input = A,
+		/// <summary>The group of an output property made at run time: the source bit of A.</summary>
+		Output = a,
+
 	}
 
 	[Flags]

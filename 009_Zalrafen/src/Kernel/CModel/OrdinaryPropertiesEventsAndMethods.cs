@@ -7,12 +7,8 @@ using System.Reflection;
 using CSM = System.Runtime.CompilerServices.MethodImplAttribute;
 using MIO = System.Runtime.CompilerServices.MethodImplOptions;
 
-using Zalrafen.EditRichLib;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.CompCmd;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.RichText;
-using Zalrafen.L10N;
 
 #pragma warning disable 1591
 

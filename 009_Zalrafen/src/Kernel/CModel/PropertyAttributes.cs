@@ -13,7 +13,6 @@ using System.Runtime.Serialization;
 using System.Linq;
 
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Remoting4;
 using Zalrafen.Config;
 
 namespace Zalrafen.Kernel.CModel

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -10,8 +11,6 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Localization;
-using Zalrafen.Kernel.Structs;
 using System.Text.RegularExpressions;
 using System.Collections.Concurrent;
 
@@ -892,6 +891,11 @@ namespace Zalrafen.Kernel.CModel
         }
 
         #endregion
+
+        public JsonSelection.MigrationIssues MigrateFrom(PropertyGroup from, MigrationData migrateData)
+        {
+            return MigrateFrom(from, null, migrateData);
+        }
 
         public JsonSelection.MigrationIssues MigrateFrom(PropertyGroup from, JsonSelection.MigrationIssues parentIssues, MigrationData migrateData = MigrationData.All)
         {

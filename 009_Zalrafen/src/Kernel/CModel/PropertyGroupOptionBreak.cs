@@ -1,8 +1,6 @@
 using Zalrafen.Kernel.MetaData;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Structs;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Networking;
 
 namespace Zalrafen.Kernel.CModel
 {

@@ -53,6 +53,24 @@ namespace Zalrafen.Kernel.CModel
 		public VLink[] Links { get { return links.ToArray(); } }
 		public int Length { get { return links.Count; } }
 
+		/// <summary>The links to the selected nodes (the ones added, not those below them).</summary>
+		public VLink[] DirectLinks { get { return links.ToArray(); } }
+		public int DirectLinksCount { get { return links.Count; } }
+
+		/// <summary>The selected nodes (the ones added, not those below them).</summary>
+		public IVComponent[] DirectSelection
+		{
+			get
+			{
+				var r = new IVComponent[links.Count];
+				for (int i = 0; i < r.Length; i++)
+					r[i] = links[i].Target;
+				return r;
+			}
+		}
+		public int DirectSelectionCount { get { return links.Count; } }
+		public bool HasDirectSelection { get { return links.Count > 0; } }
+
 		/// <summary>The container the selected nodes lie in.</summary>
 		public IVContainer Container
 		{

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using Zalrafen.Basics;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Annotations;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 

@@ -310,6 +310,32 @@ namespace Zalrafen.Kernel.CModel
 			Invoke(sender, e, owner?.Site as IRenderItem, null);
 		}
 
+		/// <summary>
+		/// Calls the method through the render item of the owner's site (after
+		/// <paramref name="delay"/>) when it queues calls, at once otherwise.
+		/// </summary>
+		public void EnqueueCall(object sender, EventArgs e, int delay)
+		{
+			var ri = owner?.Site as IRenderItem;
+			if (ri != null)
+				ri.EnqueueCall(this, sender, e, delay);
+			else
+				Invoke(sender, e);
+		}
+
+		/// <summary>Exposes the method on its owner's container under <paramref name="name"/>.</summary>
+		public VExposedMethod ExposeAs([Localizable(false)] string name, bool favored)
+		{
+			var exposed = Expose(null) as VExposedMethod;
+			if (exposed != null)
+			{
+				if (name != null)
+					exposed.Name = name;
+				exposed.Favored = favored;
+			}
+			return exposed;
+		}
+
 		internal abstract void Invoke(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler MethodCalled);
 
 		protected override VBinding FindBinding()

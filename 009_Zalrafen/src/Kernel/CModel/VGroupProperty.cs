@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.Serialization;
-using Zalrafen.Kernel.Annotations;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 

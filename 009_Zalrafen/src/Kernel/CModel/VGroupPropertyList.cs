@@ -12,9 +12,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.CModel.Attributes;
 using Zalrafen.Kernel.CModel.Properties;
-using Zalrafen.Kernel.CModel.Refactoring;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using static Zalrafen.Kernel.JsonSelection;

@@ -5,7 +5,6 @@ using System.Drawing;
 using System;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.SL;
 using System.ComponentModel;
 using Zalrafen.Kernel.Gfx;
 

@@ -4,10 +4,8 @@ using System.Drawing;
 using System;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Anim;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.Meta;
 using Zalrafen.Kernel.Sys;
 using System.ComponentModel;
 

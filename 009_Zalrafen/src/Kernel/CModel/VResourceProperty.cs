@@ -5,7 +5,6 @@
 using System.Drawing.Design;
 
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.CModel.Attributes;
 using Zalrafen.Kernel.Gfx;
 
 using Zalrafen.Kernel.IO;

@@ -139,6 +139,30 @@ namespace Zalrafen.Kernel.CModel
 
 		public bool Contains(VComponent item) { return items.Contains(item); }
 		public int IndexOf(VComponent item) { return items.IndexOf(item); }
+
+		/// <summary>Moves the item one place back (to a higher index); returns its index.</summary>
+		public int IncreaseIndex(VComponent item)
+		{
+			return Move(item, +1);
+		}
+
+		/// <summary>Moves the item one place forward (to a lower index); returns its index.</summary>
+		public int DecreaseIndex(VComponent item)
+		{
+			return Move(item, -1);
+		}
+
+		private int Move(VComponent item, int step)
+		{
+			int i = items.IndexOf(item);
+			if (i < 0) return -1;
+			int j = i + step;
+			if (j < 0 || j >= items.Count) return i;
+			items[i] = items[j];
+			items[j] = item;
+			OnModified();
+			return j;
+		}
 		public void CopyTo(VComponent[] array, int arrayIndex) { items.CopyTo(array, arrayIndex); }
 		public VComponent[] ToArray() { return items.ToArray(); }
 		public IEnumerator<VComponent> GetEnumerator() { return items.GetEnumerator(); }

@@ -5,7 +5,6 @@ namespace Zalrafen.Kernel.IO
 	using System.IO;
 
 	using Zalrafen.Kernel.Remoting;
-	using Zalrafen.Kernel.Remoting.Tools;
 
 	public class FileSchemeManager : SchemeManager
 	{		

@@ -131,6 +131,9 @@ namespace Zalrafen.Kernel.IO
 	{
 		StreamingContext Context { get; }
 
+		/// <summary>The formatter that reads the stream.</summary>
+		VBinaryFormatter Formatter { get; }
+
 		/// <summary>An id that is unique to this read of a stream.</summary>
 		Guid RunId { get; }
 

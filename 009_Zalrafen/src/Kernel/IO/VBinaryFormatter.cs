@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -28,6 +29,15 @@ namespace Zalrafen.Kernel.IO
 	/// Body, the root item, EndBody, "VEND". Every item starts with a tag (<see cref="Tags"/>).
 	/// </para>
 	/// </summary>
+	/// <summary>The level of a message of the <see cref="VBinaryFormatter"/>.</summary>
+	public enum VBINMessageLevel
+	{
+		Debug,
+		Info,
+		Warning,
+		Error,
+	}
+
 	public sealed class VBinaryFormatter
 	{
 		/// <summary>The tags that start each item of a stream.</summary>
@@ -82,16 +92,33 @@ namespace Zalrafen.Kernel.IO
 		/// <summary>The features written in versions that <see cref="TargetVersion"/> can't read.</summary>
 		public List<string> Downgrades { get; } = new List<string>();
 
+		/// <summary>
+		/// Receives the formatter's messages (level, module, message, popup in the Designer); the
+		/// kernel's log sets it.
+		/// </summary>
+		public static Action<VBINMessageLevel, string, string, bool> MessageHandler { get; set; }
+
 		public void Serialize(Stream stream, object graph)
+		{
+			IDictionary serialized;
+			Serialize(stream, graph, out serialized);
+		}
+
+		/// <summary>Writes the graph; <paramref name="serialized"/> holds each object written (by reference).</summary>
+		public void Serialize(Stream stream, object graph, out IDictionary serialized)
 		{
 			if (stream == null) throw new ArgumentNullException("stream");
 			var w = new Writer(this, stream);
 			w.WriteDocument(graph);
+			serialized = w.Objects;
+			if (Downgrades.Count > 0)
+				MessageHandler?.Invoke(VBINMessageLevel.Warning, "VBIN", string.Format("{0}: written for {1}, without {2}", name ?? "VBIN", TargetVersion, string.Join(", ", Downgrades)), false);
 		}
 
-		/// <summary>Reads the object graph; throws <see cref="SerializationException"/> when the stream is not a complete VBIN stream.</summary>
-		public object Deserialize(Stream stream)
+		/// <summary>Reads the object graph; <paramref name="deserialized"/> holds each object read, by its id in the stream.</summary>
+		public object Deserialize(Stream stream, out IDictionary deserialized)
 		{
+			deserialized = null;
 			if (stream == null) throw new ArgumentNullException("stream");
 			var ms = new MemoryStream();
 			stream.CopyTo(ms);
@@ -99,7 +126,9 @@ namespace Zalrafen.Kernel.IO
 			var r = new Reader(this, ms);
 			try
 			{
-				return r.ReadDocument();
+				var result = r.ReadDocument();
+				deserialized = r.Objects;
+				return result;
 			}
 			catch (EndOfStreamException ex)
 			{
@@ -109,6 +138,13 @@ namespace Zalrafen.Kernel.IO
 			{
 				LastDeserializedAssemblyVersion = r.DeserializedAssemblyVersion();
 			}
+		}
+
+		/// <summary>Reads the object graph; throws <see cref="SerializationException"/> when the stream is not a complete VBIN stream.</summary>
+		public object Deserialize(Stream stream)
+		{
+			IDictionary deserialized;
+			return Deserialize(stream, out deserialized);
 		}
 
 		#region Types
@@ -173,6 +209,7 @@ namespace Zalrafen.Kernel.IO
 
 			public StreamingContext Context { get { return owner.Context; } }
 			public event EventHandler Finished;
+			public IDictionary Objects { get { return objects; } }
 
 			public void WriteDocument(object graph)
 			{
@@ -453,6 +490,8 @@ namespace Zalrafen.Kernel.IO
 
 			public StreamingContext Context { get { return owner.Context; } }
 			public Guid RunId { get { return runId; } }
+			public IDictionary Objects { get { return objects; } }
+			public VBinaryFormatter Formatter { get { return owner; } }
 			public event EventHandler Finished;
 
 			public object ReadDocument()

@@ -7,12 +7,9 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Remoting;
-using Zalrafen.Kernel.Remoting.Tools;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.SceneData;
 using Zalrafen.Kernel.Resources;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Scene;
 using System.ComponentModel;
 using Zalrafen.CEF;
 
@@ -538,7 +535,7 @@ namespace Zalrafen.Kernel.Script
                     stmt.Statements.Add(new CodeMethodReturnStatement(v));
 
                     // The comment text comes from a resource string, formatted with the item name.
-                    Basics.Script.AddComment(stmt.Comments, string.Format(Nodes.Script_Comment_user_method, this.name));
+                    Basics.Script.AddComment(stmt.Comments, string.Format(MetaData.Nodes.Script_Comment_user_method, this.name));
 
                     provider.GenerateCodeFromMember(stmt, sr, opts);
 

@@ -14,13 +14,9 @@ using SlimDX;
 
 using Zalrafen.Kernel.Engine;
 using EngineApi = Zalrafen.Kernel.Engine.EngineApi;
-using Zalrafen.Kernel.Game;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Nodes;
-using Zalrafen.Kernel.Nodes.Mat;
 using Zalrafen.Kernel.Nodes.Material;
-using Zalrafen.Kernel.Nodes.Texture;
-using Zalrafen.Kernel.Nodes.Geo;
 
 using Zalrafen.Kernel.Sys;
 
