@@ -261,7 +261,7 @@ namespace Zalrafen.Kernel
               return new SingleBinding() { ID = "Scene", MemberName = m.Name };
             else if (m.Owner is Zalrafen.Kernel.Animation.Animation)
             {
-              var c = (((m as VProperty)?.PropertyDescriptor as Zalrafen.Kernel.Animation.PropertyChannel.VPropertyChannelPD)?.Channel)
+              var c = ((Zalrafen.Kernel.Animation.ChannelBase)((m as VProperty)?.PropertyDescriptor as Zalrafen.Kernel.Animation.PropertyChannel.VPropertyChannelPD)?.Channel)
                      ?? ((m as AnimationEvent)?.Channel);
 
               // Data channels keep their member name; other animation channels are stored by

@@ -202,7 +202,12 @@ public enum ExternalType : byte
 	Unknown = 0,
 	Presentation = 1,
 	Director = 2,
-	Designer = 3
+	Designer = 3,
+	// The machine's role in a cluster of renderers (VCommonRemoting2.Mode).
+	Standalone = 4,
+	Master = 5,
+	Slave = 6,
+	Client = 7
 }
 
 }
@@ -759,7 +764,9 @@ public enum SolbeDoremotingError
 	InvalidPort = 4,
 	SceneNotFound = 5,
 	SceneDisposed = 6,
-	InvalidOperation = 7
+	InvalidOperation = 7,
+	/// <summary>An error of no known kind (an exception); outside the message table, so its message is "Unknown".</summary>
+	Unknown = 8
 }
 
 [Serializable] public class SolbeDoremotingException : Exception
@@ -798,6 +805,11 @@ public enum SolbeDoremotingError
 	}
 	
 	public SolbeDoremotingException(SolbeDoremotingError error, string msg) : base(msg+": "+GetMessage(error))
+	{
+		this.error = error;
+	}
+
+	public SolbeDoremotingException(SolbeDoremotingError error, Exception inner) : base(GetMessage(error), inner)
 	{
 		this.error = error;
 	}

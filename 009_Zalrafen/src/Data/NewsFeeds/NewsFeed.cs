@@ -106,6 +106,7 @@ namespace Zalrafen.Data.NewsFeeds
 
     #region VALUE GENERATOR
 
+      private VStaticMethod _Next;
       private VString _FeedURLs;
       [VBindable]
       [VCategory("Feeds")]    

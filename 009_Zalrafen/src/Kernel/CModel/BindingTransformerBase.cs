@@ -46,10 +46,10 @@ namespace Zalrafen.Kernel.CModel
           {
             if (!mp.IsProperty) continue;
 
-            if (VPropertyBinding.ExamineMethod(pb.SourceP.PropertyDescriptor.PropertyType, mp.SubType) == VPropertyBinding.BindMethod.PropertyValue)
+            if (VPropertyBinding.ExamineMethod(pb.SourceP.PropertyDescriptor.PropertyType, mp.SubType) == VPropertyBindMethod.Direct)
               continue;
 
-            if (VPropertyBinding.ExamineMethod(mp.SubType, pb.TargetP.PropertyDescriptor.PropertyType) == VPropertyBinding.BindMethod.PropertyValue)
+            if (VPropertyBinding.ExamineMethod(mp.SubType, pb.TargetP.PropertyDescriptor.PropertyType) == VPropertyBindMethod.Direct)
               continue;
 
             if (retVal == null)

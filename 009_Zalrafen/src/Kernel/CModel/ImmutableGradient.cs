@@ -7,7 +7,7 @@ namespace Zalrafen.Kernel.Gfx.Gradients
 	/// copies (GetGradient(true)), so property values, defaults and resource cache keys can share
 	/// it. Two instances are equal when their text forms (Gradient.ToString) are.
 	/// </summary>
-	[TypeConverter(typeof(ImmutableGradientTypeConverter))]
+	[TypeConverter("Zalrafen.Kernel.Gfx.Gradients.ImmutableGradientTypeConverter")]
 	public sealed class ImmutableGradient
 	{
 		readonly Gradient gradient;

@@ -333,7 +333,7 @@ namespace Zalrafen.Kernel.CModel
       // instead of using speed.
       if (min != null && max != null && width != null && index == 4 && (int)min >= -100 && (int)max <= 100)
       {
-        v = (int)start + Misc.Lerp((int)min, (int)max, diff / 100f / width.Value);
+        v = (int)start + (int)Misc.Lerp((int)min, (int)max, diff / 100f / width.Value);
         if (v < (int)min) return min;
         if (v > (int)max) return max;
         return v;

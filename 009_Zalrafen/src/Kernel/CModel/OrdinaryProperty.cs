@@ -116,7 +116,7 @@ namespace Zalrafen.Kernel.CModel
           var pt = typeof(VGroupProperty<>).MakeGenericType(vpt.GetGenericArguments()[0]);
           // Group properties hang off the enclosing property group when there is one, and fall
           // back to the component otherwise.
-          return Activator.CreateInstance(pt, pgOwner ?? cOwner, bg) as VProperty;
+          return Activator.CreateInstance(pt, (object)pgOwner ?? cOwner, bg) as VProperty;
         },
         GetAutoType = vpt => vpt.GetGenericArguments()[0],
       },
@@ -126,7 +126,7 @@ namespace Zalrafen.Kernel.CModel
         Create = (cOwner, pgOwner, bg, vpt) =>
         {
           var pt = typeof(VGroupPropertyList<>).MakeGenericType(vpt.GetGenericArguments()[0]);
-          return Activator.CreateInstance(pt, pgOwner ?? cOwner, bg) as VProperty;
+          return Activator.CreateInstance(pt, (object)pgOwner ?? cOwner, bg) as VProperty;
         },
         GetAutoType = vpt => typeof(IGroupPropertyList<>).MakeGenericType(vpt.GetGenericArguments()[0]),
       }

@@ -28,6 +28,11 @@ namespace Zalrafen.Kernel.CModel
         /// </summary>
         /// <param name="textType">Type of the text.</param>
         /// <param name="liveUpdate">if set to <c>true</c> [live update].</param>
+        /// <summary>A text editor without live update.</summary>
+        public TextEditorAttribute(VTextType textType) : this(textType, false)
+        {
+        }
+
         public TextEditorAttribute(VTextType textType, bool liveUpdate)
         {
             this.textType = textType;

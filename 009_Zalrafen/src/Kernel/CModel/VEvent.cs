@@ -22,7 +22,7 @@ namespace Zalrafen.Kernel.CModel
 	/// Common part of events and methods: the owner component, the group it invalidates, the
 	/// names shown in the designer.
 	/// </summary>
-	public abstract class VEventMethodBase : IMember, IVSerializable, IDeserializationCallback, IDisposableEx
+	public abstract class VEventMethodBase : IMember, IMonitorMember, IVSerializable, IDeserializationCallback, IDisposableEx
 	{
 		protected BGroup bGroup;
 		protected IVComponent owner;
@@ -53,6 +53,13 @@ namespace Zalrafen.Kernel.CModel
 		public bool Hidden { get { return hidden; } set { hidden = value; } }
 
 		public MemberUsage AnimationChannel { get; set; }
+
+		/// <summary>Renders left that the member shows as active (member monitor).</summary>
+		public int MonitorTag { get; set; }
+		/// <summary>The data of the member's last call or firing (member monitor).</summary>
+		public object MonitorData { get; set; }
+		/// <summary>The member's place in the order of the last triggers; -1 for none.</summary>
+		public int ChangeOrder { get; set; } = -1;
 		public VInterfaceMemberStatus InterfaceMemberStatus { get; set; }
 
 		#region IMember
@@ -405,9 +412,21 @@ namespace Zalrafen.Kernel.CModel
 			}
 		}
 
+		/// <summary>
+		/// A method whose handler is given (a method of the owner taking sender and event
+		/// arguments), in the category given.
+		/// </summary>
+		public VStaticMethod(BGroup bGroup, IVComponent owner, [Localizable(false)] string name, MethodInfo method, bool immediate, string category)
+			: this(bGroup, owner, name, method?.Name, immediate)
+		{
+			this.methodInfo = method;
+			if (category != null)
+				this.category = category;
+		}
+
 		public override string Name { get { return name; } set { } }
-		public override string Category { get { return category; } set { } }
-		public override string Description { get { return description; } set { } }
+		public override string Category { get { return category; } set { category = value; } }
+		public override string Description { get { return description; } set { description = value; } }
 		public override string TabName { get { return tabName; } }
 		public string MethodName { get { return methodName; } }
 

@@ -36,7 +36,7 @@ namespace Zalrafen.Kernel.CModel
                             // visits every linked node.
                             foreach (int tag in tags)
                             {
-                                found = node[tag] != null;
+                                found = ((ICustomTags)node)[tag] != null;
                                 if (found)
                                     break;
                             }

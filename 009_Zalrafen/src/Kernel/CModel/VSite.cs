@@ -140,6 +140,17 @@ namespace Zalrafen.Kernel.CModel
 		public bool Contains(VComponent item) { return items.Contains(item); }
 		public int IndexOf(VComponent item) { return items.IndexOf(item); }
 
+		/// <summary>The item with that ID; null when there is none.</summary>
+		public VComponent this[Guid id]
+		{
+			get
+			{
+				foreach (var c in items)
+					if (c != null && c.ID == id) return c;
+				return null;
+			}
+		}
+
 		/// <summary>Moves the item one place back (to a higher index); returns its index.</summary>
 		public int IncreaseIndex(VComponent item)
 		{

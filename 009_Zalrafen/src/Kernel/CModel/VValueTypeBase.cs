@@ -616,7 +616,7 @@ namespace Zalrafen.Kernel.CModel
 			baseProp = (VValueType)(object)deserializer.ReadObject();
 			_value = (ValueType)deserializer.ReadObject();
 			type = deserializer.ReadType();
-			bool b = FillingInterface;
+			bool b = FillingInterface != null;
 			b.ToString();
 		}
 

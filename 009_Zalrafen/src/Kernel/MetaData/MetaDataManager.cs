@@ -203,7 +203,7 @@ namespace Zalrafen.Kernel.MetaData
             if (issues.Count > 0)
             {
                 foreach (var issue in issues)
-                    Debug.Warn("MetadataCheck: " + issue);
+                    VLog.Warn("MetaData", "MetadataCheck: " + issue);
             }
 
             return issues;
@@ -428,7 +428,7 @@ namespace Zalrafen.Kernel.MetaData
                 }
                 else
                 {
-                    Debug.Warn($"Attribut {name} not parsed: '{att.Value}'");
+                    VLog.Warn("MetaData", $"Attribut {name} not parsed: '{att.Value}'");
                     return false;
                 }
             }

@@ -16,23 +16,8 @@ using Zalrafen.Kernel.Layers;
 
 namespace Zalrafen.Kernel.Tools
 {
-    // Aktionen, die ohne weitere Abfragen des Designers etc funktionieren
-    public enum FreeFlightCamActions
-    {
-        None,
-        ViewFront,
-        ViewTop,
-        ViewRight,
-        ViewRotationDecrease,
-        ViewRotationIncrease,
-        ViewTiltDecrease,
-        ViewTiltIncrease,
-        ResetRoll,
-        FlyTo,
-        SwitchProjectionType,
-        ResetToCamera,
-        ActivateCamera
-    }
+    // FreeFlightCamActions, the actions that work without further queries of the Designer, is
+    // declared once, with its fixed values, in FreeFlightCamActions.cs.
 
     /// <summary>
     /// Fly camera state for the designer. View holds the camera-to-world transform: rows 1 to 3 are

@@ -11,6 +11,9 @@ using Atalasoft.Imaging.WinControls;
 using Atalasoft.Imaging.Codec;
 
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
+using Matrix = SlimDX.Matrix;
+using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 using Zalrafen.Kernel.Engine;
 using EngineApi = Zalrafen.Kernel.Engine.EngineApi;

@@ -2,6 +2,7 @@ using System;
 using Zalrafen.Kernel.Engine;
 using System.Linq.Expressions;
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Kernel.Tools
 {
