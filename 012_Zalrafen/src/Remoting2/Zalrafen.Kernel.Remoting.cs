@@ -212,7 +212,12 @@ public enum ExternalType : byte
 	Unknown = 0,
 	Presentation = 1,
 	Director = 2,
-	Designer = 3
+	Designer = 3,
+	// The machine's role in a cluster of renderers (VCommonRemoting2.Mode).
+	Standalone = 4,
+	Master = 5,
+	Slave = 6,
+	Client = 7
 }
 
 }
@@ -804,7 +809,9 @@ public enum SolbeDoremotingError
 	LoadFailed = 24,
 	InternalException = 25,
 	InstanceMissing = 26,
-	R2D = 27
+	R2D = 27,
+	/// <summary>An error of no known kind (an exception); outside the message table, so its message is "Unknown".</summary>
+	Unknown = 28
 }
 
 [Serializable] public class SolbeDoremotingException : Exception
@@ -868,6 +875,7 @@ public enum SolbeDoremotingError
 	}
 
 	public SolbeDoremotingException(SolbeDoremotingError error, Exception innerException) : base(GetMessage(error), innerException),
+
 	public SolbeDoremotingException(SolbeDoremotingError error, Exception inner) : base(GetMessage(error), inner)
 	{
 		this.error = error;

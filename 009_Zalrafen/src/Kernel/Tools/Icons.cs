@@ -11,16 +11,15 @@ using Atalasoft.Imaging.WinControls;
 using Atalasoft.Imaging.Codec;
 
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
+using Matrix = SlimDX.Matrix;
+using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 using Zalrafen.Kernel.Engine;
 using EngineApi = Zalrafen.Kernel.Engine.EngineApi;
-using Zalrafen.Kernel.Game;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Nodes;
-using Zalrafen.Kernel.Nodes.Mat;
 using Zalrafen.Kernel.Nodes.Material;
-using Zalrafen.Kernel.Nodes.Texture;
-using Zalrafen.Kernel.Nodes.Geo;
 
 using Zalrafen.Kernel.Sys;
 
