@@ -8,7 +8,6 @@ using System.IO;
 using SharpDX;
 using SharpDX.DirectWrite;
 
-using WpfFont = System.Windows.Media.Font;
 using WpfFontFamily = System.Windows.Media.FontFamily;
 using WpfTypeface = System.Windows.Media.Typeface;
 using Rectangle = System.Windows.Int32Rect;

@@ -73,7 +73,7 @@ namespace Zalrafen.Fonts
             {
                 // Load the whole Fontfile in memory to prevent locking...
 
-                byte[] bytes = Utilities.ReadStream(fontfileStream);
+                byte[] bytes = SharpDX.Utilities.ReadStream(fontfileStream);
                 var fs = new DataStream(bytes.Length, true, true);
                 fs.Write(bytes, 0, bytes.Length);
                 fs.Position = 0;
@@ -210,7 +210,7 @@ namespace Zalrafen.Fonts
         {
             try
             {
-                int keyindex = Utilities.Read<int>(fontFileReferenceKey.Pointer);
+                int keyindex = SharpDX.Utilities.Read<int>(fontFileReferenceKey.Pointer);
                 return fontStreams[keyindex];
             }
             catch (Exception ex)

@@ -5,7 +5,7 @@ using System.Windows.Media;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
-using NativeFontGen;
+using static Zalrafen.Fonts.NativeFontGen;
 
 namespace Zalrafen.Fonts
 {

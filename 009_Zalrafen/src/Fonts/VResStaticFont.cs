@@ -2,6 +2,7 @@ using System.ComponentModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Fonts
 {

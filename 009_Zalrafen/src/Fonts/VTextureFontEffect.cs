@@ -68,7 +68,7 @@ namespace Zalrafen.Fonts
 	}
 
 	[Editor ("Zalrafen.Designer.Fonts.VTextureFontSharpEffectControl, Zalrafen.Designer", "Zalrafen.Designer.Fonts.ITextureFontEffectEditor, Zalrafen.Designer")]
-	public struct VTextureFontSharpEffect : ITextureFontEffect
+	public struct VTextureFontSharpEffect : ITextureFontEffect, ICloneable, IVSerializable
 	{
 		public override int GetHashCode ()
 		{

@@ -73,7 +73,7 @@ namespace Zalrafen.DeviceIO.MIDI
 		public static MidiInCaps GetDeviceCaps(int deviceID)
 		{
 			MidiInCaps Caps;
-			int iResult;
+			MidiError iResult;
 			iResult = midiInGetDevCapsW(deviceID, out Caps, 48);
 			MidiException.ThrowOnError("Error getting input caps", iResult);
 			return Caps;
