@@ -9,7 +9,6 @@ using SharpDX.Mathematics.Interop;
 
 using FontStyle = SharpDX.DirectWrite.FontStyle;
 using Color = System.Drawing.Color;
-using Zalrafen.Kernel.Gfx.Text;
 
 namespace Zalrafen.Fonts
 {

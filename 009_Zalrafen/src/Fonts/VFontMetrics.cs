@@ -12,11 +12,9 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Gfx.Text;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Gfx.D3DTextures;
 
 namespace Zalrafen.Fonts
 {

@@ -19,7 +19,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Video;
-using Zalrafen.Video.ClipEngine;
+using static Zalrafen.Video.ClipEngine;
 using MD = Zalrafen.Kernel.MetaData.Nodes;
 
 namespace Zalrafen.ImageProc{

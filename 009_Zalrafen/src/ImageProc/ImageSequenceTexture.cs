@@ -26,7 +26,6 @@ using Zalrafen.Kernel.Engine;
 using System.Drawing.Drawing2D;
 using Zalrafen.Kernel.Tools;
 using PixelFormat = Zalrafen.Kernel.Engine.PixelFormat;
-using Zalrafen.Kernel.Json;
 using Zalrafen.Core;
 
 namespace Zalrafen.ImageProc

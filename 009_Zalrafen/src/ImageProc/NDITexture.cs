@@ -14,7 +14,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Nodes.Material;
 using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Video;
-using Zalrafen.Video.ClipEngine.FFAPI;
+using static Zalrafen.Video.ClipEngine.FFAPI;
 using Engine = Zalrafen.Kernel.Engine;
 using Gfx = Zalrafen.Kernel.Gfx;
 using Sys = Zalrafen.Kernel.Sys;

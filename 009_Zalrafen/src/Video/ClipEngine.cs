@@ -424,7 +424,7 @@ namespace Zalrafen.Video
                     FFAPI.AVControlPlay(control, 0);
                     // The native side takes deinterlacing as a 0/1 flag together with the locked
                     // field. These are needed to convert seconds into ticks for interlaced output.
-                    int deinterlace = DeInterlace == DeInterlaceMode.None ? 0 : 1;
+                    int deinterlace = DeInterlace == DeInterlaceMode.Off ? 0 : 1;
                     int field = MachineManager.LocalInternal.LockedField;
                     // With audio, the player is force-paused and driven by timeline ticks so audio
                     // can follow the scrub position. Without audio, it is a plain seek with
@@ -452,7 +452,7 @@ namespace Zalrafen.Video
                 {
                     FFAPI.AVControlPlay(control, 0);
                     FFAPI.AVControlForcePause(control, false);
-                    int deinterlace = DeInterlace == DeInterlaceMode.None ? 0 : 1;
+                    int deinterlace = DeInterlace == DeInterlaceMode.Off ? 0 : 1;
                     int field = MachineManager.LocalInternal.LockedField;
                     FFAPI.AVControlTimelineControl(control, FFAPI.AVControlSecondsToTick(control, position, deinterlace, field));
                 }
@@ -475,7 +475,7 @@ namespace Zalrafen.Video
                 if (control > 0 && Enabled)
                 {
                     FFAPI.AVControlForcePause(control, false);
-                    int deinterlace = DeInterlace == DeInterlaceMode.None ? 0 : 1;
+                    int deinterlace = DeInterlace == DeInterlaceMode.Off ? 0 : 1;
                     int field = MachineManager.LocalInternal.LockedField;
                     FFAPI.AVControlTimelineControl(control, FFAPI.AVControlSecondsToTick(control, position, deinterlace, field));
                 }
@@ -510,7 +510,7 @@ namespace Zalrafen.Video
                         if (FFAPI.AVControlUnflush(control) != 0 || JustLoaded)
                         {
                             JustLoaded = false;
-                            if (AutoPlay != PlayMode.None)
+                            if (AutoPlay != PlayMode.Pause)
                                 Restart(AutoPlay);
                             else FFAPI.AVControlPlay(control, 0);
 
@@ -756,7 +756,7 @@ namespace Zalrafen.Video
 
             public void Seek(float time)
             {
-                int deinterlace = DeInterlace == DeInterlaceMode.None ? 0 : 1;
+                int deinterlace = DeInterlace == DeInterlaceMode.Off ? 0 : 1;
                 int field = MachineManager.LocalInternal.LockedField;
                 FFAPI.AVControlSeekInSeconds(control, time, deinterlace, field);
             }

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using static Zalrafen.Video.ClipEngine;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Diag;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Sound;
 using static Zalrafen.Video.ClipEngine.FFAPI;

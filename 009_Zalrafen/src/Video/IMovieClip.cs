@@ -5,14 +5,11 @@ using System.Windows.Forms;
 using SlimDX.Direct3D9;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Diag;
-using Zalrafen.Kernel.Diag.QCounter;
 using Zalrafen.Kernel.Gfx.Shader;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Sys;
 using System.Drawing.Design;
-using Zalrafen.Kernel.Reflection;
 
 
 
@@ -22,24 +19,18 @@ using Zalrafen.Kernel.Reflection;
 
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Security.Licensing;
 using Zalrafen.Sound;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Lua.Interface.Meta;
 
 
 
-using Zalrafen.Kernel.Rendering.TextureSharing;
 using static Zalrafen.Video.ClipEngine;
 
 
 using System.Diagnostics.Contracts;
-using Zalrafen.Kernel.Capability;
-using Zalrafen.Kernel.Sound;
 using Zalrafen.Kernel.Engine.Interfaces;
 using FFAPI = Zalrafen.Video.ClipEngine.FFAPI;
 using static Zalrafen.Video.ClipEngine.FFAPI;
-using Zalrafen.Kernel.Rendering.Texture;
 
 namespace Zalrafen.Video
 {

@@ -13,8 +13,8 @@ namespace Zalrafen.Video {
 	using System.Runtime.Serialization;
 	using Zalrafen.Kernel.Input;
 	using static Zalrafen.Kernel.Tools.PerfMon;
-	using ClipEngine;
-	using ClipEngine.FFAPI;
+	using static ClipEngine;
+	using static ClipEngine.FFAPI;
 	using Zalrafen.Kernel.Animation;
 	using Zalrafen.ImageProc;
 	using Zalrafen.Kernel.Engine;
@@ -240,7 +240,7 @@ namespace Zalrafen.Video {
 						resClipPlayer.Player.Seek (_SeekTo.Value);
 
 						if (AfterSeek == AfterSeekAction.Play)
-							resClipPlayer.Player.Play (Reverse ? PlayMode.Reverse : PlayMode.Play);
+							resClipPlayer.Player.Play (Reverse ? PlayMode.Backward : PlayMode.Forward);
 						else if (AfterSeek == AfterSeekAction.Pause)
 							resClipPlayer.Player.Play (PlayMode.Pause);
 					}
@@ -306,7 +306,7 @@ namespace Zalrafen.Video {
 			if (resClipPlayer != null) {
 				try {
 					if (resClipPlayer != null && resClipPlayer.Player != null && Enabled) {
-						resClipPlayer.Player.Play (Reverse ? PlayMode.Reverse : PlayMode.Play);
+						resClipPlayer.Player.Play (Reverse ? PlayMode.Backward : PlayMode.Forward);
 					}
 				} catch(Exception ex) {
 					VLog.Error(this, "Play failed", ex, VPopup.Never);
@@ -331,7 +331,7 @@ namespace Zalrafen.Video {
 			if (resClipPlayer != null) {
 				try {
 					if (resClipPlayer != null && resClipPlayer.Player != null && Enabled)
-						resClipPlayer.Player.Restart (Reverse ? PlayMode.Reverse : PlayMode.Play);
+						resClipPlayer.Player.Restart (Reverse ? PlayMode.Backward : PlayMode.Forward);
 				} catch(Exception ex) {
 					VLog.Error(this, "Restart failed", ex, VPopup.Never);
 				}
@@ -1063,7 +1063,7 @@ namespace Zalrafen.Video {
 				if (tex.Handle.Handle == TextureHandle.Dummy.Handle)
 					return;
 
-				if (clipPlayer.DeInterlace != DeInterlaceMode.None) {
+				if (clipPlayer.DeInterlace != DeInterlaceMode.Off) {
 					int fld = Player.DeInterlaceField;
 					float horz, vert;
 
@@ -1280,7 +1280,7 @@ namespace Zalrafen.Video {
 				bool async = _Async.Value;
 				bool stream = false;
 				bool autoMip = _AutoMipMap.Value;
-				PlayMode playmode = playFirstImage ? (Reverse ? PlayMode.Reverse : PlayMode.Play) : PlayMode.Pause;
+				PlayMode playmode = playFirstImage ? (Reverse ? PlayMode.Backward : PlayMode.Forward) : PlayMode.Pause;
 				int videoStream = _VideoStream.Value;
 				uint audioStr = PgAudioStream.GetAudioStreamMask(_Audio.Value, _AudioStreams.Value);
 				float clipStart = ctrlBegin;
@@ -1289,7 +1289,7 @@ namespace Zalrafen.Video {
 				float clipEnd = ctrlEnd;
 				// Under a timeline controller the player always loops, regardless of the Loop
 				// property, so the controller's offset can wrap around the clip.
-				LoopMode loopMode = (_Loop.Value || controller != null) ? LoopMode.Loop : LoopMode.NoLoop;
+				LoopMode loopMode = (_Loop.Value || controller != null) ? LoopMode.Normal : LoopMode.Disable;
 				bool en = _Enabled.Value;
 				DeInterlaceMode di = Options.DeInterlaceMode;
 				ClipEngine.AVColorSpace colorspace = Options.ColorSpace;
@@ -1352,7 +1352,7 @@ namespace Zalrafen.Video {
 								this.resClipPlayer.Player.Enabled = _Enabled.Value;
 
 							if (autoPlayChanged)
-								this.resClipPlayer.Player.Play(playFirstImage ? (Reverse ? PlayMode.Reverse : PlayMode.Play) : PlayMode.Pause);
+								this.resClipPlayer.Player.Play(playFirstImage ? (Reverse ? PlayMode.Backward : PlayMode.Forward) : PlayMode.Pause);
 						}
 					}
 				}
@@ -1427,7 +1427,7 @@ namespace Zalrafen.Video {
 					// This restarts an already playing player in the current direction so that a
 					// change of Reverse takes effect; a controlled clip is left to its controller.
 					if (!IsControlled && resClipPlayer.Player.IsPlaying)
-						resClipPlayer.Player.Play(_Reverse.Value ? PlayMode.Reverse : PlayMode.Play);
+						resClipPlayer.Player.Play(_Reverse.Value ? PlayMode.Backward : PlayMode.Forward);
 
 					// Audio stream settings are pushed only while Audio is on; turning Audio off
 					// here leaves the last settings on the player.
@@ -1449,7 +1449,7 @@ namespace Zalrafen.Video {
 						clipend = -1.0f;
 
 					ply.SetLoopPoints(clipbegin, loopbegin, loopEnd, clipend);
-					ply.SetLoopMode((_Loop.Value || controller != null) ? LoopMode.Loop : LoopMode.NoLoop);
+					ply.SetLoopMode((_Loop.Value || controller != null) ? LoopMode.Normal : LoopMode.Disable);
 				}
 			}
 

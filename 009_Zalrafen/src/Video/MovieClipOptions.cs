@@ -1,4 +1,4 @@
-using ClipEngine;
+using static Zalrafen.Video.ClipEngine;
 using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 

@@ -11,14 +11,13 @@ using System.Drawing;
 using System.Drawing.Design;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Nodes.Material.Effects;
 using Zalrafen.ImageProc;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using Zalrafen.Kernel.Sys;
 
-using ClipEngine;
-using ClipEngine.FFAPI;
+using static Zalrafen.Video.ClipEngine;
+using static Zalrafen.Video.ClipEngine.FFAPI;
 
 namespace Zalrafen.Video
 {

@@ -6,7 +6,7 @@ using System.Drawing.Design;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
-using ClipEngine;
+using static Zalrafen.Video.ClipEngine;
 using Zalrafen.Config;
 using Zalrafen.Designer.Shared;
 using Zalrafen.ImageProc;
@@ -108,7 +108,7 @@ namespace Zalrafen.Video
             _IsEnabled              = new VBoolean(BGroup.z, this, false);
             _Loaded                 = new VStaticEvent(BGroup.z, this, "Loaded", "State");
             _Error                  = new VStaticEvent(BGroup.z, this, "Error", "State");
-            _ErrorCode              = new VInt32(BGroup.z, this, (int)AVError.None);
+            _ErrorCode              = new VInt32(BGroup.z, this, (int)AVError.Ok);
             _MemoryMB               = new VSingle(BGroup.z, this, 0);
 
             __RefreshProperties();
@@ -774,7 +774,7 @@ namespace Zalrafen.Video
                     groups |= BGroup.z;
                     if (currentplayer != null && currentplayer.ErrorCode == AVError.FileNotFound)
                         _Error.EnqueueFire(EventArgs.Empty);
-                    if (error != AVError.None)
+                    if (error != AVError.Ok)
                         VLog.Error(this, $"Movie Clip error: {error}");
                 }
 
