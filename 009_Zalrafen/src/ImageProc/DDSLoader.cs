@@ -10,6 +10,7 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using static Zalrafen.Kernel.Tools.PerfMon;
 using BGroup = Zalrafen.Kernel.CModel.BGroup;
+using Engine = Zalrafen.Kernel.Engine;
 
 namespace Zalrafen.ImageProc
 {

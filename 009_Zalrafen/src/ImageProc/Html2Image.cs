@@ -12,6 +12,7 @@ using static Zalrafen.Kernel.Tools.PerfMon;
 using BGroup = Zalrafen.Kernel.CModel.BGroup;
 using VDevice = Zalrafen.Kernel.Gfx.VDevice;
 using VRenderer = Zalrafen.Kernel.Gfx.VRenderer;
+using Sys = Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.ImageProc
 {

@@ -1,6 +1,5 @@
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using System.Windows.Controls;
 
 namespace Zalrafen.ImageProc
 {

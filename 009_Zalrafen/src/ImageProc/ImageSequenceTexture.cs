@@ -27,6 +27,7 @@ using System.Drawing.Drawing2D;
 using Zalrafen.Kernel.Tools;
 using PixelFormat = Zalrafen.Kernel.Engine.PixelFormat;
 using Zalrafen.Core;
+using IO = Zalrafen.Kernel.IO;
 
 namespace Zalrafen.ImageProc
 {

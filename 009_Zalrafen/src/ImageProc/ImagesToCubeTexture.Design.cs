@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Zalrafen.Designer;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.CModel.Tree;
 using Zalrafen.Kernel.Gfx;
 
 namespace Zalrafen.ImageProc

@@ -1562,7 +1562,7 @@ namespace Zalrafen.Video {
 					// Disabling is deferred until the player reaches at least the Seeked state, so
 					// a clip disabled while loading still loads far enough to report its metadata
 					// and first frame before it is switched off.
-					if (disablePending && cur.State >= AVPlayerState.Seeked) {
+					if (disablePending && cur.State >= AVPlayerState.PS_Play) {
 						if (resClipPlayer != null && resClipPlayer.Player != null) {
                                                     if(playerEnabled && !_Enabled.Value) {
                                                         renderer.ResourceManager.UpdateGPUMemoryValues(resClipPlayer, true);

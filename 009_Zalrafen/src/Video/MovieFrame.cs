@@ -863,7 +863,7 @@ namespace Zalrafen.Video
                   // The deferred disable waits until the player has reached at least the snapshot
                   // state, so disabling leaves a decoded frame on the texture instead of the
                   // NoMovieColor image.
-                  if (st >= AVPlayerState.S_Snapshot)
+                  if (st >= AVPlayerState.PS_Play)
                   {
                      if ((resClipPlayer != null) && (resClipPlayer.Player != null))
                      {

@@ -814,7 +814,7 @@ namespace Zalrafen.Video
                         var disablestate = currentplayer.State;
                         // The deferred disable is applied once the player state is at or beyond
                         // Buffering, and then the pending flag is cleared.
-                        if (disablestate >= FFAPI.AVPlayerState.Buffering)
+                        if (disablestate >= FFAPI.AVPlayerState.PS_Play)
                         {
                             if (resClipPlayer != null && resClipPlayer.Player != null && !_Enabled.Value)
                                 resClipPlayer.Player.Enabled = _Enabled.Value;
