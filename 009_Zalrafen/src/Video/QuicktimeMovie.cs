@@ -654,7 +654,7 @@ namespace Zalrafen.Video
             foreach (var pg in pgList.Items)
             {
                 // A negative pair means the ordinal has no output on this pipe.
-                int pair = MachineManager.LocalInternal[pipe].GetAudioOut(pg.Ordinal.Value.ClipToBounds(0, 7));
+                int pair = MachineManager.LocalInternal[pipe].GetAudioOut(VMath.ClipToBounds(pg.Ordinal.Value, 0, 7));
                 float v = volume * VideoPipe.DecibelToLinear(pg.Gain.Value);
                 // For example, a balance of -50 becomes -0.5.
                 float b = pg.Balance.Value/100;
