@@ -142,6 +142,9 @@ namespace System.Windows.Media
             }
         }
 
+        /// <summary>True when the geometry has no figures with any area or length.</summary>
+        public bool IsEmpty() { return Bounds.IsEmpty; }
+
         public PathGeometry GetFlattenedPathGeometry() { return GetFlattenedPathGeometry(0.25, ToleranceType.Absolute); }
 
         /// <summary>

@@ -114,6 +114,16 @@ namespace Zalrafen.Fonts
 			}
 		}
 		/// <summary>
+		/// Height of the face: ascent plus descent, the line distance without the line gap.
+		/// </summary>
+		public float FaceHeight
+		{
+			get
+			{
+				return baseToBaseDW - LinegapDW;
+			}
+		}
+		/// <summary>
 		/// Distance from baseline to Ascent of font.
 		/// </summary>
 		public float BaselineDW

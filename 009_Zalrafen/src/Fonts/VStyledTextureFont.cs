@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Ink;
 using System.Windows.Markup;
 using System.Windows.Media.Imaging;
 using System.Runtime.InteropServices;

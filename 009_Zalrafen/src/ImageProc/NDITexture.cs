@@ -160,7 +160,7 @@ namespace Zalrafen.ImageProc
             _Volume = new VSingle(BGroup.D, this, 100.0f) { Favored = true};
             _AudioStreams = new VGroupPropertyList<PgAudioStream>(this, BGroup.PG);
             // One audio stream entry is always present and shown expanded in the editor.
-            _AudioStreams.Add(null).Collapsed = false;
+            _AudioStreams.Add<PgAudioStream>(null).Collapsed = false;
             _Connected = new VBoolean(BGroup.a, this, false);
             _Active = new VBoolean(BGroup.a, this, false);
             _TextureWidth = new VInt32(BGroup.a, this, 0);

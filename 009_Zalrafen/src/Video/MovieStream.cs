@@ -89,7 +89,7 @@ namespace Zalrafen.Video
             _AudioStreams = new VGroupPropertyList<PgAudioStream>(this, BGroup.PG);
             // A new component starts with one expanded audio stream entry. Files older than
             // version 5 get their entry in OnDeserialization instead.
-            _AudioStreams.Add(null).Collapsed = false; // initial stream configuration
+            _AudioStreams.Add<PgAudioStream>(null).Collapsed = false; // initial stream configuration
 
             _Pause                  = new VStaticMethod(BGroup.D, this, "Pause", "Pause", true);
             _Play                   = new VStaticMethod(BGroup.D, this, "Play", "Play", true);
@@ -583,7 +583,7 @@ namespace Zalrafen.Video
                 // The old scalar stream, ordinal and balance are moved into the new stream entry
                 // and hidden. This has to run after Deserialize, once the list and the properties
                 // all exist.
-                var pas = _AudioStreams.Add(null);
+                var pas = _AudioStreams.Add<PgAudioStream>(null);
 
                 MoveAndHideProperty(_AudioStream, pas.Stream);
                 MoveAndHideProperty(_Ordinal, pas.Ordinal);
