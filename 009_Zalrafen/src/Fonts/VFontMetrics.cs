@@ -12,11 +12,9 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Gfx.Text;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Gfx.D3DTextures;
 
 namespace Zalrafen.Fonts
 {
@@ -113,6 +111,16 @@ namespace Zalrafen.Fonts
 			get
 			{
 				return baseToBaseDW;
+			}
+		}
+		/// <summary>
+		/// Height of the face: ascent plus descent, the line distance without the line gap.
+		/// </summary>
+		public float FaceHeight
+		{
+			get
+			{
+				return baseToBaseDW - LinegapDW;
 			}
 		}
 		/// <summary>

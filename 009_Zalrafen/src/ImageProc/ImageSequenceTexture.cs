@@ -26,8 +26,8 @@ using Zalrafen.Kernel.Engine;
 using System.Drawing.Drawing2D;
 using Zalrafen.Kernel.Tools;
 using PixelFormat = Zalrafen.Kernel.Engine.PixelFormat;
-using Zalrafen.Kernel.Json;
 using Zalrafen.Core;
+using IO = Zalrafen.Kernel.IO;
 
 namespace Zalrafen.ImageProc
 {

@@ -11,14 +11,13 @@ using System.Drawing;
 using System.Drawing.Design;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Nodes.Material.Effects;
 using Zalrafen.ImageProc;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using Zalrafen.Kernel.Sys;
 
-using ClipEngine;
-using ClipEngine.FFAPI;
+using static Zalrafen.Video.ClipEngine;
+using static Zalrafen.Video.ClipEngine.FFAPI;
 
 namespace Zalrafen.Video
 {
@@ -864,7 +863,7 @@ namespace Zalrafen.Video
                   // The deferred disable waits until the player has reached at least the snapshot
                   // state, so disabling leaves a decoded frame on the texture instead of the
                   // NoMovieColor image.
-                  if (st >= AVPlayerState.S_Snapshot)
+                  if (st >= AVPlayerState.PS_Play)
                   {
                      if ((resClipPlayer != null) && (resClipPlayer.Player != null))
                      {
