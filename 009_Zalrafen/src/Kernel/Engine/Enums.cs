@@ -502,6 +502,16 @@ namespace Zalrafen.Kernel.Engine
         Pass1 = 42,
         CameraSpaceReflection = 43,
         Nop = 44,
+        VitualCoordinatesTextureSize = 45,
+        VitualCoordinatesTextureSizeFlip = 46,
+        VitualCoordinatesTextureSizeRot0 = 47,
+        VitualCoordinatesTextureSizeRot1 = 48,
+        VitualCoordinatesTextureSizeRot2 = 49,
+        VitualCoordinatesTextureSizeV5 = 50,
+        VitualCoordinatesTextureSizeFlipV5 = 51,
+        VitualCoordinatesTextureSizeRot0V5 = 52,
+        VitualCoordinatesTextureSizeRot1V5 = 53,
+        VitualCoordinatesTextureSizeRot2V5 = 54,
     }
 
     [Flags]
@@ -653,6 +663,9 @@ namespace Zalrafen.Kernel.Engine
         Next = 1L << 68,
         TexResult = 1L << 69,
         Modulate = 1L << 70,
+        Single = 1L << 71,
+        Single1 = 1L << 72,
+        Single3 = 1L << 73,
         All = Alpha | AmbientDiffuse | Roughness | Metallic | Diffuse | Specular | Emissive | Texture | Both | RGB | Current | Off | Base | Emission | Ambient | Premultiplied | Gloss | Opacity | Mask1 | Mask2 | DiffuseLight | SpecularLight | DistortionBias | Distortion | Bump | Gray | TargetColor | TargetAlpha | Zero | PremulAlpha | TextureAlpha | IBL | IBLBounce | Emsv | Spec | Diff | Amb | PMAlpha | Opac | Mask0 | Norm | DifL | SpcL | Rghn | DstB | DstN | ColorIrradiance | Disabled | ColorReflection | NormalMap | Color | CPri | Reset_APrep | CSpc | CSpcEdge | CEdge | Normal | AFill | DispPrep | TextureColor | Unknown | ResultColor | ResultAlpha | Height | Black | AmbientOcclusion | Disable | First | Next | TexResult | Modulate,
     }
 
@@ -823,6 +836,8 @@ namespace Zalrafen.Kernel.Engine
         Normal = 1 << 7,
         ReciprocalW = 1 << 8,
         Additive = 1 << 9,
+        DynIbl = 1 << 10,
+        TriCube = 1 << 11,
     }
 
     [Flags]
@@ -853,6 +868,7 @@ namespace Zalrafen.Kernel.Engine
         Identity = 7,
         Normal = 8,
         Count2 = 9,
+        Inside = 10,
     }
 
     public enum IppProcessType
@@ -1669,6 +1685,7 @@ namespace Zalrafen.Kernel.Engine
         ProjectedWorldSpaceCam = 11,
         ProjectedWorldSpaceReflect = 12,
         ProjectedWorldSpaceReflectCam = 13,
+        VitualCoordinatesTextureSize = 14,
     }
 
     public enum TexUvSourceNoTransform

@@ -5,14 +5,7 @@ using Zalrafen.Kernel.Engine;
 
 using System.Drawing;
 using Zalrafen.Kernel.Data;
-using Zalrafen.Kernel.Events;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Sound;
-using Zalrafen.Kernel.Data.Table;
-using Zalrafen.Kernel.IO.Media;
-using Zalrafen.Kernel.Materials;
-using Zalrafen.Kernel.Flex;
-using Zalrafen.Kernel.PostProcessing;
 using System.Numerics;
 using UHVector4 = SharpDX.Half4;
 using UHVector2 = SharpDX.Half2;

@@ -5,8 +5,6 @@ using System.Drawing.Design;
 using System.ComponentModel;
 using Zalrafen.Basics;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Protobuf;
-using Zalrafen.Kernel.Descriptors;
 
 using Vector3 = SlimDX.Vector3;
 using Vector4 = SlimDX.Vector4;

@@ -3,7 +3,6 @@ using System.Linq;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Math;
 
 
 namespace Zalrafen.Kernel.Particles

@@ -1,7 +1,6 @@
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Math;
 
 
 namespace Zalrafen.Kernel.Particles

@@ -10,7 +10,6 @@ namespace Zalrafen.Kernel.Particles
   using Zalrafen.Kernel.Gfx;
   using Zalrafen.Kernel.IO;
   using Zalrafen.Kernel.Resources;
-  using Zalrafen.Kernel.PipelineCache;
   using System.ComponentModel;
 
   [MetaData]

@@ -1,5 +1,3 @@
-using VInt32 = Zalrafen.Kernel.CModel.VVaryInt32;
-using VSingle = Zalrafen.Kernel.CModel.VVarySingle;
 
 namespace Zalrafen.Kernel.Particles
 {

@@ -1,5 +1,3 @@
-using VSingle = Zalrafen.Kernel.CModel.VVarySingle;
-using VInt32 = Zalrafen.Kernel.CModel.VVaryInt32;
 
 namespace Zalrafen.Kernel.Particles
 {

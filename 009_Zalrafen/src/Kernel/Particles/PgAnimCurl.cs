@@ -3,7 +3,6 @@ using System.Drawing;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Nouns;
 using System.Reflection;
 
 namespace Zalrafen.Kernel.Particles

@@ -1,4 +1,3 @@
-using ShaderId = Zalrafen.Kernel.Particles.Shaders.ParticleShaderRegistry.ShaderId;
 using global::System;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
@@ -151,6 +150,33 @@ namespace Zalrafen.Kernel.Particles
         void Render(GizmoRenderer.ObjectId id, uint color)
         {
             var mat = Matrix44A.Mul(ref tempMs2Ws, ref tempMatrix);
+            tempDevice.gizmoRenderer.Render(id, ref mat, color);
+        }
+
+        /// <summary>
+        /// Draws the object scaled by size on every axis. The unit gizmos have radius 0.5, so size
+        /// is the diameter drawn.
+        /// </summary>
+        void RenderRadius(GizmoRenderer.ObjectId id, float size, uint color)
+        {
+            var scale = Matrix44A.Identity;
+            scale.i.x = size;
+            scale.j.y = size;
+            scale.k.z = size;
+            var mat = Matrix44A.Mul(ref tempMs2Ws, ref tempMatrix);
+            mat = Matrix44A.Mul(ref scale, ref mat);
+            tempDevice.gizmoRenderer.Render(id, ref mat, color);
+        }
+
+        /// <summary>
+        /// Draws the object moved by dist along its y axis, the normal of the grid's plane.
+        /// </summary>
+        void RenderDist(GizmoRenderer.ObjectId id, float dist, uint color)
+        {
+            var move = Matrix44A.Identity;
+            move.l.y = dist;
+            var mat = Matrix44A.Mul(ref tempMs2Ws, ref tempMatrix);
+            mat = Matrix44A.Mul(ref move, ref mat);
             tempDevice.gizmoRenderer.Render(id, ref mat, color);
         }
 

@@ -6,8 +6,6 @@ namespace Zalrafen.Kernel.Particles
     using Zalrafen.Kernel;
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.Gfx;
-    using Zalrafen.Kernel.Math;
-    using Zalrafen.Kernel.Geo;
     
     
     /// <summary>

@@ -4,7 +4,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Config;
-using Zalrafen.Kernel.Misc;
 
 namespace Zalrafen.Kernel.Particles
 {

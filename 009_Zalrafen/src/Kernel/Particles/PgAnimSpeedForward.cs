@@ -2,12 +2,10 @@ using System;
 using System.Drawing;
 using System.Drawing.Design;
 
-using Zalrafen.ModuLib;
 
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Events;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Profiling;
 using Matrix = Zalrafen.Kernel.Engine.Matrix44A;

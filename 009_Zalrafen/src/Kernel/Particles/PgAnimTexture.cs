@@ -1,8 +1,6 @@
 namespace Zalrafen.Kernel.Particles
 {
     using System;
-    using VInt32 = CModel.VVaryInt32;
-    using VSingle = CModel.VVarySingle;
     using Nodes.Material;
 
     /// <summary>

@@ -4,8 +4,6 @@ using System.Drawing.Design;
 using System.Drawing;
 using Zalrafen.Basics;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Protobuf;
-using Zalrafen.Kernel.Descriptors;
 
 using Vector3 = SlimDX.Vector3;
 using Vector4 = SlimDX.Vector4; 

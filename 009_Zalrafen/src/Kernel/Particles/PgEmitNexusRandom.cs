@@ -3,9 +3,7 @@ using Zalrafen.Kernel.CModel;
 
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Displays;
 using System.Drawing;
-using Zalrafen.Kernel.Nexus;
 
 namespace Zalrafen.Kernel.Particles
 {
@@ -22,7 +20,7 @@ namespace Zalrafen.Kernel.Particles
             /// Points at native parameter memory that this instance does not allocate; writes
             /// through it go straight to the simulation.
             /// </summary>
-            public unsafe Zalrafen.Kernel.Nexus.ParaEmitNexusRandom* Para;
+            public unsafe Zalrafen.Kernel.Engine.ParaEmitNexusRandom* Para;
 
             public bool continuousUpdate = false;
 

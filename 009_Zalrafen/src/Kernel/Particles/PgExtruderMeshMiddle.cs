@@ -5,9 +5,6 @@ using Zalrafen.Kernel.Engine.Std;
 using Zalrafen.Kernel.Engine.VThreading;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Nodes;
-using Zalrafen.Kernel.Nodes.Materials;
-using Zalrafen.Kernel.Particles.LUTs;
-using Zalrafen.Kernel.PropertyModel.Attributes;
 
 namespace Zalrafen.Kernel.Particles
 {

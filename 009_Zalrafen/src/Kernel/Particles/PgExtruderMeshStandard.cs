@@ -4,7 +4,6 @@ using Zalrafen.Kernel.Nodes.Material;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Timing;
 using Zalrafen.Basics;
 
 namespace Zalrafen.Kernel.Particles
@@ -59,7 +58,7 @@ namespace Zalrafen.Kernel.Particles
         {
             get
             {
-                return PgExtruderMeshStandard.DN;
+                return DN;
             }
         }
 
@@ -67,7 +66,7 @@ namespace Zalrafen.Kernel.Particles
         {
             get
             {
-                return PgExtruderMeshStandard.DN;
+                return DN;
             }
         }
 

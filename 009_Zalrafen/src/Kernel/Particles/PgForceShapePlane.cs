@@ -3,7 +3,6 @@ using Zalrafen.Kernel.Gfx;
 #region Pg
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Nouns;
 #endregion
 
 namespace Zalrafen.Kernel.Particles

@@ -1,11 +1,9 @@
 using System.Drawing.Design;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.PropertyModel.Attributes;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Engine.Particles;
 using System.ComponentModel;
-using Zalrafen.Kernel.Particles.LUTs;
 
 namespace Zalrafen.Kernel.Particles
 {

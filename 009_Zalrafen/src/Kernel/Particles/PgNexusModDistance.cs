@@ -4,11 +4,7 @@ using Zalrafen.Kernel.CModel;
 
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Displays;
-using Zalrafen.Kernel.Services;
 using Zalrafen.Kernel.Input;
-using Zalrafen.Kernel.Timing;
-using Zalrafen.Kernel.Nexus;
 
 namespace Zalrafen.Kernel.Particles
 {

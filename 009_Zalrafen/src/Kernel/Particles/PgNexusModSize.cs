@@ -3,7 +3,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Common;
 
 namespace Zalrafen.Kernel.Particles
 {

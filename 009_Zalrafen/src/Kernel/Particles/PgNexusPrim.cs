@@ -1,10 +1,8 @@
 using System;
 using System.Runtime.Serialization;
 
-using Zalrafen.Kernel.Core;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Resource;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Nodes.Material;
 

@@ -6,10 +6,7 @@ using System.ComponentModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Components;
 using System.Linq;
-using Zalrafen.Kernel.Devices;
-using Zalrafen.Kernel.Components.Statements;
 
 namespace Zalrafen.Kernel.Particles
 {

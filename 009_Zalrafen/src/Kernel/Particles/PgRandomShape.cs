@@ -12,7 +12,6 @@ using Zalrafen.Kernel.CModel;
 using Double = System.Double;
 using Boolean = System.Boolean;
 using Single = System.Single;
-using Zalrafen.Kernel.Interfaces;
 
 
 namespace Zalrafen.Kernel.Particles

@@ -9,7 +9,6 @@ using Zalrafen.Kernel.Nodes.Material;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Timing;
 using System.ComponentModel;
 using Zalrafen.Basics;
 namespace Zalrafen.Kernel.Particles
@@ -108,7 +107,7 @@ namespace Zalrafen.Kernel.Particles
 
         public override ParticleModuleType ModuleType { get { return ParticleModuleType.Renderer; } }
 
-        public override string StaticName { get { return PgRenderExtruder.DN; } }
+        public override string StaticName { get { return DN; } }
 
         public PgRenderExtruder(IGroupProperty groupProperty, PropertyGroupPreset preset)
             : base(groupProperty, preset)

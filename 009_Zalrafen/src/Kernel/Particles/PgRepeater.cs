@@ -1,8 +1,6 @@
 using System;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.PropertyModel.Attributes;
-using Zalrafen.Kernel.Particles.LUTs;
 using Zalrafen.Kernel.Engine.Particles;
 using Zalrafen.Kernel.Engine;
 

@@ -5,7 +5,6 @@ using System.Drawing.Design;
 using System.Collections.Generic;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Basics;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Nodes.Render;
-using Zalrafen.Kernel.Property;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {

@@ -3,15 +3,11 @@ using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Globalization;
 using Zalrafen.Kernel;
-using CPF = Zalrafen.Kernel.Nodes.Material.PgConstFunction;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Nodes;
 using Zalrafen.Kernel.Nodes.Properties;
-using Zalrafen.Kernel.Nodes.Shape;
 using Zalrafen.Kernel.Engine;
-using TexL;
 using System.Drawing.Drawing2D;
-using LoaderUI;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {

@@ -5,17 +5,12 @@ using Zalrafen.Kernel.Gfx;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Sub;
-using Zalrafen.Kernel.Nodes.Renderer;
 using Zalrafen.Kernel.Nodes.Mesh;
 using System.ComponentModel;
 using Zalrafen.Kernel.Engine;
-using F = Zalrafen.Kernel.Nodes.Renderer.UnitFaces;
 using System.Drawing.Design;
 using Ve = Zalrafen.Kernel.Engine;
 
-using Zalrafen.Kernel.Nodes.StandardMaterial;
-using Zalrafen.Kernel.FxNodes.FxBase;
 using Zalrafen.Kernel.Nodes.Material;
 
 namespace Zalrafen.Kernel.Nodes.Material
@@ -47,14 +42,14 @@ namespace Zalrafen.Kernel.Nodes.Material
     [DefaultValue(null)]
     [Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
     [DataPool(DataPoolEx.Files)]
-    [Sort(31, 2.0)]
+    [Sort(31, 2)]
     public Uri StrokeImage
     {
       get { return _StrokeImage.Value; }
       set { _StrokeImage.SetValue(value); }
     }
 
-    [Sort(32, 2.0)]
+    [Sort(32, 2)]
     [VCategory("Input")]
     [DefaultValue(16)]
     [MinMax(1, 16)]
@@ -64,7 +59,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _InputStrokes.SetValue(value); }
     }
 
-    [Sort(33, 2.0)]
+    [Sort(33, 2)]
     [VCategory("Input")]
     [DefaultValue(true)]
     public bool BlackOnWhiteInput
@@ -73,7 +68,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _BlackOnWhiteInput.SetValue(value); }
     }
 
-    [Sort(41, 2.0)]
+    [Sort(41, 2)]
     [VCategory("Output")]
     [DefaultValue(6)]
     [MinMax(1, 8)]
@@ -83,7 +78,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _Steps.SetValue(value); }
     }
 
-    [Sort(42, 2.0)]
+    [Sort(42, 2)]
     [VCategory("Output")]
     [DefaultValue(TextureSizeEnum.P1024)]
     public TextureSizeEnum TextureSize
@@ -92,7 +87,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _TextureSize.SetValue((int)value); }
     }
 
-    [Sort(43, 2.0)]
+    [Sort(43, 2)]
     [VCategory("Output")]
     [DefaultValue(5)]
     [MinMax(1, (int)TextureSizeEnum.P16384)]
@@ -102,7 +97,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _Mipmaps.SetValue(value); }
     }
 
-    [Sort(51, 3.0)]
+    [Sort(51, 3)]
     [VCategory("Pattern")]
     [DefaultValue(0)]
     [MinMax(0, 65535)]
@@ -112,7 +107,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _RandomSeed.SetValue(value); }
     }
 
-    [Sort(52, 3.0)]
+    [Sort(52, 3)]
     [VCategory("Pattern")]
     [DefaultValue(true)]
     public bool Stretch
@@ -121,7 +116,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _Stretch.SetValue(value); }
     }
 
-    [Sort(53, 3.0)]
+    [Sort(53, 3)]
     [VCategory("Pattern")]
     [DefaultValue(90f)]
     [MinMax(0f, 95f, 0.2f)]
@@ -132,7 +127,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _MaxFill.SetValue(value);}
     }
 
-    [Sort(54, 3.0)]
+    [Sort(54, 3)]
     [VCategory("Pattern")]
     [DefaultValue(10f)]
     [MinMax(0f, 100f, 0.2f)]
@@ -143,7 +138,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _WidthAverage.SetValue(value);}
     }
 
-    [Sort(55, 3.0)]
+    [Sort(55, 3)]
     [VCategory("Pattern")]
     [DefaultValue(2f)]
     [MinMax(0f, 100f, 0.2f)]
@@ -154,7 +149,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _WidthRandom.SetValue(value);}
     }
 
-    [Sort(56, 3.0)]
+    [Sort(56, 3)]
     [VCategory("Pattern")]
     [DefaultValue(2f)]
     [MinMax(0f, 100f, 0.2f)]
@@ -165,7 +160,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _HeightAverage.SetValue(value);}
     }
 
-    [Sort(57, 3.0)]
+    [Sort(57, 3)]
     [VCategory("Pattern")]
     [DefaultValue(0.5f)]
     [MinMax(0f, 100f, 0.2f)]
@@ -176,7 +171,7 @@ namespace Zalrafen.Kernel.Nodes.Material
       set { _HeightRandom.SetValue(value);}
     }
 
-    [Sort(58, 3.0)]
+    [Sort(58, 3)]
     [VCategory("Pattern")]
     [DefaultValue(HatchGenFlipPattern.FlipX)]
     public HatchGenFlipPattern FlipPattern

@@ -8,7 +8,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Nodes.Files;
 
 using VSD = Zalrafen.Kernel;
 using VGfx = Zalrafen.Kernel.Gfx;

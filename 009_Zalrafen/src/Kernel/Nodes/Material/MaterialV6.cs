@@ -5,7 +5,6 @@ using System.Drawing.Design;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Adapt;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;

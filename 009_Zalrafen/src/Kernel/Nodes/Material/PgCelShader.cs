@@ -14,7 +14,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using static Zalrafen.Kernel.MetaData.PropertyGroups;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Interfaces;
 
 using System.ComponentModel.Design;
 

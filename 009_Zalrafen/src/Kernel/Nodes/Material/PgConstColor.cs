@@ -6,12 +6,10 @@ using System.ComponentModel.Design;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Nodes;
 using Zalrafen.Kernel.Nodes.Properties;
-using Zalrafen.Kernel.Nodes.Shape;
 using Zalrafen.Kernel.CModel;
 using System.Drawing;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.Engine;
-using TexL;
 using System.Drawing.Drawing2D;
 using Zalrafen.Kernel.IO;
 

@@ -5,13 +5,11 @@ using SlimDX;
 using SlimDX.Direct3D9;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.ExposeAttrib;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Tools;
 using System.Runtime.Serialization;
-using Zalrafen.Kernel.STAX;
 using Zalrafen.Designer.Shared;
 
 namespace Zalrafen.Kernel.Nodes.Material

@@ -5,7 +5,6 @@ using Zalrafen.Kernel.IO;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Collections.Generic;
-using Zalrafen.Kernel.Shaders.pp;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {

@@ -2,13 +2,10 @@ using System;
 
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.UICmd;
-using Zalrafen.Kernel.Nodes.Scene;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Nodes;
 
-using static Zalrafen.Kernel.CModel.CModelFactory;
 using static Zalrafen.Kernel.CModel.BGroup;
 
 namespace Zalrafen.Kernel.Nodes.Material

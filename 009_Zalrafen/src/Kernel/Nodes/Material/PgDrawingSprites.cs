@@ -6,7 +6,6 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Nodes;
-using Zalrafen.Kernel.Nodes.Geo;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
 

@@ -1,5 +1,6 @@
 namespace Zalrafen.Kernel.Nodes.Material
 {
+	using System;
 	using Color = System.Drawing.Color;
 
 	using Zalrafen.Kernel.Gfx;
@@ -15,7 +16,7 @@ namespace Zalrafen.Kernel.Nodes.Material
 
 		#region Method & Properties
 
-		public override string	StaticName		{ get { return PgImageBasedLightingIrradiance.DN;  } }
+		public override string	StaticName		{ get { return DN;  } }
 		public override string	DisplayName		{ get { return ""; } }
 
 		[Zalrafen.Kernel.CModel.VBindable(Zalrafen.Kernel.CModel.VBindableSupport.None)]
@@ -95,13 +96,13 @@ namespace Zalrafen.Kernel.Nodes.Material
 		{
 			// Color feeds three channels and Alpha one. The sky box texture variant overrides this
 			// with a single channel.
-			Color		= new ComponentFunction() { Target = V5Texture.Target.Single3, Mask = default(Zalrafen.Kernel.Engine.TexMask), Operation = default(Zalrafen.Kernel.Engine.TexOperation) };
-			Alpha       = new ComponentFunction() { Target = V5Texture.Target.Single            };
+			Color		= new ComponentFunction() { Target = Engine.TexTarget.Single3, Mask = default(Zalrafen.Kernel.Engine.TexMask), Operation = default(Zalrafen.Kernel.Engine.TexOperation) };
+			Alpha       = new ComponentFunction() { Target = Engine.TexTarget.Single            };
 
 			// The no-transform mapping is the preset chosen in CreateMembers. The UV source is
 			// only set when that preset is still in place.
 			if(Mapping is PgMappingImageBasedLightingMappingNoTransform m)
-				m.UvSource							= V5Texture.UvSourceIbl.VitualCoordinatesTextureSize;
+				m.UvSource							= Engine.TexUvSourceIbl.VitualCoordinatesTextureSize;
 		}
 
         protected override void CreateMembers()
@@ -193,18 +194,18 @@ namespace Zalrafen.Kernel.Nodes.Material
 				if(textureType == TextureTypeEnum.CubeMap)
 				{
 					// Cube faces are clamped on every axis.
-					samplerState.AddressU			= V5Texture.Address.ClampToEdge;
-					samplerState.AddressV			= V5Texture.Address.ClampToEdge;
-					samplerState.AddressW			= V5Texture.Address.ClampToEdge;
+					samplerState.AddressU			= Engine.TexAddress.ClampToEdge;
+					samplerState.AddressV			= Engine.TexAddress.ClampToEdge;
+					samplerState.AddressW			= Engine.TexAddress.ClampToEdge;
 				}
 				else
 				if(textureType == TextureTypeEnum.LatLongMap)
 				{
 					// A lat-long map repeats around the horizontal seam but must not wrap over the
 					// poles, so V is clamped.
-					samplerState.AddressU       	= V5Texture.Address.Wrap;
-					samplerState.AddressV       	= V5Texture.Address.ClampToEdge;
-					samplerState.AddressW       	= V5Texture.Address.Wrap;
+					samplerState.AddressU       	= Engine.TexAddress.Wrap;
+					samplerState.AddressV       	= Engine.TexAddress.ClampToEdge;
+					samplerState.AddressW       	= Engine.TexAddress.Wrap;
 					samplerState.MinFilter			= Zalrafen.Kernel.Gfx.VTextureFilterMin.Anisotropic;
 					samplerState.MagFilter			= Zalrafen.Kernel.Gfx.VTextureFilterMag.Anisotropic;
 				}
@@ -220,7 +221,7 @@ namespace Zalrafen.Kernel.Nodes.Material
             {
 				textureState					= new Zalrafen.Kernel.Gfx.V5TextureState(Color, Alpha);
 				// Used when no mapping is set.
-				var	source						= V5Texture.UvSource.VitualCoordinatesTextureSizeRot0;
+				var	source						= Engine.TexUvSource.VitualCoordinatesTextureSizeRot0;
 				var	trans						= ((SlimDX.Matrix?)(null));
 
 				if(Mapping				!= null)
@@ -234,11 +235,11 @@ namespace Zalrafen.Kernel.Nodes.Material
 				if(trans					!= null)
 				{
 					transform					=  trans.Value;
-					textureState.t.UvTransform	= V5Texture.UvTransform.Inside;
+					textureState.t.UvTransform	= Engine.TexUvTransform.Inside;
 				}
 				else
 				{
-					textureState.t.UvTransform	= V5Texture.UvTransform.Identity;
+					textureState.t.UvTransform	= Engine.TexUvTransform.Identity;
 				}
 
 				// Lat-long maps need the V5 variant of the chosen source. Sources without one
@@ -247,11 +248,11 @@ namespace Zalrafen.Kernel.Nodes.Material
 				{
 					switch(source)
 					{
-						case V5Texture.UvSource.VitualCoordinatesTextureSize            : textureState.t.UvSource = V5Texture.UvSource.VitualCoordinatesTextureSizeV5;   break;
-						case V5Texture.UvSource.VitualCoordinatesTextureSizeFlip        : textureState.t.UvSource = V5Texture.UvSource.VitualCoordinatesTextureSizeFlipV5;   break;
-						case V5Texture.UvSource.VitualCoordinatesTextureSizeRot0        : textureState.t.UvSource = V5Texture.UvSource.VitualCoordinatesTextureSizeRot0V5;   break;
-						case V5Texture.UvSource.VitualCoordinatesTextureSizeRot1        : textureState.t.UvSource = V5Texture.UvSource.VitualCoordinatesTextureSizeRot1V5;   break;
-						case V5Texture.UvSource.VitualCoordinatesTextureSizeRot2        : textureState.t.UvSource = V5Texture.UvSource.VitualCoordinatesTextureSizeRot2V5;   break;
+						case Engine.TexUvSource.VitualCoordinatesTextureSize            : textureState.t.UvSource = Engine.TexUvSource.VitualCoordinatesTextureSizeV5;   break;
+						case Engine.TexUvSource.VitualCoordinatesTextureSizeFlip        : textureState.t.UvSource = Engine.TexUvSource.VitualCoordinatesTextureSizeFlipV5;   break;
+						case Engine.TexUvSource.VitualCoordinatesTextureSizeRot0        : textureState.t.UvSource = Engine.TexUvSource.VitualCoordinatesTextureSizeRot0V5;   break;
+						case Engine.TexUvSource.VitualCoordinatesTextureSizeRot1        : textureState.t.UvSource = Engine.TexUvSource.VitualCoordinatesTextureSizeRot1V5;   break;
+						case Engine.TexUvSource.VitualCoordinatesTextureSizeRot2        : textureState.t.UvSource = Engine.TexUvSource.VitualCoordinatesTextureSizeRot2V5;   break;
 						default: break;
 					}
 				}
@@ -268,7 +269,7 @@ namespace Zalrafen.Kernel.Nodes.Material
 				// Both flags are cleared first and set again below. If only group E changed,
 				// textureState is the one from the previous pass, and a stale DynIbl or TriCube
 				// would otherwise stay on.
-				var xtra					= textureState.t.Extra & ~ (V5Texture.Extra.DynIbl | V5Texture.Extra.TriCube);
+				var xtra					= textureState.t.Extra & ~ (Engine.TexExtra.DynIbl | Engine.TexExtra.TriCube);
 				// Amount is a percentage and Exposure is in stops, so with Amount 50 and Exposure
 				// 2 this gives 0.5 * 2^2 = 2.0. The defaults (100, 0) give exactly 1.0.
 				var	exposure				= (Amount / 100f) * Zalrafen.Kernel.Engine.Misc.Pow(2f, Exposure);
@@ -283,19 +284,19 @@ namespace Zalrafen.Kernel.Nodes.Material
 				// exactly 1.0. Any other value needs the scale applied through Opacity.
 				if(_Amount.IsDynamic || _Exposure.IsDynamic || exposure != 1.0f)
 				{
-					xtra					   |= V5Texture.Extra.DynIbl;
+					xtra					   |= Engine.TexExtra.DynIbl;
 				}
 
 				// Zero, the default, leaves the range limit off. Any positive value turns on
 				// TriCube and is passed on as TriplanarPower.
 				if(LimitDynamicRange > 0)
 				{
-					xtra						|= V5Texture.Extra.TriCube;
+					xtra						|= Engine.TexExtra.TriCube;
 					textureState.TriplanarPower	= LimitDynamicRange;
 				}
 
 				textureState.t.Extra			= xtra;
-				textureState.t.Roughness        = V5Texture.Roughness.None;
+				textureState.t.Roughness        = Engine.TexRoughness.None;
 				textureState.Opacity            = exposure;
 			}
 
@@ -336,31 +337,31 @@ namespace Zalrafen.Kernel.Nodes.Material
 		[MetaData]
 		public class PgSkyBoxIrradiance : Zalrafen.Kernel.Nodes.Material.PgImageBasedLightingIrradiance
 		{
-			public override string	StaticName		{ get { return PgSkyBoxIrradiance.DN;  } }
+			public override string	StaticName		{ get { return DN;  } }
 
 			public PgSkyBoxIrradiance(Zalrafen.Kernel.CModel.IGroupProperty groupProperty, Zalrafen.Kernel.CModel.PropertyGroupPreset preset) : base(groupProperty, preset)
 			{
-				Color		= new ComponentFunction() { Target = V5Texture.Target.Single3, Mask = default(Zalrafen.Kernel.Engine.TexMask), Operation = default(Zalrafen.Kernel.Engine.TexOperation) };
-				Alpha       = new ComponentFunction() { Target = V5Texture.Target.Single            };
+				Color		= new ComponentFunction() { Target = Engine.TexTarget.Single3, Mask = default(Zalrafen.Kernel.Engine.TexMask), Operation = default(Zalrafen.Kernel.Engine.TexOperation) };
+				Alpha       = new ComponentFunction() { Target = Engine.TexTarget.Single            };
 
 				if(Mapping is Zalrafen.Kernel.Nodes.Material.PgMappingImageBasedLightingMappingNoTransform m)
-					m.UvSource							= V5Texture.UvSourceIbl.VitualCoordinatesTextureSize;
+					m.UvSource							= Engine.TexUvSourceIbl.VitualCoordinatesTextureSize;
 			}
 		}
 
 		[MetaData]
 		public class PgSkyBoxTextureIrr : Zalrafen.Kernel.Nodes.Material.PgImageBasedLightingIrradiance
 		{
-			public override string	StaticName		{ get { return PgSkyBoxTextureIrr.DN;  } }
+			public override string	StaticName		{ get { return DN;  } }
 
 			public PgSkyBoxTextureIrr(Zalrafen.Kernel.CModel.IGroupProperty groupProperty, Zalrafen.Kernel.CModel.PropertyGroupPreset preset) : base(groupProperty, preset)
 			{
 				// Unlike the other variants, this one targets a single colour channel.
-				Color		= new ComponentFunction() { Target = V5Texture.Target.Single1, Mask = default(Zalrafen.Kernel.Engine.TexMask), Operation = default(Zalrafen.Kernel.Engine.TexOperation) };
-				Alpha       = new ComponentFunction() { Target = V5Texture.Target.Single            };
+				Color		= new ComponentFunction() { Target = Engine.TexTarget.Single1, Mask = default(Zalrafen.Kernel.Engine.TexMask), Operation = default(Zalrafen.Kernel.Engine.TexOperation) };
+				Alpha       = new ComponentFunction() { Target = Engine.TexTarget.Single            };
 
 				if(Mapping is Zalrafen.Kernel.Nodes.Material.PgMappingImageBasedLightingMappingNoTransform m)
-					m.UvSource							= V5Texture.UvSourceIbl.VitualCoordinatesTextureSize;
+					m.UvSource							= Engine.TexUvSourceIbl.VitualCoordinatesTextureSize;
 
 			}
 		}

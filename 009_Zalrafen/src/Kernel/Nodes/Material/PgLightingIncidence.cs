@@ -7,7 +7,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Sys;
 using System.Xml.Serialization;
-using Zalrafen.Kernel.Tool;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {/*meta<classinfo scd="guid://36d8c120-3ad3-4d6b-913e-c0aa1f53d16b"><base scd="guid://c71fbcd3-6393-433f-aa75-5ce69a2ff04a" /><version>7</version><link scd="guid://445c14a4-8b6d-4976-9fe7-edfbbc8fbaa8"><file path="Kernel/Nodes/Material/PgLightingIncidence.scd.cs">PropertyGroup</file></link></classinfo>*/

@@ -6,7 +6,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Tool;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {/*meta<classinfo scd="guid://c71fbcd3-6393-433f-aa75-5ce69a2ff04a"><base scd="guid://ef8a28d2-4cdb-438e-a746-dea57a968c4e" /><version>9</version><link scd="guid://445c14a4-8b6d-4976-9fe7-edfbbc8fbaa8"><file path="Kernel/Nodes/Material/PgLighting.scd.cs">PropertyGroup</file></link></classinfo>*/

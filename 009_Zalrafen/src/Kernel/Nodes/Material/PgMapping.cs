@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using SlimDX;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Nodes.Source;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 using BGroup = Zalrafen.Kernel.CModel.BGroup;

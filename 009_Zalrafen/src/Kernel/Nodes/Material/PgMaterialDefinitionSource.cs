@@ -1,5 +1,4 @@
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Elements;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {
@@ -17,7 +16,7 @@ namespace Zalrafen.Kernel.Nodes.Material
             {
                 // Only MaterialV6 or MaterialV6C owners force expansion; any other or null
                 // Component gives false.
-                return Component is Zalrafen.Kernel.Nodes.MaterialV6 || Component is Zalrafen.Kernel.Nodes.MaterialV6C;
+                return Component is Zalrafen.Kernel.Nodes.Material.MaterialV6 || Component is Zalrafen.Kernel.Nodes.Material.MaterialV6C;
             }
         }
 

@@ -4,12 +4,10 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Utilities;
-using Properties = Zalrafen.Kernel.Nodes.Material.MaterialPropertyHelper;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {
     using Zalrafen.Kernel.Engine;
-    using Zalrafen.CModel;
 
     /// <summary>
     /// Base for material options kept as entries in the material's element list.

@@ -7,7 +7,6 @@ namespace Zalrafen.Kernel.Nodes.Material
     using Zalrafen.Kernel.Sys;
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.IO;
-    using Zalrafen.CModel;
     using Zalrafen.Basics;
 
     /// <summary>

@@ -7,12 +7,9 @@ namespace Zalrafen.Kernel.Nodes.Material
     using Zalrafen.Kernel.IO;
     using Zalrafen.Kernel.Sys;
     using Zalrafen.Utilities;
-    using Properties = Zalrafen.Kernel.Nodes.Material.MaterialPropertyHelper;
     using System.Collections.Generic;
-    using Zalrafen.CModel;
     using System.Drawing;
     using Zalrafen.Kernel.Properties;
-    using Zalrafen.Kernel.Shaders;
 
     /// <summary>
     /// Texture stage: Setup pushes texture, sampler and displacement state, and Restore must follow

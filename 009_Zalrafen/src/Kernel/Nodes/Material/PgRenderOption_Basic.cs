@@ -8,11 +8,8 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.UICmd;
-using Zalrafen.Kernel.Nodes.Scene;
 
 
-using static Zalrafen.Kernel.CModel.CModelFactory;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {

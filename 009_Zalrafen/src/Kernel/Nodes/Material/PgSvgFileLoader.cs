@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 using Zalrafen.ImageProc;
-using Zalrafen.ImageProc.SvgToTexture;
+using static Zalrafen.ImageProc.SvgToTexture;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;

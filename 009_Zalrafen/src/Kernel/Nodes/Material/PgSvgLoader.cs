@@ -4,7 +4,7 @@ namespace Zalrafen.Kernel.Nodes.Material
     using Zalrafen.Kernel.Engine;
     using Zalrafen.Kernel.Gfx;
     using Zalrafen.Kernel.IO;
-    using Zalrafen.ImageProc.SvgToTexture;
+    using static Zalrafen.ImageProc.SvgToTexture;
     using Zalrafen.Kernel.Layers;
     using System;
     using System.Drawing;

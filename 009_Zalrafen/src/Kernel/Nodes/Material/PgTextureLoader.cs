@@ -11,7 +11,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Nodes.Logic;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Basics;
 

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Drawing;
 using SlimDX.Direct3D9;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Nodes.Source;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 

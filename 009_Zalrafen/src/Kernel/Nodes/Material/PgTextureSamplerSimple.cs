@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using SlimDX.Direct3D9;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Nodes.Source;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 

@@ -4,15 +4,11 @@ using System.Linq;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.CModel;
 using System.Drawing.Design;
-using Zalrafen.Model.UI;
-using TexL.Attributes;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Nodes;
 using Zalrafen.Kernel.Nodes.Properties;
-using Zalrafen.Kernel.Nodes.Shape;
 using System.Drawing;
 using Zalrafen.Kernel.Engine;
-using TexL;
 using System.Drawing.Drawing2D;
 using Zalrafen.Kernel.IO;
 

@@ -1,3 +1,6 @@
+using System;
+using Zalrafen.Kernel.CModel;
+
 namespace Zalrafen.Kernel.Nodes.Material
 {
   [MetaData]

@@ -5,7 +5,6 @@ using System.Linq;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Nodes.PropertyGroups;
 using Zalrafen.Kernel.Sys;
 
 using MetaDataPropertyGroups = Zalrafen.Kernel.MetaData.PropertyGroups;
