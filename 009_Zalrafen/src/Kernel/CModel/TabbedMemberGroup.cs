@@ -57,7 +57,7 @@ namespace Zalrafen.Kernel.CModel
         /// Returns the index of the first group that has any member without an effectless value, or
         /// null when every group is effectless.
         /// </summary>
-        public static int? FindActiveTab(ITabbedMembers tabbedMembers)
+        public static int? FindActiveTab(this ITabbedMembers tabbedMembers)
         {
             int i = 0;
             foreach (var g in tabbedMembers.Groups)
@@ -71,7 +71,7 @@ namespace Zalrafen.Kernel.CModel
             return null;
         }
 
-        public static int? ActivateTab(ITabbedMembers tabbedMembers, int? index)
+        public static int? ActivateTab(this ITabbedMembers tabbedMembers, int? index)
         {
             int i = 0;
 

@@ -202,5 +202,30 @@ namespace Zalrafen.Kernel.Particles
       // -1.
       this.CurrentCount = (beyondArray == PgEmitDataProvider.BeyondArrayEnum.Cut && len != 0) ? len : -1;
     }
+
+    /// <summary>
+    /// Writes one particle at latitude lat and longitude lon, in degrees, on the sphere of the
+    /// radius around the center: its position, the outward normal as forward and north as
+    /// tangent. Latitude 0, longitude 0 lies on +z, latitude 90 on +y.
+    /// </summary>
+    void Set(EmitDataLayout layout, float[] dest, int offset, float lat, float lon)
+    {
+      double phi = lat * Math.PI / 180.0, lambda = lon * Math.PI / 180.0;
+      float nx = (float)(Math.Cos(phi) * Math.Sin(lambda));
+      float ny = (float)Math.Sin(phi);
+      float nz = (float)(Math.Cos(phi) * Math.Cos(lambda));
+
+      dest[offset + layout.PosOffset] = center.x + nx * radius;
+      dest[offset + layout.PosOffset + 1] = center.y + ny * radius;
+      dest[offset + layout.PosOffset + 2] = center.z + nz * radius;
+
+      dest[offset + layout.ForwardOffset] = nx;
+      dest[offset + layout.ForwardOffset + 1] = ny;
+      dest[offset + layout.ForwardOffset + 2] = nz;
+
+      dest[offset + layout.TangentOffset] = (float)(-Math.Sin(phi) * Math.Sin(lambda));
+      dest[offset + layout.TangentOffset + 1] = (float)Math.Cos(phi);
+      dest[offset + layout.TangentOffset + 2] = (float)(-Math.Sin(phi) * Math.Cos(lambda));
+    }
   }
 }

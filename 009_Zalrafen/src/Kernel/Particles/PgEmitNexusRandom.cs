@@ -20,7 +20,7 @@ namespace Zalrafen.Kernel.Particles
             /// Points at native parameter memory that this instance does not allocate; writes
             /// through it go straight to the simulation.
             /// </summary>
-            public unsafe Zalrafen.Kernel.Engine.ParaEmitNexusRandom* Para;
+            public unsafe ParaEmitNexusRandom* Para;
 
             public bool continuousUpdate = false;
 

@@ -250,7 +250,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             base.Deserialize (deserializer, context);
 
-            string originalType;
+            Type originalType;
             if (deserializer.TryGetOriginalType (out originalType))
             {
                 byte version = deserializer.ReadVersion (3);

@@ -174,7 +174,7 @@ namespace Zalrafen.Kernel.Nodes.Material
                 var preset = Preset;
                 // Off releases the texture held by this element. Setup then falls back to
                 // renderer.CurrentHatchTexture.
-                if (preset == HatchTexture.HatchTexturePreset.Off)
+                if (preset == HatchTexture.HatchTexturePreset.HatchTexture)
                 {
                     if (resHatchTexture!=null)
                         renderer.ResourceManager.UngetResource(Component, resHatchTexture);

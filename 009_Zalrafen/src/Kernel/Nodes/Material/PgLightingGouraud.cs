@@ -32,16 +32,16 @@ namespace Zalrafen.Kernel.Nodes.Material
 			/// <summary>
 			/// The group flag values equal the bit values of the options.
 			/// </summary>
-			[GroupFlags(1)]
+			[GroupFlags(1, false)]
 			FlatShading = 1 << 0,
 			
-			[GroupFlags(2)]
+			[GroupFlags(2, false)]
 			TwoSided = 1 << 1,
 			
-			[GroupFlags(4)]
+			[GroupFlags(4, false)]
 			VertexColorToBase = 1 << 2,
 			
-			[GroupFlags(8)]
+			[GroupFlags(8, false)]
 			BlackDiffuse = 1 << 3,
 		}
 		protected Color4 ambient;

@@ -48,6 +48,15 @@ namespace Zalrafen.Kernel.Nodes.Material
         VRSAlphaBlending.Preset preset;
         string displayName;
 
+        /// <summary>
+        /// Preset values by the names the material presets use. Premultiplied alpha is the Normal
+        /// preset, which blends with Blending.Alpha (straight alpha is Blending.StraightAlpha).
+        /// </summary>
+        internal static class Preset_Enum
+        {
+            internal const int PreMultipliedAlpha = (int)VRSAlphaBlending.Preset.Normal;
+        }
+
         public override string StaticName { get { return DN; } }
         /// <summary>
         /// Null until Validate has run with group A set.
