@@ -119,6 +119,13 @@ namespace Zalrafen.Kernel.Particles
                 case Particles.ModuleName.WriteSimulateCC: return sizeof(ParaWriteSimulateCC);
                 case Particles.ModuleName.Zalrafen_AnimWobble: return sizeof(ParaAnimWobble);
                 case Particles.ModuleName.Zalrafen_AnimNoise: return sizeof(ParaAnimNoise);
+                case Particles.ModuleName.WriteSimulate: return sizeof(ParaWriteSimulate);
+                case Particles.ModuleName.AnimTimeoutEvent: return sizeof(ParaAnimTimeoutEvent);
+                case Particles.ModuleName.AnimCollisionPlane: return sizeof(ParaAnimCollisionPlane);
+                case Particles.ModuleName.AnimTouch: return sizeof(ParaAnimTouch);
+                case Particles.ModuleName.EmitSecondary: return sizeof(ParaEmitSecondary);
+                case Particles.ModuleName.LinkIn: return sizeof(ParaEmitLinkIn);
+                case Particles.ModuleName.LinkOut: return sizeof(ParaWriteLinkOut);
                 default: throw new ArgumentOutOfRangeException("name", name, null);
             }
         }

@@ -37,6 +37,13 @@ namespace Zalrafen.Kernel.Particles
         MeshEmitter,
         Lines,
         PKSYS_MODID_EMITSPLINE,
+        WriteSimulate,
+        AnimTimeoutEvent,
+        AnimCollisionPlane,
+        AnimTouch,
+        EmitSecondary,
+        LinkIn,
+        LinkOut,
     }
 
     /// <summary>What the engine reports of a module once the stream is prepared.</summary>
@@ -208,6 +215,7 @@ namespace Zalrafen.Kernel.Particles
         public Vector3 Pos, RandomPos, Speed, RandomSpeed;
         public float Rate, Lifetime, LifetimeRand, Jitter, Amount, OriginalSpeed;
         public int LimitRandom, BaseSeed, Burst;
+        public int PerParticleAmount;
     }
 
     /// <summary>The particle data an emitter takes from the caller's records.</summary>
@@ -414,6 +422,7 @@ namespace Zalrafen.Kernel.Particles
         public Vector3 Translate;
         public float Inclination, Azimut, Elasticity;
         public int Invert;
+        public int Mode, EventEnable;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -431,6 +440,8 @@ namespace Zalrafen.Kernel.Particles
     [StructLayout(LayoutKind.Sequential)]
     public struct ParaAnimConstColor
     {
+        public float Amount;
+        public Vector4 Color;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -666,6 +677,9 @@ namespace Zalrafen.Kernel.Particles
         public int TouchEnter, TouchLeave, TouchBegin, TouchEnd, TouchInside, TouchPressed;
         public float FeedbackValue;
         public Vector41 Pos;
+        public ParaAnimTouchWhich Which;
+        public ParaAnimTouchOutputAttr TouchToAttr, HoverToAttr;
+        public ParaAnimTouchFeedbackSelect FeedbackSelect;
     }
 
     /// <summary>What a simulation reports back when its particles time out.</summary>

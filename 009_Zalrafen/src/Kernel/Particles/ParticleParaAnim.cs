@@ -110,6 +110,24 @@ namespace Zalrafen.Kernel.Particles
     #endregion
 
     #region Apply
+    /// <summary>
+    /// Registers the touch module; which touch it follows and where touch, hover and feedback
+    /// go are set here only.
+    /// </summary>
+    internal override unsafe ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+    {
+      Instance inst = new Instance() { Pg = this, Ms2Ws = Matrix44A.Identity };
+      IntPtr ptr;
+      inst.Module = stream.AddModule(ModuleName.AnimTouch, out ptr);
+      inst.Para = (ParaAnimTouch*)ptr;
+
+      inst.Para->Which = (ParaAnimTouchWhich)Which.Value;
+      inst.Para->TouchToAttr = (ParaAnimTouchOutputAttr)TouchToAttr.Value;
+      inst.Para->HoverToAttr = (ParaAnimTouchOutputAttr)HoverToAttr.Value;
+      inst.Para->FeedbackSelect = (ParaAnimTouchFeedbackSelect)FeedbackSelect.Value;
+      return inst;
+    }
+
     internal override unsafe void Update(ParticleModuleInstance geninst, ref Matrix44A ms2ws, bool matrixchanged)
     {
       Instance inst = geninst as Instance;

@@ -65,6 +65,24 @@ namespace Zalrafen.Kernel.Particles
             Elasticity.Hidden = true;
         }
 
+        /// <summary>
+        /// Registers the collision module; Mode is set here only, and Elasticity is shown for
+        /// the bounce mode.
+        /// </summary>
+        unsafe internal override ParticleModuleInstance Init( ParticleStream stream, Gfx.VRenderer renderer, Gfx.VDevice device )
+        {
+            var inst = new Instance() { Pg = this };
+
+            IntPtr par;
+            inst.Module = stream.AddModule( ModuleName.AnimCollisionPlane, out par );
+            inst.Para = (ParaAnimCollisionPlane*)par;
+            (*inst.Para).Mode = Mode.Value;
+            (*inst.Para).EventEnable = EventEnable.Value ? 1 : 0;
+
+            Hide( inst );
+            return inst;
+        }
+
         unsafe internal override void Update( ParticleModuleInstance geninst, ref Engine.Matrix44A ms2ws, bool matrixchanged )
         {
             var inst = geninst as Instance;

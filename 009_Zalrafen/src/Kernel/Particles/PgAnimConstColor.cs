@@ -48,6 +48,20 @@ namespace Zalrafen.Kernel.Particles
 
             return inst;
         }
+
+        /// <summary>
+        /// Writes the amount (percent, 100 is 1), the colour and the alpha when a property changed.
+        /// </summary>
+        internal override unsafe void Update(ParticleModuleInstance geninst, ref Zalrafen.Kernel.Engine.Matrix44A ms2ws, bool matrixchanged)
+        {
+            var inst = geninst as Instance;
+            if (inst.Module != null && changedFlag)
+            {
+                var c = Color.Value;
+                inst.Para->Amount = Amount.Value / 100f;
+                inst.Para->Color = new Zalrafen.Kernel.Engine.Vector4(c.R / 255f, c.G / 255f, c.B / 255f, Alpha.Value);
+            }
+        }
         #endregion
 
         #region IDynamicIcon Members

@@ -62,6 +62,17 @@ namespace Zalrafen.Kernel.Particles
 
 		}
 
+		internal unsafe override ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+		{
+			var inst = new Instance();
+			inst.Pg = this;
+
+			IntPtr par;
+			inst.Module = stream.AddModule(ModuleName.LinkIn, out par);
+			inst.Para = (ParaEmitLinkIn*)par.ToPointer();
+			return inst;
+		}
+
 		internal override void AfterInit(ParticleModuleInstance geninst)
 		{
 			var inst = geninst as Instance;

@@ -30,6 +30,17 @@ namespace Zalrafen.Kernel.Particles
 			public ParaWriteLinkOut* Para;
 		}
 
+		internal unsafe override ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+		{
+			var inst = new Instance();
+			inst.Pg = this;
+
+			System.IntPtr par;
+			inst.Module = stream.AddModule(ModuleName.LinkOut, out par);
+			inst.Para = (ParaWriteLinkOut*)par.ToPointer();
+			return inst;
+		}
+
         internal override void Update(ParticleModuleInstance geninst, ref Matrix44A ms2ws, bool matrixchanged)
 		{
             Instance inst = geninst as Instance;

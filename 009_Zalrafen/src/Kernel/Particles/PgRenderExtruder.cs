@@ -162,6 +162,22 @@ namespace Zalrafen.Kernel.Particles
         }
 
         /// <summary>
+        /// Registers the extruder module; interpolation and twirl are set here only, the rest in
+        /// Update.
+        /// </summary>
+        internal override unsafe ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+        {
+            var inst = new Instance() { Pg = this };
+
+            IntPtr par;
+            inst.Module = stream.AddModule(ModuleName.PKSYS_MODID_EMITSPLINE, out par);
+            inst.Para = (ParaWriteExtruder*)par;
+            (*inst.Para).Interpolation = interpolation;
+            (*inst.Para).TwirlFromAmount = twirlFromAmount ? 1 : 0;
+            return inst;
+        }
+
+        /// <summary>
         /// Writes the block only when a property changed or a mesh matrix asked for continuous
         /// updates; otherwise the previous frame's values stay.
         /// </summary>

@@ -72,6 +72,27 @@ namespace Zalrafen.Kernel.Particles
 		{
 
 		}
+
+		/// <summary>
+		/// Registers a WriteSimulate module with the stream, and a timeout event module after it
+		/// when EnableTimeoutEvent is set.
+		/// </summary>
+		internal unsafe override ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+		{
+			var inst = new Instance();
+			inst.Pg = this;
+
+			IntPtr par;
+			inst.Module = stream.AddModule(ModuleName.WriteSimulate, out par);
+			inst.Para = (ParaWriteSimulate*)par.ToPointer();
+
+			if (EnableTimeoutEvent.Value)
+			{
+				inst.OutModule = stream.AddModule(ModuleName.AnimTimeoutEvent, out par);
+				inst.OutPara = (ParaAnimTimeoutEvent*)par.ToPointer();
+			}
+			return inst;
+		}
 		/// <summary>
 		/// The native block is written only when the module exists and either a property or the
 		/// matrix changed. Otherwise it keeps the last value written, so a missed change stays

@@ -168,6 +168,17 @@ namespace Zalrafen.Kernel.Particles
 		}
 
 		
+		internal override ParticleModuleInstance Init(ParticleStream stream, Zalrafen.Kernel.Gfx.VRenderer renderer, Zalrafen.Kernel.Gfx.VDevice device)
+		{
+			var inst = new Instance() { Pg = this };
+
+			System.IntPtr par;
+			inst.Module = stream.AddModule(ModuleName.EmitSecondary, out par);
+			inst.Para = (ParaEmitSecondary*)par;
+			inst.Para->PerParticleAmount = PerParticleAmount.Value ? 1 : 0;
+			return inst;
+		}
+
 		internal override void AfterInit(ParticleModuleInstance geninst)
 		{
 			var inst = (geninst as Instance); 
