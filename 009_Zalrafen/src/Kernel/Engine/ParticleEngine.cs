@@ -126,6 +126,12 @@ namespace Zalrafen.Kernel.Particles
                 case Particles.ModuleName.EmitSecondary: return sizeof(ParaEmitSecondary);
                 case Particles.ModuleName.LinkIn: return sizeof(ParaEmitLinkIn);
                 case Particles.ModuleName.LinkOut: return sizeof(ParaWriteLinkOut);
+                case Particles.ModuleName.EmitGrid: return sizeof(ParaEmitGrid);
+                case Particles.ModuleName.EmitLissajous: return sizeof(ParaEmitLissajous);
+                case Particles.ModuleName.EmitMeshVertex: return sizeof(ParaEmitMeshVertex);
+                case Particles.ModuleName.EmitNexusMesh: return sizeof(ParaEmitNexusMesh);
+                case Particles.ModuleName.EmitNexusRandom: return sizeof(ParaEmitNexusRandom);
+                case Particles.ModuleName.WriteNexus: return sizeof(ParaWriteNexus);
                 default: throw new ArgumentOutOfRangeException("name", name, null);
             }
         }

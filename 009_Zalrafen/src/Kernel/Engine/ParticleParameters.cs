@@ -44,6 +44,12 @@ namespace Zalrafen.Kernel.Particles
         EmitSecondary,
         LinkIn,
         LinkOut,
+        EmitGrid,
+        EmitLissajous,
+        EmitMeshVertex,
+        EmitNexusMesh,
+        EmitNexusRandom,
+        WriteNexus,
     }
 
     /// <summary>What the engine reports of a module once the stream is prepared.</summary>
@@ -264,6 +270,8 @@ namespace Zalrafen.Kernel.Particles
         public Matrix44A Ms2Ws;
         public ParaEmitDataAttr Attributes;
         public int MaxCount, CurrentCount, NoNormalization;
+        public PathDest PathOut;
+        public SimEmitter Sim;
     }
 
     /// <summary>The particle data a spline path emitter sets: by default position, forward and tangent, as ParaEmitDataAttr.</summary>
@@ -292,11 +300,26 @@ namespace Zalrafen.Kernel.Particles
     [StructLayout(LayoutKind.Sequential)]
     public struct ParaEmitLissajous
     {
+        public Matrix44A Ms2Ws;
+        public SimEmitter Sim;
+        public int Count;
+        public ParaEmitLissajousUpVector UpVector;
+        public PathDest PathOut;
+        public float Untangle;
+        public Vector3 Frequency, Phase, Amplitude;
     }
 
     [StructLayout(LayoutKind.Sequential)]
     public struct ParaEmitGrid
     {
+        public Matrix44A Ms2Ws;
+        public SimEmitter Sim;
+        public PathDest PathOutX, PathOutY;
+        public int CountX, CountY;
+        public float JitterX, JitterY, SizeX, SizeY;
+        public int AlphaKillEnable;
+        public float AlphaKillThreshold;
+        public uint TexHandle;
     }
 
     /// <summary>The vertex attributes a mesh emitter copies to its particles.</summary>
@@ -308,11 +331,19 @@ namespace Zalrafen.Kernel.Particles
     [StructLayout(LayoutKind.Sequential)]
     public struct ParaEmitMeshVertex
     {
+        public Matrix44A Ms2Ws;
+        public SimEmitter Sim;
+        public uint MeshHandle;
+        public ParaEmitMeshVertexAttr Attributes;
+        public float Frame, Speed;
     }
 
     [StructLayout(LayoutKind.Sequential)]
     public struct ParaEmitNexusMesh
     {
+        public Matrix44A Ms2Ws;
+        public SimEmitter Sim;
+        public uint MeshHandle;
     }
 
     public enum ParaEmitNexusRandomShape
@@ -354,6 +385,11 @@ namespace Zalrafen.Kernel.Particles
         public ParaEmitNexusRandomTriFlags TriFlags;
         public uint TriCountAbs;
         public float TriCountRel;
+        public Matrix44A Ms2Ws;
+        public SimEmitter Sim;
+        public uint Seed;
+        public int PointCount;
+        public float MinDist;
     }
 
     /// <summary>A stream's particles taken in from the stream of the same link name.</summary>
@@ -808,6 +844,9 @@ namespace Zalrafen.Kernel.Particles
     public struct ParaWriteNexusPrim
     {
         public IntPtr GfxState;
+        public int Active;
+        public ParaWriteNexusPrimFlags Flags;
+        public float Amount, Bias;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -913,5 +952,7 @@ namespace Zalrafen.Kernel.Particles
     {
         public ParaWriteNexusModule Base;
         public ParaWriteNexusWaveFlags Flags;
+        public Matrix44A Transform;
+        public float Frequency, Phase, Pulsewidth, Gamma;
     }
 }

@@ -98,6 +98,125 @@ namespace Zalrafen.Kernel.Particles
       }
     }
 
+    /// <summary>
+    /// Registers the data emitter; the particle count and the path output are set here only.
+    /// </summary>
+    internal override unsafe ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+    {
+      var inst = new Instance() { Pg = this };
+
+      System.IntPtr par;
+      inst.Module = stream.AddModule(ModuleName.PKSYS_MODID_EMITDATA, out par);
+      inst.Para = (ParaEmitData*)par;
+
+      count = Count.Value;
+      data = Data.Value;
+      inst.Para->MaxCount = count;
+      inst.Para->PathOut = (PathDest)PathOut.Value;
+      return inst;
+    }
+
+    /// <summary>
+    /// Writes the placement when a property or the matrix changed. The providers' attributes
+    /// make the record layout: each attribute present gets its place in every particle's record,
+    /// in the order of ParaEmitDataAttr. The records are rebuilt when a provider's data or layout
+    /// changed, and handed to the module.
+    /// </summary>
+    internal override unsafe void Update(ParticleModuleInstance geninst, ref Zalrafen.Kernel.Engine.Matrix44A ms2ws, bool matrixchanged)
+    {
+      var inst = (Instance)geninst;
+      if (inst.Module == null)
+        return;
+
+      if (changedFlag || matrixchanged || inst.continuousUpdate)
+      {
+        var m = Transform.Value?.GetMatrixDruingSetup(out inst.continuousUpdate, ref ms2ws);
+        inst.Para->Ms2Ws = m ?? Zalrafen.Kernel.Engine.Matrix44A.Identity;
+        Control.Value?.Update(&inst.Para->Sim);
+      }
+
+      var providers = new System.Collections.Generic.List<PgEmitDataProvider>();
+      ParaEmitDataAttr attributes = 0;
+      bool dataChange = changedFlagExtra, layoutChange = false;
+      if (data != null)
+      {
+        foreach (var p in Data.Value.Items)
+        {
+          if (p == null || !p.IsEnabled) continue;
+          providers.Add(p);
+          attributes |= p.RequiredAttributes;
+          dataChange |= p.dataChange;
+          layoutChange |= p.layoutChange;
+        }
+      }
+
+      if (attributes != inst.Attributes || inst.buffer == null)
+      {
+        inst.Attributes = attributes;
+        inst.Layout = MakeLayout(attributes);
+        layoutChange = true;
+      }
+
+      if (!(dataChange || layoutChange))
+        return;
+
+      if (inst.buffer == null || inst.buffer.Length != count * inst.Layout.Stride)
+        inst.buffer = new float[count * inst.Layout.Stride];
+      else
+        System.Array.Clear(inst.buffer, 0, inst.buffer.Length);
+
+      // A provider that cuts its data short limits the particles emitted; the smallest such
+      // count wins.
+      int current = -1;
+      foreach (var p in providers)
+      {
+        p.UpdateParticleData(count, ref inst.Layout, inst.buffer);
+        p.dataChange = false;
+        p.layoutChange = false;
+        if (p.CurrentCount >= 0 && (current < 0 || p.CurrentCount < current))
+          current = p.CurrentCount;
+      }
+      changedFlagExtra = false;
+
+      inst.Para->Attributes = attributes;
+      inst.Para->CurrentCount = current < 0 ? count : current;
+      fixed (float* pointer = inst.buffer)
+      {
+        inst.Module.SetExtraData(4 * inst.buffer.Length, (System.IntPtr)pointer);
+      }
+    }
+
+    /// <summary>
+    /// Positions, speeds, forward and tangent vectors take three floats, colour with alpha and
+    /// each aux channel four, size, sprite rotation and animation one.
+    /// </summary>
+    static EmitDataLayout MakeLayout(ParaEmitDataAttr attributes)
+    {
+      var layout = new EmitDataLayout();
+      int stride = 0;
+      System.Func<ParaEmitDataAttr, int, int> place = (attr, size) =>
+      {
+        if ((attributes & attr) == 0) return 0;
+        int offset = stride;
+        stride += size;
+        return offset;
+      };
+      layout.PosOffset = place(ParaEmitDataAttr.Pos, 3);
+      layout.SpeedOffset = place(ParaEmitDataAttr.Speed, 3);
+      layout.ForwardOffset = place(ParaEmitDataAttr.Forward, 3);
+      layout.TangentOffset = place(ParaEmitDataAttr.Tangent, 3);
+      layout.ColorAlphaOffset = place(ParaEmitDataAttr.ColorAlpha, 4);
+      layout.SizeOffset = place(ParaEmitDataAttr.Size, 1);
+      layout.SpriteRotationOffset = place(ParaEmitDataAttr.SpriteRotation, 1);
+      layout.AnimationOffset = place(ParaEmitDataAttr.SpriteAnimation, 1);
+      layout.Aux0Offset = place(ParaEmitDataAttr.Aux0, 4);
+      layout.Aux1Offset = place(ParaEmitDataAttr.Aux1, 4);
+      layout.Aux2Offset = place(ParaEmitDataAttr.Aux2, 4);
+      layout.Aux3Offset = place(ParaEmitDataAttr.Aux3, 4);
+      layout.Stride = stride;
+      return layout;
+    }
+
     internal override void AfterInit(ParticleModuleInstance geninst)
     {
       // The cast needs geninst to be this class's Instance, or it throws. Hide2 receives true when
@@ -177,6 +296,35 @@ namespace Zalrafen.Kernel.Particles
     }
 
     VResMesh GeoResource;
+
+    /// <summary>
+    /// Registers the nexus mesh emitter with the mesh of Geometry.
+    /// </summary>
+    internal override unsafe ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+    {
+      var inst = new Instance() { Pg = this };
+
+      System.IntPtr par;
+      inst.Module = stream.AddModule(ModuleName.EmitNexusMesh, out par);
+      inst.Para = (ParaEmitNexusMesh*)par;
+
+      // The previous resource is passed back so the geometry is reused when unchanged.
+      GeoResource = Geometry.Value?.GetGeometry(renderer, device, GeoResource);
+      inst.Para->MeshHandle = GetMeshHandle(GeoResource);
+      return inst;
+    }
+
+    internal override unsafe void Update(ParticleModuleInstance geninst, ref Zalrafen.Kernel.Engine.Matrix44A ms2ws, bool matrixchanged)
+    {
+      var inst = (Instance)geninst;
+      if (inst.Module == null || !(changedFlag || matrixchanged || inst.continuousUpdate))
+        return;
+
+      var m = Transform.Value?.GetMatrixDruingSetup(out inst.continuousUpdate, ref ms2ws);
+      inst.Para->Ms2Ws = m ?? Zalrafen.Kernel.Engine.Matrix44A.Identity;
+      Control.Value?.Update(&inst.Para->Sim);
+    }
+
     internal override void AfterInit(ParticleModuleInstance geninst)
     {
       // Uses the same Simulation-based Hide2 rule as PgEmitData, and the same cast requirement on

@@ -77,6 +77,50 @@ namespace Zalrafen.Kernel.Particles
             Transform.SelectPreset<PgRefMatrixIdentity>();
         }
 
+        /// <summary>
+        /// Registers the grid emitter; the path outputs and the alpha kill switch are set here
+        /// only.
+        /// </summary>
+        internal override ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+        {
+            var inst = new Instance() { Pg = this };
+
+            System.IntPtr par;
+            inst.Module = stream.AddModule(ModuleName.EmitGrid, out par);
+            inst.Para = (ParaEmitGrid*)par;
+            inst.Para->PathOutX = (PathDest)PathOutX.Value;
+            inst.Para->PathOutY = (PathDest)PathOutY.Value;
+            inst.Para->AlphaKillEnable = AlphaKillEnable.Value ? 1 : 0;
+            return inst;
+        }
+
+        /// <summary>
+        /// Writes the placement, the grid and the texture when a property or the matrix changed,
+        /// and on every frame while the transform follows something that moves.
+        /// </summary>
+        internal override void Update(ParticleModuleInstance ginst, ref Matrix44A ms2ws, bool matrixchanged)
+        {
+            var inst = ginst as Instance;
+            if (inst.Module == null || !(changedFlag || matrixchanged || inst.continuousUpdate))
+                return;
+
+            var m = Transform.Value?.GetMatrixDruingSetup(out inst.continuousUpdate, ref ms2ws);
+            inst.Para->Ms2Ws = m ?? Matrix44A.Identity;
+            Control.Value?.Update(&inst.Para->Sim);
+
+            inst.Para->CountX = CountX.Value;
+            inst.Para->CountY = CountY.Value;
+            inst.Para->JitterX = JitterX.Value;
+            inst.Para->JitterY = JitterY.Value;
+            inst.Para->SizeX = SizeX.Value;
+            inst.Para->SizeY = SizeY.Value;
+            inst.Para->AlphaKillThreshold = AlphaKillThreshold.Value;
+
+            // The handle is kept so the texture written into Para stays referenced.
+            TexHnd = Texture.Value?.GetTextureHandle() ?? TextureHandle.Null;
+            inst.Para->TexHandle = TexHnd.Handle;
+        }
+
         internal override void AfterInit(ParticleModuleInstance ginst)
         {
             // ginst must be this class's Instance. For any other type the as-cast gives null, and

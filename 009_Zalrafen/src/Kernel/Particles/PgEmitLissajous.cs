@@ -62,9 +62,6 @@ namespace Zalrafen.Kernel.Particles
         private class Instance : ParticleModuleInstance
         {
             public ParaEmitLissajous* Para;
-            /// <summary>
-            /// This stays false until something sets it. No code in this file writes it.
-            /// </summary>
             public bool continuousUpdate = false;
         }
 
@@ -78,6 +75,44 @@ namespace Zalrafen.Kernel.Particles
         {
             // Every new emitter starts with the identity transform until another preset is chosen.
             Transform.SelectPreset<PgRefMatrixIdentity>();
+        }
+
+        /// <summary>
+        /// Registers the Lissajous emitter; the up vector and the path output are set here only.
+        /// </summary>
+        internal override ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+        {
+            var inst = new Instance() { Pg = this };
+
+            System.IntPtr par;
+            inst.Module = stream.AddModule(ModuleName.EmitLissajous, out par);
+            inst.Para = (ParaEmitLissajous*)par;
+            inst.Para->UpVector = (ParaEmitLissajousUpVector)UpVector.Value;
+            inst.Para->PathOut = (PathDest)PathOut.Value;
+            return inst;
+        }
+
+        /// <summary>
+        /// Writes the curve when a property or the matrix changed. PhaseAll is added to each
+        /// axis' phase and AmplitudeAll scales each amplitude.
+        /// </summary>
+        internal override void Update(ParticleModuleInstance ginst, ref Matrix44A ms2ws, bool matrixchanged)
+        {
+            var inst = ginst as Instance;
+            if (inst.Module == null || !(changedFlag || matrixchanged || inst.continuousUpdate))
+                return;
+
+            var m = Transform.Value?.GetMatrixDruingSetup(out inst.continuousUpdate, ref ms2ws);
+            inst.Para->Ms2Ws = m ?? Matrix44A.Identity;
+            Control.Value?.Update(&inst.Para->Sim);
+
+            inst.Para->Count = ParticleCount.Value;
+            inst.Para->Untangle = Untangle.Value;
+            inst.Para->Frequency.Set(FrequencyX.Value, FrequencyY.Value, FrequencyZ.Value);
+            var phase = PhaseAll.Value;
+            inst.Para->Phase.Set(PhaseX.Value + phase, PhaseY.Value + phase, PhaseZ.Value + phase);
+            var amplitude = AmplitudeAll.Value;
+            inst.Para->Amplitude.Set(AmplitudeX.Value * amplitude, AmplitudeY.Value * amplitude, AmplitudeZ.Value * amplitude);
         }
 
         internal override void AfterInit(ParticleModuleInstance ginst)

@@ -84,6 +84,38 @@ namespace Zalrafen.Kernel.Particles
 			this.Geometry.SelectPreset<Zalrafen.Basics.PgSphere>(null);
 		}
 
+		/// <summary>
+		/// Registers the mesh vertex emitter with the mesh of Geometry; the attributes taken from
+		/// the vertices are set here only.
+		/// </summary>
+		internal override unsafe ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+		{
+			var inst = new Instance() { Pg = this };
+
+			System.IntPtr par;
+			inst.Module = stream.AddModule(ModuleName.EmitMeshVertex, out par);
+			inst.Para = (ParaEmitMeshVertex*)par;
+			inst.Para->Attributes = (ParaEmitMeshVertexAttr)Attributes.Value;
+
+			// The previous resource is passed back so the geometry is reused when unchanged.
+			GeoResource = Geometry.Value?.GetGeometry(renderer, device, GeoResource);
+			inst.Para->MeshHandle = GetMeshHandle(GeoResource);
+			return inst;
+		}
+
+		internal override unsafe void Update(ParticleModuleInstance geninst, ref Zalrafen.Kernel.Engine.Matrix44A ms2ws, bool matrixchanged)
+		{
+			var inst = geninst as Instance;
+			if (inst.Module == null || !(changedFlag || matrixchanged || inst.continuousUpdate))
+				return;
+
+			var m = Transform.Value?.GetMatrixDruingSetup(out inst.continuousUpdate, ref ms2ws);
+			inst.Para->Ms2Ws = m ?? Zalrafen.Kernel.Engine.Matrix44A.Identity;
+			Control.Value?.Update(&inst.Para->Sim);
+			inst.Para->Frame = Frame.Value;
+			inst.Para->Speed = Speed.Value;
+		}
+
 		internal override void AfterInit(ParticleModuleInstance geninst)
 		{
 			// The second property group is hidden whenever the owning module's Simulation setting

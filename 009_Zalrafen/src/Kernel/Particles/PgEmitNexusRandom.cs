@@ -97,6 +97,43 @@ namespace Zalrafen.Kernel.Particles
             Nexus.SelectPreset<PgNexusRandom>();
         }
 
+        /// <summary>
+        /// Registers the random nexus emitter. Shape, seed, point count, minimum distance and the
+        /// connections are all set up here.
+        /// </summary>
+        internal override unsafe ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+        {
+            var inst = new Instance() { Pg = this };
+
+            System.IntPtr par;
+            inst.Module = stream.AddModule(ModuleName.EmitNexusRandom, out par);
+            inst.Para = (ParaEmitNexusRandom*)par;
+
+            RandomShape.Value?.Update(inst.Para);
+            inst.Para->Seed = (uint)Seed.Value;
+            inst.Para->PointCount = PointCount.Value;
+            inst.Para->MinDist = MinDist.Value;
+
+            // "None" leaves the emitter without connections.
+            var nexus = Nexus.Value;
+            if (nexus != null)
+                nexus.SetPara(inst.Para);
+            else
+                inst.Para->NexusConnectEnable = 0;
+            return inst;
+        }
+
+        internal override unsafe void Update(ParticleModuleInstance geninst, ref Matrix44A ms2ws, bool matrixchanged)
+        {
+            var inst = geninst as Instance;
+            if (inst.Module == null || !(changedFlag || matrixchanged || inst.continuousUpdate))
+                return;
+
+            var m = Transform.Value?.GetMatrixDruingSetup(out inst.continuousUpdate, ref ms2ws);
+            inst.Para->Ms2Ws = m ?? Matrix44A.Identity;
+            Control.Value?.Update(&inst.Para->Sim);
+        }
+
         internal override void AfterInit(ParticleModuleInstance geninst)
         {
             var instance = geninst as Instance;

@@ -88,6 +88,52 @@ namespace Zalrafen.Kernel.Particles
 			this.Transform.SelectPreset<PgRefMatrixIdentity>(null);
 		}
 
+		/// <summary>
+		/// Registers the spline path emitter; the path output is set here only.
+		/// </summary>
+		internal override unsafe ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+		{
+			var inst = new Instance() { Pg = this };
+
+			System.IntPtr par;
+			inst.Module = stream.AddModule(ModuleName.PKSYS_MODID_EMITSPLINE2, out par);
+			inst.Para = (ParaEmitSplinePath*)par;
+			inst.Para->Attrs = ParaEmitSplinePathAttr.DefaultAttributeFlags;
+			inst.Para->PathOut = (PathDest)PathOut.Value;
+			return inst;
+		}
+
+		/// <summary>
+		/// Writes the placement and the spread along the path, and hands the path's points to the
+		/// module, when a property or the matrix changed.
+		/// </summary>
+		internal override unsafe void Update(ParticleModuleInstance geninst, ref Zalrafen.Kernel.Engine.Matrix44A ms2ws, bool matrixchanged)
+		{
+			var inst = geninst as Instance;
+			if (inst.Module == null || !(changedFlag || matrixchanged || inst.continuousUpdate))
+				return;
+
+			var m = Transform.Value?.GetMatrixDruingSetup(out inst.continuousUpdate, ref ms2ws);
+			inst.Para->Ms2Ws = m ?? Zalrafen.Kernel.Engine.Matrix44A.Identity;
+			Control.Value?.Update(&inst.Para->Sim);
+
+			inst.Para->Count = ParticleCount.Value;
+			inst.Para->PathCount = segCount;
+			inst.Para->Mid = Mid.Value;
+			inst.Para->Extent = Extent.Value;
+			inst.Para->Jitter = Jitter.Value;
+
+			if (cachedPath != null && !cachedPath.IsEmpty)
+			{
+				// One segment draws on the whole path, several on each segment.
+				inst.buffer = cachedPath.GetEngineData(segCount > 1 ? -1 : 0).Item1;
+				fixed (float* pointer = inst.buffer)
+				{
+					inst.Module.SetExtraData(4 * inst.buffer.Length, (System.IntPtr)pointer);
+				}
+			}
+		}
+
 		internal override void AfterInit(ParticleModuleInstance geninst)
 		{
 			Hide2((geninst as Instance).Pg.ModuleInfo.Simulation != 0);

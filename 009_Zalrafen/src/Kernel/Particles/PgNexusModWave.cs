@@ -118,5 +118,24 @@ namespace Zalrafen.Kernel.Particles
             mod->Base.ModFlags = modFlags;
             mod->Flags = flags;
         }
+
+        /// <summary>
+        /// As in the distance modifier: the inverse transform takes points into the wave's local
+        /// space, and the numeric settings from group B follow.
+        /// </summary>
+        unsafe internal override void Update(ParaWriteNexusModule* xmod, ref Matrix44A ms2ws)
+        {
+            ParaWriteNexusModWave* mod = (ParaWriteNexusModWave*)xmod;
+
+            bool useExternalMs2ws;
+            var m = Transform.Value.GetMatrixDruingSetup(out useExternalMs2ws, ref ms2ws);
+            mod->Transform = m.HasValue ? m.Value.Invert() : Matrix44A.Identity;
+
+            mod->Base.Amount = amount;
+            mod->Frequency = frequency;
+            mod->Phase = phase;
+            mod->Pulsewidth = pulsewidth;
+            mod->Gamma = gamma;
+        }
     }
 }

@@ -75,6 +75,23 @@ namespace Zalrafen.Kernel.Particles
             }
         }
 
+        /// <summary>
+        /// Writes a kind's flags, amount and bias. A missing or disabled kind is written as not
+        /// active, so the renderer leaves it out.
+        /// </summary>
+        internal static unsafe void UpdatePara(PgNexusPrim prim, ParaWriteNexusPrim* para)
+        {
+            if (prim == null || !prim.IsEnabled)
+            {
+                para->Active = 0;
+                return;
+            }
+            para->Active = 1;
+            para->Flags = prim.flags;
+            para->Amount = prim.amount;
+            para->Bias = prim.bias;
+        }
+
         protected override void Serialize(ISerializer serializer, StreamingContext context)
         {
             base.Serialize(serializer, context);

@@ -51,6 +51,39 @@ namespace Zalrafen.Kernel.Particles
             public ParaWriteNexus* Para;
         }
 
+        /// <summary>
+        /// Registers the nexus renderer and takes the triangles, edges and points chosen now;
+        /// SetupRestore builds their graphics states.
+        /// </summary>
+        internal override ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+        {
+            var inst = new Instance() { Pg = this };
+
+            IntPtr par;
+            inst.Module = stream.AddModule(ModuleName.WriteNexus, out par);
+            inst.Para = (ParaWriteNexus*)par;
+
+            triangles = Triangles.Value;
+            edges = Edges.Value;
+            points = Points.Value;
+            return inst;
+        }
+
+        /// <summary>
+        /// Writes each kind's settings when a property or the matrix changed; an absent kind is
+        /// switched off.
+        /// </summary>
+        internal override void Update(ParticleModuleInstance geninst, ref Zalrafen.Kernel.Engine.Matrix44A ms2ws, bool matrixchanged)
+        {
+            var inst = geninst as Instance;
+            if (inst.Module == null || !(changedFlag || matrixchanged))
+                return;
+
+            PgNexusPrim.UpdatePara(triangles, &inst.Para->Tri);
+            PgNexusPrim.UpdatePara(edges, &inst.Para->Edge);
+            PgNexusPrim.UpdatePara(points, &inst.Para->Vert);
+        }
+
 
         /// <summary>
         /// Builds a graphics state for each kind that is present. Kinds that are absent get
