@@ -3,7 +3,6 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Particles.Engine;
 
 namespace Zalrafen.Kernel.Particles
 {

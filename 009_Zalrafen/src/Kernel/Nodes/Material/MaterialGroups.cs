@@ -14,9 +14,7 @@ using VGfx = Zalrafen.Kernel.Gfx;
 using VEngine = Zalrafen.Kernel.Engine;
 
 using MD = Zalrafen.Kernel.MetaData;
-using PPD = Zalrafen.Kernel.MetaData.Property;
 using PPM = Zalrafen.Kernel.MetaData.PropertyGroups;
-using PPN = Zalrafen.Kernel.MetaData.Node;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {

@@ -348,7 +348,7 @@ namespace Zalrafen.Kernel.Nodes.Material
 
                         // The pen falls back to black when there is no global bridge or it
                         // supplies no colour.
-                        using (Pen pen = new System.Drawing.Pen(Zalrafen.Kernel.Nodes.Global.GLOBALBRIDGE?.ForegroundIcon1 ?? System.Drawing.Color.Black, 1.5f))
+                        using (Pen pen = new System.Drawing.Pen(Zalrafen.Kernel.Global.GLOBALBRIDGE?.ForegroundIcon1 ?? System.Drawing.Color.Black, 1.5f))
                         { 
                             // The ring is larger and offset less than the dot, so it surrounds it:
                             // 23 wide at (4,4) for a 32-pixel icon.

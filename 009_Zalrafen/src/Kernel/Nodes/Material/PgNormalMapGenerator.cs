@@ -12,6 +12,7 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Gamma = Zalrafen.Kernel.Engine.GammaEnum;
 using TType = Zalrafen.Kernel.Sys.TextureUsage;
+using TextureHandle = Zalrafen.Kernel.Engine.TextureHandle;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {
@@ -173,7 +174,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             if (groups.HasFlag(BGroup.A))
             {
-                TType usage = Sys.Cinema4dManager.GetCinema4dTag(this) != Guid.Empty ? Sys.Cinema4dManager.GetTextureUsage(this) : TType.Standard;
+                TType usage = Sys.Cinema4dManager.GetCinema4dTag(this) != Guid.Empty ? Sys.Cinema4dManager.GetTextureUsage(this) : TType.NONE;
 
                 // Normal maps are linear
                 var hint = Filter == FilterEnum.Soft ? Engine.GammaAndPremul.GlodDownSoftColorLinear : Engine.GammaAndPremul.GlodDownSharpColorLinear;
