@@ -176,7 +176,6 @@ namespace Zalrafen.Kernel.Particles
         if (p.CurrentCount >= 0 && (current < 0 || p.CurrentCount < current))
           current = p.CurrentCount;
       }
-      changedFlagExtra = false;
 
       inst.Para->Attributes = attributes;
       inst.Para->CurrentCount = current < 0 ? count : current;

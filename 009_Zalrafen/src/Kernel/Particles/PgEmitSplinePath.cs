@@ -125,8 +125,7 @@ namespace Zalrafen.Kernel.Particles
 
 			if (cachedPath != null && !cachedPath.IsEmpty)
 			{
-				// One segment draws on the whole path, several on each segment.
-				inst.buffer = cachedPath.GetEngineData(segCount > 1 ? -1 : 0).Item1;
+				inst.buffer = cachedPath.GetEngineData().Item1;
 				fixed (float* pointer = inst.buffer)
 				{
 					inst.Module.SetExtraData(4 * inst.buffer.Length, (System.IntPtr)pointer);

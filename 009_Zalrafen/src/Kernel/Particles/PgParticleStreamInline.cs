@@ -13,7 +13,7 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.JsonSelection;
+using static Zalrafen.Kernel.JsonSelection;
 
 using System.Runtime.Serialization;
 
