@@ -37,6 +37,19 @@ namespace Zalrafen.Kernel.Particles
         MeshEmitter,
         Lines,
         PKSYS_MODID_EMITSPLINE,
+        WriteSimulate,
+        AnimTimeoutEvent,
+        AnimCollisionPlane,
+        AnimTouch,
+        EmitSecondary,
+        LinkIn,
+        LinkOut,
+        EmitGrid,
+        EmitLissajous,
+        EmitMeshVertex,
+        EmitNexusMesh,
+        EmitNexusRandom,
+        WriteNexus,
     }
 
     /// <summary>What the engine reports of a module once the stream is prepared.</summary>
@@ -208,6 +221,7 @@ namespace Zalrafen.Kernel.Particles
         public Vector3 Pos, RandomPos, Speed, RandomSpeed;
         public float Rate, Lifetime, LifetimeRand, Jitter, Amount, OriginalSpeed;
         public int LimitRandom, BaseSeed, Burst;
+        public int PerParticleAmount;
     }
 
     /// <summary>The particle data an emitter takes from the caller's records.</summary>
@@ -256,6 +270,8 @@ namespace Zalrafen.Kernel.Particles
         public Matrix44A Ms2Ws;
         public ParaEmitDataAttr Attributes;
         public int MaxCount, CurrentCount, NoNormalization;
+        public PathDest PathOut;
+        public SimEmitter Sim;
     }
 
     /// <summary>The particle data a spline path emitter sets: by default position, forward and tangent, as ParaEmitDataAttr.</summary>
@@ -284,11 +300,26 @@ namespace Zalrafen.Kernel.Particles
     [StructLayout(LayoutKind.Sequential)]
     public struct ParaEmitLissajous
     {
+        public Matrix44A Ms2Ws;
+        public SimEmitter Sim;
+        public int Count;
+        public ParaEmitLissajousUpVector UpVector;
+        public PathDest PathOut;
+        public float Untangle;
+        public Vector3 Frequency, Phase, Amplitude;
     }
 
     [StructLayout(LayoutKind.Sequential)]
     public struct ParaEmitGrid
     {
+        public Matrix44A Ms2Ws;
+        public SimEmitter Sim;
+        public PathDest PathOutX, PathOutY;
+        public int CountX, CountY;
+        public float JitterX, JitterY, SizeX, SizeY;
+        public int AlphaKillEnable;
+        public float AlphaKillThreshold;
+        public uint TexHandle;
     }
 
     /// <summary>The vertex attributes a mesh emitter copies to its particles.</summary>
@@ -300,11 +331,19 @@ namespace Zalrafen.Kernel.Particles
     [StructLayout(LayoutKind.Sequential)]
     public struct ParaEmitMeshVertex
     {
+        public Matrix44A Ms2Ws;
+        public SimEmitter Sim;
+        public uint MeshHandle;
+        public ParaEmitMeshVertexAttr Attributes;
+        public float Frame, Speed;
     }
 
     [StructLayout(LayoutKind.Sequential)]
     public struct ParaEmitNexusMesh
     {
+        public Matrix44A Ms2Ws;
+        public SimEmitter Sim;
+        public uint MeshHandle;
     }
 
     public enum ParaEmitNexusRandomShape
@@ -346,6 +385,11 @@ namespace Zalrafen.Kernel.Particles
         public ParaEmitNexusRandomTriFlags TriFlags;
         public uint TriCountAbs;
         public float TriCountRel;
+        public Matrix44A Ms2Ws;
+        public SimEmitter Sim;
+        public uint Seed;
+        public int PointCount;
+        public float MinDist;
     }
 
     /// <summary>A stream's particles taken in from the stream of the same link name.</summary>
@@ -414,6 +458,7 @@ namespace Zalrafen.Kernel.Particles
         public Vector3 Translate;
         public float Inclination, Azimut, Elasticity;
         public int Invert;
+        public int Mode, EventEnable;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -431,6 +476,8 @@ namespace Zalrafen.Kernel.Particles
     [StructLayout(LayoutKind.Sequential)]
     public struct ParaAnimConstColor
     {
+        public float Amount;
+        public Vector4 Color;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -666,6 +713,9 @@ namespace Zalrafen.Kernel.Particles
         public int TouchEnter, TouchLeave, TouchBegin, TouchEnd, TouchInside, TouchPressed;
         public float FeedbackValue;
         public Vector41 Pos;
+        public ParaAnimTouchWhich Which;
+        public ParaAnimTouchOutputAttr TouchToAttr, HoverToAttr;
+        public ParaAnimTouchFeedbackSelect FeedbackSelect;
     }
 
     /// <summary>What a simulation reports back when its particles time out.</summary>
@@ -794,6 +844,9 @@ namespace Zalrafen.Kernel.Particles
     public struct ParaWriteNexusPrim
     {
         public IntPtr GfxState;
+        public int Active;
+        public ParaWriteNexusPrimFlags Flags;
+        public float Amount, Bias;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -899,5 +952,7 @@ namespace Zalrafen.Kernel.Particles
     {
         public ParaWriteNexusModule Base;
         public ParaWriteNexusWaveFlags Flags;
+        public Matrix44A Transform;
+        public float Frequency, Phase, Pulsewidth, Gamma;
     }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.Runtime.Serialization;
 
-using Zalrafen.Kernel.Core;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Resource;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Nodes.Material;
 
@@ -75,6 +73,23 @@ namespace Zalrafen.Kernel.Particles
                 amount = Amount.Value / 100;
                 bias = Bias.Value / 100;
             }
+        }
+
+        /// <summary>
+        /// Writes a kind's flags, amount and bias. A missing or disabled kind is written as not
+        /// active, so the renderer leaves it out.
+        /// </summary>
+        internal static unsafe void UpdatePara(PgNexusPrim prim, ParaWriteNexusPrim* para)
+        {
+            if (prim == null || !prim.IsEnabled)
+            {
+                para->Active = 0;
+                return;
+            }
+            para->Active = 1;
+            para->Flags = prim.flags;
+            para->Amount = prim.amount;
+            para->Bias = prim.bias;
         }
 
         protected override void Serialize(ISerializer serializer, StreamingContext context)

@@ -5,7 +5,6 @@ using System.Drawing.Design;
 using System.Collections.Generic;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Basics;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 
@@ -72,6 +71,27 @@ namespace Zalrafen.Kernel.Particles
 		public PgSimulation(IGroupProperty groupProperty, PropertyGroupPreset preset) : base(groupProperty, preset)
 		{
 
+		}
+
+		/// <summary>
+		/// Registers a WriteSimulate module with the stream, and a timeout event module after it
+		/// when EnableTimeoutEvent is set.
+		/// </summary>
+		internal unsafe override ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+		{
+			var inst = new Instance();
+			inst.Pg = this;
+
+			IntPtr par;
+			inst.Module = stream.AddModule(ModuleName.WriteSimulate, out par);
+			inst.Para = (ParaWriteSimulate*)par.ToPointer();
+
+			if (EnableTimeoutEvent.Value)
+			{
+				inst.OutModule = stream.AddModule(ModuleName.AnimTimeoutEvent, out par);
+				inst.OutPara = (ParaAnimTimeoutEvent*)par.ToPointer();
+			}
+			return inst;
 		}
 		/// <summary>
 		/// The native block is written only when the module exists and either a property or the

@@ -8,16 +8,13 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Nodes.Files;
 
 using VSD = Zalrafen.Kernel;
 using VGfx = Zalrafen.Kernel.Gfx;
 using VEngine = Zalrafen.Kernel.Engine;
 
 using MD = Zalrafen.Kernel.MetaData;
-using PPD = Zalrafen.Kernel.MetaData.Property;
 using PPM = Zalrafen.Kernel.MetaData.PropertyGroups;
-using PPN = Zalrafen.Kernel.MetaData.Node;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {

@@ -5,7 +5,6 @@ using System.Drawing.Design;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Adapt;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
@@ -251,7 +250,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             base.Deserialize (deserializer, context);
 
-            string originalType;
+            Type originalType;
             if (deserializer.TryGetOriginalType (out originalType))
             {
                 byte version = deserializer.ReadVersion (3);

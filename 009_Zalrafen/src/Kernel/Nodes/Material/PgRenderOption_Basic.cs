@@ -8,11 +8,8 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.UICmd;
-using Zalrafen.Kernel.Nodes.Scene;
 
 
-using static Zalrafen.Kernel.CModel.CModelFactory;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {
@@ -50,6 +47,15 @@ namespace Zalrafen.Kernel.Nodes.Material
 
         VRSAlphaBlending.Preset preset;
         string displayName;
+
+        /// <summary>
+        /// Preset values by the names the material presets use. Premultiplied alpha is the Normal
+        /// preset, which blends with Blending.Alpha (straight alpha is Blending.StraightAlpha).
+        /// </summary>
+        internal static class Preset_Enum
+        {
+            internal const int PreMultipliedAlpha = (int)VRSAlphaBlending.Preset.Normal;
+        }
 
         public override string StaticName { get { return DN; } }
         /// <summary>
