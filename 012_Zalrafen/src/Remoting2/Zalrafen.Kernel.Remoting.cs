@@ -874,8 +874,6 @@ public enum SolbeDoremotingError
 		this.error = error;
 	}
 
-	public SolbeDoremotingException(SolbeDoremotingError error, Exception innerException) : base(GetMessage(error), innerException),
-
 	public SolbeDoremotingException(SolbeDoremotingError error, Exception inner) : base(GetMessage(error), inner)
 	{
 		this.error = error;
