@@ -809,9 +809,7 @@ public enum SolbeDoremotingError
 	LoadFailed = 24,
 	InternalException = 25,
 	InstanceMissing = 26,
-	R2D = 27,
-	/// <summary>An error of no known kind (an exception); outside the message table, so its message is "Unknown".</summary>
-	Unknown = 28
+	R2D = 27
 }
 
 [Serializable] public class SolbeDoremotingException : Exception
