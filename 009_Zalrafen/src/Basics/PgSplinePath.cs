@@ -5,18 +5,14 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 
-using Zalrafen.Kernel.Tools.Mathematics;
-using Zalrafen.Kernel.Structs;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Basics;
 using Zalrafen.Kernel;
 using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.Sys;
 
 using D2 = System.Drawing;
-using D3 = Zalrafen.Kernel.Tools.Mathematics;
 
 namespace Zalrafen.Basics
 {
@@ -509,7 +505,7 @@ namespace Zalrafen.Basics
                 Path.Validate(renderer, device);
                 // The chosen group's result is exposed through PathResource. Passing the current
                 // value lets the manager reuse or release it.
-                var res = Path.Value.GetPath(renderer, device, PathResource.Value);
+                var res = Path.Value.GetPath(renderer, device, PathResource.Resource);
                 PathResource.SetValue(res);
                 groups |= BGroup.a;
             }

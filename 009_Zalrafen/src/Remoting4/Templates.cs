@@ -31,6 +31,8 @@ namespace Zalrafen.Remoting4.Templates
     public interface ITemplateDataValue
     {
         DataItem DataItem { get; }
+        /// <summary>The type of the value; ICommand for a trigger.</summary>
+        Type ValueType { get; }
         /// <summary>True if the value is itself template data (a nested template's data).</summary>
         bool IsTemplateData { get; }
         object GetValue();
@@ -56,21 +58,41 @@ namespace Zalrafen.Remoting4.Templates
 
     public delegate void ResolveTemplateEventHandler(object sender, ResolveTemplateEventArgs e);
 
-    public class TemplateDataValue : ITemplateDataValue
+    /// <summary>
+    /// The value of one data item. A trigger's value is whether it can execute, and the value
+    /// itself is the trigger's command: executing it hands the trigger to the owning data.
+    /// </summary>
+    public class TemplateDataValue : ITemplateDataValue, System.Windows.Input.ICommand
     {
         object value;
+        internal TemplateData Owner;
 
         public TemplateDataValue(DataItem item)
         {
             DataItem = item;
             var p = item as Property;
             if (p != null && p.Default != null) value = ConvertFromString(p, p.Default);
+            if (item is Trigger) value = true;
         }
 
         public DataItem DataItem { get; }
+        public Type ValueType => DataItem is Trigger ? typeof(System.Windows.Input.ICommand) : ((DataItem as Property)?.PropertyType ?? typeof(object));
         public bool IsTemplateData => value is TemplateData;
         public object GetValue() => value;
-        public void SetValue(object value) => this.value = value;
+        public void SetValue(object value)
+        {
+            var changed = !Equals(this.value, value);
+            this.value = value;
+            if (changed)
+            {
+                if (DataItem is Trigger) CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+                else Owner?.RaiseDataPropertyChanged(this);
+            }
+        }
+
+        public event EventHandler CanExecuteChanged;
+        public bool CanExecute(object parameter) => value is bool && (bool)value;
+        public void Execute(object parameter) => Owner?.RaiseDataTriggerExecute(this, parameter);
 
         internal static object ConvertFromString(Property p, string s)
         {
@@ -100,11 +122,15 @@ namespace Zalrafen.Remoting4.Templates
                 if (item?.Name == null || entries.ContainsKey(item.Name)) continue;
                 var g = item as Group;
                 entries[item.Name] = g != null ? (object)new DataStorage(g.Items) : new TemplateDataValue(item);
+                itemsByName[item.Name] = item;
                 order.Add(item.Name);
             }
         }
 
+        readonly Dictionary<string, DataItem> itemsByName = new Dictionary<string, DataItem>();
+
         internal object GetEntry(string name) { object e; entries.TryGetValue(name, out e); return e; }
+        internal DataItem GetItem(string name) { DataItem i; itemsByName.TryGetValue(name, out i); return i; }
         internal IEnumerable<KeyValuePair<string, object>> Entries => order.Select(n => new KeyValuePair<string, object>(n, entries[n]));
 
         public bool TryGetValue<T>(string name, ref T value)
@@ -153,6 +179,61 @@ namespace Zalrafen.Remoting4.Templates
             DataModel = dataModel ?? new DataModel();
             Template = template;
             storage = new DataStorage(DataModel.Items);
+            foreach (var kv in storage.GetValues<TemplateDataValue>()) kv.Value.Owner = this;
+        }
+
+        /// <summary>A copy of other's data, with or without its values.</summary>
+        protected TemplateData(TemplateData other, bool withSubObjects, bool copyValues)
+            : this(other.DataModel, other.Template)
+        {
+            if (copyValues) Copy(other.storage, storage);
+        }
+
+        /// <summary>Called when a trigger of the data is executed.</summary>
+        protected virtual void OnDataTriggerExecute(ITemplateDataValue trigger, object parameter) { }
+        /// <summary>Called when a value of the data changes.</summary>
+        protected virtual void OnDataPropertyChanged(ITemplateDataValue dataValue) { }
+
+        internal void RaiseDataTriggerExecute(ITemplateDataValue trigger, object parameter) => OnDataTriggerExecute(trigger, parameter);
+        internal void RaiseDataPropertyChanged(ITemplateDataValue dataValue) => OnDataPropertyChanged(dataValue);
+
+        /// <summary>
+        /// The value at a dotted path ("Group.Item"); for a group, a value that reads as the text
+        /// of all the group's values. Null if there is no such item.
+        /// </summary>
+        public ITemplateDataValue this[string path]
+        {
+            get
+            {
+                object e = storage;
+                DataItem item = null;
+                foreach (var part in (path ?? "").Split('.'))
+                {
+                    var st = e as DataStorage;
+                    if (st == null) return null;
+                    e = st.GetEntry(part);
+                    if (e == null) return null;
+                    item = st.GetItem(part);
+                }
+                return e as ITemplateDataValue ?? new GroupValue(item, (DataStorage)e);
+            }
+        }
+
+        /// <summary>A group seen as one value: the text of its values, for comparing.</summary>
+        sealed class GroupValue : ITemplateDataValue
+        {
+            readonly DataStorage storage;
+            public GroupValue(DataItem item, DataStorage storage) { DataItem = item; this.storage = storage; }
+            public DataItem DataItem { get; }
+            public Type ValueType => typeof(string);
+            public bool IsTemplateData => false;
+            public object GetValue()
+            {
+                var root = new XElement("Group");
+                Write(root, storage, DataOptions.None);
+                return root.ToString(SaveOptions.DisableFormatting);
+            }
+            public void SetValue(object value) { throw new NotSupportedException("A group has no value of its own"); }
         }
 
         public DataModel DataModel { get; }
@@ -166,12 +247,9 @@ namespace Zalrafen.Remoting4.Templates
 
         public IDataStorage GetDataStorage() => storage;
 
-        public TemplateData Clone()
-        {
-            var c = new TemplateData(DataModel, Template);
-            Copy(storage, c.storage);
-            return c;
-        }
+        public TemplateData Clone() => Clone(true);
+
+        public virtual TemplateData Clone(bool withSubObjects) => new TemplateData(this, withSubObjects, true);
 
         static void Copy(DataStorage from, DataStorage to)
         {
@@ -261,7 +339,7 @@ namespace Zalrafen.Remoting4.Templates
         public Uri AbsoluteUri { get; set; }
         public string Name { get; set; }
         public string Category { get; set; }
-        public string ChannelIds { get; set; }
+        public int[] ChannelIds { get; set; }
         public string Description { get; set; }
         public ReadOnlyCollection<string> Keywords { get; set; }
         public DataModel DataModel { get; set; }
@@ -280,13 +358,13 @@ namespace Zalrafen.Remoting4.Templates
     {
         readonly Dictionary<string, DataModel> dataModels = new Dictionary<string, DataModel>();
 
-        public TemplateHost(string fullpath) { Fullpath = fullpath; }
+        public TemplateHost(string fullpath) { Fullpath = fullpath; Templates.Owner = this; }
 
         /// <summary>Path of the host from the root, ending in '/'.</summary>
         public string Fullpath { get; }
         public Uri AbsoluteUri { get; set; }
-        public List<TemplateHost> Hosts { get; } = new List<TemplateHost>();
-        public List<Template> Templates { get; } = new List<Template>();
+        public HostCollection Hosts { get; } = new HostCollection();
+        public TemplateCollection Templates { get; } = new TemplateCollection();
         public HostStatus Status { get; set; }
 
         public IEnumerable<string> DataModelNames => dataModels.Keys;
@@ -295,9 +373,9 @@ namespace Zalrafen.Remoting4.Templates
     }
 
     /// <summary>One step of a take: what it did and how long it plays, in seconds.</summary>
-    public class TakeStep
+    public struct TakeDetails
     {
-        public TakeStep(string message, float duration, bool isError = false) { Message = message; Duration = duration; IsError = isError; }
+        public TakeDetails(string message, float duration, bool isError = false) { Message = message; Duration = duration; IsError = isError; }
         public string Message { get; }
         public float Duration { get; }
         public bool IsError { get; }
@@ -306,7 +384,7 @@ namespace Zalrafen.Remoting4.Templates
     /// <summary>The record of one take (cue, take or release of templates): its steps and errors.</summary>
     public class TakeInfo
     {
-        readonly List<TakeStep> steps = new List<TakeStep>();
+        readonly List<TakeDetails> steps = new List<TakeDetails>();
 
         public TakeInfo() : this(Guid.NewGuid()) { }
         public TakeInfo(Guid id) { ID = id; }
@@ -315,9 +393,9 @@ namespace Zalrafen.Remoting4.Templates
         /// <summary>Free for the caller, e.g. who waits for the take to finish.</summary>
         public object Tag { get; set; }
         public int Count { get { lock (steps) return steps.Count; } }
-        public TakeStep this[int index] { get { lock (steps) return steps[index]; } }
+        public TakeDetails this[int index] { get { lock (steps) return steps[index]; } }
 
-        public void Add(TakeStep step) { lock (steps) steps.Add(step); }
+        public void Add(TakeDetails step) { lock (steps) steps.Add(step); }
 
         public bool HasErrors { get { lock (steps) return steps.Any(s => s.IsError); } }
         public string AllErrors { get { lock (steps) return string.Join(Environment.NewLine, steps.Where(s => s.IsError).Select(s => s.Message)); } }

@@ -6,7 +6,7 @@ using System.Drawing.Design;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
-using ClipEngine;
+using static Zalrafen.Video.ClipEngine;
 using Zalrafen.Config;
 using Zalrafen.Designer.Shared;
 using Zalrafen.ImageProc;
@@ -89,7 +89,7 @@ namespace Zalrafen.Video
             _AudioStreams = new VGroupPropertyList<PgAudioStream>(this, BGroup.PG);
             // A new component starts with one expanded audio stream entry. Files older than
             // version 5 get their entry in OnDeserialization instead.
-            _AudioStreams.Add(null).Collapsed = false; // initial stream configuration
+            _AudioStreams.Add<PgAudioStream>(null).Collapsed = false; // initial stream configuration
 
             _Pause                  = new VStaticMethod(BGroup.D, this, "Pause", "Pause", true);
             _Play                   = new VStaticMethod(BGroup.D, this, "Play", "Play", true);
@@ -108,7 +108,7 @@ namespace Zalrafen.Video
             _IsEnabled              = new VBoolean(BGroup.z, this, false);
             _Loaded                 = new VStaticEvent(BGroup.z, this, "Loaded", "State");
             _Error                  = new VStaticEvent(BGroup.z, this, "Error", "State");
-            _ErrorCode              = new VInt32(BGroup.z, this, (int)AVError.None);
+            _ErrorCode              = new VInt32(BGroup.z, this, (int)AVError.Ok);
             _MemoryMB               = new VSingle(BGroup.z, this, 0);
 
             __RefreshProperties();
@@ -583,7 +583,7 @@ namespace Zalrafen.Video
                 // The old scalar stream, ordinal and balance are moved into the new stream entry
                 // and hidden. This has to run after Deserialize, once the list and the properties
                 // all exist.
-                var pas = _AudioStreams.Add(null);
+                var pas = _AudioStreams.Add<PgAudioStream>(null);
 
                 MoveAndHideProperty(_AudioStream, pas.Stream);
                 MoveAndHideProperty(_Ordinal, pas.Ordinal);
@@ -774,7 +774,7 @@ namespace Zalrafen.Video
                     groups |= BGroup.z;
                     if (currentplayer != null && currentplayer.ErrorCode == AVError.FileNotFound)
                         _Error.EnqueueFire(EventArgs.Empty);
-                    if (error != AVError.None)
+                    if (error != AVError.Ok)
                         VLog.Error(this, $"Movie Clip error: {error}");
                 }
 
@@ -814,7 +814,7 @@ namespace Zalrafen.Video
                         var disablestate = currentplayer.State;
                         // The deferred disable is applied once the player state is at or beyond
                         // Buffering, and then the pending flag is cleared.
-                        if (disablestate >= FFAPI.AVPlayerState.Buffering)
+                        if (disablestate >= FFAPI.AVPlayerState.PS_Play)
                         {
                             if (resClipPlayer != null && resClipPlayer.Player != null && !_Enabled.Value)
                                 resClipPlayer.Player.Enabled = _Enabled.Value;

@@ -195,6 +195,16 @@ public enum ExternalType : byte
 	PropertyWrite = Property,
 	PropertyRead = PropertyReadOnly,
 	Callback = Event,
+
+	// The names the kernel's SceneHandle (009) uses: a writable item is a Value, a read-only one an
+	// Expression; Generic is a property of any other value type.
+	Value = Property,
+	Expression = PropertyReadOnly,
+	Int = Integer,
+	Bool = Boolean,
+	URL = AssetURI,
+	Enum = Enumeration,
+	Generic = 0x08,
 }
 
 [System.Serializable] public enum ZalrafenMode
@@ -202,7 +212,12 @@ public enum ExternalType : byte
 	Unknown = 0,
 	Presentation = 1,
 	Director = 2,
-	Designer = 3
+	Designer = 3,
+	// The machine's role in a cluster of renderers (VCommonRemoting2.Mode).
+	Standalone = 4,
+	Master = 5,
+	Slave = 6,
+	Client = 7
 }
 
 }
@@ -743,10 +758,24 @@ namespace Zalrafen.Remoting2 {
 	Disposed = 0x80000000 | 0x00010000,
 	LoadFailed = 0x80000000 | 0x00020000,
 
+	// The names the kernel's scene handling (009 Kernel/Sys) uses: the deserialized (loaded) and
+	// the validated bit, the validation progress in the low byte, a scene being loaded or released,
+	// and the error states.
+	Deserialized = Loaded,
+	ValidateDone = 0x200,
+	ValidateStepMask = ProgressMask,
+	Busy = 0x400,
+	Error = 0x80000000,
+	ErrorLoad = LoadFailed,
+	DeserializeFailed = 0x80000000 | 0x00040000,
+
 	// The names the Presenter (020) uses: load progress, loaded bit, and loaded and validated.
 	PIPELINE_PROGRESS = ProgressMask,
 	LOADED = Loaded,
-	PIPELINE_DONE = Ready
+	PIPELINE_DONE = Ready,
+
+	/// <summary>A scene made in memory (not loaded from a file) that is ready and still written to.</summary>
+	Writing = Ready | 0x400
 
 }
 
@@ -759,7 +788,28 @@ public enum SolbeDoremotingError
 	InvalidPort = 4,
 	SceneNotFound = 5,
 	SceneDisposed = 6,
-	InvalidOperation = 7
+	InvalidOperation = 7,
+	Unspecific = 8,
+	ReadOnlyViolation = 9,
+	ProjectItemReadOnly = 10,
+	Value = 11,
+	Argument = 12,
+	NotOpen = 13,
+	NotConnected = 14,
+	UnknownID = 15,
+	PortVerify = 16,
+	// Used by the kernel's scene handling (009 Kernel/Sys).
+	UnsupportedBySceneObject = 17,
+	SceneDeleted = 18,
+	UnexpectedException = 19,
+	Unknown = 20,
+	NotFound = 21,
+	NullReference = 22,
+	InvalidScene = 23,
+	LoadFailed = 24,
+	InternalException = 25,
+	InstanceMissing = 26,
+	R2D = 27
 }
 
 [Serializable] public class SolbeDoremotingException : Exception
@@ -779,7 +829,27 @@ public enum SolbeDoremotingError
 		"Invalid Port",
 		"Invalid Scene",
 		"Scene Disposed",
-		"Invalide Operation"
+		"Invalide Operation",
+		"Unspecific error",
+		"Read-only violation",
+		"Project item is read-only",
+		"Invalid value",
+		"Invalid argument",
+		"Not open",
+		"Not connected",
+		"Unknown ID",
+		"Port verification failed",
+		"Not supported by the scene object",
+		"Scene deleted",
+		"Unexpected exception",
+		"Unknown",
+		"Not found",
+		"Null reference",
+		"Invalid Scene",
+		"Load failed",
+		"Internal exception",
+		"Instance missing",
+		"Render to disk"
 	};
 
 	private static string GetMessage(SolbeDoremotingError error)
@@ -798,6 +868,11 @@ public enum SolbeDoremotingError
 	}
 	
 	public SolbeDoremotingException(SolbeDoremotingError error, string msg) : base(msg+": "+GetMessage(error))
+	{
+		this.error = error;
+	}
+
+	public SolbeDoremotingException(SolbeDoremotingError error, Exception inner) : base(GetMessage(error), inner)
 	{
 		this.error = error;
 	}

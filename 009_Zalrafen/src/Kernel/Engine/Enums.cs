@@ -502,6 +502,16 @@ namespace Zalrafen.Kernel.Engine
         Pass1 = 42,
         CameraSpaceReflection = 43,
         Nop = 44,
+        VitualCoordinatesTextureSize = 45,
+        VitualCoordinatesTextureSizeFlip = 46,
+        VitualCoordinatesTextureSizeRot0 = 47,
+        VitualCoordinatesTextureSizeRot1 = 48,
+        VitualCoordinatesTextureSizeRot2 = 49,
+        VitualCoordinatesTextureSizeV5 = 50,
+        VitualCoordinatesTextureSizeFlipV5 = 51,
+        VitualCoordinatesTextureSizeRot0V5 = 52,
+        VitualCoordinatesTextureSizeRot1V5 = 53,
+        VitualCoordinatesTextureSizeRot2V5 = 54,
     }
 
     [Flags]
@@ -653,6 +663,9 @@ namespace Zalrafen.Kernel.Engine
         Next = 1L << 68,
         TexResult = 1L << 69,
         Modulate = 1L << 70,
+        Single = 1L << 71,
+        Single1 = 1L << 72,
+        Single3 = 1L << 73,
         All = Alpha | AmbientDiffuse | Roughness | Metallic | Diffuse | Specular | Emissive | Texture | Both | RGB | Current | Off | Base | Emission | Ambient | Premultiplied | Gloss | Opacity | Mask1 | Mask2 | DiffuseLight | SpecularLight | DistortionBias | Distortion | Bump | Gray | TargetColor | TargetAlpha | Zero | PremulAlpha | TextureAlpha | IBL | IBLBounce | Emsv | Spec | Diff | Amb | PMAlpha | Opac | Mask0 | Norm | DifL | SpcL | Rghn | DstB | DstN | ColorIrradiance | Disabled | ColorReflection | NormalMap | Color | CPri | Reset_APrep | CSpc | CSpcEdge | CEdge | Normal | AFill | DispPrep | TextureColor | Unknown | ResultColor | ResultAlpha | Height | Black | AmbientOcclusion | Disable | First | Next | TexResult | Modulate,
     }
 
@@ -823,6 +836,8 @@ namespace Zalrafen.Kernel.Engine
         Normal = 1 << 7,
         ReciprocalW = 1 << 8,
         Additive = 1 << 9,
+        DynIbl = 1 << 10,
+        TriCube = 1 << 11,
     }
 
     [Flags]
@@ -853,6 +868,7 @@ namespace Zalrafen.Kernel.Engine
         Identity = 7,
         Normal = 8,
         Count2 = 9,
+        Inside = 10,
     }
 
     public enum IppProcessType
@@ -1241,62 +1257,6 @@ namespace Zalrafen.Kernel.Engine
         Halo = 6,
     }
 
-    [Flags]
-    public enum RenderSetupManipulator : long
-    {
-        None = 0,
-        Ignore = 1L << 0,
-        AllOff = 1L << 1,
-        Transformation = 1L << 2,
-        ZFunction = 1L << 3,
-        Texture = 1L << 4,
-        AlwaysUnmanipulated = 1L << 5,
-        Valid = 1L << 6,
-        Scene = 1L << 7,
-        BaseProjection = 1L << 8,
-        ProjectionMach = 1L << 9,
-        BaseView = 1L << 10,
-        ProjectionModifiers = 1L << 11,
-        Layout = 1L << 12,
-        Viewport = 1L << 13,
-        Managed = 1L << 14,
-        InViewportCluster = 1L << 15,
-        ApplyVirtualColor = 1L << 16,
-        FrustumCulling = 1L << 17,
-        Projection = 1L << 18,
-        View = 1L << 19,
-        CommitOnlySetup = 1L << 20,
-        DoNotCommit = 1L << 21,
-        FirstPass = 1L << 22,
-        ProjectionMatrix = 1L << 23,
-        ViewMatrix = 1L << 24,
-        ViewCamera = 1L << 25,
-        Use = 1L << 26,
-        UseInRenderGuiViewport = 1L << 27,
-        ForceRenderSetup = 1L << 28,
-        UseNothing = 1L << 29,
-        UseOwnRenderSetup = 1L << 30,
-        InProvidedFullscreenRenderSetup = 1L << 31,
-        InProvidedRenderSetup = 1L << 32,
-        Default = 1L << 33,
-        Ortho = 1L << 34,
-        AllowProjection = 1L << 35,
-        NULL = 1L << 36,
-        Rotate = 1L << 37,
-        PipeMode = 1L << 38,
-        SubViewport = 1L << 39,
-        ExceptPipeMode = 1L << 40,
-        ExcludeSetup = 1L << 41,
-        PrimaryProjection = 1L << 42,
-        INTERN = 1L << 43,
-        RenderSetupForced = 1L << 44,
-        UseCache = 1L << 45,
-        WithoutAll = 1L << 46,
-        UseSceneProjection = 1L << 47,
-        Fake = 1L << 48,
-        NoRenderSetup = 1L << 49,
-    }
-
     public enum BlendArgument
     {
         None = 0,
@@ -1669,6 +1629,7 @@ namespace Zalrafen.Kernel.Engine
         ProjectedWorldSpaceCam = 11,
         ProjectedWorldSpaceReflect = 12,
         ProjectedWorldSpaceReflectCam = 13,
+        VitualCoordinatesTextureSize = 14,
     }
 
     public enum TexUvSourceNoTransform
@@ -1803,5 +1764,65 @@ namespace Zalrafen.Kernel.Engine
         None = 0,
         LocalStretch = 1,
         NoStretch = 2,
+    }
+}
+
+// The render setup's manipulator flags are the Gfx namespace's (callers name them Gfx.RenderSetupManipulator).
+namespace Zalrafen.Kernel.Gfx
+{
+    [Flags]
+    public enum RenderSetupManipulator : long
+    {
+        None = 0,
+        Ignore = 1L << 0,
+        AllOff = 1L << 1,
+        Transformation = 1L << 2,
+        ZFunction = 1L << 3,
+        Texture = 1L << 4,
+        AlwaysUnmanipulated = 1L << 5,
+        Valid = 1L << 6,
+        Scene = 1L << 7,
+        BaseProjection = 1L << 8,
+        ProjectionMach = 1L << 9,
+        BaseView = 1L << 10,
+        ProjectionModifiers = 1L << 11,
+        Layout = 1L << 12,
+        Viewport = 1L << 13,
+        Managed = 1L << 14,
+        InViewportCluster = 1L << 15,
+        ApplyVirtualColor = 1L << 16,
+        FrustumCulling = 1L << 17,
+        Projection = 1L << 18,
+        View = 1L << 19,
+        CommitOnlySetup = 1L << 20,
+        DoNotCommit = 1L << 21,
+        FirstPass = 1L << 22,
+        ProjectionMatrix = 1L << 23,
+        ViewMatrix = 1L << 24,
+        ViewCamera = 1L << 25,
+        Use = 1L << 26,
+        UseInRenderGuiViewport = 1L << 27,
+        ForceRenderSetup = 1L << 28,
+        UseNothing = 1L << 29,
+        UseOwnRenderSetup = 1L << 30,
+        InProvidedFullscreenRenderSetup = 1L << 31,
+        InProvidedRenderSetup = 1L << 32,
+        Default = 1L << 33,
+        Ortho = 1L << 34,
+        AllowProjection = 1L << 35,
+        NULL = 1L << 36,
+        Rotate = 1L << 37,
+        PipeMode = 1L << 38,
+        SubViewport = 1L << 39,
+        ExceptPipeMode = 1L << 40,
+        ExcludeSetup = 1L << 41,
+        PrimaryProjection = 1L << 42,
+        INTERN = 1L << 43,
+        RenderSetupForced = 1L << 44,
+        UseCache = 1L << 45,
+        WithoutAll = 1L << 46,
+        UseSceneProjection = 1L << 47,
+        Fake = 1L << 48,
+        NoRenderSetup = 1L << 49,
     }
 }

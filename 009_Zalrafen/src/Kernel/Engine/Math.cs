@@ -31,6 +31,7 @@ namespace Zalrafen.Kernel.Engine
         public float x, y, z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector3(ref Slim.Color4 c) { x = c.Red; y = c.Green; z = c.Blue; }
 
         public float X { get { return x; } set { x = value; } }
         public float Y { get { return y; } set { y = value; } }
@@ -96,6 +97,7 @@ namespace Zalrafen.Kernel.Engine
 
         public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public void Set(ref Vector3 v, float w) { x = v.x; y = v.y; z = v.z; this.w = w; }
+        public void Set(ref Slim.Color4 c) { x = c.Red; y = c.Green; z = c.Blue; w = c.Alpha; }
 
         /// <summary>The 4D dot product of a position (w 1) and a direction (w 0).</summary>
         public static float Dot(ref Vector41 p, ref Vector40 d) { return p.x * d.x + p.y * d.y + p.z * d.z; }
@@ -122,6 +124,7 @@ namespace Zalrafen.Kernel.Engine
         public float x, y, z;
 
         public Vector40(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector40(ref Vector3 v) { x = v.x; y = v.y; z = v.z; }
 
         public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
@@ -150,6 +153,9 @@ namespace Zalrafen.Kernel.Engine
         public float x, y, z;
 
         public Vector41(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector41(ref Vector3 v) { x = v.x; y = v.y; z = v.z; }
+        /// <summary>Sets the position; w, the fourth column of an affine row, is always 1.</summary>
+        public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; }
 
         public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     }
@@ -241,6 +247,15 @@ namespace Zalrafen.Kernel.Engine
     {
         public Vector40 i, j, k;
         public Vector41 l;
+
+        /// <summary>The determinant of the 3x3 part (negative: the matrix mirrors).</summary>
+        public float Determinant
+        {
+            get
+            {
+                return i.x * (j.y * k.z - j.z * k.y) - i.y * (j.x * k.z - j.z * k.x) + i.z * (j.x * k.y - j.y * k.x);
+            }
+        }
 
         public static readonly Matrix44A Identity = new Matrix44A
         {
@@ -436,6 +451,10 @@ namespace Zalrafen.Kernel.Engine
         public bool IsEmpty() { return !IsPositive; }
 
         public void Move(int dx, int dy) { x0 += dx; x1 += dx; y0 += dy; y1 += dy; }
+        public float CenterX { get { return (x0 + x1) * 0.5f; } }
+        public float CenterY { get { return (y0 + y1) * 0.5f; } }
+        /// <summary>Scales the corners about the origin (rounded to pixels).</summary>
+        public void Scale(float sx, float sy) { x0 = (int)Math.Round(x0 * sx); x1 = (int)Math.Round(x1 * sx); y0 = (int)Math.Round(y0 * sy); y1 = (int)Math.Round(y1 * sy); }
         public void Extend(int margin) { x0 -= margin; y0 -= margin; x1 += margin; y1 += margin; }
         public void Inflate(int dx, int dy) { x0 -= dx; y0 -= dy; x1 += dx; y1 += dy; }
 
@@ -466,6 +485,10 @@ namespace Zalrafen.Kernel.Engine
 
         public void Move(float dx, float dy) { x0 += dx; x1 += dx; y0 += dy; y1 += dy; }
         public void Scale(float sx, float sy) { x0 *= sx; x1 *= sx; y0 *= sy; y1 *= sy; }
+        public float CenterX { get { return (x0 + x1) * 0.5f; } }
+        public float CenterY { get { return (y0 + y1) * 0.5f; } }
+        /// <summary>Whether the point lies in the rectangle (edges included).</summary>
+        public bool Hit(float x, float y) { return x >= x0 && x <= x1 && y >= y0 && y <= y1; }
         public void Extend(float margin) { x0 -= margin; y0 -= margin; x1 += margin; y1 += margin; }
         public void Extend(FRect margin) { x0 -= margin.x0; y0 -= margin.y0; x1 += margin.x1; y1 += margin.y1; }
 
@@ -497,6 +520,7 @@ namespace Zalrafen.Kernel.Engine
         public Viewport(int x, int y, int width, int height) { X = x; Y = y; Width = width; Height = height; MinZ = 0; MaxZ = 1; }
 
         public int SizeX { get { return Width; } }
+        public System.Drawing.Rectangle AsRectangle() { return new System.Drawing.Rectangle(X, Y, Width, Height); }
         public int SizeY { get { return Height; } }
 
         public bool Equals(Viewport o) { return X == o.X && Y == o.Y && Width == o.Width && Height == o.Height && MinZ == o.MinZ && MaxZ == o.MaxZ; }
@@ -506,6 +530,13 @@ namespace Zalrafen.Kernel.Engine
         public static bool operator !=(Viewport a, Viewport b) { return !a.Equals(b); }
     }
 
+    /// <summary>The engine's math constants.</summary>
+    public static class Constants
+    {
+        public const float Pi = (float)Math.PI;
+        public const float Pi2 = (float)(2 * Math.PI);
+    }
+
     /// <summary>The engine's fixed math helpers.</summary>
     public static partial class Misc
     {
@@ -513,6 +544,7 @@ namespace Zalrafen.Kernel.Engine
 
         public static float Clamp(this float v, float min, float max) { return v < min ? min : (v > max ? max : v); }
         public static int Clamp(this int v, int min, int max) { return v < min ? min : (v > max ? max : v); }
+        public static uint Clamp(this uint v, uint min, uint max) { return v < min ? min : (v > max ? max : v); }
         public static double Clamp(double v, double min, double max) { return v < min ? min : (v > max ? max : v); }
         public static float Saturate(this float v) { return Clamp(v, 0f, 1f); }
         public static float Lerp(float a, float b, float t) { return a + (b - a) * t; }

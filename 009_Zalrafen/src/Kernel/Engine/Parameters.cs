@@ -35,6 +35,58 @@ namespace Zalrafen.Kernel.Engine
 
         public override bool Equals(object obj) { return obj is CreateTexturePara && Equals((CreateTexturePara)obj); }
         public override int GetHashCode() { return SizeX ^ (SizeY << 12) ^ ((int)Format << 24) ^ (int)Flags; }
+
+        /// <summary>Bytes one pixel of a format takes (4 for the formats not named).</summary>
+        public static int BytesPerPixel(PixelFormat f)
+        {
+            switch (f)
+            {
+                case PixelFormat.A: case PixelFormat.A8: case PixelFormat.Alpha: case PixelFormat.PAlpha: case PixelFormat.Alpha8:
+                case PixelFormat.Color8: case PixelFormat.Integer8:
+                    return 1;
+                case PixelFormat.A8L8: case PixelFormat.SA8L8: case PixelFormat.R16F: case PixelFormat.Format16bppArgb1555:
+                    return 2;
+                case PixelFormat.Pixel24bppBgr: case PixelFormat.Format24bppRgb:
+                    return 3;
+                case PixelFormat.Pixel48bppBgr: case PixelFormat.Format48bppRgb: case PixelFormat.Bpp161616:
+                    return 6;
+                case PixelFormat.Pixel64bppBgra: case PixelFormat.Format64bppArgb: case PixelFormat.Format64bppPArgb: case PixelFormat.Bpp64:
+                case PixelFormat.Integer16: case PixelFormat.Argb16: case PixelFormat.R16G16B16A16F: case PixelFormat.Pixel_64_f_RGBA:
+                case PixelFormat.A16B16G16R16F: case PixelFormat.A16B16G16R16_F: case PixelFormat.D3DFMT_A16B16G16R16F:
+                case PixelFormat.Short4_SNorm: case PixelFormat.Short4_UNorm: case PixelFormat.G32R32F:
+                    return 8;
+                case PixelFormat.R32G32B32F:
+                    return 12;
+                case PixelFormat.ARGBF: case PixelFormat.RGBA128Float: case PixelFormat.Argb32: case PixelFormat.A32B32G32R32F:
+                case PixelFormat.A32B32G32R32_F: case PixelFormat.D3DFMT_A32B32G32R32F:
+                    return 16;
+                default:
+                    return 4;
+            }
+        }
+
+        /// <summary>Bytes of all mip levels (a full chain when Mipmaps is 0), times the multisamples.</summary>
+        long MemoryUsage
+        {
+            get
+            {
+                long level = (long)Math.Max(1, SizeX) * Math.Max(1, SizeY) * BytesPerPixel(Format);
+                long total = level;
+                int levels = Mipmaps > 0 ? Mipmaps : int.MaxValue;
+                for (int sx = SizeX, sy = SizeY, n = 1; n < levels && (sx > 1 || sy > 1); n++)
+                {
+                    sx = Math.Max(1, sx / 2); sy = Math.Max(1, sy / 2);
+                    total += (long)sx * sy * BytesPerPixel(Format);
+                }
+                return total * Math.Max(1, (int)MsType);
+            }
+        }
+
+        /// <summary>Bytes the texture takes on the graphics card (none for a texture the CPU reads).</summary>
+        public uint GpuMemoryUsage { get { return (Flags & CreateTextureFlag.CPURead) != 0 ? 0 : (uint)Math.Min(uint.MaxValue, MemoryUsage); } }
+
+        /// <summary>Bytes of the copy the CPU keeps (managed and CPU-readable textures).</summary>
+        public uint CpuMemoryUsage { get { return (uint)Math.Min(uint.MaxValue, MemoryUsage); } }
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -131,6 +183,14 @@ namespace Zalrafen.Kernel.Engine
         public TextureHandle DepthBuffer;
         public Rect Viewport;
         public TargetFlag Flags;
+
+        /// <summary>A target of one colour buffer (and a depth buffer), its viewport sizeX x sizeY from (x, y).</summary>
+        public TargetPara(int sizeX, int sizeY, int x, int y, TextureHandle color, TextureHandle depth) : this()
+        {
+            ColorBuffer0 = color;
+            DepthBuffer = depth;
+            Viewport = new Rect(x, y, x + sizeX, y + sizeY);
+        }
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -159,6 +219,8 @@ namespace Zalrafen.Kernel.Engine
         public Vector3 Position, Direction;
         public float Range, Falloff, Attn0, Attn1, Attn2, Theta, Phi;
         public ShadowHandle ShadowObject;
+        /// <summary>The light's shadow map: flags and size (0: none).</summary>
+        public int ShadowFlags, ShadowSize;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -174,6 +236,10 @@ namespace Zalrafen.Kernel.Engine
     public partial struct ThickLinePara
     {
         public float Width, MinWidth, MaxWidth, UvScale0, UvScale1, UvOffset0, UvOffset1;
+        /// <summary>Dash length: absolute, relative to the line, and in line widths; the length of the caps.</summary>
+        public float LengthAbs, LengthRel, LengthFromWidth, CapLength;
+        /// <summary>Scale of the two texture coordinates along the line.</summary>
+        public float Uv0Scale, Uv1Scale;
     }
 
     /// <summary>Shader constants the kernel's code hands to a custom shader.</summary>
@@ -264,6 +330,9 @@ namespace Zalrafen.Kernel.Engine
         public ulong OldColorTarget, OldDepthTarget, NewColorTarget, NewDepthTarget;
         public ReplayFilter Filter;
         public int Flags;
+        /// <summary>The G-buffer channels the recording renders and what it requires (HDR, ...).</summary>
+        public IppGBufferSpec GBuffer;
+        public RenderRequirements Requirements;
     }
 
     /// <summary>Extra camera data of a replay: mirrors, overridden view and projection.</summary>
@@ -295,9 +364,18 @@ namespace Zalrafen.Kernel.Engine
     {
         public int Size;
         public float Bias, SlopeBias, Softness, Range;
-        public Matrix44A Ws2Ls;
+        public Matrix44 Ws2Ls;
         public Matrix44 Ls2Ss;
         public int Flags;
+        /// <summary>The light the shadow belongs to, which of the scene's replays it takes, and its map: size as a power of two, texture.</summary>
+        public LightType LightType;
+        public ReplayFilter Filter;
+        public int TextureSize;
+        public TextureHandle Texture;
+        /// <summary>World to light space of the light's direction (for the cube map of point lights).</summary>
+        public Matrix44 Ws2LsDir;
+        /// <summary>Render the map once (not every frame), automatically when it is new, and the trigger of the next render.</summary>
+        public int RenderOnce, RenderOnceAuto, RenderOnceTrigger;
     }
 
     /// <summary>A web map draw: the world window (map units) shown in the node's window, and how tiles load.</summary>
@@ -327,6 +405,8 @@ namespace Zalrafen.Kernel.Engine
         public float WidthAvg, WidthRnd, HeightAvg, HeightRnd;
         public HatchGenStretchMode StretchMode;
         public int StrokeImageSizeXY, StrokeImageBytesPerPixel;
+        /// <summary>Filled by the generator: the two hatch textures (engine handles).</summary>
+        public uint ResultTexture0, ResultTexture1;
     }
 
     /// <summary>What an NDI or Spout receiver reports: connection, metadata (UTF-8 strings) and memory.</summary>
@@ -344,6 +424,7 @@ namespace Zalrafen.Kernel.Engine
     public partial struct VertexP
     {
         public float x, y, z;
+        public VertexP(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     }
 
@@ -393,12 +474,16 @@ namespace Zalrafen.Kernel.Engine
     [StructLayout(LayoutKind.Sequential)]
     public partial struct VertexPNBCT
     {
-        public float x, y, z, nx, ny, nz;
-        public uint c;
-        public float u, v;
-        public void Set(float x, float y, float z, float nx, float ny, float nz, uint c, float u, float v)
+        /// <summary>Position, normal, colour, texture coordinate, tangent and the sign of the binormal.</summary>
+        public float px, py, pz, nx, ny, nz;
+        public uint c0;
+        public float u0, v0;
+        public float tx, ty, tz, bs;
+
+        public void Set(float px, float py, float pz, float nx, float ny, float nz, uint c0, float u0, float v0, float tx, float ty, float tz, float bs)
         {
-            this.x = x; this.y = y; this.z = z; this.nx = nx; this.ny = ny; this.nz = nz; this.c = c; this.u = u; this.v = v;
+            this.px = px; this.py = py; this.pz = pz; this.nx = nx; this.ny = ny; this.nz = nz; this.c0 = c0;
+            this.u0 = u0; this.v0 = v0; this.tx = tx; this.ty = ty; this.tz = tz; this.bs = bs;
         }
     }
 }

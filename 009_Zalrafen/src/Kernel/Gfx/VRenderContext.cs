@@ -3,10 +3,10 @@ using System.Drawing;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Video;
 using System.Collections;
-using Zalrafen.Kernel.Gfx.Playout;
 using System.ComponentModel;
 using Zalrafen.Kernel.Sys;
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
 using Zalrafen.License;
 
 namespace Zalrafen.Kernel.Gfx

@@ -412,7 +412,7 @@ namespace Zalrafen.Kernel.Layers
 		/// tail, so the new tail is moved down to slot 1 and the tails between are shifted up.
 		/// Returns -1 when notail is set.
 		/// </summary>
-		public int NewUvTail(IppProcessType tail, int rsx, int rsy, Matrix33ST margin, bool notail = false, IppSamplerType sampler = IppSamplerType.Linear, bool discontinuity = false, bool fullSource = false, bool offscreenClusterAdjust = false)
+		public int NewUvTail(IppProcessType tail, int rsx, int rsy, Matrix33ST margin, bool notail = false, IppSamplerType sampler = IppSamplerType.Linear, bool discontinuity = false, bool fullSource = false, bool offscreenClusterAdjust = false, bool doClamp = true)
 		{
 			UvDiscontinuity |= discontinuity;
 
@@ -424,7 +424,7 @@ namespace Zalrafen.Kernel.Layers
 				// Captured before NewHead because NewHead can chain a new state, and NewState
 				// clears UvDiscontinuity.
 				bool discont = UvDiscontinuity;
-				NewHead(IppSampleMode.DistortClamp);
+				NewHead(doClamp ? IppSampleMode.DistortClamp : IppSampleMode.Distort);
 
 				if (margin.IsIdentity)
 				{
@@ -557,7 +557,7 @@ namespace Zalrafen.Kernel.Layers
 		/// the render size. For example, with Diameter 64, Aspect 0, pixel aspect 1 and quality 2:
 		/// rx = 32, so one 4x step runs and rx falls to 8.
 		/// </summary>
-		public bool Downsample(DiameterUnitEnum DiameterUnit, float Diameter, float Aspect, float DownsamplingQuality, LayoutEngine layout, out float diax, out float diay, out int sx, out int sy, float amount, bool gray = false, bool highprec = false)
+		public bool Downsample(DiameterUnitEnum DiameterUnit, float Diameter, float Aspect, float DownsamplingQuality, LayoutEngine layout, out float diax, out float diay, out int sx, out int sy, float amount = 1f, bool gray = false, bool highprec = false)
 		{
 			float par = (float)Misc.Pow(1.4142135f, Aspect) / (float)Misc.Sqrt(layout.pixelAspect);
 

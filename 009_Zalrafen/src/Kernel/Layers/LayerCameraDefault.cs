@@ -10,6 +10,7 @@ using Zalrafen.Basics;
 using SlimDX;
 using System.Collections.Generic;
 using Zalrafen.Kernel.Engine;
+using Vector2 = Zalrafen.Kernel.Engine.Vector2;
 using Zalrafen.License.Flow;
 
 namespace Zalrafen.Kernel.Layers {
@@ -222,7 +223,7 @@ namespace Zalrafen.Kernel.Layers {
 			float clipNear;
 			float clipFar;
 
-			Camera.DecomposeProjectionMatrix(result, 
+			Zalrafen.Basics.Camera.DecomposeProjectionMatrix(result, 
 				out isOrtho, out shouldScaleByViewport, 
 				out distance, out fieldOfView, 
 				out screenWidthOff, out screenWidthOn, out screenHeightOff, out screenHeightOn, 

@@ -1,11 +1,9 @@
 #region Using directives
 
-using Zalrafen.Kernel.Consts;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Vector3 = Zalrafen.Kernel.Engine.Vector3;
 using Vector4 = Zalrafen.Kernel.Engine.Vector4;
-using Zalrafen.Kernel.Layers.Ipp.Layout.Cluster;
 using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 using System;
@@ -49,7 +47,7 @@ namespace Zalrafen.Kernel.Layers
 			deserializer.ReadVersion(1);
 		}
 
-		public void MaskVignette(int stage, IppState before, IppBuilder bld, Ipp.Layout.Cluster.LayoutEngine layout, bool BuildDirectionBorder, float Radius, float Fuzz, float Gamma, float CenterX, float CenterY, float StraightX, float StraightY, bool AspectStretch, float Aspect, Matrix33ST? groupHeadMat)
+		public void MaskVignette(int stage, IppState before, IppBuilder bld, LayoutEngine layout, bool BuildDirectionBorder, float Radius, float Fuzz, float Gamma, float CenterX, float CenterY, float StraightX, float StraightY, bool AspectStretch, float Aspect, Matrix33ST? groupHeadMat)
 		{
 			Vector4 base_transform = new Vector4();
 			Vector4 mask = new Vector4();

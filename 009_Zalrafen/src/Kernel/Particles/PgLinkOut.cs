@@ -1,11 +1,9 @@
 using System.Drawing.Design;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.PropertyModel.Attributes;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Engine.Particles;
 using System.ComponentModel;
-using Zalrafen.Kernel.Particles.LUTs;
 
 namespace Zalrafen.Kernel.Particles
 {
@@ -30,6 +28,17 @@ namespace Zalrafen.Kernel.Particles
 		unsafe class Instance : ParticleModuleInstance
 		{
 			public ParaWriteLinkOut* Para;
+		}
+
+		internal unsafe override ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+		{
+			var inst = new Instance();
+			inst.Pg = this;
+
+			System.IntPtr par;
+			inst.Module = stream.AddModule(ModuleName.LinkOut, out par);
+			inst.Para = (ParaWriteLinkOut*)par.ToPointer();
+			return inst;
 		}
 
         internal override void Update(ParticleModuleInstance geninst, ref Matrix44A ms2ws, bool matrixchanged)

@@ -9,7 +9,6 @@ using Zalrafen.Kernel.Nodes.Material;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Timing;
 using System.ComponentModel;
 using Zalrafen.Basics;
 namespace Zalrafen.Kernel.Particles
@@ -108,7 +107,7 @@ namespace Zalrafen.Kernel.Particles
 
         public override ParticleModuleType ModuleType { get { return ParticleModuleType.Renderer; } }
 
-        public override string StaticName { get { return PgRenderExtruder.DN; } }
+        public override string StaticName { get { return DN; } }
 
         public PgRenderExtruder(IGroupProperty groupProperty, PropertyGroupPreset preset)
             : base(groupProperty, preset)
@@ -160,6 +159,22 @@ namespace Zalrafen.Kernel.Particles
             }
 
             base.Validate(renderer, device, ref groups);
+        }
+
+        /// <summary>
+        /// Registers the extruder module; interpolation and twirl are set here only, the rest in
+        /// Update.
+        /// </summary>
+        internal override unsafe ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
+        {
+            var inst = new Instance() { Pg = this };
+
+            IntPtr par;
+            inst.Module = stream.AddModule(ModuleName.PKSYS_MODID_EMITSPLINE, out par);
+            inst.Para = (ParaWriteExtruder*)par;
+            (*inst.Para).Interpolation = interpolation;
+            (*inst.Para).TwirlFromAmount = twirlFromAmount ? 1 : 0;
+            return inst;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using Zalrafen.Basics;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Controlling;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using static Zalrafen.Kernel.Global;
@@ -1386,6 +1385,9 @@ namespace Zalrafen.Kernel.Sys
             }
         }
         #endregion process splines
+
+        /// <summary>The raw module through which Cinema 4D sends geometry, textures and animations.</summary>
+        internal static IRawModule CreateRawModule() => new Cinema4dRawModule();
 
         private partial class Cinema4dRawModule : IRawModule
         {

@@ -9,30 +9,13 @@ namespace Zalrafen.Kernel.Sys
 	using System.Xml;
 	using System.Xml.Serialization;
 	using Zalrafen.Config;
-	using Zalrafen.Crypt;
-	using Zalrafen.File;
-	using Zalrafen.Flow;
-	using Zalrafen.Flow.Model;
-	using Zalrafen.IO;
-	using Zalrafen.IO.ARI;
 	using Zalrafen.Kernel.Gfx;
 	using Zalrafen.Kernel.Input;
-	using Zalrafen.Kernel.LayerFlow;
 	using Zalrafen.Kernel.Tools;
 	using Zalrafen.Remoting4;
-	using Zalrafen.Remoting4.ExternalControl;
-	using Zalrafen.Remoting4.Hardware;
-	using Zalrafen.Remoting4.Media;
-	using Zalrafen.Remoting4.OriginalContent;
 	using Zalrafen.Remoting4.SceneModel;
-	using Zalrafen.Remoting4.Steam;
 	using Zalrafen.Remoting4.Templates;
-	using Zalrafen.Remoting4.Timecode;
-	using Zalrafen.Remoting4.Timeline;
-	using Zalrafen.Remoting4.Video;
 	using Zalrafen.Video;
-	using Zalrafen.Video.JobQueue;
-	using Zalrafen.Video.Record;
 	using Zalrafen.Video.Server;
 	using static Zalrafen.Video.VideoPipe;
 
@@ -352,7 +335,7 @@ namespace Zalrafen.Kernel.Sys
 				var dm = GetRemoteDataModel();
 				using (System.IO.StringWriter sw = new System.IO.StringWriter())
 				{
-					System.Windows.Markup.XamlWriter.Save(dm, System.Xml.XmlWriter.Create(sw, new System.Xml.XmlWriterSettings { Indent = true }));
+					using (var xw = System.Xml.XmlWriter.Create(sw, new System.Xml.XmlWriterSettings { Indent = true })) System.Xaml.XamlServices.Save(xw, dm);
 					return sw.ToString();
 				}
 			}

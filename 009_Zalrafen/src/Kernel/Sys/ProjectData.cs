@@ -6,7 +6,6 @@ using Microsoft.Win32;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Host;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
@@ -20,6 +19,8 @@ using Zalrafen.Remoting2.Scheduling;
 
 namespace Zalrafen.Kernel.Sys
 {
+    using Animation = Zalrafen.Kernel.Animation.Animation;
+
     /// <summary>
     /// Project-wide data channels, which remote clients read and set through a scheduler that runs
     /// them on the render frame.
@@ -56,7 +57,7 @@ namespace Zalrafen.Kernel.Sys
                     {
                         using (var sw = new System.IO.StringWriter())
                         {
-                            System.Windows.Markup.XamlWriter.Save(this.dataModel, sw);
+                            System.Xaml.XamlServices.Save(sw, this.dataModel);
                             this.dataModelXml = sw.ToString();
                         }
                     }

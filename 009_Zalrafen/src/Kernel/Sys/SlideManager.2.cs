@@ -5,8 +5,6 @@ using System.Runtime.Serialization;
 using System.IO.Compression;
 
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.CMethod;
-using Zalrafen.Kernel.ToolIf.Sys;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using System.Drawing.Design;
@@ -307,7 +305,7 @@ namespace Zalrafen.Kernel.Sys
 			// copy can rebind by name to whatever manager it is linked to later.
 			if (ss != null)
 			{
-				if (null != slideManager && ss.Selection.IsSelected(slideManager) != VSelectionState.No)
+				if (null != slideManager && ss.Selection.IsSelected(slideManager) != SelectionMode.None)
 				{
 					serializer.Write(pivot);
 					serializer.Write(state);
