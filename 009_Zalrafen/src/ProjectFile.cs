@@ -16,7 +16,6 @@ using Zalrafen . License ;
 using Zalrafen . Remoting4 ;
 using Zalrafen . Remoting4 . MachineService ;
 using Zalrafen . Remoting4 . MachineService . VMS2 ;
-using Zalrafen . Remoting4 . MachineService . VMS2 . Detail ;
 
 
 namespace Zalrafen . Kernel . Sys

@@ -41,7 +41,7 @@ namespace Zalrafen.Kernel.CModel
                 // PublishContext is emitted as null when no renderer, project file or context
                 // exists, so the key is always present.
                 JObject publish = null;
-                Zalrafen.Kernel.Sys.PublishContext PC = Remoting4Server.RENDERER?.UriManager?.GetProjectFile()?.PublishContext;
+                Zalrafen.Remoting4.PublishContext PC = Remoting4Server.RENDERER?.UriManager?.GetProjectFile()?.PublishContext;
                 if (PC != null)
                 {
                     publish = new JObject();

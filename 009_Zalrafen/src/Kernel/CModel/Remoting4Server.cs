@@ -458,7 +458,7 @@ namespace Zalrafen.Kernel.CModel
 			}
 		}
 
-		internal bool WarmupPipe(int pipe, int level, Sys.PublishContext vpc)
+		internal bool WarmupPipe(int pipe, int level, Zalrafen.Remoting4.PublishContext vpc)
 		{
 			if (vpc == null) return false;
 
