@@ -789,7 +789,7 @@ namespace Zalrafen.Kernel.CModel
                 var err = ValidateProtocolVersion(request.ID, 1);
                 if (err != null) return err;
 
-                return Remoting4Server.CreateZalrafenInfoResponse(request.ID);
+                return this.CreateZalrafenInfoResponse(request.ID);
             }
         }
         #endregion

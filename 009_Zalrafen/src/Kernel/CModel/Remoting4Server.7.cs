@@ -28,6 +28,7 @@ namespace Zalrafen.Kernel.CModel
             /// </summary>
             public bool ForWebSocket { get { return WSS != null; } }
 
+            public Request(string address, uint id) : this(address, (int)id, null) { }
             public Request(string address, int id, long? timeTag)
             {
                 this.Address = address;
