@@ -243,7 +243,7 @@ namespace Zalrafen.Kernel.CModel
                 if (a1s != null)
                 {
                     Zalrafen.Remoting4.IID tempIID = default(Zalrafen.Remoting4.IID);
-                    if (Zalrafen.Remoting4.IID.TryFromString(a1s, ref tempIID) == true)
+                    if (Zalrafen.Remoting4.IID.TryFromString(a1s, out tempIID) == true)
                     {
                         a1 = (int)tempIID;
                     }
@@ -272,7 +272,7 @@ namespace Zalrafen.Kernel.CModel
                 if (a1s != null)
                 {
                     Zalrafen.Remoting4.IID tempIID = default(Zalrafen.Remoting4.IID);
-                    if (Zalrafen.Remoting4.IID.TryFromString(a1s, ref tempIID) == true)
+                    if (Zalrafen.Remoting4.IID.TryFromString(a1s, out tempIID) == true)
                     {
                         a1 = (int)tempIID;
                     }
