@@ -126,6 +126,10 @@ namespace Zalrafen.Kernel.Sys
         public abstract void InitChromium();
 
         public abstract Gfx.RenderSetupFile RenderSetup1 { get; }
+        /// <summary>The render setup mode of the first pipe.</summary>
+        public abstract VRenderSetupMode RenderSetupMode { get; }
+        /// <summary>The render setup of the first pipe; null without pipes.</summary>
+        public abstract VRenderSetup RenderSetup { get; }
         public abstract VRenderSetupXml RenderSetupXml1 { get; }
 
         /// <summary>

@@ -16,7 +16,6 @@ namespace Zalrafen.Kernel.Sys
 	using Zalrafen.Remoting4.SceneModel;
 	using Zalrafen.Remoting4.Templates;
 	using Zalrafen.Video;
-	using Zalrafen.Video.Server;
 	using static Zalrafen.Video.VideoPipe;
 
 	internal sealed partial class MachineManagerInternal : MachineManager, IRunlevel, Zalrafen.License.Flow.IInfo

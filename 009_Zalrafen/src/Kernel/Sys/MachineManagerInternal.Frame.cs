@@ -102,6 +102,10 @@ namespace Zalrafen.Kernel.Sys
 
 		public override IOptions Options => _options;
 
+		public override VRenderSetupMode RenderSetupMode => PipeCount > 0 ? this[0].RenderSetupMode : VRenderSetupMode.Null;
+
+		public override VRenderSetup RenderSetup => PipeCount > 0 ? this[0].RenderSetup : null;
+
 		public override bool Preview => Mode == Zalrafen.Remoting4.MachineMode.Preview;
 
 		public override AltonaLite.GpuVendorEnum GPUVendor => gpuVendor;
