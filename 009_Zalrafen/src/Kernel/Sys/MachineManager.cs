@@ -129,7 +129,7 @@ namespace Zalrafen.Kernel.Sys
         /// <summary>The render setup mode of the first pipe.</summary>
         public abstract VRenderSetupMode RenderSetupMode { get; }
         /// <summary>The render setup of the first pipe; null without pipes.</summary>
-        public abstract VRenderSetup RenderSetup { get; }
+        internal abstract VRenderSetup RenderSetup { get; }
         public abstract VRenderSetupXml RenderSetupXml1 { get; }
 
         /// <summary>

@@ -70,8 +70,8 @@ namespace Zalrafen.Kernel.Sys
 
 		private void InitializeRawModules()
 		{
+			// The timeline processor (TimelineProcessorModule.cs) is added here once it builds.
 			InitializeCinema4dManager();
-			AddRawModule(new TimelineProcessorModule());
 			AddRawModule(Cinema4dManager.CreateRawModule());
 		}
 
@@ -104,7 +104,7 @@ namespace Zalrafen.Kernel.Sys
 
 		public override VRenderSetupMode RenderSetupMode => PipeCount > 0 ? this[0].RenderSetupMode : VRenderSetupMode.Null;
 
-		public override VRenderSetup RenderSetup => PipeCount > 0 ? this[0].RenderSetup : null;
+		internal override VRenderSetup RenderSetup => PipeCount > 0 ? this[0].RenderSetup : null;
 
 		public override bool Preview => Mode == Zalrafen.Remoting4.MachineMode.Preview;
 
