@@ -59,6 +59,33 @@ namespace Zalrafen.Config
 		{
 			public CNetwork Network { get; set; } = new CNetwork();
 			public COutput Output { get; set; } = new COutput();
+			public CWindowsTouch WindowsTouch { get; set; } = new CWindowsTouch();
+			public CTUIO TUIO { get; set; } = new CTUIO();
+			public CGeneral General { get; set; } = new CGeneral();
+
+			/// <summary>Touches from the operating system; TouchGroups is a mask of the groups they go to.</summary>
+			public class CWindowsTouch
+			{
+				public bool Enabled { get; set; }
+				public int TouchGroups { get; set; } = 1;
+			}
+
+			/// <summary>Touches received as TUIO (OSC over UDP).</summary>
+			public class CTUIO
+			{
+				public bool Enabled { get; set; }
+				public int Port { get; set; } = 3333;
+				public string MulticastIP { get; set; }
+				public int TouchGroups { get; set; } = 1;
+			}
+
+			public class CGeneral
+			{
+				/// <summary>The mouse buttons make touches in the given groups.</summary>
+				public bool GenerateTouchForMouse { get; set; }
+				public int TouchGroupsLeft { get; set; } = 1;
+				public int TouchGroupsRight { get; set; } = 2;
+			}
 
 			public class CNetwork
 			{
@@ -157,6 +184,7 @@ namespace Zalrafen.Config
 		public class CWebBrowser
 		{
 			public bool AllowZalrafenUrlsFromExternal { get; set; }
+			public bool IgnoreCertificateErrors { get; set; }
 			public int AudioOrdinal { get; set; }
 			public int AudioInOrdinal { get; set; }
 			public List<string> BlockLists { get; set; } = new List<string>();
