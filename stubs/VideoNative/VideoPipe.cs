@@ -167,7 +167,14 @@ namespace Zalrafen.Video
         #region StreamInfo
         public class StreamInfo
         {
-            public enum AlphaOutputEnum { Default = 0, None = Default, No = Default, RGBA, RGB_Alpha, Combined = RGB_Alpha, Graphics_premult }
+            /// <summary>None: straight (de-multiplied) alpha; RGBA: the rendered, premultiplied output; RGB_Alpha: alpha recovered only.</summary>
+            public enum AlphaOutputEnum
+            {
+                Default = 0, None = Default, No = Default, Straight = Default,
+                RGBA = 1, Keep = RGBA, Premultiplied = RGBA,
+                RGB_Alpha = 2, Combined = RGB_Alpha,
+                Graphics_premult = 3,
+            }
 
             readonly Dictionary<StreamOption, int> options = new Dictionary<StreamOption, int>();
             public StreamInfo(BoardInfo master, string keyCode) { Master = master; KeyCode = keyCode; }
