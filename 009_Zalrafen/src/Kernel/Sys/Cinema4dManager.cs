@@ -593,7 +593,7 @@ namespace Zalrafen.Kernel.Sys
             var refAxis = axisList.First();
 
             Zalrafen.Kernel.Animation.Animation anim = null;
-            if (refAxis[6] is Guid anmatGuid_)
+            if (((ICustomTags)refAxis)[6] is Guid anmatGuid_)
             {
                 anim = GetFromRegistry<Zalrafen.Kernel.Animation.Animation>(anmatGuid_)?.FirstOrDefault();
             }
@@ -737,10 +737,10 @@ namespace Zalrafen.Kernel.Sys
                 else
                 {
                     // remove bound animation references, if the axis in question is referenced in the animation
-                    if (vprop.Binding?.SourceP?.Owner is Zalrafen.Kernel.Animation.Animation candidate && candidate[2].Equals(refAxis[2]))
+                    if (vprop.Binding?.SourceP?.Owner is Zalrafen.Kernel.Animation.Animation candidate && ((ICustomTags)candidate)[2].Equals(((ICustomTags)refAxis)[2]))
                     {
-                        var refIndex = candidate[3];
-                        if (refIndex == null || refIndex.Equals(refAxis[3])) // null index is not a content source
+                        var refIndex = ((ICustomTags)candidate)[3];
+                        if (refIndex == null || refIndex.Equals(((ICustomTags)refAxis)[3])) // null index is not a content source
                         {
                             vprop.Unbind();
                             res = true;
@@ -1267,7 +1267,7 @@ namespace Zalrafen.Kernel.Sys
             var refCamera = cameraList.First();
 
             Zalrafen.Kernel.Animation.Animation anim = null;
-            if (refCamera[6] is Guid anmatGuid_)
+            if (((ICustomTags)refCamera)[6] is Guid anmatGuid_)
             {
                 anim = GetFromRegistry<Zalrafen.Kernel.Animation.Animation>(anmatGuid_)?.FirstOrDefault();
             }
