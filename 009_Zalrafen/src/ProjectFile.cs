@@ -8,7 +8,6 @@ using System . Windows . Media ;
 using System . Xml ;
 using System . Xml . Serialization ;
 using Zalrafen . Kernel ;
-using Zalrafen . Kernel . Diagnostics ;
 using Zalrafen . Kernel . IO ;
 using Zalrafen . Kernel . Tools ;
 using ICSharpCode . SharpZipLib . Zip ;

@@ -10,7 +10,6 @@ using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using Zalrafen.Kernel.Remoting4;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Network.HTTP;
 using Zalrafen.Remoting4;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Zalrafen.Network;
 using Zalrafen.Kernel.Sys;
 using System.Text;
-using Zalrafen.Utils;
 using Zalrafen.Web;
 using System.Linq;
 using Zalrafen.Remoting4.Internal;

@@ -10,16 +10,13 @@ using System.Linq.Expressions;
 
 using Zalrafen.Config;
 using Zalrafen.Config.Shaping;
-using Zalrafen.Core;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Gfx.Shaping;
 using Zalrafen.Kernel.GPIO;
 using Zalrafen.Remoting4;
 using Zalrafen.Video;
 using Zalrafen.License.Flow;
 using Zalrafen.Basics;
-using Zalrafen.Config.Basics;
 using Atalasoft.Shared;
 using System.Linq;
 using System.IO;

@@ -12,7 +12,6 @@ using System.Windows.Input;
 
 using System.Windows.Threading;
 using Zalrafen.Kernel.Remoting;
-using Zalrafen.Kernel.Cameras;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
 
