@@ -8,7 +8,6 @@ using System . Windows . Media ;
 using System . Xml ;
 using System . Xml . Serialization ;
 using Zalrafen . Kernel ;
-using Zalrafen . Kernel . Diagnostics ;
 using Zalrafen . Kernel . IO ;
 using Zalrafen . Kernel . Tools ;
 using ICSharpCode . SharpZipLib . Zip ;
@@ -16,7 +15,6 @@ using Zalrafen . License ;
 using Zalrafen . Remoting4 ;
 using Zalrafen . Remoting4 . MachineService ;
 using Zalrafen . Remoting4 . MachineService . VMS2 ;
-using Zalrafen . Remoting4 . MachineService . VMS2 . Detail ;
 
 
 namespace Zalrafen . Kernel . Sys

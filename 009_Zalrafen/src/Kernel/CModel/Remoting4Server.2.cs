@@ -10,7 +10,6 @@ using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using Zalrafen.Kernel.Remoting4;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Network.HTTP;
 using Zalrafen.Remoting4;
@@ -789,7 +788,7 @@ namespace Zalrafen.Kernel.CModel
                 var err = ValidateProtocolVersion(request.ID, 1);
                 if (err != null) return err;
 
-                return Remoting4Server.CreateZalrafenInfoResponse(request.ID);
+                return this.CreateZalrafenInfoResponse(request.ID);
             }
         }
         #endregion

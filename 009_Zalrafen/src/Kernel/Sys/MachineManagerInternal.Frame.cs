@@ -70,8 +70,8 @@ namespace Zalrafen.Kernel.Sys
 
 		private void InitializeRawModules()
 		{
+			// The timeline processor (TimelineProcessorModule.cs) is added here once it builds.
 			InitializeCinema4dManager();
-			AddRawModule(new TimelineProcessorModule());
 			AddRawModule(Cinema4dManager.CreateRawModule());
 		}
 
@@ -101,6 +101,10 @@ namespace Zalrafen.Kernel.Sys
 		#region State
 
 		public override IOptions Options => _options;
+
+		public override VRenderSetupMode RenderSetupMode => PipeCount > 0 ? this[0].RenderSetupMode : VRenderSetupMode.Null;
+
+		internal override VRenderSetup RenderSetup => PipeCount > 0 ? this[0].RenderSetup : null;
 
 		public override bool Preview => Mode == Zalrafen.Remoting4.MachineMode.Preview;
 
