@@ -9,7 +9,6 @@ using V3=Zalrafen.Kernel.Engine.Vector3;
 using V4=Zalrafen.Kernel.Engine.Vector4;
 using M44=Zalrafen.Kernel.Engine.Matrix44;
 using Color=System.Drawing.Color;
-using Zalrafen.Kernel.Gfx.Resource;
 using Vertex=Zalrafen.Kernel.Engine.Vertex;
 
 namespace Zalrafen.Kernel.Gfx

@@ -3,7 +3,6 @@ using Zalrafen.Kernel.Engine;
 using SlimDX;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Prod;
 using Vector3 = SlimDX.Vector3;
 using Matrix = SlimDX.Matrix;
 using Viewport = Zalrafen.Kernel.Engine.Viewport;

@@ -10,7 +10,6 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.CModel.Xml;
 
 namespace Zalrafen.Kernel.Gfx.Shader
 {
