@@ -121,6 +121,66 @@ namespace Zalrafen.Kernel.Gfx
 			}
 		}
 
+		/// <summary>
+		/// The renderer of a program (the Designer, the Presenter): its project and the controls it shows its
+		/// frames in (<see cref="SetControls"/>); <paramref name="player"/> for the Presenter.
+		/// </summary>
+		public VRenderer(ProjectFile projectFile, Form appForm, Control windowedRenderControl, Form fullscreenRenderControl, Control virtualFullscreenRenderControl, bool player)
+			: this()
+		{
+			ProjectFile = projectFile;
+			IsPlayer = player;
+			SetControls(appForm, windowedRenderControl, fullscreenRenderControl, virtualFullscreenRenderControl);
+		}
+
+		static Cursor nullCursor;
+
+		/// <summary>An invisible cursor (hides the pointer over a fullscreen render control).</summary>
+		public static Cursor NULL_CURSOR
+		{
+			get
+			{
+				if (nullCursor == null)
+					using (var bmp = new System.Drawing.Bitmap(16, 16))
+						nullCursor = new Cursor(bmp.GetHicon());
+				return nullCursor;
+			}
+		}
+
+		/// <summary>The Presenter's renderer (not the Designer's).</summary>
+		public bool IsPlayer { get; private set; }
+
+		/// <summary>The application's main window and the three controls the frames can be shown in.</summary>
+		public Form AppForm { get; private set; }
+		public Control WindowedRenderControl { get; private set; }
+		public Form FullscreenRenderControl { get; private set; }
+		public Control VirtualFullscreenRenderControl { get; private set; }
+
+		public void SetControls(Form appForm, Control windowedRenderControl, Form fullscreenRenderControl, Control virtualFullscreenRenderControl)
+		{
+			AppForm = appForm;
+			WindowedRenderControl = windowedRenderControl;
+			FullscreenRenderControl = fullscreenRenderControl;
+			VirtualFullscreenRenderControl = virtualFullscreenRenderControl;
+			CurrentRenderControl = windowedRenderControl;
+		}
+
+		/// <summary>
+		/// Starts rendering a project: the layouts (scenes per channel), the render flags and the control shown
+		/// in (the fullscreen one with <paramref name="fullScreen"/>, else the window); then the device is made
+		/// (see the other Initialize). A new project or a layout switch lets go of the scenes shown.
+		/// </summary>
+		public void Initialize(bool designMode, DevCfg deviceConfig, LayoutSceneMetaData[] layouts, bool fullScreen, bool exclusive, VRenderFlags renderFlags, bool isNewProject, bool dueLayoutSwitch)
+		{
+			RenderFlags = renderFlags;
+			Control target = fullScreen && FullscreenRenderControl != null ? FullscreenRenderControl : WindowedRenderControl;
+			if (target != null) CurrentRenderControl = target;
+			if (!Initialize(designMode, deviceConfig, fullScreen, Initialized, exclusive, !isNewProject && !dueLayoutSwitch))
+				throw new InvalidOperationException("The render device could not be made.");
+			if (RenderLayoutManager == null) RenderLayoutManager = new RenderLayoutManager(this);
+			RenderLayoutManager.Initialize(layouts, designMode);
+		}
+
 		public VResourceManager ResourceManager { get; set; }
 		public UriManager UriManager { get; set; }
 		public ProjectFile ProjectFile { get; set; }
