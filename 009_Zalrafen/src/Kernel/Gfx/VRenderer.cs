@@ -158,11 +158,21 @@ namespace Zalrafen.Kernel.Gfx
 
 		public void SetControls(Form appForm, Control windowedRenderControl, Form fullscreenRenderControl, Control virtualFullscreenRenderControl)
 		{
+			// Controls that ask for frames on their paint messages get one rendered each time.
+			foreach (object c in new object[] { WindowedRenderControl, FullscreenRenderControl, VirtualFullscreenRenderControl })
+				if (c is IWindowedRenderControl w) w.RenderFrame -= OnRenderFrame;
+			foreach (object c in new object[] { windowedRenderControl, fullscreenRenderControl, virtualFullscreenRenderControl })
+				if (c is IWindowedRenderControl w) w.RenderFrame += OnRenderFrame;
 			AppForm = appForm;
 			WindowedRenderControl = windowedRenderControl;
 			FullscreenRenderControl = fullscreenRenderControl;
 			VirtualFullscreenRenderControl = virtualFullscreenRenderControl;
 			CurrentRenderControl = windowedRenderControl;
+		}
+
+		void OnRenderFrame(object sender, EventArgs e)
+		{
+			if (Initialized && sender == CurrentRenderControl) Render();
 		}
 
 		/// <summary>
