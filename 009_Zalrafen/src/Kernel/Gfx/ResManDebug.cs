@@ -3,12 +3,7 @@ using System.Drawing.Imaging;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Engine.Helper;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Resources;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Diagnostics.Logging;
-using Zalrafen.Kernel.IO.MetaData;
-using Zalrafen.Kernel.Diagnostics;
-using Zalrafen.Kernel.Threading;
 using System.ComponentModel;
 using SlimDX;
 
