@@ -292,7 +292,12 @@ namespace Zalrafen.Kernel.Gfx
 				item?.Activated(this);
 			}
 			lastContext = context;
-			if (device != null) device.renderContext = context;
+			if (device != null)
+			{
+				device.renderContext = context;
+				// The window may have been resized since the last frame.
+				if (CurrentRenderControl != null && !CurrentRenderControl.IsDisposed) device.RenderWindowSize = CurrentRenderControl.ClientSize;
+			}
 			RunBeforeFrame();
 			FrameValid = false;
 			if (item != null && (!commandRecording || updateDuringCommandRecording))
