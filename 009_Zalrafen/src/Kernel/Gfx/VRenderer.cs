@@ -189,6 +189,11 @@ namespace Zalrafen.Kernel.Gfx
 				throw new InvalidOperationException("The render device could not be made.");
 			if (RenderLayoutManager == null) RenderLayoutManager = new RenderLayoutManager(this);
 			RenderLayoutManager.Initialize(layouts, designMode);
+
+			// Input (keyboard, mouse, touch, devices) comes from the control shown in.
+			if (InputManager == null) InputManager = new VInputManager();
+			if (CurrentRenderControl != null) InputManager.RegisterRenderOutputControl(CurrentRenderControl, AppForm, designMode);
+			if (ProjectFile != null && ProjectFile.Config != null) InputManager.UpdateToProjectConfiguration(ProjectFile.Config, AppForm);
 		}
 
 		public VResourceManager ResourceManager { get; set; }
@@ -302,6 +307,7 @@ namespace Zalrafen.Kernel.Gfx
 			FrameValid = false;
 			if (item != null && (!commandRecording || updateDuringCommandRecording))
 			{
+				InputManager?.ProcessInput(this, item, context != null ? context.PipeIndex : 0);
 				item.Phase_Reset(this, device);
 				item.Phase_GenerateValues(this, device);
 				item.Phase_Validate(this, device);
@@ -541,6 +547,7 @@ namespace Zalrafen.Kernel.Gfx
 		{
 			if (isDisposed) return;
 			isDisposed = true;
+			InputManager?.Dispose();
 			device?.Dispose();
 			if (instance == this) instance = null;
 			Disposed?.Invoke(this, EventArgs.Empty);
