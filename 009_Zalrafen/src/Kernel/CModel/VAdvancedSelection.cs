@@ -121,6 +121,35 @@ namespace Zalrafen.Kernel.CModel
 			return SelectionMode.None;
 		}
 
+		/// <summary>
+		/// The nodes of the selection that the licence counts (Sys.VModule.IsCountedNode): the
+		/// selected ones and, with <see cref="SelectionType.WithChildren"/>, those below them.
+		/// </summary>
+		public int GetCountableNodeNumber()
+		{
+			var seen = new HashSet<IVComponent>();
+			var todo = new Stack<IVComponent>();
+			foreach (VLink l in links)
+				if (l.Target != null) todo.Push(l.Target);
+			int count = 0;
+			while (todo.Count > 0)
+			{
+				var c = todo.Pop();
+				if (!seen.Add(c)) continue;
+				if (Sys.VModule.IsCountedNode(c)) count++;
+				if ((Type & SelectionType.WithChildren) == 0) continue;
+				var linkable = c as VLinkable;
+				if (linkable != null)
+					foreach (VLink down in linkable.GetChildLinks())
+						if (down.Target != null) todo.Push(down.Target);
+				var container = c as IVContainer;
+				if (container != null && container.Components != null)
+					foreach (VComponent inner in container.Components)
+						if (inner != null) todo.Push(inner);
+			}
+			return count;
+		}
+
 		/// <summary>A binding is selected directly when both its ends are in the selection.</summary>
 		public SelectionMode IsSelected(VBinding binding)
 		{

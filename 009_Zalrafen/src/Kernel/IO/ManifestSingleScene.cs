@@ -123,7 +123,7 @@ namespace Zalrafen.Kernel.IO
 
 			int count = 0;
 
-			using (ZipOutputStream zipStrm = new ZipOutputStream(strm, false))
+			using (ZipOutputStream zipStrm = new ZipOutputStream(strm) { IsStreamOwner = false })
 			{
 				VBinaryFormatter formatter = new VBinaryFormatter("Scene");
 
@@ -211,7 +211,7 @@ namespace Zalrafen.Kernel.IO
 
 			int count = 0;
 
-			using (ZipOutputStream zipStrm = new ZipOutputStream(strm, false))
+			using (ZipOutputStream zipStrm = new ZipOutputStream(strm) { IsStreamOwner = false })
 			{
 				VBinaryFormatter formatter = new VBinaryFormatter("Scene");
 
@@ -494,7 +494,7 @@ namespace Zalrafen.Kernel.IO
 				uriCollection.MakeSelectedAvailable();
 
 				using (Stream strm = projectFile.UriManager.GetWriteStream(vprUri))
-				using (ZipOutputStream zipStrm = new ZipOutputStream(strm, false))
+				using (ZipOutputStream zipStrm = new ZipOutputStream(strm) { IsStreamOwner = false })
 				{
 					if (progress != null)
 						progress.Max = 5 + uriCollection.CountSelected();
@@ -736,7 +736,7 @@ namespace Zalrafen.Kernel.IO
 
 				int count = 0;
 
-				using (ZipOutputStream zipStrm = new ZipOutputStream(stream, false))
+				using (ZipOutputStream zipStrm = new ZipOutputStream(stream) { IsStreamOwner = false })
 				{
 				VBinaryFormatter formatter = new VBinaryFormatter("Selection Archive");
 

@@ -939,7 +939,7 @@ namespace Zalrafen.Kernel.IO
 
                 int cnt = 0;
 
-				using (ZipOutputStream zip = new ZipOutputStream(strm, true))
+				using (ZipOutputStream zip = new ZipOutputStream(strm) { IsStreamOwner = true })
 				{
 					if (progress != null) { progress.Max = 4 + uriCollect.CountSelected(); }
 					VBinaryFormatter format = new VBinaryFormatter("VZA");
