@@ -11,6 +11,8 @@ namespace Zalrafen.Kernel.CEF
 		Finished			= 1,
 		Crashed				= 2,
 		PluginCrashed		= 4,
+		/// <summary>The page drew a new frame.</summary>
+		Repaint				= 8,
 	}
 
 	/// <summary>

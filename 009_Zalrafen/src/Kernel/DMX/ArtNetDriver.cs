@@ -8,7 +8,7 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using Zalrafen.Config.MachineConfigFile;
+using static Zalrafen.Config.MachineConfigFile;
 using AN=Zalrafen.Kernel.DMX.ArtNet;
 
 namespace Zalrafen.Kernel.DMX
