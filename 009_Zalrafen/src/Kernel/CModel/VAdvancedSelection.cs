@@ -100,6 +100,10 @@ namespace Zalrafen.Kernel.CModel
 			if (component == null) return SelectionMode.None;
 			foreach (VLink l in links)
 				if (l.Target == component) return SelectionMode.Direct;
+			// The content of a selected container belongs to it.
+			for (var p = component.Parent as IVComponent; p != null; p = p.Parent as IVComponent)
+				foreach (VLink l in links)
+					if (l.Target == p) return SelectionMode.Indirect;
 			if ((Type & SelectionType.WithChildren) != 0 && component is VLinkable)
 			{
 				var seen = new HashSet<VLinkable>();
@@ -148,6 +152,65 @@ namespace Zalrafen.Kernel.CModel
 						if (inner != null) todo.Push(inner);
 			}
 			return count;
+		}
+
+		/// <summary>
+		/// Writes the selected nodes (with what belongs to them: their content, the links and
+		/// bindings among them, and with <see cref="SelectionType.WithChildren"/> the nodes below
+		/// them) but not the site, the container or the nodes outside. <paramref name="serialized"/>
+		/// holds every object written.
+		/// </summary>
+		public void Serialize(System.IO.Stream stream, out System.Collections.IDictionary serialized)
+		{
+			var formatter = new Zalrafen.Kernel.IO.VBinaryFormatter("Selection");
+			formatter.Context = new System.Runtime.Serialization.StreamingContext(System.Runtime.Serialization.StreamingContextStates.Clone, new SelectionContext(this));
+			formatter.Serialize(stream, DirectSelection, out serialized);
+		}
+
+		/// <summary>The nodes that <see cref="Serialize"/> wrote, as <see cref="Deserialize(System.IO.Stream, IVContainer)"/> without a container gives them.</summary>
+		public static IVComponent[] Deserialize(byte[] data)
+		{
+			return data == null ? null : Deserialize(new System.IO.MemoryStream(data, false), null);
+		}
+
+		/// <summary>
+		/// Reads nodes that <see cref="Serialize"/> wrote. With a <paramref name="container"/> they
+		/// are pasted into it: they join its site under new IDs, and the top nodes are added to its
+		/// components.
+		/// </summary>
+		public static IVComponent[] Deserialize(System.IO.Stream stream, IVContainer container)
+		{
+			var formatter = new Zalrafen.Kernel.IO.VBinaryFormatter("Selection");
+			formatter.Context = new System.Runtime.Serialization.StreamingContext(System.Runtime.Serialization.StreamingContextStates.Clone, container);
+			System.Collections.IDictionary read;
+			var comps = formatter.Deserialize(stream, out read) as IVComponent[];
+			if (comps == null || container == null)
+				return comps;
+			var site = container.Site;
+			site?.BeginUpdate();
+			try
+			{
+				foreach (var o in read.Values)
+				{
+					var c = o as VComponent;
+					if (c == null) continue;
+					c.RenewID();
+					c.SetSite(site);
+					site?.Add(c);
+				}
+				foreach (var ic in comps)
+				{
+					var c = ic as VComponent;
+					if (c == null) continue;
+					if (c.Parent == null) c.Parent = container;
+					container.Components.Add(c);
+				}
+			}
+			finally
+			{
+				site?.EndUpdate();
+			}
+			return comps;
 		}
 
 		/// <summary>A binding is selected directly when both its ends are in the selection.</summary>

@@ -319,7 +319,10 @@ namespace Zalrafen.Kernel.CModel
 			serializer.WriteVersion(1);
 			serializer.Write(owner);
 			serializer.Write(name);
-			serializer.Write(links.ToArray());
+			// A copy of selected nodes keeps only the links between nodes of the selection.
+			var selection = (context.Context as SelectionContext)?.Selection;
+			serializer.Write(selection == null ? links.ToArray()
+				: links.FindAll(l => selection.IsSelected(l.Source) != SelectionMode.None && selection.IsSelected(l.Target) != SelectionMode.None).ToArray());
 			serializer.Write(collapsed);
 			serializer.Write(blocked);
 		}
