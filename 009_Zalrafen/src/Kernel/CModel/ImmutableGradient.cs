@@ -39,6 +39,17 @@ namespace Zalrafen.Kernel.Gfx.Gradients
 			return g == null ? null : new ImmutableGradient(g);
 		}
 
+		/// <summary>
+		/// The gradient drawn at icon size (vertical or horizontal), passed through
+		/// <paramref name="decorate"/> (for example to lay it over a checker) when given.
+		/// </summary>
+		public System.Drawing.Bitmap GetIconBitmap(System.Func<System.Drawing.Bitmap, System.Drawing.Bitmap> decorate, bool vertical)
+		{
+			int size = Zalrafen.Designer.Shared.UIStyle.IconSize;
+			var bm = gradient.GenerateBitmap(size, size, vertical);
+			return decorate != null && bm != null ? decorate(bm) : bm;
+		}
+
 		public override string ToString()
 		{
 			return text;
