@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Zalrafen.Config.MachineConfigFile.CDMX;
+using static Zalrafen.Config.MachineConfigFile.CDMX;
 using Zalrafen.Kernel.DMX.Internal;
 
 namespace Zalrafen.Kernel.DMX
