@@ -21,6 +21,32 @@ namespace Zalrafen.Tests
 		}
 
 		[Fact]
+		public void ProjectScheme_ListsPoolEntriesOfAPlainUriPattern()
+		{
+			string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zt_" + Guid.NewGuid().ToString("N"));
+			var mgr = new ZalrafenProjectSchemeManager(root, false);
+			try
+			{
+				mgr.EnsureFolder(DataPool.Images);
+				System.IO.File.WriteAllText(mgr.FullPath(DataPool.Images, "a1.png"), "x");
+				System.IO.File.WriteAllText(mgr.FullPath(DataPool.Images, "a2.png"), "x");
+				System.IO.File.WriteAllText(mgr.FullPath(DataPool.Images, "b.jpg"), "x");
+
+				Uri[] entries = mgr.GetEntries(ZalrafenProjectSchemeManager.GetUri(DataPool.Images, "a*.png"));
+
+				Assert.Equal(2, entries.Length);
+				long offset, length;
+				string path = mgr.GetLocalFSPath(entries[0], out offset, out length, KeepFilename.Yes, false);
+				Assert.True(System.IO.File.Exists(path));
+				Assert.Equal(1, length);
+			}
+			finally
+			{
+				System.IO.Directory.Delete(root, true);
+			}
+		}
+
+		[Fact]
 		public void SystemFontUri_DecodesFamilyAndStyle()
 		{
 			Uri u = ZalrafenUri.MakeSystemFont("Arial", System.Drawing.FontStyle.Bold);
