@@ -19,7 +19,7 @@ using Zalrafen.Fonts;
 using System.Reflection;
 using Zalrafen.Utilities;
 using Color = System.Drawing.Color;
-using Zalrafen.Kernel.IO.AssetHandler;
+using static Zalrafen.Kernel.IO.AssetHandler;
 using Zalrafen.Kernel.Tools;
 
 #endregion Usings
@@ -837,7 +837,8 @@ namespace Zalrafen.Kernel.IO
             resources = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
             foreach (var resName in n)
             {
-                if (resName.StartsWith("Internal") || resName.StartsWith("Zalrafen.Kernel.IO.Internal"))
+                // Both lists are the kernel's own when it holds the internal assets itself.
+                if ((resName.StartsWith("Internal") || resName.StartsWith("Zalrafen.Kernel.IO.Internal")) && !resources.ContainsKey(resName))
                 {
                     resources.Add(resName, resName);
                 }
