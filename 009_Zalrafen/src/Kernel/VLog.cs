@@ -913,7 +913,7 @@ namespace Zalrafen.Kernel
 		private static void VisualLog(VLevel level, string module, string message, Guid source, bool popupShown) {
 			using (VisualLogToken.MeasureCpu) {
 
-				Remoting4Server.Notify_Zalrafen_Log(level, module, message);
+				Remoting4Server.Notify_Zalrafen_Log(ToLogLevel(level), module, message);
 
 				if (MessageHandler != null) {
 					try {
@@ -1016,6 +1016,15 @@ namespace Zalrafen.Kernel
 
 
 			}
+		}
+
+		/// <summary>The remoting's level of a log level: fatal counts as error, all debug levels as debug.</summary>
+		private static Zalrafen.Remoting4.LogLevel ToLogLevel(VLevel level) {
+			if (level == VLevel.None) return Zalrafen.Remoting4.LogLevel.None;
+			if (level <= VLevel.Error) return Zalrafen.Remoting4.LogLevel.Error;
+			if (level <= VLevel.Warning) return Zalrafen.Remoting4.LogLevel.Warning;
+			if (level <= VLevel.Info) return Zalrafen.Remoting4.LogLevel.Info;
+			return Zalrafen.Remoting4.LogLevel.Debug;
 		}
 
 		private static void PostLog(string message) {
