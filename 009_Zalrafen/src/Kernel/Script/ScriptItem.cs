@@ -8,7 +8,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Resources;
 using Zalrafen.Kernel.MetaData;
 using System.ComponentModel;
 using Zalrafen.CEF;
