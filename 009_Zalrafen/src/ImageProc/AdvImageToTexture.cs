@@ -1227,7 +1227,7 @@ namespace Zalrafen.ImageProc{
 								var cmd = new Atalasoft.Imaging.ImageProcessing.ChangePixelFormatCommand(Atalasoft.Imaging.PixelFormat.Pixel32bppBgra);
 								cmd.Progress = pcb;
 								if (Overridden) return null;
-								img = AtalaImageProcessing.ApplyImageCommand(img, cmd);
+								img = AtalaImageProcessing.ApplyImageCommand(img, cmd, false);
 							}
 
 							// ------------------------------------------------------------
@@ -1288,7 +1288,7 @@ namespace Zalrafen.ImageProc{
 								);
 								cmd.Progress = pcb;
 								if (Overridden) return null;
-								img = AtalaImageProcessing.ApplyImageCommand(img, cmd);
+								img = AtalaImageProcessing.ApplyImageCommand(img, cmd, false);
 							}
 
 							// ------------------------------------------------------------
