@@ -847,6 +847,9 @@ namespace Zalrafen.Kernel.Particles
         public int Active;
         public ParaWriteNexusPrimFlags Flags;
         public float Amount, Bias;
+        /// <summary>ModuleCount selector blocks of ModuleStride bytes each, each starting with a ParaWriteNexusModule.</summary>
+        public IntPtr Modules;
+        public int ModuleCount, ModuleStride;
     }
 
     [StructLayout(LayoutKind.Sequential)]

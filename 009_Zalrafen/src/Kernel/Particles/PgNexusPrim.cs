@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Nodes.Material;
 
@@ -76,10 +79,55 @@ namespace Zalrafen.Kernel.Particles
         }
 
         /// <summary>
-        /// Writes a kind's flags, amount and bias. A missing or disabled kind is written as not
-        /// active, so the renderer leaves it out.
+        /// The selectors' blocks as the renderer reads them: one block of ModuleStride bytes per
+        /// enabled selector, in list order. Allocated when the renderer starts, freed with the
+        /// group.
         /// </summary>
-        internal static unsafe void UpdatePara(PgNexusPrim prim, ParaWriteNexusPrim* para)
+        IntPtr modules;
+        int moduleCapacity;
+        List<PgNexusMod> activeSelectors = new List<PgNexusMod>();
+
+        static readonly unsafe int ModuleStride = Math.Max(Math.Max(sizeof(ParaWriteNexusModRandom), sizeof(ParaWriteNexusModSize)),
+            Math.Max(Math.Max(sizeof(ParaWriteNexusModDistance), sizeof(ParaWriteNexusModPerlin4)), sizeof(ParaWriteNexusModWave)));
+
+        /// <summary>
+        /// Hands a kind's enabled selectors to the renderer and lets each set up its block. A
+        /// missing or disabled kind gets no blocks.
+        /// </summary>
+        internal static unsafe void InitPara(PgNexusPrim prim, ParaWriteNexusPrim* para)
+        {
+            para->Modules = IntPtr.Zero;
+            para->ModuleCount = 0;
+            para->ModuleStride = ModuleStride;
+            if (prim == null || !prim.IsEnabled)
+                return;
+
+            prim.activeSelectors.Clear();
+            if (prim.selectors != null)
+                foreach (var mod in prim.selectors.Items)
+                    if (mod != null && mod.IsEnabled)
+                        prim.activeSelectors.Add(mod);
+
+            int count = prim.activeSelectors.Count;
+            if (count > prim.moduleCapacity)
+            {
+                if (prim.modules != IntPtr.Zero)
+                    Marshal.FreeHGlobal(prim.modules);
+                prim.modules = Marshal.AllocHGlobal(count * ModuleStride);
+                prim.moduleCapacity = count;
+            }
+            for (int i = 0; i < count; i++)
+                prim.activeSelectors[i].Init((ParaWriteNexusModule*)(prim.modules + i * ModuleStride));
+
+            para->Modules = prim.modules;
+            para->ModuleCount = count;
+        }
+
+        /// <summary>
+        /// Writes a kind's flags, amount and bias and lets its selectors update their blocks. A
+        /// missing or disabled kind is written as not active, so the renderer leaves it out.
+        /// </summary>
+        internal static unsafe void UpdatePara(PgNexusPrim prim, ParaWriteNexusPrim* para, ref Matrix44A ms2ws)
         {
             if (prim == null || !prim.IsEnabled)
             {
@@ -90,6 +138,19 @@ namespace Zalrafen.Kernel.Particles
             para->Flags = prim.flags;
             para->Amount = prim.amount;
             para->Bias = prim.bias;
+            for (int i = 0; i < para->ModuleCount; i++)
+                prim.activeSelectors[i].Update((ParaWriteNexusModule*)(prim.modules + i * ModuleStride), ref ms2ws);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (modules != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(modules);
+                modules = IntPtr.Zero;
+                moduleCapacity = 0;
+            }
+            base.Dispose(disposing);
         }
 
         protected override void Serialize(ISerializer serializer, StreamingContext context)

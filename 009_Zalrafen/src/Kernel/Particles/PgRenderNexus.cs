@@ -66,12 +66,15 @@ namespace Zalrafen.Kernel.Particles
             triangles = Triangles.Value;
             edges = Edges.Value;
             points = Points.Value;
+            PgNexusPrim.InitPara(triangles, &inst.Para->Tri);
+            PgNexusPrim.InitPara(edges, &inst.Para->Edge);
+            PgNexusPrim.InitPara(points, &inst.Para->Vert);
             return inst;
         }
 
         /// <summary>
-        /// Writes each kind's settings when a property or the matrix changed; an absent kind is
-        /// switched off.
+        /// Writes each kind's settings and its selectors' blocks when a property or the matrix
+        /// changed; an absent kind is switched off.
         /// </summary>
         internal override void Update(ParticleModuleInstance geninst, ref Zalrafen.Kernel.Engine.Matrix44A ms2ws, bool matrixchanged)
         {
@@ -79,9 +82,9 @@ namespace Zalrafen.Kernel.Particles
             if (inst.Module == null || !(changedFlag || matrixchanged))
                 return;
 
-            PgNexusPrim.UpdatePara(triangles, &inst.Para->Tri);
-            PgNexusPrim.UpdatePara(edges, &inst.Para->Edge);
-            PgNexusPrim.UpdatePara(points, &inst.Para->Vert);
+            PgNexusPrim.UpdatePara(triangles, &inst.Para->Tri, ref ms2ws);
+            PgNexusPrim.UpdatePara(edges, &inst.Para->Edge, ref ms2ws);
+            PgNexusPrim.UpdatePara(points, &inst.Para->Vert, ref ms2ws);
         }
 
 
