@@ -13,6 +13,7 @@ using Zalrafen.Kernel.Engine;
 using System.ComponentModel;
 using Zalrafen.Kernel.Layers;
 using Vector3 = SlimDX.Vector3;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Basics
 {

@@ -20,6 +20,7 @@ using System.Collections.Generic;
 using Zalrafen.Kernel.Layers;
 using SlimDX;
 using System.Collections;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Basics
 {

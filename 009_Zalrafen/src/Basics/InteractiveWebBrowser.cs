@@ -28,6 +28,7 @@ using Zalrafen.Designer.Shared;
 
 using Vector3 = SlimDX.Vector3;
 using Viewport = Zalrafen.Kernel.Engine.Viewport;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Basics
 {

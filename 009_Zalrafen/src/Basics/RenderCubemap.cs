@@ -9,6 +9,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
 using PixelFormat = Zalrafen.Kernel.Engine.PixelFormat;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Basics
 {

@@ -11,6 +11,7 @@ using Zalrafen.Kernel.Tools;
 using SlimDX;
 using System.Runtime.Serialization;
 using Vector3 = SlimDX.Vector3;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Basics
 {

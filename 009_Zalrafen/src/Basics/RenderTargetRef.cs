@@ -12,6 +12,7 @@ using Zalrafen.Kernel.MetaData;
 
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Basics
 {

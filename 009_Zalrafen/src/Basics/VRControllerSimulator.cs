@@ -11,6 +11,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.Input;
 using Vector3 = SlimDX.Vector3;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Basics
 {
