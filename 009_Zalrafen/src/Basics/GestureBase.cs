@@ -506,7 +506,7 @@ namespace Zalrafen.Basics
         if(teEntry.Type != Touch.TouchType.Controller)
           return MapTouchToLocalPlane(device, teEntry.X, teEntry.Y, plane, out worldPosition);
         
-        Matrix worldMatrix = RetrieveAbsoluteWorldMatrix();
+        Matrix worldMatrix = RetrieveAbsoluteWorldMatrix(false);
         Vector3 rayDir = new Vector3(), rayPos = new Vector3();
 
         if (teEntry.IsRayIntersection)
@@ -531,9 +531,9 @@ namespace Zalrafen.Basics
         VDevice device, float touchX, float touchY, MappingPlane plane, out Vector3 worldPosition)
       {
         worldPosition = new Vector3(0,0,0);
-        Matrix worldMatrix = RetrieveAbsoluteWorldMatrix();
+        Matrix worldMatrix = RetrieveAbsoluteWorldMatrix(false);
         Matrix projectionMatrix = RetrieveAbsoluteProjectionMatrix(true, device);
-        Matrix viewMatrix = RetrieveAbsoluteViewMatrix();
+        Matrix viewMatrix = RetrieveAbsoluteViewMatrix(false);
 
         Viewport vp;
         // In cluster local preview the preview viewport sets the pixel scale; otherwise the device

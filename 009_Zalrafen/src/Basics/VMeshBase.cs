@@ -195,8 +195,8 @@ namespace Zalrafen.Basics
                     var worldMatrix = this.RetrieveAbsoluteWorldMatrix(false);
 
                     //Unproject does not like normalized matrices...
-                    var projectionMatrix = this.RetrieveAbsoluteProjectionMatrix(normalized: false, device: device, skipCache: false, vp: null);
-                    var viewMatrix = this.RetrieveAbsoluteViewMatrix(normalized: false);
+                    var projectionMatrix = this.RetrieveAbsoluteProjectionMatrix(false, device, false, null);
+                    var viewMatrix = this.RetrieveAbsoluteViewMatrix(false);
 
 
                     Zalrafen.Kernel.Engine.Viewport renderSetupClusterViewport;

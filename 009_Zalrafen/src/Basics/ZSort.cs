@@ -228,7 +228,7 @@ namespace Zalrafen.Basics
 						
 						// Combined as world * view * projection, so the box centre lands in
 						// projected space.
-						Matrix viewProjTransf = Matrix.Multiply(View.ViewMatrix, Projection.GetProjectionMatrix(device, RenderSetupManipulator.ViewMatrix));
+						Matrix viewProjTransf = Matrix.Multiply(View.ViewMatrix, Projection.GetProjectionMatrix(device, RenderSetupManipulator.ViewMatrix, null));
 						viewProjTransf = Matrix.Multiply(World.WorldMatrix, viewProjTransf);
 
 						for (int i = 0; i < count; i++)
