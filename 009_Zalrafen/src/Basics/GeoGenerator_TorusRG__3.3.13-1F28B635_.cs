@@ -268,9 +268,9 @@ namespace Zalrafen.Basics
 							for (int j = 0; j < curSegmentVerts; j++)
 							{
 								var P = segment.points[j % segment.points.Length];
-								float x = (float)P.pos.x;
-								float y = (float)P.pos.y;
-								float z = (float)P.pos.z;
+								float x = (float)P.pos.x.value;
+								float y = (float)P.pos.y.value;
+								float z = (float)P.pos.z.value;
 
 								vertBuffer->px = x;
 								vertBuffer->py = y;
@@ -291,18 +291,18 @@ namespace Zalrafen.Basics
 									totalDist += Misc.Sqrt(dx * dx + dy * dy + dz * dz);
 								}
 
-								vertBuffer->nx = (float)P.up.x;
-								vertBuffer->ny = (float)P.up.y;
-								vertBuffer->nz = (float)P.up.z;
-								float r = 255 * Misc.Clamp((float)P.color.x, 0, 1);
-								float g = 255 * Misc.Clamp((float)P.color.y, 0, 1);
-								float b = 255 * Misc.Clamp((float)P.color.z, 0, 1);
-								float a = 255 * Misc.Clamp((float)P.color.w, 0, 1);
+								vertBuffer->nx = (float)P.up.x.value;
+								vertBuffer->ny = (float)P.up.y.value;
+								vertBuffer->nz = (float)P.up.z.value;
+								float r = 255 * Misc.Clamp((float)P.color.x.value, 0, 1);
+								float g = 255 * Misc.Clamp((float)P.color.y.value, 0, 1);
+								float b = 255 * Misc.Clamp((float)P.color.z.value, 0, 1);
+								float a = 255 * Misc.Clamp((float)P.color.w.value, 0, 1);
 								// Packs the color as ARGB with 8 bits per channel. The clamp keeps
 								// each channel between 0 and 255 before it is shifted.
 								vertBuffer->c0 = (uint)a << 24 | (uint)r << 16 | (uint)g << 8 | (uint)b;
 								vertBuffer->u0 = totalDist;
-								vertBuffer->v0 = (float)P.size;
+								vertBuffer->v0 = (float)P.size.value;
 
 								vertBuffer->tx = vertBuffer->ty = vertBuffer->tz = 0;
 								vertBuffer->bs = 1;
