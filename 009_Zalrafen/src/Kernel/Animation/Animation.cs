@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Drawing;
 using Zalrafen.Kernel.CModel;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.Gfx;
@@ -1228,7 +1229,7 @@ namespace Zalrafen.Kernel.Animation
                                     {
                                         using (var ms = new MemoryStream())
                                         {
-                                            s.Thumbnail.Save(ms, ImageFormat.Png);
+                                            s.Thumbnail.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                                             state.Thumbnail = Convert.ToBase64String(ms.ToArray());
                                         }
                                     }

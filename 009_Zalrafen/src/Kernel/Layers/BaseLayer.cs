@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.CModel;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;

@@ -1184,7 +1184,8 @@ namespace Zalrafen.Kernel.Layers {
 				{
 					var preInv = TeleportTracker.TrackerValue.Item1;
 					var postInv = TeleportTracker.TrackerValue.Item2;
-					var w = Matrix44A.FromSlim(TeleportTracker.TrackerWorld);
+					var trackerWorld = TeleportTracker.TrackerWorld;
+					var w = Matrix44A.FromSlim(ref trackerWorld);
 					var wPost = Matrix44A.Mul(ref w, ref postInv);
 					return Matrix44A.Mul(ref wPost, ref preInv);
 				}

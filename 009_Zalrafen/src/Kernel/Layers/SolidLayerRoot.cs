@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.CModel;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
