@@ -103,6 +103,8 @@ namespace Zalrafen.Kernel.Engine
             caps.MaxAnisotropy = 16;
             caps.Api = RenderApi.D3D9;
             caps.TextureFormats = ulong.MaxValue;
+            caps.PixelShaderVersion = new Version(3, 0);
+            caps.VertexShaderVersion = new Version(3, 0);
         }
 
         /// <summary>Multisampling the renderer uses for a G-buffer spec: samples from its AA bits, quality 0.</summary>

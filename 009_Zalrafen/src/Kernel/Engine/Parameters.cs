@@ -301,6 +301,8 @@ namespace Zalrafen.Kernel.Engine
     [StructLayout(LayoutKind.Sequential)]
     public partial struct DeviceCaps
     {
+        /// <summary>The shader models the device runs (the broadcast boards' colour conversion needs 3.0).</summary>
+        public Version PixelShaderVersion, VertexShaderVersion;
         public uint MaxVertexIndex;
         public int MaxTextureSize;
         public int MaxAnisotropy;

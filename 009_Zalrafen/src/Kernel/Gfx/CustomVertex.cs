@@ -2,11 +2,20 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 using SlimDX;
+using D3D = SlimDX.Direct3D9;
 
 namespace Zalrafen.Kernel.Gfx
 {
 	public static class CustomVertex
 	{
+		/// <summary>Writes the vertices into the buffer (locked with <paramref name="flags"/> for the write).</summary>
+		public static void SetData<T>(D3D.VertexBuffer buffer, T[] data, D3D.LockFlags flags) where T : struct
+		{
+			DataStream stream = buffer.Lock(0, 0, flags);
+			try { stream.WriteRange(data); }
+			finally { buffer.Unlock(); }
+		}
+
 		/// <summary>
 		/// This is the custom vertex structure
 		/// used for representing a vertex with position
@@ -14,6 +23,9 @@ namespace Zalrafen.Kernel.Gfx
 		/// </summary>
 		public struct PositionOnly
 		{
+			/// <summary>The fixed-function vertex format of this layout.</summary>
+			public static readonly D3D.VertexFormat Format = D3D.VertexFormat.Position;
+
 			public float X;
 			public float Y;
 			public float Z;
@@ -59,6 +71,9 @@ namespace Zalrafen.Kernel.Gfx
 		/// </summary>
 		public struct PositionColored
 		{
+			/// <summary>The fixed-function vertex format of this layout.</summary>
+			public static readonly D3D.VertexFormat Format = D3D.VertexFormat.Position | D3D.VertexFormat.Diffuse;
+
 			/// <summary>
 			/// The field order here is the memory layout the GPU reads, so reordering or inserting
 			/// fields breaks the stride and the vertex declaration.
@@ -117,6 +132,9 @@ namespace Zalrafen.Kernel.Gfx
 		/// </summary>
 		public struct PositionTextured
 		{
+			/// <summary>The fixed-function vertex format of this layout.</summary>
+			public static readonly D3D.VertexFormat Format = D3D.VertexFormat.Position | D3D.VertexFormat.Texture1;
+
 			public float X;
 			public float Y;
 			public float Z;
@@ -172,6 +190,9 @@ namespace Zalrafen.Kernel.Gfx
 		/// </summary>
 		public struct PositionNormal
 		{
+			/// <summary>The fixed-function vertex format of this layout.</summary>
+			public static readonly D3D.VertexFormat Format = D3D.VertexFormat.Position | D3D.VertexFormat.Normal;
+
 			public float X;
 			public float Y;
 			public float Z;
@@ -242,6 +263,9 @@ namespace Zalrafen.Kernel.Gfx
 		[DebuggerDisplay("P = {X} {Y} {Z}  N = {Nx} {Ny} {Nz}  UV = {Tu} {Tv}")]
 		public struct PositionNormalTextured
 		{
+			/// <summary>The fixed-function vertex format of this layout.</summary>
+			public static readonly D3D.VertexFormat Format = D3D.VertexFormat.Position | D3D.VertexFormat.Normal | D3D.VertexFormat.Texture1;
+
 			public float X;
 			public float Y;
 			public float Z;

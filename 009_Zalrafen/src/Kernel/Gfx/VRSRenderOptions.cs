@@ -186,6 +186,18 @@ namespace Zalrafen.Kernel.Gfx
       Setup( State.SetupFillMode( (State)stack.Peek(), FillMode ) );
     }
 
+    /// <summary>The Direct3D 9 cull mode (the broadcast boards' own draws), as the engine's.</summary>
+    public void Setup( SlimDX.Direct3D9.Cull cull )
+    {
+      Setup( cull == SlimDX.Direct3D9.Cull.Clockwise ? CullMode.CW : cull == SlimDX.Direct3D9.Cull.Counterclockwise ? CullMode.CCW : CullMode.None );
+    }
+
+    /// <summary>The Direct3D 9 fill mode, as the engine's.</summary>
+    public void Setup( SlimDX.Direct3D9.FillMode fillMode )
+    {
+      Setup( fillMode == SlimDX.Direct3D9.FillMode.Wireframe ? FillMode.Wireframe : fillMode == SlimDX.Direct3D9.FillMode.Point ? FillMode.Points : FillMode.Solid );
+    }
+
     public void Setup(ColorWriteEnable ColorWrite, CullMode CullMode, FillMode FillMode, 
       YesNo LineAntiAlias, YesNo LastPixel)
     {
