@@ -154,6 +154,25 @@ namespace Zalrafen.Kernel.Gfx
       }
     }
 
+    System.Diagnostics.Stopwatch statsWatch;
+    ulong statsFrame;
+    double statsFps;
+
+    /// <summary>Shows the frame statistics at the top left: frames per second (over the last second) and the cluster frame.</summary>
+    public void RenderStats(VRenderer renderer)
+    {
+      if (renderer == null || renderer.Device == null) return;
+      if (statsWatch == null) statsWatch = System.Diagnostics.Stopwatch.StartNew();
+      double seconds = statsWatch.Elapsed.TotalSeconds;
+      if (seconds >= 1)
+      {
+        statsFps = (renderer.ClusterFrameCounter - statsFrame) / seconds;
+        statsFrame = renderer.ClusterFrameCounter;
+        statsWatch.Restart();
+      }
+      renderer.Device.DrawText(string.Format("{0:0.0} fps  frame {1}", statsFps, renderer.ClusterFrameCounter), 10, 10, Color.White.ToArgb());
+    }
+
     int mCnt = 0;
     public void RenderRecording(VRenderer renderer, Zalrafen.Kernel.Engine.Viewport vp)
     {

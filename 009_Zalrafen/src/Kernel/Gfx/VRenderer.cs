@@ -356,6 +356,15 @@ namespace Zalrafen.Kernel.Gfx
 		/// <summary>Asks the loaders to report progress while the scene validates.</summary>
 		public bool NeedProgressOnValidation { get; set; }
 
+		/// <summary>What the scenes' performance log records (set from the start options; Valid when given).</summary>
+		public struct PerfLogParameters
+		{
+			public bool Valid;
+			public int FramesToLog;
+		}
+
+		public static PerfLogParameters PerfLogParams { get; set; }
+
 		/// <summary>Leaves out the warnings of frames that stall.</summary>
 		public static bool NoStallWarnings { get; set; }
 
