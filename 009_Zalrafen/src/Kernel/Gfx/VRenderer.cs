@@ -78,7 +78,7 @@ namespace Zalrafen.Kernel.Gfx
 
 		public void DeactivatePlayoutMode() { PlayoutMode = false; }
 		public void ClearMsgTables() { }
-		public string GetCurrentClockMessage() { return string.Format("frame {0} at {1}/{2} fps", frame, rateNum, rateDen); }
+		public ClusterClockMessage GetCurrentClockMessage() { return new ClusterClockMessage { Frame = frame, RateNum = rateNum, RateDen = rateDen }; }
 	}
 
 	/// <summary>
