@@ -4,7 +4,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
 
 using System.Drawing;
-using Zalrafen.Kernel.Data;
 using Zalrafen.Kernel.Animation;
 using System.Numerics;
 using UHVector4 = SharpDX.Half4;

@@ -9,7 +9,6 @@ namespace Zalrafen.Kernel.Particles
   using Zalrafen.Kernel.Engine;
   using Zalrafen.Kernel.Gfx;
   using Zalrafen.Kernel.IO;
-  using Zalrafen.Kernel.Resources;
   using System.ComponentModel;
 
   [MetaData]

@@ -7,7 +7,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Profiling;
 using Matrix = Zalrafen.Kernel.Engine.Matrix44A;
 using RectangleF = Zalrafen.Kernel.Engine.vRectangleF;
 

@@ -1,5 +1,4 @@
 using System.Drawing;
-using Zalrafen.Kernel.Diag;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel;

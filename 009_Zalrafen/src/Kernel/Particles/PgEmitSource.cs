@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using Zalrafen.Kernel.Diag;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel;

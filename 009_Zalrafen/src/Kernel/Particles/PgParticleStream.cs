@@ -6,7 +6,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using System.Runtime.Serialization;
-using Zalrafen.Kernel.Anim;
 
 
 namespace Zalrafen.Kernel.Particles

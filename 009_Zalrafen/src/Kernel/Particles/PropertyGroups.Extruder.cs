@@ -6,7 +6,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Helper;
 using Zalrafen.Kernel.Nodes.Material;
 
 namespace Zalrafen.Kernel.Particles

@@ -5,7 +5,6 @@ using Zalrafen.Kernel.Gfx;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Nodes.Mesh;
 using System.ComponentModel;
 using Zalrafen.Kernel.Engine;
 using System.Drawing.Design;

@@ -6,7 +6,6 @@ using System.Drawing.Design;
 using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization;
-using Zalrafen.Kernel.Remoting.Tools;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
@@ -346,7 +345,7 @@ namespace Zalrafen.Kernel.Nodes.Material
                             }
                             else
                             {
-                                if (!LoadImageStb(content, forceRgba: true, out loadres)) { throw new Exception(); }
+                                if (!LoadImageStb(content, forceRgba: true, ref loadres)) { throw new Exception(); }
 
                                 // With Auto, the layout is guessed from the image proportions.
                                 var type = ps.Type;

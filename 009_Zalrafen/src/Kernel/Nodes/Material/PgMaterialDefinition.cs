@@ -8,11 +8,8 @@ using System.ComponentModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Nodes.Support;
-using Zalrafen.Kernel.Reflection;
 using static Zalrafen.Kernel.Tools.PerfMon;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Nodes.Animation;
 using Zalrafen.Basics;
 using Zalrafen.Kernel.Tools;
 

@@ -11,7 +11,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Serialization;
 
 namespace Zalrafen.Kernel.Nodes.Material
 {
