@@ -155,11 +155,11 @@ namespace Zalrafen.Kernel.Nodes.Material
         protected override void CreateMembers()
         {
             base.CreateMembers();
-            _File = new VUri(Component.BGroup.A, Component);
+            _File = new VUri(BGroup.A, Component);
             _File.Value = UriEx.FromAbsoluteUri("internal://Images/zalrafen.svg");
             _File.Favored = true;
 
-            _AutoUpdate = new VBoolean(Component.BGroup.A, Component, false);
+            _AutoUpdate = new VBoolean(BGroup.A, Component, false);
         }
 
         protected override void Serialize(ISerializer serializer, StreamingContext context)
@@ -216,7 +216,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             // The layout flag is set before the document check, so it applies even while the
             // document is not yet loaded.
-            layout.layoutIsImage = (layout.dynamicLayout != LayoutEngine.DynamicNodeLayout.Ignore);
+            layout.layoutIsImage = (layout.dynamicLayout != LayoutEngine.DynamicLayout.Off);
 
             var svgDoc = Document?.SvgDocument;
             // The document can still be null while loading asynchronously. The caller then gets 0
