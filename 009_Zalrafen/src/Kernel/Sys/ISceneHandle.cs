@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Remoting2.Common;
 using System.IO;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;

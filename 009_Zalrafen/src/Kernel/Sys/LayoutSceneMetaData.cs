@@ -10,6 +10,7 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Remoting4;
 using Zalrafen.Remoting4.SceneModel;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 
 namespace Zalrafen.Kernel.Sys
 {

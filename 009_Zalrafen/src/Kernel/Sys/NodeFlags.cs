@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using SlimDX;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Gfx.Shader;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;

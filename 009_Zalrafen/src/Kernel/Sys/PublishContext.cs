@@ -27,16 +27,6 @@ namespace Zalrafen.Kernel.Sys
 			get { return access == null ? null : (ProjectConfig.SysLockAccess[])access.Clone(); }
 		}
 
-		/// <summary>The title of the published project.</summary>
-		public string Title { get; set; }
-
-		/// <summary>The id of the published project.</summary>
-		public Guid ID { get; set; }
-
-		/// <summary>The scenes the project publishes as templates (a runtime loads them to warm up).</summary>
-		public System.Collections.Generic.List<Zalrafen.Remoting4.Templates.SceneTemplates> TemplateScenes { get; }
-			= new System.Collections.Generic.List<Zalrafen.Remoting4.Templates.SceneTemplates>();
-
 		public PublishContext(VProjectLicense projectLicense, PublishOptions options, Int64[] serials, ProjectConfig.SysLockAccess[] access)
 		{
 			this.projectLicense = projectLicense;

@@ -3,7 +3,6 @@ using Zalrafen.Kernel.CModel;
 
 using System.Drawing.Design;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Testing;
 using System.Xml.Serialization;
 using Zalrafen.Kernel.Gfx;
 

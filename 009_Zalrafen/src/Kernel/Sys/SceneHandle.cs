@@ -6,7 +6,6 @@ using System.IO;
 using Zalrafen.Remoting2;
 using Zalrafen.Remoting2.Scheduling;
 using Zalrafen.Remoting4.SceneModel;
-using Zalrafen.Kernel.Templates;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Remoting4.Templates;
 using Zalrafen.Kernel;

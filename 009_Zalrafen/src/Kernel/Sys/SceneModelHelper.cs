@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Remoting4;
 using Zalrafen.Remoting4.SceneModel;
 using String = System.String;
 using Zalrafen.Remoting4.Templates;

@@ -3,8 +3,6 @@ using System.Windows.Forms;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Scene;
-using Zalrafen.Kernel.Sys.MetaData;
 using Zalrafen.Remoting4;
 using Zalrafen.Remoting4.Templates;
 
