@@ -9,7 +9,7 @@ namespace Zalrafen.Kernel.Sys
     /// <summary>
     /// The viewport is optional, so callers without one can still ask for a projection matrix.
     /// </summary>
-    Matrix GetProjectionMatrix(VDevice device, RenderSetupManipulator allowedSetup, Viewport? viewport);
+    Matrix GetProjectionMatrix(VDevice device, RenderSetupManipulator allowedSetup, Viewport? viewport = null);
     /// <summary>
     /// Only the parts of the setup allowed by allowedSetup may be changed.
     /// </summary>

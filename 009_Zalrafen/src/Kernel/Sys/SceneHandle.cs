@@ -7,6 +7,7 @@ using Zalrafen.Remoting2;
 using Zalrafen.Remoting2.Scheduling;
 using Zalrafen.Remoting4.SceneModel;
 using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.IO;
 using Zalrafen.Remoting4.Templates;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Animation;
