@@ -18,7 +18,7 @@ using Zalrafen.CEF;
 using Zalrafen.Config;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Video.VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 using Zalrafen.VMath.v4;
 using Zalrafen.Web;
 

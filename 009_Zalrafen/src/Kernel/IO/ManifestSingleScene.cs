@@ -19,6 +19,7 @@ using Zalrafen.Remoting4;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
+using PublishContext = Zalrafen.Kernel.Sys.PublishContext;
 
 using VLog = Zalrafen.Kernel.VLog;
 using VModule = Zalrafen.Kernel.Sys.VModule;

@@ -14,6 +14,7 @@ using ICSharpCode.SharpZipLib.Zip;
 
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
+using PublishContext = Zalrafen.Kernel.Sys.PublishContext;
 using Zalrafen.Kernel.IO.VZipChecksum;
 using Zalrafen.Kernel.Runtime;
 
