@@ -19,7 +19,6 @@ using Zalrafen.Config;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 using static Zalrafen.Video.VideoPipe;
-using Zalrafen.VMath.v4;
 using Zalrafen.Web;
 
 namespace Zalrafen.Kernel.CEF

@@ -16,7 +16,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
 using PublishContext = Zalrafen.Kernel.Sys.PublishContext;
 using Zalrafen.Kernel.IO.VZipChecksum;
-using Zalrafen.Kernel.Runtime;
 
 using Zalrafen.Remoting4;
 using Atalasoft.Imaging.Codec;
