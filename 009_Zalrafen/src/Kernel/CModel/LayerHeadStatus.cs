@@ -25,5 +25,7 @@ namespace Zalrafen.Kernel.CModel
 	{
 		bool Available { get; }
 		bool ShowThumbnailArea { get; set; }
+		/// <summary>The area of the thumbnail (0 to 100 in each direction) that the editor shows.</summary>
+		RelativeRectangle ThumbnailArea { get; }
 	}
 }
