@@ -1,5 +1,5 @@
 using System;
-using Zalrafen.Kernel.VHD;
+using static Zalrafen.Kernel.Sys.DELTACAST.VHD;
 
 namespace Zalrafen.Kernel.Sys.DELTACAST
 {
@@ -51,7 +51,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ENABLE, out v), "Get ENABLE");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ENABLE, out v), "Get ENABLE");
                 return (v != 0);
             }
             set
@@ -59,7 +59,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
                 this.CheckDisposed();
                 int v = value ? 1 : 0;
                 // Writes 1 or 0. The getter treats any nonzero value as enabled.
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ENABLE, v), "Set ENABLE");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ENABLE, v), "Set ENABLE");
             }
         }
 
@@ -72,14 +72,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_A, out v), "Get INPUT_A");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_A, out v), "Get INPUT_A");
                 return (KeyerInput)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_A, v), "Set INPUT_A");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_A, v), "Set INPUT_A");
             }
         }
 
@@ -92,14 +92,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_B, out v), "Get INPUT_B");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_B, out v), "Get INPUT_B");
                 return (KeyerInput)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_B, v), "Set INPUT_B");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_B, v), "Set INPUT_B");
             }
         }
 
@@ -112,14 +112,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_K, out v), "Get INPUT_K");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_K, out v), "Get INPUT_K");
                 return (KeyerInput)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_K, v), "Set INPUT_K");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.INPUT_K, v), "Set INPUT_K");
             }
         }
 
@@ -132,14 +132,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.VIDEOOUTPUT_TX0, out v), "Get VIDEOOUTPUT_TX0");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.VIDEOOUTPUT_TX0, out v), "Get VIDEOOUTPUT_TX0");
                 return (KeyerOutput)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.VIDEOOUTPUT_TX0, v), "Set VIDEOOUTPUT_TX0");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.VIDEOOUTPUT_TX0, v), "Set VIDEOOUTPUT_TX0");
             }
         }
 
@@ -152,14 +152,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.VIDEOOUTPUT_TX1, out v), "Get VIDEOOUTPUT_TX1");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.VIDEOOUTPUT_TX1, out v), "Get VIDEOOUTPUT_TX1");
                 return (KeyerOutput)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.VIDEOOUTPUT_TX1, v), "Set VIDEOOUTPUT_TX1");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.VIDEOOUTPUT_TX1, v), "Set VIDEOOUTPUT_TX1");
             }
         }
 
@@ -172,14 +172,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ANCOUTPUT_TX0, out v), "Get ANCOUTPUT_TX0");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ANCOUTPUT_TX0, out v), "Get ANCOUTPUT_TX0");
                 return (KeyerOutput)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ANCOUTPUT_TX0, v), "Set ANCOUTPUT_TX0");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ANCOUTPUT_TX0, v), "Set ANCOUTPUT_TX0");
             }
         }
 
@@ -192,14 +192,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ANCOUTPUT_TX1, out v), "Get ANCOUTPUT_TX1");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ANCOUTPUT_TX1, out v), "Get ANCOUTPUT_TX1");
                 return (KeyerOutput)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ANCOUTPUT_TX1, v), "Set ANCOUTPUT_TX1");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ANCOUTPUT_TX1, v), "Set ANCOUTPUT_TX1");
             }
         }
 
@@ -215,7 +215,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.BLENDING_TYPE, out v), "Get BLENDING_TYPE");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.BLENDING_TYPE, out v), "Get BLENDING_TYPE");
                 return (KeyerBlendingType)v;
             }
             set
@@ -224,7 +224,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
                 int v = (int)value;
                 // AlphaBlendFactor only has an effect when this is set to ALPHA, and AlphaClipMax
                 // doubles as the luma threshold when it is set to LUMA.
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.BLENDING_TYPE, v), "Set BLENDING_TYPE");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.BLENDING_TYPE, v), "Set BLENDING_TYPE");
             }
         }
 
@@ -237,7 +237,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ALPHACLIP_MIN, out v), "Get ALPHACLIP_MIN");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ALPHACLIP_MIN, out v), "Get ALPHACLIP_MIN");
                 return v;
             }
             set
@@ -246,7 +246,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
                 int v = value;
                 // There is no clamping on this side. Values outside 0x00 to 0xFF are passed to the
                 // library as they are.
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ALPHACLIP_MIN, v), "Set ALPHACLIP_MIN");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ALPHACLIP_MIN, v), "Set ALPHACLIP_MIN");
             }
         }
 
@@ -259,14 +259,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ALPHACLIP_MAX, out v), "Get ALPHACLIP_MAX");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ALPHACLIP_MAX, out v), "Get ALPHACLIP_MAX");
                 return v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ALPHACLIP_MAX, v), "Set ALPHACLIP_MAX");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ALPHACLIP_MAX, v), "Set ALPHACLIP_MAX");
             }
         }
 
@@ -281,14 +281,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ALPHABLEND_FACTOR, out v), "Get ALPHABLEND_FACTOR");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.ALPHABLEND_FACTOR, out v), "Get ALPHABLEND_FACTOR");
                 return v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ALPHABLEND_FACTOR, v), "Set ALPHABLEND_FACTOR");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.ALPHABLEND_FACTOR, v), "Set ALPHABLEND_FACTOR");
             }
         }
 
@@ -304,14 +304,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.INVERT_KEY, out v), "Get INVERT_KEY");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.INVERT_KEY, out v), "Get INVERT_KEY");
                 return (v != 0);
             }
             set
             {
                 this.CheckDisposed();
                 int v = value ? 1 : 0;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.INVERT_KEY, v), "Set INVERT_KEY");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.INVERT_KEY, v), "Set INVERT_KEY");
             }
         }
 
@@ -325,7 +325,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.RX0_GENLOCK_OFFSET, out v), "Get RX0_GENLOCK_OFFSET");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.RX0_GENLOCK_OFFSET, out v), "Get RX0_GENLOCK_OFFSET");
                 return v;
             }
             set
@@ -333,7 +333,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
                 this.CheckDisposed();
                 int v = value;
                 // This value is a fraction of a frame, not a count of lines or pixels.
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.RX0_GENLOCK_OFFSET, v), "Set RX0_GENLOCK_OFFSET");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.RX0_GENLOCK_OFFSET, v), "Set RX0_GENLOCK_OFFSET");
             }
         }
 
@@ -347,14 +347,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.RX1_GENLOCK_OFFSET, out v), "Get RX1_GENLOCK_OFFSET");
+                VHD.CALL(VHD.VHD_GetKeyerProperty(this.boardHandle, KeyerProperty.RX1_GENLOCK_OFFSET, out v), "Get RX1_GENLOCK_OFFSET");
                 return v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.RX1_GENLOCK_OFFSET, v), "Set RX1_GENLOCK_OFFSET");
+                VHD.CALL(VHD.VHD_SetKeyerProperty(this.boardHandle, KeyerProperty.RX1_GENLOCK_OFFSET, v), "Set RX1_GENLOCK_OFFSET");
             }
         }
 

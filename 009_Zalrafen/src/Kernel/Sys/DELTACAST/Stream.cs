@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 
-using Zalrafen.Kernel.VHD;
+using static Zalrafen.Kernel.Sys.DELTACAST.VHD;
 using Single = System.Single;
 
 namespace Zalrafen.Kernel.Sys.DELTACAST
@@ -43,14 +43,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
                 int v;
                 // The raw int from the library is cast straight to DviMode with no range check, so
                 // an unknown value comes back as an undefined enum member.
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, VHD.DviStreamProperty.MODE, out v), "Get DVI_MODE");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, VHD.DviStreamProperty.MODE, out v), "Get DVI_MODE");
                 return (DviMode)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.MODE, v), "Set DVI_MODE");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.MODE, v), "Set DVI_MODE");
             }
 
         }
@@ -66,16 +66,16 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
                 try
                 {
                     int width, height, refreshRate, interlaced;
-                    VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_WIDTH, out width), "Get DVI_ACTIVE_WIDTH");
+                    VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_WIDTH, out width), "Get DVI_ACTIVE_WIDTH");
                     format.Width = width;
 
-                    VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_HEIGHT, out height), "Get DVI_ACTIVE_HEIGHT");
+                    VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_HEIGHT, out height), "Get DVI_ACTIVE_HEIGHT");
                     format.Height = height;
 
-                    VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, VHD.DviStreamProperty.REFRESH_RATE, out refreshRate), "Get DVI_REFRESH_RATE");
+                    VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, VHD.DviStreamProperty.REFRESH_RATE, out refreshRate), "Get DVI_REFRESH_RATE");
                     format.RefreshRate = refreshRate;
 
-                    VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, VHD.DviStreamProperty.INTERLACED, out interlaced), "Get DVI_INTERLACED");
+                    VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, VHD.DviStreamProperty.INTERLACED, out interlaced), "Get DVI_INTERLACED");
                     format.Interlaced = (interlaced != 0);
                 }
                 catch (Exception ex)
@@ -91,11 +91,11 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 try
                 {
-                    VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_WIDTH, value.Width), "Set DVI_ACTIVE_WIDTH");
-                    VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_HEIGHT, value.Height), "Set DVI_ACTIVE_HEIGHT");
+                    VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_WIDTH, value.Width), "Set DVI_ACTIVE_WIDTH");
+                    VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_HEIGHT, value.Height), "Set DVI_ACTIVE_HEIGHT");
                     // RefreshRate is not written back, so only width, height and interlacing take
                     // effect from the value assigned.
-                    VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.INTERLACED, value.Interlaced ? 1 : 0), "Set DVI_INTERLACED");
+                    VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.INTERLACED, value.Interlaced ? 1 : 0), "Set DVI_INTERLACED");
                 }
                 catch { }
             }
@@ -139,11 +139,11 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
 
                 // The native handle is passed without AddRef on the SafeWaitHandle, so the event
                 // must stay alive for as long as the stream handle is open.
-                VHD.VHD.CALL(VHD.VHD.VHD_OpenStreamHandle(board.Handle, streamType, procMode, IntPtr.Zero, out strmhandle, this.wait.SafeWaitHandle.DangerousGetHandle()), "OpenStream");
+                VHD.CALL(VHD.VHD_OpenStreamHandle(board.Handle, streamType, procMode, IntPtr.Zero, out strmhandle, this.wait.SafeWaitHandle.DangerousGetHandle()), "OpenStream");
             }
             else
             {
-                VHD.VHD.CALL(VHD.VHD.VHD_OpenStreamHandle(board.Handle, streamType, procMode, IntPtr.Zero, out strmhandle, IntPtr.Zero), "OpenStream");
+                VHD.CALL(VHD.VHD_OpenStreamHandle(board.Handle, streamType, procMode, IntPtr.Zero, out strmhandle, IntPtr.Zero), "OpenStream");
             }
         }
 
@@ -163,8 +163,8 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             if (this.strmhandle != IntPtr.Zero)
             {
                 // A stop on an idle stream is still issued. Its error code is discarded.
-                VHD.VHD.VHD_StopStream(this.strmhandle);
-                VHD.VHD.VHD_CloseStreamHandle(this.strmhandle);
+                VHD.VHD_StopStream(this.strmhandle);
+                VHD.VHD_CloseStreamHandle(this.strmhandle);
             }
 
             this.strmhandle = IntPtr.Zero;
@@ -179,7 +179,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             this.CheckDisposed();
             // Every setter that says it must run before start, such as OutputMode, has to be
             // called before this.
-            VHD.VHD.CALL(VHD.VHD.VHD_StartStream(this.strmhandle), "StartStream");
+            VHD.CALL(VHD.VHD_StartStream(this.strmhandle), "StartStream");
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
         public void Stop()
         {
             this.CheckDisposed();
-            VHD.VHD.CALL(VHD.VHD.VHD_StopStream(this.strmhandle), "StopStream");
+            VHD.CALL(VHD.VHD_StopStream(this.strmhandle), "StopStream");
         }
 
         /// <summary>
@@ -200,14 +200,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.TRANSFER_SCHEME, out v), "Get TRANSFER_SCHEME");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.TRANSFER_SCHEME, out v), "Get TRANSFER_SCHEME");
                 return (TransferScheme)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.TRANSFER_SCHEME, v), "Set TRANSFER_SCHEME");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.TRANSFER_SCHEME, v), "Set TRANSFER_SCHEME");
             }
         }
 
@@ -220,14 +220,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFER_DELAY, out v), "Get BUFFER_DELAY");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFER_DELAY, out v), "Get BUFFER_DELAY");
                 return v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFER_DELAY, v), "Set BUFFER_DELAY");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFER_DELAY, v), "Set BUFFER_DELAY");
             }
         }
 
@@ -240,14 +240,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, SdiStreamProperty.VIDEO_STANDARD, out v), "Get VIDEO_STANDARD");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, SdiStreamProperty.VIDEO_STANDARD, out v), "Get VIDEO_STANDARD");
                 return (VideoStandard)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, SdiStreamProperty.VIDEO_STANDARD, v), "Set VIDEO_STANDARD");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, SdiStreamProperty.VIDEO_STANDARD, v), "Set VIDEO_STANDARD");
             }
         }
 
@@ -260,14 +260,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFER_PACKING, out v), "Get VIDEO_PACKING");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFER_PACKING, out v), "Get VIDEO_PACKING");
                 return (VideoPacking)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFER_PACKING, v), "Set VIDEO_PACKING");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFER_PACKING, v), "Set VIDEO_PACKING");
             }
         }
 
@@ -280,14 +280,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFERQUEUE_DEPTH, out v), "Get BUFFER_DEPTH");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFERQUEUE_DEPTH, out v), "Get BUFFER_DEPTH");
                 return v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFERQUEUE_DEPTH, v), "Set BUFFER_DEPTH");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFERQUEUE_DEPTH, v), "Set BUFFER_DEPTH");
             }
         }
 
@@ -300,7 +300,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFERQUEUE_FILLING, out v), "Get BUFFER_FILLING");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFERQUEUE_FILLING, out v), "Get BUFFER_FILLING");
                 return v;
             }
         }
@@ -314,14 +314,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFERQUEUE_PRELOAD, out v), "Get BUFFERQUEUE_PRELOAD");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFERQUEUE_PRELOAD, out v), "Get BUFFERQUEUE_PRELOAD");
                 return v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFERQUEUE_PRELOAD, v), "Set BUFFERQUEUE_PRELOAD");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.BUFFERQUEUE_PRELOAD, v), "Set BUFFERQUEUE_PRELOAD");
             }
         }
 
@@ -336,7 +336,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
                 int v;
                 // This reads the slot count. Whether a slot equals a frame depends on the stream's
                 // processing mode.
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.SLOTS_COUNT, out v), "Get FRAMES_COUNT");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.SLOTS_COUNT, out v), "Get FRAMES_COUNT");
                 return v;
             }
         }
@@ -350,7 +350,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.SLOTS_DROPPED, out v), "Get FRAMES_DROPPED");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.SLOTS_DROPPED, out v), "Get FRAMES_DROPPED");
                 return v;
             }
         }
@@ -364,14 +364,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.FORCE_EXCLUSIVE, out v), "Get FORCE_EXCLUSIVE");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.FORCE_EXCLUSIVE, out v), "Get FORCE_EXCLUSIVE");
                 return (v != 0);
             }
             set
             {
                 this.CheckDisposed();
                 int v = value ? 1 : 0;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.FORCE_EXCLUSIVE, v), "Set FORCE_EXCLUSIVE");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.FORCE_EXCLUSIVE, v), "Set FORCE_EXCLUSIVE");
             }
         }
 
@@ -384,14 +384,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.IO_TIMEOUT, out v), "Get IO_TIMEOUT");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.IO_TIMEOUT, out v), "Get IO_TIMEOUT");
                 return v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.IO_TIMEOUT, v), "Set IO_TIMEOUT");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.IO_TIMEOUT, v), "Set IO_TIMEOUT");
             }
         }
 
@@ -404,14 +404,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, SdiStreamProperty.TX_GENLOCK, out v), "Get TX_GENLOCK");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, SdiStreamProperty.TX_GENLOCK, out v), "Get TX_GENLOCK");
                 return (v != 0);
             }
             set
             {
                 this.CheckDisposed();
                 int v = value ? 1 : 0;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, SdiStreamProperty.TX_GENLOCK, v), "Set TX_GENLOCK");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, SdiStreamProperty.TX_GENLOCK, v), "Set TX_GENLOCK");
             }
         }
 
@@ -424,14 +424,14 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             {
                 this.CheckDisposed();
                 int v;
-                VHD.VHD.CALL(VHD.VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.TX_OUTPUT, out v), "Get TX_OUTPUT");
+                VHD.CALL(VHD.VHD_GetStreamProperty(this.strmhandle, CoreStreamProperty.TX_OUTPUT, out v), "Get TX_OUTPUT");
                 return (OutputMode)v;
             }
             set
             {
                 this.CheckDisposed();
                 int v = (int)value;
-                VHD.VHD.CALL(VHD.VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.TX_OUTPUT, v), "Set TX_OUTPUT");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, CoreStreamProperty.TX_OUTPUT, v), "Set TX_OUTPUT");
             }
         }
 
@@ -447,7 +447,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             // This does not throw on failure. The caller must check err, because a timeout or no
             // available slot comes back as a code rather than an exception. slotHandle is only
             // valid when the call returns true.
-            err = VHD.VHD.VHD_LockSlotHandle(this.strmhandle, out slotHandle);
+            err = VHD.VHD_LockSlotHandle(this.strmhandle, out slotHandle);
 
             return (err == ErrorCode.NOERROR);
         }
@@ -463,7 +463,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
         {
             // Buffer index 0 is always requested, which is the first buffer of the slot. Unlike
             // the other members, this call does not check disposal.
-            ErrorCode err = VHD.VHD.VHD_GetSlotBuffer(slotHandle, 0, out buffer, out size);
+            ErrorCode err = VHD.VHD_GetSlotBuffer(slotHandle, 0, out buffer, out size);
 
             return (err == ErrorCode.NOERROR);
         }
@@ -477,7 +477,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             this.CheckDisposed();
             // Each slot that was locked must be unlocked exactly once, or the queue runs out of
             // slots to recycle.
-            VHD.VHD.CALL(VHD.VHD.VHD_UnlockSlotHandle(slotHandle), "UnlockSlot");
+            VHD.CALL(VHD.VHD_UnlockSlotHandle(slotHandle), "UnlockSlot");
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
         {
             this.CheckDisposed();
             uint timestamp;
-            VHD.VHD.CALL(VHD.VHD.VHD_GetSlotTimestamp(slotHandle, out timestamp), "GetSlotTimestamp");
+            VHD.CALL(VHD.VHD_GetSlotTimestamp(slotHandle, out timestamp), "GetSlotTimestamp");
             return timestamp;
         }
 
@@ -502,7 +502,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
         {
             // audioInfo is passed by ref so the library can fill in its buffer sizes and pointers
             // in place. The caller must set up the buffers before the call.
-            VHD.VHD.CALL(VHD.VHD.VHD_SlotExtractAudio(slotHandle, ref audioInfo), "SlotExtractAudio");
+            VHD.CALL(VHD.VHD_SlotExtractAudio(slotHandle, ref audioInfo), "SlotExtractAudio");
         }
 
         /// <summary>
@@ -515,13 +515,13 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
         {
             // A too-small buffer can be tolerated because the library skips that audio block
             // instead of writing past the buffer end. Every other error still throws through CALL.
-            ErrorCode err = VHD.VHD.VHD_SlotEmbedAudio(slotHandle, ref audioInfo);
+            ErrorCode err = VHD.VHD_SlotEmbedAudio(slotHandle, ref audioInfo);
 
             // If the buffer passed to the function is too small, the audio block is skipped.
             // So we don't need some of the related audio blocks when this method failed.
             if (err == ErrorCode.BUFFERTOOSMALL && ignoreBufferTooSmall)
                 return;
-            VHD.VHD.CALL(err, "SlotEmbedAudio");
+            VHD.CALL(err, "SlotEmbedAudio");
         }
 
         /// <summary>
@@ -532,7 +532,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
         /// <returns>The size of the audio block in number of samples per channel</returns>
         public static int GetAudioBlockSize(AudioFormat format, AudioMode mode)
         {
-            return VHD.VHD.VHD_GetBlockSize(format, mode);
+            return VHD.VHD_GetBlockSize(format, mode);
         }
 
         /// <summary>
@@ -547,7 +547,7 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
         {
             // The sample count can differ from frame to frame, for example at a 1001 clock, so
             // frameNumber must count from 0 on the first frame captured.
-            return VHD.VHD.VHD_GetNbSamples(videoStd, clock1001 ? 1 : 0, samplingRate, frameNumber);
+            return VHD.VHD_GetNbSamples(videoStd, clock1001 ? 1 : 0, samplingRate, frameNumber);
         }
         #endregion
     }
