@@ -38,7 +38,7 @@ namespace Zalrafen.Kernel.IO
         protected override bool ExistsCore(Uri uri) => false;
         protected override Stream GetReadStreamCore(Uri uri) { throw new FileNotFoundException("Not available without the machine service", uri.ToString()); }
         protected override Stream GetWriteStreamCore(Uri uri) { throw new IOException("Not available without the machine service: " + uri); }
-        protected override string GetLocalFSPathCore(Uri uri, out long offset, out long length, bool keepFileExtension, bool isDirectory)
+        protected override string GetLocalFSPathCore(Uri uri, out long offset, out long length, KeepFilename keepFilename, bool isDirectory)
         {
             offset = 0; length = 0;
             return null;
@@ -46,7 +46,7 @@ namespace Zalrafen.Kernel.IO
         protected override void WatchCore(Uri uri, IWatchNotify notify, object stateObject) { }
         protected override void UnwatchCore(Uri uri, IWatchNotify notify, object stateObject) { }
         protected override long GetSizeCore(Uri uri, bool queryExtern) => -1;
-        protected override Uri[] GetEntriesCore(ZalrafenUri pattern) => new Uri[0];
+        protected override Uri[] GetEntriesCore(Uri pattern) => new Uri[0];
         public override void PurgeWatches() { }
     }
 

@@ -43,16 +43,12 @@ namespace Zalrafen.Kernel.IO
 		protected override bool ExistsCore(Uri uri) => projectManager.Exists(ToProject(uri));
 		protected override Stream GetReadStreamCore(Uri uri) => projectManager.GetReadStream(ToProject(uri));
 		protected override Stream GetWriteStreamCore(Uri uri) => projectManager.GetWriteStream(ToProject(uri));
-		protected override string GetLocalFSPathCore(Uri uri, out long offset, out long length, bool keepFileExtension, bool isDirectory)
-			=> projectManager.GetLocalFSPath(ToProject(uri), out offset, out length, keepFileExtension, isDirectory);
+		protected override string GetLocalFSPathCore(Uri uri, out long offset, out long length, KeepFilename keepFilename, bool isDirectory)
+			=> projectManager.GetLocalFSPath(ToProject(uri), out offset, out length, keepFilename, isDirectory);
 		protected override void WatchCore(Uri uri, IWatchNotify notify, object stateObject) => projectManager.Watch(ToProject(uri), notify, stateObject);
 		protected override void UnwatchCore(Uri uri, IWatchNotify notify, object stateObject) => projectManager.Unwatch(ToProject(uri), notify, stateObject);
 		protected override long GetSizeCore(Uri uri, bool queryExtern) => projectManager.GetSize(ToProject(uri), queryExtern);
-		protected override Uri[] GetEntriesCore(ZalrafenUri pattern)
-		{
-			var projectPattern = ZalrafenUri.FromString(ToProject(pattern).ToString());
-			return projectPattern == null ? new Uri[0] : projectManager.GetEntries(projectPattern).Select(ToAsset).ToArray();
-		}
+		protected override Uri[] GetEntriesCore(Uri pattern) => projectManager.GetEntries(ToProject(pattern)).Select(ToAsset).ToArray();
 		public override void PurgeWatches() { }
 	}
 }

@@ -23,25 +23,6 @@ namespace Zalrafen.Remoting4
 	}
 }
 
-namespace Zalrafen.Remoting4.Templates
-{
-	/// <summary>Where a remoting server resolves a template uri.</summary>
-	public class ResolveUriEventArgs : System.EventArgs
-	{
-		public ResolveUriEventArgs(System.Uri absoluteUri, bool deep)
-		{
-			AbsoluteUri = absoluteUri;
-			Deep = deep;
-		}
-
-		public System.Uri AbsoluteUri { get; }
-		/// <summary>Search the sub-hosts too.</summary>
-		public bool Deep { get; }
-		/// <summary>Set by the handler that found the template.</summary>
-		public Template Template { get; set; }
-	}
-}
-
 namespace System
 {
 	public static class StringUTF8Ex

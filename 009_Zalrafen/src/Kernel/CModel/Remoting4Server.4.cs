@@ -429,7 +429,7 @@ namespace Zalrafen.Kernel.CModel
 			{
 				return Request_IID_SceneModel_Base(request, (_request, sm) =>
 				{
-					return CreateSceneModelResponse(_request.ID, _request.IID, System.Xaml.XamlServices.Save(sm));
+					return CreateSceneModelResponse(_request.ID, _request.IID, System.Windows.Markup.XamlWriter.Save(sm));
 				});
 			}
 

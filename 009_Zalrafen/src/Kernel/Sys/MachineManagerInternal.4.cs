@@ -334,7 +334,7 @@ namespace Zalrafen.Kernel.Sys
 				var dm = GetRemoteDataModel();
 				using (System.IO.StringWriter sw = new System.IO.StringWriter())
 				{
-					using (var xw = System.Xml.XmlWriter.Create(sw, new System.Xml.XmlWriterSettings { Indent = true })) System.Xaml.XamlServices.Save(xw, dm);
+					System.Windows.Markup.XamlWriter.Save(dm, System.Xml.XmlWriter.Create(sw, new System.Xml.XmlWriterSettings { Indent = true }));
 					return sw.ToString();
 				}
 			}

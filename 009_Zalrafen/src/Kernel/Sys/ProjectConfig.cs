@@ -11,6 +11,7 @@ using Zalrafen.Kernel.Gfx;
 using System.Xml.Linq;
 using System.Xml;
 using System.Runtime.Serialization;
+using System.Windows.Markup;
 using Zalrafen.Fonts;
 
 namespace Zalrafen.Kernel.Sys
@@ -656,7 +657,7 @@ namespace Zalrafen.Kernel.Sys
                 try
                 {
                     string xamlText = reader.ReadInnerXml();
-                    this.projectDataModel = (Zalrafen.Remoting4.SceneModel.DataModel)System.Xaml.XamlServices.Load(XmlReader.Create(new StringReader(xamlText)));
+                    this.projectDataModel = (Zalrafen.Remoting4.SceneModel.DataModel)XamlReader.Load(XmlReader.Create(new StringReader(xamlText)));
                 }
                 catch (Exception ex)
                 {
@@ -666,7 +667,7 @@ namespace Zalrafen.Kernel.Sys
 
             public void WriteXml(XmlWriter writer)
             {
-                System.Xaml.XamlServices.Save(writer, this.projectDataModel);
+                XamlWriter.Save(this.projectDataModel, writer);
             }
         }
 

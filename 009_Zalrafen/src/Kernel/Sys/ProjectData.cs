@@ -57,7 +57,7 @@ namespace Zalrafen.Kernel.Sys
                     {
                         using (var sw = new System.IO.StringWriter())
                         {
-                            System.Xaml.XamlServices.Save(sw, this.dataModel);
+                            System.Windows.Markup.XamlWriter.Save(this.dataModel, sw);
                             this.dataModelXml = sw.ToString();
                         }
                     }

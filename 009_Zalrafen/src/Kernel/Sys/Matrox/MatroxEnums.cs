@@ -30,6 +30,8 @@ namespace Zalrafen.Kernel.Sys.Matrox
 		BackToBackFieldsInAFrame = 5,
 		/// <summary>Both fields held in one frame buffer.</summary>
 		FirstAndSecondField = InterlacedFieldsInAFrame,
+		/// <summary>No field asked for.</summary>
+		Unknown = Invalid,
 	}
 
 	public enum ScanMode
