@@ -34,9 +34,14 @@ namespace Zalrafen.Kernel.Gfx
 	/// </summary>
 	public class DevCfg : CFG_Base
 	{
+		/// <summary>False for a configuration that was never set up.</summary>
+		public bool Valid { get; set; } = true;
 		public int Adapter { get; set; } = -1;
 		public int SizeWidth { get; set; } = 1920;
 		public int SizeHeight { get; set; } = 1080;
+		/// <summary>Size of the preview a board's output shows; 0 for none.</summary>
+		public int PreviewWidth { get; set; }
+		public int PreviewHeight { get; set; }
 		public DevCfgSizeModes SizeModeWindowed { get; set; } = DevCfgSizeModes.Resizable | DevCfgSizeModes.KeepAspect;
 		public DevCfgSizeModes SizeModeFullscreen { get; set; } = DevCfgSizeModes.Resizable | DevCfgSizeModes.KeepAspect;
 		public DevCfgPlacement Placement { get; set; } = DevCfgPlacement.MiddleCenter;
@@ -69,7 +74,8 @@ namespace Zalrafen.Kernel.Gfx
 		public void Override(DevCfg src, DevCfgField fields)
 		{
 			if ((fields & DevCfgField.Adapter) != 0) Adapter = src.Adapter;
-			if ((fields & DevCfgField.Size) != 0) { SizeWidth = src.SizeWidth; SizeHeight = src.SizeHeight; }
+			if ((fields & DevCfgField.Size) != 0) { SizeWidth = src.SizeWidth; SizeHeight = src.SizeHeight; PreviewWidth = src.PreviewWidth; PreviewHeight = src.PreviewHeight; }
+			if (fields == DevCfgField.ALL) Valid = src.Valid;
 			if ((fields & DevCfgField.SizeModeWin) != 0) SizeModeWindowed = src.SizeModeWindowed;
 			if ((fields & DevCfgField.SizeModeFS) != 0) SizeModeFullscreen = src.SizeModeFullscreen;
 			if ((fields & DevCfgField.Placement) != 0) Placement = src.Placement;
