@@ -268,7 +268,7 @@ namespace Zalrafen.Fonts
 						countGlyphs *= 2u;
 					}
 
-					renderer.Progress = new ProgressItem("Creating Mesh Font", ProgressType.Percentage, (int)countGlyphs);
+					renderer.Progress = new ProgressItem("Creating Mesh Font", Zalrafen.Kernel.ProgressType.Percentage, (int)countGlyphs);
 					isProgressItemAddet = true;
 				}
 				else
@@ -507,7 +507,7 @@ namespace Zalrafen.Fonts
 			{
 				if (renderer.Progress == null)
 				{
-					renderer.Progress = new ProgressItem("Loading Font", ProgressType.Percentage, meshCount);
+					renderer.Progress = new ProgressItem("Loading Font", Zalrafen.Kernel.ProgressType.Percentage, meshCount);
 					isProgressItemAdded = true;
 				}
 				else

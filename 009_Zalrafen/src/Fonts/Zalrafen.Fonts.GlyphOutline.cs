@@ -170,7 +170,7 @@ namespace Zalrafen.Fonts
 				}
 				else if (renderer != null)
 				{
-					renderer.Progress = new ProgressItem("Extracting Glyph polygons", ProgressType.Percentage, tempCount);
+					renderer.Progress = new ProgressItem("Extracting Glyph polygons", Zalrafen.Kernel.ProgressType.Percentage, tempCount);
 					ownProgress = true;
 				}
 

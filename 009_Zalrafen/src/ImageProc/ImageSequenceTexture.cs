@@ -28,6 +28,7 @@ using Zalrafen.Kernel.Tools;
 using PixelFormat = Zalrafen.Kernel.Engine.PixelFormat;
 using Zalrafen.Core;
 using IO = Zalrafen.Kernel.IO;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.ImageProc
 {

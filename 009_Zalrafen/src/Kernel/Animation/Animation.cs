@@ -15,6 +15,7 @@ using Zalrafen.Remoting4.Templates;
 using System.IO;
 using System.Drawing.Imaging;
 using System.Linq;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Kernel.Animation
 {

@@ -405,7 +405,7 @@ namespace Zalrafen.Kernel.Animation
         {
             // Forward play on the same slice, with no SetValue since the last call, replays every
             // keyframe crossed since the last position.
-            if (mode == AnimateMode.Forward
+            if (mode == AnimateMode.Play
             && !evChannel.ValueSetBySetValue && evChannel.lastAnimatedSlice == slice)
             {
                 FireSkippedEvents(position);

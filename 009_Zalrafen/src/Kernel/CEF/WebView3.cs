@@ -912,7 +912,7 @@ namespace Zalrafen.Kernel.CEF
             }
         }
 
-        public void InjectTouch(int id, bool changed, float pressure, float x, float y, bool cancelled)
+        public void InjectTouch(int id, bool changed, float pressure, float x, float y, bool cancelled = false)
         {
             var e = new CfxTouchEvent
             {

@@ -506,6 +506,14 @@ namespace Zalrafen.Kernel.CModel
 		Image GetClassIcon(System.Type type, int index);
 	}
 
+	public static class ClassIconProviderExtensions
+	{
+		public static Image GetClassIcon<T>(this IClassIconProvider provider)
+		{
+			return provider.GetClassIcon(typeof(T));
+		}
+	}
+
 	public interface IInstanceIcon
 	{
 		Image Icon { get; }

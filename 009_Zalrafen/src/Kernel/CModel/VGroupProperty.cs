@@ -182,7 +182,7 @@ namespace Zalrafen.Kernel.CModel
         /// applies the preset. When migration is requested, the old group's data is captured first,
         /// before any dispose. A null type invalidates the PG group instead.
         /// </summary>
-        public PropertyGroup SelectPreset(Type type, PropertyGroupPreset preset = null, MigrationData migrateData = MigrationData.None)
+        public PropertyGroup SelectPreset(Type type, PropertyGroupPreset preset = null, MigrationData migrationData = MigrationData.None)
         {
             T old = Value;
             IDisposable defDel = null;
@@ -190,7 +190,7 @@ namespace Zalrafen.Kernel.CModel
             {
                 // When bindings are migrated, channel removal is deferred until the finally block,
                 // so bindings survive the swap.
-                if (migrateData.HasFlag(MigrationData.BindingsIn))
+                if (migrationData.HasFlag(MigrationData.BindingsIn))
                     defDel = Zalrafen.Kernel.Animation.AnimationChannelRemover.DeferredRemoval(false);
 
                 PropertyGroup curPG = null;
@@ -199,7 +199,7 @@ namespace Zalrafen.Kernel.CModel
                 if (this._value != null)
                 {
                     curPG = (PropertyGroup)this._value;
-                    if (migrateData != MigrationData.None)
+                    if (migrationData != MigrationData.None)
                         migrate = JsonSelection.Create(curPG, MigrationData.All);
 
                     if (this._value.GetType() != type)
@@ -219,10 +219,10 @@ namespace Zalrafen.Kernel.CModel
                             using (var issues = new JsonSelection.MigrationIssues(null))
                             {
                                 if (preset != null)
-                                    preset = preset.WithPreAction(pg => { migrate?.Migrate(pg, migrateData, issues); });
+                                    preset = preset.WithPreAction(pg => { migrate?.Migrate(pg, migrationData, issues); });
                                 _value = (T)Activator.CreateInstance(type, this, preset);
                                 if (preset == null)
-                                    migrate?.Migrate(_value, migrateData, issues);
+                                    migrate?.Migrate(_value, migrationData, issues);
                             }
                             newPG = true;
                         }

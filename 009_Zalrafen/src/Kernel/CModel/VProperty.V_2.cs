@@ -14,7 +14,7 @@ namespace Zalrafen.Kernel.CModel
 
         public VInt32() { }
 
-        public VInt32(Zalrafen.Kernel.CModel.BGroup bGroup, VComponent owner, int initialValue)
+        public VInt32(Zalrafen.Kernel.CModel.BGroup bGroup, VComponent owner, int initialValue = 0)
             : base(bGroup, (Zalrafen.Kernel.CModel.IVComponent)owner)
         {
             this._value = initialValue; 

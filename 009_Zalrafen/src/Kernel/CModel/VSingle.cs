@@ -146,7 +146,7 @@ namespace Zalrafen.Kernel.CModel
 
         #region init
 
-        public VSingle(Zalrafen.Kernel.CModel.BGroup bGroup, VComponent owner, float initialValue)
+        public VSingle(Zalrafen.Kernel.CModel.BGroup bGroup, VComponent owner, float initialValue = 0f)
             : base(bGroup, (Zalrafen.Kernel.CModel.IVComponent)owner)
         {
             this._value = initialValue; 

@@ -13,6 +13,7 @@ namespace Zalrafen.Kernel.Engine
         public ShaderVariant Shader;
         public StateVariant State;
         public ShadowHandle Shadow;
+        public ExtraFlags Flags;
     }
 
     public partial struct ShadowPara

@@ -86,6 +86,15 @@ namespace Zalrafen.Kernel.Engine
                 throw new InvalidOperationException("No geometry to load: " + Handle);
         }
 
+        /// <summary>As BeginLoad, the buffers handed out as pointers of the vertex and index types.</summary>
+        public void BeginLoad<TV, TI>(ref GeometryPara para, out TV* vertices, out TI* indices, out GeometrySubset* subsets) where TV : unmanaged where TI : unmanaged
+        {
+            void* v = null, i = null;
+            GeometrySubset* s = null;
+            BeginLoad(ref para, &v, &i, &s);
+            vertices = (TV*)v; indices = (TI*)i; subsets = s;
+        }
+
         /// <summary>Finishes a load; -1 keeps the counts given to BeginLoad.</summary>
         public void EndLoad(int vertexCount = -1, int indexCount = -1, int subsetCount = -1) { EngineApi.EndLoadGeometry(this); }
 

@@ -32,6 +32,7 @@ namespace Zalrafen.Kernel.Engine
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(ref Slim.Color4 c) { x = c.Red; y = c.Green; z = c.Blue; }
+        public Vector3(ref Slim.Color3 c) { x = c.Red; y = c.Green; z = c.Blue; }
 
         public float X { get { return x; } set { x = value; } }
         public float Y { get { return y; } set { y = value; } }
@@ -170,6 +171,7 @@ namespace Zalrafen.Kernel.Engine
             i = new Vector4(1, 0, 0, 0), j = new Vector4(0, 1, 0, 0), k = new Vector4(0, 0, 1, 0), l = new Vector4(0, 0, 0, 1)
         };
 
+        public static Matrix44 FromSlim(Slim.Matrix m) { return FromSlim(ref m); }
         public static Matrix44 FromSlim(ref Slim.Matrix m)
         {
             return new Matrix44
@@ -271,6 +273,7 @@ namespace Zalrafen.Kernel.Engine
         public Matrix44A(ref Matrix44 m) { this = m; }
 
         /// <summary>Takes the affine part of a SlimDX matrix; the fourth column is dropped.</summary>
+        public static Matrix44A FromSlim(Slim.Matrix m) { return FromSlim(ref m); }
         public static Matrix44A FromSlim(ref Slim.Matrix m)
         {
             return new Matrix44A

@@ -342,7 +342,6 @@ namespace Zalrafen.Kernel.Engine
         public Matrix44A MirrorMatrix;
         public Matrix44A OverrideWs2Cs;
         public Matrix44 OverrideCs2Ss;
-        public int Flags;
     }
 
     /// <summary>A replay of the recorded scene into a target (mirrors, cubemaps, shadows, effect layers).</summary>

@@ -66,9 +66,9 @@ namespace Zalrafen.Kernel.Gfx
           st.AmbientColor = AmbientColor;
         if( ShadeMode != ShadeMode.Unspecified )
           st.ShadeMode = ShadeMode;
-        if( NormalizeNormals != YesNo.Unspecified )
+        if( NormalizeNormals != YesNo.Inherit )
           st.NormalizeNormals = NormalizeNormals == YesNo.Yes;
-        if( Dithering != YesNo.Unspecified )
+        if( Dithering != YesNo.Inherit )
           st.Dithering = Dithering == YesNo.Yes;
         return st;
       }
@@ -82,9 +82,9 @@ namespace Zalrafen.Kernel.Gfx
         State st = prev;
         if( ShadeMode != ShadeMode.Unspecified )
           st.ShadeMode = ShadeMode;
-        if( NormalizeNormals != YesNo.Unspecified )
+        if( NormalizeNormals != YesNo.Inherit )
           st.NormalizeNormals = NormalizeNormals == YesNo.Yes;
-        if( Dithering != YesNo.Unspecified )
+        if( Dithering != YesNo.Inherit )
           st.Dithering = Dithering == YesNo.Yes;
         st.SpecularEnable = SpecularEnable;
         return st;

@@ -87,9 +87,9 @@ namespace Zalrafen.Kernel.Gfx
           st.CullMode = CullMode;
         if( FillMode != FillMode.Unspecified )
           st.FillMode = FillMode;
-        if( LineAntiAlias != YesNo.Unspecified )
+        if( LineAntiAlias != YesNo.Inherit )
           st.AntiAliasedLineEnable = LineAntiAlias == YesNo.Yes;
-        if( LastPixel != YesNo.Unspecified )
+        if( LastPixel != YesNo.Inherit )
           st.LastPixel = LastPixel == YesNo.Yes;
         return st;
       }

@@ -68,7 +68,7 @@ namespace Zalrafen.Kernel.Gfx
 		}
 
 		/// <summary>
-		/// One-sided setup based on the current top state. YesNo.None and the None ops or function
+		/// One-sided setup based on the current top state. YesNo.Inherit and the None ops or function
 		/// keep the previous value. Mask, WriteMask and Reference have no such sentinel and are
 		/// always replaced, and TwoSided is always cleared.
 		/// </summary>
@@ -78,7 +78,7 @@ namespace Zalrafen.Kernel.Gfx
 		}
 
 		/// <summary>
-		/// Same as the one-sided form, except TwoSided also honours YesNo.None and the four CCW
+		/// Same as the one-sided form, except TwoSided also honours YesNo.Inherit and the four CCW
 		/// settings are merged the same way.
 		/// </summary>
 		public void Setup (YesNo Enabled, YesNo TwoSided,  int Mask, int WriteMask, int Reference, Kernel.Engine.StencilOp Pass, Kernel.Engine.StencilOp Fail, Kernel.Engine.StencilOp ZFail, Kernel.Engine.CompareFunc Function, 							   Kernel.Engine.StencilOp CCW_Pass, Kernel.Engine.StencilOp CCW_Fail, Kernel.Engine.StencilOp CCW_ZFail, Kernel.Engine.CompareFunc CCW_Function)
@@ -190,7 +190,7 @@ namespace Zalrafen.Kernel.Gfx
 			{
 				var cur = prev;
 
-				if (Enabled != YesNo.None)
+				if (Enabled != YesNo.Inherit)
 					cur.Enabled = Enabled == YesNo.Yes;
 
 				cur.TwoSided    =   false;
@@ -216,9 +216,9 @@ namespace Zalrafen.Kernel.Gfx
 			{
 				var cur = prev;
 
-				if (Enabled != YesNo.None)
+				if (Enabled != YesNo.Inherit)
 					cur.Enabled     =   Enabled == YesNo.Yes;
-				if (TwoSided != YesNo.None)
+				if (TwoSided != YesNo.Inherit)
 					cur.TwoSided    =   TwoSided == YesNo.Yes;
 
 				cur.Mask        =   Mask;
@@ -251,7 +251,7 @@ namespace Zalrafen.Kernel.Gfx
 			{
 				var cur = prev;
 
-				if (Enabled != YesNo.None)
+				if (Enabled != YesNo.Inherit)
 					cur.Enabled     =   Enabled == YesNo.Yes;
 
 				return cur;

@@ -102,8 +102,8 @@ namespace Zalrafen.Kernel.Gfx
             {
                 // State is a struct, so b is a copy and the state on the stack is never modified.
                 VS b = prev;
-                if (Enabled != YesNo.Unchanged) b.Enabled = Enabled == YesNo.Yes;
-                if (Write != YesNo.Unchanged) b.Write = Write == YesNo.Yes;
+                if (Enabled != YesNo.Inherit) b.Enabled = Enabled == YesNo.Yes;
+                if (Write != YesNo.Inherit) b.Write = Write == YesNo.Yes;
                 return b;
             }
 
@@ -113,9 +113,9 @@ namespace Zalrafen.Kernel.Gfx
                                       bool InheritBias, float Bias, float SlopeBias)
             {
                 VS b = prev;
-                if (Enabled != YesNo.Unchanged)
+                if (Enabled != YesNo.Inherit)
                     b.Enabled = Enabled == YesNo.Yes;
-                if (Write != YesNo.Unchanged)
+                if (Write != YesNo.Inherit)
                     b.Write = Write == YesNo.Yes;
                 if (Function != Engine.CompareFunc.Unchanged)
                     b.Function = Function;
@@ -133,7 +133,7 @@ namespace Zalrafen.Kernel.Gfx
                                              YesNo Enabled)
             {
                 VS b = prev;
-                if (Enabled != YesNo.Unchanged)
+                if (Enabled != YesNo.Inherit)
                     b.Enabled = Enabled == YesNo.Yes;
                 return b;
             }
@@ -150,7 +150,7 @@ namespace Zalrafen.Kernel.Gfx
                                           YesNo Write)
             {
                 VS b = prev;
-                if (Write != YesNo.Unchanged)
+                if (Write != YesNo.Inherit)
                     b.Write = Write == YesNo.Yes;
                 return b;
             }

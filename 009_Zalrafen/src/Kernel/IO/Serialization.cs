@@ -179,6 +179,8 @@ namespace Zalrafen.Kernel.IO
 		Version DeserializedAssemblyVersion();
 		/// <summary>The type named in the stream when it was read as another (newer) type.</summary>
 		bool TryGetOriginalType(out Type originalType);
+		/// <summary>The name of the type written in the stream, for types that no longer exist.</summary>
+		bool TryGetOriginalType(out string originalTypeName);
 		/// <summary>Maps a data binding tag of an older stream to the current one.</summary>
 		string TranslateDataBindingTag(string tag);
 	}

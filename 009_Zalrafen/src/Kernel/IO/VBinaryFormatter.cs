@@ -856,6 +856,14 @@ namespace Zalrafen.Kernel.IO
 				return false;
 			}
 
+			public bool TryGetOriginalType(out string originalTypeName)
+			{
+				Type t;
+				bool found = TryGetOriginalType(out t);
+				originalTypeName = t?.FullName;
+				return found;
+			}
+
 			public string TranslateDataBindingTag(string tag) { return tag; }
 		}
 

@@ -249,13 +249,11 @@ namespace Zalrafen.Kernel.Input
 			return deviceID.ToString(CultureInfo.InvariantCulture) + ":" + touchID;
 		}
 
-		public static int MarkerIDFromComplexID(string complexID)
+		public static string MarkerIDFromComplexID(string complexID)
 		{
-			int id;
 			if(complexID == null)
-				return -1;
-			string s = complexID.Substring(complexID.LastIndexOf(':') + 1);
-			return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out id) ? id : -1;
+				return null;
+			return complexID.Substring(complexID.LastIndexOf(':') + 1);
 		}
 
 		public override void BeginFrame()

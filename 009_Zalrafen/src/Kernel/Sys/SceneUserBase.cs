@@ -1890,10 +1890,10 @@ namespace Zalrafen.Kernel.Sys
                 ResampleMethod resampleMethod = ResampleMethod.LinearInterpolation;
                 switch (filter)
                 {
-				  case Filter.Bilinear:
+				  case Filter.Low:
                     resampleMethod = ResampleMethod.BilinearInterpolation;
                     break;
-                  case Filter.HighQualityBicubic:
+                  case Filter.High:
                     resampleMethod = ResampleMethod.HighQualityBicubic;
                     break;
                 }

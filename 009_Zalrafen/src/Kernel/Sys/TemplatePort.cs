@@ -4,7 +4,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Scene;
-using Zalrafen.Kernel.Sys.MetaData;
+using MetaData = Zalrafen.Kernel.MetaData;
 using Zalrafen.Remoting4;
 using Zalrafen.Remoting4.Templates;
 

@@ -50,6 +50,10 @@ namespace Zalrafen.Kernel.Nodes.Material
 
     [GroupFlags(1 << 2, false, DisplayName = "Improve transparency")]
     ImproveTransparency = 1 << 2,
+
+    /// <summary>The older name of ImproveTransparency (a mesh's "IT" flag).</summary>
+    [Browsable(false)]
+    Transparent = ImproveTransparency,
   }
 
   /// <summary>
