@@ -691,6 +691,22 @@ namespace Zalrafen.Kernel.CEF
             }
         }
 
+        /// <summary>
+        /// Copies the browser's last painted frame (the shared texture) into the node's texture.
+        /// A paint marks two frames to copy; nothing is copied before the browser painted.
+        /// </summary>
+        public void Render(VResTexture target, VDevice device)
+        {
+            var dst = target?.Texture;
+            if (dst == null || dirty <= 0) return;
+            lock (TextureLock)
+            {
+                if (SharedTex.IsNull) return;
+                Zalrafen.Kernel.Engine.EngineApi.StretchRect(SharedTex, dst.Handle);
+                dirty--;
+            }
+        }
+
         public void GetStatus(ref ViewStatus stat)
         {
             lock (ApiLock)
