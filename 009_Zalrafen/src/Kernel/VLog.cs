@@ -570,6 +570,15 @@ namespace Zalrafen.Kernel
 		/// <summary>An error of a component without a popup.</summary>
 		public static void Error(IVComponent component, string message) { Error(component, message, VPopup.Never); }
 
+		/// <summary>An error with its exception, without a popup.</summary>
+		public static void Error(string module, string message, Exception ex) { Error(module, message, ex, VPopup.Never); }
+
+		/// <summary>An error of a component with its exception, without a popup.</summary>
+		public static void Error(IVComponent component, string message, Exception ex) { Error(component, message, ex, VPopup.Never); }
+
+		/// <summary>A warning with its exception, without a popup.</summary>
+		public static void Warning(string module, string message, Exception ex) { Warning(module, message, ex, VPopup.Never); }
+
 		/// <summary>The parts of the kernel whose assertions are logged.</summary>
 		public enum DebugChannel
 		{

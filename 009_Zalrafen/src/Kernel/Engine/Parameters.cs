@@ -265,9 +265,11 @@ namespace Zalrafen.Kernel.Engine
     [StructLayout(LayoutKind.Sequential)]
     public partial struct MultiDrawBatch
     {
-        public GeometryHandle GeometryHandle;
+        /// <summary>The geometry's engine handle (GeometryHandle.Handle).</summary>
+        public uint GeometryHandle;
         public int FirstSubset, FirstInstance, Count;
-        public int Texture;
+        /// <summary>The texture's engine handle (TextureHandle.Handle), 0 for none.</summary>
+        public uint Texture;
     }
 
     /// <summary>Many draws of instanced geometry in one call.</summary>
