@@ -249,6 +249,7 @@ namespace Zalrafen.Kernel.Input
 			return deviceID.ToString(CultureInfo.InvariantCulture) + ":" + touchID;
 		}
 
+		/// <summary> The touch ID part of a complex ID: a marker's ID, compared with the MarkerID the user entered. </summary>
 		public static string MarkerIDFromComplexID(string complexID)
 		{
 			if(complexID == null)
