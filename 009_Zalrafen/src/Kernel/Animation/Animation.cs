@@ -16,7 +16,6 @@ using Zalrafen.Remoting4.Templates;
 using System.IO;
 using System.Drawing.Imaging;
 using System.Linq;
-using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Kernel.Animation
 {

@@ -13,7 +13,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Basics;
 using Zalrafen.Remoting4;
-using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Kernel.Layers {
   [JuicyObjectAttribute(typeof(BaseLayer), "Nodes", "Layers")]

@@ -12,7 +12,6 @@ using Zalrafen.Kernel.Nodes;
 using Zalrafen.Kernel.Nodes.Material;
 using Zalrafen.Kernel.Properties;
 using Zalrafen.Kernel.Sys;
-using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Kernel.Layers
 {
