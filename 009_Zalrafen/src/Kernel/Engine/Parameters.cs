@@ -265,9 +265,11 @@ namespace Zalrafen.Kernel.Engine
     [StructLayout(LayoutKind.Sequential)]
     public partial struct MultiDrawBatch
     {
-        public GeometryHandle GeometryHandle;
+        /// <summary>The geometry's engine handle (GeometryHandle.Handle).</summary>
+        public uint GeometryHandle;
         public int FirstSubset, FirstInstance, Count;
-        public int Texture;
+        /// <summary>The texture's engine handle (TextureHandle.Handle), 0 for none.</summary>
+        public uint Texture;
     }
 
     /// <summary>Many draws of instanced geometry in one call.</summary>
@@ -344,7 +346,6 @@ namespace Zalrafen.Kernel.Engine
         public Matrix44A MirrorMatrix;
         public Matrix44A OverrideWs2Cs;
         public Matrix44 OverrideCs2Ss;
-        public int Flags;
     }
 
     /// <summary>A replay of the recorded scene into a target (mirrors, cubemaps, shadows, effect layers).</summary>
