@@ -407,7 +407,7 @@ namespace Zalrafen.Kernel
 		/// <param name="message">Message</param>
 		/// <param name="ex">Exception</param>
 		/// <param name="popup"></param>
-		public static void Error(string module, string message, Exception ex, VPopup popup) {
+		public static void Error(string module, string message, Exception ex, VPopup popup = VPopup.Never) {
 
 			Write(VLevel.Error, string.Format("{0} {1} {2}", module, message, GetExceptionMessages(ex)));
 
@@ -455,7 +455,7 @@ namespace Zalrafen.Kernel
 		/// <param name="message">Message</param>
 		/// <param name="ex">Exception</param>
 		/// <param name="popup"></param>
-		public static void Error(IVComponent component, string message, Exception ex, VPopup popup) {
+		public static void Error(IVComponent component, string message, Exception ex, VPopup popup = VPopup.Never) {
 			Guid id;
 			string module = VLog.GetModule(component, out id);
 
@@ -487,7 +487,7 @@ namespace Zalrafen.Kernel
 		/// <param name="message">Message</param>
 		/// <param name="ex">Exception</param>
 		/// <param name="popup"></param>
-		public static void Warning(string module, string message, Exception ex, VPopup popup) {
+		public static void Warning(string module, string message, Exception ex, VPopup popup = VPopup.Never) {
 			Write(VLevel.Warning, string.Format("{0} {1} {2}", module, message, GetExceptionMessages(ex)));
 
 			bool hasPopup = Popup(VLevel.Warning, module, message, ex, popup);

@@ -25,5 +25,6 @@ namespace Zalrafen.Kernel.CModel
 	{
 		bool Available { get; }
 		bool ShowThumbnailArea { get; set; }
+		RelativeRectangle ThumbnailArea { get; }
 	}
 }

@@ -36,6 +36,18 @@ namespace Zalrafen.Kernel.CModel
             get { return Name; }
         }
 
+        /// <summary>The node's name in the toolbox (its metadata's toolbox entry), else its type's name.</summary>
+        public string ToolboxName
+        {
+            get
+            {
+                Kernel.MetaData.MetaDataItem md;
+                if (Kernel.MetaData.MetaDataManager.TryGetMetaData(this, out md) && md.Toolbox != null && !string.IsNullOrEmpty(md.Toolbox.Name))
+                    return md.Toolbox.Name;
+                return GetType().Name;
+            }
+        }
+
         /// <summary>Bindings take values from this node.</summary>
         public bool HasAnyTargetBindings
         {

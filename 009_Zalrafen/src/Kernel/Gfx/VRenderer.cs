@@ -224,6 +224,16 @@ namespace Zalrafen.Kernel.Gfx
 		/// <summary>Frames rendered since the start.</summary>
 		public ulong ClusterFrameCounter { get { return clusterClock.Frame; } }
 
+		/// <summary>
+		/// The cluster frame <paramref name="framesAhead"/> frames from now, and the ID of the
+		/// machine the clock is taken from (this machine's SystemID while it runs its own clock).
+		/// </summary>
+		public ulong GetClusterClock(int framesAhead, out ushort takenFromID)
+		{
+			takenFromID = (ushort)clusterClock.SystemID;
+			return clusterClock.Frame + (ulong)framesAhead;
+		}
+
 		/// <summary>Counts the frames the renderer went round; nodes compare it to run once a frame.</summary>
 		public uint RoundTrip { get; private set; }
 

@@ -59,7 +59,7 @@ namespace Zalrafen.Kernel.Input
 
 			public string ID;
 			public TouchState state;
-			public Vector2 position;
+			public Vector3 position;
 			public float pressure;
 			public bool ExternalSource;
 			public GenerationType generationType;
@@ -249,13 +249,12 @@ namespace Zalrafen.Kernel.Input
 			return deviceID.ToString(CultureInfo.InvariantCulture) + ":" + touchID;
 		}
 
-		public static int MarkerIDFromComplexID(string complexID)
+		/// <summary> The marker part (after the last ':') of a complex ID, as marker nodes name it; null for null. </summary>
+		public static string MarkerIDFromComplexID(string complexID)
 		{
-			int id;
 			if(complexID == null)
-				return -1;
-			string s = complexID.Substring(complexID.LastIndexOf(':') + 1);
-			return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out id) ? id : -1;
+				return null;
+			return complexID.Substring(complexID.LastIndexOf(':') + 1);
 		}
 
 		public override void BeginFrame()
@@ -308,7 +307,7 @@ namespace Zalrafen.Kernel.Input
 				{
 					ID = id,
 					state = state,
-					position = new Vector2(ta.X, ta.Y),
+					position = new Vector3(ta.X, ta.Y, 0f),
 					pressure = ta.Pressure,
 					ExternalSource = touch.ExternalSource,
 					generationType = RawTouchEvent.GenerationType.Received

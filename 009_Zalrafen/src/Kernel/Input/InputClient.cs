@@ -24,6 +24,7 @@ namespace Zalrafen.Kernel.Input
 		private UdpClient udp;
 		private ushort port;
 		private bool recording;
+		private double recordStart;
 		private int playbackIndex = -1;
 
 		public event InputEventHandler InputEvent;
@@ -202,7 +203,7 @@ namespace Zalrafen.Kernel.Input
 
 			foreach(var bundle in due)
 			{
-				if(recording)
+				if(recording && bundle.TimeCode >= recordStart)
 					RecordedBundles.Add(bundle);
 				foreach(var atom in bundle.Atoms)
 				{
@@ -232,8 +233,10 @@ namespace Zalrafen.Kernel.Input
 			}
 		}
 
-		public void StartEventBundleRecording()
+		/// <summary> Records the bundles played from <paramref name="startTimeCode"/> on. </summary>
+		public void StartEventBundleRecording(double startTimeCode)
 		{
+			recordStart = startTimeCode;
 			RecordedBundles = new List<EventBundle>();
 			recording = true;
 		}

@@ -21,7 +21,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 		private BroadcastBoard board = null;
 		private string boardUniqueID = null;
 		private BoardOperationModes operationMode = BoardOperationModes.NONE;
-		private VideoFormat videoFormat = null;
+		private VideoFormat videoFormat;
 		private bool preview = false;
 		private int multisampling = 0;
 		private int bufferSize = 0;
