@@ -88,6 +88,7 @@ namespace SlimDX
             return new Vector3(t.X * iw, t.Y * iw, t.Z * iw);
         }
         public static void TransformCoordinate(ref Vector3 v, ref Matrix m, out Vector3 r) { r = TransformCoordinate(v, m); }
+        public static Vector3 TransformCoordinate(ref Vector3 v, ref Matrix m) { return TransformCoordinate(v, m); }
         public static Vector3[] TransformCoordinate(Vector3[] v, ref Matrix m) { var r = new Vector3[v.Length]; for (int i = 0; i < v.Length; i++) r[i] = TransformCoordinate(v[i], m); return r; }
         public static Vector3 TransformNormal(Vector3 v, Matrix m) => new Vector3(
             v.X * m.M11 + v.Y * m.M21 + v.Z * m.M31,

@@ -674,7 +674,11 @@ namespace Zalrafen.Remoting2 {
 	High = 2,
 
 	// The name RemoteScene (013) uses for the finest filter.
-	Best = High
+	Best = High,
+
+	// The names the kernel's snapshot (SceneUserBase) resamples by.
+	Bilinear = Low,
+	HighQualityBicubic = High
 }
 
 public interface IRemoteScene

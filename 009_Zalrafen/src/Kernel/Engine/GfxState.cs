@@ -32,7 +32,7 @@ namespace Zalrafen.Kernel.Engine
         // material
         public Vector3 MtrlBase = Vector3.One3, MtrlDiffuse = Vector3.One3, MtrlEmissive, MtrlSpecular, MtrlAmbient;
         public float MtrlAlpha = 1, MtrlOpacity = 1, MtrlGloss, MtrlRoughness;
-        public Vector3 MtrlShadowDiffuse, MtrlShadowSpecular, MtrlShadowAmbient;
+        public float MtrlShadowDiffuse, MtrlShadowSpecular, MtrlShadowAmbient;
         public float MtrlShadowAlpha;
         public LightingModel LightingModel;
         public byte LightingModelFlags;
@@ -77,7 +77,7 @@ namespace Zalrafen.Kernel.Engine
         public uint StageFactor;
 
         // clipping and shadows
-        public uint ClipPlaneMask;
+        public byte ClipPlaneMask;
         public byte ClipPlaneCount;
         public bool ReceiveShadows, GlobalShadowFade;
         public FogPara Fog;
@@ -99,7 +99,8 @@ namespace Zalrafen.Kernel.Engine
         public VertexPerlinEnum VertexPerlin;
         public float VertexPerlinAnimate, VertexPerlinAmount, VertexPerlinBias, VertexPerlinFalloff, VertexPerlinScaleUv;
         public VertexCosineEnum VertexCosine;
-        public float VertexCosineFreq, VertexCosineAmount, VertexCosineScale, VertexCosineAnimate;
+        public Vector3 VertexCosineFreq, VertexCosineAmount;
+        public float VertexCosineScale, VertexCosineAnimate;
         public HatchFlagEnum HatchFlags;
         public TextureHandle HatchTex0, HatchTex1;
         public Vector4 HatchPara0, HatchPara1;
@@ -202,6 +203,7 @@ namespace Zalrafen.Kernel.Engine
         // ---- transforms ----
 
         public void SetMs2Ws(ref Slim.Matrix m) { MtxMs2Ws = Matrix44A.FromSlim(ref m); }
+        public void SetMs2Ws(Slim.Matrix m) { SetMs2Ws(ref m); }
         public void SetMs2Ws(ref Matrix44A m) { MtxMs2Ws = m; }
         public void SetWs2Cs(ref Slim.Matrix m) { MtxWs2Cs = MtxWs2Cs0 = MtxWs2Cs1 = Matrix44A.FromSlim(ref m); }
         public void SetWs2Cs(ref Matrix44A m) { MtxWs2Cs = MtxWs2Cs0 = MtxWs2Cs1 = m; }
@@ -252,7 +254,7 @@ namespace Zalrafen.Kernel.Engine
         {
             if (index < 0 || index >= MaxClipPlanes) return;
             clipPlanes[index] = plane;
-            ClipPlaneMask |= 1u << index;
+            ClipPlaneMask |= (byte)(1 << index);
             if (ClipPlaneCount <= index) ClipPlaneCount = (byte)(index + 1);
         }
 

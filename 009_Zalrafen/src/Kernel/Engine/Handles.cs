@@ -86,6 +86,15 @@ namespace Zalrafen.Kernel.Engine
                 throw new InvalidOperationException("No geometry to load: " + Handle);
         }
 
+        /// <summary>As BeginLoad, with the buffers handed out typed (32-bit indices).</summary>
+        public void BeginLoad<TV>(ref GeometryPara para, out TV* vertices, out uint* indices, out GeometrySubset* subsets) where TV : unmanaged
+        {
+            void* v = null, i = null;
+            GeometrySubset* s = null;
+            BeginLoad(ref para, &v, &i, &s);
+            vertices = (TV*)v; indices = (uint*)i; subsets = s;
+        }
+
         /// <summary>Finishes a load; -1 keeps the counts given to BeginLoad.</summary>
         public void EndLoad(int vertexCount = -1, int indexCount = -1, int subsetCount = -1) { EngineApi.EndLoadGeometry(this); }
 

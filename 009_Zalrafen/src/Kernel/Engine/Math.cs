@@ -32,6 +32,9 @@ namespace Zalrafen.Kernel.Engine
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(ref Slim.Color4 c) { x = c.Red; y = c.Green; z = c.Blue; }
+        public Vector3(ref Slim.Color3 c) { x = c.Red; y = c.Green; z = c.Blue; }
+        public Vector3(ref Vector40 v) { x = v.x; y = v.y; z = v.z; }
+        public Vector3(ref Vector41 v) { x = v.x; y = v.y; z = v.z; }
 
         public float X { get { return x; } set { x = value; } }
         public float Y { get { return y; } set { y = value; } }
@@ -115,6 +118,8 @@ namespace Zalrafen.Kernel.Engine
         public static implicit operator Vector4(Slim.Color4 c) { return new Vector4(c.Red, c.Green, c.Blue, c.Alpha); }
         public static implicit operator Vector4(System.Drawing.Color c) { return new Vector4(c.R / 255f, c.G / 255f, c.B / 255f, c.A / 255f); }
         public static Vector4 operator -(Vector4 v) { return new Vector4(-v.x, -v.y, -v.z, -v.w); }
+        /// <summary>Component by component.</summary>
+        public static Vector4 operator /(Vector4 a, Vector4 b) { return new Vector4(a.x / b.x, a.y / b.y, a.z / b.z, a.w / b.w); }
         public override string ToString() { return string.Format("{0} {1} {2} {3}", x, y, z, w); }
     }
 
@@ -169,6 +174,8 @@ namespace Zalrafen.Kernel.Engine
         {
             i = new Vector4(1, 0, 0, 0), j = new Vector4(0, 1, 0, 0), k = new Vector4(0, 0, 1, 0), l = new Vector4(0, 0, 0, 1)
         };
+
+        public static Matrix44 FromSlim(Slim.Matrix m) { return FromSlim(ref m); }
 
         public static Matrix44 FromSlim(ref Slim.Matrix m)
         {
@@ -269,6 +276,9 @@ namespace Zalrafen.Kernel.Engine
         }
 
         public Matrix44A(ref Matrix44 m) { this = m; }
+
+        /// <summary>Takes the affine part of a SlimDX matrix; the fourth column is dropped.</summary>
+        public static Matrix44A FromSlim(Slim.Matrix m) { return FromSlim(ref m); }
 
         /// <summary>Takes the affine part of a SlimDX matrix; the fourth column is dropped.</summary>
         public static Matrix44A FromSlim(ref Slim.Matrix m)
@@ -414,6 +424,8 @@ namespace Zalrafen.Kernel.Engine
             };
         }
 
+        public static Matrix33ST Mul(ref Matrix33ST a, ref Matrix33ST b) { return Mul(a, b); }
+
         /// <summary>The transform that maps the rectangle from onto the rectangle to.</summary>
         public static Matrix33ST CalcTransform(FRect from, FRect to)
         {
@@ -421,6 +433,8 @@ namespace Zalrafen.Kernel.Engine
             float sy = from.SizeY != 0 ? to.SizeY / from.SizeY : 1;
             return new Matrix33ST { s = new Vector2(sx, sy), t = new Vector2(to.x0 - from.x0 * sx, to.y0 - from.y0 * sy) };
         }
+
+        public static Matrix33ST CalcTransform(ref FRect from, ref FRect to) { return CalcTransform(from, to); }
     }
 
     /// <summary>An integer rectangle from (x0, y0) inclusive to (x1, y1) exclusive.</summary>
@@ -496,6 +510,8 @@ namespace Zalrafen.Kernel.Engine
         {
             return new FRect(Math.Max(a.x0, b.x0), Math.Max(a.y0, b.y0), Math.Min(a.x1, b.x1), Math.Min(a.y1, b.y1));
         }
+
+        public bool Equals(ref FRect r) { return x0 == r.x0 && y0 == r.y0 && x1 == r.x1 && y1 == r.y1; }
 
         /// <summary>Whether the two rectangles overlap.</summary>
         public bool IsPartiallyInside(ref FRect r) { return x0 < r.x1 && x1 > r.x0 && y0 < r.y1 && y1 > r.y0; }

@@ -265,9 +265,10 @@ namespace Zalrafen.Kernel.Engine
     [StructLayout(LayoutKind.Sequential)]
     public partial struct MultiDrawBatch
     {
-        public GeometryHandle GeometryHandle;
+        /// <summary>The raw handles (GeometryHandle.Handle, TextureHandle.Handle), as the engine takes them.</summary>
+        public uint GeometryHandle;
         public int FirstSubset, FirstInstance, Count;
-        public int Texture;
+        public uint Texture;
     }
 
     /// <summary>Many draws of instanced geometry in one call.</summary>
@@ -275,13 +276,14 @@ namespace Zalrafen.Kernel.Engine
     public partial struct MultiDrawPara
     {
         public int BatchCount;
-        public GeometryHandle InstanceGeometry;
+        public uint InstanceGeometry;
         public int TextureSlot;
         public VertexFormat Format;
 
-        public unsafe void DrawMulti(MultiDrawBatch[] batches, int subset)
+        /// <summary>Draws BatchCount batches; subsets (one per batch) may be null.</summary>
+        public unsafe void DrawMulti(MultiDrawBatch* batches, int* subsets)
         {
-            EngineApi.DrawMulti(ref this, batches, subset);
+            EngineApi.DrawMulti(ref this, batches, subsets);
         }
     }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Scripting;
 using Zalrafen.Video;
 using D3D = SlimDX.Direct3D9;
 

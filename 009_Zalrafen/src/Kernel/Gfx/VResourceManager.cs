@@ -432,6 +432,13 @@ namespace Zalrafen.Kernel.Gfx
 			return GetResource(creator, oldResource, generator, parameterSet, device, false);
 		}
 
+		/// <summary>GetResource typed as the generator's resource class.</summary>
+		public T GetResource<T>(IVComponent creator, VResource oldResource,
+		                     IResourceGenerator generator, ValueType parameterSet, VDevice device) where T : VResource
+		{
+			return (T)GetResource(creator, oldResource, generator, parameterSet, device, false);
+		}
+
 		public VResource GetResource(IVComponent creator, VResource oldResource, 
 		                             IResourceGenerator generator, ValueType parameterSet,
 		                             bool threadCritical)

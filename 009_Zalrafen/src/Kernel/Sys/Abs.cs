@@ -673,7 +673,7 @@ namespace Zalrafen.Kernel.Sys
             return Matrix.PerspectiveFovLH(MathValue.PI / 4, 4f / 3f, 1f, 10000f);
         }
 
-        public Matrix RetrieveAbsoluteProjectionMatrix(bool excludeSelf, VDevice device, bool RSManipulated, System.Nullable<Zalrafen.Kernel.Engine.Viewport> viewport)
+        public Matrix RetrieveAbsoluteProjectionMatrix(bool excludeSelf, VDevice device, bool RSManipulated, System.Nullable<Zalrafen.Kernel.Engine.Viewport> viewport = null)
         {
             if (this is IAbsProjection && !excludeSelf && !Inactive && BlockFlags == AbsBlocked.None)
             {

@@ -9,7 +9,6 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.License;
 
 using Zalrafen.DeviceIO;
-using System.Windows.Media.Media3D;
 
 
 using Zalrafen.Kernel.Sys.Broadcast;

@@ -7,7 +7,6 @@ using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Zalrafen.Kernel.Animation;
-using System.Windows.Media.Media3D;
 using System.Windows.Markup;
 using System.Windows;
 using System.Security.Cryptography;
@@ -26,7 +25,6 @@ using StStateFlag = System.Byte;
 using FtTweenID = System.Int32;
 using System.Collections.ObjectModel;
 using Zalrafen.OSC;
-using Zalrafen.Kernel.Data;
 
 namespace Zalrafen.Kernel.Sys
 {
