@@ -6,6 +6,7 @@ using System.ComponentModel;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 

@@ -567,6 +567,9 @@ namespace Zalrafen.Kernel
 		/// <summary>An error without a popup.</summary>
 		public static void Error(string module, string message) { Error(module, message, VPopup.Never); }
 
+		/// <summary>An error without a popup.</summary>
+		public static void Error(IVComponent component, string message) { Error(component, message, VPopup.Never); }
+
 		/// <summary>The parts of the kernel whose assertions are logged.</summary>
 		public enum DebugChannel
 		{

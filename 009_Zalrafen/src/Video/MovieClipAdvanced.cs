@@ -10,6 +10,7 @@ namespace Zalrafen.Video {
 	using Zalrafen.Kernel.CModel;
 	using Zalrafen.Kernel.Gfx;
 	using Zalrafen.Kernel.Sys;
+	using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 	using System.Runtime.Serialization;
 	using Zalrafen.Kernel.Input;
 	using static Zalrafen.Kernel.Tools.PerfMon;

@@ -198,6 +198,15 @@ namespace Zalrafen.Kernel.IO
 			return (T)Convert.ChangeType(deserializer.ReadVersion(maxVersion.ToByte(null)), typeof(T));
 		}
 
+		/// <summary>The full name of the type the object was written as, when it is read as another.</summary>
+		public static bool TryGetOriginalType(this IDeserializer deserializer, out string originalTypeName)
+		{
+			Type t;
+			bool r = deserializer.TryGetOriginalType(out t);
+			originalTypeName = t != null ? t.FullName : null;
+			return r;
+		}
+
 		/// <summary>Like TryGetLateData with out, but leaves <paramref name="value"/> as it is when there is none.</summary>
 		public static bool TryGetLateData<T>(this IDeserializer deserializer, object owner, string key, ref T value)
 		{
