@@ -277,13 +277,14 @@ namespace Zalrafen.Kernel.Engine
     public partial struct MultiDrawPara
     {
         public int BatchCount;
-        public GeometryHandle InstanceGeometry;
+        public uint InstanceGeometry;
         public int TextureSlot;
         public VertexFormat Format;
 
-        public unsafe void DrawMulti(MultiDrawBatch[] batches, int subset)
+        /// <summary>Draws BatchCount batches; subsets (one per batch) may be null.</summary>
+        public unsafe void DrawMulti(MultiDrawBatch* batches, int* subsets)
         {
-            EngineApi.DrawMulti(ref this, batches, subset);
+            EngineApi.DrawMulti(ref this, batches, subsets);
         }
     }
 
