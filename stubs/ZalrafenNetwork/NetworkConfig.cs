@@ -8,6 +8,15 @@ using System.Xml.Serialization;
 
 namespace Zalrafen.Network.Configuration
 {
+    /// <summary>
+    /// The local ports of the machine service's servers (VLog posts log lines to VMS2 on this
+    /// machine). The numbers are this stand-in's own: the framework's are not known.
+    /// </summary>
+    public static class Ports
+    {
+        public const int VMS2 = 19212;
+    }
+
     /// <summary>The network settings in effect.</summary>
     public class NetworkSettings
     {

@@ -6,7 +6,6 @@ using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Gfx;
 using System.Windows.Forms;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Sound;
 using SlimDX.Direct3D9;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;

@@ -304,7 +304,7 @@ namespace Zalrafen.Kernel.Engine
 
         public static void DrawMulti(ref MultiDrawPara para, MultiDrawBatch* batches, int* subsets)
         {
-            for (int n = 0; batches != null && n < para.BatchCount && n < batches.Length; n++) RimeRenderer.Draw(batches[n].GeometryHandle);
+            for (int n = 0; batches != null && n < para.BatchCount; n++) RimeRenderer.Draw(batches[n].GeometryHandle);
         }
 
         /// <summary>A blend mode from source and destination factors and the operation.</summary>

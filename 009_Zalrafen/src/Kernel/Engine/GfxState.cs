@@ -204,7 +204,6 @@ namespace Zalrafen.Kernel.Engine
 
         public void SetMs2Ws(Slim.Matrix m) { SetMs2Ws(ref m); }
         public void SetMs2Ws(ref Slim.Matrix m) { MtxMs2Ws = Matrix44A.FromSlim(ref m); }
-        public void SetMs2Ws(Slim.Matrix m) { SetMs2Ws(ref m); }
         public void SetMs2Ws(ref Matrix44A m) { MtxMs2Ws = m; }
         public void SetWs2Cs(ref Slim.Matrix m) { MtxWs2Cs = MtxWs2Cs0 = MtxWs2Cs1 = Matrix44A.FromSlim(ref m); }
         public void SetWs2Cs(ref Matrix44A m) { MtxWs2Cs = MtxWs2Cs0 = MtxWs2Cs1 = m; }

@@ -381,7 +381,7 @@ namespace Zalrafen.Kernel.Sys
                     if (serials.Length > 0)
                     {
                         bool ok = false;
-                        long[] s = LicInfo.GetSerials(false, ref devId, ref magic);
+                        long[] s = LicInfo.GetSerials();
                         for (int i = 0; i < serials.Length; i++)
                         {
                             if (s != null && Array.IndexOf(s, serials[i]) >= 0)
