@@ -454,7 +454,7 @@ namespace Zalrafen.Kernel.Sys
 								MachineManagerInternal localMachine = MachineManager.LocalInternal;
 								// On interlaced output, playing waits for an odd cluster frame, so
 								// that play starts on a consistent field.
-								if (localMachine[scene.PipeIndexPositive ?? 0].GetVideoOut().IsInterlaced
+								if (localMachine[scene.PipeIndexPositive].GetVideoOut().IsInterlaced
 									&& (renderer.ClusterFrameCounter % 2) == 0)
 								{
 									VLog.Debug(scenePort, string.Format("Play Cmd needs to wait for one frame @ [{0}]", renderer.ClusterFrameCounter));

@@ -1613,7 +1613,7 @@ namespace Zalrafen.Kernel.Sys
 
           do
           {
-            scheduler.Process(lastTime, false);
+            scheduler.Process(lastTime);
             lastTime++;
           } while (lastTime <= time);
         }

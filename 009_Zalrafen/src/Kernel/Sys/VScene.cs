@@ -413,6 +413,23 @@ namespace Zalrafen.Kernel.Sys
 
         #endregion
 
+        /// <summary>
+        /// The scene's nodes that the licence counts (MachineManagerInternal.UpdateLicensedNodes):
+        /// every network node (DeviceIO.Network.NetworkBase) counts once as a project network node.
+        /// </summary>
+        public System.Collections.Generic.Dictionary<License.Flow.LicDetail, int> LicensedNodes
+        {
+            get
+            {
+                var counts = new System.Collections.Generic.Dictionary<License.Flow.LicDetail, int>();
+                int net = 0;
+                foreach (VComponent c in Components.ToArray())
+                    if (c is Zalrafen.DeviceIO.Network.NetworkBase) net++;
+                if (net > 0) counts[License.Flow.LicDetail.NetNodePrj] = net;
+                return counts;
+            }
+        }
+
         public VScene() 
         {
         }
