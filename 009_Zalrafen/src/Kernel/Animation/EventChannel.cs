@@ -403,9 +403,9 @@ namespace Zalrafen.Kernel.Animation
 
         public override void Animate(object sender, double position, AnimateMode mode, StateConnection scrubConnection)
         {
-            // Forward play on the same slice, with no SetValue since the last call, replays every
+            // Play on the same slice, with no SetValue since the last call, replays every
             // keyframe crossed since the last position.
-            if (mode == AnimateMode.Forward
+            if (mode == AnimateMode.Play
             && !evChannel.ValueSetBySetValue && evChannel.lastAnimatedSlice == slice)
             {
                 FireSkippedEvents(position);

@@ -35,6 +35,8 @@ namespace Zalrafen.Kernel.CModel
 	{
 		bool CanSelect { get; }
 		IVComponent[] ForcedTreeSelection { get; }
+		/// <summary>The links from the root to the container's top nodes; null where the root links nothing.</summary>
+		ILinkList Out { get; }
 	}
 
 	public delegate void VComponentListEventHandler(VComponentList list, VComponent item);

@@ -132,7 +132,7 @@ namespace Zalrafen.Kernel.Engine
 
         // ---- what the builder reads back ----
 
-        public bool Sealed { get { return sealedPass; } }
+        public bool Sealed { get { return sealedPass; } set { sealedPass = value; } }
         public bool IsBlit { get { return GlobalState.Mode == IppMode.Copy; } }
         public bool IsRender { get { return GlobalState.Mode == IppMode.None && steps.Exists(s => s.Name == "ModeRender"); } }
         public bool IsBlitDefault { get { return IsBlit && defaultHead; } }

@@ -1235,12 +1235,12 @@ namespace Zalrafen.Kernel.Gfx
 						{
 							switch(lay.EffectiveLayoutMode)
 							{
-								case BaseLayer.LayoutModes.None:
+								case BaseLayer.LayoutModes.Default:
 									break;
-								case BaseLayer.LayoutModes.Contained:
+								case BaseLayer.LayoutModes.Percentage:
 								case BaseLayer.LayoutModes.Offscreen:
-								case BaseLayer.LayoutModes.Allowed:
-								case BaseLayer.LayoutModes.Masked:
+								case BaseLayer.LayoutModes.Pixels:
+								case BaseLayer.LayoutModes.Aspect:
 									// An offscreen layer that is not touch-enabled prunes its
 									// whole subtree. The other layout modes only reset depth when
 									// the touch lies in the layout's display rectangle. A layout

@@ -12,7 +12,7 @@ namespace Zalrafen.Kernel.Sys
 	using Zalrafen.Kernel.IO;
 	using Zalrafen.Kernel.Gfx;
 	using Zalrafen.Kernel.Input;
-    using Zalrafen.Designer.Shared.UIStyle;
+    using static Zalrafen.Designer.Shared.UIStyle;
 
     [CustomVerbs("Zalrafen.Designer.Wizards.SlideManagerCV, Zalrafen.Designer", typeof(ICustomVerbs))]
     [MetaData]

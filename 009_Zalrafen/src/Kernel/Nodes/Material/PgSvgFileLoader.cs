@@ -216,7 +216,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             // The layout flag is set before the document check, so it applies even while the
             // document is not yet loaded.
-            layout.layoutIsImage = (layout.dynamicLayout != LayoutEngine.DynamicNodeLayout.Ignore);
+            layout.layoutIsImage = (layout.dynamicLayout != LayoutEngine.DynamicLayout.Off);
 
             var svgDoc = Document?.SvgDocument;
             // The document can still be null while loading asynchronously. The caller then gets 0

@@ -212,7 +212,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             // A dynamic layout marks the content as an image, which NotifyLayout then uses to pick
             // its sizing branch.
-            layout.layoutIsImage = layout.dynamicLayout != LayoutEngine.DynamicLayout.Static;
+            layout.layoutIsImage = layout.dynamicLayout != LayoutEngine.DynamicLayout.Off;
             var svg = Document?.SvgDocument;
             if (svg != null)
             {
@@ -298,8 +298,8 @@ namespace Zalrafen.Kernel.Nodes.Material
                 }
                 Vector2 newScale = pre.s;
                 Vector2 newTranslate = new Vector2(pre.t.x, pre.t.y);
-                // Orientations from LeftToRight onward are rotated, so the texture axes swap.
-                if (layout.orientation >= LayoutEngine.Orientation.LeftToRight)
+                // Orientations from MirrorDownwardDiagonal onward are turned by 90 degrees, so the texture axes swap.
+                if (layout.orientation >= SolidLayerRoot.OrientationEnum.MirrorDownwardDiagonal)
                 {
                     int s = newSizeX;
                     newSizeX = newSizeY;
