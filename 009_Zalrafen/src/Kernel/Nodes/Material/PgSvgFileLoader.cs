@@ -155,11 +155,11 @@ namespace Zalrafen.Kernel.Nodes.Material
         protected override void CreateMembers()
         {
             base.CreateMembers();
-            _File = new VUri(Component.BGroup.A, Component);
+            _File = new VUri(BGroup.A, Component);
             _File.Value = UriEx.FromAbsoluteUri("internal://Images/zalrafen.svg");
             _File.Favored = true;
 
-            _AutoUpdate = new VBoolean(Component.BGroup.A, Component, false);
+            _AutoUpdate = new VBoolean(BGroup.A, Component, false);
         }
 
         protected override void Serialize(ISerializer serializer, StreamingContext context)

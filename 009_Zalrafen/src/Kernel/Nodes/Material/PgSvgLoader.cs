@@ -298,7 +298,7 @@ namespace Zalrafen.Kernel.Nodes.Material
                 }
                 Vector2 newScale = pre.s;
                 Vector2 newTranslate = new Vector2(pre.t.x, pre.t.y);
-                // Orientations from MirrorDownwardDiagonal onward are turned by 90 degrees, so the texture axes swap.
+                // Orientations from MirrorDownwardDiagonal onward turn the image by 90 degrees, so the texture axes swap.
                 if (layout.orientation >= SolidLayerRoot.OrientationEnum.MirrorDownwardDiagonal)
                 {
                     int s = newSizeX;
