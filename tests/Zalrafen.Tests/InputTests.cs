@@ -41,7 +41,7 @@ namespace Zalrafen.Tests
             Assert.Equal(DeviceMultiTouch.TouchState.Down, down.State);
             Assert.Equal(0.25f, down.X);
             Assert.Equal("0:7", down.Touch.ID);
-            Assert.Equal(7, DeviceMultiTouch.MarkerIDFromComplexID(down.Touch.ID));
+            Assert.Equal("7", DeviceMultiTouch.MarkerIDFromComplexID(down.Touch.ID));
 
             source.FeedEventBundle(T("TouchMove", 0.75f, 0.5f));
             source.FeedEventBundle(T("TouchRemove", 0.75f, 0.5f));

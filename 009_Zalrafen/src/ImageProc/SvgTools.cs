@@ -26,10 +26,17 @@ namespace Zalrafen.ImageProc
 			return Svg.SvgDocument.FromSvg<Svg.SvgDocument>(xml);
 		}
 
-		/// <summary>The document's own size in pixels.</summary>
-		public static SizeF GetSize(Svg.SvgDocument document)
+		/// <summary>
+		/// The document's size in whole pixels (at least 1). A side that is given is kept; the other follows the
+		/// document's aspect, or is the document's own where neither is given.
+		/// </summary>
+		public static Size GetSize(Svg.SvgDocument document, int? width = null, int? height = null)
 		{
-			return document.GetDimensions();
+			var size = document.GetDimensions();
+			float aspect = size.Width > 0 && size.Height > 0 ? size.Width / size.Height : 1;
+			int w = width ?? (height.HasValue ? (int)Math.Round(height.Value * aspect) : (int)Math.Ceiling(size.Width));
+			int h = height ?? (width.HasValue ? (int)Math.Round(width.Value / aspect) : (int)Math.Ceiling(size.Height));
+			return new Size(Math.Max(1, w), Math.Max(1, h));
 		}
 
 		/// <summary>
@@ -39,7 +46,7 @@ namespace Zalrafen.ImageProc
 		/// </summary>
 		public static Bitmap Render(Svg.SvgDocument document, int? width, int? height, float scaleX, float scaleY, float translateX, float translateY, CancellationToken cancellationToken)
 		{
-			var size = GetSize(document);
+			var size = document.GetDimensions();
 			int w = width ?? Math.Max(1, (int)Math.Ceiling(size.Width));
 			int h = height ?? Math.Max(1, (int)Math.Ceiling(size.Height));
 			cancellationToken.ThrowIfCancellationRequested();

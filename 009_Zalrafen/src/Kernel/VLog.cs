@@ -407,7 +407,7 @@ namespace Zalrafen.Kernel
 		/// <param name="message">Message</param>
 		/// <param name="ex">Exception</param>
 		/// <param name="popup"></param>
-		public static void Error(string module, string message, Exception ex, VPopup popup) {
+		public static void Error(string module, string message, Exception ex, VPopup popup = VPopup.Never) {
 
 			Write(VLevel.Error, string.Format("{0} {1} {2}", module, message, GetExceptionMessages(ex)));
 
@@ -455,7 +455,7 @@ namespace Zalrafen.Kernel
 		/// <param name="message">Message</param>
 		/// <param name="ex">Exception</param>
 		/// <param name="popup"></param>
-		public static void Error(IVComponent component, string message, Exception ex, VPopup popup) {
+		public static void Error(IVComponent component, string message, Exception ex, VPopup popup = VPopup.Never) {
 			Guid id;
 			string module = VLog.GetModule(component, out id);
 
@@ -487,7 +487,7 @@ namespace Zalrafen.Kernel
 		/// <param name="message">Message</param>
 		/// <param name="ex">Exception</param>
 		/// <param name="popup"></param>
-		public static void Warning(string module, string message, Exception ex, VPopup popup) {
+		public static void Warning(string module, string message, Exception ex, VPopup popup = VPopup.Never) {
 			Write(VLevel.Warning, string.Format("{0} {1} {2}", module, message, GetExceptionMessages(ex)));
 
 			bool hasPopup = Popup(VLevel.Warning, module, message, ex, popup);
@@ -534,7 +534,7 @@ namespace Zalrafen.Kernel
 		/// <param name="message">Message</param>
 		/// <param name="ex">Exception</param>
 		/// <param name="popup"></param>
-		public static void Warning(IVComponent component, string message, Exception ex, VPopup popup) {
+		public static void Warning(IVComponent component, string message, Exception ex, VPopup popup = VPopup.Never) {
 			Guid id;
 			string module = VLog.GetModule(component, out id);
 
@@ -566,6 +566,9 @@ namespace Zalrafen.Kernel
 
 		/// <summary>An error without a popup.</summary>
 		public static void Error(string module, string message) { Error(module, message, VPopup.Never); }
+
+		/// <summary>An error of a component without a popup.</summary>
+		public static void Error(IVComponent component, string message) { Error(component, message, VPopup.Never); }
 
 		/// <summary>The parts of the kernel whose assertions are logged.</summary>
 		public enum DebugChannel

@@ -138,7 +138,7 @@ namespace Zalrafen.Kernel.Animation
 
 		[VCategory("Presentation")]
 		[DefaultValue(null)]
-		public string[] ChannelIds { get; set; }
+		public int[] ChannelIds { get; set; }
 
 		[VCategory("Presentation")]
 		[DefaultValue(null)]
@@ -279,7 +279,7 @@ namespace Zalrafen.Kernel.Animation
 			Category = deserializer.ReadString();
 			Description = deserializer.ReadString();
 			Keywords = (string[])deserializer.ReadObject();
-			ChannelIds = (string[])deserializer.ReadObject();
+			ChannelIds = (int[])deserializer.ReadObject();
 			Thumbnail = (Image)deserializer.ReadObject();
 			ThumbnailArea = new RectangleF(deserializer.ReadSingle(), deserializer.ReadSingle(), deserializer.ReadSingle(), deserializer.ReadSingle());
 		}

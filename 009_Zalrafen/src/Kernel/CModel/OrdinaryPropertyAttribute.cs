@@ -17,6 +17,16 @@ namespace Zalrafen.Kernel.CModel
       Default = defaultValue;
     }
 
+    /// <summary>The display name and description are the PropertyGroups strings of these names.</summary>
+    public OrdinaryPropertyAttribute(string displayNameResource, string descriptionResource)
+    {
+      DisplayNameResource = displayNameResource;
+      DescriptionResource = descriptionResource;
+    }
+
+    public string DisplayNameResource { get; private set; }
+    public string DescriptionResource { get; private set; }
+
     public BGroup BGroup { get; set; } = BGroup.A;
     /// <summary>
     /// Input means some input bit is set and no source bit; a group with both kinds of bit is
@@ -57,6 +67,10 @@ namespace Zalrafen.Kernel.CModel
       if (Sort > 0 || Group > 0) attrList.Add(new SortAttribute(Sort, Group));
       if (Percentage) attrList.Add(new PercentageAttribute());
       if (Unit != null) attrList.Add(new UnitAttribute(Unit));
+      if (DisplayNameResource != null)
+        attrList.Add(new System.ComponentModel.DisplayNameAttribute(PropertyGroups.ResourceManager.GetString(DisplayNameResource, PropertyGroups.Culture) ?? DisplayNameResource));
+      if (DescriptionResource != null)
+        attrList.Add(new DescriptionAttribute(PropertyGroups.ResourceManager.GetString(DescriptionResource, PropertyGroups.Culture) ?? ""));
       return attrList.ToArray();
     }
   }

@@ -16,6 +16,8 @@ namespace Zalrafen.Kernel.CModel
 
         public abstract void Apply(PropertyGroup pg);
         public abstract PropertyGroupPreset WithPreAction(System.Action<PropertyGroup> preAction);
+        /// <summary>The group type the preset is made for.</summary>
+        public abstract System.Type GroupType { get; }
     }
 
     /// <summary>
@@ -36,6 +38,8 @@ namespace Zalrafen.Kernel.CModel
         /// </summary>
         public override PropertyGroupPreset WithPreAction(System.Action<PropertyGroup> preAction)
             => new PropertyGroupPreset<T>(this, preAction);
+
+        public override System.Type GroupType => typeof(T);
 
         public PropertyGroupPreset(PropertyGroupPreset<T> from, System.Action<PropertyGroup> preAction) : base(from.Key)
         {

@@ -177,6 +177,12 @@ namespace Zalrafen.Kernel.CModel
             return (TT)SelectPreset(typeof(TT), preset);
         }
 
+        /// <summary>Selects the group type the preset is made for and applies the preset.</summary>
+        public T SelectPreset(PropertyGroupPreset preset)
+        {
+            return (T)SelectPreset(preset.GroupType, preset);
+        }
+
         /// <summary>
         /// A different type disposes the current group and creates a new one. The same type only
         /// applies the preset. When migration is requested, the old group's data is captured first,

@@ -249,13 +249,12 @@ namespace Zalrafen.Kernel.Input
 			return deviceID.ToString(CultureInfo.InvariantCulture) + ":" + touchID;
 		}
 
-		public static int MarkerIDFromComplexID(string complexID)
+		/// <summary> The touch ID part of a complex ID: a marker's ID, compared with the MarkerID the user entered. </summary>
+		public static string MarkerIDFromComplexID(string complexID)
 		{
-			int id;
 			if(complexID == null)
-				return -1;
-			string s = complexID.Substring(complexID.LastIndexOf(':') + 1);
-			return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out id) ? id : -1;
+				return null;
+			return complexID.Substring(complexID.LastIndexOf(':') + 1);
 		}
 
 		public override void BeginFrame()

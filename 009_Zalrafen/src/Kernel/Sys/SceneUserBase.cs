@@ -2356,7 +2356,7 @@ namespace Zalrafen.Kernel.Sys
       return null;
     }
 
-    public virtual uint AnimControl(Animation.IAnimation animation, int connection_or_state, Nullable<bool> direction, double duration, Templates.TemplateData data)
+    public virtual uint AnimControl(Animation.IAnimation animation, int connection_or_state = 0, Nullable<bool> direction = null, double duration = 0, Templates.TemplateData data = null)
     {
       return 0;
     }
