@@ -244,6 +244,12 @@ namespace Zalrafen.Kernel.CModel
 			Fire(sender, e, owner?.Site as IRenderItem, null);
 		}
 
+		/// <summary>Fires now with the owner as sender.</summary>
+		internal void Fire(EventArgs e, IRenderItem renderItem, MethodCalledEventHandler methodCalled)
+		{
+			Fire(owner, e, renderItem, methodCalled);
+		}
+
 		internal virtual void Fire(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler methodCalled)
 		{
 			var targets = owner?.Targets;

@@ -1583,7 +1583,7 @@ namespace Zalrafen.Kernel.CModel
          return null;
       }
 
-      public IInterfaceMember Expose(IInterfaceMember useInterface)
+      public IInterfaceMember Expose(IInterfaceMember useInterface = null)
       {
          if (exposing == null)
          {

@@ -302,9 +302,9 @@ namespace Zalrafen.Kernel.Engine
             RimeRenderer.Draw(geometry.Handle);
         }
 
-        public static void DrawMulti(ref MultiDrawPara para, MultiDrawBatch[] batches, int subset)
+        public static unsafe void DrawMulti(ref MultiDrawPara para, MultiDrawBatch* batches, int* subsets)
         {
-            for (int n = 0; batches != null && n < para.BatchCount && n < batches.Length; n++) RimeRenderer.Draw(batches[n].GeometryHandle.Handle);
+            for (int n = 0; batches != null && n < para.BatchCount; n++) RimeRenderer.Draw(batches[n].GeometryHandle.Handle);
         }
 
         /// <summary>A blend mode from source and destination factors and the operation.</summary>

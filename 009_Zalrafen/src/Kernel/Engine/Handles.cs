@@ -57,6 +57,7 @@ namespace Zalrafen.Kernel.Engine
         public uint Handle;
 
         public GeometryHandle(uint handle) { Handle = handle; }
+        public static implicit operator GeometryHandle(uint handle) { return new GeometryHandle(handle); }
 
         public static readonly GeometryHandle Null = new GeometryHandle(0);
 

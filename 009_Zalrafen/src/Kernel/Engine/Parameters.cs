@@ -267,7 +267,7 @@ namespace Zalrafen.Kernel.Engine
     {
         public GeometryHandle GeometryHandle;
         public int FirstSubset, FirstInstance, Count;
-        public int Texture;
+        public uint Texture;
     }
 
     /// <summary>Many draws of instanced geometry in one call.</summary>
@@ -279,9 +279,10 @@ namespace Zalrafen.Kernel.Engine
         public int TextureSlot;
         public VertexFormat Format;
 
-        public unsafe void DrawMulti(MultiDrawBatch[] batches, int subset)
+        /// <summary>Draws BatchCount batches; subsets, where given, holds the subset of each instance.</summary>
+        public unsafe void DrawMulti(MultiDrawBatch* batches, int* subsets = null)
         {
-            EngineApi.DrawMulti(ref this, batches, subset);
+            EngineApi.DrawMulti(ref this, batches, subsets);
         }
     }
 

@@ -126,7 +126,7 @@ namespace Zalrafen.Kernel.Sys
 		/// <summary>
 		/// Removes the owner first, so a second call for the same owner does nothing.
 		/// </summary>
-		public static void CancelAll(object owner, ulong time)
+		public static void CancelAll(object owner, ulong time = 0)
 		{
 			System.Collections.Concurrent.ConcurrentBag<long> owned;
 			if (owners.TryRemove(owner, out owned))

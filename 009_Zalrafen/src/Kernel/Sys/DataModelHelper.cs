@@ -20,7 +20,7 @@ namespace Zalrafen.Kernel.Sys
 		DataModel dataModel;
 		public DataModel DataModel { get { return dataModel; } }
 
-		public DataModelHelper(TemplateHostHelper hostHelper, DataModel dataModel, string dataModelName)
+		public DataModelHelper(TemplateHostHelper hostHelper, DataModel dataModel, string dataModelName = null)
 		{
 			this.dataModel = dataModel;
 			this.hostHelper = hostHelper;
