@@ -298,14 +298,14 @@ namespace Zalrafen.Kernel.Gfx
             if (absBase.Linkable.Name == null || absBase.Linkable.Name.Length == 0)
             {
                 // A black copy offset by one pixel is drawn first as a shadow, then the orange
-                // text on top. The label is ToolboxName alone when Name is null or empty.
-                device.DrawTextStereo(string.Format("{0}", absBase.Linkable.ToolboxName), left0 + 1, top0 + 6, left1 + 1, top1 + 6, System.Drawing.Color.Black.ToArgb());
-                device.DrawTextStereo(string.Format("{0}", absBase.Linkable.ToolboxName), left0, top0 + 5, left1, top1 + 5, System.Drawing.Color.Orange.ToArgb());
+                // text on top. The label is the StaticName (the tool box's name) alone when Name is null or empty.
+                device.DrawTextStereo(string.Format("{0}", absBase.Linkable.StaticName), left0 + 1, top0 + 6, left1 + 1, top1 + 6, System.Drawing.Color.Black.ToArgb());
+                device.DrawTextStereo(string.Format("{0}", absBase.Linkable.StaticName), left0, top0 + 5, left1, top1 + 5, System.Drawing.Color.Orange.ToArgb());
             }
             else
             {
-                device.DrawTextStereo(string.Format("{0} ({1})", absBase.Linkable.ToolboxName, absBase.Linkable.Name), left0 + 1, top0 + 6, left1 + 1, top1 + 6, System.Drawing.Color.Black.ToArgb());
-                device.DrawTextStereo(string.Format("{0} ({1})", absBase.Linkable.ToolboxName, absBase.Linkable.Name), left0, top0 + 5, left1, top1 + 5, System.Drawing.Color.Orange.ToArgb());
+                device.DrawTextStereo(string.Format("{0} ({1})", absBase.Linkable.StaticName, absBase.Linkable.Name), left0 + 1, top0 + 6, left1 + 1, top1 + 6, System.Drawing.Color.Black.ToArgb());
+                device.DrawTextStereo(string.Format("{0} ({1})", absBase.Linkable.StaticName, absBase.Linkable.Name), left0, top0 + 5, left1, top1 + 5, System.Drawing.Color.Orange.ToArgb());
             }
         }
 

@@ -149,6 +149,12 @@ namespace Zalrafen.Kernel.Gfx
 			}
 		}
 
+		/// <summary>The whole window, as a Direct3D viewport.</summary>
+		public D3DViewport FullViewport
+		{
+			get { return new D3DViewport(0, 0, RenderWindowSize.Width, RenderWindowSize.Height); }
+		}
+
 		/// <summary>The viewport of the broadcast board's preview: the window.</summary>
 		public D3DViewport BCPreviewViewport
 		{
