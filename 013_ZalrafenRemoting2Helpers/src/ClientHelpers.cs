@@ -247,14 +247,29 @@ namespace Zalrafen.Remoting2.Scheduling
             return InsertInternal(cmd, isMainThread, out cmdID);
         }
 
-        ScheduledCommand InsertInternal(ScheduledCommand cmd, bool isMainThread, out uint cmdID)
+        /// <summary>
+        /// Inserts the commands a transaction held back (their time was the transaction's ID) to run at the
+        /// commit time; they keep the IDs they were given when queued.
+        /// </summary>
+        public void Insert(IEnumerable<ScheduledCommand> cmds, ulong time, bool isMainThread)
+        {
+            uint cmdID;
+            foreach (var cmd in cmds)
+            {
+                cmd.SetTime(time);
+                InsertInternal(cmd, isMainThread, out cmdID, true);
+            }
+        }
+
+        ScheduledCommand InsertInternal(ScheduledCommand cmd, bool isMainThread, out uint cmdID, bool keepCmdID = false)
         {
             cmdID = 0;
             if (cmd == null) return null;
 
             lock (cmd)
             {
-                AssignCmdID(cmd, out cmdID);
+                if (keepCmdID && cmd.CmdID != 0) cmdID = cmd.CmdID;
+                else AssignCmdID(cmd, out cmdID);
 
                 if (recording && !cmd.Immediate)
                 {
@@ -396,6 +411,11 @@ namespace Zalrafen.Remoting2.Scheduling
         internal void SetCmdID(uint value)
         {
             cmdID = value;
+        }
+
+        internal void SetTime(ulong value)
+        {
+            time = value;
         }
 
 		public ulong Time { get { return time; } }

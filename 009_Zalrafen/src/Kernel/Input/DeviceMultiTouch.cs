@@ -59,7 +59,7 @@ namespace Zalrafen.Kernel.Input
 
 			public string ID;
 			public TouchState state;
-			public Vector2 position;
+			public Vector3 position;
 			public float pressure;
 			public bool ExternalSource;
 			public GenerationType generationType;
@@ -307,7 +307,7 @@ namespace Zalrafen.Kernel.Input
 				{
 					ID = id,
 					state = state,
-					position = new Vector2(ta.X, ta.Y),
+					position = new Vector3(ta.X, ta.Y, 0),
 					pressure = ta.Pressure,
 					ExternalSource = touch.ExternalSource,
 					generationType = RawTouchEvent.GenerationType.Received
