@@ -414,6 +414,10 @@ namespace Zalrafen.Kernel.Engine
             };
         }
 
+        public static Matrix33ST Mul(ref Matrix33ST a, ref Matrix33ST b) { return Mul(a, b); }
+
+        public static Matrix33ST CalcTransform(ref FRect from, ref FRect to) { return CalcTransform(from, to); }
+
         /// <summary>The transform that maps the rectangle from onto the rectangle to.</summary>
         public static Matrix33ST CalcTransform(FRect from, FRect to)
         {
@@ -499,6 +503,8 @@ namespace Zalrafen.Kernel.Engine
 
         /// <summary>Whether the two rectangles overlap.</summary>
         public bool IsPartiallyInside(ref FRect r) { return x0 < r.x1 && x1 > r.x0 && y0 < r.y1 && y1 > r.y0; }
+
+        public bool Equals(ref FRect r) { return x0 == r.x0 && y0 == r.y0 && x1 == r.x1 && y1 == r.y1; }
     }
 
     /// <summary>A double rectangle from (x0, y0) to (x1, y1).</summary>
