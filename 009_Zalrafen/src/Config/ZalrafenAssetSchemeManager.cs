@@ -48,11 +48,7 @@ namespace Zalrafen.Kernel.IO
 		protected override void WatchCore(Uri uri, IWatchNotify notify, object stateObject) => projectManager.Watch(ToProject(uri), notify, stateObject);
 		protected override void UnwatchCore(Uri uri, IWatchNotify notify, object stateObject) => projectManager.Unwatch(ToProject(uri), notify, stateObject);
 		protected override long GetSizeCore(Uri uri, bool queryExtern) => projectManager.GetSize(ToProject(uri), queryExtern);
-		protected override Uri[] GetEntriesCore(Uri pattern)
-		{
-			var projectPattern = ZalrafenUri.FromString(ToProject(pattern).ToString());
-			return projectPattern == null ? new Uri[0] : projectManager.GetEntries(projectPattern).Select(ToAsset).ToArray();
-		}
+		protected override Uri[] GetEntriesCore(Uri pattern) => projectManager.GetEntries(ToProject(pattern)).Select(ToAsset).ToArray();
 		public override void PurgeWatches() { }
 	}
 }

@@ -6,6 +6,7 @@ using System.ComponentModel;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 
@@ -28,6 +29,7 @@ using Zalrafen.Kernel.Tools;
 using PixelFormat = Zalrafen.Kernel.Engine.PixelFormat;
 using Zalrafen.Core;
 using IO = Zalrafen.Kernel.IO;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.ImageProc
 {

@@ -691,6 +691,22 @@ namespace Zalrafen.Kernel.CEF
             }
         }
 
+        /// <summary>
+        /// Copies the browser's last painted frame (the shared texture) into the node's texture.
+        /// A paint marks two frames to copy; nothing is copied before the browser painted.
+        /// </summary>
+        public void Render(VResTexture target, VDevice device)
+        {
+            var dst = target?.Texture;
+            if (dst == null || dirty <= 0) return;
+            lock (TextureLock)
+            {
+                if (SharedTex.IsNull) return;
+                Zalrafen.Kernel.Engine.EngineApi.StretchRect(SharedTex, dst.Handle);
+                dirty--;
+            }
+        }
+
         public void GetStatus(ref ViewStatus stat)
         {
             lock (ApiLock)
@@ -912,7 +928,7 @@ namespace Zalrafen.Kernel.CEF
             }
         }
 
-        public void InjectTouch(int id, bool changed, float pressure, float x, float y, bool cancelled)
+        public void InjectTouch(int id, bool changed, float pressure, float x, float y, bool cancelled = false)
         {
             var e = new CfxTouchEvent
             {

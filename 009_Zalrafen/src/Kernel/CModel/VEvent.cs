@@ -244,8 +244,8 @@ namespace Zalrafen.Kernel.CModel
 			Fire(sender, e, owner?.Site as IRenderItem, null);
 		}
 
-		/// <summary>Fires now with the owner as sender.</summary>
-		internal void Fire(EventArgs e, IRenderItem renderItem, MethodCalledEventHandler methodCalled)
+		/// <summary>Calls every method bound to this event now, in <paramref name="renderItem"/>, with the owner as sender.</summary>
+		public void Fire(EventArgs e, IRenderItem renderItem, MethodCalledEventHandler methodCalled)
 		{
 			Fire(owner, e, renderItem, methodCalled);
 		}

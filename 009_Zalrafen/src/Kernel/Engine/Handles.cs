@@ -57,7 +57,6 @@ namespace Zalrafen.Kernel.Engine
         public uint Handle;
 
         public GeometryHandle(uint handle) { Handle = handle; }
-        public static implicit operator GeometryHandle(uint handle) { return new GeometryHandle(handle); }
 
         public static readonly GeometryHandle Null = new GeometryHandle(0);
 
@@ -85,6 +84,15 @@ namespace Zalrafen.Kernel.Engine
         {
             if (EngineApi.BeginLoadGeometry(this, ref para, vertices, indices, subsets) == 0)
                 throw new InvalidOperationException("No geometry to load: " + Handle);
+        }
+
+        /// <summary>As BeginLoad, the buffers handed out as pointers of the vertex and index types.</summary>
+        public void BeginLoad<TV, TI>(ref GeometryPara para, out TV* vertices, out TI* indices, out GeometrySubset* subsets) where TV : unmanaged where TI : unmanaged
+        {
+            void* v = null, i = null;
+            GeometrySubset* s = null;
+            BeginLoad(ref para, &v, &i, &s);
+            vertices = (TV*)v; indices = (TI*)i; subsets = s;
         }
 
         /// <summary>Finishes a load; -1 keeps the counts given to BeginLoad.</summary>

@@ -265,8 +265,10 @@ namespace Zalrafen.Kernel.Engine
     [StructLayout(LayoutKind.Sequential)]
     public partial struct MultiDrawBatch
     {
-        public GeometryHandle GeometryHandle;
+        /// <summary>The geometry's engine handle (GeometryHandle.Handle).</summary>
+        public uint GeometryHandle;
         public int FirstSubset, FirstInstance, Count;
+        /// <summary>The texture's engine handle (TextureHandle.Handle), 0 for none.</summary>
         public uint Texture;
     }
 
@@ -275,11 +277,11 @@ namespace Zalrafen.Kernel.Engine
     public partial struct MultiDrawPara
     {
         public int BatchCount;
-        public GeometryHandle InstanceGeometry;
+        public uint InstanceGeometry;
         public int TextureSlot;
         public VertexFormat Format;
 
-        /// <summary>Draws BatchCount batches; subsets, where given, holds the subset of each instance.</summary>
+        /// <summary>Draws BatchCount batches; subsets (one per batch) may be null.</summary>
         public unsafe void DrawMulti(MultiDrawBatch* batches, int* subsets = null)
         {
             EngineApi.DrawMulti(ref this, batches, subsets);
@@ -345,7 +347,6 @@ namespace Zalrafen.Kernel.Engine
         public Matrix44A MirrorMatrix;
         public Matrix44A OverrideWs2Cs;
         public Matrix44 OverrideCs2Ss;
-        public int Flags;
     }
 
     /// <summary>A replay of the recorded scene into a target (mirrors, cubemaps, shadows, effect layers).</summary>

@@ -149,7 +149,7 @@ namespace Zalrafen.Kernel.Gfx
 			}
 		}
 
-		/// <summary>The whole window, as a Direct3D viewport.</summary>
+		/// <summary>The whole render window (the back buffer) as a viewport.</summary>
 		public D3DViewport FullViewport
 		{
 			get { return new D3DViewport(0, 0, RenderWindowSize.Width, RenderWindowSize.Height); }

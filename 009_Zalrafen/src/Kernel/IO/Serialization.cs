@@ -179,6 +179,8 @@ namespace Zalrafen.Kernel.IO
 		Version DeserializedAssemblyVersion();
 		/// <summary>The type named in the stream when it was read as another (newer) type.</summary>
 		bool TryGetOriginalType(out Type originalType);
+		/// <summary>The name of the type written in the stream, for types that no longer exist.</summary>
+		bool TryGetOriginalType(out string originalTypeName);
 		/// <summary>Maps a data binding tag of an older stream to the current one.</summary>
 		string TranslateDataBindingTag(string tag);
 	}
@@ -196,6 +198,15 @@ namespace Zalrafen.Kernel.IO
 		public static T ReadVersion<T>(this IDeserializer deserializer, T maxVersion) where T : struct, IConvertible
 		{
 			return (T)Convert.ChangeType(deserializer.ReadVersion(maxVersion.ToByte(null)), typeof(T));
+		}
+
+		/// <summary>The full name of the type the object was written as, when it is read as another.</summary>
+		public static bool TryGetOriginalType(this IDeserializer deserializer, out string originalTypeName)
+		{
+			Type t;
+			bool r = deserializer.TryGetOriginalType(out t);
+			originalTypeName = t != null ? t.FullName : null;
+			return r;
 		}
 
 		/// <summary>Like TryGetLateData with out, but leaves <paramref name="value"/> as it is when there is none.</summary>

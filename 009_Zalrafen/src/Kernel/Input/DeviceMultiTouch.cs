@@ -307,7 +307,7 @@ namespace Zalrafen.Kernel.Input
 				{
 					ID = id,
 					state = state,
-					position = new Vector3(ta.X, ta.Y, 0),
+					position = new Vector3(ta.X, ta.Y, 0f),
 					pressure = ta.Pressure,
 					ExternalSource = touch.ExternalSource,
 					generationType = RawTouchEvent.GenerationType.Received
