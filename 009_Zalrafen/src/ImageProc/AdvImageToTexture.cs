@@ -704,7 +704,7 @@ namespace Zalrafen.ImageProc{
 			public int StripCountY;
 			public int StripReduce;
 			public int Hash;
-			public PS(Uri URI, bool AutoUpdate, bool ASync, bool GenMipMaps, VAdvImageResize ResizeW, VAdvImageResize ResizeH, int Hash, bool GenColorPicker, GammaAndPremul gamma) {
+			public PS(Uri URI, bool AutoUpdate, bool ASync, bool GenMipMaps, VAdvImageResize ResizeW, VAdvImageResize ResizeH, int Hash, bool GenColorPicker, GammaAndPremul gamma, float amount = 0) {
 				this.URI = URI;
 				this.AutoUpdate = AutoUpdate;
 				this.ASync = ASync;
@@ -713,7 +713,7 @@ namespace Zalrafen.ImageProc{
 				this.ResizeW = ResizeW;
 				this.ResizeH = ResizeH;
 				this.GammaOverride = gamma;
-				HeightmapAmount = 0;
+				HeightmapAmount = amount;
 				AnimMode = AnimationMode.Off;
 				StripCountX = 0;
 				StripCountY = 0;
