@@ -282,7 +282,7 @@ namespace Zalrafen.Kernel.Engine
         public VertexFormat Format;
 
         /// <summary>Draws BatchCount batches; subsets (one per batch) may be null.</summary>
-        public unsafe void DrawMulti(MultiDrawBatch* batches, int* subsets)
+        public unsafe void DrawMulti(MultiDrawBatch* batches, int* subsets = null)
         {
             EngineApi.DrawMulti(ref this, batches, subsets);
         }
