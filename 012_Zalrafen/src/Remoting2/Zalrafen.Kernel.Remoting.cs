@@ -205,6 +205,10 @@ public enum ExternalType : byte
 	URL = AssetURI,
 	Enum = Enumeration,
 	Generic = 0x08,
+
+	// The value types VCommonRemoting (009) also reads.
+	Vector = 0x09,
+	Point = 0x0A,
 }
 
 [System.Serializable] public enum ZalrafenMode
@@ -376,7 +380,12 @@ public enum VExternalType
 	Boolean     = 204,
 	AssetURI	= 205,
 	Color		= 206,
-	Enum		= 207
+	Enum		= 207,
+
+	// The types VCommonRemoting (009) also hands out; Property is a read-only property.
+	Vector      = 208,
+	Point       = 209,
+	Property    = 210
 }
 
 

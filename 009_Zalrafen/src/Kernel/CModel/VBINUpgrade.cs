@@ -1,6 +1,7 @@
 using System;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
+using StreamInfo = Zalrafen.Kernel.IO.VBinaryFormatter.StreamInfo;
 
 namespace Zalrafen.Kernel.CModel
 {

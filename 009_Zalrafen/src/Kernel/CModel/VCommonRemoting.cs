@@ -18,11 +18,10 @@ using Atalasoft.Imaging;
 using Atalasoft.Imaging.Codec;
 using Atalasoft.Imaging.ImageProcessing;
 using Zalrafen.Utilities;
-using Zalrafen.Kernel.Runtime;
 using Zalrafen.Kernel.Gfx;
 using System.Diagnostics.CodeAnalysis;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Utilities;
+using Filter = Zalrafen.Kernel.Remoting.Filter;
 
 namespace Zalrafen.Kernel.CModel
 {
@@ -303,7 +302,7 @@ namespace Zalrafen.Kernel.CModel
 		/// <returns>PNG compressed image</returns>
 		byte[] ISolbeDoremote.Snapshot()
 		{
-			return ((ISolbeDoremote)this).Snapshot(0, 0, Filter.Normal);
+			return ((ISolbeDoremote)this).Snapshot(0, 0, Filter.None);
 		}
 
 		/// <summary>
@@ -336,10 +335,10 @@ namespace Zalrafen.Kernel.CModel
 								ResampleMethod rm = (ResampleMethod)1;
 								switch (filter)
 								{
-									case Filter.Linear:
+									case Filter.Low:
 										rm = (ResampleMethod)4;
 										break;
-									case Filter.Bilinear:
+									case Filter.High:
 										rm = (ResampleMethod)13;
 										break;
 								}
@@ -395,7 +394,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			get 
 			{
-				if (VLog.IsVerboseLevel) VLog.Debug("Remote", "Query Machine Name");
+				if (VLog.IsDebugLevel) VLog.Debug("Remote", "Query Machine Name");
 				return MachineManager.Local.Name;
 			}
 		}
@@ -405,7 +404,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			get 
 			{
-				if (VLog.IsVerboseLevel) VLog.Debug("Remote", "Query Machine ID");
+				if (VLog.IsDebugLevel) VLog.Debug("Remote", "Query Machine ID");
 				return MachineManager.Local.ID;
 			}
 		}
@@ -425,7 +424,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			get
 			{
-				if (VLog.IsVerboseLevel) VLog.Debug("Remote", "Query DesignMode");
+				if (VLog.IsDebugLevel) VLog.Debug("Remote", "Query DesignMode");
 				return MachineManager.Local.Mode == Zalrafen.Remoting4.MachineMode.Adapter;
 			}
 		}
@@ -439,7 +438,7 @@ namespace Zalrafen.Kernel.CModel
 		/// <returns>List of loaded Scenes</returns>
 		string[] ISolbeDoremote.GetLoadedScenes(out string activeScene)
 		{
-			if (VLog.IsVerboseLevel) VLog.Debug("Remote", "GetLoadedScenes");
+			if (VLog.IsDebugLevel) VLog.Debug("Remote", "GetLoadedScenes");
 			NeedNonVPRMode();
 
 			activeScene = null;
@@ -447,7 +446,7 @@ namespace Zalrafen.Kernel.CModel
 			var rv = new Dictionary<string, ISceneHandle>();
 			var defaultScene = VCommonRemoting2.IRemoteScene.GetScene(null, 0) as ISceneHandle;
 
-			var scenes = SceneUserBase.GetAllScenes(SceneUserType.Port | SceneUserType.Attachment | SceneUserType.All, true);
+			var scenes = SceneUserBase.GetAllScenes(SceneUserType.Port | SceneUserType.Attachment | SceneUserType.Any, true);
 			for (int i = 0; i < scenes.Length; i++)
 			{
 				rv[scenes[i].Identity] = scenes[i];
@@ -523,15 +522,15 @@ namespace Zalrafen.Kernel.CModel
 		/// <term>LoadBehavior</term><description>Description</description>
 		/// </listheader>
 		/// <item>
-		/// <term>LoadBehavior.New</term>
+		/// <term>LoadBehavior.LoadNew</term>
 		/// <description>forces a new scene to be loaded.</description>
 		/// </item>
 		/// <item>
-		/// <term>LoadBehavior.ReuseExisting</term>
+		/// <term>LoadBehavior.Reuse</term>
 		/// <description>returns an existing scene, if it exists.</description>
 		/// </item>
 		/// <item>
-		/// <term>LoadBehavior.ReuseExistingOrNew</term>
+		/// <term>LoadBehavior.ReuseOrLoad</term>
 		/// <description>or loads a new scene if no scene exists (otherwise like ReuseExisting)</description>
 		/// </item>
 		/// </list>
@@ -567,16 +566,16 @@ namespace Zalrafen.Kernel.CModel
 
 				switch (load)
 				{
-					case LoadBehavior.New:
+					case LoadBehavior.LoadNew:
 						{
 							IRemoteScene rsc;
 							VCommonRemoting2.IRemoteScene.LoadScene(null, sceneName, false, out rsc, null);
 							if (VLog.IsDebugLevel) VLog.Debug("Remote", "loaded from disk");
 							return new SceneWrapper(this, (ISceneHandle)rsc, false);
 						}
-					case LoadBehavior.ReuseExisting:
+					case LoadBehavior.Reuse:
 						{
-							ISceneHandle[] scs = SceneUserBase.GetAllScenes(SceneUserType.Port | SceneUserType.Attachment | SceneUserType.All, true);
+							ISceneHandle[] scs = SceneUserBase.GetAllScenes(SceneUserType.Port | SceneUserType.Attachment | SceneUserType.Any, true);
 							for (int i = 0; i < scs.Length; i++)
 							{
 								if (scs[i].Identity.Equals(sceneName, StringComparison.InvariantCultureIgnoreCase))
@@ -587,9 +586,9 @@ namespace Zalrafen.Kernel.CModel
 							}
 						}
 						return null;
-					case LoadBehavior.ReuseExistingOrNew:
+					case LoadBehavior.ReuseOrLoad:
 						{
-							ISceneHandle[] scs = SceneUserBase.GetAllScenes(SceneUserType.Port | SceneUserType.Attachment | SceneUserType.All, true);
+							ISceneHandle[] scs = SceneUserBase.GetAllScenes(SceneUserType.Port | SceneUserType.Attachment | SceneUserType.Any, true);
 							for (int i = 0; i < scs.Length; i++)
 							{
 								if (scs[i].Identity.Equals(sceneName, StringComparison.InvariantCultureIgnoreCase))
@@ -598,7 +597,7 @@ namespace Zalrafen.Kernel.CModel
 									return new SceneWrapper(this, scs[i], false);
 								}
 							}
-							return ((ISolbeDoremote)this).LoadScene(sceneName, LoadBehavior.New);
+							return ((ISolbeDoremote)this).LoadScene(sceneName, LoadBehavior.LoadNew);
 						}
 				}
 			}
@@ -952,17 +951,17 @@ namespace Zalrafen.Kernel.CModel
 					rv[i].Name = names[i];
 					switch ((ExternalType)((byte)rtype[i] & 0xF0))
 					{
-						case ExternalType.Set:
+						case ExternalType.Value:
 						case ExternalType.Event:
 							switch ((ExternalType)((byte)rtype[i] & 0x0F))
 							{
-								case ExternalType.RCValue: rv[i].Type = VExternalType.Int; break;
-								case ExternalType.RCBoolean: rv[i].Type = VExternalType.Bool; break;
-								case ExternalType.RCString: rv[i].Type = VExternalType.String; break;
-								case ExternalType.RCColor: rv[i].Type = VExternalType.Color; break;
-								case ExternalType.RCVector: rv[i].Type = VExternalType.Vector; break;
-								case ExternalType.RCPoint: rv[i].Type = VExternalType.Point; break;
-								case ExternalType.RCReal: rv[i].Type = VExternalType.Real; break;
+								case ExternalType.Int: rv[i].Type = VExternalType.Integer; break;
+								case ExternalType.Bool: rv[i].Type = VExternalType.Boolean; break;
+								case ExternalType.String: rv[i].Type = VExternalType.String; break;
+								case ExternalType.Color: rv[i].Type = VExternalType.Color; break;
+								case ExternalType.Vector: rv[i].Type = VExternalType.Vector; break;
+								case ExternalType.Point: rv[i].Type = VExternalType.Point; break;
+								case ExternalType.Float: rv[i].Type = VExternalType.Float; break;
 							}
 							if (((byte)rtype[i] & 0xF0) == (byte)ExternalType.Event)
 								rv[i].Type |= VExternalType.Event;
@@ -970,7 +969,7 @@ namespace Zalrafen.Kernel.CModel
 						case ExternalType.Method:
 							rv[i].Type = VExternalType.Method;
 							break;
-						case ExternalType.Property:
+						case ExternalType.Expression:
 							rv[i].Type = VExternalType.Property;
 							break;
 					}

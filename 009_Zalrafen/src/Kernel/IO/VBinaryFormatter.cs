@@ -98,6 +98,24 @@ namespace Zalrafen.Kernel.IO
 		/// </summary>
 		public static Action<VBINMessageLevel, string, string, bool> MessageHandler { get; set; }
 
+		/// <summary>What the header of a stream in an older format says: its format and what it stores.</summary>
+		public sealed class StreamInfo
+		{
+			public StreamInfo(string name, ushort format) { Name = name; Format = format; }
+
+			/// <summary>What the stream stores (the formatter's name; for messages).</summary>
+			public string Name { get; private set; }
+
+			/// <summary>The VBIN format version in the stream's header.</summary>
+			public ushort Format { get; private set; }
+		}
+
+		/// <summary>
+		/// Turns a stream in an older VBIN format into one this formatter reads; null leaves the
+		/// stream as it is. The kernel's machine manager sets it.
+		/// </summary>
+		public static Func<StreamInfo, Stream, Stream> UpgradeHandler { get; set; }
+
 		public void Serialize(Stream stream, object graph)
 		{
 			IDictionary serialized;
@@ -123,6 +141,24 @@ namespace Zalrafen.Kernel.IO
 			var ms = new MemoryStream();
 			stream.CopyTo(ms);
 			ms.Position = 0;
+			if (UpgradeHandler != null && ms.Length >= 6)
+			{
+				var header = new BinaryReader(ms);
+				int magic = header.ReadInt32();
+				ushort format = header.ReadUInt16();
+				ms.Position = 0;
+				if (magic == MAGIC && format < VERSION_5)
+				{
+					var upgraded = UpgradeHandler(new StreamInfo(name, format), ms);
+					if (upgraded != null)
+					{
+						ms = new MemoryStream();
+						upgraded.CopyTo(ms);
+						ms.Position = 0;
+					}
+					else ms.Position = 0;
+				}
+			}
 			var r = new Reader(this, ms);
 			try
 			{

@@ -88,6 +88,12 @@ namespace Zalrafen.Kernel.Sys
         /// Any without RemoteScene is 255 &amp; ~8 = 247.
         /// </summary>
         AnyExceptSceneReference = Any & ~RemoteScene,
+
+        /// <summary>
+        /// A scene attached to another one. It lies above the eight bits of Any, so a filter names it
+        /// beside Any to include it.
+        /// </summary>
+        Attachment = 1 << 8,
     }
 
     /// <summary>
