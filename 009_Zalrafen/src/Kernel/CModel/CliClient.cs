@@ -88,7 +88,7 @@ namespace Zalrafen.Kernel.CModel
 
 
                                     string cmd = data.Substring(0, index);
-                                    if (VLog.MaxLevel >= VLog.EPriority.Debug)
+                                    if (VLog.MaxLevel >= VLevel.Debug)
                                         VLog.Debug("CLI", string.Format("> {0}", cmd));
 
                                     data = data.Substring(index + MachineManager.Local.MachineConfig.Remoting.CLI.CmdSep.Length);
@@ -100,7 +100,7 @@ namespace Zalrafen.Kernel.CModel
                                         quit = true;
                                     }
 
-                                    if (VLog.MaxLevel >= VLog.EPriority.Debug)
+                                    if (VLog.MaxLevel >= VLevel.Debug)
                                         VLog.Debug("CLI", string.Format("< {0}", res));
 
                                     send += res + MachineManager.Local.MachineConfig.Remoting.CLI.CmdSep;
@@ -385,7 +385,7 @@ namespace Zalrafen.Kernel.CModel
                         if (this.client.server.vprMode)
                             return this.Error(504, "No scene management in VPR mode");
                         
-                        IZalrafenScene sref = this.client.server.remoting.LoadScene(i, LoadBehavior.LoadOrReuse);
+                        IZalrafenScene sref = this.client.server.remoting.LoadScene(i, LoadBehavior.ReuseOrLoad);
 
                         if (sref != null)
                         {
@@ -452,7 +452,7 @@ namespace Zalrafen.Kernel.CModel
                     if (this.client.server.vprMode)
                         return this.Error(504, "No scene management in VPR mode");
 
-                    IZalrafenScene sref = this.client.server.remoting.LoadScene(scenename, LoadBehavior.ReuseOnly);
+                    IZalrafenScene sref = this.client.server.remoting.LoadScene(scenename, LoadBehavior.Reuse);
 
                     if (sref == null)
                     {

@@ -290,7 +290,7 @@ namespace Zalrafen.Kernel.CModel
                                 DataItemHelper.SetValueRemoting((Property)de_.Value, VConvert.ChangeType(value, ((PropertyChannel)chn).PropertyType, CultureInfo.InvariantCulture));
                                 // Property sets log only at Debug2 or above, which is more verbose
                                 // than the Debug check used for triggers.
-                                if ((VLog.MaxLevel >= LogLevels.Debug2))
+                                if ((VLog.MaxLevel >= VLevel.DebugFFmpeg))
                                 {
                                     VLog.Debug(SR.OscRemote_Module, String.Format(SR.OscRemote_set_property, mPath, value));
                                 }

@@ -8,8 +8,7 @@ using System.Collections.Specialized;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Remoting4;
 using Zalrafen.Remoting4.SceneModel;
-using VCommonRemoting;
-using Util=Zalrafen.Kernel.VUtil;
+using static Zalrafen.Kernel.CModel.VCommonRemoting;
 using Zalrafen.Kernel;
 using System.Xml;
 using System.Text;
@@ -765,12 +764,12 @@ namespace Zalrafen.Kernel.CModel
 										Command cmd = Command.FromString(xml);
                                         if (cmd != null)
                                         {
-                                            if (VLog.MaxLevel >= VLog.LogLevel.Debug)
+                                            if (VLog.MaxLevel >= VLevel.Debug)
                                                 VLog.Debug("VertigoXMedia",string.Format("> {0}", cmd));
                                             VertigoEngine.Response reply = this.ProcessCommand(cmd);
                                             if (reply != null)
                                             {
-                                                if (VLog.MaxLevel >= VLog.LogLevel.Debug)
+                                                if (VLog.MaxLevel >= VLevel.Debug)
                                                     VLog.Debug("VertigoXMedia",string.Format("< {0}", reply));
                                                 reply.ToSocket(this.socket);
                                             }
@@ -900,7 +899,7 @@ namespace Zalrafen.Kernel.CModel
                         {
                             foreach (VExternalInfo item in scene.GetExternals())
                             {
-                                if (item.Type == VExternalType.Trigger)
+                                if (item.Type == VExternalType.Event)
                                 {
                                     scene.Scene.UnsubscribeEvent(item.Name,this);
                                 }
@@ -950,14 +949,14 @@ namespace Zalrafen.Kernel.CModel
                             name = name.Substring(1);
                         name = "/" + name;
 
-                        ZalrafenSceneHelper scene = engine.zalrafen.LoadScene(name, LoadBehavior.Load);
+                        ZalrafenSceneHelper scene = engine.zalrafen.LoadScene(name, LoadBehavior.LoadNew);
                         scene.Validate();
 
                         
 
                         foreach (VExternalInfo item in scene.GetExternals())
                         {
-                            if (item.Type == VExternalType.Trigger)
+                            if (item.Type == VExternalType.Event)
                             {
                                 scene.Scene.UnsubscribeEvent(item.Name,this);
                                 scene.Scene.SubscribeEvent(item.Name,this);
