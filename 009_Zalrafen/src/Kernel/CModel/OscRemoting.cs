@@ -340,17 +340,17 @@ namespace Zalrafen.Kernel.CModel
                         if (!String.IsNullOrEmpty(commandStr))
                         {
                             if (commandStr.Equals(PERFLOG_START)) {
-                                Zalrafen.Kernel.Gfx.VRenderer.StartPerformanceLogging();
+                                SceneUserBase.StartPerformanceLogging();
                                 // Only the first recognised command in a bundle is executed; later
                                 // ones are ignored.
                                 break;
                             }
                             else if (commandStr.Equals(PERFLOG_RESET)) {
-                                Zalrafen.Kernel.Gfx.VRenderer.ResetPerformanceLogging();
+                                SceneUserBase.ResetPerformanceLogging();
                                 break;
                             }
                             else if (commandStr.Equals(PERFLOG_AUTO)) {
-                                Zalrafen.Kernel.Gfx.VRenderer.EnableAutoPerformanceLogging();
+                                SceneUserBase.EnableAutoPerformanceLogging();
                                 break;
                             }
                         }

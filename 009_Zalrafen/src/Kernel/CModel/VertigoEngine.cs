@@ -496,7 +496,7 @@ namespace Zalrafen.Kernel.CModel
 
                 foreach (var item in group)
                 {
-                    if ((item is Trigger) || (item is Animation))
+                    if ((item is Trigger) || (item is Zalrafen.Remoting4.SceneModel.Animation))
                         continue;
 
                     if (item is Zalrafen.Remoting4.SceneModel.Group)
