@@ -290,7 +290,7 @@ namespace Zalrafen.Kernel.CModel
                                 DataItemHelper.SetValueRemoting((Property)de_.Value, VConvert.ChangeType(value, ((PropertyChannel)chn).PropertyType, CultureInfo.InvariantCulture));
                                 // Property sets log only at Debug2 or above, which is more verbose
                                 // than the Debug check used for triggers.
-                                if ((VLog.MaxLevel >= LogLevels.Debug2))
+                                if ((VLog.MaxLevel >= VLevel.DebugFFmpeg))
                                 {
                                     VLog.Debug(SR.OscRemote_Module, String.Format(SR.OscRemote_set_property, mPath, value));
                                 }
@@ -340,17 +340,17 @@ namespace Zalrafen.Kernel.CModel
                         if (!String.IsNullOrEmpty(commandStr))
                         {
                             if (commandStr.Equals(PERFLOG_START)) {
-                                Zalrafen.Kernel.Gfx.VRenderer.StartPerformanceLogging();
+                                SceneUserBase.StartPerformanceLogging();
                                 // Only the first recognised command in a bundle is executed; later
                                 // ones are ignored.
                                 break;
                             }
                             else if (commandStr.Equals(PERFLOG_RESET)) {
-                                Zalrafen.Kernel.Gfx.VRenderer.ResetPerformanceLogging();
+                                SceneUserBase.ResetPerformanceLogging();
                                 break;
                             }
                             else if (commandStr.Equals(PERFLOG_AUTO)) {
-                                Zalrafen.Kernel.Gfx.VRenderer.EnableAutoPerformanceLogging();
+                                SceneUserBase.EnableAutoPerformanceLogging();
                                 break;
                             }
                         }
