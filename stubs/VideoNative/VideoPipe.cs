@@ -216,6 +216,16 @@ namespace Zalrafen.Video
             public void SetStreamState(StreamState state) { State = state; }
             public void CopyOptions(StreamInfo other) { foreach (var kv in other.options) options[kv.Key] = kv.Value; }
             public Rate GetRate(out VideoFormat format) { format = VideoFormat.Cinema; return PcRate.Rate; }
+            /// <summary>Whether the stream's format is interlaced (PAL, NTSC, 1080i).</summary>
+            public bool IsInterlaced
+            {
+                get
+                {
+                    VideoFormat f;
+                    GetRate(out f);
+                    return f == VideoFormat.PAL || f == VideoFormat.NTSC || f == VideoFormat.HD1080i_50 || f == VideoFormat.HD1080i_5994;
+                }
+            }
             public void GetFormatDetails(out int resX, out int resY, out int interlaced, out int rate, out float pixelAspect)
             {
                 resX = Width; resY = Height; interlaced = PcFields.Interlaced ? 1 : 0;
