@@ -2,7 +2,7 @@
 // streams, crosspoints, tracking and render-to-disk writer behind the kernel's machine manager.
 // There is no video hardware and no native engine: the pipe holds only the streams its default
 // configurations create (one DirectX output, or shared-surface outputs), no input, board, audio or
-// tracking device, and render-to-disk never starts. Its options hold their values for real.
+// tracking device, and render-to-disk never starts. Audio sources and sinks are only registered. Its options hold their values for real.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -383,6 +383,21 @@ namespace Zalrafen.Video
             public static int GetInputEvent(out InputEvent ev) { ev = default; return 0; }
             public static int OpenVrGetTrackingVendor() => (int)TrackingVendorEnum.Unknown;
             public static void AudioSyncPoint() { }
+            /// <summary>Fills count stereo float frames at data for the source registered with user.</summary>
+            public delegate void AudioCallback(IntPtr user, int count, IntPtr data);
+            internal static readonly Dictionary<IntPtr, Tuple<int, AudioCallback>> audioSources = new Dictionary<IntPtr, Tuple<int, AudioCallback>>();
+            /// <summary>Adds a source to the audio pair; there is no audio device, so nothing pulls from it.</summary>
+            public static void RegisterAudioSource(int pair, IntPtr user, AudioCallback callback) { lock (audioSources) audioSources[user] = Tuple.Create(pair, callback); }
+            public static void UnregisterAudioSource(IntPtr user) { lock (audioSources) audioSources.Remove(user); }
+        }
+        /// <summary>Receives the audio of an input pair in OnData (count stereo float frames); there is no audio input, so no data comes.</summary>
+        public abstract class AudioSink : IDisposable
+        {
+            internal static readonly List<AudioSink> sinks = new List<AudioSink>();
+            public int Pair { get; }
+            protected AudioSink(int pair) { Pair = pair; lock (sinks) sinks.Add(this); }
+            protected abstract void OnData(int count, IntPtr data);
+            public void Dispose() { lock (sinks) sinks.Remove(this); }
         }
         static readonly HashSet<int> runningR2D = new HashSet<int>();
         /// <summary>Marks the stream's writer running; there is no encoder, so no file is written.</summary>

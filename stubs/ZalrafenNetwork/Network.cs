@@ -43,6 +43,9 @@ namespace Zalrafen.Network
         public readonly Client client;
         public readonly IConnection connection;
         public string name;
+
+        /// <summary>Closes the connection and leaves the server.</summary>
+        public void Close() { connection?.CloseAfterSend(); server?.Remove(this); }
     }
 
     /// <summary>Makes sessions for the connections handed to it.</summary>
@@ -55,6 +58,8 @@ namespace Zalrafen.Network
 
         public void Start() { Running = true; }
         public void Stop() { Running = false; lock (sessions) sessions.Clear(); }
+
+        internal void Remove(Session s) { lock (sessions) sessions.Remove(s); }
 
         public Session CreateSession(IConnection connection, Client client)
         {
@@ -204,6 +209,8 @@ namespace Zalrafen.Network.HTTP
     public class HttpServer
     {
         public PathTree pathTree = new PathTree();
+
+        internal void Remove(Session s) { lock (sessions) sessions.Remove(s); }
 
         public Session CreateSession(Server server, Client client, IConnection connection) => new Session(server, client, connection);
     }

@@ -5,7 +5,6 @@ using static Zalrafen.Video.ClipEngine;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Sound;
 using static Zalrafen.Video.ClipEngine.FFAPI;
 
 namespace Zalrafen.Video

@@ -19,7 +19,6 @@ using System.Drawing.Design;
 
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Sound;
 using Zalrafen.Kernel.Tools;
 
 

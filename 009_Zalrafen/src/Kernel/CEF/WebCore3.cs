@@ -514,6 +514,31 @@ namespace Zalrafen.Kernel.CEF
         Chromium.CfxRuntime.PumpAudioOutput((IntPtr)b, kAudioBlockSize);
     }
 
+    /// <summary>Fills the pipe's buffer with the browser's audio, count stereo frames.</summary>
+    unsafe void HandleAudio(IntPtr user, int count, IntPtr data)
+    {
+      LastAudioCb = DateTime.UtcNow;
+      LastFakeAudioTime = 0;
+
+      count *= 2; // stereo
+      float* f = (Single*)data;
+      while (count > 0)
+      {
+        if (consumed == kAudioBlockSize)
+        {
+          fixed (Single* b = floatbuf)
+            Chromium.CfxRuntime.PumpAudioOutput((IntPtr)b, kAudioBlockSize);
+          consumed = 0;
+        }
+
+        int m = Math.Min(count, kAudioBlockSize - consumed);
+        for (var i = 0; i < m; ++i)
+          *f++ = floatbuf[consumed++];
+
+        count -= m;
+      }
+    }
+
     void OnAudioOutputStateChange(bool isRunning)
     {
       if (isRunning && !AudioRunning)
