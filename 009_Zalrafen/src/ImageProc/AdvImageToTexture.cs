@@ -14,6 +14,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
@@ -892,7 +893,7 @@ namespace Zalrafen.ImageProc{
 							Uri uri = ps.URI;
 							if (uri != null && !string.IsNullOrEmpty(uri.OriginalString)) {
 								if (!uri.IsAbsoluteUri) {
-									string url = manager.Renderer.UriManager.GetLocalFSPath(uri, ref fsVersion, ref fsUniqId, true);
+									string url = manager.Renderer.UriManager.GetLocalFSPath(uri, out fsVersion, out fsUniqId, true);
 									uri = new Uri(url);
 								}
 								if (uri.IsFile || UriEx.IsZalrafen(uri) || UriEx.IsAsset(uri) || UriEx.IsInternal(uri)) {
@@ -921,7 +922,7 @@ namespace Zalrafen.ImageProc{
 
 										if (stream == null) {
 											try {
-												path = manager.Renderer.UriManager.GetLocalFSPath(uri, ref fsVersion, ref fsUniqId, true);
+												path = manager.Renderer.UriManager.GetLocalFSPath(uri, out fsVersion, out fsUniqId, true);
 												name = Path.GetFileName(path);
 											} catch {
 												name = Path.GetFileName(uri.LocalPath);
@@ -1300,7 +1301,7 @@ namespace Zalrafen.ImageProc{
 								para.SizeY = (uint)hh;
 								para.SourcePitch = (uint)(ww * 4);
 								para.DestFormat = PixelFormat.BGRA8;
-								para.DestMipmaps = (uint)mips;
+								para.DestMipmaps = mips;
 								para.HeightmapAmount = ps.HeightmapAmount;
 								var gammaOverride = ps.GammaOverride;
 								if((gammaOverride & GammaAndPremul.GammaMask) == GammaAndPremul.UnknownGamma) {

@@ -718,6 +718,40 @@ namespace Zalrafen.Kernel.Engine
         NormalMap = CreateNormalmap,
     }
 
+    /// <summary>Turns a GammaAndPremul hint into the engine's gamma for texture creation.</summary>
+    public static class GammaAndPremulHelper
+    {
+        /// <summary>The gamma and premultiplication part of a hint, without its flags.</summary>
+        public static GammaAndPremul GetHint(GammaAndPremul hint)
+        {
+            return hint & (GammaAndPremul.GammaMask | GammaAndPremul.PremulMask);
+        }
+
+        /// <summary>The engine gamma the hint asks for; an unknown gamma gives imageGamma.</summary>
+        public static GammaEnum SetHint(GammaAndPremul hint, GammaEnum imageGamma)
+        {
+            switch (hint & GammaAndPremul.GammaMask) {
+                case GammaAndPremul.Gamma: return GammaEnum.SRGB;
+                case GammaAndPremul.Linear: return GammaEnum.Linear;
+                case GammaAndPremul.ForceLinear: return GammaEnum.ForceLinear;
+                case GammaAndPremul.NoGamma: return GammaEnum.Disable;
+                default: return imageGamma;
+            }
+        }
+
+        public static void SetFlags(ref CreateTexturePara para, GammaAndPremul hint, GammaEnum imageGamma)
+        {
+            para.Gamma = SetHint(hint, imageGamma);
+        }
+
+        /// <summary>overrideImageGamma false: the image's own gamma stays unless the hint forces linear or none.</summary>
+        public static void SetFlags(ref CreateTextureExPara para, GammaAndPremul hint, GammaEnum imageGamma, bool overrideImageGamma)
+        {
+            var g = SetHint(hint, imageGamma);
+            para.Gamma = overrideImageGamma || g == GammaEnum.ForceLinear || g == GammaEnum.Disable ? g : imageGamma;
+        }
+    }
+
     [Flags]
     public enum ReplayFilter : long
     {

@@ -78,18 +78,28 @@ namespace Zalrafen.Kernel.Nodes.Material
             ss.AddressU = sp.AddressU;
             ss.AddressV = sp.AddressV;
             ss.AddressW = sp.AddressW;
-            ss.MagFilter = sp.MaxFilter;
-            ss.MinFilter = sp.MinFilter;
-            ss.MipFilter = sp.MipFilter;
+            ss.MagFilter = (VTextureFilterMag)ToGfxFilter(sp.MaxFilter);
+            ss.MinFilter = (VTextureFilterMin)ToGfxFilter(sp.MinFilter);
+            ss.MipFilter = sp.MipFilter == TexFilter.Anisotropic ? VTextureFilterMip.Linear : (VTextureFilterMip)ToGfxFilter(sp.MipFilter);
 
             // Out-of-range values are clamped, so 32 becomes 16 and 0 becomes 1.
             ss.MaxAnisotropy = Engine.Misc.Clamp(sp.MaxAnisotropy, 1, 16);
             ss.MaxMipLevel = sp.MaxMipLevel;
             ss.SrgbTexture = (sp.Srgb != 0);
-            ss.BorderColor = sp.BorderColor;
+            ss.BorderColor = unchecked((int)sp.BorderColor);
             ss.MipMapLODBias = sp.MipmapLodBias;
             ss.Usage = VStructUsage.Custom;
             ss.AnimFilter = s.AnimFilter;
+        }
+
+        /// <summary>Maps the Engine filter to the Gfx filters by name; Mag, Min and Mip share their values.</summary>
+        static VTextureFilterMin ToGfxFilter(TexFilter f) {
+            switch (f) {
+                case TexFilter.Point: case TexFilter.Nearest: return VTextureFilterMin.Point;
+                case TexFilter.Linear: case TexFilter.Smooth: return VTextureFilterMin.Linear;
+                case TexFilter.Anisotropic: return VTextureFilterMin.Anisotropic;
+                default: return VTextureFilterMin.None;
+            }
         }
 
         protected void SetupMapping(PgMapping pgMapping)
