@@ -6,6 +6,8 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Layers;
+using Viewport = Zalrafen.Kernel.Engine.Viewport;
+using Zalrafen.Basics;
 
 using SlimDX;
 
