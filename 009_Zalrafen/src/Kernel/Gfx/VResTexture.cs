@@ -11,6 +11,9 @@ namespace Zalrafen.Kernel.Gfx
 	/// </summary>
 	public class VResTexture : VResource
 	{
+		/// <summary>Whether gen is the named generator class (by name: the class is not in every build).</summary>
+		private static bool IsGenerator(object gen, string fullName) { return gen != null && gen.GetType().FullName == fullName; }
+
 		/// <summary>
 		/// Assigned VTexture object of this resource.
 		/// </summary>
@@ -87,11 +90,11 @@ namespace Zalrafen.Kernel.Gfx
 					return MemoryPools.Video;
 				else if (gen is Zalrafen.Basics.GestureOnScreenPaint.BrushRG)
 					return MemoryPools.Video;
-				else if (gen is Zalrafen.Kernel.Layers.TouchPainter.BrushRG)
+				else if (IsGenerator(gen, "Zalrafen.Kernel.Layers.TouchPainter+BrushRG"))
 					return MemoryPools.Video;
 				else if (gen is Zalrafen.Shader.ShaderBase.DefaultShaderTexGenerator)
 					return MemoryPools.Video;
-				else if (gen is Zalrafen.Shader.BlurTexture.TextureRG)
+				else if (IsGenerator(gen, "Zalrafen.Shader.BlurTexture+TextureRG"))
 					return MemoryPools.Video;
 				else if (gen is Zalrafen.ImageProc.ImageSequenceTexture.ImageResRG)
 					return MemoryPools.System;
@@ -99,13 +102,13 @@ namespace Zalrafen.Kernel.Gfx
 					return MemoryPools.Video;
 				else if (gen is Zalrafen.ImageProc.ImagesToCubeTexture.TextureResourceGenerator)
 					return MemoryPools.Managed;
-				else if (gen is Zalrafen.ImageProc.TexturesToCubeTexture.TextureResourceGenerator)
+				else if (IsGenerator(gen, "Zalrafen.ImageProc.TexturesToCubeTexture+TextureResourceGenerator"))
 					return MemoryPools.Video;
-				else if (gen is Zalrafen.ImageProc.ImageToBumpMap.TextureResourceGenerator)
+				else if (IsGenerator(gen, "Zalrafen.ImageProc.ImageToBumpMap+TextureResourceGenerator"))
 					return MemoryPools.Video;
 				else if (gen is Zalrafen.Basics.Snapshot.RG)
 					return MemoryPools.Video;
-				else if (gen is Zalrafen.Video.VideoTexture.RG)
+				else if (IsGenerator(gen, "Zalrafen.Video.VideoTexture+RG"))
 					return MemoryPools.Video;
 				else if (gen is Zalrafen.Kernel.Nodes.Material.PgEnvironmentTextureLoader.RG)
 					return MemoryPools.Video;
