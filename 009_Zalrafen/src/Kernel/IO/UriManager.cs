@@ -170,6 +170,12 @@ namespace Zalrafen.Kernel.IO
             manager.Unwatch(uri, notify, stateObject);
         }
 
+        /// <summary>Uri of a file in a data pool of the project.</summary>
+        public Uri GetUri(DataPool dataPool, FilePath relPath)
+        {
+            return ZalrafenProjectSchemeManager.GetUri(dataPool, "/" + relPath.ToString().TrimStart('/'));
+        }
+
         public static Uri GetUri(String absPath)
         {
             // Only rooted paths are accepted, because a relative one has no base to resolve

@@ -145,7 +145,7 @@ namespace Zalrafen.Kernel.Sys
         /// </summary>
         internal void Process(UInt64 clusterFrameCounter)
         {
-            _scheduler.Process(clusterFrameCounter, false);
+            _scheduler.Process(clusterFrameCounter);
 
 
             if ((animation.invalidGroups & (BGroup.D | BGroup.E)) != 0)

@@ -91,6 +91,15 @@ namespace Zalrafen.Kernel.Sys
 			this.channelIndex = channelIndex;
 		}
 
+		/// <summary>
+		/// Folder of this channel's generated files (such as virtual instrument definitions); it
+		/// resolves project uris through the renderer's UriManager.
+		/// </summary>
+		public FilePath FilePath
+		{
+			get { return new FilePath(Path.Combine(Path.GetTempPath(), "Zalrafen", "Channel" + (char)(65 + channelIndex)), Zalrafen.Kernel.CModel.VCommonRemoting2.Renderer?.UriManager); }
+		}
+
 		public override string Identity
 		{
 			get

@@ -1299,6 +1299,11 @@ namespace Zalrafen.Kernel.Sys
       }
     }
 
+    public static ISceneHandle[] GetAllScenes(SceneUserType filter)
+    {
+      return GetAllScenes(filter, false);
+    }
+
     public static ISceneHandle[] GetAllScenes(SceneUserType filter, bool onlyValidScene)
     {
       return SceneManager.GetAllScenes(filter, onlyValidScene, true);
