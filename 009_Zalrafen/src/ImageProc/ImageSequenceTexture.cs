@@ -18,7 +18,6 @@ using Atalasoft.Imaging;
 using Atalasoft.Imaging.ImageProcessing;
 using Atalasoft.Imaging.ImageProcessing.Document;
 
-using EncoderPara = Zalrafen.Kernel.Tools.AtalaImageProcessing.EncoderPara;
 
 using VResTexture = Zalrafen.Kernel.Gfx.VResTexture;
 using VResourceManager = Zalrafen.Kernel.Gfx.VResourceManager;
@@ -27,9 +26,7 @@ using Zalrafen.Kernel.Engine;
 using System.Drawing.Drawing2D;
 using Zalrafen.Kernel.Tools;
 using PixelFormat = Zalrafen.Kernel.Engine.PixelFormat;
-using Zalrafen.Core;
 using IO = Zalrafen.Kernel.IO;
-using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.ImageProc
 {
@@ -756,7 +753,7 @@ namespace Zalrafen.ImageProc
                 for (int i = 0; i < count; i++)
                 {
                     if (!images[i].IsNull)
-                        retValue += images[i].CpuMemoryUsed();
+                        retValue += (uint)images[i].CpuMemoryUsed();
                 }
                 return retValue;
             }

@@ -134,6 +134,15 @@ namespace Zalrafen.Kernel.Layers
             }
         }
 
+        /// <summary>
+        /// Blends the frame Frames frames back over the current frame by Amount.
+        /// </summary>
+        protected override void CreateIPPInternal(IppBuilder ippBuilder, LayoutEngine layout, Action prepare)
+        {
+            var b = ippBuilder.NewTail(IppProcessType.Blend);
+            ippBuilder.Current.TailBlend(b, Frames, Math.Max(0f, Math.Min(1f, Amount / 100f)));
+        }
+
         protected override bool WantCreateIPP
         {
             get

@@ -360,6 +360,17 @@ namespace Zalrafen.Kernel.Layers
         /////////////////////////////////////////////////////////////////////////////
         #region Internal
 
+        /// <summary>
+        /// Blends the previous output, scaled, moved and turned by the transform settings, back
+        /// over the current frame: Feedback weighs the previous output, Gain and Drain its colour.
+        /// </summary>
+        protected override void CreateIPPInternal(IppBuilder ippBuilder, LayoutEngine layout, Action prepare)
+        {
+            var b = ippBuilder.NewTail(IppProcessType.Blend);
+            ippBuilder.Current.TailBlend(b, Amount / 100f, Feedback, Gain, Drain,
+                new Vector2(ScaleX * ScaleAll / 10000f, ScaleY * ScaleAll / 10000f), new Vector2(OffsetX, OffsetY), Rotation);
+        }
+
         protected override bool WantCreateIPP
         {
             // With Amount at 0 the added frame is fully transparent, so no post-process is created
