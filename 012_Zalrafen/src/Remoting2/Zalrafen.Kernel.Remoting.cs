@@ -613,7 +613,9 @@ public interface IZalrafenSceneHandle
 {
 	LoadNew = 1,
 	Reuse = 2,
-	ReuseOrLoad = 4
+	ReuseOrLoad = 4,
+	/// <summary>Unloads the scene if it is loaded, then loads it anew.</summary>
+	UnloadOrLoad = 8
 }
 
 public interface IZalrafenScene 
