@@ -210,7 +210,6 @@ namespace Zalrafen.Network.HTTP
     {
         public PathTree pathTree = new PathTree();
 
-        internal void Remove(Session s) { lock (sessions) sessions.Remove(s); }
 
         public Session CreateSession(Server server, Client client, IConnection connection) => new Session(server, client, connection);
     }
