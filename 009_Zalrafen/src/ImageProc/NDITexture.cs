@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Components;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;

@@ -1,4 +1,5 @@
 using Zalrafen.ImageProc;
+using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 
 namespace Zalrafen.Video
