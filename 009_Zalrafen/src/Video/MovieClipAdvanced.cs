@@ -23,7 +23,6 @@ namespace Zalrafen.Video {
 	using Zalrafen.Config;
 	using Zalrafen.Designer.Shared;
 	using System.Drawing.Design;
-	using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 	[CustomVerbs("Zalrafen.Designer.Wizards.MovieClipConfigCV, Zalrafen.Designer", typeof(ICustomVerbs))]
 	[MetaData]
