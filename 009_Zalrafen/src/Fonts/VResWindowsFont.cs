@@ -5,7 +5,6 @@ using System.Windows.Media;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Logging;
 using static Zalrafen.Kernel.Tools.PerfMon;
 
 using DW  = SharpDX.DirectWrite;

@@ -28,3 +28,10 @@ namespace Zalrafen.Kernel.Nodes.Properties
     {
     }
 }
+
+namespace Zalrafen.ImageProc.Resources
+{
+    internal class Html2Image
+    {
+    }
+}

@@ -2,15 +2,14 @@
 using System;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Sys.Animatables;
+using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Math;
+using Zalrafen.Basics;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Misc;
 
-using VMath  = Zalrafen.Kernel.Math.Globals;
+using VMachine = Zalrafen.Kernel.Sys.MachineManagerInternal.MachinePipe;
 #endregion
 
 

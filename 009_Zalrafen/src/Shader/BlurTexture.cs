@@ -5,18 +5,14 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Sys.Animatables;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Misc;
-using Zalrafen.Kernel.Scripting;
-using Zalrafen.Kernel.IO.CPDC;
 using Zalrafen.Basics;
 using Zalrafen.ImageProc;
 
-using VMath  = Zalrafen.Kernel.Math.Globals;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 #endregion
 
 namespace Zalrafen.Shader {

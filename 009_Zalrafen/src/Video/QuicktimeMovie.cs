@@ -583,12 +583,12 @@ namespace Zalrafen.Video
 
         public override string StaticName
         {
-            get { return PgAudioStream.DN; }
+            get { return DN; }
         }
 
         public override string DisplayName
         {
-            get { return PgAudioStream.DN; }
+            get { return DN; }
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 using System;
-using Debug = Zalrafen.Kernel.Debug;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
 using SubstanceInterop;

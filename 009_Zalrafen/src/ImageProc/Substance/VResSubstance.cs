@@ -143,6 +143,8 @@ namespace Zalrafen.ImageProc.Substance
 
         public override bool IsValid => (linker != null);
 
+        public override object Value => linker;
+
         public override ResourceMemoryLoad ResourceMemoryUse
         {
             get

@@ -821,6 +821,9 @@ namespace Zalrafen.Kernel.CModel
 		/// <summary>The group of an output property made at run time: the source bit of A.</summary>
 		Output = a,
 
+		/// <summary>The blur node's named groups: its source texture, parameters, render-target setup and viewport.</summary>
+		Shader = C, PARA = D, D3DSETUP = E, VIEWPORT = I,
+
 	}
 
 	[Flags]
