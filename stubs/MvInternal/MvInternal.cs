@@ -173,7 +173,10 @@ namespace Zalrafen.Kernel.Sys.Matrox
 
         #region interfaces
 
-        public interface IMvFlexEngineCreator { }
+        public interface IMvFlexEngineCreator
+        {
+            void CreateEngine(HardwareProfile profileType, int profileIndex, int flags, out IMvFlexEngine engine);
+        }
 
         public interface IMvHardwareProfileEnumerator
         {
@@ -189,6 +192,10 @@ namespace Zalrafen.Kernel.Sys.Matrox
             void CreateSurfaceAlias(out IMvSurface surface);
             void CreateAVContentPoolManager(int maxCount, IMvAVContentCompletionObserver observer, string name, out IMvAVContentPoolManager pool);
             void GetCompositorInterface(out IMvCompositor compositor);
+            void GetInputOutputIndependentInterface(out IMvInputOutputIndependent io);
+            void GetClockInterface(out IMvClock clock);
+            void GetDeviceCount(out SMvDeviceCount count);
+            void GetHardwareInformationInterface(out IMvHardwareInformation information);
         }
 
         public interface IMvInputOutputIndependent
@@ -198,6 +205,9 @@ namespace Zalrafen.Kernel.Sys.Matrox
             void GetGenlockInterface(out IMvGenlockControl control);
             void ControlVideoCaptureResolution(EMvIOCommand command, ref SMvResolutionInfo resolution, VideoIOChannel channel);
             void ControlGenlockResolution(EMvIOCommand command, ref SMvResolutionInfo resolution);
+            void GetVideoPlaybackInterface(VideoIOChannel channel, out IMvVideoPlaybackControl control);
+            /// <summary>Name of an I/O device and the channels (VideoIOChannel bits) it captures and plays.</summary>
+            void GetIODeviceInfo(int index, out string name, out VideoIOChannel captureChannels, out VideoIOChannel playbackChannels);
         }
 
         public interface IMvClock
@@ -301,6 +311,7 @@ namespace Zalrafen.Kernel.Sys.Matrox
         {
             void ControlVideoSource(EMvIOCommand command, ref VideoSignal signal, IntPtr reserved, VideoIOChannel channel);
             void ControlVideoOutput(EMvIOCommand command, EMvVideoOutputParameter parameter, ref int value, int size, VideoIOChannel channel);
+            void GetVideoIOInfo(VideoIOChannel channel, ref SMvVideoIOInfo info);
         }
 
         public interface IMvGenlockControl

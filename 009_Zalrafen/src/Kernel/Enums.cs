@@ -116,9 +116,9 @@ namespace Zalrafen.Kernel.Sys
 
 	public interface INoneDirectShowVideoInput
 	{
-		Microsoft.DirectX.Direct3D.Texture	Texture { get; }
+		SlimDX.Direct3D9.Texture			Texture { get; }
 		bool								TransformApply { get; }
-		Microsoft.DirectX.Matrix			TransformMatrix { get; }
+		SlimDX.Matrix						TransformMatrix { get; }
 
 		void Pause();
 		void Continue();

@@ -11,6 +11,8 @@ namespace Zalrafen.Kernel.Engine
         Current = 2,
         Diffuse = 3,
         TFactor = 4,
+        /// <summary>Modifier ORed onto an argument: its alpha goes to all channels.</summary>
+        AlphaReplicate = 32,
     }
 
     public enum StencilOp

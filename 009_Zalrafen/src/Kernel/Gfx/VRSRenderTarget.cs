@@ -93,6 +93,14 @@ namespace Zalrafen.Kernel.Gfx
       base.Setup(new State(RenderTarget, DepthStencil));
     }
 
+    /// <summary>
+    /// The Direct3D9 form of the board code: the surfaces go in wrapped (VTexture(Resource)).
+    /// </summary>
+    public void Setup(SlimDX.Direct3D9.Surface RenderTarget, SlimDX.Direct3D9.Surface DepthStencil)
+    {
+      Setup(new VTexture(RenderTarget), DepthStencil == null ? null : new VTexture(DepthStencil));
+    }
+
     public Vector2 GetTopSize()
     {
       State topFrame = (State)stack.Peek();

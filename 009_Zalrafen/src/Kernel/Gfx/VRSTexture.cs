@@ -280,6 +280,11 @@ namespace Zalrafen.Kernel.Gfx
             Setup(currentStage);
             return true;
         }
+        // The Direct3D9 forms of the board code: the texture goes in wrapped (VTexture(Resource)).
+        public bool Setup(VTextureStage stage, SlimDX.Direct3D9.BaseTexture texture) { return Setup(stage, new VTexture(texture)); }
+        public bool Setup(VTextureStage stage, SlimDX.Direct3D9.BaseTexture texture, VTextureState textureState) { return Setup(stage, new VTexture(texture), textureState); }
+        public bool Setup(VTextureStage stage, SlimDX.Direct3D9.BaseTexture texture, VSamplerState samplerState) { return Setup(stage, new VTexture(texture), samplerState); }
+
         public bool Setup(VTextureStage stage, VTexture texture, VTextureState textureState, VSamplerState samplerState)
         {
             if (!GetStageToUse(stage)) return false;

@@ -88,6 +88,9 @@ namespace Zalrafen.Kernel.Gfx
 	/// </summary>
 	public class VRenderer : IDisposableEx
 	{
+		/// <summary>Names of the performance meter's sets.</summary>
+		public const string PERFORM = "PERFORM", SysMem = "SysMem", GPUMem = "GPUMem";
+
 		private static VRenderer instance;
 		private static int mainThreadId = Thread.CurrentThread.ManagedThreadId;
 		private static readonly Stopwatch upTime = Stopwatch.StartNew();

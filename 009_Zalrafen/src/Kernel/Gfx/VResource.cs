@@ -657,6 +657,17 @@ namespace Zalrafen.Kernel.Gfx
             para = handle.GetInfo();
         }
 
+        /// <summary>
+        /// Wraps a Direct3D9 texture or surface that the caller owns: it has no engine handle, and
+        /// GetDxTexture hands the texture on.
+        /// </summary>
+        public VTexture(SlimDX.Direct3D9.Resource dx)
+        {
+            DontDestoryTextureHandle = true;
+            DxTexture = dx as SlimDX.Direct3D9.BaseTexture;
+            if (DxTexture != null) para.ComTexture = dx.ComPointer; else if (dx != null) para.ComSurface = dx.ComPointer;
+        }
+
         public VTexture(Zalrafen.Kernel.Engine.TextureHandle hnd)
         {
             handle = hnd;

@@ -62,7 +62,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
     {
       // Changes the shared static texture state, so the flag is added again each time an instance
       // is constructed.
-      VTS.ColorArg1 |= TextureArgument.AlphaReplicate;
+      VTS.ColorArg1 |= Zalrafen.Kernel.Engine.LegacyTextureArg.AlphaReplicate;
     }
 
     #region Node Interface
@@ -77,6 +77,11 @@ namespace Zalrafen.Kernel.Sys.Broadcast
     public void ApplyWorld(VDevice device)
     {
       device.Device.SetTransform(TransformState.World, worldM);
+    }
+
+    public Zalrafen.Basics.GeoSystem GetGeoSystem
+    {
+      get { return null; }
     }
 
     #endregion
@@ -103,6 +108,19 @@ namespace Zalrafen.Kernel.Sys.Broadcast
       device.Device.SetTransform(TransformState.View, viewM);
     }
 
+    /// <summary>
+    /// The fixed view has no origin of its own.
+    /// </summary>
+    public Matrix ViewOrigin
+    {
+      get { return Matrix.Identity; }
+    }
+
+    public void ApplyView(VDevice device, RenderSetupManipulator allowedSetup)
+    {
+      device.SetTransformRef(Zalrafen.Kernel.Engine.TransformState.View, allowedSetup, ref viewM);
+    }
+
     #endregion
 
     #region IAbsProjection
@@ -115,6 +133,16 @@ namespace Zalrafen.Kernel.Sys.Broadcast
     public void ApplyProjection(VDevice device)
     {
       device.Device.SetTransform(TransformState.Projection, projM);
+    }
+
+    public Matrix GetProjectionMatrix(VDevice device, RenderSetupManipulator allowedSetup, Zalrafen.Kernel.Engine.Viewport? viewport = null)
+    {
+      return device != null ? device.GetTransform(projM, Zalrafen.Kernel.Engine.TransformState.Projection, allowedSetup, viewport) : projM;
+    }
+
+    public void ApplyProjection(VDevice device, RenderSetupManipulator allowedSetup)
+    {
+      device.SetTransformRef(Zalrafen.Kernel.Engine.TransformState.Projection, allowedSetup, ref projM);
     }
 
     #endregion
@@ -166,6 +194,16 @@ namespace Zalrafen.Kernel.Sys.Broadcast
       get { return null; }
     }
 
+    public AbsNodeList DepRenderSetup
+    {
+      get { return null; }
+    }
+
+    public AbsNodeList DepCamera
+    {
+      get { return null; }
+    }
+
     #endregion
 
     #endregion
@@ -187,14 +225,34 @@ namespace Zalrafen.Kernel.Sys.Broadcast
         vp.MaxZ = 1;
       }
 
-      public Viewport ViewportD3D
+      private Zalrafen.Kernel.Layers.LayoutEngine layoutEngine = new Zalrafen.Kernel.Layers.LayoutEngine();
+
+      public Zalrafen.Kernel.Engine.Viewport ViewportD3D
       {
-        get { return vp; }
+        get { return new Zalrafen.Kernel.Engine.Viewport(vp.X, vp.Y, vp.Width, vp.Height) { MinZ = vp.MinZ, MaxZ = vp.MaxZ }; }
+      }
+
+      /// <summary>
+      /// The preview is its own root: it fills the preview area.
+      /// </summary>
+      public Zalrafen.Kernel.Engine.Viewport RootViewport
+      {
+        get { return ViewportD3D; }
       }
 
       public Viewport GetViewport(VDevice device)
       {
         return vp;
+      }
+
+      public Zalrafen.Kernel.Engine.Viewport GetViewport(VDevice device, bool inClusterSpace = false)
+      {
+        return ViewportD3D;
+      }
+
+      public Zalrafen.Kernel.Layers.LayoutEngine Layoutengine
+      {
+        get { return layoutEngine; }
       }
 
       public void ApplyViewport(VDevice device)
@@ -263,6 +321,16 @@ namespace Zalrafen.Kernel.Sys.Broadcast
       }
 
       public AbsNodeList DepBlocking
+      {
+        get { return null; }
+      }
+
+      public AbsNodeList DepRenderSetup
+      {
+        get { return null; }
+      }
+
+      public AbsNodeList DepCamera
       {
         get { return null; }
       }

@@ -549,6 +549,17 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
             // frameNumber must count from 0 on the first frame captured.
             return VHD.VHD_GetNbSamples(videoStd, clock1001 ? 1 : 0, samplingRate, frameNumber);
         }
+
+        /// <summary>
+        /// The largest number of audio samples of any frame: the count repeats every five frames.
+        /// </summary>
+        public static int GetAudioNumberOfSamples(VideoStandard videoStd, bool clock1001, AudioSamplingRate samplingRate)
+        {
+            int max = 0;
+            for (int frame = 0; frame < 5; frame++)
+                max = Math.Max(max, GetAudioNumberOfSamples(videoStd, clock1001, samplingRate, frame));
+            return max;
+        }
         #endregion
     }
 }

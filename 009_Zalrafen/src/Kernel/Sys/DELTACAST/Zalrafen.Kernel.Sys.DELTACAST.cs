@@ -449,6 +449,11 @@ namespace Zalrafen.Kernel.Sys.DELTACAST {
 		RX0_HW_Process_TX0 = 13,
 		
 		RX1_HW_Process_TX1 = 14,
+		
+		/// <summary>
+		/// Fill and key together as one AV208 output stream (SD external key).
+		/// </summary>
+		AV_TX0 = 4,
 	}
 	
 	public enum TransferScheme : int {

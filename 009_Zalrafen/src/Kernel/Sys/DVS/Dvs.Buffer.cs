@@ -68,6 +68,33 @@ namespace Zalrafen.Kernel.Sys.DVS
 			DvsException.ApiCall(sv_fifo_bypass(sv, fifo, this.buffer, video, audio), "sv_fifo_bypass failed");
 		}
 
+		/// <summary>
+		/// Points the A channel at a whole frame in host memory (field 2 is not given separately);
+		/// IntPtr.Zero with size 0 transfers no video for the channel.
+		/// </summary>
+		public unsafe void SetVideoA(IntPtr address, int size)
+		{
+			buffer->dma.address = IntPtr.Zero;
+			buffer->video0.address = address; buffer->video0.size = size;
+			buffer->video1.address = IntPtr.Zero; buffer->video1.size = 0;
+		}
+
+		public unsafe void SetVideoB(IntPtr address, int size)
+		{
+			buffer->dma.address = IntPtr.Zero;
+			buffer->video0_b.address = address; buffer->video0_b.size = size;
+			buffer->video1_b.address = IntPtr.Zero; buffer->video1_b.size = 0;
+		}
+
+		/// <summary>
+		/// Transfers no audio with this buffer.
+		/// </summary>
+		public unsafe void ClearAudio()
+		{
+			buffer->audio0 = new mem_addr4();
+			buffer->audio1 = new mem_addr4();
+		}
+
 		public unsafe void PutBuffer()
 		{
 			// Hands the buffer back to the FIFO. The pointer in this struct and in its copies is

@@ -151,6 +151,20 @@ namespace Zalrafen.Kernel.Sys.DVS {
 		Repeat_Mask = 3145728,
 		
 		ANC = 4194304,
+		
+		/// <summary>
+		/// The A channel and the first audio channel are what a buffer carries when Video_B is not
+		/// set, so both are zero like Repeat_Once.
+		/// </summary>
+		Video_A = 0,
+		
+		Audio_1 = 0,
+		
+		Key = 8388608,
+		
+		KeyFill = 16777216,
+		
+		ByPass = 33554432,
 	}
 	
 	/// <summary>
@@ -164,6 +178,20 @@ namespace Zalrafen.Kernel.Sys.DVS {
 		LUT_3D = 256,
 		
 		LUT_1D_RGB = 512,
+		
+		/// <summary>
+		/// A linear ramp in the 1D RGBA layout (four tables of 1024 entries), so it has its type
+		/// value.
+		/// </summary>
+		LUT_1D_GAMMA = 0,
+	}
+	
+	/// <summary>
+	/// Error codes of the DVS library that the kernel tests for.
+	/// </summary>
+	public enum DvsError : int {
+		
+		DVSERR_AREA_BAD_SETUP = 1,
 	}
 	
 	public enum DvsFifoSanityLevel : int {

@@ -231,7 +231,54 @@ namespace Zalrafen.Kernel.Sys.Matrox
 			return Marshal.SizeOf(str.GetType());
 		}
 		
+		/// <summary>
+		/// An engine with no resolution set (frame rate null): the board's own settings stay.
+		/// </summary>
+		internal Engine(HardwareProfileInfo hwProfile) : this(hwProfile, new MvInternal.SMvResolutionInfo()) {}
+
 		internal Engine(HardwareProfileInfo hwProfile, MvInternal.SMvResolutionInfo resolution) : this(hwProfile, resolution, 0) {}
+
+		/// <summary>
+		/// Opens the engine of the profile and wraps its genlock, the capture and playback channels of
+		/// every I/O device, and the compositor. flags go to the engine creator unchanged.
+		/// </summary>
+		internal Engine(HardwareProfileInfo hwProfile, MvInternal.SMvResolutionInfo resolution, int flags)
+		{
+			try
+			{
+				resolution.size = (uint)SizeOf(resolution);
+				this.resolution = resolution;
+				this.isHD = resolution.ulHeight > 576;
+				EngineCreator.CreateEngine(hwProfile.Type, hwProfile.Index, flags, out engine);
+				engine.GetInputOutputIndependentInterface(out ioIndependent);
+				engine.GetClockInterface(out clock);
+				engine.GetDeviceCount(out deviceCount);
+				MvInternal.IMvHardwareInformation hwInfo;
+				engine.GetHardwareInformationInterface(out hwInfo);
+				hwInformation = new HardwareInformation(hwInfo);
+				genlock = new Genlock(this);
+
+				ArrayList captures = new ArrayList(), playbacks = new ArrayList();
+				for (int device = 0; device < deviceCount.uiNumberOfIODevices; device++)
+				{
+					string name;
+					VideoIOChannel captureChannels, playbackChannels;
+					ioIndependent.GetIODeviceInfo(device, out name, out captureChannels, out playbackChannels);
+					foreach (VideoIOChannel channel in new VideoIOChannel[] { VideoIOChannel.A, VideoIOChannel.B, VideoIOChannel.C, VideoIOChannel.D })
+					{
+						if ((captureChannels & channel) != 0) captures.Add(new VideoCapture(this, name, device, channel));
+						if ((playbackChannels & channel) != 0) playbacks.Add(new VideoPlayback(this, name, device, channel));
+					}
+				}
+				videoCapture = (VideoCapture[])captures.ToArray(typeof(VideoCapture));
+				videoPlayback = (VideoPlayback[])playbacks.ToArray(typeof(VideoPlayback));
+				compositor = new Compositor(this);
+			}
+			catch(COMException e)
+			{
+				throw new MvException(e);
+			}
+		}
 
 		public ulong Time
 		{

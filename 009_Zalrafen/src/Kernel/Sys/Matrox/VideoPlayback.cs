@@ -17,6 +17,26 @@ namespace Zalrafen.Kernel.Sys.Matrox
         private MvInternal.SMvVideoPlaybackNotifications notifications;
         private MvInternal.SMvVideoIOInfo videoInfo;
 
+        internal VideoPlayback(Engine engine, string deviceName, int ioDeviceIndex, VideoIOChannel channel)
+        {
+            try
+            {
+                this.engine = engine;
+                this.deviceName = deviceName;
+                this.ioDeviceIndex = ioDeviceIndex;
+                this.channel = channel;
+                this.engine.ioIndependent.GetVideoPlaybackInterface(channel, out this.videoPlaybackControl);
+                this.engine.ioIndependent.GetIODeviceInterface(this.ioDeviceIndex, out this.ioDeviceControl);
+                this.notifications.size = Engine.SizeOf(this.notifications);
+                this.videoInfo.size = Engine.SizeOf(this.videoInfo);
+                this.ioDeviceControl.GetVideoIOInfo(channel, ref this.videoInfo);
+            }
+            catch (System.Runtime.InteropServices.COMException ex)
+            {
+                throw new MvException(ex);
+            }
+        }
+
         /// <summary>
         /// The Supports* flags test bits in the cached videoInfo output mask. They reflect that
         /// snapshot, not a fresh query to the board.
