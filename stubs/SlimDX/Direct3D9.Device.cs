@@ -125,6 +125,7 @@ namespace SlimDX.Direct3D9
 
         public Result SetTransform(TransformState state, Matrix value) { transforms[state] = value; return Result.Ok; }
         public Result SetTransform(TransformState state, ref Matrix value) => SetTransform(state, value);
+        public Result SetTransformRef(TransformState state, ref Matrix value) => SetTransform(state, value);
         public Result SetTransform(int index, Matrix value) => SetTransform((TransformState)(256 + index), value);
         public Matrix GetTransform(TransformState state) => transforms.TryGetValue(state, out Matrix m) ? m : Matrix.Identity;
         public Result MultiplyTransform(TransformState state, Matrix value) => SetTransform(state, Matrix.Multiply(value, GetTransform(state)));

@@ -16,9 +16,9 @@ using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.FileFormat;
-using Zalrafen.Kernel.Adapters;
 using Size = System.Drawing.Size;
 using PixelFormat = Zalrafen.Kernel.Engine.PixelFormat;
+using Rect = System.Windows.Rect;
 
 namespace Zalrafen.Fonts
 {
@@ -46,7 +46,7 @@ namespace Zalrafen.Fonts
             uint sum = 0;
             if (textures != null)
                 for (int i = 0; i < textures.Length; i++)
-                    sum += textures[i].Handle.GpuMemoryUsed();
+                    sum += (uint)textures[i].Handle.GpuMemoryUsed();
 
             return sum;
         }
@@ -129,6 +129,14 @@ namespace Zalrafen.Fonts
                 glyphToGlyphInfoMap[sortedGlyphIndices[i]] = (ushort)i;
         }
 
+        /// <summary>
+        /// The Direct3D9 form of the info font: the engine makes the textures, so the device is not needed.
+        /// </summary>
+        public static VStyledTextureFont Get(VTypeface2 vTypeface, GlyphTypeface glyphTypeface, SlimDX.Direct3D9.Device device, VFontQuality quality, ITextureFontEffect effect, bool useCache, int forceTexSize, ushort[] glyphs, VRenderer renderer)
+        {
+            return Get(vTypeface, glyphTypeface, quality, effect, useCache, forceTexSize, new List<ushort>(glyphs), renderer);
+        }
+
         public static VStyledTextureFont Get(VTypeface2 vTypeface, GlyphTypeface glyphTypeface, VFontQuality quality, ITextureFontEffect effect, bool useCache, int forceTexSize, List<ushort> glyphs, VRenderer renderer)
         {
             var ticks = PerformanceTimerHard.Now;
@@ -192,7 +200,7 @@ namespace Zalrafen.Fonts
                             // When the caller has no progress item, one is created here and
                             // finished in the finally block; otherwise the existing one has its
                             // maximum raised.
-                            renderer.Progress = new ProgressItem("Creating Texture Font", ProgressType.Percentage, glyphCount);
+                            renderer.Progress = new ProgressItem("Creating Texture Font", Zalrafen.Kernel.ProgressType.Percentage, glyphCount);
                             localProgress = true;
                         }
                         else
@@ -810,7 +818,7 @@ namespace Zalrafen.Fonts
                         {
                             renderer.Progress = new ProgressItem(
                                 "Loading Texture Font",
-                                ProgressType.Percentage, texCount);
+                                Zalrafen.Kernel.ProgressType.Percentage, texCount);
                             localProgress = true;
                         }
                         else

@@ -284,6 +284,7 @@ namespace Zalrafen.Kernel.Gfx
         public bool Setup(VTextureStage stage, SlimDX.Direct3D9.BaseTexture texture) { return Setup(stage, new VTexture(texture)); }
         public bool Setup(VTextureStage stage, SlimDX.Direct3D9.BaseTexture texture, VTextureState textureState) { return Setup(stage, new VTexture(texture), textureState); }
         public bool Setup(VTextureStage stage, SlimDX.Direct3D9.BaseTexture texture, VSamplerState samplerState) { return Setup(stage, new VTexture(texture), samplerState); }
+        public bool Setup(VTextureStage stage, SlimDX.Direct3D9.BaseTexture texture, VTextureState textureState, VSamplerState samplerState, SlimDX.Matrix mapping) { return Setup(stage, texture == null ? null : new VTexture(texture), textureState, samplerState, mapping); }
 
         public bool Setup(VTextureStage stage, VTexture texture, VTextureState textureState, VSamplerState samplerState)
         {

@@ -37,8 +37,8 @@ namespace Zalrafen.Kernel.Gfx
 
 		public bool Interlaced { get; set; }
 		public bool PlayoutMode { get; private set; }
-		public int GroupID { get; set; }
-		public int SystemID { get; set; }
+		public ushort GroupID { get; set; }
+		public ushort SystemID { get; set; }
 		public bool IsClusterClockNetwork { get; set; }
 
 		public void GetRate(out int num, out int den)
@@ -233,8 +233,19 @@ namespace Zalrafen.Kernel.Gfx
 		/// </summary>
 		public ulong GetClusterClock(int framesAhead, out ushort takenFromID)
 		{
-			takenFromID = (ushort)clusterClock.SystemID;
+			takenFromID = clusterClock.SystemID;
 			return clusterClock.Frame + (ulong)framesAhead;
+		}
+
+		/// <summary>The ID of the machine the cluster clock is taken from (see <see cref="GetClusterClock"/>).</summary>
+		public ushort ClusterClockTakenFromID
+		{
+			get
+			{
+				ushort takenFromID;
+				GetClusterClock(0, out takenFromID);
+				return takenFromID;
+			}
 		}
 
 		/// <summary>Counts the frames the renderer went round; nodes compare it to run once a frame.</summary>
@@ -412,6 +423,9 @@ namespace Zalrafen.Kernel.Gfx
 
 		/// <summary>The editor's free flight camera, and whether its horizon grid shows.</summary>
 		public FreeFlightCamera FreeFlightCamera { get; } = new FreeFlightCamera();
+
+		/// <summary>The performance meter; its sets are named by <see cref="PERFORM"/>, <see cref="SysMem"/> and <see cref="GPUMem"/>.</summary>
+		public PerforMeter PerfMeter { get; } = new PerforMeter(3);
 
 		public bool ShowHorizonGrid { get; set; }
 

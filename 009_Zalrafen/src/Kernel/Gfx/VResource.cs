@@ -722,6 +722,15 @@ namespace Zalrafen.Kernel.Gfx
 
             return DxTexture;
         }
+
+        /// <summary>
+        /// The Direct3D9 texture behind this one (see GetDxTexture), for code that draws with
+        /// Direct3D9 itself; null for a cube texture or none.
+        /// </summary>
+        public static explicit operator SlimDX.Direct3D9.Texture(VTexture texture)
+        {
+            return texture == null ? null : texture.GetDxTexture() as SlimDX.Direct3D9.Texture;
+        }
         
  
 

@@ -11,7 +11,7 @@ namespace Zalrafen.Kernel.Tools
     /// A fixed screen-space view for overlays, with pixel coordinates and y running down as
     /// negative values.
     /// </summary>
-    public class HeadUpDisplay : Sys.IAbsView
+    public class HeadUpDisplay : Sys.IAbsView, Sys.IAbsViewport, Sys.IAbsProjection
     {
         /// <summary>
         /// Reset through Cleared so that the first ApplyViewport in a pass clears the target.
@@ -20,6 +20,7 @@ namespace Zalrafen.Kernel.Tools
 
         protected SlimDX.Matrix projection = Zalrafen.Kernel.Gfx.MatrixEx.Identity;
         protected SlimDX.Direct3D9.Viewport viewport = new SlimDX.Direct3D9.Viewport();
+        private Zalrafen.Kernel.Layers.LayoutEngine layoutEngine = new Zalrafen.Kernel.Layers.LayoutEngine();
 
         protected static SlimDX.Vector3 viewD = new SlimDX.Vector3(0, 0, 1.0f); // direction
         protected static SlimDX.Vector3 viewP = new SlimDX.Vector3(0, 0, -30.0f); // position
@@ -49,7 +50,7 @@ namespace Zalrafen.Kernel.Tools
             // Depth test and depth write are off so the overlay always draws over the scene.
             device.VRS.ZFunction.Setup(YesNo.No, YesNo.No);
             device.VRS.RenderOptions.Setup(FillMode.Solid);
-            device.VRS.AlphaBlending.Setup(YesNo.Yes, YesNo.Yes, Blend.SourceAlpha, Blend.InverseSourceAlpha, BlendOperation.Add, Blend.Zero, Blend.InverseSourceAlpha, BlendOperation.Add);
+            device.VRS.AlphaBlending.Setup(YesNo.Yes, YesNo.Yes, Zalrafen.Kernel.Engine.BlendArgument.SrcAlpha, Zalrafen.Kernel.Engine.BlendArgument.InvSrcAlpha, Zalrafen.Kernel.Engine.BlendOperation.Add, Zalrafen.Kernel.Engine.BlendArgument.Zero, Zalrafen.Kernel.Engine.BlendArgument.InvSrcAlpha, Zalrafen.Kernel.Engine.BlendOperation.Add);
             device.VRS.Apply();
         }
 
@@ -78,14 +79,42 @@ namespace Zalrafen.Kernel.Tools
             device.Device.SetTransformRef(TransformState.Projection, ref projection);
         }
 
-        public SlimDX.Direct3D9.Viewport ViewportD3D
+        public SlimDX.Matrix GetProjectionMatrix(VDevice device, RenderSetupManipulator allowedSetup, Zalrafen.Kernel.Engine.Viewport? viewport = null)
         {
-            get { return viewport; }
+            return device != null ? device.GetTransform(projection, Zalrafen.Kernel.Engine.TransformState.Projection, allowedSetup, viewport) : projection;
+        }
+
+        public void ApplyProjection(VDevice device, RenderSetupManipulator allowedSetup)
+        {
+            device.SetTransformRef(Zalrafen.Kernel.Engine.TransformState.Projection, allowedSetup, ref projection);
+        }
+
+        public Zalrafen.Kernel.Engine.Viewport ViewportD3D
+        {
+            get { return new Zalrafen.Kernel.Engine.Viewport(viewport.X, viewport.Y, viewport.Width, viewport.Height) { MinZ = viewport.MinZ, MaxZ = viewport.MaxZ }; }
+        }
+
+        /// <summary>
+        /// The overlay is its own root: it covers the render viewport.
+        /// </summary>
+        public Zalrafen.Kernel.Engine.Viewport RootViewport
+        {
+            get { return ViewportD3D; }
         }
 
         public SlimDX.Direct3D9.Viewport GetViewport(VDevice device)
         {
             return viewport;
+        }
+
+        public Zalrafen.Kernel.Engine.Viewport GetViewport(VDevice device, bool inClusterSpace = false)
+        {
+            return ViewportD3D;
+        }
+
+        public Zalrafen.Kernel.Layers.LayoutEngine Layoutengine
+        {
+            get { return layoutEngine; }
         }
 
         public void ApplyViewport(VDevice device)
@@ -138,6 +167,19 @@ namespace Zalrafen.Kernel.Tools
         public void ApplyView(VDevice device)
         {
             device.Device.SetTransformRef(TransformState.View, ref view);
+        }
+
+        /// <summary>
+        /// The fixed view has no origin of its own.
+        /// </summary>
+        public SlimDX.Matrix ViewOrigin
+        {
+            get { return SlimDX.Matrix.Identity; }
+        }
+
+        public void ApplyView(VDevice device, RenderSetupManipulator allowedSetup)
+        {
+            device.SetTransformRef(Zalrafen.Kernel.Engine.TransformState.View, allowedSetup, ref view);
         }
         #endregion
 
@@ -207,6 +249,22 @@ namespace Zalrafen.Kernel.Tools
         }
 
         public AbsNodeList DepGesture
+        {
+            get
+            {
+                return null;
+            }
+        }
+
+        public AbsNodeList DepRenderSetup
+        {
+            get
+            {
+                return null;
+            }
+        }
+
+        public AbsNodeList DepCamera
         {
             get
             {
