@@ -11,7 +11,7 @@ using Zalrafen.Kernel.IO;
 namespace Zalrafen.ImageProc.FNG
 {
 	[MetaData]
-	public class TextureGenerator : Zalrafen.Kernel.Gfx.ImageProvider , IDynamicIcon
+	public class TextureGenerator : ImageProvider , IDynamicIcon
 	{	
 		private VResourceProperty _Image;
 		private VObject _Parameters;
