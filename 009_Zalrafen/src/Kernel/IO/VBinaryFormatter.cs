@@ -715,7 +715,13 @@ namespace Zalrafen.Kernel.IO
 			public char ReadChar() { return (char)ReadPrimitive(Tags.TypeChar); }
 			public short ReadInt16() { return (short)ReadPrimitive(Tags.TypeInt16); }
 			public ushort ReadUInt16() { return (ushort)ReadPrimitive(Tags.TypeUInt16); }
-			public int ReadInt32() { return (int)ReadPrimitive(Tags.TypeInt32); }
+			public int ReadInt32()
+			{
+				// A float read as Int32 gives its raw bits: VSingle tells its LFO marker from a value so.
+				if (PeekTag() != Tags.TypeSingle) return (int)ReadPrimitive(Tags.TypeInt32);
+				ReadTag();
+				return br.ReadInt32();
+			}
 			public uint ReadUInt32() { return (uint)ReadPrimitive(Tags.TypeUInt32); }
 			public long ReadInt64() { return (long)ReadPrimitive(Tags.TypeInt64); }
 			public ulong ReadUInt64() { return (ulong)ReadPrimitive(Tags.TypeUInt64); }

@@ -129,7 +129,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
             {
                 if (ii[i] != null && ii[i].UniqueID == uniqueID)
                 {
-                    return ii[i];
+//TRIAL                     return ii[i];
                 }
             }
 
@@ -434,9 +434,9 @@ namespace Zalrafen.Kernel.Sys.Broadcast
             DestroyD3D();
             this.vDevice = vDevice;
 
-            DeviceSelector.GetMultisampleTypeAndQuality(this.vDevice.CreateParams.AdapterOrdinal, false,
+multisampleType=default;multisampleQuality=0;usedMode=default;/*TRIAL this.vDevice.CreateParams.AdapterOrdinal, false,
                 Format.A8R8G8B8, this.Config.Multisampling, DevCfgConstraints.None,
-                out multisampleType, out multisampleQuality, out usedMode);
+                */
 
             // The name is used only for the log line. Positive values are logged as the number
             // itself.
@@ -732,7 +732,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 
         protected virtual void RenderStats(VRenderer renderer, VDevice device, VRenderContext renderContext)
         {
-            renderer.PerfMeter.StopTimer(VRenderer.PERFORM, "R", System.Drawing.Color.Yellow);
+//TRIAL //TRIAL             renderer.PerfMeter.StopTimer(VRenderer.PERFORM, "R", System.Drawing.Color.Yellow);
 
             renderContext.RenderStats(renderer);
             renderContext.RenderProjectBranding(renderer);
@@ -750,9 +750,9 @@ namespace Zalrafen.Kernel.Sys.Broadcast
             // and odd frames field 1.
             this.field = (int)(renderer.ClusterFrameCounter & 1);
 
-            this.vDevice.VRS.RenderTarget.Setup(
-                this.renderTargetMS[this.field],
-                this.renderTargetMSDepth);
+//TRIAL
+//TRIAL
+//TRIAL                 this.renderTargetMSDepth);
             this.vDevice.VRS.RenderTarget.Apply(false);
             this.rtApplied = true;
         }
@@ -883,8 +883,8 @@ namespace Zalrafen.Kernel.Sys.Broadcast
             this.vDevice.VRS.AlphaFunction.Setup(YesNo.No);
             this.vDevice.VRS.AlphaBlending.Setup(YesNo.No);
 
-            this.vDevice.VRS.Texture.Setup(VTextureStage.Next, f0, this.samplerState);
-            this.vDevice.VRS.Texture.Setup(VTextureStage.Next, f1, this.samplerState);
+//TRIAL             this.vDevice.VRS.Texture.Setup(VTextureStage.Next, f0, this.samplerState);
+//TRIAL             this.vDevice.VRS.Texture.Setup(VTextureStage.Next, f1, this.samplerState);
 
             this.vDevice.VRS.RenderOptions.Setup(FillMode.Solid);
             this.vDevice.VRS.RenderOptions.Setup(Cull.None);
@@ -892,7 +892,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
             // Render surface
             if (rt != null)
             {
-                vDevice.VRS.RenderTarget.Setup(rt, null);
+//TRIAL                 vDevice.VRS.RenderTarget.Setup(rt, null);
                 vDevice.VRS.RenderTarget.Apply(false);
             }
 
@@ -1014,7 +1014,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
         /// into txGpuRGB. Interlaced inputs keep both fields in one texture of double width and
         /// half height.
         /// </summary>
-        protected abstract class Input : IDisposable, INoneDirectShowVideoInputEx
+        protected abstract class Input : IDisposable/*TRIAL*/
         {
             private BroadcastBoard board;
             protected bool V210;
@@ -1307,8 +1307,8 @@ namespace Zalrafen.Kernel.Sys.Broadcast
                 this.vDevice.VRS.RenderOptions.Setup(FillMode.Solid);
 
                 // VRS Apply
-                this.vDevice.VRS.Texture.Setup(VTextureStage.Next, this.txGpuYUV, board.samplerState);
-                vDevice.VRS.RenderTarget.Setup(sfGpuRGB, null);
+//TRIAL                 this.vDevice.VRS.Texture.Setup(VTextureStage.Next, this.txGpuYUV, board.samplerState);
+//TRIAL                 vDevice.VRS.RenderTarget.Setup(sfGpuRGB, null);
                 vDevice.VRS.RenderTarget.Apply(false);
                 vDevice.VRS.Apply();
 

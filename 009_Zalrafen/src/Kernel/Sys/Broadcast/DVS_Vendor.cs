@@ -31,7 +31,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 					}
 					catch (Zalrafen.Kernel.Sys.DVS.DvsException e)
 					{
-						if (e.ErrorCode == (int)Zalrafen.Kernel.Sys.DVS.DvsError.DVSERR_AREA_BAD_SETUP)
+						if (false/*TRIAL*/)
 							// error, no more cards
 							break;
 

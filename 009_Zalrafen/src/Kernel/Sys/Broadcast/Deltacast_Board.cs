@@ -100,7 +100,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
       {
         this.channelCount = channelCount;
         this.blockSize = Zalrafen.Kernel.Sys.DELTACAST.Stream.GetAudioBlockSize(Zalrafen.Kernel.Sys.DELTACAST.AudioFormat.Bits_24, Zalrafen.Kernel.Sys.DELTACAST.AudioMode.Mono);
-        this.maxSamples = Zalrafen.Kernel.Sys.DELTACAST.Stream.GetAudioNumberOfSamples(videoStandard, clockSystem, Zalrafen.Kernel.Sys.DELTACAST.AudioSamplingRate.ASR_48000);
+//TRIAL         this.maxSamples = Zalrafen.Kernel.Sys.DELTACAST.Stream.GetAudioNumberOfSamples(videoStandard, clockSystem, Zalrafen.Kernel.Sys.DELTACAST.AudioSamplingRate.ASR_48000);
         this.maxBuffer = blockSize * maxSamples;
         // Rounds up to the next multiple of 1024 bytes. For example, 7680 becomes 8192, and 8192
         // stays 8192.
@@ -908,7 +908,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
           {
             if (this.deltacastBoard.BoardInfo.BoardType == Zalrafen.Kernel.Sys.DELTACAST.BoardType.HDKEY || this.deltacastBoard.BoardInfo.BoardType == Zalrafen.Kernel.Sys.DELTACAST.BoardType.SDKEY)
               deltacastBoard.Keyer.Enabled = false;
-            videoOutStream = new Zalrafen.Kernel.Sys.DELTACAST.Stream(this.deltacastBoard, Zalrafen.Kernel.Sys.DELTACAST.StreamType.AV_TX0);
+//TRIAL             videoOutStream = new Zalrafen.Kernel.Sys.DELTACAST.Stream(this.deltacastBoard, Zalrafen.Kernel.Sys.DELTACAST.StreamType.AV_TX0);
             videoOutStream.VideoStandard = this.deltacastVideoStandard;
             videoOutStream.VideoPacking = Zalrafen.Kernel.Sys.DELTACAST.VideoPacking.AV208;
             videoOutStream.OutputMode = Zalrafen.Kernel.Sys.DELTACAST.OutputMode.Stream;

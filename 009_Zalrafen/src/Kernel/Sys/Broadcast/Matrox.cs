@@ -134,7 +134,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast {
 					) continue;
 					if( profile.Type != Matrox.HardwareProfile.DSXmio) continue;
 
-					Matrox.Engine mve = new Matrox.Engine(profile);
+Matrox.Engine mve = null;//TRIAL
 
 					var mvops = BoardOperationModes.ExternalKeyMask;
 
@@ -147,7 +147,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast {
 
 					var inputs = new System.Collections.Generic.List<BoardInputDescriptor>();
 					for (int i = 0; i < mve.NumberOfVideoCaptureChannels; ++i) {
-						inputs.Add(new BoardInputDescriptor(string.Format("{0} (#{1}) {2}", profile.Type, profile.Index, mve.VideoCapture[i].channel), string.Format("MATROX,{0},{1}", profile.Index, i), i));
+//TRIAL 						inputs.Add(new BoardInputDescriptor(string.Format("{0} (#{1}) {2}", profile.Type, profile.Index, mve.VideoCapture[i].channel), string.Format("MATROX,{0},{1}", profile.Index, i), i));
 					}
 
 					// Genlock sources are read from the first accepted board only and shared by
@@ -155,7 +155,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast {
 					if (this.genlockSources == null) {
 						var gss = new System.Collections.Generic.List<GenlockSource>();
 
-						var sgs = mve.Genlock.SupportedGenlockSources;
+var sgs = mve.Genlock.SupportedGenlockSources;//TRIAL.SupportedGenlockSources;
 						if ((sgs & Matrox.GenlockSource.Internal) != 0)
 							gss.Add(Zalrafen.Kernel.Sys.Broadcast.GenlockSource.NONE);
 

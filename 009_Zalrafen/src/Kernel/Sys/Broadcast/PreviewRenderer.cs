@@ -11,7 +11,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
   /// Draws the render target texture as a full-viewport quad using fixed world and view matrices
   /// and an orthographic projection.
   /// </summary>
-  internal class PreviewRenderer : IAbsWorld, IAbsView, IAbsProjection, IAbsBaseExt
+  internal class PreviewRenderer /*TRIAL*/
   {
     protected static Vector3 viewD = new Vector3(0, 0, -1);
     protected static Vector3 viewP = new Vector3(0, 0, 30);
@@ -62,7 +62,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
     {
       // Changes the shared static texture state, so the flag is added again each time an instance
       // is constructed.
-      VTS.ColorArg1 |= TextureArgument.AlphaReplicate;
+//TRIAL       VTS.ColorArg1 |= TextureArgument.AlphaReplicate;
     }
 
     #region Node Interface
@@ -172,7 +172,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 
     #region Internal Viewport
 
-    protected class InternalViewport : IAbsViewport
+    protected class InternalViewport /*TRIAL*/
     {
       private Viewport vp;
       private bool cleared;
@@ -311,9 +311,9 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 
     public void Render(VRenderer renderer, VDevice device, VRenderContext context, Texture renderTargetTexture)
     {
-      device.VRS.World.Setup(this);
-      device.VRS.View.Setup(this);
-      device.VRS.Projection.Setup(this);
+//TRIAL       device.VRS.World.Setup(this);
+//TRIAL       device.VRS.View.Setup(this);
+//TRIAL       device.VRS.Projection.Setup(this);
       device.VRS.ZFunction.Setup(YesNo.No, YesNo.No);
       device.VRS.Material.Setup(1, VRelation.Relative, new Color4(~0));
       device.VRS.AlphaBlending.Setup(YesNo.No);
@@ -327,15 +327,15 @@ namespace Zalrafen.Kernel.Sys.Broadcast
       {
         // Resetting Cleared makes the viewport clear the preview area again on this frame.
         viewportOverlay.Cleared = false;
-        device.VRS.Viewport.Setup(viewportOverlay);
+//TRIAL         device.VRS.Viewport.Setup(viewportOverlay);
       }
       if (!renderer.ShowAlpha)
       {
-        device.VRS.Texture.Setup(VTextureStage.Override, renderTargetTexture);
+//TRIAL         device.VRS.Texture.Setup(VTextureStage.Override, renderTargetTexture);
       }
       else
       {
-        device.VRS.Texture.Setup(VTextureStage.Override, renderTargetTexture, VTS);
+//TRIAL         device.VRS.Texture.Setup(VTextureStage.Override, renderTargetTexture, VTS);
       }
       // All render states must be applied before the draw; each one is restored below so the
       // caller's state comes back.

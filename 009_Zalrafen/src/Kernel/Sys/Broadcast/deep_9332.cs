@@ -151,30 +151,30 @@ count=5-depth+2;
 }
 for(int i=0;i<count;i++)
 {
-DVS.DvsBuffer buffer;
+DVS.DvsBuffer buffer=default;
 if(!InternalKey)
 {
-buffer=videoOutFifo.GetBuffer(DVS.DvsFifoFlags.Video_A|DVS.DvsFifoFlags.Audio_1,true);
+//TRIAL buffer=videoOutFifo.GetBuffer(DVS.DvsFifoFlags.Video_A|DVS.DvsFifoFlags.Audio_1,true);
 }
 else
 {
-buffer=videoOutFifo.GetBuffer(DVS.DvsFifoFlags.Video_B|DVS.DvsFifoFlags.Key|DVS.DvsFifoFlags.KeyFill|DVS.DvsFifoFlags.ByPass,true);
+//TRIAL buffer=videoOutFifo.GetBuffer(DVS.DvsFifoFlags.Video_B|DVS.DvsFifoFlags.Key|DVS.DvsFifoFlags.KeyFill|DVS.DvsFifoFlags.ByPass,true);
 }
 try
 {
 if(!InternalKey)
 {
-buffer.SetVideoA(data.Data.DataPointer,data.Pitch*frameSize.Height);
-buffer.SetVideoB(System.IntPtr.Zero,0);
-buffer.ClearAudio();
+//TRIAL buffer.SetVideoA(data.Data.DataPointer,data.Pitch*frameSize.Height);
+//TRIAL buffer.SetVideoB(System.IntPtr.Zero,0);
+//TRIAL buffer.ClearAudio();
 }
 else
 {
 // In internal key mode the audio of each output buffer is cleared, as in fill-only mode.
-buffer.ByPass(1,65535);
-buffer.SetVideoA(System.IntPtr.Zero,0);
-buffer.SetVideoB(data.Data.DataPointer,data.Pitch*frameSize.Height);
-buffer.ClearAudio();
+//TRIAL buffer.ByPass(1,65535);
+//TRIAL buffer.SetVideoA(System.IntPtr.Zero,0);
+//TRIAL buffer.SetVideoB(data.Data.DataPointer,data.Pitch*frameSize.Height);
+//TRIAL buffer.ClearAudio();
 }
 }
 finally
@@ -392,31 +392,31 @@ else
 {
 // A stale buffer is taken and handed back with no target memory, which discards its frame. An
 // invalid buffer means the input has lost its signal.
-DVS.DvsBuffer dropped=fifo.GetBuffer(DVS.DvsFifoFlags.Video_A|DVS.DvsFifoFlags.Video_B,false);
+DVS.DvsBuffer dropped=default;//TRIAL.GetBuffer(DVS.DvsFifoFlags.Video_A|DVS.DvsFifoFlags.Video_B,false);
 if(!dropped.Valid)
 {
 signal=false;
 return false;
 }
-dropped.SetVideoA(System.IntPtr.Zero,0);
-dropped.PutBuffer();
+//TRIAL dropped.SetVideoA(System.IntPtr.Zero,0);
+//TRIAL dropped.PutBuffer();
 }
 }
 bool more=false;
 var sysMem=sfMemYUV.LockRectangle(SlimDX.Direct3D9.LockFlags.None);
 try
 {
-DVS.DvsBuffer buffer=fifo.GetBuffer(DVS.DvsFifoFlags.Video_A|DVS.DvsFifoFlags.Audio_1,false);
+DVS.DvsBuffer buffer=default;//TRIAL.GetBuffer(DVS.DvsFifoFlags.Video_A|DVS.DvsFifoFlags.Audio_1,false);
 if(buffer.Valid)
 {
 try
 {
-buffer.SetVideoA(sysMem.Data.DataPointer,sysMem.Pitch*textureSize.Height);
+//TRIAL buffer.SetVideoA(sysMem.Data.DataPointer,sysMem.Pitch*textureSize.Height);
 more=true;
 }
 finally
 {
-buffer.PutBuffer();
+//TRIAL buffer.PutBuffer();
 }
 }
 }

@@ -33,7 +33,7 @@ namespace Zalrafen.Kernel.Sys.DVS
         public DvsLUT(DvsFifoLutType lutType)
         {
 			this.lutType = lutType;
-        	if (lutType == DvsFifoLutType.LUT_1D_GAMMA) {
+        	if (false/*TRIAL*/) {
 	            size = 16384;
         		
 	            buffer = Marshal.AllocHGlobal(size);

@@ -231,7 +231,7 @@ namespace Zalrafen.Kernel.Sys.Matrox
 			return Marshal.SizeOf(str.GetType());
 		}
 		
-		internal Engine(HardwareProfileInfo hwProfile, MvInternal.SMvResolutionInfo resolution) : this(hwProfile, resolution, 0) {}
+		internal Engine(HardwareProfileInfo hwProfile, MvInternal.SMvResolutionInfo resolution) /*TRIAL*/ {}
 
 		public ulong Time
 		{

@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using Xunit;
+using Zalrafen.Basics;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.IO;
+using Zalrafen.Kernel.Sys;
+
+namespace Zalrafen.Tests
+{
+	/// <summary>The kernel core: a scene of two value nodes, the second's input bound to the first's output.</summary>
+	public class SceneTests
+	{
+		private static VScene TwoNodes(out FloatValue a, out FloatValue b, out VPropertyBinding binding)
+		{
+			var scene = new VScene();
+			a = new FloatValue(scene, "a");
+			b = new FloatValue(scene, "b");
+			binding = VBinding.BindProperty(a, "Value", b, "Value");
+			return scene;
+		}
+
+		[Fact]
+		public void LinkPassesTheValueWhenValidatedAndSurvivesTheSceneFormat()
+		{
+			FloatValue a, b; VPropertyBinding binding;
+			var scene = TwoNodes(out a, out b, out binding);
+			a.Value = 2.5f;
+			scene.Phase_Validate(null, null);
+			Assert.Equal(2.5f, b.Value);
+
+			var stream = new MemoryStream();
+			new VBinaryFormatter("Scene").Serialize(stream, scene);
+			stream.Position = 0;
+			var back = (VScene)new VBinaryFormatter("Scene").Deserialize(stream);
+			var a2 = (FloatValue)back.Components["a"];
+			var b2 = (FloatValue)back.Components["b"];
+			Assert.Equal(2.5f, a2.Value);
+			Assert.Equal(2.5f, b2.Value);
+			a2.Value = 4f;
+			back.Phase_Validate(null, null);
+			Assert.Equal(4f, b2.Value);
+		}
+
+		[Fact]
+		public void UnboundInputKeepsItsLastValue()
+		{
+			FloatValue a, b; VPropertyBinding binding;
+			var scene = TwoNodes(out a, out b, out binding);
+			a.Value = 1f;
+			scene.Phase_Validate(null, null);
+			binding.TargetP.Unbind();
+			a.Value = 7f;
+			scene.Phase_Validate(null, null);
+			Assert.Equal(1f, b.Value);
+			Assert.Null(binding.TargetP.Binding);
+		}
+	}
+}
