@@ -320,6 +320,12 @@ namespace TD.SandDock
 			Manager.Open(this);
 		}
 
+		/// <summary>Opens the control; the stand-in shows and activates it whatever the method.</summary>
+		public void Open(WindowOpenMethod method)
+		{
+			Open();
+		}
+
 		/// <summary>Opens the control in the group of another one.</summary>
 		public void OpenWith(DockControl other)
 		{
@@ -443,5 +449,12 @@ namespace TD.SandDock
 	{
 		public DockableWindow() { }
 		public DockableWindow(SandDockManager manager, Control control, string text) : base(manager, control, text) { }
+	}
+
+	/// <summary>How DockControl.Open(WindowOpenMethod) brings the window up.</summary>
+	public enum WindowOpenMethod
+	{
+		OnScreenSelect,
+		OnScreenActivate
 	}
 }

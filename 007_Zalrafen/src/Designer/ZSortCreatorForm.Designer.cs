@@ -3,11 +3,6 @@ namespace Zalrafen.Designer
     using System.Drawing;
     using System.ComponentModel;
     using System.Windows.Forms;
-    using Zalrafen.Designer.Properties;
-    using Zalrafen.Designer.Dialogs;
-    using Zalrafen.Designer.Panels;
-    using Zalrafen.Designer.Undo;
-    using Zalrafen.Designer.Thumbs;
     using Zalrafen.Kernel;
 
     /// <summary>

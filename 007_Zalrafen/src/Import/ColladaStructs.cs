@@ -497,23 +497,23 @@ namespace Zalrafen.Import
         /// <returns>Corresponding SplineInterpolationMode.</returns>
         internal static SplineInterpolationMode GetSplineInterpolationCollada(string mode)
         {
-            // A missing mode, or one not listed below, falls back to Smooth.
+            // A missing mode, or one not listed below, falls back to Bezier (the smooth mode).
             if (null == mode)
             {
-                return SplineInterpolationMode.Smooth;
+                return SplineInterpolationMode.Bezier;
             }
             switch (mode.ToLower())
             {
                 // Each name maps to the next smoother Zalrafen mode: "step" becomes Linear and
-                // "linear" becomes Smooth.
+                // "linear" becomes Bezier.
                 case "step":
                     return SplineInterpolationMode.Linear;
                 case "linear":
-                    return SplineInterpolationMode.Smooth;
+                    return SplineInterpolationMode.Bezier;
                 case "bezier":
                     return SplineInterpolationMode.Bezier;
                 default:
-                    return SplineInterpolationMode.Smooth;
+                    return SplineInterpolationMode.Bezier;
             }
         }
 

@@ -3,22 +3,7 @@ using System.Collections.Generic;
 
 namespace Zalrafen.Import
 {
-    /// <summary>
-    /// Struct for using Mesh data from FBX files.
-    /// </summary>
-    internal struct Vertex
-    {
-        internal SlimDX.Vector3 pos;
-        internal SlimDX.Vector3 normal;
-        internal SlimDX.Vector2 tex;
-
-        internal Vertex(SlimDX.Vector3 position, SlimDX.Vector3 normal, SlimDX.Vector2 tex)
-        {
-            this.pos = position;
-            this.normal = normal;
-            this.tex = tex;
-        }
-    }
+    // FBX mesh data uses the Vertex of ColladaStructs.cs (position, normal, texture coordinate).
 
     /// <summary>
     /// Used for representing the FBX hierarchy.

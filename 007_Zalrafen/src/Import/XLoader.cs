@@ -78,7 +78,7 @@ namespace Zalrafen.Import
 				mesh.ComputeNormals();
 			}
 
-			if(grouping != XSubMeshGrouping.UsingD3DImport && !singleMesh)
+			if(grouping != XSubMeshGrouping.Simple && !singleMesh)
 			{
 				// Equal materials map to a queue of subset indices. AddChild takes them off in
 				// order, so frames that share one material get distinct subsets.
@@ -133,7 +133,7 @@ namespace Zalrafen.Import
 				}
 			}
 			// create single Group
-			else if (grouping == XSubMeshGrouping.UsingD3DImport)
+			else if (grouping == XSubMeshGrouping.Simple)
 			{
 				mesh.LockAttributeBuffer(SMD.LockFlags.None);
 

@@ -354,7 +354,7 @@ namespace Zalrafen.Designer.ScriptEditor
 						{
 							e.CancelEdit = true;
 
-							VLog.Warning ("Script Editor", string.Format ("Duplicate name: {0}", e.Label), VPopup.Popup);
+							VLog.Warning ("Script Editor", string.Format ("Duplicate name: {0}", e.Label), VPopup.Always);
 
 							return;
 						}

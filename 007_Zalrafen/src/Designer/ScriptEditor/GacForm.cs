@@ -3,6 +3,7 @@ using System;
 using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
+using Zalrafen.Kernel;
 
 namespace Zalrafen.Designer.ScriptEditor
 {

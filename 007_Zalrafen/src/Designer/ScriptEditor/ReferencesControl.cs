@@ -27,14 +27,14 @@ namespace Zalrafen.Designer.ScriptEditor {
         public IScriptSource ScriptSource {
             get { return scriptSource; }
             // Reassigning the same instance does nothing, so it never refreshes. A source without
-            // the net language flag is dropped and the tree is cleared and disabled. References
+            // the .NET language family is dropped and the tree is cleared and disabled. References
             // are copied at assignment, so later changes on the source stay hidden until it is
             // reassigned.
             set {
                 if (scriptSource != value)
                 {
                     scriptReferences = null; scriptSource = null;
-                    if (value != null && ((value.Language & ScriptLanguage.net) != 0))
+                    if (value != null && ((value.Language & ScriptLanguage._Net) != 0))
                     {
                         scriptSource = value;
                         scriptReferences = new List<ScriptReference>();
@@ -74,23 +74,20 @@ namespace Zalrafen.Designer.ScriptEditor {
             if (scriptSource == null) {
                 tree.Enabled = false;
             } else {
-                // References whose type matches none of the five groups are left out.
+                // The kernel's reference types fill the first four groups; Other Files stays empty.
                 foreach (ScriptReference r in scriptReferences) {
                     switch (r.Type) {
-                        case ScriptReferenceType.Global:
+                        case ScriptReferenceType.GlobalAssembly:
                             nodeGlobal.Nodes.Add(new ReferenceNode(r));
                             break;
-                        case ScriptReferenceType.Local:
+                        case ScriptReferenceType.LocalAssembly:
                             nodeLocal.Nodes.Add(new ReferenceNode(r));
                             break;
-                        case ScriptReferenceType.Project:
+                        case ScriptReferenceType.ProjectAssembly:
                             nodeProject.Nodes.Add(new ReferenceNode(r));
                             break;
-                        case ScriptReferenceType.Native:
+                        case ScriptReferenceType.ZalrafenAssembly:
                             nodeNative.Nodes.Add(new ReferenceNode(r));
-                            break;
-                        case ScriptReferenceType.Other:
-                            nodeOther.Nodes.Add(new ReferenceNode(r));
                             break;
                     }
                 }

@@ -216,7 +216,7 @@ namespace Zalrafen.Designer.ScriptEditor
                 tabbedDocument1.Text = string.Format("{0} {1}", scriptSource.Title, GetLanguageText(scriptSource.Language));
 
                 bool ro;
-                string src = scriptSource.GetSource(ScriptSourceType.Source, out ro);
+                string src = scriptSource.GetSource(ScriptSourceType.PlainText, out ro);
                 // A script with no stored source starts from the generated template.
                 if(src == null) src = scriptSource.GenerateSourceTemplate();
                 syntaxEdit.Text = src;
@@ -225,7 +225,7 @@ namespace Zalrafen.Designer.ScriptEditor
                 syntaxEdit.ReadOnly = ro;
                 if (ro) tabbedDocument1.Text += " (read only)";
 
-                string serialState = scriptSource.GetSource(ScriptSourceType.SerializedState, out ro);
+                string serialState = scriptSource.GetSource(ScriptSourceType.StateCode, out ro);
                 // Stored editor state that fails to deserialize is ignored. The editor keeps its
                 // defaults and the text stays loaded.
                 if(serialState != null)
@@ -245,10 +245,10 @@ namespace Zalrafen.Designer.ScriptEditor
                 else
                     dockCustomModel.Close();
 
-                // Language is a flag set. The _Compiled bit enables test compiling, the references
+                // Language is a flag set. The _Net bit enables test compiling, the references
                 // panel and the class/member combos. While the combos are hidden, FillClasses,
                 // FillMembers and the Update methods return early.
-                if ((scriptSource.Language & ScriptLanguage._Compiled) != 0)
+                if ((scriptSource.Language & ScriptLanguage._Net) != 0)
                 {
                     dockReferences.Open(WindowOpenMethod.OnScreenSelect);
                     tsCompile.Enabled = true;
@@ -298,10 +298,10 @@ namespace Zalrafen.Designer.ScriptEditor
             switch (lang) 
             {
                 case ScriptLanguage.CSharp:             return "C#";
-                case ScriptLanguage.JScript:            return "J#";
-                case ScriptLanguage.VisualBascic:       return "VB";
+                case ScriptLanguage.JSharp:            return "J#";
+                case ScriptLanguage.VB:       return "VB";
                 case ScriptLanguage.SQL:                return "SQL";
-                case ScriptLanguage.Microsoft_SQL:      return "MS-SQL";
+                case ScriptLanguage.MSSQL:      return "MS-SQL";
                 default:                                return "";
             }
         }
@@ -353,10 +353,10 @@ namespace Zalrafen.Designer.ScriptEditor
                             // The per-reference try keeps one failing reference from stopping the
                             // rest. GAC and file references both register by full assembly name;
                             // other reference types are not registered.
-                            if (r.Type == ScriptReferenceType.GAC)
+                            if (r.Type == ScriptReferenceType.GlobalAssembly)
                                 ((NetSyntaxParser)netParser).RegisterAssembly(an.FullName);
 
-                            else if (r.Type == ScriptReferenceType.Filestream)
+                            else if (r.Type == ScriptReferenceType.LocalAssembly)
                                 ((NetSyntaxParser)netParser).RegisterAssembly(an.FullName);
                         } catch(Exception e)
                         {
@@ -390,10 +390,10 @@ namespace Zalrafen.Designer.ScriptEditor
             switch (lang)
             {
                 case ScriptLanguage.CSharp:             return new CsParser();
-                case ScriptLanguage.JScript:            return new JsParser();
-                case ScriptLanguage.VisualBascic:       return new VbParser();
+                case ScriptLanguage.JSharp:            return new JsParser();
+                case ScriptLanguage.VB:       return new VbParser();
                 case ScriptLanguage.SQL:                return new SqlParser();
-                case ScriptLanguage.Microsoft_SQL:      return new MSSQLParser();
+                case ScriptLanguage.MSSQL:      return new MSSQLParser();
             }
 
             // An unknown language yields no parser, and Init checks netParser before using it.
@@ -528,7 +528,7 @@ namespace Zalrafen.Designer.ScriptEditor
             miEditCopy.Enabled = Enabled ? syntaxEdit.Selection.CanCopy() : false;
             miEditPaste.Enabled = Enabled ? syntaxEdit.Selection.CanPaste() : false;
 
-            tsCompile.Enabled = Enabled ? ((scriptSource.Language & ScriptLanguage._Compiled) != 0) : false;
+            tsCompile.Enabled = Enabled ? ((scriptSource.Language & ScriptLanguage._Net) != 0) : false;
 
             // Save & Exit stays enabled even without a source, in which case SaveAndExit returns
             // true at once.
@@ -654,7 +654,7 @@ namespace Zalrafen.Designer.ScriptEditor
                             name = name.Substring(2);
 
                             foreach (ScriptItem item in customModelControl1.ScriptItems)
-                                if (item is Zalrafen.Kernel.Script.ScriptMethodEventItem && ((Zalrafen.Kernel.Script.ScriptMethodEventItem)item).IsMethod && item.Name == name)
+                                if (item is Zalrafen.Kernel.Script.ScriptMethodEventItem && ((Zalrafen.Kernel.Script.ScriptMethodEventItem)item).IsMethod && ((Zalrafen.Kernel.Script.ScriptMethodEventItem)item).Name == name)
                                     item.SourceCodePosition = child.Position;
                         }
                     }
@@ -998,7 +998,7 @@ namespace Zalrafen.Designer.ScriptEditor
 
                         if (scriptSource != null)
                         {
-                            CompilerResults results = scriptSource.TestCompile(syntaxEdit.Text, referencesControl1.References, customModelControl1.ScriptItems);
+                            CompilerResults results = scriptSource.TestCompile(syntaxEdit.Text, referencesControl1.References, customModelControl1.ScriptItems, Zalrafen.Kernel.Gfx.VRenderer.INSTANCE.UriManager);
 
                             if (results == null)
                             {
@@ -1055,7 +1055,7 @@ namespace Zalrafen.Designer.ScriptEditor
                 {
                     // A failing File command is logged and shown in a popup instead of propagating
                     // out of the menu event.
-                    VLog.Error("Script Editor", "Failed:", err, VPopup.Show);
+                    VLog.Error("Script Editor", "Failed:", err, VPopup.Always);
                 }
             }
         }
@@ -1336,7 +1336,7 @@ namespace Zalrafen.Designer.ScriptEditor
                      return;
                  }
 
-                 if (scriptSource != null && (scriptSource.Language & ScriptLanguage._Compiled) != 0)
+                 if (scriptSource != null && (scriptSource.Language & ScriptLanguage._Net) != 0)
                  {
                      var sMethodItem = sItem as Zalrafen.Kernel.Script.ScriptMethodEventItem;
 

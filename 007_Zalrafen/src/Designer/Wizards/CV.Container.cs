@@ -69,6 +69,8 @@ namespace Zalrafen.Designer.Wizards
                     || containers.Count <= 0 
                     ? null : containers[0]);
             }
+            // A single instance is kept as a selection of one.
+            set { Instances = value == null ? null : new object[] { value }; }
         }
 
         public CustomVerb[] GetVerbs()

@@ -11,7 +11,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 
 using Zalrafen.Designer.ScriptEditor;
-using Zalrafen.Designer.Shared.VDesigner;
+using static Zalrafen.Designer.Shared.VDesigner;
 
 namespace Zalrafen.Designer.Wizards {
 	/// <summary>

@@ -6,7 +6,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Data;
 
 using Zalrafen.Designer.Shared;
-using Zalrafen.Designer.Shared.VDesigner;
+using static Zalrafen.Designer.Shared.VDesigner;
 
 using Zalrafen.Kernel.CModel;
 

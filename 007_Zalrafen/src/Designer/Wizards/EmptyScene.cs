@@ -32,6 +32,11 @@ namespace Zalrafen.Designer.Wizards
             get { return "Creates an empty Scene without"; }
         }
 
+        public string Group
+        {
+            get { return "Standard"; }
+        }
+
         public Image Symbol
         {
             get

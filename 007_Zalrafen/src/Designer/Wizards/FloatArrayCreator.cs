@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Zalrafen.Kernel.UI;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Designer.Shared;
 using System.Windows.Forms;

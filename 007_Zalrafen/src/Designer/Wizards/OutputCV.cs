@@ -1,12 +1,8 @@
 using System.ComponentModel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.UI;
 using System.Windows.Forms;
-using Zalrafen.Kernel.Common;
 using Zalrafen.Basics;
-using Zalrafen.Kernel.Editing;
-using Zalrafen.Engine.Configuration;
 
 namespace Zalrafen.Designer.Wizards
 {

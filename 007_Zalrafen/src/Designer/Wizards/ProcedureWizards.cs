@@ -258,6 +258,14 @@ namespace Zalrafen.Designer.Wizards
 			}
 		}
 
+		public string Group
+		{
+			get
+			{
+				return ("Standard");
+			}
+		}
+
 		public System.Drawing.Image Symbol
 		{
             get

@@ -11,7 +11,6 @@ using Zalrafen.Kernel.Properties;
 
 using Zalrafen.Basics;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Tokens;
 using Zalrafen.Kernel.Sys;
 
 using Syncfusion.Windows.Forms.Tools;
@@ -314,6 +313,11 @@ namespace Zalrafen.Designer.Wizards
 		public string Description
 		{
 			get { return "Creates simple scene where you can choose some Options"; }
+		}
+
+		public string Group
+		{
+			get { return "Standard"; }
 		}
 
 		System.Drawing.Image symbol;

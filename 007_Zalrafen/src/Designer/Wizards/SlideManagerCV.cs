@@ -106,7 +106,7 @@ namespace Zalrafen.Designer.Wizards
 								}
 								catch (Exception ex)
 								{
-									VLog.Error("SlideManager", "Error taking SnapShots", ex, VPopup.Warning);
+									VLog.Error("SlideManager", "Error taking SnapShots", ex, VPopup.Always);
 								}
 								break;
 							}
@@ -119,7 +119,7 @@ namespace Zalrafen.Designer.Wizards
 				}
 				catch (Exception ex)
 				{
-					VLog.Error("SlideManager", "SlideManager Error", ex, VPopup.Error);
+					VLog.Error("SlideManager", "SlideManager Error", ex, VPopup.Always);
 				}
 			}
 		}

@@ -1,6 +1,5 @@
 namespace Zalrafen.Designer.Wizards {
     using Zalrafen.Kernel.Sys;
-    using Zalrafen.Designer.Properties;
     using System.Collections;
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Designer.Shared;

@@ -56,7 +56,7 @@ namespace Zalrafen.Designer.Wizards
                 {
                     // Failures from adding or removing are logged and shown, not rethrown into the
                     // menu.
-                    VLog.Error("Switcher", "Switcher Error", ex, VPopup.Icon);
+                    VLog.Error("Switcher", "Switcher Error", ex, VPopup.Normal);
                 }
             }
         }

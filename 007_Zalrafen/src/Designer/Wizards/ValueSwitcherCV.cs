@@ -58,7 +58,7 @@ namespace Zalrafen.Designer.Wizards
                 catch (Exception ex)
                 {
                     // Exceptions are logged with a popup and not passed back to the caller.
-                    VLog.Error("ValueSwitch", "Unexpected Error", ex, VPopup.Icon);
+                    VLog.Error("ValueSwitch", "Unexpected Error", ex, VPopup.Normal);
                 }
             }
         }

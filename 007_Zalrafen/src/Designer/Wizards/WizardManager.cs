@@ -255,6 +255,15 @@ namespace Zalrafen.Designer.Wizards
 				}
 			}
 
+			// Repository scenes are grouped by the repository that holds them.
+			public string Group
+			{
+				get
+				{
+					return ri.Repository.Name;
+				}
+			}
+
 			#endregion
 		}
 	}

@@ -734,7 +734,7 @@ namespace Zalrafen.Import.COLLADA {
             {
                 string msg = "Import of primitive failed!\n" +
                              "Can't import polygons with more than 4 sides!";
-                VLog.Info("Import", msg, VPopup.Yes);
+                VLog.Info("Import", msg, VPopup.Always);
                 return null;
             }
 
@@ -822,7 +822,7 @@ namespace Zalrafen.Import.COLLADA {
         catch (Exception e)
         {
             string msg = "Import of primitive failed!\n" + e.Message;
-            VLog.Info("Import", msg, VPopup.Yes);
+            VLog.Info("Import", msg, VPopup.Always);
             vCounts = null;
             return null;
         }

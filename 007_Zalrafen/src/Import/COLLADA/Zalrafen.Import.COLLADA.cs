@@ -13,7 +13,7 @@ namespace Zalrafen.Import.COLLADA
         /// </summary>
         protected SlimDX.Vector3 GetVector3()
         {
-            string[] token = Zalrafen.LineParser.Tokenize(Values, ' ');
+            string[] token = LineParser.Tokenize(Values, ' ');
             if (token == null || token.Length != 3)
                 return SlimDX.Vector3.Zero;
 
@@ -37,7 +37,7 @@ namespace Zalrafen.Import.COLLADA
         /// </summary>
         protected SlimDX.Matrix GetMatrix()
         {
-            string[] token = Zalrafen.LineParser.Tokenize(Values, new char[] { ' ', '\r', '\n' });
+            string[] token = LineParser.Tokenize(Values, new char[] { ' ', '\r', '\n' });
             if (token == null || token.Length != 16)
                 return Zalrafen.Kernel.Gfx.MatrixEx.Identity;
 
@@ -253,7 +253,7 @@ namespace Zalrafen.Import.COLLADA
     {
         public SlimDX.Vector3 GetTranslation()
         {
-            string[] token = Zalrafen.LineParser.Tokenize(Values, ' ');
+            string[] token = LineParser.Tokenize(Values, ' ');
             if (token == null || token.Length != 3)
                 return SlimDX.Vector3.Zero;
 
@@ -298,7 +298,7 @@ namespace Zalrafen.Import.COLLADA
         /// <returns></returns>
         public SlimDX.Vector3 GetRotation(out Axes rotationAxes)
         {
-            string[] token = Zalrafen.LineParser.Tokenize(Values, ' ');
+            string[] token = LineParser.Tokenize(Values, ' ');
 
             rotationAxes = Axes.None;
 
@@ -325,7 +325,7 @@ namespace Zalrafen.Import.COLLADA
         /// </summary>
         public SlimDX.Vector3 GetRotationAxis()
         {
-            string[] token = Zalrafen.LineParser.Tokenize(Values, ' ');
+            string[] token = LineParser.Tokenize(Values, ' ');
             if (token == null || token.Length != 4)
                 return SlimDX.Vector3.Zero;
 
@@ -1121,19 +1121,19 @@ namespace Zalrafen.Import.COLLADA
         /// </summary>
         public CInput GetInputBySemantic(SemanticType semantic)
         {
-            if (Inputs == null || semantic == SemanticType.UNKNOWN)
+            if (Inputs == null || semantic == SemanticType.None)
                 return null;
 
             string inputName = null;
 
             switch (semantic)
             {
-                case SemanticType.INPUT: inputName = "INPUT"; break;
-                case SemanticType.OUTPUT: inputName = "OUTPUT"; break;
-                case SemanticType.IN_TANGENT: inputName = "IN_TANGENT"; break;
-                case SemanticType.OUT_TANGENT: inputName = "OUT_TANGENT"; break;
+                case SemanticType.Input: inputName = "INPUT"; break;
+                case SemanticType.Output: inputName = "OUTPUT"; break;
+                case SemanticType.In_Tangent: inputName = "IN_TANGENT"; break;
+                case SemanticType.Out_Tangent: inputName = "OUT_TANGENT"; break;
                 // Any semantic not listed gives null.
-                case SemanticType.INTERPOLATION: inputName = "INTERPOLATION"; break;
+                case SemanticType.Interpolation: inputName = "INTERPOLATION"; break;
             }
 
             if (inputName == null)

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Collections;
 
-using System.Windows.Media.Media3D;
 using SlimDX;
 
 namespace Zalrafen.Import._3DS

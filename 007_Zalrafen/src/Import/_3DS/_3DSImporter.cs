@@ -18,7 +18,6 @@ using Zalrafen.Basics;
 
 using SlimDX;
 using SlimDX.Direct3D9;
-using Zalrafen.Basics.Helper;
 
 namespace Zalrafen.Import._3DS
 {

@@ -383,7 +383,7 @@ namespace Zalrafen.Import._3DS
                                 this.subSet2MatIdx.Add(tMatIndex);
                             }
 
-                            if (grouping == SubMeshGrouping.EverythingInOne)
+                            if (grouping == SubMeshGrouping.Simple)
                             {
                                 //dont create any submeshes
                                 subset = 0;
@@ -599,7 +599,7 @@ namespace Zalrafen.Import._3DS
                         }
                     }
                     // Generate one subset with index 0
-                    if (grouping == SubMeshGrouping.EverythingInOne)
+                    if (grouping == SubMeshGrouping.Simple)
                     {
                         GroupHierachy ourGroup = new GroupHierachy("default");
                         ourGroup.SubsetIndex = 0;

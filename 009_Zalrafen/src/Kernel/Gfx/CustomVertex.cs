@@ -16,6 +16,14 @@ namespace Zalrafen.Kernel.Gfx
 			finally { buffer.Unlock(); }
 		}
 
+		/// <summary>Writes the indices into the buffer (locked with <paramref name="flags"/> for the write).</summary>
+		public static void SetData<T>(D3D.IndexBuffer buffer, T[] data, D3D.LockFlags flags) where T : struct
+		{
+			DataStream stream = buffer.Lock(0, 0, flags);
+			try { stream.WriteRange(data); }
+			finally { buffer.Unlock(); }
+		}
+
 		/// <summary>
 		/// This is the custom vertex structure
 		/// used for representing a vertex with position
