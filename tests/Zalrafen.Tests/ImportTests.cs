@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using SlimDX;
+using SlimDX.Direct3D9;
+using Xunit;
+using Zalrafen.Import;
+using Zalrafen.Import.OBJ;
+using Zalrafen.Import._3DS;
+
+namespace Zalrafen.Tests
+{
+	/// <summary>The Designer's geometry importers read small files written for the tests (Import folder).</summary>
+	public class ImportTests
+	{
+		private static string File(string name)
+		{
+			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Import", name);
+		}
+
+		private static Device NewDevice()
+		{
+			return new Device(new Direct3D(), 0, DeviceType.Hardware, IntPtr.Zero, CreateFlags.SoftwareVertexProcessing, new PresentParameters());
+		}
+
+		private static Vector3 Position(Mesh mesh, int vertex)
+		{
+			DataStream s = mesh.LockVertexBuffer(LockFlags.ReadOnly);
+			try
+			{
+				s.Position = vertex * mesh.BytesPerVertex;
+				return s.Read<Vector3>();
+			}
+			finally { mesh.UnlockVertexBuffer(); }
+		}
+
+		[Fact]
+		public void ObjQuadBecomesTwoTriangles()
+		{
+			var loader = new OBJLoader(NewDevice(), File("quad.obj"));
+			Mesh mesh = loader.Create(OBJSubMeshGrouping.Simple, FlipCoordinates.Default, FlipTextureCoordinates.Default, FaceCreationMode.CounterClockwise, false, false);
+
+			Assert.Equal(2, mesh.FaceCount);
+			Assert.Equal(4, mesh.VertexCount);
+			float maxX = 0, maxY = 0;
+			for (int i = 0; i < mesh.VertexCount; i++)
+			{
+				Vector3 p = Position(mesh, i);
+				maxX = Math.Max(maxX, p.X); maxY = Math.Max(maxY, p.Y);
+			}
+			Assert.Equal(1f, maxX);
+			Assert.Equal(1f, maxY);
+		}
+
+		[Fact]
+		public void ThreeDsTriangleWithItsKeyframerNode()
+		{
+			var loader = new _3DSLoader(NewDevice(), File("tri.3ds"));
+			Mesh mesh = loader.Create(SubMeshGrouping.ByObjectGroup, FlipCoordinates.Default, FlipTextureCoordinates.Default, FaceCreationMode.CounterClockwise, false, 45f, false, false);
+
+			Assert.Equal(1, mesh.FaceCount);
+			Assert.Equal(3, mesh.VertexCount);
+			// The object node of the keyframer data (KFDATA) names the one top-level group.
+			Assert.Equal("tri", loader.GroupHierarchy.Groups[0].GroupName);
+		}
+	}
+}
