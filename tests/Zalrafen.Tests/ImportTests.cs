@@ -5,6 +5,7 @@ using SlimDX.Direct3D9;
 using Xunit;
 using Zalrafen.Import;
 using Zalrafen.Import.OBJ;
+using Zalrafen.Import.RTG;
 using Zalrafen.Import._3DS;
 
 namespace Zalrafen.Tests
@@ -61,6 +62,18 @@ namespace Zalrafen.Tests
 			Assert.Equal(3, mesh.VertexCount);
 			// The object node of the keyframer data (KFDATA) names the one top-level group.
 			Assert.Equal("tri", loader.GroupHierarchy.Groups[0].GroupName);
+		}
+
+		[Fact]
+		public void RtgTriangleTurnsToLeftHandedZ()
+		{
+			var loader = new RTGLoader(NewDevice(), File("tri.rtg"));
+			Mesh mesh = loader.Create(SubMeshGrouping.Simple, FlipCoordinates.Default, FlipTextureCoordinates.Default, FaceCreationMode.CounterClockwise, false, false, true, false);
+
+			Assert.Equal(1, mesh.FaceCount);
+			Assert.Equal(3, mesh.VertexCount);
+			// The file's right-handed z = 1 is read as -1.
+			Assert.Equal(-1f, Position(mesh, 0).Z);
 		}
 	}
 }
