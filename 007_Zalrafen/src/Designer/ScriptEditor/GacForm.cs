@@ -64,6 +64,8 @@ namespace Zalrafen.Designer.ScriptEditor
                 SubItems.Add(ga.Version.ToString(4));
                 SubItems.Add(ga.FullName);
             }
+
+            public GacAssembly Assembly { get { return ga; } }
         }
 
         private System.Windows.Forms.ListView listView1;
@@ -75,6 +77,20 @@ namespace Zalrafen.Designer.ScriptEditor
         private System.Windows.Forms.Button bOk;
         private System.Windows.Forms.Button bCancel;
     
+        /// <summary>
+        /// The picked assembly: its full name when Specific Version is checked, else its short name;
+        /// null with no row selected.
+        /// </summary>
+        public string SelectedAssemblyName
+        {
+            get
+            {
+                GacAssemblyItem item = listView1.SelectedItems.Count > 0 ? (GacAssemblyItem)listView1.SelectedItems[0] : null;
+                if (item == null) return null;
+                return cbSpecVersion.Checked ? item.Assembly.FullName : item.Assembly.Name;
+            }
+        }
+
         private void listView1_SelectedIndexChanged(object sender, System.EventArgs e)
         {
             // Ok can only confirm when a row is selected.

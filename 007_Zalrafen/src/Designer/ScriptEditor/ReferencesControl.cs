@@ -110,7 +110,11 @@ namespace Zalrafen.Designer.ScriptEditor {
         private void tsAddGacAsm_Click(object sender, EventArgs e) {
             // The dialog is created once and reused on later clicks.
             if (gacForm == null) gacForm = new GacForm();
-            gacForm.ShowDialog(this);
+            // The picked assembly joins the references as a global one (not without a source).
+            if (gacForm.ShowDialog(this) == DialogResult.OK && scriptReferences != null && gacForm.SelectedAssemblyName != null) {
+                scriptReferences.Add(new ScriptReference(ScriptReferenceType.GlobalAssembly, gacForm.SelectedAssemblyName.Split(',')[0], gacForm.SelectedAssemblyName));
+                Init();
+            }
 
         }
 
