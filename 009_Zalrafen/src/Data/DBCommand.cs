@@ -448,9 +448,9 @@ namespace Zalrafen.Data
          // read-only.
          isReadOnly = this._Command.Binding != null;
 
-         // UserConfig gets back the editor state kept with Commit; every other source type gets
+         // StateCode gets back the editor state kept with Commit; every other source type gets
          // the command text itself.
-         if (sourceType == ScriptSourceType.UserConfig)
+         if (sourceType == ScriptSourceType.StateCode)
             return this.stateSourceCode;
          else
             return this._Command.Value;
@@ -512,14 +512,14 @@ namespace Zalrafen.Data
                   if(pi.PropertyType == typeof(float))
                   {
                      // Input parameters live in group A so editing them invalidates A and re-runs
-                     // the command; outputs use D|D2 so writing a result revalidates through the D
+                     // the command; outputs use D|d so writing a result revalidates through the D
                      // branch instead.
                      Properties.Add(
                         new VDynamicPropertyDescriptor(
                            ((ScriptPropertyItem)ni).Name,
                            ((ScriptPropertyItem)ni).Category,
                            isInput,
-                           new VSingle((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.D2)), this, 0.0f),
+                           new VSingle((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, 0.0f),
                            typeof(float)));
                   }
                   if (pi.PropertyType == typeof(double))
@@ -529,7 +529,7 @@ namespace Zalrafen.Data
                            ((ScriptPropertyItem)ni).Name,
                            ((ScriptPropertyItem)ni).Category,
                            isInput,
-                           new VDouble((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.D2)), this, 0.0),
+                           new VDouble((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, 0.0),
                            typeof(double)));
                   }
                   else if (pi.PropertyType == typeof(int))
@@ -539,7 +539,7 @@ namespace Zalrafen.Data
                            ((ScriptPropertyItem)ni).Name,
                            ((ScriptPropertyItem)ni).Category,
                            isInput,
-                           new VInt32((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.D2)), this, 0),
+                           new VInt32((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, 0),
                            typeof(int)));
                   }
                   else if (pi.PropertyType == typeof(bool))
@@ -549,7 +549,7 @@ namespace Zalrafen.Data
                            ((ScriptPropertyItem)ni).Name,
                            ((ScriptPropertyItem)ni).Category,
                            isInput,
-                           new VBoolean((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.D2)), this, false),
+                           new VBoolean((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, false),
                            typeof(bool)));
                   }
                   else if (pi.PropertyType == typeof(string))
@@ -559,7 +559,7 @@ namespace Zalrafen.Data
                            ((ScriptPropertyItem)ni).Name,
                            ((ScriptPropertyItem)ni).Category,
                            isInput,
-                           new VString((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.D2)), this, (string)null),
+                           new VString((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, (string)null),
                            typeof(string)));
                   }
                }

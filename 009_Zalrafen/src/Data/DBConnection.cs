@@ -20,7 +20,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Native.Net;
+using static Zalrafen.Native.Net;
 using System.Data.Common;
 
 namespace Zalrafen.Data
