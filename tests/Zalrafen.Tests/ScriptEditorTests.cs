@@ -1,56 +1,49 @@
-using System.CodeDom.Compiler;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
+using Zalrafen.Data;
 using Zalrafen.Designer.ScriptEditor;
-using Zalrafen.Kernel.IO;
+using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Script;
+using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Tests
 {
-	/// <summary>The script editor's custom model: items added from a source's templates.</summary>
+	/// <summary>The script editor on a database query: parameters added in its custom model become the node's properties.</summary>
 	public class ScriptEditorTests
 	{
-		/// <summary>The script source the editor is handed: one float input template, one input "Value1" already there.</summary>
-		private class Source : IScriptSource
+		private static T Find<T>(Control c) where T : Control
 		{
-			public ScriptLanguage Language { get { return ScriptLanguage.CSharp; } }
-			public string Title { get { return "Test"; } }
-			public ScriptItemTemplate[] ScriptItemTemplates
+			if (c is T) return (T)c;
+			foreach (Control child in c.Controls)
 			{
-				get { return new[] { new ScriptItemTemplate("Float Input", Keys.None, "Value", ScriptPropertyItem.INPUT(typeof(float))) }; }
+				T found = Find<T>(child);
+				if (found != null) return found;
 			}
-			public string ScriptItemFormat { get { return "{0}"; } }
-			public ScriptItem[] ScriptItems { get { return new ScriptItem[] { new ScriptPropertyItem("Value1", "Motion", false, typeof(float)) }; } }
-			public string GetBaseClassSourceCode(ScriptItem[] scriptItems) { return ""; }
-			public string GenerateSourceTemplate() { return ""; }
-			public ScriptReference[] References { get { return new ScriptReference[0]; } }
-			public string GetSource(ScriptSourceType sourceType, out bool isReadOnly) { isReadOnly = false; return null; }
-			public CompilerResults TestCompile(string sourceCode, ScriptReference[] references, ScriptItem[] scriptItems, UriManager uriManager) { return null; }
-			public void Commit(string sourceCode, string stateSourceCode, ScriptReference[] references, ScriptItem[] scriptItems) { }
+			return null;
 		}
 
 		[Fact]
-		public void AddedItemsTakeTheNextFreeNumber()
+		public void ParametersAddedInTheEditorTakeTheNextFreeNumberAndAreCommitted()
 		{
-			var source = new Source();
+			var query = new DBQuery(new VScene(), "query");
 			using (var form = new Form())
 			{
-				var model = new CustomModelControl();
-				form.Controls.Add(model);
+				var editor = new ScriptEditorControl();
+				form.Controls.Add(editor);
 				form.Show();
-				model.ScriptSource = source;
-				bool modified = false;
-				model.ScriptItemsModified += delegate { modified = true; };
+				editor.ScriptSource = query;
 
-				var add = (ToolStripDropDownButton)model.Controls.OfType<ToolStrip>().Single().Items[0];
+				var model = Find<CustomModelControl>(editor);
+				var add = (ToolStripDropDownButton)Find<ToolStrip>(model).Items[0];
+				add.DropDownItems[0].PerformClick();	// the Float input
 				add.DropDownItems[0].PerformClick();
-				add.DropDownItems[0].PerformClick();
-
-				var names = model.ScriptItems.Cast<ScriptNamedItem>().Select(i => i.Name).ToArray();
-				Assert.Equal(new[] { "Value1", "Value2", "Value3" }, names);
-				Assert.True(modified);
+				Assert.True(editor.Modified);
+				Assert.True(editor.SaveAndExit(false));
 			}
+
+			var names = ((IScriptSource)query).ScriptItems.Cast<ScriptNamedItem>().Select(i => i.Name).ToArray();
+			Assert.Equal(new[] { "Float1", "Float2" }, names);
 		}
 	}
 }
