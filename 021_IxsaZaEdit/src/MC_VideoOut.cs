@@ -447,7 +447,7 @@ namespace IxsaZa.Edit
 
 
         Zalrafen.Kernel.Sys.Broadcast.BroadcastConfiguration cfg = null;
-        Zalrafen.Kernel.Sys.Broadcast.BoardDescriptor currentBD = null;
+        Zalrafen.Kernel.Sys.BoardDescriptor currentBD = null;
 
         public void Activate(object data)
         {
@@ -493,9 +493,9 @@ namespace IxsaZa.Edit
 
         private class BDItem
         {
-            Zalrafen.Kernel.Sys.Broadcast.BoardDescriptor bd;
+            Zalrafen.Kernel.Sys.BoardDescriptor bd;
 
-            public Zalrafen.Kernel.Sys.Broadcast.BoardDescriptor BoardDescriptor
+            public Zalrafen.Kernel.Sys.BoardDescriptor BoardDescriptor
             {
                 get
                 {
@@ -503,7 +503,7 @@ namespace IxsaZa.Edit
                 }
             }
 
-            public BDItem(Zalrafen.Kernel.Sys.Broadcast.BoardDescriptor bd)
+            public BDItem(Zalrafen.Kernel.Sys.BoardDescriptor bd)
             {
                 this.bd = bd;
             }
@@ -516,7 +516,7 @@ namespace IxsaZa.Edit
             public override bool Equals(object obj)
             {
                 if (obj is string) return (0 == string.Compare((string)obj, bd.UniqueID, true));
-                if (obj is Zalrafen.Kernel.Sys.Broadcast.BoardDescriptor) return (0 == string.Compare(((Zalrafen.Kernel.Sys.Broadcast.BoardDescriptor)obj).UniqueID, bd.UniqueID, true));
+                if (obj is Zalrafen.Kernel.Sys.BoardDescriptor) return (0 == string.Compare(((Zalrafen.Kernel.Sys.BoardDescriptor)obj).UniqueID, bd.UniqueID, true));
                 if (obj is BDItem) return (0 == string.Compare(((BDItem)obj).bd.UniqueID, bd.UniqueID, true));
                 return false;
             }
@@ -591,7 +591,7 @@ namespace IxsaZa.Edit
             if (item != null) SetCurrectBD(item.BoardDescriptor);
         }
 
-        private void SetCurrectBD(Zalrafen.Kernel.Sys.Broadcast.BoardDescriptor bd)
+        private void SetCurrectBD(Zalrafen.Kernel.Sys.BoardDescriptor bd)
         {
             if (bd == null) return;
             if (currentBD == bd) return;

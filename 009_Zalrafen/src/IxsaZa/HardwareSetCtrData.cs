@@ -10,7 +10,7 @@ namespace IxsaZa
         public Type Type;
         public object[] Args;
 
-        public HardwareSetCtrData(Type Type, object[] Args)
+        public HardwareSetCtrData(Type Type, params object[] Args)
         {
             this.Type = Type;
             this.Args = Args;

@@ -307,7 +307,7 @@ namespace IxsaZa
 
         switch (type)
         {
-          case MIDI_Type.Midi:
+          case MIDI_Type.Port:
           switch (caps.Technology)
           {
             case MidiTechnology.MIDIPort:

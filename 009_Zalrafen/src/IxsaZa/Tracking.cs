@@ -1,5 +1,6 @@
 using System.Windows.Forms;
 using Zalrafen.Kernel.IO;
+using Zalrafen.Kernel.Sys;
 
 namespace IxsaZa
 {
@@ -10,29 +11,13 @@ namespace IxsaZa
 	/// <remarks>
 	/// See TrackingProtocols.cs which contains the individual implementations for the tracking entries.
 	/// </remarks>
-	public abstract class Tracking_Entry : HardwareEntry, IProfile_Tracking
+	public abstract partial class Tracking_Entry : HardwareEntry, IProfile_Tracking
 	{
 		/// <summary>
 		/// Returns tracking device name.
 		/// </summary>
 		/// <returns></returns>
 		public abstract string GetDeviceName();
-
-		/// <summary>
-		/// Initializes a new instance of the <see cref="Tracking_Entry"/> class.
-		/// </summary>
-		public Tracking_Entry()
-		{
-		}
-		
-		/// <summary>
-		/// Initializes a new instance of the <see cref="Tracking_Entry"/> class.
-		/// </summary>
-		/// <param name="entry">The entry.</param>
-		/// <param name="clone">if set to <c>true</c> then clone; otherwise copy.</param>
-		protected Tracking_Entry(Tracking_Entry entry, bool clone) : base(entry, clone)
-		{
-		}
 
 		/// <summary>
 		/// Create a new instace of the given tracking driver

@@ -12,14 +12,14 @@ namespace IxsaZa
     /// Base for tracking slots; Init does nothing and Print is sealed, so subclasses change only
     /// the device name.
     /// </summary>
-    public abstract class Tracking_Entry : HardwareEntry
+    public abstract partial class Tracking_Entry : HardwareEntry
     {
         #region Creator
 
         /// <summary>
         /// Edit / Config Possible
         /// </summary>
-        public virtual bool CanEdit { get { return false; } }
+        public override bool CanEdit { get { return false; } }
 
         /// <summary>
         /// Tracking_Entry
@@ -55,7 +55,7 @@ namespace IxsaZa
         }
         #endregion
 
-        public sealed override void Init()
+        public void Init()
         {
         }
 

@@ -9,38 +9,6 @@ using Zalrafen.Kernel.IO;
 namespace IxsaZa
 {
 	/// <summary>
-	/// Profile item interface
-	/// </summary>
-	public interface IProfileItem
-	{
-		/// <summary>
-		/// Copies the this IProfileItem.
-		/// </summary>
-		/// <returns>A copy of the item.</returns>
-		object Copy();
-
-		/// <summary>
-		/// Gets the property that indicates whether the item has been modified since creation 
-		/// or the last call to ResetIsModified.
-		/// </summary>
-		/// <value>
-		/// True if this item has been modified; otherwise, False.
-		/// </value>
-		[Browsable(false)]
-		bool IsModified { get; }
-
-		/// <summary>
-		/// Resets the IsModified property to false.
-		/// </summary>
-		void ResetIsModified();
-
-		/// <summary>
-		/// Event which is raised if the item is modified.
-		/// </summary>
-		event EventHandler Modified;
-	}
-
-	/// <summary>
 	/// Base class for elements of our profile.  This class implements Clone and adds a 
 	/// notification mechanism to tell you if something has been changed.
 	/// </summary>

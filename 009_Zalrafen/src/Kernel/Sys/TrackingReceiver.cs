@@ -3,7 +3,8 @@ using System.Collections;
 using System.Windows.Forms;
 using Zalrafen.Kernel.Gfx;
 using static Zalrafen.Kernel.Tools.PerfMon;
-using Zalrafen.Config.MachineConfigFile;
+using static Zalrafen.Config.MachineConfigFile;
+using Zalrafen.Kernel.CModel;
 
 namespace Zalrafen.Kernel.Sys
 {

@@ -18,6 +18,22 @@ namespace Zalrafen.Kernel.Sys
         int latency;
         System.Collections.Queue queue;
 
+        /// <summary>
+        /// TrackMen settings as a hardware profile's tracking entry holds them (IxsaZa's TrackMenConfig).
+        /// </summary>
+        public interface ITrackMenConfig
+        {
+            string MulticastAddress { get; }
+            int Port { get; }
+            int Latency { get; }
+            int StudioID { get; }
+        }
+
+        public VTrackingReceiver_Camera_TrackMen(ITrackMenConfig cfg)
+            : this(new MachineConfigFile.CTrackingSystemTrackmen { MulticastIP = string.IsNullOrEmpty(cfg.MulticastAddress) ? null : cfg.MulticastAddress, Port = cfg.Port, Latency = cfg.Latency, StudioID = cfg.StudioID })
+        {
+        }
+
         public VTrackingReceiver_Camera_TrackMen(MachineConfigFile.CTrackingSystemTrackmen cfg) : base(cfg.Latency)
         {
             if (cfg.MulticastIP != null)
