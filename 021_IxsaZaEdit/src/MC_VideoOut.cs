@@ -578,7 +578,7 @@ namespace IxsaZa.Edit
         {
             cbHardware.BeginUpdate();
             cbHardware.Items.Clear();
-            foreach (BoardDescriptor bd in BroadcastManager.BoardDescriptors)
+            foreach (Zalrafen.Kernel.Sys.BoardDescriptor bd in BroadcastManager.BoardDescriptors)
             {
                 cbHardware.Items.Add(new BDItem(bd));
             }
