@@ -77,6 +77,17 @@ namespace Zalrafen.Video
         public static readonly Guid PIN_CATEGORY_TIMECODE = new Guid("fb6c428b-0353-11d1-905f-0000c0cc16ba");
         public static readonly Guid PIN_CATEGORY_VIDEOPORT_VBI = new Guid("fb6c428c-0353-11d1-905f-0000c0cc16ba");
 
+        public static readonly Guid CLSID_AudioRendererCategory = new Guid("e0f158e1-cb04-11d0-bd4e-00a0c911ce86");
+        public static readonly Guid CLSID_AudioInputDeviceCategory = new Guid("33d9a762-90c8-11d0-bd43-00a0c911ce86");
+        public static readonly Guid CLSID_VideoInputDeviceCategory = new Guid("860bb310-5d01-11d0-bd3b-00a0c911ce86");
+
+        /// <summary>The device monikers of a category, as the system device enumerator lists them; there is no
+        /// DirectShow here, so no devices.</summary>
+        public static System.Runtime.InteropServices.ComTypes.IMoniker[] GetDeviceMonikers(Guid category)
+        {
+            return new System.Runtime.InteropServices.ComTypes.IMoniker[0];
+        }
+
         /// <summary>Would enter the graph in the Running Object Table for graph viewers; there is none.</summary>
         public static void AddToROT(object graph, string name, int id) { }
 
@@ -378,6 +389,7 @@ namespace Zalrafen.Video
         public interface IAMStreamConfig
         {
             int GetNumberOfCapabilities(out int count, out int size);
+            int GetStreamCaps(int index, out IntPtr mediaType, out VideoStreamConfigCaps caps);
         }
 
         [Guid("c6e13340-30ac-11d0-a18c-00a0c9118956")]

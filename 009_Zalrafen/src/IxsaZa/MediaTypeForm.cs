@@ -64,6 +64,12 @@ namespace IxsaZa
         {
             private VideoStreamConfigCapsCollectionEntry entry;
             public VideoStreamConfigCapsCollectionEntry Entry { get { return entry; } }
+
+            public EntryNode(VideoStreamConfigCapsCollectionEntry entry)
+                : base(entry.VideoConfigCaps.ToString())
+            {
+                this.entry = entry;
+            }
         }
 
         public VideoConfig VideoConfig
