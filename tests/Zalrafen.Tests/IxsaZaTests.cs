@@ -1,0 +1,36 @@
+using System.IO;
+using IxsaZa;
+using Xunit;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Sys;
+
+namespace Zalrafen.Tests
+{
+    /// <summary>
+    /// Hardware profiles (IxsaZa): the profile file's save/load round trip.
+    /// </summary>
+    public class IxsaZaTests
+    {
+        [Fact]
+        public void ProfilesSurviveSaveAndLoad()
+        {
+            var profiles = new VProfileCollection();
+            VProfile studio = profiles.Add("Studio A");
+            studio.TRACKING.Add(new Tracking_EntryCamera(CameraTrackingProtocol.TrackMen));
+
+            var stream = new MemoryStream();
+            VProfileCollection.Save(stream, profiles);
+            stream.Position = 0;
+            VProfileCollection loaded = VProfileCollection.Load(stream);
+
+            Assert.Equal(2, loaded.Count);
+            Assert.True(loaded[0].IsDefault);
+            Assert.Equal("Studio A", loaded[1].Name);
+            Assert.Equal(studio.ID, loaded[1].ID);
+            // The kernel reaches the entry through IProfile, as ActiveProfile hands it on.
+            var entry = ((IProfile)loaded[1])[HardwareSetType.Tracking][0] as Tracking_EntryCamera;
+            Assert.NotNull(entry);
+            Assert.Equal("TrackMen Studio 1", entry.ToString());
+        }
+    }
+}
