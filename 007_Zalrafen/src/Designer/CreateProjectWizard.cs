@@ -5,7 +5,6 @@ using System.Text;
 using System.Windows.Forms;
 using Zalrafen.Kernel.Sys;
 using System.Drawing;
-using Zalrafen.Kernel.Xml;
 using System.IO;
 using Microsoft.Win32;
 using Zalrafen.Kernel;

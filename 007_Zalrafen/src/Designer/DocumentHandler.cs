@@ -1,7 +1,6 @@
 using System;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Events;
 using Zalrafen.Designer.Shared;
 
 namespace Zalrafen.Designer

@@ -11,10 +11,8 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Util;
 using Zalrafen.Kernel.CModel;
 
-using Zalrafen.Designer.DynamicHints;
 using Zalrafen.Designer.Shared;
 
 using Syncfusion.Windows.Forms;
@@ -23,12 +21,9 @@ using Zalrafen.ImageProc;
 using System.Runtime.InteropServices;
 using System.Windows.Forms.VisualStyles;
 
-using Zalrafen.Designer.Menuing;
 using TD.SandDock;
 using Zalrafen.Kernel.Remoting;
-using stageType = Zalrafen.Designer.Shared.stageType;
 using Zalrafen.Import;
-using Zalrafen.Designer.Timing;
 
 
 namespace Zalrafen.Designer {

@@ -6,11 +6,7 @@ namespace Zalrafen.Designer
   using Syncfusion.Windows.Forms;
   
   using Zalrafen.Kernel;
-  using Zalrafen.Kernel.Events;
   using Zalrafen.Kernel.Sys;
-  using Zalrafen.Kernel.Layouting;
-  using Zalrafen.Kernel.Action;
-  using Zalrafen.Kernel.Audio.IO;
   using Zalrafen.Kernel.IO;
   using Zalrafen.Designer.Shared;
 

@@ -10,8 +10,6 @@ namespace Zalrafen.Designer {
     using System.Net;
 
     using Zalrafen.Kernel;
-    using Zalrafen.Kernel.Rendering;
-    using Zalrafen.Kernel.Rendering.DirectX9;
     using Zalrafen.Kernel.Sys;
     using Zalrafen.Kernel.IO;
     using Syncfusion.Windows.Forms;
@@ -21,7 +19,6 @@ namespace Zalrafen.Designer {
     using Zalrafen.Kernel.Sys.Broadcast;
     using Zalrafen.Designer.Shared;
     using Zalrafen.Kernel.Remoting;
-    using Zalrafen.Designer.Shared.Setup;
     using Zalrafen.License;
 
     using Atalasoft.Imaging;
@@ -400,7 +397,7 @@ namespace Zalrafen.Designer {
         #endregion
 
         #region ILoadDesignScene Members
-        void Zalrafen.Kernel.Sys.VModuleRef.ILoadDesignScene.Load(Zalrafen.Kernel.IO.ZalrafenUri uri) {
+        void Zalrafen.Kernel.Sys.VModuleRef.ILoadDesignScene.Load(Uri uri) {
             if (LicInfo.ProfessionalFeatures) {
                 if (Global.ProjectManager.ProjectLoaded) {
                     try {

@@ -21,7 +21,6 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 
-using Zalrafen.Designer.Debugger;
 using Zalrafen.Designer.Shared;
 
 using Syncfusion.Windows.Forms;

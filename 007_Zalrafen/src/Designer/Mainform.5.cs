@@ -16,33 +16,16 @@ using Syncfusion.Windows.Forms;
 using Syncfusion.Windows.Forms.Tools;
 using TD.SandDock;
 
-using Zalrafen.Common;
-using Zalrafen.Common.Undo;
 using Zalrafen.Config;
-using Zalrafen.Dialogs;
-using Zalrafen.NET.CIDocSetup;
 using IxsaZa;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Gfx.Cameras;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Transport;
-using Zalrafen.Kernel.Zalrafen.Kernel;
-using Zalrafen.Scene;
-using Zalrafen.Sys;
-using Zalrafen.VideoStreaming;
-using SolbeDorenderer;
-using Zalrafen.Kernel.Threading;
 using System.Security.Cryptography.X509Certificates;
 using Zalrafen.License;
-using Zalrafen.TCPAutomation;
 
-using Zalrafen.Designer.Shared.Ext;
 using Zalrafen.Designer.Shared;
-using Zalrafen.Kernel.IO.Cache;
-using Zalrafen.Poem.Help;
-using Zalrafen.Update;
 
 namespace Zalrafen.Designer
 {
@@ -198,7 +181,7 @@ namespace Zalrafen.Designer
         /// </summary>
         private enum LayoutType
         {
-            Default,
+            StandardLayout,
             Project,
             Reset
         }
@@ -834,6 +817,117 @@ namespace Zalrafen.Designer
                 }
             }
         }
+
+        #region IGlobalBridge Members
+
+        void IGlobalBridge.RefreshEditors(object obj, bool defer)
+        {
+            ((IGlobalBridge)this).RefreshPropertyEditor(obj, defer);
+            Control doc = this.ActiveDocument as Control;
+            if (doc != null) doc.Invalidate(true);
+        }
+
+        void IGlobalBridge.RefreshPropertyEditor(object obj, bool defer)
+        {
+            if (this.propertyEditor == null) return;
+            if (defer && this.IsHandleCreated) this.BeginInvoke(new MethodInvoker(this.propertyEditor.RefreshPropTargets));
+            else this.propertyEditor.RefreshPropTargets();
+        }
+
+        System.Drawing.Color IGlobalBridge.ForegroundIcon1 { get { return ZalrafenStyle.DefaultForeColor; } }
+
+        System.Drawing.Color IGlobalBridge.FontIconForeground { get { return ZalrafenStyle.DefaultForeColor; } }
+
+        DesignerSceneUser IGlobalBridge.DesignerSceneUser { get { return Global.ProjectManager == null ? null : Global.ProjectManager.DesignerSceneUser; } }
+
+        System.Drawing.Image IGlobalBridge.GetIcon(Zalrafen.Kernel.CModel.IVComponent component)
+        {
+            return IconDT.GetIconFor(component);
+        }
+
+        System.Drawing.Image IGlobalBridge.GetIcon(string resName)
+        {
+            Stream s = typeof(Mainform).Assembly.GetManifestResourceStream(resName);
+            return s == null ? null : System.Drawing.Image.FromStream(s);
+        }
+
+        /// <summary>
+        /// The clone gets its own copy of the design-time data when it can be cloned.
+        /// </summary>
+        void IGlobalBridge.CloneDT(object oldObject, object newObject)
+        {
+            Zalrafen.Kernel.CModel.IVComponent o = oldObject as Zalrafen.Kernel.CModel.IVComponent, n = newObject as Zalrafen.Kernel.CModel.IVComponent;
+            if (o == null || n == null || o.DesignTag == null) return;
+            ICloneable c = o.DesignTag as ICloneable;
+            n.DesignTag = c != null ? c.Clone() : o.DesignTag;
+        }
+
+        void IGlobalBridge.CopyDesignTag(Zalrafen.Kernel.CModel.IVComponent oldNode, Zalrafen.Kernel.CModel.IVComponent newRoot)
+        {
+            if (oldNode != null && newRoot != null) newRoot.DesignTag = oldNode.DesignTag;
+        }
+
+        /// <summary>
+        /// Shows the component selected in the active scene document.
+        /// </summary>
+        void IGlobalBridge.Flash(Zalrafen.Kernel.CModel.VComponent vComponent)
+        {
+            SceneDocument2 sd2 = this.ActiveDocument as SceneDocument2;
+            if (sd2 != null && vComponent != null) sd2.SetSelection(vComponent);
+        }
+
+        void IGlobalBridge.JumpBookmark(object sender, string bmName, bool setFocus)
+        {
+            SceneDocument2 sd2 = this.ActiveDocument as SceneDocument2;
+            if (sd2 == null) return;
+            sd2.JumpBookmark(bmName);
+            if (setFocus) sd2.Focus();
+        }
+
+        ISynchronizeInvoke IGlobalBridge.SyncObject { get { return this; } }
+
+        Zalrafen.Kernel.Layers.Layer3DRoot IGlobalBridge.FindFreeFlightLayerRoot()
+        {
+            return Global.Renderer == null ? null : (object)Global.Renderer.CurrentRenderPointLayer as Zalrafen.Kernel.Layers.Layer3DRoot;
+        }
+
+        Zalrafen.Kernel.CModel.VLinkable IGlobalBridge.RenderPoint { get { return Global.Renderer == null ? null : (object)Global.Renderer.CurrentRenderPoint as Zalrafen.Kernel.CModel.VLinkable; } }
+
+        Zalrafen.Kernel.Layers.BaseLayer IGlobalBridge.RenderPointLayer { get { return Global.Renderer == null ? null : (object)Global.Renderer.CurrentRenderPointLayer as Zalrafen.Kernel.Layers.BaseLayer; } }
+
+        /// <summary>
+        /// Null when the selected node has no box-shaped bounding box.
+        /// </summary>
+        SlimDX.BoundingBox? IGlobalBridge.CalculateAABBOfSelection()
+        {
+            SceneDocument2 sd2 = this.ActiveDocument as SceneDocument2;
+            if (sd2 == null) return null;
+            Zalrafen.Kernel.CModel.IVContainer container;
+            Zalrafen.Kernel.Sys.IAbsBoundingBox bb = sd2.GetCurrentSelection(out container) as Zalrafen.Kernel.Sys.IAbsBoundingBox;
+            Zalrafen.Kernel.Sys.BBData data = new Zalrafen.Kernel.Sys.BBData();
+            if (bb == null || !bb.GetBoundingBoxData(ref data) || data.Type != AbsBoundingBoxType.Box) return null;
+            return new SlimDX.BoundingBox(SlimDX.Vector3.Minimize(data.V1, data.V2), SlimDX.Vector3.Maximize(data.V1, data.V2));
+        }
+
+        int IGlobalBridge.GetDocumentIndex()
+        {
+            return this.documentManager == null ? -1 : Array.IndexOf(this.documentManager.Documents, this.ActiveDocument);
+        }
+
+        /// <summary>
+        /// The animation editor lets go of what it shows, so the animation can be removed.
+        /// </summary>
+        void IGlobalBridge.KillAnimationEditor(Zalrafen.Kernel.Animation.Animation anim)
+        {
+            if (this.animationEditor != null) this.animationEditor.SetHeCeSelection(new Zalrafen.Kernel.CModel.IVComponent[0]);
+        }
+
+        void IGlobalBridge.UpdateLicDetails()
+        {
+            VLog.Info("Licence: " + LicInfo.GetProductString(typeof(Mainform)));
+        }
+
+        #endregion
 
         private void ctxDockedWindow_Opening(object sender, CancelEventArgs e)
         {

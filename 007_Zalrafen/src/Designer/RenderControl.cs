@@ -3,12 +3,8 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Windows;
 
-using Zalrafen.Kernel.Logging;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Scene;
-using Zalrafen.Kernel.Events;
-using Zalrafen.Kernel.Initializers;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Repository;
 using Zalrafen.License;

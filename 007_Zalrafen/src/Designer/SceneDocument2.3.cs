@@ -14,7 +14,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Repository;
 
 using Zalrafen.Designer.Shared;
-using Zalrafen.Designer.Shared.Sys;
 
 
 namespace Zalrafen.Designer {

@@ -13,7 +13,6 @@ using SandDock = TD.SandDock;
 using Zalrafen.License;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.DataTypes;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;

@@ -8,33 +8,26 @@ using System.Xml;
 using System.ComponentModel;
 
 using Zalrafen.OSC;
-using Zalrafen.Driver;
 using Zalrafen.Import;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Sys.Oscillator;
-using Zalrafen.Kernel.Sys.Triggers;
 using System.Runtime.Serialization.Formatters.Binary;
 using Zalrafen.License;
 using Zalrafen.Kernel.Remoting;
-using Zalrafen.Kernel.VIO;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Sys.Data;
 
 using Syncfusion.Windows.Forms;
 using System.Drawing.Drawing2D;
 
 using Zalrafen.Designer.Shared;
 using Zalrafen.Repository;
-using Zalrafen.Kernel.Assistant;
 using Microsoft.VisualBasic.CompilerServices;
 
 
 
-using Zalrafen.Kernel.Serialization;
 
 namespace Zalrafen.Designer
 {
@@ -668,8 +661,6 @@ namespace Zalrafen.Designer
             }
         }
 
-        private bool containerTreeDontClose = false;
-
         private void containerTree_NodeClick(VTreeView treeView, VTreeNode node)
         {
             this.containerTreeDontClose = true;
@@ -708,6 +699,19 @@ namespace Zalrafen.Designer
 			this.Show();
 		}
 		#region Bookmarks
+
+		/// <summary>
+		/// Restores the selection of the first bookmark with that name; false when there is none.
+		/// </summary>
+		internal bool JumpBookmark(string name)
+		{
+			foreach (object o in this.bookmarks.Items)
+			{
+				SelectionBookmark sb = o as SelectionBookmark;
+				if (sb != null && sb.Text == name) return sb.RestoreSelection();
+			}
+			return false;
+		}
 
 		private partial class SelectionBookmark : ToolStripButton, SceneDocument2.IMyBarItem
 		{

@@ -11,10 +11,8 @@ namespace Zalrafen.Designer {
     using Zalrafen.Kernel.Sys;
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.IO;
-    using Zalrafen.Kernel.Imaging;
     using Zalrafen.Kernel.Remoting;
     using Zalrafen.Designer.Shared;
-    using Zalrafen.Kernel.ITanium;
 
     using Syncfusion.Windows.Forms.Tools;
     using Syncfusion.Tools.Windows;

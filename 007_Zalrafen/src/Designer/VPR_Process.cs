@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
-using Zalrafen.Kernel.IO.RuntimeOptions;
+using static Zalrafen.Kernel.IO.RuntimeOptions;
 using System.Diagnostics;
 
 namespace Zalrafen.Designer

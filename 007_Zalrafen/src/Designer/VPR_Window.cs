@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using Zalrafen.Kernel.IO.RuntimeOptions;
+using static Zalrafen.Kernel.IO.RuntimeOptions;
 
 namespace Zalrafen.Designer
 {

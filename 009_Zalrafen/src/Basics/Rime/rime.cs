@@ -1026,6 +1026,10 @@ namespace Zalrafen.Kernel
         /// Refreshes the licence details shown in the editor.
         /// </summary>
         void UpdateLicDetails();
+        /// <summary>
+        /// Tells whether method calls and event firings are being recorded for the monitor.
+        /// </summary>
+        bool Monitor { get; }
     }
 
     /// <summary>

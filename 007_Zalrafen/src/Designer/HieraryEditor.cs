@@ -1,0 +1,436 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using Zalrafen.Kernel;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Sys;
+
+namespace Zalrafen.Designer
+{
+    /// <summary>
+    /// Raised with WantDown for a node that opens something below it: a sub-container or a scene port.
+    /// </summary>
+    internal class SubItemEventArgs : EventArgs
+    {
+        public readonly IVContainer SubContainer;
+        public readonly IScenePort ScenePort;
+
+        public SubItemEventArgs(IVContainer subContainer, IScenePort scenePort)
+        {
+            this.SubContainer = subContainer;
+            this.ScenePort = scenePort;
+        }
+    }
+
+    /// <summary>
+    /// What a drag or copy of a selection carries besides the components: whether the top node is
+    /// linkable, and the interface it declares.
+    /// </summary>
+    [Serializable]
+    internal class SelectionInfo
+    {
+        public bool IsLinkable;
+        [NonSerialized]
+        public InterfaceDecl InterfaceDecl;
+
+        public void ToDataObject(DataObject o)
+        {
+            o.SetData(typeof(SelectionInfo), this);
+        }
+
+        /// <summary>
+        /// An empty info when the data carries none.
+        /// </summary>
+        public static SelectionInfo FromDataObject(IDataObject data)
+        {
+            return (data != null ? data.GetData(typeof(SelectionInfo)) as SelectionInfo : null) ?? new SelectionInfo();
+        }
+    }
+
+    /// <summary>
+    /// The hierarchy (tree) editor of a scene document: shows the nodes linked below the
+    /// container's root, one row each, indented by depth, and selects, renames, unlinks, copies
+    /// and pastes links.
+    /// </summary>
+    internal class HieraryEditor : UserControl
+    {
+        internal static readonly Pen selAnimPen = new Pen(Color.Orange, 2f);
+        private const int RowHeight = 20, Indent = 18;
+
+        private class Row
+        {
+            public Rectangle Bounds;
+            public VLink Link;
+            public VLinkable Node;
+            public ILinkList List;
+            public int Depth;
+        }
+
+        public event EventHandler ContextMenuOnHierarchy, BindingsModified, ContainerChanged, WantUp, WantDown, PanPositionChanged, MouseOverChanged;
+        public event ComponentContextEventHandler ComponentContext, FastPropertyEditorOpenRequest;
+        public event SelectedChangedHandler SelectedChanged;
+        public event PerformingActionHandler PerformingAction, RevertAction;
+
+        private VLinkableContainer container;
+        private readonly VAdvancedSelection selection = new VAdvancedSelection();
+        private readonly List<Row> rows = new List<Row>();
+        private Point panPosition;
+        private Row mouseOverRow;
+        private TextBox nameEdit;
+
+        public int ScrollArrow = 10, ScrollPadding = 10, ScrollPage = 40;
+        public bool ShowAnnotations, UnlinkedBarCollapsed;
+
+        public HieraryEditor()
+        {
+            this.SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.Selectable, true);
+        }
+
+        #region Options (CFG_TreeEdit)
+        public bool RightMouseCollapse { get; set; }
+        public int RightMouseContextPixels { get; set; }
+        public bool SnapToGrid { get; set; }
+        public bool UndoEnabled { get; set; }
+        public bool CESmallIcons { get; set; }
+        public bool HEFavoredOnly { get; set; }
+        #endregion
+
+        public VLinkableContainer Container
+        {
+            get { return this.container; }
+            set
+            {
+                if (this.container == value) return;
+                this.container = value;
+                this.selection.Clear();
+                this.panPosition = Point.Empty;
+                this.Invalidate();
+                if (this.ContainerChanged != null) this.ContainerChanged(this, EventArgs.Empty);
+            }
+        }
+
+        public VAdvancedSelection Selection { get { return this.selection; } }
+
+        public VComponent MouseOver { get { return this.mouseOverRow == null ? null : this.mouseOverRow.Node; } }
+
+        public ILinkList MouseOverLinkList { get { return this.mouseOverRow == null ? null : this.mouseOverRow.List; } }
+
+        public Point PanPosition
+        {
+            get { return this.panPosition; }
+            set
+            {
+                if (this.panPosition == value) return;
+                this.panPosition = value;
+                this.Invalidate();
+                if (this.PanPositionChanged != null) this.PanPositionChanged(this, EventArgs.Empty);
+            }
+        }
+
+        #region Selection
+        public void SetSelection(VLink link)
+        {
+            SetSelection(link == null ? new VLink[0] : new VLink[] { link });
+        }
+
+        public void SetSelection(VLink[] links)
+        {
+            this.selection.Clear();
+            foreach (VLink l in links) this.selection.Add(l);
+            OnSelectedChanged();
+        }
+
+        private void OnSelectedChanged()
+        {
+            this.Invalidate();
+            if (this.SelectedChanged != null) this.SelectedChanged(this, this.selection);
+        }
+        #endregion
+
+        #region Edit operations
+        private void Perform(string action)
+        {
+            if (this.UndoEnabled && this.PerformingAction != null) this.PerformingAction(this, action);
+        }
+
+        /// <summary>
+        /// Removes the selected links; the nodes stay in the container, unlinked.
+        /// </summary>
+        public void Delete()
+        {
+            Unlink(this.selection.DirectLinks);
+        }
+
+        public void Unlink(VLink[] links)
+        {
+            if (links == null || links.Length == 0) return;
+            Perform("Unlink");
+            foreach (VLink l in links) l.Dispose();
+            this.selection.Clear();
+            OnSelectedChanged();
+        }
+
+        /// <summary>
+        /// The selection in the clipboard's binary format; null when nothing is selected.
+        /// </summary>
+        public byte[] CopyRaw()
+        {
+            if (this.selection.DirectLinksCount == 0) return null;
+            using (MemoryStream ms = new MemoryStream())
+            {
+                System.Collections.IDictionary serialized;
+                this.selection.Serialize(ms, out serialized);
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Links the components held in data below target, at index (-1 appends).
+        /// </summary>
+        public void PasteRaw(byte[] data, ILinkList target, int index)
+        {
+            if (data == null || target == null) return;
+            Perform("Paste");
+            IVComponent[] comps;
+            using (MemoryStream ms = new MemoryStream(data))
+            {
+                comps = VAdvancedSelection.Deserialize(ms, this.container);
+            }
+            List<VLink> added = new List<VLink>();
+            foreach (IVComponent c in comps)
+            {
+                VLinkable l = c as VLinkable;
+                if (l == null) continue;
+                added.Add(index < 0 ? target.LinkTo(l) : target.LinkTo(l, index++));
+            }
+            SetSelection(added.ToArray());
+        }
+
+        /// <summary>
+        /// Renames the link's node in place; Enter takes the name, Escape or leaving drops it.
+        /// </summary>
+        public void EditName(VLink link)
+        {
+            Row row = this.rows.Find(r => r.Link == link);
+            if (row == null || row.Node == null || !row.Node.CanChangeName) return;
+            EndEditName(false);
+            Rectangle b = row.Bounds;
+            b.Offset(this.panPosition);
+            this.nameEdit = new TextBox();
+            this.nameEdit.SetBounds(b.X + 18, b.Y, Math.Max(80, b.Width - 18), RowHeight);
+            this.nameEdit.Text = row.Node.Name;
+            this.nameEdit.Tag = row.Node;
+            this.nameEdit.KeyDown += delegate (object s, KeyEventArgs e)
+            {
+                if (e.KeyCode == Keys.Enter) EndEditName(true);
+                else if (e.KeyCode == Keys.Escape) EndEditName(false);
+            };
+            this.nameEdit.LostFocus += delegate { EndEditName(false); };
+            this.Controls.Add(this.nameEdit);
+            this.nameEdit.Focus();
+            this.nameEdit.SelectAll();
+        }
+
+        private void EndEditName(bool take)
+        {
+            TextBox tb = this.nameEdit;
+            if (tb == null) return;
+            this.nameEdit = null;
+            if (take && tb.Text.Length > 0 && tb.Text != ((VLinkable)tb.Tag).Name)
+            {
+                Perform("Rename");
+                ((VLinkable)tb.Tag).Name = tb.Text;
+            }
+            this.Controls.Remove(tb);
+            tb.Dispose();
+            this.Invalidate();
+        }
+
+        /// <summary>
+        /// Called each second by the document; repaints so changes made elsewhere show.
+        /// </summary>
+        public void OneSecondTimerElapsed()
+        {
+            this.Invalidate();
+        }
+
+        /// <summary>
+        /// The selection's top node: whether it is linkable and the interface it declares.
+        /// </summary>
+        public static SelectionInfo GetSelectionInfo(VAdvancedSelection sel)
+        {
+            SelectionInfo si = new SelectionInfo();
+            IVComponent[] comps = sel == null ? null : sel.DirectSelection;
+            if (comps != null && comps.Length > 0)
+            {
+                si.IsLinkable = comps[0] is VLinkable;
+                IVContainer c = comps[0] as IVContainer;
+                if (c != null) si.InterfaceDecl = InterfaceDecl.FromContainer(c);
+            }
+            return si;
+        }
+
+        /// <summary>
+        /// Draws an annotation text box beside the component's rectangle, optionally with a pointer
+        /// line to it and a close box in its corner. The box's place (relative to the component)
+        /// is kept in dt.AnnotationBoxCE.
+        /// </summary>
+        public static void PaintAnnotationBox(string text, Font font, Graphics g, Rectangle compRect, VComponentDT dt, Pen p, Brush b, bool pointerEnd, bool contentEditor, bool closeBox)
+        {
+            SizeF sz = g.MeasureString(text, font, 200);
+            Rectangle box = contentEditor ? dt.AnnotationBoxCE : dt.AnnotationBoxHE;
+            if (box.IsEmpty)
+            {
+                box = new Rectangle(compRect.Width + 10, -(int)sz.Height - 10, (int)sz.Width + 8, (int)sz.Height + 6);
+                if (contentEditor) dt.AnnotationBoxCE = box; else dt.AnnotationBoxHE = box;
+            }
+            box.Offset(compRect.X, compRect.Y);
+            if (pointerEnd) g.DrawLine(p, new Point(compRect.Right, compRect.Top), new Point(box.Left, box.Bottom));
+            g.FillRectangle(Brushes.LightYellow, box);
+            g.DrawRectangle(p, box);
+            g.DrawString(text, font, b, new RectangleF(box.X + 4, box.Y + 3, box.Width - 8, box.Height - 6));
+            if (closeBox) g.DrawRectangle(p, new Rectangle(box.Right - 9, box.Top + 1, 8, 8));
+        }
+        #endregion
+
+        #region Layout and painting
+        private void Layout(Graphics g)
+        {
+            this.rows.Clear();
+            if (this.container == null || this.container.Root == null) return;
+            int y = 4;
+            VLinkable root = this.container.Root as VLinkable;
+            Row r = new Row { Node = root, List = this.container.Root.Out, Depth = 0 };
+            r.Bounds = new Rectangle(4, y, RowWidth(g, this.container.Root.Name, 0), RowHeight - 2);
+            this.rows.Add(r);
+            y += RowHeight;
+            if (this.container.Root.Out != null) LayoutList(g, this.container.Root.Out, 1, ref y, new HashSet<VLinkable>());
+        }
+
+        private void LayoutList(Graphics g, ILinkList list, int depth, ref int y, HashSet<VLinkable> path)
+        {
+            foreach (VLink link in list)
+            {
+                VLinkable node = link.Target;
+                Row r = new Row { Link = link, Node = node, List = list, Depth = depth };
+                r.Bounds = new Rectangle(4 + depth * Indent, y, RowWidth(g, node == null ? "?" : node.Name, depth), RowHeight - 2);
+                this.rows.Add(r);
+                y += RowHeight;
+                // A node that links back up its own path is shown once, not followed again.
+                if (node == null || link.Collapsed || !path.Add(node)) continue;
+                foreach (ILinkList sub in node.LinkLists) LayoutList(g, sub, depth + 1, ref y, path);
+                path.Remove(node);
+            }
+        }
+
+        private int RowWidth(Graphics g, string name, int depth)
+        {
+            return 24 + (int)g.MeasureString(name ?? "", this.Font).Width;
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            g.Clear(this.BackColor);
+            Layout(g);
+            g.TranslateTransform(this.panPosition.X, this.panPosition.Y);
+            using (Pen linePen = new Pen(Color.Gray))
+            using (Brush text = new SolidBrush(this.ForeColor))
+            {
+                foreach (Row r in this.rows)
+                {
+                    if (r.Depth > 0) g.DrawLine(linePen, r.Bounds.X - Indent + 6, r.Bounds.Y + RowHeight / 2, r.Bounds.X, r.Bounds.Y + RowHeight / 2);
+                    bool sel = r.Link != null && Array.IndexOf(this.selection.DirectLinks, r.Link) >= 0;
+                    if (sel) g.FillRectangle(SystemBrushes.Highlight, r.Bounds);
+                    else if (r == this.mouseOverRow) g.DrawRectangle(SystemPens.Highlight, r.Bounds);
+                    Image icon = r.Node == null ? null : IconDT.GetIconFor(r.Node);
+                    if (icon != null) g.DrawImage(icon, r.Bounds.X + 2, r.Bounds.Y + 1, 16, 16);
+                    g.DrawString(r.Node == null ? "?" : r.Node.Name, this.Font, sel ? SystemBrushes.HighlightText : text, r.Bounds.X + 20, r.Bounds.Y + 2);
+                    if (this.ShowAnnotations && r.Node != null && VComponentDT.Get(r.Node).AnnotationHE != null)
+                        PaintAnnotationBox(VComponentDT.Get(r.Node).AnnotationHE, this.Font, g, r.Bounds, VComponentDT.Get(r.Node), linePen, text, true, false, false);
+                }
+            }
+        }
+        #endregion
+
+        #region Mouse and keys
+        private Row HitTest(Point p)
+        {
+            p.Offset(-this.panPosition.X, -this.panPosition.Y);
+            return this.rows.Find(r => new Rectangle(0, r.Bounds.Y, Math.Max(this.Width, r.Bounds.Right), RowHeight).Contains(p));
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            Row r = HitTest(e.Location);
+            if (r == this.mouseOverRow) return;
+            this.mouseOverRow = r;
+            this.Invalidate();
+            if (this.MouseOverChanged != null) this.MouseOverChanged(this, EventArgs.Empty);
+        }
+
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            base.OnMouseDown(e);
+            this.Focus();
+            Row r = HitTest(e.Location);
+            if (r != null && r.Link != null)
+            {
+                if ((ModifierKeys & Keys.Control) != 0)
+                {
+                    if (!this.selection.Remove(r.Link)) this.selection.Add(r.Link);
+                    OnSelectedChanged();
+                }
+                else if (Array.IndexOf(this.selection.DirectLinks, r.Link) < 0 || e.Button == MouseButtons.Left)
+                {
+                    SetSelection(r.Link);
+                }
+            }
+            else if (e.Button == MouseButtons.Left)
+            {
+                SetSelection(new VLink[0]);
+            }
+            if (e.Button == MouseButtons.Right)
+            {
+                if (r != null && r.Node != null) { if (this.ComponentContext != null) this.ComponentContext(this, r.Node); }
+                else if (this.ContextMenuOnHierarchy != null) this.ContextMenuOnHierarchy(this, EventArgs.Empty);
+            }
+        }
+
+        protected override void OnMouseDoubleClick(MouseEventArgs e)
+        {
+            base.OnMouseDoubleClick(e);
+            Row r = HitTest(e.Location);
+            if (r == null || r.Node == null) return;
+            IVContainer sub = r.Node as IVContainer;
+            IScenePort port = r.Node as IScenePort;
+            if ((sub != null || port != null) && this.WantDown != null) this.WantDown(this, new SubItemEventArgs(sub, port));
+            else if (this.FastPropertyEditorOpenRequest != null) this.FastPropertyEditorOpenRequest(this, r.Node);
+        }
+
+        protected override void OnMouseWheel(MouseEventArgs e)
+        {
+            base.OnMouseWheel(e);
+            int y = Math.Min(0, this.panPosition.Y + Math.Sign(e.Delta) * this.ScrollPage);
+            this.PanPosition = new Point(this.panPosition.X, y);
+        }
+
+        /// <summary>
+        /// Backspace goes up to the parent container, F2 renames, Delete unlinks.
+        /// </summary>
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            base.OnKeyDown(e);
+            if (e.Handled) return;
+            if (e.KeyCode == Keys.Back && this.WantUp != null) this.WantUp(this, EventArgs.Empty);
+            else if (e.KeyCode == Keys.F2 && this.selection.DirectLinksCount == 1) EditName(this.selection.DirectLinks[0]);
+            else if (e.KeyCode == Keys.Delete) Delete();
+            else if (e.KeyCode == Keys.Up) this.PanPosition = new Point(this.panPosition.X, Math.Min(0, this.panPosition.Y + this.ScrollArrow));
+            else if (e.KeyCode == Keys.Down) this.PanPosition = new Point(this.panPosition.X, this.panPosition.Y - this.ScrollArrow);
+        }
+        #endregion
+    }
+}
