@@ -60,6 +60,7 @@ namespace Atalasoft.Imaging.ImageProcessing
 	public class ResampleCommand : ImageCommand
 	{
 		private Size size;
+		private int longestSide;
 		private ResampleMethod method;
 
 		public ResampleCommand(Size size, ResampleMethod method)
@@ -68,8 +69,18 @@ namespace Atalasoft.Imaging.ImageProcessing
 			this.method = method;
 		}
 
+		/// <summary>Scales so that the longer side becomes longestSide, keeping the aspect ratio.</summary>
+		public ResampleCommand(int longestSide, ResampleMethod method)
+		{
+			this.longestSide = longestSide;
+			this.method = method;
+		}
+
 		public override AtalaImage ApplyToImage(AtalaImage image)
 		{
+			Size size = this.longestSide <= 0 ? this.size : (image.Width >= image.Height
+				? new Size(this.longestSide, Math.Max(1, image.Height * this.longestSide / image.Width))
+				: new Size(Math.Max(1, image.Width * this.longestSide / image.Height), this.longestSide));
 			int sw = image.Width, sh = image.Height, dw = size.Width, dh = size.Height;
 			int[] source = image.GetPixels(new Rectangle(0, 0, sw, sh));
 			int[][] xIndex, yIndex;

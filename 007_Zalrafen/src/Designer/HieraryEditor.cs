@@ -54,7 +54,7 @@ namespace Zalrafen.Designer
     /// container's root, one row each, indented by depth, and selects, renames, unlinks, copies
     /// and pastes links.
     /// </summary>
-    internal class HieraryEditor : UserControl
+    internal class HieraryEditor : UserControl, Zalrafen.Designer.Shared.IEditMenuWindow
     {
         internal static readonly Pen selAnimPen = new Pen(Color.Orange, 2f);
         private const int RowHeight = 20, Indent = 18;
@@ -142,6 +142,20 @@ namespace Zalrafen.Designer
             OnSelectedChanged();
         }
 
+        /// <summary>
+        /// A linked node is selected through its (first) parent link, an unlinked one as itself.
+        /// </summary>
+        public void SetSelection(VLinkable[] linkables)
+        {
+            this.selection.Clear();
+            foreach (VLinkable l in linkables)
+            {
+                if (l.Links.Count > 0) this.selection.Add(l.Links[0]);
+                else this.selection.Add((IVComponent)l);
+            }
+            OnSelectedChanged();
+        }
+
         private void OnSelectedChanged()
         {
             this.Invalidate();
@@ -211,9 +225,20 @@ namespace Zalrafen.Designer
         /// <summary>
         /// Renames the link's node in place; Enter takes the name, Escape or leaving drops it.
         /// </summary>
+        public void EditName(VLinkable node)
+        {
+            Row row = this.rows.Find(r => r.Node == node);
+            if (row != null) EditName(row);
+        }
+
         public void EditName(VLink link)
         {
             Row row = this.rows.Find(r => r.Link == link);
+            if (row != null) EditName(row);
+        }
+
+        private void EditName(Row row)
+        {
             if (row == null || row.Node == null || !row.Node.CanChangeName) return;
             EndEditName(false);
             Rectangle b = row.Bounds;
@@ -307,6 +332,16 @@ namespace Zalrafen.Designer
             this.rows.Add(r);
             y += RowHeight;
             if (this.container.Root.Out != null) LayoutList(g, this.container.Root.Out, 1, ref y, new HashSet<VLinkable>());
+            if (this.UnlinkedBarCollapsed) return;
+            // Below the tree: the nodes of the container that nothing links.
+            y += RowHeight / 2;
+            foreach (VComponent c in this.container.Components)
+            {
+                VLinkable l = c as VLinkable;
+                if (l == null || l == root || l.Links.Count > 0) continue;
+                this.rows.Add(new Row { Node = l, Depth = 0, Bounds = new Rectangle(4, y, RowWidth(g, l.Name, 0), RowHeight - 2) });
+                y += RowHeight;
+            }
         }
 
         private void LayoutList(Graphics g, ILinkList list, int depth, ref int y, HashSet<VLinkable> path)
@@ -342,7 +377,7 @@ namespace Zalrafen.Designer
                 foreach (Row r in this.rows)
                 {
                     if (r.Depth > 0) g.DrawLine(linePen, r.Bounds.X - Indent + 6, r.Bounds.Y + RowHeight / 2, r.Bounds.X, r.Bounds.Y + RowHeight / 2);
-                    bool sel = r.Link != null && Array.IndexOf(this.selection.DirectLinks, r.Link) >= 0;
+                    bool sel = r.Link != null ? Array.IndexOf(this.selection.DirectLinks, r.Link) >= 0 : r.Node != null && r.Node != this.container.Root && Array.IndexOf(this.selection.DirectSelection, r.Node) >= 0;
                     if (sel) g.FillRectangle(SystemBrushes.Highlight, r.Bounds);
                     else if (r == this.mouseOverRow) g.DrawRectangle(SystemPens.Highlight, r.Bounds);
                     Image icon = r.Node == null ? null : IconDT.GetIconFor(r.Node);
@@ -352,6 +387,52 @@ namespace Zalrafen.Designer
                         PaintAnnotationBox(VComponentDT.Get(r.Node).AnnotationHE, this.Font, g, r.Bounds, VComponentDT.Get(r.Node), linePen, text, true, false, false);
                 }
             }
+        }
+        #endregion
+
+        #region IEditMenuWindow Members
+        public bool CanUndo { get { return this.UndoEnabled && this.RevertAction != null; } }
+        public bool CanRedo { get { return false; } }
+        public bool CanCut { get { return this.selection.DirectLinksCount > 0; } }
+        public bool CanCopy { get { return this.selection.DirectLinksCount > 0; } }
+        public bool CanPaste { get { return this.container != null && Clipboard.ContainsData(ClipboardFormat); } }
+        public bool CanDelete { get { return this.selection.DirectLinksCount > 0; } }
+
+        private const string ClipboardFormat = "Zalrafen.HieraryEditor.Links";
+
+        public void Undo()
+        {
+            if (this.RevertAction != null) this.RevertAction(this, "Undo");
+        }
+
+        public void Redo() { }
+
+        public void Cut()
+        {
+            Copy();
+            Delete();
+        }
+
+        public void Copy()
+        {
+            byte[] data = CopyRaw();
+            if (data != null) Clipboard.SetData(ClipboardFormat, data);
+        }
+
+        /// <summary>
+        /// Pastes below the selected node, or below the root when nothing is selected.
+        /// </summary>
+        public void Paste()
+        {
+            byte[] data = Clipboard.GetData(ClipboardFormat) as byte[];
+            if (data == null || this.container == null || this.container.Root == null) return;
+            ILinkList target = this.container.Root.Out;
+            if (this.selection.DirectLinksCount == 1)
+            {
+                VLinkable node = this.selection.DirectLinks[0].Target;
+                foreach (ILinkList l in node.LinkLists) { target = l; break; }
+            }
+            PasteRaw(data, target, -1);
         }
         #endregion
 
@@ -388,6 +469,10 @@ namespace Zalrafen.Designer
                 {
                     SetSelection(r.Link);
                 }
+            }
+            else if (r != null && r.Node != null && r.Node != this.container.Root)
+            {
+                SetSelection(new VLinkable[] { r.Node });
             }
             else if (e.Button == MouseButtons.Left)
             {

@@ -8,7 +8,7 @@ namespace Zalrafen.Designer
         /// </summary>
         static private void _Main(string[] args, System.Windows.Forms.Form splash)
         {
-            Zalrafen.Designer.Mainform._Main( args, splash);
+            Zalrafen.Designer.Mainform.Launch( args, splash);
         }
     }
 }

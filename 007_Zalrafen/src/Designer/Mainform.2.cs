@@ -138,7 +138,7 @@ namespace Zalrafen.Designer
         // Already set from ProjectLoaded above. Export and stage editor items are only switched on
         // here, so the closed-project branch leaves their Enabled state as it was.
         miToolsShapeEditor.Visible = true;
-        if (License.LicInfo.ProfessionalFeatures)
+        if (Zalrafen.License.LicInfo.ProfessionalFeatures)
         {
           miFileExportDirector.Enabled = true;
           miViewStageEditor.Enabled = true;

@@ -373,7 +373,7 @@ namespace Zalrafen.Designer
 	    }
 
         // SceneManager Events - Need for Debugging
-        private void SceneManager_SceneEvent(Zalrafen.Kernel.Sys.SceneEventType eventType, Zalrafen.Kernel.Sys.ISceneHandle scene, Zalrafen.Kernel.Sys.ISceneUser user, object data)
+        private void SceneManager_SceneEvent(Zalrafen.Kernel.Sys.SceneEventType eventType, Zalrafen.Kernel.Sys.ISceneHandle scene, Zalrafen.Kernel.Sys.ISceneUser user, object data, object data2)
         {
             switch (eventType)
             {

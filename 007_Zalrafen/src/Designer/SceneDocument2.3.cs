@@ -409,7 +409,7 @@ namespace Zalrafen.Designer {
         /// are temporary, and the previous temporary entries are discarded. With keepOld true the
         /// previous selection becomes permanent.
         /// </summary>
-        private void SetPage(IVContainer container, bool keepOld, IMyBarItem restoreItem) {
+        private void SetPage(IVContainer container, bool keepOld, IMyBarItem restoreItem = null) {
             if(container == null)
                 return;
 

@@ -18,6 +18,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 
 using Zalrafen.Designer.Shared;
+using SelectionMode = Zalrafen.Kernel.CModel.SelectionMode;
 
 namespace Zalrafen.Designer
 {

@@ -338,7 +338,7 @@ namespace Zalrafen.Designer {
                     // Only a fast-animate notification for the container currently shown in the
                     // hierarchy editor is handled; the selection is then refreshed in whichever
                     // editor was active before, held in prevEditor.
-                    case Editor.Hierarchy:
+                    case Editor.Tree:
                         this.SelectTreeSelection();
                         break;
                     case Editor.Content:

@@ -27,7 +27,7 @@ namespace Zalrafen.Designer
 		{
 			tbName.Text = entry.Name;
 			this.fontSelector1.NoProjectFonts();
-			this.fontSelector1.SelectFromTemplate(entry.FontUri);
+			this.fontSelector1.SelectFromTemplate(entry.FontUri as Zalrafen.Kernel.IO.ZalrafenUri ?? (entry.FontUri == null ? null : Zalrafen.Kernel.IO.ZalrafenUri.FromAbsoluteUri(entry.FontUri.AbsoluteUri)));
 			this.ShowDialog(owner);
 			return this.fontSelector1.DialogResult;
 		}
