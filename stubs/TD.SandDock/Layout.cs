@@ -13,6 +13,7 @@ namespace TD.SandDock
 {
 	public enum DockSituation { None, Docked, Document, Floating }
 	public enum DockSide { None, Top, Bottom, Left, Right }
+	public enum WindowOpenMethod { OnScreen, OnScreenSelect, OnScreenActivate }
 	public enum DockControlCloseAction { HideOnly, Dispose }
 	public enum DocumentOverflowMode { None, Scrollable, Menu }
 	public enum ContainerDockLocation { Left, Right, Top, Bottom, Center }

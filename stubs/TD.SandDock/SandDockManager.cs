@@ -140,6 +140,12 @@ namespace TD.SandDock
 
 		public DockControl[] GetDockControls() { return dockControls.ToArray(); }
 
+		/// <summary>The dock controls in the given situation (None: the closed ones).</summary>
+		public DockControl[] GetDockControls(DockSituation situation)
+		{
+			return dockControls.FindAll(c => c.DockSituation == situation).ToArray();
+		}
+
 		/// <summary>A right click on a tab offers to close it.</summary>
 		void tabs_MouseUp(object sender, MouseEventArgs e)
 		{
@@ -255,6 +261,9 @@ namespace TD.SandDock
 		public Guid Guid { get; set; }
 		public Image TabImage { get; set; }
 		public bool AllowClose { get; set; }
+		/// <summary>Kept as set: the stand-in has no collapse button.</summary>
+		public bool AllowCollapse { get; set; }
+		public event EventHandler DockSituationChanged;
 		public bool AllowFloat { get; set; }
 		public bool ShowOptions { get; set; }
 		public Size FloatingSize { get; set; }
@@ -361,6 +370,13 @@ namespace TD.SandDock
 			};
 			floatingForm = form;
 			form.Show(Manager != null ? Manager.OwnerForm : null);
+			OnDockSituationChanged();
+		}
+
+		protected virtual void OnDockSituationChanged()
+		{
+			if (DockSituationChanged != null)
+				DockSituationChanged(this, EventArgs.Empty);
 		}
 
 		/// <summary>Puts a floating control back into its group.</summary>
@@ -378,10 +394,29 @@ namespace TD.SandDock
 			form.Hide();
 			form.Dispose();
 			Open();
+			OnDockSituationChanged();
 		}
 
 		/// <summary>The stand-in keeps a single document group, so the control just stays open in it.</summary>
 		public void Split(DockSide side) { Open(); }
+
+		/// <summary>Opens in the group of the other control (the stand-in lays out no sides).</summary>
+		public void OpenBeside(DockControl other, DockSide side) { OpenWith(other); }
+
+		/// <summary>OnScreenActivate also gives the control the focus.</summary>
+		public void Open(WindowOpenMethod method)
+		{
+			Open();
+			if (method == WindowOpenMethod.OnScreenActivate)
+				Activate();
+		}
+
+		public void OpenFloating(WindowOpenMethod method)
+		{
+			OpenFloating();
+			if (method != WindowOpenMethod.OnScreen && floatingForm != null)
+				floatingForm.Activate();
+		}
 
 		public new void Activate()
 		{
