@@ -60,7 +60,6 @@ namespace Atalasoft.Imaging.ImageProcessing
 	public class ResampleCommand : ImageCommand
 	{
 		private Size size;
-		private int longestSide;
 		private ResampleMethod method;
 
 		public ResampleCommand(Size size, ResampleMethod method)
@@ -69,19 +68,23 @@ namespace Atalasoft.Imaging.ImageProcessing
 			this.method = method;
 		}
 
-		/// <summary>Scales so that the longer side becomes longestSide, keeping the aspect ratio.</summary>
-		public ResampleCommand(int longestSide, ResampleMethod method)
+		/// <summary>Scales so that the longer side becomes <paramref name="size"/>, keeping the aspect ratio.</summary>
+		public ResampleCommand(int size, ResampleMethod method)
 		{
-			this.longestSide = longestSide;
+			this.longSide = size;
 			this.method = method;
 		}
 
+		private int longSide;
+
 		public override AtalaImage ApplyToImage(AtalaImage image)
 		{
-			Size size = this.longestSide <= 0 ? this.size : (image.Width >= image.Height
-				? new Size(this.longestSide, Math.Max(1, image.Height * this.longestSide / image.Width))
-				: new Size(Math.Max(1, image.Width * this.longestSide / image.Height), this.longestSide));
 			int sw = image.Width, sh = image.Height, dw = size.Width, dh = size.Height;
+			if (longSide > 0)
+			{
+				dw = sw >= sh ? longSide : Math.Max(1, (int)Math.Round((double)sw * longSide / sh));
+				dh = sw >= sh ? Math.Max(1, (int)Math.Round((double)sh * longSide / sw)) : longSide;
+			}
 			int[] source = image.GetPixels(new Rectangle(0, 0, sw, sh));
 			int[][] xIndex, yIndex;
 			float[][] xWeight, yWeight;

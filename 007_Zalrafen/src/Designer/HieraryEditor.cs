@@ -25,31 +25,6 @@ namespace Zalrafen.Designer
     }
 
     /// <summary>
-    /// What a drag or copy of a selection carries besides the components: whether the top node is
-    /// linkable, and the interface it declares.
-    /// </summary>
-    [Serializable]
-    internal class SelectionInfo
-    {
-        public bool IsLinkable;
-        [NonSerialized]
-        public InterfaceDecl InterfaceDecl;
-
-        public void ToDataObject(DataObject o)
-        {
-            o.SetData(typeof(SelectionInfo), this);
-        }
-
-        /// <summary>
-        /// An empty info when the data carries none.
-        /// </summary>
-        public static SelectionInfo FromDataObject(IDataObject data)
-        {
-            return (data != null ? data.GetData(typeof(SelectionInfo)) as SelectionInfo : null) ?? new SelectionInfo();
-        }
-    }
-
-    /// <summary>
     /// The hierarchy (tree) editor of a scene document: shows the nodes linked below the
     /// container's root, one row each, indented by depth, and selects, renames, unlinks, copies
     /// and pastes links.
@@ -284,9 +259,9 @@ namespace Zalrafen.Designer
         /// <summary>
         /// The selection's top node: whether it is linkable and the interface it declares.
         /// </summary>
-        public static SelectionInfo GetSelectionInfo(VAdvancedSelection sel)
+        public static Zalrafen.Repository.SelectionInfo GetSelectionInfo(VAdvancedSelection sel)
         {
-            SelectionInfo si = new SelectionInfo();
+            Zalrafen.Repository.SelectionInfo si = new Zalrafen.Repository.SelectionInfo();
             IVComponent[] comps = sel == null ? null : sel.DirectSelection;
             if (comps != null && comps.Length > 0)
             {
