@@ -11,7 +11,7 @@ namespace Zalrafen.Designer
     /// before an action ran, named after that action. Holds at most the given number of entries;
     /// the oldest falls off.
     /// </summary>
-    internal class UndoBuffer
+    public class UndoBuffer
     {
         private readonly int capacity;
         private readonly LinkedList<KeyValuePair<string, byte[]>> entries = new LinkedList<KeyValuePair<string, byte[]>>();
