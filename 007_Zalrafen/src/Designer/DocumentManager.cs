@@ -100,7 +100,7 @@ namespace Zalrafen.Designer
 
                     // Saves the answer as plain Discard, so later documents in the same
                     // multi-close take the Discard case without asking.
-                    case SaveQueryResult.SaveAllDiscard:
+                    case SaveQueryResult.DiscardAll:
                         this.allResult = SaveQueryResult.Discard;
                         return true;
 
@@ -112,7 +112,7 @@ namespace Zalrafen.Designer
 
                     // Saves the answer as plain Save, so later documents are saved without asking
                     // and then fall through to the save below.
-                    case SaveQueryResult.SaveAllSave:
+                    case SaveQueryResult.SaveAll:
                         this.allResult = SaveQueryResult.Save;
                         break;
 
@@ -166,7 +166,7 @@ namespace Zalrafen.Designer
                     case SaveQueryResult.Discard:
                         return true;
 
-                    case SaveQueryResult.SaveAllDiscard:
+                    case SaveQueryResult.DiscardAll:
                         this.allResult = SaveQueryResult.Discard;
                         return true;
 
@@ -178,7 +178,7 @@ namespace Zalrafen.Designer
                         // without being saved.
                         return true;
 
-                    case SaveQueryResult.SaveAllSave:
+                    case SaveQueryResult.SaveAll:
                         this.allResult = SaveQueryResult.Save;
                         break;
 
