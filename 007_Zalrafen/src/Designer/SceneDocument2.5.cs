@@ -401,7 +401,7 @@ namespace Zalrafen.Designer
           return;
         }
         // From clipboard
-        Bitmap bmp = Tools.Icons.FromClipboad(Handle, false);
+        Bitmap bmp = Zalrafen.Kernel.Tools.Icons.FromClipboad(Handle, false);
         if (bmp == null)
         {
           return;
@@ -462,7 +462,7 @@ namespace Zalrafen.Designer
         }
 
         // Repository collections
-        Repository[] reps = VDesigner.RepositoryManager.GetOpenRepositories();
+        Zalrafen.Repository.Repository[] reps = VDesigner.RepositoryManager.GetOpenRepositories();
         string[] reps_names = new string[reps.Length];
         object[] reps_tags = new object[reps.Length];
         StringCollection[] reps_strings = new StringCollection[reps.Length];

@@ -401,6 +401,16 @@ namespace Zalrafen.Designer
     {
       public IVContainer Container;
 
+      /// <summary>
+      /// The node shows the container's name, marked when it is the current container.
+      /// </summary>
+      public ContainerTreeNode(VTreeView treeView, IVContainer container, IVContainer currentContainer)
+        : base(treeView, container.Name)
+      {
+        this.Container = container;
+        SetCurrentContainer(currentContainer);
+      }
+
       protected override void OnCollapsedChanged()
       {
         // Any collapse is undone at once, so these nodes never stay collapsed.
