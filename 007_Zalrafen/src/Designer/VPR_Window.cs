@@ -53,11 +53,11 @@ namespace Zalrafen.Designer
             if (License.LicInfo.Edition == License.LicEdition.Prime)
             {
                 // Prime
-                window.Startup = cbMinimized.Checked ? CFG_Window.StartupMode.Minimized : CFG_Window.StartupMode.Default;
+                window.Startup = cbMinimized.Checked ? CFG_Window.StartupMode.Minimized : CFG_Window.StartupMode.Automatic;
             }
             else
             {
-                // If no radio button is checked, for example when the loaded mode was Default,
+                // If no radio button is checked, for example when the loaded mode was Automatic,
                 // Startup keeps its loaded value.
                 if (rbMinimized.Checked) window.Startup = CFG_Window.StartupMode.Minimized;
                 else if (rbWindowed.Checked) window.Startup = CFG_Window.StartupMode.Windowed;
