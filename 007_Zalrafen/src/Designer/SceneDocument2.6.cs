@@ -75,8 +75,8 @@ namespace Zalrafen.Designer
 
 						// The default file name is the site name with an .xls extension, e.g.
 						// "Level1" becomes "Level1.xls".
-						Uri archive1 = ZalrafenUri.FromDataPool(Zalrafen.Kernel.IO.DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xls"));
-						archive1 = UseFileDialogs.SelectFileForSave(Zalrafen.Kernel.IO.DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, archive1);
+						Uri archive1 = ZalrafenUri.FromDataPool(DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xls"));
+						archive1 = UseFileDialogs.SelectFileForSave(DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, archive1);
 						if (archive1 != null)
 						{
 							using (Stream str = Global.ProjectManager.CurrentProjectFile.UriManager.GetWriteStream(archive1))
@@ -95,8 +95,8 @@ namespace Zalrafen.Designer
 						Preliminary();
 						VExternalCollection external = currentContainer.Site.CollectExternals();
 						VSimpleExternalSchemaGenerator gen = new VSimpleExternalSchemaGenerator();
-						Uri archive1 = ZalrafenUri.FromDataPool(Zalrafen.Kernel.IO.DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xsd"));
-						archive1 = UseFileDialogs.SelectFileForSave(Zalrafen.Kernel.IO.DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, archive1);
+						Uri archive1 = ZalrafenUri.FromDataPool(DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xsd"));
+						archive1 = UseFileDialogs.SelectFileForSave(DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, archive1);
 						if (archive1 != null)
 						{
 							using (Stream str = Global.ProjectManager.CurrentProjectFile.UriManager.GetWriteStream(archive1))
