@@ -972,7 +972,7 @@ namespace Zalrafen.Designer
         {
             try
             {
-                Zalrafen.Kernel.IO.ZalrafenUri selFile = Zalrafen.Designer.Shared.UseFileDialogs.SelectFileToOpen(Zalrafen.Kernel.IO.DataPool.Profile, Global.ProjectManager.CurrentProjectFile.UriManager, null, out Zalrafen.Designer.Shared.FileSelectionType openType);
+                Zalrafen.Kernel.IO.ZalrafenUri selFile = Zalrafen.Designer.Shared.UseFileDialogs.SelectFileToOpen(DataPool.Profile, Global.ProjectManager.CurrentProjectFile.UriManager, null, out Zalrafen.Designer.Shared.FileSelectionType openType);
                 if (selFile != null)
                 {
                     Stream s = Global.ProjectManager.CurrentProjectFile.UriManager.GetReadStream(selFile);
@@ -995,7 +995,7 @@ namespace Zalrafen.Designer
             try
             {
                 UIToConfig(config);
-                Zalrafen.Kernel.IO.ZalrafenUri selFile = Zalrafen.Designer.Shared.UseFileDialogs.SelectFileForSave(Zalrafen.Kernel.IO.DataPool.Profile, Global.ProjectManager.CurrentProjectFile.UriManager, null);
+                Zalrafen.Kernel.IO.ZalrafenUri selFile = Zalrafen.Designer.Shared.UseFileDialogs.SelectFileForSave(DataPool.Profile, Global.ProjectManager.CurrentProjectFile.UriManager, null);
                 if (selFile != null)
                 {
                     Stream s = Global.ProjectManager.CurrentProjectFile.UriManager.GetWriteStream(selFile);
