@@ -6,7 +6,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Operator;
 using DefaultValueAttribute = System.ComponentModel.DefaultValueAttribute;
 
 
@@ -131,7 +130,7 @@ namespace Zalrafen.Basics
         /// <returns>Still occurring causes (usually the same as groups)</returns>
         protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
         {
-            if ((groups & BGroup.A) != BGroup.none)
+            if ((groups & BGroup.A) != BGroup.None)
             {
                 if (_Active.Value == true)
                 {

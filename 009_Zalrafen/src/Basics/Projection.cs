@@ -10,6 +10,7 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 
 using DisplayNameAttribute = Zalrafen.Kernel.CModel.DisplayNameAttribute;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 
 

@@ -11,6 +11,7 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
 
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {

@@ -161,7 +161,7 @@ namespace Zalrafen.Basics
 				}
 
 				// Negating the third column flips the Z axis for the left-handed system.
-				if (System == Zalrafen.Kernel.Gfx.System.Left)
+				if (System == VCoordinateSystem.LeftHanded)
 				{
 					matrix.M31 = -matrix.M31;
 					matrix.M32 = -matrix.M32;

@@ -137,7 +137,7 @@ namespace Zalrafen.Basics
 
                 // The handedness setting picks which look-at builder is used, so the Z direction
                 // follows System.
-                if (System == Zalrafen.Kernel.Gfx.System.Left)
+                if (System == VCoordinateSystem.LeftHanded)
                     matrix = Matrix.LookAtRH(cam, tgt, up);
                 else
                     matrix = Matrix.LookAtLH(cam, tgt, up);

@@ -167,7 +167,7 @@ namespace Zalrafen.Basics
 
 				// Negating the third column flips the Z axis for the left-handed system. It runs
 				// after the Distance offset, so that offset is flipped too.
-				if (System == Zalrafen.Kernel.Gfx.System.Left)
+				if (System == VCoordinateSystem.LeftHanded)
 				{
 					matrix.M31 = -matrix.M31;
 					matrix.M32 = -matrix.M32;

@@ -9,7 +9,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using static Zalrafen.Kernel.Tools.PerfMon;
-using Zalrafen.Kernel.Workspace;
 using Syncfusion.XlsIO;
 using System.Drawing.Design;
 using System.ComponentModel;

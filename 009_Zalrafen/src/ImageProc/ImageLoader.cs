@@ -12,7 +12,6 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Components2D;
 using Zalrafen.Kernel.MetaData;
 using Atalasoft.Imaging;
 using Atalasoft.Imaging.Codec;

@@ -8,7 +8,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Native;
-using Zalrafen.ONL;
 
 namespace Zalrafen.Basics
 {

@@ -17,6 +17,13 @@ namespace Zalrafen.Kernel.CModel
 			get { return this.icon; }
 		}
 		
+		/// <summary>The assembly that holds the icon resource; null: the class's own assembly.</summary>
+		public string IconAssembly
+		{
+			get { return this.iconAssembly; }
+		}
+		private string iconAssembly;
+
 		public int Index
 		{
 			get { return this.index; }
@@ -35,6 +42,10 @@ namespace Zalrafen.Kernel.CModel
 		{
 			this.icon = icon;
 			this.index = index;
+		}
+		public ClassIconAttribute(string icon, string iconAssembly) : this(icon, 0)
+		{
+			this.iconAssembly = iconAssembly;
 		}
 		#region object overrides
 

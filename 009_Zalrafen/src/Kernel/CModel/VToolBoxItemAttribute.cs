@@ -60,6 +60,9 @@ namespace Zalrafen.Kernel.CModel
 	  public bool IsToolBoxItem { get { return !string.IsNullOrEmpty(name); } }
 
 	  public string Icon { get { return icon; } }
+	  /// <summary>The assembly that holds the icon resource; null: the item type's own assembly.</summary>
+	  public string IconAssembly { get { return iconAssembly; } }
+	  string iconAssembly = null;
 	  public bool HasIcon { get { return icon != null; } }
 
 
@@ -112,6 +115,12 @@ namespace Zalrafen.Kernel.CModel
 	    this.name = name;
       this.defaultName = defaultName;
 	    this.icon = icon;
+	  }
+
+	  public VToolBoxItemAttribute (string name, string defaultName, string icon, string iconAssembly):
+	    this(name, defaultName, icon)
+	  {
+	    this.iconAssembly = iconAssembly;
 	  }
 
 	  public override bool Equals (object obj)

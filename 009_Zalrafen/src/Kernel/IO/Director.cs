@@ -4,8 +4,7 @@ using System.ComponentModel;
 using System.Runtime.Serialization;
 using Atalasoft.Imaging;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.IO.ZipCompression;
-using Zalrafen.Kernel.IO.ZipCompression.Compression.DataStream;
+using ICSharpCode.SharpZipLib.Zip;
 using Zalrafen.License;
 
 namespace Zalrafen.Kernel.IO
@@ -142,12 +141,12 @@ namespace Zalrafen.Kernel.IO
             base.OnDeserialization(sender);
         }
 
-        public override object Read(UriManager uriManager, ZFileRead zip, bool importResources, UriCollectionEventHandler handler, ProgressItem progress)
+        public override object Read(UriManager uriManager, ZipFile zip, bool importResources, UriCollectionEventHandler handler, ProgressItem progress, EventHandler overwriteUserQuery)
         {
             return null;
         }
 
-        public override UriCollection ReadUriCollection(ZFileRead zip)
+        public override UriCollection ReadUriCollection(ZipFile zip)
         {
             return null;
         }
@@ -163,12 +162,12 @@ namespace Zalrafen.Kernel.IO
 
                 using (strm)
                 {
-                    ZStreamOut zos = new ZStreamOut(strm);
+                    ZipOutputStream zos = new ZipOutputStream(strm);
                     using (zos)
                     {
                         VBinaryFormatter formatter = new VBinaryFormatter();
 
-                        zos.PutNextEntry(new ZEntry(BaseManifest.MANIFEST_NAME));
+                        zos.PutNextEntry(new ZipEntry(BaseManifest.MANIFEST_NAME));
                         formatter.Context = new System.Runtime.Serialization.StreamingContext(System.Runtime.Serialization.StreamingContextStates.Persistence, new PublishContext(lic, PublishOptions.None));
                         formatter.Serialize(zos, new DirectorManifest(layoutIdentity, projectFile, options));
                         zos.CloseEntry();
@@ -176,14 +175,14 @@ namespace Zalrafen.Kernel.IO
                         // -------- Write Profile -------- //
                         if (profile != null)
                         {
-                            zos.PutNextEntry(new ZEntry("Profile"));
+                            zos.PutNextEntry(new ZipEntry("Profile"));
                             formatter.Serialize(zos, profile);
                             zos.CloseEntry();
                         }
 
                         if (projectFile.Config.General.Icon is System.Drawing.Bitmap)
                         {
-                            zos.PutNextEntry(new ZEntry("Snapshot"));
+                            zos.PutNextEntry(new ZipEntry("Snapshot"));
                             System.IO.MemoryStream strmSnap = new MemoryStream();
                             projectFile.Config.General.Icon.Save(strmSnap, System.Drawing.Imaging.ImageFormat.Png);
                             strmSnap.Flush();
@@ -202,7 +201,7 @@ namespace Zalrafen.Kernel.IO
             }
         }
 
-        public override AtalaImage ReadImage(ZFileRead zip)
+        public override AtalaImage ReadImage(ZipFile zip)
         {
             System.Drawing.Bitmap b = projectFile.Config.General.Icon as System.Drawing.Bitmap;
             return b == null ? null : AtalaImage.FromBitmap(b);

@@ -31,6 +31,30 @@ namespace Zalrafen.Kernel.Sys
 	}
 
 	/// <summary>
+	/// Which input events a playout captures (PlayoutConfig.CapturedEvents, the filter of VMacro).
+	/// </summary>
+	[System.Flags]
+	public enum PlayoutCaptureEvents
+	{
+		None = 0,
+		WindowsKeys = 0x01,
+		WindowsMouse = 0x02,
+		DirectXKeys = 0x04,
+		DirectXMouse = 0x08,
+		WinKeys = WindowsKeys,
+		WinMouse = WindowsMouse,
+	}
+
+	/// <summary>
+	/// What a playout to disk writes: one movie file or a sequence of images.
+	/// </summary>
+	public enum PlayoutOutput
+	{
+		AVI = 0,
+		Images,
+	}
+
+	/// <summary>
 	/// The remote interface of the Render-To-Disk service (RenderToDisk, marshalled by
 	/// VCommonRemoting2): command recording and the playout of recorded commands to files.
 	/// </summary>

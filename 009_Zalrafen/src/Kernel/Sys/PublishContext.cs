@@ -27,6 +27,9 @@ namespace Zalrafen.Kernel.Sys
 			get { return access == null ? null : (ProjectConfig.SysLockAccess[])access.Clone(); }
 		}
 
+		/// <summary>A context without a system lock (no serials, no access list).</summary>
+		public PublishContext(VProjectLicense projectLicense, PublishOptions options) : this(projectLicense, options, null, null) { }
+
 		public PublishContext(VProjectLicense projectLicense, PublishOptions options, Int64[] serials, ProjectConfig.SysLockAccess[] access)
 		{
 			this.projectLicense = projectLicense;
