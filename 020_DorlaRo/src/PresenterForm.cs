@@ -39,7 +39,7 @@ namespace DorlaRo
 			
 			InitializeComponent();
 
-            if(License.LicInfo.BroadcastFeatures && !StartUp.NoBroadcastLogWindow)
+            if(Zalrafen.License.LicInfo.BroadcastFeatures && !StartUp.NoBroadcastLogWindow)
             {
     			// Nice little status strip with license info:
     			this.SuspendLayout();
@@ -47,17 +47,17 @@ namespace DorlaRo
     			System.Windows.Forms.StatusStrip ss = new System.Windows.Forms.StatusStrip();
     			ss.Dock = System.Windows.Forms.DockStyle.Bottom;
     			ToolStripStatusLabel item = new ToolStripStatusLabel();
-    			item.Text = License.LicInfo.GetProductString(this);
+    			item.Text = Zalrafen.License.LicInfo.GetProductString(this);
     			ss.Items.Add(item);
     			this.Controls.Add(ss);
     			this.Controls.SetChildIndex(ss, 0);
     			
     			// LogWindow in the middle
 
-    			VLog.MaxLevel = VLevel.SystemDebug;
+    			VLog.MaxLevel = VLevel.Debug;
     			logView = new VLogView();
     			logView.GridLines = true;
-    			logView.Level = VLevel.SystemDebug;
+    			logView.Level = VLevel.Debug;
     			logView.Dock = DockStyle.Fill;
     			
     			winRenderControl.Dock = DockStyle.Top;
@@ -147,7 +147,7 @@ namespace DorlaRo
 
         private void PresenterForm_Load(object sender, EventArgs e)
         {
-            if (License.LicInfo.BroadcastFeatures)
+            if (Zalrafen.License.LicInfo.BroadcastFeatures)
             {
                 if (!StartUp.NoBroadcastLogWindow)
                 {
@@ -161,7 +161,7 @@ namespace DorlaRo
 
         protected override void OnResize(EventArgs e)
         {
-            if (License.LicInfo.BroadcastFeatures)
+            if (Zalrafen.License.LicInfo.BroadcastFeatures)
             {
                 if (!StartUp.NoBroadcastLogWindow)
                 {
@@ -177,7 +177,7 @@ namespace DorlaRo
 
 		private void notifyIcon_DoubleClick(object sender, System.EventArgs e)
 		{
-			if(License.LicInfo.BroadcastFeatures && !StartUp.NoBroadcastLogWindow)
+			if(Zalrafen.License.LicInfo.BroadcastFeatures && !StartUp.NoBroadcastLogWindow)
 			{
 				this.Visible = true;
 				this.WindowState = FormWindowState.Normal;
@@ -186,7 +186,7 @@ namespace DorlaRo
 
 		private void PresenterForm_TextChanged(object sender, System.EventArgs e)
 		{
-			if(License.LicInfo.BroadcastFeatures)
+			if(Zalrafen.License.LicInfo.BroadcastFeatures)
 			{
 				notifyIcon.Text = this.Text;
 			}
@@ -223,7 +223,7 @@ namespace DorlaRo
 		private bool tripleWarning = false;
 		private void PresenterForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
-			if (License.LicInfo.BroadcastFeatures)
+			if (Zalrafen.License.LicInfo.BroadcastFeatures)
 			{
 				// Under a broadcast licence every close is cancelled unless the triple-click test
 				// below passes.

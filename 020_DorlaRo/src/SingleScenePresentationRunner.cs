@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Log;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Basics;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.IO.ZipCompression;
+using ICSharpCode.SharpZipLib.Zip;
 using IxsaZa;
 using Zalrafen.License;
 
@@ -19,8 +18,8 @@ namespace DorlaRo
     {
         SingleScenePresentationManifest manifest;
 
-        ZFileRead sceneZip;
-        ZFileRead splashZip;
+        ZipFile sceneZip;
+        ZipFile splashZip;
         SingleScenePresentationManifest splashManifest;
         ProjectFile splashProjectFile;
         VScene splashScene;
@@ -39,7 +38,7 @@ namespace DorlaRo
         List<UInt32> loadCommands = new List<UInt32>();
 
         public SingleScenePresentationRunner(String vprFilename,
-            SingleScenePresentationManifest manifest, ZFileRead zip, Options options) : base(manifest.ProjectFile, manifest.Options, options)
+            SingleScenePresentationManifest manifest, ZipFile zip, Options options) : base(manifest.ProjectFile, manifest.Options, options)
         {
             try
             {
@@ -137,7 +136,7 @@ namespace DorlaRo
 
             try
             {
-                if (this.manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.FullScreenOnRender1)
+                if (this.manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.Fullscreen)
                 {
                     if (projectFile.Config.DeviceConfig.FullscreenIsVirtual && LicInfo.Edition != LicEdition.Broadcast)
                     {
@@ -211,17 +210,17 @@ namespace DorlaRo
                 VCommonRemoting2.Initialize(this.renderer, true, false);
 
                 VRenderFlags Flags = VRenderFlags.None;
-                if (this.options.Statistics) Flags |= VRenderFlags.Statistics;
+                if (this.options.Statistics) Flags |= VRenderFlags.ShowStats;
 
                 this.renderer.Initialize(false,
                     this.projectFile.Config.DeviceConfig,
                     this.projectFile.Config.Layout.List.ToArray(),
-                    (this.manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.FullScreenOnRender1),
+                    (this.manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.Fullscreen),
                     false, Flags, false, false);
 
                 if (this.options.ShowDropFrame)
                 {
-                    VRenderer.SpecialFlags = VSpecialFlags.ShowDropFrame;
+                    VRenderer.SpecialFlags = VSpecialFlags.ShowDropFrames;
                 }
 
                 /////////////////////////////
@@ -249,7 +248,7 @@ namespace DorlaRo
             if (this.manifest.Uris == null)
             {
                 this.sceneHandles = new ISceneHandle[1];
-                this.sceneHandles[0] = this.presentationSceneUser.CreateRuntimeSceneHandle("#legacy#vpr#rawscene#");
+                this.sceneHandles[0] = this.presentationSceneUser.CreateSceneHandle("#legacy#vpr#rawscene#");
                 this.loadCommands.Add(this.presentationSceneUser.InsertLoadCommand(
                     this.sceneHandles[0],
                     this.sceneZip.GetInputStream(this.sceneZip.GetEntry("RawScene")),
@@ -307,10 +306,10 @@ namespace DorlaRo
                 renderer.UriManager = this.splashProjectFile.UriManager;
                 this.presentationSceneUser = new PresentationSceneUser();
 
-                this.presentationSceneUser.IngestScene(this.splashScene, true, "*splash*", null);
+                this.presentationSceneUser.IngestScene(this.splashScene, "*splash*", null);
                 this.renderer.RenderLayoutManager.SetScene(this.splashScene.SceneHandle);
 
-                this.splashANIM.JumpToStateType(StateType.Present);
+                this.splashANIM.JumpToStateType(StateType.Presented);
                 this.splashProgress.Input = 0;
                 this.splashScene.Phase_Validate(this.renderer, this.renderer.Device);
 
@@ -362,14 +361,14 @@ namespace DorlaRo
                 var count = this.sceneHandles.Length;
                 for (var i = 0; i < count; i++)
                 {
-                    this.renderer.RenderLayoutManager.SetScene(this.sceneHandles[i], i);
+                    this.renderer.RenderLayoutManager.SetScene(this.sceneHandles[i], i, null);
                     this.presentationSceneUser.ReleaseScene(this.sceneHandles[i]);
                 }
             }
             else
             {
                 this.renderer.RenderLayoutManager.SetScene(null);
-                this.renderer.RenderLayoutManager.InjectSceneAsDefaultLayout(this.sceneHandles[0]);
+                this.renderer.RenderLayoutManager.InjectSceneAsDefaultLayout(this.sceneHandles[0], 0);
                 this.presentationSceneUser.ReleaseScene(this.sceneHandles[0]);
             }
 
@@ -436,7 +435,7 @@ namespace DorlaRo
         private float GetLoadValidateProgress(ISceneHandle sh)
         {
             if (sh == null) return 1.0f;
-            var status = this.presentationSceneUser.GetSceneStatus(sh);
+            var status = PresentationSceneUser.GetSceneStatus(sh);
             bool bDone = ((status & Zalrafen.Remoting2.SceneStatus.PIPELINE_DONE) == Zalrafen.Remoting2.SceneStatus.PIPELINE_DONE);
             if (bDone) return 1.0f;
 
@@ -451,10 +450,10 @@ namespace DorlaRo
             if (this.appForm != null)
                 this.appForm.Hide();
 
-            if (manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.FullScreenOnRender1)
-                manifest.Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.AlwaysShow;
-            else if (manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.AlwaysShow)
-                manifest.Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.FullScreenOnRender1;
+            if (manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.Fullscreen)
+                manifest.Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.Windowed;
+            else if (manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.Windowed)
+                manifest.Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.Fullscreen;
 
 
             // Normal toggleing doesn't work so we have to unregister and register again

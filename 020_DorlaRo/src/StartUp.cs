@@ -199,7 +199,7 @@ namespace DorlaRo
 				Stream fs;
 				fs = File.OpenRead(options.VprFile);
 
-				ZipCompression.ZFileRead zip;
+				ICSharpCode.SharpZipLib.Zip.ZipFile zip;
 				BaseManifest man = Zalrafen.Kernel.IO.Persistence.GetManifest(fs, out zip);
 
 				if (man is SingleScenePresentationManifest)
@@ -208,7 +208,7 @@ namespace DorlaRo
 					{
 						if (NoBroadcastLogWindow)
 						{
-							((SingleScenePresentationManifest)man).Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.ExclusiveFullScreenMode;
+							((SingleScenePresentationManifest)man).Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.Fullscreen;
 						}
 					}
 					runner = new SingleScenePresentationRunner(options.VprFile, (SingleScenePresentationManifest)man, zip, options);
@@ -222,7 +222,7 @@ namespace DorlaRo
 						{
 							if (NoBroadcastLogWindow)
 							{
-								((DirectorManifest)man).Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.ExclusiveFullScreenMode;
+								((DirectorManifest)man).Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.Fullscreen;
 							}
 						}
 						runner = new DirectorRunner(options.VprFile, (DirectorManifest)man, zip, options);
@@ -454,11 +454,11 @@ namespace DorlaRo
 	class DirectorRunner : Runner
 	{
 		private Zalrafen.Kernel.IO.DirectorManifest manifest;
-		private Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip;
+		private ICSharpCode.SharpZipLib.Zip.ZipFile zip;
 
 		public override Zalrafen.Kernel.IO.UriManager UriManager { get { return projectFile.UriManager; } }
 
-		public DirectorRunner(string vprFilename, Zalrafen.Kernel.IO.DirectorManifest manifest, Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip, Options options)
+		public DirectorRunner(string vprFilename, Zalrafen.Kernel.IO.DirectorManifest manifest, ICSharpCode.SharpZipLib.Zip.ZipFile zip, Options options)
 			: base(manifest.ProjectFile, manifest.Options, options)
 		{
 			if (vprFilename != null) vprFilename = Path.GetFullPath(vprFilename);
@@ -538,7 +538,7 @@ namespace DorlaRo
 			}
 			try
 			{
-				if (manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.ExclusiveFullScreenMode)
+				if (manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.Fullscreen)
 				{
 					if (projectFile.Config.DeviceConfig.FullscreenIsVirtual)
 					{
@@ -617,7 +617,7 @@ namespace DorlaRo
 					renderer.SetControls(appForm, winRenderControl, fsCtrl, vfsCtrl == null ? null : vfsCtrl.GetRenderControl());
 
 				VRenderFlags m_RenFlags = 0;
-				if (options.Statistics) m_RenFlags |= VRenderFlags.ShowStatistics;
+				if (options.Statistics) m_RenFlags |= VRenderFlags.ShowStats;
 
 				if (LicInfo.BroadcastFeatures) projectFile.Config.DeviceConfig.Placement = Zalrafen.Kernel.Gfx.DevCfgPlacement.Primary;
 
@@ -625,10 +625,10 @@ namespace DorlaRo
 					false,
 					projectFile.Config.DeviceConfig,
 					projectFile.Config.Layout.List.ToArray(),
-					manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.ExclusiveFullScreenMode, false,
+					manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.Fullscreen, false,
 					m_RenFlags, false, false
 					);
-				if (options.ShowDropFrame) VRenderer.SpecialFlags = VSpecialFlags.DropFrameWarning;
+				if (options.ShowDropFrame) VRenderer.SpecialFlags = VSpecialFlags.ShowDropFrames;
 
 				if (appForm != null)
 				{
@@ -646,7 +646,7 @@ namespace DorlaRo
 						{
 							Zalrafen.Remoting2.IRemoteScene ls;
 							VCommonRemoting2.IRemoteScene.LoadScene(null, manifest.LayoutIdentity, false, out ls, null);
-							renderer.RenderLayoutManager.InjectSceneAsDefaultLayout(ls as Zalrafen.Kernel.Sys.ISceneHandle);
+							renderer.RenderLayoutManager.InjectSceneAsDefaultLayout(ls as Zalrafen.Kernel.Sys.ISceneHandle, 0);
 						}
 						catch (Exception ex)
 						{
@@ -708,13 +708,13 @@ namespace DorlaRo
 		protected override void ToggleFullscreen()
 		{
 			if (appForm != null) appForm.Hide();
-			if (manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.ExclusiveFullScreenMode)
+			if (manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.Fullscreen)
 			{
-				manifest.Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.NormalWindow;
+				manifest.Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.Windowed;
 			}
-			else if (manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.NormalWindow)
+			else if (manifest.Options.Window.Startup == RuntimeOptions.CFG_Window.StartupMode.Windowed)
 			{
-				manifest.Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.ExclusiveFullScreenMode;
+				manifest.Options.Window.Startup = RuntimeOptions.CFG_Window.StartupMode.Fullscreen;
 			}
 
 
