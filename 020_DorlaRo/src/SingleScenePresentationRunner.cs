@@ -206,8 +206,10 @@ namespace DorlaRo
                 else
                     this.renderer.SetControls(this.appForm, this.winRenderControl, this.fsCtrl, this.vfsCtrl == null ? null : this.vfsCtrl.GetRenderControl());
 
-                VCommonRemoting.Initialize(this.renderer, true);
-                VCommonRemoting2.Initialize(this.renderer, true, false);
+                // The machine (mode VPR) starts the remoting layers with the renderer and its UriManager.
+                MachineManager.Initialize(Zalrafen.Remoting4.MachineMode.VPR);
+                this.renderer.UriManager = this.projectFile.UriManager;
+                MachineManager.Local.InitializeRemotingPhase1(this.renderer);
 
                 VRenderFlags Flags = VRenderFlags.None;
                 if (this.options.Statistics) Flags |= VRenderFlags.ShowStats;

@@ -610,8 +610,10 @@ namespace DorlaRo
 				if (renderer == null)
 				{
 					renderer = new VRenderer(projectFile, appForm, winRenderControl, fsCtrl, vfsCtrl == null ? null : vfsCtrl.GetRenderControl(), true);
-					VCommonRemoting.Initialize(renderer, false);
-					VCommonRemoting2.Initialize(renderer, false, false);
+					// The machine (mode Player) starts the remoting layers with the renderer and its UriManager.
+					MachineManager.Initialize(Zalrafen.Remoting4.MachineMode.Player);
+					renderer.UriManager = projectFile.UriManager;
+					MachineManager.Local.InitializeRemotingPhase1(renderer);
 				}
 				else
 					renderer.SetControls(appForm, winRenderControl, fsCtrl, vfsCtrl == null ? null : vfsCtrl.GetRenderControl());
@@ -619,7 +621,7 @@ namespace DorlaRo
 				VRenderFlags m_RenFlags = 0;
 				if (options.Statistics) m_RenFlags |= VRenderFlags.ShowStats;
 
-				if (LicInfo.BroadcastFeatures) projectFile.Config.DeviceConfig.Placement = Zalrafen.Kernel.Gfx.DevCfgPlacement.Primary;
+				if (LicInfo.BroadcastFeatures) projectFile.Config.DeviceConfig.Adapter = 0; // the primary display
 
 				renderer.Initialize(
 					false,
@@ -671,7 +673,7 @@ namespace DorlaRo
 			{
 				try
 				{
-					VLog.Info("Director", string.Format("Loading Default Scene: {0}", options.DirectorDefault), VPopup.None);
+					VLog.Info("Director", string.Format("Loading Default Scene: {0}", options.DirectorDefault), VPopup.Never);
 					Zalrafen.Remoting2.IRemoteScene s;
 					VCommonRemoting2.IRemoteScene.LoadScene(null, options.DirectorDefault, false, out s, null);
 					VCommonRemoting2.IRemoteScene.SetScene(null, 0, s, 0, null);
@@ -679,7 +681,7 @@ namespace DorlaRo
 				}
 				catch (Exception ex)
 				{
-					VLog.Error("Director", string.Format("Loading Default Scene {0} failed", options.DirectorDefault), ex, VPopup.None);
+					VLog.Error("Director", string.Format("Loading Default Scene {0} failed", options.DirectorDefault), ex, VPopup.Never);
 				}
 				if (LicInfo.BroadcastFeatures && !StartUp.NoBroadcastLogWindow)
 				{

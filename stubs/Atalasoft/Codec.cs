@@ -51,9 +51,9 @@ namespace Atalasoft.Imaging.Codec
 	public abstract class ImageDecoder
 	{
 		/// <summary>Whether the file's first bytes are of this decoder's format.</summary>
-		internal abstract bool IsValidFormat(byte[] header);
+		protected internal abstract bool IsValidFormat(byte[] header);
 
-		internal abstract AtalaImage Read(Stream stream, int frame);
+		protected internal abstract AtalaImage Read(Stream stream, int frame);
 	}
 
 	/// <summary>The decoders in the order they are asked; TGA, which has no signature, last.</summary>
@@ -63,6 +63,9 @@ namespace Atalasoft.Imaging.Codec
 		{
 			new PngDecoder(), new JpegDecoder(), new BmpDecoder(), new GifDecoder(), new TiffDecoder(), new TgaDecoder(),
 		};
+
+		/// <summary>Decoders the program adds for formats of its own; asked after the built-in ones.</summary>
+		public static readonly System.Collections.Generic.List<ImageDecoder> UnknownTypeDecoders = new System.Collections.Generic.List<ImageDecoder>();
 
 		/// <summary>The decoder for the stream's format, or null; the stream's position stays where it was.</summary>
 		public static ImageDecoder GetDecoder(Stream stream)
@@ -76,6 +79,9 @@ namespace Atalasoft.Imaging.Codec
 			if (read < header.Length)
 				Array.Resize(ref header, read);
 			foreach (ImageDecoder decoder in decoders)
+				if (decoder.IsValidFormat(header))
+					return decoder;
+			foreach (ImageDecoder decoder in UnknownTypeDecoders)
 				if (decoder.IsValidFormat(header))
 					return decoder;
 			return null;
@@ -95,7 +101,7 @@ namespace Atalasoft.Imaging.Codec
 	/// <summary>A format that System.Drawing decodes.</summary>
 	public abstract class GdiDecoder : ImageDecoder
 	{
-		internal override AtalaImage Read(Stream stream, int frame)
+		protected internal override AtalaImage Read(Stream stream, int frame)
 		{
 			MemoryStream copy = new MemoryStream();
 			stream.CopyTo(copy);
@@ -123,7 +129,7 @@ namespace Atalasoft.Imaging.Codec
 
 		public double Gamma { get; }
 
-		internal override bool IsValidFormat(byte[] header)
+		protected internal override bool IsValidFormat(byte[] header)
 		{
 			return RegisteredDecoders.StartsWith(header, 0x89, (byte)'P', (byte)'N', (byte)'G');
 		}
@@ -131,7 +137,7 @@ namespace Atalasoft.Imaging.Codec
 
 	public class JpegDecoder : GdiDecoder
 	{
-		internal override bool IsValidFormat(byte[] header)
+		protected internal override bool IsValidFormat(byte[] header)
 		{
 			return RegisteredDecoders.StartsWith(header, 0xFF, 0xD8);
 		}
@@ -139,7 +145,7 @@ namespace Atalasoft.Imaging.Codec
 
 	public class BmpDecoder : GdiDecoder
 	{
-		internal override bool IsValidFormat(byte[] header)
+		protected internal override bool IsValidFormat(byte[] header)
 		{
 			return RegisteredDecoders.StartsWith(header, (byte)'B', (byte)'M');
 		}
@@ -147,7 +153,7 @@ namespace Atalasoft.Imaging.Codec
 
 	public class GifDecoder : GdiDecoder
 	{
-		internal override bool IsValidFormat(byte[] header)
+		protected internal override bool IsValidFormat(byte[] header)
 		{
 			return RegisteredDecoders.StartsWith(header, (byte)'G', (byte)'I', (byte)'F');
 		}
@@ -155,7 +161,7 @@ namespace Atalasoft.Imaging.Codec
 
 	public class TiffDecoder : GdiDecoder
 	{
-		internal override bool IsValidFormat(byte[] header)
+		protected internal override bool IsValidFormat(byte[] header)
 		{
 			return RegisteredDecoders.StartsWith(header, (byte)'I', (byte)'I', 42, 0)
 				|| RegisteredDecoders.StartsWith(header, (byte)'M', (byte)'M', 0, 42);
@@ -165,7 +171,7 @@ namespace Atalasoft.Imaging.Codec
 	/// <summary>Truevision TGA: true colour and grey, plain or run-length coded, 8, 24 or 32 bit.</summary>
 	public class TgaDecoder : ImageDecoder
 	{
-		internal override bool IsValidFormat(byte[] header)
+		protected internal override bool IsValidFormat(byte[] header)
 		{
 			if (header.Length < 18 || header[1] != 0)
 				return false;
@@ -173,7 +179,7 @@ namespace Atalasoft.Imaging.Codec
 			return (type == 2 && (bits == 24 || bits == 32)) || (type == 3 && bits == 8);
 		}
 
-		internal override AtalaImage Read(Stream stream, int frame)
+		protected internal override AtalaImage Read(Stream stream, int frame)
 		{
 			BinaryReader reader = new BinaryReader(stream);
 			byte[] header = reader.ReadBytes(18);

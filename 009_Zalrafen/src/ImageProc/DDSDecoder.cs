@@ -9,10 +9,35 @@ using EnginePixelFormat = Zalrafen.Kernel.Engine.PixelFormat;
 namespace Zalrafen.ImageProc
 {
 	/// <summary>
-	/// Decodes the top level of a DDS image on the CPU into a bitmap (8-bit RGBA orders only).
+	/// Decodes the top level of a DDS image on the CPU into a bitmap (8-bit RGBA orders only); <see cref="Init"/>
+	/// registers it with the image codecs, so DDS files load like the other image formats.
 	/// </summary>
-	public static class DDSDecoder
+	public class DDSDecoder : Atalasoft.Imaging.Codec.ImageDecoder
 	{
+		private DDSDecoder()
+		{
+		}
+
+		/// <summary>Registers a DDS decoder with the image codecs (asked for formats no built-in decoder claims).</summary>
+		public static DDSDecoder Init()
+		{
+			var decoder = new DDSDecoder();
+			lock (typeof(DDSDecoder))
+				Atalasoft.Imaging.Codec.RegisteredDecoders.UnknownTypeDecoders.Add(decoder);
+			return decoder;
+		}
+
+		protected override bool IsValidFormat(byte[] header)
+		{
+			return header.Length >= 4 && header[0] == 'D' && header[1] == 'D' && header[2] == 'S' && header[3] == ' ';
+		}
+
+		protected override Atalasoft.Imaging.AtalaImage Read(Stream stream, int frame)
+		{
+			bool cubemap = false;
+			return Atalasoft.Imaging.AtalaImage.FromBitmap(ReadDds(stream, ref cubemap));
+		}
+
 		/// <summary>
 		/// Reads a DDS stream; cubemap tells whether the file holds six faces (the bitmap shows the first).
 		/// </summary>

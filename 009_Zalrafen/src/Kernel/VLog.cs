@@ -168,13 +168,15 @@ namespace Zalrafen.Kernel
 		/// <summary>
 		/// Both switches are checked for every argument, so -log and -logwrite can be mixed freely.
 		/// Arguments are trimmed and lower-cased before matching. Unknown arguments are ignored,
-		/// and for repeated options the last one wins.
+		/// and for repeated options the last one wins. Returns the arguments that are no -log/-logwrite options.
 		/// </summary>
-		public static void ParseArgs(string[] args) {
+		public static string[] ParseArgs(string[] args) {
+			var rest = new System.Collections.Generic.List<string>();
 			// Check Args
 			if (args != null && args.Length > 0) {
 				for (int i = 0; i < args.Length; i++) {
 					string arg = args[i].ToLower(CultureInfo.InvariantCulture).Trim();
+					if (!arg.StartsWith("-log:") && !arg.StartsWith("-logwrite:")) rest.Add(args[i]);
 
 					switch (arg) {
 						case "-log:0":
@@ -238,6 +240,7 @@ namespace Zalrafen.Kernel
 					}
 				}
 			}
+			return rest.ToArray();
 		}
 
 		/// <summary>
@@ -342,7 +345,7 @@ namespace Zalrafen.Kernel
 		/// <param name="message">Message</param>
 		/// <param name="ex">Exception</param>
 		/// <param name="popup"></param>
-		public static void Fatal(string module, string message, Exception ex, VPopup popup) {
+		public static void Fatal(string module, string message, Exception ex, VPopup popup = VPopup.Never) {
 			// The file line carries the full exception chain. The popup gets the bare message, and
 			// the exception is shown in its details.
 			Write(VLevel.Fatal, string.Format("{0} {1} {2}", module, message, GetExceptionMessages(ex)));

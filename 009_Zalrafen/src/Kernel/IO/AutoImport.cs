@@ -124,7 +124,7 @@ namespace Zalrafen.Kernel.IO
                        file, System.IO.FileMode.Open, 
                        System.IO.FileAccess.Read, System.IO.FileShare.None ) )
               {
-                UriCollection col = Persistence.ReadArchive( 
+                object col = Persistence.ReadArchive( 
                  str, uriManager, true, 
                  null, null , 
                  new EventHandler( this.AutoAnswerOverwriteQeury ) );

@@ -242,6 +242,25 @@ namespace Zalrafen.Kernel.IO
             ValidateForEdition();
         }
 
+        /// <summary>
+        /// The options a project's own configuration holds (its Window and Process pages), for a presentation
+        /// whose manifest carries none.
+        /// </summary>
+        public RuntimeOptions(ProjectConfig config)
+        {
+            ((IConfiguration)this).Reset();
+#pragma warning disable 618 // the project's window and process pages are read only here
+            window.Startup = (CFG_Window.StartupMode)(int)config.Window.Startup;
+            window.AllowToggle = config.Window.AllowToggle;
+            window.Decoration = (CFG_Window.DecorationFlags)(int)config.Window.Decoration;
+            window.CustomTitleText = config.Window.CustomTitleText ?? "";
+            process.Priority = config.Process.Priority;
+            process.Affinity = config.Process.Affinity;
+            process.ExitFlags = (CFG_Process.ExitOptionFlags)(int)config.Process.ExitFlags;
+#pragma warning restore 618
+            ValidateForEdition();
+        }
+
         CFG_Window window;
         public CFG_Window Window { get { return window; } set { window = value; } }
 

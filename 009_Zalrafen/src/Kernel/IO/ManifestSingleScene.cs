@@ -335,6 +335,14 @@ namespace Zalrafen.Kernel.IO
 			get { return this.projectFile; }
 		}
 
+		private RuntimeOptions options;
+
+		/// <summary>The presentation's window and process options: those of its project's configuration.</summary>
+		public RuntimeOptions Options
+		{
+			get { return this.options ?? (this.options = new RuntimeOptions(this.projectFile.Config)); }
+		}
+
 
 		private SingleScenePresentationManifest(
 			string layoutIdentity,
