@@ -1,6 +1,5 @@
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Descriptions;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using System;

@@ -4,15 +4,11 @@ using System.Reflection;
 
 
 
-using Zalrafen.Kernel.Adapters.Base;
-using Zalrafen.Kernel.PSets;
 
 
 
 
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Scene;
-using Zalrafen.Kernel.Storeables;
 using Zalrafen.Kernel.Input;
 
 namespace Zalrafen.Basics;

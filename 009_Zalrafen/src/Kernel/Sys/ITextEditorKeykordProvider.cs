@@ -17,7 +17,6 @@ using Zalrafen.Kernel.Layers;
 
 
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.License;
 using Zalrafen.Kernel.Tools;
 
 namespace Zalrafen.Kernel.Sys
