@@ -9,17 +9,18 @@ namespace Zalrafen.Kernel.Gfx
 	/// </summary>
 	public class WindowedRenderControl : UserControl, IUsePaintEvents
 	{
-		readonly RenderPane pane = new RenderPane();
+		readonly RenderWindow pane = new RenderWindow();
 
 		public WindowedRenderControl()
 		{
 			pane.Dock = DockStyle.Fill;
-			pane.Name = "RenderPane";
+			pane.Name = "RenderWindow";
+			pane.TabStop = true;
 			Controls.Add(pane);
 		}
 
 		/// <summary>The control the renderer renders into.</summary>
-		public Control GetRenderControl() { return pane; }
+		public RenderWindow GetRenderControl() { return pane; }
 
 		public bool UsePaintEvents { get { return pane.UsePaintEvents; } set { pane.UsePaintEvents = value; } }
 
@@ -33,7 +34,7 @@ namespace Zalrafen.Kernel.Gfx
 	/// </summary>
 	public class VirtualFSRenderControl : Form, IUsePaintEvents, IFSControl
 	{
-		readonly RenderPane pane = new RenderPane();
+		readonly RenderWindow pane = new RenderWindow();
 		readonly bool designer;
 
 		public VirtualFSRenderControl(Form owner, bool designer)
@@ -53,7 +54,7 @@ namespace Zalrafen.Kernel.Gfx
 		}
 
 		/// <summary>The control the renderer renders into.</summary>
-		public Control GetRenderControl() { return pane; }
+		public RenderWindow GetRenderControl() { return pane; }
 
 		public bool UsePaintEvents { get { return pane.UsePaintEvents; } set { pane.UsePaintEvents = value; } }
 
@@ -81,51 +82,6 @@ namespace Zalrafen.Kernel.Gfx
 			{
 				base.OnKeyDown(e);
 			}
-		}
-	}
-
-	/// <summary>
-	/// The control of a render window that the frames are shown in. With <see cref="UsePaintEvents"/> it asks for a
-	/// frame (<see cref="RenderFrame"/>) on each paint message, else the renderer's loop renders into it.
-	/// </summary>
-	public class RenderPane : Control, IWindowedRenderControl, IUsePaintEvents
-	{
-		bool usePaintEvents;
-
-		public RenderPane()
-		{
-			SetStyle(ControlStyles.Selectable, true);
-			TabStop = true;
-		}
-
-		public bool UsePaintEvents
-		{
-			get { return usePaintEvents; }
-			set
-			{
-				usePaintEvents = value;
-				SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint, usePaintEvents);
-				SetStyle(ControlStyles.ResizeRedraw, false);
-			}
-		}
-
-		public event EventHandler RenderFrame;
-
-		/// <summary>Stops asking for frames.</summary>
-		public void Uninitialize()
-		{
-			UsePaintEvents = false;
-		}
-
-		protected override void WndProc(ref Message m)
-		{
-			// Like FullscreenRenderControl: WM_PAINT is not validated, so the window keeps asking for frames.
-			if (usePaintEvents && m.Msg == 0x000f) // WM_PAINT
-			{
-				if (RenderFrame != null) RenderFrame(this, EventArgs.Empty);
-				return;
-			}
-			base.WndProc(ref m);
 		}
 	}
 }
