@@ -174,11 +174,23 @@ namespace Syncfusion.Windows.Forms.Tools
 		/// <summary>Set once the node was expanded for the first time.</summary>
 		public bool ExpandedOnce { get; set; }
 
+		CheckState checkState;
+
+		/// <summary>Checked, unchecked or indeterminate (shown as checked); a change calls OnCheckStateChanged.</summary>
 		public CheckState CheckState
 		{
-			get { return Checked ? CheckState.Checked : CheckState.Unchecked; }
-			set { Checked = value != CheckState.Unchecked; }
+			get { return checkState; }
+			set
+			{
+				if (checkState == value)
+					return;
+				checkState = value;
+				Checked = value != CheckState.Unchecked;
+				OnCheckStateChanged(EventArgs.Empty);
+			}
 		}
+
+		protected virtual void OnCheckStateChanged(EventArgs e) { }
 
 		public void BringIntoView() { EnsureVisible(); }
 
@@ -323,6 +335,9 @@ namespace Syncfusion.Windows.Forms.Tools
 		{
 			base.OnAfterCheck(e);
 			TreeNodeAdv node = e.Node as TreeNodeAdv;
+			// A click on the box toggles Checked: the node's CheckState follows.
+			if (node != null && node.Checked != (node.CheckState != CheckState.Unchecked))
+				node.CheckState = node.Checked ? CheckState.Checked : CheckState.Unchecked;
 			if (node != null && AfterCheck != null)
 				AfterCheck(this, new TreeNodeAdvEventArgs(node));
 		}

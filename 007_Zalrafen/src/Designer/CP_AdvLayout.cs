@@ -6,8 +6,8 @@ using System.Linq;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Sys.ProjectConfig;
-using Zalrafen.Designer.Shared.VDesigner;
+using static Zalrafen.Kernel.Sys.ProjectConfig;
+using static Zalrafen.Designer.Shared.VDesigner;
 
 namespace Zalrafen.Designer
 {

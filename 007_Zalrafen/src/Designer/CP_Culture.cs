@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.ComponentModel.Design;
 using Zalrafen.Kernel;
 using Zalrafen.Designer.Shared;
-using Zalrafen.Kernel.Config;
 using Sys = Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Designer

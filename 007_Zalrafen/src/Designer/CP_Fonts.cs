@@ -3,10 +3,10 @@ using System.Windows.Forms;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Sys.ProjectConfig;
+using static Zalrafen.Kernel.Sys.ProjectConfig;
 using Zalrafen.Designer.Fonts;
 using Zalrafen.Fonts;
-using Zalrafen.Designer.Shared.VDesigner;
+using static Zalrafen.Designer.Shared.VDesigner;
 using Microsoft.Win32;
 
 

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using Zalrafen.Kernel;
 using IxsaZa;
-using Zalrafen.Kernel.Sys.ProjectConfig;
+using static Zalrafen.Kernel.Sys.ProjectConfig;
 
 namespace Zalrafen.Designer
 {

@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
-using Zalrafen.Kernel.Sys.ProjectConfig;
+using static Zalrafen.Kernel.Sys.ProjectConfig;
 
 namespace Zalrafen.Designer
 {

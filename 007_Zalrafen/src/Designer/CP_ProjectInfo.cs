@@ -3,13 +3,13 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Sys.ProjectConfig;
+using static Zalrafen.Kernel.Sys.ProjectConfig;
+using CFG_General = Zalrafen.Kernel.Sys.ProjectConfig.CFG_General;
 using Zalrafen.Designer.Shared;
 using Atalasoft.Imaging;
 using Atalasoft.Imaging.ImageProcessing.Transforms;
 using Atalasoft.Imaging.ImageProcessing;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Config;
 
 namespace Zalrafen.Designer
 {

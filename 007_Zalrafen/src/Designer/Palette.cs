@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using Zalrafen.Designer.Shared;
-using Zalrafen.Designer.Shared.VDesigner;
+using static Zalrafen.Designer.Shared.VDesigner;
 
 namespace Zalrafen.Designer
 {

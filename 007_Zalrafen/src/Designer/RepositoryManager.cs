@@ -17,7 +17,6 @@ using TD.SandDock;
 using Microsoft.VisualBasic;
 
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Control;
 using Zalrafen.Repository;
 
 using Zalrafen.Kernel.IO;
@@ -26,6 +25,8 @@ using Zalrafen.Designer.Shared;
 
 namespace Zalrafen.Designer
 {
+    using Repository = Zalrafen.Repository.Repository;
+
     /// <summary>
     /// The class responsible to manage Repositories (open, create, close,...)
     /// </summary>

@@ -148,6 +148,30 @@ public enum DataPool
 	Pfx,
 	External,
 
+	// Pools the Designer's file dialogs, importers, find form and repositories name.
+	All,
+	Archive,
+	AssetVolume,
+	CameraTrack,
+	ContentData,
+	Director,
+	Internal,
+	InternalDDS,
+	InternalMesh,
+	InternalTexture,
+	MeshBasics,
+	Package,
+	PresentationFile,
+	Presets,
+	Preview,
+	Profile,
+	Server,
+	Shaders,
+	Text,
+	Web,
+	Windows,
+	Zalrafen,
+
 	// The name RemoteScene (013) uses for the pool of the scenes a machine offers.
 	ExportedScenes = Scenes,
 	SCENE = Scenes,
@@ -162,7 +186,19 @@ public enum DataPool
 	Videos = Movies,
 	Projects = Project,
 	ZalrafenMovieClips = ZalrafenMovies,
-	Sound = Sounds
+	Sound = Sounds,
+	Scene = Scenes,
+	Font = Fonts,
+	Movie = Movies,
+	Texture = Textures,
+	Texture2D = Textures,
+	AssetTexture = Textures,
+	Images2D = Images,
+	Mesh = Geometries,
+	Meshes = Geometries,
+	Model = Geometries,
+	Script = Scripts,
+	Repositories = Repository
 }
 
 public enum ExternalType : byte

@@ -7,7 +7,6 @@ using System.IO;
 using System.Web;
 
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Resources;
 
 
 namespace Zalrafen.Designer.Shared

@@ -1,0 +1,25 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Zalrafen.Repository
+{
+	/// <summary>
+	/// Name, description and image that travel with a dragged or pasted selection; the repository
+	/// control proposes them for the new item and stores them with it.
+	/// </summary>
+	[Serializable]
+	public class SelectionInfo
+	{
+		public string Name;
+		public string Description;
+		public Image Image;
+
+		/// <summary>The info carried by the data object, or an empty one.</summary>
+		public static SelectionInfo FromDataObject(IDataObject data)
+		{
+			SelectionInfo info = data == null ? null : data.GetData(typeof(SelectionInfo)) as SelectionInfo;
+			return info ?? new SelectionInfo();
+		}
+	}
+}
