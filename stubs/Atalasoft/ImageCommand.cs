@@ -68,9 +68,23 @@ namespace Atalasoft.Imaging.ImageProcessing
 			this.method = method;
 		}
 
+		/// <summary>Scales so that the longer side becomes <paramref name="size"/>, keeping the aspect ratio.</summary>
+		public ResampleCommand(int size, ResampleMethod method)
+		{
+			this.longSide = size;
+			this.method = method;
+		}
+
+		private int longSide;
+
 		public override AtalaImage ApplyToImage(AtalaImage image)
 		{
 			int sw = image.Width, sh = image.Height, dw = size.Width, dh = size.Height;
+			if (longSide > 0)
+			{
+				dw = sw >= sh ? longSide : Math.Max(1, (int)Math.Round((double)sw * longSide / sh));
+				dh = sw >= sh ? Math.Max(1, (int)Math.Round((double)sh * longSide / sw)) : longSide;
+			}
 			int[] source = image.GetPixels(new Rectangle(0, 0, sw, sh));
 			int[][] xIndex, yIndex;
 			float[][] xWeight, yWeight;

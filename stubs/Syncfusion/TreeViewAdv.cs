@@ -17,6 +17,23 @@ namespace Syncfusion.Windows.Forms.Tools
 		public bool ShowCheckBox { get; set; }
 		public bool ShowOptionButton { get; set; }
 		public bool ShowPlusMinus { get; set; }
+
+		Font font;
+		Color textColor;
+		/// <summary>The node whose look this style sets (TreeNodeAdv.NodeStyle).</summary>
+		internal TreeNodeAdv Owner;
+
+		public Font Font
+		{
+			get { return Owner != null ? Owner.Font : font; }
+			set { if (Owner != null) Owner.Font = value; else font = value; }
+		}
+
+		public Color TextColor
+		{
+			get { return Owner != null ? Owner.TextColor : textColor; }
+			set { if (Owner != null) Owner.TextColor = value; else textColor = value; }
+		}
 	}
 
 	public class StyleNamePair
@@ -165,6 +182,8 @@ namespace Syncfusion.Windows.Forms.Tools
 
 		public new TreeNodeAdv Parent { get { return base.Parent as TreeNodeAdv; } }
 
+		public new TreeViewAdv TreeView { get { return base.TreeView as TreeViewAdv; } }
+
 		public Font Font
 		{
 			get { return NodeFont ?? (TreeView != null ? TreeView.Font : null); }
@@ -193,6 +212,47 @@ namespace Syncfusion.Windows.Forms.Tools
 		protected virtual void OnCheckStateChanged(EventArgs e) { }
 
 		public void BringIntoView() { EnsureVisible(); }
+
+		TreeNodeAdvStyleInfo nodeStyle;
+		/// <summary>The node's own style: its font and text colour.</summary>
+		public TreeNodeAdvStyleInfo NodeStyle
+		{
+			get { return nodeStyle ?? (nodeStyle = new TreeNodeAdvStyleInfo { Owner = this }); }
+		}
+
+		bool enabled = true;
+		/// <summary>A disabled node is drawn grey and can be neither selected nor checked.</summary>
+		public bool Enabled
+		{
+			get { return enabled; }
+			set
+			{
+				if (enabled == value)
+					return;
+				enabled = value;
+				if (value)
+					ForeColor = enabledForeColor;
+				else
+				{
+					enabledForeColor = ForeColor;
+					ForeColor = SystemColors.GrayText;
+				}
+			}
+		}
+		Color enabledForeColor;
+
+		bool showPlusMinus;
+		/// <summary>Shows an expander even before the node has children, so that they can be added on BeforeExpand.</summary>
+		public bool ShowPlusMinus
+		{
+			get { return showPlusMinus; }
+			set
+			{
+				showPlusMinus = value;
+				if (value && nodes.Count == 0 && base.Nodes.Count == 0)
+					base.Nodes.Add(new TreeNode(""));
+			}
+		}
 
 		public Color TextColor
 		{
@@ -324,6 +384,11 @@ namespace Syncfusion.Windows.Forms.Tools
 		{
 			base.OnBeforeCheck(e);
 			TreeNodeAdv node = e.Node as TreeNodeAdv;
+			if (node != null && !node.Enabled && e.Action != TreeViewAction.Unknown)
+			{
+				e.Cancel = true;
+				return;
+			}
 			if (node == null || BeforeCheck == null)
 				return;
 			var args = new TreeNodeAdvBeforeCheckEventArgs(node, node.Checked ? CheckState.Unchecked : CheckState.Checked);
@@ -423,7 +488,7 @@ namespace Syncfusion.Windows.Forms.Tools
 				BeforeExpand(this, args);
 			e.Cancel = args.Cancel;
 			// A node that got no children on demand loses its stand-in child and stays closed.
-			if (LoadOnDemand && node.Nodes.Count == 0)
+			if ((LoadOnDemand || node.ShowPlusMinus) && node.Nodes.Count == 0)
 			{
 				node.Nodes.RemovePlaceholder();
 				e.Cancel = true;

@@ -5,6 +5,7 @@ using Atalasoft.Imaging;
 using Atalasoft.Imaging.ImageProcessing.Filters;
 
 using TreeNodeAdv = Syncfusion.Windows.Forms.Tools.TreeNodeAdv;
+using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace Zalrafen.Designer
 {

@@ -465,7 +465,7 @@ namespace Zalrafen.Designer
 		}
 		private string OLD;
 
-		private void lvCat_AfterLabelEdit(object sender, LabelEditEventArgs e)
+		private void lvCat_AfterLabelEdit(object sender, System.Windows.Forms.LabelEditEventArgs e)
 		{
 			this.lvCat.LabelEdit = false;
 			CatNode cat = (CatNode)this.lvCat.Items[e.Item];
@@ -498,7 +498,7 @@ namespace Zalrafen.Designer
 			lvCat.Sort();
 		}
 
-		private void lvCat_BeforeLabelEdit(object sender, LabelEditEventArgs e)
+		private void lvCat_BeforeLabelEdit(object sender, System.Windows.Forms.LabelEditEventArgs e)
 		{
 			OLD = this.lvCat.Items[e.Item].Text;
 		}

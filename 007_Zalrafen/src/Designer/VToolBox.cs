@@ -712,7 +712,7 @@ namespace Zalrafen.Designer
                 // since the user can drag item to a category that de facto contains no tool box items.
 				foreach(RepToolboxCategory cat in Enum.GetValues(typeof(RepToolboxCategory)))
 				{
-                    if(cat >= RepToolboxCategory.USER_0 && cat <= RepToolboxCategory.USER_9)
+                    if(cat >= RepToolboxCategory.User_0 && cat <= RepToolboxCategory.User_9)
                     {
                         string catStr = cat.ToString();
                         TabPage page = new TabPage(catStr);
@@ -720,7 +720,7 @@ namespace Zalrafen.Designer
                         SetPageImage(page, catStr);
 
                         page.Tag = cat;
-                        page.BorderStyle = BorderStyle.None;
+                        page.BorderStyle = TD.SandDock.Rendering.BorderStyle.None;
                         
                         // The user category list view is attached to a temporary page that is
                         // never added to the tab control.

@@ -83,10 +83,10 @@ namespace Zalrafen.Repository
             this.pageSnapshot.BackColor = ZalrafenStyle.TabPageBackground;
 
             // Boxed enum values go into the list, so the getter's type test matches them.
-            // NoCategory is left out so the user cannot pick it.
+            // NotAvailable is left out so the user cannot pick it.
             foreach (object value in Enum.GetValues(typeof(RepToolboxCategory)))
                 if (Enum.IsDefined(typeof(RepToolboxCategory), value))
-                    if ((RepToolboxCategory)value != RepToolboxCategory.NoCategory)
+                    if ((RepToolboxCategory)value != RepToolboxCategory.NotAvailable)
                         cbCategory.Items.Add(value);
 		}
 
@@ -96,7 +96,7 @@ namespace Zalrafen.Repository
 
         /// <summary>
         /// The getter reads the combo, not the stored value. Before Load, or when nothing is
-        /// selected, it returns NoCategory.
+        /// selected, it returns NotAvailable.
         /// </summary>
         public RepToolboxCategory ToolboxCategory
         {
@@ -105,7 +105,7 @@ namespace Zalrafen.Repository
                 object o = cbCategory.SelectedItem;
                 if (o is RepToolboxCategory)
                     return (RepToolboxCategory)o;
-                return RepToolboxCategory.NoCategory;
+                return RepToolboxCategory.NotAvailable;
             }
             set 
             {
@@ -735,10 +735,10 @@ namespace Zalrafen.Repository
             tabs.SelectedPage = pageMain;
 
             // The category given through ToolboxCategory only reaches the combo here, so it must
-            // be set before the form loads. NoCategory is never in the list, so that value hides
-            // the combo and its label, and the getter then reports NoCategory.
+            // be set before the form loads. NotAvailable is never in the list, so that value hides
+            // the combo and its label, and the getter then reports NotAvailable.
             cbCategory.SelectedItem = preLoadToolboxCategory;
-            bool visible = (preLoadToolboxCategory != RepToolboxCategory.NoCategory);
+            bool visible = (preLoadToolboxCategory != RepToolboxCategory.NotAvailable);
             cbCategory.Visible = visible;
             lbCategory.Visible = visible;
         }

@@ -1191,7 +1191,7 @@ namespace Zalrafen.Repository
 					}
 					else
 					{
-						RepItem	newItem = repository.AddItem(RepItemType.Item, folder, newName, src.Hint, src.Docu, src.Image, src.Snapshot, src.Sort, src.Category, src.KeyWords, src.TagFormat, src.Tag, null);
+						RepItem	newItem = repository.AddItem(RepItemType.Data, folder, newName, src.Hint, src.Docu, src.Image, src.Snapshot, src.Sort, src.Category, src.KeyWords, src.TagFormat, src.Tag, null);
 			
 						using (Stream rd = src.Repository.GetDataReader(src))
 							using (Stream wr = repository.GetDataWriter(newItem))
@@ -1264,7 +1264,7 @@ namespace Zalrafen.Repository
 			folderEdit.Repository			=	repository;
 			folderEdit.SnapshotImage		=	null;
 			folderEdit.Text					=	"Create Item";
-			folderEdit.ToolboxCategory		=	RepToolboxCategory.Project;
+			folderEdit.ToolboxCategory		=	RepToolboxCategory.None;
 
 			HidePopup(null);
 			disablePopup	=	true;
@@ -1279,7 +1279,7 @@ namespace Zalrafen.Repository
 						// An empty keyword array is stored as null.
 						if (kw != null && kw.Length == 0) kw = null;
 						RepItem newItem = repository.AddItem(
-							RepItemType.Item, 
+							RepItemType.Data, 
 							page.SelectedParent, 
 							folderEdit.FolderName, 
 							folderEdit.FolderHint,
@@ -1305,7 +1305,7 @@ namespace Zalrafen.Repository
 							{
 								if (selection != null)
 								{
-									success	= Persistence.ExportSelection(wr, VDesigner.ZalrafenDesigner.UriManager, selection, true, new UriCollectionEventHandler(Export_Uris), null);
+									success	= Persistence.ExportSelection(wr, VDesigner.ZalrafenDesigner.UriManager, selection, true, new UriCollectionEventHandler(Export_Uris), null, null);
 								}
 							}
 							if (!success) 
@@ -1388,7 +1388,7 @@ namespace Zalrafen.Repository
 						string[]	kw		=	folderEdit.KeyWords;
 						if (kw != null && kw.Length == 0) kw = null;
 						RepItem newItem = repository.AddItem(
-							RepItemType.Item, 
+							RepItemType.Data, 
 							page.SelectedParent, 
 							folderEdit.FolderName, 
 							folderEdit.FolderHint,
@@ -1410,7 +1410,7 @@ namespace Zalrafen.Repository
 							{
 								if (scene != null)
 								{
-									success	=	Persistence.ExportArchive(wr, VDesigner.ZalrafenDesigner.UriManager, scene.SceneHandle, new UriCollectionEventHandler(Export_Uris), null, null, true);
+									success	=	Persistence.ExportArchive(wr, VDesigner.ZalrafenDesigner.UriManager, scene.SceneHandle, new UriCollectionEventHandler(Export_Uris), null, null, true, null);
 								}
 							}
 							if (!success) 
@@ -1896,7 +1896,7 @@ namespace Zalrafen.Repository
 										Image	=	RepositoryControl.IMG_Folder;
 										break;
 
-									case RepItemType.Item:
+									case RepItemType.Data:
 									default:
 										Image	=	RepositoryControl.IMG_Unknown;
 										break;
@@ -1916,7 +1916,7 @@ namespace Zalrafen.Repository
 								BorderDepth	=	1;
 								break;
 
-							case RepItemType.Item:
+							case RepItemType.Data:
 								if (repItem.Tag is IRepositoryStyle)
 								{
 									switch(((IRepositoryStyle)repItem.Tag).Style)
@@ -2363,7 +2363,7 @@ namespace Zalrafen.Repository
 			public bool ViewAlign
 			{
 				get { return (listView.Alignment == VListViewAlignment.TopDown); }
-				set { listView.Alignment = (value ? VListViewAlignment.TopDown : VListViewAlignment.Default); }
+				set { listView.Alignment = (value ? VListViewAlignment.TopDown : VListViewAlignment.TopRight); }
 			}
 
 			public void Sort()

@@ -9,6 +9,10 @@ namespace Zalrafen.Repository
 	public enum VListViewMode
 	{
 		/// <summary>
+		/// Small icons without text (neither Large nor List set)
+		/// </summary>
+		Icon			=0,
+		/// <summary>
 		/// Large Icons
 		/// </summary>
 		Large			=1,

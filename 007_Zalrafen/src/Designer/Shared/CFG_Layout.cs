@@ -41,7 +41,7 @@ namespace Zalrafen.Designer.Shared
             base.Serialize(serializer, context);
             // Version 3 writes four booleans in this order, and Deserialize must read them in the
             // same order.
-            short version = serializer.WriteVersion(3);
+            serializer.WriteVersion(3);
 
             serializer.Write(Autosave);
             serializer.Write(PreferFullscreen);

@@ -29,7 +29,7 @@ namespace Zalrafen.Designer.Shared
             base.Serialize(serializer, context);
             // Version 2 appends ComplexTexture after the mode and ShowAdvancedItems, and
             // Deserialize reads in that order.
-            short version = serializer.WriteVersion(2);
+            serializer.WriteVersion(2);
 
             serializer.Write((int)FastToolboxMode);
             serializer.Write(ShowAdvancedItems);

@@ -509,7 +509,7 @@ namespace Zalrafen.Designer.Shared
             // The cast assumes the factory returns a PropertyChannel for this type and path; any
             // other channel type throws InvalidCastException here, after the channel has already
             // been created on the animation.
-            Zalrafen.Kernel.Animation.PropertyChannel ch = (Zalrafen.Kernel.Animation.PropertyChannel)Zalrafen.Kernel.Animation.ChannelFactory.CreateChannel(anim, forType, path);
+            Zalrafen.Kernel.Animation.PropertyChannel ch = (Zalrafen.Kernel.Animation.PropertyChannel)Zalrafen.Kernel.Animation.ChannelFactory.CreateChannel(anim, false, forType, path);
             // Key frames are read from the first slice only, so the animation must already hold at
             // least one slice.
             Zalrafen.Kernel.Animation.KeyFrameCollection kfc = ch.Animation.Slices[0].GetKeyFrameCollection(ch);
@@ -552,7 +552,7 @@ namespace Zalrafen.Designer.Shared
                     // assigned, so the left and right absolute handles are kept as given, not tied
                     // to each other.
                     if (interpolation == Zalrafen.Kernel.Animation.SplineInterpolationMode.Bezier)
-                        skfb.HandleMode = Zalrafen.Kernel.Animation.SplineHandleMode.Free;
+                        skfb.HandleMode = Zalrafen.Kernel.Animation.SplineHandleMode.Full;
                     skfb.HandleLeftAbs = handleLeftAbs;
                     skfb.HandleRightAbs = handleRightAbs;
                 }

@@ -77,7 +77,7 @@ namespace Zalrafen.Designer.Shared
 
 			protected void SetText()
 			{
-				if (form.showSizes != UriCollectionFormSizes.NoSizes)
+				if (form.showSizes != UriCollectionFormSizes.None)
 					Text = string.Format("{0} {1}", GetTitle(), SizeString());
 				else
 					Text = GetTitle();
@@ -858,7 +858,7 @@ namespace Zalrafen.Designer.Shared
 				try
 				{
 					PoolNode subNode = (PoolNode) this.pools[poolNode.Pool];
-					ZalrafenUri[] list = this.uriManager.GetDataPoolItems (poolNode.Pool);
+					ZalrafenUri[] list = Array.ConvertAll(this.uriManager.GetDataPoolItems (poolNode.Pool), u => u as ZalrafenUri ?? ZalrafenUri.FromAbsoluteUri(u.AbsoluteUri));
 					int exist = 0;
 					int len = list.Length;
 					for (int j = 0; j < len; j++)
@@ -938,7 +938,7 @@ namespace Zalrafen.Designer.Shared
 					// the collection are added to it and shown checked.
 					if (subNode.CheckState == CheckState.Checked)
 					{
-						ZalrafenUri[] list = this.uriManager.GetDataPoolItems(poolNode.Pool);
+						ZalrafenUri[] list = Array.ConvertAll(this.uriManager.GetDataPoolItems(poolNode.Pool), u => u as ZalrafenUri ?? ZalrafenUri.FromAbsoluteUri(u.AbsoluteUri));
 						int len = list.Length;
 						for (int j = 0; j < len; j++)
 						{

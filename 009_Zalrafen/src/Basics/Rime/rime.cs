@@ -1188,6 +1188,14 @@ namespace Zalrafen.Kernel
       /// Another name of Never.
       /// </summary>
       No = Never,
+      // The names the Designer's repository, file and config code use.
+      NoPopup = Never,
+      Message = Normal,
+      Show = Normal,
+      Warning = Normal,
+      Dialog = Always,
+      _Critical = Always,
+      OnceSession = Once,
     }
 
     /// <summary>

@@ -12,5 +12,7 @@ namespace Zalrafen.Kernel.Tools
 		/// refers to it.
 		/// </summary>
 		MinimalPerSecondUdate = 2,
+		/// <summary>No statistics are shown (the Designer's default).</summary>
+		Off = 3,
 	}
 }
