@@ -86,7 +86,6 @@ namespace TD.SandDock
 		public bool Contains(TabPage page) { return Pages.Contains(page); }
 		public int IndexOf(TabPage page) { return Pages.IndexOf(page); }
 		public IEnumerator GetEnumerator() { return Pages.GetEnumerator(); }
-		public void CopyTo(Array array, int index) { ((ICollection)Pages).CopyTo(array, index); }
 	}
 
 	public class TabControl : System.Windows.Forms.TabControl

@@ -82,8 +82,8 @@ namespace Zalrafen.Designer
     /// </summary>
     static Type[] preferedItems = new Type[] {
                                                typeof(ImageProc.SetTexture),
-                                               typeof(Fonts.RenderMeshText),
-                                               typeof(Fonts.RenderTextureText),
+                                               typeof(Zalrafen.Fonts.RenderMeshText),
+                                               typeof(Zalrafen.Fonts.RenderTextureText),
                                                typeof(VRectangle),
                                                typeof(SetMaterial),
                                                typeof(SetColor),

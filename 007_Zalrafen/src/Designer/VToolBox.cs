@@ -329,7 +329,7 @@ namespace Zalrafen.Designer
 				TabPage[] arrClone = new TabPage[c];
 				string[] arrCat = new string[c];
 
-				tabControl.TabPages.CopyTo(arrClone, 0);
+				((ICollection)tabControl.TabPages).CopyTo(arrClone, 0);
 				for(int i=0; i<c; i++)
 					arrCat[i] = arrClone[i].Text;
 
