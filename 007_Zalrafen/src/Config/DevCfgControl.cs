@@ -1798,13 +1798,13 @@ namespace Zalrafen.Config
 				// other timing shows as Auto.
 				switch (CFG.ClusterTiming)
 				{
-                    case VClusterTiming.FPS50:
+                    case VClusterTiming.FPS_50_00:
                         cbFPS.SelectedIndex = 1;
                         break;
-                    case VClusterTiming.FPS59:
+                    case VClusterTiming.FPS_59_94:
                         cbFPS.SelectedIndex = 2;
                         break;
-                    case VClusterTiming.FPS60:
+                    case VClusterTiming.FPS_60_00:
                         cbFPS.SelectedIndex = 3;
                         break;
                     default:
@@ -1860,16 +1860,16 @@ namespace Zalrafen.Config
                 switch (idx)
                 {
                     case 1:
-                        CFG.ClusterTiming = VClusterTiming.FPS50;
+                        CFG.ClusterTiming = VClusterTiming.FPS_50_00;
                         break;
                     case 2:
-                        CFG.ClusterTiming = VClusterTiming.FPS59;
+                        CFG.ClusterTiming = VClusterTiming.FPS_59_94;
                         break;
                     case 3:
-                        CFG.ClusterTiming = VClusterTiming.FPS60;
+                        CFG.ClusterTiming = VClusterTiming.FPS_60_00;
                         break;
                     default:
-                        CFG.ClusterTiming = VClusterTiming.Default;
+                        CFG.ClusterTiming = VClusterTiming.Automatic;
                         break;
                 }
             }
@@ -1935,9 +1935,9 @@ namespace Zalrafen.Config
 				numSizeWidth.Value = CFG.SizeWidth;
 				numSizeHeight.Value = CFG.SizeHeight;
 				
-				cbSizeWinShrinkable.Checked = ((CFG.SizeModeWindowed & DevCfgSizeModes.ModeShrinkable)!=0);
-				cbSizeWinEnlargable.Checked = ((CFG.SizeModeWindowed & DevCfgSizeModes.ModeEnlargable)!=0);
-				cbSizeWinKeepAspect.Checked = ((CFG.SizeModeWindowed & DevCfgSizeModes.ModeKeepAspect)!=0);
+				cbSizeWinShrinkable.Checked = ((CFG.SizeModeWindowed & DevCfgSizeModes.Shrinkable)!=0);
+				cbSizeWinEnlargable.Checked = ((CFG.SizeModeWindowed & DevCfgSizeModes.Enlargable)!=0);
+				cbSizeWinKeepAspect.Checked = ((CFG.SizeModeWindowed & DevCfgSizeModes.KeepAspect)!=0);
 
                 // An unflagged field in override mode keeps Keep Aspect disabled. Otherwise this
                 // line would re-enable a control that SetupOverrideMode turned off. Keep Aspect
@@ -1945,16 +1945,16 @@ namespace Zalrafen.Config
                 if (overrideDevCfg != null && (overrideDevCfg.fields & Zalrafen.Kernel.Gfx.DevCfgField.SizeModeWin) == 0)
                     cbSizeWinKeepAspect.Enabled = false;
                 else
-                    cbSizeWinKeepAspect.Enabled = ((CFG.SizeModeWindowed & (DevCfgSizeModes.ModeShrinkable | DevCfgSizeModes.ModeEnlargable))!=0);
+                    cbSizeWinKeepAspect.Enabled = ((CFG.SizeModeWindowed & (DevCfgSizeModes.Shrinkable | DevCfgSizeModes.Enlargable))!=0);
 
-				cbSizeFsShrinkable.Checked = ((CFG.SizeModeFullscreen & DevCfgSizeModes.ModeShrinkable)!=0);
-				cbSizeFsEnlargable.Checked = ((CFG.SizeModeFullscreen & DevCfgSizeModes.ModeEnlargable)!=0);
-				cbSizeFsKeepAspect.Checked = ((CFG.SizeModeFullscreen & DevCfgSizeModes.ModeKeepAspect)!=0);
+				cbSizeFsShrinkable.Checked = ((CFG.SizeModeFullscreen & DevCfgSizeModes.Shrinkable)!=0);
+				cbSizeFsEnlargable.Checked = ((CFG.SizeModeFullscreen & DevCfgSizeModes.Enlargable)!=0);
+				cbSizeFsKeepAspect.Checked = ((CFG.SizeModeFullscreen & DevCfgSizeModes.KeepAspect)!=0);
 
                 if (overrideDevCfg != null && (overrideDevCfg.fields & Zalrafen.Kernel.Gfx.DevCfgField.SizeModeFS) == 0)
                     cbSizeFsKeepAspect.Enabled = false;
                 else
-                    cbSizeFsKeepAspect.Enabled = ((CFG.SizeModeFullscreen & (DevCfgSizeModes.ModeShrinkable | DevCfgSizeModes.ModeEnlargable)) != 0);
+                    cbSizeFsKeepAspect.Enabled = ((CFG.SizeModeFullscreen & (DevCfgSizeModes.Shrinkable | DevCfgSizeModes.Enlargable)) != 0);
 
 				// Index 0 ("Custom") stays selected when no preset matches the current size.
 				int count = cmbSizePresets.Items.Count; 
@@ -2127,28 +2127,28 @@ namespace Zalrafen.Config
 				if(sender == cbSizeWinShrinkable)
 				{
 					if(cbSizeWinShrinkable.Checked)
-						CFG.SizeModeWindowed |= DevCfgSizeModes.ModeShrinkable;
+						CFG.SizeModeWindowed |= DevCfgSizeModes.Shrinkable;
 					else
-						CFG.SizeModeWindowed &= ~DevCfgSizeModes.ModeShrinkable;
+						CFG.SizeModeWindowed &= ~DevCfgSizeModes.Shrinkable;
 				}
 				else if(sender == cbSizeWinEnlargable)
 				{
 					if(cbSizeWinEnlargable.Checked)
-						CFG.SizeModeWindowed |= DevCfgSizeModes.ModeEnlargable;
+						CFG.SizeModeWindowed |= DevCfgSizeModes.Enlargable;
 					else
-						CFG.SizeModeWindowed &= ~DevCfgSizeModes.ModeEnlargable;
+						CFG.SizeModeWindowed &= ~DevCfgSizeModes.Enlargable;
 				}
 				else if(sender == cbSizeWinKeepAspect)
 				{
 					if(cbSizeWinKeepAspect.Checked)
-						CFG.SizeModeWindowed |= DevCfgSizeModes.ModeKeepAspect;
+						CFG.SizeModeWindowed |= DevCfgSizeModes.KeepAspect;
 					else
-						CFG.SizeModeWindowed &= ~DevCfgSizeModes.ModeKeepAspect;
+						CFG.SizeModeWindowed &= ~DevCfgSizeModes.KeepAspect;
 				}
 
-				if((CFG.SizeModeWindowed & (DevCfgSizeModes.ModeEnlargable | DevCfgSizeModes.ModeShrinkable))==0)
+				if((CFG.SizeModeWindowed & (DevCfgSizeModes.Enlargable | DevCfgSizeModes.Shrinkable))==0)
 				{
-					CFG.SizeModeWindowed &= ~DevCfgSizeModes.ModeKeepAspect;
+					CFG.SizeModeWindowed &= ~DevCfgSizeModes.KeepAspect;
 					// This write happens inside the update, so it does not re-enter this handler.
 					cbSizeWinKeepAspect.Checked = false;
 				}
@@ -2156,28 +2156,28 @@ namespace Zalrafen.Config
 				if(sender == cbSizeFsShrinkable)
 				{
 					if(cbSizeFsShrinkable.Checked)
-						CFG.SizeModeFullscreen |= DevCfgSizeModes.ModeShrinkable;
+						CFG.SizeModeFullscreen |= DevCfgSizeModes.Shrinkable;
 					else
-						CFG.SizeModeFullscreen &= ~DevCfgSizeModes.ModeShrinkable;
+						CFG.SizeModeFullscreen &= ~DevCfgSizeModes.Shrinkable;
 				}
 				else if(sender == cbSizeFsEnlargable)
 				{
 					if(cbSizeFsEnlargable.Checked)
-						CFG.SizeModeFullscreen |= DevCfgSizeModes.ModeEnlargable;
+						CFG.SizeModeFullscreen |= DevCfgSizeModes.Enlargable;
 					else
-						CFG.SizeModeFullscreen &= ~DevCfgSizeModes.ModeEnlargable;
+						CFG.SizeModeFullscreen &= ~DevCfgSizeModes.Enlargable;
 				}
 				else if(sender == cbSizeFsKeepAspect)
 				{
 					if(cbSizeFsKeepAspect.Checked)
-						CFG.SizeModeFullscreen |= DevCfgSizeModes.ModeKeepAspect;
+						CFG.SizeModeFullscreen |= DevCfgSizeModes.KeepAspect;
 					else
-						CFG.SizeModeFullscreen &= ~DevCfgSizeModes.ModeKeepAspect;
+						CFG.SizeModeFullscreen &= ~DevCfgSizeModes.KeepAspect;
 				}
 
-				if((CFG.SizeModeFullscreen & (DevCfgSizeModes.ModeEnlargable | DevCfgSizeModes.ModeShrinkable))==0)
+				if((CFG.SizeModeFullscreen & (DevCfgSizeModes.Enlargable | DevCfgSizeModes.Shrinkable))==0)
 				{
-					CFG.SizeModeFullscreen &= ~DevCfgSizeModes.ModeKeepAspect;
+					CFG.SizeModeFullscreen &= ~DevCfgSizeModes.KeepAspect;
 					cbSizeFsKeepAspect.Checked = false;
 				}
 
@@ -2373,8 +2373,8 @@ namespace Zalrafen.Config
 					}
 				}
 
-				cbMultisamplingOrHigher.Checked = ((CFG.MultisamplingConstraints & DevCfgConstraints.ConstraintHigher)!=0);
-                cbMultisamplingOrLower.Checked = ((CFG.MultisamplingConstraints & DevCfgConstraints.ConstraintLower) != 0);
+				cbMultisamplingOrHigher.Checked = ((CFG.MultisamplingConstraints & DevCfgConstraints.OrHigher)!=0);
+                cbMultisamplingOrLower.Checked = ((CFG.MultisamplingConstraints & DevCfgConstraints.OrLower) != 0);
 			}
 			finally
 			{
@@ -2434,16 +2434,16 @@ namespace Zalrafen.Config
 				if(sender == cbMultisamplingOrLower)
 				{
 					if(cbMultisamplingOrLower.Checked)
-						CFG.MultisamplingConstraints |= DevCfgConstraints.ConstraintLower;
+						CFG.MultisamplingConstraints |= DevCfgConstraints.OrLower;
 					else
-						CFG.MultisamplingConstraints &= ~DevCfgConstraints.ConstraintLower;
+						CFG.MultisamplingConstraints &= ~DevCfgConstraints.OrLower;
 				}
                 else if (sender == cbMultisamplingOrHigher)
 				{
 					if(cbMultisamplingOrHigher.Checked)
-                        CFG.MultisamplingConstraints |= DevCfgConstraints.ConstraintHigher;
+                        CFG.MultisamplingConstraints |= DevCfgConstraints.OrHigher;
 					else
-                        CFG.MultisamplingConstraints &= ~DevCfgConstraints.ConstraintHigher;
+                        CFG.MultisamplingConstraints &= ~DevCfgConstraints.OrHigher;
 				}
 				SetupMultisampling();
 			}
@@ -2601,13 +2601,13 @@ namespace Zalrafen.Config
 			        // when Border is turned on again.
 			        borderColor.Visible = true;
 			        borderColor.Enabled = true;
-			        borderColor.SelectedColor = Color.FromArgb(CFG.BorderColor);
+			        borderColor.SelectedColor = CFG.BorderColor;
 			    }
 			    else
 			    {
 			        borderColor.Visible = false;
 			        borderColor.Enabled = false;
-			        borderColor.SelectedColor = Color.FromArgb(CFG.BorderColor);
+			        borderColor.SelectedColor = CFG.BorderColor;
 			    }
 				// The 0 case is tested first. A mixed pair such as 0 x -1 becomes 0 x 0, and a
 				// mixed pair such as 800 x -1 becomes -1 x -1.
@@ -2679,8 +2679,8 @@ namespace Zalrafen.Config
 					}
 				}
 
-				cbFullscreenOrHigher.Checked = ((CFG.FullscreenConstraints & DevCfgConstraints.ConstraintHigher)!=0);
-				cbFullscreenOrLower.Checked = ((CFG.FullscreenConstraints & DevCfgConstraints.ConstraintLower)!=0);
+				cbFullscreenOrHigher.Checked = ((CFG.FullscreenConstraints & DevCfgConstraints.OrHigher)!=0);
+				cbFullscreenOrLower.Checked = ((CFG.FullscreenConstraints & DevCfgConstraints.OrLower)!=0);
 
                 // Rate 0 means Desktop, and virtual fullscreen always forces it.
                 if (CFG.FullscreenIsVirtual || CFG.FullscreenRate == 0)
@@ -2722,8 +2722,8 @@ namespace Zalrafen.Config
 						break;
 					}
 				}
-				cbFullscreenRateOrHigher.Checked = ((CFG.FullscreenRateConstraints & DevCfgConstraints.ConstraintHigher)!=0);
-				cbFullscreenRateOrLower.Checked = ((CFG.FullscreenRateConstraints & DevCfgConstraints.ConstraintLower)!=0);
+				cbFullscreenRateOrHigher.Checked = ((CFG.FullscreenRateConstraints & DevCfgConstraints.OrHigher)!=0);
+				cbFullscreenRateOrLower.Checked = ((CFG.FullscreenRateConstraints & DevCfgConstraints.OrLower)!=0);
 			}
 			finally
 			{
@@ -2844,16 +2844,16 @@ namespace Zalrafen.Config
 				if(sender == cbFullscreenOrLower)
 				{
 					if(cbFullscreenOrLower.Checked)
-						CFG.FullscreenConstraints |= DevCfgConstraints.ConstraintLower;
+						CFG.FullscreenConstraints |= DevCfgConstraints.OrLower;
 					else
-						CFG.FullscreenConstraints &= ~DevCfgConstraints.ConstraintLower;
+						CFG.FullscreenConstraints &= ~DevCfgConstraints.OrLower;
 				}
                 else if (sender == cbFullscreenOrHigher)
 				{
 					if(cbFullscreenOrHigher.Checked)
-                        CFG.FullscreenConstraints |= DevCfgConstraints.ConstraintHigher;
+                        CFG.FullscreenConstraints |= DevCfgConstraints.OrHigher;
 					else
-                        CFG.FullscreenConstraints &= ~DevCfgConstraints.ConstraintHigher;
+                        CFG.FullscreenConstraints &= ~DevCfgConstraints.OrHigher;
 				}
 				SetupFullscreen();
 			}
@@ -2873,16 +2873,16 @@ namespace Zalrafen.Config
                 if (sender == cbFullscreenRateOrLower)
 				{
                     if (cbFullscreenRateOrLower.Checked)
-                        CFG.FullscreenRateConstraints |= DevCfgConstraints.ConstraintLower;
+                        CFG.FullscreenRateConstraints |= DevCfgConstraints.OrLower;
 					else
-                        CFG.FullscreenRateConstraints &= ~DevCfgConstraints.ConstraintLower;
+                        CFG.FullscreenRateConstraints &= ~DevCfgConstraints.OrLower;
 				}
                 else if (sender == cbFullscreenRateOrHigher)
 				{
                     if (cbFullscreenRateOrHigher.Checked)
-                        CFG.FullscreenRateConstraints |= DevCfgConstraints.ConstraintHigher;
+                        CFG.FullscreenRateConstraints |= DevCfgConstraints.OrHigher;
 					else
-                        CFG.FullscreenRateConstraints &= ~DevCfgConstraints.ConstraintHigher;
+                        CFG.FullscreenRateConstraints &= ~DevCfgConstraints.OrHigher;
 				}
 				SetupFullscreen();
 			}
@@ -3022,7 +3022,7 @@ namespace Zalrafen.Config
 		{
 			if(updating > 0)
 				return;
-            CFG.BorderColor = borderColor.SelectedColor.ToArgb();
+            CFG.BorderColor = borderColor.SelectedColor;
 		}
 
         #region Override / Per View Configuration
