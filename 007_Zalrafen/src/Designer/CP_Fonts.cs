@@ -231,7 +231,7 @@ namespace Zalrafen.Designer
 
 
             VFontPropertiesRef data = new VFontPropertiesRef();
-            fonts.FontPresets.TryGetFirst(presetType, out data);
+            fonts.FontPresets.TryGetFirst(presetType, ref data);
 
             // The dialog edits a clone, and it is stored back only when the dialog returns true,
             // so cancelling leaves the project presets unchanged.
@@ -243,18 +243,18 @@ namespace Zalrafen.Designer
         }
         private void btEditTypefaces_Click(object sender, EventArgs e)
         {
-            // The typeface presets are stored under PlaneFont.
-            ShowFontProperties(VFontPresetType.PlaneFont);
+            // The typeface presets are stored under Typeface.
+            ShowFontProperties(VFontPresetType.Typeface);
         }
 
         private void btEditTextureStyles_Click(object sender, EventArgs e)
         {
-            ShowFontProperties(VFontPresetType.TextureFont);
+            ShowFontProperties(VFontPresetType.TextureStyle);
         }
 
         private void btEditMeshStyles_Click(object sender, EventArgs e)
         {
-            ShowFontProperties(VFontPresetType.MeshFont);
+            ShowFontProperties(VFontPresetType.MeshStyle);
         }
 
 
