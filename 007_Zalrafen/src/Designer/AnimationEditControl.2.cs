@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Adapters;
 using System.Drawing.Drawing2D;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Designer.Shared;

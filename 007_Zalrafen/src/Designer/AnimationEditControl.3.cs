@@ -12,7 +12,6 @@ using System.Windows.Forms;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.VMath;
 using Animation = Zalrafen.Kernel.Animation.Animation;
 
 namespace Zalrafen.Designer

@@ -6,8 +6,6 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Assets;
-using Zalrafen.Kernel.IO.Assets;
 using Zalrafen.Kernel.Properties;
 namespace Zalrafen.Designer {
 	partial class AnimationEditControl : System.Windows.Forms.Control, System.ComponentModel.ISupportInitialize {

@@ -9,7 +9,6 @@ using System.Windows.Forms;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Animation.Interpolation;
 using Zalrafen.Designer;
 
 namespace Zalrafen.Designer

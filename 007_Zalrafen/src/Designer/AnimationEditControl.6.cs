@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Helpers;
 using Zalrafen.Kernel;
 using Zalrafen.Designer.Shared;
 

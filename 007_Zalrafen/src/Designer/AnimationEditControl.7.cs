@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Serialization;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;

@@ -6,12 +6,9 @@ using PInvoke;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Graphics;
 using Zalrafen.Kernel.IO;
 using System.Collections;
 using Microsoft.Win32;
-using Zalrafen.Kernel.Commands;
-using Zalrafen.Kernel.Graphs;
 using System.Runtime.Serialization;
 
 namespace Zalrafen.Designer

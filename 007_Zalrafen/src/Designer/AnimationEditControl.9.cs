@@ -9,14 +9,12 @@ using System.Xml.Serialization;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Scenes;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Designer.Shared;
 using Syncfusion.Windows.Forms.Tools.XPMenus;
 
-using Zalrafen.Kernel.Animation.Transitions;
 
 namespace Zalrafen.Designer
 {

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Meta;
 using Zalrafen.Kernel.CModel;
 
 namespace Zalrafen.Designer

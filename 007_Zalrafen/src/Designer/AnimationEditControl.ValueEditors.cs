@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Assets;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 using Zalrafen.Designer.Shared;
-using Zalrafen.Kernel.Utility;
 
 namespace Zalrafen.Designer
 {

@@ -10,7 +10,6 @@ using System.ComponentModel;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Collections;
 
 // This is the main control of the Animation Editor
 

@@ -8,7 +8,6 @@ using Syncfusion.Windows.Forms.Tools;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Layout;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Designer.Shared;
 

@@ -14,11 +14,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Repository;
-using Zalrafen.Kernel.Diagnostics;
-using Zalrafen.Designer.Template;
 using Zalrafen.Designer.Shared;
-using Zalrafen.Kernel.Enterprise;
-using Zalrafen.Kernel.MergeSync;
 using Syncfusion.Shared;
 
 namespace Zalrafen.Designer

@@ -4,7 +4,6 @@ using System.Drawing;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Designer.Shared.VDesigner;
 
 namespace Zalrafen.Designer
 {

@@ -15,7 +15,6 @@ using Zalrafen.ImageProc;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Math;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Repository;
 

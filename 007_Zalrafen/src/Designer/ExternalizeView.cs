@@ -12,7 +12,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Properties;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Designer.Adapters;
 using Zalrafen.Designer.Shared;
 
 using C = Zalrafen.Kernel.Resources.Controls;

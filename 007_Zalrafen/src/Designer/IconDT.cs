@@ -115,6 +115,45 @@ namespace Zalrafen.Designer
       return GetIconFor(type);
     }
 
+    /// <summary>
+    /// A class may carry several ClassIconAttributes; index picks the one whose Index matches.
+    /// </summary>
+    public Image GetClassIcon(Type type, int index)
+    {
+      if (type == null) return null;
+      Hashtable ht = classIcons;
+      Monitor.Enter(ht);
+      try
+      {
+        string n = type.FullName + "#" + index;
+        if (classIcons.ContainsKey(n)) return (Image)classIcons[n];
+
+        Image ret = null;
+        try
+        {
+          foreach (ClassIconAttribute cia in type.GetCustomAttributes(typeof(ClassIconAttribute), true))
+          {
+            if (cia.HasIcon && cia.Index == index)
+            {
+              ret = Image.FromStream(type.Assembly.GetManifestResourceStream(cia.Icon));
+              break;
+            }
+          }
+        }
+        catch
+        {
+          ret = null;
+        }
+        classIcons[n] = ret;
+
+        return ret;
+      }
+      finally
+      {
+        Monitor.Exit(ht);
+      }
+    }
+
     public static Image GetIcon(MemberInfo memberInfo)
     {
       if (memberInfo == null) return null;

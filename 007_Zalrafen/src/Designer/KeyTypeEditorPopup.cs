@@ -1,7 +1,5 @@
 namespace Zalrafen.Designer
 {
-  using Zalrafen.Model;
-  using Zalrafen.Model.UI;
   using System;
   using System.Drawing;
   using System.Drawing.Design;

@@ -10,7 +10,6 @@ using System.Resources;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Editor;
 using System.Reflection;
 using Zalrafen.Kernel.IO;
 

@@ -14,8 +14,6 @@ using System.Windows.Forms.Design;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Moduling;
-using Zalrafen.Kernel.Renderer.Shader;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Animation;
 

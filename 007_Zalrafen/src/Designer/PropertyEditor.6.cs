@@ -10,20 +10,15 @@ using System.Windows.Forms;
 using Zalrafen.Kernel ;
 using IxsaZa;
 using Zalrafen.Kernel.Remoting ;
-using Zalrafen.Kernel.Base ;
 using Zalrafen.Kernel.CModel ;
 using Zalrafen.Kernel.Sys ;
 
 using Syncfusion.Windows.Forms.Tools;
 using Syncfusion.Windows.Forms.Tools.XPMenus;
-using Zalrafen.Control;
-using Zalrafen.OSD;
-using Zalrafen.Kernel.CModel.VCom;
 using Zalrafen.Kernel.Timeline;
 using System.Windows.Forms.Design;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Designer.Controls;
 
 #if ENABLE_REMOTING
 using Zalrafen.Designer.Connectors.Remote;

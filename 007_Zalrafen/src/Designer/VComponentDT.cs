@@ -4,6 +4,7 @@ using System.ComponentModel.Design;
 using System.Drawing;
 using System.Drawing.Design;
 using System.Collections;
+using System.Runtime.Serialization;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;

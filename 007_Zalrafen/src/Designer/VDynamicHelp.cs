@@ -5,12 +5,8 @@ using System.Reflection;
 using System.Windows.Forms;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.CScene;
-using Zalrafen.Kernel.Plat;
 using Zalrafen.Kernel.Script;
-using Zalrafen.Kernel.Stage;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.View;
 using Zalrafen.Designer.DH;
 
 namespace Zalrafen.Designer

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 
 namespace Zalrafen.Designer.Fonts
 {
-    public partial class VFontStyleControl : UserControl, IFontStyleEditor
+    public partial class VFontStyleControl : UserControl, IFontStyleEditor, IFontPropertiesEditor
     {
         bool noEvents;
         UriManager uriManager;

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Windows.Media;
 using System.IO;
 using Zalrafen.Fonts;
-using Zalrafen.OS;
 using sd = System.Drawing;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
