@@ -56,7 +56,7 @@ namespace Zalrafen.Designer
 
 						if (a != null)
 						{
-							SliceCollection slices = a.Slices;
+							ISliceCollection slices = a.Slices;
 
 							int count = slices.Count;
 
