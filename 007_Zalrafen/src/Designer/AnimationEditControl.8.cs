@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
-using PInvoke;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Animation;

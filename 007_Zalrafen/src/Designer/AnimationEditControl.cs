@@ -612,8 +612,6 @@ namespace Zalrafen.Designer
 		string		timeLineString	= "";
 		bool		tooSmall;
 
-		State selectedState;
-
 		Point		logicPos			= new Point(0, 0);
 		Point		logicMin;
 		Point		logicMax;
