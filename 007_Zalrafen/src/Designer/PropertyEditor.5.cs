@@ -11,6 +11,7 @@ using SlimDX.Direct3D9;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
+using IxsaZa;
 
 namespace Zalrafen.Designer
 {
@@ -22,6 +23,11 @@ namespace Zalrafen.Designer
 
             partial class TypeConverterEditor : IPropTypeEditor
             {
+                public String GetHint()
+                {
+                    return null;
+                }
+
                 /// <summary>
                 /// Output-only panels ignore all clicks, so no drag or pop-up can start.
                 /// </summary>
