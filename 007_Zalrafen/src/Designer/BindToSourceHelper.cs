@@ -343,26 +343,26 @@ namespace Zalrafen.Designer
 
                 if (createDefaultStates)
                 {
-                    // Three states at 0, 10 and 20 on the first slice: Start, Fixed and Final.
+                    // Three states at 0, 10 and 20 on the first slice: BeginDefault, PresentedDefault and EndDefault.
                     StateMark sm1 = newAnim.Logic.States.Add(newAnim.Slices[0], 0.0, 0.0, false, false);
                     StateMark sm2 = newAnim.Logic.States.Add(newAnim.Slices[0], 10.0, 0.0, false, false);
                     StateMark sm3 = newAnim.Logic.States.Add(newAnim.Slices[0], 20.0, 0.0, false, false);
 
                     sm1.State.Name = "BEG";
-                    sm1.State.StateType = StateType.Start;
+                    sm1.State.StateType = StateType.BeginDefault;
 
                     sm2.State.Name = "PRESENT";
-                    sm2.State.StateType = StateType.Fixed;
+                    sm2.State.StateType = StateType.PresentedDefault;
 
                     sm3.State.Name = "END";
-                    sm3.State.StateType = StateType.Final;
+                    sm3.State.StateType = StateType.EndDefault;
 
-                    // Adjust Connections
+                    // Adjust Connections: into the presented state, then out of it
                     StateConnection sc = newAnim.Logic.Connections.Find(newAnim.Slices[0], sm1.Position + 0.1);
-                    sc.ConnectionType = StateConnectionType.End;
+                    sc.ConnectionType = StateConnectionType.In;
 
                     sc = newAnim.Logic.Connections.Find(newAnim.Slices[0], sm2.Position + 0.1);
-                    sc.ConnectionType = StateConnectionType.Start;
+                    sc.ConnectionType = StateConnectionType.Out;
                 }
             }
 
