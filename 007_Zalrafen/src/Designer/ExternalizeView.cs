@@ -14,7 +14,6 @@ using Zalrafen.Kernel.Remoting;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Designer.Shared;
 
-using C = Zalrafen.Kernel.Resources.Controls;
 using Zalrafen.Kernel.IO;
 
 
@@ -102,26 +101,20 @@ namespace Zalrafen.Designer
 				// The index picks an image in leftImages, which holds eight images (0 to 7).
 				// Unknown types fall back to 7, and index 0 is never used here.
 				int  t = 0;
-				switch (ex.ExternalType)
+				switch (ex.ExternalType & VExternalType.MaskType)
 				{
-					case VExternalType.ExternalCollection:
-						t	= 2;
-						break;
-					case VExternalType.ExternalEmbeddable:
-						t	= 1;
-						break;
-					case VExternalType.ExternalInt32:
-					case VExternalType.ExternalSingle:
+					case VExternalType.Integer:
+					case VExternalType.Float:
 						t	= 3;
 						break;
-					case VExternalType.ExternalString: 
-					case VExternalType.ExternalBool:
+					case VExternalType.String: 
+					case VExternalType.Boolean:
 						t	= 4;	
 						break;
-					case VExternalType.ExternalMethod:
+					case VExternalType.Method:
 						t	= 5;
 						break;
-					case VExternalType.ExternalEvent:
+					case VExternalType.Event:
 						t	= 6;
 						break;
 					default:

@@ -11,6 +11,7 @@ namespace Zalrafen.Kernel.CModel {
 		ArrayList list = new ArrayList ();
 		ArrayList subFolders = new ArrayList ();
 		IExternalizable externalizable;
+		VExternalCollection parent;
 		Hashtable paths;
 
 		public VExternalCollection (IExternalizable externalizable) {
@@ -43,9 +44,13 @@ namespace Zalrafen.Kernel.CModel {
 
 		public VExternal this [int index] { get { return (VExternal)list[index]; } }
 
+		/// <summary>The folder this one was added to; null for the root.</summary>
+		public VExternalCollection Parent { get { return parent; } }
+
 		public void AddSubFolder (VExternalCollection folder) {
 			if (folder != null && !subFolders.Contains (folder)) {
 				subFolders.Add (folder);
+				folder.parent = this;
 				paths = null;
 			}
 		}
