@@ -71,6 +71,14 @@ namespace Zalrafen.Designer
 			}
 
 			/// <summary>
+			/// A collapsed node shows only its label until opened; an adapter node starts open.
+			/// </summary>
+			public BaseTreeNode (string text, bool collapsed) : base (text)
+			{
+				if (!collapsed) this.Expand ();
+			}
+
+			/// <summary>
 			/// A leading underscore returns the rest verbatim. A "Caps" suffix is dropped only when
 			/// something precedes it. A space then goes before each capital that follows a
 			/// non-capital, e.g. "VertexShaderCaps" -&gt; "VertexShader" -&gt; "Vertex Shader",

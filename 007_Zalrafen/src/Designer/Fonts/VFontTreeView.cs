@@ -28,6 +28,17 @@ namespace Zalrafen.Designer.Fonts
 		{
 			private VTypeface2 typeface;
 
+			/// <summary>
+			/// Inside a family group the row shows the style alone ("s" format, e.g. "BoldItalic");
+			/// without groups it shows the family name before the style.
+			/// </summary>
+			public FontNode(VTypeface2 typeface, bool showGroups)
+			{
+				this.Typeface = typeface;
+				string style = typeface.ToString("s", null);
+				this.Text = showGroups ? style : typeface.ToString("g", null) + " " + style;
+			}
+
 			public VTypeface2 Typeface
 			{
 				get { return typeface; }
