@@ -29,6 +29,8 @@ namespace Zalrafen.Designer
 		Color gray = Color.Empty;
 		int dragPart;	// 0 none, 1 ring, 2 square, 3 grey strip
 		Bitmap squareBitmap;
+		Bitmap ringBitmap;
+		float ringBitmapInner, ringBitmapOuter;
 		float squareBitmapHue = -1;
 
 		public event EventHandler HueHueChanged;
@@ -91,16 +93,26 @@ namespace Zalrafen.Designer
 			Rectangle r = RingRect;
 			PointF c = new PointF(r.X + r.Width / 2f, r.Y + r.Height / 2f);
 			float ro = r.Width / 2f * outerHueCircle, ri = r.Width / 2f * innerHueCircle;
-			for (int a = 0; a < 360; a += 3)
+			// Hue runs counter-clockwise from 0 at three o'clock, at full saturation and mid brightness
+			// (ColorHSB's brightness is the lightness: 1 is white).
+			if (ringBitmap == null || ringBitmap.Width != r.Width || ringBitmapInner != ri || ringBitmapOuter != ro)
 			{
-				using (GraphicsPath p = new GraphicsPath())
-				{
-					p.AddArc(c.X - ro, c.Y - ro, 2 * ro, 2 * ro, -a, -4);
-					p.AddArc(c.X - ri, c.Y - ri, 2 * ri, 2 * ri, -a - 4, 4);
-					p.CloseFigure();
-					using (Brush b = new SolidBrush(new ColorHSB(a / 360f, 1, 1, 1).Color)) g.FillPath(b, p);
-				}
+				if (ringBitmap != null) ringBitmap.Dispose();
+				ringBitmap = new Bitmap(Math.Max(1, r.Width), Math.Max(1, r.Height));
+				for (int y = 0; y < ringBitmap.Height; y++)
+					for (int x = 0; x < ringBitmap.Width; x++)
+					{
+						float dx = x + 0.5f - r.Width / 2f, dy = y + 0.5f - r.Height / 2f;
+						float d = (float)Math.Sqrt(dx * dx + dy * dy);
+						if (d < ri || d > ro) continue;
+						double a = Math.Atan2(-dy, dx);
+						if (a < 0) a += 2 * Math.PI;
+						ringBitmap.SetPixel(x, y, new ColorHSB((float)(a / (2 * Math.PI)), 1, 0.5f, 1).Color);
+					}
+				ringBitmapInner = ri;
+				ringBitmapOuter = ro;
 			}
+			g.DrawImageUnscaled(ringBitmap, r.X, r.Y);
 			g.DrawEllipse(outline, c.X - ro, c.Y - ro, 2 * ro, 2 * ro);
 			g.DrawEllipse(outline, c.X - ri, c.Y - ri, 2 * ri, 2 * ri);
 			double ang = hueHue * 2 * Math.PI;
@@ -197,6 +209,7 @@ namespace Zalrafen.Designer
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing && squareBitmap != null) squareBitmap.Dispose();
+			if (disposing && ringBitmap != null) ringBitmap.Dispose();
 			base.Dispose(disposing);
 		}
 	}
