@@ -27,7 +27,7 @@ namespace Zalrafen.Designer {
 			Rectangle daRect = diagramArea;
 			g.SetClip(daRect);
 
-			if (viewMode == AnimEditViewMode.Tree) {
+			if (viewMode == AnimEditViewMode.Time) {
 
 				g.TranslateTransform(daRect.X, daRect.Y + treePos.Y);
 

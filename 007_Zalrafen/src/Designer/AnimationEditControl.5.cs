@@ -596,20 +596,20 @@ namespace Zalrafen.Designer
             switch (dragNodeOverNodeTop)
             {
 
-                case TreeNodeDD.In:
+                case TreeNodeDD.Before:
                     x = R.Left + R.Width / 2;
                     y = R.Top + R.Height / 2;
                     g.FillPolygon(System.Drawing.Brushes.Red, new Point[] { 
                     new Point (x - 8, y), new Point (x, y - 9), new Point (x + 9, y), new Point (x - 7, y) });
                     break;
 
-                case TreeNodeDD.Up:
+                case TreeNodeDD.After:
                     x = R.Left + R.Width / 2;
                     y = R.Top + R.Height / 2 + 2;
                     g.FillPolygon(System.Drawing.Brushes.Red, new Point[] { 
                     new Point (x - 7, y), new Point (x + 8, y), new Point (x, y + 8), new Point (x - 7, y) });
                     break;
-                case TreeNodeDD.Right:
+                case TreeNodeDD.AsChild:
                     x = R.Right - 2;
                     y = R.Top + R.Height / 2;
                     g.FillPolygon(System.Drawing.Brushes.Red, new Point[] { 

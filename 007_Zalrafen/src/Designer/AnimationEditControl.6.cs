@@ -329,7 +329,7 @@ namespace Zalrafen.Designer
                         case AnnotationHandle.BottomLeft:
                         case AnnotationHandle.TopRight:
                             Cursor.Current = Cursors.SizeNESW; break;
-                        case AnnotationHandle.Center:
+                        case AnnotationHandle.None:
                         default:
                             Cursor.Current = Cursors.Default; break;
                     }

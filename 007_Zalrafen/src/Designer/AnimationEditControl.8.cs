@@ -320,7 +320,7 @@ namespace Zalrafen.Designer
 					edit.YRange = new DisplayRange(startRangeY.Start - diffY, startRangeY.End - diffY);
 				}
 
-				if (edit.viewMode == AnimEditViewMode.Hierarchy)
+				if (edit.viewMode == AnimEditViewMode.Time)
 				{
 					int diffYInt = e.Y - startY;
 					edit.SetTreePos(new Point(treePos.X, treePos.Y + diffYInt));
@@ -788,7 +788,7 @@ namespace Zalrafen.Designer
 					st = edit.GetTimeForMouse(e.X);
 					Cursor.Current = null;
 				}
-				else if (tlm == TLM.TimeLine)
+				else if (tlm == TLM.Status)
 				{
 					st = edit.timeLine;
 					Cursor.Current = Cursors.NoMoveHoriz;
@@ -864,7 +864,7 @@ namespace Zalrafen.Designer
 					}
 					edit.TimeLine = time;
 				}
-				else if (tlm == TLM.TimeLine)
+				else if (tlm == TLM.Status)
 				{
 					// When dragging the playhead itself, each pixel advances it by one grid step,
 					// not by one pixel's worth of time.

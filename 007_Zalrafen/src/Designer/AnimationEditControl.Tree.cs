@@ -241,7 +241,7 @@ namespace Zalrafen.Designer
 						// In the diagram view only channels selected in the tree are fitted. Other
 						// views fit the channels currently visible on the Y axis.
 						TreeNodeDT tn = treeNodeDTGroup.Get(cdt.Channel.TreeNode);
-						if (tn.Selection != TreeNodeDT.SelectionMode.None) al.Add(cdt.Channel);
+						if (tn.Selection != TreeNodeSelection.No) al.Add(cdt.Channel);
 					}
 					else if (cdt.InViewY) al.Add(cdt.Channel);
 				}
@@ -494,7 +494,7 @@ namespace Zalrafen.Designer
 					{
 						e.Effect = DragDropEffects.Move;
 						dragNodeOverNode = treeNodeDTGroup.Over.TreeNode;
-						dragNodeOverNodeTop = (y <= 0.5f) ? TreeNodeDD.Before : TreeNodeDD.Behind;
+						dragNodeOverNodeTop = (y <= 0.5f) ? TreeNodeDD.Before : TreeNodeDD.After;
 						
 						if (oldtop != dragNodeOverNodeTop) this.Invalidate(treeArea);
 					}
@@ -621,7 +621,7 @@ namespace Zalrafen.Designer
 							parent = dragNodeOverNode.ParentNode;
 							index = parent.IndexOf(dragNodeOverNode);
 							break;
-						case TreeNodeDD.Behind:
+						case TreeNodeDD.After:
 							parent = dragNodeOverNode.ParentNode;
 							index = parent.IndexOf(dragNodeOverNode) + 1;
 							break;

@@ -620,7 +620,7 @@ namespace Zalrafen.Designer
 			public KeyFrameDT Find(int mouseX, int mouseY, out CPOver cpOver)
 			{
 				cpOver = CPOver.None;
-				if (edit.viewMode == AnimEditViewMode.Tree)
+				if (edit.viewMode == AnimEditViewMode.Time)
 				{
 					cpOver = CPOver.CP;
 					Rectangle area = edit.diagramArea;

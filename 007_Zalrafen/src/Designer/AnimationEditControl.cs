@@ -554,8 +554,8 @@ namespace Zalrafen.Designer
 
 		public event EventHandler	ViewModeChanged;
 
-		AnimEditViewMode		prevViewMode	= AnimEditViewMode.Tree;
-		AnimEditViewMode		viewMode		= AnimEditViewMode.Tree;
+		AnimEditViewMode		prevViewMode	= AnimEditViewMode.Time;
+		AnimEditViewMode		viewMode		= AnimEditViewMode.Time;
 
 		int splitterLPos	= 400;
 		int splitterRPos	= 100;
@@ -604,7 +604,7 @@ namespace Zalrafen.Designer
 		KFSelection		kfSelection;
 
 		DisplayRange	timeRange		= new DisplayRange(0, 15);
-		AnimEditTimeDisplay	timeDisplay		= AnimEditTimeDisplay.Real;
+		AnimEditTimeDisplay	timeDisplay		= AnimEditTimeDisplay.Value;
 		double		timeGrid	    	= 0.1;
 
 		double		timeLine;
@@ -693,8 +693,8 @@ namespace Zalrafen.Designer
 
 		Rectangle stateArea;
 
-		MouseOver mouseOver				= MouseOver.Nothing;
-		MouseOverSlice mouseOverSlice	= MouseOverSlice.Nothing;
+		MouseOver mouseOver				= MouseOver.None;
+		MouseOverSlice mouseOverSlice	= MouseOverSlice.None;
 		Action action;
 
 		DisplayRange	yRangeDuringMouseAction;
