@@ -38,6 +38,31 @@ namespace Zalrafen.Designer
 			public virtual void OnKeyUp(KeyEventArgs e) { }
 		}
 
+		/// <summary>
+		/// A drag started in a channel's value editor: moves and the release go to the editor,
+		/// which ends the action.
+		/// </summary>
+		private class ValueEditorAction : Action
+		{
+			readonly ValueEditor editor;
+
+			public ValueEditorAction(AnimationEditControl edit, ValueEditor editor)
+				: base(edit)
+			{
+				this.editor = editor;
+			}
+
+			public override void OnMouseMove(MouseEventArgs e)
+			{
+				editor.MouseMove(e);
+			}
+
+			public override void OnMouseUp(MouseEventArgs e)
+			{
+				editor.MouseUp(e);
+			}
+		}
+
 		private partial class MarkerMoveAction
 		{
 			int startX;

@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using Zalrafen.Kernel.Animation;
 
 namespace Zalrafen.Designer
 {
@@ -23,6 +24,15 @@ namespace Zalrafen.Designer
 		private void OnTreeNodeContextMenu(TreeNodeDT dt)
 		{
 			if (TreeNodeContextMenu != null) TreeNodeContextMenu(this, dt.TreeNode);
+		}
+
+		/// <summary>
+		/// The shown slice's keyframes changed: the selection's time span and the view follow.
+		/// </summary>
+		private void slice_SliceChanged(object sender, ISlice changed)
+		{
+			kfSelection.UpdateMinMax();
+			Invalidate();
 		}
 	}
 }
