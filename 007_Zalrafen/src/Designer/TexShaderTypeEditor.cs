@@ -11,7 +11,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Designer;
 using Zalrafen.Designer.Shared;
 
-namespace Zalrafen.Designer
+namespace Zalrafen.Designer.Wizards
 {
 	public class TexShaderTypeEditor : UITypeEditor
 	{
