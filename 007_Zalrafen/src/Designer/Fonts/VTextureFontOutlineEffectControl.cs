@@ -62,13 +62,13 @@ namespace Zalrafen.Designer.Fonts
             this.noEvents = true;
             try
             {
-                this.rbBlurNone.Checked = this.effect.BlurLevel == Zalrafen.Fonts.VTextureFontOutlineBlur.Off;
+                this.rbBlurNone.Checked = this.effect.BlurLevel == Zalrafen.Fonts.VTextureFontOutlineBlur.None;
                 this.rbBlurLow.Checked = this.effect.BlurLevel == Zalrafen.Fonts.VTextureFontOutlineBlur.Low;
                 this.rbBlurMedium.Checked = this.effect.BlurLevel == Zalrafen.Fonts.VTextureFontOutlineBlur.Medium;
                 this.rbBlurHigh.Checked = this.effect.BlurLevel == Zalrafen.Fonts.VTextureFontOutlineBlur.High;
 
                 this.rbLight.Checked = this.effect.Weight == Zalrafen.Fonts.VTextureFontOutlineWeight.Light;
-                this.rbNormal.Checked = this.effect.Weight == Zalrafen.Fonts.VTextureFontOutlineWeight.Regular;
+                this.rbNormal.Checked = this.effect.Weight == Zalrafen.Fonts.VTextureFontOutlineWeight.Normal;
                 this.rbBold.Checked = this.effect.Weight == Zalrafen.Fonts.VTextureFontOutlineWeight.Bold;
                 this.rbExtraBold.Checked = this.effect.Weight == Zalrafen.Fonts.VTextureFontOutlineWeight.ExtraBold;
 
@@ -95,14 +95,14 @@ namespace Zalrafen.Designer.Fonts
 
             // If no button in a group is checked, the effect falls back to no blur and regular
             // weight.
-            Zalrafen.Fonts.VTextureFontOutlineBlur blur = Zalrafen.Fonts.VTextureFontOutlineBlur.Off;
-            Zalrafen.Fonts.VTextureFontOutlineWeight weight = Zalrafen.Fonts.VTextureFontOutlineWeight.Regular;
+            Zalrafen.Fonts.VTextureFontOutlineBlur blur = Zalrafen.Fonts.VTextureFontOutlineBlur.None;
+            Zalrafen.Fonts.VTextureFontOutlineWeight weight = Zalrafen.Fonts.VTextureFontOutlineWeight.Normal;
 
             // The effect is rebuilt from the state of all eight buttons, so it does not matter
             // which button raised the event.
             if (this.rbBlurNone.Checked)
             {
-                blur = Zalrafen.Fonts.VTextureFontOutlineBlur.Off;
+                blur = Zalrafen.Fonts.VTextureFontOutlineBlur.None;
             }
             else if (this.rbBlurLow.Checked)
             {
@@ -123,7 +123,7 @@ namespace Zalrafen.Designer.Fonts
             }
             else if (this.rbNormal.Checked)
             {
-                weight = Zalrafen.Fonts.VTextureFontOutlineWeight.Regular;
+                weight = Zalrafen.Fonts.VTextureFontOutlineWeight.Normal;
             }
             else if (this.rbBold.Checked)
             {
