@@ -40,9 +40,9 @@ namespace Zalrafen.Designer
                     var result = Shared.UseFileDialogs.SelectFileToOpen(dataPool, uriManager, value as Zalrafen.Kernel.IO.ZalrafenUri, out resultMode, flags);
                     if (result != null)
                     {
-                        // A local file is returned as selected; any other selection is imported
+                        // A referenced file is returned as selected; any other selection is imported
                         // into the pool first.
-                        if (resultMode == Shared.FileSelectionType.LocalFile)
+                        if (resultMode == Shared.FileSelectionType.Reference)
                             return result;
 
                         var import = Shared.ImportFile.Import(uriManager, dataPool, result);
