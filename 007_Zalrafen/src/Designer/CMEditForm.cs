@@ -104,10 +104,10 @@ namespace Zalrafen.Designer
 
 				switch (type)
 				{
-				case CustomModelTypes.Input:
+				case CustomModelTypes.PropertyInput:
 					this.LeftImageIndices = new int[] { 9 };
 					break;
-				case CustomModelTypes.Output:
+				case CustomModelTypes.PropertyOutput:
 					this.LeftImageIndices = new int[] { 10 };
 					break;
 				case CustomModelTypes.Method:
@@ -702,9 +702,9 @@ namespace Zalrafen.Designer
 					}
 				}
 
-				if ((addType & CustomModelTypes.Input) != 0)
+				if ((addType & CustomModelTypes.PropertyInput) != 0)
 				{
-					object[] objs = cmObject.GetAddItems(CustomModelTypes.Input);
+					object[] objs = cmObject.GetAddItems(CustomModelTypes.PropertyInput);
 					if (objs != null && objs.Length > 0)
 						foreach (object obj in objs)
 						{
@@ -733,9 +733,9 @@ namespace Zalrafen.Designer
 					}
 				}
 
-				if ((addType & CustomModelTypes.Output) != 0)
+				if ((addType & CustomModelTypes.PropertyOutput) != 0)
 				{
-					object[] objs = cmObject.GetAddItems(CustomModelTypes.Output);
+					object[] objs = cmObject.GetAddItems(CustomModelTypes.PropertyOutput);
 					if (objs != null && objs.Length > 0)
 						foreach (object obj in objs)
 						{
@@ -772,9 +772,9 @@ namespace Zalrafen.Designer
 			this.catNodes.Clear();
 
 			if (this.viewPage == CMEditForm.ViewPage.Input)
-				this.ScanItems2(new CustomModelTypes[] { CustomModelTypes.Input, CustomModelTypes.Method });
+				this.ScanItems2(new CustomModelTypes[] { CustomModelTypes.PropertyInput, CustomModelTypes.Method });
 			else if (viewPage == CMEditForm.ViewPage.Output)
-				this.ScanItems2(new CustomModelTypes[] { CustomModelTypes.Output, CustomModelTypes.Event });
+				this.ScanItems2(new CustomModelTypes[] { CustomModelTypes.PropertyOutput, CustomModelTypes.Event });
 
 			if (this.viewMode == CMEditForm.ViewMode.Categorized)
 			{
@@ -840,9 +840,9 @@ namespace Zalrafen.Designer
 		{
 			switch (type)
 			{
-			case CustomModelTypes.Input:
+			case CustomModelTypes.PropertyInput:
 				return "Properties";
-			case CustomModelTypes.Output:
+			case CustomModelTypes.PropertyOutput:
 				return "Properties";
 			case CustomModelTypes.Method:
 				return "Methods";
@@ -1096,7 +1096,8 @@ namespace Zalrafen.Designer
 
 				try
 				{
-					this.cmObject.AddItem(addItemNode.ItemObject, addItemNode.Text, addItemNode.Category);
+					IMember newInput, newOutput;
+					this.cmObject.AddItem(addItemNode.ItemObject, addItemNode.Text, addItemNode.Category, out newInput, out newOutput);
 					CMEditForm.OnModified(cmObject);
 				}
 				catch (Exception ex)
