@@ -587,7 +587,7 @@ namespace Zalrafen.Designer {
                         Zalrafen.Designer.Shared.FileSelectionType Type;
                         ZalrafenUri uri = Shared.UseFileDialogs.SelectFileToOpen(pool, uriMan, value as ZalrafenUri, out Type);
                         if (uri != null) {
-                            if (Type == Shared.FileSelectionType.FileOfCorrectPoolInList) {
+                            if (Type == Shared.FileSelectionType.Reference) {
                                 return uri;
                             }
                             ZalrafenUri u = Shared.ImportFile.Import(uriMan, pool, uri);
