@@ -142,5 +142,103 @@ namespace Zalrafen.Designer
 					edit.action = null;
 			}
 		}
+
+		/// <summary>
+		/// Press on a keyframe (or, in the diagram view, on one of its curve handles): the pressed
+		/// keyframe joins the selection (it replaces it unless Shift is held). Dragging the keyframe
+		/// moves all selected keyframes in time (snapped to the grid) and, in the diagram view,
+		/// the selected curve keyframes in value; dragging a handle changes that handle. Every
+		/// move starts from the state at press time. The button that pressed ends the action.
+		/// </summary>
+		private class EditControlPointAction : AnimationEditControl.Action
+		{
+			readonly MouseButtons button;
+			readonly Point start;
+			readonly CPOver cpOver;
+			readonly KeyFrameDT dt;
+			readonly KeyFrameBase[] keyFrames;
+			readonly double[] startPositions;
+			readonly double[] startValues;
+			readonly DVector startHandle;
+			bool moved;
+
+			public EditControlPointAction(AnimationEditControl edit, MouseEventArgs e, KeyFrameDT dt, CPOver cpOver)
+				: base(edit)
+			{
+				this.button = e.Button;
+				this.start = e.Location;
+				this.dt = dt;
+				this.cpOver = cpOver;
+
+				if (!dt.Selected)
+				{
+					edit.kfSelection.BeginUpdate();
+					if ((Control.ModifierKeys & Keys.Shift) == 0) edit.kfSelection.Clear();
+					edit.kfSelection.Add(dt);
+					edit.kfSelection.EndUpdate();
+				}
+
+				ArrayList kfs = new ArrayList();
+				foreach (object o in edit.kfSelection.Get())
+					if (o is KeyFrameBase) kfs.Add(o);
+				keyFrames = (KeyFrameBase[])kfs.ToArray(typeof(KeyFrameBase));
+				startPositions = new double[keyFrames.Length];
+				startValues = new double[keyFrames.Length];
+				for (int i = 0; i < keyFrames.Length; i++)
+				{
+					startPositions[i] = keyFrames[i].Position;
+					SplineKeyFrameBase skf = keyFrames[i] as SplineKeyFrameBase;
+					startValues[i] = skf != null ? skf.ValueY : 0;
+				}
+
+				SplineKeyFrameBase own = dt.kf as SplineKeyFrameBase;
+				if (own != null)
+					startHandle = cpOver == CPOver.Left ? own.HandleLeft : own.HandleRight;
+				edit.Invalidate();
+			}
+
+			public override void OnMouseMove(MouseEventArgs e)
+			{
+				if (!moved)
+				{
+					if (Math.Abs(e.X - start.X) <= 1 && Math.Abs(e.Y - start.Y) <= 1) return;
+					moved = true;
+					edit.OnPerformingAction(cpOver == CPOver.CP ? "Move Keyframes" : "Change Keyframe Handle");
+				}
+
+				double dTime = (e.X - start.X) * edit.timeRangePerPixel;
+				double dValue = (start.Y - e.Y) * edit.yRangePerPixel;
+				bool diagram = edit.viewMode == AnimEditViewMode.Diagram;
+
+				if (cpOver == CPOver.Left || cpOver == CPOver.Right)
+				{
+					SplineKeyFrameBase own = dt.kf as SplineKeyFrameBase;
+					if (own == null || !diagram) return;
+					DVector h = new DVector(startHandle.X + dTime, startHandle.Y + dValue);
+					if (cpOver == CPOver.Left) own.HandleLeft = h;
+					else own.HandleRight = h;
+				}
+				else
+				{
+					for (int i = 0; i < keyFrames.Length; i++)
+					{
+						double p = edit.AlignToTimeGrid(startPositions[i] + dTime);
+						keyFrames[i].Position = p < 0 ? 0 : p;
+						SplineKeyFrameBase skf = keyFrames[i] as SplineKeyFrameBase;
+						if (diagram && skf != null) skf.ValueY = startValues[i] + dValue;
+					}
+					edit.kfSelection.UpdateMinMax();
+				}
+
+				edit.Invalidate();
+				edit.OnKeyframesMoved();
+			}
+
+			public override void OnMouseUp(MouseEventArgs e)
+			{
+				if (e.Button == button)
+					edit.action = null;
+			}
+		}
 	}
 }
