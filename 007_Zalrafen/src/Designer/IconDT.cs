@@ -135,7 +135,8 @@ namespace Zalrafen.Designer
           {
             if (cia.HasIcon && cia.Index == index)
             {
-              ret = Image.FromStream(type.Assembly.GetManifestResourceStream(cia.Icon));
+              Assembly ass = cia.IconAssembly != null ? Assembly.Load(cia.IconAssembly) : type.Assembly;
+              ret = Image.FromStream(ass.GetManifestResourceStream(cia.Icon));
               break;
             }
           }
