@@ -10,6 +10,17 @@ namespace Zalrafen.Designer
 			get { return TreeHasFocus == null ? null : TreeHasFocus.TreeNode; }
 		}
 
+		/// <summary>
+		/// Shows the shown slice at the time line (the values jump there, no playing); with
+		/// invalidateTargets the animated nodes are asked to redraw.
+		/// </summary>
+		public void Jump(bool invalidateTargets)
+		{
+			if (animation == null || slice == null) return;
+			animation.Animate(slice, timeLine, AnimateMode.Jump);
+			if (invalidateTargets) animation.InvalidateTargets();
+		}
+
 		/// <summary>While set, the animation editor leaves its slice tabs as they are.</summary>
 		public bool NoUpdateSliceTabs
 		{
