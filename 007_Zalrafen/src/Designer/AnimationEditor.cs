@@ -2057,21 +2057,21 @@ namespace Zalrafen.Designer
 
 		}
 
-		private void Slices_SliceAdded(object sender, Slice slice)
+		private void Slices_SliceAdded(object sender, ISlice slice)
 		{
 			UpdateSliceTabs();
 			UpdateCPEdit();
 			UpdateZoom();
 		}
 
-		private void Slices_SliceMoved(object sender, Slice slice)
+		private void Slices_SliceMoved(object sender, ISlice slice)
 		{
 			UpdateSliceTabs();
 			UpdateCPEdit();
 			UpdateZoom();
 		}
 
-		private void Slices_SliceRemoved(object sender, Slice slice)
+		private void Slices_SliceRemoved(object sender, ISlice slice)
 		{
 			UpdateSliceTabs();
 			UpdateCPEdit();
