@@ -3465,6 +3465,20 @@ namespace Zalrafen.Designer
                 get { return this.animation; }
             }
 
+            /// <summary>
+            /// An entry of the animation menu: shows the animation's name and follows its renames; a
+            /// click opens it in the editor; it goes away with the animation.
+            /// </summary>
+            public AnimationToolStrip(AnimationEditor editor, Animation animation)
+            {
+                this.editor = editor;
+                this.animation = animation;
+                this.Text = animation.Name ?? "<unnamed>";
+                this.animation.NameChanged += new EventHandler(this.animation_NameChanged);
+                this.animation.Disposed += new EventHandler(this.animation_Disposed);
+                this.Click += new EventHandler(this.AnimationToolStrip_Click);
+            }
+
             private void animation_NameChanged(object sender, EventArgs e)
             {
                 this.Text = this.animation.Name ?? "<unnamed>";
