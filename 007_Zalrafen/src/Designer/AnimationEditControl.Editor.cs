@@ -21,6 +21,25 @@ namespace Zalrafen.Designer
 			if (invalidateTargets) animation.InvalidateTargets();
 		}
 
+		/// <summary>
+		/// The node's name no longer follows the object it was named after (as Control+R in the
+		/// tree does).
+		/// </summary>
+		public void TreeNodeReleaseName(ChannelTreeNode treeNode)
+		{
+			treeNode.ReleaseNameObject();
+			Invalidate();
+		}
+
+		/// <summary>Deletes the node with its channels (the caller asks the user first).</summary>
+		public void TreeNodeDelete(ChannelTreeNode treeNode)
+		{
+			OnPerformingAction("Delete TreeNode");
+			if (TreeHasFocus != null && TreeHasFocus.TreeNode == treeNode) TreeHasFocus = null;
+			treeNode.Delete();
+			Invalidate();
+		}
+
 		/// <summary>While set, the animation editor leaves its slice tabs as they are.</summary>
 		public bool NoUpdateSliceTabs
 		{
