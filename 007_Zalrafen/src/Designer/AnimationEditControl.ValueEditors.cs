@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Assets;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 using Zalrafen.Designer.Shared;
-using Zalrafen.Kernel.Utility;
 
 namespace Zalrafen.Designer
 {
@@ -622,7 +620,7 @@ namespace Zalrafen.Designer
 			public KeyFrameDT Find(int mouseX, int mouseY, out CPOver cpOver)
 			{
 				cpOver = CPOver.None;
-				if (edit.viewMode == AnimEditViewMode.Tree)
+				if (edit.viewMode == AnimEditViewMode.Time)
 				{
 					cpOver = CPOver.CP;
 					Rectangle area = edit.diagramArea;

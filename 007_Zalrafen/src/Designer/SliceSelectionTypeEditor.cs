@@ -11,7 +11,7 @@ using Zalrafen.Kernel.Animation;
 using Zalrafen.Designer;
 using Zalrafen.Designer.Shared;
 
-namespace Zalrafen.Designer
+namespace Zalrafen.Designer.Wizards
 {
 	public class SliceSelectionTypeEditor : UITypeEditor
 	{
@@ -56,7 +56,7 @@ namespace Zalrafen.Designer
 
 						if (a != null)
 						{
-							SliceCollection slices = a.Slices;
+							ISliceCollection slices = a.Slices;
 
 							int count = slices.Count;
 
