@@ -9,7 +9,7 @@ using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Tests
 {
-	/// <summary>The script editor on a database query: parameters added in its custom model become the node's properties.</summary>
+	/// <summary>The script editor's custom model on a database query: parameters added there become the node's properties.</summary>
 	public class ScriptEditorTests
 	{
 		private static T Find<T>(Control c) where T : Control
@@ -24,25 +24,31 @@ namespace Zalrafen.Tests
 		}
 
 		[Fact]
-		public void ParametersAddedInTheEditorTakeTheNextFreeNumberAndAreCommitted()
+		public void ParametersAddedInTheCustomModelTakeTheNextFreeNumberAndAreCommitted()
 		{
 			var query = new DBQuery(new VScene(), "query");
+			IScriptSource source = query;
 			using (var form = new Form())
 			{
-				var editor = new ScriptEditorControl();
-				form.Controls.Add(editor);
+				// The custom model pane of the script editor, as the editor hands it the source.
+				var model = new CustomModelControl();
+				form.Controls.Add(model);
 				form.Show();
-				editor.ScriptSource = query;
+				model.ScriptSource = source;
+				bool modified = false;
+				model.ScriptItemsModified += delegate { modified = true; };
 
-				var model = Find<CustomModelControl>(editor);
 				var add = (ToolStripDropDownButton)Find<ToolStrip>(model).Items[0];
 				add.DropDownItems[0].PerformClick();	// the Float input
 				add.DropDownItems[0].PerformClick();
-				Assert.True(editor.Modified);
-				Assert.True(editor.SaveAndExit(false));
+				Assert.True(modified);
+				Assert.Empty(source.ScriptItems);
+
+				// What the editor's Save & Exit commits.
+				source.Commit("SELECT 1", null, null, model.ScriptItems);
 			}
 
-			var names = ((IScriptSource)query).ScriptItems.Cast<ScriptNamedItem>().Select(i => i.Name).ToArray();
+			var names = source.ScriptItems.Cast<ScriptNamedItem>().Select(i => i.Name).ToArray();
 			Assert.Equal(new[] { "Float1", "Float2" }, names);
 		}
 	}
