@@ -2,16 +2,12 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
-using PInvoke;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Animation;
-using Zalrafen.Kernel.Graphics;
 using Zalrafen.Kernel.IO;
 using System.Collections;
 using Microsoft.Win32;
-using Zalrafen.Kernel.Commands;
-using Zalrafen.Kernel.Graphs;
 using System.Runtime.Serialization;
 
 namespace Zalrafen.Designer
@@ -324,7 +320,7 @@ namespace Zalrafen.Designer
 					edit.YRange = new DisplayRange(startRangeY.Start - diffY, startRangeY.End - diffY);
 				}
 
-				if (edit.viewMode == AnimEditViewMode.Hierarchy)
+				if (edit.viewMode == AnimEditViewMode.Time)
 				{
 					int diffYInt = e.Y - startY;
 					edit.SetTreePos(new Point(treePos.X, treePos.Y + diffYInt));
@@ -792,7 +788,7 @@ namespace Zalrafen.Designer
 					st = edit.GetTimeForMouse(e.X);
 					Cursor.Current = null;
 				}
-				else if (tlm == TLM.TimeLine)
+				else if (tlm == TLM.Status)
 				{
 					st = edit.timeLine;
 					Cursor.Current = Cursors.NoMoveHoriz;
@@ -868,7 +864,7 @@ namespace Zalrafen.Designer
 					}
 					edit.TimeLine = time;
 				}
-				else if (tlm == TLM.TimeLine)
+				else if (tlm == TLM.Status)
 				{
 					// When dragging the playhead itself, each pixel advances it by one grid step,
 					// not by one pixel's worth of time.

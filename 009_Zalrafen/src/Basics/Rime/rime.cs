@@ -1026,6 +1026,10 @@ namespace Zalrafen.Kernel
         /// Refreshes the licence details shown in the editor.
         /// </summary>
         void UpdateLicDetails();
+        /// <summary>
+        /// Tells whether method calls and event firings are being recorded for the monitor.
+        /// </summary>
+        bool Monitor { get; }
     }
 
     /// <summary>
@@ -1188,6 +1192,14 @@ namespace Zalrafen.Kernel
       /// Another name of Never.
       /// </summary>
       No = Never,
+      // The names the Designer's repository, file and config code use.
+      NoPopup = Never,
+      Message = Normal,
+      Show = Normal,
+      Warning = Normal,
+      Dialog = Always,
+      _Critical = Always,
+      OnceSession = Once,
     }
 
     /// <summary>
