@@ -6,11 +6,7 @@ namespace Zalrafen.Designer
   using Syncfusion.Windows.Forms;
   
   using Zalrafen.Kernel;
-  using Zalrafen.Kernel.Events;
   using Zalrafen.Kernel.Sys;
-  using Zalrafen.Kernel.Layouting;
-  using Zalrafen.Kernel.Action;
-  using Zalrafen.Kernel.Audio.IO;
   using Zalrafen.Kernel.IO;
   using Zalrafen.Designer.Shared;
 
@@ -142,7 +138,7 @@ namespace Zalrafen.Designer
         // Already set from ProjectLoaded above. Export and stage editor items are only switched on
         // here, so the closed-project branch leaves their Enabled state as it was.
         miToolsShapeEditor.Visible = true;
-        if (License.LicInfo.ProfessionalFeatures)
+        if (Zalrafen.License.LicInfo.ProfessionalFeatures)
         {
           miFileExportDirector.Enabled = true;
           miViewStageEditor.Enabled = true;

@@ -13,12 +13,12 @@ using SandDock = TD.SandDock;
 using Zalrafen.License;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.DataTypes;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 
 using Zalrafen.Designer.Shared;
+using SelectionMode = Zalrafen.Kernel.CModel.SelectionMode;
 
 namespace Zalrafen.Designer
 {

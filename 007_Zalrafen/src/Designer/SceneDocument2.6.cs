@@ -8,33 +8,26 @@ using System.Xml;
 using System.ComponentModel;
 
 using Zalrafen.OSC;
-using Zalrafen.Driver;
 using Zalrafen.Import;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Sys.Oscillator;
-using Zalrafen.Kernel.Sys.Triggers;
 using System.Runtime.Serialization.Formatters.Binary;
 using Zalrafen.License;
 using Zalrafen.Kernel.Remoting;
-using Zalrafen.Kernel.VIO;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Sys.Data;
 
 using Syncfusion.Windows.Forms;
 using System.Drawing.Drawing2D;
 
 using Zalrafen.Designer.Shared;
 using Zalrafen.Repository;
-using Zalrafen.Kernel.Assistant;
 using Microsoft.VisualBasic.CompilerServices;
 
 
 
-using Zalrafen.Kernel.Serialization;
 
 namespace Zalrafen.Designer
 {
@@ -82,8 +75,8 @@ namespace Zalrafen.Designer
 
 						// The default file name is the site name with an .xls extension, e.g.
 						// "Level1" becomes "Level1.xls".
-						Uri archive1 = ZalrafenUri.FromDataPool(Zalrafen.Kernel.IO.DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xls"));
-						archive1 = UseFileDialogs.SelectFileForSave(Zalrafen.Kernel.IO.DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, archive1);
+						Uri archive1 = ZalrafenUri.FromDataPool(DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xls"));
+						archive1 = UseFileDialogs.SelectFileForSave(DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, archive1);
 						if (archive1 != null)
 						{
 							using (Stream str = Global.ProjectManager.CurrentProjectFile.UriManager.GetWriteStream(archive1))
@@ -102,8 +95,8 @@ namespace Zalrafen.Designer
 						Preliminary();
 						VExternalCollection external = currentContainer.Site.CollectExternals();
 						VSimpleExternalSchemaGenerator gen = new VSimpleExternalSchemaGenerator();
-						Uri archive1 = ZalrafenUri.FromDataPool(Zalrafen.Kernel.IO.DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xsd"));
-						archive1 = UseFileDialogs.SelectFileForSave(Zalrafen.Kernel.IO.DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, archive1);
+						Uri archive1 = ZalrafenUri.FromDataPool(DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xsd"));
+						archive1 = UseFileDialogs.SelectFileForSave(DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, archive1);
 						if (archive1 != null)
 						{
 							using (Stream str = Global.ProjectManager.CurrentProjectFile.UriManager.GetWriteStream(archive1))
@@ -668,8 +661,6 @@ namespace Zalrafen.Designer
             }
         }
 
-        private bool containerTreeDontClose = false;
-
         private void containerTree_NodeClick(VTreeView treeView, VTreeNode node)
         {
             this.containerTreeDontClose = true;
@@ -708,6 +699,19 @@ namespace Zalrafen.Designer
 			this.Show();
 		}
 		#region Bookmarks
+
+		/// <summary>
+		/// Restores the selection of the first bookmark with that name; false when there is none.
+		/// </summary>
+		internal bool JumpBookmark(string name)
+		{
+			foreach (object o in this.bookmarks.Items)
+			{
+				SelectionBookmark sb = o as SelectionBookmark;
+				if (sb != null && sb.Text == name) return sb.RestoreSelection();
+			}
+			return false;
+		}
 
 		private partial class SelectionBookmark : ToolStripButton, SceneDocument2.IMyBarItem
 		{

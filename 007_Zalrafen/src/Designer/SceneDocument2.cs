@@ -11,10 +11,8 @@ namespace Zalrafen.Designer {
     using Zalrafen.Kernel.Sys;
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.IO;
-    using Zalrafen.Kernel.Imaging;
     using Zalrafen.Kernel.Remoting;
     using Zalrafen.Designer.Shared;
-    using Zalrafen.Kernel.ITanium;
 
     using Syncfusion.Windows.Forms.Tools;
     using Syncfusion.Tools.Windows;
@@ -340,7 +338,7 @@ namespace Zalrafen.Designer {
                     // Only a fast-animate notification for the container currently shown in the
                     // hierarchy editor is handled; the selection is then refreshed in whichever
                     // editor was active before, held in prevEditor.
-                    case Editor.Hierarchy:
+                    case Editor.Tree:
                         this.SelectTreeSelection();
                         break;
                     case Editor.Content:
