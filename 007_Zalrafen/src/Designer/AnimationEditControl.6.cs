@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Helpers;
 using Zalrafen.Kernel;
 using Zalrafen.Designer.Shared;
 
@@ -330,7 +329,7 @@ namespace Zalrafen.Designer
                         case AnnotationHandle.BottomLeft:
                         case AnnotationHandle.TopRight:
                             Cursor.Current = Cursors.SizeNESW; break;
-                        case AnnotationHandle.Center:
+                        case AnnotationHandle.None:
                         default:
                             Cursor.Current = Cursors.Default; break;
                     }

@@ -14,11 +14,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Repository;
-using Zalrafen.Kernel.Diagnostics;
-using Zalrafen.Designer.Template;
 using Zalrafen.Designer.Shared;
-using Zalrafen.Kernel.Enterprise;
-using Zalrafen.Kernel.MergeSync;
 using Syncfusion.Shared;
 
 namespace Zalrafen.Designer
@@ -72,6 +68,14 @@ namespace Zalrafen.Designer
 
 			public BaseTreeNode (string text) : this (text, true)
 			{
+			}
+
+			/// <summary>
+			/// A collapsed node shows only its label until opened; an adapter node starts open.
+			/// </summary>
+			public BaseTreeNode (string text, bool collapsed) : base (text)
+			{
+				if (!collapsed) this.Expand ();
 			}
 
 			/// <summary>
