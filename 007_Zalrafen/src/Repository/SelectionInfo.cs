@@ -14,6 +14,16 @@ namespace Zalrafen.Repository
 		public string Name;
 		public string Description;
 		public Image Image;
+		/// <summary>Whether the selection's top node is linkable (a tree node), and the interface it declares.</summary>
+		public bool IsLinkable;
+		[NonSerialized]
+		public Zalrafen.Kernel.CModel.InterfaceDecl InterfaceDecl;
+
+		/// <summary>Puts the info into a drag or clipboard data object, where FromDataObject finds it.</summary>
+		public void ToDataObject(DataObject o)
+		{
+			o.SetData(typeof(SelectionInfo), this);
+		}
 
 		/// <summary>The info carried by the data object, or an empty one.</summary>
 		public static SelectionInfo FromDataObject(IDataObject data)
