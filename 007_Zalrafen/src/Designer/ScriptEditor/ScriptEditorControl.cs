@@ -1055,7 +1055,7 @@ namespace Zalrafen.Designer.ScriptEditor
                 {
                     // A failing File command is logged and shown in a popup instead of propagating
                     // out of the menu event.
-                    VLog.Error("Script Editor", "Failed:", err, VPopup.Always);
+                    VLog.Error("Script Editor", "Failed:", err, VPopup.Show);
                 }
             }
         }

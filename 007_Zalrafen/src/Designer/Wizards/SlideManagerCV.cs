@@ -106,7 +106,7 @@ namespace Zalrafen.Designer.Wizards
 								}
 								catch (Exception ex)
 								{
-									VLog.Error("SlideManager", "Error taking SnapShots", ex, VPopup.Always);
+									VLog.Error("SlideManager", "Error taking SnapShots", ex, VPopup.Warning);
 								}
 								break;
 							}
