@@ -105,6 +105,10 @@ namespace Zalrafen.Kernel.Sys
         }
         private CFG_Culture cfgCulture;
 
+        /// <summary>The project's hardware profile as the Presenter picks it at start; not stored with the project.</summary>
+        [XmlIgnore, Browsable(false)]
+        public CFG_Profile Profile { get; } = new CFG_Profile();
+
         [XmlElement("Fonts")]
         public CFG_Fonts Fonts
         {
