@@ -151,7 +151,7 @@ namespace Zalrafen.Remoting2.Helpers
 
         public string[] GetAvailableScenes()
         {
-            return GetFiles(DataPool.ExportedScenes);
+            return GetFiles(DataPool.Scenes);
         }
 
         #endregion

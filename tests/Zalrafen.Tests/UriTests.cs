@@ -18,6 +18,8 @@ namespace Zalrafen.Tests
 			DataPool pool;
 			Assert.True(((ZalrafenUri)a).TryGetDataPool(out pool));
 			Assert.Equal(DataPool.Fonts, pool);
+			// The pool's own name is the host, also for a pool other versions name differently.
+			Assert.Equal("Scenes", UriEx.FromDataPool(DataPool.Scenes, "a.vsz").Host, ignoreCase: true);
 		}
 
 		[Fact]

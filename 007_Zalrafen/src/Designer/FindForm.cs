@@ -52,8 +52,8 @@ namespace Zalrafen.Designer
 
 		private DataPool[] pools = new DataPool[] 
 			{
-				DataPool.Textures, DataPool.Shaders, DataPool.Models, 
-                DataPool.Movies, DataPool.Meshes, DataPool.Web,
+				DataPool.Textures, DataPool.Shaders, DataPool.Geometries, 
+                DataPool.Movies, DataPool.Geometries, DataPool.Web,
                 DataPool.Presets, DataPool.Text, DataPool.Sounds
 			};
 

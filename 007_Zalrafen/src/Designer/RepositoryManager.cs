@@ -538,7 +538,7 @@ namespace Zalrafen.Designer
                             // Project repositories are bookmarked with a zalrafen URI, the same
                             // form FindProjectRepositories builds, so the menu item and the open
                             // panel compare as equal.
-                            OpenRepository(new RepositoryBookmark(ZalrafenUri.FromAbsPath(projManager, DataPool.Repositories, filename), name));
+                            OpenRepository(new RepositoryBookmark(ZalrafenUri.FromAbsPath(projManager, DataPool.Repository, filename), name));
                         }
                         else
                         {
@@ -636,7 +636,7 @@ namespace Zalrafen.Designer
                         foreach (string path in GetFiles(projManager.GetRepositoryPath(), "*.vzr", true))
                         {
                             string name = Path.GetFileName(Path.GetDirectoryName(path));
-                            ZalrafenUri uri = ZalrafenUri.FromAbsPath(projManager, DataPool.Repositories, path);
+                            ZalrafenUri uri = ZalrafenUri.FromAbsPath(projManager, DataPool.Repository, path);
                             reps.Add(new RepositoryBookmark(uri, name));
                         }
                     }

@@ -2257,7 +2257,7 @@ namespace Zalrafen.Basics
 
 			// Fix for cases where a the base filename is something like “../Card_1”
 			name = Path.Combine(para.SubDirectory, name.Replace("../", ""));
-			return Zalrafen.Kernel.IO.ZalrafenProjectSchemeManager.GetUri(DataPoolEx.Geo, name + ".vzm");
+			return Zalrafen.Kernel.IO.ZalrafenProjectSchemeManager.GetUri(DataPoolEx.Geometries, name + ".vzm");
 		}
 
 		public override void Dispose()

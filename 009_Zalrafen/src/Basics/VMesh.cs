@@ -590,7 +590,7 @@ namespace Zalrafen.Basics
         [VBindable]
         [VCategory("Mesh")]
         [Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-        [DataPool(DataPoolEx.Geometry, DataPoolExtensions = new String[] { "vzm" })]
+        [DataPool(DataPoolEx.Geometries, DataPoolExtensions = new String[] { "vzm" })]
         [DefaultValue((string)null)]
         public System.Uri File
         {

@@ -239,7 +239,7 @@ namespace Zalrafen.Basics
                             audioUri = uri;
                             break;
 
-                        case DataPool.Sound:
+                        case DataPool.Sounds:
                             if (_TreatSoundAsAudio.Value)
                                 audioUri = uri;
                             else
@@ -348,7 +348,7 @@ namespace Zalrafen.Basics
         [Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
         [Sort(1, 0)]
         [DataPool(new DataPoolEx[] { DataPoolEx.Audio, DataPoolEx.Images, DataPoolEx.Geometries, DataPoolEx.Movies,
-            DataPoolEx.Scenes, DataPoolEx.Sound, DataPoolEx.Textures, DataPoolEx.VideoMonitor }, DataPoolFlags.AllowExternal)]
+            DataPoolEx.Scenes, DataPoolEx.Sounds, DataPoolEx.Textures, DataPoolEx.VideoMonitor }, DataPoolFlags.AllowExternal)]
         public Uri Uri
         {
             get { return _Uri.Value; }

@@ -54,7 +54,7 @@ namespace Zalrafen.Data
         [VBindable]
         [VCategory("Image File"), DefaultValue(null)]
         [Sort(1, 0)]
-        [DataPool(DataPoolEx.Image)]
+        [DataPool(DataPoolEx.Images)]
         [Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
         public Uri File
         {

@@ -69,7 +69,7 @@ namespace Zalrafen.ImageProc
         [VBindable]
         [VCategory("Texture")]
         [DefaultValue(null)]
-        [DataPool(DataPoolEx.Image)]
+        [DataPool(DataPoolEx.Images)]
         [Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(System.Drawing.Design.UITypeEditor))]
         public Uri File
         {

@@ -74,7 +74,7 @@ namespace Zalrafen.ImageProc
 		[VCategory("Asset")]
 		[DefaultValue(null)]
 		[Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-		[DataPool(DataPoolEx.Image)]
+		[DataPool(DataPoolEx.Images)]
 		[Sort(1)]
 		public Uri File
 		{

@@ -48,7 +48,7 @@ namespace Zalrafen.ImageProc
 		[VCategory("Texture")]
 		[System.ComponentModel.DefaultValue(null)]
 		[Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-		[DataPool(DataPoolEx.Image, DataPoolFlags.Favored)]
+		[DataPool(DataPoolEx.Images, DataPoolFlags.Favored)]
 		[Sort(1)]
 		public Uri File
 		{

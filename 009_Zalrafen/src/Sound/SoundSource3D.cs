@@ -192,7 +192,7 @@ namespace Zalrafen.Sound
 		[VCategory("Sound")]
 		[DefaultValue(null)]
 		[Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-		[DataPool(DataPoolEx.SoundFile)]
+		[DataPool(DataPoolEx.Sounds)]
 		[Sort(1, 0)]
 		public Uri File
 		{

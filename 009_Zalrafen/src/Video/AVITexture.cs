@@ -264,7 +264,7 @@ namespace Zalrafen.Video
 		[VCategory("Cue")]
 		[DefaultValue(null)]
 		[Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-		[DataPool(DataPoolEx.Image)]
+		[DataPool(DataPoolEx.Images)]
 		[Sort(1,0)]
 		public Uri Cue
 		{
@@ -319,7 +319,7 @@ namespace Zalrafen.Video
 		[VBindable,
 		VCategory("Movie"),
 		Zalrafen.Kernel.CModel.Sort(1,0),
-		DataPool(DataPoolEx.Image),
+		DataPool(DataPoolEx.Images),
 		Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor)),
 		DefaultValueAttribute(null)	]
 		public System.Uri File

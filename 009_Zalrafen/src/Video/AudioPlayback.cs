@@ -97,7 +97,7 @@ namespace Zalrafen.Video
         [VCategory("Audio")]
         [DefaultValue(null)]
         [Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-        [Kernel.IO.DataPool(DataPoolEx.AudioFiles)]
+        [Kernel.IO.DataPool(DataPoolEx.Audio)]
         [Sort(1)]
         public Uri File
         {

@@ -192,7 +192,7 @@ namespace Zalrafen.Video {
 
 		[DefaultValue ((string)null)]
 		[VBindable, SortAttribute (1, 0), VCategory ("Movie")]
-		[DataPool (DataPoolEx.Video | DataPoolEx.ZalrafenMovies, DataPoolFlags.FixedRoot | DataPoolFlags.RelativePath)]
+		[DataPool (DataPoolEx.Movies | DataPoolEx.ZalrafenMovies, DataPoolFlags.FixedRoot | DataPoolFlags.RelativePath)]
 		[Editor ("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof (UITypeEditor))]
 		public Uri File { get { return _File.Value; } set { _File.SetValue (value); } }
 
@@ -825,7 +825,7 @@ namespace Zalrafen.Video {
 						if (file.IsFile || UriEx.IsZalrafen(file) || UriEx.IsAsset(file) || UriEx.IsVMSAsset(file)) {
 
 							Uri pattern = null;
-							if (VideoTools.IMGSEQ.GetDataPool(file) == DataPool.ZalrafenMovieClips) {
+							if (VideoTools.IMGSEQ.GetDataPool(file) == DataPool.ZalrafenMovies) {
 								string mask;
 								pattern = ImageSequenceTexture.IMGSEQ.GetWildcard(file, manager.Renderer.UriManager, out mask, out sequenceIndex);
 								if (pattern != null && mask != null) {

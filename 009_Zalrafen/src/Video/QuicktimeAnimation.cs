@@ -100,7 +100,7 @@ namespace Zalrafen.Video
         [VCategory("Movie")]
         [DefaultValue(null)]
         [Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof (UITypeEditor))]
-        [DataPool(DataPoolEx.Video, DataPoolFlags.CheckForExistance)]
+        [DataPool(DataPoolEx.Movies, DataPoolFlags.CheckForExistance)]
         [Sort(1)]
         public Uri File
         {

@@ -170,35 +170,7 @@ public enum DataPool
 	Text,
 	Web,
 	Windows,
-	Zalrafen,
-
-	// The name RemoteScene (013) uses for the pool of the scenes a machine offers.
-	ExportedScenes = Scenes,
-	SCENE = Scenes,
-	Image = Images,
-	Bitmap = Images,
-	Video = Movies,
-	AudioFiles = Audio,
-	SoundFile = Sounds,
-	Geometry = Geometries,
-	Geo = Geometries,
-	Models = Geometries,
-	Videos = Movies,
-	Projects = Project,
-	ZalrafenMovieClips = ZalrafenMovies,
-	Sound = Sounds,
-	Scene = Scenes,
-	Font = Fonts,
-	Movie = Movies,
-	Texture = Textures,
-	Texture2D = Textures,
-	AssetTexture = Textures,
-	Images2D = Images,
-	Mesh = Geometries,
-	Meshes = Geometries,
-	Model = Geometries,
-	Script = Scripts,
-	Repositories = Repository
+	Zalrafen
 }
 
 public enum ExternalType : byte

@@ -106,7 +106,7 @@ namespace Zalrafen.Designer.Shared
 
 		public string OpenImage(UriManager uriManager)
 		{
-			Setup(true, DataPool.Image, uriManager, null, DataPoolFlags.None);
+			Setup(true, DataPool.Images, uriManager, null, DataPoolFlags.None);
 
 			FileSelectionType selType;
 			ZalrafenUri uri = DoDialog(out selType);
@@ -321,7 +321,7 @@ namespace Zalrafen.Designer.Shared
 					poolState.IsExternAllowed = true;
 					poolState.ShowLookIn = true;
 					break;
-				case DataPool.Scene:
+				case DataPool.Scenes:
 					extendedFileDialog.Title = open ? "Open Scene" : "Save Scene";
 					extendedFileDialog.DefaultExtension = "vzs";
 					extendedFileDialog.SelectedFile = (template != null) ? Path.GetFileName(HttpUtility.UrlDecode(template.PathAndQuery)) : "";
@@ -330,7 +330,7 @@ namespace Zalrafen.Designer.Shared
 					poolState.ShowLookIn = allow;
 					extendedFileDialog.CustomRightForm = GetImgePreviewForm();
 					break;
-				case DataPool.Image:
+				case DataPool.Images:
 					extendedFileDialog.Title = open ? "Open Image" : "Save Image";
 					// Image saves default to tif, while image opens set no default extension.
 					extendedFileDialog.DefaultExtension = open ? "" : "tif"; // special case because tga can not be written!
@@ -349,7 +349,7 @@ namespace Zalrafen.Designer.Shared
 						poolState.ShowLookIn = allow;
 					}
 					break;
-				case DataPool.Texture:
+				case DataPool.Textures:
 					extendedFileDialog.Title = open ? "Open Texture" : "Save Texture";
 					extendedFileDialog.DefaultExtension = "dds";
 					extendedFileDialog.SelectedFile = (template != null) ? Path.GetFileName(HttpUtility.UrlDecode(template.PathAndQuery)) : "";
@@ -376,7 +376,7 @@ namespace Zalrafen.Designer.Shared
 					poolState.IsExternAllowed = true;
 					poolState.ShowLookIn = true;
 					break;
-				case DataPool.Font:
+				case DataPool.Fonts:
 					extendedFileDialog.Title = open ? "Open Font File" : "Save Font File";
 					extendedFileDialog.DefaultExtension = "ttf";
 					extendedFileDialog.SelectedFile = (template != null) ? Path.GetFileName(HttpUtility.UrlDecode(template.PathAndQuery)) : "";
@@ -535,7 +535,7 @@ namespace Zalrafen.Designer.Shared
 			if (referenceForm != null)
 			{
 				// Fonts never allow the reference option, whatever the folder.
-				if( currentDataPool == DataPool.Font)
+				if( currentDataPool == DataPool.Fonts)
 				{
 					referenceForm.CBEnabled = false;
 				}

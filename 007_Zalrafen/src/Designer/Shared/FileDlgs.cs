@@ -225,7 +225,7 @@ namespace Zalrafen.Designer.Shared
 					FileType ft = (FileType)al[i];
 					// Movie pools leave out types whose singular name starts with "mov" when
 					// picking input, and those starting with "wmv" when picking output.
-					if(pool == DataPool.Movie)
+					if(pool == DataPool.Movies)
 					{
 						if(((flags & DataPoolFlags.SelectOutput) == 0) && ft.NameSingular.StartsWith("mov", StringComparison.InvariantCultureIgnoreCase))
 							continue;

@@ -56,7 +56,7 @@ namespace Zalrafen.Designer.Shared
 					materials[i].TextureFileName.Trim() != ""){
 					string texName = Path.GetFileName(materials[i].TextureFileName);
 					ZalrafenUri srcU = ZalrafenUri.FromPath(materials[i].TextureFileName);
-					DataPool dp = DataPool.AssetTexture;
+					DataPool dp = DataPool.Textures;
 					// Files ending in ".dds" go to the volume pool and all others to the texture
 					// pool.
 					if(texName.ToLower().EndsWith(".dds"))

@@ -332,7 +332,7 @@ namespace Zalrafen.Designer.Shared
 				string text = TC.ConvertToInvariantString(uriEntry.ZalrafenUri);
 				DataPool pool;
 				// Script pool entries are shown without their file extension.
-				if (uriEntry.ZalrafenUri.TryGetDataPool(out pool) && pool == DataPool.Script)
+				if (uriEntry.ZalrafenUri.TryGetDataPool(out pool) && pool == DataPool.Scripts)
 					return Path.ChangeExtension(text, null);
 
 				return text;

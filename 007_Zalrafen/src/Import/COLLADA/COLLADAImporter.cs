@@ -471,7 +471,7 @@ namespace Zalrafen.Import.COLLADA
 					while (true)
 					{
 						string vmfFileName = (vmfi != 0) ? string.Format("{0}_{1}", vmfPureName, vmfi) : (vmfPureName);
-						vmfName = ZalrafenUri.FromDataPool(DataPool.Mesh, vmfFileName + ".vzm");
+						vmfName = ZalrafenUri.FromDataPool(DataPool.Geometries, vmfFileName + ".vzm");
 						if (!uriManager.Exists(vmfName)) break;
 						vmfi++;
 					}

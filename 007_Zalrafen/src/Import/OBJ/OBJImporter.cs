@@ -283,7 +283,7 @@ namespace Zalrafen.Import.OBJ{
       {
         string baseName = (i == 0) ? name : string.Format("{0}_{1}", name, i);
         // For "chair.obj" the candidates are "chair.vzm", then "chair_1.vzm", and so on.
-        meshUri = ZalrafenUri.FromDataPool(DataPool.Model, Path.ChangeExtension(baseName, "vzm"));
+        meshUri = ZalrafenUri.FromDataPool(DataPool.Geometries, Path.ChangeExtension(baseName, "vzm"));
 
         if (!uriManager.Exists(meshUri))
         {
@@ -392,7 +392,7 @@ namespace Zalrafen.Import.OBJ{
                 // Imported textures are addressed by file name alone within the pool; otherwise
                 // the path from the material is used as it stands.
                 if (imported)
-                  loader.File = ZalrafenUri.FromDataPool(DataPool.Texture, Path.GetFileName(mat.TextureFileName));
+                  loader.File = ZalrafenUri.FromDataPool(DataPool.Textures, Path.GetFileName(mat.TextureFileName));
                 else loader.File = ZalrafenUri.FromPath(mat.TextureFileName);
               }
               else
@@ -400,7 +400,7 @@ namespace Zalrafen.Import.OBJ{
                 ImageLoader loader;
                 texture = treeBuilder.CreateTexture(master, out loader);
                 if (imported)
-                  loader.File = ZalrafenUri.FromDataPool(DataPool.Image, Path.GetFileName(mat.TextureFileName));
+                  loader.File = ZalrafenUri.FromDataPool(DataPool.Images, Path.GetFileName(mat.TextureFileName));
                 else loader.File = ZalrafenUri.FromPath(mat.TextureFileName);
               }
               treeBuilder.LinkTo(texture, attachTo);

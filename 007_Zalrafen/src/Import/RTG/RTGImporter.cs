@@ -456,7 +456,7 @@ namespace Zalrafen.Import.RTG
               // the data pool. Otherwise the original path on disk is used. DDS files go to the
               // Texture2D pool and all other formats go to Images2D.
               if (imported)
-                dds.File = ZalrafenUri.FromDataPool(DataPool.Texture2D, Path.GetFileName(mat.TextureFileName));
+                dds.File = ZalrafenUri.FromDataPool(DataPool.Textures, Path.GetFileName(mat.TextureFileName));
               else
                 dds.File = ZalrafenUri.FromPath(mat.TextureFileName);
             }
@@ -466,7 +466,7 @@ namespace Zalrafen.Import.RTG
               vTex                      = treeBuilder.CreateTexture(master, out il);
               if (imported)
               {
-                il.File                   = ZalrafenUri.FromDataPool(DataPool.Images2D, Path.GetFileName(mat.TextureFileName));
+                il.File                   = ZalrafenUri.FromDataPool(DataPool.Images, Path.GetFileName(mat.TextureFileName));
               }
               else
               {

@@ -303,7 +303,7 @@ namespace Zalrafen.Import._3DS
 			for(int i = 0;; i++)
 			{
 				string file = i==0 ? s : string.Format("{0}_{1}", s, i);
-				u = ZalrafenUri.FromDataPool(DataPool.Geometry, Path.ChangeExtension(file, "vzm"));
+				u = ZalrafenUri.FromDataPool(DataPool.Geometries, Path.ChangeExtension(file, "vzm"));
 				if(!uriManager.Exists(u)) break;
 			}
 

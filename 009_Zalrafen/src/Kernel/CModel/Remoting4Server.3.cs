@@ -185,10 +185,10 @@ namespace Zalrafen.Kernel.CModel
                         case DataPool.Images:
                             scan.Add(("", "bmp,dds,hdr,jpg,jpeg,png,pfm,pvr,tga,tif,tiff,gif,apm,pct,pbm,pgm,mpo,ppm,gif,mng,j2k,jp2,jpx,anivzi,xaml,ench,pfm".Split(',')));
                             break;
-                        case DataPool.Videos:
+                        case DataPool.Movies:
                             scan.Add(("", "avi,wmv,mov,mp4,yuv,m2v,mpg,mkv,avs,h264,264,divx,asf,bdmv,bup,dat,ifo,mpeg,mpeg2,mpv,ts,vob,webm,m2ts,m2t,mts,m4v".Split(',')));
                             break;
-                        case DataPool.Models:
+                        case DataPool.Geometries:
                             scan.Add(("", "vz3,x,fbx".Split(',')));
                             break;
                         case DataPool.Sounds:

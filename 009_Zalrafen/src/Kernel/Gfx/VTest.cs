@@ -402,7 +402,7 @@ namespace Zalrafen.Kernel.Gfx
             if (!System.IO.Directory.Exists(scenesFolder))
                 throw new Zalrafen.TestInterface.TestImplementationException("Invalid scenes folder specified!");
 
-            var scenes = this.testSceneUser.GetFiles(Zalrafen.Remoting2.DataPool.SCENE, scenesSubFolder);
+            var scenes = this.testSceneUser.GetFiles(Zalrafen.Remoting2.DataPool.Scenes, scenesSubFolder);
 
             List<System.Exception> errorList = new List<Exception>();
             // Load, snapshot and release are each in their own try block. One failing scene does

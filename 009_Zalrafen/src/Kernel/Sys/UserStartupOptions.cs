@@ -311,7 +311,7 @@ namespace Zalrafen.Kernel.Sys
                         {
                             scene = style.GetExtensionOverride(DataPool.Scenes.ToString()) ?? "?";
                             vpr = style.GetExtensionOverride(DataPool.ScenesBundle.ToString()) ?? "?";
-                            project = style.GetExtensionOverride(DataPool.Projects.ToString()) ?? "?";
+                            project = style.GetExtensionOverride(DataPool.Project.ToString()) ?? "?";
                         }
 
                         // The first match wins: presentation, then project, then scene. The last
@@ -453,7 +453,7 @@ namespace Zalrafen.Kernel.Sys
                         return;   // project path not found
 
                     string projectExtension = null;
-                    if (DataPoolManager.TryGetPrimarySingleExtension(DataPool.Projects, out projectExtension))
+                    if (DataPoolManager.TryGetPrimarySingleExtension(DataPool.Project, out projectExtension))
                     {
                         // SingleOrDefault throws if more than one project file is present.
                         var project = Directory.GetFiles(projectPath, "*." + projectExtension).SingleOrDefault();

@@ -41,7 +41,7 @@ namespace Zalrafen.Kernel.Sys
 
 		[VBindable, VCategory("Scene"), SortAttribute(0, 0)]
 		[Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-		[DataPool(DataPoolEx.SCENE)]
+		[DataPool(DataPoolEx.Scenes)]
 		[DefaultValue(null)]
 		public Uri Scene
 		{

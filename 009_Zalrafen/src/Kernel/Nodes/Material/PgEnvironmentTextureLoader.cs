@@ -36,7 +36,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         }
         [VBindable] [VCategory("Texture")]
         [DefaultValue(null)] [Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-        [DataPool(DataPoolEx.Image, DataPoolFlags.Make | DataPoolFlags.Request)]
+        [DataPool(DataPoolEx.Images, DataPoolFlags.Make | DataPoolFlags.Request)]
         [Sort(0x1, 0x0)]
         public Uri File
         {

@@ -130,7 +130,7 @@ namespace Zalrafen.Kernel.Nodes.Material
                     // Image files are treated as a sequence: the wildcard pattern is expanded to
                     // every matching frame so all of them are listed as needed resources. Other
                     // types list the single file.
-                    if (IO.DataPoolManager.GetDataPool(_File.Value) == DataPool.Image)
+                    if (IO.DataPoolManager.GetDataPool(_File.Value) == DataPool.Images)
                     {
                         var u = ImageProc.ImageSequenceTexture.IMGSEQ.GetWildcard(_File.Value, uriManager);
                         if (u != null)

@@ -296,7 +296,7 @@ namespace Zalrafen.Kernel.Nodes.Material
     [VCategory("Texture")]
     [DefaultValue(null)]
     [Editor("Zalrafen.Designer.UriUITypeEditor, Zalrafen.Designer", typeof(UITypeEditor))]
-    [DataPool(DataPoolEx.Bitmap, DataPoolFlags.ReadOnly)]
+    [DataPool(DataPoolEx.Images, DataPoolFlags.ReadOnly)]
     [Sort(1)]
     public Uri File
     {
