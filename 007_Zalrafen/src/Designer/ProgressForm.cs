@@ -205,7 +205,7 @@ namespace Zalrafen.Designer
             progressBarAdv2.Value = 0;
             progressBarAdv2.Maximum = 1;
 
-			if (progress.Type == ProgressType.Simple)
+			if (progress.Type == ProgressType.Absolute)
 			{
 				progressBarAdv1.Maximum = progress.Max;
 				progressBarAdv1.Value = progress.Count;
@@ -285,7 +285,7 @@ namespace Zalrafen.Designer
 				if (progressForm.disposed)
 					return;
 
-				if (progress.Type == ProgressType.Simple)
+				if (progress.Type == ProgressType.Absolute)
 				{
 					progressForm.progressBarAdv2.Maximum = progress.Max;
 					progressForm.progressBarAdv2.Value = progress.Count;

@@ -1150,6 +1150,8 @@ namespace Zalrafen.Kernel
         Warning     = 30,
         /// <summary>Information log messages such as start values etc.</summary>
         Info        = 40,
+        /// <summary>More information than Info, less than Debug (the Designer's level).</summary>
+        INFO2       = 45,
         /// <summary>Detailed log information for debugging porposes.</summary>
         Debug       = 50,
         /// <summary>Logging of ffmpeg log informations. Only for debugging porpose! Will slow down the application.</summary>     
@@ -1200,6 +1202,14 @@ namespace Zalrafen.Kernel
       Dialog = Always,
       _Critical = Always,
       OnceSession = Once,
+      // The names the Designer's main form, play-out and scene documents use.
+      Yes = Always,
+      All = Always,
+      ErrorBox = Always,
+      Mild = Normal,
+      Toast = Normal,
+      ToastError = Normal,
+      NotSet = Never,
     }
 
     /// <summary>

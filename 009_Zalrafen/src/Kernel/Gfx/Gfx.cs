@@ -116,6 +116,11 @@ namespace Zalrafen.Kernel.Gfx
 
     StatsGPUInfo = 1 << 24,
 
+    // The names the Designer's main form uses.
+    BB = ShowBoundingBoxes,
+    Stats = ShowStats,
+    DisplayPerf = ShowStats,
+
     Default = None
   }
 

@@ -272,6 +272,12 @@ namespace Zalrafen.Kernel.Gfx
 		/// <summary>The device configuration the renderer was initialized with.</summary>
 		public DevCfg DeviceConfig { get; private set; }
 
+		/// <summary>The device configuration of the last initialization that succeeded; null before one did.</summary>
+		public DevCfg LastInitializedDevCfg { get; private set; }
+
+		/// <summary>How the statistics are shown (full each frame, full each second, minimal, off).</summary>
+		public StatisticsDisplayMode StatisticsMode { get; set; }
+
 		/// <summary>
 		/// (Re)initializes the renderer: design or player mode, the device configuration (null keeps the one
 		/// there is), fullscreen; with <paramref name="resetDevice"/> the device is reset, without
@@ -298,6 +304,7 @@ namespace Zalrafen.Kernel.Gfx
 				if (CurrentRenderControl != null) device.RenderWindowSize = CurrentRenderControl.ClientSize;
 				if (!keepLayoutScene) SetCurrentRenderItems(null);
 				Initialized = true;
+				LastInitializedDevCfg = DeviceConfig;
 				return true;
 			}
 			catch (Exception e)

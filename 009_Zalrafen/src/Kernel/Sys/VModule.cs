@@ -54,6 +54,12 @@ namespace Zalrafen.Kernel.Sys
 
 		public VRenderer Renderer { get { return renderer; } }
 
+		/// <summary>The scene the Designer shows in its renderer; null when none is.</summary>
+		public static VModule DesignerActiveModule { get; set; }
+
+		/// <summary>The part of this module the Designer renders alone (the render point); null renders all of it.</summary>
+		public VLinkable RenderPoint { get; set; }
+
 		/// <summary>The scene's data (the animation holding the scene's data channels), if it has one.</summary>
 		public Zalrafen.Kernel.Animation.Animation SceneData { get { return FindAnimation(true); } }
 
