@@ -205,10 +205,10 @@ namespace Zalrafen.Designer
             toolTip1.SetToolTip(cbArabic, GetDescription(CharacterSets.Arabic));
             toolTip1.SetToolTip(cbCyrillic, GetDescription(CharacterSets.Cyrillic));
             toolTip1.SetToolTip(cbGreek, GetDescription(CharacterSets.Greek));
-            toolTip1.SetToolTip(cbSymbols, GetDescription(CharacterSets.Symbol));
-            toolTip1.SetToolTip(cbFarEast, GetDescription(CharacterSets.Hebrew) + "\n" +
-                                            GetDescription(CharacterSets.EastEuropeExtA) + "\n" +
-                                            GetDescription(CharacterSets.FarEast));
+            toolTip1.SetToolTip(cbSymbols, GetDescription(CharacterSets.Symbols));
+            toolTip1.SetToolTip(cbFarEast, GetDescription(CharacterSets.SpecialLanguages1) + "\n" +
+                                            GetDescription(CharacterSets.Extended) + "\n" +
+                                            GetDescription(CharacterSets.SpecialLanguages2));
 
             cbCulture.Items.Clear();
             cbCulture.Items.AddRange(VCultureInfo.GetCultures());
@@ -224,12 +224,12 @@ namespace Zalrafen.Designer
             cbArabic.Checked =  ((cs & CharacterSets.Arabic) != 0);
             cbCyrillic.Checked =  ((cs & CharacterSets.Cyrillic) != 0);
             cbGreek.Checked =  ((cs & CharacterSets.Greek) != 0);
-            cbSymbols.Checked =  ((cs & CharacterSets.Symbol) != 0);
+            cbSymbols.Checked =  ((cs & CharacterSets.Symbols) != 0);
 
             // One checkbox stands for three flags. All set shows checked, none shows unchecked,
             // and a partial set shows Indeterminate. CheckBox.Checked is also true when
             // Indeterminate, so Finish writes all three flags for an untouched Indeterminate box.
-            var FE = CharacterSets.Hebrew | CharacterSets.EastEuropeExtA | CharacterSets.FarEast;
+            var FE = CharacterSets.SpecialLanguages1 | CharacterSets.Extended | CharacterSets.SpecialLanguages2;
             if((cs & FE) == FE)
                 cbFarEast.Checked = true;
             else if ((cs & FE) == 0)
@@ -591,17 +591,17 @@ namespace Zalrafen.Designer
             cfg.DeviceConfig.ShowPointer = cbMouse.Checked;
             cfg.Culture.Culture = (VCultureInfo)cbCulture.SelectedItem;
 
-            CharacterSets cs = CharacterSets.Normal;
+            CharacterSets cs = CharacterSets.Latin;
 
             if (cbArabic.Checked) cs |= CharacterSets.Arabic;
             if (cbCyrillic.Checked) cs |= CharacterSets.Cyrillic;
             if (cbGreek.Checked) cs |= CharacterSets.Greek;
-            if (cbSymbols.Checked) cs |= CharacterSets.Symbol;
+            if (cbSymbols.Checked) cs |= CharacterSets.Symbols;
             if (cbFarEast.Checked)
             {
-                cs |= CharacterSets.Hebrew;
-                cs |= CharacterSets.EastEuropeExtA;
-                cs |= CharacterSets.FarEast;
+                cs |= CharacterSets.SpecialLanguages1;
+                cs |= CharacterSets.Extended;
+                cs |= CharacterSets.SpecialLanguages2;
             }
 
             cfg.Culture.CharacterSets = cs;

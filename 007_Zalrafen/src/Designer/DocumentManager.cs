@@ -220,7 +220,7 @@ namespace Zalrafen.Designer
                 }
                 // The scene pass runs only after every editor has closed. Scenes that had editors
                 // were already handled there.
-                ISceneHandle[] allScenes = SceneUserBase.GetAllScenes(SceneUserType.All, true);
+                ISceneHandle[] allScenes = SceneUserBase.GetAllScenes(SceneUserType.Any, true);
                 for (int j = 0; j < allScenes.Length; j++)
                 {
                     if (!allScenes[j].IsInternalScene && allScenes[j].SceneValid && queryUser && !this.CanClose(allScenes[j]))

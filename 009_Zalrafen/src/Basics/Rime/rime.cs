@@ -1210,6 +1210,7 @@ namespace Zalrafen.Kernel
       Toast = Normal,
       ToastError = Normal,
       NotSet = Never,
+      Popup = Always,
     }
 
     /// <summary>

@@ -61,6 +61,8 @@ namespace Zalrafen.Kernel.Sys
 
         bool IsLayoutScene { get; }
         bool IsInternalScene { get; }
+        /// <summary>True for a runtime scene (*.vrs), which is played and not edited.</summary>
+        bool IsRuntimeScene { get; }
 
         /// <summary>
         /// Nullable, so "no pipe" stays apart from pipe index 0.

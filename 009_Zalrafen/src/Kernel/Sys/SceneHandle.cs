@@ -411,6 +411,11 @@ namespace Zalrafen.Kernel.Sys
       set { this.isInternalScene = value; }
     }
 
+    public bool IsRuntimeScene
+    {
+      get { return this.uri != null && string.Equals(System.IO.Path.GetExtension(this.uri.OriginalString), ".vrs", StringComparison.OrdinalIgnoreCase); }
+    }
+
     bool pipeIndexValid;
     int? pipeIndex;
     /// <summary>
