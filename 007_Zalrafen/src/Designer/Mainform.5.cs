@@ -891,7 +891,7 @@ namespace Zalrafen.Designer
             return Global.Renderer == null ? null : (object)Global.Renderer.CurrentRenderPointLayer as Zalrafen.Kernel.Layers.Layer3DRoot;
         }
 
-        Zalrafen.Kernel.CModel.VLinkable IGlobalBridge.RenderPoint { get { return Global.Renderer == null ? null : (object)Global.Renderer.CurrentRenderPoint as Zalrafen.Kernel.CModel.VLinkable; } }
+        Zalrafen.Kernel.CModel.VLinkable IGlobalBridge.RenderPoint { get { return Zalrafen.Kernel.Sys.VModule.DesignerActiveModule == null ? null : Zalrafen.Kernel.Sys.VModule.DesignerActiveModule.RenderPoint; } }
 
         Zalrafen.Kernel.Layers.BaseLayer IGlobalBridge.RenderPointLayer { get { return Global.Renderer == null ? null : (object)Global.Renderer.CurrentRenderPointLayer as Zalrafen.Kernel.Layers.BaseLayer; } }
 

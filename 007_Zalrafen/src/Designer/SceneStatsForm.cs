@@ -203,7 +203,7 @@ namespace Zalrafen.Designer {
                     Zalrafen.Kernel.Gfx.ResourceCategories rescat = res.ResourceInformation.Category;
                     // Only the category bits are kept, so resources whose other flag bits differ
                     // still fall into one category group.
-                    rescat = rescat & Zalrafen.Kernel.Gfx.ResourceCategories.MASK_CategoryMask;
+                    rescat = rescat & Zalrafen.Kernel.Gfx.ResourceCategories.MaskCategories;
 
                     Syncfusion.Windows.Forms.Tools.TreeNodeAdv catNode = null;
                     Zalrafen.Kernel.Gfx.ResourceMemoryLoad load = Zalrafen.Kernel.Gfx.ResourceMemoryLoad.None;
