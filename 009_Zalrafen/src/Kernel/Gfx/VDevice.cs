@@ -293,6 +293,18 @@ namespace Zalrafen.Kernel.Gfx
 		/// </summary>
 		public AtalaImage SnapshotAI(int? pipeIndex = null)
 		{
+			int width, height;
+			byte[] pixels = SnapshotPixels(out width, out height, pipeIndex);
+			unsafe
+			{
+				fixed (byte* p = pixels)
+					return new AtalaImage((IntPtr)p, width, height, Atalasoft.Imaging.PixelFormat.Pixel32bppBgra);
+			}
+		}
+
+		/// <summary>The pixels of the last frame (see <see cref="SnapshotAI"/>): rows of 32-bit BGRA, top to bottom.</summary>
+		public byte[] SnapshotPixels(out int width, out int height, int? pipeIndex = null)
+		{
 			VTexture source = null;
 			MachineManagerInternal mm = MachineManager.LocalInternal;
 			if (mm != null && mm.PipeCount > 0)
@@ -302,15 +314,15 @@ namespace Zalrafen.Kernel.Gfx
 			}
 			if (source == null || !source.IsValid) source = GetRootBackBuffer();
 
-			byte[] pixels = new byte[source.SizeX * source.SizeY * 4];
+			width = source.SizeX;
+			height = source.SizeY;
+			byte[] pixels = new byte[width * height * 4];
 			unsafe
 			{
 				fixed (byte* p = pixels)
-				{
-					EngineApi.ReadTextureUnorm8(source.Handle, (IntPtr)p, source.SizeX * 4, source.SizeX, source.SizeY);
-					return new AtalaImage((IntPtr)p, source.SizeX, source.SizeY, Atalasoft.Imaging.PixelFormat.Pixel32bppBgra);
-				}
+					EngineApi.ReadTextureUnorm8(source.Handle, (IntPtr)p, width * 4, width, height);
 			}
+			return pixels;
 		}
 
 		#endregion

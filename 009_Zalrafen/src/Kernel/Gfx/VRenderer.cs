@@ -275,6 +275,19 @@ namespace Zalrafen.Kernel.Gfx
 		/// <summary>The device configuration of the last initialization that succeeded; null before one did.</summary>
 		public DevCfg LastInitializedDevCfg { get; private set; }
 
+		/// <summary>A copy of the last frame in a system-memory surface (A8R8G8B8); null without a device.</summary>
+		public SlimDX.Direct3D9.Surface Snapshot()
+		{
+			if (device == null) return null;
+			int width, height;
+			byte[] pixels = device.SnapshotPixels(out width, out height);
+			var surface = SlimDX.Direct3D9.Surface.CreateOffscreenPlain(device.Device, width, height, SlimDX.Direct3D9.Format.A8R8G8B8, SlimDX.Direct3D9.Pool.SystemMemory);
+			SlimDX.DataRectangle rect = surface.LockRectangle(SlimDX.Direct3D9.LockFlags.None);
+			rect.Data.WriteRange(pixels);
+			surface.UnlockRectangle();
+			return surface;
+		}
+
 		/// <summary>How the statistics are shown (full each frame, full each second, minimal, off).</summary>
 		public StatisticsDisplayMode StatisticsMode { get; set; }
 
