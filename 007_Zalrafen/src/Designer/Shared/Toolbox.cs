@@ -320,15 +320,15 @@ namespace Zalrafen.Designer.Shared
             if (null == parent) throw new ArgumentNullException("Parent");
             Zalrafen.ImageProc.SetTexture tex = new Zalrafen.ImageProc.SetTexture(site, name);
             parent.Components.Add(tex);
-            Zalrafen.ImageProc.ImageToTexture conv = new Zalrafen.ImageProc.ImageToTexture(site, null);
+            Zalrafen.ImageProc.AdvImageToTexture conv = new Zalrafen.ImageProc.AdvImageToTexture(site, null);
             parent.Components.Add(conv);
             imgLoader = new Zalrafen.ImageProc.ImageLoader(site, null);
             parent.Components.Add(imgLoader);
 
             // Bindings are made only after all three components are in the parent, so each bound
-            // end is already part of the container.
+            // end is already part of the container. The converter loads the loader's file itself.
             VBinding.BindProperty(conv, "Texture", tex, "Texture");
-            VBinding.BindProperty(imgLoader, "Image", conv, "ImageSource");
+            VBinding.BindProperty(imgLoader, "File", conv, "File");
 
             return tex;
         }
