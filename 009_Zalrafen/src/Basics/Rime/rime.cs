@@ -1200,6 +1200,11 @@ namespace Zalrafen.Kernel
       Dialog = Always,
       _Critical = Always,
       OnceSession = Once,
+      // The names the Designer's property, stage and binding editors use.
+      Log = Never,
+      Balloon = Normal,
+      Tabbed = Normal,
+      REPORT = Always,
     }
 
     /// <summary>
