@@ -494,9 +494,9 @@ namespace Zalrafen.Designer
 
 		private void VDesigner_EditorService(object sender, EditorServiceType type, object obj)
 		{
-			if (type == EditorServiceType.Invalidate)
+			if (type == EditorServiceType.Repaint)
 				this.Invalidate();
-			// Refresh rebuilds the tree from the current selection; Invalidate only repaints.
+			// Refresh rebuilds the tree from the current selection; Repaint only repaints.
 			if (type == EditorServiceType.Refresh)
 				SetSelectedObjects(selectedObjects, favoredOnly);
 		}

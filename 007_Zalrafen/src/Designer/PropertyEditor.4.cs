@@ -1329,8 +1329,7 @@ namespace Zalrafen.Designer
 			{	
 				switch (pt.ExposedState)
 				{
-					case ExposedState.Expose:
-					case ExposedState.ExposeIndexed:
+					case ExposedState.Exposed:
 						if (!justTest)
 							pt.VPD.VProperty.Unexpose(true);
 						return true;

@@ -505,9 +505,9 @@ namespace Zalrafen.Designer
                     }
 
                     ExposedState s = this.methods[0] != null ?
-                        (this.methods[0].IsExposedInterface ? ExposedState.ExposedAsInterface :
-                            (this.methods[0].IsExposed ? ExposedState.Exposed : this.methods[0].IsExternal ? ExposedState.External : ExposedState.NotExposed))
-                        : ExposedState.NotExposed;
+                        (this.methods[0].IsExposedInterface ? ExposedState.ExposedInterface :
+                            (this.methods[0].IsExposed ? ExposedState.Exposed : this.methods[0].IsExternal ? ExposedState.Extern : ExposedState.None))
+                        : ExposedState.None;
 
                     if (Exposable)
                         PaintExposed(g, rPB, s, hot && TagExposed == propertyEditor.hotTag);

@@ -153,7 +153,7 @@ namespace Zalrafen.Designer
                     catch (Exception ex)
                     {
                         if (!ex.Data.Contains("INTERNAL"))
-                            VLog.Error(Tags.MAIN, "Couldn't open scene", ex, VPopup.Dlg);
+                            VLog.Error("MAIN", "Couldn't open scene", ex, VPopup.Dlg);
                     }
                 }
                 else if (this.Object is PortItem && ((PortItem)this.Object).port is VComponent)
@@ -172,7 +172,7 @@ namespace Zalrafen.Designer
                         catch (Exception ex)
                         {
                             if (!ex.Data.Contains("INTERNAL"))
-                                VLog.Error(Tags.MAIN, "Couldn't open scene", ex, VPopup.Dlg);
+                                VLog.Error("MAIN", "Couldn't open scene", ex, VPopup.Dlg);
                         }
                     }
                 }
@@ -236,10 +236,10 @@ namespace Zalrafen.Designer
                     if (itm.scene.Port != null && itm.scene.Port.Controllable == false)
                         flags |= SceneTreeFlags.Locked;
 
-                    if ((itm.usedBy & SceneUserType.Document) != 0)
+                    if ((itm.usedBy & SceneUserType.Designer) != 0)
                         flags |= SceneTreeFlags.Frame;
 
-                    if ((itm.usedBy & (SceneUserType.Local | SceneUserType.Remote)) != 0)
+                    if ((itm.usedBy & (SceneUserType.RemoteRoot | SceneUserType.RemoteScene)) != 0)
                         flags |= SceneTreeFlags.Remote;
 
                     if (!this.ForceInactive && itm.active)
@@ -602,7 +602,7 @@ namespace Zalrafen.Designer
         /// BeginInvoke. Tracking error and statistic events are skipped and never trigger a
         /// rebuild.
         /// </summary>
-        private void SceneManager_SceneEvent(SceneEventType eventType, ISceneHandle scene, ISceneUser user, object data)
+        private void SceneManager_SceneEvent(SceneEventType eventType, ISceneHandle scene, ISceneUser user, object data, object data2)
         {
             if (this.Created)
             {
@@ -611,16 +611,16 @@ namespace Zalrafen.Designer
 
                 if (this.InvokeRequired)
                 {
-                    BeginInvoke(new SceneEventHandler(this.SceneManager_SceneEvent_MainThread), new object[] { eventType, scene, user, data });
+                    BeginInvoke(new SceneEventHandler(this.SceneManager_SceneEvent_MainThread), new object[] { eventType, scene, user, data, data2 });
                 }
                 else
                 {
-                    this.SceneManager_SceneEvent_MainThread(eventType, scene, user, data);
+                    this.SceneManager_SceneEvent_MainThread(eventType, scene, user, data, data2);
                 }
             }
         }
 
-        private void SceneManager_SceneEvent_MainThread(SceneEventType eventType, ISceneHandle scene, ISceneUser user, object data)
+        private void SceneManager_SceneEvent_MainThread(SceneEventType eventType, ISceneHandle scene, ISceneUser user, object data, object data2)
         {
             if (this.Created)
             {
@@ -1335,7 +1335,7 @@ namespace Zalrafen.Designer
                                 }
                                 catch (Exception ex)
                                 {
-                                    VLog.Error(Tags.MAIN, "Couldn't assign to port", ex, VPopup.Dlg);
+                                    VLog.Error("MAIN", "Couldn't assign to port", ex, VPopup.Dlg);
                                 }
                             }
                             else
@@ -1652,7 +1652,7 @@ namespace Zalrafen.Designer
                     }
 
                     // Generate Items and InstanceID table
-                    foreach (ISceneHandle scene in SceneUserBase.GetAllScenes())
+                    foreach (ISceneHandle scene in SceneUserBase.GetAllScenes(SceneUserType.Any))
                     {
                         SceneItem itm;
                         if (!this.allScenes.TryGetValue(scene, out itm))

@@ -1205,6 +1205,9 @@ namespace Zalrafen.Kernel
       Balloon = Normal,
       Tabbed = Normal,
       REPORT = Always,
+      ShowAlways = Always,
+      Dlg = Always,
+      None = Never,
     }
 
     /// <summary>

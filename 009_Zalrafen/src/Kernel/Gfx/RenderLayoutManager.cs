@@ -461,6 +461,8 @@ namespace Zalrafen.Kernel.Gfx
                 LayoutIndexChanged(this, EventArgs.Empty);
         }
 
+        public ISceneHandle GetCurrentLayoutScene() { return GetCurrentLayoutScene(0); }
+
         public ISceneHandle GetCurrentLayoutScene(int channelIndex)
         {
             lock (this)

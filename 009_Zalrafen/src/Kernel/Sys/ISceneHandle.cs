@@ -61,6 +61,7 @@ namespace Zalrafen.Kernel.Sys
 
         bool IsLayoutScene { get; }
         bool IsInternalScene { get; }
+        bool IsRuntimeScene { get; }
 
         /// <summary>
         /// Nullable, so "no pipe" stays apart from pipe index 0.

@@ -411,6 +411,11 @@ namespace Zalrafen.Kernel.Sys
       set { this.isInternalScene = value; }
     }
 
+    /// <summary>
+    /// A scene made at run time (e.g. by the Director), which the Designer neither saves nor opens for editing.
+    /// </summary>
+    public bool IsRuntimeScene { get; set; }
+
     bool pipeIndexValid;
     int? pipeIndex;
     /// <summary>
