@@ -185,7 +185,7 @@ namespace Zalrafen.Designer {
 
 										switch (mode) {
 											case SplineInterpolationMode.Nil:
-											case SplineInterpolationMode.Step: {
+											case SplineInterpolationMode.Const: {
 																				   if (NonYValue) {
 																					   bool hasVisualValue = prevDT!=null && prevDT.kf.HasVisualValue;
 																					   g.SmoothingMode = SmoothingMode.Default;
@@ -212,7 +212,7 @@ namespace Zalrafen.Designer {
 																					   g.SmoothingMode = SmoothingMode.AntiAlias;
 
 																				 
-																				   } else if (mode==SplineInterpolationMode.Step) {
+																				   } else if (mode==SplineInterpolationMode.Const) {
 																					   g.DrawLine(thickPenGlued, p1.X, p1.Y, p2.X, p1.Y);
 																				   } else {
 																					   g.DrawLine(selPen, p1.X, p1.Y, p2.X, p1.Y);
@@ -224,7 +224,7 @@ namespace Zalrafen.Designer {
 												g.DrawLine(selPen, p1, p2);
 												break;
 
-											case SplineInterpolationMode.Cubic:
+											case SplineInterpolationMode.Bezier:
 												Point pr = prevDT.RightPos;
 												Point pl = curDT.LeftPos;
 
@@ -244,7 +244,7 @@ namespace Zalrafen.Designer {
 								prevDT = curDT;
 								// These must be updated after painting the current frame, so the
 								// next frame sees this one's interpolation as "previous".
-								prevBezier = kfSpline!=null && kfSpline.Interpolation == SplineInterpolationMode.Cubic;
+								prevBezier = kfSpline!=null && kfSpline.Interpolation == SplineInterpolationMode.Bezier;
 								prevKF = kfSpline;
 								colorCount++;						
 							}
@@ -373,7 +373,7 @@ namespace Zalrafen.Designer {
 						// The right handle exists only for cubic frames on value channels that
 						// have not set NoOutTangent. The handle stays hidden unless the channel is
 						// selected, but its position is still computed.
-						if (!isNonYValue && kf.Interpolation == SplineInterpolationMode.Cubic && (kf.Flags & KeyFrameFlags.NoOutTangent)==0) {
+						if (!isNonYValue && kf.Interpolation == SplineInterpolationMode.Bezier && (kf.Flags & KeyFrameFlags.NoOutTangent)==0) {
 							kfDT.HasRight = selectedChannel;
 							// HandleLeft and HandleRight are offsets from the keyframe, so the
 							// frame's position and value are added before converting to pixels.

@@ -186,9 +186,9 @@ namespace Zalrafen.Designer
 					if (sk != null && sk.Interpolation != SplineInterpolationMode.NoValue)
 					{
 						SplineInterpolationMode sim = sk.Interpolation;
-						if (sim == SplineInterpolationMode.Hermite) sim = SplineInterpolationMode.Linear;
-						else if (sim == SplineInterpolationMode.Linear) sim = SplineInterpolationMode.None;
-						else if (sim == SplineInterpolationMode.None) sim = SplineInterpolationMode.Hermite;
+						if (sim == SplineInterpolationMode.Bezier) sim = SplineInterpolationMode.Linear;
+						else if (sim == SplineInterpolationMode.Linear) sim = SplineInterpolationMode.Const;
+						else if (sim == SplineInterpolationMode.Const) sim = SplineInterpolationMode.Bezier;
 						else return;
 
 						for (int j = 0; j < objs.Length; ++j)

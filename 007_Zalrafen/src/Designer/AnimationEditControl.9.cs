@@ -84,7 +84,7 @@ namespace Zalrafen.Designer
 							int idx = kfc.FindIndex(this.edit.timeLine, out rel);
 							// Binds only when a keyframe sits exactly at the timeline position. A
 							// keyframe before or after the cursor leaves the editor unbound.
-							if (idx >= 0 && rel == KeyFrameIndexRelation.On)
+							if (idx >= 0 && rel == KeyFrameIndexRelation.Exact)
 							{
 								this.boundToKeyFrame = kfc[idx];
 								this._value = this.boundToKeyFrame.GetValue();
@@ -347,7 +347,7 @@ namespace Zalrafen.Designer
 						{
 							KeyFrameIndexRelation rel;
 							int idx = kfc.FindIndex(this.edit.timeLine, out rel);
-							if (idx >= 0 && rel == KeyFrameIndexRelation.On)
+							if (idx >= 0 && rel == KeyFrameIndexRelation.Exact)
 							{
 								this.boundToKeyFrame = kfc[idx];
 								this._value = this.boundToKeyFrame.GetValue();
@@ -510,7 +510,7 @@ namespace Zalrafen.Designer
 										}
 										break;
 
-									case KeyFrameIndexRelation.On:
+									case KeyFrameIndexRelation.Exact:
 
 										this.boundToKeyFrame = kfc[idx];
 										this._value = this.boundToKeyFrame.GetValue();
@@ -655,7 +655,7 @@ namespace Zalrafen.Designer
 						{
 							KeyFrameIndexRelation rel;
 							int idx = kfc.FindIndex(this.edit.timeLine, out rel);
-							if (idx >= 0 && rel == KeyFrameIndexRelation.On)
+							if (idx >= 0 && rel == KeyFrameIndexRelation.Exact)
 							{
 								this.boundToKeyFrame = kfc[idx];
 								this._value = this.boundToKeyFrame.GetValue();

@@ -2338,7 +2338,7 @@ namespace Zalrafen.Designer
 								}
 								else
 								{
-									mode = SplineHandleMode.Free;
+									mode = SplineHandleMode.None;
 								}
 							}
 						}
@@ -2353,10 +2353,10 @@ namespace Zalrafen.Designer
                 this.tsKfResetHandles.Enabled = true;
                 
 
-				this.tsKfDirection.Checked = (mode == SplineHandleMode.DirectionLocked);
-				this.tsKfFull.Checked = (mode == SplineHandleMode.FullyLocked);
-				this.tsKfNone.Checked = (mode == SplineHandleMode.Free);
-				this.tsKfPosition.Checked = (mode == SplineHandleMode.Mirrored);
+				this.tsKfDirection.Checked = (mode == SplineHandleMode.Direction);
+				this.tsKfFull.Checked = (mode == SplineHandleMode.Full);
+				this.tsKfNone.Checked = (mode == SplineHandleMode.None);
+				this.tsKfPosition.Checked = (mode == SplineHandleMode.Position);
 
                 if (spline)
                 {
@@ -2912,12 +2912,12 @@ namespace Zalrafen.Designer
 
 		private void tsKfCoupling_Click(object sender, System.EventArgs e)
 		{
-			SplineHandleMode mode = SplineHandleMode.Free;
+			SplineHandleMode mode = SplineHandleMode.None;
 
-			if (sender == this.cmdCouplingDirection)	mode = SplineHandleMode.DirectionLocked;
-			else if (sender == this.cmdCouplingFree)	mode = SplineHandleMode.Free;
-			else if (sender == this.cmdCouplingFullyLocked)	mode = SplineHandleMode.FullyLocked;
-			else if (sender == this.cmdCouplingMirrored)	mode = SplineHandleMode.Mirrored;			
+			if (sender == this.cmdCouplingDirection)	mode = SplineHandleMode.Direction;
+			else if (sender == this.cmdCouplingFree)	mode = SplineHandleMode.None;
+			else if (sender == this.cmdCouplingFullyLocked)	mode = SplineHandleMode.Full;
+			else if (sender == this.cmdCouplingMirrored)	mode = SplineHandleMode.Position;			
 
 			object[] o = this.animEdit.Selection;
 			
