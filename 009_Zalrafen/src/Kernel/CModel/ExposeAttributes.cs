@@ -31,6 +31,8 @@ namespace Zalrafen.Kernel.CModel
 		public object Max;
 		public object Step;
 		public MinMaxDisplayMode Display;
+		/// <summary>Shows the value as a percentage (PercentageAttribute).</summary>
+		public bool Percentage;
 
 		/// <summary>Whether any attribute is set.</summary>
 		public bool Use
@@ -83,11 +85,12 @@ namespace Zalrafen.Kernel.CModel
 				if (Display != MinMaxDisplayMode.Unset) mm.DisplayMode = Display;
 				yield return mm;
 			}
+			if (Percentage) yield return new PercentageAttribute();
 		}
 
 		void IVSerializable.Serialize(ISerializer serializer, StreamingContext context)
 		{
-			serializer.WriteVersion(1);
+			serializer.WriteVersion(2);
 			serializer.Write(Use_Name); serializer.Write(Name);
 			serializer.Write(Use_Category); serializer.Write(Category);
 			serializer.Write(Use_Description); serializer.Write(Description);
@@ -95,11 +98,12 @@ namespace Zalrafen.Kernel.CModel
 			serializer.Write(Use_Default); serializer.Write(Default == NO_VALUE ? null : Default);
 			serializer.Write(Use_Edit); serializer.Write(Min); serializer.Write(Max); serializer.Write(Step);
 			serializer.Write((int)Display);
+			serializer.Write(Percentage);
 		}
 
 		void IVSerializable.Deserialize(IDeserializer deserializer, StreamingContext context)
 		{
-			deserializer.ReadVersion(1);
+			byte version = deserializer.ReadVersion(2);
 			Use_Name = deserializer.ReadBoolean(); Name = deserializer.ReadString();
 			Use_Category = deserializer.ReadBoolean(); Category = deserializer.ReadString();
 			Use_Description = deserializer.ReadBoolean(); Description = deserializer.ReadString();
@@ -107,6 +111,7 @@ namespace Zalrafen.Kernel.CModel
 			Use_Default = deserializer.ReadBoolean(); Default = deserializer.ReadObject();
 			Use_Edit = deserializer.ReadBoolean(); Min = deserializer.ReadObject(); Max = deserializer.ReadObject(); Step = deserializer.ReadObject();
 			Display = (MinMaxDisplayMode)deserializer.ReadInt32();
+			Percentage = version >= 2 && deserializer.ReadBoolean();
 		}
 	}
 }
