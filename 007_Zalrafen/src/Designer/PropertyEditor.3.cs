@@ -615,7 +615,7 @@ namespace Zalrafen.Designer
 					{
 						// When the interface context menu is shown, it takes over and no expose or
 						// dialog happens here.
-						if (propertyEditor.showContext(propertyEditor, contextSender, new IMember[] {VPD.VProperty}, "expose_to_interface"))
+						if (propertyEditor.OnShowContext?.Invoke(propertyEditor, contextSender, new IMember[] {VPD.VProperty}, "expose_to_interface") == true)
 						{
 							contextSender.ShowingContext();
 							return;

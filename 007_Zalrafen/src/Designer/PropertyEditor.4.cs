@@ -490,6 +490,7 @@ namespace Zalrafen.Designer
 					bj(this, null);
 			}
 
+			EventHandler bj;
 			public event EventHandler Changed
 			{
 				// Synchronized accessors lock on the instance so concurrent subscribe/unsubscribe

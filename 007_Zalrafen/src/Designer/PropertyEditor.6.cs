@@ -210,7 +210,7 @@ namespace Zalrafen.Designer
                         if (m.IsExternal)
                             return;
 
-                    if (allowInterfacePopup && propertyEditor.bf(propertyEditor, this, new IMember[] { methods[0] }, "expose_to_interface"))
+                    if (allowInterfacePopup && propertyEditor.OnShowContext?.Invoke(propertyEditor, this, new IMember[] { methods[0] }, "expose_to_interface") == true)
                     {
                         ShowingContext();
                         return;

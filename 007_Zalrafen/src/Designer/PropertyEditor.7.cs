@@ -115,7 +115,7 @@ namespace Zalrafen.Designer
 
                     // Ask for Proxy event instead
                     if (allowInterfacePopup)
-                        if (propertyEditor.ShowContextHandler(propertyEditor, this, new IMember[] { events[0] }, "expose_to_interface"))
+                        if (propertyEditor.OnShowContext?.Invoke(propertyEditor, this, new IMember[] { events[0] }, "expose_to_interface") == true)
                         {
                             // The context handler took over, so the pending click is cleared and
                             // the mouse-up does not expose a second time.
