@@ -494,9 +494,9 @@ namespace Zalrafen.Designer
 
 		private void VDesigner_EditorService(object sender, EditorServiceType type, object obj)
 		{
-			if (type == EditorServiceType.Invalidate)
+			if (type == EditorServiceType.Repaint)
 				this.Invalidate();
-			// Refresh rebuilds the tree from the current selection; Invalidate only repaints.
+			// Refresh rebuilds the tree from the current selection; Repaint only repaints.
 			if (type == EditorServiceType.Refresh)
 				SetSelectedObjects(selectedObjects, favoredOnly);
 		}
@@ -615,7 +615,7 @@ namespace Zalrafen.Designer
 					{
 						// When the interface context menu is shown, it takes over and no expose or
 						// dialog happens here.
-						if (propertyEditor.showContext(propertyEditor, contextSender, new IMember[] {VPD.VProperty}, "expose_to_interface"))
+						if (propertyEditor.OnShowContext?.Invoke(propertyEditor, contextSender, new IMember[] {VPD.VProperty}, "expose_to_interface") == true)
 						{
 							contextSender.ShowingContext();
 							return;

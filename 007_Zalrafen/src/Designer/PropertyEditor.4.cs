@@ -490,6 +490,7 @@ namespace Zalrafen.Designer
 					bj(this, null);
 			}
 
+			EventHandler bj;
 			public event EventHandler Changed
 			{
 				// Synchronized accessors lock on the instance so concurrent subscribe/unsubscribe
@@ -1329,8 +1330,7 @@ namespace Zalrafen.Designer
 			{	
 				switch (pt.ExposedState)
 				{
-					case ExposedState.Expose:
-					case ExposedState.ExposeIndexed:
+					case ExposedState.Exposed:
 						if (!justTest)
 							pt.VPD.VProperty.Unexpose(true);
 						return true;

@@ -210,7 +210,7 @@ namespace Zalrafen.Designer
                         if (m.IsExternal)
                             return;
 
-                    if (allowInterfacePopup && propertyEditor.bf(propertyEditor, this, new IMember[] { methods[0] }, "expose_to_interface"))
+                    if (allowInterfacePopup && propertyEditor.OnShowContext?.Invoke(propertyEditor, this, new IMember[] { methods[0] }, "expose_to_interface") == true)
                     {
                         ShowingContext();
                         return;
@@ -505,9 +505,9 @@ namespace Zalrafen.Designer
                     }
 
                     ExposedState s = this.methods[0] != null ?
-                        (this.methods[0].IsExposedInterface ? ExposedState.ExposedAsInterface :
-                            (this.methods[0].IsExposed ? ExposedState.Exposed : this.methods[0].IsExternal ? ExposedState.External : ExposedState.NotExposed))
-                        : ExposedState.NotExposed;
+                        (this.methods[0].IsExposedInterface ? ExposedState.ExposedInterface :
+                            (this.methods[0].IsExposed ? ExposedState.Exposed : this.methods[0].IsExternal ? ExposedState.Extern : ExposedState.None))
+                        : ExposedState.None;
 
                     if (Exposable)
                         PaintExposed(g, rPB, s, hot && TagExposed == propertyEditor.hotTag);

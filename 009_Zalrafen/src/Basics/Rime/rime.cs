@@ -1211,6 +1211,14 @@ namespace Zalrafen.Kernel
       ToastError = Normal,
       NotSet = Never,
       Popup = Always,
+      // The names the Designer's property, stage and binding editors use.
+      Log = Never,
+      Balloon = Normal,
+      Tabbed = Normal,
+      REPORT = Always,
+      ShowAlways = Always,
+      Dlg = Always,
+      None = Never,
     }
 
     /// <summary>
