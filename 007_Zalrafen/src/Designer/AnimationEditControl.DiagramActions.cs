@@ -13,17 +13,13 @@ namespace Zalrafen.Designer
 			return Rectangle.FromLTRB(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y));
 		}
 
-		/// <summary>
-		/// Shift and left drag in the diagram: on release the keyframes inside the box become the
-		/// selection. The box is in control coordinates, the keyframes' rectangles relative to the
-		/// diagram (and, in the time view, to the tree position).
-		/// </summary>
-		private class SelectionBoxAction : AnimationEditControl.Action
+		/// <summary>A drag that spans a box from where it started to the mouse.</summary>
+		private abstract class BoxAction : AnimationEditControl.Action
 		{
 			readonly Point start;
 			public Rectangle selectionBox;
 
-			public SelectionBoxAction(AnimationEditControl edit, MouseEventArgs e)
+			protected BoxAction(AnimationEditControl edit, MouseEventArgs e)
 				: base(edit)
 			{
 				this.start = e.Location;
@@ -35,6 +31,16 @@ namespace Zalrafen.Designer
 				selectionBox = BoxOf(start, e.Location);
 				edit.Invalidate();
 			}
+		}
+
+		/// <summary>
+		/// Shift and left drag in the diagram: on release the keyframes inside the box become the
+		/// selection. The box is in control coordinates, the keyframes' rectangles relative to the
+		/// diagram (and, in the time view, to the tree position).
+		/// </summary>
+		private class SelectionBoxAction : BoxAction
+		{
+			public SelectionBoxAction(AnimationEditControl edit, MouseEventArgs e) : base(edit, e) { }
 
 			public override void OnMouseUp(MouseEventArgs e)
 			{
@@ -60,23 +66,9 @@ namespace Zalrafen.Designer
 		/// Control and middle drag in the diagram: on release the view shows the box's time span,
 		/// and in the diagram view also its value span. Boxes of two pixels or less change nothing.
 		/// </summary>
-		private class ZoomBoxAction : AnimationEditControl.Action
+		private class ZoomBoxAction : BoxAction
 		{
-			readonly Point start;
-			public Rectangle selectionBox;
-
-			public ZoomBoxAction(AnimationEditControl edit, MouseEventArgs e)
-				: base(edit)
-			{
-				this.start = e.Location;
-				this.selectionBox = new Rectangle(e.Location, Size.Empty);
-			}
-
-			public override void OnMouseMove(MouseEventArgs e)
-			{
-				selectionBox = BoxOf(start, e.Location);
-				edit.Invalidate();
-			}
+			public ZoomBoxAction(AnimationEditControl edit, MouseEventArgs e) : base(edit, e) { }
 
 			public override void OnMouseUp(MouseEventArgs e)
 			{
