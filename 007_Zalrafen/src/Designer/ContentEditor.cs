@@ -3309,7 +3309,7 @@ namespace Zalrafen.Designer
 					}
 				}
 
-				canPasteNow = System.Windows.Forms.Clipboard.GetDataObject().GetDataPresent(VAdvancedSelection.VENTUZCOMPONENTSBIN);
+				canPasteNow = System.Windows.Forms.Clipboard.GetDataObject().GetDataPresent(VAdvancedSelection.ZALRAFENCOMPONENTSBIN);
 			}
 			else
 			{
@@ -3383,7 +3383,7 @@ namespace Zalrafen.Designer
 				{
 					DataObject o = new DataObject();
 					o.SetData(sel);
-					o.SetData(VAdvancedSelection.VENTUZCOMPONENTSBIN, sel.Serialize());
+					o.SetData(VAdvancedSelection.ZALRAFENCOMPONENTSBIN, sel.Serialize());
 					
 					SelectionInfo si = HieraryEditor.GetSelectionInfo(sel);
 					si.ToDataObject(o);
@@ -3396,11 +3396,11 @@ namespace Zalrafen.Designer
 
 		void IEditMenuWindow.Paste()
 		{
-			if (System.Windows.Forms.Clipboard.GetDataObject().GetDataPresent(VAdvancedSelection.VENTUZCOMPONENTSBIN))
+			if (System.Windows.Forms.Clipboard.GetDataObject().GetDataPresent(VAdvancedSelection.ZALRAFENCOMPONENTSBIN))
 			{
 				try
 				{
-					byte[] d = (byte[])System.Windows.Forms.Clipboard.GetDataObject().GetData(VAdvancedSelection.VENTUZCOMPONENTSBIN);
+					byte[] d = (byte[])System.Windows.Forms.Clipboard.GetDataObject().GetData(VAdvancedSelection.ZALRAFENCOMPONENTSBIN);
 					// Pasted nodes go into the shown container. Family bookkeeping is then tidied
 					// and the graph rebuilt.
 					VAdvancedSelection.Deserialize(d, container);

@@ -739,7 +739,7 @@ namespace Zalrafen.Designer
       try
       {
         // Check for Paste from Child to Parent Container
-        if (System.Windows.Forms.Clipboard.ContainsData(VAdvancedSelection.VENTUZCOMPONENTSBIN))
+        if (System.Windows.Forms.Clipboard.ContainsData(VAdvancedSelection.ZALRAFENCOMPONENTSBIN))
         {
           // Only do test?
           if (justTest)
@@ -758,7 +758,7 @@ namespace Zalrafen.Designer
             return false;
           }
 
-          IVComponent[] comps = VAdvancedSelection.Deserialize((byte[])System.Windows.Forms.Clipboard.GetData(VAdvancedSelection.VENTUZCOMPONENTSBIN));
+          IVComponent[] comps = VAdvancedSelection.Deserialize((byte[])System.Windows.Forms.Clipboard.GetData(VAdvancedSelection.ZALRAFENCOMPONENTSBIN));
           
           // Just only do that with exactly one container (the root container we're active on)
           if (comps == null || comps.Length != 1)

@@ -1514,7 +1514,7 @@ namespace Zalrafen.Repository
 				Page	page	=	tabs.SelectedPage as Page;
 
 				if (page != null && Clipboard.GetDataObject().GetDataPresent(typeof(VAdvancedSelection)))		return true;
-				if (page != null && Clipboard.GetDataObject().GetDataPresent(VAdvancedSelection.VENTUZCOMPONENTSBIN)) return true;
+				if (page != null && Clipboard.GetDataObject().GetDataPresent(VAdvancedSelection.ZALRAFENCOMPONENTSBIN)) return true;
 				if (page != null && Clipboard.GetDataObject().GetDataPresent(REPOSITORYITEMIDS))		return true;
 
 				return false;
@@ -1570,7 +1570,7 @@ namespace Zalrafen.Repository
 						VAdvancedSelection	selection;
 
 						selection				=	(VAdvancedSelection)	data.GetData(typeof(VAdvancedSelection));
-						byte[]				bin				=	(byte[])				data.GetData(VAdvancedSelection.VENTUZCOMPONENTSBIN);
+						byte[]				bin				=	(byte[])				data.GetData(VAdvancedSelection.ZALRAFENCOMPONENTSBIN);
 
 						SelectionInfo		selectionInfo	=	SelectionInfo.FromDataObject(data);
 

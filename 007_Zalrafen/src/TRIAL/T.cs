@@ -1,0 +1,1 @@
+namespace Zalrafen.Kernel.Sys { public class VMacro {} }
