@@ -784,7 +784,7 @@ namespace Zalrafen.Designer
             }
             catch (Exception x)
             { 
-                VLog.Error("AE", "Error Renaming State", x, VPopup.UIConfig);
+                VLog.Error("AE", "Error Renaming State", x, VPopup.DesignOnly);
             }
             Invalidate();
         }

@@ -42,7 +42,7 @@ namespace Zalrafen.Designer
 			}
 			catch (Exception ex)
 			{
-				VLog.Error("Animation", "Unable to create State", ex, VPopup.Report);
+				VLog.Error("Animation", "Unable to create State", ex, VPopup.REPORT);
 				// Rolls back the action begun by OnPerformingAction, so a partially added state is
 				// not left behind.
 				this.OnRevertAction();
@@ -63,7 +63,7 @@ namespace Zalrafen.Designer
 			}
 			catch (Exception ex)
 			{
-				VLog.Error("Animation", "Unable to create State Marker", ex, VPopup.Report);
+				VLog.Error("Animation", "Unable to create State Marker", ex, VPopup.REPORT);
 				this.OnRevertAction();
 			}
 		}
@@ -94,7 +94,7 @@ namespace Zalrafen.Designer
 			}
 			catch (Exception ex)
 			{
-				VLog.Error("Animation", "Unable to create State Marker", ex, VPopup.Report);
+				VLog.Error("Animation", "Unable to create State Marker", ex, VPopup.REPORT);
 				this.OnRevertAction();
 			}
 		}

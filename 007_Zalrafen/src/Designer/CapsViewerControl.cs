@@ -441,7 +441,7 @@ namespace Zalrafen.Designer
 				// Any failure before this point leaves the tree empty, because the root is added
 				// only at the end.
 				VLog.Error ("CapsViewer", "Could not initialize Caps Viewer!",
-					VPopup.FirstViewRef);
+					VPopup.Once);
 			}
 		}
 

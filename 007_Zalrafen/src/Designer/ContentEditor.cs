@@ -570,7 +570,7 @@ namespace Zalrafen.Designer
 							{
 								file = ImportFile.Import(Global.ProjectManager.CurrentProjectFile.UriManager, DataPool.Windows, file);
 								VLog.Info("CE", "You imported an Excel Workbook into your Project.\nMake sure, that you reopen the copy in excel for editing the workbook\nTo do so, select 'Open Excel Workbook' in the context menu of the ExcelWorksheet component",
-									VPopup.VDebugPopup);
+									VPopup.DesignOnly);
 							}
 
 							// An existing workbook node for the same file is reused, so several
@@ -691,7 +691,7 @@ namespace Zalrafen.Designer
 							}
 							catch (Exception ex)
 							{
-								VLog.Error("BIND", "Error inserting Component", ex, VPopup.VDebugPopup);
+								VLog.Error("BIND", "Error inserting Component", ex, VPopup.DesignOnly);
 							}
 						}
 					}
@@ -706,7 +706,7 @@ namespace Zalrafen.Designer
 						}
 						catch (Exception ex)
 						{
-							VLog.Error("CE", "Drag&Drop filling interface failed", ex, VPopup.VDebugPopup);
+							VLog.Error("CE", "Drag&Drop filling interface failed", ex, VPopup.DesignOnly);
 						}
 					}
 				}
@@ -812,7 +812,7 @@ namespace Zalrafen.Designer
 						}
 						catch (Exception ex)
 						{
-							VLog.Error("CE", "Drag&Drop Repository Item failed", ex, VPopup.VDebugPopup);
+							VLog.Error("CE", "Drag&Drop Repository Item failed", ex, VPopup.DesignOnly);
 						}
 					}
 				}
@@ -1433,7 +1433,7 @@ namespace Zalrafen.Designer
 						g.DrawLine(p, compRect.Left + 7, compRect.Bottom, compRect.Right - 7, compRect.Bottom);
 					}
 
-					if( dt.SelectionMode == Zalrafen.Kernel.CModel.SelectionMode.Editable)
+					if( dt.SelectionMode == Zalrafen.Kernel.CModel.SelectionMode.Direct)
 						PaintHelper.DrawShadow(g, compRect);
 				}
 				else
@@ -2307,7 +2307,7 @@ namespace Zalrafen.Designer
 						}
 							catch (Exception ex)
 						{
-							VLog.Error("ContentEditor", "Could not delete Bindings", ex, VPopup.Debug);
+							VLog.Error("ContentEditor", "Could not delete Bindings", ex, VPopup.DesignOnly);
 						}
 					}
 
@@ -3409,7 +3409,7 @@ namespace Zalrafen.Designer
 				}
 				catch (Exception ex)
 				{
-					VLog.Error("CE", "Paste failed", ex, VPopup.VDebugPopup);
+					VLog.Error("CE", "Paste failed", ex, VPopup.DesignOnly);
 				}
 			}
 		}

@@ -978,7 +978,7 @@ namespace Zalrafen.Designer
                 }
                 catch (Exception E)
                 {
-                    VLog.Error("Externalize", "Invalid Name", E, VPopup.OnlyOnce);
+                    VLog.Error("Externalize", "Invalid Name", E, VPopup.Once);
                     // ContinueEditing keeps the editor open on the rejected text so the user can
                     // correct it.
                     e.Cancel = true;
@@ -1009,7 +1009,7 @@ namespace Zalrafen.Designer
             }
             catch (Exception E)
             {
-                VLog.Error("Externalize", "Invalid Name", E, VPopup.OnlyOnce);
+                VLog.Error("Externalize", "Invalid Name", E, VPopup.Once);
             }
 
             // Rebuilding the list refreshes the red and bold marks of every item, since a rename
@@ -1138,7 +1138,7 @@ namespace Zalrafen.Designer
                     }
                     catch (Exception E)
                     {
-                        VLog.Error("Externalize", "unable to delete External", E, VPopup.OnlyOnce);
+                        VLog.Error("Externalize", "unable to delete External", E, VPopup.Once);
                     }
                 }
                 this.list.BeginUpdate();

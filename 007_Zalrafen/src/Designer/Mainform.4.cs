@@ -500,9 +500,9 @@ namespace Zalrafen.Designer
             {
                 this.cmdRendererShowBB.CheckState = this.cmdRendererShowBB.CheckState == CheckState.Checked ? CheckState.Unchecked : CheckState.Checked;
                 if (this.cmdRendererShowBB.CheckState == CheckState.Checked)
-                    Global.Renderer.RenderFlags |= VRenderFlags.DisplayBoundingBoxes;
+                    Global.Renderer.RenderFlags |= VRenderFlags.ShowBoundingBoxes;
                 else
-                    Global.Renderer.RenderFlags &= ~VRenderFlags.DisplayBoundingBoxes;
+                    Global.Renderer.RenderFlags &= ~VRenderFlags.ShowBoundingBoxes;
             }
             else if (sender == this.cmdRendererFullscreen)
             {
@@ -612,7 +612,7 @@ namespace Zalrafen.Designer
                     this.miRendererPlayoutAVI.ToolTipText = ONLY_PRO;
                 }
                 
-                this.cmdRendererShowBB.CheckState = (Global.Renderer.RenderFlags & VRenderFlags.DisplayBoundingBoxes) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                this.cmdRendererShowBB.CheckState = (Global.Renderer.RenderFlags & VRenderFlags.ShowBoundingBoxes) == 0 ? CheckState.Unchecked : CheckState.Checked;
                 this.cmdRendererStats.CheckState = (Global.Renderer.RenderFlags & VRenderFlags.DisplayPerf) == 0 ? CheckState.Unchecked : CheckState.Checked;
                 this.cmdRendererWireframe.CheckState = (Global.Renderer.RenderFlags & VRenderFlags.Wireframe) == 0 ? CheckState.Unchecked : CheckState.Checked;
                 this.cmdRendererFullscreen.CheckState = !Global.Renderer.Device.CreateParams.Fullscreen ? CheckState.Unchecked : CheckState.Checked;

@@ -239,7 +239,7 @@ namespace Zalrafen.Designer {
 
                 if (Global.Renderer != null && scene != null && scene.SceneHandle!= null) {
                     SceneUserType s = scene.SceneHandle.UsedBy;
-                    if((s & SceneUserType.BottomLayout) != 0)
+                    if((s & SceneUserType.Renderer) != 0)
                         tabbedDocument.TabImage = Properties.Resources.Layout;
                 }
             }
@@ -612,7 +612,7 @@ namespace Zalrafen.Designer {
                 }
 
             } catch(Exception ex) {
-                VLog.Error("SlideManager","Operation failed", ex, VPopup.Default);
+                VLog.Error("SlideManager","Operation failed", ex, VPopup.Normal);
             }
 
         }

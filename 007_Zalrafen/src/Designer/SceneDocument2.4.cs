@@ -288,7 +288,7 @@ namespace Zalrafen.Designer
 								selLink.Clear();
 								selLink.Add(linkable);
 
-								if (selLink.IsSelected(obj as VComponent) != SelectionMode.NotSelected)
+								if (selLink.IsSelected(obj as VComponent) != SelectionMode.None)
 								{
 									SetPage(linkable.Parent, false);
 									if (linkable.Links.Count > 0)
@@ -310,7 +310,7 @@ namespace Zalrafen.Designer
 									selLink.Clear();
 									selLink.Add(linkable);
 
-									if (selLink.IsSelected(obj as VComponent) != SelectionMode.NotSelected)
+									if (selLink.IsSelected(obj as VComponent) != SelectionMode.None)
 									{
 										SetPage(linkable.Parent, false);
 										if (linkable.Links.Count > 0)
@@ -366,7 +366,7 @@ namespace Zalrafen.Designer
                     currentSelection = new IVComponent[0];
                     currentSelectedLinks = new VLink[0];
                     if (VDesigner.ZalrafenDesigner.ActiveDocument == this)
-                        VDesigner.PropertyEditor.SetSelectedObjects(currentSelection);
+                        VDesigner.PropertyEditor.SetSelectedObjects(currentSelection, false);
 
 					UpdateComponentMenu();
                     VDesigner.ZalrafenDesigner.UpdateEditMenu(this);
@@ -425,7 +425,7 @@ namespace Zalrafen.Designer
                         currentSelection = new IVComponent[0];
                         currentSelectedLinks = new VLink[0];
                         if (VDesigner.ZalrafenDesigner.ActiveDocument == this)
-                            VDesigner.PropertyEditor.SetSelectedObjects(new object[] { s.Container });
+                            VDesigner.PropertyEditor.SetSelectedObjects(new object[] { s.Container }, false);
                     }
                     else
                     {
@@ -480,7 +480,7 @@ namespace Zalrafen.Designer
 					&& (so == null || so.Length == 0))
 				{
 					if (VDesigner.ZalrafenDesigner.ActiveDocument == this)
-						VDesigner.PropertyEditor.SetSelectedObjects(new object[] {contentEdit.Container});
+						VDesigner.PropertyEditor.SetSelectedObjects(new object[] {contentEdit.Container}, false);
 					currentSelection = new IVComponent[0];
 				}
 				else
@@ -509,7 +509,7 @@ namespace Zalrafen.Designer
 
 					if (VDesigner.ZalrafenDesigner.ActiveDocument == this)
 					{
-						VDesigner.PropertyEditor.SetSelectedObjects(so);
+						VDesigner.PropertyEditor.SetSelectedObjects(so, false);
 					}
 				}
 				UpdateComponentMenu();

@@ -385,7 +385,7 @@ namespace Zalrafen.Designer
         {
           // Errors from the file dialog or from loading the image are logged and shown in a popup,
           // and the icon is left unchanged.
-          VLog.Error("Scene", "Error changing Icon", ex, VPopup.ShowModal);
+          VLog.Error("Scene", "Error changing Icon", ex, VPopup.Always);
         }
       }
       else if (sender == cmdIconFromClipboard)
@@ -516,7 +516,7 @@ namespace Zalrafen.Designer
         }
         catch (Exception ex)
         {
-          VLog.Error("Externlize", "externalisation failed", ex, VPopup.ShowModal);
+          VLog.Error("Externlize", "externalisation failed", ex, VPopup.Always);
         }
       }
       else if (sender == cmdSealed)

@@ -479,14 +479,14 @@ namespace Zalrafen.Designer
 		{
 			switch (VDesigner.Config.Toolbox.FastToolboxMode)
 			{
-				case FastToolboxMode.OldPopup:
+				case FastToolboxMode.Alphabetical:
 					if (this.tbPopup == null)
 						this.tbPopup = new TBPopup();
 
 					this.tbPopup.DoPopup();
 					break;
 
-				case FastToolboxMode.SimplePopup:
+				case FastToolboxMode.Categorized:
 					Control con = VDesigner.ToolBox.PopupControl;
 
 					// The shared toolbox control is moved into this popup, so any previous child

@@ -574,7 +574,7 @@ namespace Zalrafen.Designer
 			}
 			catch (Exception e)
 			{
-				Zalrafen.Kernel.VLog.Error("PRJ", "Couldn't load Image", e, Zalrafen.Kernel.VPopup.ShowPopup);
+				Zalrafen.Kernel.VLog.Error("PRJ", "Couldn't load Image", e, Zalrafen.Kernel.VPopup.Popup);
 			}
 
 			return null;
@@ -584,7 +584,7 @@ namespace Zalrafen.Designer
 		{		
 			if (tbName.Text.Trim() == "")
 			{
-				Zalrafen.Kernel.VLog.Error("PROJ", "Invalid Project Name", Zalrafen.Kernel.VPopup.ShowPopup);
+				Zalrafen.Kernel.VLog.Error("PROJ", "Invalid Project Name", Zalrafen.Kernel.VPopup.Popup);
 				return;
 			}
 			FromGUI();

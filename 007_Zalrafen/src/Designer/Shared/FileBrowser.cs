@@ -217,6 +217,7 @@ namespace Zalrafen.Designer.Shared
                 return ZalrafenUri.FromPath(open);
 			}
 
+			fileSelection = FileSelectionType.CANCEL;
 			return null;
 		}
 

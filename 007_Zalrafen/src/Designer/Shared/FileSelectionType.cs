@@ -13,6 +13,11 @@ namespace Zalrafen.Designer.Shared
     /// <summary>
     /// Implicitly 1; Normal, as zero, is the default.
     /// </summary>
-    Reference
+    Reference,
+
+    /// <summary>
+    /// The dialog was cancelled; no Uri is returned.
+    /// </summary>
+    CANCEL
   }
 }

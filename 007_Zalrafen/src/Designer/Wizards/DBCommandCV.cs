@@ -53,7 +53,7 @@ namespace Zalrafen.Designer.Wizards
 						Zalrafen.Designer.ScriptEditor.ScriptEditorForm.ShowDialog(ZalrafenDesigner.MainForm, dbCommand);
 						// Runs after the modal editor closes so other editors refresh with the
 						// edited command.
-						ZalrafenDesigner.NotifyEditors(this, EditorServiceType.Refresh, dbCommand);
+						VDesigner.NotifyEditors(this, EditorServiceType.Refresh, dbCommand);
 						break;
 				}
 			}
@@ -61,7 +61,7 @@ namespace Zalrafen.Designer.Wizards
 			{
 				// Failures from the editor or the refresh are logged and shown as an alert instead
 				// of propagating to the viewer.
-				VLog.Error("DBCommand", "Operation failed", ex, VPopup.Alert);
+				VLog.Error("DBCommand", "Operation failed", ex, VPopup.Always);
 			}
 		}
 

@@ -716,6 +716,16 @@ namespace Zalrafen.Kernel.Sys
             }
         }
 
+        /// <summary>Tells the scene's nodes that format by culture (numbers, dates) that the culture changed.</summary>
+        public void NotifyCultureChanged()
+        {
+            foreach (IVComponent c in Components.ToArray())
+            {
+                INotifyCultureChanged n = c as INotifyCultureChanged;
+                if (n != null) n.NotifyCultureChanged();
+            }
+        }
+
         internal VComponent GetNodeByGUID(Guid guid)
         {
             // Components are scanned linearly, and the first whose ID matches wins.
