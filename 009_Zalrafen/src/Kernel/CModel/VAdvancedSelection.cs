@@ -38,8 +38,6 @@ namespace Zalrafen.Kernel.CModel
 	public class VAdvancedSelection
 	{
 		private readonly List<VLink> links = new List<VLink>();
-		/// <summary>Nodes added as themselves, not by a link (content nodes, unlinked linkables).</summary>
-		private readonly List<IVComponent> nodes = new List<IVComponent>();
 
 		public VAdvancedSelection() : this(SelectionType.None, uint.MaxValue) { }
 
@@ -53,68 +51,38 @@ namespace Zalrafen.Kernel.CModel
 		public uint MaxCount { get; }
 
 		public VLink[] Links { get { return links.ToArray(); } }
-		public int Length { get { return links.Count + nodes.Count; } }
+		public int Length { get { return links.Count; } }
 
 		/// <summary>The links to the selected nodes (the ones added, not those below them).</summary>
 		public VLink[] DirectLinks { get { return links.ToArray(); } }
 		public int DirectLinksCount { get { return links.Count; } }
 
-		/// <summary>The selected nodes (the ones added, not those below them): the links' targets, then the nodes added as themselves.</summary>
+		/// <summary>The selected nodes (the ones added, not those below them).</summary>
 		public IVComponent[] DirectSelection
 		{
 			get
 			{
-				var r = new IVComponent[links.Count + nodes.Count];
-				for (int i = 0; i < links.Count; i++)
+				var r = new IVComponent[links.Count];
+				for (int i = 0; i < r.Length; i++)
 					r[i] = links[i].Target;
-				nodes.CopyTo(r, links.Count);
 				return r;
 			}
 		}
-		public int DirectSelectionCount { get { return links.Count + nodes.Count; } }
-		public bool HasDirectSelection { get { return links.Count + nodes.Count > 0; } }
-
-		/// <summary>The selected linkables themselves, without the nodes below them.</summary>
-		public VLinkable[] LinkablesWithoutChildren
-		{
-			get
-			{
-				var r = new List<VLinkable>();
-				foreach (IVComponent c in DirectSelection)
-					if (c is VLinkable && !r.Contains((VLinkable)c)) r.Add((VLinkable)c);
-				return r.ToArray();
-			}
-		}
+		public int DirectSelectionCount { get { return links.Count; } }
+		public bool HasDirectSelection { get { return links.Count > 0; } }
 
 		/// <summary>The container the selected nodes lie in.</summary>
 		public IVContainer Container
 		{
-			get
-			{
-				if (links.Count > 0) return links[0].Target.Parent;
-				return nodes.Count > 0 ? nodes[0].Parent : null;
-			}
+			get { return links.Count > 0 ? links[0].Target.Parent : null; }
 		}
 
 		/// <summary>Adds the node that <paramref name="link"/> leads to; false when it is in already or the selection is full.</summary>
 		public bool Add(VLink link)
 		{
-			if (link == null || link.Target == null || links.Contains(link) || Length >= MaxCount) return false;
+			if (link == null || link.Target == null || links.Contains(link) || links.Count >= MaxCount) return false;
 			links.Add(link);
 			return true;
-		}
-
-		/// <summary>Adds a node as itself, for one that no link leads to or is selected without its link; false when it is in already or the selection is full.</summary>
-		public bool Add(IVComponent component)
-		{
-			if (component == null || nodes.Contains(component) || Length >= MaxCount) return false;
-			nodes.Add(component);
-			return true;
-		}
-
-		public bool Remove(IVComponent component)
-		{
-			return nodes.Remove(component);
 		}
 
 		public bool Remove(VLink link)
@@ -125,17 +93,17 @@ namespace Zalrafen.Kernel.CModel
 		public void Clear()
 		{
 			links.Clear();
-			nodes.Clear();
 		}
 
 		public SelectionMode IsSelected(IVComponent component)
 		{
 			if (component == null) return SelectionMode.None;
-			var selected = DirectSelection;
-			if (Array.IndexOf(selected, component) >= 0) return SelectionMode.Direct;
+			foreach (VLink l in links)
+				if (l.Target == component) return SelectionMode.Direct;
 			// The content of a selected container belongs to it.
 			for (var p = component.Parent as IVComponent; p != null; p = p.Parent as IVComponent)
-				if (Array.IndexOf(selected, p) >= 0) return SelectionMode.Indirect;
+				foreach (VLink l in links)
+					if (l.Target == p) return SelectionMode.Indirect;
 			if ((Type & SelectionType.WithChildren) != 0 && component is VLinkable)
 			{
 				var seen = new HashSet<VLinkable>();
@@ -148,7 +116,8 @@ namespace Zalrafen.Kernel.CModel
 					foreach (VLink up in cur.Links)
 					{
 						if (up.Source == null) continue;
-						if (Array.IndexOf(selected, up.Source) >= 0) return SelectionMode.Indirect;
+						foreach (VLink l in links)
+							if (l.Target == up.Source) return SelectionMode.Indirect;
 						todo.Push(up.Source);
 					}
 				}
@@ -164,8 +133,8 @@ namespace Zalrafen.Kernel.CModel
 		{
 			var seen = new HashSet<IVComponent>();
 			var todo = new Stack<IVComponent>();
-			foreach (IVComponent c in DirectSelection)
-				if (c != null) todo.Push(c);
+			foreach (VLink l in links)
+				if (l.Target != null) todo.Push(l.Target);
 			int count = 0;
 			while (todo.Count > 0)
 			{
