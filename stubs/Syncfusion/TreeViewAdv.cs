@@ -130,7 +130,18 @@ namespace Syncfusion.Windows.Forms.Tools
 		/// <summary>Sorts the nodes by their text.</summary>
 		public void Sort()
 		{
-			list.Sort(new TextComparer());
+			Sort(new TextComparer());
+		}
+
+		/// <summary>Sorts the nodes by their own order where they have one (IComparable), else by text.</summary>
+		public void Sort(SortOrder order)
+		{
+			Sort(new NodeComparer(order == SortOrder.Descending));
+		}
+
+		void Sort(IComparer comparer)
+		{
+			list.Sort(comparer);
 			TreeView tree = list.Count > 0 ? ((TreeNodeAdv)list[0]).TreeView : null;
 			if (tree != null)
 				tree.BeginUpdate();
@@ -146,6 +157,18 @@ namespace Syncfusion.Windows.Forms.Tools
 		class TextComparer : IComparer
 		{
 			public int Compare(object x, object y) { return string.Compare(((TreeNode)x).Text, ((TreeNode)y).Text, StringComparison.CurrentCulture); }
+		}
+
+		class NodeComparer : IComparer
+		{
+			readonly bool descending;
+			public NodeComparer(bool descending) { this.descending = descending; }
+			public int Compare(object x, object y)
+			{
+				IComparable c = x as IComparable;
+				int r = c != null ? c.CompareTo(y) : new TextComparer().Compare(x, y);
+				return descending ? -r : r;
+			}
 		}
 
 		public IEnumerator GetEnumerator()
@@ -182,7 +205,30 @@ namespace Syncfusion.Windows.Forms.Tools
 
 		public new TreeNodeAdv Parent { get { return base.Parent as TreeNodeAdv; } }
 
-		public new TreeViewAdv TreeView { get { return base.TreeView as TreeViewAdv; } }
+		TreeViewAdv treeView;
+
+		/// <summary>The tree showing the node; may be set before the node is added to it.</summary>
+		public new TreeViewAdv TreeView { get { return base.TreeView as TreeViewAdv ?? treeView; } set { treeView = value; } }
+
+		/// <summary>Whether the node is expanded; setting it expands or collapses the node.</summary>
+		public bool Expanded
+		{
+			get { return IsExpanded; }
+			set { if (value) Expand(); else Collapse(); }
+		}
+
+		int[] leftImageIndices;
+
+		/// <summary>Images left of the text, from the tree's LeftImageList; the first one is shown.</summary>
+		public int[] LeftImageIndices
+		{
+			get { return leftImageIndices; }
+			set
+			{
+				leftImageIndices = value;
+				ImageIndex = SelectedImageIndex = value != null && value.Length > 0 ? value[0] : -1;
+			}
+		}
 
 		public Font Font
 		{
@@ -363,6 +409,13 @@ namespace Syncfusion.Windows.Forms.Tools
 		public new event TreeNodeAdvEventHandler AfterCheck;
 
 		public TreeNodeAdv GetNodeAtPoint(Point point) { return GetNodeAt(point) as TreeNodeAdv; }
+
+		/// <summary>Starts the label edit of a node (label editing is switched on for it).</summary>
+		public void BeginEdit(TreeNodeAdv node)
+		{
+			LabelEdit = true;
+			node.BeginEdit();
+		}
 
 		/// <summary>Ends the label edit of the node being edited, keeping or dropping the new text.</summary>
 		public virtual void EndEdit(bool cancel)

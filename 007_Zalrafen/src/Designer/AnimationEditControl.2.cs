@@ -378,9 +378,9 @@ namespace Zalrafen.Designer
 								case Keys.P:
 								case Keys.N:
 									{
-										// B, E and P map to Branch, End and Parallel; N resets the
-										// state to None.
-										this.selectedState.StateType = (e.KeyCode == Keys.B ? StateType.Branch : (e.KeyCode == Keys.E ? StateType.End : (e.KeyCode == Keys.P ? StateType.Parallel : StateType.None)));
+										// B, E and P map to Begin, End and Presented; N resets the
+										// state to Normal.
+										this.selectedState.StateType = (e.KeyCode == Keys.B ? StateType.Begin : (e.KeyCode == Keys.E ? StateType.End : (e.KeyCode == Keys.P ? StateType.Presented : StateType.Normal)));
 										Invalidate();
 										e.Handled = true;
 										break;

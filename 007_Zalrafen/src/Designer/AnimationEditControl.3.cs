@@ -385,22 +385,22 @@ namespace Zalrafen.Designer
           {
             switch (state.StateType)
             {
-              case StateType.OneTimeBegin: imgState = stateIconB; break;
-              case StateType.OneTimeBeginDelay: imgState = stateIconBD; break;
-              case StateType.OneTimeEnd: imgState = stateIconE; break;
-              case StateType.OneTimeEndDelay: imgState = stateIconED; break;
-              case StateType.OneTimePass: imgState = stateIconP; break;
+              case StateType.Begin: imgState = stateIconB; break;
+              case StateType.BeginDefault: imgState = stateIconBD; break;
+              case StateType.End: imgState = stateIconE; break;
+              case StateType.EndDefault: imgState = stateIconED; break;
+              case StateType.Presented: imgState = stateIconP; break;
             }
           }
           else
           {
             switch (state.StateType)
             {
-              case StateType.OneTimeBegin: imgState = SstateIconB; break;
-              case StateType.OneTimeBeginDelay: imgState = SstateIconBD; break;
-              case StateType.OneTimeEnd: imgState = SstateIconE; break;
-              case StateType.OneTimeEndDelay: imgState = SstateIconED; break;
-              case StateType.OneTimePass: imgState = SstateIconP; break;
+              case StateType.Begin: imgState = SstateIconB; break;
+              case StateType.BeginDefault: imgState = SstateIconBD; break;
+              case StateType.End: imgState = SstateIconE; break;
+              case StateType.EndDefault: imgState = SstateIconED; break;
+              case StateType.Presented: imgState = SstateIconP; break;
             }
           }
 
@@ -502,7 +502,7 @@ namespace Zalrafen.Designer
 
       switch (type)
       {
-        case CKF_Type.PassThrough:
+        case CKF_Type.Connection:
           border = ZalrafenStyle.DefaultForeColor;
           back = Color.Empty;
           label = null;
@@ -514,7 +514,7 @@ namespace Zalrafen.Designer
 
           break;
 
-        case CKF_Type.Seeker:
+        case CKF_Type.State:
           border = Color.FromArgb(0, 116, 255);
           back = Color.FromArgb(191, 214, 255);
           label = ckf.Value.ToString();

@@ -40,8 +40,8 @@ namespace Zalrafen.Designer {
 						TreeNodeDT nodeDT = treeNodeDTGroup.Get(cdt.Channel.TreeNode);
 						bool selected = nodeDT.Selection == TreeNodeSelection.Yes;
 
-						bool NonYValue = cdt.Channel.Style==ChannelStyle.Color || cdt.Channel.Style==ChannelStyle.Table|| cdt.Channel.Style==ChannelStyle.Event || cdt.Channel.Style==ChannelStyle.GraphController;
-						bool IsAnim = cdt.Channel.Style==ChannelStyle.Controller;
+						bool NonYValue = cdt.Channel.Style==ChannelStyle.Boolean || cdt.Channel.Style==ChannelStyle.Data|| cdt.Channel.Style==ChannelStyle.Event || cdt.Channel.Style==ChannelStyle.GraphController;
+						bool IsAnim = cdt.Channel.Style==ChannelStyle.Animation;
 						bool IsEvent = cdt.Channel.Style==ChannelStyle.Event;
 						bool IsGraph = cdt.Channel.Style==ChannelStyle.GraphController;
 
@@ -73,14 +73,14 @@ namespace Zalrafen.Designer {
 									DrawAnimBar(g, r, prevDT.kf as ControllerKeyFrame);
 									
 								}
-								else if (IsGraph && ((GraphControllerKeyFrame)prevDT.kf).Value.Type == GCKFType.graph) {
+								else if (IsGraph && ((GraphControllerKeyFrame)prevDT.kf).Value.Type == GCKFType.Play) {
 									PaintGraphBar(g, prevDT, curDT);
 								}
 								else if (!IsEvent) {
-									// Only HasValueOut set on the current frame (HasValueIn clear)
+									// Only LeftGlue set on the current frame (RightGlue clear)
 									// is drawn as a glued span: a thinner 3-pixel bar inset 2
 									// pixels from the 7-pixel marker height.
-									if (((int)curDT.kf.Flags & (int)(KeyFrameFlags.HasValueOut | KeyFrameFlags.HasValueIn)) == (int)KeyFrameFlags.HasValueOut) {
+									if (((int)curDT.kf.Flags & (int)(KeyFrameFlags.LeftGlue | KeyFrameFlags.RightGlue)) == (int)KeyFrameFlags.LeftGlue) {
 										g.FillRectangle(
 											!hasVisualValue ? new SolidBrush(thickPenNull.Color) : (!selected ? timeBrushGluedUnselected : timeBrushGlued),
 											r1.Right,
@@ -114,7 +114,7 @@ namespace Zalrafen.Designer {
 						}
 						// The last graph frame has no successor, so its bar is drawn open-ended,
 						// sized only by its duration.
-						if (colorCount > 0 && IsGraph && ((GraphControllerKeyFrame)prevDT.kf).Value.Type == GCKFType.graph) {
+						if (colorCount > 0 && IsGraph && ((GraphControllerKeyFrame)prevDT.kf).Value.Type == GCKFType.Play) {
 							PaintGraphBar(g, prevDT, null);
 							PaintControlPoint(g, prevDT, cdt, false, false, false, false, NonYValue, IsAnim, IsEvent, IsGraph);
 						}
@@ -133,8 +133,8 @@ namespace Zalrafen.Designer {
 					double tstart = timeRange.Start;
 					foreach (ChannelDT cdt in channelDTGroup) {
 
-						bool NonYValue = cdt.Channel.Style==ChannelStyle.Color || cdt.Channel.Style==ChannelStyle.Table|| cdt.Channel.Style==ChannelStyle.GraphController;
-						bool IsAnim = cdt.Channel.Style==ChannelStyle.Controller;
+						bool NonYValue = cdt.Channel.Style==ChannelStyle.Boolean || cdt.Channel.Style==ChannelStyle.Data|| cdt.Channel.Style==ChannelStyle.GraphController;
+						bool IsAnim = cdt.Channel.Style==ChannelStyle.Animation;
 						bool IsEvent = cdt.Channel.Style==ChannelStyle.Event;
 						bool IsGraph = cdt.Channel.Style==ChannelStyle.GraphController;
 
@@ -169,7 +169,7 @@ namespace Zalrafen.Designer {
 										Rectangle r = new Rectangle(r1.Right-4, r1.Top - 4, r2.Left - r1.Right+7, 14);
 										DrawAnimBar(g, r, prevDT.kf as ControllerKeyFrame);
 									}
-									else if (IsGraph && ((GraphControllerKeyFrame)prevDT.kf).Value.Type == GCKFType.graph) {
+									else if (IsGraph && ((GraphControllerKeyFrame)prevDT.kf).Value.Type == GCKFType.Play) {
 										PaintGraphBar(g, prevDT, curDT);
 									}
 									else if (!IsEvent) {
@@ -179,12 +179,12 @@ namespace Zalrafen.Designer {
 
 										g.SmoothingMode = SmoothingMode.AntiAlias;
 										// A segment's shape follows the earlier frame's
-										// interpolation. Non-spline frames fall back to Nil, which
+										// interpolation. Non-spline frames fall back to ConstGlued, which
 										// draws a right-angle step.
-										SplineInterpolationMode mode = prevKF==null ? SplineInterpolationMode.Nil : prevKF.Interpolation;
+										SplineInterpolationMode mode = prevKF==null ? SplineInterpolationMode.ConstGlued : prevKF.Interpolation;
 
 										switch (mode) {
-											case SplineInterpolationMode.Nil:
+											case SplineInterpolationMode.ConstGlued:
 											case SplineInterpolationMode.Const: {
 																				   if (NonYValue) {
 																					   bool hasVisualValue = prevDT!=null && prevDT.kf.HasVisualValue;
@@ -193,8 +193,8 @@ namespace Zalrafen.Designer {
 
 
 																					   // Unlike the tree view, glued here means the
-																					   // previous frame has only HasValueIn set.
-																					   bool glued = ((int)prevDT.kf.Flags & (int)(KeyFrameFlags.HasValueOut | KeyFrameFlags.HasValueIn)) == (int)KeyFrameFlags.HasValueIn;
+																					   // previous frame has only RightGlue set.
+																					   bool glued = ((int)prevDT.kf.Flags & (int)(KeyFrameFlags.LeftGlue | KeyFrameFlags.RightGlue)) == (int)KeyFrameFlags.RightGlue;
 																					   if (glued) {
 																						   g.FillRectangle(
 																							   !hasVisualValue ? new SolidBrush(thickPenNull.Color) : timeBrushGlued,
@@ -248,7 +248,7 @@ namespace Zalrafen.Designer {
 								prevKF = kfSpline;
 								colorCount++;						
 							}
-							if (colorCount > 0 && IsGraph && ((GraphControllerKeyFrame)prevDT.kf).Value.Type == GCKFType.graph) {
+							if (colorCount > 0 && IsGraph && ((GraphControllerKeyFrame)prevDT.kf).Value.Type == GCKFType.Play) {
 								PaintGraphBar(g, prevDT, null);
 								PaintControlPoint(g, prevDT, cdt, false, false, false, false, NonYValue, IsAnim, IsEvent, IsGraph);
 							}
@@ -371,9 +371,9 @@ namespace Zalrafen.Designer {
 						SplineKeyFrameBase kf = kfDT.kf as SplineKeyFrameBase;
 
 						// The right handle exists only for cubic frames on value channels that
-						// have not set NoOutTangent. The handle stays hidden unless the channel is
+						// are not Last. The handle stays hidden unless the channel is
 						// selected, but its position is still computed.
-						if (!isNonYValue && kf.Interpolation == SplineInterpolationMode.Bezier && (kf.Flags & KeyFrameFlags.NoOutTangent)==0) {
+						if (!isNonYValue && kf.Interpolation == SplineInterpolationMode.Bezier && (kf.Flags & KeyFrameFlags.Last)==0) {
 							kfDT.HasRight = selectedChannel;
 							// HandleLeft and HandleRight are offsets from the keyframe, so the
 							// frame's position and value are added before converting to pixels.
@@ -476,16 +476,16 @@ namespace Zalrafen.Designer {
 				
 				if (isEvent)
 				{
-					// Event values are flags. True draws a right-pointing arrow and False a
+					// Event directions are flags. Right draws a right-pointing arrow and Left a
 					// left-pointing one, and both can appear together.
-					AKFValue v = (AKFValue)kf.GetValue();
-					if ((v & AKFValue.True) != 0)
+					AKFValueDirection v = ((AKFValue)kf.GetValue()).Direction;
+					if ((v & AKFValueDirection.Right) != 0)
 					{
 						g.FillPolygon(!selected ? cpBrush : cpBrushSel, new Point[] { new Point(x+5, y-3), new Point(x+8,y), new Point(x+5,y+3) } );
 						g.DrawLines(Pens.Black, new Point[] { new Point(x+5, y-3), new Point(x+8,y), new Point(x+5,y+3) } );
 					}
 
-					if ((v & AKFValue.False) != 0)
+					if ((v & AKFValueDirection.Left) != 0)
 					{
 						g.FillPolygon(!selected ? cpBrush : cpBrushSel, new Point[] { new Point(x-4, y-3), new Point(x-7,y), new Point(x-4,y+3) } );
 						g.DrawLines(Pens.Black, new Point[] { new Point(x-5, y-3), new Point(x-8,y), new Point(x-5,y+3) } );

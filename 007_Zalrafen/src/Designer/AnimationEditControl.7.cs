@@ -183,7 +183,7 @@ namespace Zalrafen.Designer
 				for (int i = 0; i < objs.Length; ++i)
 				{
 					SplineKeyFrameBase sk = objs[i] as SplineKeyFrameBase;
-					if (sk != null && sk.Interpolation != SplineInterpolationMode.NoValue)
+					if (sk != null && sk.Interpolation != SplineInterpolationMode.ConstGlued)
 					{
 						SplineInterpolationMode sim = sk.Interpolation;
 						if (sim == SplineInterpolationMode.Bezier) sim = SplineInterpolationMode.Linear;
@@ -194,7 +194,7 @@ namespace Zalrafen.Designer
 						for (int j = 0; j < objs.Length; ++j)
 						{
 							sk = objs[j] as SplineKeyFrameBase;
-							if (sk != null && sk.Interpolation != SplineInterpolationMode.NoValue)
+							if (sk != null && sk.Interpolation != SplineInterpolationMode.ConstGlued)
 								sk.Interpolation = sim;
 						}
 

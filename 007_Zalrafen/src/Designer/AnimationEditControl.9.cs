@@ -261,7 +261,7 @@ namespace Zalrafen.Designer
 
 					object o = MinMaxAttribute.Move(
 						this._startValue,
-						this.moved,
+						this.moved, null,
 						this.typeIndex,
 						null, null, null);
 
@@ -728,7 +728,7 @@ namespace Zalrafen.Designer
 
 					// Change keyframes can be edited by typing or by dragging. A double click on a
 					// Stop keyframe turns it into a Change with offset 0.
-					if (v.Type == GCKFType.Change)
+					if (v.Type == GCKFType.Pause)
 					{
 						if (e.Clicks == 2)
 						{
@@ -765,7 +765,7 @@ namespace Zalrafen.Designer
 					{
 						if (e.Clicks == 2)
 						{
-							this._value = new GCKFValue(GCKFType.Change, 0f);
+							this._value = new GCKFValue(GCKFType.Pause, 0f);
 							this.boundToKeyFrame.SetValue(this._value);
 
 							this.edit.Invalidate();
@@ -788,11 +788,11 @@ namespace Zalrafen.Designer
 
 					object o = MinMaxAttribute.Move(
 						this._startValue,
-						this.moved,
+						this.moved, null,
 						this.typeIndex,
 						(object)0f, null, 0.01f);
 
-					this._value = new GCKFValue(GCKFType.Change, (float)o);
+					this._value = new GCKFValue(GCKFType.Pause, (float)o);
 
 					this.boundToKeyFrame.SetValue(this._value);
 				}
@@ -821,7 +821,7 @@ namespace Zalrafen.Designer
 							object o = MinMaxAttribute.Parse(typeIndex, str);
 							if (o is float)
 							{
-								this._value = new GCKFValue(GCKFType.Change, (float)o);
+								this._value = new GCKFValue(GCKFType.Pause, (float)o);
 								this.boundToKeyFrame.SetValue(this._value);
 							}
 						}

@@ -110,6 +110,47 @@ namespace Zalrafen.Designer
 			}
 		}
 
+		/// <summary>
+		/// Right drag from a state: a line follows the mouse, and releasing over another state
+		/// connects the two by a new slice, the start state's mark at 0 and the other's at 1.
+		/// </summary>
+		private class CreateConnectionAction : AnimationEditControl.Action
+		{
+			readonly State from;
+			public int X1, Y1, X2, Y2;
+
+			public CreateConnectionAction(AnimationEditControl edit, MouseEventArgs e, State from)
+				: base(edit)
+			{
+				this.from = from;
+				X1 = X2 = e.X;
+				Y1 = Y2 = e.Y;
+			}
+
+			public override void OnMouseMove(MouseEventArgs e)
+			{
+				X2 = e.X;
+				Y2 = e.Y;
+				edit.Invalidate();
+			}
+
+			public override void OnMouseUp(MouseEventArgs e)
+			{
+				if (e.Button != MouseButtons.Right) return;
+				edit.action = null;
+				bool overLabel;
+				StateDT to = edit.stateDTGroup.Find(e.X, e.Y, out overLabel);
+				if (to != null && to.state != from)
+				{
+					edit.OnPerformingAction("Create Connection");
+					Slice slice = edit.animation.AddSlice();
+					from.Marks.Add(slice, 0, 0, true);
+					to.state.Marks.Add(slice, 1, 0, true);
+				}
+				edit.Invalidate();
+			}
+		}
+
 		/// <summary>Left drag on a connection: its curve handle follows the mouse.</summary>
 		private class ConnectionMoveAction : AnimationEditControl.Action
 		{

@@ -16,7 +16,7 @@ namespace Zalrafen.Designer
 	{
 		/// <summary>
 		/// Adds a new state to the animation logic at the grid-aligned timeline position, after
-		/// first recording the slice's current values with AnimateMode.Set. Without a valid time
+		/// first setting the slice's values at that time with AnimateMode.Jump. Without a valid time
 		/// grid the marker step falls back to 0.1.
 		/// </summary>
 		public void CreateMarkerWithNewState(bool softState)
@@ -34,7 +34,7 @@ namespace Zalrafen.Designer
 					if (this.validTimeGrid)
 						step = this.timeGridStep;
 				
-					animation.Animate(slice, time, AnimateMode.Set);
+					animation.Animate(slice, time, AnimateMode.Jump);
 					animation.Logic.States.Add(slice, time, step, false, softState);
 
 					this.UpdateValueByTimeline();

@@ -908,10 +908,10 @@ namespace Zalrafen.Designer
 					object o = edit.selectedState.Values[channel];
 					if (o is bool)
 					{
-						// A stored bool is mapped to the event flags: false becomes Unknown, true
-						// becomes Active|Reset. SetValue writes back only (_value != Unknown), so
-						// any non-Unknown value is stored as true.
-						this._value = (((bool)o == false) ? AKFValue.Unknown : AKFValue.Active | AKFValue.Reset);
+						// A stored bool is mapped to the event directions: false becomes None, true
+						// becomes Both. SetValue writes back only (Direction != None), so
+						// any other direction is stored as true.
+						this._value.Direction = (((bool)o == false) ? AKFValueDirection.None : AKFValueDirection.Both);
 						this.valueValid = true;
 					}
 				}
@@ -935,7 +935,7 @@ namespace Zalrafen.Designer
 								object o2 = this.boundToKeyFrame.GetValue();
 								if (o2 is bool) 
 								{
-									this._value = (((bool)o2 == false) ? AKFValue.Unknown : AKFValue.Active | AKFValue.Reset);
+									this._value.Direction = (((bool)o2 == false) ? AKFValueDirection.None : AKFValueDirection.Both);
 									this.valueValid = true;
 								}
 								else if (o2 is AKFValue) 
@@ -967,7 +967,7 @@ namespace Zalrafen.Designer
 				{
 					if (value is bool) 
 					{
-						this._value = (((bool)value == false) ? AKFValue.Unknown : AKFValue.Active | AKFValue.Reset);
+						this._value.Direction = (((bool)value == false) ? AKFValueDirection.None : AKFValueDirection.Both);
 					}
 					else if (value is AKFValue)
 						this._value = (AKFValue)value;
@@ -977,9 +977,9 @@ namespace Zalrafen.Designer
 					if (edit.selectedState != null &&
 						!edit.selectedState.IsSoftState) 
 					{
-						// States store the event as a plain bool, so the Active and Reset bits
+						// States store the event as a plain bool, so the Left and Right bits
 						// collapse into one on/off value here.
-						edit.selectedState.Values[channel] = (_value != AKFValue.Unknown);
+						edit.selectedState.Values[channel] = (_value.Direction != AKFValueDirection.None);
 						
 					}
 					else
@@ -1007,7 +1007,7 @@ namespace Zalrafen.Designer
 						// window is not a PropertyEditorWindow, nothing is drawn.
 						PropertyEditorWindow wnd = Zalrafen.Designer.Shared.VDesigner.PropertyEditor as PropertyEditorWindow;
 						if( wnd != null )
-							wnd.PaintBooleanSymbol(g, highLight, dt.Rectangle, this._value != AKFValue.Unknown);
+							wnd.PaintBooleanSymbol(g, highLight, dt.Rectangle, this._value.Direction != AKFValueDirection.None);
 					}
 					else
 					{
@@ -1017,10 +1017,10 @@ namespace Zalrafen.Designer
 							g.DrawRectangle(Pens.Black, r.X, r.Y, r.Width - 1, r.Height - 1);
 							int cx = r.Left + (r.Right - r.Left) / 2;
 							int cy = r.Top + (r.Bottom - r.Top) / 2;
-							// The right-hand triangle shows the Reset bit, filled when it is set
+							// The right-hand triangle shows the Right bit, filled when it is set
 							// and outlined when it is not. The left-hand triangle below shows the
-							// Active bit in the same way.
-							if ((_value & AKFValue.Reset) != 0)
+							// Left bit in the same way.
+							if ((_value.Direction & AKFValueDirection.Right) != 0)
 							{
 								g.FillPolygon(new SolidBrush(fgd), new Point[] {
 																				   new Point(cx + 3, cy - 5),
@@ -1037,7 +1037,7 @@ namespace Zalrafen.Designer
 																		});
 							}
 
-							if ((_value & AKFValue.Active) != 0)
+							if ((_value.Direction & AKFValueDirection.Left) != 0)
 							{
 								g.FillPolygon(new SolidBrush(fgd), new Point[] {
 																				   new Point(cx - 3, cy - 5),
@@ -1066,7 +1066,8 @@ namespace Zalrafen.Designer
 					if (edit.selectedState != null &&
 						!edit.selectedState.IsSoftState) 
 					{
-						AKFValue boolVal = (this._value == AKFValue.Unknown) ? AKFValue.Active | AKFValue.Reset : AKFValue.Unknown; 
+						AKFValue boolVal = this._value;
+						boolVal.Direction = (this._value.Direction == AKFValueDirection.None) ? AKFValueDirection.Both : AKFValueDirection.None;
 						this.Value = boolVal;
 						edit.Invalidate();
 					
@@ -1075,11 +1076,11 @@ namespace Zalrafen.Designer
 					{
 						if (this.boundToKeyFrame != null)
 						{
-							// Steps the two low flag bits through 0,1,2,3 and back to 0, so each
-							// left click moves to the next combination of the Active and Reset
-							// bits. Any higher bits are dropped. This only matches the
-							// Active/Reset pair if those flags occupy bits 0 and 1.
-							this.Value = (AKFValue)(((int)this._value + 1) & 3);
+							// Steps the two direction bits through 0,1,2,3 and back to 0, so each
+							// left click moves to the next combination of Left and Right.
+							AKFValue next = this._value;
+							next.Direction = (AKFValueDirection)(((int)this._value.Direction + 1) & 3);
+							this.Value = next;
 							edit.Invalidate();
 						}
 					}

@@ -86,7 +86,7 @@ namespace Zalrafen.Designer
 					UpdateTimeLineString();
 					Invalidate();
 				}
-				else if (am.Mode == AnimateMode.ENTER && am.State != null && slice != null)
+				else if (am.Mode == AnimateMode.Jump && am.State != null && slice != null)
 				{
 					// Only the first mark on the shown slice counts; the loop returns after it.
 					foreach (StateMark mk in am.State.Marks)

@@ -2326,8 +2326,8 @@ namespace Zalrafen.Designer
                             }
 
 
-							if (kf.Interpolation == SplineInterpolationMode.Spline ||
-								kf.Interpolation == SplineInterpolationMode.Spline2)
+							if (kf.Interpolation == SplineInterpolationMode.Bezier ||
+								kf.Interpolation == SplineInterpolationMode.ConstGlued)
 							{	
 								// The first spline-interpolated keyframe sets the mode. Every
 								// further one, whatever its own mode, makes the display show Free.
@@ -2364,11 +2364,11 @@ namespace Zalrafen.Designer
                     this.cmdLinear.Enabled = true;
                     this.cmdJump.Enabled = true;
 
-                    this.cmdSpline.Checked = (imode == SplineInterpolationMode.Spline);
+                    this.cmdSpline.Checked = (imode == SplineInterpolationMode.Bezier);
                     this.cmdLinear.Checked = (imode == SplineInterpolationMode.Linear);
                     // The Jump command is shown checked for keyframes whose interpolation is
-                    // Spline2.
-                    this.cmdJump.Checked = (imode == SplineInterpolationMode.Spline2);
+                    // ConstGlued.
+                    this.cmdJump.Checked = (imode == SplineInterpolationMode.ConstGlued);
 
                 }
                 else
@@ -2448,7 +2448,7 @@ namespace Zalrafen.Designer
 				// shown as "1.235", and 2.0 as "2".
 				valueControl.TextValue = Math.Round(editSKF[0].ValueY, 5).ToString("0.###");
 			}
-			else if (o.Length == 1 && o[0] is GraphControllerKeyFrame && ((GraphControllerKeyFrame)o[0]).Value.Type == GCKFType.Scalar)
+			else if (o.Length == 1 && o[0] is GraphControllerKeyFrame && ((GraphControllerKeyFrame)o[0]).Value.Type == GCKFType.Pause)
 			{
 				this.editGCKF = (GraphControllerKeyFrame)o[0];
 				this.editGCKFval = editGCKF.Value.Offset;
@@ -2539,7 +2539,7 @@ namespace Zalrafen.Designer
 					// Every keyframe moves by the same amount from the position it had when the
 					// drag started, so relative spacing is kept until the lower bound of 0 or grid
 					// alignment changes it.
-					double v = MinMaxAttribute.Move(editKFpos[i], diff, 0, double.MaxValue, inc);
+					double v = MinMaxAttribute.Move(editKFpos[i], diff, null, 0, double.MaxValue, inc);
 					if (v < 0) v = 0;
 
 					// Snapping happens after the clamp to 0, so the stored position always lies on
@@ -2618,7 +2618,7 @@ namespace Zalrafen.Designer
 			{
 				for (int i = 0; i < editValY.Length; i++)
 				{
-					double v = MinMaxAttribute.Move(editValY[i], diff, double.MinValue, double.MaxValue, 0.1);
+					double v = MinMaxAttribute.Move(editValY[i], diff, null, double.MinValue, double.MaxValue, 0.1);
 					editSKF[i].ValueY = v;
 				}
 
@@ -2630,9 +2630,9 @@ namespace Zalrafen.Designer
 			{
 				// Graph-controller scalar values are dragged from their starting value in steps of
 				// 0.01 and never go below 0.
-				double v = MinMaxAttribute.Move(editGCKFval, diff, 0, double.MaxValue, 0.01);
+				double v = MinMaxAttribute.Move(editGCKFval, diff, null, 0, double.MaxValue, 0.01);
 				if (v < 0) v = 0;
-				editGCKF.SetValue(new GCKFValue (GCKFType.Scalar, (float)v));
+				editGCKF.SetValue(new GCKFValue (GCKFType.Pause, (float)v));
 
 				this.animEdit.Jump(true);
 				this.animEdit.InvalidateDiagram();
@@ -2671,7 +2671,7 @@ namespace Zalrafen.Designer
 						// The same rule as dragging applies: scalar graph-controller values are
 						// clamped at 0, while spline keyframe values above may be negative.
 						if (d < 0) d = 0;
-						editGCKF.SetValue(new GCKFValue (GCKFType.Scalar, (float)d));
+						editGCKF.SetValue(new GCKFValue (GCKFType.Pause, (float)d));
 					}
 
 
@@ -3166,7 +3166,7 @@ namespace Zalrafen.Designer
                 ArrayList path = new ArrayList(tn.GetPath());
                 path.Add(name);
 
-				ChannelFactory.CreateChannel(this.animEdit.Animation, t, path.ToArray());
+				ChannelFactory.CreateChannel(this.animEdit.Animation, tn.IsDataTree, t, path.ToArray());
 				this.animEdit.Invalidate();
 			}
         }
@@ -3379,9 +3379,9 @@ namespace Zalrafen.Designer
         {
             SplineInterpolationMode mode;
 
-            if (sender == cmdSpline) mode = SplineInterpolationMode.Spline;
+            if (sender == cmdSpline) mode = SplineInterpolationMode.Bezier;
             else if (sender == cmdLinear) mode = SplineInterpolationMode.Linear;
-            else if (sender == cmdJump) mode = SplineInterpolationMode.Jump;
+            else if (sender == cmdJump) mode = SplineInterpolationMode.Const;
             else return;
 
             object[] o = this.animEdit.Selection;
@@ -3389,9 +3389,9 @@ namespace Zalrafen.Designer
             for (int i = 0; o != null && i < o.Length; i++)
             {
                 SplineKeyFrameBase kf = o[i] as SplineKeyFrameBase;
-                // Keyframes with Spline2 interpolation keep their mode; the interpolation commands
+                // Keyframes with ConstGlued interpolation keep their mode; the interpolation commands
                 // do not change them.
-                if (kf != null && kf.Interpolation != SplineInterpolationMode.Spline2)
+                if (kf != null && kf.Interpolation != SplineInterpolationMode.ConstGlued)
                 {
                     kf.Interpolation = mode;
                 }
@@ -3550,6 +3550,16 @@ namespace Zalrafen.Designer
             {
                 IsLabelOnly = true;
                 AnimEdit = animEdit;
+            }
+
+            /// <summary>A tab for one slice, named after it; a null slice gives an empty placeholder tab.</summary>
+            public SliceTab(Zalrafen.Kernel.Animation.Slice slice, AnimationEditControl animEdit)
+                : base(slice != null ? slice.Name : "")
+            {
+                Slice = slice;
+                AnimEdit = animEdit;
+                if (slice != null)
+                    slice.NameChanged += new EventHandler(slice_NameChanged);
             }
 
             protected override void Dispose(bool disposing)
@@ -3715,7 +3725,7 @@ namespace Zalrafen.Designer
             if (!float.IsNaN(this.speedControlStart))
             {
                 // Speed is dragged in steps of 1 from the start value, with 0 as the lower bound.
-                double d = MinMaxAttribute.Move(this.speedControlStart, diff, 0, double.MaxValue, 1);
+                double d = MinMaxAttribute.Move(this.speedControlStart, diff, null, 0, double.MaxValue, 1);
 
                 if (this.animation != null)
                 {

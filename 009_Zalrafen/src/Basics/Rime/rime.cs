@@ -1560,6 +1560,11 @@ namespace Zalrafen.Kernel.Animation
         /// KeyFrame (Position) is in between a Connection / Transition
         /// </summary>
         Connection,
+
+        /// <summary>
+        /// KeyFrame holds raw data instead of a state or connection
+        /// </summary>
+        RawData,
     }
 
     ///<summary>

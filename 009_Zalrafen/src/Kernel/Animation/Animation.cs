@@ -135,6 +135,11 @@ namespace Zalrafen.Kernel.Animation
             }
         }
 
+        /// <summary>
+        /// How long, in seconds, audio sounds while the time line is scratched; 0 turns it off.
+        /// </summary>
+        public float ScratchTime { get; set; }
+
 
         // Source Type
         public override VSourceType SourceType

@@ -680,6 +680,22 @@ namespace Zalrafen.Kernel.Animation
     #endregion
     #region ********** additional public methods
 
+    /// <summary>
+    /// Adds an empty folder node, named after the template and unique among the children, and
+    /// returns it.
+    /// </summary>
+    public ChannelTreeNode CreateFolder(string template)
+    {
+      ChannelTreeNode node = new ChannelTreeNode(GetUniqueName(template), this);
+      Add(node);
+      if (this.RootNode.animation != null)
+      {
+        this.RootNode.animation.InvalidateModel();
+        this.RootNode.animation.OnAnimationChanged(this);
+      }
+      return node;
+    }
+
     internal int Add(ChannelTreeNode node)
     {
       Insert(this.nodeCount, node);

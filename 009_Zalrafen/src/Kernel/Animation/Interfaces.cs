@@ -55,6 +55,11 @@ namespace Zalrafen.Kernel.Animation
 		/// </summary>
 		AnimationType AnimationType { get; }
 
+		/// <summary>
+		/// The site (scene or project) that holds the animation.
+		/// </summary>
+		VSite Site { get; }
+
 		IAnimationController Control { get; set; }
 		void ApplyState(State state, bool animateTheJump);
 		void Animate(ISlice slice, double time, AnimateMode mode, StateConnection scrubConnection);
@@ -142,7 +147,7 @@ namespace Zalrafen.Kernel.Animation
 		bool GetSliceBounds(out double minX, out double minY, out double maxX, out double maxY);
 	}
 
-	public interface ISliceCollection
+	public interface ISliceCollection : System.Collections.IEnumerable
 	{
 		int Count { get; }
 		ISlice this[int index] { get; }

@@ -373,7 +373,7 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 	/// only if no connection already binds that command at that state. This keeps at most one
 	/// default per state and direction.
 	/// </summary>
-	internal void SetDefaultRules()
+	public void SetDefaultRules()
 	{
 		bool found = false;
 		foreach (StateConnection connection in mark1.Slice.Animation.Logic.Connections)
