@@ -508,7 +508,7 @@ namespace Zalrafen.Designer
           label = null;
           draw = true;
 
-          // Pass-through bars are drawn two pixels shorter at the top and bottom and have no fill
+          // Connection bars are drawn two pixels shorter at the top and bottom and have no fill
           // or label.
           r.Inflate(0, -2);
 
