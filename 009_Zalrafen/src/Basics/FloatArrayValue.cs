@@ -32,12 +32,22 @@ namespace Zalrafen.Basics
             get { return BGroup.A; }
         }
 
-        protected override object GetValue()
+        private float[] prevValue;
+
+        /// <summary>
+        /// Compares the array with the one seen at the last call and keeps it for the next one, so
+        /// the first call reports a change.
+        /// </summary>
+        protected override bool ValuesEqual()
         {
-            return _Array.Value;
+            float[] v = _Array.Value;
+            if (prevValue != null && v != null && CompareValue(prevValue, v))
+                return true;
+            prevValue = v == null ? null : (float[])v.Clone();
+            return false;
         }
 
-        protected override bool CompareValue(object v1, object v2)
+        private static bool CompareValue(object v1, object v2)
         {
             float[] vec1 = (float[])v1;
             float[] vec2 = (float[])v2;

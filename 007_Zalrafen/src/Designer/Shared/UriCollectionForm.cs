@@ -54,5 +54,19 @@ namespace Zalrafen.Designer.Shared
             if (r == DialogResult.OK) this.tree.Done();
             return r;
         }
+
+        /// <summary>
+        /// Shows all resources of the project; the checked ones are added to uriColl (created when
+        /// null) and marked selected.
+        /// </summary>
+        public DialogResult ShowDialog(IWin32Window owner, string title, ref UriCollection uriColl, UriManager uriManager, UriCollectionFormSizes showSizes)
+        {
+            if (uriColl == null) uriColl = new UriCollection();
+            this.Text = title;
+            this.tree.InitializeTreeFull(uriColl, uriManager, showSizes, true);
+            DialogResult r = this.ShowDialog(owner);
+            if (r == DialogResult.OK) this.tree.Done();
+            return r;
+        }
     }
 }

@@ -125,10 +125,10 @@ namespace Zalrafen.Designer.Wizards
       {
         Zalrafen.Kernel.IO.ZalrafenProjectSchemeManager	h =	uriManager.SchemeManagers["zalrafen"] as Zalrafen.Kernel.IO.ZalrafenProjectSchemeManager;
         if(h == null) { return null; }
-        string	path = h.FullPath(Zalrafen.Kernel.IO.DataPool.ContentData);
+        string	path = h.FullPath(DataPool.ContentData);
         string	file = this.FullPath;
         if(string.Compare(path, 0, this.FullPath, 0, path.Length, true) == 0)
-        { return Zalrafen.Kernel.IO.ZalrafenUri.FromString(Zalrafen.Kernel.IO.ZalrafenProjectSchemeManager.GetUri(Zalrafen.Kernel.IO.DataPool.ContentData, file.Substring(path.Length)).AbsoluteUri); }
+        { return Zalrafen.Kernel.IO.ZalrafenUri.FromString(Zalrafen.Kernel.IO.ZalrafenProjectSchemeManager.GetUri(DataPool.ContentData, file.Substring(path.Length)).AbsoluteUri); }
         else
         { return Zalrafen.Kernel.IO.ZalrafenUri.FromString(file); }
       }

@@ -49,7 +49,7 @@ namespace Zalrafen.Designer.Wizards
         // Index 0 matches the single verb returned by GetVerbs; other indices are ignored.
         case 0:
 
-          Zalrafen.Kernel.IO.ZalrafenUri file = wb.File;
+          System.Uri file = wb.File;
           Shared.IDocumentManager dm = Shared.VDesigner.ZalrafenDesigner.DocumentManager;
 
           dm.OpenInExplorer(file);

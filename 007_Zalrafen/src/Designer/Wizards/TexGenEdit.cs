@@ -414,7 +414,7 @@ namespace Zalrafen.Designer.Wizards
                 // Any interpolation value not listed falls back to linear.
                 switch (allParams.ColorMap.Interpolation)
                 {
-                    case ColorInterpolation.Smoothstep:
+                    case ColorInterpolation.SmoothStep:
                         interpolator = new SmoothstepColorInterpolator();
                         break;
                     case ColorInterpolation.Constant:

@@ -201,7 +201,7 @@ namespace Zalrafen.Designer.Wizards
 					// Yields null if the archive is not a VScene.
 					vscRet = Persistence.ReadArchive (s, 
 						Global.ProjectManager.CurrentProjectFile.UriManager, 
-						true, new UriCollectionEventHandler(Import_URIs), null) as VScene;
+						true, new UriCollectionEventHandler(Import_URIs), null, null) as VScene;
 				}
 				finally
 				{

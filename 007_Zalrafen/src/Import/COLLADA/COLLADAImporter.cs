@@ -110,8 +110,8 @@ namespace Zalrafen.Import.COLLADA
 			bool singleMesh = false;
 			bool normalsCreate = true;
 			bool normalsFlip = false;
-			FlipCoordinates flipCoordinates = FlipCoordinates.None;
-			FlipTextureCoordinates flipTextureCoordinates = FlipTextureCoordinates.None;
+			FlipCoordinates flipCoordinates = FlipCoordinates.Default;
+			FlipTextureCoordinates flipTextureCoordinates = FlipTextureCoordinates.Default;
 			bool importTex2Project = true;
 			bool localPath = false;
 			bool importAnimation = false;
@@ -639,7 +639,7 @@ namespace Zalrafen.Import.COLLADA
 									object[] param = new object[] {
 										g.GroupName,
 										anim.Channel.ToString(),
-										(anim.Component & ~TransformationComponent.W).ToString(),
+										(anim.Component & ~TransformationComponent.Angle).ToString(),
 									};
 									string target = ImportedKeyFrame.CreateTargetPropertyName(anim.Channel,
 										anim.Component, AnimationTargetType.Axis);
@@ -724,7 +724,7 @@ namespace Zalrafen.Import.COLLADA
 							{
 								// Undistorted
 								treeBuilder.CreateProjectionFovy(thisCont, g.GroupName,
-									VCoordinateSystem.Flipped, p.AspectRatio, ProjectionFovy.AspectType.AutoHorizontal,
+									VCoordinateSystem.RightHanded, p.AspectRatio, ProjectionFovy.AspectType.Fixed,
 									p.FovY, ProjectionFovy.FovAxisType.Vertical, p.CenterX, p.CenterY, p.ZNear, p.ZFar,
 									out setProj);
 								
@@ -736,7 +736,7 @@ namespace Zalrafen.Import.COLLADA
 								// The value 30 and the two zeros are passed as fixed settings for
 								// every orthographic camera.
 								treeBuilder.CreateProjectionOrtho(thisCont, g.GroupName,
-									VCoordinateSystem.Flipped, p.SizeX, p.SizeY, p.CenterX, p.CenterY, 30, 0, 0, p.ZNear, p.ZFar,
+									VCoordinateSystem.RightHanded, p.SizeX, p.SizeY, p.CenterX, p.CenterY, 30, 0, 0, p.ZNear, p.ZFar,
 									out setProj);
 
 								treeBuilder.LinkTo(setProj, newLinkList, int.MaxValue);
@@ -797,7 +797,7 @@ namespace Zalrafen.Import.COLLADA
 											object[] param = new object[] {
 											g.GroupName,
 											anim.Channel.ToString(),
-											(anim.Component & ~TransformationComponent.W).ToString(),
+											(anim.Component & ~TransformationComponent.Angle).ToString(),
 										};
 											string target = ImportedKeyFrame.CreateTargetPropertyName(anim.Channel,
 												anim.Component, AnimationTargetType.SimpleCamera);

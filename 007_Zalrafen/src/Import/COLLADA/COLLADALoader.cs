@@ -52,8 +52,8 @@ namespace Zalrafen.Import.COLLADA
         GroupHierachy hierarchy = null;
         SubMeshGrouping grouping = SubMeshGrouping.ByObjectGroup;
         bool singleMesh = false;
-        FlipCoordinates flipCoord = FlipCoordinates.XInvert;
-        FlipTextureCoordinates flipTex = FlipTextureCoordinates.V;
+        FlipCoordinates flipCoord = FlipCoordinates.FlipX;
+        FlipTextureCoordinates flipTex = FlipTextureCoordinates.FlipV;
         FaceCreationMode faceMode = FaceCreationMode.CounterClockwise;
         int subsetIndex = -1;
         bool flipNormals = false;
@@ -119,7 +119,7 @@ namespace Zalrafen.Import.COLLADA
             // Disable hierarchy generation, due to performance threshold
             // when grouping by material
             if (grouping == SubMeshGrouping.ByMaterial ||
-                grouping == SubMeshGrouping.NA || singleMesh)
+                grouping == SubMeshGrouping.Simple || singleMesh)
                 gotHierarchy = false;
 
 
@@ -207,9 +207,9 @@ namespace Zalrafen.Import.COLLADA
                         ExtractNodeData(nodes[i], hierarchy);
                 }
 
-                // NA flattens everything into one default group with subset 0 and the default
+                // Simple flattens everything into one default group with subset 0 and the default
                 // material, while camera groups are moved to the front.
-                if (grouping == SubMeshGrouping.NA)
+                if (grouping == SubMeshGrouping.Simple)
                 {
                     GroupHierachy[] cameraGroups = null;
 

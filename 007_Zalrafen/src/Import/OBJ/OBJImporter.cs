@@ -90,8 +90,8 @@ namespace Zalrafen.Import.OBJ{
       private OBJSubMeshGrouping subMeshGrouping = OBJSubMeshGrouping.ByMaterial;
       private bool singleMesh = false;
 
-      private FlipCoordinates flipCoordinates = FlipCoordinates.None;
-      private FlipTextureCoordinates flipTextureCoordinates = FlipTextureCoordinates.None;
+      private FlipCoordinates flipCoordinates = FlipCoordinates.Default;
+      private FlipTextureCoordinates flipTextureCoordinates = FlipTextureCoordinates.Default;
       private FaceCreationMode faceCreationMode = FaceCreationMode.CounterClockwise;
       private bool normalsCreate = true;
       private bool importTex2Project = true;

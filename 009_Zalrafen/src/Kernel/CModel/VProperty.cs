@@ -97,6 +97,12 @@ namespace Zalrafen.Kernel.CModel
       }
       #endregion
 
+      /// <summary>False for properties whose value is no single primitive (arrays, controllers).</summary>
+      public virtual bool IsPrimitive
+      {
+         get { return true; }
+      }
+
       /// <summary>
       /// Gets the animation channel if this property is bound to one.
       /// </summary>

@@ -120,7 +120,7 @@ namespace Zalrafen.Kernel.CModel
 								if (val != null && val.GetType() != ext.DataType)
 									val = VConvert.ChangeType(val, ext.DataType);
 
-								if (val != null) ext.SetValue(val);
+								if (val != null) ((VExternalProperty)ext).SetValue(val);
 
 							}
 							catch (Exception ex)

@@ -259,8 +259,8 @@ namespace Zalrafen.Kernel.CModel
         }
 
         /// <summary>
-        /// Layout: base data, version byte 1, baseProp, then the value only when saveBinding is
-        /// null. Deserialize reads the value only when binding is null. The two conditions must
+        /// Layout: base data, version byte 1, baseProp, then the value only when base.Serialize
+        /// saved no binding. Deserialize reads the value only when binding is null. The two conditions must
         /// agree or the stream falls out of step.
         /// </summary>
         protected override bool Serialize(ISerializer serializer, StreamingContext context)
@@ -270,7 +270,7 @@ namespace Zalrafen.Kernel.CModel
 
             serializer.Write(baseProp);
 
-            if (saveBinding == null)
+            if (!res)
                 serializer.Write(_value);
 
             return res;

@@ -19,6 +19,8 @@ namespace Zalrafen.Kernel.CModel
 		Substance Durability { get; }
 		IVComponent IconExposer { get; set; }
 		bool CanDropContent(InterfaceDecl decl, bool isLinkable);
+		/// <summary>Removes the interface members that are connected to nothing.</summary>
+		void CleanUpInterface();
 	}
 
 	/// <summary>A container that is a node of the scene tree: its children hang below its <see cref="Root"/>.</summary>
