@@ -56,7 +56,7 @@ namespace Zalrafen.Designer.Wizards {
 								ScriptEditorForm.ShowDialog(ZalrafenDesigner.MainForm, script);
 								// Editors are told to refresh after the modal dialog closes, so
 								// they show the edited script.
-								ZalrafenDesigner.NotifyEditors(this, EditorServiceType.Refresh, script);
+								ZalrafenDesigner.NotifyEditors(this, Shared.EditorServiceType.Refresh, script);
 								break;
 							}
 					}
