@@ -605,7 +605,7 @@ namespace Zalrafen.Designer
 							ExcelCellRowCol rc = new ExcelCellRowCol(((Zalrafen.Kernel.CModel.IVComponent)container).Site, "");
 							rc.Row = ddExcelLink.Row1;
 							rc.Column = ddExcelLink.Col1;
-							rc.SheetName = ddExcelLink.Sheet;
+							rc.SheetNameDD = ddExcelLink.Sheet;
 							VComponentDT dt = VComponentDT.Get(rc);
 							dt.Position = pt;
 							dt.Family = family;
