@@ -15,12 +15,12 @@ namespace Zalrafen.Kernel.CModel
 		VComponentList Components { get; }
 		bool IsInterfaceContainer { get; set; }
 		bool CanChangeInterfaceState { get; }
+		/// <summary>Removes the interface members that are connected to nothing.</summary>
+		void CleanUpInterface();
 		bool ContainerAbsBlocked { get; }
 		Substance Durability { get; }
 		IVComponent IconExposer { get; set; }
 		bool CanDropContent(InterfaceDecl decl, bool isLinkable);
-		/// <summary>Removes the interface members that are connected to nothing.</summary>
-		void CleanUpInterface();
 	}
 
 	/// <summary>A container that is a node of the scene tree: its children hang below its <see cref="Root"/>.</summary>
