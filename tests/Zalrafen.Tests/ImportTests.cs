@@ -53,6 +53,23 @@ namespace Zalrafen.Tests
 		}
 
 		[Fact]
+		public void ImportedMeshFileLoadsAsEngineGeometry()
+		{
+			Mesh mesh = new OBJLoader(NewDevice(), File("quad.obj")).Create(OBJSubMeshGrouping.Simple, FlipCoordinates.Default, FlipTextureCoordinates.Default, FaceCreationMode.CounterClockwise, false, false);
+			var file = new MemoryStream();
+			Zalrafen.Kernel.Gfx.VEncapsulatedMesh.Save(file, mesh);
+			file.Position = 0;
+			int version;
+			var geometry = Zalrafen.Kernel.Gfx.VEncapsulatedMesh.LoadV5(file, out version, true);
+
+			int vertices, indices, subsets;
+			IntPtr v, i, s;
+			Assert.True(Zalrafen.Kernel.Native.RimeRenderer.GetGeometry(geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s));
+			Assert.Equal(4, vertices);
+			Assert.Equal(6, indices);
+		}
+
+		[Fact]
 		public void ThreeDsTriangleWithItsKeyframerNode()
 		{
 			var loader = new _3DSLoader(NewDevice(), File("tri.3ds"));
