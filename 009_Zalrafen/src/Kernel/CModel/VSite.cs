@@ -15,6 +15,8 @@ namespace Zalrafen.Kernel.CModel
 		VComponentList Components { get; }
 		bool IsInterfaceContainer { get; set; }
 		bool CanChangeInterfaceState { get; }
+		/// <summary>Removes the interface members that are connected to nothing.</summary>
+		void CleanUpInterface();
 		bool ContainerAbsBlocked { get; }
 		Substance Durability { get; }
 		IVComponent IconExposer { get; set; }
