@@ -213,6 +213,9 @@ namespace Syncfusion.Windows.Forms.Tools
 
 		public void BringIntoView() { EnsureVisible(); }
 
+		/// <summary>Goes back to the tree's font.</summary>
+		public void ResetFont() { NodeFont = null; }
+
 		TreeNodeAdvStyleInfo nodeStyle;
 		/// <summary>The node's own style: its font and text colour.</summary>
 		public TreeNodeAdvStyleInfo NodeStyle

@@ -1784,7 +1784,7 @@ namespace Zalrafen.Config
 				}
 
 			    // The resolution, rate and multisampling lists below are built for this adapter.
-			    currAdapter = Zalrafen.Kernel.Gfx.DeviceSelector.GetAutomaticAdapter(this, true, false);
+			    currAdapter = Zalrafen.Kernel.Sys.Direct3DManager.GetAutomaticAdapter(this, true, false);
                 FillAdapterDepCombos();
 
 				// Selection is by boxed int. A count outside 1..3 leaves SelectedItem null and

@@ -305,7 +305,7 @@ namespace Zalrafen.Designer
         void btNew_Click(object sender, EventArgs e)
         {
             LayoutSceneMetaData nf = new LayoutSceneMetaData("", "New Layout", "",
-                                                             null, LayoutSceneFlags.None, new DevCfg(), DevCfgField.None);
+                                                             null, LayoutSceneFlags.None, null, ProjectConfig.FormatFields.None);
 
             // The new layout is added to both the list and the config only when the dialog returns
             // true. A cancelled dialog leaves nothing behind.

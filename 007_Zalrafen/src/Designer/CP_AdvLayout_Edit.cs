@@ -75,7 +75,7 @@ namespace Zalrafen.Designer
 			// A null result leaves the current scene unchanged.
 			if(tmp == null) return;
 			
-			tbScene.Text = SceneUserBase.GetIdentity(tmp);
+			tbScene.Text = SceneTools.GetIdentity(tmp);
 		}
 
 		private void btImage_Click(object sender, EventArgs e)

@@ -38,7 +38,7 @@ namespace Zalrafen.Designer
       Guid newProjectID = Guid.Empty;
       try
       {
-        newProjectID = ZalrafenDesigner.UriManager.ProjectFile.ID;
+        newProjectID = Zalrafen.Designer.Shared.VDesigner.ZalrafenDesigner.UriManager.ProjectFile.ID;
       }
       catch { }
 

@@ -242,7 +242,7 @@ namespace Zalrafen.Designer
             {
                 if (objects.Length == 1 && objects[0] is IVComponent)
                 {
-                    VMethod[] methods = ((IVComponent)objects[0]).GetMethods();
+                    VMethod[] methods = ((IVComponent)objects[0]).Methods.ToArray();
 
                     for (int i = 0; i < methods.Length; i++)
                     {
@@ -318,7 +318,7 @@ namespace Zalrafen.Designer
                         if (ic == null)
                             continue;
 
-                        VMethod[] methods = ((IVComponent)objects[i]).GetMethods();
+                        VMethod[] methods = ((IVComponent)objects[i]).Methods.ToArray();
 
                         for (int j = 0; j < methods.Length; j++)
                         {
@@ -386,7 +386,7 @@ namespace Zalrafen.Designer
             {
                 if (objects.Length == 1 && objects[0] is IVComponent)
                 {
-                    VEvent[] events = ((IVComponent)objects[0]).GetEvents();
+                    VEvent[] events = ((IVComponent)objects[0]).Events.ToArray();
              
                     for (int i = 0; i < events.Length; i++)
                     {

@@ -392,7 +392,7 @@ namespace Zalrafen.Designer
 				if (minMax != null)
 					try
 					{
-						object val = minMax.Move(startValue, diff, out relChange);
+						object val = minMax.Move(startValue, diff, null, out relChange);
 						SetValueIndexed(index, val);
 					}	
 					catch
@@ -411,7 +411,7 @@ namespace Zalrafen.Designer
 				if (minMax != null)
 					try
 					{
-						object val = minMax.Move(startValue, diff);
+						object val = minMax.Move(startValue, diff, null);
 						SetValue(val);
 					}
 					catch

@@ -1140,12 +1140,12 @@ namespace Zalrafen.Designer
 
                     // The value is an index into the active profile's list for hwType. A
                     // non-integer value, or no active profile, shows empty text.
-                    if (paintValue is Int32 && Sys.ActiveProfile.Profile != null)
+                    if (paintValue is Int32 && Zalrafen.Kernel.Sys.ActiveProfile.Profile != null)
                     {
-                        ProfileEntry entry = null;
+                        object entry = null;
                         try
                         {
-                            entry = Sys.ActiveProfile.Profile[hwType][(int)paintValue];
+                            entry = Zalrafen.Kernel.Sys.ActiveProfile.Profile[hwType][(int)paintValue];
                         }
                         catch
                         {

@@ -224,7 +224,7 @@ namespace Zalrafen.Designer
                         {
                             if (exposeForm == null)
                                 exposeForm = new ExposeForm();
-                            DialogResult r = exposeForm.ShowExposeDialog(methods[0].Exposing);
+                            DialogResult r = exposeForm.ShowExposeDialog((IMethodEventAttributes)methods[0].Exposing);
 
                             switch (r)
                             {

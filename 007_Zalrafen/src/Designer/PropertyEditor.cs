@@ -548,7 +548,7 @@ namespace Zalrafen.Designer
                                         if (pt.Instances[0] is ITextEditorFontProvider)
                                             font = ((ITextEditorFontProvider)pt.Instances[0]).Font;
 
-                                        var rtl = pt.Instances[0] as IRTL;
+                                        var rtl = pt.Instances[0] as IEditableText;
 
                                         VDesigner.TextEditor.SelectText(attr.TextType,
                                             new EventHandler(TextEditorChanged),
@@ -556,7 +556,7 @@ namespace Zalrafen.Designer
                                             attr.LiveUpdate,
                                             pt.Instances[0],
                                             font,
-                                            (rtl != null) ? rtl.RTL : false,
+                                            (rtl != null) ? rtl.RightToLeft : false,
                                             setFocus);
 
                                     }

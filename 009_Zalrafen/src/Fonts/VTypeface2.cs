@@ -106,6 +106,27 @@ namespace Zalrafen.Fonts
       get { return this.IsSystemSource && IsStdFont(this.source); }
     }
 
+    /// <summary>A system font that Windows XP brings (StdFonts from "arial" on).</summary>
+    public bool WindowsXP
+    {
+      get { return this.IsSystemSource && StdFontIndex(this.source) >= Array.IndexOf<string>(StdFonts, "arial"); }
+    }
+
+    /// <summary>A system font that only Windows Vista brings (StdFonts before "arial").</summary>
+    public bool WindowsVista
+    {
+      get
+      {
+        int i = StdFontIndex(this.source);
+        return this.IsSystemSource && i >= 0 && i < Array.IndexOf<string>(StdFonts, "arial");
+      }
+    }
+
+    private static int StdFontIndex(string name)
+    {
+      return name == null ? -1 : Array.IndexOf<string>(StdFonts, name.ToLower(CultureInfo.InvariantCulture));
+    }
+
     private static bool IsStdFont(string name)
     {
       return Array.IndexOf<string>(StdFonts, name.ToLower(CultureInfo.InvariantCulture)) >= 0;

@@ -113,7 +113,7 @@ namespace Zalrafen.Designer.Fonts
       if (!DesignMode)
       {
         ProgressForm pf = ProgressForm.Create();
-        ProgressItem pi = new ProgressItem("Scanning Fonts", ProgressType.Discrete, 1, pf);
+        ProgressItem pi = new ProgressItem("Scanning Fonts", Zalrafen.Kernel.ProgressType.Absolute, 1, pf);
         try
         {
           // The selection is read before the trees are refilled, then re-applied at the end

@@ -16,4 +16,10 @@ namespace Zalrafen.Kernel.CModel
 		/// <summary>The text as edited.</summary>
 		string GetText();
 	}
+
+	/// <summary>A node that tells the text editor which font to show its text in.</summary>
+	public interface ITextEditorFontProvider
+	{
+		Font Font { get; }
+	}
 }

@@ -47,6 +47,9 @@ namespace Zalrafen.Kernel.CModel
 
 		bool IsBound { get; }
 
+		/// <summary>Whether the member is reachable from outside the scene (see VExternal).</summary>
+		bool IsExternal { get; }
+
 		VBinding Binding { get; }
 
 		IInterfaceMember FillingInterface { get; }

@@ -522,6 +522,28 @@ namespace Zalrafen.Kernel.CModel
 			MachineDeviceType = type;
 		}
 
+		/// <summary>
+		/// The hardware set of a profile that lists the devices of this type. Types that no set
+		/// lists give TransportV, the set that profiles leave empty.
+		/// </summary>
+		public HardwareSetType Type
+		{
+			get
+			{
+				switch (MachineDeviceType & ~(MachineDeviceType.Legacy | MachineDeviceType.Pipe))
+				{
+					case MachineDeviceType.VideoIn: return HardwareSetType.VideoIn;
+					case MachineDeviceType.Gamepad: return HardwareSetType.Gamepad;
+					case MachineDeviceType.Midi: return HardwareSetType.MidiIn;
+					case MachineDeviceType.MidiOut: return HardwareSetType.MidiOut;
+					case MachineDeviceType.SerialPort: return HardwareSetType.SerialIO;
+					case MachineDeviceType.AudioOut: return HardwareSetType.AudioOut;
+					case MachineDeviceType.AudioIn: return HardwareSetType.AudioIn;
+					default: return HardwareSetType.TransportV;
+				}
+			}
+		}
+
 		public override int GetHashCode()
 		{
 		    return (int)MachineDeviceType;

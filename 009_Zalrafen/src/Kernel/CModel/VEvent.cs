@@ -141,6 +141,39 @@ namespace Zalrafen.Kernel.CModel
 			if (exposing == e) exposing = null;
 		}
 
+		#region Externals
+
+		private VExternal external;
+
+		/// <summary>The external that makes this member reachable from outside the scene; null while it is none.</summary>
+		public VExternal External { get { return external; } }
+		public bool IsExternal { get { return external != null; } }
+
+		protected abstract VExternal CreateExternal();
+
+		public void MakeExtern()
+		{
+			if (external != null) return;
+			external = CreateExternal();
+			owner?.Site?.Modified(owner);
+		}
+
+		public void UnmakeExtern()
+		{
+			if (external == null) return;
+			external = null;
+			owner?.Site?.Modified(owner);
+		}
+
+		/// <summary>No hint of its own: the member's description is shown.</summary>
+		public string GetDynamicHintTag(out string customDescription)
+		{
+			customDescription = Description;
+			return null;
+		}
+
+		#endregion
+
 		public virtual IMember BaseMember { get { return null; } }
 		public virtual IMember RealMember { get { return null; } }
 		public void CorrectExposingHop() { }
@@ -278,6 +311,11 @@ namespace Zalrafen.Kernel.CModel
 			return new VExposedEvent(container, this);
 		}
 
+		protected override VExternal CreateExternal()
+		{
+			return new VExternalEvent(this);
+		}
+
 		/// <summary>Binds this event to <paramref name="method"/>.</summary>
 		public VEventBinding BindTo(VMethod method)
 		{
@@ -365,6 +403,25 @@ namespace Zalrafen.Kernel.CModel
 			return new VExposedMethod(container, this);
 		}
 
+		protected override VExternal CreateExternal()
+		{
+			return new VExternalMethod(this);
+		}
+
+		/// <summary>The bindings that call this method.</summary>
+		public VBinding[] Bindings
+		{
+			get
+			{
+				var list = new System.Collections.Generic.List<VBinding>();
+				var sources = owner?.Sources;
+				if (sources != null)
+					foreach (VBinding b in sources)
+						if (b is VEventBinding && ((VEventBinding)b).Method == this) list.Add(b);
+				return list.ToArray();
+			}
+		}
+
 		/// <summary>Tells <paramref name="MethodCalled"/> and invalidates the method's group.</summary>
 		protected void OnMethodCalled(IRenderItem renderItem, EventArgs e, MethodCalledEventHandler MethodCalled)
 		{
@@ -408,7 +465,7 @@ namespace Zalrafen.Kernel.CModel
 			this.immediate = immediate;
 			this.category = CategoryAttribute.Default.Category;
 			this.description = DescriptionAttribute.Default.Description;
-			var mi = Target;
+			var mi = MethodInfo;
 			if (mi != null)
 			{
 				var cat = (CategoryAttribute)Attribute.GetCustomAttribute(mi, typeof(CategoryAttribute));
@@ -439,7 +496,7 @@ namespace Zalrafen.Kernel.CModel
 		/// <summary>Whether the method runs at the call, not queued to the next validation.</summary>
 		public bool Immediate { get { return immediate; } }
 
-		private MethodInfo Target
+		public MethodInfo MethodInfo
 		{
 			get
 			{
@@ -456,7 +513,7 @@ namespace Zalrafen.Kernel.CModel
 		internal override void Invoke(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler MethodCalled)
 		{
 			OnMethodCalled(renderItem, e, MethodCalled);
-			var mi = Target;
+			var mi = MethodInfo;
 			if (mi == null) throw new MissingMethodException(owner?.GetType().FullName, methodName);
 			try
 			{
@@ -586,7 +643,7 @@ namespace Zalrafen.Kernel.CModel
 	/// it fires when the inner event fires, and as an interface member it can be connected to a
 	/// port of the scene that references the container's module.
 	/// </summary>
-	public class VExposedEvent : VEvent, IInterfaceMember
+	public class VExposedEvent : VEvent, IInterfaceMember, IMethodEventAttributes
 	{
 		private VEvent baseEvent;
 		private string name, category, description, tabName;
@@ -609,6 +666,12 @@ namespace Zalrafen.Kernel.CModel
 		public override string Description { get { return description ?? baseEvent?.Description; } set { description = value; } }
 		public override string TabName { get { return tabName ?? baseEvent?.TabName ?? "*"; } }
 		public override void SetTabName(string value) { tabName = value; }
+
+		/// <summary>The exposure's own values; null where it shows the inner member's.</summary>
+		public string _Name { get { return name; } }
+		public string _Category { get { return category; } }
+		public string _Description { get { return description; } }
+		public string _TabName { get { return tabName; } }
 
 		public override IMember BaseMember { get { return baseEvent; } }
 		public override IMember RealMember { get { return (baseEvent as VExposedEvent)?.RealMember ?? baseEvent; } }
@@ -688,7 +751,7 @@ namespace Zalrafen.Kernel.CModel
 	/// A method of a container that stands for a method of a component inside it (its exposure):
 	/// calling it calls the inner method.
 	/// </summary>
-	public class VExposedMethod : VMethod, IInterfaceMember
+	public class VExposedMethod : VMethod, IInterfaceMember, IMethodEventAttributes
 	{
 		private VMethod baseMethod;
 		private string name, category, description, tabName;
@@ -720,6 +783,12 @@ namespace Zalrafen.Kernel.CModel
 		public override string Description { get { return description ?? baseMethod?.Description; } set { description = value; } }
 		public override string TabName { get { return tabName ?? baseMethod?.TabName ?? "*"; } }
 		public override void SetTabName(string value) { tabName = value; }
+
+		/// <summary>The exposure's own values; null where it shows the inner member's.</summary>
+		public string _Name { get { return name; } }
+		public string _Category { get { return category; } }
+		public string _Description { get { return description; } }
+		public string _TabName { get { return tabName; } }
 
 		public override IMember BaseMember { get { return baseMethod; } }
 		public override IMember RealMember { get { return (baseMethod as VExposedMethod)?.RealMember ?? baseMethod; } }

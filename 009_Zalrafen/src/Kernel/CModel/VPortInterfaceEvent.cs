@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using Zalrafen.Kernel.Gfx;
 namespace Zalrafen.Kernel.CModel
 {
-    public class VPortInterfaceEvent : VDynamicEvent, IInterfaceMember
+    public class VPortInterfaceEvent : VDynamicEvent, IInterfaceMember, IMethodEventAttributes
     {
         public bool IsFixedInterface { get { return false; } }
 

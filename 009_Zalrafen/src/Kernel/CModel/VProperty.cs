@@ -386,6 +386,33 @@ namespace Zalrafen.Kernel.CModel
          get { return binding != null; }
       }
 
+      private VExternal external;
+
+      /// <summary>The external that makes this property reachable from outside the scene; null while it is none.</summary>
+      public VExternal External
+      {
+         get { return external; }
+      }
+
+      public bool IsExternal
+      {
+         get { return external != null; }
+      }
+
+      public void MakeExtern()
+      {
+         if (external != null) return;
+         external = new VExternalProperty(this);
+         component?.Site?.Modified(component);
+      }
+
+      public void UnmakeExternal()
+      {
+         if (external == null) return;
+         external = null;
+         component?.Site?.Modified(component);
+      }
+
       // IMember.Binding
       VBinding IMember.Binding
       {

@@ -10,6 +10,17 @@ namespace Zalrafen.Kernel.CModel
     /// </summary>
     public class VPropertyDescriptor : PropertyDescriptor
     {
+        /// <summary>
+        /// The hint reserved for the property by its DynamicHintTagAttribute; without one there is
+        /// none and the property's description is shown.
+        /// </summary>
+        public string GetDynamicHintTag(out string customDescription)
+        {
+            var dh = (DynamicHintTagAttribute)Attributes[typeof(DynamicHintTagAttribute)];
+            customDescription = dh == null ? Description : null;
+            return dh == null ? null : dh.Tag;
+        }
+
         protected object component;
         protected PropertyDescriptor origPD;
 

@@ -421,6 +421,47 @@ namespace Zalrafen.Kernel.CModel
 		{
 		}
 
+		/// <summary>
+		/// The scene's external interface: the root folder (the main container's) and a folder for
+		/// each externalized node, nested as the nodes are; each folder holds the externals of the
+		/// nodes for which it is the nearest one.
+		/// </summary>
+		public VExternalCollection CollectExternals()
+		{
+			var folders = new Dictionary<IVComponent, VExternalCollection>();
+			VExternalCollection root = null;
+			foreach (VComponent c in components)
+			{
+				VExternalCollection folder = FolderOf(c, folders);
+				if (c.Parent == null && root == null) root = folder;
+				foreach (PropertyDescriptor pd in c.Properties)
+				{
+					VProperty p = (pd as VPropertyDescriptor)?.VProperty;
+					if (p != null && p.IsExternal) folder.Add(p.External);
+				}
+				foreach (VMethod m in c.Methods)
+					if (m.IsExternal) folder.Add(m.External);
+				foreach (VEvent e in c.Events)
+					if (e.IsExternal) folder.Add(e.External);
+			}
+			return root ?? new VExternalCollection(null);
+		}
+
+		static VExternalCollection FolderOf(IVComponent c, Dictionary<IVComponent, VExternalCollection> folders)
+		{
+			IVComponent f = c;
+			while (f.Parent != null && !((f as IExternalizable)?.Externalized ?? false))
+				f = f.Parent;
+			VExternalCollection coll;
+			if (!folders.TryGetValue(f, out coll))
+			{
+				folders[f] = coll = new VExternalCollection(f as IExternalizable);
+				if (f.Parent != null)
+					FolderOf(f.Parent, folders).AddSubFolder(coll);
+			}
+			return coll;
+		}
+
 		#endregion
 
 		#region Serialization

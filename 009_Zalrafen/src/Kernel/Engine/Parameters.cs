@@ -326,6 +326,10 @@ namespace Zalrafen.Kernel.Engine
         public string Name;
         public int Left, Top, Right, Bottom;
         public int Monitor;
+        /// <summary>The adapter's desktop area.</summary>
+        public Rect Position { get { return new Rect(Left, Top, Right, Bottom); } }
+        /// <summary>The adapter that heads the card this one is on: every adapter is a card of its own here.</summary>
+        public int MasterAdapter { get { return Monitor; } }
     }
 
     /// <summary>What a recording of draws (an effect layer's content) renders into.</summary>

@@ -1,25 +1,7 @@
 using System;
 using System.Windows.Forms;
-using System.Windows;
 using System.Runtime.InteropServices;
-using System.Net.NetworkInformation;
-using System.Runtime.Remoting.Channels.Tcp;
-using System.Runtime.Remoting.Channels;
-using Zalrafen.Kernel;
-using Zalrafen.Kernel.Remoting;
-using Zalrafen.Kernel.Cameras;
-using Zalrafen.Kernel.Assets;
-using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Media;
-using Zalrafen.Kernel.Testing;
-using Zalrafen.Kernel.Composition.Scene;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.OSC;
-using Zalrafen.Miranda;
-
-using Zalrafen.Remoting4.Templates;
-using RD = Zalrafen.Kernel.Remoting.Data;
 
 namespace Zalrafen.Kernel.Sys
 {
@@ -68,7 +50,7 @@ namespace Zalrafen.Kernel.Sys
                 EngineApi.GetAdapterInfo(i, ref info);
 
                 Zalrafen.Kernel.Engine.Rect overlap = formSize;
-                overlap.And(ref info.Position);
+                overlap.And(info.Position);
 
                 int size = overlap.SizeX * overlap.SizeY;
 

@@ -131,6 +131,17 @@ namespace Zalrafen.Kernel.Sys
 			return false;
 		}
 
+		private DevCfg cfgOverrideValues;
+		/// <summary>The device settings that this layout overrides (CfgOverrideFields says which); kept while the project is open.</summary>
+		[XmlIgnore]
+		public DevCfg CfgOverrideValues
+		{
+			set { cfgOverrideValues = value; }
+			get { return cfgOverrideValues ?? (cfgOverrideValues = new DevCfg()); }
+		}
+		[XmlIgnore]
+		public DevCfgField CfgOverrideFields { get; set; }
+
 		[XmlElement("OverrideFields")]
 		public string ___CfgOverrideFields { get; set; }
 		public bool ShouldSerialize___CfgOverrideFields()
@@ -254,6 +265,8 @@ namespace Zalrafen.Kernel.Sys
 			this._tags = from._tags;
 			this.flags = from.flags;
 			this.isDefault = from.isDefault;
+			this.cfgOverrideValues = from.cfgOverrideValues;
+			this.CfgOverrideFields = from.CfgOverrideFields;
 		}
 
 		#endregion

@@ -1094,6 +1094,27 @@ namespace Zalrafen.Kernel.Sys
                 cfgFontPresets.ResetDefault2DFontStyles();
             }
 
+            /// <summary>The typeface presets as project fonts: name and font URI.</summary>
+            [XmlIgnore]
+            public ProjectFontEntry[] FontEntries
+            {
+                get
+                {
+                    var typefaces = cfgFontPresets == null ? null : cfgFontPresets.Typefaces;
+                    if (typefaces == null) return new ProjectFontEntry[0];
+                    return typefaces.ToArray()
+                        .Select(r => new ProjectFontEntry(r.Name, VTypeface2.ToUri(r.Properties as VTypeface2, true)))
+                        .ToArray();
+                }
+            }
+
+            /// <summary>The URI of the project font <paramref name="name"/>; null when there is none.</summary>
+            public ZalrafenUri GetFont(string name)
+            {
+                ProjectFontEntry e = FontEntries.FirstOrDefault(f => f.Name == name);
+                return e == null || e.FontUri == null ? null : UriEx.AsZalrafen(e.FontUri);
+            }
+
             protected override void CopyValues(IConfiguration config)
             {
                 CFG_Fonts c = (CFG_Fonts)config;
