@@ -43,6 +43,27 @@ namespace Zalrafen.Tests
 		}
 
 		[Fact]
+		public void ExternalKeepsItsNameAndFolderThroughTheSceneFormat()
+		{
+			var scene = new VScene();
+			var a = new FloatValue(scene, "a");
+			a.Externalized = true;
+			var vp = ((VPropertyDescriptor)a.Properties["Value"]).VProperty;
+			vp.MakeExtern();
+			vp.External.Name = "Speed";
+			Assert.Equal("a/Speed", scene.CollectExternals().GetPath(vp.External));
+
+			var stream = new MemoryStream();
+			new VBinaryFormatter("Scene").Serialize(stream, scene);
+			stream.Position = 0;
+			var back = (VScene)new VBinaryFormatter("Scene").Deserialize(stream);
+			var vp2 = ((VPropertyDescriptor)back.Components["a"].Properties["Value"]).VProperty;
+			Assert.Equal("a/Speed", back.CollectExternals().GetPath(vp2.External));
+			vp2.UnmakeExternal();
+			Assert.Equal(0, back.CollectExternals().SubFolders[0].Count);
+		}
+
+		[Fact]
 		public void UnboundInputKeepsItsLastValue()
 		{
 			FloatValue a, b; VPropertyBinding binding;

@@ -194,24 +194,27 @@ namespace Zalrafen.Kernel.CModel
 
 		protected virtual void Serialize(ISerializer serializer, StreamingContext context)
 		{
-			serializer.WriteVersion(1);
+			serializer.WriteVersion(2);
 			serializer.Write(owner);
 			serializer.Write((int)bGroup);
 			serializer.Write(favored);
 			serializer.Write(hidden);
 			serializer.Write(exposing);
 			serializer.Write((int)InterfaceMemberStatus);
+			serializer.Write(VExternal.Save(external));
 		}
 
 		protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
 		{
-			deserializer.ReadVersion(1);
+			var version = deserializer.ReadVersion(2);
 			owner = (IVComponent)deserializer.ReadObject();
 			bGroup = (BGroup)deserializer.ReadInt32();
 			favored = deserializer.ReadBoolean();
 			hidden = deserializer.ReadBoolean();
 			exposing = (IInterfaceMember)deserializer.ReadObject();
 			InterfaceMemberStatus = (VInterfaceMemberStatus)deserializer.ReadInt32();
+			if (version >= 2)
+				external = VExternal.Load(deserializer.ReadString(), CreateExternal);
 		}
 
 		protected virtual void OnDeserialization(object sender) { }

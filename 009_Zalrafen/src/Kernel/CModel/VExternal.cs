@@ -59,6 +59,19 @@ namespace Zalrafen.Kernel.CModel {
 				throw new ArgumentException(string.Format("Invalid Name: {0}", name), "name");
 		}
 
+		/// <summary>What a member saves of its external: null for none, "" for one under the member's own name.</summary>
+		public static string Save (VExternal ext) {
+			return ext == null ? null : ext.IsRealName ? "" : ext.Name;
+		}
+
+		/// <summary>The external that Save gave <paramref name="saved"/> for, made by <paramref name="create"/>; null for none.</summary>
+		public static VExternal Load (string saved, Func<VExternal> create) {
+			if (saved == null) return null;
+			VExternal ext = create ();
+			ext.name = saved.Length == 0 ? null : saved;
+			return ext;
+		}
+
 		public override string ToString () {
 			IVComponent c = OwnerComponent;
 			return string.Format("{0} {1} ({2}.{3})", Title, Name, c == null ? null : c.Name, RealName);

@@ -1857,8 +1857,8 @@ namespace Zalrafen.Kernel.CModel
          }
 
          serializer.Write((int)bGroup);
-         // This slot is kept so that Deserialize, which reads and discards it, stays aligned.
-         serializer.Write((object)null);
+         // The external's name ("" for the property's own name); null while it is not external.
+         serializer.Write((object)VExternal.Save(external));
 
          serializer.Write((int)status);
 
@@ -1878,7 +1878,7 @@ namespace Zalrafen.Kernel.CModel
       protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
       {
          // The read order must mirror Serialize: component, binding, exposing, expose attributes,
-         // bGroup, an unused slot, status, then memberType and memberSubType only when status is
+         // bGroup, the external's name, status, then memberType and memberSubType only when status is
          // not No, then flags. Streams before version 6 carry Favored after the attributes and
          // Hidden after the subtype instead of a flags word.
          var version = deserializer.ReadVersion(6);
@@ -1893,9 +1893,8 @@ namespace Zalrafen.Kernel.CModel
             Favored = deserializer.ReadBoolean();
 
          bGroup = (BGroup)deserializer.ReadInt32();
-         // This slot is always written as null by Serialize and is read only to keep the stream
-         // position in step.
-         deserializer.ReadObject(); // someone reference us, would be VComponent... but we don't need that.
+         // The external's name; older streams hold null here.
+         external = VExternal.Load(deserializer.ReadObject() as string, () => new VExternalProperty(this));
 
          // The stored int is cut to its low byte before being cast to the status enum.
          status = (VInterfaceMemberStatus)(byte)deserializer.ReadInt32();

@@ -422,18 +422,22 @@ namespace Zalrafen.Kernel.CModel
 		}
 
 		/// <summary>
-		/// The scene's external interface: the root folder (the main container's) and a folder for
-		/// each externalized node, nested as the nodes are; each folder holds the externals of the
-		/// nodes for which it is the nearest one.
+		/// The scene's external interface: the root folder (the main container's, holding the nodes
+		/// outside any externalized one) and a folder for each externalized node, nested as the
+		/// nodes are; each folder holds the externals of the nodes for which it is the nearest one.
 		/// </summary>
 		public VExternalCollection CollectExternals()
 		{
+			IVComponent rootNode = null;
+			foreach (VComponent c in components)
+				if (c.Parent == null && (rootNode == null || c is VModuleMainContainer))
+					rootNode = c;
 			var folders = new Dictionary<IVComponent, VExternalCollection>();
-			VExternalCollection root = null;
+			var root = new VExternalCollection(rootNode as IExternalizable);
+			if (rootNode != null) folders[rootNode] = root;
 			foreach (VComponent c in components)
 			{
-				VExternalCollection folder = FolderOf(c, folders);
-				if (c.Parent == null && root == null) root = folder;
+				VExternalCollection folder = FolderOf(c, root, folders);
 				foreach (PropertyDescriptor pd in c.Properties)
 				{
 					VProperty p = (pd as VPropertyDescriptor)?.VProperty;
@@ -444,20 +448,21 @@ namespace Zalrafen.Kernel.CModel
 				foreach (VEvent e in c.Events)
 					if (e.IsExternal) folder.Add(e.External);
 			}
-			return root ?? new VExternalCollection(null);
+			return root;
 		}
 
-		static VExternalCollection FolderOf(IVComponent c, Dictionary<IVComponent, VExternalCollection> folders)
+		/// <summary>The folder of the nearest externalized node at or above <paramref name="c"/>; the root when there is none.</summary>
+		static VExternalCollection FolderOf(IVComponent c, VExternalCollection root, Dictionary<IVComponent, VExternalCollection> folders)
 		{
 			IVComponent f = c;
-			while (f.Parent != null && !((f as IExternalizable)?.Externalized ?? false))
+			while (f != null && !((f as IExternalizable)?.Externalized ?? false))
 				f = f.Parent;
+			if (f == null) return root;
 			VExternalCollection coll;
 			if (!folders.TryGetValue(f, out coll))
 			{
 				folders[f] = coll = new VExternalCollection(f as IExternalizable);
-				if (f.Parent != null)
-					FolderOf(f.Parent, folders).AddSubFolder(coll);
+				FolderOf(f.Parent, root, folders).AddSubFolder(coll);
 			}
 			return coll;
 		}
