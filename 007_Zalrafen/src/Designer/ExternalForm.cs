@@ -46,6 +46,7 @@ namespace Zalrafen.Designer
             try
             {
                 external.Name = tbName.Text.Trim();
+                DialogResult = DialogResult.OK;
             }
             catch (ArgumentException ex)
             {
