@@ -1893,7 +1893,7 @@ namespace Zalrafen.Kernel.CModel
             Favored = deserializer.ReadBoolean();
 
          bGroup = (BGroup)deserializer.ReadInt32();
-         // The external's name; older streams hold null here.
+         // The external's name; older streams hold null (or a node reference) here.
          external = VExternal.Load(deserializer.ReadObject() as string, () => new VExternalProperty(this));
 
          // The stored int is cut to its low byte before being cast to the status enum.
