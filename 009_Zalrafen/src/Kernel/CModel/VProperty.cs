@@ -392,6 +392,33 @@ namespace Zalrafen.Kernel.CModel
          get { return binding != null; }
       }
 
+      private VExternal external;
+
+      /// <summary>The external that makes this property reachable from outside the scene; null while it is none.</summary>
+      public VExternal External
+      {
+         get { return external; }
+      }
+
+      public bool IsExternal
+      {
+         get { return external != null; }
+      }
+
+      public void MakeExtern()
+      {
+         if (external != null) return;
+         external = new VExternalProperty(this);
+         component?.Site?.Modified(component);
+      }
+
+      public void UnmakeExternal()
+      {
+         if (external == null) return;
+         external = null;
+         component?.Site?.Modified(component);
+      }
+
       // IMember.Binding
       VBinding IMember.Binding
       {
@@ -1836,8 +1863,8 @@ namespace Zalrafen.Kernel.CModel
          }
 
          serializer.Write((int)bGroup);
-         // This slot is kept so that Deserialize, which reads and discards it, stays aligned.
-         serializer.Write((object)null);
+         // The external's name ("" for the property's own name); null while it is not external.
+         serializer.Write((object)VExternal.Save(external));
 
          serializer.Write((int)status);
 
@@ -1857,7 +1884,7 @@ namespace Zalrafen.Kernel.CModel
       protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
       {
          // The read order must mirror Serialize: component, binding, exposing, expose attributes,
-         // bGroup, an unused slot, status, then memberType and memberSubType only when status is
+         // bGroup, the external's name, status, then memberType and memberSubType only when status is
          // not No, then flags. Streams before version 6 carry Favored after the attributes and
          // Hidden after the subtype instead of a flags word.
          var version = deserializer.ReadVersion(6);
@@ -1872,9 +1899,8 @@ namespace Zalrafen.Kernel.CModel
             Favored = deserializer.ReadBoolean();
 
          bGroup = (BGroup)deserializer.ReadInt32();
-         // This slot is always written as null by Serialize and is read only to keep the stream
-         // position in step.
-         deserializer.ReadObject(); // someone reference us, would be VComponent... but we don't need that.
+         // The external's name; older streams hold null (or a node reference) here.
+         external = VExternal.Load(deserializer.ReadObject() as string, () => new VExternalProperty(this));
 
          // The stored int is cut to its low byte before being cast to the status enum.
          status = (VInterfaceMemberStatus)(byte)deserializer.ReadInt32();

@@ -423,6 +423,52 @@ namespace Zalrafen.Kernel.CModel
 		{
 		}
 
+		/// <summary>
+		/// The scene's external interface: the root folder (the main container's, holding the nodes
+		/// outside any externalized one) and a folder for each externalized node, nested as the
+		/// nodes are; each folder holds the externals of the nodes for which it is the nearest one.
+		/// </summary>
+		public VExternalCollection CollectExternals()
+		{
+			IVComponent rootNode = null;
+			foreach (VComponent c in components)
+				if (c.Parent == null && (rootNode == null || c is VModuleMainContainer))
+					rootNode = c;
+			var folders = new Dictionary<IVComponent, VExternalCollection>();
+			var root = new VExternalCollection(rootNode as IExternalizable);
+			if (rootNode != null) folders[rootNode] = root;
+			foreach (VComponent c in components)
+			{
+				VExternalCollection folder = FolderOf(c, root, folders);
+				foreach (PropertyDescriptor pd in c.Properties)
+				{
+					VProperty p = (pd as VPropertyDescriptor)?.VProperty;
+					if (p != null && p.IsExternal) folder.Add(p.External);
+				}
+				foreach (VMethod m in c.Methods)
+					if (m.IsExternal) folder.Add(m.External);
+				foreach (VEvent e in c.Events)
+					if (e.IsExternal) folder.Add(e.External);
+			}
+			return root;
+		}
+
+		/// <summary>The folder of the nearest externalized node at or above <paramref name="c"/>; the root when there is none.</summary>
+		static VExternalCollection FolderOf(IVComponent c, VExternalCollection root, Dictionary<IVComponent, VExternalCollection> folders)
+		{
+			IVComponent f = c;
+			while (f != null && !((f as IExternalizable)?.Externalized ?? false))
+				f = f.Parent;
+			if (f == null) return root;
+			VExternalCollection coll;
+			if (!folders.TryGetValue(f, out coll))
+			{
+				folders[f] = coll = new VExternalCollection(f as IExternalizable);
+				FolderOf(f.Parent, root, folders).AddSubFolder(coll);
+			}
+			return coll;
+		}
+
 		#endregion
 
 		#region Serialization
