@@ -445,7 +445,7 @@ namespace Zalrafen.Designer
 			
 			if (ddSelection != null && ddInterfaceDecl != null)
 			{
-				if (ddSelection.DirectSelection[0] != mouseOver.Component && mouseOver.Used && mouseOver.Component is IVContainer && ((IVContainer)mouseOver.Component).Sealed == Sealed.False && mouseOver.Hit == CHit.Component)
+				if (ddSelection.DirectSelection[0] != mouseOver.Component && mouseOver.Used && mouseOver.Component is IVContainer && ((IVContainer)mouseOver.Component).Sealed == Sealed.Open && mouseOver.Hit == CHit.Component)
 				{
 					if (((IVContainer)mouseOver.Component).CanDropContent(ddInterfaceDecl, false))
 					{
@@ -698,7 +698,7 @@ namespace Zalrafen.Designer
 				} 
 				else if (ddSelection != null && ddInterfaceDecl != null)
 				{
-					if (area != null && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.False)
+					if (area != null && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.Open)
 					{
 						try
 						{
@@ -719,7 +719,7 @@ namespace Zalrafen.Designer
 							// Dropping a repository container with an interface onto an unsealed
 							// container imports it without a parent and exchanges it into that
 							// container. Only a single unsealed imported container qualifies.
-							if (ddInterfaceDecl != null && area != null && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.False)
+							if (ddInterfaceDecl != null && area != null && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.Open)
 							{
 								IVComponent[] c = Persistence.ImportSelection(
 									ddRepItem.Repository.GetDataReader(ddRepItem),
@@ -729,7 +729,7 @@ namespace Zalrafen.Designer
 									new UriCollectionEventHandler(Import_Uris),
 									null) as IVComponent[];
 
-								if (c != null && c.Length == 1 && c[0] is IVContainer && ((IVContainer)c[0]).Sealed == Sealed.False)
+								if (c != null && c.Length == 1 && c[0] is IVContainer && ((IVContainer)c[0]).Sealed == Sealed.Open)
 								{
 									VAdvancedSelection sel = new VAdvancedSelection(
 										SelectionType.Moveable |
@@ -854,7 +854,7 @@ namespace Zalrafen.Designer
 		/// </summary>
 		private void OnSelectionChanged()
 		{
-			selectionAdv.SelectionType = selectSingleContentNodes ? SelectionType.Selectable : SelectionType.Editable;
+			selectionAdv.Type = selectSingleContentNodes ? SelectionType.Selectable : SelectionType.Editable;
 			selectionAdv.BeginUpdate();
 			selectionAdv.Clear();
 			foreach (IVComponent c in selection) selectionAdv.Add(c);
@@ -1433,7 +1433,7 @@ namespace Zalrafen.Designer
 						g.DrawLine(p, compRect.Left + 7, compRect.Bottom, compRect.Right - 7, compRect.Bottom);
 					}
 
-					if( dt.SelectionMode == Zalrafen.Kernel.CModel.SelectionMode.Editable)
+					if( dt.SelectionMode == Zalrafen.Kernel.CModel.SelectionMode.Direct)
 						PaintHelper.DrawShadow(g, compRect);
 				}
 				else
@@ -1448,7 +1448,7 @@ namespace Zalrafen.Designer
 						}
 					}
 					
-					if (component is IVContainer && ((IVContainer)component).Sealed == Sealed.False) 
+					if (component is IVContainer && ((IVContainer)component).Sealed == Sealed.Open) 
 					{
 						int middle = compRect.Width / 2;
 						int s = isSmall ? 4 : 6;
@@ -1734,7 +1734,7 @@ namespace Zalrafen.Designer
 						if (vc != null)
 						{
 							string tip = vc.GetToolTip();
-							if (area.OnArrow && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.False)
+							if (area.OnArrow && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.Open)
 								tip = tip + "\nDrag arrow to Drag&Drop this container";
 
 							VComponentDT dt = VComponentDT.Get(vc);
@@ -2130,7 +2130,7 @@ namespace Zalrafen.Designer
 				{
 					if (!(selArea[i].Component is VLinkable))
 					{
-						if (((IVContainer)selArea[i].Component).Sealed == Sealed.False)
+						if (((IVContainer)selArea[i].Component).Sealed == Sealed.Open)
 						{
 							// The drag arrow of an unsealed container is a strip 6 px high and
 							// about 10 px wide, centred on the top edge. For a 39 px wide node it

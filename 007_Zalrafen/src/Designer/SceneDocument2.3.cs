@@ -667,7 +667,7 @@ namespace Zalrafen.Designer {
 
                     IVContainer c = node.Container;
                     do {
-                        if(c.Sealed != Sealed.None) {
+                        if(c.Sealed != Sealed.Open) {
                             ToolStripItem bi = FindBarItem(node.Container);
                             if(bi != null) bi.Dispose();
                             // The currently selected node is passed as the one to keep. Its
@@ -839,7 +839,7 @@ namespace Zalrafen.Designer {
         private void treeEdit_WantDown(object sender, System.EventArgs e) {
             SubItemEventArgs seva = e as SubItemEventArgs;
 
-            if(seva != null && seva.SubContainer != null && seva.SubContainer.Sealed == Sealed.None) {
+            if(seva != null && seva.SubContainer != null && seva.SubContainer.Sealed == Sealed.Open) {
                 SetPage(seva.SubContainer, false, null);
                 return;
             }

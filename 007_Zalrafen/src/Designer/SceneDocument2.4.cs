@@ -155,7 +155,7 @@ namespace Zalrafen.Designer
 		private void contentEdit_WantDown(object sender, System.EventArgs e)
 		{
 			SubItemEventArgs se = e as SubItemEventArgs;
-			if (se != null && se.SubContainer.Sealed == Kernel.CModel.Sealed.False)
+			if (se != null && se.SubContainer.Sealed == Kernel.CModel.Sealed.Open)
 			{
 				SetPage(se.SubContainer, false);
 			}
@@ -532,7 +532,7 @@ namespace Zalrafen.Designer
             // matching the check in contentEdit_WantDown.
             cmdLevelDown.Enabled = (currentSelection != null) && (currentSelection.Length == 1)
                 && (currentSelection[0] is IVContainer)
-                && (((IVContainer)currentSelection[0]).Sealed == Kernel.CModel.Sealed.False);
+                && (((IVContainer)currentSelection[0]).Sealed == Kernel.CModel.Sealed.Open);
 
             cmdLevelUp.Enabled = currentContainer != null && currentContainer.Parent != null;
 
@@ -551,13 +551,13 @@ namespace Zalrafen.Designer
             }
 
             // Seal can be toggled only where the container is not sealed by inherited pins; it
-            // shows checked only for an explicit True.
+            // shows checked for a user seal (temporary or permanent).
             cmdSealed.Enabled = (currentSelection != null) && (currentSelection.Length == 1)
                 && (currentSelection[0] is IVContainer)
                 && (((IVContainer)currentSelection[0]).Sealed != Kernel.CModel.Sealed.InheritedVPins);
 
             cmdSealed.Checked = cmdSealed.Enabled
-                && ((IVContainer)currentSelection[0]).Sealed == Kernel.CModel.Sealed.True;
+                && ((IVContainer)currentSelection[0]).Sealed != Kernel.CModel.Sealed.Open;
 
             miNodeRename.Enabled = ((currentSelection != null) && (currentSelection.Length == 1))
                                     || ((currentSelectedLinks != null) && (currentSelectedLinks.Length == 1));

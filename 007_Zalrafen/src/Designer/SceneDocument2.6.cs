@@ -642,8 +642,8 @@ namespace Zalrafen.Designer
 
         private void CreateContainerNode(VTreeView tree, VTreeNodeCollection nodes, IVContainer container)
         {
-            // Containers that are not Sealed.Never are left out together with their whole subtree.
-            if (nodes == null || container == null || container.Sealed != Sealed.Never)
+            // Containers that are not Sealed.Open are left out together with their whole subtree.
+            if (nodes == null || container == null || container.Sealed != Sealed.Open)
                 return;
 
             ContainerTreeNode ctn = new ContainerTreeNode(tree, container, this.currentContainer);
@@ -654,7 +654,7 @@ namespace Zalrafen.Designer
             {
                 // Only linkable, never-sealed child containers get nodes.
                 if ((ivc is IVContainer) && (ivc is VLinkable) &&
-                    ((IVContainer)ivc).Sealed == Sealed.Never)
+                    ((IVContainer)ivc).Sealed == Sealed.Open)
                 {
                     CreateContainerNode(tree, ctn.Nodes, (IVContainer)ivc);
                 }

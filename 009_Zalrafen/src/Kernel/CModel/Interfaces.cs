@@ -353,6 +353,8 @@ namespace Zalrafen.Kernel.CModel
 
 		void ScanBack(ScanBackHandler scanBack, ScanBackMode mode, object stateObject);
 		VLinkable Proxy { get; set; }
+		/// <summary>Keywords the user gives the output; null for none.</summary>
+		string[] KeyWords { get; set; }
 
 		string MakeUniqueName(string template);
 
@@ -525,7 +527,8 @@ namespace Zalrafen.Kernel.CModel
 	}
 
 	/// <summary>
-	/// No is zero; the other members are single bits and can be combined.
+	/// No is zero; the other members are single bits and can be combined (Expandable is either
+	/// of the first two).
 	/// </summary>
 	[Flags]
 	public enum ExpandableMode
@@ -534,7 +537,9 @@ namespace Zalrafen.Kernel.CModel
 		MoreSources = 0x01,
 		MoreTargets = 0x02,
 		ExternalSources = 0x04,
-		ExternalTargets = 0x08
+		ExternalTargets = 0x08,
+		/// <summary>Has bindings to nodes not shown yet.</summary>
+		Expandable = MoreSources | MoreTargets
 	};
 	public interface IExpandableProperty
 	{

@@ -26,6 +26,10 @@ namespace Zalrafen.Kernel.CModel
 		/// </summary>
 		private bool isInterfaceContainer;
 
+		/// <summary>Set by the Designer's seal command; kept while the scene is open.</summary>
+		[System.ComponentModel.Browsable(false)]
+		public Sealed Sealed { get; set; }
+
 		/// <summary>
 		/// Base containers always allow toggling; subclasses can return false to make
 		/// IsInterfaceContainer read-only.

@@ -161,6 +161,8 @@ namespace Zalrafen.Kernel.CModel
 		}
 		public Image Image { get; set; }
 		public VLinkable Proxy { get; set; }
+		/// <summary>Keywords the user gives the output; null for none.</summary>
+		public string[] KeyWords { get; set; }
 
 		public virtual VLink this[int index]
 		{
@@ -316,7 +318,7 @@ namespace Zalrafen.Kernel.CModel
 
 		protected virtual void Serialize(ISerializer serializer, StreamingContext context)
 		{
-			serializer.WriteVersion(1);
+			serializer.WriteVersion(2);
 			serializer.Write(owner);
 			serializer.Write(name);
 			// A copy of selected nodes keeps only the links between nodes of the selection.
@@ -325,16 +327,18 @@ namespace Zalrafen.Kernel.CModel
 				: links.FindAll(l => selection.IsSelected(l.Source) != SelectionMode.None && selection.IsSelected(l.Target) != SelectionMode.None).ToArray());
 			serializer.Write(collapsed);
 			serializer.Write(blocked);
+			serializer.Write((object)KeyWords);
 		}
 
 		protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
 		{
-			deserializer.ReadVersion(1);
+			byte version = deserializer.ReadVersion(2);
 			owner = (VLinkable)deserializer.ReadObject();
 			name = deserializer.ReadString();
 			links = new List<VLink>((VLink[])deserializer.ReadObject() ?? new VLink[0]);
 			collapsed = deserializer.ReadBoolean();
 			blocked = deserializer.ReadBoolean();
+			if (version >= 2) KeyWords = deserializer.ReadObject() as string[];
 		}
 
 		protected virtual void OnDeserialization(object sender)

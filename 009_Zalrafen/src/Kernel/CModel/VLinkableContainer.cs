@@ -28,6 +28,10 @@ namespace Zalrafen.Kernel.CModel
 		/// </summary>
 		private static string[] CATSORTSTATE = new string[] { "State" };
 
+		/// <summary>Set by the Designer's seal command; kept while the scene is open.</summary>
+		[System.ComponentModel.Browsable(false)]
+		public Sealed Sealed { get; set; }
+
 		public virtual bool CanChangeInterfaceState
 		{
 			get {

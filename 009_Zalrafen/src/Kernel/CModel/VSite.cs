@@ -19,6 +19,32 @@ namespace Zalrafen.Kernel.CModel
 		Substance Durability { get; }
 		IVComponent IconExposer { get; set; }
 		bool CanDropContent(InterfaceDecl decl, bool isLinkable);
+		/// <summary>Whether the container's content is closed to the editors.</summary>
+		Sealed Sealed { get; set; }
+	}
+
+	/// <summary>How a container's content is closed to the editors.</summary>
+	public enum Sealed
+	{
+		/// <summary>Not sealed: the content can be opened and edited.</summary>
+		Open,
+		/// <summary>Sealed by the user; can be opened again.</summary>
+		Temporary,
+		/// <summary>Sealed for good; can't be opened again.</summary>
+		Permanent,
+		/// <summary>Closed because the container takes its pins from another; not changed by the user.</summary>
+		InheritedVPins,
+	}
+
+	public static class SealedExtensions
+	{
+		/// <summary>True when <paramref name="component"/> lies inside a container that is not <see cref="Sealed.Open"/>.</summary>
+		public static bool IsSealedContainerContent(this IVComponent component)
+		{
+			for (IVContainer p = component?.Parent; p != null; p = p.Parent)
+				if (p.Sealed != Sealed.Open) return true;
+			return false;
+		}
 	}
 
 	/// <summary>A container that is a node of the scene tree: its children hang below its <see cref="Root"/>.</summary>
@@ -37,6 +63,8 @@ namespace Zalrafen.Kernel.CModel
 		IVComponent[] ForcedTreeSelection { get; }
 		/// <summary>The links from the root to the container's top nodes; null where the root links nothing.</summary>
 		ILinkList Out { get; }
+		/// <summary>The root's outputs, where the container's top nodes hang.</summary>
+		ILinkListCollection LinkLists { get; }
 	}
 
 	public delegate void VComponentListEventHandler(VComponentList list, VComponent item);

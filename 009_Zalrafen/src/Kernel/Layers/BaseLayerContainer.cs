@@ -56,6 +56,10 @@ namespace Zalrafen.Kernel.Layers
         //get visibility of scene properties (Scene Script tab)
         public virtual bool ShowHE { get { return true; } }
 
+        /// <summary>Set by the Designer's seal command; kept while the scene is open.</summary>
+        [System.ComponentModel.Browsable(false)]
+        public Sealed Sealed { get; set; }
+
         //Decides if the interface state of the container can be changed by user
         public virtual bool CanChangeInterfaceState
         {
