@@ -17,7 +17,6 @@ namespace Zalrafen.Basics
     using Zalrafen.Kernel;
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.Sys;
-    using Zalrafen.Kernel.LightScript;
     using Zalrafen.Kernel.Gfx;
     using Zalrafen.Kernel.IO;
     using Zalrafen.Kernel.Tools;

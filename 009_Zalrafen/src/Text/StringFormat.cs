@@ -31,7 +31,7 @@ namespace Zalrafen.Text
         private List<VAnyObject> properties = null;
 
 
-        protected override VComponent.BGroup InputGroups => BGroup.A;
+        protected override BGroup InputGroups => BGroup.A;
 
         /// <summary>
         /// Two-digit names: index 3 gives Value03, index 12 gives Value12.

@@ -4,7 +4,6 @@ using VK	= Zalrafen.Kernel;
 using VKIO	= Zalrafen.Kernel.IO;
 
 using VI	= Zalrafen.Kernel.CModel;
-using VDesign	= Zalrafen.Kernel.Design;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
