@@ -1032,7 +1032,7 @@ namespace Zalrafen.Designer
 				ClearSelAreas();
 				
 				Graphics g = e.Graphics;
-				Matrix mx = g.Transform;
+				System.Drawing.Drawing2D.Matrix mx = g.Transform;
 				int x = PanPosition.X;
 				int y = PanPosition.Y;
 				
@@ -1122,7 +1122,7 @@ namespace Zalrafen.Designer
 			{
 				// A failed paint is only logged in debug mode, and the rest of the frame is
 				// skipped.
-				if (VLog.DEBUG) VLog.Debug("CE", "OnPaint: " + ex.Message);
+				if (VLog.IsDebugLevel) VLog.Debug("CE", "OnPaint: " + ex.Message);
 			}
 		}
 
@@ -2621,6 +2621,27 @@ namespace Zalrafen.Designer
 				// does nothing.
 				editor.action = null;
 				editor.Invalidate();
+			}
+
+			/// <summary>Lists the bindings of the line under the mouse in a popup at the mouse.</summary>
+			public static void ShowBindingsPopup(ContentEditor editor)
+			{
+				LineDTCollection.LineDT line = editor.lineDts.hotLine;
+				if (line == null) return;
+				VBinding[] bindings = (VBinding[])line.Bindings.ToArray(typeof(VBinding));
+
+				Syncfusion.Windows.Forms.PopupControlContainer popC = new Syncfusion.Windows.Forms.PopupControlContainer();
+				popC.Parent = editor;
+				popC.Tag = editor;
+				BindingsPopup bindingsPopup = new BindingsPopup(editor.toolTip, bindings, null, true);
+				bindingsPopup.Tag = editor;
+				popC.Controls.Add(bindingsPopup);
+				popC.Size = bindingsPopup.Size;
+				popC.BackColor = SystemColors.Window;
+				bindingsPopup.Dock = DockStyle.Fill;
+				popC.Popup += new EventHandler(popC_Popup);
+				popC.CloseUp += new PopupClosedEventHandler(popC_CloseUp);
+				popC.ShowPopup(MousePosition);
 			}
 
 			private static void bindingDeleted(object sender, EventArgs e)

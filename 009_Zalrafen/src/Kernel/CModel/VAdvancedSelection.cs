@@ -174,8 +174,10 @@ namespace Zalrafen.Kernel.CModel
 		}
 
 		/// <summary>
-		/// The selected nodes and the nodes bound to them, up to <see cref="Depth"/> bindings away, in
-		/// the order found. Tree nodes reached this way are taken in but not followed further.
+		/// The selected nodes and the nodes bound into them, up to <see cref="Depth"/> bindings away,
+		/// in the order found; the nodes they bind into are followed only from selected nodes and
+		/// from nodes with <see cref="IVComponent.FollowTargets"/>. Tree nodes reached this way are
+		/// taken in but not followed further.
 		/// </summary>
 		public IVComponent[] IndirectSelection
 		{
@@ -191,7 +193,7 @@ namespace Zalrafen.Kernel.CModel
 					IVComponent c = found[i];
 					int l = level[c];
 					if (l >= depth || (l > 0 && c is VLinkable)) continue;
-					foreach (VBinding b in Bindings(c))
+					foreach (VBinding b in Bindings(c, l == 0 || c.FollowTargets))
 					{
 						IVComponent other = b.SourceC == c ? b.TargetC : b.SourceC;
 						if (other == null || level.ContainsKey(other)) continue;
@@ -204,12 +206,12 @@ namespace Zalrafen.Kernel.CModel
 			}
 		}
 
-		private static IEnumerable<VBinding> Bindings(IVComponent c)
+		private static IEnumerable<VBinding> Bindings(IVComponent c, bool withTargets)
 		{
 			if (c.Sources != null)
 				foreach (VBinding b in c.Sources)
 					if (b != null && !b.IsDisposed) yield return b;
-			if (c.Targets != null)
+			if (withTargets && c.Targets != null)
 				foreach (VBinding b in c.Targets)
 					if (b != null && !b.IsDisposed) yield return b;
 		}

@@ -174,7 +174,7 @@ namespace Zalrafen.Kernel.IO
 		/// <param name="progress">The optional progress</param> 
 		/// <param name="overwriteUserQuery">The optional event handler to be invoked when <see cref="OverwriteUserQueryEventArgs"/> should be asked for user choice</param> 
 		/// <returns>The object read from the archive</returns>
-		public static object ImportSelection(Stream stream, IVContainer container, UriManager uriManager, bool importResources, UriCollectionEventHandler handler, ProgressItem progress, EventHandler overwriteUserQuery)
+		public static object ImportSelection(Stream stream, IVContainer container, UriManager uriManager, bool importResources, UriCollectionEventHandler handler, ProgressItem progress, EventHandler overwriteUserQuery = null)
 		{
 			return Persistence.ReadArchive(stream, uriManager, importResources, handler, container, progress, overwriteUserQuery);
 		}
@@ -236,7 +236,7 @@ namespace Zalrafen.Kernel.IO
 		/// <param name="handler">The optional event handler, that is invoked with an <see cref="UriCollection"/> before actually writing the archive. If the handler sets <see cref="UriCollectionEventArgs.Cancel"/> to true, the write operation is aborted and false is returned</param>
 		/// <param name="progress">The optional progress</param>
 		/// <exception cref="Exception">When an unexpected error occured.</exception>
-		public static object ReadArchive(Uri uri, UriManager uriManager, bool importResources, UriCollectionEventHandler handler, ProgressItem progress, EventHandler overwriteUserQuery)
+		public static object ReadArchive(Uri uri, UriManager uriManager, bool importResources, UriCollectionEventHandler handler, ProgressItem progress, EventHandler overwriteUserQuery = null)
 		{
 			return ReadArchive(uri, uriManager, importResources, handler, null, progress, overwriteUserQuery);
 		}
@@ -259,7 +259,7 @@ namespace Zalrafen.Kernel.IO
 				return ReadArchive(strm, uriManager, importResources, handler, tag, progress, overwriteUserQuery);
 		}
 
-		public static object ReadArchive(Stream strm, UriManager uriManager, bool importResources, UriCollectionEventHandler handler, ProgressItem progress, EventHandler overwriteUserQuery)
+		public static object ReadArchive(Stream strm, UriManager uriManager, bool importResources, UriCollectionEventHandler handler, ProgressItem progress, EventHandler overwriteUserQuery = null)
 		{
 			return ReadArchive(strm, uriManager, importResources, handler, null, progress, overwriteUserQuery);
 		}
@@ -764,7 +764,7 @@ namespace Zalrafen.Kernel.IO
 		}
 
 
-		public override object Read(UriManager uriManager, ZipFile zip, bool importResources, UriCollectionEventHandler handler, ProgressItem progress, EventHandler overwriteUserQuery)
+		public override object Read(UriManager uriManager, ZipFile zip, bool importResources, UriCollectionEventHandler handler, ProgressItem progress, EventHandler overwriteUserQuery = null)
 		{
 			VBinaryFormatter format = new VBinaryFormatter("VZA");
 
