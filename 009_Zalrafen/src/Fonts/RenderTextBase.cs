@@ -11,7 +11,6 @@ using Zalrafen.Fonts;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Game;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
@@ -22,7 +21,6 @@ using Vector3 = SlimDX.Vector3;
 using Vector4 = SlimDX.Vector4;
 using Viewport = Zalrafen.Kernel.Engine.Viewport;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Threading;
 using SlimDX;
 
 
@@ -42,7 +40,7 @@ namespace Zalrafen.Fonts
 		}
 
 
-      protected VFontQuality _importedQuality = VFontQuality.Default;
+      protected VFontQuality _importedQuality = VFontQuality.Medium;
 
 		public RenderTextBase(VSite site, string name)
 			: base(site, name)

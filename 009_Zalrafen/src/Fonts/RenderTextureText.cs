@@ -557,7 +557,7 @@ namespace Zalrafen.Fonts
 							{
 								// The last argument is true only on the second pass. That pass
 								// asks the resource manager to create the font on an STA thread.
-								resFonts[i, j] = renderer.ResourceManager.GetResource(this, resFonts[i, j], FontRGEx.SINGLETON, fontPS, device, hack == 1);
+								resFonts[i, j] = (VResFont)renderer.ResourceManager.GetResource(this, resFonts[i, j], FontRGEx.SINGLETON, fontPS, device, hack == 1);
 								
 								// Unget fonts that have been tried with STA and failed already.
 								// They have been replaced with a new font before.
@@ -573,7 +573,7 @@ namespace Zalrafen.Fonts
 							{
 								var staticFontPS = new StaticFontPS(resText!, i, (VTextureFontEx)resFonts[i, j]!.Font!);
 							
-								staticFonts[i, j] = renderer.ResourceManager.GetResource(this, staticFonts[i, j],
+								staticFonts[i, j] = renderer.ResourceManager.GetResource<VResStaticFont>(this, staticFonts[i, j],
 									StaticFontRG.SINGLETON, staticFontPS, device);
 							}
 						}
@@ -787,9 +787,9 @@ namespace Zalrafen.Fonts
                     	if (layer == 1 && vText_to_render.IsMultiColored) 
                     	{
 							if (device.VRS.Material.GetTopWithSpecular())
-								device.GfxState.VertexColorMode = Engine.VertexColorMode.Mix_Diffuse;
+								device.GfxState.VertexColorMode = Zalrafen.Kernel.Engine.VertexColorMode.Mix_Diffuse;
 							else
-								device.GfxState.VertexColorMode = Engine.VertexColorMode.Multiply_DiffuseAlpha;
+								device.GfxState.VertexColorMode = Zalrafen.Kernel.Engine.VertexColorMode.Multiply_DiffuseAlpha;
 						}
 	
 						device.VRS.Apply();
@@ -801,7 +801,7 @@ namespace Zalrafen.Fonts
 									device, staticFonts![j, layer]!, world, null);
 						}
 	
-						device.GfxState.VertexColorMode = Engine.VertexColorMode.Default;
+						device.GfxState.VertexColorMode = Zalrafen.Kernel.Engine.VertexColorMode.Default;
 					}
 	
 					// Each Setup on the material and depth state above is paired with one Restore

@@ -5,7 +5,7 @@ using SlimDX;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Model;
+using Vector3 = SlimDX.Vector3;
 using Zalrafen.Kernel.Engine;
 using static Zalrafen.Kernel.Tools.PerfMon;
 namespace Zalrafen.Fonts
@@ -169,7 +169,7 @@ namespace Zalrafen.Fonts
 					CustomVertex.PositionNormalTextured * vertices = null;
 					void * indices = null;
 					GeometrySubset * subsets = null;
-					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), ( void * * ) (&subsets) );
+					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), (&subsets) );
 					for ( int i = 0; i < ( int ) geometryPara.SubsetCount; i++ )
 					{
 						// For example, with texIndices {2, 5} and ranges {0, 3, 5}, subset 1
@@ -316,7 +316,7 @@ namespace Zalrafen.Fonts
 					CustomVertex.PositionNormalTextured * vertices = null; 
 					void * indices = null;
 					GeometrySubset * subsets = null;
-					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), ( void * * ) (&subsets) );
+					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), (&subsets) );
 					for ( int i = 0; i < ( int ) geometryPara.SubsetCount; i++ )
 					{
 						subsets[i].IndexFirst = ranges[i] * 6;
@@ -436,7 +436,7 @@ namespace Zalrafen.Fonts
 					CustomVertex.PositionNormalColorTextured* vertices = null;
 					void * indices = null;
 					GeometrySubset * subsets = null;
-					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), ( void * * ) (&subsets) );
+					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), (&subsets) );
 					for ( int i = 0; i < ( int ) geometryPara.SubsetCount; i++ )
 					{
 						subsets[i].IndexFirst = ranges[i] * 6;
@@ -573,7 +573,7 @@ namespace Zalrafen.Fonts
 					CustomVertex.PositionNormalTextured* vertices = null;
 					void * indices = null;
 					GeometrySubset * subsets = null;
-					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), ( void * * ) (&subsets) );
+					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), (&subsets) );
 					for ( int i = 0; i < ( int ) geometryPara.SubsetCount; i++ )
 					{
 						// For example, with ranges {0, 3, 5}, subset 1 starts at index 162 and
@@ -747,7 +747,7 @@ namespace Zalrafen.Fonts
 					CustomVertex.PositionNormalColorTextured* vertices = null;
 					void * indices = null;
 					GeometrySubset * subsets = null;
-					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), ( void * * ) (&subsets) );
+					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), (&subsets) );
 					for ( int i = 0; i < ( int ) geometryPara.SubsetCount; i++ )
 					{
 						subsets[i].IndexFirst = ranges[i] * 9 * 6;

@@ -8,14 +8,10 @@ namespace Zalrafen.Fonts
 
   using Zalrafen.Kernel;
   using Zalrafen.Kernel.CModel;
-  using Zalrafen.Kernel.CStates;
-  using Zalrafen.Kernel.Extensions;
   using Zalrafen.Kernel.Gfx;
   using Zalrafen.Kernel.IO;
-  using Zalrafen.Kernel.Math3d;
   using Zalrafen.Kernel.MetaData;
   using static Zalrafen.Kernel.Tools.PerfMon;
-  using Zalrafen.Kernel.TypeConversation;
   
   [PropertyBindingTransformer(typeof(VResText), typeof(VResourceProperty), "TextSource", "TextResult")]
   [MetaData]

@@ -9,7 +9,6 @@ namespace Zalrafen.Fonts
     using Zalrafen.Kernel.Engine;
     using Zalrafen.Kernel.Gfx;
     using Zalrafen.Kernel.Sys;
-    using Zalrafen.Snapshot;
 
     [Localizable(false)]
     public class VAdv2DVectorFont : VFont, IAbsWorld

@@ -1,7 +1,6 @@
 using System;
 using SlimDX;
 
-using Zalrafen.Config.Graphs;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 

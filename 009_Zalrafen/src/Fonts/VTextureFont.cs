@@ -243,7 +243,7 @@ namespace Zalrafen.Fonts
             GeometryPara geoDesc = new GeometryPara();
             geoDesc.UpdatePattern = BufferUpdatePattern.CpuDWrite;
             geoDesc.Flags = GeometryParaFlags.InstanceData;
-            geoDesc.VertexFormat = InstanceUPos_NColUInt32_Vertex.VertexFormat;
+            geoDesc.VertexFormat = EngineApi.VERTEXFORMAT_BLENDINSTANCEDATA;
             geoDesc.IndexFormat = IndexFormat.None;
             // Sized to maxCharIndex rather than the range length. This is an upper bound, and
             // EndLoad later commits only vertexCount instances.

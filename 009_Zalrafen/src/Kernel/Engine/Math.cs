@@ -101,6 +101,8 @@ namespace Zalrafen.Kernel.Engine
         public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public void Set(ref Vector3 v, float w) { x = v.x; y = v.y; z = v.z; this.w = w; }
         public void Set(ref Slim.Color4 c) { x = c.Red; y = c.Green; z = c.Blue; w = c.Alpha; }
+        /// <summary>The colour's red, green and blue with another alpha.</summary>
+        public void Set(ref Slim.Color4 c, float alpha) { x = c.Red; y = c.Green; z = c.Blue; w = alpha; }
 
         /// <summary>The 4D dot product of a position (w 1) and a direction (w 0).</summary>
         public static float Dot(ref Vector41 p, ref Vector40 d) { return p.x * d.x + p.y * d.y + p.z * d.z; }
