@@ -55,5 +55,32 @@ namespace Zalrafen.Tests
 			Assert.Equal(1f, b.Value);
 			Assert.Null(binding.TargetP.Binding);
 		}
+
+		[Fact]
+		public void ContentSelectionReachesBoundNodesToItsDepth()
+		{
+			var scene = new VScene();
+			var a = new FloatValue(scene, "a");
+			var b = new FloatValue(scene, "b");
+			var c = new FloatValue(scene, "c");
+			VBinding.BindProperty(a, "Value", b, "Value");
+			VBinding.BindProperty(b, "Value", c, "Value");
+			var sel = new VAdvancedSelection(SelectionType.Selectable, uint.MaxValue);
+			int updates = 0;
+			sel.Updated += (s, e) => updates++;
+
+			sel.BeginUpdate();
+			sel.Add(c);
+			sel.EndUpdate();
+			Assert.Equal(1, updates);
+			Assert.Equal(new IVComponent[] { c, b }, sel.IndirectSelection);
+			Assert.Equal(ExpandableMode.MoreSources, sel.GetExpandableMode(b) & ExpandableMode.Expandable);
+			Assert.Single(sel.AllBindings);
+
+			sel.Depth = 2;
+			Assert.Equal(new IVComponent[] { c, b, a }, sel.IndirectSelection);
+			Assert.Equal(ExpandableMode.No, sel.GetExpandableMode(b) & ExpandableMode.Expandable);
+			Assert.Equal(2, sel.AllBindings.Length);
+		}
 	}
 }
