@@ -445,7 +445,7 @@ namespace Zalrafen.Designer
 			
 			if (ddSelection != null && ddInterfaceDecl != null)
 			{
-				if (ddSelection.DirectSelection[0] != mouseOver.Component && mouseOver.Used && mouseOver.Component is IVContainer && ((IVContainer)mouseOver.Component).Sealed == Sealed.False && mouseOver.Hit == CHit.Component)
+				if (ddSelection.DirectSelection[0] != mouseOver.Component && mouseOver.Used && mouseOver.Component is IVContainer && ((IVContainer)mouseOver.Component).Sealed == Sealed.Open && mouseOver.Hit == CHit.Component)
 				{
 					if (((IVContainer)mouseOver.Component).CanDropContent(ddInterfaceDecl, false))
 					{
@@ -698,7 +698,7 @@ namespace Zalrafen.Designer
 				} 
 				else if (ddSelection != null && ddInterfaceDecl != null)
 				{
-					if (area != null && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.False)
+					if (area != null && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.Open)
 					{
 						try
 						{
@@ -719,7 +719,7 @@ namespace Zalrafen.Designer
 							// Dropping a repository container with an interface onto an unsealed
 							// container imports it without a parent and exchanges it into that
 							// container. Only a single unsealed imported container qualifies.
-							if (ddInterfaceDecl != null && area != null && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.False)
+							if (ddInterfaceDecl != null && area != null && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.Open)
 							{
 								IVComponent[] c = Persistence.ImportSelection(
 									ddRepItem.Repository.GetDataReader(ddRepItem),
@@ -729,7 +729,7 @@ namespace Zalrafen.Designer
 									new UriCollectionEventHandler(Import_Uris),
 									null) as IVComponent[];
 
-								if (c != null && c.Length == 1 && c[0] is IVContainer && ((IVContainer)c[0]).Sealed == Sealed.False)
+								if (c != null && c.Length == 1 && c[0] is IVContainer && ((IVContainer)c[0]).Sealed == Sealed.Open)
 								{
 									VAdvancedSelection sel = new VAdvancedSelection(
 										SelectionType.Moveable |
@@ -854,7 +854,7 @@ namespace Zalrafen.Designer
 		/// </summary>
 		private void OnSelectionChanged()
 		{
-			selectionAdv.SelectionType = selectSingleContentNodes ? SelectionType.Selectable : SelectionType.Editable;
+			selectionAdv.Type = selectSingleContentNodes ? SelectionType.Selectable : SelectionType.Editable;
 			selectionAdv.BeginUpdate();
 			selectionAdv.Clear();
 			foreach (IVComponent c in selection) selectionAdv.Add(c);
@@ -1032,7 +1032,7 @@ namespace Zalrafen.Designer
 				ClearSelAreas();
 				
 				Graphics g = e.Graphics;
-				Matrix mx = g.Transform;
+				System.Drawing.Drawing2D.Matrix mx = g.Transform;
 				int x = PanPosition.X;
 				int y = PanPosition.Y;
 				
@@ -1122,7 +1122,7 @@ namespace Zalrafen.Designer
 			{
 				// A failed paint is only logged in debug mode, and the rest of the frame is
 				// skipped.
-				if (VLog.DEBUG) VLog.Debug("CE", "OnPaint: " + ex.Message);
+				if (VLog.IsDebugLevel) VLog.Debug("CE", "OnPaint: " + ex.Message);
 			}
 		}
 
@@ -1448,7 +1448,7 @@ namespace Zalrafen.Designer
 						}
 					}
 					
-					if (component is IVContainer && ((IVContainer)component).Sealed == Sealed.False) 
+					if (component is IVContainer && ((IVContainer)component).Sealed == Sealed.Open) 
 					{
 						int middle = compRect.Width / 2;
 						int s = isSmall ? 4 : 6;
@@ -1734,7 +1734,7 @@ namespace Zalrafen.Designer
 						if (vc != null)
 						{
 							string tip = vc.GetToolTip();
-							if (area.OnArrow && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.False)
+							if (area.OnArrow && area.Component is IVContainer && ((IVContainer)area.Component).Sealed == Sealed.Open)
 								tip = tip + "\nDrag arrow to Drag&Drop this container";
 
 							VComponentDT dt = VComponentDT.Get(vc);
@@ -2130,7 +2130,7 @@ namespace Zalrafen.Designer
 				{
 					if (!(selArea[i].Component is VLinkable))
 					{
-						if (((IVContainer)selArea[i].Component).Sealed == Sealed.False)
+						if (((IVContainer)selArea[i].Component).Sealed == Sealed.Open)
 						{
 							// The drag arrow of an unsealed container is a strip 6 px high and
 							// about 10 px wide, centred on the top edge. For a 39 px wide node it
@@ -2621,6 +2621,27 @@ namespace Zalrafen.Designer
 				// does nothing.
 				editor.action = null;
 				editor.Invalidate();
+			}
+
+			/// <summary>Lists the bindings of the line under the mouse in a popup at the mouse.</summary>
+			public static void ShowBindingsPopup(ContentEditor editor)
+			{
+				LineDTCollection.LineDT line = editor.lineDts.hotLine;
+				if (line == null) return;
+				VBinding[] bindings = (VBinding[])line.Bindings.ToArray(typeof(VBinding));
+
+				Syncfusion.Windows.Forms.PopupControlContainer popC = new Syncfusion.Windows.Forms.PopupControlContainer();
+				popC.Parent = editor;
+				popC.Tag = editor;
+				BindingsPopup bindingsPopup = new BindingsPopup(editor.toolTip, bindings, null, true);
+				bindingsPopup.Tag = editor;
+				popC.Controls.Add(bindingsPopup);
+				popC.Size = bindingsPopup.Size;
+				popC.BackColor = SystemColors.Window;
+				bindingsPopup.Dock = DockStyle.Fill;
+				popC.Popup += new EventHandler(popC_Popup);
+				popC.CloseUp += new PopupClosedEventHandler(popC_CloseUp);
+				popC.ShowPopup(MousePosition);
 			}
 
 			private static void bindingDeleted(object sender, EventArgs e)
