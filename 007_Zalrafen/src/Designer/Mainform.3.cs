@@ -202,9 +202,9 @@ namespace Zalrafen.Designer {
             }
             
             if (logView != null) {
-                // While the log wants attention, the tab icon shows one image for about five ticks
+                // While the log has a new error, the tab icon shows one image for about five ticks
                 // and the other for five. The counter wraps after 9, giving a ten-tick cycle.
-                if (logView.Blink) {
+                if (logView.HasNewMessage) {
                     blinker++;
                     dockedMessages.TabImage = blinker <= 5 ? Zalrafen.Designer.Properties.Resources._4 : Zalrafen.Designer.Properties.Resources._5;
                     if (blinker > 9)
@@ -693,7 +693,7 @@ namespace Zalrafen.Designer {
                                 catch (FileNotFoundException) {
                                 }
                                 catch (Exception e) {
-                                    if (VLog.DEBUG)
+                                    if (VLog.IsDebugLevel)
                                         VLog.Warning("MAIN", "couldn't load docking layout", e);
                                 }
                             }

@@ -124,9 +124,9 @@ namespace Zalrafen.Designer
                 {
                     // Remoting is reset with a null renderer and no UriManager, so nothing keeps
                     // pointing at the renderer that was just disposed.
-                    VCommonRemoting.Initialize(null, false);
+                    VCommonRemoting.Initialize(null);
                     VCommonRemoting.UriManager = null;
-                    VCommonRemoting2.Initialize(null, false, true);
+                    VCommonRemoting2.Initialize(null);
                 }
             }
             else
@@ -146,15 +146,15 @@ namespace Zalrafen.Designer
                 stageEditorWindow.Renderer = Global.Renderer;
                 if (showDropFrame)
                 {
-                    VRenderer.SpecialFlags |= VSpecialFlags.DropFrame;
+                    VRenderer.SpecialFlags |= VSpecialFlags.ShowDropFrames;
                 }
                 // we need reinit calls for CommonRemoting.
 
-                VCommonRemoting.Initialize(Global.Renderer, false);
+                VCommonRemoting.Initialize(Global.Renderer);
                 // The UriManager comes from the project file that is open now, so it has to be set
                 // again on every project change.
                 VCommonRemoting.UriManager = Global.ProjectManager.CurrentProjectFile.UriManager;
-                VCommonRemoting2.Initialize(Global.Renderer, false, true);
+                VCommonRemoting2.Initialize(Global.Renderer);
 
 
                 int adapterCount = Zalrafen.Kernel.Gfx.Manager.Direct3D.Adapters.Count;
@@ -316,7 +316,7 @@ namespace Zalrafen.Designer
 
                 Zalrafen.Kernel.Sys.VModule.DesignerActiveModule = (Zalrafen.Kernel.Sys.VScene)renderItem;
 
-                if ((st & Zalrafen.Kernel.Sys.SceneUserType.HardwareInput) != 0)
+                if ((st & Zalrafen.Kernel.Sys.SceneUserType.Port) != 0)
                     return;
                 if (scene.Port != null) // Don't do anything if the scene HardwareProfiles are bound somewhere
                     return;

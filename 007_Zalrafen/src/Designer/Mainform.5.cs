@@ -192,7 +192,7 @@ namespace Zalrafen.Designer
         {
             if (sender == miToolsDebugResourceTables)
             {
-                var rm = RenderProvider.Instance.ResourceManager;
+                var rm = VRenderer.INSTANCE.ResourceManager;
 
                 new DebugResourceTables(rm,Zalrafen.Kernel.VAppliactionHelper.OnWindowThread).Show(this);
             }

@@ -2,7 +2,7 @@ using System;
 
 namespace Zalrafen.Kernel
 {
-    public sealed class ProgressItem : IDisposable 
+    public sealed class ProgressItem : IDisposable, IProgressWorker
     {
         ProgressType type;
         string name;
@@ -255,6 +255,24 @@ namespace Zalrafen.Kernel
             count += increase;
             Message(format, args);
         }
+
+        #region IProgressWorker: a worker's percentages set Count as that share of Max
+
+        bool IProgressWorker.CancellationPending { get { return Cancelled; } }
+
+        void IProgressWorker.ReportProgress(int percentProgress, object detail)
+        {
+            count = (int)((long)percentProgress * max / 100);
+            Message(detail == null ? null : detail.ToString());
+        }
+
+        void IProgressWorker.ReportProgress(int percentProgress) { ((IProgressWorker)this).ReportProgress(percentProgress, null); }
+
+        void IProgressWorker.ReportProgress(object detail) { Message(detail == null ? null : detail.ToString()); }
+
+        void IProgressWorker.SetFooter(string footerText) { Message(footerText); }
+
+        #endregion
 
         public void SetNewBound(double newBound, int newMax)
         {

@@ -24,7 +24,7 @@ namespace Zalrafen.Designer.Shared
 					using(ProgressForm pf = ProgressForm.Create()) {
 						using(Stream srcSerialStream = uriManager.GetReadStream(uri))
 							using(Stream dstSerialStream = uriManager.GetWriteStream(source)){
-								ProgressItem p = new ProgressItem("Importing file", ProgressType.IO , 100, pf);
+								ProgressItem p = new ProgressItem("Importing file", ProgressType.Percentage, 100, pf);
 								IOUtils.CopyStream(srcSerialStream, dstSerialStream, p);
 								// Returning inside the using blocks still disposes both streams
 								// and the progress form.

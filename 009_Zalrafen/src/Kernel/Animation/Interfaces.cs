@@ -142,7 +142,7 @@ namespace Zalrafen.Kernel.Animation
 		bool GetSliceBounds(out double minX, out double minY, out double maxX, out double maxY);
 	}
 
-	public interface ISliceCollection
+	public interface ISliceCollection : System.Collections.IEnumerable
 	{
 		int Count { get; }
 		ISlice this[int index] { get; }

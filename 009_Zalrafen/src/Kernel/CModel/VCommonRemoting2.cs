@@ -190,7 +190,7 @@ namespace Zalrafen.Kernel.CModel
             throw rex;
         }
 
-        internal static void Initialize(VRenderer renderer)
+        public static void Initialize(VRenderer renderer)
         {
             Renderer = renderer;
 

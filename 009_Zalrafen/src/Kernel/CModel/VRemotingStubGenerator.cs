@@ -570,4 +570,10 @@ namespace Zalrafen.Kernel.CModel
 		#endregion
 	}
 	#endregion
+
+	/// <summary> Serves the remoting calls of one member of a generated stub (the dispatchers that Generate hands out, by member name). </summary>
+	public interface IVMessageDispatcher
+	{
+		ServerProcessing ProcessMessage(IServerChannelSinkStack sinkStack, IMessage requestMsg, ITransportHeaders requestHeaders, System.IO.Stream requestStream, out IMessage responseMsg, out ITransportHeaders responseHeaders, out System.IO.Stream responseStream);
+	}
 }

@@ -181,6 +181,12 @@ namespace Zalrafen.Kernel.Gfx
             return (ProjectConfig.CFG_Format)original.Clone();
         }
 
+        /// <summary>The device config the current layout renders with; layouts keep the project's own.</summary>
+        public DevCfg GetCurrentLayoutDevCfg(DevCfg original)
+        {
+            return original;
+        }
+
 
         List<Layout> layouts = new List<Layout>();
         Dictionary<Guid, Layout> layoutByID = new Dictionary<Guid, Layout>();

@@ -213,8 +213,22 @@ namespace Zalrafen.Kernel.Gfx
 		/// <summary>The layouts (render setups) the frames are rendered into.</summary>
 		public RenderLayoutManager RenderLayoutManager { get; set; }
 
+		private IRenderItem currentRenderItem;
+
 		/// <summary>The render item (scene) shown now.</summary>
-		public IRenderItem CurrentRenderItem { get; private set; }
+		public IRenderItem CurrentRenderItem
+		{
+			get { return currentRenderItem; }
+			private set
+			{
+				if (currentRenderItem == value) return;
+				currentRenderItem = value;
+				CurrentItemChanged?.Invoke(this, EventArgs.Empty);
+			}
+		}
+
+		/// <summary>Raised when another render item (scene) is shown.</summary>
+		public event EventHandler CurrentItemChanged;
 
 		/// <summary>Shows the alpha channel instead of the colours.</summary>
 		public bool ShowAlpha { get; set; }

@@ -18,6 +18,8 @@ namespace Zalrafen.Kernel.IO
 
 	public delegate void SerializationEventHandler(object sender, SerializationEventArgs e);
 
+	public delegate void VBinaryFormatterWarningHandler(string message);
+
 	/// <summary>
 	/// Writes an object graph of <see cref="IVSerializable"/> objects to a versioned binary stream
 	/// and reads it back. Each object is written once; later writes of the same object write a
@@ -76,7 +78,14 @@ namespace Zalrafen.Kernel.IO
 		{
 			this.name = name;
 			Context = new StreamingContext(StreamingContextStates.All);
+			TargetVersion = VersionCompatibilityCheck;
 		}
+
+		/// <summary>The release new formatters write for (their <see cref="TargetVersion"/>); null for the current one.</summary>
+		public static Version VersionCompatibilityCheck { get; set; }
+
+		/// <summary>Takes the write warnings in place of <see cref="MessageHandler"/> while set (the Designer logs them).</summary>
+		public static event VBinaryFormatterWarningHandler WarningHandler;
 
 		public StreamingContext Context { get; set; }
 
@@ -130,7 +139,13 @@ namespace Zalrafen.Kernel.IO
 			w.WriteDocument(graph);
 			serialized = w.Objects;
 			if (Downgrades.Count > 0)
-				MessageHandler?.Invoke(VBINMessageLevel.Warning, "VBIN", string.Format("{0}: written for {1}, without {2}", name ?? "VBIN", TargetVersion, string.Join(", ", Downgrades)), false);
+			{
+				string warning = string.Format("{0}: written for {1}, without {2}", name ?? "VBIN", TargetVersion, string.Join(", ", Downgrades));
+				if (WarningHandler != null)
+					WarningHandler(warning);
+				else
+					MessageHandler?.Invoke(VBINMessageLevel.Warning, "VBIN", warning, false);
+			}
 		}
 
 		/// <summary>Reads the object graph; <paramref name="deserialized"/> holds each object read, by its id in the stream.</summary>

@@ -259,4 +259,11 @@ namespace Zalrafen.Kernel.Sys
 		
 		#endregion
 	}
+
+	/// <summary> A recorded input event of a macro: when it happened and whether it has been replayed. </summary>
+	public interface IBaseEvent
+	{
+		bool Fired { get; set; }
+		ulong Time { get; set; }
+	}
 }

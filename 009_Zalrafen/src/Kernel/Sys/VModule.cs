@@ -60,6 +60,9 @@ namespace Zalrafen.Kernel.Sys
 		/// <summary>The part of this module the Designer renders alone (the render point); null renders all of it.</summary>
 		public VLinkable RenderPoint { get; set; }
 
+		/// <summary>The macro recording this module's input events while a playout captures them; null when none does.</summary>
+		public VMacro Macro { get; set; }
+
 		/// <summary>The scene's data (the animation holding the scene's data channels), if it has one.</summary>
 		public Zalrafen.Kernel.Animation.Animation SceneData { get { return FindAnimation(true); } }
 

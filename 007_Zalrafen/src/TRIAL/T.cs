@@ -1,1 +1,0 @@
-namespace Zalrafen.Kernel.Sys { public class VMacro {} }
