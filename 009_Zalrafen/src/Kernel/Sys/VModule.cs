@@ -205,6 +205,41 @@ namespace Zalrafen.Kernel.Sys
 		/// <summary>The components that load files (IUriLoader).</summary>
 		public VComponentList UriLoaders { get { return uriLoaders; } }
 
+		/// <summary>The files the scene's components load, for publishing or packing.</summary>
+		public UriCollection GetUriCollection(UriManager uriManager, object context)
+		{
+			return new UriCollection(uriManager, UriLoaders, context);
+		}
+
+		/// <summary>What a scene is made of: its components by toolbox item (meta data display name).</summary>
+		public class SceneInfo
+		{
+			/// <summary>Item name to the ArrayList of the components of that item.</summary>
+			public System.Collections.Hashtable ToolboxItemsCounter = new System.Collections.Hashtable();
+			/// <summary>Item name to its toolbox category.</summary>
+			public System.Collections.Hashtable ToolboxItemsCategory = new System.Collections.Hashtable();
+		}
+
+		/// <summary>Counts the components of this module by toolbox item; components without meta data are left out.</summary>
+		public SceneInfo GetSceneInfo()
+		{
+			var info = new SceneInfo();
+			foreach (VComponent c in Components)
+			{
+				Zalrafen.Kernel.MetaData.MetaDataItem mdi;
+				if (!Zalrafen.Kernel.MetaData.MetaDataManager.TryGetMetaData(c, out mdi)) continue;
+				string name = mdi.DisplayName ?? c.GetType().Name;
+				var list = (System.Collections.ArrayList)info.ToolboxItemsCounter[name];
+				if (list == null)
+				{
+					info.ToolboxItemsCounter[name] = list = new System.Collections.ArrayList();
+					info.ToolboxItemsCategory[name] = mdi.Category ?? "";
+				}
+				list.Add(c);
+			}
+			return info;
+		}
+
 		/// <summary>Keeps ScenePorts and UriLoaders in step with the components of the site.</summary>
 		private void HookComponents()
 		{

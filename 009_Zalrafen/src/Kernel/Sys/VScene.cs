@@ -693,12 +693,6 @@ namespace Zalrafen.Kernel.Sys
         /// <summary>Serializes the validations of this scene.</summary>
         internal object InternalValidationLock { get { return internalValidationLock; } }
 
-        /// <summary>The files the scene's components load, for publishing or packing.</summary>
-        public UriCollection GetUriCollection(UriManager uriManager, object context)
-        {
-            return new UriCollection(uriManager, UriLoaders, context);
-        }
-
         /// <summary>
         /// The components below <paramref name="container"/> whose class is marked legacy in the
         /// meta data, also those inside nested containers unless <paramref name="onlyDirectChildren"/>.

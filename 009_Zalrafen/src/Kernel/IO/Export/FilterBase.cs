@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using System.Xml.Serialization;
-using X = Zalrafen.Kernel.IO.Export.XmlHelper;
 using System.ComponentModel;
 
 using Zalrafen.Kernel.Sys;
