@@ -211,24 +211,28 @@ namespace Zalrafen.Kernel.Sys
 			return new UriCollection(uriManager, UriLoaders, context);
 		}
 
-		/// <summary>What a scene is made of: its components by toolbox item (meta data display name).</summary>
+		/// <summary>What a scene is made of: its components by toolbox item, and how many of each kind.</summary>
 		public class SceneInfo
 		{
 			/// <summary>Item name to the ArrayList of the components of that item.</summary>
 			public System.Collections.Hashtable ToolboxItemsCounter = new System.Collections.Hashtable();
 			/// <summary>Item name to its toolbox category.</summary>
 			public System.Collections.Hashtable ToolboxItemsCategory = new System.Collections.Hashtable();
+			/// <summary>Nodes of the scene tree (linkables), content nodes (the others), and both.</summary>
+			public int HierarchyNodes, ContentNodes, AllNodes;
+			/// <summary>Nodes of the professional edition; the kernel's nodes carry no edition, so none are counted.</summary>
+			public int ProfessionalNodes;
 		}
 
-		/// <summary>Counts the components of this module by toolbox item; components without meta data are left out.</summary>
+		/// <summary>Counts the components of this module by toolbox item; those without meta data or hidden in statistics are left out.</summary>
 		public SceneInfo GetSceneInfo()
 		{
 			var info = new SceneInfo();
 			foreach (VComponent c in Components)
 			{
 				Zalrafen.Kernel.MetaData.MetaDataItem mdi;
-				if (!Zalrafen.Kernel.MetaData.MetaDataManager.TryGetMetaData(c, out mdi)) continue;
-				string name = mdi.DisplayName ?? c.GetType().Name;
+				if (!Zalrafen.Kernel.MetaData.MetaDataManager.TryGetMetaData(c, out mdi) || mdi.HideInStats) continue;
+				string name = mdi.Toolbox?.Name ?? mdi.DisplayName ?? c.GetType().Name;
 				var list = (System.Collections.ArrayList)info.ToolboxItemsCounter[name];
 				if (list == null)
 				{
@@ -236,6 +240,9 @@ namespace Zalrafen.Kernel.Sys
 					info.ToolboxItemsCategory[name] = mdi.Category ?? "";
 				}
 				list.Add(c);
+				info.AllNodes++;
+				if (c is VLinkable) info.HierarchyNodes++;
+				else info.ContentNodes++;
 			}
 			return info;
 		}
