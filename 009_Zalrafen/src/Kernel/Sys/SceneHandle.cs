@@ -811,9 +811,9 @@ namespace Zalrafen.Kernel.Sys
       return this;
     }
 
-    protected override SceneInfo GetSceneInfo()
+    protected override Zalrafen.Remoting2.SceneInfo GetSceneInfo()
     {
-      return new SceneInfo(Identity, InstanceId);
+      return new Zalrafen.Remoting2.SceneInfo(Identity, InstanceId);
     }
 
     protected override SceneStatus GetSceneStatus()

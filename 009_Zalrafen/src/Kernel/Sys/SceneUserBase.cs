@@ -2046,7 +2046,7 @@ namespace Zalrafen.Kernel.Sys
     }
 
 
-    SceneInfo IRemoteScene.GetSceneInfo(string instanceId)
+    Zalrafen.Remoting2.SceneInfo IRemoteScene.GetSceneInfo(string instanceId)
     {
       IRemoteScene forward;
       if (CheckProject(out forward, instanceId, "GetSceneInfo"))
@@ -2059,10 +2059,10 @@ namespace Zalrafen.Kernel.Sys
       return ((SceneUserBase)forward).GetSceneInfo();
     }
 
-    protected virtual SceneInfo GetSceneInfo()
+    protected virtual Zalrafen.Remoting2.SceneInfo GetSceneInfo()
     {
       VCommonRemoting2.Exception(SolbeDoremotingError.UnsupportedBySceneObject, "object doesn't support scene info");
-      return new SceneInfo();
+      return new Zalrafen.Remoting2.SceneInfo();
     }
 
     SceneStatus IRemoteScene.GetSceneStatus(string instanceId)
@@ -2511,7 +2511,7 @@ namespace Zalrafen.Kernel.Sys
     }
 
 
-    SceneInfo IScriptScene.GetSceneInfo()
+    Zalrafen.Remoting2.SceneInfo IScriptScene.GetSceneInfo()
     {
       return GetSceneInfo();
     }
