@@ -60,6 +60,9 @@ namespace Zalrafen.Kernel.Sys
 		/// <summary>The part of this module the Designer renders alone (the render point); null renders all of it.</summary>
 		public VLinkable RenderPoint { get; set; }
 
+		/// <summary>The macro recording this module's input events while a playout captures them; null when none does.</summary>
+		public VMacro Macro { get; set; }
+
 		/// <summary>The scene's data (the animation holding the scene's data channels), if it has one.</summary>
 		public Zalrafen.Kernel.Animation.Animation SceneData { get { return FindAnimation(true); } }
 
@@ -201,6 +204,48 @@ namespace Zalrafen.Kernel.Sys
 
 		/// <summary>The components that load files (IUriLoader).</summary>
 		public VComponentList UriLoaders { get { return uriLoaders; } }
+
+		/// <summary>The files the scene's components load, for publishing or packing.</summary>
+		public UriCollection GetUriCollection(UriManager uriManager, object context)
+		{
+			return new UriCollection(uriManager, UriLoaders, context);
+		}
+
+		/// <summary>What a scene is made of: its components by toolbox item, and how many of each kind.</summary>
+		public class SceneInfo
+		{
+			/// <summary>Item name to the ArrayList of the components of that item.</summary>
+			public System.Collections.Hashtable ToolboxItemsCounter = new System.Collections.Hashtable();
+			/// <summary>Item name to its toolbox category.</summary>
+			public System.Collections.Hashtable ToolboxItemsCategory = new System.Collections.Hashtable();
+			/// <summary>Nodes of the scene tree (linkables), content nodes (the others), and both.</summary>
+			public int HierarchyNodes, ContentNodes, AllNodes;
+			/// <summary>Nodes of the professional edition; the kernel's nodes carry no edition, so none are counted.</summary>
+			public int ProfessionalNodes;
+		}
+
+		/// <summary>Counts the components of this module by toolbox item; those without meta data or hidden in statistics are left out.</summary>
+		public SceneInfo GetSceneInfo()
+		{
+			var info = new SceneInfo();
+			foreach (VComponent c in Components)
+			{
+				Zalrafen.Kernel.MetaData.MetaDataItem mdi;
+				if (!Zalrafen.Kernel.MetaData.MetaDataManager.TryGetMetaData(c, out mdi) || mdi.HideInStats) continue;
+				string name = mdi.Toolbox?.Name ?? mdi.DisplayName ?? c.GetType().Name;
+				var list = (System.Collections.ArrayList)info.ToolboxItemsCounter[name];
+				if (list == null)
+				{
+					info.ToolboxItemsCounter[name] = list = new System.Collections.ArrayList();
+					info.ToolboxItemsCategory[name] = mdi.Category ?? "";
+				}
+				list.Add(c);
+				info.AllNodes++;
+				if (c is VLinkable) info.HierarchyNodes++;
+				else info.ContentNodes++;
+			}
+			return info;
+		}
 
 		/// <summary>Keeps ScenePorts and UriLoaders in step with the components of the site.</summary>
 		private void HookComponents()
