@@ -108,6 +108,26 @@ namespace Zalrafen.Basics
 		{
 			public static readonly RG SINGLETON = new RG();
 
+			/// <summary>
+			/// Builds the mesh through the Direct3D9 buffers this generator fills; a VResMesh passed in as reuse is refilled.
+			/// </summary>
+			public VResource GenerateResource(IVComponent creator, VResourceManager manager, VResource reuse, ValueType parameterSet, VDevice device)
+			{
+			    ParameterSet paramSet = (ParameterSet)parameterSet;
+			    return GenerateMesh(manager, device, reuse, paramSet.Texturable != TextureMode.None, paramSet.NumVerts, paramSet.NumFaces * 3,
+			        (SlimDX.Direct3D9.VertexBuffer vb, SlimDX.Direct3D9.IndexBuffer ib, out SlimDX.Vector3 bbc1, out SlimDX.Vector3 bbc2) =>
+			        {
+			            FillVertexBuffer(vb, paramSet, out bbc1, out bbc2);
+			            FillIndexBuffer(ib, paramSet);
+			        });
+			}
+
+			public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken
+			{
+			    get { return VResourceManager.VResGeometryToken; }
+			}
+
+
 			private RG() { }
 
 			public MemoryPools ResourceMemoryPool
@@ -184,10 +204,10 @@ namespace Zalrafen.Basics
 
 				switch (paramSet.AlignZ)
 				{
-					case VAlignmentZ.Top:
+					case VAlignmentZ.Front:
 						offsetZ = 0;
 						break;
-					case VAlignmentZ.Bottom:
+					case VAlignmentZ.Rear:
 						offsetZ = -paramSet.Length;
 						break;
 				}
@@ -750,7 +770,7 @@ namespace Zalrafen.Basics
 
 				ps = new ParameterSet(_SizeBottomX.Value, _SizeBottomY.Value, _SizeTopX.Value, _SizeTopY.Value,
 					_SizeZ.Value, 0f, (VAlignmentX)_AlignX.Value, (VAlignmentY)_AlignY.Value, (VAlignmentZ)_AlignZ.Value, 
-					(ushort)segmTess, (ushort)ringTess, (ushort)depthTess, (TextureMode)_Texture.Value);				
+					(ushort)segmTess, (ushort)ringTess, (ushort)depthTess, (TextureMode)_Texture.Value, ps.Vertextype);				
 				// The size or alignment may have changed, so the cached bounding box is marked
 				// stale.
 				haveBB = false;

@@ -564,6 +564,24 @@ namespace Zalrafen.Basics
             public MemoryPools ResourceMemoryPool { get { return MemoryPools.Managed; } }
             #endregion
 
+            /// <summary>
+            /// Builds the mesh through the Direct3D9 buffers this generator fills; a VResMesh passed in as reuse is refilled.
+            /// </summary>
+            public VResource GenerateResource(IVComponent creator, VResourceManager manager, VResource reuse, ValueType parameterSet, VDevice device)
+            {
+                ParameterSet paramSet = (ParameterSet)parameterSet;
+                return GenerateMesh(manager, device, reuse, paramSet.Texturable != TextureMode.None, paramSet.NumVerts, paramSet.NumFaces * 3,
+                    (SlimDX.Direct3D9.VertexBuffer vb, SlimDX.Direct3D9.IndexBuffer ib, out SlimDX.Vector3 bbc1, out SlimDX.Vector3 bbc2) =>
+                    {
+                        GenerateGeometry(vb, ib, paramSet, out bbc1, out bbc2);
+                    });
+            }
+
+            public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken
+            {
+                get { return VResourceManager.VResGeometryToken; }
+            }
+
             public void GenerateGeometry(SlimDX.Direct3D9.VertexBuffer vb, SlimDX.Direct3D9.IndexBuffer ib, System.ValueType parameterSet, out SlimDX.Vector3 bbc1, out SlimDX.Vector3 bbc2)
             {
                 ParameterSet paramSet = (ParameterSet)parameterSet;
@@ -1191,7 +1209,7 @@ namespace Zalrafen.Basics
                         }
                         switch (paramSet.AlignZ)
                         {
-                            case VAlignmentZ.Forward:
+                            case VAlignmentZ.Front:
                                 zedbottompos = paramSet.Depth / 2;
                                 break;
                             case VAlignmentZ.Center:
@@ -1283,7 +1301,7 @@ namespace Zalrafen.Basics
                         }
                         switch (paramSet.AlignZ)
                         {
-                            case VAlignmentZ.Forward:
+                            case VAlignmentZ.Front:
                                 zedbottompos = paramSet.Depth / 2;
                                 break;
                             case VAlignmentZ.Center:
@@ -1370,7 +1388,7 @@ namespace Zalrafen.Basics
                         }
                         switch (paramSet.AlignZ)
                         {
-                            case VAlignmentZ.Forward:
+                            case VAlignmentZ.Front:
                                 zedbottompos = 0;
                                 break;
                             case VAlignmentZ.Center:
@@ -1462,7 +1480,7 @@ namespace Zalrafen.Basics
                         }
                         switch (paramSet.AlignZ)
                         {
-                            case VAlignmentZ.Forward:
+                            case VAlignmentZ.Front:
                                 zedbottompos = paramSet.Depth / 2;
                                 break;
                             case VAlignmentZ.Center:
@@ -1528,7 +1546,7 @@ namespace Zalrafen.Basics
                         }
                         switch (paramSet.AlignZ)
                         {
-                            case VAlignmentZ.Forward:
+                            case VAlignmentZ.Front:
                                 zedbottompos = paramSet.Depth / 2;
                                 break;
                             case VAlignmentZ.Center:
@@ -1594,7 +1612,7 @@ namespace Zalrafen.Basics
                         }
                         switch (paramSet.AlignZ)
                         {
-                            case VAlignmentZ.Forward:
+                            case VAlignmentZ.Front:
                                 zedbottompos = 0;
                                 break;
                             case VAlignmentZ.Center:
@@ -2322,7 +2340,7 @@ namespace Zalrafen.Basics
                 }
                 switch (paramSet.AlignZ)
                 {
-                    case VAlignmentZ.Forward:
+                    case VAlignmentZ.Front:
                         zedbottompos = paramSet.Depth / 2;
                         break;
                     case VAlignmentZ.Center:

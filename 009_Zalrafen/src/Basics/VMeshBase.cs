@@ -711,7 +711,89 @@ namespace Zalrafen.Basics
 			if (absNodes != null)
                 absNodes.InvalidateRevNodes();
 
+            return GetGeometryUnchecked(renderer, device, oldGeometry, VVertexType.PosNormTex);
+        }
+
+        /// <summary>
+        /// Nodes whose generator keys its parameter set on the vertex layout build their geometry
+        /// here; the base returns the old geometry unchanged.
+        /// </summary>
+        protected virtual VResGeometry GetGeometryUnchecked(VRenderer renderer, VDevice device, VResGeometry oldGeometry, VVertexType vertexType)
+        {
             return oldGeometry;
+        }
+
+        /// <summary>
+        /// Fills Direct3D9 vertex and index buffers (16-bit indices).
+        /// </summary>
+        protected delegate void FillBuffers(SlimDX.Direct3D9.VertexBuffer vb, SlimDX.Direct3D9.IndexBuffer ib, out Vector3 bbc1, out Vector3 bbc2);
+
+        /// <summary>
+        /// Builds a one-subset triangle-list mesh, position-normal(-textured), through buffers that
+        /// <paramref name="fill"/> writes, for the resource generators that fill Direct3D9 buffers.
+        /// A VResMesh passed in as reuse is refilled. With zero counts the mesh is left empty; a
+        /// generation failure is logged and the mesh still returned.
+        /// </summary>
+        protected static unsafe VResMesh GenerateMesh(VResourceManager manager, VDevice device, VResource reuse, bool textured, int vertexCount, int indexCount, FillBuffers fill)
+        {
+            VResMesh mesh = reuse as VResMesh ?? new VResMesh(manager, device);
+            Vector3 bbc1 = Vector3Ex.Empty, bbc2 = Vector3Ex.Empty;
+            Zalrafen.Kernel.Engine.GeometryHandle h = mesh.GetGeo();
+            try
+            {
+                if (vertexCount > 0 && indexCount > 0)
+                {
+                    int stride = textured ? CustomVertex.PositionNormalTextured.StrideSize : CustomVertex.PositionNormal.StrideSize;
+                    var fvf = textured ? CustomVertex.PositionNormalTextured.Format : CustomVertex.PositionNormal.Format;
+                    using (var vb = new SlimDX.Direct3D9.VertexBuffer(device.Device, vertexCount * stride, SlimDX.Direct3D9.Usage.None, fvf, SlimDX.Direct3D9.Pool.SystemMemory))
+                    using (var ib = new SlimDX.Direct3D9.IndexBuffer(device.Device, indexCount * 2, SlimDX.Direct3D9.Usage.None, SlimDX.Direct3D9.Pool.SystemMemory, true))
+                    {
+                        fill(vb, ib, out bbc1, out bbc2);
+
+                        Zalrafen.Kernel.Engine.GeometryPara para = new Zalrafen.Kernel.Engine.GeometryPara();
+                        para.UpdatePattern = Zalrafen.Kernel.Engine.BufferUpdatePattern.WriteOnly;
+                        para.Topology = Zalrafen.Kernel.Engine.Topology.TriangleList;
+                        para.VertexFormat = textured ? Zalrafen.Kernel.Engine.VertexFormat.PositionNormalTextured : Zalrafen.Kernel.Engine.VertexFormat.PositionNormal;
+                        para.IndexFormat = Zalrafen.Kernel.Engine.IndexFormat.U16;
+                        para.VertexCount = vertexCount;
+                        para.IndexCount = indexCount;
+                        para.SubsetCount = 1;
+
+                        void* vptr;
+                        void* iptr;
+                        Zalrafen.Kernel.Engine.GeometrySubset* subset;
+                        h.BeginLoad(ref para, &vptr, &iptr, &subset);
+                        try
+                        {
+                            CopyBuffer(vb.Lock(0, 0, SlimDX.Direct3D9.LockFlags.ReadOnly), (IntPtr)vptr, vertexCount * stride);
+                            vb.Unlock();
+                            CopyBuffer(ib.Lock(0, 0, SlimDX.Direct3D9.LockFlags.ReadOnly), (IntPtr)iptr, indexCount * 2);
+                            ib.Unlock();
+                            subset->IndexFirst = 0;
+                            subset->IndexCount = indexCount;
+                            subset->VertexFirst = 0;
+                            subset->VertexCount = vertexCount;
+                        }
+                        finally
+                        {
+                            h.EndLoad(-1, -1, -1);
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                VLog.Error(SR.Mesh_Module, SR.E20076, VPopup.Never);
+            }
+            mesh.SetGeo(h, bbc1, bbc2, false);
+            return mesh;
+        }
+
+        static void CopyBuffer(System.IO.Stream source, IntPtr target, int count)
+        {
+            byte[] bytes = new byte[count];
+            source.Read(bytes, 0, count);
+            System.Runtime.InteropServices.Marshal.Copy(bytes, 0, target, count);
         }
 
         /// <summary>

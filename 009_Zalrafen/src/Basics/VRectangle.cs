@@ -250,7 +250,7 @@ namespace Zalrafen.Basics
                 }
                 ps = new ParameterSet( sx, sy,
                                         (VAlignmentX) _AlignX.Value, (VAlignmentY) _AlignY.Value,
-                                        (ushort) xCount, (ushort) yCount, _Texture.Value == (int)TextureMode.Flat );
+                                        (ushort) xCount, (ushort) yCount, _Texture.Value == (int)TextureMode.Flat, ps.Vertextype );
 
                 // Size or alignment may have changed, so the cached bounding box has to be
                 // rebuilt.
@@ -352,6 +352,26 @@ namespace Zalrafen.Basics
             }
 
             public static readonly RG SINGLETON = new RG();
+
+            /// <summary>
+            /// Builds the mesh through the Direct3D9 buffers this generator fills; a VResMesh passed in as reuse is refilled.
+            /// </summary>
+            public VResource GenerateResource(IVComponent creator, VResourceManager manager, VResource reuse, ValueType parameterSet, VDevice device)
+            {
+                ParameterSet paramSet = (ParameterSet)parameterSet;
+                return GenerateMesh(manager, device, reuse, paramSet.Texturable, paramSet.NumVerts, paramSet.NumFaces * 3,
+                    (SlimDX.Direct3D9.VertexBuffer vb, SlimDX.Direct3D9.IndexBuffer ib, out SlimDX.Vector3 bbc1, out SlimDX.Vector3 bbc2) =>
+                    {
+                        FillVertexBuffer(vb, paramSet, out bbc1, out bbc2);
+                        FillIndexBuffer(ib, paramSet);
+                    });
+            }
+
+            public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken
+            {
+                get { return VResourceManager.VResGeometryToken; }
+            }
+
 
             private void FillVertexBuffer(SlimDX.Direct3D9.VertexBuffer vb, ParameterSet paramSet, out SlimDX.Vector3 bbc1, out SlimDX.Vector3 bbc2)
             {

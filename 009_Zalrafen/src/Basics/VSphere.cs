@@ -294,7 +294,8 @@ namespace Zalrafen.Basics
                         (VAlignmentZ)this._AlignZ.Value,
                         (ushort)numTSLevels,
                         (ushort)numTCLevels,
-                        (VSphere.TextureMode)this._Texture.Value
+                        (VSphere.TextureMode)this._Texture.Value,
+                        this.ps.Vertextype
                     );
 
                 // The size or alignment may have changed, so the cached bounding box has to be
@@ -308,6 +309,26 @@ namespace Zalrafen.Basics
         public partial class RG: IResourceGenerator
         {
             public static readonly RG SINGLETON = new RG();
+
+            /// <summary>
+            /// Builds the mesh through the Direct3D9 buffers this generator fills; a VResMesh passed in as reuse is refilled.
+            /// </summary>
+            public VResource GenerateResource(IVComponent creator, VResourceManager manager, VResource reuse, ValueType parameterSet, VDevice device)
+            {
+                ParameterSet paramSet = (ParameterSet)parameterSet;
+                return GenerateMesh(manager, device, reuse, paramSet.Texturable != TextureMode.None, paramSet.NumVerts, paramSet.NumFaces * 3,
+                    (SlimDX.Direct3D9.VertexBuffer vb, SlimDX.Direct3D9.IndexBuffer ib, out SlimDX.Vector3 bbc1, out SlimDX.Vector3 bbc2) =>
+                    {
+                        FillVertexBuffer(vb, paramSet, out bbc1, out bbc2);
+                        FillIndexBuffer(ib, paramSet);
+                    });
+            }
+
+            public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken
+            {
+                get { return VResourceManager.VResGeometryToken; }
+            }
+
 
             private RG()
             {
@@ -373,7 +394,7 @@ namespace Zalrafen.Basics
 
                 switch (paramSet.AlignZ)
                 {
-                    case VAlignmentZ.Back:
+                    case VAlignmentZ.Rear:
                         xlate_z = paramSet.Depth / 2;
                         break;
 

@@ -8,7 +8,6 @@ namespace Zalrafen.Basics
 	using Zalrafen.Kernel.Sys;
 	using SYSTEM = System;
 	using Zalrafen.Kernel.Remoting;
-	using Zalrafen.Kernel.Remoting.Tools;
 	using SlimDX;
 	using S3DX = SlimDX.Direct3D9;
 	using Zalrafen.Kernel.IO;
@@ -296,6 +295,26 @@ namespace Zalrafen.Basics
 			public static readonly RG SINGLETON = new RG();
 
 			/// <summary>
+			/// Builds the mesh through the Direct3D9 buffers this generator fills; a VResMesh passed in as reuse is refilled.
+			/// </summary>
+			public VResource GenerateResource(IVComponent creator, VResourceManager manager, VResource reuse, ValueType parameterSet, VDevice device)
+			{
+			    ParameterSet paramSet = (ParameterSet)parameterSet;
+			    return GenerateMesh(manager, device, reuse, paramSet.Texturable != TextureMode.None, paramSet.NumVerts, paramSet.NumFaces * 3,
+			        (SlimDX.Direct3D9.VertexBuffer vb, SlimDX.Direct3D9.IndexBuffer ib, out SlimDX.Vector3 bbc1, out SlimDX.Vector3 bbc2) =>
+			        {
+			            FillVertexBuffer(vb, paramSet, out bbc1, out bbc2);
+			            FillIndexBuffer(ib, paramSet);
+			        });
+			}
+
+			public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken
+			{
+			    get { return VResourceManager.VResGeometryToken; }
+			}
+
+
+			/// <summary>
 			/// Fills the vertices and returns the axis-aligned bounds in bbc1 (min) and bbc2 (max),
 			/// both including the alignment offset.
 			/// </summary>
@@ -338,7 +357,7 @@ namespace Zalrafen.Basics
 				{
 					case VAlignmentZ.Front: alignZ = paramSet.TubeRadius; break;
 					case VAlignmentZ.Center: break;
-					case VAlignmentZ.Back: alignZ = -paramSet.TubeRadius; break;
+					case VAlignmentZ.Rear: alignZ = -paramSet.TubeRadius; break;
 				}
 
 				// BBC
@@ -465,7 +484,7 @@ namespace Zalrafen.Basics
 			// The vertex type is stored in ps so that ValidateComponent2 carries it into the next
 			// ParameterSet it builds.
 			ps.Vertextype = vertexType;
-			return renderer.ResourceManager.GetResource(this, oldGeometry, RG.SINGLETON, ps, device);
+			return (VResGeometry)renderer.ResourceManager.GetResource(this, oldGeometry, RG.SINGLETON, ps, device);
 		}
 
 		ParameterSet ps;

@@ -24,6 +24,22 @@ namespace Zalrafen.Kernel.Gfx
 			finally { buffer.Unlock(); }
 		}
 
+		/// <summary>Writes the vertices into the buffer from <paramref name="offsetInBytes"/> on.</summary>
+		public static void SetData<T>(D3D.VertexBuffer buffer, T[] data, int offsetInBytes, D3D.LockFlags flags) where T : struct
+		{
+			DataStream stream = buffer.Lock(offsetInBytes, 0, flags);
+			try { stream.WriteRange(data); }
+			finally { buffer.Unlock(); }
+		}
+
+		/// <summary>Writes the indices into the buffer from <paramref name="offsetInBytes"/> on.</summary>
+		public static void SetData<T>(D3D.IndexBuffer buffer, T[] data, int offsetInBytes, D3D.LockFlags flags) where T : struct
+		{
+			DataStream stream = buffer.Lock(offsetInBytes, 0, flags);
+			try { stream.WriteRange(data); }
+			finally { buffer.Unlock(); }
+		}
+
 		/// <summary>
 		/// This is the custom vertex structure
 		/// used for representing a vertex with position
