@@ -781,9 +781,9 @@ namespace Zalrafen.Basics
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                VLog.Error(SR.Mesh_Module, SR.E20076, VPopup.Never);
+                VLog.Error(SR.Mesh_Module, SR.E20076, ex, VPopup.Never);
             }
             mesh.SetGeo(h, bbc1, bbc2, false);
             return mesh;

@@ -187,7 +187,8 @@ namespace Zalrafen.Kernel.Engine
             Handle = 0;
         }
 
-        public void Reset() { Handle = 0; }
+        /// <summary>Empties the geometry; the handle stays, so it can be loaded again.</summary>
+        public void Reset() { IntPtr v, i, s; RimeRenderer.LoadGeometry(Handle, 0, 0, 0, 0, 0, 0, out v, out i, out s); }
         public void Clear() { Handle = 0; }
 
         public bool Equals(GeometryHandle o) { return Handle == o.Handle; }

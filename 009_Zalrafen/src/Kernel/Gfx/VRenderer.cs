@@ -122,6 +122,7 @@ namespace Zalrafen.Kernel.Gfx
 				instance = this;
 				mainThreadId = Thread.CurrentThread.ManagedThreadId;
 			}
+			ResourceManager = new VResourceManager(this);
 		}
 
 		/// <summary>
