@@ -6,7 +6,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Scripting;
+using Zalrafen.Kernel.Tools;
 
 using SlimDX.Direct3D9;
 using SlimDX;
@@ -518,6 +518,26 @@ namespace Zalrafen.Basics
 		public class RG : IResourceGenerator
 		{
 			public static readonly RG SINGLETON = new RG();
+
+			/// <summary>
+			/// Builds the mesh through the Direct3D9 buffers this generator fills; a VResMesh passed in as reuse is refilled.
+			/// </summary>
+			public VResource GenerateResource(IVComponent creator, VResourceManager manager, VResource reuse, ValueType parameterSet, VDevice device)
+			{
+			    ParameterSet paramSet = (ParameterSet)parameterSet;
+			    return GenerateMesh(manager, device, reuse, paramSet.Texturable != TextureMode.None, paramSet.NumVerts, paramSet.NumFaces * 3,
+			        (SlimDX.Direct3D9.VertexBuffer vb, SlimDX.Direct3D9.IndexBuffer ib, out SlimDX.Vector3 bbc1, out SlimDX.Vector3 bbc2) =>
+			        {
+			            FillVertexBuffer(vb, paramSet, out bbc1, out bbc2);
+			            FillIndexBuffer(ib, paramSet);
+			        });
+			}
+
+			public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken
+			{
+			    get { return VResourceManager.VResGeometryToken; }
+			}
+
 
 			#region IResourceGenerator Members
 

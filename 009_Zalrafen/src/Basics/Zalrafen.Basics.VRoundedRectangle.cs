@@ -757,6 +757,25 @@ namespace Zalrafen.Basics
 		public partial class RG : Zalrafen.Kernel.Gfx.IResourceGenerator
 		{
 			public static readonly global::Zalrafen.Basics.VRoundedRectangle.RG SINGLETON = new global::Zalrafen.Basics.VRoundedRectangle.RG();
+
+			/// <summary>
+			/// Builds the mesh through the Direct3D9 buffers this generator fills; a VResMesh passed in as reuse is refilled.
+			/// </summary>
+			public Zalrafen.Kernel.Gfx.VResource GenerateResource(Zalrafen.Kernel.CModel.IVComponent creator, Zalrafen.Kernel.Gfx.VResourceManager manager, Zalrafen.Kernel.Gfx.VResource reuse, System.ValueType parameterSet, Zalrafen.Kernel.Gfx.VDevice device)
+			{
+			    ParameterSet paramSet = (ParameterSet)parameterSet;
+			    return GenerateMesh(manager, device, reuse, paramSet.Texturable != TextureMode.None, paramSet.NumVerts, paramSet.NumFaces * 3,
+			        (SlimDX.Direct3D9.VertexBuffer vb, SlimDX.Direct3D9.IndexBuffer ib, out SlimDX.Vector3 bbc1, out SlimDX.Vector3 bbc2) =>
+			        {
+			            FillVertexAndIndexBuffer(vb, ib, paramSet, out bbc1, out bbc2);
+			        });
+			}
+
+			public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken
+			{
+			    get { return Zalrafen.Kernel.Gfx.VResourceManager.VResGeometryToken; }
+			}
+
 			
 			private RG()
 			{
