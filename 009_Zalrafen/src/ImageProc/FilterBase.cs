@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using ZalrafenAPI = Zalrafen.APIContext;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using ZalrafenAPI = Zalrafen.APIContext;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;

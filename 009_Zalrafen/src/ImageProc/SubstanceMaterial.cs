@@ -9,11 +9,8 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Gfx.Direct3D;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Nodes.App;
 using Zalrafen.Kernel.Nodes.Material;
-using Zalrafen.Kernel.Nodes.Media;
 using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.ImageProc

@@ -13,7 +13,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.MetaData;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Help;
 
 
 namespace Zalrafen.ImageProc

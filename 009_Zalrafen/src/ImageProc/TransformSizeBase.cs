@@ -1,13 +1,9 @@
 using System.Runtime.Serialization;
 
-using Zalrafen.Engine.OS;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.DataTypes;
-using Zalrafen.Kernel.Draw;
 using Zalrafen.Kernel.IO;
 
-using OS = Zalrafen.Engine.OS;
 
 
 namespace Zalrafen.ImageProc

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.CModel.Xml;
 using Zalrafen.Kernel.Tools;
 
 namespace Zalrafen.Shader

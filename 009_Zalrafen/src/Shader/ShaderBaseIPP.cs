@@ -5,6 +5,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Layers;
 
 using SlimDX;
+using Viewport = Zalrafen.Kernel.Engine.Viewport;
 
 using Zalrafen.Basics;
 

@@ -1,4 +1,3 @@
-using Zalrafen.Kernel.CModel.Validators;
 
 namespace Zalrafen.Shader
 {

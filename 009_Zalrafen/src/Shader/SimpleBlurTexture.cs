@@ -9,7 +9,6 @@ using Atalasoft.Imaging;
 
 using Zalrafen.Basics;
 using Zalrafen.Shader;
-using Zalrafen.Shader.ShaderTypes;
 using Zalrafen.ImageProc;
 
 using Zalrafen.Kernel.Sys;
@@ -17,11 +16,9 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Design;
-using Zalrafen.Kernel.Design.Library;
-using Zalrafen.Kernel.Design.Library.Images;
 
 using Engine = Zalrafen.Kernel.Engine;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 #endregion
 

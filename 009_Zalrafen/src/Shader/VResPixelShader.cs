@@ -96,7 +96,7 @@ namespace Zalrafen.Shader
 			// Setting the same instance leaves it untouched.
 			if(this.shader != shader)
 			{
-				DisposeResource();
+				DisposeResourceInternal();
 			}
 			this.shader = shader;
             this.constantTable = constantTable;
@@ -112,7 +112,7 @@ namespace Zalrafen.Shader
 			SetShader(shader, constantTable);
 		}
 
-		protected override void DisposeResource()
+		protected override void DisposeResourceInternal()
 		{
 			if(shader != null)
 			{
@@ -124,7 +124,7 @@ namespace Zalrafen.Shader
                 this.constantTable.Dispose();
                 this.constantTable = null;
             }
-			base.DisposeResource();
+			base.DisposeResourceInternal();
         }
 		#endregion
 		#region Resource Generator
@@ -179,6 +179,7 @@ namespace Zalrafen.Shader
 			/// Pixel shaders are reported in the managed pool.
 			/// </summary>
 			public MemoryPools ResourceMemoryPool { get { return MemoryPools.Managed; } }
+			public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken { get { return VResourceManager.VResShaderToken; } }
 
 			#endregion
 		}

@@ -110,7 +110,7 @@ namespace Zalrafen.Shader
 			// loss releases it.
 			if(this.vertexDecl != vertexDecl)
 			{
-				DisposeResource();
+				DisposeResourceInternal();
 			}
 			this.vertexDecl = vertexDecl;
 			++generation;
@@ -122,14 +122,14 @@ namespace Zalrafen.Shader
 			SetVertexDeclaration(vertexDecl);
 		}
 
-		protected override void DisposeResource()
+		protected override void DisposeResourceInternal()
 		{
 			if(vertexDecl != null)
 			{
 				this.vertexDecl.Dispose();
 				this.vertexDecl = null;
 			}
-			base.DisposeResource();
+			base.DisposeResourceInternal();
 		}
 		#endregion
 		#region Resource Generator
@@ -170,6 +170,7 @@ namespace Zalrafen.Shader
 			}
 
 			public MemoryPools ResourceMemoryPool { get { return MemoryPools.Managed; } }
+			public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken { get { return VResourceManager.VResShaderToken; } }
 
 			#endregion
 

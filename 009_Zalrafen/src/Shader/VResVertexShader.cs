@@ -95,7 +95,7 @@ namespace Zalrafen.Shader
 			// same instance keeps the shader alive.
 			if(this.shader != shader)
 			{
-				DisposeResource();
+				DisposeResourceInternal();
 			}
 			this.shader = shader;
             this.constantTable = constantTable;
@@ -110,7 +110,7 @@ namespace Zalrafen.Shader
 			SetShader(shader, constantTable);
 		}
 
-		protected override void DisposeResource()
+		protected override void DisposeResourceInternal()
 		{
 			if(shader != null)
 			{
@@ -122,7 +122,7 @@ namespace Zalrafen.Shader
                 this.constantTable.Dispose();
                 this.constantTable = null;
             }
-			base.DisposeResource();
+			base.DisposeResourceInternal();
         }
 		#endregion
 		#region Resource Generator
@@ -155,7 +155,7 @@ namespace Zalrafen.Shader
                     shader = new SlimDX.Direct3D9.VertexShader(device.Device, shaderByteCode);
 
                     // The constant table comes from the bytecode. From here the resource owns it
-                    // and disposes it in DisposeResource.
+                    // and disposes it in DisposeResourceInternal.
                     constantTable = shaderByteCode.ConstantTable;
                 }
                 catch (Exception ex)
@@ -180,6 +180,7 @@ namespace Zalrafen.Shader
 			/// Shaders are reported in the managed pool.
 			/// </summary>
 			public MemoryPools ResourceMemoryPool { get { return MemoryPools.Managed; } }
+			public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken { get { return VResourceManager.VResShaderToken; } }
 
 			#endregion
 		}

@@ -5,15 +5,10 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Native;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Localization;
-using Zalrafen.Kernel.States;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Resource;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Transform;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Debug;
 
 namespace Zalrafen.Shader.ChromaKey
 {

@@ -7,14 +7,10 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Sys.Units;
-using Zalrafen.Kernel.Html;
 
 using SlimDX;
 using Zalrafen.Kernel.Engine;
 using System.ComponentModel;
-using Zalrafen.Kernel.Controls;
-using Zalrafen.Kernel.Model;
 #endif
 
 namespace Zalrafen.Shader.Reflections
