@@ -10,6 +10,7 @@ using Zalrafen.Kernel.CModel;
 
 using SlimDX;
 using Zalrafen.Kernel.Engine;
+using Vector3 = SlimDX.Vector3;
 using System.ComponentModel;
 #endif
 

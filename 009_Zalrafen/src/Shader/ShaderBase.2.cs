@@ -219,9 +219,9 @@ namespace Zalrafen.Shader
                                 // 0, -30) in world space, with white diffuse and ambient.
                                 pos.Set(0, 0, -30);
                                 Color white = Color.White;
-                                dd = Zalrafen.Kernel.Engine.Vector3.op_Implicit(ref white);
+                                dd = white;
                                 white = Color.White;
-                                ac = Zalrafen.Kernel.Engine.Vector3.op_Implicit(ref white);
+                                ac = white;
                             }
 
                             // Point lights switch the special shader mode at draw time. Setup
@@ -246,9 +246,9 @@ namespace Zalrafen.Shader
                                 // light.
                                 pos.Set(0, 0, 1);
                                 Color white = Color.White;
-                                dd = Zalrafen.Kernel.Engine.Vector3.op_Implicit(ref white);
+                                dd = white;
                                 white = Color.White;
-                                ac = Zalrafen.Kernel.Engine.Vector3.op_Implicit(ref white);
+                                ac = white;
                             }
 
                             device.GfxState.SpecialShader = Zalrafen.Kernel.Engine.SpecialShaderMode.GSS_NOISE_SPEC;

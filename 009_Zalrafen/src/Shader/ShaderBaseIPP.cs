@@ -6,6 +6,8 @@ using Zalrafen.Kernel.Layers;
 
 using SlimDX;
 using Viewport = Zalrafen.Kernel.Engine.Viewport;
+using Blending = Zalrafen.Kernel.Engine.Blending;
+using TransformState = Zalrafen.Kernel.Engine.TransformState;
 
 using Zalrafen.Basics;
 

@@ -107,7 +107,7 @@ namespace Zalrafen.Shader
 		#endregion
 		#region Ctor/Dtor
         public VResPixelShader(VResourceManager resManager, VDevice device, SlimDX.Direct3D9.PixelShader shader, SlimDX.Direct3D9.ConstantTable constantTable)
-            : base(resManager, device, typeof(SlimDX.Direct3D9.PixelShader))
+            : base(resManager, device)
 		{
 			SetShader(shader, constantTable);
 		}

@@ -117,7 +117,7 @@ namespace Zalrafen.Shader
 		}
 		#endregion
 		#region Ctor/Dtor
-		public VResVertexDecl(VResourceManager resManager, VDevice device, VertexDeclaration vertexDecl) : base(resManager, device, typeof(SlimDX.Direct3D9.VertexDeclaration))
+		public VResVertexDecl(VResourceManager resManager, VDevice device, VertexDeclaration vertexDecl) : base(resManager, device)
 		{
 			SetVertexDeclaration(vertexDecl);
 		}

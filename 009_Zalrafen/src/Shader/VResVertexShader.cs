@@ -105,7 +105,7 @@ namespace Zalrafen.Shader
 		}
 		#endregion
 		#region Ctor/Dtor
-		public VResVertexShader(VResourceManager resManager, VDevice device, SlimDX.Direct3D9.VertexShader shader, SlimDX.Direct3D9.ConstantTable constantTable) : base(resManager, device, typeof(SlimDX.Direct3D9.VertexShader))
+		public VResVertexShader(VResourceManager resManager, VDevice device, SlimDX.Direct3D9.VertexShader shader, SlimDX.Direct3D9.ConstantTable constantTable) : base(resManager, device)
 		{
 			SetShader(shader, constantTable);
 		}

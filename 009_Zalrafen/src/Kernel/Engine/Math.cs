@@ -75,6 +75,7 @@ namespace Zalrafen.Kernel.Engine
         public static implicit operator Vector3(Slim.Vector3 v) { return new Vector3(v.X, v.Y, v.Z); }
         public static implicit operator Slim.Vector3(Vector3 v) { return new Slim.Vector3(v.x, v.y, v.z); }
         public static implicit operator Vector3(Slim.Color3 c) { return new Vector3(c.Red, c.Green, c.Blue); }
+        public static implicit operator Vector3(System.Drawing.Color c) { return new Vector3(c.R / 255f, c.G / 255f, c.B / 255f); }
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static Vector3 operator *(Vector3 a, float s) { return new Vector3(a.x * s, a.y * s, a.z * s); }
@@ -100,6 +101,7 @@ namespace Zalrafen.Kernel.Engine
 
         public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public void Set(ref Vector3 v, float w) { x = v.x; y = v.y; z = v.z; this.w = w; }
+        public void Set(ref Slim.Vector3 v, float w) { x = v.X; y = v.Y; z = v.Z; this.w = w; }
         public void Set(ref Slim.Color4 c) { x = c.Red; y = c.Green; z = c.Blue; w = c.Alpha; }
         /// <summary>The colour's red, green and blue with another alpha.</summary>
         public void Set(ref Slim.Color4 c, float alpha) { x = c.Red; y = c.Green; z = c.Blue; w = alpha; }

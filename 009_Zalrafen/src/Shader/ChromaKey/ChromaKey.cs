@@ -180,7 +180,7 @@ namespace Zalrafen.Shader.ChromaKey
 				// true and setupDone stays false.
 				if (device.VRS.Texture.IsSimpleTextureOnTop(0) == false)
 				{
-					this.RI.Settings.DebugLog("Shader can't be applied - Simple Texture required\n");
+					VLog.Debug((IVComponent)Linkable, "Shader can't be applied - Simple Texture required");
 					return true;
 				}
 

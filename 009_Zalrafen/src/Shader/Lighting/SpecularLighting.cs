@@ -164,7 +164,7 @@ namespace Zalrafen.Shader.Lighting
 				// TransformNormal applies only the rotation part of the view matrix, so
 				// translation does not shift a direction; negating makes the vector point from the
 				// surface toward the light.
-				var lightInVCSDiff = SlimDX.Vector3.TransformNormal(lightDir.ToSlim(), AbsShader.GetCurrentAbsMatrix(SMT.View, device)) * -1;
+				Vector3 lightInVCSDiff = SlimDX.Vector3.TransformNormal(lightDir.ToSlim(), AbsShader.GetCurrentAbsMatrix(SMT.View, device)) * -1;
 
 				Color4 mDiffColor = default(Color4), mAmbiColor = default(Color4), mSpeColor = default(Color4), mEmiColor = default(Color4);
 				float trans, specularPowerWeird = 0; 
@@ -180,14 +180,14 @@ namespace Zalrafen.Shader.Lighting
 				else
 					trans = specularPowerWeird / 5f;
 
-				psdata[7].Set(lightInVCSDiff, 0);		// The light direction in View
-				psdata[8].Set(mSpeColor, 0);
-				psdata[9].Set(mAmbiColor, mDiffAlpha);
-				psdata[10].Set(mDiffColor, 0);
-				psdata[11].Set(mEmiColor, trans);
-				psdata[12].Set(lSpeColor, 0.0f);
-				psdata[13].Set(lColor, 0);
-				psdata[14].Set(lAmbiColor, 0);
+				psdata[7].Set(ref lightInVCSDiff, 0);		// The light direction in View
+				psdata[8].Set(ref mSpeColor, 0);
+				psdata[9].Set(ref mAmbiColor, mDiffAlpha);
+				psdata[10].Set(ref mDiffColor, 0);
+				psdata[11].Set(ref mEmiColor, trans);
+				psdata[12].Set(ref lSpeColor, 0.0f);
+				psdata[13].Set(ref lColor, 0);
+				psdata[14].Set(ref lAmbiColor, 0);
 
 				// Hands over psdata from slot 7 onward, 8 entries (7 through 14), so the light and
 				// material constants; slots 0 to 6 are filled here but are not among the eight

@@ -214,8 +214,10 @@ namespace Zalrafen.Shader.Reflections
                     psdata[1].Set(w.M12, w.M22, w.M32, w.M42);
                     psdata[2].Set(w.M13, w.M23, w.M33, w.M43);
 
-                    psdata[3].Set(View.ViewPosition, 0);
-                    psdata[4].Set(device.VRS.Material.GetTopColor(), device.VRS.Material.GetTopAlpha());
+                    Zalrafen.Kernel.Engine.Vector3 viewPosition = View.ViewPosition;
+                    Color4 topColor = device.VRS.Material.GetTopColor();
+                    psdata[3].Set(ref viewPosition, 0);
+                    psdata[4].Set(ref topColor, device.VRS.Material.GetTopAlpha());
                     psdata[5].Set(reflect.reflectivity.X, 0, 0, 0);
 
                     device.GfxState.SetExtraPara(psdata, 4 , 2);
