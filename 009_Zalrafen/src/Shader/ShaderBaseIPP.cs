@@ -5,6 +5,9 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Layers;
 
 using SlimDX;
+using Viewport = Zalrafen.Kernel.Engine.Viewport;
+using Blending = Zalrafen.Kernel.Engine.Blending;
+using TransformState = Zalrafen.Kernel.Engine.TransformState;
 
 using Zalrafen.Basics;
 

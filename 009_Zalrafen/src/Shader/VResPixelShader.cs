@@ -96,7 +96,7 @@ namespace Zalrafen.Shader
 			// Setting the same instance leaves it untouched.
 			if(this.shader != shader)
 			{
-				DisposeResource();
+				DisposeResourceInternal();
 			}
 			this.shader = shader;
             this.constantTable = constantTable;
@@ -107,12 +107,12 @@ namespace Zalrafen.Shader
 		#endregion
 		#region Ctor/Dtor
         public VResPixelShader(VResourceManager resManager, VDevice device, SlimDX.Direct3D9.PixelShader shader, SlimDX.Direct3D9.ConstantTable constantTable)
-            : base(resManager, device, typeof(SlimDX.Direct3D9.PixelShader))
+            : base(resManager, device)
 		{
 			SetShader(shader, constantTable);
 		}
 
-		protected override void DisposeResource()
+		protected override void DisposeResourceInternal()
 		{
 			if(shader != null)
 			{
@@ -124,7 +124,7 @@ namespace Zalrafen.Shader
                 this.constantTable.Dispose();
                 this.constantTable = null;
             }
-			base.DisposeResource();
+			base.DisposeResourceInternal();
         }
 		#endregion
 		#region Resource Generator
@@ -179,6 +179,7 @@ namespace Zalrafen.Shader
 			/// Pixel shaders are reported in the managed pool.
 			/// </summary>
 			public MemoryPools ResourceMemoryPool { get { return MemoryPools.Managed; } }
+			public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken { get { return VResourceManager.VResShaderToken; } }
 
 			#endregion
 		}

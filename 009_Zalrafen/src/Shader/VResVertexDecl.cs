@@ -110,26 +110,26 @@ namespace Zalrafen.Shader
 			// loss releases it.
 			if(this.vertexDecl != vertexDecl)
 			{
-				DisposeResource();
+				DisposeResourceInternal();
 			}
 			this.vertexDecl = vertexDecl;
 			++generation;
 		}
 		#endregion
 		#region Ctor/Dtor
-		public VResVertexDecl(VResourceManager resManager, VDevice device, VertexDeclaration vertexDecl) : base(resManager, device, typeof(SlimDX.Direct3D9.VertexDeclaration))
+		public VResVertexDecl(VResourceManager resManager, VDevice device, VertexDeclaration vertexDecl) : base(resManager, device)
 		{
 			SetVertexDeclaration(vertexDecl);
 		}
 
-		protected override void DisposeResource()
+		protected override void DisposeResourceInternal()
 		{
 			if(vertexDecl != null)
 			{
 				this.vertexDecl.Dispose();
 				this.vertexDecl = null;
 			}
-			base.DisposeResource();
+			base.DisposeResourceInternal();
 		}
 		#endregion
 		#region Resource Generator
@@ -170,6 +170,7 @@ namespace Zalrafen.Shader
 			}
 
 			public MemoryPools ResourceMemoryPool { get { return MemoryPools.Managed; } }
+			public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken { get { return VResourceManager.VResShaderToken; } }
 
 			#endregion
 

@@ -5,15 +5,10 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Native;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Localization;
-using Zalrafen.Kernel.States;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Resource;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Transform;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Debug;
 
 namespace Zalrafen.Shader.ChromaKey
 {
@@ -185,7 +180,7 @@ namespace Zalrafen.Shader.ChromaKey
 				// true and setupDone stays false.
 				if (device.VRS.Texture.IsSimpleTextureOnTop(0) == false)
 				{
-					this.RI.Settings.DebugLog("Shader can't be applied - Simple Texture required\n");
+					VLog.Debug((IVComponent)Linkable, "Shader can't be applied - Simple Texture required");
 					return true;
 				}
 
