@@ -257,6 +257,15 @@ namespace Zalrafen.FileFormat
             return null;
         }
 
+        /// <summary>
+        /// The texture font of an embedded texture function root object; this stand-in's documents hold none
+        /// (their files are the stand-in's own container), so null.
+        /// </summary>
+        public TextureFont CreateTextureFont(IntPtr rootObject, bool createTextures)
+        {
+            return null;
+        }
+
         /// <summary>An engine texture made from a texture root object; TextureHandle.Null when the object is none.</summary>
         public TextureHandle CreateTexture(IntPtr rootObject)
         {

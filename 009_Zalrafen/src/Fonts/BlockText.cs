@@ -10,13 +10,14 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.VectorFont;
+using static Zalrafen.Kernel.CModel.BGroup;
+using MetaData = Zalrafen.Kernel.MetaData;
 
 
 namespace Zalrafen.Fonts
 {
     [MetaData]
-    public class BlockText : VTextProvider, CModel.IDynamicIcon, CModel.IUriLoader, CModel.IManagedCategories, CModel.IEditableText
+    public class BlockText : VTextProvider, IDynamicIcon, IUriLoader, IManagedCategories, IEditableText
     {
         protected override BGroup InputGroups
         {
@@ -608,7 +609,7 @@ namespace Zalrafen.Fonts
                     // Help typefaces use the help character set. All others use the character sets
                     // of the local machine's culture, so metrics depend on the machine
                     // configuration.
-                    FontMetricsPS metricPS = new FontMetricsPS(resWinFont, typeface.IsHelp ? CharacterSets.HelpFile : MachineManager.Local.MachineConfig.Culture.CharSets);
+                    FontMetricsPS metricPS = new FontMetricsPS(resWinFont, typeface.IsHelp ? CharacterSets.__HELP__ : MachineManager.Local.MachineConfig.Culture.CharSets);
                     resFontMetrics = (VResFontMetrics)renderer.ResourceManager.GetResource(this, resFontMetrics, FontMetricsRG.SINGLETON, metricPS);
                 }
                 else

@@ -1229,7 +1229,7 @@ namespace Zalrafen.Fonts
 				{
 					// Help typefaces need only ASCII and Latin-1; other fonts load the character
 					// sets of the local culture.
-					FontMetricsPS pfm = new FontMetricsPS(resWinFont, (font.IsHelp ? (CharacterSets.Ascii | CharacterSets.Latin1) : MachineManager.Local.MachineConfig.Culture.CharSets));
+					FontMetricsPS pfm = new FontMetricsPS(resWinFont, (font.IsHelp ? CharacterSets.__HELP__ : MachineManager.Local.MachineConfig.Culture.CharSets));
 					resFontMetrics = (VResFontMetrics)renderer.ResourceManager.GetResource(this.btEnriched, resFontMetrics, FontMetricsRG.SINGLETON, pfm);
 				}
 				else

@@ -214,13 +214,13 @@ namespace Zalrafen.Fonts
                     var style = renderer.ProjectFile.Config.Fonts.FontPresets.Font2DStyles.Lookup(styleValue) as V2DFontStyle;
                     dfsParam.Layers = style.StyleLayers;
 
-                    // Effects are needed as soon as any layer is neither Disabled nor FirstPlain.
+                    // Effects are needed as soon as any layer is neither None nor FirstPlain.
                     // Only a change that turns effects on forces group A, so the distance-field
                     // fonts are created.
                     bool layerEnable = false;
                     foreach (var layer in dfsParam.Layers)
                     {
-                        if (layer.Style != VAdv2DTextureFont.DFLayerStyle.Disabled && layer.Style != VAdv2DTextureFont.DFLayerStyle.FirstPlain)
+                        if (layer.Style != VAdv2DTextureFont.DFLayerStyle.None && layer.Style != VAdv2DTextureFont.DFLayerStyle.FirstPlain)
                         {
                             layerEnable = true;
                         }
@@ -617,7 +617,7 @@ namespace Zalrafen.Fonts
                 {
                     dfsParam.renderLayer = i;
                     var curLayer = dfsParam.Layers[dfsParam.renderLayer];
-                    if (curLayer.Style != VAdv2DTextureFont.DFLayerStyle.Disabled)
+                    if (curLayer.Style != VAdv2DTextureFont.DFLayerStyle.None)
                     {
                         // Column 1 of resFonts holds the distance-field effect font and column 0
                         // the vector plain font. Only a FirstPlain layer on a vector technique
@@ -719,7 +719,7 @@ namespace Zalrafen.Fonts
                                     resFonts[0, curEF].Font.SetShaders(device, curShaderParams, ref charWorldMatrix, vText_to_render);
 
                                     // Render characters
-                                    resFonts[0, curEF].Font.DrawCharacters(absNode, ref charCounter, vText_to_render, 0, vText_to_render.VCharCount, stage, device, charWorldMatrix, VFont.Filter.Off, false, curShaderParams);
+                                    resFonts[0, curEF].Font.DrawCharacters(absNode, ref charCounter, vText_to_render, 0, vText_to_render.VCharCount, stage, device, charWorldMatrix, 0, false, curShaderParams);
                                 }
                             }
                             else
@@ -737,7 +737,7 @@ namespace Zalrafen.Fonts
                                         for (int i2 = 0; i2 < rangeCount; i2++)
                                         {
                                             // Render characters
-                                            resFonts[fontIndex, curEF].Font.DrawCharacters(absNode, ref charCounter, vText_to_render, ranges[i2].StartIndex, ranges[i2].EndIndex + 1, stage, device, charWorldMatrix, VFont.Filter.Off, false, curShaderParams);
+                                            resFonts[fontIndex, curEF].Font.DrawCharacters(absNode, ref charCounter, vText_to_render, ranges[i2].StartIndex, ranges[i2].EndIndex + 1, stage, device, charWorldMatrix, 0, false, curShaderParams);
                                         }
                                     }
                                 }
@@ -833,7 +833,7 @@ namespace Zalrafen.Fonts
                     // "draw"
                     if (vText_to_render.Dynamic)
                     {
-                        resEmojis.Font.DrawCharacters(absNode, ref charCounter, vText_to_render, 0, vText_to_render.EmojiCount, stage, device, charWorldMatrix, VFont.Filter.Off, false, null);
+                        resEmojis.Font.DrawCharacters(absNode, ref charCounter, vText_to_render, 0, vText_to_render.EmojiCount, stage, device, charWorldMatrix, 0, false, null);
                     }
                     else
                     {

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 using System.Drawing;
 using System.Drawing.Text;
 using System.Collections.Generic;
-using Zalrafen.UI;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
@@ -584,7 +584,7 @@ namespace Zalrafen.Fonts
 				if (resWinFont.IsValid) {
 					// A Help typeface uses its own character set instead of the machine culture's
 					// sets.
-					FontMetricsPS ps3 = new FontMetricsPS(resWinFont, typeface.IsHelp ? CharacterSets.Help : MachineManager.Local.MachineConfig.Culture.CharSets);
+					FontMetricsPS ps3 = new FontMetricsPS(resWinFont, typeface.IsHelp ? CharacterSets.__HELP__ : MachineManager.Local.MachineConfig.Culture.CharSets);
 					resFontMetrics = (VResFontMetrics)rm.GetResource(this, resFontMetrics, FontMetricsRG.SINGLETON, ps3);
 				}
 				else {

@@ -180,7 +180,7 @@ namespace Zalrafen.Fonts
 									}
 									else 
 									{
-										progress = new ProgressItem("Loading 2D Font", ProgressType.Percentage, texCount);
+										progress = new ProgressItem("Loading 2D Font", Zalrafen.Kernel.ProgressType.Percentage, texCount);
 										renderer.Progress = progress;
 									}
 
@@ -205,7 +205,7 @@ namespace Zalrafen.Fonts
 									} 
 									else 
 									{
-										progress = new ProgressItem("Loading 2D Font", ProgressType.Percentage, geomCount);
+										progress = new ProgressItem("Loading 2D Font", Zalrafen.Kernel.ProgressType.Percentage, geomCount);
 										renderer.Progress = progress;
 									}
 
@@ -243,7 +243,7 @@ namespace Zalrafen.Fonts
 							{
 								if (progress == null) 
 								{
-									progress = new ProgressItem("Generating 2D Font", ProgressType.Percentage, 0);
+									progress = new ProgressItem("Generating 2D Font", Zalrafen.Kernel.ProgressType.Percentage, 0);
 									renderer.Progress = progress;
 								}
 
@@ -598,7 +598,7 @@ namespace Zalrafen.Fonts
 			}
 			
 			string folder = Zalrafen.Kernel.IO.IOConstants.FONTS;
-			folder = Path.Combine(folder, vTypeface.ToString("f"));
+			folder = Path.Combine(folder, vTypeface.ToString("f", null));
 			// The invariant-culture "0.000" keeps the folder name the same on every locale; 1.5
 			// becomes "V1.500". Versions that differ only past the third decimal share a folder,
 			// and the header's exact check then rejects the mismatch.
@@ -626,7 +626,7 @@ namespace Zalrafen.Fonts
 			}
 
 			string folder = Zalrafen.Kernel.IO.IOConstants.FONTS;
-			folder = Path.Combine(folder, vTypeface.ToString("f"));
+			folder = Path.Combine(folder, vTypeface.ToString("f", null));
 			folder = Path.Combine(folder, string.Format("V{0}", glyphTypefaceVersion.ToString("0.000", CultureInfo.InvariantCulture)));
 			folder = Path.Combine(folder, "Adv2D");
 			folder = Path.Combine(folder, string.Format("{0}", mode));

@@ -139,7 +139,7 @@ namespace Zalrafen.Fonts
 
       // Character wrapping is only requested on systems newer than Windows 7; there, Character
       // wrapping overrides the word setting above.
-      if (LicInfo.OS.OperatingSystem > WINDOWS_OS.Win7 && textWrapping == WrapType.Character)
+      if (LicInfo.OS.OperatingSystem > OS.Windows7 && textWrapping == WrapType.Character)
         tl1.WordWrapping = (WordWrapping.Character);
 
       // Uniform spacing uses the base-to-base distance of font 0 scaled by the factor, with the
@@ -155,7 +155,7 @@ namespace Zalrafen.Fonts
       List<ComObject> customDrawingEffects = new List<ComObject>();
       // The proportional path renders through the shared renderer; the monospace path lays glyphs
       // out in fixed cells with FlowLayout.
-      if (monospace == MonospaceType.None)
+      if (monospace == MonospaceType.Default)
       {
         int defaultColor = textEnriched.DefaultColor.ToArgb();
         // An empty default colour leaves the runs without a colour effect, so the renderer's own
@@ -477,7 +477,7 @@ namespace Zalrafen.Fonts
             // In monospace mode the glyph is centred in the fixed cell instead of being placed at
             // its left side bearing. DigitsOnly checks the glyph index against font 0, even when
             // the run uses another font.
-            if (monospace == MonospaceType.None)
+            if (monospace == MonospaceType.Default)
               shift = glyphMetric.LeftSideBearing;
             else if (monospace == MonospaceType.AllCharacters)
               shift = (monospaceWidth / scaleToEM - charWidth) / 2.0f;
