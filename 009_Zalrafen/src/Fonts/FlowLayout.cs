@@ -72,9 +72,10 @@ namespace Zalrafen.Fonts
         readonly List<CharStyleRangeMulti> multiRanges = new List<CharStyleRangeMulti>();
         readonly List<CharStyleRangeScale> scaleRanges = new List<CharStyleRangeScale>();
 
-        // The analysed text, one entry per UTF-16 unit; a unit without glyph (line feed, low surrogate) has -1.
+        // The analysed text, one entry per UTF-16 unit; a unit without glyph (line feed, low surrogate) is not placed.
         string text = string.Empty;
         int[] fontIndices;
+        bool[] placed;
         short[] glyphs;
         float[] advances;
         float[] scales;
@@ -111,6 +112,7 @@ namespace Zalrafen.Fonts
             this.text = text ?? string.Empty;
             int n = this.text.Length;
             fontIndices = new int[n];
+            placed = new bool[n];
             glyphs = new short[n];
             advances = new float[n];
             scales = new float[n];
@@ -132,10 +134,8 @@ namespace Zalrafen.Fonts
 
                 char c = this.text[i];
                 if (c == '\n' || c == '\r' || char.IsLowSurrogate(c))
-                {
-                    glyphs[i] = -1;
                     continue;
-                }
+                placed[i] = true;
                 int codePoint = char.IsHighSurrogate(c) && i + 1 < n ? char.ConvertToUtf32(c, this.text[i + 1]) : c;
                 VFontMetrics metrics = fontMetrics[fontIndex];
                 FontFace face = metrics.WinFontResource.DirectWriteFontface;
@@ -177,7 +177,7 @@ namespace Zalrafen.Fonts
                 float pen = 0;
                 while (end < n && text[end] != '\n' && text[end] != '\r')
                 {
-                    if (glyphs[end] >= 0 && !char.IsWhiteSpace(text[end]) && pen + advances[end] > lineWidth && end > start
+                    if (placed[end] && !char.IsWhiteSpace(text[end]) && pen + advances[end] > lineWidth && end > start
                         && wrapping != WordWrapping.NoWrap)
                     {
                         if (wrapping != WordWrapping.Character && lastSpace > start)
@@ -186,7 +186,7 @@ namespace Zalrafen.Fonts
                     }
                     if (text[end] == ' ')
                         lastSpace = end + 1;
-                    if (glyphs[end] >= 0)
+                    if (placed[end])
                         pen += advances[end];
                     end++;
                 }
@@ -202,7 +202,7 @@ namespace Zalrafen.Fonts
                 int runStart = -1;
                 for (int i = start; i <= end; i++)
                 {
-                    if (i < end && glyphs[i] < 0)
+                    if (i < end && !placed[i])
                         continue; // a low surrogate stays with the glyph before it
                     if (runStart >= 0 && (i == end || !SameStyle(runStart, i)))
                     {
@@ -216,7 +216,7 @@ namespace Zalrafen.Fonts
                 float lineInk = 0, p = 0;
                 for (int i = start; i < end; i++)
                 {
-                    if (glyphs[i] < 0) continue;
+                    if (!placed[i]) continue;
                     p += advances[i];
                     if (!char.IsWhiteSpace(text[i])) lineInk = p;
                 }
@@ -254,7 +254,7 @@ namespace Zalrafen.Fonts
             List<float> runAdvances = new List<float>();
             for (int i = from; i < to; i++)
             {
-                if (glyphs[i] < 0) continue;
+                if (!placed[i]) continue;
                 indices.Add(glyphs[i]);
                 runAdvances.Add(advances[i]);
             }
