@@ -2,7 +2,8 @@
 // streams, crosspoints, tracking and render-to-disk writer behind the kernel's machine manager.
 // There is no video hardware and no native engine: the pipe holds only the streams its default
 // configurations create (one DirectX output, or shared-surface outputs), no input, board, audio or
-// tracking device, and render-to-disk never starts. Audio sources and sinks are only registered. Its options hold their values for real.
+// tracking device, and render-to-disk never starts. Audio sources and sinks are only registered;
+// the LTC decoder works for real on the samples it is given. Its options hold their values for real.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -398,6 +399,61 @@ namespace Zalrafen.Video
             protected AudioSink(int pair) { Pair = pair; lock (sinks) sinks.Add(this); }
             protected abstract void OnData(int count, IntPtr data);
             public void Dispose() { lock (sinks) sinks.Remove(this); }
+        }
+        /// <summary>
+        /// Decodes SMPTE linear timecode (biphase mark code) from the left channel of count stereo
+        /// float frames. GetTimecode hands out the 64 data bits of the newest whole frame (bit 0 first
+        /// sent; bit 58 set when the frame was played backwards) once, else ulong.MaxValue.
+        /// </summary>
+        public sealed class LtcDecoder
+        {
+            bool high, half;
+            int run;
+            double period;
+            ulong lo, frame = ulong.MaxValue;
+            ushort hi;
+
+            public unsafe void InputSamples(int count, IntPtr data)
+            {
+                float* p = (float*)data;
+                for (int i = 0; i < count; i++)
+                {
+                    float s = p[2 * i];
+                    run++;
+                    if (high ? s < -0.05f : s > 0.05f) { high = !high; Edge(run); run = 0; }
+                }
+            }
+
+            void Edge(int len)
+            {
+                // A full bit cell holds one transition, a 1 a second one in its middle.
+                if (period == 0 || len > period * 1.5) period = len;
+                else if (len < period * 0.35) period = len * 2;
+                if (len > period * 0.75) { period = period * 0.9 + len * 0.1; half = false; Bit(false); }
+                else if (half) { half = false; Bit(true); }
+                else half = true;
+            }
+
+            void Bit(bool one)
+            {
+                lo = (lo >> 1) | ((ulong)(hi & 1) << 63);
+                hi = (ushort)((hi >> 1) | (one ? 0x8000 : 0));
+                if (hi == 0xBFFC)   // sync word 0011111111111101 after the data bits
+                    frame = lo & ~(1UL << 58);
+                else if ((lo & 0xFFFF) == 0x3FFD)   // the same word reversed, before the data bits
+                {
+                    ulong x = (lo >> 16) | ((ulong)hi << 48), d = 0;
+                    for (int i = 0; i < 64; i++) d |= ((x >> i) & 1) << (63 - i);
+                    frame = d | (1UL << 58);
+                }
+            }
+
+            public ulong GetTimecode()
+            {
+                var f = frame;
+                frame = ulong.MaxValue;
+                return f;
+            }
         }
         static readonly HashSet<int> runningR2D = new HashSet<int>();
         /// <summary>Marks the stream's writer running; there is no encoder, so no file is written.</summary>

@@ -45,6 +45,9 @@ namespace Zalrafen.Config
 		{
 			/// <summary>Machines of a group run on the shared cluster clock.</summary>
 			public bool EnableClusterClock { get; set; }
+
+			/// <summary>The time code format the machine shows and counts time codes in.</summary>
+			public CTimecodeFormat TimecodeFormat { get; set; } = CTimecodeFormat.PAL;
 		}
 
 		public class CCulture

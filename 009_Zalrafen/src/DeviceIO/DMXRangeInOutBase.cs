@@ -1,6 +1,5 @@
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Timing;
 using Zalrafen.DeviceIO;
 
 namespace Zalrafen.DeviceIO

@@ -87,7 +87,7 @@ namespace Zalrafen.DeviceIO
                 cachedType = TriggerType;
                 // The index is clamped to 1..255 to match the MinMax range, since a bound value
                 // can bypass the editor's limit.
-                cachedIndex = _TriggerIndex.Value.ClipToBounds(1, 255);
+                cachedIndex = Zalrafen.Kernel.Tools.VMath.ClipToBounds(_TriggerIndex.Value, 1, 255);
             }
 
             // Without a local driver the check counts as not triggered, so the event never fires

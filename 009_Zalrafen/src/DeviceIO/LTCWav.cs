@@ -1,4 +1,5 @@
 using System;
+using static Zalrafen.Config.MachineConfigFile.CTiming;
 
 namespace Zalrafen.DeviceIO
 {
@@ -67,12 +68,12 @@ namespace Zalrafen.DeviceIO
 
                 if (is30fps)
                 {
-                    tc = new VTimeCode(drop ? VTimeCodeType.TC_29_97df : VTimeCodeType.TC_30_00, VTimeCodeDirection.Forward,
+                    tc = new VTimeCode(drop ? CTimecodeFormat.LTC2997 : CTimecodeFormat.LTC30, VTimeCodeDirection.Forwards,
                         (ushort)ff, (byte)ss, (byte)mm, (ushort)hh, 0);
                 }
                 else
                 {
-                    tc = new VTimeCode(VTimeCodeType.TC_30_00, VTimeCodeDirection.Forward,
+                    tc = new VTimeCode(CTimecodeFormat.LTC30, VTimeCodeDirection.Forwards,
                         (ushort)ff, (byte)ss, (byte)mm, (ushort)hh, 0);
                 }
                 return true;
@@ -90,12 +91,12 @@ namespace Zalrafen.DeviceIO
 
                 if (is30fps)
                 {
-                    tc = new VTimeCode(drop ? VTimeCodeType.TC_29_97df : VTimeCodeType.TC_30_00, VTimeCodeDirection.Backward,
+                    tc = new VTimeCode(drop ? CTimecodeFormat.LTC2997 : CTimecodeFormat.LTC30, VTimeCodeDirection.Backwards,
                         (ushort)hours, (byte)minutes, (byte)seconds, (ushort)frames, 0);
                 }
                 else
                 {
-                    tc = new VTimeCode(VTimeCodeType.TC_30_00, VTimeCodeDirection.Backward,
+                    tc = new VTimeCode(CTimecodeFormat.LTC30, VTimeCodeDirection.Backwards,
                         (ushort)hours, (byte)minutes, (byte)seconds, (ushort)frames, 0);
                 }
                 return true;

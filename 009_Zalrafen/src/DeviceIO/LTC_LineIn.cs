@@ -2,7 +2,7 @@ using System;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Video.VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Config;

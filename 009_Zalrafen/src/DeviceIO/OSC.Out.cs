@@ -9,7 +9,6 @@ using Zalrafen.Kernel.Gfx;
 using vpd = Zalrafen.Kernel.CModel.VPropertyDescriptor;
 using Zalrafen.Kernel.IO;
 using Zalrafen.OSC;
-using ct = Zalrafen.Kernel.CModel.VComponentTemplateAttribute;
 
 namespace Zalrafen.DeviceIO
 {
@@ -370,35 +369,35 @@ namespace Zalrafen.DeviceIO
           if (addType == typeof(float))
           {
             pd.Properties.Add(new VDynamicPropertyDescriptor(name, category, isInput,
-              vdres = new VSingle(isInput ? BGroup.B : BGroup.Custom, pd, 0), typeof(float)));
+              vdres = new VSingle(isInput ? BGroup.B : BGroup.Output, pd, 0), typeof(float)));
             FixupSorting(pd.Properties);
             return true;
           }
           if (addType == typeof(int))
           {
             pd.Properties.Add(new VDynamicPropertyDescriptor(name, category, isInput,
-              vdres = new VInt32(isInput ? BGroup.B : BGroup.Custom, pd, 0), typeof(int)));
+              vdres = new VInt32(isInput ? BGroup.B : BGroup.Output, pd, 0), typeof(int)));
             FixupSorting(pd.Properties);
             return true;
           }
           if (addType == typeof(bool))
           {
             pd.Properties.Add(new VDynamicPropertyDescriptor(name, category, isInput,
-              vdres = new VBoolean(isInput ? BGroup.B : BGroup.Custom, pd, false), typeof(bool)));
+              vdres = new VBoolean(isInput ? BGroup.B : BGroup.Output, pd, false), typeof(bool)));
             FixupSorting(pd.Properties);
             return true;
           }
           if (addType == typeof(string))
           {
             pd.Properties.Add(new VDynamicPropertyDescriptor(name, category, isInput,
-              vdres = new VString(isInput ? BGroup.B : BGroup.Custom, pd, null), typeof(string)) { Tag = 0 });
+              vdres = new VString(isInput ? BGroup.B : BGroup.Output, pd, null), typeof(string)) { Tag = 0 });
             FixupSorting(pd.Properties);
             return true;
           }
           if (addType == typeof(AsciiString))
           {
             pd.Properties.Add(new VDynamicPropertyDescriptor(name, category, isInput,
-              vdres = new VString(isInput ? BGroup.B : BGroup.Custom, pd, null), typeof(string)) { Tag = 1 });
+              vdres = new VString(isInput ? BGroup.B : BGroup.Output, pd, null), typeof(string)) { Tag = 1 });
             FixupSorting(pd.Properties);
             return true;
           }

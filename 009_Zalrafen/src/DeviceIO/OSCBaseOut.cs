@@ -5,16 +5,11 @@ using System.ComponentModel;
 
 
 using Zalrafen;
-using Zalrafen.Tools;
-using Zalrafen.Testing;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Scripting;
 using static Zalrafen.Kernel.Tools.PerfMon;
-using Zalrafen.Kernel.Timeline.CM;
-using Zalrafen.Kernel.Timeline.CModel;
 
 using Zalrafen.OSC;
 using Zalrafen.Kernel.Remoting;

@@ -6,9 +6,7 @@ using System.ComponentModel;
 using System.Globalization;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.ComponentModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Net;
 using System.Runtime.Serialization;
 
 #pragma warning disable 162 // unreachable

@@ -22,6 +22,6 @@ namespace Zalrafen.DeviceIO
 
       protected override BGroup InputGroups { get { return BGroup.A; } }
 
-      public TimecodeNodes(VSite site) : base(site) {}
+      public TimecodeNodes(VSite site) : base(site, null) {}
    }
 }

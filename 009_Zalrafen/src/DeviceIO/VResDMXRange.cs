@@ -52,11 +52,11 @@ namespace Zalrafen.DeviceIO {
     }
 
     public VResDMXRange(VResourceManager manager, Range range)
-        : base(manager, null, typeof(Range)) {
+        : base(manager, null) {
       this.SetRange(range);
     }
 
-    protected override void DisposeResource() {
+    protected override void DisposeResourceInternal() {
       if (this.range != null) {
         // Failures while disposing the range are swallowed so the field is still cleared and base
         // disposal still runs.
@@ -67,7 +67,7 @@ namespace Zalrafen.DeviceIO {
         range = null;
       }
 
-      base.DisposeResource();
+      base.DisposeResourceInternal();
     }
 
   }

@@ -49,15 +49,15 @@ namespace Zalrafen.DeviceIO
       {
          _Timecode = new VTimecodeProperty(BGroup.A, this, VTimeCode.Empty);
          _Offset = new VSingle(BGroup.A, this, 0.0f);
-         _TimecodeNew = new VTimecodeProperty(BGroup.A_ASYNC, this, VTimeCode.Empty);
-         _TotalSeconds = new VSingle(BGroup.A_ASYNC, this, 0.0f);
-         _Hour = new VInt32(BGroup.A_ASYNC, this, 0);
-         _Minute = new VInt32(BGroup.A_ASYNC, this, 0);
-         _Second = new VInt32(BGroup.A_ASYNC, this, 0);
-         _Frame = new VInt32(BGroup.A_ASYNC, this, 0);
-         _Field = new VInt32(BGroup.A_ASYNC, this, 0);
-         _Direction = new VInt32(BGroup.A_ASYNC, this, 0);
-         _Invalid = new VBoolean(BGroup.A_ASYNC, this, false);
+         _TimecodeNew = new VTimecodeProperty(BGroup.a, this, VTimeCode.Empty);
+         _TotalSeconds = new VSingle(BGroup.a, this, 0.0f);
+         _Hour = new VInt32(BGroup.a, this, 0);
+         _Minute = new VInt32(BGroup.a, this, 0);
+         _Second = new VInt32(BGroup.a, this, 0);
+         _Frame = new VInt32(BGroup.a, this, 0);
+         _Field = new VInt32(BGroup.a, this, 0);
+         _Direction = new VInt32(BGroup.a, this, 0);
+         _Invalid = new VBoolean(BGroup.a, this, false);
       }
 
 
@@ -275,7 +275,7 @@ namespace Zalrafen.DeviceIO
 
             // All outputs were rewritten above, so A_ASYNC is flagged even when no value actually
             // changed.
-            groups |= BGroup.A_ASYNC;
+            groups |= BGroup.a;
          }
          
 

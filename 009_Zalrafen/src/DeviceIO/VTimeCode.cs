@@ -20,7 +20,7 @@ namespace Zalrafen.DeviceIO
       CTimecodeFormat tcType;
 
       public static readonly VTimeCode Empty;
-      public static readonly VTimeCode Invalid = new VTimeCode(CTimecodeFormat.Invalid, VTimeCodeDirection.Record, 0.0);
+      public static readonly VTimeCode Invalid = new VTimeCode(CTimecodeFormat.Invalid, VTimeCodeDirection.Unknown, 0.0);
 
 
       /// <summary>
@@ -510,13 +510,13 @@ namespace Zalrafen.DeviceIO
 
                // Check if we are in the editor
                if (ed && !isMSFraction)
-                  return new VTimeCode(tcDisplayType, VTimeCodeDirection.Record, hh, mm, ss, ff, hundreds);
+                  return new VTimeCode(tcDisplayType, VTimeCodeDirection.Unknown, hh, mm, ss, ff, hundreds);
 
 
                // Outside the editor, and for millisecond fractions, the parts are read as Analog
                // time (ff in ten-thousandths) and then converted to the display format through
                // seconds.
-               return new VTimeCode(CTimecodeFormat.Analog, VTimeCodeDirection.Record, hh, mm, ss, ff, hundreds).GetNewTimeCode(tcDisplayType, 0);
+               return new VTimeCode(CTimecodeFormat.Analog, VTimeCodeDirection.Unknown, hh, mm, ss, ff, hundreds).GetNewTimeCode(tcDisplayType, 0);
 
             }
             catch (Exception ex)
@@ -526,22 +526,22 @@ namespace Zalrafen.DeviceIO
          }
 
          if (value is double)
-            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Record, (double)value);
+            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Unknown, (double)value);
 
          if (value is float)
-            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Record, (float)value);
+            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Unknown, (float)value);
 
          if (value is int)
-            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Record, (int)value);
+            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Unknown, (int)value);
 
          if (value is TimeSpan)
-            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Record, ((TimeSpan)value).TotalSeconds);
+            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Unknown, ((TimeSpan)value).TotalSeconds);
 
          if (value is VTimeSpan)
-            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Record, ((VTimeSpan)value).TotalSeconds);
+            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Unknown, ((VTimeSpan)value).TotalSeconds);
 
          if (value is DateTime)
-            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Record, ((DateTime)value).TimeOfDay.TotalSeconds);
+            return new VTimeCode(tcDisplayType, VTimeCodeDirection.Unknown, ((DateTime)value).TimeOfDay.TotalSeconds);
 
          return false;
       }
@@ -662,7 +662,7 @@ namespace Zalrafen.DeviceIO
 
          // Change display format to the current tc format before calculation
          if (svtc.TimeCodeType != this.tcDisplayType)
-            svtc = new VTimeCode(this.tcDisplayType, VTimeCodeDirection.Record, svtc.TotalSeconds);
+            svtc = new VTimeCode(this.tcDisplayType, VTimeCodeDirection.Unknown, svtc.TotalSeconds);
 
          // min = 0
 
@@ -692,7 +692,7 @@ namespace Zalrafen.DeviceIO
                // to 0.
                result = 0;
             }
-            return new VTimeCode(svtc.TimeCodeType, VTimeCodeDirection.Record, result);
+            return new VTimeCode(svtc.TimeCodeType, VTimeCodeDirection.Unknown, result);
          }
       }
    }

@@ -190,7 +190,7 @@ public class VTimecodeEvent : VComponent, ICustomModel3, IManagedCategories
             newInput = vt;
          
 
-            VDynamicEvent evt = new VDynamicEvent(BGroup.A_ASYNC, tcEvent);
+            VDynamicEvent evt = new VDynamicEvent(BGroup.a, tcEvent);
 
             evt.Name = "On" + name;
             evt.Category = category;
@@ -383,7 +383,7 @@ public class VTimecodeEvent : VComponent, ICustomModel3, IManagedCategories
          // A_ASYNC is only reported when at least one event was queued this pass.
          if (fire)
          {
-            groups |= BGroup.A_ASYNC;
+            groups |= BGroup.a;
          }
 		}
 		

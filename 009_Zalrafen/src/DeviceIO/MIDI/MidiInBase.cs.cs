@@ -185,8 +185,8 @@ namespace Zalrafen.DeviceIO.MIDI {
         // device id. With no pipe the id is -1 and no port is opened.
         int deviceId = lastPipeIndex.HasValue ?
           (IsOut ?
-            Sys.MachineManager.LocalInternal[lastPipeIndex].GetMidiOut(_DeviceID.Value) :
-            Sys.MachineManager.LocalInternal[lastPipeIndex].GetMidiIn(_DeviceID.Value)
+            Zalrafen.Kernel.Sys.MachineManager.LocalInternal[lastPipeIndex].GetMidiOut(_DeviceID.Value) :
+            Zalrafen.Kernel.Sys.MachineManager.LocalInternal[lastPipeIndex].GetMidiIn(_DeviceID.Value)
           ) : -1;
 
         resMidi = (VResMidi)renderer.ResourceManager.GetResource(

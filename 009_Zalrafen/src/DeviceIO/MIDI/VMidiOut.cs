@@ -4,10 +4,7 @@ namespace Zalrafen.DeviceIO.MIDI
 	#region Zalrafen
 
 	using Zalrafen.Kernel;
-	using Zalrafen.Kernel.CRuntime;
 	using Zalrafen.Kernel.CModel;
-	using Zalrafen.Kernel.Framework;
-	using Zalrafen.Kernel.FileEngine;
 	using Zalrafen.Kernel.IO;
 
 	#endregion

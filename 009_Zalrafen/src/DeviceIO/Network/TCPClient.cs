@@ -13,7 +13,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.MetaData;
 using static Zalrafen.Kernel.Tools.PerfMon;
-using Zalrafen.Kernel.Diagnostics.PerfMon;
 using Token = Zalrafen.Kernel.Tools.PerfMon.Token;
 using System.Web;
 

@@ -6,17 +6,11 @@ using System.ComponentModel;
 using System.Text;
 
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Design;
-using Zalrafen.Kernel.Design.UI;
-using Zalrafen.Kernel.Design.UI.Editors;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Images;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Script;
-using Zalrafen.Kernel.Services;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Tasks;
 using Zalrafen.Kernel.CModel;
 
 namespace Zalrafen.DeviceIO.Serial
@@ -142,11 +136,11 @@ namespace Zalrafen.DeviceIO.Serial
 					if (ps.Port != null)
 					{
 						port = new SerialPort(ps.Port, ps.Baud, 
-							(Parity)ps.Parity,
+							(System.IO.Ports.Parity)ps.Parity,
 							ps.DataBits,
-							(StopBits)ps.StopBits);
+							(System.IO.Ports.StopBits)ps.StopBits);
 
-						port.Handshake = ps.Handshake;
+						port.Handshake = (System.IO.Ports.Handshake)ps.Handshake;
 						port.Encoding = ps.GetEncoding();
 						// A null or empty NewLine becomes "\n", so ReadLine and WriteLine always
 						// have a terminator.

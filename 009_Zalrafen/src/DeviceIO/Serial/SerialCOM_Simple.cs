@@ -4,11 +4,10 @@ using System.Runtime.Serialization;
 using System.ComponentModel;
 
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Scripting;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Data;
 using Zalrafen.Kernel.IO;
+using Zalrafen.Config;
 
 namespace Zalrafen.DeviceIO.Serial
 {

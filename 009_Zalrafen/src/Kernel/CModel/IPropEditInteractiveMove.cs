@@ -11,4 +11,17 @@ namespace Zalrafen.Kernel.CModel
 		/// <summary>The value <paramref name="moved"/> pixels away from <paramref name="startValue"/>; modifier tells the keys held.</summary>
 		object Move(object startValue, int moved, int modifier);
 	}
+
+	/// <summary>
+	/// The modifier values IPropEditInteractiveMove.Move receives: the movement scales that
+	/// DxMouseState.GetModifier gives for the keys held (Ctrl, Ctrl+Shift, Alt, Alt+Shift).
+	/// </summary>
+	public enum PropEditModifier
+	{
+		None = 100,
+		Ctrl = 10,
+		Shift = 1,
+		Alt = 1000,
+		CtrlAlt = 10000,
+	}
 }

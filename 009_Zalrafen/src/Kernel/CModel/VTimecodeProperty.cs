@@ -25,8 +25,8 @@ namespace Zalrafen.Kernel.CModel
 
         protected override void DeserializeValue(IDeserializer deserializer, StreamingContext context, byte version)
         {
-            // The direction is not stored; every loaded timecode comes back as Backward.
-            _value = new VTimeCode(VTimeCodeDirection.Backward, deserializer.ReadUInt32());
+            // The direction is not stored; every loaded timecode comes back as Backwards.
+            _value = new VTimeCode(VTimeCodeDirection.Backwards, deserializer.ReadUInt32());
         }
     }
 }

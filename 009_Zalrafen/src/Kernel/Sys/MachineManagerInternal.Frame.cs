@@ -118,6 +118,9 @@ namespace Zalrafen.Kernel.Sys
 
 		public bool TimingEnableClusterClock => mcf?.Timing?.EnableClusterClock ?? false;
 
+		/// <summary>The machine's time code format (PAL without a machine config).</summary>
+		public Zalrafen.Config.MachineConfigFile.CTiming.CTimecodeFormat TimeCodeType => mcf?.Timing?.TimecodeFormat ?? Zalrafen.Config.MachineConfigFile.CTiming.CTimecodeFormat.PAL;
+
 		/// <summary>Speakers of the machine's audio output (stereo without an audio board).</summary>
 		public int AudioSpeakers => videoPipe?.AudioSpeakers ?? 2;
 
