@@ -21,7 +21,7 @@ namespace Zalrafen.DeviceIO
    public class VTCConverter : VComponent, IManagedCategories
    {
       /// <summary>
-      /// Inputs live in group A and derived outputs in A_ASYNC, so a change to either input
+      /// Inputs live in group A and derived outputs in a (the source group of A), so a change to either input
       /// recomputes every output in one pass.
       /// </summary>
       protected VTimecodeProperty _Timecode;
@@ -38,7 +38,7 @@ namespace Zalrafen.DeviceIO
 
 
       /// <summary>
-      /// Only group A counts as input, so writing the A_ASYNC outputs does not send this node back
+      /// Only group A counts as input, so writing the a outputs does not send this node back
       /// into validation.
       /// </summary>
       protected override BGroup InputGroups { get { return BGroup.A; } }
@@ -231,7 +231,7 @@ namespace Zalrafen.DeviceIO
 
 
       /// <summary>
-      /// Recomputes all outputs whenever group A is dirty and reports A_ASYNC as changed so bound
+      /// Recomputes all outputs whenever group A is dirty and reports a as changed so bound
       /// consumers refresh.
       /// </summary>
       protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
@@ -273,7 +273,7 @@ namespace Zalrafen.DeviceIO
                _Invalid.SetValue(t.TimeCodeType == MachineConfigFile.CTiming.CTimecodeFormat.Invalid);
             }
 
-            // All outputs were rewritten above, so A_ASYNC is flagged even when no value actually
+            // All outputs were rewritten above, so a is flagged even when no value actually
             // changed.
             groups |= BGroup.a;
          }

@@ -20,7 +20,6 @@ namespace Zalrafen.DeviceIO
       CTimecodeFormat tcType;
 
       public static readonly VTimeCode Empty;
-      public static readonly VTimeCode Invalid = new VTimeCode(CTimecodeFormat.Invalid, VTimeCodeDirection.Unknown, 0.0);
 
 
       /// <summary>
@@ -32,6 +31,8 @@ namespace Zalrafen.DeviceIO
       static readonly uint[] MaxFPS = { 10000, 48, 50, 60, 60, 60, 10000 };
       static readonly uint[] FP10M = { 6000000, 28800, 30000, 36000, 35964, 36000, 6000000 };
       static readonly double[] TPF = { 0.0001, 0.02083333333333333333333333333, 0.020, 0.01668335001666666666666666666, 0.01668335001666666666666666666, 0.01666666666666666666666666666, 0.0001 };
+      // Built after the tables, which its constructor reads.
+      public static readonly VTimeCode Invalid = new VTimeCode(CTimecodeFormat.Invalid, VTimeCodeDirection.Unknown, 0.0);
 
 
       /// <summary>

@@ -380,7 +380,7 @@ public class VTimecodeEvent : VComponent, ICustomModel3, IManagedCategories
 				fire |= p.Value.TestAndFire(now, accuracy);
 			}
 			
-         // A_ASYNC is only reported when at least one event was queued this pass.
+         // Group a is only reported when at least one event was queued this pass.
          if (fire)
          {
             groups |= BGroup.a;
