@@ -14,7 +14,8 @@ namespace Zalrafen.Kernel.CModel
 
 	/// <summary>
 	/// The modifier values IPropEditInteractiveMove.Move receives: the movement scales that
-	/// DxMouseState.GetModifier gives for the keys held (Ctrl, Ctrl+Shift, Alt, Alt+Shift).
+	/// DxMouseState.GetModifier gives for the keys held: Shift stands for Ctrl+Shift and CtrlAlt
+	/// for Alt+Shift.
 	/// </summary>
 	public enum PropEditModifier
 	{
