@@ -51,6 +51,12 @@ namespace SlimDX.DirectSound
         public bool ControlPan => (Flags & BufferFlags.ControlPan) != 0;
     }
 
+    /// <summary>The 3D algorithms a secondary buffer can ask for.</summary>
+    public static class DirectSound3DAlgorithmGuid
+    {
+        public static readonly Guid LightHrt3DAlgorithm = new Guid("C2413342-1C1B-11D2-94F5-00C04FC28ACA");
+    }
+
     public class SoundBufferDescription
     {
         public int SizeInBytes { get; set; }
@@ -200,6 +206,32 @@ namespace SlimDX.DirectSound
         public int OutsideConeAngle { get; set; } = 360;
         public int ConeOutsideVolume { get; set; }
         public Vector3 ConeOrientation { get; set; } = new Vector3(0, 0, 1);
+        /// <summary>All 3D parameters at once.</summary>
+        public Buffer3DSettings AllParameters
+        {
+            get
+            {
+                return new Buffer3DSettings
+                {
+                    Position = Position, Velocity = Velocity, MinDistance = MinDistance, MaxDistance = MaxDistance, Mode = Mode,
+                    InsideConeAngle = InsideConeAngle, OutsideConeAngle = OutsideConeAngle, ConeOutsideVolume = ConeOutsideVolume, ConeOrientation = ConeOrientation,
+                };
+            }
+            set
+            {
+                Position = value.Position; Velocity = value.Velocity; MinDistance = value.MinDistance; MaxDistance = value.MaxDistance; Mode = value.Mode;
+                InsideConeAngle = value.InsideConeAngle; OutsideConeAngle = value.OutsideConeAngle; ConeOutsideVolume = value.ConeOutsideVolume; ConeOrientation = value.ConeOrientation;
+            }
+        }
+    }
+
+    /// <summary>The 3D parameters of a buffer.</summary>
+    public struct Buffer3DSettings
+    {
+        public Vector3 Position, Velocity, ConeOrientation;
+        public float MinDistance, MaxDistance;
+        public Mode3D Mode;
+        public int InsideConeAngle, OutsideConeAngle, ConeOutsideVolume;
     }
 
     /// <summary>The listener's 3D parameters, kept as set.</summary>

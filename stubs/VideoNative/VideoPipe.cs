@@ -93,7 +93,18 @@ namespace Zalrafen.Video
             public int FromStereoPair, ToStereoPair;
             public void Dispose() { FromStream = ToStream = null; }
         }
-        public class AudioDelayGroup { public string Name; public AudioDelayGroup(string name) { Name = name; } }
+        public class AudioDelayGroup
+        {
+            public string Name; public AudioDelayGroup(string name) { Name = name; }
+            /// <summary>The group's stereo matrix (left, right, left-to-right, right-to-left) and the frame it applies from.</summary>
+            public float VolL = 1, VolR = 1, VolLS, VolRS; public ulong VolumeFrame;
+            /// <summary>Sets the matrix from the given frame on; true on failure (never: the values are only held).</summary>
+            public bool SetVolume(float volL, float volR, float volLS, float volRS, ulong frame)
+            {
+                VolL = volL; VolR = volR; VolLS = volLS; VolRS = volRS; VolumeFrame = frame;
+                return false;
+            }
+        }
         public class BoardInfo
         {
             public VendorIdEnum Vendor;
@@ -397,7 +408,8 @@ namespace Zalrafen.Video
             public int Pair { get; }
             protected AudioSink(int pair) { Pair = pair; lock (sinks) sinks.Add(this); }
             protected abstract void OnData(int count, IntPtr data);
-            public void Dispose() { lock (sinks) sinks.Remove(this); }
+            public void Dispose() => Dispose(true);
+            protected virtual void Dispose(bool disposing) { lock (sinks) sinks.Remove(this); }
         }
         static readonly HashSet<int> runningR2D = new HashSet<int>();
         /// <summary>Marks the stream's writer running; there is no encoder, so no file is written.</summary>

@@ -2,12 +2,11 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.ImageProc.EHandle;
 using SR = global::SR;
 using System.Threading;
 
 using Zalrafen.Video;
-using Zalrafen.Video.VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 using Zalrafen.Video.FFT;
 
 using Zalrafen.Kernel.CModel;
@@ -29,7 +28,7 @@ namespace Zalrafen.Sound {
 
     object Lock = new object();
     AnalysisChannels channels;
-    VClusterClock clock;
+    ClusterClock clock;
     ulong lastFrame = ulong.MaxValue;
     AnalyzerResultBase lastResult;
 
@@ -44,7 +43,7 @@ namespace Zalrafen.Sound {
     float hcY1;
     float hcY2;
 
-    public AnalyzerBase(ref AnalyzerBasePS ps, VClusterClock clock) : base(ps.Pair) {
+    public AnalyzerBase(ref AnalyzerBasePS ps, ClusterClock clock) : base(ps.Pair) {
       channels = ps.Channels;
       this.clock = clock;
 
@@ -54,6 +53,32 @@ namespace Zalrafen.Sound {
 
     protected override void Dispose(bool disposing)
       => base.Dispose(disposing);
+
+    /// <summary>
+    /// Takes count stereo float frames: picks the channel, applies the gain, a DC blocker and the
+    /// two-pole high cut (HCCoeff 1 passes all), and writes the result into the ring.
+    /// </summary>
+    protected override unsafe void OnData(int count, System.IntPtr data) {
+      float* f = (float*)data;
+      lock (Lock) {
+        for (int n = 0; n < count; n++, f += 2) {
+          float v;
+          switch (channels) {
+            case AnalysisChannels.Left: v = f[0]; break;
+            case AnalysisChannels.Right: v = f[1]; break;
+            case AnalysisChannels.Side: v = f[0] - f[1]; break;
+            default: v = f[0] + f[1]; break;
+          }
+          v *= gain;
+          dcfY = FixDenormal(v - dcfX + 0.995f * dcfY);
+          dcfX = v;
+          hcY1 = FixDenormal(hcY1 + hcCoeff * (dcfY - hcY1));
+          hcY2 = FixDenormal(hcY2 + hcCoeff * (hcY1 - hcY2));
+          ringBuffer[ringPos] = hcY2;
+          if (++ringPos == RING_SIZE) ringPos = 0;
+        }
+      }
+    }
 
     public AnalyzerResultBase GetResult() {
       // Caches the result per frame, so several readers in one frame share one evaluation and one

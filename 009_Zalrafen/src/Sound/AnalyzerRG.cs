@@ -4,11 +4,10 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.ImageProc.EHandle;
 
 using Zalrafen.Kernel.CModel;
 
-using Zalrafen.Video.VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 
 namespace Zalrafen.Sound {
   /// <summary>

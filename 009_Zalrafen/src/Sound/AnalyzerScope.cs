@@ -4,11 +4,10 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.ImageProc.EHandle;
 using SR = global::SR;
 
 using Zalrafen.Video;
-using Zalrafen.Video.VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
@@ -37,7 +36,7 @@ namespace Zalrafen.Sound {
     }
     Result result = new Result();
 
-    public AnalyzerScope(ref PS ps, VClusterClock clock) : base(ref ps.Base, clock) {
+    public AnalyzerScope(ref PS ps, ClusterClock clock) : base(ref ps.Base, clock) {
       scopeSize = ps.OutSize;
       scopeData = new float[scopeSize];
       syncToZero = ps.SyncToZero;

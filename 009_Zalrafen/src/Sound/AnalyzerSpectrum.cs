@@ -2,11 +2,10 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.ImageProc.EHandle;
 using SR = global::SR;
 
 using Zalrafen.Video;
-using Zalrafen.Video.VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 using Zalrafen.Video.FFT;
 
 using Zalrafen.Kernel.CModel;
@@ -32,7 +31,7 @@ namespace Zalrafen.Sound {
     }
     Result result = new Result();
 
-    public AnalyzerSpectrum(ref PS ps, VClusterClock clock) : base(ref ps.Base, clock) {
+    public AnalyzerSpectrum(ref PS ps, ClusterClock clock) : base(ref ps.Base, clock) {
     }
 
     /// <summary>

@@ -2,10 +2,9 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.ImageProc.EHandle;
 using SR = global::SR;
 
-using Zalrafen.Video.VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
@@ -30,7 +29,7 @@ namespace Zalrafen.Sound {
     }
     Result result = new Result();
 
-    public AnalyzerVUMeter(ref PS ps, VClusterClock clock) : base(ref ps.Base, clock) {
+    public AnalyzerVUMeter(ref PS ps, ClusterClock clock) : base(ref ps.Base, clock) {
       Ps = ps;
     }
 

@@ -9,7 +9,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.Tools.PostInit;
 
 namespace Zalrafen.Sound
 {
@@ -24,7 +23,7 @@ namespace Zalrafen.Sound
 		}
 
 		[OrdinaryProperty(
-			BGroup = BGroup.A0,
+			BGroup = BGroup.A,
 			Category = "Device",
 			Default = 0,
 			Sort = 10)]
@@ -32,7 +31,7 @@ namespace Zalrafen.Sound
 		VInt32 Ordinal;
 
 		[OrdinaryProperty(
-			BGroup = BGroup.A0,
+			BGroup = BGroup.A,
 			Category = "Device",
 			Default = AnalysisChannels.Mid,
 			Sort = 11,
@@ -40,7 +39,7 @@ namespace Zalrafen.Sound
 		VInt32 Channels;
 
 		[OrdinaryProperty(
-			BGroup = BGroup.A0,
+			BGroup = BGroup.A,
 			Category = "Device",
 			Default = 0.0f,
 			Min = -30f,
@@ -50,23 +49,23 @@ namespace Zalrafen.Sound
 		VSingle Gain;
 
 		[OrdinaryProperty(
-			BGroup = BGroup.A0,
+			BGroup = BGroup.A,
 			Category = "Analysis")]
 		[PropertyGroupOption(typeof(PgAnalyzerScope), typeof(PgAnalyzerSpectrum), typeof(PgAnalyzerVUMeter))]
 		VGroupProperty<PgAnalyzerBase> Analyzer;
 
 		[OrdinaryProperty(
-			BGroup = BGroup.A0,
+			BGroup = BGroup.A,
 			Category = "Analysis")]
 		[PropertyGroupOption(typeof(PgAnalysisOutFloatArray), typeof(PgAnalysisOutTexture1D), typeof(PgAnalysisOutTexture2D))]
 		VGroupProperty<PgAnalysisOutBase> Output;
 
 		int? lastPipeIndex;
-		protected override BGroup InputGroups => BGroup.A0 | BGroup.Z | BGroup.PG;
+		protected override BGroup InputGroups => BGroup.A | BGroup.Z | BGroup.PG;
 
 		protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
 		{
-			if (groups.HasFlag(BGroup.A0))
+			if (groups.HasFlag(BGroup.A))
 			{
 				try
 				{
@@ -104,7 +103,7 @@ namespace Zalrafen.Sound
 			float[] analysis = null;
 			if (groups.HasFlag(BGroup.Z))
 			{
-				bool signed;
+				bool signed = false;
 				analysis = Analyzer.Value?.GetData(res, out signed);
 				if (analysis != null)
 				{
@@ -127,7 +126,7 @@ namespace Zalrafen.Sound
 		{
 			if (newPipeIndex != lastPipeIndex)
 			{
-				Invalidate(BGroup.A0);
+				Invalidate(BGroup.A);
 			}
 		}
 

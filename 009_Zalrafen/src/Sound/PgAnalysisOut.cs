@@ -83,13 +83,13 @@ namespace Zalrafen.Sound
 			RGBA8
 		}
 
-		[OrdinaryProperty(BGroup = BGroup.A0, Sort = 10, Default = TextureFormat.R8, PropertyType = typeof(TextureFormat))]
+		[OrdinaryProperty(BGroup = BGroup.A, Sort = 10, Default = TextureFormat.R8, PropertyType = typeof(TextureFormat))]
 		VInt32 Format;
 
-		[OrdinaryProperty(BGroup = BGroup.A0, Sort = 30)]
+		[OrdinaryProperty(BGroup = BGroup.A, Sort = 30)]
 		protected VBoolean Vertical;
 
-		[OrdinaryProperty(BGroup = BGroup.A0, Sort = 20)]
+		[OrdinaryProperty(BGroup = BGroup.A, Sort = 20)]
 		VGradient Gradient;
 
 		[OrdinaryProperty(BGroup = BGroup.a, Category = "Output")]
@@ -145,7 +145,7 @@ namespace Zalrafen.Sound
 
 		public override void Validate(VRenderer renderer, VDevice device, ref BGroup groups)
 		{
-			if (groups.HasFlag(BGroup.A0))
+			if (groups.HasFlag(BGroup.A))
 			{
 				UpdateHiddenProperties();
 			}
@@ -169,7 +169,7 @@ namespace Zalrafen.Sound
 		#endregion
 		#region Helper
 
-		protected unsafe bool Update1DTexture(float[] data, bool signed)
+		protected unsafe bool Update1DTexture(float[] data, bool signed, int rows = 1)
 		{
 			var Size = data.Length;
 			if (Size == 0) return false;
@@ -187,7 +187,7 @@ namespace Zalrafen.Sound
 
 			// The texture is resized or re-created before writing, so the write below always
 			// matches the current size and format.
-			var recreated = CreateTexture1D(Size, this.Vertical.Value, format);
+			var recreated = CreateTexture1D(Size, this.Vertical.Value, format, rows);
 
 			var th = vTex1D.Handle;
 			if (th.IsValid)
@@ -278,12 +278,13 @@ namespace Zalrafen.Sound
 
 		#region 1D Texture Functions
 
-		protected bool CreateTexture1D(int width, bool vertical, PixelFormat format)
+		protected bool CreateTexture1D(int width, bool vertical, PixelFormat format, int rows = 1)
 		{
 			// A vertical texture is one pixel wide and width pixels high; otherwise it is width by
-			// one.
-			int W = vertical ? 1 : width;
-			int H = vertical ? width : 1;
+			// one. With several rows (of width / rows values each) they stand side by side, or above
+			// each other.
+			int W = vertical ? rows : width / rows;
+			int H = vertical ? width / rows : rows;
 
 			VTexture free = null;
 
@@ -361,5 +362,57 @@ namespace Zalrafen.Sound
 		}
 
 		#endregion
+	}
+
+	/// <summary>
+	/// The analysis over time: the newest History outputs, one row each (one column each when
+	/// vertical), the newest first.
+	/// </summary>
+	[MetaData]
+	class PgAnalysisOutTexture2D : PgAnalysisOutTexture1D
+	{
+		public PgAnalysisOutTexture2D(IGroupProperty groupProperty, PropertyGroupPreset preset)
+			: base(groupProperty, preset)
+		{
+		}
+
+		[OrdinaryProperty(BGroup = BGroup.A, Sort = 40, Default = 64, Min = 1, Max = 1024)]
+		VInt32 History;
+
+		float[] history;
+
+		public override bool SetOutput(VRenderer renderer, float[] data, bool signed)
+		{
+			int rows = Math.Max(1, History.Value);
+			int size = data.Length;
+			bool vertical = Vertical.Value;
+			if (history == null || history.Length != rows * size)
+				history = new float[rows * size];
+
+			// Moves every row one step back and writes the newest at row 0; vertical rows are
+			// columns, so value i of row r stands at i * rows + r.
+			if (vertical)
+			{
+				for (int i = 0; i < size; i++)
+				{
+					Array.Copy(history, i * rows, history, i * rows + 1, rows - 1);
+					history[i * rows] = data[i];
+				}
+			}
+			else
+			{
+				Array.Copy(history, 0, history, size, (rows - 1) * size);
+				Array.Copy(data, 0, history, 0, size);
+			}
+
+			var retVal = Update1DTexture(history, signed, rows);
+			if (retVal)
+			{
+				vResTex = (VResTexture)renderer.ResourceManager.GetResource(Component, vResTex, RG.SINGLETON, GetHashCode(), renderer.Device);
+				vResTex.SetTexture(vTex1D, "Audio Texture");
+				Texture.SetValue(vResTex);
+			}
+			return retVal;
+		}
 	}
 }

@@ -9,6 +9,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Basics;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Sound
 {

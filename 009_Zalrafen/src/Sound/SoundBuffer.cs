@@ -14,11 +14,11 @@ namespace Zalrafen.Sound
 	using Zalrafen.Config;
 	using Zalrafen.Remoting4;
 	using Zalrafen.Kernel.Animation;
-	using Zalrafen.Video.ClipEngine.FFAPI;
+	using static Zalrafen.Video.ClipEngine.FFAPI;
 
 	[CustomVerbs("Zalrafen.Designer.Wizards.AudioClipConfigCV, Zalrafen.Designer", typeof(ICustomVerbs))]
     [MetaData()]
-	public class SoundBuffer : VComponent, IAudioClip, IGraphControl, IUriLoader, IManagedCategories, IGlobalComponent, IInterfaceNotification, IPipeIndexDependant, IDoNotOptimize
+	public class SoundBuffer : VComponent, IAudioClip, IGraphControl, IUriLoader, IManagedCategories, Zalrafen.Kernel.CModel.IGlobalComponent, IInterfaceNotification, IPipeIndexDependant, IDoNotOptimize
 	{
 		[Localizable(false)]
 		private static string[] SORTED = new string[] { "Sound", "Audio Control", "Device" };

@@ -581,7 +581,7 @@ namespace Zalrafen.Sound
 
 					if (doRetry == false)
 					{
-						InvalidGroups &= ~(AbsGroup.Blocked | AbsGroup.Blocking);
+						InvalidGroups &= ~AbsGroup.Blocking;
 					}
 
 					if ((InvalidGroups & AbsGroup.Inactive) != AbsGroup.None)

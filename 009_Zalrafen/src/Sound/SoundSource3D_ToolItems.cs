@@ -12,7 +12,7 @@ using Zalrafen.Sound;
 
 namespace Zalrafen.Sound
 {
-	public partial class SoundSource3D : IGraphControl, IManagedCategories, IGlobalComponent, IInterfaceNotification
+	public partial class SoundSource3D : IGraphControl, IManagedCategories, Zalrafen.Kernel.CModel.IGlobalComponent, IInterfaceNotification
 	{
 		public bool CanSort { get { return true; } }
 

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing.Design;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Reflection;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Video;

@@ -115,7 +115,7 @@ namespace Zalrafen.Sound
 					float volL = 0, volR = 0, volLS = 0, volRS = 0;
 					// Percent values are scaled to fractions: volume 100 becomes 1 and balance
 					// -100..100 becomes -1..1.
-					VideoPipe.CalcAudioMatrix(_Volume.Value / 100f, _Balance.Value / 100f, VideoPipe.AudioMatrixFlags.None, ref volL, ref volR, ref volLS, ref volRS);
+					VideoPipe.CalcAudioMatrix(_Volume.Value / 100f, _Balance.Value / 100f, VideoPipe.AudioMatrixFlags.None, out volL, out volR, out volLS, out volRS);
 					// A true result is treated as failure and logged.
 					if (audioGroup.SetVolume(volL, volR, volLS, volRS, renderer.ClusterFrameCounter))
 					{

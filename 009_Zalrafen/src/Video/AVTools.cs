@@ -32,7 +32,7 @@ namespace Zalrafen.Video
                         ReadProc = proxy.ReadProc,
                         SeekProc = proxy.SeekProc,
                         Filename = String.IsNullOrEmpty(filename) ? "" : filename,
-                        DurationMode = precise ? AVPlayerDuration.PD_Exact : AVPlayerDuration.PD_Auto,
+                        DurationMode = precise ? AVPlayerDuration.PCD_Precise : AVPlayerDuration.PCD_GoodEstimate,
                         Flags = AVPlayerConfigFlags.PCF_DisableThreading,
                         AudioStreamMask = 0x8000_0000, // All audio-streams disabled
                         VideoStreamIndex = -1,

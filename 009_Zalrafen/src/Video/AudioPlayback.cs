@@ -5,7 +5,6 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Animation;
 using System.ComponentModel;
-using Zalrafen.Kernel.Factory;
 using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 using Zalrafen.Designer.Shared;
@@ -16,7 +15,7 @@ namespace Zalrafen.Video
 {
     [CustomVerbs("Zalrafen.Designer.Wizards.AudioClipConfigCV, Zalrafen.Designer", typeof(ICustomVerbs))]
     [Zalrafen.Kernel.MetaData]
-    public class AudioPlayback : VComponent, IAudioClip, IValueGenerator, IUriLoader, IGlobalComponent, IGraphControl, IInterfaceNotification, IPipeIndexDependant, IDoNotOptimize
+    public class AudioPlayback : VComponent, IAudioClip, IValueGenerator, IUriLoader, Zalrafen.Kernel.CModel.IGlobalComponent, IGraphControl, IInterfaceNotification, IPipeIndexDependant, IDoNotOptimize
     {
         internal bool IsControlled
         {
@@ -575,7 +574,7 @@ namespace Zalrafen.Video
                         // queued Complete event.
                         if (player.GetCompleteSignal())
                         {
-                            _Complete.EnqueueFire();
+                            _Complete.EnqueueFire(EventArgs.Empty);
                         }
 
 
@@ -623,7 +622,7 @@ namespace Zalrafen.Video
             return true;
         }
 
-        #region IGlobalComponent Members
+        #region Zalrafen.Kernel.CModel.IGlobalComponent Members
 
         public void Activate(VRenderer renderer, int delay)
         {
@@ -676,7 +675,7 @@ namespace Zalrafen.Video
 
 
             // A completion raised while preparing is swallowed once and the flag is then cleared.
-            if (!completeDuePrepare) _Complete.EnqueueFire();
+            if (!completeDuePrepare) _Complete.EnqueueFire(EventArgs.Empty);
             completeDuePrepare = false;
         }
 
@@ -905,7 +904,7 @@ namespace Zalrafen.Video
                 // A new player is created when there is nothing to reuse or the reused player has
                 // no native handle; otherwise the existing player is unloaded and reassigned to
                 // this creator.
-                if (resource == null || player == null || player.PlayerHandle == IntPtr.Zero)
+                if (resource == null || player == null || ((ClipEngine.AudioPlayer)player).PlayerHandle == ClipEngine.FFAPI.AudioPlayerHandle.NULL)
                 {
                     player = MachineManager.LocalInternal.CreateAudioPlayer(creator.ID);
 

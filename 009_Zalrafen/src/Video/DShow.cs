@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Serialization.Formatters;
 using System.Diagnostics.CodeAnalysis;
 
-using Zalrafen.Kernel.Threading;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel;
 

@@ -7,7 +7,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Video;
-using Zalrafen.Video.VAudio;
 using Zalrafen.Kernel.Gfx;
 using System.IO;
 

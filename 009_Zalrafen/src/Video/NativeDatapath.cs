@@ -846,7 +846,7 @@ namespace Zalrafen.Video
                     switch ((int)error)
                     {
                         case 1024:
-                            if (lastErr != error && VLog.DEBUG)
+                            if (lastErr != error && VLog.IsDebugLevel)
                                 VLog.Debug("Datapath", "Capturing");
                             if (upload)
                             {

@@ -1,5 +1,4 @@
 using System;
-using Zalrafen.Kernel.Debug;
 using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 

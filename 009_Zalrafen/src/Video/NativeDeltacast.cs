@@ -11,6 +11,8 @@ using System.Windows.Forms;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Sys.Broadcast;
+using VideoStandard = Zalrafen.Kernel.Sys.DELTACAST.VideoStandard;
+using Manager = Zalrafen.Kernel.Sys.DELTACAST.Manager;
 
 namespace Zalrafen.Video
 {
@@ -281,7 +283,7 @@ namespace Zalrafen.Video
         {
             get
             {
-                if (field) return f1;
+                if (this.field) return f1;
                 return f0;
             }
         }
@@ -927,7 +929,7 @@ namespace Zalrafen.Video
                                     // differences are ignored here.
                                     if (!fmt.IsEmpty && !sensedDviFormat.SizeEquals(fmt))
                                     {
-                                        if (VLog.DEBUG)
+                                        if (VLog.IsDebugLevel)
                                             VLog.Debug("Deltacast", "Format changed");
                                         // Keep the running state across the close. The next
                                         // OpenStream call reopens the stream with streamStarted

@@ -7,6 +7,7 @@ using Microsoft.Win32;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Sys.Broadcast;
 using Zalrafen.License;
 

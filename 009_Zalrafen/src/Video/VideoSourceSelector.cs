@@ -9,7 +9,7 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 using System.Drawing.Design;
-using VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 using Zalrafen.Config;
 
 namespace Zalrafen.Video

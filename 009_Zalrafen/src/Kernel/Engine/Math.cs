@@ -562,6 +562,19 @@ namespace Zalrafen.Kernel.Engine
         public static uint Clamp(this uint v, uint min, uint max) { return v < min ? min : (v > max ? max : v); }
         public static double Clamp(double v, double min, double max) { return v < min ? min : (v > max ? max : v); }
         public static float Saturate(this float v) { return Clamp(v, 0f, 1f); }
+        /// <summary>The value as a 16-bit half float, clamped to the half range (±65504); NaN gives 0.</summary>
+        public static unsafe ushort FloatToHalfSafe(this float v)
+        {
+            if (float.IsNaN(v)) return 0;
+            v = Clamp(v, -65504f, 65504f);
+            uint bits = *(uint*)&v;
+            uint sign = (bits >> 16) & 0x8000;
+            int exp = (int)((bits >> 23) & 0xFF) - 127 + 15;
+            uint mant = bits & 0x7FFFFF;
+            if (exp <= 0)
+                return exp < -10 ? (ushort)sign : (ushort)(sign | ((mant | 0x800000) >> (14 - exp)));
+            return (ushort)(sign | ((uint)exp << 10) | (mant >> 13));
+        }
         public static float Lerp(float a, float b, float t) { return a + (b - a) * t; }
         public static float Pow(float a, float b) { return (float)Math.Pow(a, b); }
         public static float Sqrt(float a) { return (float)Math.Sqrt(a); }
