@@ -24,7 +24,7 @@ namespace Zalrafen.Video
     public class VideoPipe : IDisposable
     {
         #region enums
-        public enum VendorIdEnum { Unknown = 0, ZALRAFEN, REALTIME_PC, VirtualDeviceR2D, ViO, ViO3G, OPENVR, MOTALK, MOCORE, MOSYS, ARTOOLKIT, SharedSurface }
+        public enum VendorIdEnum { Unknown = 0, ZALRAFEN, REALTIME_PC, VirtualDeviceR2D, ViO, ViO3G, OPENVR, MOTALK, MOCORE, MOSYS, ARTOOLKIT, SharedSurface, VP_VENDOR_NDI }
         public enum TrackingVendorEnum { Unknown = 0, MoTalk, MoCoRe, Mosys, ARToolkit, HTC, Oculus }
         public enum PipeUsage { Default = 0, Program, Preview }
         public enum RgbBufferFormat { UInt8 = 0, RGB_888_P = UInt8, UInt10, UInt16, Float16, Float32 }
@@ -86,7 +86,7 @@ namespace Zalrafen.Video
                 kinds = all.Count(n => n > 0);
             }
         }
-        public enum StreamState { Stopped = 0, Running, Error }
+        public enum StreamState { Stopped = 0, Running, Ok = Running, Error }
         public class AudioDelayInfo : IDisposable
         {
             public StreamInfo FromStream, ToStream;
@@ -217,6 +217,22 @@ namespace Zalrafen.Video
             public Zalrafen.Kernel.Engine.TextureHandle OutputSurface2 => default;
             public Zalrafen.Kernel.Engine.TextureHandle InputTexture => default;
             public long ShareHandle => 0;
+            /// <summary>The stand-in's streams are outputs: no input delivers frames, so there is no depth texture or frame info.</summary>
+            public bool IsInput => false;
+            public string DisplayName => KeyCode;
+            public List<Option> Settings { get; } = new List<Option>();
+            public bool Enabled { get; private set; } = true;
+            public void Enable() { Enabled = true; }
+            public void Disable() { Enabled = false; }
+            /// <summary>Releases an input a texture resource held; nothing is held here.</summary>
+            public void DontNeedAnyMore() { }
+            public int Field => 0;
+            public Zalrafen.Kernel.Engine.TextureHandle DepthTexture => default;
+            public int InputWidth => Width;
+            public int InputHeight => Height;
+            public bool GetFrameInfo(out long pts, out int progressive, out float srcLine, out float bottomLine) { pts = 0; progressive = 1; srcLine = bottomLine = 0; return false; }
+            public long CpuMemory => 0;
+            public long GpuMemory => 0;
 
             static int nextHandle;
             public void NewStream() { Handle = System.Threading.Interlocked.Increment(ref nextHandle); Created = true; State = StreamState.Running; Width = PcFormat.SizeX; Height = PcFormat.SizeY; }

@@ -223,7 +223,7 @@ namespace Zalrafen.Video
 				StreamInfo board = pipeIndex.HasValue ? MachineManager.LocalInternal[pipeIndex].GetVideoIn(ordinal) : null;
 				if ((board != null) && (board.IsInput) && (board.IsNdi))
 				{
-					foreach (Setting setting in board.Settings)
+					foreach (Option setting in board.Settings)
 					{
 						OptionString s = setting as OptionString;
 						if ((s != null) && (((Option)s).Opt == OPT_NDI_SOURCE_NAME))
@@ -304,7 +304,7 @@ namespace Zalrafen.Video
 						
 						if (board.Value.Vendor == VendorIdEnum.VP_VENDOR_NDI)
 						{
-							foreach (Setting s in board.Value.Settings)
+							foreach (Option s in board.Value.Settings)
 							{
 								OptionString os = s as OptionString;
 								if ((os != null) && (((Option)os).Opt == OPT_NDI_SOURCE_LIST))
