@@ -622,7 +622,7 @@ namespace Zalrafen.Video
             return true;
         }
 
-        #region Zalrafen.Kernel.CModel.IGlobalComponent Members
+        #region IGlobalComponent Members
 
         public void Activate(VRenderer renderer, int delay)
         {
