@@ -25,7 +25,7 @@ namespace Zalrafen.Video
     public class VideoPipe : IDisposable
     {
         #region enums
-        public enum VendorIdEnum { Unknown = 0, ZALRAFEN, REALTIME_PC, VirtualDeviceR2D, ViO, ViO3G, OPENVR, MOTALK, MOCORE, MOSYS, ARTOOLKIT, SharedSurface }
+        public enum VendorIdEnum { Unknown = 0, ZALRAFEN, REALTIME_PC, VirtualDeviceR2D, ViO, ViO3G, OPENVR, MOTALK, MOCORE, MOSYS, ARTOOLKIT, SharedSurface, VP_VENDOR_NDI }
         public enum TrackingVendorEnum { Unknown = 0, MoTalk, MoCoRe, Mosys, ARToolkit, HTC, Oculus }
         public enum PipeUsage { Default = 0, Program, Preview }
         public enum RgbBufferFormat { UInt8 = 0, RGB_888_P = UInt8, UInt10, UInt16, Float16, Float32 }
@@ -87,14 +87,25 @@ namespace Zalrafen.Video
                 kinds = all.Count(n => n > 0);
             }
         }
-        public enum StreamState { Stopped = 0, Running, Error }
+        public enum StreamState { Stopped = 0, Running, Ok = Running, Error }
         public class AudioDelayInfo : IDisposable
         {
             public StreamInfo FromStream, ToStream;
             public int FromStereoPair, ToStereoPair;
             public void Dispose() { FromStream = ToStream = null; }
         }
-        public class AudioDelayGroup { public string Name; public AudioDelayGroup(string name) { Name = name; } }
+        public class AudioDelayGroup
+        {
+            public string Name; public AudioDelayGroup(string name) { Name = name; }
+            /// <summary>The group's stereo matrix (left, right, left-to-right, right-to-left) and the frame it applies from.</summary>
+            public float VolL = 1, VolR = 1, VolLS, VolRS; public ulong VolumeFrame;
+            /// <summary>Sets the matrix from the given frame on; true on failure (never: the values are only held).</summary>
+            public bool SetVolume(float volL, float volR, float volLS, float volRS, ulong frame)
+            {
+                VolL = volL; VolR = volR; VolLS = volLS; VolRS = volRS; VolumeFrame = frame;
+                return false;
+            }
+        }
         public class BoardInfo
         {
             public VendorIdEnum Vendor;
@@ -207,6 +218,22 @@ namespace Zalrafen.Video
             public Zalrafen.Kernel.Engine.TextureHandle OutputSurface2 => default;
             public Zalrafen.Kernel.Engine.TextureHandle InputTexture => default;
             public long ShareHandle => 0;
+            /// <summary>The stand-in's streams are outputs: no input delivers frames, so there is no depth texture or frame info.</summary>
+            public bool IsInput => false;
+            public string DisplayName => KeyCode;
+            public List<Option> Settings { get; } = new List<Option>();
+            public bool Enabled { get; private set; } = true;
+            public void Enable() { Enabled = true; }
+            public void Disable() { Enabled = false; }
+            /// <summary>Releases an input a texture resource held; nothing is held here.</summary>
+            public void DontNeedAnyMore() { }
+            public int Field => 0;
+            public Zalrafen.Kernel.Engine.TextureHandle DepthTexture => default;
+            public int InputWidth => Width;
+            public int InputHeight => Height;
+            public bool GetFrameInfo(out long pts, out int progressive, out float srcLine, out float bottomLine) { pts = 0; progressive = 1; srcLine = bottomLine = 0; return false; }
+            public long CpuMemory => 0;
+            public long GpuMemory => 0;
 
             static int nextHandle;
             public void NewStream() { Handle = System.Threading.Interlocked.Increment(ref nextHandle); Created = true; State = StreamState.Running; Width = PcFormat.SizeX; Height = PcFormat.SizeY; }
@@ -398,7 +425,8 @@ namespace Zalrafen.Video
             public int Pair { get; }
             protected AudioSink(int pair) { Pair = pair; lock (sinks) sinks.Add(this); }
             protected abstract void OnData(int count, IntPtr data);
-            public void Dispose() { lock (sinks) sinks.Remove(this); }
+            public void Dispose() => Dispose(true);
+            protected virtual void Dispose(bool disposing) { lock (sinks) sinks.Remove(this); }
         }
         /// <summary>
         /// Decodes SMPTE linear timecode (biphase mark code) from the left channel of count stereo
