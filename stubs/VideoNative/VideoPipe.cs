@@ -382,6 +382,8 @@ namespace Zalrafen.Video
         {
             public static int GetInputEvent(out InputEvent ev) { ev = default; return 0; }
             public static int OpenVrGetTrackingVendor() => (int)TrackingVendorEnum.Unknown;
+            /// <summary>No tracked controller is connected: there is nothing to vibrate.</summary>
+            public static void OpenVrVibrate(int controller, float strength) { }
             public static void AudioSyncPoint() { }
             /// <summary>Fills count stereo float frames at data for the source registered with user.</summary>
             public delegate void AudioCallback(IntPtr user, int count, IntPtr data);

@@ -80,7 +80,7 @@ namespace Zalrafen.Basics
         [DefaultValue(VCoordinateSystem.LeftHanded)]
         public VCoordinateSystem System
         {
-            get { return (VCoordinateSystem)(int)_System; }
+            get { return (VCoordinateSystem)_System.Value; }
             set { _System.SetValue((int)value); }
         }
 
@@ -89,7 +89,7 @@ namespace Zalrafen.Basics
         [DefaultValue(ProjectionType.Perspective)]
         public ProjectionType Projection
         {
-            get { return (ProjectionType)(int)_Projection; }
+            get { return (ProjectionType)_Projection.Value; }
             set { _Projection.SetValue((int)value); }
         }
 
@@ -99,7 +99,7 @@ namespace Zalrafen.Basics
         [Sort(1)]
         public VAlignmentX AlignX
         {
-            get { return (VAlignmentX)(int)_AlignX; }
+            get { return (VAlignmentX)_AlignX.Value; }
             set { _AlignX.SetValue((int)value); }
         }
 
@@ -108,7 +108,7 @@ namespace Zalrafen.Basics
         [Sort(2)]
         public VAlignmentY AlignY
         {
-            get { return (VAlignmentY)(int)_AlignY; }
+            get { return (VAlignmentY)_AlignY.Value; }
             set { _AlignY.SetValue((int)value); }
         }
         
@@ -117,7 +117,7 @@ namespace Zalrafen.Basics
         [Sort(3)]
         public Int32 OffsetX
         {
-            get { return (Int32)_OffsetX; }
+            get { return _OffsetX.Value; }
             set { _OffsetX.SetValue((Int32)value); }
         }
         
@@ -126,7 +126,7 @@ namespace Zalrafen.Basics
         [Sort(4)]
         public Int32 OffsetY
         {
-            get { return (Int32)_OffsetY; }
+            get { return _OffsetY.Value; }
             set { _OffsetY.SetValue((Int32)value); }
         }
         #endregion
@@ -137,7 +137,7 @@ namespace Zalrafen.Basics
         [MinMax(float.MinValue, float.MaxValue, 0.01f)]
         public Single ZShiftX
         {
-            get { return (Single)_ZShiftX; }
+            get { return _ZShiftX.Value; }
             set { _ZShiftX.SetValue((Single)value); }
         }
 
@@ -146,7 +146,7 @@ namespace Zalrafen.Basics
         [MinMax(float.MinValue, float.MaxValue, 0.01f)]
         public Single ZShiftY
         {
-            get { return (Single)_ZShiftY; }
+            get { return _ZShiftY.Value; }
             set { _ZShiftY.SetValue((Single)value); }
         }
         #endregion
@@ -158,7 +158,7 @@ namespace Zalrafen.Basics
         [Sort(2)]
         public Single Near
         {
-            get { return (Single)_Near; }
+            get { return _Near.Value; }
             set { _Near.SetValue((Single)value); }
         }
 
@@ -167,7 +167,7 @@ namespace Zalrafen.Basics
         [Sort(3)]
         public Single Far
         {
-            get { return (Single)_Far; }
+            get { return _Far.Value; }
             set { _Far.SetValue((Single)value); }
         }
 
@@ -176,7 +176,7 @@ namespace Zalrafen.Basics
         [Sort(1)]
         public Single Eye
         {
-            get { return (Single)_Eye; }
+            get { return _Eye.Value; }
             set { _Eye.SetValue((Single)value); }
         }
         #endregion

@@ -176,7 +176,7 @@ namespace Zalrafen.Basics
                 {
                     // A blocked or inactive node reports None, as does Background, so only an
                     // active Foreground or GarbageMatte subtree is recorded with a rank.
-                    if (BlockFlags == BlockFlags.None && !Inactive)
+                    if (BlockFlags == AbsBlocked.None && !Inactive)
                     {
                         switch (_root.select)
                         {

@@ -1,4 +1,5 @@
 using Zalrafen.Kernel;
+using CModel = Zalrafen.Kernel.CModel;
 
 namespace Zalrafen.Basics
 {
@@ -11,7 +12,7 @@ namespace Zalrafen.Basics
     {
         protected override Kernel.Script.ScriptLanguage Language
         {
-            get { return Script.ScriptLanguage.CSharp; }
+            get { return Kernel.Script.ScriptLanguage.CSharp; }
         }
 
         /// <summary>
@@ -44,7 +45,7 @@ namespace Zalrafen.Basics
         /// </summary>
         protected override Kernel.Script.ScriptLanguage Language
         {
-            get { return Script.ScriptLanguage.JSharp; }
+            get { return Kernel.Script.ScriptLanguage.JSharp; }
         }
 
         protected override string Source
@@ -70,7 +71,7 @@ namespace Zalrafen.Basics
         /// </summary>
         protected override Kernel.Script.ScriptLanguage Language
         {
-            get { return Script.ScriptLanguage.VB; }
+            get { return Kernel.Script.ScriptLanguage.VB; }
         }
 
         protected override string Source

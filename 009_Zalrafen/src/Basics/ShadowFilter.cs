@@ -68,7 +68,7 @@ namespace Zalrafen.Basics
         /// <returns>Still occurring causes (usually the same as groups)</returns>
         protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
         {
-            if ((groups & BGroup.A) != BGroup.none)
+            if ((groups & BGroup.A) != BGroup.None)
             {
                 switch (Select)
                 {

@@ -236,7 +236,7 @@ namespace Zalrafen.Basics
 				IntPtr pVB, pIB;
 				unsafe
 				{
-					geo.BeginLoad(ref g, out pVB, out pIB);
+					geo.BeginLoad(ref g, (void**)&pVB, (void**)&pIB);
 					VertexPN* pVB2 = (VertexPN*)pVB;
 					for (int i = 0; i < g.VertexCount; i++) pVB2[i] = vb[i];
 					int* pIB2 = (int*)pIB;

@@ -43,6 +43,21 @@ namespace Zalrafen.Kernel.Gfx
             return texture;
         }
 
+        /// <summary>The texture's pixels (32-bit BGRA, top row first) as a new image.</summary>
+        public static Atalasoft.Imaging.AtalaImage SurfaceToAtalaImage(VTexture texture)
+        {
+            int width = Math.Max(1, texture.SizeX), height = Math.Max(1, texture.SizeY);
+            byte[] pixels = new byte[width * height * 4];
+            unsafe
+            {
+                fixed (byte* p = pixels)
+                {
+                    EngineApi.ReadTextureUnorm8(texture.Handle, (IntPtr)p, width * 4, width, height);
+                    return new Atalasoft.Imaging.AtalaImage((IntPtr)p, width, height, Atalasoft.Imaging.PixelFormat.Pixel32bppBgra);
+                }
+            }
+        }
+
         public void Dispose()
         {
         }

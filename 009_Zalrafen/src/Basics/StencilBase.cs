@@ -96,7 +96,7 @@ namespace Zalrafen.Basics
 		{
             // Properties are reread only when group A is flagged, otherwise the cached fields are
             // kept.
-            if ((groups & BGroup.A) != BGroup.Nothing)
+            if ((groups & BGroup.A) != BGroup.None)
             {
                 ReadProperties();
             }

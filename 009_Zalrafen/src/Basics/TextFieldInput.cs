@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.CScript;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Input;
@@ -102,7 +101,7 @@ namespace Zalrafen.Basics
 			_Text = new VString(BGroup.b, this, String.Empty);
 			_HasText = new VBoolean(BGroup.b, this, false);
 
-			_PressedEnter = new VStaticEvent(BGroup.b, this, "PressedEnter", "Misc", MetaData.Nodes.TextFieldInput_Event_EnterPressed);
+			_PressedEnter = new VStaticEvent(BGroup.b, this, "PressedEnter", "Misc", Kernel.MetaData.Nodes.TextFieldInput_Event_EnterPressed);
 		}
 
 		protected override void Serialize(ISerializer serializer, StreamingContext context)

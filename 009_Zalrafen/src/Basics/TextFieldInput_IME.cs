@@ -6,15 +6,13 @@ using System.Runtime.InteropServices;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Media;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Refs;
 using System.Windows.Forms;
 
 using Zalrafen.Basics.Rime;
-using Zalrafen.Text.OpenCC;
+using static Zalrafen.Text.OpenCC;
 
 namespace Zalrafen.Basics
 {

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Text;
-using Zalrafen.Kernel.ABS;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
@@ -19,7 +18,6 @@ using Atalasoft.Imaging;
 using Zalrafen.Kernel.Nodes.Material;
 using Atalasoft.Imaging.Codec;
 using System.Drawing.Imaging;
-using Zalrafen.Kernel.Performance;
 
 namespace Zalrafen.Basics
 {
@@ -302,7 +300,7 @@ namespace Zalrafen.Basics
       // Succeeded.
       if (Zalrafen.License.LicInfo.LockObject == null) return;
 
-      var cubeMap = (((int)tex.Info.Flags & (int)TextureFlags.CubeMap) != 0);
+      var cubeMap = (((int)tex.Info.Flags & (int)CreateTextureFlag.Cubemap) != 0);
 
       int sx = tex.SizeX;
       int sy = tex.SizeY;

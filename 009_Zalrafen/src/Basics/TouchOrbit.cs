@@ -3,13 +3,10 @@ using System.ComponentModel;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Alembic;
-using Zalrafen.Kernel.Scenegraph;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Property;
 using SlimDX;
 
 namespace Zalrafen.Basics

@@ -5,11 +5,8 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Exceptions;
-using Zalrafen.Kernel.Media;
 using Zalrafen.Kernel.Sys;
 using SD = System.Drawing;
-using Zalrafen.Kernel.Log;
 using Zalrafen.Kernel.Input;
 
 namespace Zalrafen.Basics

@@ -9,11 +9,11 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Logging;
 using System.Linq.Expressions;
 using SlimDX;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.Editing;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {

@@ -7,7 +7,6 @@ using SlimDX;
 
 using ItemType = System.Byte;
 
-using Zalrafen.Engine;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
@@ -17,15 +16,14 @@ using Zalrafen.Kernel.CModel;
 using System.Drawing;
 
 using CTX = Zalrafen.Kernel.Gfx.VRenderContext;
-using Regen = Zalrafen.Kernel.Sys.RenderCache.Regeneration;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.Sys.SourceBind;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Engine;
 using System.Collections.Concurrent;
+using Vector3 = SlimDX.Vector3;
 
 using Vec3 = SlimDX.Vector3;
-using Zalrafen.Video.VideoPipe;
+using static Zalrafen.Video.VideoPipe;
 
 namespace Zalrafen.Basics
 {
@@ -449,7 +447,7 @@ namespace Zalrafen.Basics
             }
 
             protected VInt32 _TouchGroups;
-            [Sort(20, 1), VCategory("Touch"), DefaultValue((int)TouchGroup.World), MinMax(0, ((int)TouchGroup.World))]
+            [Sort(20, 1), VCategory("Touch"), DefaultValue((int)TouchGroup.ALL), MinMax(0, ((int)TouchGroup.ALL))]
             public TouchGroup TouchGroups
             {
                 get { return (TouchGroup)_TouchGroups.Value; }
@@ -465,7 +463,7 @@ namespace Zalrafen.Basics
             {
                 base.CreateMembers();
                 _TouchTriggered = new VBoolean(BGroup.A, Component, false);
-                _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.World);
+                _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.ALL);
             }
 
             protected override void Serialize(ISerializer serializer, StreamingContext context)
@@ -495,7 +493,7 @@ namespace Zalrafen.Basics
                 }
                 else
                 {
-                    _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.World);
+                    _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.ALL);
                 }
             }
 
@@ -582,7 +580,7 @@ namespace Zalrafen.Basics
             }
 
             protected VInt32 _TouchGroups;
-            [Sort(20, 1), VCategory("Touch"), DefaultValue((int)TouchGroup.World), MinMax(0, ((int)TouchGroup.World))]
+            [Sort(20, 1), VCategory("Touch"), DefaultValue((int)TouchGroup.ALL), MinMax(0, ((int)TouchGroup.ALL))]
             public TouchGroup TouchGroups
             {
                 get { return (TouchGroup)_TouchGroups.Value; }
@@ -787,7 +785,7 @@ namespace Zalrafen.Basics
                 _TriggerEnd = new VGroupEvent(this, "TriggerEnd", "*");
                 _TriggerLeave = new VGroupEvent(this, "TriggerLeave", "*");
                 _TouchMethod = new VInt32(BGroup.A, Component, (int)TouchMethodEnum.Managed);
-                _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.World);
+                _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.ALL);
                 _TouchTrigger = new VInt32(BGroup.A, Component, 1);
                 _TouchRange = new VSingle(BGroup.A, Component, 2);
                 _TouchGravity = new VSingle(BGroup.A, Component, 0.1f);
@@ -886,7 +884,7 @@ namespace Zalrafen.Basics
                 }
                 else
                 {
-                    _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.World);
+                    _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.ALL);
                 }
 
                 if (ver >= 7)
@@ -1029,7 +1027,7 @@ namespace Zalrafen.Basics
                     switch(TouchTrigger)
                     {
                         default:
-                        case TouchTriggerEnum.Disabled:
+                        case TouchTriggerEnum.None:
                             tc.triggermask = 0;
                             break;
                         case TouchTriggerEnum.Button:
@@ -1107,7 +1105,7 @@ namespace Zalrafen.Basics
                 switch (TouchTrigger)
                 {
                     default:
-                    case TouchTriggerEnum.Disabled:
+                    case TouchTriggerEnum.None:
                         descr = 0;
                         break;
                     case TouchTriggerEnum.Button:
@@ -1155,7 +1153,7 @@ namespace Zalrafen.Basics
             }
 
             protected VInt32 _TouchGroups;
-            [Sort(20, 1), VCategory("Touch"), DefaultValue((int)TouchGroup.World), MinMax(0, ((int)TouchGroup.World))]
+            [Sort(20, 1), VCategory("Touch"), DefaultValue((int)TouchGroup.ALL), MinMax(0, ((int)TouchGroup.ALL))]
             public TouchGroup TouchGroups
             {
                 get { return (TouchGroup)_TouchGroups.Value; }
@@ -1393,7 +1391,7 @@ namespace Zalrafen.Basics
                 _TriggerLeave = new VGroupEvent(this, "TriggerLeave", "*");
 
                 _TouchMethod = new VInt32(BGroup.A, Component, (int)TouchMethodEnum.Managed);
-                _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.World);
+                _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.ALL);
                 _TouchTrigger = new VInt32(BGroup.A, Component, 1);
                 _TouchRange = new VSingle(BGroup.A, Component, 2);
                 _TouchGravity = new VSingle(BGroup.A, Component, 0.1f);
@@ -1601,7 +1599,7 @@ namespace Zalrafen.Basics
                     switch (TouchTrigger)
                     {
                         default:
-                        case TouchTriggerEnum.Disabled:
+                        case TouchTriggerEnum.None:
                             tc.triggermask = 0;
                             break;
                         case TouchTriggerEnum.Button:
@@ -1668,7 +1666,7 @@ namespace Zalrafen.Basics
                 switch (TouchTrigger)
                 {
                     default:
-                    case TouchTriggerEnum.Disabled:
+                    case TouchTriggerEnum.None:
                         descr = 0;
                         break;
                     case TouchTriggerEnum.Button:
@@ -1712,7 +1710,7 @@ namespace Zalrafen.Basics
             }
 
             protected VInt32 _TouchGroups;
-            [Sort(20, 1), VCategory("Touch"), DefaultValue((int)TouchGroup.World), MinMax(0, ((int)TouchGroup.World))]
+            [Sort(20, 1), VCategory("Touch"), DefaultValue((int)TouchGroup.ALL), MinMax(0, ((int)TouchGroup.ALL))]
             public TouchGroup TouchGroups
             {
                 get { return (TouchGroup)_TouchGroups.Value; }
@@ -1915,7 +1913,7 @@ namespace Zalrafen.Basics
                 _TriggerLeave = new VGroupEvent(this, "TriggerLeave", "*");
                 
                 _TouchMethod = new VInt32(BGroup.A, Component, (int)TouchMethodEnum.Managed);
-                _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.World);
+                _TouchGroups = new VInt32(BGroup.A, Component, (int)TouchGroup.ALL);
                 _TouchTrigger = new VInt32(BGroup.A, Component, 1);
                 _TouchRange = new VSingle(BGroup.A, Component, 2);
                 _TouchGravity = new VSingle(BGroup.A, Component, 0.1f);
@@ -2086,7 +2084,7 @@ namespace Zalrafen.Basics
                     switch (TouchTrigger)
                     {
                         default:
-                        case TouchTriggerEnum.Disabled:
+                        case TouchTriggerEnum.None:
                             tc.triggermask = 0;
                             break;
                         case TouchTriggerEnum.Button:
@@ -2151,7 +2149,7 @@ namespace Zalrafen.Basics
                 switch (TouchTrigger)
                 {
                     default:
-                    case TouchTriggerEnum.Disabled:
+                    case TouchTriggerEnum.None:
                         descr = 0;
                         break;
                     case TouchTriggerEnum.Button:

@@ -8,7 +8,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using BoundingBox = Zalrafen.Kernel.Gfx.BoundingBox;
+using Vector3 = SlimDX.Vector3;
 using Topology = Zalrafen.Kernel.Engine.Topology;
 
 namespace Zalrafen.Basics

@@ -1,9 +1,5 @@
 using Zalrafen.Kernel.Tools;
-using Zalrafen.Kernel.RenderDevice;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Tools.Serialization;
-using Zalrafen.Geometry;
-using Zalrafen.Kernel.Sync;
 
 namespace Zalrafen.Basics
 {

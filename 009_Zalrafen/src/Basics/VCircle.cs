@@ -6,7 +6,6 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Scripting;
 
 using SlimDX.Direct3D9;
 using SlimDX;

@@ -7,20 +7,13 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Gfx.Net;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.MathHelpers;
 using Zalrafen.Kernel.Tools;
 using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {
-    [MetaData(
-        LString  .F[Capabilities.UILanguage, "Gradient Rectangle", "Rechteck (Farbverlauf)"],
-        LString  .F[Capabilities.UILanguage, "Geometries", "Geometrien"],
-        new string[]{"Size", "Alpha", "Color", "Align", "Tessellation", "Texture", "Tester", "State" },
-        new string[]{"Tessellation", "Texture", "Tester" }
-    )]
+    [MetaData]
     public class VGradientRectangle : VMeshBase, IManagedCategories
     {
 

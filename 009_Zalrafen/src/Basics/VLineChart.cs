@@ -11,12 +11,13 @@ namespace Zalrafen.Basics
     using Zalrafen.Kernel;
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.Engine;
-    using Zalrafen.Kernel.Geometry;
     using Zalrafen.Kernel.Gfx;
     using Zalrafen.Kernel.IO;
     using Zalrafen.Kernel.Tools;
 
     using SlimDX;
+    using Vector2 = SlimDX.Vector2;
+    using Vector3 = SlimDX.Vector3;
     #endregion
 
     /// <summary>
@@ -2903,7 +2904,7 @@ namespace Zalrafen.Basics
                     for (int z = 0; z < frontCount; ++z)
                     {
                         verts[vOff] = verts[z];
-                        verts[vOff].pz = depth;
+                        verts[vOff].z = depth;
                         verts[vOff++].nz = 1.0f;
                     }
 
@@ -3003,9 +3004,9 @@ namespace Zalrafen.Basics
                         // The end-cap normal is the edge between the two closing vertices rotated
                         // by 90 degrees in the XY plane.
                         normal = new Vector3(
-                            verts[sideVertex + right].px - verts[sideVertex].px,
-                            verts[sideVertex + right].py - verts[sideVertex].py,
-                            verts[sideVertex + right].pz - verts[sideVertex].pz);
+                            verts[sideVertex + right].x - verts[sideVertex].x,
+                            verts[sideVertex + right].y - verts[sideVertex].y,
+                            verts[sideVertex + right].z - verts[sideVertex].z);
                         swap = normal.X;
                         normal.X = -normal.Y;
                         normal.Y = swap;
@@ -3089,9 +3090,9 @@ namespace Zalrafen.Basics
                         if (n.NextPointState == PointState.Start)
                         {
                             normal = new Vector3(
-                                verts[sideVertex + 1].px - verts[sideVertex].px,
-                                verts[sideVertex + 1].py - verts[sideVertex].py,
-                                verts[sideVertex + 1].pz - verts[sideVertex].pz);
+                                verts[sideVertex + 1].x - verts[sideVertex].x,
+                                verts[sideVertex + 1].y - verts[sideVertex].y,
+                                verts[sideVertex + 1].z - verts[sideVertex].z);
                             swap = normal.X;
                             normal.X = -normal.Y;
                             normal.Y = swap;
@@ -3131,7 +3132,7 @@ namespace Zalrafen.Basics
                 verts[vOff].ny = normal.Y;
                 verts[vOff++].nz = normal.Z;
                 verts[vOff] = verts[source];
-                verts[vOff].pz = depth;
+                verts[vOff].z = depth;
                 verts[vOff].nx = normal.X;
                 verts[vOff].ny = normal.Y;
                 verts[vOff++].nz = normal.Z;

@@ -1,6 +1,5 @@
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Node;
 using Zalrafen.Kernel.IO;
 
 using System.Runtime.Serialization;

@@ -10,7 +10,8 @@ using Zalrafen.Kernel.IO;
 using static Zalrafen.Kernel.Tools.PerfMon;
 
 using System.Runtime.Serialization;
-using Zalrafen.Kernel.Tools.RandomMurMur;
+using static Zalrafen.Kernel.Tools.RandomMurMur;
+using Vector3 = SlimDX.Vector3;
 
 
 namespace Zalrafen.Basics

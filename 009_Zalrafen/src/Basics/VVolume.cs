@@ -3,13 +3,13 @@ namespace Zalrafen.Basics {
   using Zalrafen.Kernel;
   using Zalrafen.Kernel.CModel;
   using Zalrafen.Kernel.Engine;
-  using Zalrafen.Kernel.Expressions;
   using Zalrafen.Kernel.Gfx;
   using Zalrafen.Kernel.Input;
   using Zalrafen.Kernel.IO;
-  using Zalrafen.Kernel.Serialization;
   using Zalrafen.Kernel.Sys;
   using Zalrafen.Kernel.Tools;
+  using Vector3 = SlimDX.Vector3;
+  using Vector2 = SlimDX.Vector2;
 
   partial class VVolume {
     private class ABS : AbsNode, IAbsGeometry, IAbsBaseExt, IAbsBase, IAbsGesture, IRayIntersection {

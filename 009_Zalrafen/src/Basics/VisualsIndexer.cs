@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Drawing.Design;
 using System.ComponentModel;
 using System.Runtime.Serialization;
-using Zalrafen.Kernel.Runtime;
-using Zalrafen.Kernel.FlowControl;
-using Zalrafen.Kernel.Logging;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Scene;
 using Zalrafen.Kernel.CModel;
 using System.Diagnostics.CodeAnalysis;
 

@@ -11,7 +11,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Engine.InitSupport;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Reactive;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Remoting;
@@ -19,6 +18,8 @@ using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.License.Flow;
 using Zalrafen.Utilities;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {
