@@ -77,23 +77,23 @@ namespace Zalrafen.Basics
             // Must run before RestoreAbs for the same device; the saved fields hold one snapshot,
             // so nested or overlapping use of the same instance would overwrite it.
             var state = device.GfxState;
-            savedColor = state.FogColor;
-            savedNear = state.FogNear;
-            savedFar = state.FogFar;
-            savedDensity = state.FogDensity;
-            savedLegacyMode = state.FogLegacyMode;
+            savedColor = state.Fog.color;
+            savedNear = state.Fog.near;
+            savedFar = state.Fog.far;
+            savedDensity = state.Fog.density;
+            savedLegacyMode = state.Fog.legacyMode;
             // Every fog value that is overwritten below is captured first, so RestoreAbs can put
             // the device back exactly as it found it for siblings and later nodes.
-            savedEnable = state.FogEnable;
+            savedEnable = state.Fog.enable;
 
             // The device takes the colour as a packed ARGB uint; ToArgb gives a signed int with
             // the same bits.
-            state.FogColor = (uint)color.ToArgb();
-            state.FogNear = start;
-            state.FogFar = end;
-            state.FogDensity = dens;
-            state.FogLegacyMode = mode;
-            state.FogEnable = LegacyFogEnable.Enable;
+            state.Fog.color = (uint)color.ToArgb();
+            state.Fog.near = start;
+            state.Fog.far = end;
+            state.Fog.density = dens;
+            state.Fog.legacyMode = mode;
+            state.Fog.enable = LegacyFogEnable.Enable;
 
             return true;
         }
@@ -101,12 +101,12 @@ namespace Zalrafen.Basics
         public override void RestoreAbs(AbsNodeBase absNode, VRenderer renderer, VDevice device, VRenderContext context)
         {
             var state = device.GfxState;
-            state.FogColor = savedColor;
-            state.FogNear = savedNear;
-            state.FogFar = savedFar;
-            state.FogDensity = savedDensity;
-            state.FogLegacyMode = savedLegacyMode;
-            state.FogEnable = savedEnable;
+            state.Fog.color = savedColor;
+            state.Fog.near = savedNear;
+            state.Fog.far = savedFar;
+            state.Fog.density = savedDensity;
+            state.Fog.legacyMode = savedLegacyMode;
+            state.Fog.enable = savedEnable;
         }
         private uint savedColor;
         private float savedNear;

@@ -100,21 +100,21 @@ namespace Zalrafen.Basics
 		public override bool SetupAbs(AbsNodeBase absNode, VRenderer renderer, VDevice device, VRenderContext context)
 		{
 			var f = device.GfxState;
-			savedColor = f.FogColor;
-			savedNear = f.FogNear;
-			savedFar = f.FogFar;
-			savedDensity = f.FogDensity;
-			savedLegacyMode = f.FogLegacyMode;
-			savedEnable = f.FogEnable;
+			savedColor = f.Fog.color;
+			savedNear = f.Fog.near;
+			savedFar = f.Fog.far;
+			savedDensity = f.Fog.density;
+			savedLegacyMode = f.Fog.legacyMode;
+			savedEnable = f.Fog.enable;
 
-			f.FogColor = (uint)this.color.ToArgb();
-			f.FogNear = this.start;
-			f.FogFar = this.end;
-			f.FogDensity = this.dens;
-			f.FogLegacyMode = this.mode;
+			f.Fog.color = (uint)this.color.ToArgb();
+			f.Fog.near = this.start;
+			f.Fog.far = this.end;
+			f.Fog.density = this.dens;
+			f.Fog.legacyMode = this.mode;
 			// Fog is always switched on here; RangeFog only chooses range-based over linear
 			// enabling.
-			f.FogEnable = this.range ? LegacyFogEnable.Range : LegacyFogEnable.Linear;
+			f.Fog.enable = this.range ? LegacyFogEnable.Range : LegacyFogEnable.Linear;
 
 			return true;
 		}
@@ -126,12 +126,12 @@ namespace Zalrafen.Basics
 		public override void RestoreAbs(AbsNodeBase absNode, VRenderer renderer, VDevice device, VRenderContext context)
 		{
 			var f = device.GfxState;
-			f.FogColor = savedColor;
-			f.FogNear = savedNear;
-			f.FogFar = savedFar;
-			f.FogDensity = savedDensity;
-			f.FogLegacyMode = savedLegacyMode;
-			f.FogEnable = savedEnable;
+			f.Fog.color = savedColor;
+			f.Fog.near = savedNear;
+			f.Fog.far = savedFar;
+			f.Fog.density = savedDensity;
+			f.Fog.legacyMode = savedLegacyMode;
+			f.Fog.enable = savedEnable;
 		}        
 	}
 }

@@ -524,6 +524,11 @@ namespace Zalrafen.Kernel.Engine
         public DRect(double x0, double y0, double x1, double y1) { this.x0 = x0; this.y0 = y0; this.x1 = x1; this.y1 = y1; }
 
         public bool Hit(double x, double y) { return x >= x0 && x <= x1 && y >= y0 && y <= y1; }
+        public double SizeX { get { return x1 - x0; } }
+        public double CenterX { get { return (x0 + x1) * 0.5; } }
+        public void Move(double dx, double dy) { x0 += dx; x1 += dx; y0 += dy; y1 += dy; }
+        /// <summary>Whether the two rectangles overlap.</summary>
+        public bool IsPartiallyInside(ref DRect r) { return x0 < r.x1 && x1 > r.x0 && y0 < r.y1 && y1 > r.y0; }
     }
 
     /// <summary>A rendering viewport in pixels, with its depth range.</summary>
