@@ -7,7 +7,6 @@ using Zalrafen.Kernel.IO;
 
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Math;
 
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Nodes.Material;

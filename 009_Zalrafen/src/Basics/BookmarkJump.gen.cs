@@ -5,11 +5,12 @@ using System.Reflection;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.MetaData.PropertyHolderProviders;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using System.Runtime.CompilerServices;
+using Zalrafen.Kernel.IO;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 
 namespace Zalrafen.Basics

@@ -4,14 +4,12 @@ using System.Drawing.Design;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
-using Zalrafen.Kernel.Entrypoint;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Layers;
 using System.Runtime.Serialization;
 using SlimDX;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Tags;
 
 namespace Zalrafen.Basics
 {

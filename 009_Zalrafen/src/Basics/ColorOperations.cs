@@ -2,7 +2,6 @@ namespace Zalrafen.Basics
 {
     using Zalrafen.Kernel;
     using Zalrafen.Kernel.CModel;
-    using Zalrafen.Kernel.Nodes.Effect;
     using Zalrafen.Kernel.Gfx;
     using Zalrafen.Kernel.Sys;
 

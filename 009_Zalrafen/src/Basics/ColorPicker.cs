@@ -7,6 +7,7 @@ using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Gfx;
+using IGlobalComponent = Zalrafen.Kernel.CModel.IGlobalComponent;
 
 namespace Zalrafen.Basics
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.Serialization;
-using Zalrafen.ControlSupport;
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Basics;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
@@ -11,7 +9,6 @@ using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Utilities;
 using Zalrafen.Video;
-using Zalrafen.Video.VideoPipe;
 using Zalrafen.Kernel.MetaData;
 using System.ComponentModel;
 using System.Collections.Generic;

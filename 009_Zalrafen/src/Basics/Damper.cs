@@ -7,7 +7,6 @@ using System.ComponentModel;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.CModel.Pins;
 
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;

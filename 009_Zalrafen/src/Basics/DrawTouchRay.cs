@@ -8,7 +8,6 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Input;
-using Zalrafen.Kernel.Threads;
 
 namespace Zalrafen.Basics
 {
@@ -29,7 +28,7 @@ namespace Zalrafen.Basics
 
         #region - TouchGroups -
         protected VInt32 _TouchGroups;
-        [SortAttribute(11, 1), VCategory("Control"), DefaultValue(TouchGroup.Group1)]
+        [SortAttribute(11, 1), VCategory("Control"), DefaultValue(TouchGroup.Default)]
         public TouchGroup TouchGroups
         {
             get { return ((TouchGroup)(_TouchGroups.Value)); }

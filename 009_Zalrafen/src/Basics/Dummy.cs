@@ -1,4 +1,3 @@
-using Zalrafen.Ascii;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Input;
-using Zalrafen.Video.VideoPipe;
 using Zalrafen.OSC;
 
 namespace Zalrafen.Basics

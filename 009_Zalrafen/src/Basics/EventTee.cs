@@ -8,9 +8,7 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Remoting;
-using Zalrafen.Kernel.Kinect;
 
-using Zalrafen.Kernel.Media;
 using IENumerable = System.Collections.IEnumerable;
 
 using SM = System.Math;

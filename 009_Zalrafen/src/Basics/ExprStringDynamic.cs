@@ -11,12 +11,9 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Design;
 
 
 using Zalrafen.Kernel.IO;
-using Zalrafen.Basics.Inputs;
-using Zalrafen.Kernel.CodeGen;
 using Newtonsoft.Json.Linq;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Kernel.Input.Devices;

@@ -6,14 +6,11 @@ namespace Zalrafen.Basics
 	using Zalrafen.Kernel.CModel;
 	using Zalrafen.Kernel.IO;
 	using Zalrafen.Kernel.Engine;
-	using Zalrafen.Kernel.Types;
 	using Zalrafen.Kernel.Sys;
 	using System.ComponentModel;
 	using System.Runtime.Serialization;
 	using Eng = Zalrafen.Kernel.Engine;
 	using Eng2 = Zalrafen.Kernel.Engine;
-	using IOE = Zalrafen.Kernel.IO.Encoding;
-	using IOD = Zalrafen.Kernel.IO.Decoding;
 	using Gfx = Zalrafen.Kernel.Gfx;
 	using Gfx2 = Zalrafen.Kernel.Gfx;
 	using Zalrafen.Kernel.Gfx;

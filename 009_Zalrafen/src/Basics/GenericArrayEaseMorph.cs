@@ -5,7 +5,6 @@ using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Data;
 using System.Runtime.Serialization;
 
 

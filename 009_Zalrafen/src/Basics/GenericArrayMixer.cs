@@ -6,7 +6,6 @@ using Zalrafen.Kernel.IO;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.Gfx;
 using System.ComponentModel;
-using Zalrafen.Kernel.Descriptions;
 
 // ReSharper disable once CheckNamespace
 namespace Zalrafen.Basics

@@ -5,7 +5,6 @@ using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Images;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using SlimDX;

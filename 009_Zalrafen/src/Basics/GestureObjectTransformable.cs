@@ -16,6 +16,8 @@ using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Tools;
 
 using Quaternion = SlimDX.Quaternion;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {

@@ -8,6 +8,8 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.Sys;
 using SlimDX;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {
@@ -18,7 +20,7 @@ namespace Zalrafen.Basics
     /// You can also bind its <see cref="X"/> and <see cref="Y"/> properties to other nodes (for example a <see cref="Basics.PathSequence"/> node to create a curve).
     /// You can use <see cref="ResetX"/> and <see cref="ResetY"/> to define the position the gizmo resets to.
     /// </remarks>
-    [MetaData(DisplayName = "Single Touch Translation", Category = "Gestures", Description = "", SupportedEntities = EntityType.Group | EntityType.Shape | EntityType.Text)]
+    [Zalrafen.Kernel.MetaData]
     public class GestureSingleTouchTranslation : GestureObjectTransformable, IValueGenerator
     {
         #region Properties

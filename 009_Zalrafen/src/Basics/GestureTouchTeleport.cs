@@ -11,7 +11,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Layers;
-using Zalrafen.Kernel.S3D.Basics;
 using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Basics

@@ -6,7 +6,6 @@ namespace Zalrafen.Basics
     using Zalrafen.Kernel;
     using Zalrafen.Kernel.CModel;
     using Zalrafen.Kernel.Engine;
-    using Zalrafen.Kernel.Engine.GfxState;
     using Zalrafen.Kernel.Gfx;
     using Zalrafen.Kernel.IO;
     using Zalrafen.Kernel.Sys;

@@ -7,7 +7,6 @@ namespace Zalrafen.Basics
 	using Kernel.CModel;
 	using Kernel.Sys;
 	using Kernel;
-	using Kernel.UI;
 
 	/// <summary>
 	/// Importer that turns one model file into a new layered scene holding a single 3D layer with a

@@ -5,11 +5,9 @@ using System.Windows.Forms;
 
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Math;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Logging;
 using Zalrafen.Kernel.MetaData;
 using Zalrafen.Designer.Shared;
 

@@ -1,6 +1,5 @@
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Render;
 using Zalrafen.Kernel.Sys;
 
 using SlimDX;

@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Drawing.Design;
 using System.Linq;
 using System.Runtime.Serialization;
-using Zalrafen.DeviceIO.OSCBaseOut;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;

@@ -4,7 +4,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Svg;
 using System.Drawing.Drawing2D;
-using Zalrafen.Kernel.Data;
 using System.Runtime.Serialization;
 
 namespace Zalrafen.Basics

@@ -4,7 +4,6 @@ using Zalrafen.Kernel.IO;
 
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Math;
 
 using Zalrafen.Kernel.Engine;
 using System.ComponentModel;

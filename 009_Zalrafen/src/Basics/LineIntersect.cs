@@ -3,6 +3,7 @@ using System;
 
 
 using SlimDX;
+using Zalrafen.Kernel.Tools;
 
 
 

@@ -1,5 +1,4 @@
 using SlimDX;
-using Zalrafen.Ascii;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;

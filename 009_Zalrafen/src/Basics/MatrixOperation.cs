@@ -78,7 +78,7 @@ namespace Zalrafen.Basics
             AddMatrix(false);
         }
 
-        [VCategory("Matrix") , DefaultValue(MatrixOp.Multiply), VBindable, Sort(-3, VPropertySortFlags.Default)]
+        [VCategory("Matrix") , DefaultValue(MatrixOp.Multiply), VBindable, Sort(-3)]
         public MatrixOp Operation
         {
             get
@@ -91,7 +91,7 @@ namespace Zalrafen.Basics
             }
         }
 
-        [VCategory("Matrix"), DefaultValue(false), VBindable, Sort(-2, VPropertySortFlags.Default)]
+        [VCategory("Matrix"), DefaultValue(false), VBindable, Sort(-2)]
         public bool Reverse
         {
             get
@@ -104,7 +104,7 @@ namespace Zalrafen.Basics
             }
         }
 
-        [VCategory("Matrix"), DefaultValue(MatrixMod.None), VBindable, Sort(-1, VPropertySortFlags.Default)]
+        [VCategory("Matrix"), DefaultValue(MatrixMod.None), VBindable, Sort(-1)]
         public MatrixMod ResultModifier
         {
             get

@@ -1,7 +1,6 @@
 using System;
 
 using SlimDX;
-using Zalrafen.Ascii;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;

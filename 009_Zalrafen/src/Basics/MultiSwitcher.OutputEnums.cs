@@ -3,7 +3,6 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using VectorI = Zalrafen.Kernel.VectorI;
 
 namespace Zalrafen.Basics
 {
