@@ -9,6 +9,7 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Shader;
+using Valuables = Zalrafen.Kernel.CModel.Valuables;
 using Vector3 = SlimDX.Vector3;
 using Matrix = SlimDX.Matrix;
 using Vector2 = SlimDX.Vector2;

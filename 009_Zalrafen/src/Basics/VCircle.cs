@@ -6,6 +6,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.Scripting;
 
 using SlimDX.Direct3D9;
 using SlimDX;
