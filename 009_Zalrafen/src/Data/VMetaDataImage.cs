@@ -232,7 +232,7 @@ namespace Zalrafen.Data
 
             public ResourceMessageEventArgs GetMessage()
             {
-                return new ResourceMessageEventArgs(Properties.E20220, Uri != null ? Uri.ToString() : "<null>");
+                return new ResourceMessageEventArgs(global::SR.E20220, Uri != null ? Uri.ToString() : "<null>");
             }
 
             public string GetResourcePSName()

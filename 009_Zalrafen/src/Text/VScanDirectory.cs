@@ -477,7 +477,7 @@ namespace Zalrafen.Text
                         // ForceSyncValidation on the renderer overrides ASync, so the scan
                         // finishes before validation continues. A null pattern becomes "", which
                         // lists every file.
-                        res.CreateScanFolderQueue(ps.ASync && !Sys.MachineManager.LocalInternal.Renderer.ForceSyncValidation, processedPath, ps.SearchPattern ?? "", ps.Subfolders, ps.AutoUpdate,
+                        res.CreateScanFolderQueue(ps.ASync && !Zalrafen.Kernel.Sys.MachineManager.LocalInternal.Renderer.ForceSyncValidation, processedPath, ps.SearchPattern ?? "", ps.Subfolders, ps.AutoUpdate,
                             ps.sortMode, ps.sortBy);
                     }
                     catch (Exception e)
