@@ -56,10 +56,10 @@ namespace Zalrafen.Data
             // The resource property is the output and sits in group a, unlike TextFile, where the
             // resource is an input in group A.
             _XmlDoc = new VResourceProperty(BGroup.a, this, typeof(VResXPathDocument));
-            _NS1 = new VString(BGroup.A, this);
-            _NS2 = new VString(BGroup.A, this);
-            _NS3 = new VString(BGroup.A, this);
-            _NS4 = new VString(BGroup.A, this);
+            _NS1 = new VString(BGroup.A, this, null);
+            _NS2 = new VString(BGroup.A, this, null);
+            _NS3 = new VString(BGroup.A, this, null);
+            _NS4 = new VString(BGroup.A, this, null);
         }
 
         // Fields are written in the order they were added, with ASync last. Deserialize must read

@@ -19,6 +19,13 @@ namespace Zalrafen.Kernel
     /// </summary>
     public Type ResourceType { get; private set; }
 
+    /// <summary>
+    /// The type whose toolbox icon the entry shows; <see cref="Icons"/> when it shows several.
+    /// </summary>
+    public Type Icon { get; set; }
+
+    public Type[] Icons { get; set; }
+
     public MetaDataAttribute(Type resourceType)
     {
       this.ResourceType = resourceType;

@@ -2,12 +2,8 @@ using System;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Localization;
-using Zalrafen.Kernel.States;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.Kernel.Transform;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Debug;
 using Zalrafen.Kernel.Tools;
 
 namespace Zalrafen.Text

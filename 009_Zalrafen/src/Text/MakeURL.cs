@@ -11,7 +11,6 @@ namespace Zalrafen.Text
     using System.Security.Permissions;
     using Microsoft.WindowsAPICodePack.Shell;
     using Zalrafen.Kernel;
-	using Zalrafen.Kernel.Cache;
     using Zalrafen.Kernel.CModel;
     using DisplayNameAttribute = Zalrafen.Kernel.CModel.DisplayNameAttribute;
     using Zalrafen.Kernel.Gfx;
@@ -390,7 +389,7 @@ namespace Zalrafen.Text
         {
             // Only a change in input group A triggers a rebuild; otherwise the groups are returned
             // unchanged.
-            if ((groups & BGroup.A) != BGroup.Empty)
+            if ((groups & BGroup.A) != BGroup.None)
             {
                 string localFileName;
                 bool? exists;
@@ -423,7 +422,7 @@ namespace Zalrafen.Text
                     {
                         if (scheme == UriScheme.Zalrafen || scheme == UriScheme.Assets)
                         {
-                            VLog.Warning(this, SR.E21101);
+                            VLog.Warning(this, SR.E21101, VPopup.Never);
                             scheme = UriScheme.FILE;
                         }
                     }    
@@ -703,6 +702,12 @@ namespace Zalrafen.Text
 			{
 				return new Uri[] { this._Uri.Value };
 			}
+		}
+
+		/// <summary>The address is made from the inputs, so it is never replaced.</summary>
+		bool IUriLoader.SetNewUri(Uri newUri, Uri oldUri, bool test)
+		{
+			return false;
 		}
 
 		#endregion

@@ -584,6 +584,12 @@ namespace Zalrafen.Kernel.Gfx
 			lock (mainThreadActions) mainThreadActions.Enqueue(() => RenderToDisk.GetSingletonForTimelineR2D().RenderRecordingToDisk(null, config));
 		}
 
+		/// <summary>Runs <paramref name="action"/> on the renderer's thread once the frame being made has rendered.</summary>
+		public void AddCallbackAfterNextRender(Action action)
+		{
+			lock (mainThreadActions) mainThreadActions.Enqueue(action);
+		}
+
 		void RunBeforeFrame()
 		{
 			while (true)

@@ -51,6 +51,12 @@ namespace Zalrafen.Kernel.IO
 			return path == null ? null : Uri.UnescapeDataString(path);
 		}
 
+		/// <summary>The path with '%' and '+' escaped, so an address made from it keeps them as written.</summary>
+		public static string EncodePlus(string path)
+		{
+			return path == null ? null : path.Replace("%", "%25").Replace("+", "%2B");
+		}
+
 		/// <summary>The addresses that the components (IUriLoader) load.</summary>
 		public UriCollection CreateUriCollection(Zalrafen.Kernel.CModel.VComponentList components, object context)
 		{

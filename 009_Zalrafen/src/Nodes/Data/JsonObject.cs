@@ -222,4 +222,33 @@ namespace Nodes.Data
       return data as IDictionary<string, object>;
     }
   }
+  /// <summary>
+  /// Shows a JsonObject as its JSON text and makes one from text, as the property grid edits it.
+  /// </summary>
+  public class JsonObjectConverter : TypeConverter
+  {
+    public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+    {
+      return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+    }
+
+    public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
+    {
+      return destinationType == typeof(string) || base.CanConvertTo(context, destinationType);
+    }
+
+    public override object ConvertFrom(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value)
+    {
+      if (value is string)
+        return JsonObject.Parse((string)value);
+      return base.ConvertFrom(context, culture, value);
+    }
+
+    public override object ConvertTo(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType)
+    {
+      if (destinationType == typeof(string))
+        return value != null ? value.ToString() : "";
+      return base.ConvertTo(context, culture, value, destinationType);
+    }
+  }
 }
