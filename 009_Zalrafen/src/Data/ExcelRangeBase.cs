@@ -10,7 +10,6 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Fonts;
 using Zalrafen.Kernel;
 using Syncfusion.XlsIO;
-using Zalrafen.Kernel.Constraints;
 using APath = System.IO.Path;
 
 namespace Zalrafen.Data

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Event;
 
 namespace Zalrafen.Kernel
 {

@@ -46,6 +46,14 @@ namespace Zalrafen.Kernel.CModel
 		void TextEditNotify(ITextEditor editor);
 	}
 	
+	/// <summary>How well a property runs in real time (VRealtimeAttribute).</summary>
+	public enum VRealtimeCaps
+	{
+		No					=	0	,
+		Poor				=	1	,
+		Yes					=	2	,
+	}
+
 	[ Flags ]
 	public enum VExposableCaps
 	{

@@ -4,7 +4,6 @@ using System.Resources;
 using System.ComponentModel;
 using System.Security.Principal;
 using System.Windows.Forms;
-using Zalrafen.Kernel.Internals;
 using Zalrafen.Kernel.Sys;
 using System.Xml;
 using System.Xml.Serialization;

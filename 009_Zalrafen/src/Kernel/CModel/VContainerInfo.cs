@@ -5,7 +5,6 @@ using System.Runtime.Serialization;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Mathematics;
 using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Kernel.CModel
@@ -99,7 +98,7 @@ namespace Zalrafen.Kernel.CModel
       this.sceneTreeModified = true;
     }
 
-    protected override VComponent.BGroup ValidateComponent2(Gfx.VRenderer renderer, Gfx.VDevice device, VComponent.BGroup groups)
+    protected override BGroup ValidateComponent2(Gfx.VRenderer renderer, Gfx.VDevice device, BGroup groups)
     {
       if ((groups & BGroup.Z) != 0)
       {

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Zalrafen.Kernel.Designer;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel;
 

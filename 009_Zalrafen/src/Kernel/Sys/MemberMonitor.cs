@@ -1,5 +1,5 @@
+using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Kernel.Net;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using System;

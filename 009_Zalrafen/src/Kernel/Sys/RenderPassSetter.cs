@@ -309,6 +309,10 @@ namespace Zalrafen.Kernel.Sys
 		/// </summary>
 		string[] IManagedCategories.GetDefaultCollapsed() { return new string[] { "Unknown Previous Passes" }; }
 
+		/// <summary>Whether the pass is on: the opposite of Inactive, as the pass list takes it.</summary>
+		[Browsable(false)]
+		public bool State { get { return !Inactive; } set { Inactive = !value; } }
+
 		public string PassName
 		{
 			get

@@ -51,6 +51,16 @@ namespace Zalrafen.Kernel.Sys
 		public VModule ParentModule { get; set; }
 		/// <summary>The node that references this module, if any.</summary>
 		public IVComponent ParentComponent { get; set; }
+		/// <summary>How deep the module is nested: 1 for a scene no other module references, 2 for one it references, and so on.</summary>
+		public int? SceneLevel
+		{
+			get
+			{
+				int level = 1;
+				for (VModule m = ParentModule; m != null; m = m.ParentModule) level++;
+				return level;
+			}
+		}
 
 		public VRenderer Renderer { get { return renderer; } }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Zalrafen.Kernel.Debug;
 using System.Security;
 using System.Drawing;
 
