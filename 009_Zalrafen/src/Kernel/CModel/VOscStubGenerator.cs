@@ -10,6 +10,13 @@ namespace Zalrafen.Kernel.CModel
 {
 	#region VOscStubGenerator
 
+	/// <summary>The languages VOscStubGenerator writes a stub in.</summary>
+	public enum VOscOutputLanguage
+	{
+		CSharp,
+		VB,
+	}
+
 	/// <summary>
 	/// PLACEHOLDER 
 	/// Provides Generation of Remoting-Stubs from VExternalCollection
