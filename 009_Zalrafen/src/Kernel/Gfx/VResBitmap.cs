@@ -65,7 +65,7 @@ namespace Zalrafen.Kernel.Gfx
 		/// <summary>
 		/// The device is null but will be determined at the resource access point 
 		/// </summary>
-		public VResBitmap(VResourceManager resManager, Bitmap bm) : base(resManager, null, typeof(Bitmap))
+		public VResBitmap(VResourceManager resManager, Bitmap bm) : base(resManager, null)
 		{
 			SetBitmap(bm);
 		}
@@ -85,7 +85,7 @@ namespace Zalrafen.Kernel.Gfx
 			return (bm != null) ? (IntPtr) fldNativeImage.GetValue(bm) : IntPtr.Zero;
 		}
 
-		protected override void DisposeResource()
+		protected override void DisposeResourceInternal()
 		{
 			if (bm != null)
 			{
@@ -93,7 +93,23 @@ namespace Zalrafen.Kernel.Gfx
 				bm = null;
 			}
 
-			base.DisposeResource();
+			base.DisposeResourceInternal();
+		}
+
+		public override ResourceInfo ResourceInformation
+		{
+			get { return new ResourceInfo(ResourceCategories.ImageTexture, null); }
+		}
+
+		/// <summary>The bitmap's pixels in system memory: width times height times bytes per pixel.</summary>
+		public override ResourceMemoryLoad ResourceMemoryUse
+		{
+			get
+			{
+				if (bm == null) return ResourceMemoryLoad.None;
+				long size = (long)bm.Width * bm.Height * Image.GetPixelFormatSize(bm.PixelFormat) / 8;
+				return new ResourceMemoryLoad(new MemoryUsage(size), MemoryUsage.None);
+			}
 		}
 
 		protected override Bitmap CreateIcon(VRenderer renderer)

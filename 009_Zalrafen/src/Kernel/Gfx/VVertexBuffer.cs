@@ -66,19 +66,37 @@ namespace Zalrafen.Kernel.Gfx
 		/// <summary>
 		/// The field starts null, so a non-null buffer here still runs DisposeResource once.
 		/// </summary>
-		public VVertexBuffer(VResourceManager resManager, VDevice device, VertexBuffer vb) : base(resManager, device, typeof(VertexBuffer))
+		public VVertexBuffer(VResourceManager resManager, VDevice device, VertexBuffer vb) : base(resManager, device)
 		{
 			SetVertexBuffer(vb);
 		}
 		#endregion
 
-		protected override void DisposeResource()
+		public override ResourceInfo ResourceInformation
+		{
+			get { return new ResourceInfo(ResourceCategories.Geometry, null); }
+		}
+
+		/// <summary>The buffer's bytes, in the memory of the pool it was made in.</summary>
+		public override ResourceMemoryLoad ResourceMemoryUse
+		{
+			get
+			{
+				if (vb == null) return ResourceMemoryLoad.None;
+				MemoryUsage size = new MemoryUsage(vb.SizeInBytes);
+				return vb.Pool == Pool.SystemMemory
+					? new ResourceMemoryLoad(size, MemoryUsage.None)
+					: new ResourceMemoryLoad(MemoryUsage.None, size);
+			}
+		}
+
+		protected override void DisposeResourceInternal()
 		{
 			if (vb != null && ! vb.Disposed)
 				vb.Dispose();
 			this.vb = null;
 
-			base.DisposeResource();
+			base.DisposeResourceInternal();
 		}
 
 	}
