@@ -182,7 +182,7 @@ namespace Zalrafen.Basics
                 needRestore = false;
                 // needRestore is reset first so a blocked or inactive node neither releases a slot
                 // nor touches the mask later.
-                if (BlockFlags == VRenderer.BlockFlags.None && !Inactive)
+                if (BlockFlags == AbsBlocked.None && !Inactive)
                 {
                     VDevice device = renderer.Device;
                     // Clip plane slots are handed out in push order: this node takes the next free

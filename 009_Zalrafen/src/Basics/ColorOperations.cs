@@ -20,7 +20,7 @@ namespace Zalrafen.Basics
         }
 
         public ColorOperations(VSite site)
-            : base(site)
+            : base(site, null)
         {
         }
     }

@@ -602,9 +602,9 @@ namespace Zalrafen.Basics
 
                     localState.MtrlDiffuse               = Vector3.One3;
                     localState.MtrlBase                  = Vector3.One3;
-                    localState.MtrlAmbient               = Vector3.Zero;
-                    localState.MtrlSpecular              = Vector3.Zero;
-                    localState.MtrlEmissive              = Vector3.Zero;
+                    localState.MtrlAmbient               = Vector3.Zero3;
+                    localState.MtrlSpecular              = Vector3.Zero3;
+                    localState.MtrlEmissive              = Vector3.Zero3;
                     localState.MtrlGloss                 = 30;
                     localState.MtrlAlpha                 = 1;
 

@@ -92,7 +92,7 @@ namespace Zalrafen.Basics {
 
             _Active = new VBoolean(BGroup.A | BGroup.Z, this, true);
 
-            _Reached = new VStaticEvent(BGroup.z, this, "Reached", "Target", MetaData.Nodes.InterpolatorBase_Event_Reached_Tooltip);
+            _Reached = new VStaticEvent(BGroup.z, this, "Reached", "Target", Kernel.MetaData.Nodes.InterpolatorBase_Event_Reached_Tooltip);
             _Duration = new VSingle(BGroup.A | BGroup.Z, this, 1.0f);
             _Function = new VInt32(BGroup.A | BGroup.Z, this, (int)EasingFunctionType.Elastic);
             _Mode = new VInt32(BGroup.A | BGroup.Z, this, (int)EasingMode.Out);

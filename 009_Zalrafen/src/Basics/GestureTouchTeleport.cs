@@ -213,7 +213,7 @@ namespace Zalrafen.Basics
             return new ABS(this);
         }
 
-        protected class ABS : GestureObjectBased.ABS, IAbsWorld
+        protected class ABS : GestureObjectBased.ABS, ITrackedWorld
         {
             private GestureTouchTeleport gestureNode { get; set; }
 

@@ -288,7 +288,7 @@ namespace Zalrafen.Basics
 			base.GetGeometryUnchecked(renderer, device, oldGeometry);
 			// The geometry comes from the shared rectangle generator, keyed by the parameters in
 			// ps.
-			return renderer.ResourceManager.GetResource(this, oldGeometry, GeoGenerator.RectangleRG.SINGLETON, ps, device);
+			return (VResGeometry)renderer.ResourceManager.GetResource(this, oldGeometry, GeoGenerator.RectangleRG.SINGLETON, ps, device);
 		}
 
 		protected override void PreviousRenderMesh(VDevice device, VRenderContext context)

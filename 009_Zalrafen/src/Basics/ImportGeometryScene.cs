@@ -24,7 +24,7 @@ namespace Zalrafen.Basics
 
 			LayerManager.MakeLayeredScene(scene);
 
-			var l = LayerManager.AddLayer(scene.MainContainer, new Layer3D(scene)) as Layer3D;
+			var l = LayerManager.AddLayer(scene.MainContainer, new Layer3D(scene, null)) as Layer3D;
 			var lr = l.LayerRoot as Layer3DRoot;
 
 			var gi = new GeometryImport(scene, System.IO.Path.GetFileNameWithoutExtension(UriEx.DisplayPathLocal(uri)));

@@ -44,8 +44,8 @@ namespace Zalrafen.Basics
 			_Pressed = new VBoolean(BGroup.a | BGroup.b | BGroup.f, this, false);
 			_NotPressed = new VBoolean(BGroup.a | BGroup.b | BGroup.f, this, true);
 
-			_KeyDown = new VStaticEvent(BGroup.a, this, "KeyDown", "KeyEvents", MetaData.Nodes.InputDxKeyboard_Event_Pressed);
-			_KeyUp = new VStaticEvent(BGroup.a, this, "KeyUp", "KeyEvents", MetaData.Nodes.InputDxKeyboard_Event_Released);
+			_KeyDown = new VStaticEvent(BGroup.a, this, "KeyDown", "KeyEvents", Kernel.MetaData.Nodes.InputDxKeyboard_Event_Pressed);
+			_KeyUp = new VStaticEvent(BGroup.a, this, "KeyUp", "KeyEvents", Kernel.MetaData.Nodes.InputDxKeyboard_Event_Released);
 
 			_KeyEmit = new VStaticMethod(BGroup.B, this, "Emit", "KeyEmit");
 		}

@@ -47,8 +47,8 @@ namespace Zalrafen.Basics
 			_NotPressed = new VBoolean(BGroup.a | BGroup.b | BGroup.f, this, true);
             _KeyCode = new VInt32(BGroup.a | BGroup.b | BGroup.f, this, (int)Keys.None);
 
-			_KeyDown = new VStaticEvent(BGroup.a, this, "KeyDown", "KeyEvents", MetaData.Nodes.InputDxKeyboard_Event_Pressed);
-			_KeyUp = new VStaticEvent(BGroup.a, this, "KeyUp", "KeyEvents", MetaData.Nodes.InputDxKeyboard_Event_Released);
+			_KeyDown = new VStaticEvent(BGroup.a, this, "KeyDown", "KeyEvents", Kernel.MetaData.Nodes.InputDxKeyboard_Event_Pressed);
+			_KeyUp = new VStaticEvent(BGroup.a, this, "KeyUp", "KeyEvents", Kernel.MetaData.Nodes.InputDxKeyboard_Event_Released);
 
 			_SendEventArg = new VBoolean(BGroup.A, this, false);
 

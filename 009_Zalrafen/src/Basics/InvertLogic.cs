@@ -67,7 +67,7 @@ namespace Zalrafen.Basics
         {
             _Input = new VAnyObject(BGroup.A, this, null);
             _TreatLogical = new VBoolean(BGroup.A, this);
-            _Output = new VAnyObject(BGroup.a, this);
+            _Output = new VAnyObject(BGroup.a, this, null);
         }
 
         protected override void Serialize(ISerializer serializer, StreamingContext context)

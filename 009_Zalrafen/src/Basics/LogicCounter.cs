@@ -33,10 +33,10 @@ namespace Zalrafen.Basics
             _Decrease = new VStaticMethod(BGroup.Z, this, "Backward", "Method_Decrease");
             _Reset = new VStaticMethod(BGroup.Z, this, "Reset", "Method_Reset");
             _Autorun = new VStaticMethod(BGroup.Z, this, "Autorun", "Method_Autorun");
-            _StartReached = new VStaticEvent(BGroup.z, this, "StartReached", "Events", MetaData.Nodes.LogicCounter_Event_StartReached_Tooltip, "*");
-            _EndReached = new VStaticEvent(BGroup.z, this, "EndReached", "Events", MetaData.Nodes.LogicCounter_Event_EndReached_Tooltip, "*");
-            _Overrun = new VStaticEvent(BGroup.z, this, "Overrun", "Events", MetaData.Nodes.LogicCounter_Event_Overrun_Tooltip, "*");
-            _Underrun = new VStaticEvent(BGroup.z, this, "Underrun", "Events", MetaData.Nodes.LogicCounter_Event_Underrun_Tooltip, "*");
+            _StartReached = new VStaticEvent(BGroup.z, this, "StartReached", "Events", Kernel.MetaData.Nodes.LogicCounter_Event_StartReached_Tooltip, "*");
+            _EndReached = new VStaticEvent(BGroup.z, this, "EndReached", "Events", Kernel.MetaData.Nodes.LogicCounter_Event_EndReached_Tooltip, "*");
+            _Overrun = new VStaticEvent(BGroup.z, this, "Overrun", "Events", Kernel.MetaData.Nodes.LogicCounter_Event_Overrun_Tooltip, "*");
+            _Underrun = new VStaticEvent(BGroup.z, this, "Underrun", "Events", Kernel.MetaData.Nodes.LogicCounter_Event_Underrun_Tooltip, "*");
 
         }
         #endregion

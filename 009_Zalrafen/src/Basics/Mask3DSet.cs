@@ -317,9 +317,9 @@ namespace Zalrafen.Basics
         sampler.AddressW = sx.AddressW;
 
         sampler.BorderColor = (int)sx.BorderColor;
-        sampler.MagFilter = sx.MaxFilter;
-        sampler.MinFilter = sx.MinFilter;
-        sampler.MipFilter = sx.MipFilter;
+        sampler.MagFilter = (VTextureFilterMag)PgMaterialStage.ToGfxFilter(sx.MaxFilter);
+        sampler.MinFilter = PgMaterialStage.ToGfxFilter(sx.MinFilter);
+        sampler.MipFilter = (VTextureFilterMip)PgMaterialStage.ToGfxFilter(sx.MipFilter);
         sampler.MaxMipLevel = sx.MaxMipLevel;
         sampler.MaxAnisotropy = sx.MaxAnisotropy;
         sampler.MipMapLODBias = sx.MipmapLodBias;

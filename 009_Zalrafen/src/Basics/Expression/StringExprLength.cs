@@ -24,9 +24,9 @@ namespace Zalrafen.Basics.Expression
 		public StringExprLength(VSite site, string name) : base(site, name) 
 		{
 			// These defaults describe an empty string until the first validation.
-			_Length = new VInt32(BGroup.Default, this, 0);
-			_IsEmpty = new VBoolean(BGroup.Default, this, true);
-			_IsEmptyWhitespace = new VBoolean(BGroup.Default, this, true);
+			_Length = new VInt32(BGroup.a, this, 0);
+			_IsEmpty = new VBoolean(BGroup.a, this, true);
+			_IsEmptyWhitespace = new VBoolean(BGroup.a, this, true);
 		}
 
 		protected override void Serialize(ISerializer serializer, System.Runtime.Serialization.StreamingContext context)	

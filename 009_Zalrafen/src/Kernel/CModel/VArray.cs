@@ -29,6 +29,9 @@ namespace Zalrafen.Kernel.CModel
 
         public VArray()
         { }
+        public VArray(BGroup bGroup, VComponent owner)
+            : base(bGroup, owner)
+        { }
         public VArray(BGroup bGroup, VComponent owner, T[] initialValue)
             : base(bGroup, owner)
         {

@@ -151,6 +151,8 @@ namespace Zalrafen.Kernel.Engine
 
         public static Vector40 operator +(Vector40 a, Vector40 b) { return new Vector40(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector40 operator -(Vector40 a, Vector40 b) { return new Vector40(a.x - b.x, a.y - b.y, a.z - b.z); }
+        public static Vector40 operator -(Vector40 a) { return new Vector40(-a.x, -a.y, -a.z); }
+        public static implicit operator Vector4(Vector40 v) { return new Vector4(ref v); }
         public static Vector40 operator *(Vector40 a, float s) { return new Vector40(a.x * s, a.y * s, a.z * s); }
     }
 

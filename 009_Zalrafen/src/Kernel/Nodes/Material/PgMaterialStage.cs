@@ -93,7 +93,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         }
 
         /// <summary>Maps the Engine filter to the Gfx filters by name; Mag, Min and Mip share their values.</summary>
-        static VTextureFilterMin ToGfxFilter(TexFilter f) {
+        internal static VTextureFilterMin ToGfxFilter(TexFilter f) {
             switch (f) {
                 case TexFilter.Point: case TexFilter.Nearest: return VTextureFilterMin.Point;
                 case TexFilter.Linear: case TexFilter.Smooth: return VTextureFilterMin.Linear;
