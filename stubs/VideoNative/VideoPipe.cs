@@ -196,6 +196,7 @@ namespace Zalrafen.Video
             public bool IsExternalChromaKeySimple => false;
             public bool IsExternalChromaKey => false;
             public bool IsSoftwareKey => false;
+            public bool IsStereoscopic => false;
             public bool AdditiveAlpha { get; set; }
             public int EffectBleed { get; set; }
             /// <summary>Border colour as 0xAARRGGBB.</summary>

@@ -9,6 +9,7 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
 using SlimDX;
+using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {

@@ -308,7 +308,7 @@ namespace Zalrafen.Basics
         {
             public override string StaticName
             {
-                get { return PgViveControllerSubsets.DN; }
+                get { return DN; }
             }
             public override string DisplayName
             {
@@ -528,7 +528,7 @@ namespace Zalrafen.Basics
         {
             public override string StaticName
             {
-                get { return PgOculusControllerSubsets.DN; }
+                get { return DN; }
             }
             public override string DisplayName
             {
@@ -701,7 +701,7 @@ namespace Zalrafen.Basics
         {
             public override string StaticName
             {
-                get { return PgSamsungOdysseyControllerSubsets.DN; }
+                get { return DN; }
             }
             public override string DisplayName
             {
@@ -875,7 +875,7 @@ namespace Zalrafen.Basics
         {
             public override string StaticName
             {
-                get { return PgReferenceSubsets.DN; }
+                get { return DN; }
             }
             public override string DisplayName
             {
@@ -917,7 +917,7 @@ namespace Zalrafen.Basics
         {
             public override string StaticName
             {
-                get { return PgHmdSubsets.DN; }
+                get { return DN; }
             }
             public override string DisplayName
             {

@@ -737,7 +737,7 @@ namespace Zalrafen.Basics
                 // index. It is read back right after the increment, so the first node gets 1 and
                 // never the 0 that means "no filter".
                 renderer.Device.GfxStateTracker.EffectFilter++;
-                effectFilterIndex = device.GfxStateTracker.EffectFilter;
+                effectFilterIndex = (uint)device.GfxStateTracker.EffectFilter;
                 // Only 8 bits of the index reach the filter (see the mask below), so indices above
                 // 255 cannot be told apart.
                 bool overflow = effectFilterIndex > 255;

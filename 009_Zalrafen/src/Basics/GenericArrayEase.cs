@@ -983,6 +983,38 @@ namespace Zalrafen.Basics {
             }
         }
 
+        /// <summary>
+        /// Computes result[i] = diff[i] * factor for the elements from..to-1, whose start value
+        /// counts as zero (a target longer than the start). Only float and double are written.
+        /// </summary>
+        internal unsafe static void InterpolateSimple(PRIMITIVE[] diff, PRIMITIVE[] result, double factor, int from, int to, Type arrayType) {
+            fixed (PRIMITIVE* d = diff, res = result) {
+                if (arrayType == typeof(float)) {
+                    for (int i = from; i < to; i++)
+                        ((float*)res)[i] = ((float*)d)[i] * (float)factor;
+                } else if (arrayType == typeof(double)) {
+                    for (int i = from; i < to; i++)
+                        ((double*)res)[i] = ((double*)d)[i] * factor;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes result[i] = -array[i] for the elements from..to-1: the difference to a missing
+        /// target, which counts as zero. Only float and double are written.
+        /// </summary>
+        internal unsafe static void Negative(PRIMITIVE[] array, PRIMITIVE[] result, int from, int to, Type arrayType) {
+            fixed (PRIMITIVE* arr = array, res = result) {
+                if (arrayType == typeof(float)) {
+                    for (int i = from; i < to; i++)
+                        ((float*)res)[i] = -((float*)arr)[i];
+                } else if (arrayType == typeof(double)) {
+                    for (int i = from; i < to; i++)
+                        ((double*)res)[i] = -((double*)arr)[i];
+                }
+            }
+        }
+
         #endregion Calculation methods
 
         #endregion Validation

@@ -2214,9 +2214,9 @@ namespace Zalrafen.Basics
 							{
 								// Colours are pre-scaled by the light intensity, so a shader never
 								// receives the intensity separately.
-								lightArray[realCount].DiffuseColor = light.Diffuse.ToSlim() * light.Intensity;
- 								lightArray[realCount].SpecularColor = light.Specular.ToSlim() * light.Intensity;
- 								lightArray[realCount].AmbientColor = light.Ambient.ToSlim() * light.Intensity;
+								lightArray[realCount].DiffuseColor = new SlimDX.Vector3(light.Diffuse.x, light.Diffuse.y, light.Diffuse.z) * light.Intensity;
+ 								lightArray[realCount].SpecularColor = new SlimDX.Vector3(light.Specular.x, light.Specular.y, light.Specular.z) * light.Intensity;
+ 								lightArray[realCount].AmbientColor = new SlimDX.Vector3(light.Ambient.x, light.Ambient.y, light.Ambient.z) * light.Intensity;
 								lightArray[realCount].Direction = light.Direction.ToSlim();
 								realCount++;
 							}
@@ -2245,9 +2245,9 @@ namespace Zalrafen.Basics
 							if (device.VRS.Lights.GetLight(i, out light) 
                                 && light.Type == LightType.Point)
 							{
-								lightArray[realCount].DiffuseColor = light.Diffuse.ToSlim() * light.Intensity;
-								lightArray[realCount].SpecularColor = light.Specular.ToSlim() * light.Intensity;
-								lightArray[realCount].AmbientColor = light.Ambient.ToSlim() * light.Intensity;
+								lightArray[realCount].DiffuseColor = new SlimDX.Vector3(light.Diffuse.x, light.Diffuse.y, light.Diffuse.z) * light.Intensity;
+								lightArray[realCount].SpecularColor = new SlimDX.Vector3(light.Specular.x, light.Specular.y, light.Specular.z) * light.Intensity;
+								lightArray[realCount].AmbientColor = new SlimDX.Vector3(light.Ambient.x, light.Ambient.y, light.Ambient.z) * light.Intensity;
 								lightArray[realCount].Position = light.Position.ToSlim();
 								lightArray[realCount].Attenuation.X = light.Attn0;
 								lightArray[realCount].Attenuation.Y = light.Attn1;
@@ -2280,9 +2280,9 @@ namespace Zalrafen.Basics
 							if (device.VRS.Lights.GetLight(i, out light) 
                                 && light.Type == LightType.Spot)
 							{
-								lightArray[realCount].DiffuseColor = light.Diffuse.ToSlim() * light.Intensity;
-								lightArray[realCount].SpecularColor = light.Specular.ToSlim() * light.Intensity;
-								lightArray[realCount].AmbientColor = light.Ambient.ToSlim() * light.Intensity;
+								lightArray[realCount].DiffuseColor = new SlimDX.Vector3(light.Diffuse.x, light.Diffuse.y, light.Diffuse.z) * light.Intensity;
+								lightArray[realCount].SpecularColor = new SlimDX.Vector3(light.Specular.x, light.Specular.y, light.Specular.z) * light.Intensity;
+								lightArray[realCount].AmbientColor = new SlimDX.Vector3(light.Ambient.x, light.Ambient.y, light.Ambient.z) * light.Intensity;
 								lightArray[realCount].Direction = light.Direction.ToSlim();
 								lightArray[realCount].Position = light.Position.ToSlim();
 								lightArray[realCount].Attenuation.X = light.Attn0;
@@ -2322,9 +2322,9 @@ namespace Zalrafen.Basics
 							if (device.VRS.Lights.GetLight(i, out light))
 							{
 								lightArray[realCount].Type = (int)light.Type;
-								lightArray[realCount].DiffuseColor = light.Diffuse.ToSlim() * light.Intensity;
-								lightArray[realCount].SpecularColor = light.Specular.ToSlim() * light.Intensity;
-								lightArray[realCount].AmbientColor = light.Ambient.ToSlim() * light.Intensity;
+								lightArray[realCount].DiffuseColor = new SlimDX.Vector3(light.Diffuse.x, light.Diffuse.y, light.Diffuse.z) * light.Intensity;
+								lightArray[realCount].SpecularColor = new SlimDX.Vector3(light.Specular.x, light.Specular.y, light.Specular.z) * light.Intensity;
+								lightArray[realCount].AmbientColor = new SlimDX.Vector3(light.Ambient.x, light.Ambient.y, light.Ambient.z) * light.Intensity;
 								lightArray[realCount].Direction = light.Direction.ToSlim();
 								lightArray[realCount].Position = light.Position.ToSlim();
 								lightArray[realCount].Attenuation.X = light.Attn0;
@@ -2416,7 +2416,7 @@ namespace Zalrafen.Basics
 								{
 									// For texdim, 3 means a cubemap, 2 means projected coordinates
 									// and 1 means anything else. A slot with no texture keeps 0.
-									if ((int)state.TransformFlags == (int)TextureTransformFlags.Projected)
+									if ((int)state.TransformFlags == (int)SlimDxTextureTransform.Projected)
 										texdim = 2;
 									else
 										texdim = 1;

@@ -572,6 +572,7 @@ namespace Zalrafen.Kernel
 
 		/// <summary>An error of a component without a popup.</summary>
 		public static void Error(IVComponent component, string message) { Error(component, message, VPopup.Never); }
+		public static void Error(Guid id, string module, string message) { Error(id, module, message, VPopup.Never); }
 
 		/// <summary>The parts of the kernel whose assertions are logged.</summary>
 		public enum DebugChannel

@@ -342,8 +342,8 @@ namespace Zalrafen.Kernel.Engine
 
         // ---- VR controllers (the stand-in renderer has no VR runtime, so no controller models) ----
 
-        public static int OpenVrControllerBeginRender(uint fourCC, int index, int flags, uint mask) { return 0; }
+        public static int OpenVrControllerBeginRender(uint fourCC, int index, uint flags, uint mask) { return 0; }
         public static void OpenVrControllerEndRender() { }
-        public void OpenVrControllerRenderSubset(int subset, int flags) { }
+        public void OpenVrControllerRenderSubset(int subset, uint flags) { }
     }
 }

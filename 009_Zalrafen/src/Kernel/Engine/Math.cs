@@ -577,6 +577,7 @@ namespace Zalrafen.Kernel.Engine
 
         /// <summary>A four-character code, first byte lowest.</summary>
         public static uint FourCC(byte a, byte b, byte c, byte d) { return (uint)(a | (b << 8) | (c << 16) | (d << 24)); }
+        public static uint FourCC(char a, char b, char c, char d) { return FourCC((byte)a, (byte)b, (byte)c, (byte)d); }
 
         /// <summary>The points' mean and covariance.</summary>
         public struct Covariance

@@ -440,6 +440,7 @@ namespace Zalrafen.Kernel.Engine
     public partial struct VertexPT
     {
         public float x, y, z, u, v;
+        public VertexPT(float x, float y, float z, float u, float v) { this.x = x; this.y = y; this.z = z; this.u = u; this.v = v; }
         public void Set(float x, float y, float z, float u, float v) { this.x = x; this.y = y; this.z = z; this.u = u; this.v = v; }
     }
 
