@@ -8,6 +8,9 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using SlimDX;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
+using Vector4 = SlimDX.Vector4;
 
 namespace Zalrafen.Basics
 {

@@ -9,6 +9,8 @@ using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Tools;
+using Vector2 = SlimDX.Vector2;
+using Vector3 = SlimDX.Vector3;
 
 // <inherits id="System.Classes/Modes/Gestures/GestureSingleTouchRotation" link="Templates/Class.htm#Visualization"/>
 namespace Zalrafen.Basics
@@ -746,8 +748,8 @@ namespace Zalrafen.Basics
                     Viewport absoluteViewport;
                     // In preview mode, the touch's normalized coordinates are scaled to the
                     // preview viewport instead of the device cluster viewport.
-                    if (Machine.LocalInternal[(base.Site as VSite).PipeIndexPositive].RenderSetupMode == VRenderSetupMode.Preview)
-                        absoluteViewport = Machine.LocalInternal[(base.Site as VSite).PipeIndexPositive].RenderSetup.ClusterPreviewViewport;
+                    if (MachineManager.LocalInternal[Linkable.Site.PipeIndexPositive].RenderSetupMode == VRenderSetupMode.Preview)
+                        absoluteViewport = MachineManager.LocalInternal[Linkable.Site.PipeIndexPositive].RenderSetup.ClusterPreviewViewport;
                     else
                         absoluteViewport = device.RenderSetupClusterViewport;
 
