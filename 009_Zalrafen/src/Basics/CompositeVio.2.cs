@@ -19,14 +19,14 @@ namespace Zalrafen.Basics
         /// </summary>
         static CMItem[] Std_Items = new CMItem[] 
         {
-            new CMItem((byte)20, true, "PROJ", "Projection Matrix", "ANC", "AppIcons.CustomModelEditor.ValueMatrix", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: false, property: new VMatrix(BGroup.z, owner, SlimDX.Matrix.Identity), type: typeof(SlimDX.Matrix)){Tag = tag}),
-            new CMItem((byte)21, true, "CAMR", "Camera Matrix", "ANC", "AppIcons.CustomModelEditor.ValueMatrix", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: false, property: new VMatrix(BGroup.z, owner, SlimDX.Matrix.Identity), type: typeof(SlimDX.Matrix)){Tag = tag})
+            new CMItem((byte)20, true, "PROJ", "Projection Matrix", "ANC", "AppIcons.CustomModelEditor.ValueMatrix", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: false, property: new VMatrix(BGroup.z, owner, SlimDX.Matrix.Identity), propertyType: typeof(SlimDX.Matrix)){Tag = tag}),
+            new CMItem((byte)21, true, "CAMR", "Camera Matrix", "ANC", "AppIcons.CustomModelEditor.ValueMatrix", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: false, property: new VMatrix(BGroup.z, owner, SlimDX.Matrix.Identity), propertyType: typeof(SlimDX.Matrix)){Tag = tag})
 		};
 
         static CMItem[] Custom_Output_Items = new CMItem[] 
         {
-             new CMItem((byte)200, true, "DAT", "Byte Array", "UserData", "AppIcons.CustomModelEditor.ValueByteArray", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: false, property: new VArray<byte>(BGroup.z, owner, arr:null), type: typeof(byte[])){Tag = tag}),
-            new CMItem((byte)201, true, "MAT", "Matrix", "UserData", "AppIcons.CustomModelEditor.ValueMatrix", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: false, property: new VMatrix(BGroup.z, owner, SlimDX.Matrix.Identity), type: typeof(SlimDX.Matrix)){Tag = tag}),
+             new CMItem((byte)200, true, "DAT", "Byte Array", "UserData", "AppIcons.CustomModelEditor.ValueByteArray", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: false, property: new VArray<byte>(BGroup.z, owner, initialValue: null), propertyType: typeof(byte[])){Tag = tag}),
+            new CMItem((byte)201, true, "MAT", "Matrix", "UserData", "AppIcons.CustomModelEditor.ValueMatrix", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: false, property: new VMatrix(BGroup.z, owner, SlimDX.Matrix.Identity), propertyType: typeof(SlimDX.Matrix)){Tag = tag}),
         };
 
         /// <summary>
@@ -35,8 +35,8 @@ namespace Zalrafen.Basics
         /// </summary>
         static CMItem[] Custom_Input_Items = new CMItem[] 
         {
-            new CMItem((byte)100, true, "BIN", "Byte Array", "UserData", "AppIcons.CustomModelEditor.ValueByteArray", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: true, property: new VArray<byte>(BGroup.Z, owner, arr:null), type: typeof(byte[])){Tag = tag}),
-            new CMItem((byte)101, true, "MTX", "Matrix", "UserData", "AppIcons.CustomModelEditor.ValueMatrix", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: true, property: new VMatrix(BGroup.Z, owner, SlimDX.Matrix.Identity), type: typeof(SlimDX.Matrix)){Tag = tag}),
+            new CMItem((byte)100, true, "BIN", "Byte Array", "UserData", "AppIcons.CustomModelEditor.ValueByteArray", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: true, property: new VArray<byte>(BGroup.Z, owner, initialValue: null), propertyType: typeof(byte[])){Tag = tag}),
+            new CMItem((byte)101, true, "MTX", "Matrix", "UserData", "AppIcons.CustomModelEditor.ValueMatrix", (name, cat, owner, tag) => new VDynamicPropertyDescriptor(name, cat, isInput: true, property: new VMatrix(BGroup.Z, owner, SlimDX.Matrix.Identity), propertyType: typeof(SlimDX.Matrix)){Tag = tag}),
         };
 
         Dictionary<string, VProperty> cmProperties;
@@ -71,7 +71,7 @@ namespace Zalrafen.Basics
         }
 
         [Localizable(false)]
-        class CMItem : ICustomModelItem2
+        class CMItem : ICustomModelItem2, ICustomModelItemDetails
         {
             public VProperty property;
             byte tag;

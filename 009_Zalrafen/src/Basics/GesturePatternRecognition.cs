@@ -754,7 +754,7 @@ namespace Zalrafen.Basics
 				base.ReleaseAllTouches();
 			}
 
-			public override bool CanHandleTouchType(Touch.TouchType type, GestureBase.TouchGroup touchGroup, TouchMethodEnum touchMethod)
+			public override bool CanHandleTouchType(Touch.TouchType type, TouchGroup touchGroup, TouchMethodEnum touchMethod)
 			{
 				return (gesturePatternRecognition.GroupFilter & touchGroup) != 0;
 			}
