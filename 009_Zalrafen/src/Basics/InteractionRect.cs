@@ -13,6 +13,7 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
+using static Zalrafen.DeviceIO.OSCBaseOut;
 
 namespace Zalrafen.Basics
 {
