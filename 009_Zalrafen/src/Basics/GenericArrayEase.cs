@@ -92,7 +92,7 @@ namespace Zalrafen.Basics {
 
             _Active = new VBoolean(BGroup.A | BGroup.Z, this, true);
 
-            _Reached = new VStaticEvent(BGroup.z, this, "Reached", "Target", MetaData.Nodes.InterpolatorBase_Event_Reached_Tooltip);
+            _Reached = new VStaticEvent(BGroup.z, this, "Reached", "Target", Kernel.MetaData.Nodes.InterpolatorBase_Event_Reached_Tooltip);
             _Duration = new VSingle(BGroup.A | BGroup.Z, this, 1.0f);
             _Function = new VInt32(BGroup.A | BGroup.Z, this, (int)EasingFunctionType.Elastic);
             _Mode = new VInt32(BGroup.A | BGroup.Z, this, (int)EasingMode.Out);
@@ -979,6 +979,38 @@ namespace Zalrafen.Basics {
                         ptr2++;
                         result0++;
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Computes result[i] = diff[i] * factor for the elements from..to-1, whose start value
+        /// counts as zero (a target longer than the start). Only float and double are written.
+        /// </summary>
+        internal unsafe static void InterpolateSimple(PRIMITIVE[] diff, PRIMITIVE[] result, double factor, int from, int to, Type arrayType) {
+            fixed (PRIMITIVE* d = diff, res = result) {
+                if (arrayType == typeof(float)) {
+                    for (int i = from; i < to; i++)
+                        ((float*)res)[i] = ((float*)d)[i] * (float)factor;
+                } else if (arrayType == typeof(double)) {
+                    for (int i = from; i < to; i++)
+                        ((double*)res)[i] = ((double*)d)[i] * factor;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes result[i] = -array[i] for the elements from..to-1: the difference to a missing
+        /// target, which counts as zero. Only float and double are written.
+        /// </summary>
+        internal unsafe static void Negative(PRIMITIVE[] array, PRIMITIVE[] result, int from, int to, Type arrayType) {
+            fixed (PRIMITIVE* arr = array, res = result) {
+                if (arrayType == typeof(float)) {
+                    for (int i = from; i < to; i++)
+                        ((float*)res)[i] = -((float*)arr)[i];
+                } else if (arrayType == typeof(double)) {
+                    for (int i = from; i < to; i++)
+                        ((double*)res)[i] = -((double*)arr)[i];
                 }
             }
         }

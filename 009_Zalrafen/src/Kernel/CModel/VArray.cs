@@ -30,7 +30,7 @@ namespace Zalrafen.Kernel.CModel
         public VArray()
         { }
         public VArray(BGroup bGroup, VComponent owner)
-            : this(bGroup, owner, null)
+            : base(bGroup, owner)
         { }
         public VArray(BGroup bGroup, VComponent owner, T[] initialValue)
             : base(bGroup, owner)
