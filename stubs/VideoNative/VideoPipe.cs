@@ -232,6 +232,8 @@ namespace Zalrafen.Video
             public Zalrafen.Kernel.Engine.TextureHandle DepthTexture => default;
             public int InputWidth => Width;
             public int InputHeight => Height;
+            /// <summary>No board carries ancillary data: the packet is dropped.</summary>
+            public void SendAnc(uint fourCC, byte[] data) { }
             public bool GetFrameInfo(out long pts, out int progressive, out float srcLine, out float bottomLine) { pts = 0; progressive = 1; srcLine = bottomLine = 0; return false; }
             public long CpuMemory => 0;
             public long GpuMemory => 0;

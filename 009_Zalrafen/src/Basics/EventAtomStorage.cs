@@ -5,6 +5,8 @@ using System.Text;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.Input;
 using Zalrafen.OSC;
+using static Zalrafen.Video.VideoPipe;
+using Sys = Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Basics
 {
