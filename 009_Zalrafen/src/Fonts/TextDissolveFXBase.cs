@@ -8,7 +8,7 @@ namespace Zalrafen.Fonts
   using Zalrafen.Kernel.CModel;
   using Zalrafen.Kernel.IO;
   using Zalrafen.Kernel.MetaData;
-  using Zalrafen.Kernel.Tools.RandomMurMur;
+  using static Zalrafen.Kernel.Tools.RandomMurMur;
   
   [MetaData]
   public abstract class TextDissolveFXBase : TextEffectBase

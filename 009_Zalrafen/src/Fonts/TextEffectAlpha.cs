@@ -5,24 +5,18 @@ using System.Runtime.Serialization;
 using Zalrafen.Fonts;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Adorners;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.Math3D;
 using Zalrafen.Kernel.MetaData;
-using Zalrafen.Kernel.Triggers;
 using System.Diagnostics.CodeAnalysis;
 using System.ComponentModel.Design;
-using Zalrafen.Kernel.Drawing;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Contexts;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Remoting.Channels.Tcp;
 using Zalrafen.Kernel.Remoting;
-using Zalrafen.Kernel.Math;
 using System.Runtime.InteropServices.ComTypes;
 using Microsoft.VisualBasic;
-using Zalrafen.Kernel.Media;
 using Microsoft.VisualBasic.CompilerServices;
 using System.Runtime.CompilerServices;
 
@@ -127,7 +121,7 @@ namespace Zalrafen.Fonts
             if (range < 0) range = 0;
             float speed = _Speed.Value;
             if (speed < 0) speed = 0;
-            return new PS(_Active.Value, _TextSource.Value,
+            return new PS(_Active.Value, (VResText)_TextSource.Value,
                     progress, (ProgressType)_ProgressMode.Value, (DirectionType)_Direction.Value, range, _RandomSeed.Value, speed, _Invert.Value,
                     alphaEnd, alphaStart);
         }

@@ -13,7 +13,7 @@ namespace Zalrafen.Fonts
         {
             get
             {
-                return MetaData.Nodes.TextEffectRotate_ResName;
+                return Zalrafen.Kernel.MetaData.Nodes.TextEffectRotate_ResName;
             }
         }
 
@@ -169,7 +169,7 @@ namespace Zalrafen.Fonts
             // progress has no upper cap here, and GenerateResource2 compares it with seg instead.
             if (progress < 0)
                 progress = 0;
-            if ((ProgressType)_ProgressMode.Value == ProgressType.Percent && progress > 100)
+            if ((ProgressType)_ProgressMode.Value == ProgressType.Relative && progress > 100)
                 progress = 100;
 
             int range = _Range.Value;
@@ -249,8 +249,8 @@ namespace Zalrafen.Fonts
 
             // The ascent and descent are negated to give the offsets used as the vertical pivot.
             // Baseline keeps the offset at 0.
-            float __ascent = -dstText.GetAscent();
-            float __descent = -dstText.GetDescent();
+            float __ascent = -dstText.GetAscent(0);
+            float __descent = -dstText.GetDescent(0);
             SlimDX.Vector3 rotCenterOffs = Vector3Ex.Empty;
 
             if (ps.AlignY == VCharAlignmentY.Center)
@@ -273,7 +273,7 @@ namespace Zalrafen.Fonts
             {
                 rotStart = ps.RotationEnd;
                 rotEnd = ps.RotationStart;
-                if (ps.ProgressMode == ProgressType.Percent)
+                if (ps.ProgressMode == ProgressType.Relative)
                     progress = 100 - progress;
                 else if (ps.ProgressMode == ProgressType.Absolute)
                 {
@@ -332,7 +332,7 @@ namespace Zalrafen.Fonts
                     }
                 }
             }
-            else if ((ps.ProgressMode == ProgressType.Percent && progress >= 100.0f) || (ps.ProgressMode == ProgressType.Absolute && progress >= seg))
+            else if ((ps.ProgressMode == ProgressType.Relative && progress >= 100.0f) || (ps.ProgressMode == ProgressType.Absolute && progress >= seg))
             {
                 if (rotEnd != 0 && rotEnd != 360)
                 {
@@ -384,13 +384,13 @@ namespace Zalrafen.Fonts
                 // angles swap and the progress flips. Right-to-left text inverts which side counts
                 // as far.
                 if ((!srcText.IsRTL && ps.Direction == DirectionType.FarToNear)
-                    || (srcText.IsRTL && ps.Direction == DirectionType.LeftToRight))
+                    || (srcText.IsRTL && ps.Direction == DirectionType.NearToFar))
                 {
                     float rotStartTemp = rotStart;
                     rotStart = rotEnd;
                     rotEnd = rotStartTemp;
 
-                    if (ps.ProgressMode == ProgressType.Percent)
+                    if (ps.ProgressMode == ProgressType.Relative)
                         progress = 100 - progress;
                     else if (ps.ProgressMode == ProgressType.Absolute)
                     {
@@ -419,7 +419,7 @@ namespace Zalrafen.Fonts
                 }
 
                 float __groupFlt = 0;
-                if (ps.ProgressMode == ProgressType.Percent)
+                if (ps.ProgressMode == ProgressType.Relative)
                 {
                     // __groupFlt is how far the front of the sweep has moved, in characters,
                     // including the range band behind it. For example, 10 characters, Range 3 and
@@ -497,7 +497,7 @@ namespace Zalrafen.Fonts
 
                 // FarToNear also lands here, because it was turned into a mirrored LeftToRight
                 // sweep above.
-                if (ps.Direction == DirectionType.LeftToRight || ps.Direction == DirectionType.FarToNear)
+                if (ps.Direction == DirectionType.NearToFar || ps.Direction == DirectionType.FarToNear)
                 {
                     if (rotEnd != 360 && rotEnd != 0)
                         RotateCharactersRL(ps.AlignX, __chrs, 0, __Group, rotCenterOffs, rot);

@@ -4,13 +4,9 @@ using System.ComponentModel;
 using SlimDX;
 
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.Controls;
-using Zalrafen.Kernel.Controls.Editors;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Logging;
-using Zalrafen.Kernel.Scene;
 using System.Runtime.Serialization;
 
 
@@ -30,7 +26,7 @@ namespace Zalrafen.Fonts
 		/// </summary>
 		protected override string EffectName
 		{
-			get {return MetaData.Nodes.TextEffectScale_ResName;}
+			get {return Zalrafen.Kernel.MetaData.Nodes.TextEffectScale_ResName;}
 		}
 
 
@@ -158,7 +154,7 @@ namespace Zalrafen.Fonts
 			// Progress is clamped to be non-negative, and in Percent mode to at most 100. Range
 			// and speed are clamped to be non-negative too.
 			if(progress < 0) progress = 0;
-			if((ProgressType)_ProgressMode.Value == ProgressType.Percent && progress > 100) progress = 100;
+			if((ProgressType)_ProgressMode.Value == ProgressType.Relative && progress > 100) progress = 100;
 
 			int range = _Range.Value;
 			if(range < 0) range = 0;
@@ -169,7 +165,7 @@ namespace Zalrafen.Fonts
 
 			return new PS(
 				_Active.Value,
-				_TextSource.Value        ,
+				(VResText)_TextSource.Value        ,
 				progress        ,
 				(ProgressType)_ProgressMode.Value   ,
 				(DirectionType)_Direction.Value     ,
@@ -217,7 +213,7 @@ namespace Zalrafen.Fonts
 			float yAsc = -dstText.GetAscent(0);
 			float yDesc = -dstText.GetDescent(0);
 			Vector3 scaleCenterOffs = Vector3Ex.Empty;
-			if(ps.AlignY == VCharAlignmentY.Middle)
+			if(ps.AlignY == VCharAlignmentY.Center)
 				scaleCenterOffs.Y = ((yAsc + yDesc) / 2f);
 			else if(ps.AlignY == VCharAlignmentY.Top)
 				scaleCenterOffs.Y = yAsc;
@@ -234,7 +230,7 @@ namespace Zalrafen.Fonts
 			{
 				scaleStart = ps.ScalingEnd;
 				scaleEnd = ps.ScalingStart;
-				if(ps.ProgressMode == ProgressType.Percent)
+				if(ps.ProgressMode == ProgressType.Relative)
 				{
 					progress = 100 - progress;
 				}
@@ -248,7 +244,7 @@ namespace Zalrafen.Fonts
 
 			// Speed 0 in Absolute mode pins the effect to its start state.
 			bool first = progress <= 0 || (ps.ProgressMode == ProgressType.Absolute && ps.Speed <= 0);
-			bool last = (ps.ProgressMode == ProgressType.Percent && progress >= 100) || (ps.ProgressMode == ProgressType.Absolute && progress >= totalProg);
+			bool last = (ps.ProgressMode == ProgressType.Relative && progress >= 100) || (ps.ProgressMode == ProgressType.Absolute && progress >= totalProg);
 
 			if(first)
 			{
@@ -276,7 +272,7 @@ namespace Zalrafen.Fonts
 						// opposite event, so each event fires once per arrival.
 						if(enableInEvent)
 						{
-							_EffectIn.EnqueueFire(EventArgs.Empty, FireMode.FireMeOnce);
+							_EffectIn.EnqueueFire(EventArgs.Empty);
 							enableInEvent = false;
 							enableOutEvent = true;
 						}
@@ -285,7 +281,7 @@ namespace Zalrafen.Fonts
 					{
 						if(enableOutEvent)
 						{
-							_EffectOut.EnqueueFire(EventArgs.Empty, FireMode.FireMeOnce);
+							_EffectOut.EnqueueFire(EventArgs.Empty);
 							enableOutEvent = false;
 							enableInEvent = true;
 						}
@@ -309,7 +305,7 @@ namespace Zalrafen.Fonts
 					{
 						if(enableOutEvent)
 						{
-							_EffectOut.EnqueueFire(EventArgs.Empty, FireMode.FireMeOnce);
+							_EffectOut.EnqueueFire(EventArgs.Empty);
 							enableOutEvent = false;
 							enableInEvent = true;
 						}
@@ -318,7 +314,7 @@ namespace Zalrafen.Fonts
 					{
 						if(enableInEvent)
 						{
-							_EffectIn.EnqueueFire(EventArgs.Empty, FireMode.FireMeOnce);
+							_EffectIn.EnqueueFire(EventArgs.Empty);
 							enableInEvent = false;
 							enableOutEvent = true;
 						}
@@ -338,7 +334,7 @@ namespace Zalrafen.Fonts
 					float tempf = scaleStart;
 					scaleStart = scaleEnd;
 					scaleEnd  = tempf;
-					if(ps.ProgressMode == ProgressType.Percent)
+					if(ps.ProgressMode == ProgressType.Relative)
 					{
 						progress = 100 - progress;
 					}
@@ -371,7 +367,7 @@ namespace Zalrafen.Fonts
 				
 				float floatPosition = 0; // display position from 0 - length
 
-				if(ps.ProgressMode == ProgressType.Percent)
+				if(ps.ProgressMode == ProgressType.Relative)
 				{
 					floatPosition = ((float)(maxPos + range) * progress) / 100f;
 				}

@@ -40,7 +40,7 @@ namespace Zalrafen.Fonts
         #region protected overrides
         protected override string EffectName
         {
-            get { return MetaData.Nodes.TextEffectShrinkToFit_ResName; }
+            get { return Zalrafen.Kernel.MetaData.Nodes.TextEffectShrinkToFit_ResName; }
         }
         #endregion
 
@@ -571,7 +571,7 @@ namespace Zalrafen.Fonts
                 minCorner.Y = (usedHeight / 2f);
                 maxCorner.Y = -(usedHeight / 2f);
             }
-            else if (dstText.VAlign == VerticalTextAlignment.Baseline)
+            else if (dstText.VAlign == VerticalTextAlignment.FirstLine)
             {
                 // For baseline alignment the top edge is scaled and the box hangs below it by
                 // usedHeight.

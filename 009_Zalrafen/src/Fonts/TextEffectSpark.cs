@@ -50,7 +50,7 @@ namespace Zalrafen.Fonts
 			_SparkingX = new VInt32(BGroup.A, this, (int)Directions.Positive);
 			_SparkingY = new VInt32(BGroup.A, this, (int)Directions.Positive);
 			_SparkingZ = new VInt32(BGroup.A, this, (int)Directions.Positive);
-			_AxisSelect = new VInt32(BGroup.A, this, (int)InitType.Evolving);
+			_AxisSelect = new VInt32(BGroup.A, this, (int)InitType.Static);
 
 			sparkVectors = new SlimDX.Vector3[11];   // room for all sparking directions incl. the alternating repeats
 		}
@@ -201,7 +201,7 @@ namespace Zalrafen.Fonts
 			float _progress = _Progress.Value;
 			if (_progress < 0)
 				_progress = 0;
-			if (_ProgressMode.Value == (int)ProgressType.Percent && _progress > 100f)
+			if (_ProgressMode.Value == (int)ProgressType.Relative && _progress > 100f)
 				_progress = 100;
 
 			int _range = _Range.Value;
@@ -265,7 +265,7 @@ namespace Zalrafen.Fonts
 			{
 				sparkStart = 0;
 				sparkEnd = ps.Distance;
-				if (ps.ProgressMode == ProgressType.Percent)
+				if (ps.ProgressMode == ProgressType.Relative)
 					effectProgress = 100 - effectProgress;
 				else if (ps.ProgressMode == ProgressType.Absolute)
 				{
@@ -305,7 +305,7 @@ namespace Zalrafen.Fonts
 				}
 			}
 			// Progress to idle exposing states
-			else if ((ps.ProgressMode == ProgressType.Percent && effectProgress >= 100)
+			else if ((ps.ProgressMode == ProgressType.Relative && effectProgress >= 100)
 				|| (ps.ProgressMode == ProgressType.Absolute && effectProgress >= effectLength))
 			{
 				if (sparkStart <= 0)					// Effect inverse out - Just the convolution is visible, but not at the end of the effect -> Invisible
@@ -342,12 +342,12 @@ namespace Zalrafen.Fonts
 				enableOutEvent = true;
 
 				// Invert direction, so sorting the calculated distance after spark distance (from positive to negative)
-				if (((!srcText.IsRTL) && ps.Direction == DirectionType.FarToNear) || (srcText.IsRTL && ps.Direction == DirectionType.Normal))
+				if (((!srcText.IsRTL) && ps.Direction == DirectionType.FarToNear) || (srcText.IsRTL && ps.Direction == DirectionType.NearToFar))
 				{
 					float tmpDist = sparkStart;
 					sparkStart = sparkEnd;
 					sparkEnd = tmpDist;
-					if (ps.ProgressMode == ProgressType.Percent)
+					if (ps.ProgressMode == ProgressType.Relative)
 						effectProgress = 100 - effectProgress;
 					else if (ps.ProgressMode == ProgressType.Absolute)
 					{
@@ -376,7 +376,7 @@ namespace Zalrafen.Fonts
 
 				// Dissolve progress - Relative to count with range added
 				float effectRelProgress = 0;
-				if (ps.ProgressMode == ProgressType.Percent)
+				if (ps.ProgressMode == ProgressType.Relative)
 					effectRelProgress = (count + range) * effectProgress / 100;	// percent progress
 				else if (ps.ProgressMode == ProgressType.Absolute)
 				{
@@ -422,7 +422,7 @@ namespace Zalrafen.Fonts
 
 				switch (ps.AxisSelect)
 				{
-					case InitType.Evolving:
+					case InitType.Static:
 						// Evolving mode builds one combined diagonal vector from all three axes.
 						// Only X takes directionScale. A "Positive" bit anywhere in the setting
 						// wins over Negative.
@@ -513,7 +513,7 @@ namespace Zalrafen.Fonts
 					lastLength = charCount;
 				}
 
-				if (ps.Direction == DirectionType.Normal || ps.Direction == DirectionType.FarToNear)
+				if (ps.Direction == DirectionType.NearToFar || ps.Direction == DirectionType.FarToNear)
 				{
 					// Characters before start have already fully travelled. When that travel ends
 					// away from rest, they are made transparent.

@@ -73,17 +73,17 @@ namespace Zalrafen.Fonts
 		}
 
 		public VResGdiFont(VResourceManager manager, PrivateFont font, Typeface wpfTypeface, VTypeface2 vTypeface) 
-			: base(manager, null, typeof(PrivateFont))
+			: base(manager, null)
 		{
 			SetFont(font, wpfTypeface, vTypeface);
 		}
 
 
-		protected override void DisposeResource()
+		protected override void DisposeResourceInternal()
 		{
 			DisposeUnmanagedResource();
 
-			base.DisposeResource();
+			base.DisposeResourceInternal();
 		}
 
 		/// Follows the disposing pattern to silently dispose everything

@@ -225,6 +225,11 @@ namespace Zalrafen.Fonts
 
 		}
 
+		public Zalrafen.Kernel.Tools.PerfMon.Token PerformanceToken
+		{
+			get { return VResourceManager.VResTextToken; }
+		}
+
 
 
 		/// <summary>

@@ -504,6 +504,16 @@ namespace Zalrafen.Fonts
       return false;
     }
 
+    public bool TryGetTypeface(UriManager uriManager, out Typeface typeface, out PrivateFont gdiFont, float size)
+    {
+      gdiFont = null;
+      if(!TryGetTypeface(uriManager, out typeface)) return false;
+
+      var style = ToGdiStyle(typeface.Style, typeface.Weight);
+      gdiFont = IsSystemSource ? new PrivateFont(this.source, style, size) : new PrivateFont(new System.Uri(typeface.FontFamily.Source), style, size);
+      return true;
+    }
+
     public bool TryGetTypeface(UriManager uriManager, out Typeface typeface)
     {
       typeface = null;
