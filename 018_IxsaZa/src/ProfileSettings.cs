@@ -14,11 +14,10 @@ namespace IxsaZa
     static public Guid USE_INTERNAL;
 
     /// <summary>
-    /// xml and path are never set in these files and must be assigned before Load or Save, or both
-    /// calls throw.
+    /// The choices are kept in ProfileSettings.xml in the machine-wide application data folder.
     /// </summary>
-    static XmlSerializer xml = null;
-    static string path = null;
+    static XmlSerializer xml = new XmlSerializer (typeof (ProfileSettings));
+    static string path = Path.Combine (IOConstants.ZALRAFEN_APP_DATA_PATH, "ProfileSettings.xml");
     static public ProfileSettings Load ()
     {
       // Only a missing file is caught. Other read or XML errors reach the caller; a wrong root

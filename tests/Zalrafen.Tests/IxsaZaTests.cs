@@ -1,13 +1,15 @@
+using System;
 using System.IO;
 using IxsaZa;
 using Xunit;
 using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Tests
 {
     /// <summary>
-    /// Hardware profiles (IxsaZa): the profile file's save/load round trip.
+    /// Hardware profiles (IxsaZa): the profile file's save/load round trip and the per-project profile choice.
     /// </summary>
     public class IxsaZaTests
     {
@@ -31,6 +33,27 @@ namespace Zalrafen.Tests
             var entry = ((IProfile)loaded[1])[HardwareSetType.Tracking][0] as Tracking_EntryCamera;
             Assert.NotNull(entry);
             Assert.Equal("TrackMen Studio 1", entry.ToString());
+        }
+
+        [Fact]
+        public void ProjectProfileChoiceSurvivesSaveAndLoad()
+        {
+            // The Presenter reads the choice for its .vpr through ProfileSettings.Load at start.
+            string file = Path.Combine(IOConstants.ZALRAFEN_APP_DATA_PATH, "ProfileSettings.xml");
+            Directory.CreateDirectory(IOConstants.ZALRAFEN_APP_DATA_PATH);
+            byte[] before = File.Exists(file) ? File.ReadAllBytes(file) : null;
+            try
+            {
+                Guid id = Guid.NewGuid();
+                var settings = new ProfileSettings();
+                settings.SetID(@"C:\Shows\News.vpr", id);
+                settings.Save();
+                Assert.Equal(id, ProfileSettings.Load().GetID(@"c:\shows\news.VPR"));
+            }
+            finally
+            {
+                if (before != null) File.WriteAllBytes(file, before); else File.Delete(file);
+            }
         }
     }
 }
