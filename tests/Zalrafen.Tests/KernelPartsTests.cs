@@ -110,5 +110,20 @@ namespace Zalrafen.Tests
             Assert.Equal(a.Cast<float>(), Noise(type, 7).Cast<float>());
             Assert.NotEqual(a.Cast<float>(), Noise(type, 8).Cast<float>());
         }
+
+        /// <summary>
+        /// The renderer's meter keeps values in its three sets: the frame times (as DemoON and
+        /// BroadcastBoard's "R" timer add them) and the system and GPU memory. Its timers read
+        /// kernel32's performance counter, which Mono lacks, so values are added directly.
+        /// </summary>
+        [Fact]
+        public void RendererPerfMeter_KeepsValuesInItsThreeSets()
+        {
+            var meter = new Zalrafen.Kernel.Gfx.VRenderer().PerfMeter;
+            Assert.True(meter.AddValue(Zalrafen.Kernel.Gfx.VRenderer.PERFORM, "R", 7.1, System.Drawing.Color.Yellow));
+            Assert.True(meter.CumulateValue(Zalrafen.Kernel.Gfx.VRenderer.PERFORM));
+            Assert.True(meter.AddValue(Zalrafen.Kernel.Gfx.VRenderer.SysMem, "CPU", 1014, System.Drawing.Color.LightGray));
+            Assert.True(meter.AddValue(Zalrafen.Kernel.Gfx.VRenderer.GPUMem, "Fix", 32, System.Drawing.Color.Yellow));
+        }
     }
 }

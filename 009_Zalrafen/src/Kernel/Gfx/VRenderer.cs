@@ -123,6 +123,10 @@ namespace Zalrafen.Kernel.Gfx
 				mainThreadId = Thread.CurrentThread.ManagedThreadId;
 			}
 			ResourceManager = new VResourceManager(this);
+			// The meter's sets, which its timers and values fill (BroadcastBoard's "R", DemoON): frame times against 1/60 s, memory in Mb.
+			PerfMeter.AddSet(PERFORM, 16.6, 4, PerforMeter.PerfUnit.ms);
+			PerfMeter.AddSet(SysMem, 2048, 2, PerforMeter.PerfUnit.Mb);
+			PerfMeter.AddSet(GPUMem, 1024, 2, PerforMeter.PerfUnit.Mb);
 		}
 
 		/// <summary>
