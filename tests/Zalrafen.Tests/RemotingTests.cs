@@ -2,9 +2,14 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using Xunit;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Remoting;
+using Zalrafen.Kernel.Sys;
 using Zalrafen.OSC;
 using Zalrafen.RemoteShape;
 
@@ -131,6 +136,46 @@ namespace Zalrafen.Tests
             Assert.Equal(19200, signature.RemotingDotNetPort);
             Assert.Equal(new[] { "127.0.0.1", "10.0.0.7" }, signature.IPAddresses);
             Assert.Equal("TEST-STAGE [127.0.0.1, 10.0.0.7] Designer", signature.ToString());
+        }
+
+        /// <summary>
+        /// The kernel's .NET remoting start publishes the shaping service where Remote Shape looks
+        /// for it, on the machine config's port. The machine manager's own start needs the native
+        /// engine, so the test puts a bare local machine (its config and one pipe) in its place.
+        /// </summary>
+        [Fact]
+        public void KernelRemotingStartPublishesShapingForRemoteShape()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            Type internalType = typeof(MachineManager).Assembly.GetType("Zalrafen.Kernel.Sys.MachineManagerInternal");
+            object local = FormatterServices.GetUninitializedObject(internalType);
+            GC.SuppressFinalize(local);
+            var config = Zalrafen.Config.MachineConfigFile.CreateDefault();
+            config.Remoting.NetRemoting.Port = port;
+            internalType.GetField("mcf", flags).SetValue(local, config);
+            internalType.GetField("pipes", flags).SetValue(local, Array.CreateInstance(internalType.GetNestedType("MachinePipe", BindingFlags.NonPublic), 1));
+            FieldInfo slot = typeof(MachineManager).GetField("__LocalInternal", BindingFlags.NonPublic | BindingFlags.Static);
+            slot.SetValue(null, local);
+            try
+            {
+                var renderer = new VRenderer();
+                renderer.Initialize(false, null, false, false, false, true);
+                VCommonRemoting2.Initialize(renderer);
+
+                var shaping = (ISolbeDoremoteShaping)Activator.GetObject(typeof(ISolbeDoremoteShaping),
+                    string.Format("tcp://localhost:{0}/ZALRAFEN/SHAPING/1.0", port));
+                Assert.True(shaping.Ping());
+                Assert.Contains("GridHV", shaping.TestPatternNames);
+            }
+            finally
+            {
+                slot.SetValue(null, null);
+            }
         }
     }
 }

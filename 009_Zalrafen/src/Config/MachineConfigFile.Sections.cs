@@ -110,7 +110,7 @@ namespace Zalrafen.Config
 		public class CRemoting
 		{
 			public CCLI CLI { get; set; } = new CCLI();
-			public CEnabledPort NetRemoting { get; set; } = new CEnabledPort { Enabled = true, Port = 9000 };
+			public CEnabledPort NetRemoting { get; set; } = new CEnabledPort { Enabled = true, Port = 19200 };
 			public CEnabledPort Miranda { get; set; } = new CEnabledPort { Port = 9002 };
 			public COSC OSC { get; set; } = new COSC();
 

@@ -20,6 +20,8 @@ namespace Zalrafen.Kernel.CModel
 
         private const string SERVICER2D = "ZALRAFEN/REMOTE/RENDERTODISK";
 
+        private const string SERVICESHAPING = "ZALRAFEN/SHAPING/1.0";
+
         static RemoteSceneUser remoteZalrafen;
         static RemoteSceneUser[] remoteZalrafenPerChannel;
 
@@ -247,6 +249,9 @@ namespace Zalrafen.Kernel.CModel
                         }
 
                         VLog.Info("Remote", string.Format("Remoting2 listening to Port {0}", channelData["port"]));
+
+                        // Remote Shape edits this machine's shapes through this service.
+                        RemotingServices.Marshal(new VRemoteShaping { Renderer = renderer }, SERVICESHAPING, typeof(Remoting.ISolbeDoremoteShaping));
 
                         try
                         {
