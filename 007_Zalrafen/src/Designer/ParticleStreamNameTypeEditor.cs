@@ -58,17 +58,7 @@ namespace Zalrafen.Designer
 			if (names.Count == 0)
 				return value;
 
-			using (ListBox list = new ListBox())
-			{
-				list.BorderStyle = BorderStyle.None;
-				list.Items.AddRange(names.ToArray());
-				list.SelectedItem = value as string;
-				list.Height = list.ItemHeight * Math.Min(names.Count, 12) + 4;
-				object picked = null;
-				list.Click += (s, e) => { picked = list.SelectedItem; service.CloseDropDown(); };
-				service.DropDownControl(list);
-				return picked ?? value;
-			}
+			return VideoSourceTypeEditor.DropDownList(service, names.ToArray(), value);
 		}
 	}
 

@@ -29,12 +29,21 @@ namespace Zalrafen.Designer
 			if (service == null || sources == null || sources.Length == 0)
 				return value;
 
+			return DropDownList(service, sources, value);
+		}
+
+		/// <summary>
+		/// Drops down <paramref name="items"/> under the edited property; a click picks one, else
+		/// <paramref name="value"/> stays.
+		/// </summary>
+		internal static object DropDownList(IWindowsFormsEditorService service, object[] items, object value)
+		{
 			using (ListBox list = new ListBox())
 			{
 				list.BorderStyle = BorderStyle.None;
-				list.Items.AddRange(sources);
+				list.Items.AddRange(items);
 				list.SelectedItem = value as string;
-				list.Height = list.ItemHeight * Math.Min(sources.Length, 12) + 4;
+				list.Height = list.ItemHeight * Math.Min(items.Length, 12) + 4;
 				object picked = null;
 				list.Click += (s, e) => { picked = list.SelectedItem; service.CloseDropDown(); };
 				service.DropDownControl(list);
