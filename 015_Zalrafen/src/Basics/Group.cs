@@ -14,8 +14,8 @@ namespace Zalrafen.Basics
   /// <summary>
   /// Groups children under a single link list and has no parameters of its own.
   /// </summary>
-  [ClassIcon("Icons.Group.png", "Zalrafen.Nodes.Design")]
-  [VToolBoxItem("Group", "", "Icons.Group.png", "Zalrafen.Nodes.Design")]
+  [ClassIcon("Icons.Group.png", "Zalrafen.Designer")]
+  [VToolBoxItem("Group", "", "Icons.Group.png", "Zalrafen.Designer")]
   [System.ComponentModel.Category("World")]
 	[Sort(90)]
   public class Group : VSingleLinkable
