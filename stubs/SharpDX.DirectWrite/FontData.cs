@@ -102,7 +102,9 @@ namespace SharpDX.DirectWrite
         internal readonly FontMetrics Metrics;
 
         readonly Dictionary<string, int[]> tables = new Dictionary<string, int[]>();   // tag: offset, length
-        readonly SL.Font font;
+        readonly int index;
+        readonly SL.FontDescription description;
+        SL.Font font;
         readonly Dictionary<int, short> glyphOfCodePoint = new Dictionary<int, short>();
         readonly Dictionary<short, SL.GlyphMetrics> metricsOfGlyph = new Dictionary<short, SL.GlyphMetrics>();
         bool allMapped;
@@ -124,19 +126,10 @@ namespace SharpDX.DirectWrite
             string typographic = description.GetNameById(culture, KnownNameIds.TypographicFamilyName);
             FamilyName = string.IsNullOrEmpty(typographic) ? LegacyFamilyName : typographic;
 
-            // One collection per file, so that faces of the same family and style don't stand for one another.
-            var collection = new SL.FontCollection();
-            var stream = new MemoryStream(b);
-            var families = U32(b, 0) == 0x74746366 ? collection.AddCollection(stream, culture).ToList()
-                : new List<SL.FontFamily> { collection.Add(stream, culture) };
-            SL.FontFamily family = families.FirstOrDefault(f => f.Name == LegacyFamilyName);
-            if (family == default(SL.FontFamily)) family = families[Math.Min(index, families.Count - 1)];
-            var probe = family.CreateFont(1, description.Style);
-            short unitsPerEm = (short)probe.FontMetrics.UnitsPerEm;
-            // At 72 units per design unit and 1 dpi, kerning offsets come in design units.
-            font = family.CreateFont(unitsPerEm * 72f, description.Style);
-
+            this.index = index;
+            this.description = description;
             int[] os2 = Table("OS/2"), hhea = Table("hhea"), head = Table("head");
+            short unitsPerEm = head != null ? (short)U16(b, head[0] + 18) : (short)Font.FontMetrics.UnitsPerEm;
             int selection = os2 != null && os2[1] >= 64 ? U16(b, os2[0] + 62) : 0;
             int weight = os2 != null ? U16(b, os2[0] + 4) : 400, width = os2 != null ? U16(b, os2[0] + 6) : 5;
             Weight = (FontWeight)(weight >= 1 && weight <= 1000 ? weight : 400);
@@ -172,6 +165,29 @@ namespace SharpDX.DirectWrite
 
         FontFace fontFace;
 
+        /// <summary>The face read by SixLabors.Fonts, on first use (only the table directory is read before).</summary>
+        SL.Font Font
+        {
+            get
+            {
+                lock (glyphOfCodePoint)
+                {
+                    if (font != null) return font;
+                    // One collection per face, so that faces of the same family and style don't stand for one another.
+                    var culture = CultureInfo.InvariantCulture;
+                    var collection = new SL.FontCollection();
+                    var stream = new MemoryStream(File.Bytes);
+                    var families = U32(File.Bytes, 0) == 0x74746366 ? collection.AddCollection(stream, culture).ToList()
+                        : new List<SL.FontFamily> { collection.Add(stream, culture) };
+                    SL.FontFamily family = families.FirstOrDefault(f => f.Name == LegacyFamilyName);
+                    if (family == default(SL.FontFamily)) family = families[Math.Min(index, families.Count - 1)];
+                    int unitsPerEm = family.CreateFont(1, description.Style).FontMetrics.UnitsPerEm;
+                    // At 72 points per design unit and 1 dpi, kerning offsets come in design units.
+                    return font = family.CreateFont(unitsPerEm * 72f, description.Style);
+                }
+            }
+        }
+
         /// <summary>The face that the glyph runs of text layouts carry.</summary>
         internal FontFace FontFace
         {
@@ -202,7 +218,7 @@ namespace SharpDX.DirectWrite
                 g = 0;
                 IReadOnlyList<SL.GlyphMetrics> found;
                 if (codePoint >= 0 && codePoint <= 0x10FFFF && (codePoint < 0xD800 || codePoint > 0xDFFF)
-                    && font.FontMetrics.TryGetGlyphMetrics(new CodePoint(codePoint), SL.TextAttributes.None, SL.TextDecorations.None,
+                    && Font.FontMetrics.TryGetGlyphMetrics(new CodePoint(codePoint), SL.TextAttributes.None, SL.TextDecorations.None,
                         SL.LayoutMode.HorizontalTopBottom, SL.ColorFontSupport.None, out found) && found.Count > 0)
                 {
                     g = (short)found[0].GlyphId;
@@ -239,8 +255,9 @@ namespace SharpDX.DirectWrite
         {
             IReadOnlyList<SL.Glyph> previous, current;
             System.Numerics.Vector2 offset;
-            if (font.TryGetGlyphs(new CodePoint(previousCodePoint), out previous) && font.TryGetGlyphs(new CodePoint(codePoint), out current)
-                && previous.Count > 0 && current.Count > 0 && font.TryGetKerningOffset(previous[0], current[0], 1f, out offset))
+            SL.Font f = Font;
+            if (f.TryGetGlyphs(new CodePoint(previousCodePoint), out previous) && f.TryGetGlyphs(new CodePoint(codePoint), out current)
+                && previous.Count > 0 && current.Count > 0 && f.TryGetKerningOffset(previous[0], current[0], 1f, out offset))
                 return offset.X;
             return 0;
         }
