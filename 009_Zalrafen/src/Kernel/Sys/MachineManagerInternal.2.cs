@@ -729,8 +729,10 @@ namespace Zalrafen.Kernel.Sys
         {
             get
             {
-                // A null pipe means pipe 0. Out-of-range values throw.
+                // A null pipe means pipe 0; a negative pipe n means pipe -n-1 (as in
+                // AbsRootNode.ActivateRenderSetup), so -1 is pipe 0. Out-of-range values throw.
                 int n = pipe.GetValueOrDefault();
+                if (n < 0) n = -n - 1;
                 if (n < 0 || n >= pipes.Length)
                     throw new IndexOutOfRangeException("invalid pipe");
                 return pipes[n];

@@ -517,7 +517,7 @@ namespace Zalrafen.Kernel.Sys
 
 				// Port-Limit
 				if (HO.PipeLimit.ShouldStopWorking(pipeCount))
-					pipeCount = System.Math.Min(videoPipe.ActivePipes, HO.PipeLimit.GetLicValues().Licensed);
+					pipeCount = System.Math.Min(videoPipe.ActivePipes, licPortLimit);
 
 				// Design Mode uses a single pipe
 				if (mode == Rem.Design) pipeCount = 1;
