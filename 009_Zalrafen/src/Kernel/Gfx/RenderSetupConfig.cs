@@ -222,8 +222,8 @@ namespace Zalrafen.Kernel.Gfx
 		public int DesignResolutionY { get; set; }
 		public int ProductionResolutionX { get; set; }
 		public int ProductionResolutionY { get; set; }
-		public int LocationX { get { return 0; } }
-		public int LocationY { get { return 0; } }
+		public int LocationX { get; set; }
+		public int LocationY { get; set; }
 		public List<VRenderPassDefinition> DesignPassDefinitions { get; } = new List<VRenderPassDefinition>();
 		public List<VRenderPassDefinition> ProductionPassDefinitions { get; } = new List<VRenderPassDefinition>();
 

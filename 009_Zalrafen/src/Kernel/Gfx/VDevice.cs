@@ -42,7 +42,7 @@ namespace Zalrafen.Kernel.Gfx
 		public VRS VRS { get { return vrs; } }
 
 		/// <summary>The engine's state of the draw calls of the current node.</summary>
-		public Zalrafen.Kernel.Engine.GfxState GfxState { get; set; }
+		public Zalrafen.Kernel.Engine.GfxState GfxState { get; set; } = new Zalrafen.Kernel.Engine.GfxState();
 
 		/// <summary>What the nodes of the frame have set on the graphics state: clip plane and effect filters.</summary>
 		public GfxStateTracker GfxStateTracker { get; } = new GfxStateTracker();

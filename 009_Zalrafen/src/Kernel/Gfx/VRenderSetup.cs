@@ -1341,7 +1341,8 @@ namespace Zalrafen.Kernel.Gfx
 
 		internal void RenderEnd(VRenderer renderer, VRenderContext context)
 		{
-			if (initSucceeded)
+			// Without a setup, RenderBegin set up no target and no viewport to restore.
+			if (initSucceeded && renderTech != VRenderSetupTechnique.kRSTechnique_NoSetup)
 			{
 				initSucceeded = false;
 				device.VRS.RenderTarget.Restore();
@@ -1359,6 +1360,14 @@ namespace Zalrafen.Kernel.Gfx
 
 				ss.LocalInternal.UpdateIsWorking(LicDetail.Warp);
 				ss.LocalInternal.UpdateIsWorking(LicDetail.Edge);
+
+				// Without a setup, no production blit happens (and the stats have no design image
+				// to go into), but branding results are still collected.
+				if (renderTech == VRenderSetupTechnique.kRSTechnique_NoSetup)
+				{
+					brandingFailed = brandingControl.End();
+					return;
+				}
 
 				int fc = ss.LocalInternal.Options.RenderFrameCount;
 				// Unless stats are set to scale to the preview, they are drawn into the design
@@ -1400,14 +1409,6 @@ namespace Zalrafen.Kernel.Gfx
 					EngineApi.EndTarget();
 				}
 
-
-				// Without a setup, no production blit happens, but branding results are still
-				// collected.
-				if (renderTech == VRenderSetupTechnique.kRSTechnique_NoSetup)
-				{
-					brandingFailed = brandingControl.End();
-					return;
-				}
 
 				BlitTexture(brandingControl);
 

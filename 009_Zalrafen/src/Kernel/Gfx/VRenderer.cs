@@ -190,11 +190,14 @@ namespace Zalrafen.Kernel.Gfx
 		/// </summary>
 		public void Initialize(bool designMode, DevCfg deviceConfig, LayoutSceneMetaData[] layouts, bool fullScreen, bool exclusive, VRenderFlags renderFlags, bool isNewProject, bool dueLayoutSwitch)
 		{
+			// The machine renders with this renderer and its device from now on (its layouts, clips and pipes ask them).
+			MachineManager.LocalInternal.Renderer = this;
 			RenderFlags = renderFlags;
 			Control target = fullScreen && FullscreenRenderControl != null ? FullscreenRenderControl : WindowedRenderControl;
 			if (target != null) CurrentRenderControl = target;
 			if (!Initialize(designMode, deviceConfig, fullScreen, Initialized, exclusive, !isNewProject && !dueLayoutSwitch))
 				throw new InvalidOperationException("The render device could not be made.");
+			MachineManager.LocalInternal.Device = device;
 			if (RenderLayoutManager == null) RenderLayoutManager = new RenderLayoutManager(this);
 			RenderLayoutManager.Initialize(layouts, designMode);
 
@@ -322,7 +325,8 @@ namespace Zalrafen.Kernel.Gfx
 				DesignMode = designMode;
 				if (deviceConfig != null) DeviceConfig = deviceConfig;
 				FullScreen = fullScreen;
-				if (device == null)
+				bool made = device == null;
+				if (made)
 					device = new VDevice(this, null);
 				else if (resetDevice)
 				{
@@ -334,6 +338,8 @@ namespace Zalrafen.Kernel.Gfx
 				device.CreateParams.Fullscreen = fullScreen;
 				device.CreateParams.ExclusiveFullscreen = fullScreen && exclusive;
 				if (CurrentRenderControl != null) device.RenderWindowSize = CurrentRenderControl.ClientSize;
+				// A new device starts with its render states at their defaults (the window's surfaces).
+				if (made) device.VRS.Reset(true);
 				if (!keepLayoutScene) SetCurrentRenderItems(null);
 				Initialized = true;
 				LastInitializedDevCfg = DeviceConfig;
