@@ -140,42 +140,18 @@ namespace Zalrafen.Tests
 
         /// <summary>
         /// The kernel's .NET remoting start publishes the shaping service where Remote Shape looks
-        /// for it, on the machine config's port. The machine manager's own start needs the native
-        /// engine, so the test puts a bare local machine (its config and one pipe) in its place.
+        /// for it, on the machine config's port (the test machine's start sets a free one).
         /// </summary>
         [Fact]
         public void KernelRemotingStartPublishesShapingForRemoteShape()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            TestMachine.Start();
+            int port = MachineManager.Local.MachineConfig.Remoting.NetRemoting.Port;
 
-            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-            Type internalType = typeof(MachineManager).Assembly.GetType("Zalrafen.Kernel.Sys.MachineManagerInternal");
-            object local = FormatterServices.GetUninitializedObject(internalType);
-            GC.SuppressFinalize(local);
-            var config = Zalrafen.Config.MachineConfigFile.CreateDefault();
-            config.Remoting.NetRemoting.Port = port;
-            internalType.GetField("mcf", flags).SetValue(local, config);
-            internalType.GetField("pipes", flags).SetValue(local, Array.CreateInstance(internalType.GetNestedType("MachinePipe", BindingFlags.NonPublic), 1));
-            FieldInfo slot = typeof(MachineManager).GetField("__LocalInternal", BindingFlags.NonPublic | BindingFlags.Static);
-            slot.SetValue(null, local);
-            try
-            {
-                var renderer = new VRenderer();
-                renderer.Initialize(false, null, false, false, false, true);
-                VCommonRemoting2.Initialize(renderer);
-
-                var shaping = (ISolbeDoremoteShaping)Activator.GetObject(typeof(ISolbeDoremoteShaping),
-                    string.Format("tcp://localhost:{0}/ZALRAFEN/SHAPING/1.0", port));
-                Assert.True(shaping.Ping());
-                Assert.Contains("GridHV", shaping.TestPatternNames);
-            }
-            finally
-            {
-                slot.SetValue(null, null);
-            }
+            var shaping = (ISolbeDoremoteShaping)Activator.GetObject(typeof(ISolbeDoremoteShaping),
+                string.Format("tcp://localhost:{0}/ZALRAFEN/SHAPING/1.0", port));
+            Assert.True(shaping.Ping());
+            Assert.Contains("GridHV", shaping.TestPatternNames);
         }
     }
 }

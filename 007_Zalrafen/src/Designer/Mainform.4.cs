@@ -134,6 +134,9 @@ namespace Zalrafen.Designer
                 ((System.Windows.Forms.Form)fullscreenRenderControl).Icon = this.Icon;
                 ((System.Windows.Forms.Form)virtualFSRenderControl).Icon = this.Icon;
 
+                // The machine (mode Designer) runs the scenes and the renderer; started once.
+                Zalrafen.Kernel.Sys.MachineManager.Initialize(Zalrafen.Remoting4.MachineMode.Designer);
+
                 // A new renderer is created for each project load and is bound to the docked pane,
                 // the fullscreen form and the virtual fullscreen control.
                 Global.Renderer = new VRenderer(Global.ProjectManager.CurrentProjectFile, this, renderControl.RenderPane, fullscreenRenderControl, virtualFSRenderControl.GetRenderControl(), false);
