@@ -1,11 +1,12 @@
 // Stand-in for SlimDX's Vector3 (SlimDX math, computed for real; Direct3D row-vector conventions).
 using System;
+using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.InteropServices;
 
 namespace SlimDX
 {
-    [Serializable, StructLayout(LayoutKind.Sequential, Pack = 4)]
+    [Serializable, StructLayout(LayoutKind.Sequential, Pack = 4), TypeConverter(typeof(Vector3Converter))]
     public struct Vector3 : IEquatable<Vector3>
     {
         public float X, Y, Z;
@@ -123,5 +124,30 @@ namespace SlimDX
         public override bool Equals(object obj) => obj is Vector3 v && this == v;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
         public override string ToString() => string.Format(CultureInfo.CurrentCulture, "X:{0} Y:{1} Z:{2}", X, Y, Z);
+    }
+
+    /// <summary>
+    /// Converts a Vector3 to and from its components joined by the culture's list separator ("1, 2, 3"), as the
+    /// kernel's settings write it through TypeDescriptor.
+    /// </summary>
+    public class Vector3Converter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType) => sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            if (!(value is string s)) return base.ConvertFrom(context, culture, value);
+            culture = culture ?? CultureInfo.CurrentCulture;
+            string[] p = s.Split(new[] { culture.TextInfo.ListSeparator }, StringSplitOptions.None);
+            if (p.Length != 3) throw new FormatException("A Vector3 needs three components: " + s);
+            return new Vector3(float.Parse(p[0], culture), float.Parse(p[1], culture), float.Parse(p[2], culture));
+        }
+
+        public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
+        {
+            if (destinationType != typeof(string) || !(value is Vector3 v)) return base.ConvertTo(context, culture, value, destinationType);
+            culture = culture ?? CultureInfo.CurrentCulture;
+            return string.Join(culture.TextInfo.ListSeparator + " ", v.X.ToString(culture), v.Y.ToString(culture), v.Z.ToString(culture));
+        }
     }
 }
