@@ -8,7 +8,7 @@ using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.Animation;
 using Zalrafen.Basics;
 using Zalrafen.Kernel.CModel;
-using ICSharpCode.SharpZipLib.Zip;
+using Zalrafen.Kernel.IO.ZipCompression;
 using IxsaZa;
 using Zalrafen.License;
 
@@ -18,8 +18,8 @@ namespace DorlaRo
     {
         SingleScenePresentationManifest manifest;
 
-        ZipFile sceneZip;
-        ZipFile splashZip;
+        ZFileRead sceneZip;
+        ZFileRead splashZip;
         SingleScenePresentationManifest splashManifest;
         ProjectFile splashProjectFile;
         VScene splashScene;
@@ -38,7 +38,7 @@ namespace DorlaRo
         List<UInt32> loadCommands = new List<UInt32>();
 
         public SingleScenePresentationRunner(String vprFilename,
-            SingleScenePresentationManifest manifest, ZipFile zip, Options options) : base(manifest.ProjectFile, manifest.Options, options)
+            SingleScenePresentationManifest manifest, ZFileRead zip, Options options) : base(manifest.ProjectFile, manifest.Options, options)
         {
             try
             {

@@ -199,7 +199,7 @@ namespace DorlaRo
 				Stream fs;
 				fs = File.OpenRead(options.VprFile);
 
-				ICSharpCode.SharpZipLib.Zip.ZipFile zip;
+				ZipCompression.ZFileRead zip;
 				BaseManifest man = Zalrafen.Kernel.IO.Persistence.GetManifest(fs, out zip);
 
 				if (man is SingleScenePresentationManifest)
@@ -454,11 +454,11 @@ namespace DorlaRo
 	class DirectorRunner : Runner
 	{
 		private Zalrafen.Kernel.IO.DirectorManifest manifest;
-		private ICSharpCode.SharpZipLib.Zip.ZipFile zip;
+		private Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip;
 
 		public override Zalrafen.Kernel.IO.UriManager UriManager { get { return projectFile.UriManager; } }
 
-		public DirectorRunner(string vprFilename, Zalrafen.Kernel.IO.DirectorManifest manifest, ICSharpCode.SharpZipLib.Zip.ZipFile zip, Options options)
+		public DirectorRunner(string vprFilename, Zalrafen.Kernel.IO.DirectorManifest manifest, Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip, Options options)
 			: base(manifest.ProjectFile, manifest.Options, options)
 		{
 			if (vprFilename != null) vprFilename = Path.GetFullPath(vprFilename);

@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System.Runtime.Serialization;
 using Atalasoft.Imaging;
 using Zalrafen.Kernel.Sys;
+using Zalrafen.Kernel.IO.ZipCompression;
+using Zalrafen.Kernel.IO.ZipCompression.Compression.DataStream;
 using ICSharpCode.SharpZipLib.Zip;
 using Zalrafen.License;
 
@@ -162,12 +164,12 @@ namespace Zalrafen.Kernel.IO
 
                 using (strm)
                 {
-                    ZipOutputStream zos = new ZipOutputStream(strm);
+                    ZStreamOut zos = new ZStreamOut(strm);
                     using (zos)
                     {
                         VBinaryFormatter formatter = new VBinaryFormatter();
 
-                        zos.PutNextEntry(new ZipEntry(BaseManifest.MANIFEST_NAME));
+                        zos.PutNextEntry(new ZEntry(BaseManifest.MANIFEST_NAME));
                         formatter.Context = new System.Runtime.Serialization.StreamingContext(System.Runtime.Serialization.StreamingContextStates.Persistence, new PublishContext(lic, PublishOptions.None));
                         formatter.Serialize(zos, new DirectorManifest(layoutIdentity, projectFile, options));
                         zos.CloseEntry();
@@ -175,14 +177,14 @@ namespace Zalrafen.Kernel.IO
                         // -------- Write Profile -------- //
                         if (profile != null)
                         {
-                            zos.PutNextEntry(new ZipEntry("Profile"));
+                            zos.PutNextEntry(new ZEntry("Profile"));
                             formatter.Serialize(zos, profile);
                             zos.CloseEntry();
                         }
 
                         if (projectFile.Config.General.Icon is System.Drawing.Bitmap)
                         {
-                            zos.PutNextEntry(new ZipEntry("Snapshot"));
+                            zos.PutNextEntry(new ZEntry("Snapshot"));
                             System.IO.MemoryStream strmSnap = new MemoryStream();
                             projectFile.Config.General.Icon.Save(strmSnap, System.Drawing.Imaging.ImageFormat.Png);
                             strmSnap.Flush();

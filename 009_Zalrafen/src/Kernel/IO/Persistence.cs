@@ -228,6 +228,17 @@ namespace Zalrafen.Kernel.IO
 		}
 
 		/// <summary>
+		/// Get the manifest from a archive or scene file, with the archive as the kernel's ZipCompression reads it.
+		/// </summary>
+		public static BaseManifest GetManifest(Stream strm, out ZipCompression.ZFileRead zip)
+		{
+			ZipFile zipFile;
+			BaseManifest manifest = GetManifest(strm, out zipFile);
+			zip = zipFile;
+			return manifest;
+		}
+
+		/// <summary>
 		/// Reads a ZalrafenArchive (VSA) or ZalrafenScene (VZS) archive and evaluates the manifest to call the Read() method of the referenced object.
 		/// </summary>
 		/// <param name="uri">The URI to read the archive.</param>

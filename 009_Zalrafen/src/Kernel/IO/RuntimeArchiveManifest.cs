@@ -5,6 +5,7 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Kernel.IO.ZipCompression;
 using Zalrafen.Kernel.IO.ZipCompression.Compression.DataStream;
+using ICSharpCode.SharpZipLib.Zip;
 using Zalrafen.License;
 
 namespace Zalrafen.Kernel.IO
@@ -43,12 +44,12 @@ namespace Zalrafen.Kernel.IO
         {
             if (identity == null && uri != null)
             {
-                SceneUserBase.GetIdentity(uri);
+                SceneTools.GetIdentity(uri);
             }
             base.OnDeserialization(sender);
         }
 
-        public override object Read(UriManager uriManager, ZFileRead zip, bool importResources, UriCollectionEventHandler handler, ProgressItem progress)
+        public override object Read(UriManager uriManager, ZipFile zip, bool importResources, UriCollectionEventHandler handler, ProgressItem progress, EventHandler overwriteUserQuery)
         {
             VBinaryFormatter formatter = new VBinaryFormatter();
 
@@ -112,7 +113,7 @@ namespace Zalrafen.Kernel.IO
             return uri;
         }
 
-        public override UriCollection ReadUriCollection(ZFileRead zip)
+        public override UriCollection ReadUriCollection(ZipFile zip)
         {
             return ReadUriCollection(zip, "UriList");
         }
@@ -130,7 +131,7 @@ namespace Zalrafen.Kernel.IO
                 int cnt = uris.Count;
                 for (int i = 0; i < cnt; i++)
                 {
-                    if (Persistence.GetSceneFormat(uriManager, uris[i].ZalrafenUri) == Persistence.SceneFormat.DesignerScene)
+                    if (!Persistence.IsZalrafen2008(uriManager, uris[i].ZalrafenUri)) // a designer scene, no 2008 runtime scene
                     {
                         UriCollection prep = Persistence.ReadUriCollection(uris[i].ZalrafenUri, uriManager);
                         uriCollection.Add(prep);
@@ -188,7 +189,7 @@ namespace Zalrafen.Kernel.IO
 
 
                     // Files
-                    if (BaseManifest.WriteResources(zos, uriCollection, uriManager, progress, lic, publishOptions) < 0) { if (progress != null) progress.Finish(); return false; }
+                    if (BaseManifest.WriteResources(zos, uriCollection, uriManager, progress, publishContext) < 0) { if (progress != null) progress.Finish(); return false; }
 
 
                     zos.Finish();
@@ -206,7 +207,7 @@ namespace Zalrafen.Kernel.IO
             }
         }
 
-        public override AtalaImage ReadImage(ZFileRead zip)
+        public override AtalaImage ReadImage(ZipFile zip)
         {
             ZEntry entry = zip.GetEntry("Scene");
             Stream s = zip.GetInputStream(entry);

@@ -38,7 +38,7 @@ namespace Zalrafen.Kernel.IO
 			return -1;
 		}
 
-		protected override string GetLocalFSPathCore(Uri uri, out long offset, out long length)
+		protected override string GetLocalFSPathCore(Uri uri, out long offset, out long length, KeepFilename keepFilename, bool isDirectory)
 		{
 			throw new NotImplementedException("GetLocalFSPathCore");
 		}
