@@ -72,7 +72,7 @@ namespace Zalrafen.Kernel.IO
 			Stream strm = zip.GetInputStream(zes);
 
 			if (progress != null)
-				strm = new ProgressStream(strm, progress, strm.Length);
+				strm = new ProgressStream(strm, progress, zes.Size);
 
 			IDictionary dict;
 
