@@ -164,8 +164,8 @@ namespace Syncfusion.Windows.Forms.Tools
 		public bool ThemesEnabled { get; set; }
 	}
 
-	/// <summary>A panel painted with a BrushInfo fill.</summary>
-	public class GradientPanel : Panel
+	/// <summary>A panel painted with a BrushInfo fill; its initialization defers nothing.</summary>
+	public class GradientPanel : Panel, ISupportInitialize
 	{
 		BrushInfo backgroundColor;
 
@@ -186,6 +186,9 @@ namespace Syncfusion.Windows.Forms.Tools
 		public Border3DSide BorderSides { get; set; }
 		public Border3DStyle Border3DStyle { get; set; }
 		public bool ThemesEnabled { get; set; }
+
+		public void BeginInit() { }
+		public void EndInit() { }
 
 		protected override void OnPaintBackground(PaintEventArgs e)
 		{

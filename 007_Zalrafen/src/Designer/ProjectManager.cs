@@ -127,6 +127,7 @@ namespace Zalrafen.Designer
             string folder = this.lastProjectFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
             ProjectConfig cfg = CreateProjectWizard.ShowDialog(owner, new string[0], pf.Config, ref folder);
             if (cfg == null || !CloseCurrentProject()) return false;
+            pf.Config.CopyFrom(cfg);
             this.lastProjectFolder = folder;
             string dir = Path.Combine(folder, cfg.General.Name);
             Directory.CreateDirectory(dir);
