@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 using Zalrafen.Basics;
@@ -24,21 +27,33 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void NewProjectIsWrittenToItsVzpAndOpensAgainWithItsSettings()
 		{
-			var pf = new ProjectFile("Demo");
-			pf.Config.General.Author = "Ann";
-			pf.Config.General.Copyright = "2024 Ann";
-			string path = Path.Combine(dir, "Demo.vzp");
-			using (FileStream fs = File.Create(path))
-				pf.ToStream(fs);
-
+			// The user fills the create project wizard and goes through its pages to Finish.
+			var timer = new Timer { Interval = 50 };
+			timer.Tick += (sender, e) =>
+			{
+				Form wizard = Application.OpenForms.OfType<CreateProjectWizard>().FirstOrDefault();
+				if (wizard == null) return;
+				timer.Stop();
+				Func<string, Control> field = name => (Control)typeof(CreateProjectWizard).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
+				field("tbProjectName").Text = "Demo";
+				field("tbAuthor").Text = "Ann";
+				field("tbFolder").Text = dir;
+				for (int i = 0; i < 10 && wizard.Visible; i++)
+					((Button)field("bNext")).PerformClick();
+			};
+			timer.Start();
 			var manager = new ProjectManager(null, null);
-			Assert.True(manager.OpenProject(path));
-			ProjectFile back = manager.CurrentProjectFile;
-			Assert.Equal("Demo", back.Config.General.Name);
-			Assert.Equal("Ann", back.Config.General.Author);
-			Assert.NotNull(back.Config.ProjectData.ProjectDataModel);
+			Assert.True(manager.CreateProject(null));
+
+			ProjectFile created = manager.CurrentProjectFile;
+			Assert.True(File.Exists(Path.Combine(dir, "Demo", "Demo.vzp")));
+			Assert.Equal("Demo", created.Config.General.Name);
+			Assert.Equal("Ann", created.Config.General.Author);
+			Assert.NotNull(created.Config.ProjectData.ProjectDataModel);
+			var again = new ProjectManager(null, null);
+			Assert.True(again.OpenProject(Path.Combine(dir, "Demo", "Demo.vzp")));
 			Func<ProjectFile, string> settings = p => Regex.Replace(p.ToXML(), "GenerationID=\"[^\"]*\"", "");
-			Assert.Equal(settings(pf), settings(back));
+			Assert.Equal(settings(created), settings(again.CurrentProjectFile));
 		}
 
 		/// <summary>Two axes (the licence counts no axis as a node), the second's X bound to the first's.</summary>
