@@ -56,10 +56,13 @@ namespace Zalrafen.Tests
 			Assert.Equal(settings(created), settings(again.CurrentProjectFile));
 		}
 
-		/// <summary>Two axes (the licence counts no axis as a node), the second's X bound to the first's.</summary>
-		private string SaveScene()
+		/// <summary>
+		/// Two axes (the licence counts no axis as a node), the second's X bound to the first's, saved as the Designer
+		/// saves a scene: taken in by its scene user, then SaveDesignerScene.
+		/// </summary>
+		private Uri SaveScene(ProjectFile pf)
 		{
-			var pf = new ProjectFile("Demo");
+			TestMachine.Start();
 			pf.Initialize(dir);
 			var scene = new VScene();
 			var a = new Axis(scene, "a");
@@ -67,17 +70,23 @@ namespace Zalrafen.Tests
 			a.PositionX = 2.5f;
 			a.RotationZ = 30f;
 			VBinding.BindProperty(a, "PositionX", b, "PositionX");
-			string path = Path.Combine(dir, "scene.vzs");
-			using (FileStream fs = File.Create(path))
-				Persistence.WriteScene(fs, pf.UriManager, scene, scene.GetUriCollection(pf.UriManager, null), null, null);
-			return path;
+			var uri = new Uri(Path.Combine(dir, "scene.vzs"));
+			var user = new DesignerSceneUser();
+			user.IngestScene(scene, uri);
+			user.SaveDesignerScene(scene.SceneHandle, uri, pf.UriManager, null, null);
+			user.ReleaseScene(scene.SceneHandle);
+			return uri;
 		}
 
 		[Fact]
 		public void SavedSceneLoadsBackTheSameInTheDesignersAndThePresentersFolder()
 		{
-			string path = SaveScene();
-			Assert.Equal("2.5 30 2.5 7", SceneReader.Read(path));
+			var pf = new ProjectFile("Demo");
+			Uri uri = SaveScene(pf);
+			var user = new DesignerSceneUser();
+			ISceneHandle loaded = user.LoadScene(uri, pf.UriManager, null);
+			Assert.Equal("2.5 30 2.5 7", SceneReader.Values(loaded.Scene));
+			user.ReleaseScene(loaded);
 
 			// The runner may shadow-copy the tests: their folder is the one the code base names.
 			string tests = Path.GetDirectoryName(new Uri(typeof(SceneReader).Assembly.CodeBase).LocalPath);
@@ -86,7 +95,7 @@ namespace Zalrafen.Tests
 			try
 			{
 				var reader = (SceneReader)domain.CreateInstanceFromAndUnwrap(Path.Combine(tests, "Zalrafen.Tests.dll"), typeof(SceneReader).FullName);
-				Assert.Equal("2.5 30 2.5 7", reader.ReadThere(path));
+				Assert.Equal("2.5 30 2.5 7", reader.Read(uri.LocalPath));
 			}
 			finally
 			{
@@ -94,16 +103,18 @@ namespace Zalrafen.Tests
 			}
 		}
 
-		/// <summary>Reads a scene as the scene manager does, in the folder of the domain it runs in.</summary>
+		/// <summary>Reads a scene file as the scene manager does, in the folder of the domain it runs in.</summary>
 		public class SceneReader : MarshalByRefObject
 		{
-			public string ReadThere(string path) { return Read(path); }
-
-			public static string Read(string path)
+			public string Read(string path)
 			{
-				VScene scene;
 				using (FileStream fs = File.OpenRead(path))
-					scene = (VScene)Persistence.ReadArchive(fs, null, false, null, new ProgressItem("Reading", ProgressType.Percentage, 1));
+					return Values((VScene)Persistence.ReadArchive(fs, null, false, null, new ProgressItem("Reading", ProgressType.Percentage, 1)));
+			}
+
+			/// <summary>The axes' values, then b's X once a's X is 7.</summary>
+			public static string Values(VScene scene)
+			{
 				var a = (Axis)scene.Components["a"];
 				var b = (Axis)scene.Components["b"];
 				string values = a.PositionX + " " + a.RotationZ + " " + b.PositionX;
@@ -116,9 +127,11 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void TruncatedSceneIsRefused()
 		{
-			byte[] bytes = File.ReadAllBytes(SaveScene());
-			var truncated = new MemoryStream(bytes, 0, bytes.Length - 20);
-			var ex = Assert.Throws<ZipException>(() => Persistence.ReadArchive(truncated, null, false, null, new ProgressItem("Reading", ProgressType.Percentage, 1)));
+			var pf = new ProjectFile("Demo");
+			string path = SaveScene(pf).LocalPath;
+			byte[] bytes = File.ReadAllBytes(path);
+			File.WriteAllBytes(path, bytes.Take(bytes.Length / 2).ToArray());
+			var ex = Assert.Throws<ZipException>(() => new DesignerSceneUser().LoadScene(new Uri(path), pf.UriManager, null));
 			Assert.Contains("central directory", ex.Message);
 		}
 
