@@ -542,6 +542,21 @@ namespace Zalrafen.Kernel.Sys
 				outputStream.UpdateVideoBuffer();
 
 				RenderSetup.UpdateDevice(mm.Device, mm.shapingDevice);
+
+				// The pipe renders through a render setup (its viewports lay out the layers): the machine's own,
+				// else an auto setup of one screen of the output's size, as a playout setup is made.
+				if (RenderSetupFile == null && mm.Device != null)
+				{
+					var rsf = mm.customRSF;
+					if (rsf == null)
+					{
+						var cluster = new VRenderClusterSetup();
+						cluster.Add(VRenderMachineSetup.CreateSingleMachineSetup(outputStream.Width, outputStream.Height));
+						cluster.Validate();
+						rsf = new RenderSetupFile { Setup = cluster, IsAutoSetup = true };
+					}
+					InitializeRenderSetup(new DevCreateParams.RenderSetupParams { RenderSetupFile = rsf, RenderSetupXml = mm.customRSXML });
+				}
 			}
 
 			public void GetMultisampleTypeAndQuality(int adapter, PixelFormat format, Zalrafen.Basics.VRenderTargetMultisampling msLevel, out int msSamples, out int msQuality)
