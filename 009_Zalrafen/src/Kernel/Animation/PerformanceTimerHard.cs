@@ -10,11 +10,11 @@ namespace Zalrafen.Kernel.Animation
 	[System.ComponentModel.Localizable(false)]
 	public class PerformanceTimerHard
 	{
-		[DllImport("kernel32")]
-		private static extern bool QueryPerformanceFrequency(out ulong PerformanceFrequency);
+		// This machine's performance counter: Stopwatch reads kernel32's QueryPerformanceCounter on Windows and the
+		// monotonic clock elsewhere (Mono has no kernel32).
+		private static bool QueryPerformanceFrequency(out ulong PerformanceFrequency) { PerformanceFrequency = (ulong)System.Diagnostics.Stopwatch.Frequency; return true; }
 
-		[DllImport("kernel32")]
-		private static extern bool QueryPerformanceCounter(out ulong PerformanceCount);
+		private static bool QueryPerformanceCounter(out ulong PerformanceCount) { PerformanceCount = (ulong)System.Diagnostics.Stopwatch.GetTimestamp(); return true; }
 
 
 		private static ulong frequency;

@@ -5,10 +5,9 @@ namespace Zalrafen.Kernel.Animation
 {
 	public class PerformanceTimerSoft
 	{
-		[DllImport("kernel32")]
-		private static extern bool QueryPerformanceFrequency(out ulong PerformanceFrequency);
-		[DllImport("kernel32")]
-		private static extern bool QueryPerformanceCounter(out ulong PerformanceCount);
+		// This machine's performance counter, as PerformanceTimerHard reads it.
+		private static bool QueryPerformanceFrequency(out ulong PerformanceFrequency) { PerformanceFrequency = (ulong)System.Diagnostics.Stopwatch.Frequency; return true; }
+		private static bool QueryPerformanceCounter(out ulong PerformanceCount) { PerformanceCount = (ulong)System.Diagnostics.Stopwatch.GetTimestamp(); return true; }
 		static ulong frequency;
 		/// <summary>
 		/// If the counter is unavailable, the type fails to initialise and every later use throws.

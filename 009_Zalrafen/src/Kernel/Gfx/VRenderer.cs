@@ -359,6 +359,9 @@ namespace Zalrafen.Kernel.Gfx
 		/// </summary>
 		public void Render(IRenderItem item, VRenderContext context)
 		{
+			// The meter measures each frame anew; its "R" timer runs from the frame's start to where the statistics are drawn.
+			PerfMeter.Reset();
+			PerfMeter.StartTimer(PERFORM, "R");
 			if (item != CurrentRenderItem)
 			{
 				CurrentRenderItem?.Deactivated(this);
