@@ -425,7 +425,7 @@ namespace Zalrafen.Kernel.IO
 			ProgressItem progress,
 			PublishContext publishContext)
 		{
-
+			bool opened = false;
 			try
 			{
 				if (vprUri == null)
@@ -505,6 +505,7 @@ namespace Zalrafen.Kernel.IO
 				using (Stream strm = projectFile.UriManager.GetWriteStream(vprUri))
 				using (ZipOutputStream zipStrm = new ZipOutputStream(strm) { IsStreamOwner = false })
 				{
+					opened = true;
 					if (progress != null)
 						progress.Max = 5 + uriCollection.CountSelected();
 
@@ -538,6 +539,13 @@ namespace Zalrafen.Kernel.IO
 
 					if (progress != null)
 						progress.Increase(SR.Persistence_Progress_Writing_Profile);
+					// The hardware profile the Presenter's runners read back (IxsaZa's VProfile).
+					if (ActiveProfile.Profile != null)
+					{
+						zipStrm.PutNextEntry(new ZipEntry("Profile"));
+						formatter.Serialize(zipStrm, ActiveProfile.Profile);
+						zipStrm.CloseEntry();
+					}
 
 					if (progress != null)
 						progress.Increase(SR.Persistence_Progress_Writing_Icon);
@@ -566,6 +574,8 @@ namespace Zalrafen.Kernel.IO
 			}
 			catch (Exception e)
 			{
+				// A presentation that failed once its file was opened is removed, not left truncated.
+				if (opened) try { projectFile.UriManager.DeleteFile(vprUri); } catch { }
 				throw new Exception(SR.E21124 + vprUri, e);
 			}
 		}
