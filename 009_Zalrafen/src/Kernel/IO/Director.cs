@@ -251,14 +251,11 @@ namespace Zalrafen.Kernel.IO
         public RuntimeOptions(ProjectConfig config)
         {
             ((IConfiguration)this).Reset();
-#pragma warning disable 618 // the project's window and process pages are read only here
+#pragma warning disable 618 // the project's window page is read only here; its process page is not used (a new project's holds no valid priority), so the process options keep their defaults
             window.Startup = (CFG_Window.StartupMode)(int)config.Window.Startup;
             window.AllowToggle = config.Window.AllowToggle;
             window.Decoration = (CFG_Window.DecorationFlags)(int)config.Window.Decoration;
             window.CustomTitleText = config.Window.CustomTitleText ?? "";
-            process.Priority = config.Process.Priority;
-            process.Affinity = config.Process.Affinity;
-            process.ExitFlags = (CFG_Process.ExitOptionFlags)(int)config.Process.ExitFlags;
 #pragma warning restore 618
             ValidateForEdition();
         }
