@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace Zalrafen.Kernel.Tools
@@ -29,8 +30,9 @@ namespace Zalrafen.Kernel.Tools
 
             foreach (string root in CacheRoots(frameworkVersion))
             {
-                string dir = Path.Combine(root, name.Name);
-                if (!Directory.Exists(dir)) continue;
+                // Names are matched ignoring case, as Windows does (Mono's cache holds "System.Xml", scripts name "System.XML").
+                string dir = Directory.Exists(root) ? Directory.GetDirectories(root).FirstOrDefault(d => string.Equals(Path.GetFileName(d), name.Name, StringComparison.OrdinalIgnoreCase)) : null;
+                if (dir == null) continue;
 
                 // Entry folders are "[v4.0_]version_[culture]_token" with the dll inside.
                 foreach (string entry in Directory.GetDirectories(dir))
@@ -43,8 +45,8 @@ namespace Zalrafen.Kernel.Tools
                     if (name.Version != null && version != name.Version) continue;
                     if (token.Length > 0 && !string.Equals(parts[parts.Length - 1], token, StringComparison.OrdinalIgnoreCase)) continue;
 
-                    string file = Path.Combine(entry, name.Name + ".dll");
-                    if (!File.Exists(file)) continue;
+                    string file = Directory.GetFiles(entry, "*.dll").FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), name.Name, StringComparison.OrdinalIgnoreCase));
+                    if (file == null) continue;
                     if (bestVersion == null || version > bestVersion)
                     {
                         best = file;

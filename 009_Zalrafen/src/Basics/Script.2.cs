@@ -50,7 +50,7 @@ namespace Zalrafen.Basics
 		#region Source (optional legacy functionality to allow serialization of shows)
 
         /// <summary>
-        /// Kept ordered: framework assemblies must come before the kernel IO assembly.
+        /// Kept ordered: framework assemblies must come before the Zalrafen assemblies.
         /// </summary>
         private List<ScriptReference> references = null;
 
@@ -169,7 +169,7 @@ namespace Zalrafen.Basics
         private void CreateDefaultReferences()
         {
             references = new List<ScriptReference>();
-            // PLEASE NOTE: Make sure to put the base framework before "Zalrafen.Kernel.IO" !!! This is due
+            // PLEASE NOTE: Make sure to put the base framework before the Zalrafen assemblies !!! This is due
             // to the plugin system resolvers of the ScriptResource !!!
             references.Add(new ScriptReference(ScriptReferenceType.GlobalAssembly, "System", "System.dll", true));
             references.Add(new ScriptReference(ScriptReferenceType.GlobalAssembly, "System.Core", "System.Core.dll"));
@@ -178,12 +178,9 @@ namespace Zalrafen.Basics
             references.Add(new ScriptReference(ScriptReferenceType.GlobalAssembly, "Microsoft.CSharp", "Microsoft.CSharp.dll"));
 
             references.Add(new ScriptReference(ScriptReferenceType.ZalrafenAssembly, "Zalrafen.Kernel", "Zalrafen.Kernel.dll", true));
-            references.Add(new ScriptReference(ScriptReferenceType.ZalrafenAssembly, "Zalrafen.Kernel.IO", "Zalrafen.Kernel.IO.dll"));
-            references.Add(new ScriptReference(ScriptReferenceType.ZalrafenAssembly, "Zalrafen.Kernel.Remoting", "Zalrafen.Kernel.Remoting.dll"));
-            references.Add(new ScriptReference(ScriptReferenceType.ZalrafenAssembly, "Zalrafen.Kernel.Remoting.Tools", "Zalrafen.Kernel.Remoting.Tools.dll"));
+            references.Add(new ScriptReference(ScriptReferenceType.ZalrafenAssembly, "Zalrafen.Remoting", "Zalrafen.Remoting.dll"));
             references.Add(new ScriptReference(ScriptReferenceType.ZalrafenAssembly, "Zalrafen.OSC", "Zalrafen.OSC.dll"));
             references.Add(new ScriptReference(ScriptReferenceType.ZalrafenAssembly, "SlimDX", "SlimDX.dll"));
-            references.Add(new ScriptReference(ScriptReferenceType.ZalrafenAssembly, "Zalrafen.Kernel.Remoting4", "Zalrafen.Kernel.Remoting4.dll"));
         }
 		#endregion
 

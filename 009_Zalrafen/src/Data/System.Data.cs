@@ -166,7 +166,7 @@ namespace Zalrafen.Data
                     if (parameters != null)
                         foreach (DictionaryEntry d in parameters)
                         {
-                            oracleCommand.Parameters.AddWithValue((String)d.Key, d.Value);
+                            oracleCommand.Parameters.Add((String)d.Key, d.Value);
                         }
                     break;
                 case DBType.MySQL:

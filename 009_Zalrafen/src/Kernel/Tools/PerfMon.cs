@@ -182,6 +182,10 @@ namespace Zalrafen.Kernel.Tools
 				frameLog.AppendLine(text);
 		}
 
+		/// <summary>A line of a script's PRINT and PRINTFRAME (the generated script base class).</summary>
+		public static void PrintConsoleLF(string text) => PrintConsole(text);
+		public static void PrintFrameLF(string text) => PrintFrame(text);
+
 		public static void ClearConsole()
 		{
 			lock (consoleLog)

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using Xunit;
+using Zalrafen.Basics;
+using Zalrafen.Data;
+using Zalrafen.Kernel;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.Script;
+using Zalrafen.Kernel.Sys;
+
+namespace Zalrafen.Tests
+{
+	/// <summary>
+	/// Kernel nodes in a scene running frames: database rows from the local MariaDB server (which
+	/// .ci/run installs and starts; the test makes its own database and user) and a C# script.
+	/// </summary>
+	public class KernelDataTests
+	{
+		static void Frames(VScene scene, int count)
+		{
+			var renderer = new VRenderer();
+			renderer.Initialize(false, null, false, false, false, true);
+			for (int i = 0; i < count; i++)
+				scene.Phase_Validate(renderer, renderer.Device);
+		}
+
+		/// <summary>
+		/// Makes the database and its user as root. MySql.Data 6.9 reads every collation id, which
+		/// MariaDB leaves NULL for some unless old_mode says otherwise.
+		/// </summary>
+		static void MakeDatabase()
+		{
+			var psi = new ProcessStartInfo("mariadb") { UseShellExecute = false, RedirectStandardInput = true };
+			using (var p = Process.Start(psi))
+			{
+				p.StandardInput.Write(
+					"SET GLOBAL old_mode='UTF8_IS_UTF8MB3,NO_NULL_COLLATION_IDS';" +
+					"CREATE DATABASE IF NOT EXISTS zalrafen_test;" +
+					"GRANT ALL ON zalrafen_test.* TO zalrafen_test@localhost IDENTIFIED BY 'kd27';" +
+					"GRANT ALL ON zalrafen_test.* TO zalrafen_test@'127.0.0.1' IDENTIFIED BY 'kd27';" +
+					"CREATE OR REPLACE TABLE zalrafen_test.news (id INT, title VARCHAR(40), score FLOAT);" +
+					"INSERT INTO zalrafen_test.news VALUES (1, 'Rain', 2.5), (2, 'Sun', 4);");
+				p.StandardInput.Close();
+				p.WaitForExit();
+				Assert.Equal(0, p.ExitCode);
+			}
+		}
+
+		static DBConnection Connection(VScene scene, string password)
+		{
+			return new DBConnection(scene, "conn")
+			{
+				Type = DBType.MySQL,
+				ConnectionString = "Server=127.0.0.1;Database=zalrafen_test;User=zalrafen_test;Password=" + password,
+			};
+		}
+
+		/// <summary>A query run at once on each change, its outputs named as the script editor names them.</summary>
+		static DBQuery Query(VScene scene, DBConnection conn, string sql, params string[] outputs)
+		{
+			var query = new DBQuery(scene, "query") { ExecMode = DBExecMode.Immediate, ASync = false, MaxRows = 10 };
+			VBinding.BindProperty(conn, "Database", query, "Database");
+			var items = new List<ScriptItem>();
+			foreach (string o in outputs)
+				items.Add(new ScriptPropertyItem(o, "Data", true, typeof(string)));
+			((IScriptSource)query).Commit(sql, null, null, items.ToArray());
+			return query;
+		}
+
+		[Fact]
+		public void QueryRowsReachItsOutputsADBRowAndAScalar()
+		{
+			MakeDatabase();
+			var scene = new VScene();
+			var conn = Connection(scene, "kd27");
+			var query = Query(scene, conn, "SELECT title, score FROM news ORDER BY id", "title");
+			var row = new DBRow(scene, "row") { Row = 1 };
+			VBinding.BindProperty(query, "DataSet", row, "DataSet");
+			IMember input, output;
+			var model = (ICustomModel)row;
+			model.AddItem(model.GetAddItems(CustomModelTypes.PropertyOutput)[0], "score", "Data", out input, out output);
+			var scalar = new DBScalarQuery(scene, "sum") { ExecMode = DBExecMode.Immediate, ASync = false, Command = "SELECT SUM(score) FROM news" };
+			VBinding.BindProperty(conn, "Database", scalar, "Database");
+
+			Frames(scene, 3);
+
+			Assert.Equal(2, query.Rows);
+			Assert.True(query.DataValid);
+			Assert.Equal("Rain", query.Properties["title"].GetValue(query));
+			Assert.True(row.DataValid);
+			Assert.Equal(4f, row.Properties["score"].GetValue(row));
+			Assert.Equal(6.5f, scalar.Scalar);
+		}
+
+		[Fact]
+		public void WrongTableOrPasswordIsLoggedAndGivesNoRows()
+		{
+			MakeDatabase();
+			var messages = new List<string>();
+			Action<int, string, string, Guid> log = (level, module, message, source) => { if (module == "query") messages.Add(message); };
+			VLog.MessageHandler += log;
+			try
+			{
+				var scene = new VScene();
+				var table = Query(scene, Connection(scene, "kd27"), "SELECT title FROM nosuch", "title");
+				Frames(scene, 2);
+				Assert.Equal(0, table.Rows);
+				Assert.Contains(messages, m => m.Contains("nosuch' doesn't exist"));
+
+				scene = new VScene();
+				var password = Query(scene, Connection(scene, "wrong"), "SELECT title FROM news", "title");
+				Frames(scene, 2);
+				Assert.Equal(0, password.Rows);
+				Assert.Contains(messages, m => m.Contains("Access denied"));
+			}
+			finally
+			{
+				VLog.MessageHandler -= log;
+			}
+		}
+
+		/// <summary>A C# script node with an input A and an output B, as the script editor commits it.</summary>
+		static ScriptCSharp Script(VScene scene, string validateBody)
+		{
+			// The kernel's assemblies are referenced from the program's folder, in testing mode from the kernel's.
+			UserStartupOptions.ParseStartupArguments(new[] { "-testing" }, false);
+			var script = new ScriptCSharp(scene, "script");
+			var source = (IScriptSource)script;
+			string code = source.GenerateSourceTemplate();
+			code = code.Insert(code.IndexOf('{', code.IndexOf("void Validate()")) + 1, validateBody);
+			source.Commit(code, null, source.References, new ScriptItem[]
+			{
+				new ScriptPropertyItem("A", "Input", false, typeof(float)),
+				new ScriptPropertyItem("B", "Output", true, typeof(float)),
+			});
+			return script;
+		}
+
+		[Fact]
+		public void ScriptComputesItsOutputEachFrame()
+		{
+			var scene = new VScene();
+			var script = Script(scene, "B = A * 2 + 1;");
+			var b = new FloatValue(scene, "b");
+			VBinding.BindProperty(script, "B", b, "Value");
+			foreach (float a in new[] { 3f, 5f })
+			{
+				script.Properties["A"].SetValue(script, a);
+				Frames(scene, 1);
+				Assert.Equal(a * 2 + 1, b.Value);
+			}
+		}
+
+		[Fact]
+		public void ScriptSyntaxErrorIsReported()
+		{
+			var scene = new VScene();
+			var script = Script(scene, "B = A * ;");
+			Frames(scene, 1);
+			Assert.Contains("CS1525", script.GetToolTip());
+		}
+	}
+}
