@@ -178,7 +178,7 @@ namespace Zalrafen.Kernel.DMX
                                 {
                                     MacAddress = ni.GetPhysicalAddress(),
                                     CanDhcp = true,
-                                    IsDhcp = ua.PrefixOrigin == PrefixOrigin.Dhcp,
+                                    IsDhcp = props.GetIPv4Properties().IsDhcpEnabled,
                                     IpAddress = ua.Address,
                                     BroadcastAddress = new IPAddress(bc),
                                 };
