@@ -148,6 +148,8 @@ namespace Zalrafen.Config
 			public CArtNet ArtNet { get; set; } = new CArtNet();
 			public CsACN sACN { get; set; } = new CsACN();
 
+			// Named apart from Interaction's CGeneral, which the XML serializer would take it for.
+			[XmlType("DMXGeneral")]
 			public class CGeneral
 			{
 				public bool ReceiveProjectData { get; set; }
