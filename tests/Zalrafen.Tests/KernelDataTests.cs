@@ -1,9 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Xunit;
 using Zalrafen.Basics;
 using Zalrafen.Data;
+using Zalrafen.DeviceIO;
+using Zalrafen.DeviceIO.MIDI;
+using Zalrafen.DeviceIO.Serial;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
@@ -13,17 +20,22 @@ using Zalrafen.Kernel.Sys;
 namespace Zalrafen.Tests
 {
 	/// <summary>
-	/// Kernel nodes in a scene running frames: database rows from the local MariaDB server (which
-	/// .ci/run installs and starts; the test makes its own database and user) and a C# script.
+	/// Kernel nodes in a scene running frames on the test machine: database rows from the local MariaDB
+	/// server (which .ci/run installs and starts; the test makes its own database and user), a C# script,
+	/// DMX output as Art-Net and sACN, and the MIDI and serial nodes on a machine without such devices.
 	/// </summary>
 	public class KernelDataTests
 	{
+		/// <summary>
+		/// Frames of the started test machine's renderer with the scene as the item it renders (a scene shown
+		/// in the layout's port is not validated there yet); then the renderer goes back to its layout.
+		/// </summary>
 		static void Frames(VScene scene, int count)
 		{
-			var renderer = new VRenderer();
-			renderer.Initialize(false, null, false, false, false, true);
+			var renderer = TestMachine.Start();
 			for (int i = 0; i < count; i++)
-				scene.Phase_Validate(renderer, renderer.Device);
+				renderer.Render(scene, new VRenderContext());
+			renderer.SetCurrentRenderItems(renderer.CurrentRenderItems);
 		}
 
 		/// <summary>
@@ -124,8 +136,6 @@ namespace Zalrafen.Tests
 		/// <summary>A C# script node with an input A and an output B, as the script editor commits it.</summary>
 		static ScriptCSharp Script(VScene scene, string validateBody)
 		{
-			// The kernel's assemblies are referenced from the program's folder, in testing mode from the kernel's.
-			UserStartupOptions.ParseStartupArguments(new[] { "-testing" }, false);
 			var script = new ScriptCSharp(scene, "script");
 			var source = (IScriptSource)script;
 			string code = source.GenerateSourceTemplate();
@@ -160,6 +170,83 @@ namespace Zalrafen.Tests
 			var script = Script(scene, "B = A * ;");
 			Frames(scene, 1);
 			Assert.Contains("CS1525", script.GetToolTip());
+		}
+
+		/// <summary>A DMX output node writing 200 and 17 from channel 3 of a universe.</summary>
+		static void Output(VScene scene, string name, int universe)
+		{
+			var dmx = new DMXOutput(scene, name) { Universe = universe, BaseChannel = 3 };
+			IMember input, output;
+			object intItem = dmx.GetAddItems(CustomModelTypes.PropertyInput)[2];
+			dmx.AddItem(intItem, "dimmer", "Channels", out input, out output);
+			dmx.Properties["dimmer"].SetValue(dmx, 200);
+			dmx.AddItem(intItem, "pan", "Channels", out input, out output);
+			dmx.Properties["pan"].SetValue(dmx, 17);
+		}
+
+		/// <summary>
+		/// The test machine's Art-Net sends on the loopback network: a listener on its broadcast address
+		/// decodes the DMX packet of the universe written. Its sACN sends to this machine, where its own input
+		/// universe (index 16, after Art-Net's 16) decodes it for a DMX input node.
+		/// </summary>
+		[Fact]
+		public void DMXOutputSendsItsChannelsAsArtNetAndSacn()
+		{
+			TestMachine.Start();
+			using (var listener = new UdpClient())
+			{
+				listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+				listener.Client.Bind(new IPEndPoint(IPAddress.Parse("127.255.255.255"), 6454));
+				listener.Client.ReceiveTimeout = 5000;
+				var scene = new VScene();
+				Output(scene, "artNet", 1);
+				Output(scene, "sacn", 16);
+				var dmxIn = new DMXInput(scene, "in") { Universe = 16, BaseChannel = 4 };
+				IMember input, output;
+				dmxIn.AddItem(dmxIn.GetAddItems(CustomModelTypes.PropertyOutput)[2], "pan", "Channels", out input, out output);
+				for (int i = 0; i < 100 && (int)dmxIn.Properties["pan"].GetValue(dmxIn) != 17; i++)
+				{
+					Frames(scene, 1);
+					System.Threading.Thread.Sleep(10);
+				}
+				Assert.Equal(17, dmxIn.Properties["pan"].GetValue(dmxIn));
+
+				byte[] packet;
+				do
+				{
+					var from = new IPEndPoint(IPAddress.Any, 0);
+					packet = listener.Receive(ref from);
+				}
+				while (!(Encoding.ASCII.GetString(packet, 0, 8) == "Art-Net\0" && packet[8] == 0x00 && packet[9] == 0x50 && packet[14] == 1));
+				Assert.Equal(512, (packet[16] << 8) | packet[17]);
+				Assert.Equal(new byte[] { 0, 0, 200, 17, 0 }, packet.Skip(18).Take(5).ToArray());
+			}
+		}
+
+		/// <summary>
+		/// On this machine there is no MIDI device (no multimedia API) and no serial port at the index: the
+		/// nodes open none, the MIDI nodes log that, and frames go on.
+		/// </summary>
+		[Fact]
+		public void MidiAndSerialNodesWithoutADeviceOpenNone()
+		{
+			var messages = new List<string>();
+			Action<int, string, string, Guid> log = (level, module, message, source) => messages.Add(module + ": " + message);
+			VLog.MessageHandler += log;
+			try
+			{
+				var scene = new VScene();
+				new VMidiInNote(scene, "midiIn");
+				new VMidiOutNote(scene, "midiOut");
+				new SerialCOM_Simple(scene, "serial") { Port = 99 };
+				Frames(scene, 2);
+				Assert.Contains(messages, m => m.StartsWith("midiIn: E20810"));
+				Assert.Contains(messages, m => m.StartsWith("midiOut: E20810"));
+			}
+			finally
+			{
+				VLog.MessageHandler -= log;
+			}
 		}
 	}
 }

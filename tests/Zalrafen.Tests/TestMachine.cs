@@ -35,6 +35,19 @@ namespace Zalrafen.Tests
 			Project = new ProjectFile("TestMachine");
 			Project.Initialize(dir);
 
+			// Its machine config, handed in as the program's testing options take one: Art-Net on this machine's
+			// loopback network, sACN (one universe out, one in) sent to this machine.
+			var machineConfig = Zalrafen.Config.MachineConfigFile.CreateDefault();
+			machineConfig.DMX.ArtNet.Enabled = true;
+			machineConfig.DMX.ArtNet.NetworkIP = "127.0.0.0";
+			machineConfig.DMX.sACN.Enabled = true;
+			machineConfig.DMX.sACN.NetworkMode = Zalrafen.Config.MachineConfigFile.CDMX.CsACN.CNetworkMode.Unicast;
+			machineConfig.DMX.sACN.UnicastDestinations.Add("127.0.0.1");
+			machineConfig.DMX.sACN.OutputUniverseCount = machineConfig.DMX.sACN.InputUniverseCount = 1;
+			string configFile = Path.Combine(dir, "machine.xml");
+			Zalrafen.Config.ConfigIO<Zalrafen.Config.MachineConfigFile>.SaveToFullPath(machineConfig, configFile);
+			UserStartupOptions.ParseStartupArguments(new[] { "-testing", "-vmc:" + configFile }, false);
+
 			var form = new DorlaRo.PresenterForm();
 			var renderer = new VRenderer(Project, form, form.WinRenderControl, null, null, true);
 			MachineManager.Initialize(Zalrafen.Remoting4.MachineMode.Player);

@@ -379,7 +379,11 @@ namespace Zalrafen.Kernel.Gfx
 				InputManager?.ProcessInput(this, item, context != null ? context.PipeIndex : 0);
 				item.Phase_Reset(this, device);
 				item.Phase_GenerateValues(this, device);
+				// The machine's DMX drivers take in what they received before the validation and send what it wrote after.
+				var dmx = MachineManager.LocalInternal?.DMXDriver;
+				dmx?.OnPreValidate();
 				item.Phase_Validate(this, device);
+				dmx?.OnPostValidate();
 				item.Phase_Render(this, device, context);
 			}
 			RoundTrip++;
