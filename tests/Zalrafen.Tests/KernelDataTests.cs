@@ -153,13 +153,15 @@ namespace Zalrafen.Tests
 		{
 			var scene = new VScene();
 			var script = Script(scene, "B = A * 2 + 1;");
+			var a = new FloatValue(scene, "a");
 			var b = new FloatValue(scene, "b");
+			VBinding.BindProperty(a, "Value", script, "A");
 			VBinding.BindProperty(script, "B", b, "Value");
-			foreach (float a in new[] { 3f, 5f })
+			foreach (float value in new[] { 3f, 5f })
 			{
-				script.Properties["A"].SetValue(script, a);
+				a.Value = value;
 				Frames(scene, 1);
-				Assert.Equal(a * 2 + 1, b.Value);
+				Assert.Equal(value * 2 + 1, b.Value);
 			}
 		}
 
