@@ -318,7 +318,7 @@ namespace Zalrafen.Kernel.IO
 		/// <param name="uris">The UriCollection to be filled.</param>
 		public static void MergeAllSceneUris(UriManager uriManager, Dictionary<Uri, int> uris)
 		{
-			foreach (Uri sceneFile in uriManager.GetDataPoolItems(DataPoolEx.User))
+			foreach (Uri sceneFile in uriManager.GetDataPoolItems(DataPoolEx.Scenes))
 				MergeUris(uriManager, uris, sceneFile, true);
 
 		}
@@ -503,9 +503,9 @@ namespace Zalrafen.Kernel.IO
 					zip.PutNextEntry(entry);
 
 					DataPoolEx kind = (DataPoolEx)Enum.Parse(typeof(DataPoolEx), uriCollect[i].Uri.Host, true);
-					if ( kind != DataPoolEx.User || publishContext.Options == PublishOptions.LockedPortsOnly )
+					if ( kind != DataPoolEx.Scenes || publishContext.Options == PublishOptions.LockedPortsOnly )
 					{
-						if (kind == DataPoolEx.User)
+						if (kind == DataPoolEx.Scenes)
 						{
 							int hwPortOpen;
 							var hndl = SceneUserBase.FindScene(SceneTools.GetIdentity(uriCollect[i].Uri), out hwPortOpen);
@@ -742,7 +742,7 @@ namespace Zalrafen.Kernel.IO
 			if (scene != null)
 			{
 				if (UriEx.IsUnsaved(scene.Uri))
-					this.uri = UriEx.FromDataPool( DataPoolEx.User, "New.vzs" );
+					this.uri = UriEx.FromDataPool( DataPoolEx.Scenes, "New.vzs" );
 				else
 					this.uri = scene.Uri;
 			}

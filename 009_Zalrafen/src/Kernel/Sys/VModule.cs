@@ -557,6 +557,8 @@ namespace Zalrafen.Kernel.Sys
 				bool any = false;
 				foreach (VComponent c in Components.ToArray())
 				{
+					// The progress goes through the items once (GetNumberOfValidationItems).
+					if (pass == 0 && progress != null) progress.Increase();
 					if (c.IsDisposed || c.IsValid) continue;
 					any = true;
 					c.Validate(renderer, device);
