@@ -502,6 +502,30 @@ namespace Zalrafen.License
         }
 
         /// <summary>
+        /// The serials of the dongles present (with <paramref name="all"/>) or only that of the
+        /// dongle the licence was verified with; <paramref name="serial"/> and
+        /// <paramref name="drive"/> name that dongle, null while no dongle licence holds or the
+        /// dongle is not present.
+        /// </summary>
+        public static Int64[] GetSerials(bool all, out long? serial, out char? drive)
+        {
+            serial = null;
+            drive = null;
+            var rv = new List<Int64>();
+            foreach (Dongle d in Dongle.GetDongles())
+            {
+                if (dongleSerial >= 0 && d.Serial == dongleSerial)
+                {
+                    serial = d.Serial;
+                    drive = d.Drive;
+                }
+                if (all || d.Serial == dongleSerial)
+                    rv.Add(d.Serial);
+            }
+            return rv.ToArray();
+        }
+
+        /// <summary>
         /// Stack of event listeners to Device Change on the current thread
         /// </summary>
         private static Stack<EventHandler> deviceChangedStack = new Stack<EventHandler>();

@@ -1,20 +1,53 @@
 // Stand-in for the client side of the machine service (Zalrafen.Remoting4.MachineService): the
-// local system's ID, the VMS2 client, and the scheme managers that read a project and its assets
-// from the machine service. The machine service is not rebuilt: there is no local system ID, the
-// client is never connected, and the VMS scheme managers hold no files.
+// local system's ID, the discovery of the machines that run it, the VMS2 client, and the scheme
+// managers that read a project and its assets from the machine service. The machine service is
+// not rebuilt: there is no local system ID, the discovery finds no machine, the client is never
+// connected, and the VMS scheme managers hold no files.
 using System;
 using System.IO;
 using Zalrafen.Kernel.IO;
 
 namespace Zalrafen.Remoting4.MachineService
 {
-    public static class VMS
+    /// <summary>A machine running the machine service, as a discovery lists it.</summary>
+    public class VMS
     {
         /// <summary>The ID the machine service gives this system; without the service there is none.</summary>
         public static string LocalSystemId
         {
             get { throw new InvalidOperationException("The machine service is not available"); }
         }
+
+        public int ID { get; set; }
+        public int GroupID { get; set; }
+        public System.Net.IPAddress IPAddress { get; set; }
+        public VMSState State { get; set; }
+        public bool IsLocalSystemId { get; set; }
+    }
+
+    /// <summary>How far a machine's runtime is; later members are the less ready ones.</summary>
+    public enum VMSState
+    {
+        Invalid,
+        Stopped,
+        Ready,
+        Starting,
+        Unstable,
+    }
+
+    /// <summary>
+    /// Finds the machines that run the machine service, searching every
+    /// <paramref name="interval"/> seconds. Without the service none answers: Items stays empty.
+    /// </summary>
+    public class VMSDiscovery : System.ComponentModel.INotifyPropertyChanged
+    {
+        public VMSDiscovery(double interval, int port, string address) { }
+
+        public VMS[] Items { get; } = new VMS[0];
+
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+
+        public void Discover() { }
     }
 }
 

@@ -249,7 +249,7 @@ namespace Zalrafen.Basics
 
 			// Alpha always blends as one / inverse source alpha. Only the colour blend follows
 			// Premultiply, and ValidateComponent2 sets it.
-			localState.BlendAlpha = Blending.BlendOneInvSrcAlpha;
+			localState.BlendAlpha = global::Zalrafen.Kernel.Engine.Blending.BlendOneInvSrcAlpha;
 			localState.BlendEnable = true;
 			localState.BlendSeparate = true;
 
@@ -313,8 +313,8 @@ namespace Zalrafen.Basics
 
                 premultiply = this.Premultiply;
                 localState.BlendColor = this.Premultiply
-                                            ? Blending.BlendOneInvSrcAlpha
-                                            : Blending.BlendSrcAlphaInvSrcAlpha;
+                                            ? global::Zalrafen.Kernel.Engine.Blending.BlendOneInvSrcAlpha
+                                            : global::Zalrafen.Kernel.Engine.Blending.BlendSrcAlphaInvSrcAlpha;
             }
 
             if ((groups & BGroup.A) != 0 || (groups & BGroup.Z) != 0)

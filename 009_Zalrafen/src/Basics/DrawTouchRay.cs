@@ -102,6 +102,35 @@ namespace Zalrafen.Basics
             /// the method and group checks.
             /// </summary>
             internal abstract void Draw(GeometryHandle handle, ref VrTouchConfig config, ref Matrix44A origin, GfxState gfxstate, AbsNode absnode);
+
+            /// <summary>
+            /// Loads the triangles of a ray shape (made in the controller's space, the ray along +z)
+            /// into the handle and draws them placed by the controller's pose.
+            /// </summary>
+            protected static unsafe void DrawShape(GeometryHandle handle, VertexP[] vertices, ushort[] indices, ref Matrix44A origin, GfxState gfxstate)
+            {
+                var para = new GeometryPara
+                {
+                    UpdatePattern = BufferUpdatePattern.Dynamic,
+                    Topology = Topology.TriangleList,
+                    VertexFormat = VertexFormat.VertexP3,
+                    IndexFormat = IndexFormat.Short,
+                    VertexCount = vertices.Length,
+                    IndexCount = indices.Length,
+                };
+                VertexP* pv;
+                ushort* pi;
+                handle.BeginLoad(ref para, (void**)&pv, (void**)&pi);
+                for (int n = 0; n < vertices.Length; n++) pv[n] = vertices[n];
+                for (int n = 0; n < indices.Length; n++) pi[n] = indices[n];
+                handle.EndLoad();
+
+                Matrix44A store = gfxstate.MtxMs2Ws;
+                gfxstate.MtxMs2Ws = Matrix44A.Mul(ref origin, ref store);
+                gfxstate.Set();
+                handle.Draw(VertexFormat.VertexP3, -1, 0f);
+                gfxstate.MtxMs2Ws = store;
+            }
         }
         private class ABS : AbsNode, IRunlevel
         {
@@ -371,6 +400,33 @@ namespace Zalrafen.Basics
                 }
             }
 
+            /// <summary>
+            /// A cylinder of the set segments and radius along the ray, as long as the touch's range:
+            /// its body (a ring at each end) and its two caps, as chosen.
+            /// </summary>
+            internal override void Draw(GeometryHandle handle, ref VrTouchConfig config, ref Matrix44A origin, GfxState gfxstate, AbsNode absnode)
+            {
+                int s = segments;
+                if (s < 2 || !(drawBody || drawCaps)) return;
+                var v = new VertexP[2 * s + 2];
+                var idx = new System.Collections.Generic.List<ushort>();
+                for (int n = 0; n < s; n++)
+                {
+                    float a = n * 2f * (float)System.Math.PI / s;
+                    float x = (float)System.Math.Cos(a) * radius, y = (float)System.Math.Sin(a) * radius;
+                    v[n] = new VertexP(x, y, 0);
+                    v[s + n] = new VertexP(x, y, config.range);
+                    int m = (n + 1) % s;
+                    if (drawBody)
+                        idx.AddRange(new[] { (ushort)n, (ushort)m, (ushort)(s + n), (ushort)m, (ushort)(s + m), (ushort)(s + n) });
+                    if (drawCaps)
+                        idx.AddRange(new[] { (ushort)(2 * s), (ushort)m, (ushort)n, (ushort)(2 * s + 1), (ushort)(s + n), (ushort)(s + m) });
+                }
+                v[2 * s] = new VertexP(0, 0, 0);
+                v[2 * s + 1] = new VertexP(0, 0, config.range);
+                DrawShape(handle, v, idx.ToArray(), ref origin, gfxstate);
+            }
+
             internal static readonly System.Collections.Generic.IEnumerable<PropertyGroupPreset> PRESETS = new PropertyGroupPreset[] { };
         }
         [MetaData]
@@ -464,6 +520,28 @@ namespace Zalrafen.Basics
                     // was validated.
                     groups |= BGroup.pg;
                 }
+            }
+
+            /// <summary>
+            /// A strip of the set width along the ray, as long as the touch's range: flat in the
+            /// controller's x or y axis, or turned about the ray to face the camera.
+            /// </summary>
+            internal override void Draw(GeometryHandle handle, ref VrTouchConfig config, ref Matrix44A origin, GfxState gfxstate, AbsNode absnode)
+            {
+                float sx = axis == AxisEnum.Y ? 0 : radius, sy = axis == AxisEnum.Y ? radius : 0;
+                if (axis == AxisEnum.ScreenAligned)
+                {
+                    // The camera's position in the controller's space: the side runs across the
+                    // direction from the ray to the camera.
+                    Matrix44A ms2ws = gfxstate.MtxMs2Ws, ws2cs = gfxstate.MtxWs2Cs;
+                    Matrix44A toWorld = Matrix44A.Mul(ref origin, ref ms2ws);
+                    Matrix44A toCamera = Matrix44A.Mul(ref toWorld, ref ws2cs);
+                    Vector41 eye = toCamera.Invert().l;
+                    float l = (float)System.Math.Sqrt(eye.x * eye.x + eye.y * eye.y);
+                    if (l > 0) { sx = -eye.y / l * radius; sy = eye.x / l * radius; }
+                }
+                var v = new[] { new VertexP(-sx, -sy, 0), new VertexP(sx, sy, 0), new VertexP(-sx, -sy, config.range), new VertexP(sx, sy, config.range) };
+                DrawShape(handle, v, new ushort[] { 0, 1, 2, 1, 3, 2 }, ref origin, gfxstate);
             }
 
             internal static readonly System.Collections.Generic.IEnumerable<PropertyGroupPreset> PRESETS = new PropertyGroupPreset[] { };

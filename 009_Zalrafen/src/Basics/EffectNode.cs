@@ -596,8 +596,8 @@ namespace Zalrafen.Basics
                     localState.AlphaTestEnable           = false;
                     localState.BlendEnable               = true;
                     localState.BlendSeparate             = true;
-                    localState.BlendColor                = (Blending) 0x60042;
-                    localState.BlendAlpha                = (Blending) 0x20042;
+                    localState.BlendColor                = (global::Zalrafen.Kernel.Engine.Blending) 0x60042;
+                    localState.BlendAlpha                = (global::Zalrafen.Kernel.Engine.Blending) 0x20042;
                     localState.MultisampleEnable         = false;
 
                     localState.MtrlDiffuse               = Vector3.One3;
@@ -646,33 +646,33 @@ namespace Zalrafen.Basics
                         case BlendMode.Normal:
                             // default values
                             localState.BlendEnable = true;
-                            localState.BlendColor = (Blending)0x60042;  // I * A + D * (1-I) :  Add
-                            localState.BlendAlpha = (Blending)0x20042;  // I * 1 + D * 0 :  Add
+                            localState.BlendColor = (global::Zalrafen.Kernel.Engine.Blending)0x60042;  // I * A + D * (1-I) :  Add
+                            localState.BlendAlpha = (global::Zalrafen.Kernel.Engine.Blending)0x20042;  // I * 1 + D * 0 :  Add
                             break;
                         case BlendMode.LinearDodge:                     // Add Blending RGBA (Alpha gets Overridden to 0)
                             localState.BlendEnable = true;
-                            localState.BlendColor = (Blending)0x20102;  // I * 1 + D * 1 :  Add
-                            localState.BlendAlpha = (Blending)0x20042;  // I * 1 + D * 0 :  Add
+                            localState.BlendColor = (global::Zalrafen.Kernel.Engine.Blending)0x20102;  // I * 1 + D * 1 :  Add
+                            localState.BlendAlpha = (global::Zalrafen.Kernel.Engine.Blending)0x20042;  // I * 1 + D * 0 :  Add
                             break;
                         case BlendMode.Screen:                          // Add Blending RGB
                             localState.BlendEnable = true;
-                            localState.BlendColor = (Blending)0x20108;  // ADD Smooth
-                            localState.BlendAlpha = (Blending)0x20042;  // I * 1 + D * 0 :  Add
+                            localState.BlendColor = (global::Zalrafen.Kernel.Engine.Blending)0x20108;  // ADD Smooth
+                            localState.BlendAlpha = (global::Zalrafen.Kernel.Engine.Blending)0x20042;  // I * 1 + D * 0 :  Add
                             break;
                         case BlendMode.SubtractSource:
                             localState.BlendEnable = true;
-                            localState.BlendColor = (Blending)0x20202;  // Subtract: I * 1 + D * 1 = Add, but from Background subtract source
-                            localState.BlendAlpha = (Blending)0x20042;  // I * 1 + D * 0 :  Add
+                            localState.BlendColor = (global::Zalrafen.Kernel.Engine.Blending)0x20202;  // Subtract: I * 1 + D * 1 = Add, but from Background subtract source
+                            localState.BlendAlpha = (global::Zalrafen.Kernel.Engine.Blending)0x20042;  // I * 1 + D * 0 :  Add
                             break;
                         case BlendMode.Glow:
                             localState.BlendEnable = true;
-                            localState.BlendColor = (Blending)0x20102;  // I * 1 + D * 1 :  Add
-                            localState.BlendAlpha = (Blending)0x30080;  // Max (I, D)
+                            localState.BlendColor = (global::Zalrafen.Kernel.Engine.Blending)0x20102;  // I * 1 + D * 1 :  Add
+                            localState.BlendAlpha = (global::Zalrafen.Kernel.Engine.Blending)0x30080;  // Max (I, D)
                             break;
                         default:
                             localState.BlendEnable = true;
-                            localState.BlendColor = (Blending)0x60042;  // I * A + D * (1-I) :  Add
-                            localState.BlendAlpha = (Blending)0x20040;  // I * 1 + D * 0 :  Add
+                            localState.BlendColor = (global::Zalrafen.Kernel.Engine.Blending)0x60042;  // I * A + D * (1-I) :  Add
+                            localState.BlendAlpha = (global::Zalrafen.Kernel.Engine.Blending)0x20040;  // I * 1 + D * 0 :  Add
                             break;
                     }
                 }

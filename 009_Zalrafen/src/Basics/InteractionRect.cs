@@ -1109,10 +1109,6 @@ namespace Zalrafen.Basics
 
 				try
 				{
-					Graphics graphics = iaRect.resRect.Mesh.CurrentGraphics;
-					if (null == graphics)
-						return false;
-
 					SlimDX.Matrix WorldMatrix = RetrieveAbsoluteWorldMatrix(false);
 					SlimDX.Matrix ProjectionMatrix = RetrieveAbsoluteProjectionMatrix(false, device, false, null);
 					SlimDX.Matrix ViewMatrix = RetrieveAbsoluteViewMatrix(false);
@@ -1223,10 +1219,6 @@ namespace Zalrafen.Basics
 				zDepth = float.NaN;
 
 				if (iaRect.resRect == null || !iaRect.resRect.IsValid)
-					return false;
-
-				Graphics graphics = iaRect.resRect.Mesh.CurrentGraphics;
-				if (null == graphics)
 					return false;
 
 				SlimDX.Matrix WorldMatrix = RetrieveAbsoluteWorldMatrix(false);

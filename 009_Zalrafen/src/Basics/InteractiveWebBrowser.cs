@@ -1758,7 +1758,7 @@ namespace Zalrafen.Basics
 
         device.VRS.Material.Setup(1.0f, VRelation.Relative, new SlimDX.Color4(0, 0, 0, 0), new SlimDX.Color4(1, 1, 1, 1), new SlimDX.Color4(0, 0, 0, 0), new SlimDX.Color4(0, 0, 0, 0), 1.0f, scale);
         device.VRS.MaterialOptions.Setup(false);
-        device.VRS.AlphaBlending.Setup(YesNo.Yes, YesNo.Yes, (Blending)0x60102, (Blending)0x20108);
+        device.VRS.AlphaBlending.Setup(YesNo.Yes, YesNo.Yes, (global::Zalrafen.Kernel.Engine.Blending)0x60102, (global::Zalrafen.Kernel.Engine.Blending)0x20108);
       }
 
       /// <summary>

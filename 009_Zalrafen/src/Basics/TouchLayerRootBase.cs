@@ -43,7 +43,7 @@ namespace Zalrafen.Basics
 
 		bool IVContainerRoot.CanSelect { get { return true; } }
 
-		protected new class ABS : GestureBase.ABS, IAbsViewport
+		protected internal new class ABS : GestureBase.ABS, IAbsViewport
 		{
 			public ABS(TouchLayerRootBase gestureBase) : base(gestureBase)
 			{

@@ -9,13 +9,11 @@ using Zalrafen.Kernel.Engine;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Shader;
-using Valuables = Zalrafen.Kernel.CModel.Valuables;
 using Vector3 = SlimDX.Vector3;
 using Matrix = SlimDX.Matrix;
 using Vector2 = SlimDX.Vector2;
 using Zalrafen.Kernel.Tools;
 using System.ComponentModel;
-using VectorEditor.Tools;
 
 namespace Zalrafen.Basics
 {
@@ -357,7 +355,7 @@ namespace Zalrafen.Basics
 			// other path uses the blended texture state.
 			if ((wireFrameMode) && (!testPatternRes.IsValid))
 			{
-				device.VRS.Texture.Setup(VTextureStage.Next, null, NoTexTS);
+				device.VRS.Texture.Setup(VTextureStage.Next, (VTexture)null, NoTexTS);
 				device.VRS.RenderOptions.SetupLine(true, true);
 			}
 			else
@@ -367,20 +365,20 @@ namespace Zalrafen.Basics
 					this.testPatternRes.PreviousRenderMesh(device,context);
 				}
 				// TS passes the current color through and multiplies alpha by the texture factor.
-				device.VRS.Texture.Setup(VTextureStage.Next, null, TS);
+				device.VRS.Texture.Setup(VTextureStage.Next, (VTexture)null, TS);
 				switch (alphaMode)
 				{
 					case AlphaBlendingMode.AlphaBlended:
-						device.VRS.AlphaBlending.Setup(YesNo.Yes, YesNo.No, Blending.AlphaBlend, Blending.AlphaBlend);
+						device.VRS.AlphaBlending.Setup(YesNo.Yes, YesNo.No, global::Zalrafen.Kernel.Engine.Blending.AlphaBlend, global::Zalrafen.Kernel.Engine.Blending.AlphaBlend);
 						break;
 					case AlphaBlendingMode.Additive:
-						device.VRS.AlphaBlending.Setup(YesNo.Yes, YesNo.No, Blending.Additive, Blending.Additive);
+						device.VRS.AlphaBlending.Setup(YesNo.Yes, YesNo.No, global::Zalrafen.Kernel.Engine.Blending.Additive, global::Zalrafen.Kernel.Engine.Blending.Additive);
 						break;
 					case AlphaBlendingMode.Overwrite:
 						// Overwrite also turns off the alpha test so that fully transparent pixels
 						// are written too; AfterRenderMesh restores that state.
 						device.VRS.AlphaFunction.Setup(YesNo.No);
-						device.VRS.AlphaBlending.Setup(YesNo.Yes, YesNo.No, Blending.Overwrite, Blending.Overwrite);
+						device.VRS.AlphaBlending.Setup(YesNo.Yes, YesNo.No, global::Zalrafen.Kernel.Engine.Blending.Overwrite, global::Zalrafen.Kernel.Engine.Blending.Overwrite);
 						break;
 				}
 			}

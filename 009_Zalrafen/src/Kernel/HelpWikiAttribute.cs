@@ -34,4 +34,20 @@ namespace Zalrafen.Kernel
             return string.Format("Wiki {0}: {1}", Wiki, Description);
         }
     }
+
+    /// <summary>
+    /// The user manual installed beside the program (ZalrafenHelp.chm, which the Designer's help
+    /// menu opens); a wiki page is the fragment of its address.
+    /// </summary>
+    public class UserManual
+    {
+        public static readonly UserManual Instance = new UserManual();
+
+        [Localizable(false)]
+        public Uri GetUri(string wiki)
+        {
+            string file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalrafenHelp.chm");
+            return new UriBuilder(new Uri(file)) { Fragment = wiki }.Uri;
+        }
+    }
 }

@@ -10,6 +10,7 @@ using Zalrafen.Kernel.Layers;
 using Zalrafen.Kernel.Tools;
 
 using VMachine = Zalrafen.Kernel.Sys.MachineManagerInternal.MachinePipe;
+using Blending = Zalrafen.Kernel.Engine.Blending;
 #endregion
 
 

@@ -855,6 +855,9 @@ namespace Zalrafen.ImageProc.Substance
     [Flags,GroupName(0x003,"Color Depth"), GroupName(0x00C, "Gamma"),GroupName(0x030,"Mipmaps")]
     public enum TextureFlags
     {
+        /// <summary>No field set: depth, gamma and mipmaps as the archive gives them.</summary>
+        [System.ComponentModel.Browsable(false)]
+        Default             = 0x000,
         [System.ComponentModel.Browsable(false)]
         DepthMask           = 0x003,
         /// <summary>

@@ -783,6 +783,63 @@ namespace Zalrafen.ImageProc.Substance
             }
         }
 
+        /// <summary>
+        /// Renders the outputs queued by AddToRenderList: each with the input values its parameter
+        /// set carries (the inputs the output depends on, in output2Input order), the result
+        /// uploaded into the texture that asked for it.
+        /// </summary>
+        internal unsafe void OnAfterValidation(ISubstanceNode node)
+        {
+            lock (substanceLock)
+            {
+                if (engine == null || renderList.Count == 0)
+                    return;
+                var jobs = renderList.ToArray();
+                renderList.Clear();
+                foreach (var (dest, ps) in jobs)
+                {
+                    try
+                    {
+                        SubstanceEngine.Texture result;
+                        using (RunToken.MeasureCpu)
+                        {
+                            fixed (byte* inputs = ps.inputs)
+                            {
+                                int p = 0;
+                                foreach (var uid in output2Input[ps.outputIndex])
+                                {
+                                    var type = inputDescs[uid].inputType;
+                                    engine.PushSetInput(0, uid, type, (IntPtr)(inputs + p), 0);
+                                    p += typelenghts[(uint)type];
+                                }
+                            }
+                            uint index = (uint)ps.outputIndex;
+                            engine.PushOutputs((uint)SubstanceEngine.OutputSelectionOption.OutOpt_OutIndex, (IntPtr)(&index), 1, 0);
+                            engine.Start((uint)SubstanceEngine.SyncOption.Sync_Synchronous | (uint)SubstanceEngine.StartOption.Ending_Stop);
+                            engine.GetOutputs((uint)SubstanceEngine.OutputSelectionOption.OutOpt_OutIndex, index, 1, (IntPtr)(&result));
+                        }
+                        using (UploadToken.MeasureCpu)
+                        {
+                            var para = new CreateTextureExPara
+                            {
+                                SizeX = result.level0Width,
+                                SizeY = result.level0Height,
+                                SourcePitch = result.level0Width * 4u,
+                                Format = Zalrafen.Kernel.Engine.PixelFormat.ARGB8,
+                                DestFormat = Zalrafen.Kernel.Engine.PixelFormat.ARGB8,
+                                Gamma = outputGamma[ps.outputIndex],
+                            };
+                            dest.UpdateHandle(EngineApi.CreateTextureEx(ref para, result.buffer, para.SourcePitch * para.SizeY));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        VLog.Error(node as IVComponent, "Rendering the Substance output failed: " + ex.Message, VPopup.Never);
+                    }
+                }
+            }
+        }
+
         internal void Set(in SubstanceLinker.Context context, in SubstancePS ps)
         {
             lock (substanceLock)

@@ -828,6 +828,8 @@ namespace Zalrafen.Kernel.CModel
 		Input = A,
 		/// <summary>The group of an output property made at run time: the source bit of A.</summary>
 		Output = a,
+		/// <summary>The group the output textures of a node made at run time change in (substance outputs).</summary>
+		Texture = a,
 
 		/// <summary>The blur node's named groups: its source texture, parameters, render-target setup and viewport.</summary>
 		Shader = C, PARA = D, D3DSETUP = E, VIEWPORT = I,

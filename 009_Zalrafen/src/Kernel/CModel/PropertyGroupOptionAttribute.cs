@@ -116,4 +116,13 @@ namespace Zalrafen.Kernel.CModel
                     yield return subType;
         }
     }
+
+    /// <summary>
+    /// A component that chooses the group options of its own properties: what it returns for a
+    /// property takes the place of the property's PropertyGroupOptionAttribute; null keeps that.
+    /// </summary>
+    public interface IPropertyGroupOptionOverride
+    {
+        PropertyGroupOptionAttribute GetPropertyGroupOptionAttribute(VPropertyDescriptor vpd);
+    }
 }

@@ -20,8 +20,10 @@ namespace Zalrafen.Kernel.CModel
         object IUserDefaultValue.SetUserDefault()
         {
             // The default is the first type listed in the descriptor's
-            // PropertyGroupOptionAttribute. With no such type, the default is null.
-            Type[] types = (PropertyDescriptor?.Attributes[typeof(PropertyGroupOptionAttribute)] as PropertyGroupOptionAttribute)?.Types;
+            // PropertyGroupOptionAttribute (or the one the owner's IPropertyGroupOptionOverride
+            // gives). With no such type, the default is null.
+            Type[] types = ((Owner as IPropertyGroupOptionOverride)?.GetPropertyGroupOptionAttribute(PropertyDescriptor)
+                ?? PropertyDescriptor?.Attributes[typeof(PropertyGroupOptionAttribute)] as PropertyGroupOptionAttribute)?.Types;
             Type type = types?.FirstOrDefault();
             if (type == null)
                 return null;

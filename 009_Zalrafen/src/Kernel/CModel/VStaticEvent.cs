@@ -11,6 +11,9 @@ namespace Zalrafen.Kernel.CModel
     /// </summary>
     public class VStaticEvent : VEvent
     {
+        /// <summary>What the event tells of beyond its node (the scene started or ended), None for an ordinary event.</summary>
+        public SpecialEventType SpecialEventType { get; set; }
+
         string name, tabName;
         string category;
         string description;
@@ -125,4 +128,12 @@ namespace Zalrafen.Kernel.CModel
 
     #endregion
 
+
+    /// <summary>The events that tell of the scene itself rather than of their node.</summary>
+    public enum SpecialEventType
+    {
+        None,
+        SceneActivated,
+        SceneDeactivated,
+    }
 }

@@ -70,6 +70,10 @@ namespace Zalrafen.Kernel.Engine
             return ((uint)Misc.ToByte(x) << 16) | ((uint)Misc.ToByte(y) << 8) | Misc.ToByte(z);
         }
 
+        /// <summary>The linear colour in sRGB (each channel by the sRGB transfer curve).</summary>
+        public Vector3 LinearToSRGB() { return new Vector3(ToSRGB(x), ToSRGB(y), ToSRGB(z)); }
+        static float ToSRGB(float c) { return c <= 0.0031308f ? 12.92f * c : 1.055f * (float)Math.Pow(c, 1 / 2.4) - 0.055f; }
+
         public Slim.Vector3 ToSlim() { return new Slim.Vector3(x, y, z); }
         public static Vector3 FromSlim(Slim.Vector3 v) { return new Vector3(v.X, v.Y, v.Z); }
         public static implicit operator Vector3(Slim.Vector3 v) { return new Vector3(v.X, v.Y, v.Z); }

@@ -13,6 +13,7 @@ using Zalrafen.Basics;
 using Vector3 = SlimDX.Vector3;
 using Vector4 = SlimDX.Vector4;
 using Viewport = Zalrafen.Kernel.Engine.Viewport;
+using Blending = Zalrafen.Kernel.Engine.Blending;
 
 namespace Zalrafen.Kernel.Gfx
 {

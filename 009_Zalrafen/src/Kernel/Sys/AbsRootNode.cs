@@ -11,6 +11,7 @@ using Zalrafen.Video;
 using Zalrafen.Kernel.Tools;
 using Zalrafen.License.Flow;
 using Vector4 = Zalrafen.Kernel.Engine.Vector4;
+using Blending = Zalrafen.Kernel.Engine.Blending;
 namespace Zalrafen.Kernel.Sys
 {
     public partial class AbsRootNode

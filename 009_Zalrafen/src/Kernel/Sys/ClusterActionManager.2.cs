@@ -7,11 +7,7 @@ using System.Web;
 using System.Runtime.Remoting.Messaging;
 
 using Zalrafen.Kernel;
-using Zalrafen.Kernel.LayerScript;
-using Zalrafen.Kernel.LayerScript.Backends;
-using Zalrafen.Kernel.Runtime;
 using Zalrafen.OSC;
-using Zalrafen.Kernel.Network;
 
 namespace Zalrafen.Kernel.Sys
 {

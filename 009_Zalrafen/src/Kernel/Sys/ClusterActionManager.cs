@@ -7,9 +7,8 @@ using System.Net.Sockets;
 
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.OSC;
-using Zalrafen.DeviceIO.OSCBase;
-using Zalrafen.DeviceIO.OSCBaseOut;
-using Zalrafen.DeviceIO.OSCBaseIn;
+using static Zalrafen.DeviceIO.OSCBase;
+using static Zalrafen.DeviceIO.OSCBaseOut;
 using Zalrafen.License;
 using System.Net.NetworkInformation;
 using Zalrafen.License.Flow;
@@ -800,11 +799,11 @@ namespace Zalrafen.Kernel.Sys
                     OscElement element = null;
                     if (!eventArg.HasValue)
                     {
-                        element = new OscElement(strAdr, false, LocalGroupID, id, (int)TransactionStatus.Event_Fired, refFrame, eventIndex);
+                        element = new OscElement(strAdr, false, LocalGroupID, id, (int)TransactionStatus.EventCommand, refFrame, eventIndex);
                     }
                     else
                     {
-                        element = new OscElement(strAdr, false, LocalGroupID, id, (int)TransactionStatus.Event_Fired, refFrame, eventIndex, eventArg.Value);
+                        element = new OscElement(strAdr, false, LocalGroupID, id, (int)TransactionStatus.EventCommand, refFrame, eventIndex, eventArg.Value);
                     }
 
                     OscBundle currentOSCBundle = writer.Value.GetBundle();
@@ -837,7 +836,7 @@ namespace Zalrafen.Kernel.Sys
 
                 oargs[0] = LocalGroupID;
                 oargs[1] = MultiMachineID;
-                oargs[2] = (int)TransactionStatus.Data;
+                oargs[2] = (int)TransactionStatus.DataCommand;
                 oargs[3] = refFrame;
 
                 OscElement element = new OscElement(strAdr, false, oargs);
@@ -867,7 +866,7 @@ namespace Zalrafen.Kernel.Sys
                 foreach (var writer in VrnWriters)
                 {
                     OscBundle currentOSCBundle = writer.Value.GetBundle();
-                    OscElement element = new OscElement(CAMADDR, false, LocalGroupID, IP2ID[writer.Key], (int)TransactionStatus.Reset, 0);
+                    OscElement element = new OscElement(CAMADDR, false, LocalGroupID, IP2ID[writer.Key], (int)TransactionStatus.ResetCommand, 0);
                     currentOSCBundle.AddElement((OscMessage)element);
 
                     writer.Value.SendBundle();
@@ -1181,7 +1180,7 @@ namespace Zalrafen.Kernel.Sys
 
                     if (IsSingle)
                     {
-                        string localIp = IO.ClusterMachineDiscovery.LocalMachineIP;
+                        string localIp = ClusterMachineDiscovery.LocalMachineIP;
                         ClusterMachineIDs = new int[] { LocalMachineID };
                         ClusterIPs.Clear();
                         ClusterIPs.Add(localIp);

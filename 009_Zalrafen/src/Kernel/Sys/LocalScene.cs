@@ -1,10 +1,8 @@
 using System;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.IO;
-using Zalrafen.Kernel.BF;
 using res = SR;
 using Zalrafen.Kernel.Gfx;
-using Zalrafen.Modeler;
 
 namespace Zalrafen.Kernel.Sys
 {
@@ -13,7 +11,7 @@ namespace Zalrafen.Kernel.Sys
   /// starts or ends.
   /// </summary>
   [MetaDataAttribute()]
-  public class LocalScene : VComponent, IGlobalComponent
+  public class LocalScene : VComponent, CModel.IGlobalComponent
   {
     private VStaticMethod _Activate;
     private VStaticMethod _Deactivate;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Runtime.Serialization;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
@@ -278,13 +279,76 @@ namespace Zalrafen.Kernel.Sys
 		{
 			if (item is IScenePort && !scenePorts.Contains(item)) scenePorts.Add(item);
 			if (item is IUriLoader && !uriLoaders.Contains(item)) uriLoaders.Add(item);
+			if (item is IClusterAction) ClusterActionManager.InitTransactionBundle(this, item.ID, ClusterPortAddress);
 		}
 
 		private void Components_ItemRemoved(VComponentList list, VComponent item)
 		{
 			scenePorts.Remove(item);
 			uriLoaders.Remove(item);
+			if (item is IClusterAction) ClusterActionManager.RemoveTransactionBundle(this, item.ID, ClusterPortAddress);
 		}
+
+		#region Cluster
+
+		/// <summary>
+		/// Where the module's cluster nodes are addressed on every machine of the cluster: the pipe
+		/// the module plays in, so that the same scene on the same pipe of each machine answers.
+		/// </summary>
+		private string ClusterPortAddress { get { return PipeIndexPositive.ToString(); } }
+
+		/// <summary>Starts a cluster-wide event of <paramref name="node"/>; it completes once every machine took part.</summary>
+		public void InvokeClusterEvent(IVComponent node, int? eventArg)
+		{
+			ClusterActionManager.InitTransactionBundle(this, node.ID, ClusterPortAddress);
+			ClusterActionManager.SendSyncedClusterEvent(node.ID, ClusterPortAddress, eventArg);
+		}
+
+		/// <summary>Fires the event at <paramref name="eventIndex"/> of <paramref name="node"/> on every machine, <paramref name="delay"/> frames on (sent by the master).</summary>
+		public void InvokeClusterEvent(IVComponent node, int delay, int? eventArg, int eventIndex)
+		{
+			ClusterActionManager.SendClusterEvent(node.ID, ClusterPortAddress, delay, eventArg, eventIndex);
+		}
+
+		/// <summary>Sets the values of <paramref name="node"/> on every machine, <paramref name="delay"/> frames on (sent by the master).</summary>
+		public void SendClusterValue(IVComponent node, int delay, object[] args)
+		{
+			ClusterActionManager.SendClusterValues(node.ID, ClusterPortAddress, delay, args);
+		}
+
+		/// <summary>How many frames a cluster event of <paramref name="node"/> may take, and after how many frames it is carried out.</summary>
+		public void UpdateClusterEventParams(IVComponent node, int timeoutFrames, int delay)
+		{
+			ClusterActionManager.InitTransactionBundle(this, node.ID, ClusterPortAddress);
+			ClusterActionManager.UpdateTransactionParams(node.ID, ClusterPortAddress, (ulong)timeoutFrames, delay);
+		}
+
+		private IClusterAction FindClusterNode(Guid nodeID)
+		{
+			foreach (VComponent c in Components.ToArray())
+				if (c.ID == nodeID && !c.IsDisposed && c is IClusterAction a) return a;
+			return null;
+		}
+
+		/// <summary>The cluster event of the node came to <paramref name="status"/> (<paramref name="lateness"/> frames after it was due).</summary>
+		internal void UpdateClusterEventNode(Guid nodeID, TransactionStatus status, int lateness, int? eventArg)
+		{
+			FindClusterNode(nodeID)?.Notify(status, eventArg);
+		}
+
+		/// <summary>The master fired the event at <paramref name="eventIndex"/> of the node.</summary>
+		internal void UpdateClusterValueNode(Guid nodeID, int eventIndex, int lateness, int? eventArg)
+		{
+			FindClusterNode(nodeID)?.InvokeEvent(eventIndex, eventArg);
+		}
+
+		/// <summary>The master sent values for the node, from <paramref name="startIndex"/> of <paramref name="args"/> on.</summary>
+		internal void UpdateClusterValueNode(Guid nodeID, int startIndex, int lateness, object[] args)
+		{
+			FindClusterNode(nodeID)?.SetValues(startIndex, args);
+		}
+
+		#endregion
 
 		/// <summary>Raised when the externalized (published) members of the module changed.</summary>
 		public event EventHandler ExternalsModified;
@@ -606,7 +670,10 @@ namespace Zalrafen.Kernel.Sys
 		public virtual VLink[] DirectSelectedLinks { set { } }
 		public virtual void PipeIndexChanged(int? newPipeIndex)
 		{
+			var clusterNodes = Components.ToArray().Where(c => c is IClusterAction).ToArray();
+			foreach (VComponent c in clusterNodes) ClusterActionManager.RemoveTransactionBundle(this, c.ID, ClusterPortAddress);
 			PipeIndex = newPipeIndex;
+			foreach (VComponent c in clusterNodes) ClusterActionManager.InitTransactionBundle(this, c.ID, ClusterPortAddress);
 			if (isActivated && absTree != null && absRootNode != null)
 			{
 				absTree.DeactivateRenderSetup();

@@ -7,7 +7,6 @@ using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Engine;
 using System.Drawing;
-using master = Zalrafen.Kernel.Gfx.V5ShaderMaster;
 using System;
 
 namespace Zalrafen.Kernel.Nodes.Material
