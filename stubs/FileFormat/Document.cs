@@ -1,8 +1,9 @@
 // Stand-in for the engine's native document library (Zalrafen.FileFormat's Document: the packed texture
 // and mesh files the engine reads and writes). The native library and its format are not to be had; this
-// stand-in keeps textures and meshes handed to it as root objects, writes them to a file in a container of
-// its own (compressed data deflated) and reads such files back into engine textures and geometry. Files of
-// the native format are not understood (Read returns false for them), and it holds no info records.
+// stand-in keeps textures, meshes and animation rigs handed to it as root objects, writes them to a file in
+// a container of its own (compressed data deflated) and reads such files back into engine textures,
+// geometry and rigs. Files of the native format are not understood (Read returns false for them), and it
+// holds no info records.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +24,7 @@ namespace Zalrafen.FileFormat
         TYPE_Info = 3,
         TYPE_Font = 4,
         EmbeddedTextureFunction = 5,
+        AnimationRig = 6,
 
         TYPE_Texture = Texture,
         eTexture = Texture,
@@ -57,7 +59,7 @@ namespace Zalrafen.FileFormat
         const uint Magic = 0x44464652; // "RFFD"
         const int Version = 1;
 
-        enum Kind { Texture = 0, TextureEx = 1, Geometry = 2 }
+        enum Kind { Texture = 0, TextureEx = 1, Geometry = 2, AnimationRig = 3 }
 
         sealed class RootObject
         {
@@ -116,6 +118,49 @@ namespace Zalrafen.FileFormat
                 Type = sObjectType.Geometry, Kind = Kind.Geometry, Data = data,
                 VertexCount = vertexCount, VertexStride = vertexStride, IndexCount = indexCount, IndexStride = indexStride, SubsetCount = subsetCount,
             });
+        }
+
+        /// <summary>
+        /// Adds an animation rig: its slices (name and time range), the keys and tangents its
+        /// channels point into, its nodes and its skin's joints.
+        /// </summary>
+        public void AddAnimationRig(sAnimRigSlice[] slices, sAnimRigKeyframe[] keys, sAnimRigTangents[] tangents, sAnimRigChannel[] channels,
+            sAnimRigNode[] nodes, sAnimRigJoint[] joints, bool copyData)
+        {
+            var ms = new MemoryStream();
+            using (var w = new BinaryWriter(ms))
+            {
+                w.Write(slices.Length);
+                foreach (var s in slices) { w.Write(s.Name ?? ""); w.Write(s.minT); w.Write(s.maxT); }
+                WriteArray(w, keys);
+                WriteArray(w, tangents);
+                WriteArray(w, channels);
+                WriteArray(w, nodes);
+                WriteArray(w, joints);
+            }
+            objects.Add(new RootObject { Type = sObjectType.AnimationRig, Kind = Kind.AnimationRig, Data = ms.ToArray() });
+        }
+
+        static void WriteArray<T>(BinaryWriter w, T[] items) where T : struct
+        {
+            int size = Marshal.SizeOf(typeof(T));
+            w.Write(items.Length);
+            w.Write(size);
+            IntPtr p = Marshal.AllocHGlobal(size);
+            try
+            {
+                var b = new byte[size];
+                foreach (var item in items)
+                {
+                    Marshal.StructureToPtr(item, p, false);
+                    Marshal.Copy(p, b, 0, size);
+                    w.Write(b);
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(p);
+            }
         }
 
         #endregion
@@ -308,6 +353,51 @@ namespace Zalrafen.FileFormat
             offset = CopyOut(o.Data, offset, vertices, o.VertexCount * o.VertexStride);
             offset = CopyOut(o.Data, offset, indices, o.IndexCount * o.IndexStride);
             CopyOut(o.Data, offset, subsets, o.SubsetCount * subsetStride);
+            return true;
+        }
+
+        /// <summary>
+        /// Gives the engine's animation rig (the handle rig) the rig of a root object: the rig's bytes
+        /// (blobLen of them) stay with the handle, and data points at what the rig tells of itself
+        /// (dataLen bytes, kept as long as the handle): its joint count, its slice count, then each
+        /// slice's start and end time and its name (a count of UTF-16 characters, then those).
+        /// </summary>
+        public bool CreateAnimationRig(IntPtr rig, IntPtr rootObject, out uint blobLen, out uint dataLen, out IntPtr data)
+        {
+            blobLen = dataLen = 0;
+            data = IntPtr.Zero;
+            RootObject o = Get(rootObject, sObjectType.AnimationRig);
+            if (o == null || !RimeRenderer.IsAlive((uint)rig)) return false;
+
+            var description = new MemoryStream();
+            using (var r = new BinaryReader(new MemoryStream(o.Data)))
+            using (var w = new BinaryWriter(description))
+            {
+                int sliceCount = r.ReadInt32();
+                var slices = new List<Tuple<string, float, float>>();
+                for (int n = 0; n < sliceCount; n++) slices.Add(Tuple.Create(r.ReadString(), r.ReadSingle(), r.ReadSingle()));
+                int joints = 0;
+                for (int array = 0; array < 5; array++)
+                {
+                    // keys, tangents, channels, nodes, joints: a count and an item size each
+                    joints = r.ReadInt32();
+                    r.ReadBytes(joints * r.ReadInt32());
+                }
+                w.Write(joints);
+                w.Write(sliceCount);
+                foreach (var s in slices)
+                {
+                    w.Write(s.Item2);
+                    w.Write(s.Item3);
+                    w.Write(s.Item1.Length);
+                    foreach (char c in s.Item1) w.Write((short)c);
+                }
+            }
+            byte[] bytes = description.ToArray();
+            IntPtr blob;
+            RimeRenderer.LoadRig((uint)rig, o.Data, bytes, out blob, out data);
+            blobLen = (uint)o.Data.Length;
+            dataLen = (uint)bytes.Length;
             return true;
         }
 

@@ -222,6 +222,20 @@ namespace Zalrafen.Kernel.Native
             return p;
         }
 
+        // ---- animation rigs ----
+
+        /// <summary>
+        /// Keeps an animation rig's bytes and its description with the rig object, in memory that is
+        /// freed with it (its buffers); the address of each. The rig is not evaluated.
+        /// </summary>
+        public static void LoadRig(uint h, byte[] blob, byte[] description, out IntPtr blobCopy, out IntPtr descriptionCopy)
+        {
+            IntPtr subsets;
+            LoadGeometry(h, blob.Length, 1, description.Length, 1, 0, 0, out blobCopy, out descriptionCopy, out subsets);
+            if (blob.Length > 0) Marshal.Copy(blob, 0, blobCopy, blob.Length);
+            if (description.Length > 0) Marshal.Copy(description, 0, descriptionCopy, description.Length);
+        }
+
         static void FreeGeometry(Obj o)
         {
             if (o.Vertices != IntPtr.Zero) Marshal.FreeHGlobal(o.Vertices);

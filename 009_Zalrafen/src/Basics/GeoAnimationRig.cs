@@ -240,7 +240,7 @@ namespace Zalrafen.Basics
 
             if ((groups & BGroup.A) != BGroup.None)
             {
-                animRig = renderer.ResourceManager.GetResource(this, animRig, RG.Singleton, new PS(File.Value, AutoUpdate.Value), device);
+                animRig = (VResAnimationRig)renderer.ResourceManager.GetResource(this, animRig, RG.Singleton, new PS(File.Value, AutoUpdate.Value), device);
                 // prepare the result:
                 results = animRig.AllocResult();
 	            resultw = animRig.AllocResult();
@@ -494,7 +494,7 @@ namespace Zalrafen.Basics
 
 	        public override string DisplayName => DN;
 
-	        public override string IconTag => string.IsNullOrWhiteSpace(SliceName.Value) ? MetaData.PropertyGroups.PgMixerFromAnimSimple_TAG : SliceName.Value;
+	        public override string IconTag => string.IsNullOrWhiteSpace(SliceName.Value) ? Kernel.MetaData.PropertyGroups.PgMixerFromAnimSimple_TAG : SliceName.Value;
 
             public override void Validate(VRenderer renderer, VDevice device, ref BGroup groups)
 	        {
@@ -527,7 +527,7 @@ namespace Zalrafen.Basics
 
 	        public override string DisplayName => DN;
 
-	        public override string IconTag => string.IsNullOrWhiteSpace(SliceName.Value) ? MetaData.PropertyGroups.PgMixerFromAnimTimeline_TAG : SliceName.Value;
+	        public override string IconTag => string.IsNullOrWhiteSpace(SliceName.Value) ? Kernel.MetaData.PropertyGroups.PgMixerFromAnimTimeline_TAG : SliceName.Value;
 
             public override void Validate(VRenderer renderer, VDevice device, ref BGroup groups)
 	        {

@@ -2565,7 +2565,7 @@ namespace Zalrafen.Basics
 					handle.Free();
 			}
 		}
-		private class GeoConverter
+		private partial class GeoConverter
 		{
 			public Accessor position;
 			Accessor normal;

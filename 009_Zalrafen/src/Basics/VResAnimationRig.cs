@@ -30,6 +30,36 @@ namespace Zalrafen.Basics
 
         public Action<VResAnimationRig> OnDisposeResource;
 
+        /// <summary>
+        /// The engine's rig <paramref name="blob"/> (IntPtr.Zero for none; <paramref name="blobSize"/>
+        /// bytes), with what it tells of itself at <paramref name="data"/> (<paramref name="dataSize"/>
+        /// bytes): its joint count, its slice count, then each slice's start and end time and its name
+        /// (a count of UTF-16 characters, then those).
+        /// </summary>
+        public VResAnimationRig(VResourceManager manager, IntPtr blob, uint blobSize, IntPtr data, uint dataSize)
+            : base(manager, null)
+        {
+            rig = blob;
+            sliceDefs = new SliceDef[0];
+            if (blob == IntPtr.Zero || data == IntPtr.Zero || dataSize < 8)
+                return;
+
+            var bytes = new byte[dataSize];
+            System.Runtime.InteropServices.Marshal.Copy(data, bytes, 0, bytes.Length);
+            using (var r = new System.IO.BinaryReader(new System.IO.MemoryStream(bytes), System.Text.Encoding.Unicode))
+            {
+                nJoints = r.ReadUInt32();
+                nSlices = r.ReadUInt32();
+                sliceDefs = new SliceDef[nSlices];
+                for (int n = 0; n < nSlices; n++)
+                {
+                    sliceDefs[n].minT = r.ReadSingle();
+                    sliceDefs[n].maxT = r.ReadSingle();
+                    sliceDefs[n].Name = new string(r.ReadChars(r.ReadInt32()));
+                }
+            }
+        }
+
 
         public override bool IsAlive => rig != IntPtr.Zero;
 

@@ -275,8 +275,28 @@ namespace Zalrafen.Kernel.Engine
                 case VertexFormat.PositionNormal: return sizeof(VertexPN);
                 case VertexFormat.PositionNormalTextured: case VertexFormat.PositionNormalTexture0: return sizeof(VertexPNT);
                 case VertexFormat.PositionNormalColorTexture0: return sizeof(VertexPNBCT);
-                default: return sizeof(VertexPNBT);
+                default:
+                    if ((format & VertexFormat.Position) != 0) return GetComposedVertexStride(format);
+                    return sizeof(VertexPNBT);
             }
+        }
+
+        /// <summary>
+        /// A layout put together from parts (as an import writes it): position, then normal, colour
+        /// (4 bytes), two texture coordinate sets, tangent (4 floats), joints (4 bytes with UInt32,
+        /// else 4 shorts) and weights (4 floats with Integer, else 4 bytes), each when its flag is set.
+        /// </summary>
+        static int GetComposedVertexStride(VertexFormat f)
+        {
+            int stride = 12;
+            if ((f & VertexFormat.Normal) != 0) stride += 12;
+            if ((f & VertexFormat.Color) != 0) stride += 4;
+            if ((f & VertexFormat.TexCoord0) != 0) stride += 8;
+            if ((f & VertexFormat.TexCoord1) != 0) stride += 8;
+            if ((f & VertexFormat.Tangent) != 0) stride += 16;
+            if ((f & VertexFormat.JointIndexMask) != 0) stride += (f & VertexFormat.UInt32) != 0 ? 4 : 8;
+            if ((f & VertexFormat.JointWeightMask) != 0) stride += (f & VertexFormat.Integer) != 0 ? 16 : 4;
+            return stride;
         }
 
         /// <summary>Sizes the geometry's buffers and hands them out to fill; nonzero on success.</summary>

@@ -1861,4 +1861,10 @@ namespace Zalrafen.Kernel.Gfx
         Fake = 1L << 48,
         NoRenderSetup = 1L << 49,
     }
+
+    /// <summary>The kinds of root object of the engine's documents that the kernel names: Resources holds an animation rig.</summary>
+    public enum VObjectTypes
+    {
+        Resources = 6,
+    }
 }

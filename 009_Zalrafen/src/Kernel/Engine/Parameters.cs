@@ -299,6 +299,56 @@ namespace Zalrafen.Kernel.Engine
     public partial struct sAnimRigSlice
     {
         public float minT, maxT;
+        /// <summary>The animation the slice is cut from.</summary>
+        public string Name;
+    }
+
+    /// <summary>How an animation rig's channel goes from one key to the next.</summary>
+    public enum sAnimRigInterpolation : byte
+    {
+        Const,
+        Linear,
+        Bezier,
+    }
+
+    /// <summary>One key of a rig channel: its time and value (a translation or scale in x, y, z; a rotation as a quaternion).</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct sAnimRigKeyframe
+    {
+        public float Time, X, Y, Z, W;
+    }
+
+    /// <summary>The in and out tangents of a key of a Bezier channel.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct sAnimRigTangents
+    {
+        public float InX, InY, InZ, InW, OutX, OutY, OutZ, OutW;
+    }
+
+    /// <summary>One animated value of a rig node: its keys (and tangents, -1 without) in the rig's key list.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct sAnimRigChannel
+    {
+        public sAnimRigInterpolation Interpolation;
+        /// <summary>1: the value is a rotation, normalized after interpolation.</summary>
+        public byte Normalize;
+        public int KeyIndex, TangentIndex, KeyCount;
+    }
+
+    /// <summary>A node of a rig's tree (-1: a root) with its translation, rotation and scale channels.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct sAnimRigNode
+    {
+        public int ParentNode;
+        public uint TranslateChannel, RotateChannel, ScaleChannel;
+    }
+
+    /// <summary>A joint of a rig's skin: the node it follows and its inverse bind matrix.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct sAnimRigJoint
+    {
+        public int Node;
+        public float M00, M01, M02, M03, M10, M11, M12, M13, M20, M21, M22, M23, M30, M31, M32, M33;
     }
 
     [StructLayout(LayoutKind.Sequential)]

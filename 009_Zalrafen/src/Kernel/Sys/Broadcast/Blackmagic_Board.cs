@@ -191,7 +191,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
             try
             {
                 vDevice.Device.GetRenderTargetData(yuvkSurface, sysMemFrame);
-                DataRectangle rect = sysMemFrame.LockRectangle(LockFlags.ReadOnly);
+                SlimDX.DataRectangle rect = sysMemFrame.LockRectangle(LockFlags.ReadOnly);
                 try
                 {
                     // The copy length is the byte count reported by the frame source.

@@ -91,12 +91,10 @@ namespace Zalrafen.Kernel.Sys.Broadcast.Blackmagic
 
           if (name != null)
           {
-            // Without a vendor only names are gathered; with one, each descriptor also carries the
-            // vendor's board object created from the same name.
-            if (vendor == null)
-              res.Add(new BoardDescriptor((string)name, ""));
-            else
-              res.Add(new BoardDescriptor((string)name, "") { Reference = vendor.Create((string)name, null) });
+            // Each descriptor carries the card's position among the named devices as its tag,
+            // which the vendor's InitializeBoard takes as the device index.
+            res.Add(new BoardDescriptor(vendor, (string)name, BoardOperationModes.Fullscreen | BoardOperationModes.ExternalKeyMultiplicative | BoardOperationModes.InternalKeyMultiplicative,
+              VideoFormat.SD.Concat(VideoFormat.HD720p).Concat(VideoFormat.HD1080i).Concat(VideoFormat.HD1080p).ToArray(), "BLACKMAGIC," + res.Count, null, res.Count));
 
             // The match is on the position among named devices only: entries whose name could not
             // be read are not counted, so an index refers to the same list Enumerate(vendor)
