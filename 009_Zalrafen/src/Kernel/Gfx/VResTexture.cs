@@ -90,11 +90,11 @@ namespace Zalrafen.Kernel.Gfx
 					return MemoryPools.Video;
 				else if (gen is Zalrafen.Basics.GestureOnScreenPaint.BrushRG)
 					return MemoryPools.Video;
-				else if (IsGenerator(gen, "Zalrafen.Kernel.Layers.TouchPainter+BrushRG"))
+				else if (gen is Zalrafen.Kernel.Layers.TouchPainter.BrushRG)
 					return MemoryPools.Video;
 				else if (gen is Zalrafen.Shader.ShaderBase.DefaultShaderTexGenerator)
 					return MemoryPools.Video;
-				else if (IsGenerator(gen, "Zalrafen.Shader.BlurTexture+TextureRG"))
+				else if (gen is Zalrafen.Shader.BlurTexture.TextureRG)
 					return MemoryPools.Video;
 				else if (gen is Zalrafen.ImageProc.ImageSequenceTexture.ImageResRG)
 					return MemoryPools.System;
