@@ -652,15 +652,20 @@ namespace Zalrafen.Kernel.Sys
 		public virtual void RendererAttached(VRenderer renderer) { this.renderer = renderer; }
 		public virtual void RendererDetached(VRenderer renderer) { if (this.renderer == renderer) this.renderer = null; }
 		public virtual void Activated(VRenderer renderer) { Activated(renderer, 0); }
+		/// <summary>The module starts playing: its global components (layers, animations, scene events) start with it.</summary>
 		public virtual void Activated(VRenderer renderer, int delay)
 		{
 			isActivated = true;
 			if (absTree != null) absTree.ActivateRenderSetup(PipeIndex);
+			foreach (VComponent c in Components.ToArray())
+				if (c is CModel.IGlobalComponent g && !c.IsDisposed) g.Activate(renderer, delay);
 		}
 		public virtual void Deactivated(VRenderer renderer)
 		{
 			isActivated = false;
 			if (absTree != null && absRootNode != null) absTree.DeactivateRenderSetup();
+			foreach (VComponent c in Components.ToArray())
+				if (c is CModel.IGlobalComponent g && !c.IsDisposed) g.Deactivate();
 		}
 		public virtual void DeviceCreated(VRenderer renderer, VDevice device) { }
 		public virtual void DeviceDestroying(VRenderer renderer, VDevice device) { }
