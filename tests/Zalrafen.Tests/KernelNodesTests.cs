@@ -16,6 +16,30 @@ namespace Zalrafen.Tests
 			return renderer;
 		}
 
+		/// <summary>The external licence check ExternalLicense names below: it tells what it was asked with.</summary>
+		public static int ExternalCheck(string vendor, string product, Version version, bool designMode, long? serial, char? drive, out string text)
+		{
+			text = vendor + "/" + product + (serial == null && drive == null ? " without dongle" : " on " + drive + ":" + serial);
+			return 7;
+		}
+
+		[Fact]
+		public void ExternalLicenseAsksTheNamedCheckWithNoDongleWhileNoDongleLicenceHolds()
+		{
+			var scene = new VScene();
+			var node = new Zalrafen.Basics.ExternalLicense(scene, "licence")
+			{
+				Class = typeof(KernelNodesTests).FullName + "." + nameof(ExternalCheck) + ", " + typeof(KernelNodesTests).Assembly.GetName().Name,
+				Vendor = "Vendor",
+				Product = "Product",
+			};
+			scene.Phase_Validate(null, null);
+
+			Assert.Equal(7, node.ResultValue);
+			Assert.Equal("Vendor/Product without dongle", node.ResultString);
+			Assert.Null(node.DongleInfo);
+		}
+
 		[Fact]
 		public void LocalSceneTellsWhenItsSceneStartsAndEnds()
 		{
