@@ -329,7 +329,7 @@ namespace Zalrafen.Basics
                             Flags = GeometryParaFlags.BBCPrecalc,
                             Topology = Topology.TriangleList,
                             VertexFormat = vf,
-                            IndexFormat = IndexFormat.Bit16,
+                            IndexFormat = IndexFormat.UInt32,
 
                             VertexCount = ps.NumVerts,
                             IndexCount = ps.NumFaces * 3,

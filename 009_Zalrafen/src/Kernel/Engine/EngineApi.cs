@@ -276,16 +276,19 @@ namespace Zalrafen.Kernel.Engine
                 case VertexFormat.PositionNormalTextured: case VertexFormat.PositionNormalTexture0: return sizeof(VertexPNT);
                 case VertexFormat.PositionNormalColorTexture0: return sizeof(VertexPNBCT);
                 default:
-                    if ((format & VertexFormat.Position) != 0) return GetComposedVertexStride(format);
+                    if ((format & VertexFormat.Position) != 0 && (format & ~ComposedParts) == 0) return GetComposedVertexStride(format);
                     return sizeof(VertexPNBT);
             }
         }
 
         /// <summary>
-        /// A layout put together from parts (as an import writes it): position, then normal, colour
+        /// A layout put together from these parts alone (as an import writes it): position, then normal, colour
         /// (4 bytes), two texture coordinate sets, tangent (4 floats), joints (4 bytes with UInt32,
         /// else 4 shorts) and weights (4 floats with Integer, else 4 bytes), each when its flag is set.
         /// </summary>
+        const VertexFormat ComposedParts = VertexFormat.Position | VertexFormat.Normal | VertexFormat.Color | VertexFormat.TexCoord0 | VertexFormat.TexCoord1
+            | VertexFormat.Tangent | VertexFormat.JointIndexMask | VertexFormat.JointWeightMask | VertexFormat.UInt32 | VertexFormat.Integer;
+
         static int GetComposedVertexStride(VertexFormat f)
         {
             int stride = 12;
@@ -299,11 +302,22 @@ namespace Zalrafen.Kernel.Engine
             return stride;
         }
 
+        /// <summary>Whether the format's indices take 32 bits (under any of the names the callers use).</summary>
+        static bool Is32Bit(IndexFormat f)
+        {
+            switch (f)
+            {
+                case IndexFormat.UInt32: case IndexFormat.I32: case IndexFormat.Index32Bit: case IndexFormat._32Bit: case IndexFormat.Triangle32:
+                case IndexFormat.Int32: case IndexFormat.ui32: case IndexFormat.I32Bit: return true;
+                default: return false;
+            }
+        }
+
         /// <summary>Sizes the geometry's buffers and hands them out to fill; nonzero on success.</summary>
         public static int BeginLoadGeometry(GeometryHandle geometry, ref GeometryPara para, void** vertices, void** indices, GeometrySubset** subsets)
         {
             if (!geometry.IsValid) return 0;
-            int indexStride = para.IndexFormat == IndexFormat.UInt32 || para.IndexFormat == IndexFormat.I32 || para.IndexFormat == IndexFormat.Index32Bit ? 4 : 2;
+            int indexStride = Is32Bit(para.IndexFormat) ? 4 : 2;
             IntPtr v, i, s;
             RimeRenderer.LoadGeometry(geometry.Handle, para.VertexCount, GetVertexStride(para.VertexFormat), para.IndexCount, indexStride,
                 para.SubsetCount, sizeof(GeometrySubset), out v, out i, out s);
