@@ -1,0 +1,157 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using ICSharpCode.SharpZipLib.Zip;
+using Xunit;
+using Zalrafen.Basics;
+using Zalrafen.Designer;
+using Zalrafen.Kernel;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.IO;
+using Zalrafen.Kernel.Sys;
+
+namespace Zalrafen.Tests
+{
+	/// <summary>Scene and project files: the project's .vzp, the scene's .vzs, the Presenter's .vpr.</summary>
+	public class ProjectFilesTests : IDisposable
+	{
+		private readonly string dir = Path.Combine(Path.GetTempPath(), "zalrafen-files-" + Guid.NewGuid().ToString("N"));
+
+		public ProjectFilesTests() { Directory.CreateDirectory(dir); }
+
+		public void Dispose() { Directory.Delete(dir, true); }
+
+		[Fact]
+		public void NewProjectIsWrittenToItsVzpAndOpensAgainWithItsSettings()
+		{
+			// The user fills the create project wizard and goes through its pages to Finish.
+			var timer = new Timer { Interval = 50 };
+			timer.Tick += (sender, e) =>
+			{
+				Form wizard = Application.OpenForms.OfType<CreateProjectWizard>().FirstOrDefault();
+				if (wizard == null) return;
+				timer.Stop();
+				Func<string, Control> field = name => (Control)typeof(CreateProjectWizard).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
+				field("tbProjectName").Text = "Demo";
+				field("tbAuthor").Text = "Ann";
+				field("tbFolder").Text = dir;
+				for (int i = 0; i < 10 && wizard.Visible; i++)
+					((Button)field("bNext")).PerformClick();
+			};
+			timer.Start();
+			var manager = new ProjectManager(null, null);
+			Assert.True(manager.CreateProject(null));
+
+			ProjectFile created = manager.CurrentProjectFile;
+			Assert.True(File.Exists(Path.Combine(dir, "Demo", "Demo.vzp")));
+			Assert.Equal("Demo", created.Config.General.Name);
+			Assert.Equal("Ann", created.Config.General.Author);
+			Assert.NotNull(created.Config.ProjectData.ProjectDataModel);
+			var again = new ProjectManager(null, null);
+			Assert.True(again.OpenProject(Path.Combine(dir, "Demo", "Demo.vzp")));
+			Func<ProjectFile, string> settings = p => Regex.Replace(p.ToXML(), "GenerationID=\"[^\"]*\"", "");
+			Assert.Equal(settings(created), settings(again.CurrentProjectFile));
+		}
+
+		/// <summary>
+		/// Two axes (the licence counts no axis as a node), the second's X bound to the first's, saved as the Designer
+		/// saves a scene: taken in by its scene user, then SaveDesignerScene.
+		/// </summary>
+		private Uri SaveScene(ProjectFile pf)
+		{
+			TestMachine.Start();
+			pf.Initialize(dir);
+			var scene = new VScene();
+			var a = new Axis(scene, "a");
+			var b = new Axis(scene, "b");
+			a.PositionX = 2.5f;
+			a.RotationZ = 30f;
+			VBinding.BindProperty(a, "PositionX", b, "PositionX");
+			var uri = new Uri(Path.Combine(dir, "scene.vzs"));
+			var user = new DesignerSceneUser();
+			user.IngestScene(scene, uri);
+			user.SaveDesignerScene(scene.SceneHandle, uri, pf.UriManager, null, null);
+			user.ReleaseScene(scene.SceneHandle);
+			return uri;
+		}
+
+		[Fact]
+		public void SavedSceneLoadsBackTheSameInTheDesignersAndThePresentersFolder()
+		{
+			var pf = new ProjectFile("Demo");
+			Uri uri = SaveScene(pf);
+			var user = new DesignerSceneUser();
+			ISceneHandle loaded = user.LoadScene(uri, pf.UriManager, null);
+			Assert.Equal("2.5 30 2.5 7", SceneReader.Values(loaded.Scene));
+			user.ReleaseScene(loaded);
+
+			// The runner may shadow-copy the tests: their folder is the one the code base names.
+			string tests = Path.GetDirectoryName(new Uri(typeof(SceneReader).Assembly.CodeBase).LocalPath);
+			string presenter = Path.Combine(tests, "..", "..", "..", "..", "020_DorlaRo", "bin", Path.GetFileName(tests));
+			AppDomain domain = AppDomain.CreateDomain("Presenter", null, new AppDomainSetup { ApplicationBase = Path.GetFullPath(presenter) });
+			try
+			{
+				var reader = (SceneReader)domain.CreateInstanceFromAndUnwrap(Path.Combine(tests, "Zalrafen.Tests.dll"), typeof(SceneReader).FullName);
+				Assert.Equal("2.5 30 2.5 7", reader.Read(uri.LocalPath));
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
+		}
+
+		/// <summary>Reads a scene file as the scene manager does, in the folder of the domain it runs in.</summary>
+		public class SceneReader : MarshalByRefObject
+		{
+			public string Read(string path)
+			{
+				using (FileStream fs = File.OpenRead(path))
+					return Values((VScene)Persistence.ReadArchive(fs, null, false, null, new ProgressItem("Reading", ProgressType.Percentage, 1)));
+			}
+
+			/// <summary>The axes' values, then b's X once a's X is 7.</summary>
+			public static string Values(VScene scene)
+			{
+				var a = (Axis)scene.Components["a"];
+				var b = (Axis)scene.Components["b"];
+				string values = a.PositionX + " " + a.RotationZ + " " + b.PositionX;
+				a.PositionX = 7f;
+				scene.Phase_Validate(null, null);
+				return values + " " + b.PositionX;
+			}
+		}
+
+		[Fact]
+		public void TruncatedSceneIsRefused()
+		{
+			var pf = new ProjectFile("Demo");
+			string path = SaveScene(pf).LocalPath;
+			byte[] bytes = File.ReadAllBytes(path);
+			File.WriteAllBytes(path, bytes.Take(bytes.Length / 2).ToArray());
+			var ex = Assert.Throws<ZipException>(() => new DesignerSceneUser().LoadScene(new Uri(path), pf.UriManager, null));
+			Assert.Contains("central directory", ex.Message);
+		}
+
+		[Fact]
+		public void DirectorPresentationIsReadAsThePresenterStartsIt()
+		{
+			var pf = new ProjectFile("Demo");
+			pf.Config.General.Author = "Ann";
+			pf.Initialize(dir);
+			var uri = new Uri(Path.Combine(dir, "show.vpr"));
+			DirectorManifest.Write(uri, pf, "profile", "*DefaultLayout*", new RuntimeOptions(), null);
+
+			using (FileStream fs = File.OpenRead(uri.LocalPath))
+			{
+				Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip;
+				var manifest = (DirectorManifest)Persistence.GetManifest(fs, out zip);
+				Assert.Equal("*DefaultLayout*", manifest.LayoutIdentity);
+				Assert.Equal("Ann", manifest.ProjectFile.Config.General.Author);
+				Assert.Equal("profile", new VBinaryFormatter().Deserialize(zip.GetInputStream(zip.GetEntry("Profile"))));
+			}
+		}
+	}
+}
