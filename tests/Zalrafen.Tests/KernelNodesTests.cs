@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Xunit;
+using Zalrafen.Basics;
+using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.Layers;
+using Zalrafen.Kernel.Nodes.Material;
 using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Tests
@@ -14,6 +20,97 @@ namespace Zalrafen.Tests
 			var renderer = new VRenderer();
 			renderer.Initialize(false, null, false, false, false, true);
 			return renderer;
+		}
+
+		/// <summary>Frames of the started test machine with the scene as the item it renders; then its layout again.</summary>
+		static void Frames(VScene scene, int count)
+		{
+			var renderer = TestMachine.Start();
+			for (int i = 0; i < count; i++)
+				renderer.Render(scene, new VRenderContext());
+			renderer.SetCurrentRenderItems(renderer.CurrentRenderItems);
+		}
+
+		/// <summary>A layered scene with one 3D layer; nodes linked below its root are in the rendered tree.</summary>
+		static VScene LayeredScene(out Layer3D layer)
+		{
+			TestMachine.Start();
+			var scene = new VScene();
+			LayerManager.MakeLayeredScene(scene);
+			layer = (Layer3D)LayerManager.AddLayer(scene.MainContainer, new Layer3D(scene, null));
+			return scene;
+		}
+
+		[Theory]
+		[InlineData(typeof(Blending))]
+		[InlineData(typeof(CompositeVio))]
+		[InlineData(typeof(InteractionRect))]
+		[InlineData(typeof(VBezierSurface))]
+		[InlineData(typeof(BookmarkJump))]
+		[InlineData(typeof(ClusterEvent))]
+		[InlineData(typeof(ClusterValue))]
+		[InlineData(typeof(DrawTouchRay))]
+		[InlineData(typeof(Zalrafen.Kernel.Particles.AnchorArrow))]
+		[InlineData(typeof(ExternalLicense))]
+		[InlineData(typeof(Zalrafen.ImageProc.SubstanceTexture))]
+		[InlineData(typeof(Zalrafen.ImageProc.SubstanceMaterial))]
+		[InlineData(typeof(LocalScene))]
+		[InlineData(typeof(LayerPaint))]
+		[InlineData(typeof(GeoAnimationRig))]
+		[InlineData(typeof(GeometryImport))]
+		public void NodeRunsFramesInAStartedMachine(Type type)
+		{
+			Layer3D layer;
+			var scene = LayeredScene(out layer);
+			var node = (VComponent)Activator.CreateInstance(type, scene, "node");
+			if (node is BaseLayer l)
+				LayerManager.AddLayer(scene.MainContainer, l);
+			else
+			{
+				layer.Components.Add(node);
+				if (node is VLinkable linkable)
+					((Layer3DRoot)layer.LayerRoot).LinkLists[0].LinkTo(linkable);
+			}
+			var renderer = TestMachine.Start();
+			for (int i = 0; i < 3; i++)
+				renderer.Render(scene, new VRenderContext());
+			Assert.True(node.IsValid);
+			renderer.SetCurrentRenderItems(renderer.CurrentRenderItems);
+		}
+
+		[Fact]
+		public void GltfSceneImportWritesTheMeshFileTheMaterialAndTheAnimationRig()
+		{
+			var renderer = TestMachine.Start();
+			string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Import", "skinned.gltf");
+			var scene = new ImportGeometryScene().Import(renderer.UriManager, new Uri(file));
+			// A test run imports as the node validates.
+			for (int i = 0; i < 3; i++)
+				renderer.Render(scene, new VRenderContext());
+			renderer.SetCurrentRenderItems(renderer.CurrentRenderItems);
+
+			Assert.IsType<PgMeshLoader>(scene.Components.OfType<GeoRenderer>().Single().GeometryProperty.Value);
+			string meshFile = Directory.GetFiles(TestMachine.Project.ProjectDesignPath, "skinned.vzm", SearchOption.AllDirectories).Single();
+			using (var doc = new Zalrafen.FileFormat.Document())
+			{
+				Assert.True(doc.Read(meshFile, Zalrafen.FileFormat.sObjectType.Geometry));
+				var geometry = Zalrafen.Kernel.Engine.EngineApi.CreateGeometry();
+				Assert.True(doc.CreateGeometry(geometry, doc.FindRootObject(Zalrafen.FileFormat.sObjectType.Geometry), true, Zalrafen.Kernel.Engine.BufferUpdatePattern.Static, false));
+				int vertices, indices, subsets; IntPtr v, ix, s;
+				Assert.True(Zalrafen.Kernel.Native.RimeRenderer.GetGeometry(geometry.Handle, out vertices, out indices, out subsets, out v, out ix, out s));
+				Assert.Equal(3, vertices);
+				Assert.Equal(3, indices);
+				// Position, normal, four joints as bytes and four weights as floats.
+				Assert.Equal(12 + 12 + 4 + 16, Zalrafen.Kernel.Native.RimeRenderer.GetGeometryStride(geometry.Handle));
+				Zalrafen.Kernel.Engine.EngineApi.DestroyGeometry(geometry);
+			}
+
+			var material = scene.Components.OfType<MaterialV6>().Single().MaterialDefinition;
+			Assert.Equal(System.Drawing.Color.FromArgb(255, 255, 0, 0).ToArgb(), ((PgLightingPhong)material.LightingModel).BaseColor.ToArgb());
+
+			var rig = scene.Components.OfType<GeoAnimationRig>().Single();
+			Assert.Equal(new[] { "Wave" }, rig.Slices.Select(sl => sl.Name));
+			Assert.Equal(2f, rig.Slices[0].maxT);
 		}
 
 		/// <summary>The external licence check ExternalLicense names below: it tells what it was asked with.</summary>
