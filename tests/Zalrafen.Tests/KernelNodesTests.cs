@@ -22,15 +22,6 @@ namespace Zalrafen.Tests
 			return renderer;
 		}
 
-		/// <summary>Frames of the started test machine with the scene as the item it renders; then its layout again.</summary>
-		static void Frames(VScene scene, int count)
-		{
-			var renderer = TestMachine.Start();
-			for (int i = 0; i < count; i++)
-				renderer.Render(scene, new VRenderContext());
-			renderer.SetCurrentRenderItems(renderer.CurrentRenderItems);
-		}
-
 		/// <summary>A layered scene with one 3D layer; nodes linked below its root are in the rendered tree.</summary>
 		static VScene LayeredScene(out Layer3D layer)
 		{
