@@ -1,6 +1,6 @@
 // Stand-in for SlimDX.Direct3D9's Mesh, frame hierarchy and materials: a mesh holds its vertex, index and
 // attribute bytes in memory; sorting faces by attribute, building the attribute table, cloning into another
-// vertex format and computing normals are done for real; loading .x files is not available in the stand-in.
+// vertex format and computing normals are done for real; text .x files are read (Direct3D9.XFile.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -218,11 +218,40 @@ namespace SlimDX.Direct3D9
             return Result.Ok;
         }
 
-        /// <summary>Reading .x files needs D3DX, which the stand-in does not have.</summary>
+        /// <summary>
+        /// All meshes of a text .x file as one, each through the transforms of its frames; the materials follow one
+        /// another in the order of the meshes, and each face's attribute is its material's index.
+        /// </summary>
         public static Mesh FromFile(Device device, string fileName, MeshFlags options)
         {
-            if (!File.Exists(fileName)) throw new FileNotFoundException("Mesh file not found.", fileName);
-            throw new SlimDXException("Loading .x meshes is not available in the SlimDX stand-in.");
+            XFile file = XFile.Read(fileName);
+            var parts = new List<Mesh>();
+            var materials = new List<ExtendedMaterial>();
+            foreach (var (x, transform) in file.AllMeshes())
+            {
+                ExtendedMaterial[] m;
+                Mesh part = file.BuildMesh(device, x, options, transform, out m);
+                for (int f = 0; f < part.FaceCount; f++) part.Attributes[f] += materials.Count;
+                materials.AddRange(m);
+                parts.Add(part);
+            }
+            if (parts.Count == 0) throw new SlimDXException("No mesh in " + fileName);
+            VertexFormat fvf = parts.Select(p => p.VertexFormat).Aggregate((a, b) => a | b);
+            int vertices = parts.Sum(p => p.VertexCount), faces = parts.Sum(p => p.FaceCount);
+            var mesh = new Mesh(device, faces, vertices, vertices > 0xFFFF ? options | MeshFlags.Use32Bit : options, fvf);
+            int v0 = 0, f0 = 0;
+            foreach (Mesh part in parts)
+            {
+                Mesh same = part.VertexFormat == fvf ? part : part.Clone(device, part.CreationOptions, fvf);
+                Buffer.BlockCopy(same.VertexBuffer.Bytes, 0, mesh.VertexBuffer.Bytes, v0 * mesh.BytesPerVertex, part.VertexCount * mesh.BytesPerVertex);
+                for (int i = 0; i < part.FaceCount * 3; i++) mesh.SetIndex(f0 * 3 + i, v0 + part.Index(i));
+                Array.Copy(part.Attributes, 0, mesh.Attributes, f0, part.FaceCount);
+                v0 += part.VertexCount; f0 += part.FaceCount;
+                if (same != part) same.Dispose();
+                part.Dispose();
+            }
+            mesh.SetMaterials(materials.ToArray());
+            return mesh;
         }
         public static Mesh FromStream(Device device, Stream stream, MeshFlags options) => throw new SlimDXException("Loading .x meshes is not available in the SlimDX stand-in.");
 
@@ -373,12 +402,11 @@ namespace SlimDX.Direct3D9
         }
         public void AppendChild(Frame child) { if (FirstChild == null) FirstChild = child; else { Frame f = FirstChild; while (f.Sibling != null) f = f.Sibling; f.Sibling = child; } }
 
-        /// <summary>Reading .x files needs D3DX, which the stand-in does not have.</summary>
+        /// <summary>The frames of a text .x file, each mesh in its frame's local space; no animation is read.</summary>
         public static Frame LoadHierarchyFromX(Device device, string fileName, MeshFlags options, IAllocateHierarchy allocator, ILoadUserData userDataLoader, out AnimationController animationController)
         {
             animationController = null;
-            if (!File.Exists(fileName)) throw new FileNotFoundException("Mesh file not found.", fileName);
-            throw new SlimDXException("Loading .x hierarchies is not available in the SlimDX stand-in.");
+            return XFile.Read(fileName).BuildHierarchy(device, options, allocator);
         }
         public static void DestroyHierarchy(Frame root, IAllocateHierarchy allocator)
         {
