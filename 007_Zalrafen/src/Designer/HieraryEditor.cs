@@ -27,10 +27,14 @@ namespace Zalrafen.Designer
     /// <summary>
     /// The hierarchy (tree) editor of a scene document: shows the nodes linked below the
     /// container's root, one row each, indented by depth, and selects, renames, unlinks, copies
-    /// and pastes links.
+    /// and pastes links. The scene document's InitializeComponent brackets it with BeginInit/EndInit.
     /// </summary>
-    internal class HieraryEditor : UserControl, Zalrafen.Designer.Shared.IEditMenuWindow
+    internal class HieraryEditor : UserControl, Zalrafen.Designer.Shared.IEditMenuWindow, System.ComponentModel.ISupportInitialize
     {
+        void System.ComponentModel.ISupportInitialize.BeginInit() { }
+
+        void System.ComponentModel.ISupportInitialize.EndInit() { }
+
         internal static readonly Pen selAnimPen = new Pen(Color.Orange, 2f);
         private const int RowHeight = 20, Indent = 18;
 

@@ -6,13 +6,14 @@ using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Designer.Shared;
+using Zalrafen.Designer.Wizards;
 
 namespace Zalrafen.Designer
 {
     /// <summary>
     /// The Designer's current project (.vzp) and the scenes opened from it: open, create, close and
     /// edit projects; new, load and save scenes through the designer scene user, shown as documents
-    /// of the document manager.
+    /// of the document manager; exports of scenes and projects.
     /// </summary>
     internal class ProjectManager
     {
@@ -35,9 +36,9 @@ namespace Zalrafen.Designer
         public event CancelEventHandler ProjectClosing;
         public event ProjectPropertiesEventHandler ProjectPropertiesChanged;
 
-        private const string SceneFilter = "Zalrafen Scene (*.vzs)|*.vzs|All Files (*.*)|*.*";
-        private const string ProjectFilter = "Zalrafen Project (*.vzp)|*.vzp";
         private const string ArchiveFilter = "Zalrafen Archive (*.zip)|*.zip";
+        /// <summary>The layout that exports name: the renderer's own default layout.</summary>
+        private const string DefaultLayout = "*DefaultLayout*";
 
         private readonly IWin32Window owner;
         private readonly DocumentManager documentManager;
@@ -46,6 +47,7 @@ namespace Zalrafen.Designer
         private string currentProjectPath;
         private string lastProjectFolder;
         private int newSceneCount;
+        private WizardManager wizardManager;
 
         public ProjectManager(IWin32Window owner, DocumentManager documentManager)
         {
@@ -60,6 +62,22 @@ namespace Zalrafen.Designer
         public DocumentManager DocumentManager { get { return this.documentManager; } }
 
         public DesignerSceneUser DesignerSceneUser { get { return this.designerSceneUser; } }
+
+        /// <summary>
+        /// The scene and project wizards of the Designer's assembly, found on first use.
+        /// </summary>
+        private WizardManager Wizards
+        {
+            get
+            {
+                if (this.wizardManager == null)
+                {
+                    this.wizardManager = new WizardManager();
+                    this.wizardManager.AddAssembly(typeof(ProjectManager).Assembly);
+                }
+                return this.wizardManager;
+            }
+        }
 
         #region Project
 
@@ -78,6 +96,9 @@ namespace Zalrafen.Designer
                     pf = ProjectFile.FromStream(fs, out version);
                 }
                 pf.Initialize(Path.GetDirectoryName(path));
+                // The project's data pool folders, as the Presenter's runner makes them.
+                ZalrafenProjectSchemeManager folders = pf.UriManager.SchemeManagers["zalrafen"] as ZalrafenProjectSchemeManager;
+                if (folders != null) folders.CreateFolders();
                 SetProject(pf, path);
                 return true;
             }
@@ -105,7 +126,7 @@ namespace Zalrafen.Designer
         }
 
         /// <summary>
-        /// The project browser: opens the chosen project, or runs CreateProject for "New".
+        /// The project browser: opens the chosen project, or runs CreateProjectFromTemplate for "New".
         /// </summary>
         public bool SelectRecentProject(IWin32Window owner)
         {
@@ -113,9 +134,32 @@ namespace Zalrafen.Designer
             switch (new ProjectBrowser().BrowseProject(owner, out path))
             {
                 case ProjectBrowserResult.Open: return path != null && OpenProject(path);
-                case ProjectBrowserResult.New: return CreateProject(owner);
+                case ProjectBrowserResult.New: return CreateProjectFromTemplate(owner);
                 default: return false;
             }
+        }
+
+        /// <summary>
+        /// The project wizard browser: the project template chosen (a create project wizard) fills the
+        /// new project, which is written where the browser names it.
+        /// </summary>
+        public bool CreateProjectFromTemplate(IWin32Window owner)
+        {
+            string path;
+            ICreateProjectWizard wizard;
+            ProjectFile pf;
+            using (ProjectWizardBrowser browser = new ProjectWizardBrowser(this.Wizards.GetWizards(typeof(ICreateProjectWizard))))
+            {
+                pf = browser.CreateProjectFile(owner, "New Project", out path, out wizard);
+            }
+            if (pf == null || path == null || !CloseCurrentProject()) return false;
+            pf.Initialize(Path.GetDirectoryName(path));
+            if (wizard != null) wizard.CreateProject(pf);
+            using (FileStream fs = File.Create(path))
+            {
+                pf.ToStream(fs);
+            }
+            return OpenProject(path);
         }
 
         /// <summary>
@@ -176,11 +220,20 @@ namespace Zalrafen.Designer
             }
         }
 
+        /// <summary>
+        /// An opened project goes to the top of the project browser's recent projects.
+        /// </summary>
         private void SetProject(ProjectFile pf, string path)
         {
             this.currentProjectFile = pf;
             this.currentProjectPath = path;
-            if (path != null) this.lastProjectFolder = Path.GetDirectoryName(Path.GetDirectoryName(path));
+            if (path != null)
+            {
+                this.lastProjectFolder = Path.GetDirectoryName(Path.GetDirectoryName(path));
+                MRUProjects recent = MRUProjects.Load();
+                recent.Add(path);
+                recent.Save();
+            }
             if (this.ProjectChanged != null) this.ProjectChanged(this, EventArgs.Empty);
         }
 
@@ -205,19 +258,15 @@ namespace Zalrafen.Designer
         }
 
         /// <summary>
-        /// The scene dialog, started in the project's folder; afterProjectOpen only changes its title.
+        /// The scene dialog in the project's scene folder, whose scenes get the project's zalrafen Uris;
+        /// afterProjectOpen makes no difference.
         /// </summary>
         public IDocument LoadScene(bool afterProjectOpen)
         {
             if (this.currentProjectFile == null) return null;
-            using (OpenFileDialog dlg = new OpenFileDialog())
-            {
-                dlg.Title = afterProjectOpen ? "Open a scene of the project" : "Open Scene";
-                dlg.Filter = SceneFilter;
-                dlg.InitialDirectory = this.currentProjectFile.ProjectDesignPath;
-                if (dlg.ShowDialog(this.owner) != DialogResult.OK) return null;
-                return LoadScene(new Uri(dlg.FileName));
-            }
+            FileSelectionType selection;
+            Uri uri = UseFileDialogs.SelectFileToOpen(DataPool.Scenes, this.currentProjectFile.UriManager, null, out selection);
+            return uri == null ? null : LoadScene(uri);
         }
 
         /// <summary>
@@ -245,15 +294,34 @@ namespace Zalrafen.Designer
 
         /// <summary>
         /// A new scene in memory ("New1.vzs", ...), opened as a document; it gets a file on Save As.
-        /// empty is the "New Empty" command, the other one "New Scene"; both start with an empty scene.
+        /// Null when cancelled.
         /// </summary>
         public IDocument NewScene(bool empty)
         {
+            Uri uri;
+            VScene scene = MakeScene(empty, out uri);
+            return scene == null ? null : this.documentManager.OpenDocument(scene, uri);
+        }
+
+        /// <summary>
+        /// empty is the "New Empty" command, which makes the scene with the default scene wizard (an
+        /// empty scene); "New Scene" offers the scene wizards (and the open repositories' scenes) and
+        /// names the scene as the wizard browser says. The scene is taken in by the designer scene user
+        /// under its memory Uri; null when cancelled.
+        /// </summary>
+        internal VScene MakeScene(bool empty, out Uri uri)
+        {
+            uri = null;
             if (this.currentProjectFile == null) return null;
-            VScene scene = new VScene();
-            Uri uri = this.documentManager.GetMemoryUri("New" + (++this.newSceneCount) + ".vzs");
+            string name = "New" + (this.newSceneCount + 1);
+            string path = null;
+            ICreateSceneWizard wizard = this.Wizards.BrowseWizards(typeof(ICreateSceneWizard), ref name, ref path, null, empty) as ICreateSceneWizard;
+            VScene scene = wizard == null ? null : wizard.CreateScene(this.owner, name);
+            if (scene == null) return null;
+            this.newSceneCount++;
+            uri = this.documentManager.GetMemoryUri(name + ".vzs");
             this.designerSceneUser.IngestScene(scene, uri);
-            return this.documentManager.OpenDocument(scene, uri);
+            return scene;
         }
 
         public bool SaveScene(Uri documentUri)
@@ -268,7 +336,7 @@ namespace Zalrafen.Designer
         /// </summary>
         public bool SaveScene(ISceneHandle sceneHandle, Uri uri, bool autoSave)
         {
-            if (!uri.IsFile && !autoSave) return SaveSceneAs(uri);
+            if (UriEx.IsUnsaved(uri) && !autoSave) return SaveSceneAs(uri);
             try
             {
                 this.designerSceneUser.SaveDesignerScene(sceneHandle, uri, this.currentProjectFile.UriManager, null, null);
@@ -287,18 +355,11 @@ namespace Zalrafen.Designer
             IDocument doc;
             ISceneHandle sh = this.documentManager.GetScene(documentUri, out doc);
             if (sh == null) return false;
-            using (SaveFileDialog dlg = new SaveFileDialog())
-            {
-                dlg.Filter = SceneFilter;
-                dlg.InitialDirectory = this.currentProjectFile.ProjectDesignPath;
-                dlg.FileName = Path.GetFileName(documentUri.LocalPath);
-                if (dlg.ShowDialog(this.owner) != DialogResult.OK) return false;
-                Uri newUri = new Uri(dlg.FileName);
-                if (!SaveScene(sh, newUri, false)) return false;
-                this.designerSceneUser.RenameScene(sh, newUri);
-                this.documentManager.RenameDocument(documentUri, newUri);
-                return true;
-            }
+            Uri newUri = UseFileDialogs.SelectFileForSave(DataPool.Scenes, this.currentProjectFile.UriManager, documentUri);
+            if (newUri == null || !SaveScene(sh, newUri, false)) return false;
+            this.designerSceneUser.RenameScene(sh, newUri);
+            this.documentManager.RenameDocument(documentUri, newUri);
+            return true;
         }
 
         /// <summary>
@@ -308,8 +369,8 @@ namespace Zalrafen.Designer
         {
             IDocument doc;
             ISceneHandle sh = this.documentManager.GetScene(documentUri, out doc);
-            if (sh == null || !sh.NeedSave || !documentUri.IsFile) return;
-            this.designerSceneUser.SaveDesignerScene(sh, new Uri(documentUri.LocalPath + ".autosave"), this.currentProjectFile.UriManager, null, null);
+            if (sh == null || !sh.NeedSave || UriEx.IsUnsaved(documentUri)) return;
+            this.designerSceneUser.SaveDesignerScene(sh, new Uri(documentUri.AbsoluteUri + ".autosave"), this.currentProjectFile.UriManager, null, null);
         }
 
         public void UnuseScene(VScene scene)
@@ -337,37 +398,94 @@ namespace Zalrafen.Designer
         }
 
         /// <summary>
-        /// Writes the whole project (design files) into one archive.
+        /// File, Export Scene Archive of a scene document: the scene and the resources chosen in the
+        /// resources form, as a scene archive (.vza).
         /// </summary>
         public void ExportSceneArchive(ISceneHandle sceneHandle)
         {
-            ExportProject("Export Scene Archive");
+            Uri uri = AskExport(DataPool.Archive, sceneHandle, "vza");
+            if (uri != null) ExportSceneArchive(sceneHandle, uri, ConfirmResources);
         }
 
+        public bool ExportSceneArchive(ISceneHandle sceneHandle, Uri uri, UriCollectionEventHandler resources)
+        {
+            PublishContext context = this.currentProjectFile.CreatePublishContext(PublishOptions.None, SignSceneWhen.ExportedToVZA, null);
+            return Persistence.ExportArchive(uri, this.currentProjectFile.UriManager, sceneHandle, resources, null, null, false, context);
+        }
+
+        /// <summary>
+        /// The runtime archive (.vza) of a scene document: the scene in runtime form and the scenes and
+        /// resources it uses.
+        /// </summary>
         public void ExportRuntimeArchive(ISceneHandle sceneHandle)
         {
-            ExportProject("Export Runtime Archive");
+            Uri uri = AskExport(DataPool.Archive, sceneHandle, "vza");
+            if (uri != null) ExportRuntimeArchive(sceneHandle, uri, ConfirmResources);
         }
 
+        public bool ExportRuntimeArchive(ISceneHandle sceneHandle, Uri uri, UriCollectionEventHandler resources)
+        {
+            using (Stream stream = this.currentProjectFile.UriManager.GetWriteStream(uri))
+            {
+                return RuntimeArchiveManifest.Write(stream, this.currentProjectFile.UriManager, sceneHandle, resources, null, null, this.currentProjectFile.GetProjectLicense(), PublishOptions.None);
+            }
+        }
+
+        /// <summary>
+        /// File, Export, Presentation: the active document's scene as a presentation (.vpr) that the
+        /// Presenter plays with the project's settings, on the default layout.
+        /// </summary>
         public void ExportScenePresentation(IDocument document)
         {
-            ExportProject("Export Presentation");
+            VScene scene = document == null ? null : document.DocumentInstance as VScene;
+            if (scene == null || scene.SceneHandle == null) return;
+            Uri uri = AskExport(DataPool.PresentationFile, scene.SceneHandle, "vpr");
+            if (uri != null) ExportScenePresentation(scene.SceneHandle, uri, ConfirmResources);
         }
 
+        public void ExportScenePresentation(ISceneHandle sceneHandle, Uri uri, UriCollectionEventHandler resources)
+        {
+            PublishContext context = this.currentProjectFile.CreatePublishContext(PublishOptions.None, SignSceneWhen.ExportedToVPR, null);
+            Persistence.Publish(uri, this.currentProjectFile, DefaultLayout, new[] { sceneHandle }, resources, null, context);
+        }
+
+        /// <summary>
+        /// File, Export, Director: the runtime options (its Window and Process pages, starting from the
+        /// project's settings), then the project with them and the project's profile as a director (.vzd).
+        /// </summary>
         public void ExportDirector()
         {
-            ExportProject("Export Director");
+            if (this.currentProjectFile == null) return;
+            IConfiguration options;
+            if (Zalrafen.Config.ConfigForm.EditConfig(this.owner, new RuntimeOptions(this.currentProjectFile.Config), out options, Global.Mainform, this.currentProjectFile) != DialogResult.OK || options == null)
+                return;
+            Uri uri = UseFileDialogs.SelectFileForSave(DataPool.Director, this.currentProjectFile.UriManager, ZalrafenUri.FromDataPool(DataPool.Director, this.currentProjectFile.Config.General.Name + ".vzd"));
+            if (uri != null) ExportDirector(uri, (RuntimeOptions)options);
         }
 
-        private void ExportProject(string title)
+        public void ExportDirector(Uri uri, RuntimeOptions options)
         {
-            if (this.currentProjectFile == null) return;
-            string target = AskFile(new SaveFileDialog(), title, ArchiveFilter, this.currentProjectFile.Config.General.Name + ".zip");
-            if (target == null) return;
-            using (FileStream fs = File.Create(target))
-            {
-                ProjectManagement.Archive(this.currentProjectFile, fs, null, this.owner);
-            }
+            object profile = IxsaZa.VProfile.PROFILES[this.currentProjectFile.Config.Profile.ProfileID];
+            DirectorManifest.Write(uri, this.currentProjectFile, profile, DefaultLayout, options, this.currentProjectFile.GetProjectLicense());
+        }
+
+        /// <summary>
+        /// The export's file, named after the scene, in the data pool that the export writes.
+        /// </summary>
+        private Uri AskExport(DataPool pool, ISceneHandle sceneHandle, string extension)
+        {
+            if (this.currentProjectFile == null || sceneHandle == null) return null;
+            string name = sceneHandle.Uri == null ? "Scene" : Path.GetFileNameWithoutExtension(sceneHandle.Uri.AbsolutePath);
+            return UseFileDialogs.SelectFileForSave(pool, this.currentProjectFile.UriManager, ZalrafenUri.FromDataPool(pool, name + "." + extension));
+        }
+
+        /// <summary>
+        /// The resources form, where the user chooses what the export takes along.
+        /// </summary>
+        private void ConfirmResources(object sender, UriCollectionEventArgs e)
+        {
+            e.Cancel = VDesigner.ZalrafenDesigner.ShowUriCollectionForm("Select Resources to Export", e.UriCollection, UriCollectionFormSizes.Sizes, false, true);
+            e.UseOwner = VDesigner.ZalrafenDesigner.MainForm;
         }
 
         private string AskFile(FileDialog dlg, string title, string filter, string fileName)
