@@ -1,14 +1,26 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 using SlimDX.Direct3D9;
 using Xunit;
 using Zalrafen.Basics;
+using Zalrafen.Designer;
+using Zalrafen.Designer.Shared;
+using Zalrafen.Designer.Wizards;
 using Zalrafen.Import;
 using Zalrafen.Kernel;
+using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
+using Zalrafen.Repository;
+using DataPool = Zalrafen.Remoting2.DataPool;
+using Timer = System.Windows.Forms.Timer;
 
 namespace Zalrafen.Tests
 {
@@ -19,7 +31,142 @@ namespace Zalrafen.Tests
 
 		public DesignerProjectTests() { Directory.CreateDirectory(dir); }
 
-		public void Dispose() { Directory.Delete(dir, true); }
+		/// <summary>The projects the tests opened leave the Designer's recent projects again.</summary>
+		public void Dispose()
+		{
+			MRUProjects recent = MRUProjects.Load();
+			foreach (MRUProject p in recent.Projects.Cast<MRUProject>().Where(p => p.Path.StartsWith(dir)).ToArray()) recent.Remove(p.Path);
+			recent.Save();
+			Directory.Delete(dir, true);
+		}
+
+		private static T Field<T>(object o, string name)
+		{
+			return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+		}
+
+		/// <summary>What the user does in the dialog of type T, once it shows.</summary>
+		private static void When<T>(Action<T> user) where T : Form
+		{
+			var timer = new Timer { Interval = 50 };
+			timer.Tick += (sender, e) =>
+			{
+				T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+				if (dialog == null) return;
+				timer.Stop();
+				user(dialog);
+			};
+			timer.Start();
+		}
+
+		/// <summary>A project opened as File, Project, Open does, on the started machine.</summary>
+		private ProjectManager OpenProject()
+		{
+			TestMachine.Start();
+			string path = Path.Combine(dir, "Demo.vzp");
+			using (FileStream fs = File.Create(path))
+				new ProjectFile("Demo").ToStream(fs);
+			var manager = new ProjectManager(null, new DocumentManager());
+			Assert.True(manager.OpenProject(path));
+			return manager;
+		}
+
+		/// <summary>
+		/// The project browser's New: the project wizard browser, with the empty project template, names the
+		/// project and its folder; the project is written with its data pool folders and becomes a recent project.
+		/// </summary>
+		[Fact]
+		public void NewProjectIsWrittenWithItsFoldersAndListedAsRecent()
+		{
+			When<ProjectWizardBrowser>(browser =>
+			{
+				var templates = Field<BarBrowser>(browser, "browser");
+				templates.View.SelectedNode = templates.View.Nodes[0];
+				Field<TextBox>(browser, "tbFolder").Text = dir;
+				Field<TextBox>(browser, "tbName").Text = "Demo";
+				Field<Button>(browser, "btOk").PerformClick();
+			});
+			var manager = new ProjectManager(null, null);
+			Assert.True(manager.CreateProjectFromTemplate(null));
+
+			string path = Path.Combine(dir, "Demo", "Demo.vzp");
+			Assert.Equal("Demo", manager.CurrentProjectFile.Config.General.Name);
+			Assert.True(File.Exists(path));
+			Assert.True(Directory.Exists(Path.Combine(dir, "Demo", "User")));
+			Assert.True(Directory.Exists(Path.Combine(dir, "Demo", "Scenes")));
+			MRUProject recent = MRUProjects.Load().Projects.Cast<MRUProject>().Single(p => p.Path == path);
+			Assert.Equal("Demo", recent.Name);
+		}
+
+		/// <summary>File, New Scene...: the wizard browser offers the scene wizards; the one chosen makes the scene, named as typed.</summary>
+		[Fact]
+		public void NewSceneOffersTheWizardsAndMakesTheSceneChosen()
+		{
+			ProjectManager manager = OpenProject();
+			VDesigner.SetRepositoryManager(new RepositoryManager(new TD.SandDock.SandDockManager(), new ToolStripMenuItem(), new ToolStripMenuItem(), new ToolStripMenuItem(), null));
+			string[] offered = null;
+			When<WizardBrowser>(browser =>
+			{
+				var list = Field<Zalrafen.Repository.VListView>(browser, "listView");
+				offered = list.Items.Cast<VListViewItem>().Select(i => i.Text).ToArray();
+				typeof(Zalrafen.Repository.VListView).GetMethod("SelectItem", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { Array.IndexOf(offered, "Simple Scene") });
+				Field<TextBox>(browser, "tbName").Text = "Intro";
+				Field<Button>(browser, "buttonOk").PerformClick();
+			});
+			Uri uri;
+			VScene scene = manager.MakeScene(false, out uri);
+
+			Assert.Equal(new[] { "Empty Scene", "Simple Scene" }, offered);
+			Assert.Equal("unsaved://memory/Intro.vzs", uri.ToString());
+			Assert.Equal(uri, scene.SceneHandle.Uri);
+			Assert.Equal(new[] { "Cube", "Rotate" }, new[] { scene.Components.OfType<VCube>().Single().Name, scene.Components.OfType<Mover>().Single().Name });
+		}
+
+		/// <summary>
+		/// A saved scene (an axis, which the licence counts as no node) exported as each menu item names it; the
+		/// presentation is read as the Presenter reads it: its manifest, then its scene out of it.
+		/// </summary>
+		[Fact]
+		public void EachExportWritesWhatItNamesAndThePresenterReadsThePresentation()
+		{
+			ProjectManager manager = OpenProject();
+			Uri memory;
+			VScene scene = manager.MakeScene(true, out memory);
+			scene.MainContainer.Components.Add(new Axis(scene, "a"));
+			Uri uri = ZalrafenUri.FromDataPool(DataPool.Scenes, "Axis.vzs");
+			Assert.True(manager.SaveScene(scene.SceneHandle, uri, false));
+			manager.DesignerSceneUser.RenameScene(scene.SceneHandle, uri);
+
+			manager.ExportScenePresentation(scene.SceneHandle, ZalrafenUri.FromDataPool(DataPool.PresentationFile, "Axis.vpr"), null);
+			Assert.True(manager.ExportSceneArchive(scene.SceneHandle, ZalrafenUri.FromDataPool(DataPool.Archive, "Axis.vza"), null));
+			Assert.True(manager.ExportRuntimeArchive(scene.SceneHandle, ZalrafenUri.FromDataPool(DataPool.Archive, "Runtime.vza"), null));
+			var options = new RuntimeOptions(manager.CurrentProjectFile.Config);
+			options.Process.ExitOnAnyKey = true;
+			manager.ExportDirector(ZalrafenUri.FromDataPool(DataPool.Director, "Demo.vzd"), options);
+
+			Func<string, BaseManifest> manifest = file =>
+			{
+				ICSharpCode.SharpZipLib.Zip.ZipFile zip;
+				return Persistence.GetManifest(File.OpenRead(Path.Combine(dir, file)), out zip);
+			};
+			Assert.IsType<SingleSceneArchiveManifest>(manifest("Archive/Axis.vza"));
+			Assert.IsType<RuntimeArchiveManifest>(manifest("Archive/Runtime.vza"));
+			Assert.True(((DirectorManifest)manifest("Director/Demo.vzd")).Options.Process.ExitOnAnyKey);
+
+			using (FileStream fs = File.OpenRead(Path.Combine(dir, "PresentationFile", "Axis.vpr")))
+			{
+				Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip;
+				var presentation = (SingleScenePresentationManifest)Persistence.GetManifest(fs, out zip);
+				var uris = (UriCollection)new VBinaryFormatter().Deserialize(zip.GetInputStream(zip.GetEntry("UriList")));
+				presentation.ProjectFile.Initialize(Path.Combine(dir, "PresentationFile"), uris, zip);
+				Assert.Equal(uri.ToString(), presentation.Uris.Single().ToString());
+				using (Stream s = presentation.ProjectFile.UriManager.GetReadStream(presentation.Uris[0]))
+				{
+					var played = (VScene)Persistence.ReadArchive(s, null, false, null, new ProgressItem("Reading", ProgressType.Percentage, 1));
+					Assert.IsType<Axis>(played.Components["a"]);
+				}
+			}
+		}
 
 		/// <summary>
 		/// The scene document's Import Geometry, past its file and options dialogs: the X importer with its default options.
@@ -54,6 +201,64 @@ namespace Zalrafen.Tests
 			}
 			Assert.Equal(36, indices);
 			Assert.Equal(new[] { "-1 1 -1", "-1 1 1", "-1 3 -1", "-1 3 1", "1 1 -1", "1 1 1", "1 3 -1", "1 3 1" }, corners.OrderBy(c => c, StringComparer.Ordinal));
+		}
+
+		/// <summary>
+		/// The repository server (stubs/RepositoryServer) on a port of this machine: a repository created there is
+		/// opened from the Designer's repository manager by its URL; its browser adds and changes a folder (the
+		/// folder dialog), an item goes in and out, and while a second client holds the lock, changes are refused.
+		/// </summary>
+		[Fact]
+		public void RemoteRepositoryIsCreatedFilledAndLockedAgainstASecondClient()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Zalrafen.RepositoryServer.exe");
+			Process server = Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "\"" + exe + "\" \"" + Path.Combine(dir, "Server") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+			try
+			{
+				Assert.StartsWith("Repositories of", server.StandardOutput.ReadLine());
+				RemoteRepFileStorage.Create(new Uri("tcp://localhost:" + port + "/Repositories"), "Assets", "shared art", null);
+				Zalrafen.Designer.Global.ProjectManager = OpenProject();
+				var form = new Form();
+				var dock = new TD.SandDock.SandDockManager { DockSystemContainer = form, OwnerForm = form };
+				var repositories = new RepositoryManager(dock, new ToolStripMenuItem(), new ToolStripMenuItem(), new ToolStripMenuItem(), null);
+				var url = new Uri("tcp://localhost:" + port + "/Repositories?name=Assets");
+				repositories.OpenRepository(RepositoryBookmark.FromUri(url));
+				RepositoryControl browser = dock.GetDockControls().OfType<DockedRepository>().Single().RepositoryControl;
+
+				When<FolderEdit>(edit => { edit.FolderName = "Logos"; Field<Button>(edit, "btOk").PerformClick(); });
+				browser.AddFolder(browser.Repository.Root, "Tab");
+				RepItem item = browser.Repository.AddItem(RepItemType.Data, browser.Repository.Root.Items["Logos"], "Bug", "corner bug", null, null, null, 1, RepToolboxCategory.Geometry, null, "SceneInfo", "tag", new byte[] { 7, 8 });
+				When<FolderEdit>(edit => { edit.FolderHint = "channel logos"; Field<Button>(edit, "btOk").PerformClick(); });
+				browser.ChangeFolder(browser.Repository.Root.Items["Logos"]);
+
+				Zalrafen.Repository.Repository other = RemoteRepFileStorage.Open(url);
+				RepItem seen = other.Root.Items["Logos"].Items["Bug"];
+				Assert.Equal("channel logos", other.Root.Items["Logos"].Hint);
+				using (Stream data = other.GetDataReader(seen))
+				{
+					var bytes = new byte[4];
+					Assert.Equal(2, data.Read(bytes, 0, 4));
+					Assert.Equal(new byte[] { 7, 8 }, bytes.Take(2));
+				}
+				other.BeginUpdate();
+				var refused = Assert.Throws<RepositoryException>(() => browser.Repository.DeleteItem(browser.Repository[item.ID]));
+				Assert.Contains("locked", refused.Message);
+				other.EndUpdate();
+
+				browser.Repository.DeleteItem(browser.Repository[item.ID]);
+				browser.DeleteFolder(browser.Repository.Root.Items["Logos"]);
+				Assert.Empty(RemoteRepFileStorage.Open(url).Root.Items);
+				Assert.Empty(Directory.GetFiles(Path.Combine(dir, "Server", "Assets", "Data")));
+			}
+			finally
+			{
+				server.Kill();
+				server.WaitForExit();
+			}
 		}
 	}
 }

@@ -244,8 +244,14 @@ namespace Zalrafen.Designer
             OpenRepository(RepositoryBookmark.FromPath(uri.LocalPath));
         }
 
+        /// <summary>
+        /// Opens a remote Repository by its URL (tcp://server:port/path?name=Repository)
+        /// </summary>
         public void OpenWebRepository()
         {
+            string url = Interaction.InputBox("URL of the Repository (tcp://server:port/path?name=Repository)", "Open Repository", "tcp://", -1, -1).Trim();
+            if (url == "" || url == "tcp://") return;
+            OpenRepository(RepositoryBookmark.FromUri(new Uri(url)));
         }
 
         /// <summary>
