@@ -41,8 +41,6 @@ namespace Assimp
     public enum LightSourceType { Undefined, Directional, Point, Spot, Ambient, Area }
     public enum TextureMapping { FromUV, Sphere, Cylinder, Box, Plane, Unknown }
     public enum TextureType { None, Diffuse, Specular, Ambient, Emissive, Height, Normals, Shininess, Opacity, Displacement, Lightmap, Reflection, Unknown }
-    public enum TextureOperation { Multiply, Add, Subtract, Divide, SmoothAdd, SignedAdd }
-    public enum TextureWrapMode { Wrap, Clamp, Mirror, Decal }
 
     public delegate void LoggingCallback(string msg, string userData);
 
@@ -61,7 +59,6 @@ namespace Assimp
     public abstract class IOSystem : IDisposable
     {
         public abstract IOStream OpenFile(string pathToFile, FileIOMode fileMode);
-        public virtual void CloseFile(IOStream stream) { stream?.Dispose(); }
         public bool IsDisposed { get; private set; }
         public void Dispose() { Dispose(true); }
         protected virtual void Dispose(bool disposing) { IsDisposed = true; }
@@ -92,12 +89,8 @@ namespace Assimp
         public bool IsDisposed { get; private set; }
 
         public void SetIOSystem(IOSystem ioSystem) { IOSystem = ioSystem; }
-        public void RemoveIOSystem() { IOSystem = null; }
         public void SetConfig(Configs.PropertyConfig config) { configs[config.Name] = config; }
         public string[] GetSupportedImportFormats() => new string[0];
-        public bool IsImportFormatSupported(string format) => false;
-
-        public Scene ImportFile(string file, PostProcessSteps postProcessFlags) => ImportFile(file, postProcessFlags, null);
 
         public Scene ImportFile(string file, PostProcessSteps postProcessFlags, Action<int, string> progress)
         {

@@ -6,12 +6,6 @@ using System.Collections.Generic;
 
 namespace Assimp
 {
-    public struct Vector2D
-    {
-        public float X, Y;
-        public Vector2D(float x, float y) { X = x; Y = y; }
-    }
-
     public struct Vector3D
     {
         public float X, Y, Z;
@@ -23,7 +17,6 @@ namespace Assimp
     public struct Color3D
     {
         public float R, G, B;
-        public Color3D(float r, float g, float b) { R = r; G = g; B = b; }
     }
 
     public struct Color4D
@@ -35,7 +28,6 @@ namespace Assimp
     public struct Quaternion
     {
         public float W, X, Y, Z;
-        public Quaternion(float w, float x, float y, float z) { W = w; X = x; Y = y; Z = z; }
     }
 
     /// <summary>A row-major 4x4 matrix (A1..A4 the first row); translation in A4, B4, C4.</summary>
@@ -91,7 +83,6 @@ namespace Assimp
         List<int> indices;
         public List<int> Indices => indices ?? (indices = new List<int>());
         public int IndexCount => indices?.Count ?? 0;
-        public bool HasIndices => IndexCount > 0;
     }
 
     public struct VectorKey
@@ -110,20 +101,14 @@ namespace Assimp
     {
         public string FilePath;
         public TextureType TextureType;
-        public int TextureIndex;
         public TextureMapping Mapping;
         public int UVIndex;
         public float BlendFactor;
-        public TextureOperation Operation;
-        public TextureWrapMode WrapModeU;
-        public TextureWrapMode WrapModeV;
-        public int Flags;
     }
 
     public class Node
     {
         public Node() { }
-        public Node(string name) { Name = name; }
         string friendlyName;
         public string Name { get; set; } = "";
         /// <summary>The name the import gives the node's object; the node's own name until set.</summary>
@@ -134,7 +119,6 @@ namespace Assimp
         public int ChildCount => Children.Count;
         public bool HasChildren => Children.Count > 0;
         public List<int> MeshIndices { get; } = new List<int>();
-        public int MeshCount => MeshIndices.Count;
         public bool HasMeshes => MeshIndices.Count > 0;
     }
 
@@ -180,12 +164,8 @@ namespace Assimp
         public Color4D ColorTransparent { get; set; } = new Color4D(0, 0, 0, 1);
         public Color4D ColorReflective { get; set; } = new Color4D(0, 0, 0, 1);
         public float Opacity { get; set; } = 1;
-        public float Shininess { get; set; }
         public float ShininessStrength { get; set; } = 1;
-        public float Reflectivity { get; set; }
         public float BumpScaling { get; set; } = 1;
-        public bool IsTwoSided { get; set; }
-        public bool IsWireFrameEnabled { get; set; }
 
         public bool HasColorDiffuse => true;
         public bool HasColorAmbient => true;
@@ -206,9 +186,6 @@ namespace Assimp
 
         TextureSlot Slot(TextureType t) => textures.TryGetValue(t, out var s) ? s : new TextureSlot { TextureType = t };
         bool Has(TextureType t) => textures.ContainsKey(t);
-        public bool AddMaterialTexture(ref TextureSlot slot) { textures[slot.TextureType] = slot; return true; }
-        public TextureSlot[] GetAllMaterialTextures() => new List<TextureSlot>(textures.Values).ToArray();
-        public int GetMaterialTextureCount(TextureType t) => Has(t) ? 1 : 0;
 
         public bool HasTextureDiffuse => Has(TextureType.Diffuse);
         public bool HasTextureSpecular => Has(TextureType.Specular);
@@ -234,13 +211,10 @@ namespace Assimp
 
     public class EmbeddedTexture
     {
-        public string Filename { get; set; }
         public bool IsCompressed => CompressedData != null;
-        public bool HasCompressedData => CompressedData != null && CompressedData.Length > 0;
         public byte[] CompressedData { get; set; }
         public int CompressedDataSize => CompressedData?.Length ?? 0;
         public string CompressedFormatHint { get; set; }
-        public bool HasNonCompressedData => NonCompressedData != null && NonCompressedData.Length > 0;
         public Texel[] NonCompressedData { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
@@ -255,19 +229,13 @@ namespace Assimp
         public bool HasPositionKeys => PositionKeys.Count > 0;
         public bool HasRotationKeys => RotationKeys.Count > 0;
         public bool HasScalingKeys => ScalingKeys.Count > 0;
-        public int PositionKeyCount => PositionKeys.Count;
-        public int RotationKeyCount => RotationKeys.Count;
-        public int ScalingKeyCount => ScalingKeys.Count;
     }
 
     public class Animation
     {
         public string Name { get; set; } = "";
-        public double DurationInTicks { get; set; }
         public double TicksPerSecond { get; set; }
         public List<NodeAnimationChannel> NodeAnimationChannels { get; } = new List<NodeAnimationChannel>();
-        public bool HasNodeAnimations => NodeAnimationChannels.Count > 0;
-        public int NodeAnimationChannelCount => NodeAnimationChannels.Count;
     }
 
     public class Camera
@@ -279,7 +247,6 @@ namespace Assimp
         public float FieldOfview { get; set; } = (float)(Math.PI / 4);
         public float ClipPlaneNear { get; set; } = 0.1f;
         public float ClipPlaneFar { get; set; } = 1000;
-        public float AspectRatio { get; set; }
     }
 
     public class Light
@@ -292,9 +259,6 @@ namespace Assimp
         public Color3D ColorDiffuse { get; set; }
         public Color3D ColorSpecular { get; set; }
         public Color3D ColorAmbient { get; set; }
-        public float AttenuationConstant { get; set; }
-        public float AttenuationLinear { get; set; }
-        public float AttenuationQuadratic { get; set; }
         public float AngleInnerCone { get; set; }
         public float AngleOuterCone { get; set; }
     }
@@ -308,17 +272,7 @@ namespace Assimp
         public List<Animation> Animations { get; } = new List<Animation>();
         public List<Camera> Cameras { get; } = new List<Camera>();
         public List<Light> Lights { get; } = new List<Light>();
-        public int MeshCount => Meshes.Count;
         public int MaterialCount => Materials.Count;
         public int TextureCount => Textures.Count;
-        public int AnimationCount => Animations.Count;
-        public int CameraCount => Cameras.Count;
-        public int LightCount => Lights.Count;
-        public bool HasMeshes => Meshes.Count > 0;
-        public bool HasMaterials => Materials.Count > 0;
-        public bool HasTextures => Textures.Count > 0;
-        public bool HasAnimations => Animations.Count > 0;
-        public bool HasCameras => Cameras.Count > 0;
-        public bool HasLights => Lights.Count > 0;
     }
 }

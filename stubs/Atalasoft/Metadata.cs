@@ -50,8 +50,6 @@ namespace Atalasoft.Imaging.Metadata
 
 	public class TiffTagCollection : CollectionBase
 	{
-		public TiffTag this[int index] { get { return (TiffTag)InnerList[index]; } }
-
 		public void Add(TiffTag tag)
 		{
 			InnerList.Add(tag);
@@ -76,7 +74,6 @@ namespace Atalasoft.Imaging.Metadata
 
 	public class ExifCollection : CollectionBase
 	{
-		public ExifTag this[int index] { get { return (ExifTag)InnerList[index]; } }
 		public Stream ThumbnailStream { get; set; }
 		public byte[] MakernoteHeader { get; set; }
 

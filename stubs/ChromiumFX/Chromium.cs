@@ -63,8 +63,6 @@ namespace Chromium
         SharedWorker, Prefetch, Favicon, Xhr, Ping, ServiceWorker, CspReport, PluginResource,
     }
 
-    public enum CfxCertStatus { None = 0 }
-
     /// <summary>A colour as 0xAARRGGBB.</summary>
     public struct CfxColor
     {
@@ -135,7 +133,6 @@ namespace Chromium
         public float RotationAngle { get; set; }
         public float Pressure { get; set; }
         public CfxTouchEventType Type { get; set; }
-        public uint Modifiers { get; set; }
         public CfxPointerType PointerType { get; set; }
     }
 
@@ -187,13 +184,11 @@ namespace Chromium
     public class CfxCallback : CfxBaseLibrary
     {
         public void Continue() { }
-        public void Cancel() { }
     }
 
     public class CfxRequestCallback : CfxBaseLibrary
     {
         public void Continue(bool allow) { }
-        public void Cancel() { }
     }
 
     public class CfxFileDialogCallback : CfxBaseLibrary
@@ -218,7 +213,6 @@ namespace Chromium
 
     public class CfxFrame : CfxBaseLibrary
     {
-        public long Identifier { get; set; }
         public bool IsMain { get; set; }
         public string Url { get; set; }
         public void LoadUrl(string url) { Url = url; }

@@ -19,7 +19,7 @@ namespace Chromium.Event
 
     public class CfxOnAfterCreatedEventArgs : CfxEventArgs { public CfxBrowser Browser { get; set; } }
     public class CfxOnBeforePopupEventArgs : CfxReturnEventArgs<bool> { public string TargetUrl { get; set; } }
-    public class CfxOnBeforeCloseEventArgs : CfxEventArgs { public CfxBrowser Browser { get; set; } }
+    public class CfxOnBeforeCloseEventArgs : CfxEventArgs { }
 
     public class CfxCanGetCookiesEventArgs : CfxReturnEventArgs<bool> { }
     public class CfxCanSetCookieEventArgs : CfxReturnEventArgs<bool> { }
@@ -30,11 +30,11 @@ namespace Chromium.Event
         public string RequestUrl { get; set; }
         public CfxRequestCallback Callback { get; set; }
     }
-    public class CfxOnPluginCrashedEventArgs : CfxEventArgs { public string PluginPath { get; set; } }
+    public class CfxOnPluginCrashedEventArgs : CfxEventArgs { }
     public class CfxOnRenderProcessTerminatedEventArgs : CfxEventArgs { }
 
-    public class CfxOnLoadEndEventArgs : CfxEventArgs { public CfxFrame Frame { get; set; } public int HttpStatusCode { get; set; } }
-    public class CfxOnLoadErrorEventArgs : CfxEventArgs { public CfxFrame Frame { get; set; } public CfxErrorCode ErrorCode { get; set; } }
+    public class CfxOnLoadEndEventArgs : CfxEventArgs { public CfxFrame Frame { get; set; } }
+    public class CfxOnLoadErrorEventArgs : CfxEventArgs { }
 
     public class CfxOnAddressChangeEventArgs : CfxEventArgs { public string Url { get; set; } }
     public class CfxOnStatusMessageEventArgs : CfxEventArgs { public string Value { get; set; } }
@@ -50,30 +50,27 @@ namespace Chromium.Event
 
     public class CfxGetScreenInfoEventArgs : CfxReturnEventArgs<bool> { public CfxScreenInfo ScreenInfo { get; } = new CfxScreenInfo(); }
     public class CfxGetViewRectEventArgs : CfxEventArgs { public CfxRect Rect { get; } = new CfxRect(); }
-    public class CfxOnAcceleratedPaintEventArgs : CfxEventArgs { public IntPtr SharedHandle { get; set; } }
+    public class CfxOnAcceleratedPaintEventArgs : CfxEventArgs { }
     public class CfxOnCursorChangeEventArgs : CfxEventArgs { public CfxCursorType Type { get; set; } }
 
     public class CfxSchemeHandlerFactoryCreateEventArgs : CfxReturnEventArgs<CfxResourceHandler>
     {
         public CfxBrowser Browser { get; set; }
         public CfxRequest Request { get; set; }
-        public string SchemeName { get; set; }
     }
 
     public class CfxCanGetCookieEventArgs : CfxReturnEventArgs<bool> { }
-    public class CfxProcessRequestEventArgs : CfxReturnEventArgs<bool> { public CfxRequest Request { get; set; } public CfxCallback Callback { get; set; } }
+    public class CfxProcessRequestEventArgs : CfxReturnEventArgs<bool> { public CfxCallback Callback { get; set; } }
     public class CfxGetResponseHeadersEventArgs : CfxEventArgs
     {
         public CfxResponse Response { get; set; }
         public long ResponseLength { get; set; }
-        public string RedirectUrl { get; set; }
     }
     public class CfxReadResponseEventArgs : CfxReturnEventArgs<bool>
     {
         public IntPtr DataOut { get; set; }
         public int BytesToRead { get; set; }
         public int BytesRead { get; set; }
-        public CfxCallback Callback { get; set; }
     }
 }
 

@@ -27,7 +27,6 @@ namespace Chromium.Remote
 
         public CfrV8Value Global { get; } = CfrV8Value.CreateObject(null, null);
         public CfrFrame Frame { get; set; }
-        public CfrBrowser Browser { get; set; }
 
         public static CfrV8Context GetCurrentContext() => current;
         public bool Enter() { current = this; return true; }
@@ -51,16 +50,12 @@ namespace Chromium.Remote
         public CfrV8Handler Handler { get; private set; }
 
         public bool IsInt => value is int;
-        public bool IsBool => value is bool;
-        public bool IsDouble => value is double || value is int;
-        public bool IsString => value is string && Handler == null;
         public int IntValue => value is int i ? i : value is double d ? (int)d : 0;
         public bool BoolValue => value is bool b && b;
         public double DoubleValue => value is double d ? d : value is int i ? i : 0;
         public string StringValue => value as string;
 
         public bool SetValue(string key, CfrV8Value v, CfxV8PropertyAttribute attribute) { members[key] = v; return true; }
-        public CfrV8Value GetValue(string key) => members.TryGetValue(key, out var v) ? v : null;
     }
 
     public class CfrV8Accessor : CfrBaseLibrary { }
@@ -96,40 +91,31 @@ namespace Chromium.Remote.Event
     public class CfrOnContextCreatedEventArgs : CfrEventArgs
     {
         public CfrBrowser Browser { get; set; }
-        public CfrFrame Frame { get; set; }
         public CfrV8Context Context { get; set; }
     }
 
     public class CfrOnContextReleasedEventArgs : CfrEventArgs
     {
         public CfrBrowser Browser { get; set; }
-        public CfrFrame Frame { get; set; }
         public CfrV8Context Context { get; set; }
     }
 
     public class CfrGetByNameEventArgs : CfrReturnEventArgs<bool>
     {
         public string Name { get; set; }
-        public CfrV8Value Object { get; set; }
         public CfrV8Value Retval { get; set; }
-        public string Exception { get; set; }
     }
 
     public class CfrSetByNameEventArgs : CfrReturnEventArgs<bool>
     {
         public string Name { get; set; }
-        public CfrV8Value Object { get; set; }
         public CfrV8Value Value { get; set; }
-        public string Exception { get; set; }
     }
 
     public class CfrV8HandlerExecuteEventArgs : CfrReturnEventArgs<bool>
     {
         public string Name { get; set; }
-        public CfrV8Value Object { get; set; }
         public CfrV8Value[] Arguments { get; set; } = new CfrV8Value[0];
-        public CfrV8Value Retval { get; set; }
-        public string Exception { get; set; }
     }
 }
 

@@ -33,7 +33,6 @@ namespace ComponentAge.Dialogs
 		readonly CustomDialogParams custDlgParams = new CustomDialogParams();
 
 		public CaFolderDialog() { }
-		public CaFolderDialog(IContainer container) : this() { if (container != null) container.Add(this); }
 
 		public CustomDialogParams CustDlgParams { get { return custDlgParams; } }
 		public bool NewUserInterface { get; set; }
@@ -44,8 +43,6 @@ namespace ComponentAge.Dialogs
 		public SpecialFolder SpecRootFolder { get; set; }
 		public string StatusText { get; set; }
 		public string Title { get; set; }
-
-		public DialogResult ShowDialog() { return ShowDialog(null); }
 
 		public DialogResult ShowDialog(IWin32Window owner)
 		{

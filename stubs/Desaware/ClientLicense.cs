@@ -44,11 +44,6 @@ namespace Desaware.MachineLicense
 
     public class ClientLicenseEventArgs : EventArgs
     {
-        public ClientLicenseEventArgs(InstallErrorResults installResults)
-        {
-            InstallResults = installResults;
-        }
-
         public InstallErrorResults InstallResults { get; private set; }
     }
 

@@ -6,9 +6,6 @@ namespace Microsoft.DirectX.Direct3D
     public enum DeviceType { Hardware = 1, Reference = 2, Software = 3, NullReference = 4 }
     [Flags] public enum CreateFlags { None = 0, FpuPreserve = 2, Multithreaded = 4, PureDevice = 0x10, SoftwareVertexProcessing = 0x20, HardwareVertexProcessing = 0x40, MixedVertexProcessing = 0x80, DisableDriverManagement = 0x100, AdapterGroupDevice = 0x200, DisableExtendedDriverManagement = 0x400, NoWindowChanges = 0x800 }
     public enum SwapEffect { Discard = 1, Flip = 2, Copy = 3, FlipEx = 5 }
-    [Flags] public enum PresentInterval { Default = 0, One = 1, Two = 2, Three = 4, Four = 8, Immediate = unchecked((int)0x80000000) }
-    [Flags] public enum PresentFlag { None = 0, LockableBackBuffer = 1, DiscardDepthStencil = 2, DeviceClip = 4, Video = 0x10 }
-    public enum MultiSampleType { None = 0, NonMaskable = 1, TwoSamples = 2, ThreeSamples = 3, FourSamples = 4, FiveSamples = 5, SixSamples = 6, SevenSamples = 7, EightSamples = 8, NineSamples = 9, TenSamples = 10, ElevenSamples = 11, TwelveSamples = 12, ThirteenSamples = 13, FourteenSamples = 14, FifteenSamples = 15, SixteenSamples = 16 }
     public enum Format
     {
         Unknown = 0, R8G8B8 = 20, A8R8G8B8 = 21, X8R8G8B8 = 22, R5G6B5 = 23, X1R5G5B5 = 24, A1R5G5B5 = 25, A4R4G4B4 = 26, R3G3B2 = 27, A8 = 28,
@@ -42,30 +39,12 @@ namespace Microsoft.DirectX.Direct3D
     public enum ShadeMode { Flat = 1, Gouraud = 2, Phong = 3 }
     public enum StencilOperation { Keep = 1, Zero = 2, Replace = 3, IncrementSaturate = 4, DecrementSaturate = 5, Invert = 6, Increment = 7, Decrement = 8 }
     public enum ColorSource { Material = 0, Color1 = 1, Color2 = 2 }
-    public enum TextureAddress { Wrap = 1, Mirror = 2, Clamp = 3, Border = 4, MirrorOnce = 5 }
     public enum TextureFilter { None = 0, Point = 1, Linear = 2, Anisotropic = 3, PyramidalQuad = 6, GaussianQuad = 7 }
     [Flags] public enum ColorWriteEnable { Red = 1, Green = 2, Blue = 4, Alpha = 8, All = 15 }
     public enum LightType { None = 0, Point = 1, Spot = 2, Directional = 3 }
-    public enum FogMode { None = 0, Exponential = 1, ExponentialSquared = 2, Linear = 3 }
-    public enum TextureOperation { Disable = 1, SelectArg1 = 2, SelectArg2 = 3, Modulate = 4, Modulate2X = 5, Modulate4X = 6, Add = 7, AddSigned = 8, AddSigned2X = 9, Subtract = 10, AddSmooth = 11, BlendDiffuseAlpha = 12, BlendTextureAlpha = 13, BlendFactorAlpha = 14, BlendTextureAlphaPM = 15, BlendCurrentAlpha = 16, Premodulate = 17, ModulateAlphaAddColor = 18, ModulateColorAddAlpha = 19, ModulateInvAlphaAddColor = 20, ModulateInvColorAddAlpha = 21, BumpEnvironmentMap = 22, BumpEnvironmentMapLuminance = 23, DotProduct3 = 24, MultiplyAdd = 25, Lerp = 26 }
     [Flags] public enum TextureArgument { Diffuse = 0, Current = 1, TextureColor = 2, TFactor = 3, Specular = 4, Temp = 5, Constant = 6, SelectMask = 15, Complement = 16, AlphaReplicate = 32 }
     public enum TextureTransform { Disable = 0, Count1 = 1, Count2 = 2, Count3 = 3, Count4 = 4, Projected = 256 }
     public enum SamplerState { AddressU = 1, AddressV = 2, AddressW = 3, BorderColor = 4, MagFilter = 5, MinFilter = 6, MipFilter = 7, MipMapLodBias = 8, MaxMipLevel = 9, MaxAnisotropy = 10, SrgbTexture = 11, ElementIndex = 12, DMapOffset = 13 }
-    public enum RenderState
-    {
-        ZEnable = 7, FillMode = 8, ShadeMode = 9, ZWriteEnable = 14, AlphaTestEnable = 15, LastPixel = 16, SourceBlend = 19, DestinationBlend = 20, CullMode = 22, ZFunc = 23,
-        AlphaRef = 24, AlphaFunc = 25, DitherEnable = 26, AlphaBlendEnable = 27, FogEnable = 28, SpecularEnable = 29, FogColor = 34, FogTableMode = 35, FogStart = 36, FogEnd = 37,
-        FogDensity = 38, RangeFogEnable = 48, StencilEnable = 52, StencilFail = 53, StencilZFail = 54, StencilPass = 55, StencilFunc = 56, StencilRef = 57, StencilMask = 58,
-        StencilWriteMask = 59, TextureFactor = 60, Wrap0 = 128, Clipping = 136, Lighting = 137, Ambient = 139, FogVertexMode = 140, ColorVertex = 141, LocalViewer = 142,
-        NormalizeNormals = 143, DiffuseMaterialSource = 145, SpecularMaterialSource = 146, AmbientMaterialSource = 147, EmissiveMaterialSource = 148, VertexBlend = 151,
-        ClipPlaneEnable = 152, PointSize = 154, PointSizeMin = 155, PointSpriteEnable = 156, PointScaleEnable = 157, PointScaleA = 158, PointScaleB = 159, PointScaleC = 160,
-        MultisampleAntialias = 161, MultisampleMask = 162, PatchEdgeStyle = 163, DebugMonitorToken = 165, PointSizeMax = 166, IndexedVertexBlendEnable = 167,
-        ColorWriteEnable = 168, TweenFactor = 170, BlendOperation = 171, PositionDegree = 172, NormalDegree = 173, ScissorTestEnable = 174, SlopeScaleDepthBias = 175,
-        AntialiasedLineEnable = 176, MinTessellationLevel = 178, MaxTessellationLevel = 179, AdaptiveTessX = 180, AdaptiveTessY = 181, AdaptiveTessZ = 182, AdaptiveTessW = 183,
-        EnableAdaptiveTessellation = 184, TwoSidedStencilMode = 185, CcwStencilFail = 186, CcwStencilZFail = 187, CcwStencilPass = 188, CcwStencilFunc = 189,
-        ColorWriteEnable1 = 190, ColorWriteEnable2 = 191, ColorWriteEnable3 = 192, BlendFactor = 193, SrgbWriteEnable = 194, DepthBias = 195,
-        Wrap8 = 198, SeparateAlphaBlendEnable = 206, SourceBlendAlpha = 207, DestinationBlendAlpha = 208, BlendOperationAlpha = 209
-    }
     public enum DeclarationType { Float1 = 0, Float2 = 1, Float3 = 2, Float4 = 3, Color = 4, Ubyte4 = 5, Short2 = 6, Short4 = 7, UByte4N = 8, Short2N = 9, Short4N = 10, UShort2N = 11, UShort4N = 12, UDec3 = 13, Dec3N = 14, HalfTwo = 15, HalfFour = 16, Unused = 17 }
     public enum DeclarationMethod { Default = 0, PartialU = 1, PartialV = 2, CrossUV = 3, UV = 4, Lookup = 5, LookupPresampled = 6 }
     public enum DeclarationUsage { Position = 0, BlendWeight = 1, BlendIndices = 2, Normal = 3, PointSize = 4, TextureCoordinate = 5, Tangent = 6, BiNormal = 7, TessellateFactor = 8, PositionTransformed = 9, Color = 10, Fog = 11, Depth = 12, Sample = 13 }
@@ -78,9 +57,5 @@ namespace Microsoft.DirectX.Direct3D
     }
     [Flags] public enum ShaderFlags { None = 0, Debug = 1, SkipValidation = 2, SkipOptimization = 4, PackMatrixRowMajor = 8, PackMatrixColumnMajor = 0x10, PartialPrecision = 0x20, AvoidFlowControl = 0x200, PreferFlowControl = 0x400, OptimizationLevel3 = 0x8000 }
     [Flags] public enum Filter { Default = -1, None = 1, Point = 2, Linear = 3, Triangle = 4, Box = 5, MirrorU = 0x10000, MirrorV = 0x20000, MirrorW = 0x40000, Mirror = 0x70000, Dither = 0x80000, DitherDiffusion = 0x100000, SrgbIn = 0x200000, SrgbOut = 0x400000, Srgb = 0x600000 }
-    public enum ImageFileFormat { Bmp = 0, Jpg = 1, Tga = 2, Png = 3, Dds = 4, Ppm = 5, Dib = 6, Hdr = 7, Pfm = 8 }
     public enum ResourceType { Surface = 1, Volume = 2, Texture = 3, VolumeTexture = 4, CubeTexture = 5, VertexBuffer = 6, IndexBuffer = 7 }
-    public enum CubeMapFace { PositiveX = 0, NegativeX = 1, PositiveY = 2, NegativeY = 3, PositiveZ = 4, NegativeZ = 5 }
-    public enum DepthFormat { Unknown = 0, D16Lockable = 70, D32 = 71, D15S1 = 73, D24S8 = 75, D24X8 = 77, D24X4S4 = 79, D16 = 80, D32SingleLockable = 82, D24SingleS8 = 83 }
-    public enum TextureCoordinateIndex { PassThru = 0, CameraSpaceNormal = 0x10000, CameraSpacePosition = 0x20000, CameraSpaceReflectionVector = 0x30000, SphereMap = 0x40000 }
 }

@@ -1,6 +1,5 @@
-// Stand-in for managed DirectX's DirectInput (input devices): a plain stand-in that lets callers run. Enumeration
-// finds no input devices; the system keyboard and mouse can be opened but report empty states; opening any other
-// device fails as it would for a device that is not attached.
+// Stand-in for managed DirectX's DirectInput (input devices): a plain stand-in that lets callers run. The system
+// keyboard and mouse can be opened; opening any other device fails as it would for a device that is not attached.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,8 +8,6 @@ using System.Windows.Forms;
 namespace Microsoft.DirectX.DirectInput
 {
     public enum DeviceClass { All = 0, Other = 1, Pointer = 2, Keyboard = 3, GameControl = 4 }
-    public enum EnumDevicesFlags { AllDevices = 0, AttachedOnly = 1, ForceFeeback = 256, IncludeAliases = 0x10000, IncludePhantoms = 0x20000, IncludeHidden = 0x40000 }
-    [Flags] public enum CooperativeLevelFlags { Exclusive = 1, NonExclusive = 2, Foreground = 4, Background = 8, NoWindowsKey = 16 }
 
     public enum Key
     {
@@ -34,24 +31,10 @@ namespace Microsoft.DirectX.DirectInput
     {
         public Guid InstanceGuid { get; set; }
         public string InstanceName { get; set; }
-        public int DeviceType { get; set; }
-    }
-
-    public class DeviceList : IEnumerable, IEnumerator
-    {
-        readonly List<DeviceInstance> items = new List<DeviceInstance>();
-        int index = -1;
-        public int Count => items.Count;
-        public object Current => items[index];
-        public bool MoveNext() => ++index < items.Count;
-        public void Reset() { index = -1; }
-        public IEnumerator GetEnumerator() { Reset(); return this; }
     }
 
     public static class Manager
     {
-        public static DeviceList Devices => new DeviceList();
-        public static DeviceList GetDevices(DeviceClass deviceClass, EnumDevicesFlags flags) => new DeviceList();
     }
 
     public static class SystemGuid
@@ -59,30 +42,6 @@ namespace Microsoft.DirectX.DirectInput
         public static readonly Guid Keyboard = new Guid("6F1D2B61-D5A0-11CF-BFC7-444553540000");
         public static readonly Guid Mouse = new Guid("6F1D2B60-D5A0-11CF-BFC7-444553540000");
     }
-
-    public class KeyboardState
-    {
-        readonly HashSet<Key> pressed = new HashSet<Key>();
-        public bool this[Key key] => pressed.Contains(key);
-    }
-
-    public struct MouseState
-    {
-        public int X { get; set; }
-        public int Y { get; set; }
-        public int Z { get; set; }
-    }
-
-    public struct JoystickState
-    {
-        public int X { get; set; }
-        public int Y { get; set; }
-        public int Z { get; set; }
-        public int Rx { get; set; }
-        public byte[] GetButtons() => new byte[128];
-    }
-
-
 
     /// <summary>An opened device: accepts its setup calls and reports empty states.</summary>
     public class Device : IDisposable
@@ -95,11 +54,6 @@ namespace Microsoft.DirectX.DirectInput
         }
         public DeviceInstance DeviceInformation { get; }
         public bool Disposed { get; private set; }
-        public void SetCooperativeLevel(Control control, CooperativeLevelFlags flags) { }
-        public void SetCooperativeLevel(IntPtr hwnd, CooperativeLevelFlags flags) { }
-        public void Acquire() { }
-        public void Unacquire() { }
-        public void Poll() { }
         public void Dispose() { Disposed = true; }
     }
 }

@@ -22,7 +22,6 @@ namespace Microsoft.DirectX
         public GraphicsStream(byte[] buffer) : this(buffer, 0, buffer.Length, true, true) { }
 
         public IntPtr InternalData => handle.IsAllocated ? handle.AddrOfPinnedObject() + offset : IntPtr.Zero;
-        public unsafe void* InternalDataPointer => (void*)InternalData;
         public override bool CanRead => canRead;
         public override bool CanSeek => true;
         public override bool CanWrite => canWrite;
@@ -47,32 +46,6 @@ namespace Microsoft.DirectX
             if (position + count > length) throw new EndOfStreamException();
             Buffer.BlockCopy(src, srcOffset, buffer, offset + (int)position, count);
             position += count;
-        }
-
-        /// <summary>Writes a struct, or each element of an array of structs.</summary>
-        public void Write(object value)
-        {
-            if (value is byte[] b) { Write(b, 0, b.Length); return; }
-            if (value is Array a) { foreach (object o in a) Write(o); return; }
-            int size = Marshal.SizeOf(value);
-            if (position + size > length) throw new EndOfStreamException();
-            Marshal.StructureToPtr(value, InternalData + (int)position, false);
-            position += size;
-        }
-        public object Read(Type returnType)
-        {
-            int size = Marshal.SizeOf(returnType);
-            if (position + size > length) throw new EndOfStreamException();
-            object v = Marshal.PtrToStructure(InternalData + (int)position, returnType);
-            position += size;
-            return v;
-        }
-        public Array Read(Type returnType, params int[] ranks)
-        {
-            int n = 1; foreach (int r in ranks) n *= r;
-            var arr = Array.CreateInstance(returnType, n);
-            for (int i = 0; i < n; i++) arr.SetValue(Read(returnType), i);
-            return arr;
         }
 
         protected override void Dispose(bool disposing)

@@ -13,7 +13,6 @@ namespace System.Windows.Media
     {
         public byte A, R, G, B;
         public static Color FromArgb(byte a, byte r, byte g, byte b) { return new Color { A = a, R = r, G = g, B = b }; }
-        public static Color FromRgb(byte r, byte g, byte b) { return FromArgb(255, r, g, b); }
         public override string ToString() { return string.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", A, R, G, B); }
     }
 
@@ -24,7 +23,6 @@ namespace System.Windows.Media
 
     public class SolidColorBrush : Brush
     {
-        public SolidColorBrush() { }
         public SolidColorBrush(Color color) { Color = color; }
         public Color Color { get; set; }
         internal override System.Drawing.Brush ToGdi() { return new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(Color.A, Color.R, Color.G, Color.B)); }
@@ -39,7 +37,6 @@ namespace System.Windows.Media
 
     public class Pen
     {
-        public Pen() { Thickness = 1; }
         public Pen(Brush brush, double thickness) { Brush = brush; Thickness = thickness; }
         public Brush Brush { get; set; }
         public double Thickness { get; set; }
@@ -51,7 +48,6 @@ namespace System.Windows.Media
 
     public class ScaleTransform : Transform
     {
-        public ScaleTransform() { ScaleX = ScaleY = 1; }
         public ScaleTransform(double scaleX, double scaleY) { ScaleX = scaleX; ScaleY = scaleY; }
         public double ScaleX { get; set; }
         public double ScaleY { get; set; }
@@ -146,9 +142,6 @@ namespace System.Windows.Media
         readonly Typeface typeface;
         readonly double emSize;
         readonly FlowDirection flowDirection;
-
-        public FormattedText(string textToFormat, CultureInfo culture, FlowDirection flowDirection, Typeface typeface, double emSize, Brush foreground)
-            : this(textToFormat, culture, flowDirection, typeface, emSize, foreground, 1) { }
 
         public FormattedText(string textToFormat, CultureInfo culture, FlowDirection flowDirection, Typeface typeface, double emSize, Brush foreground, double pixelsPerDip)
         {

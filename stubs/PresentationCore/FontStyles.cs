@@ -20,8 +20,6 @@ namespace System.Windows
 
         public static bool operator ==(FontWeight a, FontWeight b) { return a.weight == b.weight; }
         public static bool operator !=(FontWeight a, FontWeight b) { return a.weight != b.weight; }
-        public static bool operator <(FontWeight a, FontWeight b) { return a.weight < b.weight; }
-        public static bool operator >(FontWeight a, FontWeight b) { return a.weight > b.weight; }
         public static bool operator <=(FontWeight a, FontWeight b) { return a.weight <= b.weight; }
         public static bool operator >=(FontWeight a, FontWeight b) { return a.weight >= b.weight; }
         public bool Equals(FontWeight obj) { return this == obj; }
@@ -105,8 +103,6 @@ namespace System.Windows
 
         public static bool operator ==(FontStretch a, FontStretch b) { return a.stretch == b.stretch; }
         public static bool operator !=(FontStretch a, FontStretch b) { return a.stretch != b.stretch; }
-        public static bool operator <(FontStretch a, FontStretch b) { return a.stretch < b.stretch; }
-        public static bool operator >(FontStretch a, FontStretch b) { return a.stretch > b.stretch; }
         public static bool operator <=(FontStretch a, FontStretch b) { return a.stretch <= b.stretch; }
         public static bool operator >=(FontStretch a, FontStretch b) { return a.stretch >= b.stretch; }
         public bool Equals(FontStretch obj) { return this == obj; }

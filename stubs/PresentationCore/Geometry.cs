@@ -38,7 +38,6 @@ namespace System.Windows.Media
 
     public class LineSegment : PathSegment
     {
-        public LineSegment() { }
         public LineSegment(Point point, bool isStroked) { Point = point; }
         public Point Point { get; set; }
         internal override void AddTo(List<Point> flat, ref Point current, double tolerance) { flat.Add(Point); current = Point; }
@@ -63,7 +62,6 @@ namespace System.Windows.Media
 
     public class BezierSegment : PathSegment
     {
-        public BezierSegment() { }
         public BezierSegment(Point point1, Point point2, Point point3, bool isStroked) { Point1 = point1; Point2 = point2; Point3 = point3; }
         public Point Point1 { get; set; }
         public Point Point2 { get; set; }
@@ -144,8 +142,6 @@ namespace System.Windows.Media
 
         /// <summary>True when the geometry has no figures with any area or length.</summary>
         public bool IsEmpty() { return Bounds.IsEmpty; }
-
-        public PathGeometry GetFlattenedPathGeometry() { return GetFlattenedPathGeometry(0.25, ToleranceType.Absolute); }
 
         /// <summary>
         /// Each figure as one polyline. A closed figure's polyline ends on its start point. A relative tolerance is a
@@ -241,7 +237,6 @@ namespace System.Windows.Media
 
     public class TranslateTransform : Transform
     {
-        public TranslateTransform() { }
         public TranslateTransform(double offsetX, double offsetY) { X = offsetX; Y = offsetY; }
         public double X { get; set; }
         public double Y { get; set; }

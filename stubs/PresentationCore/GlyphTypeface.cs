@@ -15,13 +15,6 @@ namespace System.Windows.Media
 
         internal GlyphTypeface(SfntFace face) { this.face = face; }
 
-        public GlyphTypeface(Uri typefaceSource)
-        {
-            var faces = Fonts.FileFaces(typefaceSource.LocalPath);
-            if (faces.Count == 0) throw new ArgumentException("Not a font file: " + typefaceSource, "typefaceSource");
-            face = faces[0];
-        }
-
         public Uri FontUri { get { return new Uri(face.Path); } }
         public int GlyphCount { get { return face.GlyphCount; } }
         public double Version { get { return face.Revision; } }
@@ -33,12 +26,8 @@ namespace System.Windows.Media
         /// <summary>Distance from the top of the cell to the baseline, relative to the em size.</summary>
         public double Baseline { get { return face.Ascender / (double)face.UnitsPerEm; } }
         public IDictionary<int, ushort> CharacterToGlyphMap { get { return face.CharacterMap; } }
-        public IDictionary<ushort, double> AdvanceWidths { get { return ByGlyph(face.AdvanceWidths); } }
         public IDictionary<ushort, double> LeftSideBearings { get { return ByGlyph(face.LeftSideBearings); } }
-        public FontWeight Weight { get { return FontWeight.FromOpenTypeWeight(face.WeightClass); } }
         public FontStyle Style { get { return face.Italic ? FontStyles.Italic : face.Oblique ? FontStyles.Oblique : FontStyles.Normal; } }
-        public FontStretch Stretch { get { return FontStretch.FromOpenTypeStretch(face.WidthClass); } }
-        public IDictionary<string, string> FamilyNames { get { return new Dictionary<string, string> { { "en-us", face.Family } }; } }
 
         static IDictionary<ushort, double> ByGlyph(double[] values)
         {

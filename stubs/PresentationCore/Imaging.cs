@@ -23,8 +23,6 @@ namespace System.Windows.Media.Imaging
 {
     public abstract class BitmapSource
     {
-        public abstract int PixelWidth { get; }
-        public abstract int PixelHeight { get; }
         public abstract void CopyPixels(Int32Rect sourceRect, IntPtr buffer, int bufferSize, int stride);
     }
 
@@ -41,9 +39,6 @@ namespace System.Windows.Media.Imaging
             this.dpiX = dpiX; this.dpiY = dpiY;
             Clear();
         }
-
-        public override int PixelWidth { get { return bitmap.Width; } }
-        public override int PixelHeight { get { return bitmap.Height; } }
 
         public void Clear()
         {

@@ -15,7 +15,6 @@ namespace QWhale.Common
 
 	public class Range : IRange
 	{
-		public Range() { }
 		public Range(Point startPoint, Point endPoint) { StartPoint = startPoint; EndPoint = endPoint; }
 
 		public Point StartPoint { get; set; }

@@ -23,19 +23,13 @@ namespace QWhale.Syntax.Parsers
 		readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
 		readonly List<string> assemblies = new List<string>();
 
-		public IDictionary<string, Type> RegisteredTypes { get { return types; } }
-		public IList<string> RegisteredAssemblies { get { return assemblies; } }
-
 		public void RegisterType(string name, Type type) { types[name] = type; }
-		public void UnregisterType(string name) { types.Remove(name); }
 
 		public void RegisterAssembly(string assemblyName)
 		{
 			if (!assemblies.Contains(assemblyName))
 				assemblies.Add(assemblyName);
 		}
-
-		public void UnregisterAssembly(string assemblyName) { assemblies.Remove(assemblyName); }
 	}
 
 	/// <summary>C-like declarations: namespaces and types in braces, members ending in a body or ';'.</summary>

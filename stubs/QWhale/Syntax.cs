@@ -158,9 +158,7 @@ namespace QWhale.Syntax
 	{
 		readonly List<SyntaxTree> trees = new List<SyntaxTree>();
 
-		public IList<SyntaxTree> SyntaxTrees { get { return trees; } }
 		public void RegisterSyntaxTree(SyntaxTree tree) { if (tree != null && !trees.Contains(tree)) trees.Add(tree); }
-		public void UnregisterSyntaxTree(SyntaxTree tree) { trees.Remove(tree); }
 	}
 
 	public interface ISyntaxParser : ILexer

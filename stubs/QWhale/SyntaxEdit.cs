@@ -172,8 +172,6 @@ namespace QWhale.Editor
 
 	public class OutlineRange : QWhale.Common.Range, IOutlineRange
 	{
-		public OutlineRange() { }
-
 		public OutlineRange(Point startPoint, Point endPoint, int level, string text, bool visible) : base(startPoint, endPoint)
 		{
 			Level = level;
@@ -248,7 +246,6 @@ namespace QWhale.Editor
 	{
 		public bool Visible { get; set; }
 		public GutterOptions Options { get; set; }
-		public int Width { get; set; }
 	}
 
 	public class Braces
@@ -273,7 +270,6 @@ namespace QWhale.Editor
 
 		public KeyHandlers Handlers { get { return handlers; } }
 		public void Add(Keys key, KeyEvent action) { keys[key] = action; }
-		public void Remove(Keys key) { keys.Remove(key); }
 
 		internal bool Execute(Keys key)
 		{
@@ -312,7 +308,6 @@ namespace QWhale.Editor
 		public Point Position { get { return edit.Position; } set { edit.Position = value; } }
 		public bool Overwrite { get; set; }
 		public BookMarks BookMarks { get { return bookMarks; } }
-		public IList<string> Lines { get { return edit.Lines; } }
 
 		/// <summary>The syntax errors of the attached parser's tree.</summary>
 		public IList<ISyntaxError> SyntaxErrors
@@ -366,7 +361,6 @@ namespace QWhale.Editor
 
 		internal Selection(SyntaxEdit edit) { this.edit = edit; }
 
-		public string SelectedText { get { return edit.SelectedText; } }
 		public bool CanCut() { return !edit.ReadOnly && edit.SelectionLength > 0; }
 		public bool CanCopy() { return edit.SelectionLength > 0; }
 		public bool CanPaste() { return !edit.ReadOnly && Clipboard.ContainsText(); }
@@ -418,7 +412,6 @@ namespace QWhale.Editor
 		Selection Selection { get; }
 		Outlining Outlining { get; }
 		ILexer Lexer { get; set; }
-		string Text { get; set; }
 	}
 
 	public class SyntaxEdit : RichTextBox, ISyntaxEdit
@@ -510,8 +503,6 @@ namespace QWhale.Editor
 			ScrollToCaret();
 		}
 
-		public void MoveTo(int column, int line) { MoveTo(new Point(column, line)); }
-
 		internal int IndexOf(Point p)
 		{
 			int lineCount = Lines.Length;
@@ -527,7 +518,6 @@ namespace QWhale.Editor
 		public void DisplaySearchDialog(IWin32Window owner) { SearchDialog.SearchText = SelectedText; SearchDialog.Show(owner, false); }
 		public void DisplayReplaceDialog() { DisplayReplaceDialog(FindForm()); }
 		public void DisplayReplaceDialog(IWin32Window owner) { SearchDialog.SearchText = SelectedText; SearchDialog.Show(owner, true); }
-		public void DisplayGotoLineDialog() { GotoLineDialog.Show(FindForm()); }
 
 		/// <summary>Finds the search dialog's text again after the caret.</summary>
 		public bool FindNext() { return Find(SearchDialog.SearchText); }

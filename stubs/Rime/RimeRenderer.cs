@@ -60,8 +60,6 @@ namespace Zalrafen.Kernel.Native
 
         public static bool IsAlive(uint h) { return Get(h) != null; }
 
-        public static int KindOf(uint h) { Obj o = Get(h); return o != null ? o.Kind : -1; }
-
         public static void Destroy(uint h)
         {
             Obj o;
@@ -72,8 +70,6 @@ namespace Zalrafen.Kernel.Native
             }
             FreeGeometry(o);
         }
-
-        public static int ObjectCount { get { lock (sync) return objects.Count; } }
 
         public static void SetValue(uint h, string key, long value)
         {
@@ -241,7 +237,6 @@ namespace Zalrafen.Kernel.Native
         public static void SetTarget(uint color, uint depth) { colorTarget = color; depthTarget = depth; }
 
         public static uint ColorTarget { get { return colorTarget; } }
-        public static uint DepthTarget { get { return depthTarget; } }
 
         /// <summary>Renders into another target until the matching EndTarget.</summary>
         public static void BeginTarget(uint color, uint depth, int x0, int y0, int x1, int y1)

@@ -12,14 +12,7 @@ namespace SlimDX
         public float Red, Green, Blue;
 
         public Color3(float red, float green, float blue) { Red = red; Green = green; Blue = blue; }
-        public Color3(Vector3 value) { Red = value.X; Green = value.Y; Blue = value.Z; }
-        public Color3(Color color) { Red = color.R / 255f; Green = color.G / 255f; Blue = color.B / 255f; }
 
-        public int ToArgb() => new Color4(this).ToArgb();
-        public Vector3 ToVector3() => new Vector3(Red, Green, Blue);
-
-        public static explicit operator Vector3(Color3 c) => c.ToVector3();
-        public static explicit operator Color3(Vector3 v) => new Color3(v);
         public static bool operator ==(Color3 a, Color3 b) => a.Red == b.Red && a.Green == b.Green && a.Blue == b.Blue;
         public static bool operator !=(Color3 a, Color3 b) => !(a == b);
         public bool Equals(Color3 other) => this == other;
@@ -46,35 +39,16 @@ namespace SlimDX
         public int ToArgb() => (Byte(Alpha) << 24) | (Byte(Red) << 16) | (Byte(Green) << 8) | Byte(Blue);
         public Color ToColor() => Color.FromArgb(ToArgb());
         public Color3 ToColor3() => new Color3(Red, Green, Blue);
-        public Vector3 ToVector3() => new Vector3(Red, Green, Blue);
-        public Vector4 ToVector4() => new Vector4(Red, Green, Blue, Alpha);
 
         public static Color4 Add(Color4 a, Color4 b) => new Color4(a.Alpha + b.Alpha, a.Red + b.Red, a.Green + b.Green, a.Blue + b.Blue);
         public static Color4 Subtract(Color4 a, Color4 b) => new Color4(a.Alpha - b.Alpha, a.Red - b.Red, a.Green - b.Green, a.Blue - b.Blue);
         public static Color4 Modulate(Color4 a, Color4 b) => new Color4(a.Alpha * b.Alpha, a.Red * b.Red, a.Green * b.Green, a.Blue * b.Blue);
         public static Color4 Scale(Color4 c, float s) => new Color4(c.Alpha * s, c.Red * s, c.Green * s, c.Blue * s);
-        public static Color4 Negate(Color4 c) => new Color4(1 - c.Alpha, 1 - c.Red, 1 - c.Green, 1 - c.Blue);
-        public static Color4 Lerp(Color4 a, Color4 b, float t) => new Color4(a.Alpha + (b.Alpha - a.Alpha) * t, a.Red + (b.Red - a.Red) * t, a.Green + (b.Green - a.Green) * t, a.Blue + (b.Blue - a.Blue) * t);
 
-        public static Color4 operator +(Color4 a, Color4 b) => Add(a, b);
-        public static Color4 operator -(Color4 a, Color4 b) => Subtract(a, b);
-        public static Color4 operator -(Color4 c) => Negate(c);
-        public static Color4 operator *(Color4 a, Color4 b) => Modulate(a, b);
-        public static Color4 operator *(Color4 c, float s) => Scale(c, s);
-        public static Color4 operator *(float s, Color4 c) => Scale(c, s);
         public static bool operator ==(Color4 a, Color4 b) => a.Alpha == b.Alpha && a.Red == b.Red && a.Green == b.Green && a.Blue == b.Blue;
         public static bool operator !=(Color4 a, Color4 b) => !(a == b);
 
-        public static explicit operator int(Color4 c) => c.ToArgb();
-        public static explicit operator Color(Color4 c) => c.ToColor();
-        public static explicit operator Color3(Color4 c) => c.ToColor3();
-        public static explicit operator Vector3(Color4 c) => c.ToVector3();
-        public static explicit operator Vector4(Color4 c) => c.ToVector4();
         public static implicit operator Color4(Color c) => new Color4(c);
-        public static implicit operator Color4(Color3 c) => new Color4(c);
-        public static explicit operator Color4(int argb) => new Color4(argb);
-        public static explicit operator Color4(Vector3 v) => new Color4(v);
-        public static explicit operator Color4(Vector4 v) => new Color4(v);
 
         public bool Equals(Color4 other) => this == other;
         public override bool Equals(object obj) => obj is Color4 c && this == c;

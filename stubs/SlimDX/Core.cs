@@ -1,5 +1,5 @@
 // Stand-in for SlimDX's core types: DataStream (a stream over a pinned byte array, so that locked resources
-// hand out their own bytes), DataRectangle, Result, SlimDXException, CompilationException, ComObject and Configuration.
+// hand out their own bytes), DataRectangle, Result, SlimDXException, CompilationException and ComObject.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -14,13 +14,7 @@ namespace SlimDX
         long position;
         readonly bool canRead, canWrite;
 
-        public DataStream(long sizeInBytes, bool canRead, bool canWrite) : this(new byte[sizeInBytes], 0, (int)sizeInBytes, canRead, canWrite) { }
         public DataStream(byte[] buffer, bool canRead, bool canWrite) : this(buffer, 0, buffer.Length, canRead, canWrite) { }
-        public DataStream(Array userBuffer, bool canRead, bool canWrite)
-            : this(userBuffer as byte[] ?? new byte[Buffer.ByteLength(userBuffer)], canRead, canWrite)
-        {
-            if (!(userBuffer is byte[])) Buffer.BlockCopy(userBuffer, 0, buffer, 0, buffer.Length);
-        }
         internal DataStream(byte[] buffer, int offset, int length, bool canRead, bool canWrite)
         {
             this.buffer = buffer; this.offset = offset; this.length = length;
@@ -73,12 +67,6 @@ namespace SlimDX
         {
             for (int i = start; i < start + count; i++) Write(data[i]);
         }
-        public void WriteRange(IntPtr source, long count)
-        {
-            if (position + count > length) throw new EndOfStreamException();
-            Marshal.Copy(source, buffer, offset + (int)position, (int)count);
-            position += count;
-        }
         public T Read<T>() where T : struct
         {
             int size = Marshal.SizeOf(typeof(T));
@@ -86,12 +74,6 @@ namespace SlimDX
             T v = (T)Marshal.PtrToStructure(DataPointer + (int)position, typeof(T));
             position += size;
             return v;
-        }
-        public T[] ReadRange<T>(int count) where T : struct
-        {
-            var r = new T[count];
-            for (int i = 0; i < count; i++) r[i] = Read<T>();
-            return r;
         }
 
         protected override void Dispose(bool disposing)
@@ -109,15 +91,6 @@ namespace SlimDX
         public DataStream Data { get; set; }
     }
 
-    /// <summary>A locked 3D region: its bytes, row pitch and slice pitch.</summary>
-    public class DataBox
-    {
-        public DataBox(int rowPitch, int slicePitch, DataStream data) { RowPitch = rowPitch; SlicePitch = slicePitch; Data = data; }
-        public int RowPitch { get; set; }
-        public int SlicePitch { get; set; }
-        public DataStream Data { get; set; }
-    }
-
     /// <summary>An HRESULT; the stand-in's calls do their job and report Ok.</summary>
     [Serializable]
     public struct Result : IEquatable<Result>
@@ -125,14 +98,8 @@ namespace SlimDX
         public Result(int code) { Code = code; }
         public int Code { get; }
         public string Name => Code >= 0 ? "S_OK" : "E_FAIL";
-        public string Description => Code >= 0 ? "The operation completed successfully." : "The operation failed.";
-        public bool IsSuccess => Code >= 0;
         public bool IsFailure => Code < 0;
         public static Result Ok => new Result(0);
-        public static Result Fail => new Result(unchecked((int)0x80004005));
-        public static Result Last { get; internal set; }
-        public static bool operator ==(Result a, Result b) => a.Code == b.Code;
-        public static bool operator !=(Result a, Result b) => a.Code != b.Code;
         public bool Equals(Result other) => Code == other.Code;
         public override bool Equals(object obj) => obj is Result r && r.Code == Code;
         public override int GetHashCode() => Code;
@@ -142,11 +109,7 @@ namespace SlimDX
     [Serializable]
     public class SlimDXException : Exception
     {
-        public SlimDXException() { }
         public SlimDXException(string message) : base(message) { }
-        public SlimDXException(Result result) : base(result.Description) { ResultCode = result; }
-        public SlimDXException(string message, Exception inner) : base(message, inner) { }
-        public Result ResultCode { get; }
     }
 
     /// <summary>Base of the stand-in's device objects: a name, a tag and Dispose.</summary>
@@ -155,7 +118,6 @@ namespace SlimDX
         public bool Disposed { get; private set; }
         public object Tag { get; set; }
         public IntPtr ComPointer { get; protected internal set; }
-        public string CreationSource => string.Empty;
         public event EventHandler Disposing;
         public void Dispose()
         {
@@ -172,21 +134,6 @@ namespace SlimDX
     [Serializable]
     public class CompilationException : Exception
     {
-        public CompilationException() { }
         public CompilationException(string message) : base(message) { }
-        public CompilationException(string message, Exception inner) : base(message, inner) { }
-    }
-
-    public static class Configuration
-    {
-        public static bool ThrowOnError { get; set; } = true;
-        public static bool EnableObjectTracking { get; set; }
-        public static bool DetectDoubleDispose { get; set; }
-    }
-
-    public static class ObjectTable
-    {
-        public static string ReportLeaks() => string.Empty;
-        public static System.Collections.ObjectModel.ReadOnlyCollection<ComObject> Objects => new System.Collections.ObjectModel.ReadOnlyCollection<ComObject>(new ComObject[0]);
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the parts of SlimDX.Direct3D11, SlimDX.Direct2D, SlimDX.DirectWrite and SlimDX.Direct3D9FX that the
-// code names (the Direct3D 11 device and map modes, DirectWrite's font style, the effect class); nothing is rendered.
+// code names (the Direct3D 11 device and map modes, Direct2D's factory type, DirectWrite's font style, the effect
+// class); nothing is rendered.
 namespace SlimDX.Direct3D11
 {
     public enum MapMode { Read = 1, Write = 2, ReadWrite = 3, WriteDiscard = 4, WriteNoOverwrite = 5 }
@@ -18,13 +19,6 @@ namespace SlimDX.Direct3D11
 namespace SlimDX.Direct2D
 {
     public enum FactoryType { SingleThreaded = 0, Multithreaded = 1 }
-
-    public class Factory : ComObject
-    {
-        public Factory() : this(FactoryType.SingleThreaded) { }
-        public Factory(FactoryType type) { FactoryType = type; }
-        public FactoryType FactoryType { get; }
-    }
 }
 
 namespace SlimDX.DirectWrite

@@ -44,15 +44,6 @@ namespace SlimDX.Direct3D9
         public DataStream LockIndexBuffer(LockFlags flags) => IndexBuffer.Lock(0, 0, flags);
         public Result UnlockIndexBuffer() => IndexBuffer.Unlock();
 
-        public VertexElement[] GetDeclaration()
-        {
-            var list = new List<VertexElement>();
-            foreach (var c in FvfLayout.Of(VertexFormat))
-                list.Add(new VertexElement(0, (short)c.Offset, c.Type, DeclarationMethod.Default, c.Usage, (byte)c.UsageIndex));
-            list.Add(VertexElement.VertexDeclarationEnd);
-            return list.ToArray();
-        }
-
         internal int Index(int i) => Use32Bit ? BitConverter.ToInt32(IndexBuffer.Bytes, i * 4) : BitConverter.ToUInt16(IndexBuffer.Bytes, i * 2);
         internal void SetIndex(int i, int v)
         {
@@ -116,14 +107,9 @@ namespace SlimDX.Direct3D9
             lockedAttributes?.Dispose(); lockedAttributes = null; lockedBytes = null;
             return Result.Ok;
         }
-        public Result UnlockAttributeBuffer(int[] data) { Array.Copy(data, Attributes, Math.Min(data.Length, Attributes.Length)); return UnlockAttributeBuffer(); }
 
         public AttributeRange[] GetAttributeTable() => (AttributeRange[])attributeTable.Clone();
-        public Result SetAttributeTable(AttributeRange[] table) { attributeTable = (AttributeRange[])table.Clone(); return Result.Ok; }
         public ExtendedMaterial[] GetMaterials() => (ExtendedMaterial[])materials.Clone();
-        public void SetMaterials(ExtendedMaterial[] value) { materials = (ExtendedMaterial[])(value ?? new ExtendedMaterial[0]).Clone(); }
-        public EffectInstance[] GetEffects() => new EffectInstance[0];
-        public void SetEffects(EffectInstance[] effects) { }
 
         public Result OptimizeInPlace(MeshOptimizeFlags flags) => OptimizeInPlace(flags, out int[] _, out int[] _);
         public Result OptimizeInPlace(MeshOptimizeFlags flags, out int[] faceRemap, out int[] vertexRemap)
@@ -148,12 +134,6 @@ namespace SlimDX.Direct3D9
             }
             if (adjacency != null) GenerateAdjacency(0);
             return Result.Ok;
-        }
-        public Mesh Optimize(MeshOptimizeFlags flags)
-        {
-            Mesh m = Clone(Device, CreationOptions, VertexFormat);
-            m.OptimizeInPlace(flags);
-            return m;
         }
 
         void BuildAttributeTable()
@@ -224,7 +204,6 @@ namespace SlimDX.Direct3D9
             if (!File.Exists(fileName)) throw new FileNotFoundException("Mesh file not found.", fileName);
             throw new SlimDXException("Loading .x meshes is not available in the SlimDX stand-in.");
         }
-        public static Mesh FromStream(Device device, Stream stream, MeshFlags options) => throw new SlimDXException("Loading .x meshes is not available in the SlimDX stand-in.");
 
         protected override void Dispose(bool disposing) { lockedAttributes?.Dispose(); base.Dispose(disposing); }
     }
@@ -297,45 +276,26 @@ namespace SlimDX.Direct3D9
     /// <summary>A skinned mesh's subset and the bones that influence it.</summary>
     public class BoneCombination
     {
-        public int AttributeId { get; set; }
-        public int FaceStart { get; set; }
-        public int FaceCount { get; set; }
-        public int VertexStart { get; set; }
         public int VertexCount { get; set; }
-        public int[] BoneIds { get; set; }
     }
 
-    public class EffectDefault { public string ParameterName { get; set; } public DataStream Value { get; set; } }
     public class EffectInstance
     {
-        public string EffectFileName { get; set; }
-        public EffectDefault[] Defaults { get; set; }
     }
 
     public class MeshData
     {
-        public MeshData() { }
-        public MeshData(Mesh mesh) { Mesh = mesh; }
         public Mesh Mesh { get; set; }
-        public PatchMesh PatchMesh { get; set; }
         public MeshDataType Type => Mesh != null ? MeshDataType.Mesh : MeshDataType.PatchMesh;
     }
     public enum MeshDataType { Mesh = 1, ProgressiveMesh = 2, PatchMesh = 3 }
-    public class PatchMesh : ComObject { }
 
     /// <summary>Bones and their offset matrices.</summary>
     public class SkinInfo : ComObject
     {
         readonly List<(string name, Matrix offset)> bones = new List<(string, Matrix)>();
-        public SkinInfo(int vertexCount, VertexFormat fvf, int boneCount)
-        {
-            for (int i = 0; i < boneCount; i++) bones.Add((null, Matrix.Identity));
-        }
         public int BoneCount => bones.Count;
         public Matrix GetBoneOffsetMatrix(int bone) => bones[bone].offset;
-        public Result SetBoneOffsetMatrix(int bone, Matrix m) { bones[bone] = (bones[bone].name, m); return Result.Ok; }
-        public string GetBoneName(int bone) => bones[bone].name;
-        public Result SetBoneName(int bone, string name) { bones[bone] = (name, bones[bone].offset); return Result.Ok; }
     }
 
     public class MeshContainer : IDisposable
@@ -346,13 +306,9 @@ namespace SlimDX.Direct3D9
         public string Name { get; set; }
         public MeshData MeshData { get; set; }
         public SkinInfo SkinInfo { get; set; }
-        public MeshContainer NextMeshContainer { get; set; }
         public ExtendedMaterial[] GetMaterials() => materials;
         public void SetMaterials(ExtendedMaterial[] value) { materials = value ?? new ExtendedMaterial[0]; }
-        public int[] GetAdjacency() => adjacency;
         public void SetAdjacency(int[] value) { adjacency = value ?? new int[0]; }
-        public EffectInstance[] GetEffects() => effects;
-        public void SetEffects(EffectInstance[] value) { effects = value ?? new EffectInstance[0]; }
         public void Dispose() { MeshData?.Mesh?.Dispose(); SkinInfo?.Dispose(); }
     }
 
@@ -364,14 +320,6 @@ namespace SlimDX.Direct3D9
         public MeshContainer MeshContainer { get; set; }
         public Frame Sibling { get; set; }
         public Frame FirstChild { get; set; }
-        public bool ContainsMesh => MeshContainer != null;
-
-        public Frame FindChild(string name)
-        {
-            if (Name == name) return this;
-            return Sibling?.FindChild(name) ?? FirstChild?.FindChild(name);
-        }
-        public void AppendChild(Frame child) { if (FirstChild == null) FirstChild = child; else { Frame f = FirstChild; while (f.Sibling != null) f = f.Sibling; f.Sibling = child; } }
 
         /// <summary>Reading .x files needs D3DX, which the stand-in does not have.</summary>
         public static Frame LoadHierarchyFromX(Device device, string fileName, MeshFlags options, IAllocateHierarchy allocator, ILoadUserData userDataLoader, out AnimationController animationController)
@@ -379,14 +327,6 @@ namespace SlimDX.Direct3D9
             animationController = null;
             if (!File.Exists(fileName)) throw new FileNotFoundException("Mesh file not found.", fileName);
             throw new SlimDXException("Loading .x hierarchies is not available in the SlimDX stand-in.");
-        }
-        public static void DestroyHierarchy(Frame root, IAllocateHierarchy allocator)
-        {
-            if (root == null) return;
-            DestroyHierarchy(root.FirstChild, allocator);
-            DestroyHierarchy(root.Sibling, allocator);
-            if (root.MeshContainer != null) allocator.DestroyMeshContainer(root.MeshContainer);
-            allocator.DestroyFrame(root);
         }
         public virtual void Dispose() { }
     }
@@ -401,18 +341,11 @@ namespace SlimDX.Direct3D9
 
     public interface ILoadUserData
     {
-        void LoadFrameData(Frame frame, object data);
-        void LoadMeshData(MeshContainer meshContainer, object data);
-        void LoadTopLevelData(object data);
     }
 
     /// <summary>Keyframe animation sets are not loaded by the stand-in; time only advances.</summary>
     public class AnimationController : ComObject
     {
         public double Time { get; private set; }
-        public int AnimationSetCount => 0;
-        public int MaxAnimationSets => 0;
-        public Result AdvanceTime(double time, object callbackHandler) { Time += time; return Result.Ok; }
-        public Result ResetTime() { Time = 0; return Result.Ok; }
     }
 }

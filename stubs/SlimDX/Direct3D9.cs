@@ -14,17 +14,9 @@ namespace SlimDX.Direct3D9
         public Direct3D() { }
         public IList<AdapterInformation> Adapters => adapters;
         public int AdapterCount => adapters.Count;
-        public bool CheckWhql { get; set; }
         public Capabilities GetDeviceCaps(int adapter, DeviceType deviceType) => new Capabilities { AdapterOrdinal = adapter, DeviceType = deviceType };
-        public DisplayMode GetAdapterDisplayMode(int adapter) => adapters[adapter].CurrentDisplayMode;
-        public AdapterDetails GetAdapterIdentifier(int adapter) => adapters[adapter].Details;
-        public IntPtr GetAdapterMonitor(int adapter) => IntPtr.Zero;
         public int GetAdapterModeCount(int adapter, Format format) => 1;
         public DisplayMode EnumerateAdapterModes(int adapter, Format format, int mode) => adapters[adapter].CurrentDisplayMode;
-        public bool CheckDeviceType(int adapter, DeviceType deviceType, Format adapterFormat, Format backBufferFormat, bool windowed) => true;
-        public bool CheckDeviceFormat(int adapter, DeviceType deviceType, Format adapterFormat, Usage usage, ResourceType resourceType, Format checkFormat) => true;
-        public bool CheckDepthStencilMatch(int adapter, DeviceType deviceType, Format adapterFormat, Format renderTargetFormat, Format depthStencilFormat) => true;
-        public bool CheckDeviceMultisampleType(int adapter, DeviceType deviceType, Format surfaceFormat, bool windowed, MultisampleType multisampleType) => multisampleType == MultisampleType.None;
         public bool CheckDeviceMultisampleType(int adapter, DeviceType deviceType, Format surfaceFormat, bool windowed, MultisampleType multisampleType, out int qualityLevels)
         { qualityLevels = 1; return multisampleType == MultisampleType.None; }
     }
@@ -42,14 +34,7 @@ namespace SlimDX.Direct3D9
                 return new DisplayMode { Width = b.Width, Height = b.Height, RefreshRate = 60, Format = Format.X8R8G8B8 };
             }
         }
-        public IntPtr Monitor => IntPtr.Zero;
-        public DisplayModeCollection GetDisplayModes(Format format) => new DisplayModeCollection { CurrentDisplayMode };
-        public Capabilities GetCaps(DeviceType type) => new Capabilities { AdapterOrdinal = Adapter, DeviceType = type };
-        public bool SupportsR2VB => false;
-        public bool SupportsInstancing => true;
     }
-
-    public class DisplayModeCollection : List<DisplayMode> { }
 
     public class AdapterDetails
     {
@@ -64,7 +49,6 @@ namespace SlimDX.Direct3D9
         public int Revision => 0;
         public Guid DeviceIdentifier => Guid.Empty;
         public int WhqlLevel => 0;
-        public int Adapter => 0;
     }
 
     public struct DisplayMode
@@ -107,8 +91,6 @@ namespace SlimDX.Direct3D9
         public int MaxVertexShader30InstructionSlots { get; set; } = 32768;
         public int MaxPixelShader30InstructionSlots { get; set; } = 32768;
         public int NumberOfAdaptersInGroup { get; set; } = 1;
-        public int MasterAdapterOrdinal { get; set; }
-        public int AdapterOrdinalInGroup { get; set; }
         public float GuardBandLeft { get; set; } = -1e8f;
         public float GuardBandTop { get; set; } = -1e8f;
         public float GuardBandRight { get; set; } = 1e8f;
@@ -121,16 +103,11 @@ namespace SlimDX.Direct3D9
         public int BackBufferHeight { get; set; }
         public Format BackBufferFormat { get; set; }
         public int BackBufferCount { get; set; } = 1;
-        public MultisampleType Multisample { get; set; }
-        public int MultisampleQuality { get; set; }
         public SwapEffect SwapEffect { get; set; } = SwapEffect.Discard;
         public IntPtr DeviceWindowHandle { get; set; }
         public bool Windowed { get; set; } = true;
         public bool EnableAutoDepthStencil { get; set; }
         public Format AutoDepthStencilFormat { get; set; }
-        public PresentFlags PresentFlags { get; set; }
-        public int FullScreenRefreshRateInHertz { get; set; }
-        public PresentInterval PresentationInterval { get; set; }
         public PresentParameters Clone() => (PresentParameters)MemberwiseClone();
     }
 
@@ -167,8 +144,6 @@ namespace SlimDX.Direct3D9
     {
         public Material MaterialD3D { get; set; }
         public string TextureFileName { get; set; }
-        public static bool operator ==(ExtendedMaterial a, ExtendedMaterial b) => a.Equals(b);
-        public static bool operator !=(ExtendedMaterial a, ExtendedMaterial b) => !a.Equals(b);
         public bool Equals(ExtendedMaterial o) => MaterialD3D == o.MaterialD3D && TextureFileName == o.TextureFileName;
         public override bool Equals(object obj) => obj is ExtendedMaterial m && Equals(m);
         public override int GetHashCode() => MaterialD3D.GetHashCode() ^ (TextureFileName?.GetHashCode() ?? 0);
@@ -176,20 +151,10 @@ namespace SlimDX.Direct3D9
 
     public struct Light
     {
-        public Light(LightType type) : this() { Type = type; }
         public LightType Type { get; set; }
         public Color4 Diffuse { get; set; }
-        public Color4 Specular { get; set; }
-        public Color4 Ambient { get; set; }
         public Vector3 Position { get; set; }
-        public Vector3 Direction { get; set; }
         public float Range { get; set; }
-        public float Falloff { get; set; }
-        public float Attenuation0 { get; set; }
-        public float Attenuation1 { get; set; }
-        public float Attenuation2 { get; set; }
-        public float Theta { get; set; }
-        public float Phi { get; set; }
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -212,8 +177,6 @@ namespace SlimDX.Direct3D9
         public ResourceType Type { get; set; }
         public Usage Usage { get; set; }
         public Pool Pool { get; set; }
-        public MultisampleType MultisampleType { get; set; }
-        public int MultisampleQuality { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
     }
@@ -223,17 +186,7 @@ namespace SlimDX.Direct3D9
         public int Width { get; set; }
         public int Height { get; set; }
         public int Depth { get; set; }
-        public int MipLevels { get; set; }
         public Format Format { get; set; }
-        public ResourceType ResourceType { get; set; }
-        public ImageFileFormat ImageFileFormat { get; set; }
-
-        /// <summary>Reads the size of an image file System.Drawing can open.</summary>
-        public static ImageInformation FromFile(string fileName)
-        {
-            using (var img = Image.FromFile(fileName))
-                return new ImageInformation { Width = img.Width, Height = img.Height, Depth = 1, MipLevels = 1, Format = Format.A8R8G8B8, ResourceType = ResourceType.Texture, ImageFileFormat = Formats.FileFormat(fileName) };
-        }
     }
 
     static class Formats

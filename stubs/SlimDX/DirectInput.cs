@@ -28,63 +28,40 @@ namespace SlimDX.DirectInput
 
     public class DirectInputException : SlimDXException
     {
-        public DirectInputException() { }
         public DirectInputException(string message) : base(message) { }
-        public DirectInputException(Result result) : base(result) { }
     }
 
     public class DeviceInstance
     {
         public Guid InstanceGuid { get; set; }
         public Guid ProductGuid { get; set; }
-        public Guid ForceFeedbackDriverGuid { get; set; }
         public string InstanceName { get; set; }
         public string ProductName { get; set; }
         public DeviceType Type { get; set; }
-        public int Subtype { get; set; }
-        public bool HumanInterfaceDevice { get; set; }
-        public short UsagePage { get; set; }
         public short Usage { get; set; }
     }
 
     public class DeviceObjectInstance
     {
-        public Guid ObjectTypeGuid { get; set; }
-        public int Offset { get; set; }
         public ObjectDeviceType ObjectType { get; set; }
         public string Name { get; set; }
         public int Usage { get; set; }
-        public int UsagePage { get; set; }
     }
 
     public class ObjectProperties
     {
         public int LowerRange { get; private set; }
         public int UpperRange { get; private set; }
-        public int DeadZone { get; set; }
-        public int Saturation { get; set; }
-        public int Granularity => 1;
         public void SetRange(int lowerRange, int upperRange) { LowerRange = lowerRange; UpperRange = upperRange; }
     }
 
     public class DeviceProperties
     {
         public int BufferSize { get; set; }
-        public bool AutoCenter { get; set; }
-        public int AxisMode { get; set; }
-        public int DeadZone { get; set; }
-        public int Saturation { get; set; }
-        public int ForceFeedbackGain { get; set; }
-        public string ProductName { get; set; }
-        public string InstanceName { get; set; }
-        public void SetRange(int lowerRange, int upperRange) { }
     }
 
     public class Capabilities
     {
-        public int AxesCount { get; set; }
-        public int ButtonCount { get; set; }
-        public int PovCount { get; set; }
         public DeviceType Type { get; set; }
         public bool IsAttached { get; set; } = true;
     }
@@ -92,12 +69,8 @@ namespace SlimDX.DirectInput
     public class DirectInput : ComObject
     {
         public DirectInput() { }
-        public IList<DeviceInstance> GetDevices() => new List<DeviceInstance>();
         public IList<DeviceInstance> GetDevices(DeviceClass deviceClass, DeviceEnumerationFlags flags) => new List<DeviceInstance>();
-        public IList<DeviceInstance> GetDevices(DeviceType deviceType, DeviceEnumerationFlags flags) => new List<DeviceInstance>();
         public bool IsDeviceAttached(Guid device) => false;
-        public Result RunControlPanel() => Result.Ok;
-        public Result RunControlPanel(Control parent) => Result.Ok;
     }
 
     public static class SystemGuid
@@ -120,37 +93,28 @@ namespace SlimDX.DirectInput
         public DeviceProperties Properties { get; } = new DeviceProperties();
         public bool Acquired { get; private set; }
         public Result SetCooperativeLevel(Control control, CooperativeLevel flags) => Result.Ok;
-        public Result SetCooperativeLevel(IntPtr handle, CooperativeLevel flags) => Result.Ok;
         public Result SetNotification(WaitHandle eventHandle) => Result.Ok;
-        public Result SetDataFormat<T>() where T : struct => Result.Ok;
         public Result Acquire() { Acquired = true; return Result.Ok; }
         public Result Unacquire() { Acquired = false; return Result.Ok; }
         public Result Poll() => Result.Ok;
-        public Result RunControlPanel() => Result.Ok;
         public IList<DeviceObjectInstance> GetObjects() => new List<DeviceObjectInstance>();
-        public IList<DeviceObjectInstance> GetObjects(ObjectDeviceType objectType) => new List<DeviceObjectInstance>();
         public ObjectProperties GetObjectPropertiesById(int objectId)
         {
             if (!objectProperties.TryGetValue(objectId, out var p)) objectProperties[objectId] = p = new ObjectProperties();
             return p;
         }
-        public ObjectProperties GetObjectPropertiesByName(string name) => GetObjectPropertiesById(name?.GetHashCode() ?? 0);
     }
 
     public class Keyboard : Device
     {
         public Keyboard(DirectInput directInput) : base(directInput, SystemGuid.Keyboard, DeviceType.Keyboard, "Keyboard") { }
         public KeyboardState GetCurrentState() => new KeyboardState();
-        public Result GetCurrentState(ref KeyboardState state) { state = new KeyboardState(); return Result.Ok; }
-        public IList<KeyboardState> GetBufferedData() => new List<KeyboardState>();
     }
 
     public class Mouse : Device
     {
         public Mouse(DirectInput directInput) : base(directInput, SystemGuid.Mouse, DeviceType.Mouse, "Mouse") { }
         public MouseState GetCurrentState() => new MouseState();
-        public Result GetCurrentState(ref MouseState state) { state = new MouseState(); return Result.Ok; }
-        public IList<MouseState> GetBufferedData() => new List<MouseState>();
     }
 
     public class Joystick : Device
@@ -160,19 +124,14 @@ namespace SlimDX.DirectInput
             if (!directInput.IsDeviceAttached(device)) throw new DirectInputException("The game controller is not attached.");
         }
         public JoystickState GetCurrentState() => new JoystickState();
-        public Result GetCurrentState(ref JoystickState state) { state = new JoystickState(); return Result.Ok; }
-        public IList<JoystickState> GetBufferedData() => new List<JoystickState>();
     }
 
     public class KeyboardState
     {
         readonly HashSet<Key> pressed = new HashSet<Key>();
         public KeyboardState() { }
-        public IList<Key> AllKeys => (Key[])Enum.GetValues(typeof(Key));
         public IList<Key> PressedKeys => new List<Key>(pressed);
-        public IList<Key> ReleasedKeys { get { var r = new List<Key>(AllKeys); r.RemoveAll(pressed.Contains); return r; } }
         public bool IsPressed(Key key) => pressed.Contains(key);
-        public bool IsReleased(Key key) => !pressed.Contains(key);
     }
 
     public class MouseState
@@ -182,8 +141,6 @@ namespace SlimDX.DirectInput
         public int Y { get; set; }
         public int Z { get; set; }
         public bool[] GetButtons() => (bool[])buttons.Clone();
-        public bool IsPressed(int button) => buttons[button];
-        public bool IsReleased(int button) => !buttons[button];
     }
 
     public class JoystickState
@@ -196,10 +153,5 @@ namespace SlimDX.DirectInput
         public int RotationX { get; set; }
         public int RotationY { get; set; }
         public int RotationZ { get; set; }
-        public int[] GetSliders() => new int[2];
-        public int[] GetPointOfViewControllers() => (int[])pov.Clone();
-        public bool[] GetButtons() => (bool[])buttons.Clone();
-        public bool IsPressed(int button) => buttons[button];
-        public bool IsReleased(int button) => !buttons[button];
     }
 }

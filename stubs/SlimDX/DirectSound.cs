@@ -16,11 +16,6 @@ namespace SlimDX.DirectSound
     [Flags] public enum SoundStatus { None = 0, Playing = 1, BufferLost = 2, Looping = 4, LocatedInHardware = 8, LocatedInSoftware = 16, Terminated = 32 }
     public enum Mode3D { Normal = 0, HeadRelative = 1, Disable = 2 }
 
-    public class DirectSoundException : SlimDXException
-    {
-        public DirectSoundException(string message) : base(message) { }
-    }
-
     public class DeviceInformation
     {
         public Guid DriverGuid { get; set; }
@@ -32,13 +27,6 @@ namespace SlimDX.DirectSound
 
     public class Capabilities
     {
-        public bool Certified => true;
-        public bool EmulatedDriver => false;
-        public int MaxHardwareMixingAllBuffers => 0;
-        public int FreeHardwareMemoryBytes => 0;
-        public int TotalHardwareMemoryBytes => 0;
-        public int MinSecondarySampleRate => 100;
-        public int MaxSecondarySampleRate => 200000;
     }
 
     public class BufferCapabilities
@@ -46,9 +34,6 @@ namespace SlimDX.DirectSound
         public BufferFlags Flags { get; set; }
         public int BufferSize { get; set; }
         public bool ControlEffects => (Flags & BufferFlags.ControlEffects) != 0;
-        public bool Control3D => (Flags & BufferFlags.Control3D) != 0;
-        public bool ControlVolume => (Flags & BufferFlags.ControlVolume) != 0;
-        public bool ControlPan => (Flags & BufferFlags.ControlPan) != 0;
     }
 
     /// <summary>The 3D algorithms a secondary buffer can ask for.</summary>
@@ -67,13 +52,10 @@ namespace SlimDX.DirectSound
 
     public class DirectSound : ComObject
     {
-        public DirectSound() : this(Guid.Empty) { }
         public DirectSound(Guid device) { Device = device; }
         public Guid Device { get; }
         public Capabilities Capabilities { get; } = new Capabilities();
         public Result SetCooperativeLevel(IntPtr windowHandle, CooperativeLevel cooperativeLevel) => Result.Ok;
-        public Result SetCooperativeLevel(Control control, CooperativeLevel cooperativeLevel) => Result.Ok;
-        public Result Compact() => Result.Ok;
         public static DeviceCollection GetDevices() => new DeviceCollection
         {
             new DeviceInformation { DriverGuid = Guid.Empty, Description = "Primary Sound Driver", ModuleName = "" },
@@ -83,8 +65,6 @@ namespace SlimDX.DirectSound
 
     public class DirectSoundCapture : ComObject
     {
-        public DirectSoundCapture() { }
-        public DirectSoundCapture(Guid device) { }
         public static DeviceCollection GetDevices() => new DeviceCollection();
     }
 
@@ -108,7 +88,6 @@ namespace SlimDX.DirectSound
         public BufferCapabilities Capabilities { get; }
         public int Volume { get; set; }
         public int Pan { get; set; }
-        public int Frequency { get; set; }
 
         int Position
         {
@@ -178,18 +157,11 @@ namespace SlimDX.DirectSound
     public class SecondarySoundBuffer : SoundBuffer
     {
         public SecondarySoundBuffer(DirectSound device, SoundBufferDescription description) : base(device, description) { }
-        public Result SetNotificationPositions(NotificationPosition[] positions) => Result.Ok;
     }
 
     public class PrimarySoundBuffer : SoundBuffer
     {
         public PrimarySoundBuffer(DirectSound device, SoundBufferDescription description) : base(device, description) { }
-    }
-
-    public struct NotificationPosition
-    {
-        public int Offset { get; set; }
-        public System.Threading.WaitHandle Event { get; set; }
     }
 
     /// <summary>The 3D parameters of a buffer, kept as set.</summary>
@@ -237,15 +209,11 @@ namespace SlimDX.DirectSound
     /// <summary>The listener's 3D parameters, kept as set.</summary>
     public class SoundListener3D : ComObject
     {
-        public SoundListener3D(PrimarySoundBuffer buffer) { }
         public Vector3 Position { get; set; }
         public Vector3 Velocity { get; set; }
         public Vector3 FrontOrientation { get; set; } = new Vector3(0, 0, 1);
         public Vector3 TopOrientation { get; set; } = new Vector3(0, 1, 0);
         public float DistanceFactor { get; set; } = 1;
         public float DopplerFactor { get; set; } = 1;
-        public float RolloffFactor { get; set; } = 1;
-        public bool Deferred { get; set; }
-        public Result CommitDeferredSettings() => Result.Ok;
     }
 }

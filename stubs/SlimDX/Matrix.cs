@@ -36,7 +36,6 @@ namespace SlimDX
         public Vector4 get_Columns(int col) => new Vector4(this[0, col], this[1, col], this[2, col], this[3, col]);
         public void set_Columns(int col, Vector4 v) { this[0, col] = v.X; this[1, col] = v.Y; this[2, col] = v.Z; this[3, col] = v.W; }
 
-
         public float[] ToArray() => new[] { M11, M12, M13, M14, M21, M22, M23, M24, M31, M32, M33, M34, M41, M42, M43, M44 };
         static Matrix FromArray(float[] a) => new Matrix
         {
@@ -83,9 +82,7 @@ namespace SlimDX
         public static Matrix Add(Matrix a, Matrix b) { float[] x = a.ToArray(), y = b.ToArray(); for (int i = 0; i < 16; i++) x[i] += y[i]; return FromArray(x); }
         public static Matrix Subtract(Matrix a, Matrix b) { float[] x = a.ToArray(), y = b.ToArray(); for (int i = 0; i < 16; i++) x[i] -= y[i]; return FromArray(x); }
         public static Matrix Multiply(Matrix a, float s) { float[] x = a.ToArray(); for (int i = 0; i < 16; i++) x[i] *= s; return FromArray(x); }
-        public static Matrix Divide(Matrix a, float s) => Multiply(a, 1f / s);
         public static Matrix Divide(Matrix a, Matrix b) { float[] x = a.ToArray(), y = b.ToArray(); for (int i = 0; i < 16; i++) x[i] /= y[i]; return FromArray(x); }
-        public static Matrix Negate(Matrix a) => Multiply(a, -1f);
         public static Matrix Lerp(Matrix a, Matrix b, float t) => Add(a, Multiply(Subtract(b, a), t));
         public static void Lerp(ref Matrix a, ref Matrix b, float t, out Matrix r) { r = Lerp(a, b, t); }
 
@@ -117,7 +114,6 @@ namespace SlimDX
             M11 = m.M11, M12 = m.M21, M13 = m.M31, M14 = m.M41, M21 = m.M12, M22 = m.M22, M23 = m.M32, M24 = m.M42,
             M31 = m.M13, M32 = m.M23, M33 = m.M33, M34 = m.M43, M41 = m.M14, M42 = m.M24, M43 = m.M34, M44 = m.M44
         };
-        public static void Transpose(ref Matrix m, out Matrix r) { r = Transpose(m); }
 
         /// <summary>The inverse by cofactors; a singular matrix is returned unchanged.</summary>
         public static Matrix Invert(Matrix m)
@@ -206,8 +202,6 @@ namespace SlimDX
             float ys = (float)(1.0 / Math.Tan(fov * 0.5)), xs = ys / aspect;
             return PerspectiveOffCenterRH(-znear / xs, znear / xs, -znear / ys, znear / ys, znear, zfar);
         }
-        public static Matrix PerspectiveLH(float width, float height, float znear, float zfar) => PerspectiveOffCenterLH(-width / 2, width / 2, -height / 2, height / 2, znear, zfar);
-        public static Matrix PerspectiveRH(float width, float height, float znear, float zfar) => PerspectiveOffCenterRH(-width / 2, width / 2, -height / 2, height / 2, znear, zfar);
         public static Matrix PerspectiveOffCenterLH(float left, float right, float bottom, float top, float znear, float zfar)
         {
             Matrix m = new Matrix();
@@ -255,25 +249,6 @@ namespace SlimDX
             m = Multiply(m, Translation(rotationCenter + translation));
             return m;
         }
-        public static Matrix Transformation2D(Vector2 scalingCenter, float scalingRotation, Vector2 scaling, Vector2 rotationCenter, float rotation, Vector2 translation)
-        {
-            Matrix sr = RotationZ(scalingRotation);
-            Matrix m = Translation(-scalingCenter.X, -scalingCenter.Y, 0);
-            m = Multiply(m, Transpose(sr));
-            m = Multiply(m, Scaling(scaling.X, scaling.Y, 1));
-            m = Multiply(m, sr);
-            m = Multiply(m, Translation(scalingCenter.X - rotationCenter.X, scalingCenter.Y - rotationCenter.Y, 0));
-            m = Multiply(m, RotationZ(rotation));
-            m = Multiply(m, Translation(rotationCenter.X + translation.X, rotationCenter.Y + translation.Y, 0));
-            return m;
-        }
-        public static Matrix AffineTransformation(float scaling, Vector3 rotationCenter, Quaternion rotation, Vector3 translation)
-        {
-            Matrix m = Scaling(scaling, scaling, scaling);
-            m = Multiply(m, Translation(-rotationCenter));
-            m = Multiply(m, RotationQuaternion(rotation));
-            return Multiply(m, Translation(rotationCenter + translation));
-        }
         public static Matrix Billboard(Vector3 objectPosition, Vector3 cameraPosition, Vector3 cameraUpVector, Vector3 cameraForwardVector)
         {
             Vector3 z = objectPosition - cameraPosition;
@@ -299,12 +274,8 @@ namespace SlimDX
         }
 
         public static Matrix operator *(Matrix a, Matrix b) => Multiply(a, b);
-        public static Matrix operator *(Matrix a, float s) => Multiply(a, s);
         public static Matrix operator *(float s, Matrix a) => Multiply(a, s);
-        public static Matrix operator /(Matrix a, float s) => Divide(a, s);
         public static Matrix operator +(Matrix a, Matrix b) => Add(a, b);
-        public static Matrix operator -(Matrix a, Matrix b) => Subtract(a, b);
-        public static Matrix operator -(Matrix a) => Negate(a);
         public static bool operator ==(Matrix a, Matrix b)
         {
             float[] x = a.ToArray(), y = b.ToArray();

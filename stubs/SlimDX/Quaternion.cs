@@ -31,7 +31,6 @@ namespace SlimDX
         public float Length() => (float)Math.Sqrt(LengthSquared());
         public float LengthSquared() => X * X + Y * Y + Z * Z + W * W;
         public void Normalize() { float l = Length(); if (l != 0) { X /= l; Y /= l; Z /= l; W /= l; } }
-        public void Conjugate() { X = -X; Y = -Y; Z = -Z; }
         public void Invert() { this = Invert(this); }
 
         public static Quaternion Add(Quaternion a, Quaternion b) => new Quaternion(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
@@ -48,7 +47,6 @@ namespace SlimDX
             b.W * a.W - b.X * a.X - b.Y * a.Y - b.Z * a.Z);
         public static void Multiply(ref Quaternion a, ref Quaternion b, out Quaternion r) { r = Multiply(a, b); }
 
-        public static Quaternion Conjugate(Quaternion q) => new Quaternion(-q.X, -q.Y, -q.Z, q.W);
         public static Quaternion Invert(Quaternion q)
         {
             float l = q.LengthSquared();
@@ -63,7 +61,6 @@ namespace SlimDX
             float s = (float)Math.Sin(angle * 0.5), c = (float)Math.Cos(angle * 0.5);
             return new Quaternion(axis.X * s, axis.Y * s, axis.Z * s, c);
         }
-        public static void RotationAxis(ref Vector3 axis, float angle, out Quaternion r) { r = RotationAxis(axis, angle); }
 
         /// <summary>Roll about Z, then pitch about X, then yaw about Y.</summary>
         public static Quaternion RotationYawPitchRoll(float yaw, float pitch, float roll)
@@ -130,13 +127,9 @@ namespace SlimDX
             if (flip) s2 = -s2;
             return new Quaternion(s1 * a.X + s2 * b.X, s1 * a.Y + s2 * b.Y, s1 * a.Z + s2 * b.Z, s1 * a.W + s2 * b.W);
         }
-        public static void Slerp(ref Quaternion a, ref Quaternion b, float t, out Quaternion r) { r = Slerp(a, b, t); }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => Multiply(a, b);
-        public static Quaternion operator *(Quaternion q, float s) => Multiply(q, s);
-        public static Quaternion operator *(float s, Quaternion q) => Multiply(q, s);
         public static Quaternion operator +(Quaternion a, Quaternion b) => Add(a, b);
-        public static Quaternion operator -(Quaternion a, Quaternion b) => Subtract(a, b);
         public static Quaternion operator -(Quaternion q) => Negate(q);
         public static bool operator ==(Quaternion a, Quaternion b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);

@@ -16,14 +16,6 @@ namespace SlimDX
         public static readonly int SizeInBytes = 8;
         public static Vector2 Zero => new Vector2(0, 0);
         public static Vector2 One => new Vector2(1, 1);
-        public static Vector2 UnitX => new Vector2(1, 0);
-        public static Vector2 UnitY => new Vector2(0, 1);
-
-        public float this[int index]
-        {
-            get { switch (index) { case 0: return X; case 1: return Y; } throw new ArgumentOutOfRangeException(nameof(index)); }
-            set { switch (index) { case 0: X = value; break; case 1: Y = value; break; default: throw new ArgumentOutOfRangeException(nameof(index)); } }
-        }
 
         public float Length() => (float)Math.Sqrt(X * X + Y * Y);
         public float LengthSquared() => X * X + Y * Y;
@@ -37,9 +29,7 @@ namespace SlimDX
         public static Vector2 Negate(Vector2 v) => new Vector2(-v.X, -v.Y);
         public static float Dot(Vector2 a, Vector2 b) => a.X * b.X + a.Y * b.Y;
         public static float Distance(Vector2 a, Vector2 b) => Subtract(a, b).Length();
-        public static float DistanceSquared(Vector2 a, Vector2 b) => Subtract(a, b).LengthSquared();
         public static Vector2 Normalize(Vector2 v) { v.Normalize(); return v; }
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => new Vector2(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t);
         public static Vector2 Minimize(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y));
         public static Vector2 Maximize(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y));
         public static Vector2 Clamp(Vector2 v, Vector2 min, Vector2 max) => Minimize(Maximize(v, min), max);

@@ -16,7 +16,6 @@ namespace SlimDX
 
         public static readonly int SizeInBytes = 12;
         public static Vector3 Zero => new Vector3(0, 0, 0);
-        public static Vector3 UnitX => new Vector3(1, 0, 0);
         public static Vector3 UnitY => new Vector3(0, 1, 0);
         public static Vector3 UnitZ => new Vector3(0, 0, 1);
 
@@ -40,7 +39,6 @@ namespace SlimDX
         public static Vector3 Divide(Vector3 v, float s) => new Vector3(v.X / s, v.Y / s, v.Z / s);
         public static Vector3 Negate(Vector3 v) => new Vector3(-v.X, -v.Y, -v.Z);
         public static float Dot(Vector3 a, Vector3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-        public static void Dot(ref Vector3 a, ref Vector3 b, out float r) { r = Dot(a, b); }
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static void Cross(ref Vector3 a, ref Vector3 b, out Vector3 r) { r = Cross(a, b); }
         public static float Distance(Vector3 a, Vector3 b) => Subtract(a, b).Length();
@@ -48,23 +46,9 @@ namespace SlimDX
         public static Vector3 Normalize(Vector3 v) { v.Normalize(); return v; }
         public static void Normalize(ref Vector3 v, out Vector3 r) { r = Normalize(v); }
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => new Vector3(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, a.Z + (b.Z - a.Z) * t);
-        public static void Lerp(ref Vector3 a, ref Vector3 b, float t, out Vector3 r) { r = Lerp(a, b, t); }
-        public static Vector3 SmoothStep(Vector3 a, Vector3 b, float t) { t = t > 1 ? 1 : t < 0 ? 0 : t; t = t * t * (3 - 2 * t); return Lerp(a, b, t); }
         public static Vector3 Minimize(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
         public static Vector3 Maximize(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
         public static Vector3 Clamp(Vector3 v, Vector3 min, Vector3 max) => Minimize(Maximize(v, min), max);
-        public static Vector3 Reflect(Vector3 v, Vector3 n) { float d = 2 * Dot(v, n); return new Vector3(v.X - d * n.X, v.Y - d * n.Y, v.Z - d * n.Z); }
-        public static Vector3 Barycentric(Vector3 v1, Vector3 v2, Vector3 v3, float f, float g) => v1 + (v2 - v1) * f + (v3 - v1) * g;
-        public static Vector3 CatmullRom(Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, float t)
-        {
-            float t2 = t * t, t3 = t2 * t;
-            return 0.5f * ((2 * p1) + (p2 - p0) * t + (2 * p0 - 5 * p1 + 4 * p2 - p3) * t2 + (3 * p1 - p0 - 3 * p2 + p3) * t3);
-        }
-        public static Vector3 Hermite(Vector3 v1, Vector3 t1, Vector3 v2, Vector3 t2, float s)
-        {
-            float s2 = s * s, s3 = s2 * s;
-            return v1 * (2 * s3 - 3 * s2 + 1) + v2 * (-2 * s3 + 3 * s2) + t1 * (s3 - 2 * s2 + s) + t2 * (s3 - s2);
-        }
 
         /// <summary>(v, 1) * m.</summary>
         public static Vector4 Transform(Vector3 v, Matrix m) => new Vector4(

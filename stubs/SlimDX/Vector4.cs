@@ -18,10 +18,6 @@ namespace SlimDX
         public static readonly int SizeInBytes = 16;
         public static Vector4 Zero => new Vector4(0, 0, 0, 0);
         public static Vector4 One => new Vector4(1, 1, 1, 1);
-        public static Vector4 UnitX => new Vector4(1, 0, 0, 0);
-        public static Vector4 UnitY => new Vector4(0, 1, 0, 0);
-        public static Vector4 UnitZ => new Vector4(0, 0, 1, 0);
-        public static Vector4 UnitW => new Vector4(0, 0, 0, 1);
 
         public float this[int index]
         {
@@ -37,14 +33,7 @@ namespace SlimDX
         public static Vector4 Subtract(Vector4 a, Vector4 b) => new Vector4(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
         public static Vector4 Multiply(Vector4 v, float s) => new Vector4(v.X * s, v.Y * s, v.Z * s, v.W * s);
         public static Vector4 Modulate(Vector4 a, Vector4 b) => new Vector4(a.X * b.X, a.Y * b.Y, a.Z * b.Z, a.W * b.W);
-        public static Vector4 Divide(Vector4 v, float s) => new Vector4(v.X / s, v.Y / s, v.Z / s, v.W / s);
-        public static Vector4 Negate(Vector4 v) => new Vector4(-v.X, -v.Y, -v.Z, -v.W);
-        public static float Dot(Vector4 a, Vector4 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z + a.W * b.W;
-        public static float Distance(Vector4 a, Vector4 b) => Subtract(a, b).Length();
         public static Vector4 Normalize(Vector4 v) { v.Normalize(); return v; }
-        public static Vector4 Lerp(Vector4 a, Vector4 b, float t) => a + (b - a) * t;
-        public static Vector4 Minimize(Vector4 a, Vector4 b) => new Vector4(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z), Math.Min(a.W, b.W));
-        public static Vector4 Maximize(Vector4 a, Vector4 b) => new Vector4(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z), Math.Max(a.W, b.W));
         /// <summary>v * m (row vector).</summary>
         public static Vector4 Transform(Vector4 v, Matrix m) => new Vector4(
             v.X * m.M11 + v.Y * m.M21 + v.Z * m.M31 + v.W * m.M41,
@@ -53,12 +42,6 @@ namespace SlimDX
             v.X * m.M14 + v.Y * m.M24 + v.Z * m.M34 + v.W * m.M44);
         public static void Transform(ref Vector4 v, ref Matrix m, out Vector4 r) { r = Transform(v, m); }
 
-        public static Vector4 operator +(Vector4 a, Vector4 b) => Add(a, b);
-        public static Vector4 operator -(Vector4 a, Vector4 b) => Subtract(a, b);
-        public static Vector4 operator -(Vector4 v) => Negate(v);
-        public static Vector4 operator *(Vector4 v, float s) => Multiply(v, s);
-        public static Vector4 operator *(float s, Vector4 v) => Multiply(v, s);
-        public static Vector4 operator /(Vector4 v, float s) => Divide(v, s);
         public static bool operator ==(Vector4 a, Vector4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
         public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
 

@@ -10,13 +10,10 @@ using Syncfusion.Drawing;
 
 namespace Syncfusion.Windows.Forms
 {
-
 	/// <summary>A form with an Office 2007 frame: the plain WinForms form.</summary>
 	public class Office2007Form : Form
 	{
 		public Office2007Theme ColorScheme { get; set; }
-		public bool UseOffice2007SchemeBackColor { get; set; }
-		public bool ApplyAeroTheme { get; set; }
 	}
 
 	public enum ColorUISelectedGroup { None, CustomColors, StandardColors, SystemColors, UserColors }
@@ -109,20 +106,12 @@ namespace Syncfusion.Windows.Forms.Tools
 			get { return (ComboFlatStyle)base.FlatStyle; }
 			set { base.FlatStyle = (System.Windows.Forms.FlatStyle)value; }
 		}
-
-		public bool ThemesEnabled { get; set; }
-		public Syncfusion.Windows.Forms.VisualStyle Style { get; set; }
 	}
 
 	/// <summary>A tab control; HitTestTabs finds the tab at a point, SetTabPanelBounds tells derived classes where the tabs stand.</summary>
 	public class TabControlAdv : System.Windows.Forms.TabControl
 	{
 		public bool ThemesEnabled { get; set; }
-		public Color ActiveTabColor { get; set; }
-		public Color InactiveTabColor { get; set; }
-		public bool TabGap { get; set; }
-
-		public TabPageAdv SelectedTabAdv { get { return SelectedTab as TabPageAdv; } }
 
 		/// <summary>The index of the tab at the point, or -1.</summary>
 		public int HitTestTabs(Point point)
@@ -153,15 +142,12 @@ namespace Syncfusion.Windows.Forms.Tools
 		public TabPageAdv(string text) : base(text) { }
 
 		public bool ThemesEnabled { get; set; }
-		public Image Image { get; set; }
-		public Color TabForeColor { get; set; }
 	}
 
 	/// <summary>A text box whose border may take its own colour.</summary>
 	public class TextBoxExt : TextBox
 	{
 		public Color BorderColor { get; set; }
-		public bool ThemesEnabled { get; set; }
 	}
 
 	/// <summary>A panel painted with a BrushInfo fill.</summary>
@@ -185,7 +171,6 @@ namespace Syncfusion.Windows.Forms.Tools
 		public Color BorderColor { get; set; }
 		public Border3DSide BorderSides { get; set; }
 		public Border3DStyle Border3DStyle { get; set; }
-		public bool ThemesEnabled { get; set; }
 
 		protected override void OnPaintBackground(PaintEventArgs e)
 		{
@@ -217,7 +202,6 @@ namespace Syncfusion.Windows.Forms.Tools
 			ProgressStyle = ProgressBarStyles.Constant;
 		}
 
-		public int Minimum { get { return minimum; } set { minimum = value; Invalidate(); } }
 		public int Maximum { get { return maximum; } set { maximum = value; Invalidate(); } }
 
 		public int Value
@@ -227,8 +211,6 @@ namespace Syncfusion.Windows.Forms.Tools
 		}
 
 		public int Step { get; set; }
-		public void PerformStep() { Value = value + Step; }
-		public void Increment(int delta) { Value = value + delta; }
 
 		public ProgressBarStyles ProgressStyle { get; set; }
 		public ProgressBarBackgroundStyles BackgroundStyle { get; set; }
@@ -339,7 +321,6 @@ namespace Syncfusion.Windows.Forms.Tools
 		public string Text { get; set; }
 		public Font Font { get; set; }
 		public Image Image { get; set; }
-		public Color ForeColor { get; set; }
 	}
 
 	/// <summary>The content of a SuperToolTip: header, body and footer.</summary>
@@ -352,7 +333,6 @@ namespace Syncfusion.Windows.Forms.Tools
 		public ToolTipItem Footer { get { return footer; } }
 		public bool Separator { get; set; }
 		public Color BackColor { get; set; }
-		public int MaxWidth { get; set; }
 
 		public override string ToString()
 		{
@@ -371,9 +351,7 @@ namespace Syncfusion.Windows.Forms.Tools
 
 		readonly ToolTip toolTip = new ToolTip();
 
-		public SuperToolTip() { }
 		public SuperToolTip(Control container) { }
-		public SuperToolTip(IContainer container) { if (container != null) container.Add(this); }
 
 		public int InitialDelay { get { return toolTip.InitialDelay; } set { toolTip.InitialDelay = value; } }
 		public int MaxWidth { get; set; }

@@ -16,46 +16,6 @@ namespace Syncfusion.Windows.Forms.Tools
 		public DockingManager() { }
 		public DockingManager(IContainer container) : this() { if (container != null) container.Add(this); }
 
-		/// <summary>The form whose edges the docked controls go to.</summary>
-		public ContainerControl HostControl { get; set; }
-		public Form HostForm { get { return HostControl as Form; } set { HostControl = value; } }
-
-		public void SetEnableDocking(Control control, bool enable)
-		{
-			DockHost host;
-			if (enable && !hosts.ContainsKey(control))
-			{
-				host = CreateDockHost(control);
-				hosts[control] = host;
-				if (HostControl != null)
-				{
-					host.Dock = DockStyle.Left;
-					HostControl.Controls.Add(host);
-				}
-			}
-			else if (!enable && hosts.TryGetValue(control, out host))
-			{
-				hosts.Remove(control);
-				host.Release();
-			}
-		}
-
-		public bool GetEnableDocking(Control control) { return hosts.ContainsKey(control); }
-
-		/// <summary>Docks an enabled control to a side of the host control with the given width or height.</summary>
-		public void DockControl(Control control, Control parent, DockStyle side, int size)
-		{
-			SetEnableDocking(control, true);
-			DockHost host = hosts[control];
-			if (host.Parent != parent)
-				parent.Controls.Add(host);
-			host.Dock = side;
-			if (side == DockStyle.Left || side == DockStyle.Right)
-				host.Width = size;
-			else
-				host.Height = size;
-		}
-
 		protected virtual DockHost CreateDockHost(Control control)
 		{
 			return new DockHost(this, control);
@@ -75,9 +35,6 @@ namespace Syncfusion.Windows.Forms.Tools
 			this.control = control;
 		}
 
-		public DockingManager DockingManager { get { return manager; } }
-		public Control HostedControl { get { return control; } }
-
 		public DockHostController Controller
 		{
 			get
@@ -96,14 +53,6 @@ namespace Syncfusion.Windows.Forms.Tools
 		{
 			base.OnCreateControl();
 			Controller.Show(control);
-		}
-
-		internal void Release()
-		{
-			if (control.Parent != null)
-				control.Parent.Controls.Remove(control);
-			if (Parent != null)
-				Parent.Controls.Remove(this);
 		}
 
 		protected virtual DockHostController CreateDockHostController(DockingManager manager)
@@ -126,7 +75,6 @@ namespace Syncfusion.Windows.Forms.Tools
 		}
 
 		public DockingManager DockingManager { get { return manager; } }
-		public DockHost DockHost { get { return host; } }
 
 		public DockTabControl TabControl
 		{

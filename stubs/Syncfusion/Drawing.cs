@@ -23,15 +23,8 @@ namespace Syncfusion.Drawing
 			Colors = new[] { color1, color2 };
 		}
 
-		public BrushInfo(GradientStyle style, Color[] colors)
-		{
-			Style = style;
-			Colors = colors;
-		}
-
 		public GradientStyle Style { get; private set; }
 		public Color[] Colors { get; private set; }
-		public Color BackColor { get { return Colors.Length > 0 ? Colors[0] : Color.Empty; } }
 	}
 
 	public static class BrushPaint

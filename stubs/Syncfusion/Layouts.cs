@@ -14,7 +14,6 @@ namespace Syncfusion.Windows.Forms.Tools
 	{
 		Control container;
 
-		protected LayoutManager() { }
 		protected LayoutManager(IContainer components) { if (components != null) components.Add(this); }
 
 		public Control ContainerControl
@@ -43,7 +42,6 @@ namespace Syncfusion.Windows.Forms.Tools
 	/// <summary>Places the children in rows, left to right, wrapping at the container's width.</summary>
 	public class FlowLayout : LayoutManager
 	{
-		public FlowLayout() { }
 		public FlowLayout(IContainer components) : base(components) { }
 
 		public FlowAlignment Alignment { get; set; }
@@ -104,7 +102,6 @@ namespace Syncfusion.Windows.Forms.Tools
 		readonly Dictionary<Control, Size> minimumSizes = new Dictionary<Control, Size>();
 		readonly Dictionary<Control, Size> preferredSizes = new Dictionary<Control, Size>();
 
-		public GridLayout() { Rows = 1; Columns = 1; }
 		public GridLayout(IContainer components) : base(components) { Rows = 1; Columns = 1; }
 
 		public int Rows { get; set; }

@@ -9,7 +9,6 @@ namespace Syncfusion.Windows.Forms.Tools
 {
 	public class SizablePopupControlContainer : PopupControlContainer
 	{
-		public SizablePopupControlContainer() { }
 		public SizablePopupControlContainer(Control parentControl) { ParentControl = parentControl; }
 
 		public event CancelEventHandler BeforeCloseUp;

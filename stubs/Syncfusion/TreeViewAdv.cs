@@ -98,28 +98,6 @@ namespace Syncfusion.Windows.Forms.Tools
 			Remove(this[index]);
 		}
 
-		public bool Contains(TreeNodeAdv node)
-		{
-			return list.Contains(node);
-		}
-
-		public int IndexOf(TreeNodeAdv node) { return list.IndexOf(node); }
-
-		public void AddRange(TreeNodeAdv[] nodes)
-		{
-			foreach (TreeNodeAdv node in nodes)
-				Add(node);
-		}
-
-		public void Insert(int index, TreeNodeAdv node)
-		{
-			RemovePlaceholder();
-			list.Insert(index, node);
-			view.Insert(index, node);
-			node.ShowPlaceholder();
-			OnChanged(CollectionChangeAction.Add, node);
-		}
-
 		public void Clear()
 		{
 			foreach (TreeNodeAdv node in GetEnumerableCopy())
@@ -597,12 +575,10 @@ namespace Syncfusion.Windows.Forms.Tools
 		readonly ArrayList list = new ArrayList();
 
 		public int Count { get { return list.Count; } }
-		public TreeNodeAdv this[int index] { get { return (TreeNodeAdv)list[index]; } }
 		public bool Contains(TreeNodeAdv node) { return list.Contains(node); }
 		public void Add(TreeNodeAdv node) { if (!list.Contains(node)) list.Add(node); }
 		public void Remove(TreeNodeAdv node) { list.Remove(node); }
 		public void Clear() { list.Clear(); }
-		public TreeNodeAdv[] ToArray() { return (TreeNodeAdv[])list.ToArray(typeof(TreeNodeAdv)); }
 		public IEnumerator GetEnumerator() { return ((ArrayList)list.Clone()).GetEnumerator(); }
 	}
 }

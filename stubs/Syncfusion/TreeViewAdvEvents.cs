@@ -131,7 +131,6 @@ namespace Syncfusion.Windows.Forms.Tools
 
 		public int EdgeSensitivityOnTop { get; set; }
 		public int EdgeSensitivityAtBottom { get; set; }
-		public TreeNodeAdv HighlightNode { get { return node; } }
 		public TreeViewDropPositions DropPosition { get; private set; }
 
 		/// <summary>Takes the node under the pointer (null to clear) and the pointer in the tree's coordinates.</summary>

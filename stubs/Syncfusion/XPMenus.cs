@@ -26,17 +26,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 
 		public BarItem this[int index] { get { return (BarItem)List[index]; } }
 
-		public BarItem this[string id]
-		{
-			get
-			{
-				foreach (BarItem item in List)
-					if (item.ID == id)
-						return item;
-				return null;
-			}
-		}
-
 		public int Add(BarItem item) { return List.Add(item); }
 
 		public void AddRange(BarItem[] items)
@@ -45,9 +34,7 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 				List.Add(item);
 		}
 
-		public void Insert(int index, BarItem item) { List.Insert(index, item); }
 		public void Remove(BarItem item) { if (List.Contains(item)) List.Remove(item); }
-		public bool Contains(BarItem item) { return List.Contains(item); }
 		public int IndexOf(BarItem item) { return List.IndexOf(item); }
 
 		/// <summary>An ID is valid for an item when no other item of the list carries it.</summary>
@@ -87,27 +74,14 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 	{
 		readonly BarItems items = new BarItems();
 		readonly StringCollection categories = new StringCollection();
-		readonly ArrayList bars = new ArrayList();
-
-		public BarManager() { }
-
-		public BarManager(IContainer container, Form form) : this()
-		{
-			if (container != null)
-				container.Add(this);
-			Form = form;
-		}
 
 		public BarItems Items { get { return items; } }
 		public StringCollection Categories { get { return categories; } }
-		public ArrayList Bars { get { return bars; } }
 		public ImageList ImageList { get; set; }
 		public ImageList LargeImageList { get; set; }
 		public BarItem SelectedItem { get; set; }
 		public bool Customizing { get; set; }
 		public Form Form { get; set; }
-		public bool ThemesEnabled { get; set; }
-		public VisualStyle Style { get; set; }
 
 		public virtual MainFrameBarManager MainFrameBarManager { get { return this as MainFrameBarManager; } }
 
@@ -127,11 +101,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 	{
 		readonly ArrayList recentlyUsed = new ArrayList();
 
-		public MainFrameBarManager() { }
-		public MainFrameBarManager(IContainer container, Form form) : base(container, form) { }
-
-		public BarItem[] RecentlyUsedItems { get { return (BarItem[])recentlyUsed.ToArray(typeof(BarItem)); } }
-
 		public void RecordRecentlyUsedItemClicked(BarItem item)
 		{
 			recentlyUsed.Remove(item);
@@ -147,7 +116,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 
 		public ParentBarItem() { }
 		public ParentBarItem(string text) : base(text) { }
-		public ParentBarItem(string text, EventHandler onClick) : base(text, onClick) { }
 
 		public BarItems Items { get { return items; } }
 
@@ -156,7 +124,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 
 		public VisualStyle Style { get; set; }
 		public Office2007Theme Office2007Theme { get; set; }
-		public bool ShowTooltips { get; set; }
 
 		public event EventHandler BeforePopup;
 		public event EventHandler Popup;
@@ -169,8 +136,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 			if (i >= 0 && !separatorIndices.Contains(i))
 				separatorIndices.Add(i);
 		}
-
-		public void ResetSeparators() { separatorIndices.Clear(); }
 
 		internal void OnBeforePopup()
 		{
@@ -220,7 +185,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 		readonly ArrayList checkedIndices = new ArrayList();
 
 		public ListBarItem() { }
-		public ListBarItem(string text) : base(text) { }
 
 		public StringCollection ChildCaptions { get { return childCaptions; } }
 		public ArrayList Tags { get { return tags; } }
@@ -313,12 +277,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 			return ShowPopup(control, control.PointToScreen(location));
 		}
 
-		/// <summary>Shows the menu at a screen point.</summary>
-		public bool ShowPopup(Point screenLocation)
-		{
-			return ShowPopup(null, screenLocation);
-		}
-
 		bool ShowPopup(Control owner, Point screenLocation)
 		{
 			if (ParentBarItem == null)
@@ -345,8 +303,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 			}
 			return true;
 		}
-
-		public void Close() { CloseStrip(); }
 
 		void CloseStrip()
 		{
@@ -436,8 +392,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 
 		public BarItems Items { get { return bar.Items; } }
 		public bool ThemesEnabled { get; set; }
-		public VisualStyle Style { get; set; }
-		public ToolStrip ToolStrip { get { return strip; } }
 
 		void items_Changed(object sender, EventArgs e) { Rebuild(); }
 

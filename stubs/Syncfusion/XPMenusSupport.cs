@@ -166,14 +166,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 
 	public class DrawToolbarItemEventArgs : EventArgs
 	{
-		public DrawToolbarItemEventArgs(Graphics graphics, Rectangle bounds)
-		{
-			Graphics = graphics;
-			Bounds = bounds;
-		}
-
-		public Graphics Graphics { get; private set; }
-		public Rectangle Bounds { get; private set; }
 	}
 
 	public delegate void DrawToolbarItemEventHandler(object sender, DrawToolbarItemEventArgs e);
@@ -194,9 +186,6 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 
 	public class CanDragDropEventArgs : EventArgs
 	{
-		public CanDragDropEventArgs(object target) { Target = target; }
-		public object Target { get; private set; }
-		public bool CanDrop { get; set; }
 	}
 
 	public delegate void CanDropEventHandler(object sender, CanDragDropEventArgs e);

@@ -16,7 +16,6 @@ namespace TD.SandDock
 	public enum WindowOpenMethod { OnScreen, OnScreenSelect, OnScreenActivate }
 	public enum DockControlCloseAction { HideOnly, Dispose }
 	public enum DocumentOverflowMode { None, Scrollable, Menu }
-	public enum ContainerDockLocation { Left, Right, Top, Bottom, Center }
 
 	/// <summary>Where a dock control may go; kept as set, the stand-in neither drags nor floats.</summary>
 	public class DockingRules
@@ -97,8 +96,6 @@ namespace TD.SandDock
 	{
 		readonly List<LayoutSystemBase> layoutSystems = new List<LayoutSystemBase>();
 
-		public SplitLayoutSystem() : base(new SizeF(250, 400)) { }
-
 		public SplitLayoutSystem(SizeF workingSize, Orientation splitMode, LayoutSystemBase[] layoutSystems) : base(workingSize)
 		{
 			SplitMode = splitMode;
@@ -138,8 +135,6 @@ namespace TD.SandDock
 		readonly List<DockControl> controls = new List<DockControl>();
 		System.Windows.Forms.TabControl tabs;
 		DockContainer container;
-
-		public ControlLayoutSystem() : base(new SizeF(250, 400)) { }
 
 		public ControlLayoutSystem(SizeF workingSize, DockControl[] controls, DockControl selectedControl) : base(workingSize)
 		{
@@ -255,7 +250,6 @@ namespace TD.SandDock
 	/// <summary>The document group: its tabs stand at the top.</summary>
 	public class DocumentLayoutSystem : ControlLayoutSystem
 	{
-		public DocumentLayoutSystem() { }
 		public DocumentLayoutSystem(SizeF workingSize, DockControl[] controls, DockControl selectedControl) : base(workingSize, controls, selectedControl) { }
 
 		protected override TabAlignment TabAlignment { get { return TabAlignment.Top; } }

@@ -60,7 +60,6 @@ namespace TD.SandDock.Rendering
 		Color documentStrip1 = SystemColors.ControlLight, documentStrip2 = SystemColors.Control;
 
 		public Color DocumentStripBackgroundColor1 { get { return documentStrip1; } set { documentStrip1 = value; } }
-		public Color DocumentStripBackgroundColor2 { get { return documentStrip2; } set { documentStrip2 = value; } }
 
 		public WhidbeyRenderer(WindowsColorScheme colorScheme)
 		{

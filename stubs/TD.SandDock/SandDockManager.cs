@@ -264,7 +264,6 @@ namespace TD.SandDock
 		/// <summary>Kept as set: the stand-in has no collapse button.</summary>
 		public bool AllowCollapse { get; set; }
 		public event EventHandler DockSituationChanged;
-		public bool AllowFloat { get; set; }
 		public bool ShowOptions { get; set; }
 		public Size FloatingSize { get; set; }
 		public DockingRules DockingRules { get; set; }

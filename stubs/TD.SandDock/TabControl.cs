@@ -25,7 +25,6 @@ namespace TD.SandDock
 		public TabPage(string text) : base(text) { }
 
 		public TD.SandDock.Rendering.BorderStyle BorderStyle { get; set; }
-		public string ToolTipText { get { return base.ToolTipText; } set { base.ToolTipText = value; } }
 
 		/// <summary>The picture on the tab; it goes into the tab control's image list.</summary>
 		public Image TabImage
@@ -66,28 +65,6 @@ namespace TD.SandDock
 		}
 	}
 
-	/// <summary>The pages of a tab control, typed as SandDock pages.</summary>
-	public class TabPageCollection : IEnumerable
-	{
-		readonly TabControl owner;
-
-		internal TabPageCollection(TabControl owner) { this.owner = owner; }
-
-		System.Windows.Forms.TabControl.TabPageCollection Pages { get { return ((System.Windows.Forms.TabControl)owner).TabPages; } }
-
-		public int Count { get { return Pages.Count; } }
-		public TabPage this[int index] { get { return (TabPage)Pages[index]; } }
-		public void Add(TabPage page) { Pages.Add(page); }
-		public void AddRange(TabPage[] pages) { foreach (TabPage p in pages) Pages.Add(p); }
-		public void Insert(int index, TabPage page) { Pages.Insert(index, page); }
-		public void Remove(TabPage page) { Pages.Remove(page); }
-		public void RemoveAt(int index) { Pages.RemoveAt(index); }
-		public void Clear() { Pages.Clear(); }
-		public bool Contains(TabPage page) { return Pages.Contains(page); }
-		public int IndexOf(TabPage page) { return Pages.IndexOf(page); }
-		public IEnumerator GetEnumerator() { return Pages.GetEnumerator(); }
-	}
-
 	public class TabControl : System.Windows.Forms.TabControl
 	{
 		readonly TabPageCollection pages;
@@ -109,7 +86,6 @@ namespace TD.SandDock
 		public event EventHandler SelectedPageChanged;
 
 		public TD.SandDock.Rendering.BorderStyle BorderStyle { get; set; }
-		public Padding LayoutPadding { get; set; }
 
 		public ITabControlRenderer Renderer
 		{

@@ -96,7 +96,7 @@ namespace Zalrafen.Video
         }
         public class AudioDelayGroup
         {
-            public string Name; public AudioDelayGroup(string name) { Name = name; }
+            public string Name;
             /// <summary>The group's stereo matrix (left, right, left-to-right, right-to-left) and the frame it applies from.</summary>
             public float VolL = 1, VolR = 1, VolLS, VolRS; public ulong VolumeFrame;
             /// <summary>Sets the matrix from the given frame on; true on failure (never: the values are only held).</summary>
@@ -281,7 +281,6 @@ namespace Zalrafen.Video
             public RgbBufferFormat RgbFormat => (RgbBufferFormat)(_RgbFormat.Value?.Value ?? 0);
             public List<PortInfo> Ports { get; } = new List<PortInfo> { new PortInfo() };
             public event EventHandler VideoBufferChanged;
-            internal void OnVideoBufferChanged() => VideoBufferChanged?.Invoke(this, EventArgs.Empty);
 
             public int GetOption(StreamOption option) { options.TryGetValue(option, out var v); return v; }
             public void SetOption(StreamOption option, int value) { options[option] = value; }

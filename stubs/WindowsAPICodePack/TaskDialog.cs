@@ -61,13 +61,11 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
     {
         public TaskDialogCommandLink() { }
         public TaskDialogCommandLink(string name, string text) : base(name, text) { }
-        public TaskDialogCommandLink(string name, string text, string instruction) : base(name, text) { Instruction = instruction; }
         public string Instruction { get; set; }
     }
 
     public class TaskDialogProgressBar : TaskDialogControl
     {
-        public TaskDialogProgressBar() : this(0, 100, 0) { }
         public TaskDialogProgressBar(int minimum, int maximum, int value) { Minimum = minimum; Maximum = maximum; Value = value; }
         public int Minimum { get; set; }
         public int Maximum { get; set; }
@@ -112,7 +110,6 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         public string FooterCheckBoxText { get; set; }
         public bool? FooterCheckBoxChecked { get; set; }
         public TaskDialogStandardIcon Icon { get; set; }
-        public TaskDialogStandardIcon FooterIcon { get; set; }
         public TaskDialogStandardButtons StandardButtons { get; set; }
         public bool Cancelable { get; set; }
         public string DetailsCollapsedLabel { get; set; }
@@ -155,8 +152,6 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
             if (f.InvokeRequired) f.BeginInvoke((Action)(() => Close(closingResult)));
             else RequestClose(closingResult, null);
         }
-
-        public void Close() => Close(TaskDialogResult.Cancel);
 
         internal void RequestClose(TaskDialogResult r, string customButton)
         {

@@ -66,7 +66,6 @@ namespace Syncfusion.XlsIO
         IRange Range { get; }
         IRange[] Rows { get; }
         IRange[] Columns { get; }
-        IRange UsedRange { get; }
     }
 
     /// <summary>A cell or a rectangle of cells; enumerating it yields its single cells, row by row.</summary>
@@ -76,26 +75,19 @@ namespace Syncfusion.XlsIO
         IRange this[int row, int column] { get; }
         int Row { get; }
         int Column { get; }
-        int LastRow { get; }
-        int LastColumn { get; }
         IWorksheet Worksheet { get; }
-        string AddressLocal { get; }
 
         bool HasFormula { get; }
         bool HasNumber { get; }
         bool HasString { get; }
-        bool HasBoolean { get; }
         bool HasDateTime { get; }
         bool HasFormulaNumberValue { get; }
         bool HasFormulaDateTime { get; }
-        bool IsBlank { get; }
 
-        string Formula { get; }
         double FormulaNumberValue { get; }
         string FormulaStringValue { get; }
         DateTime FormulaDateTime { get; }
         double Number { get; }
-        bool Boolean { get; }
         DateTime DateTime { get; }
         string Text { get; }
         string DisplayText { get; }
@@ -118,7 +110,6 @@ namespace Syncfusion.XlsIO
         bool Bold { get; }
         bool Italic { get; }
         string FontName { get; }
-        double Size { get; }
         Color RGBColor { get; }
     }
 
@@ -236,9 +227,6 @@ namespace Syncfusion.XlsIO.Implementation
             return Cells.Count > 0;
         }
 
-        /// <summary>The rectangle from the first to the last stored cell.</summary>
-        public IRange UsedRange => Bounds(out var r1, out var c1, out var r2, out var c2) ? new Range(this, r1, c1, r2, c2) : new Range(this, 1, 1, 1, 1);
-
         /// <summary>One range per row of the used range, each spanning the used columns.</summary>
         public IRange[] Rows
         {
@@ -290,10 +278,7 @@ namespace Syncfusion.XlsIO.Implementation
 
         public int Row => r1;
         public int Column => c1;
-        public int LastRow => r2;
-        public int LastColumn => c2;
         public IWorksheet Worksheet => ws;
-        public string AddressLocal => r1 == r2 && c1 == c2 ? CellRef.Format(r1, c1) : CellRef.Format(r1, c1) + ":" + CellRef.Format(r2, c2);
 
         public IEnumerator GetEnumerator()
         {
@@ -307,18 +292,14 @@ namespace Syncfusion.XlsIO.Implementation
         public bool HasFormula => Cell?.Formula != null;
         public bool HasNumber => Cell != null && Cell.Formula == null && Cell.Value is double;
         public bool HasString => Cell != null && Cell.Formula == null && Cell.Value is string;
-        public bool HasBoolean => Cell != null && Cell.Formula == null && Cell.Value is bool;
         public bool HasDateTime => HasNumber && IsDateFormat;
         public bool HasFormulaNumberValue => HasFormula && Cell.Value is double;
         public bool HasFormulaDateTime => HasFormulaNumberValue && IsDateFormat;
-        public bool IsBlank => Cell == null || (Cell.Formula == null && (Cell.Value == null || Cell.Value as string == ""));
 
-        public string Formula => HasFormula ? "=" + Cell.Formula : null;
         public double FormulaNumberValue => HasFormulaNumberValue ? (double)Cell.Value : double.NaN;
         public string FormulaStringValue => HasFormula ? Display(Cell.Value) : null;
         public DateTime FormulaDateTime => HasFormulaNumberValue ? System.DateTime.FromOADate((double)Cell.Value) : System.DateTime.MinValue;
         public double Number => HasNumber ? (double)Cell.Value : double.NaN;
-        public bool Boolean => Cell?.Value is bool b && b;
         public DateTime DateTime => HasDateTime ? System.DateTime.FromOADate((double)Cell.Value) : System.DateTime.MinValue;
         public string Text => Cell == null ? "" : Cell.Value is string s ? s : DisplayText;
         public string DisplayText => Cell == null ? "" : Cell.Value is double d && IsDateFormat ? System.DateTime.FromOADate(d).ToString(CultureInfo.CurrentCulture) : Display(Cell.Value);
@@ -399,13 +380,6 @@ namespace Syncfusion.XlsIO.Implementation
     static class CellRef
     {
         public struct Pos { public int Row, Col; }
-
-        public static string Format(int row, int col)
-        {
-            var s = "";
-            for (int c = col; c > 0; c = (c - 1) / 26) s = (char)('A' + (c - 1) % 26) + s;
-            return s + row.ToString(CultureInfo.InvariantCulture);
-        }
 
         public static bool TryParse(string s, out Pos p)
         {

@@ -23,7 +23,6 @@ namespace Zalrafen.Remoting4.MachineService.VMS2
     /// <summary>In-process client of the machine service.</summary>
     public class ClientIntern : IDisposable
     {
-        public bool IsConnected => false;
         public void Dispose() { }
     }
 }

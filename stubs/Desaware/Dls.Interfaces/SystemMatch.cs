@@ -8,12 +8,6 @@ namespace Desaware.Dls
     /// <summary>One named identifier value, as stored in a licence file or read from the system.</summary>
     public class SystemIdentifierInfo
     {
-        public SystemIdentifierInfo(string name, string value)
-        {
-            Name = name;
-            Value = value;
-        }
-
         public string Name { get; private set; }
         public string Value { get; private set; }
     }
