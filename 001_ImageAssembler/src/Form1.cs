@@ -326,7 +326,7 @@ namespace ImageAssembler
             // 
             // saveFileDialog1
             // 
-            this.saveFileDialog1.DefaultExt = "*.tif";
+            this.saveFileDialog1.DefaultExt = "tif";
             this.saveFileDialog1.Title = "Save Result";
             // 
             // progressBar1

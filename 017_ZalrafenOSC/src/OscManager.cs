@@ -121,7 +121,7 @@ namespace Zalrafen.OSC
 			if (disposing)
 			{
 				if (writer != null)
-					writer.Dispose ();
+					writer.Detach (this);
 				writer = null;
 			}
 
@@ -273,6 +273,7 @@ namespace Zalrafen.OSC
 		private class MUdpWriter : UdpWriter
 		{
 							private ArrayList					managers = new ArrayList ();
+							private string						key;
 
 
 			/// <summary>
@@ -285,6 +286,7 @@ namespace Zalrafen.OSC
 			public MUdpWriter (string key, string addr, int port)
 				: base (addr, port)
 			{
+				this.key = key;
 			}
 
 			// ------------------------------------------------
@@ -334,7 +336,10 @@ namespace Zalrafen.OSC
 			{
 				managers.Remove (m);
 				if (managers.Count == 0)
+				{
+					writers.Remove (key);
 					Dispose ();
+				}
 
 				m.writer = null;
 			}
