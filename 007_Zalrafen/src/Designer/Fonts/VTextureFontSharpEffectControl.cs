@@ -20,7 +20,7 @@ namespace Zalrafen.Designer.Fonts
         public Zalrafen.Fonts.ITextureFontEffect Effect
         {
             get { return this.effect; }
-            set { this.effect = default(Zalrafen.Fonts.VTextureFontSharpEffect); }
+            set { this.effect = value is Zalrafen.Fonts.VTextureFontSharpEffect ? (Zalrafen.Fonts.VTextureFontSharpEffect)value : default(Zalrafen.Fonts.VTextureFontSharpEffect); }
         }
 
         public Image Preview

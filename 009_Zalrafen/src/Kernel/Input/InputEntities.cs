@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.Net.Sockets;
 using System.Windows.Forms;
+using Zalrafen.OSC;
 
 namespace Zalrafen.Kernel.Input
 {
@@ -257,20 +259,138 @@ namespace Zalrafen.Kernel.Input
 	}
 
 	/// <summary>
-	/// TUIO touches received on a UDP port. TUIO trackers are touch hardware: here no tracker is
-	/// connected, the port is not opened and the entity yields no input.
+	/// TUIO touches: the cursors of the TUIO cursor profile ("/tuio/2Dcur"), received as OSC over
+	/// UDP on <see cref="Port"/>, joined to <see cref="MulticastAddress"/> when one is set. Each
+	/// frame ("alive", "set", "fseq") gives TouchAdd, TouchMove and TouchRemove atoms at the
+	/// cursors' normalized positions; with motionAccelToHover the motion acceleration is the
+	/// cursor's hover height (Z).
 	/// </summary>
 	public class InputTUIO : QueuedEventEntity
 	{
-		public string MulticastAddress { get; set; }
-		public ushort Port { get; set; }
-		public bool ConnectedToPort { get { return false; } }
-		public bool HasActivity { get { return false; } }
+		private readonly bool motionAccelToHover;
+		private readonly OscDispatcher dispatcher = new OscDispatcher();
+		private UdpReader reader;
+		private string multicastAddress;
+		private ushort port;
+		private int lastMessageTicks;
+		private bool received;
+
+		// The cursors of the last frame, and the alive list and positions of the frame being received
+		private readonly Dictionary<int, float[]> cursors = new Dictionary<int, float[]>();
+		private readonly Dictionary<int, float[]> frameSet = new Dictionary<int, float[]>();
+		private readonly List<int> frameAlive = new List<int>();
 
 		public InputTUIO(int touchGroups, bool motionAccelToHover)
 		{
 			DeviceType = DeviceTypes.Touch;
 			TouchGroups = touchGroups;
+			this.motionAccelToHover = motionAccelToHover;
+			dispatcher.Element += OnElement;
+		}
+
+		public string MulticastAddress
+		{
+			get { return multicastAddress; }
+			set { multicastAddress = value; Open(); }
+		}
+
+		public ushort Port
+		{
+			get { return port; }
+			set { port = value; Open(); }
+		}
+
+		public bool ConnectedToPort { get { return reader != null; } }
+
+		/// <summary> A TUIO message came in the last two seconds (the input diagnostics' refresh). </summary>
+		public bool HasActivity { get { return received && unchecked(Environment.TickCount - lastMessageTicks) < 2000; } }
+
+		private void Open()
+		{
+			Close();
+			if(port == 0)
+				return;
+			try
+			{
+				reader = new UdpReader(port, multicastAddress);
+				dispatcher.AddNetReader(reader);
+			}
+			catch(SocketException) { }
+			catch(FormatException) { }
+		}
+
+		private void Close()
+		{
+			if(reader == null)
+				return;
+			dispatcher.RemoveNetReader(reader);
+			reader.Dispose();
+			reader = null;
+		}
+
+		/// <summary> Reads what arrived since the last poll; the atoms of completed frames are sent by this poll. </summary>
+		public override void BeginPoll()
+		{
+			if(reader != null)
+				dispatcher.Purge();
+		}
+
+		private void OnElement(OscDispatcher sender, OscElement element)
+		{
+			if(element.Address != "/tuio/2Dcur" || element.Args.Length == 0)
+				return;
+			received = true;
+			lastMessageTicks = Environment.TickCount;
+
+			object[] args = element.Args;
+			switch(args[0] as string)
+			{
+				case "alive":
+					frameAlive.Clear();
+					for(int i = 1; i < args.Length; i++)
+						if(args[i] is int)
+							frameAlive.Add((int)args[i]);
+					break;
+				case "set":
+					if(args.Length >= 7 && args[1] is int && args[2] is float && args[3] is float && args[6] is float)
+						frameSet[(int)args[1]] = new[] { (float)args[2], (float)args[3], motionAccelToHover ? (float)args[6] : 0.0f };
+					break;
+				case "fseq":
+					EndFrame();
+					break;
+			}
+		}
+
+		private void EndFrame()
+		{
+			foreach(int id in new List<int>(cursors.Keys))
+			{
+				if(frameAlive.Contains(id) == false)
+				{
+					Emit("TouchRemove", id, cursors[id]);
+					cursors.Remove(id);
+				}
+			}
+			foreach(int id in frameAlive)
+			{
+				float[] p;
+				if(frameSet.TryGetValue(id, out p) == false)
+					continue;
+				Emit(cursors.ContainsKey(id) ? "TouchMove" : "TouchAdd", id, p);
+				cursors[id] = p;
+			}
+			frameSet.Clear();
+		}
+
+		private void Emit(string id, int sessionID, float[] p)
+		{
+			Queue(new EventAtomTouch(DeviceType, DeviceID, id, TouchGroups, Touch.TouchType.Cursor,
+				sessionID.ToString(CultureInfo.InvariantCulture), p[0], p[1], p[2], 1.0f, 0.0f));
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			Close();
 		}
 	}
 
