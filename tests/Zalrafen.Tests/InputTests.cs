@@ -1,62 +1,135 @@
+using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using Zalrafen.Config;
+using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Input;
-using Slim = SlimDX;
+using Zalrafen.Kernel.Sys;
+using Zalrafen.OSC;
 
 namespace Zalrafen.Tests
 {
-    public class InputTests
+    /// <summary>
+    /// A bare local machine (its machine config, one pipe) in place of the one the machine
+    /// manager's start makes, which needs the native engine. Disposing removes it.
+    /// </summary>
+    sealed class BareLocalMachine : IDisposable
     {
-        // VInputManager's single machine setup: the server polls its entities and hands the bundle to the
-        // client in-process; the client plays it out to the virtual multi-touch device when it is due.
-        static (InputServer, InputClient, DeviceMultiTouch, InputVRController) SingleMachine()
+        static readonly FieldInfo Slot = typeof(MachineManager).GetField("__LocalInternal", BindingFlags.NonPublic | BindingFlags.Static);
+
+        public BareLocalMachine(MachineConfigFile config, bool withOptions = false)
         {
-            var client = new InputClient();
-            var touch = new DeviceMultiTouch { DeviceID = -1 };
-            client.VirtualDevices.Add(touch);
-            var server = new InputServer { DirectConnectedClient = client };
-            var source = new InputVRController();
-            server.InputEntities.Add(source);
-            return (server, client, touch, source);
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            Type internalType = typeof(MachineManager).Assembly.GetType("Zalrafen.Kernel.Sys.MachineManagerInternal");
+            object local = FormatterServices.GetUninitializedObject(internalType);
+            GC.SuppressFinalize(local);
+            internalType.GetField("mcf", flags).SetValue(local, config);
+            internalType.GetField("vcf", flags).SetValue(local, new ZalrafenConfigFile());
+            internalType.GetField("pipes", flags).SetValue(local, Array.CreateInstance(internalType.GetNestedType("MachinePipe", BindingFlags.NonPublic), 1));
+            if (withOptions)
+            {
+                // The live options at their defaults (no render flags); making them for real needs the machine's start.
+                object options = FormatterServices.GetUninitializedObject(internalType.GetNestedType("OptionManager", BindingFlags.NonPublic));
+                GC.SuppressFinalize(options);
+                internalType.GetField("_options", flags).SetValue(local, options);
+            }
+            Slot.SetValue(null, local);
         }
 
-        static EventAtomTouch T(string id, float x, float y) =>
-            new EventAtomTouch(DeviceTypes.Touch, 0, id, 1, Touch.TouchType.Touch, "7", x, y, 0, 1, 0);
+        public void Dispose() => Slot.SetValue(null, null);
+    }
+
+    /// <summary>
+    /// Input as the renderer joins it: its VInputManager, made from the machine config's
+    /// interaction settings, polls the input sources each frame and plays what is due out to its
+    /// listeners and virtual devices.
+    /// </summary>
+    public class InputTests
+    {
+        static int FreeUdpPort()
+        {
+            using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                return ((IPEndPoint)s.LocalEndPoint).Port;
+            }
+        }
+
+        // The renderer's device, then its input manager on the render output control, as the renderer's start makes them.
+        static (VRenderer, VInputManager, TestControl) RenderOutput()
+        {
+            var renderer = new VRenderer();
+            renderer.Initialize(false, null, false, false, false, true);
+            renderer.Device.RenderWindowSize = new Size(200, 100);
+            var input = new VInputManager();
+            var control = new TestControl();
+            input.RegisterRenderOutputControl(control, null, false);
+            return (renderer, input, control);
+        }
+
+        // Runs the renderer's input step until an atom that matches comes out (or two seconds pass).
+        static List<EventAtom> Frames(VInputManager input, VRenderer renderer, List<EventAtom> log, Func<EventAtom, bool> until)
+        {
+            for (int i = 0; i < 100 && !log.Any(until); i++)
+            {
+                input.ProcessInput(renderer, null, 0);
+                Thread.Sleep(20);
+            }
+            var got = log.ToList();
+            log.Clear();
+            return got;
+        }
+
+        static OscElement Cur(params object[] args) => new OscElement("/tuio/2Dcur", args);
 
         [Fact]
-        public void Touch_goes_from_entity_over_server_and_client_to_the_multi_touch_device_when_due()
+        public void Tuio_cursors_sent_to_the_configured_port_arrive_as_touches()
         {
-            var (server, client, touch, source) = SingleMachine();
+            var config = MachineConfigFile.CreateDefault();
+            config.Interaction.TUIO.Enabled = true;
+            config.Interaction.TUIO.Port = FreeUdpPort();
+            config.Interaction.TUIO.TouchGroups = 2;
+            using (new BareLocalMachine(config, true))
+            using (var tracker = new UdpWriter("127.0.0.1", config.Interaction.TUIO.Port))
+            {
+                var (renderer, input, _) = RenderOutput();
+                var log = new List<EventAtom>();
+                input.InputEvent += a => log.Add(a);
 
-            source.FeedEventBundle(T("TouchAdd", 0.25f, 0.5f));
-            server.SendInputData(10.0);
-            client.Poll(9.0, false);
-            Assert.Empty(touch.TouchEvents);                 // not due yet
+                tracker.SendBundle(new OscBundle(1, Cur("alive", 5), Cur("set", 5, 0.25f, 0.5f, 0f, 0f, 0f), Cur("fseq", 1)));
+                var add = Assert.IsType<EventAtomTouch>(Assert.Single(Frames(input, renderer, log, a => a.ID == "TouchAdd")));
+                Assert.Equal(DeviceTypes.Touch, add.DeviceType);
+                Assert.Equal(2, add.TouchGroups);
+                Assert.Equal(Touch.TouchType.Cursor, add.TouchType);
+                Assert.Equal("5", add.TouchID);
+                Assert.Equal(0.25f, add.X);
+                Assert.Equal(0.5f, add.Y);
 
-            client.Poll(10.0, false);
-            var down = Assert.Single(touch.TouchEvents);
-            Assert.Equal(DeviceMultiTouch.TouchState.Down, down.State);
-            Assert.Equal(0.25f, down.X);
-            Assert.Equal("0:7", down.Touch.ID);
-            Assert.Equal("7", DeviceMultiTouch.MarkerIDFromComplexID(down.Touch.ID));
+                // A second cursor comes while the first moves; a frame without "set" changes nothing.
+                tracker.SendBundle(new OscBundle(1, Cur("alive", 5, 6), Cur("set", 5, 0.75f, 0.5f, 0f, 0f, 0f), Cur("set", 6, 0.1f, 0.2f, 0f, 0f, 0f), Cur("fseq", 2)));
+                tracker.SendBundle(new OscBundle(1, Cur("alive", 5, 6), Cur("fseq", 3)));
+                var moved = Frames(input, renderer, log, a => a.ID == "TouchAdd").Cast<EventAtomTouch>().ToList();
+                Assert.Equal(new[] { "TouchMove 5 0.75", "TouchAdd 6 0.1" }, moved.Select(t => t.ID + " " + t.TouchID + " " + t.X.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
-            source.FeedEventBundle(T("TouchMove", 0.75f, 0.5f));
-            source.FeedEventBundle(T("TouchRemove", 0.75f, 0.5f));
-            server.SendInputData(11.0);
-            client.Poll(11.0, false);
-            Assert.Equal(new[] { DeviceMultiTouch.TouchState.Move, DeviceMultiTouch.TouchState.Up }, touch.TouchEvents.Select(e => e.State).ToArray());
-            Assert.Same(down.Touch, touch.TouchEvents[1].Touch);
-            Assert.Equal(0.75f, touch.TouchEvents[1].X);
-            Assert.Empty(touch.ActiveTouches);
+                tracker.SendBundle(new OscBundle(1, Cur("alive", 6), Cur("fseq", 4)));
+                var removed = Assert.IsType<EventAtomTouch>(Assert.Single(Frames(input, renderer, log, a => a.ID == "TouchRemove")));
+                Assert.Equal("5", removed.TouchID);
+                Assert.Equal(0.75f, removed.X);
 
-            // A move of a touch that is gone is dropped.
-            source.FeedEventBundle(T("TouchMove", 0.1f, 0.1f));
-            server.SendInputData(12.0);
-            client.Poll(12.0, false);
-            Assert.Empty(touch.TouchEvents);
+                var tuio = (InputTUIO)typeof(VInputManager).GetField("inputTUIO", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input);
+                Assert.True(tuio.ConnectedToPort);
+                Assert.True(tuio.HasActivity);
+                input.Dispose();
+                Assert.False(tuio.ConnectedToPort);
+            }
         }
 
         class TestControl : Control
@@ -64,90 +137,62 @@ namespace Zalrafen.Tests
             public void Down(int x, int y, MouseButtons b) => OnMouseDown(new MouseEventArgs(b, 1, x, y, 0));
             public void Move(int x, int y) => OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0));
             public void Up(int x, int y, MouseButtons b) => OnMouseUp(new MouseEventArgs(b, 1, x, y, 0));
+            public void Key(Keys k) => OnKeyDown(new KeyEventArgs(k));
         }
 
-        // "Generate touches for mouse": while a button is down the mouse is a touch of that button's
-        // touch groups, at its position normalized to the render area.
+        // "Generate touches for mouse": while a button is down over the render output control the mouse
+        // is a touch of that button's touch groups, at its position normalized to the render area.
         [Fact]
-        public void Mouse_buttons_become_touches_of_their_touch_groups()
+        public void Mouse_buttons_over_the_render_output_become_touches_of_their_touch_groups()
         {
-            var (server, client, touch, _) = SingleMachine();
-            var control = new TestControl();
-            var mouse = new InputWindowsMouse(1) { InputControl = control };
-            var filter = new FilterWindowsMouseToTouch(2, 4) { FilterInput = mouse, RenderAreaViewport = new Rectangle(100, 0, 200, 100) };
-            server.InputEntities.Add(mouse);
-            server.InputEntities.Add(filter);
+            var config = MachineConfigFile.CreateDefault();
+            config.Interaction.General.GenerateTouchForMouse = true;
+            config.Interaction.General.TouchGroupsLeft = 2;
+            config.Interaction.General.TouchGroupsRight = 4;
+            using (new BareLocalMachine(config, true))
+            {
+                var (renderer, input, control) = RenderOutput();
+                var log = new List<EventAtom>();
+                input.InputEvent += a => { if (a is EventAtomTouch) log.Add(a); };
 
-            control.Move(150, 10);
-            control.Down(200, 50, MouseButtons.Right);
-            server.SendInputData(1);
-            client.Poll(1, false);
-            var down = Assert.Single(touch.TouchEvents);
-            Assert.Equal(DeviceMultiTouch.TouchState.Down, down.State);
-            Assert.Equal(4, down.TouchGroups);
-            Assert.Equal(0.5f, down.X);
-            Assert.Equal(0.5f, down.Y);
+                control.Move(50, 10);
+                control.Down(100, 50, MouseButtons.Right);
+                var down = Assert.IsType<EventAtomTouch>(Assert.Single(Frames(input, renderer, log, a => true)));
+                Assert.Equal("TouchAdd", down.ID);
+                Assert.Equal(4, down.TouchGroups);
+                Assert.Equal(0.5f, down.X);
+                Assert.Equal(0.5f, down.Y);
 
-            control.Up(300, 100, MouseButtons.Right);
-            control.Move(120, 10);
-            server.SendInputData(2);
-            client.Poll(2, false);
-            // the move after the release is no touch
-            Assert.Equal(new[] { DeviceMultiTouch.TouchState.Move, DeviceMultiTouch.TouchState.Up }, touch.TouchEvents.Select(e => e.State).ToArray());
-            Assert.Equal(1.0f, touch.TouchEvents[1].X);
+                control.Up(200, 100, MouseButtons.Right);
+                control.Move(20, 10);   // after the release: no touch
+                var up = Frames(input, renderer, log, a => a.ID == "TouchRemove").Cast<EventAtomTouch>().ToList();
+                Assert.Equal(new[] { "TouchMove", "TouchRemove" }, up.Select(t => t.ID));
+                Assert.Equal(1.0f, up[1].X);
+                input.Dispose();
+            }
         }
 
-        // The cluster setup: the server sends its bundles as OSC over UDP, the client listens on the port.
+        // Broadcast input without a cluster group: the server sends its bundles as OSC over UDP to a
+        // client on the same port of this machine, which plays them out.
         [Fact]
-        public void Bundles_reach_a_client_over_UDP_as_OSC()
+        public void Broadcast_input_reaches_the_listeners_over_UDP()
         {
-            var client = new InputClient();
-            client.Port = 47911;
-            Assert.True(client.IsConnected);
-            var received = new System.Collections.Generic.List<EventAtom>();
-            client.InputEvent += a => received.Add(a);
-            var server = new InputServer { Address = "127.0.0.1", Port = 47911 };
-            var source = new InputVRController();
-            server.InputEntities.Add(source);
+            var config = MachineConfigFile.CreateDefault();
+            config.Interaction.Network.BroadcastInputStreamEnabled = true;
+            config.Interaction.Network.BroadcastPort = FreeUdpPort();
+            using (new BareLocalMachine(config, true))
+            {
+                var (renderer, input, control) = RenderOutput();
+                var log = new List<EventAtom>();
+                input.InputEvent += a => log.Add(a);
 
-            source.FeedEventBundle(T("TouchAdd", 0.25f, 0.5f));
-            source.FeedEventBundle(new EventAtomInt(DeviceTypes.WindowsKeyboard, 0, "KeyDown", 1, (int)Keys.A));
-            server.SendInputData(5.0);
-            for (int i = 0; i < 50 && received.Count == 0; i++) { Thread.Sleep(20); client.Poll(5.0, false); }
-
-            Assert.Equal(2, received.Count);
-            var t = Assert.IsType<EventAtomTouch>(received[0]);
-            Assert.Equal("TouchAdd", t.ID);
-            Assert.Equal("7", t.TouchID);
-            Assert.Equal(0.5f, t.Y);
-            var k = Assert.IsType<EventAtomInt>(received[1]);
-            Assert.Equal(DeviceTypes.WindowsKeyboard, k.DeviceType);
-            Assert.Equal((int)Keys.A, k.Value);
-            server.Dispose();
-            client.Dispose();
-        }
-
-        // A VR controller's atom becomes a touch with its pose: the ray in an object's space, the latest
-        // entry kept per controller.
-        [Fact]
-        public void VR_controller_touch_carries_its_ray_into_object_space()
-        {
-            var vr = new DeviceVRController { DeviceID = -1 };
-            var pose = Slim.Matrix.Translation(1, 2, 3);   // looks along +Z from (1,2,3)
-            vr.Feed(new EventAtomVR(DeviceTypes.VrTouch, 3, "TouchAdd", 1, "3", TouchMethodEnum.Range, 5, pose, 0, 1, 1, 1, 0, 0, 0, 1));
-
-            var e = vr.GetLatestTouchFromHistory(3);
-            Assert.False(e.IsEmpty);
-            Assert.True(vr.GetLatestTouchFromHistory(4).IsEmpty);
-            Assert.True(e.IsRayIntersection);
-            Assert.Equal(TouchMethodEnum.ObjectNearVicinity, e.IntersectMode);
-            Assert.Equal(1.0f, e.Pressure);
-
-            var world = Slim.Matrix.Translation(1, 0, 0);
-            Slim.Vector3 origin, dir;
-            e.GetRayVectorsInObjectSpace(ref world, out origin, out dir);
-            Assert.Equal(new Slim.Vector3(0, 2, 3), origin);
-            Assert.Equal(new Slim.Vector3(0, 0, 1), dir);
+                control.Key(Keys.A);
+                var key = Assert.IsType<EventAtomInt>(Assert.Single(Frames(input, renderer, log, a => true)));
+                Assert.Equal(DeviceTypes.WindowsKeyboard, key.DeviceType);
+                Assert.Equal("KeyDown", key.ID);
+                Assert.Equal((int)Keys.A, key.Value);
+                input.Dispose();
+            }
         }
     }
 }

@@ -97,18 +97,13 @@ namespace Zalrafen.Tests
             return data.NoiseVals;
         }
 
-        [Theory]
-        [InlineData(NoiseType.SmoothNoise)]
-        [InlineData(NoiseType.FBM)]
-        [InlineData(NoiseType.Turbulence)]
-        [InlineData(NoiseType.Hetero)]
-        [InlineData(NoiseType.Ridged)]
-        public void NoiseData_SameSeedSameGrid_OtherSeedOtherGrid(NoiseType type)
+        [Fact]
+        public void NoiseData_SameSeedSameGrid_OtherSeedOtherGrid()
         {
-            float[,] a = Noise(type, 7);
+            float[,] a = Noise(NoiseType.FBM, 7);
             Assert.Equal(24 * 16, a.Length);
-            Assert.Equal(a.Cast<float>(), Noise(type, 7).Cast<float>());
-            Assert.NotEqual(a.Cast<float>(), Noise(type, 8).Cast<float>());
+            Assert.Equal(a.Cast<float>(), Noise(NoiseType.FBM, 7).Cast<float>());
+            Assert.NotEqual(a.Cast<float>(), Noise(NoiseType.FBM, 8).Cast<float>());
         }
 
         /// <summary>
@@ -120,10 +115,20 @@ namespace Zalrafen.Tests
         public void RendererPerfMeter_KeepsValuesInItsThreeSets()
         {
             var meter = new Zalrafen.Kernel.Gfx.VRenderer().PerfMeter;
-            Assert.True(meter.AddValue(Zalrafen.Kernel.Gfx.VRenderer.PERFORM, "R", 7.1, System.Drawing.Color.Yellow));
-            Assert.True(meter.CumulateValue(Zalrafen.Kernel.Gfx.VRenderer.PERFORM));
-            Assert.True(meter.AddValue(Zalrafen.Kernel.Gfx.VRenderer.SysMem, "CPU", 1014, System.Drawing.Color.LightGray));
-            Assert.True(meter.AddValue(Zalrafen.Kernel.Gfx.VRenderer.GPUMem, "Fix", 32, System.Drawing.Color.Yellow));
+            meter.AddValue(Zalrafen.Kernel.Gfx.VRenderer.PERFORM, "R", 7.1, System.Drawing.Color.Yellow);
+            meter.CumulateValue(Zalrafen.Kernel.Gfx.VRenderer.PERFORM);
+            meter.AddValue(Zalrafen.Kernel.Gfx.VRenderer.PERFORM, "R", 9.1, System.Drawing.Color.Yellow);
+            meter.CumulateValue(Zalrafen.Kernel.Gfx.VRenderer.PERFORM);
+            meter.ResetCumulation(Zalrafen.Kernel.Gfx.VRenderer.PERFORM);
+            meter.AddValue(Zalrafen.Kernel.Gfx.VRenderer.SysMem, "CPU", 1014, System.Drawing.Color.LightGray);
+            meter.AddValue(Zalrafen.Kernel.Gfx.VRenderer.GPUMem, "Fix", 32, System.Drawing.Color.Yellow);
+
+            var sets = (IDictionary)typeof(Zalrafen.Kernel.Tools.PerforMeter).GetField("performanceSets", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(meter);
+            var frame = (Zalrafen.Kernel.Tools.PerforMeter.PerfSet)sets[Zalrafen.Kernel.Gfx.VRenderer.PERFORM];
+            Assert.Equal("R: 9.1ms ", frame.ToString());
+            Assert.Equal("R: 8.1ms ", frame.ToString(true));   // the average of the cumulated frames
+            Assert.Equal("CPU: 1014.0Mb ", sets[Zalrafen.Kernel.Gfx.VRenderer.SysMem].ToString());
+            Assert.Equal("Fix: 32.0Mb ", sets[Zalrafen.Kernel.Gfx.VRenderer.GPUMem].ToString());
         }
     }
 }

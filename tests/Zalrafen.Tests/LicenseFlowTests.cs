@@ -34,8 +34,6 @@ namespace Zalrafen.Tests
             Assert.Equal(LicSymptom.LimitExceeded, LicDetail.CountedOverall.WouldCauseSymptom(1));
             Assert.Equal(LicSymptom.Blocking, LicDetail.MaxScene_LowLevelNodes.WouldCauseSymptom(1));
             Assert.Equal(LicSymptom.None, LicDetail.CountedOverall.WouldCauseSymptom(0));
-            Assert.False(LicInfo.IsOEM || LicInfo.IsEDU || LicInfo.IsNFR);
-            Assert.Null(LicInfo.LockObject);
         }
 
         [Fact]

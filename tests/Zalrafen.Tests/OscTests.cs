@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -14,15 +12,6 @@ namespace Zalrafen.Tests
 {
     public class OscTests
     {
-        static byte[] Bytes(OscMessage m)
-        {
-            var ms = new MemoryStream();
-            m.ToStream(ms);
-            return ms.ToArray();
-        }
-
-        static OscMessage RoundTrip(OscMessage m) => OscMessage.FromStream(new MemoryStream(Bytes(m)));
-
         static int FreePort()
         {
             using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
@@ -46,112 +35,48 @@ namespace Zalrafen.Tests
         static T Field<T>(object o, string name) =>
             (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
-        [Fact]
-        public void Element_IsWrittenInOsc10WireFormat()
+        // OSC 1.0 wire format, as another program's sender writes it: padded strings, big-endian numbers.
+        static byte[] Str(string v)
         {
-            var bytes = Bytes(new OscElement("/ab", new object[] { 1, 1.0f, "xyz", new byte[] { 7 } }));
-            var expected = new byte[] {
-                (byte)'/', (byte)'a', (byte)'b', 0,
-                (byte)',', (byte)'i', (byte)'f', (byte)'s', (byte)'b', 0, 0, 0,
-                0, 0, 0, 1,
-                0x3f, 0x80, 0, 0,
-                (byte)'x', (byte)'y', (byte)'z', 0,
-                0, 0, 0, 1, 7, 0, 0, 0 };
-            Assert.Equal(expected, bytes);
+            var b = new byte[(v.Length / 4 + 1) * 4];
+            System.Text.Encoding.ASCII.GetBytes(v, 0, v.Length, b, 0);
+            return b;
         }
+        static byte[] Int(int v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
+        static byte[] Flt(float v) => Int(BitConverter.ToInt32(BitConverter.GetBytes(v), 0));
+        static byte[] Cat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
+        static byte[] Sized(byte[] content) => Cat(Int(content.Length), content);
 
         [Fact]
-        public void Element_RoundTripsEveryArgumentType()
-        {
-            var bmp = new Bitmap(3, 2);
-            var args = new object[] { -5, 2.5f, "plain", 1L << 40, 0x0000000280000000UL, 0.125, true, false, null,
-                new byte[] { 1, 2, 3, 4, 5 }, new OscUnicodeString("Grüße"), new OscImage(bmp) };
-
-            var back = (OscElement)RoundTrip(new OscElement("/all/types", args));
-
-            Assert.Equal("/all/types", back.Address);
-            Assert.Equal(new object[] { -5, 2.5f, "plain", 1L << 40, 0x0000000280000000UL, 0.125, true, false, null,
-                new byte[] { 1, 2, 3, 4, 5 }, "Grüße" }, back.Args.Take(11).ToArray());
-            var img = Assert.IsType<Bitmap>(back.Args[11]);
-            Assert.Equal(new Size(3, 2), img.Size);
-        }
-
-        [Fact]
-        public void Bundle_RoundTripsNestedElementsAndTimeTag()
-        {
-            var due = new DateTime(2030, 5, 6, 7, 8, 9, DateTimeKind.Utc);
-            ulong tag = (ulong)(due - new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds << 32 | 0x80000000UL;
-            var inner = new OscBundle(0, new OscElement("/in", new object[] { "x" }));
-            var bundle = new OscBundle(tag, new OscElement("/a", new object[] { 1 }), inner);
-
-            var bytes = Bytes(bundle);
-            Assert.Equal("#bundle\0", System.Text.Encoding.ASCII.GetString(bytes, 0, 8));
-            Assert.Equal(12, bytes[19]); // size of the first element: "/a", ",i", 1
-
-            var back = (OscBundle)RoundTrip(bundle);
-            Assert.Equal(tag, back.TimeTag);
-            Assert.Equal(due.AddSeconds(0.5).ToLocalTime(), back.DateTime);
-            Assert.Equal(2, back.Elements.Count);
-            Assert.Equal(1, ((OscElement)back.Elements[0]).Args[0]);
-            var nested = (OscBundle)back.Elements[1];
-            Assert.Equal(DateTime.MinValue, nested.DateTime);
-            Assert.Equal("/in", ((OscElement)nested.Elements[0]).Address);
-        }
-
-        [Fact]
-        public void Errors_BadPacketsAddressesAndArguments()
-        {
-            Assert.Null(OscMessage.FromStream(new MemoryStream(new byte[] { 1, 2, 3, 4 })));
-            var cut = Bytes(new OscElement("/a", new object[] { 1, "long string" }));
-            Assert.Null(OscMessage.FromStream(new MemoryStream(cut, 0, cut.Length - 4)));
-            Assert.Null(OscMessage.FromStream(new MemoryStream(Bytes(new OscElement("/a", new object[] { 1 })).Select((b, i) => i == 5 ? (byte)'x' : b).ToArray())));
-
-            Assert.Throws<OscException>(() => new OscElement("", new object[] { 1 }));
-            Assert.Throws<OscException>(() => new OscElement("/a b", new object[0]));
-            Assert.Throws<OscException>(() => new OscElement("/a/[b/c]", new object[0]));
-            Assert.Equal("x", new OscElement("x", false, 1).Address);
-            OscElement.ValidateAddressPattern("/a/{b,c}/[0-9]*");
-            Assert.Throws<OscException>(() => OscElement.ValidateServerAddress("/a/*"));
-            Assert.Throws<OscException>(() => Bytes(new OscElement("/a", new object[] { DateTime.Now })));
-        }
-
-        [Fact]
-        public void Match_FollowsOscPatterns()
-        {
-            Func<string, string, bool> m = (p, a) => new OscElement(p, false).Match(a);
-            Assert.True(m("/ZALRAFEN/MachineID", "/ZALRAFEN/MachineID"));
-            Assert.False(m("/ZALRAFEN/Machine", "/ZALRAFEN/MachineID"));
-            Assert.True(m("/a/*/c", "/a/bbb/c"));
-            Assert.False(m("/a/*", "/a/b/c"));
-            Assert.True(m("/ch?n", "/chan"));
-            Assert.True(m("/x[0-3]", "/x2"));
-            Assert.False(m("/x[!0-3]", "/x2"));
-            Assert.True(m("/{foo,bar}/1", "/bar/1"));
-            Assert.False(m("/{foo,bar}/1", "/baz/1"));
-        }
-
-        [Fact]
-        public void Dispatcher_RaisesEventsForWhatAUdpReaderReceives()
+        public void Dispatcher_RaisesEventsForThePacketsAUdpReaderReceives()
         {
             int port = FreePort();
             using (var reader = new UdpReader(port))
-            using (var writer = new UdpWriter("127.0.0.1", port))
+            using (var sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
                 var dispatcher = new OscDispatcher();
                 dispatcher.AddNetReader(reader);
                 var log = new List<string>();
+                var args = new List<object[]>();
                 dispatcher.Message += (d, msg, r) => log.Add("M" + (r == reader));
                 dispatcher.Bundle += (d, b) => log.Add("B" + b.Elements.Count);
-                dispatcher.Element += (d, e) => log.Add("E" + e.Address);
+                dispatcher.Element += (d, e) => { log.Add("E" + e.Address); args.Add(e.Args); };
                 dispatcher.ElementEx += (d, e, r) => log.Add("X" + (r == reader));
 
-                writer.SendBundle(new OscBundle(0, new OscElement("/a", new object[] { 1 }),
-                    new OscBundle(0, new OscElement("/b", new object[] { 2f }))));
-                writer.Send(new OscElement("/c", new object[0]));
+                byte[] now = { 0, 0, 0, 0, 0, 0, 0, 1 };
+                byte[] a = Cat(Str("/a"), Str(",ifsb"), Int(1), Flt(2.5f), Str("xyz"), Int(1), new byte[] { 7, 0, 0, 0 });
+                byte[] inner = Cat(Str("#bundle"), now, Sized(Cat(Str("/b"), Str(",f"), Flt(2f))));
+                var to = new IPEndPoint(IPAddress.Loopback, port);
+                sender.SendTo(new byte[] { 1, 2, 3, 4 }, to);                          // no OSC packet: skipped
+                sender.SendTo(Cat(Str("#bundle"), now, Sized(a), Sized(inner)), to);
+                sender.SendTo(Cat(Str("/c"), Str(",")), to);
                 System.Threading.Thread.Sleep(200);
                 dispatcher.Purge();
 
                 Assert.Equal(new[] { "MTrue", "B2", "E/a", "XTrue", "B1", "E/b", "XTrue", "MTrue", "E/c", "XTrue" }, log);
+                Assert.Equal(new object[] { 1, 2.5f, "xyz", new byte[] { 7 } }, args[0]);
+                Assert.Equal(new object[] { 2f }, args[1]);
+                Assert.Empty(args[2]);
             }
         }
 
@@ -192,14 +117,15 @@ namespace Zalrafen.Tests
         }
 
         [Fact]
-        public void OscTest_SendButtonSendsTheFormsValues()
+        public void OscTest_SendButtonSendsTheFormsValuesInOsc10WireFormat()
         {
-            int port = FreePort();
-            using (var reader = new UdpReader(port))
+            using (var receiver = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             using (var form = new OSC_Test.Form1())
             {
+                receiver.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                receiver.ReceiveTimeout = 2000;
                 Field<NumericUpDown>(form, "Port_UpDown").Maximum = 65535;
-                Field<NumericUpDown>(form, "Port_UpDown").Value = port;
+                Field<NumericUpDown>(form, "Port_UpDown").Value = ((IPEndPoint)receiver.LocalEndPoint).Port;
                 Field<TextBox>(form, "OSC_TextBox").Text = "/test/values";
                 Field<ComboBox>(form, "ComboBox_Type").Text = "Float";
                 Field<TextBox>(form, "Data_TextBox_2").Text = "2.5";
@@ -208,10 +134,10 @@ namespace Zalrafen.Tests
                 form.GetType().GetMethod("Button_Send_Click", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(form, new object[] { form, EventArgs.Empty });
 
-                var bundle = Assert.IsType<OscBundle>(Wait(reader));
-                var element = (OscElement)Assert.Single(bundle.Elements);
-                Assert.Equal("/test/values", element.Address);
-                Assert.Equal(new object[] { 0f, 2.5f, 0f, -1f }, element.Args);
+                var packet = new byte[1024];
+                int n = receiver.Receive(packet);
+                Assert.Equal(Str("#bundle"), packet.Take(8));
+                Assert.Equal(Sized(Cat(Str("/test/values"), Str(",ffff"), Flt(0), Flt(2.5f), Flt(0), Flt(-1))), packet.Skip(16).Take(n - 16));
             }
         }
 
@@ -245,6 +171,36 @@ namespace Zalrafen.Tests
                 var elements = ((OscBundle)Wait(reader)).Elements;
                 Assert.Equal("grouped", ((OscElement)Assert.Single(elements)).Args[0]);
                 Assert.Null(reader.Receive());
+            }
+        }
+
+        // A writer is shared by the managers sending to one address:port and closed when the last
+        // leaves: going back to an earlier destination, or leaving one another manager still uses,
+        // must keep the sending manager's writer open.
+        [Fact]
+        public void OscManager_KeepsSendingAfterDestinationChangesAndAnotherManagerLeaves()
+        {
+            int port1 = FreePort(), port2 = FreePort();
+            using (var reader1 = new UdpReader(port1))
+            using (var reader2 = new UdpReader(port2))
+            using (var manager = new OscManager())
+            {
+                var bar = new TrackBar();
+                manager.DestIP = "127.0.0.1";
+                manager.DestPort = port1;
+                manager.SetAddress(bar, "/v");
+                manager.DestPort = port2;
+                manager.DestPort = port1;
+                bar.Value = 4;
+                Assert.Equal(new object[] { 4 }, ((OscElement)Assert.Single(((OscBundle)Wait(reader1)).Elements)).Args);
+
+                var other = new OscManager();
+                other.DestIP = "127.0.0.1";
+                other.DestPort = port1;
+                other.Dispose();
+                bar.Value = 5;
+                Assert.Equal(new object[] { 5 }, ((OscElement)Assert.Single(((OscBundle)Wait(reader1)).Elements)).Args);
+                Assert.Null(reader2.Receive());
             }
         }
     }

@@ -91,8 +91,8 @@ namespace Zalrafen.Tests
         }
 
         /// <summary>
-        /// A machine's /ZALRAFEN/MachineID announcement, sent on this machine only (multicast TTL 0,
-        /// looped back), is decoded by the receiver Remote Shape uses to find machines.
+        /// A machine's /ZALRAFEN/MachineID announcement, sent to the receiver's port on this machine,
+        /// is decoded by the receiver Remote Shape uses to find machines.
         /// </summary>
         [Fact]
         public void ReceiverDecodesMachineAnnouncement()
@@ -115,11 +115,9 @@ namespace Zalrafen.Tests
             {
                 using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
-                    socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0);
-                    socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastLoopback, true);
                     for (int i = 0; i < 20 && !received.WaitOne(0); i++)
                     {
-                        socket.SendTo(packet.ToArray(), new IPEndPoint(IPAddress.Parse("225.225.225.1"), 19299));
+                        socket.SendTo(packet.ToArray(), new IPEndPoint(IPAddress.Loopback, 19299));
                         received.WaitOne(250);
                     }
                 }
@@ -151,17 +149,9 @@ namespace Zalrafen.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-            Type internalType = typeof(MachineManager).Assembly.GetType("Zalrafen.Kernel.Sys.MachineManagerInternal");
-            object local = FormatterServices.GetUninitializedObject(internalType);
-            GC.SuppressFinalize(local);
             var config = Zalrafen.Config.MachineConfigFile.CreateDefault();
             config.Remoting.NetRemoting.Port = port;
-            internalType.GetField("mcf", flags).SetValue(local, config);
-            internalType.GetField("pipes", flags).SetValue(local, Array.CreateInstance(internalType.GetNestedType("MachinePipe", BindingFlags.NonPublic), 1));
-            FieldInfo slot = typeof(MachineManager).GetField("__LocalInternal", BindingFlags.NonPublic | BindingFlags.Static);
-            slot.SetValue(null, local);
-            try
+            using (new BareLocalMachine(config))
             {
                 var renderer = new VRenderer();
                 renderer.Initialize(false, null, false, false, false, true);
@@ -171,10 +161,6 @@ namespace Zalrafen.Tests
                     string.Format("tcp://localhost:{0}/ZALRAFEN/SHAPING/1.0", port));
                 Assert.True(shaping.Ping());
                 Assert.Contains("GridHV", shaping.TestPatternNames);
-            }
-            finally
-            {
-                slot.SetValue(null, null);
             }
         }
     }

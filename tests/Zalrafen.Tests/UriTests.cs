@@ -8,21 +8,6 @@ namespace Zalrafen.Tests
 	public class UriTests
 	{
 		[Fact]
-		public void FromDataPool_GivesZalrafenAddressOfThePool()
-		{
-			Uri a = UriEx.FromDataPool(DataPool.Fonts, "Arial.ttf");
-			Uri b = UriEx.FromString("zalrafen://Fonts/Arial.ttf");
-			Assert.True(UriEx.IsZalrafen(a));
-			Assert.Equal("Fonts", a.Host, ignoreCase: true);
-			Assert.True(UriEx.RealEquals(a, b));
-			DataPool pool;
-			Assert.True(((ZalrafenUri)a).TryGetDataPool(out pool));
-			Assert.Equal(DataPool.Fonts, pool);
-			// The pool's own name is the host, also for a pool other versions name differently.
-			Assert.Equal("Scenes", UriEx.FromDataPool(DataPool.Scenes, "a.vsz").Host, ignoreCase: true);
-		}
-
-		[Fact]
 		public void ProjectScheme_ListsPoolEntriesOfAPlainUriPattern()
 		{
 			string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zt_" + Guid.NewGuid().ToString("N"));
@@ -41,6 +26,13 @@ namespace Zalrafen.Tests
 				string path = mgr.GetLocalFSPath(entries[0], out offset, out length, KeepFilename.Yes, false);
 				Assert.True(System.IO.File.Exists(path));
 				Assert.Equal(1, length);
+
+				// A pool address as the Designer's file browser makes it leads to the file in the pool's folder.
+				ZalrafenUri jpg = ZalrafenUri.FromDataPool(DataPool.Images, "b.jpg");
+				DataPool pool;
+				Assert.True(jpg.TryGetDataPool(out pool));
+				Assert.Equal(DataPool.Images, pool);
+				Assert.Equal(mgr.FullPath(DataPool.Images, "b.jpg"), mgr.GetLocalFSPath(jpg, out offset, out length, KeepFilename.Yes, false));
 			}
 			finally
 			{
@@ -48,21 +40,26 @@ namespace Zalrafen.Tests
 			}
 		}
 
+		// The font selector's system font address names the family and style the typeface is made of.
 		[Fact]
-		public void SystemFontUri_DecodesFamilyAndStyle()
+		public void SystemFontUri_ImportsThatFamilyAndStyle()
 		{
-			Uri u = ZalrafenUri.MakeSystemFont("Arial", System.Drawing.FontStyle.Bold);
-			Assert.True(UriEx.IsSystemFont(u));
-			Assert.Equal("Arial", UriEx.SystemFontFamilyName(u));
-			Assert.Equal(System.Drawing.FontStyle.Bold, UriEx.SystemFontStyle(u));
+			var typeface = Zalrafen.Fonts.VTypeface2.Import(ZalrafenUri.MakeSystemFont("DejaVu Sans", System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Italic), null);
+			Assert.Equal("DejaVu Sans", typeface.Source);
+			Assert.True(typeface.IsSystemSource);
+			Assert.Equal("Bold", typeface.WeightName);
+			Assert.Equal("Italic", typeface.StyleName);
 		}
 
+		// Property values and data reach a Uri property as asset addresses; text that is no address
+		// becomes null instead of an error.
 		[Fact]
-		public void UriCreateCoerced_TakesUrisAndRejectsJunkQuietly()
+		public void TextConvertedToAUriValue_TakesAddressesAndRejectsJunkQuietly()
 		{
-			Assert.True(UriEx.IsInternal("internal://Images/checker.png".UriCreateCoerced(false)));
-			Assert.Null("::no uri::".UriCreateCoerced(false));
-			Assert.False(UriEx.RealEquals(UriEx.FromString("http://a.example/x#1"), UriEx.FromString("http://a.example/x#2")));
+			Uri asset = (Uri)Zalrafen.Kernel.CModel.VConvert.ChangeType("internal://Images/checker.png", typeof(Uri));
+			Assert.Equal("internal", asset.Scheme);
+			Assert.Equal("checker.png", System.IO.Path.GetFileName(asset.AbsolutePath));
+			Assert.Null(Zalrafen.Kernel.CModel.VConvert.ChangeType("::no uri::", typeof(Uri)));
 		}
 	}
 }

@@ -463,7 +463,7 @@ namespace Zalrafen.Kernel.CModel
                 if (address.StartsWith("/Zalrafen//")) methodName = "Request_Zalrafen_DataItem";
                 else if (address.StartsWith("/Zalrafen/Options//")) methodName = "Request_Zalrafen_Options_DataItem";
                 else if (address.StartsWith("/Zalrafen/Raw/")) methodName = "Request_Zalrafen_Raw";
-                else if (address.StartsWith("/Zalrafen/")) methodName = "Request_Zalrafen_" + address.Substring(8).Replace('/', '_');
+                else if (address.StartsWith("/Zalrafen/")) methodName = "Request_Zalrafen_" + address.Substring("/Zalrafen/".Length).Replace('/', '_');
                 else
                 {
                     var arr = address.Split('/');
