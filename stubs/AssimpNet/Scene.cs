@@ -134,7 +134,6 @@ namespace Assimp
         public List<Face> Faces { get; } = new List<Face>();
         public List<Vector3D>[] TextureCoordinateChannels { get; } = NewChannels<Vector3D>(8);
         public List<Color4D>[] VertexColorChannels { get; } = NewChannels<Color4D>(8);
-        public int[] UVComponentCount { get; } = new int[8];
         public int VertexCount => Vertices.Count;
         public int FaceCount => Faces.Count;
         public bool HasVertices => Vertices.Count > 0;
@@ -161,11 +160,7 @@ namespace Assimp
         public Color4D ColorAmbient { get; set; } = new Color4D(0, 0, 0, 1);
         public Color4D ColorSpecular { get; set; } = new Color4D(0, 0, 0, 1);
         public Color4D ColorEmissive { get; set; } = new Color4D(0, 0, 0, 1);
-        public Color4D ColorTransparent { get; set; } = new Color4D(0, 0, 0, 1);
-        public Color4D ColorReflective { get; set; } = new Color4D(0, 0, 0, 1);
         public float Opacity { get; set; } = 1;
-        public float ShininessStrength { get; set; } = 1;
-        public float BumpScaling { get; set; } = 1;
 
         public bool HasColorDiffuse => true;
         public bool HasColorAmbient => true;

@@ -5,7 +5,6 @@ namespace Microsoft.DirectX.Direct3D
 {
     public enum DeviceType { Hardware = 1, Reference = 2, Software = 3, NullReference = 4 }
     [Flags] public enum CreateFlags { None = 0, FpuPreserve = 2, Multithreaded = 4, PureDevice = 0x10, SoftwareVertexProcessing = 0x20, HardwareVertexProcessing = 0x40, MixedVertexProcessing = 0x80, DisableDriverManagement = 0x100, AdapterGroupDevice = 0x200, DisableExtendedDriverManagement = 0x400, NoWindowChanges = 0x800 }
-    public enum SwapEffect { Discard = 1, Flip = 2, Copy = 3, FlipEx = 5 }
     public enum Format
     {
         Unknown = 0, R8G8B8 = 20, A8R8G8B8 = 21, X8R8G8B8 = 22, R5G6B5 = 23, X1R5G5B5 = 24, A1R5G5B5 = 25, A4R4G4B4 = 26, R3G3B2 = 27, A8 = 28,

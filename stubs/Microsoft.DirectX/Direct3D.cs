@@ -29,12 +29,6 @@ namespace Microsoft.DirectX.Direct3D
         public void Update() { }
     }
 
-    public class LightsCollection
-    {
-        readonly Dictionary<int, Light> lights = new Dictionary<int, Light>();
-        public int Count => 8;
-    }
-
     public struct Caps
     {
         public DeviceType DeviceType { get; set; }
@@ -74,38 +68,8 @@ namespace Microsoft.DirectX.Direct3D
         public int BackBufferWidth { get; set; }
         public int BackBufferHeight { get; set; }
         public Format BackBufferFormat { get; set; }
-        public int BackBufferCount { get; set; } = 1;
-        public SwapEffect SwapEffect { get; set; } = SwapEffect.Discard;
         public bool Windowed { get; set; } = true;
         public PresentParameters Clone() => (PresentParameters)MemberwiseClone();
-    }
-
-    /// <summary>Render states as properties; each keeps the value last set.</summary>
-    public class RenderStateManager
-    {
-        internal readonly Dictionary<string, object> Values = new Dictionary<string, object>();
-        void Set(string name, object value) => Values[name] = value;
-    }
-
-    /// <summary>Sampler states of one sampler, kept as set.</summary>
-    public class Sampler
-    {
-    }
-
-    /// <summary>Texture-stage states of one stage, kept as set.</summary>
-    public class TextureState
-    {
-    }
-
-    public class StateCollection<T> where T : new()
-    {
-        readonly Dictionary<int, T> items = new Dictionary<int, T>();
-    }
-
-    /// <summary>The fixed-function transforms, kept as set.</summary>
-    public class Transforms
-    {
-        readonly Dictionary<int, Matrix> m = new Dictionary<int, Matrix>();
     }
 
     public class Device : IDisposable
@@ -125,11 +89,6 @@ namespace Microsoft.DirectX.Direct3D
 
         public Caps DeviceCaps { get; }
         public PresentParameters PresentationParameters { get; private set; }
-        public RenderStateManager RenderState { get; } = new RenderStateManager();
-        public StateCollection<Sampler> SamplerState { get; } = new StateCollection<Sampler>();
-        public StateCollection<TextureState> TextureState { get; } = new StateCollection<TextureState>();
-        public Transforms Transform { get; } = new Transforms();
-        public LightsCollection Lights { get; } = new LightsCollection();
         public Viewport Viewport { get; set; }
         public bool Disposed { get; private set; }
 

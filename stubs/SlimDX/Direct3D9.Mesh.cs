@@ -316,7 +316,6 @@ namespace SlimDX.Direct3D9
     {
         public string Name { get; set; }
         public Matrix TransformationMatrix { get; set; } = Matrix.Identity;
-        public Matrix CombinedTransformationMatrix { get; set; } = Matrix.Identity;
         public MeshContainer MeshContainer { get; set; }
         public Frame Sibling { get; set; }
         public Frame FirstChild { get; set; }

@@ -88,7 +88,6 @@ namespace SlimDX.Direct3D9
     public abstract class BaseTexture : Resource
     {
         protected BaseTexture(Device device) : base(device) { }
-        public TextureFilter AutoMipGenerationFilter { get; set; } = TextureFilter.Linear;
 
         internal static int Levels(int levels, int w, int h)
         {

@@ -66,35 +66,7 @@ namespace SlimDX.Direct3D9
     {
         public int AdapterOrdinal { get; set; }
         public DeviceType DeviceType { get; set; }
-        public int MaxTextureWidth { get; set; } = 8192;
-        public int MaxTextureHeight { get; set; } = 8192;
-        public int MaxVolumeExtent { get; set; } = 2048;
-        public int MaxTextureRepeat { get; set; } = 8192;
-        public int MaxTextureAspectRatio { get; set; } = 8192;
         public int MaxAnisotropy { get; set; } = 16;
-        public int MaxActiveLights { get; set; } = 8;
-        public int MaxUserClipPlanes { get; set; } = 6;
-        public int MaxVertexBlendMatrices { get; set; } = 4;
-        public int MaxVertexBlendMatrixIndex { get; set; } = 255;
-        public float MaxPointSize { get; set; } = 8192;
-        public int MaxPrimitiveCount { get; set; } = 0xFFFFF;
-        public int MaxVertexIndex { get; set; } = 0xFFFFFF;
-        public int MaxStreams { get; set; } = 16;
-        public int MaxStreamStride { get; set; } = 255;
-        public int MaxSimultaneousTextures { get; set; } = 8;
-        public int MaxTextureBlendStages { get; set; } = 8;
-        public int SimultaneousRTCount { get; set; } = 4;
-        public int MaxVertexShaderConst { get; set; } = 256;
-        public Version VertexShaderVersion { get; set; } = new Version(3, 0);
-        public Version PixelShaderVersion { get; set; } = new Version(3, 0);
-        public float PixelShader1xMaxValue { get; set; } = float.MaxValue;
-        public int MaxVertexShader30InstructionSlots { get; set; } = 32768;
-        public int MaxPixelShader30InstructionSlots { get; set; } = 32768;
-        public int NumberOfAdaptersInGroup { get; set; } = 1;
-        public float GuardBandLeft { get; set; } = -1e8f;
-        public float GuardBandTop { get; set; } = -1e8f;
-        public float GuardBandRight { get; set; } = 1e8f;
-        public float GuardBandBottom { get; set; } = 1e8f;
     }
 
     public class PresentParameters
@@ -102,10 +74,7 @@ namespace SlimDX.Direct3D9
         public int BackBufferWidth { get; set; }
         public int BackBufferHeight { get; set; }
         public Format BackBufferFormat { get; set; }
-        public int BackBufferCount { get; set; } = 1;
-        public SwapEffect SwapEffect { get; set; } = SwapEffect.Discard;
         public IntPtr DeviceWindowHandle { get; set; }
-        public bool Windowed { get; set; } = true;
         public bool EnableAutoDepthStencil { get; set; }
         public Format AutoDepthStencilFormat { get; set; }
         public PresentParameters Clone() => (PresentParameters)MemberwiseClone();

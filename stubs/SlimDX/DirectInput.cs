@@ -63,7 +63,6 @@ namespace SlimDX.DirectInput
     public class Capabilities
     {
         public DeviceType Type { get; set; }
-        public bool IsAttached { get; set; } = true;
     }
 
     public class DirectInput : ComObject

@@ -20,11 +20,6 @@ namespace Zalrafen.Network.Configuration
     /// <summary>The network settings in effect.</summary>
     public class NetworkSettings
     {
-        /// <summary>Address of the interface the servers bind to; empty for all.</summary>
-        public string BindAddress { get; set; } = "";
-        /// <summary>Address of the interface multicasts are sent on; empty for the default.</summary>
-        public string MulticastInterface { get; set; } = "";
-
         public static NetworkSettings Current { get; internal set; } = new NetworkSettings();
     }
 }
