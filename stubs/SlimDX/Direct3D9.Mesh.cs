@@ -110,6 +110,7 @@ namespace SlimDX.Direct3D9
 
         public AttributeRange[] GetAttributeTable() => (AttributeRange[])attributeTable.Clone();
         public ExtendedMaterial[] GetMaterials() => (ExtendedMaterial[])materials.Clone();
+        public void SetMaterials(ExtendedMaterial[] value) { materials = (ExtendedMaterial[])(value ?? new ExtendedMaterial[0]).Clone(); }
 
         public Result OptimizeInPlace(MeshOptimizeFlags flags) => OptimizeInPlace(flags, out int[] _, out int[] _);
         public Result OptimizeInPlace(MeshOptimizeFlags flags, out int[] faceRemap, out int[] vertexRemap)
@@ -314,6 +315,7 @@ namespace SlimDX.Direct3D9
 
     public class MeshData
     {
+        public MeshData(Mesh mesh) { Mesh = mesh; }
         public Mesh Mesh { get; set; }
         public MeshDataType Type => Mesh != null ? MeshDataType.Mesh : MeshDataType.PatchMesh;
     }
@@ -335,6 +337,7 @@ namespace SlimDX.Direct3D9
         public string Name { get; set; }
         public MeshData MeshData { get; set; }
         public SkinInfo SkinInfo { get; set; }
+        public MeshContainer NextMeshContainer { get; set; }
         public ExtendedMaterial[] GetMaterials() => materials;
         public void SetMaterials(ExtendedMaterial[] value) { materials = value ?? new ExtendedMaterial[0]; }
         public void SetAdjacency(int[] value) { adjacency = value ?? new int[0]; }
@@ -348,6 +351,7 @@ namespace SlimDX.Direct3D9
         public MeshContainer MeshContainer { get; set; }
         public Frame Sibling { get; set; }
         public Frame FirstChild { get; set; }
+        public void AppendChild(Frame child) { if (FirstChild == null) FirstChild = child; else { Frame f = FirstChild; while (f.Sibling != null) f = f.Sibling; f.Sibling = child; } }
 
         /// <summary>The frames of a text .x file, each mesh in its frame's local space; no animation is read.</summary>
         public static Frame LoadHierarchyFromX(Device device, string fileName, MeshFlags options, IAllocateHierarchy allocator, ILoadUserData userDataLoader, out AnimationController animationController)
