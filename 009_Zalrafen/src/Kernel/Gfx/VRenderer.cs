@@ -373,6 +373,9 @@ namespace Zalrafen.Kernel.Gfx
 				if (CurrentRenderControl != null && !CurrentRenderControl.IsDisposed) device.RenderWindowSize = CurrentRenderControl.ClientSize;
 			}
 			RunBeforeFrame();
+			// The commands scheduled for this frame (remote clients' sets, loads, ports; the project data's).
+			SceneUserBase.ProcessAllScheduledCommands(ClusterFrameCounter);
+			ProjectFile?.ProjectData?.Process(ClusterFrameCounter);
 			FrameValid = false;
 			if (item != null && (!commandRecording || updateDuringCommandRecording))
 			{

@@ -51,7 +51,7 @@ namespace Zalrafen.Kernel.Sys
         return ch.SetValue(KeyFrameBase.NOVALUE);
       }
 
-      return null;
+      return (GetDataItemTag(property).External as VExternalProperty)?.GetValue();
     }
 
     /// <summary>
@@ -66,6 +66,9 @@ namespace Zalrafen.Kernel.Sys
         // all integer types may need explicit conversion
         ch.SetValue(VConvert.ChangeType(value, ch.PropertyType, CultureInfo.InvariantCulture));
       }
+      var ext = GetDataItemTag(property).External as VExternalProperty;
+      if (ext != null)
+        ext.SetValue(VConvert.ChangeType(value, ext.DataType, CultureInfo.InvariantCulture));
     }
     #endregion
 
@@ -111,14 +114,15 @@ namespace Zalrafen.Kernel.Sys
     internal static void InvokeRemoting(this Zalrafen.Remoting4.SceneModel.Trigger trigger, object arg)
     {
       var dt = GetDataItemTag(trigger).Channel as EventChannel;
-      if (dt != null)
+      VMethod method = dt != null ? dt.Method : (GetDataItemTag(trigger).External as VExternalMethod)?.Method;
+      if (method != null)
       {
         if (arg != null)
         {
           try
           {
             var i = Convert.ToInt32(arg, System.Globalization.CultureInfo.InvariantCulture);
-            dt.Method.EnqueueCall(null, new VEventArgsInt32(i), 0);
+            method.EnqueueCall(null, new VEventArgsInt32(i), 0);
             return;
           }
           catch (Exception ex)
@@ -128,7 +132,7 @@ namespace Zalrafen.Kernel.Sys
           }
         }
         // Reached when there is no argument or the conversion failed.
-        dt.Method.EnqueueCall(null, System.EventArgs.Empty, 0);
+        method.EnqueueCall(null, System.EventArgs.Empty, 0);
       }
     }
 

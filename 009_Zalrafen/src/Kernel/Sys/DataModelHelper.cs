@@ -122,6 +122,9 @@ namespace Zalrafen.Kernel.Sys
 			}
 		}
 
+		/// <summary>The scene's external this item stands for (VScene.AddExternals); null for a data channel's item.</summary>
+		public CModel.VExternal External { get; set; }
+
 		private WeakReference wrTreeNode;
 		public ChannelTreeNode TreeNode
 		{

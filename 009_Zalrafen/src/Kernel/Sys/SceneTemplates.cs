@@ -22,8 +22,8 @@ namespace Zalrafen.Remoting4.Templates
 			SceneModel = sceneModel;
 			Identity = sceneModel.Identity ?? "";
 			AbsoluteUri = new Uri(Template.TEMPLATE_BASE, Uri.EscapeDataString(Identity.Replace('/', '|')) + "/");
-			SetDataModel("Data", sceneModel.DataModel);
-			SetDataModel("Scene", sceneModel.DataModelScene);
+			// The scene's data is the host's default ("") model: its items are the scene's legacy externals.
+			SetDataModel("", sceneModel.DataModel);
 
 			DefaultTemplate = new Template
 			{

@@ -1945,8 +1945,8 @@ namespace Zalrafen.Kernel.Sys
 
       try
       {
-        Uri sceneUri = GetSceneUri(identity);
         identity = SceneTools.GetIdentity(identity);
+        Uri sceneUri = GetSceneUri(identity);
 
 
         if ((loadFlags & LoadFlags.LoadIfAvailable) != 0)

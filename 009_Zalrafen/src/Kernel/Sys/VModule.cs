@@ -162,10 +162,10 @@ namespace Zalrafen.Kernel.Sys
 
 		#endregion
 
-		/// <summary>Whether <paramref name="o"/> counts as a node of a scene (containers and roots don't).</summary>
+		/// <summary>Whether <paramref name="o"/> counts as a node of a scene (containers, roots and the scene's own data don't).</summary>
 		public static bool IsCountedNode(object o)
 		{
-			return o is VComponent && !(o is IDoNotCount);
+			return o is VComponent && !(o is IDoNotCount) && !((o as Zalrafen.Kernel.Animation.Animation)?.IsSceneData ?? false);
 		}
 
 		/// <summary>The number of nodes of the module, as the licence counts them.</summary>

@@ -430,8 +430,10 @@ namespace Zalrafen.Kernel.Sys
             }
         }
 
+        /// <summary>A new scene has its scene data (the animation of the scene's data channels, the model's items).</summary>
         public VScene() 
         {
+            new Zalrafen.Kernel.Animation.Animation(this, "_SCENE_DATA_", AnimationFunction.SceneData);
         }
 
         /// <summary>
@@ -629,6 +631,7 @@ namespace Zalrafen.Kernel.Sys
                         }
 
                         newSceneModel.DataModel = SceneData.Channels.CreateDataModel(null);
+                        AddExternals(newSceneModel.DataModel.Items, CollectExternals());
                         // The scene data model is built against the first logic state, so States
                         // must not be empty.
                         newSceneModel.DataModelScene = SceneData.Channels.CreateDataModel(SceneData.Logic.States[0]);
@@ -677,8 +680,38 @@ namespace Zalrafen.Kernel.Sys
                     }
                 }
                 // Raised only after a build attempt. Early returns above skip it.
-                SceneUserBase.SceneEvent.Invoke(SceneEventType.SceneModelUpdated, sceneHandle, null, null, null);
+                SceneUserBase.SceneEvent?.Invoke(SceneEventType.SceneModelUpdated, sceneHandle, null, null, null);
             }
+        }
+
+        /// <summary>
+        /// The scene's externals (VExternal) as items of the model, under the names the stub generators
+        /// give them: a property as a value, a method or event as a trigger, the externals of an
+        /// externalized node in a group of its name. Names the model can't take, or takes already, are left out.
+        /// </summary>
+        static void AddExternals(DataItemCollection items, VExternalCollection folder)
+        {
+            foreach (VExternal ext in folder)
+            {
+                DataItem item = ext is VExternalProperty ? DataChannel.CreateDataItem(ext.DataType) : new Trigger();
+                if (item == null || !Fits(items, ext.Name)) continue;
+                item.Name = ext.Name;
+                item.Mode = DataItemMode.LegacyExternal | (ext.IsOutput ? DataMode.Read : 0) | (ext.IsInput ? DataMode.Write : 0);
+                item.GetDataItemTag().External = ext;
+                items.Add(item);
+            }
+            foreach (VExternalCollection sub in folder.SubFolders)
+            {
+                if (!Fits(items, sub.Name)) continue;
+                var group = new Group { Name = sub.Name };
+                AddExternals(group.Items, sub);
+                if (!group.IsEmpty) items.Add(group);
+            }
+        }
+
+        static bool Fits(DataItemCollection items, string name)
+        {
+            return Validation.IsValidDataItemName(name) && !Validation.IsCSharpKeyword(name) && items[name] == null;
         }
 
         /// <summary>Raised when the scene's components changed (the site's model was modified).</summary>
