@@ -18,7 +18,8 @@ namespace Zalrafen.Tests
 	/// TestMachine.Renderer, TestMachine.Project
 	/// </code>
 	/// Its .NET remoting listens on a free port of this machine, set in its machine config
-	/// (<c>MachineManager.Local.MachineConfig.Remoting.NetRemoting.Port</c>) before phase 1.
+	/// (<c>MachineManager.Local.MachineConfig.Remoting.NetRemoting.Port</c>) before phase 1; it
+	/// announces itself to 127.0.0.1 (<c>Remoting.AnnounceIP</c>) and takes OSC remoting on a free UDP port.
 	/// </summary>
 	public static class TestMachine
 	{
@@ -42,6 +43,11 @@ namespace Zalrafen.Tests
 			listener.Start();
 			MachineManager.Local.MachineConfig.Remoting.NetRemoting.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
+			// The machine announces itself to this machine only, where Remote Shape's receiver listens.
+			MachineManager.Local.MachineConfig.Remoting.AnnounceIP = "127.0.0.1";
+			MachineManager.Local.MachineConfig.Remoting.OSC.Enabled = true;
+			using (var udp = new UdpClient(0))
+				MachineManager.Local.MachineConfig.Remoting.OSC.Port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
 			renderer.UriManager = Project.UriManager;
 			MachineManager.Local.InitializeRemotingPhase1(renderer);
 			renderer.Initialize(false, Project.Config.DeviceConfig, Project.Config.Layout.List.ToArray(), false, false, VRenderFlags.None, false, false);

@@ -113,6 +113,8 @@ namespace Zalrafen.Config
 			public CEnabledPort NetRemoting { get; set; } = new CEnabledPort { Enabled = true, Port = 19200 };
 			public CEnabledPort Miranda { get; set; } = new CEnabledPort { Port = 9002 };
 			public COSC OSC { get; set; } = new COSC();
+			/// <summary>Where the machine announces itself (MulticastMachineID): the group Remote Shape listens on, or an address of this machine.</summary>
+			public string AnnounceIP { get; set; } = Zalrafen.Kernel.Sys.MachineManagerInternal.OscMulticastAddress;
 
 			public class CEnabledPort
 			{

@@ -281,13 +281,13 @@ namespace Zalrafen.Kernel.CModel
                     // One OSC element may match several externals, and each match is applied.
                     if (mPath != null && e.Match(mPath)) {
 
-                        if (de_.Value is Property && chn is PropertyChannel)
+                        if (de_.Value is Property && (chn is PropertyChannel || de.External != null))
                         {
                             try {
                                 // The first argument is converted with invariant culture, so "1.5"
                                 // parses the same on every machine locale; a missing argument
                                 // passes null.
-                                DataItemHelper.SetValueRemoting((Property)de_.Value, VConvert.ChangeType(value, ((PropertyChannel)chn).PropertyType, CultureInfo.InvariantCulture));
+                                DataItemHelper.SetValueRemoting((Property)de_.Value, value);
                                 // Property sets log only at Debug2 or above, which is more verbose
                                 // than the Debug check used for triggers.
                                 if ((VLog.MaxLevel >= VLevel.DebugFFmpeg))
@@ -301,10 +301,11 @@ namespace Zalrafen.Kernel.CModel
                                 VLog.Error(SR.OscRemote_Module, String.Format(SR.E22204, mPath, value), ex, VPopup.Never);
                             }
                         }
-                        else if (de_.Value is Trigger && chn is EventChannel)
+                        else if (de_.Value is Trigger && (chn is EventChannel || de.External is VExternalMethod))
                         {
                             try {
-                                ((EventChannel)chn).Invoke(this, EventArgs.Empty, null, null);
+                                if (chn is EventChannel) ((EventChannel)chn).Invoke(this, EventArgs.Empty, null, null);
+                                else DataItemHelper.InvokeRemoting((Trigger)de_.Value, null);
                                 if (VLog.IsDebugLevel) {
                                     VLog.Debug(SR.OscRemote_Module, String.Format(SR.OscRemote_invoke_method, mPath));
                                 }

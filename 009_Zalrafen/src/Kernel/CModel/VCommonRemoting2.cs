@@ -269,6 +269,11 @@ namespace Zalrafen.Kernel.CModel
                 {
                     VLog.Error("Remoting", "Couldn't initialized .Net remoting", ex, VPopup.Never);
                 }
+
+                // The machine announces itself (Remote Shape's server list finds it) while its application form lives.
+                if (Sys.MachineConfig.CONFIG.General.SendOSC)
+                    MachineManager.LocalInternal.machineID = new MulticastMachineID(renderer.AppForm, MachineManager.Local.Mode == MachineMode.Designer,
+                        MachineManager.Local.MachineConfig.Remoting.AnnounceIP, MachineManagerInternal.OscMulticastPort);
             }
         }
     }

@@ -373,9 +373,10 @@ namespace Zalrafen.Kernel.Gfx
 				if (CurrentRenderControl != null && !CurrentRenderControl.IsDisposed) device.RenderWindowSize = CurrentRenderControl.ClientSize;
 			}
 			RunBeforeFrame();
-			// The commands scheduled for this frame (remote clients' sets, loads, ports; the project data's).
+			// The commands scheduled for this frame (remote clients' sets, loads, ports; the project data's; OSC and CLI remoting's).
 			SceneUserBase.ProcessAllScheduledCommands(ClusterFrameCounter);
 			ProjectFile?.ProjectData?.Process(ClusterFrameCounter);
+			VCommonRemoting.Purge(RoundTrip);
 			FrameValid = false;
 			if (item != null && (!commandRecording || updateDuringCommandRecording))
 			{

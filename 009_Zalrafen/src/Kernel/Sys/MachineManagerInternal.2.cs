@@ -194,6 +194,7 @@ namespace Zalrafen.Kernel.Sys
 
                 VCommonRemoting.Dispose();
                 Remoting4Server.Dispose();
+                machineID?.Dispose();
                 V4Import.Shutdown();
 
                 if (rsfWatcher != null)

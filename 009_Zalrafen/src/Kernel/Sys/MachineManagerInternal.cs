@@ -137,6 +137,9 @@ namespace Zalrafen.Kernel.Sys
 		public const string OscMulticastAddress = "225.225.225.1";
 		public const int OscMulticastPort = 19299;
 
+		/// <summary>The machine's announcement (VCommonRemoting2.Initialize starts it); stopped with the machine.</summary>
+		internal MulticastMachineID machineID;
+
 		private AltonaLite.GpuVendorEnum gpuVendor;
 
 		private bool preview = true;
