@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -15,12 +16,13 @@ using Zalrafen.OSC;
 using Zalrafen.Remoting2;
 using Zalrafen.Remoting2.Helpers;
 using Zalrafen.Remoting2.Scheduling;
+using Zalrafen.RemoteShape;
 
 namespace Zalrafen.Tests
 {
 	/// <summary>
-	/// Remote control of the running test machine: the remote scene clients (REMOTE/2.0's RemoteScene,
-	/// REMOTE/1.0's SolbeDoremoteHelper) and OSC remoting on a scene's externals.
+	/// Remote control of the running test machine: its announcement in Remote Shape, the remote scene
+	/// clients (REMOTE/2.0's RemoteScene, REMOTE/1.0's SolbeDoremoteHelper), OSC remoting on a scene's externals.
 	/// </summary>
 	public class RemoteControlTests
 	{
@@ -98,6 +100,22 @@ namespace Zalrafen.Tests
 			public void SyncPoint(uint cmdID, ulong when, int tag) { When = when; reached.Set(); }
 			public void ASyncError(uint cmdID, ulong time, SolbeDoremotingException ex) { }
 			public bool Wait() { return reached.WaitOne(10000); }
+		}
+
+		/// <summary>The machine announces itself (to this machine, as its config says): Remote Shape's server browser offers it.</summary>
+		[Fact]
+		public void RemoteShapeFindsTheAnnouncedMachine()
+		{
+			TestMachine.Start();
+			using (var browser = new ServerBrowser())
+			{
+				browser.CreateControl();
+				var find = (ToolStripSplitButton)typeof(ServerBrowser).GetField("tsFindServer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(browser);
+				Func<bool> offered = () => find.DropDownItems.Cast<ToolStripItem>().Any(i => i.Text == MachineManager.Local.Name);
+				for (DateTime until = DateTime.Now.AddSeconds(15); !offered() && DateTime.Now < until; Thread.Sleep(20))
+					Application.DoEvents();
+				Assert.True(offered());
+			}
 		}
 
 		[Fact]
