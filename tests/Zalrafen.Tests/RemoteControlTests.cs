@@ -67,7 +67,7 @@ namespace Zalrafen.Tests
 		static void WhileRendering(Action client)
 		{
 			Exception failure = null;
-			var thread = new Thread(() => { try { client(); } catch (Exception ex) { failure = ex; } });
+			var thread = new Thread(() => { try { client(); } catch (Exception ex) { failure = ex; } }) { IsBackground = true };
 			thread.Start();
 			DateTime until = DateTime.Now.AddSeconds(60);
 			while (thread.IsAlive && DateTime.Now < until)
@@ -115,6 +115,60 @@ namespace Zalrafen.Tests
 				for (DateTime until = DateTime.Now.AddSeconds(15); !offered() && DateTime.Now < until; Thread.Sleep(20))
 					Application.DoEvents();
 				Assert.True(offered());
+			}
+		}
+
+		static void Click(Document document, string item)
+		{
+			((ToolStripItem)typeof(Document).GetField(item, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(document)).PerformClick();
+		}
+
+		/// <summary>
+		/// Remote Shape's document on a Bezier surface of the machine, reached through the machine's shaping service:
+		/// its soft edge, warp grid and test pattern edits reach the surface; undo, save and load of the system shape.
+		/// </summary>
+		[Fact]
+		public void RemoteShapeEditsTheMachinesBezierSurface()
+		{
+			var scene = new VScene();
+			string name = "surface" + Guid.NewGuid().ToString("N");
+			var surface = (IZalrafenShape)new VBezierSurface(scene, name);
+			TestMachine.RunFrames(scene, 1);
+			var shaping = (ISolbeDoremoteShaping)Activator.GetObject(typeof(ISolbeDoremoteShaping),
+				string.Format("tcp://localhost:{0}/ZALRAFEN/SHAPING/1.0", Port));
+			var shape = new Shape(new Server("localhost"), name);
+			shape.SetIShape(shaping.GetCurrentShapes().Single(s => s.ID == name));
+			string systemShape = System.IO.Path.Combine(IOConstants.ZALRAFEN_APP_DATA_PATH, "SystemShapes", name + ".vsh");
+			try
+			{
+				using (var document = new Document(shape, shaping.TestPatternNames))
+				using (var properties = new PropertyEditor { Document = document })
+				{
+					((NumericUpDown)typeof(PropertyEditor).GetField("numSEl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(properties)).Value = 15;
+					Assert.Equal(15f, surface.ShapeData.SoftedgeLeft);
+
+					float[] before = surface.ShapeData.ControlPoints;
+					document.SaveUndo();
+					var corner = document.CurrentShapeData[0, 0];
+					document.CurrentShapeData[0, 0] = new System.Drawing.PointF(corner.X + 0.1f, corner.Y);
+					document.CreatePatch();
+					Assert.NotEqual(before, surface.ShapeData.ControlPoints);
+					Click(document, "tsUndo");
+					Assert.Equal(before, surface.ShapeData.ControlPoints);
+
+					Click(document, "tsPattern5");
+					Assert.Equal("GridHV", typeof(VBezierSurface).GetField("testPattern", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(surface));
+
+					Click(document, "tsSave");
+					surface.ShapeData = new VShapeData();
+					Click(document, "tsLoad");
+					Assert.Equal(15f, surface.ShapeData.SoftedgeLeft);
+					Assert.Equal(15f, document.CurrentShapeData.SoftedgeLeft);
+				}
+			}
+			finally
+			{
+				System.IO.File.Delete(systemShape);
 			}
 		}
 

@@ -428,6 +428,8 @@ namespace Zalrafen.Basics
 			{
 				return;
 			}
+
+			((IZalrafenShape)this).ShapeData = VRemoteShaping.LoadVShapeData(shapePath);
 			
 			if (VLog.IsInfoLevel)
 			{
@@ -465,6 +467,7 @@ namespace Zalrafen.Basics
 
 		void IZalrafenShape.SaveSystemShape()
 		{
+			VRemoteShaping.SaveVShapeData(((IZalrafenShape)this).ID, shapeData);
 		}
 
 		private TestPatternRES testPatternRes;

@@ -686,14 +686,15 @@ namespace Zalrafen.Kernel.Sys
 
         /// <summary>
         /// The scene's externals (VExternal) as items of the model, under the names the stub generators
-        /// give them: a property as a value, a method or event as a trigger, the externals of an
-        /// externalized node in a group of its name. Names the model can't take, or takes already, are left out.
+        /// give them: a property as a value, a method as a trigger (events, which remoting doesn't support, stay
+        /// out), the externals of an externalized node in a group of its name. Names the model can't take, or
+        /// takes already, are left out.
         /// </summary>
         static void AddExternals(DataItemCollection items, VExternalCollection folder)
         {
             foreach (VExternal ext in folder)
             {
-                DataItem item = ext is VExternalProperty ? DataChannel.CreateDataItem(ext.DataType) : new Trigger();
+                DataItem item = ext is VExternalProperty ? DataChannel.CreateDataItem(ext.DataType) : ext is VExternalMethod ? new Trigger() : null;
                 if (item == null || !Fits(items, ext.Name)) continue;
                 item.Name = ext.Name;
                 item.Mode = DataItemMode.LegacyExternal | (ext.IsOutput ? DataMode.Read : 0) | (ext.IsInput ? DataMode.Write : 0);
