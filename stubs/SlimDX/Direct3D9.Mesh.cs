@@ -1,6 +1,6 @@
 // Stand-in for SlimDX.Direct3D9's Mesh, frame hierarchy and materials: a mesh holds its vertex, index and
 // attribute bytes in memory; sorting faces by attribute, building the attribute table, cloning into another
-// vertex format and computing normals are done for real; loading .x files is not available in the stand-in.
+// vertex format and computing normals are done for real; text .x files are read (Direct3D9.XFile.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,15 +43,6 @@ namespace SlimDX.Direct3D9
         public Result UnlockVertexBuffer() => VertexBuffer.Unlock();
         public DataStream LockIndexBuffer(LockFlags flags) => IndexBuffer.Lock(0, 0, flags);
         public Result UnlockIndexBuffer() => IndexBuffer.Unlock();
-
-        public VertexElement[] GetDeclaration()
-        {
-            var list = new List<VertexElement>();
-            foreach (var c in FvfLayout.Of(VertexFormat))
-                list.Add(new VertexElement(0, (short)c.Offset, c.Type, DeclarationMethod.Default, c.Usage, (byte)c.UsageIndex));
-            list.Add(VertexElement.VertexDeclarationEnd);
-            return list.ToArray();
-        }
 
         internal int Index(int i) => Use32Bit ? BitConverter.ToInt32(IndexBuffer.Bytes, i * 4) : BitConverter.ToUInt16(IndexBuffer.Bytes, i * 2);
         internal void SetIndex(int i, int v)
@@ -116,14 +107,10 @@ namespace SlimDX.Direct3D9
             lockedAttributes?.Dispose(); lockedAttributes = null; lockedBytes = null;
             return Result.Ok;
         }
-        public Result UnlockAttributeBuffer(int[] data) { Array.Copy(data, Attributes, Math.Min(data.Length, Attributes.Length)); return UnlockAttributeBuffer(); }
 
         public AttributeRange[] GetAttributeTable() => (AttributeRange[])attributeTable.Clone();
-        public Result SetAttributeTable(AttributeRange[] table) { attributeTable = (AttributeRange[])table.Clone(); return Result.Ok; }
         public ExtendedMaterial[] GetMaterials() => (ExtendedMaterial[])materials.Clone();
         public void SetMaterials(ExtendedMaterial[] value) { materials = (ExtendedMaterial[])(value ?? new ExtendedMaterial[0]).Clone(); }
-        public EffectInstance[] GetEffects() => new EffectInstance[0];
-        public void SetEffects(EffectInstance[] effects) { }
 
         public Result OptimizeInPlace(MeshOptimizeFlags flags) => OptimizeInPlace(flags, out int[] _, out int[] _);
         public Result OptimizeInPlace(MeshOptimizeFlags flags, out int[] faceRemap, out int[] vertexRemap)
@@ -148,12 +135,6 @@ namespace SlimDX.Direct3D9
             }
             if (adjacency != null) GenerateAdjacency(0);
             return Result.Ok;
-        }
-        public Mesh Optimize(MeshOptimizeFlags flags)
-        {
-            Mesh m = Clone(Device, CreationOptions, VertexFormat);
-            m.OptimizeInPlace(flags);
-            return m;
         }
 
         void BuildAttributeTable()
@@ -218,13 +199,41 @@ namespace SlimDX.Direct3D9
             return Result.Ok;
         }
 
-        /// <summary>Reading .x files needs D3DX, which the stand-in does not have.</summary>
+        /// <summary>
+        /// All meshes of a text .x file as one, each through the transforms of its frames; the materials follow one
+        /// another in the order of the meshes, and each face's attribute is its material's index.
+        /// </summary>
         public static Mesh FromFile(Device device, string fileName, MeshFlags options)
         {
-            if (!File.Exists(fileName)) throw new FileNotFoundException("Mesh file not found.", fileName);
-            throw new SlimDXException("Loading .x meshes is not available in the SlimDX stand-in.");
+            XFile file = XFile.Read(fileName);
+            var parts = new List<Mesh>();
+            var materials = new List<ExtendedMaterial>();
+            foreach (var (x, transform) in file.AllMeshes())
+            {
+                ExtendedMaterial[] m;
+                Mesh part = file.BuildMesh(device, x, options, transform, out m);
+                for (int f = 0; f < part.FaceCount; f++) part.Attributes[f] += materials.Count;
+                materials.AddRange(m);
+                parts.Add(part);
+            }
+            if (parts.Count == 0) throw new SlimDXException("No mesh in " + fileName);
+            VertexFormat fvf = parts.Select(p => p.VertexFormat).Aggregate((a, b) => a | b);
+            int vertices = parts.Sum(p => p.VertexCount), faces = parts.Sum(p => p.FaceCount);
+            var mesh = new Mesh(device, faces, vertices, vertices > 0xFFFF ? options | MeshFlags.Use32Bit : options, fvf);
+            int v0 = 0, f0 = 0;
+            foreach (Mesh part in parts)
+            {
+                Mesh same = part.VertexFormat == fvf ? part : part.Clone(device, part.CreationOptions, fvf);
+                Buffer.BlockCopy(same.VertexBuffer.Bytes, 0, mesh.VertexBuffer.Bytes, v0 * mesh.BytesPerVertex, part.VertexCount * mesh.BytesPerVertex);
+                for (int i = 0; i < part.FaceCount * 3; i++) mesh.SetIndex(f0 * 3 + i, v0 + part.Index(i));
+                Array.Copy(part.Attributes, 0, mesh.Attributes, f0, part.FaceCount);
+                v0 += part.VertexCount; f0 += part.FaceCount;
+                if (same != part) same.Dispose();
+                part.Dispose();
+            }
+            mesh.SetMaterials(materials.ToArray());
+            return mesh;
         }
-        public static Mesh FromStream(Device device, Stream stream, MeshFlags options) => throw new SlimDXException("Loading .x meshes is not available in the SlimDX stand-in.");
 
         protected override void Dispose(bool disposing) { lockedAttributes?.Dispose(); base.Dispose(disposing); }
     }
@@ -297,45 +306,27 @@ namespace SlimDX.Direct3D9
     /// <summary>A skinned mesh's subset and the bones that influence it.</summary>
     public class BoneCombination
     {
-        public int AttributeId { get; set; }
-        public int FaceStart { get; set; }
-        public int FaceCount { get; set; }
-        public int VertexStart { get; set; }
         public int VertexCount { get; set; }
-        public int[] BoneIds { get; set; }
     }
 
-    public class EffectDefault { public string ParameterName { get; set; } public DataStream Value { get; set; } }
     public class EffectInstance
     {
-        public string EffectFileName { get; set; }
-        public EffectDefault[] Defaults { get; set; }
     }
 
     public class MeshData
     {
-        public MeshData() { }
         public MeshData(Mesh mesh) { Mesh = mesh; }
         public Mesh Mesh { get; set; }
-        public PatchMesh PatchMesh { get; set; }
         public MeshDataType Type => Mesh != null ? MeshDataType.Mesh : MeshDataType.PatchMesh;
     }
     public enum MeshDataType { Mesh = 1, ProgressiveMesh = 2, PatchMesh = 3 }
-    public class PatchMesh : ComObject { }
 
     /// <summary>Bones and their offset matrices.</summary>
     public class SkinInfo : ComObject
     {
         readonly List<(string name, Matrix offset)> bones = new List<(string, Matrix)>();
-        public SkinInfo(int vertexCount, VertexFormat fvf, int boneCount)
-        {
-            for (int i = 0; i < boneCount; i++) bones.Add((null, Matrix.Identity));
-        }
         public int BoneCount => bones.Count;
         public Matrix GetBoneOffsetMatrix(int bone) => bones[bone].offset;
-        public Result SetBoneOffsetMatrix(int bone, Matrix m) { bones[bone] = (bones[bone].name, m); return Result.Ok; }
-        public string GetBoneName(int bone) => bones[bone].name;
-        public Result SetBoneName(int bone, string name) { bones[bone] = (name, bones[bone].offset); return Result.Ok; }
     }
 
     public class MeshContainer : IDisposable
@@ -349,10 +340,7 @@ namespace SlimDX.Direct3D9
         public MeshContainer NextMeshContainer { get; set; }
         public ExtendedMaterial[] GetMaterials() => materials;
         public void SetMaterials(ExtendedMaterial[] value) { materials = value ?? new ExtendedMaterial[0]; }
-        public int[] GetAdjacency() => adjacency;
         public void SetAdjacency(int[] value) { adjacency = value ?? new int[0]; }
-        public EffectInstance[] GetEffects() => effects;
-        public void SetEffects(EffectInstance[] value) { effects = value ?? new EffectInstance[0]; }
         public void Dispose() { MeshData?.Mesh?.Dispose(); SkinInfo?.Dispose(); }
     }
 
@@ -360,33 +348,16 @@ namespace SlimDX.Direct3D9
     {
         public string Name { get; set; }
         public Matrix TransformationMatrix { get; set; } = Matrix.Identity;
-        public Matrix CombinedTransformationMatrix { get; set; } = Matrix.Identity;
         public MeshContainer MeshContainer { get; set; }
         public Frame Sibling { get; set; }
         public Frame FirstChild { get; set; }
-        public bool ContainsMesh => MeshContainer != null;
-
-        public Frame FindChild(string name)
-        {
-            if (Name == name) return this;
-            return Sibling?.FindChild(name) ?? FirstChild?.FindChild(name);
-        }
         public void AppendChild(Frame child) { if (FirstChild == null) FirstChild = child; else { Frame f = FirstChild; while (f.Sibling != null) f = f.Sibling; f.Sibling = child; } }
 
-        /// <summary>Reading .x files needs D3DX, which the stand-in does not have.</summary>
+        /// <summary>The frames of a text .x file, each mesh in its frame's local space; no animation is read.</summary>
         public static Frame LoadHierarchyFromX(Device device, string fileName, MeshFlags options, IAllocateHierarchy allocator, ILoadUserData userDataLoader, out AnimationController animationController)
         {
             animationController = null;
-            if (!File.Exists(fileName)) throw new FileNotFoundException("Mesh file not found.", fileName);
-            throw new SlimDXException("Loading .x hierarchies is not available in the SlimDX stand-in.");
-        }
-        public static void DestroyHierarchy(Frame root, IAllocateHierarchy allocator)
-        {
-            if (root == null) return;
-            DestroyHierarchy(root.FirstChild, allocator);
-            DestroyHierarchy(root.Sibling, allocator);
-            if (root.MeshContainer != null) allocator.DestroyMeshContainer(root.MeshContainer);
-            allocator.DestroyFrame(root);
+            return XFile.Read(fileName).BuildHierarchy(device, options, allocator);
         }
         public virtual void Dispose() { }
     }
@@ -401,18 +372,11 @@ namespace SlimDX.Direct3D9
 
     public interface ILoadUserData
     {
-        void LoadFrameData(Frame frame, object data);
-        void LoadMeshData(MeshContainer meshContainer, object data);
-        void LoadTopLevelData(object data);
     }
 
     /// <summary>Keyframe animation sets are not loaded by the stand-in; time only advances.</summary>
     public class AnimationController : ComObject
     {
         public double Time { get; private set; }
-        public int AnimationSetCount => 0;
-        public int MaxAnimationSets => 0;
-        public Result AdvanceTime(double time, object callbackHandler) { Time += time; return Result.Ok; }
-        public Result ResetTime() { Time = 0; return Result.Ok; }
     }
 }
