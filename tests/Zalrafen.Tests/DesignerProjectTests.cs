@@ -162,7 +162,8 @@ namespace Zalrafen.Tests
 				Assert.Equal(uri.ToString(), presentation.Uris.Single().ToString());
 				using (Stream s = presentation.ProjectFile.UriManager.GetReadStream(presentation.Uris[0]))
 				{
-					var played = (VScene)Persistence.ReadArchive(s, null, false, null, new ProgressItem("Reading", ProgressType.Percentage, 1));
+					// As the Presenter's runner loads it (SceneUserBase.LoadScene of the stream): the scene as published, in VBIN.
+					var played = (VScene)new VBinaryFormatter("Scene").Deserialize(s);
 					Assert.IsType<Axis>(played.Components["a"]);
 				}
 			}
