@@ -693,6 +693,10 @@ namespace DorlaRo
 				}
 				else
 				{
+					// As the presentation runner: the loop renders, so the render controls stop asking for frames on paint.
+					if (vfsCtrl != null) vfsCtrl.UsePaintEvents = false;
+					if (fsCtrl != null) fsCtrl.UsePaintEvents = false;
+					if (pForm != null) pForm.winRenderControl.UsePaintEvents = false;
 					appForm.Show();
 					while (appForm.Created)
 					{
