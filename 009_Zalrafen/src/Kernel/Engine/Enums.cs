@@ -1083,21 +1083,22 @@ namespace Zalrafen.Kernel.Engine
         BlackRGBACube = 10,
     }
 
+    /// <summary>The three transforms of the draw calls; the kernel names each of them in several ways.</summary>
     public enum TransformState
     {
         None = 0,
-        Projection = 1,
-        View = 2,
-        SlimDxProjection = 3,
-        SlimDxView = 4,
-        SlimDxWorld = 5,
-        Ws2Cs = 6,
-        Cs2Ss = 7,
-        Ms2Ws = 8,
-        World = 9,
-        VIEW = 10,
-        PROJECTION = 11,
-        WORLD = 12,
+        Ms2Ws = 1,
+        Ws2Cs = 2,
+        Cs2Ss = 3,
+        World = Ms2Ws,
+        View = Ws2Cs,
+        Projection = Cs2Ss,
+        WORLD = Ms2Ws,
+        VIEW = Ws2Cs,
+        PROJECTION = Cs2Ss,
+        SlimDxWorld = Ms2Ws,
+        SlimDxView = Ws2Cs,
+        SlimDxProjection = Cs2Ss,
     }
 
     [Flags]

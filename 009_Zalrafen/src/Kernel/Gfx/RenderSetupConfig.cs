@@ -10,17 +10,19 @@ using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Kernel.Gfx
 {
-	/// <summary>How a pipe uses its render setup: online on the primary screen, as a preview of the design, as a
-	/// cluster (several screens or machines) and the modes the nodes ask for.</summary>
+	/// <summary>How a pipe uses its render setup: online on the primary screen (the machine's own setup, Custom),
+	/// as a preview of the design (Designer), as a cluster preview (several screens or machines) and the modes the
+	/// nodes ask for.</summary>
 	public enum VRenderSetupMode
 	{
 		kSetupMode_PrimaryScreenOnline = 0,
 		kSetupMode_PreviewDesign,
 		kSetupMode_PrimaryScreenMulti,
-		NoRenderSetup,
+		Custom = kSetupMode_PrimaryScreenOnline,
+		Designer = kSetupMode_PreviewDesign,
+		ClusterPreview = kSetupMode_PrimaryScreenMulti,
+		NoRenderSetup = 3,
 		Null,
-		Custom,
-		Designer,
 		SCREEN,
 		Screenshot,
 		Preview,
@@ -29,7 +31,6 @@ namespace Zalrafen.Kernel.Gfx
 		PinwheelPreview,
 		MachinePreview,
 		Cluster,
-		ClusterPreview,
 		ClusterLocalPreview,
 		ClusterDistributed,
 		DistributedMachine,
@@ -250,7 +251,7 @@ namespace Zalrafen.Kernel.Gfx
 		/// previews, else that machine's setup (null when it has none).</summary>
 		public IRenderSetup GetRenderSetup(VRenderSetupMode mode, int machineID)
 		{
-			if (mode == VRenderSetupMode.ClusterPreview || mode == VRenderSetupMode.kSetupMode_PrimaryScreenMulti) return this;
+			if (mode == VRenderSetupMode.ClusterPreview) return this;
 			VRenderMachineSetup machine;
 			return TryGetValue(machineID, out machine) ? machine : null;
 		}

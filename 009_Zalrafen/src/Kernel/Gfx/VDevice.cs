@@ -204,40 +204,20 @@ namespace Zalrafen.Kernel.Gfx
 			set { projection = value; SetTransformRef(TransformState.Projection, RenderSetupManipulator.None, ref projection); }
 		}
 
-		static TransformState ToSlimDx(TransformState t)
-		{
-			switch (t)
-			{
-				case TransformState.Projection:
-				case TransformState.Cs2Ss:
-					return TransformState.SlimDxProjection;
-				case TransformState.View:
-				case TransformState.VIEW:
-				case TransformState.Ws2Cs:
-					return TransformState.SlimDxView;
-				case TransformState.World:
-				case TransformState.Ms2Ws:
-					return TransformState.SlimDxWorld;
-				default:
-					return t;
-			}
-		}
-
 		/// <summary>
 		/// Sets a transform of the draw calls; the current pass of the render setup modifies it as far as
 		/// <paramref name="allowedSetup"/> allows.
 		/// </summary>
 		public void SetTransformRef(TransformState t, RenderSetupManipulator allowedSetup, ref Matrix m)
 		{
-			TransformState st = ToSlimDx(t);
 			VRenderSetup rs = RenderSetup;
 			if (rs != null && rs.CurrentPass != null)
 			{
-				rs.SetTransformRef(this, st, allowedSetup, ref m);
+				rs.SetTransformRef(this, t, allowedSetup, ref m);
 				return;
 			}
 			if (GfxState == null) return;
-			switch (st)
+			switch (t)
 			{
 				case TransformState.SlimDxProjection: GfxState.SetCs2Ss(ref m); break;
 				case TransformState.SlimDxView: GfxState.SetWs2Cs(ref m); break;
@@ -249,7 +229,7 @@ namespace Zalrafen.Kernel.Gfx
 		public Matrix GetTransform(Matrix m, TransformState t, RenderSetupManipulator allowedSetup, Engine.Viewport? viewport)
 		{
 			VRenderSetup rs = RenderSetup;
-			return rs != null ? rs.GetTransform(m, ToSlimDx(t), allowedSetup, viewport) : m;
+			return rs != null ? rs.GetTransform(m, t, allowedSetup, viewport) : m;
 		}
 
 		#endregion

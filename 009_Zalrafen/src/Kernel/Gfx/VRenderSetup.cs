@@ -2053,9 +2053,11 @@ namespace Zalrafen.Kernel.Gfx
 				tesselation.AddVertex((uint)(NewPositions.Count - 1), NewVertex.X, NewVertex.Y);
 			}
 
-			// Without any hole there is nothing to mask, and no geometry is created.
+			// Without any hole there is nothing to mask, and no geometry is created. The unfinished polygon is
+			// deleted now: deleting it from the tesselator's finalizer calls back into handlers already collected.
 			if (!bValidGeo)
 			{
+				tesselation.Dispose();
 				return;
 			}
 
