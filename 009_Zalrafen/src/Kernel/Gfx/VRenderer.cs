@@ -202,7 +202,12 @@ namespace Zalrafen.Kernel.Gfx
 			RenderLayoutManager.Initialize(layouts, designMode);
 
 			// Input (keyboard, mouse, touch, devices) comes from the control shown in.
-			if (InputManager == null) InputManager = new VInputManager();
+			if (InputManager == null)
+			{
+				InputManager = new VInputManager();
+				// What each running pass polls goes to the item rendered, which hands it on to its nodes.
+				InputManager.InputEvent += atom => (CurrentRenderItem as IInputEventReceiver)?.OnInputEvent(this, device, atom);
+			}
 			if (CurrentRenderControl != null) InputManager.RegisterRenderOutputControl(CurrentRenderControl, AppForm, designMode);
 			if (ProjectFile != null && ProjectFile.Config != null) InputManager.UpdateToProjectConfiguration(ProjectFile.Config, AppForm);
 		}

@@ -587,15 +587,18 @@ namespace Zalrafen.Kernel.Sys
 
 		#region Phases
 
-		/// <summary>Starts a frame.</summary>
+		/// <summary>Starts a frame, and the frame of the scenes its ports show.</summary>
 		public virtual void Phase_Reset(VRenderer renderer, VDevice device)
 		{
 			this.renderer = renderer;
+			foreach (VComponent c in Components.ToArray())
+				if (c is IRenderItem && !c.IsDisposed)
+					((IRenderItem)c).Phase_Reset(renderer, device);
 		}
 
 		/// <summary>
 		/// Invalidates the per-frame group (Z) of every value generator, then runs the queued
-		/// events and methods.
+		/// events and methods; then the scenes its ports show do the same (the ports validate them).
 		/// </summary>
 		public virtual void Phase_GenerateValues(VRenderer renderer, VDevice device)
 		{
@@ -603,6 +606,9 @@ namespace Zalrafen.Kernel.Sys
 				if (c is IValueGenerator && !c.IsDisposed)
 					c.Invalidate(BGroup.Z);
 			ProcessQueue();
+			foreach (VComponent c in Components.ToArray())
+				if (c is IRenderItem && !c.IsDisposed)
+					((IRenderItem)c).Phase_GenerateValues(renderer, device);
 		}
 
 		public void Phase_Validate(VRenderer renderer, VDevice device)
