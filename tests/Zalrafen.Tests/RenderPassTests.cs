@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using DorlaRo;
+using Xunit;
+using Zalrafen.Basics;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.IO;
+using Zalrafen.Kernel.Sys;
+using DataPool = Zalrafen.Remoting2.DataPool;
+
+namespace Zalrafen.Tests
+{
+	/// <summary>
+	/// Input rides on the machine's render passes: each frame polls it once for every pass that runs and hands it to
+	/// the scene shown, down to its nodes (the scenes of the layout's ports included).
+	/// </summary>
+	[Collection("Presenter")]
+	public class RenderPassTests : IDisposable
+	{
+		private readonly string dir = Path.Combine(Path.GetTempPath(), "zalrafen-renderpass-" + Guid.NewGuid().ToString("N"));
+
+		public RenderPassTests() { Directory.CreateDirectory(dir); }
+
+		public void Dispose() { Directory.Delete(dir, true); }
+
+		/// <summary>
+		/// A presentation of a slide manager (it makes its slides; none of it counts for the licence) is published and
+		/// played by the Presenter's runner; PageDown and PageUp of the keyboard the slide manager listens to (the
+		/// DirectInput keyboard, fed as the kernel's key emission feeds it: this platform has no such device) go to
+		/// the next slide and back.
+		/// </summary>
+		[Fact]
+		public void PublishedSlides_GoOnWithPageDownAndBackWithPageUp()
+		{
+			TestMachine.Start();
+			var pf = new ProjectFile("Slides");
+			pf.Initialize(dir);
+			var scene = new VScene();
+			var slides = new SlideManager(scene, "slides");
+			scene.MainContainer.Components.Add(slides);
+			((VSingleLinkable)scene.MainContainer.Root).Out.LinkTo(slides);
+			var uri = UriEx.FromDataPool(DataPool.Scenes, "Slides.vzs");
+			var user = new DesignerSceneUser();
+			user.IngestScene(scene, uri);
+			user.SaveDesignerScene(scene.SceneHandle, uri, pf.UriManager, null, null);
+			string vpr = Path.Combine(dir, "slides.vpr");
+			Persistence.Publish(new Uri(vpr), pf, "*DefaultLayout*", new[] { scene.SceneHandle }, null, null, null);
+
+			Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip;
+			var manifest = (SingleScenePresentationManifest)Persistence.GetManifest(File.OpenRead(vpr), out zip);
+			var runner = new SingleScenePresentationRunner(vpr, manifest, zip, new Options { VprFile = vpr });
+			var seen = new List<int>();
+			try
+			{
+				Zalrafen.ImageProc.DDSDecoder.Init();
+				Form form = runner.Initialize1();
+				var renderer = (VRenderer)typeof(Runner).GetField("renderer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(runner);
+				var handles = typeof(SingleScenePresentationRunner).GetField("sceneHandles", BindingFlags.NonPublic | BindingFlags.Instance);
+				Keys[] keys = { Keys.Next, Keys.Prior };
+				ulong next = 0;
+				var watch = System.Diagnostics.Stopwatch.StartNew();
+				var timer = new Timer { Interval = 20 };
+				timer.Tick += (s, e) =>
+				{
+					ISceneHandle shown = ((ISceneHandle[])handles.GetValue(runner))?.FirstOrDefault(h => h != null && h.Port != null && h.SceneValid);
+					if (shown != null && renderer.ClusterFrameCounter >= next)
+					{
+						// Some frames after each key, the slide shown.
+						seen.Add(((SlideManager)shown.Scene.Components["slides"]).Current);
+						if (seen.Count <= keys.Length) renderer.InputManager.EmitDirectXKeyStroke((int)keys[seen.Count - 1]);
+						next = renderer.ClusterFrameCounter + 10;
+					}
+					if (seen.Count > keys.Length || watch.Elapsed.TotalSeconds > 30)
+					{
+						timer.Stop();
+						form.Close();
+					}
+				};
+				timer.Start();
+				runner.Run();
+			}
+			finally
+			{
+				runner.Dispose();
+				VRenderer renderer = TestMachine.Renderer;
+				MachineManager.Local.InitializeRemotingPhase1(renderer);
+				renderer.Initialize(false, TestMachine.Project.Config.DeviceConfig, TestMachine.Project.Config.Layout.List.ToArray(), false, false, VRenderFlags.None, false, false);
+			}
+			Assert.Equal(new[] { 0, 1, 0 }, seen);
+		}
+
+		/// <summary>A key and a click on the render output reach the key and mouse nodes of the scene shown.</summary>
+		[Fact]
+		public void KeyAndClickOnTheRenderOutput_ReachTheShownScenesNodes()
+		{
+			VRenderer renderer = TestMachine.Start();
+			var scene = new VScene();
+			var key = new InputKeyboard(scene, "key");
+			var mouse = new InputWinMouse(scene, "mouse");
+			TestMachine.RunFrames(scene, 1);
+			Control output = renderer.CurrentRenderControl;
+			Action<string, EventArgs> raise = (name, e) =>
+				typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(output, new object[] { e });
+			raise("OnKeyDown", new KeyEventArgs(Keys.Next));
+			raise("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
+			TestMachine.RunFrames(scene, 1);
+			Assert.Equal(Keys.Next, key.KeyCode);
+			Assert.True(mouse.L);
+		}
+	}
+}
