@@ -27,18 +27,6 @@ namespace Zalrafen.Tests
 	public class KernelDataTests
 	{
 		/// <summary>
-		/// Frames of the started test machine's renderer with the scene as the item it renders (a scene shown
-		/// in the layout's port is not validated there yet); then the renderer goes back to its layout.
-		/// </summary>
-		static void Frames(VScene scene, int count)
-		{
-			var renderer = TestMachine.Start();
-			for (int i = 0; i < count; i++)
-				renderer.Render(scene, new VRenderContext());
-			renderer.SetCurrentRenderItems(renderer.CurrentRenderItems);
-		}
-
-		/// <summary>
 		/// Makes the database and its user as root. MySql.Data 6.9 reads every collation id, which
 		/// MariaDB leaves NULL for some unless old_mode says otherwise.
 		/// </summary>
@@ -96,7 +84,7 @@ namespace Zalrafen.Tests
 			var scalar = new DBScalarQuery(scene, "sum") { ExecMode = DBExecMode.Immediate, ASync = false, Command = "SELECT SUM(score) FROM news" };
 			VBinding.BindProperty(conn, "Database", scalar, "Database");
 
-			Frames(scene, 3);
+			TestMachine.RunFrames(scene, 3);
 
 			Assert.Equal(2, query.Rows);
 			Assert.True(query.DataValid);
@@ -117,13 +105,13 @@ namespace Zalrafen.Tests
 			{
 				var scene = new VScene();
 				var table = Query(scene, Connection(scene, "kd27"), "SELECT title FROM nosuch", "title");
-				Frames(scene, 2);
+				TestMachine.RunFrames(scene, 2);
 				Assert.Equal(0, table.Rows);
 				Assert.Contains(messages, m => m.Contains("nosuch' doesn't exist"));
 
 				scene = new VScene();
 				var password = Query(scene, Connection(scene, "wrong"), "SELECT title FROM news", "title");
-				Frames(scene, 2);
+				TestMachine.RunFrames(scene, 2);
 				Assert.Equal(0, password.Rows);
 				Assert.Contains(messages, m => m.Contains("Access denied"));
 			}
@@ -160,7 +148,7 @@ namespace Zalrafen.Tests
 			foreach (float value in new[] { 3f, 5f })
 			{
 				a.Value = value;
-				Frames(scene, 1);
+				TestMachine.RunFrames(scene, 1);
 				Assert.Equal(value * 2 + 1, b.Value);
 			}
 		}
@@ -170,7 +158,7 @@ namespace Zalrafen.Tests
 		{
 			var scene = new VScene();
 			var script = Script(scene, "B = A * ;");
-			Frames(scene, 1);
+			TestMachine.RunFrames(scene, 1);
 			Assert.Contains("CS1525", script.GetToolTip());
 		}
 
@@ -208,7 +196,7 @@ namespace Zalrafen.Tests
 				dmxIn.AddItem(dmxIn.GetAddItems(CustomModelTypes.PropertyOutput)[2], "pan", "Channels", out input, out output);
 				for (int i = 0; i < 100 && (int)dmxIn.Properties["pan"].GetValue(dmxIn) != 17; i++)
 				{
-					Frames(scene, 1);
+					TestMachine.RunFrames(scene, 1);
 					System.Threading.Thread.Sleep(10);
 				}
 				Assert.Equal(17, dmxIn.Properties["pan"].GetValue(dmxIn));
@@ -241,7 +229,7 @@ namespace Zalrafen.Tests
 				new VMidiInNote(scene, "midiIn");
 				new VMidiOutNote(scene, "midiOut");
 				new SerialCOM_Simple(scene, "serial") { Port = 99 };
-				Frames(scene, 2);
+				TestMachine.RunFrames(scene, 2);
 				Assert.Contains(messages, m => m.StartsWith("midiIn: E20810"));
 				Assert.Contains(messages, m => m.StartsWith("midiOut: E20810"));
 			}

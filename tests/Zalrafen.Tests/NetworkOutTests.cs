@@ -17,13 +17,6 @@ namespace Zalrafen.Tests
     /// <summary>The sending nodes, OSC out and the TCP client, reaching listeners on this machine.</summary>
     public class NetworkOutTests
     {
-        static void Frames(VScene scene, int count)
-        {
-            var renderer = TestMachine.Start();
-            for (int i = 0; i < count; i++)
-                renderer.Render(scene, new VRenderContext());
-            renderer.SetCurrentRenderItems(renderer.CurrentRenderItems);
-        }
 
         [Fact]
         public void OscOut_SendsItsFloatInputWhenItChanges()
@@ -36,9 +29,9 @@ namespace Zalrafen.Tests
                 var model = (ICustomModel)osc;
                 IMember input, output;
                 Assert.True(model.AddItem(model.GetAddItems(CustomModelTypes.PropertyInput)[0], "f", model.DefaultCategory, out input, out output));
-                Frames(scene, 2);
+                TestMachine.RunFrames(scene, 2);
                 ((VProperty)input).PropertyDescriptor.SetValue(osc, 2.5f);
-                Frames(scene, 2);
+                TestMachine.RunFrames(scene, 2);
 
                 IPEndPoint from = null;
                 udp.Receive(ref from); // the first frame sends the input's first value, 0
@@ -61,9 +54,9 @@ namespace Zalrafen.Tests
             {
                 var scene = new VScene();
                 var tcp = new Zalrafen.DeviceIO.Network.TcpClient(scene, "tcp") { ServerAddress = "127.0.0.1", ServerPort = port };
-                Frames(scene, 1);
+                TestMachine.RunFrames(scene, 1);
                 tcp.GetMethods().First(m => m.Name.StartsWith("Send")).Invoke(this, EventArgs.Empty);
-                Frames(scene, 1);
+                TestMachine.RunFrames(scene, 1);
                 listener.Server.ReceiveTimeout = 3000;
                 using (var client = listener.AcceptTcpClient())
                 {
@@ -85,7 +78,7 @@ namespace Zalrafen.Tests
             {
                 var scene = new VScene();
                 var tcp = new Zalrafen.DeviceIO.Network.TcpClient(scene, "tcp") { ServerAddress = "127.0.0.1", ServerPort = port };
-                Frames(scene, 1);
+                TestMachine.RunFrames(scene, 1);
                 tcp.GetMethods().First(m => m.Name.StartsWith("Send")).Invoke(this, EventArgs.Empty);
                 for (int i = 0; i < 100 && !messages.Any(m => m.Contains(" " + port)); i++) System.Threading.Thread.Sleep(20);
                 Assert.Contains(messages, m => m.Contains(" " + port));

@@ -588,14 +588,18 @@ namespace Zalrafen.Kernel.Sys
 		#region Phases
 
 		/// <summary>Starts a frame.</summary>
+		/// <summary>The module's nested render items (its scene ports) take the phase on to the scenes they show.</summary>
 		public virtual void Phase_Reset(VRenderer renderer, VDevice device)
 		{
 			this.renderer = renderer;
+			foreach (VComponent c in Components.ToArray())
+				if (c is IRenderItem && !c.IsDisposed)
+					((IRenderItem)c).Phase_Reset(renderer, device);
 		}
 
 		/// <summary>
 		/// Invalidates the per-frame group (Z) of every value generator, then runs the queued
-		/// events and methods.
+		/// events and methods; the nested render items (scene ports) generate their scenes' values.
 		/// </summary>
 		public virtual void Phase_GenerateValues(VRenderer renderer, VDevice device)
 		{
@@ -603,6 +607,9 @@ namespace Zalrafen.Kernel.Sys
 				if (c is IValueGenerator && !c.IsDisposed)
 					c.Invalidate(BGroup.Z);
 			ProcessQueue();
+			foreach (VComponent c in Components.ToArray())
+				if (c is IRenderItem && !c.IsDisposed)
+					((IRenderItem)c).Phase_GenerateValues(renderer, device);
 		}
 
 		public void Phase_Validate(VRenderer renderer, VDevice device)
