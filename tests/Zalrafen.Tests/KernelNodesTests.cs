@@ -62,11 +62,8 @@ namespace Zalrafen.Tests
 				if (node is VLinkable linkable)
 					((Layer3DRoot)layer.LayerRoot).LinkLists[0].LinkTo(linkable);
 			}
-			var renderer = TestMachine.Start();
-			for (int i = 0; i < 3; i++)
-				renderer.Render(scene, new VRenderContext());
+			TestMachine.RunFrames(scene, 3);
 			Assert.True(node.IsValid);
-			renderer.SetCurrentRenderItems(renderer.CurrentRenderItems);
 		}
 
 		[Fact]
