@@ -587,7 +587,8 @@ namespace Zalrafen.Kernel.Sys
 
 		#region Phases
 
-		/// <summary>Starts a frame, and the frame of the scenes its ports show.</summary>
+		/// <summary>Starts a frame.</summary>
+		/// <summary>The module's nested render items (its scene ports) take the phase on to the scenes they show.</summary>
 		public virtual void Phase_Reset(VRenderer renderer, VDevice device)
 		{
 			this.renderer = renderer;
@@ -598,7 +599,7 @@ namespace Zalrafen.Kernel.Sys
 
 		/// <summary>
 		/// Invalidates the per-frame group (Z) of every value generator, then runs the queued
-		/// events and methods; then the scenes its ports show do the same (the ports validate them).
+		/// events and methods; the nested render items (scene ports) generate their scenes' values.
 		/// </summary>
 		public virtual void Phase_GenerateValues(VRenderer renderer, VDevice device)
 		{
