@@ -30,9 +30,8 @@ namespace Zalrafen.Tests
 
 		/// <summary>
 		/// A presentation of a slide manager (it makes its slides; none of it counts for the licence) is published and
-		/// played by the Presenter's runner; PageDown and PageUp of the keyboard the slide manager listens to (the
-		/// DirectInput keyboard, fed as the kernel's key emission feeds it: this platform has no such device) go to
-		/// the next slide and back.
+		/// played by the Presenter's runner; PageDown and PageUp pressed on its form reach the keyboard the slide
+		/// manager listens to (the DirectInput keyboard) and go to the next slide and back.
 		/// </summary>
 		[Fact]
 		public void PublishedSlides_GoOnWithPageDownAndBackWithPageUp()
@@ -72,7 +71,8 @@ namespace Zalrafen.Tests
 					{
 						// Some frames after each key, the slide shown.
 						seen.Add(((SlideManager)shown.Scene.Components["slides"]).Current);
-						if (seen.Count <= keys.Length) renderer.InputManager.EmitDirectXKeyStroke((int)keys[seen.Count - 1]);
+						if (seen.Count <= keys.Length)
+							typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { new KeyEventArgs(keys[seen.Count - 1]) });
 						next = renderer.ClusterFrameCounter + 10;
 					}
 					if (seen.Count > keys.Length || watch.Elapsed.TotalSeconds > 30)

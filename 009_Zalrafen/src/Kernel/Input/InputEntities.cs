@@ -394,11 +394,49 @@ namespace Zalrafen.Kernel.Input
 		}
 	}
 
-	/// <summary> The DirectInput keyboard. Input hardware: no DirectInput device is found, so it yields no input. </summary>
+	/// <summary>
+	/// The DirectInput keyboard. Input hardware: no DirectInput device is found, so it stands in with
+	/// the keys its input form sees while it is active, as "KeyDown"/"KeyUp" (Keys).
+	/// </summary>
 	public class InputDirectInputKeyboard : QueuedEventEntity
 	{
+		private Form form;
+
 		public bool ZalrafenDesignerMode { get; set; }
-		public Form InputForm { get; set; }
+
+		public Form InputForm
+		{
+			get { return form; }
+			set
+			{
+				if(form != null)
+				{
+					form.KeyDown -= OnKeyDown;
+					form.KeyUp -= OnKeyUp;
+				}
+				form = value;
+				if(form != null)
+				{
+					form.KeyDown += OnKeyDown;
+					form.KeyUp += OnKeyUp;
+				}
+			}
+		}
+
+		private void OnKeyDown(object sender, KeyEventArgs e)
+		{
+			Queue(new EventAtomInt(DeviceType, DeviceID, KeyboardKeys.KeyDown.ToString(), TouchGroups, (int)e.KeyData));
+		}
+
+		private void OnKeyUp(object sender, KeyEventArgs e)
+		{
+			Queue(new EventAtomInt(DeviceType, DeviceID, KeyboardKeys.KeyUp.ToString(), TouchGroups, (int)e.KeyData));
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			InputForm = null;
+		}
 
 		public InputDirectInputKeyboard(int touchGroups)
 		{
