@@ -22,7 +22,14 @@ namespace Zalrafen.Tests
 
 		public ProjectFilesTests() { Directory.CreateDirectory(dir); }
 
-		public void Dispose() { Directory.Delete(dir, true); }
+		/// <summary>The project the Designer created leaves its recent projects again.</summary>
+		public void Dispose()
+		{
+			MRUProjects recent = MRUProjects.Load();
+			recent.Remove(Path.Combine(dir, "Demo", "Demo.vzp"));
+			recent.Save();
+			Directory.Delete(dir, true);
+		}
 
 		[Fact]
 		public void NewProjectIsWrittenToItsVzpAndOpensAgainWithItsSettings()
