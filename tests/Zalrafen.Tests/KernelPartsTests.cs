@@ -108,8 +108,7 @@ namespace Zalrafen.Tests
 
         /// <summary>
         /// The renderer's meter keeps values in its three sets: the frame times (as DemoON and
-        /// BroadcastBoard's "R" timer add them) and the system and GPU memory. Its timers read
-        /// kernel32's performance counter, which Mono lacks, so values are added directly.
+        /// BroadcastBoard's "R" timer add them) and the system and GPU memory, added directly.
         /// </summary>
         [Fact]
         public void RendererPerfMeter_KeepsValuesInItsThreeSets()
