@@ -302,6 +302,7 @@ namespace Zalrafen.Remoting2.Scheduling
                             System.Threading.Monitor.Wait(cmd);
                         }
                         catch { }
+                        if (cmd.Exception != null) throw cmd.Exception;
                     }
 
                 }

@@ -227,6 +227,7 @@ namespace Zalrafen.Tests
 				scene.SetProperty("/Speed_1", 6);
 				Assert.Equal(6, scene.GetProperty("/Speed_1"));
 				scene.InvokeMethod("/Set");
+				Assert.Throws<SolbeDoremotingException>(() => scene.GetProperty("/Nope"));
 				Assert.Throws<SolbeDoremotingException>(() => machine.LoadScene("/Nope.vzs", LoadBehavior.LoadNew));
 			});
 			Switcher sw = Loaded(file);
