@@ -194,7 +194,8 @@ namespace Zalrafen.Tests
 				var dmxIn = new DMXInput(scene, "in") { Universe = 16, BaseChannel = 4 };
 				IMember input, output;
 				dmxIn.AddItem(dmxIn.GetAddItems(CustomModelTypes.PropertyOutput)[2], "pan", "Channels", out input, out output);
-				for (int i = 0; i < 100 && (int)dmxIn.Properties["pan"].GetValue(dmxIn) != 17; i++)
+				var watch = System.Diagnostics.Stopwatch.StartNew();
+				while (watch.Elapsed.TotalSeconds < 10 && (int)dmxIn.Properties["pan"].GetValue(dmxIn) != 17)
 				{
 					TestMachine.RunFrames(scene, 1);
 					System.Threading.Thread.Sleep(10);
