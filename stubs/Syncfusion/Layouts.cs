@@ -10,7 +10,7 @@ using System.Windows.Forms;
 namespace Syncfusion.Windows.Forms.Tools
 {
 	/// <summary>A layout manager: lays out its container's children whenever the container lays out.</summary>
-	public abstract class LayoutManager : Component
+	public abstract class LayoutManager : Component, ISupportInitialize
 	{
 		Control container;
 
@@ -36,6 +36,9 @@ namespace Syncfusion.Windows.Forms.Tools
 		void container_Layout(object sender, LayoutEventArgs e) { LayoutContainer(); }
 
 		public abstract void LayoutContainer();
+
+		public void BeginInit() { }
+		public void EndInit() { }
 	}
 
 	public enum FlowAlignment { Near, Center, Far, ChildConstraints }
