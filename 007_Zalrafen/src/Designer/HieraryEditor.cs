@@ -29,7 +29,7 @@ namespace Zalrafen.Designer
     /// container's root, one row each, indented by depth, and selects, renames, unlinks, copies
     /// and pastes links.
     /// </summary>
-    internal class HieraryEditor : UserControl, Zalrafen.Designer.Shared.IEditMenuWindow
+    internal class HieraryEditor : UserControl, Zalrafen.Designer.Shared.IEditMenuWindow, System.ComponentModel.ISupportInitialize
     {
         internal static readonly Pen selAnimPen = new Pen(Color.Orange, 2f);
         private const int RowHeight = 20, Indent = 18;
@@ -63,14 +63,11 @@ namespace Zalrafen.Designer
             this.SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.Selectable, true);
         }
 
-        #region Options (CFG_TreeEdit)
-        public bool RightMouseCollapse { get; set; }
-        public int RightMouseContextPixels { get; set; }
-        public bool SnapToGrid { get; set; }
-        public bool UndoEnabled { get; set; }
-        public bool CESmallIcons { get; set; }
-        public bool HEFavoredOnly { get; set; }
-        #endregion
+        public void BeginInit() { }
+        public void EndInit() { }
+
+        /// <summary>The Options page's Tree Editors / Undo setting.</summary>
+        public bool UndoEnabled { get { return Zalrafen.Designer.Shared.VDesigner.Config.TreeEditors.UndoEnabled; } }
 
         public VLinkableContainer Container
         {
