@@ -139,6 +139,8 @@ namespace Zalrafen.Kernel.Gfx
 			ProjectFile = projectFile;
 			IsPlayer = player;
 			SetControls(appForm, windowedRenderControl, fullscreenRenderControl, virtualFullscreenRenderControl);
+			// The programs hook the layout events (Mainform, the stage editor) before Initialize.
+			RenderLayoutManager = new RenderLayoutManager(this);
 		}
 
 		static Cursor nullCursor;
