@@ -447,7 +447,6 @@ namespace Zalrafen.Designer
             this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
             this.CancelButton = this.btClose;
             this.ClientSize = new System.Drawing.Size(376, 216);
-            this.ControlBox = false;
             this.Controls.Add(this.btFindTool);
             this.Controls.Add(this.btReplaceAll);
             this.Controls.Add(this.gbFilter);
@@ -463,6 +462,9 @@ namespace Zalrafen.Designer
             this.Controls.Add(this.cbType);
             this.Controls.Add(this.lbUse);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
+            // After the border style: under Mono a border change made without a control box takes the
+            // caption's height off the client area, and the buttons at its bottom are cut off.
+            this.ControlBox = false;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "FindForm";
