@@ -137,6 +137,8 @@ namespace Zalrafen.Kernel.Gfx
 			: this()
 		{
 			ProjectFile = projectFile;
+			// The Designer's renderer resolves its nodes' files in its project (the Presenter sets its own).
+			UriManager = projectFile?.UriManager;
 			IsPlayer = player;
 			SetControls(appForm, windowedRenderControl, fullscreenRenderControl, virtualFullscreenRenderControl);
 			// The programs hook the layout events (Mainform, the stage editor) before Initialize.
