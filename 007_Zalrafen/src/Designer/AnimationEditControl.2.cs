@@ -239,8 +239,10 @@ namespace Zalrafen.Designer
 			if (g == null)
 			{
 				// Measuring can happen outside a paint, so a Graphics is created from the control
-				// when none is passed in.
-				g = this.CreateGraphics();
+				// when none is passed in; before the control has a window (the designer code sets the
+				// Font first) the screen's is used, as a window made then is never placed in its
+				// parent under Mono and the editor stays blank.
+				g = this.IsHandleCreated ? this.CreateGraphics() : Graphics.FromHwnd(IntPtr.Zero);
 			}
 
 			SizeF sf = g.MeasureString("000", Font, 0, AnimationEditControl.fmtCenter);
