@@ -141,8 +141,8 @@ namespace Zalrafen.Kernel.Gfx
 			UriManager = projectFile?.UriManager;
 			IsPlayer = player;
 			SetControls(appForm, windowedRenderControl, fullscreenRenderControl, virtualFullscreenRenderControl);
-			// The programs hook the layout events (Mainform, the stage editor) before Initialize.
-			RenderLayoutManager = new RenderLayoutManager(this);
+			// The Designer starts its machine first and hooks the layout events (Mainform, the stage editor) before Initialize.
+			if (MachineManager.LocalInternal != null) RenderLayoutManager = new RenderLayoutManager(this);
 		}
 
 		static Cursor nullCursor;
