@@ -18,7 +18,8 @@ namespace Zalrafen.Tests
 	/// TestMachine.Renderer, TestMachine.Project
 	/// </code>
 	/// Its .NET remoting listens on a free port of this machine, set in its machine config
-	/// (<c>MachineManager.Local.MachineConfig.Remoting.NetRemoting.Port</c>) before phase 1.
+	/// (<c>MachineManager.Local.MachineConfig.Remoting.NetRemoting.Port</c>) before phase 1; it
+	/// announces itself to 127.0.0.1 (<c>Remoting.AnnounceIP</c>) and takes OSC remoting on a free UDP port.
 	/// </summary>
 	public static class TestMachine
 	{
@@ -35,6 +36,19 @@ namespace Zalrafen.Tests
 			Project = new ProjectFile("TestMachine");
 			Project.Initialize(dir);
 
+			// Its machine config, handed in as the program's testing options take one: Art-Net on this machine's
+			// loopback network, sACN (one universe out, one in) sent to this machine.
+			var machineConfig = Zalrafen.Config.MachineConfigFile.CreateDefault();
+			machineConfig.DMX.ArtNet.Enabled = true;
+			machineConfig.DMX.ArtNet.NetworkIP = "127.0.0.0";
+			machineConfig.DMX.sACN.Enabled = true;
+			machineConfig.DMX.sACN.NetworkMode = Zalrafen.Config.MachineConfigFile.CDMX.CsACN.CNetworkMode.Unicast;
+			machineConfig.DMX.sACN.UnicastDestinations.Add("127.0.0.1");
+			machineConfig.DMX.sACN.OutputUniverseCount = machineConfig.DMX.sACN.InputUniverseCount = 1;
+			string configFile = Path.Combine(dir, "machine.xml");
+			Zalrafen.Config.ConfigIO<Zalrafen.Config.MachineConfigFile>.SaveToFullPath(machineConfig, configFile);
+			UserStartupOptions.ParseStartupArguments(new[] { "-testing", "-vmc:" + configFile }, false);
+
 			var form = new DorlaRo.PresenterForm();
 			var renderer = new VRenderer(Project, form, form.WinRenderControl, null, null, true);
 			MachineManager.Initialize(Zalrafen.Remoting4.MachineMode.Player);
@@ -42,6 +56,11 @@ namespace Zalrafen.Tests
 			listener.Start();
 			MachineManager.Local.MachineConfig.Remoting.NetRemoting.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
+			// The machine announces itself to this machine only, where Remote Shape's receiver listens.
+			MachineManager.Local.MachineConfig.Remoting.AnnounceIP = "127.0.0.1";
+			MachineManager.Local.MachineConfig.Remoting.OSC.Enabled = true;
+			using (var udp = new UdpClient(0))
+				MachineManager.Local.MachineConfig.Remoting.OSC.Port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
 			renderer.UriManager = Project.UriManager;
 			MachineManager.Local.InitializeRemotingPhase1(renderer);
 			renderer.Initialize(false, Project.Config.DeviceConfig, Project.Config.Layout.List.ToArray(), false, false, VRenderFlags.None, false, false);

@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+using Zalrafen.Basics;
+using Zalrafen.Data;
+using Zalrafen.DeviceIO;
+using Zalrafen.DeviceIO.MIDI;
+using Zalrafen.DeviceIO.Serial;
+using Zalrafen.Kernel;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.Script;
+using Zalrafen.Kernel.Sys;
+
+namespace Zalrafen.Tests
+{
+	/// <summary>
+	/// Kernel nodes in a scene running frames on the test machine: database rows from the local MariaDB
+	/// server (which .ci/run installs and starts; the test makes its own database and user), a C# script,
+	/// DMX output as Art-Net and sACN, and the MIDI and serial nodes on a machine without such devices.
+	/// </summary>
+	public class KernelDataTests
+	{
+		/// <summary>
+		/// Makes the database and its user as root. MySql.Data 6.9 reads every collation id, which
+		/// MariaDB leaves NULL for some unless old_mode says otherwise.
+		/// </summary>
+		static void MakeDatabase()
+		{
+			var psi = new ProcessStartInfo("mariadb") { UseShellExecute = false, RedirectStandardInput = true };
+			using (var p = Process.Start(psi))
+			{
+				p.StandardInput.Write(
+					"SET GLOBAL old_mode='UTF8_IS_UTF8MB3,NO_NULL_COLLATION_IDS';" +
+					"CREATE DATABASE IF NOT EXISTS zalrafen_test;" +
+					"GRANT ALL ON zalrafen_test.* TO zalrafen_test@localhost IDENTIFIED BY 'kd27';" +
+					"GRANT ALL ON zalrafen_test.* TO zalrafen_test@'127.0.0.1' IDENTIFIED BY 'kd27';" +
+					"CREATE OR REPLACE TABLE zalrafen_test.news (id INT, title VARCHAR(40), score FLOAT);" +
+					"INSERT INTO zalrafen_test.news VALUES (1, 'Rain', 2.5), (2, 'Sun', 4);");
+				p.StandardInput.Close();
+				p.WaitForExit();
+				Assert.Equal(0, p.ExitCode);
+			}
+		}
+
+		static DBConnection Connection(VScene scene, string password)
+		{
+			return new DBConnection(scene, "conn")
+			{
+				Type = DBType.MySQL,
+				ConnectionString = "Server=127.0.0.1;Database=zalrafen_test;User=zalrafen_test;Password=" + password,
+			};
+		}
+
+		/// <summary>A query run at once on each change, its outputs named as the script editor names them.</summary>
+		static DBQuery Query(VScene scene, DBConnection conn, string sql, params string[] outputs)
+		{
+			var query = new DBQuery(scene, "query") { ExecMode = DBExecMode.Immediate, ASync = false, MaxRows = 10 };
+			VBinding.BindProperty(conn, "Database", query, "Database");
+			var items = new List<ScriptItem>();
+			foreach (string o in outputs)
+				items.Add(new ScriptPropertyItem(o, "Data", true, typeof(string)));
+			((IScriptSource)query).Commit(sql, null, null, items.ToArray());
+			return query;
+		}
+
+		[Fact]
+		public void QueryRowsReachItsOutputsADBRowAndAScalar()
+		{
+			MakeDatabase();
+			var scene = new VScene();
+			var conn = Connection(scene, "kd27");
+			var query = Query(scene, conn, "SELECT title, score FROM news ORDER BY id", "title");
+			var row = new DBRow(scene, "row") { Row = 1 };
+			VBinding.BindProperty(query, "DataSet", row, "DataSet");
+			IMember input, output;
+			var model = (ICustomModel)row;
+			model.AddItem(model.GetAddItems(CustomModelTypes.PropertyOutput)[0], "score", "Data", out input, out output);
+			var scalar = new DBScalarQuery(scene, "sum") { ExecMode = DBExecMode.Immediate, ASync = false, Command = "SELECT SUM(score) FROM news" };
+			VBinding.BindProperty(conn, "Database", scalar, "Database");
+
+			TestMachine.RunFrames(scene, 3);
+
+			Assert.Equal(2, query.Rows);
+			Assert.True(query.DataValid);
+			Assert.Equal("Rain", query.Properties["title"].GetValue(query));
+			Assert.True(row.DataValid);
+			Assert.Equal(4f, row.Properties["score"].GetValue(row));
+			Assert.Equal(6.5f, scalar.Scalar);
+		}
+
+		[Fact]
+		public void WrongTableOrPasswordIsLoggedAndGivesNoRows()
+		{
+			MakeDatabase();
+			var messages = new List<string>();
+			Action<int, string, string, Guid> log = (level, module, message, source) => { if (module == "query") messages.Add(message); };
+			VLog.MessageHandler += log;
+			try
+			{
+				var scene = new VScene();
+				var table = Query(scene, Connection(scene, "kd27"), "SELECT title FROM nosuch", "title");
+				TestMachine.RunFrames(scene, 2);
+				Assert.Equal(0, table.Rows);
+				Assert.Contains(messages, m => m.Contains("nosuch' doesn't exist"));
+
+				scene = new VScene();
+				var password = Query(scene, Connection(scene, "wrong"), "SELECT title FROM news", "title");
+				TestMachine.RunFrames(scene, 2);
+				Assert.Equal(0, password.Rows);
+				Assert.Contains(messages, m => m.Contains("Access denied"));
+			}
+			finally
+			{
+				VLog.MessageHandler -= log;
+			}
+		}
+
+		/// <summary>A C# script node with an input A and an output B, as the script editor commits it.</summary>
+		static ScriptCSharp Script(VScene scene, string validateBody)
+		{
+			var script = new ScriptCSharp(scene, "script");
+			var source = (IScriptSource)script;
+			string code = source.GenerateSourceTemplate();
+			code = code.Insert(code.IndexOf('{', code.IndexOf("void Validate()")) + 1, validateBody);
+			source.Commit(code, null, source.References, new ScriptItem[]
+			{
+				new ScriptPropertyItem("A", "Input", false, typeof(float)),
+				new ScriptPropertyItem("B", "Output", true, typeof(float)),
+			});
+			return script;
+		}
+
+		[Fact]
+		public void ScriptComputesItsOutputEachFrame()
+		{
+			var scene = new VScene();
+			var script = Script(scene, "B = A * 2 + 1;");
+			var a = new FloatValue(scene, "a");
+			var b = new FloatValue(scene, "b");
+			VBinding.BindProperty(a, "Value", script, "A");
+			VBinding.BindProperty(script, "B", b, "Value");
+			foreach (float value in new[] { 3f, 5f })
+			{
+				a.Value = value;
+				TestMachine.RunFrames(scene, 1);
+				Assert.Equal(value * 2 + 1, b.Value);
+			}
+		}
+
+		[Fact]
+		public void ScriptSyntaxErrorIsReported()
+		{
+			var scene = new VScene();
+			var script = Script(scene, "B = A * ;");
+			TestMachine.RunFrames(scene, 1);
+			Assert.Contains("CS1525", script.GetToolTip());
+		}
+
+		/// <summary>A DMX output node writing 200 and 17 from channel 3 of a universe.</summary>
+		static void Output(VScene scene, string name, int universe)
+		{
+			var dmx = new DMXOutput(scene, name) { Universe = universe, BaseChannel = 3 };
+			IMember input, output;
+			object intItem = dmx.GetAddItems(CustomModelTypes.PropertyInput)[2];
+			dmx.AddItem(intItem, "dimmer", "Channels", out input, out output);
+			dmx.Properties["dimmer"].SetValue(dmx, 200);
+			dmx.AddItem(intItem, "pan", "Channels", out input, out output);
+			dmx.Properties["pan"].SetValue(dmx, 17);
+		}
+
+		/// <summary>
+		/// The test machine's Art-Net sends on the loopback network: a listener on its broadcast address
+		/// decodes the DMX packet of the universe written. Its sACN sends to this machine, where its own input
+		/// universe (index 16, after Art-Net's 16) decodes it for a DMX input node.
+		/// </summary>
+		[Fact]
+		public void DMXOutputSendsItsChannelsAsArtNetAndSacn()
+		{
+			TestMachine.Start();
+			using (var listener = new UdpClient())
+			{
+				listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+				listener.Client.Bind(new IPEndPoint(IPAddress.Parse("127.255.255.255"), 6454));
+				listener.Client.ReceiveTimeout = 5000;
+				var scene = new VScene();
+				Output(scene, "artNet", 1);
+				Output(scene, "sacn", 16);
+				var dmxIn = new DMXInput(scene, "in") { Universe = 16, BaseChannel = 4 };
+				IMember input, output;
+				dmxIn.AddItem(dmxIn.GetAddItems(CustomModelTypes.PropertyOutput)[2], "pan", "Channels", out input, out output);
+				for (int i = 0; i < 100 && (int)dmxIn.Properties["pan"].GetValue(dmxIn) != 17; i++)
+				{
+					TestMachine.RunFrames(scene, 1);
+					System.Threading.Thread.Sleep(10);
+				}
+				Assert.Equal(17, dmxIn.Properties["pan"].GetValue(dmxIn));
+
+				byte[] packet;
+				do
+				{
+					var from = new IPEndPoint(IPAddress.Any, 0);
+					packet = listener.Receive(ref from);
+				}
+				while (!(Encoding.ASCII.GetString(packet, 0, 8) == "Art-Net\0" && packet[8] == 0x00 && packet[9] == 0x50 && packet[14] == 1));
+				Assert.Equal(512, (packet[16] << 8) | packet[17]);
+				Assert.Equal(new byte[] { 0, 0, 200, 17, 0 }, packet.Skip(18).Take(5).ToArray());
+			}
+		}
+
+		/// <summary>
+		/// On this machine there is no MIDI device (no multimedia API) and no serial port at the index: the
+		/// nodes open none, the MIDI nodes log that, and frames go on.
+		/// </summary>
+		[Fact]
+		public void MidiAndSerialNodesWithoutADeviceOpenNone()
+		{
+			var messages = new List<string>();
+			Action<int, string, string, Guid> log = (level, module, message, source) => messages.Add(module + ": " + message);
+			VLog.MessageHandler += log;
+			try
+			{
+				var scene = new VScene();
+				new VMidiInNote(scene, "midiIn");
+				new VMidiOutNote(scene, "midiOut");
+				new SerialCOM_Simple(scene, "serial") { Port = 99 };
+				TestMachine.RunFrames(scene, 2);
+				Assert.Contains(messages, m => m.StartsWith("midiIn: E20810"));
+				Assert.Contains(messages, m => m.StartsWith("midiOut: E20810"));
+			}
+			finally
+			{
+				VLog.MessageHandler -= log;
+			}
+		}
+	}
+}
