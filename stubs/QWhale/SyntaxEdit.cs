@@ -172,6 +172,8 @@ namespace QWhale.Editor
 
 	public class OutlineRange : QWhale.Common.Range, IOutlineRange
 	{
+		/// <summary>For the XmlSerializer, which writes the script editor's state (XmlStateInfo.OutlineRanges).</summary>
+		public OutlineRange() : base(Point.Empty, Point.Empty) { }
 		public OutlineRange(Point startPoint, Point endPoint, int level, string text, bool visible) : base(startPoint, endPoint)
 		{
 			Level = level;
