@@ -362,6 +362,8 @@ namespace Zalrafen.Tests
 				source.SelectedText = "// edited";
 				var tools = (ToolStrip)Field(editor, "tools");
 				Call(tools, "OnItemClicked", new ToolStripItemClickedEventArgs((ToolStripItem)Field(editor, "tsSaveAndExit")));
+				// a failed save leaves the dialog open: it is taken down, so the test fails instead of waiting
+				if (form.DialogResult != DialogResult.OK) form.Dispose();
 			};
 			timer.Start();
 			CustomVerbsAttribute.Get(script).InvokeVerb(0);
