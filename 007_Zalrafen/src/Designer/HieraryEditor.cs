@@ -67,14 +67,11 @@ namespace Zalrafen.Designer
             this.SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.Selectable, true);
         }
 
-        #region Options (CFG_TreeEdit)
-        public bool RightMouseCollapse { get; set; }
-        public int RightMouseContextPixels { get; set; }
-        public bool SnapToGrid { get; set; }
-        public bool UndoEnabled { get; set; }
-        public bool CESmallIcons { get; set; }
-        public bool HEFavoredOnly { get; set; }
-        #endregion
+        public void BeginInit() { }
+        public void EndInit() { }
+
+        /// <summary>The Options page's Tree Editors / Undo setting.</summary>
+        public bool UndoEnabled { get { return Zalrafen.Designer.Shared.VDesigner.Config.TreeEditors.UndoEnabled; } }
 
         public VLinkableContainer Container
         {

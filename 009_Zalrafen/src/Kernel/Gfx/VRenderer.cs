@@ -137,8 +137,12 @@ namespace Zalrafen.Kernel.Gfx
 			: this()
 		{
 			ProjectFile = projectFile;
+			// The Designer's renderer resolves its nodes' files in its project (the Presenter sets its own).
+			UriManager = projectFile?.UriManager;
 			IsPlayer = player;
 			SetControls(appForm, windowedRenderControl, fullscreenRenderControl, virtualFullscreenRenderControl);
+			// The Designer starts its machine first and hooks the layout events (Mainform, the stage editor) before Initialize.
+			if (MachineManager.LocalInternal != null) RenderLayoutManager = new RenderLayoutManager(this);
 		}
 
 		static Cursor nullCursor;
