@@ -50,11 +50,13 @@ namespace TD.SandDock
 			}
 			if (tabs.ImageList == null)
 				tabs.ImageList = new ImageList { ColorDepth = ColorDepth.Depth32Bit, ImageSize = new Size(16, 16) };
-			int i = tabs.ImageList.Images.IndexOf(tabImage);
-			if (i < 0)
+			// Mono's ImageList can't look an image up (IndexOf throws), so the control keeps its own map.
+			int i;
+			if (!tabs.imageIndices.TryGetValue(tabImage, out i))
 			{
 				tabs.ImageList.Images.Add(tabImage);
 				i = tabs.ImageList.Images.Count - 1;
+				tabs.imageIndices.Add(tabImage, i);
 			}
 			ImageIndex = i;
 		}
@@ -92,6 +94,7 @@ namespace TD.SandDock
 	{
 		readonly TabPageCollection pages;
 		ITabControlRenderer renderer;
+		internal readonly System.Collections.Generic.Dictionary<Image, int> imageIndices = new System.Collections.Generic.Dictionary<Image, int>();
 
 		public TabControl()
 		{

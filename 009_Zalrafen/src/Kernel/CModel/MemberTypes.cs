@@ -97,11 +97,11 @@ namespace Zalrafen.Kernel.CModel
 	{
 	}
 
-	/// <summary>How the property editor shows a value between a minimum and a maximum.</summary>
+	/// <summary>How the property editor shows a value between a minimum and a maximum; Unset (the default) leaves it to MinMaxAttribute.</summary>
 	public enum MinMaxDisplayMode
 	{
-		Unset = -1,
-		None = 0,
+		Unset,
+		None,
 		Bar,
 		Line,
 		Stripe,

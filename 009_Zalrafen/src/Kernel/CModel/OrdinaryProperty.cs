@@ -163,7 +163,6 @@ namespace Zalrafen.Kernel.CModel
     {
       this.fld = fld;
       this.attr = attr;
-      Attributes = attr.CreateAttributes(fld.GetCustomAttributes());
       // Generic fields match on their open definition, e.g. VArray<int> matches VArray<>, whose
       // auto type is then int[].
       spt = supportedPropertyTypes.FirstOrDefault(spt => fld.FieldType == spt.PType ||
@@ -174,6 +173,12 @@ namespace Zalrafen.Kernel.CModel
         throw new Exception(string.Format("OrdinaryProperty failed: unsupported VProperty {0}", fld.FieldType));
       }
       autoType = spt.GetAutoType(fld.FieldType);
+      // Limits are written as literals of any number type (Min = 0, Max = 0.5f); MinMaxAttribute
+      // takes them in one type, the property's.
+      attr.Min = AdjustLimit(attr.Min);
+      attr.Max = AdjustLimit(attr.Max);
+      attr.Step = AdjustLimit(attr.Step);
+      Attributes = attr.CreateAttributes(fld.GetCustomAttributes());
       // These run after autoType is set, because AdjustValue reads PropertyType, which falls back
       // to autoType.
       defaultValue = AdjustValue(attr.Default);
@@ -186,8 +191,15 @@ namespace Zalrafen.Kernel.CModel
     /// </summary>
     private object AdjustValue(object value)
     {
+      // An empty text ([OrdinaryProperty("")]) gives no value.
       if (value is string && PropertyType != typeof(string))
-        return TypeDescriptor.GetConverter(PropertyType)?.ConvertFromInvariantString((string)value);
+        return ((string)value).Length == 0 ? null : TypeDescriptor.GetConverter(PropertyType)?.ConvertFromInvariantString((string)value);
+      return value;
+    }
+    private object AdjustLimit(object value)
+    {
+      if (value is IConvertible && PropertyType.IsPrimitive && value.GetType() != PropertyType)
+        return Convert.ChangeType(value, PropertyType, System.Globalization.CultureInfo.InvariantCulture);
       return value;
     }
     public override string Name { get { return fld.Name; } }
