@@ -13,7 +13,12 @@ using Vector3 = SlimDX.Vector3;
 
 namespace Zalrafen.Basics
 {
-    [MetaData]
+    [MetaData(
+        "Gradient Rectangle",
+        "Geometries",
+        new string[]{"Size", "Alpha", "Color", "Align", "Tessellation", "Texture", "Tester", "State" },
+        new string[]{"Tessellation", "Texture", "Tester" }
+    )]
     public class VGradientRectangle : VMeshBase, IManagedCategories
     {
 

@@ -13,6 +13,7 @@ namespace Zalrafen.ImageProc
 	/// <see cref="matrix"/> (raising group a) and <see cref="mappingData"/> (groups b, c); this class combines the
 	/// matrix with Base according to Order and publishes both through the Matrix and Mapping outputs.
 	/// </summary>
+	[Zalrafen.Kernel.MetaData]
 	public class TextureMappingBase : VComponent
 	{
 		protected VInt32 _Order;

@@ -45,12 +45,26 @@ namespace Zalrafen.Kernel.MetaData
                 metaDataKeys = new ConcurrentDictionary<Type, string>();
                 reflectedHelpInfo = new ConcurrentDictionary<Type, HelpInfo>();
                 ReadData();
+                ApplyAttributes();
 
                 // Resources are applied only after every file is read, so each item can reach its
                 // parent and all resource managers.
                 ApplyResources();
 
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// What a type's MetaDataAttribute states itself (name, category, hint, manual page) goes into its entry.
+        /// </summary>
+        private static void ApplyAttributes()
+        {
+            foreach (var t in typeof(MetaDataManager).Assembly.GetTypes())
+            {
+                var attr = (MetaDataAttribute)Attribute.GetCustomAttribute(t, typeof(MetaDataAttribute), false);
+                if (attr != null && metaDataByKey.TryGetValue(GetMetaDataKey(t), out var mdi))
+                    attr.ApplyTo(mdi);
             }
         }
 
