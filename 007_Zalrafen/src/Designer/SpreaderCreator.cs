@@ -6,7 +6,7 @@ using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Designer.Shared;
 
-namespace Zalrafen.Designer
+namespace Zalrafen.Designer.Wizards
 {
 	public class SpreaderCreator : IComponentCreator
 	{

@@ -54,11 +54,30 @@ namespace Zalrafen.Designer
 
 		public static string GetItemName(object instance)
 		{
-			VToolBoxItemAttribute att = (VToolBoxItemAttribute)TypeDescriptor.GetAttributes(instance)[typeof(VToolBoxItemAttribute)];
+			VToolBoxItemAttribute att = instance == null ? null : GetToolBoxItemAttribute(instance.GetType());
 			if(att != null)
 				return att.Name;
 
 			return null;
+		}
+
+		/// <summary>
+		/// A type marked [MetaData] has its toolbox item and category in the metadata; others carry the attributes.
+		/// </summary>
+		static Zalrafen.Kernel.MetaData.MetaDataItem GetMetaData(Type t)
+		{
+			Zalrafen.Kernel.MetaData.MetaDataItem mdi;
+			if (Attribute.IsDefined(t, typeof(MetaDataAttribute), false) && Zalrafen.Kernel.MetaData.MetaDataManager.TryGetMetaData(t, out mdi))
+				return mdi;
+			return null;
+		}
+
+		static VToolBoxItemAttribute GetToolBoxItemAttribute(Type t)
+		{
+			var mdi = GetMetaData(t);
+			if (mdi != null)
+				return mdi.Toolbox != null ? VToolBoxItemAttribute.FromMetaDataItem(mdi.Toolbox) : null;
+			return (VToolBoxItemAttribute)TypeDescriptor.GetAttributes(t)[typeof(VToolBoxItemAttribute)];
 		}
 
 		public static string GetItemDescription(object instance)
@@ -1585,7 +1604,7 @@ namespace Zalrafen.Designer
 		/// <param name="t"></param>
 		public void AddItem(Type t)
 		{
-			VToolBoxItemAttribute tbAttr = (VToolBoxItemAttribute)TypeDescriptor.GetAttributes(t)[typeof(VToolBoxItemAttribute)];
+			VToolBoxItemAttribute tbAttr = GetToolBoxItemAttribute(t);
 			if(tbAttr == null || tbAttr.IsToolBoxItem == false)
 				return;
 
@@ -1649,7 +1668,8 @@ namespace Zalrafen.Designer
 					allItems.Add(t, tbItem);
 
 					// Default category
-					CategoryAttribute cat = (CategoryAttribute)TypeDescriptor.GetAttributes(t)[typeof(VCategoryAttribute)];
+					var mdi = GetMetaData(t);
+					CategoryAttribute cat = mdi != null && mdi.Category != null ? new CategoryAttribute(mdi.Category) : (CategoryAttribute)TypeDescriptor.GetAttributes(t)[typeof(VCategoryAttribute)];
 					if(cat == null)
 						cat = (CategoryAttribute)TypeDescriptor.GetAttributes(t)[typeof(CategoryAttribute)];
 
