@@ -1157,8 +1157,9 @@ namespace Zalrafen.Kernel.Engine
         Directional = 2,
         Spot = 3,
         Point = 4,
-        Area = 5,
-        Omni = 6,
+        /// <summary>The light gizmo's names: a directional light draws parallel arrows, a point light its range's circles.</summary>
+        Area = Directional,
+        Omni = Point,
         Direction = 7,
     }
 
