@@ -1,0 +1,72 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+using Zalrafen.Basics;
+using Zalrafen.Designer;
+using Zalrafen.Designer.Shared;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.IO;
+using Zalrafen.Kernel.Sys;
+
+namespace Zalrafen.Tests
+{
+	/// <summary>The Designer's toolbox, filled from the node metadata, and the nodes' member tables.</summary>
+	public class ToolboxTests
+	{
+		[Fact]
+		public void ToolboxOffersEveryNodeTypeUnderItsMetadataCategory()
+		{
+			var toolBox = new VToolBox();
+			VDesigner.SetToolBox(toolBox);
+			EventHandler initialize = (s, e) => toolBox.Initialize();
+			VDesigner.ConfigChanged += initialize;
+			try
+			{
+				VDesigner.SetConfig(new DesignerConfig());
+			}
+			finally
+			{
+				VDesigner.ConfigChanged -= initialize;
+			}
+
+			var offered = toolBox.GetAllItems().Select(i => i.ItemType).ToList();
+			var nodeTypes = typeof(VComponent).Assembly.GetTypes().Where(t => typeof(VComponent).IsAssignableFrom(t) && !t.IsAbstract
+				&& t.GetConstructor(new[] { typeof(VSite), typeof(string) }) != null);
+			Assert.Empty(nodeTypes.Except(offered));
+
+			var pages = (Hashtable)typeof(VToolBox).GetField("pages", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(toolBox);
+			var texture = (VToolBox.TBListView)((System.Windows.Forms.Control)pages["Texture"]).Controls[0];
+			var setTexture = texture.Items.Cast<object>().OfType<VToolBox.TBItem>().Single(i => i.ItemType == typeof(Zalrafen.ImageProc.SetTexture));
+			Assert.Equal("Texture", setTexture.Text);
+			Assert.True(setTexture.HasChildren);
+			Assert.Equal("Gradient Rectangle", VToolBox.GetItemName(new VGradientRectangle(null, "g")));
+		}
+
+		[Fact]
+		public void NodesBuildTheirOrdinaryMembersWithLimitsInThePropertysType()
+		{
+			var members = typeof(VComponent).Assembly.GetType("Zalrafen.Kernel.CModel.OrdinaryMembers`1");
+			foreach (var t in typeof(VComponent).Assembly.GetTypes().Where(t => !t.IsGenericTypeDefinition
+				&& (typeof(VComponent).IsAssignableFrom(t) || typeof(PropertyGroup).IsAssignableFrom(t))))
+				members.MakeGenericType(t).GetField("allmembers", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+
+			var scene = new VScene();
+			var eval = new EvalPath(scene, "eval");
+			var position = eval.Properties["Position"];
+			var limits = (MinMaxAttribute)position.Attributes[typeof(MinMaxAttribute)];
+			Assert.Equal(0f, limits.Min);
+			Assert.Equal(100f, limits.Max);
+			position.SetValue(eval, 25f);
+
+			var stream = new MemoryStream();
+			new VBinaryFormatter("Scene").Serialize(stream, scene);
+			stream.Position = 0;
+			var back = (VScene)new VBinaryFormatter("Scene").Deserialize(stream);
+			var eval2 = back.Components["eval"];
+			Assert.Equal(25f, eval2.Properties["Position"].GetValue(eval2));
+		}
+	}
+}
