@@ -28,11 +28,12 @@ namespace Zalrafen.ImageProc
 
 		/// <summary>
 		/// The document's size in whole pixels (at least 1). A side that is given is kept; the other follows the
-		/// document's aspect, or is the document's own where neither is given.
+		/// document's aspect, or is the document's own where neither is given; without a document (none loaded yet)
+		/// the given sides, else 1.
 		/// </summary>
 		public static Size GetSize(Svg.SvgDocument document, int? width = null, int? height = null)
 		{
-			var size = document.GetDimensions();
+			var size = document?.GetDimensions() ?? SizeF.Empty;
 			float aspect = size.Width > 0 && size.Height > 0 ? size.Width / size.Height : 1;
 			int w = width ?? (height.HasValue ? (int)Math.Round(height.Value * aspect) : (int)Math.Ceiling(size.Width));
 			int h = height ?? (width.HasValue ? (int)Math.Round(width.Value / aspect) : (int)Math.Ceiling(size.Height));
