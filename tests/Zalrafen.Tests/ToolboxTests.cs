@@ -43,6 +43,9 @@ namespace Zalrafen.Tests
 			Assert.Equal("Texture", setTexture.Text);
 			Assert.True(setTexture.HasChildren);
 			Assert.Equal("Gradient Rectangle", VToolBox.GetItemName(new VGradientRectangle(null, "g")));
+
+			var check = typeof(Zalrafen.Kernel.MetaData.MetaDataManager).GetMethod("RunConsistencyCheck", BindingFlags.Static | BindingFlags.NonPublic);
+			Assert.DoesNotContain(((System.Collections.Generic.IEnumerable<string>)check.Invoke(null, new object[] { true })), i => i.Contains("MISSING") || i.Contains("NO ENTRY"));
 		}
 
 		[Fact]
