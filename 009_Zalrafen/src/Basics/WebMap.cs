@@ -662,7 +662,8 @@ namespace Zalrafen.Basics
                         ScaleMove = Math.Pow(2.0, val * posResetDeltaScale);
                     }
 
-                    absNodes.Invalidate(AbsGroup.World);
+                    if (absNodes != null)
+                        absNodes.Invalidate(AbsGroup.World);
                     _InteractionZoom.SetValue((float)(BaseZoom + Math.Log(ScaleMove) / Math.Log(2.0)));
                 }
 

@@ -275,7 +275,7 @@ namespace Zalrafen.ImageProc
                     if (!st.Hidden)
                     {
                         st.Hidden = true;
-                        Global.GLOBALBRIDGE.RefreshPropertyEditor(this, false);
+                        Global.GLOBALBRIDGE?.RefreshPropertyEditor(this, false);
                     }
                 }
             }
