@@ -60,8 +60,6 @@ namespace Zalrafen.Kernel.Native
 
         public static bool IsAlive(uint h) { return Get(h) != null; }
 
-        public static int KindOf(uint h) { Obj o = Get(h); return o != null ? o.Kind : -1; }
-
         public static void Destroy(uint h)
         {
             Obj o;
@@ -72,8 +70,6 @@ namespace Zalrafen.Kernel.Native
             }
             FreeGeometry(o);
         }
-
-        public static int ObjectCount { get { lock (sync) return objects.Count; } }
 
         public static void SetValue(uint h, string key, long value)
         {
@@ -222,6 +218,20 @@ namespace Zalrafen.Kernel.Native
             return p;
         }
 
+        // ---- animation rigs ----
+
+        /// <summary>
+        /// Keeps an animation rig's bytes and its description with the rig object, in memory that is
+        /// freed with it (its buffers); the address of each. The rig is not evaluated.
+        /// </summary>
+        public static void LoadRig(uint h, byte[] blob, byte[] description, out IntPtr blobCopy, out IntPtr descriptionCopy)
+        {
+            IntPtr subsets;
+            LoadGeometry(h, blob.Length, 1, description.Length, 1, 0, 0, out blobCopy, out descriptionCopy, out subsets);
+            if (blob.Length > 0) Marshal.Copy(blob, 0, blobCopy, blob.Length);
+            if (description.Length > 0) Marshal.Copy(description, 0, descriptionCopy, description.Length);
+        }
+
         static void FreeGeometry(Obj o)
         {
             if (o.Vertices != IntPtr.Zero) Marshal.FreeHGlobal(o.Vertices);
@@ -241,7 +251,6 @@ namespace Zalrafen.Kernel.Native
         public static void SetTarget(uint color, uint depth) { colorTarget = color; depthTarget = depth; }
 
         public static uint ColorTarget { get { return colorTarget; } }
-        public static uint DepthTarget { get { return depthTarget; } }
 
         /// <summary>Renders into another target until the matching EndTarget.</summary>
         public static void BeginTarget(uint color, uint depth, int x0, int y0, int x1, int y1)

@@ -91,8 +91,8 @@ namespace Zalrafen.Tests
         }
 
         /// <summary>
-        /// A machine's /ZALRAFEN/MachineID announcement, sent on this machine only (multicast TTL 0,
-        /// looped back), is decoded by the receiver Remote Shape uses to find machines.
+        /// A machine's /ZALRAFEN/MachineID announcement, sent to the receiver's port on this machine,
+        /// is decoded by the receiver Remote Shape uses to find machines.
         /// </summary>
         [Fact]
         public void ReceiverDecodesMachineAnnouncement()
@@ -115,11 +115,9 @@ namespace Zalrafen.Tests
             {
                 using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
-                    socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0);
-                    socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastLoopback, true);
                     for (int i = 0; i < 20 && !received.WaitOne(0); i++)
                     {
-                        socket.SendTo(packet.ToArray(), new IPEndPoint(IPAddress.Parse("225.225.225.1"), 19299));
+                        socket.SendTo(packet.ToArray(), new IPEndPoint(IPAddress.Loopback, 19299));
                         received.WaitOne(250);
                     }
                 }

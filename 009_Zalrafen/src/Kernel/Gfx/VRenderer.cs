@@ -359,6 +359,9 @@ namespace Zalrafen.Kernel.Gfx
 		/// </summary>
 		public void Render(IRenderItem item, VRenderContext context)
 		{
+			// The meter measures each frame anew; its "R" timer runs from the frame's start to where the statistics are drawn.
+			PerfMeter.Reset();
+			PerfMeter.StartTimer(PERFORM, "R");
 			if (item != CurrentRenderItem)
 			{
 				CurrentRenderItem?.Deactivated(this);
@@ -373,13 +376,21 @@ namespace Zalrafen.Kernel.Gfx
 				if (CurrentRenderControl != null && !CurrentRenderControl.IsDisposed) device.RenderWindowSize = CurrentRenderControl.ClientSize;
 			}
 			RunBeforeFrame();
+			// The commands scheduled for this frame (remote clients' sets, loads, ports; the project data's; OSC and CLI remoting's).
+			SceneUserBase.ProcessAllScheduledCommands(ClusterFrameCounter);
+			ProjectFile?.ProjectData?.Process(ClusterFrameCounter);
+			VCommonRemoting.Purge(RoundTrip);
 			FrameValid = false;
 			if (item != null && (!commandRecording || updateDuringCommandRecording))
 			{
 				InputManager?.ProcessInput(this, item, context != null ? context.PipeIndex : 0);
 				item.Phase_Reset(this, device);
 				item.Phase_GenerateValues(this, device);
+				// The machine's DMX drivers take in what they received before the validation and send what it wrote after.
+				var dmx = MachineManager.LocalInternal?.DMXDriver;
+				dmx?.OnPreValidate();
 				item.Phase_Validate(this, device);
+				dmx?.OnPostValidate();
 				item.Phase_Render(this, device, context);
 			}
 			RoundTrip++;

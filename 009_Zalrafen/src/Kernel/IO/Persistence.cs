@@ -228,6 +228,17 @@ namespace Zalrafen.Kernel.IO
 		}
 
 		/// <summary>
+		/// Get the manifest from a archive or scene file, with the archive as the kernel's ZipCompression reads it.
+		/// </summary>
+		public static BaseManifest GetManifest(Stream strm, out ZipCompression.ZFileRead zip)
+		{
+			ZipFile zipFile;
+			BaseManifest manifest = GetManifest(strm, out zipFile);
+			zip = zipFile;
+			return manifest;
+		}
+
+		/// <summary>
 		/// Reads a ZalrafenArchive (VSA) or ZalrafenScene (VZS) archive and evaluates the manifest to call the Read() method of the referenced object.
 		/// </summary>
 		/// <param name="uri">The URI to read the archive.</param>
@@ -307,7 +318,7 @@ namespace Zalrafen.Kernel.IO
 		/// <param name="uris">The UriCollection to be filled.</param>
 		public static void MergeAllSceneUris(UriManager uriManager, Dictionary<Uri, int> uris)
 		{
-			foreach (Uri sceneFile in uriManager.GetDataPoolItems(DataPoolEx.User))
+			foreach (Uri sceneFile in uriManager.GetDataPoolItems(DataPoolEx.Scenes))
 				MergeUris(uriManager, uris, sceneFile, true);
 
 		}
@@ -492,9 +503,9 @@ namespace Zalrafen.Kernel.IO
 					zip.PutNextEntry(entry);
 
 					DataPoolEx kind = (DataPoolEx)Enum.Parse(typeof(DataPoolEx), uriCollect[i].Uri.Host, true);
-					if ( kind != DataPoolEx.User || publishContext.Options == PublishOptions.LockedPortsOnly )
+					if ( kind != DataPoolEx.Scenes || publishContext.Options == PublishOptions.LockedPortsOnly )
 					{
-						if (kind == DataPoolEx.User)
+						if (kind == DataPoolEx.Scenes)
 						{
 							int hwPortOpen;
 							var hndl = SceneUserBase.FindScene(SceneTools.GetIdentity(uriCollect[i].Uri), out hwPortOpen);
@@ -731,7 +742,7 @@ namespace Zalrafen.Kernel.IO
 			if (scene != null)
 			{
 				if (UriEx.IsUnsaved(scene.Uri))
-					this.uri = UriEx.FromDataPool( DataPoolEx.User, "New.vzs" );
+					this.uri = UriEx.FromDataPool( DataPoolEx.Scenes, "New.vzs" );
 				else
 					this.uri = scene.Uri;
 			}
