@@ -14,6 +14,10 @@ using Vector3 = SlimDX.Vector3;
 namespace Zalrafen.Basics
 {
     [MetaData(
+        /* The first commit's texts, English and German; an attribute takes constants only (an indexer is none), so the English ones stand below.
+        LString  .F[Capabilities.UILanguage, "Gradient Rectangle", "Rechteck (Farbverlauf)"],
+        LString  .F[Capabilities.UILanguage, "Geometries", "Geometrien"],
+        */
         "Gradient Rectangle",
         "Geometries",
         new string[]{"Size", "Alpha", "Color", "Align", "Tessellation", "Texture", "Tester", "State" },

@@ -287,7 +287,8 @@ namespace Zalrafen.Kernel.CModel
                 if ((attribute != null) && (Type.GetType(attribute.EditorBaseTypeName) == typeof(ICustomVerbs)))
                 {
                     CModel.ICustomVerbs item = attribute.CreateInstance() as CModel.ICustomVerbs;
-                    list.Add(item);
+                    // A verbs type that isn't loaded (CreateInstance gives null) offers no verbs.
+                    if (item != null) list.Add(item);
                 }
             }
             // The instance itself, when it implements ICustomVerbs, is added after the
