@@ -16,8 +16,8 @@ namespace Zalrafen.Tests
 	/// <summary>The Designer's toolbox, filled from the node metadata, and the nodes' member tables.</summary>
 	public class ToolboxTests
 	{
-		[Fact]
-		public void ToolboxOffersEveryNodeTypeUnderItsMetadataCategory()
+		/// <summary>The toolbox as Mainform makes it: handed to VDesigner, filled when the configuration changes.</summary>
+		static VToolBox CreateToolBox()
 		{
 			var toolBox = new VToolBox();
 			VDesigner.SetToolBox(toolBox);
@@ -31,7 +31,13 @@ namespace Zalrafen.Tests
 			{
 				VDesigner.ConfigChanged -= initialize;
 			}
+			return toolBox;
+		}
 
+		[Fact]
+		public void ToolboxOffersEveryNodeTypeUnderItsMetadataCategory()
+		{
+			var toolBox = CreateToolBox();
 			var offered = toolBox.GetAllItems().Select(i => i.ItemType).ToList();
 			var nodeTypes = typeof(VComponent).Assembly.GetTypes().Where(t => typeof(VComponent).IsAssignableFrom(t) && !t.IsAbstract
 				&& t.GetConstructor(new[] { typeof(VSite), typeof(string) }) != null);
@@ -46,6 +52,31 @@ namespace Zalrafen.Tests
 
 			var check = typeof(Zalrafen.Kernel.MetaData.MetaDataManager).GetMethod("RunConsistencyCheck", BindingFlags.Static | BindingFlags.NonPublic);
 			Assert.DoesNotContain(((System.Collections.Generic.IEnumerable<string>)check.Invoke(null, new object[] { true })), i => i.Contains("MISSING") || i.Contains("NO ENTRY"));
+		}
+
+		/// <summary>
+		/// Nodes the toolbox creates run frames in the machine, save and reload: the lights (each draws its own
+		/// gizmo), nodes whose custom verbs the Designer doesn't hold (Camera, the lights), and the touch and
+		/// NDI nodes that need their members back after a load, GeoProvider (reads the shape its property group makes).
+		/// </summary>
+		[Fact]
+		public void NodesTheToolboxCreatesRunSaveAndReload()
+		{
+			var toolBox = CreateToolBox();
+			var scene = new VScene();
+			var types = new[] { typeof(Camera), typeof(GeoProvider), typeof(PointLight), typeof(DirectionalLight), typeof(SpotLight), typeof(GestureTouchGrab),
+				typeof(TouchLayerRootBase), typeof(InteractiveWebBrowser), typeof(Zalrafen.ImageProc.NDISourceList) };
+			foreach (var t in types)
+				Assert.IsType(t, toolBox.CreateInstance(Guid.Empty, t, scene.MainContainer, ""));
+			TestMachine.RunFrames(scene, 2);
+
+			var stream = new MemoryStream();
+			new VBinaryFormatter("Scene").Serialize(stream, scene);
+			stream.Position = 0;
+			var back = (VScene)new VBinaryFormatter("Scene").Deserialize(stream);
+			TestMachine.RunFrames(back, 2);
+			Assert.Equal(types, back.MainContainer.Components.Cast<VComponent>().Select(c => c.GetType()).Where(types.Contains));
+			Assert.All(back.MainContainer.Components.Cast<VComponent>(), c => Assert.True(c.IsValid, c.Name));
 		}
 
 		[Fact]
