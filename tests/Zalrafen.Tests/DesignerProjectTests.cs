@@ -151,7 +151,7 @@ namespace Zalrafen.Tests
 			};
 			Assert.IsType<SingleSceneArchiveManifest>(manifest("Archive/Axis.vza"));
 			Assert.IsType<RuntimeArchiveManifest>(manifest("Archive/Runtime.vza"));
-			Assert.True(((DirectorManifest)manifest("Director/Demo.vzd")).Options.Process.ExitOnAnyKey);
+			Assert.True(((DirectorManifest)manifest("Demo.vzd")).Options.Process.ExitOnAnyKey);
 
 			using (FileStream fs = File.OpenRead(Path.Combine(dir, "PresentationFile", "Axis.vpr")))
 			{

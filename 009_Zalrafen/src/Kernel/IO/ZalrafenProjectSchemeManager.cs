@@ -79,6 +79,8 @@ namespace Zalrafen.Kernel.IO
 
 		string GetDirectoryName(DataPool dataPool)
 		{
+			// A director (.vzd) lies in its project's folder: the Presenter's runner takes the folder it is played from as the project's.
+			if (dataPool == DataPool.Director) return "";
 			return dataPool.ToString();
 		}
 		

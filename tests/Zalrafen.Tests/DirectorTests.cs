@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using DorlaRo;
+using Xunit;
+using Zalrafen.Basics;
+using Zalrafen.Designer;
+using Zalrafen.Designer.Shared;
+using Zalrafen.Kernel;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.IO;
+using Zalrafen.Kernel.Sys;
+using DataPool = Zalrafen.Remoting2.DataPool;
+
+namespace Zalrafen.Tests
+{
+	/// <summary>The Presenter's director mode (.vzd): a director exported by the Designer, played with its default scene.</summary>
+	[Collection("Presenter")]
+	public class DirectorTests : IDisposable
+	{
+		private readonly string dir = Path.Combine(Path.GetTempPath(), "zalrafen-director-" + Guid.NewGuid().ToString("N"));
+
+		public DirectorTests() { Directory.CreateDirectory(dir); }
+
+		/// <summary>The project the test opened leaves the Designer's recent projects again.</summary>
+		public void Dispose()
+		{
+			MRUProjects recent = MRUProjects.Load();
+			foreach (MRUProject p in recent.Projects.Cast<MRUProject>().Where(p => p.Path.StartsWith(dir)).ToArray()) recent.Remove(p.Path);
+			recent.Save();
+			Directory.Delete(dir, true);
+		}
+
+		/// <summary>
+		/// A project with two scenes of axes (the licence counts no axis; b's X is bound to a's), exported by the
+		/// Designer's File, Export, Director into its pool; played by the Presenter's DirectorRunner as StartUp.Main
+		/// joins it for "Demo.vzd -default:Second" after its licence call.
+		/// </summary>
+		[Fact]
+		public void ExportedDirector_PlaysItsDefaultScene()
+		{
+			TestMachine.Start();
+			string path = Path.Combine(dir, "Demo.vzp");
+			using (FileStream fs = File.Create(path))
+				new ProjectFile("Demo").ToStream(fs);
+			var manager = new ProjectManager(null, new DocumentManager());
+			Assert.True(manager.OpenProject(path));
+			foreach (var x in new[] { Tuple.Create("First", 1f), Tuple.Create("Second", 2.5f) })
+			{
+				var scene = new VScene();
+				VBinding.BindProperty(new Axis(scene, "a") { PositionX = x.Item2 }, "PositionX", new Axis(scene, "b"), "PositionX");
+				Uri uri = ZalrafenUri.FromDataPool(DataPool.Scenes, x.Item1 + ".vzs");
+				manager.DesignerSceneUser.IngestScene(scene, uri);
+				Assert.True(manager.SaveScene(scene.SceneHandle, uri, false));
+			}
+			manager.ExportDirector(ZalrafenUri.FromDataPool(DataPool.Director, "Demo.vzd"), new RuntimeOptions(manager.CurrentProjectFile.Config));
+
+			string vzd = Path.Combine(dir, "Demo.vzd");
+			string seen = "timed out";
+			try
+			{
+				var options = new Options { VprFile = vzd, DirectorDefault = "/Second" };
+				Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip;
+				var runner = new DirectorRunner(vzd, (DirectorManifest)Persistence.GetManifest(File.OpenRead(vzd), out zip), zip, options);
+				Zalrafen.ImageProc.DDSDecoder.Init();
+				Form form = runner.Initialize1();
+				var renderer = (VRenderer)typeof(Runner).GetField("renderer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(runner);
+				ulong shownAt = 0;
+				var watch = System.Diagnostics.Stopwatch.StartNew();
+				var timer = new Timer { Interval = 20 };
+				timer.Tick += (s, e) =>
+				{
+					// The scene the runner set on the port; some frames later (or after 30 s) the director is closed.
+					ISceneHandle shown = VCommonRemoting2.IRemoteScene.GetLoadedScenes(null).Cast<ISceneHandle>().FirstOrDefault(h => h.Port != null && h.SceneValid);
+					if (shown != null && shownAt == 0) shownAt = renderer.ClusterFrameCounter;
+					if (shownAt > 0 && renderer.ClusterFrameCounter > shownAt + 100)
+						seen = string.Format("b.X={0} {1}", ((Axis)shown.Scene.Components["b"]).PositionX, shown.Scene.Components["b"].IsValid ? "valid" : "invalid");
+					else if (watch.Elapsed.TotalSeconds < 30) return;
+					timer.Stop();
+					form.Close();
+				};
+				timer.Start();
+				runner.Run();
+				runner.Dispose();
+			}
+			finally
+			{
+				VRenderer renderer = TestMachine.Renderer;
+				MachineManager.Local.InitializeRemotingPhase1(renderer);
+				renderer.Initialize(false, TestMachine.Project.Config.DeviceConfig, TestMachine.Project.Config.Layout.List.ToArray(), false, false, VRenderFlags.None, false, false);
+			}
+			Assert.Equal("b.X=2.5 valid", seen);
+		}
+	}
+}
