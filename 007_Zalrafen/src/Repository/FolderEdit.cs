@@ -699,11 +699,13 @@ namespace Zalrafen.Repository
             this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
             this.CancelButton = this.btCancel;
             this.ClientSize = new System.Drawing.Size(302, 346);
-            this.ControlBox = false;
             this.Controls.Add(this.btCancel);
             this.Controls.Add(this.tabs);
             this.Controls.Add(this.btOk);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
+            // After the border style: under Mono a border change made without a control box takes the
+            // caption's height off the client area, and the buttons at its bottom are cut off.
+            this.ControlBox = false;
             this.Name = "FolderEdit";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
             this.Text = "Folder";
