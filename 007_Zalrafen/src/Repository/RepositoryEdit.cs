@@ -313,7 +313,6 @@ namespace Zalrafen.Repository
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.ClientSize = new System.Drawing.Size(305, 307);
-			this.ControlBox = false;
 			this.Controls.Add(this.tbPassword);
 			this.Controls.Add(this.cbOpen);
 			this.Controls.Add(this.lbPassword);
@@ -327,6 +326,8 @@ namespace Zalrafen.Repository
 			this.Controls.Add(this.lbFolder);
 			this.Controls.Add(this.tbName);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
+			// After the border style, as in the folder dialog: under Mono the buttons at the bottom are cut off otherwise.
+			this.ControlBox = false;
 			this.Name = "RepositoryEdit";
 			this.ShowInTaskbar = false;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
