@@ -244,6 +244,26 @@ namespace Zalrafen.Tests
 			find.Hide();
 		}
 
+		// The dialogs that set ControlBox before their border style (the repository and folder dialogs, the copy and
+		// auto-connect options, the toolbox's creators, the Simple Scene wizard) keep their buttons inside them.
+		[Fact]
+		public void DialogsKeepTheirButtonsInside()
+		{
+			foreach (Type t in new[] { typeof(Zalrafen.Repository.FolderEdit), typeof(Zalrafen.Repository.RepositoryEdit), typeof(AdvCopyDialog),
+				typeof(AutoConnectOptionsForm), typeof(ZSortCreatorForm), typeof(SwitcherCreatorForm),
+				typeof(Zalrafen.Designer.Wizards.FloatArrayCreatorForm), typeof(Zalrafen.Designer.Wizards.SimpleSceneForm) })
+			{
+				ConstructorInfo c = t.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).OrderBy(x => x.GetParameters().Length).First();
+				using (var form = (Form)c.Invoke(c.GetParameters().Select(x => x.ParameterType.IsValueType ? Activator.CreateInstance(x.ParameterType) : null).ToArray()))
+				{
+					form.Show();
+					Pump();
+					foreach (Button b in form.Controls.OfType<Button>())
+						Assert.True(form.ClientRectangle.Contains(b.Bounds), t.Name + "." + b.Name + " is cut off");
+				}
+			}
+		}
+
 		// View > Externals on a scene with one external: the view is made and lists the external's folder.
 		[Fact]
 		public void ExternalsWindowOpensOnTheScenesExternals()

@@ -235,13 +235,14 @@ namespace Zalrafen.Designer
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.CancelButton = this.btCancel;
 			this.ClientSize = new System.Drawing.Size(272, 134);
-			this.ControlBox = false;
 			this.Controls.Add(this.numInstances);
 			this.Controls.Add(this.btOk);
 			this.Controls.Add(this.lInstances);
 			this.Controls.Add(this.btCancel);
 			this.Controls.Add(this.gbReplicate);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
+			// After the border style: under Mono the buttons at the bottom are cut off otherwise.
+			this.ControlBox = false;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
 			this.Name = "AdvCopyDialog";

@@ -160,12 +160,13 @@ namespace Zalrafen.Designer
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.CancelButton = this.btCancel;
 			this.ClientSize = new System.Drawing.Size(210, 168);
-			this.ControlBox = false;
 			this.Controls.Add(this.groupBox1);
 			this.Controls.Add(this.btCancel);
 			this.Controls.Add(this.btOk);
 			this.Controls.Add(this.cbOverwrite);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
+			// After the border style: under Mono the buttons at the bottom are cut off otherwise.
+			this.ControlBox = false;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
 			this.Name = "AutoConnectOptionsForm";

@@ -115,12 +115,13 @@ namespace Zalrafen.Designer
             this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
             this.CancelButton = this.BCANCEL;
             this.ClientSize = new System.Drawing.Size(216, 96);
-            this.ControlBox = false;
             this.Controls.Add(this.BCANCEL);
             this.Controls.Add(this.BOK);
             this.Controls.Add(this.L1);
             this.Controls.Add(this.NUM);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
+            // After the border style: under Mono the buttons at the bottom are cut off otherwise.
+            this.ControlBox = false;
             this.Name = "ZSortCreatorForm";
             this.ShowInTaskbar = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;

@@ -77,10 +77,11 @@ namespace Zalrafen.Designer
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.ClientSize = new System.Drawing.Size(336, 263);
-			this.ControlBox = false;
 			this.Controls.Add(this.tbName);
 			this.Controls.Add(this.fontSelector1);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
+			// After the border style: under Mono the controls at the bottom are cut off otherwise.
+			this.ControlBox = false;
 			this.Name = "ProjectFontForm";
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
 			this.Text = "Select Font";

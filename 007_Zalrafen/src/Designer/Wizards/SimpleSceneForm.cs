@@ -278,7 +278,6 @@ namespace Zalrafen.Designer.Wizards
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.CancelButton = this.btCancel;
 			this.ClientSize = new System.Drawing.Size(328, 320);
-			this.ControlBox = false;
 			this.Controls.AddRange(new System.Windows.Forms.Control[] {
 																		  this.btCancel,
 																		  this.gPersp,
@@ -287,6 +286,8 @@ namespace Zalrafen.Designer.Wizards
 																		  this.gGeom,
 																		  this.btOk});
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
+			// After the border style: under Mono the buttons at the bottom are cut off otherwise.
+			this.ControlBox = false;
 			this.Name = "SimpleSceneForm";
 			this.ShowInTaskbar = false;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
