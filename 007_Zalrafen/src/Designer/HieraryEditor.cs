@@ -31,10 +31,6 @@ namespace Zalrafen.Designer
     /// </summary>
     internal class HieraryEditor : UserControl, Zalrafen.Designer.Shared.IEditMenuWindow, System.ComponentModel.ISupportInitialize
     {
-        void System.ComponentModel.ISupportInitialize.BeginInit() { }
-
-        void System.ComponentModel.ISupportInitialize.EndInit() { }
-
         internal static readonly Pen selAnimPen = new Pen(Color.Orange, 2f);
         private const int RowHeight = 20, Indent = 18;
 
