@@ -11,7 +11,7 @@ namespace IxsaZa.Edit
     /// boxes as wide as MC_VideoOut's, one row per value. A page fills its controls from its section in
     /// UpdateAll and writes them back in Store, which runs when ConfigForm deactivates the page.
     /// </summary>
-    public abstract class MC_Page<T> : UserControl, IConfigEditor, IAppReference where T : CFG_Base
+    public abstract class MC_Page<T> : UserControl, IConfigEditor where T : CFG_Base
     {
         protected T cfg = null;
         readonly ToolTip toolTip1 = new ToolTip();
@@ -75,17 +75,6 @@ namespace IxsaZa.Edit
             ComboBox box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
             box.Items.AddRange(items);
             return AddRow(box, label, tip);
-        }
-
-        #endregion
-
-        #region IAppReference Members
-
-        object appReference = null;
-        public object AppReference
-        {
-            get { return appReference; }
-            set { appReference = value; }
         }
 
         #endregion
