@@ -588,7 +588,7 @@ namespace Zalrafen.Kernel.Sys
 		#region Phases
 
 		/// <summary>Starts a frame.</summary>
-		/// <summary>The module's nested render items (its scene ports) take the phase on to the scenes they show.</summary>
+		/// <remarks>The module's nested render items (its scene ports) take the phase on to the scenes they show.</remarks>
 		public virtual void Phase_Reset(VRenderer renderer, VDevice device)
 		{
 			this.renderer = renderer;
