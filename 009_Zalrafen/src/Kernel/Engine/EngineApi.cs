@@ -281,14 +281,14 @@ namespace Zalrafen.Kernel.Engine
             }
         }
 
+        const VertexFormat ComposedParts = VertexFormat.Position | VertexFormat.Normal | VertexFormat.Color | VertexFormat.TexCoord0 | VertexFormat.TexCoord1
+            | VertexFormat.Tangent | VertexFormat.JointIndexMask | VertexFormat.JointWeightMask | VertexFormat.UInt32 | VertexFormat.Integer;
+
         /// <summary>
         /// A layout put together from these parts alone (as an import writes it): position, then normal, colour
         /// (4 bytes), two texture coordinate sets, tangent (4 floats), joints (4 bytes with UInt32,
         /// else 4 shorts) and weights (4 floats with Integer, else 4 bytes), each when its flag is set.
         /// </summary>
-        const VertexFormat ComposedParts = VertexFormat.Position | VertexFormat.Normal | VertexFormat.Color | VertexFormat.TexCoord0 | VertexFormat.TexCoord1
-            | VertexFormat.Tangent | VertexFormat.JointIndexMask | VertexFormat.JointWeightMask | VertexFormat.UInt32 | VertexFormat.Integer;
-
         static int GetComposedVertexStride(VertexFormat f)
         {
             int stride = 12;
