@@ -88,9 +88,7 @@ namespace Zalrafen.Tests
 			}
 			finally
 			{
-				VRenderer renderer = TestMachine.Renderer;
-				MachineManager.Local.InitializeRemotingPhase1(renderer);
-				renderer.Initialize(false, TestMachine.Project.Config.DeviceConfig, TestMachine.Project.Config.Layout.List.ToArray(), false, false, VRenderFlags.None, false, false);
+				TestMachine.TakeBack();
 			}
 			Assert.Equal("b.X=2.5 valid", seen);
 		}

@@ -87,9 +87,7 @@ namespace Zalrafen.Tests
 			finally
 			{
 				runner.Dispose();
-				VRenderer renderer = TestMachine.Renderer;
-				MachineManager.Local.InitializeRemotingPhase1(renderer);
-				renderer.Initialize(false, TestMachine.Project.Config.DeviceConfig, TestMachine.Project.Config.Layout.List.ToArray(), false, false, VRenderFlags.None, false, false);
+				TestMachine.TakeBack();
 			}
 			Assert.Equal(new[] { 0, 1, 0 }, seen);
 		}

@@ -62,12 +62,20 @@ namespace Zalrafen.Tests
 			using (var udp = new UdpClient(0))
 				MachineManager.Local.MachineConfig.Remoting.OSC.Port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
 			renderer.UriManager = Project.UriManager;
-			MachineManager.Local.InitializeRemotingPhase1(renderer);
-			renderer.Initialize(false, Project.Config.DeviceConfig, Project.Config.Layout.List.ToArray(), false, false, VRenderFlags.None, false, false);
+			Initialize(renderer);
 			sceneUser = new PresentationSceneUser();
 			// As the programs end: the machine stops its listeners, so the test process can end.
 			AppDomain.CurrentDomain.DomainUnload += (s, e) => MachineManager.Deinitialize();
 			return Renderer = renderer;
+		}
+
+		/// <summary>Takes the machine back after a Presenter's runner had the process's machine: its remoting and renderer start again.</summary>
+		public static void TakeBack() => Initialize(Renderer);
+
+		static void Initialize(VRenderer renderer)
+		{
+			MachineManager.Local.InitializeRemotingPhase1(renderer);
+			renderer.Initialize(false, Project.Config.DeviceConfig, Project.Config.Layout.List.ToArray(), false, false, VRenderFlags.None, false, false);
 		}
 
 		/// <summary>Shows <paramref name="scene"/> (taken in once) as the Presenter's runner does and renders <paramref name="frames"/> frames.</summary>
