@@ -31,8 +31,10 @@ namespace Zalrafen.Tests
 
 		public DesignerProjectTests() { Directory.CreateDirectory(dir); }
 
-		/// <summary>The projects the tests opened leave the Designer's recent projects again.</summary>
-		public void Dispose()
+		public void Dispose() { ForgetProjects(dir); }
+
+		/// <summary>The projects opened in <paramref name="dir"/> leave the Designer's recent projects again; the folder goes.</summary>
+		internal static void ForgetProjects(string dir)
 		{
 			MRUProjects recent = MRUProjects.Load();
 			foreach (MRUProject p in recent.Projects.Cast<MRUProject>().Where(p => p.Path.StartsWith(dir)).ToArray()) recent.Remove(p.Path);
@@ -60,7 +62,7 @@ namespace Zalrafen.Tests
 		}
 
 		/// <summary>A project opened as File, Project, Open does, on the started machine.</summary>
-		private ProjectManager OpenProject()
+		internal static ProjectManager OpenProject(string dir)
 		{
 			TestMachine.Start();
 			string path = Path.Combine(dir, "Demo.vzp");
@@ -102,7 +104,7 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void NewSceneOffersTheWizardsAndMakesTheSceneChosen()
 		{
-			ProjectManager manager = OpenProject();
+			ProjectManager manager = OpenProject(dir);
 			VDesigner.SetRepositoryManager(new RepositoryManager(new TD.SandDock.SandDockManager(), new ToolStripMenuItem(), new ToolStripMenuItem(), new ToolStripMenuItem(), null));
 			string[] offered = null;
 			When<WizardBrowser>(browser =>
@@ -129,7 +131,7 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void EachExportWritesWhatItNamesAndThePresenterReadsThePresentation()
 		{
-			ProjectManager manager = OpenProject();
+			ProjectManager manager = OpenProject(dir);
 			Uri memory;
 			VScene scene = manager.MakeScene(true, out memory);
 			scene.MainContainer.Components.Add(new Axis(scene, "a"));
@@ -222,7 +224,7 @@ namespace Zalrafen.Tests
 			{
 				Assert.StartsWith("Repositories of", server.StandardOutput.ReadLine());
 				RemoteRepFileStorage.Create(new Uri("tcp://localhost:" + port + "/Repositories"), "Assets", "shared art", null);
-				Zalrafen.Designer.Global.ProjectManager = OpenProject();
+				Zalrafen.Designer.Global.ProjectManager = OpenProject(dir);
 				var form = new Form();
 				var dock = new TD.SandDock.SandDockManager { DockSystemContainer = form, OwnerForm = form };
 				var repositories = new RepositoryManager(dock, new ToolStripMenuItem(), new ToolStripMenuItem(), new ToolStripMenuItem(), null);

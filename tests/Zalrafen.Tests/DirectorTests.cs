@@ -25,14 +25,7 @@ namespace Zalrafen.Tests
 
 		public DirectorTests() { Directory.CreateDirectory(dir); }
 
-		/// <summary>The project the test opened leaves the Designer's recent projects again.</summary>
-		public void Dispose()
-		{
-			MRUProjects recent = MRUProjects.Load();
-			foreach (MRUProject p in recent.Projects.Cast<MRUProject>().Where(p => p.Path.StartsWith(dir)).ToArray()) recent.Remove(p.Path);
-			recent.Save();
-			Directory.Delete(dir, true);
-		}
+		public void Dispose() { DesignerProjectTests.ForgetProjects(dir); }
 
 		/// <summary>
 		/// A project with two scenes of axes (the licence counts no axis; b's X is bound to a's), exported by the
@@ -42,12 +35,7 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void ExportedDirector_PlaysItsDefaultScene()
 		{
-			TestMachine.Start();
-			string path = Path.Combine(dir, "Demo.vzp");
-			using (FileStream fs = File.Create(path))
-				new ProjectFile("Demo").ToStream(fs);
-			var manager = new ProjectManager(null, new DocumentManager());
-			Assert.True(manager.OpenProject(path));
+			ProjectManager manager = DesignerProjectTests.OpenProject(dir);
 			foreach (var x in new[] { Tuple.Create("First", 1f), Tuple.Create("Second", 2.5f) })
 			{
 				var scene = new VScene();

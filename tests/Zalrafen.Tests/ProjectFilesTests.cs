@@ -22,14 +22,7 @@ namespace Zalrafen.Tests
 
 		public ProjectFilesTests() { Directory.CreateDirectory(dir); }
 
-		/// <summary>The project the Designer created leaves its recent projects again.</summary>
-		public void Dispose()
-		{
-			MRUProjects recent = MRUProjects.Load();
-			recent.Remove(Path.Combine(dir, "Demo", "Demo.vzp"));
-			recent.Save();
-			Directory.Delete(dir, true);
-		}
+		public void Dispose() { DesignerProjectTests.ForgetProjects(dir); }
 
 		[Fact]
 		public void NewProjectIsWrittenToItsVzpAndOpensAgainWithItsSettings()
