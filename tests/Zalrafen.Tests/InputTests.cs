@@ -70,8 +70,7 @@ namespace Zalrafen.Tests
         // The renderer's device, then its input manager on the render output control, as the renderer's start makes them.
         static (VRenderer, VInputManager, TestControl) RenderOutput()
         {
-            var renderer = new VRenderer();
-            renderer.Initialize(false, null, false, false, false, true);
+            var renderer = PrimitivesTests.Renderer();
             renderer.Device.RenderWindowSize = new Size(200, 100);
             var input = new VInputManager();
             var control = new TestControl();

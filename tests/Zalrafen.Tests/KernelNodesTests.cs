@@ -15,13 +15,6 @@ namespace Zalrafen.Tests
 	/// <summary>The kernel nodes that came into the build with issue 26, as a scene runs them.</summary>
 	public class KernelNodesTests
 	{
-		static VRenderer Renderer()
-		{
-			var renderer = new VRenderer();
-			renderer.Initialize(false, null, false, false, false, true);
-			return renderer;
-		}
-
 		/// <summary>A layered scene with one 3D layer; nodes linked below its root are in the rendered tree.</summary>
 		static VScene LayeredScene(out Layer3D layer)
 		{
@@ -128,7 +121,7 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void LocalSceneTellsWhenItsSceneStartsAndEnds()
 		{
-			var renderer = Renderer();
+			var renderer = PrimitivesTests.Renderer();
 			var scene = new VScene();
 			new LocalScene(scene, "scene");
 			var fired = new List<string>();

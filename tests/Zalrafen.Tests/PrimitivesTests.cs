@@ -10,7 +10,8 @@ namespace Zalrafen.Tests
 	/// <summary>The primitive nodes' generators: engine geometry from the Direct3D9 buffers they fill.</summary>
 	public class PrimitivesTests
 	{
-		static VRenderer Renderer()
+		/// <summary>A renderer of its own (not the test machine's), started with no device config.</summary>
+		internal static VRenderer Renderer()
 		{
 			var renderer = new VRenderer();
 			renderer.Initialize(false, null, false, false, false, true);

@@ -53,13 +53,6 @@ namespace Zalrafen.Tests
 			return (VResText)Generate(typeof(BlockTextEnriched).GetNestedType("TXRG", Any), renderer, ps);
 		}
 
-		static VRenderer Renderer()
-		{
-			var renderer = new VRenderer();
-			renderer.Initialize(false, null, false, false, false, true);
-			return renderer;
-		}
-
 		/// <summary>
 		/// DejaVu Sans (2048 units per em) at the layout's 1728 DIPs, in renderer units (96/72 per DIP): 1.125 per
 		/// design unit. "Hello AV World" advances 15284 units, less the kerning of A-V (131) and W-o (120).
@@ -70,7 +63,7 @@ namespace Zalrafen.Tests
 		public void HelloAVWorld_LaysOutInDejaVuSans(bool projectFont)
 		{
 			const string dejaVu = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
-			VRenderer renderer = Renderer();
+			VRenderer renderer = PrimitivesTests.Renderer();
 			string root = Path.Combine(Path.GetTempPath(), "zt_" + Guid.NewGuid().ToString("N"));
 			try
 			{
@@ -128,7 +121,7 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void MissingFont_GivesNoFontAndNoText()
 		{
-			VRenderer renderer = Renderer();
+			VRenderer renderer = PrimitivesTests.Renderer();
 			VResWindowsFont font = Font(renderer, new VTypeface2(new Typeface("No Such Family")));
 			Assert.False(font.IsValid);
 			Assert.Null(font.DirectWriteFont);
