@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -214,10 +212,7 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void RemoteRepositoryIsCreatedFilledAndLockedAgainstASecondClient()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			int port = TestMachine.FreeTcpPort();
 			string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Zalrafen.RepositoryServer.exe");
 			Process server = Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "\"" + exe + "\" \"" + Path.Combine(dir, "Server") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
 			try

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
@@ -58,15 +56,6 @@ namespace Zalrafen.Tests
     /// </summary>
     public class InputTests
     {
-        static int FreeUdpPort()
-        {
-            using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-            {
-                s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-                return ((IPEndPoint)s.LocalEndPoint).Port;
-            }
-        }
-
         // The renderer's device, then its input manager on the render output control, as the renderer's start makes them.
         static (VRenderer, VInputManager, TestControl) RenderOutput()
         {
@@ -98,7 +87,7 @@ namespace Zalrafen.Tests
         {
             var config = MachineConfigFile.CreateDefault();
             config.Interaction.TUIO.Enabled = true;
-            config.Interaction.TUIO.Port = FreeUdpPort();
+            config.Interaction.TUIO.Port = TestMachine.FreeUdpPort();
             config.Interaction.TUIO.TouchGroups = 2;
             using (new BareLocalMachine(config, true))
             using (var tracker = new UdpWriter("127.0.0.1", config.Interaction.TUIO.Port))
@@ -182,7 +171,7 @@ namespace Zalrafen.Tests
         {
             var config = MachineConfigFile.CreateDefault();
             config.Interaction.Network.BroadcastInputStreamEnabled = true;
-            config.Interaction.Network.BroadcastPort = FreeUdpPort();
+            config.Interaction.Network.BroadcastPort = TestMachine.FreeUdpPort();
             using (new BareLocalMachine(config, true))
             {
                 var (renderer, input, control) = RenderOutput();

@@ -67,10 +67,7 @@ namespace Zalrafen.Tests
             finally { listener.Stop(); }
 
             // Nothing listens on a port freed again: the failure is logged.
-            listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            port = TestMachine.FreeTcpPort();
             var messages = new System.Collections.Concurrent.ConcurrentQueue<string>();
             Action<int, string, string, Guid> log = (level, module, message, source) => messages.Enqueue(message);
             VLog.MessageHandler += log;

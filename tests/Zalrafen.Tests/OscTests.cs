@@ -12,15 +12,6 @@ namespace Zalrafen.Tests
 {
     public class OscTests
     {
-        static int FreePort()
-        {
-            using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-            {
-                s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-                return ((IPEndPoint)s.LocalEndPoint).Port;
-            }
-        }
-
         static OscMessage Wait(NetReader reader)
         {
             for (int i = 0; i < 200; i++)
@@ -50,7 +41,7 @@ namespace Zalrafen.Tests
         [Fact]
         public void Dispatcher_RaisesEventsForThePacketsAUdpReaderReceives()
         {
-            int port = FreePort();
+            int port = TestMachine.FreeUdpPort();
             using (var reader = new UdpReader(port))
             using (var sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
@@ -144,7 +135,7 @@ namespace Zalrafen.Tests
         [Fact]
         public void OscManager_SendsAControlsValueOnChangeAndGroupsOnTrigger()
         {
-            int port = FreePort();
+            int port = TestMachine.FreeUdpPort();
             using (var reader = new UdpReader(port))
             using (var manager = new OscManager())
             {
@@ -180,7 +171,7 @@ namespace Zalrafen.Tests
         [Fact]
         public void OscManager_KeepsSendingAfterDestinationChangesAndAnotherManagerLeaves()
         {
-            int port1 = FreePort(), port2 = FreePort();
+            int port1 = TestMachine.FreeUdpPort(), port2 = TestMachine.FreeUdpPort();
             using (var reader1 = new UdpReader(port1))
             using (var reader2 = new UdpReader(port2))
             using (var manager = new OscManager())

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -178,7 +176,7 @@ namespace Zalrafen.Tests
 			string file = SaveScene();
 			WhileRendering(() =>
 			{
-				using (var udp = new UdpClient(0)) RemoteScene.InitCallbackServer(((IPEndPoint)udp.Client.LocalEndPoint).Port);
+				RemoteScene.InitCallbackServer(TestMachine.FreeTcpPort());
 				RemoteScene machine = RemoteScene.Connect("localhost", Port);
 				Assert.Contains(file, machine.GetAvailableScenes());
 				RemoteScene scene = machine.LoadScene(file);

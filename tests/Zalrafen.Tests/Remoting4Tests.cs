@@ -45,10 +45,7 @@ namespace Zalrafen.Tests
         [Fact]
         public void RemoteControlAnswersRequestsOverTcp()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = TestMachine.FreeTcpPort();
 
             var server = new Remoting4Server(port);
             try

@@ -52,21 +52,34 @@ namespace Zalrafen.Tests
 			var form = new DorlaRo.PresenterForm();
 			var renderer = new VRenderer(Project, form, form.WinRenderControl, null, null, true);
 			MachineManager.Initialize(Zalrafen.Remoting4.MachineMode.Player);
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			MachineManager.Local.MachineConfig.Remoting.NetRemoting.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			MachineManager.Local.MachineConfig.Remoting.NetRemoting.Port = FreeTcpPort();
 			// The machine announces itself to this machine only, where Remote Shape's receiver listens.
 			MachineManager.Local.MachineConfig.Remoting.AnnounceIP = "127.0.0.1";
 			MachineManager.Local.MachineConfig.Remoting.OSC.Enabled = true;
-			using (var udp = new UdpClient(0))
-				MachineManager.Local.MachineConfig.Remoting.OSC.Port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+			MachineManager.Local.MachineConfig.Remoting.OSC.Port = FreeUdpPort();
 			renderer.UriManager = Project.UriManager;
 			Initialize(renderer);
 			sceneUser = new PresentationSceneUser();
 			// As the programs end: the machine stops its listeners, so the test process can end.
 			AppDomain.CurrentDomain.DomainUnload += (s, e) => MachineManager.Deinitialize();
 			return Renderer = renderer;
+		}
+
+		/// <summary>A TCP port of this machine that is free now.</summary>
+		public static int FreeTcpPort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		/// <summary>A UDP port of this machine that is free now.</summary>
+		public static int FreeUdpPort()
+		{
+			using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+				return ((IPEndPoint)udp.Client.LocalEndPoint).Port;
 		}
 
 		/// <summary>Takes the machine back after a Presenter's runner had the process's machine: its remoting and renderer start again.</summary>
