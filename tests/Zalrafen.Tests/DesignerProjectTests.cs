@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using SlimDX.Direct3D9;
 using Xunit;
 using Zalrafen.Basics;
 using Zalrafen.Designer;
@@ -178,10 +177,9 @@ namespace Zalrafen.Tests
 		{
 			var pf = new ProjectFile("Import");
 			pf.Initialize(dir);
-			var device = new Device(new Direct3D(), 0, DeviceType.Hardware, IntPtr.Zero, CreateFlags.SoftwareVertexProcessing, new PresentParameters());
 			var scene = new VScene();
 			IImporter importer = new XImporter();
-			Assert.True(importer.Import(device, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Import", "cube.x"), pf.UriManager, scene.MainContainer, null, null));
+			Assert.True(importer.Import(ImportTests.NewDevice(), ImportTests.File("cube.x"), pf.UriManager, scene.MainContainer, null, null));
 
 			VMesh mesh = scene.Components.OfType<VMesh>().Single();
 			Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 0), scene.Components.OfType<SetMaterial>().Single().Diffuse);

@@ -13,12 +13,12 @@ namespace Zalrafen.Tests
 	/// <summary>The Designer's geometry importers read small files written for the tests (Import folder).</summary>
 	public class ImportTests
 	{
-		private static string File(string name)
+		internal static string File(string name)
 		{
 			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Import", name);
 		}
 
-		private static Device NewDevice()
+		internal static Device NewDevice()
 		{
 			return new Device(new Direct3D(), 0, DeviceType.Hardware, IntPtr.Zero, CreateFlags.SoftwareVertexProcessing, new PresentParameters());
 		}
