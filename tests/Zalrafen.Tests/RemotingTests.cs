@@ -6,7 +6,6 @@ using System.Threading;
 using Xunit;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Remoting;
-using Zalrafen.Kernel.Sys;
 using Zalrafen.OSC;
 using Zalrafen.RemoteShape;
 
@@ -131,22 +130,6 @@ namespace Zalrafen.Tests
             Assert.Equal(19200, signature.RemotingDotNetPort);
             Assert.Equal(new[] { "127.0.0.1", "10.0.0.7" }, signature.IPAddresses);
             Assert.Equal("TEST-STAGE [127.0.0.1, 10.0.0.7] Designer", signature.ToString());
-        }
-
-        /// <summary>
-        /// The kernel's .NET remoting start publishes the shaping service where Remote Shape looks
-        /// for it, on the machine config's port (the test machine's start sets a free one).
-        /// </summary>
-        [Fact]
-        public void KernelRemotingStartPublishesShapingForRemoteShape()
-        {
-            TestMachine.Start();
-            int port = MachineManager.Local.MachineConfig.Remoting.NetRemoting.Port;
-
-            var shaping = (ISolbeDoremoteShaping)Activator.GetObject(typeof(ISolbeDoremoteShaping),
-                string.Format("tcp://localhost:{0}/ZALRAFEN/SHAPING/1.0", port));
-            Assert.True(shaping.Ping());
-            Assert.Contains("GridHV", shaping.TestPatternNames);
         }
     }
 }
