@@ -12,7 +12,6 @@ using Zalrafen.Designer;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Designer.Wizards;
 using Zalrafen.Import;
-using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Repository;

@@ -7,7 +7,6 @@ using DorlaRo;
 using Xunit;
 using Zalrafen.Basics;
 using Zalrafen.Designer;
-using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;

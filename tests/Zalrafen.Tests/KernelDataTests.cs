@@ -13,7 +13,6 @@ using Zalrafen.DeviceIO.MIDI;
 using Zalrafen.DeviceIO.Serial;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Script;
 using Zalrafen.Kernel.Sys;
 

@@ -8,9 +8,7 @@ using Xunit;
 using Zalrafen.DeviceIO;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
-using Zalrafen.OSC;
 
 namespace Zalrafen.Tests
 {

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using DorlaRo;
 using Xunit;
 using Zalrafen.Basics;
-using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;

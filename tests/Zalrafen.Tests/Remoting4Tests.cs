@@ -1,10 +1,8 @@
-using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Remoting4;
 using Zalrafen.Remoting4.Internal;
 
 namespace Zalrafen.Tests

@@ -1,10 +1,8 @@
-using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
-using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Remoting;
 using Zalrafen.OSC;
 using Zalrafen.RemoteShape;

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Windows.Media;
 using Xunit;
 using Zalrafen.Fonts;
-using Zalrafen.Kernel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
