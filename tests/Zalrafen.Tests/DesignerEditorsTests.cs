@@ -189,18 +189,13 @@ namespace Zalrafen.Tests
 		{
 			string file = DesignIO.GetPath(false, false, DesignIO.StdStorage.DesignerOptions);
 			byte[] before = File.Exists(file) ? File.ReadAllBytes(file) : null;
-			var timer = new Timer { Interval = 100 };
-			timer.Tick += (s, e) =>
+			DesignerProjectTests.When<ConfigForm>(form =>
 			{
-				var form = Application.OpenForms.OfType<ConfigForm>().FirstOrDefault(f => f.Visible);
-				if (form == null) return;
-				timer.Stop();
 				var page = ((Panel)Field(form, "panEdit")).Controls.OfType<CP_General>().Single();
 				page.Controls.OfType<CheckBox>().Single().Checked = false;
 				page.Controls.OfType<ComboBox>().Single().SelectedItem = Zalrafen.Kernel.Tools.StatisticsDisplayMode.FullPerSecondUpdate;
 				((Button)Field(form, "btOk")).PerformClick();
-			};
-			timer.Start();
+			});
 			try
 			{
 				IConfiguration edited;
@@ -370,12 +365,8 @@ namespace Zalrafen.Tests
 		{
 			VDesigner.SetZalrafenDesigner(new MainWindow());
 			var script = new ScriptCSharp(new VScene(), "script");
-			var timer = new Timer { Interval = 100 };
-			timer.Tick += (s, e) =>
+			DesignerProjectTests.When<Zalrafen.Designer.ScriptEditor.ScriptEditorForm>(form =>
 			{
-				var form = Application.OpenForms.OfType<Zalrafen.Designer.ScriptEditor.ScriptEditorForm>().FirstOrDefault(f => f.Visible);
-				if (form == null) return;
-				timer.Stop();
 				var editor = Field(form, "editor");
 				var source = (QWhale.Editor.SyntaxEdit)Field(editor, "syntaxEdit");
 				source.SelectionStart = source.TextLength;
@@ -384,8 +375,7 @@ namespace Zalrafen.Tests
 				Call(tools, "OnItemClicked", new ToolStripItemClickedEventArgs((ToolStripItem)Field(editor, "tsSaveAndExit")));
 				// a failed save leaves the dialog open: it is taken down, so the test fails instead of waiting
 				if (form.DialogResult != DialogResult.OK) form.Dispose();
-			};
-			timer.Start();
+			});
 			CustomVerbsAttribute.Get(script).InvokeVerb(0);
 
 			bool readOnly;

@@ -44,7 +44,7 @@ namespace Zalrafen.Tests
 		}
 
 		/// <summary>What the user does in the dialog of type T, once it shows.</summary>
-		private static void When<T>(Action<T> user) where T : Form
+		internal static void When<T>(Action<T> user) where T : Form
 		{
 			var timer = new Timer { Interval = 50 };
 			timer.Tick += (sender, e) =>

@@ -24,12 +24,8 @@ namespace Zalrafen.Tests
         static bool RunDialog(MethodInfo editMachineConfig, Action<string, Control> edit, string button)
         {
             Exception failure = null;
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += (s, e) =>
+            DesignerProjectTests.When<ConfigForm>(form =>
             {
-                var form = Application.OpenForms.OfType<ConfigForm>().FirstOrDefault(f => f.Visible);
-                if (form == null) return;
-                timer.Stop();
                 try
                 {
                     foreach (ListViewItem item in ((ListView)Field(form, "listView1")).Items.Cast<ListViewItem>().ToList())
@@ -40,8 +36,7 @@ namespace Zalrafen.Tests
                 }
                 catch (Exception ex) { failure = ex; }
                 ((Button)Field(form, button)).PerformClick();
-            };
-            timer.Start();
+            });
             using (var owner = new Form())
             {
                 bool saved = (bool)editMachineConfig.Invoke(null, new object[] { owner });

@@ -28,20 +28,15 @@ namespace Zalrafen.Tests
 		public void NewProjectIsWrittenToItsVzpAndOpensAgainWithItsSettings()
 		{
 			// The user fills the create project wizard and goes through its pages to Finish.
-			var timer = new Timer { Interval = 50 };
-			timer.Tick += (sender, e) =>
+			DesignerProjectTests.When<CreateProjectWizard>(wizard =>
 			{
-				Form wizard = Application.OpenForms.OfType<CreateProjectWizard>().FirstOrDefault();
-				if (wizard == null) return;
-				timer.Stop();
 				Func<string, Control> field = name => (Control)typeof(CreateProjectWizard).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
 				field("tbProjectName").Text = "Demo";
 				field("tbAuthor").Text = "Ann";
 				field("tbFolder").Text = dir;
 				for (int i = 0; i < 10 && wizard.Visible; i++)
 					((Button)field("bNext")).PerformClick();
-			};
-			timer.Start();
+			});
 			var manager = new ProjectManager(null, null);
 			Assert.True(manager.CreateProject(null));
 
