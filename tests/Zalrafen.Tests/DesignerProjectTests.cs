@@ -3,19 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using SlimDX.Direct3D9;
 using Xunit;
 using Zalrafen.Basics;
 using Zalrafen.Designer;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Designer.Wizards;
 using Zalrafen.Import;
-using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 using Zalrafen.Repository;
@@ -31,8 +27,10 @@ namespace Zalrafen.Tests
 
 		public DesignerProjectTests() { Directory.CreateDirectory(dir); }
 
-		/// <summary>The projects the tests opened leave the Designer's recent projects again.</summary>
-		public void Dispose()
+		public void Dispose() { ForgetProjects(dir); }
+
+		/// <summary>The projects opened in <paramref name="dir"/> leave the Designer's recent projects again; the folder goes.</summary>
+		internal static void ForgetProjects(string dir)
 		{
 			MRUProjects recent = MRUProjects.Load();
 			foreach (MRUProject p in recent.Projects.Cast<MRUProject>().Where(p => p.Path.StartsWith(dir)).ToArray()) recent.Remove(p.Path);
@@ -46,7 +44,7 @@ namespace Zalrafen.Tests
 		}
 
 		/// <summary>What the user does in the dialog of type T, once it shows.</summary>
-		private static void When<T>(Action<T> user) where T : Form
+		internal static void When<T>(Action<T> user) where T : Form
 		{
 			var timer = new Timer { Interval = 50 };
 			timer.Tick += (sender, e) =>
@@ -60,7 +58,7 @@ namespace Zalrafen.Tests
 		}
 
 		/// <summary>A project opened as File, Project, Open does, on the started machine.</summary>
-		private ProjectManager OpenProject()
+		internal static ProjectManager OpenProject(string dir)
 		{
 			TestMachine.Start();
 			string path = Path.Combine(dir, "Demo.vzp");
@@ -102,7 +100,7 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void NewSceneOffersTheWizardsAndMakesTheSceneChosen()
 		{
-			ProjectManager manager = OpenProject();
+			ProjectManager manager = OpenProject(dir);
 			VDesigner.SetRepositoryManager(new RepositoryManager(new TD.SandDock.SandDockManager(), new ToolStripMenuItem(), new ToolStripMenuItem(), new ToolStripMenuItem(), null));
 			string[] offered = null;
 			When<WizardBrowser>(browser =>
@@ -129,7 +127,7 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void EachExportWritesWhatItNamesAndThePresenterReadsThePresentation()
 		{
-			ProjectManager manager = OpenProject();
+			ProjectManager manager = OpenProject(dir);
 			Uri memory;
 			VScene scene = manager.MakeScene(true, out memory);
 			scene.MainContainer.Components.Add(new Axis(scene, "a"));
@@ -178,10 +176,9 @@ namespace Zalrafen.Tests
 		{
 			var pf = new ProjectFile("Import");
 			pf.Initialize(dir);
-			var device = new Device(new Direct3D(), 0, DeviceType.Hardware, IntPtr.Zero, CreateFlags.SoftwareVertexProcessing, new PresentParameters());
 			var scene = new VScene();
 			IImporter importer = new XImporter();
-			Assert.True(importer.Import(device, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Import", "cube.x"), pf.UriManager, scene.MainContainer, null, null));
+			Assert.True(importer.Import(ImportTests.NewDevice(), ImportTests.File("cube.x"), pf.UriManager, scene.MainContainer, null, null));
 
 			VMesh mesh = scene.Components.OfType<VMesh>().Single();
 			Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 0), scene.Components.OfType<SetMaterial>().Single().Diffuse);
@@ -212,17 +209,14 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void RemoteRepositoryIsCreatedFilledAndLockedAgainstASecondClient()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			int port = TestMachine.FreeTcpPort();
 			string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Zalrafen.RepositoryServer.exe");
 			Process server = Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "\"" + exe + "\" \"" + Path.Combine(dir, "Server") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
 			try
 			{
 				Assert.StartsWith("Repositories of", server.StandardOutput.ReadLine());
 				RemoteRepFileStorage.Create(new Uri("tcp://localhost:" + port + "/Repositories"), "Assets", "shared art", null);
-				Zalrafen.Designer.Global.ProjectManager = OpenProject();
+				Zalrafen.Designer.Global.ProjectManager = OpenProject(dir);
 				var form = new Form();
 				var dock = new TD.SandDock.SandDockManager { DockSystemContainer = form, OwnerForm = form };
 				var repositories = new RepositoryManager(dock, new ToolStripMenuItem(), new ToolStripMenuItem(), new ToolStripMenuItem(), null);

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using DorlaRo;
 using Xunit;
 using Zalrafen.Basics;
-using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
@@ -78,9 +77,7 @@ namespace Zalrafen.Tests
 			}
 			finally
 			{
-				VRenderer renderer = TestMachine.Renderer;
-				MachineManager.Local.InitializeRemotingPhase1(renderer);
-				renderer.Initialize(false, TestMachine.Project.Config.DeviceConfig, TestMachine.Project.Config.Layout.List.ToArray(), false, false, VRenderFlags.None, false, false);
+				TestMachine.TakeBack();
 				ActiveProfile.SetProfile(before, false);
 			}
 		}

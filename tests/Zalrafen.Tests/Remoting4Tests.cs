@@ -1,10 +1,8 @@
-using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
 using Zalrafen.Kernel.CModel;
-using Zalrafen.Remoting4;
 using Zalrafen.Remoting4.Internal;
 
 namespace Zalrafen.Tests
@@ -45,10 +43,7 @@ namespace Zalrafen.Tests
         [Fact]
         public void RemoteControlAnswersRequestsOverTcp()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = TestMachine.FreeTcpPort();
 
             var server = new Remoting4Server(port);
             try
