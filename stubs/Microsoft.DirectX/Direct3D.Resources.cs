@@ -131,15 +131,12 @@ namespace Microsoft.DirectX.Direct3D
         public void UnlockRectangle(int level) => levels[level].UnlockRectangle();
     }
 
-    /// <summary>Bytes of a buffer; when made for a vertex type, Lock hands out an array of it and Unlock stores it back.</summary>
+    /// <summary>Bytes of a buffer.</summary>
     public abstract class GraphicsBuffer : Resource
     {
         internal byte[] Bytes;
-        readonly Type elementType;
-        
-        protected GraphicsBuffer(Device device, Type elementType, int sizeInBytes) : base(device)
+        protected GraphicsBuffer(Device device, int sizeInBytes) : base(device)
         {
-            this.elementType = elementType;
             Bytes = new byte[Math.Max(0, sizeInBytes)];
         }
         public int SizeInBytes => Bytes.Length;
@@ -147,7 +144,7 @@ namespace Microsoft.DirectX.Direct3D
 
     public class VertexBuffer : GraphicsBuffer
     {
-        public VertexBuffer(Device device, int sizeOfBufferInBytes, Usage usage, VertexFormats vertexFormat, Pool pool) : base(device, null, sizeOfBufferInBytes)
+        public VertexBuffer(Device device, int sizeOfBufferInBytes, Usage usage, VertexFormats vertexFormat, Pool pool) : base(device, sizeOfBufferInBytes)
         { Usage = usage; VertexFormat = vertexFormat; Pool = pool; }
         public Usage Usage { get; }
         public VertexFormats VertexFormat { get; }

@@ -23,7 +23,7 @@ namespace Microsoft.DirectX.Direct3D
         public override string ToString() => $"X:{X} Y:{Y} Width:{Width} Height:{Height} MinZ:{MinZ} MaxZ:{MaxZ}";
     }
 
-    /// <summary>A light slot of the device; Update stores the parameters, Enabled switches it.</summary>
+    /// <summary>A light slot of the device; Update accepts the call.</summary>
     public class Light
     {
         public void Update() { }
@@ -74,9 +74,7 @@ namespace Microsoft.DirectX.Direct3D
 
     public class Device : IDisposable
     {
-        readonly Dictionary<int, BaseTexture> textures = new Dictionary<int, BaseTexture>();
         readonly Dictionary<int, Surface> renderTargets = new Dictionary<int, Surface>();
-        readonly float[] vsConstants = new float[256 * 4], psConstants = new float[224 * 4];
         Surface backBuffer;
 
         public Device(int adapter, DeviceType deviceType, Control renderWindow, CreateFlags behaviorFlags, params PresentParameters[] presentationParameters)
