@@ -1,5 +1,5 @@
 // Stand-in for SlimDX.Direct3D9.Device (the renderer): accepts calls and keeps the state that callers read back
-// (render, sampler and texture-stage states, transforms, bound resources, shader constants); draws nothing.
+// (transforms, bound textures); draws nothing.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -16,18 +16,11 @@ namespace SlimDX.Direct3D9
 
     public class Device : ComObject
     {
-        readonly Dictionary<RenderState, int> renderStates = new Dictionary<RenderState, int>();
-        readonly Dictionary<(int, SamplerState), int> samplerStates = new Dictionary<(int, SamplerState), int>();
-        readonly Dictionary<(int, TextureStage), int> stageStates = new Dictionary<(int, TextureStage), int>();
         readonly Dictionary<TransformState, Matrix> transforms = new Dictionary<TransformState, Matrix>();
         readonly Dictionary<int, BaseTexture> textures = new Dictionary<int, BaseTexture>();
         readonly Dictionary<int, Surface> renderTargets = new Dictionary<int, Surface>();
-        readonly Dictionary<int, Light> lights = new Dictionary<int, Light>();
-        readonly Dictionary<int, bool> lightEnabled = new Dictionary<int, bool>();
-        readonly Dictionary<int, Plane> clipPlanes = new Dictionary<int, Plane>();
-        readonly float[] vsConstantsF = new float[256 * 4], psConstantsF = new float[224 * 4];
+        readonly float[] psConstantsF = new float[224 * 4];
         readonly (VertexBuffer, int, int)[] streams = new (VertexBuffer, int, int)[16];
-        PresentParameters presentParameters;
         Surface backBuffer;
 
         public Device(Direct3D direct3D, int adapter, DeviceType deviceType, IntPtr controlHandle, CreateFlags createFlags, params PresentParameters[] presentParameters)
@@ -50,7 +43,6 @@ namespace SlimDX.Direct3D9
         public Result Reset(params PresentParameters[] presentParameters)
         {
             PresentParameters pp = presentParameters != null && presentParameters.Length > 0 && presentParameters[0] != null ? presentParameters[0] : new PresentParameters();
-            this.presentParameters = pp.Clone();
             int w = pp.BackBufferWidth, h = pp.BackBufferHeight;
             if ((w <= 0 || h <= 0) && pp.DeviceWindowHandle == IntPtr.Zero && CreationParameters.Window != IntPtr.Zero)
             {
