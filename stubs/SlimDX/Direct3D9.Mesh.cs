@@ -332,15 +332,13 @@ namespace SlimDX.Direct3D9
     public class MeshContainer : IDisposable
     {
         ExtendedMaterial[] materials = new ExtendedMaterial[0];
-        int[] adjacency = new int[0];
-        EffectInstance[] effects = new EffectInstance[0];
         public string Name { get; set; }
         public MeshData MeshData { get; set; }
         public SkinInfo SkinInfo { get; set; }
         public MeshContainer NextMeshContainer { get; set; }
         public ExtendedMaterial[] GetMaterials() => materials;
         public void SetMaterials(ExtendedMaterial[] value) { materials = value ?? new ExtendedMaterial[0]; }
-        public void SetAdjacency(int[] value) { adjacency = value ?? new int[0]; }
+        public void SetAdjacency(int[] value) { }
         public void Dispose() { MeshData?.Mesh?.Dispose(); SkinInfo?.Dispose(); }
     }
 
@@ -374,9 +372,9 @@ namespace SlimDX.Direct3D9
     {
     }
 
-    /// <summary>Keyframe animation sets are not loaded by the stand-in; time only advances.</summary>
+    /// <summary>Keyframe animation sets are not loaded by the stand-in.</summary>
     public class AnimationController : ComObject
     {
-        public double Time { get; private set; }
+        public double Time { get; }
     }
 }
