@@ -144,8 +144,6 @@ namespace SlimDX.DirectInput
 
     public class JoystickState
     {
-        readonly bool[] buttons = new bool[128];
-        readonly int[] pov = { -1, -1, -1, -1 };
         public int X { get; set; }
         public int Y { get; set; }
         public int Z { get; set; }
