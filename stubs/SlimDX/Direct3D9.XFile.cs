@@ -136,11 +136,7 @@ namespace SlimDX.Direct3D9
             if (m == null) return Matrix.Identity;
             var a = new float[16];
             for (int i = 0; i < 16; i++) a[i] = m.NextFloat();
-            return new Matrix
-            {
-                M11 = a[0], M12 = a[1], M13 = a[2], M14 = a[3], M21 = a[4], M22 = a[5], M23 = a[6], M24 = a[7],
-                M31 = a[8], M32 = a[9], M33 = a[10], M34 = a[11], M41 = a[12], M42 = a[13], M43 = a[14], M44 = a[15]
-            };
+            return Matrix.FromArray(a);
         }
 
         ExtendedMaterial ReadMaterial(XObject m)

@@ -37,7 +37,7 @@ namespace SlimDX
         public void set_Columns(int col, Vector4 v) { this[0, col] = v.X; this[1, col] = v.Y; this[2, col] = v.Z; this[3, col] = v.W; }
 
         public float[] ToArray() => new[] { M11, M12, M13, M14, M21, M22, M23, M24, M31, M32, M33, M34, M41, M42, M43, M44 };
-        static Matrix FromArray(float[] a) => new Matrix
+        internal static Matrix FromArray(float[] a) => new Matrix
         {
             M11 = a[0], M12 = a[1], M13 = a[2], M14 = a[3], M21 = a[4], M22 = a[5], M23 = a[6], M24 = a[7],
             M31 = a[8], M32 = a[9], M33 = a[10], M34 = a[11], M41 = a[12], M42 = a[13], M43 = a[14], M44 = a[15]
