@@ -19,7 +19,6 @@ namespace System.Windows.Markup
     {
         public static object Load(Stream stream) { return Load(XmlReader.Create(stream)); }
         public static object Load(XmlReader reader) { return XamlServices.Load(new XamlXmlReader(reader, new SchemaContext())); }
-        public static object Parse(string xamlText) { return Load(XmlReader.Create(new StringReader(xamlText))); }
     }
 
     /// <summary>
