@@ -57,7 +57,7 @@ namespace TD.SandDock.Rendering
 	{
 		public WhidbeyRenderer() : this(WindowsColorScheme.OrangeBlue) { }
 
-		Color documentStrip1 = SystemColors.ControlLight, documentStrip2 = SystemColors.Control;
+		Color documentStrip1 = SystemColors.ControlLight;
 
 		public Color DocumentStripBackgroundColor1 { get { return documentStrip1; } set { documentStrip1 = value; } }
 
