@@ -8,11 +8,9 @@ using SL = SixLabors.Fonts;
 
 namespace SharpDX.DirectWrite
 {
-    /// <summary>Hands out the installed font collection and keeps the custom loaders registered with it.</summary>
+    /// <summary>Hands out the installed font collection; custom loaders are taken as they come, registered or not.</summary>
     public class Factory : ComObject
     {
-        readonly List<object> loaders = new List<object>();
-
         public Factory(FactoryType factoryType)
         {
             NativePointer = NativeIdentity.Create(this);
@@ -24,10 +22,10 @@ namespace SharpDX.DirectWrite
             return new FontCollection(FontCollection.SystemFaces());
         }
 
-        public void RegisterFontFileLoader(FontFileLoader fontFileLoader) { loaders.Add(fontFileLoader); }
-        public void UnregisterFontFileLoader(FontFileLoader fontFileLoader) { loaders.Remove(fontFileLoader); }
-        public void RegisterFontCollectionLoader(FontCollectionLoader fontCollectionLoader) { loaders.Add(fontCollectionLoader); }
-        public void UnregisterFontCollectionLoader(FontCollectionLoader fontCollectionLoader) { loaders.Remove(fontCollectionLoader); }
+        public void RegisterFontFileLoader(FontFileLoader fontFileLoader) { }
+        public void UnregisterFontFileLoader(FontFileLoader fontFileLoader) { }
+        public void RegisterFontCollectionLoader(FontCollectionLoader fontCollectionLoader) { }
+        public void UnregisterFontCollectionLoader(FontCollectionLoader fontCollectionLoader) { }
     }
 
     /// <summary>A font file: the loader that serves it and the reference key it is served by.</summary>
