@@ -37,7 +37,6 @@ namespace Chromium.Remote
     public class CfrV8Value : CfrBaseLibrary
     {
         object value;
-        readonly System.Collections.Generic.Dictionary<string, CfrV8Value> members = new System.Collections.Generic.Dictionary<string, CfrV8Value>();
 
         public static CfrV8Value CreateInt(int v) => new CfrV8Value { value = v };
         public static CfrV8Value CreateBool(bool v) => new CfrV8Value { value = v };
@@ -55,7 +54,7 @@ namespace Chromium.Remote
         public double DoubleValue => value is double d ? d : value is int i ? i : 0;
         public string StringValue => value as string;
 
-        public bool SetValue(string key, CfrV8Value v, CfxV8PropertyAttribute attribute) { members[key] = v; return true; }
+        public bool SetValue(string key, CfrV8Value v, CfxV8PropertyAttribute attribute) => true;
     }
 
     public class CfrV8Accessor : CfrBaseLibrary { }
