@@ -1,8 +1,5 @@
 // Stand-in for managed DirectX's Line: accepts its calls and keeps its settings; draws nothing.
 using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.InteropServices;
 
 namespace Microsoft.DirectX.Direct3D
 {

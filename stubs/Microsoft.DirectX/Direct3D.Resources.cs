@@ -2,7 +2,6 @@
 // hands them out, UnlockRectangle keeps what was written); textures load images through System.Drawing; buffers
 // hold their bytes.
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;

@@ -1,9 +1,6 @@
 // Stand-in for managed DirectX's DirectInput (input devices): a plain stand-in that lets callers run. The system
 // keyboard and mouse can be opened; opening any other device fails as it would for a device that is not attached.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Windows.Forms;
 
 namespace Microsoft.DirectX.DirectInput
 {

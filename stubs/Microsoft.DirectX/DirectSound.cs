@@ -1,11 +1,6 @@
 // Stand-in for managed DirectX's DirectSound (the sound device): a plain stand-in that lets callers run; the device
 // can be made and disposed, nothing plays.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
-using System.Windows.Forms;
 
 namespace Microsoft.DirectX.DirectSound
 {

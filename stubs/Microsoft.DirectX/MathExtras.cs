@@ -1,8 +1,6 @@
 // Stand-in for managed DirectX's own forms of the math calls the code names (Vector2.Add, Matrix.Zero), computed for
 // real, and its DirectXException.
 using System;
-using System.Globalization;
-using Microsoft.DirectX.Direct3D;
 
 namespace Microsoft.DirectX
 {

@@ -3,7 +3,6 @@
 // vertex format and computing normals are done for real; text .x files are read (Direct3D9.XFile.cs).
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace SlimDX.Direct3D9

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Windows.Forms;
 using SlimDX.Multimedia;
 
 namespace SlimDX.DirectSound

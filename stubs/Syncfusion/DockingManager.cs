@@ -2,7 +2,6 @@
 // registry serves: a control enabled for docking is wrapped in a DockHost, docked to an edge of the
 // host form; the host's controller shows it on a page of a DockTabControl. Derived classes replace
 // the host, controller and tab control through the Create methods.
-using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;

@@ -1,6 +1,5 @@
 // Stand-in for Syncfusion.Drawing's BrushInfo, GradientStyle and BrushPaint (Syncfusion.Shared.Base),
 // which no registry serves: a solid or two-colour gradient fill painted with System.Drawing.
-using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 

@@ -2,7 +2,6 @@
 // registry serves: a PopupControlContainer whose window has a sizing frame; BeforeCloseUp may keep
 // it open.
 using System.ComponentModel;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace Syncfusion.Windows.Forms.Tools

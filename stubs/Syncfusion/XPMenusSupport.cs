@@ -9,8 +9,6 @@ using System.Drawing;
 using System.Drawing.Design;
 using System.Globalization;
 using System.Windows.Forms;
-using Syncfusion.ComponentModel;
-using Syncfusion.Windows.Forms.Tools.XPMenus;
 
 namespace Syncfusion.Documentation
 {

@@ -2,7 +2,6 @@
 // control with SandDock's names (SelectedPage, TabImage, TabStripBounds, GetTabPageAt). Renderer,
 // border and tab layout are kept as set; the tabs draw the WinForms way.
 using System;
-using System.Collections;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
