@@ -2,7 +2,6 @@
 // hands them out, UnlockRectangle keeps what was written); textures load images through System.Drawing; buffers
 // hold their bytes.
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -131,15 +130,12 @@ namespace Microsoft.DirectX.Direct3D
         public void UnlockRectangle(int level) => levels[level].UnlockRectangle();
     }
 
-    /// <summary>Bytes of a buffer; when made for a vertex type, Lock hands out an array of it and Unlock stores it back.</summary>
+    /// <summary>Bytes of a buffer.</summary>
     public abstract class GraphicsBuffer : Resource
     {
         internal byte[] Bytes;
-        readonly Type elementType;
-        
-        protected GraphicsBuffer(Device device, Type elementType, int sizeInBytes) : base(device)
+        protected GraphicsBuffer(Device device, int sizeInBytes) : base(device)
         {
-            this.elementType = elementType;
             Bytes = new byte[Math.Max(0, sizeInBytes)];
         }
         public int SizeInBytes => Bytes.Length;
@@ -147,7 +143,7 @@ namespace Microsoft.DirectX.Direct3D
 
     public class VertexBuffer : GraphicsBuffer
     {
-        public VertexBuffer(Device device, int sizeOfBufferInBytes, Usage usage, VertexFormats vertexFormat, Pool pool) : base(device, null, sizeOfBufferInBytes)
+        public VertexBuffer(Device device, int sizeOfBufferInBytes, Usage usage, VertexFormats vertexFormat, Pool pool) : base(device, sizeOfBufferInBytes)
         { Usage = usage; VertexFormat = vertexFormat; Pool = pool; }
         public Usage Usage { get; }
         public VertexFormats VertexFormat { get; }
