@@ -51,6 +51,28 @@ namespace Zalrafen.Tests
 			Assert.Equal(settings(created), settings(again.CurrentProjectFile));
 		}
 
+		/// <summary>The wizard's rendering page: 16:10 chosen is the size (Format) of the written project.</summary>
+		[Fact]
+		public void NewProjectKeepsTheSizeChosenInTheWizard()
+		{
+			DesignerProjectTests.When<CreateProjectWizard>(wizard =>
+			{
+				Func<string, Control> field = name => (Control)typeof(CreateProjectWizard).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
+				field("tbProjectName").Text = "Wide";
+				field("tbFolder").Text = dir;
+				((Button)field("bNext")).PerformClick();
+				((RadioButton)field("rAspect_16_10")).PerformClick();
+				for (int i = 0; i < 10 && wizard.Visible; i++)
+					((Button)field("bNext")).PerformClick();
+			});
+			Assert.True(new ProjectManager(null, null).CreateProject(null));
+
+			var written = new ProjectManager(null, null);
+			Assert.True(written.OpenProject(Path.Combine(dir, "Wide", "Wide.vzp")));
+			var format = written.CurrentProjectFile.Config.Format;
+			Assert.Equal(new[] { 1680, 1050 }, new[] { format.Width, format.Height });
+		}
+
 		/// <summary>
 		/// Two axes (the licence counts no axis as a node), the second's X bound to the first's, saved as the Designer
 		/// saves a scene: taken in by its scene user, then SaveDesignerScene.

@@ -575,6 +575,9 @@ namespace Zalrafen.Designer
 
             cfg.DeviceConfig.SizeWidth = (int)numAspectW.Value;
             cfg.DeviceConfig.SizeHeight = (int)numAspectHeight.Value;
+            // The project file stores the size as its Format (the device configuration is not written there).
+            cfg.Format.Width = cfg.DeviceConfig.SizeWidth;
+            cfg.Format.Height = cfg.DeviceConfig.SizeHeight;
 
             // Maps the quality slider to the stored value: disabled is 0, slider 0 is -3, 1 is -1
             // and 2 is -2. The order is not monotonic, so keep this table and qualities in step
