@@ -208,9 +208,10 @@ namespace Syncfusion.Windows.Forms.Tools
 			}
 		}
 
+		/// <summary>The node's own font, else its tree's; a node in no tree yet has the default font.</summary>
 		public Font Font
 		{
-			get { return NodeFont ?? (TreeView != null ? TreeView.Font : null); }
+			get { return NodeFont ?? (TreeView != null ? TreeView.Font : Control.DefaultFont); }
 			set { NodeFont = value; }
 		}
 
