@@ -27,8 +27,8 @@ namespace Zalrafen.Tests
 	/// </summary>
 	public class DesignerEditorsTests
 	{
-		/// <summary>What the editors ask of the Designer's main window.</summary>
-		class MainWindow : Form, IZalrafenDesigner
+		/// <summary>What the editors ask of the Designer's main window; the resources form is confirmed as it stands.</summary>
+		internal class MainWindow : Form, IZalrafenDesigner
 		{
 			public void DoApplicationEvents() { Application.DoEvents(); }
 			public Form MainForm { get { return this; } }

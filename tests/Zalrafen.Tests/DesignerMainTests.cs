@@ -1,14 +1,11 @@
-using System;
-using System.IO;
 using Xunit;
 using Zalrafen.Basics;
 using Zalrafen.Designer;
-using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Tests
 {
-	/// <summary>The Designer's main area: a scene document's undo history, the project archive (Export / Import Archive).</summary>
+	/// <summary>The Designer's main area: a scene document's undo history.</summary>
 	public class DesignerMainTests
 	{
 		[Fact]
@@ -43,35 +40,6 @@ namespace Zalrafen.Tests
 			undo.Pop();
 			Assert.Null(undo.UndoAction);
 			Assert.Null(undo.Pop());
-		}
-
-		[Fact]
-		public void ProjectArchiveTakesTheFilteredFilesAndImportGivesBackTheProject()
-		{
-			string dir = Path.Combine(Path.GetTempPath(), "zalrafen-archive-" + Guid.NewGuid().ToString("N"));
-			string project = Path.Combine(dir, "project"), target = Path.Combine(dir, "imported"), archive = Path.Combine(dir, "demo.zip");
-			foreach (string d in new[] { "Scenes", "Temp", "User", "Repository" })
-				Directory.CreateDirectory(Path.Combine(project, d));
-			File.WriteAllText(Path.Combine(project, "Demo.vzp"), "project");
-			File.WriteAllText(Path.Combine(project, "Scenes", "notes.txt"), "scene folder");
-			File.WriteAllText(Path.Combine(project, "Temp", "cache.tmp"), "left out");
-			try
-			{
-				var pf = new ProjectFile("Demo");
-				pf.Initialize(project);
-				using (FileStream fs = File.Create(archive))
-					ProjectManagement.Archive(pf, fs, null, null);
-
-				string opened = ProjectManagement.Extract(archive, target, false, null);
-
-				Assert.Equal(Path.Combine(target, "Demo.vzp"), opened);
-				Assert.Equal("scene folder", File.ReadAllText(Path.Combine(target, "Scenes", "notes.txt")));
-				Assert.False(File.Exists(Path.Combine(target, "Temp", "cache.tmp")));
-			}
-			finally
-			{
-				Directory.Delete(dir, true);
-			}
 		}
 	}
 }

@@ -43,13 +43,13 @@ namespace Zalrafen.Tests
 			return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 		}
 
-		/// <summary>What the user does in the dialog of type T, once it shows.</summary>
-		internal static void When<T>(Action<T> user) where T : Form
+		/// <summary>What the user does in the dialog of type T (the one <paramref name="which"/> names), once it shows.</summary>
+		internal static void When<T>(Action<T> user, Func<T, bool> which = null) where T : Form
 		{
 			var timer = new Timer { Interval = 50 };
 			timer.Tick += (sender, e) =>
 			{
-				T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+				T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (which == null || which(f)));
 				if (dialog == null) return;
 				timer.Stop();
 				user(dialog);
@@ -120,6 +120,18 @@ namespace Zalrafen.Tests
 			Assert.Equal(new[] { "Cube", "Rotate" }, new[] { scene.Components.OfType<VCube>().Single().Name, scene.Components.OfType<Mover>().Single().Name });
 		}
 
+		/// <summary>A new scene with an axis "a" (which the licence counts as no node), saved as the project's Scenes/Axis.vzs.</summary>
+		private static VScene SaveAxisScene(ProjectManager manager)
+		{
+			Uri memory;
+			VScene scene = manager.MakeScene(true, out memory);
+			scene.MainContainer.Components.Add(new Axis(scene, "a"));
+			Uri uri = ZalrafenUri.FromDataPool(DataPool.Scenes, "Axis.vzs");
+			Assert.True(manager.SaveScene(scene.SceneHandle, uri, false));
+			manager.DesignerSceneUser.RenameScene(scene.SceneHandle, uri);
+			return scene;
+		}
+
 		/// <summary>
 		/// A saved scene (an axis, which the licence counts as no node) exported as each menu item names it; the
 		/// presentation is read as the Presenter reads it: its manifest, then its scene out of it.
@@ -128,12 +140,8 @@ namespace Zalrafen.Tests
 		public void EachExportWritesWhatItNamesAndThePresenterReadsThePresentation()
 		{
 			ProjectManager manager = OpenProject(dir);
-			Uri memory;
-			VScene scene = manager.MakeScene(true, out memory);
-			scene.MainContainer.Components.Add(new Axis(scene, "a"));
-			Uri uri = ZalrafenUri.FromDataPool(DataPool.Scenes, "Axis.vzs");
-			Assert.True(manager.SaveScene(scene.SceneHandle, uri, false));
-			manager.DesignerSceneUser.RenameScene(scene.SceneHandle, uri);
+			VScene scene = SaveAxisScene(manager);
+			Uri uri = scene.SceneHandle.Uri;
 
 			manager.ExportScenePresentation(scene.SceneHandle, ZalrafenUri.FromDataPool(DataPool.PresentationFile, "Axis.vpr"), null);
 			Assert.True(manager.ExportSceneArchive(scene.SceneHandle, ZalrafenUri.FromDataPool(DataPool.Archive, "Axis.vza"), null));
@@ -165,6 +173,36 @@ namespace Zalrafen.Tests
 					Assert.IsType<Axis>(played.Components["a"]);
 				}
 			}
+		}
+
+		/// <summary>
+		/// File, Import, Archive: the scene archive that File, Export, Scene Archive wrote in one project, chosen in the
+		/// archive dialog of another, is read into it; its scene stands at its place in the project, as exported.
+		/// </summary>
+		[Fact]
+		public void ImportArchiveReadsTheDesignersSceneArchiveIntoTheProject()
+		{
+			string studio = Directory.CreateDirectory(Path.Combine(dir, "Studio")).FullName;
+			ProjectManager exporter = OpenProject(studio);
+			VScene scene = SaveAxisScene(exporter);
+			Assert.True(exporter.ExportSceneArchive(scene.SceneHandle, ZalrafenUri.FromDataPool(DataPool.Archive, "Axis.vza"), null));
+			exporter.UnuseScene(scene);
+			Assert.True(exporter.CloseCurrentProject());
+
+			ProjectManager manager = OpenProject(Directory.CreateDirectory(Path.Combine(dir, "Show")).FullName);
+			VDesigner.SetZalrafenDesigner(new DesignerEditorsTests.MainWindow());
+			When<Form>(dialog =>
+			{
+				dialog.ActiveControl.Text = Path.Combine(studio, "Archive", "Axis.vza");
+				((Button)dialog.AcceptButton).PerformClick();
+			}, dialog => dialog.Text == "Open Archive");
+			Uri read = manager.ReadArchive();
+
+			Assert.Equal(ZalrafenUri.FromDataPool(DataPool.Scenes, "Axis.vzs"), read);
+			Assert.True(File.Exists(Path.Combine(dir, "Show", "Scenes", "Axis.vzs")));
+			ISceneHandle imported = manager.DesignerSceneUser.LoadScene(read, manager.CurrentProjectFile.UriManager, null);
+			Assert.IsType<Axis>(imported.Scene.Components["a"]);
+			manager.DesignerSceneUser.ReleaseScene(imported);
 		}
 
 		/// <summary>

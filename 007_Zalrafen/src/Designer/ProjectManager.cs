@@ -36,7 +36,6 @@ namespace Zalrafen.Designer
         public event CancelEventHandler ProjectClosing;
         public event ProjectPropertiesEventHandler ProjectPropertiesChanged;
 
-        private const string ArchiveFilter = "Zalrafen Archive (*.zip)|*.zip";
         /// <summary>The layout that exports name: the renderer's own default layout.</summary>
         private const string DefaultLayout = "*DefaultLayout*";
 
@@ -383,18 +382,27 @@ namespace Zalrafen.Designer
         #region Import / Export
 
         /// <summary>
-        /// Extracts a project archive into a chosen folder and opens the project found in it.
+        /// File, Import, Archive: the scene of a scene archive (.vza), read into the project by ReadArchive, opens as a
+        /// document. Null when cancelled.
         /// </summary>
-        public void ImportArchive()
+        public IDocument ImportArchive()
         {
-            string archive = AskFile(new OpenFileDialog(), "Import Archive", ArchiveFilter, null);
-            if (archive == null) return;
-            using (FolderBrowserDialog fb = new FolderBrowserDialog())
-            {
-                if (fb.ShowDialog(this.owner) != DialogResult.OK) return;
-                string project = ProjectManagement.Extract(archive, fb.SelectedPath, false, null);
-                if (project != null) OpenProject(project);
-            }
+            Uri scene = ReadArchive();
+            return scene == null ? null : LoadScene(scene);
+        }
+
+        /// <summary>
+        /// The archive dialog, then the archive, as File, Export, Scene Archive writes it, read into the project with
+        /// the resources confirmed in the resources form. The archive names the scene's place in the project: the
+        /// scene is written there (a scene already there stays) and its Uri returned; null when cancelled.
+        /// </summary>
+        internal Uri ReadArchive()
+        {
+            if (this.currentProjectFile == null) return null;
+            FileSelectionType selection;
+            Uri uri = UseFileDialogs.SelectFileToOpen(DataPool.Archive, this.currentProjectFile.UriManager, null, out selection);
+            if (uri == null) return null;
+            return Persistence.ReadArchive(uri, this.currentProjectFile.UriManager, true, ConfirmResources("Select Resources to Import into Project", false), null) as Uri;
         }
 
         /// <summary>
@@ -404,7 +412,7 @@ namespace Zalrafen.Designer
         public void ExportSceneArchive(ISceneHandle sceneHandle)
         {
             Uri uri = AskExport(DataPool.Archive, sceneHandle, "vza");
-            if (uri != null) ExportSceneArchive(sceneHandle, uri, ConfirmResources);
+            if (uri != null) ExportSceneArchive(sceneHandle, uri, ConfirmResources("Select Resources to Export", true));
         }
 
         public bool ExportSceneArchive(ISceneHandle sceneHandle, Uri uri, UriCollectionEventHandler resources)
@@ -420,7 +428,7 @@ namespace Zalrafen.Designer
         public void ExportRuntimeArchive(ISceneHandle sceneHandle)
         {
             Uri uri = AskExport(DataPool.Archive, sceneHandle, "vza");
-            if (uri != null) ExportRuntimeArchive(sceneHandle, uri, ConfirmResources);
+            if (uri != null) ExportRuntimeArchive(sceneHandle, uri, ConfirmResources("Select Resources to Export", true));
         }
 
         public bool ExportRuntimeArchive(ISceneHandle sceneHandle, Uri uri, UriCollectionEventHandler resources)
@@ -440,7 +448,7 @@ namespace Zalrafen.Designer
             VScene scene = document == null ? null : document.DocumentInstance as VScene;
             if (scene == null || scene.SceneHandle == null) return;
             Uri uri = AskExport(DataPool.PresentationFile, scene.SceneHandle, "vpr");
-            if (uri != null) ExportScenePresentation(scene.SceneHandle, uri, ConfirmResources);
+            if (uri != null) ExportScenePresentation(scene.SceneHandle, uri, ConfirmResources("Select Resources to Export", true));
         }
 
         public void ExportScenePresentation(ISceneHandle sceneHandle, Uri uri, UriCollectionEventHandler resources)
@@ -480,23 +488,15 @@ namespace Zalrafen.Designer
         }
 
         /// <summary>
-        /// The resources form, where the user chooses what the export takes along.
+        /// The resources form, where the user chooses what an export takes along or an import takes in.
         /// </summary>
-        private void ConfirmResources(object sender, UriCollectionEventArgs e)
+        private static UriCollectionEventHandler ConfirmResources(string title, bool exporting)
         {
-            e.Cancel = VDesigner.ZalrafenDesigner.ShowUriCollectionForm("Select Resources to Export", e.UriCollection, UriCollectionFormSizes.Sizes, false, true);
-            e.UseOwner = VDesigner.ZalrafenDesigner.MainForm;
-        }
-
-        private string AskFile(FileDialog dlg, string title, string filter, string fileName)
-        {
-            using (dlg)
+            return delegate(object sender, UriCollectionEventArgs e)
             {
-                dlg.Title = title;
-                dlg.Filter = filter;
-                if (fileName != null) dlg.FileName = fileName;
-                return dlg.ShowDialog(this.owner) == DialogResult.OK ? dlg.FileName : null;
-            }
+                e.Cancel = VDesigner.ZalrafenDesigner.ShowUriCollectionForm(title, e.UriCollection, UriCollectionFormSizes.Sizes, false, exporting);
+                e.UseOwner = VDesigner.ZalrafenDesigner.MainForm;
+            };
         }
 
         #endregion
