@@ -51,81 +51,7 @@ namespace DorlaRo
 				VLog.SetFileOutput(Path.Combine(Zalrafen.Kernel.IO.IOConstants.ZALRAFEN_APP_DATA_PATH, "presenter.log"), args != null && Array.IndexOf(args, "-al") >= 0);
 				VLog.Info(string.Format("Launching {0} as {1}", LicInfo.GetProductString(typeof(StartUp)), LicInfo.OS));
 
-				for (int i = 0; i < args.Length; i++)
-				{
-					string arg = args[i].ToLower();
-					switch (arg)
-					{
-						case "-al":
-							break;
-
-						case "-n":
-							options.AutoUpdateData = false;
-							break;
-
-						case "-stats":
-							options.Statistics = true;
-							break;
-
-						case "-kill":
-							killOthers = true;
-							break;
-
-						case "-df":
-							options.ShowDropFrame = true;
-							break;
-
-						case "-express":
-						case "-professional":
-						case "-ple":
-						case "-trial":
-						case "-broadcast":
-							break;
-
-						default:
-							if ((arg.StartsWith("-default:") && arg.Length > 9) && LicInfo.Edition > LicEdition.Express)
-							{
-								options.DirectorDefault = args[i].Substring(9);
-								if (!options.DirectorDefault.StartsWith("/")) options.DirectorDefault = "/" + options.DirectorDefault;
-								break;
-							}
-							else if (arg.StartsWith("-"))
-							{
-								throw new ArgumentException(string.Format("unknown option {0}", arg));
-							}
-							else
-							{
-								if (arg.EndsWith("vpr"))
-								{
-									options.VprFile = arg;
-									break;
-								}
-								if (arg.EndsWith(".vzd"))
-								{
-									if (LicInfo.Edition > LicEdition.Express)
-									{
-										options.VprFile = arg;
-										break;
-									}
-									else
-									{
-										throw new ArgumentException("Express Edition doesn't support Director mode!");
-									}
-								}
-								if (arg.EndsWith(".xml"))
-								{
-									options.DataFile = arg;
-									break;
-								}
-								if (arg.EndsWith(".xls"))
-								{
-									options.DataFile = arg;
-									break;
-								}
-								break;
-							}
-					}
-				}
+				killOthers = ParseArgs(args, options);
 
 				if (LicInfo.ProfessionalFeatures)
 				{
@@ -278,6 +204,88 @@ namespace DorlaRo
 			}
 
 			runner.Exit();
+		}
+
+		/// <summary>Reads the command line's options into options, the files under the names given; true for -kill.</summary>
+		internal static bool ParseArgs(string[] args, Options options)
+		{
+			bool killOthers = false;
+			for (int i = 0; i < args.Length; i++)
+			{
+				string arg = args[i].ToLower();
+				switch (arg)
+				{
+					case "-al":
+						break;
+
+					case "-n":
+						options.AutoUpdateData = false;
+						break;
+
+					case "-stats":
+						options.Statistics = true;
+						break;
+
+					case "-kill":
+						killOthers = true;
+						break;
+
+					case "-df":
+						options.ShowDropFrame = true;
+						break;
+
+					case "-express":
+					case "-professional":
+					case "-ple":
+					case "-trial":
+					case "-broadcast":
+						break;
+
+					default:
+						if ((arg.StartsWith("-default:") && arg.Length > 9) && LicInfo.Edition > LicEdition.Express)
+						{
+							options.DirectorDefault = args[i].Substring(9);
+							if (!options.DirectorDefault.StartsWith("/")) options.DirectorDefault = "/" + options.DirectorDefault;
+							break;
+						}
+						else if (arg.StartsWith("-"))
+						{
+							throw new ArgumentException(string.Format("unknown option {0}", arg));
+						}
+						else
+						{
+							if (arg.EndsWith("vpr"))
+							{
+								options.VprFile = arg;
+								break;
+							}
+							if (arg.EndsWith(".vzd"))
+							{
+								if (LicInfo.Edition > LicEdition.Express)
+								{
+									options.VprFile = arg;
+									break;
+								}
+								else
+								{
+									throw new ArgumentException("Express Edition doesn't support Director mode!");
+								}
+							}
+							if (arg.EndsWith(".xml"))
+							{
+								options.DataFile = arg;
+								break;
+							}
+							if (arg.EndsWith(".xls"))
+							{
+								options.DataFile = arg;
+								break;
+							}
+							break;
+						}
+				}
+			}
+			return killOthers;
 		}
 	}
 
