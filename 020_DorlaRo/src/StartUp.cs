@@ -256,14 +256,14 @@ namespace DorlaRo
 						{
 							if (arg.EndsWith("vpr"))
 							{
-								options.VprFile = arg;
+								options.VprFile = args[i];
 								break;
 							}
 							if (arg.EndsWith(".vzd"))
 							{
 								if (LicInfo.Edition > LicEdition.Express)
 								{
-									options.VprFile = arg;
+									options.VprFile = args[i];
 									break;
 								}
 								else
@@ -273,12 +273,12 @@ namespace DorlaRo
 							}
 							if (arg.EndsWith(".xml"))
 							{
-								options.DataFile = arg;
+								options.DataFile = args[i];
 								break;
 							}
 							if (arg.EndsWith(".xls"))
 							{
-								options.DataFile = arg;
+								options.DataFile = args[i];
 								break;
 							}
 							break;

@@ -132,6 +132,16 @@ namespace Zalrafen.Tests
 			Assert.True(renderer.PerfMeter.StopTimer(VRenderer.PERFORM, "R", System.Drawing.Color.Yellow));
 		}
 
+		/// <summary>StartUp.Main's command line: the options are compared lower-cased, the files keep the names given.</summary>
+		[Fact]
+		public void CommandLine_KeepsTheFileNamesGiven()
+		{
+			var options = new Options();
+			Assert.True(StartUp.ParseArgs(new[] { "-KILL", "/shows/Demo.vpr", "/shows/Data.XML" }, options));
+			Assert.Equal("/shows/Demo.vpr", options.VprFile);
+			Assert.Equal("/shows/Data.XML", options.DataFile);
+		}
+
 		/// <summary>Plays a presentation as StartUp.Main does after its licence call.</summary>
 		static class Player
 		{
