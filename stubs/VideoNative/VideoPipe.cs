@@ -381,6 +381,15 @@ namespace Zalrafen.Video
         public IList<ConfigValidationIssue> CreateDefaultDirectX() => CreateOutputs(VendorIdEnum.REALTIME_PC, 1);
         public IList<ConfigValidationIssue> CreateDefaultSharedSurface(int outputs) => CreateOutputs(VendorIdEnum.SharedSurface, outputs);
 
+        /// <summary>A camera-tracking override: the flags, nodal point, zoom, sensor size, lens distortion and centre shift.</summary>
+        public struct TrackingOverride
+        {
+            public Zalrafen.Kernel.Sys.TrackingOverrideHack.TrackingOverrideFlags Flags;
+            public float NodalPoint, ZoomX, ZoomY, SensorSizeX, SensorSizeY, K1, K2, CenterShiftX, CenterShiftY;
+        }
+        /// <summary>No tracking device: there is no tracking to override.</summary>
+        public void OverrideTracking(ref TrackingOverride value) { }
+
         public void FindTrackingStream() { TrackingStream = null; }
         public StreamInfo GetTrackingStream() => TrackingStream;
         public void DisableUnusedAudio() { }

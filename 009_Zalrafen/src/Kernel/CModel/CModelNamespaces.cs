@@ -4,3 +4,5 @@
 namespace Zalrafen.Kernel.CModel.Editing { }
 namespace Zalrafen.Kernel.CModel.Enumeration { }
 namespace Zalrafen.Kernel.CModel.Shared { }
+// The namespace that Sys/TrackingOverrideHack.cs imports; it uses no type of it.
+namespace Zalrafen.Kernel.Host { }

@@ -389,6 +389,8 @@ namespace Zalrafen.Remoting4.Templates.Internal
 	{
 		string Name { get; }
 		AnimationModel AnimationModel { get; }
+		/// <summary>The position in its host's Templates of the template of this animation's state <paramref name="stateID"/>; -1 if none.</summary>
+		int GetStateID(int stateID);
 	}
 
 	internal class AnimationReference : IAnimationReference
@@ -396,6 +398,11 @@ namespace Zalrafen.Remoting4.Templates.Internal
 		public AnimationReference(AnimationModel model) { AnimationModel = model; }
 		public string Name { get { return AnimationModel.Name ?? ""; } }
 		public AnimationModel AnimationModel { get; }
+		public int GetStateID(int stateID)
+		{
+			State state = AnimationModel.States.FirstOrDefault(s => s.ID == stateID);
+			return state == null ? -1 : AnimationModel.Host.Templates.FindIndex(t => t.Tag == state);
+		}
 		public override string ToString() { return Name; }
 	}
 
