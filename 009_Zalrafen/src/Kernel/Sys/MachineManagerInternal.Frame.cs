@@ -70,7 +70,6 @@ namespace Zalrafen.Kernel.Sys
 
 		private void InitializeRawModules()
 		{
-			// The timeline processor (TimelineProcessorModule.cs) is added here once it builds.
 			InitializeCinema4dManager();
 			AddRawModule(Cinema4dManager.CreateRawModule());
 		}
