@@ -42,11 +42,12 @@ namespace Zalrafen.Kernel.CModel
 
 		public void SetBGroup(BGroup bGroup) { this.bGroup = bGroup; }
 
-		public abstract string Name { get; set; }
-		public abstract string Category { get; set; }
-		public abstract string Description { get; set; }
-		public virtual string TabName { get { return "*"; } }
-		public virtual void SetTabName(string value) { }
+		/// <summary>The texts shown: an exposure's own, else its inner member's; the other members override them.</summary>
+		public virtual string Name { get { return ownName ?? inner?.Name; } set { ownName = value; } }
+		public virtual string Category { get { return ownCategory ?? inner?.Category; } set { ownCategory = value; } }
+		public virtual string Description { get { return ownDescription ?? inner?.Description; } set { ownDescription = value; } }
+		public virtual string TabName { get { return ownTabName ?? inner?.TabName ?? "*"; } }
+		public virtual void SetTabName(string value) { if (IsExposure) ownTabName = value; }
 		public virtual Image Image { get { return null; } set { } }
 
 		public bool Favored { get { return favored; } set { favored = value; } }
@@ -141,6 +142,58 @@ namespace Zalrafen.Kernel.CModel
 			if (exposing == e) exposing = null;
 		}
 
+		#region The exposure's side: what VExposedEvent and VExposedMethod share (their IInterfaceMember and IMethodEventAttributes members)
+
+		/// <summary>Whether the member is an exposure: it stands for an inner member, and its data holds that member and its own texts.</summary>
+		protected virtual bool IsExposure { get { return false; } }
+		/// <summary>The inner member that an exposure stands for; null for a member that is no exposure.</summary>
+		protected VEventMethodBase inner;
+		/// <summary>An exposure's own texts; null where it shows the inner member's.</summary>
+		private string ownName, ownCategory, ownDescription, ownTabName;
+
+		public string _Name { get { return ownName; } }
+		public string _Category { get { return ownCategory; } }
+		public string _Description { get { return ownDescription; } }
+		public string _TabName { get { return ownTabName; } }
+
+		public Type InterfaceMemberSubType { get { return null; } }
+		public bool IsFixedInterface { get { return false; } }
+		public IMember ConnectedTo { get { return inner; } }
+
+		/// <summary>Makes the exposure an interface member of its (interface) container.</summary>
+		public bool MakeInterface()
+		{
+			if (InterfaceMemberStatus != VInterfaceMemberStatus.No) return false;
+			var c = owner as IVContainer;
+			if (c == null || !c.IsInterfaceContainer) return false;
+			InterfaceMemberStatus = VInterfaceMemberStatus.Connected;
+			return true;
+		}
+
+		public void UnmakeInterface()
+		{
+			InterfaceMemberStatus = VInterfaceMemberStatus.No;
+		}
+
+		/// <summary>Connects the exposure to an inner member of its own kind (an event's to an event, a method's to a method).</summary>
+		public bool Connect(IMember member, bool justTest)
+		{
+			var m = member as VEventMethodBase;
+			if (m == null || (m is VEvent) != (this is VEvent) || InterfaceMemberStatus == VInterfaceMemberStatus.Connected) return false;
+			if (justTest) return true;
+			inner = m;
+			InterfaceMemberStatus = VInterfaceMemberStatus.Connected;
+			return true;
+		}
+
+		public void Disconnect()
+		{
+			if (InterfaceMemberStatus != VInterfaceMemberStatus.Connected) return;
+			InterfaceMemberStatus = VInterfaceMemberStatus.Disconnected;
+		}
+
+		#endregion
+
 		#region Externals
 
 		private VExternal external;
@@ -174,8 +227,8 @@ namespace Zalrafen.Kernel.CModel
 
 		#endregion
 
-		public virtual IMember BaseMember { get { return null; } }
-		public virtual IMember RealMember { get { return null; } }
+		public virtual IMember BaseMember { get { return inner; } }
+		public virtual IMember RealMember { get { return inner?.inner != null ? inner.RealMember : inner; } }
 		public void CorrectExposingHop() { }
 		public bool IsWatched { get; set; }
 		public virtual MemberExtractionType CanExtract { get { return MemberExtractionType.None; } }
@@ -202,6 +255,14 @@ namespace Zalrafen.Kernel.CModel
 			serializer.Write(exposing);
 			serializer.Write((int)InterfaceMemberStatus);
 			serializer.Write(VExternal.Save(external));
+			if (!IsExposure) return;
+			// An exposure's part: the inner member and the exposure's own texts.
+			serializer.WriteVersion(1);
+			serializer.Write(inner);
+			serializer.Write(ownName);
+			serializer.Write(ownCategory);
+			serializer.Write(ownDescription);
+			serializer.Write(ownTabName);
 		}
 
 		protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
@@ -215,6 +276,13 @@ namespace Zalrafen.Kernel.CModel
 			InterfaceMemberStatus = (VInterfaceMemberStatus)deserializer.ReadInt32();
 			if (version >= 2)
 				external = VExternal.Load(deserializer.ReadString(), CreateExternal);
+			if (!IsExposure) return;
+			deserializer.ReadVersion(1);
+			inner = (VEventMethodBase)deserializer.ReadObject();
+			ownName = deserializer.ReadString();
+			ownCategory = deserializer.ReadString();
+			ownDescription = deserializer.ReadString();
+			ownTabName = deserializer.ReadString();
 		}
 
 		protected virtual void OnDeserialization(object sender) { }
@@ -226,6 +294,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			if (isDisposed) return;
 			isDisposed = true;
+			inner?.ClearExposing(this as IInterfaceMember);
 			OnDispose();
 			Disposed?.Invoke(this, EventArgs.Empty);
 		}
@@ -648,36 +717,20 @@ namespace Zalrafen.Kernel.CModel
 	/// </summary>
 	public class VExposedEvent : VEvent, IInterfaceMember, IMethodEventAttributes
 	{
-		private VEvent baseEvent;
-		private string name, category, description, tabName;
-
 		public VExposedEvent() { }
 
 		public VExposedEvent(IVComponent container, VEvent baseEvent) : base(baseEvent.BGroup, container)
 		{
-			this.baseEvent = baseEvent;
+			inner = baseEvent;
 		}
 
 		/// <summary>The inner event this one stands for.</summary>
-		public VEvent BaseEvent { get { return baseEvent; } }
+		public VEvent BaseEvent { get { return (VEvent)inner; } }
 
 		/// <summary>The port event of the referencing scene that this event is connected to.</summary>
 		public VPortInterfaceEvent ConnectedPortProxy { get; set; }
 
-		public override string Name { get { return name ?? baseEvent?.Name; } set { name = value; } }
-		public override string Category { get { return category ?? baseEvent?.Category; } set { category = value; } }
-		public override string Description { get { return description ?? baseEvent?.Description; } set { description = value; } }
-		public override string TabName { get { return tabName ?? baseEvent?.TabName ?? "*"; } }
-		public override void SetTabName(string value) { tabName = value; }
-
-		/// <summary>The exposure's own values; null where it shows the inner member's.</summary>
-		public string _Name { get { return name; } }
-		public string _Category { get { return category; } }
-		public string _Description { get { return description; } }
-		public string _TabName { get { return tabName; } }
-
-		public override IMember BaseMember { get { return baseEvent; } }
-		public override IMember RealMember { get { return (baseEvent as VExposedEvent)?.RealMember ?? baseEvent; } }
+		protected override bool IsExposure { get { return true; } }
 
 		internal override void Fire(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler methodCalled)
 		{
@@ -686,68 +739,6 @@ namespace Zalrafen.Kernel.CModel
 		}
 
 		public VInterfaceMemberType InterfaceMemberType { get { return VInterfaceMemberType.Event; } }
-		public Type InterfaceMemberSubType { get { return null; } }
-		public bool IsFixedInterface { get { return false; } }
-		public IMember ConnectedTo { get { return baseEvent; } }
-
-		/// <summary>Makes the exposure an interface member of its (interface) container.</summary>
-		public bool MakeInterface()
-		{
-			if (InterfaceMemberStatus != VInterfaceMemberStatus.No) return false;
-			var c = owner as IVContainer;
-			if (c == null || !c.IsInterfaceContainer) return false;
-			InterfaceMemberStatus = VInterfaceMemberStatus.Connected;
-			return true;
-		}
-
-		public void UnmakeInterface()
-		{
-			InterfaceMemberStatus = VInterfaceMemberStatus.No;
-		}
-
-		public bool Connect(IMember inner, bool justTest)
-		{
-			var ev = inner as VEvent;
-			if (ev == null || InterfaceMemberStatus == VInterfaceMemberStatus.Connected) return false;
-			if (justTest) return true;
-			baseEvent = ev;
-			InterfaceMemberStatus = VInterfaceMemberStatus.Connected;
-			return true;
-		}
-
-		public void Disconnect()
-		{
-			if (InterfaceMemberStatus != VInterfaceMemberStatus.Connected) return;
-			InterfaceMemberStatus = VInterfaceMemberStatus.Disconnected;
-		}
-
-		protected override void OnDispose()
-		{
-			baseEvent?.ClearExposing(this);
-			base.OnDispose();
-		}
-
-		protected override void Serialize(ISerializer serializer, StreamingContext context)
-		{
-			base.Serialize(serializer, context);
-			serializer.WriteVersion(1);
-			serializer.Write(baseEvent);
-			serializer.Write(name);
-			serializer.Write(category);
-			serializer.Write(description);
-			serializer.Write(tabName);
-		}
-
-		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
-		{
-			base.Deserialize(deserializer, context);
-			deserializer.ReadVersion(1);
-			baseEvent = (VEvent)deserializer.ReadObject();
-			name = deserializer.ReadString();
-			category = deserializer.ReadString();
-			description = deserializer.ReadString();
-			tabName = deserializer.ReadString();
-		}
 	}
 
 	/// <summary>
@@ -756,18 +747,15 @@ namespace Zalrafen.Kernel.CModel
 	/// </summary>
 	public class VExposedMethod : VMethod, IInterfaceMember, IMethodEventAttributes
 	{
-		private VMethod baseMethod;
-		private string name, category, description, tabName;
-
 		public VExposedMethod() { }
 
 		public VExposedMethod(IVComponent container, VMethod baseMethod) : base(baseMethod.BGroup, container, baseMethod.Favored)
 		{
-			this.baseMethod = baseMethod;
+			inner = baseMethod;
 		}
 
 		/// <summary>The inner method this one stands for.</summary>
-		public VMethod BaseMethod { get { return baseMethod; } }
+		public VMethod BaseMethod { get { return (VMethod)inner; } }
 
 		/// <summary>The port method of the referencing scene that this method is connected to.</summary>
 		public VPortInterfaceMethod ConnectedPortProxy { get; set; }
@@ -778,92 +766,18 @@ namespace Zalrafen.Kernel.CModel
 		/// </summary>
 		public void SetRealMethod(VExposedMethod via, VMethod real)
 		{
-			baseMethod = via != null ? via : real;
+			inner = via != null ? via : real;
 		}
 
-		public override string Name { get { return name ?? baseMethod?.Name; } set { name = value; } }
-		public override string Category { get { return category ?? baseMethod?.Category; } set { category = value; } }
-		public override string Description { get { return description ?? baseMethod?.Description; } set { description = value; } }
-		public override string TabName { get { return tabName ?? baseMethod?.TabName ?? "*"; } }
-		public override void SetTabName(string value) { tabName = value; }
-
-		/// <summary>The exposure's own values; null where it shows the inner member's.</summary>
-		public string _Name { get { return name; } }
-		public string _Category { get { return category; } }
-		public string _Description { get { return description; } }
-		public string _TabName { get { return tabName; } }
-
-		public override IMember BaseMember { get { return baseMethod; } }
-		public override IMember RealMember { get { return (baseMethod as VExposedMethod)?.RealMember ?? baseMethod; } }
+		protected override bool IsExposure { get { return true; } }
 
 		internal override void Invoke(object sender, EventArgs e, IRenderItem renderItem, MethodCalledEventHandler MethodCalled)
 		{
 			MethodCalled?.Invoke(renderItem, this, e);
-			baseMethod?.Invoke(sender, e, renderItem, MethodCalled);
+			BaseMethod?.Invoke(sender, e, renderItem, MethodCalled);
 		}
 
 		public VInterfaceMemberType InterfaceMemberType { get { return VInterfaceMemberType.Method; } }
-		public Type InterfaceMemberSubType { get { return null; } }
-		public bool IsFixedInterface { get { return false; } }
-		public IMember ConnectedTo { get { return baseMethod; } }
-
-		public bool MakeInterface()
-		{
-			if (InterfaceMemberStatus != VInterfaceMemberStatus.No) return false;
-			var c = owner as IVContainer;
-			if (c == null || !c.IsInterfaceContainer) return false;
-			InterfaceMemberStatus = VInterfaceMemberStatus.Connected;
-			return true;
-		}
-
-		public void UnmakeInterface()
-		{
-			InterfaceMemberStatus = VInterfaceMemberStatus.No;
-		}
-
-		public bool Connect(IMember inner, bool justTest)
-		{
-			var m = inner as VMethod;
-			if (m == null || InterfaceMemberStatus == VInterfaceMemberStatus.Connected) return false;
-			if (justTest) return true;
-			baseMethod = m;
-			InterfaceMemberStatus = VInterfaceMemberStatus.Connected;
-			return true;
-		}
-
-		public void Disconnect()
-		{
-			if (InterfaceMemberStatus != VInterfaceMemberStatus.Connected) return;
-			InterfaceMemberStatus = VInterfaceMemberStatus.Disconnected;
-		}
-
-		protected override void OnDispose()
-		{
-			baseMethod?.ClearExposing(this);
-			base.OnDispose();
-		}
-
-		protected override void Serialize(ISerializer serializer, StreamingContext context)
-		{
-			base.Serialize(serializer, context);
-			serializer.WriteVersion(1);
-			serializer.Write(baseMethod);
-			serializer.Write(name);
-			serializer.Write(category);
-			serializer.Write(description);
-			serializer.Write(tabName);
-		}
-
-		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
-		{
-			base.Deserialize(deserializer, context);
-			deserializer.ReadVersion(1);
-			baseMethod = (VMethod)deserializer.ReadObject();
-			name = deserializer.ReadString();
-			category = deserializer.ReadString();
-			description = deserializer.ReadString();
-			tabName = deserializer.ReadString();
-		}
 	}
 
 	/// <summary>
