@@ -229,7 +229,8 @@ namespace Zalrafen.Kernel.CModel
 
 		public virtual IMember BaseMember { get { return inner; } }
 		public virtual IMember RealMember { get { return inner?.inner != null ? inner.RealMember : inner; } }
-		public void CorrectExposingHop() { }
+		/// <summary>IMember asks for it; nothing calls it, and an event or method has no exposing hop of a property to correct.</summary>
+		void IMember.CorrectExposingHop() { }
 		public bool IsWatched { get; set; }
 		public virtual MemberExtractionType CanExtract { get { return MemberExtractionType.None; } }
 		public virtual MemberExtraction Extraction { get { return null; } }
