@@ -363,6 +363,7 @@ namespace Zalrafen.Video
 
         /// <summary>Reads an AV configuration; the stand-in knows only its default configurations.</summary>
         public IList<ConfigValidationIssue> FromXML(string xml) => CreateDefaultDirectX();
+        /// <summary>The AV configuration to store: none, the stand-in keeps no configuration of its own.</summary>
         public string ToXML() => null;
 
         IList<ConfigValidationIssue> CreateOutputs(VendorIdEnum vendor, int count)
