@@ -363,6 +363,7 @@ namespace Zalrafen.Video
 
         /// <summary>Reads an AV configuration; the stand-in knows only its default configurations.</summary>
         public IList<ConfigValidationIssue> FromXML(string xml) => CreateDefaultDirectX();
+        /// <summary>The AV configuration to store: none, the stand-in keeps no configuration of its own.</summary>
         public string ToXML() => null;
 
         IList<ConfigValidationIssue> CreateOutputs(VendorIdEnum vendor, int count)
@@ -380,6 +381,15 @@ namespace Zalrafen.Video
         }
         public IList<ConfigValidationIssue> CreateDefaultDirectX() => CreateOutputs(VendorIdEnum.REALTIME_PC, 1);
         public IList<ConfigValidationIssue> CreateDefaultSharedSurface(int outputs) => CreateOutputs(VendorIdEnum.SharedSurface, outputs);
+
+        /// <summary>A camera-tracking override: the flags, nodal point, zoom, sensor size, lens distortion and centre shift.</summary>
+        public struct TrackingOverride
+        {
+            public Zalrafen.Kernel.Sys.TrackingOverrideHack.TrackingOverrideFlags Flags;
+            public float NodalPoint, ZoomX, ZoomY, SensorSizeX, SensorSizeY, K1, K2, CenterShiftX, CenterShiftY;
+        }
+        /// <summary>No tracking device: there is no tracking to override.</summary>
+        public void OverrideTracking(ref TrackingOverride value) { }
 
         public void FindTrackingStream() { TrackingStream = null; }
         public StreamInfo GetTrackingStream() => TrackingStream;
