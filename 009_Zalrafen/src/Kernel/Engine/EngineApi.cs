@@ -411,7 +411,7 @@ namespace Zalrafen.Kernel.Engine
         public static void ResumeRecording() { if (recordingPause > 0) recordingPause--; }
 
         /// <summary>Replays the recorded scene into the replay's target (mirrors, shadow maps, effect layers).</summary>
-        public static void RecordReplay2(ref RecordingReplay replay) { if (replay != null) RimeRenderer.Draw(replay.Target.ColorBuffer0.Handle); }
+        public static void RecordReplay2(ref RecordingReplay replay) { RimeRenderer.Draw(replay.Target.ColorBuffer0.Handle); }
 
         public static void RecordShadow2(ShadowHandle shadow) { }
 

@@ -32,7 +32,7 @@ namespace Zalrafen.Kernel.Engine
         public void Play(ref RecordingPlayPatch patch, ref RecordingReplay replay)
         {
             RimeRenderer.Draw((uint)patch.NewColorTarget);
-            if (replay != null) EngineApi.RecordReplay2(ref replay);
+            EngineApi.RecordReplay2(ref replay);
         }
     }
 }

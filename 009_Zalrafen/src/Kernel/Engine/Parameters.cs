@@ -403,14 +403,15 @@ namespace Zalrafen.Kernel.Engine
         public Matrix44 OverrideCs2Ss;
     }
 
-    /// <summary>A replay of the recorded scene into a target (mirrors, cubemaps, shadows, effect layers).</summary>
-    public partial class RecordingReplay
+    /// <summary>A replay of the recorded scene into a target (mirrors, cubemaps, shadows, effect layers), handed to the engine by reference.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct RecordingReplay
     {
         public RecordingReplayMode Mode;
         public ReplayFilter Filter;
         public TargetPara Target;
         public RecordingReplayExtra Extra;
-        public Matrix44A Matrix = Matrix44A.Identity;
+        public Matrix44A Matrix;
         public IntPtr IppEngine;
         public ulong ClusterClock;
         public TextureHandle Texture;
