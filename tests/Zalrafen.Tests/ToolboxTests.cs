@@ -55,19 +55,28 @@ namespace Zalrafen.Tests
 		}
 
 		/// <summary>
-		/// Nodes the toolbox creates run frames in the machine, save and reload: the lights (each draws its own
-		/// gizmo), nodes whose custom verbs the Designer doesn't hold (Camera, the lights), and the touch and
-		/// NDI nodes that need their members back after a load, GeoProvider (reads the shape its property group makes).
+		/// Nodes the toolbox creates, linked under the scene's root, run frames in the machine, save and reload:
+		/// the lights (each draws its own gizmo), nodes whose custom verbs the Designer doesn't hold (Camera, the
+		/// lights), and the touch and NDI nodes that need their members back after a load, GeoProvider (reads the
+		/// shape its property group makes); the effect, mirror and cube map nodes, which replay the scene; Mask3DSet,
+		/// which hands its world on.
 		/// </summary>
-		[Fact]
-		public void NodesTheToolboxCreatesRunSaveAndReload()
+		[Theory]
+		[InlineData(typeof(Camera), typeof(GeoProvider), typeof(PointLight), typeof(DirectionalLight), typeof(SpotLight), typeof(GestureTouchGrab),
+			typeof(TouchLayerRootBase), typeof(InteractiveWebBrowser), typeof(Zalrafen.ImageProc.NDISourceList))]
+		[InlineData(typeof(EffectNode), typeof(MirrorNode), typeof(RenderCubemap))]
+		[InlineData(typeof(Mask3DSet))]
+		public void NodesTheToolboxCreatesRunSaveAndReload(params Type[] types)
 		{
 			var toolBox = CreateToolBox();
 			var scene = new VScene();
-			var types = new[] { typeof(Camera), typeof(GeoProvider), typeof(PointLight), typeof(DirectionalLight), typeof(SpotLight), typeof(GestureTouchGrab),
-				typeof(TouchLayerRootBase), typeof(InteractiveWebBrowser), typeof(Zalrafen.ImageProc.NDISourceList) };
 			foreach (var t in types)
-				Assert.IsType(t, toolBox.CreateInstance(Guid.Empty, t, scene.MainContainer, ""));
+			{
+				var node = toolBox.CreateInstance(Guid.Empty, t, scene.MainContainer, "");
+				Assert.IsType(t, node);
+				if (node is VLinkable linkable)
+					((VLinkable)scene.MainContainer.Root).LinkLists[0].LinkTo(linkable);
+			}
 			TestMachine.RunFrames(scene, 2);
 
 			var stream = new MemoryStream();

@@ -407,6 +407,12 @@ namespace Zalrafen.Basics
         }
       }
 
+      protected override bool Setup(VRenderer renderer, VDevice device, VRenderContext context)
+      {
+        device.VRS.World.Setup(this);
+        return true;
+      }
+
       protected override void Restore(VRenderer renderer, VDevice device, VRenderContext context)
       {
         device.VRS.World.Restore();
