@@ -10,6 +10,7 @@ using Zalrafen.Basics;
 using Zalrafen.Designer;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 
@@ -116,6 +117,27 @@ namespace Zalrafen.Tests
 				a.PositionX = 7f;
 				scene.Phase_Validate(null, null);
 				return values + " " + b.PositionX;
+			}
+		}
+
+		// The Designer runs its machine in design mode: a loaded scene's model lists its issues for the Designer.
+		[Fact]
+		public void SavedSceneLoadsInTheDesignersMode()
+		{
+			var pf = new ProjectFile("Demo");
+			Uri uri = SaveScene(pf);
+			VRenderer.DesignMode = true;	// as the Designer's renderer.Initialize(true, …) sets it
+			try
+			{
+				var user = new DesignerSceneUser();
+				ISceneHandle loaded = user.LoadScene(uri, pf.UriManager, null);
+				Assert.NotNull(loaded.Scene.SceneModel);
+				Assert.Equal("2.5 30 2.5 7", SceneReader.Values(loaded.Scene));
+				user.ReleaseScene(loaded);
+			}
+			finally
+			{
+				VRenderer.DesignMode = false;
 			}
 		}
 

@@ -19,7 +19,7 @@ namespace Zalrafen.Kernel.Sys
 	public class VModule : VSite, IRenderItem, IInputEventReceiver
 	{
 		private VModuleMainContainer mainContainer;
-		protected ValidationHelper validationHelper;
+		protected ValidationHelper validationHelper = new ValidationHelper();
 		private bool isActivated;
 
 		private struct QueuedCall
