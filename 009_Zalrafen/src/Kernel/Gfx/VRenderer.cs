@@ -364,10 +364,12 @@ namespace Zalrafen.Kernel.Gfx
 
 		/// <summary>
 		/// Renders one frame of <paramref name="item"/>: reset, generate values, validate, render;
-		/// then the clocks advance.
+		/// then the clocks advance. The machine's video frame begins and ends with it.
 		/// </summary>
 		public void Render(IRenderItem item, VRenderContext context)
 		{
+			var machine = MachineManager.LocalInternal;
+			machine?.Begin();
 			// The meter measures each frame anew; its "R" timer runs from the frame's start to where the statistics are drawn.
 			PerfMeter.Reset();
 			PerfMeter.StartTimer(PERFORM, "R");
@@ -396,7 +398,7 @@ namespace Zalrafen.Kernel.Gfx
 				item.Phase_Reset(this, device);
 				item.Phase_GenerateValues(this, device);
 				// The machine's DMX drivers take in what they received before the validation and send what it wrote after.
-				var dmx = MachineManager.LocalInternal?.DMXDriver;
+				var dmx = machine?.DMXDriver;
 				dmx?.OnPreValidate();
 				item.Phase_Validate(this, device);
 				dmx?.OnPostValidate();
@@ -405,6 +407,7 @@ namespace Zalrafen.Kernel.Gfx
 			RoundTrip++;
 			clusterClock.Advance();
 			FrameValid = true;
+			machine?.End();
 		}
 
 		/// <summary>Renders one more frame of the render item shown now, in the context of the last frame.</summary>

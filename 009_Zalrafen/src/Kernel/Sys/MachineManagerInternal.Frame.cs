@@ -14,6 +14,8 @@ namespace Zalrafen.Kernel.Sys
 	internal sealed partial class MachineManagerInternal
 	{
 		readonly object frameSync = new object();
+		/// <summary>The thread that began the last frame (the render thread); null before the first frame.</summary>
+		Thread frameThread;
 
 		#region Frame
 
@@ -25,6 +27,7 @@ namespace Zalrafen.Kernel.Sys
 		{
 			using (BeginVideoToken?.MeasureCpu)
 			{
+				frameThread = Thread.CurrentThread;
 				var clock = renderer?.ClusterClock;
 				lockedField = clock != null && clock.Interlaced ? (int)(clock.Frame & 1) : 0;
 
@@ -51,10 +54,13 @@ namespace Zalrafen.Kernel.Sys
 
 		/// <summary>
 		/// Waits until the current frame has ended, so the render thread has seen what was set
-		/// before; returns after one second when no frame is rendered.
+		/// before; returns after one second when no frame is rendered. Before the first frame, and
+		/// on the render thread itself (whose frame goes on only once it returns), there is nothing
+		/// to wait for.
 		/// </summary>
 		internal void WaitForSync()
 		{
+			if (frameThread == null || frameThread == Thread.CurrentThread) return;
 			lock (frameSync)
 			{
 				var frame = VirtualFrameCounter;
