@@ -26,5 +26,21 @@ namespace Zalrafen.Tests
 
 			Assert.Equal(before + 1, (int)ended.GetValue(machine));
 		}
+
+		[Fact]
+		public void ExpressionComputesFromTheCounterFeedingIt()
+		{
+			var scene = new VScene();
+			var counter = new LogicCounter(scene, "counter");
+			var expr = new ExprFloatABCD(scene, "expr") { Expression = "A*2+1" };
+			VBinding.BindProperty(counter, "Value", expr, "A");
+			TestMachine.RunFrames(scene, 1);
+			counter.GetMethods().Single(m => m.Name == "Autorun").Invoke(this, EventArgs.Empty);
+
+			TestMachine.RunFrames(scene, 3);
+
+			Assert.InRange(counter.Value, 1, 9);
+			Assert.Equal(counter.Value * 2 + 1, expr.Result);
+		}
 	}
 }

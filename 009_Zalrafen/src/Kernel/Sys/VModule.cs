@@ -619,7 +619,8 @@ namespace Zalrafen.Kernel.Sys
 
 		/// <summary>
 		/// Validates every invalid component until none is left (a validation may invalidate the
-		/// inputs bound to its outputs).
+		/// inputs bound to its outputs). The expressions that the validation queued are compiled
+		/// then; their nodes take the compiled methods in the next pass.
 		/// </summary>
 		internal virtual void Phase_Validate(VRenderer renderer, VDevice device, ProgressItem progress)
 		{
@@ -634,7 +635,7 @@ namespace Zalrafen.Kernel.Sys
 					any = true;
 					c.Validate(renderer, device);
 				}
-				if (!any) break;
+				if (!any && !Zalrafen.Basics.ExpressionBase.RG.Compile(renderer, this)) break;
 			}
 			moduleValidated = true;
 			if (RebuildAbsTreeDueValidation)
