@@ -278,7 +278,7 @@ namespace Zalrafen.Tests
 
 		// The animation editor on a scene whose node has a property animated: the channel is selected by a click in
 		// its tree, keys are added with the Add button, one is moved and given a value by typing in the Pos and Val
-		// fields; the time line between the keys gives the node an interpolated value, and Space (PlayManual) plays.
+		// fields; the time line between the keys gives the node an interpolated value, and Space (PlayManual) plays it on.
 		[Fact]
 		public void AnimationEditorAddsKeysMovesOneAndPlays()
 		{
@@ -330,9 +330,13 @@ namespace Zalrafen.Tests
 			edit.TimeLine = 1.5;
 			edit.Jump(true);
 			scene.Phase_Validate(null, null);
-			Assert.InRange(a.ChainOffsetX, 0.1f, 9.9f);
+			float atTimeLine = a.ChainOffsetX;
+			Assert.InRange(atTimeLine, 0.1f, 9.9f);
 			edit.PlayManual(false);
 			Assert.True(((IAnimation)anim).Playing);
+			// played on the machine, the value moves on from the time line towards the last key
+			TestMachine.RunFrames(scene, 2);
+			Assert.InRange(a.ChainOffsetX, atTimeLine + 0.01f, 10f);
 			((IAnimation)anim).Stop();
 			editor.FindForm().Dispose();
 		}

@@ -42,5 +42,37 @@ namespace Zalrafen.Tests
 			Assert.InRange(counter.Value, 1, 9);
 			Assert.Equal(counter.Value * 2 + 1, expr.Result);
 		}
+
+		// An animation with the Designer's default states (begin at 0, presented at 10), a node's property animated
+		// from 0 to 100 between them, started once its scene is shown: showing the scene again keeps it playing.
+		[Fact]
+		public void AnimationStartedOnAShownScenePlays()
+		{
+			var scene = new VScene();
+			var a = new Arrange(scene, "a");
+			scene.MainContainer.Components.Add(a);
+			var anim = new Animation(scene, "anim");
+			scene.MainContainer.Components.Add(anim);
+			var states = new[] { StateType.BeginDefault, StateType.PresentedDefault, StateType.EndDefault };
+			for (int i = 0; i < states.Length; i++)
+				anim.Logic.States.Add(anim.Slices[0], i * 10.0, 0.0, false, false).State.StateType = states[i];
+			anim.Logic.Connections.Find(anim.Slices[0], 0.1).ConnectionType = StateConnectionType.In;
+			var vpd = (VPropertyDescriptor)TypeDescriptor.GetProperties(a)["ChainOffsetX"];
+			new BindToSourceHelper(new DragDropProperty(new[] { vpd }, new object[] { a }, false), null, null).BindToAnimation(anim);
+			var keys = anim.Slices[0][(ChannelBase)anim.Channels.Cast<object>().Single()];
+			((SplineKeyFrameBase)keys.GetOrCreateKeyFrame(0)).ValueY = 0;
+			((SplineKeyFrameBase)keys.GetOrCreateKeyFrame(10)).ValueY = 100;
+			TestMachine.RunFrames(scene, 1);
+			IAnimation played = anim;
+			Assert.True(played.Next());
+
+			for (int i = 0; i < 100 && a.ChainOffsetX == 0; i++)
+			{
+				System.Threading.Thread.Sleep(5);
+				TestMachine.RunFrames(scene, 1);
+			}
+
+			Assert.InRange(a.ChainOffsetX, 0.001f, 100f);
+		}
 	}
 }

@@ -662,9 +662,13 @@ namespace Zalrafen.Kernel.Sys
 		public virtual void RendererAttached(VRenderer renderer) { this.renderer = renderer; }
 		public virtual void RendererDetached(VRenderer renderer) { if (this.renderer == renderer) this.renderer = null; }
 		public virtual void Activated(VRenderer renderer) { Activated(renderer, 0); }
-		/// <summary>The module starts playing: its global components (layers, animations, scene events) start with it.</summary>
+		/// <summary>
+		/// The module starts playing: its global components (layers, animations, scene events) start with it.
+		/// A module that plays already goes on as it is (a port showing its scene again).
+		/// </summary>
 		public virtual void Activated(VRenderer renderer, int delay)
 		{
+			if (isActivated) return;
 			isActivated = true;
 			if (absTree != null) absTree.ActivateRenderSetup(PipeIndex);
 			foreach (VComponent c in Components.ToArray())
