@@ -19,7 +19,7 @@ namespace Zalrafen.Kernel.Sys
 	public class VModule : VSite, IRenderItem, IInputEventReceiver
 	{
 		private VModuleMainContainer mainContainer;
-		protected ValidationHelper validationHelper;
+		protected ValidationHelper validationHelper = new ValidationHelper();
 		private bool isActivated;
 
 		private struct QueuedCall
@@ -619,7 +619,8 @@ namespace Zalrafen.Kernel.Sys
 
 		/// <summary>
 		/// Validates every invalid component until none is left (a validation may invalidate the
-		/// inputs bound to its outputs).
+		/// inputs bound to its outputs). The expressions that the validation queued are compiled
+		/// then; their nodes take the compiled methods in the next pass.
 		/// </summary>
 		internal virtual void Phase_Validate(VRenderer renderer, VDevice device, ProgressItem progress)
 		{
@@ -634,7 +635,7 @@ namespace Zalrafen.Kernel.Sys
 					any = true;
 					c.Validate(renderer, device);
 				}
-				if (!any) break;
+				if (!any && !Zalrafen.Basics.ExpressionBase.RG.Compile(renderer, this)) break;
 			}
 			moduleValidated = true;
 			if (RebuildAbsTreeDueValidation)
@@ -661,9 +662,13 @@ namespace Zalrafen.Kernel.Sys
 		public virtual void RendererAttached(VRenderer renderer) { this.renderer = renderer; }
 		public virtual void RendererDetached(VRenderer renderer) { if (this.renderer == renderer) this.renderer = null; }
 		public virtual void Activated(VRenderer renderer) { Activated(renderer, 0); }
-		/// <summary>The module starts playing: its global components (layers, animations, scene events) start with it.</summary>
+		/// <summary>
+		/// The module starts playing: its global components (layers, animations, scene events) start with it.
+		/// A module that plays already goes on as it is (a port showing its scene again).
+		/// </summary>
 		public virtual void Activated(VRenderer renderer, int delay)
 		{
+			if (isActivated) return;
 			isActivated = true;
 			if (absTree != null) absTree.ActivateRenderSetup(PipeIndex);
 			foreach (VComponent c in Components.ToArray())

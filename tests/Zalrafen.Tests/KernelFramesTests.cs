@@ -1,0 +1,78 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+using Zalrafen.Basics;
+using Zalrafen.Designer;
+using Zalrafen.Kernel.Animation;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Sys;
+
+namespace Zalrafen.Tests
+{
+	/// <summary>The machine's frames: each signals its end; a scene shown on the layout's port runs its expressions and animations.</summary>
+	public class KernelFramesTests
+	{
+		[Fact]
+		public void EachRenderedFrameSignalsItsEnd()
+		{
+			TestMachine.RunFrames(new VScene(), 1);
+			object machine = typeof(MachineManager).GetField("__LocalInternal", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			FieldInfo ended = machine.GetType().GetField("VirtualFrameCounter", BindingFlags.NonPublic | BindingFlags.Instance);
+			int before = (int)ended.GetValue(machine);
+
+			TestMachine.Renderer.Render();
+
+			Assert.Equal(before + 1, (int)ended.GetValue(machine));
+		}
+
+		[Fact]
+		public void ExpressionComputesFromTheCounterFeedingIt()
+		{
+			var scene = new VScene();
+			var counter = new LogicCounter(scene, "counter");
+			var expr = new ExprFloatABCD(scene, "expr") { Expression = "A*2+1" };
+			VBinding.BindProperty(counter, "Value", expr, "A");
+			TestMachine.RunFrames(scene, 1);
+			counter.GetMethods().Single(m => m.Name == "Autorun").Invoke(this, EventArgs.Empty);
+
+			TestMachine.RunFrames(scene, 3);
+
+			Assert.InRange(counter.Value, 1, 9);
+			Assert.Equal(counter.Value * 2 + 1, expr.Result);
+		}
+
+		// An animation with the Designer's default states (begin at 0, presented at 10), a node's property animated
+		// from 0 to 100 between them, started once its scene is shown: showing the scene again keeps it playing.
+		[Fact]
+		public void AnimationStartedOnAShownScenePlays()
+		{
+			var scene = new VScene();
+			var a = new Arrange(scene, "a");
+			scene.MainContainer.Components.Add(a);
+			var anim = new Animation(scene, "anim");
+			scene.MainContainer.Components.Add(anim);
+			var states = new[] { StateType.BeginDefault, StateType.PresentedDefault, StateType.EndDefault };
+			for (int i = 0; i < states.Length; i++)
+				anim.Logic.States.Add(anim.Slices[0], i * 10.0, 0.0, false, false).State.StateType = states[i];
+			anim.Logic.Connections.Find(anim.Slices[0], 0.1).ConnectionType = StateConnectionType.In;
+			var vpd = (VPropertyDescriptor)TypeDescriptor.GetProperties(a)["ChainOffsetX"];
+			new BindToSourceHelper(new DragDropProperty(new[] { vpd }, new object[] { a }, false), null, null).BindToAnimation(anim);
+			var keys = anim.Slices[0][(ChannelBase)anim.Channels.Cast<object>().Single()];
+			((SplineKeyFrameBase)keys.GetOrCreateKeyFrame(0)).ValueY = 0;
+			((SplineKeyFrameBase)keys.GetOrCreateKeyFrame(10)).ValueY = 100;
+			TestMachine.RunFrames(scene, 1);
+			IAnimation played = anim;
+			Assert.True(played.Next());
+
+			for (int i = 0; i < 100 && a.ChainOffsetX == 0; i++)
+			{
+				System.Threading.Thread.Sleep(5);
+				TestMachine.RunFrames(scene, 1);
+			}
+
+			Assert.InRange(a.ChainOffsetX, 0.001f, 100f);
+		}
+	}
+}
