@@ -282,21 +282,22 @@ namespace Zalrafen.Kernel.Engine
         }
 
         const VertexFormat ComposedParts = VertexFormat.Position | VertexFormat.Normal | VertexFormat.Color | VertexFormat.TexCoord0 | VertexFormat.TexCoord1
-            | VertexFormat.Tangent | VertexFormat.JointIndexMask | VertexFormat.JointWeightMask | VertexFormat.UInt32 | VertexFormat.Integer;
+            | VertexFormat.Tangent | VertexFormat.JointIndexMask | VertexFormat.JointWeightMask | VertexFormat.UInt32 | VertexFormat.Integer
+            | VertexFormat.Diffuse | VertexFormat.UVTangent;
 
         /// <summary>
         /// A layout put together from these parts alone (as an import writes it): position, then normal, colour
-        /// (4 bytes), two texture coordinate sets, tangent (4 floats), joints (4 bytes with UInt32,
+        /// (Color or Diffuse, 4 bytes), two texture coordinate sets, tangent (Tangent or UVTangent, 4 floats), joints (4 bytes with UInt32,
         /// else 4 shorts) and weights (4 floats with Integer, else 4 bytes), each when its flag is set.
         /// </summary>
         static int GetComposedVertexStride(VertexFormat f)
         {
             int stride = 12;
             if ((f & VertexFormat.Normal) != 0) stride += 12;
-            if ((f & VertexFormat.Color) != 0) stride += 4;
+            if ((f & (VertexFormat.Color | VertexFormat.Diffuse)) != 0) stride += 4;
             if ((f & VertexFormat.TexCoord0) != 0) stride += 8;
             if ((f & VertexFormat.TexCoord1) != 0) stride += 8;
-            if ((f & VertexFormat.Tangent) != 0) stride += 16;
+            if ((f & (VertexFormat.Tangent | VertexFormat.UVTangent)) != 0) stride += 16;
             if ((f & VertexFormat.JointIndexMask) != 0) stride += (f & VertexFormat.UInt32) != 0 ? 4 : 8;
             if ((f & VertexFormat.JointWeightMask) != 0) stride += (f & VertexFormat.Integer) != 0 ? 16 : 4;
             return stride;
