@@ -8,6 +8,9 @@ using Zalrafen.Basics;
 using Zalrafen.Designer;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Engine;
+using Zalrafen.Kernel.Gfx;
+using Zalrafen.Kernel.Native;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 
@@ -77,6 +80,45 @@ namespace Zalrafen.Tests
 			TestMachine.RunFrames(back, 2);
 			Assert.Equal(types, back.MainContainer.Components.Cast<VComponent>().Select(c => c.GetType()).Where(types.Contains));
 			Assert.All(back.MainContainer.Components.Cast<VComponent>(), c => Assert.True(c.IsValid, c.Name));
+		}
+
+		/// <summary>
+		/// The mesh nodes the toolbox creates, linked under the scene's root, fill the renderer's buffers as their formats
+		/// size them: read back with the renderer's vertex stride and index size, each triangle joins three vertices of the
+		/// mesh and the vertices lie in the node's box.
+		/// </summary>
+		[Fact]
+		public unsafe void MeshNodesTheToolboxCreatesFillTheRenderersBuffersAsTheirFormatsSizeThem()
+		{
+			var toolBox = CreateToolBox();
+			var scene = new VScene();
+			var nodes = new[] { typeof(VGradientRectangle), typeof(VLineChart), typeof(VChart) }
+				.Select(t => (VMeshBase)toolBox.CreateInstance(Guid.Empty, t, scene.MainContainer, "")).ToList();
+			foreach (var node in nodes)
+				((VLinkable)scene.MainContainer.Root).LinkLists[0].LinkTo(node);
+			TestMachine.RunFrames(scene, 2);
+
+			foreach (var node in nodes)
+			{
+				var mesh = (VResMesh)typeof(VMeshBase).GetField("geometry", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(node);
+				int vertices, indices, subsets; IntPtr v, ix, s;
+				Assert.True(RimeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out ix, out s));
+				int stride = RimeRenderer.GetGeometryStride(mesh.Geometry.Handle);
+				long indexSize = (RimeRenderer.MemoryUsed(mesh.Geometry.Handle) - (long)vertices * stride - subsets * sizeof(GeometrySubset)) / indices;
+				var subset = *(GeometrySubset*)s;
+				for (int i = subset.IndexFirst; i < subset.IndexFirst + subset.IndexCount; i += 3)
+				{
+					var triangle = new int[3];
+					for (int n = 0; n < 3; n++) triangle[n] = indexSize == 2 ? ((ushort*)ix)[i + n] : (int)((uint*)ix)[i + n];
+					Assert.True(triangle.Distinct().Count() == 3 && triangle.All(n => n < vertices), node.Name + ": " + string.Join(" ", triangle));
+				}
+				Zalrafen.Kernel.Engine.Vector3 min, max;
+				SlimDX.Vector3 boxMin, boxMax;
+				Assert.True(mesh.GetBoundingBox(out boxMin, out boxMax));
+				Assert.True(mesh.Geometry.CalcBoundingBox(-1, out min, out max));
+				Assert.True(min.x >= boxMin.X - 1e-3f && min.y >= boxMin.Y - 1e-3f && min.z >= boxMin.Z - 1e-3f
+					&& max.x <= boxMax.X + 1e-3f && max.y <= boxMax.Y + 1e-3f && max.z <= boxMax.Z + 1e-3f, node.Name);
+			}
 		}
 
 		[Fact]

@@ -1733,7 +1733,7 @@ namespace Zalrafen.Basics
 						gp.IndexCount = chrt.NumFaces * 3;
 						gp.SubsetCount = 1;
 						VertexPNBT* verts;
-						UInt32* indices;
+						ushort* indices;
 						GeometrySubset* subsets;
 						int indexFillBufferRes = -1;
 
@@ -2405,7 +2405,7 @@ namespace Zalrafen.Basics
 				bbc2 = new SlimDX.Vector3(paramSet.Width * (float) paramSet.VisibilityX, maxY, paramSet.Depth);
 			}
 		
-			unsafe static private int FillIndexBuffer(uint* indices, ParameterSet paramSet)
+			unsafe static private int FillIndexBuffer(ushort* indices, ParameterSet paramSet)
 			{
 
 				//Front index buffer

@@ -2382,7 +2382,7 @@ namespace Zalrafen.Basics
 
                         unsafe
                         {
-                            VertexPNBT* va; uint* ia; GeometrySubset* sa;
+                            VertexPNBT* va; ushort* ia; GeometrySubset* sa;
                             handle.BeginLoad(ref para, out va, out ia, out sa);
                             try
                             {
@@ -3144,7 +3144,7 @@ namespace Zalrafen.Basics
                 if (vertex.Y < minY) minY = vertex.Y; else if (vertex.Y > maxY) maxY = vertex.Y;
             }
 
-            private unsafe static void FillIndexBuffer(uint* indices, ParameterSet paramSet)
+            private unsafe static void FillIndexBuffer(ushort* indices, ParameterSet paramSet)
             {
                 // Each section is a quad made from two triangles: the previous edge pair 0 and 1
                 // and the next pair 2 and 3. The Flip variants follow a left rounded corner, and
