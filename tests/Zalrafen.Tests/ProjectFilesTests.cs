@@ -121,13 +121,35 @@ namespace Zalrafen.Tests
 			}
 		}
 
+		/// <summary>
+		/// A scene read from a stream leaves the stream to its reader (the scene manager's using closes it): the archive
+		/// the read opened on it, once collected, closes nothing from the finalizer thread.
+		/// </summary>
+		[Fact]
+		public void SceneReadFromAStreamLeavesTheStreamOpenToItsReader()
+		{
+			Uri uri = SaveScene(new ProjectFile("Demo"));
+			using (FileStream fs = File.OpenRead(uri.LocalPath))
+			{
+				Assert.Equal("2.5 30 2.5 7", SceneReader.Read(fs));
+				GC.Collect();
+				GC.WaitForPendingFinalizers();
+				Assert.True(fs.CanRead);
+			}
+		}
+
 		/// <summary>Reads a scene file as the scene manager does, in the folder of the domain it runs in.</summary>
 		public class SceneReader : MarshalByRefObject
 		{
 			public string Read(string path)
 			{
 				using (FileStream fs = File.OpenRead(path))
-					return Values((VScene)Persistence.ReadArchive(fs, null, false, null, new ProgressItem("Reading", ProgressType.Percentage, 1)));
+					return Read(fs);
+			}
+
+			public static string Read(Stream stream)
+			{
+				return Values((VScene)Persistence.ReadArchive(stream, null, false, null, new ProgressItem("Reading", ProgressType.Percentage, 1)));
 			}
 
 			/// <summary>The axes' values, then b's X once a's X is 7.</summary>

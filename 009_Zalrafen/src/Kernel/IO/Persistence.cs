@@ -218,6 +218,7 @@ namespace Zalrafen.Kernel.IO
 		public static BaseManifest GetManifest(Stream strm, out ZipFile zip)
         {
 			zip = new ZipFile(strm);
+			zip.IsStreamOwner = false;	// the caller owns the stream: the archive, once unreferenced, must not close it from the finalizer thread
 
 			VBinaryFormatter format = new VBinaryFormatter(BaseManifest.MANIFEST_NAME);
 		
