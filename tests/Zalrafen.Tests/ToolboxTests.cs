@@ -103,6 +103,10 @@ namespace Zalrafen.Tests
 			var scene = new VScene();
 			var nodes = new[] { typeof(VGradientRectangle), typeof(VLineChart), typeof(VChart) }
 				.Select(t => (VMeshBase)toolBox.CreateInstance(Guid.Empty, t, scene.MainContainer, "")).ToList();
+			// A Geometry node whose shape is chosen as a circle in its Geometry group.
+			var circle = (GeoRenderer)toolBox.CreateInstance(Guid.Empty, typeof(GeoRenderer), scene.MainContainer, "");
+			((VGroupProperty<PgGeometryBase>)typeof(GeoRenderer).GetField("Geometry", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(circle)).SelectPreset<PgCircle>();
+			nodes.Add(circle);
 			foreach (var node in nodes)
 				((VLinkable)scene.MainContainer.Root).LinkLists[0].LinkTo(node);
 			TestMachine.RunFrames(scene, 2);

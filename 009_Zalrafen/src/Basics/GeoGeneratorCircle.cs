@@ -410,7 +410,7 @@ namespace Zalrafen.Basics
 							unsafe
 							{
 								VertexPNBT* verts;
-								uint* indices;
+								ushort* indices;
 								GeometrySubset* subs;
 
 								geoDst.BeginLoad(ref para, (void**)&verts, (void**)&indices, &subs);
@@ -876,7 +876,7 @@ namespace Zalrafen.Basics
 			/// The triangle order must match the vertex layout from FillVertexBuffer: one row of
 			/// linePoints + 1 vertices per ring, with an optional single-vertex centre row first.
 			/// </summary>
-			static unsafe void FillIndexBuffer(uint* indices, PS paramSet)
+			static unsafe void FillIndexBuffer(ushort* indices, PS paramSet)
 			{
 				if(paramSet.NumFaces == 0) return;
 
