@@ -99,8 +99,11 @@ namespace Syncfusion.Windows.Forms.Tools
 {
 	public enum ComboFlatStyle { Standard, Flat, Popup, System }
 
-	public class ComboBoxAdv : ComboBox
+	public class ComboBoxAdv : ComboBox, ISupportInitialize
 	{
+		public void BeginInit() { }
+		public void EndInit() { }
+
 		public new ComboFlatStyle FlatStyle
 		{
 			get { return (ComboFlatStyle)base.FlatStyle; }
@@ -109,8 +112,11 @@ namespace Syncfusion.Windows.Forms.Tools
 	}
 
 	/// <summary>A tab control; HitTestTabs finds the tab at a point, SetTabPanelBounds tells derived classes where the tabs stand.</summary>
-	public class TabControlAdv : System.Windows.Forms.TabControl
+	public class TabControlAdv : System.Windows.Forms.TabControl, ISupportInitialize
 	{
+		public void BeginInit() { }
+		public void EndInit() { }
+
 		public bool ThemesEnabled { get; set; }
 
 		/// <summary>The index of the tab at the point, or -1.</summary>
@@ -191,9 +197,12 @@ namespace Syncfusion.Windows.Forms.Tools
 	public enum ProgressBarTextStyles { None, Percentage, Value, Both, Custom }
 
 	/// <summary>A progress bar that paints its fill (solid, gradient or tube) and its value as text.</summary>
-	public class ProgressBarAdv : Control
+	public class ProgressBarAdv : Control, ISupportInitialize
 	{
 		int value, minimum, maximum = 100;
+
+		public void BeginInit() { }
+		public void EndInit() { }
 
 		public ProgressBarAdv()
 		{
@@ -286,8 +295,11 @@ namespace Syncfusion.Windows.Forms.Tools
 	}
 
 	/// <summary>A check box; with ImageCheckBox it draws CheckedImage or UncheckedImage in place of the box.</summary>
-	public class CheckBoxAdv : CheckBox
+	public class CheckBoxAdv : CheckBox, ISupportInitialize
 	{
+		public void BeginInit() { }
+		public void EndInit() { }
+
 		public Color BorderColor { get; set; }
 		public Image CheckedImage { get; set; }
 		public Image UncheckedImage { get; set; }
