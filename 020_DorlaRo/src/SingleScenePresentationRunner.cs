@@ -357,6 +357,7 @@ namespace DorlaRo
 
         private void splashANIM_EndReached(object sender, EventArgs e)
         {
+            ImportData(this.sceneHandles);
             // Set actual scene
             if (this.manifest.IsInternalLayout)
             {

@@ -289,7 +289,7 @@ namespace DorlaRo
 		}
 	}
 
-	abstract class Runner : Component
+	abstract class Runner : Component, IWatchNotify
 	{
 		protected ProjectFile projectFile;
 		protected RuntimeOptions runtimeOptions;
@@ -378,7 +378,58 @@ namespace DorlaRo
 		}
 		public virtual void Render()
 		{
+			if (dataWatcher != null) dataWatcher.Purge();
 			if (renderer != null) renderer.Render();
+		}
+
+		private ISceneHandle[] dataScenes;
+		private FileWatcher dataWatcher;
+
+		/// <summary>
+		/// Reads the data file into the externals of the scenes, as the Designer's File > Import Scene Data does;
+		/// while AutoUpdateData holds, again each time the file changes.
+		/// </summary>
+		protected void ImportData(ISceneHandle[] scenes)
+		{
+			if (options.DataFile == null) return;
+			dataScenes = scenes;
+			ImportData();
+			if (!options.AutoUpdateData) return;
+			dataWatcher = new FileWatcher();
+			dataWatcher.Watch(options.DataFile, this, null);
+		}
+
+		private void ImportData()
+		{
+			try
+			{
+				foreach (ISceneHandle scene in dataScenes)
+				{
+					if (scene == null) continue;
+					if (options.DataFile.ToLower().EndsWith(".xml"))
+						new VSimpleExternalXmlImporter(scene.Scene.CollectExternals()).ImportXml(File.OpenRead(options.DataFile));
+					else
+					{
+						long size = 0;
+						new VSimpleExcelImporter(scene.Scene.CollectExternals()).ImportExcel(UriManager, ZalrafenUri.FromPath(Path.GetFullPath(options.DataFile)), ref size);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				VLog.Error("Presenter", "Import of the data file " + options.DataFile + " failed", ex);
+			}
+		}
+
+		void IWatchNotify.Notify(object sender, WatcherNotificationType type, object stateObject, Uri changedUri, Uri oldUri)
+		{
+			ImportData();
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing && dataWatcher != null) dataWatcher.Dispose();
+			base.Dispose(disposing);
 		}
 		public static DialogResult Error(string message, string caption, Exception ex)
 		{

@@ -33,17 +33,21 @@ namespace Zalrafen.Tests
 		public void Dispose() { Directory.Delete(dir, true); }
 
 		/// <summary>
-		/// A project with a scene (two axes, the second's X bound to the first's: the licence counts no axis), saved as
-		/// the Designer saves it; the returned handle is still taken in by its scene user.
+		/// A project with a scene (two axes, the second's X bound to the first's, the first's exposed as Speed: the licence
+		/// counts no axis), saved as the Designer saves it; the returned handle is still taken in by its scene user.
 		/// </summary>
-		private ISceneHandle SavedScene(ProjectFile pf)
+		private ISceneHandle SavedScene(ProjectFile pf, string name = "Main")
 		{
 			TestMachine.Start();
 			pf.Initialize(dir);
 			var scene = new VScene();
-			VBinding.BindProperty(new Axis(scene, "a") { PositionX = 2.5f }, "PositionX", new Axis(scene, "b"), "PositionX");
+			var a = new Axis(scene, "a") { PositionX = 2.5f };
+			VBinding.BindProperty(a, "PositionX", new Axis(scene, "b"), "PositionX");
+			VProperty speed = ((VPropertyDescriptor)a.Properties["PositionX"]).VProperty;
+			speed.MakeExtern();
+			speed.External.Name = "Speed";
 			// Saved in the project's scenes, as the Designer saves a scene.
-			var uri = UriEx.FromDataPool(DataPool.Scenes, "Main.vzs");
+			var uri = UriEx.FromDataPool(DataPool.Scenes, name + ".vzs");
 			var user = new DesignerSceneUser();
 			user.IngestScene(scene, uri);
 			user.SaveDesignerScene(scene.SceneHandle, uri, pf.UriManager, null, null);
@@ -66,7 +70,7 @@ namespace Zalrafen.Tests
 			// input method engine starts once); the test machine takes its machine back afterwards.
 			try
 			{
-				string[] seen = Player.Play(vpr);
+				string[] seen = Player.Play(new Options { VprFile = vpr });
 				// The splash animation's value rises and falls again, frames go on, the published scene is shown and
 				// validated with the value bound in it, under the published profile.
 				Assert.Contains("fade rose", seen);
@@ -142,12 +146,48 @@ namespace Zalrafen.Tests
 			Assert.Equal("/shows/Data.XML", options.DataFile);
 		}
 
-		/// <summary>Plays a presentation as StartUp.Main does after its licence call.</summary>
+		/// <summary>
+		/// The data file beside the presentation, as StartUp.Main finds it, sets the shown scene's external Speed; rewritten
+		/// while the presentation plays, it is read again, unless the command line says -n.
+		/// </summary>
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void DataFile_SetsTheShownScenesExternalsAndIsReadAgainOnChange(bool once)
+		{
+			var pf = new ProjectFile("Show");
+			string vpr = Path.Combine(dir, "show.vpr");
+			// A scene name of its own: values set on a shown scene turn up in the next scene of its name that this process plays.
+			Persistence.Publish(new Uri(vpr), pf, "*DefaultLayout*", new[] { SavedScene(pf, "Data") }, null, null, null);
+			string data = Path.ChangeExtension(vpr, "xml");
+			File.WriteAllText(data, "<ZALRAFEN><Speed>7</Speed></ZALRAFEN>");
+			var options = new Options { DataFile = data };
+			StartUp.ParseArgs(once ? new[] { "-n", vpr } : new[] { vpr }, options);
+			IProfile before = ActiveProfile.Profile;
+			float first = 0;
+			try
+			{
+				string[] seen = Player.Play(options, shown =>
+				{
+					first = ((Axis)shown.Scene.Components["a"]).PositionX;
+					File.WriteAllText(data, "<ZALRAFEN><Speed>9</Speed></ZALRAFEN>");
+				});
+				Assert.Equal(7, first);
+				Assert.Contains(once ? "scene shown: b.X=7 valid" : "scene shown: b.X=9 valid", seen);
+			}
+			finally
+			{
+				TestMachine.TakeBack();
+				ActiveProfile.SetProfile(before, false);
+			}
+		}
+
+		/// <summary>Plays a presentation as StartUp.Main does after its licence call; <paramref name="onShown"/> sees its scene shown.</summary>
 		static class Player
 		{
-			public static string[] Play(string vpr)
+			public static string[] Play(Options options, Action<ISceneHandle> onShown = null)
 			{
-				var options = new Options { VprFile = vpr };
+				string vpr = options.VprFile;
 				Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip;
 				var manifest = (SingleScenePresentationManifest)Persistence.GetManifest(File.OpenRead(vpr), out zip);
 				var runner = new SingleScenePresentationRunner(vpr, manifest, zip, options);
@@ -171,7 +211,11 @@ namespace Zalrafen.Tests
 					last = value;
 					// The published scene, once the runner has set it on the layout's port.
 					ISceneHandle shown = ((ISceneHandle[])field("sceneHandles"))?.FirstOrDefault(h => h != null && h.Port != null && h.SceneValid);
-					if (shown != null && shownAt == 0) shownAt = renderer.ClusterFrameCounter;
+					if (shown != null && shownAt == 0)
+					{
+						shownAt = renderer.ClusterFrameCounter;
+						onShown?.Invoke(shown);
+					}
 					// Some frames after the scene is shown (or after 30 s), the presentation is closed.
 					bool done = shownAt > 0 && renderer.ClusterFrameCounter > shownAt + 100;
 					if (done || watch.Elapsed.TotalSeconds > 30)
