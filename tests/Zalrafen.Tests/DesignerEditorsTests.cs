@@ -47,7 +47,7 @@ namespace Zalrafen.Tests
 			public int GetMonitorCounter(VEvent vEvent) { return 0; }
 		}
 
-		static object Field(object o, string name)
+		internal static object Field(object o, string name)
 		{
 			for (Type t = o.GetType(); ; t = t.BaseType)
 			{
@@ -56,12 +56,12 @@ namespace Zalrafen.Tests
 			}
 		}
 
-		static object Call(object o, string name, params object[] args) =>
+		internal static object Call(object o, string name, params object[] args) =>
 			o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(o, args);
 
 		static void Pump() { for (int i = 0; i < 10; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(10); } }
 
-		static T Shown<T>(T control, Size size) where T : Control
+		internal static T Shown<T>(T control, Size size) where T : Control
 		{
 			var form = new MainWindow { StartPosition = FormStartPosition.Manual, Location = Point.Empty, ClientSize = size };
 			control.Dock = DockStyle.Fill;

@@ -1,13 +1,40 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Syncfusion.Windows.Forms;
 using Xunit;
+using Zalrafen.Config;
+using Zalrafen.Designer;
+using Zalrafen.Designer.Fonts;
 using Zalrafen.Designer.Shared;
+using Zalrafen.Fonts;
 using Zalrafen.Kernel.IO;
+using Zalrafen.License;
+using static Zalrafen.Tests.DesignerEditorsTests;
 using DataPool = Zalrafen.Remoting2.DataPool;
+using VScene = Zalrafen.Kernel.Sys.VScene;
 
 namespace Zalrafen.Tests
 {
-    /// <summary>The Designer's file dialogs: their filters come from the embedded file type list (FileTypes).</summary>
-    public class DesignerSharedTests
+    /// <summary>
+    /// The Designer's file dialogs (their filters come from the embedded file type list, FileTypes), imports, and the
+    /// shared dialogs and drop-downs its commands open.
+    /// </summary>
+    public class DesignerSharedTests : IDisposable
     {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "zalrafen-shared-" + Guid.NewGuid().ToString("N"));
+
+        public DesignerSharedTests() { Directory.CreateDirectory(dir); }
+
+        public void Dispose() { DesignerProjectTests.ForgetProjects(dir); }
+
+        /// <summary>Whether <paramref name="c"/> lies wholly inside <paramref name="form"/>'s client area.</summary>
+        static bool Inside(Form form, Control c) => form.ClientRectangle.Contains(form.RectangleToClient(c.RectangleToScreen(c.ClientRectangle)));
+
         /// <summary>
         /// Open: the pool's types after an "All supported" entry, then All Files; save: the types alone. A movie to open
         /// leaves out the MOV type, a movie output the WMV type. A file's pool follows its extension in any case.
@@ -26,6 +53,37 @@ namespace Zalrafen.Tests
 
             Assert.Equal(DataPool.Scenes, FileTypes.GetDataPool("/p/Scenes/a.VZS"));
             Assert.Equal(DataPool.None, FileTypes.GetDataPool("/p/a"));
+        }
+
+        /// <summary>
+        /// A URI property's file (or a dropped file, or a font) picked outside the project is imported: saved under the
+        /// name the save dialog offers, it lands in its pool. A layout's edit dialog shows its device settings.
+        /// </summary>
+        [Fact]
+        public void ImportedFileLandsInThePoolAndALayoutShowsItsDeviceSettings()
+        {
+            string font = Path.Combine(dir, "Logo.ttf");
+            File.WriteAllBytes(font, new byte[] { 1, 2, 3 });
+            ProjectManager manager = DesignerProjectTests.OpenProject(Directory.CreateDirectory(Path.Combine(dir, "Show")).FullName);
+            UriManager uris = manager.CurrentProjectFile.UriManager;
+            DesignerProjectTests.When<Form>(dialog => ((Button)dialog.AcceptButton).PerformClick(), dialog => dialog.Text == "Save Font File");
+            ZalrafenUri imported = ImportFile.Import(uris, DataPool.Fonts, ZalrafenUri.FromPath(font));
+
+            Assert.Equal(ZalrafenUri.FromDataPool(DataPool.Fonts, "Logo.ttf"), imported);
+            using (Stream s = uris.GetReadStream(imported))
+                Assert.Equal(3, s.Length);
+
+            // the Layouts page's New: the layout dialog's D3D Overrides tab shows the project's device settings (DevCfgControl)
+            bool settingsShown = false;
+            DesignerProjectTests.When<CP_AdvLayout_Edit>(edit =>
+            {
+                ((TabControl)Field(edit, "tabs")).SelectedIndex = 1;
+                settingsShown = ((DevCfgControl)Field(edit, "devCfgControl1")).Visible;
+                ((Button)edit.CancelButton).PerformClick();
+            });
+            var layout = new Zalrafen.Kernel.Sys.LayoutSceneMetaData("", "New Layout", "", null, Zalrafen.Kernel.Sys.LayoutSceneFlags.None, null, Zalrafen.Kernel.Sys.ProjectConfig.FormatFields.None);
+            Assert.False(new CP_AdvLayout_Edit().ShowDialog(null, layout, manager.CurrentProjectFile.Config.DeviceConfig));
+            Assert.True(settingsShown);
         }
     }
 }
