@@ -85,5 +85,25 @@ namespace Zalrafen.Tests
             Assert.False(new CP_AdvLayout_Edit().ShowDialog(null, layout, manager.CurrentProjectFile.Config.DeviceConfig));
             Assert.True(settingsShown);
         }
+
+        /// <summary>Closing the project with a changed scene asks to save it: the dialog's text and buttons show; Discard All closes.</summary>
+        [Fact]
+        public void SaveChangesDialogShowsItsButtons()
+        {
+            ProjectManager manager = DesignerProjectTests.OpenProject(dir);
+            Uri uri;
+            VScene scene = manager.MakeScene(true, out uri);
+            scene.MainContainer.Components.Add(new Zalrafen.Basics.Axis(scene, "a"));
+            Control[] cut = null;
+            DesignerProjectTests.When<Form>(dialog =>
+            {
+                var buttons = dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<Button>()).ToList();
+                cut = dialog.Controls.Cast<Control>().Concat(buttons).Where(c => !Inside(dialog, c)).ToArray();
+                buttons.Single(b => b.Text == "Discard All").PerformClick();
+            }, dialog => dialog.Text == "Save Changes");
+            Assert.True(manager.CloseCurrentProject());
+            manager.UnuseScene(scene);
+            Assert.Empty(cut);
+        }
     }
 }

@@ -20,8 +20,6 @@ namespace Zalrafen.Designer
             this.MaximizeBox = this.MinimizeBox = false;
             this.ShowInTaskbar = false;
             this.StartPosition = FormStartPosition.CenterParent;
-            this.AutoSize = true;
-            this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             Label text = new Label();
             text.AutoSize = true;
             text.Dock = DockStyle.Top;
@@ -30,6 +28,7 @@ namespace Zalrafen.Designer
             this.buttons.Dock = DockStyle.Bottom;
             this.buttons.AutoSize = true;
             this.buttons.FlowDirection = FlowDirection.RightToLeft;
+            this.buttons.WrapContents = false;
             AddButton("Cancel", SaveQueryResult.Cancel, true);
             if (multiple) AddButton("Discard All", SaveQueryResult.DiscardAll, true);
             if (multiple) AddButton("Save All", SaveQueryResult.SaveAll, canSave);
@@ -38,6 +37,8 @@ namespace Zalrafen.Designer
             this.AcceptButton = AddButton("Save", SaveQueryResult.Save, canSave);
             this.Controls.Add(this.buttons);
             this.Controls.Add(text);
+            // Sized from its parts: an auto-sized form leaves out its docked children under Mono.
+            this.ClientSize = new Size(Math.Max(this.buttons.PreferredSize.Width, text.PreferredSize.Width), text.PreferredSize.Height + this.buttons.PreferredSize.Height);
         }
 
         private Button AddButton(string text, SaveQueryResult value, bool enabled)
