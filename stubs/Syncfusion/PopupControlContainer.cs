@@ -1,7 +1,7 @@
 // Stand-in for Syncfusion's PopupControlContainer (Syncfusion.Shared.Base), which no registry serves:
 // a panel that ShowPopup lifts out of its parent into a frameless window at a screen point; the
 // window closes on a mouse press outside it or when it loses the focus, and the panel goes back,
-// hidden, to where it was.
+// hidden, to where it was. A close that HidePopup asks for raises CloseUp once that call has returned.
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -53,6 +53,7 @@ namespace Syncfusion.Windows.Forms
 		Control homeParent;
 		Point homeLocation;
 		PopupHost popupHost;
+		bool requested;
 
 		public PopupControlContainer() { }
 		public PopupControlContainer(IContainer container) : this() { if (container != null) container.Add(this); }
@@ -104,10 +105,15 @@ namespace Syncfusion.Windows.Forms
 		{
 			if (popup == null)
 				return;
-			if (closeType == PopupCloseType.Done && popupHost != null)
-				popupHost.HidePopup();
-			else
-				Close(closeType);
+			requested = true;
+			try
+			{
+				if (closeType == PopupCloseType.Done && popupHost != null)
+					popupHost.HidePopup();
+				else
+					Close(closeType);
+			}
+			finally { requested = false; }
 		}
 
 		internal void ClosePopup(PopupCloseType closeType) { Close(closeType); }
@@ -177,8 +183,13 @@ namespace Syncfusion.Windows.Forms
 				Location = homeLocation;
 			}
 			form.Hide();
-			if (CloseUp != null)
-				CloseUp(this, new PopupClosedEventArgs(closeType));
+			var e = new PopupClosedEventArgs(closeType);
+			// The caller of HidePopup hears of its close after the call, so a CloseUp handler that
+			// closes the popup again doesn't come back into it.
+			if (requested)
+				form.BeginInvoke((MethodInvoker)delegate { if (CloseUp != null) CloseUp(this, e); });
+			else if (CloseUp != null)
+				CloseUp(this, e);
 		}
 	}
 }

@@ -105,5 +105,28 @@ namespace Zalrafen.Tests
             manager.UnuseScene(scene);
             Assert.Empty(cut);
         }
+
+        /// <summary>
+        /// A drop-down editor that closes itself on a pick (the video source and particle stream editors' list), run with
+        /// the property editor as its editor service as a row's drop-down button runs it: the picked value comes back.
+        /// </summary>
+        [Fact]
+        public void DropDownEditorThatClosesItselfSetsTheValue()
+        {
+            VDesigner.SetZalrafenDesigner(new MainWindow());
+            var window = Shown(new PropertyEditorWindow(), new Size(300, 400));
+            var service = (System.Windows.Forms.Design.IWindowsFormsEditorService)Field(window, "propEdit");
+            DesignerProjectTests.When<PopupHost>(host =>
+            {
+                var list = host.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<ListBox>()).Single();
+                list.SelectedIndex = 1;
+                Call(list, "OnClick", EventArgs.Empty);
+            });
+            try
+            {
+                Assert.Equal("CAM 2", VideoSourceTypeEditor.DropDownList(service, new object[] { "CAM 1", "CAM 2" }, "CAM 1"));
+            }
+            finally { window.FindForm().Dispose(); }
+        }
     }
 }
