@@ -128,5 +128,35 @@ namespace Zalrafen.Tests
             }
             finally { window.FindForm().Dispose(); }
         }
+
+        /// <summary>The Free edition's start shows the welcome page; "Don't show this screen again" is stored for the next start.</summary>
+        [Fact]
+        public void WelcomePageOpensForTheFreeEditionAndRemembersDontShowAgain()
+        {
+            const string key = @"Software\Zalrafen Technology Group\Zalrafen 2008";
+            FieldInfo edition = typeof(LicInfo).GetField("edition", BindingFlags.NonPublic | BindingFlags.Static);
+            object before = Registry.CurrentUser.OpenSubKey(key)?.GetValue("WelcomeScreen");
+            Registry.CurrentUser.CreateSubKey(key).DeleteValue("WelcomeScreen", false);
+            object was = edition.GetValue(null);
+            edition.SetValue(null, LicEdition.Free);
+            try
+            {
+                DesignerProjectTests.When<WelcomeForm>(page =>
+                {
+                    var box = (Rectangle)Field(page, "disableButton");
+                    foreach (string m in new[] { "OnMouseMove", "OnMouseDown", "OnMouseUp" })
+                        Call(page, m, new MouseEventArgs(MouseButtons.Left, 1, box.X + box.Width / 2, box.Y + box.Height / 2, 0));
+                    Call(page, "ProcessCmdKey", new Message(), Keys.Escape);
+                });
+                WelcomeForm.Display(null);
+                Assert.Equal(1, Registry.CurrentUser.OpenSubKey(key).GetValue("WelcomeScreen"));
+            }
+            finally
+            {
+                edition.SetValue(null, was);
+                if (before != null) Registry.CurrentUser.CreateSubKey(key).SetValue("WelcomeScreen", before);
+                else Registry.CurrentUser.CreateSubKey(key).DeleteValue("WelcomeScreen", false);
+            }
+        }
     }
 }
