@@ -70,6 +70,7 @@ namespace Zalrafen.Repository
 
     //nonpersistent;
     Hashtable allItemsHash = null;
+    bool infoChanged;
 
 
     private string password;
@@ -245,6 +246,7 @@ namespace Zalrafen.Repository
         this.name = name;
         this.docu = docu;
         this.password = pw;
+        infoChanged = true;
       }
 
       finally
@@ -396,7 +398,8 @@ namespace Zalrafen.Repository
 
     private void Update()
     {
-      bool changed = false;
+      bool changed = infoChanged;
+      infoChanged = false;
 
       if(addedList != null)
       {

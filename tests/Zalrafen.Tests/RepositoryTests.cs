@@ -134,6 +134,18 @@ namespace Zalrafen.Tests
             Assert.Throws<RepositoryException>(() => new Repo(null, "X", null, null));
         }
 
+        /// <summary>Repository, Properties: the new name, description and password are saved; reopened, they hold.</summary>
+        [Fact]
+        public void EditedPropertiesAreSavedAndHoldWhenReopened()
+        {
+            string repDir;
+            Repo r = Create(out repDir);
+            r.UpdateInfo("Studio", "logos", "secret");
+
+            Repo back = RepFileStorage.Open(repDir);
+            Assert.Equal(new[] { "Studio", "logos", "secret" }, new[] { back.Name, back.Docu, back.Password });
+        }
+
         /// <summary>Two Designers on one repository: the one that is behind reloads before it changes anything.</summary>
         [Fact]
         public void StaleCopyReloadsNewerGenerationBeforeAdding()
