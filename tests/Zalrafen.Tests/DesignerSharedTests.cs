@@ -158,5 +158,20 @@ namespace Zalrafen.Tests
                 else Registry.CurrentUser.CreateSubKey(key).DeleteValue("WelcomeScreen", false);
             }
         }
+
+        /// <summary>A texture text's Style, Edit...: the style dialog's OK and Cancel lie inside it.</summary>
+        [Fact]
+        public void FontStyleDialogKeepsItsButtonsInside()
+        {
+            VFontPropertiesRef style = new RenderTextureText(new VScene(), "text").Style;
+            bool[] inside = null;
+            DesignerProjectTests.When<VFontPropertiesForm>(form =>
+            {
+                inside = new[] { (Control)form.AcceptButton, (Control)form.CancelButton }.Select(b => Inside(form, b)).ToArray();
+                ((Button)form.CancelButton).PerformClick();
+            });
+            Assert.False(VFontPropertiesForm.ShowDialog(null, ref style, VFontPresetType.TextureStyle));
+            Assert.Equal(new[] { true, true }, inside);
+        }
     }
 }

@@ -32,7 +32,7 @@ namespace Zalrafen.Designer.Fonts
             MinimizeBox = ShowInTaskbar = false;
             ClientSize = new Size(presets == null ? 520 : 700, 480);
 
-            var buttons = new Panel { Dock = DockStyle.Bottom, Height = 40 };
+            var buttons = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 40 };
             var btOk = new Button { Text = "OK", Anchor = AnchorStyles.Right | AnchorStyles.Top };
             var btCancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Anchor = AnchorStyles.Right | AnchorStyles.Top };
             btOk.SetBounds(ClientSize.Width - 168, 8, 75, 24);
