@@ -159,19 +159,22 @@ namespace Zalrafen.Tests
             }
         }
 
-        /// <summary>A texture text's Style, Edit...: the style dialog's OK and Cancel lie inside it.</summary>
+        /// <summary>A texture text's Style, Edit...: the style dialog's OK and Cancel lie inside it, each time it opens.</summary>
         [Fact]
         public void FontStyleDialogKeepsItsButtonsInside()
         {
             VFontPropertiesRef style = new RenderTextureText(new VScene(), "text").Style;
-            bool[] inside = null;
-            DesignerProjectTests.When<VFontPropertiesForm>(form =>
+            for (int i = 0; i < 2; i++)
             {
-                inside = new[] { (Control)form.AcceptButton, (Control)form.CancelButton }.Select(b => Inside(form, b)).ToArray();
-                ((Button)form.CancelButton).PerformClick();
-            });
-            Assert.False(VFontPropertiesForm.ShowDialog(null, ref style, VFontPresetType.TextureStyle));
-            Assert.Equal(new[] { true, true }, inside);
+                bool[] inside = null;
+                DesignerProjectTests.When<VFontPropertiesForm>(form =>
+                {
+                    inside = new[] { (Control)form.AcceptButton, (Control)form.CancelButton }.Select(b => Inside(form, b)).ToArray();
+                    ((Button)form.CancelButton).PerformClick();
+                });
+                Assert.False(VFontPropertiesForm.ShowDialog(null, ref style, VFontPresetType.TextureStyle));
+                Assert.Equal(new[] { true, true }, inside);
+            }
         }
     }
 }

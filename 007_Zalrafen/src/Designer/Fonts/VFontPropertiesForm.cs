@@ -62,6 +62,8 @@ namespace Zalrafen.Designer.Fonts
             if (properties == null) return false;
             editor = TypeDescriptor.GetEditor(properties, typeof(IFontPropertiesEditor)) as IFontPropertiesEditor;
             if (editor == null) return false;
+            // TypeDescriptor hands out one editor per type, and CloseEditor disposes it: the form makes its own.
+            editor = (IFontPropertiesEditor)Activator.CreateInstance(editor.GetType());
             editor.UriManager = uriManager;
             editor.FontProperties = properties;
             editor.EditDone += delegate { Finish(); };
