@@ -276,11 +276,9 @@ namespace Zalrafen.Tests
 			}
 		}
 
-		// The animation editor on a scene whose node has a property animated: the channel is selected by a click in
-		// its tree, keys are added with the Add button, one is moved and given a value by typing in the Pos and Val
-		// fields; the time line between the keys gives the node an interpolated value, and Space (PlayManual) plays it on.
-		[Fact]
-		public void AnimationEditorAddsKeysMovesOneAndPlays()
+		// The animation editor on an Arrange's ChainOffsetX, bound to an animation as a property dragged onto it is
+		// bound, the channel's row clicked; keys added with the Add button at 0 and at lastKey, and the last one selected.
+		static (AnimationEditor editor, AnimationEditControl edit, VScene scene, Animation anim, Arrange a, KeyFrameCollection keys) AnimationEditorOnAChannel(double lastKey)
 		{
 			var host = new MainWindow();
 			VDesigner.SetZalrafenDesigner(host);
@@ -309,21 +307,35 @@ namespace Zalrafen.Tests
 			var add = (ToolStripButton)Field(editor, "tsKfAdd");
 			edit.TimeLine = 0;
 			add.PerformClick();
-			edit.TimeLine = 2;
+			edit.TimeLine = lastKey;
 			add.PerformClick();
 			var keys = ((Slice)edit.Slice)[(ChannelBase)anim.Channels.Cast<object>().Single()];
+			Call(Field(edit, "kfSelection"), "Add", keys.Cast<object>().Last());	// as a click on the key selects it
+			return (editor, edit, scene, anim, a, keys);
+		}
+
+		// A click in the animation editor's Pos or Val field, the text typed and Enter.
+		static void TypeInto(AnimationEditor editor, string field, string text)
+		{
+			var value = (AnimEditValueControl)Field(editor, field);
+			Call(value, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 60, 5, 0));
+			Call(value, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 60, 5, 0));
+			var box = value.Owner.Controls.OfType<TextBox>().Single();
+			box.Text = text;
+			Call(box, "ProcessDialogKey", Keys.Return);
+		}
+
+		// The animation editor on a scene whose node has a property animated: the channel is selected by a click in
+		// its tree, keys are added with the Add button, one is moved and given a value by typing in the Pos and Val
+		// fields; the time line between the keys gives the node an interpolated value, and Space (PlayManual) plays it on.
+		[Fact]
+		public void AnimationEditorAddsKeysMovesOneAndPlays()
+		{
+			var (editor, edit, scene, anim, a, keys) = AnimationEditorOnAChannel(2);
 			Assert.Equal(new[] { 0.0, 2.0 }, keys.Cast<KeyFrameBase>().Select(k => k.Position));
 
-			Call(Field(edit, "kfSelection"), "Add", keys.Cast<object>().Last());	// as a click on the key selects it
-			foreach (var (field, text) in new[] { ("positionControl", "3"), ("valueControl", "10") })
-			{
-				var value = (AnimEditValueControl)Field(editor, field);
-				Call(value, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 60, 5, 0));
-				Call(value, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 60, 5, 0));
-				var box = value.Owner.Controls.OfType<TextBox>().Single();
-				box.Text = text;
-				Call(box, "ProcessDialogKey", Keys.Return);
-			}
+			TypeInto(editor, "positionControl", "3");
+			TypeInto(editor, "valueControl", "10");
 			Assert.Equal(new[] { "0=0", "3=10" }, keys.Cast<SplineKeyFrameBase>().Select(k => k.Position + "=" + k.ValueY));
 
 			// the time line moved into the animation sets the node's value there (the scene validated as a frame does)
@@ -338,6 +350,27 @@ namespace Zalrafen.Tests
 			TestMachine.RunFrames(scene, 2);
 			Assert.InRange(a.ChainOffsetX, atTimeLine + 0.01f, 10f);
 			((IAnimation)anim).Stop();
+			editor.FindForm().Dispose();
+		}
+
+		// Create State Mark > New State at 2 between keys at 0 and 4 makes a state holding the channel's value there
+		// and marks it; the drop-down's entry of that state marks it at 3 as well, its key taking the state's value.
+		[Fact]
+		public void AnimationEditorMarksANewStateAndMarksItAgain()
+		{
+			var (editor, edit, _, anim, _, keys) = AnimationEditorOnAChannel(4);
+			TypeInto(editor, "valueControl", "8");
+			edit.TimeLine = 2;
+			((ToolStripMenuItem)Field(editor, "tsCreateSMNew")).PerformClick();
+			var state = anim.Logic.States.Cast<State>().Single();
+			Assert.Equal(4f, (float)state.Values[keys.Channel], 3);
+
+			edit.TimeLine = 3;
+			var menu = (ToolStripDropDownButton)Field(editor, "tsCreateStateMark");
+			menu.ShowDropDown();
+			menu.DropDownItems[3].PerformClick();
+			Assert.Equal(new[] { 2.0, 3.0 }, state.Marks.Select(m => m.Position));
+			Assert.Equal(4f, (float)keys.Cast<KeyFrameBase>().Single(k => k.Position == 3).GetValue(), 3);
 			editor.FindForm().Dispose();
 		}
 

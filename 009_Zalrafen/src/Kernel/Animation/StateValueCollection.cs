@@ -41,7 +41,7 @@ namespace Zalrafen.Kernel.Animation
 		}
 
 		/// <summary>
-		/// Returns null for a channel without value. Setting a value hands it on to all marks.
+		/// Returns null for a channel without value. Setting another value hands it on to all marks.
 		/// </summary>
 		public object this[ChannelBase channel]
 		{
@@ -57,6 +57,9 @@ namespace Zalrafen.Kernel.Animation
 		{
 			if (channel == null) throw new ArgumentNullException("channel");
 			if (!channel.HasStateValues) return;
+			// A set of the value held changes nothing: the marks' glues set it back here.
+			object held;
+			if (values.TryGetValue(channel, out held) && Equals(held, value)) return;
 			values[channel] = value;
 			if (synchronizeMarks)
 			{
