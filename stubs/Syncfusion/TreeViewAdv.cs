@@ -348,6 +348,7 @@ namespace Syncfusion.Windows.Forms.Tools
 
 		readonly SelectedNodesCollection selectedNodes = new SelectedNodesCollection();
 		TreeNodeAdv editNode;
+		bool escaped;
 		bool ownerDrawNodes, ownerDrawNodesBackground;
 
 		public bool ShowCheckBoxes { get { return CheckBoxes; } set { CheckBoxes = value; } }
@@ -541,17 +542,33 @@ namespace Syncfusion.Windows.Forms.Tools
 			e.CancelEdit = args.Cancel;
 		}
 
+		/// <summary>Notes whether the key the label editor gets is Escape (WM_KEYDOWN), before that key ends the edit.</summary>
+		protected override bool ProcessKeyPreview(ref Message m)
+		{
+			if (m.Msg == 0x100)
+				escaped = (Keys)(int)m.WParam == Keys.Escape;
+			return base.ProcessKeyPreview(ref m);
+		}
+
 		protected override void OnAfterLabelEdit(NodeLabelEditEventArgs e)
 		{
 			base.OnAfterLabelEdit(e);
 			TreeNodeAdv node = e.Node as TreeNodeAdv;
-			// A null label means the edit was left unchanged.
+			bool cancelled = escaped;
+			escaped = false;
 			editNode = null;
-			if (node == null || e.CancelEdit || e.Label == null)
+			if (node == null || e.CancelEdit)
 				return;
+			// WinForms gives a null label for Escape and for an unchanged Enter: Escape cancels, Enter commits the text.
+			if (cancelled)
+			{
+				EndEdit(true);
+				return;
+			}
+			string label = e.Label ?? node.Text;
 			if (NodeEditorValidating != null)
 			{
-				var validating = new TreeNodeAdvCancelableEditEventArgs(node, e.Label);
+				var validating = new TreeNodeAdvCancelableEditEventArgs(node, label);
 				NodeEditorValidating(this, validating);
 				if (validating.Cancel)
 				{
@@ -561,9 +578,10 @@ namespace Syncfusion.Windows.Forms.Tools
 					return;
 				}
 			}
-			node.Text = e.Label;
+			node.Text = label;
 			if (NodeEditorValidated != null)
-				NodeEditorValidated(this, new TreeNodeAdvEditEventArgs(node, e.Label));
+				NodeEditorValidated(this, new TreeNodeAdvEditEventArgs(node, label));
+			EndEdit(false);
 		}
 
 		public void BeginInit() { BeginUpdate(); }

@@ -374,6 +374,42 @@ namespace Zalrafen.Tests
 			editor.FindForm().Dispose();
 		}
 
+		// Edit Custom Model on an expression node: Add > Float proposes "Float1", and Enter on it unchanged adds that
+		// input; the next proposal, left with Escape, leaves no row behind and adds nothing.
+		[Fact]
+		public void CustomModelEditorAddsTheProposedInputAndDropsAnEscapedOne()
+		{
+			var window = Shown(new PropertyEditorWindow(), new Size(400, 600));
+			VDesigner.SetZalrafenDesigner((MainWindow)window.FindForm());
+			var expr = new ExprFloatDynamic(new VScene(), "expr");
+			window.SetSelectedObjects(new object[] { expr }, false);
+			var rows = new System.Collections.Generic.List<string>();
+			DesignerProjectTests.When<CMEditForm>(form =>
+			{
+				var tree = (Syncfusion.Windows.Forms.Tools.TreeViewAdv)Field(form, "tree");
+				var add = ((ToolStripDropDownItem)Field(form, "tiAddInputProp")).DropDownItems[0];
+				foreach (Keys key in new[] { Keys.Enter, Keys.Escape })
+				{
+					add.PerformClick();
+					var box = tree.Controls.OfType<TextBox>().Single(t => t.Visible);
+					rows.Add(box.Text);
+					// the key as the box's window procedure hands it on
+					var args = new object[] { Message.Create(box.Handle, 0x100, (IntPtr)key, IntPtr.Zero) };
+					Call(box, "ProcessKeyMessage", args);
+				}
+				Func<System.Collections.IEnumerable, System.Collections.Generic.IEnumerable<TreeNode>> all = null;
+				all = nodes => nodes.Cast<TreeNode>().SelectMany(n => all(n.Nodes).Prepend(n));
+				rows.AddRange(all(tree.Nodes).Select(n => n.Text));
+				form.Close();
+			});
+			((ToolStripItem)Field(window, "tsCustomModel")).PerformClick();
+			Assert.Equal(new[] { "Float1", "Float2", "Arguments", "A", "B", "C", "D", "Float1" }, rows);
+			Assert.NotNull(TypeDescriptor.GetProperties(expr)["Float1"]);
+			Assert.Null(TypeDescriptor.GetProperties(expr)["Float2"]);
+			VDesigner.SetZalrafenDesigner(null);
+			window.FindForm().Dispose();
+		}
+
 		// The text editor on a text node's Text, handed it as the property editor's SetTextEditor hands it: what is
 		// typed lands in the node as it is typed (the property asks for live update).
 		[Fact]
