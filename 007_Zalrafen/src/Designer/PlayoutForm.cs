@@ -872,6 +872,7 @@ namespace Zalrafen.Designer
             cbOutImageFormat.Items.Add(Zalrafen.Kernel.Sys.PlayoutImageFormat.TGA);
             cbOutImageFormat.Items.Add(Zalrafen.Kernel.Sys.PlayoutImageFormat.PNG);
             cbOutImageFormat.Items.Add(Zalrafen.Kernel.Sys.PlayoutImageFormat.BMP);
+            cbOutImageFormat.Items.Add(Zalrafen.Kernel.Sys.PlayoutImageFormat.TIF);
 
             ConfigToUI(config);
             RenderItems_CurrentItemChanged(this, null);
