@@ -410,6 +410,58 @@ namespace Zalrafen.Tests
 			window.FindForm().Dispose();
 		}
 
+		// Renderer > Playout on the machine's renderer showing a scene: Start Capture with the dialog's defaults arms,
+		// starts and stops a capture; Playout to an image sequence hands RenderToDisk that span in the renderer's frames,
+		// which its licence check then ends.
+		[Fact]
+		public void PlayoutCapturesWithTheDefaultsAndHandsTheSpanInRendererFrames()
+		{
+			var scene = new VScene();
+			TestMachine.RunFrames(scene, 100);
+			Zalrafen.Designer.Global.Renderer = TestMachine.Renderer;
+			var form = new PlayoutForm();
+			ulong[] frames = null;
+			Action<int, string, string, Guid> log = (level, module, message, source) =>
+			{
+				var r2d = typeof(Zalrafen.Kernel.Gfx.RenderToDisk).GetField("Singleton", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				if (module == "R2D_Module") frames = new[] { "R2DPrepareStart", "R2DFrameStart", "R2DFrameStop" }.Select(f => (ulong)Field(r2d, f)).ToArray();
+			};
+			try
+			{
+				form.Show();
+				Pump();
+				var capture = (Button)Field(form, "btRecordStart");
+				foreach (int wait in new[] { 100, 200, 0 })
+				{
+					capture.PerformClick();
+					System.Threading.Thread.Sleep(wait);
+				}
+				var config = (PlayoutConfig)Field(form, "config");
+				Assert.Equal(PlayoutImageFormat.TIF, config.ImageFormat);
+				((System.Windows.Forms.TabControl)Field(form, "outTabs")).SelectedTab = (System.Windows.Forms.TabPage)Field(form, "outTabImageSeq");
+				DesignerProjectTests.When<Form>(dialog =>
+				{
+					((FolderBrowserDialog)Field(form, "folderBrowserDialog")).SelectedPath = Path.GetTempPath();
+					dialog.DialogResult = DialogResult.OK;
+				}, f => f.GetType().Name == "DialogForm");
+				VLog.MessageHandler += log;
+				((Button)Field(form, "btPlayout")).PerformClick();
+				// armed 0.1 s before it started, and started 0.2 s (and the folder dialog) before the renderer's frame now,
+				// at the renderer's 50 frames a second
+				ulong now = TestMachine.Renderer.ClusterFrameCounter;
+				Assert.InRange(frames[1] - frames[0], 5ul, 7ul);
+				Assert.InRange(now - frames[1], 10ul, 100ul);
+				Assert.Equal(frames[1] + (ulong)Math.Ceiling(config.CapturedTime * config.FPS), frames[2]);
+			}
+			finally
+			{
+				VLog.MessageHandler -= log;
+				TestMachine.Renderer.CurrentItemChanged -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), form, "RenderItems_CurrentItemChanged");
+				Zalrafen.Designer.Global.Renderer = null;
+				form.Dispose();
+			}
+		}
+
 		// The text editor on a text node's Text, handed it as the property editor's SetTextEditor hands it: what is
 		// typed lands in the node as it is typed (the property asks for live update).
 		[Fact]

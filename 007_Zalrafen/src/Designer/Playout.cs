@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Zalrafen.Kernel;
+using Zalrafen.Kernel.Animation;
 using Zalrafen.Kernel.Gfx;
 using Zalrafen.Kernel.Sys;
 
@@ -58,11 +59,13 @@ namespace Zalrafen.Designer
             cfg.FPS = (ushort)fps;
             cfg.TimingMode = PlayoutConfig2.TimingModes.CustomFPS;
             cfg.FireSceneEventsMode = noSceneActivate ? PlayoutConfig2.SceneEventModes.None : PlayoutConfig2.SceneEventModes.OnStart;
-            // The captured span: from the frame the capture started, as many frames as its time takes.
+            // The captured span in the renderer's frames: prepared from the frame the capture was armed at, captured
+            // from the frame its real capture started at, as many frames as its time takes.
             cfg.CapturedInteraction = this.config.Source == PlayoutSource.Interactive;
             cfg.CapturedTime = this.config.CapturedTime;
-            cfg.CaptureStartedFrame = this.config.CaptureStarted;
-            cfg.CaptureStoppedFrame = this.config.CaptureStarted + (ulong)Math.Ceiling(this.config.CapturedTime * fps);
+            cfg.PrepareStartedFrame = FrameAt(this.config.CaptureStarted);
+            cfg.CaptureStartedFrame = FrameAt(this.config.CaptureStartedReal);
+            cfg.CaptureStoppedFrame = cfg.CaptureStartedFrame + (ulong)Math.Ceiling(this.config.CapturedTime * fps);
             cfg.DesignerLocal = true;
 
             this.progressHandler = progress;
@@ -76,6 +79,17 @@ namespace Zalrafen.Designer
                 this.renderToDisk.Finish();
                 this.renderToDisk = null;
             }
+        }
+
+        /// <summary>
+        /// The renderer's frame at a time of <see cref="PerformanceTimerHard"/> (the capture's clock): as many frames
+        /// before its frame now as the time since then takes at its clock's rate, at the earliest its first frame.
+        /// </summary>
+        private static ulong FrameAt(ulong time)
+        {
+            ulong frame = Global.Renderer.ClusterFrameCounter;
+            ulong back = (ulong)Math.Round(PerformanceTimerHard.GetElapsed(time) * Global.Renderer.ClusterClock.FPS);
+            return frame - Math.Min(frame, back);
         }
 
         private void OnProgress(object sender, Zalrafen.Designer.Shared.VProgressEventArgs e)
