@@ -276,11 +276,9 @@ namespace Zalrafen.Tests
 			}
 		}
 
-		// The animation editor on a scene whose node has a property animated: the channel is selected by a click in
-		// its tree, keys are added with the Add button, one is moved and given a value by typing in the Pos and Val
-		// fields; the time line between the keys gives the node an interpolated value, and Space (PlayManual) plays it on.
-		[Fact]
-		public void AnimationEditorAddsKeysMovesOneAndPlays()
+		// The animation editor on an Arrange's ChainOffsetX, bound to an animation as a property dragged onto it is
+		// bound, the channel's row clicked; keys added with the Add button at 0 and at lastKey, and the last one selected.
+		static (AnimationEditor editor, AnimationEditControl edit, VScene scene, Animation anim, Arrange a, KeyFrameCollection keys) AnimationEditorOnAChannel(double lastKey)
 		{
 			var host = new MainWindow();
 			VDesigner.SetZalrafenDesigner(host);
@@ -309,21 +307,35 @@ namespace Zalrafen.Tests
 			var add = (ToolStripButton)Field(editor, "tsKfAdd");
 			edit.TimeLine = 0;
 			add.PerformClick();
-			edit.TimeLine = 2;
+			edit.TimeLine = lastKey;
 			add.PerformClick();
 			var keys = ((Slice)edit.Slice)[(ChannelBase)anim.Channels.Cast<object>().Single()];
+			Call(Field(edit, "kfSelection"), "Add", keys.Cast<object>().Last());	// as a click on the key selects it
+			return (editor, edit, scene, anim, a, keys);
+		}
+
+		// A click in the animation editor's Pos or Val field, the text typed and Enter.
+		static void TypeInto(AnimationEditor editor, string field, string text)
+		{
+			var value = (AnimEditValueControl)Field(editor, field);
+			Call(value, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 60, 5, 0));
+			Call(value, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 60, 5, 0));
+			var box = value.Owner.Controls.OfType<TextBox>().Single();
+			box.Text = text;
+			Call(box, "ProcessDialogKey", Keys.Return);
+		}
+
+		// The animation editor on a scene whose node has a property animated: the channel is selected by a click in
+		// its tree, keys are added with the Add button, one is moved and given a value by typing in the Pos and Val
+		// fields; the time line between the keys gives the node an interpolated value, and Space (PlayManual) plays it on.
+		[Fact]
+		public void AnimationEditorAddsKeysMovesOneAndPlays()
+		{
+			var (editor, edit, scene, anim, a, keys) = AnimationEditorOnAChannel(2);
 			Assert.Equal(new[] { 0.0, 2.0 }, keys.Cast<KeyFrameBase>().Select(k => k.Position));
 
-			Call(Field(edit, "kfSelection"), "Add", keys.Cast<object>().Last());	// as a click on the key selects it
-			foreach (var (field, text) in new[] { ("positionControl", "3"), ("valueControl", "10") })
-			{
-				var value = (AnimEditValueControl)Field(editor, field);
-				Call(value, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 60, 5, 0));
-				Call(value, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 60, 5, 0));
-				var box = value.Owner.Controls.OfType<TextBox>().Single();
-				box.Text = text;
-				Call(box, "ProcessDialogKey", Keys.Return);
-			}
+			TypeInto(editor, "positionControl", "3");
+			TypeInto(editor, "valueControl", "10");
 			Assert.Equal(new[] { "0=0", "3=10" }, keys.Cast<SplineKeyFrameBase>().Select(k => k.Position + "=" + k.ValueY));
 
 			// the time line moved into the animation sets the node's value there (the scene validated as a frame does)
@@ -339,6 +351,115 @@ namespace Zalrafen.Tests
 			Assert.InRange(a.ChainOffsetX, atTimeLine + 0.01f, 10f);
 			((IAnimation)anim).Stop();
 			editor.FindForm().Dispose();
+		}
+
+		// Create State Mark > New State at 2 between keys at 0 and 4 makes a state holding the channel's value there
+		// and marks it; the drop-down's entry of that state marks it at 3 as well, its key taking the state's value.
+		[Fact]
+		public void AnimationEditorMarksANewStateAndMarksItAgain()
+		{
+			var (editor, edit, _, anim, _, keys) = AnimationEditorOnAChannel(4);
+			TypeInto(editor, "valueControl", "8");
+			edit.TimeLine = 2;
+			((ToolStripMenuItem)Field(editor, "tsCreateSMNew")).PerformClick();
+			var state = anim.Logic.States.Cast<State>().Single();
+			Assert.Equal(4f, (float)state.Values[keys.Channel], 3);
+
+			edit.TimeLine = 3;
+			var menu = (ToolStripDropDownButton)Field(editor, "tsCreateStateMark");
+			menu.ShowDropDown();
+			menu.DropDownItems[3].PerformClick();
+			Assert.Equal(new[] { 2.0, 3.0 }, state.Marks.Select(m => m.Position));
+			Assert.Equal(4f, (float)keys.Cast<KeyFrameBase>().Single(k => k.Position == 3).GetValue(), 3);
+			editor.FindForm().Dispose();
+		}
+
+		// Edit Custom Model on an expression node: Add > Float proposes "Float1", and Enter on it unchanged adds that
+		// input; the next proposal, left with Escape, leaves no row behind and adds nothing.
+		[Fact]
+		public void CustomModelEditorAddsTheProposedInputAndDropsAnEscapedOne()
+		{
+			var window = Shown(new PropertyEditorWindow(), new Size(400, 600));
+			VDesigner.SetZalrafenDesigner((MainWindow)window.FindForm());
+			var expr = new ExprFloatDynamic(new VScene(), "expr");
+			window.SetSelectedObjects(new object[] { expr }, false);
+			var rows = new System.Collections.Generic.List<string>();
+			DesignerProjectTests.When<CMEditForm>(form =>
+			{
+				var tree = (Syncfusion.Windows.Forms.Tools.TreeViewAdv)Field(form, "tree");
+				var add = ((ToolStripDropDownItem)Field(form, "tiAddInputProp")).DropDownItems[0];
+				foreach (Keys key in new[] { Keys.Enter, Keys.Escape })
+				{
+					add.PerformClick();
+					var box = tree.Controls.OfType<TextBox>().Single(t => t.Visible);
+					rows.Add(box.Text);
+					// the key as the box's window procedure hands it on
+					var args = new object[] { Message.Create(box.Handle, 0x100, (IntPtr)key, IntPtr.Zero) };
+					Call(box, "ProcessKeyMessage", args);
+				}
+				Func<System.Collections.IEnumerable, System.Collections.Generic.IEnumerable<TreeNode>> all = null;
+				all = nodes => nodes.Cast<TreeNode>().SelectMany(n => all(n.Nodes).Prepend(n));
+				rows.AddRange(all(tree.Nodes).Select(n => n.Text));
+				form.Close();
+			});
+			((ToolStripItem)Field(window, "tsCustomModel")).PerformClick();
+			Assert.Equal(new[] { "Float1", "Float2", "Arguments", "A", "B", "C", "D", "Float1" }, rows);
+			Assert.NotNull(TypeDescriptor.GetProperties(expr)["Float1"]);
+			Assert.Null(TypeDescriptor.GetProperties(expr)["Float2"]);
+			VDesigner.SetZalrafenDesigner(null);
+			window.FindForm().Dispose();
+		}
+
+		// Renderer > Playout on the machine's renderer showing a scene: Start Capture with the dialog's defaults arms,
+		// starts and stops a capture; Playout to an image sequence hands RenderToDisk that span in the renderer's frames,
+		// which its licence check then ends.
+		[Fact]
+		public void PlayoutCapturesWithTheDefaultsAndHandsTheSpanInRendererFrames()
+		{
+			var scene = new VScene();
+			TestMachine.RunFrames(scene, 100);
+			Zalrafen.Designer.Global.Renderer = TestMachine.Renderer;
+			var form = new PlayoutForm();
+			ulong[] frames = null;
+			Action<int, string, string, Guid> log = (level, module, message, source) =>
+			{
+				var r2d = typeof(Zalrafen.Kernel.Gfx.RenderToDisk).GetField("Singleton", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				if (module == "R2D_Module") frames = new[] { "R2DPrepareStart", "R2DFrameStart", "R2DFrameStop" }.Select(f => (ulong)Field(r2d, f)).ToArray();
+			};
+			try
+			{
+				form.Show();
+				Pump();
+				var capture = (Button)Field(form, "btRecordStart");
+				foreach (int wait in new[] { 100, 200, 0 })
+				{
+					capture.PerformClick();
+					System.Threading.Thread.Sleep(wait);
+				}
+				var config = (PlayoutConfig)Field(form, "config");
+				Assert.Equal(PlayoutImageFormat.TIF, config.ImageFormat);
+				((System.Windows.Forms.TabControl)Field(form, "outTabs")).SelectedTab = (System.Windows.Forms.TabPage)Field(form, "outTabImageSeq");
+				DesignerProjectTests.When<Form>(dialog =>
+				{
+					((FolderBrowserDialog)Field(form, "folderBrowserDialog")).SelectedPath = Path.GetTempPath();
+					dialog.DialogResult = DialogResult.OK;
+				}, f => f.GetType().Name == "DialogForm");
+				VLog.MessageHandler += log;
+				((Button)Field(form, "btPlayout")).PerformClick();
+				// armed 0.1 s before it started, and started 0.2 s (and the folder dialog) before the renderer's frame now,
+				// at the renderer's 50 frames a second
+				ulong now = TestMachine.Renderer.ClusterFrameCounter;
+				Assert.InRange(frames[1] - frames[0], 5ul, 7ul);
+				Assert.InRange(now - frames[1], 10ul, 100ul);
+				Assert.Equal(frames[1] + (ulong)Math.Ceiling(config.CapturedTime * config.FPS), frames[2]);
+			}
+			finally
+			{
+				VLog.MessageHandler -= log;
+				TestMachine.Renderer.CurrentItemChanged -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), form, "RenderItems_CurrentItemChanged");
+				Zalrafen.Designer.Global.Renderer = null;
+				form.Dispose();
+			}
 		}
 
 		// The text editor on a text node's Text, handed it as the property editor's SetTextEditor hands it: what is
