@@ -171,7 +171,7 @@ namespace Zalrafen.Tests
 				{
 					first = ((Axis)shown.Scene.Components["a"]).PositionX;
 					File.WriteAllText(data, "<ZALRAFEN><Speed>9</Speed></ZALRAFEN>");
-				});
+				}, shown => !once && ((Axis)shown.Scene.Components["b"]).PositionX != 9);
 				Assert.Equal(7, first);
 				Assert.Contains(once ? "scene shown: b.X=7 valid" : "scene shown: b.X=9 valid", seen);
 			}
@@ -182,10 +182,13 @@ namespace Zalrafen.Tests
 			}
 		}
 
-		/// <summary>Plays a presentation as StartUp.Main does after its licence call; <paramref name="onShown"/> sees its scene shown.</summary>
+		/// <summary>
+		/// Plays a presentation as StartUp.Main does after its licence call; <paramref name="onShown"/> sees its scene shown,
+		/// and the play goes on while <paramref name="waitFor"/> holds (30 s at the most).
+		/// </summary>
 		static class Player
 		{
-			public static string[] Play(Options options, Action<ISceneHandle> onShown = null)
+			public static string[] Play(Options options, Action<ISceneHandle> onShown = null, Func<ISceneHandle, bool> waitFor = null)
 			{
 				string vpr = options.VprFile;
 				Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip;
@@ -216,8 +219,8 @@ namespace Zalrafen.Tests
 						shownAt = renderer.ClusterFrameCounter;
 						onShown?.Invoke(shown);
 					}
-					// Some frames after the scene is shown (or after 30 s), the presentation is closed.
-					bool done = shownAt > 0 && renderer.ClusterFrameCounter > shownAt + 100;
+					// Some frames after the scene is shown and what the test waits for holds (or after 30 s), the presentation is closed.
+					bool done = shownAt > 0 && renderer.ClusterFrameCounter > shownAt + 100 && (waitFor == null || shown == null || !waitFor(shown));
 					if (done || watch.Elapsed.TotalSeconds > 30)
 					{
 						timer.Stop();
