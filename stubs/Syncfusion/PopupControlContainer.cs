@@ -118,6 +118,8 @@ namespace Syncfusion.Windows.Forms
 		{
 			if (popup != null)
 				return;
+			// The host is there before BeforePopup, whose handlers style it.
+			EnsurePopupHost();
 			var e = new CancelEventArgs();
 			if (BeforePopup != null)
 				BeforePopup(this, e);
@@ -127,7 +129,6 @@ namespace Syncfusion.Windows.Forms
 			homeParent = Parent;
 			homeLocation = Location;
 			Form owner = homeParent != null ? homeParent.FindForm() : null;
-			EnsurePopupHost();
 			popup = popupHost;
 			popup.Location = location;
 			// A container that fills its host takes the size the caller gave the host.
