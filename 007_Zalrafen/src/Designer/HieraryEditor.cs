@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
+using Zalrafen.Designer.Shared;
 using Zalrafen.Kernel;
 using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Designer
@@ -405,6 +407,87 @@ namespace Zalrafen.Designer
                 foreach (ILinkList l in node.LinkLists) { target = l; break; }
             }
             PasteRaw(data, target, -1);
+        }
+        #endregion
+
+        #region Drag and drop
+        private VToolBoxDragDropItem ddToolBoxItem;
+        private Zalrafen.Repository.RepItem ddRepItem;
+
+        /// <summary>
+        /// The tree takes the linkable toolbox and repository items, which the content view leaves to it.
+        /// </summary>
+        protected override void OnDragEnter(DragEventArgs e)
+        {
+            base.OnDragEnter(e);
+            this.ddToolBoxItem = e.Data.GetData(typeof(VToolBoxDragDropItem)) as VToolBoxDragDropItem;
+            if (this.ddToolBoxItem != null && !typeof(VLinkable).IsAssignableFrom(this.ddToolBoxItem.Type)) this.ddToolBoxItem = null;
+            this.ddRepItem = e.Data.GetData(typeof(Zalrafen.Repository.RepItem)) as Zalrafen.Repository.RepItem;
+            Zalrafen.Repository.SelectionInfo si = this.ddRepItem == null ? null : this.ddRepItem.Tag as Zalrafen.Repository.SelectionInfo;
+            if (si == null || !si.IsLinkable) this.ddRepItem = null;
+        }
+
+        protected override void OnDragOver(DragEventArgs e)
+        {
+            base.OnDragOver(e);
+            // The row under the pointer is marked as under the mouse.
+            Point p = PointToClient(new Point(e.X, e.Y));
+            OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 0));
+            e.Effect = (this.ddToolBoxItem != null || this.ddRepItem != null) && DropTarget(e) != null ? DragDropEffects.Copy : DragDropEffects.None;
+        }
+
+        protected override void OnDragLeave(EventArgs e)
+        {
+            base.OnDragLeave(e);
+            this.ddToolBoxItem = null;
+            this.ddRepItem = null;
+        }
+
+        /// <summary>
+        /// The node is linked into the first link list of the row it is dropped on, below the root on empty space.
+        /// </summary>
+        private ILinkList DropTarget(DragEventArgs e)
+        {
+            if (this.container == null || this.container.Root == null) return null;
+            Row r = HitTest(PointToClient(new Point(e.X, e.Y)));
+            if (r == null) return this.container.Root.Out;
+            if (r.Node != null) foreach (ILinkList l in r.Node.LinkLists) return l;
+            return null;
+        }
+
+        protected override void OnDragDrop(DragEventArgs e)
+        {
+            base.OnDragDrop(e);
+            ILinkList target = DropTarget(e);
+            try
+            {
+                if (target == null || (this.ddToolBoxItem == null && this.ddRepItem == null)) return;
+                Perform("Insert");
+                IVComponent[] comps;
+                if (this.ddToolBoxItem != null)
+                    comps = new IVComponent[] { VDesigner.ToolBox.CreateInstance(Guid.Empty, this.ddToolBoxItem.TBItem.ItemType, this.container, "") };
+                else
+                    comps = Persistence.ImportSelection(this.ddRepItem.Repository.GetDataReader(this.ddRepItem), this.container, VDesigner.ZalrafenDesigner.UriManager, true,
+                        delegate (object sender, UriCollectionEventArgs u)
+                        {
+                            u.Cancel = VDesigner.ZalrafenDesigner.ShowUriCollectionForm("Import Resources from Repository", u.UriCollection, UriCollectionFormSizes.Sizes, true, false);
+                            u.UseOwner = VDesigner.ZalrafenDesigner.MainForm;
+                        }, null) as IVComponent[];
+                List<VLink> added = new List<VLink>();
+                // Of an imported selection only its top nodes are linked; the nodes below them keep their links.
+                foreach (IVComponent c in comps ?? new IVComponent[0])
+                    if (c is VLinkable && ((VLinkable)c).Links.Count == 0) added.Add(target.LinkTo((VLinkable)c));
+                SetSelection(added.ToArray());
+                VDesigner.NotifyEditors(this, EditorServiceType.Refresh, this.container);
+            }
+            catch (Exception ex)
+            {
+                VLog.Error("HE", "Error inserting Component", ex, VPopup.DesignOnly);
+            }
+            finally
+            {
+                OnDragLeave(EventArgs.Empty);
+            }
         }
         #endregion
 
