@@ -234,7 +234,13 @@ namespace TD.SandDock
 		{
 			var page = c.Parent as System.Windows.Forms.TabPage;
 			if (tabs != null && page != null)
+			{
+				// Mono's TabControl still selects the index of a focused page it takes out, past its last page:
+				// the first page is selected before.
+				if (tabs.SelectedTab == page && tabs.SelectedIndex > 0)
+					tabs.SelectedIndex = 0;
 				tabs.TabPages.Remove(page);
+			}
 			container.UpdateVisibility();
 		}
 
