@@ -18,9 +18,10 @@ namespace Zalrafen.Tests
 			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Import", name);
 		}
 
+		/// <summary>The device the machine's renderer made, which the scene document's Import Geometry hands the importers.</summary>
 		internal static Device NewDevice()
 		{
-			return new Device(new Direct3D(), 0, DeviceType.Hardware, IntPtr.Zero, CreateFlags.SoftwareVertexProcessing, new PresentParameters());
+			return TestMachine.Start().Device.Device;
 		}
 
 		private static Vector3 Position(Mesh mesh, int vertex)

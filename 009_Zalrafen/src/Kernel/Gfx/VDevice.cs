@@ -421,6 +421,7 @@ namespace Zalrafen.Kernel.Gfx
 			IppEngine.Destroy();
 			rootBackBuffer?.Dispose();
 			rootDepthStencil?.Dispose();
+			Device?.Dispose();
 			Disposed?.Invoke(this, EventArgs.Empty);
 		}
 	}

@@ -335,12 +335,20 @@ namespace Zalrafen.Kernel.Gfx
 				if (deviceConfig != null) DeviceConfig = deviceConfig;
 				FullScreen = fullScreen;
 				bool made = device == null;
+				// The Direct3D device draws into the render control, on the configuration's adapter (-1: the first).
+				var present = new SlimDX.Direct3D9.PresentParameters { BackBufferWidth = CurrentRenderControl?.ClientSize.Width ?? 0, BackBufferHeight = CurrentRenderControl?.ClientSize.Height ?? 0,
+					DeviceWindowHandle = CurrentRenderControl?.Handle ?? IntPtr.Zero, EnableAutoDepthStencil = true, AutoDepthStencilFormat = SlimDX.Direct3D9.Format.D24S8 };
 				if (made)
-					device = new VDevice(this, null);
+				{
+					device = new VDevice(this, new SlimDX.Direct3D9.Device(Manager.Direct3D, Math.Max(0, DeviceConfig?.Adapter ?? 0), SlimDX.Direct3D9.DeviceType.Hardware,
+						present.DeviceWindowHandle, SlimDX.Direct3D9.CreateFlags.HardwareVertexProcessing, present));
+					device.CreateParams.AdapterOrdinal = device.Device.CreationParameters.AdapterOrdinal;
+				}
 				else if (resetDevice)
 				{
 					device.OnDeviceLost();
 					OnDeviceLost();
+					device.Device?.Reset(present);
 					device.OnDeviceReset();
 					OnDeviceReset();
 				}
