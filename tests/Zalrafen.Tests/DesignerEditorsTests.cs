@@ -28,8 +28,9 @@ namespace Zalrafen.Tests
 	public class DesignerEditorsTests
 	{
 		/// <summary>What the editors ask of the Designer's main window; the resources form is confirmed as it stands.</summary>
-		internal class MainWindow : Form, IZalrafenDesigner
+		internal class MainWindow : Form, IZalrafenDesigner, IDialogs
 		{
+			public DialogResult EditDataViaPropertyEditor(string caption, object data) { return PropEditDialog.ShowDialog(this, caption, data); }
 			public void DoApplicationEvents() { Application.DoEvents(); }
 			public Form MainForm { get { return this; } }
 			public void SetWindowVisibility(DesignerWindow window, bool visible) { }
@@ -135,6 +136,86 @@ namespace Zalrafen.Tests
 			{
 				VDesigner.SetConfig(new DesignerConfig());
 				tree.FindForm().Dispose();
+			}
+		}
+
+		// The scene document on a new scene, made as the document manager makes it (its constructor reads the edition
+		// that a passed licence check leaves): a toolbox item dropped on a tree row is linked below it; a row selected
+		// with a click enables Paste after Cut; Import Geometry of an OBJ, past its file and options dialogs, links the
+		// OBJ's group with its mesh below the selected node; undoing the cut and then the drop takes the drop back.
+		[Fact]
+		public void SceneDocumentTreeTakesToolboxDropsCutPasteAndImportedGeometry()
+		{
+			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalrafen-scenedoc-" + Guid.NewGuid().ToString("N"))).FullName;
+			var host = new MainWindow();
+			VDesigner.SetZalrafenDesigner(host);
+			VDesigner.SetDialogs(host);
+			VDesigner.SetPropertyEditor(new PropertyEditorWindow());
+			VDesigner.SetAnimationEditor(new AnimationEditor());
+			VDesigner.SetDynamicHint(new HintBox());
+			VToolBox toolBox = ToolboxTests.CreateToolBox();
+			Zalrafen.Designer.Global.Renderer = TestMachine.Start();
+			Zalrafen.Designer.Global.ProjectManager = DesignerProjectTests.OpenProject(dir);
+			Zalrafen.Import.ImportManager.Initialize();
+			Uri uri;
+			VScene scene = Zalrafen.Designer.Global.ProjectManager.MakeScene(true, out uri);
+			var edition = typeof(Zalrafen.License.LicInfo).GetField("edition", BindingFlags.NonPublic | BindingFlags.Static);
+			edition.SetValue(null, Zalrafen.License.LicEdition.Professional);
+			SceneDocument2 doc;
+			try { doc = new SceneDocument2(); }
+			finally { edition.SetValue(null, Zalrafen.License.LicEdition.None); }
+			doc.DocumentUri = uri;
+			doc.DocumentInstance = scene;
+			doc.Show();
+			Pump();
+			var tree = (HieraryEditor)Field(doc, "treeEdit");
+			((TD.SandDock.DockControl)Field(doc, "dockedTree")).Activate();	// the edit menu goes to the tree pane
+			var root = (VLinkable)scene.MainContainer.Root;
+			// rows are 20 pixels high from y = 4: the root, then the nodes below it
+			Action<int, Type> drop = (row, type) =>
+			{
+				Point at = tree.PointToScreen(new Point(40, 14 + 20 * row));
+				var e = new DragEventArgs(new DataObject(new VToolBoxDragDropItem(toolBox.GetAllItems().Single(i => i.ItemType == type))), 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.None);
+				foreach (string step in new[] { "OnDragEnter", "OnDragOver", "OnDragDrop" }) Call(tree, step, e);
+				Pump();
+			};
+			try
+			{
+				drop(0, typeof(Axis));
+				var axis = (Axis)root.LinkLists[0].Cast<VLink>().Single().Target;
+				drop(1, typeof(VCube));
+				Assert.IsType<VCube>(axis.Out.Cast<VLink>().Single().Target);
+				Call(tree, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 60, 54, 0));
+				doc.Cut();
+				Assert.Empty(axis.Out);
+				Call(tree, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 40, 34, 0));
+				Assert.True(doc.CanPaste);
+
+				DesignerProjectTests.When<Form>(dialog =>
+				{
+					// Mono's dialog starts in ~/Desktop, which this machine lacks: it is moved to My Computer first
+					Call(dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).First(c => c.Text == "My Computer"), "OnClick", EventArgs.Empty);
+					dialog.ActiveControl.Text = ImportTests.File("quad.obj");
+					((Button)dialog.AcceptButton).PerformClick();
+				}, dialog => dialog.Text == "Import Geometry");
+				DesignerProjectTests.When<PropEditDialog>(options => ((Button)options.AcceptButton).PerformClick());
+				Call(doc, "biFile_Click", Field(doc, "miFileImportGeometry"), EventArgs.Empty);
+				var quad = (VLinkableContainer)axis.Out.Cast<VLink>().Single().Target;
+				Assert.Equal("quad", quad.Name);
+				Assert.Single(quad.Components.OfType<VMesh>());
+
+				doc.Undo();
+				doc.Undo();
+				var before = (VLinkable)((VScene)doc.DocumentInstance).MainContainer.Root;
+				Assert.Empty(((Axis)before.LinkLists[0].Cast<VLink>().Single().Target).Out);
+			}
+			finally
+			{
+				doc.Dispose();
+				host.Dispose();
+				Zalrafen.Designer.Global.ProjectManager = null;
+				Zalrafen.Designer.Global.Renderer = null;
+				DesignerProjectTests.ForgetProjects(dir);
 			}
 		}
 

@@ -20,7 +20,7 @@ namespace Zalrafen.Tests
 	public class ToolboxTests
 	{
 		/// <summary>The toolbox as Mainform makes it: handed to VDesigner, filled when the configuration changes.</summary>
-		static VToolBox CreateToolBox()
+		internal static VToolBox CreateToolBox()
 		{
 			var toolBox = new VToolBox();
 			VDesigner.SetToolBox(toolBox);
