@@ -177,7 +177,8 @@ namespace Zalrafen.Kernel.CModel
 		/// The selected nodes and the nodes bound into them, up to <see cref="Depth"/> bindings away,
 		/// in the order found; the nodes they bind into are followed only from selected nodes and
 		/// from nodes with <see cref="IVComponent.FollowTargets"/>. Tree nodes reached this way are
-		/// taken in but not followed further.
+		/// taken in but not followed further. Then come the other content nodes (not tree nodes) of
+		/// the container given to <see cref="Clear(IVContainer)"/>, which the content view shows too.
 		/// </summary>
 		public IVComponent[] IndirectSelection
 		{
@@ -201,6 +202,9 @@ namespace Zalrafen.Kernel.CModel
 						found.Add(other);
 					}
 				}
+				if (container != null)
+					foreach (VComponent c in container.Components)
+						if (!(c is VLinkable) && !level.ContainsKey(c)) { level[c] = -1; found.Add(c); }
 				indirectSet = level;
 				return indirect = found.ToArray();
 			}
@@ -271,10 +275,13 @@ namespace Zalrafen.Kernel.CModel
 			return m;
 		}
 
-		/// <summary>The selected nodes and the content nodes around them are of interest; tree nodes only reached through bindings are not.</summary>
+		/// <summary>
+		/// The selected nodes and the content nodes around them are of interest; tree nodes only reached through
+		/// bindings are not, nor are the container's other content nodes while anything is selected.
+		/// </summary>
 		public TypeOfInterest GetTypeOfInterest(IVComponent component)
 		{
-			if (!InIndirectSelection(component)) return TypeOfInterest.None;
+			if (!InIndirectSelection(component) || (indirectSet[component] < 0 && HasDirectSelection)) return TypeOfInterest.None;
 			if (component is VLinkable && Array.IndexOf(DirectSelection, component) < 0) return TypeOfInterest.None;
 			return TypeOfInterest.Interest;
 		}
