@@ -3330,7 +3330,7 @@ namespace Zalrafen.Designer
 					}
 				}
 
-				canPasteNow = System.Windows.Forms.Clipboard.GetDataObject().GetDataPresent(VAdvancedSelection.ZALRAFENCOMPONENTSBIN);
+				canPasteNow = System.Windows.Forms.Clipboard.ContainsData(VAdvancedSelection.ZALRAFENCOMPONENTSBIN);
 			}
 			else
 			{

@@ -253,7 +253,8 @@ namespace Zalrafen.Kernel.CModel
 		/// <summary>
 		/// Deletes the selected nodes. Without <see cref="SelectionType.WithChildren"/> and with
 		/// <paramref name="relinkChildren"/>, the children of a deleted node take its place under its
-		/// parent; otherwise its subtree goes with it (nodes linked elsewhere too stay).
+		/// parent; otherwise its subtree goes with it (nodes linked elsewhere too stay). Nodes selected
+		/// as nodes, not through a link (content nodes), leave their container unless something links them.
 		/// </summary>
 		public static void Delete(VAdvancedSelection selection, bool relinkChildren)
 		{
@@ -277,13 +278,18 @@ namespace Zalrafen.Kernel.CModel
 				l.Dispose();
 				if (node.Links.Count == 0) DeleteNode(node, withChildren);
 			}
+			foreach (IVComponent c in selection.DirectSelection)
+			{
+				var node = c as VComponent;
+				if (node != null && !node.IsDisposed && !(node is VLinkable && ((VLinkable)node).Links.Count > 0)) DeleteNode(node, withChildren);
+			}
 		}
 
-		private static void DeleteNode(VLinkable node, bool withChildren)
+		private static void DeleteNode(VComponent node, bool withChildren)
 		{
-			if (withChildren)
+			if (withChildren && node is VLinkable)
 			{
-				foreach (VLink child in node.GetChildLinks())
+				foreach (VLink child in ((VLinkable)node).GetChildLinks())
 				{
 					VLinkable c = child.Target;
 					child.Dispose();
