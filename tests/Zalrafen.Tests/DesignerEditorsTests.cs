@@ -138,6 +138,74 @@ namespace Zalrafen.Tests
 			}
 		}
 
+		// The scene document (opened as the document manager opens it, with the edition a licensed start leaves): a
+		// node dropped from the toolbox into the content view is shown there, is selected by a click and Delete takes
+		// it out of the scene. The texture shading editor, as InitializeTexShader makes it, opens as a window the main
+		// window owns; ColorOp set in its grid on a SetTexture node's Shading, subscribed as the property editor does,
+		// lands on the node.
+		[Fact]
+		public void ContentViewShowsAndDeletesADroppedNodeAndTheTextureShadingEditorSetsColorOp()
+		{
+			var edition = typeof(Zalrafen.License.LicInfo).GetField("edition", BindingFlags.NonPublic | BindingFlags.Static);
+			edition.SetValue(null, Zalrafen.License.LicEdition.Professional);
+			var projects = Zalrafen.Designer.Global.ProjectManager;
+			Zalrafen.Designer.Global.ProjectManager = projects ?? new ProjectManager(null, null);
+			var host = new MainWindow { StartPosition = FormStartPosition.Manual, Location = Point.Empty, ClientSize = new Size(800, 500) };
+			VDesigner.SetZalrafenDesigner(host);
+			VDesigner.SetConfig(new DesignerConfig());
+			VDesigner.SetPropertyEditor(new PropertyEditorWindow());
+			VDesigner.SetAnimationEditor(new AnimationEditor());
+			VDesigner.SetDynamicHint(new HintBox());
+			var toolBox = new VToolBox();
+			VDesigner.SetToolBox(toolBox);
+			toolBox.Initialize();
+			var shader = new TexShader();
+			try
+			{
+				var scene = new VScene();
+				var doc = new SceneDocument2 { DocumentUri = new Uri("unsaved://memory/Content.vzs") };
+				doc.DocumentInstance = scene;
+				new VTabbedDocument(new SandDockManager { DockSystemContainer = host, OwnerForm = host }, doc).Open();
+				host.Show();
+				Pump();
+				var content = (ContentEditor)Field(doc, "contentEdit");
+				var data = new DataObject(toolBox.GetDragDropItem(typeof(FloatValue)));
+				Point at = content.PointToScreen(new Point(60, 60));
+				foreach (string drag in new[] { "OnDragEnter", "OnDragOver", "OnDragDrop" })
+					typeof(Control).GetMethod(drag, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(content, new object[] { new DragEventArgs(data, 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.Copy) });
+				var node = scene.MainContainer.Components.OfType<FloatValue>().Single();
+				Pump();
+				Rectangle shown = VComponentDT.Get(node).RectangleContent;
+				Assert.False(shown.IsEmpty);
+				Assert.Equal(TypeOfInterest.Interest, content.SourceSelection.GetTypeOfInterest(node));	// not dimmed: nothing else is selected
+				var click = new MouseEventArgs(MouseButtons.Left, 1, shown.X + shown.Width / 2 + content.PanPosition.X, shown.Y + shown.Height / 2 + content.PanPosition.Y, 0);
+				Call(content, "OnMouseDown", click);
+				Call(content, "OnMouseUp", click);
+				Assert.Equal(new object[] { node }, content.Selection);
+				((IEditMenuWindow)content).Delete();
+				Assert.True(node.IsDisposed);
+				Assert.Empty(scene.MainContainer.Components.OfType<FloatValue>());
+				Assert.Empty(content.SourceSelection.IndirectSelection);
+
+				var texture = new Zalrafen.ImageProc.SetTexture(scene, "texture");
+				shader.Subscribe(null);
+				VDesigner.SetTextureShaderEditor(shader);
+				VDesigner.TextureShaderEditor.Subscribe(new[] { (VPropertyDescriptor)TypeDescriptor.GetProperties(texture)["Shading"] });
+				shader.Show(host);	// as Mainform's SetWindowVisibility shows a Form
+				Pump();
+				GridItem colorOp = ((PropertyGrid)Field(shader, "grid")).SelectedGridItem.Parent.GridItems["ColorOp"];
+				Call(colorOp, "SetValue", Zalrafen.Kernel.Engine.LegacyTextureOp.Add, null);	// the grid's own set, which raises its change
+				Assert.Equal(Zalrafen.Kernel.Engine.LegacyTextureOp.Add, texture.Shading.ColorOp);
+			}
+			finally
+			{
+				edition.SetValue(null, Zalrafen.License.LicEdition.None);
+				shader.Dispose();
+				host.Dispose();
+				Zalrafen.Designer.Global.ProjectManager = projects;
+			}
+		}
+
 		// The property editor on a node, as a licensed Designer lists it (its filter holds the edition that a passed
 		// licence check leaves; the test starts behind that check): a value typed in a row lands in the node, and
 		// one out of the property's range is refused and logged, the node keeping its value.
