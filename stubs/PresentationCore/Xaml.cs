@@ -1,6 +1,9 @@
 // Stand-in for WPF's System.Windows.Markup.XamlWriter and XamlReader (PresentationFramework): object graphs written
 // and read as XAML by System.Xaml's XamlServices.
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xaml;
 using System.Xml;
@@ -37,6 +40,33 @@ namespace System.Windows.Markup
             if (type != null || parts.Length != 2 || !parts[0].StartsWith("clr-namespace:") || !parts[1].StartsWith("assembly=")) return type;
             Type t = Assembly.Load(parts[1].Substring("assembly=".Length)).GetType(parts[0].Substring("clr-namespace:".Length) + "." + name);
             return t == null ? null : GetXamlType(t);
+        }
+
+        readonly Dictionary<Type, XamlType> visibleTypes = new Dictionary<Type, XamlType>();
+
+        /// <summary>As WPF's XamlWriter does, a type's properties marked DesignerSerializationVisibility.Hidden are not written.</summary>
+        public override XamlType GetXamlType(Type type)
+        {
+            if (!type.GetProperties().Any(Hidden)) return base.GetXamlType(type);
+            XamlType visible;
+            if (!visibleTypes.TryGetValue(type, out visible)) visibleTypes[type] = visible = new VisibleMembersType(type, this);
+            return visible;
+        }
+
+        static bool Hidden(PropertyInfo p)
+        {
+            var a = (DesignerSerializationVisibilityAttribute)Attribute.GetCustomAttribute(p, typeof(DesignerSerializationVisibilityAttribute));
+            return a != null && a.Visibility == DesignerSerializationVisibility.Hidden;
+        }
+
+        sealed class VisibleMembersType : XamlType
+        {
+            public VisibleMembersType(Type type, XamlSchemaContext context) : base(type, context) { }
+
+            protected override IEnumerable<XamlMember> LookupAllMembers()
+            {
+                return base.LookupAllMembers().Where(m => !(m.UnderlyingMember is PropertyInfo p && Hidden(p)));
+            }
         }
     }
 }
