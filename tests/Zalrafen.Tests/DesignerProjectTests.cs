@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
 using Zalrafen.Basics;
+using Zalrafen.Config;
 using Zalrafen.Designer;
 using Zalrafen.Designer.Shared;
 using Zalrafen.Designer.Wizards;
@@ -118,6 +119,92 @@ namespace Zalrafen.Tests
 			Assert.Equal("unsaved://memory/Intro.vzs", uri.ToString());
 			Assert.Equal(uri, scene.SceneHandle.Uri);
 			Assert.Equal(new[] { "Cube", "Rotate" }, new[] { scene.Components.OfType<VCube>().Single().Name, scene.Components.OfType<Mover>().Single().Name });
+		}
+
+		/// <summary>
+		/// Project, Properties as the Designer runs it (EditCurrentProjectProperties, through EditProjectProperties): each
+		/// page in turn, edited by <paramref name="edit"/> (its title, the page), then the dialog closed with <paramref name="button"/>.
+		/// </summary>
+		private static void EditProperties(ProjectManager manager, string button, Action<string, Control> edit)
+		{
+			Exception failure = null;
+			When<ConfigForm>(form =>
+			{
+				try
+				{
+					foreach (ListViewItem item in Field<ListView>(form, "listView1").Items.Cast<ListViewItem>().ToList())
+					{
+						item.Selected = true;
+						edit(Field<GroupBox>(form, "gbEdit").Text, Field<Panel>(form, "panEdit").Controls[0]);
+					}
+				}
+				catch (Exception ex) { failure = ex; }
+				Field<Button>(form, button).PerformClick();
+			});
+			manager.EditCurrentProjectProperties();
+			if (failure != null) throw failure;
+		}
+
+		private static IEnumerable<Control> Inputs(Control c)
+		{
+			return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Inputs(x)));
+		}
+
+		/// <summary>
+		/// Project, Properties: every entry has its group and label and opens its page. What the Logo page and the
+		/// Project Data page change is kept by OK and written to the .vzp; the project opened again shows it, and OK
+		/// writes it again (its data item, now with the kernel's channel, still reads back). Cancel keeps the file.
+		/// </summary>
+		[Fact]
+		public void ProjectPropertiesOpenEveryPageAndOkWritesTheirChangesToTheProject()
+		{
+			ProjectManager manager = OpenProject(dir);
+			string path = Path.Combine(dir, "Demo.vzp");
+			var pages = new List<string>();
+			EditProperties(manager, "btOk", (title, page) =>
+			{
+				pages.Add(title + ": " + page.GetType().Name);
+				List<Control> inputs = Inputs(page).ToList();
+				if (page is CP_Logo)
+				{
+					inputs.OfType<CheckBox>().Single().Checked = true;
+					inputs.OfType<ComboBox>().Single().SelectedIndex = 0;
+					inputs.OfType<NumericUpDown>().Last().Value = 44;
+				}
+				if (page is CP_ProjectData)
+				{
+					inputs.OfType<ComboBox>().Single().SelectedIndex = 1;
+					inputs.OfType<Button>().First().PerformClick();
+				}
+			});
+			Assert.Equal(new[] { "Common Properties / General: CP_ProjectInfo", "Common Properties / Description: CP_ProjectDesc", "Data / Project Data: CP_ProjectData",
+				"Security / Project License: CP_ProjectLicense", "Security / System Lock: CP_SystemLock", "Text / Fonts: CP_Fonts", "Text / Emojis: CP_Emojis",
+				"Devices / Interaction: CP_Gestures", "Graphics / Format: DevCfgControl", "Graphics / Logo && Watermark: CP_Logo", "Graphics / Layout: CP_AdvLayout" }, pages);
+
+			Assert.True(manager.CloseCurrentProject());
+			Assert.True(manager.OpenProject(path));
+			string[] items = null;
+			EditProperties(manager, "btOk", (title, page) =>
+			{
+				if (page is CP_ProjectData) items = Inputs(page).OfType<ListBox>().Single().Items.Cast<Remoting4.SceneModel.DataItem>().Select(i => i.Name).ToArray();
+				if (page is CP_Logo) Assert.True(Inputs(page).OfType<CheckBox>().Single().Checked);
+			});
+			Assert.Equal(new[] { "Boolean1" }, items);
+			ProjectFile read;
+			using (FileStream fs = File.OpenRead(path))
+				read = ProjectFile.FromStream(fs, out _);
+			Assert.True(read.Config.Logo.Show);
+			Assert.Equal(ProjectConfig.CFG_Logo.Position.TL, read.Config.Logo.LogoPosition);
+			Assert.Equal(44, read.Config.Logo.MarginV);
+			Assert.IsType<Remoting4.SceneModel.Boolean>(read.Config.ProjectData.ProjectDataModel.Items.Single());
+
+			byte[] written = File.ReadAllBytes(path);
+			EditProperties(manager, "btCancel", (title, page) =>
+			{
+				if (page is CP_Logo) Inputs(page).OfType<CheckBox>().Single().Checked = false;
+			});
+			Assert.Equal(written, File.ReadAllBytes(path));
+			Assert.True(manager.CurrentProjectFile.Config.Logo.Show);
 		}
 
 		/// <summary>A new scene with an axis "a" (which the licence counts as no node), saved as the project's Scenes/Axis.vzs.</summary>

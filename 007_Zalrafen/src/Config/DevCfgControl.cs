@@ -2924,20 +2924,33 @@ namespace Zalrafen.Config
                 overrideDevCfg.overrides.Override(CFG, overrideDevCfg.fields);
                 return overrideDevCfg;
             }
+            else if (format != null)
+            {
+                format.Width = CFG.SizeWidth;
+                format.Height = CFG.SizeHeight;
+                return format;
+            }
             else
                 return this.Config;
 		}
 
 		/// <summary>
-		/// Accepts a DevCfg or an OverrideDevCfg and throws ArgumentException for anything else. In
+		/// Accepts a DevCfg, an OverrideDevCfg or the project's CFG_Format and throws ArgumentException for anything else. In
 		/// the override case the field is set before Config, because the setup reads it.
 		/// </summary>
 		public void Activate(object data)
 		{
+		    format = data as Zalrafen.Kernel.Sys.ProjectConfig.CFG_Format;
 		    if (data is DevCfg)
 		    {
 		        this.Config = (DevCfg) data;
 		        overrideDevCfg = null;
+		    }
+		    else if (format != null)
+		    {
+		        // The project's Format keeps only the size: it is edited as a device configuration of that size.
+		        overrideDevCfg = null;
+		        this.Config = new DevCfg { SizeWidth = format.Width, SizeHeight = format.Height };
 		    }
 		    else if (data is OverrideDevCfg)
 		    {
@@ -3058,6 +3071,8 @@ namespace Zalrafen.Config
         /// Null means plain mode, with no override boxes shown.
         /// </summary>
         private OverrideDevCfg overrideDevCfg;
+        /// <summary>The project's Format when the page edits one (ProjectConfig's Format entry), else null.</summary>
+        private Zalrafen.Kernel.Sys.ProjectConfig.CFG_Format format;
         #endregion
 
     }
