@@ -348,6 +348,7 @@ namespace Zalrafen.Tests
 			try
 			{
 				IConfiguration edited;
+				DesignerProjectTests.ForgetConfigDialogOwner();
 				using (var owner = new Form())
 					Assert.Equal(DialogResult.OK, ConfigForm.EditConfig(owner, new DesignerConfig(), out edited, null));
 				using (Stream s = DesignIO.GetStream(false, true, DesignIO.StdStorage.DesignerOptions))

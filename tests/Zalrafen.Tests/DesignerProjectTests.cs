@@ -44,6 +44,16 @@ namespace Zalrafen.Tests
 			return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 		}
 
+		/// <summary>
+		/// The shared config dialog without an owner, as the Designer's only owner (its main window) never goes: Mono's
+		/// ShowDialog keeps the owner a dialog last had when it is given none, here a form an earlier test disposed.
+		/// </summary>
+		internal static void ForgetConfigDialogOwner()
+		{
+			var dialog = (Form)typeof(ConfigForm).GetField("CONFIGFORM", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			if (dialog != null) dialog.Owner = null;
+		}
+
 		/// <summary>What the user does in the dialog of type T (the one <paramref name="which"/> names), once it shows.</summary>
 		internal static void When<T>(Action<T> user, Func<T, bool> which = null) where T : Form
 		{
@@ -141,6 +151,7 @@ namespace Zalrafen.Tests
 				catch (Exception ex) { failure = ex; }
 				Field<Button>(form, button).PerformClick();
 			});
+			ForgetConfigDialogOwner();
 			manager.EditCurrentProjectProperties();
 			if (failure != null) throw failure;
 		}

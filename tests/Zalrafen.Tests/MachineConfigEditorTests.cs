@@ -37,6 +37,7 @@ namespace Zalrafen.Tests
                 catch (Exception ex) { failure = ex; }
                 ((Button)Field(form, button)).PerformClick();
             });
+            DesignerProjectTests.ForgetConfigDialogOwner();
             using (var owner = new Form())
             {
                 bool saved = (bool)editMachineConfig.Invoke(null, new object[] { owner });
