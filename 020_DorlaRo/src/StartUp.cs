@@ -737,6 +737,7 @@ namespace DorlaRo
 					VCommonRemoting2.IRemoteScene.LoadScene(null, options.DirectorDefault, false, out s, null);
 					VCommonRemoting2.IRemoteScene.SetScene(null, 0, s, 0, null);
 					VCommonRemoting2.IRemoteScene.SetPortActive(null, 0, true, 0, null);
+					ImportData(new[] { s as ISceneHandle });
 				}
 				catch (Exception ex)
 				{

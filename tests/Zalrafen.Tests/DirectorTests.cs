@@ -29,7 +29,8 @@ namespace Zalrafen.Tests
 		/// <summary>
 		/// A project with two scenes of axes (the licence counts no axis; b's X is bound to a's), exported by the
 		/// Designer's File, Export, Director into its pool; played by the Presenter's DirectorRunner as StartUp.Main
-		/// joins it for "Demo.vzd -default:Second" after its licence call.
+		/// joins it for "Demo.vzd -default:Second" after its licence call, with a data file beside it (Demo.xml) that sets
+		/// the default scene's external.
 		/// </summary>
 		[Fact]
 		public void ExportedDirector_PlaysItsDefaultScene()
@@ -38,7 +39,11 @@ namespace Zalrafen.Tests
 			foreach (var x in new[] { Tuple.Create("First", 1f), Tuple.Create("Second", 2.5f) })
 			{
 				var scene = new VScene();
-				VBinding.BindProperty(new Axis(scene, "a") { PositionX = x.Item2 }, "PositionX", new Axis(scene, "b"), "PositionX");
+				var a = new Axis(scene, "a") { PositionX = x.Item2 };
+				VBinding.BindProperty(a, "PositionX", new Axis(scene, "b"), "PositionX");
+				VProperty speed = ((VPropertyDescriptor)a.Properties["PositionX"]).VProperty;
+				speed.MakeExtern();
+				speed.External.Name = "Speed";
 				Uri uri = ZalrafenUri.FromDataPool(DataPool.Scenes, x.Item1 + ".vzs");
 				manager.DesignerSceneUser.IngestScene(scene, uri);
 				Assert.True(manager.SaveScene(scene.SceneHandle, uri, false));
@@ -49,7 +54,9 @@ namespace Zalrafen.Tests
 			string seen = "timed out";
 			try
 			{
-				var options = new Options { VprFile = vzd, DirectorDefault = "/Second" };
+				// The data file beside the director, as StartUp.Main finds it, sets the default scene's external.
+				File.WriteAllText(Path.ChangeExtension(vzd, "xml"), "<ZALRAFEN><Speed>7</Speed></ZALRAFEN>");
+				var options = new Options { VprFile = vzd, DirectorDefault = "/Second", DataFile = Path.ChangeExtension(vzd, "xml"), AutoUpdateData = false };
 				Zalrafen.Kernel.IO.ZipCompression.ZFileRead zip;
 				var runner = new DirectorRunner(vzd, (DirectorManifest)Persistence.GetManifest(File.OpenRead(vzd), out zip), zip, options);
 				Zalrafen.ImageProc.DDSDecoder.Init();
@@ -77,7 +84,7 @@ namespace Zalrafen.Tests
 			{
 				TestMachine.TakeBack();
 			}
-			Assert.Equal("b.X=2.5 valid", seen);
+			Assert.Equal("b.X=7 valid", seen);
 		}
 	}
 }
