@@ -186,6 +186,8 @@ namespace TD.SandDock
 			{
 				page = new TabPage(control.Text);
 				control.Dock = DockStyle.Fill;
+				// The tab shows the document's title as it changes (a scene saved under a new name).
+				control.TextChanged += delegate { page.Text = control.Text; };
 				page.Controls.Add(control);
 				tabs.TabPages.Add(page);
 				tabs.Visible = true;

@@ -40,7 +40,7 @@ namespace Zalrafen.Tests
 			public void UpdateEditMenu(IEditMenuWindow sender) { }
 			public bool ShowUriCollectionForm(string title, UriCollection uriColl, UriCollectionFormSizes showSizes, bool zalrafenOnly, bool exporting) { return false; }
 			public UriManager UriManager { get { return null; } }
-			public SandDockManager DockingManager { get { return null; } }
+			public SandDockManager DockingManager { get; set; }
 			bool IZalrafenDesigner.ProcessCmdKey(ref Message msg, Keys keyData) { return false; }
 			public void DockControlActivated(DockControl dockControl) { }
 			public IDocument ActiveDocument { get { return null; } }
@@ -139,6 +139,18 @@ namespace Zalrafen.Tests
 			}
 		}
 
+		/// <summary>The editors a scene document asks for, as Mainform's Initialize* methods set them, and the started machine's renderer.</summary>
+		static VToolBox SceneDocumentEditors(MainWindow host)
+		{
+			VDesigner.SetZalrafenDesigner(host);
+			VDesigner.SetDialogs(host);
+			VDesigner.SetPropertyEditor(new PropertyEditorWindow());
+			VDesigner.SetAnimationEditor(new AnimationEditor());
+			VDesigner.SetDynamicHint(new HintBox());
+			Zalrafen.Designer.Global.Renderer = TestMachine.Start();
+			return ToolboxTests.CreateToolBox();
+		}
+
 		// The scene document on a new scene, made as the document manager makes it (its constructor reads the edition
 		// that a passed licence check leaves): a toolbox item dropped on a tree row is linked below it; a row selected
 		// with a click enables Paste after Cut; Import Geometry of an OBJ, past its file and options dialogs, links the
@@ -148,13 +160,7 @@ namespace Zalrafen.Tests
 		{
 			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalrafen-scenedoc-" + Guid.NewGuid().ToString("N"))).FullName;
 			var host = new MainWindow();
-			VDesigner.SetZalrafenDesigner(host);
-			VDesigner.SetDialogs(host);
-			VDesigner.SetPropertyEditor(new PropertyEditorWindow());
-			VDesigner.SetAnimationEditor(new AnimationEditor());
-			VDesigner.SetDynamicHint(new HintBox());
-			VToolBox toolBox = ToolboxTests.CreateToolBox();
-			Zalrafen.Designer.Global.Renderer = TestMachine.Start();
+			VToolBox toolBox = SceneDocumentEditors(host);
 			Zalrafen.Designer.Global.ProjectManager = DesignerProjectTests.OpenProject(dir);
 			Zalrafen.Import.ImportManager.Initialize();
 			Uri uri;
@@ -212,6 +218,54 @@ namespace Zalrafen.Tests
 			finally
 			{
 				doc.Dispose();
+				host.Dispose();
+				Zalrafen.Designer.Global.ProjectManager = null;
+				Zalrafen.Designer.Global.Renderer = null;
+				DesignerProjectTests.ForgetProjects(dir);
+			}
+		}
+
+		// File > New Scene, a node dropped on the document's tree, Edit > Undo, then File > Save: the name typed in the
+		// Save Scene dialog binds the document to the saved file, which, closed and loaded again, holds the scene.
+		[Fact]
+		public void SceneDocumentSavedAfterUndoIsBoundToTheSavedFile()
+		{
+			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalrafen-undosave-" + Guid.NewGuid().ToString("N"))).FullName;
+			var host = new MainWindow();
+			host.DockingManager = new SandDockManager { DockSystemContainer = host, OwnerForm = host };
+			VToolBox toolBox = SceneDocumentEditors(host);
+			ProjectManager manager = Zalrafen.Designer.Global.ProjectManager = DesignerProjectTests.OpenProject(dir, host);
+			var edition = typeof(Zalrafen.License.LicInfo).GetField("edition", BindingFlags.NonPublic | BindingFlags.Static);
+			edition.SetValue(null, Zalrafen.License.LicEdition.Professional);
+			try
+			{
+				var doc = (SceneDocument2)manager.NewScene(true);
+				host.Show();
+				Pump();
+				var tree = (HieraryEditor)Field(doc, "treeEdit");
+				Point at = tree.PointToScreen(new Point(40, 14));
+				var e = new DragEventArgs(new DataObject(new VToolBoxDragDropItem(toolBox.GetAllItems().Single(i => i.ItemType == typeof(Axis)))), 0, at.X, at.Y, DragDropEffects.Copy, DragDropEffects.None);
+				foreach (string step in new[] { "OnDragEnter", "OnDragOver", "OnDragDrop" }) Call(tree, step, e);
+				doc.Undo();
+				DesignerProjectTests.When<Form>(dialog =>
+				{
+					dialog.ActiveControl.Text = Path.Combine(dir, "Scenes", "DocScene.vzs");
+					((Button)dialog.AcceptButton).PerformClick();
+				}, dialog => dialog.Text == "Save Scene");
+				Call(doc, "biFile_Click", Field(doc, "cmdFileSave"), EventArgs.Empty);
+
+				Uri saved = ZalrafenUri.FromDataPool(Zalrafen.Remoting2.DataPool.Scenes, "DocScene.vzs");
+				Assert.Equal(saved, doc.DocumentUri);
+				Assert.Equal(saved, ((VScene)doc.DocumentInstance).SceneHandle.Uri);
+				Assert.Equal("DocScene", doc.TabbedDocument.Text);
+				Assert.True(manager.DocumentManager.CloseDocument(saved, false));
+				var loaded = (VScene)manager.LoadScene(saved).DocumentInstance;
+				Assert.Empty(((VLinkable)loaded.MainContainer.Root).LinkLists[0]);
+			}
+			finally
+			{
+				manager.DocumentManager.CloseAllDocuments(false);
+				edition.SetValue(null, Zalrafen.License.LicEdition.None);
 				host.Dispose();
 				Zalrafen.Designer.Global.ProjectManager = null;
 				Zalrafen.Designer.Global.Renderer = null;

@@ -68,14 +68,14 @@ namespace Zalrafen.Tests
 			timer.Start();
 		}
 
-		/// <summary>A project opened as File, Project, Open does, on the started machine.</summary>
-		internal static ProjectManager OpenProject(string dir)
+		/// <summary>A project opened as File, Project, Open does, on the started machine; its documents open in <paramref name="mainForm"/>'s docking manager.</summary>
+		internal static ProjectManager OpenProject(string dir, Form mainForm = null)
 		{
 			TestMachine.Start();
 			string path = Path.Combine(dir, "Demo.vzp");
 			using (FileStream fs = File.Create(path))
 				new ProjectFile("Demo").ToStream(fs);
-			var manager = new ProjectManager(null, new DocumentManager());
+			var manager = new ProjectManager(null, mainForm == null ? new DocumentManager() : new DocumentManager(mainForm));
 			Assert.True(manager.OpenProject(path));
 			return manager;
 		}

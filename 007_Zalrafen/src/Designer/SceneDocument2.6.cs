@@ -384,8 +384,9 @@ namespace Zalrafen.Designer
 		private void PerformUndo()
 		{
 			// Undo order matters. The port is detached and both editors are released before the
-			// current scene is disposed. The popped instance is then attached to the same scene
-			// handle and marked as needing save, because it differs from the saved file.
+			// current scene is disposed, which takes its handle out of the scene manager. The popped
+			// instance is then handed to the same handle through the kernel's undo/redo call, which puts
+			// the handle back into the manager, and marked as needing save, because it differs from the saved file.
 			if (undoBuffer.UndoAction != null)
 			{
 				try
@@ -404,7 +405,7 @@ namespace Zalrafen.Designer
 
 						this.DocumentInstance = undoBuffer.Pop();
 
-						Global.ProjectManager.DesignerSceneUser.SetScene(sh, (VScene)DocumentInstance);
+						Global.ProjectManager.DesignerSceneUser.UndoRedoSetScene(sh, (VScene)DocumentInstance);
 						((VScene)DocumentInstance).NeedSave = true;
 
 						Global.Mainform.UpdateRenderItem();
