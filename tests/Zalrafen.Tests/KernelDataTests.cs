@@ -135,6 +135,27 @@ namespace Zalrafen.Tests
 			return script;
 		}
 
+		// An XML File node watching its file, read by an XPath node, in a scene running on the machine: a value written
+		// into the file while the scene runs reaches the XPath's output in the frames that follow.
+		[Fact]
+		public void XmlFileNodeShowsAValueWrittenIntoItsFileWhileTheSceneRuns()
+		{
+			string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zalrafen-xml-" + Guid.NewGuid().ToString("N") + ".xml");
+			System.IO.File.WriteAllText(path, "<root><item><name>Alpha</name></item><item><name>Beta</name></item></root>");
+			var scene = new VScene();
+			var xml = new VXmlDocument(scene, "xml") { File = new Uri(path), AutoUpdate = true };
+			var xpath = new VXPathExpression(scene, "xpath") { Expression = "/root/item[2]/name" };
+			VBinding.BindProperty(xml, "XmlDoc", xpath, "XmlDocument");
+			TestMachine.RunFrames(scene, 1);
+			Assert.Equal("Beta", xpath.ValueString);
+
+			System.IO.File.WriteAllText(path, "<root><item><name>Alpha</name></item><item><name>Gamma</name></item></root>");
+			for (var clock = Stopwatch.StartNew(); xpath.ValueString != "Gamma" && clock.ElapsedMilliseconds < 10000; System.Threading.Thread.Sleep(100))
+				TestMachine.RunFrames(scene, 1);
+			Assert.Equal("Gamma", xpath.ValueString);
+			System.IO.File.Delete(path);
+		}
+
 		[Fact]
 		public void ScriptComputesItsOutputEachFrame()
 		{

@@ -237,11 +237,11 @@ namespace Zalrafen.Designer
         }
 
         /// <summary>
-        /// Releases the scenes no document and no renderer uses any more.
+        /// Hands the changes of the files the open project's nodes watch to them (none when no project is open).
         /// </summary>
         public void PurgeWatcher()
         {
-            GC.Collect();
+            this.currentProjectFile?.UriManager.SchemeManagers.PurgeWatches();
         }
 
         #endregion

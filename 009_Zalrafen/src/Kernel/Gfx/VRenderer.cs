@@ -395,6 +395,8 @@ namespace Zalrafen.Kernel.Gfx
 				if (CurrentRenderControl != null && !CurrentRenderControl.IsDisposed) device.RenderWindowSize = CurrentRenderControl.ClientSize;
 			}
 			RunBeforeFrame();
+			// The changes of the files the nodes watch reach them on this thread, before they validate.
+			UriManager?.SchemeManagers.PurgeWatches();
 			// The commands scheduled for this frame (remote clients' sets, loads, ports; the project data's; OSC and CLI remoting's).
 			SceneUserBase.ProcessAllScheduledCommands(ClusterFrameCounter);
 			ProjectFile?.ProjectData?.Process(ClusterFrameCounter);
