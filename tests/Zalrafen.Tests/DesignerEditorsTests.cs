@@ -219,6 +219,7 @@ namespace Zalrafen.Tests
 			{
 				doc.Dispose();
 				host.Dispose();
+				VDesigner.SetZalrafenDesigner(null);
 				Zalrafen.Designer.Global.ProjectManager = null;
 				Zalrafen.Designer.Global.Renderer = null;
 				DesignerProjectTests.ForgetProjects(dir);
@@ -267,6 +268,7 @@ namespace Zalrafen.Tests
 				manager.DocumentManager.CloseAllDocuments(false);
 				edition.SetValue(null, Zalrafen.License.LicEdition.None);
 				host.Dispose();
+				VDesigner.SetZalrafenDesigner(null);	// the dialogs of later tests take no disposed owner
 				Zalrafen.Designer.Global.ProjectManager = null;
 				Zalrafen.Designer.Global.Renderer = null;
 				DesignerProjectTests.ForgetProjects(dir);
@@ -337,6 +339,7 @@ namespace Zalrafen.Tests
 				edition.SetValue(null, Zalrafen.License.LicEdition.None);
 				shader.Dispose();
 				host.Dispose();
+				VDesigner.SetZalrafenDesigner(null);
 				Zalrafen.Designer.Global.ProjectManager = projects;
 			}
 		}
