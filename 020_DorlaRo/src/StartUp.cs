@@ -378,16 +378,15 @@ namespace DorlaRo
 		}
 		public virtual void Render()
 		{
-			if (dataWatcher != null) dataWatcher.Purge();
 			if (renderer != null) renderer.Render();
 		}
 
 		private ISceneHandle[] dataScenes;
-		private FileWatcher dataWatcher;
+		private Uri watchedData;
 
 		/// <summary>
 		/// Reads the data file into the externals of the scenes, as the Designer's File > Import Scene Data does;
-		/// while AutoUpdateData holds, again each time the file changes.
+		/// while AutoUpdateData holds, again each time the file changes (its UriManager's watch, which the renderer drains each frame).
 		/// </summary>
 		protected void ImportData(ISceneHandle[] scenes)
 		{
@@ -395,8 +394,8 @@ namespace DorlaRo
 			dataScenes = scenes;
 			ImportData();
 			if (!options.AutoUpdateData) return;
-			dataWatcher = new FileWatcher();
-			dataWatcher.Watch(options.DataFile, this, null);
+			watchedData = new Uri(Path.GetFullPath(options.DataFile));
+			UriManager.Watch(watchedData, this, null);
 		}
 
 		private void ImportData()
@@ -428,7 +427,7 @@ namespace DorlaRo
 
 		protected override void Dispose(bool disposing)
 		{
-			if (disposing && dataWatcher != null) dataWatcher.Dispose();
+			if (disposing && watchedData != null) UriManager.Unwatch(watchedData, this, null);
 			base.Dispose(disposing);
 		}
 		public static DialogResult Error(string message, string caption, Exception ex)
