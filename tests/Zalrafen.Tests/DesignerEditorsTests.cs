@@ -48,6 +48,9 @@ namespace Zalrafen.Tests
 			public int GetMonitorCounter(VEvent vEvent) { return 0; }
 		}
 
+		/// <summary>LicInfo's edition, set as a passed licence check leaves it (the tests start behind that check).</summary>
+		internal static readonly FieldInfo LicInfoEdition = typeof(Zalrafen.License.LicInfo).GetField("edition", BindingFlags.NonPublic | BindingFlags.Static);
+
 		internal static object Field(object o, string name)
 		{
 			for (Type t = o.GetType(); ; t = t.BaseType)
@@ -165,7 +168,7 @@ namespace Zalrafen.Tests
 			Zalrafen.Import.ImportManager.Initialize();
 			Uri uri;
 			VScene scene = Zalrafen.Designer.Global.ProjectManager.MakeScene(true, out uri);
-			var edition = typeof(Zalrafen.License.LicInfo).GetField("edition", BindingFlags.NonPublic | BindingFlags.Static);
+			FieldInfo edition = LicInfoEdition;
 			edition.SetValue(null, Zalrafen.License.LicEdition.Professional);
 			SceneDocument2 doc;
 			try { doc = new SceneDocument2(); }
@@ -236,7 +239,7 @@ namespace Zalrafen.Tests
 			host.DockingManager = new SandDockManager { DockSystemContainer = host, OwnerForm = host };
 			VToolBox toolBox = SceneDocumentEditors(host);
 			ProjectManager manager = Zalrafen.Designer.Global.ProjectManager = DesignerProjectTests.OpenProject(dir, host);
-			var edition = typeof(Zalrafen.License.LicInfo).GetField("edition", BindingFlags.NonPublic | BindingFlags.Static);
+			FieldInfo edition = LicInfoEdition;
 			edition.SetValue(null, Zalrafen.License.LicEdition.Professional);
 			try
 			{
@@ -283,7 +286,7 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void ContentViewShowsAndDeletesADroppedNodeAndTheTextureShadingEditorSetsColorOp()
 		{
-			var edition = typeof(Zalrafen.License.LicInfo).GetField("edition", BindingFlags.NonPublic | BindingFlags.Static);
+			FieldInfo edition = LicInfoEdition;
 			edition.SetValue(null, Zalrafen.License.LicEdition.Professional);
 			var projects = Zalrafen.Designer.Global.ProjectManager;
 			Zalrafen.Designer.Global.ProjectManager = projects ?? new ProjectManager(null, null);

@@ -134,7 +134,7 @@ namespace Zalrafen.Tests
         public void WelcomePageOpensForTheFreeEditionAndRemembersDontShowAgain()
         {
             const string key = @"Software\Zalrafen Technology Group\Zalrafen 2008";
-            FieldInfo edition = typeof(LicInfo).GetField("edition", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo edition = DesignerEditorsTests.LicInfoEdition;
             object before = Registry.CurrentUser.OpenSubKey(key)?.GetValue("WelcomeScreen");
             Registry.CurrentUser.CreateSubKey(key).DeleteValue("WelcomeScreen", false);
             object was = edition.GetValue(null);
