@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Collections;
 using System.ComponentModel;
 using System.Windows.Forms;
+using System.Runtime.InteropServices;
 using TD.SandDock;
 using Syncfusion.Windows.Forms.Tools;
 using Zalrafen.Kernel.Remoting;
@@ -154,11 +155,11 @@ namespace Zalrafen.RemoteShape
 			// A single argument is read as a window handle in decimal and must parse as an int.
 			if (args.Length == 1)
 			{
-				Control o = Control.FromHandle(new IntPtr(int.Parse(args[0])));
+				IntPtr o = new IntPtr(int.Parse(args[0]));
 
                 Mainform f = new Mainform();
-                f.Parent = o;
-				Application.Run(new Mainform());
+                SetParent(f.Handle, o);
+				Application.Run(f);
 			}
 			else
 			{
@@ -169,6 +170,9 @@ namespace Zalrafen.RemoteShape
 		}
 
 		#endregion
+
+		[DllImport("user32.dll")]
+		private static extern IntPtr SetParent(IntPtr hWndChild, IntPtr hWndNewParent);
 
 		private ServerBrowser serverBrowser1;
 		private PropertyEditor propertyEditor1;
