@@ -320,22 +320,22 @@ namespace Zalrafen.RemoteShape
 				// V3 is a sane variant of V2. We switch to V3 implementation but convert V2
 
 				this.RampInner = RampHigh;
-				this.RampLX1 = 0.2f;
-				this.RampLY1 = (this.RampInner - this.RampLowLeft) * this.RampLX1 + this.RampLowLeft;
-				this.RampLX2 = 0.8f;
-				this.RampLY2 = (this.RampInner - this.RampLowLeft) * this.RampLX2 + this.RampLowLeft;
-				this.RampRX1 = 0.2f;
-				this.RampRY1 = (this.RampInner - this.RampLowRight) * this.RampRX1 + this.RampLowRight;
-				this.RampRX2 = 0.8f;
-				this.RampRY2 = (this.RampInner - this.RampLowRight) * this.RampRX2 + this.RampLowRight;
-				this.RampTX1 = 0.2f;
-				this.RampTY1 = (this.RampInner - this.RampLowTop) * this.RampTX1 + this.RampLowTop;
-				this.RampTX2 = 0.8f;
-				this.RampTY2 = (this.RampInner - this.RampLowTop) * this.RampTX2 + this.RampLowTop;
-				this.RampBX1 = 0.2f;
-				this.RampBY1 = (this.RampInner - this.RampLowBottom) * this.RampBX1 + this.RampLowBottom;
-				this.RampBX2 = 0.8f;
-				this.RampBY2 = (this.RampInner - this.RampLowBottom) * this.RampBX2 + this.RampLowBottom;
+				this.RampLX1 = 20f;
+				this.RampLY1 = (this.RampInner - this.RampLowLeft) * this.RampLX1 / 100f + this.RampLowLeft;
+				this.RampLX2 = 80f;
+				this.RampLY2 = (this.RampInner - this.RampLowLeft) * this.RampLX2 / 100f + this.RampLowLeft;
+				this.RampRX1 = 20f;
+				this.RampRY1 = (this.RampInner - this.RampLowRight) * this.RampRX1 / 100f + this.RampLowRight;
+				this.RampRX2 = 80f;
+				this.RampRY2 = (this.RampInner - this.RampLowRight) * this.RampRX2 / 100f + this.RampLowRight;
+				this.RampTX1 = 20f;
+				this.RampTY1 = (this.RampInner - this.RampLowTop) * this.RampTX1 / 100f + this.RampLowTop;
+				this.RampTX2 = 80f;
+				this.RampTY2 = (this.RampInner - this.RampLowTop) * this.RampTX2 / 100f + this.RampLowTop;
+				this.RampBX1 = 20f;
+				this.RampBY1 = (this.RampInner - this.RampLowBottom) * this.RampBX1 / 100f + this.RampLowBottom;
+				this.RampBX2 = 80f;
+				this.RampBY2 = (this.RampInner - this.RampLowBottom) * this.RampBX2 / 100f + this.RampLowBottom;
 			}
 			else if(Version == 3)
 			{

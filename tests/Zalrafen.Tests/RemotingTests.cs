@@ -51,6 +51,51 @@ namespace Zalrafen.Tests
             Assert.Throws<IOException>(() => VShapeData.CreateFromBytes(bytes));
         }
 
+        /// <summary>
+        /// A version 2 shape (low values and one high value, no handles) is read both as Remote Shape's
+        /// undo data and as a .vsh file: its ramp handles sit at 20 and 80 on the same 0..100 scale as Y.
+        /// </summary>
+        [Fact]
+        public void Version2ShapeGetsRampHandlesOnHundredScale()
+        {
+            byte[] v2Ramp;
+            using (var ms = new MemoryStream())
+            {
+                var w = new BinaryWriter(ms);
+                w.Write(10f); w.Write(0f); w.Write(0f); w.Write(0f);   // low left, right, top, bottom
+                w.Write(90f);                                          // high
+                w.Write(0f); w.Write(0f); w.Write(0f);                 // T, Q, H (dropped)
+                w.Flush();
+                v2Ramp = ms.ToArray();
+            }
+
+            // Remote Shape's own stream: version, counts, soft edges and 2 x 3 points come first.
+            byte[] v3 = new ShapeData(Sample()).ToBytes();
+            var v2 = new MemoryStream();
+            v2.Write(v3, 0, 2 + 16 + 16 + 6 * 8);
+            v2.Write(v2Ramp, 0, v2Ramp.Length);
+            byte[] shapeBytes = v2.ToArray();
+            shapeBytes[0] = 2;
+            var shape = new ShapeData(Sample());
+            shape.FromBytes(shapeBytes);
+            Assert.Equal(20f, shape.RampLX1);
+            Assert.Equal(80f, shape.RampLX2);
+            Assert.Equal(26f, shape.RampLY1, 3);
+            Assert.Equal(74f, shape.RampLY2, 3);
+
+            // The .vsh file: magic, version, counts, soft edges and the 12 control point values.
+            byte[] file3 = Sample().ToBytes();
+            var file2 = new MemoryStream();
+            file2.Write(file3, 0, 4 + 2 + 16 + 16 + 4 + 12 * 4);
+            file2.Write(v2Ramp, 0, v2Ramp.Length);
+            byte[] fileBytes = file2.ToArray();
+            fileBytes[4] = 2;
+            var loaded = VShapeData.CreateFromBytes(fileBytes);
+            Assert.Equal(20f, loaded.RampLX1);
+            Assert.Equal(80f, loaded.RampBX2);
+            Assert.Equal(26f, loaded.RampLY1, 3);
+        }
+
         /// <summary>Edits a soft edge and undoes and redoes it the way the shape document does.</summary>
         [Fact]
         public void UndoRestoresSoftEdgeAndRedoReturns()

@@ -269,21 +269,21 @@ namespace Zalrafen.Kernel.Remoting
 
 				this.RampInner = rampInner;
 
-				this.RampLX1 = 0.2f;
+				this.RampLX1 = 20f;
 				this.RampLY1 = (RampInner - RampLowLeft) * 0.2f + RampLowLeft;
-				this.RampLX2 = 0.8f;
+				this.RampLX2 = 80f;
 				this.RampLY2 = (RampInner - RampLowLeft) * 0.8f + RampLowLeft;
-				this.RampRX1 = 0.2f;
+				this.RampRX1 = 20f;
 				this.RampRY1 = (RampInner - RampLowRight) * 0.2f + RampLowRight;
-				this.RampRX2 = 0.8f;
+				this.RampRX2 = 80f;
 				this.RampRY2 = (RampInner - RampLowRight) * 0.8f + RampLowRight;
-				this.RampTX1 = 0.2f;
+				this.RampTX1 = 20f;
 				this.RampTY1 = (RampInner - RampLowTop) * 0.2f + RampLowTop;
-				this.RampTX2 = 0.8f;
+				this.RampTX2 = 80f;
 				this.RampTY2 = (RampInner - RampLowTop) * 0.8f + RampLowTop;
-				this.RampBX1 = 0.2f;
+				this.RampBX1 = 20f;
 				this.RampBY1 = (RampInner - RampLowBottom) * 0.2f + RampLowBottom;
-				this.RampBX2 = 0.8f;
+				this.RampBX2 = 80f;
 				this.RampBY2 = (RampInner - RampLowBottom) * 0.8f + RampLowBottom;
 				return;
 			}
