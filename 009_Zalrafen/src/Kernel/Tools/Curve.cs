@@ -52,7 +52,7 @@ namespace Zalrafen.Kernel.Tools {
 					t = -d / c;
 				} else {
 					// LGS
-					double p = c / b;
+					double p = c / (2 * b);
 					double q = d / b;
 					// Find roots with pq formula:
 					t1 = -p  + Math.Sqrt(p*p - q);

@@ -123,10 +123,10 @@ namespace Zalrafen.Kernel.Tools
 				}
 				else
 				{
-					// divide x0, x1 and x2 by x2
-					double x1d = x1 / x2;
+					// divide x0, x1 and x2 by x2, and halve x1
+					double x1d = x1 / (2 * x2);
 					double x0d = x0 / x2;
-					// With x1 and x0 divided by x2, the roots are -x1d ± sqrt(x1d² - x0d), which
+					// With x1 halved and x1 and x0 divided by x2, the roots are -x1d ± sqrt(x1d² - x0d), which
 					// matches the power form t² + 2·x1d·t + x0d.
 					possolution1 = -x1d + Math.Sqrt(x1d * x1d - x0d);
 					possolution2 = -x1d - Math.Sqrt(x1d * x1d - x0d);
