@@ -166,6 +166,7 @@ namespace Zalrafen.Config
 			
 			// Edits go to this clone; the caller's object stays untouched unless it takes
 			// modified.
+			this.CurrentNode = null;
 			currentConfig = config.Clone();
 			this.groups.Clear();
 
