@@ -56,9 +56,9 @@ namespace Zalrafen.Config
 		private System.Windows.Forms.RadioButton cbPlacementFSTR;
 		private System.Windows.Forms.RadioButton cbPlacementFSMR;
 		/// <summary>
-		/// Never set from CFG.Adapter directly. Resolutions, rates and multisampling modes are
-		/// always listed for the adapter DeviceSelector resolves, including when "Automatic" is
-		/// chosen.
+		/// Taken from CFG.Adapter when a present adapter is chosen; otherwise DeviceSelector
+		/// resolves it, as when "Automatic" is chosen. Resolutions, rates and multisampling modes
+		/// are listed for this adapter.
 		/// </summary>
 		private System.Windows.Forms.RadioButton cbPlacementFSMC;
 		private System.Windows.Forms.RadioButton cbPlacementFSTL;
@@ -1078,7 +1078,11 @@ namespace Zalrafen.Config
 					cmbAdapter.SelectedIndex = CFG.Adapter + 1;
 				}
 
-				currAdapter = Zalrafen.Kernel.Gfx.DeviceSelector.GetAutomaticAdapter(this, true, false);
+				if(CFG.Adapter >= 0 && CFG.Adapter < Microsoft.DirectX.Direct3D.Manager.Adapters.Count) {
+					currAdapter = CFG.Adapter;
+				} else {
+					currAdapter = Zalrafen.Kernel.Gfx.DeviceSelector.GetAutomaticAdapter(this, true, false);
+				}
 
 				FillAdapterDepCombos();
 

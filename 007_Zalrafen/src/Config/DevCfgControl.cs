@@ -1784,7 +1784,10 @@ namespace Zalrafen.Config
 				}
 
 			    // The resolution, rate and multisampling lists below are built for this adapter.
-			    currAdapter = Zalrafen.Kernel.Sys.Direct3DManager.GetAutomaticAdapter(this, true, false);
+			    if (CFG.Adapter >= 0 && CFG.Adapter < Zalrafen.Kernel.Gfx.Manager.Direct3D.Adapters.Count)
+			        currAdapter = CFG.Adapter;
+			    else
+			        currAdapter = Zalrafen.Kernel.Sys.Direct3DManager.GetAutomaticAdapter(this, true, false);
                 FillAdapterDepCombos();
 
 				// Selection is by boxed int. A count outside 1..3 leaves SelectedItem null and
