@@ -21,6 +21,7 @@ namespace Zalrafen.Config
         public static SizePresets Load(Stream stream)
         {
             SizePresets ret = (SizePresets)xml.Deserialize(stream);
+            if (ret.List == null) ret.List = new SizePreset[0];
             // Sorting relies on CompareTo, which throws ArgumentException for any entry that is
             // not a SizePreset.
             Array.Sort(ret.List);

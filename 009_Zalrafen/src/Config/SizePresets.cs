@@ -19,9 +19,9 @@ namespace Zalrafen.Config
         public static SizePresets Load(System.IO.Stream stream)
         {
             // Array.Sort calls CompareTo on each element, so every preset must be a non-null
-            // SizePreset. A document with no Preset elements leaves List null, and the sort then
-            // throws.
+            // SizePreset. A document with no Preset elements leaves List null, so it is made empty.
             SizePresets r = (SizePresets)xml.Deserialize(stream);
+            if (r.List == null) r.List = new SizePreset[0];
             Array.Sort(r.List);
                 
             return r;
