@@ -19,8 +19,15 @@ namespace Zalrafen.Config
     public void CopyFromOriginal(DevCfgField fields) { overrides.Override(original, fields); }
 
     public OverrideDevCfg()
-      : this(DevCfg.DEFAULT, DevCfg.DEFAULT, 0)
+      : this(CopyOfDefault(), CopyOfDefault(), 0)
     {
+    }
+
+    private static DevCfg CopyOfDefault()
+    {
+      DevCfg cfg = new DevCfg();
+      cfg.CopyFrom(DevCfg.DEFAULT);
+      return cfg;
     }
 
     public OverrideDevCfg(DevCfg original, DevCfg overrides, DevCfgField fields)
