@@ -457,6 +457,7 @@ namespace Zalrafen.Designer
 
 			public override void UpdateValue()
 			{
+				this.boundToKeyFrame = null;
 				if (this.edit.selectedState != null
 					&& !this.edit.selectedState.IsSoftState)
 				{
@@ -639,6 +640,7 @@ namespace Zalrafen.Designer
 
 			public override void UpdateValue()
 			{
+				this.boundToKeyFrame = null;
 				if (this.edit.selectedState != null
 					&& !this.edit.selectedState.IsSoftState)
 				{

@@ -902,6 +902,7 @@ namespace Zalrafen.Designer
 		
 			override public void UpdateValue()
 			{
+				this.boundToKeyFrame = null;
 				if (edit.selectedState != null &&
 					!edit.selectedState.IsSoftState) 
 				{
@@ -927,8 +928,7 @@ namespace Zalrafen.Designer
 							KeyFrameIndexRelation r;
 							int i = kfc.FindIndex(edit.timeLine, out r);
 							// Binds only to a keyframe lying exactly at the current time. Without
-							// an exact hit, boundToKeyFrame keeps its earlier target and
-							// valueValid is left unchanged.
+							// an exact hit, nothing is bound and valueValid is left unchanged.
 							if (i >= 0 && r == KeyFrameIndexRelation.Exact)
 							{
 								this.boundToKeyFrame = kfc[i];
