@@ -589,8 +589,9 @@ namespace Zalrafen.Designer
 								cdt.connection.ApplyMethodToRule(m, i == 2);
 
 								VDesigner.NotifyEditors(this, EditorServiceType.Refresh, this.Animation);
-								// Returns early and skips OnDragLeave, so the helper and drop
-								// indicator are not cleared here.
+								// Returns early, so the helper and drop indicator are cleared
+								// here first.
+								this.OnDragLeave(EventArgs.Empty);
 								return;
 							}
 						}
