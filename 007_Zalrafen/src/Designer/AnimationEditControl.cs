@@ -302,13 +302,15 @@ namespace Zalrafen.Designer
 
 			AllowDrop = true;
 
-			// This static event keeps a reference to the control, and Dispose below does not
-			// remove the handler.
+			// This static event keeps a reference to the control, so Dispose below
+			// removes the handler.
 			VDesigner.EditorService += new EditorServiceHandler(VDesigner_EditorService);
 		}
 
 		protected override void Dispose(bool disposing)
 		{
+			if (disposing)
+				VDesigner.EditorService -= new EditorServiceHandler(VDesigner_EditorService);
 			if (disposing && toolTip != null)
 			{
 				toolTip.Dispose();
