@@ -415,12 +415,12 @@ namespace Zalrafen.Designer
 				r.Width = 16;
 				r.Height = 16;
 
-				nn.CloseHot = r.Contains( this.view.PointToClient( Control.MousePosition ) );
+				nn.CloseHot = this.showIcons && r.Contains( this.view.PointToClient( Control.MousePosition ) );
 				newH.Close = nn.CloseHot;
 
 				// Props hit box matches the paint code: 24 x 24, 4 px left of close, 30 px above
 				// the row bottom.
-				if (this.view.SelectedNodes.Contains( nn ))
+				if (this.showIcons && nn.Available && this.view.SelectedNodes.Contains( nn ))
 				{
 					Rectangle rp = r;
 					rp.X -= 4;
