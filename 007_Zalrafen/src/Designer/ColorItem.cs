@@ -147,9 +147,11 @@ namespace Zalrafen.Designer
 
 					// Clears the 24x24 bitmap each time so a drag does not show the last drag's
 					// leftovers. The swatch fills 0..15 and the plus goes at 12..22.
+					this.feedbackG.CompositingMode = CompositingMode.SourceCopy;
 					this.feedbackG.FillRectangle(
 						new SolidBrush(SD.Color.Empty),
 						new SD.Rectangle(new Point(0,0), this.feedbackBM.Size));
+					this.feedbackG.CompositingMode = CompositingMode.SourceOver;
 
 					this.MakeImage(this.feedbackG, new SD.Rectangle(0,0,16,16));
 
@@ -160,11 +162,12 @@ namespace Zalrafen.Designer
 						this.feedbackBM,
 						new Point(8,8));
 
-					this.feedbackG.DrawImage(
-						plus, 
-						new SD.Rectangle(12,12,11,11), 
-						new SD.Rectangle(0,0,plus.Width,plus.Height),
-						GraphicsUnit.Pixel);
+					if (plus != null)
+						this.feedbackG.DrawImage(
+							plus, 
+							new SD.Rectangle(12,12,11,11), 
+							new SD.Rectangle(0,0,plus.Width,plus.Height),
+							GraphicsUnit.Pixel);
 
 					this.feedbackCursorCopy = GraphicsTools.CreateFromBitmap(
 						this.feedbackBM,
