@@ -761,8 +761,8 @@ namespace Zalrafen.Designer
 										VComponentDT dt = VComponentDT.Get(cc);
 
 										Point pt = p;
-										pt.Offset(-PanPosition.X,
-												  -PanPosition.Y);
+										pt.Offset(-(int)Math.Round(PanPosition.X / zoom),
+												  -(int)Math.Round(PanPosition.Y / zoom));
 										dt.Position = pt;
 									}
 									// The family and the binding-line transform apply only when
@@ -1459,7 +1459,7 @@ namespace Zalrafen.Designer
 													   new Point(compRect.Left + middle - s, compRect.Top) };
 						g.FillPolygon(hilite && mouseOver.OnArrow ? foreBrushHighLight : foreBrush, p3pt);
 
-						if (ddInterfaceDecl != null && ddSelection.DirectSelection[0] != component && ((IVContainer)component).IsInterfaceContainer)
+						if (ddInterfaceDecl != null && (ddSelection == null || ddSelection.DirectSelection[0] != component) && ((IVContainer)component).IsInterfaceContainer)
 						{
 							if (hilite)
 							{
