@@ -2,6 +2,7 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using SlimDX.DirectInput;
 using System.Threading;
+using System.Runtime.InteropServices;
 
 namespace Zalrafen.Designer
 {
@@ -205,7 +206,7 @@ namespace Zalrafen.Designer
             this.buttons = state.GetButtons();
             // The modifier keys are read when the state is built on the capture thread, so the
             // scale matches the keys held at the moment of this poll.
-            this.modifier = GetModifier();
+            this.modifier = GetModifier(true);
 
             // Scale the movement by the modifier. For example, X = 3 gives XM = 300 with no keys
             // held and XM = 30 with Ctrl held, so XF is 3.0 or 0.3.
@@ -218,13 +219,13 @@ namespace Zalrafen.Designer
         /// <summary>
         /// Returns the modifier.
         /// </summary>
-        public static int GetModifier()
+        public static int GetModifier(bool anyThread = false)
         {
             // No modifier gives 100. Ctrl gives 10, Ctrl+Shift gives 1, Alt gives 1000 and
             // Alt+Shift gives 10000. Ctrl is tested first, so Ctrl+Alt gives the Ctrl values.
             // Shift alone changes nothing.
             int modifier = 100;
-            Keys keys = Control.ModifierKeys;
+            Keys keys = anyThread ? GetAsyncModifierKeys() : Control.ModifierKeys;
 
             if ((keys & Keys.Control) != 0)
             {
@@ -247,6 +248,21 @@ namespace Zalrafen.Designer
 
             return modifier;
         }
+
+        /// <summary>
+        /// Reads the physical state of Ctrl, Shift and Alt, independent of the calling thread.
+        /// </summary>
+        private static Keys GetAsyncModifierKeys()
+        {
+            Keys keys = Keys.None;
+            if (GetAsyncKeyState((int)Keys.ControlKey) < 0) keys |= Keys.Control;
+            if (GetAsyncKeyState((int)Keys.ShiftKey) < 0) keys |= Keys.Shift;
+            if (GetAsyncKeyState((int)Keys.Menu) < 0) keys |= Keys.Alt;
+            return keys;
+        }
+
+        [DllImport("user32.dll")]
+        private static extern short GetAsyncKeyState(int vKey);
 
     }
 
