@@ -1030,7 +1030,7 @@ namespace Zalrafen.Designer
             {
                 if (formType == FormType.Property)
                 {
-                    if (typeConverter != null)
+                    if (!cbDescription.Checked)
                     {
                         string tmp = tbDescription.Text.Trim();
                         ex.Description = tmp;
