@@ -253,7 +253,7 @@ namespace Zalrafen.Designer
 
             object ICustomTypeDescriptor.GetEditor(Type editorBaseType)
             {
-                return TypeDescriptor.GetEditor(this, editorBaseType);
+                return TypeDescriptor.GetEditor(this, editorBaseType, true);
             }
 
             PropertyDescriptor ICustomTypeDescriptor.GetDefaultProperty()
