@@ -24,8 +24,8 @@ namespace Zalrafen.Designer
 				if (findString != value)
 				{
 					findString	= value;
-					// Only pattern, replacement and type set changed; Filter and Items do not, so
-					// changing them alone does not rebuild the regex or replacement URI.
+					// Pattern, replacement, type, filter and items all set changed, so the regex
+					// and replacement URI are rebuilt on the next Find.
 					changed		= true;
 				}
 			}
@@ -48,7 +48,14 @@ namespace Zalrafen.Designer
 		public FindReplaceFilter Filter
 		{
 			get { return filter; }
-			set { filter = value; }
+			set
+			{
+				if (filter != value)
+				{
+					filter	= value;
+					changed	= true;
+				}
+			}
 		}
 
 		public FindReplaceType Type
@@ -67,7 +74,14 @@ namespace Zalrafen.Designer
 		public FindReplaceItems Items
 		{
 			get { return items; }
-			set { items = value; }
+			set
+			{
+				if (items != value)
+				{
+					items	= value;
+					changed	= true;
+				}
+			}
 		}
 
 		public string NodeCategory
