@@ -50,6 +50,8 @@ namespace Zalrafen.Designer {
             lbFonts.RemoveProjectFonts();
         }
         public void SelectFromTemplate(ZalrafenUri template) {
+            dialogResult = DialogResult.None;
+            uriResult = null;
             if (template != null) {
                 FontStyle style;
                 foreach (FontListBoxItem item in lbFonts.Items)
