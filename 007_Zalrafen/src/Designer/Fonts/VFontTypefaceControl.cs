@@ -145,7 +145,9 @@ namespace Zalrafen.Designer.Fonts
           if (prevSelection != null)
           {
             var fonts = ((IFontPropertiesEditor)this);
+            VTypeface2 current = typeface;
             fonts.FontProperties = prevSelection;
+            typeface = current;
           }
         }
         finally
@@ -180,9 +182,14 @@ namespace Zalrafen.Designer.Fonts
         UpdateExample();
 
         // Copies into the object passed in through FontProperties instead of replacing it, so the
-        // caller's instance holds the choice.
+        // caller's instance holds the choice; with none passed in, into a copy of its own, never
+        // into the tree's item.
         if (vt != null)
+        {
+          if (typeface == null)
+            typeface = (VTypeface2)vt.Clone();
           typeface.CopyFrom(vt);
+        }
       }
       catch (Exception exc)
       {
