@@ -99,11 +99,10 @@ namespace Zalrafen.Designer
 
     private unsafe static object CreateIconIndirect(System.Drawing.Bitmap bm, System.Drawing.Point hotSpot, bool cursor)
     {
-      // Only 32bpp ARGB keeps per-pixel alpha; any other format goes through GetHbitmap and
-      // ignores the hotspot.
+      // Only 32bpp ARGB keeps per-pixel alpha; any other format is first converted to it.
       if (bm.PixelFormat != PixelFormat.Format32bppArgb)
       {
-        return new Cursor(bm.GetHbitmap());
+        bm = bm.Clone(new Rectangle(0, 0, bm.Width, bm.Height), PixelFormat.Format32bppArgb);
       }
 
       BITMAPV5HEADER header = new BITMAPV5HEADER();
