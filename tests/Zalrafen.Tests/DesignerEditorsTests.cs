@@ -469,6 +469,21 @@ namespace Zalrafen.Tests
 			}
 		}
 
+		// The scene document's Keywords dialog, shown again with no repository open (empty source lists) after a use
+		// with one: OK returns the keywords passed in this time, not the rows left from the use before.
+		[Fact]
+		public void KeywordsDialogWithNoRepositoryReturnsTheKeywordsPassedIn()
+		{
+			var first = new System.Collections.Specialized.StringCollection { "old" };
+			var sources = new[] { new System.Collections.Specialized.StringCollection { "shared" } };
+			DesignerProjectTests.When<KeywordsForm>(form => ((Button)Field(form, "btOk")).PerformClick());
+			Assert.Equal(new[] { "old" }, KeywordsForm.ShowDialog(null, first, new[] { "Repository" }, new object[] { null }, sources).Cast<string>());
+
+			var next = new System.Collections.Specialized.StringCollection { "new" };
+			DesignerProjectTests.When<KeywordsForm>(form => ((Button)Field(form, "btOk")).PerformClick());
+			Assert.Equal(new[] { "new" }, KeywordsForm.ShowDialog(null, next, new string[0], new object[0], new System.Collections.Specialized.StringCollection[0]).Cast<string>());
+		}
+
 		// View > Externals on a scene with one external: the view is made and lists the external's folder.
 		[Fact]
 		public void ExternalsWindowOpensOnTheScenesExternals()

@@ -331,6 +331,11 @@ namespace Zalrafen.Designer
 				cbRep.SelectedIndex = 0;
 				cbiRep_SelectedIndexChanged(this, null);
 			}
+			else
+			{
+				this.selectedRep = -1;
+				UpdateList();
+			}
 			blockGetChecked = false;
 		}  
 
@@ -364,7 +369,7 @@ namespace Zalrafen.Designer
 			// Source keywords are added unchecked first; assigned keywords then check a matching
 			// row or add a new one. Blank entries are skipped, and entries equal after trimming
 			// share one row.
-			StringCollection reps = this.repStrings[this.selectedRep];
+			StringCollection reps = this.selectedRep < 0 ? new StringCollection() : this.repStrings[this.selectedRep];
 
 			foreach (string str in reps)
 			{
@@ -473,7 +478,12 @@ namespace Zalrafen.Designer
 			string s = e.Label;
 			if (s != null) s = s.Trim();
 			// A cancelled edit or an unchanged name leaves everything as it was.
-			if (s == null || s == OLD) return;
+			if (s == null) return;
+			if (s == OLD)
+			{
+				e.CancelEdit = true;
+				return;
+			}
 
 			if (s == "")
 			{
@@ -495,6 +505,11 @@ namespace Zalrafen.Designer
 
 			if (OLD != null) this.allCats.Remove(OLD);
 			this.allCats.Add(s, cat);
+			if (s != e.Label)
+			{
+				e.CancelEdit = true;
+				cat.Text = s;
+			}
 			lvCat.Sort();
 		}
 
