@@ -580,8 +580,10 @@ namespace Zalrafen.Designer {
                         Version newVersion = new Version(v);
                         Version currVersion = compareType.Assembly.GetName().Version;
 
-                        if (newVersion.Build < 0 || newVersion.Revision < 0)
+                        if (newVersion.Build < 0)
                             currVersion = new Version(currVersion.Major, currVersion.Minor);
+                        else if (newVersion.Revision < 0)
+                            currVersion = new Version(currVersion.Major, currVersion.Minor, currVersion.Build);
 
                         // A positive result means the published version is newer. Only then are
                         // the download and readme links filled in. Zero or a negative result
