@@ -286,7 +286,10 @@ namespace Zalrafen.Designer
             // -4 is GWL_WNDPROC. The marshalled function pointer does not keep the delegate alive,
             // so the caller must hold a reference to callback for as long as the window stays
             // hooked.
-            SetWindowLong(window, -4, callback);
+            if (IntPtr.Size == 8)
+                SetWindowLongPtr(window, -4, callback);
+            else
+                SetWindowLong(window, -4, callback);
         }
 
         /// <summary>
@@ -387,6 +390,15 @@ namespace Zalrafen.Designer
         private static extern IntPtr SetWindowLong(IntPtr hWnd, int index,
                                                    [MarshalAs(UnmanagedType.FunctionPtr)] WndProcDelegate
                                                        windowCallback);
+
+        /// <summary>
+        /// Pointer-sized variant, exported only by 64-bit User32.
+        /// </summary>
+        [DllImport("User32.dll", EntryPoint = "SetWindowLongPtr", SetLastError = false, CharSet = CharSet.Auto, ExactSpelling = false)]
+        [SuppressUnmanagedCodeSecurity]
+        private static extern IntPtr SetWindowLongPtr(IntPtr hWnd, int index,
+                                                      [MarshalAs(UnmanagedType.FunctionPtr)] WndProcDelegate
+                                                          windowCallback);
 
         /// <summary>
         /// Same entry point as SetWindowLong, typed for the style value.
