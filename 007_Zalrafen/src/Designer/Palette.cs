@@ -278,6 +278,8 @@ namespace Zalrafen.Designer
 				{
 					this.Controls.Remove(ci);
 					ci.Dispose();
+
+					SavePersistentPalette();
 				}
 			}
 		}
