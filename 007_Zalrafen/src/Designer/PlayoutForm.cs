@@ -121,6 +121,12 @@ namespace Zalrafen.Designer
         /// </summary>
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                if (Global.Renderer != null)
+                    Global.Renderer.CurrentItemChanged -= new EventHandler(RenderItems_CurrentItemChanged);
+                timer1.Dispose();
+            }
             base.Dispose(disposing);
         }
 
@@ -892,13 +898,20 @@ namespace Zalrafen.Designer
 
         private void btPlayout_Click(object sender, System.EventArgs e)
         {
+            if (currentPlayout != null)
+                return;
             Zalrafen.Kernel.Sys.VModule[] targetModules = GetAllModules();
             if (targetModules == null || targetModules.Length == 0)
                 return;
 
             // Settings are read from the controls before the path dialogs are shown, so Output
             // decides which dialog appears.
-            UIToConfig(config);
+            try { UIToConfig(config); }
+            catch (Exception ex)
+            {
+                Zalrafen.Kernel.VLog.Error("Playout", "Playout failed", ex, Zalrafen.Kernel.VPopup.All);
+                return;
+            }
 
             string playoutPath = null;
             // Any registry failure is ignored. A missing key yields null, and the dialogs then
@@ -933,6 +946,8 @@ namespace Zalrafen.Designer
             // Keeps settings from being edited while the playout runs. The finally block
             // re-enables them even if Start throws.
             tabs.Enabled = false;
+            btPlayout.Enabled = false;
+            btLoadProfile.Enabled = false;
 
             progressBar.Value = 0;
             progressBar.Visible = true;
@@ -954,6 +969,8 @@ namespace Zalrafen.Designer
             finally
             {
                 tabs.Enabled = true;
+                btLoadProfile.Enabled = true;
+                btPlayout.Enabled = Global.Renderer.RenderLayoutManager.CurrentLayoutScene.Scene != null;
                 progressBar.Value = 0;
                 progressBar.Visible = false;
                 currentPlayout = null;
@@ -971,6 +988,8 @@ namespace Zalrafen.Designer
 
         private void btLoadProfile_Click(object sender, System.EventArgs e)
         {
+            if (currentPlayout != null)
+                return;
             try
             {
                 Zalrafen.Kernel.IO.ZalrafenUri selFile = Zalrafen.Designer.Shared.UseFileDialogs.SelectFileToOpen(DataPool.Profile, Global.ProjectManager.CurrentProjectFile.UriManager, null, out Zalrafen.Designer.Shared.FileSelectionType openType);
