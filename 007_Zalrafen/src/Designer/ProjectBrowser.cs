@@ -142,11 +142,12 @@ namespace Zalrafen.Designer
 
             try
             {
+                MRUProject hot = this.browser.View.SelectedNode as MRUProject;
+
                 this.browser.View.Nodes.Clear( );
 
                 if( this.mru != null )
                 {
-                    MRUProject hot = this.browser.View.SelectedNode as MRUProject;
 
                     foreach( MRUProject mp in this.mru.Projects )
                     {
@@ -154,7 +155,7 @@ namespace Zalrafen.Designer
                         if( category == null || category == "" )
                             category = "My Projects";
 
-                        if( category == selTab.Text )
+                        if( category.ToLower( ) == selTab.Text.ToLower( ) )
                             this.browser.View.Nodes.Add( mp );
                     }
 
