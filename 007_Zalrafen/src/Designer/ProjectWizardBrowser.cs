@@ -390,7 +390,15 @@ namespace Zalrafen.Designer
 			// The folder is remembered before Doit, so it is saved even if Doit returns early or
 			// throws.
 			SavePath();
-			Doit();
+			try
+			{
+				Doit();
+			}
+			catch (IOException ex)
+			{
+				MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+				DialogResult	= DialogResult.None;
+			}
 		}
 
 
