@@ -675,6 +675,8 @@ namespace Zalrafen.Designer
 					}
 				}
 
+				if (VPD == null) return;
+
 				VProperty			prop = VPD.VProperty;
 				IExposeAttributes	ea = VPD as IExposeAttributes;
 				ExposeAttributes	attr = ea.ExposeAttributes;
