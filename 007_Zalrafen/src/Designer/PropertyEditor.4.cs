@@ -293,11 +293,11 @@ namespace Zalrafen.Designer
 							{
 								anim = cPD.Channel.Animation;
 
+								object old = PDS[index].GetValue(Instances[index]);
 								object val = cPD.Channel.SetAndConvertValue(value);
-								// For channels, change is judged by the converted value the
-								// channel returns, so an input that converts to something else
-								// counts as a change.
-								if (!Equals(val, value))
+								// For channels, change is judged by comparing the converted value
+								// the channel returns against the value read before writing.
+								if (!Equals(old, val))
 									changed = true;
 							}
 						}
@@ -349,8 +349,9 @@ namespace Zalrafen.Designer
 								{
 									anim = cPD.Channel.Animation;
 
+									object old = PDS[i].GetValue(Instances[i]);
 									object val = cPD.Channel.SetAndConvertValue(value);
-									if (!Equals(val, value))
+									if (!Equals(old, val))
 										changed = true;
 								}
 							}
