@@ -118,7 +118,7 @@ namespace Zalrafen.Designer
 		/// </summary>
 		public void OnDeserialization(object sender)
 		{
-			ArrayList shortCuts = new ArrayList (ShortCutContainers);
+			ArrayList shortCuts = ShortCutContainers != null ? new ArrayList (ShortCutContainers) : new ArrayList ();
 
 			for (int i = shortCuts.Count-1; i > 0; i--)
 			{
