@@ -675,7 +675,8 @@ namespace Zalrafen.Designer {
                             DeleteNode(node, selectedShortCutNode);
 
                             // delete the whole array again (recursion)
-                            deleted = true;
+                            if(node.Parent != null)
+                                deleted = true;
                             break;
                         }
                         c = c.Parent;
