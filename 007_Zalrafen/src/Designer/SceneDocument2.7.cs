@@ -150,8 +150,11 @@ namespace Zalrafen.Designer
 
       private void container_Disposed(object sender, EventArgs e)
       {
-        // Keeps the currently selected node as the new selection while this node is deleted.
-        document.DeleteNode(this, document.selectedShortCutNode);
+        // Keeps the currently selected node as the new selection while this node is deleted,
+        // unless this node is the selected one, in which case selection moves to its parent.
+        ShortCutNode newSelection = document.selectedShortCutNode;
+        if (this == newSelection) newSelection = newSelection.Parent;
+        document.DeleteNode(this, newSelection);
       }
 
       private void container_NameChanged(object sender, EventArgs e)
