@@ -193,9 +193,9 @@ namespace Zalrafen.Designer.Shared
 			if( dr == DialogResult.OK )
 			{
 				// The reference result is reported only when extern files are allowed, the
-				// reference form exists, its checkbox is unchecked and the folder lies outside the
+				// reference form exists, its checkbox is checked and the folder lies outside the
 				// project root.
-				if( poolState.IsExternAllowed && referenceForm != null && !referenceForm.CBChecked && !inProject )
+				if( poolState.IsExternAllowed && referenceForm != null && referenceForm.CBChecked && !inProject )
 				{
 					// user selected "Reference" checkbox!
 					fileSelection = FileSelectionType.Reference;
@@ -223,10 +223,10 @@ namespace Zalrafen.Designer.Shared
 
 		private void Setup(bool open, DataPool dataPool, UriManager uriManager, Uri template, DataPoolFlags flags)
 		{
-			// The variable is true when the NoExtern flag is set, and it is used as the value for
+			// The variable is true when the NoExtern flag is not set, and it is used as the value for
 			// PlacesBarVisible, IsExternAllowed and ShowLookIn for scenes and saved images and
 			// textures.
-			bool allow = (flags & DataPoolFlags.NoExtern) != DataPoolFlags.None;
+			bool allow = (flags & DataPoolFlags.NoExtern) == DataPoolFlags.None;
 
 			this.open = open;
             
@@ -520,8 +520,10 @@ namespace Zalrafen.Designer.Shared
 				if (poolState.FixedRootInfo != null)
 				{
 					// Prefix test on lower-cased full paths, so "C:\Proj" and "c:\proj\img" count
-					// as inside; a sibling such as "C:\Proj2" also matches the prefix.
-					SetInProject(newFolder.FullName.ToLower().StartsWith(poolState.FixedRootInfo.FullName.ToLower()));
+					// as inside; a sibling such as "C:\Proj2" does not.
+					string rootPath = poolState.FixedRootInfo.FullName.TrimEnd(Path.DirectorySeparatorChar).ToLower();
+					string folderPath = newFolder.FullName.ToLower();
+					SetInProject(folderPath == rootPath || folderPath.StartsWith(rootPath + Path.DirectorySeparatorChar));
 				}
 				else
 				{
