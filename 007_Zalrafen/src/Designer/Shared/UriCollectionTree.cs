@@ -804,6 +804,13 @@ namespace Zalrafen.Designer.Shared
 						}
 
 						parentNode = (PoolNode) this.pools[dataPool];
+						if (parentNode == null)
+						{
+							PoolNode poolNode = new PoolNode(this, dataPool);
+							pools[dataPool] = poolNode;
+							zalrafenSchemeNode.Nodes.Add (poolNode);
+							parentNode = poolNode;
+						}
 
 						UriNode node = (UriNode) uris[entry];
 						if (node == null)
