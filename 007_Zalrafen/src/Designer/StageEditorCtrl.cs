@@ -430,6 +430,7 @@ namespace Zalrafen.Designer
                 {
                     ++y;
                     int start = y;
+                    tree.Grow(x, start);
                     // Walks back up through empty cells in this column, turning them into line
                     // cells, so the sub-scene connector joins the last port row above. It stops at
                     // row 0 or at the first non-empty cell.
@@ -1322,14 +1323,19 @@ namespace Zalrafen.Designer
                                 {
                                     // Scene events are held back while the scene is set and the
                                     // port activated, then re-enabled, followed by a single
-                                    // rebuild. If either call throws, EnableSceneEvents is
-                                    // skipped.
+                                    // rebuild. If either call throws, EnableSceneEvents still
+                                    // runs.
                                     Global.Renderer.RenderLayoutManager.DisableSceneEvents();
 
-                                    pi.port.SetCurrentScene(Global.Renderer, itm.scene);
-                                    pi.port.Activate(Global.Renderer);
-
-                                    Global.Renderer.RenderLayoutManager.EnableSceneEvents();
+                                    try
+                                    {
+                                        pi.port.SetCurrentScene(Global.Renderer, itm.scene);
+                                        pi.port.Activate(Global.Renderer);
+                                    }
+                                    finally
+                                    {
+                                        Global.Renderer.RenderLayoutManager.EnableSceneEvents();
+                                    }
 
                                     this.FullUpdate();
                                 }
