@@ -20,6 +20,7 @@ namespace Zalrafen.Designer.Wizards
 		/// instances.
 		/// </summary>
 		private static PopupMenu popup;
+		private static TexShaderTypeEditor active;
 		private string result;
 
 		public TexShaderTypeEditor ()
@@ -84,6 +85,7 @@ namespace Zalrafen.Designer.Wizards
 					// "\0" means nothing was clicked, null means Custom, and any other string is a
 					// preset name.
 					this.result = "\0";
+					active = this;
 					popup.Show (ctl, ctl.PointToClient (Control.MousePosition));
 					
 					// Pumps events so this call blocks until the popup closes.
@@ -113,7 +115,7 @@ namespace Zalrafen.Designer.Wizards
 
 		private void bi_Click(object sender, EventArgs e)
 		{
-			this.result = (string)(((BarItem)sender).Tag);
+			active.result = (string)(((BarItem)sender).Tag);
 		}
 	}
 }
