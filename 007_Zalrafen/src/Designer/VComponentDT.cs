@@ -44,9 +44,9 @@ namespace Zalrafen.Designer
 					// Snapping rounds each coordinate to a multiple of 16, e.g. X = 37 gives 32
 					// and X = -5 gives -16.
 					if (position.X >= 0) position.X = position.X & ~15;
-				    else position.X= -(((-position.X) & ~15)+16);
+				    else position.X= -(((-position.X - 1) & ~15)+16);
 					if (position.Y >= 0) position.Y = position.Y & ~15;
-					else position.Y= -(((-position.Y) & ~15)+16);
+					else position.Y= -(((-position.Y - 1) & ~15)+16);
 				}
 			}
 			get { return position; }
