@@ -31,7 +31,7 @@ namespace Zalrafen.Designer.Wizards
         }
 
         private static PopupMenu popup = null;
-        string result;
+        static string result;
 
         public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
         {
