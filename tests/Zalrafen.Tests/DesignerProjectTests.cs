@@ -122,6 +122,8 @@ namespace Zalrafen.Tests
 				Field<TextBox>(browser, "tbName").Text = "Intro";
 				Field<Button>(browser, "buttonOk").PerformClick();
 			});
+			// The Simple Scene wizard then shows its options; OK keeps the defaults.
+			When<SimpleSceneForm>(form => Field<Button>(form, "btOk").PerformClick());
 			Uri uri;
 			VScene scene = manager.MakeScene(false, out uri);
 

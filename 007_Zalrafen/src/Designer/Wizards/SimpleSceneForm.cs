@@ -355,6 +355,9 @@ namespace Zalrafen.Designer.Wizards
 				geomRotate.Checked = true;
 			}
 
+			if(ShowDialog(parent) != DialogResult.OK)
+				return null;
+
 			// Create scene
 			VScene rv = new VScene();
 			// EndUpdate runs in the finally block, so it is paired with BeginUpdate even when an
