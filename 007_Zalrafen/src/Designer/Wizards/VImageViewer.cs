@@ -79,13 +79,13 @@ namespace Zalrafen.Designer.Wizards
 
                         // In seamless mode the offset is only wrapped by whole tile sizes, so any
                         // pan distance stays within one tile of the visible area. A zoom that
-                        // makes iw or ih zero would keep these loops from ever ending.
+                        // makes iw or ih zero leaves that axis unwrapped.
                         if (seamless)
                         {
-                            while (value.X > this.Width) value.X -= iw;
-                            while (value.X < -iw) value.X += iw;
-                            while (value.Y > this.Height) value.Y -= ih;
-                            while (value.Y < -ih) value.Y += ih;
+                            while (iw > 0 && value.X > this.Width) value.X -= iw;
+                            while (iw > 0 && value.X < -iw) value.X += iw;
+                            while (ih > 0 && value.Y > this.Height) value.Y -= ih;
+                            while (ih > 0 && value.Y < -ih) value.Y += ih;
                         }
                         else
                         {
@@ -149,7 +149,7 @@ namespace Zalrafen.Designer.Wizards
 
                     // The origin is moved left and up until it is at or before the control's
                     // corner, so tiles drawn rightward and downward cover the whole client area.
-                    if (seamless)
+                    if (seamless && iw > 0 && ih > 0)
                     {
                         while (xp > 0) xp -= iw;
                         while (yp > 0) yp -= ih;
