@@ -162,8 +162,8 @@ namespace Zalrafen.Import.COLLADA
             // empty reference set keeps every material rather than removing them all.
             if (referencedMats != null && referencedMats.Count>0 && referencedMats.Count < Materials.Length)
             {
-                // Sized from the distinct referenced IDs. This assumes each referenced ID names
-                // exactly one material in the array.
+                // Sized from the distinct referenced IDs, then trimmed to the materials actually
+                // found. This assumes each referenced ID names at most one material in the array.
                 CMaterial[] newMaterials = new CMaterial[referencedMats.Count];
                 int newIdx = 0;
 
@@ -173,6 +173,8 @@ namespace Zalrafen.Import.COLLADA
                     if (referencedMats.Contains(Materials[i].ID))
                         newMaterials[newIdx++] = Materials[i];
                 }
+                if (newIdx < newMaterials.Length)
+                    Array.Resize(ref newMaterials, newIdx);
                 Materials = newMaterials;
             }
         }
