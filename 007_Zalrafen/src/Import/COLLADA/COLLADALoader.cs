@@ -224,7 +224,7 @@ namespace Zalrafen.Import.COLLADA
                     hierarchy = new GroupHierachy();
                     hierarchy.AddGroup(baseGroup);
 
-                    subsets = 0;
+                    subsets = 1;
 
                     if (cameraGroups != null)
                     {
@@ -528,8 +528,8 @@ namespace Zalrafen.Import.COLLADA
                             else
                             {
                                 // techComm may be null when the instance has no bind_material;
-                                // only the first block avoids using it.
-                                string materialName2 = COLLADADocument.GetReferenceURL(techComm.GetMaterialURL(materialName));
+                                // the block then falls back to the default material.
+                                string materialName2 = (techComm != null) ? COLLADADocument.GetReferenceURL(techComm.GetMaterialURL(materialName)) : null;
                                 group = group.CreateSibling();
                                 group.SubsetIndex = GetNewSubsetIndex(materialName2);
                                 group.MeshInChild = true;
@@ -1419,8 +1419,10 @@ namespace Zalrafen.Import.COLLADA
             // material-grouping branch in LoadGeometryFromDAE.
             if (grouping == SubMeshGrouping.ByMaterial)
             {
-                if (!usedMaterials.Contains(materialName))
-                    usedMaterials.Add(materialName);
+                string usedName = (subsetIndex < matNameList.Count) ? matNameList[subsetIndex] : materialName;
+
+                if (!usedMaterials.Contains(usedName))
+                    usedMaterials.Add(usedName);
 
                 return (subsetIndex);
             }
