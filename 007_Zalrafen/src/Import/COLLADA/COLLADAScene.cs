@@ -965,9 +965,11 @@ namespace Zalrafen.Import.COLLADA {
         if(input != null) {
           string normRef   = COLLADADocument.GetReferenceURL(input.Source);
           CSource nSource  = this.GetSourceByID(normRef);
-          // Normals use one flag for all three axes, and Z is still negated inside GetVector3List.
+          // Normals follow the coordinate flips, each inverted by flipNormals, and Z is still negated inside GetVector3List.
           // With flipNormals false, a normal (0, 0, 1) becomes (0, 0, -1), matching the positions.
-          normals          = nSource.GetVector3List(flipNormals, flipNormals, flipNormals);
+          normals          = nSource.GetVector3List(flipNormals ^ ((flipCoord & FlipCoordinates.FlipX) != 0),
+                                                    flipNormals ^ ((flipCoord & FlipCoordinates.FlipY) != 0),
+                                                    flipNormals ^ ((flipCoord & FlipCoordinates.FlipZ) != 0));
           normOffset       = int.Parse(input.Offset, numFormat);
         }
 
