@@ -1045,10 +1045,9 @@ namespace Zalrafen.Import.COLLADA
                                     catch
                                     {
                                     }
-                                    // String.Remove returns a new string that is thrown away here.
-                                    // ParameterSID stays the same, so the second IndexOf("(")
-                                    // finds the first bracket again.
-                                    ParameterSID.Remove(index, (index2 - index) - 1);
+                                    // The first index is removed with its brackets, so the second
+                                    // IndexOf("(") finds the row bracket.
+                                    ParameterSID = ParameterSID.Remove(index, (index2 - index) + 1);
                                 }
 
                                 index = ParameterSID.IndexOf("(", 0);
