@@ -201,7 +201,7 @@ namespace Zalrafen.Import
             if (groups == null)
                 return depth;
 
-            int max = 0;
+            int max = depth;
             int current = 0;
             for (int i = 0; i < groups.Count; i++)
             {
@@ -387,7 +387,16 @@ namespace Zalrafen.Import
             // The index may equal the current count, which appends at the end; other indices and
             // null are ignored.
             if (group != null && index > -1 && index <= groups.Count)
+            {
+                group.Root = this;
+                group.depth = depth + 1;
                 groups.Insert(index, group);
+                if (bakedTransformation)
+                {
+                    group.bakedTransformation = bakedTransformation;
+                    group.CalcGlobalTransformation();
+                }
+            }
         }
 
         /// <summary>
