@@ -132,11 +132,14 @@ namespace Zalrafen.Import
       //Now ask all assemblies, if they can add any IImporters
       foreach (System.Reflection.Assembly a in AppDomain.CurrentDomain.GetAssemblies())
       {
-        foreach (Type t in a.GetTypes())
+        Type[] types;
+        try { types = a.GetTypes(); }
+        catch (ReflectionTypeLoadException ex) { types = ex.Types; }
+        foreach (Type t in types)
         {
           // Each concrete importer needs a parameterless constructor; one that fails is logged and
           // skipped.
-          if (t.IsClass && !t.IsAbstract && typeof(IImporter).IsAssignableFrom(t))
+          if (t != null && t.IsClass && !t.IsAbstract && typeof(IImporter).IsAssignableFrom(t))
           {
             try
             {
