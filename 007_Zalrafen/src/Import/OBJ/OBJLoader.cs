@@ -249,6 +249,7 @@ namespace Zalrafen.Import.OBJ
 
                 if (p == "usemtl")
                 {
+                    bool lineRead = cmdrighttmp;
                     while (cmdrighttmp && (cmdright != "g") && (cmdright != "v") && (cmdright != "vt") && (cmdright != "vn") && (cmdright != "f") && (cmdright != "usemtl")&&(cmdright != "mtllib"))
                     {
                         if (fileStream.Peek() != -1)
@@ -262,7 +263,7 @@ namespace Zalrafen.Import.OBJ
                         }
                     }
 
-                    cmdrighttmp = true;
+                    cmdrighttmp = lineRead;
 
                     if (cmdright == "g")
                     {
@@ -311,7 +312,7 @@ namespace Zalrafen.Import.OBJ
                                 matIndices.Clear();
                                 currentSubsetIdx.Clear();
                             }
-                            groupIndizes.Add(currentGroup, currentRange);
+                            groupIndizes[currentGroup] = currentRange;
                             currentRange = new Range(currentRange.endIndex + 1, currentRange.endIndex);
 
                             parentGroup = this.hierarchy.GetGroupByFullName(c);
@@ -349,7 +350,7 @@ namespace Zalrafen.Import.OBJ
                             ny = (float)-float.Parse(c[1], numInfo);
                             nz = (float)float.Parse(c[2], numInfo);
                         }
-                        normCords.Add(new Vector3((float)nx, (float)ny, (float)nz));
+                        normCords.Add(new Vector3((float)nx * offsetX, (float)ny * offsetY, (float)nz * offsetZ));
                         break;
 
                     case "vt":
@@ -377,17 +378,17 @@ namespace Zalrafen.Import.OBJ
                         for (int i = 0; i < c.Length; i++)
                         {
                             string[] o = c[i].Split('/');
-                            int hash = int.Parse(o[0], numInfo) - 1;
+                            int hash = ResolveIndex(o[0], objPoints.Count);
 
                             //copy current position index from loaded array
-                            vertex.pos = ((Vector3)objPoints[int.Parse(o[0], numInfo) - 1]);
+                            vertex.pos = ((Vector3)objPoints[hash]);
 
                             //copy texture coordinates from loaded array
                             if (o.Length > 1)
                             {
                                 if (o[1] != "")
                                 {
-                                    temp = int.Parse(o[1], numInfo) - 1;
+                                    temp = ResolveIndex(o[1], texCords.Count);
                                     vertex.tex = ((Vector2)texCords[temp]);
                                 }
                             }
@@ -397,7 +398,7 @@ namespace Zalrafen.Import.OBJ
                             {
                                 if (o[2] != "")
                                 {
-                                    temp = int.Parse(o[2], numInfo) - 1;
+                                    temp = ResolveIndex(o[2], normCords.Count);
                                     vertex.normal = ((Vector3)normCords[temp]);
                                 }
                             }
@@ -453,6 +454,12 @@ namespace Zalrafen.Import.OBJ
                             {
                                 currentMatName = c[0];
                                 newMaterialType = true;
+                            }
+
+                            //Without a current group the material is applied when the next group starts
+                            if (parentGroup == null && this.grouping != OBJSubMeshGrouping.ByObjectGroup && this.grouping != OBJSubMeshGrouping.ByMaterial)
+                            {
+                                newHierarchyType = true;
                             }
                             
                             //If an undefined material is wanted dont set up a certain material group (default material)
@@ -546,7 +553,7 @@ namespace Zalrafen.Import.OBJ
                 {
                     parentGroup.SubsetIndex = numOfSubsets;
                 }
-                groupIndizes.Add(parentGroup, currentRange);
+                groupIndizes[parentGroup] = currentRange;
             }
 
             if (grouping == OBJSubMeshGrouping.ByObjectGroup)
@@ -980,6 +987,12 @@ namespace Zalrafen.Import.OBJ
                 }
             }
             return ret;
+        }
+
+        private int ResolveIndex(string token, int count)
+        {
+            int idx = int.Parse(token, numInfo);
+            return idx < 0 ? count + idx : idx - 1;
         }
 
         private int AddVertex( int hash, Vertex vertex)
