@@ -266,7 +266,10 @@ namespace Zalrafen.Import.RTG
 									break;
 
 								case "AMBIENT":
-									currentMat.Diffuse = new SlimDX.Color4(0,0,0);
+									x = float.Parse(args[0], numInfo);
+									y = float.Parse(args[1], numInfo);
+									z = float.Parse(args[2], numInfo);
+									currentMat.Ambient = new SlimDX.Color4(x, y, z);
 									break;
 
 								case "DIFFUSE":
@@ -704,7 +707,7 @@ namespace Zalrafen.Import.RTG
 				// single default material.
 				hierarchy = new GroupHierachy();
 				hierarchy.AddGroup(singleGroup);
-				subsets = 0;
+				subsets = 1;
 
 				CreateDefaultMaterial(); //Create one default material for whole file
 				subSet2MatIdx.Clear();
