@@ -2015,7 +2015,7 @@ namespace Zalrafen.Import._3DS
                 psi = 0;
             }
 
-            if (-matrix.M33 < -0.998f)
+            else if (-matrix.M33 < -0.998f)
             {
                 theta = Math.Atan2(matrix.M32, -matrix.M23);
                 phi = -Math.PI / 2;
