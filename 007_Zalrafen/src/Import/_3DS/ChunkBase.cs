@@ -78,7 +78,10 @@ namespace Zalrafen.Import._3DS
         /// <returns>chunk</returns>
         public static ChunkBase Read(string path)
         {
-            return Read(File.OpenRead(path));
+            using (FileStream stream = File.OpenRead(path))
+            {
+                return Read(stream);
+            }
         }
         /// <summary>
         /// Reads chunks from stream
