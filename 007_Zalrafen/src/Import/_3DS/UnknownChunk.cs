@@ -44,7 +44,7 @@ namespace Zalrafen.Import._3DS
                 this.rawData = new byte[0];
             }
 
-            return length - 6;
+            return length;
         }
 
         public override string ToString()
