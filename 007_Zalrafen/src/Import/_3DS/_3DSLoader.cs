@@ -606,7 +606,7 @@ namespace Zalrafen.Import._3DS
                         hierarchy = new GroupHierachy();
                         hierarchy.AddGroup(ourGroup);
 
-                        this.subsets = 0; // always only one subset generated
+                        this.subsets = 1; // always only one subset generated
 
                         CreateDefaultMaterial();
                         this.subSet2MatIdx.Clear();
