@@ -34,7 +34,7 @@ namespace Zalrafen.Repository
 			// an icon was asked for, so the caller's cast must match.
 			if (bm.PixelFormat != PixelFormat.Format32bppArgb)
 			{
-				return new Cursor(bm.GetHbitmap());
+				return CreateFromBitmap(bm, hotSpot);
 			}
 			int width = bm.Width;
 			int height = bm.Height;
@@ -73,7 +73,7 @@ namespace Zalrafen.Repository
 			{
 				// Source rows are taken from the bottom up to fill the bottom-up DIB; for height
 				// 16, DIB row 0 reads source row 15.
-				pSrc = (int*)(originalData.Scan0.ToInt32() + (originalData.Stride * (height - y - 1)));
+				pSrc = (int*)((byte*)originalData.Scan0.ToPointer() + (originalData.Stride * (height - y - 1)));
 				for (int x = 0; x < width; x++)
 				{
 					*pDest++ = *pSrc++;
