@@ -1187,7 +1187,7 @@ namespace Zalrafen.Repository
 						src.Items.CopyTo(items, 0);
 						for (int i = 0;	i < items.Length; i++) MoveItem(items[i], newParent, copy);
 
-						if (!copy)	src.Repository.DeleteFolder(src);
+						if (!copy && src.Items.Count == 0)	src.Repository.DeleteFolder(src);
 					}
 					else
 					{
@@ -1544,7 +1544,7 @@ namespace Zalrafen.Repository
 
 		public void Paste()
 		{
-			if (CanPaste)
+			if (CanPaste && !locked)
 			{
 				try
 				{
