@@ -57,7 +57,7 @@ namespace Zalrafen.Repository
 			edit.createNew = true;
 			edit.Text = "Create Repository";
 			edit.tbPath.ReadOnly = false;
-			edit.btBrowse.Enabled = true;
+			edit.btBrowse.Enabled = !disablePathChanges;
 
 			edit.tbName.Text = "";
 			edit.tbDoc.Text = "";
@@ -233,6 +233,7 @@ namespace Zalrafen.Repository
 			this.tbPath.Name = "tbPath";
 			this.tbPath.Size = new System.Drawing.Size(256, 20);
 			this.tbPath.TabIndex = 4;
+			this.tbPath.TextChanged += new System.EventHandler(this.tbPath_TextChanged);
 			// 
 			// lbDoc
 			// 
@@ -344,6 +345,11 @@ namespace Zalrafen.Repository
 		}
 
 		private void tbDoc_TextChanged(object sender, System.EventArgs e)
+		{
+			ValidateFields();
+		}
+
+		private void tbPath_TextChanged(object sender, System.EventArgs e)
 		{
 			ValidateFields();
 		}
