@@ -311,7 +311,7 @@ namespace Zalrafen.Repository
 						items.Modified += new EventHandler(items_Modified);
 						items.ItemRemoved += new VListViewItemEventHandler(items_ItemRemoved);
 					}
-					Invalidate();
+					LayoutItems();
 					if (ItemsChanged != null) ItemsChanged(this, EventArgs.Empty);
 				}
 			}
