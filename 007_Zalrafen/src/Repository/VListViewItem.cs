@@ -391,7 +391,10 @@ namespace Zalrafen.Repository
               g.DrawImage(image, r);
             break;
           case VListViewImageHighlighting.Disabled:
-            g.DrawImage(image, r);
+            g.DrawImage(
+              (blurImage == null ? image : blurImage),
+              r, 0, 0, image.Width, image.Height,
+              GraphicsUnit.Pixel, disabledAttr);
             break;
           default:
             break;
