@@ -886,9 +886,16 @@ namespace Zalrafen.Repository
 			}
 
 			if (treeNode.BackColor != Color.Empty)
-				g.FillRectangle(new SolidBrush(treeNode.BackColor), rect);
+				using (Brush backBrush = new SolidBrush(treeNode.BackColor))
+					g.FillRectangle(backBrush, rect);
 			g.DrawRectangle(pen, rect);
-			g.DrawString(treeNode.Text, Font, isHot ? this.foreBrushHot : new SolidBrush(foreColor), rect, this.stringFormat);
+			Brush textBrush = isHot ? this.foreBrushHot : new SolidBrush(foreColor);
+			g.DrawString(treeNode.Text, Font, textBrush, rect, this.stringFormat);
+			if (!isHot)
+			{
+				pen.Dispose();
+				textBrush.Dispose();
+			}
 
 			if (drawRootLines || ! nodes.IsRoot)
 			{
