@@ -99,7 +99,7 @@ namespace Zalrafen.Basics
         gp = new GeometryPara
         {
           UpdatePattern = BufferUpdatePattern.StaticWriteonly,
-          Flags = GeometryParaFlags.UseIndex16,
+          Flags = 0,
           Topology = Topology.TriangleList,
           VertexCount = vb.Length,
           VertexFormat = VertexFormat.Position2 | VertexFormat.TexcoordSet0,
@@ -330,9 +330,10 @@ namespace Zalrafen.Basics
 
     public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
     {
-      // Always reports success, whether or not any URI was actually replaced, and the test flag is
-      // ignored.
-      this.ReplaceURIsInPropertyGroups(oldUri, newUri);
+      // Always reports success, whether or not any URI was actually replaced; with the test flag
+      // set nothing is replaced.
+      if (!test)
+        this.ReplaceURIsInPropertyGroups(oldUri, newUri);
       return true;
     }
 
