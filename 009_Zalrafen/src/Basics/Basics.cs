@@ -129,6 +129,8 @@ namespace Zalrafen.Basics
                         if (axis.__inactive || axis.axisLocks == AxisLock.XYZ)
                         {
                             world = World.WorldMatrix;
+                            axis.baseWorld = MatrixEx.Identity;
+                            axis.billboardMatrix = MatrixEx.Identity;
                         }
                         else
                         {
