@@ -1121,7 +1121,7 @@ namespace Zalrafen.Basics
                     return true;
 
                 var layer = LayerManager.GetLayerForComponent(camera) as Layer3D;
-                if (layer.RootNode.Camera.IsActiveCamera(camera))
+                if (layer != null && layer.RootNode.Camera.IsActiveCamera(camera))
                     return true;
 
                 device.VRS.Apply();
