@@ -789,6 +789,7 @@ namespace Zalrafen.Basics
                         cv._CustomMethods.RemoveAt(ind);
                         cv._CustomEvents[ind].Dispose();
                         cv._CustomEvents.RemoveAt(ind);
+                        return true;
                     }
                 }
                 return false;
