@@ -167,6 +167,8 @@ namespace Zalrafen.Basics
                     var nn = isANC == true
                         ? AdjustFourCC(CustomModelHelper.GetUniqueMemberName(compositeVio, this.name + "1"))
                         : this.name;
+                    for (int i = 1; isANC == true && CustomModelHelper.GetUniqueMemberName(compositeVio, nn) != nn; i++)
+                        nn = AdjustFourCC(this.name.Substring(0, Math.Max(0, Math.Min(this.name.Length, 4 - i.ToString().Length))) + i);
                     compositeVio.Properties.Add(createProperty(nn, this.category, compositeVio, tag));
 
                     compositeVio.OnCustomModelPropertiesChanged();
