@@ -191,7 +191,7 @@ namespace Zalrafen.Basics
 			_Hour = new VInt32(BGroup.b, this, 0);
 			_DateTime = new VAnyObject(BGroup.c, this, new DateTime());
 			_Millisecond = new VInt32(BGroup.c, this, 0);
-			_Time = new VAnyObject(BGroup.c, this, new DateTime());
+			_Time = new VAnyObject(BGroup.c, this, new TimeSpan());
 		}
 		
 		protected override void Serialize(ISerializer serializer, StreamingContext context)
