@@ -60,6 +60,44 @@ namespace Zalrafen.Tests
 		}
 
 		[Fact]
+		public void CompositeVioGivesTenAddedInputsOfOneKindTenNames()
+		{
+			var vio = new CompositeVio(new VScene(), "vio");
+			var model = (ICustomModel)vio;
+			object byteArray = model.GetAddItems(CustomModelTypes.PropertyInput)[0];
+			IMember input, output;
+			for (int i = 0; i < 10; i++)
+				Assert.True(model.AddItem(byteArray, null, null, out input, out output));
+
+			var names = vio.Properties.OfType<VDynamicPropertyDescriptor>().Select(p => p.Name).ToList();
+			Assert.Equal(10, names.Count);
+			Assert.Equal(10, names.Distinct().Count());
+		}
+
+		[Fact]
+		public void DecayingDoesNotCountAPauseOfTheClusterClockAsElapsed()
+		{
+			var renderer = PrimitivesTests.Renderer();
+			var scene = new VScene();
+			// Attack 10 rises by 50 a second: one frame (1/50 s) moves it by 1.
+			var decaying = new Decaying(scene, "decaying") { Attack = 10, Target1 = 1000 };
+			renderer.Render(scene, new VRenderContext());
+			float before = decaying.Value;
+			Assert.True(before > 0);
+
+			renderer.ClusterClock.TimerPause();
+			renderer.Render(scene, new VRenderContext());
+			System.Threading.Thread.Sleep(500);
+			renderer.Render(scene, new VRenderContext());
+			Assert.Equal(before, decaying.Value);
+			renderer.ClusterClock.TimerContinue();
+			renderer.Render(scene, new VRenderContext());
+
+			// Half a second of pause counted would add 25.
+			Assert.InRange(decaying.Value - before, 0.5f, 5f);
+		}
+
+		[Fact]
 		public void GltfSceneImportWritesTheMeshFileTheMaterialAndTheAnimationRig()
 		{
 			var renderer = TestMachine.Start();

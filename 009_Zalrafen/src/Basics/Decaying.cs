@@ -162,6 +162,8 @@ namespace Zalrafen.Basics
 				if (SetOutputValue((float)result))
 					groups |= BGroup.z;
 			}
+			else if (interpolating)
+				lastTime = -1;
 		}
 	}
 }
