@@ -333,6 +333,7 @@ namespace Zalrafen.Basics
                 else
                 {
                     duration = 0;
+                    start = GetOutputValue();
                     range = target - start;
                 }
 
@@ -423,6 +424,8 @@ namespace Zalrafen.Basics
                 if(SetOutputValue((float)value))
                     groups |= BGroup.z;
             }
+            else if(interpolating && lastTime != -1)
+                lastTime = VRenderer.RendererUpTime;
         }
     }
 }
