@@ -179,9 +179,12 @@ namespace Zalrafen.Basics
 						// raised only when SetValue reports an actual change.
 						if (_Result.SetValue((float)methodInfo.Invoke(null, new object[] { _A.Value, _B.Value, _C.Value, _D.Value })))
 							groups |= BGroup.b;
+						errorMessage = null;
 					}
-					catch (Exception)
+					catch (Exception ex)
 					{
+						Exception cause = ex.InnerException ?? ex;
+						errorMessage = cause.Message;
 					}
 				}
 			}

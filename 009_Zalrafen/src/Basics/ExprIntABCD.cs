@@ -178,9 +178,13 @@ namespace Zalrafen.Basics
                         // leaves Result unchanged.
                         if (_Result.SetValue((int) methodInfo.Invoke(null, new object[] { _A.Value, _B.Value, _C.Value, _D.Value })))
                             groups |= BGroup.b;
+                        errorMessage = null;
                     }
-                    catch (Exception)
-                    {   }
+                    catch (Exception ex)
+                    {
+                        Exception cause = ex.InnerException ?? ex;
+                        errorMessage = cause.Message;
+                    }
                 }
             }
 
