@@ -251,6 +251,8 @@ namespace Zalrafen.Basics
 				if (SetOutputValue(result))
 					groups |= BGroup.z;
 			}
+			else if (interpolating && lastTime != -1)
+				lastTime = VRenderer.RendererUpTime;
 		}
 
 		#region IManagedCategories Members

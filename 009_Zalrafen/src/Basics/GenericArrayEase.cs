@@ -557,6 +557,9 @@ namespace Zalrafen.Basics {
             // Time does not advance while the cluster clock is paused. After the first frame the
             // output is always cloned, so the array published on the previous frame is never
             // overwritten.
+            if (this.interpolating && renderer.ClusterClock.TimerIsPaused && this.lastTime != -1) {
+                this.lastTime = VRenderer.RendererUpTime;
+            }
             if (this.interpolating && !renderer.ClusterClock.TimerIsPaused) {
                 var outputValue = GetOutputValue(outputCloned);
                 outputCloned = true;

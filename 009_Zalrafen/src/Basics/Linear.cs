@@ -144,6 +144,8 @@ namespace Zalrafen.Basics
 				if (SetOutputValue((float)result))
 					groups |= BGroup.z;
 			}
+			else if (interpolating && lastTime != -1)
+				lastTime = VRenderer.RendererUpTime;
 		}
 	}
 }
