@@ -374,6 +374,7 @@ namespace Zalrafen.Basics
                 }
                 else
                 {
+                    baseData = null;
                     if (_ResultArray.SetValue(null)) groups |= BGroup.a;
                 }
 
