@@ -346,7 +346,7 @@ namespace Zalrafen.Basics
     }
     
     [MetaData]
-    [PropertyBindingTransformerAttribute(typeof(Boolean), typeof(VSingle), "Value", "Value")]
+    [PropertyBindingTransformerAttribute(typeof(Boolean), typeof(VBoolean), "Value", "Value")]
     public class BoolValue : BaseValue
     {
         #region Serialization / Inheritance
