@@ -45,14 +45,14 @@ namespace Zalrafen.Basics
 				switch (paramSet.AlignX)
 				{
 					case VAlignmentX.Center: break;
-					case VAlignmentX.Left: originOffsetX = paramSet.TorusRadius; break;
-					case VAlignmentX.Right: originOffsetX = -paramSet.TorusRadius; break;
+					case VAlignmentX.Left: originOffsetX = paramSet.TorusRadius + paramSet.TubeRadius; break;
+					case VAlignmentX.Right: originOffsetX = -(paramSet.TorusRadius + paramSet.TubeRadius); break;
 				}
 				switch (paramSet.AlignY)
 				{
 					case VAlignmentY.Center: break;
-					case VAlignmentY.Bottom: originOffsetY = paramSet.TorusRadius; break;
-					case VAlignmentY.Top: originOffsetY = -paramSet.TorusRadius; break;
+					case VAlignmentY.Bottom: originOffsetY = paramSet.TorusRadius + paramSet.TubeRadius; break;
+					case VAlignmentY.Top: originOffsetY = -(paramSet.TorusRadius + paramSet.TubeRadius); break;
 				}
 				switch (paramSet.AlignZ)
 				{
