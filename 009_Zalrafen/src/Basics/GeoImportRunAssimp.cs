@@ -2005,9 +2005,9 @@ namespace Zalrafen.Basics
 			bool symm;
 			MatrixDecomposition.ExtractEulerAngles(SlimDX.Matrix.RotationQuaternion(rot), Axis.AxisRotationOrder.ZXY, out rx, out ry, out rz, out symm);
 
-			light.Ambient = System.Drawing.Color.FromArgb((int)(alight.ColorAmbient.R * 255), (int)(alight.ColorAmbient.G * 255), (int)(alight.ColorAmbient.B * 255));
-			light.Diffuse = System.Drawing.Color.FromArgb((int)(alight.ColorDiffuse.R * 255), (int)(alight.ColorDiffuse.G * 255), (int)(alight.ColorDiffuse.B * 255));
-			light.Specular = System.Drawing.Color.FromArgb((int)(alight.ColorSpecular.R * 255), (int)(alight.ColorSpecular.G * 255), (int)(alight.ColorSpecular.B * 255));
+			light.Ambient = System.Drawing.Color.FromArgb(Math.Min(255, (int)(alight.ColorAmbient.R * 255)), Math.Min(255, (int)(alight.ColorAmbient.G * 255)), Math.Min(255, (int)(alight.ColorAmbient.B * 255)));
+			light.Diffuse = System.Drawing.Color.FromArgb(Math.Min(255, (int)(alight.ColorDiffuse.R * 255)), Math.Min(255, (int)(alight.ColorDiffuse.G * 255)), Math.Min(255, (int)(alight.ColorDiffuse.B * 255)));
+			light.Specular = System.Drawing.Color.FromArgb(Math.Min(255, (int)(alight.ColorSpecular.R * 255)), Math.Min(255, (int)(alight.ColorSpecular.G * 255)), Math.Min(255, (int)(alight.ColorSpecular.B * 255)));
 
 			switch (alight.LightType)
 			{
