@@ -588,7 +588,7 @@ namespace Zalrafen.Basics
                                 switch (m)
                                 {
                                     case SplineInterpolationMode.Const:
-                                        remove |= EqualEnough(k1.ValueY, k2.ValueY);
+                                        remove |= k2.Interpolation == SplineInterpolationMode.Const && EqualEnough(k1.ValueY, k2.ValueY);
                                         break;
                                     case SplineInterpolationMode.Linear:
                                         if (k2.Interpolation == SplineInterpolationMode.Linear)
@@ -605,6 +605,7 @@ namespace Zalrafen.Basics
                             // k1 stays as the earlier anchor, so a run of keys on the same line
                             // collapses to its end points.
                             kfc.RemoveAt(i);
+                            i--;
                             // NOT updating K1
                             continue;
                         }
