@@ -480,7 +480,7 @@ namespace Zalrafen.Basics
 			var R=Matrix.RotationQuaternion(GetRotation(rot));
 			var S=Matrix.Scaling(GetScale(scl));
 
-			var m=Matrix.Multiply(R, S);
+			var m=Matrix.Multiply(S, R);
 			m=Matrix.Multiply(m, T);
 			return m;
 		}
