@@ -83,9 +83,10 @@ namespace Zalrafen.Basics
         }
         public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
         {
-            // Returns true whether or not any reference matched, and does the replacement even
-            // when test is set.
-            ReplaceURIsInPropertyGroups(oldUri, newUri);
+            // Returns true whether or not any reference matched, and does the replacement only
+            // when test is not set.
+            if (!test)
+                ReplaceURIsInPropertyGroups(oldUri, newUri);
 
             return true;
         }

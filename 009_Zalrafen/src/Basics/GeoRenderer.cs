@@ -344,7 +344,8 @@ namespace Zalrafen.Basics
 
         public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
         {
-            base.ReplaceURIsInPropertyGroups(oldUri, newUri);
+            if (!test)
+                base.ReplaceURIsInPropertyGroups(oldUri, newUri);
             return true;
         }
 

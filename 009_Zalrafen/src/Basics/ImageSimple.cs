@@ -348,7 +348,8 @@ namespace Zalrafen.Basics
 		public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
 		{
 			// Always reports success, whether or not any property group held oldUri.
-			ReplaceURIsInPropertyGroups(oldUri, newUri);
+			if (!test)
+				ReplaceURIsInPropertyGroups(oldUri, newUri);
 			return true;
 		}
 		#endregion

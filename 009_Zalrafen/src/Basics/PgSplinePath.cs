@@ -525,9 +525,10 @@ namespace Zalrafen.Basics
 
         public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
         {
-            // Always reports success, whether or not any group held oldUri. test is ignored, so a
-            // test call still performs the replacement.
-            ReplaceURIsInPropertyGroups(oldUri, newUri);
+            // Always reports success, whether or not any group held oldUri. A test call does not
+            // perform the replacement.
+            if (!test)
+                ReplaceURIsInPropertyGroups(oldUri, newUri);
             return true;
         }
 

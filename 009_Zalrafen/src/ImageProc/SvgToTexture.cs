@@ -32,12 +32,13 @@ namespace Zalrafen.ImageProc
 		}
 
 		/// <summary>
-		/// The group replacement always runs, even when test is true, and the method always reports
+		/// The group replacement runs only when test is false, and the method always reports
 		/// success.
 		/// </summary>
 		public bool SetNewUri(System.Uri newUri, System.Uri oldUri, bool test)
 		{
-			ReplaceURIsInPropertyGroups(oldUri, newUri);
+			if (!test)
+				ReplaceURIsInPropertyGroups(oldUri, newUri);
 			return true;
 		}
 		#endregion

@@ -1415,7 +1415,8 @@ namespace Zalrafen.Kernel.Layers {
 
         public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
         {
-            ReplaceURIsInPropertyGroups(oldUri, newUri);
+            if (!test)
+                ReplaceURIsInPropertyGroups(oldUri, newUri);
             return true;
         }
 

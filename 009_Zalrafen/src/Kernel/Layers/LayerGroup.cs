@@ -159,11 +159,12 @@ namespace Zalrafen.Kernel.Layers
         }
 
         /// <summary>
-        /// Always reports success, even when test is true, and replaces the URIs in every case.
+        /// Always reports success; the URIs are replaced only when test is false.
         /// </summary>
         public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
         {
-            ReplaceURIsInPropertyGroups(oldUri, newUri);
+            if (!test)
+                ReplaceURIsInPropertyGroups(oldUri, newUri);
             return true;
         }
 

@@ -411,9 +411,9 @@ namespace Zalrafen.Kernel.Layers
 
 		public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
 		{
-			ReplaceURIsInPropertyGroups(oldUri, newUri);
-			// Always reports success once the property groups have been updated, even when test is
-			// true.
+			if (!test)
+				ReplaceURIsInPropertyGroups(oldUri, newUri);
+			// Always reports success; the property groups are updated only when test is false.
 			return true;
 		}
 	}

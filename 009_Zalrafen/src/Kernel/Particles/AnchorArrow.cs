@@ -376,7 +376,8 @@ namespace Zalrafen.Kernel.Particles
 
 		bool IUriLoader.SetNewUri(System.Uri newUri, System.Uri oldUri, bool test)
 		{
-			ReplaceURIsInPropertyGroups(oldUri, newUri);
+			if (!test)
+				ReplaceURIsInPropertyGroups(oldUri, newUri);
 			return true;
 		}
 

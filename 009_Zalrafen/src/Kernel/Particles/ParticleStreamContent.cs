@@ -194,12 +194,12 @@ namespace Zalrafen.Kernel.Particles
 		}
 
 		/// <summary>
-		/// Always reports success; the test flag is not used, so URIs are replaced even when only
-		/// testing.
+		/// Always reports success; URIs are replaced only when not testing.
 		/// </summary>
 		public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
 		{
-			ReplaceURIsInPropertyGroups(oldUri, newUri);
+			if (!test)
+				ReplaceURIsInPropertyGroups(oldUri, newUri);
 			return true;
 		}
 

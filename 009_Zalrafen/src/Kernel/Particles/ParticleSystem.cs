@@ -588,7 +588,8 @@ namespace Zalrafen.Kernel.Particles
 
         public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
         {
-            ReplaceURIsInPropertyGroups(oldUri, newUri);
+            if (!test)
+                ReplaceURIsInPropertyGroups(oldUri, newUri);
             return true;
         }
 

@@ -109,8 +109,9 @@ namespace Zalrafen.Kernel.Nodes.Material {
 
 		public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
 		{
-			// Always reports success and replaces even when test is set.
-			base.ReplaceURIsInPropertyGroups(oldUri, newUri);
+			// Always reports success; replaces only when test is not set.
+			if (!test)
+				base.ReplaceURIsInPropertyGroups(oldUri, newUri);
 
 			return true;
 		}
