@@ -19,7 +19,7 @@ namespace Zalrafen.Basics
         public double OriginY;
         public double OffsetX;
         public double OffsetY;
-        public double ScaleX = 2;
+        public double ScaleX = 1;
         public double ScaleY = 1;
 
         /// <summary>
