@@ -498,10 +498,10 @@ namespace Zalrafen.Basics
 							Scale = 0.01f;
 							break;
 						case 2: // dm
-							Scale = 10.0f;
+							Scale = 0.1f;
 							break;
 						case 3: //m
-							Scale = 100.0f;
+							Scale = 1.0f;
 							break;
 					}
 				}
