@@ -767,13 +767,13 @@ namespace Zalrafen.Basics
             this.inertiaVelocity.YRot = (RotationFinalY - oldestTransf.YRot) / frameDiff;
             this.inertiaVelocity.ZRot = (RotationFinalZ - oldestTransf.ZRot) / frameDiff;
 
-            // Relative rotation since the oldest sample; slerping it toward identity by
+            // Relative rotation since the oldest sample; slerping from identity toward it by
             // TimePerFrame/frameDiff gives a per-frame step, e.g. 1/60 over 0.05 s keeps a third
             // of it.
             Quaternion rotDiff = (Quaternion.Invert(oldestTransf.QRot) * RotationFinalQ);
 
             float invFrameDiff = (float)Zalrafen.Kernel.CModel.VCommonRemoting2.Renderer.ClusterClock.TimePerFrame / frameDiff;
-            this.inertiaVelocity.QRot = Quaternion.Slerp(rotDiff, Quaternion.Identity, invFrameDiff);
+            this.inertiaVelocity.QRot = Quaternion.Slerp(Quaternion.Identity, rotDiff, invFrameDiff);
 
             // Scale velocity is measured in log2 space, so doubling and halving are symmetric;
             // e.g. 1 -> 2 in 0.05 s gives 20 per second.
