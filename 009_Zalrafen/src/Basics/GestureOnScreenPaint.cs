@@ -969,8 +969,8 @@ namespace Zalrafen.Basics
                     // is 1 - 0.125 = 0.875 times the scale, and it reaches 0 at the end. Pending
                     // stamps (lifetime float.MaxValue) give a ratio of about 0 and stay at full
                     // alpha.
-                    float lifetimeRatio = (p.lifetime == 1)
-                        ? 0f
+                    float lifetimeRatio = (p.lifetime <= 0f)
+                        ? 1f
                         : (float)((VRenderer.RendererUpTime - p.creationFrame) / p.lifetime);
 
                     if (!this.gestureOnScreenPaint.CachedUseParticles)
