@@ -703,6 +703,8 @@ namespace Zalrafen.Basics
 		protected override void OnGestureReset()
 		{
 			this.PrimaryActiveTouch = null;
+			this.CheckForTapAndHold = false;
+			this.recordedPoints.Clear();
 		}
 
 		protected override AbsNodeBase CreateAbsNode()
@@ -751,6 +753,7 @@ namespace Zalrafen.Basics
 			{
 				gesturePatternRecognition.PrimaryActiveTouch = null;
 				gesturePatternRecognition.CheckForTapAndHold = false;
+				gesturePatternRecognition.recordedPoints.Clear();
 				base.ReleaseAllTouches();
 			}
 
@@ -873,13 +876,15 @@ namespace Zalrafen.Basics
 					ProjectConfig.CFG_Gestures Cfg = renderer.UriManager.GetProjectFile().Config.Gestures;
 					float SingleTapDuration = Cfg.SingleTapDuration;
 					float MovementThresholdInPixels = Cfg.MovementThresholdInPixels;	// Same as for gesture pan start.
+					var tapViewport = renderer.Device.RenderSetupClusterViewport;
 					// A single tap needs a short, uncancelled, non-pad touch that never began
 					// gesture processing and ended within the movement threshold.
 					if (teEntry.Type != Touch.TouchType.PhysicalPad 
 						&& (VRenderer.RendererUpTime - gesturePatternRecognition.SingleTapStartTime) <= SingleTapDuration 
 						&& gesturePatternRecognition.IsGestureProcessing == false
 						&& isCanceled == false
-						&& Vector2.Distance(gesturePatternRecognition.SingleTapStartPosition, new Vector2(teEntry.X, teEntry.Y)) <= MovementThresholdInPixels)
+						&& new Vector2((teEntry.X - gesturePatternRecognition.SingleTapStartPosition.X) * tapViewport.Width,
+							(teEntry.Y - gesturePatternRecognition.SingleTapStartPosition.Y) * tapViewport.Height).Length() <= MovementThresholdInPixels)
 					{
 						gesturePatternRecognition._SingleTap.EnqueueFire(EventArgs.Empty);
 					}
