@@ -99,6 +99,7 @@ namespace Zalrafen.Basics
         {
             // Cleared before the base reset so the gesture reads as inactive during it.
             SingleTapTouch = null;
+            CheckForTapAndHold = false;
 
             base.OnGestureReset();
         }
