@@ -448,12 +448,11 @@ namespace Zalrafen.Basics
                     rotationDisabled = _DisableRotation.Value;
                 }
 
-                // qCurrent is built from the reset angles of the previous pass, before they are
-                // updated below. It is therefore always equal to rotQReset, and the check that
-                // follows effectively depends on the Euler values only.
-                Quaternion qCurrent = Quaternion.RotationYawPitchRoll(rotYReset * (float)(System.Math.PI / 180.0d),
-                                                                      rotXReset * (float)(System.Math.PI / 180.0d),
-                                                                      rotZReset * (float)(System.Math.PI / 180.0d));
+                // qCurrent is built from the new reset angles, so rotQReset below always matches
+                // the current ResetRotation values.
+                Quaternion qCurrent = Quaternion.RotationYawPitchRoll(_ResetRotationY.Value * (float)(System.Math.PI / 180.0d),
+                                                                      _ResetRotationX.Value * (float)(System.Math.PI / 180.0d),
+                                                                      _ResetRotationZ.Value * (float)(System.Math.PI / 180.0d));
 
                 if (isResetAnimationActive)
                 {
