@@ -110,5 +110,28 @@ namespace Zalrafen.Tests
 			Assert.Equal(Keys.Next, key.KeyCode);
 			Assert.True(mouse.L);
 		}
+
+		/// <summary>A button pressed on the render output and released while the mouse node is switched off is up again once it is back on.</summary>
+		[Fact]
+		public void ClickReleasedWhileTheMouseNodeIsOff_LeavesTheButtonUp()
+		{
+			VRenderer renderer = TestMachine.Start();
+			var scene = new VScene();
+			var mouse = new InputWinMouse(scene, "mouse");
+			TestMachine.RunFrames(scene, 1);
+			Control output = renderer.CurrentRenderControl;
+			Action<string, EventArgs> raise = (name, e) =>
+				typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(output, new object[] { e });
+			raise("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
+			TestMachine.RunFrames(scene, 1);
+			Assert.True(mouse.L);
+			mouse.Active = false;
+			TestMachine.RunFrames(scene, 1);
+			raise("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
+			TestMachine.RunFrames(scene, 1);
+			mouse.Active = true;
+			TestMachine.RunFrames(scene, 1);
+			Assert.False(mouse.L);
+		}
 	}
 }

@@ -205,7 +205,7 @@ namespace Zalrafen.Basics
             // The flag comes from ValidateComponent2 rather than from _Active directly, so a
             // change to Active takes effect only after group A has been validated.
             bool deactivated = !active || this.Deactivated;
-            if (deactivated)
+            if (deactivated && atom.ID != "ButtonUp")
                 return false;
 
             if (atom.ID == "ButtonUp" || atom.ID == "ButtonDown")
@@ -260,10 +260,10 @@ namespace Zalrafen.Basics
                     _PixelY.SetValue(vp.Height - (y - vp.Y + 1));
                     // Maps to the -1..+1 range. With a viewport at X = 0 and Width = 800, x = 0
                     // gives -1 and x = 799 gives +1.
-                    _ClippedX.SetValue(((float)(+2 * x) / (float)(vp.Width - 1)) - 1.0f);
+                    _ClippedX.SetValue(((float)(+2 * (x - vp.X)) / (float)(vp.Width - 1)) - 1.0f);
                     // Y is negated so that the top is +1. With a viewport at Y = 0 and Height =
                     // 600, y = 0 gives +1 and y = 599 gives -1.
-                    _ClippedY.SetValue(((float)(-2 * y) / (float)(vp.Height - 1)) + 1.0f);
+                    _ClippedY.SetValue(((float)(-2 * (y - vp.Y)) / (float)(vp.Height - 1)) + 1.0f);
                     Invalidate(BGroup.B);
 
                     inVPNow = true;
