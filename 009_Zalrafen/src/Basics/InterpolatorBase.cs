@@ -113,12 +113,22 @@ namespace Zalrafen.Basics
 
             _Value = (VSingle)deserializer.ReadObject();
             _Target1 = (VSingle)deserializer.ReadObject();
-            _Active = (VBoolean)deserializer.ReadObject();
-            _Reached = (VStaticEvent)deserializer.ReadObject();
+            // Version 1 has no Active and versions 1 and 2 no Reached.
+            _Active = version > 1 ? (VBoolean)deserializer.ReadObject() : new VBoolean(BGroup.A | BGroup.Z, this, true);
+            _Reached = version > 2 ? (VStaticEvent)deserializer.ReadObject() : new VStaticEvent(BGroup.z, this, "Reached", "Target", Zalrafen.Kernel.MetaData.Nodes.InterpolatorBase_Event_Reached_Tooltip, "*");
 
-            _Modulo = (VSingle)deserializer.ReadObject();
-            _Target2 = (VSingle)deserializer.ReadObject();
-            _UseTarget2 = (VBoolean)deserializer.ReadObject();
+            if (version >= 4)
+            {
+                _Modulo = (VSingle)deserializer.ReadObject();
+                _Target2 = (VSingle)deserializer.ReadObject();
+                _UseTarget2 = (VBoolean)deserializer.ReadObject();
+            }
+            else
+            {
+                _Modulo = new VSingle(BGroup.A | BGroup.Z, this, 0.0f);
+                _Target2 = new VSingle(BGroup.A | BGroup.Z, this, 1.0f);
+                _UseTarget2 = new VBoolean(BGroup.A | BGroup.Z, this, false);
+            }
         }
 
         protected override void OnDeserialization(object sender)
