@@ -1346,7 +1346,10 @@ namespace Zalrafen.Basics
             // Light is reset after load; it is rebuilt from the restored properties during
             // parameter setup.
             Light = new LightPara();
-            _ApplyAxis = (VBoolean)deserializer.ReadObject();
+            if (vers >= 2)
+                _ApplyAxis = (VBoolean)deserializer.ReadObject();
+            else
+                _ApplyAxis = new VBoolean(BGroup.A, this, true);
         }
 
         protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
