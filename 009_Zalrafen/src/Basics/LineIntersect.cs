@@ -695,11 +695,10 @@ namespace Zalrafen.Basics
 
 
 
-			// The point is in the shifted frame, relative to rotCenter, since the shift is not
-			// undone.
-			intersection.X = x;
+			// The point is shifted back from the rotation center's frame to the original frame.
+			intersection.X = x + shiftX;
 
-			intersection.Y = y;
+			intersection.Y = y + shiftY;
 
 
 

@@ -265,10 +265,9 @@ namespace Zalrafen.Kernel.Tools
                 y = slope1 * x + b1;
             }
 
-            // The point is in the shifted frame, relative to rotCenter, because the original
-            // offset is never added back.
-            intersection.X = x;
-            intersection.Y = y;
+            // The point is shifted back from the rotCenter frame to the original frame.
+            intersection.X = x + recoverX;
+            intersection.Y = y + recoverY;
 
             return true;
         }
