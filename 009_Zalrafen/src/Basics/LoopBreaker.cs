@@ -83,8 +83,9 @@ namespace Zalrafen.Basics
 		protected override void OnDeserialization(object sender)
 		{
 			// Output is only refreshed when group B validates, so the staged value is seeded from
-			// the restored input; otherwise the first B pass after loading would push null.
-			newOutput = _Input.Value;
+			// the restored input (or the restored output while inactive); otherwise the first B
+			// pass after loading would push null.
+			newOutput = _Active.Value ? _Input.Value : _Output.Value;
 			base.OnDeserialization(sender);
 		}
 
