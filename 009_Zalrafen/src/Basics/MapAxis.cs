@@ -320,6 +320,11 @@ namespace Zalrafen.Basics
                 ABS abs;
                 if ((abs = (absNodes.Nodes[0] as ABS)) != null)
                 {
+                    if (abs.GetGeoSystem == null)
+                    {
+                        isIdentity = true;
+                        return SlimDX.Matrix.Identity;
+                    }
                     return abs.useMatrix;
                 }
             }
