@@ -210,7 +210,7 @@ namespace Zalrafen.Basics
       }
       else
       {
-        _Sampler = new VGroupProperty<PgTextureSampler>(this, BGroup.B) { Favored = true };
+        _Sampler = new VGroupProperty<PgTextureSampler>(this, BGroup.C) { Favored = true };
         _Mapping = new VGroupProperty<PgMapping2DMask>(this, BGroup.C) { Favored = true };
         _Sampler.SelectPreset(PgTextureSamplerSimple.PRESETS.FirstOrDefault());
       }
@@ -452,7 +452,8 @@ namespace Zalrafen.Basics
 
     public bool SetNewUri(Uri newUri, Uri oldUri, bool test)
     {
-      ReplaceURIsInPropertyGroups(oldUri, newUri);
+      if (!test)
+        ReplaceURIsInPropertyGroups(oldUri, newUri);
       return true;
     }
 
