@@ -168,6 +168,8 @@ namespace Zalrafen.Basics
                         VComponent.SaveRemoveProperty(Properties, vPropsMod[i]);
                         vPropsMod[i].VProperty.Dispose();
                         vPropsMod[i] = null;
+
+                        Invalidate(BGroup.A);
                     }
 
                     return true;
