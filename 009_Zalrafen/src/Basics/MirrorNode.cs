@@ -614,8 +614,8 @@ namespace Zalrafen.Basics
 							// the reflection is about the plane through the node origin rather
 							// than through the world origin. Swapping the factors mirrors about
 							// the wrong plane.
-							Matrix44A buff = Matrix44A.Mul(ref t1, ref mirror);
-							outputMatrix = Matrix44A.Mul(ref buff, ref t0);
+							Matrix44A buff = Matrix44A.Mul(ref t0, ref mirror);
+							outputMatrix = Matrix44A.Mul(ref buff, ref t1);
 
 							// The effect variant renders into its own texture (Custom); the simple
 							// variant replays straight into the current target with effects
