@@ -43,6 +43,19 @@ namespace Zalrafen.Tests
 			Assert.Equal(counter.Value * 2 + 1, expr.Result);
 		}
 
+		// A new Mover giving random values between 5 and 10, with a period longer than the test: its first frames
+		// already give a value between its limits.
+		[Fact]
+		public void RandomMoverGivesAValueBetweenItsLimitsInItsFirstPeriod()
+		{
+			var scene = new VScene();
+			var mover = new Mover(scene, "mover") { Mode = Mover.MoverMode.Relative, Function = Mover.MoveFunction.Random, Duration = 1000, Min = 5, Max = 10 };
+
+			TestMachine.RunFrames(scene, 3);
+
+			Assert.InRange(mover.Value, 5f, 10f);
+		}
+
 		// An animation with the Designer's default states (begin at 0, presented at 10), a node's property animated
 		// from 0 to 100 between them, started once its scene is shown: showing the scene again keeps it playing.
 		[Fact]

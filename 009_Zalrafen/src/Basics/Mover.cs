@@ -382,7 +382,7 @@ namespace Zalrafen.Basics
     /// <summary>
     /// oneShot states: -1 stopped, 0 start requested, 1 running, 2 finished and holding at the end.
     /// </summary>
-    bool         newRdmValue;
+    bool         newRdmValue = true;
     double         lastPerc = 0;
     double		   lastValue=0;
 
