@@ -534,9 +534,9 @@ namespace Zalrafen.Basics
 						
 						// Offsetting the translation by shift times Z cancels the shear at depth
 						// Z, so geometry at that depth does not move. With ZShiftX 0.1 and Z 30,
-						// M41 grows by 3.
-						t.M41 += xShift * z;
-						t.M42 += yShift * z;
+						// M41 drops by 3.
+						t.M41 -= xShift * z;
+						t.M42 -= yShift * z;
 					}
 				if(_Projection.SetValue(t))
 					groups |= BGroup.a;
