@@ -644,7 +644,7 @@ namespace Zalrafen.Basics
                         // Lower picks the largest power of two not above the screen width. For
                         // example, 1920 gives 1024 and 2048 gives 2048. A width of 0 or 1 leaves
                         // wi at 1.
-                        for (int sw = vpBase.Width; (wi << 1) < sw && (wi < maxtexturesize); wi <<= 1)
+                        for (int sw = vpBase.Width; (wi << 1) <= sw && (wi < maxtexturesize); wi <<= 1)
                             ;
                         break;
                     case VRenderTargetSize.Higher:
@@ -671,7 +671,7 @@ namespace Zalrafen.Basics
                 {
                     case VRenderTargetSize.Lower:
                         he = 1;
-                        for (int sh = vpBase.Height; (he << 1) < sh && (he < maxtexturesize); he <<= 1)
+                        for (int sh = vpBase.Height; (he << 1) <= sh && (he < maxtexturesize); he <<= 1)
                             ;
                         break;
                     case VRenderTargetSize.Higher:
@@ -917,6 +917,7 @@ namespace Zalrafen.Basics
                     }
                     if ((InvalidGroups & AbsGroup.InactiveView) != 0)
                     {
+                        this.InvalidateView();
                         this.InvalidateProjection();
                     }
                 }
