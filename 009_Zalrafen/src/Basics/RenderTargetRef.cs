@@ -202,6 +202,7 @@ namespace Zalrafen.Basics
                     if ( ( InvalidGroups & AbsGroup.InactiveView ) != 0 )
                     {
                         // A view change also re-invalidates the projection.
+                        InvalidateView();
                         InvalidateProjection();
                     }
                 }
@@ -229,7 +230,8 @@ namespace Zalrafen.Basics
 
                 if ( rendertarget.rt != null && !rendertarget.rt.Disposed )
                 {
-                    ( (VResTextureDepthStencil)rendertarget._RenderTarget.Value ).NeedCopy = true;
+                    var vrt = rendertarget._RenderTarget.Value as VResTextureDepthStencil;
+                    if ( vrt != null ) vrt.NeedCopy = true;
 
                     if ( rendertarget.withDS )
                     {
