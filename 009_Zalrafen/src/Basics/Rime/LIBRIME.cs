@@ -124,8 +124,8 @@ namespace Zalrafen.Basics.Rime
         {
             // RimeSetup must run before RimeInitialize, and both receive the same traits.
             var traits = new RimeTraits();
-            // data_size tells the engine how large the struct passed by the caller is.
-            traits.data_size = Marshal.SizeOf(traits);
+            // data_size tells the engine how large the struct passed by the caller is, not counting the size field itself.
+            traits.data_size = Marshal.SizeOf(traits) - sizeof(int);
             traits.app_name = "zalrafen";
             traits.min_log_level = 3; //FATAL
             traits.shared_data_dir = dataDir;
