@@ -296,7 +296,12 @@ namespace Zalrafen.Basics.Rime
         }
 
         /// <summary>Select a candidate on the current page</summary>
-        public bool PageSelectCandidateOnCurrentPage(int index) => RimeSelectCandidateOnCurrentPage(session_id, index) != 0;
+        public bool PageSelectCandidateOnCurrentPage(int index)
+        {
+            var res = RimeSelectCandidateOnCurrentPage(session_id, index) != 0;
+            this.Update();
+            return res;
+        }
 
         /// <summary>The commit text pending for input</summary>
         public string CommitTextPreview { get; private set; }
