@@ -229,7 +229,7 @@ namespace Zalrafen.Basics
 				g.VertexCount = vb.Length;
 				g.VertexFormat = VertexFormat.PandN;
 				g.IndexCount = ib.Length;
-				// The index format is 16-bit, but the index buffer is filled as 32-bit ints.
+				// The index format is 16-bit, so the index buffer is filled as 16-bit values.
 				g.IndexFormat = IndexFormat.SixteenBit;
 				GeometryHandle geo = EngineApi.CreateGeometry();
 
@@ -239,8 +239,8 @@ namespace Zalrafen.Basics
 					geo.BeginLoad(ref g, (void**)&pVB, (void**)&pIB);
 					VertexPN* pVB2 = (VertexPN*)pVB;
 					for (int i = 0; i < g.VertexCount; i++) pVB2[i] = vb[i];
-					int* pIB2 = (int*)pIB;
-					for (int i = 0; i < g.IndexCount; i++) pIB2[i] = ib[i];
+					ushort* pIB2 = (ushort*)pIB;
+					for (int i = 0; i < g.IndexCount; i++) pIB2[i] = (ushort)ib[i];
 				}
 				geo.EndLoad();
 
@@ -290,8 +290,9 @@ namespace Zalrafen.Basics
 
 		public bool		SetNewUri(Uri newUri, Uri oldUri, bool test)
 		{
-			// Always reports success, and does the replacement even when test is true.
-			ReplaceURIsInPropertyGroups(oldUri, newUri);
+			// Always reports success, and does the replacement only when test is false.
+			if (!test)
+				ReplaceURIsInPropertyGroups(oldUri, newUri);
 			return true;
 		}
 	}
