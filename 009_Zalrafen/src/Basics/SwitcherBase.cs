@@ -152,6 +152,11 @@ namespace Zalrafen.Basics
 				index = 0;
 				for (int i = 0; i < LinkLists.Count; i++)
 					AbsScan(tree, context, depth + 1);
+				if (LinkLists.Count == 0)
+				{
+					index = -1;
+					lastAbsTreeSwitcher = null;
+				}
 				return true;
 			}
 			else
