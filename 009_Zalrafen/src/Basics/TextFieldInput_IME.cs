@@ -204,7 +204,7 @@ namespace Zalrafen.Basics
         protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
         {
 
-            if ((groups & BGroup.A) != 0)
+            if ((groups & BGroup.A) != 0 && session != null)
             {
                 // The schema is only reset when the session is not valid yet or the configured
                 // schema differs. session_valid stays false when SetSchema fails, so the input and
@@ -379,7 +379,7 @@ namespace Zalrafen.Basics
                         // Map type 2 asks Windows for the unshifted character of the virtual key.
                         // A result of 0 means the key produces no character, and then the text is
                         // left unchanged.
-                        int unicode = MapVirtualKey(value, 2);
+                        int unicode = MapVirtualKey(value, 2) & 0x7FFFFFFF;
                         if (unicode != 0)
                         {
                             commit += char.ConvertFromUtf32(unicode);
