@@ -800,7 +800,10 @@ namespace Zalrafen.Basics
 						return;
 
 					if (this.tickerItems.Count + newItemsLength > MAX_ARRAY_LENGTH)
-						this.tickerItems.RemoveRange(this.tickerItems.Count - newItemsLength, newItemsLength);
+					{
+						int n = Math.Min(newItemsLength, this.tickerItems.Count);
+						this.tickerItems.RemoveRange(this.tickerItems.Count - n, n);
+					}
 				}
 
 				/// <summary>
