@@ -563,6 +563,7 @@ namespace Zalrafen.Basics
 					// deltas start from zero.
 					gestureNode.FlushTransformation();
 					this.gestureNode.PrimaryActiveTouch = teEntry.Touch;
+					lastPrimaryEntry = teEntry;
 					// The mapping factor is the touch's distance from the gesture origin, negated
 					// when the mapping is inverted, and it stays fixed for the whole gesture.
 					this.gestureNode.MappingScaleFactor = this.TransformWorldToGestureSpace(teEntry.WorldPosition).Length();
@@ -585,6 +586,7 @@ namespace Zalrafen.Basics
 					// The second finger switches to pinch mode; angles are zeroed and the orbit so
 					// far is flushed so that only scaling is tracked from here on.
 					this.gestureNode.SecondaryActiveTouch = teEntry.Touch;
+					lastSecondaryEntry = teEntry;
 					this.gestureNode.StartAzimuth = this.gestureNode.CurrentAzimuth = 0;
 					this.gestureNode.StartInclination = this.gestureNode.CurrentInclination = 0;
 
