@@ -771,7 +771,7 @@ namespace Zalrafen.Basics
                 // the same group either way.
                 _Vibration.Group = 3;
                 // Strength starts at 50 %, matching its DefaultValue attribute.
-                _VibrationStrength = new VSingle(BGroup.z, Component, 50.0f);
+                _VibrationStrength = new VSingle(BGroup.A, Component, 50.0f);
                 _ButtonBegin = new VGroupEvent(this, "ButtonBegin", "*");
                 _ButtonEnd = new VGroupEvent(this, "ButtonEnd", "*");
                 _GripBegin = new VGroupEvent(this, "GripBegin", "*");
@@ -1095,7 +1095,7 @@ namespace Zalrafen.Basics
             /// </summary>
             internal override bool GetDataNeedsOrigin(VrTouchManager vr)
             {
-                if (vr.Controller.Count <= Id) return false;
+                if (vr == null || vr.Controller.Count <= Id) return false;
                 if (TouchMethod == TouchMethodEnum.off) return false;
 
                 bool use = false;
@@ -1656,7 +1656,7 @@ namespace Zalrafen.Basics
             /// </summary>
             internal override bool GetDataNeedsOrigin(VrTouchManager vr)
             {
-                if (vr.Controller.Count <= Id) return false;
+                if (vr == null || vr.Controller.Count <= Id) return false;
                 if (TouchMethod == TouchMethodEnum.off) return false;
 
                 bool use = false;
@@ -2139,7 +2139,7 @@ namespace Zalrafen.Basics
             /// </summary>
             internal override bool GetDataNeedsOrigin(VrTouchManager vr)
             {
-                if (vr.Controller.Count <= Id) return false;
+                if (vr == null || vr.Controller.Count <= Id) return false;
                 if (TouchMethod == TouchMethodEnum.off) return false;
 
                 bool use = false;
