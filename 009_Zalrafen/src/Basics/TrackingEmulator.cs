@@ -269,7 +269,7 @@ namespace Zalrafen.Basics
 
 					mem.Position = 0;
 					mem.SetLength(0);
-					mem.Write(Encoding.ASCII.GetBytes("#bundle\\0"), 0, 8);
+					mem.Write(Encoding.ASCII.GetBytes("#bundle\0"), 0, 8);
 					// These eight zero bytes fill the OSC bundle time tag.
 					mem.WriteByte(0);
 					mem.WriteByte(0);
