@@ -66,7 +66,7 @@ namespace Zalrafen.Basics
             if(values == null || values.Length  == 0)
                 return ;
 
-            float dx = sizeX / (values.Length - 1);
+            float dx = values.Length > 1 ? sizeX / (values.Length - 1) : 0f;
             float visWidth = sizeX * visX / 100;
             int eX = (int)((visX / 100) * (values.Length - 1));
 
@@ -104,7 +104,7 @@ namespace Zalrafen.Basics
             }
 
             float lastValueY = 0;
-            if (eX * dx < visWidth)
+            if (eX + 1 < values.Length && eX * dx < visWidth)
             {
                 float dist = eX * dx;
                 float visRight = (visX / 100) * sizeX;
