@@ -398,7 +398,7 @@ namespace Zalrafen.Basics
                             {
                                 UpdatePattern = BufferUpdatePattern.WriteDirectOccasionally,
                                 Flags = GeometryParaFlags.UseNormals | GeometryParaFlags.UseVertexColor | GeometryParaFlags.UseTexture0 | GeometryParaFlags.CalculateBoundingBox,
-                                Topology = Topology.TriangleStrip,
+                                Topology = Topology.TriangleList,
                                 VertexFormat = fmt,
                                 IndexFormat = IndexFormat._32Bit,
                                 VertexCount = paramSet.NumVerts,
@@ -731,7 +731,7 @@ namespace Zalrafen.Basics
             // each of these settings.
             device.VRS.RenderOptions.SetupLight(false);
             device.GfxState.VertexColorMode = VertexColorMode.Modulate;
-            device.VRS.Material.Setup(1.0f, VRelation.Relative, new SlimDX.Color4(), new SlimDX.Color4(1, 1, 1, 1), new SlimDX.Color4());
+            device.VRS.Material.Setup(1.0f, alphaRelative ? VRelation.Relative : AlphaRelation, new SlimDX.Color4(), new SlimDX.Color4(1, 1, 1, 1), new SlimDX.Color4());
         }
 
         protected override void AfterRenderMesh(VDevice device, VRenderContext context)
