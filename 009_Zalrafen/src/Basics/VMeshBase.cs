@@ -437,6 +437,9 @@ namespace Zalrafen.Basics
                 if (teEntry.IntersectMode == TouchMethodEnum.Off)
                     return (false);
 
+                if (this.geometry == null || this.geometry.IsValid == false)
+                    return (false);
+
 
                 var worldMatrix = this.RetrieveAbsoluteWorldMatrix(false);
                 
