@@ -247,7 +247,7 @@ namespace Zalrafen.Basics
 
 				// SetValue returns true only when the value changed, and only then is the output
 				// group a added so bound consumers get re-validated.
-				if (this._TriggerPressed.SetValue(this.touched))
+				if (this._TriggerPressed.SetValue(passive ? this.touchedByServer : this.touched))
 					groups |= BGroup.a;
 			}
 
@@ -486,7 +486,7 @@ namespace Zalrafen.Basics
 			if (notifier != null)
 			{
 				notifier.Write(
-					UserToInternalID(_Id.Value),
+					UserToInternalID(id),
 					VrTouchConfig.Empty,
 					default(TrackedDeviceInfo),
 					true);
