@@ -335,20 +335,20 @@ namespace Zalrafen.Basics
 				int tlx = paramSet.TessLevelSegm + 4;
 				int tly = paramSet.TessLevelRing + 4;
 
-				// Left and Top shift by +TorusRadius, Right and Bottom by -TorusRadius. The shift
-				// uses the signed radius, while the bounds below use its absolute value.
+				// Left and Top shift by +(TorusRadius + TubeRadius), Right and Bottom by the negative
+				// of that sum. The shift uses the signed radii, while the bounds below use their absolute values.
 				switch (paramSet.AlignX)
 				{
-					case VAlignmentX.Left: alignX = paramSet.TorusRadius; break;
+					case VAlignmentX.Left: alignX = paramSet.TorusRadius + paramSet.TubeRadius; break;
 					case VAlignmentX.Center: break;
-					case VAlignmentX.Right: alignX = -paramSet.TorusRadius; break;
+					case VAlignmentX.Right: alignX = -(paramSet.TorusRadius + paramSet.TubeRadius); break;
 				}
 
 				switch (paramSet.AlignY)
 				{
-					case VAlignmentY.Top: alignY = paramSet.TorusRadius; break;
+					case VAlignmentY.Top: alignY = paramSet.TorusRadius + paramSet.TubeRadius; break;
 					case VAlignmentY.Center: break;
-					case VAlignmentY.Bottom: alignY = -paramSet.TorusRadius; break;
+					case VAlignmentY.Bottom: alignY = -(paramSet.TorusRadius + paramSet.TubeRadius); break;
 				}
 
 				// Z alignment shifts by the tube radius, because the torus extends only
