@@ -86,10 +86,10 @@ namespace Zalrafen.Basics {
 
         float distance = -1.0f;
 
-        if (!BoundingBox.Intersects(new BoundingBox(boundingBoxData.V1, boundingBoxData.V2), new Ray(start, end), out distance)) {
+        if (!BoundingBox.Intersects(new BoundingBox(boundingBoxData.V1, boundingBoxData.V2), new Ray(start, Vector3.Normalize(end)), out distance)) {
           return false;
         }
-        // Ray.Intersects returns the distance in units of the unnormalized direction length;
+        // With the direction normalized, Ray.Intersects returns the distance in object space units;
         // dividing by end.Length() turns it into a fraction of the near-to-far span, so 0 is the
         // near plane and 1 is the far plane.
         distance = distance / end.Length();
@@ -148,7 +148,7 @@ namespace Zalrafen.Basics {
           teEntry.GetRayVectorsInObjectSpace(ref worldTransform, ref touchStart, ref touchEnd);
 
           float distance = -1.0f;
-          if (!BoundingBox.Intersects(new BoundingBox(v1, v2), new Ray(touchStart, touchEnd), out distance)) {
+          if (!BoundingBox.Intersects(new BoundingBox(v1, v2), new Ray(touchStart, Vector3.Normalize(touchEnd)), out distance)) {
             return false;
           }
           
