@@ -45,7 +45,7 @@ namespace Zalrafen.Basics
 
 			// Only the default Inherit = true can convert. If it is false, the node uses its own
 			// bias, which the material exchange here does not replicate.
-			if(Zalrafen.Kernel.CModel.ResolveHelper.IsBoundExposedOrNotDefault(_Inherit, false))
+			if(Zalrafen.Kernel.CModel.ResolveHelper.IsBoundExposedOrNotDefault(_Inherit, true))
 				return "Property 'Inherit' bound, exposed or set to 'False'";
 
 			if(Zalrafen.Kernel.CModel.ResolveHelper.IsBoundOrExposed(_Bias))
