@@ -250,7 +250,7 @@ namespace Zalrafen.Basics
                         // When inactive the order stays the identity, so children draw in link
                         // order.
                         if (!Inactive)
-						    Array.Sort(zPositions, order);
+						    Array.Sort(zPositions, order, 0, count);
 					}
 
 					// Uses order even if DoSort was false, drawing with the last computed sort.
