@@ -17,9 +17,9 @@ namespace Zalrafen.Basics
 		/// </summary>
 		[System.ComponentModel.Browsable(false)]
 		RelativeAxisOriented = 0,
-		[GroupFlags(2, false, DisplayName = "Absolute")]
+		[GroupFlags(1, false, DisplayName = "Absolute")]
 		Absolute = 1,
-		[GroupFlags(4, false, DisplayName = "MinimalBox")]
+		[GroupFlags(2, false, DisplayName = "MinimalBox")]
 		MinimalBox = 2,
 	}
 
