@@ -369,6 +369,7 @@ namespace Zalrafen.Config
 
 			// The dialog edits a clone; the caller's object is never touched, and the clone is
 			// handed out only when the dialog ends with OK.
+			CurrentNode = null;
 			currentConfig = config.Clone();
 
 			Dictionary<string, ListViewGroup> groups = new Dictionary<string, ListViewGroup>();
