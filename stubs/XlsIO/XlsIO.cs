@@ -76,6 +76,7 @@ namespace Syncfusion.XlsIO
         int Row { get; }
         int Column { get; }
         IWorksheet Worksheet { get; }
+        IRange[] Cells { get; }
 
         bool HasFormula { get; }
         bool HasNumber { get; }
@@ -279,6 +280,7 @@ namespace Syncfusion.XlsIO.Implementation
         public int Row => r1;
         public int Column => c1;
         public IWorksheet Worksheet => ws;
+        public IRange[] Cells => this.Cast<IRange>().ToArray();
 
         public IEnumerator GetEnumerator()
         {

@@ -400,6 +400,13 @@ namespace Zalrafen.Data
             int? rangeEnd = null;
 
             int cellOffset = startOffset;
+            // A length of 0 means unlimited: read up to the end of the range.
+            if (rangeLen == 0)
+            {
+                rangeLen = Math.Max(0, selectedRange.Cells.Length - startIndex);
+                if (nanHandling == NotANumberHandling.SetToNotANumber)
+                    rangeLen -= startOffset;
+            }
             // in standard case, we don't know how long the range is; use rangeLen parameter for buffer size
             float[] result = new float[rangeLen];
             double[] resultDouble = new double[rangeLen];
