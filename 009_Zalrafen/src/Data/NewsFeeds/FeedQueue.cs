@@ -166,10 +166,13 @@ namespace Zalrafen.Data.NewsFeeds
 
     private void BuildList()
     {
-      // Built outside the lock; only the swap of the list below is locked.
+      // Built outside the lock from a copy of the feed list; only the copy and the swap of the list below are locked.
       ArrayList localList = new ArrayList();
+      ArrayList feeds;
+      lock(this)
+        feeds = new ArrayList(feedList);
       
-      foreach(FeedReader ff in feedList)
+      foreach(FeedReader ff in feeds)
       {
         FeedDocument doc = ff.Feed;
         if(doc != null)
