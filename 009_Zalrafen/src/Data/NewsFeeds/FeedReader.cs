@@ -337,9 +337,9 @@ namespace Zalrafen.Data.NewsFeeds
 
 			if(fo == null) return false;
 		
-			// Only meant for objects that already went through Fixup: doc and Title are
-			// dereferenced without null checks.
-			return fo.doc.Equals(doc) && fo.Title.Equals(Title);
+			// Only meant for objects that already went through Fixup: doc is
+			// dereferenced without a null check.
+			return fo.doc.Equals(doc) && string.Equals(fo.Title, Title);
 		
 		}
 	}
