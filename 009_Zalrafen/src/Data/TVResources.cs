@@ -23,6 +23,7 @@ namespace Zalrafen.Data
     /// this is set, and the completion callback clears it.
     /// </summary>
     internal IAsyncResult asyncResult; // null = not loading, not null = loading
+    private readonly object asyncResultLock = new object();
     /// <summary>
     /// Staging fields filled on the worker thread and only copied into the live fields by the
     /// callback, so readers never see a half-built document.
@@ -79,7 +80,10 @@ namespace Zalrafen.Data
 
       // The delegate is passed as async state so the callback can call EndInvoke on it and surface
       // exceptions thrown by the worker.
-      asyncResult = dl.BeginInvoke(manager, uri, ns1, ns2, ns3, ns4, SetXPathDocumentAsync_CB, dl);
+      lock (asyncResultLock)
+      {
+        asyncResult = dl.BeginInvoke(manager, uri, ns1, ns2, ns3, ns4, SetXPathDocumentAsync_CB, dl);
+      }
     }
 
     /// <summary> 
@@ -165,7 +169,10 @@ namespace Zalrafen.Data
       }
 
       // Cleared on success and failure alike, so a later call can start a new load.
-      asyncResult = null; // Async might take time, so globally, this here is the end of async
+      lock (asyncResultLock)
+      {
+        asyncResult = null; // Async might take time, so globally, this here is the end of async
+      }
 
       // Also cleared on failure, so the resource counts as settled even when no document was
       // loaded.

@@ -434,6 +434,7 @@ namespace Zalrafen.Data
     public class VResString : VResource
     {
         internal IAsyncResult asyncResult;
+        private readonly object asyncResultLock = new object();
         string asyncText;
 
         string text;
@@ -448,7 +449,8 @@ namespace Zalrafen.Data
             // Runs SetTextAsync_AS on a thread pool thread through delegate BeginInvoke, which the
             // .NET Framework supports. The delegate is passed as state so the callback can call
             // EndInvoke.
-            this.asyncResult = d.BeginInvoke(manager, uri, encoding, SetTextAsync_CB, d);
+            lock (asyncResultLock)
+                this.asyncResult = d.BeginInvoke(manager, uri, encoding, SetTextAsync_CB, d);
         }
 
         delegate void SetTextAsync_DL(VResourceManager manager, Uri uri, System.Text.Encoding encoding);
@@ -482,7 +484,8 @@ namespace Zalrafen.Data
             {
                 VLog.Error(SR.TextFile_Module, SR.E20226, e, VPopup.Never);
             }
-            this.asyncResult = null;
+            lock (asyncResultLock)
+                this.asyncResult = null;
             this.indetermined = false;
         }
 

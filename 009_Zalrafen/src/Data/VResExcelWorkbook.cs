@@ -15,6 +15,7 @@ namespace Zalrafen.Data {
 
         private IWorkbook asyncWorkbook;
         internal IAsyncResult asyncResult;
+        private readonly object asyncResultLock = new object();
 
         internal void SetWorkbookAsync(VResourceManager manager, Uri uri) {
             // A second request while a load is pending is ignored; the running load finishes with
@@ -26,7 +27,8 @@ namespace Zalrafen.Data {
 
 
             var ar = new SetWorkbookAsync_DL(SetWorkbookAsync_AS);
-            asyncResult = ar.BeginInvoke(manager, uri, SetWorkbookAsync_CB, ar);
+            lock (asyncResultLock)
+                asyncResult = ar.BeginInvoke(manager, uri, SetWorkbookAsync_CB, ar);
         }
 
         private void SetWorkbookAsync_AS(VResourceManager manager, Uri uri) {
@@ -58,7 +60,8 @@ namespace Zalrafen.Data {
 
             // Cleared even on failure so a later request can start a new load and the component
             // stops waiting.
-            asyncResult = null;
+            lock (asyncResultLock)
+                asyncResult = null;
             indetermined = false;
         }
 
