@@ -558,8 +558,8 @@ namespace Zalrafen.Data
                 {
                     try
                     {
-                        // All four parsers read from this same stream in sequence, each passed the
-                        // stream as it is left by the previous call.
+                        // All four parsers read from this same stream in sequence, each starting
+                        // from the beginning of the stream.
                         using (Stream stream = manager.Renderer.UriManager.GetReadStream(param.Uri))
                         {
                             // We need the decoder for some special cases using format specific metadata hints (like Tiff)
@@ -574,6 +574,7 @@ namespace Zalrafen.Data
                             ExifTagExtendedCollection exifCol = null;
                             if (param.IncludeEXIF)
                             {
+                                stream.Position = 0;
                                 ExifParser ep = new ExifParser();
                                 ExifCollection ifc = ep.ParseFromImage(stream);
                                 // An EXIF result with no tags is kept as null so the EXIF section
@@ -587,6 +588,7 @@ namespace Zalrafen.Data
                             IptcCollection iptcC = null;
                             if (param.IncludeIPTC)
                             {
+                                stream.Position = 0;
                                 IptcParser ip = new IptcParser();
                                 iptcC = ip.ParseFromImage(stream);
                             }
@@ -597,6 +599,7 @@ namespace Zalrafen.Data
                             if (param.IncludeTIFF && (type == typeof(TiffDecoder)))
                             {
                                 Atalasoft.Imaging.Codec.Tiff.TiffFile tiffF = new Atalasoft.Imaging.Codec.Tiff.TiffFile();
+                                stream.Position = 0;
                                 tiffF.Read(stream);
                                 if ((tiffF.Images != null) && (tiffF.Images.Count > 0))
                                 {
@@ -608,6 +611,7 @@ namespace Zalrafen.Data
                             ComTextCollection comTC = null;
                             if (param.IncludeCOM)
                             {
+                                stream.Position = 0;
                                 ComTextParser ctp = new ComTextParser();
                                 comTC = ctp.ParseFromImage(stream);
                             }
