@@ -156,6 +156,31 @@ namespace Zalrafen.Tests
 			System.IO.File.Delete(path);
 		}
 
+		// The XML number 2.5 read by an XPath node on a machine whose culture writes decimals with a comma.
+		[Fact]
+		public void XPathNumberFromAnXmlFileIsReadAlikeOnACommaCultureMachine()
+		{
+			string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zalrafen-xml-" + Guid.NewGuid().ToString("N") + ".xml");
+			System.IO.File.WriteAllText(path, "<root><item><price>2.5</price></item></root>");
+			var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				var scene = new VScene();
+				var xml = new VXmlDocument(scene, "xml") { File = new Uri(path) };
+				var xpath = new VXPathExpression(scene, "xpath") { Expression = "/root/item/price" };
+				VBinding.BindProperty(xml, "XmlDoc", xpath, "XmlDocument");
+				TestMachine.RunFrames(scene, 1);
+				Assert.Equal("2.5", xpath.ValueString);
+				Assert.Equal(2.5f, xpath.ValueSingle);
+			}
+			finally
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+				System.IO.File.Delete(path);
+			}
+		}
+
 		[Fact]
 		public void ScriptComputesItsOutputEachFrame()
 		{

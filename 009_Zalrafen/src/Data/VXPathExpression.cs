@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Drawing.Design;
 using System.Xml.XPath;
 using System.Xml;
+using System.Globalization;
 
 
 using Zalrafen.Kernel;
@@ -162,7 +163,7 @@ namespace Zalrafen.Data
                             case XPathResultType.Boolean:
                                 // Scalar results are turned into text here and parsed back into
                                 // typed values by ValidateComponent2.
-                                resultString = XPathNav.Evaluate(compiled).ToString();
+                                resultString = Convert.ToString(XPathNav.Evaluate(compiled), CultureInfo.InvariantCulture);
                                 break;
                             case XPathResultType.NodeSet:
                                 var itor = (System.Xml.XPath.XPathNodeIterator)(XPathNav.Evaluate(compiled));
@@ -311,11 +312,11 @@ namespace Zalrafen.Data
 
                     // Failed parses leave zero. For example, "3.5" gives Single 3.5 and Int32 0,
                     // since int.TryParse rejects decimals.
-                    float.TryParse(tmpStr, out v_Single);
-                    int.TryParse(tmpStr, out v_Int);
+                    float.TryParse(tmpStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v_Single);
+                    int.TryParse(tmpStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out v_Int);
                     // Text that is not "true" or "false" is treated as a number: any nonzero
                     // Single becomes true, so "3.5" gives true and "abc" gives false. Parsing uses
-                    // the current culture.
+                    // the invariant culture.
                     if (!bool.TryParse(tmpStr, out v_Boolean))
                         if (v_Single != 0)
                             v_Boolean = true;    //Value >none zero --> Boolean true
