@@ -594,9 +594,9 @@ public sealed class RangeCollection : System.Collections.ICollection
 	        for (int i = 0; i < rangeCount; i++)
 	        {
 	            Range r = ranges[i];
-	            // A new range is rejected when its start or its end falls inside an existing
+	            // A new range is rejected when it shares any channel with an existing
 	            // range. For example, with 10-20 present, Add(15, 10) gives 15-24 and throws.
-	            if (start >= r.Start && start <= r.End || end >= r.Start && end <= r.End)
+	            if (start <= r.End && end >= r.Start)
 	                throw new InvalidOperationException(String.Format("Range {0}-{1} overlapping existing Range {2}", start, end, r));
 	        }
 	        
@@ -707,7 +707,9 @@ public sealed class RangeCollection : System.Collections.ICollection
     	lock (this)
     	{
     		// A copy is enumerated, so Add or Remove during enumeration cannot disturb it.
-    		return (rangeCount>0) ? ((Range[])ranges.Clone()).GetEnumerator() : new Range[0].GetEnumerator();
+    		Range[] copy = new Range[rangeCount];
+    		if (rangeCount>0) Array.Copy(ranges, 0, copy, 0, rangeCount);
+    		return copy.GetEnumerator();
 		}
     }
     
