@@ -341,6 +341,7 @@ namespace Zalrafen.DeviceIO.MIDI
 			private int lastFullHour = 0;
 			private int lastFullFormat = 0;
 			private bool startTimeSet = false;
+			private bool fullFrameReceived = false;
 
 			public event RawHandler Raw;
 			public event NoteOnHandler NoteOn;
@@ -377,7 +378,7 @@ namespace Zalrafen.DeviceIO.MIDI
 			public void Dispatch(int msg, int ts)
 			{
 				if (Raw != null)
-					Raw(midiIn, channel, ts, msg, msg & 127, (msg & 0x7f00) >> 8, (msg & 0x7f0000) >> 16);
+					Raw(midiIn, channel, ts, msg, msg & 0xff, (msg & 0x7f00) >> 8, (msg & 0x7f0000) >> 16);
 
 				switch(msg & 0xf0)
 				{
@@ -426,6 +427,9 @@ namespace Zalrafen.DeviceIO.MIDI
 				// dddd is a nibble. For example, msg 0x35F1 gives index 3 and nibble 5.
 				int index = (msg & 0x7000) >> 12;
 				int data = (msg & 0x0f00) >> 8;
+
+				if (startCondition == MTCStartCondition.WaitForFullMassage && !fullFrameReceived)
+					return;
 
 				// The value -2 marks the start of a cycle. Index 0 sets it to -1 so the run counts
 				// upward (forwards). Index 7 sets it to 8 so the run counts downward (backwards).
@@ -604,6 +608,7 @@ namespace Zalrafen.DeviceIO.MIDI
 				lastFullFrame = frame = msg[8];
 				lastIndex = -2;
 				startTimeSet = true;
+				fullFrameReceived = true;
 				if (TimeCode != null)
 					TimeCode(midiIn, lastFullFormat, lastFullHour, lastFullMin, lastFullSec, lastFullFrame, 0, VTimeCodeDirection.Stopped);
 			}
