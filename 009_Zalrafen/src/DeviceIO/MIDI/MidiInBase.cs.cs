@@ -217,6 +217,7 @@ namespace Zalrafen.DeviceIO.MIDI {
             }
           }
           myMidiIn = midiIn;
+          registeredChannel = 0;
         }
 
         // Callbacks take a 0-based index, so channel 1 registers index 0. Out-of-range channels
