@@ -47,7 +47,7 @@ namespace Zalrafen.DeviceIO.MIDI
             if (disposing && myMidiIn != null)
             {
                 // unsubscribe if subscribed
-                for (int i = 0; i < 15; i++)
+                for (int i = 0; i < 16; i++)
                 {
                     UnregisterDispatcherCallback(i);
                 }
