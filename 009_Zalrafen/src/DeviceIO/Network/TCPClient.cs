@@ -84,7 +84,7 @@ namespace Zalrafen.DeviceIO.Network
 			// is preset to "Message".
 			VDynamicMethod methodSend;
 			VString vString;
-			x.Add(this,"Send1", ((ICustomModel)this).DefaultCategory,out methodSend, out vString);
+			x.Add(this,"1", ((ICustomModel)this).DefaultCategory,out methodSend, out vString);
 			vString.SetValue("Message");
 
         }
