@@ -206,15 +206,21 @@ namespace Zalrafen.DeviceIO.Network
             catch (Exception ex)
             {
                 // Error 10053 means the established connection was aborted locally. The code
-                // reconnects and tries again once per such error. This can recurse without limit
-                // if every new connection aborts the same way.
+                // reconnects and tries again once. If the retry aborts the same way, the send
+                // fails.
                 if (ex is SocketException && ((SocketException)ex).ErrorCode == 10053         //"An established connection was aborted by the software in your host machine"
                 ||  ex.InnerException is SocketException && ((SocketException)ex.InnerException).ErrorCode == 10053)
                 {
                     VLog.Warning(Nodes.VResTcpClient_TCP_Module,
                         String.Format(global::SR.E21118, host));
                     Disconnect();
-                    return Send(data, msgName);
+                    if (!retrying)
+                    {
+                        retrying = true;
+                        try { return Send(data, msgName); }
+                        finally { retrying = false; }
+                    }
+                    return false;
                 }
                 VLog.Error(Nodes.VResTcpClient_TCP_Module,
                     String.Format(global::SR.E21119, host,port,msgName), ex);
@@ -240,6 +246,7 @@ namespace Zalrafen.DeviceIO.Network
         private NetworkStream stream;
         private Thread worker;
         private volatile bool doSending;
+        private bool retrying;
         private string host;
         private int port;
         private byte[] purge = new byte[1024];
