@@ -71,6 +71,30 @@ namespace Zalrafen.Tests
             }
         }
 
+        // A float input node takes a number another program sends as text, on a machine whose decimal separator is a comma.
+        [Fact]
+        public void OscFloatNode_ReadsANumberSentAsTextAlikeOnACommaDecimalMachine()
+        {
+            int port = TestMachine.FreeUdpPort();
+            var scene = new Zalrafen.Kernel.Sys.VScene();
+            var node = new Zalrafen.DeviceIO.OSCFloat(scene, "osc") { Port = port, Address = "/v" };
+            TestMachine.RunFrames(scene, 1);
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            using (var sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                sender.SendTo(Cat(Str("/v"), Str(",s"), Str("1.5")), new IPEndPoint(IPAddress.Loopback, port));
+                for (int i = 0; i < 100 && node.Arg1 == 0; i++)
+                {
+                    System.Threading.Thread.Sleep(20);
+                    TestMachine.RunFrames(scene, 1);
+                }
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+            Assert.Equal(1.5f, node.Arg1);
+        }
+
         class QueueReader : NetReader
         {
             public Queue<OscMessage> Queue = new Queue<OscMessage>();

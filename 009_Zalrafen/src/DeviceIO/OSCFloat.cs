@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Timers;
 
 using Zalrafen.Kernel;
@@ -198,16 +199,16 @@ namespace Zalrafen.DeviceIO
             {
               // Get Count
               count++;
-              // float.Parse uses the current culture, so "1,5" and "1.5" can parse differently
-              // depending on the machine. Text that is not a number throws here.
+              // float.Parse uses the invariant culture, so "1.5" parses the same on every
+              // machine. Text that is not a number throws here.
               if (count == 1)
-                _Arg1.SetValue(float.Parse((string)o));
+                _Arg1.SetValue(float.Parse((string)o, CultureInfo.InvariantCulture));
               else if (count == 2)
-                _Arg2.SetValue(float.Parse((string)o));
+                _Arg2.SetValue(float.Parse((string)o, CultureInfo.InvariantCulture));
               else if (count == 3)
-                _Arg3.SetValue(float.Parse((string)o));
+                _Arg3.SetValue(float.Parse((string)o, CultureInfo.InvariantCulture));
               else if (count == 4)
-                _Arg4.SetValue(float.Parse((string)o));
+                _Arg4.SetValue(float.Parse((string)o, CultureInfo.InvariantCulture));
             }
           }
         }
