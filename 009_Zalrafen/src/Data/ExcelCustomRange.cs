@@ -613,8 +613,8 @@ namespace Zalrafen.Data
 			if (src != null)
 			{
 				int isrc = Properties.IndexOf(src.PropertyDescriptor);
-				// The last item cannot move further down.
-				if ((isrc + 1) == Properties.Count && !before) return;
+				// With no target, the last item cannot move further down.
+				if ((isrc + 1) == Properties.Count && !before && dst == null) return;
 
 				int idst = dst != null ? Properties.IndexOf(dst.PropertyDescriptor) : -1;
 

@@ -382,8 +382,8 @@ namespace Zalrafen.DeviceIO
             if (prop1 != null)
             {
                 var i1 = Properties.IndexOf(prop1.PropertyDescriptor);
-                // The last item cannot move further down.
-                if (i1 + 1 == Properties.Count && !before)
+                // With no target, the last item cannot move further down.
+                if (i1 + 1 == Properties.Count && !before && prop2 == null)
                 {
                     return;
                 }

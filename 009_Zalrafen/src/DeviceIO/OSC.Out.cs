@@ -229,9 +229,9 @@ namespace Zalrafen.DeviceIO
         // An item whose descriptor is not in Properties gives -1, and the idx check below then
         // skips the move.
         int idx = Properties.IndexOf(m.PropertyDescriptor);
-        // Moving the last property further down is a no-op.
+        // With no target, moving the last property further down is a no-op.
         if ((idx + 1) == Properties.Count)
-          if (!before)
+          if (!before && tm == null)
             return;
 
         int tidx = (tm != null) ? Properties.IndexOf(tm.PropertyDescriptor) : -1;

@@ -424,9 +424,9 @@ namespace Zalrafen.DeviceIO
             if (prop != null)
             {
                 int idx = this.Properties.IndexOf(prop.PropertyDescriptor);
-                // Moving the last property after itself is not possible, so nothing happens. In
-                // that case FixupSorting is also skipped.
-                if (idx + 1 == this.Properties.Count && !before)
+                // With no target, moving the last property one step after is not possible, so
+                // nothing happens. In that case FixupSorting is also skipped.
+                if (idx + 1 == this.Properties.Count && !before && targetProp == null)
                 {
                     // this is the last, and we want a move after, which is impossible
                     return;
