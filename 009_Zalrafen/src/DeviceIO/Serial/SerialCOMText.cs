@@ -175,7 +175,6 @@ namespace Zalrafen.DeviceIO.Serial
       else
       {
         this._CustomSTX = new VString(BGroup.G, this, "");
-        this._EndOfText = new VInt32(BGroup.G, this, (int)SerETX.CRLF);
         this._CustomETX = new VString(BGroup.G, this, "&#13;&#10;");
       }
     }
