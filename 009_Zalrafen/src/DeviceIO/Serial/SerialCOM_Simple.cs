@@ -27,8 +27,8 @@ namespace Zalrafen.DeviceIO.Serial
 			_Parity = new VInt32(BGroup.G, this, (int)Parity.None);
 			_StopBits = new VInt32(BGroup.G, this, (int)StopBits.One);
 			_Handshake = new VInt32(BGroup.G, this, (int)Handshake.None);
-			_RTS = new VBoolean(BGroup.G, this, false);
-			_DTR = new VBoolean(BGroup.G, this, false);
+			_RTS = new VBoolean(BGroup.F, this, false);
+			_DTR = new VBoolean(BGroup.F, this, false);
 			_CTS = new VBoolean(BGroup.z, this, false);
 			_DSR = new VBoolean(BGroup.z, this, false);
 			_CD = new VBoolean(BGroup.z, this, false);
