@@ -436,11 +436,12 @@ public class VTimecodeEvent : VComponent, ICustomModel3, IManagedCategories
       get {
               // Deletion is offered only while some VTimecodeProperty exists among the properties.
               var can = CustomModelTypes.None;
-              foreach (VProperty p in Properties)
+              foreach (PropertyDescriptor p in Properties)
               {
-                  if (p is VTimecodeProperty)
+                  var vpd = p as VDynamicPropertyDescriptor;
+                  if (vpd != null && vpd.VProperty is VTimecodeProperty)
                   {
-                      can |= CustomModelTypes.PropertyInput;
+                      can |= CustomModelTypes.Event;
                       break;
                   }
               }
