@@ -683,15 +683,15 @@ namespace Zalrafen.Fonts
                     bIndValuesChanged |= _BoundingBoxY.SetValue(result.UpRightRear.Y * (float)VFont.VFONT_CHAR_SIZE_REF);
                     bIndValuesChanged |= _BoundingBoxWidth.SetValue((result.UpRightRear.X - result.LowLeftFront.X) * (float)VFont.VFONT_CHAR_SIZE_REF);
                     bIndValuesChanged |= _BoundingBoxHeight.SetValue((result.UpRightRear.Y - result.LowLeftFront.Y) * (float)VFont.VFONT_CHAR_SIZE_REF);
-                    String strText = _Text.Value;
+                    String strText = GetTextValue();
                     // A consumed/remainder split only makes sense when a width or height limits
                     // the layout. Unbounded layouts, and null or empty text, report nothing
                     // consumed and no remainder.
                     if ((_Height.Value > 0 || _Width.Value > 0) && strText != null && strText.Length > 0)
                     {
-                        // The consumed prefix is cut from the raw text using the character count
-                        // the layout reports, so the count must fit within the raw string's
-                        // length.
+                        // The consumed prefix is cut from the display text using the character
+                        // count the layout reports, so the count must fit within the display
+                        // string's length.
                         bIndValuesChanged |= _Consumed.SetValue(strText.Substring(0, result.ConsumedSourceChars));
                         strText = strText.Substring(result.ConsumedSourceChars, strText.Length - result.ConsumedSourceChars);
                         // Leading spaces and line breaks are dropped so the remainder starts at
@@ -719,8 +719,8 @@ namespace Zalrafen.Fonts
                     bIndValuesChanged |= _BoundingBoxWidth.SetValue(0);
                     bIndValuesChanged |= _BoundingBoxHeight.SetValue(0);
                     bIndValuesChanged |= _Consumed.SetValue("");
-                    // The remainder uses the display text, with XML already stripped, unlike the
-                    // valid branch, which cuts from the raw text.
+                    // The remainder uses the display text, with XML already stripped, like the
+                    // valid branch.
                     String strText = GetTextValue();
                     bIndValuesChanged |= _Remained.SetValue(strText);
                     if (strText != null && strText.Length > 0)
