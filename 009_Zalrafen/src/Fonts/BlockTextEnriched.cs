@@ -723,10 +723,13 @@ namespace Zalrafen.Fonts
 				List<VResFontMetrics> fontMetrics = new List<VResFontMetrics>(ctManager.FontCount);
 				foreach (VTypeface2 tf in ctManager.UsedFonts)
 				{
-					// Null typefaces are skipped, so the metrics array can be shorter than
-					// UsedFonts and indices after a null shift.
+					// Null typefaces get a null metrics entry, so the metrics array keeps the same
+					// indices as UsedFonts.
 					if (tf == null)
+					{
+						fontMetrics.Add(null);
 						continue;
+					}
 
 					if (!fontEntries.ContainsKey(tf))
 					{
