@@ -469,8 +469,8 @@ namespace Zalrafen.Fonts
 
             input = new List<UInt16>(glyphCount);
 
-            // Array of input ClassIDs.
-            for (int i = 0; i < glyphCount; i++)
+            // Array of input ClassIDs. The first class is not stored.
+            for (int i = 0; i < glyphCount - 1; i++)
             {
                 UInt16 classID = reader.ReadUInt16_BE();
 
@@ -522,12 +522,13 @@ namespace Zalrafen.Fonts
         #region Methods
 
         /// <summary>
-        /// Does not seek to offset, so it relies on the stream already being positioned at the set.
-        /// When the first call follows ChainContextSubst.Read, the stream sits after the offset
-        /// array, not at the set.
+        /// Seeks to offset before reading, so the stream does not need to be positioned at the set.
         /// </summary>
         internal void Read(BinaryReader reader, int offset)
         {
+            if (reader.BaseStream.Position != offset)
+                reader.BaseStream.Position = offset;
+
             // Number of ChainSubRule tables.
             ushort chainSubRuleCount = reader.ReadUInt16_BE();
             chainSubRules = new List<ChainSubRule>(chainSubRuleCount);
@@ -568,11 +569,14 @@ namespace Zalrafen.Fonts
         #region Methods
 
         /// <summary>
-        /// Reads glyph IDs directly. Like ChainSubRuleSet.Read, it does not seek, so the stream
-        /// must already point at the rule.
+        /// Reads glyph IDs directly. Like ChainSubRuleSet.Read, it seeks to offset before reading
+        /// the rule.
         /// </summary>
         internal void Read(BinaryReader reader, int offset)
         {
+            if (reader.BaseStream.Position != offset)
+                reader.BaseStream.Position = offset;
+
             // glyphCount. Number of glyphs in the backtrack sequence. 
             ushort backtrackGlyphCount = reader.ReadUInt16_BE();
 
@@ -591,8 +595,8 @@ namespace Zalrafen.Fonts
 
             this.input = new List<ushort>(inputGlyphCount);
 
-            // Array of input glyph IDs.
-            for (int i = 0; i < inputGlyphCount; i++)
+            // Array of input glyph IDs. The first glyph is not stored.
+            for (int i = 0; i < inputGlyphCount - 1; i++)
             {
                 ushort glyphID = reader.ReadUInt16_BE();
 
