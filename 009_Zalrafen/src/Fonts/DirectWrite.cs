@@ -197,7 +197,8 @@ namespace Zalrafen.Fonts
                 ProjectFontLoader.Dispose();
                 ProjectFontLoader = null;
 
-                ProjectFontCollection.Dispose();
+                if (ProjectFontCollection != null)
+                    ProjectFontCollection.Dispose();
                 ProjectFontCollection = null;
             }
         }
