@@ -69,7 +69,7 @@ namespace Zalrafen.Fonts
 
          // The metrics calls below answer for whatever font is selected into the DC, so selection
          // must come before them.
-         Gdi32.SelectObject(hDC, hFont);
+         IntPtr hOldFont = Gdi32.SelectObject(hDC, hFont);
 
          // First call only counts pairs; the result sizes the array for the second call. A font
          // without kerning gives 0 and an empty array is returned.
@@ -87,6 +87,7 @@ namespace Zalrafen.Fonts
 
          // The HFONT from ToHfont is owned by this method and must be deleted before the HDC is
          // released.
+         Gdi32.SelectObject(hDC, hOldFont);
          Gdi32.DeleteObject(hFont);
          graphics.ReleaseHdc(hDC);
 
@@ -108,7 +109,7 @@ namespace Zalrafen.Fonts
          IntPtr hDC = graphics.GetHdc();
          IntPtr hFont = font.ToHfont();
 
-         Gdi32.SelectObject(hDC, hFont);
+         IntPtr hOldFont = Gdi32.SelectObject(hDC, hFont);
 
          // Two-step call: ask for the size, allocate that much unmanaged memory, then fill it.
          int OTMsize = (int)GetOutlineTextMetricsAl(hDC, 0, 0);
@@ -129,6 +130,7 @@ namespace Zalrafen.Fonts
          // The strings are now managed copies, so the unmanaged block can go.
          Marshal.FreeCoTaskMem(OTMptr);
 
+         Gdi32.SelectObject(hDC, hOldFont);
          Gdi32.DeleteObject(hFont);
          graphics.ReleaseHdc(hDC);
 
@@ -180,7 +182,7 @@ namespace Zalrafen.Fonts
          IntPtr hDC = graphics.GetHdc();
          IntPtr hFont = font.ToHfont();
 
-         Gdi32.SelectObject(hDC, hFont);
+         IntPtr hOldFont = Gdi32.SelectObject(hDC, hFont);
 
          // The first call returns the needed byte size; the second fills the block and returns the
          // size again.
@@ -215,6 +217,7 @@ namespace Zalrafen.Fonts
 			// Freed only after every range has been copied into the managed array.
 			Marshal.FreeCoTaskMem(glyphSetPtr);
 
+         Gdi32.SelectObject(hDC, hOldFont);
          Gdi32.DeleteObject(hFont);
          graphics.ReleaseHdc(hDC);
 
@@ -246,7 +249,7 @@ namespace Zalrafen.Fonts
          IntPtr hDC = graphics.GetHdc();
          IntPtr hFont = font.ToHfont();
 
-         Gdi32.SelectObject(hDC, hFont);
+         IntPtr hOldFont = Gdi32.SelectObject(hDC, hFont);
 
          // The highest code point is taken from the last range, assuming ranges come in ascending
          // order. Example: wcLow 0xFB00 with 7 glyphs gives 0xFB06.
@@ -287,11 +290,13 @@ namespace Zalrafen.Fonts
          {
             // The handles have to be released before throwing, because the throw skips the cleanup
             // below.
+            Gdi32.SelectObject(hDC, hOldFont);
             Gdi32.DeleteObject(hFont);
             graphics.ReleaseHdc(hDC);
             throw new System.ArgumentException("Retrieving ABC Values failed!");
          }
 
+         Gdi32.SelectObject(hDC, hOldFont);
          Gdi32.DeleteObject(hFont);
          graphics.ReleaseHdc(hDC);
 
