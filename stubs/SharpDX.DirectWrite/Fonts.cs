@@ -330,6 +330,11 @@ namespace SharpDX.DirectWrite
             return t != null;
         }
 
+        /// <summary>The table points into the font file, which the face's data holds on to: there is nothing to release.</summary>
+        public void ReleaseFontTable(IntPtr tableContext)
+        {
+        }
+
         /// <summary>The file the face comes from, with the loader that served it.</summary>
         public FontFile[] GetFiles()
         {

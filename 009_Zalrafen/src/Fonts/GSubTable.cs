@@ -14,7 +14,7 @@ namespace Zalrafen.Fonts
 	/// script list, feature list and lookup list, and gives the glyphs that the lookups of chosen
 	/// scripts cover.
 	/// </summary>
-	internal class GSubTable
+	internal class GSubTable : IDisposable
 		{
 		/// <summary>
 		/// Tag packed with the first character in the lowest byte, as for OS2Table and HheaTable.
@@ -198,6 +198,24 @@ namespace Zalrafen.Fonts
 					pending.Enqueue(subLookup);
 				}
 			return glyphs.ToList();
+			}
+
+		/// <summary>
+		/// Releases the table context and the font face created by the constructor.
+		/// </summary>
+		public void Dispose()
+			{
+			if (FontFace != null && tableContext != IntPtr.Zero)
+				{
+				FontFace.ReleaseFontTable(tableContext);
+				tableContext = IntPtr.Zero;
+				}
+
+			if (FontFace != null)
+				{
+				FontFace.Dispose();
+				FontFace = null;
+				}
 			}
 		#endregion methods
 		}

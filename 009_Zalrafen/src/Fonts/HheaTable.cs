@@ -6,7 +6,7 @@ using Zalrafen.Utilities;
 
 namespace Zalrafen.Fonts
 	{
-	internal class HheaTable
+	internal class HheaTable : IDisposable
 		{
 		/// <summary>
 		/// Tag packed with the first character in the lowest byte: 'h' in bits 0-7 and 'a' in bits
@@ -211,6 +211,24 @@ namespace Zalrafen.Fonts
 				return false;
 
 			return true;
+			}
+
+		/// <summary>
+		/// Releases the table context and the font face created by the constructor.
+		/// </summary>
+		public void Dispose()
+			{
+			if (FontFace != null && tableContext != IntPtr.Zero)
+				{
+				FontFace.ReleaseFontTable(tableContext);
+				tableContext = IntPtr.Zero;
+				}
+
+			if (FontFace != null)
+				{
+				FontFace.Dispose();
+				FontFace = null;
+				}
 			}
 		#endregion methods
 		}

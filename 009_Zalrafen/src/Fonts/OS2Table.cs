@@ -15,7 +15,7 @@ namespace Zalrafen.Fonts
 	/// a shorter table version does not contain are left unset.
 	/// </summary>
 	#endregion
-	internal class OS2Table
+	internal class OS2Table : IDisposable
 		{
 		#region constants / structs
 		/// <summary>
@@ -404,6 +404,24 @@ namespace Zalrafen.Fonts
 				return false;
 
 			return true;
+			}
+
+		/// <summary>
+		/// Releases the table context and the font face created by the constructor.
+		/// </summary>
+		public void Dispose()
+			{
+			if (FontFace != null && tableContext != IntPtr.Zero)
+				{
+				FontFace.ReleaseFontTable(tableContext);
+				tableContext = IntPtr.Zero;
+				}
+
+			if (FontFace != null)
+				{
+				FontFace.Dispose();
+				FontFace = null;
+				}
 			}
 		#endregion methods
 		}

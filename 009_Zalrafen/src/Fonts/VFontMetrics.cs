@@ -225,12 +225,15 @@ namespace Zalrafen.Fonts
 
 				gsub = new GSubTable(winFontRes.DirectWriteFont);
 				gsub.ParseTable();
+				gsub.Dispose();
 
 				os2 = new OS2Table(winFontRes.DirectWriteFont);
 				os2.ParseTable();
+				os2.Dispose();
 
 				hhea = new HheaTable(winFontRes.DirectWriteFont);
 				hhea.ParseTable();
+				hhea.Dispose();
 				
 				// calculate coverage for font based on char sets and gsub table
 				CalculateCoveredGlyphs();
