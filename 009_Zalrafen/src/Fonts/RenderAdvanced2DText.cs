@@ -883,7 +883,7 @@ namespace Zalrafen.Fonts
             bbData.V3 = Vector3Ex.Empty;
             if (_Text != null && _Text.Value != null)
             {
-                var t = ((VResText)_Text.Value).Text;
+                var t = (_Text.Value as VResText)?.Text;
                 if (t != null)
                 {
                     // Text extents are in reference units and are scaled by VFONT_CHAR_SIZE_REF

@@ -682,9 +682,7 @@ namespace Zalrafen.Fonts
 
             if (this._Text != null && this._Text.Value != null)
             {
-                // This cast assumes the text value is a VResText. Any other type makes the cast
-                // throw here.
-                VText vText = ((VResText)this._Text.Value).Text;
+                VText vText = (this._Text.Value as VResText)?.Text;
                 
                 if (vText != null)
                 {

@@ -860,7 +860,7 @@ namespace Zalrafen.Fonts
             {
                 // The bounding box reads _Text directly, so it does not depend on whether
                 // ValidateComponent2 has run.
-                VText vText = ((VResText)this._Text.Value).Text;
+                VText? vText = (this._Text.Value as VResText)?.Text;
                 if (vText != null)
                 {
 					// Text extents are in character units. Scaling by VFONT_CHAR_SIZE_REF converts
