@@ -911,11 +911,10 @@ namespace Zalrafen.Fonts
 				// Single page: one subset covers all characters, including those without a glyph.
 				ranges = new int[]{ 0, count };
 
-				// texture holds the value from the last character here, not necessarily the first
-				// page seen.
-				if ( texture != -1 )
+				// firstTexture holds the first page seen, or -1 when no character has a glyph.
+				if ( firstTexture != -1 )
 				{
-					texIndices = new int[]{ texture };
+					texIndices = new int[]{ firstTexture };
 				}
 				else
 				{
