@@ -539,7 +539,8 @@ namespace Zalrafen.Fonts
                 for (int i = 0; i < classSetCount; i++)
                 {
                     SubClassSet set = new SubClassSet();
-                    set.offset = reader.ReadUInt16_BE() + offset;
+                    var setOffset = reader.ReadUInt16_BE();
+                    set.offset = setOffset == 0 ? 0 : setOffset + offset;
                     subClassSets.Add(set);
                 }
             }
@@ -596,7 +597,10 @@ namespace Zalrafen.Fonts
 
                 for (int i = subClassSets.Count, j = 0; j < i; ++j)
                 {
-                    subClassSets[j].Read(reader, subClassSets[j].offset);
+                    if (subClassSets[j].offset != 0)
+                    {
+                        subClassSets[j].Read(reader, subClassSets[j].offset);
+                    }
                 }
 
                 coverage = new Coverage();
