@@ -385,7 +385,7 @@ namespace Zalrafen.Fonts
                     for (int i = 0; i < iterateStart; i++)
                     {
                         vchar[i].Alpha *= alphaHi;
-                        vchar[charCountHalf - i].Alpha *= alphaHi;
+                        if (charCountHalf - i != i) vchar[charCountHalf - i].Alpha *= alphaHi;
                     }
                 }
                 if (range > 0)
@@ -394,27 +394,27 @@ namespace Zalrafen.Fonts
                     {
                         float conv = alphaHi * (interpolEnd - iterateStart) + ConvAlphaLinear(interpolEnd, interpolEnd, iterateStart + 1) * (1 - (interpolEnd - iterateStart));
                         vchar[iterateStart].Alpha *= conv;
-                        vchar[charCountHalf - iterateStart].Alpha *= conv;
+                        if (charCountHalf - iterateStart != iterateStart) vchar[charCountHalf - iterateStart].Alpha *= conv;
                     }
                     if (maxSettableChar == iterateEnd)
                     {
                         float conv = ConvAlphaLinear(interpolEnd, iterateEnd - 1f, endOfRange) * (1 - (iterateEnd - endOfRange)) + alphaLow * (iterateEnd - endOfRange);
                         iterateEnd--;
                         vchar[iterateEnd].Alpha *= conv;
-                        vchar[charCountHalf - iterateEnd].Alpha *= conv;
+                        if (charCountHalf - iterateEnd != iterateEnd) vchar[charCountHalf - iterateEnd].Alpha *= conv;
                     }
                     iterateStart = iterateStart < 0 ? 0 : iterateStart + 1;
                     for (int i = iterateStart; i < iterateEnd; i++)
                     {
                         float conv = ConvAlphaLinear(interpolEnd, i, i + 1);
                         vchar[i].Alpha *= conv;
-                        vchar[charCountHalf - i].Alpha *= conv;
+                        if (charCountHalf - i != i) vchar[charCountHalf - i].Alpha *= conv;
                     }
                 }
                 for (int i = maxSettableChar; i < charCount; i++)
                 {
                     vchar[i].Alpha *=  alphaLow;
-                    vchar[charCountHalf - i].Alpha *= alphaLow;
+                    if (charCountHalf - i != i) vchar[charCountHalf - i].Alpha *= alphaLow;
                 }
                 dstText.Dynamic = true;
             }
