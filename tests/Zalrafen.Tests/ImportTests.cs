@@ -57,37 +57,25 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void ObjFaceWithRelativeIndicesUsesTheLastVertices()
 		{
-			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".obj");
-			System.IO.File.WriteAllText(path, "v 5 5 0\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf -4 -3 -2 -1\n");
-			try
-			{
-				var loader = new OBJLoader(NewDevice(), path);
-				Mesh mesh = loader.Create(OBJSubMeshGrouping.Simple, FlipCoordinates.Default, FlipTextureCoordinates.Default, FaceCreationMode.CounterClockwise, false, false);
+			var loader = new OBJLoader(NewDevice(), File("relative.obj"));
+			Mesh mesh = loader.Create(OBJSubMeshGrouping.Simple, FlipCoordinates.Default, FlipTextureCoordinates.Default, FaceCreationMode.CounterClockwise, false, false);
 
-				Assert.Equal(2, mesh.FaceCount);
-				Assert.Equal(4, mesh.VertexCount);
-				for (int i = 0; i < mesh.VertexCount; i++)
-					Assert.True(Position(mesh, i).X <= 1f);
-			}
-			finally { System.IO.File.Delete(path); }
+			Assert.Equal(2, mesh.FaceCount);
+			Assert.Equal(4, mesh.VertexCount);
+			for (int i = 0; i < mesh.VertexCount; i++)
+				Assert.True(Position(mesh, i).X <= 1f);
 		}
 
 		/// <summary>A material line as the file's very last line ends the loading like any other line.</summary>
 		[Fact]
 		public void ObjEndingInAMaterialLineFinishesLoading()
 		{
-			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".obj");
-			System.IO.File.WriteAllText(path, "v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\nusemtl red\n");
-			try
-			{
-				Device device = NewDevice();
-				Mesh mesh = null;
-				var load = System.Threading.Tasks.Task.Run(() => mesh = new OBJLoader(device, path).Create(OBJSubMeshGrouping.Simple, FlipCoordinates.Default, FlipTextureCoordinates.Default, FaceCreationMode.CounterClockwise, false, false));
+			Device device = NewDevice();
+			Mesh mesh = null;
+			var load = System.Threading.Tasks.Task.Run(() => mesh = new OBJLoader(device, File("usemtl-last.obj")).Create(OBJSubMeshGrouping.Simple, FlipCoordinates.Default, FlipTextureCoordinates.Default, FaceCreationMode.CounterClockwise, false, false));
 
-				Assert.True(load.Wait(TimeSpan.FromSeconds(30)), "the loading never ends");
-				Assert.Equal(1, mesh.FaceCount);
-			}
-			finally { System.IO.File.Delete(path); }
+			Assert.True(load.Wait(TimeSpan.FromSeconds(30)), "the loading never ends");
+			Assert.Equal(1, mesh.FaceCount);
 		}
 
 		[Fact]

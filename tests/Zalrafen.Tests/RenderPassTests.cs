@@ -72,7 +72,7 @@ namespace Zalrafen.Tests
 						// Some frames after each key, the slide shown.
 						seen.Add(((SlideManager)shown.Scene.Components["slides"]).Current);
 						if (seen.Count <= keys.Length)
-							typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { new KeyEventArgs(keys[seen.Count - 1]) });
+							Raise(form, "OnKeyDown", new KeyEventArgs(keys[seen.Count - 1]));
 						next = renderer.ClusterFrameCounter + 10;
 					}
 					if (seen.Count > keys.Length || watch.Elapsed.TotalSeconds > 30)
@@ -92,6 +92,12 @@ namespace Zalrafen.Tests
 			Assert.Equal(new[] { 0, 1, 0 }, seen);
 		}
 
+		/// <summary>Raises a window event on <paramref name="control"/> as Windows Forms does for input (OnKeyDown, OnMouseDown, …).</summary>
+		private static void Raise(Control control, string name, EventArgs e)
+		{
+			typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
+		}
+
 		/// <summary>A key and a click on the render output reach the key and mouse nodes of the scene shown.</summary>
 		[Fact]
 		public void KeyAndClickOnTheRenderOutput_ReachTheShownScenesNodes()
@@ -102,10 +108,8 @@ namespace Zalrafen.Tests
 			var mouse = new InputWinMouse(scene, "mouse");
 			TestMachine.RunFrames(scene, 1);
 			Control output = renderer.CurrentRenderControl;
-			Action<string, EventArgs> raise = (name, e) =>
-				typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(output, new object[] { e });
-			raise("OnKeyDown", new KeyEventArgs(Keys.Next));
-			raise("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
+			Raise(output, "OnKeyDown", new KeyEventArgs(Keys.Next));
+			Raise(output, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
 			TestMachine.RunFrames(scene, 1);
 			Assert.Equal(Keys.Next, key.KeyCode);
 			Assert.True(mouse.L);
@@ -120,14 +124,12 @@ namespace Zalrafen.Tests
 			var mouse = new InputWinMouse(scene, "mouse");
 			TestMachine.RunFrames(scene, 1);
 			Control output = renderer.CurrentRenderControl;
-			Action<string, EventArgs> raise = (name, e) =>
-				typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(output, new object[] { e });
-			raise("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
+			Raise(output, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
 			TestMachine.RunFrames(scene, 1);
 			Assert.True(mouse.L);
 			mouse.Active = false;
 			TestMachine.RunFrames(scene, 1);
-			raise("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
+			Raise(output, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
 			TestMachine.RunFrames(scene, 1);
 			mouse.Active = true;
 			TestMachine.RunFrames(scene, 1);
