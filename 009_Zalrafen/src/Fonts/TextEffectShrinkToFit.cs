@@ -434,7 +434,7 @@ namespace Zalrafen.Fonts
                                         {
                                             // A rising index while walking backwards marks the
                                             // last character of a new line.
-                                            if (chars[i].CharInLineIndex > prevCharIndex)
+                                            if (chars[i].CharInLineIndex >= prevCharIndex)
                                                 maxCharIndex = chars[i].CharInLineIndex;                                           
                                             chars[i].MovePositionX((-charSpacing * (maxCharIndex - chars[i].CharInLineIndex)) + (offsetX));
                                             prevCharIndex = chars[i].CharInLineIndex;
