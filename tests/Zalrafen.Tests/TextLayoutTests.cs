@@ -126,5 +126,12 @@ namespace Zalrafen.Tests
 			Assert.Null(font.DirectWriteFont);
 			Assert.False(Layout(renderer, null, "Hello AV World").IsValid);
 		}
+
+		/// <summary>The Extended character set lies beyond U+FFFF: U+10041 (Linear B) does not come back as 'A'.</summary>
+		[Fact]
+		public void ExtendedCharacterSet_GivesNoBasicPlaneCodes()
+		{
+			Assert.DoesNotContain((ushort)'A', UnicodeBlockCollection.GetUnicodes(CharacterSets.Extended));
+		}
 	}
 }

@@ -417,7 +417,7 @@ namespace Zalrafen.Fonts
 					{
 						if(blockName.Equals(name, StringComparison.InvariantCultureIgnoreCase)) return unicodeBlocks[i];
 					}
-					else if(blockName.IndexOf(name,0,StringComparison.InvariantCultureIgnoreCase) >= 0) return unicodeBlocks[i]; // Found
+					else if((", " + blockName).IndexOf(", " + name,0,StringComparison.InvariantCultureIgnoreCase) >= 0) return unicodeBlocks[i]; // Found
 				}
 			}
 			return null; // Not found
@@ -506,9 +506,9 @@ namespace Zalrafen.Fonts
 				UnicodeBlock currentBlock = unicodeBlocks[blockIndex];
 				// This covers the whole spec range of each block, including chars with no
 				// subblock.
-				for (int unicodeValue = currentBlock.BlockStart; unicodeValue <= currentBlock.BlockEnd; unicodeValue++)
+				for (int unicodeValue = currentBlock.BlockStart; unicodeValue <= currentBlock.BlockEnd && unicodeValue <= UInt16.MaxValue; unicodeValue++)
 				{
-					// Code points above 0xFFFF wrap on the cast: 0x1F600 becomes 0xF600.
+					// Code points above 0xFFFF do not fit a UInt16 and are not listed.
 					availableGlyphUnicodeList.Add((UInt16)unicodeValue);
 				}
 			}
@@ -753,7 +753,7 @@ namespace Zalrafen.Fonts
 				// Only the first code point of each range is looked up. A range that spans several
 				// blocks adds only the block its start lies in.
 				UnicodeBlock ublock = UBCComplete.GetUnicodeBlockByChar((uint)range.First);
-				foundBlocks.Add(ublock);
+				if (ublock != null) foundBlocks.Add(ublock);
 			}
 			// These are the block objects held by UBCComplete, not copies.
 			UBCSubset.unicodeBlocks = foundBlocks.ToList();
