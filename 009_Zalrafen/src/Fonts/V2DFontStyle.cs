@@ -272,8 +272,8 @@ namespace Zalrafen.Fonts
 
     #region -- Overwrites --
     /// <summary>
-    /// The target is reused only if it has the same layer count. Otherwise a new four-layer style
-    /// is created, which fails in the loop when this style has more than four layers.
+    /// The target is reused only if it has the same layer count. Otherwise a new style with this
+    /// style's layer count is created.
     /// </summary>
     protected override VFontProperties CloneInternal(VFontProperties props)
     {
@@ -282,6 +282,7 @@ namespace Zalrafen.Fonts
       if (clone == null || this.LayerCount != clone.LayerCount)
       {
         clone = new V2DFontStyle(false);
+        clone.styleLayers = this.styleLayers == null ? null : new VAdv2DTextureFont.DFLayer[this.LayerCount];
       }
 
       int cnt = this.LayerCount;
@@ -295,7 +296,15 @@ namespace Zalrafen.Fonts
     }
     public override int GetHashCode()
     {
-      if (styleLayers != null) return styleLayers.GetHashCode();
+      if (styleLayers != null)
+      {
+        int hash = styleLayers.Length;
+        foreach (var l in styleLayers)
+        {
+          hash = unchecked(hash * 31 + l.GetHashCode());
+        }
+        return hash;
+      }
 
       return 0;
     }
