@@ -266,7 +266,7 @@ namespace Zalrafen.Fonts
 
                 // This splits on single spaces, so the layout must match ToString exactly. Index
                 // access past the end is caught below, leaving the fields parsed so far.
-                var sVals = p.Split(' ');
+                var sVals = p.Trim().Split(' ');
                 if (sVals.Length > 2)
                 {
                     try
