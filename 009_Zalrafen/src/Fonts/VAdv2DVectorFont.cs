@@ -146,8 +146,8 @@ namespace Zalrafen.Fonts
                 para.IndexCount = indexbuffers[geoIndex].Length / 2;
                 para.SubsetCount = glyphRunInGeometry;
                 para.Topology = Topology.TriangleList;
-                // This assignment replaces the Indexed flag set above.
-                para.Flags = GeometryParaFlags.Interleaved;
+                // This assignment adds the Interleaved flag to the Indexed flag set above.
+                para.Flags |= GeometryParaFlags.Interleaved;
                 geometries[geoIndex] = EngineApi.CreateGeometry();
 
                 unsafe
