@@ -92,9 +92,9 @@ namespace Zalrafen.Fonts
 			// false; CheckMultiColor relies on this flag.
 			if( foreColor != System.Drawing.Color.Empty )
 			{
-				// Unlike the other constructor, alpha stays at 1 here even when the colour is
-				// translucent.
+				// Like the other constructor, alpha is taken from the colour.
 				this.foreColor = new Color4( foreColor );
+				this.alpha = foreColor.A / 255.0f;
 				this.hasColor = true;
 			}
 			else
