@@ -545,6 +545,7 @@ namespace Zalrafen.Fonts
 							if (dataModeNr == 1)
 							{
 								txtReader.BaseStream.Position = 0;
+								txtReader.DiscardBufferedData();
 								int len = 0;
 								for (int i = 0; i < splitLine; i++)
 								{
@@ -783,7 +784,7 @@ namespace Zalrafen.Fonts
 					}
 					else if (stackTextColor.Count > 0)
 					{
-						stackTextColor.Push(stackTextColor.Peek());
+						((Stack<Color>)stackTextColor).Push(stackTextColor.Peek());
 					}
 
 					if (lastMultiRangeStart != null && lastMultiRangeStart != charIndex)
