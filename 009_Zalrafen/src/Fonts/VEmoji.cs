@@ -183,8 +183,8 @@ namespace Zalrafen.Fonts
 
         /// <summary>
         /// Searches one level breadth-first (direct children) before descending depth-first, so a
-        /// shallow valid child beats a deeper one that sorts earlier. Codes are only appended on
-        /// success. A failed branch can still leave codes in the list, so the caller resets it when
+        /// shallow valid child beats a deeper one that sorts earlier. Codes are appended while
+        /// descending and removed again when a branch fails. The caller still resets the list when
         /// nothing is found.
         /// </summary>
         static private bool HasSequenceToFirstValidEmoji(VEmoji vEmo, List<int> sequence)
@@ -196,6 +196,7 @@ namespace Zalrafen.Fonts
             }
             else if (vEmo.HasSequence)
             {
+                sequence.Add(vEmo.EmojiCode);
                 foreach (KeyValuePair<int, VEmoji> kvp in vEmo.EmojiSeq)
                 {
                     if (kvp.Value.IsValidEmoji)
@@ -210,6 +211,7 @@ namespace Zalrafen.Fonts
                     if (HasSequenceToFirstValidEmoji(kvp.Value, sequence))
                         return true;
                 }
+                sequence.RemoveAt(sequence.Count - 1);
             }
             return false;
         }
