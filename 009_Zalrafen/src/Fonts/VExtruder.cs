@@ -383,7 +383,7 @@ namespace Zalrafen.Fonts
                 z1 = -extrusionDepth;
             }
 
-            this.additionalVerticesUV.Add(new CustomVertex.PositionNormalTextured((float)x, (float)y, z1, 0f, 0f, -1f, 0f, 0f));
+            this.additionalVerticesUV.Add(new CustomVertex.PositionNormalTextured((float)x, (float)y, z1, 0f, 0f, -1f, ((float)x - bbMin.X) / w, (-(float)y - bbMin.Y) / h));
             // Same indexing rule as AddVertex, applied to the textured list.
             return ((uint)(vertexOffset + additionalVerticesUV.Count - 1));
         }
