@@ -153,11 +153,10 @@ namespace Zalrafen.Fonts
 			VChar ch;
 			if (charDrawn > 0)
 			{
-				ch = textToRender[minCharIndex];
-				// Only the first character decides whether the colour scheme applies to the whole
-				// range. Characters after it that have their own colour still get white when
-				// instanced.
-				applyColorScheme = ch.HasColor;
+				// Any character in the range that has its own colour turns the colour scheme on
+				// for the whole range. Characters without a colour get white when instanced.
+				for (int i = minCharIndex; i < maxCharIndex && !applyColorScheme; i++)
+					applyColorScheme = textToRender[i].HasColor;
 			}
 
 			// Setup the no vertex color version of the colors
@@ -257,7 +256,7 @@ namespace Zalrafen.Fonts
 					if (useMulti)
 					{
 						Engine.Vector4 color;
-						if (applyColorScheme)
+						if (applyColorScheme && ch.HasColor)
 							color = new Engine.Vector4(ch.Color.Red, ch.Color.Green, ch.Color.Blue, ch.Alpha * textToRender.TextAlpha);
 						else
 							color = new Engine.Vector4(1.0f, 1.0f, 1.0f, ch.Alpha * textToRender.TextAlpha);
