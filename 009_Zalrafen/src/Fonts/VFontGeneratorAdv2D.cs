@@ -28,6 +28,7 @@ namespace Zalrafen.Fonts
 		/// catches re-entry from the same thread, which lock alone would allow.
 		/// </summary>
 		static object MTLOCK = new object();
+		[ThreadStatic]
 		static bool STLOCK = false;
 		#endregion
 
