@@ -895,7 +895,7 @@ namespace Zalrafen.Fonts
 			ref int start, out double ratio, ref Hashtable locations, out int[] subsetBeginFace)
 		{
             // Fills one geometry with consecutive glyphs from start until the next glyph would
-            // reach 65535 vertices; start is advanced past the glyphs consumed.
+            // reach the vertex limit; start is advanced past the glyphs consumed.
             GeometryHandle geometry = EngineApi.CreateGeometry();
 
 			List<uint> ind = new List<uint>(ushort.MaxValue * 2);
@@ -918,9 +918,9 @@ namespace Zalrafen.Fonts
 				int numberOfVertsPerChar = this.vertsPerChar[(ushort)start];
 				while (start < glyphs.Count)
 				{
-					// A single glyph needing 65535 or more vertices never fits, and start then
+					// A single glyph needing the vertex limit or more never fits, and start then
 					// stops advancing.
-					if (verts.Count + numberOfVertsPerChar >= ushort.MaxValue)
+					if (verts.Count + numberOfVertsPerChar >= this.maxVertexIndex)
 					{
 						// "next time!"
 						break;
@@ -1156,7 +1156,7 @@ namespace Zalrafen.Fonts
 			try
 			{
 				IntPtr arrayStart = arrayHandle.AddrOfPinnedObject();
-				Marshal.Copy(buffer, 0, arrayStart, buffer.Length);
+				Marshal.Copy(buffer, 0, arrayStart, arraySize * Marshal.SizeOf(arrayType));
 				return array;
 			} 
 			finally
