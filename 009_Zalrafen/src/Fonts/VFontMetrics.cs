@@ -474,14 +474,14 @@ namespace Zalrafen.Fonts
 
 		/// <summary>
 		/// Uses the advance of 'x', raised to the OS/2 average width when that is present; the two
-		/// values are compared as they stand, the first in scaled units and the second unscaled.
+		/// values are compared in the same scaled units.
 		/// </summary>
 		private void CalculateGDIAveCharWidth()
 		{
 			ushort glyphIndex = MapUnicodeToGlyphIndex('x');
 			GlyphMetrics[] glyphMetrics = winFontRes.DirectWriteFontface.GetDesignGlyphMetrics(new short[] { (short)glyphIndex }, true);
 			if (os2.AvgCharWidth.HasValue)
-				aveCharWidthGDI = Math.Max(glyphMetrics[0].AdvanceWidth * scaleToEM, os2.AvgCharWidth.Value);
+				aveCharWidthGDI = Math.Max(glyphMetrics[0].AdvanceWidth * scaleToEM, os2.AvgCharWidth.Value * scaleToEM);
 			else 
 				aveCharWidthGDI = glyphMetrics[0].AdvanceWidth * scaleToEM;
 		}

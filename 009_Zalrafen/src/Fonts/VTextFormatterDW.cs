@@ -82,12 +82,11 @@ namespace Zalrafen.Fonts
       }
 
       // Averages the per-font monospace cell width over all fonts. Example: with two fonts of
-      // average width 100 and 140 and MonospaceWidth 1, the result is (100+140)/118.51852/2, about
-      // 1.01.
-      float monospaceWidth = PS.MonospaceWidth * fontMetricses[0].AverageCharWidth / 118.51852f;
+      // average width 100 and 140 and MonospaceWidth 1, the result is (100+140)/100/2, 1.2.
+      float monospaceWidth = PS.MonospaceWidth * fontMetricses[0].AverageCharWidth / 100f;
       for (int i = 1; i < FONT_COUNT; i++)
       {
-        monospaceWidth += PS.MonospaceWidth * fontMetricses[i].AverageCharWidth / 118.51852f;
+        monospaceWidth += PS.MonospaceWidth * fontMetricses[i].AverageCharWidth / 100f;
       }
       monospaceWidth /= FONT_COUNT;
       bool hasEmojis = false;
