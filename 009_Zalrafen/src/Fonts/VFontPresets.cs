@@ -37,20 +37,21 @@ namespace Zalrafen.Fonts
             // Rounded bevel of 0.05 on front and back, plus front, back and hull faces.
             ps.meshStyles.Add(new VFontPropertiesRef("Beveled", (VFontProperties) new VMeshFontStyle(VFontQuality.Medium, 1, VMeshFontBevel.Rounded, 0.05f, VMeshFontFlags.FrontSide|VMeshFontFlags.BackSide|VMeshFontFlags.Hull|VMeshFontFlags.FrontBevel|VMeshFontFlags.BackBevel)));
 
-            // Replaces the empty set created by the constructor with a new collection. That new
-            // collection is not subscribed to presets_CollectionModified.
-            ps.font2DStyles = CreateDefault2DFontStyles();
+            // Fills the empty set created by the constructor, which stays subscribed to
+            // presets_CollectionModified.
+            ps.font2DStyles.Add(CreateDefault2DFontStyles().ToArray());
 
             return ps;
         }
 
         /// <summary>
-        /// Swaps in a new default 2D set rather than clearing the current one, so it raises no
-        /// PresetModified for the old collection.
+        /// Clears the current 2D set and refills it with the defaults, so its subscription stays
+        /// and PresetModified is raised.
         /// </summary>
         public void ResetDefault2DFontStyles()
         {
-            this.font2DStyles = CreateDefault2DFontStyles();
+            this.font2DStyles.Clear();
+            this.font2DStyles.Add(CreateDefault2DFontStyles().ToArray());
         }
 
         /// <summary>
@@ -412,6 +413,10 @@ namespace Zalrafen.Fonts
             this.textureStyles = (VFontPropertiesRefCollection)deserializer.ReadObject();
             this.meshStyles = (VFontPropertiesRefCollection)deserializer.ReadObject();
             this.font2DStyles = (VFontPropertiesRefCollection)deserializer.ReadObject();
+            this.typefaces.CollectionModified += presets_CollectionModified;
+            this.textureStyles.CollectionModified += presets_CollectionModified;
+            this.meshStyles.CollectionModified += presets_CollectionModified;
+            this.font2DStyles.CollectionModified += presets_CollectionModified;
             // The help presets are not part of the stream, so they are rebuilt on the freshly read
             // collections.
             this.SetHelpPresets();
