@@ -541,6 +541,8 @@ namespace Zalrafen.Fonts
 				val.X += xOffset;
 				vertices[i] = val;
 			}
+			bbMin.X += xOffset;
+			bbMax.X += xOffset;
 		}
 		/// <summary>
 		/// Moves the polygons horizontally so that the minimum X in the bounding box is zero.
