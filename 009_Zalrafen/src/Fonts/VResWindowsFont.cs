@@ -85,6 +85,8 @@ namespace Zalrafen.Fonts
                             return reuseWinFont;
                         }
                     }
+
+                    DEFAULT_TYPEFACE.TryGetTypeface(manager.Renderer.UriManager, out wpfTypeface, out dwFont, out pf);
                 }
             }
             catch (Exception ex)
