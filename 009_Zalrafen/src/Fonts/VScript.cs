@@ -8,6 +8,7 @@ namespace Zalrafen.Fonts
 	internal sealed class VScript {
 		[DllImport("kernel32.dll")] private static extern uint GetSystemDefaultLCID ();
 		[DllImport("kernel32.dll")] private static extern uint GetUserDefaultLCID ();
+		[DllImport("gdi32.dll")] private static extern IntPtr SelectObject (IntPtr hdc, IntPtr hgdiobj);
 
 		[DllImport("Usp10.dll")]
 		private static extern int ScriptApplyLogicalWidth(
@@ -164,10 +165,12 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			Gdi32Font.SelectObject(hdc, hFont);
+			IntPtr oldFont = SelectObject(hdc, hFont);
 			IntPtr scriptCache = new IntPtr(0);
 			int hr = ScriptGetFontProperties(hdc, ref scriptCache, ref sfp);
 			//free resources
+			ScriptFreeCache(ref scriptCache);
+			SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == 0;
@@ -239,7 +242,7 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			Gdi32Font.SelectObject(hdc, hFont);
+			IntPtr oldFont = SelectObject(hdc, hFont);
 			int nInput = text.Length;
 			IntPtr scriptCache = new IntPtr(0);
 			glyphs = new ushort[nInput];
@@ -253,6 +256,8 @@ namespace Zalrafen.Fonts
 				);
 
 			//free resources
+			ScriptFreeCache(ref scriptCache);
+			SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == 0;
@@ -267,7 +272,7 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			Gdi32Font.SelectObject(hdc, hFont);
+			IntPtr oldFont = SelectObject(hdc, hFont);
 			IntPtr scriptCache = new IntPtr(0);
 			int nGlyphs = 0;
 			int runLen = runString.Length;
@@ -318,6 +323,8 @@ namespace Zalrafen.Fonts
 			}
 
 			//free resources
+			ScriptFreeCache(ref scriptCache);
+			SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == Constants.S_OK;
@@ -330,7 +337,7 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			Gdi32Font.SelectObject(hdc, hFont);
+			IntPtr oldFont = SelectObject(hdc, hFont);
 			IntPtr scriptCache = new IntPtr(0);
 			advance = new int[glyphs.Length];
 			gOffs = new GOFFSET[glyphs.Length];
@@ -346,6 +353,8 @@ namespace Zalrafen.Fonts
 				gOffs,				// [out] Glyph offset.
 				out abc);			// [out] Total width of all glyphs together and side bearings. can be NULL
 			//free resources
+			ScriptFreeCache(ref scriptCache);
+			SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == Constants.S_OK;
@@ -377,7 +386,7 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			Gdi32Font.SelectObject(hdc, hFont);
+			IntPtr oldFont = SelectObject(hdc, hFont);
 			// Room for 1.5 glyphs per character plus one, for example 10 characters give 16
 			// glyphs.
 			const double glyphMultiplier = 1.5;
@@ -422,6 +431,7 @@ namespace Zalrafen.Fonts
 				out stringAnalysis);	// [out] The address of a pointer that receives a pointer to an SSA (string analyser) structure for this string.
 										// The structure is used as an input to the subsequent ScriptStringOut and ScriptString_pLogAttr functions.
 			//free resources
+			SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == Constants.S_OK;
@@ -436,11 +446,13 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			Gdi32Font.SelectObject(hdc, hFont);
+			IntPtr oldFont = SelectObject(hdc, hFont);
 			
 			IntPtr scriptCache = new IntPtr(0);
 			int hr = ScriptGetGlyphABCWidth(hdc, ref scriptCache, glyphID, out abc);
 			//free resources
+			ScriptFreeCache(ref scriptCache);
+			SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == Constants.S_OK;
@@ -519,7 +531,7 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			Gdi32Font.SelectObject(hdc, hFont);
+			IntPtr oldFont = SelectObject(hdc, hFont);
 			int ranges = glyphSet.ranges.Length;
 			ushort[] glyphs = new ushort[3];
 			IntPtr scriptCache = new IntPtr(0);
@@ -560,6 +572,8 @@ namespace Zalrafen.Fonts
 				}//for uni
 			} //for ranges
 
+			ScriptFreeCache(ref scriptCache);
+			SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return glyphMapResult;
@@ -687,12 +701,15 @@ namespace Zalrafen.Fonts
 						GOFFSET[] gOffs = null;
 						Gdi32Font.ABC abc;
 						//glyphAdvanceWidths == advance of each glyph as offsets from previous glyphs
-						Place(graphics, font, glyphs, visAttr, analysis, out glyphAdvanceWidths, out gOffs, out abc);
+						Place(graphics, font, glyphs, visAttr, new SCRIPT_ANALYSIS[] { items[run].Analysis }, out glyphAdvanceWidths, out gOffs, out abc);
 
-						// Each run's advances are inserted at oldcnt, the count recorded after the
-						// previous line. Runs of the same line are therefore stacked in reverse
-						// run order at that position.
-						advanceArray.InsertRange(oldcnt, glyphAdvanceWidths);
+						// For a right-to-left base, each run's advances are inserted at oldcnt, the
+						// count recorded after the previous line, so runs of the same line are
+						// stacked in reverse run order at that position. Otherwise they are appended.
+						if (rightToLeft)
+							advanceArray.InsertRange(oldcnt, glyphAdvanceWidths);
+						else
+							advanceArray.AddRange(glyphAdvanceWidths);
 
 						//neutral items laid out left to right keep the glyphs of the CMAP
 						if (itemLanguage[run].OrigChrLayout == VisualLayout.Neutral && itemLanguage[run].ItemLayout == VisualLayout.LTR)
