@@ -114,6 +114,28 @@ namespace Zalrafen.Tests
 		}
 
 		/// <summary>
+		/// A text effect's result starts as a copy of its source text, first anew, then refilled in the former result: both
+		/// keep the source's follow-up baseline, where the text that follows starts.
+		/// </summary>
+		[Fact]
+		public void TextEffect_KeepsTheSourceFollowUpBaseline()
+		{
+			VRenderer renderer = PrimitivesTests.Renderer();
+			object metricsPS = Activator.CreateInstance(Kernel.GetType("Zalrafen.Fonts.FontMetricsPS"),
+				Font(renderer, new VTypeface2(new Typeface("DejaVu Sans"))), CharacterSets.Latin);
+			var metrics = (VResFontMetrics)Generate(Kernel.GetType("Zalrafen.Fonts.FontMetricsRG"), renderer, metricsPS);
+			VResText source = Layout(renderer, metrics, "Hello");
+			var effect = new TextEffectAlpha(new VScene(), "alpha") { TextSource = source };
+			var ps = (ValueType)typeof(TextEffectAlpha).GetMethod("GetParameterSet", Any).Invoke(effect, null);
+			IResourceGenerator rg = effect;
+			var result = (VResText)rg.GenerateResource(effect, renderer.ResourceManager, null, ps, renderer.Device);
+			Assert.NotEqual(0f, source.Text.FollowUpBaseLine);
+			Assert.Equal(source.Text.FollowUpBaseLine, result.Text.FollowUpBaseLine);
+			result = (VResText)rg.GenerateResource(effect, renderer.ResourceManager, result, ps, renderer.Device);
+			Assert.Equal(source.Text.FollowUpBaseLine, result.Text.FollowUpBaseLine);
+		}
+
+		/// <summary>
 		/// A font that is not installed: the font resource stays invalid (logged as "Load font failed"), so BlockText
 		/// has no metrics to give, and the layout of the text without them is no text.
 		/// </summary>

@@ -284,6 +284,7 @@ namespace Zalrafen.Fonts
 			VText newVText = new VText( vChars, this.vCharCount, this.consumedSourceChars, this.lowLeftFront, this.upRightRear,
 										this.followUpBaseline, fontList, this.textAttribute,
 										this.hAlign, this.vAlign, charsInLongestLine, wordCount, lineCount, false, this.emojiCount > 0 );
+			newVText.followUpBaseline = this.followUpBaseline;
 			newVText.BBType = this.BBType;
 			newVText.dynamic = this.dynamic;
 			newVText.visible = this.visible;
@@ -319,6 +320,7 @@ namespace Zalrafen.Fonts
 				VText newVText = new VText( target.vChars, this.vCharCount, this.consumedSourceChars, this.lowLeftFront, this.upRightRear,
 											this.followUpBaseline, target.fontMetricsList, this.textAttribute,
 											this.hAlign, this.vAlign, charsInLongestLine, wordCount, lineCount, false, this.emojiCount > 0 );
+				newVText.followUpBaseline = this.followUpBaseline;
 				newVText.BBType = this.BBType;
 				newVText.dynamic = this.dynamic;
 				newVText.visible = this.visible;
@@ -403,7 +405,7 @@ namespace Zalrafen.Fonts
 		{
 			// With a single font the whole text is one range whatever fontIndex is asked for; with
 			// vCharCount 0 that range is 0..-1, Length 0.
-			if( this.fontMetricsList.Count == 1 )
+			if( this.fontMetricsList.Count == 1 && this.emojiCount == 0 )
 			{
 				return new Range[] { new Range( 0, this.vCharCount - 1 ) };
 			}
@@ -503,9 +505,10 @@ namespace Zalrafen.Fonts
 			for( int i = 0; i < this.lineCount; i++ ) { glyphOrigins.Add( -1 ); }
 			
 			int n = 0;
-			// Walks the whole array rather than only vCharCount entries.
-			foreach( VChar c in vChars )
+			// Walks only the first vCharCount entries of the array.
+			for( int j = 0; j < this.vCharCount; j++ )
 			{
+				VChar c = vChars[ j ];
 				pos[ c.Line ].Add( n );
 				// Only the first matching glyph of each line is used as its anchor.
 				if( c.Character == alignGlyph && glyphOrigins[ c.Line ] == -1 )
@@ -585,14 +588,14 @@ namespace Zalrafen.Fonts
 		}
 
 		/// <summary>
-		/// The text-wide alpha is checked first; after that any char below full alpha counts,
-		/// including chars past vCharCount.
+		/// The text-wide alpha is checked first; after that any of the first vCharCount chars below
+		/// full alpha counts.
 		/// </summary>
 		public bool HasAlpha()
 		{
 			if( this.textAlpha < 1f ) return true;
 
-			foreach( VChar c in this.vChars ) { if( c.Alpha < 1f ) return true; }
+			for( int i = 0; i < this.vCharCount; i++ ) { if( this.vChars[ i ].Alpha < 1f ) return true; }
 			return false;
 		}
 	}
