@@ -1119,7 +1119,7 @@ namespace Zalrafen.Fonts
 					endsWithR = true;
 				}
 
-				for (int i = start, mid = start + (end - start) / 2, other = mid; i <= mid; i++)
+				for (int i = start, mid = start + (end - start) / 2, other = mid; start <= end && i <= mid; i++)
 				{
 					other = (end - (i - start));
 
@@ -1200,7 +1200,7 @@ namespace Zalrafen.Fonts
 					endsWithR = true;
 				}
 
-				for (int ii = start, mid = start + (end - start) / 2, ind = mid; ii <= mid; ii++)
+				for (int ii = start, mid = start + (end - start) / 2, ind = mid; start <= end && ii <= mid; ii++)
 				{
 					ind = (end - (ii - start));
 					word = textWords[ii];
@@ -1293,7 +1293,7 @@ namespace Zalrafen.Fonts
 					endsWithR = true;
 				}
 
-				for (int i = start, mid = start + (end - start) / 2, other = mid; i <= mid; i++)
+				for (int i = start, mid = start + (end - start) / 2, other = mid; start <= end && i <= mid; i++)
 				{
 					other = (end - (i - start));
 
@@ -1374,7 +1374,7 @@ namespace Zalrafen.Fonts
 					endsWithR = true;
 				}
 
-				for (int ii = start, mid = start + (end - start) / 2, ind = mid; ii <= mid; ii++)
+				for (int ii = start, mid = start + (end - start) / 2, ind = mid; start <= end && ii <= mid; ii++)
 				{
 					ind = (end - (ii - start));
 					word = textWords[ii];
