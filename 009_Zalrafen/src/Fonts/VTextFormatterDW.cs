@@ -623,7 +623,7 @@ namespace Zalrafen.Fonts
       if (textAlignment == VerticalTextAlignment.FirstLine)
         vtext.MoveAllCharsVertical((baseline + linegap) * SCALE + BaseLineToD2DStartPos);
       else if (textAlignment == VerticalTextAlignment.LastLine)
-        vtext.MoveAllCharsVertical((baseline + baseToBase * (textMetrics.LineCount - 1)) * SCALE + BaseLineToD2DStartPos);
+        vtext.MoveAllCharsVertical((baseline + baseToBase * lineSpacing * (textMetrics.LineCount - 1)) * SCALE + BaseLineToD2DStartPos);
       else if (textAlignment == VerticalTextAlignment.Bottom)
         vtext.MoveAllCharsVertical(textMetrics.Height * SCALE);
       else if (textAlignment == VerticalTextAlignment.Center)
