@@ -337,7 +337,9 @@ namespace Zalrafen.Fonts
 						// Character is used directly as an index into TextureGlyphs. A value
 						// outside the table throws and ends the build in the catch below.
 						Zalrafen.FileFormat.sTextureFontGlyph glyph = textureGlyphs[( int ) ( ( int ) vChar.Character )];
-						if ( glyph.TexturePage != texturePage )
+						// Page 65535 marks a non-existant character: it has no page and gets an empty quad.
+						bool noGlyph = glyph.TexturePage == 65535;
+						if ( glyph.TexturePage != texturePage && !noGlyph )
 						{
 							texturePage = glyph.TexturePage;
 							pageWidth = ( float ) textureParas[texturePage].SizeX;
@@ -353,8 +355,8 @@ namespace Zalrafen.Fonts
 						Matrix transformation = vChar.Transformation;
 						float x = transformation.M41 * VFont.VFONT_CHAR_SIZE_REF;
 						float y = transformation.M42 * VFont.VFONT_CHAR_SIZE_REF;
-						float width = (float)vChar.WidthB * VFont.VFONT_CHAR_SIZE_REF;
-						float height = (float)vChar.WidthB* VFont.VFONT_CHAR_SIZE_REF;
+						float width = noGlyph ? 0f : (float)vChar.WidthB * VFont.VFONT_CHAR_SIZE_REF;
+						float height = noGlyph ? 0f : (float)vChar.WidthB* VFont.VFONT_CHAR_SIZE_REF;
 						// Unlike the glyph builders, this quad grows upward from y: vertex 0 is at
 						// y + height.
 						vertices[vertexIndex] = new CustomVertex.PositionNormalTextured ( x, y + height, 0f, 0f, 0f, -1f, u1, v1 );
@@ -1060,7 +1062,8 @@ namespace Zalrafen.Fonts
 			
 			for ( int i = 0; i < count; i++ )
 			{
-				if ( font.TextureGlyphs.Length > vChars[i].Character )
+				// Page 65535 marks a non-existant character, which counts as having no page.
+				if ( font.TextureGlyphs.Length > vChars[i].Character && font.TextureGlyphs[(int)vChars[i].Character].TexturePage != 65535 )
 				{
                     texture = font.TextureGlyphs[(int)vChars[i].Character].TexturePage;
 				}
@@ -1088,9 +1091,9 @@ namespace Zalrafen.Fonts
 			if ( !multipleTextures)
 			{
 				ranges = new int[]{ 0, count };
-				if ( texture != -1)
+				if ( firstTexture != -1)
 				{
-					texIndices = new int[]{ texture };
+					texIndices = new int[]{ firstTexture };
 				}
 				else
 				{

@@ -284,6 +284,10 @@ namespace Zalrafen.Fonts
 
                     tpid = def.TexturePage;
 
+                    // TexturePage 65535 marks non-existant characters, which have no texture.
+                    if (tpid == 65535)
+                        continue;
+
                     // Texture has been changed, so restart a new MultiDrawBatchPara...
                     if (texStage != lastTexStage || tpid != lastTexIndex)
                     {
