@@ -220,6 +220,7 @@ namespace Zalrafen.Fonts
                             case "Shadow": style.shadowEffect = effect; break;
                         }
                     }
+            style.OnUpdate();
             return style;
         }
 
