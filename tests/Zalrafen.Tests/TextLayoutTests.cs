@@ -155,5 +155,15 @@ namespace Zalrafen.Tests
 		{
 			Assert.DoesNotContain((ushort)'A', UnicodeBlockCollection.GetUnicodes(CharacterSets.Extended));
 		}
+
+		/// <summary>A simulated bold face ("Bold*") stays simulated in the font resource, which keeps a clone of it.</summary>
+		[Fact]
+		public void SimulatedBoldTypeface_StaysSimulatedInItsFont()
+		{
+			VTypeface2 bold = VTypeface2.ParseTypeface("DejaVu Sans, Bold*");
+			VResWindowsFont font = Font(PrimitivesTests.Renderer(), bold);
+			Assert.True(font.VTypeface.IsBoldSimulated);
+			Assert.Equal(bold, font.VTypeface);
+		}
 	}
 }

@@ -142,7 +142,9 @@ namespace Zalrafen.Fonts
       }
       tf.source = this.source;
       tf.weightName = this.weightName;
+      tf.isBoldSimulated = this.isBoldSimulated;
       tf.styleName = this.styleName;
+      tf.isObliqueSimulated = this.isObliqueSimulated;
       tf.stretchName = this.stretchName;
       return base.CloneInternal(clone);
     }
