@@ -185,7 +185,7 @@ namespace Zalrafen.Fonts
 		/// length.
 		/// </summary>
 		[DllImport("Zalrafen.Pure.dll", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-		internal extern static Error EndFont(int count, [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] GlyphInfo[] glyphs, ref DistanceFieldPara dfp);
+		internal extern static Error EndFont(int count, [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] GlyphInfo[] glyphs, ref DistanceFieldPara dfp);
 
 		[DllImport("Zalrafen.Pure.dll", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
 		internal extern static int GetWireframeVertexCount();
