@@ -61,8 +61,9 @@ namespace Zalrafen.Fonts
 
         while (glyphEnum.MoveNext())
         {
-          // A null entry left by a failed glyph throws here.
-          sysMem += glyphEnum.Current.Value.GetMemoryUsage();
+          // A null entry left by a failed glyph is skipped here.
+          if (glyphEnum.Current.Value != null)
+            sysMem += glyphEnum.Current.Value.GetMemoryUsage();
         }
 
         return new ResourceMemoryLoad(new MemoryUsage(sysMem, true), MemoryUsage.None);
