@@ -984,7 +984,7 @@ namespace Zalrafen.ImageProc{
 									// int.MaxValue bytes do not fit.
 									var numb = (int)(ins.Length);
 									var byts = new byte[(int)(numb)];
-									ins.Read(byts, 0, numb);
+									for (int read = 0, n; read < numb && (n = ins.Read(byts, read, numb - read)) > 0; read += n) { }
 									var dds = Zalrafen.Kernel.IO.DdsLoader.ReadDdsRaw(byts, 0);
 									// Block-compressed formats use 4x4 blocks, so sizes must be
 									// multiples of 4; e.g. 130x64 is rejected.

@@ -330,9 +330,15 @@ namespace Zalrafen.ImageProc
                     long len = stream.Length;
 
                     byte[] data = new byte[len];
-                    // A single Read call is not guaranteed to fill the buffer, and the cast to int
-                    // limits the file to 2 GB; bytes beyond what Read returns stay zero.
-                    stream.Read(data, 0, (int)len);
+                    // Read is repeated until the buffer is full or the stream ends, and the cast to
+                    // int limits the file to 2 GB.
+                    int total = 0;
+                    while (total < len)
+                    {
+                        int n = stream.Read(data, total, (int)len - total);
+                        if (n <= 0) break;
+                        total += n;
+                    }
 
                     Zalrafen.Kernel.IO.DdsLoader.DdsRawInfo info = DdsLoader.ReadDdsRaw(data, levels);
 

@@ -314,7 +314,7 @@ namespace Zalrafen.Kernel.Nodes.Material
                         {
                             var fileSize = stream.Length;
                             var content = new byte[fileSize];
-                            stream.Read(content, 0, (int)fileSize);
+                            for (int read = 0, n; read < fileSize && (n = stream.Read(content, read, (int)fileSize - read)) > 0; read += n) { }
                             //
                             if (ps.Type == TextureTypeEnum.DdsCubemap || fileExt.Equals(".dds"))
                             {
