@@ -107,6 +107,28 @@ namespace Zalrafen.Tests
         }
 
         /// <summary>
+        /// The noise image's colour table: a hard edge (two stops at 0) starts on the second stop's colour,
+        /// and fewer samples than the map has segments stay on the stops they fall between.
+        /// </summary>
+        [Fact]
+        public void ColorMapFill_HardEdgeAndFewSamples()
+        {
+            var edge = new ColorMap("Edge");
+            edge.Add(0f, System.Drawing.Color.Red);
+            edge.Add(0f, System.Drawing.Color.Blue);
+            edge.Add(1f, System.Drawing.Color.White);
+            var colors = new System.Drawing.Color[256];
+            edge.Fill(colors, new LinearColorInterpolator());
+            Assert.Equal(edge[1].Color.ToArgb(), colors[0].ToArgb());
+
+            // Twelve stripes into eight colours: sample 3 (0.375) lies an eighth of the way from stop 4 (white,
+            // 4/11) to stop 5 (black).
+            colors = new System.Drawing.Color[8];
+            ColorMap.Stripes.Fill(colors, new LinearColorInterpolator());
+            Assert.Equal(223, colors[3].R);
+        }
+
+        /// <summary>
         /// The renderer's meter keeps values in its three sets: the frame times (as DemoON and
         /// BroadcastBoard's "R" timer add them) and the system and GPU memory, added directly.
         /// </summary>

@@ -418,6 +418,13 @@ namespace Zalrafen.ImageProc.FNG
 					toEntry = map.entries[index];
 
 				var dist = toEntry.Position - fromEntry.Position;
+				while (dist == 0 && index < map.entryCount - 1)
+				{
+					index++;
+					fromEntry = toEntry;
+					toEntry = map.entries[index];
+					dist = toEntry.Position - fromEntry.Position;
+				}
 
 				do
 				{
@@ -429,7 +436,7 @@ namespace Zalrafen.ImageProc.FNG
 					#region switch to next color segment
 					// Moves on when the next sample passes the current stop, skipping stops at the
 					// same position so dist is not zero.
-					if (segmentStart > toEntry.Position && index < map.entryCount - 1)
+					while (segmentStart > toEntry.Position && index < map.entryCount - 1)
 					{
 						do
 						{
