@@ -38,7 +38,7 @@ namespace Zalrafen.ImageProc.FNG
         /// with one extra entry for a fractional octave.
         /// </summary>
         private void FullInit() {
-            int nExps = (int)(currentState.Octaves + 1);
+            int nExps = Math.Max((int)(currentState.Octaves + 1), 2);
             exponents = new float[nExps];
 
             exponents[0] = 1.0f;
