@@ -59,7 +59,7 @@ namespace Zalrafen.ImageProc.FNG
                 baseGen.Next(x, y - yPeriod) * xb * ya +
                 baseGen.Next(x - xPeriod, y - yPeriod) * xa * ya;
         
-            return value/(xPeriod*yPeriod);
+            return value;
         }
 
 
