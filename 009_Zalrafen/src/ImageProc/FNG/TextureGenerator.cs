@@ -213,8 +213,8 @@ namespace Zalrafen.ImageProc.FNG
 			public AllParams allParams;
 			public PS(AllParams allParams)
 			{
-				// The constructor calls Clone on allParams, so it needs non-null parameters.
-				this.allParams = allParams.Clone();
+				// The constructor calls Clone on non-null parameters; null stays null.
+				this.allParams = allParams == null ? null : allParams.Clone();
 			}
 
 			public override String ToString()
@@ -228,19 +228,19 @@ namespace Zalrafen.ImageProc.FNG
 			/// </summary>
 			public override int GetHashCode()
 			{				
-				return allParams.GetHashCode();
+				return allParams == null ? 0 : allParams.GetHashCode();
 			}
 		
 			public override bool Equals( object obj ) 
 			{
 				return obj is PS && 
-					((PS)obj).allParams.Equals(allParams);
+					Object.Equals(((PS)obj).allParams, allParams);
 			}
 
 			public Zalrafen.Kernel.Gfx.ResourceMessageEventArgs GetMessage() { return new ResourceMessageEventArgs("Fractal Noise Texture"); }
 			
 			public string GetResourcePSName() {
-                return String.Format("Texture Generator Image: {0}", allParams.imageWidth, allParams.imageHeight);
+                return String.Format("Texture Generator Image: {0}", allParams?.imageWidth, allParams?.imageHeight);
 			}
 
 		}
