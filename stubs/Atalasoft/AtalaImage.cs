@@ -341,6 +341,11 @@ namespace Atalasoft.Imaging
 		Pixel48bppBgr,
 		Pixel64bppBgra,
 		Pixel32bppCmyk,
+		Pixel1bppIndexed,
+		Pixel4bppIndexed,
+		Pixel8bppIndexed,
+		Pixel8bppGrayscale,
+		Pixel16bppGrayscale,
 	}
 
 	public delegate void ProgressEventHandler(object sender, ProgressEventArgs e);

@@ -72,7 +72,7 @@ namespace Zalrafen.DeviceIO
     {
       get
       {
-        return (System.Drawing.Imaging.PixelFormat)_Format.Value;
+        return _Width.Value > 0 ? ImageLoader.ToGdiPixelFormat((Atalasoft.Imaging.PixelFormat)_Format.Value) : System.Drawing.Imaging.PixelFormat.Undefined;
       }
     }
 

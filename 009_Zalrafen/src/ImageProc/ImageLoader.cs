@@ -63,7 +63,25 @@ namespace Zalrafen.ImageProc
 		[Sort(3)]
 		public PixelFormat Format
 		{
-			get {return (PixelFormat) _Format.Value;}
+			get {return _Width.Value > 0 ? ToGdiPixelFormat ((Atalasoft.Imaging.PixelFormat) _Format.Value) : PixelFormat.Undefined;}
+		}
+
+		internal static PixelFormat ToGdiPixelFormat (Atalasoft.Imaging.PixelFormat format)
+		{
+			switch (format)
+			{
+				case Atalasoft.Imaging.PixelFormat.Pixel1bppIndexed:    return PixelFormat.Format1bppIndexed;
+				case Atalasoft.Imaging.PixelFormat.Pixel4bppIndexed:    return PixelFormat.Format4bppIndexed;
+				case Atalasoft.Imaging.PixelFormat.Pixel8bppIndexed:    return PixelFormat.Format8bppIndexed;
+				case Atalasoft.Imaging.PixelFormat.Pixel8bppGrayscale:  return PixelFormat.Format8bppIndexed;
+				case Atalasoft.Imaging.PixelFormat.Pixel16bppGrayscale: return PixelFormat.Format16bppGrayScale;
+				case Atalasoft.Imaging.PixelFormat.Pixel24bppBgr:       return PixelFormat.Format24bppRgb;
+				case Atalasoft.Imaging.PixelFormat.Pixel32bppBgr:       return PixelFormat.Format32bppRgb;
+				case Atalasoft.Imaging.PixelFormat.Pixel32bppBgra:      return PixelFormat.Format32bppArgb;
+				case Atalasoft.Imaging.PixelFormat.Pixel48bppBgr:       return PixelFormat.Format48bppRgb;
+				case Atalasoft.Imaging.PixelFormat.Pixel64bppBgra:      return PixelFormat.Format64bppArgb;
+				default:                                                return PixelFormat.Undefined;
+			}
 		}
 
         /// <summary>
