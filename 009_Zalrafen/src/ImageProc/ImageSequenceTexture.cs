@@ -655,7 +655,12 @@ namespace Zalrafen.ImageProc
                             VLog.Debug(owner, string.Format("Large sequence will use about {0} MB of system memory", Megs));
                     }
                     else if (img.Width != this.width || img.Height != this.height || img.RowStride != this.rowStride)
+                    {
+                        img.Dispose();
                         throw new InvalidOperationException(string.Format("image {0} differs in size", uris[i].ToString()));
+                    }
+
+                    img.Dispose();
                 }
             }
 
