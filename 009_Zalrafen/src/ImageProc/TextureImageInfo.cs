@@ -29,7 +29,7 @@ namespace Zalrafen.ImageProc {
     internal TextureImageInfo(SlimDX.Direct3D9.ImageInformation imgInfo) :
       base(
       new System.Drawing.Size(imgInfo.Width, imgInfo.Height),
-      (int)(imgInfo.Depth),
+      TranslatePixelFormat(imgInfo.Format) == PixelFormat.Pixel24bppBgr ? 24 : 32,
       ImageType.Unknown,
       new Dpi(300, 300, ResolutionUnit.Undefined),
       TranslatePixelFormat(imgInfo.Format),
