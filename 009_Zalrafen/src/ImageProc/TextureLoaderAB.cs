@@ -468,7 +468,7 @@ namespace Zalrafen.ImageProc
 						_ImageSizeWidthNext.SetValue(0);
 						_ImageSizeHeightNext.SetValue(0);
 
-						_SwapProgress.SetValue(1.0f);
+						_SwapProgress.SetValue(100.0f);
 						_SwapReady.SetValue(false);
 
 						_Swaped.EnqueueFire(EventArgs.Empty);
@@ -479,8 +479,8 @@ namespace Zalrafen.ImageProc
 					}
 					else
 					{
-						// While running this is a percentage from 0 to 100, yet the line above
-						// sets 1.0 at the end. Example: frame 45 of 90 gives 50.
+						// While running this is a percentage from 0 to 100, matching the 100 set
+						// at the end. Example: frame 45 of 90 gives 50.
 						_SwapProgress.SetValue(((float) currentFrame/swapDurationInFrames)*100.0f);
 
 						groups |= BGroup.b;
