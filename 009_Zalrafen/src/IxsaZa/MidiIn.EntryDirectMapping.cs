@@ -179,7 +179,7 @@ namespace IxsaZa
 			MidiInCaps caps;
 
 			// The return code is ignored, so on failure the name is whatever the out struct holds.
-			midiInGetDevCapsW(deviceID, out caps, 48);
+			midiInGetDevCapsW(deviceID, out caps, 76);
 
 
 

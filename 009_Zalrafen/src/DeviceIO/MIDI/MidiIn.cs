@@ -74,7 +74,7 @@ namespace Zalrafen.DeviceIO.MIDI
 		{
 			MidiInCaps Caps;
 			MidiError iResult;
-			iResult = midiInGetDevCapsW(deviceID, out Caps, 48);
+			iResult = midiInGetDevCapsW(deviceID, out Caps, 76);
 			MidiException.ThrowOnError("Error getting input caps", iResult);
 			return Caps;
 		}
