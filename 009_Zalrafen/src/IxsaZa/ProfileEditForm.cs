@@ -646,15 +646,15 @@ namespace IxsaZa
 			// Insert adds and Delete or Backspace deletes, caught form-wide through KeyPreview.
 			if(e.KeyCode == Keys.Insert)
 			{
-				if(!profile.IsDefault)
+				if(profile != null && !profile.IsDefault)
 				{
 					bAdd_Click(this,null);
 					e.Handled = true;
 				}
 			}
-			else if(e.KeyCode == Keys.Delete || e.KeyCode == Keys.Back)
+			else if((e.KeyCode == Keys.Delete || e.KeyCode == Keys.Back) && !tbName.Focused)
 			{
-				if(!profile.IsDefault)
+				if(profile != null && !profile.IsDefault)
 				{
 					btDelete_Click(this,null);
 					e.Handled = true;
