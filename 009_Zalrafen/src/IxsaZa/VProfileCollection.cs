@@ -174,6 +174,9 @@ namespace IxsaZa
             // A profile that is missing or is the default at index 0 is not moved.
             if (oldIndex < 1)
                 return;
+            // The default keeps index 0, so a target of 0 places the profile just after it.
+            if (newIndex < 1)
+                newIndex = 1;
 
             if (newIndex != oldIndex)
             {
