@@ -274,10 +274,15 @@ namespace IxsaZa
 		}
 
         /// <summary>
-        /// Indexes the device arrays directly with no range check.
+        /// Returns null for an index outside the device array.
         /// </summary>
         public override AudioOutputDevice GetAudioOutputDevice()
         {
+            if (deviceID < 0 || deviceID >= devs.Length)
+            {
+                return null;
+            }
+
             return devs[deviceID];
         }
 
