@@ -314,7 +314,7 @@ namespace IxsaZa
 
         public override int GetDeviceID()
         {
-            return deviceID - 1;
+            return deviceID;
         }
 
         /// <summary>
