@@ -300,14 +300,14 @@ namespace Zalrafen.Kernel.Animation
 
         internal override void MergeTo(Animation target)
         {
-            // The property moves to the merged animation first. Bindings that write into it then
+            // The property moves to the merged animation first. Bindings that read from it then
             // get their source component switched to that animation as well.
             this.vProperty.SetOwner(target);
 
             foreach (VBinding b in this.Animation.Targets)
             {
                 VPropertyBinding vb = b as VPropertyBinding;
-                if (vb != null && vb.TargetP == this.vProperty)
+                if (vb != null && vb.SourceP == this.vProperty)
                     vb.SetSourceC(target);
             }
 
