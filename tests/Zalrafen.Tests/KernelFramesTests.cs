@@ -87,5 +87,24 @@ namespace Zalrafen.Tests
 
 			Assert.InRange(a.ChainOffsetX, 0.001f, 100f);
 		}
+
+		// A transition of 10 played at speed 10 by an animation at a global speed of 200 is announced, as it targets
+		// the end state, to last half a second.
+		[Fact]
+		public void TransitionAtDoubleGlobalSpeedIsAnnouncedWithHalfItsDuration()
+		{
+			var scene = new VScene();
+			var anim = new Animation(scene, "anim");
+			scene.MainContainer.Components.Add(anim);
+			anim.Logic.States.Add(anim.Slices[0], 0.0, 0.0, false, false).State.StateType = StateType.BeginDefault;
+			anim.Logic.States.Add(anim.Slices[0], 10.0, 0.0, false, false).State.StateType = StateType.EndDefault;
+			anim.GlobalSpeed = 200;
+			double duration = 0;
+			anim.EndTargeted += (s, e) => duration = e.Duration;
+
+			((IAnimation)anim).StartPlaying(anim.Logic.Connections.Find(anim.Slices[0], 5.0), false, 10);
+
+			Assert.Equal(0.5, duration, 6);
+		}
 	}
 }

@@ -302,6 +302,7 @@ namespace Zalrafen.Kernel.Animation
 										}
 										else
 										{
+											this.animation.Animate ( this.immediateSlice , end , AnimateMode.Play , null );
 											this.Stop ( );
 										}
 									}
@@ -562,7 +563,7 @@ namespace Zalrafen.Kernel.Animation
 			{
 				// The duration is NaN when speed is 0. For example, Duration 50, speed 10 and
 				// GlobalSpeed 100 give 5.
-				var duration = this.currentSpeed != 0 ? c.Duration / this.currentSpeed * this.animation.GlobalSpeed / 100.0 : double.NaN;
+				var duration = this.currentSpeed != 0 ? c.Duration / ( this.currentSpeed * this.animation.GlobalSpeed / 100.0 ) : double.NaN;
 
 				// Only Begin and End targets are announced; a presented target raises no targeted
 				// event.
