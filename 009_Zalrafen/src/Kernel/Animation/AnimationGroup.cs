@@ -73,9 +73,10 @@ namespace Zalrafen.Kernel.Animation
                 }
                 set
                 {
-                    // Only stores the animation; hooking and model invalidation are left to the
-                    // group.
+                    // Stores the animation and drops the group's cached model; hooking is left to
+                    // the group.
                     controlledAnimation = value;
+                    animGroup.InvalidateModel();
                 }
             }
 
