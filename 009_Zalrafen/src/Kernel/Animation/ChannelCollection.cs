@@ -193,8 +193,11 @@ namespace Zalrafen.Kernel.Animation
             this.rootNodeData = (ChannelTreeNode)deserializer.ReadObject();
             // Deserialize sets animation and dataTree again on both roots rather than relying on
             // the stream for them.
-            this.rootNodeData.animation = this.Animation;
-            this.rootNodeData.dataTree = true;
+            if (this.rootNodeData != null)
+            {
+                this.rootNodeData.animation = this.Animation;
+                this.rootNodeData.dataTree = true;
+            }
             this.rootNode.animation = this.Animation;
         }
 
@@ -320,14 +323,14 @@ namespace Zalrafen.Kernel.Animation
 
                 // Walks up to whichever root holds the channel, inserting each name at the front.
                 // The root name itself is left out, so the path fits the target's root.
-                for (ChannelTreeNode n = c.TreeNode; n != rootNode && n != rootNodeData; n = n.ParentNode)
+                for (ChannelTreeNode n = c.TreeNode; n != null && n != rootNode && n != rootNodeData; n = n.ParentNode)
                     path.Insert(0, n.NameObject);
 
                 // The channel is placed in the target's matching tree, then in its flat list.
                 // Events are moved from this collection to the target.
-                if (c.IsDataChannel)
+                if (c.TreeNode != null && c.IsDataChannel)
                     target.rootNodeData.Add(c, path.ToArray());
-                else
+                else if (c.TreeNode != null)
                     target.rootNode.Add(c, path.ToArray());
 
                 ((IList)target).Add(c);
