@@ -175,8 +175,7 @@ namespace Zalrafen.Kernel.Animation
 
         /// <summary>
         /// Reports whether a type is supported without creating anything. For data channels it
-        /// checks EventChannel.IsSupportedType, while CreateChannel2 checks
-        /// DataEventChannel.IsSupportedDataType.
+        /// checks DataEventChannel.IsSupportedDataType, as CreateChannel2 does.
         /// </summary>
         public static bool IsSupported(Type type, bool dataChannel)
         {
@@ -192,7 +191,7 @@ namespace Zalrafen.Kernel.Animation
                 {
                     return true;
                 }
-                else if (Zalrafen.Kernel.Animation.EventChannel.IsSupportedType(type))
+                else if (Zalrafen.Kernel.Animation.DataEventChannel.IsSupportedDataType(type))
                 {
                     return true;
                 }
