@@ -554,7 +554,7 @@ namespace Zalrafen.Kernel.Animation
       }
 
       // are we trying to make a child a new parent (cyclic references are not allowed) ?
-      for (ChannelTreeNode node = newParent.parent; node != null; node = node.parent)
+      for (ChannelTreeNode node = newParent; node != null; node = node.parent)
       {
         if (node == this) return false;
       }
@@ -1116,7 +1116,7 @@ namespace Zalrafen.Kernel.Animation
           }
        }
 
-       var lastString = (string)path[path.Length - 1];
+       var lastString = path[path.Length - 1] is INameObject ? ((INameObject)path[path.Length - 1]).Name : (string)path[path.Length - 1];
        int cnt = 0;
        // Suffixes count from 1 on the original last name: if "Pos" exists, "Pos1" is tried, then
        // "Pos2". Exists is resolved from this node, so call this on the node the path is relative
