@@ -189,8 +189,8 @@ namespace Zalrafen.Kernel.Animation
                         {
                             // If the transition was renamed, it is found by its two end states
                             // instead.
-                            State state0 = anim.Logic.States[parts[0]];
-                            State state1 = anim.Logic.States[parts[1]];
+                            State state0 = anim.Logic.States[parts[1]];
+                            State state1 = anim.Logic.States[parts[2]];
 
                             if (state0 != null && state1 != null)
                                 c = anim.Logic.Connections.Find(state0, state1, out reverse);
