@@ -460,18 +460,18 @@ namespace Zalrafen.Kernel.Animation
 
 		#region IDataAttributes Members
 		/// <summary>
-		/// SetDataItem is called only when no item existed before, so a newly created item gets its
-		/// handler and back-reference. If an item already existed, the static overload only updates
-		/// it in place.
+		/// SetDataItem is called whenever the static overload yields a different item, so the old one
+		/// is detached and the new one gets its handler and back-reference. Otherwise the item is only
+		/// updated in place.
 		/// </summary>
 		public virtual void TransferAttributes(object component, PropertyDescriptor pd, VMethod m, VEvent e)
 		{
-			bool hasDataItem = dataItem != null;
+			DataItem item = dataItem;
 
-			TransferAttributes(component, pd, PropertyType, ref dataItem);
-			if (!hasDataItem && dataItem != null)
+			TransferAttributes(component, pd, PropertyType, ref item);
+			if (item != dataItem)
 			{
-				SetDataItem(dataItem);
+				SetDataItem(item);
 			}
 		}
 
