@@ -326,8 +326,9 @@ namespace Zalrafen.Kernel.Animation
 					}
 					else if (type.IsValueType)
 					{
-						// Other structs are refused; the catch logs it, but the property name is
-						// already written by then.
+						// Other structs are refused; a null is written in place of the value so
+						// the stream stays in step, and the catch logs it.
+						serializer.WriteNull();
 						throw new SerializationException("unable to serialize type " + type.Name);
 					}
 					else
