@@ -69,8 +69,8 @@ namespace Zalrafen.Kernel.Animation
 			if (leftKF == rightKF)
 				return leftKF.TestPosition(PositionChanging(leftKF, leftKF.Position + delta));
 			else
-				return leftKF.TestPositionGlue(PositionChanging(leftKF, leftKF.Position + delta),
-				                               PositionChanging(rightKF, rightKF.Position + delta),
+				return leftKF.TestPositionGlue(leftKF.Position + delta,
+				                               rightKF.Position + delta,
 				                               (delta < 0));
 		}
 		#endregion
