@@ -133,6 +133,7 @@ namespace Zalrafen.Kernel.Animation
             base.Deserialize(deserializer, context);
             deserializer.ReadVersion(1);
             controlledGraph = (IGraphControl)deserializer.ReadObject();
+            HookGraph();
         }
         #endregion
 
