@@ -578,6 +578,17 @@ namespace Zalrafen.Tests
 			editor.FindForm().Dispose();
 		}
 
+		// The Add button with the time line a few millionths after the last key adds no second key there.
+		[Fact]
+		public void AnimationEditorAddsNoKeyJustAfterTheLastOne()
+		{
+			var (editor, edit, _, _, _, keys) = AnimationEditorOnAChannel(2);
+			edit.TimeLine = 2.000004;
+			((ToolStripButton)Field(editor, "tsKfAdd")).PerformClick();
+			Assert.Equal(new[] { 0.0, 2.0 }, keys.Cast<KeyFrameBase>().Select(k => k.Position));
+			editor.FindForm().Dispose();
+		}
+
 		// Create State Mark > New State at 2 between keys at 0 and 4 makes a state holding the channel's value there
 		// and marks it; the drop-down's entry of that state marks it at 3 as well, its key taking the state's value.
 		[Fact]

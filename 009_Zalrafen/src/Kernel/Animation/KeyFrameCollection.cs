@@ -535,8 +535,8 @@ namespace Zalrafen.Kernel.Animation
         public KeyFramePositionTest TestPosition(double p)
         {
             if (this.keyFrameCount == 0) return KeyFramePositionTest.NoKeyFrames;
-            if (p < this.firstPosition) return KeyFramePositionTest.BeforeFirst;
-            if (p > this.lastPosition) return KeyFramePositionTest.AfterLast;
+            if (p < this.firstPosition && !DiffBelowPrecision(p, this.firstPosition)) return KeyFramePositionTest.BeforeFirst;
+            if (p > this.lastPosition && !DiffBelowPrecision(p, this.lastPosition)) return KeyFramePositionTest.AfterLast;
 
             return KeyFramePositionTest.BetweenFirstAndLast;
         }
