@@ -574,7 +574,7 @@ namespace Zalrafen.Kernel.Animation
 		}
         /// <summary>
         /// Replaces the collection only for channels that already have one. The Animate delegate
-        /// list is not changed here.
+        /// list is moved to the new collection.
         /// </summary>
         internal void SetKFC(ChannelBase channel, KeyFrameCollection kfc)
         {
@@ -582,8 +582,10 @@ namespace Zalrafen.Kernel.Animation
             if (oldKfc != null)
             {
                 UnookEvents(oldKfc);
+                kfcHandlers -= oldKfc.Animate;
                 kfcForChannel[channel] = kfc;
                 HookEvents(kfc);
+                kfcHandlers += kfc.Animate;
             }
         }
 
