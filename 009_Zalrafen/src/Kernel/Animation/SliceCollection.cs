@@ -236,17 +236,14 @@ namespace Zalrafen.Kernel.Animation
 			++sliceCount;
 			slices[index] = slice;
 
+			HookEvents(slice);
+			if (SliceAdded != null)
+			{
+				SliceAdded(this, slice);
+			}
 			if (index != sliceCount - 1 && SliceMoved != null)
 			{
 				SliceMoved(this, slice);
-			}
-			else
-			{
-				HookEvents(slice);
-				if (SliceAdded != null)
-				{
-					SliceAdded(this, slice);
-				}
 			}
 		}
 
