@@ -106,5 +106,17 @@ namespace Zalrafen.Tests
 
 			Assert.Equal(0.5, duration, 6);
 		}
+
+		// A state mark moved on its slice tells its listeners once.
+		[Fact]
+		public void MovingAStateMarkTellsOnce()
+		{
+			var anim = new Animation(new VScene(), "anim");
+			StateMark mark = anim.Logic.States.Add(anim.Slices[0], 0.0, 0.0, false, false);
+			int told = 0;
+			mark.PositionChanged += (s, e) => told++;
+			mark.Position = 5;
+			Assert.Equal(1, told);
+		}
 	}
 }

@@ -296,8 +296,7 @@ namespace Zalrafen.Kernel.Animation {
 				}
 				if (position != value) 
 				{
-					if (OnChangePosition( value ) && PositionChanged != null)
-						PositionChanged (this, EventArgs.Empty);
+					OnChangePosition( value );
 				}
 			}
 		}
