@@ -118,5 +118,15 @@ namespace Zalrafen.Tests
 			mark.Position = 5;
 			Assert.Equal(1, told);
 		}
+
+		// Clearing an animation's time marks removes them all.
+		[Fact]
+		public void AnimationTimeMarksClear()
+		{
+			var anim = new Animation(new VScene(), "anim");
+			anim.Logic.TimeMarks.Add(new TimeMark(anim.Slices[0], 1.0));
+			anim.Logic.TimeMarks.Clear();
+			Assert.Empty(anim.Logic.TimeMarks);
+		}
 	}
 }

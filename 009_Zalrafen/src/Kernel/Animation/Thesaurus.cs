@@ -196,7 +196,6 @@ namespace Zalrafen.Kernel.Animation
 		internal void Add(StateMark stateMark)
 		{
 			InternalAdd(stateMark);
-			HookEvents(stateMark);
 		}
 		#endregion
 		
@@ -576,7 +575,7 @@ namespace Zalrafen.Kernel.Animation
 		{
 			OnCollectionChangedInternal(new System.Collections.Specialized.NotifyCollectionChangedEventArgs(
 				System.Collections.Specialized.NotifyCollectionChangedAction.Remove,
-				null, (IList)this.Items), true);
+				(IList)this.Items), true);
 			
 			base.ClearItems();
 		}
