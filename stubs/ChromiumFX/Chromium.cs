@@ -169,6 +169,7 @@ namespace Chromium
         public string Method { get; set; } = "GET";
         public string ReferrerUrl { get; set; } = "";
         public CfxResourceType ResourceType { get; set; }
+        public List<string[]> GetHeaderMap() => new List<string[]>();
     }
 
     public class CfxResponse : CfxBaseLibrary

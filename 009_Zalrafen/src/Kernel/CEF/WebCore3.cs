@@ -82,9 +82,10 @@ namespace Zalrafen.Kernel.CEF
           if (!Config.AllowZalrafenUrlsFromExternal)
           {
             var ref_url = e.Request.ReferrerUrl;
+            var origin = e.Request.GetHeaderMap()?.FirstOrDefault(h => h != null && h.Length > 1 && String.Equals(h[0], "Origin", StringComparison.OrdinalIgnoreCase))?[1];
 
             //never give content from ZalrafenUrl protocol to non-local content
-            if (ref_url.StartsWith("http:") || ref_url.StartsWith("https:") || ref_url.StartsWith("ftp:"))
+            if (IsExternalUrl(ref_url) || IsExternalUrl(origin))
               throw new UnauthorizedAccessException();
           }
 
@@ -232,6 +233,13 @@ namespace Zalrafen.Kernel.CEF
       RequestContext = CreateRequestContext(CfxRequestContext.GetGlobalContext().CachePath);
     }
 
+
+    [Localizable(false)]
+    private static bool IsExternalUrl(string url)
+    {
+      if (String.IsNullOrEmpty(url)) return false;
+      return url.StartsWith("http:") || url.StartsWith("https:") || url.StartsWith("ftp:");
+    }
 
     [Localizable(false)]
     public static CfxRequestContext CreateRequestContext(String cachePath)
