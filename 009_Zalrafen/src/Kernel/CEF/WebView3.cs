@@ -62,7 +62,7 @@ namespace Zalrafen.Kernel.CEF
         internal string MyHtml;
         private bool LoadNow;
         private bool Focus;
-        private double Zoom;
+        private double Zoom = 100;
         private int CurrentZoom = 100;
         private bool Paused;
         private bool Transparent;
@@ -539,6 +539,7 @@ namespace Zalrafen.Kernel.CEF
                         return h;
                     });
                     e.Retval = CfrV8Value.CreateFunction(n, handler);
+                    e.SetReturnValue(true);
                 }
                 else
                 {
