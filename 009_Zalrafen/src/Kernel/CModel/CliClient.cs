@@ -143,8 +143,8 @@ namespace Zalrafen.Kernel.CModel
                     }
                     else
                     {
-                        buf = this.buffer;
-                        buflen2 = this.enc.GetBytes(message, 0, message.Length, this.buffer, 0);
+                        buf = new byte[buflen];
+                        buflen2 = this.enc.GetBytes(message, 0, message.Length, buf, 0);
                     }
                     this.socket.Send(buf, 0, buflen2, SocketFlags.None);
                 }
