@@ -86,7 +86,7 @@ namespace Zalrafen.Kernel.CModel
     /// seeded value does not count as explicit. For int? the underlying int is used.
     /// </summary>
     public MinMaxAttribute(Type type, object speed)
-      : this(minValues[Array.IndexOf(allowedTypes, (Nullable.GetUnderlyingType(type) != null ? Nullable.GetUnderlyingType(type) : type))], speed)
+      : this(minValues[Array.IndexOf(allowedTypes, (Nullable.GetUnderlyingType(type) != null ? Nullable.GetUnderlyingType(type) : type))], null, speed)
     {
       has = (short)(has & ~1);
     }
