@@ -69,8 +69,8 @@ namespace Zalrafen.Kernel.CModel
     }
     private void SetVEvent(object owner, VEvent vEvent)
     {
-      // Throws when vEvent is null, e.g. when the deserialized object is not a VEvent.
-      vEvent.Category = attr.Category;
+      // A null vEvent, e.g. when the deserialized object is not a VEvent, is stored as is.
+      if (vEvent != null) vEvent.Category = attr.Category;
       fld.SetValue(owner, vEvent);
     }
     public VEvent GetVEvent(object owner) { return fld.GetValue(owner) as VEvent; }
