@@ -37,6 +37,7 @@ namespace Zalrafen.Kernel.CModel
                 }
             }
             catch (Exception) {
+                throw;
             }
         }
 
