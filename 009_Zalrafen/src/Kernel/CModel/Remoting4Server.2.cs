@@ -332,10 +332,15 @@ namespace Zalrafen.Kernel.CModel
                 var asyncTask = ProcessRequest(this, oscAddress, timeTag, oscArgs);
                 if (asyncTask != null)
                 {
-                    if (asyncTask.IsCompleted)
+                    if (asyncTask.IsCompleted && !asyncTask.IsFaulted)
                         AddResponse(asyncTask.Result);
                     else
-                        asyncTasks.Add(asyncTask);
+                    {
+                        var request = oscArgs[0] as Request;
+                        asyncTasks.Add(asyncTask.ContinueWith(t => t.IsFaulted
+                            ? new ErrorResponse(request.ID, ServerErrorCode.InternalServerError, "Internal server error", t.Exception.GetBaseException().Message, t.Exception.GetBaseException())
+                            : t.Result));
+                    }
                 }
 
 
@@ -748,7 +753,7 @@ namespace Zalrafen.Kernel.CModel
                 thread = null;
                 if (HTTP_Mode)
                 {
-                    tcsAsyncResponses_VMS?.SetCanceled();
+                    tcsAsyncResponses_VMS?.TrySetCanceled();
                     server.RemoveVmsSession(this);
                 }
                 if (WebSocket_Mode)

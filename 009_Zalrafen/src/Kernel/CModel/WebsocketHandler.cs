@@ -458,11 +458,10 @@ namespace Zalrafen.Kernel.CModel
                             Zalrafen.Kernel.CModel.Remoting4Server.Session
                                 .ProcessRequest(rSession, address, time, verifiedArgs)
                                 ?.ContinueWith(task => {
-                                    // Faulted requests produce no reply to the client.
-                                    if (!task.IsFaulted)
-                                    {
-                                        this.EnqueueResponse(task.Result);
-                                    }
+                                    // Faulted requests are answered with an error response.
+                                    this.EnqueueResponse(task.IsFaulted
+                                        ? new Remoting4Server.ErrorResponse(requestID ?? 0, Zalrafen.Remoting4.ServerErrorCode.InternalServerError, "Internal server error", task.Exception.GetBaseException().Message, task.Exception.GetBaseException())
+                                        : task.Result);
                                 });
                         }
                         else
