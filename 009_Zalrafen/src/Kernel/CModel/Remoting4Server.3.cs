@@ -243,7 +243,7 @@ namespace Zalrafen.Kernel.CModel
                                 {
                                     // Substring(1) removes the leading dot of the extension before
                                     // comparing. An empty extension list accepts every file.
-                                    if (s.exts == null || s.exts.Length == 0 || s.exts.Any(ext => string.Equals(ext, fi.Path.Extension.Substring(1), StringComparison.InvariantCultureIgnoreCase)))
+                                    if (s.exts == null || s.exts.Length == 0 || (!string.IsNullOrEmpty(fi.Path.Extension) && s.exts.Any(ext => string.Equals(ext, fi.Path.Extension.Substring(1), StringComparison.InvariantCultureIgnoreCase))))
                                     {
                                         // we only want actual paths...
                                         var x = fi;
