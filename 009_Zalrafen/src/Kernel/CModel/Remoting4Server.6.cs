@@ -313,6 +313,9 @@ namespace Zalrafen.Kernel.CModel
                         return TranslateError(request.ID, "Get Port DataItem failed", error);
 
                     // A cancelled get reaches this with the CANCEL_RESULT sentinel as its value.
+                    if (result == CANCEL_RESULT)
+                        return new ErrorResponse(request.ID, ServerErrorCode.Template_Cancelled, "Batch cancelled");
+
                     return CreatePortDataItemResponse(null, request.ID, request.IID, portIndex, dataItem, result);
                 });
 
