@@ -197,7 +197,7 @@ namespace Zalrafen.Kernel.CModel
 				// layout manager is queried.
 				if (pipe < 0 || pipe >= MachineManager.LocalInternal.PipeCount) return new ErrorResponse(request.ID, ServerErrorCode.MissingIID);
 
-				var _scene = RENDERER?.RenderLayoutManager.GetCurrentLayoutScene(pipe) as SceneHandle;
+				var _scene = RENDERER?.RenderLayoutManager?.GetCurrentLayoutScene(pipe) as SceneHandle;
 
 				if (_scene == null) return new ErrorResponse(request.ID, ServerErrorCode.MissingIID, "Layout Scene not found");
 

@@ -462,7 +462,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			if (vpc == null) return false;
 
-			var channel = RENDERER?.RenderLayoutManager.GetCurrentLayoutScene(pipe) as Sys.SceneHandle;
+			var channel = RENDERER?.RenderLayoutManager?.GetCurrentLayoutScene(pipe) as Sys.SceneHandle;
 			if (channel == null)
 				return false;
 			var instanceID = $"?{channel.IID}";
