@@ -36,7 +36,7 @@ namespace Zalrafen.Kernel.CModel
         public Boolean IsLocal { get { return symbolScope == SymbolScope.Local; } }
         public Boolean IsLocalOrBelow { get { return symbolScope == SymbolScope.CloseBy; } }
         public Boolean IsLocalOrAbove { get { return symbolScope == SymbolScope.CloseBy; } }
-        public Boolean IsGlobal { get { return symbolScope == SymbolScope.Local; } }
+        public Boolean IsGlobal { get { return symbolScope == SymbolScope.Global; } }
 
         enum SymbolScope
         {
