@@ -275,7 +275,9 @@ namespace Zalrafen.Kernel.CModel.VBINDOM
 
         ret.writerEdition = bin.ReadInt32();
         ret.featureEdition = bin.ReadInt32();
-        ret.WriterVersion = new Version(bin.ReadInt32(), bin.ReadInt32(), bin.ReadInt32(), bin.ReadInt32());
+        int major = bin.ReadInt32(), minor = bin.ReadInt32(), build = bin.ReadInt32(), revision = bin.ReadInt32();
+        ret.WriterVersion = build < 0 ? new Version(major, minor) :
+          revision < 0 ? new Version(major, minor, build) : new Version(major, minor, build, revision);
 
         ret.licEdition = bin.ReadByte();
         ret.licApp = bin.ReadByte();
