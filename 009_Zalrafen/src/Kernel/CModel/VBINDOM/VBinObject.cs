@@ -8,7 +8,7 @@ using Zalrafen.Kernel.IO;
 
 namespace Zalrafen.Kernel.CModel.VBINDOM
 {
-    [Tag(VBinaryFormatter.Tags.ObjectWT, VBinaryFormatter.Tags.ObjectWTPre, VBinaryFormatter.Tags.ObjectWPre, VBinaryFormatter.Tags.ObjectWTIPre, VBinaryFormatter.Tags.ObjectFlatPre, VBinaryFormatter.Tags.ObjectNull)]
+    [Tag(VBinaryFormatter.Tags.ObjectWT, VBinaryFormatter.Tags.ObjectWTPre, VBinaryFormatter.Tags.ObjectWPre, VBinaryFormatter.Tags.ObjectWTI, VBinaryFormatter.Tags.ObjectWTIPre, VBinaryFormatter.Tags.ObjectFlatPre, VBinaryFormatter.Tags.ObjectNull)]
     class VBinObject : VBinIdItem
     {
         public VBinType Type { get; set; }
