@@ -60,7 +60,7 @@ namespace Zalrafen.Kernel.CModel.VBINDOM
                     // A reference carries only the ID; the Uri stays null and is expected to be
                     // defined by another node with the same ID.
                     return new VBinUri(parent) { ID = bin.ReadUInt32() };
-                case VBinaryFormatter.Tags.StringFlat:
+                case VBinaryFormatter.Tags.UriFlat:
                     return new VBinUri(parent) { Uri = bin.ReadUri() };
             }
 
