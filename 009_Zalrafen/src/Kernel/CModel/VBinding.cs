@@ -255,10 +255,13 @@ namespace Zalrafen.Kernel.CModel
                     throw new IndexOutOfRangeException();
 
                 binding = array[index];
-                // Shifts the tail left and clears the vacated last slot; with count 5 and index 1,
-                // elements 2..4 move to 1..3 and slot 4 is nulled.
-                Array.Copy(array, index + 1, array, index, count - index - 1);
-                array[--count] = null;
+                // Copies into a new array without the removed entry; with count 5 and index 1,
+                // elements 2..4 move to 1..3 and the old array is left untouched for readers.
+                VBinding[] newArray = new VBinding[array.Length];
+                Array.Copy(array, 0, newArray, 0, index);
+                Array.Copy(array, index + 1, newArray, index, count - index - 1);
+                array = newArray;
+                --count;
 
                 // Remove listener for Disposed
                 binding.Disposed -= binding_Disposed;
@@ -596,7 +599,7 @@ namespace Zalrafen.Kernel.CModel
                                 binds[i].SerializeDataBinding(serializer, -1, selContext);
                         }
                         else
-                            binds[i].SerializeDataBinding(serializer, selContext != null ? selContext.Selection.Container.Level : -1, selContext);
+                            binds[i].SerializeDataBinding(serializer, selContext?.Selection.Container?.Level ?? -1, selContext);
                     }
                 }
             }
@@ -616,7 +619,7 @@ namespace Zalrafen.Kernel.CModel
                     }
                     else
                     {
-                        var lvl = selContext != null ? selContext.Selection.Container.Level : -1;
+                        var lvl = selContext?.Selection.Container?.Level ?? -1;
                         // Only entries whose owner is deeper than the selection level, or any
                         // level when there is no selection (-1), are kept.
                         if (b2.Item2.Owner.Level > lvl)
