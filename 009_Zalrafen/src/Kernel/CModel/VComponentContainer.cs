@@ -103,12 +103,12 @@ namespace Zalrafen.Kernel.CModel
 
 
 			var base_assembly = typeof(IVContainer).Assembly;
-			// This throws if the designer assembly cannot be found, even when the caller is the
-			// kernel assembly itself.
-			var Designer_assembly = System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
+			// The designer assembly is only looked up when the caller is not the kernel assembly
+			// itself; that lookup throws if the designer assembly cannot be found.
+			var Designer_assembly = dec_assembly.FullName.Equals(base_assembly.FullName) ? null : System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
 
 			// Calls from any other assembly return silently with nothing changed and no error.
-			if (!dec_assembly.FullName.Equals(base_assembly.FullName) && !dec_assembly.FullName.Equals(Designer_assembly.FullName))
+			if (Designer_assembly != null && !dec_assembly.FullName.Equals(Designer_assembly.FullName))
 				return;
 
 			if (s != _substance)
@@ -135,9 +135,9 @@ namespace Zalrafen.Kernel.CModel
 
 
 			var base_assembly = typeof(IVContainer).Assembly;
-			var Designer_assembly = System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
+			var Designer_assembly = dec_assembly.FullName.Equals(base_assembly.FullName) ? null : System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
 
-			if (!dec_assembly.FullName.Equals(base_assembly.FullName) && !dec_assembly.FullName.Equals(Designer_assembly.FullName))
+			if (Designer_assembly != null && !dec_assembly.FullName.Equals(Designer_assembly.FullName))
 				return;
 
 			PWH = h;
