@@ -103,7 +103,7 @@ namespace Zalrafen.Kernel.CModel
                 if (!append)
                     tgt.RemoveAll();
 
-                while (src.Count > 0)
+                while (src != tgt && src.Count > 0)
                 {
                     VGroupProperty<T> gp = src[0];
                     // The entry is taken out without disposing it, which sets its Index to -1.
