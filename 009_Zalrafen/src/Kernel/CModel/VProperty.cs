@@ -788,14 +788,15 @@ namespace Zalrafen.Kernel.CModel
                            if (sourceP == null)
                               break;
                         }
-                        var sourceIface = sourceP.Owner as IInterfaceNotification;
+                        var sourceIface = (sourceP != null ? sourceP.Owner : null) as IInterfaceNotification;
 
                         if (sourceIface != null)
                            sourceIface.Connecting(this, sourceP);
                         try
                         {
                            b.Dispose();
-                           targetP.BindTo(sourceP);
+                           if (sourceP != null)
+                              targetP.BindTo(sourceP);
                         }
                         finally
                         {
