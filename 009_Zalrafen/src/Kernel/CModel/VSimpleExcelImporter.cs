@@ -40,7 +40,15 @@ namespace Zalrafen.Kernel.CModel
 
 		public void ImportExcel(UriManager uriManager, ZalrafenUri uri, ref long sizeOnDisc)
 		{
-			ImportExcel(ReadWorkbook(uriManager, uri, ref sizeOnDisc));
+			IWorkbook workbook = ReadWorkbook(uriManager, uri, ref sizeOnDisc);
+			try
+			{
+				ImportExcel(workbook);
+			}
+			finally
+			{
+				if (workbook != null) workbook.Close();
+			}
 		}
 
         /// <summary>
