@@ -129,6 +129,7 @@ namespace Zalrafen.Kernel.CModel
                     while (workers.Count > 0)
                     {
                         Worker worker = workers[0] as Worker;
+                        workers.RemoveAt(0);
                         if (worker != null)
                         {
                             worker.Dispose();
@@ -558,7 +559,7 @@ namespace Zalrafen.Kernel.CModel
                 writer.WriteEndElement();
                 writer.WriteStartElement("Animations");
 
-                if (this.scene != null)
+                if ((this.scene != null) && (this.scene.Scene is SceneWrapper))
                 {
                     DataModelHelper helper = ((SceneWrapper)this.scene.Scene).SceneHandle.Scene.SceneModelHelper.SceneHostHelper.DefaultDataModel;
                     
@@ -716,6 +717,7 @@ namespace Zalrafen.Kernel.CModel
             private void Run()
             {
                 string last = "";
+                Decoder decoder = VertigoEngine.Response.ISO_10646_UCS_2_Enconding.ISO_10646_UCS_2.GetDecoder();
 
 
                 while (!this.isDisposed && socket.Connected)
@@ -733,8 +735,9 @@ namespace Zalrafen.Kernel.CModel
                             int len = this.socket.Receive(buffer, 0, buffer.Length, SocketFlags.None);
                             if (len > 0)
                             {
-                                last += VertigoEngine.Response.ISO_10646_UCS_2_Enconding.ISO_10646_UCS_2.GetString(
-                                    buffer, 0, len);
+                                char[] chars = new char[decoder.GetCharCount(buffer, 0, len)];
+                                int count = decoder.GetChars(buffer, 0, len, chars, 0);
+                                last += new string(chars, 0, count);
 
                                 for (;;)
                                 {
@@ -836,7 +839,7 @@ namespace Zalrafen.Kernel.CModel
                     case "CLEAR":
                         return Clear(cmd);
                     case "CLEARALL":
-                        return Clear(cmd);
+                        return ClearAll(cmd);
                     case "PLAYANIMATION":
                         return this.PlayAnimation(cmd);
                     case "GETSCENEXML":
@@ -1377,7 +1380,7 @@ namespace Zalrafen.Kernel.CModel
                             try
                             {
 
-                                System.Collections.IDictionaryEnumerator e = tickerBatchData.GetEnumerator();
+                                System.Collections.IDictionaryEnumerator e = new SortedList(tickerBatchData, StringComparer.Ordinal).GetEnumerator();
                                 StringBuilder xml = new StringBuilder();
                                 XmlTextWriter writer = new XmlTextWriter(new StringWriter(xml));
                                 string dst = "";
