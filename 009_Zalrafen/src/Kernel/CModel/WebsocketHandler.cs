@@ -360,13 +360,12 @@ namespace Zalrafen.Kernel.CModel
             }
             else if (typeHint == typeof(long[]))
             {
-                // Arrays typed "[h]" are still returned as int[], and each long is truncated to
-                // int.
-                var retInts = new int[size];
+                // Arrays typed "[h]" are returned as long[], keeping the full 64-bit values.
+                var retInts = new long[size];
                 var children = jToken.Children();
                 foreach (var child in children)
                 {
-                    retInts[counter++] = (int)child.ToObject<long>();
+                    retInts[counter++] = child.ToObject<long>();
                 }
 
                 return retInts;
