@@ -166,8 +166,8 @@ namespace Zalrafen.Kernel
       private SingleBinding[] Bindings;
 
       /// <summary>
-      /// Entries are joined with ", " and split on ',' with empty entries removed, so a spaced list
-      /// like "A:x, B:y" reads back with a leading space on the second ID.
+      /// Entries are joined with ", " and split on ',' with empty entries removed, and each entry is
+      /// trimmed before parsing.
       /// </summary>
       public override KeyValuePair<string, object> GetKvp(StreamingContext context)
       {
@@ -198,7 +198,7 @@ namespace Zalrafen.Kernel
             return new BoundDescriptor()
             {
               IsSourceOf = set.Value,
-              Bindings = strs.Select(t => SingleBinding.FromString(t)).Where(b => b != null).ToArray()
+              Bindings = strs.Select(t => SingleBinding.FromString(t.Trim())).Where(b => b != null).ToArray()
             };
           }
         }
