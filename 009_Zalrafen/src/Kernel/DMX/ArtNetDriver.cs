@@ -344,6 +344,7 @@ namespace Zalrafen.Kernel.DMX
                     return;
 
                 VLog.Error(SR.ArtNet_Module, SR.E21203, VPopup.DesignOnly);
+                StartReceive();
                 return;
             }
 
@@ -396,9 +397,11 @@ namespace Zalrafen.Kernel.DMX
             {
                 recArgs.RemoteEndPoint = new IPEndPoint(IPAddress.Any, (int)AN.Constants.Port);
                 // A false return means the receive finished synchronously and Completed will not
-                // fire, so the handler is called directly.
-                if (!sock.ReceiveFromAsync(recArgs))
-                    OnReceive(sock, recArgs);
+                // fire, so the handler is queued on the thread pool.
+                var s = sock;
+                var args = recArgs;
+                if (!s.ReceiveFromAsync(args))
+                    ThreadPool.QueueUserWorkItem(_ => OnReceive(s, args));
             }
             catch (Exception ex)
             {
