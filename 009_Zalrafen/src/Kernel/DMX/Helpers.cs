@@ -48,7 +48,10 @@ namespace Zalrafen.Kernel.DMX
 							// tree node are skipped but their channels are still counted.
 							var name = tni?.FullName?.Substring(4);
 							if (name == null)
+							{
+								curCh += dmxc;
 								continue;
+							}
 
 							const int MaxBytes = 4;
 
