@@ -57,7 +57,7 @@ namespace Zalrafen.Kernel.DMX.Internal
 		{
 			// A packet from the cancelMerge address drops every stored packet of all senders, then
 			// the marker resets to Any.
-			if (cancelMerge == from)
+			if (Equals(cancelMerge, from))
 			{
 				curpackets.Clear();
 				nextpackets.Clear();
