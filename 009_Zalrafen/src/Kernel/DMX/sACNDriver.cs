@@ -262,6 +262,7 @@ namespace Zalrafen.Kernel.DMX
                 }
 
                 VLog.Error(SR.sACN_Module, "Socket error on receive", VPopup.DesignOnly);
+                StartReceive();
                 return;
             }
 
@@ -308,10 +309,11 @@ namespace Zalrafen.Kernel.DMX
             // ReceiveFromAsync needs an endpoint to fill in, so one is set before every receive.
             recArgs.RemoteEndPoint = new IPEndPoint(IPAddress.Any, 5568);
             // A false result means the receive finished synchronously and Completed will not fire,
-            // so the handler is called directly.
-            if (!sock.ReceiveFromAsync(recArgs))
+            // so the handler is queued to the thread pool.
+            var args = recArgs;
+            if (!sock.ReceiveFromAsync(args))
             {
-                OnReceive(sock, recArgs);
+                ThreadPool.QueueUserWorkItem(_ => OnReceive(this, args));
             }
         }
 
