@@ -356,8 +356,8 @@ namespace Zalrafen.Kernel
                     {
                         object value = pd.GetValue(caps);
                         // Primitive values become elements. Any other value is expanded
-                        // recursively into its own properties.
-                        if (pd.PropertyType.IsPrimitive)
+                        // recursively into its own properties. Enums and strings are written as text.
+                        if (pd.PropertyType.IsPrimitive || pd.PropertyType.IsEnum || pd.PropertyType == typeof(string))
                             AddItem(xml, pd.Name, value);
                         else
                             new SubTreeNode(xml, pd.Name, value);
@@ -383,7 +383,7 @@ namespace Zalrafen.Kernel
                 foreach (PropertyDescriptor pd in col)
                 {
                     object value = pd.GetValue(instance);
-                    if (pd.PropertyType.IsPrimitive)
+                    if (pd.PropertyType.IsPrimitive || pd.PropertyType.IsEnum || pd.PropertyType == typeof(string))
                         AddItem(xml, pd.Name, value);
                     else
                         new SubTreeNode(xml, pd.Name, value);
