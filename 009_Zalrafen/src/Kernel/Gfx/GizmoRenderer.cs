@@ -154,7 +154,7 @@ namespace Zalrafen.Kernel.Gfx
 
       newDrawData.InstGeo = EngineApi.CreateGeometry();
       newDrawData.Type = type;
-      FreeDrawData.Add(newDrawData);
+      UsedDrawData.Add(newDrawData);
 
       return newDrawData;
     }
@@ -301,7 +301,7 @@ namespace Zalrafen.Kernel.Gfx
       para.VertexCount = 64 + 2 * 6;
       // 64 ring segments use 128 indices; 6 vertical lines add 12 vertices and 12 indices, for 76
       // vertices and 140 indices.
-      para.IndexCount = 2 * 64 + 2 * 2 * 6;
+      para.IndexCount = 2 * 64 + 2 * 6;
       geo = EngineApi.CreateGeometry();
 
       VertexP* cpv;
