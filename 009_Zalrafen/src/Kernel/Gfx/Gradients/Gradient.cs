@@ -325,9 +325,24 @@ namespace Zalrafen.Kernel.Gfx.Gradients
 
 
 			bool alphaOnly = (_type == GradientType.A);
-			// The bitmap wraps the unmanaged buffer rather than copying it, so the buffer must
-			// stay allocated for as long as the bitmap is in use.
-			var bmp = new Bitmap(width, height, stride, PixelFormat.Format32bppPArgb, pixels);
+			// The pixels are copied into the bitmap's own memory, so the unmanaged buffer is
+			// freed before returning.
+			var bmp = new Bitmap(width, height, PixelFormat.Format32bppPArgb);
+			try
+			{
+				var data = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
+				var row = new byte[stride];
+				for (int y = 0; y < height; y++)
+				{
+					Marshal.Copy(IntPtr.Add(pixels, y * stride), row, 0, stride);
+					Marshal.Copy(row, 0, IntPtr.Add(data.Scan0, y * data.Stride), stride);
+				}
+				bmp.UnlockBits(data);
+			}
+			finally
+			{
+				FreePixels(pixels);
+			}
 
 			return bmp;
 		}
@@ -540,7 +555,7 @@ namespace Zalrafen.Kernel.Gfx.Gradients
 					res.Alpha = ColorF.ClampF(op.Opacity);
 				else
 				{
-					float gradPos = (value - op.Location) / (op2.Location - op.Location);
+					float gradPos = Math.Max(0, Math.Min(1, (value - op.Location) / (op2.Location - op.Location)));
 
 					res.Alpha = ColorF.ClampF(
 						op.Opacity * (1-gradPos) +
