@@ -85,7 +85,7 @@ namespace Zalrafen.Kernel.Gfx.Gradients
 					var grad = ps.Gradient.GetGradient(true);
 
 					var para = new Zalrafen.Kernel.Engine.CreateTextureExPara();
-					para.Flags = Zalrafen.Kernel.Engine.CreateTextureExFlags.SourceIsGray;
+					para.Flags = default(Zalrafen.Kernel.Engine.CreateTextureExFlags);
 					if (ps.Vertical)
 					{
 						para.SizeX = 1;
