@@ -151,5 +151,14 @@ namespace Zalrafen.Tests
             Assert.Equal("CPU: 1014.0Mb ", sets[Zalrafen.Kernel.Gfx.VRenderer.SysMem].ToString());
             Assert.Equal("Fix: 32.0Mb ", sets[Zalrafen.Kernel.Gfx.VRenderer.GPUMem].ToString());
         }
+
+        /// <summary>A turn of 30 degrees about Y, then 90 about X (YXZ, the gimbal lock) reads back as those angles.</summary>
+        [Fact]
+        public void EulerAnglesYxz_AtNinetyDegreesX_ReadBackAsTurned()
+        {
+            var m = SlimDX.Matrix.RotationY((float)Math.PI / 6) * SlimDX.Matrix.RotationX((float)Math.PI / 2);
+            Zalrafen.Kernel.Gfx.MatrixDecomposition.ExtractEulerAngles(m, Zalrafen.Basics.Axis.AxisRotationOrder.YXZ, out float x, out float y, out float z, out bool gimbalLock);
+            Assert.Equal(new[] { 90f, 30f, 0f }, new[] { x, y, z }.Select(a => (float)Math.Round(a, 3)));
+        }
     }
 }

@@ -291,9 +291,9 @@ namespace Zalrafen.Kernel.Gfx
 						eulerEzYxz = 0.0f;
 						gimbalLock = true;
 
-						// The branch test reads M32 while the lock test above reads M23. The
-						// results hold only as far as those two entries agree for the input.
-						if (Math.Abs(rotationMatrix.M32 + 1.0f) < 0.00001f)
+						// The branch test reads M23, the same entry as the lock test above, so
+						// M23 = +1 gives +90 degrees, matching Asin(M23) in the regular case.
+						if (Math.Abs(rotationMatrix.M23 - 1.0f) < 0.00001f)
 						{
 							eulerExYxz = (float)(Math.PI * 0.5f);
 							eulerEyYxz = (float)(Math.Atan2(rotationMatrix.M31, rotationMatrix.M11) -eulerEzYxz);
