@@ -363,7 +363,6 @@ namespace Zalrafen.Kernel.Gfx
 
                 if (isDragging)
                 {
-                    lastPos = currentPos;
                     currentPos = viewArcball.ScreenToPoint(xArg, yArg);
                 }
 
