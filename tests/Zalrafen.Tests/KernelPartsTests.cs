@@ -160,5 +160,13 @@ namespace Zalrafen.Tests
             Zalrafen.Kernel.Gfx.MatrixDecomposition.ExtractEulerAngles(m, Zalrafen.Basics.Axis.AxisRotationOrder.YXZ, out float x, out float y, out float z, out bool gimbalLock);
             Assert.Equal(new[] { 90f, 30f, 0f }, new[] { x, y, z }.Select(a => (float)Math.Round(a, 3)));
         }
+
+        /// <summary>A transform scaled to nothing on every axis splits into no rotation.</summary>
+        [Fact]
+        public void PolarDecomposition_OfZeroScale_GivesNoRotation()
+        {
+            Zalrafen.Kernel.Gfx.PolarDecomposition.Decompose(SlimDX.Matrix.Scaling(0, 0, 0), out SlimDX.Vector3 scale, out SlimDX.Quaternion rot, out SlimDX.Vector3 pos);
+            Assert.Equal(SlimDX.Quaternion.Identity, rot);
+        }
     }
 }

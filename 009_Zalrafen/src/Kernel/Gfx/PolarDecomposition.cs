@@ -256,7 +256,7 @@ namespace Zalrafen.Kernel.Gfx
 
         private static Matrix DoRank1(Matrix M)
         {
-            Matrix answerMat = M;
+            Matrix answerMat = Matrix.Identity;
             Vector3 u = default(Vector3);
             Vector3 v = default(Vector3);
 
