@@ -672,6 +672,8 @@ namespace Zalrafen.Kernel.Gfx
             layoutByID.Clear();
             foreach (Layout l in layouts)
             {
+                if (l == newLayouts[0])
+                    continue;
                 // currentLayout is cleared before disposal, so that the forced switch below cannot
                 // match the disposed layout and always re-selects a layout.
                 if (currentLayout == l)
@@ -725,7 +727,7 @@ namespace Zalrafen.Kernel.Gfx
                 return;
             }
 
-            if (layoutIndex < 0 || layoutIndex > layouts.Count - 1)
+            if (layoutIndex < 0 || layoutIndex >= layouts.Count - 1)
                 layoutIndex = -1;
 
             // The reference comparison catches the case where Initialize replaced the layout
