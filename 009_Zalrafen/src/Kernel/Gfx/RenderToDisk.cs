@@ -444,9 +444,10 @@ namespace Zalrafen.Kernel.Gfx
                 designerLocal);
             renderer.RenderLayoutManager.EnableSceneEvents();
             // A handle of zero or less means stream creation failed. This throw happens before the
-            // try, so the clock stays paused and the stream is not torn down here.
+            // try, so the clock is resumed here and the stream is not torn down here.
             if (activeStreamHandle <= 0)
             {
+                renderer.ClusterClock.TimerContinue();
                 throw new Exception("Couldn't create valid Render-To-Disk output stream");
             }
 
@@ -519,6 +520,11 @@ namespace Zalrafen.Kernel.Gfx
                 {
                     renderer.StartSchedulerPlayback();
                 }
+            }
+            catch
+            {
+                RenderToDiskEnd();
+                throw;
             }
             finally
             {
