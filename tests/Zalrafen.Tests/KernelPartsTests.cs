@@ -13,7 +13,7 @@ namespace Zalrafen.Tests
 {
     /// <summary>
     /// Kernel parts that need little of the core: the noise generators, the OpenType tables read
-    /// from a Debian font, the news feed reader.
+    /// from a Debian font, the news feed reader, the spline path.
     /// </summary>
     public class KernelPartsTests
     {
@@ -126,6 +126,18 @@ namespace Zalrafen.Tests
             colors = new System.Drawing.Color[8];
             ColorMap.Stripes.Fill(colors, new LinearColorInterpolator());
             Assert.Equal(223, colors[3].R);
+        }
+
+        /// <summary>
+        /// An open path of one span evaluated just short of its end (AxisFromPath's Position
+        /// 99.99999 % gives 0.9999999): the point lies at the span's end.
+        /// </summary>
+        [Fact]
+        public void SplinePath_OneSpanJustShortOfItsEndGivesItsEndPoint()
+        {
+            Func<float, Zalrafen.Kernel.Gfx.SplinePath.Point> point = x => new Zalrafen.Kernel.Gfx.SplinePath.Point { pos = new Zalrafen.Kernel.Gfx.SplinePath.Vector3WithTangents(new Zalrafen.Kernel.Engine.Vector3(x, 0, 0)) };
+            var path = new Zalrafen.Kernel.Gfx.SplinePath { segments = new[] { new Zalrafen.Kernel.Gfx.SplinePath.Segment { points = new[] { point(0), point(10) } } } };
+            Assert.Equal(10f, path.Eval(0, 0.9999999f).position.x, 3);
         }
 
         /// <summary>

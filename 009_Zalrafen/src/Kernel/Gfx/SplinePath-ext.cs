@@ -462,7 +462,7 @@ namespace Zalrafen.Kernel.Gfx
                 t *= (points.Length - (isClosed ? 0 : 1));
 
                 int i = (int)t;
-                if (lastPoint) i--;
+                if (lastPoint && i >= points.Length - 1) i--;
                 return points[i % points.Length].Eval(points[(i + 1) % points.Length], t - i);
             }
 
@@ -783,9 +783,9 @@ namespace Zalrafen.Kernel.Gfx
                                 // The forward direction just before the end of the previous span
                                 // is used as the missing incoming tangent.
                                 var t = Point.Eval(pm, p, 1 - 1e-3);
-                                p.pos.x.tanL = t.forward.x;
-                                p.pos.y.tanL = t.forward.y;
-                                p.pos.z.tanL = t.forward.z;
+                                p.pos.x.tanL = -t.forward.x;
+                                p.pos.y.tanL = -t.forward.y;
+                                p.pos.z.tanL = -t.forward.z;
                             }
                         }
 
