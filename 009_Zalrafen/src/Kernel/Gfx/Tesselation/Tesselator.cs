@@ -270,6 +270,7 @@ namespace Zalrafen.Kernel.Gfx.Tesselation
         {
             if(disposed)
                 throw new ObjectDisposedException("Tesselation");
+            indices.Clear();
             gluBeginPolygon(this.gluTesselator);
         }
 		
