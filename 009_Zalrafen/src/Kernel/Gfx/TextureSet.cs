@@ -101,9 +101,9 @@ namespace Zalrafen.Kernel.Gfx
                         baseNameOut = baseName;
                         string ext = m.Groups["ext"].Value;
 
-                        string s = file.OriginalString;
-                        // This assumes the original string holds a '/'. If it does not,
-                        // LastIndexOf returns -1 and Substring throws.
+                        string s = file.OriginalString.Replace('\\', '/');
+                        // Backslashes of local paths are turned into '/' first. This assumes the
+                        // string then holds a '/'. If it does not, LastIndexOf returns -1 and Substring throws.
                         s = s.Substring(0, s.LastIndexOf('/'));
                         // The wildcard can also pick up names like "brickwall_normal", so each
                         // entry is matched again below.
