@@ -297,6 +297,7 @@ namespace Zalrafen.Kernel.Gfx
 					// becomes empty.
 					inputDirectGamePads[currentGamePadDeviceID].Dispose();
 					inputServer.InputEntities.Remove(inputDirectGamePads[currentGamePadDeviceID]);
+					inputDirectGamePads.Remove(currentGamePadDeviceID);
 				}
 
 				/// Different gamePad?
