@@ -21,6 +21,11 @@ namespace Zalrafen.Kernel.Gfx
     /// </summary>
     private const int GROUP_STATE = 255;
 
+    /// <summary>
+    /// Marker for a group begun with BeginGroup(false); the saved cursor lies directly beneath it.
+    /// </summary>
+    private const int GROUP_STATE_NO_INHERIT = 254;
+
     public const int MAX_LIGHTS = 8;
 
     private partial class VRSLightIndex : VRSBase
@@ -391,8 +396,8 @@ namespace Zalrafen.Kernel.Gfx
     }
 
     /// <summary>
-    /// Unwinds everything above the default entry; group markers go through EndGroup(true) so only
-    /// the marker is popped there, not a saved light index.
+    /// Unwinds everything above the default entry; group markers go through EndGroup with the
+    /// matching kind, so a saved cursor is popped with its marker, not taken as a light index.
     /// </summary>
     public void CleanUp()
     {
@@ -402,6 +407,10 @@ namespace Zalrafen.Kernel.Gfx
         if (ci == GROUP_STATE)
         {
           this.EndGroup(true);
+        }
+        else if (ci == GROUP_STATE_NO_INHERIT)
+        {
+          this.EndGroup(false);
         }
         else
         {
@@ -418,7 +427,7 @@ namespace Zalrafen.Kernel.Gfx
         // Pushes the outer currentLight before the group marker so EndGroup(false) can pop it back
         // after removing the marker.
         Setup(currentLight);
-        Setup(GROUP_STATE);
+        Setup(GROUP_STATE_NO_INHERIT);
 
         currentLight = -1;
 
@@ -449,7 +458,7 @@ namespace Zalrafen.Kernel.Gfx
       while (true)
       {
         int ci = (int)stack.Peek();
-        if (ci == GROUP_STATE)
+        if (ci == GROUP_STATE || ci == GROUP_STATE_NO_INHERIT)
         {
           // Pops the marker, then, for a non-inheriting group, the saved currentLight pushed just
           // before it by BeginGroup; popping both directly rather than via Restore keeps the
