@@ -109,7 +109,7 @@ namespace Zalrafen.Kernel.Gfx
 			// edge that is partly outside is then clipped, and the source edge moves by the same
 			// proportion. For example, if da.x0 = -50 on a 200-wide da with a 100-wide source,
 			// sa.x0 advances by 25.
-			if (da.x1 <= 0 || da.y1 <= 0 || da.x0 >= destRect.x1 || da.y0 >= destRect.y1)
+			if (da.x1 <= 0 || da.y1 <= 0 || da.x0 >= sx || da.y0 >= sy)
 			{
 				return; // early exit, not visible
 			}
@@ -2072,13 +2072,13 @@ namespace Zalrafen.Kernel.Gfx
 				gp.UpdatePattern = BufferUpdatePattern.Static;
 				gp.Topology = Topology.TriangleList;
 				gp.VertexFormat = VertexFormat.Position;
-				// Indices are declared as 16-bit, but they are written through a uint pointer.
+				// Indices are declared as 16-bit and written through a ushort pointer.
 				gp.IndexFormat = IndexFormat._16BitIndices;
 				gp.VertexCount = NewPositions.Count;
 				gp.IndexCount = Indices.Length;
 
 				CustomVertex.PositionOnly* v;
-				uint* index;
+				ushort* index;
 
 				overlayGeo.BeginLoad(ref gp, (void**)&v, (void**)&index, null);
 
@@ -2089,7 +2089,7 @@ namespace Zalrafen.Kernel.Gfx
 
 				for (int i = 0; i < gp.IndexCount; i++)
 				{
-					index[i] = Indices[i];
+					index[i] = (ushort)Indices[i];
 				}
 
 				overlayGeo.EndLoad();
@@ -2520,6 +2520,8 @@ namespace Zalrafen.Kernel.Gfx
 			if (progressVisRunning) throw new InvalidOperationException("Progress visualization already running!");
 
 			if (VRenderer.DesignMode) throw new InvalidOperationException("Progress visualization only allowed in Runtime mode!");
+
+			if (cProgress == null) cProgress = new Config.MachineConfigFile.CProgress();
 
 			progressVisRunning = true;
 		}
