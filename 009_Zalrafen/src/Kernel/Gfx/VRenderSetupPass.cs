@@ -604,10 +604,12 @@ namespace Zalrafen.Kernel.Gfx
 					AdjustMachProjModifiers(projScaleAdjustMach, projTransAdjustMach, false);
 				}
 
-				// ValidateVP returns null for a rejected viewport, and .Value then throws
-				// InvalidOperationException.
-				Rect vp4 = Rect.FromSize(vp3.Value.X, vp3.Value.Y, vp3.Value.Width, vp3.Value.Height);
-				EngineApi.SetViewport(ref vp4);
+				// ValidateVP returns null for a rejected viewport, and no viewport is set then.
+				if (vp3 != null)
+				{
+					Rect vp4 = Rect.FromSize(vp3.Value.X, vp3.Value.Y, vp3.Value.Width, vp3.Value.Height);
+					EngineApi.SetViewport(ref vp4);
+				}
 			}
 			else
 			{
