@@ -1366,7 +1366,7 @@ namespace Zalrafen.Kernel.Gfx
 		{
 			float radius = thickness / 2;
 
-			numberOfVertices = (ushort)(tessellationLevel * 4);
+			numberOfVertices = (ushort)(tessellationLevel * 2);
 			geo = EngineApi.CreateGeometry();
 			GeometryPara geoPara = new GeometryPara();
 			geoPara.UpdatePattern = BufferUpdatePattern.CpuToGpu;
@@ -1387,8 +1387,8 @@ namespace Zalrafen.Kernel.Gfx
 				float cos = (float)Math.Cos((2.0 * Math.PI) * i / tessellationLevel);
 				float sin = (float)Math.Sin((2.0 * Math.PI) * i / tessellationLevel);
 
-				verts[i * 4] = new CustomVertex.PositionNormal((float)(-length / 2.0), cos * radius, sin * radius, 0, cos, sin);
-				verts[i * 4 + 1] = new CustomVertex.PositionNormal((float)(length / 2.0), cos * radius, sin * radius, 0, cos, sin);
+				verts[i * 2] = new CustomVertex.PositionNormal((float)(-length / 2.0), cos * radius, sin * radius, 0, cos, sin);
+				verts[i * 2 + 1] = new CustomVertex.PositionNormal((float)(length / 2.0), cos * radius, sin * radius, 0, cos, sin);
 			}
 
 			numberOfFaces = (ushort)(2 * tessellationLevel);
