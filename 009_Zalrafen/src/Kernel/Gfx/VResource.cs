@@ -710,8 +710,13 @@ namespace Zalrafen.Kernel.Gfx
         SlimDX.Direct3D9.BaseTexture DxTexture;
         public SlimDX.Direct3D9.BaseTexture GetDxTexture()
         {
-            // The wrapper is built on the first call and cached. It stays null while the engine
-            // reports no COM texture.
+            // The wrapper is built on first use and cached until the COM texture changes. It stays
+            // null while the engine reports no COM texture.
+            if (DxTexture != null && DxTexture.ComPointer != Info.ComTexture)
+            {
+                DxTexture.Dispose();
+                DxTexture = null;
+            }
             if (DxTexture == null && Info.ComTexture != IntPtr.Zero)
             {
                 if ((Info.Flags & Zalrafen.Kernel.Engine.CreateTextureFlag.Cubemap) != 0)
@@ -784,7 +789,7 @@ namespace Zalrafen.Kernel.Gfx
             {
                 // The old flag decides whether the old handle is destroyed; the new flag then
                 // applies to the new handle.
-                if (!DontDestoryTextureHandle)
+                if (!DontDestoryTextureHandle && this.Handle.Handle != Zalrafen.Kernel.Engine.TextureHandle.Dummy.Handle)
                     this.Handle.Destroy();
 
                 handle = hnd;
@@ -855,6 +860,7 @@ namespace Zalrafen.Kernel.Gfx
             // Casting to byte keeps only the low 8 bits; 256 becomes 0.
             p.MsType = (byte)mstype;
             p.MsQuality = (byte)msqual;
+            p.Gamma = gamma;
 
             return new VTexture(ref p);
         }
