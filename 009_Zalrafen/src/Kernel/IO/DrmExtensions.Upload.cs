@@ -150,7 +150,11 @@ namespace Zalrafen.Kernel.IO
                                     {
                                         using (var ns = GetZipRange(uri, zip, ze, out s))
                                         {
-                                            image = Image.FromStream(ns);
+                                            // The image keeps reading its source stream, so it gets its own in-memory copy.
+                                            var ms = new System.IO.MemoryStream();
+                                            ns.CopyTo(ms);
+                                            ms.Position = 0;
+                                            image = Image.FromStream(ms);
                                         }                                        
                                     }
                                     finally
