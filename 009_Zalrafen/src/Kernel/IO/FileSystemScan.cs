@@ -257,7 +257,7 @@ namespace Zalrafen.Kernel.IO
         // separator.
         if (f[i].StartsWith(RootFolder, StringComparison.InvariantCultureIgnoreCase))
         {
-          string path = f[i].Substring(RootFolder.Length + 1);
+          string path = f[i].Substring(RootFolder.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
           string name = Path.GetFileName(path);
 
           // Check Include Filter
@@ -315,7 +315,7 @@ namespace Zalrafen.Kernel.IO
         // Recursion passes the relative path so directory filters see it in the same form as file
         // filters.
         if (d[i].StartsWith(RootFolder, StringComparison.InvariantCultureIgnoreCase))
-          GetFiles(files, d[i].Substring(RootFolder.Length + 1));
+          GetFiles(files, d[i].Substring(RootFolder.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
       }
     }
 
