@@ -121,6 +121,8 @@ namespace Zalrafen.Kernel.IO
                 int toRead = (int)Math.Min(buffer.Length, length);
 
                 toRead = src.Read(buffer, 0, toRead);
+                if (toRead <= 0)
+                    break;
                 dst.Write(buffer, 0, toRead);
 
                 fw += toRead;
@@ -148,6 +150,8 @@ namespace Zalrafen.Kernel.IO
                 int toRead = (int)Math.Min(buffer.Length, length);
 
                 toRead = src.Read(buffer, 0, toRead);
+                if (toRead <= 0)
+                    break;
                 dst.Write(buffer, 0, toRead);
 
                 fw += toRead;
