@@ -196,6 +196,22 @@ namespace Zalrafen.Tests
 			Assert.Contains("central directory", ex.Message);
 		}
 
+		/// <summary>A scene exported as archive with its snapshot: the snapshot is read back from the archive.</summary>
+		[Fact]
+		public void ExportedSceneArchiveGivesBackItsSnapshot()
+		{
+			var pf = new ProjectFile("Demo");
+			Uri uri = SaveScene(pf);
+			var user = new DesignerSceneUser();
+			ISceneHandle scene = user.LoadScene(uri, pf.UriManager, null);
+			var archive = new MemoryStream();
+			var snapshot = new Atalasoft.Imaging.AtalaImage(8, 4, Atalasoft.Imaging.PixelFormat.Pixel24bppBgr);
+			Assert.True(Persistence.ExportArchive(archive, pf.UriManager, scene, null, null, snapshot, false, null));
+			user.ReleaseScene(scene);
+			var image = Persistence.ReadImage(new MemoryStream(archive.ToArray()));
+			Assert.Equal(new[] { 8, 4 }, new[] { image.Width, image.Height });
+		}
+
 		[Fact]
 		public void DirectorPresentationIsReadAsThePresenterStartsIt()
 		{

@@ -1055,7 +1055,10 @@ namespace Zalrafen.Kernel.IO
 		public override Atalasoft.Imaging.AtalaImage ReadImage(ZipFile zip)
 		{
 			ZipEntry entry = zip.GetEntry("Scene");
-			return Persistence.ReadImage(zip.GetInputStream(entry));
+			MemoryStream sceneStream = new MemoryStream();
+			IOUtils.CopyStream(zip.GetInputStream(entry), sceneStream, entry.Size);
+			sceneStream.Position = 0;
+			return Persistence.ReadImage(sceneStream);
 		}
 
 		/// <summary>
