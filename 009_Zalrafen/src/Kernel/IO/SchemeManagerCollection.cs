@@ -203,7 +203,7 @@ namespace Zalrafen.Kernel.IO
 
 		public void CopyTo(Array array, int index)
 		{
-			this.managedSchemes.CopyTo(array, index);
+			this.managers.CopyTo(array, index);
 		}
 
 		public object SyncRoot {	get { return this; } }
