@@ -171,9 +171,9 @@ namespace Zalrafen.Kernel.IO
 				// finally block raises Disposed only on an explicit Dispose, never from the
 				// finalizer.
 				disposed = true;
-				if(forWrite)
+				if(disposing && forWrite)
 					this.zipWrite.Close();
-				else
+				else if(disposing)
 					this.zipRead.Close();
 
 			}
