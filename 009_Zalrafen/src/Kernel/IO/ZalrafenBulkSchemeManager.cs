@@ -60,7 +60,7 @@ namespace Zalrafen.Kernel.IO
 
 				if (bulk != null)
 				{
-					string path = uri.AbsolutePath;
+					string path = Uri.UnescapeDataString(uri.AbsolutePath);
 
 					while(path.Length > 0 && path[0] == '/')
 						path = path.Substring(1);
