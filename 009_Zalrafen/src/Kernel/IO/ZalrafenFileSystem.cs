@@ -360,7 +360,10 @@ namespace Zalrafen.Kernel.IO
                     }
                     RamStream R = new RamStream(strm =>
                     {
-                        readers.Remove(strm);
+                        lock (this)
+                        {
+                            readers.Remove(strm);
+                        }
                     }, this.data);
 
                     readers.Add(R);
@@ -389,9 +392,12 @@ namespace Zalrafen.Kernel.IO
 
                     RamStream W = new RamStream(strm =>
                     {
-                        data = strm.ToArray();
-                        writer = null;
-                        changed = true;
+                        lock (this)
+                        {
+                            data = strm.ToArray();
+                            writer = null;
+                            changed = true;
+                        }
                     });
 
                     writer = W;
@@ -867,6 +873,10 @@ namespace Zalrafen.Kernel.IO
                     }
                 }
             }
+            else
+            {
+                oemResources = null;
+            }
         }
 
         public ZalrafenInternalSchemeManager()
@@ -1102,7 +1112,7 @@ namespace Zalrafen.Kernel.IO
                     if (uris[i].Available)
                     {
                         string ru = UriManager.UrlPathDecode(uris[i].Uri.AbsoluteUri);
-                        if (ru.StartsWith(path) && ru.Length > slash + 1)
+                        if (ru.StartsWith(path + "/") && ru.Length > slash + 1)
                         {
                             string sub = ru.Substring(slash + 1);
                             if (sub.IndexOf('/') < 0 && Microsoft.VisualBasic.CompilerServices.StringType.StrLikeText(sub, pat))
