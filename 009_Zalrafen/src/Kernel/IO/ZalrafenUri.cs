@@ -313,7 +313,7 @@ namespace Zalrafen.Kernel.IO
 		{
 			get
 			{
-				return IsFile || (IsZalrafen && (!IsProjectFont && !IsSystemFont));
+				return (IsAbsoluteUri && IsFile) || (IsZalrafen && (!IsProjectFont && !IsSystemFont));
 			}
 		}
 		
