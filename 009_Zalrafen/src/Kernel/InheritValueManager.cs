@@ -35,7 +35,7 @@ namespace Zalrafen.Kernel
                         // Only an explicit Browsable(false) hides the value; a field without the
                         // attribute counts as visible.
                         if (attrB?.Browsable == false)
-                            hiddenInheritValues.Add(t);
+                            lock (hiddenInheritValues) hiddenInheritValues.Add(t);
                         return fld.GetValue(null);
                     }
                 }
@@ -43,8 +43,14 @@ namespace Zalrafen.Kernel
             });
 
             // A hidden inherit value is reported as null, as if the enum had none.
-            if (onlyIfBrowsable && hiddenInheritValues.Contains(enumType))
-                return null;
+            if (onlyIfBrowsable)
+            {
+                lock (hiddenInheritValues)
+                {
+                    if (hiddenInheritValues.Contains(enumType))
+                        return null;
+                }
+            }
 
             return val;
         }
