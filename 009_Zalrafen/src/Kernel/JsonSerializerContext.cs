@@ -31,9 +31,12 @@ namespace Zalrafen.Kernel
                 // Each ID comes from nextId and is added to objects in the same order, so
                 // objects[id] returns that member. TryGetObject relies on this to reject 0 and
                 // unknown IDs.
-                int id = Interlocked.Increment(ref nextId);
-                objects.Add(o);
-                return id;
+                lock (objects)
+                {
+                    int id = Interlocked.Increment(ref nextId);
+                    objects.Add(o);
+                    return id;
+                }
             }));
         }
         public bool TryGetObject(int id, out object obj)
