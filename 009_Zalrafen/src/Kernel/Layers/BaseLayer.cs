@@ -88,8 +88,8 @@ namespace Zalrafen.Kernel.Layers {
     [System.ComponentModel.Browsable(false)]
     [VBindable(VBindableSupport.None)]
     public override bool Inactive {
-      get { return base.Blocked; }
-      set { base.Blocked = value; }
+      get { return base.Inactive; }
+      set { base.Inactive = value; }
     }
 
     internal virtual bool IsSupportedBlendMode(LayerBlending.BlendModes flag) { return flag != LayerBlending.BlendModes.PassThrough; }
