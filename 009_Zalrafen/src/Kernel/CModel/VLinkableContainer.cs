@@ -133,7 +133,7 @@ namespace Zalrafen.Kernel.CModel
 
 
 			var base_assembly = typeof(IVContainer).Assembly;
-			var Designer_assembly = System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
+			var Designer_assembly = dec_assembly.FullName.Equals(base_assembly.FullName) ? null : System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
 
 			if ( !dec_assembly.FullName.Equals( base_assembly.FullName) && !dec_assembly.FullName.Equals( Designer_assembly.FullName) )
 				return;
@@ -162,7 +162,7 @@ namespace Zalrafen.Kernel.CModel
 
 
 			var base_assembly = typeof(IVContainer).Assembly;
-			var Designer_assembly = System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
+			var Designer_assembly = dec_assembly.FullName.Equals(base_assembly.FullName) ? null : System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
 
 			if (!dec_assembly.FullName.Equals(base_assembly.FullName) && !dec_assembly.FullName.Equals(Designer_assembly.FullName))
 				return;

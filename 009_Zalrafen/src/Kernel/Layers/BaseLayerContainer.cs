@@ -197,8 +197,7 @@ namespace Zalrafen.Kernel.Layers
             StackFrame frame = new StackTrace().GetFrame(1);
             Assembly sourceAssembly = frame.GetMethod().DeclaringType.Assembly;
             Assembly kernelAssem = typeof(IVContainer).Assembly;
-            Assembly designerAssem = Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
-            if (!sourceAssembly.FullName.Equals(kernelAssem.FullName) && !sourceAssembly.FullName.Equals(designerAssem.FullName))
+            if (!sourceAssembly.FullName.Equals(kernelAssem.FullName) && !sourceAssembly.FullName.Equals(Assembly.ReflectionOnlyLoad("Zalrafen.Designer").FullName))
                 return;
 
             if (s != this.Durability)
@@ -218,8 +217,7 @@ namespace Zalrafen.Kernel.Layers
             StackFrame frame = new StackTrace().GetFrame(1);
             Assembly sourceAssembly = frame.GetMethod().DeclaringType.Assembly;
             Assembly kernelAssem = typeof(IVContainer).Assembly;
-            Assembly designerAssem = Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
-            if (!sourceAssembly.FullName.Equals(kernelAssem.FullName) && !sourceAssembly.FullName.Equals(designerAssem.FullName))
+            if (!sourceAssembly.FullName.Equals(kernelAssem.FullName) && !sourceAssembly.FullName.Equals(Assembly.ReflectionOnlyLoad("Zalrafen.Designer").FullName))
                 return;
 
             this.PWH = h;
