@@ -449,6 +449,7 @@ namespace Zalrafen.Kernel.Layers
             float amt = amount / 100;
 
             var ci = new CameraInfo();
+            ci.stereo = eyes == 2;
 
             for (int eye = 0; eye < eyes; eye++)
             {
