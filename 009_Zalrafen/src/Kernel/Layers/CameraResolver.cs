@@ -365,6 +365,7 @@ namespace Zalrafen.Kernel.Layers
         public void NotifyAbsTreeChanged()
         {
             this._absPathToCamera = null;
+            newCam = true;
         }
 
         internal CameraInfo GetCameraInfo()
