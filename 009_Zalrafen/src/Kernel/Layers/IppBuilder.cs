@@ -164,9 +164,12 @@ namespace Zalrafen.Kernel.Layers
 			Current.ModeBlit();
 			Current.HeadDefault();
 			Current.OutputSizeScaleHead(1, 1);
-			Current.OutputScissor(input);
-			Current.HeadInput(input);
-			Current.GBuffer = input.GBuffer & IppGBufferSpec.ColorMask;
+			if (input != null)
+			{
+				Current.OutputScissor(input);
+				Current.HeadInput(input);
+				Current.GBuffer = input.GBuffer & IppGBufferSpec.ColorMask;
+			}
 			Current.UsedTextures = 1;
 		}
 
