@@ -142,9 +142,9 @@ namespace Zalrafen.Kernel.Layers
 
       if (groups.HasFlag(BGroup.Z))
       {
-        // Only a resolved camera can have changed, so unresolved layers skip the view and
+        // A changed camera and a camera reset to the default both need the view and
         // projection invalidation.
-        if (absNodes != null && camResolver.IsAnyResolved)
+        if (absNodes != null)
         {
           // the camera might have been reset -> invalidate
           absNodes.Invalidate(AbsGroup.View | AbsGroup.Projection | AbsGroup.Camera);
