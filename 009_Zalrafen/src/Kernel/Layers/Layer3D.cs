@@ -99,7 +99,7 @@ namespace Zalrafen.Kernel.Layers
 			base.DoLayout(layout);
 			// Distortion can draw outside the layer bounds, so a margin is requested from the
 			// layout.
-			if (this.root.IsDistorting)
+			if (this.root != null && this.root.IsDistorting)
 			{
 				layout.needsMargin = true;
 			}
