@@ -99,6 +99,7 @@ namespace Zalrafen.Kernel.Layers
             if (disposing)
             {
                 ((IMember)this.GroupProperty).Owner.Sources.BindingRemoved -= new VBindingEventHandler(Sources_Modified);
+                ((IMember)this.GroupProperty).Owner.Sources.Modified -= new System.EventHandler(Sources_Modified);
             }
             base.Dispose(disposing);
         }
