@@ -332,7 +332,7 @@ namespace Zalrafen.Kernel.Layers
                         // so the import matches existing layers by GUID.
                         if (doImport && result == TaskDialogResult.Yes)
                         {
-                            foreach (var link in LinkLists[0])
+                            foreach (var link in LinkLists[0].Cast<object>().ToArray())
                             {
                                 LayerManager.DeleteLayer((link as Zalrafen.Kernel.CModel.VLink).target as BaseLayer);
                             }
