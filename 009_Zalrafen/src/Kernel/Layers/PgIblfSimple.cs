@@ -426,7 +426,7 @@ namespace Zalrafen.Kernel.Layers
       this._HaloSize = new VSingle(BGroup.A, this.Component, 50f);
       this._StarAmount = new VSingle(BGroup.A, this.Component, 100f);
       this._StarSize = new VSingle(BGroup.A, this.Component, 100f);
-      this._StarRotation = new VSingle(BGroup.A, this.Component, 100f);
+      this._StarRotation = new VSingle(BGroup.A, this.Component, 1f);
       this._DirtAmount = new VSingle(BGroup.A, this.Component, 100f);
       this._GhostColors = new VGroupProperty<PgTextureSource>(this, BGroup.A);
       this._StarTexture = new VGroupProperty<PgTextureSource>(this, BGroup.A);
@@ -561,7 +561,7 @@ namespace Zalrafen.Kernel.Layers
         this.pVignetteBorder = this.VignetteBorder / 100f;
         this.pGhostAmount = this.GhostAmount / 100f;
         this.pGhostCount = this.GhostCount;
-        this.pGhostDispersal = this.GhostDispersal / 100f;
+        this.pGhostDispersal = this.GhostDispersal;
         this.pHaloAmount = this.HaloAmount / 100f;
         this.pHaloSize = this.HaloSize / 100f;
         this.pStarAmount = this.StarAmount / 100f;
