@@ -15,7 +15,7 @@ namespace Zalrafen.Kernel.Layers
 	{
 		/// <summary>
 		/// The default channel weights elsewhere in this class are the BT.709 luma coefficients
-		/// 0.2126, 0.7152 and 0.0722.
+		/// in percent: 21.26, 71.52 and 7.22.
 		/// </summary>
 		public override string StaticName { get { return DN; } }
 		public override string DisplayName { get { return ""; } }
@@ -60,9 +60,9 @@ namespace Zalrafen.Kernel.Layers
 		protected override void CreateMembers()
 		{
 			base.CreateMembers();
-			_R = new VSingle(BGroup.A, Component, 0.2126f);
-			_G = new VSingle(BGroup.A, Component, 0.7152f);
-			_B = new VSingle(BGroup.A, Component, 0.0722f);
+			_R = new VSingle(BGroup.A, Component, 21.26f);
+			_G = new VSingle(BGroup.A, Component, 71.52f);
+			_B = new VSingle(BGroup.A, Component, 7.22f);
 			_A = new VSingle(BGroup.A, Component, 0.0f);
 
 			_Tint = new VColor(BGroup.A, Component, Color.White);
@@ -105,9 +105,9 @@ namespace Zalrafen.Kernel.Layers
 			}
 			else
 			{
-				_R = new VSingle(BGroup.A, Component, 0.2126f);
-				_G = new VSingle(BGroup.A, Component, 0.7152f);
-				_B = new VSingle(BGroup.A, Component, 0.0722f);
+				_R = new VSingle(BGroup.A, Component, 21.26f);
+				_G = new VSingle(BGroup.A, Component, 71.52f);
+				_B = new VSingle(BGroup.A, Component, 7.22f);
 				_A = new VSingle(BGroup.A, Component, 0.0f);
 				_Tint = new VColor(BGroup.A, Component, Color.White);
 				_Amount = new VSingle(BGroup.A, Component, 100);
