@@ -59,6 +59,28 @@ namespace Zalrafen.Tests
 			Assert.True(node.IsValid);
 		}
 
+		/// <summary>A 2D layer's mapping group as the user picks it.</summary>
+		static T SolidLayerMapping<T>(out VScene scene) where T : PgSolidMappingBase
+		{
+			Layer3D layer3d;
+			scene = LayeredScene(out layer3d);
+			var layer = (SolidLayer)LayerManager.AddLayer(scene.MainContainer, new SolidLayer(scene, null));
+			var mapping = (VGroupProperty<PgSolidMappingBase>)typeof(SolidLayer).GetField("_Mapping", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(layer);
+			return mapping.SelectPreset<T>();
+		}
+
+		[Fact]
+		public void TilesMappingKeepsItsVerticalShearThroughTheSceneFormat()
+		{
+			VScene scene;
+			SolidLayerMapping<PgSolidMappingTiles>(out scene).ShearY = 30f;
+			var stream = new MemoryStream();
+			new Zalrafen.Kernel.IO.VBinaryFormatter("Scene").Serialize(stream, scene);
+			stream.Position = 0;
+			var back = (VScene)new Zalrafen.Kernel.IO.VBinaryFormatter("Scene").Deserialize(stream);
+			Assert.Equal(30f, ((PgSolidMappingTiles)back.MainContainer.Components.OfType<SolidLayer>().Single().Mapping).ShearY);
+		}
+
 		[Fact]
 		public void CompositeVioGivesTenAddedInputsOfOneKindTenNames()
 		{

@@ -174,8 +174,6 @@ namespace Zalrafen.Kernel.Layers
             _ShearX = (VSingle) deserializer.ReadObject();
             _ShearY = (VSingle) deserializer.ReadObject();
             _Mirror = (VBoolean) deserializer.ReadObject();
-
-            _ShearY = new VSingle(BGroup.A, Component, 0);
         }
         #endregion
         #region IPP
