@@ -229,7 +229,7 @@ namespace Zalrafen.Kernel.Layers
 						head = bld.Current;
 						bld.LoadState(ref state);
 					}
-					int ap = bld.NewTail(IppProcessType.ToneReinhard);
+					int ap = bld.NewTail(IppProcessType.ToneLinear);
 					bld.Current.TailToneLinear(ap, PreserveAlpha, head);
 					bld.Current.GBuffer = (IppGBufferSpec)0;
 					return;
@@ -260,7 +260,7 @@ namespace Zalrafen.Kernel.Layers
 		protected override void CreateMembers()
 		{
 			base.CreateMembers();
-			_PreserveAlpha = new VInt32(BGroup.A, Component, (int)TonemapAlpha.Clear);
+			_PreserveAlpha = new VInt32(BGroup.A, Component, (int)TonemapAlpha.PreserveFromSource);
 		}
 
 		protected override void Serialize(ISerializer serializer, StreamingContext context)
@@ -308,7 +308,7 @@ namespace Zalrafen.Kernel.Layers
 						head = bld.Current;
 						bld.LoadState(ref state);
 					}
-					int ap = bld.NewTail(IppProcessType.ToneReinhard);
+					int ap = bld.NewTail(IppProcessType.ToneHejl);
 					bld.Current.TailToneJimHejl(ap, PreserveAlpha, head);
 					bld.Current.GBuffer = (IppGBufferSpec)0;
 					return;
