@@ -82,6 +82,17 @@ namespace Zalrafen.Tests
 		}
 
 		[Fact]
+		public void ExtendedMappingAppliesItsUnderscanOnce()
+		{
+			VScene scene;
+			var extended = SolidLayerMapping<PgSolidMappingExtended>(out scene);
+			extended.Underscan = 50f;
+			var layout = new LayoutEngine { fitRect = new Zalrafen.Kernel.Engine.FRect(0, 0, 100, 100) };
+			extended.DoLayout(layout, 100, 100);
+			Assert.Equal(50f, layout.fitRect.SizeX);
+		}
+
+		[Fact]
 		public void CompositeVioGivesTenAddedInputsOfOneKindTenNames()
 		{
 			var vio = new CompositeVio(new VScene(), "vio");

@@ -414,9 +414,9 @@ namespace Zalrafen.Kernel.Layers
                     case SolidMappingExtended.Crop: PgSolidMappingCrop.DoCropLayout(layout, tx, ty, Underscan, Align); break;
                     case SolidMappingExtended.Fit: PgSolidMappingFit.DoFitLayout(layout, tx, ty, Underscan, Align); break;
                 }
-                // base.DoLayout is PgSolidMappingSize.DoLayout. It calls DoSizeLayout with
-                // Underscan once more, after the layout of the chosen mode above.
-                base.DoLayout(layout, tx, ty);
+                // The chosen mode above has already applied Underscan, so only the dynamic state
+                // is passed on here.
+                layout.UpgradeDynamic(isDynamic);
             }
         }
 
