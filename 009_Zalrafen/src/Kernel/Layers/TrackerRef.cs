@@ -110,6 +110,7 @@ namespace Zalrafen.Kernel.Layers
         {
             this.pathToTracker = null;
             this.resolvedTracker = null;
+            this.resolved = false;
             this.resolveRequired = true;
         }
 
