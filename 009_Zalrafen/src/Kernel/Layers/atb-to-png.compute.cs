@@ -251,8 +251,10 @@ namespace Zalrafen.Kernel.Layers {
             {
                 nmin = -maxCoc / blurCoc;
                 nmax = -minCoc / blurCoc;
-                vscale = blurCoc / -minCoc;
-                hscale = blurCoc / maxCoc;
+                if (minCoc < 0)
+                    vscale = blurCoc / -minCoc;
+                if (maxCoc > 0)
+                    hscale = blurCoc / maxCoc;
             }
 
             IppBuilderState splitEndState = null;
