@@ -22,7 +22,8 @@ namespace Zalrafen.Kernel.MetaData
         private static Dictionary<string, MetaDataItem> metaDataByKey;
         private static ConcurrentDictionary<Type, string> metaDataKeys;
         private static ConcurrentDictionary<Type, HelpInfo> reflectedHelpInfo;
-        private static bool isInitialized = false;
+        private static volatile bool isInitialized = false;
+        private static bool isLoading = false;
 
 
         public static IEnumerable<string> Initialize(bool isUnitTest = false)
@@ -35,12 +36,12 @@ namespace Zalrafen.Kernel.MetaData
             // caller loads the data.
             lock (typeof(MetaDataManager))
             {
-                if (isInitialized)
+                if (isInitialized || isLoading)
                     return null;
 
-                // The flag is set before loading, so a call back into Initialize while loading
+                // The loading flag is set before loading, so a call back into Initialize while loading
                 // returns at once and does not load again.
-                isInitialized = true;
+                isLoading = true;
                 metaDataByKey = new Dictionary<string, MetaDataItem>();
                 metaDataKeys = new ConcurrentDictionary<Type, string>();
                 reflectedHelpInfo = new ConcurrentDictionary<Type, HelpInfo>();
@@ -51,6 +52,7 @@ namespace Zalrafen.Kernel.MetaData
                 // parent and all resource managers.
                 ApplyResources();
 
+                isInitialized = true;
                 return null;
             }
         }
