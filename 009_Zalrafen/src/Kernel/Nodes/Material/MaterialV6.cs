@@ -629,7 +629,8 @@ namespace Zalrafen.Kernel.Nodes.Material
 
         public bool SetNewUri (Uri newUri, Uri oldUri, bool test)
         {
-            ReplaceURIsInPropertyGroups (oldUri, newUri);
+            if (!test)
+                ReplaceURIsInPropertyGroups (oldUri, newUri);
             return true;
         }
 
