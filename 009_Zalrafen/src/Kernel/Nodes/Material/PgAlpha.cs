@@ -91,8 +91,11 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             // A node implementing IAbsAlpha overrides this block's value; it is passed as
             // absolute, not multiplied onto an inherited alpha.
-            float a = (absNode as IAbsAlpha)?.AlphaValue ?? AlphaValidated;
-            device.VRS.Material.Setup(a, VRelation.Absolute);
+            var absAlpha = absNode as IAbsAlpha;
+            if (absAlpha != null)
+                device.VRS.Material.Setup(absAlpha.AlphaValue, VRelation.Absolute);
+            else
+                device.VRS.Material.Setup(AlphaValidated, (alphaFlagsValidated & AlphaFlagsEnum.Relative) != 0 ? VRelation.Relative : VRelation.Absolute);
         }
 
         protected override void RestoreInternal(VRenderer renderer, VDevice device, VRenderContext context, AbsNodeBase absNode)
