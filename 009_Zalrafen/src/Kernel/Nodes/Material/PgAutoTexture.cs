@@ -502,7 +502,7 @@ namespace Zalrafen.Kernel.Nodes.Material
                         samplerStates[i].SrgbTexture = srgb;                        
                     }
             }
-            if (groups.HasFlag(BGroup.C))
+            if (groups.HasFlag(BGroup.C) | groups.HasFlag(BGroup.A))
             {
                 SetupMapping(Mapping);
 
