@@ -8,6 +8,10 @@ using System.Runtime.Serialization;
 using System.Text;
 using Xunit;
 using Zalrafen.ImageProc.FNG;
+using Zalrafen.Kernel.CModel;
+using Zalrafen.Kernel.Engine;
+using Zalrafen.Kernel.Nodes.Material;
+using Zalrafen.Kernel.Particles;
 
 namespace Zalrafen.Tests
 {
@@ -179,6 +183,25 @@ namespace Zalrafen.Tests
         {
             Zalrafen.Kernel.Gfx.PolarDecomposition.Decompose(SlimDX.Matrix.Scaling(0, 0, 0), out SlimDX.Vector3 scale, out SlimDX.Quaternion rot, out SlimDX.Vector3 pos);
             Assert.Equal(SlimDX.Quaternion.Identity, rot);
+        }
+
+        /// <summary>
+        /// Each "Show" choice of the thick line material culls the two other line parts: Show Rim
+        /// culls the front and back lines, Show Front the back lines and the rim.
+        /// </summary>
+        [Fact]
+        public void DrawingLines_ShowRimAndShowFront_CullTheOtherParts()
+        {
+            var md = new MaterialV6(new Zalrafen.Kernel.Sys.VScene(), "m").MaterialDefinition;
+            var lines = ((VGroupProperty<PgDrawingBase>)Field(md, "Drawing")).SelectPreset<PgDrawingLines>();
+            const ThickLineFlags cull = ThickLineFlags.CullFront | ThickLineFlags.CullRim | ThickLineFlags.CullBack;
+            foreach (var c in new[] { Tuple.Create(3, cull & ~ThickLineFlags.CullRim), Tuple.Create(5, cull & ~ThickLineFlags.CullFront) })
+            {
+                ((VInt32)Field(lines, "LineCulling")).SetValue(c.Item1);
+                var groups = BGroup.A;
+                lines.Validate(null, null, ref groups);
+                Assert.Equal(c.Item2, (ThickLineFlags)Field(lines, "flags") & cull);
+            }
         }
     }
 }

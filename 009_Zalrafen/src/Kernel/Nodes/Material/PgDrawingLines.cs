@@ -32,7 +32,7 @@ namespace Zalrafen.Kernel.Nodes.Material
 
         /// <summary>
         /// The values are bit sets, not indexes. Validate tests bits 0, 1, 2 and 3 one by one and
-        /// maps them to CullFront, CullRim, CullBack and NoCaps. The three low bits form the
+        /// maps them to CullBack, CullFront, CullRim and NoCaps. The three low bits form the
         /// exclusive choice (group 7), and bit 3 is a separate toggle.
         /// </summary>
         [GroupName(7, "Show")]
@@ -168,9 +168,9 @@ namespace Zalrafen.Kernel.Nodes.Material
                     flags |= ThickLineFlags.PlanarLines;
 
                 int lc = LineCulling.Value;
-                if ((lc & 1) != 0) flags |= ThickLineFlags.CullFront;
-                if ((lc & 2) != 0) flags |= ThickLineFlags.CullRim;
-                if ((lc & 4) != 0) flags |= ThickLineFlags.CullBack;
+                if ((lc & 1) != 0) flags |= ThickLineFlags.CullBack;
+                if ((lc & 2) != 0) flags |= ThickLineFlags.CullFront;
+                if ((lc & 4) != 0) flags |= ThickLineFlags.CullRim;
                 if ((lc & 8) != 0) flags |= ThickLineFlags.NoCaps;
             }
 
