@@ -73,7 +73,7 @@ namespace Zalrafen.Kernel.Nodes.Material
             device.VRS.RenderOptions.Setup(FillMode.Solid);
             // There are two RenderOptions pushes here, so RestoreInternal must pop twice to stay
             // balanced.
-            device.VRS.RenderOptions.Setup(CullMode.CW);
+            device.VRS.RenderOptions.Setup(CullMode.None);
 
             device.GfxState.GetThickLinePara(ref oldPara);
             oldFlags = device.GfxState.ThickLineFlags;
