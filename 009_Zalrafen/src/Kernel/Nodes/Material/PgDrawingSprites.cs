@@ -309,8 +309,8 @@ namespace Zalrafen.Kernel.Nodes.Material
                             if (x != null) matrix = x.Value;
                         }
 
-                        // Row k is sent in both vectors.
-                        vector0 = new Vector3(ref matrix.k);
+                        // Row l (axis origin) goes in the first vector and row k (axis direction) in the second.
+                        vector0 = new Vector3(ref matrix.l);
                         vector1 = new Vector3(ref matrix.k);
                         break;
                     }
