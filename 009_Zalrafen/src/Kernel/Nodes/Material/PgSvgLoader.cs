@@ -469,10 +469,10 @@ namespace Zalrafen.Kernel.Nodes.Material
 
             private void ResourceCallback(VResource resource, Exception failed)
             {
-                // Callbacks from superseded requests are ignored. Invalidating A triggers the
+                // Callbacks from superseded requests are ignored. Invalidating invGroup triggers the
                 // revalidation that adopts the finished resource.
                 if (resourceAsync == resource)
-                    svgLoader.Invalidate(BGroup.A);
+                    svgLoader.Invalidate(invGroup);
             }
         }
     }
