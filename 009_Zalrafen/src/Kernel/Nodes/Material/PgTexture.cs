@@ -230,12 +230,12 @@ namespace Zalrafen.Kernel.Nodes.Material
 
           new PropertyGroupPreset<PgTexture>("Roughness", (pg) =>
           {
-            // Roughness alone combines with Subtract; every other channel preset uses Multiply.
+            // Roughness combines with Multiply, like every other channel preset.
             pg.Color = new ComponentFunction()
             {
               Target = TexTarget.Roughness,
               Mask = TexMask.None,
-              Operation = TexOperation.Subtract
+              Operation = TexOperation.Multiply
             };
             pg.Alpha = new ComponentFunction()
             {
