@@ -149,7 +149,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             // A bound file value is driven from elsewhere, so it is left untouched; only a plain
             // value is replaced and its group invalidated to reload.
-            if (!_File.IsBound)
+            if (!_File.IsBound && Equals(_File.Value, oldUri))
             {
                 _File.SetValue(newUri);
                 Invalidate(_File.BGroup);
