@@ -203,5 +203,24 @@ namespace Zalrafen.Tests
                 Assert.Equal(c.Item2, (ThickLineFlags)Field(lines, "flags") & cull);
             }
         }
+
+        /// <summary>
+        /// Emitter data with Color alone reads 4 floats a particle: 8 floats give two particles
+        /// their colours.
+        /// </summary>
+        [Fact]
+        public void EmitDataMulti_ColorAlone_ReadsFourFloatsAParticle()
+        {
+            var host = new ParticleSystem(new Zalrafen.Kernel.Sys.VScene(), "p");
+            var multi = new VGroupProperty<PgEmitDataProvider>(host, BGroup.A).SelectPreset<PgEmitDataMulti>();
+            ((VInt32)Field(multi, "Attributes")).SetValue((int)ParaEmitDataAttr.Color);
+            ((VArray<float>)Field(multi, "Data")).SetValue(new float[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+            var groups = BGroup.A | BGroup.B;
+            multi.Validate(null, null, ref groups);
+            var dest = new float[8];
+            multi.GetType().GetMethod("UpdateParticleData", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(multi, new object[] { 2, new EmitDataLayout { Stride = 4 }, dest });
+            Assert.Equal(new float[] { 1, 2, 3, 4, 5, 6, 7, 8 }, dest);
+        }
     }
 }

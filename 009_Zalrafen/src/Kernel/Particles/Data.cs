@@ -53,10 +53,11 @@ namespace Zalrafen.Kernel.Particles
                 // RequiredAttributes then reports exactly these flags.
                 attributes = (ParaEmitDataAttr)Attributes.Value;
 
-                // The stride always starts with three floats, then adds each flagged attribute's
+                // The stride is the sum of each flagged attribute's
                 // width. For example, Position + Color + Size gives 3 + 4 + 1 = 8 floats per
                 // particle.
-                dataStride = 3;
+                dataStride = 0;
+                if (attributes.HasFlag(ParaEmitDataAttr.Position)) { dataStride += 3; }
                 if (attributes.HasFlag(ParaEmitDataAttr.Speed)) { dataStride += 3; }
                 if (attributes.HasFlag(ParaEmitDataAttr.Forward)) { dataStride += 3; }
                 if (attributes.HasFlag(ParaEmitDataAttr.Tangent)) { dataStride += 3; }
@@ -81,7 +82,7 @@ namespace Zalrafen.Kernel.Particles
 
             int dataCount = 0;
 
-            if(data != null)
+            if(data != null && dataStride > 0)
             {
                 // Only whole records are used, capped at count. With 20 floats, a stride of 8 and
                 // a count of 5, two particles get data and the last 4 floats are ignored.
