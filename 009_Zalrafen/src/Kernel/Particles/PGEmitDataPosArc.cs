@@ -87,8 +87,14 @@ namespace Zalrafen.Kernel.Particles
 				for (int i = 0; i < count; ++i)
 				{
 					int offset = i * layout.Stride;
-					dest[offset + i0] = (float)(min + i * step);
-					dest[offset + i1] = 0;
+					dest[offset + layout.PosOffset + i0] = (float)(min + i * step);
+					dest[offset + layout.PosOffset + i1] = 0;
+					dest[offset + layout.ForwardOffset + i0] = 0;
+					dest[offset + layout.ForwardOffset + i1] = 1;
+					dest[offset + layout.ForwardOffset + i2] = 0;
+					dest[offset + layout.TangentOffset + i0] = 0;
+					dest[offset + layout.TangentOffset + i1] = 0;
+					dest[offset + layout.TangentOffset + i2] = 1;
 				}
 			}
 			// Curved surface, make segment/arc
