@@ -131,8 +131,10 @@ namespace Zalrafen.Kernel.Particles
     {
       Instance inst = geninst as Instance;
       
-      // Ms2Ws and localPosition are refreshed only here, when properties changed. UpdateOutputs
-      // uses the cached copies.
+      // Ms2Ws is refreshed here when the matrix or properties changed, localPosition only when
+      // properties changed. UpdateOutputs uses the cached copies.
+      if (inst.Module != null && matrixchanged)
+        inst.Ms2Ws = ms2ws;
       if (inst.Module != null && changedFlag)
       {
         inst.Ms2Ws = ms2ws;
@@ -240,7 +242,7 @@ namespace Zalrafen.Kernel.Particles
     {
       if (this.IsEnabled)
       {
-        if (this.ClickEventName.Hidden)            
+        if (!this.ClickEventName.Hidden)            
         {
           var name = this.ClickEventName.Value;
           // A null link name is skipped, so names holds only non-null entries.

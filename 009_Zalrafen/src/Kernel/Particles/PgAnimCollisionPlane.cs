@@ -142,13 +142,13 @@ namespace Zalrafen.Kernel.Particles
         }
 
         /// <summary>
-        /// Adds EventName only when the module is enabled and that property is hidden. A null name
+        /// Adds EventName only when the module is enabled and that property is visible. A null name
         /// is skipped.
         /// </summary>
         internal override void AllLinkNames( System.Collections.Generic.List<string> names )
         {
             // if we are not enabled, do not add these names, which makes it possible to hide the ui elements
-            if( IsEnabled && EventName.Hidden )
+            if( IsEnabled && !EventName.Hidden )
             {
                 string v = EventName.Value;
 
