@@ -164,8 +164,8 @@ namespace Zalrafen.Config
 			if (config == null)
 				throw new ArgumentNullException("config");
 			
-			// Edits go to this clone; the caller's object stays untouched unless it takes
-			// modified.
+			// Deactivates the shown page into the old copy before it is replaced. Edits go to
+			// this clone; the caller's object stays untouched unless it takes modified.
 			this.CurrentNode = null;
 			currentConfig = config.Clone();
 			this.groups.Clear();
@@ -173,10 +173,6 @@ namespace Zalrafen.Config
 			tree.BeginUpdate();
 			try
 			{
-				// Deactivates and removes the shown page before the tree is rebuilt for the new
-				// copy.
-				this.CurrentNode = null;
-
 				tree.Nodes.Clear();
 				tree.SelectedNode = null;
 

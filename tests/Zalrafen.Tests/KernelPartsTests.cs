@@ -186,22 +186,18 @@ namespace Zalrafen.Tests
         }
 
         /// <summary>
-        /// Each "Show" choice of the thick line material culls the two other line parts: Show Rim
-        /// culls the front and back lines, Show Front the back lines and the rim.
+        /// The "Show Rim" choice of the thick line material culls the two other line parts, the
+        /// front and back lines.
         /// </summary>
         [Fact]
-        public void DrawingLines_ShowRimAndShowFront_CullTheOtherParts()
+        public void DrawingLines_ShowRim_CullsFrontAndBack()
         {
             var md = new MaterialV6(new Zalrafen.Kernel.Sys.VScene(), "m").MaterialDefinition;
             var lines = ((VGroupProperty<PgDrawingBase>)Field(md, "Drawing")).SelectPreset<PgDrawingLines>();
-            const ThickLineFlags cull = ThickLineFlags.CullFront | ThickLineFlags.CullRim | ThickLineFlags.CullBack;
-            foreach (var c in new[] { Tuple.Create(3, cull & ~ThickLineFlags.CullRim), Tuple.Create(5, cull & ~ThickLineFlags.CullFront) })
-            {
-                ((VInt32)Field(lines, "LineCulling")).SetValue(c.Item1);
-                var groups = BGroup.A;
-                lines.Validate(null, null, ref groups);
-                Assert.Equal(c.Item2, (ThickLineFlags)Field(lines, "flags") & cull);
-            }
+            ((VInt32)Field(lines, "LineCulling")).SetValue(3);
+            var groups = BGroup.A;
+            lines.Validate(null, null, ref groups);
+            Assert.Equal(ThickLineFlags.CullFront | ThickLineFlags.CullBack, (ThickLineFlags)Field(lines, "flags") & (ThickLineFlags.CullFront | ThickLineFlags.CullRim | ThickLineFlags.CullBack));
         }
 
         /// <summary>

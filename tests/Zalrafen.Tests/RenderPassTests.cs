@@ -72,7 +72,7 @@ namespace Zalrafen.Tests
 						// Some frames after each key, the slide shown.
 						seen.Add(((SlideManager)shown.Scene.Components["slides"]).Current);
 						if (seen.Count <= keys.Length)
-							Raise(form, "OnKeyDown", new KeyEventArgs(keys[seen.Count - 1]));
+							DesignerEditorsTests.Call(form, "OnKeyDown", new KeyEventArgs(keys[seen.Count - 1]));
 						next = renderer.ClusterFrameCounter + 10;
 					}
 					if (seen.Count > keys.Length || watch.Elapsed.TotalSeconds > 30)
@@ -92,12 +92,6 @@ namespace Zalrafen.Tests
 			Assert.Equal(new[] { 0, 1, 0 }, seen);
 		}
 
-		/// <summary>Raises a window event on <paramref name="control"/> as Windows Forms does for input (OnKeyDown, OnMouseDown, …).</summary>
-		private static void Raise(Control control, string name, EventArgs e)
-		{
-			typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
-		}
-
 		/// <summary>A key and a click on the render output reach the key and mouse nodes of the scene shown.</summary>
 		[Fact]
 		public void KeyAndClickOnTheRenderOutput_ReachTheShownScenesNodes()
@@ -108,8 +102,8 @@ namespace Zalrafen.Tests
 			var mouse = new InputWinMouse(scene, "mouse");
 			TestMachine.RunFrames(scene, 1);
 			Control output = renderer.CurrentRenderControl;
-			Raise(output, "OnKeyDown", new KeyEventArgs(Keys.Next));
-			Raise(output, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
+			DesignerEditorsTests.Call(output, "OnKeyDown", new KeyEventArgs(Keys.Next));
+			DesignerEditorsTests.Call(output, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
 			TestMachine.RunFrames(scene, 1);
 			Assert.Equal(Keys.Next, key.KeyCode);
 			Assert.True(mouse.L);
@@ -124,12 +118,12 @@ namespace Zalrafen.Tests
 			var mouse = new InputWinMouse(scene, "mouse");
 			TestMachine.RunFrames(scene, 1);
 			Control output = renderer.CurrentRenderControl;
-			Raise(output, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
+			DesignerEditorsTests.Call(output, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
 			TestMachine.RunFrames(scene, 1);
 			Assert.True(mouse.L);
 			mouse.Active = false;
 			TestMachine.RunFrames(scene, 1);
-			Raise(output, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
+			DesignerEditorsTests.Call(output, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 30, 40, 0));
 			TestMachine.RunFrames(scene, 1);
 			mouse.Active = true;
 			TestMachine.RunFrames(scene, 1);

@@ -19,15 +19,8 @@ namespace Zalrafen.Config
     public void CopyFromOriginal(DevCfgField fields) { overrides.Override(original, fields); }
 
     public OverrideDevCfg()
-      : this(CopyOfDefault(), CopyOfDefault(), 0)
+      : this((DevCfg)DevCfg.DEFAULT.Clone(), (DevCfg)DevCfg.DEFAULT.Clone(), 0)
     {
-    }
-
-    private static DevCfg CopyOfDefault()
-    {
-      DevCfg cfg = new DevCfg();
-      cfg.CopyFrom(DevCfg.DEFAULT);
-      return cfg;
     }
 
     public OverrideDevCfg(DevCfg original, DevCfg overrides, DevCfgField fields)

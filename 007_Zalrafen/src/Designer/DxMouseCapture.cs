@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using SlimDX.DirectInput;
 using System.Threading;
-using System.Runtime.InteropServices;
 
 namespace Zalrafen.Designer
 {
@@ -255,14 +254,11 @@ namespace Zalrafen.Designer
         private static Keys GetAsyncModifierKeys()
         {
             Keys keys = Keys.None;
-            if (GetAsyncKeyState((int)Keys.ControlKey) < 0) keys |= Keys.Control;
-            if (GetAsyncKeyState((int)Keys.ShiftKey) < 0) keys |= Keys.Shift;
-            if (GetAsyncKeyState((int)Keys.Menu) < 0) keys |= Keys.Alt;
+            if (NativeMethods.IsKeyDown(Keys.ControlKey)) keys |= Keys.Control;
+            if (NativeMethods.IsKeyDown(Keys.ShiftKey)) keys |= Keys.Shift;
+            if (NativeMethods.IsKeyDown(Keys.Menu)) keys |= Keys.Alt;
             return keys;
         }
-
-        [DllImport("user32.dll")]
-        private static extern short GetAsyncKeyState(int vKey);
 
     }
 

@@ -325,17 +325,10 @@ namespace Zalrafen.Basics
                 // example, output 10, target 30 and duration 2 give start 10 and range 20.
                 duration = _Duration.Value;
                 target = TargetValue;
-                if (duration > 0)
-                {
-                    start = GetOutputValue();
-                    range = target - start;
-                }
-                else
-                {
+                if (!(duration > 0))
                     duration = 0;
-                    start = GetOutputValue();
-                    range = target - start;
-                }
+                start = GetOutputValue();
+                range = target - start;
 
                 // A zero range leaves the interpolating flag as it was, so an equal target starts
                 // no new move.

@@ -380,7 +380,6 @@ namespace Zalrafen.Config
 			listView1.BeginUpdate();
 			try
 			{
-				CurrentNode = null;
 				listView1.Items.Clear();
 				listView1.Groups.Clear();
 

@@ -432,8 +432,8 @@ namespace Zalrafen.Fonts
                                         int prevCharIndex = 0;
                                         for (int i = realCharCount - 1; i >= 0; i--)
                                         {
-                                            // A rising index while walking backwards marks the
-                                            // last character of a new line.
+                                            // A rising or equal index while walking backwards
+                                            // marks the last character of a new line.
                                             if (chars[i].CharInLineIndex >= prevCharIndex)
                                                 maxCharIndex = chars[i].CharInLineIndex;                                           
                                             chars[i].MovePositionX((-charSpacing * (maxCharIndex - chars[i].CharInLineIndex)) + (offsetX));

@@ -450,12 +450,7 @@ namespace Zalrafen.Fonts
 					strBlockNames = String.Empty;
 			}
 
-			if(names + 1 < res.Length)
-			{
-				String [] trimmed = new String[names + 1];
-				System.Array.Copy(res, 0, trimmed, 0, names + 1);
-				res = trimmed;
-			}
+			System.Array.Resize(ref res, names + 1);
 
 			return res;
 		}

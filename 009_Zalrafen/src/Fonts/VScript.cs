@@ -4,11 +4,11 @@ namespace Zalrafen.Fonts
 	using System.Collections;
 	using System.Runtime.InteropServices;
 	using Zalrafen.Kernel;
+	using Zalrafen.Kernel.Tools.Native;
 
 	internal sealed class VScript {
 		[DllImport("kernel32.dll")] private static extern uint GetSystemDefaultLCID ();
 		[DllImport("kernel32.dll")] private static extern uint GetUserDefaultLCID ();
-		[DllImport("gdi32.dll")] private static extern IntPtr SelectObject (IntPtr hdc, IntPtr hgdiobj);
 
 		[DllImport("Usp10.dll")]
 		private static extern int ScriptApplyLogicalWidth(
@@ -165,12 +165,12 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			IntPtr oldFont = SelectObject(hdc, hFont);
+			IntPtr oldFont = Gdi32.SelectObject(hdc, hFont);
 			IntPtr scriptCache = new IntPtr(0);
 			int hr = ScriptGetFontProperties(hdc, ref scriptCache, ref sfp);
 			//free resources
 			ScriptFreeCache(ref scriptCache);
-			SelectObject(hdc, oldFont);
+			Gdi32.SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == 0;
@@ -242,7 +242,7 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			IntPtr oldFont = SelectObject(hdc, hFont);
+			IntPtr oldFont = Gdi32.SelectObject(hdc, hFont);
 			int nInput = text.Length;
 			IntPtr scriptCache = new IntPtr(0);
 			glyphs = new ushort[nInput];
@@ -257,7 +257,7 @@ namespace Zalrafen.Fonts
 
 			//free resources
 			ScriptFreeCache(ref scriptCache);
-			SelectObject(hdc, oldFont);
+			Gdi32.SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == 0;
@@ -272,7 +272,7 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			IntPtr oldFont = SelectObject(hdc, hFont);
+			IntPtr oldFont = Gdi32.SelectObject(hdc, hFont);
 			IntPtr scriptCache = new IntPtr(0);
 			int nGlyphs = 0;
 			int runLen = runString.Length;
@@ -324,7 +324,7 @@ namespace Zalrafen.Fonts
 
 			//free resources
 			ScriptFreeCache(ref scriptCache);
-			SelectObject(hdc, oldFont);
+			Gdi32.SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == Constants.S_OK;
@@ -337,7 +337,7 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			IntPtr oldFont = SelectObject(hdc, hFont);
+			IntPtr oldFont = Gdi32.SelectObject(hdc, hFont);
 			IntPtr scriptCache = new IntPtr(0);
 			advance = new int[glyphs.Length];
 			gOffs = new GOFFSET[glyphs.Length];
@@ -354,7 +354,7 @@ namespace Zalrafen.Fonts
 				out abc);			// [out] Total width of all glyphs together and side bearings. can be NULL
 			//free resources
 			ScriptFreeCache(ref scriptCache);
-			SelectObject(hdc, oldFont);
+			Gdi32.SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == Constants.S_OK;
@@ -386,7 +386,7 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			IntPtr oldFont = SelectObject(hdc, hFont);
+			IntPtr oldFont = Gdi32.SelectObject(hdc, hFont);
 			// Room for 1.5 glyphs per character plus one, for example 10 characters give 16
 			// glyphs.
 			const double glyphMultiplier = 1.5;
@@ -431,7 +431,7 @@ namespace Zalrafen.Fonts
 				out stringAnalysis);	// [out] The address of a pointer that receives a pointer to an SSA (string analyser) structure for this string.
 										// The structure is used as an input to the subsequent ScriptStringOut and ScriptString_pLogAttr functions.
 			//free resources
-			SelectObject(hdc, oldFont);
+			Gdi32.SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == Constants.S_OK;
@@ -446,13 +446,13 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			IntPtr oldFont = SelectObject(hdc, hFont);
+			IntPtr oldFont = Gdi32.SelectObject(hdc, hFont);
 			
 			IntPtr scriptCache = new IntPtr(0);
 			int hr = ScriptGetGlyphABCWidth(hdc, ref scriptCache, glyphID, out abc);
 			//free resources
 			ScriptFreeCache(ref scriptCache);
-			SelectObject(hdc, oldFont);
+			Gdi32.SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return hr == Constants.S_OK;
@@ -531,7 +531,7 @@ namespace Zalrafen.Fonts
 			IntPtr hdc = graphics.GetHdc();
 			//select the font into the device context for the API call
 			IntPtr hFont = font.ToHfont();
-			IntPtr oldFont = SelectObject(hdc, hFont);
+			IntPtr oldFont = Gdi32.SelectObject(hdc, hFont);
 			int ranges = glyphSet.ranges.Length;
 			ushort[] glyphs = new ushort[3];
 			IntPtr scriptCache = new IntPtr(0);
@@ -573,7 +573,7 @@ namespace Zalrafen.Fonts
 			} //for ranges
 
 			ScriptFreeCache(ref scriptCache);
-			SelectObject(hdc, oldFont);
+			Gdi32.SelectObject(hdc, oldFont);
 			Gdi32Font.DeleteObject(hFont);
 			graphics.ReleaseHdc(hdc);
 			return glyphMapResult;
@@ -655,9 +655,6 @@ namespace Zalrafen.Fonts
 					int	itemCount = items.Length;	//number of runs
 					if(s == 0)
 						firstItemIsRTL = itemLanguage[0].OrigChrLayout == VisualLayout.RTL;
-					SCRIPT_ANALYSIS[]	analysis	= new SCRIPT_ANALYSIS[itemCount];
-					for (int i=0; i<itemCount; i++)
-						analysis[i] = items[i].Analysis;
 
 					/********************************************************************************
 					 * glyphRun == the sum of the glyphs of all the RUNS in the text                *

@@ -403,8 +403,8 @@ namespace Zalrafen.Fonts
 		/// </summary>
 		public Range[] GetFontIndexRanges( int fontIndex )
 		{
-			// With a single font the whole text is one range whatever fontIndex is asked for; with
-			// vCharCount 0 that range is 0..-1, Length 0.
+			// With a single font and no emojis the whole text is one range whatever fontIndex is
+			// asked for; with vCharCount 0 that range is 0..-1, Length 0.
 			if( this.fontMetricsList.Count == 1 && this.emojiCount == 0 )
 			{
 				return new Range[] { new Range( 0, this.vCharCount - 1 ) };

@@ -708,7 +708,7 @@ public sealed class RangeCollection : System.Collections.ICollection
     	{
     		// A copy is enumerated, so Add or Remove during enumeration cannot disturb it.
     		Range[] copy = new Range[rangeCount];
-    		if (rangeCount>0) Array.Copy(ranges, 0, copy, 0, rangeCount);
+    		CopyTo(copy, 0);
     		return copy.GetEnumerator();
 		}
     }

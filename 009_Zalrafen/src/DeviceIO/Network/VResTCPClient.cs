@@ -177,7 +177,7 @@ namespace Zalrafen.DeviceIO.Network
             }
         }
 
-        private bool Send(byte[] data, string msgName)
+        private bool Send(byte[] data, string msgName, bool retried = false)
         {
             if (!Connect())
             {
@@ -214,12 +214,8 @@ namespace Zalrafen.DeviceIO.Network
                     VLog.Warning(Nodes.VResTcpClient_TCP_Module,
                         String.Format(global::SR.E21118, host));
                     Disconnect();
-                    if (!retrying)
-                    {
-                        retrying = true;
-                        try { return Send(data, msgName); }
-                        finally { retrying = false; }
-                    }
+                    if (!retried)
+                        return Send(data, msgName, true);
                     return false;
                 }
                 VLog.Error(Nodes.VResTcpClient_TCP_Module,
@@ -246,7 +242,6 @@ namespace Zalrafen.DeviceIO.Network
         private NetworkStream stream;
         private Thread worker;
         private volatile bool doSending;
-        private bool retrying;
         private string host;
         private int port;
         private byte[] purge = new byte[1024];

@@ -494,7 +494,7 @@ namespace Zalrafen.Kernel.Gfx
                 int attempts = 0;
                 // The video pipeline only reports that it is running after the machine has
                 // completed at least one Begin/End cycle. Each pass drives one cycle. After 100
-                // tries without it, the stream is ended and the render is aborted.
+                // tries without it, the render is aborted and the catch below ends the stream.
                 while (!MachineManager.LocalInternal.RenderToDiskIsRunning)
                 {
                     attempts++;
@@ -504,7 +504,6 @@ namespace Zalrafen.Kernel.Gfx
 
                     if (attempts > 100)
                     {
-                        RenderToDiskEnd();
                         throw new Exception("Render-To-Disk failed. Could not activate Video Pipeline for playout.");
                     }
                 }

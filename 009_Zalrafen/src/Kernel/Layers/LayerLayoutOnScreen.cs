@@ -94,8 +94,8 @@ namespace Zalrafen.Kernel.Layers
 
         protected override void Dispose(bool disposing)
         {
-            // Unsubscribes the BindingRemoved handler attached in OnDeserialization, so the
-            // owner's source collection stops calling into this disposed group.
+            // Unsubscribes the BindingRemoved handler attached in OnDeserialization and the Modified
+            // handler attached in the constructor, so neither calls into this disposed group.
             if (disposing)
             {
                 ((IMember)this.GroupProperty).Owner.Sources.BindingRemoved -= new VBindingEventHandler(Sources_Modified);

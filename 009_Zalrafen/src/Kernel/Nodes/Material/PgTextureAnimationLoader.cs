@@ -148,7 +148,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         public override void ReplaceResourceURI(Uri oldUri, Uri newUri)
         {
             // A bound file value is driven from elsewhere, so it is left untouched; only a plain
-            // value is replaced and its group invalidated to reload.
+            // value equal to oldUri is replaced and its group invalidated to reload.
             if (!_File.IsBound && Equals(_File.Value, oldUri))
             {
                 _File.SetValue(newUri);
