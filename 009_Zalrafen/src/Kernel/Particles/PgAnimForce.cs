@@ -381,6 +381,7 @@ namespace Zalrafen.Kernel.Particles
                 this.perParticleAmount = PerParticleAmount.Value;
 
                 this.rangeMode = RangeMode.Value;
+                this.scaleForceWithRange = ScaleForceWithRange.Value;
                 // Visibility follows RangeMode, so it is refreshed whenever group A changes.
                 UpdateHidden();
             }
