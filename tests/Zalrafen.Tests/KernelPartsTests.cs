@@ -201,6 +201,21 @@ namespace Zalrafen.Tests
         }
 
         /// <summary>
+        /// A nexus edge layer whose material source references no material validates to no material
+        /// instead of failing.
+        /// </summary>
+        [Fact]
+        public void NexusEdges_WithoutMaterialSource_ValidateToNoMaterial()
+        {
+            var host = new ParticleSystem(new Zalrafen.Kernel.Sys.VScene(), "p");
+            var edges = new VGroupProperty<PgNexusPrimEdge>(host, BGroup.A).SelectPreset<PgNexusPrimEdge>();
+            ((VGroupProperty<PgMaterialDefinitionSource>)Field(edges, "Material")).SelectPreset<PgMaterialDefinitionProperty>();
+            var groups = BGroup.B;
+            edges.Validate(null, null, ref groups);
+            Assert.Null(Field(edges, "material"));
+        }
+
+        /// <summary>
         /// Emitter data with Color alone reads 4 floats a particle: 8 floats give two particles
         /// their colours.
         /// </summary>
