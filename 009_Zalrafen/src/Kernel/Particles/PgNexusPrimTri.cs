@@ -75,7 +75,7 @@ namespace Zalrafen.Kernel.Particles
         /// </summary>
         protected override bool CheckMaterial(Nodes.Material.IMaterialDefinition material)
         {
-            return material.GetMaterialDefinition().Drawing.Value is Nodes.Material.PgDrawingSolid;
+            return material != null && material.GetMaterialDefinition().Drawing.Value is Nodes.Material.PgDrawingSolid;
         }
 
 
