@@ -78,7 +78,7 @@ namespace Zalrafen.Kernel.Particles
         /// </summary>
         protected override bool CheckMaterial(Nodes.Material.IMaterialDefinition material)
         {
-            return material.GetMaterialDefinition().Drawing.Value is Nodes.Material.PgDrawingSprites;
+            return material != null && material.GetMaterialDefinition().Drawing.Value is Nodes.Material.PgDrawingSprites;
         }
 
 
