@@ -11,6 +11,7 @@ namespace Zalrafen.Kernel
         double bound;
         double absBound;
         double oldPercent;
+        bool parentIncreased;
 
         IProgressVisualisation visualisation;
         ProgressItem parent;
@@ -22,7 +23,7 @@ namespace Zalrafen.Kernel
         {
             get
             {
-                if (this.visualisation == null) return false;
+                if (this.visualisation == null) return this.parent != null && this.parent.Cancelled;
                 return visualisation.Cancelled;
             }
         }
@@ -104,8 +105,11 @@ namespace Zalrafen.Kernel
             {
                 if (this.visualisation != null)
                     this.visualisation.Done(this);
-                else
+                else if (!parentIncreased)
+                {
+                    parentIncreased = true;
                     this.parent.Increase(message);
+                }
             }
         }
 
@@ -276,7 +280,7 @@ namespace Zalrafen.Kernel
 
         public void SetNewBound(double newBound, int newMax)
         {
-            if (newBound < bound)
+            if (newBound < absBound)
                 throw new ArgumentException("new bound can´t be below existing bound", "newBound");
 
             if (newMax < 1)
@@ -287,7 +291,7 @@ namespace Zalrafen.Kernel
 
             oldPercent = Percent;
 
-            bound = newBound - bound;
+            bound = newBound - absBound;
             absBound = newBound;
             max = newMax;
             count = 0;
