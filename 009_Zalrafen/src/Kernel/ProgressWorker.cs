@@ -111,6 +111,7 @@ namespace Zalrafen.Kernel
         void worker_DoWork(object sender, DoWorkEventArgs e)
         {
             e.Result = doWork(this, (Arg)e.Argument);
+            if (worker.CancellationPending) e.Cancel = true;
         }
 
         void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
