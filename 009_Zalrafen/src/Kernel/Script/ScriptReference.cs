@@ -41,13 +41,13 @@ namespace Zalrafen.Kernel.Script
 
 			ScriptReference @ref = (ScriptReference)obj;
 
-			// Name compares case-insensitively, but GetHashCode hashes Name case-sensitively.
+			// Name compares case-insensitively, and GetHashCode hashes Name case-insensitively too.
 			return @ref.Type == Type && String.Compare(@ref.Name, Name, true) == 0;
 		}
 
 		public override int GetHashCode()
 		{
-			return Type.GetHashCode() + (Name != null ? Name.GetHashCode() : 0);
+			return Type.GetHashCode() + (Name != null ? StringComparer.CurrentCultureIgnoreCase.GetHashCode(Name) : 0);
 		}
 
 		public override string ToString()
