@@ -187,11 +187,12 @@ namespace Zalrafen.Kernel.Sys
 
 
         /// <summary>
-        /// This only recurses into the blocking dependents and never assigns Generation itself, so
-        /// every node in the subtree keeps its current value.
+        /// This sets Generation to newGeneration and recurses into the blocking dependents, so
+        /// every node in the subtree takes the new value.
         /// </summary>
         internal void ResetGeneration(int newGeneration)
         {
+            Generation = newGeneration;
             if (_DepBlocking != null && _DepBlocking.Count > 0)
             {
                 if (_DepBlocking.Count == 1)
