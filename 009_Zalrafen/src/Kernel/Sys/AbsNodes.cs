@@ -690,10 +690,11 @@ namespace Zalrafen.Kernel.Sys
 		{
 			AbsGroup groups = node.AbsGroupsUsed;
 
-			// The blocking stack is always popped, even when Blocking is not among the node's
-			// groups. Push and Pop calls must therefore stay balanced with the same AbsGroupsUsed,
+			// The blocking stack is popped only when Blocking is among the node's groups. Push and
+			// Pop calls must therefore stay balanced with the same AbsGroupsUsed,
 			// or the stacks drift apart.
-			currBlocking.Pop();
+			if((groups & AbsGroup.Blocking) != 0)
+				currBlocking.Pop();
 
 			// A node that uses only the Blocking group pushed nothing onto the other stacks.
 			if(groups == AbsGroup.Blocking)
