@@ -638,9 +638,9 @@ namespace Zalrafen.Kernel.Sys
                     {
                         flip.s.y = -1;
                         flip.t.y = 1;
-                        // When y is flipped, bit 1 is cleared, so the y flip and the x flip are
-                        // never applied together.
-                        orientation &= ~1;
+                        // When y is flipped, bit 1 is toggled, so the x flip is inverted along
+                        // with it.
+                        orientation ^= 1;
                     }
                     if (0 != (orientation & 1))
                     {
