@@ -28,16 +28,14 @@ namespace Zalrafen.Kernel.Sys
 			if (e.AbsoluteUri == null || !e.AbsoluteUri.IsAbsoluteUri)
 				return;
 
+			// Only uris below the template base name a scene; others are not resolved.
 			if (!Template.TEMPLATE_BASE.IsBaseOf(e.AbsoluteUri))
-			{
-				// The second URI segment holds the scene name. Without it there is nothing to
-				// resolve.
-				if (e.AbsoluteUri.Segments.Length < 2)
-					return;
-			}
+				return;
 
 			try
 			{
+				// The second URI segment holds the scene name. Without it there is nothing to
+				// resolve.
 				if (e.AbsoluteUri.Segments.Length < 2)
 					return;
 
