@@ -483,8 +483,8 @@ namespace Zalrafen.Kernel.Sys.Bink
 
 		/// <summary>
 		/// Can run more than once: the handle is zeroed after BinkClose and the device reference is
-		/// nulled. Both the explicit and the finalizer path close the native handle and dispose the
-		/// device.
+		/// nulled. Both the explicit and the finalizer path close the native handle; only the
+		/// explicit path disposes the device.
 		/// </summary>
 		protected virtual void Dispose( bool disposing )
 		{
@@ -493,7 +493,7 @@ namespace Zalrafen.Kernel.Sys.Bink
             
 			hBink = IntPtr.Zero;
 
-            if(dsDevice != null)
+            if(disposing && dsDevice != null)
 				dsDevice.Dispose();
 			
 			dsDevice = null;
