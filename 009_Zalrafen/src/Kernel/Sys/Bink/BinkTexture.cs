@@ -146,12 +146,14 @@ namespace Zalrafen.Kernel.Sys.Bink
 		/// </summary>
 		public void DeviceReset(Device device)
 		{
-			CreateResources();
+			lock(this)
+				CreateResources();
 		}
 
 		public void DeviceLost(Device device)
 		{
-			DestroyResources();
+			lock(this)
+				DestroyResources();
 		}
 
 		protected override void Dispose(bool disposing)
@@ -162,7 +164,11 @@ namespace Zalrafen.Kernel.Sys.Bink
 			lock(typeof(BinkTexture))
 				allBinkTextures.Remove(this);
 
-			DestroyResources();
+			if (thread != null && thread != Thread.CurrentThread)
+				thread.Join();
+
+			lock(this)
+				DestroyResources();
             base.Dispose(disposing);
 		}
 
