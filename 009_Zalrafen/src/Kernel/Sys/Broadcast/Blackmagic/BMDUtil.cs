@@ -77,11 +77,18 @@ namespace Zalrafen.Kernel.Sys.Broadcast.Blackmagic
 
           // Get the device's friendly name and make a device filter for it
           object name;
-          object temp = "";
+          object temp = null;
 
           // Description is preferred over the friendly name; if it is absent or mentions
           // emulation, the friendly name is used instead.
-          propBag.Read("Description", out name, temp);
+          try
+          {
+            propBag.Read("Description", out name, temp);
+          }
+          catch
+          {
+            name = null;
+          }
           // A non-string Description would make the 'as' cast null and throw here, which the outer
           // catch turns into an early end of enumeration.
           if ((name == null) || (name as String).ToLower().Contains("emulation"))
@@ -211,7 +218,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast.Blackmagic
     }
 
     // Basic DirectShow structures
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [StructLayout(LayoutKind.Sequential)]
     internal class AM_MEDIA_TYPE
     {
       /// <summary>
@@ -576,11 +583,11 @@ namespace Zalrafen.Kernel.Sys.Broadcast.Blackmagic
     internal interface IPropertyBag
     {
       /// <summary>
-      /// pErrorLog is passed through as a COM variant; a managed object given here is marshalled
-      /// rather than used as a log.
+      /// pErrorLog is passed as an interface pointer; pass null when no error log object is
+      /// available.
       /// </summary>
       void Read([MarshalAs(UnmanagedType.LPWStr)] string pszPropName,
-        out object pVar, object pErrorLog);
+        out object pVar, [MarshalAs(UnmanagedType.IUnknown)] object pErrorLog);
 
       void Write([MarshalAs(UnmanagedType.LPWStr)] string pszPropName,
         ref object pVar);
