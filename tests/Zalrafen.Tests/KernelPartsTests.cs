@@ -168,6 +168,20 @@ namespace Zalrafen.Tests
             Assert.Equal("Fix: 32.0Mb ", sets[Zalrafen.Kernel.Gfx.VRenderer.GPUMem].ToString());
         }
 
+        /// <summary>
+        /// A board that lists only the progressive 1080 formats gets one of them as its default
+        /// video format, so the board can start with it.
+        /// </summary>
+        [Fact]
+        public void BroadcastDefault_OfProgressiveOnlyBoard_IsAFormatItLists()
+        {
+            var board = new Zalrafen.Kernel.Sys.BoardDescriptor(Zalrafen.Kernel.Sys.Broadcast.BroadcastManager.NONE.Vendor, "p", Zalrafen.Kernel.Sys.Broadcast.BoardOperationModes.Fullscreen,
+                Zalrafen.Kernel.Sys.Broadcast.VideoFormat.HD1080p, "P", null, null);
+            var config = new Zalrafen.Kernel.Sys.Broadcast.BroadcastConfiguration();
+            config.SetDefault(board);
+            Assert.Equal(Zalrafen.Kernel.Sys.Broadcast.VideoFormat.HD1080p_29_97, config.VideoFormat);
+        }
+
         /// <summary>A turn of 30 degrees about Y, then 90 about X (YXZ, the gimbal lock) reads back as those angles.</summary>
         [Fact]
         public void EulerAnglesYxz_AtNinetyDegreesX_ReadBackAsTurned()

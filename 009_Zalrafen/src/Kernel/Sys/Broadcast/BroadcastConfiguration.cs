@@ -217,15 +217,15 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 			}
 			else if (bd.SupportsVideoFormat(VideoFormat.HD1080p_29_97))
 			{
-                this.VideoFormat = VideoFormat.HD1080i_59_94;
+                this.VideoFormat = VideoFormat.HD1080p_29_97;
 			}
 			else if (bd.SupportsVideoFormat(VideoFormat.HD1080p_30_00))
 			{
-				this.VideoFormat = VideoFormat.HD1080i_60_00;
+				this.VideoFormat = VideoFormat.HD1080p_30_00;
 			}
 			else if (bd.SupportsVideoFormat(VideoFormat.HD1080p_25_00))
 			{
-				this.VideoFormat = VideoFormat.HD1080i_50_00;
+				this.VideoFormat = VideoFormat.HD1080p_25_00;
 			}
 			else
 			{
