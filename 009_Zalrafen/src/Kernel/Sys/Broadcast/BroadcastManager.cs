@@ -261,8 +261,14 @@ namespace Zalrafen.Kernel.Sys.Broadcast
                 // new board. Without the detach, assigning the same device would be a no-op.
                 var oldD3DDevice = vDevice;
                 VDevice = null;
-                currentBoard = bd.Vendor.InitializeBoard(bd, activeConfiguration, bd.Tag);
-                VDevice = oldD3DDevice;
+                try
+                {
+                    currentBoard = bd.Vendor.InitializeBoard(bd, activeConfiguration, bd.Tag);
+                }
+                finally
+                {
+                    VDevice = oldD3DDevice;
+                }
 
                 return currentBoard;
             }
