@@ -1337,7 +1337,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
       {
         try
         {
-          videoOutStream.TxGenlock = false;
+          videoOutStream.TxGenlock = (Zalrafen.Kernel.Sys.DELTACAST.GenlockSource)this.config.GenlockSource.Value != DELTACAST.GenlockSource.Local;
 
           if (videoOutStream.TxGenlock)
           {
