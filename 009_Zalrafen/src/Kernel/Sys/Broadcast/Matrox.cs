@@ -388,12 +388,12 @@ namespace Zalrafen.Kernel.Sys.Broadcast {
 						// lockDone.
 						var d3dRect = sfMemYUV.LockRectangle(SlimDX.Direct3D9.LockFlags.None);
 						try {
-							// Interlaced frames get half the pitch, so the board's field-based
-							// user buffer walks the locked surface with that stride.
+							// Interlaced frames use the full pitch as well, so the board's user
+							// buffer walks the locked full-frame surface with its real row stride.
 							if (board.progressive)
 								chrHST.Assign(d3dRect.Data.DataPointer, (int)d3dRect.Data.Length, d3dRect.Pitch);
 							else
-								chrHST.Assign(d3dRect.Data.DataPointer, (int)d3dRect.Data.Length, d3dRect.Pitch / 2);
+								chrHST.Assign(d3dRect.Data.DataPointer, (int)d3dRect.Data.Length, d3dRect.Pitch);
 
 							board.engine.VideoCapture[index].Capture(chrIO);
 							board.engine.CopySurface(chrIO, chrHST);
