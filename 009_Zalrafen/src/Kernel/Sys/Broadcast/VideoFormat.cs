@@ -20,12 +20,12 @@ namespace Zalrafen.Kernel.Sys.Broadcast
     public static readonly VideoFormat NTSC_16_9   =new VideoFormat(VideoStandard.SD_NTSC, VideoRate.R_59_94, PixelAspect.SD_16_9, Zalrafen.DeviceIO.VTimeCodeType.TC_29_97df, new System.Drawing.Size(858, 525));
 
     /// <summary>
-    /// The 50 Hz entry uses a wider raw line than the 59.94 and 60 Hz ones (1980 against 1950), so
+    /// The 50 Hz entry uses a wider raw line than the 59.94 and 60 Hz ones (1980 against 1650), so
     /// equality tells them apart by size as well as rate.
     /// </summary>
     public static readonly VideoFormat HD720p_50_00=new VideoFormat(VideoStandard.HD_720p, VideoRate.R_50_00, PixelAspect.SQUARE, Zalrafen.DeviceIO.VTimeCodeType.TC_25_00, new System.Drawing.Size(1980, 750));
-    public static readonly VideoFormat HD720p_59_94=new VideoFormat(VideoStandard.HD_720p, VideoRate.R_59_94, PixelAspect.SQUARE, Zalrafen.DeviceIO.VTimeCodeType.TC_29_97df, new System.Drawing.Size(1950, 750));
-    public static readonly VideoFormat HD720p_60_00=new VideoFormat(VideoStandard.HD_720p, VideoRate.R_60_00, PixelAspect.SQUARE, Zalrafen.DeviceIO.VTimeCodeType.TC_30_00, new System.Drawing.Size(1950, 750));
+    public static readonly VideoFormat HD720p_59_94=new VideoFormat(VideoStandard.HD_720p, VideoRate.R_59_94, PixelAspect.SQUARE, Zalrafen.DeviceIO.VTimeCodeType.TC_29_97df, new System.Drawing.Size(1650, 750));
+    public static readonly VideoFormat HD720p_60_00=new VideoFormat(VideoStandard.HD_720p, VideoRate.R_60_00, PixelAspect.SQUARE, Zalrafen.DeviceIO.VTimeCodeType.TC_30_00, new System.Drawing.Size(1650, 750));
 
     public static readonly VideoFormat HD1080i_50_00 =new VideoFormat(VideoStandard.HD_1080i, VideoRate.R_50_00, PixelAspect.SQUARE, Zalrafen.DeviceIO.VTimeCodeType.TC_25_00, new System.Drawing.Size(2640, 1125));
     public static readonly VideoFormat HD1080i_59_94 =new VideoFormat(VideoStandard.HD_1080i, VideoRate.R_59_94, PixelAspect.SQUARE, Zalrafen.DeviceIO.VTimeCodeType.TC_29_97df, new System.Drawing.Size(2200, 1125));
@@ -175,6 +175,9 @@ namespace Zalrafen.Kernel.Sys.Broadcast
       // Width is read before height because C# evaluates the arguments left to right, matching the
       // write order.
       rawFrameSize=new System.Drawing.Size(deserializer.ReadInt32(), deserializer.ReadInt32());
+      // 720p at 59.94 or 60 Hz stored with the former raw width 1950 reads as its standard 1650.
+      if(standard==VideoStandard.HD_720p && rawFrameSize.Width==1950)
+        rawFrameSize.Width=1650;
     }
 
     #endregion
