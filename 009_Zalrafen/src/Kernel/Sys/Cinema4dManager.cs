@@ -1675,7 +1675,7 @@ namespace Zalrafen.Kernel.Sys
                     const int transformationSize = 4 * (3 + 3 + 3);
                     const int orderSize = 4;
 
-                    if (buffer.Count >= guidSize + transformationSize + orderSize)
+                    if (buffer.Count >= guidSize + transformationSize + orderSize + sizeof(int))
                     {
                         transformation = new SourceTransformation();
 
@@ -1705,8 +1705,8 @@ namespace Zalrafen.Kernel.Sys
                             order = *(int*)ptr;
                             ptr += sizeof(int);
 
-                            // additional data for keyframing
-                            int kflen = *(int*)ptr;
+                            // additional data for keyframing, no more floats than the buffer holds
+                            int kflen = Math.Min(*(int*)ptr, (buffer.Count - (guidSize + transformationSize + orderSize + sizeof(int))) / sizeof(float));
                             ptr += sizeof(int);
 
                             GetAnimationData((float*)(ptr), kflen, ref transformation.Channels);
@@ -1827,8 +1827,8 @@ namespace Zalrafen.Kernel.Sys
 
                             ptr = (byte*)fptr;
 
-                            // additional data for keyframing
-                            int kflen = *(int*)ptr;
+                            // additional data for keyframing, no more floats than the buffer holds
+                            int kflen = Math.Min(*(int*)ptr, (buffer.Count - (guidSize + cameraSize + 4)) / sizeof(float));
                             ptr += sizeof(int);
 
                             GetAnimationData((float*)(ptr), kflen, ref camera.Channels);
