@@ -173,7 +173,7 @@ namespace Zalrafen.Kernel.Sys
         internal void RemoveTransaction(int transactionID, int machineID)
         {
             EventTransaction eta;
-            if (TransactionList.TryGetValue(transactionID, out eta))
+            if (TransactionList.TryGetValue(serverMode ? machineID : transactionID, out eta))
             {
                 eta.ParentBundle = null;
                 if (!serverMode)
