@@ -142,6 +142,7 @@ namespace Zalrafen.Kernel.Sys
                 LateClusterData = 0;
                 LateClusterTasks = 0;
                 LastClusterDiscoveryGen = -1;
+                VResNetReader.DISPATCHER.ElementEx -= DISPATCHER_Element;
 
                 Initialized = false;
             }
