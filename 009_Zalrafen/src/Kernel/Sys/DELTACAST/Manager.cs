@@ -26,8 +26,8 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
 
 				version = new Version(
 					(versionCode >> 24) & 0xFF,
-					versionCode & 0xFFFF,
-					(versionCode >> 16) & 0xFF);
+					(versionCode >> 16) & 0xFF,
+					versionCode & 0xFFFF);
 
 				BoardInfo [] boardInfos = new BoardInfo[numberOfBoards];
 				for (int i=0; i<numberOfBoards; ++i)
