@@ -104,9 +104,10 @@ namespace Zalrafen.Kernel.Sys.DVS
 		
 		public unsafe void SetLUT(DvsLUT lut)
 		{
-			// The LUT memory is freed only by DvsLUT's finalizer, and lut stays referenced until
+			// The LUT memory is freed only by DvsLUT's finalizer, so lut is kept alive until
 			// this call returns.
 			DvsException.ApiCall(sv_fifo_lut(sv, fifo, this.buffer, lut.Buffer, lut.Size, 0, (int)lut.LutType), "sv_fifo_lut failed");
+			GC.KeepAlive(lut);
 		}
 		
 		/// <summary>
