@@ -149,11 +149,11 @@ namespace Zalrafen.Kernel.Sys.DVS
 		{
 			get
 			{
-				return (DvsHardwareWatchdog) this[DvsOption.HWWATCHDOG_ACTION];
+				return (DvsHardwareWatchdog) this[DvsOption.HWWATCHDOG_TRIGGER];
 			}
 			set
 			{
-				this[DvsOption.HWWATCHDOG_ACTION] = (int) value;
+				this[DvsOption.HWWATCHDOG_TRIGGER] = (int) value;
 			}
 		}
 		public int HardwareWatchdogTimeout
