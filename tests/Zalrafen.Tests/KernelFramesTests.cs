@@ -43,6 +43,17 @@ namespace Zalrafen.Tests
 			Assert.Equal(counter.Value * 2 + 1, expr.Result);
 		}
 
+		// An expression that ends in a line comment with no newline after it.
+		[Fact]
+		public void ExpressionEndingInALineCommentComputes()
+		{
+			var scene = new VScene();
+			var expr = new ExprFloatABCD(scene, "expr") { Expression = "A*2+1 // twice A, plus one", A = 3 };
+			TestMachine.RunFrames(scene, 3);
+
+			Assert.Equal(7f, expr.Result);
+		}
+
 		// A new Mover giving random values between 5 and 10, with a period longer than the test: its first frames
 		// already give a value between its limits.
 		[Fact]

@@ -202,12 +202,11 @@ namespace Zalrafen.Kernel.Sys
     static string[] refAssemblies = new string[] { "System.dll", "System.Core.dll", "System.Xml.dll", "System.Xml.Linq.dll" };
 
     /// <summary>
-    /// This locks on the instance, while Compile locks on the list, so the two do not exclude each
-    /// other.
+    /// This locks on the list, as Compile does, so the two exclude each other.
     /// </summary>
     internal void RequestCompilation(IExpression expression)
     {
-      lock (this)
+      lock (requested)
       {
         if (!requested.Contains(expression)) 
           requested.Add(expression);
@@ -221,7 +220,7 @@ namespace Zalrafen.Kernel.Sys
       // String literals are matched too, so comment markers inside them are kept. A line comment
       // becomes a newline and a block comment is removed.
       if (regexNoComments == null)
-        regexNoComments = new Regex(@"/\*(.*?)\*/|//(.*?)\r?\n|""((\\[^\n]|[^""\n])*)""|@(""[^""]*"")+", RegexOptions.Singleline);
+        regexNoComments = new Regex(@"/\*(.*?)\*/|//(.*?)(\r?\n|$)|""((\\[^\n]|[^""\n])*)""|@(""[^""]*"")+", RegexOptions.Singleline);
 
       return regexNoComments.Replace(code, me =>
       {
