@@ -69,7 +69,8 @@ namespace Zalrafen.Kernel.Sys
 				try
 				{
 					using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(value)))
-						this.Image = Image.FromStream(stream);
+					using (Image loaded = Image.FromStream(stream))
+						this.Image = new Bitmap(loaded);
 				}
 				catch (Exception)
 				{
