@@ -89,14 +89,16 @@ namespace Zalrafen.Kernel.Sys
 			// If everything is initialized correctly, we can now go and suspend all other
 			// output streams.
 
-			savedStreamStates = new Dictionary<VideoPipe.StreamInfo, VideoPipe.StreamState>();
+			if (savedStreamStates == null)
+				savedStreamStates = new Dictionary<VideoPipe.StreamInfo, VideoPipe.StreamState>();
 
 			foreach (var str in videoPipe.Streams)
 			{
 				// The R2D stream, streams that were never created, and Zalrafen-vendor streams
 				// such as the audio source stay running. Every other stream is put into error
 				// state.
-				if ((str != r2dStream) && (str.Created) && (str.Master.Vendor != VideoPipe.VendorIdEnum.ZALRAFEN))
+				if ((str != r2dStream) && (str.Created) && (str.Master.Vendor != VideoPipe.VendorIdEnum.ZALRAFEN)
+					&& !savedStreamStates.ContainsKey(str))
 				{
 					// Refreshes the stream before its state is read, so the value restored later
 					// is the current one.
