@@ -1003,7 +1003,7 @@ namespace Zalrafen.Kernel.Sys
                 for (int i = 0; i < pipes.Length; i++)
                 {
                     VideoPipe.StreamInfo vout = pipes[i].GetVideoOut();
-                    if (vout.RgbFormat > hrgb)
+                    if (vout != null && vout.RgbFormat > hrgb)
                         hrgb = vout.RgbFormat;
                 }
 
