@@ -79,6 +79,7 @@ namespace Zalrafen.Kernel.Sys
 
             internal void ExecuteTrigger(RD.ITemplateDataValue trigger, object parameter)
             {
+                bool saved = false;
                 if (trigger == cmdSave)
                 {
                     try
@@ -104,6 +105,7 @@ namespace Zalrafen.Kernel.Sys
                             mm.avc.XML = mm.videoPipe.ToXML();
                             Config.ConfigIO<Config.AVConfigFile>.Save(mm.avc, mm.vcf.AVConfig);
                         }
+                        saved = true;
                     }
                     catch (Exception ex)
                     {
@@ -122,6 +124,7 @@ namespace Zalrafen.Kernel.Sys
                     }
                 }
 
+                if (saved)
                 lock (lockAccess)
                 {
                     this.optionDataInitial = (OptionData)this.optionData.Clone();
@@ -298,7 +301,7 @@ namespace Zalrafen.Kernel.Sys
             //Tab delimited: GUID, Severity, Origin Component/Process, Message Summary, Message Detail 
             string[] log = line.Split('\t');
 
-            bool IsFFMPEG = ((log[2] != null) && (log[2].Length > 0) && ((log[2].ToLower().StartsWith("ffmpeg"))));
+            bool IsFFMPEG = ((log.Length > 2) && (log[2] != null) && (log[2].Length > 0) && ((log[2].ToLower().StartsWith("ffmpeg"))));
 
             try
             {
