@@ -510,8 +510,9 @@ namespace Zalrafen.Kernel.Sys
                     try
                     {
                         using (var ms = new MemoryStream(Convert.FromBase64String(value)))
+                        using (var img = System.Drawing.Image.FromStream(ms))
                         {
-                            this.Icon = System.Drawing.Image.FromStream(ms);
+                            this.Icon = new System.Drawing.Bitmap(img);
                         }
                     }
                     catch (Exception)
