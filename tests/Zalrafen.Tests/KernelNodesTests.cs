@@ -107,6 +107,13 @@ namespace Zalrafen.Tests
 			Assert.Equal(10, names.Distinct().Count());
 		}
 
+		// The Designer asks a node for its tooltip as the mouse passes over it, before any frame ran it.
+		[Fact]
+		public void RenderPassFilterNotYetRenderedTellsItIsAlwaysActive()
+		{
+			Assert.Equal("Always active", new RenderPassFilter(new VScene(), "filter").GetToolTip());
+		}
+
 		[Fact]
 		public void DecayingDoesNotCountAPauseOfTheClusterClockAsElapsed()
 		{

@@ -198,7 +198,7 @@ namespace Zalrafen.Kernel.Sys
 			// Each path in the node list adds its own tooltip line. For example, "Active if A is
 			// ON and B is OFF" then a newline. If no condition exists anywhere, the tooltip is
 			// "Always active".
-			if (absNodes.Nodes != null)
+			if (absNodes != null && absNodes.Nodes != null)
 				for (int i = 0; i < absNodes.Count; i++)
 				{
 					// This cast assumes that every node in the list implements IAbsRenderPass.
