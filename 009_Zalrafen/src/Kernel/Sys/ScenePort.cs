@@ -321,7 +321,7 @@ namespace Zalrafen.Kernel.Sys {
                 // thread. Sync loads fire them through the C group, which LoadModule invalidates.
                 if (status != lastStatus) {
                     lastStatus = status;
-                    if (_LoadAsync.Value && VRenderer.IsMainThread) {
+                    if (_LoadAsync.Value && !renderer.ForceSyncValidation && VRenderer.IsMainThread) {
                         if ((status & SceneStatus.Ready) == SceneStatus.Ready) {
                             _Loaded.EnqueueFire(EventArgs.Empty);
                             if (VRenderer.IsMainThread) {
