@@ -54,6 +54,7 @@ namespace Zalrafen.Kernel.Sys
 
 			private uint runningCmd;
 			private Exception runningCmdException;
+			private bool validateQueued;
 			private TakeInfo takeInfo;
 			private int currentActionIndex;
 			/// <summary>
@@ -293,11 +294,12 @@ namespace Zalrafen.Kernel.Sys
 								continue;
 							}
 
-							// A runningCmd of 0 here means validation has not been queued yet; the
-							// handlers also set it to 0 when a command ends, so the status check
+							// validateQueued stays false until validation has been queued; the
+							// handlers set runningCmd to 0 when a command ends, so the status check
 							// below decides.
-							if (runningCmd == 0)
+							if (!validateQueued)
 							{
+								validateQueued = true;
 								runningCmdException = null;
 								runningCmd = ((SceneHandle)targetScene).InsertValidateCmd(0, scenePort.connectNodeList.Count, scenePort.GetLocalBBValidationType(), null, this);
 								return;
@@ -315,6 +317,7 @@ namespace Zalrafen.Kernel.Sys
 							// Loaded.
 							if ((validateStatus & (SceneStatus.Validated | SceneStatus.Loaded)) != (SceneStatus.Validated | SceneStatus.Loaded))
 								return;
+							validateQueued = false;
 						}
 						else if (ab is UseSceneAction)
 						{
@@ -458,7 +461,6 @@ namespace Zalrafen.Kernel.Sys
 									&& (renderer.ClusterFrameCounter % 2) == 0)
 								{
 									VLog.Debug(scenePort, string.Format("Play Cmd needs to wait for one frame @ [{0}]", renderer.ClusterFrameCounter));
-									currentActionIndex--;
 									return;
 								}
 
