@@ -1002,10 +1002,13 @@ namespace Zalrafen.Kernel.Sys
             SceneHandle sh = sceneHandle as SceneHandle;
             if (sh != null)
             {
-              var id = sh.InsertValidateCmd(0, connectNodeList.Count, GetLocalBBValidationType(), this, this);
+              lock (this)
+              {
+                var id = sh.InsertValidateCmd(0, connectNodeList.Count, GetLocalBBValidationType(), this, this);
                 if (asyncForcedValidations == null)
                   asyncForcedValidations = new Dictionary<uint, ISceneHandle>();
                 asyncForcedValidations.Add(id, sh);
+              }
             }
           }
         }
