@@ -92,6 +92,24 @@ namespace Zalrafen.Tests
 			Assert.Equal(new[] { 0, 1, 0 }, seen);
 		}
 
+		/// <summary>With Wrap on and every slide switched off, Next before the first slide finds none and returns.</summary>
+		[Fact]
+		public void NextBeforeTheFirstSlide_WithWrapAndNoActiveSlide_Returns()
+		{
+			TestMachine.Start();
+			var scene = new VScene();
+			var slides = new SlideManager(scene, "slides") { Wrap = true };
+			scene.MainContainer.Components.Add(slides);
+			foreach (VSlideManagerSlide slide in scene.MainContainer.Components.OfType<VSlideManagerSlide>())
+				slide.Active = false;
+			TestMachine.RunFrames(scene, 1);
+			// Reset with an Int32 argument of -1, as a remote Reset call carries it: before the first slide.
+			typeof(SlideManager).GetMethod("RESET", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(slides, new object[] { null, new VEventArgsInt32(-1) });
+			var next = System.Threading.Tasks.Task.Run(() => ((ISlideManager)slides).NextSlide());
+			Assert.True(next.Wait(10000));
+			Assert.Equal(-1, slides.CurrentSlideIndex);
+		}
+
 		/// <summary>A key and a click on the render output reach the key and mouse nodes of the scene shown.</summary>
 		[Fact]
 		public void KeyAndClickOnTheRenderOutput_ReachTheShownScenesNodes()

@@ -273,9 +273,10 @@ namespace Zalrafen.Kernel.Sys
 
             int count = LinkLists.Count;
             int nextIndex = from + step;
+            int checkedCount = 0;
 
             // If from is outside 0..count-1, for example -1, wrapping can cycle without ever
-            // reaching from again. The loop only ends when an active slide is found.
+            // reaching from again. The loop then ends once every slide has been checked.
             while (nextIndex != from)
             {
                 if (nextIndex < 0)
@@ -316,6 +317,7 @@ namespace Zalrafen.Kernel.Sys
                     }
 
                     nextIndex += step;
+                    if (++checkedCount >= count) return from;
                 }
             }
 
