@@ -508,6 +508,7 @@ namespace Zalrafen.Kernel.Sys
 				else if (index < 0)
 				{
 					Canceled();
+					_Cancelled.EnqueueFire(EventArgs.Empty);
 
 				}
 				else
