@@ -69,7 +69,7 @@ namespace Zalrafen.Kernel.Sys
 		{
 			var renderer = MachineManager.LocalInternal.Renderer;
 
-			if(renderer != null)
+			if(renderer != null && instances != null)
 			{
 				// The array is copied and the field cleared before closing, so frame and execute
 				// calls that arrive meanwhile see null and skip the instances.
