@@ -94,8 +94,8 @@ namespace Zalrafen.Kernel.Sys
 
 		public void SetWorkbookDocument(IWorkbook workbook)
 		{
-			// Closes the previous workbook even when the same instance is passed in again.
-			if (this.workbook != null)
+			// Closes the previous workbook unless the same instance is passed in again.
+			if (this.workbook != null && !object.ReferenceEquals(this.workbook, workbook))
 				this.workbook.Close(false);
 
 			this.workbook = workbook;
