@@ -34,7 +34,7 @@ namespace Zalrafen.Kernel.Sys
         {
         }
 
-        public VTrackingReceiver_Camera_TrackMen(MachineConfigFile.CTrackingSystemTrackmen cfg) : base(cfg.Latency)
+        public VTrackingReceiver_Camera_TrackMen(MachineConfigFile.CTrackingSystemTrackmen cfg) : base(0)
         {
             if (cfg.MulticastIP != null)
             {
