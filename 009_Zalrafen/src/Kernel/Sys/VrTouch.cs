@@ -287,7 +287,10 @@ namespace Zalrafen.Kernel.Sys
       }
       // Controllers not reported this frame keep their slot and id, but their config is cleared.
       for(; idx < Controller.Count; idx++)
+      {
         Controller[idx].config = new VrTouchConfig();
+        Controller[idx].deactivated = true;
+      }
     }
     /// <summary>
     /// Fills state only when the stream returns exactly 96 bytes. Otherwise state is left unchanged
