@@ -14,7 +14,7 @@ namespace Zalrafen.Kernel.Tools
     public class HeadUpDisplay : Sys.IAbsView, Sys.IAbsViewport, Sys.IAbsProjection
     {
         /// <summary>
-        /// Reset through Cleared so that the first ApplyViewport in a pass clears the target.
+        /// Reset through Cleared so that the first ApplyViewport in a pass clears the depth buffer.
         /// </summary>
         new protected bool VP_Cleared = false;
 
@@ -122,8 +122,8 @@ namespace Zalrafen.Kernel.Tools
             device.Device.Viewport = viewport;
             if (!VP_Cleared)
             {
-                // Clears colour and depth once until Cleared is reset.
-                device.Device.Clear(ClearFlags.ZBuffer | ClearFlags.Target, 0, 1.0f, 0);
+                // Clears depth once until Cleared is reset.
+                device.Device.Clear(ClearFlags.ZBuffer, 0, 1.0f, 0);
                 VP_Cleared = true;
             }
         }
