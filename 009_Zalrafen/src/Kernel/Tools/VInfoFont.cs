@@ -223,7 +223,7 @@ namespace Zalrafen.Kernel.Tools
 
             if (VInfoFont.charTex == null || VInfoFont.charTex.Disposed
                 || this.vb == null || this.vb.Disposed || this.ib == null
-                || this.ib.Disposed)
+                || this.ib.Disposed || this.char2index == null)
                 return;
 
             Device d = renderer.Device.Device;  // 3D Device
