@@ -74,6 +74,18 @@ namespace Zalrafen.Tests
 			Assert.Equal(new[] { 1680, 1050 }, new[] { format.Width, format.Height });
 		}
 
+		/// <summary>A binary project file whose culture is the machine's reads back with the machine's culture.</summary>
+		[Fact]
+		public void ProjectCultureOfTheMachineIsReadBack()
+		{
+			var pf = new ProjectFile("Demo");
+			VCultureInfo machine = VCultureInfo.GetVCultureInfo("Machine");
+			pf.Config.Culture.Culture = machine;
+			var stream = new MemoryStream();
+			IOUtils.Serialize(stream, pf);
+			Assert.Same(machine, ProjectFile.FromStream(new MemoryStream(stream.ToArray()), out _).Config.Culture.Culture);
+		}
+
 		/// <summary>
 		/// Two axes (the licence counts no axis as a node), the second's X bound to the first's, saved as the Designer
 		/// saves a scene: taken in by its scene user, then SaveDesignerScene.

@@ -50,8 +50,10 @@ namespace Zalrafen.Kernel
 		public static VCultureInfo FromSerialisationTag(string serialisationTag) 
 		{
 			switch(serialisationTag) {
-				// Null tells the caller to use the machine default; GetCultureInfo resolves it.
+				// The machine entry is returned as is; GetCultureInfo resolves it.
 				case("Machine"):
+					return projectCulture;
+				// Null tells the caller to use the machine default.
 				case("Project"):
 					return null;
 				case("System"):
