@@ -213,6 +213,7 @@ namespace Zalrafen.Kernel
 			{
 				this.FilterNow();
 			}
+			base.OnVisibleChanged(e);
 		}
 
 		private bool IsLastItemVisible()
