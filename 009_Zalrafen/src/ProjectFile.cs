@@ -31,6 +31,7 @@ namespace Zalrafen . Kernel . Sys
     bool needSave;
     UriManager uriManager;
     bool disposed;
+    string fileVersion;
 
     static ProjectFile()
     {
@@ -112,10 +113,11 @@ namespace Zalrafen . Kernel . Sys
         var kernelVersion = LicInfo.GetVersion( this );
         return kernelVersion . ToString( 4 );
       }
-      // The Version attribute read from a file is discarded; the getter always reports the value
-      // from LicInfo.
+      // The Version attribute read from a file is kept for FromStream; the getter always reports
+      // the value from LicInfo.
       set
       {
+        fileVersion = value;
       }
     }
 
@@ -311,7 +313,7 @@ namespace Zalrafen . Kernel . Sys
 
         try
         {
-          assemblyVersion = new Version( o . _Version );
+          assemblyVersion = new Version( o . fileVersion );
         }
         catch
         {

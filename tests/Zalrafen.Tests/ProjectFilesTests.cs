@@ -74,6 +74,17 @@ namespace Zalrafen.Tests
 			Assert.Equal(new[] { 1680, 1050 }, new[] { format.Width, format.Height });
 		}
 
+		/// <summary>A project file written by version 3 is read as version 3, so the font upgrade of older projects runs.</summary>
+		[Fact]
+		public void ProjectFileIsReadWithTheVersionThatWroteIt()
+		{
+			string xml = new Regex(" Version=\"[^\"]*\"").Replace(new ProjectFile("Demo").ToXML(), " Version=\"3.2.0.0\"", 1);
+			Version version;
+			using (var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)))
+				ProjectFile.FromStream(stream, out version);
+			Assert.Equal(new Version(3, 2, 0, 0), version);
+		}
+
 		/// <summary>A binary project file whose culture is the machine's reads back with the machine's culture.</summary>
 		[Fact]
 		public void ProjectCultureOfTheMachineIsReadBack()
