@@ -270,12 +270,12 @@ namespace Zalrafen.Shader
 
 
 			/// <summary>
-			/// The explicit interface member always reports None, whatever the protected
-			/// GetShaderType override returns.
+			/// The explicit interface member reports what the protected GetShaderType override
+			/// returns.
 			/// </summary>
 			ShaderType IAbsShader.GetShaderType
 			{
-				get { return ShaderType.None; }
+				get { return GetShaderType; }
 			}
 
 
