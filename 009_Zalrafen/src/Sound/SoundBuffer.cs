@@ -464,7 +464,7 @@ namespace Zalrafen.Sound
 				}
 
 				// but only when it is ready
-				if (resAudioPlayer != null)
+				if (resAudioPlayer != null && resAudioPlayer.Player != null)
 				{
 					float v00, v01, v10, v11;
 					// Volume 0..100 and balance -100..100 are scaled to 0..1 and -1..1. For

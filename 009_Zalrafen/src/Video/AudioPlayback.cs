@@ -546,7 +546,7 @@ namespace Zalrafen.Video
                 }
 
             }
-            if ((groups & (BGroup.A | BGroup.B | BGroup.D)) != 0 && resAudioPlayer != null)
+            if ((groups & (BGroup.A | BGroup.B | BGroup.D)) != 0 && resAudioPlayer != null && resAudioPlayer.Player != null)
             {
                 // Volume is stored as 0 to 100 and passed on as 0 to 1, so 75 becomes 0.75.
                 resAudioPlayer.Player.SetStreams(PgAudioStream.GetAudioStreamPara(_AudioStreams.Value, _Volume.Value / 100f));                
