@@ -328,7 +328,7 @@ namespace Zalrafen.Sound
 		public void PipeIndexChanged(int? newPipeIndex)
 		{
 			if (newPipeIndex != lastPipeIndex) {
-				Invalidate(BGroup.B);
+				Invalidate(BGroup.A | BGroup.B);
 			}
 		}
 
@@ -616,7 +616,8 @@ namespace Zalrafen.Sound
 					{
 						if (Inactive)
 						{
-							sound.secBuffer.StopClonedBuffer(secBufferIndex);
+							if (sound.secBuffer != null)
+								sound.secBuffer.StopClonedBuffer(secBufferIndex);
 							inactive = true;
 						}
 						else
