@@ -190,7 +190,7 @@ namespace Zalrafen.Sound
                 
                 // First clone: the list must begin with the main buffer so clone indices start at
                 // 1.
-                if (this.all == null)
+                if (this.all == null || this.all.Count == 0)
                 {
                     this.all = new List<SecondarySoundBuffer>();
                     this.all.Add(secondaryBuffer);
@@ -474,9 +474,10 @@ namespace Zalrafen.Sound
                 {
                     SecondarySoundBuffer retVal = new SecondarySoundBuffer(this.parent, description);
                     FillBuffer(retVal, LockFlags.EntireBuffer);
-                    // New clones copy the main buffer's volume and pan so they sound the same.
+                    // New clones copy the main buffer's volume, and pan where present, so they sound the same.
                     retVal.Volume = secondaryBuffer.Volume;
-                    retVal.Pan = secondaryBuffer.Pan;
+                    if (!controlled3D)
+                        retVal.Pan = secondaryBuffer.Pan;
                     all.Add(retVal);
 
                     return retVal;
@@ -488,7 +489,7 @@ namespace Zalrafen.Sound
                 return secondaryBuffer;
         }
 
-        public bool Disposed { get { return secondaryBuffer.Disposed; } }
+        public bool Disposed { get { return secondaryBuffer == null || secondaryBuffer.Disposed; } }
 
         public void Dispose()
         {
@@ -503,7 +504,7 @@ namespace Zalrafen.Sound
             }
             else
             {
-                secondaryBuffer.Dispose();
+                secondaryBuffer?.Dispose();
                 secondaryBuffer = null;
             }
 
