@@ -512,9 +512,9 @@ public static class SubstanceLinker {
         [FieldOffset(8)] public Buffer buffer;
         [FieldOffset(8), MarshalAs(UnmanagedType.LPStr)] public string filepathA;
         /// <summary>
-        /// filepathW is marshalled as LPStr even though Src_FilepathW names it as wide.
+        /// filepathW is marshalled as LPWStr, matching the wide path that Src_FilepathW names.
         /// </summary>
-        [FieldOffset(8), MarshalAs(UnmanagedType.LPStr)] public string filepathW;
+        [FieldOffset(8), MarshalAs(UnmanagedType.LPWStr)] public string filepathW;
         [FieldOffset(24)] public uint uid;
     }
 
