@@ -117,7 +117,7 @@ namespace Zalrafen.Text
 				if (opencc.ToInt64() <= 0) return input;
 				var inputBytes = Encoding.UTF8.GetBytes(input);
 				var result = opencc_convert_utf8(opencc, inputBytes, (UIntPtr)inputBytes.Length);
-				if (result == IntPtr.Zero) throw new Exception("OpenCC conversion failed: " + opencc_error_orig());
+				if (result == IntPtr.Zero) throw new Exception("OpenCC conversion failed: " + GetError());
 				try
 				{
 					// The native result is a NUL-terminated UTF-8 string, so its length is counted
