@@ -602,11 +602,18 @@ namespace Zalrafen.Text
 
                             // The scan may finish after cancellation. Checking the token keeps a
                             // replaced request from overwriting the newer queue.
-                            if (!token.IsCancellationRequested)
+                            lock (ScanFolderLock)
                             {
-                                SetScanFolderQueue(newql);
-                                this.Indetermined = false;
+                                if (!token.IsCancellationRequested)
+                                {
+                                    SetScanFolderQueue(newql);
+                                    this.Indetermined = false;
+                                    newql = null;
+                                }
                             }
+
+                            if (newql != null)
+                                newql.Dispose();
                         }
                         catch (Exception e)
                         {
@@ -648,6 +655,8 @@ namespace Zalrafen.Text
                 ScanFolderQueue old = null;
                 lock (ScanFolderLock)
                 {
+                    if (this.TokenSource != null)
+                        this.TokenSource.Cancel();
                     old = this.scanFolderQueue;
                     this.scanFolderQueue = null;
                 }
