@@ -82,6 +82,34 @@ namespace Zalrafen.Tests
 		}
 
 		[Fact]
+		public void MovieTextureSavedBeforeTheMovieFieldsLoadsWithTheirDefaults()
+		{
+			var avi = new Zalrafen.Video.AVITexture(new VScene(), "avi") { Interlace = 2 };
+			var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+			object file = typeof(Zalrafen.Video.AVITexture).GetField("_File", flags).GetValue(avi);
+			object interlace = typeof(Zalrafen.Video.AVITexture).GetField("_Interlace", flags).GetValue(avi);
+			var stream = new MemoryStream();
+			var formatter = new Zalrafen.Kernel.IO.VBinaryFormatter("Scene");
+			long version = -1, newer = -1;
+			formatter.SerializingObject += (s, e) =>
+			{
+				if (e.Object == file) version = stream.Position - 1;
+				if (e.Object == interlace) newer = stream.Position;
+			};
+			formatter.Serialize(stream, avi);
+
+			// What version 6 wrote: the fields up to EndOfCue, then the object's and the stream's end
+			// (the last 7 bytes).
+			byte[] data = stream.ToArray();
+			var old = data.Take((int)newer).Concat(data.Skip(data.Length - 7)).ToArray();
+			old[version] = 6;
+			var back = (Zalrafen.Video.AVITexture)new Zalrafen.Kernel.IO.VBinaryFormatter("Scene").Deserialize(new MemoryStream(old));
+
+			Assert.Equal(0, back.Interlace);
+			Assert.Equal(0f, back.MovieFPS);
+		}
+
+		[Fact]
 		public void ExtendedMappingAppliesItsUnderscanOnce()
 		{
 			VScene scene;

@@ -214,7 +214,7 @@ namespace Zalrafen.Video
 
 			// Fields are read in exactly the order Serialize wrote them. A stream whose order or
 			// types differ makes one of the casts below throw InvalidCastException.
-			deserializer.ReadVersion(10);
+			int version = deserializer.ReadVersion(10);
 			// Each read replaces the value object built in the constructor, so the defaults set
 			// there only hold for components that were never saved.
 			this._File = (VUri)deserializer.ReadObject();
@@ -236,19 +236,20 @@ namespace Zalrafen.Video
 			this._Swapping = (VStaticEvent)deserializer.ReadObject();
 			this._Swapped = (VStaticEvent)deserializer.ReadObject();
 			this._EndOfCue = (VStaticEvent)deserializer.ReadObject();
+			// Fields that an older version did not write get the constructor's defaults.
 			//07
-			this._Interlace = (VInt32)deserializer.ReadObject();
+			this._Interlace = version >= 7 ? (VInt32)deserializer.ReadObject() : new VInt32(BGroup.A, this, 0);
 			//08
-			this._MovieStartTime = (VSingle)deserializer.ReadObject();
-			this._MovieEndTime = (VSingle)deserializer.ReadObject();
+			this._MovieStartTime = version >= 8 ? (VSingle)deserializer.ReadObject() : new VSingle(BGroup.D, this, 0);
+			this._MovieEndTime = version >= 8 ? (VSingle)deserializer.ReadObject() : new VSingle(BGroup.D, this, 0);
 			//09
-			this._MovieDuration = (VSingle)deserializer.ReadObject();
-			this._CueStartTime = (VSingle)deserializer.ReadObject();
-			this._CueEndTime = (VSingle)deserializer.ReadObject();
+			this._MovieDuration = version >= 9 ? (VSingle)deserializer.ReadObject() : new VSingle(BGroup.a, this, 0);
+			this._CueStartTime = version >= 9 ? (VSingle)deserializer.ReadObject() : new VSingle(BGroup.D, this, 0);
+			this._CueEndTime = version >= 9 ? (VSingle)deserializer.ReadObject() : new VSingle(BGroup.D, this, 0);
 			//10
-			this._MovieWidth = (VInt32)deserializer.ReadObject();
-			this._MovieHeight = (VInt32)deserializer.ReadObject();
-			this._MovieFPS = (VSingle)deserializer.ReadObject();
+			this._MovieWidth = version >= 10 ? (VInt32)deserializer.ReadObject() : new VInt32(BGroup.a, this, 0);
+			this._MovieHeight = version >= 10 ? (VInt32)deserializer.ReadObject() : new VInt32(BGroup.a, this, 0);
+			this._MovieFPS = version >= 10 ? (VSingle)deserializer.ReadObject() : new VSingle(BGroup.a, this, 0);
 		}
 
 		#endregion
