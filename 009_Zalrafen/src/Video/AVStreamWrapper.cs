@@ -77,17 +77,21 @@ namespace Zalrafen.Video
             // Non-seekable streams, and unknown whence values, return -1, which the decoder reads
             // as "not supported".
             Int64 ret = -1;
-            if (Stream.CanSeek)
+            try
             {
-                switch ((SEEK)whence)
+                if (Stream.CanSeek)
                 {
-                    case SEEK.SET: ret = Stream.Seek(offset, SeekOrigin.Begin); break;
-                    case SEEK.CUR: ret = Stream.Seek(offset, SeekOrigin.Current); break;
-                    case SEEK.END: ret = Stream.Seek(offset, SeekOrigin.End); break;
-                    // AVSIZE asks for the total length without moving the position.
-                    case SEEK.AVSIZE: ret = Stream.Length; break;
+                    switch ((SEEK)whence)
+                    {
+                        case SEEK.SET: ret = Stream.Seek(offset, SeekOrigin.Begin); break;
+                        case SEEK.CUR: ret = Stream.Seek(offset, SeekOrigin.Current); break;
+                        case SEEK.END: ret = Stream.Seek(offset, SeekOrigin.End); break;
+                        // AVSIZE asks for the total length without moving the position.
+                        case SEEK.AVSIZE: ret = Stream.Length; break;
+                    }
                 }
             }
+            catch { ret = -1; }
             return ret;
         }
 
