@@ -86,11 +86,11 @@ namespace Zalrafen.Video
             // Reads Count GUIDs of 16 bytes each from the returned array, e.g. the third at offset
             // 32.
             Guid[] guids = new Guid[caGuid.Count];
-            // The pointer is narrowed to 32 bits, so this holds only in a 32-bit process.
-            int caGuidPtr = ((IntPtr)caGuid.ElementsPtr).ToInt32();
+            // The pointer is held as 64 bits, so this holds in both 32-bit and 64-bit processes.
+            long caGuidPtr = ((IntPtr)caGuid.ElementsPtr).ToInt64();
             for (int i = 0; i < caGuid.Count; i++)
             {
-                guids[i] = (Guid)Marshal.PtrToStructure(new IntPtr(caGuidPtr + i * 16), typeof(Guid));
+                guids[i] = (Guid)Marshal.PtrToStructure(new IntPtr(caGuidPtr + i * 16L), typeof(Guid));
             }
             return guids;
         }
