@@ -38,7 +38,8 @@ namespace Zalrafen.Video
                 if (device != value)
                 {
                     device = value;
-                    renderer.Device = value;
+                    if (renderer != null)
+                        renderer.Device = value;
                 }
             }
         }
