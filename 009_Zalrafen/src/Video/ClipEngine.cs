@@ -213,7 +213,7 @@ namespace Zalrafen.Video
             TextureHandle emptyTexture;
             DeviceTexResource emptyTextureImage = DeviceTexResource.DefaultEmptyMovieTexture;
             bool textureChanged = false;
-            public Guid ID { get; set; }
+            public Guid ID { get { return id; } set { id = value; } }
             Guid id;
 
             PlayMode AutoPlay;
@@ -462,7 +462,7 @@ namespace Zalrafen.Video
             {
                 if (control > 0)
                 {
-                    FFAPI.AVControlForcePause(control, false);
+                    FFAPI.AVControlForcePause(control, true);
                 }
             }
 
