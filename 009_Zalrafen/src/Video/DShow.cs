@@ -44,7 +44,7 @@ namespace Zalrafen.Video
         {
             lock (typeof(FilterGraph))
             {
-                foreach (FilterGraph graph in allFilterGraphs)
+                foreach (FilterGraph graph in allFilterGraphs.ToArray())
                 {
                     // One failing graph must not stop the others from updating. The lock stays
                     // held for the whole pass, including any Complete handlers raised from it.
