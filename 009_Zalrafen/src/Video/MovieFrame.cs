@@ -675,7 +675,7 @@ namespace Zalrafen.Video
 
             // A null player after the lookup means creation failed, so the Error event is raised
             // immediately rather than waiting for an error signal.
-            if (resClipPlayer.Player == null)
+            if (newPlayer == null)
                _Error.EnqueueFire(EventArgs.Empty);
 
             // playerEnabled mirrors the enabled state last reported to the resource manager's GPU

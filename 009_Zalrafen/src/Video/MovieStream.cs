@@ -703,10 +703,8 @@ namespace Zalrafen.Video
                 IVideoPlayer newPlayer = resClipPlayer != null ? resClipPlayer.Player : null;
 
                 if (_Texture.SetValue(resClipPlayer)) groups |= BGroup.a;
-                // This dereferences resClipPlayer without a null check, so it relies on
-                // GetResource returning an object even when it holds no player. A missing player
-                // raises Error.
-                if (resClipPlayer.Player == null) _Error.EnqueueFire(EventArgs.Empty);
+                // A missing player, or no resource at all, raises Error.
+                if (newPlayer == null) _Error.EnqueueFire(EventArgs.Empty);
 
                 // When the player instance changes, the old metadata cache and string are dropped
                 // so stale clip data does not carry over.
