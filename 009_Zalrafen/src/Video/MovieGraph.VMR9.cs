@@ -81,7 +81,7 @@ namespace Zalrafen.Video
                 // Rewinds to the start before running; the graphs without seeking support are left
                 // stopped.
                 mediaSeeking.SetPositions(ref start, DShowInternal.SeekingFlags.AbsolutePositioning,
-                    ref start, DShowInternal.SeekingFlags.AbsolutePositioning);
+                    ref start, DShowInternal.SeekingFlags.NoPositioning);
 
                 Run();
             }
