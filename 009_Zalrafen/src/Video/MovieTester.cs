@@ -388,6 +388,7 @@ namespace Zalrafen.Video
         {
             movieIndex = 0;
             allMoviesDone = false;
+            lastMptf = 0;
 
             // Reset output
             _Finished.SetValue(false);
@@ -607,6 +608,9 @@ namespace Zalrafen.Video
             {
                 if (_OffsetControlled.Value)
                 {
+                    if (movieIndex > 0 && this.Initialized && !this.Finished)
+                        LogMovieStatus();
+                    lastMptf = 0;
                     movieIndex = _StartOffset.Value;
                     Next(this, EventArgs.Empty);
                 }
