@@ -868,7 +868,8 @@ namespace Zalrafen.Video
                                 VLog.Info("Datapath", "Mode Changed");
                             // A mode change reconfigures the capture and replaces both buffers
                             // with ones sized for the new mode.
-                            device.SetupCapture();
+                            lock (device)
+                                device.SetupCapture();
                             break;
 
                         case 1027:
