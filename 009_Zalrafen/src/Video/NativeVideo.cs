@@ -79,7 +79,9 @@ namespace Zalrafen.Video
                     }
                 }
 
-                ret.VDevice = device;
+                if (ret != null) {
+                    ret.VDevice = device;
+                }
 
                 return ret;
             }
