@@ -118,6 +118,15 @@ namespace Zalrafen.Video
 
 			dr = ShowDialog(parent);
 
+			// Ok commits the pages before they are deactivated.
+			if (dr == DialogResult.OK)
+			{
+				foreach (PPTabPage tab in tabControlAdv1.TabPages)
+				{
+					tab.Apply();
+				}
+			}
+
 			// Pages are deactivated whatever the dialog result, including Cancel.
 			foreach (PPTabPage tab in tabControlAdv1.TabPages)
 			{
