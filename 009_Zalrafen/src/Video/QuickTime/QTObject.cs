@@ -113,6 +113,7 @@ namespace Zalrafen.Video.QuickTime
       public static extern IntPtr GetTrackMedia(IntPtr track);
 
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
+      [return: MarshalAs(UnmanagedType.U1)]
       public static extern bool GetTrackEnabled(IntPtr track);
 
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -279,6 +280,7 @@ namespace Zalrafen.Video.QuickTime
       public static extern void SetMovieActive(IntPtr movie, bool active);
 
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
+      [return: MarshalAs(UnmanagedType.U1)]
       public static extern bool GetMovieActive(IntPtr movie);
 
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -297,9 +299,11 @@ namespace Zalrafen.Video.QuickTime
       public static extern void GoToEndOfMovie(IntPtr movie);
 
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
+      [return: MarshalAs(UnmanagedType.U1)]
       public static extern bool IsMovieDone(IntPtr movie);
 
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
+      [return: MarshalAs(UnmanagedType.U1)]
       public static extern bool GetMoviePreviewMode(IntPtr movie);
 
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -373,6 +377,7 @@ namespace Zalrafen.Video.QuickTime
       public static extern IntPtr GetPixBaseAddr(IntPtr pixMap);
 
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
+      [return: MarshalAs(UnmanagedType.U1)]
       public static extern bool LockPixels(IntPtr pixMap);
 
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -834,9 +839,11 @@ namespace Zalrafen.Video.QuickTime
 
       #region QTVisualContextIsNewImageAvailable
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
+      [return: MarshalAs(UnmanagedType.U1)]
       public static extern bool QTVisualContextIsNewImageAvailable(IntPtr visualContext, IntPtr timeStamp);
 
       [DllImport("QTMLClient.dll", CallingConvention = CallingConvention.Cdecl)]
+      [return: MarshalAs(UnmanagedType.U1)]
       public static extern bool QTVisualContextIsNewImageAvailable(IntPtr visualContext, ref CVTimeStamp timeStamp);     
       #endregion
 
@@ -1085,7 +1092,8 @@ namespace Zalrafen.Video.QuickTime
     /// </summary>
     protected virtual void Dispose(bool disposing)
     {
-      gcHandle.Free();
+      if (gcHandle.IsAllocated)
+        gcHandle.Free();
     }
 
     /// <summary>
