@@ -37,7 +37,7 @@ namespace Zalrafen.Video.QuickTime
         /// ticks.
         /// </summary>
         public QTTime(Double value, Int32 scale)
-            : this((Int64)Math.Round(value * scale), scale)
+            : this((Int64)Math.Round(value * (scale == 0 ? 1000000 : scale)), scale)
         { }
 
         public QTTime(Int64 value, Int32 scale)
@@ -96,7 +96,7 @@ namespace Zalrafen.Video.QuickTime
 
         public override int GetHashCode()
         {
-            return this.value.GetHashCode();
+            return Time.GetHashCode();
         }
 
         #region Operators
