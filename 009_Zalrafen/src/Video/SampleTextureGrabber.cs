@@ -233,17 +233,20 @@ namespace Zalrafen.Video
                 this.textureSF = texture.GetSurfaceLevel(0);
             }
 
-            // Queued frames are dropped, and every buffer starts out free.
-            free.Clear();
-            ready.Clear();
-
-            for (int i = 0; i < sysmem.Length; i++)
+            lock (this)
             {
-                if (sysmem[i] == null || sysmem[i].Disposed)
+                // Queued frames are dropped, and every buffer starts out free.
+                free.Clear();
+                ready.Clear();
+
+                for (int i = 0; i < sysmem.Length; i++)
                 {
-                    sysmem[i] = new MemoryBuffer(this, i);
+                    if (sysmem[i] == null || sysmem[i].Disposed)
+                    {
+                        sysmem[i] = new MemoryBuffer(this, i);
+                    }
+                    free.Add(sysmem[i]);
                 }
-                free.Add(sysmem[i]);
             }
         }
 
