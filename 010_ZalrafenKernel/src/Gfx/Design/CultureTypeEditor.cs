@@ -17,7 +17,7 @@ namespace Zalrafen.Kernel.Gfx.Design
         /// cultures added later never appear.
         /// </summary>
         static PopupMenu popup = null;
-        String result;
+        static String result;
 
         public CultureTypeEditor()
         {
