@@ -17,7 +17,7 @@ namespace Zalrafen.Kernel.Gfx.Design
         /// Static menu built on first use; preset names added later are not listed.
         /// </summary>
         static PopupMenu popup = null;
-        string result;
+        static string result;
 
         public TexShaderTypeEditor()
         {
