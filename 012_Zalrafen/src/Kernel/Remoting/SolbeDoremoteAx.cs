@@ -110,7 +110,15 @@ namespace Zalrafen.Kernel.Remoting
 			this.zalrafen = new SolbeDoremoteHelper(this.host, this.port, this.service);
 
 			// Check Connectivity. will raise exception if connection can not be established
-			this.zalrafen.Ping();
+			try
+			{
+				this.zalrafen.Ping();
+			}
+			catch
+			{
+				this.zalrafen = null;
+				throw;
+			}
 		}
 
 		/// <summary>
