@@ -233,6 +233,26 @@ namespace Zalrafen.Tests
 			Assert.Equal(0, sw.Case);
 		}
 
+		/// <summary>A batch ended into an outer one and flushed with it is not sent again when the outer batch ends.</summary>
+		[Fact]
+		public void SolbeDoremoteHelperSendsAFlushedInnerBatchOnce()
+		{
+			string file = SaveScene();
+			WhileRendering(() =>
+			{
+				ZalrafenSceneHelper scene = new SolbeDoremoteHelper("localhost", Port).LoadScene("/" + file, LoadBehavior.LoadNew);
+				scene.BeginBatch();
+				scene.BeginBatch();
+				scene.SetProperty("/Speed_1", 2);
+				scene.EndBatch();
+				scene.FlushCurrentBatch();
+				Assert.Equal(2, scene.GetProperty("/Speed_1"));
+				scene.SetProperty("/Speed_1", 5);
+				scene.EndBatch();
+				Assert.Equal(5, scene.GetProperty("/Speed_1"));
+			});
+		}
+
 		/// <summary>An OSC bundle to the machine's OSC remoting port sets the external of the scene shown.</summary>
 		[Fact]
 		public void OscRemotingSetsTheExternalOfTheSceneShown()

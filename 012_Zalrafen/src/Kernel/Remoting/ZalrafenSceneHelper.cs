@@ -372,6 +372,7 @@ namespace Zalrafen.Kernel.Remoting
 					this.names.Clear();
 					this.values.Clear();
 					this.methods.Clear();
+					this.sub.Clear();
 					this.activateScene = false;
 					return true;
 				}
@@ -507,6 +508,9 @@ namespace Zalrafen.Kernel.Remoting
 
 				if (this.asyncException != null)
 					throw this.asyncException;
+
+				if (this.sceneHandle == null)
+					return null;
 
 				try
 				{
