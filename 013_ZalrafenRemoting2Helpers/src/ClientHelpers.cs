@@ -142,7 +142,7 @@ namespace Zalrafen.Remoting2.Scheduling
 
         public Scheduler(ISchedulerCallbacks schedulerCallbacks, ulong maxLatency)
         {
-            this.maxLatency = 0L;
+            this.maxLatency = maxLatency;
             this.schedulerCallbacks = schedulerCallbacks;
         }
 

@@ -34,6 +34,16 @@ namespace Zalrafen.Tests
         }
 
         [Fact]
+        public void CommandLateWithinTheMaximumLatencyRunsAndIsTold()
+        {
+            var log = new List<string>();
+            var s = new Scheduler(null, 5);
+            s.Insert(new Cmd(10, log), false, out _);
+            s.Process(12);
+            Assert.Equal(new[] { "late 2", "run@12" }, log);
+        }
+
+        [Fact]
         public void RecordedCommandsPlayBackAtTheirTimesUntilStopped()
         {
             var log = new List<string>();
