@@ -644,6 +644,7 @@ namespace Zalrafen.Basics
 
 		public void InvalidateDueBBValidation(AbsGroup absGroup)
 		{
+			this.haveBB = false;
 			if (this.absNodes != null)
 			{
 				this.absNodes.Invalidate(absGroup);
