@@ -57,6 +57,7 @@ namespace Zalrafen.Basics
 			/// </summary>
 			protected override bool Setup(VRenderer renderer, VDevice device, VRenderContext context)
 			{
+				world = axis.useMatrix * device.Device.Transform.World;
 				device.VRS.World.Setup(this);
 				return true;
 			}
@@ -490,6 +491,10 @@ namespace Zalrafen.Basics
 				bbData.V1 = this.bbRotC;
 				bbData.V2 = this.bbSclC;
 				bbData.V3 = this.bbPos;
+
+				bbData.Flags = AbsBBFlags.None;
+				if (!this.bbRotC.Equals(Vector3.Empty)) bbData.Flags |= AbsBBFlags.RotationCenterApplies;
+				if (!this.bbSclC.Equals(Vector3.Empty)) bbData.Flags |= AbsBBFlags.ScaleCenterApplies;
 			}
 			else
 			{
