@@ -61,8 +61,8 @@ namespace Zalrafen.Basics
     }
 
     /// <summary>
-    /// Format declares only position, normal and one texture set, but StrideSize includes the three
-    /// tangent floats: 11 floats, 44 bytes. The tangent is not described by the FVF flags.
+    /// Format declares position, normal and two texture sets, and StrideSize includes the three
+    /// tangent floats: 11 floats, 44 bytes. The tangent is carried as the second, three-float texture set.
     /// </summary>
     public struct PositionNormalTexturedTangent
     {
@@ -75,7 +75,7 @@ namespace Zalrafen.Basics
         public Vector3 Normal { get { return new Vector3(Nx, Ny, Nz); } set { Nx = value.X; Ny = value.Y; Nz = value.Z; } }
         public Vector3 Tangent { get { return new Vector3(TanX, TanY, TanZ); } set { TanX = value.X; TanY = value.Y; TanZ = value.Z; } }
 
-        unsafe public static VertexFormats Format { get { return VertexFormats.Normal | VertexFormats.Position | VertexFormats.Texture1; } }
+        unsafe public static VertexFormats Format { get { return VertexFormats.Normal | VertexFormats.Position | VertexFormats.Texture2 | VertexTextureCoordinate.Size3(1); } }
         unsafe public static int StrideSize { get { return sizeof(PositionNormalTexturedTangent); } }
 
         public PositionNormalTexturedTangent(Vector3 pos, Vector3 norm, float u, float v, Vector3 tan)
