@@ -119,6 +119,10 @@ namespace Zalrafen.Basics
 				{
 					_Value.Value = _Target.Value;
 					interpolating = false;
+					elapsedSum = 0;
+					lastTime = -1;
+					velocity = 0.0;
+					lastTarget = float.NaN;
 					groups |= BGroup.Output;
 				}
 			}
