@@ -160,7 +160,7 @@ namespace Zalrafen.Basics
 		[Browsable(true), Sort(1)]
 		public TimeSpan Time
 		{
-			get { return (TimeSpan)_Time.Value; }
+			get { return _Time.Value is TimeSpan ? (TimeSpan)_Time.Value : TimeSpan.Zero; }
 		}
 		[Category("Time")]
 		[VBindable(VBindableSupport.Read)]
