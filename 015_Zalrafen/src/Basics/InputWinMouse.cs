@@ -448,15 +448,15 @@ namespace Zalrafen.Basics
                         // with rvp.Y=10, Height=100 and py=10 (the top row), PixelY = 100-(0+1) =
                         // 99, and py=109 gives 0.
                         _PixelY.SetValue(rvp.Height - ((py - rvp.Y) + 1));
-                        // The normalized X is taken from the raw window coordinate px, not from
-                        // px-rvp.X, so it spans -1..1 only when rvp.X is 0. For example, with
-                        // Width=101, px=0 gives -1, px=50 gives 0 and px=100 gives 1. A width of 1
+                        // The normalized X is taken from the viewport-relative px-rvp.X, so it
+                        // spans -1..1. For example, with Width=101, px-rvp.X=0 gives -1, 50 gives 0
+                        // and 100 gives 1. A width of 1
                         // divides by zero and yields an infinity or NaN.
-                        _ClippedX.SetValue(((float)(2 * px)) / (rvp.Width - 1) - 1);
-                        // The normalized Y is also taken from the raw py, with +1 at the top. For
-                        // example, with Height=101, py=0 gives 1 and py=100 gives -1. A height of
+                        _ClippedX.SetValue(((float)(2 * (px - rvp.X))) / (rvp.Width - 1) - 1);
+                        // The normalized Y is also taken from the relative py-rvp.Y, with +1 at the
+                        // top. For example, with Height=101, py-rvp.Y=0 gives 1 and 100 gives -1. A height of
                         // 1 divides by zero in the same way as X.
-                        _ClippedY.SetValue(((float)(-2 * py)) / (rvp.Height - 1) + 1);
+                        _ClippedY.SetValue(((float)(-2 * (py - rvp.Y))) / (rvp.Height - 1) + 1);
 
                         Invalidate(BGroup.State);
                         am = true;
