@@ -187,10 +187,10 @@ namespace Zalrafen.Basics
                         if (light.applyAxis) mw = World.WorldMatrix;
                         else mw = Microsoft.DirectX.Matrix.Identity;
 
-                        // Rotation is applied after the world matrix here, while the point and
+                        // Rotation is applied before the world matrix here, as the point and
                         // spot branches put their local matrix first.
                         if (light.rotationFilled)
-                            mw = Matrix.Multiply(mw, light.rotation);
+                            mw = Matrix.Multiply(light.rotation, mw);
 
                         // Direction is found by transforming +Z and the origin and subtracting, so
                         // translation in the matrix cancels out.
