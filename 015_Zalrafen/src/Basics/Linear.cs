@@ -120,6 +120,7 @@ namespace Zalrafen.Basics
 					{
 						_Value.Value = _Target.Value;
 						interpolating = false;
+						lastTime = -1;
 						groups |= ValueOutput;
 					}
 				}
