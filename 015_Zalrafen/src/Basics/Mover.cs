@@ -365,6 +365,7 @@ namespace Zalrafen.Basics
                             {
                                 relTime = 0;
                                 tc = 0;
+                                period = lastPeriod;
                                 break;
                             }
 
