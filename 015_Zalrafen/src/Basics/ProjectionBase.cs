@@ -842,10 +842,10 @@ namespace Zalrafen.Basics
 					aspect = aspect * (view.Width/(float)view.Height);
 				}
 
-				// A horizontal angle is turned into the vertical angle the matrix expects by plain
-				// division rather than through tangents. For example, 90 degrees at aspect 2 gives
-				// 45.
-				float fov2 = FovAxis == FovAxisType.Horizontal ? fov/aspect : fov;
+				// A horizontal angle is turned into the vertical angle the matrix expects through
+				// the tangent relation. For example, 90 degrees at aspect 2 gives about
+				// 53.13.
+				float fov2 = FovAxis == FovAxisType.Horizontal ? 2.0f * (float)global::System.Math.Atan(global::System.Math.Tan(fov / RAD / 2.0f) / aspect) * RAD : fov;
 
 				// The effective aspect is published even when the projection itself is unchanged,
 				// so bound consumers see the value that was actually used.
