@@ -166,6 +166,15 @@ namespace Zalrafen.Tests
 		}
 
 		[Fact]
+		public void RgbaToColorCarriesItsAlphaIntoTheColor()
+		{
+			var scene = new VScene();
+			var rgba = new RGBA2Color(scene, "rgba") { A = 128 };
+			PrimitivesTests.Renderer().Render(scene, new VRenderContext());
+			Assert.Equal(128, rgba.Color.A);
+		}
+
+		[Fact]
 		public void GltfSceneImportWritesTheMeshFileTheMaterialAndTheAnimationRig()
 		{
 			var renderer = TestMachine.Start();

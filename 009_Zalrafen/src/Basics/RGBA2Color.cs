@@ -9,7 +9,7 @@ namespace Zalrafen.Basics
     using Zalrafen.Kernel.IO;
 
     /// <summary>
-    /// Turns 0..255 R, G, B and A inputs into an opaque colour and an alpha percentage, exposed as
+    /// Turns 0..255 R, G, B and A inputs into a colour carrying A and an alpha percentage, exposed as
     /// bindable outputs.
     /// </summary>
     [MetaData]
@@ -170,8 +170,8 @@ namespace Zalrafen.Basics
                 else if (a > 255) a = 255;
 
 
-                // Color carries no alpha; alpha goes out separately as a percentage.
-                if (_Color.SetValue(System.Drawing.Color.FromArgb(r, g, b)))
+                // Color carries A; alpha also goes out separately as a percentage.
+                if (_Color.SetValue(System.Drawing.Color.FromArgb(a, r, g, b)))
                     groups |= BGroup.a;
 
                 // Maps 0..255 onto 0..100: 128 gives about 50.2, 255 gives 100.

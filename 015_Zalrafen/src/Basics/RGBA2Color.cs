@@ -191,9 +191,9 @@ namespace Zalrafen.Basics
 				if (a < 0)			a = 0;
 				else if (a > 255)	a = 255;
 
-				// The three-argument FromArgb always gives alpha 255. Transparency reaches
-				// downstream only through the Alpha output.
-				if (_Color.SetValue(Color.FromArgb(r, g, b)))
+				// The four-argument FromArgb carries A into the color. The Alpha output also
+				// reports it as a percentage.
+				if (_Color.SetValue(Color.FromArgb(a, r, g, b)))
 				{
 					groups |= BGroup.Output0;
 				}
