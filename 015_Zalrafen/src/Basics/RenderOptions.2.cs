@@ -132,7 +132,6 @@ namespace Zalrafen.Basics {
         }
         [Zalrafen.Kernel.CModel.VBindableAttribute()]
         [System.ComponentModel.CategoryAttribute("Lines")]
-        [System.ComponentModel.DefaultValueAttribute(Zalrafen.Kernel.YesNo.NO)]
         public Zalrafen.Kernel.YesNo LinesAntiAlias {
             get {
                 return ((Zalrafen.Kernel.YesNo)(this._LinesAntiAlias.Value));
@@ -141,9 +140,11 @@ namespace Zalrafen.Basics {
                 this._LinesAntiAlias.SetValue(((int)(value)));
             }
         }
+        private void ResetLinesAntiAlias() {
+            this.LinesAntiAlias = RenderOptions.InheritYesNo;
+        }
         [Zalrafen.Kernel.CModel.VBindableAttribute()]
         [System.ComponentModel.CategoryAttribute("Lines")]
-        [System.ComponentModel.DefaultValueAttribute(Zalrafen.Kernel.YesNo.NO)]
         public Zalrafen.Kernel.YesNo LinesLastPixel {
             get {
                 return ((Zalrafen.Kernel.YesNo)(this._LinesLastPixel.Value));
@@ -151,6 +152,9 @@ namespace Zalrafen.Basics {
             set {
                 this._LinesLastPixel.SetValue(((int)(value)));
             }
+        }
+        private void ResetLinesLastPixel() {
+            this.LinesLastPixel = RenderOptions.InheritYesNo;
         }
         protected override Zalrafen.Kernel.IO.VEdition Edition {
             get {
