@@ -484,7 +484,7 @@ namespace Zalrafen.Basics
 				{
 					case VRenderTargetSize.Lower:
 						num4 = 1;
-						for (num6 = tmp1; (num4 << 1) < num6 && num4 < num3; num4 = num4 << 1)
+						for (num6 = tmp1; (num4 << 1) <= num6 && num4 < num3; num4 = num4 << 1)
 						{
 						}
 						break;
@@ -509,7 +509,7 @@ namespace Zalrafen.Basics
 				{
 					case VRenderTargetSize.Lower:
 						num9 = 1;
-						for (num11 = tmp2; (num9 << 1) < num11 && num9 < num3; num9 = num9 << 1)
+						for (num11 = tmp2; (num9 << 1) <= num11 && num9 < num3; num9 = num9 << 1)
 						{
 						}
 						break;
