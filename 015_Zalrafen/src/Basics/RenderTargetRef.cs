@@ -65,8 +65,8 @@ namespace Zalrafen.Basics
 
         /// <summary>
         /// Caches the target's surfaces when the texture input changes. The cached rt and ds are
-        /// replaced only when the new texture is valid, so an invalid or missing texture leaves the
-        /// previous surfaces in place.
+        /// replaced only when the new texture is valid, so an invalid texture leaves the previous
+        /// surfaces in place, while a missing texture clears them.
         /// </summary>
         protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
         {
@@ -81,6 +81,12 @@ namespace Zalrafen.Basics
                     // Setup binds the depth-stencil only when the texture supplied one; otherwise
                     // the colour surface is bound on its own.
                     withDS = (ds != null);
+                }
+                else if (txtrd == null)
+                {
+                    rt = null;
+                    ds = null;
+                    withDS = false;
                 }
                 // The viewport is sized from the surface, so a new surface forces the abstract
                 // node to recompute it.
