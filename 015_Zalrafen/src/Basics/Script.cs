@@ -162,30 +162,30 @@ namespace Zalrafen.Basics
                 }
                 else if (this.addType == typeof(float))
                 {
-                    // Inputs go in group Z and outputs are uncached, so a changed input
-                    // revalidates the node. The same rule applies to every type below.
-                    script.Properties.Add(new VDynamicPropertyDescriptor(name, category, this.isInput, new VSingle(isInput ? BGroup.Z : BGroup.Uncached, script, 0), typeof(float)));
+                    // Inputs go in groups A and Z and outputs are uncached, so a changed input
+                    // is copied and both validations run. The same rule applies to every type below.
+                    script.Properties.Add(new VDynamicPropertyDescriptor(name, category, this.isInput, new VSingle(isInput ? BGroup.A | BGroup.Z : BGroup.Uncached, script, 0), typeof(float)));
                     return true;
                 }
                 else if (this.addType == typeof(int))
                 {
-                    script.Properties.Add(new VDynamicPropertyDescriptor(name, category, this.isInput, new VInt32(isInput ? BGroup.Z : BGroup.Uncached, script, 0), typeof(int)));
+                    script.Properties.Add(new VDynamicPropertyDescriptor(name, category, this.isInput, new VInt32(isInput ? BGroup.A | BGroup.Z : BGroup.Uncached, script, 0), typeof(int)));
                     return true;
                 }
                 else if (this.addType == typeof(bool))
                 {
-                    script.Properties.Add(new VDynamicPropertyDescriptor(name, category, this.isInput, new VBoolean(isInput ? BGroup.Z : BGroup.Uncached, script, false), typeof(bool)));
+                    script.Properties.Add(new VDynamicPropertyDescriptor(name, category, this.isInput, new VBoolean(isInput ? BGroup.A | BGroup.Z : BGroup.Uncached, script, false), typeof(bool)));
                     return true;
                 }
                 else if (this.addType == typeof(string))
                 {
-                    script.Properties.Add(new VDynamicPropertyDescriptor(name, category, this.isInput, new VString(isInput ? BGroup.Z : BGroup.Uncached, script, null), typeof(string)));
+                    script.Properties.Add(new VDynamicPropertyDescriptor(name, category, this.isInput, new VString(isInput ? BGroup.A | BGroup.Z : BGroup.Uncached, script, null), typeof(string)));
                     return true;
                 }
                 else if (this.addType == typeof(Matrix))
                 {
                     // Matrix.Zero is the initial value, not the identity.
-                    script.Properties.Add(new VDynamicPropertyDescriptor(name, category, this.isInput, new VMatrix(isInput ? BGroup.Z : BGroup.Uncached, script, Matrix.Zero), typeof(Matrix)));
+                    script.Properties.Add(new VDynamicPropertyDescriptor(name, category, this.isInput, new VMatrix(isInput ? BGroup.A | BGroup.Z : BGroup.Uncached, script, Matrix.Zero), typeof(Matrix)));
                     return true;
                 }
 
