@@ -159,6 +159,8 @@ namespace Zalrafen.Basics
             {
                 // Setup pushes this node's alpha onto the material state; Restore below must pop
                 // it to keep the material stack balanced.
+                alphaValue = setAlpha.state_alpha;
+                relation = setAlpha.state_alpha_relation;
                 device.VRS.Material.Setup(alphaValue);
                 return true;
             }
@@ -173,10 +175,10 @@ namespace Zalrafen.Basics
 
             private float prevAlpha = -1f;
             /// <summary>
-            /// Blocked only while the owner's block flag is on and this node's alpha is exactly
+            /// Blocked only while the owner's block flag is on and the owner's alpha is exactly
             /// zero.
             /// </summary>
-            public bool AutoBlocked { get { return setAlpha.state_alphablock && alphaValue == 0.0f; } }
+            public bool AutoBlocked { get { return setAlpha.state_alphablock && setAlpha.state_alpha == 0.0f; } }
         }
         #endregion Abs
     }
