@@ -149,9 +149,10 @@ namespace Zalrafen.Basics {
 						viewDir = View.ViewDirection;
 						viewPos = View.ViewPosition;
 					} else {
-						view = setView.useMatrix;
-						viewDir = setView.useDirection;
-						viewPos = setView.usePosition;
+						view = setView.View;
+						Matrix inv = Matrix.Invert(view);
+						viewDir = new Vector3(inv.M31, inv.M32, inv.M33);
+						viewPos = new Vector3(inv.M41, inv.M42, inv.M43);
 					}
 					InvalidateView();
 				}
@@ -458,10 +459,10 @@ namespace Zalrafen.Basics {
 				// left-handed matrix built above into its right-handed counterpart. It must come
 				// after all rotations so that they are flipped too.
 				if ( System == VCoordinateSystem.RightHanded ) {
-					m.M31 = -m.M31;
-					m.M32 = -m.M32;
+					m.M13 = -m.M13;
+					m.M23 = -m.M23;
 					m.M33 = -m.M33;
-					m.M34 = -m.M34;
+					m.M43 = -m.M43;
 				}
 
 				// SetValue reports whether the value changed, and only then is Output1 signalled.
