@@ -115,6 +115,7 @@ namespace Zalrafen.Basics
           // StretchRectangle below copies the full rectangle with no filtering.
           if (texture == null || (tWidth != bbWidth) || (tHeight != bbHeight) || (tFormat != bbFormat))
           {
+            if (backBufferCopy != null) backBufferCopy.Dispose();
             if (texture != null) texture.Dispose();
 
             // Created as a render target in the Default pool, because StretchRectangle requires a
@@ -125,6 +126,7 @@ namespace Zalrafen.Basics
 
           System.Drawing.Rectangle r = new System.Drawing.Rectangle(0, 0, bbWidth, bbHeight);
           d3dDevice.StretchRectangle(backBuffer, r, backBufferCopy, r, Microsoft.DirectX.Direct3D.TextureFilter.None);
+          backBufferCopy.Dispose();
 					backBuffer.Dispose();
          }
          catch(Exception ex)
