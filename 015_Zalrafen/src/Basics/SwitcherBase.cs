@@ -73,7 +73,11 @@ namespace Zalrafen.Basics
           {
             if (Linkable.__blocked) bf |= AbsBlocked.LocalTrue;
 
-            InvalidateBlocking();
+            if (blockFlags != bf)
+            {
+              blockFlags = bf;
+              InvalidateBlocking();
+            }
             Inactive = Linkable.__inactive;
           }
           else
@@ -121,6 +125,12 @@ namespace Zalrafen.Basics
         for (int i = 0; i < LinkLists.Count; i++)
         {
           _AbsScan(tree, context, i, depth + 1);
+        }
+
+        if (LinkLists.Count == 0)
+        {
+          index = -1;
+          lastAbsTreeSwitcher = null;
         }
 
         return true;
