@@ -483,8 +483,8 @@ namespace Zalrafen.Basics
             public float RampHighRight;
             public float RampHighTop;
             public float RampHighBottom;
-            public readonly int NumVerts;
-            public readonly int NumFaces;
+            public int NumVerts { get { return (TessLevelLeft + TessLevelCenterX + TessLevelRight + 1) * (TessLevelTop + TessLevelCenterY + TessLevelBottom + 1); } }
+            public int NumFaces { get { return (TessLevelLeft + TessLevelCenterX + TessLevelRight) * (TessLevelTop + TessLevelCenterY + TessLevelBottom) * 2; } }
 
             public override bool Equals(object obj)
             {
