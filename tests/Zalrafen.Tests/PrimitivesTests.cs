@@ -35,6 +35,18 @@ namespace Zalrafen.Tests
 			Assert.Equal(6, indices);
 		}
 
+		[Fact]
+		public void CircleWithZeroSweepFromNonZeroStartIsEmpty()
+		{
+			var renderer = Renderer();
+			var ps = new VCircle.ParameterSet(1, 1, 0.5f, 90, 0, VAlignmentX.Center, VAlignmentY.Center, 17, 0, VCircle.TextureMode.None, VVertexType.PosNormTex);
+			var mesh = (VResMesh)VCircle.RG.SINGLETON.GenerateResource(null, renderer.ResourceManager, null, ps, renderer.Device);
+
+			int vertices, indices, subsets; IntPtr v, i, s;
+			RimeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s);
+			Assert.Equal(0, indices);
+		}
+
 		/// <summary>
 		/// Flat sides, edges and corners are written one after the other into the buffers; each
 		/// triangle must reach written vertices (unit normals), not zeroed or overwritten ones.

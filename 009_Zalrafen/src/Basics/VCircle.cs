@@ -419,8 +419,8 @@ namespace Zalrafen.Basics
 					this.facePassOffset -= this.erasedSegmDwn * (this.TessLevelRing * 2 + 1);
 				}
 
-				//if core is as big as the circle we only draw a line, and thas invalid
-				if (ringRadius > 1 || Angle2 == 0)
+				//if core is as big as the circle we only draw a line, and thas invalid; a zero sweep draws nothing
+				if (ringRadius > 1 || Angle2 == 0 || Angle2 == Angle1)
 				{
 					this.NumFaces = 0;
 					this.NumVerts = 0;

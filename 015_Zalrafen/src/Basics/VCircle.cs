@@ -440,9 +440,9 @@ namespace Zalrafen.Basics {
 					facePassOffset -= erasedSegmDwn * ((TessLevelRing * 2) + 1);
 				}
 
-				// A zero end angle or an out-of-range ring gives an empty mesh, which
+				// A zero end angle, a zero sweep or an out-of-range ring gives an empty mesh, which
 				// GenerateResource treats as "no mesh".
-				if (ringRadius > 1.0f || Angle2 == 0.0d) {
+				if (ringRadius > 1.0f || Angle2 == 0.0d || Angle2 == Angle1) {
 					this.NumFaces = 0;
 					this.NumVerts = 0;
 				}
@@ -608,7 +608,9 @@ namespace Zalrafen.Basics {
 					// requested layout, after the basic buffers have been filled.
 					if (initParams.Vertextype != Zalrafen.Kernel.Gfx.VVertexType.Unknown && initParams.Vertextype != Zalrafen.Kernel.Gfx.VVertexType.Pos_Nml && initParams.Vertextype != Zalrafen.Kernel.Gfx.VVertexType.Pos_Nml_Tex1) {
 						VertexElement[] elements = Zalrafen.Kernel.Gfx.VVertexTypeElements.Get(initParams.Vertextype);
+						Mesh basicMesh = mesh;
 						mesh = mesh.Clone(MeshFlags.Managed, elements, device.Device);
+						basicMesh.Dispose();
 
 						if (initParams.Vertextype == Zalrafen.Kernel.Gfx.VVertexType.Pos_Nml_Tex1_Tan) {
 							mesh.ComputeTangent(0, 0, -1, 0);
