@@ -143,7 +143,8 @@ namespace Zalrafen.Basics {
     protected override VResGeometry GetGeometryUnchecked (VRenderer renderer, VDevice device, VResGeometry oldGeometry, VVertexType vertexType) {
       // The vertex type is stored in the parameter set that is passed to the resource manager.
       // This lets different vertex layouts produce different meshes.
-      ps.Vertextype = vertexType;
+      ps = new ParameterSet(SizeBottomX, SizeBottomY, SizeTopX, SizeTopY, SizeZ, 0f, AlignX, AlignY, AlignZ,
+        (ushort)TesselationSegment, (ushort)TesselationRing, (ushort)TesselationDepth, Texture, vertexType);
       return (VResGeometry)renderer.ResourceManager.GetResource(this, oldGeometry, RG.SINGLETON, ps, device);      
     }
     
