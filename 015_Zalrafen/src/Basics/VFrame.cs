@@ -361,7 +361,9 @@ namespace Zalrafen.Basics
 					    && ps.Vertextype != VVertexType.PositionNormalTexture1)
 				    {
 					    VertexElement[] vfe = VVertexTypeElements.Get(ps.Vertextype);
+					    dxs.Mesh src = mesh;
 					    mesh = mesh.Clone(MeshFlags.Managed, vfe, device.Device);
+					    if (reuse == null || !object.ReferenceEquals(src, reuse.Value)) src.Dispose();
                     if (ps.Vertextype == VVertexType.PositionNormalTangentTexture1) {
     					    mesh.ComputeTangent(0, 0, -1, 0);
                     } else if (ps.Vertextype == VVertexType.PositionNormalTangentBinormalTexture1) {
