@@ -441,16 +441,18 @@ namespace Zalrafen.Basics
 
 		protected override VResGeometry GetGeometryUnchecked ( VRenderer renderer, VDevice device, VResGeometry oldGeometry, VVertexType vertexType )
 		{
-			// ps is updated in place with the requested vertex type before the resource lookup,
-			// which passes it by value.
-			ps.Vertextype = vertexType;
+			// ps is rebuilt from the current properties and the requested vertex type before the
+			// resource lookup, which passes it by value.
+			ps = new ParameterSet ( SizeX, SizeY, SizeZ, ps.Angle,
+				AlignX, AlignY, AlignZ,
+				(ushort)TesselationSegment, (ushort)TesselationRing, Texture, vertexType );
 
 			return (VResGeometry)renderer.ResourceManager.GetResource ( this, oldGeometry, RG.SINGLETON, ps, device );
 		}
 
 		/// <summary>
-		/// This is the cached parameter set passed to the resource manager. It is never assigned
-		/// here outside Vertextype, so its other fields keep their default values.
+		/// This is the cached parameter set passed to the resource manager. It is rebuilt from the
+		/// properties on each geometry request.
 		/// </summary>
 		ParameterSet ps;
 	}
