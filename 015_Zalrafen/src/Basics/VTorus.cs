@@ -368,7 +368,9 @@ namespace Zalrafen.Basics
                     if (ps.Vertextype != VVertexType.None && ps.Vertextype != VVertexType.Normal && ps.Vertextype != VVertexType.UVSingle)
                     {
                         VertexElement[] elements = VVertexTypeElements.Get(ps.Vertextype);
-                        mesh = mesh.Clone(MeshFlags.Managed, elements, device.Device);
+                        Mesh source = mesh;
+                        mesh = source.Clone(MeshFlags.Managed, elements, device.Device);
+                        source.Dispose();
                         if (ps.Vertextype == VVertexType.UVTangentized)
                         {
                             mesh.ComputeTangent(0, 0, -1, 0);
