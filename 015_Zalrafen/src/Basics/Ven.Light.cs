@@ -222,6 +222,7 @@ namespace Zalrafen.Basics
             protected override bool Setup(Zalrafen.Kernel.Gfx.VRenderer renderer, Zalrafen.Kernel.Gfx.VDevice device, Zalrafen.Kernel.Gfx.VRenderContext context)
             {
                 //Initialize
+                alphaValue = setColor.state_alpha;
                 device.VRS.Material.Setup(alphaValue, VRelation.Multiply, setColor.state_color);
 
                 return true;
@@ -244,7 +245,7 @@ namespace Zalrafen.Basics
 			/// Reported to the alpha interface so the renderer can treat a zero-alpha,
 			/// auto-blocking node as cutting off its branch.
 			/// </summary>
-			public bool AutoBlocked { get { return setColor.state_alphablock && alphaValue == 0; } }
+			public bool AutoBlocked { get { return setColor.state_alphablock && setColor.state_alpha == 0; } }
 
 			#endregion
 		}
