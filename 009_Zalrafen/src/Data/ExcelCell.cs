@@ -304,11 +304,13 @@ namespace Zalrafen.Data
 
                         try
                         {
-                            // Any numeric cell is also read as an OLE Automation date, so the
-                            // DateTime output is filled even for plain numbers. Values outside the
-                            // range FromOADate accepts are dropped, and dt stays MinValue.
-                            if (!double.IsNaN(range.Number))
-                                dt = DateTime.FromOADate(range.Number);
+                            // Any numeric cell, or a formula's computed number, is also read as an
+                            // OLE Automation date, so the DateTime output is filled even for plain
+                            // numbers. Values outside the range FromOADate accepts are dropped, and
+                            // dt stays MinValue.
+                            double dn = range.HasFormula ? range.FormulaNumberValue : range.Number;
+                            if (!double.IsNaN(dn))
+                                dt = DateTime.FromOADate(dn);
                         }
                         catch
                         { }

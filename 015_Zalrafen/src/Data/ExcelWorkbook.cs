@@ -546,10 +546,11 @@ namespace Zalrafen.Data
 
                             try
                             {
-                                // The cell number is always interpreted as an OLE Automation date,
-                                // so a plain number also yields a date. Values outside the range
-                                // FromOADate accepts leave DateTime.MinValue.
-                                dt = DateTime.FromOADate(r.Number);
+                                // The cell number, or a formula's computed number, is always
+                                // interpreted as an OLE Automation date, so a plain number also
+                                // yields a date. Values outside the range FromOADate accepts leave
+                                // DateTime.MinValue.
+                                dt = DateTime.FromOADate(r.HasFormula ? r.FormulaNumberValue : r.Number);
                             }
                             catch { }
 
