@@ -168,7 +168,10 @@ namespace Zalrafen.Data.NewsFeeds
     {
       // flatten the documents...
       ArrayList list = new ArrayList();
-      foreach (FeedReader fr in feedList)
+      ArrayList readers;
+      lock (this)
+        readers = (ArrayList)feedList.Clone();
+      foreach (FeedReader fr in readers)
       {
         FeedDocument doc = fr.Feed;
         if (doc != null)
