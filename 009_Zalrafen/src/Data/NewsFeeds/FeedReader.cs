@@ -98,7 +98,10 @@ namespace Zalrafen.Data.NewsFeeds
 		private void ReadFeedASync()
 		{
 			// Only one asynchronous read runs at a time; a poll made while one is pending is
-			// dropped, not queued.
+			// dropped, not queued. The lock keeps a read that ends at once from being cleared in
+			// ReadFeedcb before currentAR is set.
+			lock(this)
+			{
 			if(currentAR != null)
 				return;
 
@@ -106,6 +109,7 @@ namespace Zalrafen.Data.NewsFeeds
 			// The delegate is passed as async state so ReadFeedcb can call EndInvoke on the same
 			// delegate that started the call.
 			currentAR = a.BeginInvoke(this, EventArgs.Empty, new AsyncCallback(this.ReadFeedcb), a);
+			}
 			return;
 
 		}	
@@ -240,7 +244,7 @@ namespace Zalrafen.Data.NewsFeeds
 			catch {}
    			
 			// Clearing this allows the next asynchronous poll.
-			currentAR = null;
+			lock(this) currentAR = null;
 
 		}
 	}

@@ -108,6 +108,8 @@ namespace Zalrafen.Data.NewsFeeds
 
     private void ReadFeedASync()
     {
+      lock (this)
+      {
       if (currentAR != null)
       {
         return;
@@ -116,6 +118,7 @@ namespace Zalrafen.Data.NewsFeeds
       // The delegate is passed as state so the callback can call EndInvoke on it and release the
       // async call.
       currentAR = eh.BeginInvoke(this, EventArgs.Empty, new AsyncCallback(ReadFeedcb), eh);
+      }
     }
 
     private static XmlTextReader CreateXmlReader(Stream stream)
@@ -243,7 +246,10 @@ namespace Zalrafen.Data.NewsFeeds
       {
       }
       // Cleared even when EndInvoke throws, so the next poll can start a new read.
-      currentAR = null;
+      lock (this)
+      {
+        currentAR = null;
+      }
     }
     #endregion // ReadFeed
 
