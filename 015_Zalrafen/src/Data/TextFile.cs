@@ -236,8 +236,8 @@ namespace Zalrafen.Data
 
                         if (!ps.Async)
                         {
-                            StreamReader sr = new StreamReader(manager.Renderer.UriManager.GetReadStream(ps.Uri), encoding);
-                            Doc.SetText(sr.ReadToEnd());
+                            using (StreamReader sr = new StreamReader(manager.Renderer.UriManager.GetReadStream(ps.Uri), encoding))
+                                Doc.SetText(sr.ReadToEnd());
                         }
                         else
                         {
