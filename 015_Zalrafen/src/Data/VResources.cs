@@ -49,7 +49,11 @@ namespace Zalrafen.Data
 			// DTDs are parsed, but with no resolver set, no external DTD or entity is fetched.
 			settings.DtdProcessing = DtdProcessing.Parse;
 			settings.XmlResolver = null;
-			async_xPathDoc = new System.Xml.XPath.XPathDocument(XmlReader.Create(manager.Renderer.UriManager.GetReadStream(uri), settings));
+			settings.CloseInput = true;
+			using (XmlReader reader = XmlReader.Create(manager.Renderer.UriManager.GetReadStream(uri), settings))
+			{
+				async_xPathDoc = new System.Xml.XPath.XPathDocument(reader);
+			}
 			async_xPathNav = async_xPathDoc.CreateNavigator();
 			async_xmlNSManager = new System.Xml.XmlNamespaceManager(async_xPathNav.NameTable);
 			// Each namespace is mapped to a fixed prefix NS1 to NS4, so XPath queries must use
