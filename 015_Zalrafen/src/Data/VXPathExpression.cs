@@ -205,7 +205,7 @@ namespace Zalrafen.Data
                                 // Scalar results are converted with ToString; for example, a
                                 // boolean becomes "True" and a number becomes its default string
                                 // form.
-                                evalResult = XPathNav.Evaluate(expression).ToString();
+                                evalResult = XPathNav.Evaluate(CompiledXPATH).ToString();
                                 break;
                         }
                     }
@@ -280,7 +280,7 @@ namespace Zalrafen.Data
                 catch { }
 
                 // convert single to INT32
-                ValueInt32 = System.Convert.ToInt32(ValueSingle);
+                try { ValueInt32 = System.Convert.ToInt32(ValueSingle); } catch (OverflowException) { }
 
                 // Only "True" or "False" (any case) convert directly; other text falls through to
                 // the numeric rule in the catch.
