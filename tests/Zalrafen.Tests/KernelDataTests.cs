@@ -181,6 +181,38 @@ namespace Zalrafen.Tests
 			}
 		}
 
+		// An XSL Transform node applying a stylesheet from an XML File node; the stylesheet input is then cleared.
+		[Fact]
+		public void XslTransformStopsApplyingAStylesheetThatIsCleared()
+		{
+			string xmlPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zalrafen-xml-" + Guid.NewGuid().ToString("N") + ".xml");
+			string xslPath = System.IO.Path.ChangeExtension(xmlPath, ".xsl");
+			System.IO.File.WriteAllText(xmlPath, "<root><item>Alpha</item></root>");
+			System.IO.File.WriteAllText(xslPath, "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\">" +
+				"<xsl:output method=\"text\"/><xsl:template match=\"/\">Item: <xsl:value-of select=\"/root/item\"/></xsl:template></xsl:stylesheet>");
+			try
+			{
+				var scene = new VScene();
+				var xml = new VXmlDocument(scene, "xml") { File = new Uri(xmlPath) };
+				var xsl = new VXmlDocument(scene, "xsl") { File = new Uri(xslPath) };
+				var transform = new VXSLTransform(scene, "transform");
+				VBinding.BindProperty(xml, "XmlDoc", transform, "XML");
+				TestMachine.RunFrames(scene, 1);
+				transform.XSL = xsl.XmlDoc;
+				TestMachine.RunFrames(scene, 1);
+				Assert.Equal("Item: Alpha", transform.Transformed);
+
+				transform.XSL = null;
+				TestMachine.RunFrames(scene, 1);
+				Assert.Equal("", transform.Transformed);
+			}
+			finally
+			{
+				System.IO.File.Delete(xmlPath);
+				System.IO.File.Delete(xslPath);
+			}
+		}
+
 		[Fact]
 		public void ScriptComputesItsOutputEachFrame()
 		{

@@ -188,11 +188,10 @@ namespace Zalrafen.Data
             // Validate XSL
             if ((groups & BGroup.A) != 0)
             {
-                // When the XSL property is null the cached transform is left as it is rather than
-                // cleared, so a transform compiled earlier can keep being applied.
-                if(_XSL.Value!=null)
+                // A null XSL property yields a resource with a null transform, replacing the one
+                // compiled earlier.
                 resXSL = ((VResXslTransform)renderer.ResourceManager.GetResource(
-                    this, (VResource)resXSL, RG.SINGLETON, new PS(((VResXPathDocument)_XSL.Value).Value as System.Xml.XPath.XPathDocument)));
+                    this, (VResource)resXSL, RG.SINGLETON, new PS(_XSL.Value != null ? ((VResXPathDocument)_XSL.Value).Value as System.Xml.XPath.XPathDocument : null)));
             }
 
             //Validate Transform

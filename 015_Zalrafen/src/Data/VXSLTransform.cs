@@ -203,12 +203,12 @@ namespace Zalrafen.Data
         protected override BGroup ValidateComponent2(Zalrafen.Kernel.Gfx.VRenderer renderer, Zalrafen.Kernel.Gfx.VDevice device, BGroup groups)
         {
             // try to update the XSLT if required
-            if ((groups & BGroup.Param1) != 0 && _XSL.Value != null)
+            if ((groups & BGroup.Param1) != 0)
             {
-                // Skipped when the stylesheet input is null, so resXSL keeps any earlier
-                // transform.
+                // A null stylesheet input yields a resource with a null transform, replacing any
+                // earlier transform.
                 resXSL = (VResXslTransform) renderer.ResourceManager.GetResource(this, resXSL, RG.SINGLETON,
-                                                                                 new PS(((VResXPathDocument)_XSL.Value).Value as XPathDocument));
+                                                                                 new PS(_XSL.Value != null ? ((VResXPathDocument)_XSL.Value).Value as XPathDocument : null));
             }
 
             if ((groups & BGroup.Param2) != 0)
