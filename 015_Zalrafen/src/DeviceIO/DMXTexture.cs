@@ -170,6 +170,7 @@ namespace Zalrafen.DeviceIO
             if ((groups & BGroup.INIT) != 0)        // Load values
             {
                 baseChannel = _BaseChannel.Value;
+                alphaMode = Alpha;
                 var wb = ((VResExcelWorkbook)_Workbook.Value);
                 ReadExcelData((wb != null && wb.IsValid) ? wb.Workbook : null);
 
@@ -223,9 +224,15 @@ namespace Zalrafen.DeviceIO
             }
             if ((groups & BGroup.ILayer) != 0)      // Read Properties
             {
+                bool wasNone = alphaMode == DMXTextureAlpha.None;
                 colorMode = Order;
                 alphaMode = Alpha;
                 inverse = Inverse;
+                if (channelCount > 0 && wasNone != (alphaMode == DMXTextureAlpha.None))
+                {
+                    channelCount += alphaMode == DMXTextureAlpha.None ? -1 : 1;
+                    resRange = (VResDMXRange)renderer.ResourceManager.GetResource(this, resRange, DMXRangeBase.RG.SINGLETON, new DMXRangeBase.PS(_BaseChannel.Value, channelCount));
+                }
             }
             if ((groups & BGroup.Output) != 0)      // Other work (shadow values, etc)
             {
@@ -293,7 +300,7 @@ namespace Zalrafen.DeviceIO
                     }
                     // Reserves room for the highest listed start channel plus one pixel's three or
                     // four colour channels. Example: a largest CH of 10 with alpha gives 14. This
-                    // reads alphaMode, which is only set by the ILayer pass.
+                    // reads alphaMode, which the INIT pass sets before this call.
                     channelCount += alphaMode == DMXTextureAlpha.None ? 3 : 4;
                 }
             }
