@@ -39,6 +39,13 @@ namespace Zalrafen.Tests
                 Assert.Contains("/value\0\0,f\0\0", text);
                 byte[] f = { data[data.Length - 1], data[data.Length - 2], data[data.Length - 3], data[data.Length - 4] };
                 Assert.Equal(2.5f, BitConverter.ToSingle(f, 0));
+
+                // A later change goes out in the very frame that changed it.
+                ((VProperty)input).PropertyDescriptor.SetValue(osc, 5f);
+                TestMachine.RunFrames(scene, 1);
+                data = udp.Receive(ref from);
+                f = new[] { data[data.Length - 1], data[data.Length - 2], data[data.Length - 3], data[data.Length - 4] };
+                Assert.Equal(5f, BitConverter.ToSingle(f, 0));
             }
         }
 

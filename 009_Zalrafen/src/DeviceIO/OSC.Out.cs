@@ -100,10 +100,19 @@ namespace Zalrafen.DeviceIO
         sendOnChange = _SendOnChange.Value;
       }
 
+      // Any change to an input in group B sends at once while continuous sending is on: the
+      // elements go into the bundle before the base's group Z sends it, or after the base when
+      // its group A makes the writer anew.
+      bool send = ((groups & BGroup.B) != 0) && sendOnChange;
+      if (send && (groups & BGroup.A) == 0)
+      {
+        SendInternal();
+        send = false;
+      }
+
       groups = base.ValidateComponent2(renderer, device, groups);
 
-      // Any change to an input in group B sends at once while continuous sending is on.
-      if (((groups & BGroup.B) != 0) && sendOnChange)
+      if (send)
       {
         SendInternal();
       }

@@ -424,14 +424,18 @@ namespace DeviceIO
         sendOnChange = _SendOnChange.Value;
       }
 
-      groups = base.ValidateComponent2(renderer, device, groups);
-
-      // Render is checked on the groups returned by the base, so sending follows whatever the base
-      // leaves set.
-      if ((groups & BGroup.Render) != 0 && sendOnChange)
+      // Render is checked before the base runs, so elements are in the bundle before the End group
+      // sends it; when the base's Init makes the writer anew, they are added after it instead.
+      bool send = (groups & BGroup.Render) != 0 && sendOnChange;
+      if (send && (groups & BGroup.Init) == 0)
       {
         SendInternal();
+        send = false;
       }
+
+      groups = base.ValidateComponent2(renderer, device, groups);
+      if (send)
+        SendInternal();
       return groups;
     }
     
@@ -592,7 +596,7 @@ namespace DeviceIO
             tar = iit+1; 
         }
 
-        if (iit >= 0 && tar >= 0 && iit != tar)
+        if (iit >= 0 && tar >= 0 && tar < this.Properties.Count && iit != tar)
         {
           // Removing the item first shifts later indices down by one, so the target index is
           // corrected before insertion.
