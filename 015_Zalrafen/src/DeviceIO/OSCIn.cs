@@ -55,7 +55,13 @@ namespace DeviceIO
 		}
 		
 		public OSCIn(VSite site, string name)
-			: base(site, name) {}
+			: base(site, name)
+		{
+			_Arg1 = new VSingle(BGroup.State, this, 0);
+			_Arg2 = new VSingle(BGroup.State, this, 0);
+			_Arg3 = new VSingle(BGroup.State, this, 0);
+			_Arg4 = new VSingle(BGroup.State, this, 0);
+		}
 
 		protected override void Serialize(ISerializer serializer, StreamingContext context)
 		{
@@ -353,7 +359,7 @@ namespace DeviceIO
 					if (before) to = from - 1; else to = from + 1;
 				} 
 
-				if (from >= 0 && to >= 0 && from != to) {
+				if (from >= 0 && to >= 0 && to < Properties.Count && from != to) {
 					// Removing the item first shifts later indices down by one. For example,
 					// moving index 1 before index 4 becomes an insert at index 3.
 					if (from<to) { to--; }
