@@ -208,6 +208,7 @@ namespace Zalrafen.DeviceIO.Serial
 		{
 			// The previous resource is passed back so the manager can hand it to the generator for
 			// reuse; equal PS values share one open port across components.
+			UnhookPort();
 			resPort = (VResSerialCOM)manager.GetResource(this, resPort, RG.SINGLETON, ps);
 			// On an invalid resource serialPort is cleared, so UpdatePinStatus and UnhookPort do
 			// nothing for it.
@@ -245,8 +246,7 @@ namespace Zalrafen.DeviceIO.Serial
 
 		private void serialPort_PinChanged(object sender, SerialPinChangedEventArgs e)
 		{
-			// Break is only reported for the event that carried it; the next pin change clears it
-			// since the flag is rebuilt from zero.
+			// A received Break stays pending through later pin changes until validation takes it.
 			UpdatePinStatus(e.EventType == SerialPinChange.Break);
 		}
 
@@ -266,9 +266,12 @@ namespace Zalrafen.DeviceIO.Serial
 				catch {} // Just to be safe.
 			}
 
-			if (breakReceived) p |= SerialCOM.Pins.Break;
+			lock (this)
+			{
+				if (breakReceived || (this.lastPinStatus & SerialCOM.Pins.Break) != 0) p |= SerialCOM.Pins.Break;
 
-			this.lastPinStatus = p;
+				this.lastPinStatus = p;
+			}
 		}
 
 		void IPipeIndexDependant.PipeIndexChanged (int? newPipeIndex)

@@ -111,11 +111,17 @@ namespace Zalrafen.DeviceIO.Serial
 					// line states does not fire Break again.
 					lastValidatedPinStatus = lastPinStatus & ~Pins.Break;
 
-					if ((lastPinStatus & Pins.Break) != 0)
+					// Break is a one-shot event, not a line level. It is taken from the shared flags
+					// under the lock, so it fires once per break received and one arriving later
+					// stays pending for the next pass.
+					bool breakPending;
+					lock (this)
+					{
+						breakPending = (lastPinStatus & Pins.Break) != 0;
+						lastPinStatus &= ~Pins.Break;
+					}
+					if (breakPending)
 						_Break.EnqueueFire(EventArgs.Empty, 0);
-					// Break is a one-shot event, not a line level. It is cleared from the shared
-					// flags once queued, so it fires once per break received.
-					lastPinStatus &= ~Pins.Break;
 					_CTS.SetValue((lastPinStatus & Pins.CTS) != 0);
 					_DSR.SetValue((lastPinStatus & Pins.DSR) != 0);
 					_CD.SetValue((lastPinStatus & Pins.CD) != 0);

@@ -72,6 +72,7 @@ namespace Zalrafen.DeviceIO.Serial
 		{
 			// resPort is passed back as the reuse candidate, so each node keeps one port resource
 			// over its lifetime.
+			UnhookPort();
 			resPort = manager.GetResource(this, resPort, RG.SINGLETON, ps) as VResSerialCOM;
 
 			if (resPort.IsValid)
@@ -202,6 +203,7 @@ namespace Zalrafen.DeviceIO.Serial
 					{
 						p = new SerialPort(ps.Port, ps.Baud, ps.Parity, ps.DataBits, ps.StopBits);
 						p.Encoding = ps.GetEncoding();
+						p.Handshake = ps.Handshake;
 
 						p.NewLine = ps.NewLine;
 				
@@ -266,9 +268,12 @@ namespace Zalrafen.DeviceIO.Serial
 				{
 				}
 			}
-			if (breakReceived)
-				s |= Pins.Break;
-			lastPinStatus = s;
+			lock (this)
+			{
+				if (breakReceived || (lastPinStatus & Pins.Break) != 0)
+					s |= Pins.Break;
+				lastPinStatus = s;
+			}
 		}
 
 		#region Serialization
@@ -394,11 +399,16 @@ namespace Zalrafen.DeviceIO.Serial
 					// even when the other lines are unchanged.
 					lastValidatedPinStatus = lastPinStatus & ~Pins.Break;
 
-					if ((lastPinStatus & Pins.Break) != 0)
+					// Break is one-shot: it is cleared once taken so the next pass does not fire
+					// it again. A break that arrives after this point stays pending for the next pass.
+					bool breakPending;
+					lock (this)
+					{
+						breakPending = (lastPinStatus & Pins.Break) != 0;
+						lastPinStatus &= ~Pins.Break;
+					}
+					if (breakPending)
 						_Break.EnqueueFire(EventArgs.Empty);
-					// Break is one-shot: it is cleared once queued so the next pass does not fire
-					// it again. A break that arrives between the compare and this line is lost.
-					lastPinStatus &= ~Pins.Break;
 
 					_CTS.SetValue((lastPinStatus & Pins.CTS) != 0);
 					_DSR.SetValue((lastPinStatus & Pins.DSR) != 0);
