@@ -291,6 +291,19 @@ namespace Zalrafen.Tests
 			}
 		}
 
+		// A serial text node given a send message and a receive message of the same name, as its editor adds them.
+		[Fact]
+		public void SerialTextKeepsASendAndAReceiveMessageOfTheSameName()
+		{
+			var serial = new SerialCOMText(new VScene(), "serial");
+			var model = (ICustomModel)serial;
+			IMember input, output;
+			Assert.True(model.AddItem(model.GetAddItems(CustomModelTypes.Method)[0], "Hello", model.DefaultCategory, out input, out output));
+			Assert.True(model.AddItem(model.GetAddItems(CustomModelTypes.Event)[0], "Hello", model.DefaultCategory, out input, out output));
+			Assert.Single(model.GetDeleteItems(CustomModelTypes.Method));
+			Assert.Single(model.GetDeleteItems(CustomModelTypes.Event));
+		}
+
 		/// <summary>
 		/// On this machine there is no MIDI device (no multimedia API) and no serial port at the index: the
 		/// nodes open none, the MIDI nodes log that, and frames go on.

@@ -219,8 +219,7 @@ namespace Zalrafen.DeviceIO.Serial
 
           if (vpd != null)
           {
-            // A send pair and a receive pair with the same key share one table slot, so the
-            // receive pair read later replaces the send pair.
+            // A send pair and a receive pair with the same key keep separate table slots.
             this.AddPair(new Pair(key, (VString)vpd.VProperty, (VDynamicEvent)ve));
           }
         }
@@ -242,8 +241,9 @@ namespace Zalrafen.DeviceIO.Serial
     {
       if (method is VDynamicMethod && method.Name.StartsWith("Send"))
       {
-        // The pair key is the method name after "Send", e.g. "SendHello" looks up "Hello".
-        Pair p = pairs[method.Name.Substring(4)] as Pair;
+        // The pair key is "Out" plus the method name after "Send", e.g. "SendHello" looks up
+        // "OutHello".
+        Pair p = pairs["Out" + method.Name.Substring(4)] as Pair;
 
         if (p != null && p.IsSendPair && this.serialPort != null && this.serialPort.IsOpen)
         {
@@ -315,25 +315,9 @@ namespace Zalrafen.DeviceIO.Serial
           
           if (vpd != null && vpd.PropertyType == typeof(string))
           {
-            string pairKey = vpd.Name;
-
-            // Only properties named "In..." or "Out..." belong to pairs; the prefix is cut to get
-            // the pair key, e.g. "OutHello" gives "Hello".
-            if (pairKey.StartsWith("In"))
-            {
-              pairKey = pairKey.Substring(2);
-            }
-            else
-              if (pairKey.StartsWith("Out"))
-              {
-                pairKey = pairKey.Substring(3);
-              }
-              else
-              {
-                continue;
-              }
-
-            Pair p = pairs[pairKey] as Pair;
+            // Pairs are keyed by their property's name, e.g. "OutHello"; other properties find
+            // none.
+            Pair p = pairs[vpd.Name] as Pair;
 
             if (p != null)
             {
@@ -510,13 +494,14 @@ namespace Zalrafen.DeviceIO.Serial
 
     private void AddPair(Pair p)
     {
-      // Keyed by name, so adding a pair with an existing name replaces the earlier one.
-      this.pairs[p.Name] = p;
+      // Keyed by the property name ("Out" or "In" plus the pair name), so a send and a receive
+      // pair with the same name keep separate entries.
+      this.pairs[(p.IsSendPair ? "Out" : "In") + p.Name] = p;
     }
 
     private void RemovePair(Pair p)
     {
-      this.pairs.Remove(p.Name);
+      this.pairs.Remove((p.IsSendPair ? "Out" : "In") + p.Name);
     }
 
     /// <summary>
@@ -538,7 +523,7 @@ namespace Zalrafen.DeviceIO.Serial
             SerialCOMText me = this.vString.Owner as SerialCOMText;
             if (me != null)
             {
-              if (!me.pairs.ContainsKey(value))
+              if (!me.pairs.ContainsKey((this.IsSendPair ? "Out" : "In") + value))
               {
                 me.RemovePair(this);
                 this.name = value;

@@ -211,8 +211,8 @@ namespace Zalrafen.DeviceIO.Serial
 		#region ICustomModel
 
 		/// <summary>
-		/// Keyed by the bare message name. Send and receive pairs share one table, so an Out and an
-		/// In message with the same name overwrite each other's entry.
+		/// Keyed by the text property name ("Out" or "In" plus the message name), so an Out and an
+		/// In message with the same name keep separate entries.
 		/// </summary>
 		Hashtable pairs;
 
@@ -272,12 +272,12 @@ namespace Zalrafen.DeviceIO.Serial
 		{
 			// Indexer assignment replaces an existing pair with the same name rather than
 			// throwing.
-			pairs[p.Name] = p;
+			pairs[(p.IsSendPair ? "Out" : "In") + p.Name] = p;
 		}
 
 		private void RemovePair(Pair p)
 		{
-			pairs.Remove(p.Name);
+			pairs.Remove((p.IsSendPair ? "Out" : "In") + p.Name);
 		}
 		
 		CustomModelTypes ICustomModel.CanAdd
@@ -448,7 +448,7 @@ namespace Zalrafen.DeviceIO.Serial
 
 						// Returns true once the prefix matches even if no pair was found, so
 						// deleting an orphan member still reports success.
-						Pair p = serText.pairs[name] as Pair;
+						Pair p = serText.pairs["Out" + name] as Pair;
 						if(p != null) 
 						{
 							serText.RemovePair(p);
@@ -464,7 +464,7 @@ namespace Zalrafen.DeviceIO.Serial
 					{
 						name = name.Substring(2);
 
-						Pair p = serText.pairs[name] as Pair;
+						Pair p = serText.pairs["In" + name] as Pair;
 						if(p != null) 
 						{
 							serText.RemovePair(p);
@@ -559,7 +559,7 @@ namespace Zalrafen.DeviceIO.Serial
 			// no pair matches.
 			if(method is VDynamicMethod && method.Name.StartsWith("Send")) 
 			{
-				Pair p = pairs[method.Name.Substring(4)] as Pair;
+				Pair p = pairs["Out" + method.Name.Substring(4)] as Pair;
 				// Sending is silently skipped while the port is closed. Write errors are logged
 				// and not rethrown, so a failed send never reaches the caller.
 				if(p != null && p.IsSendPair && serialPort != null && serialPort.IsOpen) 
@@ -624,7 +624,7 @@ namespace Zalrafen.DeviceIO.Serial
 					else if(name.StartsWith("Out")) name = name.Substring(3);
 					else continue;
 
-					Pair pair = pairs[name] as Pair;
+					Pair pair = pairs[p.Name] as Pair;
 					if(pair == null) continue;
 
 					string val = p.GetValue(this) as string;
