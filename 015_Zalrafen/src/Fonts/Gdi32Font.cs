@@ -455,7 +455,7 @@ namespace Zalrafen.Fonts
             // The result of the creation call is ignored, and only AddFontResource decides the
             // return value.
             CreateScalableFontResourceAl(hiddenuInt, fontResource + ".fot", fileName, filePath);
-            int ret = AddFontResourceAl(fileName);
+            int ret = AddFontResourceAl(fontResource + ".fot");
             return ret;
         }
         /// <summary>
@@ -537,12 +537,12 @@ namespace Zalrafen.Fonts
             // The fixed part is read into the private twin struct. Its four int fields are byte
             // offsets from the start of the buffer to each name string.
             _OutlineTextMetric tmpOTM = (_OutlineTextMetric)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(_OutlineTextMetric));
-            // Each name is read at buffer start plus its offset, and ToInt32 truncates the pointer
-            // on 64-bit processes. The strings have to be read before the FreeCoTaskMem below.
-            string faceName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(new IntPtr(ptr.ToInt32() + tmpOTM.faceName_offset));
-            string familyName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(new IntPtr(ptr.ToInt32() + tmpOTM.familyName_offset));
-            string styleName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(new IntPtr(ptr.ToInt32() + tmpOTM.styleName_offset));
-            string fullName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(new IntPtr(ptr.ToInt32() + tmpOTM.fullName_offset));
+            // Each name is read at buffer start plus its offset, using 64-bit address arithmetic.
+            // The strings have to be read before the FreeCoTaskMem below.
+            string faceName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(new IntPtr(ptr.ToInt64() + tmpOTM.faceName_offset));
+            string familyName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(new IntPtr(ptr.ToInt64() + tmpOTM.familyName_offset));
+            string styleName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(new IntPtr(ptr.ToInt64() + tmpOTM.styleName_offset));
+            string fullName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(new IntPtr(ptr.ToInt64() + tmpOTM.fullName_offset));
             System.Runtime.InteropServices.Marshal.FreeCoTaskMem(ptr);
             DeleteObject(hFont); // delete the font
             graphics.ReleaseHdc(pDC); // release the HDC
@@ -603,9 +603,9 @@ namespace Zalrafen.Fonts
             _GlyphSet tmp = new Gdi32Font._GlyphSet();
             tmp = (_GlyphSet)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(_GlyphSet));
             // The WCRange array follows the fixed header directly, so the ranges are read from
-            // after the header size. ToInt32 truncates the pointer, which holds only for 32-bit
-            // addresses.
-            int ptrInt = ptr.ToInt32() + System.Runtime.InteropServices.Marshal.SizeOf(typeof(_GlyphSet));
+            // after the header size. The address is computed as a 64-bit value so it holds for
+            // any pointer width.
+            long ptrInt = ptr.ToInt64() + System.Runtime.InteropServices.Marshal.SizeOf(typeof(_GlyphSet));
             int tmpSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(WCRange));
             GlyphSet rangeSet = new GlyphSet();
             rangeSet.ranges = new WCRange[tmp.cRanges];
