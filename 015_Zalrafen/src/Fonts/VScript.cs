@@ -150,12 +150,14 @@ namespace Zalrafen.Fonts
             // pairing recurs in every method that touches a device context.
             IntPtr hdc = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            Gdi32Font.SelectObject(hdc, hFont);
+            IntPtr oldFont = Gdi32Font.SelectObject(hdc, hFont);
 
             // A fresh zero cache is passed each call, so Uniscribe builds it anew every time.
             IntPtr scriptCache = new IntPtr();
 
             int hr = ScriptGetFontProperties(hdc, ref scriptCache, ref sfp);
+            ScriptFreeCache(ref scriptCache);
+            Gdi32Font.SelectObject(hdc, oldFont);
             
             Gdi32Font.DeleteObject(hFont);
             graphics.ReleaseHdc(hdc);
@@ -252,7 +254,7 @@ namespace Zalrafen.Fonts
 
             IntPtr hdc = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            Gdi32Font.SelectObject(hdc, hFont);
+            IntPtr oldFont = Gdi32Font.SelectObject(hdc, hFont);
 
             IntPtr scriptCache = new IntPtr();
 
@@ -260,6 +262,8 @@ namespace Zalrafen.Fonts
             glyphs = new ushort[nInChars];
 
             int hr = ScriptGetCMap(hdc, ref scriptCache, text, nInChars, 1, glyphs);
+            ScriptFreeCache(ref scriptCache);
+            Gdi32Font.SelectObject(hdc, oldFont);
 
             Gdi32Font.DeleteObject(hFont);
             graphics.ReleaseHdc(hdc);              
@@ -280,7 +284,7 @@ namespace Zalrafen.Fonts
             uint hr = 0;
             IntPtr hdc = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            Gdi32Font.SelectObject(hdc, hFont);
+            IntPtr oldFont = Gdi32Font.SelectObject(hdc, hFont);
 
             IntPtr scriptCache = new IntPtr();
 
@@ -324,6 +328,8 @@ namespace Zalrafen.Fonts
                 logClust = logClustBis;
                 visAttr = visAttrBis;
             }
+            ScriptFreeCache(ref scriptCache);
+            Gdi32Font.SelectObject(hdc, oldFont);
             
             Gdi32Font.DeleteObject(hFont);
             
@@ -339,7 +345,7 @@ namespace Zalrafen.Fonts
 
             IntPtr hdc = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            Gdi32Font.SelectObject(hdc, hFont);
+            IntPtr oldFont = Gdi32Font.SelectObject(hdc, hFont);
 
             IntPtr scriptCache = new IntPtr();
 
@@ -351,6 +357,8 @@ namespace Zalrafen.Fonts
 
             int hr = ScriptPlace(hdc, ref scriptCache, glyphs, glyphs.Length, visAttr,
                 analysis, advance, gOffs, out abc);
+            ScriptFreeCache(ref scriptCache);
+            Gdi32Font.SelectObject(hdc, oldFont);
             
             Gdi32Font.DeleteObject(hFont);
             
@@ -388,7 +396,7 @@ namespace Zalrafen.Fonts
 
             IntPtr hdc = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            Gdi32Font.SelectObject(hdc, hFont);    
+            IntPtr oldFont = Gdi32Font.SelectObject(hdc, hFont);    
 
             // The glyph buffer size follows Uniscribe's suggested 1.5 x length + 16 rule only in
             // part: here it is 1.5 x length + 1, so 10 chars gives 16 glyph slots.
@@ -396,6 +404,7 @@ namespace Zalrafen.Fonts
                 (int)((double)text.Length * 1.5) + 1, -1,
                 128, -1, ref control, ref state,
                 dx, ref tabDef, inClass, out stringAnalysis);
+            Gdi32Font.SelectObject(hdc, oldFont);
             
             Gdi32Font.DeleteObject(hFont);
             
@@ -409,12 +418,14 @@ namespace Zalrafen.Fonts
         {
             IntPtr hdc = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            Gdi32Font.SelectObject(hdc, hFont);
+            IntPtr oldFont = Gdi32Font.SelectObject(hdc, hFont);
 
             IntPtr scriptCache = new IntPtr();
 
             int hr = ScriptGetGlyphABCWidth(hdc, ref scriptCache, glyphID,
                 out abc);
+            ScriptFreeCache(ref scriptCache);
+            Gdi32Font.SelectObject(hdc, oldFont);
 
             Gdi32Font.DeleteObject(hFont);
             graphics.ReleaseHdc(hdc);
@@ -530,7 +541,7 @@ namespace Zalrafen.Fonts
             glyph2unicode = new int[65535];
             IntPtr hdc = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            Gdi32Font.SelectObject(hdc, hFont);
+            IntPtr oldFont = Gdi32Font.SelectObject(hdc, hFont);
 
             int rangeCount = glyphSet.ranges.Length;
             ushort[] glyphCount = new ushort[3];
@@ -583,6 +594,8 @@ namespace Zalrafen.Fonts
             }
 
             //dispose of the hdc
+            ScriptFreeCache(ref scriptCache);
+            Gdi32Font.SelectObject(hdc, oldFont);
             Gdi32Font.DeleteObject(hFont);
 
             graphics.ReleaseHdc(hdc);
@@ -719,18 +732,22 @@ namespace Zalrafen.Fonts
                             origGlyphs = glyphs;
 
                             //****************  Script Shape  *************************
-                            VScript.Shape(graphics, wingdingsFont, originalRun,
-                                items[i], out glyphs, out visAttr);
+                            if (!VScript.Shape(graphics, wingdingsFont, originalRun,
+                                items[i], out glyphs, out visAttr))
+                                continue;
                    
                             //********************  Script Place  ***********************
                             GOFFSET[] gOffs;
                             Gdi32Font.ABC abc;
 
                             VScript.Place(graphics, wingdingsFont, glyphs,
-                                visAttr, analysis, out runAdvArr, out gOffs, out abc);
+                                visAttr, new SCRIPT_ANALYSIS[] { items[i].Analysis }, out runAdvArr, out gOffs, out abc);
 
                             //accumulate advance info
-                            advanceArr.InsertRange(advCount, runAdvArr);
+                            if (rightToLeft)
+                                advanceArr.InsertRange(advCount, runAdvArr);
+                            else
+                                advanceArr.AddRange(runAdvArr);
                                                 
                             //get the original Font-specific "Glyphs" glyphCodes for the run for vertical offsets spacing
                             if (itemInfo[i].OrigChrLayout == VisualLayout.Neutral && itemInfo[i].ItemLayout == VisualLayout.LTR)
@@ -914,9 +931,10 @@ namespace Zalrafen.Fonts
                 winTextLayoutLevel = 0;
             }
 
-            // Script ids are found by itemizing sample strings each call; Hebrew is not probed, so
-            // Hebrew runs fall into the neutral branch.
+            // Script ids are found by itemizing sample strings each call; Hebrew runs are treated
+            // as strong RTL like Arabic.
             int arabScriptID = VScript.GetArabicScriptID();
+            int hebrewScriptID = VScript.GetHebrewScriptID();
             int latinScriptID = VScript.GetLatinScriptID();
             int symbolScriptID = VScript.GetSymbolScriptID();
             int digitScriptID = VScript.GetDigitScriptID();
@@ -939,7 +957,8 @@ namespace Zalrafen.Fonts
                     itemInfo[i].IsStrongChar = true;
                     itemInfo[i].OrigChrLayout = VisualLayout.Digit;
                 }
-                else if ((items[i].Analysis.Script) == arabScriptID)
+                else if ((items[i].Analysis.Script) == arabScriptID ||
+                    (items[i].Analysis.Script) == hebrewScriptID)
                 {
                     itemInfo[i].ChrLayout = VisualLayout.RTL;
                     itemInfo[i].IsStrongChar = true;
@@ -1093,7 +1112,8 @@ namespace Zalrafen.Fonts
                     prevLayout = VisualLayout.LTR;
                 }
                 //******Arabic state
-                else if ((items[i].Analysis.Script == arabScriptID))
+                else if ((items[i].Analysis.Script == arabScriptID) ||
+                    (items[i].Analysis.Script == hebrewScriptID))
                 {
                     if ((winTextLayout == VisualLayout.RTL) || (prevLayout == VisualLayout.RTL))
                     {
