@@ -155,6 +155,8 @@ namespace Zalrafen.Fonts
 			set
 			{
 				vChars = value;
+				// The font ranges are rebuilt for the new characters when next read.
+				sortedByFont = false;
 				if( vChars != null )
 				{
 					// Assigning an array resets the count to its full length, dropping any smaller
@@ -304,9 +306,12 @@ namespace Zalrafen.Fonts
 				&& target.vChars.Length >= this.vCharCount )
 			{
 				// The target list is cleared and filled in place, so any other holder of that list
-				// sees the new fonts.
-				target.fontMetricsList.Clear();
-				target.fontMetricsList.AddRange( this.fontMetricsList );
+				// sees the new fonts; a target sharing this text's list keeps it as it is.
+				if( target.fontMetricsList != this.fontMetricsList )
+				{
+					target.fontMetricsList.Clear();
+					target.fontMetricsList.AddRange( this.fontMetricsList );
+				}
 
 				if( this.vChars != null )
 				{
@@ -412,6 +417,7 @@ namespace Zalrafen.Fonts
 
 			// The emoji list at index fontMetricsList.Count cannot be reached here, and indices
 			// past the fonts give null.
+			CreateFontRanges();
 			if( fontIndex < this.fontMetricsList.Count )
 			{
 				return this.fontIndexRanges[ fontIndex ].ToArray();
@@ -437,6 +443,7 @@ namespace Zalrafen.Fonts
 			}
 			else
 			{
+				CreateFontRanges();
 				List<Range> fontRanges = this.fontIndexRanges[ fontIndex ];
 
 				int sum = 0;

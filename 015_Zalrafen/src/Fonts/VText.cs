@@ -443,6 +443,7 @@ namespace Zalrafen.Fonts
 			// Assigning a new array resets the count to the full array length.
 			set { 
 				this.vChars = value;
+				this.sortedByFont = false;
 				if (vChars != null)
 					this.vCharCount = vChars.Length; 
 				else
@@ -703,8 +704,11 @@ namespace Zalrafen.Fonts
 			{
 				// The target's font list is refilled in place, so anything else that holds that
 				// list sees the new contents.
-				target.fontList.Clear();
-				target.fontList.AddRange(fontList);
+				if (target.fontList != fontList)
+				{
+					target.fontList.Clear();
+					target.fontList.AddRange(fontList);
+				}
 						
 				if (vChars != null)
 				{
@@ -794,10 +798,10 @@ namespace Zalrafen.Fonts
 				// within the run.
 				Array.Sort(tempFontList, vChars);
 				
-				// The ranges start at 0, get one entry wherever the font index changes, and end
+				// The ranges start at 0, get one entry for every further font index, and end
 				// with VCharCount. For example, sorted font indices 0,0,1,1,1 give {0,2,5}, so
-				// font 0 covers [0,2) and font 1 covers [2,5). Only font indices that actually
-				// occur add a boundary.
+				// font 0 covers [0,2) and font 1 covers [2,5). A font without characters gets
+				// an empty run.
 				ArrayList ranges = new ArrayList();
 				ranges.Add(0);
 				// Starts at font 0, so a run that begins with font 0 adds no boundary. If all
@@ -807,11 +811,16 @@ namespace Zalrafen.Fonts
 
 				for(int i2=0; i2 < vCharCount; i2++)
 				{
-					if (vChars[i2].FontIndex != i1)
+					while (vChars[i2].FontIndex > i1)
 					{
-						i1 = vChars[i2].FontIndex;
+						i1++;
 						ranges.Add(i2);
 					}
+				}
+				while (i1 < fontList.Count - 1)
+				{
+					i1++;
+					ranges.Add(vCharCount);
 				}
 				ranges.Add(vCharCount);
 				fontIndexRanges = (int[])(ranges.ToArray(typeof(int)));
