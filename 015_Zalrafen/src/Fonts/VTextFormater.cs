@@ -557,11 +557,12 @@ namespace Zalrafen.Fonts
 			{
 				char vCharID = textArray[i];
 
-				float width = vfMetrics.GetCharWidthBC((uint)vCharID) + lineExpand;
+				float width = vfMetrics.GetCharWidthBC((uint)vCharID);
 				if (width == 0.0) {
 					vCharID = ' ';
-					width = vfMetrics.GetCharWidthBC((uint) vCharID) + lineExpand;
+					width = vfMetrics.GetCharWidthBC((uint) vCharID);
 				}
+				width += lineExpand;
 
 				if(vCharID >= ' ')
 				{
@@ -670,6 +671,11 @@ namespace Zalrafen.Fonts
 				// back to the last token.
 				if (i == cnt)
 					 i --;
+				if (i == j && (string)words[i] == "\n")
+				{
+					j = i = i + 1;
+					continue;
+				}
 				useNonBreak = false;
 				if ((string)words[i] == "\n") 
 				{
@@ -714,7 +720,7 @@ namespace Zalrafen.Fonts
 					lineWidth += (float)tmp[wIdx ++];
 				wLen ++;
 				// if longer than allowed - wrap it - seperator (\n) between space and previous word
-				if (lineWidth > maxWidth) 
+				if (lineWidth > maxWidth && ((string)words[wLen - 1] == " " || (wLen > 1 && (string)words[wLen - 2] != "\n"))) 
 				{
 					if ((string)words[wLen - 1] == " ") 
 					{
@@ -747,6 +753,11 @@ namespace Zalrafen.Fonts
 					i ++;
 				if (i == cnt)
 					i --;
+				if (i == j && (string)words[i] == "\n")
+				{
+					j = i = i + 1;
+					continue;
+				}
 				useNonBreak = false;
 				if ((string)words[i] == "\n") 
 				{
