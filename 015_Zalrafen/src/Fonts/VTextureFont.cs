@@ -78,7 +78,7 @@ namespace Zalrafen.Fonts
             TextureFontTS.ColorOp = TextureOperation.Modulate;
             TextureFontTS.AlphaArg1 = TextureArgument.Diffuse;
             TextureFontTS.AlphaArg2 = TextureArgument.TextureColor;
-            TextureFontTS.ColorOp = TextureOperation.Modulate;
+            TextureFontTS.AlphaOp = TextureOperation.Modulate;
         }
 
         private bool initialized = false;
@@ -120,9 +120,9 @@ namespace Zalrafen.Fonts
             {
                 throw new ArgumentNullException("locations", "Unicode location information is missing!");
             }
-            if (blurIndexOffset < 0)
+            if (blurIndexOffset < 1)
             {
-                throw new ArgumentException("Index offset to next unblurred texture must be greater or equal 0!");
+                throw new ArgumentException("Index offset to next unblurred texture must be greater than 0!");
             }
             if (vFontToFontRatio <= 0)
             {
@@ -495,8 +495,9 @@ namespace Zalrafen.Fonts
                             numVertices * 2);
                 }
                 // Unbinds the glyph sheet so later drawing on this stage does not inherit it. The
-                // lastTexStage and lastTexIndex fields are not updated here.
+                // lastTexStage and lastTexIndex fields are reset so the next glyph binds again.
                 vDevice.Device.SetTexture(texStage, null);
+                this.ResetLastSaved();
             }
         }
 
