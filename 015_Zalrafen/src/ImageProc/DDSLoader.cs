@@ -111,7 +111,7 @@ namespace Zalrafen.ImageProc
 
 		private void Device_DeviceReset(object sender, EventArgs e)
 		{
-			this.needReset = true;
+			this.needReset = false;
 			// This spins, sleeping 10 ms per failed check, until the device is usable again. It
 			// then resets only if a check reported that a reset is needed.
 			while (!this.TestCooperativeLevel())
