@@ -369,7 +369,7 @@ namespace Zalrafen.ImageProc.FNG {
         /// </summary>
         public AllParams() {
             //setup defaults
-            foreach (PropertyDescriptor prop in TypeDescriptor.GetProperties(this)) {
+            foreach (PropertyDescriptor prop in TypeDescriptor.GetProperties(this, true)) {
                 // Each writable property is reset to its DefaultValue attribute, so the attributes
                 // double as the initial values; for example ImageWidth and ImageHeight start at
                 // 256 and StateLacunarity at 2.3. ColorMap has no DefaultValue and is assigned
