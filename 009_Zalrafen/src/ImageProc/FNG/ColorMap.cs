@@ -202,6 +202,8 @@ namespace Zalrafen.ImageProc.FNG
 			}
 			set
 			{
+				if (readOnly)
+					throw new InvalidOperationException("read only collection");
 				if (index < 0 || index >= entryCount)
 					throw new IndexOutOfRangeException();
 

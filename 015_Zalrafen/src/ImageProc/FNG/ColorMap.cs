@@ -148,6 +148,9 @@ namespace Zalrafen.ImageProc.FNG
 
 			set
 			{
+				if ( readOnly )
+					throw new InvalidOperationException( "read only collection" );
+
 				if( index < 0 || index >= entryCount )
 					throw new IndexOutOfRangeException( );
 
@@ -409,7 +412,7 @@ namespace Zalrafen.ImageProc.FNG
 						rightEntry = colMap.entries[colorMapEntryIndex];
 						entryRange = rightEntry.Position - leftEntry.Position;
 					}
-					while ( entryRange == 0.0f && colorMapEntryIndex < colMap.entryCount - 1 );
+					while ( ( entryRange == 0.0f || t > rightEntry.Position ) && colorMapEntryIndex < colMap.entryCount - 1 );
 				}
 
 			} while ( colorArrayIndex < colorArray.Length );
