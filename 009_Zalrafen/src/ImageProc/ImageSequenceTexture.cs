@@ -587,6 +587,9 @@ namespace Zalrafen.ImageProc
                 System.Array.Sort(name, uris, StringComparer.InvariantCultureIgnoreCase);
 
                 images = new TextureHandle[count];
+                // A frame that fails to load or differs in size destroys the frames made so far.
+                try
+                {
                 for (int i = 0; i < count; i++)
                 {
                     AtalaImage img = null;
@@ -661,6 +664,12 @@ namespace Zalrafen.ImageProc
                     }
 
                     img.Dispose();
+                }
+                }
+                catch
+                {
+                    Dispose();
+                    throw;
                 }
             }
 

@@ -450,6 +450,8 @@ namespace Zalrafen.ImageProc
                 Array.Sort(strings, this.uris);
 
                 this.images = new AtalaImage[this.count];
+                try
+                {
                 for (int i = 0; i < this.count; i++)
                 {
                     AtalaImage img = new AtalaImage(uriManager.GetReadStream(uris[i]));
@@ -501,6 +503,12 @@ namespace Zalrafen.ImageProc
                 {
                     if (this.images[i].Width != this.width || this.images[i].Height != this.height || this.images[i].RowStride != this.rowStride)
                         throw new System.InvalidOperationException(string.Format("image {0} differs in size", this.uris[i].ToString()));
+                }
+                }
+                catch
+                {
+                    this.Dispose();
+                    throw;
                 }
 
             }
@@ -582,7 +590,8 @@ namespace Zalrafen.ImageProc
             protected override void DisposeResource()
             {
                 // imgSeq can be null after a failed load.
-                this.imgSeq.Dispose();
+                if (this.imgSeq != null)
+                    this.imgSeq.Dispose();
                 base.DisposeResource();
             }
 
