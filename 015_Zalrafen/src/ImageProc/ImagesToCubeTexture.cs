@@ -300,24 +300,35 @@ namespace Zalrafen.ImageProc
                         // Filter.None copies pixels one to one. CheckImages has already brought
                         // every face to s x s, so the copy needs no scaling.
                         SurfaceLoader.FromSurface(surf, origSurf, Filter.None, 0);
+                        origSurf.Dispose();
+                        surf.Dispose();
                         surf = tex2.GetCubeMapSurface(CubeMapFace.PositiveY, 0);
                         origSurf = new Surface(device.Device, (Bitmap)imgs[1].BitmapMirror, Pool.SystemMemory);
                         SurfaceLoader.FromSurface(surf, origSurf, Filter.None, 0);
+                        origSurf.Dispose();
+                        surf.Dispose();
                         surf = tex2.GetCubeMapSurface(CubeMapFace.PositiveZ, 0);
                         origSurf = new Surface(device.Device, (Bitmap)imgs[2].BitmapMirror, Pool.SystemMemory);
                         SurfaceLoader.FromSurface(surf, origSurf, Filter.None, 0);
+                        origSurf.Dispose();
+                        surf.Dispose();
                         surf = tex2.GetCubeMapSurface(CubeMapFace.NegativeX, 0);
                         origSurf = new Surface(device.Device, (Bitmap)imgs[3].BitmapMirror, Pool.SystemMemory);
                         SurfaceLoader.FromSurface(surf, origSurf, Filter.None, 0);
+                        origSurf.Dispose();
+                        surf.Dispose();
                         surf = tex2.GetCubeMapSurface(CubeMapFace.NegativeY, 0);
                         origSurf = new Surface(device.Device, (Bitmap)imgs[4].BitmapMirror, Pool.SystemMemory);
                         SurfaceLoader.FromSurface(surf, origSurf, Filter.None, 0);
+                        origSurf.Dispose();
+                        surf.Dispose();
                         surf = tex2.GetCubeMapSurface(CubeMapFace.NegativeZ, 0);
                         origSurf = new Surface(device.Device, (Bitmap)imgs[5].BitmapMirror, Pool.SystemMemory);
                         SurfaceLoader.FromSurface(surf, origSurf, Filter.None, 0);
 
-                        // Only the surface loaded last is disposed here.
+                        // The surfaces of the last face are disposed here.
                         origSurf.Dispose();
+                        surf.Dispose();
                         tex = tex2;
                     }
                     catch (Exception e)
