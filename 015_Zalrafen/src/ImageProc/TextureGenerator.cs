@@ -207,7 +207,7 @@ namespace Zalrafen.ImageProc.FNG
 			{
 				// The parameters are cloned so that later edits to the node's live object cannot
 				// change a key the resource manager already holds.
-				this.allParams = allParams.Clone();
+				this.allParams = allParams == null ? null : allParams.Clone();
 			}
 			public override string ToString() 
 			{
@@ -218,12 +218,12 @@ namespace Zalrafen.ImageProc.FNG
 			{
 				// Hash and equality both come from the parameter set, so PS values with equal
 				// parameters count as the same resource key.
-				return allParams.GetHashCode();
+				return allParams == null ? 0 : allParams.GetHashCode();
 			}
 
 			public override bool Equals(object obj) 
 			{
-				if (obj is PS) return ((PS)obj).allParams.Equals (allParams);
+				if (obj is PS) return object.Equals (((PS)obj).allParams, allParams);
 				return false;
 			}
 
