@@ -202,6 +202,8 @@ namespace Zalrafen.Shader.EdgeDetection
 
 			bool setupDone = false;
 
+			bool textureSetup = false;
+
 			public ABS(EdgeDetection edge)
 				: base(edge)
 			{
@@ -229,6 +231,7 @@ namespace Zalrafen.Shader.EdgeDetection
 			{
 				// Cleared first so Restore pops the shader only when this call pushed it.
 				setupDone = false;
+				textureSetup = false;
 
                 // Returns true on every path; when inactive or invalid nothing is pushed.
                 if (Inactive)
@@ -238,7 +241,10 @@ namespace Zalrafen.Shader.EdgeDetection
 				{
 					// A complex texture stack is replaced with none, as in the corona node.
 					if (!device.VRS.Texture.IsSimpleTextureOnTop(0))
+					{
 						device.VRS.Texture.Setup(Zalrafen.Kernel.Gfx.VTextureStage.Stage0, (BaseTexture)null);
+						textureSetup = true;
+					}
 
 					device.VRS.Shader.Setup(this);
 
@@ -250,9 +256,14 @@ namespace Zalrafen.Shader.EdgeDetection
 
 			protected override void Restore(Zalrafen.Kernel.Gfx.VRenderer renderer, Zalrafen.Kernel.Gfx.VDevice device, Zalrafen.Kernel.Gfx.VRenderContext context)
 			{
-				// The texture pushed in Setup is not popped here; only the shader is.
+				// The texture pushed in Setup is popped here along with the shader.
 				if (setupDone)
 					device.VRS.Shader.Restore();
+				if (textureSetup)
+				{
+					device.VRS.Texture.Restore();
+					textureSetup = false;
+				}
             }
 		}
         #endregion
