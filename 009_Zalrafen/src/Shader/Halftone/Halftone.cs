@@ -233,6 +233,7 @@ namespace Zalrafen.Shader.Halftone
 			Vector4[] psdata = new Vector4[4];
 
 			private bool setupDone = false;
+			private bool textureReset = false;
 
 			/// <summary>
 			/// setupDone is cleared first. If the node is inactive, Restore, ApplyShader and
@@ -246,9 +247,12 @@ namespace Zalrafen.Shader.Halftone
 					return true;
 
 				// If stage 0 does not have a simple texture on top, an override stage is pushed,
-				// and the shader runs either way.
+				// which Restore pops, and the shader runs either way.
 				if(!device.VRS.Texture.IsSimpleTextureOnTop(0))
+				{
 					device.VRS.Texture.Setup(VTextureStage.Override);
+					textureReset = true;
+				}
 
 				// The extra state must be saved before the shader mode is changed, because Restore
 				// undoes it with RestoreExtra.
@@ -270,6 +274,11 @@ namespace Zalrafen.Shader.Halftone
 				{
 					device.GfxState.RestoreExtra(ref oldExtra);
 					device.VRS.Shader.Restore();
+					if(textureReset)
+					{
+						device.VRS.Texture.Restore();
+						textureReset = false;
+					}
 				}
 			}
 

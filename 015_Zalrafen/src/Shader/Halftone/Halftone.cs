@@ -317,6 +317,7 @@ namespace Zalrafen.Shader.Halftone
 			}
 
 			bool setupDone;
+			bool textureReset;
 
 			/// <summary>
 			/// Always returns true. An inactive node or an invalid shader simply binds nothing, and
@@ -325,6 +326,7 @@ namespace Zalrafen.Shader.Halftone
 			protected override bool Setup(VRenderer renderer, VDevice device, VRenderContext context)
 			{
 				setupDone = false;
+				textureReset = false;
 				if (Inactive)
 				{
 					return true;
@@ -336,6 +338,7 @@ namespace Zalrafen.Shader.Halftone
 					if (!device.VRS.Texture.IsSimpleTextureOnTop(0))
 					{
 						device.VRS.Texture.Setup(0, null);
+						textureReset = true;
 					}
 
 					device.VRS.Shader.Setup(this);
@@ -349,14 +352,17 @@ namespace Zalrafen.Shader.Halftone
 			}
 
 			/// <summary>
-			/// Undoes only the shader binding. The texture stage reset done in Setup is not
-			/// reverted here.
+			/// Undoes the shader binding and, if Setup reset it, the texture stage.
 			/// </summary>
 			protected override void Restore(VRenderer renderer, VDevice device, VRenderContext context)
 			{
 				if (setupDone)
 				{
 					device.VRS.Shader.Restore();
+					if (textureReset)
+					{
+						device.VRS.Texture.Restore();
+					}
 				}
 			}
 		}
