@@ -61,7 +61,7 @@ namespace Zalrafen.Shader
 			protected static Vector3 viewP;
 			protected static Matrix viewM;
 			protected static Matrix worldM;
-			protected static Matrix projM;
+			protected Matrix projM;
 			
 			protected override void Validate2(VRenderer renderer, VDevice device, bool manualBlocked)
 			{
