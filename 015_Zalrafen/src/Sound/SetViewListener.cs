@@ -32,7 +32,11 @@ namespace Zalrafen.Sound
         protected override void Dispose(bool disposing)
         {
             // Dispose of my DirectSound managed resources.
-            listener.Dispose();
+            if (listener != null)
+            {
+                listener.Dispose();
+                listener = null;
+            }
             base.Dispose(disposing);
         }
 
