@@ -51,6 +51,16 @@ namespace Zalrafen.Tests
 			Assert.Equal("Italic", typeface.StyleName);
 		}
 
+		// The MakeURL node builds an HTTP address from a query typed without its leading '?'.
+		[Fact]
+		public void MakeUrl_HttpQueryWithoutQuestionMark_GivesTheAddress()
+		{
+			var scene = new Zalrafen.Kernel.Sys.VScene();
+			var url = new Zalrafen.Text.MakeURL(scene, "url") { Scheme = Zalrafen.Text.MakeURL.UriScheme.HTTP, Host = "example.org", Path = "news", Query = "page=2" };
+			scene.Phase_Validate(null, null);
+			Assert.Equal("http://example.org/news?page=2", url.Uri?.ToString());
+		}
+
 		// Property values and data reach a Uri property as asset addresses; text that is no address
 		// becomes null instead of an error.
 		[Fact]

@@ -480,7 +480,10 @@ namespace Zalrafen.Text
 						{
 							// HTTP is the only scheme that passes Query and Fragment; this matches
 							// the fields that AdjustPropertyVisibility shows for HTTP.
-							var x = new UriBuilder(Uri.UriSchemeHttp, this.Host, this.Port, this.Path,  this.Query);
+							string q = this.Query;
+							if (!string.IsNullOrEmpty(q) && q[0] != '?' && q[0] != '#')
+								q = "?" + q;
+							var x = new UriBuilder(Uri.UriSchemeHttp, this.Host, this.Port, this.Path,  q);
 							x.UserName = this._User.Value;
 							x.Password = this._Password.Value;
 						    x.Fragment = this._Fragment.Value;

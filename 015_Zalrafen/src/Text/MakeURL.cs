@@ -180,7 +180,10 @@ namespace Zalrafen.Text
               {
                 // UriBuilder throws on invalid parts, such as a port outside -1..65535; the catch
                 // below then clears the URI.
-                UriBuilder b = new UriBuilder(System.Uri.UriSchemeHttp, Host, Port, Path, Query);
+                string q = Query;
+                if (!string.IsNullOrEmpty(q) && q[0] != '?' && q[0] != '#')
+                  q = "?" + q;
+                UriBuilder b = new UriBuilder(System.Uri.UriSchemeHttp, Host, Port, Path, q);
                 b.UserName = _User.Value;
                 b.Password = _Password.Value;
                 if (_Uri.SetValue(ZalrafenUri.FromString(b.Uri.ToString())))
