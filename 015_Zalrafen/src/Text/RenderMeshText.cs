@@ -235,8 +235,8 @@ namespace Zalrafen.Text
 					VFontID id = (VFontID)vText.FontList[i];
 					FontPS s = new FontPS(id.FontFamily, id.FontStyle, (Resolution)_FontResolution.Value, _Extruded.Value);
 					resFonts[i] = (VResFont)renderer.ResourceManager.GetResource(this, null, FontRG.SINGLETON, s, device);
-					fonts[i] = resFonts[i].Font;
-					ratios[i] = resFonts[i].Font.VFontToFontRatio;
+					fonts[i] = resFonts[i] != null ? resFonts[i].Font : null;
+					ratios[i] = resFonts[i] != null ? resFonts[i].Font.VFontToFontRatio : 0f;
 				}
 			}
 			finally
@@ -281,7 +281,7 @@ namespace Zalrafen.Text
 					for (int i = 0; i < n; i++)
 					{
 						VChar ch = vText_to_render[i];
-						if (ch.IsVisible)
+						if (ch.IsVisible && fonts[ch.FontIndex] != null)
 						{
 							// FontIndex must be within the font arrays filled by CreateFonts for
 							// the current text.
@@ -321,7 +321,7 @@ namespace Zalrafen.Text
 					{
 						float splitlimit = 0;
 						for (int fi = 0; fi < fonts.Length; fi++)
-							if (fonts[fi].ScaleToRef > splitlimit) splitlimit = fonts[fi].ScaleToRef;
+							if (fonts[fi] != null && fonts[fi].ScaleToRef > splitlimit) splitlimit = fonts[fi].ScaleToRef;
 
 						bbData.V1.Z = -VFontGenerator.MESH_FONT_EXTRUSION * splitlimit;
 					}
