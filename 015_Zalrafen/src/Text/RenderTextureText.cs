@@ -336,9 +336,10 @@ namespace Zalrafen.Text
 			}
 			catch (Exception ex)
 			{
-				// Any failure here is only logged. In that case some font slots may stay null or
-				// stale.
+				// Any failure here is logged and the text is not drawn, because some font slots
+				// may stay null or stale.
 				Console.WriteLine("RenderText Error: " + ex);
+				vText_to_render = null;
 			}
 		}
 
