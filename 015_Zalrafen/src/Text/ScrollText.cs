@@ -1722,12 +1722,12 @@ namespace Zalrafen.Text
 			}
 
 			ZalrafenUri ru = this._Font.Value;
-			while (ru.IsProjectFont)
+			while (ru != null && ru.IsProjectFont)
 			{
 				ru = uriManager.ProjectFile.Config.Fonts.GetFont(ru.ProjectFontName);
 			}
 
-			if (ru.IsSystemFont)
+			if (ru == null || ru.IsSystemFont)
 			{
 				// System fonts yield a one-element array holding null, since there is no file to
 				// load.
