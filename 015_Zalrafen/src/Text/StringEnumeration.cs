@@ -27,8 +27,8 @@ namespace Zalrafen.Text
     }
 
     /// <summary>
-    /// Input is in R1 as well as R0, so a change to Names or CaseSensitive also re-runs the lookup
-    /// against the new list.
+    /// The lookup runs when R0 or R1 validates, so a change to Names or CaseSensitive also re-runs
+    /// it against the new list.
     /// </summary>
     public StringEnumeration(VSite site, string name)
       : base(site, name)
@@ -145,7 +145,7 @@ namespace Zalrafen.Text
         }
       }
 
-      if ((groups & BGroup.R0) != 0)
+      if ((groups & (BGroup.R0 | BGroup.R1)) != 0)
       {
         string val = _Input.Value;
         // Lowering uses the invariant culture so matching does not depend on the machine's locale.
