@@ -67,7 +67,7 @@ namespace Zalrafen.Text
             }
             if (srcText != null)
             {
-                return new object[] { dstText, srcText.VChars };
+                return new object[] { dstText, new VText[] { srcText } };
             }
             else return null;
         }
@@ -425,9 +425,9 @@ namespace Zalrafen.Text
         {
             ValueType vt = this.GetParameterSet();
             VResText resText = (VResText)this._TextSource.Value;
-            // The snapshot returned by a subclass must be this class's PS, or the cast throws; the
+            // A snapshot that is not this class's PS is rebuilt from the properties; the
             // source link must also be set, since it is cast and read without a null check.
-            PS ps = (PS)vt;
+            PS ps = (vt is PS) ? (PS)vt : new PS(this.Active, resText, this.Progress, this.ProgressMode, this.Direction, this.Range, this.RandomSeed, this.ProgressSimulation, this.Speed, this.Invert);
             if (this._TextDest.HasValue)
             {
                 // When inactive and a result link exists, the source is passed through directly so
@@ -749,9 +749,9 @@ namespace Zalrafen.Text
         {
             ValueType vt = this.GetParameterSet();
             VResText resText = (VResText)this._TextSource.Value;
-            // The cast requires subclasses to return this class's own PS; a snapshot of another
-            // struct type throws here.
-            PS ps = (PS)vt;
+            // A snapshot that is not this class's own PS is replaced by one built from this
+            // class's properties.
+            PS ps = (vt is PS) ? (PS)vt : new PS(this.Active, resText, this.Progress, this.ProgressMode, this.Direction, this.Range, this.RandomSeed, this.ProgressSimulation, this.Speed, this.Invert);
             if (this._TextDest.HasValue)
             {
                 // Inactive with an existing result: the result link is pointed at the source
