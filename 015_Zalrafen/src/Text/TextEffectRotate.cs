@@ -623,7 +623,7 @@ namespace Zalrafen.Text
                         {
                             rotStartIndex++;
                         }
-                        ConvoluteCharactersRL(convolutionStart, p.AlignX, charArray, rotStartIndex, rotEndIndex, rotateOffset, p.X, p.Y, p.Z);
+                        ConvoluteCharactersRL(convolutionEnd, p.AlignX, charArray, rotStartIndex, rotEndIndex, rotateOffset, p.X, p.Y, p.Z);
                     }
 
                     //##################################
@@ -697,7 +697,7 @@ namespace Zalrafen.Text
                             rotStartIndex++;
                         }
 
-                        ConvoluteCharactersCenter(convolutionStart, p.AlignX, charArray, last, rotStartIndex, rotEndIndex, rotateOffset, p.X, p.Y, p.Z);
+                        ConvoluteCharactersCenter(convolutionEnd, p.AlignX, charArray, last, rotStartIndex, rotEndIndex, rotateOffset, p.X, p.Y, p.Z);
                     }
 
                     //################################
@@ -780,7 +780,7 @@ namespace Zalrafen.Text
                         {
                             rotStartIndex++;
                         }
-                        ConvoluteCharactersRandom(convolutionStart, p.AlignX, charArray, rotStartIndex, rotEndIndex, rotateOffset, p.X, p.Y, p.Z);
+                        ConvoluteCharactersRandom(convolutionEnd, p.AlignX, charArray, rotStartIndex, rotEndIndex, rotateOffset, p.X, p.Y, p.Z);
                     }
 
                     //##################################
