@@ -935,14 +935,14 @@ namespace Zalrafen.Text
       VResStaticFont staticFont= new VResStaticFont(
         manager,
         device,
-        vb,
-        ((vb != null)? vb.Description.VertexFormat : (VertexFormats)0),
-        ib,
+        (hasData ? vb : null),
+        ((hasData && vb != null)? vb.Description.VertexFormat : (VertexFormats)0),
+        (hasData ? ib : null),
         PrimitiveType.TriangleList,
-        numChars*4,
-        numChars*2,
-        ranges,
-        texIndices,
+        (hasData ? numChars*4 : 0),
+        (hasData ? numChars*2 : 0),
+        (hasData ? ranges : null),
+        (hasData ? texIndices : null),
         new Vector3(),
         new Vector3()
         );
