@@ -832,19 +832,24 @@ namespace Zalrafen.Text
             {
                 get
                 {
-                    if (++this.position >= this.scanFolder.Count)
+                    // A rescan on another thread can swap in a shorter list; the lock keeps it out
+                    // between the Count check and the read.
+                    lock (this.scanFolder.SyncRoot)
                     {
-                        if (!this.autoupdate)
-                            this.scanFolder.Update(CancellationToken.None);
-                        this.position = -1;
+                        if (++this.position >= this.scanFolder.Count)
+                        {
+                            if (!this.autoupdate)
+                                this.scanFolder.Update(CancellationToken.None);
+                            this.position = -1;
 
-                        if (this.scanFolder.Count == 0)
-                            return null;
+                            if (this.scanFolder.Count == 0)
+                                return null;
 
-                        // position goes from -1 to 0 here, so it points at the file just returned.
-                        return this.scanFolder[++this.position];
+                            // position goes from -1 to 0 here, so it points at the file just returned.
+                            return this.scanFolder[++this.position];
+                        }
+                        return this.scanFolder[this.position];
                     }
-                    return this.scanFolder[this.position];
                 }
             }
 

@@ -507,6 +507,8 @@ namespace Zalrafen.Text
 					// Stepping past the end re-scans (manual mode only), rewinds and returns the
 					// first entry, so a list of 3 yields 0,1,2,0,1,... and an empty list yields
 					// null.
+					lock (scanFolder.SyncRoot)
+					{
 					if (++position >= scanFolder.Count)
 					{
 						if (!automatic)
@@ -522,6 +524,7 @@ namespace Zalrafen.Text
 					}
 
 					return scanFolder[position];
+					}
 				}
 			}
 
