@@ -311,7 +311,8 @@ namespace Zalrafen.Text
 				this._ReduceCharSpacing.Value,
 				this._MinWidth.Value,
 				this._MinHeight.Value,
-				this._CharSpacing.Value);
+				this._CharSpacing.Value,
+				this._BoundingBox.Value);
 		}
 
 		private struct PS
@@ -327,6 +328,7 @@ namespace Zalrafen.Text
 			public float MinWidthScale;
 			public float MinHeightScale;
 			public float CharSpacing;
+			public int   BoundingBox;
 
 			public override bool Equals (object obj)
 			{
@@ -359,7 +361,8 @@ namespace Zalrafen.Text
 					&&	ps.ReduceCharSpacing == this.ReduceCharSpacing
 					&&	ps.MinWidthScale == this.MinWidthScale
 					&&	ps.MinHeightScale == this.MinHeightScale
-					&&	ps.CharSpacing == this.CharSpacing;
+					&&	ps.CharSpacing == this.CharSpacing
+					&&	ps.BoundingBox == this.BoundingBox;
 			}
 
 			public override int GetHashCode ()
@@ -383,7 +386,8 @@ namespace Zalrafen.Text
 				bool ReduceCharSpacing,
 				float MinWidthScale,
 				float MinHeightScale,
-				float CharSpacing)
+				float CharSpacing,
+				int BoundingBox)
 			{
 				this.SourceText = SourceText;
 
@@ -409,6 +413,7 @@ namespace Zalrafen.Text
 				else if (this.MinHeightScale > 1f) this.MinHeightScale = 1f;
 
 				this.CharSpacing = CharSpacing;
+				this.BoundingBox = BoundingBox;
 				// CharSpacing may only tighten, so positive values are forced to 0.
 				if (this.CharSpacing > 0) this.CharSpacing = 0;
 			}
