@@ -841,6 +841,7 @@ namespace Zalrafen.Video
 					// gives vol 0.5, so db = -20 * log10(2) ≈ -6.02, and -602 is sent. 100 % gives
 					// 0 dB, which is full level.
 					float db = -20 * (float) Math.Log10(1f / vol);
+					if (db < -100) db = -100;
                     
 					myFilterGraph.Volume = (int)(db * 100f);
 
