@@ -293,22 +293,25 @@ namespace Zalrafen.Video.FFT
 				// The recorder is only rewired when the resource manager hands back a different
 				// instance. ResetParams runs first so that band counts and buffers sized for the
 				// old device are rebuilt from the new device's first block.
-				if (newRecorder != recorder)
+				lock (this)
 				{
-					ResetParams();
-
-					if (recorder != null)
+					if (newRecorder != recorder)
 					{
-						// Unsubscribe before replacing the field. Late events from the old
-						// recorder are also dropped by the sender check in recorder_Data.
-						recorder.Data -= recorder_Data;
-					}
+						ResetParams();
 
-					recorder = newRecorder;
+						if (recorder != null)
+						{
+							// Unsubscribe before replacing the field. Late events from the old
+							// recorder are also dropped by the sender check in recorder_Data.
+							recorder.Data -= recorder_Data;
+						}
 
-					if (recorder != null)
-					{
-						recorder.Data += recorder_Data;
+						recorder = newRecorder;
+
+						if (recorder != null)
+						{
+							recorder.Data += recorder_Data;
+						}
 					}
 				}
 			}
@@ -514,6 +517,8 @@ namespace Zalrafen.Video.FFT
 
 		void recorder_Data(object sender, EventArgs e)
 		{
+			lock (this)
+			{
 			if (sender == recorder)
 			{
 				data = recorder.GetData(data);
@@ -537,12 +542,10 @@ namespace Zalrafen.Video.FFT
 
 				volume = recorder.Volume;
 
-				// Only the counter is locked. bands and volume are written outside the lock, so a
-				// Generate pass may read a block that is still being written.
-				lock (this)
-				{
-					dataCount++;
-				}
+				// bands, volume and the counter are all written under the same lock that the
+				// Generate pass holds while reading them.
+				dataCount++;
+			}
 			}
 		}
 	}
