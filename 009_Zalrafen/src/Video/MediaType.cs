@@ -159,10 +159,11 @@ namespace Zalrafen.Video
 						break;
 					}
 
-					// The structure is copied into managed memory; ami and its format block are
-					// not freed here.
+					// The structure is copied into managed memory and ami is freed; its format
+					// block stays, since the copy's pbFormat still points at it.
 					object obj = Marshal.PtrToStructure(ami, typeof(DS.AM_MEDIA_TYPE));
 					list.Add( new MediaType((DS.AM_MEDIA_TYPE)obj) );
+					Marshal.FreeCoTaskMem(ami);
 				}
 			}
 			catch {}

@@ -46,6 +46,7 @@ namespace Zalrafen.Video
 						break;
 
 					list.Add (new MediaType ((DShowInternal.AM_MEDIA_TYPE) Marshal.PtrToStructure (ptr, typeof (DShowInternal.AM_MEDIA_TYPE))));
+					Marshal.FreeCoTaskMem (ptr);
 				} 
 			}
 			catch
