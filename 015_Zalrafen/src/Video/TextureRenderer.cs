@@ -306,6 +306,10 @@ namespace Zalrafen.Video
 				// UpdateFrame, which lock the same object.
 				lock (this)
 				{
+					if (renSurface == null || renSurface.Disposed)
+					{
+						return true;
+					}
 					switch (src_format)
 					{
 						case Format.X8R8G8B8:
@@ -444,6 +448,10 @@ namespace Zalrafen.Video
 			Format V = IsValidFormat(subType, width, height, pmt);
 			if (V != Format.Unknown)
 			{
+				if (width != src_width || height != src_height)
+				{
+					DeviceLost(null);
+				}
 				src_width = width;
 				src_height = height;
 				src_format = V;
@@ -588,29 +596,32 @@ namespace Zalrafen.Video
 		/// </summary>
 		public void DeviceLost(Device device)
 		{
-			if (renTexture != null)
+			lock (this)
 			{
-				renTexture.Dispose();
-			}
-			renTexture = null;
+				if (renTexture != null)
+				{
+					renTexture.Dispose();
+				}
+				renTexture = null;
 
-			if (renSurface != null)
-			{
-				renSurface.Dispose();
-			}
-			renSurface = null;
+				if (renSurface != null)
+				{
+					renSurface.Dispose();
+				}
+				renSurface = null;
 
-			if (fldTexture != null)
-			{
-				fldTexture.Dispose();
-			}
-			fldTexture = null;
+				if (fldTexture != null)
+				{
+					fldTexture.Dispose();
+				}
+				fldTexture = null;
 
-			if (fldSurface != null)
-			{
-				fldSurface.Dispose();
+				if (fldSurface != null)
+				{
+					fldSurface.Dispose();
+				}
+				fldSurface = null;
 			}
-			fldSurface = null;
 		}
 
 
