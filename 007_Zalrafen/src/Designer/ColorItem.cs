@@ -147,11 +147,7 @@ namespace Zalrafen.Designer
 
 					// Clears the 24x24 bitmap each time so a drag does not show the last drag's
 					// leftovers. The swatch fills 0..15 and the plus goes at 12..22.
-					this.feedbackG.CompositingMode = CompositingMode.SourceCopy;
-					this.feedbackG.FillRectangle(
-						new SolidBrush(SD.Color.Empty),
-						new SD.Rectangle(new Point(0,0), this.feedbackBM.Size));
-					this.feedbackG.CompositingMode = CompositingMode.SourceOver;
+					this.feedbackG.Clear(SD.Color.Empty);
 
 					this.MakeImage(this.feedbackG, new SD.Rectangle(0,0,16,16));
 

@@ -363,21 +363,7 @@ namespace Zalrafen.Import
             // The list is created even when the group is null; a null group is then ignored.
             if (groups == null)
                 groups = new System.Collections.ArrayList();
-            if (group != null)
-            {
-                // Root must be set before CalcGlobalTransformation, which reads the parent's
-                // global transform, and depth is always parent depth + 1 (the scene root is 0).
-                group.Root = this;
-                group.depth = group.root.depth + 1;
-                groups.Add(group);
-                // A baked parent forces its child to baked and computes the child's global
-                // transform right away; under a non-baked parent it is left for a later call.
-                if (bakedTransformation)
-                {
-                    group.bakedTransformation = bakedTransformation;
-                    group.CalcGlobalTransformation();
-                }
-            }
+            InsertGroup(group, groups.Count);
         }
 
         public void InsertGroup(GroupHierachy group, int index)
@@ -388,9 +374,13 @@ namespace Zalrafen.Import
             // null are ignored.
             if (group != null && index > -1 && index <= groups.Count)
             {
+                // Root must be set before CalcGlobalTransformation, which reads the parent's
+                // global transform, and depth is always parent depth + 1 (the scene root is 0).
                 group.Root = this;
                 group.depth = depth + 1;
                 groups.Insert(index, group);
+                // A baked parent forces its child to baked and computes the child's global
+                // transform right away; under a non-baked parent it is left for a later call.
                 if (bakedTransformation)
                 {
                     group.bakedTransformation = bakedTransformation;

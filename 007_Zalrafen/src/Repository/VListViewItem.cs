@@ -357,7 +357,7 @@ namespace Zalrafen.Repository
       if (image.Size != r.Size)
         g.InterpolationMode = InterpolationMode.HighQualityBilinear;
       
-      if (highlight)
+      if (highlight && imgHL != VListViewImageHighlighting.Disabled)
       {
         switch (imgHL)
         {
@@ -389,12 +389,6 @@ namespace Zalrafen.Repository
             r.Offset(-2, -2);
             if (image != null)
               g.DrawImage(image, r);
-            break;
-          case VListViewImageHighlighting.Disabled:
-            g.DrawImage(
-              (blurImage == null ? image : blurImage),
-              r, 0, 0, image.Width, image.Height,
-              GraphicsUnit.Pixel, disabledAttr);
             break;
           default:
             break;

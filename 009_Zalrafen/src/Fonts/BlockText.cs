@@ -647,7 +647,8 @@ namespace Zalrafen.Fonts
                 }
                 // The text is wrapped as enriched text, and the metrics are passed as a
                 // one-element array. Only the single chosen typeface is used for layout.
-                var blockText = new BlockTextEnriched.TextAdvPS(new StringEnriched( GetTextValue()),
+                String textValue = GetTextValue();
+                var blockText = new BlockTextEnriched.TextAdvPS(new StringEnriched(textValue),
                                                                 new VResFontMetrics[] { resFontMetrics },
                                                                 _CharSpacing.Value,
                                                                 _LineSpacing.Value < 0 ? 0 : _LineSpacing.Value,
@@ -683,7 +684,7 @@ namespace Zalrafen.Fonts
                     bIndValuesChanged |= _BoundingBoxY.SetValue(result.UpRightRear.Y * (float)VFont.VFONT_CHAR_SIZE_REF);
                     bIndValuesChanged |= _BoundingBoxWidth.SetValue((result.UpRightRear.X - result.LowLeftFront.X) * (float)VFont.VFONT_CHAR_SIZE_REF);
                     bIndValuesChanged |= _BoundingBoxHeight.SetValue((result.UpRightRear.Y - result.LowLeftFront.Y) * (float)VFont.VFONT_CHAR_SIZE_REF);
-                    String strText = GetTextValue();
+                    String strText = textValue;
                     // A consumed/remainder split only makes sense when a width or height limits
                     // the layout. Unbounded layouts, and null or empty text, report nothing
                     // consumed and no remainder.
@@ -721,7 +722,7 @@ namespace Zalrafen.Fonts
                     bIndValuesChanged |= _Consumed.SetValue("");
                     // The remainder uses the display text, with XML already stripped, like the
                     // valid branch.
-                    String strText = GetTextValue();
+                    String strText = textValue;
                     bIndValuesChanged |= _Remained.SetValue(strText);
                     if (strText != null && strText.Length > 0)
                     {

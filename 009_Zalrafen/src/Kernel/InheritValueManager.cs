@@ -14,7 +14,7 @@ namespace Zalrafen.Kernel
     internal static class InheritValueManager
     {
         private static ConcurrentDictionary<Type, object> inheritValues = new ConcurrentDictionary<Type, object>();
-        private static HashSet<Type> hiddenInheritValues = new HashSet<Type>();
+        private static ConcurrentDictionary<Type, bool> hiddenInheritValues = new ConcurrentDictionary<Type, bool>();
 
         internal static object GetInheritValue(Type enumType, bool onlyIfBrowsable = false)
         {
@@ -35,7 +35,7 @@ namespace Zalrafen.Kernel
                         // Only an explicit Browsable(false) hides the value; a field without the
                         // attribute counts as visible.
                         if (attrB?.Browsable == false)
-                            lock (hiddenInheritValues) hiddenInheritValues.Add(t);
+                            hiddenInheritValues[t] = true;
                         return fld.GetValue(null);
                     }
                 }
@@ -43,14 +43,8 @@ namespace Zalrafen.Kernel
             });
 
             // A hidden inherit value is reported as null, as if the enum had none.
-            if (onlyIfBrowsable)
-            {
-                lock (hiddenInheritValues)
-                {
-                    if (hiddenInheritValues.Contains(enumType))
-                        return null;
-                }
-            }
+            if (onlyIfBrowsable && hiddenInheritValues.ContainsKey(enumType))
+                return null;
 
             return val;
         }

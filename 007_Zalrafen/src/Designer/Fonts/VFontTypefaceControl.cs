@@ -188,7 +188,8 @@ namespace Zalrafen.Designer.Fonts
         {
           if (typeface == null)
             typeface = (VTypeface2)vt.Clone();
-          typeface.CopyFrom(vt);
+          else
+            typeface.CopyFrom(vt);
         }
       }
       catch (Exception exc)

@@ -173,8 +173,7 @@ namespace Zalrafen.Import.COLLADA
                     if (referencedMats.Contains(Materials[i].ID))
                         newMaterials[newIdx++] = Materials[i];
                 }
-                if (newIdx < newMaterials.Length)
-                    Array.Resize(ref newMaterials, newIdx);
+                Array.Resize(ref newMaterials, newIdx);
                 Materials = newMaterials;
             }
         }

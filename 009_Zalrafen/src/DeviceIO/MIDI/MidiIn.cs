@@ -74,7 +74,7 @@ namespace Zalrafen.DeviceIO.MIDI
 		{
 			MidiInCaps Caps;
 			MidiError iResult;
-			iResult = midiInGetDevCapsW(deviceID, out Caps, 76);
+			iResult = midiInGetDevCapsW(deviceID, out Caps, Marshal.SizeOf(typeof(MidiInCaps)));
 			MidiException.ThrowOnError("Error getting input caps", iResult);
 			return Caps;
 		}

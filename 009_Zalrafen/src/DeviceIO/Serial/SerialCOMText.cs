@@ -496,12 +496,12 @@ namespace Zalrafen.DeviceIO.Serial
     {
       // Keyed by the property name ("Out" or "In" plus the pair name), so a send and a receive
       // pair with the same name keep separate entries.
-      this.pairs[(p.IsSendPair ? "Out" : "In") + p.Name] = p;
+      this.pairs[p.KeyFor(p.Name)] = p;
     }
 
     private void RemovePair(Pair p)
     {
-      this.pairs.Remove((p.IsSendPair ? "Out" : "In") + p.Name);
+      this.pairs.Remove(p.KeyFor(p.Name));
     }
 
     /// <summary>
@@ -523,7 +523,7 @@ namespace Zalrafen.DeviceIO.Serial
             SerialCOMText me = this.vString.Owner as SerialCOMText;
             if (me != null)
             {
-              if (!me.pairs.ContainsKey((this.IsSendPair ? "Out" : "In") + value))
+              if (!me.pairs.ContainsKey(this.KeyFor(value)))
               {
                 me.RemovePair(this);
                 this.name = value;
@@ -537,7 +537,7 @@ namespace Zalrafen.DeviceIO.Serial
                   this.vEvent.Name = "On" + value;
                 }
 
-                (this.vString.PropertyDescriptor as VDynamicPropertyDescriptor).SetName((this.IsSendPair ? "Out" : "In") + value);
+                (this.vString.PropertyDescriptor as VDynamicPropertyDescriptor).SetName(this.KeyFor(value));
 
                 me.AddPair(this);
               }
@@ -552,6 +552,12 @@ namespace Zalrafen.DeviceIO.Serial
 
       public bool IsSendPair { get { return this.vMethod != null; } }
       public bool IsReceivePair { get { return this.vEvent != null; } }
+
+      /// <summary>
+      /// The property name, and so the pairs key, for a pair of this kind named name: "Out" or
+      /// "In" plus the name.
+      /// </summary>
+      public string KeyFor(string name) { return (this.IsSendPair ? "Out" : "In") + name; }
 
       public string Data
       {

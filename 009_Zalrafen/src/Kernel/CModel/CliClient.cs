@@ -132,21 +132,8 @@ namespace Zalrafen.Kernel.CModel
             {
                 lock (this)
                 {
-                    int buflen = this.enc.GetByteCount(message);
-
-                    byte[] buf = null;
-                    int buflen2 = 0;
-                    if (buflen > this.buffer.Length)
-                    {
-                        buf = this.enc.GetBytes(message);
-                        buflen2 = buf.Length;
-                    }
-                    else
-                    {
-                        buf = new byte[buflen];
-                        buflen2 = this.enc.GetBytes(message, 0, message.Length, buf, 0);
-                    }
-                    this.socket.Send(buf, 0, buflen2, SocketFlags.None);
+                    byte[] buf = this.enc.GetBytes(message);
+                    this.socket.Send(buf, 0, buf.Length, SocketFlags.None);
                 }
             }
 

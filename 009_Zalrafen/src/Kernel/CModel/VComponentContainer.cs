@@ -103,12 +103,11 @@ namespace Zalrafen.Kernel.CModel
 
 
 			var base_assembly = typeof(IVContainer).Assembly;
-			// The designer assembly is only looked up when the caller is not the kernel assembly
-			// itself; that lookup throws if the designer assembly cannot be found.
-			var Designer_assembly = dec_assembly.FullName.Equals(base_assembly.FullName) ? null : System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
 
-			// Calls from any other assembly return silently with nothing changed and no error.
-			if (Designer_assembly != null && !dec_assembly.FullName.Equals(Designer_assembly.FullName))
+			// Calls from any other assembly return silently with nothing changed and no error. The
+			// designer assembly is only looked up when the caller is not the kernel assembly
+			// itself; that lookup throws if the designer assembly cannot be found.
+			if (!dec_assembly.FullName.Equals(base_assembly.FullName) && !dec_assembly.FullName.Equals(System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer").FullName))
 				return;
 
 			if (s != _substance)
@@ -135,9 +134,8 @@ namespace Zalrafen.Kernel.CModel
 
 
 			var base_assembly = typeof(IVContainer).Assembly;
-			var Designer_assembly = dec_assembly.FullName.Equals(base_assembly.FullName) ? null : System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
 
-			if (Designer_assembly != null && !dec_assembly.FullName.Equals(Designer_assembly.FullName))
+			if (!dec_assembly.FullName.Equals(base_assembly.FullName) && !dec_assembly.FullName.Equals(System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer").FullName))
 				return;
 
 			PWH = h;

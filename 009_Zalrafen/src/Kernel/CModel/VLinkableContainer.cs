@@ -133,9 +133,8 @@ namespace Zalrafen.Kernel.CModel
 
 
 			var base_assembly = typeof(IVContainer).Assembly;
-			var Designer_assembly = dec_assembly.FullName.Equals(base_assembly.FullName) ? null : System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
 
-			if ( !dec_assembly.FullName.Equals( base_assembly.FullName) && !dec_assembly.FullName.Equals( Designer_assembly.FullName) )
+			if ( !dec_assembly.FullName.Equals( base_assembly.FullName) && !dec_assembly.FullName.Equals( System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer").FullName) )
 				return;
 
 			if( s != _substance )
@@ -162,9 +161,8 @@ namespace Zalrafen.Kernel.CModel
 
 
 			var base_assembly = typeof(IVContainer).Assembly;
-			var Designer_assembly = dec_assembly.FullName.Equals(base_assembly.FullName) ? null : System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer");
 
-			if (!dec_assembly.FullName.Equals(base_assembly.FullName) && !dec_assembly.FullName.Equals(Designer_assembly.FullName))
+			if (!dec_assembly.FullName.Equals(base_assembly.FullName) && !dec_assembly.FullName.Equals(System.Reflection.Assembly.ReflectionOnlyLoad("Zalrafen.Designer").FullName))
 				return;
 
 			PWH = h;

@@ -1106,13 +1106,13 @@ namespace Zalrafen.Kernel.IO
             if (slash > 0)
             {
                 string pat = s.Substring(slash + 1);
-                string path = s.Substring(0, slash);
+                string path = s.Substring(0, slash + 1);
                 for (int i = 0; i < uris.Count; i++)
                 {
                     if (uris[i].Available)
                     {
                         string ru = UriManager.UrlPathDecode(uris[i].Uri.AbsoluteUri);
-                        if (ru.StartsWith(path + "/") && ru.Length > slash + 1)
+                        if (ru.StartsWith(path) && ru.Length > slash + 1)
                         {
                             string sub = ru.Substring(slash + 1);
                             if (sub.IndexOf('/') < 0 && Microsoft.VisualBasic.CompilerServices.StringType.StrLikeText(sub, pat))

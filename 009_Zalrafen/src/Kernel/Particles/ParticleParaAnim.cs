@@ -133,11 +133,10 @@ namespace Zalrafen.Kernel.Particles
       
       // Ms2Ws is refreshed here when the matrix or properties changed, localPosition only when
       // properties changed. UpdateOutputs uses the cached copies.
-      if (inst.Module != null && matrixchanged)
+      if (inst.Module != null && (matrixchanged || changedFlag))
         inst.Ms2Ws = ms2ws;
       if (inst.Module != null && changedFlag)
       {
-        inst.Ms2Ws = ms2ws;
         this.localPosition = LocalPosition.Value;
         // The block holds a disable flag, so the Enabled value is inverted: true becomes 0.
         inst.Para->DisableTouch = Enabled.Value ? 0 : 1;        

@@ -362,7 +362,6 @@ namespace Zalrafen.Kernel.Particles
                 this.position = Transform.Value;
 
                 this.range = Range.Value;
-                this.scaleForceWithRange = ScaleForceWithRange.Value;
 
                 this.distanceBias = DistanceBias.Value;
                 this.randomDistanceBias = RandomDistanceBias.Value;
