@@ -51,6 +51,7 @@ namespace Zalrafen.Video
             // the input directly.
             SetTextureInternal(null != nonDS ? nonDS.Texture : null);
             this.nonDS = nonDS;
+            if (filterGraph != null) filterGraph.Dispose();
             filterGraph = null;
 
             TransformApply = null != nonDS ? nonDS.TransformApply : false;
