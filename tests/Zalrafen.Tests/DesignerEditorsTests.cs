@@ -783,5 +783,28 @@ namespace Zalrafen.Tests
 				window.FindForm().Dispose();
 			}
 		}
+
+		// The texture generator's preview, seamless, with a 2x2 image zoomed to 0.1 (tiles 0 pixels wide): panning and
+		// painting end instead of looping for ever.
+		[Fact]
+		public void ImageViewerSeamlessWithZeroWideTilesPansAndPaints()
+		{
+			Exception error = null;
+			var thread = new System.Threading.Thread(() =>
+			{
+				try
+				{
+					var viewer = new Zalrafen.Designer.Wizards.VImageViewer { Size = new Size(50, 40), Seamless = true,
+						Image = new Atalasoft.Imaging.AtalaImage(2, 2, Atalasoft.Imaging.PixelFormat.Pixel24bppBgr), Zoom = 0.1 };
+					viewer.PanPosition = new Point(-5, 60);
+					using (var bitmap = new Bitmap(50, 40))
+						viewer.DrawToBitmap(bitmap, new Rectangle(0, 0, 50, 40));
+				}
+				catch (Exception e) { error = e; }
+			}) { IsBackground = true };
+			thread.Start();
+			Assert.True(thread.Join(20000), "the viewer loops for ever");
+			Assert.Null(error);
+		}
 	}
 }

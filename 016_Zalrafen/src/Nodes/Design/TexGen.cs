@@ -112,7 +112,7 @@ namespace Zalrafen.Nodes.Design
             int h = (int)(image.Height * zoom);
             // In seamless mode the offset wraps by whole tiles, so an X that runs past Width comes
             // back by w until it lies in -w..Width.
-            if (seamless)
+            if (seamless && w > 0 && h > 0)
             {
               while (value.X > Width)
                 value.X -= w;
@@ -181,7 +181,7 @@ namespace Zalrafen.Nodes.Design
           int h = (int)(image.Height * zoom);
           // Step the start back to a tile origin at or left of zero so tiles cover the whole
           // control from its top-left corner.
-          if (seamless)
+          if (seamless && w > 0 && h > 0)
           {
             int x = panPosition.X;
             while (x > 0)
@@ -192,7 +192,7 @@ namespace Zalrafen.Nodes.Design
             while (y < Height)
             {
               int xx = x;
-              // A do-while loop draws at least one tile per row even when w is zero.
+              // A do-while loop draws at least one tile per row.
               do
               {
                 image.Draw(e.Graphics, new System.Drawing.Rectangle(xx, y, w, h));
