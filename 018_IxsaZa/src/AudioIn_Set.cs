@@ -203,10 +203,9 @@ namespace IxsaZa
     }
 
     /// <summary>
-    /// Entries are enumerated from an output device list, not the capture list used by the direct
-    /// mapping.
+    /// Entries are enumerated from the capture device list, as used by the direct mapping.
     /// </summary>
-    static private DevicesCollection devCol = new DevicesCollection();
+    static private CaptureDevicesCollection devCol = new CaptureDevicesCollection();
 
     #region Entry
     public AudioIn_EntryLocalHardware(string name, Guid driverID)

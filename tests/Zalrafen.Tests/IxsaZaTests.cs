@@ -36,6 +36,21 @@ namespace Zalrafen.Tests
         }
 
         [Fact]
+        public void AudioInputLocalHardwareOffersCaptureDevices()
+        {
+            // The "Local Hardware" menu of an audio input lists what TestHardware enumerates.
+            var offered = new System.Collections.Generic.List<string>();
+            string name;
+            Guid driver;
+            for (int i = 0; AudioIn_EntryLocalHardware.TestHardware(i, out name, out driver); i++)
+                offered.Add(name);
+            var capture = new System.Collections.Generic.List<string>();
+            foreach (var d in SlimDX.DirectSound.DirectSoundCapture.GetDevices())
+                capture.Add(d.Description);
+            Assert.Equal(capture, offered);
+        }
+
+        [Fact]
         public void ProjectProfileChoiceSurvivesSaveAndLoad()
         {
             // The Presenter reads the choice for its .vpr through ProfileSettings.Load at start.

@@ -735,7 +735,7 @@ namespace IxsaZa
 			get { return (true); }
 		}
 
-        private static SlimDX.DirectSound.DeviceCollection devCol = SlimDX.DirectSound.DirectSound.GetDevices();
+        private static SlimDX.DirectSound.DeviceCollection devCol = SlimDX.DirectSound.DirectSoundCapture.GetDevices();
 	}
 	
 }
