@@ -819,7 +819,7 @@ namespace IxsaZa
 					e.Handled = true;
 				}
 			}
-			else if ( e.KeyCode == Keys.Delete || e.KeyCode == Keys.Back )
+			else if ( ( e.KeyCode == Keys.Delete || e.KeyCode == Keys.Back ) && !this.tbName.Focused )
 			{
 				if ( this.profile != null && !this.profile.IsDefault )
 				{
