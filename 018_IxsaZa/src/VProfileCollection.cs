@@ -236,6 +236,9 @@ namespace IxsaZa
       // Index 0, the default, and profiles not in the collection are ignored.
       if (index < 1)
         return;
+      // The default keeps index 0, so a target of 0 places the profile just after it.
+      if (newIndex < 1)
+        newIndex = 1;
 
       if (newIndex != index)
       {

@@ -36,6 +36,18 @@ namespace Zalrafen.Tests
         }
 
         [Fact]
+        public void MovingAProfileToTheTopKeepsTheDefaultFirst()
+        {
+            var profiles = new VProfileCollection();
+            VProfile a = profiles.Add("A");
+            VProfile b = profiles.Add("B");
+            profiles.Move(b, 0);
+            Assert.True(profiles[0].IsDefault);
+            Assert.Same(b, profiles[1]);
+            Assert.Same(a, profiles[2]);
+        }
+
+        [Fact]
         public void AudioInputLocalHardwareOffersCaptureDevices()
         {
             // The "Local Hardware" menu of an audio input lists what TestHardware enumerates.
