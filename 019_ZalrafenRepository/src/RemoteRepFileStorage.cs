@@ -36,7 +36,7 @@ namespace Zalrafen.Repository
         if(q2.Length == 1)
           query[q2[0].ToLower()] = null;
         else if(q2.Length == 2)
-          query[q2[0].ToLower()] = q2[1];
+          query[q2[0].ToLower()] = Uri.UnescapeDataString(q2[1]);
       }
 
 
@@ -46,7 +46,7 @@ namespace Zalrafen.Repository
         throw new ArgumentException("Repository name missed");
       }
 
-      string su = url.ToString();
+      string su = url.AbsoluteUri;
       su = su.Substring(0, su.IndexOf(url.Query));
 
       IRemoteServer service = (IRemoteServer) Activator.GetObject(typeof(IRemoteServer), su);
@@ -285,7 +285,7 @@ namespace Zalrafen.Repository
 
         vbf.Serialize(ms, repository);
 
-        remote.SetRawRepository(ms.GetBuffer(), repository.generation, remoteLock);
+        remote.SetRawRepository(ms.ToArray(), repository.generation, remoteLock);
       }
 
       catch(Exception e)

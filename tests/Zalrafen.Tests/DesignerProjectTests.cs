@@ -343,6 +343,7 @@ namespace Zalrafen.Tests
 		/// The repository server (stubs/RepositoryServer) on a port of this machine: a repository created there is
 		/// opened from the Designer's repository manager by its URL; its browser adds and changes a folder (the
 		/// folder dialog), an item goes in and out, and while a second client holds the lock, changes are refused.
+		/// A repository whose name has a space opens by its URL too.
 		/// </summary>
 		[Fact]
 		public void RemoteRepositoryIsCreatedFilledAndLockedAgainstASecondClient()
@@ -386,6 +387,10 @@ namespace Zalrafen.Tests
 				browser.DeleteFolder(browser.Repository.Root.Items["Logos"]);
 				Assert.Empty(RemoteRepFileStorage.Open(url).Root.Items);
 				Assert.Empty(Directory.GetFiles(Path.Combine(dir, "Server", "Assets", "Data")));
+
+				// a name with a space, as the URL escapes it
+				RemoteRepFileStorage.Create(new Uri("tcp://localhost:" + port + "/Repositories"), "Shared Art", null, null);
+				Assert.Equal("Shared Art", RemoteRepFileStorage.Open(new Uri("tcp://localhost:" + port + "/Repositories?name=Shared Art")).Name);
 			}
 			finally
 			{
