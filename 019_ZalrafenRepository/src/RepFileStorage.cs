@@ -554,12 +554,16 @@ namespace Zalrafen.Repository
 			{
 				try
 				{
-					string name = Path.GetFileNameWithoutExtension(origDirName);
+					string name = Path.GetFileName(origDirName);
 
-					repository.AddItem(RepItemType.Folder,
+					RepItem item = repository.AddItem(RepItemType.Folder,
 						ri, name, "", "",
 						null, null, 0, RepToolboxCategory.NotAvailable, null,
 						null, null, null);
+					// The folder takes the item's encoded name, so the next pass finds it.
+					string dest = Path.Combine(Path.GetDirectoryName(origDirName), item.validName);
+					if (dest != origDirName)
+						Directory.Move(origDirName, dest);
 					this.status = StatusCode.Fixed;
 				}
 				catch

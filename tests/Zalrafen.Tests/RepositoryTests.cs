@@ -166,5 +166,32 @@ namespace Zalrafen.Tests
             Assert.Equal(2, back.Root.Items.Count);
             Assert.Equal(a.Generation + 1, back.Generation);
         }
+
+        /// <summary>Repository, Recover on a folder copied into the data tree whose name has a dot: it is taken in with its data, once.</summary>
+        [Fact]
+        public void RecoveryTakesInAFolderWithADotInItsName()
+        {
+            string repDir;
+            Repo r = Create(out repDir);
+            Directory.CreateDirectory(Path.Combine(repDir, "Data", "Show 1.2"));
+            File.WriteAllBytes(Path.Combine(repDir, "Data", "Show 1.2", "Clip.vrd"), new byte[] { 4 });
+
+            Exception failure = null;
+            var recovery = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    DesignerProjectTests.When<System.Windows.Forms.Form>(box => box.Close(), box => box.Text == "Recovery");
+                    r.RecoverLostItems();
+                }
+                catch (Exception ex) { failure = ex; }
+            }) { IsBackground = true };
+            recovery.Start();
+            Assert.True(recovery.Join(30000), "recovery does not end");
+            Assert.Null(failure);
+
+            Repo back = RepFileStorage.Open(repDir);
+            Assert.Equal(new byte[] { 4 }, Read(back, back.Root.Items["Show 1.2"].Items["Clip"]));
+        }
     }
 }
