@@ -287,6 +287,14 @@ namespace Zalrafen.Repository
 			return sb.ToString();
 		}
 
+		private bool HasChildWithValidName(string validName, RepItem except)
+		{
+			for (int i = 0; i < items.Count; i++)
+				if (items[i] != except && string.Compare(items[i].validName, validName, true) == 0)
+					return true;
+			return false;
+		}
+
 		#endregion
 
 		#region Binary Data
@@ -349,7 +357,7 @@ namespace Zalrafen.Repository
 
 			// Duplicate check happens before the item is created, so a clash leaves the tree
 			// unchanged.
-			if (items[name] != null)
+			if (items[name] != null || HasChildWithValidName(MakeFilename(name), null))
 				throw new RepositoryException(string.Format("Item '{0}' already exists", name));
 
 
@@ -406,6 +414,9 @@ namespace Zalrafen.Repository
 			if (string.Compare(name, this.name, true) != 0)
 				if (parent != null && parent.items[name] != null)
 					throw new RepositoryException(string.Format("Item '{0}' already exists", name));
+
+			if (parent != null && string.Compare(MakeFilename(name), validName, true) != 0 && parent.HasChildWithValidName(MakeFilename(name), this))
+				throw new RepositoryException(string.Format("Item '{0}' already exists", name));
 
 			repository.BeginUpdate();
 			try

@@ -167,6 +167,19 @@ namespace Zalrafen.Tests
             Assert.Equal(a.Generation + 1, back.Generation);
         }
 
+        /// <summary>"a b" is stored as a20b, so a sibling named "a20b" would share its file; renaming an item in case only still works.</summary>
+        [Fact]
+        public void SiblingWithTheSameFileNameIsRefused()
+        {
+            string repDir;
+            Repo r = Create(out repDir);
+            RepItem item = AddData(r, r.Root, "a b", new byte[] { 1 });
+
+            Assert.Throws<RepositoryException>(() => AddData(r, r.Root, "a20b", new byte[] { 2 }));
+            r.ChangeFolder(item, "A B", null, null, null, null, 0, RepToolboxCategory.Geometry, null);
+            Assert.Equal(new byte[] { 1 }, Read(RepFileStorage.Open(repDir), RepFileStorage.Open(repDir).Root.Items["A B"]));
+        }
+
         /// <summary>Repository, Recover on a folder copied into the data tree whose name has a dot: it is taken in with its data, once.</summary>
         [Fact]
         public void RecoveryTakesInAFolderWithADotInItsName()
