@@ -230,7 +230,7 @@ namespace Zalrafen.Repository
     public void UpdateInfo(string name, string docu, string pw)
     {
 
-      if(this.name == null || this.name == "")
+      if(name == null || name == "")
       {
         throw new ArgumentException("Bad Repository Name");
       }
@@ -375,11 +375,17 @@ namespace Zalrafen.Repository
       {
         updating = 0;
 
-        if(!died)
+        try
         {
-          Update();
+          if(!died)
+          {
+            Update();
+          }
         }
-        storage.Unlock();
+        finally
+        {
+          storage.Unlock();
+        }
       }
     }
 
@@ -453,6 +459,10 @@ namespace Zalrafen.Repository
             if(--tries > 0)
             {
               System.Threading.Thread.Sleep(100);
+            }
+            else
+            {
+              throw;
             }
           }
         }

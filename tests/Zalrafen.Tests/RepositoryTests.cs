@@ -167,6 +167,29 @@ namespace Zalrafen.Tests
             Assert.Equal(a.Generation + 1, back.Generation);
         }
 
+        /// <summary>Repository, Properties with the name left empty: refused, the stored name holds.</summary>
+        [Fact]
+        public void EmptyNameInPropertiesIsRefused()
+        {
+            string repDir;
+            Repo r = Create(out repDir);
+            Assert.Throws<ArgumentException>(() => r.UpdateInfo("", "logos", null));
+            Assert.Equal("Assets", RepFileStorage.Open(repDir).Name);
+        }
+
+        /// <summary>A catalogue that can't be written: the change is reported as not saved, and the lock is given back.</summary>
+        [Fact]
+        public void SaveThatKeepsFailingIsReportedAndUnlocks()
+        {
+            string repDir;
+            Repo r = Create(out repDir);
+            File.Delete(Path.Combine(repDir, "Repository.vzr"));
+            Directory.CreateDirectory(Path.Combine(repDir, "Repository.vzr"));
+
+            Assert.Throws<RepositoryException>(() => r.UpdateInfo("Studio", null, null));
+            Assert.False(File.Exists(Path.Combine(repDir, "~Repository.vzr")));
+        }
+
         /// <summary>"a b" is stored as a20b, so a sibling named "a20b" would share its file; renaming an item in case only still works.</summary>
         [Fact]
         public void SiblingWithTheSameFileNameIsRefused()
