@@ -560,6 +560,8 @@ namespace IxsaZa.Edit
             rbMsMedium.Checked = cfg.Multisampling == -1;
             rbMsBest.Checked = cfg.Multisampling == -2;
 
+            bool keyUpdate = noUpdate;
+            noUpdate = true;
             cbKeyAdditive.Checked = (cfg.OperationMode & (BoardOperationModes.EXT_KEY_ADDITIVE | BoardOperationModes.INT_KEY_ADDITIVE)) != 0;
             rbKeyNone.Enabled = (currentBD.OperationModes & BoardOperationModes.ALL_DISABLED) != 0;
             rbKeyNone.Checked = cfg.OperationMode == BoardOperationModes.ALL_DISABLED;
@@ -567,6 +569,8 @@ namespace IxsaZa.Edit
             rbKeyExtern.Checked = (cfg.OperationMode & (BoardOperationModes.EXT_KEY | BoardOperationModes.EXT_KEY_ADDITIVE)) != 0;
             rbKeyIntern.Enabled = (currentBD.OperationModes & (BoardOperationModes.INT_KEY | BoardOperationModes.INT_KEY_ADDITIVE)) != 0;
             rbKeyIntern.Checked = (cfg.OperationMode & (BoardOperationModes.INT_KEY | BoardOperationModes.INT_KEY_ADDITIVE)) != 0;
+            noUpdate = keyUpdate;
+            if (!keyUpdate) rbKey_CheckedChanged(this, EventArgs.Empty);
 
             string extend = cfg.ExtenedConfigName;
             btMore.Visible = (extend != null);

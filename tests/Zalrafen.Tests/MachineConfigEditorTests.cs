@@ -7,8 +7,10 @@ using System.Windows.Forms;
 using Xunit;
 using Zalrafen.Config;
 using Zalrafen.DeviceIO;
+using Zalrafen.Kernel;
 using Zalrafen.Kernel.IO;
 using Zalrafen.Kernel.Sys;
+using Zalrafen.Kernel.Sys.Broadcast;
 
 namespace Zalrafen.Tests
 {
@@ -98,6 +100,41 @@ namespace Zalrafen.Tests
                 if (before != null) File.WriteAllBytes(file, before); else File.Delete(file);
                 MachineConfig.CONFIG = config;
             }
+        }
+
+        /// <summary>
+        /// VideoOut page, with a DVS board that keys externally and internally: a configuration with
+        /// external additive key, activated while the page still shows an internal key, keeps its mode.
+        /// </summary>
+        [Fact]
+        public void VideoOutKeepsTheKeyModeOfTheActivatedConfiguration()
+        {
+            var boards = (List<BoardDescriptor>)typeof(BroadcastManager).GetField("boardsOrdered", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var vendors = (List<IBoardVendor>)typeof(BroadcastManager).GetField("vendors", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            // as DVS_Vendor lists a Centaurus II with key channel and mixer licences
+            var board = new BoardDescriptor(vendors.Single(v => v.Name == "DVS"), "Centaurus II PCIe (#1)", BoardOperationModes.Fullscreen | BoardOperationModes.AllKeys, VideoFormat.SD, "DVS,0", new BoardInputDescriptor[0], 0);
+            boards.Add(board);
+            try
+            {
+                using (var form = new Form())
+                {
+                    var page = (Control)Activator.CreateInstance(Assembly.Load("IxsaZa").GetType("IxsaZa.Edit.MC_VideoOut"));
+                    form.Controls.Add(page);
+                    form.Show();
+                    var shown = (BroadcastConfiguration)Activator.CreateInstance(board.Vendor.ConfigurationClass);
+                    shown.SetDefault(board);
+                    shown.OperationMode = BoardOperationModes.INT_KEY;
+                    ((IConfigEditor)page).Activate(shown);
+                    Assert.Equal(BoardOperationModes.INT_KEY, shown.OperationMode);
+
+                    var loaded = (BroadcastConfiguration)Activator.CreateInstance(board.Vendor.ConfigurationClass);
+                    loaded.SetDefault(board);
+                    loaded.OperationMode = BoardOperationModes.EXT_KEY_ADDITIVE;
+                    ((IConfigEditor)page).Activate(loaded);
+                    Assert.Equal(BoardOperationModes.EXT_KEY_ADDITIVE, loaded.OperationMode);
+                }
+            }
+            finally { boards.Remove(board); }
         }
     }
 }
