@@ -281,6 +281,8 @@ namespace IxsaZa.Edit
 
 			cfg.AdapterOrdinalWindowed = adapter;
 			SetupAdapter(true, false);
+			SetupMultisampling(true, false);
+			cmb_MultisamplingWin_SelectedIndexChanged(cmb_MultisamplingWin, EventArgs.Empty);
 		}
 
 		private void cmb_MultisamplingFS_SelectedIndexChanged(object sender, System.EventArgs e)
@@ -316,6 +318,8 @@ namespace IxsaZa.Edit
 
 			cfg.AdapterOrdinalFullscreen = adapter;
 			SetupAdapter(false, true);
+			SetupMultisampling(false, true);
+			cmb_MultisamplingFS_SelectedIndexChanged(cmb_MultisamplingFS, EventArgs.Empty);
 		}
 
 		void FillMultisamplingCombos(bool windowed, bool fullscreen)
