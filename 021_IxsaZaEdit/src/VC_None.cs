@@ -268,6 +268,9 @@ namespace IxsaZa.Edit
             // SetupAdapter refills the multisampling list for the new ordinal and suppresses the
             // events this causes.
             SetupAdapter(true, false);
+            SetupMultisampling(true, false);
+            FSMS fsmsW = cmb_MultisamplingWin.SelectedItem as FSMS;
+            if (fsmsW != null) cfg.MultisamplingWindowed = fsmsW.Quality;
         }
 
         private void cmb_MultisamplingFS_SelectedIndexChanged(object sender, System.EventArgs e)
@@ -291,6 +294,9 @@ namespace IxsaZa.Edit
 
             cfg.AdapterOrdinalFullscreen = idx;
             SetupAdapter(false, true);
+            SetupMultisampling(false, true);
+            FSMS fsmsF = cmb_MultisamplingFS.SelectedItem as FSMS;
+            if (fsmsF != null) cfg.MultisamplingFullscreen = fsmsF.Quality;
         }
 
         
