@@ -287,10 +287,10 @@ namespace Zalrafen.Repository
 			return sb.ToString();
 		}
 
-		private bool HasChildWithValidName(string validName, RepItem except)
+		private bool HasChildWithValidName(string validName)
 		{
 			for (int i = 0; i < items.Count; i++)
-				if (items[i] != except && string.Compare(items[i].validName, validName, true) == 0)
+				if (string.Compare(items[i].validName, validName, true) == 0)
 					return true;
 			return false;
 		}
@@ -357,7 +357,7 @@ namespace Zalrafen.Repository
 
 			// Duplicate check happens before the item is created, so a clash leaves the tree
 			// unchanged.
-			if (items[name] != null || HasChildWithValidName(MakeFilename(name), null))
+			if (items[name] != null || HasChildWithValidName(MakeFilename(name)))
 				throw new RepositoryException(string.Format("Item '{0}' already exists", name));
 
 
@@ -415,7 +415,8 @@ namespace Zalrafen.Repository
 				if (parent != null && parent.items[name] != null)
 					throw new RepositoryException(string.Format("Item '{0}' already exists", name));
 
-			if (parent != null && string.Compare(MakeFilename(name), validName, true) != 0 && parent.HasChildWithValidName(MakeFilename(name), this))
+			string newValidName = MakeFilename(name);
+			if (parent != null && string.Compare(newValidName, validName, true) != 0 && parent.HasChildWithValidName(newValidName))
 				throw new RepositoryException(string.Format("Item '{0}' already exists", name));
 
 			repository.BeginUpdate();

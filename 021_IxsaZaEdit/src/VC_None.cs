@@ -269,8 +269,7 @@ namespace IxsaZa.Edit
             // events this causes.
             SetupAdapter(true, false);
             SetupMultisampling(true, false);
-            FSMS fsmsW = cmb_MultisamplingWin.SelectedItem as FSMS;
-            if (fsmsW != null) cfg.MultisamplingWindowed = fsmsW.Quality;
+            cmb_MultisamplingWin_SelectedIndexChanged(cmb_MultisamplingWin, EventArgs.Empty);
         }
 
         private void cmb_MultisamplingFS_SelectedIndexChanged(object sender, System.EventArgs e)
@@ -295,8 +294,7 @@ namespace IxsaZa.Edit
             cfg.AdapterOrdinalFullscreen = idx;
             SetupAdapter(false, true);
             SetupMultisampling(false, true);
-            FSMS fsmsF = cmb_MultisamplingFS.SelectedItem as FSMS;
-            if (fsmsF != null) cfg.MultisamplingFullscreen = fsmsF.Quality;
+            cmb_MultisamplingFS_SelectedIndexChanged(cmb_MultisamplingFS, EventArgs.Empty);
         }
 
         

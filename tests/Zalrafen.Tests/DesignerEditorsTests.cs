@@ -789,22 +789,15 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void ImageViewerSeamlessWithZeroWideTilesPansAndPaints()
 		{
-			Exception error = null;
-			var thread = new System.Threading.Thread(() =>
+			var paint = System.Threading.Tasks.Task.Run(() =>
 			{
-				try
-				{
-					var viewer = new Zalrafen.Designer.Wizards.VImageViewer { Size = new Size(50, 40), Seamless = true,
-						Image = new Atalasoft.Imaging.AtalaImage(2, 2, Atalasoft.Imaging.PixelFormat.Pixel24bppBgr), Zoom = 0.1 };
-					viewer.PanPosition = new Point(-5, 60);
-					using (var bitmap = new Bitmap(50, 40))
-						viewer.DrawToBitmap(bitmap, new Rectangle(0, 0, 50, 40));
-				}
-				catch (Exception e) { error = e; }
-			}) { IsBackground = true };
-			thread.Start();
-			Assert.True(thread.Join(20000), "the viewer loops for ever");
-			Assert.Null(error);
+				var viewer = new Zalrafen.Designer.Wizards.VImageViewer { Size = new Size(50, 40), Seamless = true,
+					Image = new Atalasoft.Imaging.AtalaImage(2, 2, Atalasoft.Imaging.PixelFormat.Pixel24bppBgr), Zoom = 0.1 };
+				viewer.PanPosition = new Point(-5, 60);
+				using (var bitmap = new Bitmap(50, 40))
+					viewer.DrawToBitmap(bitmap, new Rectangle(0, 0, 50, 40));
+			});
+			Assert.True(paint.Wait(20000), "the viewer loops for ever");
 		}
 	}
 }

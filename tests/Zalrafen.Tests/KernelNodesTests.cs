@@ -65,7 +65,7 @@ namespace Zalrafen.Tests
 			Layer3D layer3d;
 			scene = LayeredScene(out layer3d);
 			var layer = (SolidLayer)LayerManager.AddLayer(scene.MainContainer, new SolidLayer(scene, null));
-			var mapping = (VGroupProperty<PgSolidMappingBase>)typeof(SolidLayer).GetField("_Mapping", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(layer);
+			var mapping = (VGroupProperty<PgSolidMappingBase>)DesignerEditorsTests.Field(layer, "_Mapping");
 			return mapping.SelectPreset<T>();
 		}
 
@@ -85,9 +85,8 @@ namespace Zalrafen.Tests
 		public void MovieTextureSavedBeforeTheMovieFieldsLoadsWithTheirDefaults()
 		{
 			var avi = new Zalrafen.Video.AVITexture(new VScene(), "avi") { Interlace = 2 };
-			var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-			object file = typeof(Zalrafen.Video.AVITexture).GetField("_File", flags).GetValue(avi);
-			object interlace = typeof(Zalrafen.Video.AVITexture).GetField("_Interlace", flags).GetValue(avi);
+			object file = DesignerEditorsTests.Field(avi, "_File");
+			object interlace = DesignerEditorsTests.Field(avi, "_Interlace");
 			var stream = new MemoryStream();
 			var formatter = new Zalrafen.Kernel.IO.VBinaryFormatter("Scene");
 			long version = -1, newer = -1;

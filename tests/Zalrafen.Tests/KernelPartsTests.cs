@@ -243,8 +243,7 @@ namespace Zalrafen.Tests
             var groups = BGroup.A | BGroup.B;
             multi.Validate(null, null, ref groups);
             var dest = new float[8];
-            multi.GetType().GetMethod("UpdateParticleData", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(multi, new object[] { 2, new EmitDataLayout { Stride = 4 }, dest });
+            DesignerEditorsTests.Call(multi, "UpdateParticleData", 2, new EmitDataLayout { Stride = 4 }, dest);
             Assert.Equal(new float[] { 1, 2, 3, 4, 5, 6, 7, 8 }, dest);
         }
     }

@@ -104,7 +104,7 @@ namespace Zalrafen.Tests
 				slide.Active = false;
 			TestMachine.RunFrames(scene, 1);
 			// Reset with an Int32 argument of -1, as a remote Reset call carries it: before the first slide.
-			typeof(SlideManager).GetMethod("RESET", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(slides, new object[] { null, new VEventArgsInt32(-1) });
+			DesignerEditorsTests.Call(slides, "RESET", null, new VEventArgsInt32(-1));
 			var next = System.Threading.Tasks.Task.Run(() => ((ISlideManager)slides).NextSlide());
 			Assert.True(next.Wait(10000));
 			Assert.Equal(-1, slides.CurrentSlideIndex);

@@ -200,7 +200,8 @@ namespace Zalrafen.Tests
 
             Assert.Throws<RepositoryException>(() => AddData(r, r.Root, "a20b", new byte[] { 2 }));
             r.ChangeFolder(item, "A B", null, null, null, null, 0, RepToolboxCategory.Geometry, null);
-            Assert.Equal(new byte[] { 1 }, Read(RepFileStorage.Open(repDir), RepFileStorage.Open(repDir).Root.Items["A B"]));
+            Repo back = RepFileStorage.Open(repDir);
+            Assert.Equal(new byte[] { 1 }, Read(back, back.Root.Items["A B"]));
         }
 
         /// <summary>Repository, Recover on a folder copied into the data tree whose name has a dot: it is taken in with its data, once.</summary>
@@ -212,19 +213,12 @@ namespace Zalrafen.Tests
             Directory.CreateDirectory(Path.Combine(repDir, "Data", "Show 1.2"));
             File.WriteAllBytes(Path.Combine(repDir, "Data", "Show 1.2", "Clip.vrd"), new byte[] { 4 });
 
-            Exception failure = null;
-            var recovery = new System.Threading.Thread(() =>
+            var recovery = System.Threading.Tasks.Task.Run(() =>
             {
-                try
-                {
-                    DesignerProjectTests.When<System.Windows.Forms.Form>(box => box.Close(), box => box.Text == "Recovery");
-                    r.RecoverLostItems();
-                }
-                catch (Exception ex) { failure = ex; }
-            }) { IsBackground = true };
-            recovery.Start();
-            Assert.True(recovery.Join(30000), "recovery does not end");
-            Assert.Null(failure);
+                DesignerProjectTests.When<System.Windows.Forms.Form>(box => box.Close(), box => box.Text == "Recovery");
+                r.RecoverLostItems();
+            });
+            Assert.True(recovery.Wait(30000), "recovery does not end");
 
             Repo back = RepFileStorage.Open(repDir);
             Assert.Equal(new byte[] { 4 }, Read(back, back.Root.Items["Show 1.2"].Items["Clip"]));

@@ -126,7 +126,7 @@ namespace Zalrafen.Tests
 			var metrics = (VResFontMetrics)Generate(Kernel.GetType("Zalrafen.Fonts.FontMetricsRG"), renderer, metricsPS);
 			VResText source = Layout(renderer, metrics, "Hello");
 			var effect = new TextEffectAlpha(new VScene(), "alpha") { TextSource = source };
-			var ps = (ValueType)typeof(TextEffectAlpha).GetMethod("GetParameterSet", Any).Invoke(effect, null);
+			var ps = (ValueType)DesignerEditorsTests.Call(effect, "GetParameterSet");
 			IResourceGenerator rg = effect;
 			var result = (VResText)rg.GenerateResource(effect, renderer.ResourceManager, null, ps, renderer.Device);
 			Assert.NotEqual(0f, source.Text.FollowUpBaseLine);
