@@ -474,73 +474,73 @@ namespace Zalrafen.Basics
 				else if (mH > 16)
 					mH = 16;
 
-				int tmp1 = vp.Width * mW;
-				int tmp2 = vp.Height * mH;
+				int scaledWidth = vp.Width * mW;
+				int scaledHeight = vp.Height * mH;
 
-				int num3 = 0x4000;
-				int num4, num6, num7, num9, num11, num12;
+				int maxSize = 0x4000;
+				int sizeWidth, sizeHeight;
 				
 				switch (width)
 				{
 					case VRenderTargetSize.Lower:
-						num4 = 1;
-						for (num6 = tmp1; (num4 << 1) <= num6 && num4 < num3; num4 = num4 << 1)
+						sizeWidth = 1;
+						for (; (sizeWidth << 1) <= scaledWidth && sizeWidth < maxSize; sizeWidth = sizeWidth << 1)
 						{
 						}
 						break;
 
 					case VRenderTargetSize.Higher:
-						num4 = 1;
-						for (num7 = tmp1; num4 < num7 && num4 < num3; num4 = num4 << 1)
+						sizeWidth = 1;
+						for (; sizeWidth < scaledWidth && sizeWidth < maxSize; sizeWidth = sizeWidth << 1)
 						{
 						}
 						break;
 
 					case VRenderTargetSize.Screen:
-						num4 = tmp1;
+						sizeWidth = scaledWidth;
 						break;
 
 					default:
-						num4 = (int)width;
+						sizeWidth = (int)width;
 						break;
 				}
 
 				switch (height)
 				{
 					case VRenderTargetSize.Lower:
-						num9 = 1;
-						for (num11 = tmp2; (num9 << 1) <= num11 && num9 < num3; num9 = num9 << 1)
+						sizeHeight = 1;
+						for (; (sizeHeight << 1) <= scaledHeight && sizeHeight < maxSize; sizeHeight = sizeHeight << 1)
 						{
 						}
 						break;
 
 					case VRenderTargetSize.Higher:
-						num9 = 1;
-						for (num12 = tmp2; num9 < num12 && num9 < num3; num9 = num9 << 1)
+						sizeHeight = 1;
+						for (; sizeHeight < scaledHeight && sizeHeight < maxSize; sizeHeight = sizeHeight << 1)
 						{
 						}
 						break;
 
 					case VRenderTargetSize.Screen:
-						num9 = tmp2;
+						sizeHeight = scaledHeight;
 						break;
 
 					default:
-						num9 = (int)height;
+						sizeHeight = (int)height;
 						break;
 				}
 
-				if (num4 > device.Caps.MaxTextureWidth)
+				if (sizeWidth > device.Caps.MaxTextureWidth)
 				{
-					num4 = device.Caps.MaxTextureWidth;
+					sizeWidth = device.Caps.MaxTextureWidth;
 				}
 
-				if (num9 > device.Caps.MaxTextureHeight)
+				if (sizeHeight > device.Caps.MaxTextureHeight)
 				{
-					num9 = device.Caps.MaxTextureHeight;
+					sizeHeight = device.Caps.MaxTextureHeight;
 				}
 
-				return new Size(num4, num9);
+				return new Size(sizeWidth, sizeHeight);
 			}
 
 
