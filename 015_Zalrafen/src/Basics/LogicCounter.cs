@@ -130,9 +130,9 @@ namespace Zalrafen.Basics
 		{
 			// A VEventArgsInt32 argument overrides the step, and a negative argument counts the
 			// other way; zero does nothing.
-			int num = (e is VEventArgsInt32) ? (e as VEventArgsInt32).Arg : step;
-			if (num > 0) __Increase(num);
-			else if (num < 0) __Decrease(-num);
+			int amount = (e is VEventArgsInt32) ? (e as VEventArgsInt32).Arg : step;
+			if (amount > 0) __Increase(amount);
+			else if (amount < 0) __Decrease(-amount);
 		}
 
 		[
@@ -141,9 +141,9 @@ namespace Zalrafen.Basics
 		]
 		private void Method_Decrease(object sender, EventArgs e)
 		{
-			int num = (e is VEventArgsInt32) ? (e as VEventArgsInt32).Arg : step;
-			if (num > 0) __Decrease(num);
-			else if (num < 0) __Increase(-num);
+			int amount = (e is VEventArgsInt32) ? (e as VEventArgsInt32).Arg : step;
+			if (amount > 0) __Decrease(amount);
+			else if (amount < 0) __Increase(-amount);
 		}
 
 		private void __Increase(int arg)

@@ -159,14 +159,14 @@ namespace Zalrafen.Basics
       Site.BeginUpdateLinks();
       try
       {
-        int num = LinkLists.Count - 1;
-        if (num >= 0)
+        int lastIdx = LinkLists.Count - 1;
+        if (lastIdx >= 0)
         {
           // Only the last output can be removed, and only when nothing is linked to it. Otherwise
           // an exception is thrown.
-          if (LinkLists[num].Count == 0)
+          if (LinkLists[lastIdx].Count == 0)
           {
-            LinkLists.DeleteLinkList(LinkLists[num]);
+            LinkLists.DeleteLinkList(LinkLists[lastIdx]);
             Site.LinksModified();
             CreateOutputNames();
             SetupIcons();
@@ -198,8 +198,8 @@ namespace Zalrafen.Basics
 
       if (ON != null && OFF != null)
       {
-        int num = LinkLists.Count;
-        for (int idx = 0; idx < num; idx++)
+        int cnt = LinkLists.Count;
+        for (int idx = 0; idx < cnt; idx++)
           LinkLists[idx].Image = (idx == _case) ? ON : OFF;
       }
     }
