@@ -434,9 +434,9 @@ namespace Zalrafen.Shader
 				// Pad with zero-weight taps up to a multiple of 4, because each draw consumes
 				// exactly four taps. Example: 27 taps gives (4 - 3) % 4 = 1 pad, for 28 taps and 7
 				// draws.
-				int num = m_vGaussian1D.Count % 4;
-				num = (4 - num) % 4;
-				for(int i=0; i<num; i++)
+				int padCount = m_vGaussian1D.Count % 4;
+				padCount = (4 - padCount) % 4;
+				for(int i=0; i<padCount; i++)
 				{
 					m_vGaussian1D.Add(kernelElement);
 				}

@@ -304,8 +304,8 @@ namespace Zalrafen.ImageProc.FNG
 					// Hides ColorNN beyond numColors: "Color05" gives index 4 and is hidden when
 					// numColors ≤ 4. Every property whose name starts with "Color" must end in a
 					// number, or int.Parse throws.
-					int num = int.Parse( sub.Name.Substring( 5 ) ) - 1;
-					if( num >= numColors )
+					int colorIndex = int.Parse( sub.Name.Substring( 5 ) ) - 1;
+					if( colorIndex >= numColors )
 						continue;
 				}
 
