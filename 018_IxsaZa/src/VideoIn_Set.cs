@@ -117,27 +117,27 @@ namespace IxsaZa
 		{
 			if (createSubMenuHandler == null) return;
 			
-			object obj;
+			object mnu;
 
-			obj = createSubMenuHandler(parent, "By System Enumerated", null);
+			mnu = createSubMenuHandler(parent, "By System Enumerated", null);
 
 			// Always lists eight slots, whether or not that many devices exist.
 			for (int i=0; i < 8; i++)
 			{
-				createSubMenuHandler(obj, VideoIn_EntryDirectMapping.ToString(i), new HardwareSetCtrData(typeof(VideoIn_EntryDirectMapping), i));
+				createSubMenuHandler(mnu, VideoIn_EntryDirectMapping.ToString(i), new HardwareSetCtrData(typeof(VideoIn_EntryDirectMapping), i));
 			}
 			
 			string name, displayName;
 
-			obj = createSubMenuHandler(parent, "Local Hardware", null);
+			mnu = createSubMenuHandler(parent, "Local Hardware", null);
 			// Keeps asking until TestHardware returns false, so one item is added per device
 			// found.
 			for (int i=0; VideoIn_EntryLocalHardware.TestHardware(i, out name, out displayName); i++)
 			{
-				createSubMenuHandler(obj, name, new HardwareSetCtrData(typeof(VideoIn_EntryLocalHardware), name, displayName));
+				createSubMenuHandler(mnu, name, new HardwareSetCtrData(typeof(VideoIn_EntryLocalHardware), name, displayName));
 			}
 
-			obj = createSubMenuHandler(parent, "Off", new HardwareSetCtrData(typeof(VideoIn_EntryOff), null));
+			mnu = createSubMenuHandler(parent, "Off", new HardwareSetCtrData(typeof(VideoIn_EntryOff), null));
 		}
 
 		public Zalrafen.Video.VideoInputDevice GetVideoInputDevice(int ordinal, out Zalrafen.Video.IProfile_VideoInputConfig config)
