@@ -1158,10 +1158,9 @@ namespace Zalrafen.Fonts
 		{
 			float maxL = 0;
 			float cL = 0;
-			string tmp = text;
 			// Empty tokens are dropped, so there is one width per word split on space, CR or LF.
 			// With no words the result is 0.
-			string[] words = Tokenize(tmp, ' ', '\r', '\n');
+			string[] words = Tokenize(text, ' ', '\r', '\n');
 			int tokens = words.Length;
 
 			wordLengths = new float[tokens];
