@@ -711,8 +711,8 @@ public partial class VCube : VMeshBase, IManagedCategories
 				{
 					// Divides the inset range into tess+1 equal steps. tess+2 is at least 2, so
 					// the divisor is never 0.
-					uOffset1 = (float)(1 - uOffset3 * 2) / (numVertTesX - 1);
-					vOffset1 = (float)(1 - vOffset3 * 2) / (numVertTesY - 1);
+					uOffset1 = (1 - uOffset3 * 2) / (numVertTesX - 1);
+					vOffset1 = (1 - vOffset3 * 2) / (numVertTesY - 1);
 
 					//Front
 					for (iRow = 0; iRow < numVertTesX; ++iRow)
@@ -741,8 +741,8 @@ public partial class VCube : VMeshBase, IManagedCategories
 					uOffset3 = uOffset3/3;
 					vOffset3 = vOffset3/2;
 					// The literals 0.33333334f and 0.6666667f are 1/3 and 2/3 as floats.
-					uOffset1 = (float)(0.33333334f - uOffset3 * 2) / (numVertTesX - 1);
-					vOffset1 = (float)(0.5f - vOffset3 * 2) / (numVertTesY - 1);
+					uOffset1 = (0.33333334f - uOffset3 * 2) / (numVertTesX - 1);
+					vOffset1 = (0.5f - vOffset3 * 2) / (numVertTesY - 1);
 
 					//Front
 					for (iRow = 0; iRow < numVertTesX; ++iRow)
@@ -774,8 +774,8 @@ public partial class VCube : VMeshBase, IManagedCategories
 				vOffset3 = (float)(radAbs / (paramSet.Height_Flat + radAbs * 2));
 				if (paramSet.Texturable == VCube.TextureMode.Flat)
 				{
-					uOffset1 = (float)(1 - uOffset3 * 2) / (numVertTesZ - 1);
-					vOffset1 = (float)(1 - vOffset3 * 2) / (numVertTesY - 1);
+					uOffset1 = (1 - uOffset3 * 2) / (numVertTesZ - 1);
+					vOffset1 = (1 - vOffset3 * 2) / (numVertTesY - 1);
 
 					//Right
 					for (iRow = 0; iRow < numVertTesZ; ++iRow)
@@ -801,8 +801,8 @@ public partial class VCube : VMeshBase, IManagedCategories
 				{
 					uOffset3 = uOffset3/3;
 					vOffset3 = vOffset3/2;
-					uOffset1 = (float)(0.33333334f - uOffset3 * 2) / (numVertTesZ - 1);
-					vOffset1 = (float)(0.5f - vOffset3 * 2) / (numVertTesY - 1);
+					uOffset1 = (0.33333334f - uOffset3 * 2) / (numVertTesZ - 1);
+					vOffset1 = (0.5f - vOffset3 * 2) / (numVertTesY - 1);
 					// Right and left use the middle column.
 					uOffset2 = 0.33333334f;
 
@@ -835,8 +835,8 @@ public partial class VCube : VMeshBase, IManagedCategories
 				vOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2));
 				if (paramSet.Texturable == VCube.TextureMode.Flat)
 				{
-					uOffset1 = (float)(1 - uOffset3 * 2) / (numVertTesX - 1);
-					vOffset1 = (float)(1 - vOffset3 * 2) / (numVertTesZ - 1);
+					uOffset1 = (1 - uOffset3 * 2) / (numVertTesX - 1);
+					vOffset1 = (1 - vOffset3 * 2) / (numVertTesZ - 1);
 
 					//Top
 					for (iRow = 0; iRow < numVertTesX; ++iRow)
@@ -862,8 +862,8 @@ public partial class VCube : VMeshBase, IManagedCategories
 				{
 					uOffset3 = uOffset3/3;
 					vOffset3 = vOffset3/2;
-					uOffset1 = (float)(0.33333334f - uOffset3 * 2) / (numVertTesX - 1);
-					vOffset1 = (float)(0.5f - vOffset3 * 2) / (numVertTesZ - 1);
+					uOffset1 = (0.33333334f - uOffset3 * 2) / (numVertTesX - 1);
+					vOffset1 = (0.5f - vOffset3 * 2) / (numVertTesZ - 1);
 					// Top and bottom use the third column.
 					uOffset2 = 0.6666667f;
 
@@ -930,7 +930,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 					uOffset3 = (float)(radAbs / (paramSet.Width_Flat + radAbs * 2));
 					vOffset3 = (float)(radAbs / (paramSet.Height_Flat + radAbs * 2));
 
-					uOffset1 = (float)(1 - uOffset3 * 2) / (numVertTesX - 1);
+					uOffset1 = (1 - uOffset3 * 2) / (numVertTesX - 1);
 					// The half arc covers only the margin, from the panel edge out to the face
 					// edge, in singleSide-1 steps.
 					vOffset1 = vOffset3 / (singleSideNumVertTesDepth - 1);
@@ -1035,7 +1035,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 					uOffset3 = (float)(radAbs / (paramSet.Width_Flat + radAbs * 2) / 3.0f);
 					vOffset3 = (float)(radAbs / (paramSet.Height_Flat + radAbs * 2) / 2.0f);
 
-					uOffset1 = (float)(0.33333334f - uOffset3 * 2) / (numVertTesX - 1);
+					uOffset1 = (0.33333334f - uOffset3 * 2) / (numVertTesX - 1);
 					uOffset2 = 0.33333334f - uOffset3;
 					vOffset1 = vOffset3 / (singleSideNumVertTesDepth - 1);
 					vOffset2 = 1 - vOffset3;
@@ -1149,7 +1149,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 					vOffset3 = (float)(radAbs / (paramSet.Height_Flat + radAbs * 2));
 
 					uOffset1 = uOffset3 / (singleSideNumVertTesDepth - 1);
-					vOffset1 = (float)(1 - vOffset3 * 2) / (numVertTesY - 1);
+					vOffset1 = (1 - vOffset3 * 2) / (numVertTesY - 1);
 					uOffset2 = 1 - uOffset3;
 					vOffset2 = 1 - vOffset3;
 
@@ -1249,7 +1249,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 					vOffset3 = (float)(radAbs / (paramSet.Height_Flat + radAbs * 2) / 2.0f);
 
 					uOffset1 = uOffset3 / (singleSideNumVertTesDepth - 1);
-					vOffset1 = (float)(0.5f- vOffset3 * 2) / (numVertTesY - 1);
+					vOffset1 = (0.5f- vOffset3 * 2) / (numVertTesY - 1);
 					uOffset2 = 0.33333334f - uOffset3;
 					vOffset2 = 1 - vOffset3;
 
@@ -1362,7 +1362,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 					vOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2));
 
 					uOffset1 = uOffset3 / (singleSideNumVertTesDepth - 1);
-					vOffset1 = (float)(1 - vOffset3 * 2) / (numVertTesZ - 1);
+					vOffset1 = (1 - vOffset3 * 2) / (numVertTesZ - 1);
 					uOffset2 = uOffset3;
 					vOffset2 = 1 - vOffset3;
 
@@ -1377,7 +1377,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 
 					uOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2));
 					vOffset3 = (float)(radAbs / (paramSet.Height_Flat + radAbs * 2));
-					uOffset1 = (float)(1 - uOffset3 * 2) / (numVertTesZ - 1);
+					uOffset1 = (1 - uOffset3 * 2) / (numVertTesZ - 1);
 					vOffset1 = vOffset3 / (singleSideNumVertTesDepth - 1);
 					uOffset2 = 1 - uOffset3;
 
@@ -1404,7 +1404,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 					uOffset3 = (float)(radAbs / (paramSet.Width_Flat + radAbs * 2));
 					vOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2));
 					uOffset1 = uOffset3 / (singleSideNumVertTesDepth - 1);
-					vOffset1 = (float)(1 - vOffset3 * 2) / (numVertTesZ - 1);
+					vOffset1 = (1 - vOffset3 * 2) / (numVertTesZ - 1);
 					uOffset2 = uOffset3;
 					vOffset2 = vOffset3;
 
@@ -1430,7 +1430,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 
 					uOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2));
 					vOffset3 = (float)(radAbs / (paramSet.Height_Flat + radAbs * 2));
-					uOffset1 = (float)(1 - uOffset3 * 2) / (numVertTesZ - 1);
+					uOffset1 = (1 - uOffset3 * 2) / (numVertTesZ - 1);
 					vOffset1 = vOffset3 / (singleSideNumVertTesDepth - 1);
 					uOffset2 = uOffset3;
 
@@ -1457,7 +1457,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 					uOffset3 = (float)(radAbs / (paramSet.Width_Flat + radAbs * 2));
 					vOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2));
 					uOffset1 = uOffset3 / (singleSideNumVertTesDepth - 1);
-					vOffset1 = (float)(1 - vOffset3 * 2) / (numVertTesZ - 1);
+					vOffset1 = (1 - vOffset3 * 2) / (numVertTesZ - 1);
 					vOffset2 = 1 - vOffset3;
 
 					for (iDepth = 0; iDepth < numVertTesZ; ++iDepth)
@@ -1474,7 +1474,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 					uOffset3 = (float)(radAbs / (paramSet.Width_Flat + radAbs * 2) / 3.0f);
 					vOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2) / 2.0f);
 					uOffset1 = uOffset3 / (singleSideNumVertTesDepth - 1);
-					vOffset1 = (float)(0.5f - vOffset3 * 2) / (numVertTesZ - 1);
+					vOffset1 = (0.5f - vOffset3 * 2) / (numVertTesZ - 1);
 					uOffset2 = 0.6666667f + uOffset3;
 					vOffset2 = 0.5f - vOffset3;
 
@@ -1489,7 +1489,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 
 					uOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2) / 3.0f);
 					vOffset3 = (float)(radAbs / (paramSet.Height_Flat + radAbs * 2) / 2.0f);
-					uOffset1 = (float)(0.33333334f - uOffset3 * 2) / (numVertTesZ - 1);
+					uOffset1 = (0.33333334f - uOffset3 * 2) / (numVertTesZ - 1);
 					vOffset1 = vOffset3 / (singleSideNumVertTesDepth - 1);
 					uOffset2 = 0.6666667f - uOffset3;
 					vOffset2 = 0.5f;
@@ -1517,7 +1517,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 					uOffset3 = (float)(radAbs / (paramSet.Width_Flat + radAbs * 2) / 3.0f);
 					vOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2) / 2.0f);
 					uOffset1 = uOffset3 / (singleSideNumVertTesDepth - 1);
-					vOffset1 = (float)(0.5f - vOffset3 * 2) / (numVertTesZ - 1);
+					vOffset1 = (0.5f - vOffset3 * 2) / (numVertTesZ - 1);
 					uOffset2 = 0.6666667f;
 					vOffset2 = 0.5f + vOffset3;
 
@@ -1543,7 +1543,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 
 					uOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2) / 3.0f);
 					vOffset3 = (float)(radAbs / (paramSet.Height_Flat + radAbs * 2) / 2.0f);
-					uOffset1 = (float)(0.33333334f - uOffset3 * 2) / (numVertTesZ - 1);
+					uOffset1 = (0.33333334f - uOffset3 * 2) / (numVertTesZ - 1);
 					vOffset1 = vOffset3 / (singleSideNumVertTesDepth - 1);
 					uOffset2 = 0.33333334f + uOffset3;
 
@@ -1570,7 +1570,7 @@ public partial class VCube : VMeshBase, IManagedCategories
 					uOffset3 = (float)(radAbs / (paramSet.Width_Flat + radAbs * 2) / 3.0f);
 					vOffset3 = (float)(radAbs / (paramSet.Depth_Flat + radAbs * 2) / 2.0f);
 					uOffset1 = uOffset3 / (singleSideNumVertTesDepth - 1);
-					vOffset1 = (float)(0.5f - vOffset3 * 2) / (numVertTesZ - 1);
+					vOffset1 = (0.5f - vOffset3 * 2) / (numVertTesZ - 1);
 					vOffset2 = 0.5f - vOffset3;
 
 					for (iDepth = 0; iDepth < numVertTesZ; ++iDepth)
