@@ -56,7 +56,7 @@ namespace Zalrafen.Basics
 		/// Morph is a percentage from 0 to 100, where 0 yields MatrixA and 100 yields MatrixB.
 		/// </summary>
 		[Sort(1)]
-		[Category("Matrix"), DefaultValue((float)0.0f), Percentage, MinMax(0f, 100f, 1f)]
+		[Category("Matrix"), DefaultValue(0.0f), Percentage, MinMax(0f, 100f, 1f)]
 		public float Morph
 		{
 			get { return _Morph.Value; }

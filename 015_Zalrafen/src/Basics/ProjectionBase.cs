@@ -112,7 +112,7 @@ namespace Zalrafen.Basics
 		public ProjectionBase(VSite site, string name) : base(site, name) 
 		{
 			this._Projection = new VMatrix(BGroup.Public, this, Matrix.Identity);
-			this._System = new VInt32(BGroup.Mandatory, this, (int)1);
+			this._System = new VInt32(BGroup.Mandatory, this, 1);
 			this._Near = new VSingle(BGroup.Mandatory, this, 1.0f);
 			this._Far = new VSingle(BGroup.Mandatory, this, 10000.0f);
 						
@@ -747,7 +747,7 @@ namespace Zalrafen.Basics
 		#region Constructor/(De)Serialization
 
 		public ProjectionFovy(VSite site, string name) : base(site, name) {
-			this._FovAxis = new VInt32(BGroup.Mandatory, this, (int)0);
+			this._FovAxis = new VInt32(BGroup.Mandatory, this, 0);
 			this._Fov = new VSingle(BGroup.Mandatory, this, 45);
 			this._AspectRelation = new VInt32(BGroup.Mandatory, this, 0);
 			this._Aspect = new VSingle(BGroup.Mandatory, this, 1.0f);

@@ -70,9 +70,9 @@ namespace Zalrafen.Basics
 		protected VInt32 _R;
 
 		[Category("RGBA")]
-		[DefaultValue((int)(255))]
+		[DefaultValue(255)]
 		[Sort(0)]
-		[MinMax((int)(0), (int)(255), (int)1)]
+		[MinMax(0, 255, 1)]
 		public Int32 R
 		{
 			get { return _R.Value; }
@@ -84,8 +84,8 @@ namespace Zalrafen.Basics
 
 		[Category("RGBA")]
 		[Sort(1)]
-		[DefaultValue((int)(255))]
-		[MinMax((int)(0), (int)(255), (int)1)]
+		[DefaultValue(255)]
+		[MinMax(0, 255, 1)]
 		public Int32 G
 		{
 			get { return _G.Value; }
@@ -97,8 +97,8 @@ namespace Zalrafen.Basics
 
 		[Category("RGBA")]
 		[Sort(2)]
-		[DefaultValue((int)(255))]
-		[MinMax((int)(0), (int)(255), (int)1)]
+		[DefaultValue(255)]
+		[MinMax(0, 255, 1)]
 		public Int32 B
 		{
 			get { return _B.Value; }
@@ -110,8 +110,8 @@ namespace Zalrafen.Basics
 
 		[Category("RGBA")]
 		[Sort(3)]
-		[DefaultValue((int)(255))]
-		[MinMax((int)(0), (int)(255), (int)1)]
+		[DefaultValue(255)]
+		[MinMax(0, 255, 1)]
 		public Int32 A
 		{
 			get { return _A.Value; }

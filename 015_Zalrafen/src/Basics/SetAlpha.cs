@@ -43,7 +43,7 @@ namespace Zalrafen.Basics
         [MinMax(0.0f, 100.0f, 1.0f)]
         [Category("Alpha")]
         [Percentage]
-        [DefaultValue((float)100.0f)]
+        [DefaultValue(100.0f)]
         public float AlphaValue { get { return _AlphaValue.Value; } set { _AlphaValue.SetValue(value); } }
         [Category("Alpha")]
         [DefaultValue(VRelation.Override)]

@@ -170,8 +170,8 @@ namespace Zalrafen.Basics
 			_BottomLeft = new VBoolean ((BGroup) 1, this, (bool) (true));
 			_BottomRight = new VBoolean ((BGroup) 1, this, (bool) (true));
 			_Texture = new VInt32 ((BGroup) 1, this, (int) (TextureMode.Flat));
-			_TesselationX = new VInt32 ((BGroup) 1, this, (int) (1));
-			_TesselationY = new VInt32 ((BGroup) 1, this, (int) (1));
+			_TesselationX = new VInt32 ((BGroup) 1, this, 1);
+			_TesselationY = new VInt32 ((BGroup) 1, this, 1);
 
 			_SizeX.Favored = true;
 			_SizeY.Favored = true;

@@ -112,11 +112,11 @@ namespace Zalrafen.Video
 		{
 			get 
 			{
-				if (currentField == (int)0)	// upper
+				if (currentField == 0)	// upper
 				{
 					return TM1;
 				}
-				else if (currentField == (int)1)	// lower
+				else if (currentField == 1)	// lower
 				{
 					return TM2;
 				}
