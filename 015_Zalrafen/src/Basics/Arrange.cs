@@ -287,13 +287,11 @@ namespace Zalrafen.Basics
 		public bool CanSort { get { return false; } }
 		public string[] GetDefaultCollapsed()
 		{
-			string[] ret = new string[0];
-			return ret;
+			return new string[0];
 		}
 		public virtual string[] GetSortedCats()
 		{
-			string[] ret = new string[0];
-			return ret;
+			return new string[0];
 		}
 		#endregion
 		#region Abs

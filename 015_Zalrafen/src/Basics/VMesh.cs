@@ -209,8 +209,7 @@ namespace Zalrafen.Basics
 			VResMesh mesh;
 			if (geometry != null && geometry.IsValid && (mesh = geometry as VResMesh) != null)
 			{
-				Bitmap icon = mesh.GetIcon(renderer);
-				return icon;
+				return mesh.GetIcon(renderer);
 			}
 
 			return classIconProvider.GetClassIcon(this.GetType());

@@ -455,8 +455,7 @@ namespace Zalrafen.Fonts
             // The result of the creation call is ignored, and only AddFontResource decides the
             // return value.
             CreateScalableFontResourceAl(hiddenuInt, fontResource + ".fot", fileName, filePath);
-            int ret = AddFontResourceAl(fontResource + ".fot");
-            return ret;
+            return AddFontResourceAl(fontResource + ".fot");
         }
         /// <summary>
         /// The AddFontResource function adds the font resource from the specified file to the system font table. 

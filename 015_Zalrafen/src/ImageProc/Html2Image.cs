@@ -413,8 +413,7 @@ namespace Zalrafen.ImageProc
 					// the renderer is using.
 					lastImage = result;
 
-                    var retval = result;
-					return retval;
+                    return result;
 				}
 			}
 			#endregion
