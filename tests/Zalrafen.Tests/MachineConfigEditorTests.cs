@@ -54,7 +54,7 @@ namespace Zalrafen.Tests
             string file = Path.Combine(IOConstants.ZALRAFEN_APP_DATA_PATH, "MachineConfig2");
             byte[] before = File.Exists(file) ? File.ReadAllBytes(file) : null;
             MachineConfig config = MachineConfig.CONFIG;
-            // as Mainform.5.cs's Tools > Machine Config handler finds the editor
+            // as Mainform.Commands.cs's Tools > Machine Config handler finds the editor
             MethodInfo edit = Assembly.Load("IxsaZa").GetType("IxsaZa.Edit.Launch", false).GetMethod("EditMachineConfig", BindingFlags.Public | BindingFlags.Static);
             try
             {
