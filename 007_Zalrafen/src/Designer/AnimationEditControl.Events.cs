@@ -7,15 +7,15 @@ namespace Zalrafen.Designer
 	partial class AnimationEditControl
 	{
 		// Handlers of ShowPropertyPaneChanged, TimeLineChanged and FreeLogicDoubleClick.
-		EventHandler gf;
-		EventHandler gg;
-		MouseEventHandler go;
+		EventHandler showPropertyPaneChangedHandler;
+		EventHandler timeLineChangedHandler;
+		MouseEventHandler freeLogicDoubleClickHandler;
 
 		/// <summary>A double click on empty space of the logic view.</summary>
 		public event MouseEventHandler FreeLogicDoubleClick
 		{
-			add { go += value; }
-			remove { go -= value; }
+			add { freeLogicDoubleClickHandler += value; }
+			remove { freeLogicDoubleClickHandler -= value; }
 		}
 
 		/// <summary>The context menu was asked for on a channel tree node (right press, then drag).</summary>

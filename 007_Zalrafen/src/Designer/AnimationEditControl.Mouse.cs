@@ -737,10 +737,10 @@ namespace Zalrafen.Designer
                     this.kfSelection.Clear();
                 }
 
-                // A double click on empty space calls go when it is set.
+                // A double click on empty space calls FreeLogicDoubleClick's handlers when it is set.
                 if (stateDTGroup.Over == null && stateDTGroup.OverAnnotation == null && this.connectionDTGroup.Over == null && e.Clicks == 2)
                 {
-                    if (connectionDTGroup.Over == null && go != null) go(this, e);
+                    if (connectionDTGroup.Over == null && freeLogicDoubleClickHandler != null) freeLogicDoubleClickHandler(this, e);
                 }
 
             }

@@ -62,9 +62,9 @@ namespace Zalrafen.Designer
 
 					this.UpdateAreas();
 					Invalidate();
-					if (gf!=null)
+					if (showPropertyPaneChangedHandler!=null)
 					{
-						gf(this, EventArgs.Empty);
+						showPropertyPaneChangedHandler(this, EventArgs.Empty);
 					}
 				}
 			}
@@ -73,8 +73,8 @@ namespace Zalrafen.Designer
 
 		public event EventHandler ShowPropertyPaneChanged
 		{
-			add { gf += value; }
-			remove { gf -= value; }
+			add { showPropertyPaneChangedHandler += value; }
+			remove { showPropertyPaneChangedHandler -= value; }
 		}
 
 		public double TimeLine
@@ -93,9 +93,9 @@ namespace Zalrafen.Designer
 					timeLine = value;
 					UpdateTimeLineString();
 					Invalidate();
-					if (gg != null)
+					if (timeLineChangedHandler != null)
 					{
-						gg(this, EventArgs.Empty);
+						timeLineChangedHandler(this, EventArgs.Empty);
 					}
 				}
 			}
@@ -103,8 +103,8 @@ namespace Zalrafen.Designer
 
 		public event EventHandler TimeLineChanged
 		{
-			add { gg += value; }
-			remove { gg -= value; }
+			add { timeLineChangedHandler += value; }
+			remove { timeLineChangedHandler -= value; }
 		}
 
 		public void UpdateValueByTimeline()

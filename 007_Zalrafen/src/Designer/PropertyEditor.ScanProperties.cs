@@ -698,11 +698,11 @@ namespace Zalrafen.Designer
         }
 
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public int LabelWidth { get { return labelWidth; } set { if (value < 16) value = 16; if (value != labelWidth) { labelWidth = value; Invalidate(); if (bh != null) bh(this, EventArgs.Empty); } } }
-        EventHandler bh;
-        public event EventHandler LabelOrEditWidthChanged { add { bh += value; } remove { bh -= value; } }
+        public int LabelWidth { get { return labelWidth; } set { if (value < 16) value = 16; if (value != labelWidth) { labelWidth = value; Invalidate(); if (labelOrEditWidthChangedHandler != null) labelOrEditWidthChangedHandler(this, EventArgs.Empty); } } }
+        EventHandler labelOrEditWidthChangedHandler;
+        public event EventHandler LabelOrEditWidthChanged { add { labelOrEditWidthChangedHandler += value; } remove { labelOrEditWidthChangedHandler -= value; } }
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public int EditWidth { get { return editWidth; } set { if (value < 16) value = 16; if (value != editWidth) { editWidth = value; Invalidate(); if (bh != null) bh(this, EventArgs.Empty); } } }
+        public int EditWidth { get { return editWidth; } set { if (value < 16) value = 16; if (value != editWidth) { editWidth = value; Invalidate(); if (labelOrEditWidthChangedHandler != null) labelOrEditWidthChangedHandler(this, EventArgs.Empty); } } }
 
 
 

@@ -1043,12 +1043,12 @@ namespace Zalrafen.Designer.ScriptEditor
                         {
                             if (SaveAndExit(false))
                             {
-                                if (cz != null) cz(this, new EventArgs());
+                                if (closeByToolHandler != null) closeByToolHandler(this, new EventArgs());
                             }
                         }
                         else
                         {
-                            if (cz != null) cz(this, new EventArgs());
+                            if (closeByToolHandler != null) closeByToolHandler(this, new EventArgs());
                         }
                     }
                 } catch (Exception err)
@@ -1436,11 +1436,11 @@ namespace Zalrafen.Designer.ScriptEditor
             return true;
         }
 
-        EventHandler cz;
+        EventHandler closeByToolHandler;
         public event EventHandler CloseByTool
         {
-            add { cz += value; }
-            remove { cz -= value; }
+            add { closeByToolHandler += value; }
+            remove { closeByToolHandler -= value; }
         }
 
 
