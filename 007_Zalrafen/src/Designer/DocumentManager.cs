@@ -72,10 +72,10 @@ namespace Zalrafen.Designer
             }
             try
             {
-                SaveQueryResult none = SaveQueryResult.None;
+                SaveQueryResult answer = SaveQueryResult.None;
                 // Only file and zalrafen Uris can be saved in place. Any other scheme, such as
                 // unsaved memory Uris, falls through to SaveSceneAs even when the answer is Save.
-                bool flag = documentUri.IsFile || (string.Compare(documentUri.Scheme, "zalrafen", true) == 0);
+                bool savableInPlace = documentUri.IsFile || (string.Compare(documentUri.Scheme, "zalrafen", true) == 0);
                 if (this.allResult == SaveQueryResult.None)
                 {
                     string path;
@@ -87,13 +87,13 @@ namespace Zalrafen.Designer
                     {
                         path = documentUri.PathAndQuery;
                     }
-                    none = SaveDocumentQueryForm.Show(path, flag, this.multiClose, false);
+                    answer = SaveDocumentQueryForm.Show(path, savableInPlace, this.multiClose, false);
                 }
                 else
                 {
-                    none = this.allResult;
+                    answer = this.allResult;
                 }
-                switch (none)
+                switch (answer)
                 {
                     case SaveQueryResult.Discard:
                         return true;
@@ -124,7 +124,7 @@ namespace Zalrafen.Designer
                         // saving.
                         return true;
                 }
-                if (flag)
+                if (savableInPlace)
                 {
                     return Global.ProjectManager.SaveScene(documentUri);
                 }
@@ -491,10 +491,10 @@ namespace Zalrafen.Designer
                             string message = string.Format("Insufficient memory for Autosave of {0}: {1}", documentUri.ToString(), exception.Message);
                             VLog.Error("DocumentManager", message, VPopup.Popup);
                         }
-                        catch (Exception exception2)
+                        catch (Exception exception)
                         {
-                            string str2 = string.Format("Autosave failed for {0}: {1}", documentUri.ToString(), exception2.Message);
-                            VLog.Error("DocumentManager", str2, VPopup.Popup);
+                            string message = string.Format("Autosave failed for {0}: {1}", documentUri.ToString(), exception.Message);
+                            VLog.Error("DocumentManager", message, VPopup.Popup);
                         }
                     }
                 }
@@ -507,19 +507,18 @@ namespace Zalrafen.Designer
 
         public void OpenInExplorer(Uri uri)
         {
-            string str2;
+            string path;
             if (!Global.ProjectManager.ProjectLoaded)
             {
-                str2 = uri.LocalPath;
+                path = uri.LocalPath;
             }
             else
             {
                 // With a project loaded, the project resolves the Uri to a local path. Otherwise
                 // it falls back to the Uri's LocalPath.
-                str2 = Global.ProjectManager.CurrentProjectFile.UriManager.GetLocalFSPath(uri, out long num, out long num2);
+                path = Global.ProjectManager.CurrentProjectFile.UriManager.GetLocalFSPath(uri, out long offset, out long length);
             }
-            string s = str2;
-            Process.Start(s);
+            Process.Start(path);
         }
 
         /// <summary>
@@ -689,12 +688,12 @@ namespace Zalrafen.Designer
 
         public string[] GetRecentUrisNames()
         {
-            string[] array = new string[this.recentUris.Count];
+            string[] names = new string[this.recentUris.Count];
             for (int i = 0; i < this.recentUris.Count; i++)
             {
-                array[i] = this.recentUris[i].ToString();
+                names[i] = this.recentUris[i].ToString();
             }
-            return array;
+            return names;
         }
 
         public object[] GetRecentUrisTags()
