@@ -420,7 +420,7 @@ namespace Zalrafen.Designer
 						b = !(bool)this._value;
 					}
 
-					this.Value = (object)b;
+					this.Value = b;
 
 					edit.Invalidate();
 				}
@@ -792,7 +792,7 @@ namespace Zalrafen.Designer
 						this._startValue,
 						this.moved, null,
 						this.typeIndex,
-						(object)0f, null, 0.01f);
+						0f, null, 0.01f);
 
 					this._value = new GCKFValue(GCKFType.Pause, (float)o);
 

@@ -46,7 +46,7 @@ namespace Zalrafen.Designer
 			public void Serialize(ISerializer serializer, StreamingContext context)
 			{
 				serializer.WriteVersion(1);
-				serializer.Write((object)mark);
+				serializer.Write(mark);
 			}
 
 			public void Deserialize(IDeserializer deserializer, StreamingContext context)
@@ -204,7 +204,7 @@ namespace Zalrafen.Designer
 			public void Serialize(ISerializer serializer, StreamingContext context)
 			{
 				serializer.WriteVersion(1);
-				serializer.Write((object)state);
+				serializer.Write(state);
 				serializer.Write(Rectangle.X);
 				serializer.Write(Rectangle.Y);
 				serializer.Write(Rectangle.Width);
@@ -391,7 +391,7 @@ namespace Zalrafen.Designer
 			public void Serialize(ISerializer serializer, StreamingContext context)
 			{
 				serializer.WriteVersion(1);
-				serializer.Write((object)connection);
+				serializer.Write(connection);
 				serializer.Write(HandleShiftX);
 				serializer.Write(HandleShiftY);
 				serializer.Write(Tension);
@@ -727,7 +727,7 @@ namespace Zalrafen.Designer
 			public void Serialize(ISerializer serializer, StreamingContext context)
 			{
 				serializer.WriteVersion(1);
-				serializer.Write((object)slice);
+				serializer.Write(slice);
 				serializer.Write(xRange.Start);
 				serializer.Write(xRange.End);
 				serializer.Write(yRange.Start);
