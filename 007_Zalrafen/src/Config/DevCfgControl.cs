@@ -212,11 +212,11 @@ namespace Zalrafen.Config
                 if (gb != null)
                     gb.Text = "  " + text;
 
-                var flag = (overrideDevCfg.fields & field) != 0;
-                cbo.Checked = flag;
+                var overridden = (overrideDevCfg.fields & field) != 0;
+                cbo.Checked = overridden;
                 if (controls != null)
                     foreach (var c in controls)
-                        c.Enabled = flag;
+                        c.Enabled = overridden;
             }
         }
 

@@ -748,10 +748,10 @@ namespace Zalrafen.Import.RTG
 			}
 			#endregion
 
-			int num1 = verticesGlobal.Count;
-			verticesSorted = new Vertex[num1];
+			int globalVertexCount = verticesGlobal.Count;
+			verticesSorted = new Vertex[globalVertexCount];
 
-			for(int i = 0; i < num1; i++)
+			for(int i = 0; i < globalVertexCount; i++)
 			{
 				Vertex temp = ((VertexEntry)verticesGlobal[i]).vertex;
 				// verticesGlobal is in insertion order per object, but each entry carries its
