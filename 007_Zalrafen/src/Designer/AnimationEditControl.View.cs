@@ -147,13 +147,12 @@ namespace Zalrafen.Designer
 					// at 25 fps (50 per second). For example, 123 becomes 615 half-frames, shown
 					// as "00:12:07." when hours are not forced.
 					int t25f = (int)System.Math.Round(time*(50.0/10.0));
-					// 180000 is 3600 * 50, the number of half-frames in an hour.
-					int h25f = t25f / 180000;
-					t25f = t25f % 180000;
-					int m25f = t25f / (50*60);
-					t25f = t25f % (50*60);
-					int s25f = t25f / (50);
-					int f25f = t25f % (50);
+					int h25f = t25f / FP25_H;
+					t25f = t25f % FP25_H;
+					int m25f = t25f / FP25_M;
+					t25f = t25f % FP25_M;
+					int s25f = t25f / FP25_S;
+					int f25f = t25f % FP25_S;
 					if (forceHours || h25f!=0)
 					{
 						// Whole frames are half-frames / 2. An odd half-frame adds a trailing '.',
@@ -168,12 +167,12 @@ namespace Zalrafen.Designer
 				case AnimEditTimeDisplay.TimeCode30f:
 					// Same scheme as 25 fps, but with 60 half-frames per second for 30 fps.
 					int t30f = (int)System.Math.Round(time*(60.0/10.0));
-					int h30f = t30f / 216000;		// 3600*60
-					t30f = t30f % 216000;
-					int m30f = t30f / (60*60);
-					t30f = t30f % (60*60);
-					int s30f = t30f / (60);
-					int f30f = t30f % (60);
+					int h30f = t30f / FP30_H;
+					t30f = t30f % FP30_H;
+					int m30f = t30f / FP30_M;
+					t30f = t30f % FP30_M;
+					int s30f = t30f / FP30_S;
+					int f30f = t30f % FP30_S;
 					if (forceHours || h30f!=0)
 					{
 						return string.Format("{0:00}:{1:00}:{2:00}:{3:00}{4}", h30f,m30f,s30f, f30f/2, (f30f&1)!=0 ? '.': ' ');

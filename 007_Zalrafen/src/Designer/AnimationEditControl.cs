@@ -739,12 +739,8 @@ namespace Zalrafen.Designer
 		const int ArrowSize					= 7;
 		Color gridColorLight				= Color.FromArgb(202, 202, 202);
 		Color gridColorDark					= Color.FromArgb(182, 182, 182);
-		/// <summary>
-		/// FP30_S is used here only as the alpha value 60, so changing the frame constant also
-		/// changes these colours.
-		/// </summary>
-		Color treeSelectedColor				= Color.FromArgb(FP30_S, 255, 128, 0);
-		Color treePartialColor				= Color.FromArgb(FP30_S, 128, 255, 128);
+		Color treeSelectedColor				= Color.FromArgb(60, 255, 128, 0);
+		Color treePartialColor				= Color.FromArgb(60, 128, 255, 128);
 		Color stateSelectedColor			= Color.FromArgb(255, 128, 0);
 
 		bool	noUpdateSliceTabs;
