@@ -382,7 +382,7 @@ namespace Zalrafen.Designer
             {
                 case Zalrafen.Kernel.Sys.SceneEventType.MethodCall:
                 case Zalrafen.Kernel.Sys.SceneEventType.EventCall:
-                    // While monitoring is on, each called method or fired event gets tag 25 and is
+                    // While monitoring is on, each called method or fired event gets tag MONITOR_CYCLES and is
                     // recorded once; duplicates are skipped. When monitoring is off, the first
                     // such event clears both lists.
                     if (((IGlobalBridge)this).Monitor)
@@ -390,7 +390,7 @@ namespace Zalrafen.Designer
                         if (eventType == Zalrafen.Kernel.Sys.SceneEventType.MethodCall && data is Zalrafen.Kernel.CModel.VMethod)
                         {
                             Zalrafen.Kernel.CModel.VMethod method = (Zalrafen.Kernel.CModel.VMethod)data;
-                            method.MonitorTag = 25;
+                            method.MonitorTag = PropertyEditor.MONITOR_CYCLES;
                             if (!this.calledMethods.Contains(method))
                             {
                                 this.calledMethods.Add(method);
@@ -399,7 +399,7 @@ namespace Zalrafen.Designer
                         else if (eventType == Zalrafen.Kernel.Sys.SceneEventType.EventCall && data is Zalrafen.Kernel.CModel.VEvent)
                         {
                             Zalrafen.Kernel.CModel.VEvent method = (Zalrafen.Kernel.CModel.VEvent)data;
-                            method.MonitorTag = 25;
+                            method.MonitorTag = PropertyEditor.MONITOR_CYCLES;
                             if (!this.firedEvents.Contains(method))
                             {
                                 this.firedEvents.Add(method);

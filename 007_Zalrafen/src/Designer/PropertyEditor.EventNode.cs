@@ -384,7 +384,7 @@ namespace Zalrafen.Designer
                     yo = 1;
                 }
 
-                rPB = new Rectangle(0, 0, 16, height);
+                rPB = new Rectangle(0, 0, EXPOSED_WIDTH, height);
                 rLabel = new Rectangle(rPB.Right, 0, propertyEditor.labelWidth, height);
                 rEdit = new Rectangle(rLabel.Right, 0, propertyEditor.editWidth, height);
                 rButton = new Rectangle(rEdit.Left + 8, rEdit.Top + rEdit.Height / 2 - 7, 16, 16);
@@ -438,7 +438,7 @@ namespace Zalrafen.Designer
                     // at 25 or below, because Color.FromArgb throws above an alpha of 255.
                     if (monitorCount > 0 && VDesigner.PropertyEditor != null && VDesigner.PropertyEditor.GetMonitor())
                     {
-                        using (Brush br = new SolidBrush(Color.FromArgb(monitorCount * 10, Color.Red)))
+                        using (Brush br = new SolidBrush(Color.FromArgb(monitorCount * MONITOR_ALPHA_FACTOR, Color.Red)))
                         {
                             g.FillRectangle(br, rLabel);
                         }

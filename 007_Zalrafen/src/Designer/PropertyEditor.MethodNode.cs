@@ -472,7 +472,7 @@ namespace Zalrafen.Designer
                     dp = 1;
             }
 	
-                rPB = new Rectangle(0, 0, 0 + 16, height);
+                rPB = new Rectangle(0, 0, 0 + EXPOSED_WIDTH, height);
                 rLabel = new Rectangle(rPB.Right, 0, propertyEditor.labelWidth, height);
                 rEdit = new Rectangle(rLabel.Right, 0, propertyEditor.editWidth, height);
                 rWidth = new Rectangle(rEdit.Left-1, rEdit.Top, 3, rEdit.Height); 
@@ -520,7 +520,7 @@ namespace Zalrafen.Designer
                         var editor = Shared.VDesigner.PropertyEditor;
                         if (editor != null)
                             if (editor.GetMonitor())
-                            using (Brush b = new SolidBrush(Color.FromArgb(monitorCount * 10, 255, 0, 0)))
+                            using (Brush b = new SolidBrush(Color.FromArgb(monitorCount * MONITOR_ALPHA_FACTOR, 255, 0, 0)))
                                 g.FillRectangle(b, rLabel);
                     }
                         

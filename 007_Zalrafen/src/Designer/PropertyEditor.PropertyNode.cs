@@ -330,7 +330,7 @@ namespace Zalrafen.Designer
 					ofs = 1;
 				}
 
-				rPB      = new Rectangle(0, 0, 16, height);
+				rPB      = new Rectangle(0, 0, EXPOSED_WIDTH, height);
 				rLabel   = new Rectangle(rPB.Right, 0, propertyEditor.labelWidth, height);
 				rEdit    = new Rectangle(rLabel.Right, 0, propertyEditor.editWidth, height);
 				// Resize grips are 3 pixels wide, centred on the left and right edges of the edit
@@ -338,7 +338,7 @@ namespace Zalrafen.Designer
 				rWidth   = new Rectangle(rEdit.Left - 1, rEdit.Top, 3, rEdit.Height);
 				rWidth2  = new Rectangle(rEdit.Right - 1, rEdit.Top, 3, rEdit.Height);
 
-				Rectangle updown = new Rectangle(rEdit.Right + 2, 0, 13, height);
+				Rectangle updown = new Rectangle(rEdit.Right + 2, 0, UPDOWN_WIDTH, height);
 				rUp = updown;
 				// Up and down split the button column. With odd heights the bottom pixel is left
 				// over, for example height 17 gives two 8-pixel halves.
@@ -346,7 +346,7 @@ namespace Zalrafen.Designer
 				rDown = updown;
 				rDown.Y += rUp.Height;
 				rDown.Height = rUp.Height;
-				rReset = new Rectangle(updown.Right, 0, 13, height);
+				rReset = new Rectangle(updown.Right, 0, RESET_WIDTH, height);
 
 				#region Calculate absolute rectangle
 				absRect = new Rectangle(0, 0,
@@ -460,9 +460,9 @@ namespace Zalrafen.Designer
 				int lastH = 0;
 				if (!collapsed && nodes != null)
 				{
-					// The child indent of 24 is applied to the transform directly while pos moves
-					// by TREE_INDENT; both are undone after the loop.
-					e.Graphics.TranslateTransform(24, 0);
+					// The child indent moves both the transform and pos; both are undone after the
+					// loop.
+					e.Graphics.TranslateTransform(TREE_INDENT, 0);
 					pos.X += TREE_INDENT;
 
 					foreach (TreeNode node in nodes)
@@ -472,7 +472,7 @@ namespace Zalrafen.Designer
 						lastH = node.AbsRect.Height / 2;
 					}
 					pos.X -= TREE_INDENT;
-					e.Graphics.TranslateTransform(-24, 0);
+					e.Graphics.TranslateTransform(-TREE_INDENT, 0);
 				}
 
 				#region Expander Line
@@ -517,9 +517,9 @@ namespace Zalrafen.Designer
 						upDownOldValue = GetValue(true);
 						upDownCount = TagUp == tag ? 1 : -1;
 						upDownDirection = upDownCount;
-						// The repeat interval starts at 16 ticks and halves every
+						// The repeat interval starts at UPDOWN_START_FACTOR ticks and halves every
 						// UPDOWN_SPEED_DOUBLE ticks, so holding the button accelerates.
-						upDownFactor = 16;
+						upDownFactor = UPDOWN_START_FACTOR;
 						upDownFactorCount = upDownFactor;
 						upDownSpeedDouble = UPDOWN_SPEED_DOUBLE;
 						startValues = pt.ReadValues();

@@ -143,7 +143,7 @@ namespace Zalrafen.Designer
         private const int CATEGORY_LINE_PAD = 5;
         private const int CATEGORY_TEXT_PAD = 8;
         private const int CATEGORY_AFTER_PAD = 2;
-        private const int EXPOSEDED_WIDTH = 16;
+        private const int EXPOSED_WIDTH = 16;
         private const int TREE_INDENT = 24;
         private const int LINE_SPACE = 2;
         private const int LINE_DEPTH = 1;
