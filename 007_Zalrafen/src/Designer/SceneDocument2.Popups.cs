@@ -75,11 +75,11 @@ namespace Zalrafen.Designer
 
 						// The default file name is the site name with an .xls extension, e.g.
 						// "Level1" becomes "Level1.xls".
-						Uri archive1 = ZalrafenUri.FromDataPool(DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xls"));
-						archive1 = UseFileDialogs.SelectFileForSave(DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, archive1);
-						if (archive1 != null)
+						Uri fileUri = ZalrafenUri.FromDataPool(DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xls"));
+						fileUri = UseFileDialogs.SelectFileForSave(DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, fileUri);
+						if (fileUri != null)
 						{
-							using (Stream str = Global.ProjectManager.CurrentProjectFile.UriManager.GetWriteStream(archive1))
+							using (Stream str = Global.ProjectManager.CurrentProjectFile.UriManager.GetWriteStream(fileUri))
 								gen.Generate(external, str);
 						}
 					}
@@ -95,11 +95,11 @@ namespace Zalrafen.Designer
 						Preliminary();
 						VExternalCollection external = currentContainer.Site.CollectExternals();
 						VSimpleExternalSchemaGenerator gen = new VSimpleExternalSchemaGenerator();
-						Uri archive1 = ZalrafenUri.FromDataPool(DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xsd"));
-						archive1 = UseFileDialogs.SelectFileForSave(DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, archive1);
-						if (archive1 != null)
+						Uri fileUri = ZalrafenUri.FromDataPool(DataPool.All, Path.ChangeExtension(currentContainer.Site.Name, "xsd"));
+						fileUri = UseFileDialogs.SelectFileForSave(DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, fileUri);
+						if (fileUri != null)
 						{
-							using (Stream str = Global.ProjectManager.CurrentProjectFile.UriManager.GetWriteStream(archive1))
+							using (Stream str = Global.ProjectManager.CurrentProjectFile.UriManager.GetWriteStream(fileUri))
 								gen.Generate(external, str);
 						}
 					}
@@ -137,26 +137,26 @@ namespace Zalrafen.Designer
 				else if (sender == miFileImportSceneData)
 				{
 					FileSelectionType st;
-					ZalrafenUri archive1 = UseFileDialogs.SelectFileToOpen(DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, null, out st);
+					ZalrafenUri fileUri = UseFileDialogs.SelectFileToOpen(DataPool.All, Global.ProjectManager.CurrentProjectFile.UriManager, null, out st);
 
-					// A cancelled dialog leaves archive1 untouched, so Import runs only on a
+					// A cancelled dialog leaves fileUri untouched, so Import runs only on a
 					// confirmed selection. The URI it returns replaces the selection, and a null
 					// result skips the data import below.
-					if (archive1 != null && st != FileSelectionType.CANCEL)
-						archive1 = ImportFile.Import(Global.ProjectManager.CurrentProjectFile.UriManager, DataPool.All, archive1);
+					if (fileUri != null && st != FileSelectionType.CANCEL)
+						fileUri = ImportFile.Import(Global.ProjectManager.CurrentProjectFile.UriManager, DataPool.All, fileUri);
 
-					if (archive1 != null)
+					if (fileUri != null)
 					{
 						try
 						{
 							// The path is lower-cased so the extension test ignores case. Files
 							// other than .xml or .xls fall through with no import and no message.
-							string lpath = archive1.DisplayPathLocal.ToLower();
+							string lpath = fileUri.DisplayPathLocal.ToLower();
 							if (lpath.EndsWith(".xml"))
 							{
 								VExternalCollection external = currentContainer.Site.CollectExternals();
 								VSimpleExternalXmlImporter gen = new VSimpleExternalXmlImporter(external);
-								gen.ImportXml(Global.ProjectManager.CurrentProjectFile.UriManager.GetReadStream(archive1));
+								gen.ImportXml(Global.ProjectManager.CurrentProjectFile.UriManager.GetReadStream(fileUri));
 
 
 							}
@@ -165,7 +165,7 @@ namespace Zalrafen.Designer
 								VExternalCollection external = currentContainer.Site.CollectExternals();
 								VSimpleExcelImporter gen = new VSimpleExcelImporter(external);
 								long cnt = 0;
-								gen.ImportExcel(Global.ProjectManager.CurrentProjectFile.UriManager, archive1, ref cnt);
+								gen.ImportExcel(Global.ProjectManager.CurrentProjectFile.UriManager, fileUri, ref cnt);
 							}
 						}
 						catch (Exception exp)
