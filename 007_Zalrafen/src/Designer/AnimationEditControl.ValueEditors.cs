@@ -314,7 +314,7 @@ namespace Zalrafen.Designer
 			public Annotation FindAnnotation(int mouseX, int mouseY, out AnnotationHandle handle)
 			{
 				Point p = edit.MouseToLogic(mouseX, mouseY);
-				if ((object)edit.animation != null)
+				if (edit.animation != null)
 				{
 					foreach (Annotation annotation in edit.animation.Logic.Annotations)
 					{

@@ -2834,7 +2834,7 @@ namespace Zalrafen.Designer
                             {
                                 // A drag of properties that belong to the current animation itself
                                 // is refused, and the effect stays None.
-                                if ((object)descr.VProperty.Owner == this.animEdit.Animation)
+                                if (descr.VProperty.Owner == this.animEdit.Animation)
                                 {
                                     return;
                                 }
@@ -2847,7 +2847,7 @@ namespace Zalrafen.Designer
 					foreach (VMethod method in list.Methods)
                             {
                                 // The same rule applies to methods owned by the current animation.
-                                if ((object)method.Owner == this.animEdit.Animation)
+                                if (method.Owner == this.animEdit.Animation)
                                 {
                                     return;
                                 }

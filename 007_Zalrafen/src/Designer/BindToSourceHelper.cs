@@ -560,7 +560,7 @@ namespace Zalrafen.Designer
                         {
                             if (pd.VProperty.Binding != null)
                             {
-                                IVComponent sourceC = ((VBinding)pd.VProperty.Binding).SourceC;
+                                IVComponent sourceC = pd.VProperty.Binding.SourceC;
                                 if (sourceC != null)
                                     ScanForPossiblySources2(sourceC.Properties, possiblySources, ignoreRightMouse);
                             }

@@ -317,7 +317,7 @@ namespace Zalrafen.Designer
 		}
 		public DialogResult ShowDialog(System.Windows.Forms.Form dialog)
 		{
-			return dialog.ShowDialog((System.Windows.Forms.IWin32Window)this);
+			return dialog.ShowDialog(this);
 		}
 
 		#endregion

@@ -559,7 +559,7 @@ namespace Zalrafen.Designer
 
 				if (ddExcelLink != null)
 				{
-					((Zalrafen.Kernel.CModel.IVComponent)container).Site.BeginUpdate();
+					container.Site.BeginUpdate();
 					try
 					{
 						ExcelWorkbook wb = null;
@@ -595,14 +595,14 @@ namespace Zalrafen.Designer
 
 							if (wb == null)
 							{
-								wb = new ExcelWorkbook(((Zalrafen.Kernel.CModel.IVComponent)container).Site, ddExcelLink.File);
+								wb = new ExcelWorkbook(container.Site, ddExcelLink.File);
 								VComponentDT wbdt = VComponentDT.Get(wb);
 								wbdt.Position = pt;
 								container.Components.Add(wb);
 							}
 							wb.File = file;
 
-							ExcelCellRowCol rc = new ExcelCellRowCol(((Zalrafen.Kernel.CModel.IVComponent)container).Site, "");
+							ExcelCellRowCol rc = new ExcelCellRowCol(container.Site, "");
 							rc.Row = ddExcelLink.Row1;
 							rc.Column = ddExcelLink.Col1;
 							rc.SheetNameDD = ddExcelLink.Sheet;
@@ -618,7 +618,7 @@ namespace Zalrafen.Designer
 					}
 					finally
 					{
-						((Zalrafen.Kernel.CModel.IVComponent)container).Site.EndUpdate();
+						container.Site.EndUpdate();
 					}
 				}
 
@@ -1247,8 +1247,8 @@ namespace Zalrafen.Designer
 				{
 					for(int i2 = i1 + 1; i2 < count; i2++)
 					{
-						rect1 = (Rectangle)intersect[i1];
-						rect2 = (Rectangle)intersect[i2];
+						rect1 = intersect[i1];
+						rect2 = intersect[i2];
 
 						// shift minimum X or Y distance:
 						if(rect1.IntersectsWith(rect2))
@@ -2886,7 +2886,7 @@ namespace Zalrafen.Designer
 							VProperty dest = pb.TargetP;
 							s2 = dest != null && dest.PropertyDescriptor != null ? 
 								GetMemberLabel(dest.PropertyDescriptor.Category, dest.PropertyDescriptor.Name) : "???";
-							newSource = ((VBinding)pb).SourceProxyC as VComponent;
+							newSource = pb.SourceProxyC as VComponent;
 						}
 						else if (binding is VEventBinding)
 						{
@@ -3396,7 +3396,7 @@ namespace Zalrafen.Designer
 				for (int i = 0; i < count; i++)
 				{
 					if (selection[i] is VLinkable) continue;
-					sel.Add((IVComponent)(VComponent)selection[i]);
+					sel.Add((VComponent)selection[i]);
 				}
 				sel.EndUpdate();
 

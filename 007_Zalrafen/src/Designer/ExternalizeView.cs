@@ -423,7 +423,7 @@ namespace Zalrafen.Designer
 			{
 				// A fresh collection is gathered on each refresh, and paths are built before any
 				// node or GetPath lookup uses them.
-				ext = ((VSite)this.module).CollectExternals();
+				ext = this.module.CollectExternals();
 				ext.MakePaths();
 
 				ExCollNode root	= new ExCollNode(ext);

@@ -414,7 +414,7 @@ namespace Zalrafen.Designer
 					{
 						try
 						{
-							((VPropertyDescriptor)p.PropertyDescriptor).SetValue(p.Owner, replaceUri);
+							p.PropertyDescriptor.SetValue(p.Owner, replaceUri);
 						}
 						catch (Exception e)
 						{
@@ -434,7 +434,7 @@ namespace Zalrafen.Designer
 					{
 						try
 						{
-							((VPropertyDescriptor)p.PropertyDescriptor).SetValue(p.Owner, replaceString);
+							p.PropertyDescriptor.SetValue(p.Owner, replaceString);
 						}
 						catch (Exception e)
 						{

@@ -108,9 +108,9 @@ namespace Zalrafen.Designer
       BITMAPV5HEADER header = new BITMAPV5HEADER();
       // bV5Size must equal the struct size so GDI reads the header as a V5 header.
       header.bV5Size = (uint)Marshal.SizeOf(typeof(BITMAPV5HEADER));
-      header.bV5Width = (int) bm.Width;
+      header.bV5Width = bm.Width;
       // A positive height makes the DIB bottom-up, which is why rows are flipped while copying.
-      header.bV5Height = (int) bm.Height;
+      header.bV5Height = bm.Height;
       header.bV5Planes = 1;
       header.bV5BitCount = 32;
       // These masks match the ARGB order of Format32bppArgb, so pixels are copied unchanged.

@@ -125,7 +125,7 @@ namespace Zalrafen.Designer
             foreach (VLinkable l in linkables)
             {
                 if (l.Links.Count > 0) this.selection.Add(l.Links[0]);
-                else this.selection.Add((IVComponent)l);
+                else this.selection.Add(l);
             }
             OnSelectedChanged();
         }

@@ -572,7 +572,7 @@ namespace Zalrafen.Designer {
       if (acdoc != null) {
         ToolStripManager.Merge(acdoc.GetTools(), toolsNodes);
         ToolStripManager.Merge(acdoc.GetFileTools(), toolsMain);
-        ToolStripManager.Merge(acdoc.GetMainMenu(), (ToolStrip)menuMain);
+        ToolStripManager.Merge(acdoc.GetMainMenu(), menuMain);
         toolsNodes.Visible = true;
       }
       stageEditorWindow.FullUpdate();
@@ -587,7 +587,7 @@ namespace Zalrafen.Designer {
         "Select Resources to Import into Project", e.UriCollection,
         UriCollectionFormSizes.Sizes, false, false);
       // The main form is passed as owner so the import dialog is parented to it.
-      e.UseOwner = (IWin32Window)VDesigner.ZalrafenDesigner.MainForm;
+      e.UseOwner = VDesigner.ZalrafenDesigner.MainForm;
     }
     #endregion
 

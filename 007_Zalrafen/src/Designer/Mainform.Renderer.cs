@@ -131,8 +131,8 @@ namespace Zalrafen.Designer
             }
             else
             {
-                ((System.Windows.Forms.Form)fullscreenRenderControl).Icon = this.Icon;
-                ((System.Windows.Forms.Form)virtualFSRenderControl).Icon = this.Icon;
+                fullscreenRenderControl.Icon = this.Icon;
+                virtualFSRenderControl.Icon = this.Icon;
 
                 // The machine (mode Designer) runs the scenes and the renderer; started once.
                 Zalrafen.Kernel.Sys.MachineManager.Initialize(Zalrafen.Remoting4.MachineMode.Designer);

@@ -401,7 +401,7 @@ namespace Zalrafen.Designer {
             if (LicInfo.ProfessionalFeatures) {
                 if (Global.ProjectManager.ProjectLoaded) {
                     try {
-                        Global.ProjectManager.LoadScene((Uri)uri);
+                        Global.ProjectManager.LoadScene(uri);
                     }
                     catch (Exception e) {
                         VLog.Error("Scene", "Operation failed", e);

@@ -288,7 +288,7 @@ namespace Zalrafen.Designer
                 // A proxy row shows the name of the external, not the name of the event.
                 if (isExtProxy && events[0].External != null)
                 {
-                    displayName = ((VExternal)events[0].External).Name;
+                    displayName = events[0].External.Name;
                 }
             }
 
@@ -398,7 +398,7 @@ namespace Zalrafen.Designer
                 absRect.Offset(pos);
                 if (absRect.Right > max) max = absRect.Right;
 
-                Boolean isLine = ((object)propertyEditor.hotNode == (object)this);
+                Boolean isLine = (propertyEditor.hotNode == this);
                 Pen p = propertyEditor.GetForePen(isLine, false);
                 Brush b = propertyEditor.GetForeBrush(isLine, false);
                 propertyEditor.GetSelBrushTr(false);
@@ -611,7 +611,7 @@ namespace Zalrafen.Designer
                     {
                         int clicks = mayExpose;
                         mayExpose = 0;
-                        if (mayExposeNode != null && propertyEditor.hotTag == TagExposed && ((object)mayExposeNode == (object)propertyEditor.hotNode))
+                        if (mayExposeNode != null && propertyEditor.hotTag == TagExposed && (mayExposeNode == propertyEditor.hotNode))
                         {
                             // A single right click on the marker removes the exposure or the
                             // extern; the test call keeps a double click from doing anything.
@@ -637,7 +637,7 @@ namespace Zalrafen.Designer
                     {
                         int clicks = mayExpose;
                         mayExpose = 0;
-                        if (mayExposeNode != null && propertyEditor.hotTag == TagExposed && ((object)mayExposeNode == (object)propertyEditor.hotNode))
+                        if (mayExposeNode != null && propertyEditor.hotTag == TagExposed && (mayExposeNode == propertyEditor.hotNode))
                         {
                             if (clicks == 1)
                             {
@@ -715,7 +715,7 @@ namespace Zalrafen.Designer
             {
                 // Child controls are undocked and get their size back before removal, so they keep
                 // their size when they are hosted again.
-                Control c = (Control)this.PopupControlContainer;
+                Control c = this.PopupControlContainer;
 
                 c.SuspendLayout();
 

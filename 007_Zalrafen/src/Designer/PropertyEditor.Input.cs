@@ -766,9 +766,9 @@ namespace Zalrafen.Designer
 
 			public bool IsExposed { get { return (VPD != null) ? VPD.VProperty.Exposing != null : false; } }
 			public bool IsBound { get { return (VPD != null) ? VPD.VProperty.Binding != null : false; } }
-			public bool IsBoundSameContainer { get { return (IsBound) ? ((VBinding)VPD.VProperty.Binding).SourceProxyC.Parent == VPD.VProperty.Owner.Parent : false; } }
-			public bool IsBoundAnimation { get { return (IsBound) ? ((VBinding)VPD.VProperty.Binding).SourceProxyC is Animation : false; } }
-			public object BoundSource { get { return (IsBound) ? ((VBinding)VPD.VProperty.Binding).SourceProxyC : null; } }
+			public bool IsBoundSameContainer { get { return (IsBound) ? VPD.VProperty.Binding.SourceProxyC.Parent == VPD.VProperty.Owner.Parent : false; } }
+			public bool IsBoundAnimation { get { return (IsBound) ? VPD.VProperty.Binding.SourceProxyC is Animation : false; } }
+			public object BoundSource { get { return (IsBound) ? VPD.VProperty.Binding.SourceProxyC : null; } }
 
 			public bool IsBoundExposed { get { return false; } }
 

@@ -358,7 +358,7 @@ namespace Zalrafen.Designer
             {
                 this.isExtProxy = isExtProxy;
                 if (isExtProxy && methods[0].External != null)
-                    this.displayName = ((VExternal)methods[0].External).Name;
+                    this.displayName = methods[0].External.Name;
             }
 
             public MethodNode(PropertyEditor propertyEditor, TreeNode parent, VMethod[] methods)

@@ -134,7 +134,7 @@ namespace Zalrafen.Designer
 					expandable = true;
 					collapsed = true;
 
-					if (((VBinding) pt.VPD.VProperty.Binding).DesignExpanded)
+					if (pt.VPD.VProperty.Binding.DesignExpanded)
 					{
 						var tInst = (pt.Instances.Length == 1) ? pt.Instances[0] : null;
 

@@ -592,7 +592,7 @@ namespace Zalrafen.Designer
 
             // The drag is refused if any selected object lacks the descriptor, cannot be a binding
             // target, or is already bound. Then a binding is created only for the whole selection.
-            VPropertyDescriptor[] pds = (VPropertyDescriptor[])pt.VPDS;
+            VPropertyDescriptor[] pds = pt.VPDS;
 
             for (int i = 0; i < pds.Length; i++)
             {

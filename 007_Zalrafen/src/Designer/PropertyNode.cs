@@ -83,7 +83,7 @@ namespace Zalrafen.Designer
 
                     stringValue = propNode.pt.GetStringValue();
                     if (displayMode != MinMaxDisplayMode.None)
-                        displayPercent = (double)propNode.pt.GetPercentage(paintValue);
+                        displayPercent = propNode.pt.GetPercentage(paintValue);
 
                     propNode.propertyEditor.Invalidate(editRect);
                 }

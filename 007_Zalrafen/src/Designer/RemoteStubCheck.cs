@@ -29,7 +29,7 @@ namespace Zalrafen.Designer
 			this.module = module;
 			// Collected once and shared by Check and Generate, so the saved stub uses the same
 			// externals as the listed report. The module must be a VSite or this cast throws.
-			this.externals = ((VSite)module).CollectExternals();
+			this.externals = module.CollectExternals();
 			InitializeComponent();
 		}
 

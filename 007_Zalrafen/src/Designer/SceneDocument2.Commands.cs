@@ -308,8 +308,8 @@ namespace Zalrafen.Designer
         try
         {
           // create new link
-          VLinkableContainer con = new VLinkableContainer(((VComponent) ll.Owner).Site, ((VComponent) lnk.Target).Name);
-          ((VComponent)ll.Owner).Parent.Components.Add(con);
+          VLinkableContainer con = new VLinkableContainer(ll.Owner.Site, lnk.Target.Name);
+          ll.Owner.Parent.Components.Add(con);
           ll.LinkTo(con, index);
 
           // Add Stuff below that link
@@ -373,7 +373,7 @@ namespace Zalrafen.Designer
             if (bmp != null)
             {
               VComponentDT compDT = VComponentDT.Get(component);
-              compDT.Icon = new IconDT((Image)bmp.ToBitmap());
+              compDT.Icon = new IconDT(bmp.ToBitmap());
               
               treeEdit.Invalidate();
               contentEdit.Invalidate();

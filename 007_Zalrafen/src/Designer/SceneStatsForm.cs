@@ -64,7 +64,7 @@ namespace Zalrafen.Designer {
             // through the handler.
             TabbedDocument_TextChanged(this.Text, null);
 
-            ((Zalrafen.Kernel.CModel.VSite)this.module).Disposed += new EventHandler(module_Disposed);
+            this.module.Disposed += new EventHandler(module_Disposed);
 
             // All three tabs are filled before the form is first shown. Refresh rebuilds them the
             // same way.
@@ -73,7 +73,7 @@ namespace Zalrafen.Designer {
 
         private void TabbedDocument_TextChanged(object sender, EventArgs e) 
         {
-            this.Text = string.Format("Statistics of {0}", ((Control)doc.TabbedDocument).Text);
+            this.Text = string.Format("Statistics of {0}", doc.TabbedDocument.Text);
         }
 
         private void module_Disposed(object sender, System.EventArgs e)
@@ -324,7 +324,7 @@ namespace Zalrafen.Designer {
                 // reference or call into a disposed form.
                 if (module != null)
                 {
-                    ((Zalrafen.Kernel.CModel.VSite)module).Disposed -= new EventHandler(module_Disposed);
+                    module.Disposed -= new EventHandler(module_Disposed);
                 }
                 if (doc != null && doc.TabbedDocument != null) 
                 {

@@ -116,7 +116,7 @@ namespace Zalrafen.Designer
                 if (this.Object is SceneItem && ((SceneItem)this.Object).scene != null && ((SceneItem)this.Object).scene.SceneValid)
                 {
                     SceneItem itm = (SceneItem)this.Object;
-                    VDesigner.PropertyEditor.SetSelectedObjects(new object[] { ((VModule)itm.scene.Scene).MainContainer }, false);
+                    VDesigner.PropertyEditor.SetSelectedObjects(new object[] { itm.scene.Scene.MainContainer }, false);
 
                     if (itm.scene.Port != null)
                         control.renderer.RenderLayoutManager.SetCurrentPort(itm.scene.Port);

@@ -152,7 +152,7 @@ namespace Zalrafen.Designer
 		}
 		public IVComponent CreateInstance(Guid family, TBItem tbItem, IVContainer container, IVComponent previous, object tbCreateInstanceData)
 		{
-			IVComponent comp = tbItem.CreateInstance(family, container != null ? ((IVComponent)container).Site : null, container);
+			IVComponent comp = tbItem.CreateInstance(family, container != null ? container.Site : null, container);
 			// A null component means the derivate dialog was cancelled or no type could be
 			// created, so nothing is added to the container.
 			if(comp == null) return null;

@@ -357,7 +357,7 @@ namespace Zalrafen.Designer
 				img = this.disable ? Zalrafen.Designer.Properties.Resources.welcomeChecked : Zalrafen.Designer.Properties.Resources.welcomeUnchecked;
 				/// string
 				gg.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-				Size strSize = ((System.Drawing.SizeF) gg.MeasureString(DISABLE_TEXT, this.Font)).ToSize();
+				Size strSize = gg.MeasureString(DISABLE_TEXT, this.Font).ToSize();
 				strSize.Width += 5;
 				// The text is centred at DISABLE_Y and then moved right by half the checkbox
 				// width. The checkbox goes just left of it. The hit rectangle is text-sized and

@@ -145,7 +145,7 @@ namespace Zalrafen.Import
             // instead of returning false.
             ExtMaterialWrap extMatWrap = (ExtMaterialWrap)obj;
 
-            ExtendedMaterial extMatCmp = (ExtendedMaterial)extMatWrap.extMat;
+            ExtendedMaterial extMatCmp = extMatWrap.extMat;
 
             // Texture names must both be null or both be non-null.
             if (extMat.TextureFileName != null &&

@@ -2095,7 +2095,7 @@ namespace Zalrafen.Repository
 
 						if (bmp == originalTabImage) return;
 
-						base.TabImage	=	(Image)FolderEdit.MakeIcon(bmp, 16);
+						base.TabImage	=	FolderEdit.MakeIcon(bmp, 16);
 						originalTabImage =	bmp;
 					}
 					else

@@ -1323,7 +1323,7 @@ namespace Zalrafen.Designer.ScriptEditor
         {
             if (e.Node is CustomModelTree.ItemNode)
             {
-                 Zalrafen.Kernel.Script.ScriptItem sItem = ((CustomModelTree.ItemNode)e.Node).namedItem as Zalrafen.Kernel.Script.ScriptItem;
+                 Zalrafen.Kernel.Script.ScriptItem sItem = ((CustomModelTree.ItemNode)e.Node).namedItem;
 
 
                  // An item already linked to a method in the text is only jumped to. Otherwise,

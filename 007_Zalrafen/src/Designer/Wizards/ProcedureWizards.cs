@@ -34,7 +34,7 @@ namespace Zalrafen.Designer.Wizards
 			{
 				// Transform "IMAGES" file to Texture
 				t = Type.GetType("Zalrafen.ImageProc.ImageLoader, Zalrafen.Kernel");
-				c = (IVComponent)VDesigner.ToolBox.CreateInstance(family, t, container, "");
+				c = VDesigner.ToolBox.CreateInstance(family, t, container, "");
 			}
 			else
 				if ((tbCreateInstanceData is string) && ((string)tbCreateInstanceData == "NoSource"))
@@ -45,7 +45,7 @@ namespace Zalrafen.Designer.Wizards
 			{
 				// Normal case, insert an ImageProvider
 				t = Type.GetType("Zalrafen.ImageProc.ImageProvider, Zalrafen.Kernel");
-				c = (IVComponent)VDesigner.ToolBox.CreateInstance(family, t, container, "");
+				c = VDesigner.ToolBox.CreateInstance(family, t, container, "");
 			}
 
 			// In the "NoSource" case c stays null, so nothing is bound and the instance keeps an
@@ -73,7 +73,7 @@ namespace Zalrafen.Designer.Wizards
 		{
 			// Insert a ImageLoader for the AlphaMask
 			Type t = Type.GetType("Zalrafen.ImageProc.ImageLoader, Zalrafen.Kernel");
-			IVComponent c = (IVComponent)VDesigner.ToolBox.CreateInstance(family, t, container, "");
+			IVComponent c = VDesigner.ToolBox.CreateInstance(family, t, container, "");
 
 			if (c != null)
 			{
@@ -128,7 +128,7 @@ namespace Zalrafen.Designer.Wizards
 			{
 				// Create "normal" Texture
 				t = Type.GetType("Zalrafen.ImageProc.TextureBase, Zalrafen.Kernel");
-				c = (IVComponent)VDesigner.ToolBox.CreateInstance(family, t, container, "");
+				c = VDesigner.ToolBox.CreateInstance(family, t, container, "");
 
 				// Now insert the ImageProvider
 				if (c is ImageProvider)
@@ -149,7 +149,7 @@ namespace Zalrafen.Designer.Wizards
 
 			// create / attach the Mapping
 			t = Type.GetType("Zalrafen.ImageProc.TextureMapping2D, Zalrafen.Kernel");
-			c = (IVComponent)VDesigner.ToolBox.CreateInstance(family, t, container, "");
+			c = VDesigner.ToolBox.CreateInstance(family, t, container, "");
 			if (c != null)
 				VBinding.BindProperty((VComponent)c, "Mapping", (VComponent)instance, "Mapping");
 		}

@@ -62,7 +62,7 @@ namespace Zalrafen.Designer.Wizards
 										((ISlideManager)this.sm).Reset();
 
 										int cur = this.sm.CurrentSlideIndex;
-										string en = Path.GetFileNameWithoutExtension(((VModule)((VComponent)this.sm).Site).Name);
+										string en = Path.GetFileNameWithoutExtension(((VModule)this.sm.Site).Name);
 
 										// Presents the first slide, then advances until the index
 										// repeats. That assumes NextSlide wraps around, or stays

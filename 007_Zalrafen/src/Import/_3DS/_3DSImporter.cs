@@ -365,8 +365,8 @@ namespace Zalrafen.Import._3DS
             ILinkList ll = null;
 
             a = treeBuilder.CreateAxis(master, g.GroupName);
-            a.PositionX = (float)g.transform.M41;
-            a.PositionY = (float)g.transform.M42;
+            a.PositionX = g.transform.M41;
+            a.PositionY = g.transform.M42;
 
             // Z is negated while X and Y are copied, mirroring the translation along Z when moving
             // from the file's frame into the scene's frame.
