@@ -688,8 +688,7 @@ namespace Zalrafen.Designer
 			// the scroll offset.
 			x = (int)(x / this.logicScale);
 			y = (int)(y / this.logicScale);
-			Point p = new Point(x-logicPos.X, y-logicPos.Y);
-			return p;
+			return new Point(x-logicPos.X, y-logicPos.Y);
 		}
 
 

@@ -1116,8 +1116,7 @@ namespace Zalrafen.Designer
     {
       get
       {
-          var para = this.propEdit != null ? this.propEdit.SelectedObject : null;
-          return para;
+          return this.propEdit != null ? this.propEdit.SelectedObject : null;
       }
     }
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -1126,8 +1125,7 @@ namespace Zalrafen.Designer
     {
       get
       {
-          var para = this.propEdit != null ? this.propEdit.SelectedObjects : null;
-          return para;
+          return this.propEdit != null ? this.propEdit.SelectedObjects : null;
       }
     }
       

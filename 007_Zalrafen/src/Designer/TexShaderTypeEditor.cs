@@ -103,8 +103,7 @@ namespace Zalrafen.Designer.Wizards
 						}
 						else
 						{
-							VTextureShading newValue = new VTextureShading (this.result);
-							return newValue;
+							return new VTextureShading (this.result);
 						}
 					}
 				}
