@@ -23,16 +23,16 @@ namespace Zalrafen.Designer
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add
 			{
-				dr += value;
+				ddHoverHandler += value;
 			}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove
 			{
-				dr -= value;
+				ddHoverHandler -= value;
 			}
 		}
 
-		DDToolBarHover dr;
+		DDToolBarHover ddHoverHandler;
 		System.Timers.Timer timer;
 		int lastIndex;
 
@@ -72,7 +72,7 @@ namespace Zalrafen.Designer
 
 		void timer_Elapsed(object sender, ElapsedEventArgs e)
 		{
-			if (dr != null && barRenderer != null)
+			if (ddHoverHandler != null && barRenderer != null)
 			{
 				Point p = PointToClient(Control.MousePosition);
 				int index = barRenderer.HitTestBarItems(p);
@@ -80,7 +80,7 @@ namespace Zalrafen.Designer
 				if (index != lastIndex)
 				{
 					lastIndex = index;
-					dr(this, index);
+					ddHoverHandler(this, index);
 				}
 			}
 		}

@@ -487,11 +487,11 @@ namespace Zalrafen.Designer
 
 				SetNeedSave();
 
-				if (bj != null)
-					bj(this, null);
+				if (changedHandler != null)
+					changedHandler(this, null);
 			}
 
-			EventHandler bj;
+			EventHandler changedHandler;
 			public event EventHandler Changed
 			{
 				// Synchronized accessors lock on the instance so concurrent subscribe/unsubscribe
@@ -499,12 +499,12 @@ namespace Zalrafen.Designer
 				[MethodImpl(MethodImplOptions.Synchronized)]
 				add
 				{
-					bj = (EventHandler)Delegate.Combine(bj, value);
+					changedHandler = (EventHandler)Delegate.Combine(changedHandler, value);
 				}
 				[MethodImpl(MethodImplOptions.Synchronized)]
 				remove
 				{
-					bj = (EventHandler)Delegate.Remove(bj, value);
+					changedHandler = (EventHandler)Delegate.Remove(changedHandler, value);
 				}
 			}
 		}
