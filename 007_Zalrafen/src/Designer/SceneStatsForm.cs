@@ -152,10 +152,10 @@ namespace Zalrafen.Designer {
             Syncfusion.Windows.Forms.Tools.TreeNodeAdv sceneNode = new Syncfusion.Windows.Forms.Tools.TreeNodeAdv(module.Name.Replace(".vzs", "").Replace("/",""));
             sceneNode.Font = new Font(sceneNode.Font.FontFamily.Name, 10, FontStyle.Regular);
             sceneNode.Expand();
-            IDictionaryEnumerator enumerator2 = catCounters.GetEnumerator();
-            while(enumerator2.MoveNext())
+            IDictionaryEnumerator categoryEnumerator = catCounters.GetEnumerator();
+            while(categoryEnumerator.MoveNext())
             {
-                TBItemCategoryCount catdata = (TBItemCategoryCount)enumerator2.Value;
+                TBItemCategoryCount catdata = (TBItemCategoryCount)categoryEnumerator.Value;
                 Syncfusion.Windows.Forms.Tools.TreeNodeAdv node = catdata.treeNode;
                 // The count is appended only now, after every item type has been added to the
                 // category.

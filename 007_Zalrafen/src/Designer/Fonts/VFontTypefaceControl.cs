@@ -294,10 +294,10 @@ namespace Zalrafen.Designer.Fonts
     private void bBrowse_Click(object sender, EventArgs e)
     {
       FileSelectionType type;
-      ZalrafenUri type2 = UseFileDialogs.SelectFileToOpen(DataPool.Fonts, this.uriManager, null, out type);
+      ZalrafenUri fontUri = UseFileDialogs.SelectFileToOpen(DataPool.Fonts, this.uriManager, null, out type);
 
-      if (type2 != null && !type2.IsZalrafen)
-        type2 = ImportFile.Import(uriManager, DataPool.Fonts, type2);  // convert to zalrafen format first
+      if (fontUri != null && !fontUri.IsZalrafen)
+        fontUri = ImportFile.Import(uriManager, DataPool.Fonts, fontUri);  // convert to zalrafen format first
 
       // The installed-fonts flag is not reset here, so only project fonts are rescanned.
       RefreshFonts();
