@@ -119,10 +119,10 @@ namespace Zalrafen.Designer
       {
         switch (msg.Msg)
         {
-          // 0x0100 and 0x0104 are WM_KEYDOWN and WM_SYSKEYDOWN; the system variant carries Alt
-          // combinations, so both must be captured.
-          case 0x0100:
-          case 0x0104:
+          // The system variant carries Alt combinations, so both key-down messages must be
+          // captured.
+          case (int)NativeMethods.WindowMessage.KeyDown:
+          case (int)NativeMethods.WindowMessage.SystemKeyDown:
             // The virtual-key code in WParam is ORed with the current modifier flags, e.g. Ctrl
             // held with S gives Keys.S | Keys.Control.
             Key = (Keys)((int)msg.WParam | (int)ModifierKeys);
@@ -131,8 +131,8 @@ namespace Zalrafen.Designer
             return true; 
 
           // Key-up messages are swallowed too, so they never reach dialog handling.
-          case 0x0101:
-          case 0x0105:
+          case (int)NativeMethods.WindowMessage.KeyUp:
+          case (int)NativeMethods.WindowMessage.SystemKeyUp:
             return true;
         }
 

@@ -244,7 +244,7 @@ namespace Zalrafen.Designer
         protected override void WndProc(ref Message m)
         {
             // get rid of late close event cause we need to block the WinForms.Close()
-            if (m.Msg == 0x0010) // WM_CLOSE
+            if (m.Msg == (int)NativeMethods.WindowMessage.Close)
             {
                 // dirty workaround for calling syncronous
                 CancelEventArgs e = new CancelEventArgs(false);
