@@ -144,13 +144,13 @@ namespace Zalrafen.Basics
 
 			public override bool Validate(VRenderer renderer, VDevice device, int index)
 			{
-				int num = this._inputs.Count;
+				int inputCount = this._inputs.Count;
 
 				// values is reused between validations and only resized when the input count
 				// changes.
-				Array.Resize(ref this.values, num);
+				Array.Resize(ref this.values, inputCount);
 
-				for (int i = 0 ; i < num ; i++)
+				for (int i = 0 ; i < inputCount ; i++)
 				{
 					this.values[i] = (T)this._inputs[i].Value;
 				}
@@ -161,8 +161,8 @@ namespace Zalrafen.Basics
 
 				// prevValues becomes a copy of this pass's values so the next pass can detect
 				// LastChanged; on the first pass it is null.
-				Array.Resize(ref this.prevValues, num);
-				Array.Copy(this.values, this.prevValues, num);
+				Array.Resize(ref this.prevValues, inputCount);
+				Array.Copy(this.values, this.prevValues, inputCount);
 
 				return isValid;
 			}
@@ -212,8 +212,8 @@ namespace Zalrafen.Basics
 
 			public override void AddInput()
 			{
-				int num = this._inputs.Count;
-				if (num < 100)
+				int inputCount = this._inputs.Count;
+				if (inputCount < 100)
 				{
 					var i = Activator.CreateInstance<pType>();
 					i.SetOwner(this.MultiSwitcher);
@@ -241,12 +241,12 @@ namespace Zalrafen.Basics
 
 			public override void RemoveInput()
 			{
-				int num = this._inputs.Count;
-				if (num > 0)
+				int inputCount = this._inputs.Count;
+				if (inputCount > 0)
 				{
-					SaveRemoveProperty(this.MultiSwitcher.Properties, this._inputs[num-1].PropertyDescriptor);
-					this._inputs[num-1].Dispose();
-					this._inputs.RemoveAt(num-1);
+					SaveRemoveProperty(this.MultiSwitcher.Properties, this._inputs[inputCount-1].PropertyDescriptor);
+					this._inputs[inputCount-1].Dispose();
+					this._inputs.RemoveAt(inputCount-1);
 				}
 			}
 
@@ -643,8 +643,8 @@ namespace Zalrafen.Basics
 
 			public override void AddInput()
 			{
-				int num = this._inputs.Count;
-				if (num < 100)
+				int inputCount = this._inputs.Count;
+				if (inputCount < 100)
 				{
 					var i = new VDynamicMethod(GetInputBGroup(this.Index), this.MultiSwitcher);
 					i.Name = MultiSwitcher.GetInputName(this.Index, this._inputs.Count);
@@ -656,11 +656,11 @@ namespace Zalrafen.Basics
 
 			public override void RemoveInput()
 			{
-				int num = this._inputs.Count;
-				if (num > 0)
+				int inputCount = this._inputs.Count;
+				if (inputCount > 0)
 				{
-					((IDisposable)this._inputs[num-1]).Dispose();
-					this._inputs.RemoveAt(num-1);
+					((IDisposable)this._inputs[inputCount-1]).Dispose();
+					this._inputs.RemoveAt(inputCount-1);
 				}
 			}
 

@@ -93,13 +93,13 @@ namespace Zalrafen.Basics
 
 		public void RemoveOutput()
 		{
-			int num = this.outputs.Count;
-			if (num > 0)
+			int outputCount = this.outputs.Count;
+			if (outputCount > 0)
 			{
 				// Only the last output can be removed, so the Index of each remaining output still
 				// matches its list position.
-				this.outputs[num-1].Dispose();
-				this.outputs.RemoveAt(num-1);
+				this.outputs[outputCount-1].Dispose();
+				this.outputs.RemoveAt(outputCount-1);
 				this.Invalidate(this.InputGroups | BGroup.I);
 			}
 		}

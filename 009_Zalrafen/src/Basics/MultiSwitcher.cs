@@ -113,12 +113,12 @@ namespace Zalrafen.Basics
 
 		protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
 		{
-			int num = this.outputs.Count;
+			int outputCount = this.outputs.Count;
 			int index = this.Index;
 
 			// Outputs are validated in list order; an output whose input group did not change
 			// keeps its last value.
-			for (int i=0 ; i<num ; i++)
+			for (int i=0 ; i<outputCount ; i++)
 			{
 				// Check if the current input has changed
 				// Only if so, evaluates the output
