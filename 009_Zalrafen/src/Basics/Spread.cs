@@ -467,7 +467,7 @@ namespace Zalrafen.Basics
 			{
 				if (_DepBlocking == null) return;
 				
-				int num = _DepBlocking.Count;
+				int nodeCount = _DepBlocking.Count;
 				AbsNodeBase[] nodes = _DepBlocking.Nodes;
 
 				if (index == 0)
@@ -478,7 +478,7 @@ namespace Zalrafen.Basics
 					if (spread.__inactive)
 					{
 						// IAbsWorld of SpreadNode
-						if (num == 0) return;
+						if (nodeCount == 0) return;
 
 						foreach (AbsNodeBase node in nodes[0]._DepBlocking)
 						{
@@ -488,7 +488,7 @@ namespace Zalrafen.Basics
 					}
 					else
 					{
-						for (int i = 0; i < num; i++)
+						for (int i = 0; i < nodeCount; i++)
 						{
 							if (!(nodes[i] is ABSLAST))
 								nodes[i].Render(renderer, device, context);
@@ -509,7 +509,7 @@ namespace Zalrafen.Basics
 				}
 				else
 				{
-					for (int i = 0; i < num; i++)
+					for (int i = 0; i < nodeCount; i++)
 					{
 						if (!(nodes[i] is ABSLAST))
 							nodes[i].Render(renderer, device, context);

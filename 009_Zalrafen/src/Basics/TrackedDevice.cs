@@ -2353,10 +2353,10 @@ namespace Zalrafen.Basics
                         // VRS state is applied before the controller render starts, so the model
                         // is drawn with the world set up above.
                         device.VRS.Apply();
-                        int num = GfxState.OpenVrControllerBeginRender(f, ind, 1, uint.MaxValue);
+                        int subsetCount = GfxState.OpenVrControllerBeginRender(f, ind, 1, uint.MaxValue);
                         // Each returned subset is drawn with its own cached gfx state, keyed by
                         // subset index. The begin and end calls bracket all subsets.
-                        for (int i = 0; i < num; ++i)
+                        for (int i = 0; i < subsetCount; ++i)
                         {
                             GfxState state = UpdateCachedGfxState(device.GfxState, i);
                             state.OpenVrControllerRenderSubset(i, 1);

@@ -1682,18 +1682,18 @@ namespace Zalrafen.Basics
                         radX = (float)((Radius) / Math.Sin(this.EdgeThresh * 0.5));
                     LineInfo n;
                     #endregion
-                    for (int num = 0; num < allLines; num++)
+                    for (int lineIndex = 0; lineIndex < allLines; lineIndex++)
                     {
-                        n = newLines[num];
+                        n = newLines[lineIndex];
 
 
                         rEnd = 0;
                         // prepare Points
-                        start = pts[num];
-                        middle = pts[(num + 1)];
+                        start = pts[lineIndex];
+                        middle = pts[(lineIndex + 1)];
                         if (n.NextPointState != PointState.End)
                         {
-                            end = pts[(num + 2)];
+                            end = pts[(lineIndex + 2)];
                         }
                         else
                             end = n.LastNext;
@@ -1862,7 +1862,7 @@ namespace Zalrafen.Basics
                         if (pointSelect < lines.Length)
                         {
                             n = lines[pointSelect];
-                            if (n.AbsLineIndex == num)
+                            if (n.AbsLineIndex == lineIndex)
                             {
                                 n.Upper_U_Offset = upperUStart;
                                 n.Lower_U_Offset = lowerUStart;

@@ -482,17 +482,17 @@ namespace Zalrafen.DeviceIO
 
                 while (offs < total)
                 {
-                    int num = total - offs;
+                    int channelCount = total - offs;
                     // Channels left in the current 512-channel universe.
                     int space = 512 - ch;
-                    if (num > space)
+                    if (channelCount > space)
                     {
-                        num = space;
+                        channelCount = space;
                         // Outside Channel mode, the chunk is cut to whole pixels so that no pixel
                         // is split across universes. Starting at channel 0 in RGB, 512 becomes
                         // 510, which is 170 pixels.
                         if (spanMode != SpanModes.Channel)
-                            num = num / srcComp * srcComp;
+                            channelCount = channelCount / srcComp * srcComp;
                     }
 
                     // Universes are fetched lazily, at baseUni + o, and kept until the universe
@@ -500,14 +500,14 @@ namespace Zalrafen.DeviceIO
                     if (o >= outUnis.Count)
                         outUnis.Add(Kernel.Sys.MachineManager.LocalInternal.DMXDriver.GetOutputUniverse(o + baseUni));
 
-                    outUnis[o].SetChannels(ch, buf, num, offs);
+                    outUnis[o].SetChannels(ch, buf, channelCount, offs);
 
                     // In None mode only the first universe gets data, and anything beyond it is
                     // dropped.
                     if (spanMode == SpanModes.None)
                         break;
 
-                    offs += num;
+                    offs += channelCount;
                     // Every following universe is filled from channel 0.
                     ch = 0;
                     o++;

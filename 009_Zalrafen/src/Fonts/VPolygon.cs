@@ -381,18 +381,18 @@ namespace Zalrafen.Fonts
 				bevelSteps = 0;
 			}
 			int N = vertices.Count;
-			int num = 0;
+			int vertexCount = 0;
 			if(noFrontFace == false)
-				num += N;
+				vertexCount += N;
 			if(noHull == false)
-				num += 2 * (N + sharpExtrEdgeIndices.Count);
+				vertexCount += 2 * (N + sharpExtrEdgeIndices.Count);
 			if(noBackFace == false)
-				num += N;
+				vertexCount += N;
 			if(noFrontBevel == false)
-				num += N * bevelSteps;
+				vertexCount += N * bevelSteps;
 			if(noBackBevel == false)
-				num += N * bevelSteps;
-			return num;
+				vertexCount += N * bevelSteps;
+			return vertexCount;
 		}
 
 		/// <summary>
