@@ -717,10 +717,10 @@ namespace Zalrafen.Basics
                     // Old cube files can hold a Texture number outside the TextureMode3D range;
                     // such a value is replaced by Flat so migration does not carry an undefined
                     // enum member.
-                    object obj = importer["Texture"];
-                    if (obj is TextureMode3D)
+                    object storedTexture = importer["Texture"];
+                    if (storedTexture is TextureMode3D)
                     {
-                        var tex = (TextureMode3D)obj;
+                        var tex = (TextureMode3D)storedTexture;
                         if (!Enum.IsDefined(typeof(TextureMode3D), tex))
                         {
                             importer.DisposeProperties("Texture");

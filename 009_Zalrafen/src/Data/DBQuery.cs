@@ -375,17 +375,17 @@ namespace Zalrafen.Data
 
 		protected override bool ExecuteInternal(Hashtable parameters)
 		{
-			object obj = connHost.ExecuteScalar(dbCommand, parameters);
+			object scalar = connHost.ExecuteScalar(dbCommand, parameters);
 			// A null result produces 0. A float is stored directly, and any other type is
 			// converted using the invariant culture, so the database's locale does not affect the
 			// decimal separator.
-			if (obj == null)
+			if (scalar == null)
 				_Scalar.SetValue(0);
 			else
-				if (obj is float)
-					_Scalar.SetValue((float)obj);
+				if (scalar is float)
+					_Scalar.SetValue((float)scalar);
 				else
-					_Scalar.SetValue((float)Convert.ChangeType(obj, typeof(float), System.Globalization.CultureInfo.InvariantCulture));
+					_Scalar.SetValue((float)Convert.ChangeType(scalar, typeof(float), System.Globalization.CultureInfo.InvariantCulture));
 			return true;
 		}
 	}

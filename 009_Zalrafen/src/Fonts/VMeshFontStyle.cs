@@ -255,53 +255,53 @@ namespace Zalrafen.Fonts
 		{
 			if (str == null) throw new ArgumentNullException ("str");
 
-			List<string> str2 = new List<string> ();
+			List<string> tokens = new List<string> ();
 			foreach (string s in str.Split (new[] {','}))
-				str2.Add (s.Trim ());
+				tokens.Add (s.Trim ());
 
 			// The first token is dropped unread. With the input "Mesh, 2, Front", the depth is
 			// read from "2".
-			if (str2.Count > 0)
-				str2.RemoveAt (0);
+			if (tokens.Count > 0)
+				tokens.RemoveAt (0);
 
 			// When the depth token is missing or not a number, the method returns with no change.
 			// Tokens left over after the bevel part are ignored.
-			if (str2.Count > 0 && float.TryParse (str2[0], NumberStyles.Any, CultureInfo.InvariantCulture, out extrusionDepth))
+			if (tokens.Count > 0 && float.TryParse (tokens[0], NumberStyles.Any, CultureInfo.InvariantCulture, out extrusionDepth))
 			{
-				str2.RemoveAt (0);
+				tokens.RemoveAt (0);
 				// Once a depth is present, all faces are on by default. The first face keyword
 				// found clears that default, so "Front, Back" keeps only those two.
 				flags |= VMeshFontFlags.AllSides;
 
-				while (str2.Count > 0)
+				while (tokens.Count > 0)
 				{
-					if (str2[0].Equals ("Front", StringComparison.InvariantCultureIgnoreCase))
+					if (tokens[0].Equals ("Front", StringComparison.InvariantCultureIgnoreCase))
 					{
 						if ((flags & VMeshFontFlags.MaskSides) == VMeshFontFlags.AllSides)
 							flags &= ~VMeshFontFlags.MaskSides;
 						flags |= VMeshFontFlags.FrontSide;
-						str2.RemoveAt (0);
+						tokens.RemoveAt (0);
 					}
-					else if (str2[0].Equals ("Hull", StringComparison.InvariantCultureIgnoreCase))
+					else if (tokens[0].Equals ("Hull", StringComparison.InvariantCultureIgnoreCase))
 					{
 						if ((flags & VMeshFontFlags.MaskSides) == VMeshFontFlags.AllSides)
 							flags &= ~VMeshFontFlags.MaskSides;
 						flags |= VMeshFontFlags.Hull;
-						str2.RemoveAt (0);
+						tokens.RemoveAt (0);
 					}
-					else if (str2[0].Equals ("Back", StringComparison.InvariantCultureIgnoreCase))
+					else if (tokens[0].Equals ("Back", StringComparison.InvariantCultureIgnoreCase))
 					{
 						if ((flags & VMeshFontFlags.MaskSides) == VMeshFontFlags.AllSides)
 							flags &= ~VMeshFontFlags.MaskSides;
 						flags |= VMeshFontFlags.BackSide;
-						str2.RemoveAt (0);
+						tokens.RemoveAt (0);
 					}
-					else if (str2[0].Equals ("NoFaces", StringComparison.InvariantCultureIgnoreCase))
+					else if (tokens[0].Equals ("NoFaces", StringComparison.InvariantCultureIgnoreCase))
 					{
 						// NoFaces clears every face bit, including any face keyword given before
 						// it.
 						flags &= ~VMeshFontFlags.AllSides;
-						str2.RemoveAt (0);
+						tokens.RemoveAt (0);
 					}
 					else
 						break;
@@ -310,59 +310,59 @@ namespace Zalrafen.Fonts
 				// Any token left after the face keywords must begin the bevel part: "Outer" or
 				// "Inner", then the bevel type, then the size. A missing part throws
 				// FormatException.
-				if (str2.Count > 0)
+				if (tokens.Count > 0)
 				{
-					if (str2[0].Equals ("Outer", StringComparison.InvariantCultureIgnoreCase))
+					if (tokens[0].Equals ("Outer", StringComparison.InvariantCultureIgnoreCase))
 					{
 						flags |= VMeshFontFlags.Outer;
-						str2.RemoveAt (0);
+						tokens.RemoveAt (0);
 					}
-					else if (str2[0].Equals ("Inner", StringComparison.InvariantCultureIgnoreCase))
+					else if (tokens[0].Equals ("Inner", StringComparison.InvariantCultureIgnoreCase))
 					{
 						flags |= VMeshFontFlags.Inner;
-						str2.RemoveAt (0);
+						tokens.RemoveAt (0);
 					}
 					else
 						throw new FormatException ("Unknown Mesh Font bevel mode");
 
-					if (str2.Count == 0)
+					if (tokens.Count == 0)
 						throw new FormatException ("Missing Mesh Font bevel type");
 
 					// The bevel type is parsed by enum name, ignoring case. An unknown name makes
 					// Enum.Parse throw ArgumentException, not FormatException.
-					bevel = (VMeshFontBevel)Enum.Parse (typeof (VMeshFontBevel), str2[0], true);
-					str2.RemoveAt (0);
+					bevel = (VMeshFontBevel)Enum.Parse (typeof (VMeshFontBevel), tokens[0], true);
+					tokens.RemoveAt (0);
 
-					if (str2.Count == 0)
+					if (tokens.Count == 0)
 						throw new FormatException ("Missing Mesh Font bevel size");
 
-					bevelSize = float.Parse (str2[0], CultureInfo.InvariantCulture);
-					str2.RemoveAt (0);
+					bevelSize = float.Parse (tokens[0], CultureInfo.InvariantCulture);
+					tokens.RemoveAt (0);
 
 					// All bevel sides start out on. The first Front or Back keyword narrows the
 					// bevel to the sides given, in the same way as the face keywords.
 					flags |= VMeshFontFlags.AllBevels;
 
-					while (str2.Count > 0)
+					while (tokens.Count > 0)
 					{
-						if (str2[0].Equals ("Front", StringComparison.InvariantCultureIgnoreCase))
+						if (tokens[0].Equals ("Front", StringComparison.InvariantCultureIgnoreCase))
 						{
 							if ((flags & VMeshFontFlags.MaskBevel) == VMeshFontFlags.AllBevels)
 								flags &= ~VMeshFontFlags.MaskBevel;
 							flags |= VMeshFontFlags.FrontBevel;
-							str2.RemoveAt (0);
+							tokens.RemoveAt (0);
 						}
-						else if (str2[0].Equals ("Back", StringComparison.InvariantCultureIgnoreCase))
+						else if (tokens[0].Equals ("Back", StringComparison.InvariantCultureIgnoreCase))
 						{
 							if ((flags & VMeshFontFlags.MaskBevel) == VMeshFontFlags.AllBevels)
 								flags &= ~VMeshFontFlags.MaskBevel;
 							flags |= VMeshFontFlags.BackBevel;
-							str2.RemoveAt (0);
+							tokens.RemoveAt (0);
 						}
-						else if (str2[0].Equals ("NoBevels", StringComparison.InvariantCultureIgnoreCase))
+						else if (tokens[0].Equals ("NoBevels", StringComparison.InvariantCultureIgnoreCase))
 						{
 							flags &= ~VMeshFontFlags.AllBevels;
-							str2.RemoveAt (0);
+							tokens.RemoveAt (0);
 						}
 						else
 							break;

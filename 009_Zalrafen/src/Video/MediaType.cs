@@ -161,8 +161,8 @@ namespace Zalrafen.Video
 
 					// The structure is copied into managed memory and ami is freed; its format
 					// block stays, since the copy's pbFormat still points at it.
-					object obj = Marshal.PtrToStructure(ami, typeof(DS.AM_MEDIA_TYPE));
-					list.Add( new MediaType((DS.AM_MEDIA_TYPE)obj) );
+					object amMediaType = Marshal.PtrToStructure(ami, typeof(DS.AM_MEDIA_TYPE));
+					list.Add( new MediaType((DS.AM_MEDIA_TYPE)amMediaType) );
 					Marshal.FreeCoTaskMem(ami);
 				}
 			}

@@ -233,9 +233,9 @@ namespace Zalrafen.ImageProc.FNG
 			else if (this.entries.Length == this.entryCount)
 			{
 				// Capacity doubles, starting at 2.
-				ColorMapEntry[] array = new ColorMapEntry[this.entries.Length * 2];
-				Array.Copy(this.entries, 0, array, 0, this.entries.Length);
-				this.entries = array;
+				ColorMapEntry[] grownEntries = new ColorMapEntry[this.entries.Length * 2];
+				Array.Copy(this.entries, 0, grownEntries, 0, this.entries.Length);
+				this.entries = grownEntries;
 			}
 		}
 
