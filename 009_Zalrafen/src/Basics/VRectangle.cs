@@ -151,8 +151,8 @@ namespace Zalrafen.Basics
             _AlignX = new VInt32( BGroup.A, this, (int) VAlignmentX.Center );
             _AlignY = new VInt32( BGroup.A, this, (int) VAlignmentY.Center );
             _Texture = new VInt32( BGroup.A, this, (int)TextureMode.Flat);
-            _TesselationX = new VInt32( BGroup.A, this, (int) 1 );
-            _TesselationY = new VInt32( BGroup.A, this, (int) 1 );
+            _TesselationX = new VInt32( BGroup.A, this, 1 );
+            _TesselationY = new VInt32( BGroup.A, this, 1 );
             // SizeX and SizeY are marked Favored, a flag that no other property here sets.
             _SizeX.Favored = true;
             _SizeY.Favored = true;

@@ -195,7 +195,7 @@ namespace Zalrafen.Data
 		/// </summary>
 		[VCategory("Range")]
 		[DefaultValue(1)]
-		[MinMax(1, (int)65535, 1)]
+		[MinMax(1, 65535, 1)]
 		[Sort(1, 0)]
 		public int RangeIndex
 		{
@@ -214,7 +214,7 @@ namespace Zalrafen.Data
 		/// </summary>
 		[VCategory("Range")]
 		[DefaultValue(0)]
-		[MinMax(0, (int)65535, 1)]
+		[MinMax(0, 65535, 1)]
 		[Sort(2, 0)]
 		public int CellOffset
 		{

@@ -74,7 +74,7 @@ namespace Zalrafen.ImageProc
         /// <summary>
         /// Width of the window
         /// </summary>
-        [VBindable, VCategory("WindowSize"), global::System.ComponentModel.DefaultValue((int) 800)]
+        [VBindable, VCategory("WindowSize"), global::System.ComponentModel.DefaultValue(800)]
         [MinMax(0), Sort(1)]
         public int Width
         {
@@ -86,7 +86,7 @@ namespace Zalrafen.ImageProc
         /// <summary>
         /// Height of the window
         /// </summary>
-        [VBindable, VCategory("WindowSize"), global::System.ComponentModel.DefaultValue((int) 600)]
+        [VBindable, VCategory("WindowSize"), global::System.ComponentModel.DefaultValue(600)]
         [MinMax(0), Sort(2)]
         public int Height
         {

@@ -71,7 +71,7 @@ namespace Zalrafen.Video
             _AutoMipMap             = new VBoolean(BGroup.A | BGroup.B | BGroup.C | BGroup.D | BGroup.Z, this, true);
             _Hint                   = new VInt32(BGroup.A | BGroup.B | BGroup.C | BGroup.D | BGroup.Z, this, (int)GammaAndPremul.SRGB | (int)GammaAndPremul.Premul);
             _NoMovieColor           = new VInt32(BGroup.A | BGroup.B | BGroup.C | BGroup.D | BGroup.Z, this, (int)NullTextureImage.Black);
-            _OverrideBufferSize     = new VInt32(BGroup.A | BGroup.B | BGroup.C | BGroup.D | BGroup.Z, this, (int)0);
+            _OverrideBufferSize     = new VInt32(BGroup.A | BGroup.B | BGroup.C | BGroup.D | BGroup.Z, this, 0);
 
             _URL.Favored = true;
 
@@ -517,7 +517,7 @@ namespace Zalrafen.Video
             _NoMovieColor = version >= 4 ? (VInt32)deserializer.ReadObject() : new VInt32(BGroup.A | BGroup.B | BGroup.C | BGroup.D | BGroup.Z, this, (int)NullTextureImage.Black);
             // _OverrideBufferSize was added in version 6. Older files get 0, the same as a new
             // component.
-            _OverrideBufferSize = version >= 6 ? (VInt32)deserializer.ReadObject() : new VInt32(BGroup.A | BGroup.B | BGroup.C | BGroup.D | BGroup.Z, this, (int)0);
+            _OverrideBufferSize = version >= 6 ? (VInt32)deserializer.ReadObject() : new VInt32(BGroup.A | BGroup.B | BGroup.C | BGroup.D | BGroup.Z, this, 0);
 
             _Audio = (VBoolean)deserializer.ReadObject();
             _Ordinal = (VInt32)deserializer.ReadObject();
