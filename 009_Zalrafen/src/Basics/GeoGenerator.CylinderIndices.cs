@@ -259,7 +259,7 @@ namespace Zalrafen.Basics
                         int bevelZipOffset = 0;
 
                         // top outer bevel
-                        if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.TopOuter))
+                        if (paramSet.BeveledEdges.HasFlag(Bevels.TopOuter))
                             bevelStrips = bevelCount;
                         else
                             bevelStrips = 2;
@@ -303,7 +303,7 @@ namespace Zalrafen.Basics
                         vertOffset += bevelStrips + 2;
 
                         // bottom outer bevel
-                        if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.BottomOuter))
+                        if (paramSet.BeveledEdges.HasFlag(Bevels.BottomOuter))
                             bevelStrips = bevelCount;
                         else
                             bevelStrips = 2;
@@ -342,7 +342,7 @@ namespace Zalrafen.Basics
                         if (paramSet.InnerRingRadius > 0.0f)
                         {
                             // top inner bevel
-                            if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.TopInner))
+                            if (paramSet.BeveledEdges.HasFlag(Bevels.TopInner))
                                 bevelStrips = bevelCount;
                             else
                                 bevelStrips = 2;
@@ -382,7 +382,7 @@ namespace Zalrafen.Basics
                         if (paramSet.InnerRingRadius > 0.0f)
                         {
                             // bottom inner bevel
-                            if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.BottomInner))
+                            if (paramSet.BeveledEdges.HasFlag(Bevels.BottomInner))
                                 bevelStrips = bevelCount;
                             else
                                 bevelStrips = 2;
@@ -474,14 +474,14 @@ namespace Zalrafen.Basics
                                 {
                                     // The two edges read the top and bottom flags in swapped
                                     // outer/inner order.
-                                    if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.TopOuter))
+                                    if (paramSet.BeveledEdges.HasFlag(Bevels.TopOuter))
                                         bevelStrips = bevelCount;
                                     else
                                         bevelStrips = 2;
                                 }
                                 else
                                 {
-                                    if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.TopInner))
+                                    if (paramSet.BeveledEdges.HasFlag(Bevels.TopInner))
                                         bevelStrips = bevelCount;
                                     else
                                         bevelStrips = 2;
@@ -520,14 +520,14 @@ namespace Zalrafen.Basics
                                 // setup indices
                                 if (edge == 0)
                                 {
-                                    if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.TopInner))
+                                    if (paramSet.BeveledEdges.HasFlag(Bevels.TopInner))
                                         bevelStrips = bevelCount;
                                     else
                                         bevelStrips = 2;
                                 }
                                 else
                                 {
-                                    if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.TopOuter))
+                                    if (paramSet.BeveledEdges.HasFlag(Bevels.TopOuter))
                                         bevelStrips = bevelCount;
                                     else
                                         bevelStrips = 2;
@@ -567,14 +567,14 @@ namespace Zalrafen.Basics
                                 // setup indices
                                 if (edge == 0)
                                 {
-                                    if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.BottomInner))
+                                    if (paramSet.BeveledEdges.HasFlag(Bevels.BottomInner))
                                         bevelStrips = bevelCount;
                                     else
                                         bevelStrips = 2;
                                 }
                                 else
                                 {
-                                    if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.BottomOuter))
+                                    if (paramSet.BeveledEdges.HasFlag(Bevels.BottomOuter))
                                         bevelStrips = bevelCount;
                                     else
                                         bevelStrips = 2;
@@ -612,14 +612,14 @@ namespace Zalrafen.Basics
                                 // setup indices
                                 if (edge == 0)
                                 {
-                                    if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.BottomOuter))
+                                    if (paramSet.BeveledEdges.HasFlag(Bevels.BottomOuter))
                                         bevelStrips = bevelCount;
                                     else
                                         bevelStrips = 2;
                                 }
                                 else
                                 {
-                                    if (((System.Enum)paramSet.BeveledEdges).HasFlag(Bevels.BottomInner))
+                                    if (paramSet.BeveledEdges.HasFlag(Bevels.BottomInner))
                                         bevelStrips = bevelCount;
                                     else
                                         bevelStrips = 2;
