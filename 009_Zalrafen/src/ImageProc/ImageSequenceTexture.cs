@@ -324,8 +324,7 @@ namespace Zalrafen.ImageProc
                 {
                     // Returns every file matching the wildcard, not only the selected file. Any
                     // error yields null.
-                    var arr = uriManager.GetEntries(wild);
-                    return arr;
+                    return uriManager.GetEntries(wild);
                 }
             }
             catch

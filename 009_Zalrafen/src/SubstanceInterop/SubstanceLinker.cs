@@ -73,8 +73,7 @@ public static class SubstanceLinker {
     /// The native pointer is returned raw, and nothing here reads it as EngineDesc.
     /// </summary>
     public static IntPtr GetEnginesList() {
-        IntPtr ret = SubstanceLinker.substanceLinkerGetEnginesList();
-        return ret;
+        return SubstanceLinker.substanceLinkerGetEnginesList();
 
     }
     /// <summary>

@@ -299,8 +299,7 @@ namespace Zalrafen.DeviceIO.Network
                     return reuse;
                 }
 
-                var res = new VResTcpClient(manager, p.Host, p.Port);
-                return res;
+                return new VResTcpClient(manager, p.Host, p.Port);
 			}
 
             MemoryPools IResourceGenerator.ResourceMemoryPool
