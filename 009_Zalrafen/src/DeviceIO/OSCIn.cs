@@ -234,16 +234,16 @@ namespace Zalrafen.DeviceIO
 
         bool ICustomModel.DeleteItem(object item)
         {
-            ITEM item2 = item as ITEM;
-            return item2 != null && item2.Delete(this);
+            ITEM modelItem = item as ITEM;
+            return modelItem != null && modelItem.Delete(this);
         }
 
         string ICustomModel.DefaultCategory { get { return "Args"; } }
         bool ICustomModel.AddItem(object item, string name, string cat, out IMember newInput, out IMember newOutput)
         {
             newInput = null; newOutput = null;
-            ITEM item2 = item as ITEM;
-            return item2 != null && item2.Add(this, name, cat, out newInput, out newOutput);
+            ITEM modelItem = item as ITEM;
+            return modelItem != null && modelItem.Add(this, name, cat, out newInput, out newOutput);
         }
 
         [Localizable(false), System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA2211")]

@@ -397,8 +397,8 @@ namespace Zalrafen.DeviceIO.Network
 			newInput = null;
 			newOutput = null;
 
-			ITEM item2 = item as ITEM;
-			if (item2 != null)
+			ITEM modelItem = item as ITEM;
+			if (modelItem != null)
 			{
 				if (name == null)
 				{
@@ -410,7 +410,7 @@ namespace Zalrafen.DeviceIO.Network
 
 				VDynamicMethod m;
                 VString s;
-                if (item2.Add(this,name,cat,out m, out s))
+                if (modelItem.Add(this,name,cat,out m, out s))
 				{
 					// The new string property is returned as the input. No output member is
 					// created.
@@ -424,10 +424,10 @@ namespace Zalrafen.DeviceIO.Network
 
 		bool ICustomModel.DeleteItem(object item)
 		{
-			ITEM item2 = item as ITEM;
-			if (item2 != null)
+			ITEM modelItem = item as ITEM;
+			if (modelItem != null)
 			{
-				return item2.Delete(this);
+				return modelItem.Delete(this);
 			}
 
 			return false;
