@@ -143,7 +143,7 @@ namespace Zalrafen.Basics
             _DrawEnable = (VBoolean)deserializer.ReadObject();
             _UseTexture = (VBoolean)deserializer.ReadObject();
 
-            _Model = (VGroupProperty<PgControllerSubsets>)(object)deserializer.ReadObject();
+            _Model = (VGroupProperty<PgControllerSubsets>)deserializer.ReadObject();
         }
 
         protected override BGroup ValidateComponent2(Zalrafen.Kernel.Gfx.VRenderer renderer, Zalrafen.Kernel.Gfx.VDevice device, BGroup groups)

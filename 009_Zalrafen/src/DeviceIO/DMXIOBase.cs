@@ -229,7 +229,7 @@ namespace Zalrafen.DeviceIO
             public string Category
             {
                 get { return Property?.PropertyDescriptor.Category; }
-                set { ((VDynamicPropertyDescriptor)(object)Property?.PropertyDescriptor)?.SetCategory(value); }
+                set { ((VDynamicPropertyDescriptor)Property?.PropertyDescriptor)?.SetCategory(value); }
             }
 
             public int addSize;

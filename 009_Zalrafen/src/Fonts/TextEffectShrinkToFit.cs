@@ -254,7 +254,7 @@ namespace Zalrafen.Fonts
             Vector3 srcMin = Vector3.Zero;
             // The source bounds are read before base validation so that the scale factors compare
             // the unshrunk source with the generated result.
-            VResText src = (VResText)(object)_TextSource.Value;
+            VResText src = (VResText)_TextSource.Value;
             if (src != null && src.IsValid)
             {
                 VText srcText = src.Text;
@@ -269,7 +269,7 @@ namespace Zalrafen.Fonts
             // if a published value actually moved.
             if ((groups & BGroup.A) != 0)
             {
-                VResText dst = (VResText)(object)_TextResult.Value;
+                VResText dst = (VResText)_TextResult.Value;
                 bool Changed = false;
                 if (dst != null && dst.IsValid)
                 {
@@ -313,7 +313,7 @@ namespace Zalrafen.Fonts
         protected override ValueType GetParameterSet()
         {
             // The last argument turns the BoundingBox enum value 1 into the IsDynamicBB flag.
-            return new PS((VResText)(object)_TextSource.Value, _Width.Value, _Height.Value, _Active.Value, _Proportional.Value, _MindSizeLimit.Value, _ReduceCharSpacing.Value, _MinWidth.Value, _MinHeight.Value, _CharSpacing.Value, _BoundingBox.Value == 1);
+            return new PS((VResText)_TextSource.Value, _Width.Value, _Height.Value, _Active.Value, _Proportional.Value, _MindSizeLimit.Value, _ReduceCharSpacing.Value, _MinWidth.Value, _MinHeight.Value, _CharSpacing.Value, _BoundingBox.Value == 1);
         }
         [Localizable(false)]
         static string[] SORTED = new string[] { "Shrink to Fit", "Scaling", "Limits", "Text" };

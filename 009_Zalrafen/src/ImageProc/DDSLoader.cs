@@ -112,7 +112,7 @@ namespace Zalrafen.ImageProc
                         new PS(_File.Value, _Levels.Value), device);
                 // The resource may be of another type or null, in which case the previous
                 // ImageSize values stay unchanged.
-                VResTexture tex = (object)_Texture.Value as VResTexture;
+                VResTexture tex = _Texture.Value as VResTexture;
                 if (tex != null)
                 {
                     _ImageSizeWidth.SetValue(tex.OriginalWidth);

@@ -198,7 +198,7 @@ namespace Zalrafen.ImageProc
 				// and the same object is returned instead of allocating a new one.
 				if (reuse != null)
 				{
-					((VResImage)(object)reuse).SetImage(NewBMP1, name);
+					((VResImage)reuse).SetImage(NewBMP1, name);
 					return reuse;
 				}
 				return new VResImage(manager, NewBMP1, name);

@@ -306,7 +306,7 @@ namespace Zalrafen.ImageProc
 				// new one.
 				if (reuse != null)
 				{
-					((VResImage)(object)reuse).SetImage(NewBMP1, name);
+					((VResImage)reuse).SetImage(NewBMP1, name);
 					return reuse;
 				}
 				return new VResImage(manager, NewBMP1, name);

@@ -317,7 +317,7 @@ namespace Zalrafen.ImageProc
 				// new one.
 				if (reuse != null)
 				{
-					((VResImage)(object)reuse).SetImage(outputImage, name);
+					((VResImage)reuse).SetImage(outputImage, name);
 					return reuse;
 				}
 				return new VResImage(manager, outputImage, name);

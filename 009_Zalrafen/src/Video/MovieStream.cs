@@ -43,7 +43,7 @@ namespace Zalrafen.Video
                     // A change is flagged for saving only when the component sits directly in a
                     // VScene.
                     if (Site is VScene)
-                        ((VScene)(object)Site).NeedSave = true;
+                        ((VScene)Site).NeedSave = true;
                 }
             }
         }
