@@ -40,30 +40,30 @@ namespace Zalrafen.Basics
         [VCategory("Misc"), VBindable]
         [DefaultValue(false)]
         [Sort(3, 0)]
-        public bool UpsideDown { get { return (bool)_UpsideDown.Value; } set { _UpsideDown.SetValue((bool)value); } }
+        public bool UpsideDown { get { return _UpsideDown.Value; } set { _UpsideDown.SetValue(value); } }
 
         VBoolean _SwapRedBlue;
         [VCategory("Misc"), VBindable]
         [DefaultValue(false)]
         [Sort(4, 0)]
-        public bool SwapRedBlue { get { return (bool)_SwapRedBlue.Value; } set { _SwapRedBlue.SetValue((bool)value); } }
+        public bool SwapRedBlue { get { return _SwapRedBlue.Value; } set { _SwapRedBlue.SetValue(value); } }
         VBoolean _Premultiply;
         [VCategory("Misc"), VBindable]
         [DefaultValue(true)]
         [Sort(5, 0)]
-        public bool Premultiply { get { return (bool)_Premultiply.Value; } set { _Premultiply.SetValue((bool)value); } }
+        public bool Premultiply { get { return _Premultiply.Value; } set { _Premultiply.SetValue(value); } }
 
         VBoolean _InvertDepth;
         [VCategory("Misc"), VBindable]
         [DefaultValue(false)]
         [Sort(6, 0)]
-        public bool InvertDepth { get { return (bool)_InvertDepth.Value; } set { _InvertDepth.SetValue((bool)value); } }
+        public bool InvertDepth { get { return _InvertDepth.Value; } set { _InvertDepth.SetValue(value); } }
 
         VBoolean _DepthUpsideDown;
         [VCategory("Misc"), VBindable]
         [DefaultValue(false)]
         [Sort(7, 0)]
-        public bool DepthUpsideDown { get { return (bool)_DepthUpsideDown.Value; } set { _DepthUpsideDown.SetValue((bool)value); } }
+        public bool DepthUpsideDown { get { return _DepthUpsideDown.Value; } set { _DepthUpsideDown.SetValue(value); } }
 
 
         Zalrafen.Kernel.Engine.GfxState localState;

@@ -789,7 +789,7 @@ namespace Zalrafen.Basics
                         // The texture depth follows the recording's color G-buffer depth: Color64
                         // gives 16 bits per channel, Color128 gives 32, and anything else falls
                         // back to 8.
-                        switch ((IppGBufferSpec)replayPara.GBuffer & IppGBufferSpec.Color)
+                        switch (replayPara.GBuffer & IppGBufferSpec.Color)
                         {
                             case IppGBufferSpec.Color: ctp.Format = PixelFormat.Argb8; break;
                             case IppGBufferSpec.Color64: ctp.Format = PixelFormat.Argb16; break;

@@ -529,9 +529,9 @@ namespace Zalrafen.Basics {
             // Check for NaN 
             if ((groups & BGroup.A) != 0) {
                 if (typeof(PRIMITIVE) == typeof(float)) {
-                    isNaNFillUp = float.IsNaN((float)(object)_FillUpValue.Value);
+                    isNaNFillUp = float.IsNaN((float)_FillUpValue.Value);
                 } else if (typeof(PRIMITIVE) == typeof(double)) {
-                    isNaNFillUp = double.IsNaN((double)(object)_FillUpValue.Value);
+                    isNaNFillUp = double.IsNaN((double)_FillUpValue.Value);
                 }
             }
 

@@ -674,12 +674,12 @@ namespace Zalrafen.Basics
                                 // bevel.
                                 for (int strip = 0; strip < coverRings; strip++)
                                 {
-                                    indices[idxCount++] = (uint)baseIndices_I[0] + (uint)(coverBaseIdxTess);
-                                    indices[idxCount++] = (uint)baseIndices_I[1] + (uint)(coverBaseIdxTess);
-                                    indices[idxCount++] = (uint)baseIndices_I[2] + (uint)(coverBaseIdxTess);
-                                    indices[idxCount++] = (uint)baseIndices_I[3] + (uint)(coverBaseIdxTess);
-                                    indices[idxCount++] = (uint)baseIndices_I[4] + (uint)(coverBaseIdxTess);
-                                    indices[idxCount++] = (uint)baseIndices_I[5] + (uint)(coverBaseIdxTess);
+                                    indices[idxCount++] = baseIndices_I[0] + (uint)(coverBaseIdxTess);
+                                    indices[idxCount++] = baseIndices_I[1] + (uint)(coverBaseIdxTess);
+                                    indices[idxCount++] = baseIndices_I[2] + (uint)(coverBaseIdxTess);
+                                    indices[idxCount++] = baseIndices_I[3] + (uint)(coverBaseIdxTess);
+                                    indices[idxCount++] = baseIndices_I[4] + (uint)(coverBaseIdxTess);
+                                    indices[idxCount++] = baseIndices_I[5] + (uint)(coverBaseIdxTess);
 
                                     // Moving to the next quad in the row shifts all six base
                                     // indices at once.

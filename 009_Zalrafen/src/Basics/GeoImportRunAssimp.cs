@@ -1731,30 +1731,30 @@ namespace Zalrafen.Basics
 					if (chan.HasPositionKeys)
 					{
 						var (pdx, pdy, pdz) = GetAnimChannelsXYZ(anim, node.FriendlyName, 0, true);
-						CopyKeys(chan.PositionKeys, k => k.Time, (k, _) => (float)k.Value.X, pdx);
-						CopyKeys(chan.PositionKeys, k => k.Time, (k, _) => (float)k.Value.Y, pdy);
-						CopyKeys(chan.PositionKeys, k => k.Time, (k, _) => (float)k.Value.Z, pdz);
+						CopyKeys(chan.PositionKeys, k => k.Time, (k, _) => k.Value.X, pdx);
+						CopyKeys(chan.PositionKeys, k => k.Time, (k, _) => k.Value.Y, pdy);
+						CopyKeys(chan.PositionKeys, k => k.Time, (k, _) => k.Value.Z, pdz);
 					}
 					if (chan.HasRotationKeys)
 					{
 						var (rdx, rdy, rdz) = GetAnimChannelsXYZ(anim, node.FriendlyName, 1, true);
 
-						var quats = chan.RotationKeys.Select(k => new SlimDX.Quaternion((float)k.Value.X, (float)k.Value.Y, (float)k.Value.Z, (float)k.Value.W)).ToList();
+						var quats = chan.RotationKeys.Select(k => new SlimDX.Quaternion(k.Value.X, k.Value.Y, k.Value.Z, k.Value.W)).ToList();
 						var vecs = RotationQuaternionsToEuler(quats, ref preferredOrder);
 
 						var rpairs = new List<(double, SlimDX.Vector3)>();
 						for (int i = 0; i < chan.RotationKeys.Count; i++)
 							rpairs.Add((chan.RotationKeys[i].Time, vecs[i]));
-						CopyKeys(rpairs, k => k.Item1, (k, o) => (float)k.Item2.X, rdx);
-						CopyKeys(rpairs, k => k.Item1, (k, o) => (float)k.Item2.Y, rdy);
-						CopyKeys(rpairs, k => k.Item1, (k, o) => (float)k.Item2.Z, rdz);
+						CopyKeys(rpairs, k => k.Item1, (k, o) => k.Item2.X, rdx);
+						CopyKeys(rpairs, k => k.Item1, (k, o) => k.Item2.Y, rdy);
+						CopyKeys(rpairs, k => k.Item1, (k, o) => k.Item2.Z, rdz);
 					}
 					if (chan.HasScalingKeys)
 					{
 						var (sdx, sdy, sdz) = GetAnimChannelsXYZ(anim, node.FriendlyName, 2, true);
-						CopyKeys(chan.ScalingKeys, k => k.Time, (k, _) => (float)k.Value.X, sdx);
-						CopyKeys(chan.ScalingKeys, k => k.Time, (k, _) => (float)k.Value.Y, sdy);
-						CopyKeys(chan.ScalingKeys, k => k.Time, (k, _) => (float)k.Value.Z, sdz);
+						CopyKeys(chan.ScalingKeys, k => k.Time, (k, _) => k.Value.X, sdx);
+						CopyKeys(chan.ScalingKeys, k => k.Time, (k, _) => k.Value.Y, sdy);
+						CopyKeys(chan.ScalingKeys, k => k.Time, (k, _) => k.Value.Z, sdz);
 					}
 				}
 			}

@@ -214,7 +214,7 @@ namespace Zalrafen.Basics
         protected static Vector3 GetRotationFromQuat(Quaternion sq, Axis.AxisRotationOrder rotOrder, ref bool hasLock)
         {
             sq.Normalize();
-            var rot = ((AxisRotationOrder)rotOrder);
+            var rot = rotOrder;
             var m = Matrix.RotationQuaternion(sq);
             float rx, ry, rz;
             MatrixDecomposition.ExtractEulerAngles(m, rot, out rx, out ry, out rz, out bool isLock );

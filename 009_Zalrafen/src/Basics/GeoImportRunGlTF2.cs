@@ -2247,7 +2247,7 @@ namespace Zalrafen.Basics
 						}
 						case GLTFComponentType.UByte:
 						{
-							var src=(byte*)(buffer+offset);
+							var src=(buffer+offset);
 							float f=normalized ? 1f/255f : 1;
 							for(int i=0; i<n; i++)
 								ptr[i]=src[i]*f;
@@ -2748,7 +2748,7 @@ namespace Zalrafen.Basics
 
 				// If conversion was faulty
 				for(int i=0; i<ic2; i++)
-					if((uint)viptr[i]>=vc)
+					if(viptr[i]>=vc)
 						throw new Exception("Vertex indices out of range");
 			}
 		}

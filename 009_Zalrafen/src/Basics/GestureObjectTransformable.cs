@@ -1472,7 +1472,7 @@ namespace Zalrafen.Basics
                 float yRotEase = (float)AnimationEase(resetEaseFunction, elapsedTime, resetDuration, resetDelta.YRot);
                 float zRotEase = (float)AnimationEase(resetEaseFunction, elapsedTime, resetDuration, resetDelta.ZRot);
                 float scaleEase = (float)AnimationEase(resetEaseFunction, elapsedTime, resetDuration, resetDelta.ScaleAll);
-                Quaternion rotQEase = (Quaternion)AnimationEase(resetEaseFunction, elapsedTime, resetDuration, resetDelta.QRot);
+                Quaternion rotQEase = AnimationEase(resetEaseFunction, elapsedTime, resetDuration, resetDelta.QRot);
 
                 this.completedTransformation.XPos = resetBegin.XPos - xPosEase;
                 this.completedTransformation.YPos = resetBegin.YPos - yPosEase;

@@ -817,7 +817,7 @@ namespace Zalrafen.Basics
 
 			public override void HandleTouchUpdate(VRenderer renderer, Zalrafen.Kernel.Input.DeviceMultiTouch.TouchEventEntry teEntry)
 			{
-				var touchPropertySet = iaRect.GetTouch((Touch2D)teEntry.Touch);
+				var touchPropertySet = iaRect.GetTouch(teEntry.Touch);
 				if (touchPropertySet != null)
 				{
 					float bx, by;
@@ -843,7 +843,7 @@ namespace Zalrafen.Basics
 
 			public override void HandleTouchRemove(VRenderer renderer, Zalrafen.Kernel.Input.DeviceMultiTouch.TouchEventEntry teEntry, bool isCanceled)
 			{
-				var touchPropertySet = iaRect.RemoveTouch((Touch2D)teEntry.Touch);
+				var touchPropertySet = iaRect.RemoveTouch(teEntry.Touch);
 				if (touchPropertySet != null)
 				{
 					((touchPropertySet.IsActive.VProperty as VBoolean)).SetValue(false);
@@ -855,13 +855,13 @@ namespace Zalrafen.Basics
 
 			private void TryAddTouch(VRenderer renderer, Zalrafen.Kernel.Input.DeviceMultiTouch.TouchEventEntry teEntry)
 			{
-				if (iaRect.CanAddTouch((Touch2D)teEntry.Touch))
+				if (iaRect.CanAddTouch(teEntry.Touch))
 				{
 					float bx, by;
 
 					ConvertPosition(renderer.Device, true, teEntry.X, teEntry.Y, out bx, out by);
 
-					var touchPropertySet = iaRect.AddTouch((Touch2D)teEntry.Touch);
+					var touchPropertySet = iaRect.AddTouch(teEntry.Touch);
 					((touchPropertySet.IsActive.VProperty as VBoolean)).SetValue(true);
 					((touchPropertySet.X.VProperty as VSingle)).SetValue(bx);
 					((touchPropertySet.Y.VProperty as VSingle)).SetValue(by);

@@ -146,7 +146,7 @@ namespace Zalrafen.Basics
             // inverts the selection, so the selected layers end up as zero bits. Main|A gives
             // 0xFC000000, All gives 0, and None gives 0xFF000000.
             device.GfxState.ReplayFilterMask = device.GfxState.ReplayFilterMask & ~(ReplayFilter)0xFF000000L 
-                                              | (ReplayFilter)((filterv) ^ (ReplayFilter)0xFF000000L);
+                                              | ((filterv) ^ (ReplayFilter)0xFF000000L);
             return true;
         }
 

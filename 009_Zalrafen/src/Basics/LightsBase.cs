@@ -527,7 +527,7 @@ namespace Zalrafen.Basics
             {
                 Matrix wsMatrix = Matrix.Identity;
 
-                LightPara l = ((LightsBase)light).Light;
+                LightPara l = light.Light;
 
                 // This keeps the unscaled intensity; the HDR branches below multiply it.
                 intensity = l.Intensity;
@@ -802,7 +802,7 @@ namespace Zalrafen.Basics
 
             protected override void Restore(VRenderer renderer, VDevice device, VRenderContext context)
             {
-                LightPara l = ((LightsBase)light).Light;
+                LightPara l = light.Light;
                 // Setup may have scaled the intensity by scale squared under HDR; this puts back
                 // the value saved at the start of Setup.
                 l.Intensity = intensity;

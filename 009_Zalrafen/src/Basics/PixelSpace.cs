@@ -118,7 +118,7 @@ namespace Zalrafen.Basics
         public Int32 OffsetX
         {
             get { return _OffsetX.Value; }
-            set { _OffsetX.SetValue((Int32)value); }
+            set { _OffsetX.SetValue(value); }
         }
         
         [VCategory("Align")]
@@ -127,7 +127,7 @@ namespace Zalrafen.Basics
         public Int32 OffsetY
         {
             get { return _OffsetY.Value; }
-            set { _OffsetY.SetValue((Int32)value); }
+            set { _OffsetY.SetValue(value); }
         }
         #endregion
 

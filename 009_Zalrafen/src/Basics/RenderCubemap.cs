@@ -147,7 +147,7 @@ namespace Zalrafen.Basics
         [Sort(12, 1), VCategory("Cubemap"), DefaultValue(true)]
         public Boolean Mipmaps
         {
-            get { return (Boolean)_Mipmaps.Value; }
+            get { return _Mipmaps.Value; }
             set { _Mipmaps.SetValue(value); }
         }
 

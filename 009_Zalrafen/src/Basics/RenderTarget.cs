@@ -216,7 +216,7 @@ namespace Zalrafen.Basics
         {
             get
             {
-                return (VResTexture)(VResource)_Texture.Value;
+                return (VResTexture)_Texture.Value;
             }
         }
 

@@ -1646,7 +1646,7 @@ namespace Zalrafen.Basics
         {
             // One comment statement per line; CRLF is normalized first, so no stray carriage
             // returns are left.
-            coll.AddRange(comment.Replace("\r\n", "\n").Split('\n').Select(s => (System.CodeDom.CodeCommentStatement)new System.CodeDom.CodeCommentStatement(s)).ToArray());
+            coll.AddRange(comment.Replace("\r\n", "\n").Split('\n').Select(s => new System.CodeDom.CodeCommentStatement(s)).ToArray());
         }
 
         [Localizable(false)]
@@ -1784,49 +1784,49 @@ namespace Zalrafen.Basics
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VSingle((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, 0f), typeof(float)));
+                                it.Name, it.Category, isInput, new VSingle((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, 0f), typeof(float)));
                         }
 
                         if (it.PropertyType == typeof(double))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VDouble((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, 0d), typeof(double)));
+                                it.Name, it.Category, isInput, new VDouble((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, 0d), typeof(double)));
                         }
                         else if (it.PropertyType == typeof(int))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VInt32((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, 0), typeof(int)));
+                                it.Name, it.Category, isInput, new VInt32((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, 0), typeof(int)));
                         }
                         else if (it.PropertyType == typeof(bool))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VBoolean((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, false), typeof(bool)));
+                                it.Name, it.Category, isInput, new VBoolean((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, false), typeof(bool)));
                         }
                         else if (it.PropertyType == typeof(string))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VString((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, null), typeof(string)));
+                                it.Name, it.Category, isInput, new VString((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, null), typeof(string)));
                         }
                         else if (it.PropertyType == typeof(SlimDX.Matrix))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VMatrix((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, default(SlimDX.Matrix)), typeof(SlimDX.Matrix)));
+                                it.Name, it.Category, isInput, new VMatrix((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, default(SlimDX.Matrix)), typeof(SlimDX.Matrix)));
                         }
                         else if (it.PropertyType == typeof(object))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VAnyObject((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, null), typeof(object)));
+                                it.Name, it.Category, isInput, new VAnyObject((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, null), typeof(object)));
                         }
                         else if (it.PropertyType == typeof(IAnimationController))
                         {
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VController<IAnimationController>((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, null), typeof(IAnimationController)));
+                                it.Name, it.Category, isInput, new VController<IAnimationController>((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, null), typeof(IAnimationController)));
                         }
 
                         // Arrays
@@ -1834,43 +1834,43 @@ namespace Zalrafen.Basics
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VArray<float>((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new float[0]), typeof(float[])));
+                                it.Name, it.Category, isInput, new VArray<float>((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new float[0]), typeof(float[])));
                         }
                         else if (it.PropertyType == typeof(double[]))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VArray<double>((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new double[0]), typeof(double[])));
+                                it.Name, it.Category, isInput, new VArray<double>((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new double[0]), typeof(double[])));
                         }
                         else if (it.PropertyType == typeof(int[]))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VArray<int>((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new int[0]), typeof(int[])));
+                                it.Name, it.Category, isInput, new VArray<int>((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new int[0]), typeof(int[])));
                         }
                         else if (it.PropertyType == typeof(byte[]))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VArray<byte>((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new byte[0]), typeof(byte[])));
+                                it.Name, it.Category, isInput, new VArray<byte>((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new byte[0]), typeof(byte[])));
                         }
                         else if (it.PropertyType == typeof(bool[]))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VArray<bool>((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new bool[0]), typeof(bool[])));
+                                it.Name, it.Category, isInput, new VArray<bool>((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new bool[0]), typeof(bool[])));
                         }
                         else if (it.PropertyType == typeof(string[]))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VArray<string>((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new string[0]), typeof(string[])));
+                                it.Name, it.Category, isInput, new VArray<string>((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new string[0]), typeof(string[])));
                         }
                         else if (it.PropertyType == typeof(SlimDX.Matrix[]))
                         {
                             // add to RootComponent if not found there
                             Properties.Add(new VDynamicPropertyDescriptor(
-                                it.Name, it.Category, isInput, new VArray<SlimDX.Matrix>((BGroup)(isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new SlimDX.Matrix[0]), typeof(SlimDX.Matrix[])));
+                                it.Name, it.Category, isInput, new VArray<SlimDX.Matrix>((isInput ? (BGroup.A | BGroup.Z) : BGroup.z), this, new SlimDX.Matrix[0]), typeof(SlimDX.Matrix[])));
                         }
                     }
                     else if (ni is ScriptMethodEventItem)

@@ -82,7 +82,7 @@ namespace Zalrafen.Basics
                 bool spec = this.SpecularOn;
                 // Specular on selects the Phong model, which is cast to its Gouraud base so shared
                 // colours are set once.
-                PgLightingGouraud lm = (spec ? (PgLightingGouraud)nm.MaterialDefinition.SetPresetLightingModel<PgLightingPhong>(PgLightingBaseColor.PRESET_WHITE, false) : (PgLightingGouraud)nm.MaterialDefinition.SetPresetLightingModel<PgLightingGouraud>(PgLightingBaseColor.PRESET_WHITE, false));
+                PgLightingGouraud lm = (spec ? (PgLightingGouraud)nm.MaterialDefinition.SetPresetLightingModel<PgLightingPhong>(PgLightingBaseColor.PRESET_WHITE, false) : nm.MaterialDefinition.SetPresetLightingModel<PgLightingGouraud>(PgLightingBaseColor.PRESET_WHITE, false));
                 // Werte etc. kopieren
                 lm.BaseColor = this.Diffuse;
                 lm.Emissive = this.Emissive;

@@ -924,7 +924,7 @@ namespace Zalrafen.Basics
 						Quaternion.Identity,
 						new Vector3(current.XScale, current.YScale, current.ZScale),
 						new Vector3(-current.XRotC, -current.YRotC, -current.ZRotC),
-						Quaternion.RotationYawPitchRoll((float)current.YRot / RAD, (float)current.XRot / RAD, (float)current.ZRot / RAD),
+						Quaternion.RotationYawPitchRoll(current.YRot / RAD, current.XRot / RAD, current.ZRot / RAD),
 						new Vector3(-current.XPos, -current.YPos, -current.ZPos));
 				}
 

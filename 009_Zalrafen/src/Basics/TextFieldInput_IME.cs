@@ -87,7 +87,7 @@ namespace Zalrafen.Basics
                 var index = Misc.Clamp((e as VEventArgsInt32)?.Arg ?? 0,0,9);
                 // Candidate indices map to number keys the way they appear on a keyboard: 0 to 8
                 // become D1 to D9, and 9 becomes D0. For example, index 2 sends D3.
-                var Key = (Keys)(index==9?Keys.D0:(Keys.D1+index));
+                var Key = (index==9?Keys.D0:(Keys.D1+index));
                 ProcessKey(Key);
             }
         }

@@ -86,12 +86,12 @@ namespace Zalrafen.Basics
 			/// </summary>
 			public void ApplyViewport(VDevice device)
 			{
-				this.Viewport.ApplyViewport((VDevice)device);
+				this.Viewport.ApplyViewport(device);
 			}
 
 			public Viewport GetViewport(VDevice device, bool inClusterSpace = false)
 			{
-				return this.Viewport.GetViewport((VDevice)device, inClusterSpace);
+				return this.Viewport.GetViewport(device, inClusterSpace);
 			}
 
 			public bool Cleared

@@ -921,7 +921,7 @@ namespace Zalrafen.Basics
 			/// </summary>
 			public override int GetHashCode()
 			{
-				return (int)(this.TessLevelCPX * 100 + this.TessLevelCPY) + (int)this.LeftEdge * 5000;
+				return (this.TessLevelCPX * 100 + this.TessLevelCPY) + (int)this.LeftEdge * 5000;
 			}
 
 			/// <summary>

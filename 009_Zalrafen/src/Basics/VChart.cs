@@ -783,7 +783,7 @@ namespace Zalrafen.Basics
 							if (showZeros)
 							{
 								tempValues.Add(new PointF(xOffs, value));
-								tempyZeroSections.Add((Int32)0);
+								tempyZeroSections.Add(0);
 								verts++;
 							}
 							else
@@ -792,7 +792,7 @@ namespace Zalrafen.Basics
 								if (valueNext != 0)
 								{
 									tempValues.Add(new PointF(xOffs, value));
-									tempyZeroSections.Add((Int32)2);
+									tempyZeroSections.Add(2);
 									verts ++;
 
 								}
@@ -891,7 +891,7 @@ namespace Zalrafen.Basics
 									if (valueBefore == 0)
 									{
 										tempValues.Add(new PointF(xOffs, value));
-										tempyZeroSections.Add((Int32)0);
+										tempyZeroSections.Add(0);
 										verts++;
 									}
 									else if (valueNext == 0)
@@ -1005,7 +1005,7 @@ namespace Zalrafen.Basics
 									if (valueBefore == 0)
 									{
 										tempValues.Add(new PointF(xOffs, value));
-										tempyZeroSections.Add((Int32)0);
+										tempyZeroSections.Add(0);
 										verts++;
 									}
 									else if (valueNext == 0)

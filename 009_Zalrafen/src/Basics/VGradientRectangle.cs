@@ -642,12 +642,12 @@ namespace Zalrafen.Basics
                 {
                     for (j = 0; j < numQuadsY; j++)
                     {
-                        indices[n++] = (uint)(template[0] + templateBaseVert);
-                        indices[n++] = (uint)(template[1] + templateBaseVert);
-                        indices[n++] = (uint)(template[2] + templateBaseVert);
-                        indices[n++] = (uint)(template[3] + templateBaseVert);
-                        indices[n++] = (uint)(template[4] + templateBaseVert);
-                        indices[n++] = (uint)(template[5] + templateBaseVert);
+                        indices[n++] = (template[0] + templateBaseVert);
+                        indices[n++] = (template[1] + templateBaseVert);
+                        indices[n++] = (template[2] + templateBaseVert);
+                        indices[n++] = (template[3] + templateBaseVert);
+                        indices[n++] = (template[4] + templateBaseVert);
+                        indices[n++] = (template[5] + templateBaseVert);
                         // Moves the template down one cell in the same column.
                         templateBaseVert++;
                     }

@@ -164,7 +164,7 @@ namespace Zalrafen.Basics
         [VCategory("Tester")]
         public IMeshTester Tester
         {
-            get { return (IMeshTester)_Tester.Value;}
+            get { return _Tester.Value;}
         }
 
         [VCategory("Pointer")]

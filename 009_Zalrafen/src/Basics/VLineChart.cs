@@ -1356,7 +1356,7 @@ namespace Zalrafen.Basics
                                 else
                                 {
                                     // store this piece of line
-                                    lineCollection.Add(new LineInfo(i, turning, angle, (Vector2)middle - start,
+                                    lineCollection.Add(new LineInfo(i, turning, angle, middle - start,
                                         PointState.End, true, end));
 
                                 }

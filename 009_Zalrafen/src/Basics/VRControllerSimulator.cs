@@ -423,7 +423,7 @@ namespace Zalrafen.Basics
 
                                 VrTouchConfig options = new VrTouchConfig();
 								options.gravity = touch.Gravity;
-								options.group = (TouchGroup)(int)touch.TouchGroups;
+								options.group = (TouchGroup)touch.TouchGroups;
 								options.method = touch.IntersectMode;
 								options.range = touch.Range;
 								options.triggermask = touch.TriggerButtonMask;

@@ -807,7 +807,7 @@ namespace Zalrafen.Basics
                     // Rendering is skipped unless the texture stage index is in the range 0 to 7.
                     // Texture.Restore below is still called in either case, so it stays paired
                     // with the Setup call above.
-                    if (para.TextureSlot >= 0 && (int)para.TextureSlot < 8)
+                    if (para.TextureSlot >= 0 && para.TextureSlot < 8)
                     {
                         device.VRS.ZFunction.SetupWrite(YesNo.No);
 

@@ -155,7 +155,7 @@ namespace Zalrafen.Basics
 				if ((InvalidGroups & AbsGroup.InactiveBlocking) != 0)
 				{
 					var f = Blocking.BlockFlags;
-					if (((VLinkable)Linkable).__blocked) 
+					if (Linkable.__blocked) 
 						f |= AbsBlocked.Manual;
 
 					if (blockFlags != f)
@@ -167,7 +167,7 @@ namespace Zalrafen.Basics
 							RevNode.InvalidateDueBlocking();
 					}
 
-					Inactive = ((VLinkable)Linkable).__inactive;
+					Inactive = Linkable.__inactive;
 				}
 				// World, view and projection changes all shift screen depth, so each forces a
 				// resort unless manually blocked.

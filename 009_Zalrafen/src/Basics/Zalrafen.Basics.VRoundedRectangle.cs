@@ -412,7 +412,7 @@ namespace Zalrafen.Basics
 				}
 				// Vertextype is carried over from the previous set because ValidateComponent2 does
 				// not receive it.
-				this.ps = new VRoundedRectangle.ParameterSet(width, height, ((Zalrafen.Kernel.Gfx.VAlignmentX)(this.AlignX)), ((Zalrafen.Kernel.Gfx.VAlignmentY)(this.AlignY)), ((ushort)(tessX)), ((ushort)(tessY)), ((ushort)(tessRoundness)), ((VRoundedRectangle.TextureMode)(this.Texture)), this.SubsetFilled, this.ps.Vertextype, this.RoundedTopLeft, this.RoundedBottomLeft, this.RoundedTopRight, this.RoundedBottomRight, this.RoundedSize, ((VRoundedRectangle.RoundedAlignmentTypes)(this.RoundedAlignment)));
+				this.ps = new VRoundedRectangle.ParameterSet(width, height, this.AlignX, this.AlignY, ((ushort)(tessX)), ((ushort)(tessY)), ((ushort)(tessRoundness)), this.Texture, this.SubsetFilled, this.ps.Vertextype, this.RoundedTopLeft, this.RoundedBottomLeft, this.RoundedTopRight, this.RoundedBottomRight, this.RoundedSize, this.RoundedAlignment);
 				this.haveBB = false;
 			}
 			return base.ValidateComponent2(renderer, device, groups);
@@ -573,9 +573,9 @@ namespace Zalrafen.Basics
 				{
 					if ((this.SubsetFilled == true))
 					{
-						this.NumVerts = (int)(((tessLevelX + 2) 
+						this.NumVerts = (((tessLevelX + 2) 
 									* (tessLevelY + 2)));
-						this.NumFaces = ((int)(((tessLevelX + 1) 
+						this.NumFaces = ((((tessLevelX + 1) 
 									* ((tessLevelY + 1) * 2))));
 					}
 					else
@@ -626,109 +626,109 @@ namespace Zalrafen.Basics
 						// A rounded corner counts (rows+2)*(rings+2) vertices and
 						// (rows+1)*(2*rings+1) triangles, because the first ring holds single
 						// triangles.
-						this.NumVerts = (int)((this.NumVerts + ((2 + this.TessLevelRoundness) 
+						this.NumVerts = ((this.NumVerts + ((2 + this.TessLevelRoundness) 
 									* (2 + tessLevelRoundA))));
-						this.NumFaces = ((int)((this.NumFaces + ((1 + this.TessLevelRoundness) 
+						this.NumFaces = (((this.NumFaces + ((1 + this.TessLevelRoundness) 
 									* (1 + (2 * tessLevelRoundA))))));
 					}
 					else if ((VRoundedRectangle.TextureMode.Wrap == this.Texturable))
 					{
-						this.NumVerts = (int)((this.NumVerts + ((2 + tessLevelRoundA) 
+						this.NumVerts = ((this.NumVerts + ((2 + tessLevelRoundA) 
 									* (2 + wrapTessHalver))));
-						this.NumFaces = ((int)((this.NumFaces + ((1 + wrapTessHalver) 
+						this.NumFaces = (((this.NumFaces + ((1 + wrapTessHalver) 
 									* (1 + (2 * tessLevelRoundA))))));
 					}
 					else
 					{
-						this.NumVerts = (int)((this.NumVerts + ((tessLevelRoundA + 2) 
+						this.NumVerts = ((this.NumVerts + ((tessLevelRoundA + 2) 
 									* (tessLevelRoundA + 2))));
-						this.NumFaces = ((int)((this.NumFaces + (((1 + tessLevelRoundA) 
+						this.NumFaces = (((this.NumFaces + (((1 + tessLevelRoundA) 
 									* (1 + tessLevelRoundA)) 
 									* 2))));
 					}
 					if (this.RoundedBottomLeft)
 					{
-						this.NumVerts = (int)((this.NumVerts + ((2 + this.TessLevelRoundness) 
+						this.NumVerts = ((this.NumVerts + ((2 + this.TessLevelRoundness) 
 									* (2 + tessLevelRoundA))));
-						this.NumFaces = ((int)((this.NumFaces + ((1 + this.TessLevelRoundness) 
+						this.NumFaces = (((this.NumFaces + ((1 + this.TessLevelRoundness) 
 									* (1 + (2 * tessLevelRoundA))))));
 					}
 					else if ((VRoundedRectangle.TextureMode.Wrap == this.Texturable))
 					{
-						this.NumVerts = (int)((this.NumVerts + ((2 + tessLevelRoundA) 
+						this.NumVerts = ((this.NumVerts + ((2 + tessLevelRoundA) 
 									* (2 + wrapTessHalver))));
-						this.NumFaces = ((int)((this.NumFaces + ((1 + wrapTessHalver) 
+						this.NumFaces = (((this.NumFaces + ((1 + wrapTessHalver) 
 									* (1 + (2 * tessLevelRoundA))))));
 					}
 					else
 					{
-						this.NumVerts = (int)((this.NumVerts + ((tessLevelRoundA + 2) 
+						this.NumVerts = ((this.NumVerts + ((tessLevelRoundA + 2) 
 									* (tessLevelRoundA + 2))));
-						this.NumFaces = ((int)((this.NumFaces + (((1 + tessLevelRoundA) 
+						this.NumFaces = (((this.NumFaces + (((1 + tessLevelRoundA) 
 									* (1 + tessLevelRoundA)) 
 									* 2))));
 					}
 					if (this.RoundedTopRight)
 					{
-						this.NumVerts = (int)((this.NumVerts + ((2 + this.TessLevelRoundness) 
+						this.NumVerts = ((this.NumVerts + ((2 + this.TessLevelRoundness) 
 									* (2 + tessLevelRoundA))));
-						this.NumFaces = ((int)((this.NumFaces + ((1 + this.TessLevelRoundness) 
+						this.NumFaces = (((this.NumFaces + ((1 + this.TessLevelRoundness) 
 									* (1 + (2 * tessLevelRoundA))))));
 					}
 					else if ((VRoundedRectangle.TextureMode.Wrap == this.Texturable))
 					{
-						this.NumVerts = (int)((this.NumVerts + ((2 + tessLevelRoundA) 
+						this.NumVerts = ((this.NumVerts + ((2 + tessLevelRoundA) 
 									* (2 + wrapTessHalver))));
-						this.NumFaces = ((int)((this.NumFaces + ((1 + wrapTessHalver) 
+						this.NumFaces = (((this.NumFaces + ((1 + wrapTessHalver) 
 									* (1 + (2 * tessLevelRoundA))))));
 					}
 					else
 					{
-						this.NumVerts = (int)((this.NumVerts + ((tessLevelRoundA + 2) 
+						this.NumVerts = ((this.NumVerts + ((tessLevelRoundA + 2) 
 									* (tessLevelRoundA + 2))));
-						this.NumFaces = ((int)((this.NumFaces + (((1 + tessLevelRoundA) 
+						this.NumFaces = (((this.NumFaces + (((1 + tessLevelRoundA) 
 									* (1 + tessLevelRoundA)) 
 									* 2))));
 					}
 					if (this.RoundedBottomRight)
 					{
-						this.NumVerts = (int)((this.NumVerts + ((2 + this.TessLevelRoundness) 
+						this.NumVerts = ((this.NumVerts + ((2 + this.TessLevelRoundness) 
 									* (2 + tessLevelRoundA))));
-						this.NumFaces = ((int)((this.NumFaces + ((1 + this.TessLevelRoundness) 
+						this.NumFaces = (((this.NumFaces + ((1 + this.TessLevelRoundness) 
 									* (1 + (2 * tessLevelRoundA))))));
 					}
 					else if ((VRoundedRectangle.TextureMode.Wrap == this.Texturable))
 					{
-						this.NumVerts = (int)((this.NumVerts + ((2 + tessLevelRoundA) 
+						this.NumVerts = ((this.NumVerts + ((2 + tessLevelRoundA) 
 									* (2 + wrapTessHalver))));
-						this.NumFaces = ((int)((this.NumFaces + ((1 + wrapTessHalver) 
+						this.NumFaces = (((this.NumFaces + ((1 + wrapTessHalver) 
 									* (1 + (2 * tessLevelRoundA))))));
 					}
 					else
 					{
-						this.NumVerts = (int)((this.NumVerts + ((tessLevelRoundA + 2) 
+						this.NumVerts = ((this.NumVerts + ((tessLevelRoundA + 2) 
 									* (tessLevelRoundA + 2))));
-						this.NumFaces = ((int)((this.NumFaces + (((1 + tessLevelRoundA) 
+						this.NumFaces = (((this.NumFaces + (((1 + tessLevelRoundA) 
 									* (1 + tessLevelRoundA)) 
 									* 2))));
 					}
 					if ((this.SubsetFilled == true))
 					{
-						this.NumVerts = (int)((this.NumVerts + ((resTessRoundness + 2) 
+						this.NumVerts = ((this.NumVerts + ((resTessRoundness + 2) 
 									* (resTessLevelY + 2))));
-						this.NumFaces = ((int)((this.NumFaces + (((resTessRoundness + 1) 
+						this.NumFaces = (((this.NumFaces + (((resTessRoundness + 1) 
 									* (resTessLevelY + 1)) 
 									* 2))));
 					}
 					// These are the four edge strips, two horizontal and two vertical. Their size
 					// depends on the remaining tessellation and the number of rings.
-					this.NumVerts = (int)((this.NumVerts + ((2 
+					this.NumVerts = ((this.NumVerts + ((2 
 									* ((resTessRoundness + 2) 
 									* (tessLevelRoundA + 2))) 
 									+ (2 
 									* ((resTessLevelY + 2) 
 									* (tessLevelRoundA + 2))))));
-					this.NumFaces = ((int)((this.NumFaces + ((4 
+					this.NumFaces = (((this.NumFaces + ((4 
 									* ((resTessRoundness + 1) 
 									* (tessLevelRoundA + 1))) 
 									+ (4 

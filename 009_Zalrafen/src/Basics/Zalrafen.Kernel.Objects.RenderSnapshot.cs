@@ -381,7 +381,7 @@ namespace Zalrafen.Basics
             // Only restored when SetupAbs saved a value, so an out-of-range selection never
             // overwrites the mask.
             if (OldClipPlaneMask != null)
-                device.GfxState.ClipPlaneMask = (byte)OldClipPlaneMask.Value;
+                device.GfxState.ClipPlaneMask = OldClipPlaneMask.Value;
         }
     }
     #endregion
@@ -573,7 +573,7 @@ namespace Zalrafen.Basics
 
             // Only restored when SetupAbs actually saved the mask.
             if (OldClipPlaneMask != null)
-                device.GfxState.ClipPlaneMask = (byte)OldClipPlaneMask.Value;
+                device.GfxState.ClipPlaneMask = OldClipPlaneMask.Value;
         }
     }
     #endregion
