@@ -678,12 +678,12 @@ namespace Zalrafen.Fonts
                     // The layout result is in reference character units. Scaling by
                     // VFONT_CHAR_SIZE_REF turns it into the units used by the Width and Height
                     // inputs. For example, 0.5 units with a reference size of 100 gives 50.
-                    bIndValuesChanged |= _BoundingBoxX.SetValue(result.LowLeftFront.X * (float)VFont.VFONT_CHAR_SIZE_REF);
+                    bIndValuesChanged |= _BoundingBoxX.SetValue(result.LowLeftFront.X * VFont.VFONT_CHAR_SIZE_REF);
                     // The Y position is taken from the upper-right-rear corner, so BoundingBoxY is
                     // the top edge, not the bottom.
-                    bIndValuesChanged |= _BoundingBoxY.SetValue(result.UpRightRear.Y * (float)VFont.VFONT_CHAR_SIZE_REF);
-                    bIndValuesChanged |= _BoundingBoxWidth.SetValue((result.UpRightRear.X - result.LowLeftFront.X) * (float)VFont.VFONT_CHAR_SIZE_REF);
-                    bIndValuesChanged |= _BoundingBoxHeight.SetValue((result.UpRightRear.Y - result.LowLeftFront.Y) * (float)VFont.VFONT_CHAR_SIZE_REF);
+                    bIndValuesChanged |= _BoundingBoxY.SetValue(result.UpRightRear.Y * VFont.VFONT_CHAR_SIZE_REF);
+                    bIndValuesChanged |= _BoundingBoxWidth.SetValue((result.UpRightRear.X - result.LowLeftFront.X) * VFont.VFONT_CHAR_SIZE_REF);
+                    bIndValuesChanged |= _BoundingBoxHeight.SetValue((result.UpRightRear.Y - result.LowLeftFront.Y) * VFont.VFONT_CHAR_SIZE_REF);
                     String strText = textValue;
                     // A consumed/remainder split only makes sense when a width or height limits
                     // the layout. Unbounded layouts, and null or empty text, report nothing

@@ -402,7 +402,7 @@ namespace Zalrafen.Fonts
 		[VCategory("Layout")]
 		[DefaultValue(VStringAlignment.Near)]
 		[Sort(3)]
-		public VStringAlignment LineAlignment { get { return (VStringAlignment)(int)(_LineAlignment.Value); } set { _LineAlignment.SetValue((Int32)(value)); } }
+		public VStringAlignment LineAlignment { get { return (VStringAlignment)_LineAlignment.Value; } set { _LineAlignment.SetValue((Int32)(value)); } }
 		HasProperty IEditableText.HasLineAlignment
 		{
 			get
@@ -415,7 +415,7 @@ namespace Zalrafen.Fonts
 		[VCategory("Layout")]
 		[DefaultValue(VerticalTextAlignment.Top)]
 		[Sort(2)]
-		public VerticalTextAlignment TextAlignment { get { return (VerticalTextAlignment)(int)(_TextAlignment.Value); } set { _TextAlignment.SetValue((Int32)(value)); } }
+		public VerticalTextAlignment TextAlignment { get { return (VerticalTextAlignment)_TextAlignment.Value; } set { _TextAlignment.SetValue((Int32)(value)); } }
 		HasProperty IEditableText.HasTextAlignment
 		{
 			get
@@ -455,7 +455,7 @@ namespace Zalrafen.Fonts
 		[VCategory("Layout")]
 		[DefaultValue(WrapType.Word)]
 		[Sort(1)]
-		public WrapType TextWrapping { get { return (WrapType)(int)(_TextWrapping.Value); } set { _TextWrapping.SetValue((Int32)(value)); } }
+		public WrapType TextWrapping { get { return (WrapType)_TextWrapping.Value; } set { _TextWrapping.SetValue((Int32)(value)); } }
 		HasProperty IEditableText.HasTextWrapping
 		{
 			get
@@ -500,12 +500,12 @@ namespace Zalrafen.Fonts
 		[VCategory("Layout")]
 		[DefaultValue(BoundingBoxDefinition.Static)]
 		[Sort(6)]
-		public BoundingBoxDefinition BoundingBox { get { return (BoundingBoxDefinition)(int)(_BoundingBox.Value); } set { _BoundingBox.SetValue((Int32)(value)); } }
+		public BoundingBoxDefinition BoundingBox { get { return (BoundingBoxDefinition)_BoundingBox.Value; } set { _BoundingBox.SetValue((Int32)(value)); } }
 
 		[VCategory("Extended Layout")]
 		[DefaultValue(MonospaceType.Default)]
 		[Sort(1)]
-		public MonospaceType Monospace { get { return (MonospaceType)(int)(_Monospace.Value); } set { _Monospace.SetValue((Int32)(value)); } }
+		public MonospaceType Monospace { get { return (MonospaceType)_Monospace.Value; } set { _Monospace.SetValue((Int32)(value)); } }
 
 		[VCategory("Extended Layout")]
 		[Percentage]

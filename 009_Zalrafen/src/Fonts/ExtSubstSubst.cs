@@ -49,7 +49,7 @@ namespace Zalrafen.Fonts
 
             // The wrapped subtable is read with both passes immediately, so callers treat this
             // wrapper as already complete after Read.
-            subTable = GetSubTableInstance((Lookup.LookupType)this.extensionLookupType, 0);
+            subTable = GetSubTableInstance(this.extensionLookupType, 0);
             subTable.Read(reader, exOffset);
             subTable.Read2(reader, exOffset);
         }

@@ -186,7 +186,7 @@ namespace Zalrafen.Fonts
             {
                 // Enumerates the fontcount fonts present now, which matches the indices written
                 // into the key.
-                var enumerator = new ResourceFontFileEnumerator(factory, this, collectionKey, (int)fontcount);
+                var enumerator = new ResourceFontFileEnumerator(factory, this, collectionKey, fontcount);
                 enumerators.Add(enumerator);
 
                 return enumerator;

@@ -84,23 +84,23 @@ namespace Zalrafen.Fonts
     {
         private ulong _bits;
         public int LangID { get { return (int)(_bits & 0xffff); } set { _bits = (_bits & ~(ulong)0xffff) | ((uint)value & 0xffff); } }
-        public bool Numeric { get { return (_bits & 0x10000) != 0; } set { _bits = (ulong)(value ? (_bits | 0x10000) : (_bits & ~0x10000UL)); } }
-        public bool Complex { get { return (_bits & 0x20000) != 0; } set { _bits = (ulong)(value ? (_bits | 0x20000) : (_bits & ~0x20000UL)); } }
-        public bool NeedsWordBreaking { get { return (_bits & 0x40000) != 0; } set { _bits = (ulong)(value ? (_bits | 0x40000) : (_bits & ~0x40000UL)); } }
-        public bool NeedsCaretInfo { get { return (_bits & 0x80000) != 0; } set { _bits = (ulong)(value ? (_bits | 0x80000) : (_bits & ~0x80000UL)); } }
+        public bool Numeric { get { return (_bits & 0x10000) != 0; } set { _bits = (value ? (_bits | 0x10000) : (_bits & ~0x10000UL)); } }
+        public bool Complex { get { return (_bits & 0x20000) != 0; } set { _bits = (value ? (_bits | 0x20000) : (_bits & ~0x20000UL)); } }
+        public bool NeedsWordBreaking { get { return (_bits & 0x40000) != 0; } set { _bits = (value ? (_bits | 0x40000) : (_bits & ~0x40000UL)); } }
+        public bool NeedsCaretInfo { get { return (_bits & 0x80000) != 0; } set { _bits = (value ? (_bits | 0x80000) : (_bits & ~0x80000UL)); } }
         /// <summary>
         /// The character set occupies bits 20 to 27, and only its low 8 bits are kept. For example,
         /// 300 is stored as 44.
         /// </summary>
         public int CharSet { get { return (int)((_bits >> 20) & 0xff); } set { _bits = (_bits & ~((ulong)0xff << 20)) | ((uint)(value << 20) & (0xff << 20)); } }
-        public bool Control { get { return (_bits & 0x10000000) != 0; } set { _bits = (ulong)(value ? (_bits | 0x10000000) : (_bits & ~0x10000000UL)); } }
-        public bool PrivateUseArea { get { return (_bits & 0x20000000) != 0; } set { _bits = (ulong)(value ? (_bits | 0x20000000) : (_bits & ~0x20000000UL)); } }
-        public bool NeedsCharacterJustify { get { return (_bits & 0x40000000) != 0; } set { _bits = (ulong)(value ? (_bits | 0x40000000) : (_bits & ~0x40000000UL)); } }
+        public bool Control { get { return (_bits & 0x10000000) != 0; } set { _bits = (value ? (_bits | 0x10000000) : (_bits & ~0x10000000UL)); } }
+        public bool PrivateUseArea { get { return (_bits & 0x20000000) != 0; } set { _bits = (value ? (_bits | 0x20000000) : (_bits & ~0x20000000UL)); } }
+        public bool NeedsCharacterJustify { get { return (_bits & 0x40000000) != 0; } set { _bits = (value ? (_bits | 0x40000000) : (_bits & ~0x40000000UL)); } }
         /// <summary>
         /// Bit 31 is set through a ulong shift so the mask stays unsigned and 64 bits wide when it
         /// is complemented to clear.
         /// </summary>
-        public bool InvalidGlyph { get { return (_bits & 0x80000000) != 0; } set { _bits = (ulong)(value ? (_bits | ((ulong)1 << 0x1f)) : (_bits & ~((ulong)1 << 0x1f))); } }
+        public bool InvalidGlyph { get { return (_bits & 0x80000000) != 0; } set { _bits = (value ? (_bits | ((ulong)1 << 0x1f)) : (_bits & ~((ulong)1 << 0x1f))); } }
         public bool InvalidLogAttr { get { return (_bits & 0x100000000) != 0; } set { _bits = value ? (_bits | ((ulong)1 << 0x20)) : (_bits & ~((ulong)1 << 0x20)); } }
         public bool CDM { get { return (_bits & 0x200000000) != 0; } set { _bits = value ? (_bits | ((ulong)1 << 0x21)) : (_bits & ~((ulong)1 << 0x21)); } }
         public bool AmbiguousCharSet { get { return (_bits & 0x400000000) != 0; } set { _bits = value ? (_bits | ((ulong)1 << 0x22)) : (_bits & ~((ulong)1 << 0x22)); } }

@@ -169,8 +169,8 @@ namespace Zalrafen.Fonts
 					CustomVertex.PositionNormalTextured * vertices = null;
 					void * indices = null;
 					GeometrySubset * subsets = null;
-					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), (&subsets) );
-					for ( int i = 0; i < ( int ) geometryPara.SubsetCount; i++ )
+					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), (&indices), (&subsets) );
+					for ( int i = 0; i < geometryPara.SubsetCount; i++ )
 					{
 						// For example, with texIndices {2, 5} and ranges {0, 3, 5}, subset 1
 						// starts at index 18 with 12 indices and at vertex 12 with 8 vertices.
@@ -206,7 +206,7 @@ namespace Zalrafen.Fonts
 							VTextureGlyphInfo vTextureGlyphInfo = glyphInfos[glyphIndex];
 							// Page metrics are recomputed only when the page changes. Because the
 							// characters are sorted by page, this happens once per subset.
-							if ( ( ushort ) vTextureGlyphInfo.TextureIndex != currentTexture )
+							if ( vTextureGlyphInfo.TextureIndex != currentTexture )
 							{
 								currentTexture = vTextureGlyphInfo.TextureIndex;
 								// Page size in atlas pixels, mapped to reference units. For
@@ -316,8 +316,8 @@ namespace Zalrafen.Fonts
 					CustomVertex.PositionNormalTextured * vertices = null; 
 					void * indices = null;
 					GeometrySubset * subsets = null;
-					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), (&subsets) );
-					for ( int i = 0; i < ( int ) geometryPara.SubsetCount; i++ )
+					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), (&indices), (&subsets) );
+					for ( int i = 0; i < geometryPara.SubsetCount; i++ )
 					{
 						subsets[i].IndexFirst = ranges[i] * 6;
 						subsets[i].IndexCount = ( ranges[i + 1] - ranges[i] ) * 6;
@@ -336,7 +336,7 @@ namespace Zalrafen.Fonts
 						VChar vChar = vChars[j];
 						// Character is used directly as an index into TextureGlyphs. A value
 						// outside the table throws and ends the build in the catch below.
-						Zalrafen.FileFormat.sTextureFontGlyph glyph = textureGlyphs[( int ) ( ( int ) vChar.Character )];
+						Zalrafen.FileFormat.sTextureFontGlyph glyph = textureGlyphs[( ( int ) vChar.Character )];
 						// Page 65535 marks a non-existant character: it has no page and gets an empty quad.
 						bool noGlyph = glyph.TexturePage == 65535;
 						if ( glyph.TexturePage != texturePage && !noGlyph )
@@ -438,8 +438,8 @@ namespace Zalrafen.Fonts
 					CustomVertex.PositionNormalColorTextured* vertices = null;
 					void * indices = null;
 					GeometrySubset * subsets = null;
-					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), (&subsets) );
-					for ( int i = 0; i < ( int ) geometryPara.SubsetCount; i++ )
+					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), (&indices), (&subsets) );
+					for ( int i = 0; i < geometryPara.SubsetCount; i++ )
 					{
 						subsets[i].IndexFirst = ranges[i] * 6;
 						subsets[i].IndexCount = ( ranges[i + 1] - ranges[i] ) * 6;
@@ -467,7 +467,7 @@ namespace Zalrafen.Fonts
 						if ( styledTextureFont.TryGetTextureIndex ( vChar.Character, out textureIndex, out glyphIndex ) )
 						{
 							VTextureGlyphInfo vTextureGlyphInfo = glyphInfos[glyphIndex];
-							if ( ( ushort ) vTextureGlyphInfo.TextureIndex != currentTexture )
+							if ( vTextureGlyphInfo.TextureIndex != currentTexture )
 							{
 								currentTexture = vTextureGlyphInfo.TextureIndex;
 								texWidth = ( float ) textureInfos[( int ) (currentTexture)].Width / 1024f * emScale * scale;
@@ -575,8 +575,8 @@ namespace Zalrafen.Fonts
 					CustomVertex.PositionNormalTextured* vertices = null;
 					void * indices = null;
 					GeometrySubset * subsets = null;
-					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), (&subsets) );
-					for ( int i = 0; i < ( int ) geometryPara.SubsetCount; i++ )
+					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), (&indices), (&subsets) );
+					for ( int i = 0; i < geometryPara.SubsetCount; i++ )
 					{
 						// For example, with ranges {0, 3, 5}, subset 1 starts at index 162 and
 						// vertex 48.
@@ -749,8 +749,8 @@ namespace Zalrafen.Fonts
 					CustomVertex.PositionNormalColorTextured* vertices = null;
 					void * indices = null;
 					GeometrySubset * subsets = null;
-					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), ( void * * ) (&indices), (&subsets) );
-					for ( int i = 0; i < ( int ) geometryPara.SubsetCount; i++ )
+					resource.BeginLoad ( ref geometryPara, ( void * * ) (&vertices), (&indices), (&subsets) );
+					for ( int i = 0; i < geometryPara.SubsetCount; i++ )
 					{
 						subsets[i].IndexFirst = ranges[i] * 9 * 6;
 						subsets[i].IndexCount = ( ranges[i + 1] - ranges[i] ) * 9 * 6;

@@ -87,11 +87,11 @@ namespace Zalrafen.Fonts
             dst = reuseR.Text;
             // The reused text object is handed to Clone so its storage can be refilled in place
             // instead of allocating a new one each validation.
-            dst = (VText)srcText.Clone(dst);
+            dst = srcText.Clone(dst);
           }
           else
           {
-            dst = (VText)srcText.Clone ();
+            dst = srcText.Clone ();
           }
 
           // Hidden source text is still copied, but the effect is skipped, so the result mirrors

@@ -812,7 +812,7 @@ namespace Zalrafen.Fonts
 			{
 				for(int i = start; i < end; i++)
 				{
-					key = (int)shuffler[i];
+					key = shuffler[i];
 					add.M41 = chrs[key].WidthB / 2f * scaleOffs;
 					chrs[key].Transformation = Matrix.Multiply(add,chrs[key].Transformation);
 				}
@@ -823,7 +823,7 @@ namespace Zalrafen.Fonts
 
 					for(int i = start; i < end; i++)
 					{
-						key = (int)shuffler[i];
+						key = shuffler[i];
 						add.M41 = chrs[key].WidthB * scaleOffs;
 						chrs[key].Transformation = Matrix.Multiply(add,chrs[key].Transformation);
 					}
@@ -1087,7 +1087,7 @@ namespace Zalrafen.Fonts
 					if(y) toScaling.M22 = convValue;
 					if(z) toScaling.M33 = convValue;
 
-					key = (int)shuffler[i];
+					key = shuffler[i];
 					trans.M41 = -chrs[key].WidthB / 2f;
 					scale = Matrix.Multiply(trans,toScaling);
 
@@ -1109,7 +1109,7 @@ namespace Zalrafen.Fonts
 					if(y) toScaling.M22 = convValue;
 					if(z) toScaling.M33 = convValue;
 
-					key = (int)shuffler[i];
+					key = shuffler[i];
 					trans.M41 = -chrs[key].WidthB;
 
 					scale = Matrix.Multiply(trans,toScaling);

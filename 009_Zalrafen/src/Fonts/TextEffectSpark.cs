@@ -974,7 +974,7 @@ namespace Zalrafen.Fonts
 			// With a zero range no gradient was set for this update, so every character gets zero
 			// offset.
 			if (range != 0)
-				return ((gradient * segmStart + (float)sparkEnd + gradient * segmEnd + (float)sparkEnd) / 2f);
+				return ((gradient * segmStart + sparkEnd + gradient * segmEnd + sparkEnd) / 2f);
 			else
 				return 0;
 		}

@@ -751,12 +751,12 @@ namespace Zalrafen.Fonts
 			{
 				// Record layout: int length, int type tag (0 = vertex, 2 = index), then the raw
 				// bytes. The loader reads the type tag but ignores it.
-				wr.Write((int)vb.Length);
-				wr.Write((int)0);
+				wr.Write(vb.Length);
+				wr.Write(0);
 				wr.Write(vb, 0, vb.Length);
 
-				wr.Write((int)ib.Length);
-				wr.Write((int)2);
+				wr.Write(ib.Length);
+				wr.Write(2);
 				wr.Write(ib, 0, ib.Length);
 
                 bs.Flush();
@@ -841,29 +841,29 @@ namespace Zalrafen.Fonts
 					wr.Write(this.glyphTypeface.Version);
 					wr.Write(textureCount);
 
-					wr.Write((int)dfParam.ExternalSpacing);
-					wr.Write((int)dfParam.ExtraFactor);
-					wr.Write((int)dfParam.ExtraSpacing);
-					wr.Write((int)dfParam.InternalSpacing);
-					wr.Write((float)dfParam.IsoPower);
-					wr.Write((float)dfParam.IsoPowerOffset);
-					wr.Write((float)dfParam.IsoValue);
-					wr.Write((float)dfParam.MaxInside);
-					wr.Write((float)dfParam.MaxOutside);
-					wr.Write((float)dfParam.Steepness);
+					wr.Write(dfParam.ExternalSpacing);
+					wr.Write(dfParam.ExtraFactor);
+					wr.Write(dfParam.ExtraSpacing);
+					wr.Write(dfParam.InternalSpacing);
+					wr.Write(dfParam.IsoPower);
+					wr.Write(dfParam.IsoPowerOffset);
+					wr.Write(dfParam.IsoValue);
+					wr.Write(dfParam.MaxInside);
+					wr.Write(dfParam.MaxOutside);
+					wr.Write(dfParam.Steepness);
 
 					wr.Write((ushort)glyphInfo.Length);
 
 					for (int i = 0, cnt = glyphInfo.Length; i < cnt; i++)
 					{
-						wr.Write((int)glyphInfo[i].Id);
-						wr.Write((int)glyphInfo[i].TexturePage);
-						wr.Write((int)glyphInfo[i].PosX);
-						wr.Write((int)glyphInfo[i].PosY);
-						wr.Write((int)glyphInfo[i].SizeX);
-						wr.Write((int)glyphInfo[i].SizeY);
-						wr.Write((int)glyphInfo[i].OffsetX);
-						wr.Write((int)glyphInfo[i].OffsetY);
+						wr.Write(glyphInfo[i].Id);
+						wr.Write(glyphInfo[i].TexturePage);
+						wr.Write(glyphInfo[i].PosX);
+						wr.Write(glyphInfo[i].PosY);
+						wr.Write(glyphInfo[i].SizeX);
+						wr.Write(glyphInfo[i].SizeY);
+						wr.Write(glyphInfo[i].OffsetX);
+						wr.Write(glyphInfo[i].OffsetY);
 					}
 				}
 			}
@@ -892,12 +892,12 @@ namespace Zalrafen.Fonts
 
 					for (int i = 0, cnt = glyphInfo.Length; i < cnt; i++)
 					{
-						wr.Write((int)glyphInfo[i].Id);
-						wr.Write((int)glyphInfo[i].GeometryPage);
-						wr.Write((int)glyphInfo[i].FirstIndex);
-						wr.Write((int)glyphInfo[i].LastIndex);
-						wr.Write((int)glyphInfo[i].FirstVertex);
-						wr.Write((int)glyphInfo[i].VertexCount);
+						wr.Write(glyphInfo[i].Id);
+						wr.Write(glyphInfo[i].GeometryPage);
+						wr.Write(glyphInfo[i].FirstIndex);
+						wr.Write(glyphInfo[i].LastIndex);
+						wr.Write(glyphInfo[i].FirstVertex);
+						wr.Write(glyphInfo[i].VertexCount);
 					}
 				}
 			}

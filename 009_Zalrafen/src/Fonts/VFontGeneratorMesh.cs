@@ -766,7 +766,7 @@ namespace Zalrafen.Fonts
 				mappings[index++] = (UnicodeMeshLocation)locationsEnumerator.Value;
 			}
 			byte[] buffer = new byte[locations.Count * Marshal.SizeOf(typeof(UnicodeMeshLocation))];
-			buffer = (byte[])GetByteData(mappings);
+			buffer = GetByteData(mappings);
 			bw.Write(buffer);
 		}
 

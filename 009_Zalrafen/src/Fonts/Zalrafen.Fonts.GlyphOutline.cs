@@ -514,7 +514,7 @@ namespace Zalrafen.Fonts
         int tempCount = Vectors.Length;
         // Truncation to int makes the box approximate; tiny contours can get zero size and then
         // count as unrelated.
-        int minX = (int)Vectors[0].X, minY = (int)Vectors[0].Y, maxX = (int)minX, maxY = (int)minY;
+        int minX = (int)Vectors[0].X, minY = (int)Vectors[0].Y, maxX = minX, maxY = minY;
 
         for (int i = 1; i < tempCount; i++)
         {
