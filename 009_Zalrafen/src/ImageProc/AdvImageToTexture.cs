@@ -983,7 +983,7 @@ namespace Zalrafen.ImageProc{
 									// The whole file is read into memory, so files over
 									// int.MaxValue bytes do not fit.
 									var numb = (int)(ins.Length);
-									var byts = new byte[(int)(numb)];
+									var byts = new byte[numb];
 									for (int read = 0, n; read < numb && (n = ins.Read(byts, read, numb - read)) > 0; read += n) { }
 									var dds = Zalrafen.Kernel.IO.DdsLoader.ReadDdsRaw(byts, 0);
 									// Block-compressed formats use 4x4 blocks, so sizes must be
@@ -1120,7 +1120,7 @@ namespace Zalrafen.ImageProc{
 								try {
 									using (Stream ins = manager.Renderer.UriManager.GetReadStream(ps.URI)) {
 										var numb = (int)(ins.Length);
-										var byts = new byte[(int)(numb)];
+										var byts = new byte[numb];
 										ins.Read(byts, 0, numb);
 										if (!AltonaLite.LoadImageStb(byts, true, ref tp)) {
 											throw new Exception();

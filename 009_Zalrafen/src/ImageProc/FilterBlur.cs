@@ -194,7 +194,7 @@ namespace Zalrafen.ImageProc
 					try {
 						Atalasoft.Imaging.AtalaImage img	= source.Value as Atalasoft.Imaging.AtalaImage;
 						result = AtalaImageProcessing.ApplyImageCommand(img,
-							new Atalasoft.Imaging.ImageProcessing.Filters.BlurCommand((double)p.Intensity, (int)p.Size), true);
+							new Atalasoft.Imaging.ImageProcessing.Filters.BlurCommand(p.Intensity, p.Size), true);
 						name = source.Name + " Blur";
 					} catch (Exception ex)
 					{

@@ -33,7 +33,7 @@ namespace Zalrafen.ImageProc
 		[Category("Mapping")]
 		public MappingData Mapping
 		{
-			get { return (MappingData)(ValueType)_Mapping.Value; }
+			get { return (MappingData)_Mapping.Value; }
 		}
 
 		protected VMatrix _Matrix;
