@@ -1256,7 +1256,7 @@ namespace Zalrafen.Video {
 				resValid = null;
 
 				float ovrr = 0.0f;
-				switch ((OverrideFramerateEnum)OverrideFramerate) {
+				switch (OverrideFramerate) {
 					case OverrideFramerateEnum.Off: ovrr = 0.0f; break;
 					case OverrideFramerateEnum.OutputFramerate: ovrr = MachineManager.LocalInternal.Renderer.ClusterClock.FPS; break;
 					// The output-based rates are read from the cluster clock at validation time,

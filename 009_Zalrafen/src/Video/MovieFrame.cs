@@ -303,11 +303,11 @@ namespace Zalrafen.Video
       {
          get
          {
-            return (int)_Frame.Value;
+            return _Frame.Value;
          }
          set
          {
-            _Frame.SetValue((int)value);
+            _Frame.SetValue(value);
          }
       }
 
@@ -323,11 +323,11 @@ namespace Zalrafen.Video
       {
          get
          {
-            return (int)_Loop.Value;
+            return _Loop.Value;
          }
          set
          {
-            _Loop.SetValue((int)value);
+            _Loop.SetValue(value);
          }
       }
 
@@ -345,7 +345,7 @@ namespace Zalrafen.Video
       {
          get
          {
-            return (int)_Width.Value;
+            return _Width.Value;
          }
       }
 
@@ -359,7 +359,7 @@ namespace Zalrafen.Video
       {
          get
          {
-            return (int)_Height.Value;
+            return _Height.Value;
          }
       }
 
@@ -387,7 +387,7 @@ namespace Zalrafen.Video
       {
          get
          {
-            return (int)_FrameCount.Value;
+            return _FrameCount.Value;
          }
       }
 
@@ -398,7 +398,7 @@ namespace Zalrafen.Video
       {
          get
          {
-            return (string)_Meta.Value;
+            return _Meta.Value;
          }
       }
 
@@ -412,7 +412,7 @@ namespace Zalrafen.Video
       {
          get
          {
-            return (bool)_IsLoaded.Value;
+            return _IsLoaded.Value;
          }
       }
 
@@ -426,7 +426,7 @@ namespace Zalrafen.Video
       {
          get
          {
-            return (bool)_IsEnabled.Value;
+            return _IsEnabled.Value;
          }
       }
 
