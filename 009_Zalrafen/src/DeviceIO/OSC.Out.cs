@@ -37,7 +37,7 @@ namespace Zalrafen.DeviceIO
 #pragma warning disable 0618 // Use of obsolete symbol
     [VCategory("OSC"), Sort(1, 0)]
 #pragma warning restore
-    public bool SendOnChange { get { return (bool)_SendOnChange.Value; } set { _SendOnChange.SetValue(value); } }
+    public bool SendOnChange { get { return _SendOnChange.Value; } set { _SendOnChange.SetValue(value); } }
 
     // Constructor
     public OSCOut(VSite site, string name) : base(site, name)
@@ -309,7 +309,7 @@ namespace Zalrafen.DeviceIO
           {
             // A rename to a name already used on the owning component is changed to a unique
             // member name before it is applied.
-            value = CustomModelHelper.GetUniqueMemberName((IVComponent)(((VProperty)delObject).Owner), value);
+            value = CustomModelHelper.GetUniqueMemberName(((VProperty)delObject).Owner, value);
             (((VProperty)delObject).PropertyDescriptor as VDynamicPropertyDescriptor).SetName(value);
           }
         }

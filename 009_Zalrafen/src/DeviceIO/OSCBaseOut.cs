@@ -187,7 +187,7 @@ namespace Zalrafen.DeviceIO
                 {
                     resNetWriter = (VResNetWriter)renderer.ResourceManager.GetResource(
                                                 this,
-                                                (VResNetWriter)resNetWriter,
+                                                resNetWriter,
                                                 NetWriterRG.SINGLETON,
                                                 new NetWriterPS(port, ip), 
                                                 null

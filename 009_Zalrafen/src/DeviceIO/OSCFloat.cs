@@ -117,7 +117,7 @@ namespace Zalrafen.DeviceIO
       // For Counting Arguments
       int count = 0;
       // Loop through Args
-      foreach (object o in (object[])element.Args)
+      foreach (object o in element.Args)
       {
         // This try sits inside the loop, so one bad argument is logged and parsing goes on with
         // the next one. The failed argument has already taken its slot.

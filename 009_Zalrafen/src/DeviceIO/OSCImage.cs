@@ -238,7 +238,7 @@ namespace Zalrafen.DeviceIO
       imageValue = null;
 
       // Loop through Args
-      foreach (object o in (object[])element.Args)
+      foreach (object o in element.Args)
       {
         try
         {

@@ -118,7 +118,7 @@ namespace Zalrafen.DeviceIO
       // For Counting Arguments
       int count = 0;
       // Loop through Args
-      foreach (object o in (object[])element.Args)
+      foreach (object o in element.Args)
       {
         try
         {

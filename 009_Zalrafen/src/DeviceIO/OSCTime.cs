@@ -89,7 +89,7 @@ namespace Zalrafen.DeviceIO
     protected override void GetValues(Zalrafen.OSC.OscElement element)
     {
       // Loop through Args
-      foreach (object o in (object[])element.Args)
+      foreach (object o in element.Args)
       {
         try
         {

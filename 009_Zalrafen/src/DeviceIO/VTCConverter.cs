@@ -246,11 +246,11 @@ namespace Zalrafen.DeviceIO
             {
                _TimecodeNew.SetValue(t);
                _TotalSeconds.SetValue((float)t.TotalSeconds);
-               _Hour.SetValue((int)t.Hours);
-               _Minute.SetValue((int)t.Minutes);
-               _Second.SetValue((int)t.Seconds);
-               _Frame.SetValue((int)t.Frames);
-               _Field.SetValue((int)t.Fields);
+               _Hour.SetValue(t.Hours);
+               _Minute.SetValue(t.Minutes);
+               _Second.SetValue(t.Seconds);
+               _Frame.SetValue(t.Frames);
+               _Field.SetValue(t.Fields);
                _Direction.SetValue((int)t.Direction);
                // Invalid comes from the input's format, not from the offset result.
                _Invalid.SetValue(t.TimeCodeType == MachineConfigFile.CTiming.CTimecodeFormat.Invalid);
@@ -262,11 +262,11 @@ namespace Zalrafen.DeviceIO
                VTimeCode t2 = t.GetNewTimeCode(t.TimeCodeType, offset);
                _TimecodeNew.SetValue(t2);
                _TotalSeconds.SetValue((float)t2.TotalSeconds);
-               _Hour.SetValue((int)t2.Hours);
-               _Minute.SetValue((int)t2.Minutes);
-               _Second.SetValue((int)t2.Seconds);
-               _Frame.SetValue((int)t2.Frames);
-               _Field.SetValue((int)t2.Fields);
+               _Hour.SetValue(t2.Hours);
+               _Minute.SetValue(t2.Minutes);
+               _Second.SetValue(t2.Seconds);
+               _Frame.SetValue(t2.Frames);
+               _Field.SetValue(t2.Fields);
                _Direction.SetValue((int)t2.Direction);
                // Invalid is taken from the input here too, so an offset that yields a bad result
                // still reports the input's validity.

@@ -122,10 +122,10 @@ namespace Zalrafen.DeviceIO
          // the drop is applied just below.
          uint tcm = (uint)(this.tcMinutes % 10);
          uint fps = MaxFPS[(int)this.tcType];
-         totalFields += (uint)(((tcm * fps * 60) + (this.tcSeconds * fps) + this.tcFields));
+         totalFields += (((tcm * fps * 60) + (this.tcSeconds * fps) + this.tcFields));
 
          if (this.DropFrame)
-            totalFields -= (uint)(tcm * 4);
+            totalFields -= (tcm * 4);
 
          // The quarter-frame index is rounded up to whole fields: 0 adds nothing, 1 and 2 add one,
          // 3 adds two. ConvertFrom passes 1 when the text ends with a dot, which selects the

@@ -263,11 +263,11 @@ public class VTimecodeEvent : VComponent, ICustomModel3, IManagedCategories
             VDynamicPropertyDescriptor vpd = p as VDynamicPropertyDescriptor;
             if (vpd != null)
             {
-               serializer.Write((bool)true);
+               serializer.Write(true);
                serializer.Write(new VDynamicPropertyDescriptor.SerialisationTag(vpd));
             }
          }
-         serializer.Write((bool)false);
+         serializer.Write(false);
       }
 
       protected override void Deserialize(IDeserializer deserializer, System.Runtime.Serialization.StreamingContext context)

@@ -867,7 +867,7 @@ public sealed class Range : IDisposable
     	{
 		    for (int i = 0; i < subRanges.Length; i++)
 		    {
-		        Link link = ((SubRange)subRanges[i]).link;
+		        Link link = subRanges[i].link;
 				// This only marks the links. The actual transmission happens at the next Send or
 				// Heartbeat.
 				link.invalid |= Validation.Send;
@@ -881,7 +881,7 @@ public sealed class Range : IDisposable
     	{
 		    for (int i = 0; i < subRanges.Length; i++)
 		    {
-		        Link link = ((SubRange)subRanges[i]).link;
+		        Link link = subRanges[i].link;
 				// This only requests capture. The data arrives at the next Capture or Heartbeat.
 				link.invalid |= Validation.Capture;
 		    }
