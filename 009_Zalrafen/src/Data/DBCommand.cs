@@ -519,7 +519,7 @@ namespace Zalrafen.Data
                            ((ScriptPropertyItem)ni).Name,
                            ((ScriptPropertyItem)ni).Category,
                            isInput,
-                           new VSingle((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, 0.0f),
+                           new VSingle((isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, 0.0f),
                            typeof(float)));
                   }
                   if (pi.PropertyType == typeof(double))
@@ -529,7 +529,7 @@ namespace Zalrafen.Data
                            ((ScriptPropertyItem)ni).Name,
                            ((ScriptPropertyItem)ni).Category,
                            isInput,
-                           new VDouble((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, 0.0),
+                           new VDouble((isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, 0.0),
                            typeof(double)));
                   }
                   else if (pi.PropertyType == typeof(int))
@@ -539,7 +539,7 @@ namespace Zalrafen.Data
                            ((ScriptPropertyItem)ni).Name,
                            ((ScriptPropertyItem)ni).Category,
                            isInput,
-                           new VInt32((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, 0),
+                           new VInt32((isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, 0),
                            typeof(int)));
                   }
                   else if (pi.PropertyType == typeof(bool))
@@ -549,7 +549,7 @@ namespace Zalrafen.Data
                            ((ScriptPropertyItem)ni).Name,
                            ((ScriptPropertyItem)ni).Category,
                            isInput,
-                           new VBoolean((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, false),
+                           new VBoolean((isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, false),
                            typeof(bool)));
                   }
                   else if (pi.PropertyType == typeof(string))
@@ -559,7 +559,7 @@ namespace Zalrafen.Data
                            ((ScriptPropertyItem)ni).Name,
                            ((ScriptPropertyItem)ni).Category,
                            isInput,
-                           new VString((BGroup)(isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, (string)null),
+                           new VString((isInput ? (BGroup.A) : (BGroup.D | BGroup.d)), this, (string)null),
                            typeof(string)));
                   }
                }

@@ -93,7 +93,7 @@ namespace Zalrafen.Data
 				VDynamicPropertyDescriptor vdpd = pd as VDynamicPropertyDescriptor;
 				if (vdpd != null)
 				{
-					serializer.Write((bool)true);
+					serializer.Write(true);
 					serializer.Write(new VDynamicPropertyDescriptor.SerialisationTag(vdpd));
 				}
 			}
