@@ -1,132 +1,381 @@
-namespace Zalrafen.Kernel.Animation
-{
-    using System;
-    using System.Runtime.Serialization;
-    using Zalrafen.Kernel.IO;
-    using Resources = SR;
+using System;
 
+using Zalrafen.Kernel;
+#if USE_M3DOC
+using Zalrafen.Kernel.MXML;
+#else
+#endif
+using Zalrafen.Kernel.IO;
+using Zalrafen.Utilities;
+
+#if !USE_SLIMDX
+using Microsoft.DirectX;
+#endif
+
+namespace Zalrafen.Kernel.Animation {
     /// <summary>
-    /// Describes the KeyFrame Types for <see cref="GraphController"/>.
+    /// Keyframe class for graph controllers
     /// </summary>
-    public enum GCKFType
-    {
-        /// <summary>
-        /// The graph is stopped and its value reset to 0 (OFFSET is ignored)
-        /// </summary>
-        Stop,
+    public class GraphControllerKeyFrame : KeyFrameBase {
 
         /// <summary>
-        /// The graph is playing until it stops or the next 
-        /// key frame is reached.
+        /// Current Value
         /// </summary>
-        Play,
+        GCKFValue _value; 
 
         /// <summary>
-        /// The graph is at the specified OFFSET position at this key frame.
+        /// Does this keyframe have a visual representation
         /// </summary>
-        Pause,
-    }
-
-    /// <summary>
-    /// KeyFrame value for <see cref="GraphControllerChannel"/>
-    /// </summary>
-    public struct GCKFValue : IVSerializable, IFormattable
-    {
-        public GCKFType Type;
-        public float Offset;
-
-        public GCKFValue(GCKFType Type, float Offset)
-        {
-            this.Type = Type;
-            // Negative offsets are clamped to 0, so Offset is never negative when built through
-            // this constructor.
-            this.Offset = (Offset < 0 ? 0 : Offset);
-        }
-
-        public override string ToString()
-        {
-            return ((IFormattable)this).ToString(null, null);
-        }
-
-        public static readonly GCKFValue STOP = new GCKFValue(GCKFType.Stop, 0.0f);
-
-        /// <summary>
-        /// Rotates Stop to Play, Play to Pause and Pause back to Stop, keeping the offset. Any
-        /// unknown type is returned unchanged.
-        /// </summary>
-        public static GCKFValue CycleValue(GCKFValue value)
-        {
-            switch (value.Type)
-            {
-                case GCKFType.Stop: value.Type = GCKFType.Play; break;
-                case GCKFType.Play: value.Type = GCKFType.Pause; break;
-                case GCKFType.Pause: value.Type = GCKFType.Stop; break;
+        [System.ComponentModel.Browsable(false)]
+        public override bool HasVisualValue {
+            get {
+                return (_value.Type != GCKFType.Stop) || ((flags & KeyFrameFlags.SingleGlue) == KeyFrameFlags.LeftGlue);
             }
-            return value;
         }
 
-        #region IVSerializable Members
-
-        public void Serialize(ISerializer serializer, StreamingContext context)
-        {
-            serializer.WriteVersion(2);
-            serializer.Write((int)this.Type);
-            serializer.Write(this.Offset);
+        /// <summary>
+        /// Gets the Value of the keyframe
+        /// </summary>
+        [System.ComponentModel.Browsable(false)]
+        public GCKFValue Value {
+            get { return _value; }
+            set {
+            }
         }
 
-        public void Deserialize(IDeserializer deserializer, StreamingContext context)
-        {
-            deserializer.ReadVersion(2);
-            this.Type = (GCKFType)deserializer.ReadInt32();
-            this.Offset = deserializer.ReadSingle();
-        }
-
-        [System.ComponentModel.Localizable(false)]
-        string IFormattable.ToString(string format, IFormatProvider formatProvider)
-        {
-            // "t" is the short form, showing just the offset. Stop never shows an offset, since it
-            // ignores it.
-            if (format == "t")
-            {
-                switch (this.Type)
-                {
-                    case GCKFType.Play:
-                        return string.Format(formatProvider,"{0:0.00}", Offset);
-
-                    case GCKFType.Pause:
-                        return string.Format(formatProvider,"{0:0.00}", Offset);
-
-                    case GCKFType.Stop:
-                        return Resources.ANIM_GraphControl_Stop;
-
-                    default:
-                        return "<?>";
-
+        /// <summary>
+        /// Sets the value (as the actual type is known, we can do it direct)
+        /// </summary>
+        /// <param name="value"></param>
+        public override void SetValue(object value) {
+            if (value != null && value is GCKFValue) {
+                if ((flags & KeyFrameFlags.SingleGlue) == KeyFrameFlags.LeftGlue) {
+                    _value = GCKFValue.STOP;
+                    this.glue.rightKF.SetValue(value);
+                } else if (!_value.Equals(value)) {
+                    _value = (GCKFValue)value;
+                    if (glue != null) glue.SetStateValue(value);
+                    OnAnimationChanged(this);
                 }
             }
+        }
+
+        /// <summary>
+        /// Gets the value
+        /// </summary>
+        /// <returns></returns>
+        public override object GetValue() {
+            return _value;
+        }
+                       
+        bool    invalid;
+
+        /// <summary>
+        /// Returns true if the keyframe is valid
+        /// </summary>
+        public override bool Valid {
+            get { return !invalid; }
+        }
+
+        /// <summary>
+        /// Invalidates the keyframe
+        /// </summary>
+        public override void Invalidate() {
+            kfc.BeginUpdate();
+            try {
+                this.invalid = true;
+                // invalidate self
+                base.Invalidate();
+            } finally {
+                kfc.EndUpdate();
+            }
+        }
+
+        /// <summary>
+        /// Validates the keyframe
+        /// </summary>
+        public override void Validate() {
+            if(!this.invalid) return;
+            // keyframe is invalid
+
+            this.invalid = false;
+        }
+
+        /// <summary>
+        /// Create a new instance of the graph controller keyframe
+        /// </summary>
+        /// <param name="position"></param>
+        public GraphControllerKeyFrame(double position) : base( position ) {
+            _value.Type = GCKFType.Stop;
+        }
+
+        /// <summary>
+        /// Adjusts a given value for use in a new keyframe
+        /// </summary>
+        /// <param name="value">The value to adjust</param>
+        public override object AdjustValueForNewKeyframe(object value) {
+            if(value == KeyFrameBase.NOVALUE || !(value is GCKFValue) || ((GCKFValue)value).Type == GCKFType.Stop)
+                return new GCKFValue(GCKFType.Play, 0);
             else
-            {
-                switch (this.Type)
-                {
-                    case GCKFType.Play:
-                        return string.Format(formatProvider,"{0} {1:0.00}",
-                            Resources.ANIM_GraphControl_Play,
-                            Offset);
+                return new GCKFValue(GCKFType.Stop, 0);
+        }
 
-                    case GCKFType.Pause:
-                        return string.Format(formatProvider, "{0} {1:0.00}",
-                            Resources.ANIM_GraphControl_Pause,
-                            Offset);
+        protected override void CopyTo(KeyFrameBase kf) {
+            GraphControllerKeyFrame ctkf = (GraphControllerKeyFrame)kf;
+            ctkf._value = this._value;
+            base.CopyTo(kf);
+        }
 
-                    case GCKFType.Stop:
-                        return Resources.ANIM_GraphControl_Stop;
+        protected override void Serialize(ISerializer serializer, System.Runtime.Serialization.StreamingContext context) {
+            base.Serialize (serializer, context);
+            serializer.WriteVersion(1);
+            serializer.Write((int)_value.Type);
+            serializer.Write(_value.Offset);
+        }
 
-                    default:
-                        return "<?>";
+        protected override void Deserialize(IDeserializer deserializer, System.Runtime.Serialization.StreamingContext context) {
+            base.Deserialize (deserializer, context);
+            deserializer.ReadVersion(1);
+            _value = new GCKFValue((GCKFType)deserializer.ReadInt32(), deserializer.ReadSingle());
+        }
 
+        /// <summary>
+        /// Cycles the value to the next (used by timeline)
+        /// </summary>
+        public void CycleValue() {
+            this.SetValue(GCKFValue.CycleValue(this._value));
+        }
+
+        GraphControllerKeyFrame nextCKF;
+        GraphControllerChannel channel;
+
+        internal override void Setup(int index, int kfCount, KeyFrameCollection kfc, 
+            KeyFrameBase prevKF, KeyFrameBase nextKF) {
+            base.Setup(index, kfCount, kfc, prevKF, nextKF);
+            this.nextCKF = nextKF as GraphControllerKeyFrame;
+            this.channel = kfc.Channel as GraphControllerChannel;
+        }
+
+        /// <summary>
+        /// Gets the duration
+        /// </summary>
+        [System.ComponentModel.Browsable(false)]
+        public float? Duration { 
+            get { 
+                IGraphControl c = channel.ControlledGraph; 
+                if(c == null) return null;
+                else return c.Duration;
+            }
+        }
+
+        /// <summary>
+        /// Gets the name
+        /// </summary>
+        [System.ComponentModel.Browsable(false)]
+        public string DisplayName { 
+            get { 
+                IGraphControl c = channel.ControlledGraph; 
+                if(c == null) return null;
+                else return c.DisplayName;
+            }
+        }
+
+        internal static object MEASURE_SEEK = new object();
+
+        public override object Animate(object sender, 
+            double position, 
+            AnimateMode mode, 
+            StateConnection scrubConnection) {
+            bool seek = sender == MEASURE_SEEK;
+
+            IGraphControl ctlr = channel.ControlledGraph;
+            if (ctlr == null) return null;
+
+            switch(_value.Type) {
+             case GCKFType.Stop:
+             {
+                 if(!seek) {
+                     channel.SetLastValue(GCKFValue.STOP);
+                     ctlr.Pause();
+                 }
+
+                // find the next play or pause keyframe
+                GraphControllerKeyFrame kf = this;
+                bool scrubbed = false;
+                while(kf != null) {
+
+                    if(!seek && mode != AnimateMode.Scratch && mode != AnimateMode.ScratchOff && kf.glue != null) {
+                        // scrub works
+                        float? val = channel.SeekFromState(kf.glue.stateMark.State);
+                        if(val != null) ctlr.Scrub(val.Value, false);
+                        scrubbed = true;
+                        break;
+                    } else {
+                        if(kf.Value.Type == GCKFType.Play || kf.Value.Type == GCKFType.Pause) {
+                            if(seek) return kf.Value.Offset;
+                            ctlr.Scrub(kf.Value.Offset, false);
+                            scrubbed = true;
+                            break;
+                        } else
+                            kf = kf.nextCKF;                    
+                    }
+                }
+
+                if(!scrubbed) {
+                    if(mode == AnimateMode.Jump || mode == AnimateMode.ScratchOff) {
+                        GraphControllerKeyFrame kf2 = prevKF as GraphControllerKeyFrame;
+                        double prp = this.position;
+                        while(kf2 != null) {
+                            if(kf2.Value.Type != GCKFType.Stop) {
+                                double mod = kf2.Value.Type == GCKFType.Pause ? 0 : prp - kf2.position;
+                                float v = (float)(kf2.Value.Offset + mod / 10.0);
+                                if(seek) return v;
+                                ctlr.Scrub(v, false);
+                                break;
+                            } else {
+                                prp = kf2.position;
+                                kf2 = kf2.prevKF as GraphControllerKeyFrame;
+                            }
+                        }
+                    }
+                }
+            
+                break;
+            }
+
+             case GCKFType.Play:
+             {
+                double rel = position - this.position;
+                if(rel < 0) {
+                    if(!seek) {
+                        channel.SetLastPlayed(null);
+                        ctlr.Scrub(_value.Offset, false);
+                    }
+                } else {
+                    double val       = this._value.Offset + rel / 10.0;
+
+                    if(seek) return (float)val;
+
+                    switch(mode) {
+                     case AnimateMode.Jump:
+                        channel.SetLastPlayed(null);
+                        ctlr.Scrub((float)val, false);
+                        break;
+
+                     case AnimateMode.ScratchOff:
+                        ctlr.Pause();
+                        break;
+
+                     case AnimateMode.Scratch:
+                        ctlr.Scrub((float)val, channel.Animation.Scrubbing);
+                        channel.SetLastValue(new GCKFValue(_value.Type, (float)val));
+                        channel.SetLastPlayed(null);
+                        break;
+                        
+                     case AnimateMode.Play:
+                        if(channel.SetLastPlayed(this)) {
+                            channel.SetLastValue(new GCKFValue(_value.Type, (float)val));
+                        }
+
+                        ctlr.Animate((float)val);
+                        break;
+                    }
+                }
+
+                break;
+             }
+
+             case GCKFType.Pause:
+             {
+                if(position - this.position < 0) {
+                    if(!seek) {
+                        channel.SetLastPlayed(null);
+                        ctlr.Scrub(_value.Offset, false);
+                    }
+                } else {
+                    float pos = _value.Offset;
+
+                    if(seek) return pos;
+
+                    switch(mode) {
+                     case AnimateMode.Jump:
+                        channel.SetLastPlayed(null);
+                        ctlr.Scrub(pos, false);
+                        break;
+                     case AnimateMode.ScratchOff:
+                        ctlr.Pause();
+                        break;
+                        
+                     case AnimateMode.Scratch:
+                        ctlr.Scrub(pos, channel.Animation.Scrubbing);
+                        channel.SetLastValue(new GCKFValue(_value.Type , pos));
+                        channel.SetLastPlayed(null);
+                        break;
+                       
+                     case AnimateMode.Play:
+                        if(channel.SetLastPlayed(this)) {
+                            channel.SetLastValue(new GCKFValue(_value.Type , pos));
+                        }
+                        
+                        ctlr.Scrub(pos, false);
+                        break;
+                    }
+                }
+
+                break;
+             }
+            }
+            return null;
+        }
+
+        public override object GetValueAt(double position) {
+            double rp = position - this.position;
+            if(rp < 0) {
+                return _value;
+            } else {
+                switch(_value.Type) {
+                 case GCKFType.Stop:
+                 case GCKFType.Pause:
+                    return new GCKFValue(GCKFType.Stop, _value.Offset);
+
+                 case GCKFType.Play:
+                    return new GCKFValue(GCKFType.Stop, (float)(_value.Offset + rp / 10.0));
+                
+                 default:
+                    return _value;
                 }
             }
         }
-        #endregion
-    }
-}
+
+        public override double GetDoubleValue() {
+            return 0;
+        }
+
+        internal override void Split(KeyFrameBase kf) {
+            GraphControllerKeyFrame ckf = kf as GraphControllerKeyFrame;
+            if(            !IsGlued        || 
+                            IsSingleGlue   ||
+                            ckf == null) {
+                return;
+
+            } else if(     IsRightGlue) {
+                ckf.SetValue(_value);
+                Invalidate();
+
+            } else if(     IsLeftGlue) {
+                _value = GCKFValue.STOP;
+
+            }
+
+        }
+        internal override void Join(KeyFrameBase kf, bool isLeft) {
+            if(isLeft) {
+                _value = nextCKF._value;
+                return;
+            }
+
+        }
+
+    }   // class GraphControllerKeyFrame
+
+}   // namespace Zalrafen.Kernel.Animation

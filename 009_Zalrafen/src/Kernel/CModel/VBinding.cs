@@ -1,715 +1,896 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
-using Runtime = System.Runtime.Serialization;
-
-using Zalrafen.Kernel.Animation;
-using I = Zalrafen.Kernel.IO;
-using System.Collections.Concurrent;
-
-
 namespace Zalrafen.Kernel.CModel
 {
-    public class VBindException : Exception
-    {
-        private object args;
-
-        /// <summary>
-        /// Extra context supplied by the thrower; null when a constructor without args was used.
-        /// </summary>
-        public object Arguments { get { return args; } }
-
-        public VBindException(Exception ex)
-            : base(ex.Message, ex)
-        {
-        }
-
-        public VBindException(string message)
-            : base(message)
-        {
-        }
-        public VBindException(string message, Exception ex)
-            : base(message, ex)
-        {
-        }
-
-        public VBindException(Exception ex, object args)
-            : this(ex)
-        {
-            this.args = args;
-        }
-
-        public VBindException(string message, object args)
-            : this(message)
-        {
-            this.args = args;
-        }
-        public VBindException(string message, Exception ex, object args)
-            : this(message, ex)
-        {
-            this.args = args;
-        }
-
-
-    }
-
-    /// <summary>
-    /// Represents a collection of bindings on their owner component
-    /// </summary>
-    public sealed class VBindingCollection : System.Collections.ICollection, IDisposable, I.IVSerializable, Runtime.IDeserializationCallback, I.IFinalDeserializationCallback
-    {
-        /// <summary>
-        /// A shared zero-length array is used for collections deserialized without bindings.
-        /// </summary>
-        private static VBinding[] emptyBindings = new VBinding[0];
-
-        #region Basic Add/Remove/Collection Functions
-
-        /// <summary>
-        /// Events that is fired when one or more bindings are modified
-        /// </summary>
-        public event EventHandler Modified;
-
-        /// <summary>
-        /// Events that is fired when a binding is added
-        /// </summary>
-        public event VBindingEventHandler BindingAdded;
-
-        /// <summary>
-        /// Events that is fired when a binding is removed
-        /// </summary>
-        public event VBindingEventHandler BindingRemoved;
-
-        /// <summary>
-        /// A modification locking object that protect all modification to the collection
-        /// </summary>
-        private object bindingsModificationLock = null;
-
-        public void EnableMultithreading(bool enable)
-        {
-            // The lock exists only while multithreading is enabled; when it is null, adds and
-            // removes run unlocked.
-            if (enable != UseMultithreaded)
-            {
-                UseMultithreaded = enable;
-                if (UseMultithreaded)
-                {
-                    bindingsModificationLock = new object();
-                }
-                else
-                {
-                    bindingsModificationLock = null;
-                }
-            }
-        }
-
-        /// <summary>
-        /// Fire the Modified was modified if there are any listeners
-        /// </summary>
-        private void OnModified()
-        {
-            // The owner's site is updated before listeners of Modified are notified.
-            if (owner != null && owner.Site != null)
-                owner.Site.Update();
-
-            SetAllSourceGroups();
-
-            if (this.Modified != null)
-                this.Modified(this, EventArgs.Empty);
-        }
-
-        /// <summary>
-        /// Fire the BindingAdded event
-        /// </summary>
-        /// <param name="binding"></param>
-        private void OnBindingAdded(VBinding binding)
-        {
-            if (this.BindingAdded != null)
-                this.BindingAdded(this, binding);
-        }
-
-        /// <summary>
-        /// Fire the BindingRemoved event
-        /// </summary>
-        /// <param name="binding"></param>
-        private void OnBindingRemoved(VBinding binding)
-        {
-            if (this.BindingRemoved != null)
-                this.BindingRemoved(this, binding);
-        }
-
-        /// <summary>
-        /// Shared static tally across all collections, raised once per invalidated target; updated
-        /// without taking any lock.
-        /// </summary>
-        internal static int ActivatedBindingsCount = 0;
-
-        internal void PropertyDisposed(VProperty p)
-        {
-            if (owner.IsDisposed) return;
-
-            // The segment is copied to a local so Array and Count are read as one consistent pair.
-            var bindings = this.bindingsArraySegment;
-            // Disposing a binding raises Disposed, which removes it from this collection and
-            // shifts later entries down one slot; i-- revisits the same slot and the segment is
-            // reread for the smaller Count.
-            for (int i = 0; i < bindings.Count; i++)
-            {
-                VPropertyBinding b = bindings.Array[i] as VPropertyBinding;
-                if (b != null)
-                {
-                    if (b.SourceP == p || b.TargetP == p)
-                    {
-                        b.Dispose();
-                        i--;
-                        bindings = this.bindingsArraySegment;
-                    }
-                }
-            }
-        }
-
-        internal void EventDisposed(VEvent e)
-        {
-            if (owner.IsDisposed) return;
-
-            var bindings = this.bindingsArraySegment;
-            // Same removal pattern as PropertyDisposed: Dispose shrinks the collection, so the
-            // index steps back and the segment is reread.
-            for (int i = 0; i < bindings.Count; i++)
-            {
-                VEventBinding b = bindings.Array[i] as VEventBinding;
-                if (b != null && b.Event == e)
-                {
-                    b.Dispose();
-                    i--;
-                    bindings = this.bindingsArraySegment;
-                }
-            }
-        }
-
-        private void SetAllSourceGroups()
-        {
-        }
-
-        internal void InternalAdd(VBinding binding, bool ignoreLock = false)
-        {
-            var lockObj = ignoreLock ? null : bindingsModificationLock;
-
-            // Takes the lock once, then reenters with ignoreLock so the body runs a single time
-            // while holding it.
-            if (lockObj != null)
-                lock (lockObj)
-                    InternalAdd(binding, true);
-            else
-            {
-                if (binding == null)
-                    throw new ArgumentNullException("binding");
-
-                var bindings = bindingsArraySegment;
-                VBinding[] array = bindings.Array;
-                int count = bindings.Count;
-
-                // Capacity starts at 8 and doubles when full: 8, 16, 32. Slots past Count may hold
-                // stale or null references.
-                if (array == null || array.Length == 0)
-                    array = new VBinding[8];
-
-                else if (count == array.Length)
-                {
-                    // resize
-                    VBinding[] newArray = new VBinding[count * 2];
-                    Array.Copy(array, 0, newArray, 0, count);
-                    array = newArray;
-                }
-
-                array[count++] = binding;
-
-                // Add listener for Disposed
-                binding.Disposed += binding_Disposed;
-
-                // The new segment is published only after the slot is filled, so a reader's
-                // snapshot never counts an unwritten entry.
-                this.bindingsArraySegment = new ArraySegment<VBinding>(array, 0, count);
-
-                OnBindingAdded(binding);
-                OnModified();
-            }
-        }
-
-        internal void InternalRemoveAt(int index, bool ignoreLock = false)
-        {
-            var lockObj = ignoreLock ? null : bindingsModificationLock;
-
-            if (lockObj != null)
-                lock (lockObj)
-                    InternalRemoveAt(index, true);
-            else
-            {
-                var bindings = bindingsArraySegment;
-                VBinding[] array = bindings.Array;
-                int count = bindings.Count;
-                VBinding binding = null;
-
-                if (index < 0 || index >= count)
-                    throw new IndexOutOfRangeException();
-
-                binding = array[index];
-                // Copies into a new array without the removed entry; with count 5 and index 1,
-                // elements 2..4 move to 1..3 and the old array is left untouched for readers.
-                VBinding[] newArray = new VBinding[array.Length];
-                Array.Copy(array, 0, newArray, 0, index);
-                Array.Copy(array, index + 1, newArray, index, count - index - 1);
-                array = newArray;
-                --count;
-
-                // Remove listener for Disposed
-                binding.Disposed -= binding_Disposed;
-
-                this.bindingsArraySegment = new ArraySegment<VBinding>(array, 0, count);
-
-                OnBindingRemoved(binding);
-                OnModified();
-            }
-        }
-
-        internal void InternalRemove(VBinding binding)
-        {
-            int index = this.IndexOf(binding);
-            // An unknown or null binding is ignored rather than raising an error.
-            if (index >= 0)
-                this.InternalRemoveAt(index, false);
-        }
-
-        private void binding_Disposed(object sender, EventArgs e)
-        {
-            InternalRemove((VBinding)sender);
-        }
-
-        public int IndexOf(VBinding binding)
-        {
-            var bindings = bindingsArraySegment;
-            VBinding[] array = bindings.Array;
-            int count = bindings.Count;
-
-            if (binding != null)
-            {
-                for (int i = 0; i < count; i++)
-                    if (array[i] == binding)
-                        return i;
-            }
-
-            return -1;
-        }
-
-        public void RemoveAt(int index)
-        {
-            var bindings = bindingsArraySegment;
-            VBinding[] array = bindings.Array;
-            int count = bindings.Count;
-
-            if (index < 0 || index >= count)
-                throw new IndexOutOfRangeException();
-
-            // Removal happens indirectly: Dispose raises Disposed, and binding_Disposed removes
-            // the entry under the lock when multithreading is enabled.
-            array[index].Dispose();
-        }
-
-        public void Remove(VBinding binding)
-        {
-            int idx = this.IndexOf(binding);
-            if (idx >= 0)
-                this.RemoveAt(idx);
-        }
-
-        public VBinding this[int index]
-        {
-            get
-            {
-                var bindings = bindingsArraySegment;
-                VBinding[] array = bindings.Array;
-                int count = bindings.Count;
-
-                if (index < 0 || index >= count)
-                    throw new IndexOutOfRangeException();
-
-                return array[index];
-            }
-        }
-
-        #endregion // Basic Add/Remove/Collection Functions
-
-        #region Constructor and Properties
-
-        internal VComponent Owner { get { return owner; } }
-
-        public VBindingCollection()
-        {
-            this.owner = null;
-        }
-
-        /// <summary>
-        /// Constructor that associates the collection with an owner,
-        /// used for finer control of modification events
-        /// </summary>
-        /// <param name="owner"></param>
-        internal VBindingCollection(VComponent owner, bool isTargetCollection)
-        {
-            // The public constructor leaves owner null; this one requires an owner.
-            if (owner == null) throw new ArgumentNullException("owner");
-            this.owner = owner;
-            this.isTargetCollection = isTargetCollection;
-        }
-        #endregion // Constructor and Properties
-
-        #region Private Member Variables
-        /// <summary>
-        /// The raw data in a single array
-        /// </summary>
-        private ArraySegment<VBinding> bindingsArraySegment;
-
-        private bool isTargetCollection = false;
-
-        private bool UseMultithreaded = false;
-
-        private VComponent owner = null;
-
-        #endregion // Private Member Variables
-
-        #region Update handling
-
-        internal Func<VProperty, int?, bool> IsIndividualOutputInvalid;
-
-        internal void InvalidateDependants(BGroup group, PropertyGroup propertyGroup = null)
-        {
-            var bindings = bindingsArraySegment;
-            VBinding[] binds = bindings.Array;
-            int c = bindings.Count;
-
-            if (c > 0)
-            {
-                var animation = owner as Animation.Animation;
-
-                for (int i = 0; i < c; i++)
-                {
-                    // SourceGroup is a flag mask; only bindings whose source overlaps the
-                    // requested groups are considered.
-                    if ((binds[i].SourceGroup & group) != 0)
-                    {
-                        VPropertyBinding pBind = binds[i] as VPropertyBinding;
-                        var srcProp = pBind?.SourceP;
-                        if (pBind != null)
-                        {
-                            // A null propertyGroup matches only source properties whose
-                            // PropertyGroup is null.
-                            if (srcProp.PropertyDescriptor.PropertyGroup == propertyGroup)
-                            {
-                                // Owners that are not animations always invalidate; animations
-                                // invalidate only when that output is marked invalid.
-                                if (animation?.IsOutputInvalid(srcProp) ?? true)
-                                {
-                                    pBind.InvalidateTarget();
-                                    ActivatedBindingsCount++;
-
-                                }
-                            }
-                        }
-                        // InvalidateTarget may add or remove bindings, so the snapshot is
-                        // refreshed before the next index is examined.
-                        bindings = bindingsArraySegment;
-                        binds = bindings.Array;
-                        c = bindings.Count;
-                    }
-                }
-            }
-        }
-
-        #endregion // Update handling
-
-        #region System.Collections.ICollection Members
-
-        public bool IsSynchronized
-        {
-            get { return false; }
-        }
-
-        public int Count
-        {
-            get
-            {
-                return bindingsArraySegment.Count;
-            }
-        }
-
-        public void CopyTo(Array array, int index)
-        {
-            var bindings = bindingsArraySegment;
-            VBinding[] ourArray = bindings.Array;
-            int count = bindings.Count;
-
-            // Copies only the live entries, never the spare capacity.
-            if (ourArray != null && count > 0)
-                Array.Copy(ourArray, 0, array, index, count);
-        }
-
-        public object SyncRoot
-        {
-            get { return this; }
-        }
-
-        #endregion // ICollection
-
-        #region IEnumerable Members
-
-        public System.Collections.IEnumerator GetEnumerator()
-        {
-            // Thread safe access to array
-            var bindings = bindingsArraySegment;
-            // Enumerates a private copy, so disposing or adding bindings during a foreach does not
-            // disturb iteration.
-            VBinding[] ourArray = bindings.Array;
-            int count = bindings.Count;
-            VBinding[] newArray = new VBinding[count];
-
-            if (ourArray != null && count > 0)
-                Array.Copy(ourArray, 0, newArray, 0, count);
-
-            return newArray.GetEnumerator();
-        }
-        #endregion IEnumerable Members
-
-
-        bool ProxyInSelection(IVContainer selContainer)
-        {
-            // Are any of the bindings belongs to selContainer?
-            var b = bindingsArraySegment; VBinding[] binds = b.Array;
-            for (int i = 0, c = b.Count; i < c; i++)
-            {
-                if (binds[i].SourceProxyC.Parent == selContainer) return true;
-                if (binds[i].TargetProxyC.Parent == selContainer) return true;
-            }
-            return false;
-        }
-
-        void I.IVSerializable.Serialize(I.ISerializer serializer, Runtime.StreamingContext context)
-        {
-            var cont = context.Context as SelectionContext;
-            // Write order must match Deserialize: version, owner, target flag, count, bindings
-            // array, then data-binding entries ending with a null.
-            const byte version = 2;
-            serializer.WriteVersion(version);
-            serializer.Write(owner);
-            serializer.Write(isTargetCollection);
-
-            var array = bindingsArraySegment; var binds = array.Array; var c = array.Count;
-
-            if (cont != null)
-            {
-                if (c > 0)
-                {
-                    var selection = cont.Selection;
-                    List<VBinding> b = new List<VBinding>();
-
-                    var wrapper = selection.Container;
-                    for (int i = 0; i < c; i++)
-                    {
-                        if (cont.ContentOnly)
-                        {
-                            // Content-only copies keep a binding only when both ends lie on the
-                            // same side of the content provider, both inside or both outside.
-                            if (VProperty.IsUnderneath(binds[i].SourceC, cont.ContentProvider) == VProperty.IsUnderneath(binds[i].TargetC, cont.ContentProvider))
-                                b.Add(binds[i]);
-                        }
-                        else
-                        {
-                            var sourceIdx = binds[i].SourceProxyC.Parent == wrapper;
-                            var targetIdx = binds[i].TargetProxyC.Parent == wrapper;
-                            var selected = selection.IsSelected(binds[i]);
-
-                            // Bindings touching the wrapper directly are kept only when they are
-                            // themselves directly selected.
-                            if (!(sourceIdx | targetIdx) || selected == SelectionMode.Direct)
-                            {
-                                if (wrapper != null && sourceIdx == false && targetIdx == false)
-                                {
-                                    // levels
-                                    int wrapperLevel = wrapper.Level;
-                                    int sourceLevel = binds[i].SourceProxyC.Level;
-                                    int targetLevel = binds[i].TargetProxyC.Level;
-
-                                    // A binding is dropped unless both proxies sit deeper than the
-                                    // wrapper; with wrapper level 2, a source at 3 and a target at
-                                    // 2 is skipped.
-                                    if (sourceLevel <= wrapperLevel || targetLevel <= wrapperLevel) continue;
-                                }
-                                b.Add(binds[i]);
-                            }
-                        }
-                    }
-                    if (b.Count > 0)
-                        WriteBindings(serializer, b.Count, b.ToArray(), cont);
-                    else
-                        WriteBindings(serializer, 0, null, cont);
-                }
-                else
-                    WriteBindings(serializer, 0, null, cont);
-            }
-            else
-                WriteBindings(serializer, c, binds, cont);
-
-        }
-
-        private void WriteBindings(I.ISerializer serializer, int count, VBinding[] b, SelectionContext selContext)
-        {
-            // Find any bindings that applies - for now only data bindings
-            if (count > 0)
-            {
-                var db = selContext != null && selContext.ContentOnly;
-                // Project-data sources are never written here; content-only copies also drop
-                // scene-data sources. Count is then taken from the filtered array so the stored
-                // count matches it.
-                b = b.Where((_b) => _b != null && !_b.SourceIsProjectData && (!db || !_b.SourceIsSceneData)).ToArray();
-                count = b.Length;
-            }
-
-            serializer.Write(count);
-            // A zero count writes null, which Deserialize turns into the shared empty array.
-            serializer.Write(count > 0 ? b : null);
-
-            var bindings = bindingsArraySegment;
-            VBinding[] binds = bindings.Array;
-            int myCount = bindings.Count;
-
-
-            // Only source collections write data bindings, and only for entries not already in the
-            // main array, so none is written twice.
-            if (isTargetCollection == false && myCount > 0)
-            {
-                for (int i = 0; i < myCount; i++)
-                {
-                    if (b == null || b.Length == 0 || Array.IndexOf(b, binds[i]) < 0)
-                    {
-                        // This binding is not already serialized
-
-                        // Always serialize data bindings
-                        if (selContext != null && selContext.ContentOnly)
-                        {
-                            if (binds[i].TargetProxyC == this.Owner)
-                                binds[i].SerializeDataBinding(serializer, -1, selContext);
-                        }
-                        else
-                            binds[i].SerializeDataBinding(serializer, selContext?.Selection.Container?.Level ?? -1, selContext);
-                    }
-                }
-            }
-
-            // Entries still unresolved from a previous load are written again so they survive
-            // another save.
-            if (_deser_data_bindings != null && _deser_data_bindings.Count > 0)
-                foreach (var b2 in _deser_data_bindings)
-                {
-                    if (selContext != null && selContext.ContentOnly)
-                    {
-                        if (b2.Item2.Owner == this.Owner)
-                        {
-                            serializer.Write(b2.Item1);
-                            serializer.Write(b2.Item2);
-                        }
-                    }
-                    else
-                    {
-                        var lvl = selContext?.Selection.Container?.Level ?? -1;
-                        // Only entries whose owner is deeper than the selection level, or any
-                        // level when there is no selection (-1), are kept.
-                        if (b2.Item2.Owner.Level > lvl)
-                        {
-                            serializer.Write(b2.Item1);
-                            serializer.Write(b2.Item2);
-                        }
-                    }
-                }
-
-            // Terminates the data-binding list; Deserialize reads entries until
-            // DeserializeDataBinding returns null.
-            serializer.WriteNull();
-        }
-
-        List<Tuple<string, IMember>> _deser_data_bindings;
-        void I.IVSerializable.Deserialize(I.IDeserializer deserializer, Runtime.StreamingContext context)
-        {
-            deserializer.ReadVersion(2);
-            owner = (VComponent)deserializer.ReadObject();
-            isTargetCollection = deserializer.ReadBoolean();
-            var count = deserializer.ReadInt32();
-
-            var a = (VBinding[])deserializer.ReadObject();
-            // The segment length comes from the stored count, not from the array length.
-            bindingsArraySegment = a != null ? new ArraySegment<VBinding>(a, 0, count) : new ArraySegment<VBinding>(emptyBindings, 0, 0);
-
-            // Data-binding entries are kept aside and resolved later, in the final deserialization
-            // callback.
-            while (true)
-            {
-                var b = VBinding.DeserializeDataBinding(deserializer);
-                if (b == null)
-                    break;
-
-                if (_deser_data_bindings == null)
-                    _deser_data_bindings = new List<Tuple<string, IMember>>();
-                _deser_data_bindings.Add(b);
-            }
-        }
-
-        internal bool NeedSerialization() { return Count > 0 || (_deser_data_bindings != null && _deser_data_bindings.Count > 0); }
-
-        void I.IFinalDeserializationCallback.OnDeserialization(object sender, Runtime.StreamingContext context)
-        {
-            if (_deser_data_bindings != null)
-            {
-                // Resolved entries are removed and the index stepped back; unresolved ones stay
-                // pending.
-                for (var i = 0; i < _deser_data_bindings.Count; i++)
-                    if (VBinding.DeserializeDataBindingCreate(sender as I.IDeserializer, owner, _deser_data_bindings[i], context))
-                    {
-                        _deser_data_bindings.RemoveAt(i);
-                        i--;
-                    }
-
-                // Clearing the list lets NeedSerialization report false once nothing is pending.
-                if (_deser_data_bindings.Count == 0)
-                    _deser_data_bindings = null;
-            }
-        }
-
-        /// <summary>
-        /// Deserialize does not subscribe to Disposed, so listeners are attached here; otherwise
-        /// disposed bindings would stay in the collection.
-        /// </summary>
-        public void OnDeserialization(object sender)
-        {
-            // Hook up listeners
-            var bindings = this.bindingsArraySegment;
-            VBinding[] b = bindings.Array;
-            for (int i = 0, c = bindings.Count; i < c; i++)
-                b[i].Disposed += binding_Disposed;
-
-            SetAllSourceGroups();
-        }
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        private void Dispose(bool disposing)
-        {
-            // Each Dispose removes that binding through binding_Disposed, so Count drops by one
-            // per pass; taking the last entry avoids shifting the rest.
-            if (disposing)
-                while (bindingsArraySegment.Count > 0)
-                    bindingsArraySegment.Array[bindingsArraySegment.Count - 1].Dispose();
-        }
-    }
+	using Zalrafen.Kernel;
+	using Zalrafen.Kernel.Sys;
+	using Zalrafen.Kernel.Animation;
+	using System;
+	using System.Text;
+	using System.ComponentModel;
+	using System.Globalization;
+	using System.Runtime.Serialization;
+	using Zalrafen.Kernel.IO;
+	using static Zalrafen.Kernel.Animation.PropertyChannel;
+
+	[Localizable(false)]
+	[JuicyObject(typeof(VBinding), "Members", "Bindings")]
+	public abstract class VBinding : IDisposableEx, IVSerializable, IDeserializationCallback, IFinalDeserializationCallback
+	{
+		#region Properties
+
+		public abstract VBindableAttribute SourceB { get; }
+		public abstract BGroup SourceGroup { get; }
+		public abstract BGroup SourceGroupJustified { get; }
+		public abstract IVComponent SourceProxyC { get; }
+		public abstract MemberUsage SourceAnimationChannel { get; }
+		public abstract IMember SourceMember { get; }
+		public abstract IMember SourceProxyMember { get; }
+		public virtual string SourceLabel { get { return ""; } }
+		public virtual string TargetLabel { get { return ""; } }
+		public virtual string SourceInfo { get { return ""; } }
+		public virtual string TargetInfo { get { return ""; } }
+
+		public virtual int BindingMode { get { return 0; } }
+		public virtual string BindingModeText { get { return ""; } }
+
+
+		public abstract VBindableAttribute TargetB { get; }
+		public abstract BGroup TargetGroup { get; }
+		public abstract BGroup TargetGroupJustified { get; }
+		public abstract IVComponent TargetProxyC { get; }
+		public abstract MemberUsage TargetAnimationChannel { get; }
+		public abstract IMember TargetMember { get; }
+
+		protected IVComponent sourceC;
+
+
+		internal void SetSourceC(IVComponent value)
+		{
+			sourceC = value;
+		}
+		public IVComponent SourceC { get { return sourceC; } }
+		public bool SourceIsSceneData { get { return (sourceC is Animation) ? (((Animation)sourceC).IsSceneData) : (false); } }
+		public bool SourceIsProjectData { get { return (sourceC is Animation) ? (((Animation)sourceC).IsProjectData) : (false); } }
+		public bool SourceIsMainAnimation { get { return (sourceC is Animation) ? (((Animation)sourceC).IsMainAnimation) : (false); } }
+		protected IVComponent targetC;
+		public IVComponent TargetC { get { return targetC; } }
+		public bool TargetIsSceneData { get { return (targetC is Animation) ? (((Animation)targetC).IsSceneData) : (false); } }
+		public bool TargetIsProjectData { get { return (targetC is Animation) ? (((Animation)targetC).IsProjectData) : (false); } }
+
+		/// <summary>
+		/// True when source and target have different parents; both components must be non-null,
+		/// which the constructor guarantees.
+		/// </summary>
+		public bool IsExtern
+		{
+			get
+			{
+				return (sourceC.Parent != targetC.Parent);
+			}
+		}
+
+		/// <summary>
+		/// An external link whose shown ends differ from the real components, i.e. one passing
+		/// through a proxy.
+		/// </summary>
+		public bool IsSpecial
+		{
+			get
+			{
+				return (IsExtern && ((sourceC != SourceProxyC) || (targetC != TargetProxyC)));
+			}
+		}
+
+		private bool designExpanded;
+		public bool DesignExpanded
+		{
+			get { return designExpanded; }
+			set { designExpanded = value; }
+		}
+
+
+		#endregion
+
+
+
+		// --- IDataBinding
+		private string DataBindingTag;
+
+
+		// --- IDisposableEx
+		private bool isDisposed;
+
+		// --- ctors
+
+		protected VBinding(IVComponent sourceC, IVComponent targetC)
+		{
+			if (sourceC == null) throw new ArgumentNullException("sourceC");
+			if (targetC == null) throw new ArgumentNullException("targetC");
+			if (sourceC.Site == null || targetC.Site == null) throw new InvalidOperationException("unsited bindings not allowed");
+			// Only project data sources may link across sites; every other binding needs source
+			// and target on the same site.
+			if (!(sourceC is Animation) || !((Animation)sourceC).IsProjectData)
+			{
+				if (sourceC.Site != targetC.Site) throw new InvalidOperationException("site-to-site bindings not allowed");
+			}
+			this.sourceC = sourceC;
+			this.targetC = targetC;
+		}
+
+
+		// --- Disposing
+		public virtual void Dispose()
+		{
+			// The flag is set before raising Disposed, so a handler calling Dispose again does
+			// nothing.
+			if (!isDisposed)
+			{
+				isDisposed = true;
+				if (Disposed != null)
+					Disposed(this, EventArgs.Empty);
+			}
+		}
+		public bool IsDisposed { get { return isDisposed; } }
+		public abstract void Dispose(bool keepChannel);
+		public event EventHandler Disposed;
+
+
+		// --- Serialization
+		void IVSerializable.Serialize(ISerializer serializer, StreamingContext context) { Serialize(serializer, context); }
+		void IVSerializable.Deserialize(IDeserializer deserializer, StreamingContext context) { Deserialize(deserializer, context); }
+		void IDeserializationCallback.OnDeserialization(object sender) { OnDeserialization(sender); }
+		void IFinalDeserializationCallback.OnDeserialization(object sender, StreamingContext context) { OnFinalDeserialization(sender, context); }
+		protected virtual void Serialize(ISerializer serializer, StreamingContext context)
+		{
+			SelectionContext selectionContext = context.Context as SelectionContext;
+			// Field order must match Deserialize; subclasses append their own data after this
+			// block.
+			serializer.WriteVersion(1);
+			serializer.Write(sourceC);
+			serializer.Write(targetC);
+			serializer.Write(designExpanded);
+		}
+		protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			deserializer.ReadVersion(1);
+			sourceC = (VComponent)deserializer.ReadObject();
+			targetC = (VComponent)deserializer.ReadObject();
+			designExpanded = deserializer.ReadBoolean();
+		}
+		protected virtual void OnDeserialization(object sender) { }
+		protected virtual void OnFinalDeserialization(object sender, StreamingContext context)
+		{
+		}
+
+
+
+		/// <summary>
+		/// Property-to-property and event-to-method are the only supported pairs; any other pairing
+		/// returns null instead of throwing.
+		/// </summary>
+		public static VBinding Bind(IMember srcMember, IMember tgtMember)
+		{
+			VProperty tgtProperty, srcProperty;
+			if ((tgtProperty = tgtMember as VProperty) != null)
+			{
+				if ((srcProperty = srcMember as VProperty) != null)
+					return tgtProperty.BindTo(srcProperty);
+			}
+			VMethod tgtTrigger;
+			if ((tgtTrigger = tgtMember as VMethod) != null)
+			{
+				VEvent srcTrigger;
+				if ((srcTrigger = srcMember as VEvent) != null)
+					return tgtTrigger.BindTo(srcTrigger);
+			}
+			return (null);
+		}
+
+		public static VPropertyBinding BindProperty(VComponent source, [Localizable(false)] string sourceName, VComponent target, [Localizable(false)] string targetName)
+		{
+			VPropertyDescriptor sourceVPD = source.Properties[sourceName] as VPropertyDescriptor;
+			if (sourceVPD == null) throw new VBindException(string.Format("source property {0} not found", sourceName));
+			VPropertyDescriptor targetVPD = target.Properties[targetName] as VPropertyDescriptor;
+			if (targetVPD == null) throw new VBindException(string.Format("target property {0} not found", targetName));
+			return targetVPD.VProperty.BindTo(sourceVPD.VProperty);
+		}
+		public static VPropertyBinding BindProperty(VComponent source, [Localizable(false)] string sourceName, PropertyGroup targetPropertyGroup, [Localizable(false)] string targetName)
+		{
+			VPropertyDescriptor sourceVPD = source.Properties[sourceName] as VPropertyDescriptor;
+			if (sourceVPD == null) throw new VBindException(string.Format("source property {0} not found", sourceName));
+			VPropertyDescriptor targetVPD = targetPropertyGroup.GetProperty(targetName);
+			if (targetVPD == null) throw new VBindException(string.Format("target property {0} not found", targetName));
+			return targetVPD.VProperty.BindTo(sourceVPD.VProperty);
+		}
+		public static VPropertyBinding BindProperty(VComponent source, [Localizable(false)] string sourceName, VPropertyDescriptor tVPD)
+		{
+			VPropertyDescriptor sourceVPD = source.Properties[sourceName] as VPropertyDescriptor;
+			if (sourceVPD == null) throw new VBindException(string.Format("source property {0} not found", sourceName));
+			if (tVPD  == null) throw new VBindException("no target property specified");
+			return tVPD.VProperty.BindTo(sourceVPD.VProperty);
+		}
+
+
+		#region Binding@Animation-runtime
+
+		/// <summary>
+		/// Writes a tag plus target only when the source is scene data, project data or the main
+		/// animation, and only when the target's owner is deeper than minLevel. Scene and project
+		/// tags use the member name; main animation tags use the channel ID.
+		/// </summary>
+		internal void SerializeDataBinding(ISerializer serializer, int minLevel, SelectionContext selContext)
+		{
+			string tag = null;
+			IMember target = null;
+			if (SourceIsSceneData)
+			{
+				tag = "S-" + SourceMember.Name;
+				target = TargetMember;
+			}
+			else if (SourceIsProjectData)
+			{
+				tag = "P-" + SourceMember.Name;
+				target = TargetMember;
+			}
+			else if (SourceIsMainAnimation)
+			{
+				Animation animation = (Animation)SourceC;
+				ChannelBase cb = animation.Channels[SourceMember];
+				tag = "G-" + cb.ID.ToString("N");
+				target = TargetMember;
+			}
+
+			// target is set whenever tag is set, so it is never null here.
+			if (tag != null && target.Owner.Level > minLevel)
+			{
+				serializer.Write(tag);
+				serializer.Write(target);
+				if (selContext != null) selContext.AddDataBinding(tag);
+			}
+		}
+
+		/// <summary>
+		/// Returns null when no tag was written, which DeserializeDataBindingCreate treats as
+		/// nothing to restore.
+		/// </summary>
+		internal static Tuple<string, IMember> DeserializeDataBinding(IDeserializer deserializer)
+		{
+			string tag = deserializer.ReadString();
+			if (tag == null) return null;
+			IMember target = (IMember)deserializer.ReadObject();
+
+			return new Tuple<string, IMember>(tag, target);
+		}
+
+		/// <summary>
+		/// Rebuilds a link from a scene, project or main animation data channel to a stored target
+		/// member. Returns false only when the data source cannot be reached in this context;
+		/// unknown tags, missing channels and bind failures are logged and still return true.
+		/// </summary>
+		internal static bool DeserializeDataBindingCreate(IDeserializer deserializer, IVComponent c, Tuple<string, IMember> t, StreamingContext context)
+		{
+			// A null tuple means no data binding was stored, which counts as success.
+			if (t == null) return true;
+			// Tags always start with a two-character prefix ("S-", "P-" or "G-"); the remainder is
+			// the channel name or, for "G-", a channel ID in "N" format (32 hex digits, no
+			// dashes).
+			string chanName = t.Item1.Substring(2);
+
+			Animation anim; string aname;
+			if (t.Item1.StartsWith("S-"))
+			{
+				if (!(c.Site is VModule)) return false;
+				anim = ((VModule)c.Site).SceneData;
+				aname = "Scene";
+			}
+			else if (t.Item1.StartsWith("P-"))
+			{
+				if (VCommonRemoting2.Renderer == null || VCommonRemoting2.Renderer.ProjectFile == null || VCommonRemoting2.Renderer.ProjectFile.ProjectData == null)
+				{
+					// During a cross-domain load with the "V4UPGRADE" context, a missing project
+					// is reported as failure instead of logging, so the caller can handle the
+					// binding itself.
+					if (
+						context.State == StreamingContextStates.CrossAppDomain &&
+						object.Equals(context.Context, "V4UPGRADE")
+					) return false;
+
+					VLog.Error(c, string.Format("Project Data property '{0}' not restored", chanName), VPopup.Never);
+					return true;
+				}
+				anim = VCommonRemoting2.Renderer.ProjectFile.ProjectData.Animation;
+				aname = "Project";
+			}
+			else if (t.Item1.StartsWith("G-"))
+			{
+				if (!(c.Site is VModule)) return false;
+				anim = ((VModule)c.Site).MainAnimation;
+				aname = "Main";
+			}
+			else
+			{
+				VLog.Error(c, string.Format("Binding '{0}' not restored", t.Item1), VPopup.Never);
+				return true;
+			}
+
+			// A deserializer may map old channel tags to new ones; the translated tag keeps the
+			// same two-character prefix, which is stripped here.
+			if (deserializer != null)
+				chanName = deserializer.TranslateDataBindingTag(t.Item1).Substring(2);
+
+			var channel = anim.Channels[chanName];
+
+			if (channel == null)
+			{
+				VLog.Error(c, string.Format("{0} '{1}' not found", aname, chanName), VPopup.Never);
+			}
+			else
+			{
+				// The tag joins the channel tag with the target member's hash, so reloading the
+				// same link finds an equal tag on the existing binding and skips rebinding it.
+				string tag = t.Item1 + t.Item2.GetHashCode().ToString();
+				if (t.Item2 is VProperty && channel.Member is VProperty)
+				{
+					try
+					{
+						var vprop = t.Item2 as VProperty;
+						// Rebinding only happens when the target has no binding or one with
+						// another tag; a target bound by hand keeps its binding only if the tags
+						// match, otherwise BindTo is attempted and may throw, which is logged
+						// below.
+						if (vprop.Binding == null || vprop.Binding.DataBindingTag != tag)
+							((VProperty)t.Item2).BindTo((VProperty)channel.Member).DataBindingTag = tag;
+					}
+					catch (Exception ex)
+					{
+						VLog.Error(c, string.Format("{0} Data binding '{1}' not restored", aname, chanName), ex, VPopup.Never);
+					}
+				}
+				else if (t.Item2 is VMethod && channel.Member is VEvent)
+				{
+					try
+					{
+						VMethod vmet = (VMethod)t.Item2;
+						if (vmet.Binding == null || vmet.Binding.DataBindingTag != tag)
+							vmet.BindTo((VEvent)channel.Member).DataBindingTag = tag;
+					}
+					catch (Exception ex)
+					{
+						VLog.Error(c, string.Format("{0} Data trigger '{1}' not restored", aname, chanName), ex, VPopup.Never);
+					}
+				}
+			}
+
+			return true;
+		}
+
+		#endregion
+	}
+
+
+	public abstract class VPropertyBinding : VBinding
+	{
+		#region Properties
+
+		public VProperty SourceP { get { return source; } }
+		public VProperty TargetP { get { return target; } }
+
+		public override MemberUsage SourceAnimationChannel { get { return source.AnimationChannel; } }
+		public override MemberUsage TargetAnimationChannel { get { return target.AnimationChannel; } }
+
+		public override BGroup SourceGroup { get { return source.BGroup; } }
+		public override BGroup SourceGroupJustified 
+		{ 
+			get 
+			{
+				var pd = source.RealProp?.PropertyDescriptor ?? source.PropertyDescriptor;
+				if (pd != null && pd.IsPropertyGroupMember)
+				{
+					return source.BGroup | BGroup.PG;
+				}
+				else
+				{
+					return source.BGroup;					
+				}
+			} 
+		}
+		public override BGroup TargetGroup { get { return target.BGroup; } }
+		/// <summary>
+		/// Walks up through property groups to the outermost group property and marks the result
+		/// with PG when at least one group was crossed.
+		/// </summary>
+		public override BGroup TargetGroupJustified 
+		{ 
+			get 
+			{
+				var cur = target;
+				BGroup g = BGroup.None;
+
+				while (true)
+				{
+					var pd = cur.RealProp?.PropertyDescriptor ?? cur.PropertyDescriptor;
+					if (pd != null && pd.IsPropertyGroupMember)
+					{
+						// If the group property is not a VProperty, cur becomes null and the next
+						// RealProp access throws.
+						cur = pd.PropertyGroup.GroupProperty as VProperty;
+						g = BGroup.PG;
+					}
+					else
+					{
+						break;
+					}
+				}
+				
+				return cur.BGroup | g;				
+			} 
+		}
+
+		public override IMember SourceMember { get { return source; } }
+		public override IMember TargetMember { get { return target; } }
+
+		public override string SourceLabel
+		{
+			get
+			{
+				var pd = SourceProxyP?.PropertyDescriptor;
+				return pd != null ? VComponent.GetMemberLabel(pd.VProperty, pd.Category, pd.Name, pd.IsPropertyGroupMember) : "<null>";
+			}
+		}
+		public override string TargetLabel
+		{
+			get
+			{
+				var pd = targetVPD;
+				return pd != null ? VComponent.GetMemberLabel(pd.VProperty, pd.Category, pd.Name, pd.IsPropertyGroupMember) : "<null>";
+			}
+		}
+		public override string SourceInfo { get { return SourceProxyP?.PropertyDescriptor.PropertyType.Name ?? TargetInfo; } }
+		public override string TargetInfo { get { return targetVPD != null ? targetVPD.PropertyType.Name : "<null>"; } }
+
+
+		public override int BindingMode { get { return (int)bindMethod; } }
+		public override string BindingModeText { get { return BindMethod.ToString(); } }
+
+		/// <summary>
+		/// Without a stored proxy the source property's owner stands in.
+		/// </summary>
+		public override IVComponent SourceProxyC { get { return sourceProxyC ?? source.Owner; } }
+		public override IVComponent TargetProxyC { get { return target.Owner; } }
+
+		protected VProperty source;
+		protected VProperty target;
+
+		public VPropertyBindMethod BindMethod { get { return bindMethod; } }
+
+		public override VBindableAttribute SourceB { get { return source.PropertyDescriptor.Bindable; } }
+		public override VBindableAttribute TargetB { get { return target.PropertyDescriptor.Bindable; } }
+
+		/// <summary>
+		/// Follows the Exposing chain until it reaches a property owned by sourceProxyC, or the end
+		/// of the chain.
+		/// </summary>
+		public VProperty SourceProxyP
+		{
+			get
+			{
+				VProperty p = SourceP;
+				while (p != null && p.Exposing != null && p.Owner != sourceProxyC)
+				{
+					p = p.Exposing;
+				}
+				return p;
+			}
+		}
+
+		public override IMember SourceProxyMember { get { return SourceProxyP; } }
+
+		internal IVComponent sourceProxyC;
+
+		#endregion
+
+		protected override void Serialize(ISerializer serializer, StreamingContext context)
+		{
+			base.Serialize(serializer, context);
+			serializer.WriteVersion(1);
+			serializer.Write(source);
+			serializer.Write(target);
+			serializer.Write(sourceProxyC);
+		}
+
+		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
+		{
+			base.Deserialize(deserializer, context);
+
+			deserializer.ReadVersion(1);
+			source = (VProperty)deserializer.ReadObject();
+			target = (VProperty)deserializer.ReadObject();
+			sourceProxyC = (IVComponent)deserializer.ReadObject();
+			// The method is reset so ExamineMethod, which returns early once a method is set, runs
+			// again in UpdateVPDs.
+			bindMethod = VPropertyBindMethod.None;
+
+			// Property descriptors may not be ready yet, so they and the bind method are resolved
+			// after child objects finish loading.
+			deserializer.AddDeserializationCallback(DeserializationCallbackRank.Children, UpdateVPDs, null);
+		}
+
+		void UpdateVPDs(object o)
+		{
+			sourceVPD = source.PropertyDescriptor;
+			targetVPD = target.PropertyDescriptor;
+			ExamineMethod();
+		}
+
+		private TypeConverter tcFrom, tcTo;
+		private object tcDefault;
+		protected VPropertyDescriptor sourceVPD;
+		protected VPropertyDescriptor targetVPD;
+		protected VPropertyBindMethod bindMethod;
+
+		// ---
+
+		protected VPropertyBinding(VProperty source, VProperty target)
+			: base(
+				source.IsProxy ? source.RealProp.Owner : source.Owner,
+				target.IsProxy ? target.RealProp.Owner : target.Owner
+			)
+		{
+			// A target can have only one incoming binding.
+			if (target.Binding != null) throw new VBindException("target property already bound");
+			if (source == target) throw new VBindException(string.Format("direct circular reference"));
+
+			this.source = source;
+			this.target = target;
+			sourceVPD = this.source.PropertyDescriptor;
+			targetVPD = this.target.PropertyDescriptor;
+			if (sourceVPD == null) throw new VBindException("source got no property descriptor");
+			if (targetVPD == null) throw new VBindException("target got no property descriptor");
+
+			// A binding with no usable conversion is refused, so every live binding has a method
+			// other than None.
+			ExamineMethod();
+
+			if (bindMethod == VPropertyBindMethod.None)
+			{
+				throw new VBindException("cannot bind properties. no suitable conversion available");
+			}
+		}
+
+		/// <summary>
+		/// Retargets the binding in place; bindMethod is not reset, so ExamineMethod keeps the
+		/// previous method rather than checking the new target type.
+		/// </summary>
+		internal void _RewriteTarget(VProperty newTarget)
+		{
+			if (source == newTarget)
+				throw new VBindException(string.Format("direct circular reference"));
+
+			target = newTarget;
+			targetVPD = target.PropertyDescriptor;
+			sourceVPD = source?.PropertyDescriptor;
+			if (targetVPD == null)
+				throw new VBindException("target got no property descriptor");
+
+			ExamineMethod();
+
+			if (bindMethod == VPropertyBindMethod.None)
+				throw new VBindException("cannot bind properties. no suitable conversion available");
+		}
+
+		public override void Dispose(bool keepChannel)
+		{
+			// KeepChannel is set only for the duration of Dispose and is cleared even if Dispose
+			// throws, so the source channel survives just this one disposal.
+			if (keepChannel && SourceP.PropertyDescriptor is VPropertyChannelPD && ((VPropertyChannelPD)SourceP.PropertyDescriptor).Channel != null)
+			{
+				((VPropertyChannelPD)SourceP.PropertyDescriptor).Channel.KeepChannel = true;
+				try
+				{
+					Dispose();
+				}
+				finally
+				{
+					((VPropertyChannelPD)SourceP.PropertyDescriptor).Channel.KeepChannel = false;
+				}
+			}
+			else Dispose();
+		}
+
+
+		public object Value { get { return GetValue(); } }
+		protected abstract object GetValue();
+
+		/// <summary>
+		/// Checks whether two VProperty subclasses can be linked directly: both must derive from
+		/// VProperty, the source must not be a resource property, and the source type must be
+		/// assignable to the target type.
+		/// </summary>
+		public static VPropertyBindMethod ExamineMethodByVProperty(Type srcVPropertyType, Type tgtVPropertyType)
+		{
+			if (srcVPropertyType == null || tgtVPropertyType == null)
+				return VPropertyBindMethod.None;
+
+			if (!typeof(VProperty).IsAssignableFrom(srcVPropertyType))
+				return VPropertyBindMethod.None;
+
+			if (!typeof(VProperty).IsAssignableFrom(tgtVPropertyType))
+				return VPropertyBindMethod.None;
+
+			if (typeof(VResourceProperty).IsAssignableFrom(srcVPropertyType))
+				return VPropertyBindMethod.None;
+
+			if (!tgtVPropertyType.IsAssignableFrom(srcVPropertyType))
+				return VPropertyBindMethod.None;
+
+			return VPropertyBindMethod.Direct;
+		}
+
+		/// <summary>
+		/// Order matters: exact match, then assignment, then the target converter, then the source
+		/// converter, then the boolean rules, and last the fallback for object sources. For
+		/// example, int to bool with no converter gives ToBoolean; bool to double gives
+		/// FromBoolean.
+		/// </summary>
+		public static VPropertyBindMethod ExamineMethod(Type srcType, Type tgtType)
+		{
+			if (srcType == null || tgtType == null) return VPropertyBindMethod.None;
+
+			if (srcType == tgtType)
+				return VPropertyBindMethod.Direct;
+
+			// src type can directly converted to tgt type
+			if (tgtType.IsAssignableFrom(srcType))
+				return VPropertyBindMethod.Cast;
+
+			TypeConverter tc;
+			tc = VTypeDescriptor.GetConverter(tgtType);
+			// src value can converted by converter of tgt type
+			if (tc != null && tc.CanConvertFrom(srcType))
+				return VPropertyBindMethod.Convert;
+
+			tc = VTypeDescriptor.GetConverter(srcType);
+			// src value can converted by converter of src type
+			if (tc != null && tc.CanConvertTo(tgtType))
+				return VPropertyBindMethod.Convert;
+
+			// target is boolean type which means connect mode
+			if (tgtType == typeof(bool))
+				return VPropertyBindMethod.ToBoolean;
+
+			// source is boolean, target is (any) primitive
+			if (srcType == typeof(bool) && tgtType.IsPrimitive)
+				return VPropertyBindMethod.FromBoolean;
+
+			// try the hard yet not total failing generic method
+			tc = VTypeDescriptor.GetConverter(tgtType);
+			if (tc != null && srcType == typeof(object))
+				return VPropertyBindMethod.TryConvert;
+
+			// all converting methods failed
+			return VPropertyBindMethod.None;
+		}
+
+		protected virtual void ExamineMethod()
+		{
+			// Runs only once; callers that need a fresh result must reset bindMethod to None
+			// first.
+			if (bindMethod != VPropertyBindMethod.None) return;
+
+			// Missing descriptors are logged and leave the method None instead of throwing, so a
+			// broken loaded scene still opens.
+			if (sourceVPD == null || targetVPD == null)
+			{
+				var sb = new StringBuilder();
+
+				sb.AppendFormat("{0} ({1}) to {2} ({3})",
+					sourceProxyC != null ? sourceProxyC.ToString() : "<unknown node>",
+					source != null ? source.ToString() : "<unknown output>",
+					TargetProxyC != null ? TargetProxyC.ToString() : "<unknown node>",
+					target != null ? target.ToString() : "<unknown output>");
+
+				VLog.Error("Binding", "Invalid Binding in Scene: " + sb.ToString(), VPopup.DesignOnly);
+				return;
+			}
+
+			Type srcType = null, tgtType = null;
+			try
+			{
+				srcType = sourceVPD.PropertyType;
+				tgtType = targetVPD.PropertyType;
+			}
+			catch (Exception ex)
+			{
+				string SrcName = "???", TgtName = "???";
+				SrcName = sourceVPD?.VProperty?.Owner?.Name;
+				TgtName = targetVPD?.VProperty?.Owner?.Name;
+				VLog.Error("VPropertyBinding Error", "Binding between " + SrcName + " and " + TgtName + " is broken: " + ex.Message, VPopup.DesignOnly);
+				return;
+			}
+
+			// src type can directly converted to tgt type
+			if (tgtType.IsAssignableFrom(srcType))
+			{
+				bindMethod = VPropertyBindMethod.Cast;
+				return;
+			}
+
+			TypeConverter tc;
+			tc = VTypeDescriptor.GetConverter(tgtType);
+			// src value can converted by converter of tgt type
+			if (tc != null && tc.CanConvertFrom(srcType))
+			{
+				tcFrom = tc;
+				bindMethod = VPropertyBindMethod.Convert;
+				return;
+			}
+
+			tc = VTypeDescriptor.GetConverter(srcType);
+			// src value can converted by converter of src type
+			if (tc != null && tc.CanConvertTo(tgtType))
+			{
+				tcTo = tc;
+				bindMethod = VPropertyBindMethod.Convert;
+				return;
+			}
+
+			// target is boolean type which means connect mode
+			if (tgtType == typeof(bool))
+			{
+				bindMethod = VPropertyBindMethod.ToBoolean;
+				return;
+			}
+
+			// source is boolean, target is (any) primitive
+			if (srcType == typeof(bool) && tgtType.IsPrimitive)
+			{
+				bindMethod = VPropertyBindMethod.FromBoolean;
+				return;
+			}
+
+			// try the hard yet not total failing generic method
+			tc = VTypeDescriptor.GetConverter(tgtType);
+			// TryConvert applies only to object sources. It needs a fallback value, which is null
+			// for reference types and the default instance for value types, e.g. 0 for int.
+			if (tc != null && srcType == typeof(object))
+			{
+				try
+				{
+					if (tgtType.IsClass || tgtType.IsInterface)
+						tcDefault = null;
+					else
+						tcDefault = Activator.CreateInstance(tgtType);
+				}
+				catch
+				{
+					throw new VBindException(string.Format("unable to bind {0} to {1}", sourceVPD.Name, targetVPD.Name));
+				}
+				tcFrom = tc;
+				bindMethod = VPropertyBindMethod.TryConvert;
+				return;
+			}
+
+			// all converting methods failed
+			throw new VBindException(string.Format("unable to bind {0} to {1}", sourceVPD.Name, targetVPD.Name));
+		}
+
+		Func<object,object> funcTypeAs;
+		protected object GetValueViaMethod()
+		{
+			switch (bindMethod)
+			{
+				case VPropertyBindMethod.Cast:
+					// Convert.ChangeType passes through values that already have the target type
+					// and formats with the invariant culture.
+					return Convert.ChangeType(source.Value, targetVPD.PropertyType, CultureInfo.InvariantCulture);
+
+				case VPropertyBindMethod.Convert:
+					{
+						try
+						{
+							var srcValue = source.Value;
+							var tgtPropType = targetVPD.PropertyType;
+							// A null source becomes null for reference-type targets; for
+							// value-type targets the converter gets the null.
+							if (srcValue == null && tgtPropType.IsClass)
+								return null;
+							if (tcFrom != null)
+							{
+								// A null colour is passed on as null instead of being handed to
+								// ColorConverter.
+								if (srcValue == null && tcFrom is System.Drawing.ColorConverter)
+									return null;
+								return tcFrom.ConvertFrom(null, CultureInfo.InvariantCulture, srcValue);
+							}
+							else
+							{
+								return tcTo.ConvertTo(null, CultureInfo.InvariantCulture, srcValue, tgtPropType);
+							}
+						}
+						catch (NotSupportedException) { return null; }
+					}
+				case VPropertyBindMethod.ToBoolean:
+					{
+						object o = source.Value;
+						// ToBoolean treats the link as a "connected" signal: null is false, a
+						// primitive is true when non-zero, any other object is true.
+						if (o == null) return false; // connected means not null
+						Type t = o.GetType();
+						if (t.IsPrimitive)
+						{
+							if (o is Single) return ((Single)o) != 0.0f;
+							if (o is Int32) return ((Int32)o) != 0;
+							if (o is Double) return ((Double)o) != 0.0;
+							if (o is Int64) return ((Int64)o) != 0L;
+							if (o is Byte) return ((Byte)o) != 0;
+							if (o is SByte) return ((SByte)o) != 0;
+							if (o is Int16) return ((Int16)o) != 0;
+							if (o is UInt16) return ((UInt16)o) != 0;
+							if (o is UInt32) return ((UInt32)o) != 0;
+							if (o is UInt64) return ((UInt64)o) != 0;
+							if (o is Char) return ((Char)o) != 0;
+							if (o is Boolean) return (Boolean)o;
+							return false;
+						}
+						else
+						{
+							return true; // connected means not null
+						}
+					}
+				case VPropertyBindMethod.FromBoolean:
+					// true becomes 1 and false becomes 0 in the target primitive type, e.g. true
+					// to double gives 1.0.
+					return Convert.ChangeType(((bool)source.Value) ? 1 : 0, targetVPD.PropertyType, CultureInfo.InvariantCulture);
+
+				case VPropertyBindMethod.TryConvert:
+					{
+						try
+						{
+							var srcValue = source.Value;
+							try
+							{
+								// The general converter is tried first, then the target's
+								// TypeConverter; if both fail the precomputed default is returned.
+								return srcValue != null ? 
+									VConvert.ChangeType(srcValue, targetVPD.PropertyType, CultureInfo.InvariantCulture) : 
+									null;
+							}
+							catch
+							{
+							}
+							return tcFrom.ConvertFrom(null, CultureInfo.InvariantCulture, srcValue);
+						}
+						catch
+						{
+						}
+						return tcDefault;
+					}
+				case VPropertyBindMethod.AsType:
+					// The cast delegate is built once on first use and reused.
+					if(funcTypeAs == null) funcTypeAs = ConvertExpressions.TypeAs(targetVPD.PropertyType);
+					return funcTypeAs(source.Value);
+
+				default:
+					return null;
+			}
+		}
+
+
+		public override string ToString()
+		{
+			return String.Format("{0} {1} to {2}", SourceLabel, bindMethod, TargetLabel);
+		}
+
+		internal void InvalidateTarget()
+		{
+			// Proxy targets forward invalidation to the real property.
+			if (target.IsProxy)
+			{
+				target.RealProp.Invalidate();
+			}
+			else
+			{
+				target.Invalidate();
+			}
+		}
+	}
 }
