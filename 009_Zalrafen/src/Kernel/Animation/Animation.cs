@@ -2765,15 +2765,15 @@ namespace Zalrafen.Kernel.Animation
         {
             if (node == null || data == null)
                 return;
-            object obj = null;
+            object value = null;
             foreach (ChannelTreeNode dataItem in node)
             {
-                if (data.TryGetValue<object>(dataItem.Name, ref obj))
+                if (data.TryGetValue<object>(dataItem.Name, ref value))
                 {
-                    if (obj is IDataStorage)
+                    if (value is IDataStorage)
                     {
                         if (dataItem.Channel == null)
-                            ApplyData((IDataStorage)obj, dataItem, setData);
+                            ApplyData((IDataStorage)value, dataItem, setData);
                     }
                     else if (dataItem.Channel != null)
                     {
@@ -2781,7 +2781,7 @@ namespace Zalrafen.Kernel.Animation
                         {
                             try
                             {
-                                dataItem.Channel.SetValue(obj);
+                                dataItem.Channel.SetValue(value);
                             }
                             catch (Exception ex)
                             {

@@ -657,7 +657,7 @@ namespace Zalrafen.Kernel.Animation
     public string GetUniqueName(string template)
     {
       string format = "{0}{1}";
-      int num = 0;
+      int counter = 0;
       string tryIt = template;
       if (template.Length > 0)
       {
@@ -668,13 +668,13 @@ namespace Zalrafen.Kernel.Animation
         int val;
         if (pos > epos && Int32.TryParse(template.Substring(epos + 1, pos - epos), out val))
         {
-          num = val;
+          counter = val;
           template = template.Substring(0, epos + 1);
           format = "{0}{1:"+new string('0', pos-epos)+"}";
         }
       }
       while (this[tryIt] != null)
-        tryIt = String.Format(format, template, ++num);
+        tryIt = String.Format(format, template, ++counter);
       return tryIt;
     }
     #endregion

@@ -50,14 +50,14 @@ namespace Zalrafen.Kernel.Animation
         }
 
         internal bool Connect (bool forceValidValues, bool tryOnly) {
-            bool flag = true;
+            bool allConnected = true;
 
             // Every keyframe is tried even after one fails; the result is false if any failed.
             foreach(ControllerKeyFrame cf in this) {
                 if (!cf.Connect(forceValidValues, tryOnly))
-                    flag = false;
+                    allConnected = false;
             }
-            return flag;
+            return allConnected;
         }
 
         /// <summary>

@@ -323,26 +323,26 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 	/// </summary>
 	internal int PerformRule(bool testOnly, StateMachine sm, VMethod method, object sender, EventArgs e)
 	{
-		int num = 0;
+		int total = 0;
 		if (rulesBegin != null)
 		{
-			int num2 = rulesBegin.PerformRule(testOnly, sm, method, sender, e);
-			if (num2 > 0 && !testOnly)
+			int result = rulesBegin.PerformRule(testOnly, sm, method, sender, e);
+			if (result > 0 && !testOnly)
 			{
-				return num2;
+				return result;
 			}
-			num += num2;
+			total += result;
 		}
 		if (rulesEnd != null)
 		{
-			int num2 = rulesEnd.PerformRule(testOnly, sm, method, sender, e);
-			if (num2 > 0 && !testOnly)
+			int result = rulesEnd.PerformRule(testOnly, sm, method, sender, e);
+			if (result > 0 && !testOnly)
 			{
-				return num2;
+				return result;
 			}
-			num += num2;
+			total += result;
 		}
-		return num;
+		return total;
 	}
 
 	[Browsable(false)]
@@ -580,10 +580,10 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 	/// </summary>
 	private PropertyDescriptorCollection FilterProperties(PropertyDescriptorCollection pdc)
 	{
-		bool flag = false;
+		bool isRoutingControl = false;
 		try
 		{
-			flag = Slice.Animation.IsRoutingControl;
+			isRoutingControl = Slice.Animation.IsRoutingControl;
 		}
 		catch
 		{
@@ -599,7 +599,7 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 			VComponent.SaveRemoveProperty(propertyDescriptorCollection, propertyDescriptorCollection["RulesBegin"]);
 			VComponent.SaveRemoveProperty(propertyDescriptorCollection, propertyDescriptorCollection["RulesEnd"]);
 		}
-		if (!flag)
+		if (!isRoutingControl)
 		{
 			VComponent.SaveRemoveProperty(propertyDescriptorCollection, propertyDescriptorCollection["RoutingDirection"]);
 		}

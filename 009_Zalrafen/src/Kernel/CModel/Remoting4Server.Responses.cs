@@ -323,15 +323,15 @@ namespace Zalrafen.Kernel.CModel
                 osc.BeginElement(this.address).WriteInt32(this.RequestID ?? 0);
 
                 if (args != null)
-                    foreach (var obj in args)
+                    foreach (var arg in args)
                     {
                         // The delegate receives the OSC writer directly. Over HTTP it goes through
                         // GetJToken like any other argument.
-                        if (obj is Action<Zalrafen.Remoting4.Internal.IArrayWriter>)
-                            ((Action<Zalrafen.Remoting4.Internal.IArrayWriter>)obj).Invoke(osc);
+                        if (arg is Action<Zalrafen.Remoting4.Internal.IArrayWriter>)
+                            ((Action<Zalrafen.Remoting4.Internal.IArrayWriter>)arg).Invoke(osc);
 
                         else
-                            osc.WriteValue(obj);
+                            osc.WriteValue(arg);
                     }
 
                 osc.EndElement();

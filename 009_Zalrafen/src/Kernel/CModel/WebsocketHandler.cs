@@ -217,13 +217,13 @@ namespace Zalrafen.Kernel.CModel
                     }
                 case JTokenType.Array:
                     {
-                        var obj = GetDotNetTypedArray(jToken, typeHint, out var jType);
+                        var typedArray = GetDotNetTypedArray(jToken, typeHint, out var jType);
                         // Without a type hint, arrays whose elements all share one JSON type are
                         // narrowed to typed arrays: integers to int[], floats to float[]. Mixed
                         // arrays stay object[].
                         if (typeHint == null)
                         {
-                            if (obj is object?[] o)
+                            if (typedArray is object?[] o)
                             {
                                 switch (jType)
                                 {
@@ -236,14 +236,14 @@ namespace Zalrafen.Kernel.CModel
                                     case JTokenType.Boolean:
                                         return Array.ConvertAll(o, x => (bool)x);
                                     default:
-                                        return obj;
+                                        return typedArray;
                                 }
                             }
                             return null;
                         }
                         else
                         {
-                            return obj;
+                            return typedArray;
                         }
                     }
                 case JTokenType.Integer:

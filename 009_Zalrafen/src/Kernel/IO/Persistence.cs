@@ -490,7 +490,7 @@ namespace Zalrafen.Kernel.IO
 			}
 
 			int count = uriCollect.Count;
-			int num = 0;
+			int entriesWritten = 0;
 			for (int i = 0; i < count; i++)
 			{
 				if (progress != null && progress.Visualisation != null && progress.Visualisation.Cancelled)
@@ -597,13 +597,13 @@ namespace Zalrafen.Kernel.IO
 					}
 
 					zip.CloseEntry();
-					num++;
+					entriesWritten++;
 				}
 			}
 
 			if (progress != null) { progress.Increase(SR.Persistence_Progress_Done); }
 
-			return num;
+			return entriesWritten;
 		}
 		#endregion
 

@@ -285,21 +285,21 @@ namespace Zalrafen.Kernel.Layers
 			// texture source the mapping keeps the display rectangle set above.
 			if (GetContentAspect(layout, out var w, out var h))
 			{
-				int val = (int)Math.Ceiling(w);
-				int val2 = (int)Math.Ceiling(h);
+				int width = (int)Math.Ceiling(w);
+				int height = (int)Math.Ceiling(h);
 				// Orientation starts at 1, so subtracting 1 maps Normal..RotateCCW to 0..7; the
 				// clamp keeps out-of-range values inside that span.
-				int num = Misc.Clamp((int)(layout.orientation - 1), 0, 7);
+				int orientationIndex = Misc.Clamp((int)(layout.orientation - 1), 0, 7);
 				// Bit 2 is set for indices 4 to 7 (the diagonal mirrors and the two rotations),
 				// which turn the content by 90 degrees, so width and height swap. For example,
 				// 1920x1080 content rotated clockwise is laid out as 1080x1920.
-				if ((num & 0x4) != 0)
+				if ((orientationIndex & 0x4) != 0)
 				{
-					int num2 = val;
-					val = val2;
-					val2 = num2;
+					int temp = width;
+					width = height;
+					height = temp;
 				}
-				Mapping.DoLayout(layout, val, val2);
+				Mapping.DoLayout(layout, width, height);
 			}
 		}
 

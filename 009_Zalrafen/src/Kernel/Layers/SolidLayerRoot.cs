@@ -315,9 +315,9 @@ namespace Zalrafen.Kernel.Layers
 			base.Deserialize(deserializer, context);
 			// Version 1 streams have no orientation; a default of 1 (Normal) is created and
 			// exposed after all other callbacks so the parent layer is fully restored first.
-			int num = deserializer.ReadVersion(2);
+			int version = deserializer.ReadVersion(2);
 			_Texture = (VGroupProperty<PgTextureStageSource>)deserializer.ReadObject();
-			if (num >= 2)
+			if (version >= 2)
 			{
 				_Orientation = (VInt32)deserializer.ReadObject();
 			}

@@ -658,9 +658,9 @@ namespace Zalrafen.Kernel.MetaData
                 // An instance that has no metadata of its own is looked up through the helper
                 // registered with AddInstance. Lookup repeats on that helper, which may be a type,
                 // a key or another instance.
-                if (instances.TryGetValue(type_or_key_or_instance, out var obj))
+                if (instances.TryGetValue(type_or_key_or_instance, out var helper))
                 {
-                    return GetHelpInfo(obj, tryReflection, out outMdi);
+                    return GetHelpInfo(helper, tryReflection, out outMdi);
                 }
             }
 

@@ -190,9 +190,7 @@ namespace Zalrafen.Kernel.Sys
                 // Doubles capacity, e.g. 4 to 8; a zero-length array grows to 1.
                 AbsBBData[] array = new AbsBBData[Count == 0 ? 1 : Count * 2];
 
-                int num = Count;
-
-                if (num == 1)
+                if (Count == 1)
                 {
                     array[0] = AbsBBs[0];
                 }

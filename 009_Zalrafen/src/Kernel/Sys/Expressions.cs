@@ -178,10 +178,10 @@ namespace Zalrafen.Kernel.Sys
                 var res2 = e as Zalrafen.Basics.VResExpression;
                 if (res2 != null)
                 {
-                  foreach (var obj in res2.Creators)
+                  foreach (var creator in res2.Creators)
                   {
-                    if (obj is IVComponent)
-                      VLog.Error((IVComponent)obj, string.Format(SR.E20034, res2.ErrorMessage), VPopup.Never);
+                    if (creator is IVComponent)
+                      VLog.Error((IVComponent)creator, string.Format(SR.E20034, res2.ErrorMessage), VPopup.Never);
                   }
                 }
               }

@@ -370,17 +370,17 @@ namespace Zalrafen.Kernel.Sys
 							// d.Class must name a Device type with a constructor that takes the
 							// port. Failures are logged per device, so the other devices still
 							// load.
-							var obj = (Device)Activator.CreateInstance(Type.GetType(d.Class), new object[] { d.Port });
-							obj.LogLevel = d.LogLevel;
-							obj.LogMessage += GpioDevice_LogMessage;
+							var device = (Device)Activator.CreateInstance(Type.GetType(d.Class), new object[] { d.Port });
+							device.LogLevel = d.LogLevel;
+							device.LogMessage += GpioDevice_LogMessage;
 
 							// Assigns channel types only up to the smaller of the configured and
 							// available channel counts.
-							var len = Math.Min(d.Channels?.Length ?? 0, obj.Count);
+							var len = Math.Min(d.Channels?.Length ?? 0, device.Count);
 							for (int i = 0; i < len; i++)
-								obj[i].Type = d.Channels[i];
+								device[i].Type = d.Channels[i];
 							
-							gpioDeviceManager.AddDevice(obj);
+							gpioDeviceManager.AddDevice(device);
 						}
 						catch (Exception ex) { VLog.Error(MODULE, "Failed to init GPIO device", ex, VPopup.Never); }
 					}

@@ -182,9 +182,9 @@ namespace Zalrafen.Kernel.Sys
                     else if (arg.StartsWith("-kl"))
                     {
                         KeepLogs = true;
-                        int num;
-                        if (arg.StartsWith("-kl:") && int.TryParse(arg.Substring(4), out num))
-                            MaxLogBackup = num;
+                        int maxBackups;
+                        if (arg.StartsWith("-kl:") && int.TryParse(arg.Substring(4), out maxBackups))
+                            MaxLogBackup = maxBackups;
                     }
                     else if (arg == "-timelinedebug") { }
                     else if (arg == "-stats")

@@ -903,20 +903,20 @@ namespace Zalrafen.Kernel.Tools
             }
 
             /// <summary>
-            /// Each key must be the name of a descriptor in pdcAll. The struct is boxed into obj so
+            /// Each key must be the name of a descriptor in pdcAll. The struct is boxed once so
             /// that SetValue changes the same copy that gets returned.
             /// </summary>
             public override object CreateInstance(ITypeDescriptorContext context, System.Collections.IDictionary propertyValues)
             {
-                object obj = new EasingType();
+                object boxed = new EasingType();
 
                 System.Collections.IDictionaryEnumerator e = propertyValues.GetEnumerator();
                 while (e.MoveNext())
                 {
-                    pdcAll[(string)e.Key].SetValue(obj, e.Value);
+                    pdcAll[(string)e.Key].SetValue(boxed, e.Value);
                 }
 
-                return obj;
+                return boxed;
             }
 
             /// <summary>

@@ -146,14 +146,14 @@ namespace Zalrafen.Kernel.IO.Serial
 	/// </summary>
 	internal static void WinIOError()
 	    {
-		int num = Marshal.GetLastWin32Error();
-		WinIOError(num, string.Empty);
+		int errorCode = Marshal.GetLastWin32Error();
+		WinIOError(errorCode, string.Empty);
 	    }
 
 	internal static void WinIOError(string str)
 	    {
-		int num = Marshal.GetLastWin32Error();
-		WinIOError(num, str);
+		int errorCode = Marshal.GetLastWin32Error();
+		WinIOError(errorCode, str);
 	    }
 
 	/// <summary>
