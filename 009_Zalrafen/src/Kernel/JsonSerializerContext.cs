@@ -15,7 +15,7 @@ namespace Zalrafen.Kernel
         /// <summary>
         /// Slot 0 holds null so that ID 0 can mean "no member" and real IDs start at 1.
         /// </summary>
-        private List<object> objects = new List<object>(){(object)null};
+        private List<object> objects = new List<object>(){null};
         private ConcurrentDictionary<object, int> idForObject = new ConcurrentDictionary<object, int>();
 
         public JsonSerializerContext(MigrationData migrateData)

@@ -97,7 +97,7 @@ namespace Zalrafen.Kernel
 						intPart = 256*intPart + arrNTPData[32+ i];
 					// Given the response, it is then possible to extract the 
 					//   time value from the response data.
-					TimeSpan span = TimeSpan.FromMilliseconds( (double)((ulong)(intData*1000 + (intPart * 1000)/0x100000000L)));
+					TimeSpan span = TimeSpan.FromMilliseconds(intData*1000 + (intPart * 1000)/0x100000000L);
 					// NTP counts from 1 January 1900, and the result is UTC.
 					DateTime dt = new DateTime(1900, 01, 01);
 					dt += span;

@@ -84,7 +84,7 @@ namespace Zalrafen.Kernel
         {
             get
             {
-                var result = ((double)count / (double)max) * bound + oldPercent;
+                var result = (count / (double)max) * bound + oldPercent;
                 if (result > 1d)
                     result = 1d;
                 return result;

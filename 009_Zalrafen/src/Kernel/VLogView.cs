@@ -334,7 +334,7 @@ namespace Zalrafen.Kernel
 
 			this.list.Columns.AddRange(new ColumnHeader[] { this.colSource, this.colTime, this.colLevel, this.colModule, this.colMessage });
 			this.list.ContextMenuStrip = this.ctxMenu;
-			resources.ApplyResources((object) this.list, "list");
+			resources.ApplyResources(this.list, "list");
 			this.list.FullRowSelect = true;
 			this.list.HeaderStyle = ColumnHeaderStyle.Nonclickable;
 			this.list.HideSelection = false;
@@ -349,23 +349,23 @@ namespace Zalrafen.Kernel
 			// 
 			// colSource
 			// 
-			resources.ApplyResources((object) this.colSource, "colSource");
+			resources.ApplyResources(this.colSource, "colSource");
 			// 
 			// colTime
 			// 
-			resources.ApplyResources((object) this.colTime, "colTime");
+			resources.ApplyResources(this.colTime, "colTime");
 			// 
 			// colLevel
 			// 
-			resources.ApplyResources((object) this.colLevel, "colLevel");
+			resources.ApplyResources(this.colLevel, "colLevel");
 			// 
 			// colModule
 			// 
-			resources.ApplyResources((object) this.colModule, "colModule");
+			resources.ApplyResources(this.colModule, "colModule");
 			// 
 			// colMessage
 			// 
-			resources.ApplyResources((object) this.colMessage, "colMessage");
+			resources.ApplyResources(this.colMessage, "colMessage");
 
 			// 
 			// ctxMenu
@@ -380,7 +380,7 @@ namespace Zalrafen.Kernel
 			//
 			this.ctxLevel.DropDownItems.AddRange(new ToolStripItem[] { this.ctxNoMessages, this.ctxSep1, this.ctxFatal, this.ctxError, this.ctxWarning, this.ctxInfo, this.ctxDebug, this.ctxDebugFF });
 			this.ctxLevel.Name = "ctxLevel";
-			resources.ApplyResources((object) this.ctxLevel, "ctxLevel");
+			resources.ApplyResources(this.ctxLevel, "ctxLevel");
 
 			this.ctxNoMessages.Name = "ctxNoMessages";
 			resources.ApplyResources(this.ctxNoMessages, "ctxNoMessages");
@@ -446,7 +446,7 @@ namespace Zalrafen.Kernel
 			// 
 			// VLogView
 			// 
-			resources.ApplyResources((object) this, "$this");
+			resources.ApplyResources(this, "$this");
 			this.AutoScaleMode = AutoScaleMode.Dpi;
 			this.Controls.Add(this.list);
 			this.Name = "VLogView";

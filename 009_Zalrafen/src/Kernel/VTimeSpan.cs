@@ -173,9 +173,9 @@ namespace Zalrafen.Kernel {
             // Total minutes within the day remainder, used by 'M'; whole days are not included.
             // tseconds does the same for 'S'.
             int tminutes   = (int)(rem / minute);
-            int minutes    = (int)(tminutes % 60);
+            int minutes    = tminutes % 60;
             int tseconds   = (int)(rem / _base);
-            int seconds    = ((int)(tseconds % 60));
+            int seconds    = tseconds % 60;
             // This holds the sub-second remainder in ticks, 0 to 9,999,999, not milliseconds.
             int milliseconds = (int)(rem % _base);
 

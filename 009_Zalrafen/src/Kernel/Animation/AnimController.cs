@@ -71,7 +71,7 @@ namespace Zalrafen.Kernel.Animation
             base.Serialize(serializer, context);
             // The version byte must match the one read in Deserialize; changing the written layout
             // needs both sides changed together.
-            serializer.WriteVersion((byte)1);
+            serializer.WriteVersion(1);
 
             serializer.Write(_Controller);
 
@@ -89,7 +89,7 @@ namespace Zalrafen.Kernel.Animation
         protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
         {
             base.Deserialize(deserializer, context);
-            deserializer.ReadVersion((byte)1);
+            deserializer.ReadVersion(1);
             // The read order must mirror Serialize: the controller property first, then the
             // animation or null.
             _Controller = (VController<IAnimationController>)deserializer.ReadObject();

@@ -240,7 +240,7 @@ namespace Zalrafen.Kernel.Animation
 
             // Version 2 layout: base data, then property type, then property. Deserialize must
             // read them in exactly this order.
-            serializer.WriteVersion((byte)2);
+            serializer.WriteVersion(2);
             serializer.WriteType(this.propertyType);
             serializer.Write(this.vProperty);
         }

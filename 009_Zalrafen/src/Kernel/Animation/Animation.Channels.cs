@@ -52,7 +52,7 @@ namespace Zalrafen.Kernel.Animation
             bool isSel =
                 sc != null && animation.Parent == sc.Selection.Container;
 
-            serializer.WriteVersion((byte)1);
+            serializer.WriteVersion(1);
             serializer.Write(this.animation);
             if (isSel)
             {

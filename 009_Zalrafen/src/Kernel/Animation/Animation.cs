@@ -183,7 +183,7 @@ namespace Zalrafen.Kernel.Animation
                                 break;
                         }
 
-                        ((IValidateable)(pb.TargetProxyC)).SourceTypeAll = pb.TargetProxyC.SourceTypeAll | targetType;
+                        pb.TargetProxyC.SourceTypeAll = pb.TargetProxyC.SourceTypeAll | targetType;
                         continue;
                     }
 
@@ -207,7 +207,7 @@ namespace Zalrafen.Kernel.Animation
                                 break;
                         }
 
-                        ((IValidateable)(eb.Method.Owner)).SourceTypeAll = eb.Method.Owner.SourceTypeAll | targetType;
+                        eb.Method.Owner.SourceTypeAll = eb.Method.Owner.SourceTypeAll | targetType;
                         continue;
                     }
                 }
@@ -1265,7 +1265,7 @@ namespace Zalrafen.Kernel.Animation
                             {
                                 if (((IDataChannel)channel).SubAnimation is IAnimation)
                                 {
-                                    var childAnimationModel = ((IAnimation)((IDataChannel)channel).SubAnimation).AnimationModel;
+                                    var childAnimationModel = ((IDataChannel)channel).SubAnimation.AnimationModel;
                                     childAnimationModel.Name = ChannelCollection.RemoveRootFromFullName(channel.TreeNode.FullName);
                                     animationModel.Animations.Add(childAnimationModel);
                                 }
@@ -3331,13 +3331,13 @@ namespace Zalrafen.Kernel.Animation
                     name = "Clone";
 
                 string uniqueName = treeNode.ParentNode.GetUniqueName(name);
-                treeNode.ParentNode.Add((ChannelBase)null, new object[] { uniqueName });
+                treeNode.ParentNode.Add(null, new object[] { uniqueName });
                 toParent = treeNode.ParentNode[uniqueName];
             }
             else
             {
                 string uniqueName = toParent.GetUniqueName(treeNode.Name);
-                toParent.Add((ChannelBase)null, new object[] { uniqueName });
+                toParent.Add(null, new object[] { uniqueName });
                 toParent = toParent[uniqueName];
             }
 
@@ -3346,7 +3346,7 @@ namespace Zalrafen.Kernel.Animation
                 toParent.CopyDataItem(treeNode);
                 if (deep)
                 {
-                    foreach (ChannelTreeNode child in ((IEnumerable)treeNode).OfType<ChannelTreeNode>().ToArray())
+                    foreach (ChannelTreeNode child in treeNode.OfType<ChannelTreeNode>().ToArray())
                         TreeNodeClone(child, cloneAnimChannels, toParent);
                 }
             }
@@ -3356,14 +3356,14 @@ namespace Zalrafen.Kernel.Animation
                 if (cloneAnimChannels || !treeNode.IsDataTree || propertyChannel.PropertyType != typeof(IAnimationController))
                 {
                     ChannelBase clone;
-                    treeNode.Channel.Animation.CloneChannel(propertyChannel.VProperty, (IVComponent)null, out clone);
+                    treeNode.Channel.Animation.CloneChannel(propertyChannel.VProperty, null, out clone);
                     toParent.SetChannel(clone);
                 }
             }
             else if (treeNode.Channel is EventChannel)
             {
                 ChannelBase clone;
-                treeNode.Channel.Animation.CloneChannel((VEvent)((EventChannel)treeNode.Channel).Event, (IVComponent)null, out clone);
+                treeNode.Channel.Animation.CloneChannel(((EventChannel)treeNode.Channel).Event, null, out clone);
                 toParent.SetChannel(clone);
             }
 

@@ -348,7 +348,7 @@ namespace Zalrafen.Kernel.Animation
 				VScene scene = this.animation != null ? this.animation.Site as VScene : null;
 				// Connecting and disconnecting change keyframes and state values; the scene's save
 				// flag is put back afterwards so this does not mark it modified.
-				bool? saveScene = scene != null ? (bool?)scene.NeedSave : null;
+				bool? saveScene = scene != null ? scene.NeedSave : null;
 
 				try
 				{

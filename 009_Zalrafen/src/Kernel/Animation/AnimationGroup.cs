@@ -99,7 +99,7 @@ namespace Zalrafen.Kernel.Animation
 
             public void Serialize(ISerializer serializer, StreamingContext context)
             {
-                serializer.WriteVersion((byte)1);
+                serializer.WriteVersion(1);
 
                 serializer.Write(animGroup);
 
@@ -119,7 +119,7 @@ namespace Zalrafen.Kernel.Animation
 
             public void Deserialize(IDeserializer deserializer, StreamingContext context)
             {
-                deserializer.ReadVersion((byte)1);
+                deserializer.ReadVersion(1);
 
                 // The fields are read in the same order Serialize writes them.
                 animGroup = (AnimationGroup)deserializer.ReadObject();
@@ -250,7 +250,7 @@ namespace Zalrafen.Kernel.Animation
         protected override void Serialize(ISerializer serializer, StreamingContext context)
         {
             base.Serialize(serializer, context);
-            serializer.WriteVersion((byte)1);
+            serializer.WriteVersion(1);
 
             serializer.Write(_Control);
 

@@ -31,7 +31,7 @@ namespace Zalrafen.Kernel.Animation
                     {
                         // Glued halves share one value; the partner's field is written directly so
                         // its setter does not mirror the value back again.
-                        KfDouble otherKf = (object)glue.leftKF == this ? (KfDouble)(object)glue.rightKF : (KfDouble)(object)glue.leftKF;
+                        KfDouble otherKf = glue.leftKF == this ? (KfDouble)(object)glue.rightKF : (KfDouble)(object)glue.leftKF;
                         otherKf.valueY = value;
                         otherKf.Invalidate();
                         otherKf.OnValueChanged(valueY);
@@ -160,7 +160,7 @@ namespace Zalrafen.Kernel.Animation
                     {
                         // As with KfDouble, the glued partner's value field is set directly. This
                         // setter raises no OnAnimationChanged of its own.
-                        KfSingle otherKf = (object)glue.leftKF == this ? (KfSingle)(object)glue.rightKF : (KfSingle)(object)glue.leftKF;
+                        KfSingle otherKf = glue.leftKF == this ? (KfSingle)(object)glue.rightKF : (KfSingle)(object)glue.leftKF;
                         otherKf.valueY = value;
                         otherKf.Invalidate();
                         otherKf.OnValueChanged(valueY);

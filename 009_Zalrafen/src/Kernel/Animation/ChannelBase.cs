@@ -144,7 +144,7 @@ namespace Zalrafen.Kernel.Animation
 
 		protected virtual void Serialize(ISerializer serializer, System.Runtime.Serialization.StreamingContext context)
 		{
-			serializer.WriteVersion((byte)2);
+			serializer.WriteVersion(2);
 			serializer.Write(this.animation);
 			serializer.Write(this.designTag, SkipLevel.Final);
 			serializer.Write(this.treeNode);
@@ -155,7 +155,7 @@ namespace Zalrafen.Kernel.Animation
 		{
 			// Reads must stay in the same order as Serialize writes them; data from before version
 			// 2 has no stored ID and gets a fresh one.
-			byte version	= deserializer.ReadVersion((byte)2);
+			byte version	= deserializer.ReadVersion(2);
 				
 			animation = (Animation)deserializer.ReadObject();
 			designTag = deserializer.ReadObject();
@@ -272,7 +272,7 @@ namespace Zalrafen.Kernel.Animation
 					if(kf.Glue != null)
 						ghash[kf.Glue] = null;
 
-					KeyFrameBase c = (KeyFrameBase)kf.Clone();
+					KeyFrameBase c = kf.Clone();
 					xhash[kf] = c;
 					nkf.Add(c);
 				}

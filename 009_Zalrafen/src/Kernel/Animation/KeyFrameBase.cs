@@ -398,9 +398,9 @@ namespace Zalrafen.Kernel.Animation
 		protected virtual void Serialize(Zalrafen.Kernel.IO.ISerializer serializer, StreamingContext context)
 		{
 			// The version byte and the field order, position then glue, must match Deserialize.
-			serializer.WriteVersion((byte)1);
+			serializer.WriteVersion(1);
 			serializer.Write(position);
-			serializer.Write((object)glue);
+			serializer.Write(glue);
 		}
 
 		void IVSerializable.Deserialize(Zalrafen.Kernel.IO.IDeserializer deserializer, StreamingContext context)
@@ -410,7 +410,7 @@ namespace Zalrafen.Kernel.Animation
 
 		protected virtual void Deserialize(Zalrafen.Kernel.IO.IDeserializer deserializer, StreamingContext context)
 		{
-			deserializer.ReadVersion((byte)1);
+			deserializer.ReadVersion(1);
 			position = deserializer.ReadDouble();
 			if (double.IsNaN(position)) position = 500;
 			// The glue is read here, but its flags are only applied in Setup or SetGlue.

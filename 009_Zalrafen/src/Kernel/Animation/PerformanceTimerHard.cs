@@ -46,19 +46,19 @@ namespace Zalrafen.Kernel.Animation
 			if (startedAt > now) return 0.0;
 			// Ticks divided by ticks per second gives seconds, e.g. 5,000,000 ticks at 10 MHz is
 			// 0.5 s.
-			return (double)(now - startedAt) / (double)frequency;
+			return (now - startedAt) / (double)frequency;
 
 		}
 
 		public static double GetElapsed(ulong startedAt, ulong now)
 		{
 			if (startedAt > now) return 0.0;
-			return (double)(now - startedAt) / (double)frequency;
+			return (now - startedAt) / (double)frequency;
 		}
 
 		public static double GetInSeconds(ulong time)
 		{
-			return (double)time / (double)frequency;
+			return time / (double)frequency;
 		}
 	}
 }

@@ -60,9 +60,9 @@ namespace Zalrafen.Kernel.Animation
 		public void Serialize(ISerializer serializer, StreamingContext context)
 		{
 			serializer.WriteVersion(1);
-			serializer.Write((object)this.animation);
-			serializer.Write((object)this.slices);
-			serializer.Write((int)this.sliceCount);
+			serializer.Write(this.animation);
+			serializer.Write(this.slices);
+			serializer.Write(this.sliceCount);
 		}
 
 
@@ -693,7 +693,7 @@ namespace Zalrafen.Kernel.Animation
 				int k;
 				for (k = 0; k < sliceCount; k++)
 				{
-					if ((uint)slices[k].Ordinal == uniqueOrdinal)
+					if (slices[k].Ordinal == uniqueOrdinal)
 					{
 						break;
 					}

@@ -47,7 +47,7 @@ namespace Zalrafen.Kernel.Animation
         {
             base.Serialize(serializer, context);
             // Version 2 must match the ReadVersion in Deserialize.
-            serializer.WriteVersion((byte)2);
+            serializer.WriteVersion(2);
 
             SelectionContext ctx = context.Context as SelectionContext;
             // When copying a selection, the slice is written only if its animation is selected. A
@@ -63,7 +63,7 @@ namespace Zalrafen.Kernel.Animation
         protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
         {
             base.Deserialize(deserializer, context);
-            deserializer.ReadVersion((byte)2);
+            deserializer.ReadVersion(2);
             slice = (ISlice)deserializer.ReadObject();
 
             // to make sure the editor selects the right one

@@ -66,7 +66,7 @@ namespace Zalrafen.Kernel.Animation
         #region EasingMode
 
         [Category("Interpolation")]
-        [Sort(3, (int)0)]
+        [Sort(3, 0)]
         [DefaultValue(EasingMode.Out)]
         public EasingMode EasingMode
         {
@@ -75,8 +75,8 @@ namespace Zalrafen.Kernel.Animation
         }
 
         [Category("Interpolation")]
-        [Sort(4, (int)0)]
-        [DefaultValue((int)3)]
+        [Sort(4, 0)]
+        [DefaultValue(3)]
         public int EaseParam1
         {
             get { return easeParam1; }
@@ -90,8 +90,8 @@ namespace Zalrafen.Kernel.Animation
         }
 
         [Category("Interpolation")]
-        [Sort(4, (int)0)]
-        [DefaultValue((float)3.0f)]
+        [Sort(4, 0)]
+        [DefaultValue(3.0f)]
         public float EaseParam2
         {
             get { return easeParam2; }
@@ -306,7 +306,7 @@ namespace Zalrafen.Kernel.Animation
 
         [VCategory("Interpolation")]
         [VisualAttribute(VisualFlag.AnimatableAbsolute)]
-        [Sort(2, (int)0)]
+        [Sort(2, 0)]
         public SplineInterpolationMode Interpolation
         {
             get { return interpolationMode; }
@@ -315,7 +315,7 @@ namespace Zalrafen.Kernel.Animation
 
         [VCategory("Interpolation")]
         [VisualAttribute(VisualFlag.AnimatableAbsolute)]
-        [Sort(1, (int)0)]
+        [Sort(1, 0)]
         [DefaultValue(SplineHandleMode.Full)]
         public SplineHandleMode HandleMode
         {
@@ -330,7 +330,7 @@ namespace Zalrafen.Kernel.Animation
                     {
                         // Both halves of a glue keep the same handle mode, so the partner takes
                         // the mode directly, without its own setter.
-                        SplineKeyFrameBase otherkf = (object)glue.leftKF == this ? (SplineKeyFrameBase)(object)glue.rightKF : (SplineKeyFrameBase)(object)glue.leftKF;
+                        SplineKeyFrameBase otherkf = glue.leftKF == this ? (SplineKeyFrameBase)(object)glue.rightKF : (SplineKeyFrameBase)(object)glue.leftKF;
                         otherkf.handleMode = value;
                         otherkf.Invalidate();
                     }
@@ -430,7 +430,7 @@ namespace Zalrafen.Kernel.Animation
             // The ease fields are written only for Elastic and Bounce, and Deserialize reads them
             // under the same condition. Both sides must change together or the stream goes out of
             // step.
-            serializer.WriteVersion((byte)2);
+            serializer.WriteVersion(2);
 
             serializer.Write((byte)interpolationMode);
             serializer.Write((byte)handleMode);

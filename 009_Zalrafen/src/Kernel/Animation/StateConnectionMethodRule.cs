@@ -244,7 +244,7 @@ namespace Zalrafen.Kernel.Animation
             base.Serialize(serializer, context);
             // The write order of method, condition and speed must match Deserialize exactly, under
             // version 2.
-            serializer.WriteVersion((byte)2);
+            serializer.WriteVersion(2);
             serializer.Write(method);
             serializer.Write((int)condition);
             serializer.Write(speed);
@@ -253,7 +253,7 @@ namespace Zalrafen.Kernel.Animation
         protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
         {
             base.Deserialize(deserializer, context);
-            deserializer.ReadVersion((byte)2);
+            deserializer.ReadVersion(2);
             // The private field is set directly rather than through Method, so the handler is
             // hooked here by hand to keep the same subscription rule.
             method = (VAnimationMethod)deserializer.ReadObject();

@@ -82,7 +82,7 @@ namespace Zalrafen.Kernel.Animation
 			// Written as version, connection, slot. Deserialize reads them back in this order, so
 			// change both together or saved scenes stop loading.
 			serializer.WriteVersion(1);
-			serializer.Write((object)connection);
+			serializer.Write(connection);
 			serializer.Write(isRule2);
 		}
 

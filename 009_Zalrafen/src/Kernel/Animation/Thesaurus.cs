@@ -417,7 +417,7 @@ namespace Zalrafen.Kernel.Animation
 				
 				for (this.index++; this.index < allMarks.Count; ++this.index)
 				{
-					if (((StateMark)(allMarks[this.index])).Slice == this.slice)
+					if (allMarks[this.index].Slice == this.slice)
 						return true;
 				}
 				this.index = int.MaxValue;

@@ -109,7 +109,7 @@ namespace Zalrafen.Kernel.Animation
         // If we are not the base - we need to create a proxy ...
         internal override VProperty CreateProxy(IVContainer owner, VProperty baseProp)
         {
-            return new VAnimationController(baseProp.BGroup, (IVComponent)owner, (VAnimationController)baseProp);
+            return new VAnimationController(baseProp.BGroup, owner, (VAnimationController)baseProp);
         }
 
         // If we are not the base - we need to create a proxy ...

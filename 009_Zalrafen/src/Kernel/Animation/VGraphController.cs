@@ -161,7 +161,7 @@ namespace Zalrafen.Kernel.Animation
         internal override VProperty CreateProxy(IVContainer owner, VProperty baseProp)
         {
             // The proxy gets no value of its own; it only stores baseProp.
-            return new VGraphController(baseProp.BGroup, (IVComponent)owner, (VGraphController)baseProp);
+            return new VGraphController(baseProp.BGroup, owner, (VGraphController)baseProp);
         }
 
         #endregion Create Proxy

@@ -14,7 +14,7 @@ namespace Zalrafen.Kernel.CModel
 
     public override bool Equals(object obj)
     {
-      if (obj == (object)this) return true;
+      if (obj == this) return true;
       CustomDisplayNameAttribute other = obj as CustomDisplayNameAttribute;
       if (other == null) return false;
       return other.Converter == Converter;

@@ -33,7 +33,7 @@ namespace Zalrafen.Kernel.CModel
 
 	  public override bool Equals (object obj)
 	  {
-	    if (obj == (object)this) return true;
+	    if (obj == this) return true;
 	    CustomStringConverterAttribute other = obj as CustomStringConverterAttribute;
 	    if (other == null) return false;
 	    // ForEdit defaults to null, so an attribute given only a display converter equals another

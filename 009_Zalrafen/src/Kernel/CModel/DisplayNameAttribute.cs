@@ -16,7 +16,7 @@ namespace Zalrafen.Kernel.CModel
 
 	  public override bool Equals (object obj)
 	  {
-	    if (obj == (object)this) return true;
+	    if (obj == this) return true;
 	    DisplayNameAttribute other = obj as DisplayNameAttribute;
 	    if (other == null) return false;
 	    return other.displayName == displayName;

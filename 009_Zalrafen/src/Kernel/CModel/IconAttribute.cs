@@ -27,7 +27,7 @@ namespace Zalrafen.Kernel.CModel
 
 		#region .ctor
 
-		private IconAttribute() : this((string)null, (string)null) { }
+		private IconAttribute() : this(null, null) { }
 
 		/// <param name="icon">Resource Reference (e.g. "ICON.icon.ico" or "icon.ico" for the current assembly) if not fully qualified.</param>
 		public IconAttribute(string icon)

@@ -194,11 +194,11 @@ namespace Zalrafen.Kernel.CModel
 			var pg = multi[0];
 			var c = pg.Component.Parent;
 
-			((IVComponent)c).Site.BeginUpdate();
+			c.Site.BeginUpdate();
 			c.Components.BeginUpdate();
 			try
 			{
-				VComponent n = (VComponent)Activator.CreateInstance(srcNodeType, ((IVComponent)c).Site, "");
+				VComponent n = (VComponent)Activator.CreateInstance(srcNodeType, c.Site, "");
 				// Added before RenameNode, which needs Parent to test sibling names.
 				c.Components.Add(n);
 
@@ -215,7 +215,7 @@ namespace Zalrafen.Kernel.CModel
 					dst.VProperty.BindTo(src.VProperty);
 
 					// Handled members leave the caller's list so later extractions skip them.
-					members.Remove((IMember)m.GroupProperty);
+					members.Remove(m.GroupProperty);
 				}
 
 				return true;
@@ -223,7 +223,7 @@ namespace Zalrafen.Kernel.CModel
 			finally
 			{
 				c.Components.EndUpdate();
-				((IVComponent)c).Site.EndUpdate();
+				c.Site.EndUpdate();
 			}
 		}
 	}
@@ -280,11 +280,11 @@ namespace Zalrafen.Kernel.CModel
 			var pg = multi[0];
 			var c = pg.Component.Parent;
 
-			((IVComponent)c).Site.BeginUpdate();
+			c.Site.BeginUpdate();
 			c.Components.BeginUpdate();
 			try
 			{
-				VComponent n = (VComponent)Activator.CreateInstance(srcNodeType, ((IVComponent)c).Site, "");
+				VComponent n = (VComponent)Activator.CreateInstance(srcNodeType, c.Site, "");
 				c.Components.Add(n);
 
 				RenameNode(n, pg);
@@ -310,7 +310,7 @@ namespace Zalrafen.Kernel.CModel
 
 					dst.VProperty.BindTo(src.VProperty);
 
-					members.Remove((IMember)m.GroupProperty);
+					members.Remove(m.GroupProperty);
 				}
 
 				return true;
@@ -318,7 +318,7 @@ namespace Zalrafen.Kernel.CModel
 			finally
 			{
 				c.Components.EndUpdate();
-				((IVComponent)c).Site.EndUpdate();
+				c.Site.EndUpdate();
 			}
 		}
 	}

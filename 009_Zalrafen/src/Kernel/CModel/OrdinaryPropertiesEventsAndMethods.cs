@@ -131,7 +131,7 @@ namespace Zalrafen.Kernel.CModel
                         return AddOldNames(OrdinaryEvent.Create(fld, eventAttr), eventAttr);
                     }
 
-                    return (OrdinaryMember)null;
+                    return null;
                 }).Where(op => op != null).ToList();
 
 
@@ -296,7 +296,7 @@ namespace Zalrafen.Kernel.CModel
             var val = fld.GetValue(owner);
             // Each entry is written as a name followed by a value. Deserialize reads the name
             // first and then hands off to the member, which reads the value.
-            serializer.Write((string)Name);
+            serializer.Write(Name);
             serializer.Write(val);
         }
         public override IMember Deserialize(object owner, IDeserializer deserializer) {

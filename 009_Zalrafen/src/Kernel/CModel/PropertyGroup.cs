@@ -698,7 +698,7 @@ namespace Zalrafen.Kernel.CModel
 
         PropertyDescriptorCollection ICustomTypeDescriptor.GetProperties()
         {
-            return ((ICustomTypeDescriptor)this).GetProperties(((Attribute[])null));
+            return ((ICustomTypeDescriptor)this).GetProperties(null);
         }
 
         object ICustomTypeDescriptor.GetEditor(Type editorBaseType)

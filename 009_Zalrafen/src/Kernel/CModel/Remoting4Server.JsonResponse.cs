@@ -161,7 +161,7 @@ namespace Zalrafen.Kernel.CModel
                 /// produces.
                 /// </summary>
                 public void WriteInt32(int value)
-                    => array.Add(new JValue((long)value));
+                    => array.Add(new JValue(value));
 
                 public void WriteNull()
                     => array.Add(new JValue((object)null));

@@ -357,7 +357,7 @@ namespace Zalrafen.Kernel.CModel
                             // The header is sent first and the content second, and the connection
                             // is closed, so the caller's StringBuilder stays empty. The early
                             // return keeps anything else from being appended.
-                            conn.Send(new ArraySegment<byte>(Encoding.UTF8.GetBytes(rc.ResponseHeader.GetResponse_OK_Binary((long)content.Length, null, this.MimeType, sb).ToString())));
+                            conn.Send(new ArraySegment<byte>(Encoding.UTF8.GetBytes(rc.ResponseHeader.GetResponse_OK_Binary(content.Length, null, this.MimeType, sb).ToString())));
                             conn.SendAndClose(new ArraySegment<byte>(content));
                             return;
                         }

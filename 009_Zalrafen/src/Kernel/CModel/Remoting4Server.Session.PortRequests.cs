@@ -46,7 +46,7 @@ namespace Zalrafen.Kernel.CModel
 
                     // Pipes are resolved through the current layout scene, which has no instance
                     // ID, so the model is requested with a null instance.
-                    m = u.GetSceneModel((string)null); 
+                    m = u.GetSceneModel(null); 
                 }
                 else
                 {
@@ -163,7 +163,7 @@ namespace Zalrafen.Kernel.CModel
 
 
                 // A missing time tag is sent as 0.
-                remote.Set(false, instanceID, new[] { path }, new[] { value }, (string[])null, (int[])null, (ulong)request.TimeTag.GetValueOrDefault(), 
+                remote.Set(false, instanceID, new[] { path }, new[] { value }, null, null, (ulong)request.TimeTag.GetValueOrDefault(), 
                     new AsyncResponseTag(this, (when, error, result) =>
                     {
                         if (error != null)

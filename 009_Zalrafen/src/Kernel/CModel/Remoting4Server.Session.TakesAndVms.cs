@@ -592,7 +592,7 @@ namespace Zalrafen.Kernel.CModel
                         // int here, letting handlers that expect int match. Values with magnitude
                         // Int32.MaxValue or more stay long, so 2147483647 itself stays long, while
                         // 2147483646 becomes int.
-                        args = args.Select(a => a is long && Math.Abs((long)a) < Int32.MaxValue ? (object)(int)(long)a : a).ToArray();
+                        args = args.Select(a => a is long && Math.Abs((long)a) < Int32.MaxValue ? (int)(long)a : a).ToArray();
                     }
                     else
                     {

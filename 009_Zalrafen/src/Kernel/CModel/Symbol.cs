@@ -90,9 +90,9 @@ namespace Zalrafen.Kernel.CModel
             switch (symbolType)
             {
                 case SymbolType.Reader:
-                case SymbolType.Writer: serializer.Write((object)vProperty); break;
-                case SymbolType.Event: serializer.Write((object)vEvent); break;
-                case SymbolType.Method: serializer.Write((object)vMethod); break;
+                case SymbolType.Writer: serializer.Write(vProperty); break;
+                case SymbolType.Event: serializer.Write(vEvent); break;
+                case SymbolType.Method: serializer.Write(vMethod); break;
             }
         }
 

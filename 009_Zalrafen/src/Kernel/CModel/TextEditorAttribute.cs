@@ -41,7 +41,7 @@ namespace Zalrafen.Kernel.CModel
 
 	  public override bool Equals (object obj)
 	  {
-	    if (obj == (object)this) return true;
+	    if (obj == this) return true;
 	    TextEditorAttribute other = obj as TextEditorAttribute;
 	    if (other == null) return false;
 	    return other.textType == textType && other.liveUpdate == liveUpdate;

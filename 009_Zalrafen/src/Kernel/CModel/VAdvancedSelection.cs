@@ -312,7 +312,7 @@ namespace Zalrafen.Kernel.CModel
 			var direct = DirectSelection;
 			if (Array.IndexOf(direct, component) >= 0) return SelectionMode.Direct;
 			// The content of a selected container belongs to it.
-			for (var p = component.Parent as IVComponent; p != null; p = p.Parent as IVComponent)
+			for (var p = component.Parent as IVComponent; p != null; p = p.Parent)
 				if (Array.IndexOf(direct, p) >= 0) return SelectionMode.Indirect;
 			// With UseCurrentLinks the nodes bound to the selected ones belong to it too.
 			if ((Type & SelectionType.UseCurrentLinks) != 0 && InIndirectSelection(component)) return SelectionMode.Indirect;

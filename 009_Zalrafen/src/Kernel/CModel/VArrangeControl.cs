@@ -75,7 +75,7 @@ namespace Zalrafen.Kernel.CModel
             if (PropertyDescriptor != null)
                 PropertyDescriptor.SetValue(Owner, null);
 
-            SetValue((IArrange)null);
+            SetValue(null);
 
         }
 
@@ -120,7 +120,7 @@ namespace Zalrafen.Kernel.CModel
 
         internal override VProperty CreateProxy(IVContainer owner, VProperty baseProp)
         {
-            return new VArrangeControl(baseProp.BGroup, (IVComponent)owner, (VArrangeControl) baseProp);
+            return new VArrangeControl(baseProp.BGroup, owner, (VArrangeControl) baseProp);
         }
 
 
@@ -184,7 +184,7 @@ namespace Zalrafen.Kernel.CModel
         protected override bool Serialize(ISerializer serializer, StreamingContext context)
         {
             bool res = base.Serialize(serializer, context);
-            serializer.WriteVersion((byte)1);
+            serializer.WriteVersion(1);
 
             serializer.Write(baseProp);
             // A null slot is written when the base returned false, so Deserialize can always read

@@ -80,7 +80,7 @@ namespace Zalrafen.Kernel.CModel
 
 	  public override bool Equals (object obj)
 	  {
-	    if (obj == (object)this) return true;
+	    if (obj == this) return true;
 	    VDocumentEditorAttribute other = obj as VDocumentEditorAttribute;
 	    return other != null && other.typeName == typeName && other.baseTypeName == baseTypeName;
 	  }

@@ -806,8 +806,8 @@ namespace Zalrafen.Kernel.CModel
 		public override BGroup SourceGroupJustified { get { return vEvent.BGroup; } }
 		public override IVComponent SourceProxyC { get { return sourceC; } }
 		public override MemberUsage SourceAnimationChannel { get { return vEvent.AnimationChannel; } }
-		public override IMember SourceMember { get { return vEvent as IMember; } }
-		public override IMember SourceProxyMember { get { return vEvent as IMember; } }
+		public override IMember SourceMember { get { return vEvent; } }
+		public override IMember SourceProxyMember { get { return vEvent; } }
 		public override string SourceLabel { get { return vEvent.ToString(); } }
 		public override string TargetLabel { get { return vMethod.ToString(); } }
 
@@ -816,7 +816,7 @@ namespace Zalrafen.Kernel.CModel
 		public override BGroup TargetGroupJustified { get { return vMethod.BGroup; } }
 		public override IVComponent TargetProxyC { get { return targetC; } }
 		public override MemberUsage TargetAnimationChannel { get { return vMethod.AnimationChannel; } }
-		public override IMember TargetMember { get { return vMethod as IMember; } }
+		public override IMember TargetMember { get { return vMethod; } }
 
 		public override void Dispose(bool keepChannel)
 		{

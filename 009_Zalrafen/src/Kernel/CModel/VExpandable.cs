@@ -54,7 +54,7 @@ namespace Zalrafen.Kernel.CModel
 
 	  public override bool Equals (object obj)
 	  {
-	    if (obj == (object)this) return true;
+	    if (obj == this) return true;
 	    VExpandable other = obj as VExpandable;
 	    if (other == null) return false;
 	    return other.expandable == expandable && other.defaultExpanded == defaultExpanded;

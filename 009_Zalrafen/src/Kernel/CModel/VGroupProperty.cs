@@ -206,7 +206,7 @@ namespace Zalrafen.Kernel.CModel
                 bool newPG = false;
                 if (this._value != null)
                 {
-                    curPG = (PropertyGroup)this._value;
+                    curPG = this._value;
                     if (migrationData != MigrationData.None)
                         migrate = JsonSelection.Create(curPG, MigrationData.All);
 
@@ -243,7 +243,7 @@ namespace Zalrafen.Kernel.CModel
                 }
                 else
                 {
-                    ((IValidateable)component).Invalidate(BGroup.PG);
+                    component.Invalidate(BGroup.PG);
                 }
 
                 if (newPG)
@@ -253,7 +253,7 @@ namespace Zalrafen.Kernel.CModel
                         PresetChanged(this, new PresetChangedEventArgs(old, Value));
                 }
 
-                return (PropertyGroup)this._value;
+                return this._value;
             }
             finally
             {
@@ -325,7 +325,7 @@ namespace Zalrafen.Kernel.CModel
                     if(PropertyGroup != null)
                         PropertyGroup.Invalidate(this.bGroup);
                     else
-                        ((IValidateable)component).Invalidate(this.bGroup);
+                        component.Invalidate(this.bGroup);
                 }
                 component.Targets.InvalidateDependants(b, _value);
             }

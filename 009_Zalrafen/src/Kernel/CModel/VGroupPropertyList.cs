@@ -165,7 +165,7 @@ namespace Zalrafen.Kernel.CModel
         }
 
         public VGroupPropertyList(PropertyGroup owner, BGroup bGroup)
-            : base(bGroup, (IVComponent)owner.Component)
+            : base(bGroup, owner.Component)
         {
             _value = new GPList(this);
             PropertyGroup = owner;
@@ -198,7 +198,7 @@ namespace Zalrafen.Kernel.CModel
         protected override bool Serialize(ISerializer serializer, StreamingContext context)
         {
             serializer.WriteVersion(100);
-            serializer.Write((object)PropertyGroup);
+            serializer.Write(PropertyGroup);
             return base.Serialize(serializer, context);
         }
 
@@ -246,7 +246,7 @@ namespace Zalrafen.Kernel.CModel
             if (_value != null)
             {
                 foreach (VGroupProperty<T> gp in (GPList)_value)
-                    serializer.Write((object)gp);
+                    serializer.Write(gp);
             }
 
             serializer.WriteNull();

@@ -327,7 +327,7 @@ namespace Zalrafen.Kernel.CModel
 				: links.FindAll(l => selection.IsSelected(l.Source) != SelectionMode.None && selection.IsSelected(l.Target) != SelectionMode.None).ToArray());
 			serializer.Write(collapsed);
 			serializer.Write(blocked);
-			serializer.Write((object)KeyWords);
+			serializer.Write(KeyWords);
 		}
 
 		protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)

@@ -371,7 +371,7 @@ namespace Zalrafen.Kernel.CModel
                 for (int i = 0; i < t; i++)
                 {
                     ILinkList l = linkLists[i];
-                    int n = ((System.Collections.ICollection)l).Count;
+                    int n = l.Count;
                     if (n > 0)
                     {
                         for (int c = 0; c < n; c++)

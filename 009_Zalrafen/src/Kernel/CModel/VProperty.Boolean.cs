@@ -15,7 +15,7 @@ namespace Zalrafen.Kernel.CModel
         public VBoolean() { }
 
         public VBoolean(Zalrafen.Kernel.CModel.BGroup bGroup, VComponent owner, bool initialValue = false)
-            : base(bGroup, (Zalrafen.Kernel.CModel.IVComponent)owner)
+            : base(bGroup, owner)
         {
             this._value = initialValue; 
         }

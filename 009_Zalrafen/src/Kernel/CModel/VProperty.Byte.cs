@@ -15,7 +15,7 @@ namespace Zalrafen.Kernel.CModel
         public VByte() { }
 
         public VByte(Zalrafen.Kernel.CModel.BGroup bGroup, VComponent owner, byte initialValue)
-            : base(bGroup, (Zalrafen.Kernel.CModel.IVComponent)owner)
+            : base(bGroup, owner)
         {
             this._value = initialValue; 
         }

@@ -15,7 +15,7 @@ namespace Zalrafen.Kernel.CModel
         public VDouble() { }
 
         public VDouble(Zalrafen.Kernel.CModel.BGroup bGroup, VComponent owner, double initialValue)
-            : base(bGroup, (Zalrafen.Kernel.CModel.IVComponent)owner)
+            : base(bGroup, owner)
         {
             this._value = initialValue; 
         }

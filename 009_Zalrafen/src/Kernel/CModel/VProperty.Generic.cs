@@ -217,7 +217,7 @@ namespace Zalrafen.Kernel.CModel
 
             // Deserialize reads the version and baseProp in this same order.
             serializer.WriteVersion(SerializationVersion);
-			serializer.Write((object)baseProp);
+			serializer.Write(baseProp);
 			// The value is written only when base.Serialize returns false.
 			if (!ret) SerializeValue(serializer, context);
 			return ret;

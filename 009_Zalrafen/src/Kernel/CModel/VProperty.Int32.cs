@@ -15,7 +15,7 @@ namespace Zalrafen.Kernel.CModel
         public VInt32() { }
 
         public VInt32(Zalrafen.Kernel.CModel.BGroup bGroup, VComponent owner, int initialValue = 0)
-            : base(bGroup, (Zalrafen.Kernel.CModel.IVComponent)owner)
+            : base(bGroup, owner)
         {
             this._value = initialValue; 
         }

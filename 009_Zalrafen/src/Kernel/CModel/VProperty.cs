@@ -277,7 +277,7 @@ namespace Zalrafen.Kernel.CModel
          if (vpd == null || !vpd.Invalidate())
          {
             if (component != null)
-               ((IValidateable)component).Invalidate(bGroup);
+               component.Invalidate(bGroup);
             (vpd as PropertyChannel.VPropertyChannelPD)?.SetInvalid();
          }
       }
@@ -1540,7 +1540,7 @@ namespace Zalrafen.Kernel.CModel
 
          var p = CreateProxy(IF, this);
          p.Favored = exposing.Favored;
-         var ret = (VProperty)exposing;
+         var ret = exposing;
          exposing = p;
          p.exposing = ret;
 

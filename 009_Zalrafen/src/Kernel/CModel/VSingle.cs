@@ -11,7 +11,7 @@ namespace Zalrafen.Kernel.CModel
         /// Marker written in place of the float value when an LFO is attached. A stored float whose
         /// bit pattern equals this marker would be read as an LFO.
         /// </summary>
-        private const int LFO_MAGIC = unchecked((int)2144093775);
+        private const int LFO_MAGIC = 2144093775;
 
         private Lfo lfo;
 
@@ -147,7 +147,7 @@ namespace Zalrafen.Kernel.CModel
         #region init
 
         public VSingle(Zalrafen.Kernel.CModel.BGroup bGroup, VComponent owner, float initialValue = 0f)
-            : base(bGroup, (Zalrafen.Kernel.CModel.IVComponent)owner)
+            : base(bGroup, owner)
         {
             this._value = initialValue; 
         }

@@ -189,7 +189,7 @@ namespace Zalrafen.Kernel.CModel
 
         internal override VProperty CreateProxy(IVContainer owner, VProperty baseProp)
         {
-            return new VSingleArray(baseProp.BGroup, (IVComponent)owner, (VSingleArray) baseProp);
+            return new VSingleArray(baseProp.BGroup, owner, (VSingleArray) baseProp);
         }
 
 
@@ -266,7 +266,7 @@ namespace Zalrafen.Kernel.CModel
         protected override bool Serialize(ISerializer serializer, StreamingContext context)
         {
             bool res = base.Serialize(serializer, context);
-            serializer.WriteVersion((byte)1);
+            serializer.WriteVersion(1);
 
             serializer.Write(baseProp);
 

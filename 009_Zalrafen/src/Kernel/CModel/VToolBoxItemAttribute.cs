@@ -125,7 +125,7 @@ namespace Zalrafen.Kernel.CModel
 
 	  public override bool Equals (object obj)
 	  {
-	    if (obj == (object)this) return true;
+	    if (obj == this) return true;
 	    VToolBoxItemAttribute other = obj as VToolBoxItemAttribute;
 	    if (other == null) return false;
 	    // Equality includes the base item but the hash below omits it, which still keeps equal

@@ -40,7 +40,7 @@ namespace Zalrafen.Kernel.CModel
 		}
 
 		public VAnyObject(BGroup bGroup, VComponent owner, object initialValue)
-			: base(bGroup, (IVComponent)owner)
+			: base(bGroup, owner)
 		{
 			type = typeof(object);
 			_value = initialValue;
@@ -83,7 +83,7 @@ namespace Zalrafen.Kernel.CModel
 			if (PropertyDescriptor != null)
 			{
 				// ReSharper disable once RedundantCast
-				PropertyDescriptor.SetValue((object)Owner, null);
+				PropertyDescriptor.SetValue(Owner, null);
 			}
 			// SetValue also resets the snapshot; while a binding is still set, the Value setter
 			// ignores the null.
@@ -195,7 +195,7 @@ namespace Zalrafen.Kernel.CModel
 
 		internal override VProperty CreateProxy(IVContainer owner, VProperty baseProp)
 		{
-			return new VAnyObject(baseProp.BGroup, (IVComponent)owner, (VAnyObject)(object)baseProp);
+			return new VAnyObject(baseProp.BGroup, owner, (VAnyObject)(object)baseProp);
 		}
 
 		internal override VProperty CreatePortProxy(BGroup bGroup, VComponent port, VProperty basedOn)
@@ -231,7 +231,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			base.Deserialize(deserializer, context);
 			deserializer.ReadVersion(1);
-			baseProp = (VAnyObject)(object)deserializer.ReadObject();
+			baseProp = (VAnyObject)deserializer.ReadObject();
 		}
 
 		private class VAnyObjectBinding : VPropertyBinding
@@ -309,9 +309,9 @@ namespace Zalrafen.Kernel.CModel
 			if (PropertyDescriptor != null)
 			{
 				// ReSharper disable once RedundantCast
-				PropertyDescriptor.SetValue((object)Owner, null);
+				PropertyDescriptor.SetValue(Owner, null);
 			}
-			SetValue((VResource)null);
+			SetValue(null);
 		}
 
 		private VResourceProperty baseProp;
@@ -384,7 +384,7 @@ namespace Zalrafen.Kernel.CModel
 
 		internal override VProperty CreateProxy(IVContainer owner, VProperty baseProp)
 		{
-			return new VResourceProperty(baseProp.BGroup, (IVComponent)owner, (VResourceProperty)(object)baseProp);
+			return new VResourceProperty(baseProp.BGroup, owner, (VResourceProperty)(object)baseProp);
 		}
 
 
@@ -423,7 +423,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			base.Deserialize(deserializer, context);
 			deserializer.ReadVersion(2);
-			baseProp = (VResourceProperty)(object)deserializer.ReadObject();
+			baseProp = (VResourceProperty)deserializer.ReadObject();
 			resType = deserializer.ReadType();
 		}
 
@@ -572,7 +572,7 @@ namespace Zalrafen.Kernel.CModel
 
 		internal override VProperty CreateProxy(IVContainer owner, VProperty baseProp)
 		{
-			VValueType t = new VValueType(baseProp.BGroup, (IVComponent)owner, (VValueType)baseProp);
+			VValueType t = new VValueType(baseProp.BGroup, owner, (VValueType)baseProp);
 			// The private constructor leaves type unset, so it is copied here.
 			t.type = ((VValueType)baseProp).type;
 			return t;
@@ -613,7 +613,7 @@ namespace Zalrafen.Kernel.CModel
 		{
 			base.Deserialize(deserializer, context);
 			deserializer.ReadVersion(3);
-			baseProp = (VValueType)(object)deserializer.ReadObject();
+			baseProp = (VValueType)deserializer.ReadObject();
 			_value = (ValueType)deserializer.ReadObject();
 			type = deserializer.ReadType();
 			bool b = FillingInterface != null;

@@ -546,7 +546,7 @@ namespace Zalrafen.Kernel.CModel
                 if (tag == 15)
                 {
                     triggerClock = VRenderer.INSTANCE.ClusterFrameCounter;
-                    triggerOrder = (int)itm.ChangeOrder;
+                    triggerOrder = itm.ChangeOrder;
                 }
 
                 // One hex digit from 15 - tag; for example a tag of 15 gives '0' and a tag of 9

@@ -23,7 +23,7 @@ namespace Zalrafen.Kernel.CModel
 
     public override bool Equals(object obj)
     {
-      if (obj == (object)this) return true;
+      if (obj == this) return true;
       WithAlphaAttribute a = obj as WithAlphaAttribute;
       if (a == null) return false;
 

@@ -189,7 +189,7 @@ namespace Zalrafen.Kernel.DMX
 
                                 // Binding to the adapter's own address on the Art-Net port limits
                                 // traffic to that adapter.
-                                sock.Bind(new IPEndPoint(netInfo.IpAddress, (int)AN.Constants.Port));
+                                sock.Bind(new IPEndPoint(netInfo.IpAddress, AN.Constants.Port));
                                 sock.EnableBroadcast = true;
                                 done = true;
                                 break;
@@ -395,7 +395,7 @@ namespace Zalrafen.Kernel.DMX
         {
             try
             {
-                recArgs.RemoteEndPoint = new IPEndPoint(IPAddress.Any, (int)AN.Constants.Port);
+                recArgs.RemoteEndPoint = new IPEndPoint(IPAddress.Any, AN.Constants.Port);
                 // A false return means the receive finished synchronously and Completed will not
                 // fire, so the handler is queued on the thread pool.
                 var s = sock;
@@ -489,7 +489,7 @@ namespace Zalrafen.Kernel.DMX
             SocketAsyncEventArgs e = new SocketAsyncEventArgs();
             e.SetBuffer(rec, 0, rec.Length);
             e.Completed += OnTransmitted;
-            e.RemoteEndPoint = new IPEndPoint(addr, (int)AN.Constants.Port);
+            e.RemoteEndPoint = new IPEndPoint(addr, AN.Constants.Port);
 
             // Same pattern as receiving: either path ends in OnTransmitted, which disposes the
             // per-send event args.

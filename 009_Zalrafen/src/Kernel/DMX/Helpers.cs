@@ -87,14 +87,14 @@ namespace Zalrafen.Kernel.DMX
 									break;
 								case Color dc:
 									if (dmxc == 4)
-										cVal = System.Drawing.Color.FromArgb((int)data[curCh + 3], // A
-											(int)data[curCh + 0], // R
-											(int)data[curCh + 1], // G
-											(int)data[curCh + 2]); // B
+										cVal = System.Drawing.Color.FromArgb(data[curCh + 3], // A
+											data[curCh + 0], // R
+											data[curCh + 1], // G
+											data[curCh + 2]); // B
 									else if (dmxc == 3)
-										cVal = System.Drawing.Color.FromArgb((int)data[curCh + 0], // R
-											(int)data[curCh + 1], // G
-											(int)data[curCh + 2]); // B
+										cVal = System.Drawing.Color.FromArgb(data[curCh + 0], // R
+											data[curCh + 1], // G
+											data[curCh + 2]); // B
 									break;
 								case BooleanArray dba:
 									var dba_len = (uint)dmxc;

@@ -201,7 +201,7 @@ namespace Zalrafen.Kernel.Engine
         public void OutputScissor(object scissor) { Add("OutputScissor", scissor); }
         public void OutputBranding() { Add("OutputBranding"); }
         public void OutputFinal(TextureHandle target) { Add("OutputFinal", target); }
-        public void OutputFinal(TextureHandle[] perEye) { Add("OutputFinal", (object)perEye); }
+        public void OutputFinal(TextureHandle[] perEye) { Add("OutputFinal", perEye); }
 
         public void MoveProcess(int from, int to) { Add("MoveProcess", from, to); }
 

@@ -260,8 +260,8 @@ namespace Zalrafen.Kernel.Particles
     /// <summary>The sprite attributes an emitter sets, with the bits of the same attributes in ParaEmitDataAttr.</summary>
     public enum ParaEmitAttr
     {
-        Rotation = (int)ParaEmitDataAttr.SpriteRotation,
-        Animation = (int)ParaEmitDataAttr.SpriteAnimation,
+        Rotation = ParaEmitDataAttr.SpriteRotation,
+        Animation = ParaEmitDataAttr.SpriteAnimation,
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -278,7 +278,7 @@ namespace Zalrafen.Kernel.Particles
     [Flags]
     public enum ParaEmitSplinePathAttr
     {
-        DefaultAttributeFlags = (int)ParaEmitDataAttr.DefaultAttributeFlags,
+        DefaultAttributeFlags = ParaEmitDataAttr.DefaultAttributeFlags,
     }
 
     [StructLayout(LayoutKind.Sequential)]

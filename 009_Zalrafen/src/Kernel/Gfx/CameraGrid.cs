@@ -88,7 +88,7 @@ namespace Zalrafen.Kernel.Gfx
       int logExp = (int)Math.Log10(worldHeight);
       // Spacing is the power of ten at or below worldHeight; 100 gives 100, 350 gives 100, 9.9
       // gives 1.
-      float gridSpacing = (float)Math.Pow(10.0f, (float)logExp);
+      float gridSpacing = (float)Math.Pow(10.0f, logExp);
 
       // After division worldHeight lies in [1, 10) when it starts at 1 or more, so the fade steps
       // below can test it against 1 and 2.

@@ -156,7 +156,7 @@ namespace Zalrafen.Kernel.Gfx {
           else if (2f * ct[i] < (double)1) {
             thec[i] = fM;
           }
-          else if (3d * ct[i] < (double)2) {
+          else if (3d * ct[i] < 2) {
             thec[i] = fz + ((fM - fz) * (0.666666687f - ct[i]) * 6.0f);
           }
           else {

@@ -178,7 +178,7 @@ namespace Zalrafen.Kernel.Gfx
 
         public  Control GetOwner()
         {
-            return (Control)Owner;
+            return Owner;
         }
 
         bool showPointer;

@@ -418,7 +418,7 @@ namespace Zalrafen.Kernel.Gfx
 
             // Frame rates are passed as a rational number, captureFPS*1000 over 1000 or 1001. For
             // example, 30 with the 1001 timebase gives 30000/1001, about 29.97.
-            if (!renderer.InitRendererForPlayback(R2DPrepareStart, (int)(captureFPS * 1000), (useTimebase1001 ? 1001 : 1000), this.timelineR2D))
+            if (!renderer.InitRendererForPlayback(R2DPrepareStart, captureFPS * 1000, (useTimebase1001 ? 1001 : 1000), this.timelineR2D))
             {
                 return;
             }
@@ -435,7 +435,7 @@ namespace Zalrafen.Kernel.Gfx
             activeStreamHandle = MachineManager.LocalInternal.InitializeR2DStream(
                 (int)imageWidth,
                 (int)imageHeight,
-                (int)(captureFPS * 1000),
+                captureFPS * 1000,
                 (useTimebase1001 ? 1001 : 1000),
                 (interlaceMode != PlayoutInterlacing.None) ? true : false,
                 use16Bit ? RgbBufferFormat.UInt16 : RgbBufferFormat.UInt8,

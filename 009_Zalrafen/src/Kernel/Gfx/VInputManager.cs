@@ -909,7 +909,7 @@ namespace Zalrafen.Kernel.Gfx
 					{
 						// Dictionary.Add needs the touch not to be alive already. A Down for a
 						// touch that is still in the map throws.
-						aliveTouchDict.Add(entry.Touch, (Touch)(Touch2D)entry.Touch.Clone());
+						aliveTouchDict.Add(entry.Touch, (Touch2D)entry.Touch.Clone());
 					}
 					else
 					{
@@ -919,7 +919,7 @@ namespace Zalrafen.Kernel.Gfx
 							// example after the map was cleared.
 							if(aliveTouchDict.ContainsKey(entry.Touch) == false)
 							{
-								aliveTouchDict.Add(entry.Touch, (Touch)(Touch2D)entry.Touch.Clone());
+								aliveTouchDict.Add(entry.Touch, (Touch2D)entry.Touch.Clone());
 							}
 						}
 					}
@@ -1894,7 +1894,7 @@ namespace Zalrafen.Kernel.Gfx
 		private void RenderDiagnosticsTouchStatistics(VDevice device)
 		{
 			Viewport renderSetup = device.RenderSetupBaseViewport;
-			float scaleFactor = (float)device.RenderSetupBaseViewport.Height / (float)device.ScreenViewport.Height;
+			float scaleFactor = device.RenderSetupBaseViewport.Height / (float)device.ScreenViewport.Height;
 			int textX = renderSetup.X + (int)(10 * scaleFactor);
 			int textY = renderSetup.Y + renderSetup.Height - (int)(16 * scaleFactor);
 
@@ -2253,7 +2253,7 @@ namespace Zalrafen.Kernel.Gfx
 				if(inputDirectGamePads != null)
 				{
 					foreach(var keyPair in inputDirectGamePads)
-						((InputDirectInputGamepad)keyPair.Value).Dispose();
+						keyPair.Value.Dispose();
 				}
 			
 

@@ -123,7 +123,7 @@ namespace Zalrafen.Kernel.Gfx
       var forceViewport = renderer.Device.RenderSetupBaseViewport;
       // Scale from screen viewport to base viewport, e.g. 3840 / 1920 = 2 doubles every offset
       // below.
-      var f = (float)renderer.Device.RenderSetupBaseViewport.Width / (float)renderer.Device.ScreenViewport.Width;
+      var f = renderer.Device.RenderSetupBaseViewport.Width / (float)renderer.Device.ScreenViewport.Width;
       var sx = forceViewport.X;
       var sy = forceViewport.Y + forceViewport.Height - (int)(160 * f);
 
@@ -218,8 +218,8 @@ namespace Zalrafen.Kernel.Gfx
         float h = 256f;
         // Half the free room as a fraction of the viewport, e.g. (1920 - 512) / 1920 / 2 ≈ 0.37,
         // so the offset in x stays within ±0.37.
-        float rw = Math.Abs(((float)plevpw - w) / (float)plevpw) / 2.0f;
-        float rh = Math.Abs(((float)plevph - h) / (float)plevph) / 2.0f;
+        float rw = Math.Abs((plevpw - w) / plevpw) / 2.0f;
+        float rh = Math.Abs((plevph - h) / plevph) / 2.0f;
         float x = (float)(rnd.NextDouble() * 2 - 1) * rw;
         float y = (float)(rnd.NextDouble() * 2 - 1) * rh;
 

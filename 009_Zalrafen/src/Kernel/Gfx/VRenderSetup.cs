@@ -813,10 +813,10 @@ namespace Zalrafen.Kernel.Gfx
 				// The incoming seed is passed through one linear congruential step (multiplier
 				// 1664525, increment 1013904223, wrapping modulo 2^32), so nearby raw seeds give
 				// unrelated values.
-				Seed = (uint)seed_ * 1664525u + 1013904223u;
+				Seed = seed_ * 1664525u + 1013904223u;
 				// The low 28 bits of the shader seed are kept, and the top bit is always set, so
 				// ShaderSeed is never zero.
-				ShaderSeed = (uint)shaderseed_ & 0x0fffffffu | 0x80000000;
+				ShaderSeed = shaderseed_ & 0x0fffffffu | 0x80000000;
 
 				try
 				{
@@ -864,10 +864,10 @@ namespace Zalrafen.Kernel.Gfx
 						for (uint y = 0; y < TexSizeY; y++)
 							for (uint x = 0; x < TexSizeX; x++)
 							{
-								uint lcg = (uint)(Seed ^ x);
+								uint lcg = Seed ^ x;
 								lcg = lcg * 1664525u + 1013904223u;
 								lcg ^= y;
-								lcg ^= (uint)(ShaderSeed);
+								lcg ^= ShaderSeed;
 								lcg = lcg * 1664525u + 1013904223u;
 								lcg = lcg * 1664525u + 1013904223u;
 								(*data) ^= lcg;
@@ -878,7 +878,7 @@ namespace Zalrafen.Kernel.Gfx
 						// The byte count is SizeX * SizeY * 4, computed in long so large images
 						// cannot overflow int. This matches the 4-byte stride walked by the loop
 						// above.
-						Texture = EngineApi.CreateTexture(ref ctp, lir.Data, (long)ctp.SizeX * (long)ctp.SizeY * 4);
+						Texture = EngineApi.CreateTexture(ref ctp, lir.Data, ctp.SizeX * (long)ctp.SizeY * 4);
 					}
 
 				}
@@ -936,8 +936,8 @@ namespace Zalrafen.Kernel.Gfx
 
 				psdata = new PsData[1];
 
-				psdata[0].tsx = (float)TexSizeX;
-				psdata[0].tsy = (float)TexSizeY;
+				psdata[0].tsx = TexSizeX;
+				psdata[0].tsy = TexSizeY;
 				psdata[0].ofx = 0.5f / TexSizeX;
 				psdata[0].ofy = 0.5f / TexSizeY;
 

@@ -640,13 +640,13 @@ namespace Zalrafen.Kernel.Gfx
 			{
 				// Ratio of the full base viewport to this sub-viewport. For example, with baseVP
 				// width 1920 and vp width 480, scaleX is 4.
-				float scaleX		 = (float)baseVP.Width / (float)vp.Width;
-				float scaleY		 = (float)baseVP.Height / (float)vp.Height;
+				float scaleX		 = baseVP.Width / (float)vp.Width;
+				float scaleY		 = baseVP.Height / (float)vp.Height;
 				// Centre of vp in normalized device space, from -1 to 1. For example, with
 				// baseVP.X 0, width 1920, vp.X 480 and vp.Width 480, this gives (960+480)/1920-1 =
 				// -0.25.
-				float translateX	= ((float)((vp.X - baseVP.X) * 2 + vp.Width) / (float)baseVP.Width) - 1;
-				float translateY	= ((float)((vp.Y - baseVP.Y) * 2 + vp.Height) / (float)baseVP.Height) - 1;
+				float translateX	= (((vp.X - baseVP.X) * 2 + vp.Width) / (float)baseVP.Width) - 1;
+				float translateY	= (((vp.Y - baseVP.Y) * 2 + vp.Height) / (float)baseVP.Height) - 1;
 				Vector3 projScaleValuePass = new Vector3(scaleX, scaleY, 1);
 				// X is negated and Y is not, because the projection must shift the opposite way
 				// along X. Screen Y grows downward, so Y needs no flip.

@@ -207,7 +207,7 @@ namespace Zalrafen.Kernel.Gfx
             var distanceToIntersect = float.MaxValue;
 
             // calculate ViewScale for transparent picking area
-            float viewScale = ((float)device.RenderSetupBaseViewport.Width) / ((float)device.ScreenViewport.Width);
+            float viewScale = device.RenderSetupBaseViewport.Width / ((float)device.ScreenViewport.Width);
 
             // test Center
             Matrix aligendFrame = this.AdjustWorldMatrixToUnitScale(multipliedWorldMatrix, viewScale);
@@ -840,7 +840,7 @@ namespace Zalrafen.Kernel.Gfx
             }
 
             // Calculate View Scale for transpalency missing bug
-            var viewScale = ((float)device.RenderSetupBaseViewport.Width) / ((float)device.ScreenViewport.Width);
+            var viewScale = device.RenderSetupBaseViewport.Width / ((float)device.ScreenViewport.Width);
 
             Matrix multipliedWorldMatrix;
 

@@ -780,7 +780,7 @@ namespace Zalrafen.Kernel.Gfx
 			// The longer row of the inverse gives world units per clip unit. Dividing by the
 			// larger viewport side turns that into units per pixel. For example, 100 pixels on a
 			// 1000-pixel viewport with a row length of 1 adds a factor of 0.1.
-			newScale *= GizmoSizeInPixel * (float)(System.Math.Sqrt((float)(System.Math.Max(widthSquared, heightSquared))) / ((float)(System.Math.Max(Viewport.Width, Viewport.Height))));
+			newScale *= GizmoSizeInPixel * (float)(System.Math.Sqrt((float)(System.Math.Max(widthSquared, heightSquared))) / System.Math.Max(Viewport.Width, Viewport.Height));
 			newScale *= renderSetupScale;
 			Matrix adjustedWorldMatrix = modelRotationOnly;
 
@@ -1244,7 +1244,7 @@ namespace Zalrafen.Kernel.Gfx
 			// indices
 			for (ushort i = 0; i < tessellationLevel; i++)
 			{
-				indices[i * 21 + 0] = (ushort)(0);
+				indices[i * 21 + 0] = 0;
 				indices[i * 21 + 1] = (ushort)(1 + 7 * ((i + 1) % tessellationLevel));
 				indices[i * 21 + 2] = (ushort)(1 + 7 * i);
 				indices[i * 21 + 3] = (ushort)(2 + 7 * i);
@@ -1333,7 +1333,7 @@ namespace Zalrafen.Kernel.Gfx
 			// indices
 			for (ushort i = 0; i < tessellationLevel; i++)
 			{
-				indices[i * 9 + 0] = (ushort)(0);
+				indices[i * 9 + 0] = 0;
 				indices[i * 9 + 1] = (ushort)(1 + 3 * ((i + 1) % tessellationLevel));
 				indices[i * 9 + 2] = (ushort)(1 + 3 * i);
 				indices[i * 9 + 3] = (ushort)(2 + 3 * i);
@@ -1373,7 +1373,7 @@ namespace Zalrafen.Kernel.Gfx
 			geoPara.Topology = Topology.TriangleList;
 			geoPara.VertexFormat = VertexFormat.F33_VERTEX;
 			geoPara.IndexFormat = IndexFormat.Index16;
-			geoPara.VertexCount = (ushort)(numberOfVertices);
+			geoPara.VertexCount = numberOfVertices;
 			geoPara.IndexCount = (ushort)(tessellationLevel * 3 * 2);
 
 			CustomVertex.PositionNormal* verts;
@@ -1420,7 +1420,7 @@ namespace Zalrafen.Kernel.Gfx
 			geoPara.Topology = Topology.LineList;
 			geoPara.VertexFormat = VertexFormat.F31D_INDEXCOLOR;
 			geoPara.IndexFormat = IndexFormat.Index16;
-			geoPara.VertexCount = (ushort)(numberOfVertices);
+			geoPara.VertexCount = numberOfVertices;
 			geoPara.IndexCount = 2;
 			int colorAsInt = (int)color.GetColor();
 

@@ -390,7 +390,7 @@ namespace Zalrafen.Kernel.Gfx
 			{
 				// The resource manager is cast to IWatchNotify here, so this throws if the manager
 				// does not implement it.
-				ResourceManager.Renderer.UriManager.Watch(uri, (IWatchNotify)ResourceManager, this);
+				ResourceManager.Renderer.UriManager.Watch(uri, ResourceManager, this);
 				watchUri = uri;
 			}
 		}
@@ -406,7 +406,7 @@ namespace Zalrafen.Kernel.Gfx
 				{
 					// The stored uri is cleared even when unwatching throws, so a retry will not
 					// try to unwatch it again.
-					ResourceManager.Renderer.UriManager.Unwatch(watchUri, (IWatchNotify)ResourceManager, this);
+					ResourceManager.Renderer.UriManager.Unwatch(watchUri, ResourceManager, this);
 				}
 				finally
 				{

@@ -773,7 +773,7 @@ namespace Zalrafen.Kernel.Gfx
             p.Gamma = imgres.IsHdr != 0 ? Zalrafen.Kernel.Engine.GammaEnum.Lin : Zalrafen.Kernel.Engine.GammaEnum.Srgb;
             
             // Data size is pitch times height. For a 256x128 LDR image: 1024 * 128 = 131072 bytes.
-            VTexture res = new VTexture(Zalrafen.Kernel.Engine.EngineApi.CreateTextureEx(ref p, imgres.Data, p.SourcePitch *(uint) p.SizeY));
+            VTexture res = new VTexture(Zalrafen.Kernel.Engine.EngineApi.CreateTextureEx(ref p, imgres.Data, p.SourcePitch * p.SizeY));
             // Freed only after CreateTextureEx has read the pixel data.
             Sys.AltonaLite.FreeImageStb(ref imgres);
 

@@ -43,7 +43,7 @@ namespace Zalrafen.Kernel.Gfx
 			if (this.Resource != null) generation = this.Resource.GetHashCode();
 			// Shifting by 15 moves the generation into the higher bits so it disturbs different
 			// bits from the resource hash; a null resource contributes 0.
-			return generation ^ (int)(this.Generation << 15);
+			return generation ^ this.Generation << 15;
 		}
 
 		/// <inheritdoc />

@@ -989,12 +989,12 @@ namespace Zalrafen.Kernel.Gfx
                 // Both pools are charged the same fixed estimate, not a measured size.
                 if ((pool & MemoryPools.System) != 0)
                 {
-                    mSystem = new MemoryUsage((Int64)elmem);
+                    mSystem = new MemoryUsage(elmem);
                 }
 
                 if ((pool & MemoryPools.Video) != 0)
                 {
-                    mVideo = new MemoryUsage((Int64)elmem);
+                    mVideo = new MemoryUsage(elmem);
                 }
 
                 return new ResourceMemoryLoad(mSystem, mVideo);

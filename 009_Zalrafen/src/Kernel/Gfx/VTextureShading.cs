@@ -100,7 +100,7 @@ namespace Zalrafen.Kernel.Gfx
             this.AlphaArg2 = (Zalrafen.Kernel.Engine.LegacyTextureArg)(byte)((alphaSetup >> 8) & 0xff);
             this.AlphaArg3 = (Zalrafen.Kernel.Engine.LegacyTextureArg)(byte)(alphaSetup & 0xff);
 
-            this.Result = (Zalrafen.Kernel.Engine.LegacyTextureArg)(byte)deserializer.ReadByte();
+            this.Result = (Zalrafen.Kernel.Engine.LegacyTextureArg)deserializer.ReadByte();
 		}
 		
 		#endregion

@@ -88,7 +88,7 @@ namespace Zalrafen.Kernel.IO
 			if (string.IsNullOrEmpty(path)) return null;
 			string ext = Path.GetExtension(path).TrimStart('.');
 			DataPool pool;
-			return ext.Length > 0 && Map.TryGetValue(ext, out pool) ? pool : (DataPool?)null;
+			return ext.Length > 0 && Map.TryGetValue(ext, out pool) ? pool : null;
 		}
 
 		/// <summary>The pool of an address: the one a project address names, else the one of its extension; null for none.</summary>

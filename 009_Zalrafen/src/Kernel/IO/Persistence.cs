@@ -649,7 +649,7 @@ namespace Zalrafen.Kernel.IO
 		/// <param name="context">Current streaming context</param>
 		protected virtual void Serialize(ISerializer serializer, System.Runtime.Serialization.StreamingContext context)
 		{
-			serializer.WriteVersion((byte)1);
+			serializer.WriteVersion(1);
 		}
 
 		/// <summary>
@@ -757,7 +757,7 @@ namespace Zalrafen.Kernel.IO
 		protected override void Serialize(ISerializer serializer, System.Runtime.Serialization.StreamingContext context)
 		{
 			base.Serialize(serializer, context);
-			serializer.WriteVersion((byte)2);
+			serializer.WriteVersion(2);
 
 			serializer.Write(uri);
 			serializer.Write(identity);
@@ -905,7 +905,7 @@ namespace Zalrafen.Kernel.IO
 			}
 
 			// if (uri != null) return it, otherwise return the VScene
-			return uri == null ? (object)scene : uri;
+			return uri == null ? scene : uri;
 		}
 
 

@@ -427,7 +427,7 @@ namespace Zalrafen.Kernel.IO
 
 			{
 
-				if (((UriCollectionEntry) this[i]).Selected) o++;
+				if (this[i].Selected) o++;
 
 			}
 

@@ -1172,7 +1172,7 @@ namespace Zalrafen.Kernel.Layers {
 
       public bool AllowRSViewport { get { return false; } }
 
-      public RenderSetupManipulator RenderSetupFlags(RenderSetupManipulator currentFlags = (RenderSetupManipulator)0) {
+      public RenderSetupManipulator RenderSetupFlags(RenderSetupManipulator currentFlags = 0) {
         switch (_layer.EffectiveLayoutMode) {
           case LayoutModes.Default:
           case LayoutModes.Percentage:

@@ -152,7 +152,7 @@ namespace Zalrafen.Kernel.Layers
         {
             get
             {
-                return (IVContainerRoot)root;
+                return root;
             }
         }
 

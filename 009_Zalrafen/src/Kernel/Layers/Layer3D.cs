@@ -61,7 +61,7 @@ namespace Zalrafen.Kernel.Layers
         {
             // Exposes the root's "CameraCamera" property as "Camera" in the "3D" group. Every
             // descriptor with that name is exposed.
-            foreach (var descriptor in ((CModel.IVComponent)this.Root).Properties.OfType<CModel.VPropertyDescriptor>())
+            foreach (var descriptor in this.Root.Properties.OfType<CModel.VPropertyDescriptor>())
             {   
                 if (descriptor.Name == "CameraCamera")
                 {

@@ -228,7 +228,7 @@ namespace Zalrafen.Kernel.Layers {
 			{
 				if (Parent == null)
 					return null;
-				return ((IVComponent)Parent).Name;
+				return Parent.Name;
 			}
 			set
 			{
@@ -1328,7 +1328,7 @@ namespace Zalrafen.Kernel.Layers {
                 }
                 else
                 {
-                    VLog.Error((IVComponent)entry.Value, string.Format(SR.E21003, entry.Key), VPopup.DesignOnly);
+                    VLog.Error(entry.Value, string.Format(SR.E21003, entry.Key), VPopup.DesignOnly);
                     uniqueNames.Remove(entry.Key);
                 }
             }

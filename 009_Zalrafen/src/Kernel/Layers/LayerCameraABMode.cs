@@ -125,7 +125,7 @@ namespace Zalrafen.Kernel.Layers
             StreamingContext context)
         {
             base.Serialize(serializer, context);
-            serializer.WriteVersion((byte)1);
+            serializer.WriteVersion(1);
             serializer.Write(_CameraB);
             serializer.Write(_Amount);
         }
@@ -137,7 +137,7 @@ namespace Zalrafen.Kernel.Layers
             base.Deserialize(deserializer, context);
             // The version byte and the read order must match Serialize exactly: CameraB first,
             // then Amount.
-            deserializer.ReadVersion((byte)1);
+            deserializer.ReadVersion(1);
             _CameraB = (VString) deserializer.ReadObject();
             _Amount = (VSingle) deserializer.ReadObject();
 

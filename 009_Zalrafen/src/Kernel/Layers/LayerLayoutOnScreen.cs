@@ -65,7 +65,7 @@ namespace Zalrafen.Kernel.Layers
 
         public LayerLayoutOnScreen(IGroupProperty groupProperty, PropertyGroupPreset preset) : base(groupProperty, preset)
         {
-            ((IMember)this.GroupProperty).Owner.Sources.Modified += new System.EventHandler(Sources_Modified);
+            this.GroupProperty.Owner.Sources.Modified += new System.EventHandler(Sources_Modified);
         }
 
         protected override void CreateMembers()
@@ -98,8 +98,8 @@ namespace Zalrafen.Kernel.Layers
             // handler attached in the constructor, so neither calls into this disposed group.
             if (disposing)
             {
-                ((IMember)this.GroupProperty).Owner.Sources.BindingRemoved -= new VBindingEventHandler(Sources_Modified);
-                ((IMember)this.GroupProperty).Owner.Sources.Modified -= new System.EventHandler(Sources_Modified);
+                this.GroupProperty.Owner.Sources.BindingRemoved -= new VBindingEventHandler(Sources_Modified);
+                this.GroupProperty.Owner.Sources.Modified -= new System.EventHandler(Sources_Modified);
             }
             base.Dispose(disposing);
         }
@@ -124,7 +124,7 @@ namespace Zalrafen.Kernel.Layers
             // Bump this version and extend Deserialize together whenever the written layout
             // changes.
             serializer.WriteVersion(3);
-            serializer.Write((object)_Relation);
+            serializer.Write(_Relation);
         }
 
         protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
@@ -159,7 +159,7 @@ namespace Zalrafen.Kernel.Layers
         {
             base.OnDeserialization(sender);
 
-            ((IMember)this.GroupProperty).Owner.Sources.BindingRemoved += new VBindingEventHandler(Sources_Modified);
+            this.GroupProperty.Owner.Sources.BindingRemoved += new VBindingEventHandler(Sources_Modified);
         }
 
     }

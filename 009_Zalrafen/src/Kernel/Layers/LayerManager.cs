@@ -979,7 +979,7 @@ namespace Zalrafen.Kernel.Layers
             Layer3DRoot l3DRoot = rootLayer.RootNode;
             if (l3DRoot != null)
             {
-              l3DRoot.EngineProperty.SelectPreset<PgLegacy3D>((PropertyGroupPreset)null);
+              l3DRoot.EngineProperty.SelectPreset<PgLegacy3D>(null);
               l3DRoot.DefaultLight = Layer3DRoot.DefaultLights.Straight;
 
               if (Global.GLOBALBRIDGE != null)
@@ -1066,7 +1066,7 @@ namespace Zalrafen.Kernel.Layers
                         // loop would change the list while it is being enumerated.
                         foreach (VLink l in ll) l.Dispose();
 
-                        ((IDisposable)oldRoot).Dispose();
+                        oldRoot.Dispose();
 
                         // Only after every old link has been moved and disposed is the new root
                         // installed, so nothing still hangs off the old root when it becomes
@@ -1078,10 +1078,10 @@ namespace Zalrafen.Kernel.Layers
                         {
                           // Each property is exposed again and its saved ExposeAttributes are put
                           // back, keeping the visibility it had before the conversion.
-                          pg.Item1.Expose((IInterfaceMember)null);
+                          pg.Item1.Expose(null);
                           var vds = (VExposurePropertyDescriptor) pg.Item1.Exposing.PropertyDescriptor;
                           vds.ExposeAttributes = pg.Item2;
-                          vds.Proxy.Expose((IInterfaceMember)null);
+                          vds.Proxy.Expose(null);
                         }
                         foreach (var m in mi)
                         {

@@ -24,7 +24,7 @@ namespace Zalrafen.Kernel.Layers
         public LayerPaint(V.VSite site, string name)
             : base(site, name)
         {
-            foreach (V.VPropertyDescriptor p in ((V.IVComponent)Root).Properties)
+            foreach (V.VPropertyDescriptor p in Root.Properties)
             {
                 // Exposes root properties on the layer without their category prefix: "BrushSize"
                 // becomes "Size" under Brush, and "BehaviorFadeTime" becomes "FadeTime" under
@@ -34,7 +34,7 @@ namespace Zalrafen.Kernel.Layers
                 else if (p.Name.StartsWith("Behavior"))
                     p.VProperty.Expose(p.Name.Substring(8), "Behavior");
             }
-            foreach (V.VStaticMethod m in ((V.IVComponent)Root).Methods)
+            foreach (V.VStaticMethod m in Root.Methods)
             {
                 // Only the Reset method is exposed, so users can clear the painting from the
                 // layer.

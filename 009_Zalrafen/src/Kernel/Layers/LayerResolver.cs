@@ -135,7 +135,7 @@ namespace Zalrafen.Kernel.Layers
         {
             if (layerProperty.Owner?.IsDisposed == false)
             {
-                ((IValidateable)layerProperty.Owner).Invalidate(layerProperty.BGroup);
+                layerProperty.Owner.Invalidate(layerProperty.BGroup);
             }
         }
     }

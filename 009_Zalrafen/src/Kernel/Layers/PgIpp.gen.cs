@@ -858,7 +858,7 @@ namespace Zalrafen.Kernel.Layers
             _Direction = new Zalrafen.Kernel.CModel.VSingle(BGroup.A, Component, 0F);
             // Luma is stored as its int value, 4.
             _Channel = new Zalrafen.Kernel.CModel.VInt32(BGroup.A, Component, (int)PgIppEdgeDetect.ChannelEnum.Luma);
-            _Tint = new Zalrafen.Kernel.CModel.VColor(BGroup.A, Component, (System.Drawing.Color)System.Drawing.Color.White);
+            _Tint = new Zalrafen.Kernel.CModel.VColor(BGroup.A, Component, System.Drawing.Color.White);
         }
         #endregion ------------- Member Handling -------------
 
@@ -913,8 +913,8 @@ namespace Zalrafen.Kernel.Layers
         {
             // Size of one pixel as a fraction of the render rect. A width of 1920 gives pw =
             // 1/1920 ≈ 0.00052. A zero size gives infinity under float division, not an exception.
-            var pw = 1.0f / (float)layout.renderRect.SizeX;
-            var ph = 1.0f / (float)layout.renderRect.SizeY;
+            var pw = 1.0f / layout.renderRect.SizeX;
+            var ph = 1.0f / layout.renderRect.SizeY;
             ippBuilder.NewHead(IppSampleMode.EdgeDetect33, false, false);
             // The matrix field is passed by ref, so the call can write into it, and whatever it
             // holds persists to the next call.

@@ -72,7 +72,7 @@ namespace Zalrafen.Kernel.Layers
 			base_transform.z = -(CenterX + 0.5f) * base_transform.x;
 			base_transform.w = -(CenterY + 0.5f) * base_transform.y;
 			// Upper bound for fuzz sharpness; a 256 by 128 cluster gives 128.
-			float clusterScale = (float)System.Math.Max(layout.clusterSizeX, layout.clusterSizeY) * 0.5f;
+			float clusterScale = System.Math.Max(layout.clusterSizeX, layout.clusterSizeY) * 0.5f;
 			// The margin offsets use the scale before the margin scale is applied, so these two
 			// steps must stay ahead of the next two.
 			base_transform.z += layout.margin.t.x * base_transform.x;

@@ -231,15 +231,15 @@ namespace Zalrafen.Kernel.Layers
             // With fewer than two steps no zoom is drawn, and only the gain is applied.
             if (steps > 1)
             {
-                float stepInc = 1.0f / (float)steps;
+                float stepInc = 1.0f / steps;
                 // The pre-filter adds (p-1)/p of a step, so 16 steps with 4 pre-filter steps give
                 // 1/15.75; with no pre-filter this equals 1/(steps-1).
                 float texheadInc = 1.0f / (float)((steps - 1) + (pregrabSteps - 1) / (float)(pregrabSteps));
-                float texInc = 1.0f / (float)(steps - 1);
+                float texInc = 1.0f / (steps - 1);
                 // Per-step scale ratio, chosen so compounding over the same 15.75 steps reaches
                 // sizeX; sizeX 0.8 gives about 0.986 per step.
-                float sizeStep = (float)Math.Pow((double)sizeX, 1.0f / (float)((float)steps - 1.0f / pregrabSteps));
-                float sizeiStep = (float)Math.Pow((double)sizeY, 1.0f / (float)((float)steps - 1.0f / pregrabSteps));
+                float sizeStep = (float)Math.Pow((double)sizeX, 1.0f / (float)(steps - 1.0f / pregrabSteps));
+                float sizeiStep = (float)Math.Pow((double)sizeY, 1.0f / (float)(steps - 1.0f / pregrabSteps));
 
 
                 if (pregrabSteps > 1)
@@ -247,7 +247,7 @@ namespace Zalrafen.Kernel.Layers
                     // The pre-filter pass takes p sub-steps across one main step, each using the
                     // p-th root of the step scale and 1/p of its offset. The weights also use 1/p,
                     // so they sum to 1 and brightness is kept, and no falloff is applied.
-                    float stepIncSub = 1.0f / (float)pregrabSteps;
+                    float stepIncSub = 1.0f / pregrabSteps;
                     bld.NewHead(IppSampleMode.US_CrashZoomAdd);
                     float sizeStepSub = (float)Math.Pow((double)sizeStep, 1.0f / pregrabSteps);
                     float sizeiStepSub = (float)Math.Pow((double)sizeiStep, 1.0f / pregrabSteps);

@@ -237,7 +237,7 @@ namespace Zalrafen.Kernel.Layers
         {
             base.Serialize(serializer, context);
 
-            serializer.WriteVersion((Byte)1);
+            serializer.WriteVersion(1);
 
             serializer.Write(_Amount);
             serializer.Write(_Feedback);
@@ -265,7 +265,7 @@ namespace Zalrafen.Kernel.Layers
 
             // The version byte must match the one written in Serialize. Bump both together if the
             // member list changes, or older files will no longer read.
-            deserializer.ReadVersion((Byte)1);
+            deserializer.ReadVersion(1);
 
             // The read order must mirror the write order in Serialize exactly. Each cast fails if
             // a member is inserted or moved on only one side.

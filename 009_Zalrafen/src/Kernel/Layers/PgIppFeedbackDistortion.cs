@@ -112,7 +112,7 @@ namespace Zalrafen.Kernel.Layers
 
             // Version 1 covers this exact field list and order, which Deserialize reads back one
             // for one.
-            serializer.WriteVersion((byte)1);
+            serializer.WriteVersion(1);
             serializer.Write(_Texture);
             serializer.Write(_OffsetX);
             serializer.Write(_OffsetY);

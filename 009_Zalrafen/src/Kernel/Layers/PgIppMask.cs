@@ -355,11 +355,11 @@ namespace Zalrafen.Kernel.Layers
 		/// <summary>
 		/// Null unless the texture supports dynamic editing.
 		/// </summary>
-		public override IMember DefaultEditMember { get { return Texture as IDynamicEdit == null ? null : (Texture as IDynamicEdit).DefaultEditMember; } }
+		public override IMember DefaultEditMember { get { return Texture == null ? null : (Texture as IDynamicEdit).DefaultEditMember; } }
 
 		public override Image GetImage(IClassIconProvider classIconProvider, VRenderer renderer)
 		{
-			return Texture as IDynamicIcon == null ? null : (Texture as IDynamicIcon).GetImage(classIconProvider, renderer);
+			return Texture == null ? null : (Texture as IDynamicIcon).GetImage(classIconProvider, renderer);
 		}
 
 

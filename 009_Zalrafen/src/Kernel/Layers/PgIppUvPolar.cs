@@ -91,7 +91,7 @@ this._Aspect = new Zalrafen.Kernel.CModel.VSingle(Zalrafen.Kernel.CModel.BGroup.
             base.Serialize(serializer, context);
 
             // This version byte has to match the one passed to ReadVersion in Deserialize.
-            serializer.WriteVersion((byte)1);
+            serializer.WriteVersion(1);
             // The write order here groups the booleans first and differs from the declaration
             // order. Deserialize reads the fields in exactly this order, so any change must be
             // made in both places.
@@ -116,7 +116,7 @@ serializer.Write(this._Aspect);
         protected override void Deserialize(Zalrafen.Kernel.IO.IDeserializer deserializer, System.Runtime.Serialization.StreamingContext context)
         {
             base.Deserialize(deserializer, context);
-            deserializer.ReadVersion((byte)1);
+            deserializer.ReadVersion(1);
 
             // These reads follow the write order in Serialize one for one, and each cast expects
             // the type written at that position.

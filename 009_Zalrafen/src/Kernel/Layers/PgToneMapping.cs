@@ -126,7 +126,7 @@ namespace Zalrafen.Kernel.Layers
 					}
 					int ap = bld.NewTail(IppProcessType.ToneReinhard);
 					bld.Current.TailToneReinhard(ap, rsWhite, PreserveAlpha, head);
-					bld.Current.GBuffer = (IppGBufferSpec)0;
+					bld.Current.GBuffer = 0;
 					// EndAddSingle has already closed the add, so the plain EndAdd path below must
 					// not run as well.
 					return;
@@ -138,7 +138,7 @@ namespace Zalrafen.Kernel.Layers
 
 			int p = bld.NewTail(IppProcessType.ToneReinhard);
 			bld.Current.TailToneReinhard(p, rsWhite, pa, null);
-			bld.Current.GBuffer = (IppGBufferSpec)0;
+			bld.Current.GBuffer = 0;
 		}
 	}
 
@@ -231,7 +231,7 @@ namespace Zalrafen.Kernel.Layers
 					}
 					int ap = bld.NewTail(IppProcessType.ToneLinear);
 					bld.Current.TailToneLinear(ap, PreserveAlpha, head);
-					bld.Current.GBuffer = (IppGBufferSpec)0;
+					bld.Current.GBuffer = 0;
 					return;
 				}
 			}
@@ -310,7 +310,7 @@ namespace Zalrafen.Kernel.Layers
 					}
 					int ap = bld.NewTail(IppProcessType.ToneHejl);
 					bld.Current.TailToneJimHejl(ap, PreserveAlpha, head);
-					bld.Current.GBuffer = (IppGBufferSpec)0;
+					bld.Current.GBuffer = 0;
 					return;
 				}
 			}
@@ -320,7 +320,7 @@ namespace Zalrafen.Kernel.Layers
 
 			int p = bld.NewTail(IppProcessType.ToneHejl);
 			bld.Current.TailToneJimHejl(p, pa, null);
-			bld.Current.GBuffer = (IppGBufferSpec)0;
+			bld.Current.GBuffer = 0;
 		}
 	}
 }

@@ -228,7 +228,7 @@ namespace Zalrafen.Kernel.Layers
                 // Any change in group A pushes all brush and fade settings to the painter at once.
                 // The fade start is stored as an int and cast back to the enum here.
                 painter.SetBrush(renderer, device,
-                    (Zalrafen.Kernel.Gfx.VResTexture)_BrushTexture.Value, (bool)_BrushAdditive.Value, (bool)_BrushEraser.Value, (SlimDX.Color4)BrushColor,
+                    (Zalrafen.Kernel.Gfx.VResTexture)_BrushTexture.Value, _BrushAdditive.Value, _BrushEraser.Value, (SlimDX.Color4)BrushColor,
                     _BrushSize.Value,
                     _BehaviorFadeOut.Value,
                     (TouchPainter.FadeStartType)_BehaviorFadeStart.Value,

@@ -294,7 +294,7 @@ namespace Zalrafen.Kernel.MetaData
                 // throws.
                 var tmp = str.Split(new[] { ',' });
                 var o = tmp.Length >= 1 ? int.Parse(tmp[0]) : 0;
-                var t = (int?)(tmp.Length >= 2 ? int.Parse(tmp[1]) : (int?)null);
+                var t = tmp.Length >= 2 ? int.Parse(tmp[1]) : (int?)null;
                 return (o, t);
             }))
             {
@@ -353,7 +353,7 @@ namespace Zalrafen.Kernel.MetaData
                                 case "Separator":
                                     // A Separator is stored as a null preset; code that reads
                                     // LocalPresets has to allow for nulls.
-                                    mdi.LocalPresets.Add((MetaDataItem.PresetClass)null);
+                                    mdi.LocalPresets.Add(null);
                                     break;
                             }
                         }

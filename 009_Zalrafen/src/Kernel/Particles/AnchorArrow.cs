@@ -107,7 +107,7 @@ namespace Zalrafen.Kernel.Particles
 			ExitSystem();
 
 			PSys = new ParticleEngine();
-			Stream = PSys.AddStream((int)10000);
+			Stream = PSys.AddStream(10000);
 			Geo = EngineApi.CreateGeometry();
 
 

@@ -87,7 +87,7 @@ namespace Zalrafen.Kernel.Particles
 				for (int i = 0; i < count; ++i)
 				{
 					int offset = i * layout.Stride;
-					dest[offset + layout.PosOffset + i0] = (float)(min + i * step);
+					dest[offset + layout.PosOffset + i0] = min + i * step;
 					dest[offset + layout.PosOffset + i1] = 0;
 					dest[offset + layout.ForwardOffset + i0] = 0;
 					dest[offset + layout.ForwardOffset + i1] = 1;

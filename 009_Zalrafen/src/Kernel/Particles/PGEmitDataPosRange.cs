@@ -71,7 +71,7 @@ namespace Zalrafen.Kernel.Particles
 				// Only the chosen axis element of each stride-sized record is written. Other
 				// elements keep whatever earlier blocks put there.
 				int index = i * layout.Stride + offset;
-				dest[index] = (float)(min + i * step);
+				dest[index] = min + i * step;
 			}
 		}
 

@@ -569,7 +569,7 @@ namespace Zalrafen.Kernel.Particles
                 matrixChanged = false;
 
                 // Gizmos are only drawn in edit mode when non-drawables are shown.
-                if (((VRendererEditModeFlags)renderer.InRendererEditModeFlags).HasFlag(VRendererEditModeFlags.ShowNonDrawables))
+                if (renderer.InRendererEditModeFlags.HasFlag(VRendererEditModeFlags.ShowNonDrawables))
                 {
                     foreach (var gizmozo in root.Stream.Value.Items)
                     {

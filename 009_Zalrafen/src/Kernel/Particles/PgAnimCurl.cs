@@ -29,7 +29,7 @@ namespace Zalrafen.Kernel.Particles
         /// <summary>
         /// Gets or sets the PerParticleAmount  
         /// </summary>
-        [OrdinaryProperty(BGroup = BGroup.A, Sort = 2, Default = (Boolean)false)]
+        [OrdinaryProperty(BGroup = BGroup.A, Sort = 2, Default = false)]
         protected VBoolean PerParticleAmount;
 
         #endregion
@@ -39,7 +39,7 @@ namespace Zalrafen.Kernel.Particles
         /// <summary>
         /// Gets or sets the ScaleX  
         /// </summary>
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = 10, Group = 1, Default = (Single)1, Step = (Single)0.01f)]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 10, Group = 1, Default = (Single)1, Step = 0.01f)]
         protected VSingle ScaleX;
 
         #endregion
@@ -49,7 +49,7 @@ namespace Zalrafen.Kernel.Particles
         /// <summary>
         /// Gets or sets the ScaleY  
         /// </summary>
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = 11, Group = 1, Default = (Single)1, Step = (Single)0.01f)]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 11, Group = 1, Default = (Single)1, Step = 0.01f)]
         protected VSingle ScaleY;
 
         #endregion
@@ -59,7 +59,7 @@ namespace Zalrafen.Kernel.Particles
         /// <summary>
         /// Gets or sets the ScaleZ  
         /// </summary>
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = 12, Group = 1, Default = (Single)1, Step = (Single)0.01f)]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 12, Group = 1, Default = (Single)1, Step = 0.01f)]
         protected VSingle ScaleZ;
 
         #endregion
@@ -69,7 +69,7 @@ namespace Zalrafen.Kernel.Particles
         /// <summary>
         /// Gets or sets the ScaleAll  
         /// </summary>
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = 13, Group = 1, Default = (Single)1, Step = (Single)0.01f)]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 13, Group = 1, Default = (Single)1, Step = 0.01f)]
         protected VSingle ScaleAll;
 
         #endregion

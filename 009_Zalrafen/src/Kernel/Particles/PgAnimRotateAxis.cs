@@ -13,44 +13,44 @@ namespace Zalrafen.Kernel.Particles
     [MetaData]
     public class PgAnimRotateAxis: PgParticleModule, IDynamicIcon
     {
-        [OrdinaryProperty(BGroup = BGroup.A, Sort = (int)(11), Default = ParaAnimRotationAxisPpa.Off, PropertyType = typeof(ParaAnimRotationAxisPpa))]
+        [OrdinaryProperty(BGroup = BGroup.A, Sort = 11, Default = ParaAnimRotationAxisPpa.Off, PropertyType = typeof(ParaAnimRotationAxisPpa))]
         protected VInt32 PerParticleAmount;
 
-        [OrdinaryProperty(BGroup = BGroup.A, Sort = (int)(12), Default = ParaAnimRotationOrder.XYZ, PropertyType = typeof(ParaAnimRotationOrder))]
+        [OrdinaryProperty(BGroup = BGroup.A, Sort = 12, Default = ParaAnimRotationOrder.XYZ, PropertyType = typeof(ParaAnimRotationOrder))]
         protected VInt32 Order;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(31), Group = 1, Default = (float)(0.0f), Step = (float)(0.002f))]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 31, Group = 1, Default = 0.0f, Step = 0.002f)]
         protected VSingle AxisX;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(32), Group = 1, Default = (float)(0.0f), Step = (float)(0.002f))]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 32, Group = 1, Default = 0.0f, Step = 0.002f)]
         protected VSingle AxisY;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(33), Group = 1, Default = (float)(0.0f), Step = (float)(0.002f))]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 33, Group = 1, Default = 0.0f, Step = 0.002f)]
         protected VSingle AxisZ;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(41), Group = 1, Default = (float)(0.0f), Step = (float)(0.01f), OldNames="Factor")]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 41, Group = 1, Default = 0.0f, Step = 0.01f, OldNames="Factor")]
         protected VSingle Speed;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(42), Group = 1, Default = (float)(0.0f), Step = (float)(0.01f), OldNames = "RandomFactor")]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 42, Group = 1, Default = 0.0f, Step = 0.01f, OldNames = "RandomFactor")]
         protected VSingle RandomSpeed;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(43), Group = 1, Default = (float)(100.0f), Percentage=true, Step = (float)(0.1f), OldNames="Bias")]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 43, Group = 1, Default = 100.0f, Percentage=true, Step = 0.1f, OldNames="Bias")]
         protected VSingle Amount;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(44), Group = 1, Default = (float)(0.0f), Percentage=true, Step = (float)(0.1f), OldNames="RandomBias")]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 44, Group = 1, Default = 0.0f, Percentage=true, Step = 0.1f, OldNames="RandomBias")]
         protected VSingle RandomAmount;
 
         #region Meta Data
 
         enum ParaAnimRotationAxisPpa
         {
-            Off = (int)(ParaAnimRotationPpa.Off), 
-            AmountOnly = (int)(ParaAnimRotationPpa.AmountOnly),
+            Off = ParaAnimRotationPpa.Off, 
+            AmountOnly = ParaAnimRotationPpa.AmountOnly,
             /// <summary>
             /// The third option reuses the native EulerAnglesAndAmount value, which Update checks
             /// to decide whether the axis is normalized.
             /// </summary>
-            AxisAndAmount = (int)(ParaAnimRotationPpa.EulerAnglesAndAmount), 
+            AxisAndAmount = ParaAnimRotationPpa.EulerAnglesAndAmount, 
         }
 
         public override String StaticName {

@@ -14,31 +14,31 @@ namespace Zalrafen.Kernel.Particles
     [MetaData]
     public class PgAnimRotateEuler: PgParticleModule, IDynamicIcon
     {
-        [OrdinaryProperty(BGroup = BGroup.A, Sort = (int)(11), Default = ParaAnimRotationEulerPpa.Off, PropertyType=typeof(ParaAnimRotationEulerPpa))]
+        [OrdinaryProperty(BGroup = BGroup.A, Sort = 11, Default = ParaAnimRotationEulerPpa.Off, PropertyType=typeof(ParaAnimRotationEulerPpa))]
         protected VInt32 PerParticleAmount;
 
-        [OrdinaryProperty(BGroup = BGroup.A, Sort = (int)(12), Default = ParaAnimRotationOrder.XYZ, PropertyType = typeof(ParaAnimRotationOrder))]
+        [OrdinaryProperty(BGroup = BGroup.A, Sort = 12, Default = ParaAnimRotationOrder.XYZ, PropertyType = typeof(ParaAnimRotationOrder))]
         protected VInt32 Order;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(31), Group = 1, Default = (float)(0.0f), Step = (float)(1.0f))]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 31, Group = 1, Default = 0.0f, Step = 1.0f)]
         protected VSingle RotateX;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(32), Group = 1, Default = (float)(0.0f), Step = (float)(1.0f))]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 32, Group = 1, Default = 0.0f, Step = 1.0f)]
         protected VSingle RotateY;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(33), Group = 1, Default = (float)(0.0f), Step = (float)(1.0f))]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 33, Group = 1, Default = 0.0f, Step = 1.0f)]
         protected VSingle RotateZ;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(41), Group = 1, Default = (float)(0.0f), Step = (float)(0.01f), OldNames="Factor")]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 41, Group = 1, Default = 0.0f, Step = 0.01f, OldNames="Factor")]
         protected VSingle Speed;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(42), Group = 1, Default = (float)(0.0f), Step = (float)(0.01f), OldNames = "RandomFactor")]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 42, Group = 1, Default = 0.0f, Step = 0.01f, OldNames = "RandomFactor")]
         protected VSingle RandomSpeed;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(43), Group = 1, Default = (float)(100.0f), Step = (float)(0.1f), Percentage=true, OldNames="Bias")]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 43, Group = 1, Default = 100.0f, Step = 0.1f, Percentage=true, OldNames="Bias")]
         protected VSingle Amount;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(44), Group = 1, Default = (float)(0.0f), Step = (float)(0.1f), Percentage=true, OldNames="RandomBias")]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 44, Group = 1, Default = 0.0f, Step = 0.1f, Percentage=true, OldNames="RandomBias")]
         protected VSingle RandomAmount;
 
         #region Meta Data
@@ -49,8 +49,8 @@ namespace Zalrafen.Kernel.Particles
         /// </summary>
         enum ParaAnimRotationEulerPpa
         {
-            Off = (int)(ParaAnimRotationPpa.Off), 
-            On = (int)(ParaAnimRotationPpa.AmountOnly),
+            Off = ParaAnimRotationPpa.Off, 
+            On = ParaAnimRotationPpa.AmountOnly,
         }
 
         public override String StaticName {

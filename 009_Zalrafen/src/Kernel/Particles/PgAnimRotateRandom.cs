@@ -16,13 +16,13 @@ namespace Zalrafen.Kernel.Particles
         /// <summary>
         /// This is a bool, so the native per-particle option can only be Off or AmountOnly.
         /// </summary>
-        [OrdinaryProperty(BGroup = BGroup.A, Sort = (int)(11), Default = (bool)(false))]
+        [OrdinaryProperty(BGroup = BGroup.A, Sort = 11, Default = false)]
         protected VBoolean PerParticleAmount;
 
-        [OrdinaryProperty(BGroup = BGroup.A, Sort = (int)(12), Default = ParaAnimRotationOrder.XYZ, PropertyType = typeof(ParaAnimRotationOrder))]
+        [OrdinaryProperty(BGroup = BGroup.A, Sort = 12, Default = ParaAnimRotationOrder.XYZ, PropertyType = typeof(ParaAnimRotationOrder))]
         protected VInt32 Order;
 
-        [OrdinaryProperty(BGroup = BGroup.B, Sort = (int)(43), Group = 1, Default = (float)(100.0f), Min = 0.0f, Max = 100.0f, Step = (float)(0.1f), Percentage=true)]
+        [OrdinaryProperty(BGroup = BGroup.B, Sort = 43, Group = 1, Default = 100.0f, Min = 0.0f, Max = 100.0f, Step = 0.1f, Percentage=true)]
         protected VSingle Amount;
 
         #region Meta Data

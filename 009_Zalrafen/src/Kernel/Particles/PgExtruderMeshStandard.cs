@@ -86,7 +86,7 @@ namespace Zalrafen.Kernel.Particles
                 Mesh.Validate(renderer, device);
                 // Geometry and its handle are rebuilt only when group A is invalidated; with no
                 // mesh selected the handle comes from a null geometry.
-                Geometry = Mesh.Value != null ? Mesh.Value.GetGeometry(renderer, device, null) : (VResMesh)null;
+                Geometry = Mesh.Value != null ? Mesh.Value.GetGeometry(renderer, device, null) : null;
                 meshHandle = PgParticleModule.GetMeshHandle(Geometry);
             }
             if (groups.HasFlag(BGroup.B))
@@ -94,7 +94,7 @@ namespace Zalrafen.Kernel.Particles
                 // Matrix and material are cached under group B so Update can read them without
                 // touching the property groups.
                 matrix = Matrix.Value;
-                material = Material.Value != null ? Material.Value.MaterialDefinition : (IMaterialDefinition)null;
+                material = Material.Value != null ? Material.Value.MaterialDefinition : null;
             }
 
             base.Validate(renderer, device, ref groups);

@@ -21,7 +21,7 @@ namespace Zalrafen.Kernel.Particles
         /// Gets or sets the Tangential  
         /// Description: If true, forces apply at a tangent to the axis, otherwise they apply to it directly.
         /// </summary>
-        [OrdinaryProperty(BGroup = BGroup.A, Sort = 1, Default = (Boolean)false)]
+        [OrdinaryProperty(BGroup = BGroup.A, Sort = 1, Default = false)]
         protected VBoolean Tangential;
 
         /// <summary>

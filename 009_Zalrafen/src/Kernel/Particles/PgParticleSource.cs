@@ -230,7 +230,7 @@ namespace Zalrafen.Kernel.Particles
 			// The scale is cached only when group B is flagged. Until the first such Validate, the
 			// field stays at 0, not the property default of 1.
 			if (groups.HasFlag(BGroup.B))
-				scale = (float)Scale.Value;
+				scale = Scale.Value;
 
 			if (groups.HasFlag(BGroup.A))
 			{

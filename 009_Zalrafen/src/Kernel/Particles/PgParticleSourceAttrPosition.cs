@@ -29,7 +29,7 @@ namespace Zalrafen.Kernel.Particles
 			{
 				// Cached here so SetAttr reads a plain float without going back to the property;
 				// refreshed only when group B is flagged.
-				scale = (float)Scale.Value;
+				scale = Scale.Value;
 			}
 			if (groups.HasFlag(BGroup.A))
 			{

@@ -175,7 +175,7 @@ namespace Zalrafen.Kernel.Particles
 						{
 							// Each module is recreated by type in the node and then migrated, so
 							// the order of modules is kept.
-							var dst = ((IGroupPropertyList) dstList.Value).Add(src.GetType(), null);
+							var dst = dstList.Value.Add(src.GetType(), null);
 							dst.MigrateFrom(src, issues, MigrationData.All);
 						}
 

@@ -86,7 +86,7 @@ namespace Zalrafen.Kernel.Particles
 			// SetAttr sends the field's initial 0 rather than the property's default of 1.
 			if((groups & BGroup.B)!= 0) 
 			{
-				this.constant = (float)this.Constant.Value;
+				this.constant = this.Constant.Value;
 			}
 			base.Validate(renderer, device, ref groups);
 		}

@@ -133,7 +133,7 @@ namespace Zalrafen.Kernel.Sys
         {
             // A container with more than one component branches the tree, so it is functional
             // regardless of its children.
-            if (Linkable is Kernel.CModel.IVLinkableContainer && ((Kernel.CModel.IVContainer)(Kernel.CModel.IVLinkableContainer)Linkable).Components.Count > 1) return true;
+            if (Linkable is Kernel.CModel.IVLinkableContainer && ((Kernel.CModel.IVLinkableContainer)Linkable).Components.Count > 1) return true;
             if (Linkable is Zalrafen.Kernel.Layers.Layer3DRoot && ((Zalrafen.Kernel.Layers.Layer3DRoot)Linkable).Parent.Components.Count > 1) return true;
 
             if (Linkable.HasAnyTargetBindings || Linkable.HasAnyOutputsExposedToSceneLevel) return true;

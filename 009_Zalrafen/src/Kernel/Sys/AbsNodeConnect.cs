@@ -105,7 +105,7 @@ namespace Zalrafen.Kernel.Sys
                 // unconnected.
                 if (lys.Length == 0)
                 {
-                    VLog.Error((IVComponent)Linkable, 
+                    VLog.Error(Linkable, 
                         "Scene Port loaded scene '" + subTree.Module.Name + "' but can only use its first Layer due rendering reasons. " +
                         "To have all Layers active you need to load the scene via Scene Layer!", VPopup.Never); 
                     return;
@@ -146,7 +146,7 @@ namespace Zalrafen.Kernel.Sys
 
                 if (lys.Length > 1)
                 {
-                    VLog.Warning((IVComponent)Linkable,
+                    VLog.Warning(Linkable,
                         "Scene Port loaded scene '" + subTree.Module.Name + "' but can only use its first Layer due rendering reasons. " +
                         "To have all Layers active you need to load the scene via Scene Layer!", VPopup.Never);
                 }

@@ -1362,7 +1362,7 @@ namespace Zalrafen.Kernel.Sys
 
         private class GenComparer : IComparer 
 		{
-			public static IComparer Comparer = (IComparer) new GenComparer();
+			public static IComparer Comparer = new GenComparer();
 
 			int IComparer.Compare(object x, object y)
 			{
@@ -1385,7 +1385,7 @@ namespace Zalrafen.Kernel.Sys
 
 		private class DepthComparer : IComparer 
 		{
-			public static IComparer Comparer = (IComparer) new DepthComparer();
+			public static IComparer Comparer = new DepthComparer();
 
 			int IComparer.Compare(object x, object y)
 			{

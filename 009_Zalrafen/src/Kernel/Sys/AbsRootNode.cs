@@ -486,7 +486,7 @@ namespace Zalrafen.Kernel.Sys
                         // The inverse case gives arAdjust 0.75, which becomes sx 1 and sy 1.33.
                         float renderPointArAdjust = (float)renderTarget.SizeX / renderTarget.SizeY;
                         float outputArAdjust = rpLayerState.GlobalPara.OutputSizeMode != IppOutputSizeMode.Viewport
-                            ? (float)rpLayerState.GlobalPara.OutputSizeX / rpLayerState.GlobalPara.OutputSizeY
+                            ? rpLayerState.GlobalPara.OutputSizeX / rpLayerState.GlobalPara.OutputSizeY
                             : renderPointArAdjust;
 
                         float arAdjust = renderPointArAdjust / outputArAdjust;

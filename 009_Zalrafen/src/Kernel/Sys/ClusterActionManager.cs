@@ -267,10 +267,10 @@ namespace Zalrafen.Kernel.Sys
                         ResetTransactions(MachineManager.LocalInternal.ID);
                     }
                     LocalMachineID = MachineManager.LocalInternal.ID;
-                    RSMode = MachineManager.LocalInternal[(int?)null].RenderSetupMode;
+                    RSMode = MachineManager.LocalInternal[null].RenderSetupMode;
                     UpdateManager(renderer, ClusterMachineDiscovery.MachineIDs.ToArray(), ClusterMachineDiscovery.MachineIPs.ToArray(), ClusterMachineDiscovery.IP2ID);
                 }
-                else if(MachineManager.LocalInternal.ID != LocalMachineID || MachineManager.LocalInternal[(int?)null].RenderSetupMode != RSMode)
+                else if(MachineManager.LocalInternal.ID != LocalMachineID || MachineManager.LocalInternal[null].RenderSetupMode != RSMode)
                 {
                     if (MachineManager.LocalInternal.ID != LocalMachineID)
                     {
@@ -283,7 +283,7 @@ namespace Zalrafen.Kernel.Sys
                         ResetTransactions(MachineManager.LocalInternal.ID);
                     }
                     LocalMachineID = MachineManager.LocalInternal.ID;
-                    RSMode = MachineManager.LocalInternal[(int?)null].RenderSetupMode;
+                    RSMode = MachineManager.LocalInternal[null].RenderSetupMode;
 
                     UpdateManager(renderer, ClusterMachineDiscovery.MachineIDs.ToArray(), ClusterMachineDiscovery.MachineIPs.ToArray(), ClusterMachineDiscovery.IP2ID);
                 }
@@ -584,19 +584,19 @@ namespace Zalrafen.Kernel.Sys
             if (!Initialized || element == null) return;
             try
             {
-                if (((object[])element.Args).Length >= MinMsgLen)
+                if (element.Args.Length >= MinMsgLen)
                 {
 
                     bool success = true;
                     int groupID, machineID, status, transactionID;
                     Guid guid; string pureAddr = null;
 
-                    success &= int.TryParse(((object[])element.Args)[0].ToString(), out groupID);
+                    success &= int.TryParse(element.Args[0].ToString(), out groupID);
                     //ignore other groups
                     if (groupID != LocalGroupID) return;
 
-                    success &= int.TryParse(((object[])element.Args)[1].ToString(), out machineID);
-                    success &= int.TryParse(((object[])element.Args)[2].ToString(), out status);
+                    success &= int.TryParse(element.Args[1].ToString(), out machineID);
+                    success &= int.TryParse(element.Args[2].ToString(), out status);
 
 
                     var msgType = (TransactionStatus)status;
@@ -622,11 +622,11 @@ namespace Zalrafen.Kernel.Sys
                         if (!success) return;
 
 
-                        success &= ulong.TryParse(((object[])element.Args)[3].ToString(), out ulong timeout);
-                        success &= ulong.TryParse(((object[])element.Args)[4].ToString(), out ulong delayframe);
-                        success &= int.TryParse(((object[])element.Args)[5].ToString(), out transactionID);
+                        success &= ulong.TryParse(element.Args[3].ToString(), out ulong timeout);
+                        success &= ulong.TryParse(element.Args[4].ToString(), out ulong delayframe);
+                        success &= int.TryParse(element.Args[5].ToString(), out transactionID);
                         int? eventArg = null;
-                        if (((object[])element.Args).Length > 6) eventArg = int.Parse(((object[])element.Args)[6].ToString());
+                        if (element.Args.Length > 6) eventArg = int.Parse(element.Args[6].ToString());
 
                         if (success)
                         {
@@ -655,12 +655,12 @@ namespace Zalrafen.Kernel.Sys
                         if (!success) return;
 
 
-                        success &= ulong.TryParse(((object[])element.Args)[3].ToString(), out ulong delayframe);
+                        success &= ulong.TryParse(element.Args[3].ToString(), out ulong delayframe);
                         if ((msgType & TransactionStatus.Event) != 0)
                         {
-                            success &= int.TryParse(((object[])element.Args)[4].ToString(), out int eventIndex);
+                            success &= int.TryParse(element.Args[4].ToString(), out int eventIndex);
                             int? eventArg = null;
-                            if (((object[])element.Args).Length > 5) eventArg = int.Parse(((object[])element.Args)[5].ToString());
+                            if (element.Args.Length > 5) eventArg = int.Parse(element.Args[5].ToString());
                             if (success)
                             {
                                 SendEventUpdateToNodes(nodeAdr, eventIndex, eventArg, delayframe);
@@ -674,7 +674,7 @@ namespace Zalrafen.Kernel.Sys
                         {
                             if (success)
                             {
-                                SendDataUpdateToNodes(nodeAdr, (object[])element.Args, MinMsgLen, delayframe);
+                                SendDataUpdateToNodes(nodeAdr, element.Args, MinMsgLen, delayframe);
                             }
                             else
                             {
@@ -773,7 +773,7 @@ namespace Zalrafen.Kernel.Sys
 
                     OscBundle currentOSCBundle = writer.Value.GetBundle();
                     OscElement element = GetMsgElement(eta.ParentBundle.Address, LocalGroupID, eta.ParentBundle.MachineID, (int)eta.Status, eta.Timeout, procDelay, eta.TransactionID);
-                    currentOSCBundle.AddElement((OscMessage)element);
+                    currentOSCBundle.AddElement(element);
                     if (!SingleSendPerFrame)
                     {
                         writer.Value.SendBundle();
@@ -808,7 +808,7 @@ namespace Zalrafen.Kernel.Sys
                     }
 
                     OscBundle currentOSCBundle = writer.Value.GetBundle();
-                    currentOSCBundle.AddElement((OscMessage)element);
+                    currentOSCBundle.AddElement(element);
                     if (!SingleSendPerFrame)
                     {
                         writer.Value.SendBundle();
@@ -845,7 +845,7 @@ namespace Zalrafen.Kernel.Sys
                 foreach (var writer in VrnWriters)
                 {
                     OscBundle currentOSCBundle = writer.Value.GetBundle();
-                    currentOSCBundle.AddElement((OscMessage)element);
+                    currentOSCBundle.AddElement(element);
                     if (!SingleSendPerFrame)
                     {
                         writer.Value.SendBundle();
@@ -868,7 +868,7 @@ namespace Zalrafen.Kernel.Sys
                 {
                     OscBundle currentOSCBundle = writer.Value.GetBundle();
                     OscElement element = new OscElement(CAMADDR, false, LocalGroupID, IP2ID[writer.Key], (int)TransactionStatus.ResetCommand, 0);
-                    currentOSCBundle.AddElement((OscMessage)element);
+                    currentOSCBundle.AddElement(element);
 
                     writer.Value.SendBundle();
 
@@ -895,7 +895,7 @@ namespace Zalrafen.Kernel.Sys
                     OscBundle currentOSCBundle = writer.Value.GetBundle();
                     foreach (var el in elements)
                     {
-                        currentOSCBundle.AddElement((OscMessage)el);
+                        currentOSCBundle.AddElement(el);
                     }
                     if (!SingleSendPerFrame)
                     {

@@ -730,7 +730,7 @@ namespace Zalrafen.Kernel.Sys
             void IVSerializable.Deserialize(IDeserializer deserializer, System.Runtime.Serialization.StreamingContext context)
             {
                 // Version 1 streams have no preview flag, so preview stays false.
-                short version = deserializer.ReadVersion((byte)2);
+                short version = deserializer.ReadVersion(2);
                 this.hardware = deserializer.ReadInt32();
                 this.format = deserializer.ReadInt32();
                 this.key = deserializer.ReadInt32();
@@ -776,7 +776,7 @@ namespace Zalrafen.Kernel.Sys
 
                 void IVSerializable.Deserialize(IDeserializer deserializer, System.Runtime.Serialization.StreamingContext context)
                 {
-                    short version = deserializer.ReadVersion((byte)4);
+                    short version = deserializer.ReadVersion(4);
 
                     bufferSize = deserializer.ReadInt32();
                     syncInput = deserializer.ReadInt32();
@@ -816,7 +816,7 @@ namespace Zalrafen.Kernel.Sys
 
                 void IVSerializable.Deserialize(IDeserializer deserializer, System.Runtime.Serialization.StreamingContext context)
                 {
-                    short version = deserializer.ReadVersion((byte)4);
+                    short version = deserializer.ReadVersion(4);
                     this.bufferSize = deserializer.ReadInt32();
                     // Fields added in later versions are read only when present. Older streams end
                     // earlier and leave the defaults in place.
@@ -858,7 +858,7 @@ namespace Zalrafen.Kernel.Sys
 
                 void IVSerializable.Deserialize(IDeserializer deserializer, System.Runtime.Serialization.StreamingContext context)
                 {
-                    short version = deserializer.ReadVersion((byte)3);
+                    short version = deserializer.ReadVersion(3);
                     this.bufferSize = deserializer.ReadInt32();
                     this.syncInput = deserializer.ReadInt32();
                     this.hdelay = deserializer.ReadInt32();
@@ -897,7 +897,7 @@ namespace Zalrafen.Kernel.Sys
 
                 void IVSerializable.Deserialize(IDeserializer deserializer, System.Runtime.Serialization.StreamingContext context)
                 {
-                    short version = deserializer.ReadVersion((byte)3);
+                    short version = deserializer.ReadVersion(3);
                     this.bufferSize = deserializer.ReadInt32();
                     this.multisampling = version >= 2 ? deserializer.ReadInt32() : 0;
                     // Versions before 3 assumed sync input 1, not the field default of 0.
@@ -932,7 +932,7 @@ namespace Zalrafen.Kernel.Sys
 
                 void IVSerializable.Deserialize(IDeserializer deserializer, System.Runtime.Serialization.StreamingContext context)
                 {
-                    short version = deserializer.ReadVersion((byte)1);
+                    short version = deserializer.ReadVersion(1);
                     this.multisamplingWin = deserializer.ReadInt32();
                     this.adapterWin = deserializer.ReadInt32();
                     this.multisamplingFS = deserializer.ReadInt32();
@@ -961,7 +961,7 @@ namespace Zalrafen.Kernel.Sys
 
                 void IVSerializable.Deserialize(IDeserializer deserializer, System.Runtime.Serialization.StreamingContext context)
                 {
-                    short version = deserializer.ReadVersion((byte)1);
+                    short version = deserializer.ReadVersion(1);
                     this.multisamplingWin = deserializer.ReadInt32();
                     this.adapterWin = deserializer.ReadInt32();
                     this.multisamplingFS = deserializer.ReadInt32();

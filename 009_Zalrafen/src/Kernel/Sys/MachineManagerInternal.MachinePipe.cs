@@ -358,7 +358,7 @@ namespace Zalrafen.Kernel.Sys
                 if (TouchSetup != null && renderSetup != null)
                 {
                     // Calculate design resolution from production (DPI!) resolution
-                    TouchSetup.Init((IRenderSetup)clusterSetup, renderSetup, renderSetupMode);
+                    TouchSetup.Init(clusterSetup, renderSetup, renderSetupMode);
 
                     // Message about best fit mode (not full cluster touch area)
                     if (!TouchSetup.IsFullClusterTouchable)
@@ -417,7 +417,7 @@ namespace Zalrafen.Kernel.Sys
                 // The design aspect is scaled by the aspect correction. For example 1920/1080 with
                 // a correction of 1 gives about 1.778; a zero DesignResolutionY would give
                 // infinity.
-                return (float)RenderSetupFile.Setup.DesignResolutionX / (float)RenderSetupFile.Setup.DesignResolutionY * this.aspectCorrection;
+                return RenderSetupFile.Setup.DesignResolutionX / (float)RenderSetupFile.Setup.DesignResolutionY * this.aspectCorrection;
             }
 
             /// <summary>
@@ -515,8 +515,8 @@ namespace Zalrafen.Kernel.Sys
                             // Machine preview maps production pixels back to design size. For
                             // example 1920/3840 = 0.5 turns a width of 2000 into 1000, truncated
                             // rather than rounded.
-                            float factorX = (float)machineSetup.DesignResolutionX / (float)machineSetup.ProductionResolutionX;
-                            float factorY = (float)machineSetup.DesignResolutionY / (float)machineSetup.ProductionResolutionY;
+                            float factorX = machineSetup.DesignResolutionX / (float)machineSetup.ProductionResolutionX;
+                            float factorY = machineSetup.DesignResolutionY / (float)machineSetup.ProductionResolutionY;
 
                             ret.X = (int)(ret.X * factorX);
                             ret.Y = (int)(ret.Y * factorY);
@@ -531,8 +531,8 @@ namespace Zalrafen.Kernel.Sys
                         ret = designPass.GetViewport(baseVP, logicalVP);
                         if (this.RenderSetupMode == VRenderSetupMode.MachinePreview)
                         {
-                            float factorX = (float)machineSetup.DesignResolutionX / (float)machineSetup.ProductionResolutionX;
-                            float factorY = (float)machineSetup.DesignResolutionY / (float)machineSetup.ProductionResolutionY;
+                            float factorX = machineSetup.DesignResolutionX / (float)machineSetup.ProductionResolutionX;
+                            float factorY = machineSetup.DesignResolutionY / (float)machineSetup.ProductionResolutionY;
 
                             ret.X = (int)(ret.X * factorX);
                             ret.Y = (int)(ret.Y * factorY);
@@ -632,7 +632,7 @@ namespace Zalrafen.Kernel.Sys
                     var chroma = convertFloat(os.GetOption(Zalrafen.Video.VideoPipe.StreamOption.ChromaThreshold));
                     var chromaSustain = convertFloat(os.GetOption(Zalrafen.Video.VideoPipe.StreamOption.ChromaSustain));
                     para.SetHue(
-                        hue, (int)threshold,
+                        hue, threshold,
                         balance, chroma, chromaSustain);
 
                     // The keyed input becomes a new state at the head of the chain, so the later
@@ -640,7 +640,7 @@ namespace Zalrafen.Kernel.Sys
                     var firstState = bld.MakeTexture(input);
                     bld.ChainNewState(firstState);
                     link = bld.NewTail(IppProcessType.PrColorDiffKey);
-                    bld.Current.TailColorDiffKey(link, ref para, (int)outmode);
+                    bld.Current.TailColorDiffKey(link, ref para, outmode);
 
                     // Only CkOut mode 0 layers cover, then back, then fore onto the keyed image.
                     // Any other mode leaves the key result alone, and the method returns either

@@ -321,7 +321,7 @@ namespace Zalrafen.Kernel.Sys
                             // Converts the cluster-clock ticks counted since measuring began into
                             // the milliseconds they should take at the renderer's rate. Example:
                             // at 50/1 Hz, dt = 301 gives 301 * 1 / 50 = 6.02.
-                            double msClockSpeed = (double)(dt * den) / (double)num;
+                            double msClockSpeed = dt * den / (double)num;
 
                             // This is the relative gap between the measured wall time and the
                             // expected clock time. A gap above 0.01 (1 %) logs the mismatch
@@ -333,7 +333,7 @@ namespace Zalrafen.Kernel.Sys
                                 VLog.Warning(MODULE, 
                                     string.Format(System.Globalization.CultureInfo.InvariantCulture,
                                         "Refresh rate mismatch! Renderer runs on {0:0.00}Hz but the actual refresh rate of the graphics adapter differs by more than {1:0.00}%. Please adjust the graphics adapter settings or specify a refresh rate override in AV configuration to fix this issue.",
-                                        (double)num / (double)den,
+                                        num / (double)den,
                                         diff * 100),
                                     VPopup.Never);
                             }

@@ -19,7 +19,7 @@ namespace Zalrafen.Kernel.Sys
             if (!previewable) pipeIndex = -pipeIndex - 1;
 
             // Default when nothing else applies: odd pipes are preview, even pipes are program.
-            var flags = (PipeFlags)((pipeIndex & 1) == 1 ? PipeFlags.Preview : PipeFlags.Program);
+            var flags = (pipeIndex & 1) == 1 ? PipeFlags.Preview : PipeFlags.Program;
 
             if (pipeIndex < Flags.Length)
             {

@@ -206,7 +206,7 @@ namespace Zalrafen.Kernel.Sys
 
             serializer.Write((Int32)this.AlphaOutput);
 
-			serializer.Write((UInt32)this.EncodeFlags);
+			serializer.Write(this.EncodeFlags);
 			serializer.Write(this.Use16Bit);
 		}
 

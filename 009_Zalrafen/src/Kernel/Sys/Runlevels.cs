@@ -67,7 +67,7 @@ namespace Zalrafen.Kernel.Sys
         {
             // Runlevels are single-bit flags, so the next stage is the next higher bit: a level of
             // 4 steps to 8. This is what lets Filter be tested with a bitwise AND.
-            return ((int)l) == 0 ? Runlevel.Initial : (Runlevel) (((int)l) * 2);
+            return l == 0 ? Runlevel.Initial : (Runlevel) (((int)l) * 2);
         }
         static private Runlevel Dec( Runlevel l )
         {

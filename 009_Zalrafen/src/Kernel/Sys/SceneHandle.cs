@@ -614,7 +614,7 @@ namespace Zalrafen.Kernel.Sys
       }
 
       CModel.Remoting4Server.Notify_IID_DataItem(IID, DataItemHelper.GetDataItemTag(trigger).ASyncAddress, 
-                                                   (e is CModel.VEventArgsInt32 ? (object)((CModel.VEventArgsInt32)e).Arg : null), 
+                                                   (e is CModel.VEventArgsInt32 ? ((CModel.VEventArgsInt32)e).Arg : null), 
                                                    clusterFrameCounter, iid, portOrdinal);
     }
 

@@ -45,7 +45,7 @@ namespace Zalrafen.Kernel.Sys
 		{
 			// Relative path with trailing '/' removed; the scene host itself gets "". A duplicate
 			// host path throws on Add.
-			String hostPath = host.Fullpath.Substring(((TemplateHost)sceneHost).Fullpath.Length).TrimEnd('/');
+			String hostPath = host.Fullpath.Substring(sceneHost.Fullpath.Length).TrimEnd('/');
 
 			TemplateHostHelper hostHelper = new TemplateHostHelper(this, host, hostPath);
 			hostHelpers.Add(hostPath, hostHelper);

@@ -116,7 +116,7 @@ namespace Zalrafen.Kernel.Sys
 		protected override void Serialize(ISerializer serializer, StreamingContext context)
 		{
 			base.Serialize(serializer, context);
-			serializer.WriteVersion((byte)2);
+			serializer.WriteVersion(2);
 			serializer.Write(loadAsync);
 
 			foreach (PropertyDescriptor pd in Properties)
@@ -137,7 +137,7 @@ namespace Zalrafen.Kernel.Sys
 		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
 		{
 			base.Deserialize(deserializer, context);
-			deserializer.ReadVersion((byte)2);
+			deserializer.ReadVersion(2);
 			this.loadAsync = deserializer.ReadBoolean();
 
 			// The field initializers do not run for deserialized instances, so the node and tree

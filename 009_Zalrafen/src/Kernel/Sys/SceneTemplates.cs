@@ -316,7 +316,7 @@ namespace Zalrafen.Remoting4.Templates
 				float duration = con != null ? (float)con.Duration : 0f;
 				int to = con == null ? stateID : c > 0 ? con.To : con.From;
 				if (i == 0 || !single) stack.AddTake(name, duration);
-				stack.Add(new PlayAction(anim, c, con != null ? (float?)duration : null, data));
+				stack.Add(new PlayAction(anim, c, con != null ? duration : null, data));
 				stack.Add(new WaitAction(anim, to));
 			}
 		}

@@ -495,8 +495,8 @@ namespace Zalrafen.Kernel.Sys
       }
 
       private static Random instanceRND;
-      private const int instanceMinChar = (int)'A';
-      private const int instanceMaxChar = (int)'Z' + 1;
+      private const int instanceMinChar = 'A';
+      private const int instanceMaxChar = 'Z' + 1;
       private static char[] instanceCHR;
 
       public static Uri ValidateSceneUri(Uri sceneUri)
@@ -836,7 +836,7 @@ namespace Zalrafen.Kernel.Sys
             {
               ISceneHandle[] scenes = new ISceneHandle[scenesCount];
               sceneHandle.Scenes.CopyTo(scenes, 0);
-              for (int i = 0; i < scenesCount; i++) ReleaseScene(scenes[i], (ISceneUser)sceneHandle, scenesToDispose);
+              for (int i = 0; i < scenesCount; i++) ReleaseScene(scenes[i], sceneHandle, scenesToDispose);
             }
             InternalRemoveSceneHandle((SceneHandle)sceneHandle);
 

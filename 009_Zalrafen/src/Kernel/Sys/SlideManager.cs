@@ -101,7 +101,7 @@ namespace Zalrafen.Kernel.Sys
                 
                 this.worldAnim.Logic.States.CopyTo(ret, 0);
 
-				return (State[]) ret;
+				return ret;
 			}
 		}
 
@@ -540,7 +540,7 @@ namespace Zalrafen.Kernel.Sys
 			base.Serialize (serializer, context);
             // Write order must match Deserialize exactly. SlideNames exists only from version 3,
             // so older data gets an empty array.
-            serializer.WriteVersion((byte)3, Zalrafen6.V6_04, "SlideManager", false);
+            serializer.WriteVersion(3, Zalrafen6.V6_04, "SlideManager", false);
 
 			serializer.Write(this._VisibleMode);
 			serializer.Write(this._AutoDeactivate);

@@ -328,7 +328,7 @@ namespace Zalrafen.Kernel.Sys
 			base.Deserialize(deserializer, context);
 			// Accepts any stored version up to 5. The version is also handed on as late data under
 			// "TemplatePortVersion" for processing after load.
-			var version = deserializer.ReadVersion((byte)5);
+			var version = deserializer.ReadVersion(5);
 
 			deserializer.AddLateData(this, "TemplatePortVersion", version);
 

@@ -192,7 +192,7 @@ namespace Zalrafen.Kernel.Sys
 				{
 					serializer.Write((byte)0);
 				}
-				else if ((object)EventArgs == (object)System.EventArgs.Empty)
+				else if (EventArgs == System.EventArgs.Empty)
 				{
 					serializer.Write((byte)255);
 				}

@@ -65,14 +65,14 @@ namespace Zalrafen.Kernel.Sys
     protected override void Serialize(ISerializer serializer, StreamingContext context)
     {
       base.Serialize(serializer, context);
-      serializer.WriteVersion((byte)1);
+      serializer.WriteVersion(1);
       serializer.Write(slideManager);
     }
 
     protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
     {
       base.Deserialize(deserializer, context);
-      deserializer.ReadVersion((byte)1);
+      deserializer.ReadVersion(1);
       slideManager = (SlideManager)deserializer.ReadObject();
     }
 

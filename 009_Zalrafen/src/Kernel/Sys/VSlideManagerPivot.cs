@@ -61,13 +61,13 @@ namespace Zalrafen.Kernel.Sys
     protected override void Serialize(ISerializer serializer, StreamingContext context)
     {
       base.Serialize(serializer, context);
-      serializer.WriteVersion((byte)1);
+      serializer.WriteVersion(1);
     }
 
     protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
     {
       base.Deserialize(deserializer, context);
-      deserializer.ReadVersion((byte)1);
+      deserializer.ReadVersion(1);
       // A deserialized pivot starts outside any scan, so the next node it creates is the master
       // node.
       index = -1;
@@ -183,7 +183,7 @@ namespace Zalrafen.Kernel.Sys
     protected override AbsNodeBase CreateAbsNode()
     {
       // While index is -1 the pivot gets a master node; during a slide pass it gets a slide node.
-      return index < 0 ? new ABS_Master(this) : (AbsNodeBase)new ABS_Slide(this);
+      return index < 0 ? new ABS_Master(this) : new ABS_Slide(this);
     }
   }
 }

@@ -326,7 +326,7 @@ namespace Zalrafen.Kernel.Sys
       base.Serialize(serializer, context);
       SelectionContext sctx = context.Context as SelectionContext;
 
-      serializer.WriteVersion((byte)4);
+      serializer.WriteVersion(4);
       serializer.Write(animation);
       serializer.Write(_Pivot);
       serializer.Write(_State);
@@ -363,7 +363,7 @@ namespace Zalrafen.Kernel.Sys
     protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
     {
       base.Deserialize(deserializer, context);
-      deserializer.ReadVersion((byte)4);
+      deserializer.ReadVersion(4);
       animation = (Animation)deserializer.ReadObject();
       _Pivot = (VObject)deserializer.ReadObject();
       _State = (VObject)deserializer.ReadObject();

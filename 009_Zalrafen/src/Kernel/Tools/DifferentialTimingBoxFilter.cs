@@ -54,7 +54,7 @@ namespace Zalrafen.Kernel.Tools
 
 				// Guards division by zero and single-sample windows, where start equals end.
 				if (totalDur <= 1) return 0.0f;
-				return (float)cpuDur / (float)totalDur;
+				return cpuDur / (float)totalDur;
 			}
 		}
 

@@ -89,7 +89,7 @@ namespace Zalrafen.Kernel.Tools
 
             // Packs the characters in little-endian order, so the first character ends up in the
             // lowest byte.
-            return (UInt32)(((UInt32)X[0]) | ((UInt32)X[1] << 8) | ((UInt32)X[2] << 16) | ((UInt32)X[3] << 24));
+            return X[0] | ((UInt32)X[1] << 8) | ((UInt32)X[2] << 16) | ((UInt32)X[3] << 24);
         }
 
     }

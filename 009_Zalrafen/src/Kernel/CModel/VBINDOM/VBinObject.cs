@@ -120,7 +120,7 @@ namespace Zalrafen.Kernel.CModel.VBINDOM
                     var toFix = bin.BaseStream.Position;
                     // Placeholder for the length, overwritten once the children are written; it
                     // must stay exactly 4 bytes.
-                    bin.Write((int)0x55555555);
+                    bin.Write(0x55555555);
                     WriteChildren(bin);
                     bin.Flush();
                     var after = bin.BaseStream.Position;

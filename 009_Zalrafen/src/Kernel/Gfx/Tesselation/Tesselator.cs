@@ -304,7 +304,7 @@ namespace Zalrafen.Kernel.Gfx.Tesselation
 
             VTX vtx = new VTX(x, y);
 
-			gluTessVertex(this.gluTesselator, ref vtx, (uint)vertexIndex);
+			gluTessVertex(this.gluTesselator, ref vtx, vertexIndex);
 		}
 
         public void AddVertex(uint vertexIndex, double x, double y, double z)

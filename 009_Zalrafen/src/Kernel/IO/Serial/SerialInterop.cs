@@ -106,7 +106,7 @@ namespace Zalrafen.Kernel.IO.Serial
 	    }
 	internal static void FileNotOpen()
 	    {
-		throw new ObjectDisposedException((string) null, "Port_not_open");
+		throw new ObjectDisposedException(null, "Port_not_open");
 	    }
 	/// <summary>
 	/// Returns the system text for a Win32 code, or "IO_UnknownError" plus the code when

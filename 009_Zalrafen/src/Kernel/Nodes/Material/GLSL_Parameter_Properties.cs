@@ -417,7 +417,7 @@ namespace Zalrafen.Kernel.Nodes.Material
 
         public override void ExposeToSolidLayer()
         {
-            _Gradient.Expose((string)null, "Layer");
+            _Gradient.Expose(null, "Layer");
         }
 
         protected override void Serialize(Zalrafen.Kernel.IO.ISerializer serializer, StreamingContext context)

@@ -227,7 +227,7 @@ namespace Zalrafen.Kernel.Nodes.Material
 
       // The version byte and field order here must match Deserialize exactly; a new field needs a
       // version bump and a matching read.
-      serializer.WriteVersion((byte)1);
+      serializer.WriteVersion(1);
       serializer.Write(_StrokeImage);
       serializer.Write(_InputStrokes);
       serializer.Write(_BlackOnWhiteInput);
@@ -248,7 +248,7 @@ namespace Zalrafen.Kernel.Nodes.Material
     {
       base.Deserialize(deserializer, context);
 
-      deserializer.ReadVersion((byte)1);
+      deserializer.ReadVersion(1);
       // Fields are read in the same order Serialize writes them, replacing the instances the
       // constructor created.
       _StrokeImage = (VUri)deserializer.ReadObject();

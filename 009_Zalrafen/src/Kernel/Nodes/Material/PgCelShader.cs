@@ -88,7 +88,7 @@ namespace Zalrafen.Kernel.Nodes.Material
 
     public override void Validate(VRenderer renderer, VDevice device, ref BGroup groups)
     {
-      if (((Enum)groups).HasFlag(BGroup.A))
+      if (groups.HasFlag(BGroup.A))
         groups |= BGroup.pg;
     }
 

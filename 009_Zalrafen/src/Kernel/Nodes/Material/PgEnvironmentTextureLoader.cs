@@ -351,7 +351,7 @@ namespace Zalrafen.Kernel.Nodes.Material
                                 var type = ps.Type;
                                 if (type == TextureTypeEnum.Auto)
                                 {
-                                    type = GuessType((int)loadres.SizeX, (int)loadres.SizeY);
+                                    type = GuessType(loadres.SizeX, loadres.SizeY);
                                 }
 
                                 CreateTextureExPara desc = new CreateTextureExPara();

@@ -137,20 +137,20 @@ namespace Zalrafen.Kernel.Nodes.Material
             base.Deserialize(deserializer, context);
             // Version 1 data ends after _Specular.
             int ver = deserializer.ReadVersion(2);
-            _Preset = (VInt32) (object) deserializer.ReadObject();
-            _Mapping = (VInt32) (object) deserializer.ReadObject();
-            _ScaleU = (VSingle) (object) deserializer.ReadObject();
-            _ScaleV = (VSingle) (object) deserializer.ReadObject();
-            _ScaleAll = (VSingle) (object) deserializer.ReadObject();
-            _MipmapBias = (VSingle) (object) deserializer.ReadObject();
-            _Invert = (VBoolean) (object) deserializer.ReadObject();
-            _InkColor = (VColor) (object) deserializer.ReadObject();
-            _PaperColor = (VColor) (object) deserializer.ReadObject();
-            _Specular = (VBoolean) (object) deserializer.ReadObject();
+            _Preset = (VInt32)deserializer.ReadObject();
+            _Mapping = (VInt32)deserializer.ReadObject();
+            _ScaleU = (VSingle)deserializer.ReadObject();
+            _ScaleV = (VSingle)deserializer.ReadObject();
+            _ScaleAll = (VSingle)deserializer.ReadObject();
+            _MipmapBias = (VSingle)deserializer.ReadObject();
+            _Invert = (VBoolean)deserializer.ReadObject();
+            _InkColor = (VColor)deserializer.ReadObject();
+            _PaperColor = (VColor)deserializer.ReadObject();
+            _Specular = (VBoolean)deserializer.ReadObject();
             // Older data has no sharpness value, so it gets the same default of 2 that
             // CreateMembers uses.
             if (ver >= 2)
-                _TriplanarSharpness = (VSingle) (object) deserializer.ReadObject();
+                _TriplanarSharpness = (VSingle)deserializer.ReadObject();
             else
                 _TriplanarSharpness = new VSingle(BGroup.B, Component, 2f);
         }

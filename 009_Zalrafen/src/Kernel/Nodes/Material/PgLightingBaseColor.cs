@@ -102,9 +102,9 @@ namespace Zalrafen.Kernel.Nodes.Material
 			{
 				// Channels go from bytes to 0..1, so 255 becomes 1.0 and 128 becomes about 0.502.
 				// The colour's alpha is ignored.
-				baseColor.Set(BaseColor.R / (float)255.0f, BaseColor.G / (float)255.0f, BaseColor.B / (float)255.0f);				
+				baseColor.Set(BaseColor.R / 255.0f, BaseColor.G / 255.0f, BaseColor.B / 255.0f);				
 				// The percentage becomes a fraction, so 50 becomes 0.5.
-				opacity = Opacity / (float)100;
+				opacity = Opacity / 100;
 
 				// Adds BGroup.pg to the groups passed on to later stages.
 				groups |= BGroup.pg;

@@ -22,13 +22,13 @@ namespace Zalrafen.Kernel.Nodes.Material
         /// </summary>
         internal static PropertyGroupPreset PRESET_Legacy_Uv0 = new PropertyGroupPreset<PgMapping2D>("UV0", (pg) =>
         {
-            pg.UvSource = (TexUvSource2D)0;
+            pg.UvSource = 0;
             pg.LegacyTransform = true;
         });
 
         internal static PropertyGroupPreset PRESET_Uv0 = new PropertyGroupPreset<PgMapping2D>("UV0", (pg) =>
         {
-            pg.UvSource = (TexUvSource2D)0;
+            pg.UvSource = 0;
         });
 
         internal static PropertyGroupPreset PRESET_Uv1 = new PropertyGroupPreset<PgMapping2D>("UV1", (pg) =>
@@ -254,7 +254,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             get
             {
-                return (TexUvSource)0;
+                return 0;
             }
         }
 

@@ -16,7 +16,7 @@ namespace Zalrafen.Kernel.Nodes.Material
 
         internal static PropertyGroupPreset PRESET_Uv0 = new PropertyGroupPreset<PgMappingNoTransform>("UV0", (pg) =>
         {
-            pg.UvSource = (TexUvSourceNoTransform)0;
+            pg.UvSource = 0;
         });
 
         internal static PropertyGroupPreset PRESET_Uv1 = new PropertyGroupPreset<PgMappingNoTransform>("UV1", (pg) =>
@@ -114,7 +114,7 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             get
             {
-                return (TexUvSource)0;
+                return 0;
             }
         }
 

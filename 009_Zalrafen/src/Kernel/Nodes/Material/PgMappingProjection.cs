@@ -97,7 +97,7 @@ namespace Zalrafen.Kernel.Nodes.Material
 
     public override void Validate(VRenderer renderer, VDevice device, ref BGroup groups)
     {
-      if (((Enum)groups).HasFlag(BGroup.C))
+      if (groups.HasFlag(BGroup.C))
         camResolver.Validate(IsEnabled, ref groups);
 
       if ((groups & (BGroup.A | BGroup.C)) != 0)

@@ -79,7 +79,7 @@ namespace Zalrafen.Kernel.Nodes.Material
             ss.AddressV = sp.AddressV;
             ss.AddressW = sp.AddressW;
             ss.MagFilter = (VTextureFilterMag)ToGfxFilter(sp.MaxFilter);
-            ss.MinFilter = (VTextureFilterMin)ToGfxFilter(sp.MinFilter);
+            ss.MinFilter = ToGfxFilter(sp.MinFilter);
             ss.MipFilter = sp.MipFilter == TexFilter.Anisotropic ? VTextureFilterMip.Linear : (VTextureFilterMip)ToGfxFilter(sp.MipFilter);
 
             // Out-of-range values are clamped, so 32 becomes 16 and 0 becomes 1.

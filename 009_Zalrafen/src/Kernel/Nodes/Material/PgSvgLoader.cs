@@ -63,9 +63,9 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             if (withSize)
             {
-                _Width .Expose((string)null, "Layer");
-                _Height.Expose((string)null, "Layer");
-                _ASync.Expose((string)null, "Layer");
+                _Width .Expose(null, "Layer");
+                _Height.Expose(null, "Layer");
+                _ASync.Expose(null, "Layer");
             }
         }
 
@@ -127,7 +127,7 @@ namespace Zalrafen.Kernel.Nodes.Material
             _Height = (VInt32)deserializer.ReadObject();
             // Streams of version 1 or below carry no ASync, so it is rebuilt with its default of
             // false.
-            _ASync  = (1 < v) ? (VBoolean)deserializer.ReadObject() : (VBoolean)(_ASync = new VBoolean(BGroup.B, Component, false));
+            _ASync  = (1 < v) ? (VBoolean)deserializer.ReadObject() : (_ASync = new VBoolean(BGroup.B, Component, false));
             if (2 < v)
             {
                 _TextureWidth  = (VInt32)deserializer.ReadObject();

@@ -373,8 +373,8 @@ namespace Zalrafen.Kernel.Nodes.Material
       serializer.WriteVersion(2);
       // Write order is File, then Hint, after the base data. Deserialize reads in the same order,
       // so any new member must be appended and the version raised.
-      serializer.Write((object)_File);
-      serializer.Write((object)_Hint);
+      serializer.Write(_File);
+      serializer.Write(_Hint);
     }
 
     protected override void Deserialize(IDeserializer deserializer, StreamingContext context)

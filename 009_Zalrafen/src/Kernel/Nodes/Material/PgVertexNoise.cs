@@ -128,17 +128,17 @@ namespace Zalrafen.Kernel.Nodes.Material
         {
             base.Deserialize(deserializer, context);
             int ver = deserializer.ReadVersion(1);
-            _Scale = (VSingle)(object)deserializer.ReadObject();
-            _FrequencyX = (VSingle)(object)deserializer.ReadObject();
-            _FrequencyY = (VSingle)(object)deserializer.ReadObject();
-            _FrequencyZ = (VSingle)(object)deserializer.ReadObject();
-            _FrequencyAll = (VSingle)(object)deserializer.ReadObject();
-            _AmountX = (VSingle)(object)deserializer.ReadObject();
-            _AmountY = (VSingle)(object)deserializer.ReadObject();
-            _AmountZ = (VSingle)(object)deserializer.ReadObject();
-            _AmountAll = (VSingle)(object)deserializer.ReadObject();
-            _Animate = (VSingle)(object)deserializer.ReadObject();
-            _ApproximateNormals = (VBoolean)(object)deserializer.ReadObject();
+            _Scale = (VSingle)deserializer.ReadObject();
+            _FrequencyX = (VSingle)deserializer.ReadObject();
+            _FrequencyY = (VSingle)deserializer.ReadObject();
+            _FrequencyZ = (VSingle)deserializer.ReadObject();
+            _FrequencyAll = (VSingle)deserializer.ReadObject();
+            _AmountX = (VSingle)deserializer.ReadObject();
+            _AmountY = (VSingle)deserializer.ReadObject();
+            _AmountZ = (VSingle)deserializer.ReadObject();
+            _AmountAll = (VSingle)deserializer.ReadObject();
+            _Animate = (VSingle)deserializer.ReadObject();
+            _ApproximateNormals = (VBoolean)deserializer.ReadObject();
         }
 
         /// <summary>

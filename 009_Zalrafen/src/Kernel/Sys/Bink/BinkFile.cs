@@ -459,8 +459,8 @@ namespace Zalrafen.Kernel.Sys.Bink
 			// 16384, 0 gives 32768, and 2 gives 98304, which is clamped to 65536.
 			if( pandctr< 0 )
 				pandctr = 0;
-			else if( pandctr > (int)32768*2 )
-				pandctr = (int)32768*2;
+			else if( pandctr > 32768*2 )
+				pandctr = 32768*2;
 
 			BinkSetPan( hBink, trackID, pandctr  ); 
 		}

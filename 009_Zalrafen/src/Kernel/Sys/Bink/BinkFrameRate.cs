@@ -29,7 +29,7 @@ namespace Zalrafen.Kernel.Sys.Bink
 				if (frameRateDiv == 0)
 					return float.NaN;
 				else
-					return (float)frameRate / (float)frameRateDiv;
+					return frameRate / (float)frameRateDiv;
 			}
 		}
 		public int Counter

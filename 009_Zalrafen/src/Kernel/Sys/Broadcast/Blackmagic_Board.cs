@@ -156,7 +156,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 
                 vh.BmiHeader.Planes = 1;
                 vh.BmiHeader.BitCount = 16;
-                vh.BmiHeader.Compression = unchecked((int)0x59565955); // mmioFOURCC('U', 'Y', 'V', 'Y');
+                vh.BmiHeader.Compression = unchecked(0x59565955); // mmioFOURCC('U', 'Y', 'V', 'Y');
                 vh.BmiHeader.ImageSize = frameSize.Width * frameSize.Height * 2;
             }
 

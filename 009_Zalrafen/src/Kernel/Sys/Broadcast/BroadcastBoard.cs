@@ -238,7 +238,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
             this.previewSize = new Size(
                 (int)Math.Round(this.pixelAspect * this.frameSize.Width),
                 this.frameSize.Height);
-            this.frameAspect = (float)this.previewSize.Width / (float)this.previewSize.Height;
+            this.frameAspect = this.previewSize.Width / (float)this.previewSize.Height;
 
             // GetOutputWidth, InitializePsConstants and AlphaFullRange are virtual or abstract and
             // are called from this constructor. Overrides therefore run before the derived
@@ -310,15 +310,15 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 
             // Register 0 describes the YUV output surface. For 1920x1080 with key this is
             // (1/11520, 1/2160, 1440, 1080).
-            psConstants[0 + 4 * 0] = 1.0f / (float)(wa) / 8.0f;
-            psConstants[1 + 4 * 0] = 1.0f / (float)(ha) / 2.0f;
+            psConstants[0 + 4 * 0] = 1.0f / wa / 8.0f;
+            psConstants[1 + 4 * 0] = 1.0f / ha / 2.0f;
             psConstants[2 + 4 * 0] = wa;
             psConstants[3 + 4 * 0] = ha;
 
             // Register 1 describes the full-size RGB frame, for example (1/1920, 1/1080, 1920,
             // 1080).
-            psConstants[0 + 4 * 1] = 1.0f / (float)(w);
-            psConstants[1 + 4 * 1] = 1.0f / (float)(h);
+            psConstants[0 + 4 * 1] = 1.0f / w;
+            psConstants[1 + 4 * 1] = 1.0f / h;
             psConstants[2 + 4 * 1] = w;
             psConstants[3 + 4 * 1] = h;
 
@@ -1077,8 +1077,8 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 
                 // Register 0 describes the input texture. For 3840x540 this is (1/30720, 1/1080,
                 // 3840, 540).
-                psConstants[0 + 4 * 0] = 1.0f / (float)(textureSize.Width) / 8.0f;
-                psConstants[1 + 4 * 0] = 1.0f / (float)(textureSize.Height) / 2.0f;
+                psConstants[0 + 4 * 0] = 1.0f / textureSize.Width / 8.0f;
+                psConstants[1 + 4 * 0] = 1.0f / textureSize.Height / 2.0f;
                 psConstants[2 + 4 * 0] = textureSize.Width;
                 psConstants[3 + 4 * 0] = textureSize.Height;
             }

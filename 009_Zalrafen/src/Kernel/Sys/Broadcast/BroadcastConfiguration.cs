@@ -347,26 +347,26 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 		{
 			// Version 1 fixes the field order below; Deserialize has to read the same fields in
 			// the same order and types, and any new field needs a new version.
-			serializer.WriteVersion((byte)1);
+			serializer.WriteVersion(1);
 
 			serializer.Write(this.boardUniqueID);
 
 			serializer.Write((Int32)this.operationMode);
 			// VideoFormat and GenlockSource are written as objects while the operation mode is
 			// written as an Int32, so each read in Deserialize has to use the matching call.
-			serializer.Write((object)this.videoFormat);
+			serializer.Write(this.videoFormat);
 			serializer.Write(this.preview);
 			serializer.Write(this.multisampling);
 			serializer.Write(bufferSize);
 			serializer.Write(threadedDMA);
-			serializer.Write((object)genlockSource);
+			serializer.Write(genlockSource);
 			serializer.Write(genlockH);
 			serializer.Write(genlockV);
 		}
 
 		protected virtual void Deserialize(IDeserializer deserializer, StreamingContext context)
 		{
-			deserializer.ReadVersion((byte)1);
+			deserializer.ReadVersion(1);
 
             this.boardUniqueID = deserializer.ReadString();
 

@@ -75,13 +75,13 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 			// The base block is written first, then a DVS block with version 0; Deserialize reads
 			// them back in the same order.
 			base.Serialize(serializer, context);
-			serializer.WriteVersion((byte)0);
+			serializer.WriteVersion(0);
 		}
 
 		protected override void Deserialize(IDeserializer deserializer, StreamingContext context)
 		{
 			base.Deserialize(deserializer, context);
-			deserializer.ReadVersion((byte)0);
+			deserializer.ReadVersion(0);
 		}
 
 		#endregion // Serialize / Deserialize

@@ -327,7 +327,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
             base.Serialize(serializer, context);
 
 
-            serializer.WriteVersion((byte)3, Zalrafen2008.R5_25, "MachineConfig, Deltacast", false);
+            serializer.WriteVersion(3, Zalrafen2008.R5_25, "MachineConfig, Deltacast", false);
 
             serializer.Write(this.sd_on_hd);
 

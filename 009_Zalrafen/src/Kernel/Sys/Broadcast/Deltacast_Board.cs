@@ -386,7 +386,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 
         // Builds the value from three bytes, low byte first. For example, bytes 00 00 40 give
         // 0x400000.
-        int temp = *((buffer)++) | ((int)(*((buffer)++)) << 8) | ((int)(*((buffer)++)) << 16);
+        int temp = *((buffer)++) | (*((buffer)++) << 8) | (*((buffer)++) << 16);
         // Sign-extends bit 23 into the upper byte. For example, 0xFFFFFF becomes -1 and 0x800000
         // becomes -8388608.
         if ((temp & 0x800000) != 0)
@@ -546,11 +546,11 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 
         if (board.audioBufferOut != null)
         {
-          stream = new Zalrafen.Kernel.Sys.DELTACAST.Stream((Zalrafen.Kernel.Sys.DELTACAST.Board)deltacastBoard, STREAMTYPES[rx], false, Zalrafen.Kernel.Sys.DELTACAST.SdiStreamProcMode.Joined);
+          stream = new Zalrafen.Kernel.Sys.DELTACAST.Stream(deltacastBoard, STREAMTYPES[rx], false, Zalrafen.Kernel.Sys.DELTACAST.SdiStreamProcMode.Joined);
           audioBuffer = new AudioBuffer(2, board.deltacastVideoStandard, board.deltacastClockSystem1001);
         }
         else
-          stream = new Zalrafen.Kernel.Sys.DELTACAST.Stream((Zalrafen.Kernel.Sys.DELTACAST.Board)deltacastBoard, STREAMTYPES[rx], false, Zalrafen.Kernel.Sys.DELTACAST.SdiStreamProcMode.DisjoinedVideo);
+          stream = new Zalrafen.Kernel.Sys.DELTACAST.Stream(deltacastBoard, STREAMTYPES[rx], false, Zalrafen.Kernel.Sys.DELTACAST.SdiStreamProcMode.DisjoinedVideo);
 
         if (sd_on_hd)
           stream.VideoStandard = board.deltacastInputVideoStandard;
@@ -891,7 +891,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
         case BoardOperationModes.Fullscreen:
           if (this.deltacastBoard.BoardInfo.BoardType == Zalrafen.Kernel.Sys.DELTACAST.BoardType.HDKEY || this.deltacastBoard.BoardInfo.BoardType == Zalrafen.Kernel.Sys.DELTACAST.BoardType.SDKEY)
             deltacastBoard.Keyer.Enabled = false;
-          videoOutStream = new Zalrafen.Kernel.Sys.DELTACAST.Stream((Zalrafen.Kernel.Sys.DELTACAST.Board)this.deltacastBoard, Zalrafen.Kernel.Sys.DELTACAST.StreamType.TX0);
+          videoOutStream = new Zalrafen.Kernel.Sys.DELTACAST.Stream(this.deltacastBoard, Zalrafen.Kernel.Sys.DELTACAST.StreamType.TX0);
           videoOutStream.VideoStandard = this.deltacastVideoStandard;
           videoOutStream.VideoPacking = Zalrafen.Kernel.Sys.DELTACAST.VideoPacking.V208;
           videoOutStream.OutputMode = Zalrafen.Kernel.Sys.DELTACAST.OutputMode.Stream;
@@ -1003,9 +1003,9 @@ namespace Zalrafen.Kernel.Sys.Broadcast
             // The output stream carries audio (Joined) only when there is an output audio buffer
             // to embed from.
             if (this.audioBufferOut != null)
-              this.videoOutStream = new Zalrafen.Kernel.Sys.DELTACAST.Stream((Zalrafen.Kernel.Sys.DELTACAST.Board)deltacastBoard, Zalrafen.Kernel.Sys.DELTACAST.StreamType.TX0, false, Zalrafen.Kernel.Sys.DELTACAST.SdiStreamProcMode.Joined);
+              this.videoOutStream = new Zalrafen.Kernel.Sys.DELTACAST.Stream(deltacastBoard, Zalrafen.Kernel.Sys.DELTACAST.StreamType.TX0, false, Zalrafen.Kernel.Sys.DELTACAST.SdiStreamProcMode.Joined);
             else
-              this.videoOutStream = new Zalrafen.Kernel.Sys.DELTACAST.Stream((Zalrafen.Kernel.Sys.DELTACAST.Board)deltacastBoard, Zalrafen.Kernel.Sys.DELTACAST.StreamType.TX0, false, Zalrafen.Kernel.Sys.DELTACAST.SdiStreamProcMode.DisjoinedVideo);
+              this.videoOutStream = new Zalrafen.Kernel.Sys.DELTACAST.Stream(deltacastBoard, Zalrafen.Kernel.Sys.DELTACAST.StreamType.TX0, false, Zalrafen.Kernel.Sys.DELTACAST.SdiStreamProcMode.DisjoinedVideo);
             videoOutStream.VideoStandard = deltacastVideoStandard;
             videoOutStream.VideoPacking = DELTACAST.VideoPacking.AV208;
             videoOutStream.OutputMode = Zalrafen.Kernel.Sys.DELTACAST.OutputMode.Stream;
@@ -1370,7 +1370,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
         // warning.
         if (status != this.genlockStatus)
         {
-          if ((int)status == 0)
+          if (status == 0)
             VLog.Info(MODULE, String.Format("Genlock status: {0}", status));
           else
             VLog.Warning(MODULE, String.Format("Genlock status: {0}", status));

@@ -138,7 +138,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
 
         public double FPS
         {
-            get { return (double)rate / (double)Divisor; }
+            get { return rate / (double)Divisor; }
         }
         /// <summary>
         /// The seconds per frame. For example, 25 fps gives 0.04 s. A default struct has Rate 0, so

@@ -524,7 +524,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast {
 				}
 			}
 
-			this.outClock = new Zalrafen.Kernel.Sys.Matrox.SimpleOutputClock(this.engine, (ulong)this.engine.VideoPlayback[0].Preroll, progressive ? Zalrafen.Kernel.Sys.Matrox.ScanMode.Progressive : Zalrafen.Kernel.Sys.Matrox.ScanMode.FirstFieldTop);
+			this.outClock = new Zalrafen.Kernel.Sys.Matrox.SimpleOutputClock(this.engine, this.engine.VideoPlayback[0].Preroll, progressive ? Zalrafen.Kernel.Sys.Matrox.ScanMode.Progressive : Zalrafen.Kernel.Sys.Matrox.ScanMode.FirstFieldTop);
 
 			if (ThreadedDMA)
 				this.InitializeInputs2();

@@ -434,7 +434,7 @@ namespace Zalrafen.Kernel.Sys.DVS
 
             // The high word must be widened before the shift, because a uint shifted by 32 comes
             // back unchanged in C#. Example: h = 1, l = 5 gives 4294967301.
-            clock = (((ulong)h) << 32) | ((ulong)l);
+            clock = (((ulong)h) << 32) | l;
 
             return ret;
         }

@@ -228,7 +228,7 @@ namespace Zalrafen.Kernel.Sys.Matrox
 		/// The base constructor runs before this null check, so a null argument throws from the
 		/// base with parameter name "settings".
 		/// </summary>
-		internal CompositorSettings(MvInternal.IMvCompositorSettings compositorSettings) : base(compositorSettings as MvInternal.IMvEffectSettings)
+		internal CompositorSettings(MvInternal.IMvCompositorSettings compositorSettings) : base(compositorSettings)
 		{
 			if (compositorSettings == null) throw new ArgumentNullException ("compositorSettings");
 
