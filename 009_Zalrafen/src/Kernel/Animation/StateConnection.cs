@@ -589,9 +589,9 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 		{
 			return pdc;
 		}
-		PropertyDescriptor[] array = new PropertyDescriptor[pdc.Count];
-		pdc.CopyTo(array, 0);
-		PropertyDescriptorCollection propertyDescriptorCollection = new PropertyDescriptorCollection(array);
+		PropertyDescriptor[] descriptors = new PropertyDescriptor[pdc.Count];
+		pdc.CopyTo(descriptors, 0);
+		PropertyDescriptorCollection propertyDescriptorCollection = new PropertyDescriptorCollection(descriptors);
 		// The rule properties are hidden when the animation has a Control; RoutingDirection is
 		// shown only for routing-control animations.
 		if (Slice.Animation.Control != null)

@@ -141,20 +141,20 @@ namespace Zalrafen.Kernel.CModel
             {
                 try
                 {
-                    ArrayList array = new ArrayList();
+                    ArrayList elements = new ArrayList();
 
                     for (Int32 i = 0; i < eventList.Count; i++)
                     {
                         // Each entry is the { trigger, args } pair built in EventFired; only the
                         // trigger is used here.
-                        object[] array2 = (object[])eventList[i];
-                        Trigger evt = (Trigger)array2[0];
+                        object[] entry = (object[])eventList[i];
+                        Trigger evt = (Trigger)entry[0];
                         // Only triggers flagged LegacyExternal with a path are sent; all others in
                         // the queue are discarded at the clear.
                         if (evt != null && (evt.Mode & DataItemMode.LegacyExternal) != 0) {
                             String mPath = DataItemHelper.GetDataItemTag(evt).LegacyExternalPath;
                             if (mPath != null) {
-                                array.Add(new OscElement(mPath, new object[0]));
+                                elements.Add(new OscElement(mPath, new object[0]));
                                 if (VLog.IsDebugLevel) {
                                     VLog.Debug(SR.OscRemote_sending_osc_event + mPath);
                                 }
@@ -164,7 +164,7 @@ namespace Zalrafen.Kernel.CModel
 
                     // A bundle is sent even when no element qualified, so an empty bundle can go
                     // out.
-                    OscBundle ev = new OscBundle((UInt64)0, (OscElement[])array.ToArray(typeof(OscElement)));
+                    OscBundle ev = new OscBundle(0, (OscElement[])elements.ToArray(typeof(OscElement)));
                     // Send exceptions land in the outer catch, after the finally has cleared the
                     // queue, so failed events are never resent.
                     netWriter.Send(ev);
@@ -272,7 +272,7 @@ namespace Zalrafen.Kernel.CModel
 
                 foreach (var de_ in legacyExternals)
                 {
-                    var de = (DataItemTag)DataItemHelper.GetDataItemTag(de_.Value);
+                    var de = DataItemHelper.GetDataItemTag(de_.Value);
                     if (de == null) continue;
 
                     IDataChannel chn = de.Channel;
