@@ -44,8 +44,8 @@ namespace Zalrafen.Kernel.CModel
                         }
                         else
                         {
-                            object[] obj = args.Select(item => GetJToken(item)).ToArray();
-                            jValue = new JArray(obj);
+                            object[] tokens = args.Select(item => GetJToken(item)).ToArray();
+                            jValue = new JArray(tokens);
                         }
                         break;
                 }

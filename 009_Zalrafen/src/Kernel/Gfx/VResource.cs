@@ -748,12 +748,12 @@ namespace Zalrafen.Kernel.Gfx
         {
             Sys.AltonaLite.LoadImageResultStb imgres = new Sys.AltonaLite.LoadImageResultStb();
 
-            var str = typeof(Gfx.VDevice).Assembly.GetManifestResourceStream(name);
+            var stream = typeof(Gfx.VDevice).Assembly.GetManifestResourceStream(name);
 
             // The whole stream is read in one call, with its length cast to int.
-            int len = (int)str.Length;
+            int len = (int)stream.Length;
             byte[] buffer = new byte[len];
-            str.Read(buffer, 0, len);
+            stream.Read(buffer, 0, len);
             // A failed decode throws a plain Exception.
             if (!Sys.AltonaLite.LoadImageStb(buffer, true, ref imgres))
                 throw new Exception();

@@ -190,12 +190,12 @@ namespace Zalrafen.Kernel.Sys
         private static string[] GetIpAddresses()
         {
             IPAddress[] ips = IPAdapterUtil.GetAllIPAddresses();
-            string[] array = new string[ips.Length];
+            string[] addresses = new string[ips.Length];
             for (int i = 0; i < ips.Length; i++)
             {
-                array[i] = ips[i].ToString();
+                addresses[i] = ips[i].ToString();
             }
-            return array;
+            return addresses;
         }
 
 

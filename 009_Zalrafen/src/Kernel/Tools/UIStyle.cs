@@ -7,7 +7,7 @@ namespace Zalrafen.Designer.Shared
 {
 	/// <summary>
 	/// Sizes of the user interface scaled to the screen's resolution (96 dpi is 1:1), and the
-	/// icons the kernel draws with. The first commit holds no icon art: every icon is a blank
+	/// icons the kernel draws with. No icon art is shipped: every icon is a blank
 	/// placeholder of the icon size.
 	/// </summary>
 	public static class UIStyle

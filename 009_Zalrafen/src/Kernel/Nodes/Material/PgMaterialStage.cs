@@ -161,13 +161,13 @@ namespace Zalrafen.Kernel.Nodes.Material
             bool fromAbove = false;
             bool mappingFromAbove = false;
 
-            var str = this as PgTextureStage;
-            if (str != null)
+            var textureStage = this as PgTextureStage;
+            if (textureStage != null)
             {
-                fromAbove = (str.Sampler is PgTextureSamplerFromAbove);
-                mappingFromAbove = (str.Mapping is PgMappingFromAbove);
+                fromAbove = (textureStage.Sampler is PgTextureSamplerFromAbove);
+                mappingFromAbove = (textureStage.Mapping is PgMappingFromAbove);
 
-                var t = str.Texture as PgTextureProperty;
+                var t = textureStage.Texture as PgTextureProperty;
                 if (t != null)
                 {
                     var tex = t.Texture;
