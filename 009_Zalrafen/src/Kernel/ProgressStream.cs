@@ -77,8 +77,7 @@ namespace Zalrafen.Kernel
         public override long Seek(long offset, SeekOrigin origin)
         {
             if (progress.Cancelled) throw new System.OperationCanceledException();
-            long pos = s.Seek(offset, origin);
-            return pos;
+            return s.Seek(offset, origin);
         }
 
         #endregion

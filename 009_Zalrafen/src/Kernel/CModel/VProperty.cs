@@ -382,8 +382,7 @@ namespace Zalrafen.Kernel.CModel
          get
          {
             if (!IsExposedInterface) return null;
-            IInterfaceMember ret = exposing;
-            return ret;
+            return exposing;
          }
       }
 

@@ -393,8 +393,7 @@ namespace Zalrafen.Kernel.CModel
 			// A non-resource base gives a null resType, which ExamineMethod would dereference when
 			// binding to this proxy.
 			Type t = basedOn is VResourceProperty ? ((VResourceProperty)(object)basedOn).resType : null;
-			VResourceProperty res = new VResourceProperty(bGroup, port, t);
-			return res;
+			return new VResourceProperty(bGroup, port, t);
 		}
 
 		private VResourceProperty(BGroup bGroup, IVComponent owner, VResourceProperty baseProp)

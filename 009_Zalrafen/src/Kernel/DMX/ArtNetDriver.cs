@@ -303,8 +303,7 @@ namespace Zalrafen.Kernel.DMX
             if (!outputMap.TryGetValue(index, out var u))
                 return new Internal.DummyUniverse().GetOutInstance();
 
-            IDMXOutputUniverse res = new Internal.OutputUniverse.Instance(u);
-            return res;
+            return new Internal.OutputUniverse.Instance(u);
         }
 
         protected virtual void Dispose(bool disposing)

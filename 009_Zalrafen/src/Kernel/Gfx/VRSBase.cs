@@ -97,8 +97,7 @@ namespace Zalrafen.Kernel.Gfx
 			vrs.applyNeeded = true;
 			// Throws InvalidOperationException if the stack is empty, for example before the first
 			// Reset.
-			object rv = stack.Pop();
-			return rv;
+			return stack.Pop();
 		}
 	}
 

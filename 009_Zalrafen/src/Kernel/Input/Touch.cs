@@ -140,8 +140,7 @@ namespace Zalrafen.Kernel.Input
 
 		public override object Clone()
 		{
-			var t = (Touch2D)MemberwiseClone();
-			return t;
+			return (Touch2D)MemberwiseClone();
 		}
 	}
 }

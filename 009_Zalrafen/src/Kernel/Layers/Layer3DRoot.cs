@@ -1170,8 +1170,7 @@ namespace Zalrafen.Kernel.Layers {
 			}
 
 			// The camera definition always gets the last word on the base camera.
-			var cinfo = Camera.GetCameraInfo(cam, layout);
-			return cinfo;
+			return Camera.GetCameraInfo(cam, layout);
 		}
 
 		public Matrix44A TeleportOrigin 

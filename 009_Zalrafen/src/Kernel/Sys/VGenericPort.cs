@@ -353,8 +353,7 @@ namespace Zalrafen.Kernel.Sys
 
 			public override object Clone()
 			{
-				var t2 = new TakeTask(asyncHandler, takeID, Time);
-				return t2;
+				return new TakeTask(asyncHandler, takeID, Time);
 			}
 		}
 
@@ -457,8 +456,7 @@ namespace Zalrafen.Kernel.Sys
 
 			public override object Clone()
 			{
-				var t2 = new GetDataItemTask(asyncHandler, dataItem, Time);
-				return t2;
+				return new GetDataItemTask(asyncHandler, dataItem, Time);
 			}
 		}
 		class SetDataItemTask : DataItemBase
@@ -544,8 +542,7 @@ namespace Zalrafen.Kernel.Sys
 			}
 			public override object Clone()
 			{
-				var t2 = new SetDataItemTask(asyncHandler, dataItem, value, Time);
-				return t2;
+				return new SetDataItemTask(asyncHandler, dataItem, value, Time);
 			}
 		}
 		#endregion

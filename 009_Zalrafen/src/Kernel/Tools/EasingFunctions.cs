@@ -407,8 +407,7 @@ namespace Zalrafen.Kernel.Tools
 
             // The quarter-turn phase makes the sine equal 1 at value 1, so the curve ends at 1
             // whatever the oscillation count.
-            double v = expoly * Math.Sin((PI_TIMES_2 * oscillations + PI_OVER_2) * value);
-            return v;
+            return expoly * Math.Sin((PI_TIMES_2 * oscillations + PI_OVER_2) * value);
         }
 
         public override string ToString()

@@ -707,8 +707,7 @@ namespace Zalrafen.Kernel.Nodes.Material
     {
       var port = GetPS(preset);
 
-      var res = (HatchTextureRES)renderer.ResourceManager.GetResource(creator, oldResource, HatchTextureRG.Singleton, port, renderer.Device);
-      return res;
+      return (HatchTextureRES)renderer.ResourceManager.GetResource(creator, oldResource, HatchTextureRG.Singleton, port, renderer.Device);
     }
 
     private static HatchTexturePS GetPS(HatchTexturePreset preset)
