@@ -16,7 +16,7 @@ namespace Zalrafen.Kernel.Gfx.Tesselation
 
         delegate void BeginHandler(PolygonType type, int polygonId);
         delegate void VertexHandler(uint vertexId, int polygonId);
-        delegate void EgdeFlagHandler(bool flag, int polygonId);
+        delegate void EdgeFlagHandler(bool flag, int polygonId);
         delegate void EndHandler(int polygonId);
         delegate void TessErrorHandler(TessError error, int polygonId);
         unsafe delegate void CombineHandler(double* coords, uint* vertexIDs, float* weight, out uint newVertexID, int polygonId);
@@ -123,7 +123,7 @@ namespace Zalrafen.Kernel.Gfx.Tesselation
 		[DllImport(GLUDLL, EntryPoint = "gluTessCallback", CallingConvention = CallingConvention.Winapi)]
 		static extern IntPtr gluTessCallback(IntPtr gluTesselator, GLU_TESS which, [MarshalAs(UnmanagedType.FunctionPtr)] BeginHandler cb);
 		[DllImport(GLUDLL, EntryPoint = "gluTessCallback", CallingConvention = CallingConvention.Winapi)]
-		static extern IntPtr gluTessCallback(IntPtr gluTesselator, GLU_TESS which, [MarshalAs(UnmanagedType.FunctionPtr)] EgdeFlagHandler cb);
+		static extern IntPtr gluTessCallback(IntPtr gluTesselator, GLU_TESS which, [MarshalAs(UnmanagedType.FunctionPtr)] EdgeFlagHandler cb);
 		[DllImport(GLUDLL, EntryPoint = "gluTessCallback", CallingConvention = CallingConvention.Winapi)]
 		static extern IntPtr gluTessCallback(IntPtr gluTesselator, GLU_TESS which, [MarshalAs(UnmanagedType.FunctionPtr)] VertexHandler cb);
 		[DllImport(GLUDLL, EntryPoint = "gluTessCallback", CallingConvention = CallingConvention.Winapi)]
@@ -207,7 +207,7 @@ namespace Zalrafen.Kernel.Gfx.Tesselation
 
 			// Registering an edge flag callback makes GLU emit independent triangles instead of
 			// fans or strips, which OnBegin relies on. The handler itself has nothing to do.
-			EgdeFlagHandler edgeFlagHandler = new EgdeFlagHandler(this.OnEdge);
+			EdgeFlagHandler edgeFlagHandler = new EdgeFlagHandler(this.OnEdge);
 			gluTessCallback(gluTesselator, GLU_TESS.EDGE_FLAG_DATA, edgeFlagHandler);
 			delegates.Add(edgeFlagHandler);
 
