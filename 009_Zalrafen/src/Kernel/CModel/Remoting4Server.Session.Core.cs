@@ -778,10 +778,10 @@ namespace Zalrafen.Kernel.CModel
                 var err = ValidateProtocolVersion(request.ID, 1);
                 if (err != null) return err;
 
-                if (setVersion < 1)
-                    return new ErrorResponse(request.ID, ServerErrorCode.NotSupported, $"Protocol version {setVersion} not supported. Use version between {1} and {3}");
+                if (setVersion < MIN_VERSION)
+                    return new ErrorResponse(request.ID, ServerErrorCode.NotSupported, $"Protocol version {setVersion} not supported. Use version between {MIN_VERSION} and {MAX_VERSION}");
 
-                if (setVersion > 3) setVersion = 3;
+                if (setVersion > MAX_VERSION) setVersion = MAX_VERSION;
 
                 this.version = setVersion;
                 return new SimpleResponse(request.Address, request.ID, version);
