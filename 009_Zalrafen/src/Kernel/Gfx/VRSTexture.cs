@@ -611,7 +611,7 @@ namespace Zalrafen.Kernel.Gfx
 		                // Legacy blend state and the texture matrix only go to the native side
 		                // when no shader is applied and the stage is one of the eight pixel
 		                // stages; otherwise applyNeeded is set so the stage is tried again.
-		                if (vrs.ShaderApplied == 0 && stage < 8)
+		                if (vrs.ShaderApplied == 0 && stage < MAX_PIXEL_STAGES)
 		                {
                             if (force || newType || !VTextureState.FastEquals(ref last.TextureState, ref s.TextureState))
                             {
@@ -676,7 +676,7 @@ namespace Zalrafen.Kernel.Gfx
                         last.Texture5State = s.Texture5State;
 	            }
 
-	            if (vrs.ShaderApplied == 0 && stage < 8)
+	            if (vrs.ShaderApplied == 0 && stage < MAX_PIXEL_STAGES)
 	            {
 			        // Only sent when the matrix changed; Reset makes M11 negative infinity so the
 			        // first comparison after a reset always differs.

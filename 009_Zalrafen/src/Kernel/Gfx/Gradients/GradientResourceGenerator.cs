@@ -88,13 +88,13 @@ namespace Zalrafen.Kernel.Gfx.Gradients
 					para.Flags = default(Zalrafen.Kernel.Engine.CreateTextureExFlags);
 					if (ps.Vertical)
 					{
-						para.SizeX = 1;
+						para.SizeX = GRADIENT_WIDTH;
 						para.SizeY = GRADIENT_LENGTH;
 					}
 					else
 					{
 						para.SizeX = GRADIENT_LENGTH;
-						para.SizeY = 1;
+						para.SizeY = GRADIENT_WIDTH;
 					}
 					if (grad.Type == Gradient.GradientType.Gray)
 					{
