@@ -391,9 +391,9 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 		}
 		if (!found)
 		{
-			StateConnectionMethodRule stateConnectionMethodRule = new StateConnectionMethodRule(this, isRule2: false);
-			stateConnectionMethodRule.Method = mark1.Slice.Animation.GetStateMachineCommandMethod(StateMachineCommand.Next);
-			rulesBegin = stateConnectionMethodRule;
+			StateConnectionMethodRule nextRule = new StateConnectionMethodRule(this, isRule2: false);
+			nextRule.Method = mark1.Slice.Animation.GetStateMachineCommandMethod(StateMachineCommand.Next);
+			rulesBegin = nextRule;
 		}
 		// The flag is reset so the Prev search starts fresh.
 		found = false;
@@ -412,9 +412,9 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 		}
 		if (!found)
 		{
-			StateConnectionMethodRule stateConnectionMethodRule2 = new StateConnectionMethodRule(this, isRule2: true);
-			stateConnectionMethodRule2.Method = mark2.Slice.Animation.GetStateMachineCommandMethod(StateMachineCommand.Prev);
-			rulesEnd = stateConnectionMethodRule2;
+			StateConnectionMethodRule prevRule = new StateConnectionMethodRule(this, isRule2: true);
+			prevRule.Method = mark2.Slice.Animation.GetStateMachineCommandMethod(StateMachineCommand.Prev);
+			rulesEnd = prevRule;
 		}
 	}
 
@@ -591,19 +591,19 @@ public sealed class StateConnection : IVSerializable, IManagedCategories, IDeser
 		}
 		PropertyDescriptor[] descriptors = new PropertyDescriptor[pdc.Count];
 		pdc.CopyTo(descriptors, 0);
-		PropertyDescriptorCollection propertyDescriptorCollection = new PropertyDescriptorCollection(descriptors);
+		PropertyDescriptorCollection filtered = new PropertyDescriptorCollection(descriptors);
 		// The rule properties are hidden when the animation has a Control; RoutingDirection is
 		// shown only for routing-control animations.
 		if (Slice.Animation.Control != null)
 		{
-			VComponent.SaveRemoveProperty(propertyDescriptorCollection, propertyDescriptorCollection["RulesBegin"]);
-			VComponent.SaveRemoveProperty(propertyDescriptorCollection, propertyDescriptorCollection["RulesEnd"]);
+			VComponent.SaveRemoveProperty(filtered, filtered["RulesBegin"]);
+			VComponent.SaveRemoveProperty(filtered, filtered["RulesEnd"]);
 		}
 		if (!isRoutingControl)
 		{
-			VComponent.SaveRemoveProperty(propertyDescriptorCollection, propertyDescriptorCollection["RoutingDirection"]);
+			VComponent.SaveRemoveProperty(filtered, filtered["RoutingDirection"]);
 		}
-		return propertyDescriptorCollection;
+		return filtered;
 	}
 
 	public void OnAnimationChanged(object parameter)

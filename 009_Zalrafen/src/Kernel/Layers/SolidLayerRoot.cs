@@ -250,56 +250,56 @@ namespace Zalrafen.Kernel.Layers
 
 		internal PgTextureStageSource ApplyPreset(ContentTypes preset)
 		{
-			PgTextureStageSource pgTextureStageSource = null;
+			PgTextureStageSource source = null;
 			switch (preset)
 			{
 				case ContentTypes.Color:
-					pgTextureStageSource = _Texture.SelectPreset<PgConstantColor>(null);
+					source = _Texture.SelectPreset<PgConstantColor>(null);
 					break;
 				case ContentTypes.Gradient:
-					pgTextureStageSource = _Texture.SelectPreset<PgGradient1D>(null);
+					source = _Texture.SelectPreset<PgGradient1D>(null);
 					break;
 				case ContentTypes.Image:
-					pgTextureStageSource = _Texture.SelectPreset<PgTextureLoader>(PgTextureLoader.PRESET_Checker);
+					source = _Texture.SelectPreset<PgTextureLoader>(PgTextureLoader.PRESET_Checker);
 					break;
 				case ContentTypes.SvgFile:
-					pgTextureStageSource = _Texture.SelectPreset<PgSvgFileLoader>(null);
+					source = _Texture.SelectPreset<PgSvgFileLoader>(null);
 					break;
 				case ContentTypes.SvgText:
-					pgTextureStageSource = _Texture.SelectPreset<PgSvgTextLoader>(null);
+					source = _Texture.SelectPreset<PgSvgTextLoader>(null);
 					break;
 				case ContentTypes.LiveVideo:
-					pgTextureStageSource = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_MOVIE_LIVEVIDEO);
+					source = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_MOVIE_LIVEVIDEO);
 					break;
 				case ContentTypes.MovieClip:
-					pgTextureStageSource = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_MOVIE_CLIP);
+					source = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_MOVIE_CLIP);
 					break;
 				case ContentTypes.SpoutTexture:
-					pgTextureStageSource = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_SPOUT_TEXTURE);
+					source = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_SPOUT_TEXTURE);
 					break;
 				case ContentTypes.NDITexture:
-					pgTextureStageSource = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_NDI_TEXTURE);
+					source = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_NDI_TEXTURE);
 					break;
 				case ContentTypes.MovieFrame:
-					pgTextureStageSource = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_MOVIE_FRAME);
+					source = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_MOVIE_FRAME);
 					break;
 				case ContentTypes.MovieStream:
-					pgTextureStageSource = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_MOVIE_STREAM);
+					source = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_MOVIE_STREAM);
 					break;
 				case ContentTypes.TextureLoader:
-					pgTextureStageSource = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_TEXTURE_LOADER_NODE);
+					source = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_TEXTURE_LOADER_NODE);
 					break;
 				case ContentTypes.GradientTexture:
-					pgTextureStageSource = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_GRADIENT_TEXTURE_NODE);
+					source = _Texture.SelectPreset<PgTextureProperty>(PgTextureProperty.PRESET_GRADIENT_TEXTURE_NODE);
 					break;
 				case ContentTypes.TextureProperty:
-					pgTextureStageSource = _Texture.SelectPreset<PgTextureProperty>(null);
+					source = _Texture.SelectPreset<PgTextureProperty>(null);
 					break;
 			}
 			// Unknown preset values fall through with null, so nothing is exposed and null is
 			// returned.
-			pgTextureStageSource?.ExposeToSolidLayer();
-			return pgTextureStageSource;
+			source?.ExposeToSolidLayer();
+			return source;
 		}
 
 		protected override void Serialize(ISerializer serializer, StreamingContext context)
