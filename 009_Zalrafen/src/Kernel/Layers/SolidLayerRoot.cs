@@ -376,10 +376,10 @@ namespace Zalrafen.Kernel.Layers
 			}
 			if (groups.HasFlag(BGroup.B))
 			{
-				SolidLayer solidLayer2 = Parent as SolidLayer;
-				if (solidLayer2 != null && solidLayer2.AbsNodeCount > 0)
+				SolidLayer solidLayer = Parent as SolidLayer;
+				if (solidLayer != null && solidLayer.AbsNodeCount > 0)
 				{
-					solidLayer2.AbsNodes.Invalidate(AbsGroup.Viewport);
+					solidLayer.AbsNodes.Invalidate(AbsGroup.Viewport);
 				}
 				orientation = Orientation;
 			}
