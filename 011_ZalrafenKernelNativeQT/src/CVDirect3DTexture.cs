@@ -7,21 +7,16 @@ namespace Zalrafen.Kernel.Native.QT
     {
         public static unsafe ulong GetCurrentHostTime()
         {
-            ulong h = Module1.CVGetCurrentHostTime();
-            return h;
+            return Module1.CVGetCurrentHostTime();
         }
         public static unsafe double GetHostClockFrequency()
         {
-            double h = Module1.CVGetHostClockFrequency();
-            return h;
+            return Module1.CVGetHostClockFrequency();
         }
         public static unsafe IntPtr GetName(IntPtr ptr)
         {
-            IntPtr h;
             // The native handle is wrapped as an IntPtr so callers need no unsafe code.
-            var q = new IntPtr(Module1.CVDirect3DTextureGetName(ptr.ToPointer()));
-            h = q;
-            return h;
+            return new IntPtr(Module1.CVDirect3DTextureGetName(ptr.ToPointer()));
         }
         public static unsafe void Release(IntPtr image)
         {
@@ -34,12 +29,8 @@ namespace Zalrafen.Kernel.Native.QT
         [return: MarshalAs(UnmanagedType.U1)]
         public static unsafe bool IsFlipped(IntPtr image)
         {
-            bool h;
-            // A nonzero native result counts as flipped; comparing against default(bool) leaves
-            // that value unchanged.
-            var r = Module1.CVDirect3DTextureIsFlipped(image.ToPointer()) != 0;
-            h = r != default(bool);
-            return h;
+            // A nonzero native result counts as flipped.
+            return Module1.CVDirect3DTextureIsFlipped(image.ToPointer()) != 0;
         }
     }
 }
