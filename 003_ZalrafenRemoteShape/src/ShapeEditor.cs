@@ -1591,18 +1591,18 @@ namespace Zalrafen.RemoteShape
 			coefficients[bcCount]= 1;
 			
 			
-			int num1 = 1;
-			int num2 = 1;
+			int kFactorial = 1;
+			int restFactorial = 1;
 			for(int k = 1; k < bcCount; k++)
 			{
 				for(int i1 = 2; i1 <= k; i1++)
-					num1 *= i1;
+					kFactorial *= i1;
 				for(int i2 = 2; i2 <= (bcCount - k); i2++)
-					num2 *= i2;
+					restFactorial *= i2;
 
-				coefficients[k] = (float) number / (num1 * num2);
-				num1 = 1;
-				num2 = 1;
+				coefficients[k] = (float) number / (kFactorial * restFactorial);
+				kFactorial = 1;
+				restFactorial = 1;
 			}
 			
 			return coefficients;
