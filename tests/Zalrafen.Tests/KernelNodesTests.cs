@@ -12,7 +12,7 @@ using Zalrafen.Kernel.Sys;
 
 namespace Zalrafen.Tests
 {
-	/// <summary>The kernel nodes that came into the build with issue 26, as a scene runs them.</summary>
+	/// <summary>Kernel nodes (blending, compositing, interaction, cluster, particle, Substance, mapping, movie and import nodes) as a scene runs them.</summary>
 	public class KernelNodesTests
 	{
 		/// <summary>A layered scene with one 3D layer; nodes linked below its root are in the rendered tree.</summary>
