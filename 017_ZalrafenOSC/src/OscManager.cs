@@ -189,7 +189,7 @@ namespace Zalrafen.OSC
 
 			// Detach from the old group before attaching to the new one, so a control belongs to
 			// at most one group.
-			if ((object) values.Group != (object) value)
+			if (values.Group != value)
 			{
 				if (values.Group != null)
 					values.Group.Detach (this, control);
@@ -480,7 +480,7 @@ namespace Zalrafen.OSC
 				if (control is Button)
 				{
 					// Button
-					element = new OscElement (address, new object[] { (int) 0 } );
+					element = new OscElement (address, new object[] { 0 } );
 				}
 				else
 				if (control is CheckBox)
