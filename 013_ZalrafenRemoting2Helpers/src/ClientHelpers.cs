@@ -239,7 +239,7 @@ namespace Zalrafen.Remoting2.Scheduling
         /// Do not specify "true" if the command has to be executed blocking without the "Blocking" flag set.</param>
         public T Insert<T>(T cmd, bool isMainThread, out uint cmdID) where T : ScheduledCommand
         {
-            return (T)(object)InsertInternal(cmd, isMainThread, out cmdID);
+            return (T)InsertInternal(cmd, isMainThread, out cmdID);
         }
 
         public ScheduledCommand Insert(ScheduledCommand cmd, bool isMainThread, out uint cmdID)
