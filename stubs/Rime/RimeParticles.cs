@@ -1,4 +1,4 @@
-// Stand-in for the native renderer's particle engine ("rime" particles), driven by the kernel's
+// Stand-in for the native renderer's particle engine, driven by the kernel's
 // Zalrafen.Kernel.Particles.ParticleEngine. The real one simulates and draws particles on the GPU; this
 // plain stand-in simulates and draws nothing. It hands out handles for engines, streams and modules, gives
 // each module a zeroed parameter block of the size the caller asks for (kept until the engine is

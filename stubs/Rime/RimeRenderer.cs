@@ -1,4 +1,4 @@
-// Stand-in for the native renderer ("rime") that the kernel drives through Zalrafen.Kernel.Engine.EngineApi.
+// Stand-in for the native renderer that the kernel drives through Zalrafen.Kernel.Engine.EngineApi.
 // The real one is a native Direct3D engine that no registry serves; this plain stand-in draws nothing. It
 // accepts what it is given, hands out handles for textures, geometry and other engine objects, keeps what
 // callers read back (texture sizes and pixels, geometry buffers, viewport, targets, settings) and counts
