@@ -98,13 +98,13 @@ namespace Zalrafen.FileFormat
         {
             int vertexCount, indexCount, subsetCount;
             IntPtr vertices, indices, subsets;
-            if (!RimeRenderer.GetGeometry(geometry.Handle, out vertexCount, out indexCount, out subsetCount, out vertices, out indices, out subsets))
+            if (!NativeRenderer.GetGeometry(geometry.Handle, out vertexCount, out indexCount, out subsetCount, out vertices, out indices, out subsets))
                 throw new ArgumentException("No geometry: " + geometry.Handle);
 
-            int vertexStride = RimeRenderer.GetGeometryStride(geometry.Handle);
+            int vertexStride = NativeRenderer.GetGeometryStride(geometry.Handle);
             int subsetStride = Marshal.SizeOf(typeof(GeometrySubset));
             // The renderer reports all its bytes; what the vertices and subsets do not take is the index buffer.
-            long indexBytes = RimeRenderer.MemoryUsed(geometry.Handle) - (long)vertexCount * vertexStride - (long)subsetCount * subsetStride;
+            long indexBytes = NativeRenderer.MemoryUsed(geometry.Handle) - (long)vertexCount * vertexStride - (long)subsetCount * subsetStride;
             int indexStride = indexCount > 0 ? (int)(indexBytes / indexCount) : 4;
 
             byte[] data = new byte[(long)vertexCount * vertexStride + (long)indexCount * indexStride + (long)subsetCount * subsetStride];
@@ -346,7 +346,7 @@ namespace Zalrafen.FileFormat
 
             int subsetStride = Marshal.SizeOf(typeof(GeometrySubset));
             IntPtr vertices, indices, subsets;
-            RimeRenderer.LoadGeometry(geometry.Handle, o.VertexCount, o.VertexStride, o.IndexCount, o.IndexStride, o.SubsetCount, subsetStride,
+            NativeRenderer.LoadGeometry(geometry.Handle, o.VertexCount, o.VertexStride, o.IndexCount, o.IndexStride, o.SubsetCount, subsetStride,
                 out vertices, out indices, out subsets);
 
             int offset = 0;
@@ -367,7 +367,7 @@ namespace Zalrafen.FileFormat
             blobLen = dataLen = 0;
             data = IntPtr.Zero;
             RootObject o = Get(rootObject, sObjectType.AnimationRig);
-            if (o == null || !RimeRenderer.IsAlive((uint)rig)) return false;
+            if (o == null || !NativeRenderer.IsAlive((uint)rig)) return false;
 
             var description = new MemoryStream();
             using (var r = new BinaryReader(new MemoryStream(o.Data)))
@@ -395,7 +395,7 @@ namespace Zalrafen.FileFormat
             }
             byte[] bytes = description.ToArray();
             IntPtr blob;
-            RimeRenderer.LoadRig((uint)rig, o.Data, bytes, out blob, out data);
+            NativeRenderer.LoadRig((uint)rig, o.Data, bytes, out blob, out data);
             blobLen = (uint)o.Data.Length;
             dataLen = (uint)bytes.Length;
             return true;

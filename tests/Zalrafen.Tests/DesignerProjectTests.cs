@@ -326,8 +326,8 @@ namespace Zalrafen.Tests
 			using (Stream file = pf.UriManager.GetReadStream(mesh.File))
 			{
 				var geometry = Zalrafen.Kernel.Gfx.VEncapsulatedMesh.LoadV5(file, out version, true);
-				Assert.True(Zalrafen.Kernel.Native.RimeRenderer.GetGeometry(geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s));
-				int stride = Zalrafen.Kernel.Native.RimeRenderer.GetGeometryStride(geometry.Handle);
+				Assert.True(Zalrafen.Kernel.Native.NativeRenderer.GetGeometry(geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s));
+				int stride = Zalrafen.Kernel.Native.NativeRenderer.GetGeometryStride(geometry.Handle);
 				for (int k = 0; k < vertices; k++)
 				{
 					var p = new float[3];

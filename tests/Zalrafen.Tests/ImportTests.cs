@@ -90,7 +90,7 @@ namespace Zalrafen.Tests
 
 			int vertices, indices, subsets;
 			IntPtr v, i, s;
-			Assert.True(Zalrafen.Kernel.Native.RimeRenderer.GetGeometry(geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s));
+			Assert.True(Zalrafen.Kernel.Native.NativeRenderer.GetGeometry(geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s));
 			Assert.Equal(4, vertices);
 			Assert.Equal(6, indices);
 		}

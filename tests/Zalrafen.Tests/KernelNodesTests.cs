@@ -192,11 +192,11 @@ namespace Zalrafen.Tests
 				var geometry = Zalrafen.Kernel.Engine.EngineApi.CreateGeometry();
 				Assert.True(doc.CreateGeometry(geometry, doc.FindRootObject(Zalrafen.FileFormat.sObjectType.Geometry), true, Zalrafen.Kernel.Engine.BufferUpdatePattern.Static, false));
 				int vertices, indices, subsets; IntPtr v, ix, s;
-				Assert.True(Zalrafen.Kernel.Native.RimeRenderer.GetGeometry(geometry.Handle, out vertices, out indices, out subsets, out v, out ix, out s));
+				Assert.True(Zalrafen.Kernel.Native.NativeRenderer.GetGeometry(geometry.Handle, out vertices, out indices, out subsets, out v, out ix, out s));
 				Assert.Equal(3, vertices);
 				Assert.Equal(3, indices);
 				// Position, normal, four joints as bytes and four weights as floats.
-				Assert.Equal(12 + 12 + 4 + 16, Zalrafen.Kernel.Native.RimeRenderer.GetGeometryStride(geometry.Handle));
+				Assert.Equal(12 + 12 + 4 + 16, Zalrafen.Kernel.Native.NativeRenderer.GetGeometryStride(geometry.Handle));
 				Zalrafen.Kernel.Engine.EngineApi.DestroyGeometry(geometry);
 			}
 

@@ -30,7 +30,7 @@ namespace Zalrafen.Tests
 			Assert.Equal(new Vector3(0, -1, 0), min);
 			Assert.Equal(new Vector3(2, 0, 0), max);
 			int vertices, indices, subsets; IntPtr v, i, s;
-			Assert.True(RimeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s));
+			Assert.True(NativeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s));
 			Assert.Equal(4, vertices);
 			Assert.Equal(6, indices);
 		}
@@ -43,7 +43,7 @@ namespace Zalrafen.Tests
 			var mesh = (VResMesh)VCircle.RG.SINGLETON.GenerateResource(null, renderer.ResourceManager, null, ps, renderer.Device);
 
 			int vertices, indices, subsets; IntPtr v, i, s;
-			RimeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s);
+			NativeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s);
 			Assert.Equal(0, indices);
 		}
 
@@ -60,9 +60,9 @@ namespace Zalrafen.Tests
 			var mesh = (VResMesh)VCube.RG.SINGLETON.GenerateResource(null, renderer.ResourceManager, null, ps, renderer.Device);
 
 			int vertices, indices, subsets; IntPtr v, i, s;
-			Assert.True(RimeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s));
+			Assert.True(NativeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s));
 			Assert.Equal(ps.NumFaces * 3, indices);
-			int stride = RimeRenderer.GetGeometryStride(mesh.Geometry.Handle);
+			int stride = NativeRenderer.GetGeometryStride(mesh.Geometry.Handle);
 			for (int k = 0; k < indices; k++)
 			{
 				int index = ((ushort*)i)[k];

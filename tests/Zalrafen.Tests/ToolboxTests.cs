@@ -115,9 +115,9 @@ namespace Zalrafen.Tests
 			{
 				var mesh = (VResMesh)typeof(VMeshBase).GetField("geometry", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(node);
 				int vertices, indices, subsets; IntPtr v, ix, s;
-				Assert.True(RimeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out ix, out s));
-				int stride = RimeRenderer.GetGeometryStride(mesh.Geometry.Handle);
-				long indexSize = (RimeRenderer.MemoryUsed(mesh.Geometry.Handle) - (long)vertices * stride - subsets * sizeof(GeometrySubset)) / indices;
+				Assert.True(NativeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out ix, out s));
+				int stride = NativeRenderer.GetGeometryStride(mesh.Geometry.Handle);
+				long indexSize = (NativeRenderer.MemoryUsed(mesh.Geometry.Handle) - (long)vertices * stride - subsets * sizeof(GeometrySubset)) / indices;
 				var subset = *(GeometrySubset*)s;
 				for (int i = subset.IndexFirst; i < subset.IndexFirst + subset.IndexCount; i += 3)
 				{

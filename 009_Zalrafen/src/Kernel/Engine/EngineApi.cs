@@ -1,6 +1,6 @@
 // EngineApi: the kernel's entry points into its native renderer. The parameter blocks and handles are the
 // kernel's own types; each call hands primitives and pointers on to the renderer, which is the stand-in
-// Zalrafen.Kernel.Native.RimeRenderer (stubs/Rime): it keeps what it is given and draws nothing.
+// Zalrafen.Kernel.Native.NativeRenderer (stubs/Rime): it keeps what it is given and draws nothing.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -72,9 +72,9 @@ namespace Zalrafen.Kernel.Engine
         public static int TestDevice() { return 1; }
         public static bool WaitingForEndScene() { return false; }
 
-        public static void SetConfigValue(ConfigKey key, string value) { RimeRenderer.SetConfig((int)key, value); }
+        public static void SetConfigValue(ConfigKey key, string value) { NativeRenderer.SetConfig((int)key, value); }
 
-        public static string GetConfigValue(ConfigKey key) { return RimeRenderer.GetConfig((int)key); }
+        public static string GetConfigValue(ConfigKey key) { return NativeRenderer.GetConfig((int)key); }
 
         public static void ShaderCoverage(string file) { }
 
@@ -84,13 +84,13 @@ namespace Zalrafen.Kernel.Engine
 
         public static void FlushStateCache(FlushFlags flags) { }
 
-        public static int GetAdapterCount() { return RimeRenderer.AdapterCount; }
+        public static int GetAdapterCount() { return NativeRenderer.AdapterCount; }
 
         /// <summary>Fills the adapter's name and desktop area; nonzero when there is such an adapter.</summary>
         public static int GetAdapterInfo(int adapter, ref AdapterInfo info)
         {
             string name;
-            if (!RimeRenderer.GetAdapter(adapter, out name, out info.Left, out info.Top, out info.Right, out info.Bottom)) return 0;
+            if (!NativeRenderer.GetAdapter(adapter, out name, out info.Left, out info.Top, out info.Right, out info.Bottom)) return 0;
             info.Name = name;
             info.Monitor = adapter;
             return 1;
@@ -98,7 +98,7 @@ namespace Zalrafen.Kernel.Engine
 
         public static void GetDeviceCaps(ref DeviceCaps caps)
         {
-            caps.MaxTextureSize = RimeRenderer.MaxTextureSize;
+            caps.MaxTextureSize = NativeRenderer.MaxTextureSize;
             caps.MaxVertexIndex = 0xFFFFFF;
             caps.MaxAnisotropy = 16;
             caps.Api = RenderApi.D3D9;
@@ -119,7 +119,7 @@ namespace Zalrafen.Kernel.Engine
 
         public static TextureHandle CreateTexture(ref CreateTexturePara para, IntPtr data, long bytes)
         {
-            uint h = RimeRenderer.CreateTexture((int)ObjectKind.Texture, para.SizeX, para.SizeY, (int)para.Format, para.Mipmaps, (int)para.Flags, data, bytes);
+            uint h = NativeRenderer.CreateTexture((int)ObjectKind.Texture, para.SizeX, para.SizeY, (int)para.Format, para.Mipmaps, (int)para.Flags, data, bytes);
             return new TextureHandle(h);
         }
 
@@ -129,7 +129,7 @@ namespace Zalrafen.Kernel.Engine
         {
             PixelFormat format = para.DestFormat != PixelFormat.None ? para.DestFormat : para.Format;
             int mipmaps = para.DestMipmaps != 0 ? para.DestMipmaps : para.Mipmaps;
-            uint h = RimeRenderer.CreateTexture((int)ObjectKind.Texture, (int)para.SizeX, (int)para.SizeY, (int)format, mipmaps, (int)para.Flags, data, bytes);
+            uint h = NativeRenderer.CreateTexture((int)ObjectKind.Texture, (int)para.SizeX, (int)para.SizeY, (int)format, mipmaps, (int)para.Flags, data, bytes);
             return new TextureHandle(h);
         }
 
@@ -146,7 +146,7 @@ namespace Zalrafen.Kernel.Engine
         public static void GetTextureInfo(TextureHandle texture, ref CreateTexturePara para)
         {
             int sx, sy, format, mipmaps, flags;
-            if (!RimeRenderer.GetTexture(texture.Handle, out sx, out sy, out format, out mipmaps, out flags)) return;
+            if (!NativeRenderer.GetTexture(texture.Handle, out sx, out sy, out format, out mipmaps, out flags)) return;
             para.SizeX = sx; para.SizeY = sy; para.Format = (PixelFormat)format; para.Mipmaps = mipmaps; para.Flags = (CreateTextureFlag)flags;
         }
 
@@ -189,17 +189,17 @@ namespace Zalrafen.Kernel.Engine
 
         public static void SetTextureJitter(TextureHandle texture, int enable, float scale, float move)
         {
-            RimeRenderer.SetValue(texture.Handle, "jitter", enable);
-            RimeRenderer.SetValue(texture.Handle, "jitterScale", BitConverter.DoubleToInt64Bits(scale));
-            RimeRenderer.SetValue(texture.Handle, "jitterMove", BitConverter.DoubleToInt64Bits(move));
+            NativeRenderer.SetValue(texture.Handle, "jitter", enable);
+            NativeRenderer.SetValue(texture.Handle, "jitterScale", BitConverter.DoubleToInt64Bits(scale));
+            NativeRenderer.SetValue(texture.Handle, "jitterMove", BitConverter.DoubleToInt64Bits(move));
         }
 
         /// <summary>Reads back a texture's jitter; nonzero when it has one.</summary>
         public static int GetTextureJitter(TextureHandle texture, ref float scale, ref float move)
         {
-            if (RimeRenderer.GetValue(texture.Handle, "jitter", 0) == 0) return 0;
-            scale = (float)BitConverter.Int64BitsToDouble(RimeRenderer.GetValue(texture.Handle, "jitterScale", 0));
-            move = (float)BitConverter.Int64BitsToDouble(RimeRenderer.GetValue(texture.Handle, "jitterMove", 0));
+            if (NativeRenderer.GetValue(texture.Handle, "jitter", 0) == 0) return 0;
+            scale = (float)BitConverter.Int64BitsToDouble(NativeRenderer.GetValue(texture.Handle, "jitterScale", 0));
+            move = (float)BitConverter.Int64BitsToDouble(NativeRenderer.GetValue(texture.Handle, "jitterMove", 0));
             return 1;
         }
 
@@ -207,28 +207,28 @@ namespace Zalrafen.Kernel.Engine
         public static void WriteTexture(TextureHandle texture, IntPtr data, int bytesPerPixel)
         {
             int sx, sy, format, mipmaps, flags;
-            if (RimeRenderer.GetTexture(texture.Handle, out sx, out sy, out format, out mipmaps, out flags))
-                RimeRenderer.WriteTexture(texture.Handle, data, (long)sx * sy * bytesPerPixel);
+            if (NativeRenderer.GetTexture(texture.Handle, out sx, out sy, out format, out mipmaps, out flags))
+                NativeRenderer.WriteTexture(texture.Handle, data, (long)sx * sy * bytesPerPixel);
         }
 
-        public static void UpdateTextureFromCpu(TextureHandle cpu, TextureHandle gpu) { RimeRenderer.CopyTexture(cpu.Handle, gpu.Handle); }
+        public static void UpdateTextureFromCpu(TextureHandle cpu, TextureHandle gpu) { NativeRenderer.CopyTexture(cpu.Handle, gpu.Handle); }
 
-        public static void ReadTextureUnorm8(TextureHandle texture, IntPtr dst, int pitch, int sizeX, int sizeY) { RimeRenderer.ReadTexture(texture.Handle, dst, pitch, sizeX * 4, sizeY); }
+        public static void ReadTextureUnorm8(TextureHandle texture, IntPtr dst, int pitch, int sizeX, int sizeY) { NativeRenderer.ReadTexture(texture.Handle, dst, pitch, sizeX * 4, sizeY); }
 
-        public static void ReadTextureRgbe8(TextureHandle texture, IntPtr dst, int pitch, int sizeX, int sizeY) { RimeRenderer.ReadTexture(texture.Handle, dst, pitch, sizeX * 4, sizeY); }
+        public static void ReadTextureRgbe8(TextureHandle texture, IntPtr dst, int pitch, int sizeX, int sizeY) { NativeRenderer.ReadTexture(texture.Handle, dst, pitch, sizeX * 4, sizeY); }
 
         public static void GenerateMipmapsDX11(uint texture, int flags) { }
 
-        public static void DestroyTexture(TextureHandle texture) { RimeRenderer.Destroy(texture.Handle); }
+        public static void DestroyTexture(TextureHandle texture) { NativeRenderer.Destroy(texture.Handle); }
 
-        public static void RecycleTexture(TextureHandle texture) { RimeRenderer.Destroy(texture.Handle); }
+        public static void RecycleTexture(TextureHandle texture) { NativeRenderer.Destroy(texture.Handle); }
 
         /// <summary>Frees the texture once the frames that may still use it are done (here: at the next recycle).</summary>
         public static void RecycleTextureDelayed(TextureHandle texture)
         {
             lock (delayedRecycle)
             {
-                foreach (TextureHandle t in delayedRecycle) RimeRenderer.Destroy(t.Handle);
+                foreach (TextureHandle t in delayedRecycle) NativeRenderer.Destroy(t.Handle);
                 delayedRecycle.Clear();
                 delayedRecycle.Add(texture);
             }
@@ -244,7 +244,7 @@ namespace Zalrafen.Kernel.Engine
                 {
                     CreateTexturePara p = new CreateTexturePara(CreateTextureFlag.None, 1, 1, PixelFormat.A8R8G8B8);
                     t = CreateTexture(ref p, IntPtr.Zero, 0);
-                    RimeRenderer.FillTexture(t.Handle, resource == DeviceTexResource.DefaultBlackTexture ? 0xFF000000u : resource == DeviceTexResource.PINK ? 0xFFFF00FFu : 0xFFFFFFFFu);
+                    NativeRenderer.FillTexture(t.Handle, resource == DeviceTexResource.DefaultBlackTexture ? 0xFF000000u : resource == DeviceTexResource.PINK ? 0xFFFF00FFu : 0xFFFFFFFFu);
                     deviceTextures[resource] = t;
                 }
                 return t;
@@ -258,11 +258,11 @@ namespace Zalrafen.Kernel.Engine
 
         // ---- geometry ----
 
-        public static GeometryHandle CreateGeometry() { return new GeometryHandle(RimeRenderer.Create((int)ObjectKind.Geometry)); }
+        public static GeometryHandle CreateGeometry() { return new GeometryHandle(NativeRenderer.Create((int)ObjectKind.Geometry)); }
 
-        public static void DestroyGeometry(GeometryHandle geometry) { RimeRenderer.Destroy(geometry.Handle); }
+        public static void DestroyGeometry(GeometryHandle geometry) { NativeRenderer.Destroy(geometry.Handle); }
 
-        public static void RecycleGeometry(GeometryHandle geometry) { RimeRenderer.Destroy(geometry.Handle); }
+        public static void RecycleGeometry(GeometryHandle geometry) { NativeRenderer.Destroy(geometry.Handle); }
 
         /// <summary>Bytes of one vertex of a format: the engine's layouts by name, else position, normal, tangent and uv.</summary>
         public static int GetVertexStride(VertexFormat format)
@@ -320,7 +320,7 @@ namespace Zalrafen.Kernel.Engine
             if (!geometry.IsValid) return 0;
             int indexStride = Is32Bit(para.IndexFormat) ? 4 : 2;
             IntPtr v, i, s;
-            RimeRenderer.LoadGeometry(geometry.Handle, para.VertexCount, GetVertexStride(para.VertexFormat), para.IndexCount, indexStride,
+            NativeRenderer.LoadGeometry(geometry.Handle, para.VertexCount, GetVertexStride(para.VertexFormat), para.IndexCount, indexStride,
                 para.SubsetCount, sizeof(GeometrySubset), out v, out i, out s);
             if (vertices != null) *vertices = (void*)v;
             if (indices != null) *indices = (void*)i;
@@ -330,16 +330,16 @@ namespace Zalrafen.Kernel.Engine
 
         public static void EndLoadGeometry(GeometryHandle geometry) { }
 
-        public static void Draw(GeometryHandle geometry, VertexFormat format) { RimeRenderer.Draw(geometry.Handle); }
+        public static void Draw(GeometryHandle geometry, VertexFormat format) { NativeRenderer.Draw(geometry.Handle); }
 
         public static void DrawInstanced(GeometryHandle geometry, VertexFormat format, uint instances, int firstInstance, int instanceCount, int subset, float para)
         {
-            RimeRenderer.Draw(geometry.Handle);
+            NativeRenderer.Draw(geometry.Handle);
         }
 
         public static unsafe void DrawMulti(ref MultiDrawPara para, MultiDrawBatch* batches, int* subsets)
         {
-            for (int n = 0; batches != null && n < para.BatchCount; n++) RimeRenderer.Draw(batches[n].GeometryHandle);
+            for (int n = 0; batches != null && n < para.BatchCount; n++) NativeRenderer.Draw(batches[n].GeometryHandle);
         }
 
         /// <summary>A blend mode from source and destination factors and the operation.</summary>
@@ -347,31 +347,31 @@ namespace Zalrafen.Kernel.Engine
 
         // ---- targets and viewport ----
 
-        public static void SetViewport(ref Rect rect) { RimeRenderer.SetViewport(rect.x0, rect.y0, rect.x1, rect.y1); }
+        public static void SetViewport(ref Rect rect) { NativeRenderer.SetViewport(rect.x0, rect.y0, rect.x1, rect.y1); }
 
-        public static void GetViewport(ref Rect rect) { RimeRenderer.GetViewport(out rect.x0, out rect.y0, out rect.x1, out rect.y1); }
+        public static void GetViewport(ref Rect rect) { NativeRenderer.GetViewport(out rect.x0, out rect.y0, out rect.x1, out rect.y1); }
 
-        public static void SetTarget(TextureHandle color, TextureHandle depth) { RimeRenderer.SetTarget(color.Handle, depth.Handle); }
+        public static void SetTarget(TextureHandle color, TextureHandle depth) { NativeRenderer.SetTarget(color.Handle, depth.Handle); }
 
         public static void BeginTarget(ref TargetPara para)
         {
-            RimeRenderer.BeginTarget(para.ColorBuffer0.Handle, para.DepthBuffer.Handle, para.Viewport.x0, para.Viewport.y0, para.Viewport.x1, para.Viewport.y1);
+            NativeRenderer.BeginTarget(para.ColorBuffer0.Handle, para.DepthBuffer.Handle, para.Viewport.x0, para.Viewport.y0, para.Viewport.x1, para.Viewport.y1);
         }
 
-        public static void EndTarget() { RimeRenderer.EndTarget(); }
+        public static void EndTarget() { NativeRenderer.EndTarget(); }
 
-        public static void CopyTarget(TextureHandle dst) { RimeRenderer.CopyTexture(RimeRenderer.ColorTarget, dst.Handle); }
+        public static void CopyTarget(TextureHandle dst) { NativeRenderer.CopyTexture(NativeRenderer.ColorTarget, dst.Handle); }
 
         /// <summary>Clears the current viewport's colour (0xAARRGGBB), depth and stencil as flags say.</summary>
         public static void ClearViewport(TargetFlag flags, uint color, float depth, uint stencil)
         {
-            if ((flags & TargetFlag.Color) != 0) RimeRenderer.FillTexture(RimeRenderer.ColorTarget, color);
+            if ((flags & TargetFlag.Color) != 0) NativeRenderer.FillTexture(NativeRenderer.ColorTarget, color);
         }
 
         /// <summary>Copies a rectangle of one texture onto a rectangle of another, scaling with the filter.</summary>
         public static void StretchRect(TextureHandle src, Rect srcRect, TextureHandle dst, Rect dstRect, int filter = 1)
         {
-            RimeRenderer.CopyTexture(src.Handle, dst.Handle);
+            NativeRenderer.CopyTexture(src.Handle, dst.Handle);
         }
 
         public static void StretchRect(TextureHandle src, Rect srcRect, TextureHandle dst, Rect dstRect, Enum filter)
@@ -382,23 +382,23 @@ namespace Zalrafen.Kernel.Engine
         /// <summary>Copies the whole of one texture onto the whole of another.</summary>
         public static void StretchRect(TextureHandle src, TextureHandle dst, int filter = 1, int flags = 0)
         {
-            RimeRenderer.CopyTexture(src.Handle, dst.Handle);
+            NativeRenderer.CopyTexture(src.Handle, dst.Handle);
         }
 
-        public static void ColorFill(TextureHandle texture, uint argb) { RimeRenderer.FillTexture(texture.Handle, argb); }
+        public static void ColorFill(TextureHandle texture, uint argb) { NativeRenderer.FillTexture(texture.Handle, argb); }
 
         public static void BeginColorFill(TextureHandle texture) { colorFillTarget = texture.Handle; }
 
-        public static void DoColorFill(Rect rect, uint argb) { RimeRenderer.Draw(colorFillTarget); }
+        public static void DoColorFill(Rect rect, uint argb) { NativeRenderer.Draw(colorFillTarget); }
 
         /// <summary>Draws a line of text at a pixel position of the current colour target.</summary>
-        public static void DrawText(string text, int x, int y, uint argb) { RimeRenderer.Draw(RimeRenderer.ColorTarget); }
+        public static void DrawText(string text, int x, int y, uint argb) { NativeRenderer.Draw(NativeRenderer.ColorTarget); }
 
         public static void EndColorFill() { colorFillTarget = 0; }
 
         // ---- recordings, replays, shadows ----
 
-        public static uint CreateRecording() { return RimeRenderer.Create((int)ObjectKind.Recording); }
+        public static uint CreateRecording() { return NativeRenderer.Create((int)ObjectKind.Recording); }
 
         internal static void BeginRecording(uint recording, ref BeginRecordingPara para) { currentRecording = para; }
 
@@ -412,32 +412,32 @@ namespace Zalrafen.Kernel.Engine
         public static void ResumeRecording() { if (recordingPause > 0) recordingPause--; }
 
         /// <summary>Replays the recorded scene into the replay's target (mirrors, shadow maps, effect layers).</summary>
-        public static void RecordReplay2(ref RecordingReplay replay) { RimeRenderer.Draw(replay.Target.ColorBuffer0.Handle); }
+        public static void RecordReplay2(ref RecordingReplay replay) { NativeRenderer.Draw(replay.Target.ColorBuffer0.Handle); }
 
         public static void RecordShadow2(ShadowHandle shadow) { }
 
         // ---- animation rigs ----
 
-        public static IntPtr CreateAnimationRig() { return (IntPtr)RimeRenderer.Create((int)ObjectKind.AnimationRig); }
+        public static IntPtr CreateAnimationRig() { return (IntPtr)NativeRenderer.Create((int)ObjectKind.AnimationRig); }
 
-        public static void DestroyAnimationRig(IntPtr rig) { RimeRenderer.Destroy((uint)rig); }
+        public static void DestroyAnimationRig(IntPtr rig) { NativeRenderer.Destroy((uint)rig); }
 
         public static void EvalAnimationRig(IntPtr rig, IntPtr para, int count, IntPtr skins, IntPtr worlds) { }
 
         // ---- web maps, NDI and Spout receivers ----
 
-        public static IntPtr CreateWebMap(string cacheDir) { return (IntPtr)RimeRenderer.Create((int)ObjectKind.WebMap); }
+        public static IntPtr CreateWebMap(string cacheDir) { return (IntPtr)NativeRenderer.Create((int)ObjectKind.WebMap); }
 
-        public static void DestroyWebMap(IntPtr map) { RimeRenderer.Destroy((uint)map); }
+        public static void DestroyWebMap(IntPtr map) { NativeRenderer.Destroy((uint)map); }
 
         /// <summary>Draws the map; the stand-in has no tiles, so every draw is complete and empty.</summary>
         public static WebMapRenderResult RenderWebMap(IntPtr map, ref WebMapPara para) { return WebMapRenderResult.None; }
 
         public static string GetWebMapInfoString(IntPtr map) { return string.Empty; }
 
-        public static IntPtr CreateNDIReceiver(in NDIReceiverPara para) { return (IntPtr)RimeRenderer.Create((int)ObjectKind.NdiReceiver); }
+        public static IntPtr CreateNDIReceiver(in NDIReceiverPara para) { return (IntPtr)NativeRenderer.Create((int)ObjectKind.NdiReceiver); }
 
-        public static void DestroyNDIReceiver(IntPtr receiver) { RimeRenderer.Destroy((uint)receiver); }
+        public static void DestroyNDIReceiver(IntPtr receiver) { NativeRenderer.Destroy((uint)receiver); }
 
         /// <summary>The current frame's texture, 0 while none has arrived (always, with no network source).</summary>
         public static uint RenderNDIReceiver(IntPtr receiver, ulong clock, int audio, int audioChannels) { return 0; }
@@ -448,9 +448,9 @@ namespace Zalrafen.Kernel.Engine
 
         public static string GetNDISourcesString() { return string.Empty; }
 
-        public static IntPtr CreateSpoutReceiver(in SpoutReceiverPara para) { return (IntPtr)RimeRenderer.Create((int)ObjectKind.SpoutReceiver); }
+        public static IntPtr CreateSpoutReceiver(in SpoutReceiverPara para) { return (IntPtr)NativeRenderer.Create((int)ObjectKind.SpoutReceiver); }
 
-        public static void DestroySpoutReceiver(IntPtr receiver) { RimeRenderer.Destroy((uint)receiver); }
+        public static void DestroySpoutReceiver(IntPtr receiver) { NativeRenderer.Destroy((uint)receiver); }
 
         public static uint RenderSpoutReceiver(IntPtr receiver) { return 0; }
 

@@ -31,7 +31,7 @@ namespace Zalrafen.Kernel.Engine
         /// <summary>Replays the recording into the patch's new targets (instead of the ones it was recorded with).</summary>
         public void Play(ref RecordingPlayPatch patch, ref RecordingReplay replay)
         {
-            RimeRenderer.Draw((uint)patch.NewColorTarget);
+            NativeRenderer.Draw((uint)patch.NewColorTarget);
             EngineApi.RecordReplay2(ref replay);
         }
     }

@@ -19,7 +19,7 @@ namespace Zalrafen.Kernel.Engine
         public static TextureHandle Dummy { get { return EngineApi.GetTexResource(DeviceTexResource.DefaultWhiteTexture); } }
 
         public bool IsNull { get { return Handle == 0; } }
-        public bool IsValid { get { return Handle != 0 && RimeRenderer.IsAlive(Handle); } }
+        public bool IsValid { get { return Handle != 0 && NativeRenderer.IsAlive(Handle); } }
         public bool IsDummy { get { return Handle != 0 && Handle == Dummy.Handle; } }
 
         public int SizeX { get { return GetInfo().SizeX; } }
@@ -32,8 +32,8 @@ namespace Zalrafen.Kernel.Engine
             return p;
         }
 
-        public long CpuMemoryUsed() { return RimeRenderer.MemoryUsed(Handle); }
-        public long GpuMemoryUsed() { return RimeRenderer.MemoryUsed(Handle); }
+        public long CpuMemoryUsed() { return NativeRenderer.MemoryUsed(Handle); }
+        public long GpuMemoryUsed() { return NativeRenderer.MemoryUsed(Handle); }
 
         public void Destroy()
         {
@@ -61,7 +61,7 @@ namespace Zalrafen.Kernel.Engine
         public static readonly GeometryHandle Null = new GeometryHandle(0);
 
         public bool IsNull { get { return Handle == 0; } }
-        public bool IsValid { get { return Handle != 0 && RimeRenderer.IsAlive(Handle); } }
+        public bool IsValid { get { return Handle != 0 && NativeRenderer.IsAlive(Handle); } }
 
         /// <summary>Sizes the geometry as the parameters say and hands out its buffers to fill; EndLoad
         /// finishes. False when this is no geometry.</summary>
@@ -105,8 +105,8 @@ namespace Zalrafen.Kernel.Engine
             if (bounds == null) return;
             int vc, ic, sc;
             IntPtr v, i, s;
-            int stride = RimeRenderer.GetGeometryStride(Handle);
-            if (!RimeRenderer.GetGeometry(Handle, out vc, out ic, out sc, out v, out i, out s) || vc <= 0 || stride < 12 || v == IntPtr.Zero)
+            int stride = NativeRenderer.GetGeometryStride(Handle);
+            if (!NativeRenderer.GetGeometry(Handle, out vc, out ic, out sc, out v, out i, out s) || vc <= 0 || stride < 12 || v == IntPtr.Zero)
             {
                 bounds[0] = bounds[1] = new Vector3(0, 0, 0);
                 return;
@@ -128,7 +128,7 @@ namespace Zalrafen.Kernel.Engine
         {
             int vc, ic, sc;
             IntPtr v, i, s;
-            if (!RimeRenderer.GetGeometry(Handle, out vc, out ic, out sc, out v, out i, out s)) return;
+            if (!NativeRenderer.GetGeometry(Handle, out vc, out ic, out sc, out v, out i, out s)) return;
             para.VertexCount = vc; para.IndexCount = ic; para.SubsetCount = sc;
         }
 
@@ -144,8 +144,8 @@ namespace Zalrafen.Kernel.Engine
             min = max = new Vector3();
             int vc, ic, sc;
             IntPtr v, i, s;
-            int stride = RimeRenderer.GetGeometryStride(Handle);
-            if (!RimeRenderer.GetGeometry(Handle, out vc, out ic, out sc, out v, out i, out s) || vc == 0 || v == IntPtr.Zero || stride < 12) return false;
+            int stride = NativeRenderer.GetGeometryStride(Handle);
+            if (!NativeRenderer.GetGeometry(Handle, out vc, out ic, out sc, out v, out i, out s) || vc == 0 || v == IntPtr.Zero || stride < 12) return false;
             int first = 0, count = vc;
             if (subset >= 0 && subset < sc && s != IntPtr.Zero)
             {
@@ -177,9 +177,9 @@ namespace Zalrafen.Kernel.Engine
             return true;
         }
 
-        public long MemoryUsed() { return RimeRenderer.MemoryUsed(Handle); }
-        public long CpuMemoryUsed() { return RimeRenderer.MemoryUsed(Handle); }
-        public long GpuMemoryUsed() { return RimeRenderer.MemoryUsed(Handle); }
+        public long MemoryUsed() { return NativeRenderer.MemoryUsed(Handle); }
+        public long CpuMemoryUsed() { return NativeRenderer.MemoryUsed(Handle); }
+        public long GpuMemoryUsed() { return NativeRenderer.MemoryUsed(Handle); }
 
         public void Destroy()
         {
@@ -188,7 +188,7 @@ namespace Zalrafen.Kernel.Engine
         }
 
         /// <summary>Empties the geometry; the handle stays, so it can be loaded again.</summary>
-        public void Reset() { IntPtr v, i, s; RimeRenderer.LoadGeometry(Handle, 0, 0, 0, 0, 0, 0, out v, out i, out s); }
+        public void Reset() { IntPtr v, i, s; NativeRenderer.LoadGeometry(Handle, 0, 0, 0, 0, 0, 0, out v, out i, out s); }
         public void Clear() { Handle = 0; }
 
         public bool Equals(GeometryHandle o) { return Handle == o.Handle; }
@@ -206,29 +206,29 @@ namespace Zalrafen.Kernel.Engine
 
         public static readonly ShadowHandle Null = new ShadowHandle();
 
-        public static ShadowHandle Create() { return new ShadowHandle { Handle = RimeRenderer.Create((int)EngineApi.ObjectKind.Shadow) }; }
+        public static ShadowHandle Create() { return new ShadowHandle { Handle = NativeRenderer.Create((int)EngineApi.ObjectKind.Shadow) }; }
 
         public bool IsNull { get { return Handle == 0; } }
-        public bool IsValid { get { return Handle != 0 && RimeRenderer.IsAlive(Handle); } }
+        public bool IsValid { get { return Handle != 0 && NativeRenderer.IsAlive(Handle); } }
 
         public ShadowPara Get()
         {
             ShadowPara p = new ShadowPara();
-            RimeRenderer.GetBlock(Handle, (IntPtr)(&p), sizeof(ShadowPara));
+            NativeRenderer.GetBlock(Handle, (IntPtr)(&p), sizeof(ShadowPara));
             return p;
         }
 
         public void Set(ref ShadowPara para)
         {
-            fixed (ShadowPara* p = &para) RimeRenderer.SetBlock(Handle, (IntPtr)p, sizeof(ShadowPara));
+            fixed (ShadowPara* p = &para) NativeRenderer.SetBlock(Handle, (IntPtr)p, sizeof(ShadowPara));
         }
 
         /// <summary>Asks for the shadow map to be rendered once more.</summary>
-        public void TriggerRenderOnce() { RimeRenderer.SetValue(Handle, "renderOnce", 1); }
+        public void TriggerRenderOnce() { NativeRenderer.SetValue(Handle, "renderOnce", 1); }
 
         public void Destroy()
         {
-            RimeRenderer.Destroy(Handle);
+            NativeRenderer.Destroy(Handle);
             Handle = 0;
         }
     }
@@ -245,7 +245,7 @@ namespace Zalrafen.Kernel.Engine
         public int UserSceneId;
 
         /// <summary>Gives the recording back to the engine (at the end of the frame).</summary>
-        public void Recycle() { RimeRenderer.Destroy(Handle); }
+        public void Recycle() { NativeRenderer.Destroy(Handle); }
 
         public void Begin() { EngineApi.BeginRecording(Handle, ref Para); }
 

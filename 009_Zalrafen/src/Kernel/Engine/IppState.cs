@@ -357,8 +357,8 @@ namespace Zalrafen.Kernel.Engine
         {
             get
             {
-                if (engineHandle == 0 || !Zalrafen.Kernel.Native.RimeRenderer.IsAlive(engineHandle))
-                    engineHandle = Zalrafen.Kernel.Native.RimeRenderer.Create((int)EngineApi.ObjectKind.Recording);
+                if (engineHandle == 0 || !Zalrafen.Kernel.Native.NativeRenderer.IsAlive(engineHandle))
+                    engineHandle = Zalrafen.Kernel.Native.NativeRenderer.Create((int)EngineApi.ObjectKind.Recording);
                 return (IntPtr)engineHandle;
             }
         }
@@ -399,7 +399,7 @@ namespace Zalrafen.Kernel.Engine
         public void Destroy()
         {
             Reset();
-            if (engineHandle != 0) Zalrafen.Kernel.Native.RimeRenderer.Destroy(engineHandle);
+            if (engineHandle != 0) Zalrafen.Kernel.Native.NativeRenderer.Destroy(engineHandle);
             engineHandle = 0;
         }
 

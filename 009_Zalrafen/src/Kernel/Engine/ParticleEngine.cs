@@ -1,6 +1,6 @@
 // The managed side of the renderer's particle engine: an engine holds streams, a stream holds modules, and
 // each module has a parameter block that the kernel's particle nodes write through a pointer. The renderer
-// (the stand-in Zalrafen.Kernel.Native.RimeParticles, stubs/Rime) owns the blocks and the simulation; it
+// (the stand-in Zalrafen.Kernel.Native.NativeParticles, stubs/Rime) owns the blocks and the simulation; it
 // is handed primitives and pointers only.
 using System;
 using System.Text;
@@ -15,10 +15,10 @@ namespace Zalrafen.Kernel.Particles
     {
         uint handle;
 
-        public ParticleEngine() { handle = RimeParticles.CreateEngine(); }
+        public ParticleEngine() { handle = NativeParticles.CreateEngine(); }
 
         /// <summary>A new stream of up to maxParticles particles.</summary>
-        public ParticleStream AddStream(int maxParticles) { return new ParticleStream(RimeParticles.AddStream(handle, maxParticles)); }
+        public ParticleStream AddStream(int maxParticles) { return new ParticleStream(NativeParticles.AddStream(handle, maxParticles)); }
 
         /// <summary>Called once all streams and modules are added, before the first Update.</summary>
         public void Prepare() { }
@@ -37,7 +37,7 @@ namespace Zalrafen.Kernel.Particles
         /// <summary>Frees the engine with its streams and parameter blocks.</summary>
         public void Exit()
         {
-            RimeParticles.Destroy(handle);
+            NativeParticles.Destroy(handle);
             handle = 0;
         }
 
@@ -51,12 +51,12 @@ namespace Zalrafen.Kernel.Particles
         public string DebugString()
         {
             StringBuilder sb = new StringBuilder();
-            uint[] streams = RimeParticles.GetChildren(handle);
+            uint[] streams = NativeParticles.GetChildren(handle);
             for (int n = 0; n < streams.Length; n++)
             {
-                sb.Append("Stream ").Append(n).Append(": ").Append(RimeParticles.GetStreamSize(streams[n])).Append(" particles;");
-                foreach (uint m in RimeParticles.GetChildren(streams[n]))
-                    sb.Append(' ').Append((ModuleName)RimeParticles.GetModuleId(m));
+                sb.Append("Stream ").Append(n).Append(": ").Append(NativeParticles.GetStreamSize(streams[n])).Append(" particles;");
+                foreach (uint m in NativeParticles.GetChildren(streams[n]))
+                    sb.Append(' ').Append((ModuleName)NativeParticles.GetModuleId(m));
                 sb.AppendLine();
             }
             return sb.ToString();
@@ -78,12 +78,12 @@ namespace Zalrafen.Kernel.Particles
         }
 
         /// <summary>Keeps the stream's particles as they are, without simulating them.</summary>
-        public void DisableComputation(bool disable) { RimeRenderer.SetValue(handle, "disableComputation", disable ? 1 : 0); }
+        public void DisableComputation(bool disable) { NativeRenderer.SetValue(handle, "disableComputation", disable ? 1 : 0); }
 
         /// <summary>Adds a module; para receives its parameter block, which lives as long as the engine.</summary>
         public ParticleModule AddModule(Particles.ModuleName name, out IntPtr para)
         {
-            uint h = RimeParticles.AddModule(handle, (int)name, ParaSize(name), out para);
+            uint h = NativeParticles.AddModule(handle, (int)name, ParaSize(name), out para);
             return h != 0 ? new ParticleModule(h, name) : null;
         }
 
@@ -155,7 +155,7 @@ namespace Zalrafen.Kernel.Particles
         internal ParticleModule(uint handle, ModuleName name) { this.handle = handle; this.name = name; }
 
         /// <summary>The module's error, or null when it has none.</summary>
-        public string GetError() { return handle != 0 && RimeRenderer.IsAlive(handle) ? null : "Module " + name + " is gone"; }
+        public string GetError() { return handle != 0 && NativeRenderer.IsAlive(handle) ? null : "Module " + name + " is gone"; }
 
         /// <summary>What the engine made of the module: the stand-in simulates nothing.</summary>
         public void GetInfo(ref ModuleInfo info) { info.Simulation = Base.ParticleSimulateType.None; }

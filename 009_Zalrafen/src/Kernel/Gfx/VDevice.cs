@@ -144,7 +144,7 @@ namespace Zalrafen.Kernel.Gfx
 			get
 			{
 				int x0, y0, x1, y1;
-				Zalrafen.Kernel.Native.RimeRenderer.GetViewport(out x0, out y0, out x1, out y1);
+				Zalrafen.Kernel.Native.NativeRenderer.GetViewport(out x0, out y0, out x1, out y1);
 				return new D3DViewport(x0, y0, x1 - x0, y1 - y0);
 			}
 		}

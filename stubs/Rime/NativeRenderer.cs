@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 
 namespace Zalrafen.Kernel.Native
 {
-    public static class RimeRenderer
+    public static class NativeRenderer
     {
         sealed class Obj
         {
@@ -38,7 +38,7 @@ namespace Zalrafen.Kernel.Native
         public static long DrawCalls;
 
         /// <summary>The one adapter the stand-in reports.</summary>
-        public const string AdapterName = "Rime stand-in adapter";
+        public const string AdapterName = "Native renderer stand-in adapter";
         public const int MaxTextureSize = 16384;
 
         static Obj Get(uint h)

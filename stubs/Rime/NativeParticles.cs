@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 
 namespace Zalrafen.Kernel.Native
 {
-    public static class RimeParticles
+    public static class NativeParticles
     {
         /// <summary>The handle kinds, after those the kernel's EngineApi uses.</summary>
         public const int KindEngine = 100, KindStream = 101, KindModule = 102;
@@ -33,7 +33,7 @@ namespace Zalrafen.Kernel.Native
 
         static uint Add(int kind, uint owner, int id, int count)
         {
-            uint h = RimeRenderer.Create(kind);
+            uint h = NativeRenderer.Create(kind);
             lock (sync)
             {
                 parts[h] = new Part { Id = id, Count = count };
@@ -87,7 +87,7 @@ namespace Zalrafen.Kernel.Native
             lock (sync) parts.Remove(h);
             if (p.Para != IntPtr.Zero) Marshal.FreeHGlobal(p.Para);
             p.Para = IntPtr.Zero;
-            RimeRenderer.Destroy(h);
+            NativeRenderer.Destroy(h);
         }
     }
 }
