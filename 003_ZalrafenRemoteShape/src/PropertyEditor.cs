@@ -1309,10 +1309,10 @@ namespace Zalrafen.RemoteShape
 			numSIZEy.Value = (data!=null)?(data.ControlPointsY):((ushort)numSIZEy.Minimum);
 			numTESSx.Value = (data!=null)?(data.TesselationX):((ushort)numTESSx.Minimum);
 			numTESSy.Value = (data!=null)?(data.TesselationY):((ushort)numTESSy.Minimum);
-			numSEl.Value = (data!=null)?((decimal)data.SoftedgeLeft):((decimal)numSEl.Minimum);
-			numSEr.Value = (data!=null)?((decimal)data.SoftedgeRight):((decimal)numSEr.Minimum);
-			numSEt.Value = (data!=null)?((decimal)data.SoftedgeTop):((decimal)numSEt.Minimum);
-			numSEb.Value = (data!=null)?((decimal)data.SoftedgeBottom):((decimal)numSEb.Minimum);
+			numSEl.Value = (data!=null)?((decimal)data.SoftedgeLeft):(numSEl.Minimum);
+			numSEr.Value = (data!=null)?((decimal)data.SoftedgeRight):(numSEr.Minimum);
+			numSEt.Value = (data!=null)?((decimal)data.SoftedgeTop):(numSEt.Minimum);
+			numSEb.Value = (data!=null)?((decimal)data.SoftedgeBottom):(numSEb.Minimum);
 			numSETl.Value = (data!=null)?(data.TesselationSoftedgeLeft):((ushort)numSETl.Minimum);
 			numSETr.Value = (data!=null)?(data.TesselationSoftedgeRight):((ushort)numSETr.Minimum);
 			numSETt.Value = (data!=null)?(data.TesselationSoftedgeTop):((ushort)numSETt.Minimum);

@@ -277,7 +277,7 @@ namespace Zalrafen.Remoting2.Helpers
                 lock (this)
                 {
                     if (callback == null && value != null)
-                        iRemoteScene.EnableEvents(null, (ISceneEventHandler) this, true);
+                        iRemoteScene.EnableEvents(null, this, true);
 
                     if (value != null)
                         callback += value;
@@ -292,7 +292,7 @@ namespace Zalrafen.Remoting2.Helpers
                         callback -= value;
 
                     if (callback == null && value != null)
-                        iRemoteScene.EnableEvents(null, (ISceneEventHandler) this, false);
+                        iRemoteScene.EnableEvents(null, this, false);
                 }
             }
         }

@@ -516,7 +516,7 @@ namespace Zalrafen.OSC
 				if (control is TrackBar)
 				{
 					// TrackBar
-					element = new OscElement (address, new object[] { (int) ((TrackBar) control).Value } );
+					element = new OscElement (address, new object[] { ((TrackBar) control).Value } );
 				}
 				else
 				{
