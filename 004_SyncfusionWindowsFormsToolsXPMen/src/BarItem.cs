@@ -715,7 +715,7 @@ namespace Syncfusion.Windows.Forms.Tools.XPMenus
 				// formatted by the Keys converter, which renders the value as a key combination.
 				return shortcutText != null ? shortcutText :
 					(Shortcut == Shortcut.None ? string.Empty :
-					(string) TypeDescriptor.GetConverter(typeof(Keys)).ConvertToString((int)Shortcut));
+					TypeDescriptor.GetConverter(typeof(Keys)).ConvertToString((int)Shortcut));
 			}
 			set
 			{
