@@ -334,7 +334,7 @@ namespace Atalasoft.Imaging.Metadata
 					case 5: values[i] = (double)UInt(o, 4) / Math.Max(1, UInt(o + 4, 4)); break;
 					case 10: values[i] = (double)(int)UInt(o, 4) / Math.Max(1, (int)UInt(o + 4, 4)); break;
 					case 11: values[i] = BitConverter.ToSingle(BitConverter.GetBytes((uint)UInt(o, 4)), 0); break;
-					default: values[i] = BitConverter.Int64BitsToDouble((long)(UInt(o, 4) << (little ? 0 : 32) | UInt(o + 4, 4) << (little ? 32 : 0))); break;
+					default: values[i] = BitConverter.Int64BitsToDouble(UInt(o, 4) << (little ? 0 : 32) | UInt(o + 4, 4) << (little ? 32 : 0)); break;
 				}
 			}
 			return count == 1 ? values[0] : values;

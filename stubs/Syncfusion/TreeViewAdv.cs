@@ -291,7 +291,7 @@ namespace Syncfusion.Windows.Forms.Tools
 		/// <summary>On a LoadOnDemand tree a childless node gets an empty stand-in child, so that it can be expanded.</summary>
 		internal void ShowPlaceholder()
 		{
-			TreeViewAdv tree = TreeView as TreeViewAdv;
+			TreeViewAdv tree = TreeView;
 			if (tree != null && tree.LoadOnDemand && nodes.Count == 0 && base.Nodes.Count == 0)
 				base.Nodes.Add(new TreeNode(""));
 		}

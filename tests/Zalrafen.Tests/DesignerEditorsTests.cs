@@ -534,7 +534,7 @@ namespace Zalrafen.Tests
 			add.PerformClick();
 			edit.TimeLine = lastKey;
 			add.PerformClick();
-			var keys = ((Slice)edit.Slice)[(ChannelBase)anim.Channels.Cast<object>().Single()];
+			var keys = edit.Slice[(ChannelBase)anim.Channels.Cast<object>().Single()];
 			Call(Field(edit, "kfSelection"), "Add", keys.Cast<object>().Last());	// as a click on the key selects it
 			return (editor, edit, scene, anim, a, keys);
 		}
