@@ -319,9 +319,9 @@ namespace Launcher {
                 // With no known name, the assembly description is used. If no keyword matches, the
                 // raw description is shown, and an empty one hides the label.
                 if (text == "") {
-                    object[] tmp = args.LoadedAssembly.GetCustomAttributes(typeof(System.Reflection.AssemblyDescriptionAttribute), false);
-                    if (tmp != null && tmp.Length > 0) {
-                        text = ((System.Reflection.AssemblyDescriptionAttribute)tmp[0]).Description;
+                    object[] descriptions = args.LoadedAssembly.GetCustomAttributes(typeof(System.Reflection.AssemblyDescriptionAttribute), false);
+                    if (descriptions != null && descriptions.Length > 0) {
+                        text = ((System.Reflection.AssemblyDescriptionAttribute)descriptions[0]).Description;
                         if (text.IndexOf("Desaware") >= 0) {
                             text = "Checking License ...";
                         } else if (text.IndexOf("Atalasoft") >= 0) {
