@@ -28,7 +28,7 @@ namespace Zalrafen.Remoting2.Helpers
             // Check for wrapper
             lock(wrappers)
             {
-                for (int i= wrappers.Count, x = 0; x < i; x++)
+                for (int count= wrappers.Count, x = 0; x < count; x++)
                 {
                     WeakReference w = wrappers[x];
                     if (w.IsAlive)
@@ -41,7 +41,7 @@ namespace Zalrafen.Remoting2.Helpers
                     else
                     {
                         wrappers.RemoveAt(x);
-                        i--;
+                        count--;
                         x--;
                     }
                 }
