@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Build upkeep: run from the root, e.g. python3 .ci/prune.py 009_Zalrafen/Zalrafen.Kernel.csproj
+# Build upkeep: run from the root, e.g. python3 .ci/prune.py Zalrafen.Kernel/Zalrafen.Kernel.csproj
 """prune.py PROJ.csproj [--reset] : build PROJ; every .cs file with a compile error goes into
 <ItemGroup Label="Not built yet"> as <Compile Remove=.../>; repeat until the project builds.
 --reset: first empty the Not-built-yet list (try every file again)."""

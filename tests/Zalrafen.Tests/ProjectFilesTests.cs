@@ -131,7 +131,7 @@ namespace Zalrafen.Tests
 
 			// The runner may shadow-copy the tests: their folder is the one the code base names.
 			string tests = Path.GetDirectoryName(new Uri(typeof(SceneReader).Assembly.CodeBase).LocalPath);
-			string presenter = Path.Combine(tests, "..", "..", "..", "..", "020_DorlaRo", "bin", Path.GetFileName(tests));
+			string presenter = Path.Combine(tests, "..", "..", "..", "..", "DorlaRo", "bin", Path.GetFileName(tests));
 			AppDomain domain = AppDomain.CreateDomain("Presenter", null, new AppDomainSetup { ApplicationBase = Path.GetFullPath(presenter) });
 			try
 			{
