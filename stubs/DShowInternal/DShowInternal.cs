@@ -1,5 +1,5 @@
 // Stand-in for the DirectShow interop (Zalrafen.Video.DShowInternal) that the kernel's video and
-// sound graphs (009 src/Video) are built on: the COM interfaces, structures, enums, class and
+// sound graphs (Zalrafen.Kernel/src/Video) are built on: the COM interfaces, structures, enums, class and
 // category identifiers they call, with the members they use. DirectShow is part of Windows; here
 // no DirectShow class can be created (the TYPE_ members are null), so no filter graph is ever
 // built. VEnum maps the kernel's enums to and from the GUIDs in their ID attributes for real.

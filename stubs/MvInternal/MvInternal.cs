@@ -1,5 +1,5 @@
 // Stand-in for the Matrox DSX board interop (MvInternal): the COM interfaces, structures, enums and
-// timing helpers the kernel's Matrox wrappers (009 src/Kernel/Sys/Matrox) call. There is no board:
+// timing helpers the kernel's Matrox wrappers (Zalrafen.Kernel/src/Kernel/Sys/Matrox) call. There is no board:
 // the COM classes the wrappers create by CLSID do not exist, so nothing hands out these interfaces;
 // the timing helpers compute for real. It is compiled into Zalrafen.Kernel, as the original interop
 // was, because its structures carry the kernel's own Matrox enums (ScanMode, Polarity, SurfaceFormat...).

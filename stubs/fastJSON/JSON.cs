@@ -1,5 +1,5 @@
 // Stand-in for the fastJSON library (namespace fastJSON) whose source the kernel carried in part
-// (009 src/fastJSON/JSON.cs): only the members the kernel calls. The work is handed on to
+// (Zalrafen.Kernel/src/fastJSON/JSON.cs): only the members the kernel calls. The work is handed on to
 // Newtonsoft.Json; parsed text comes back as fastJSON gives it: Dictionary<string, object>,
 // List<object>, string, long, double, bool or null.
 using System;
