@@ -176,5 +176,26 @@ namespace Zalrafen.Tests
                 Assert.Equal(new[] { true, true }, inside);
             }
         }
+
+        /// <summary>The Layouts page activated with its layouts alone (no project config): New opens the layout dialog.</summary>
+        [Fact]
+        public void LayoutsPageWithoutProjectOpensTheLayoutDialog()
+        {
+            VDesigner.SetZalrafenDesigner(new MainWindow());
+            var page = Shown(new CP_AdvLayout(), new Size(300, 300));
+            bool opened = false;
+            DesignerProjectTests.When<CP_AdvLayout_Edit>(edit =>
+            {
+                opened = true;
+                ((Button)edit.CancelButton).PerformClick();
+            });
+            try
+            {
+                page.Activate(new Zalrafen.Kernel.Sys.ProjectConfig.CFG_AdvLayout());
+                ((Button)Field(page, "btNew")).PerformClick();
+                Assert.True(opened);
+            }
+            finally { page.FindForm().Dispose(); }
+        }
     }
 }

@@ -297,9 +297,9 @@ namespace Zalrafen.Designer
             if (edit == null)
                 edit = new CP_AdvLayout_Edit();
 
-            // owner must be a ProjectConfig, because the cast throws otherwise. Activate(data)
-            // passes a null owner, and opening the dialog from that state fails at this cast.
-            return edit.ShowDialog(ZalrafenDesigner.MainForm, layout, ((ProjectConfig)owner).DeviceConfig);
+            // Without a ProjectConfig owner, as after Activate(data), the overrides are shown
+            // against the default device settings.
+            return edit.ShowDialog(ZalrafenDesigner.MainForm, layout, (owner as ProjectConfig)?.DeviceConfig ?? new DevCfg());
         }
 
         void btNew_Click(object sender, EventArgs e)
