@@ -799,5 +799,19 @@ namespace Zalrafen.Tests
 			});
 			Assert.True(paint.Wait(20000), "the viewer loops for ever");
 		}
+
+		// A query's SQL opened in the script editor: Compile (menu and toolbar button alike) stays off, as SQL is not test-compiled.
+		[Fact]
+		public void ScriptEditorOffersNoCompileForSql()
+		{
+			var editor = Shown(new Zalrafen.Designer.ScriptEditor.ScriptEditorControl(), new Size(600, 400));
+			try
+			{
+				editor.ScriptSource = new Zalrafen.Data.DBQuery(new VScene(), "query");
+				Assert.False(((ToolStripItem)Field(editor, "miFileCompile")).Enabled);
+				Assert.False(((ToolStripItem)Field(editor, "tsCompile")).Enabled);
+			}
+			finally { editor.FindForm().Dispose(); }
+		}
 	}
 }

@@ -528,7 +528,7 @@ namespace Zalrafen.Designer.ScriptEditor
             miEditCopy.Enabled = Enabled ? syntaxEdit.Selection.CanCopy() : false;
             miEditPaste.Enabled = Enabled ? syntaxEdit.Selection.CanPaste() : false;
 
-            tsCompile.Enabled = Enabled ? ((scriptSource.Language & ScriptLanguage._Net) != 0) : false;
+            miFileCompile.Enabled = Enabled ? ((scriptSource.Language & ScriptLanguage._Net) != 0) : false;
 
             // Save & Exit stays enabled even without a source, in which case SaveAndExit returns
             // true at once.
