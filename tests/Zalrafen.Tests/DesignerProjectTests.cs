@@ -398,5 +398,24 @@ namespace Zalrafen.Tests
 				server.WaitForExit();
 			}
 		}
+
+		/// <summary>The project preferences' Ok with the name emptied keeps the dialog open; the name typed then is kept.</summary>
+		[Fact]
+		public void PreferencesOkWithEmptyNameKeepsTheDialogOpen()
+		{
+			var project = new ProjectFile("Demo");
+			DialogResult afterEmpty = DialogResult.OK;
+			When<ProjectPrefForm>(form =>
+			{
+				Field<TextBox>(form, "tbName").Text = " ";
+				Field<Button>(form, "btOk").PerformClick();
+				afterEmpty = form.DialogResult;
+				Field<TextBox>(form, "tbName").Text = "Show";
+				Field<Button>(form, "btOk").PerformClick();
+			});
+			Assert.True(new ProjectPrefForm().Edit(null, project));
+			Assert.Equal(DialogResult.None, afterEmpty);
+			Assert.Equal("Show", project.Config.General.Name);
+		}
 	}
 }

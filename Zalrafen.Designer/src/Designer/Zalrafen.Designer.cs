@@ -586,6 +586,7 @@ namespace Zalrafen.Designer
 			if (tbName.Text.Trim() == "")
 			{
 				Zalrafen.Kernel.VLog.Error("PROJ", "Invalid Project Name", Zalrafen.Kernel.VPopup.Popup);
+				this.DialogResult = System.Windows.Forms.DialogResult.None;
 				return;
 			}
 			FromGUI();
