@@ -118,5 +118,29 @@ namespace Zalrafen.Tests
 			// The file's right-handed z = 1 is read as -1.
 			Assert.Equal(-1f, Position(mesh, 0).Z);
 		}
+
+		/// <summary>
+		/// A COLLADA camera given one field of view (or one magnification) and the aspect ratio, xfov / yfov (xmag / ymag):
+		/// the other is worked out from that ratio.
+		/// </summary>
+		[Fact]
+		public void ColladaCameraWithOneFieldOfViewTakesTheOtherFromTheAspectRatio()
+		{
+			string path = Path.Combine(Path.GetTempPath(), "zalrafen-camera-" + Guid.NewGuid().ToString("N") + ".dae");
+			System.IO.File.WriteAllText(path, "<COLLADA xmlns='http://www.collada.org/2005/11/COLLADASchema' version='1.4.1'><library_cameras>"
+				+ "<camera id='persp'><optics><technique_common><perspective><yfov>40</yfov><aspect_ratio>1.5</aspect_ratio><znear>1</znear><zfar>100</zfar></perspective></technique_common></optics></camera>"
+				+ "<camera id='top'><optics><technique_common><orthographic><ymag>10</ymag><aspect_ratio>2</aspect_ratio><znear>1</znear><zfar>100</zfar></orthographic></technique_common></optics></camera>"
+				+ "</library_cameras><library_visual_scenes><visual_scene id='scene'><node id='a'><instance_camera url='#persp'/></node><node id='b'><instance_camera url='#top'/></node>"
+				+ "</visual_scene></library_visual_scenes></COLLADA>");
+			try
+			{
+				var loader = new Zalrafen.Import.COLLADA.COLLADALoader(NewDevice(), path);
+				loader.Create(new Zalrafen.Import.COLLADA.COLLADAImporter.ColladaOptions { CameraImport = true, Grouping = SubMeshGrouping.ByObjectGroup });
+
+				Assert.Equal(60f, ((CameraParameter)loader.Cameras[0]).FovX);
+				Assert.Equal(20f, ((CameraParameter)loader.Cameras[1]).SizeX);
+			}
+			finally { System.IO.File.Delete(path); }
+		}
 	}
 }

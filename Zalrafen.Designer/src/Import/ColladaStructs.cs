@@ -324,12 +324,12 @@ namespace Zalrafen.Import
                 if (FovX < 0.0f)
                 {
                     // The missing field of view comes from the other one and the aspect ratio, for
-                    // example FovY 45 with aspect 1.5 gives FovX 30.
-                    FovX = FovY / AspectRatio;
+                    // example FovY 45 with aspect 1.5 gives FovX 67.5.
+                    FovX = FovY * AspectRatio;
                 }
                 else if (FovY < 0.0f)
                 {
-                    FovY = FovX * AspectRatio;
+                    FovY = FovX / AspectRatio;
                 }
                 // The near plane must lie strictly in front of the far plane.
                 if (ZNear >= ZFar)
@@ -354,12 +354,12 @@ namespace Zalrafen.Import
                     }
                     if (SizeX < 0.0f)
                     {
-                        // For example SizeY 10 with aspect 2 gives SizeX 5.
-                        this.SizeX = this.SizeY / this.AspectRatio;
+                        // For example SizeY 10 with aspect 2 gives SizeX 20.
+                        this.SizeX = this.SizeY * this.AspectRatio;
                     }
                     else if (SizeY < 0.0f)
                     {
-                        SizeY = AspectRatio * SizeX;
+                        SizeY = SizeX / AspectRatio;
                     }
                 }
                 if (ZNear >= ZFar)
