@@ -72,5 +72,30 @@ namespace Zalrafen.Tests
 				Assert.InRange(Math.Max(Math.Abs(f[0]), Math.Max(Math.Abs(f[1]), Math.Abs(f[2]))), 0f, 0.5001f);
 			}
 		}
+
+		/// <summary>
+		/// The cylinder writes its indices as 32-bit values: the buffer it asks for holds four bytes an index, and each
+		/// triangle read back joins three distinct vertices of the mesh.
+		/// </summary>
+		[Fact]
+		public unsafe void CylinderIndexBufferHoldsTheThirtyTwoBitIndicesWritten()
+		{
+			var renderer = Renderer();
+			var ps = new GeoGenerator.CylinderPS(1, 1, 1, 0, 0, Bevels.None, 0, 360, VAlignmentX.Center, VAlignmentY.Center, VAlignmentZ.Center,
+				10, 1, 1, 0, CylinderSubsets.All, TextureMode.Flat, ApertureCoverMode.Zero);
+			var mesh = (VResMesh)GeoGenerator.CylinderRG.SINGLETON.GenerateResource(null, renderer.ResourceManager, null, ps, renderer.Device);
+
+			int vertices, indices, subsets; IntPtr v, i, s;
+			Assert.True(NativeRenderer.GetGeometry(mesh.Geometry.Handle, out vertices, out indices, out subsets, out v, out i, out s));
+			Assert.True(indices > 0);
+			long indexSize = (NativeRenderer.MemoryUsed(mesh.Geometry.Handle) - (long)vertices * NativeRenderer.GetGeometryStride(mesh.Geometry.Handle)
+				- subsets * sizeof(Zalrafen.Kernel.Engine.GeometrySubset)) / indices;
+			Assert.Equal(4, indexSize);
+			for (int k = 0; k < indices; k += 3)
+			{
+				uint* t = (uint*)i + k;
+				Assert.True(t[0] < vertices && t[1] < vertices && t[2] < vertices && t[0] != t[1] && t[1] != t[2] && t[0] != t[2], k + ": " + t[0] + " " + t[1] + " " + t[2]);
+			}
+		}
 	}
 }

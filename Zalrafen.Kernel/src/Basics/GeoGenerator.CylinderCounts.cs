@@ -594,7 +594,7 @@ namespace Zalrafen.Basics
                         gp.Flags = Zalrafen.Kernel.Engine.GeometryParaFlags.SubsetNames | Zalrafen.Kernel.Engine.GeometryParaFlags.SubsetInclude;
                         gp.Topology = Zalrafen.Kernel.Engine.Topology.TriangleList;
                         gp.VertexFormat = format;
-                        gp.IndexFormat = Zalrafen.Kernel.Engine.IndexFormat.Triangle;
+                        gp.IndexFormat = Zalrafen.Kernel.Engine.IndexFormat.UInt32;
                         gp.VertexCount = P.NumVerts;
                         // Each face is a triangle, so three indices are needed per face.
                         gp.IndexCount = P.NumFaces * 3;
