@@ -147,5 +147,35 @@ namespace Zalrafen.Tests
 			TestMachine.RunFrames(scene, 1);
 			Assert.False(mouse.L);
 		}
+
+		/// <summary>Links <paramref name="node"/> under the scene's root.</summary>
+		static T Linked<T>(VScene scene, T node) where T : VLinkable
+		{
+			scene.MainContainer.Components.Add(node);
+			((VSingleLinkable)scene.MainContainer.Root).Out.LinkTo(node);
+			return node;
+		}
+
+		/// <summary>
+		/// An orthogonal pixel space keeps the depth range of its coordinate system, as its perspective does: near to far
+		/// along +z for left-handed, along -z for right-handed.
+		/// </summary>
+		[Fact]
+		public void OrthogonalPixelSpace_TakesDepthAlongItsSystemsAxis()
+		{
+			var scene = new VScene();
+			var space = Linked(scene, new PixelSpace(scene, "space"));
+			space.Projection = PixelSpace.ProjectionType.Orthogonal;
+			foreach (var system in new[] { VCoordinateSystem.LeftHanded, VCoordinateSystem.RightHanded })
+			{
+				space.System = system;
+				TestMachine.RunFrames(scene, 1);
+				var projection = ((AbsNode)space.FirstAbsNode).GetProjectionMatrix();
+				float side = system == VCoordinateSystem.LeftHanded ? 1 : -1;
+				float near = SlimDX.Vector3.TransformCoordinate(new SlimDX.Vector3(0, 0, side * (space.Near + 1)), projection).Z;
+				float far = SlimDX.Vector3.TransformCoordinate(new SlimDX.Vector3(0, 0, side * (space.Far - 1)), projection).Z;
+				Assert.True(0 < near && near < far && far < 1, system + ": " + near + " " + far);
+			}
+		}
 	}
 }

@@ -440,9 +440,9 @@ namespace Zalrafen.Basics
                 else
                 {
                     if (pxSpace.System == VCoordinateSystem.LeftHanded)
-                        mat = SlimDX.Matrix.OrthoOffCenterRH(left, right, bottom, top, near, far);
-                    else
                         mat = SlimDX.Matrix.OrthoOffCenterLH(left, right, bottom, top, near, far);
+                    else
+                        mat = SlimDX.Matrix.OrthoOffCenterRH(left, right, bottom, top, near, far);
 
                     var zShiftX = pxSpace._ZShiftX.Value;
                     var zShiftY = pxSpace._ZShiftY.Value;
