@@ -177,5 +177,17 @@ namespace Zalrafen.Tests
 				Assert.True(0 < near && near < far && far < 1, system + ": " + near + " " + far);
 			}
 		}
+
+		/// <summary>A mesh switched to inactive has its render node inactive in the next frame.</summary>
+		[Fact]
+		public void MeshSwitchedInactive_HasItsRenderNodeInactive()
+		{
+			var scene = new VScene();
+			var mesh = Linked(scene, new VMesh(scene, "mesh"));
+			TestMachine.RunFrames(scene, 1);
+			mesh.Inactive = true;
+			TestMachine.RunFrames(scene, 1);
+			Assert.True(mesh.FirstAbsNode.Inactive);
+		}
 	}
 }

@@ -797,7 +797,7 @@ namespace Zalrafen.Basics
                     }
 
                     if (!more)
-                        InvalidGroups &= ~(AbsGroup.InactiveBlockingAndAlpha);
+                        InvalidGroups &= ~(AbsGroup.BlockingAndAlpha);
 
                     if ((InvalidGroups & AbsGroup.Inactive) != 0)
                     {
