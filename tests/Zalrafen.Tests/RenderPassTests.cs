@@ -189,5 +189,24 @@ namespace Zalrafen.Tests
 			TestMachine.RunFrames(scene, 1);
 			Assert.True(mesh.FirstAbsNode.Inactive);
 		}
+
+		/// <summary>A ground fog sets the device's ground fog from its colour, alpha, range, power and thickness.</summary>
+		[Fact]
+		public void GroundFog_SetsTheFogItsPropertiesGive()
+		{
+			var scene = new VScene();
+			var fog = Linked(scene, new GroundFog(scene, "fog"));
+			fog.Color = System.Drawing.Color.Red;
+			fog.Alpha = 50;
+			fog.Start = 5;
+			fog.End = 20;
+			fog.Power = 2;
+			fog.Thickness = 25;
+			TestMachine.RunFrames(scene, 1);
+			var para = (Zalrafen.Kernel.Engine.GfxState.GroundFogPara)fog.FirstAbsNode.GetType()
+				.GetField("fogPara", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(fog.FirstAbsNode);
+			Assert.Equal(new[] { 5f, 20f, 2f, 0.25f }, new[] { para.start, para.end, para.falloff, para.density });
+			Assert.Equal(System.Drawing.Color.FromArgb(128, 255, 0, 0).ToArgb(), (int)para.color);
+		}
 	}
 }

@@ -443,6 +443,18 @@ namespace Zalrafen.Basics
             {
                 device.VRS.World.Setup(this);
 
+                // The fog comes from the node's properties: Alpha (percent) is the colour's alpha,
+                // Start and End the range, Power the falloff and Thickness (percent) the density.
+                var fog = (GroundFog)this.Linkable;
+                var color = new Zalrafen.Kernel.Engine.Vector4();
+                var value = (SlimDX.Color4)fog.Color;
+                color.Set(ref value, fog.Alpha / 100.0F);
+                this.fogPara.color = color.GetColor();
+                this.fogPara.start = fog.Start;
+                this.fogPara.end = fog.End;
+                this.fogPara.falloff = fog.Power;
+                this.fogPara.density = fog.Thickness / 100.0F;
+
                 this.oldFog = device.GfxState.GroundFog;
                 device.GfxState.GroundFog = this.fogPara;
 
