@@ -117,10 +117,10 @@ namespace Zalrafen.RemoteShape
 			}
 			catch (Exception)
 			{
-				SetErrorStatus(true);
 				// After any failure the proxy is dropped, so the next GetShapes reconnects from
 				// scratch.
 				this.Disconnect();
+				SetErrorStatus(true);
 			}
 		}
 
@@ -134,7 +134,8 @@ namespace Zalrafen.RemoteShape
 			}
 
 			remoteShaping = null;
-			// This gray is not kept: the constructor overwrites it with SetErrorStatus right away.
+			// This gray is not kept: the constructor and a failed GetShapes overwrite it with
+			// SetErrorStatus right away.
 			this.TextColor = Color.Gray;
 		}
 		private bool Connect()

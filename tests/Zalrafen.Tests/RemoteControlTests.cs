@@ -270,5 +270,17 @@ namespace Zalrafen.Tests
 			}
 			Assert.Equal(7, sw.Case);
 		}
+
+		/// <summary>A server whose host went down after it connected shows the failure of the next fetch in red.</summary>
+		[Fact]
+		public void RemoteShapeServerShowsAFailedFetchInRed()
+		{
+			TestMachine.Start();
+			var server = new Server("localhost");
+			typeof(Server).GetField("remoteShaping", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server,
+				Activator.GetObject(typeof(ISolbeDoremoteShaping), string.Format("tcp://localhost:{0}/ZALRAFEN/SHAPING/1.0", TestMachine.FreeTcpPort())));
+			server.GetShapes();
+			Assert.Equal(System.Drawing.Color.Red, server.TextColor);
+		}
 	}
 }
