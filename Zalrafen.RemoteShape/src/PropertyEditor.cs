@@ -1479,15 +1479,16 @@ namespace Zalrafen.RemoteShape
 					}
 					// These assignments raise ValueChanged whenever a value differs, and itsMe is
 					// false here, so the handler runs again on the numeric path before this call
-					// returns.
-					numSEHl.Value = (decimal)data.RampInner;
-					numSEHr.Value = (decimal)data.RampInner;
-					numSEHt.Value = (decimal)data.RampInner;
-					numSEHb.Value = (decimal)data.RampInner;
+					// returns. That run copies the low-ramp boxes back into the data, so they are
+					// set first.
 					numSELl.Value = (decimal)data.RampLowLeft;
 					numSELr.Value = (decimal)data.RampLowRight;
 					numSELt.Value = (decimal)data.RampLowTop;
 					numSELb.Value = (decimal)data.RampLowBottom;
+					numSEHl.Value = (decimal)data.RampInner;
+					numSEHr.Value = (decimal)data.RampInner;
+					numSEHt.Value = (decimal)data.RampInner;
+					numSEHb.Value = (decimal)data.RampInner;
 				}else {
 					// Only the numSEH boxes carry a Tag, so a low-ramp box or a popup sender
 					// leaves RampInner unchanged. The four low ramps are always copied.

@@ -128,15 +128,8 @@ namespace Zalrafen.Tests
 		[Fact]
 		public void RemoteShapeEditsTheMachinesBezierSurface()
 		{
-			var scene = new VScene();
-			string name = "surface" + Guid.NewGuid().ToString("N");
-			var surface = (IZalrafenShape)new VBezierSurface(scene, name);
-			TestMachine.RunFrames(scene, 1);
-			var shaping = (ISolbeDoremoteShaping)Activator.GetObject(typeof(ISolbeDoremoteShaping),
-				string.Format("tcp://localhost:{0}/ZALRAFEN/SHAPING/1.0", Port));
-			var shape = new Shape(new Server("localhost"), name);
-			shape.SetIShape(shaping.GetCurrentShapes().Single(s => s.ID == name));
-			string systemShape = System.IO.Path.Combine(IOConstants.ZALRAFEN_APP_DATA_PATH, "SystemShapes", name + ".vsh");
+			Shape shape = MachineSurface(out IZalrafenShape surface, out ISolbeDoremoteShaping shaping);
+			string systemShape = System.IO.Path.Combine(IOConstants.ZALRAFEN_APP_DATA_PATH, "SystemShapes", surface.ID + ".vsh");
 			try
 			{
 				using (var document = new Document(shape, shaping.TestPatternNames))
@@ -269,6 +262,37 @@ namespace Zalrafen.Tests
 				TestMachine.RunFrames(scene, 1);
 			}
 			Assert.Equal(7, sw.Case);
+		}
+
+		/// <summary>A new Bezier surface on the machine, as Remote Shape's shape reached through the machine's shaping service.</summary>
+		static Shape MachineSurface(out IZalrafenShape surface, out ISolbeDoremoteShaping shaping)
+		{
+			var scene = new VScene();
+			string name = "surface" + Guid.NewGuid().ToString("N");
+			surface = new VBezierSurface(scene, name);
+			TestMachine.RunFrames(scene, 1);
+			shaping = (ISolbeDoremoteShaping)Activator.GetObject(typeof(ISolbeDoremoteShaping),
+				string.Format("tcp://localhost:{0}/ZALRAFEN/SHAPING/1.0", Port));
+			var shape = new Shape(new Server("localhost"), name);
+			shape.SetIShape(shaping.GetCurrentShapes().Single(s => s.ID == name));
+			return shape;
+		}
+
+		/// <summary>Reset on an edge whose low and inner ramps were both changed gives the surface that edge's default ramp.</summary>
+		[Fact]
+		public void RemoteShapeResetsAnEdgesRamp()
+		{
+			Shape shape = MachineSurface(out IZalrafenShape surface, out ISolbeDoremoteShaping shaping);
+			using (var document = new Document(shape, shaping.TestPatternNames))
+			using (var properties = new PropertyEditor { Document = document })
+			{
+				Func<string, object> field = n => typeof(PropertyEditor).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(properties);
+				((NumericUpDown)field("numSELl")).Value = 20;
+				((NumericUpDown)field("numSEHl")).Value = 80;
+				typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(field("bResetL"), new object[] { EventArgs.Empty });
+				Assert.Equal(0f, surface.ShapeData.RampLowLeft);
+				Assert.Equal(100f, surface.ShapeData.RampInner);
+			}
 		}
 
 		/// <summary>A server whose host went down after it connected shows the failure of the next fetch in red.</summary>
