@@ -187,4 +187,31 @@ namespace Zalrafen.Tests
             }
         }
     }
+
+    /// <summary>Input as a shown scene hands it on to its components, each in turn until one takes it.</summary>
+    public class SceneInputReceiversTests
+    {
+        // A mouse position over a screen-aligned interaction rect goes on in the rect's coordinates; the rect does not
+        // take it, so the scene's other components still get the screen position.
+        [Fact]
+        public void Mouse_position_over_an_interaction_rect_reaches_the_other_receivers_unchanged()
+        {
+            TestMachine.Start();
+            var scene = new VScene();
+            Zalrafen.Kernel.Layers.LayerManager.MakeLayeredScene(scene);
+            var layer = (Zalrafen.Kernel.Layers.Layer3D)Zalrafen.Kernel.Layers.LayerManager.AddLayer(scene.MainContainer, new Zalrafen.Kernel.Layers.Layer3D(scene, null));
+            var rect = new Zalrafen.Basics.InteractionRect(scene, "rect") { ScreenAligned = true };
+            layer.Components.Add(rect);
+            ((Zalrafen.Kernel.Layers.Layer3DRoot)layer.LayerRoot).LinkLists[0].LinkTo(rect);
+            TestMachine.RunFrames(scene, 2);
+            VDevice device = TestMachine.Renderer.Device;
+            float x = device.ScreenViewport.X + device.ScreenViewport.Width / 2f, y = device.ScreenViewport.Y + device.ScreenViewport.Height / 2f;
+            var atom = new EventAtomPosition(DeviceTypes.Mouse, 0, "Position", 0, x, y, 0);
+
+            Assert.False(scene.OnInputEvent(TestMachine.Renderer, device, atom));
+
+            Assert.Equal(x, atom.X);
+            Assert.Equal(y, atom.Y);
+        }
+    }
 }

@@ -550,12 +550,9 @@ namespace Zalrafen.Basics
 						if (valid && xx >= 0 && xx <= 1 && yy >= 0 && yy <= 1)
 						// If on Mesh
 						{
-							// This is the same object as the incoming atom, so its X and Y are
-							// overwritten with rect coordinates.
-							EventAtomPosition ea2 = atom as EventAtomPosition;
-
-							ea2.X = xx;
-							ea2.Y = yy;
+							// The position is copied, so the incoming atom keeps its own coordinates
+							// for the other receivers.
+							EventAtomPosition ea2 = new EventAtomPosition(ea.DeviceType, ea.DeviceID, ea.ID, ea.TouchGroups, xx, yy, ea.Z);
 
 							Send(ea2);
 						}
