@@ -191,19 +191,27 @@ namespace Zalrafen.Tests
     /// <summary>Input as a shown scene hands it on to its components, each in turn until one takes it.</summary>
     public class SceneInputReceiversTests
     {
-        // A mouse position over a screen-aligned interaction rect goes on in the rect's coordinates; the rect does not
-        // take it, so the scene's other components still get the screen position.
-        [Fact]
-        public void Mouse_position_over_an_interaction_rect_reaches_the_other_receivers_unchanged()
+        // A node made by make(scene), linked below the root of a layered scene's 3D layer and shown for two frames.
+        static T Shown<T>(Func<VScene, T> make) where T : Zalrafen.Kernel.CModel.VLinkable
         {
             TestMachine.Start();
             var scene = new VScene();
             Zalrafen.Kernel.Layers.LayerManager.MakeLayeredScene(scene);
             var layer = (Zalrafen.Kernel.Layers.Layer3D)Zalrafen.Kernel.Layers.LayerManager.AddLayer(scene.MainContainer, new Zalrafen.Kernel.Layers.Layer3D(scene, null));
-            var rect = new Zalrafen.Basics.InteractionRect(scene, "rect") { ScreenAligned = true };
-            layer.Components.Add(rect);
-            ((Zalrafen.Kernel.Layers.Layer3DRoot)layer.LayerRoot).LinkLists[0].LinkTo(rect);
+            T node = make(scene);
+            layer.Components.Add(node);
+            ((Zalrafen.Kernel.Layers.Layer3DRoot)layer.LayerRoot).LinkLists[0].LinkTo(node);
             TestMachine.RunFrames(scene, 2);
+            return node;
+        }
+
+        // A mouse position over a screen-aligned interaction rect goes on in the rect's coordinates; the rect does not
+        // take it, so the scene's other components still get the screen position.
+        [Fact]
+        public void Mouse_position_over_an_interaction_rect_reaches_the_other_receivers_unchanged()
+        {
+            var rect = Shown(scene => new Zalrafen.Basics.InteractionRect(scene, "rect") { ScreenAligned = true });
+            var scene = (VScene)rect.Site;
             VDevice device = TestMachine.Renderer.Device;
             float x = device.ScreenViewport.X + device.ScreenViewport.Width / 2f, y = device.ScreenViewport.Y + device.ScreenViewport.Height / 2f;
             var atom = new EventAtomPosition(DeviceTypes.Mouse, 0, "Position", 0, x, y, 0);
@@ -212,6 +220,24 @@ namespace Zalrafen.Tests
 
             Assert.Equal(x, atom.X);
             Assert.Equal(y, atom.Y);
+        }
+
+        // Two fingers come down on a touch teleport one after the other: the first teleports and is held, so the
+        // gesture is active and the second finger neither replaces it nor is held.
+        [Fact]
+        public void Touch_teleport_holds_the_first_of_two_touches()
+        {
+            var teleport = Shown(scene => new Zalrafen.Basics.GestureTouchTeleport(scene, "teleport"));
+            var abs = (Zalrafen.Basics.GestureBase.ABS)teleport.FirstAbsNode;
+            var first = new Touch2D("1", Touch.TouchType.Cursor, 1, 10, 10) { Pressure = 1 };
+            var second = new Touch2D("2", Touch.TouchType.Cursor, 1, 20, 20) { Pressure = 1 };
+
+            abs.HandleTouchBegin(TestMachine.Renderer, new DeviceMultiTouch.TouchEventEntry(first, DeviceMultiTouch.TouchState.Down));
+            abs.HandleTouchBegin(TestMachine.Renderer, new DeviceMultiTouch.TouchEventEntry(second, DeviceMultiTouch.TouchState.Down));
+
+            Assert.True(teleport.IsGestureActive);
+            Assert.True(abs.HasBoundTouch(first));
+            Assert.False(abs.HasBoundTouch(second));
         }
     }
 }

@@ -259,10 +259,11 @@ namespace Zalrafen.Basics
 
             protected override void TouchHasBegun(VRenderer renderer, DeviceMultiTouch.TouchEventEntry teEntry)
             {
-                // Only the first touch teleports; SingleTapTouch is never set in this class, so
-                // this check depends on other code that assigns it.
+                // Only the first touch teleports and is held until it ends; further touches on
+                // the node while it is down do not teleport again.
                 if (gestureNode.SingleTapTouch == null)
                 {
+                    gestureNode.SingleTapTouch = teEntry.Touch;
                     var local = Matrix44A.Identity;
                     if (gestureNode.rayIntersection)
                     {
@@ -290,7 +291,8 @@ namespace Zalrafen.Basics
 
             protected override void TouchHasEnded(VRenderer renderer, DeviceMultiTouch.TouchEventEntry teEntry, bool isCanceled)
             {
-                gestureNode.SingleTapTouch = null;
+                if (teEntry.Touch == gestureNode.SingleTapTouch)
+                    gestureNode.SingleTapTouch = null;
                 base.TouchHasEnded(renderer, teEntry, isCanceled);
             }
 
