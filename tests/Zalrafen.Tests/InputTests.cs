@@ -188,8 +188,11 @@ namespace Zalrafen.Tests
         }
     }
 
-    /// <summary>Input as a shown scene hands it on to its components, each in turn until one takes it.</summary>
-    public class SceneInputReceiversTests
+    /// <summary>
+    /// Nodes of a shown layered scene as its frames and its input reach them: the scene hands input on to its
+    /// components, each in turn until one takes it.
+    /// </summary>
+    public class ShownSceneNodesTests
     {
         // A node made by make(scene), linked below the root of a layered scene's 3D layer and shown for two frames.
         static T Shown<T>(Func<VScene, T> make) where T : Zalrafen.Kernel.CModel.VLinkable
@@ -238,6 +241,29 @@ namespace Zalrafen.Tests
             Assert.True(teleport.IsGestureActive);
             Assert.True(abs.HasBoundTouch(first));
             Assert.False(abs.HasBoundTouch(second));
+        }
+
+        // An arrange whose items a layout controls, shown, then given a third item: the frame that makes its nodes anew
+        // lays them out with the layout at once.
+        [Fact]
+        public void Arrange_given_an_item_lays_out_its_new_nodes_with_its_controller_at_once()
+        {
+            var arrange = Shown(scene =>
+            {
+                var a = new Zalrafen.Basics.Arrange(scene, "arrange") { Control = new Zalrafen.Basics.Layout(scene, "layout") };
+                a.Out.LinkTo(new Zalrafen.Basics.Arrange(scene, "item1"));
+                a.Out.LinkTo(new Zalrafen.Basics.Arrange(scene, "item2"));
+                return a;
+            });
+            var before = arrange.FirstAbsNode;
+
+            arrange.Out.LinkTo(new Zalrafen.Basics.Arrange(arrange.Site, "item3"));
+            TestMachine.RunFrames((VScene)arrange.Site, 1);
+
+            var master = (Zalrafen.Kernel.CModel.IArrangeAbs)arrange.FirstAbsNode;
+            Assert.NotSame(before, master);
+            Assert.IsAssignableFrom<Zalrafen.Kernel.CModel.IArrangeLayout>(master.Controller);
+            Assert.NotNull(master.MaxWidth);
         }
     }
 }

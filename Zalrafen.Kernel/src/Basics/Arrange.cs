@@ -394,11 +394,11 @@ namespace Zalrafen.Basics
 				{
 					if (firstValidation)
 					{
-						if (master)
-							ArrangeNow();
-
 						if (arrange.iArrange != null)
 							arrange.iArrange.AdviseAbsNode(arrange.saveAbsTree, arrange, this);
+
+						if (master)
+							ArrangeNow();
 					}
 
 					if ((InvalidGroups & AbsGroup.InactiveWorld) != 0)
@@ -415,7 +415,7 @@ namespace Zalrafen.Basics
 								Matrix.Multiply(ref arrange.useMatrix, ref w, out world);
 							}
 
-							// On the first validation the arrange already ran above, before the
+							// On the first validation the arrange already ran above, after the
 							// controller was advised. It is not repeated here.
 							if (!firstValidation)
 								ArrangeNow();
