@@ -329,5 +329,34 @@ namespace Zalrafen.Tests
 				VLog.MessageHandler -= log;
 			}
 		}
+
+		/// <summary>
+		/// A scalar query over ODBC, whose placeholders are positional: the inputs bind in the order the
+		/// script gives them, whatever their names.
+		/// </summary>
+		[Fact]
+		public void OdbcQueryBindsItsInputsInTheirOrder()
+		{
+			MakeDatabase();
+			var scene = new VScene();
+			var conn = new DBConnection(scene, "conn")
+			{
+				Type = DBType.ODBC,
+				ConnectionString = "Driver={MariaDB Unicode};Server=127.0.0.1;Database=zalrafen_test;Uid=zalrafen_test;Pwd=kd27",
+			};
+			var scalar = new DBScalarQuery(scene, "difference") { ExecMode = DBExecMode.Immediate, ASync = false };
+			VBinding.BindProperty(conn, "Database", scalar, "Database");
+			((IScriptSource)scalar).Commit("SELECT ? - ?", null, null, new ScriptItem[]
+			{
+				new ScriptPropertyItem("A", "Input", false, typeof(float)),
+				new ScriptPropertyItem("B", "Input", false, typeof(float)),
+			});
+			scalar.Properties["A"].SetValue(scalar, 5f);
+			scalar.Properties["B"].SetValue(scalar, 2f);
+
+			TestMachine.RunFrames(scene, 3);
+
+			Assert.Equal(3f, scalar.Scalar);
+		}
 	}
 }

@@ -413,16 +413,17 @@ namespace Zalrafen.Data
             try
             {
                 // Stays null when there are no input properties, so ExecuteInternal receives null
-                // rather than an empty table.
-                Hashtable parms = null;
+                // rather than an empty table. The table keeps the inputs' order, as ODBC and OLE DB
+                // bind their ? placeholders by position.
+                IDictionary parms = null;
                 foreach (PropertyDescriptor pd in Properties)
                 {
                     VDynamicPropertyDescriptor vdParm = pd as VDynamicPropertyDescriptor;
                     if (vdParm == null) continue;
                     if (!vdParm.IsInput) continue;
 
-                    if (parms == null) parms = new Hashtable();
-                    // Hashtable.Add throws on a duplicate key; two inputs with the same name would
+                    if (parms == null) parms = new System.Collections.Specialized.OrderedDictionary();
+                    // Add throws on a duplicate key; two inputs with the same name would
                     // end up in the catch below and set newError.
                     parms.Add(vdParm.Name, vdParm.GetValue(this));
                 }
@@ -451,7 +452,7 @@ namespace Zalrafen.Data
             return false;
         }
 
-        protected abstract bool ExecuteInternal(Hashtable parameters);
+        protected abstract bool ExecuteInternal(IDictionary parameters);
 
         /// <summary>
         /// Runs on a thread-pool thread when Asynchron is on. It only sets flags; the next
@@ -473,7 +474,7 @@ namespace Zalrafen.Data
             }
         }
 
-        private delegate bool CallExecuteInternal(Hashtable parameters);
+        private delegate bool CallExecuteInternal(IDictionary parameters);
 
 		#endregion Database
 
@@ -692,7 +693,7 @@ namespace Zalrafen.Data
 		{
 		}
 
-		protected override bool ExecuteInternal (Hashtable parameters)
+		protected override bool ExecuteInternal (IDictionary parameters)
 		{
             // Runs on the worker thread when Asynchron is on; it uses only the snapshot fields
             // behavior and maxRows, not the properties.

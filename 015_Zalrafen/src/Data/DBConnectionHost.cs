@@ -160,7 +160,7 @@ namespace Zalrafen.Data
     /// matching cast below is null. Existing parameters are cleared first so values from the last
     /// call don't carry over. A null table means no parameters.
     /// </summary>
-    private void FillParameters(Component dbCommand, Hashtable parameters)
+    private void FillParameters(Component dbCommand, IDictionary parameters)
     {
 
       if (dbCommand == null) return;
@@ -264,7 +264,7 @@ namespace Zalrafen.Data
     /// Returns null for a null command and, through ReadRows, when no rows are read, never an empty
     /// array. Parameters are refilled on every call.
     /// </summary>
-    public Hashtable[] ExecuteQuery(Component dbCommand, Hashtable parameters, CommandBehavior behavior, int maxRows)
+    public Hashtable[] ExecuteQuery(Component dbCommand, IDictionary parameters, CommandBehavior behavior, int maxRows)
     {
 
       if (dbCommand == null) return null;
@@ -394,7 +394,7 @@ namespace Zalrafen.Data
     /// <summary>
     /// Returns 0 for a null command; otherwise the provider's affected-row count.
     /// </summary>
-    public int ExecuteNonQuery(Component dbCommand, Hashtable parameters)
+    public int ExecuteNonQuery(Component dbCommand, IDictionary parameters)
     {
 
       if (dbCommand == null) return 0;
@@ -523,7 +523,7 @@ namespace Zalrafen.Data
     /// Returns null for a null command; otherwise the provider's scalar result, the first column of
     /// the first row.
     /// </summary>
-    public object ExecuteScalar(Component dbCommand, Hashtable parameters)
+    public object ExecuteScalar(Component dbCommand, IDictionary parameters)
     {
 
       if (dbCommand == null) return null;

@@ -79,7 +79,7 @@ namespace Zalrafen.Data
 
 		protected override void Cancel(bool byEvent) { }
 
-		protected override bool ExecuteInternal(System.Collections.Hashtable parameters)
+		protected override bool ExecuteInternal(System.Collections.IDictionary parameters)
 		{
 			// The count is stored as given; no range check is made, so a zero or negative count
 			// from the host passes through unchanged.

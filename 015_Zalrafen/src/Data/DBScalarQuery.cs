@@ -74,7 +74,7 @@ namespace Zalrafen.Data
 
 		protected override void Cancel(bool byEvent) { }
 
-		protected override bool ExecuteInternal(System.Collections.Hashtable parameters)
+		protected override bool ExecuteInternal(System.Collections.IDictionary parameters)
 		{
 			object work = connHost.ExecuteScalar(this.dbCommand, parameters);
 			// A null result, which a query returning no rows gives, reads as 0 rather than as an

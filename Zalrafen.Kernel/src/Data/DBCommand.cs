@@ -250,14 +250,15 @@ namespace Zalrafen.Data
             {
                // Stays null when there are no input parameters, so ExecuteInternal must handle a
                // null table. A duplicate input name makes Add throw, which lands in the catch as
-               // an error.
-               Hashtable parameters = null;
+               // an error. The table keeps the inputs' order, as ODBC and OLE DB bind their ?
+               // placeholders by position.
+               IDictionary parameters = null;
                foreach (PropertyDescriptor prop in this.Properties)
                {
                   if (prop is VDynamicPropertyDescriptor p && p.IsInput)
                   {
                      if (parameters == null)
-                        parameters = new Hashtable();
+                        parameters = new System.Collections.Specialized.OrderedDictionary();
 
                      parameters.Add(p.Name, p.GetValue(this));
                   }
@@ -295,7 +296,7 @@ namespace Zalrafen.Data
          }
       }
 
-      protected abstract bool ExecuteInternal(Hashtable parameters);
+      protected abstract bool ExecuteInternal(IDictionary parameters);
 
       /// <summary>
       /// Runs on a thread-pool thread. It only sets flags, and ValidateComponent2 reads them on its
@@ -322,7 +323,7 @@ namespace Zalrafen.Data
          }
       }
 
-      private delegate bool CallExecuteInternal(Hashtable parameters);
+      private delegate bool CallExecuteInternal(IDictionary parameters);
 
       #region IScriptSource Members
 

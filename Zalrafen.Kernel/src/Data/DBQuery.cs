@@ -200,7 +200,7 @@ namespace Zalrafen.Data
 
 
 		Hashtable[] data;
-		protected override bool ExecuteInternal(Hashtable parameters)
+		protected override bool ExecuteInternal(IDictionary parameters)
 		{
 			// The result may be null. FillProperties and the Rows count treat null as zero rows.
 			data = connHost.ExecuteQuery(dbCommand, parameters, behavior, maxRows);
@@ -318,7 +318,7 @@ namespace Zalrafen.Data
 		}
 
 
-		protected override bool ExecuteInternal(Hashtable parameters)
+		protected override bool ExecuteInternal(IDictionary parameters)
 		{
 			_RowsAffected.SetValue(connHost.ExecuteNonQuery(dbCommand, parameters));
 			return true;
@@ -373,7 +373,7 @@ namespace Zalrafen.Data
 		{
 		}
 
-		protected override bool ExecuteInternal(Hashtable parameters)
+		protected override bool ExecuteInternal(IDictionary parameters)
 		{
 			object scalar = connHost.ExecuteScalar(dbCommand, parameters);
 			// A null result produces 0. A float is stored directly, and any other type is

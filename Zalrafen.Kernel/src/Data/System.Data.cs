@@ -129,7 +129,7 @@ namespace Zalrafen.Data
         /// Rebinds the command's parameters from a name/value table. The command must match
         /// this.type; a command of another provider casts to null and the Parameters access throws.
         /// </summary>
-        private void FillParameters(Component dbCommand, Hashtable parameters)
+        private void FillParameters(Component dbCommand, IDictionary parameters)
         {
             if (dbCommand == null)
                 return;
@@ -149,7 +149,8 @@ namespace Zalrafen.Data
                         foreach (DictionaryEntry d in parameters)
                         {
                             // Every key must be a string, or the cast throws InvalidCastException.
-                            // Values go to the provider unchanged.
+                            // Values go to the provider unchanged, in the table's order, which
+                            // binds them to the ? placeholders.
                             odbcCommand.Parameters.AddWithValue((String)d.Key, d.Value);
                         }
                     break;
@@ -192,7 +193,7 @@ namespace Zalrafen.Data
         /// dbCommand is null, when the result has no rows, or when maxRows is zero or negative.
         /// dbCommand should come from GetDBCommand on this host so its provider type matches.
         /// </summary>
-        public Hashtable[] ExecuteQuery(Component dbCommand, Hashtable parameters, CommandBehavior behavior, int maxRows)
+        public Hashtable[] ExecuteQuery(Component dbCommand, IDictionary parameters, CommandBehavior behavior, int maxRows)
         {
             if (dbCommand == null)
                 return null;
@@ -273,7 +274,7 @@ namespace Zalrafen.Data
         /// Returns the provider's affected-row count, or 0 when dbCommand is null without touching
         /// the database. The provider-match precondition of ExecuteQuery applies here too.
         /// </summary>
-        public int ExecuteNonQuery(Component dbCommand, Hashtable parameters)
+        public int ExecuteNonQuery(Component dbCommand, IDictionary parameters)
         {
             if (dbCommand == null)  return 0;
 
@@ -347,7 +348,7 @@ namespace Zalrafen.Data
         /// Returns the provider's scalar result, or null when dbCommand is null. A null return
         /// therefore cannot tell a null command apart from a null result.
         /// </summary>
-        public object ExecuteScalar(Component dbCommand, Hashtable parameters)
+        public object ExecuteScalar(Component dbCommand, IDictionary parameters)
         {
             if (dbCommand == null) return null;
 
