@@ -662,11 +662,39 @@ namespace Zalrafen.Kernel.Sys
                 try
                 {
                     string xamlText = reader.ReadInnerXml();
+                    using (XmlReader xml = XmlReader.Create(new StringReader(xamlText))) CheckXamlTypes(xml);
                     this.projectDataModel = (Zalrafen.Remoting4.SceneModel.DataModel)XamlReader.Load(XmlReader.Create(new StringReader(xamlText)));
                 }
                 catch (Exception ex)
                 {
                     VLog.Error(SR.Project_Module, SR.E20038, ex, VPopup.DesignOnly);
+                }
+            }
+
+            /// <summary>
+            /// Throws unless the XAML names only data model types, strings, and the null, type and array
+            /// forms that XamlWriter writes for their properties, so that reading a project file from
+            /// another party creates no other object.
+            /// </summary>
+            static void CheckXamlTypes(XmlReader xml)
+            {
+                const string xamlNS = "http://schemas.microsoft.com/winfx/2006/xaml";
+                Type model = typeof(Zalrafen.Remoting4.SceneModel.DataModel);
+                string modelNS = "clr-namespace:" + model.Namespace + ";assembly=" + model.Assembly.GetName().Name;
+                string systemNS = "clr-namespace:System;assembly=" + typeof(string).Assembly.GetName().Name;
+                while (xml.Read())
+                {
+                    if (xml.NodeType != XmlNodeType.Element) continue;
+                    if (xml.NamespaceURI != modelNS && !(xml.NamespaceURI == xamlNS && (xml.LocalName == "Null" || xml.LocalName == "Array"))
+                        && !(xml.NamespaceURI == systemNS && xml.LocalName == "String"))
+                        throw new XmlException("No data model type: " + xml.Name);
+                    while (xml.MoveToNextAttribute())
+                    {
+                        var extension = System.Text.RegularExpressions.Regex.Match(xml.Value, @"^\{(\w+):(Null|Type [^{}]*)\}$");
+                        if ((xml.NamespaceURI != "" && xml.NamespaceURI != modelNS && xml.NamespaceURI != "http://www.w3.org/2000/xmlns/" && xml.NamespaceURI != "http://www.w3.org/XML/1998/namespace")
+                            || (xml.Value.StartsWith("{") && !xml.Value.StartsWith("{}") && !(extension.Success && xml.LookupNamespace(extension.Groups[1].Value) == xamlNS)))
+                            throw new XmlException("No data model value: " + xml.Name);
+                    }
                 }
             }
 
