@@ -20,8 +20,9 @@ namespace Zalrafen.Tests
 {
 	/// <summary>
 	/// Kernel nodes in a scene running frames on the test machine: database rows from the local MariaDB
-	/// server (which .ci/run installs and starts; the test makes its own database and user), a C# script,
-	/// DMX output as Art-Net and sACN, and the MIDI and serial nodes on a machine without such devices.
+	/// server (which .ci/run installs and starts, with its ODBC driver; the test makes its own database and
+	/// user), a C# script, DMX output as Art-Net and sACN, and the MIDI and serial nodes on a machine without
+	/// such devices.
 	/// </summary>
 	public class KernelDataTests
 	{
