@@ -259,6 +259,8 @@ namespace Zalrafen.Tests
 
             arrange.Out.LinkTo(new Zalrafen.Basics.Arrange(arrange.Site, "item3"));
             TestMachine.RunFrames((VScene)arrange.Site, 1);
+            // The link made the scene unsaved; a later test that closes a project would be asked to save it.
+            ((VScene)arrange.Site).NeedSave = false;
 
             var master = (Zalrafen.Kernel.CModel.IArrangeAbs)arrange.FirstAbsNode;
             Assert.NotSame(before, master);
