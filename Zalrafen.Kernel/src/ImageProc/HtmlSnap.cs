@@ -509,7 +509,7 @@ namespace Zalrafen.ImageProc
 			// The license code is set before any other call, and the sink is advised last. A
 			// nonzero cookie marks a live connection. If any step throws, the cookie stays zero
 			// and Dispose has nothing to undo.
-			this.HtmlSnap = Activator.CreateInstance(TYPE_HtmlSnap);
+			this.HtmlSnap = Zalrafen.Utilities.ComActivation.CreateInstance(TYPE_HtmlSnap);
 			this.iHtmlSnap = (IHtmlSnap)this.HtmlSnap;
 			this.iHtmlSnap.SetCode("HTMLSNAP_LICENSE_CODE");
 			this.container = (System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)this.HtmlSnap;

@@ -81,7 +81,7 @@ namespace Zalrafen.Video
 				// Create unmanaged interface
 
 				DShowInternal.IPropertyPage interfacePage = 
-					System.Activator.CreateInstance(Type.GetTypeFromCLSID(page)) as DShowInternal.IPropertyPage;
+					Zalrafen.Utilities.ComActivation.CreateInstance(Type.GetTypeFromCLSID(page)) as DShowInternal.IPropertyPage;
 				
 				DShowInternal.PROPPAGEINFO pgInfo;
 				interfacePage.GetPageInfo(out pgInfo);

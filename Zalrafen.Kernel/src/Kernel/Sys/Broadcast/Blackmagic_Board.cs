@@ -65,7 +65,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast
             this.config = config;
             this.deviceIndex = deviceIndex;
 
-            graphBuilder = (BMDUtil.IGraphBuilder)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("e436ebb3-524f-11ce-9f53-0020af0ba770")));
+            graphBuilder = (BMDUtil.IGraphBuilder)Zalrafen.Utilities.ComActivation.CreateInstance(Type.GetTypeFromCLSID(new Guid("e436ebb3-524f-11ce-9f53-0020af0ba770")));
             mediaControl = (BMDUtil.IMediaControl)graphBuilder;
 
             Video.DShowInternal.AddToROT(graphBuilder, "FilterGraph", GetHashCode());

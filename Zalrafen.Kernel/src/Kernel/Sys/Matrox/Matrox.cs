@@ -32,7 +32,7 @@ namespace Zalrafen.Kernel.Sys.Matrox
 		{
 			try 
 			{
-				MvInternal.IMvMGF2Reader reader = Activator.CreateInstance(TYPE_MvMGF2Reader) as MvInternal.IMvMGF2Reader;
+				MvInternal.IMvMGF2Reader reader = Zalrafen.Utilities.ComActivation.CreateInstance(TYPE_MvMGF2Reader) as MvInternal.IMvMGF2Reader;
 				reader.OpenFile(filename);
 
 				MvInternal.SMvMGF2FileInfo info = new MvInternal.SMvMGF2FileInfo();
@@ -174,7 +174,7 @@ namespace Zalrafen.Kernel.Sys.Matrox
 				{
 					try 
 					{
-						_engineCreator = (MvInternal.IMvFlexEngineCreator)Activator.CreateInstance(TYPE_IMvFlexEngineCreator);
+						_engineCreator = (MvInternal.IMvFlexEngineCreator)Zalrafen.Utilities.ComActivation.CreateInstance(TYPE_IMvFlexEngineCreator);
 					}
 					catch(Exception) 
 					{

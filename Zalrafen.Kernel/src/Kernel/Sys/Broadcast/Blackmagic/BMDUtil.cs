@@ -55,7 +55,7 @@ namespace Zalrafen.Kernel.Sys.Broadcast.Blackmagic
       try
       {
         // System Device monikers and make an enumerator for Video Capture Sources
-        ICreateDevEnum enumDevices = (ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(Guids.SystemDeviceEnum));
+        ICreateDevEnum enumDevices = (ICreateDevEnum)Zalrafen.Utilities.ComActivation.CreateInstance(Type.GetTypeFromCLSID(Guids.SystemDeviceEnum));
         enumDevices.CreateClassEnumerator(Guids.VideoInputDeviceCategory, out enumVideoMiker,
           DevMonFlags.None);
 
