@@ -246,5 +246,17 @@ namespace Zalrafen.Tests
             DesignerEditorsTests.Call(multi, "UpdateParticleData", 2, new EmitDataLayout { Stride = 4 }, dest);
             Assert.Equal(new float[] { 1, 2, 3, 4, 5, 6, 7, 8 }, dest);
         }
+
+        /// <summary>A gain effect at Gain 50 with a white tint multiplies the layer's colour by a half and keeps its alpha.</summary>
+        [Fact]
+        public void IppGain_AtGainFifty_HalvesTheColour()
+        {
+            var gain = new VGroupProperty<Zalrafen.Kernel.Layers.PgIppEffect>(new ParticleSystem(new Zalrafen.Kernel.Sys.VScene(), "p"), BGroup.A).SelectPreset<Zalrafen.Kernel.Layers.PgIppGain>();
+            gain.Gain = 50;
+            var builder = new Zalrafen.Kernel.Layers.IppBuilder();
+            gain.CreateIPP(builder, null, () => { });
+            var mul = (Vector4)builder.Current.Steps.Single(s => s.Name == "TailColorMul").Args[1];
+            Assert.Equal(new[] { 0.5f, 0.5f, 0.5f, 1f }, new[] { mul.x, mul.y, mul.z, mul.w });
+        }
     }
 }

@@ -114,6 +114,10 @@ namespace Zalrafen.Kernel.Layers
     protected override void CreateIPPInternal(IppBuilder ippBuilder, LayoutEngine layout, Action prepare)
     {
       var tail = ippBuilder.NewTail(IppProcessType.ColorManipulation);
+      // Gain times Tint per channel, blended toward 1 by Amount; alpha stays as it is.
+      var gain = Gain / 100;
+      var amount = Amount / 100;
+      mulColor = new Vector4((Tint.R / 255f * gain - 1) * amount + 1, (Tint.G / 255f * gain - 1) * amount + 1, (Tint.B / 255f * gain - 1) * amount + 1, 1);
       ippBuilder.Current.TailColorMul(tail, mulColor);
     }
     #endregion
