@@ -258,5 +258,22 @@ namespace Zalrafen.Tests
             var mul = (Vector4)builder.Current.Steps.Single(s => s.Name == "TailColorMul").Args[1];
             Assert.Equal(new[] { 0.5f, 0.5f, 0.5f, 1f }, new[] { mul.x, mul.y, mul.z, mul.w });
         }
+
+        /// <summary>
+        /// A hue shift of the colour difference keyer (and of the video pipe's keyer) turns the colours about the
+        /// luma axis, so grey stays grey of the same brightness.
+        /// </summary>
+        [Fact]
+        public void ColorDiffKey_HueShift_KeepsGrey()
+        {
+            var key = new VGroupProperty<Zalrafen.Kernel.Layers.PgIppEffect>(new ParticleSystem(new Zalrafen.Kernel.Sys.VScene(), "p"), BGroup.A).SelectPreset<Zalrafen.Kernel.Layers.PpIppColorDiffKey>();
+            key.HueShift = 90;
+            var groups = BGroup.B;
+            key.Validate(null, null, ref groups);
+            var video = new IppState.TailColorDiffKeyPara();
+            video.SetHue((float)Math.PI / 2, 0, 50, 0, 0);
+            foreach (var p in new[] { (IppState.TailColorDiffKeyPara)Field(key, "para"), video })
+                Assert.Equal(new[] { 1f, 1f, 1f }, new[] { p.mati.x + p.matj.x + p.matk.x, p.mati.y + p.matj.y + p.matk.y, p.mati.z + p.matj.z + p.matk.z }.Select(v => (float)Math.Round(v, 3)));
+        }
     }
 }

@@ -41,9 +41,9 @@ namespace Zalrafen.Kernel.Engine
                 rgb2yuv.j = new Vector3(-0.55861f, 0.7152f, -0.33609f);
                 rgb2yuv.k = new Vector3(-0.05639f, 0.0722f, 0.436f);
                 float sin = (float)Math.Sin(hue), cos = (float)Math.Cos(hue);
-                rot.i = new Vector3(1, 0, 0);
-                rot.j = new Vector3(0, cos, -sin);
-                rot.k = new Vector3(0, sin, cos);
+                rot.i = new Vector3(cos, 0, -sin);
+                rot.j = new Vector3(0, 1, 0);
+                rot.k = new Vector3(sin, 0, cos);
                 yuv2rgb.i = new Vector3(1.28033f, -0.38059f, 0);
                 yuv2rgb.j = new Vector3(1.00f, 1.00f, 1.00f);
                 yuv2rgb.k = new Vector3(0, -0.21482f, 2.12798f);

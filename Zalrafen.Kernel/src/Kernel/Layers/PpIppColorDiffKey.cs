@@ -440,12 +440,12 @@ namespace Zalrafen.Kernel.Layers
         // Degrees to radians, so 90 gives π/2. The −180..180 range covers a full turn.
         float sin = Misc.Sin(HueShift * (float)Math.PI * 2 / 360.0f);
         float cos = Misc.Cos(HueShift * (float)Math.PI * 2 / 360.0f);
-        // Rotates the second and third components and leaves the first unchanged, so only hue is
-        // affected.
+        // The components run V, Y, U: rotates the first and third and leaves the second (luma)
+        // unchanged, so only hue is affected.
         Matrix33 HueM = default(Matrix33);
-        HueM.i = new Vector3(1, 0, 0);
-        HueM.j = new Vector3(0, cos, -sin);
-        HueM.k = new Vector3(0, sin, cos);
+        HueM.i = new Vector3(cos, 0, -sin);
+        HueM.j = new Vector3(0, 1, 0);
+        HueM.k = new Vector3(sin, 0, cos);
 
         Matrix33 yuv2rgbM = default(Matrix33);
         yuv2rgbM.i = new Vector3(1.28033f, -0.38059f, 0);
