@@ -357,8 +357,8 @@ namespace Zalrafen.Shader
 									// target. State 1 has blending on so it accumulates the
 									// remaining tap groups.
 									GfxStates[i].BlendEnable = i == 1;
-									GfxStates[i].BlendColor = Engine.Blending.Replace;
-									GfxStates[i].BlendAlpha = Engine.Blending.Replace;
+									GfxStates[i].BlendColor = Engine.Blending.Add;
+									GfxStates[i].BlendAlpha = Engine.Blending.Add;
 									GfxStates[i].DepthTestEnable = false;
 									GfxStates[i].DepthWriteEnable = false;
 									GfxStates[i].AlphaTestEnable = false;
