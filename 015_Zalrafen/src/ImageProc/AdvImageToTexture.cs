@@ -283,12 +283,16 @@ namespace Zalrafen.ImageProc
 								ii.Status = status;
 						}
 
-						// Exits under the same lock EnqueueJob uses to check the queue.
+						// Exits under the same lock EnqueueJob uses to check the queue, and clears ar
+						// there, so a job queued from here on starts a new worker.
 						lock(typeof(JOB))
 						{
 							jobPS.Remove(job.ps);
 							if (jobQueue.Count == 0)
+							{
+								ar = null;
 								break;
+							}
 						}
 
 					} // while(true)
@@ -298,7 +302,7 @@ namespace Zalrafen.ImageProc
 
 				/// <summary>
 				/// EndInvoke collects any exception the worker threw. Clearing ar under the lock
-				/// lets the next EnqueueJob start a new worker.
+				/// lets the next EnqueueJob start a new worker, unless one has started already.
 				/// </summary>
 				private static void DONE(System.IAsyncResult _ar)
 				{
@@ -313,7 +317,8 @@ namespace Zalrafen.ImageProc
 					}
 					lock(typeof(JOB))
 					{
-						ar = null;
+						if (ar == _ar)
+							ar = null;
 					}
 				}
 
