@@ -116,11 +116,11 @@ namespace Zalrafen.ImageProc
         protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
         {
             // The texture is rebuilt only when simulation is being validated and all six faces are
-            // assigned. Otherwise groups comes back unchanged and Result is not raised.
-            if ((groups & BGroup.Simulation) != 0 && _TexturePosX.Value!=null &&
-                _TextureNegX.Value != null && _TexturePosY.Value != null &&
-                _TextureNegY.Value != null && _TexturePosZ.Value != null &&
-                _TextureNegZ.Value!=null 
+            // render targets. Otherwise groups comes back unchanged and Result is not raised.
+            if ((groups & BGroup.Simulation) != 0 && _TexturePosX.Value is VResTextureDepthStencil &&
+                _TextureNegX.Value is VResTextureDepthStencil && _TexturePosY.Value is VResTextureDepthStencil &&
+                _TextureNegY.Value is VResTextureDepthStencil && _TexturePosZ.Value is VResTextureDepthStencil &&
+                _TextureNegZ.Value is VResTextureDepthStencil 
                )
             {
                 // The inputs are cast to VResTextureDepthStencil because the copy reads each
