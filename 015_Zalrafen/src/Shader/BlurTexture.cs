@@ -975,9 +975,9 @@ namespace Zalrafen.Shader
 
 			// setup textures
             device.VRS.Texture.Setup(VTextureStage.Texture1, SRC, textureState, samplerState, Matrix.Identity);
-            device.VRS.Texture.Setup(VTextureStage.Texture1, SRC, textureState, samplerState, Matrix.Identity);
-            device.VRS.Texture.Setup(VTextureStage.Texture1, SRC, textureState, samplerState, Matrix.Identity);
-            device.VRS.Texture.Setup(VTextureStage.Texture1, SRC, textureState, samplerState, Matrix.Identity);
+            device.VRS.Texture.Setup(VTextureStage.Texture2, SRC, textureState, samplerState, Matrix.Identity);
+            device.VRS.Texture.Setup(VTextureStage.Texture3, SRC, textureState, samplerState, Matrix.Identity);
+            device.VRS.Texture.Setup(VTextureStage.Texture4, SRC, textureState, samplerState, Matrix.Identity);
 
 			// setup blending mode
 			if (addSmoothH)
@@ -1076,9 +1076,9 @@ namespace Zalrafen.Shader
 
 			// setup textures
             device.VRS.Texture.Setup(VTextureStage.Texture1, TX1, textureState, samplerState, Matrix.Identity);
-            device.VRS.Texture.Setup(VTextureStage.Texture1, TX1, textureState, samplerState, Matrix.Identity);
-            device.VRS.Texture.Setup(VTextureStage.Texture1, TX1, textureState, samplerState, Matrix.Identity);
-            device.VRS.Texture.Setup(VTextureStage.Texture1, TX1, textureState, samplerState, Matrix.Identity);
+            device.VRS.Texture.Setup(VTextureStage.Texture2, TX1, textureState, samplerState, Matrix.Identity);
+            device.VRS.Texture.Setup(VTextureStage.Texture3, TX1, textureState, samplerState, Matrix.Identity);
+            device.VRS.Texture.Setup(VTextureStage.Texture4, TX1, textureState, samplerState, Matrix.Identity);
 
 			// setup blending mode
 			if (addSmoothV)
