@@ -130,6 +130,16 @@ namespace Zalrafen.Tests
 			Assert.Equal(1, told);
 		}
 
+		// A timeline control validated once is valid: its validation sets the same (no) slice again, which asks for no
+		// further pass.
+		[Fact]
+		public void TimelineControlIsValidAfterItsValidation()
+		{
+			var control = new TimelineControl(new VScene(), "control");
+			control.Validate(null, null);
+			Assert.True(control.IsValid);
+		}
+
 		// Clearing an animation's time marks removes them all.
 		[Fact]
 		public void AnimationTimeMarksClear()

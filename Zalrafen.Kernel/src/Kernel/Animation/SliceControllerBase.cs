@@ -119,10 +119,10 @@ namespace Zalrafen.Kernel.Animation
                         slice.SliceChanged += slice_SliceChanged;
                         slice.NameChanged += slice_NameChanged;
                     }
+                    // Only a new slice invalidates group A, so validation assigning the same
+                    // slice again leaves the controller valid.
+                    OnSliceChanged();
                 }
-                // Runs even when the value is unchanged, so assigning the same slice still
-                // invalidates group A.
-                OnSliceChanged();
             }
         }
 
