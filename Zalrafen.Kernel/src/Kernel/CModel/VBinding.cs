@@ -779,9 +779,9 @@ namespace Zalrafen.Kernel.CModel
 			switch (bindMethod)
 			{
 				case VPropertyBindMethod.Cast:
-					// Convert.ChangeType passes through values that already have the target type
-					// and formats with the invariant culture.
-					return Convert.ChangeType(source.Value, targetVPD.PropertyType, CultureInfo.InvariantCulture);
+					// The source type is assignable to the target type, so the value passes as it
+					// is (Convert.ChangeType would refuse a base class, interface or object target).
+					return source.Value;
 
 				case VPropertyBindMethod.Convert:
 					{
