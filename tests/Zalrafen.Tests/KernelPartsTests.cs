@@ -215,6 +215,17 @@ namespace Zalrafen.Tests
         }
 
         /// <summary>
+        /// A material node's shade mode as it starts (Inherit), shown by the property editor's
+        /// converter and read back, stays Inherit.
+        /// </summary>
+        [Fact]
+        public void ShadeModeInherit_ShownAndReadBack_StaysInherit()
+        {
+            var tc = Zalrafen.Kernel.EnumEx.TranslateConverter(null, typeof(ShadeMode));
+            Assert.Equal(ShadeMode.Inherit, tc.ConvertFromString(tc.ConvertToString(ShadeMode.Inherit)));
+        }
+
+        /// <summary>
         /// A nexus edge layer whose material source references no material validates to no material
         /// instead of failing.
         /// </summary>

@@ -46,10 +46,10 @@ namespace Zalrafen.Kernel
             SetExtension(typeof(SlimDX.Direct3D9.BlendOperation), default(SlimDX.Direct3D9.BlendOperation), "Inherit");
             SetExtension(typeof(SlimDX.Direct3D9.Compare), default(SlimDX.Direct3D9.Compare), "Inherit");
             SetExtension(typeof(SlimDX.Direct3D9.Cull), default(SlimDX.Direct3D9.Cull), "Inherit");
-            SetExtension(typeof(Zalrafen.Kernel.Engine.ShadeMode), Engine.ShadeMode.Unspecified, "Inherit");
+            SetExtension(typeof(Zalrafen.Kernel.Engine.ShadeMode), Engine.ShadeMode.Inherit, "Inherit");
             SetExtension(typeof(SlimDX.Direct3D9.ColorSource), (SlimDX.Direct3D9.ColorSource)16, "Inherit");
             SetExtension(typeof(SlimDX.Direct3D9.FillMode), default(SlimDX.Direct3D9.FillMode), "Inherit");
-            SetExtension(typeof(Zalrafen.Kernel.Engine.ShadeMode), Engine.ShadeMode.Unspecified, "Inherit");
+            SetExtension(typeof(Zalrafen.Kernel.Engine.ShadeMode), Engine.ShadeMode.Inherit, "Inherit");
             SetExtension(typeof(SlimDX.Direct3D9.StencilOperation), default(SlimDX.Direct3D9.StencilOperation), "Inherit");
         }
 
