@@ -214,6 +214,14 @@ namespace Zalrafen.Tests
             Assert.Equal(ThickLineFlags.CullFront | ThickLineFlags.CullBack, (ThickLineFlags)Field(lines, "flags") & (ThickLineFlags.CullFront | ThickLineFlags.CullRim | ThickLineFlags.CullBack));
         }
 
+        /// <summary>The display text of an off texture function reads back as off.</summary>
+        [Fact]
+        public void ComponentFunctionDisplayText_OfOff_ReadsBackAsOff()
+        {
+            var tc = new ComponentFunctionDisplayTypeConverter();
+            Assert.Equal(TexTarget.Off, ((ComponentFunction)tc.ConvertFromString(tc.ConvertToString(ComponentFunction.Off))).Target);
+        }
+
         /// <summary>
         /// A material node's shade mode as it starts (Inherit), shown by the property editor's
         /// converter and read back, stays Inherit.

@@ -63,9 +63,10 @@ namespace Zalrafen.Kernel.Nodes.Material
 
         public static ComponentFunction FromString(string str)
         {
-            // Only these four names are recognised. Any other text, including null, falls to the
-            // default and gives Diffuse, so text with extra words such as "Inverse" or "masked by"
-            // reads back as Diffuse.
+            // Only these names are recognised; Emsv and Off are the texts ToString writes for
+            // Emissive and Off. Any other text, including null, falls to the default and gives
+            // Diffuse, so text with extra words such as "Inverse" or "masked by" reads back as
+            // Diffuse.
             switch(str)
             {
                 default:
@@ -78,12 +79,17 @@ namespace Zalrafen.Kernel.Nodes.Material
                         return ComponentFunction.DiffAmbi;
                     }
                 case "Emissive":
+                case "Emsv":
                     {
                         return ComponentFunction.Emissive;
                     }
                 case "Alpha":
                     {
                         return ComponentFunction.Alpha;
+                    }
+                case "Off":
+                    {
+                        return ComponentFunction.Off;
                     }
             }
         }
