@@ -60,10 +60,8 @@ namespace Zalrafen.Kernel.Animation.Design
                                 for (int i = 0; i < slicesCount; i++)
                                     names[i] = s[i].Name ?? "";
 
-                                // The first sort orders the names alone; the second call then
-                                // sorts the names again and reorders s to match, so s[i] lines up
+                                // Sorts the names and reorders s to match, so s[i] lines up
                                 // with names[i].
-                                System.Array.Sort(names);
                                 System.Array.Sort(names, s);
 
                                 var pm = new PopupMenu();
