@@ -305,6 +305,22 @@ namespace Zalrafen.Tests
 			Assert.Single(model.GetDeleteItems(CustomModelTypes.Event));
 		}
 
+		// A channel added to a DMX output node is reported as the node's new input, one added to a DMX input node as its new output.
+		[Fact]
+		public void DMXChannelAddedIsReportedOnItsNodesSide()
+		{
+			var scene = new VScene();
+			var dmxOut = new DMXOutput(scene, "out");
+			var dmxIn = new DMXInput(scene, "in");
+			IMember input, output;
+			Assert.True(dmxOut.AddItem(dmxOut.GetAddItems(CustomModelTypes.PropertyInput)[2], "dimmer", "Channels", out input, out output));
+			Assert.Equal("dimmer", input?.Name);
+			Assert.Null(output);
+			Assert.True(dmxIn.AddItem(dmxIn.GetAddItems(CustomModelTypes.PropertyOutput)[2], "pan", "Channels", out input, out output));
+			Assert.Null(input);
+			Assert.Equal("pan", output?.Name);
+		}
+
 		/// <summary>
 		/// On this machine there is no MIDI device (no multimedia API) and no serial port at the index: the
 		/// nodes open none, the MIDI nodes log that, and frames go on.

@@ -347,11 +347,11 @@ namespace Zalrafen.DeviceIO
                 OSCOut.FixupSorting(Properties);
                 if (isDMXOutput)
                 {
-                    newOutput = vp;
+                    newInput = vp;
                 }
                 else
                 {
-                    newInput = vp;
+                    newOutput = vp;
                 }
 
                 // Invalidating B makes the input node reset lastData and re-read every channel
