@@ -17,7 +17,7 @@ namespace Zalrafen.Tests
 				mgr.EnsureFolder(DataPool.Images);
 				System.IO.File.WriteAllText(mgr.FullPath(DataPool.Images, "a1.png"), "x");
 				System.IO.File.WriteAllText(mgr.FullPath(DataPool.Images, "a2.png"), "x");
-				System.IO.File.WriteAllText(mgr.FullPath(DataPool.Images, "b.jpg"), "x");
+				System.IO.File.WriteAllText(mgr.FullPath(DataPool.Images, "b+1.jpg"), "x");
 
 				Uri[] entries = mgr.GetEntries(ZalrafenProjectSchemeManager.GetUri(DataPool.Images, "a*.png"));
 
@@ -27,12 +27,13 @@ namespace Zalrafen.Tests
 				Assert.True(System.IO.File.Exists(path));
 				Assert.Equal(1, length);
 
-				// A pool address as the Designer's file browser makes it leads to the file in the pool's folder.
-				ZalrafenUri jpg = ZalrafenUri.FromDataPool(DataPool.Images, "b.jpg");
+				// A pool address as the Designer's file browser makes it leads to the file in the pool's folder,
+				// a '+' in the name kept as written.
+				ZalrafenUri jpg = ZalrafenUri.FromDataPool(DataPool.Images, "b+1.jpg");
 				DataPool pool;
 				Assert.True(jpg.TryGetDataPool(out pool));
 				Assert.Equal(DataPool.Images, pool);
-				Assert.Equal(mgr.FullPath(DataPool.Images, "b.jpg"), mgr.GetLocalFSPath(jpg, out offset, out length, KeepFilename.Yes, false));
+				Assert.Equal(mgr.FullPath(DataPool.Images, "b+1.jpg"), mgr.GetLocalFSPath(jpg, out offset, out length, KeepFilename.Yes, false));
 			}
 			finally
 			{
