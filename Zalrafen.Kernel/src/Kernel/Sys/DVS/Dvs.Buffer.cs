@@ -119,7 +119,7 @@ namespace Zalrafen.Kernel.Sys.DVS
 		                         int memoryoffset, int memorylineoffset, IntPtr cardoffset, int cardlineoffset,
 		                         int linesize, int linecount)
 		{
-			DvsException.ApiCall(sv_memory_dmaex(sv, true, memoryaddr, memorysize,
+			DvsException.ApiCall(sv_memory_dmaex(sv, false, memoryaddr, memorysize,
 			                                          memoryoffset, memorylineoffset, cardoffset, cardlineoffset,
 			                                          linesize, linecount, 0, IntPtr.Zero), "sv_memory_dmaex failed");
 		}
@@ -127,7 +127,7 @@ namespace Zalrafen.Kernel.Sys.DVS
 		                         int memoryoffset, int memorylineoffset, IntPtr cardoffset, int cardlineoffset,
 		                         int linesize, int linecount)
 		{
-			DvsException.ApiCall(sv_memory_dmaex(sv, false, memoryaddr, memorysize,
+			DvsException.ApiCall(sv_memory_dmaex(sv, true, memoryaddr, memorysize,
 			                                          memoryoffset, memorylineoffset, cardoffset, cardlineoffset,
 			                                          linesize, linecount, 0, IntPtr.Zero), "sv_memory_dmaex failed");
 		}
