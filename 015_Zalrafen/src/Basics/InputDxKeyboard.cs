@@ -206,11 +206,10 @@ namespace Zalrafen.Basics
 			if (!active || checkKey == Key.None || Deactivated) return;
 			if (keyState[checkKey])
 			{
-				// Fires on every poll while the key is held, not only on the transition; only the
-				// Pressed outputs are edge-triggered.
-				_KeyDown.EnqueueFire(EventArgs.Empty, 0);
+				// Fires once on the transition, as the Pressed outputs change.
 				if (!_Pressed.Value)
 				{
+					_KeyDown.EnqueueFire(EventArgs.Empty, 0);
 					_Pressed.SetValue(true);
 					_NotPressed.SetValue(false);
 					Invalidate(BGroup.Input);
@@ -218,10 +217,10 @@ namespace Zalrafen.Basics
 			}
 			else
 			{
-				// Likewise fires on every poll while the key is up.
-				_KeyUp.EnqueueFire(EventArgs.Empty, 0);
+				// Likewise fires once on the release.
 				if (_Pressed.Value)
 				{
+					_KeyUp.EnqueueFire(EventArgs.Empty, 0);
 					_Pressed.SetValue(false);
 					_NotPressed.SetValue(true);
 					Invalidate(BGroup.Input);
