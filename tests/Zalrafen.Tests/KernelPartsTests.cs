@@ -46,12 +46,12 @@ namespace Zalrafen.Tests
         /// The table readers open a DirectWrite FontFace in their constructor, which Linux lacks;
         /// the parser runs on an instance made without it, as ParseTable() hands it the table bytes.
         /// </summary>
-        static object ParseFontTable(string type, string tag)
+        static object ParseFontTable(string type, string tag, byte[] bytes = null)
         {
             Type t = Kernel.GetType("Zalrafen.Fonts." + type, true);
             object table = FormatterServices.GetUninitializedObject(t);
             MethodInfo parse = t.GetMethod("ParseTable", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(BinaryReader) }, null);
-            using (var reader = new BinaryReader(new MemoryStream(FontTable(DejaVuSans, tag))))
+            using (var reader = new BinaryReader(new MemoryStream(bytes ?? FontTable(DejaVuSans, tag))))
                 Assert.True((bool)parse.Invoke(table, new object[] { reader }));
             return table;
         }
@@ -90,6 +90,33 @@ namespace Zalrafen.Tests
             Assert.Contains((ushort)73, latin);
             Assert.Contains((ushort)5042, latin);
             Assert.Empty((List<ushort>)covered.Invoke(gsub, new object[] { new[] { "zzzz" } }));
+        }
+
+        /// <summary>
+        /// A GSUB table whose feature list lies near its end, so that its one feature sits past
+        /// byte 65535 of the table: the glyphs of the lookup that feature uses are covered.
+        /// </summary>
+        [Fact]
+        public void GSubTable_ReadsAFeaturePastByte65535()
+        {
+            var bytes = new byte[0x10006];
+            Action<int, int[]> put = (at, words) =>
+            {
+                for (int i = 0; i < words.Length; i++) { bytes[at + 2 * i] = (byte)(words[i] >> 8); bytes[at + 2 * i + 1] = (byte)words[i]; }
+            };
+            // Version 1.0, script list at 10, feature list at 0xFFF0, lookup list at 32.
+            put(0, new[] { 1, 0, 10, 0xFFF0, 32 });
+            // Script "latn", whose default language system uses feature 0.
+            put(10, new[] { 1, 'l' << 8 | 'a', 't' << 8 | 'n', 8, 4, 0, 0, 0xFFFF, 1, 0 });
+            // One lookup: a single substitution of glyph 7 by 8.
+            put(32, new[] { 1, 4, 1, 0, 1, 8, 1, 6, 1, 1, 1, 7 });
+            // Feature "liga" at 0xFFF0 + 16, using lookup 0.
+            put(0xFFF0, new[] { 1, 'l' << 8 | 'i', 'g' << 8 | 'a', 16 });
+            put(0x10000, new[] { 0, 1, 0 });
+
+            object gsub = ParseFontTable("GSubTable", "GSUB", bytes);
+            MethodInfo covered = gsub.GetType().GetMethod("GetCoveredGlyphs", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.Equal(new ushort[] { 7, 8 }, (List<ushort>)covered.Invoke(gsub, new object[] { new[] { "latn" } }));
         }
     
         static float[,] Noise(NoiseType type, int seed)

@@ -14,7 +14,7 @@ namespace Zalrafen.Fonts
     {
         private string featureTag;
         public string FeatureTag { get { return featureTag; } }
-        internal UInt16 featureOffset;
+        internal int featureOffset;
         internal Feature feature;
 
         internal void Read(BinaryReader reader, int offset)
@@ -22,9 +22,8 @@ namespace Zalrafen.Fonts
             // Exactly four bytes are consumed whatever they decode to, keeping the reader aligned
             // for the offset that follows.
             featureTag = Encoding.UTF8.GetString(reader.ReadBytes(4), 0, 4);
-            // The stored offset is made absolute by adding the base, then cut to 16 bits, so a sum
-            // above 65535 wraps around.
-            featureOffset = (UInt16)(reader.ReadUInt16_BE() + offset);
+            // The stored offset is made absolute by adding the base.
+            featureOffset = reader.ReadUInt16_BE() + offset;
             feature = new Feature();
         }
 
