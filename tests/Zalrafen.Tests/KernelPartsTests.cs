@@ -118,6 +118,30 @@ namespace Zalrafen.Tests
             MethodInfo covered = gsub.GetType().GetMethod("GetCoveredGlyphs", BindingFlags.Instance | BindingFlags.NonPublic);
             Assert.Equal(new ushort[] { 7, 8 }, (List<ushort>)covered.Invoke(gsub, new object[] { new[] { "latn" } }));
         }
+
+        /// <summary>
+        /// LTC at 25 fps in 48 kHz audio: 80 bits of 24 samples a frame, each bit changing level at
+        /// its start and a 1 at its middle too. A frame of zeros and its sync word reads as 25 fps.
+        /// </summary>
+        [Fact]
+        public void LtcWav_ReadsTimecodeOf25FpsAudioAs25Fps()
+        {
+            var ones = new[] { 66, 67, 68, 69, 70, 71, 72, 73, 74, 75, 76, 77, 79 };
+            var samples = new List<short>();
+            short level = 10000;
+            for (int bit = 0; bit < 160; bit++)
+                for (int s = 0; s < 24; s++)
+                {
+                    if (s == 0 || s == 12 && ones.Contains(bit % 80)) level = (short)-level;
+                    samples.Add(level);
+                }
+            Type t = Kernel.GetType("Zalrafen.DeviceIO.LTCwav", true);
+            object ltc = Activator.CreateInstance(t);
+            t.GetMethod("AddData").Invoke(ltc, new object[] { samples.ToArray() });
+            var args = new object[1];
+            Assert.True((bool)t.GetMethod("Analyse").Invoke(ltc, args));
+            Assert.Equal(Zalrafen.Config.MachineConfigFile.CTiming.CTimecodeFormat.F25, ((Zalrafen.DeviceIO.VTimeCode)args[0]).TimeCodeType);
+        }
     
         static float[,] Noise(NoiseType type, int seed)
         {

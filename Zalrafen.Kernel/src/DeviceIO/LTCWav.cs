@@ -73,7 +73,7 @@ namespace Zalrafen.DeviceIO
                 }
                 else
                 {
-                    tc = new VTimeCode(CTimecodeFormat.LTC30, VTimeCodeDirection.Forwards,
+                    tc = new VTimeCode(CTimecodeFormat.F25, VTimeCodeDirection.Forwards,
                         (ushort)ff, (byte)ss, (byte)mm, (ushort)hh, 0);
                 }
                 return true;
@@ -96,7 +96,7 @@ namespace Zalrafen.DeviceIO
                 }
                 else
                 {
-                    tc = new VTimeCode(CTimecodeFormat.LTC30, VTimeCodeDirection.Backwards,
+                    tc = new VTimeCode(CTimecodeFormat.F25, VTimeCodeDirection.Backwards,
                         (ushort)hours, (byte)minutes, (byte)seconds, (ushort)frames, 0);
                 }
                 return true;
