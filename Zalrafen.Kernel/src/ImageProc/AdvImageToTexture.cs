@@ -1405,9 +1405,11 @@ namespace Zalrafen.ImageProc{
 							}
 						}
 
-						// finish job
+						// finish job, unless a newer job for the same creator has replaced it
 						lock (creatorsJob) {
-							creatorsJob.Remove(me.creator);
+							JOB current;
+							if (creatorsJob.TryGetValue(me.creator, out current) && current == me)
+								creatorsJob.Remove(me.creator);
 						}
 					} finally {
 						SEM.Release();
