@@ -34,6 +34,9 @@ namespace Zalrafen.Tests
 				Assert.True(jpg.TryGetDataPool(out pool));
 				Assert.Equal(DataPool.Images, pool);
 				Assert.Equal(mgr.FullPath(DataPool.Images, "b+1.jpg"), mgr.GetLocalFSPath(jpg, out offset, out length, KeepFilename.Yes, false));
+				// So does the pattern an image sequence makes of a numbered file's address.
+				var wildcard = typeof(Zalrafen.ImageProc.ImageSequenceTexture).GetNestedType("IMGSEQ", System.Reflection.BindingFlags.NonPublic).GetMethod("GetWildcard", new[] { typeof(Uri), typeof(UriManager) });
+				Assert.Equal(mgr.FullPath(DataPool.Images, "b+*.jpg"), ((Uri)wildcard.Invoke(null, new object[] { new Uri(mgr.FullPath(DataPool.Images, "b+1.jpg")), null })).LocalPath);
 			}
 			finally
 			{

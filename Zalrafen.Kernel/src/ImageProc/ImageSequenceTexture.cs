@@ -691,7 +691,7 @@ namespace Zalrafen.ImageProc
 
                 String path = null;
                 if (uri.IsAbsoluteUri)
-                    path = System.Web.HttpUtility.UrlDecode(uri.AbsoluteUri);
+                    path = Uri.UnescapeDataString(uri.AbsoluteUri);
                 else
                     path = uriManager.GetLocalFSPath(uri);
 
