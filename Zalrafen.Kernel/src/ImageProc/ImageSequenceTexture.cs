@@ -691,7 +691,7 @@ namespace Zalrafen.ImageProc
 
                 String path = null;
                 if (uri.IsAbsoluteUri)
-                    path = Uri.UnescapeDataString(uri.AbsoluteUri);
+                    path = UriManager.UrlPathDecode(uri.AbsoluteUri);
                 else
                     path = uriManager.GetLocalFSPath(uri);
 

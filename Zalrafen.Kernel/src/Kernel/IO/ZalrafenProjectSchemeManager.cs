@@ -130,7 +130,7 @@ namespace Zalrafen.Kernel.IO
 			// The host names the pool and is matched case-insensitively. An unknown host throws
 			// here before any file access.
 			DataPool pool = (DataPool) Enum.Parse(typeof(DataPool), uri.Host, true);
-			string relPath = Uri.UnescapeDataString(uri.AbsolutePath);
+			string relPath = UriManager.UrlPathDecode(uri.AbsolutePath);
 			while ((relPath.Length > 0) && (relPath[0] == '/')) relPath = relPath.Substring(1);
 			string path = GetPoolFilePath(pool, relPath);
 
@@ -146,7 +146,7 @@ namespace Zalrafen.Kernel.IO
 			try
 			{
 				pool = (DataPool)Enum.Parse(typeof(DataPool), uri.Host, true);
-				relPath = Uri.UnescapeDataString(uri.AbsolutePath);
+				relPath = UriManager.UrlPathDecode(uri.AbsolutePath);
 				while ((relPath.Length > 0) && (relPath[0] == '/')) relPath = relPath.Substring(1);
 				result = new FileInfo(GetPoolFilePath(pool, relPath)).Length;
 			}
@@ -162,7 +162,7 @@ namespace Zalrafen.Kernel.IO
 		internal override string GetLocalFSPathUnchecked(Uri uri)
 		{
 			DataPool pool = (DataPool)Enum.Parse(typeof(DataPool), uri.Host, true);
-			string relPath = Uri.UnescapeDataString(uri.AbsolutePath);
+			string relPath = UriManager.UrlPathDecode(uri.AbsolutePath);
 			while ((relPath.Length > 0) && (relPath[0] == '/')) relPath = relPath.Substring(1);
 			return GetPoolFilePath(pool, relPath);
 		}
@@ -170,7 +170,7 @@ namespace Zalrafen.Kernel.IO
 		protected override string GetLocalFSPathCore(Uri uri, out long offset, out long length, KeepFilename keepFilename, bool isDirectory)
 		{
 			DataPool pool = (DataPool)Enum.Parse(typeof(DataPool), uri.Host, true);
-			string relPath = Uri.UnescapeDataString(uri.AbsolutePath);
+			string relPath = UriManager.UrlPathDecode(uri.AbsolutePath);
 			while ((relPath.Length > 0) && (relPath[0] == '/')) relPath = relPath.Substring(1);
 			string path = GetPoolFilePath(pool, relPath);
 
@@ -183,7 +183,7 @@ namespace Zalrafen.Kernel.IO
 		protected override System.Uri[] GetEntriesCore(Uri pattern)
 		{
 			DataPool pool = (DataPool) Enum.Parse(typeof(DataPool), pattern.Host, true);
-			string relPath = Uri.UnescapeDataString(pattern.AbsolutePath);
+			string relPath = UriManager.UrlPathDecode(pattern.AbsolutePath);
 			while ((relPath.Length > 0) && (relPath[0] == '/')) relPath = relPath.Substring(1);
 
 			string poolDirPath = FullPath(pool);
@@ -204,7 +204,7 @@ namespace Zalrafen.Kernel.IO
 		protected override Stream GetReadStreamCore(Uri uri)
 		{
 			DataPool pool = (DataPool)Enum.Parse(typeof(DataPool), uri.Host, true);
-			string relPath = Uri.UnescapeDataString(uri.AbsolutePath);
+			string relPath = UriManager.UrlPathDecode(uri.AbsolutePath);
 			while ((relPath.Length > 0) && (relPath[0] == '/')) relPath = relPath.Substring(1);
 			string path = GetPoolFilePath(pool, relPath);
 
@@ -215,7 +215,7 @@ namespace Zalrafen.Kernel.IO
 		protected override Stream GetWriteStreamCore(Uri uri)
 		{
 			DataPool pool = (DataPool)Enum.Parse(typeof(DataPool), uri.Host, true);
-			string relPath = Uri.UnescapeDataString(uri.AbsolutePath);
+			string relPath = UriManager.UrlPathDecode(uri.AbsolutePath);
 			while ((relPath.Length > 0) && (relPath[0] == '/')) relPath = relPath.Substring(1);
 			string path = GetPoolFilePath(pool, relPath);
 			string dir = Path.GetDirectoryName(path);
@@ -234,7 +234,7 @@ namespace Zalrafen.Kernel.IO
 				fileWatcher = new FileWatcher();
 
 			DataPool pool = (DataPool) Enum.Parse(typeof(DataPool), uri.Host, true);
-			string relPath = Uri.UnescapeDataString(uri.AbsolutePath);
+			string relPath = UriManager.UrlPathDecode(uri.AbsolutePath);
 			while ((relPath.Length > 0) && (relPath[0] == '/')) relPath = relPath.Substring(1);
 			string path = GetPoolFilePath(pool, relPath);
 			
@@ -246,7 +246,7 @@ namespace Zalrafen.Kernel.IO
 			if (fileWatcher != null)
 			{
 				DataPool pool = (DataPool) Enum.Parse(typeof(DataPool), uri.Host, true);
-				string relPath = Uri.UnescapeDataString(uri.AbsolutePath);
+				string relPath = UriManager.UrlPathDecode(uri.AbsolutePath);
 				while ((relPath.Length > 0) && (relPath[0] == '/')) relPath = relPath.Substring(1);
 				string path = GetPoolFilePath(pool, relPath);
 
