@@ -321,6 +321,64 @@ namespace Zalrafen.Tests
 			Assert.Equal("pan", output?.Name);
 		}
 
+		// The channels added to a DMX output node (its inputs) and to a DMX input node (its outputs) can be deleted.
+		[Fact]
+		public void DMXChannelsOfEitherNodeCanBeDeleted()
+		{
+			var scene = new VScene();
+			var dmxOut = new DMXOutput(scene, "out");
+			IMember input, output;
+			dmxOut.AddItem(dmxOut.GetAddItems(CustomModelTypes.PropertyInput)[2], "dimmer", "Channels", out input, out output);
+			Assert.Equal(CustomModelTypes.PropertyInput, dmxOut.CanDelete);
+			var dmxIn = new DMXInput(scene, "in");
+			dmxIn.AddItem(dmxIn.GetAddItems(CustomModelTypes.PropertyOutput)[2], "pan", "Channels", out input, out output);
+			Assert.Equal(CustomModelTypes.PropertyOutput, dmxIn.CanDelete);
+		}
+
+		/// <summary>A DMX driver with one input universe, whose channels the test sets.</summary>
+		sealed class OneUniverseDriver : Zalrafen.Kernel.DMX.IDMXDriver, Zalrafen.Kernel.DMX.IDMXInputUniverse
+		{
+			public readonly byte[] Channels = new byte[512];
+			public bool Active => true;
+			public byte[] GetChannels() => (byte[])Channels.Clone();
+			public Zalrafen.Kernel.DMX.IDMXInputUniverse GetInputUniverse(int index) => this;
+			public int GetInputUniverseCount() => 1;
+			public Zalrafen.Kernel.DMX.IDMXOutputUniverse GetOutputUniverse(int index) => null;
+			public int GetOutputUniverseCount() => 0;
+			public bool GetTrigger(Zalrafen.Kernel.DMX.DMXTriggerType type, int index) => false;
+			public void OnPreValidate() { }
+			public void OnPostValidate() { }
+			public void Dispose() { }
+		}
+
+		// A DMX input node with three channels, the first of which changes: its Changed event fires once in that frame.
+		[Fact]
+		public void DMXInputFiresChangedOncePerFrame()
+		{
+			var driver = new OneUniverseDriver();
+			using (new BareLocalMachine(Zalrafen.Config.MachineConfigFile.CreateDefault()))
+			{
+				typeof(MachineManager).Assembly.GetType("Zalrafen.Kernel.Sys.MachineManagerInternal")
+					.GetField("dmxDriver", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+					.SetValue(MachineManager.Local, driver);
+				var scene = new VScene();
+				var dmxIn = new DMXInput(scene, "in");
+				IMember input, output;
+				foreach (string name in new[] { "a", "b", "c" })
+					dmxIn.AddItem(dmxIn.GetAddItems(CustomModelTypes.PropertyOutput)[2], name, "Channels", out input, out output);
+				int fired = 0;
+				scene.EventFired += (item, ev, e) => { if (ev.Name == "Changed") fired++; };
+				scene.Phase_Validate(null, null);
+
+				driver.Channels[0] = 9;
+				scene.Phase_GenerateValues(null, null);
+				scene.Phase_Validate(null, null);
+				scene.Phase_GenerateValues(null, null);
+				Assert.Equal(9, dmxIn.Properties["a"].GetValue(dmxIn));
+				Assert.Equal(1, fired);
+			}
+		}
+
 		/// <summary>
 		/// On this machine there is no MIDI device (no multimedia API) and no serial port at the index: the
 		/// nodes open none, the MIDI nodes log that, and frames go on.

@@ -180,7 +180,7 @@ namespace Zalrafen.DeviceIO
 
         #region ICustomModel3 Members
         public CustomModelTypes CanAdd => ModelType;
-        public CustomModelTypes CanDelete => Properties.OfType<VDynamicPropertyDescriptor>().Any(v => v.IsOutput) ? ModelType : CustomModelTypes.None;
+        public CustomModelTypes CanDelete => Properties.OfType<VDynamicPropertyDescriptor>().Any(v => v.IsOutput != isDMXOutput) ? ModelType : CustomModelTypes.None;
         public string DefaultCategory => "Channels";
 
         protected bool isDMXOutput = false;  
@@ -750,14 +750,14 @@ namespace Zalrafen.DeviceIO
 
                         ch += size;
                     }
-                    // The Changed event fires only when a later frame differs from the one before,
-                    // never for the initial read after a reset, and it marks BGroup.z so
-                    // dependents are revalidated.
-                    if (changed && !first)
-                    {
-                        _Changed.EnqueueFire(EventArgs.Empty);
-                        groups |= BGroup.z;
-                    }
+                }
+                // The Changed event fires once per frame, only when it differs from the one before,
+                // never for the initial read after a reset, and it marks BGroup.z so dependents are
+                // revalidated.
+                if (changed && !first)
+                {
+                    _Changed.EnqueueFire(EventArgs.Empty);
+                    groups |= BGroup.z;
                 }
             }
 
