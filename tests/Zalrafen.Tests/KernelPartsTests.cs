@@ -345,5 +345,14 @@ namespace Zalrafen.Tests
             foreach (var p in new[] { (IppState.TailColorDiffKeyPara)Field(key, "para"), video })
                 Assert.Equal(new[] { 1f, 1f, 1f }, new[] { p.mati.x + p.matj.x + p.matk.x, p.mati.y + p.matj.y + p.matk.y, p.mati.z + p.matj.z + p.matk.z }.Select(v => (float)Math.Round(v, 3)));
         }
+
+        /// <summary>A tracking receiver's UDP reader, whose socket is bound and never connected, closes it on Dispose.</summary>
+        [Fact]
+        public void WaitingUdpReader_Dispose_ClosesItsBoundSocket()
+        {
+            var reader = new Zalrafen.Kernel.Sys.WaitingUdpReader(0);
+            reader.Dispose();
+            Assert.False(reader.Wait(0));
+        }
     }
 }

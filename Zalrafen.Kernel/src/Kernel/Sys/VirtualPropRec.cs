@@ -260,7 +260,10 @@ namespace Zalrafen.Kernel.Sys
             {
                 if (socket != null)
                 {
-                    socket.Shutdown(SocketShutdown.Both);
+                    // The datagram socket is only bound, never connected, and some systems refuse
+                    // Shutdown on it; Close still releases it.
+                    try { socket.Shutdown(SocketShutdown.Both); }
+                    catch (SocketException) { }
                     socket.Close();
                     socket = null;
                 }
