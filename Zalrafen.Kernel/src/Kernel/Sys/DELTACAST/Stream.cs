@@ -84,20 +84,16 @@ namespace Zalrafen.Kernel.Sys.DELTACAST
                 }
                 return format;
             }
-            // Unlike the other setters, this one neither checks disposal nor reports failure. Any
-            // error is swallowed, and a failure part way through leaves the width or height
-            // already applied.
+            // Like the other setters, a failure throws. It stops at that step and leaves the
+            // values set before it applied.
             set
             {
-                try
-                {
-                    VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_WIDTH, value.Width), "Set DVI_ACTIVE_WIDTH");
-                    VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_HEIGHT, value.Height), "Set DVI_ACTIVE_HEIGHT");
-                    // RefreshRate is not written back, so only width, height and interlacing take
-                    // effect from the value assigned.
-                    VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.INTERLACED, value.Interlaced ? 1 : 0), "Set DVI_INTERLACED");
-                }
-                catch { }
+                this.CheckDisposed();
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_WIDTH, value.Width), "Set DVI_ACTIVE_WIDTH");
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.ACTIVE_HEIGHT, value.Height), "Set DVI_ACTIVE_HEIGHT");
+                // RefreshRate is not written back, so only width, height and interlacing take
+                // effect from the value assigned.
+                VHD.CALL(VHD.VHD_SetStreamProperty(this.strmhandle, VHD.DviStreamProperty.INTERLACED, value.Interlaced ? 1 : 0), "Set DVI_INTERLACED");
             }
         }
 
