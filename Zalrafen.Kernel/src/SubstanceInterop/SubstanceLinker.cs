@@ -452,11 +452,12 @@ public static class SubstanceLinker {
         [FieldOffset(32)] public uint sourcesRevision;
     }
     /// <summary>
-    /// ptr occupies 0 to 8 and size 8 to 16, which makes Buffer 16 bytes on a 64-bit process.
+    /// ptr occupies 0 to 8 and size 8 to 16, which makes Buffer 16 bytes on a 64-bit process. ptr
+    /// points to size bytes of the assembly, handed over unchanged, as PushAssemblyMemory takes them.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
     public struct Buffer {
-        [FieldOffset(0), MarshalAs(UnmanagedType.LPStr)] public string ptr;
+        [FieldOffset(0)] public IntPtr ptr;
         [FieldOffset(8)] public UInt64 size;
     }
 
@@ -503,17 +504,19 @@ public static class SubstanceLinker {
 
     /// <summary>
     /// buffer, filepathA and filepathW all overlap at offset 8, and srcType decides which one the
-    /// linker reads. uid sits at 24, right after the 16-byte Buffer.
+    /// linker reads. uid sits at 24, right after the 16-byte Buffer. Being a union, its fields are
+    /// native pointers: a string field would take the same place as the others.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
     public struct Push {
         [FieldOffset(0)] public PushSrcType srcType;
         [FieldOffset(8)] public Buffer buffer;
-        [FieldOffset(8), MarshalAs(UnmanagedType.LPStr)] public string filepathA;
+        [FieldOffset(8)] public IntPtr filepathA;
         /// <summary>
-        /// filepathW is marshalled as LPWStr, matching the wide path that Src_FilepathW names.
+        /// filepathW points to the wide path that Src_FilepathW names (Marshal.StringToHGlobalUni),
+        /// filepathA to a narrow one (Marshal.StringToHGlobalAnsi).
         /// </summary>
-        [FieldOffset(8), MarshalAs(UnmanagedType.LPWStr)] public string filepathW;
+        [FieldOffset(8)] public IntPtr filepathW;
         [FieldOffset(24)] public uint uid;
     }
 
