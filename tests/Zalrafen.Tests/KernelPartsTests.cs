@@ -317,6 +317,45 @@ namespace Zalrafen.Tests
             Assert.Equal(new float[] { 1, 2, 3, 4, 5, 6, 7, 8 }, dest);
         }
 
+        /// <summary>
+        /// Emitter data with Size, Width and Rotation puts each value of a record in its own slot of
+        /// the data emitter's layout.
+        /// </summary>
+        [Fact]
+        public void EmitDataMulti_SizeWidthRotation_FillTheirOwnSlots()
+        {
+            var host = new ParticleSystem(new Zalrafen.Kernel.Sys.VScene(), "p");
+            var multi = new VGroupProperty<PgEmitDataProvider>(host, BGroup.A).SelectPreset<PgEmitDataMulti>();
+            var attributes = ParaEmitDataAttr.Size | ParaEmitDataAttr.Width | ParaEmitDataAttr.Rotation;
+            ((VInt32)Field(multi, "Attributes")).SetValue((int)attributes);
+            ((VArray<float>)Field(multi, "Data")).SetValue(new float[] { 2, 3, 4 });
+            var groups = BGroup.A | BGroup.B;
+            multi.Validate(null, null, ref groups);
+            var layout = (EmitDataLayout)typeof(PgEmitData).GetMethod("MakeLayout", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { attributes });
+            var dest = new float[layout.Stride];
+            DesignerEditorsTests.Call(multi, "UpdateParticleData", 1, layout, dest);
+            Assert.Equal(new float[] { 2, 3, 4 }, dest);
+        }
+
+        /// <summary>
+        /// A collision plane with events off reports no event link name; with events on it reports
+        /// its event name.
+        /// </summary>
+        [Fact]
+        public void CollisionPlane_ReportsItsEventNameOnlyWithEventsOn()
+        {
+            var plane = new VGroupProperty<PgParticleModule>(new ParticleSystem(new Zalrafen.Kernel.Sys.VScene(), "p"), BGroup.A).SelectPreset<PgAnimCollisionPlane>();
+            var stream = new ParticleEngine().AddStream(10);
+            foreach (var on in new[] { false, true })
+            {
+                ((VBoolean)Field(plane, "EventEnable")).SetValue(on);
+                DesignerEditorsTests.Call(plane, "Init", stream, null, null);
+                var names = new List<string>();
+                DesignerEditorsTests.Call(plane, "AllLinkNames", names);
+                Assert.Equal(on ? new[] { "LinkName" } : new string[0], names);
+            }
+        }
+
         /// <summary>A gain effect at Gain 50 with a white tint multiplies the layer's colour by a half and keeps its alpha.</summary>
         [Fact]
         public void IppGain_AtGainFifty_HalvesTheColour()

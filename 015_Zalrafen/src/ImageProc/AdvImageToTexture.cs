@@ -146,10 +146,12 @@ namespace Zalrafen.ImageProc
 						jobPS.Clear();
 
 					}
-					// Polls every 100 ms until DONE clears ar, which marks the worker as finished.
-					while(ar != null)
+					// Polls every 100 ms until ar is cleared, which marks the worker as finished. ar is
+					// read once per round, as the worker may clear it between a check and its use.
+					System.IAsyncResult running;
+					while((running = ar) != null)
 					{
-						ar.AsyncWaitHandle.WaitOne(100, false);
+						running.AsyncWaitHandle.WaitOne(100, false);
 					}
 					// Clears the texture of the last job the worker took, in case it was already
 					// set on the lost device.

@@ -1457,8 +1457,10 @@ namespace Zalrafen.ImageProc{
 					System.Threading.Monitor.Enter(creatorsJob);
 					try {
 						foreach (var kvp in creatorsJob) {
-							if (kvp.Value.ar != null)
-								kvp.Value.ar.AsyncWaitHandle.WaitOne(100, false);
+							// ar is read once, as DONE may clear it between a check and its use.
+							var running = kvp.Value.ar;
+							if (running != null)
+								running.AsyncWaitHandle.WaitOne(100, false);
 						}
 					} finally {
 						System.Threading.Monitor.Exit(creatorsJob);

@@ -185,9 +185,8 @@ namespace Zalrafen.Kernel.Layers
             if (trackedNode != null
                     && absIndex >= 0)
             {
-                // An index past the count falls back to 0. An index equal to the count finds no
-                // tracker.
-                if (absIndex > trackedNode.AbsNodeCount)
+                // An index at or past the count falls back to 0.
+                if (absIndex >= trackedNode.AbsNodeCount)
                 {
                     absIndex = 0;
                 }

@@ -128,10 +128,10 @@ namespace Zalrafen.Kernel.Particles
                     }
 
                     if (attributes.HasFlag(ParaEmitDataAttr.Size)) { dest[destPos + layout.SizeOffset] = data[srcPos++]; }
-                    if (attributes.HasFlag(ParaEmitDataAttr.Width)) { dest[destPos + layout.SizeOffset] = data[srcPos++]; }
-                    if (attributes.HasFlag(ParaEmitDataAttr.Length)) { dest[destPos + layout.SizeOffset] = data[srcPos++]; }
-                    if (attributes.HasFlag(ParaEmitDataAttr.Rotation)) { dest[destPos + layout.SizeOffset] = data[srcPos++]; }
-                    if (attributes.HasFlag(ParaEmitDataAttr.Lifetime)) { dest[destPos + layout.SizeOffset] = data[srcPos++]; }
+                    if (attributes.HasFlag(ParaEmitDataAttr.Width)) { dest[destPos + layout.WidthOffset] = data[srcPos++]; }
+                    if (attributes.HasFlag(ParaEmitDataAttr.Length)) { dest[destPos + layout.LengthOffset] = data[srcPos++]; }
+                    if (attributes.HasFlag(ParaEmitDataAttr.Rotation)) { dest[destPos + layout.SpriteRotationOffset] = data[srcPos++]; }
+                    if (attributes.HasFlag(ParaEmitDataAttr.Lifetime)) { dest[destPos + layout.LifetimeOffset] = data[srcPos++]; }
                 }
             }
 
@@ -182,10 +182,10 @@ namespace Zalrafen.Kernel.Particles
 
                 // The scalar attributes all default to 1.
                 if (attributes.HasFlag(ParaEmitDataAttr.Size)) { dest[destPos + layout.SizeOffset] = 1; }
-                if (attributes.HasFlag(ParaEmitDataAttr.Width)) { dest[destPos + layout.SizeOffset] = 1; }
-                if (attributes.HasFlag(ParaEmitDataAttr.Length)) { dest[destPos + layout.SizeOffset] = 1; }
-                if (attributes.HasFlag(ParaEmitDataAttr.Rotation)) { dest[destPos + layout.SizeOffset] = 1; }
-                if (attributes.HasFlag(ParaEmitDataAttr.Lifetime)) { dest[destPos + layout.SizeOffset] = 1; }
+                if (attributes.HasFlag(ParaEmitDataAttr.Width)) { dest[destPos + layout.WidthOffset] = 1; }
+                if (attributes.HasFlag(ParaEmitDataAttr.Length)) { dest[destPos + layout.LengthOffset] = 1; }
+                if (attributes.HasFlag(ParaEmitDataAttr.Rotation)) { dest[destPos + layout.SpriteRotationOffset] = 1; }
+                if (attributes.HasFlag(ParaEmitDataAttr.Lifetime)) { dest[destPos + layout.LifetimeOffset] = 1; }
             }
 
         }

@@ -111,7 +111,7 @@ namespace Zalrafen.Kernel.Particles
     #region Apply
     /// <summary>
     /// Registers the touch module; which touch it follows and where touch, hover and feedback
-    /// go are set here only.
+    /// go are set here only, and ClickEventName is shown only while ClickEventEnable is set.
     /// </summary>
     internal override unsafe ParticleModuleInstance Init(ParticleStream stream, VRenderer renderer, VDevice device)
     {
@@ -124,6 +124,12 @@ namespace Zalrafen.Kernel.Particles
       inst.Para->TouchToAttr = (ParaAnimTouchOutputAttr)TouchToAttr.Value;
       inst.Para->HoverToAttr = (ParaAnimTouchOutputAttr)HoverToAttr.Value;
       inst.Para->FeedbackSelect = (ParaAnimTouchFeedbackSelect)FeedbackSelect.Value;
+      var hide = !ClickEventEnable.Value;
+      if (ClickEventName.Hidden != hide)
+      {
+        ClickEventName.Hidden = hide;
+        Global.GLOBALBRIDGE?.RefreshEditors(ClickEventName, false);
+      }
       return inst;
     }
 

@@ -27,6 +27,9 @@ namespace Zalrafen.Kernel.Particles
     public int ColorAlphaOffset;
     public int TangentOffset;
     public int SizeOffset;
+    public int WidthOffset;
+    public int LengthOffset;
+    public int LifetimeOffset;
     public int Aux0Offset;
     public int Aux1Offset;
     public int Aux2Offset;

@@ -66,8 +66,8 @@ namespace Zalrafen.Kernel.Particles
         }
 
         /// <summary>
-        /// Registers the collision module; Mode is set here only, and Elasticity is shown for
-        /// the bounce mode.
+        /// Registers the collision module; Mode is set here only, Elasticity is shown for the
+        /// bounce mode and EventName while events are enabled.
         /// </summary>
         unsafe internal override ParticleModuleInstance Init( ParticleStream stream, Gfx.VRenderer renderer, Gfx.VDevice device )
         {
@@ -111,8 +111,9 @@ namespace Zalrafen.Kernel.Particles
         }
 
         /// <summary>
-        /// Keeps Elasticity visible only in Bounce mode. The editor is refreshed only when
-        /// visibility actually changes, which avoids redundant refreshes.
+        /// Keeps Elasticity visible only in Bounce mode and EventName only while EventEnable is
+        /// set. The editor is refreshed only when visibility actually changes, which avoids
+        /// redundant refreshes.
         /// </summary>
         void Hide( Instance inst )
         {
@@ -121,6 +122,12 @@ namespace Zalrafen.Kernel.Particles
             {
                 Elasticity.Hidden = hide;
                 Global.GLOBALBRIDGE?.RefreshEditors( Elasticity, false );
+            }
+            var hideEvent = !EventEnable.Value;
+            if( EventName.Hidden != hideEvent )
+            {
+                EventName.Hidden = hideEvent;
+                Global.GLOBALBRIDGE?.RefreshEditors( EventName, false );
             }
         }
 
@@ -142,8 +149,8 @@ namespace Zalrafen.Kernel.Particles
         }
 
         /// <summary>
-        /// Adds EventName only when the module is enabled and that property is visible. A null name
-        /// is skipped.
+        /// Adds EventName only when the module is enabled and that property is visible (events
+        /// enabled). A null name is skipped.
         /// </summary>
         internal override void AllLinkNames( System.Collections.Generic.List<string> names )
         {

@@ -187,7 +187,7 @@ namespace Zalrafen.Kernel.Particles
 
     /// <summary>
     /// Positions, speeds, forward and tangent vectors take three floats, colour with alpha and
-    /// each aux channel four, size, sprite rotation and animation one.
+    /// each aux channel four, size, width, length, sprite rotation, animation and lifetime one.
     /// </summary>
     static EmitDataLayout MakeLayout(ParaEmitDataAttr attributes)
     {
@@ -206,8 +206,11 @@ namespace Zalrafen.Kernel.Particles
       layout.TangentOffset = place(ParaEmitDataAttr.Tangent, 3);
       layout.ColorAlphaOffset = place(ParaEmitDataAttr.ColorAlpha, 4);
       layout.SizeOffset = place(ParaEmitDataAttr.Size, 1);
+      layout.WidthOffset = place(ParaEmitDataAttr.Width, 1);
+      layout.LengthOffset = place(ParaEmitDataAttr.Length, 1);
       layout.SpriteRotationOffset = place(ParaEmitDataAttr.SpriteRotation, 1);
       layout.AnimationOffset = place(ParaEmitDataAttr.SpriteAnimation, 1);
+      layout.LifetimeOffset = place(ParaEmitDataAttr.Lifetime, 1);
       layout.Aux0Offset = place(ParaEmitDataAttr.Aux0, 4);
       layout.Aux1Offset = place(ParaEmitDataAttr.Aux1, 4);
       layout.Aux2Offset = place(ParaEmitDataAttr.Aux2, 4);
