@@ -49,6 +49,9 @@ namespace Zalrafen.Video
             //Set CaptureGraph's filter graph to ours
             capGB.SetFiltergraph(graphBuilder);
 
+            //Render from CaptureGraph -> VMR9 filter
+            graphBuilder.Connect(source.Pins[PinCategory.Capture].IPin, vmr9.Pins[0].IPin);
+
             Run();
         }
 
