@@ -243,6 +243,27 @@ namespace Zalrafen.Tests
             Assert.False(abs.HasBoundTouch(second));
         }
 
+        // A touch teleport linked twice teleports from its second instance, then that link goes: the layer's teleport
+        // tracker falls back to the instance that is left.
+        [Fact]
+        public void Touch_teleport_tracker_falls_back_to_the_instance_left()
+        {
+            var teleport = Shown(scene => new Zalrafen.Basics.GestureTouchTeleport(scene, "teleport"));
+            var scene = (VScene)teleport.Site;
+            var root = (Zalrafen.Kernel.Layers.Layer3DRoot)Zalrafen.Kernel.Layers.LayerManager.GetLayerForComponent(teleport).LayerRoot;
+            var second = root.LinkLists[0].LinkTo(teleport);
+            TestMachine.RunFrames(scene, 1);
+            var abs = (Zalrafen.Basics.GestureBase.ABS)teleport.AbsNodes.Nodes[1];
+            abs.HandleTouchBegin(TestMachine.Renderer, new DeviceMultiTouch.TouchEventEntry(new Touch2D("1", Touch.TouchType.Cursor, 1, 10, 10) { Pressure = 1 }, DeviceMultiTouch.TouchState.Down));
+
+            Zalrafen.Kernel.CModel.VLinkManager.Unlink(new[] { second }, false);
+            TestMachine.RunFrames(scene, 1);
+            scene.NeedSave = false;
+
+            var tracker = typeof(Zalrafen.Kernel.Layers.Layer3DRoot).GetProperty("TeleportTracker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(root);
+            Assert.Same(teleport.FirstAbsNode, tracker.GetType().GetProperty("Tracker").GetValue(tracker));
+        }
+
         // An arrange whose items a layout controls, shown, then given a third item: the frame that makes its nodes anew
         // lays them out with the layout at once.
         [Fact]
