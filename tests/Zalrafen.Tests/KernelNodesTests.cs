@@ -208,6 +208,22 @@ namespace Zalrafen.Tests
 			Assert.Equal(2f, rig.Slices[0].maxT);
 		}
 
+		/// <summary>A depth node with test and writing off, converted to a material, keeps both off.</summary>
+		[Fact]
+		public void ZFunctionResolvedToAMaterialKeepsDepthTestAndWriteOff()
+		{
+			var scene = new VScene();
+			var z = new ZFunction(scene, "z") { Enabled = Zalrafen.Kernel.YesNo.No, Write = Zalrafen.Kernel.YesNo.No, Function = Zalrafen.Kernel.Engine.CompareFunc.Always };
+			scene.MainContainer.Components.Add(z);
+			int sort, nodes;
+			Assert.Null(((ILegacyComponentResolvable)z).AutoResolve(false, out sort, out nodes));
+
+			var material = scene.MainContainer.Components.OfType<MaterialV6>().Single().MaterialDefinition;
+			object zbuffer = ((VGroupProperty<PgZBufferBase>)DesignerEditorsTests.Field(material, "ZBuffer")).Value;
+			Assert.False(((VBoolean)DesignerEditorsTests.Field(zbuffer, "Test")).Value);
+			Assert.False(((VBoolean)DesignerEditorsTests.Field(zbuffer, "Write")).Value);
+		}
+
 		/// <summary>The external licence check ExternalLicense names below: it tells what it was asked with.</summary>
 		public static int ExternalCheck(string vendor, string product, Version version, bool designMode, long? serial, char? drive, out string text)
 		{

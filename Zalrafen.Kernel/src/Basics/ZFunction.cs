@@ -79,6 +79,9 @@ namespace Zalrafen.Basics
 				string m = "MaterialZBuffer";
 				Zalrafen.Kernel.CModel.ResolveHelper.ReBind(mat, m + "Test", this, "Enabled", oldBindings);
 				Zalrafen.Kernel.CModel.ResolveHelper.ReBind(mat, m + "Write", this, "Write", oldBindings);
+				// Test and Write are booleans, and the YesNo values copied above would turn No into true.
+				zb.Test.SetValue(Enabled == Zalrafen.Kernel.YesNo.Yes);
+				zb.Write.SetValue(Write == Zalrafen.Kernel.YesNo.Yes);
 				Zalrafen.Kernel.CModel.ResolveHelper.ReBind(mat, m + "Function", this, "Function", oldBindings);
 				Zalrafen.Kernel.CModel.ResolveHelper.ReBind(mat, m + "Bias", this, "Bias", oldBindings);
 				Zalrafen.Kernel.CModel.ResolveHelper.ReBind(mat, m + "Slope", this, "Slope", oldBindings);
