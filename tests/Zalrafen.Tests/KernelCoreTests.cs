@@ -138,6 +138,13 @@ namespace Zalrafen.Tests
 		}
 
 		[Fact]
+		public void SymbolKeepsItsNameThroughTheFormat()
+		{
+			var symbol = new Zalrafen.Kernel.CModel.Symbol("pos2", Zalrafen.Kernel.Remoting.Description.SymbolReaderScope.Global, (Zalrafen.Kernel.CModel.VMethod)null);
+			Assert.Equal("pos2", ((Zalrafen.Kernel.CModel.Symbol)Read(Write(symbol))).Name);
+		}
+
+		[Fact]
 		public void StreamThatIsNoVbinIsRefused()
 		{
 			var ex = Assert.Throws<SerializationException>(() => Read(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }));

@@ -81,9 +81,9 @@ namespace Zalrafen.Kernel.CModel
 
         void IVSerializable.Serialize(ISerializer serializer, StreamingContext context)
         {
-            // Written as version 1: type byte, scope byte, then only the member that matches the
-            // type. Deserialize reads in this same order.
-            serializer.WriteVersion(1);
+            // Written as version 2: type byte, scope byte, then only the member that matches the
+            // type, then the name (added in version 2). Deserialize reads in this same order.
+            serializer.WriteVersion(2);
 
             serializer.Write((byte)symbolType);
             serializer.Write((byte)symbolScope);
@@ -94,11 +94,12 @@ namespace Zalrafen.Kernel.CModel
                 case SymbolType.Event: serializer.Write(vEvent); break;
                 case SymbolType.Method: serializer.Write(vMethod); break;
             }
+            serializer.Write(name);
         }
 
         void IVSerializable.Deserialize(IDeserializer deserializer, StreamingContext context)
         {
-            deserializer.ReadVersion(1);
+            byte version = deserializer.ReadVersion(2);
 
             // The payload read depends on the type byte just read, so an unknown type byte reads
             // no object and leaves all three members null.
@@ -112,6 +113,8 @@ namespace Zalrafen.Kernel.CModel
                 case SymbolType.Event: vEvent = (VEvent)deserializer.ReadObject(); break;
                 case SymbolType.Method: vMethod = (VMethod)deserializer.ReadObject(); break;
             }
+            // Streams written before version 2 carry no name.
+            if (version >= 2) name = deserializer.ReadString();
         }
 
         public bool CouldBindTo(Symbol to) { return CouldBind(this, to); }
