@@ -405,13 +405,14 @@ namespace Zalrafen.Kernel.Gfx
             base.SetViewParameters(camParameters.CameraPosition,
                 camParameters.TargetPosition);
 
-            // This is the inverse of FillCameraParameters: its ModelRotation came from
-            // lastModelRotation and seeds both fields here.
+            // This is the inverse of FillCameraParameters: its ModelRotation is the accumulated
+            // model rotation, and the last arcball rotation is the restored arcball's own, so the
+            // next FrameMove adds no rotation.
             viewArcball.CurrentQuaternion = camParameters.ViewQuaternion;
             lastCameraRotation = camParameters.CameraRotation;
             worldArcball.CurrentQuaternion = camParameters.WorldQuaternion;
             modelRotation = camParameters.ModelRotation;
-            lastModelRotation = camParameters.ModelRotation;
+            lastModelRotation = worldArcball.RotationMatrix;
             modelCenter = camParameters.ModelCenter;
             this.SetRadius(camParameters.Radius);
             viewInitialized = true;
@@ -442,7 +443,7 @@ namespace Zalrafen.Kernel.Gfx
             // A non-null instance is reused and returned instead of allocating.
             if (cp != null)
             {
-                cp.ModelRotation = lastModelRotation;
+                cp.ModelRotation = modelRotation;
                 cp.CameraRotation = lastCameraRotation;
                 cp.WorldQuaternion = worldArcball.CurrentQuaternion;
                 cp.ViewQuaternion = viewArcball.CurrentQuaternion;
@@ -454,7 +455,7 @@ namespace Zalrafen.Kernel.Gfx
             }
             else
             {
-                return new CameraParameters(lastModelRotation, lastCameraRotation, worldArcball.CurrentQuaternion,
+                return new CameraParameters(modelRotation, lastCameraRotation, worldArcball.CurrentQuaternion,
                     viewArcball.CurrentQuaternion, modelCenter, eye, lookAt, radius);
             }
         }
