@@ -1213,15 +1213,14 @@ namespace Zalrafen.Basics
 					float[] values = new float[v.Length*4];
 
 					int valueCount = 0;
-					// Each Vector4 is flattened as W, X, Y, Z. For example, (1,2,3,4) becomes
-					// [4,1,2,3].
+					// Each Vector4 is flattened as X, Y, Z, W, the order ApplyShader uploads the
+					// raw array in. For example, (1,2,3,4) becomes [1,2,3,4].
 					foreach (var vv in v)
 					{
-						// convert bgra to dx argb
-						values[valueCount++] = vv.W;
 						values[valueCount++] = vv.X;
 						values[valueCount++] = vv.Y;
 						values[valueCount++] = vv.Z;
+						values[valueCount++] = vv.W;
 					}
 
 					// float 4 array
