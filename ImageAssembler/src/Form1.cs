@@ -709,13 +709,17 @@ namespace ImageAssembler
 						// resample
                         Atalasoft.Imaging.ImageProcessing.ResampleCommand resample
                             = new Atalasoft.Imaging.ImageProcessing.ResampleCommand(new Size((int)frameWidthF, (int)frameHeightF), quality);
+						Atalasoft.Imaging.AtalaImage loaded = img;
 						img = resample.ApplyToImage(img);
+						if (img != loaded)
+							loaded.Dispose();
 
 						// add to result
 						Atalasoft.Imaging.ImageProcessing.OverlayCommand overlay 
 							= new Atalasoft.Imaging.ImageProcessing.OverlayCommand(img, 
 								new Point((int)(x*frameWidthF), (int)(y*frameHeightF)));
 						overlay.ApplyToImage(resultImage);
+						img.Dispose();
 					}
 				}
 
