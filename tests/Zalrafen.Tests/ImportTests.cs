@@ -142,5 +142,14 @@ namespace Zalrafen.Tests
 			}
 			finally { System.IO.File.Delete(path); }
 		}
+
+		/// <summary>COLLADA keys keep their interpolation: step holds the value, linear runs straight, bezier is smooth.</summary>
+		[Fact]
+		public void ColladaKeyInterpolationKeepsItsMode()
+		{
+			Assert.Equal(Zalrafen.Kernel.Animation.SplineInterpolationMode.Const, ImportedKeyFrame.GetSplineInterpolationCollada("STEP"));
+			Assert.Equal(Zalrafen.Kernel.Animation.SplineInterpolationMode.Linear, ImportedKeyFrame.GetSplineInterpolationCollada("linear"));
+			Assert.Equal(Zalrafen.Kernel.Animation.SplineInterpolationMode.Bezier, ImportedKeyFrame.GetSplineInterpolationCollada("bezier"));
+		}
 	}
 }

@@ -504,12 +504,10 @@ namespace Zalrafen.Import
             }
             switch (mode.ToLower())
             {
-                // Each name maps to the next smoother Zalrafen mode: "step" becomes Linear and
-                // "linear" becomes Bezier.
                 case "step":
-                    return SplineInterpolationMode.Linear;
+                    return SplineInterpolationMode.Const;
                 case "linear":
-                    return SplineInterpolationMode.Bezier;
+                    return SplineInterpolationMode.Linear;
                 case "bezier":
                     return SplineInterpolationMode.Bezier;
                 default:
