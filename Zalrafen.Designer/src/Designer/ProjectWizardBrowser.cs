@@ -60,6 +60,7 @@ namespace Zalrafen.Designer
 				browser.View.Nodes.Add(new WizardItem(w));
 
 			browser.View.DoubleClick += new EventHandler(View_DoubleClick);
+			browser.View.AfterSelect += new EventHandler(View_AfterSelect);
 		}
 
 		/// <summary>
@@ -376,6 +377,11 @@ namespace Zalrafen.Designer
 		private void tbFolder_TextChanged(object sender, System.EventArgs e)
 		{
 			if (itsMe) return;
+			UpdateUI();
+		}
+
+		private void View_AfterSelect(object sender, EventArgs e)
+		{
 			UpdateUI();
 		}
 
