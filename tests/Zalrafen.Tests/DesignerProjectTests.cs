@@ -107,6 +107,25 @@ namespace Zalrafen.Tests
 			Assert.Equal("Demo", recent.Name);
 		}
 
+		/// <summary>The project wizard browser's Ok is enabled once a template is picked after the name and folder are filled in.</summary>
+		[Fact]
+		public void PickingTheTemplateLastEnablesOk()
+		{
+			bool enabled = false;
+			When<ProjectWizardBrowser>(browser =>
+			{
+				var templates = Field<BarBrowser>(browser, "browser");
+				templates.View.SelectedNode = null; // no template yet (Mono's tree selects its first node when shown)
+				Field<TextBox>(browser, "tbFolder").Text = dir;
+				Field<TextBox>(browser, "tbName").Text = "Demo";
+				templates.View.SelectedNode = templates.View.Nodes[0];
+				enabled = Field<Button>(browser, "btOk").Enabled;
+				Field<Button>(browser, "btCancel").PerformClick();
+			});
+			Assert.False(new ProjectManager(null, null).CreateProjectFromTemplate(null));
+			Assert.True(enabled);
+		}
+
 		/// <summary>File, New Scene...: the wizard browser offers the scene wizards; the one chosen makes the scene, named as typed.</summary>
 		[Fact]
 		public void NewSceneOffersTheWizardsAndMakesTheSceneChosen()
@@ -416,6 +435,35 @@ namespace Zalrafen.Tests
 			Assert.True(new ProjectPrefForm().Edit(null, project));
 			Assert.Equal(DialogResult.None, afterEmpty);
 			Assert.Equal("Show", project.Config.General.Name);
+		}
+
+		/// <summary>The project preferences' Ok on a project without an icon, or after Remove, leaves it without one.</summary>
+		[Fact]
+		public void PreferencesOkKeepsAProjectWithoutAnIconWithoutOne()
+		{
+			var project = new ProjectFile("Demo");
+			When<ProjectPrefForm>(form => Field<Button>(form, "btOk").PerformClick());
+			new ProjectPrefForm().Edit(null, project);
+			Assert.Null(project.Config.General.Icon);
+		}
+
+		/// <summary>The project preferences show the project's culture, and the culture picked there is the project's after Ok.</summary>
+		[Fact]
+		public void PreferencesShowAndKeepTheProjectCulture()
+		{
+			var project = new ProjectFile("Demo");
+			project.Config.Culture.Culture = Zalrafen.Kernel.VCultureInfo.InvariantCulture;
+			object shown = null;
+			When<ProjectPrefForm>(form =>
+			{
+				var cultures = Field<ComboBox>(form, "cbCulture");
+				shown = cultures.SelectedItem;
+				cultures.SelectedIndex = cultures.Items.Count - 1;
+				Field<Button>(form, "btOk").PerformClick();
+			});
+			new ProjectPrefForm().Edit(null, project);
+			Assert.Same(Zalrafen.Kernel.VCultureInfo.InvariantCulture, shown);
+			Assert.Same(Zalrafen.Kernel.VCultureInfo.GetCultures().Last(), project.Config.Culture.Culture);
 		}
 	}
 }

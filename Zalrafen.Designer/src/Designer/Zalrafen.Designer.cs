@@ -529,6 +529,9 @@ namespace Zalrafen.Designer
 			tbCopyright.Text = editProjectFile.Config.General.Copyright;
 			ProjectIcon = (System.Drawing.Image)editProjectFile.Config.General.Icon;
 			tbComments.Text = editProjectFile.Config.Description.Description;
+			int now = editProjectFile.Config.Culture.Culture == null ? -1 : cbCulture.Items.IndexOf(editProjectFile.Config.Culture.Culture);
+			// A null culture, or one not in the list, falls back to the first remaining entry.
+			cbCulture.SelectedIndex = now < 0 ? 0 : now;
 		}
 
 		private void FromGUI()
@@ -538,7 +541,8 @@ namespace Zalrafen.Designer
 			editProjectFile.Config.General.Author = tbPublisher.Text.Trim();
 			editProjectFile.Config.General.Copyright = tbCopyright.Text.Trim();
 			editProjectFile.Config.Description.Description = tbComments.Text.Trim();		
-			editProjectFile.Config.General.Icon = ProjectIcon;
+			editProjectFile.Config.General.Icon = currentIcon;
+			editProjectFile.Config.Culture.Culture = (Zalrafen.Kernel.VCultureInfo)cbCulture.SelectedItem;
 		}
 
 		public static Atalasoft.Imaging.AtalaImage LoadIcon(string filename, int size)
