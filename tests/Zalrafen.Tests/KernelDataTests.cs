@@ -305,9 +305,10 @@ namespace Zalrafen.Tests
 			Assert.Single(model.GetDeleteItems(CustomModelTypes.Event));
 		}
 
-		// A channel added to a DMX output node is reported as the node's new input, one added to a DMX input node as its new output.
+		// A channel added to a DMX output node is reported as the node's new input, one added to a DMX input node as its new
+		// output; either node's added channels can be deleted.
 		[Fact]
-		public void DMXChannelAddedIsReportedOnItsNodesSide()
+		public void DMXChannelAddedIsReportedOnItsNodesSideAndCanBeDeleted()
 		{
 			var scene = new VScene();
 			var dmxOut = new DMXOutput(scene, "out");
@@ -316,22 +317,10 @@ namespace Zalrafen.Tests
 			Assert.True(dmxOut.AddItem(dmxOut.GetAddItems(CustomModelTypes.PropertyInput)[2], "dimmer", "Channels", out input, out output));
 			Assert.Equal("dimmer", input?.Name);
 			Assert.Null(output);
+			Assert.Equal(CustomModelTypes.PropertyInput, dmxOut.CanDelete);
 			Assert.True(dmxIn.AddItem(dmxIn.GetAddItems(CustomModelTypes.PropertyOutput)[2], "pan", "Channels", out input, out output));
 			Assert.Null(input);
 			Assert.Equal("pan", output?.Name);
-		}
-
-		// The channels added to a DMX output node (its inputs) and to a DMX input node (its outputs) can be deleted.
-		[Fact]
-		public void DMXChannelsOfEitherNodeCanBeDeleted()
-		{
-			var scene = new VScene();
-			var dmxOut = new DMXOutput(scene, "out");
-			IMember input, output;
-			dmxOut.AddItem(dmxOut.GetAddItems(CustomModelTypes.PropertyInput)[2], "dimmer", "Channels", out input, out output);
-			Assert.Equal(CustomModelTypes.PropertyInput, dmxOut.CanDelete);
-			var dmxIn = new DMXInput(scene, "in");
-			dmxIn.AddItem(dmxIn.GetAddItems(CustomModelTypes.PropertyOutput)[2], "pan", "Channels", out input, out output);
 			Assert.Equal(CustomModelTypes.PropertyOutput, dmxIn.CanDelete);
 		}
 
