@@ -509,7 +509,9 @@ namespace Zalrafen.OSC
 				else
 				if (control is DomainUpDown)
 				{
-					// DomainUpDown
+					// DomainUpDown, with nothing to send while no item is selected
+					if (((DomainUpDown) control).SelectedItem == null)
+						return (null);
 					element = new OscElement (address, new object[] { ((DomainUpDown) control).SelectedItem.ToString () } );
 				}
 				else

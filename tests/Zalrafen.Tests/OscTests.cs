@@ -189,6 +189,20 @@ namespace Zalrafen.Tests
             }
         }
 
+        [Fact]
+        public void OscManager_DomainUpDownWithoutASelectedItemGivesNoElement()
+        {
+            using (var manager = new OscManager())
+            {
+                var domain = new DomainUpDown();
+                domain.Items.Add("a");
+                manager.SetAddress(domain, "/d");
+                Assert.Null(manager.Evaluate(domain));
+                domain.SelectedIndex = 0;
+                Assert.Equal(new object[] { "a" }, manager.Evaluate(domain).Args);
+            }
+        }
+
         // A writer is shared by the managers sending to one address:port and closed when the last
         // leaves: going back to an earlier destination, or leaving one another manager still uses,
         // must keep the sending manager's writer open.
