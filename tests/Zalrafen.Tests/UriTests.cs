@@ -37,6 +37,8 @@ namespace Zalrafen.Tests
 				// So does the pattern an image sequence makes of a numbered file's address.
 				var wildcard = typeof(Zalrafen.ImageProc.ImageSequenceTexture).GetNestedType("IMGSEQ", System.Reflection.BindingFlags.NonPublic).GetMethod("GetWildcard", new[] { typeof(Uri), typeof(UriManager) });
 				Assert.Equal(mgr.FullPath(DataPool.Images, "b+*.jpg"), ((Uri)wildcard.Invoke(null, new object[] { new Uri(mgr.FullPath(DataPool.Images, "b+1.jpg")), null })).LocalPath);
+				// A pool's folder asked for as a folder gives its path.
+				Assert.Equal(mgr.FullPath(DataPool.Images), mgr.GetLocalFSPath(ZalrafenUri.FromDataPool(DataPool.Images, ""), out offset, out length, KeepFilename.No, true));
 			}
 			finally
 			{

@@ -175,7 +175,7 @@ namespace Zalrafen.Kernel.IO
 			string path = GetPoolFilePath(pool, relPath);
 
 			offset = 0;
-			length = new FileInfo(path).Length;
+			length = isDirectory ? 0 : new FileInfo(path).Length;
 
 			return path;
 		}
