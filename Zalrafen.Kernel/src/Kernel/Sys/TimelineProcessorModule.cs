@@ -944,11 +944,11 @@ namespace Zalrafen.Kernel.Sys
 			}
 
 			/// <summary>
-			/// Guides have no host animation and never resolve one.
+			/// Guides have no host animation and never resolve one; they go on without it.
 			/// </summary>
 			protected override bool FindAnimation(ref IAnimationTimelineProcessor a)
 			{
-				return a != null;
+				return true;
 			}
 
 			protected override void GotNewPriority(int? newPriority)
