@@ -78,6 +78,16 @@ namespace Zalrafen.Tests
 			Assert.Equal(1, mesh.FaceCount);
 		}
 
+		/// <summary>An MTL transparency (Tr) is the opacity taken from 1: Tr 0 leaves the material opaque.</summary>
+		[Fact]
+		public void ObjMaterialWithTransparencyZeroStaysOpaque()
+		{
+			var loader = new OBJLoader(NewDevice(), File("opaque.obj"));
+			loader.Create(OBJSubMeshGrouping.ByMaterial, FlipCoordinates.Default, FlipTextureCoordinates.Default, FaceCreationMode.CounterClockwise, false, false);
+
+			Assert.Equal(1f, loader.ExtMaterials[0].MaterialD3D.Diffuse.Alpha);
+		}
+
 		[Fact]
 		public void ImportedMeshFileLoadsAsEngineGeometry()
 		{

@@ -752,6 +752,11 @@ namespace Zalrafen.Import.OBJ
                             //Load material transparency
                             Color4 diff = this.materials[matIndex].material.Diffuse;
                             float alpha1 = float.Parse(a[0], numInfo);
+                            //Tr is the transparency (0 = opaque), so the alpha is 1 - Tr
+                            if (c == "Tr")
+                            {
+                                alpha1 = 1f - alpha1;
+                            }
 
                             this.materials[matIndex].material.Diffuse = new Color4(alpha1, diff.Red, diff.Green, diff.Blue);
 
