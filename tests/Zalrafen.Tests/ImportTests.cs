@@ -105,6 +105,16 @@ namespace Zalrafen.Tests
 			Assert.Equal(6, indices);
 		}
 
+		/// <summary>An X file loaded as a single mesh still gets its texture names resolved against its folder.</summary>
+		[Fact]
+		public void XSingleMeshResolvesTextureNamesAgainstItsFolder()
+		{
+			var loader = new XLoader(NewDevice(), File("cube.x"));
+			loader.GetMesh(true, XSubMeshGrouping.ByMaterial, true, false);
+
+			Assert.Equal(File("cube.png"), loader.GetExtendedMaterials()[0].TextureFileName);
+		}
+
 		[Fact]
 		public void ThreeDsTriangleWithItsKeyframerNode()
 		{

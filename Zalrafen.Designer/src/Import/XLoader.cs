@@ -78,7 +78,7 @@ namespace Zalrafen.Import
 				mesh.ComputeNormals();
 			}
 
-			if(grouping != XSubMeshGrouping.Simple && !singleMesh)
+			if(grouping != XSubMeshGrouping.Simple)
 			{
 				// Equal materials map to a queue of subset indices. AddChild takes them off in
 				// order, so frames that share one material get distinct subsets.
