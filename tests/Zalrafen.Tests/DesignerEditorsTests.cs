@@ -800,6 +800,28 @@ namespace Zalrafen.Tests
 			Assert.True(paint.Wait(20000), "the viewer loops for ever");
 		}
 
+		// The scene document's shortcut tree, longer than its window: a click on the scroll bar's arrow (a line) and then on
+		// its track (a page) each move the rows up.
+		[Fact]
+		public void TreeViewScrollBarArrowAndTrackMoveTheRows()
+		{
+			var tree = new Zalrafen.Repository.VTreeView { Size = new Size(100, 50) };
+			tree.BeginInit();
+			tree.EndInit();
+			for (int i = 0; i < 20; i++)
+				tree.Nodes.Add("Shortcut " + i);
+			using (var bitmap = new Bitmap(100, 50))
+				tree.DrawToBitmap(bitmap, new Rectangle(0, 0, 100, 50));
+			MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+
+			wndProc.Invoke(tree, new object[] { Message.Create(tree.Handle, 0x115, (IntPtr)1, IntPtr.Zero) });
+			int line = ((Point)Field(tree, "panPosition")).Y;
+			wndProc.Invoke(tree, new object[] { Message.Create(tree.Handle, 0x115, (IntPtr)3, IntPtr.Zero) });
+			Assert.True(line < 0, "a line down moves nothing");
+			Assert.True(((Point)Field(tree, "panPosition")).Y < line, "a page down moves nothing");
+			tree.Dispose();
+		}
+
 		// A query's SQL opened in the script editor: Compile (menu and toolbar button alike) stays off, as SQL is not test-compiled.
 		[Fact]
 		public void ScriptEditorOffersNoCompileForSql()

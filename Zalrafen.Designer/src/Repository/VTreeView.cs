@@ -159,8 +159,6 @@ namespace Zalrafen.Repository
 					// right, i.e. scrolls toward the start.
 					case 0 : p.X += this.sizePerItem.Width /4 ; break;
 					case 1 : p.X -= this.sizePerItem.Width /4 ; break;
-					// sizePerItem is never set in this class, so these steps move by zero while it
-					// stays empty.
 					case 2 : p.X += this.sizePerItem.Width ; break;
 					case 3 : p.X -= this.sizePerItem.Width ; break;
 
@@ -501,7 +499,8 @@ namespace Zalrafen.Repository
 
 		/// <summary>
 		/// rowHeight is one node box; rowHeightAbs adds the gap and is the pitch between rows, e.g.
-		/// font 13 + padding 1 = 14, plus distance 3 = 17.
+		/// font 13 + padding 1 = 14, plus distance 3 = 17. An item, the scroll bars' step, is one
+		/// indent wide and one row pitch high.
 		/// </summary>
 		private void CalcRowHeight()
 		{
@@ -509,6 +508,7 @@ namespace Zalrafen.Repository
 			// a padding, distance or indention setter or EndInit runs.
 			this.rowHeight	 = this.FontHeight + this.boxVPadding;				
 			this.rowHeightAbs = this.rowHeight + this.rowDistance;
+			this.sizePerItem = new Size(this.indention, this.rowHeightAbs);
 		}
 
 		/// <summary>
