@@ -121,6 +121,34 @@ namespace Zalrafen.Tests
 			}
 		}
 
+		/// <summary>
+		/// Asynchronous queries run on a worker, but their rows and value reach the outputs only in a frame,
+		/// where the scene's other nodes read them.
+		/// </summary>
+		[Fact]
+		public void AsyncQueryResultsReachTheOutputsInAFrame()
+		{
+			MakeDatabase();
+			var scene = new VScene();
+			var conn = Connection(scene, "kd27");
+			var query = Query(scene, conn, "SELECT title FROM news ORDER BY id", "title");
+			var scalar = new DBScalarQuery(scene, "sum") { ExecMode = DBExecMode.Immediate, Command = "SELECT SUM(score) FROM news" };
+			VBinding.BindProperty(conn, "Database", scalar, "Database");
+			query.ASync = true;
+
+			TestMachine.RunFrames(scene, 1);
+			for (var clock = Stopwatch.StartNew(); query.Properties["title"].GetValue(query) == null && scalar.Scalar == 0 && clock.ElapsedMilliseconds < 3000; System.Threading.Thread.Sleep(20)) { }
+			Assert.Equal(0, query.Rows);
+			Assert.Null(query.Properties["title"].GetValue(query));
+			Assert.Equal(0f, scalar.Scalar);
+
+			for (var clock = Stopwatch.StartNew(); (query.Rows == 0 || scalar.Scalar == 0) && clock.ElapsedMilliseconds < 10000; System.Threading.Thread.Sleep(20))
+				TestMachine.RunFrames(scene, 1);
+			Assert.Equal(2, query.Rows);
+			Assert.Equal("Rain", query.Properties["title"].GetValue(query));
+			Assert.Equal(6.5f, scalar.Scalar);
+		}
+
 		/// <summary>A C# script node with an input A and an output B, as the script editor commits it.</summary>
 		static ScriptCSharp Script(VScene scene, string validateBody)
 		{

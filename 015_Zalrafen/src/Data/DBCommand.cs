@@ -677,7 +677,10 @@ namespace Zalrafen.Data
 			{
 				this.newData2 = false;
 
-                // Row count becomes 0 when the query returned no data (null).
+                // A new result reaches the data set and the outputs here, never from a background
+                // run. Row count becomes 0 when the query returned no data (null).
+                _DataSet.SetValue(new DBDataSet(data));
+                FillProperties(rowIndex, rowWrap);
                 _Rows.SetValue(data != null ? data.Length : 0);
 			}
 
@@ -696,11 +699,9 @@ namespace Zalrafen.Data
 		protected override bool ExecuteInternal (IDictionary parameters)
 		{
             // Runs on the worker thread when Asynchron is on; it uses only the snapshot fields
-            // behavior and maxRows, not the properties.
+            // behavior and maxRows, not the properties, and only keeps the rows for the next
+            // validation.
             data = connHost.ExecuteQuery(dbCommand, parameters, behavior, maxRows);
-            _DataSet.SetValue(new DBDataSet(data));
-
-			FillProperties(rowIndex, rowWrap);
 
 			return true;
 		}

@@ -74,16 +74,27 @@ namespace Zalrafen.Data
 		/// </summary>
 		protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
 		{
-			return base.ValidateComponent2(renderer, device, groups);
+			groups = base.ValidateComponent2(renderer, device, groups);
+
+			// The count of a new run reaches RowsAffected here, never from a background run.
+			if (this.newData2)
+			{
+				this.newData2 = false;
+				_RowsAffected.SetValue(rowsAffected);
+			}
+
+			return groups;
 		}
 
 		protected override void Cancel(bool byEvent) { }
+
+		int rowsAffected;
 
 		protected override bool ExecuteInternal(System.Collections.IDictionary parameters)
 		{
 			// The count is stored as given; no range check is made, so a zero or negative count
 			// from the host passes through unchanged.
-			_RowsAffected.SetValue(connHost.ExecuteNonQuery(this.dbCommand, parameters));
+			rowsAffected = connHost.ExecuteNonQuery(this.dbCommand, parameters);
 
 			return true;
 		}

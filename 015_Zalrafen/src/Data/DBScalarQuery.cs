@@ -69,10 +69,21 @@ namespace Zalrafen.Data
 		/// </summary>
 		protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
 		{
-			return base.ValidateComponent2(renderer, device, groups);
+			groups = base.ValidateComponent2(renderer, device, groups);
+
+			// The value of a new run reaches Scalar here, never from a background run.
+			if (this.newData2)
+			{
+				this.newData2 = false;
+				_Scalar.SetValue(result);
+			}
+
+			return groups;
 		}
 
 		protected override void Cancel(bool byEvent) { }
+
+		float result;
 
 		protected override bool ExecuteInternal(System.Collections.IDictionary parameters)
 		{
@@ -81,20 +92,20 @@ namespace Zalrafen.Data
 			// error.
 			if (work == null)
 			{
-				_Scalar.SetValue(0f);
+				result = 0f;
 				return true;
 			}
 
 			// A float result is unboxed directly, skipping the conversion below.
 			if (work is float)
 			{
-				_Scalar.SetValue((float)work);
+				result = (float)work;
 				return true;
 			}
 
 			// Other types go through Convert.ChangeType, so a decimal 2.5 becomes 2.5f; a value
 			// with no float conversion, such as a non-numeric string, throws out of this method.
-			_Scalar.SetValue((float)System.Convert.ChangeType(work, typeof(float)));
+			result = (float)System.Convert.ChangeType(work, typeof(float));
 
 			return true;
 		}

@@ -184,10 +184,13 @@ namespace Zalrafen.Data
 			}
 
 			groups = base.ValidateComponent2(renderer, device, groups);
-			// Rows is only updated after the base validation, and only when that flag is set.
+			// A new result reaches the data set, the outputs and Rows here, after the base
+			// validation and only when that flag is set, so a background run never writes them.
 			if (newData2)
 			{
 				newData2 = false;
+				_DataSet.SetValue(new DBDataSet(data));
+				_DataValid.SetValue(FillProperties(rowIndex, rowWrap));
 				_Rows.SetValue(data != null ? data.Length : 0);
 			}
 			return groups;
@@ -203,10 +206,9 @@ namespace Zalrafen.Data
 		protected override bool ExecuteInternal(IDictionary parameters)
 		{
 			// The result may be null. FillProperties and the Rows count treat null as zero rows.
+			// With ASync this runs on a worker, so it only keeps the rows; the next validation
+			// builds a new data set from them on every run, even when they are unchanged.
 			data = connHost.ExecuteQuery(dbCommand, parameters, behavior, maxRows);
-			// A new data set is built on every run, even when the fetched rows are unchanged.
-			_DataSet.SetValue(new DBDataSet(data));
-			_DataValid.SetValue(FillProperties(rowIndex, rowWrap));
 			return true;
 		}
 
@@ -309,7 +311,14 @@ namespace Zalrafen.Data
 
 		protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
 		{
-			return base.ValidateComponent2(renderer, device, groups);
+			groups = base.ValidateComponent2(renderer, device, groups);
+			// The count of a new run reaches RowsAffected here, never from a background run.
+			if (newData2)
+			{
+				newData2 = false;
+				_RowsAffected.SetValue(rowsAffected);
+			}
+			return groups;
 		}
 
 
@@ -318,9 +327,10 @@ namespace Zalrafen.Data
 		}
 
 
+		int rowsAffected;
 		protected override bool ExecuteInternal(IDictionary parameters)
 		{
-			_RowsAffected.SetValue(connHost.ExecuteNonQuery(dbCommand, parameters));
+			rowsAffected = connHost.ExecuteNonQuery(dbCommand, parameters);
 			return true;
 		}
 
@@ -366,13 +376,21 @@ namespace Zalrafen.Data
 
 		protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups)
 		{
-			return base.ValidateComponent2(renderer, device, groups);
+			groups = base.ValidateComponent2(renderer, device, groups);
+			// The value of a new run reaches Scalar here, never from a background run.
+			if (newData2)
+			{
+				newData2 = false;
+				_Scalar.SetValue(result);
+			}
+			return groups;
 		}
 
 		protected override void Cancel(bool byEvent)
 		{
 		}
 
+		float result;
 		protected override bool ExecuteInternal(IDictionary parameters)
 		{
 			object scalar = connHost.ExecuteScalar(dbCommand, parameters);
@@ -380,12 +398,12 @@ namespace Zalrafen.Data
 			// converted using the invariant culture, so the database's locale does not affect the
 			// decimal separator.
 			if (scalar == null)
-				_Scalar.SetValue(0);
+				result = 0;
 			else
 				if (scalar is float)
-					_Scalar.SetValue((float)scalar);
+					result = (float)scalar;
 				else
-					_Scalar.SetValue((float)Convert.ChangeType(scalar, typeof(float), System.Globalization.CultureInfo.InvariantCulture));
+					result = (float)Convert.ChangeType(scalar, typeof(float), System.Globalization.CultureInfo.InvariantCulture);
 			return true;
 		}
 	}
