@@ -246,7 +246,7 @@ namespace Zalrafen.Fonts
         /// <param name="objct">HANDLE to GDI object</param>
         /// <returns>new object: HANDLE to object BMP</returns>
         [DllImport("gdi32.dll")]
-        public static extern int SelectObject(IntPtr hDC, IntPtr objct);
+        public static extern IntPtr SelectObject(IntPtr hDC, IntPtr objct);
         /// <summary>
         /// The DeleteObject function deletes a logical pen, brush, font, bitmap, region, or palette, freeing all system resources associated with the object.
         /// http://msdn.microsoft.com/library/default.asp?url=/library/en-us/gdi/gdiobj_5wgs.asp
@@ -505,14 +505,15 @@ namespace Zalrafen.Fonts
         {
             IntPtr pDC = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            SelectObject(pDC, hFont);
+            IntPtr hOldFont = SelectObject(pDC, hFont);
             // Passing zero pairs with a null buffer returns only the pair count. The array is then
             // sized to it and filled by the second call.
             int number = GetKerningPairsAl(pDC, 0, 0);
             KerningPair[] kernPairs = new Zalrafen.Fonts.Gdi32Font.KerningPair[number];
             GetKerningPairsAl(pDC, number, kernPairs);
-            // ToHfont creates a new GDI font each call. It is deleted here, but it is still
-            // selected into the DC, and the previous selection is never restored.
+            // ToHfont creates a new GDI font each call. The previous selection is restored
+            // first, as a font still selected into a DC is not deleted.
+            SelectObject(pDC, hOldFont); // restore the DC's font
             DeleteObject(hFont); // delete the font
             graphics.ReleaseHdc(pDC); // release the HDC
             return kernPairs;
@@ -527,7 +528,7 @@ namespace Zalrafen.Fonts
         {
             IntPtr pDC = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            SelectObject(pDC, hFont);
+            IntPtr hOldFont = SelectObject(pDC, hFont);
             // The first call with a zero size returns the number of bytes needed. The structure is
             // followed by the name strings, so a fixed-size marshal is not enough.
             UInt32 size = GetOutlineTextMetricsAl(pDC, 0, 0);
@@ -543,6 +544,7 @@ namespace Zalrafen.Fonts
             string styleName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(new IntPtr(ptr.ToInt64() + tmpOTM.styleName_offset));
             string fullName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(new IntPtr(ptr.ToInt64() + tmpOTM.fullName_offset));
             System.Runtime.InteropServices.Marshal.FreeCoTaskMem(ptr);
+            SelectObject(pDC, hOldFont); // restore the DC's font
             DeleteObject(hFont); // delete the font
             graphics.ReleaseHdc(pDC); // release the HDC
             // The public struct swaps the offset fields for managed strings. The field order must
@@ -593,7 +595,7 @@ namespace Zalrafen.Fonts
         {
             IntPtr pDC = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            SelectObject(pDC, hFont);
+            IntPtr hOldFont = SelectObject(pDC, hFont);
             // The first call passes a null buffer only to learn the byte size of the
             // variable-length GLYPHSET. The second call fills a buffer of that size.
             int size = GetFontUnicodeRangesAl(pDC, IntPtr.Zero);
@@ -621,6 +623,7 @@ namespace Zalrafen.Fonts
             // Everything has been copied into managed structs before the unmanaged buffer is
             // freed. Nothing may read ptr after this line.
             System.Runtime.InteropServices.Marshal.FreeCoTaskMem(ptr);
+            SelectObject(pDC, hOldFont); // restore the DC's font
             DeleteObject(hFont); // delete the font
             graphics.ReleaseHdc(pDC); // release the HDC
             return rangeSet;
@@ -640,7 +643,7 @@ namespace Zalrafen.Fonts
                 throw new System.NullReferenceException("GetFontUnicodeRanges method failed!");
             IntPtr DC = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            SelectObject(DC, hFont);
+            IntPtr hOldFont = SelectObject(DC, hFont);
             // Only the last range sets the array length, so the result is indexed directly by
             // character code. Example: a last range at 0x0100 with 0x80 glyphs gives lastIndex
             // 0x017F and 384 entries; codes in gaps between ranges stay zero.
@@ -663,6 +666,7 @@ namespace Zalrafen.Fonts
                     floatBuffer[j] = buffer[j - wcLow];
                 }
             }
+            SelectObject(DC, hOldFont); // restore the DC's font
             DeleteObject(hFont); // delete the font
             graphics.ReleaseHdc(DC); // release the HDC
             return floatBuffer;
@@ -680,7 +684,7 @@ namespace Zalrafen.Fonts
                 throw new System.NullReferenceException("GetFontUnicodeRanges method failed!");
             IntPtr DC = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            SelectObject(DC, hFont);
+            IntPtr hOldFont = SelectObject(DC, hFont);
             // As in GetCharWidthFloat, the result is indexed by character code, and its length
             // comes from the end of the last range.
             int lastIndex = rangeSet.ranges[rangeSet.cRanges - 1].wcLow + rangeSet.ranges[rangeSet.cRanges - 1].glyphs - 1;
@@ -702,6 +706,7 @@ namespace Zalrafen.Fonts
                     floatBuffer[j] = buffer[j - wcLow];
                 }
             }
+            SelectObject(DC, hOldFont); // restore the DC's font
             DeleteObject(hFont); // delete the font
             graphics.ReleaseHdc(DC); // release the HDC
             return floatBuffer;
@@ -719,7 +724,7 @@ namespace Zalrafen.Fonts
                 throw new System.NullReferenceException("GetFontUnicodeRanges method failed!");
             IntPtr DC = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            SelectObject(DC, hFont);
+            IntPtr hOldFont = SelectObject(DC, hFont);
             // The same character-code indexing holds here with integer ABC widths.
             int lastIndex = rangeSet.ranges[rangeSet.cRanges - 1].wcLow + rangeSet.ranges[rangeSet.cRanges - 1].glyphs - 1;
             int count, wcLow;
@@ -740,6 +745,7 @@ namespace Zalrafen.Fonts
                     floatBuffer[j] = buffer[j - wcLow];
                 }
             }
+            SelectObject(DC, hOldFont); // restore the DC's font
             DeleteObject(hFont); // delete the font
             graphics.ReleaseHdc(DC); // release the HDC
             return floatBuffer;
@@ -756,7 +762,7 @@ namespace Zalrafen.Fonts
         {
             IntPtr pDC = graphics.GetHdc();
             IntPtr hFont = font.ToHfont();
-            SelectObject(pDC, hFont);
+            IntPtr hOldFont = SelectObject(pDC, hFont);
             byte[] maxpBuffer = new Byte[2];
             // This builds the four-character table tag with 'm' in the high byte. SwapInt then
             // reverses the bytes so that the little-endian int holds the tag in file byte order.
@@ -764,6 +770,7 @@ namespace Zalrafen.Fonts
             maxpTag = SwapInt(maxpTag);
             // Jump to the 4th byte in to the maxpTag (which is numOfGlyphs) and take 2 bytes
             int ret = GetFontDataAl(pDC, maxpTag, 4, maxpBuffer, 2);
+            SelectObject(pDC, hOldFont); // restore the DC's font
             DeleteObject(hFont); // delete the font
             graphics.ReleaseHdc(pDC); // release the HDC
             if (ret == -1)
