@@ -381,11 +381,11 @@ namespace Zalrafen.ImageProc
 					ProgressEventHandler prog = ps.ASync ? new ProgressEventHandler(this.Progress) : null;
 
 					Texture ret = null;
+					AtalaImage img = null;
 					try
 					{
 						name = ps.URI.ToString();
 
-						AtalaImage img;
 						using(System.IO.Stream s = manager.Renderer.UriManager.GetReadStream(ps.URI))
 							img = new AtalaImage(s, prog);
 
@@ -517,6 +517,13 @@ namespace Zalrafen.ImageProc
 							ret.Dispose();
 						ret = null;
 						throw ex;
+					}
+					finally
+					{
+						// The decoded image is released on every path, once its pixels are in
+						// the texture or a load step failed.
+						if(img != null)
+							img.Dispose();
 					}
 					return ret;
 				}
