@@ -468,9 +468,13 @@ namespace Zalrafen.ImageProc
 
 
 								// A single block copy of h*stride bytes is only valid when both
-								// rows have the same byte stride.
+								// rows have the same byte stride; otherwise each row's w*4 bytes
+								// are copied on their own.
 								if(img.RowStride == stride)
 										CopyMemory(strm.InternalData, img.ImageData, h*stride);
+								else
+									for(int y = 0; y < h; y++)
+										CopyMemory(new IntPtr(strm.InternalData.ToInt64() + (long)y*stride), new IntPtr(img.ImageData.ToInt64() + (long)y*img.RowStride), w*4);
 								sf.UnlockRectangle();
 								sf.Dispose();
 								img.Dispose();
