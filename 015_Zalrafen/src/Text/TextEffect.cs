@@ -239,9 +239,18 @@ namespace Zalrafen.Text
                 this.GenerateResource2(manager, texts[0], resText.Text, vt);
             }
         }
+        /// <summary>
+        /// Unless overridden, the result takes the source's characters, which GenerateResource2
+        /// then places; null means no source characters.
+        /// </summary>
         protected virtual object[] cleanSB(VResourceManager manager, VText srcText, VText dstText, System.ValueType ps)
         {
-            return null;
+            if (srcText == null)
+                return null;
+            dstText.VCharCount = srcText.VCharCount;
+            for (int i = 0; i < srcText.VCharCount; i++)
+                dstText[i] = srcText[i];
+            return new object[] { dstText, new VText[] { srcText } };
         }
         protected abstract ValueType GetParameterSet();
         protected virtual void GenerateResource2(VResourceManager manager, VText srcText, VText dstText, ValueType ps)
@@ -527,7 +536,7 @@ namespace Zalrafen.Text
         }
         protected virtual object[] cleanSB(VResourceManager manager, VText srcText, VText dstText, System.ValueType ps)
         {
-            return null;
+            return base.cleanSB(manager, srcText, dstText, ps);
         }
         protected virtual void cleanVSVGText(VText text)
         {
@@ -853,7 +862,7 @@ namespace Zalrafen.Text
         }
         protected virtual object[] cleanSB(VResourceManager manager, VText srcText, VText dstText, System.ValueType ps)
         {
-            return null;
+            return base.cleanSB(manager, srcText, dstText, ps);
         }
         protected virtual void cleanVSVGText(VText text)
         {
